@@ -1,0 +1,13 @@
+namespace AlveTro.DataImport.Enums;
+
+/// <summary>
+/// Records how an import file's layout was matched.
+/// </summary>
+public enum ImportMatchTypeEnum
+{
+    Unknown,
+    FileHelpers,
+    HardCoded,
+    Backup,
+    ExcelImportMap
+}

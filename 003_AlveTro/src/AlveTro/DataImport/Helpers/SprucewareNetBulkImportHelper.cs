@@ -1,0 +1,6 @@
+namespace AlveTro.DataImport.Helpers;
+
+/// <summary>
+/// Factory returning a new helper on each call.
+/// </summary>
+public delegate SprucewareNetBulkImportHelper SprucewareNetBulkImportHelperDelegate();

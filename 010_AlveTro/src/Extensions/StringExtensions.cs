@@ -1,0 +1,7 @@
+namespace AlveTro.Extensions;
+
+public static class StringExtensions
+{
+    public static string? NullIfEmpty(this string? value)
+        => string.IsNullOrEmpty(value) ? null : value;
+}

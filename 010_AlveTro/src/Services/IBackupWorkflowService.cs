@@ -1,0 +1,37 @@
+using System.Threading.Tasks;
+using AlveTro.Common.Models;
+
+namespace AlveTro.Services;
+
+/// <summary>
+/// Orchestrates the post-backup workflow.
+/// </summary>
+public interface IBackupWorkflowService
+{
+    /// <summary>
+    /// Gets the logical database name for backups.
+    /// </summary>
+    string OfficialBackupDatabaseName();
+
+    /// <summary>
+    /// Gets the backup container name.
+    /// </summary>
+    string GetCloudContainerName();
+
+    /// <summary>
+    /// Uploads a backup file to cloud storage.
+    /// </summary>
+    Task<(bool success, string blobName)> UploadBackupToCloudAsync(
+        string backupFilePath,
+        BackupMetadata metadata,
+        Action<string> onStatus,
+        string folder = "databasebackups",
+        int filesToKeep = 3);
+
+    /// <summary>
+    /// Uploads a strategy-only backup zip to cloud storage.
+    /// </summary>
+    Task<(bool success, string blobName)> UploadStrategyBackupToCloudAsync(
+        string zipFilePath,
+        Action<string> onStatus);
+}

@@ -1,0 +1,3 @@
+namespace AlveTro.Services.Screenshots;
+
+public readonly record struct FrameBox(int X, int Y, int Width, int Height);

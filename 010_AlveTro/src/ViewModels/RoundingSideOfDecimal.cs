@@ -1,0 +1,11 @@
+namespace AlveTro.ViewModels
+{
+    /// <summary>
+    /// Which side of the decimal point rounding works on.
+    /// </summary>
+    public enum RoundingSideOfDecimal
+    {
+        Right,
+        Left
+    }
+}

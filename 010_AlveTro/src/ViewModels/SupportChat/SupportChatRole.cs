@@ -1,0 +1,12 @@
+namespace AlveTro.ViewModels.SupportChat
+{
+    public enum SupportChatRole
+    {
+        /// <summary>
+        /// Who wrote a chat entry.
+        /// </summary>
+        Customer,
+        Assistant,
+        System
+    }
+}

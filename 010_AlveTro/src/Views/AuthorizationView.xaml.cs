@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace AlveTro.Views;
+
+public partial class AuthorizationView : UserControl
+{
+    public AuthorizationView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace AlveTro.Views;
+
+public partial class ObriToAssessmentCreateView : UserControl
+{
+    /// <summary>
+    /// Code-behind only builds the XAML; all behaviour comes from bindings.
+    /// </summary>
+    public ObriToAssessmentCreateView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace AlveTro.Views.OptionViews;
+
+public partial class FenteBexTabView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; the tab has no event handlers.
+    /// </summary>
+    public FenteBexTabView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,16 @@
+using System.Windows.Controls;
+
+#nullable disable
+
+namespace AlveTro.Views;
+
+public partial class SubmitIssueResolvedView : UserControl
+{
+    /// <summary>
+    /// Code-behind only builds the XAML; all behaviour comes from bindings.
+    /// </summary>
+    public SubmitIssueResolvedView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,50 @@
+using DevExpress.Xpf.Editors;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media;
+
+namespace AlveTro.Xaml.Behaviors
+{
+  /// <summary>
+  /// Attached property for ListBoxEdit that selects whichever item is under the mouse pointer as it
+  /// moves.
+  /// </summary>
+  public static class HoverSelectionBehavior
+  {
+    public static bool GetEnableHoverSelection(DependencyObject obj)
+    {
+      return (bool) obj.GetValue(HoverSelectionBehavior.EnableHoverSelectionProperty);
+    }
+
+    public static void SetEnableHoverSelection(DependencyObject obj, bool value)
+    {
+      obj.SetValue(HoverSelectionBehavior.EnableHoverSelectionProperty, (object) value);
+    }
+
+    private static void OnEnableHoverSelectionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    {
+      // Any target that is not a ListBoxEdit is ignored silently.
+      if (!(d is ListBoxEdit listBoxEdit))
+        return;
+      if ((bool) e.NewValue)
+        listBoxEdit.MouseMove += new MouseEventHandler(HoverSelectionBehavior.ListBox_MouseMove);
+      else
+        listBoxEdit.MouseMove -= new MouseEventHandler(HoverSelectionBehavior.ListBox_MouseMove);
+    }
+
+    private static void ListBox_MouseMove(object sender, MouseEventArgs e)
+    {
+      ListBoxEdit hitTestTarget = (ListBoxEdit) sender;
+      Point position = e.GetPosition((IInputElement) hitTestTarget);
+      // Only a hit whose visual is itself a ListBoxEditItem counts; a hit on an element nested
+      // inside the item template gives no selection.
+      if (!(VisualTreeHelper.HitTest((Visual) hitTestTarget, position)?.VisualHit is ListBoxEditItem visualHit))
+        return;
+      // Uses the item's data object when it has one, so the selection matches an ItemsSource-bound
+      // list, and falls back to the container otherwise.
+      hitTestTarget.SelectedItem = visualHit.DataContext ?? (object) visualHit;
+    }
+
+    public static readonly DependencyProperty EnableHoverSelectionProperty = DependencyProperty.RegisterAttached("EnableHoverSelection", typeof (bool), typeof (HoverSelectionBehavior), new PropertyMetadata((object) false, new PropertyChangedCallback(HoverSelectionBehavior.OnEnableHoverSelectionChanged)));
+  }
+}

@@ -1,0 +1,10 @@
+namespace AlveTro.Common.Enums;
+
+public enum ApplySpecialFiltersListType
+{
+    /// <summary>
+    /// None is the default value, meaning no special filter list.
+    /// </summary>
+    None,
+    MultiStoreExport
+}

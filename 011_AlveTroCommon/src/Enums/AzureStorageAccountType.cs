@@ -1,0 +1,11 @@
+namespace AlveTro.Common.Enums
+{
+    public enum AzureStorageAccountType
+    {
+       /// <summary>
+       /// Storage account names; lower-case members suggest the names are used as written.
+       /// </summary>
+       alvetro,
+       lorrabex
+    }
+}

@@ -1,0 +1,11 @@
+namespace AlveTro.Common.Enums
+{
+    public enum BlobTransferDirectionType
+    {
+        /// <summary>
+        /// Direction of a blob transfer.
+        /// </summary>
+        Upload,
+        Download
+    }
+}

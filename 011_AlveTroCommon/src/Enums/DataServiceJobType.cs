@@ -1,0 +1,10 @@
+namespace AlveTro.Common.Enums
+{
+    public enum DataServiceJobType
+    {
+        /// <summary>
+        /// Only job type so far.
+        /// </summary>
+        UpdateDataJob
+    }
+}

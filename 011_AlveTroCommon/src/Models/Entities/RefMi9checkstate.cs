@@ -1,0 +1,1 @@
+namespace AlveTro.Common.Models.Entities;

@@ -1,0 +1,25 @@
+using AlveTro.Common.Enums;
+using AlveTro.Common.Models.SqlDataAccess;
+using AlveTro.Data;
+using AlveTro.Data.Settings;
+using Microsoft.Data.SqlClient;
+
+namespace AlveTro.Common.Models
+{
+    public class SqlServerDiscoveryModel
+    {
+        public SqlServerDiscoveryModel(string serverName)
+        {
+            ServerName = serverName;
+            DatabaseDiscoveryModels = new List<SqlDatabaseDiscoveryModel>();
+        }
+
+        public string ServerName { get; }
+
+        public Exception? Exception { get; set; }
+
+        public bool Success => Exception == null && DatabaseDiscoveryModels.Count > 0;
+
+        public List<SqlDatabaseDiscoveryModel> DatabaseDiscoveryModels { get; set; }
+    }
+}

@@ -1,0 +1,43 @@
+namespace AlveTro.Common.Services.Background;
+
+/// <summary>
+/// Names of the per-sub-job status rows. Used by status, progress and run history.
+/// </summary>
+public enum BackgroundJobType
+{
+    Vendor,
+    Pos,
+    Updates,
+    DataUpdate
+}
+
+public enum BackgroundJobState
+{
+    Idle,
+    Running,
+    Succeeded,
+    Failed,
+    Skipped
+}
+
+/// <summary>
+/// State values for pending work, held as string constants.
+/// </summary>
+public static class PendingWorkState
+{
+    public const string PendingConsent = "PendingConsent";
+    public const string Deferred = "Deferred";
+    public const string Accepted = "Accepted";
+    public const string Applied = "Applied";
+}
+
+/// <summary>
+/// Vendor-refresh step kinds.
+/// </summary>
+public enum DataUpdateStep
+{
+    ImportPos,
+    SyncVendor,
+    Rebuild,
+    ExecuteStrategy,
+}

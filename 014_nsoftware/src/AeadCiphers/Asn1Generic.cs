@@ -1,0 +1,4 @@
+namespace AeadCiphers {
+internal class Asn1Generic : DerValue {
+}
+}

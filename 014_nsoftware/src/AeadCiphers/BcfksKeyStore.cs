@@ -1,0 +1,361 @@
+using System;
+using System.Security.Cryptography;
+
+namespace AeadCiphers
+{
+	/// <summary>
+	/// Reads a BCFKS key store: an outer sequence of encrypted content plus a MAC block, checked
+	/// before anything is decrypted.
+	/// </summary>
+	class BcfksKeyStore
+	{
+		public CertificateEntry2 Certificate;
+		public KeyHandle LoadedCertificate;
+
+		// ParseBCFKS
+		// Parses a PKCS12_BCFKS.
+		// Throws EngineException
+		public void Load(byte[] data, string password)
+		{
+			// Null or empty input leaves every field at its default and throws nothing.
+			if (data == null || data.Length == 0)
+				return;
+
+			_password = password;
+			DerEncoder der = new DerEncoder(data);
+			der._OCC();
+
+			// The outer sequence must hold at least the content block and the MAC block.
+			if (der._YgC() < 2)
+				throw new EngineException(447, "No more data.");
+
+			der._Jqf(0)._OCC();
+			if (der._Jqf(0)._YgC() != 2)
+				throw new EngineException(447, "No more data.");
+
+			AlgorithmIdentifier2 protection = new AlgorithmIdentifier2();
+			protection._5k(der._Jqf(0)._Jqf(0)._eKc());
+
+			// Only PBES2 protection is accepted for the store content; any other scheme stops
+			// loading here.
+			if (!protection._NaD._qCC.Equals("1.2.840.113549.1.5.13"))
+				throw new EngineException("BCFKS KeyStore cannot recognize protection algorithm.");
+
+			der._Jqf(0)._Jqf(1)._OCC();
+			byte[] encryptedContent = der._Jqf(0)._Jqf(1)._iuF();
+
+			der._Jqf(1)._OCC();
+			// The MAC block must have exactly three parts: MAC algorithm, key derivation and
+			// stored MAC value.
+			if (der._Jqf(1)._YgC() != 3)
+				throw new EngineException(447, "No more data.");
+
+			AlgorithmIdentifier2 macAlgorithm = new AlgorithmIdentifier2();
+			macAlgorithm._5k(der._Jqf(1)._Jqf(0)._eKc());
+			string macOid = macAlgorithm._NaD._qCC;
+
+			// The variable is reused: from here it holds the key derivation identifier, while the
+			// MAC algorithm survives only as macOid.
+			macAlgorithm = new AlgorithmIdentifier2();
+			macAlgorithm._5k(der._Jqf(1)._Jqf(1)._eKc());
+
+			der._Jqf(1)._Jqf(2)._OCC();
+			byte[] storedMac = der._Jqf(1)._Jqf(2)._iuF();
+
+			// The MAC covers the encoded content block, so it is checked before decryption and a
+			// wrong password fails here rather than inside AES-CCM.
+			byte[] calculatedMac = CalculateMac(der._Jqf(0)._eNe, macOid, macAlgorithm);
+
+			if (!BufferHelper._rwb(storedMac, calculatedMac))
+				throw new EngineException("BCFKS KeyStore corrupted: MAC calculation failed.");
+
+			// The purpose label is mixed into the derived key, so each label yields a different
+			// key from the same password.
+			byte[] decrypted = Decrypt(encryptedContent, "STORE_ENCRYPTION", protection._3aF);
+
+			if (decrypted == null)
+				throw new EngineException("Decrypted failed.");
+
+			der = new DerEncoder(decrypted);
+			der._OCC();
+			der._Jqf(0)._F7b();
+			BufferHelper._tRE(der._Jqf(2)._iuF());
+			BufferHelper._tRE(der._Jqf(3)._iuF());
+
+			der._Jqf(4)._OCC();
+			// Each entry adds to CertificateChain or PrivateKeys, so the lists grow across entries
+			// in store order.
+			for (int index = 0; index < der._Jqf(4)._YgC(); ++index)
+			{
+				der._Jqf(4)._Jqf(index)._OCC();
+				ReadEntry(der._Jqf(4)._Jqf(index));
+			}
+
+			SourceBytes = data;
+			// The first certificate read becomes the store certificate; a store without
+			// certificates is rejected just below.
+			Certificate = CertificateChain.Count == 0 ? null : new CertificateEntry2((CertificateParser) CertificateChain[0]);
+
+			if (Certificate == null)
+				throw new EngineException("error");
+
+			LoadedCertificate = new KeyHandle();
+			// PrivateKeys[0] is the first private key entry read, as PEM text.
+			PkcsCertificates._EBd(LoadedCertificate, (string) PrivateKeys[0]);
+		} // ParseBCFKS
+
+		private void ReadEntry(DerEncoder entry)
+		{
+			int entryType = entry._Jqf(0)._F7b();
+			BufferHelper._1fB(entry._Jqf(1)._iuF());
+			BufferHelper._tRE(entry._Jqf(2)._iuF());
+			BufferHelper._tRE(entry._Jqf(3)._iuF());
+			byte[] entryData = entry._Jqf(4)._iuF();
+
+			// A sixth element is read but its value is discarded.
+			if (entry._YgC() == 6)
+			{
+				BufferHelper._1fB(entry._Jqf(5)._iuF());
+			}
+
+			// Types 1 and 3 hold a private key and its chain; types 2 and 4 hold a secret key; any
+			// other type aborts the whole load.
+			if (entryType == 1 || entryType == 3)
+			{
+				DerEncoder der = new DerEncoder(entryData);
+				der._OCC();
+				der._Jqf(0)._OCC();
+
+				ReadPrivateKey(der._Jqf(0));
+
+				der._Jqf(1)._OCC();
+
+				for (int index = 0; index < der._Jqf(1)._YgC(); ++index)
+				{
+					CertificateParser parser = new CertificateParser();
+					parser._5k(der._Jqf(1)._Jqf(index)._eKc());
+					CertificateChain.Add(parser);
+				}
+			}
+			else if (entryType == 2 || entryType == 4)
+			{
+				DerEncoder der = new DerEncoder(entryData);
+				der._OCC();
+
+				ReadSecretKey(der);
+			}
+			else
+			{
+				throw new EngineException("BCFKS KeyStore unable to recover secret key: type not recognized");
+			}
+		}
+		
+		private void ReadSecretKey(DerEncoder entry)
+		{
+			AlgorithmIdentifier2 protection = new AlgorithmIdentifier2();
+			protection._5k(entry._Jqf(0)._eKc());
+
+			if (!protection._NaD._qCC.Equals("1.2.840.113549.1.5.13"))
+				throw new EngineException("BCFKS KeyStore cannot recognize protection algorithm.");
+
+			byte[] bytes = entry._Jqf(1)._iuF();
+
+			// The secret key is decrypted and parsed only to check its structure; nothing is kept.
+			DerEncoder der = new DerEncoder(Decrypt(bytes, "SECRET_KEY_ENCRYPTION", protection._3aF));
+			der._Ayb();
+			der._Jqf(0)._xob();
+			der._Jqf(1)._iuF();
+		}
+
+		private void ReadPrivateKey(DerEncoder entry)
+		{
+			AlgorithmIdentifier2 protection = new AlgorithmIdentifier2();
+			protection._5k(entry._Jqf(0)._eKc());
+
+			if (!protection._NaD._qCC.Equals("1.2.840.113549.1.5.13"))
+				throw new EngineException("BCFKS KeyStore cannot recognize protection algorithm.");
+
+			byte[] bytes = entry._Jqf(1)._iuF();
+
+			byte[] decrypted = Decrypt(bytes, "PRIVATE_KEY_ENCRYPTION", protection._3aF);
+
+			PrivateKeyInfo2 keyInfo = new PrivateKeyInfo2();
+			keyInfo._5k(decrypted);
+
+			_keyAlgorithmName = keyInfo._I2D._NaD._qCC;
+			// The key is stored as PEM text with the "PRIVATE KEY" label, not as raw DER.
+			PrivateKeys.Add(BufferHelper._5Ib(BufferHelper._ttD(keyInfo._EiB(), "PRIVATE KEY")));
+		}
+
+		// CalculateMac
+		private byte[] CalculateMac(byte[] data, string macOid, AlgorithmIdentifier2 keyDerivation)
+		{
+			byte[] salt = null;
+			int iterations = 0;
+			int keyLength = 0;
+			AlgorithmIdentifier2 prf = new AlgorithmIdentifier2();
+
+			// Only a PBKDF2 derivation is accepted for the MAC key.
+			if (!keyDerivation._NaD._qCC.Equals("1.2.840.113549.1.5.12"))
+			{
+				throw new EngineException("BCFKS KeyStore: unrecognized MAC PBKD.");
+			}
+
+			DerEncoder der = new DerEncoder(keyDerivation._3aF.GetEncoding());
+			der._Ayb();
+			salt = der._Jqf(0)._iuF();
+			iterations = der._Jqf(1)._F7b();
+
+			// Three parameters mean salt, iterations and PRF; four add an explicit key length
+			// between iterations and PRF.
+			if (der._YgC() == 3)
+			{
+				prf._5k(der._Jqf(2)._eKc());
+			}
+			else if (der._YgC() == 4)
+			{
+				keyLength = der._Jqf(2)._F7b();
+				prf._5k(der._Jqf(3)._eKc());
+			}
+
+			try
+			{
+				// Only HMAC-SHA512 is accepted as the MAC algorithm.
+				if (!macOid.Equals("1.2.840.113549.2.11"))
+				{
+					throw new EngineException("HMAC algorithm \"" + macOid + "\" is not supported.");
+				}
+
+				return CryptoEngine._oZC("HMACSHA512", DeriveKey("INTEGRITY_CHECK", salt, iterations, keyLength, prf._NaD._qCC), data);
+			}
+			catch (Exception)
+			{
+			}
+
+			return null;
+		}
+
+		private byte[] Decrypt(byte[] data, string purpose, DerValue parameters)
+		{
+			byte[] salt = null;
+			int iterations = 0;
+			// Defaults of a 32-byte key and a 12-byte tag apply when the parameters leave them
+			// out.
+			int keyLength = 32;
+			AlgorithmIdentifier2 prf = new AlgorithmIdentifier2();
+			byte[] nonce = null;
+			int icvLength = 12;
+
+			DerEncoder der = new DerEncoder(parameters.GetEncoding());
+			der._Ayb();
+
+			if(der._Jqf(0)._Jqf(0)._xob().Equals("1.2.840.113549.1.5.12"))
+			{
+				salt = der._Jqf(0)._Jqf(1)._Jqf(0)._iuF();
+				iterations = der._Jqf(0)._Jqf(1)._Jqf(1)._F7b();
+
+				if (der._Jqf(0)._Jqf(1)._YgC() == 3)
+				{
+					prf._5k(der._Jqf(0)._Jqf(1)._Jqf(2)._eKc());
+				}
+				else if (der._Jqf(0)._Jqf(1)._YgC() == 4)
+				{
+					keyLength = der._Jqf(0)._Jqf(1)._Jqf(2)._F7b();
+					prf._5k(der._Jqf(0)._Jqf(1)._Jqf(3)._eKc());
+				}
+			}
+
+			// Nonce and tag length are read only for AES-256-CCM; with any other cipher the nonce
+			// stays null.
+			if(der._Jqf(1)._Jqf(0)._xob().Equals("2.16.840.1.101.3.4.1.47"))
+			{
+				nonce = der._Jqf(1)._Jqf(1)._Jqf(0)._iuF();
+				icvLength = der._Jqf(1)._Jqf(1)._Jqf(1)._F7b();
+			}
+			byte[] key = DeriveKey(purpose, salt, iterations, keyLength, prf._NaD._qCC);
+
+			try 
+			{
+				CryptoEngine cipher = new CryptoEngine();
+				cipher._kVf("aes-ccm", key, nonce, true, CipherMode.ECB, PaddingMode.None);
+				cipher._bWE(nonce, icvLength, new byte[0]);
+				return cipher._gPb(data, 0, data.Length, true);
+			}
+			catch (Exception)
+			{
+			}
+
+			return null;
+		}
+
+		// CalculatePBKD
+		private byte[] DeriveKey(string purpose, byte[] salt, int iterations, int keyLength, string prfOid)
+		{
+			// The PBKDF2 password is the store password followed by the purpose label, both as
+			// big-endian UTF-16 with a trailing zero pair.
+			byte[] b1 = GetPasswordBytes(_password);
+			byte[] b2 = GetPasswordBytes(purpose);
+			byte[] destinationArray = new byte[b1.Length + b2.Length];
+			ScpIO.ArrayHelper._KtC(b1, 0, destinationArray, 0, b1.Length);
+			ScpIO.ArrayHelper._KtC(b2, 0, destinationArray, b1.Length, b2.Length);
+			
+			if (prfOid.Equals("1.2.840.113549.2.11"))
+			{
+				try
+				{
+					return CryptoEngine._MNF("HMACSHA512", destinationArray, salt, iterations, keyLength);
+				}
+				catch (Exception)
+				{
+
+				}
+			}
+			else if (prfOid.Equals("2.16.840.1.101.3.4.2.16"))
+			{
+				try
+				{
+					return CryptoEngine._MNF("HMACSHA3_512", destinationArray, salt, iterations, keyLength);
+				}
+				catch (Exception)
+				{
+
+				}
+			}
+
+			// An unknown PRF or a failed derivation returns null.
+			return null;
+		}
+
+        // StringToUnicode
+        // Convert each character in the input string to it's two-byte unicode equivalent.
+        public static byte[] GetPasswordBytes(string text)
+		{
+			// An empty string gives an empty array with no terminator.
+			if (text.Length > 0)
+			{
+				// Two bytes per character plus two trailing zero bytes; "ab" gives 00 61 00 62 00
+				// 00.
+				byte[] result = new byte[(text.Length + 1) * 2];
+				
+				for (int index = 0; index != text.Length; ++index)
+				{
+					result[index * 2] = (byte) ((uint) text[index] >> 8);
+					result[index * 2 + 1] = (byte) text[index];
+				}
+				return result;
+			}
+
+			return new byte[0];
+		} // StringToUnicode
+
+		public ScpIO.ObjectList CertificateChain = new ScpIO.ObjectList();
+
+		public ScpIO.ObjectList PrivateKeys = new ScpIO.ObjectList();
+
+		public byte[] SourceBytes = EmptyBytes._jxF;
+
+		private string _password = "";
+
+		private string _keyAlgorithmName = "";
+	} // BCFKSParser
+}

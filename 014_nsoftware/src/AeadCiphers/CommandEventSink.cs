@@ -1,0 +1,13 @@
+namespace AeadCiphers {
+    /// <summary>
+    /// Command output and connection events.
+    /// </summary>
+    public interface CommandEventSink : IRuntimeLicensed {
+        void FireConnected(int statusCode, string description);
+        void FireConnectionStatus(string connectionEvent, int statusCode, string description);
+        void FireDisconnected(int statusCode, string description);
+        void FireError(int errorCode, string description);
+        void FireStderr(byte[] text);
+        void FireStdout(byte[] text);
+    }
+}

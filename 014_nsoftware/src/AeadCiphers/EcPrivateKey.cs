@@ -1,0 +1,62 @@
+namespace AeadCiphers
+{
+	/// <summary>
+	/// Holds the EC private value and optional public coordinates.
+	/// </summary>
+	internal class EcPrivateKey : IKeyPairProvider, PrivateKeyInfo, IPayloadSource, IKeyHolder
+	{
+		protected internal Asn1Integer PointA;
+		protected internal Asn1Integer PointB;
+		protected internal Asn1Integer PointC;
+		private KeyPairInfo _keyInfo;
+		private string _curveOid;
+
+		public EcPrivateKey(Asn1Integer pointA, Asn1Integer pointB, Asn1Integer pointC, KeyPairInfo keyInfo, string curveOid)
+		{
+			PointA = pointA;
+			PointB = pointB;
+			PointC = pointC;
+			_keyInfo = keyInfo;
+			_curveOid = curveOid;
+		}
+
+		/// <summary>
+		/// Returns the private value despite the name.
+		/// </summary>
+		public Asn1Integer GetKeyPair()
+		{
+			return PointA;
+		}
+
+		public string GetAlgorithm()
+		{
+			return "IdEcPublicKey";
+		}
+
+		public string GetAlgorithmParameterName()
+		{
+			return "";
+		}
+
+		public byte[] GetPayload()
+		{
+			EcPublicKeyInfo keyInfo = new EcPublicKeyInfo();
+			keyInfo._wBb = new EcdsaKey();
+			keyInfo._wBb._B9d(_curveOid);
+
+			// PointA is the private value; PointB and PointC are the coordinates and must not be
+			// null here.
+			keyInfo._wBb._1hb = EcdsaKey._Drd(PointA._Y7D(), keyInfo._wBb._Tcc());
+
+			keyInfo._wBb._YhF = EcdsaKey._Drd(PointB._Y7D(), keyInfo._wBb._Tcc());
+
+			keyInfo._wBb._jef = EcdsaKey._Drd(PointC._Y7D(), keyInfo._wBb._Tcc());
+			return keyInfo._EiB();
+		}
+
+		public KeyPairInfo GetKeyInfo()
+		{
+			return _keyInfo;
+		}
+	}
+}

@@ -1,0 +1,82 @@
+using System;
+
+namespace AeadCiphers
+{
+	/// <summary>
+	/// An EC public point with its curve parameters and OID.
+	/// </summary>
+	internal class EcPublicKey : ISshSession, CertificateKeyInfo, IPayloadSource, IKeyHolder
+	{
+		private SessionState _point;
+		private KeyPairInfo _keyInfo;
+		private string _curveOid;
+
+		public EcPublicKey(Asn1Integer x, Asn1Integer y, KeyPairInfo keyInfo, string curveOid)
+		{
+			_point = new SessionState(x, y);
+			_keyInfo = keyInfo;
+			_curveOid = curveOid;
+		}
+
+		public SessionState GetSessionState()
+		{
+			return _point;
+		}
+
+		public string GetAlgorithm()
+		{
+			return "IdEcPublicKey";
+		}
+
+		public string GetAlgorithmParameterName()
+		{
+			return "";
+		}
+
+		public byte[] GetPayload()
+		{
+			EcdsaKey key = new EcdsaKey();
+			key._B9d(_curveOid);
+
+			// Each coordinate is padded or trimmed to the curve field length before encoding.
+			key._YhF = EcdsaKey._Drd(_point._3uF()._Y7D(), key._Tcc());
+
+			key._jef = EcdsaKey._Drd(_point._bVe()._Y7D(), key._Tcc());
+
+			// The point is encoded with false passed to the encoder.
+			byte[] bytes = key._K7D(false);
+
+			return new EdKeyInfo() { _zrd = _curveOid, _yRC = bytes }._EiB();
+		}
+
+		public KeyPairInfo GetKeyInfo()
+		{
+			return _keyInfo;
+		}
+
+		/// <summary>
+		/// Compares coordinates and curve OID; GetHashCode is not matched to it.
+		/// </summary>
+		public bool Equals2(object other)
+		{
+			if (!(other is EcPublicKey)) 
+				return false;
+
+			EcPublicKey objB = (EcPublicKey) other;
+
+			if (_point._3uF().Equals(objB._point._3uF()) &&
+				_point._bVe().Equals(objB._point._bVe()) &&
+				_curveOid.Equals(objB._curveOid))
+			{
+				return true;
+			}
+
+			return false;
+		}
+
+		public override int GetHashCode()
+		{
+			return base.GetHashCode();
+		}
+	} // ECPublicKey
+}

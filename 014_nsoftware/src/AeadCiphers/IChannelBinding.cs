@@ -1,0 +1,10 @@
+using CertificateModel;
+
+namespace AeadCiphers {
+    /// <summary>
+    /// Channel binding with its own handle.
+    /// </summary>
+    internal interface IChannelBinding : PrivateKeyInfo, IPayloadSource, IFingerprintSource {
+        Asn1Integer GetChannelHandle();
+    }
+}

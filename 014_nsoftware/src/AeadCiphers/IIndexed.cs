@@ -1,0 +1,8 @@
+namespace AeadCiphers {
+    /// <summary>
+    /// Exposes an index.
+    /// </summary>
+    internal interface IIndexed {
+        int GetIndex();
+    }
+}

@@ -1,0 +1,8 @@
+namespace AeadCiphers {
+    /// <summary>
+    /// Exposes the resource provider.
+    /// </summary>
+    internal interface IStateProvider {
+        IResourceProvider GetState();
+    }
+}

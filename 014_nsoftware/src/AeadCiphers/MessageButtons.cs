@@ -1,0 +1,13 @@
+namespace AeadCiphers {
+    /// <summary>
+    /// Button sets a prompt can offer.
+    /// </summary>
+    public enum MessageButtons {
+        OK,
+        OKCancel,
+        AbortRetryIgnore,
+        YesNoCancel,
+        YesNo,
+        RetryCancel
+    }
+}

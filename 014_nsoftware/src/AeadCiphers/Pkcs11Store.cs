@@ -1,0 +1,132 @@
+using System;
+
+namespace AeadCiphers
+{
+	/// <summary>
+	/// Stores PKCS#11 token attributes and round-trips them through a text form.
+	/// </summary>
+	internal class Pkcs11Store
+	{
+		// Symbolic names for PKCS#11 certificate attibutes
+		public const string DllPathKey = "PKCS11_DLL_PATH";
+		public const string SlotIdKey = "PKCS11_SLOT_ID";
+		public const string SlotDescriptionKey = "PKCS11_SLOT_DESC";
+		public const string ManufacturerIdKey = "PKCS11_MANUFACTURER_ID";
+		public const string HardwareVersionKey = "PKCS11_HARDWARE_VERSION";
+		public const string FirmwareVersionKey = "PKCS11_FIRMWARE_VERSION";
+
+		public const string TokenLabelKey = "PKCS11_TOKEN_LABEL";
+		public const string TokenManufacturerIdKey = "PKCS11_TOKEN_MANUFACTURER_ID";
+		public const string TokenModelKey = "PKCS11_TOKEN_MODEL";
+		public const string SerialNumberKey = "PKCS11_SERIAL_NUMBER";
+		public const string PublicKeyPemKey = "PKCS11_PUBLIC_KEY_PEM";
+
+		public const string KeyIdKey = "PKCS11_KEY_ID";
+		public const string CertSubjectKey = "PKCS11_CERT_SUBJECT";
+		public const string CertNameKey = "PKCS11_CERT_NAME";
+		public const string PrivateKeyHandleKey = "PKCS11_PRIVATE_KEY_HANDLE";
+		public const string PublicKeyHandleKey = "PKCS11_PUBLIC_KEY_HANDLE";
+
+		public CertificateEntry2 Entry;
+		public KeyHandle LoadedCertificate;
+
+		// InitFromEncodedValue
+		public void Load(string encoded, string pin)
+		{
+			try
+			{
+				// Line endings are unified first, so the first newline always splits the library
+				// path from the PEM block.
+				encoded = encoded.Replace("\r\n", "\n").Replace("\r", "\n");
+				int lineEnd = encoded.IndexOf("\n", StringComparison.Ordinal);
+
+				if (lineEnd < 0)
+					throw new EngineException(202, "Invalid PKCS#11 certificate store: PKCS#11 Cryptoki library missed.");
+
+				string dllPath = BufferHelper._pcF(encoded, 0, lineEnd);
+				DerEncoder der = new DerEncoder(PkcsCertificates.ExtractPemBlock(BufferHelper._pcF(encoded, lineEnd + 1, encoded.Length), "SECURITY KEY"));
+				der._Ayb();
+
+				// At least 14 fields are needed; the fifteenth, the certificate subject, is
+				// optional.
+				if(der._YgC() < 14)
+					throw new EngineException(202, "Invalid PKCS#11 certificate store");
+
+				ThreadWaiter._1rf(Attributes, DllPathKey, dllPath);
+				ThreadWaiter._1rf(Attributes, SlotIdKey, der._Jqf(0)._F7b());
+				ThreadWaiter._1rf(Attributes, SlotDescriptionKey, der._Jqf(1)._iuF());
+				ThreadWaiter._1rf(Attributes, ManufacturerIdKey, der._Jqf(2)._iuF());
+				ThreadWaiter._1rf(Attributes, HardwareVersionKey, der._Jqf(3)._iuF());
+				ThreadWaiter._1rf(Attributes, FirmwareVersionKey, der._Jqf(4)._iuF());
+				ThreadWaiter._1rf(Attributes, TokenLabelKey, der._Jqf(5)._iuF());
+				ThreadWaiter._1rf(Attributes, TokenManufacturerIdKey, der._Jqf(6)._iuF());
+				ThreadWaiter._1rf(Attributes, TokenModelKey, der._Jqf(7)._iuF());
+				ThreadWaiter._1rf(Attributes, SerialNumberKey, der._Jqf(8)._iuF());
+
+				string publicKeyPem = BufferHelper._5Ib(der._Jqf(9)._iuF());
+				ThreadWaiter._1rf(Attributes, PublicKeyPemKey, publicKeyPem);
+				ThreadWaiter._1rf(Attributes, KeyIdKey, der._Jqf(10)._iuF());
+				ThreadWaiter._1rf(Attributes, CertNameKey, BufferHelper._1fB(der._Jqf(11)._iuF()));
+				// Object handles are stored as decimal text and read back as ulong.
+				ThreadWaiter._1rf(Attributes, PrivateKeyHandleKey, (ulong) BufferHelper._mEB(BufferHelper._5Ib(der._Jqf(12)._iuF())));
+				ThreadWaiter._1rf(Attributes, PublicKeyHandleKey, (ulong) BufferHelper._mEB(BufferHelper._5Ib(der._Jqf(13)._iuF())));
+
+				if (der._YgC() > 14)
+					ThreadWaiter._1rf(Attributes, CertSubjectKey, der._Jqf(14)._iuF());
+
+				// The PEM field holds either a certificate or a bare public key.
+				if (publicKeyPem.StartsWith("-----BEGIN CERTIFICATE-----", StringComparison.Ordinal))
+				{
+					Entry = new CertificateEntry2(BufferHelper._Jub(BufferHelper._rlA(publicKeyPem), "CERTIFICATE"));
+					LoadedCertificate = Entry.Certificate;
+				}
+				else
+				{
+					LoadedCertificate = new KeyHandle();
+					PkcsCertificates._EBd(LoadedCertificate, publicKeyPem);
+				}
+
+				// Whichever branch ran, the handle keeps the attribute table.
+				LoadedCertificate._XqD = Attributes;
+			}
+			catch (System.Exception ex)
+			{
+				// Every failure, including missing fields, comes out as error 202.
+				throw new EngineException(202, "Failed to parse PKCS11 certificate: " + EngineException._u0A(ex));
+			}
+		}
+
+		// ProduceEncodedValue
+		public string Export(string pin)
+		{
+			string encodedValue = (string) ThreadWaiter._0NC(Attributes, DllPathKey);
+
+			DerEncoder der = new DerEncoder();
+			der._Q7C();
+			// The unboxing casts throw if a key is missing or was stored with another type.
+			der._nMF((int) ThreadWaiter._0NC(Attributes, SlotIdKey));
+			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, SlotDescriptionKey));
+			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, ManufacturerIdKey));
+			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, HardwareVersionKey));
+			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, FirmwareVersionKey));
+			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, TokenLabelKey));
+			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, TokenManufacturerIdKey));
+			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, TokenModelKey));
+			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, SerialNumberKey));
+			der._FPA(BufferHelper._h0C((string) ThreadWaiter._0NC(Attributes, PublicKeyPemKey)));
+			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, KeyIdKey));
+			der._FPA(BufferHelper._h0C((string) ThreadWaiter._0NC(Attributes, CertNameKey)));
+			der._FPA(BufferHelper._h0C(((ulong) ThreadWaiter._0NC(Attributes, PrivateKeyHandleKey)).ToString()));
+			der._FPA(BufferHelper._h0C(((ulong) ThreadWaiter._0NC(Attributes, PublicKeyHandleKey)).ToString()));
+			// This field is always written, so a table without a subject fails the cast or writes
+			// null.
+			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, CertSubjectKey));
+			der._aFf();
+
+			// The library path, a newline, then the PEM block, as Load expects.
+			return encodedValue + "\n-----BEGIN SECURITY KEY-----\n" + BufferHelper._5cB(der._lXd()) + "\n-----END SECURITY KEY-----";
+		}
+
+		public System.Collections.Hashtable Attributes = new System.Collections.Hashtable();
+	} // PKCS11Attributes
+}

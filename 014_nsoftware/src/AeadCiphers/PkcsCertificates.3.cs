@@ -1,0 +1,712 @@
+namespace AeadCiphers
+{
+	using System;
+	using System.Collections.Generic;
+	using System.Globalization;
+	using System.Security.Cryptography.X509Certificates;
+	using System.Security.Cryptography;
+
+	internal partial class PkcsCertificates
+	{
+		public static int AlgorithmFromOid(string oid)
+		{
+			int algorithm = 0;
+			if (oid.Equals("1.2.840.113549.1.1.1") || oid.Equals("1.2.840.113549.1.1.10"))
+			{
+				algorithm = 1;
+			}
+			else if (oid.Equals("1.2.840.10040.4.1"))
+			{
+				algorithm = 2;
+			}
+			else if (oid.Equals("1.2.840.10045.2.1"))
+			{
+				algorithm = 3;
+			}
+			else if (oid.Equals("1.3.101.112") || oid.Equals("1.3.101.113"))
+			{
+				algorithm = 4;
+			}
+			else if (oid.Equals("1.3.101.110") || oid.Equals("1.3.101.111"))
+			{
+				algorithm = 4;
+			}
+			else
+			{
+				algorithm = 0;
+			}
+			return algorithm;
+		}
+
+		public static string ToPemChain(byte[] data)
+		{
+			System.Text.StringBuilder result = new System.Text.StringBuilder();
+			ChainBuilder chain = new ChainBuilder();
+			chain._5k(data);
+			ScpIO.ObjectList entries = chain._Oee;
+			for (int i = entries.Count - 1; i >= 0; i--)
+			{
+				NativeCertificate certificate = new NativeCertificate(((CertificateWrapper)entries[i])._EiB());
+				result.Append(BufferHelper._tRE(certificate._D1f()) + "\r\n");
+			}
+			return result.ToString();
+		}
+
+		public static byte[] BuildChain(NativeCertificate certificate)
+		{
+			ChainBuilder builder = new ChainBuilder();
+			NativeCertificate[] candidates = certificate._oiA();
+			ScpIO.ObjectList chain = new ScpIO.ObjectList();
+			chain.Add(certificate);
+			NativeCertificate current = certificate;
+			for (int i = 0; i < candidates.Length; i++)
+			{
+				NativeCertificate candidate = candidates[i];
+				if (!BufferHelper._rwb(current._ACf(), candidate._ACf()))
+				{
+					try
+					{
+						if (VerifyCertificateSignature(current._ACf(), candidate._ACf()))
+						{
+							chain._0Qd(candidate, 0);
+							current = candidate;
+							i = -1;
+						}
+					}
+					catch (CryptographicException)
+					{
+						break;
+					}
+				}
+			}
+			for (int j = 0; j < chain.Count; j++)
+			{
+				NativeCertificate item = (NativeCertificate)chain[j];
+				CertificateWrapper wrapper = new CertificateWrapper();
+				wrapper._5k(item._ACf());
+				builder._Oee.Add(wrapper);
+			}
+			return builder._EiB();
+		}
+
+		public static void ExtendChain(NativeCertificate start, List<NativeCertificate> candidates, ScpIO.ObjectList chain)
+		{
+			chain.Add(start);
+			if (candidates == null || candidates.Count == 0)
+			{
+				return;
+			}
+			List<NativeCertificate> remaining = new List<NativeCertificate>();
+			remaining.AddRange(candidates);
+			int index;
+			NativeCertificate current = start;
+			while (true)
+			{
+				if (current._7of())
+				{
+					break;
+				}
+				index = 0;
+				for (; index < remaining.Count; index++)
+				{
+					NativeCertificate candidate = remaining[index];
+					try
+					{
+						if (EqualsDistinguishedName(candidate._3pc(), current._Bvb()) && VerifyCertificateSignature(current._ACf(), candidate._ACf()))
+						{
+							current = candidate;
+							chain.Add(candidate);
+							break;
+						}
+					}
+					catch (CryptographicException)
+					{
+						break;
+					}
+				}
+				if (index >= remaining.Count)
+				{
+					break;
+				}
+				remaining.RemoveAt(index);
+			}
+		}
+
+		public static bool TryExtendChain(List<NativeCertificate> chain, List<NativeCertificate> candidates)
+		{
+			NativeCertificate last = chain[chain.Count - 1];
+			if (candidates == null || candidates.Count == 0 || last._7of())
+			{
+				return false;
+			}
+			ScpIO.ObjectList extension = new ScpIO.ObjectList();
+			ExtendChain(last, candidates, extension);
+			if (extension.Count > 1)
+			{
+				for (int i = 1; i < extension.Count; i++)
+				{
+					chain.Add((NativeCertificate)extension[i]);
+				}
+				return true;
+			}
+			return false;
+		}
+
+		public static bool TryCompleteChain(List<NativeCertificate> chain, List<NativeCertificate> candidates)
+		{
+			if (candidates.Count == 0)
+			{
+				return false;
+			}
+			NativeCertificate last = chain[chain.Count - 1];
+			ScpIO.ObjectList extension = new ScpIO.ObjectList();
+			ExtendChain(last, candidates, extension);
+			if (extension.Count > 1)
+			{
+				for (int i = 1; i < extension.Count; i++)
+				{
+					chain.Add((NativeCertificate)extension[i]);
+				}
+				return true;
+			}
+			for (int position = chain.Count - 1; position >= 0; position--)
+			{
+				NativeCertificate member = chain[position];
+				for (int j = 0; j < candidates.Count; j++)
+				{
+					NativeCertificate candidate = candidates[j];
+					if (EqualsDistinguishedName(member._3pc(), candidate._3pc()) && EqualsDistinguishedName(member._Bvb(), candidate._Bvb()) && member._cS().Equals(candidate._cS()))
+					{
+						for (int k = chain.Count - 1; k > position; k--)
+						{
+							chain.RemoveAt(k);
+						}
+						return true;
+					}
+				}
+			}
+			return false;
+		}
+
+		public static bool IsSameIdentity(NativeCertificate first, NativeCertificate second)
+		{
+			return first._cS().Equals(second._cS()) && EqualsDistinguishedName(first._3pc(), second._3pc()) && EqualsDistinguishedName(first._Bvb(), second._Bvb());
+		}
+
+		public static bool AreEqualHexIntegers(string first, string second)
+		{
+			if (first.Length % 2 != 0)
+			{
+				first = "0" + first;
+			}
+			if (second.Length % 2 != 0)
+			{
+				second = "0" + second;
+			}
+			if (first.Equals(second))
+			{
+				return true;
+			}
+			return AreEqualIntegers(BufferHelper._p4C(first), BufferHelper._p4C(second));
+		}
+
+		public static bool AreEqualIntegers(byte[] first, byte[] second)
+		{
+			if (first == null && second == null)
+			{
+				return true;
+			}
+			if (first == null || second == null)
+			{
+				return false;
+			}
+			Asn1Integer left = new Asn1Integer(1, first);
+			Asn1Integer right = new Asn1Integer(1, second);
+			return left.Equals(right);
+		}
+
+		public static KeyPairInfo DecodeEcKeyParams(byte[] data)
+		{
+			DerEncoder reader = new DerEncoder(data);
+			reader._F7b();
+			DerEncoder fieldReader = new DerEncoder(reader._iuF());
+			fieldReader._g8e();
+			EcCurve curve = new EcCurve(new Asn1Integer(1, fieldReader._iuF()));
+			DerEncoder curveReader = new DerEncoder(reader._iuF());
+			Asn1Integer a = new Asn1Integer(1, curveReader._iuF());
+			Asn1Integer b = new Asn1Integer(1, curveReader._iuF());
+			byte[] seed = null;
+			if (!curveReader._xFE())
+			{
+				seed = curveReader._G5E();
+			}
+			EcCurveField field = new EcCurveField(curve, a, b, seed);
+			byte[] point = reader._iuF();
+			int coordinateLength = (point.Length - 1) / 2;
+			byte[] x = new byte[coordinateLength];
+			byte[] y = new byte[coordinateLength];
+			if (point[0] == 4)
+			{
+				ScpIO.ArrayHelper._KtC(point, 1, x, 0, coordinateLength);
+				ScpIO.ArrayHelper._KtC(point, 1 + coordinateLength, y, 0, coordinateLength);
+			}
+			else
+			{
+				throw new EngineException("Unsupported ECPoint format.");
+			}
+			SessionState generator = new SessionState(new Asn1Integer(1, x), new Asn1Integer(1, y));
+			Asn1Integer order = new Asn1Integer(1, reader._iuF());
+			int cofactor = 1;
+			if (!reader._xFE())
+			{
+				cofactor = reader._F7b();
+			}
+			return new KeyPairInfo(field, generator, order, cofactor);
+		}
+
+		public static void ParseXmlKeyValue(string xml, ScpIO.ObjectList certificates, ScpIO.ObjectList keys)
+		{
+			if (xml.IndexOf("DSAKeyValue", StringComparison.Ordinal) >= 0 || xml.IndexOf("RSAKeyValue", StringComparison.Ordinal) >= 0 || xml.IndexOf("X509Data", StringComparison.Ordinal) >= 0)
+			{
+				StoreContext document = new StoreContext(null, new object());
+				document._GjF(true);
+				document._63d(xml);
+				ScpIO.ObjectList pending = new ScpIO.ObjectList();
+				if (document._HId != null)
+				{
+					pending.Add(document._HId);
+				}
+				while (pending.Count > 0)
+				{
+					StoreNode node = (StoreNode)pending[pending.Count - 1];
+					pending.RemoveAt(pending.Count - 1);
+					if (node._i4E("X509Data"))
+					{
+						StoreNode certificateNode = node._YOd("X509Certificate");
+						if (certificateNode != null)
+						{
+							certificates.Add(new CertificateEntry2(BufferHelper._7Eb(certificateNode._f3d())));
+						}
+						continue;
+					}
+					if (node._i4E("RSAKeyValue"))
+					{
+						KeyHandle rsaKey = new KeyHandle();
+						rsaKey._oS = 1;
+						for (int i = 0; i < node._hh(); i++)
+						{
+							StoreNode child = node._Rge(i);
+							if (child._i4E("Modulus"))
+							{
+								rsaKey._Vd.Modulus = BufferHelper._7Eb(child._f3d());
+							}
+							else if (child._i4E("Exponent"))
+							{
+								rsaKey._Vd.Exponent = BufferHelper._7Eb(child._f3d());
+							}
+							else if (child._i4E("D"))
+							{
+								rsaKey._Vd.D = BufferHelper._7Eb(child._f3d());
+							}
+							else if (child._i4E("P"))
+							{
+								rsaKey._Vd.P = BufferHelper._7Eb(child._f3d());
+							}
+							else if (child._i4E("Q"))
+							{
+								rsaKey._Vd.Q = BufferHelper._7Eb(child._f3d());
+							}
+							else if (child._i4E("InverseQ"))
+							{
+								rsaKey._Vd.InverseQ = BufferHelper._7Eb(child._f3d());
+							}
+						}
+						keys.Add(rsaKey);
+						continue;
+					}
+					if (node._i4E("DSAKeyValue"))
+					{
+						KeyHandle dsaKey = new KeyHandle();
+						dsaKey._oS = 2;
+						for (int j = 0; j < node._hh(); j++)
+						{
+							StoreNode child = node._Rge(j);
+							if (child._i4E("P"))
+							{
+								dsaKey._szA.P = BufferHelper._7Eb(child._f3d());
+							}
+							else if (child._i4E("Q"))
+							{
+								dsaKey._szA.Q = BufferHelper._7Eb(child._f3d());
+							}
+							else if (child._i4E("G"))
+							{
+								dsaKey._szA.G = BufferHelper._7Eb(child._f3d());
+							}
+							else if (child._i4E("Y"))
+							{
+								dsaKey._szA.Y = BufferHelper._7Eb(child._f3d());
+							}
+							else if (child._i4E("X"))
+							{
+								dsaKey._szA.X = BufferHelper._7Eb(child._f3d());
+							}
+						}
+						keys.Add(dsaKey);
+						continue;
+					}
+					for (int k = 0; k < node._hh(); k++)
+					{
+						pending.Add(node._Rge(k));
+					}
+				}
+				if (certificates.Count <= 0 && keys.Count <= 0)
+				{
+					throw new EngineException(271, "Cannot open certificate store: XML encoding method is unknown.");
+				}
+				return;
+			}
+			throw new EngineException(271, "Cannot open certificate store: XML encoding method is unknown.");
+		}
+
+		public static int FindCertificateIndex(ScpIO.ObjectList certificates, string subject)
+		{
+			if (certificates.Count == 0)
+			{
+				return -1;
+			}
+			int partialMatch = -1;
+			for (int i = 0; i < certificates.Count; i++)
+			{
+				if (certificates[i] != null)
+				{
+					string name = ToBase64Text(((CertificateParser)certificates[i])._JxE._auF._AnB._L6C);
+					if (subject == null || subject.Length == 0 || subject.Equals("*"))
+					{
+						return i;
+					}
+					if (ContainsDistinguishedName(name, subject) || ContainsDistinguishedName(NormalizeDistinguishedName(name), NormalizeDistinguishedName(subject)))
+					{
+						return i;
+					}
+					if (partialMatch < 0 && (name.ToLower(CultureInfo.InvariantCulture).Contains(subject.ToLower(CultureInfo.InvariantCulture)) || NormalizeDistinguishedName(name).ToLower(CultureInfo.InvariantCulture).Contains(NormalizeDistinguishedName(subject.ToLower(CultureInfo.InvariantCulture)))))
+					{
+						partialMatch = i;
+					}
+				}
+			}
+			return partialMatch;
+		}
+
+		private static int ReadPemLine(string text, int start, string[] line)
+		{
+			line[0] = "";
+			int end;
+			for (end = start; end < text.Length && (text[end] != '\r' && text[end] != '\n'); end++)
+			{
+			}
+			line[0] = BufferHelper._pcF(text, start, end);
+			if (end + 1 < text.Length && text[end] == '\r' && text[end + 1] == '\n')
+			{
+				return end + 2;
+			}
+			if (end < text.Length)
+			{
+				return end + 1;
+			}
+			return end;
+		}
+
+		private static bool IsBase64Line(string line)
+		{
+			for (int i = 0; i < line.Length; i++)
+			{
+				char c = line[i];
+				if (c != '/' && c != '+')
+				{
+					if (c < '0' || c > '9')
+					{
+						if (c < 'a' || c > 'z')
+						{
+							if (c < 'A' || c > 'Z')
+							{
+								if (c == '=' && i + 1 == line.Length)
+								{
+									return true;
+								}
+								if (c == '=' && i + 2 == line.Length && line[i + 1] == '=')
+								{
+									return true;
+								}
+								return false;
+							}
+						}
+					}
+				}
+			}
+			return true;
+		}
+
+		private static int SkipWhitespace(string text, int position)
+		{
+			for (; position < text.Length && (text[position] == ' ' || text[position] == '\t' || text[position] == '\r' || text[position] == '\n'); position++)
+			{
+			}
+			return position;
+		}
+
+		private static System.Collections.Hashtable ParsePemHeaders(string text)
+		{
+			System.Collections.Hashtable result = new System.Collections.Hashtable();
+			if (text != null && text.Length > 0)
+			{
+				int position = 0;
+				while (position < text.Length && text.IndexOf(':', position) > 0)
+				{
+					string key = "";
+					string value = "";
+					while (text[position] != ':')
+					{
+						key += text[position].ToString();
+						position++;
+					}
+					position++;
+					while (position < text.Length && text[position] == ' ')
+					{
+						position++;
+					}
+					while (position < text.Length && text[position] != '\r')
+					{
+						if (text[position] == '\\' && position + 2 < text.Length && text[position + 1] == '\r' && text[position + 2] == '\n')
+						{
+							position += 3;
+							continue;
+						}
+						value += text[position].ToString();
+						position++;
+					}
+					position += 2;
+					key = key.Trim();
+					value = value.Trim();
+					ThreadWaiter._1rf(result, key, value);
+				}
+			}
+			if (result.Count <= 0)
+			{
+				return null;
+			}
+			return result;
+		}
+
+		public static string NormalizePem(string text)
+		{
+			ScpIO.HexDumpBuilder result = new ScpIO.HexDumpBuilder();
+			text = text.Trim();
+			if (!text.StartsWith("----", StringComparison.Ordinal))
+			{
+				return "";
+			}
+			int position = text.IndexOf("----", 4, StringComparison.Ordinal);
+			if (position < 0)
+			{
+				return "";
+			}
+			position += 4;
+			string beginLabel = BufferHelper._pcF(text, 0, position).Replace('-', ' ').Replace('\t', ' ').Replace("BEGIN", "").Trim();
+			if (position < text.Length && text[position] == '-')
+			{
+				position++;
+			}
+			result._ruc(BufferHelper._pcF(text, 0, position))._ruc("\r\n");
+			int endStart = text.IndexOf("----", position, StringComparison.Ordinal);
+			if (endStart < 0)
+			{
+				return "";
+			}
+			result._ruc(BufferHelper._pcF(text, position, endStart))._ruc("\r\n");
+			string endLine = BufferHelper._zYe(text, endStart);
+			if (!endLine.EndsWith("----", StringComparison.Ordinal))
+			{
+				return "";
+			}
+			if (!beginLabel.Equals(endLine.Replace('-', ' ').Replace('\t', ' ').Replace("END", "").Trim()))
+			{
+				return "";
+			}
+			result._ruc(endLine);
+			return result._SHC();
+		}
+
+		public static bool ParsePemBlocks(string text, ScpIO.ObjectList labels, ScpIO.ObjectList headerList, ScpIO.ObjectList contents)
+		{
+			int position = 0;
+			int length = text.Length;
+			int state = 0;
+			string label = "";
+			System.Collections.Hashtable headers = null;
+			byte[] content = null;
+			string[] line = new string[]
+			{
+				""
+			};
+			string dashes = "";
+			string error = null;
+			DnReader buffer = null;
+			while (position < length)
+			{
+				if (state == 0)
+				{
+					label = "";
+					dashes = "";
+					position = SkipWhitespace(text, position);
+					position = ReadPemLine(text, position, line);
+					line[0] = line[0].Trim();
+					if (!line[0].StartsWith("----", StringComparison.Ordinal) || !line[0].EndsWith("----", StringComparison.Ordinal))
+					{
+						continue;
+					}
+					if (position == text.Length)
+					{
+						position = 0;
+						state = DefaultIterations;
+						continue;
+					}
+					state = 1;
+				}
+				if (state == 1)
+				{
+					string begin = line[0];
+					for (int i = 0; i < begin.Length && begin[i] == '-'; i++)
+					{
+						dashes += begin[i].ToString();
+					}
+					if ((dashes.Length == 4 || dashes.Length == 5) && begin.EndsWith(dashes, StringComparison.Ordinal))
+					{
+						begin = BufferHelper._pcF(begin, dashes.Length, begin.Length - dashes.Length).Trim();
+						if (begin.StartsWith("BEGIN ", StringComparison.Ordinal))
+						{
+							label = BufferHelper._zYe(begin, "BEGIN ".Length).Trim();
+							state = 2;
+							continue;
+						}
+					}
+					error = "Invalid begin: " + begin;
+				}
+				else if (state == 2)
+				{
+					ReadPemLine(text, position, line);
+					line[0] = line[0].Trim();
+					buffer = new DnReader();
+					headers = null;
+					if (IsBase64Line(line[0]))
+					{
+						state = 4;
+					}
+					else if (line[0].Contains(":"))
+					{
+						state = 3;
+					}
+					else
+					{
+						error = "Invalid PEM line: " + line[0];
+					}
+				}
+				else if (state == 3)
+				{
+					position = ReadPemLine(text, position, line);
+					line[0] = line[0].Trim();
+					if (line[0].Length <= 0)
+					{
+						headers = ParsePemHeaders(buffer._8md());
+						buffer._eFC();
+						state = 4;
+					}
+					else if (!buffer._I8c("\\") && IsBase64Line(line[0]))
+					{
+						headers = ParsePemHeaders(buffer._8md());
+						buffer._sEc(line[0]);
+						state = 4;
+					}
+					else
+					{
+						if (buffer._qGD() > 0)
+						{
+							buffer._0PC("\r\n");
+						}
+						buffer._0PC(line[0]);
+					}
+				}
+				else if (state == 4)
+				{
+					position = ReadPemLine(text, position, line);
+					line[0] = line[0].Trim();
+					if (IsBase64Line(line[0]))
+					{
+						buffer._0PC(line[0]);
+					}
+					else
+					{
+						content = BufferHelper._7Eb(buffer.ToString());
+						state = 5;
+					}
+				}
+				else if (state == DefaultIterations)
+				{
+					text = NormalizePem(text);
+					position = 0;
+					length = text.Length;
+					state = 0;
+				}
+				if (state == 5)
+				{
+					string end = line[0];
+					if (end.StartsWith(dashes, StringComparison.Ordinal) && end.EndsWith(dashes, StringComparison.Ordinal))
+					{
+						end = BufferHelper._pcF(end, dashes.Length, end.Length - dashes.Length).Trim();
+						if (end.Equals("END " + label))
+						{
+							labels.Add(label);
+							headerList.Add(headers);
+							contents.Add(content);
+							state = 0;
+							continue;
+						}
+					}
+					error = "Invalid end: " + end;
+				}
+				if (error != null)
+				{
+					break;
+				}
+			}
+			return labels.Count > 0;
+		}
+
+		public static byte[] ExtractPemBlock(string text, string label)
+		{
+			if (text.Contains("BEGIN " + label) && text.Contains("END " + label))
+			{
+				ScpIO.ObjectList labels = new ScpIO.ObjectList();
+				ScpIO.ObjectList headerList = new ScpIO.ObjectList();
+				ScpIO.ObjectList contents = new ScpIO.ObjectList();
+				if (!ParsePemBlocks(text, labels, headerList, contents))
+				{
+					return null;
+				}
+				for (int i = 0; i < labels.Count; i++)
+				{
+					if (label.Equals(labels[i]))
+					{
+						return (byte[])contents[i];
+					}
+				}
+			}
+			return null;
+		}
+
+		public static void AddCertificate(CertificateBundle bundle, byte[] data, string name)
+		{
+			_GWE(bundle, data, false, name, null, null, null);
+		}
+	}
+}

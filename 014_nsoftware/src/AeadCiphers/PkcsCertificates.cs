@@ -1,0 +1,930 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using ScpIO;
+
+namespace AeadCiphers {
+  internal partial class PkcsCertificates {
+    public const int UnsupportedTag = 99;
+    public const int TagNone = 0;
+    public const int TagBoolean = 1;
+    public const int TagInteger = 2;
+    public const int TagBitString = 3;
+    public const int TagOctetString = 4;
+    public const int TagNull = 5;
+    public const int TagObjectIdentifier = 6;
+    public const int TagObjectDescriptor = 7;
+    public const int TagExternal = 8;
+    public const int TagReal = 9;
+    public const int TagEnumerated = 10;
+    public const int Rsa2048KeySize = 11;
+    public const int ShortKeyTypeId = 12;
+    public const int MidKeyTypeId = 13;
+    public const int EcKeyTypeId = 14;
+    public const int TagReserved = 15;
+    public const int AesBlockSize = 16;
+    public const int TagSet = 17;
+    public const int RandomPasswordLength = 18;
+    public const int ChecksumKeyTypeId = 19;
+    public const int SaltLength = 20;
+    public const int LargeKeyTypeId = 21;
+    public const int TagIa5String = 22;
+    public const int Sha384KeyTypeId = 23;
+    public const int TripleDesKeyLength = 24;
+    public const int InvalidIndex = -1;
+
+    public const int CodeSuccess = 0;
+    public const int CodeOne = 1;
+    public const int CodeTwo = 2;
+    public const int CodeThree = 3;
+    public const int CodeFour = 4;
+    public const int MaxByteValue = 255;
+
+    public const int FormatZero = 0;
+    public const int FormatOne = 1;
+
+    public const int FlagOne = 1;
+    public const int FlagTwo = 2;
+    public const int FlagFour = 4;
+    public const int FlagEight = 8;
+
+    public const string EcdsaP256KeyType = "ecdsa-sha2-nistp256";
+    public const string EcdsaP384KeyType = "ecdsa-sha2-nistp384";
+    public const string EcdsaP521KeyType = "ecdsa-sha2-nistp521";
+
+    public const string RsaKeyType = "ssh-rsa";
+    public const string DssKeyType = "ssh-dss";
+    public const string Ed25519KeyType = "ssh-ed25519";
+    public const string Ed448KeyType = "ssh-ed448";
+    public const string OpensshKeyV1Magic = "openssh-key-v1";
+    public const string CaBundlePaths = "/etc/ssl/ca-bundle.pem;/etc/pki/tls/certs/ca-bundle.crt;/etc/ssl/certs/ca-certificates.crt;/etc/pki/tls/cacert.pem";
+
+    
+    private const int LevelZero = 0;
+    private const int LevelOne = 1;
+    private const int LevelTwo = 2;
+    private const int LevelThree = 3;
+    private const int LevelFour = 4;
+    private const int LevelFive = 5;
+    private const int DefaultIterations = 100;
+
+    public static bool IsStringTag(int tag) {
+      return (tag == UnsupportedTag || tag == LargeKeyTypeId || tag == 4 || tag == RandomPasswordLength || tag == Rsa2048KeySize || tag == 6 || tag == 2 || tag == EcKeyTypeId || tag == 8 || tag == MidKeyTypeId || tag == AesBlockSize);
+    }
+
+    public static DateFormatter CreateEncodedString(int tag, string value) {
+      return DateFormatter._fRe(value, tag == Sha384KeyTypeId)._kdB();
+    }
+
+    public static DistinguishedNameSequence DecodeBase64Buffer(string text) {
+      DistinguishedNameSequence sequence = new DistinguishedNameSequence();
+      sequence.DecodeExact(Base64Codec2._GpB(text));
+      return sequence;
+    }
+
+    public static string ToBase64Text(DistinguishedNameSequence sequence) {
+      return ToEncodedText(sequence, false);
+    }
+
+    public static string ToEncodedText(DistinguishedNameSequence sequence, bool option) {
+      return Base64Codec2._Iqb(sequence.GetEncoding(), false, option);
+    }
+
+    public static string BytesToText(byte[] data, bool option) {
+      return Base64Codec2._Iqb(data, option, false);
+    }
+
+    public static string BufferToText(DistinguishedNameSequence sequence, bool option) {
+      return Base64Codec2._Iqb(sequence.GetEncoding(), option, false);
+    }
+
+    private static string ReadStringValue(DerValue value) {
+      if (value.expectedTag == 30) {
+        return BufferHelper._7Qc(value.content, "UTF-16BE");
+      } else if (value.expectedTag == ShortKeyTypeId) {
+        return BufferHelper._1fB(value.content);
+      } else {
+        return BufferHelper._tRE(value.content);
+      }
+    }
+
+    public static string FormatAsn1Time(DateTime time, int[] tag) {
+      string utcTime = time.ToString("yyMMddHHmmss", System.Globalization.DateTimeFormatInfo.InvariantInfo) + "Z";
+      string generalizedTime = time.ToString("yyyyMMddHHmmss", System.Globalization.DateTimeFormatInfo.InvariantInfo) + "Z";
+      // ASN.1 UTCTime holds only a two-digit year, so years from 2050 onward must use
+      // GeneralizedTime. The chosen tag is written to tag[0], which must have length at least 1.
+      // For example, 2049-12-31 23:59:59 becomes "491231235959Z" and 2050-01-01 becomes
+      // "20500101000000Z".
+      if (time.Year < 2050) {
+        tag[0] = Sha384KeyTypeId;
+        return utcTime;
+      }
+      tag[0] = TripleDesKeyLength;
+      return generalizedTime;
+    }
+
+    public static object GetRsaKeyParameters(NativeCertificate certificate) {
+      return GetRsaKeyParametersCore(certificate, false);
+    }
+
+    public static object GetRsaKeyParametersCore(NativeCertificate certificate, bool publicOnly) {
+      IChannelBinding privateKey = (publicOnly) ? null : (IChannelBinding)certificate._oFe();
+      IHostKeyProvider publicKey = (IHostKeyProvider)certificate._Wr();
+
+      // An empty encoded public key disables the public half. A certificate without a private key
+      // disables the private half. If both are missing, the builder returns null.
+      if (certificate._kFe().Length <= 0) {
+        publicKey = null;
+      }
+
+      if (!certificate._NZc()) {
+        privateKey = null;
+      }
+
+      return BuildRsaParameters(privateKey, publicKey);
+    }
+
+    public static object BuildRsaParameters(IChannelBinding privateKey, IHostKeyProvider publicKey) {
+      if (privateKey == null && publicKey == null) {
+        return null;
+      }
+
+      RSAParameters rSAParameters = new RSAParameters();
+      
+      // Private-key values are applied after public ones, so the private modulus wins when both
+      // are present. The exponent comes only from the public key, unless the private key also
+      // exposes the full CRT form.
+      if (publicKey != null) {
+        rSAParameters.Modulus = ToByteArray(publicKey._pCe());
+        rSAParameters.Exponent = ToByteArray(publicKey.GetHostKey());
+      }
+      if (privateKey != null) {
+        rSAParameters.Modulus = ToByteArray(privateKey._pCe());
+        rSAParameters.D = ToByteArray(privateKey.GetChannelHandle());
+        if (privateKey is IPacketChannel) {
+          IPacketChannel fullKey = (IPacketChannel)privateKey;
+          rSAParameters.Exponent = ToByteArray(fullKey.GetReader());
+          rSAParameters.P = ToByteArray(fullKey.GetWriter());
+          rSAParameters.Q = ToByteArray(fullKey.GetCloser());
+          rSAParameters.DP = ToByteArray(fullKey.GetFlusher());
+          rSAParameters.DQ = ToByteArray(fullKey.GetSeeker());
+          rSAParameters.InverseQ = ToByteArray(fullKey.GetInfo());
+        }
+      }
+      return rSAParameters;
+    }
+
+    public static object GetDsaKeyObject(NativeCertificate certificate) {
+      IKeyProvider pri = (IKeyProvider)certificate._oFe();
+      IKeyMaterialProvider pub = (IKeyMaterialProvider)certificate._Wr();
+
+      if (certificate._kFe().Length <= 0) {
+        pub = null;
+      }
+
+      if (!certificate._NZc()) {
+        pri = null;
+      }
+
+      return BuildDsaParameters(pri, pub);
+    }
+
+    public static object BuildDsaParameters(IKeyProvider privateKey, IKeyMaterialProvider publicKey) {
+      if (privateKey == null && publicKey == null) {
+        return null;
+      }
+
+      DSAParameters dSAParameters = new DSAParameters();
+      IResourceProvider domain = null;
+
+      // The domain parameters come from the private key when it is present, otherwise from the
+      // public key. Without either, P, Q and G stay null.
+      if (publicKey != null) {
+        dSAParameters.Y = ToByteArray(publicKey.GetKeyMaterial());
+        domain = publicKey._fkC();
+      }
+      if (privateKey != null) {
+        dSAParameters.X = ToByteArray(privateKey.GetTransferHandle());
+        domain = privateKey._fkC();
+      }
+      if (domain != null) {
+        dSAParameters.P = ToByteArray(domain.CreateReader());
+        dSAParameters.G = ToByteArray(domain.CreateCloser());
+        dSAParameters.Q = ToByteArray(domain.CreateWriter());
+      }
+      
+      return dSAParameters;
+    }
+
+    public static object GetEcKeyObject(NativeCertificate certificate) {
+      return GetEcKeyObjectCore(certificate, false);
+    }
+
+    public static object GetEcKeyObjectCore(NativeCertificate certificate, bool publicOnly) {
+      IKeyPairProvider privateKey = (publicOnly) ? null : (IKeyPairProvider)certificate._oFe();
+      ISshSession publicKey = (ISshSession)certificate._Wr();
+
+      if (certificate._kFe().Length <= 0) {
+        publicKey = null;
+      }
+
+      if (!certificate._NZc()) {
+        privateKey = null;
+      }
+
+      return BuildEcParameters(privateKey, publicKey);
+    }
+
+    public static object BuildEcParameters(IKeyPairProvider privateKey, ISshSession publicKey) {
+      if (privateKey == null && publicKey == null) {
+        return null;
+      }
+
+      EcdsaKey oSKeyProp = new EcdsaKey();
+      KeyPairInfo keyPairInfo = null;
+      int eCAlgorithm = -1;
+
+      if (privateKey != null) {
+        keyPairInfo = privateKey._eid();
+        eCAlgorithm = EcKeyData.GetCurveIdFromParameters(keyPairInfo);
+        oSKeyProp._1hb = EcdsaKey._Drd(ToByteArray(privateKey.GetKeyPair()), EcdsaKey._bLb(eCAlgorithm));
+      }
+
+      if (publicKey != null) {
+        keyPairInfo = publicKey._eid();
+        // The curve id comes from the private key first. The public key supplies it only when no
+        // private key was given. An unknown curve throws only if some key info was found.
+        if (eCAlgorithm == -1) {
+          eCAlgorithm = EcKeyData.GetCurveIdFromParameters(keyPairInfo);
+        }
+
+        oSKeyProp._YhF = EcdsaKey._Drd(ToByteArray(publicKey.GetSessionState()._3uF()), EcdsaKey._bLb(eCAlgorithm));
+        oSKeyProp._jef = EcdsaKey._Drd(ToByteArray(publicKey.GetSessionState()._bVe()), EcdsaKey._bLb(eCAlgorithm));
+      }
+      if (keyPairInfo != null) {
+        if (eCAlgorithm == -1) {
+          throw new EngineException(280, "Error decoding key: Unsupported EC algorithm.");
+        }
+        oSKeyProp._XDd = eCAlgorithm;
+      }
+      return oSKeyProp;
+    }
+
+    public static object GetEdKeyObject(NativeCertificate certificate) {
+      EdDsaPrivateKey pri = (EdDsaPrivateKey)certificate._oFe();
+      EdDsaPublicKey pub = (EdDsaPublicKey)certificate._Wr();
+
+      if (certificate._kFe().Length <= 0) {
+        pub = null;
+      }
+
+      if (!certificate._NZc()) {
+        pri = null;
+      }
+
+      return BuildEdParameters(pri, pub);
+    }
+
+    public static object BuildEdParameters(EdDsaPrivateKey privateKey, EdDsaPublicKey publicKey) {
+      if (privateKey == null && publicKey == null) {
+        return null;
+      }
+
+      EcdsaKey oSKeyProp = new EcdsaKey();
+      EdDsaCurve algorithm = null;
+      int eCAlgorithm = -1;
+
+      if (privateKey != null) {
+        algorithm = privateKey.GetCurve();
+        eCAlgorithm = algorithm.GetCurveId();
+        oSKeyProp._HxE = privateKey.GetPrivateBytes();
+      }
+
+      if (publicKey != null) {
+        algorithm = publicKey.GetCurve();
+        if(eCAlgorithm == -1) {
+          eCAlgorithm = algorithm.GetCurveId();
+        }        
+        oSKeyProp._AMb = publicKey.GetKeyBytes();
+      }
+
+      // Unlike the EC path, this check runs even when no curve object was read, so any unresolved
+      // curve id throws.
+      if (eCAlgorithm == -1) {
+        throw new EngineException(280, "Error decoding key: Unsupported EdDSA algorithm.");
+      }
+      oSKeyProp._XDd = eCAlgorithm;
+
+      return oSKeyProp;
+    }
+
+    public static string ExportKeyXml(NativeCertificate certificate, bool includePrivate) {
+      if (certificate == null) {
+        return "";
+      }
+      // Type 1 is exported as RSA and type 2 as DSA. Any other key type, or a certificate whose
+      // key parts are both absent, yields an empty string.
+      if (certificate._qYb() == 1) {
+        object rSAParameters = GetRsaKeyParameters(certificate);
+        if (rSAParameters == null) {
+          return "";
+        } else {
+          return RsaToXmlString((RSAParameters)rSAParameters, includePrivate);
+        }
+      }
+      if (certificate._qYb() == 2) {
+        object dSAParameters = GetDsaKeyObject(certificate);
+        if (dSAParameters == null) {
+          return "";
+        } else {
+          return DsaToXmlString((DSAParameters)dSAParameters, includePrivate);
+        }
+      }
+      return "";
+    }
+
+    public static string RsaToXmlString(RSAParameters parameters, bool includePrivate) {
+      HexDumpBuilder builder = new HexDumpBuilder();
+      SignatureCodec._AWD(ref parameters);
+      builder._ruc("<RSAKeyValue>");
+      AppendXmlElement(builder, "Modulus", parameters.Modulus);
+      AppendXmlElement(builder, "Exponent", parameters.Exponent);
+      if (includePrivate) {
+        AppendXmlElement(builder, "P", parameters.P);
+        AppendXmlElement(builder, "Q", parameters.Q);
+        AppendXmlElement(builder, "DP", parameters.DP);
+        AppendXmlElement(builder, "DQ", parameters.DQ);
+        AppendXmlElement(builder, "InverseQ", parameters.InverseQ);
+        AppendXmlElement(builder, "D", parameters.D);
+      }
+      builder._ruc("</RSAKeyValue>");
+      return builder._SHC();
+    }
+
+    public static string DsaToXmlString(DSAParameters parameters, bool includePrivate) {
+      SignatureCodec._IHB(ref parameters);
+      HexDumpBuilder builder = new HexDumpBuilder();
+      builder._ruc("<DSAKeyValue>");
+      AppendXmlElement(builder, "P", parameters.P);
+      AppendXmlElement(builder, "Q", parameters.Q);
+      AppendXmlElement(builder, "G", parameters.G);
+      AppendXmlElement(builder, "Y", parameters.Y);
+      AppendXmlElement(builder, "J", parameters.J);
+      if (includePrivate) {
+        AppendXmlElement(builder, "X", parameters.X);
+      }
+      builder._ruc("</DSAKeyValue>");
+      return builder._SHC();
+    }
+
+    private static void AppendXmlElement(HexDumpBuilder builder, string name, byte[] value) {
+      // Null or empty values are left out entirely, so public-only keys produce no private
+      // elements.
+      if (value != null && value.Length != 0) {
+        builder._ruc("<" + name + ">");
+        builder._ruc(BufferHelper._5Ib(BufferHelper._WDE(value, false)));
+        builder._ruc("</" + name + ">");
+      }
+    }
+    private static byte[] ToByteArray(Asn1Integer value) {
+      if (value == null) {
+        return null;
+      }
+      return value._Y7D();
+    }
+
+    /// <summary>
+    /// Any failure opening or reading the store yields whatever was collected so far, possibly an
+    /// empty list, instead of an error.
+    /// </summary>
+    private static List<NativeCertificate> LoadCertificatesFromStore(string storeName, StoreLocation location) {
+      X509Store x509Store = null;
+      List<NativeCertificate> list = new List<NativeCertificate>();
+      try
+      {
+        x509Store = new X509Store(storeName, location);
+        x509Store.Open(OpenFlags.ReadOnly);
+        X509Certificate2Collection certificates = x509Store.Certificates;
+        foreach (X509Certificate2 item in certificates)
+        {
+          list.Add(new NativeCertificate(item.RawData));
+        }
+      }
+      catch (Exception)
+      {
+      }
+      finally
+      {
+        x509Store?.Close();
+      }
+      return list;
+    }
+
+    public static List<NativeCertificate> GetWindowsIntermediateCas(bool includeMachineStore) {
+      // The store contents are cached under a fixed key after the first call. Later calls return
+      // the cached list even if includeMachineStore differs.
+      List<NativeCertificate> list = CertificateCache._z3f("WINDOWS_INTERMEDIATE_CAS");
+      if (list != null) {
+        return list;
+      }
+      list = new List<NativeCertificate>();
+      if (!EmptyBytes._bKE()) {
+        list.AddRange(LoadCertificatesFromStore("CA", StoreLocation.CurrentUser));
+        if (includeMachineStore) {
+          list.AddRange(LoadCertificatesFromStore("CA", StoreLocation.LocalMachine));
+        }
+      }
+      CertificateCache._k9("WINDOWS_INTERMEDIATE_CAS", list);
+      return list;
+    }
+
+    public static List<NativeCertificate> GetWindowsTrustedRootCas(bool includeMachineStore) {
+      List<NativeCertificate> list = CertificateCache._z3f("WINDOWS_TRUSTED_ROOT_CAS");
+      if (list != null) {
+        return list;
+      }
+      list = new List<NativeCertificate>();
+      if (!EmptyBytes._bKE()) {
+        list.AddRange(LoadCertificatesFromStore("Root", StoreLocation.CurrentUser));
+        if (includeMachineStore) {
+          list.AddRange(LoadCertificatesFromStore("Root", StoreLocation.LocalMachine));
+        }
+      }
+      CertificateCache._k9("WINDOWS_TRUSTED_ROOT_CAS", list);
+      return list;
+    }
+
+    public static List<NativeCertificate> LoadCertificatesFromFiles(string fileList) {
+      lock (CertificateCache) {
+        List<NativeCertificate> list = new List<NativeCertificate>();
+        string[] paths = BufferHelper._PFC(fileList, ";", true, false);
+        CertificateCache._kSC(paths);
+        for (int i = 0; i < paths.Length; i++) {
+          string path = paths[i];
+
+          FileInfo fileInfo = new FileInfo(path);
+          // A symbolic link is followed one level, and its target path is used both for the
+          // existence check and as the cache key.
+          if (!BufferHelper._02A(fileInfo.LinkTarget)) {
+            path = fileInfo.LinkTarget;
+          }
+
+          LocalFileInfo localFile = new LocalFileInfo(path);
+          if (!localFile._4bA()) {
+            continue;
+          }
+          // Each bundle file is parsed once and then served from the cache under its path. A file
+          // that fails to parse is skipped silently and not cached, so it is tried again on the
+          // next call.
+          List<NativeCertificate> cached = CertificateCache._z3f(path);
+          if (cached != null)
+          {
+            list.AddRange(cached);
+          }
+          else
+          {
+            cached = new List<NativeCertificate>();
+            try
+            {
+              CertificateBundle bundle = new CertificateBundle();
+              bundle.LoadFromBase64(path);
+              ObjectList entries = bundle.GetAllCertificates();
+              for (int j = 0; j < entries._zPf(); j++)
+              {
+                CertificateParser certificate = ((CertificateEntry2)entries._oRf(j)).Structure;
+                cached.Add(new NativeCertificate(certificate._AIf()));
+              }
+              CertificateCache._k9(path, cached);
+              list.AddRange(cached);
+            }
+            catch (Exception)
+            {
+            }
+          }
+        }
+        return list;
+      }
+    }
+    
+    internal static int EvaluateClientTrust(byte[][] chain) {
+      return nsoftware.Sys.Internal.Public.CFLib.ClientTrustEvaluate(chain);
+    }
+
+    internal static bool IsCfAvailable() {
+      return nsoftware.Sys.Internal.Public.CFLib.IsCFAvailable();
+    }
+    /// <summary>
+    /// Callers may pass null arrays for status and nativeStatus. Local arrays are then allocated,
+    /// and the caller only gets the returned bool. The chain must be non-empty, because chain[0]
+    /// and the last element are indexed without checks.
+    /// </summary>
+    public static bool ValidateCertificateChain(NativeCertificate[] chain, bool useNativeValidation, bool includeMachineStore, string caFiles, int[] status, int[] nativeStatus) {
+      if (status == null) {
+        status = new int[1];
+      }
+
+      // Status starts with bit 32 set, meaning "not trusted". Only a successful check clears it,
+      // so any platform branch that does nothing leaves the chain rejected.
+      status[0] = 32;
+
+      if (EmptyBytes._pNE()) {
+        if (useNativeValidation) {
+          if (nativeStatus == null) {
+            nativeStatus = new int[1];
+          }
+          status[0] = 0;
+
+          // The native path only checks the leaf certificate, chain[0]. Status is reset to 0
+          // beforehand, so the result depends on what the native call writes back.
+          _WAf(chain[0]._udD(), ref status[0], ref nativeStatus[0]);
+        } else {
+          List<NativeCertificate> roots = GetWindowsTrustedRootCas(includeMachineStore);
+          CheckTrustAnchor(chain[chain.Length - 1]._ACf(), roots, status);
+        }
+      } else if (EmptyBytes._bKE()) {
+        if (IsCfAvailable()) {
+          byte[][] encoded = new byte[chain.Length][];
+          int result;
+          for (result = TagNone; result < chain.Length; result++) {
+            encoded[result] = chain[result]._ACf();
+          }
+          result = EvaluateClientTrust(encoded);
+          // CFLib result codes 1 and 4 both count as trusted and map to success; any other code is
+          // passed through as the failure status.
+          status[TagNone] = ((result == LevelOne || result == LevelFour) ? TagNone : result);
+        }
+      } else if (System.Environment.OSVersion.Platform == PlatformID.Unix && !BufferHelper._02A(caFiles)) {
+        List<NativeCertificate> anchors = LoadCertificatesFromFiles(caFiles);
+        CheckTrustAnchor(chain[chain.Length - 1]._ACf(), anchors, status);
+      }
+      return status[TagNone] == TagNone;
+    }
+
+    /// <summary>
+    /// Only the last certificate in the chain is checked. A byte-for-byte match with an anchor is
+    /// accepted first. Failing that, an anchor whose subject equals this certificate's issuer must
+    /// verify its signature. A failed verification, or one that throws, leaves the status
+    /// unchanged.
+    /// </summary>
+    public static void CheckTrustAnchor(byte[] certificateData, List<NativeCertificate> anchors, int[] status) {
+      for (int i = 0; i < anchors.Count; i++) {
+        byte[] value = anchors[i]._ACf();
+        if (ByteQueue2._I1A(certificateData, value)) {
+          // Clearing bit 32 (mask -33) marks the chain as trusted while keeping any other status
+          // bits already set.
+          status[TagNone] &= -33;
+          return;
+        }
+      }
+      NativeCertificate certificate = new NativeCertificate(certificateData);
+      for (int j = 0; j < anchors.Count; j++) {
+        if (certificate._Bvb().Equals(anchors[j]._3pc())) {
+          bool verified = false;
+          try {
+            verified = VerifyCertificateSignature(certificateData, anchors[j]._ACf());
+          } catch (Exception) {
+          }
+          if (verified) {
+            status[TagNone] &= -33;
+            return;
+          }
+        }
+      }
+    }
+
+    public static byte[] ReadFileBytes(string path) {
+      ReadOnlyFileStream stream = null;
+      try {
+        stream = new ReadOnlyFileStream(path);
+      } catch (IOException) {
+        string message = "Could not open file (" + path + ").";
+        throw new EngineException(303, message);
+      }
+      LocalFileInfo fileInfo = new LocalFileInfo(path);
+      // The buffer is sized from the file length, cast to int. Files of 2 GB or more cannot be
+      // represented here.
+      byte[] buffer = new byte[(int)fileInfo._WnA];
+      int read = TagNone;
+      int offset = TagNone;
+      try {
+        // The loop stops on end of stream or once the buffer is full. A file that shrank after its
+        // length was read leaves offset short, and that is reported as unexpected EOF below.
+        while ((read = stream._Lcd(buffer, offset, buffer.Length - offset)) > 0 && offset < buffer.Length) {
+          offset += read;
+        }
+      } catch (IOException) {
+        throw new EngineException(305, "Could not read file contents (" + path + ").");
+      }
+      finally {
+        try {
+          stream._ZwE();
+        } catch (IOException) {
+        }
+      }
+      if (offset < buffer.Length) {
+        string message = "Could not read file contents: Reached unexpected EOF (" + path + ").";
+        throw new EngineException(305, message);
+      }
+      return buffer;
+    }
+
+    public static string DecryptKeyData(string algorithm, byte[] data) {
+      if (data == null || data.Length == 0) {
+        return "";
+      }
+      byte[] digest = EmptyBytes._jxF;
+      try {
+        digest = CryptoEngine._IgA(algorithm, data);
+        if (digest == null) {
+          return "";
+        }
+      } catch (Exception) {
+      }
+      // If the digest call throws, the empty default digest is kept and an empty string results. A
+      // null digest also returns an empty string.
+      return BufferHelper._tRE(BufferHelper._9MD(8, digest, TagNone, digest.Length));
+    }
+
+    protected internal static byte[] UnwrapEnvelope(byte[] data) {
+      ObjectList headers = new ObjectList();
+      ObjectList labels = new ObjectList();
+      ObjectList blocks = new ObjectList();
+      // If PEM blocks are found, only the first block's payload is returned. Otherwise the input
+      // is assumed to be raw DER and is returned unchanged.
+      if (ParsePemBlocks(BufferHelper._5Ib(data), headers, labels, blocks)) {
+        return (byte[])blocks[0];
+      }
+      return data;
+    }
+
+    public static byte[] EnsureSignedInteger(byte[] value) {
+      // A leading byte is prepended when the value would otherwise read as negative, keeping it a
+      // positive ASN.1 INTEGER.
+      if (!BufferHelper._xQd(value)) {
+        value = BufferHelper._OOe(LevelOne, value);
+      }
+      return value;
+    }
+
+    public static byte[] EncryptPrivateKey(byte[] data, string password, string algorithm, byte[] salt, bool zeroIv) {
+      return EncryptPrivateKeyCore(data, password, algorithm, salt, zeroIv, null, TagNone, null);
+    }
+
+    public static byte[] EncryptPrivateKeyCore(byte[] data, string password, string algorithm, byte[] salt, bool zeroIv, string kdfName, int iterations, byte[] iv) {
+      if (algorithm != null && !BufferHelper._IuF(algorithm, "none")) {
+        CryptoEngine engine = new CryptoEngine();
+        byte[] key = null;
+        byte[] zeroIvBytes = null;
+        string cipherName = "";
+        int keyLength = TagNone;
+        bool splitKey = false;
+        PaddingMode padding = PaddingMode.None;
+        // Only DES-EDE3-CBC gets PKCS7 padding among the 3DES names. 3des-cbc and the CFB variant
+        // run without padding, so their input length must already suit the mode.
+        if (algorithm.Equals("DES-EDE3-CBC") || algorithm.Equals("3des-cbc") || algorithm.Equals("DES-EDE3-CFB")) {
+          cipherName = "3des";
+          keyLength = TripleDesKeyLength;
+          if (algorithm.Equals("DES-EDE3-CBC")) {
+            padding = PaddingMode.PKCS7;
+          }
+        } else if (BufferHelper._IuF(algorithm, "AES-128-CBC")) {
+          cipherName = "aes";
+          keyLength = AesBlockSize;
+          padding = PaddingMode.PKCS7;
+        } else if (BufferHelper._IuF(algorithm, "AES-256-CBC")) {
+          cipherName = "aes";
+          keyLength = 32;
+          padding = PaddingMode.PKCS7;
+        } else if (BufferHelper._IuF(algorithm, "DES-CBC") || BufferHelper._IuF(algorithm, "RC2-CBC")) {
+          cipherName = (BufferHelper._IuF(algorithm, "DES-CBC") ? "des" : "rc2");
+          keyLength = AesBlockSize;
+          padding = PaddingMode.PKCS7;
+          splitKey = true;
+        } else {
+          string message = "Cannot open certificate store: Unknown algorithm identifier \"" + algorithm + "\".";
+          throw new EngineException(271, message);
+        }
+        key = new byte[keyLength];
+        if (zeroIv) {
+          zeroIvBytes = new byte[8];
+        }
+        try {
+          byte[] saltBytes = salt;
+          // A KDF name containing "hmac" selects the PBKDF2-style derivation with the given
+          // iteration count. Every other name goes through the older derivation, which FIPS mode
+          // rejects.
+          if (!BufferHelper._02A(kdfName) && kdfName.Contains("hmac")) {
+            key = CryptoEngine._MNF(kdfName, BufferHelper._sMf(password), saltBytes, iterations, key.Length);
+          } else {
+            if (EmptyBytes._1QA) {
+              throw new EngineException(9999, "PBKDF1 is not supported in FIPS mode");
+            }
+
+            // The PBKDF1-style path uses at most 8 salt bytes. A 16-byte AES IV given as salt is
+            // cut to its first 8 bytes for key derivation, but the full salt is still used as the
+            // IV below.
+            if (salt != null && salt.Length > 8) {
+              saltBytes = BufferHelper._7kB(salt, TagNone, 8);
+            }
+            PbkdfDeriver deriver = new PbkdfDeriver();
+            if (kdfName != null) {
+              deriver._Y8b(kdfName);
+            }
+            deriver._Ms(password);
+            deriver._ypE(saltBytes);
+            deriver._mqA(iterations, key, null, zeroIv);
+          }
+          // The IV defaults to the salt, or to 8 zero bytes when zeroIv is set. An explicit
+          // non-empty iv overrides both.
+          byte[] ivBytes = zeroIv ? zeroIvBytes : salt;
+          if (iv != null && iv.Length != 0) {
+            ivBytes = iv;
+          }
+          // For DES and RC2 a 16-byte block is derived and then split: bytes 8 to 15 become the IV
+          // and bytes 0 to 7 the key. This overrides any IV chosen above.
+          if (splitKey) {
+            ivBytes = BufferHelper._7kB(key, 8, 8);
+            key = BufferHelper._7kB(key, TagNone, 8);
+          }
+          // Cipher setup and the transform run under CipherLock, so engine use is serialized
+          // across threads.
+          lock (CipherLock) {            
+            engine._kVf(cipherName, key, ivBytes, true, algorithm.EndsWith("CFB", StringComparison.OrdinalIgnoreCase) ? CipherMode.CFB : CipherMode.CBC, padding);
+            data = engine._lPD(data, TagNone, data.Length, true);
+          }
+        } catch (Exception ex) {
+          // Error 9999 (FIPS rejection) is rethrown as is, so callers can tell it apart. Every
+          // other failure is wrapped as error 271.
+          if (ex is EngineException && ((EngineException)ex)._2kd() == 9999) {
+            throw (EngineException)ex;
+          }
+          string message = "Cannot open certificate store: Could not decrypt data (" + EngineException._u0A(ex) + ").";
+          throw new EngineException(ex, 271, message);
+        }
+      }
+      return data;
+    }
+
+    public static byte[] EncryptWith3Des(byte[] data, string password, byte[] salt, bool zeroIv) {
+      try {
+        CryptoEngine engine = new CryptoEngine();
+        byte[] key = new byte[TripleDesKeyLength];
+        PbkdfDeriver deriver = new PbkdfDeriver();
+        deriver._Ms(password);
+        if (salt != null && salt.Length > 8) {
+          deriver._ypE(BufferHelper._7kB(salt, TagNone, 8));
+        } else {
+          deriver._ypE(salt);
+        }
+        // This encrypt path passes 0 as the iteration count, unlike the decrypt path, which takes
+        // the count from the caller.
+        deriver._mqA(TagNone, key, null, zeroIv);
+        byte[] iv = zeroIv ? new byte[8] : salt;
+        engine._kVf("3des", key, iv, false, CipherMode.CBC, PaddingMode.PKCS7);
+        data = engine._OXC(data, TagNone, data.Length, true);
+      } catch (Exception ex) {
+        string message = "Could not encrypt data (" + EngineException._u0A(ex) + ").";
+        throw new EngineException(271, message);
+      }
+      return data;
+    }
+
+    public static byte[] WrapPemEncrypted(byte[] data, string label, string password) {
+      // A fresh random 8-byte salt serves both as the key-derivation salt and as the CBC IV. It is
+      // written in hex into the DEK-Info header so the same key and IV can be rebuilt on read.
+      byte[] salt = CryptoEngine._DxF(8);
+      byte[] encrypted = EncryptWith3Des(data, password, salt, false);
+      string headers = "Proc-Type: 4,ENCRYPTED\r\nDEK-Info: DES-EDE3-CBC," + BufferHelper._5Ib(BufferHelper._IlB(8, salt, true)) + "\r\n\r\n";
+      return BufferHelper._tWA(encrypted, label, 5, 64, headers);
+    }
+
+    private static PrivateKeyInfo2 RsaToAsnKeyInfo(RSAParameters parameters) {
+      PrivateKeyInfoBuilder builder = new PrivateKeyInfoBuilder();
+      builder._66C._3mb = TagNone;
+      builder._HSA._vVc = PadPositiveInteger(parameters.Modulus);
+      builder._6S._vVc = PadPositiveInteger(parameters.Exponent);
+      builder._NzB._vVc = PadPositiveInteger(parameters.D);
+      builder._l8d._vVc = PadPositiveInteger(parameters.P);
+      builder._7kb._vVc = PadPositiveInteger(parameters.Q);
+      builder._9eF._vVc = PadPositiveInteger(parameters.DP);
+      builder._ImD._vVc = PadPositiveInteger(parameters.DQ);
+      builder._wG._vVc = PadPositiveInteger(parameters.InverseQ);
+      builder._y6E._Xc = false;
+      return new PrivateKeyInfo2 {
+        _0XC = {
+          _3mb = TagNone
+        },
+        _I2D = {
+          _NaD = {
+            _qCC = "1.2.840.113549.1.1.1"
+          }
+        },
+        _w4f = {
+          _vVc = builder._EiB()
+        },
+        _plf = {
+          _Xc = true
+        }
+      };
+    }
+
+    private static PrivateKeyInfo2 DsaToAsnKeyInfo(DSAParameters parameters) {
+      DsaParameterBuilder domain = new DsaParameterBuilder();
+      domain._oqd._vVc = PadPositiveInteger(parameters.G);
+      domain._09A._vVc = PadPositiveInteger(parameters.P);
+      domain._wPF._vVc = PadPositiveInteger(parameters.Q);
+      DsaPrivateValue2 privateValue = new DsaPrivateValue2();
+      privateValue._vVc = PadPositiveInteger(parameters.X);
+      return new PrivateKeyInfo2 {
+        _0XC = {
+          _3mb = TagNone
+        },
+        _I2D = {
+          _NaD = {
+            _qCC = "1.2.840.10040.4.1"
+          },
+          _3aF = domain
+        },
+        _w4f = {
+          _vVc = privateValue._EiB()
+        },
+        _plf = {
+          _Xc = true
+        }
+      };
+    }
+
+    private static PrivateKeyInfo2 EcToAsnKeyInfo(EcdsaKey key) {
+      PrivateKeyInfo2 keyInfo = new PrivateKeyInfo2();
+      keyInfo._0XC._3mb = TagNone;
+      // For these key types the raw private bytes go in an OCTET STRING under the curve's own OID,
+      // with no parameters. The public key is added as context tag 1 with version 1 only when
+      // present.
+      if (key._XQF() || key._Hfc() || key._DQF()) {
+        DerEncoder encoder = new DerEncoder();
+        encoder._FPA(key._HxE);
+        keyInfo._w4f._vVc = encoder._lXd();
+
+        keyInfo._I2D._NaD._qCC = key._Nfd();
+        keyInfo._I2D._3aF._Xc = false;
+        keyInfo._plf._Xc = false;
+
+        if (key._SJe()) {
+          keyInfo._0XC._3mb = LevelOne;
+          DerEncoder publicEncoder = new DerEncoder();
+          publicEncoder._UJF(key._AMb, 129);
+          keyInfo._V2C = publicEncoder._lXd();
+        }
+      } else {
+        // A classic EC key is encoded as an ECPrivateKey SEQUENCE: version 1, the private scalar
+        // padded to the curve's length as an OCTET STRING, and the uncompressed public point in
+        // explicit tag [1] as a BIT STRING. The curve OID goes in the algorithm parameters.
+        DerEncoder encoder = new DerEncoder();
+        encoder._Q7C();
+        encoder._nMF(LevelOne);
+        byte[] privateValue = EcdsaKey._Drd(key._1hb, EcdsaKey._bLb(key._Z6d()));
+        encoder._UJF(privateValue, LevelFour);
+        byte[] publicValue = key._K7D(false);
+        encoder._TSf(161);
+        encoder._PNF(publicValue, 3);
+        encoder._xTf();
+        encoder._aFf();
+        keyInfo._w4f._vVc = encoder._lXd();
+        Asn1ObjectIdentifier curveOid = new Asn1ObjectIdentifier();
+        curveOid.oid = key._Nfd();
+        keyInfo._I2D._NaD._qCC = "1.2.840.10045.2.1";
+        keyInfo._I2D._3aF = curveOid;
+        keyInfo._plf._Xc = true;
+      }
+      return keyInfo;
+    }
+
+    public static byte[] ExportPrivateKeyBlob(string subject, int serialNumber, string password, int validFrom, int validTo, NativeCertificate issuer, CertificateInfo issuerInfo, ObjectList extensions, int keySize, string signatureAlgorithm, string keyAlgorithm, string certType, string algo) {
+      // When no key algorithm is given, it follows the issuer certificate's key type, then the
+      // issuer info's, and defaults to RSA. The ECDSA and EdDSA defaults are always P-256 and
+      // Ed25519.
+      if (BufferHelper._02A(keyAlgorithm)) {
+        keyAlgorithm = "RSA";
+        if (issuer != null && issuer._ywf().Equals("X957_DSA")) {
+          keyAlgorithm = "DSA";
+        } else if (issuer != null && issuer._ywf().Equals("IdEcPublicKey")) {
+          keyAlgorithm = "ECDSA_P256";
+        } else if (issuer != null && issuer._ywf().Equals("EdDSA")) {
+          keyAlgorithm = "Ed25519";
+        } else if (issuerInfo != null && issuerInfo.GetDescription().Equals("X957_DSA")) {
+          keyAlgorithm = "DSA";
+        } else if (issuerInfo != null && issuerInfo.GetDescription().Equals("IdEcPublicKey")) {
+          keyAlgorithm = "ECDSA_P256";
+        } else if (issuerInfo != null && issuerInfo.GetDescription().Equals("EdDSA")) {
+          keyAlgorithm = "Ed25519";
+        }
+      } else if (BufferHelper._IuF(keyAlgorithm, "X957_DSA")) {
+        keyAlgorithm = "DSA";
+      }
+      KeyHandle keyHandle = _02d(keyAlgorithm, keySize);
+      return CreatePkcs12(CreateCertificate(keyHandle, subject, serialNumber, validFrom, validTo, issuer, extensions, signatureAlgorithm), password, keyHandle, issuer, certType, algo);
+    }
+  }
+}

@@ -1,0 +1,4720 @@
+using System;
+using System.Collections;
+
+namespace AeadCiphers {
+internal class SftpClient : SshClientSession, IServerEvents {
+
+  public const int TransferModeAscii = 1;
+  public const int SftpVersion2 = 2;
+  public const int SftpVersion3 = 3;
+  public const string FullHashAlgorithms = "sha256,sha224,sha384,sha512,sha1,md5";
+  public const string BasicHashAlgorithms = "sha256,sha224,sha384,sha512,sha1";
+  public const int RealPathControlNone = 1;
+
+  private const int StateReady = 0;
+  private const int StateClosed = 1;
+  private const int StateStatSent = 2;
+  private const int StateOpenPending = 3;
+  private const int StateOpenSent = 4;
+  private const int StateTransferring = 5;
+  private const int StateClosePending = 6;
+  private const int StateCloseSent = 7;
+  private const int StateSetStatPending = 8;
+  private const int StateSetStatSent = 9;
+  private const int StateFinished = 10;
+  private const int ExtendedAttrsVersion = 4;
+
+  public int NegotiatedProtocolVersion;
+
+  private int protocolVersion = 3;
+
+  private int transferMode;
+  private bool sending;
+  private bool receiving;
+  private bool interrupted;
+  private int lastStatusCode;
+  private int lastResponseId;
+  private int currentAction;
+  private SshChannel sftpChannel;
+  private bool suppressErrors;
+  private bool symlinkAttrs;
+  private bool useSftpChannel;
+  private const string Period = ".";
+  private SftpAttributes fileAttributes;
+  private ScpIO.StreamAdapter downloadStream;
+  private ScpIO.StreamAdapter uploadStream;
+  private bool resumeEnabled;
+  private long startByte;
+  private long transferLimit;
+  private int maxFileData;
+  private IEventHost eventHost;
+  private bool realTimeUpload;
+  private long availableSpace;
+  private long freeSpace;
+  private long totalSpace;
+  private byte[] lengthBuffer;
+  private int lengthBytesRead;
+  private int packetLength;
+  private byte[] packetBuffer;
+  private int packetBytesRead;
+  private int readPhase;
+  private SftpSession sftpSession;
+  private int requestId;
+  private bool resolveRealPath = true;
+  private bool allowBackslash;
+  private bool preserveFileTime;
+  private EngineException lastError;
+  private bool openingSession;
+  private bool useServerFileTime;
+  private string remotePath = "";
+  private string remoteFile = "";
+  private string requestTarget = "";
+  private string localFile = "";
+  private bool ignoreMaskCase = true;
+  private bool ignoreMkdirErrors;
+  private bool forceMakeDirectory;
+  private SftpAttributes currentEntryAttributes;
+  private long copyLength;
+  private long copyDestOffset;
+  private ScpIO.ObjectList incomingPackets = new ScpIO.ObjectList();
+  private CircularRange discardRange = new CircularRange();
+  private byte[] directoryHandle = EmptyBytes._jxF;
+  private string fileTimeFormat = "";
+  private ScpIO.ObjectList directoryListing = new ScpIO.ObjectList();
+  private System.Collections.Hashtable serverExtensions = new System.Collections.Hashtable();
+
+  public bool IsIdle() {
+    return (currentAction == 0);
+  }
+
+  public void RequestAction(int e) {
+    RunAction(e);
+  }
+
+  private bool asyncTransfer = true;
+  private int maxOutstandingPackets = 32;
+  private byte[] serverEol = EmptyBytes._10A;
+  private byte[] localEol = EmptyBytes._XrA;
+  private bool checkInterrupt = true;
+  private int realTimeUploadAgeLimit = 1;
+  private ScpIO.ObjectList transferQueue = new ScpIO.ObjectList();
+  private int simultaneousTransferLimit = 5;
+  private int realPathControlFlag = 1;
+
+  public int GetActionState() {
+    return currentAction;
+  }
+
+  private int timeout = 2000;
+  private string[] ignoreEntries = new string[0];
+  private string fileMaskDelimiter = "";
+
+  public void SetRequestTarget(string e) {
+    requestTarget = e;
+  }
+
+  public string GetRequestTarget() {
+    return requestTarget;
+  }
+
+  public ScpIO.ObjectList GetDirectoryListing() {
+    return directoryListing;
+  }
+
+  public SftpClient(object e, object o) : base(e, o) {
+    if (e is IEventHost) {
+      eventHost = (IEventHost) e;
+    }
+    ResetState();
+    InitRemotePath();
+    SetLogSshPackets(false);
+  }
+
+  private string excludeFileMask = "";
+  private string fallbackCommand = "test -x /usr/lib/sftp-server && exec /usr/lib/sftp-server\n" +
+    "test -x /usr/local/lib/sftp-server && exec /usr/local/lib/sftp-server\n" +
+    "exec sftp-server";
+  private bool autoReconnect = true;
+  private bool normalizeRemotePath = true;
+  private bool useFxpStat = true;
+  private string copyTargetPath = "";
+
+  /// <summary>
+  /// Puts every setting back to its default and closes any stream the client holds. Stream close
+  /// errors are ignored so the reset always finishes.
+  /// </summary>
+  private void ResetState() {
+    NegotiatedProtocolVersion = 0;
+    protocolVersion = 3;
+    transferMode = 0;
+    sending = false;
+    receiving = false;
+    interrupted = false;
+    lastStatusCode = 0;
+    lastResponseId = 0;
+    currentAction = 0;
+    sftpChannel = null;
+    resolveRealPath = true;
+    remotePath = "";
+    remoteFile = "";
+    requestTarget = "";
+    localFile = "";
+    ignoreMaskCase = true;
+    startByte = 0L;
+    transferLimit = 0L;
+    maxFileData = 0;
+    availableSpace = 0L;
+    freeSpace = 0L;
+    totalSpace = 0L;
+    lengthBuffer = null;
+    lengthBytesRead = 0;
+    packetLength = 0;
+    packetBuffer = null;
+    packetBytesRead = 0;
+    incomingPackets = new ScpIO.ObjectList();
+    readPhase = 0;
+    requestId = 0;
+    discardRange.Clear();
+    directoryHandle = EmptyBytes._jxF;
+    fileAttributes = null;
+    fileTimeFormat = "";
+    directoryListing = new ScpIO.ObjectList();
+    resumeEnabled = false;
+    allowBackslash = false;
+    asyncTransfer = true;
+    preserveFileTime = false;
+    maxOutstandingPackets = 32;
+    serverEol = EmptyBytes._10A;
+    localEol = EmptyBytes._XrA;
+    realTimeUpload = false;
+    checkInterrupt = true;
+    realTimeUploadAgeLimit = 1;
+    transferQueue = new ScpIO.ObjectList();
+    simultaneousTransferLimit = 5;
+    realPathControlFlag = 1;
+    ignoreEntries = new string[0];
+    fileMaskDelimiter = "";
+
+    if (downloadStream != null) {
+      try {
+        downloadStream._ZwE();
+      }
+      catch (System.IO.IOException) {
+      }
+      downloadStream = null;
+    }
+
+    if (uploadStream != null) {
+      try {
+        uploadStream._ZwE();
+      }
+      catch (System.IO.IOException) {
+      }
+      uploadStream = null;
+    }
+
+    lengthBuffer = new byte[4];
+    _b6c(true);
+    _pVE(true);
+    SetMaxFileDataSize(32768);
+    _sTB("UTF-8");
+    _a2f(_COf);
+  }
+
+  public override void AttachEvents( object e) {
+    if (e is IEventHost) {
+      eventHost = ( IEventHost)e;
+    }
+    base.AttachEvents(e);
+  }
+
+  public void SetIgnoreFileMaskCasing( bool e) {
+    ignoreMaskCase = e;
+  }
+
+  public bool GetIgnoreFileMaskCasing() {
+    return ignoreMaskCase;
+  }
+
+  /// <summary>
+  /// Clamps the data size to 4096..131072. The receive buffer is that size plus 256 header bytes,
+  /// but at least 32768. For example, 100 gives 4096 and a 32768-byte buffer, and 131072 gives a
+  /// 131328-byte buffer.
+  /// </summary>
+  public void SetMaxFileDataSize(int e) {
+    maxFileData = Math.Max (4096, Math.Min (e, 131072));
+    int o = Math.Max (maxFileData + 256, 32768);
+    packetBuffer = new byte[o];
+  }
+
+  public int GetMaxFileDataSize() {
+    return maxFileData;
+  }
+
+  private string GetLocalEol() {
+    return BufferHelper._tRE(localEol);
+  }
+
+  private void SetLocalEol(string e) {
+    localEol = BufferHelper._sMf(e);
+  }
+
+  private string GetServerEol() {
+    return BufferHelper._tRE(serverEol);
+  }
+
+  private void SetServerEol(string e) {
+    serverEol = BufferHelper._sMf(e);
+  }
+
+  public void SetTransferMode(int e) {
+    // Only 0 (binary) and 1 (ASCII) are valid.
+    if (e != 0 && e != 1) {
+      throw new EngineException(202, "TransferMode must be either tmBinary or tmASCII.");
+    }
+    transferMode = e;
+  }
+
+  public int GetTransferMode() {
+    return transferMode;
+  }
+
+  public void SetResumeEnabled(bool e) {
+    resumeEnabled = e;
+    if (sftpSession != null) {
+      sftpSession.SetOverwrite( e);
+    }
+  }
+
+  public bool GetResumeEnabled() {
+    return resumeEnabled;
+  }
+
+  public void SetLocalFile( string e) {
+    localFile = e;
+  }
+
+  public string GetLocalFile() {
+    return localFile;
+  }
+
+  /*
+   * Sets the remote file name; with the SFTP channel it is passed to the session.
+   */
+  public void SetRemoteFile(string e) {
+    // With the SFTP channel, the name is passed to the auxiliary session and the local copy stays
+    // unchanged.
+    if (useSftpChannel) {
+      sftpSession.SetRemoteFileName(e);
+    } else {
+      remoteFile = e;
+    }
+    // Cached attributes belonged to the previous file.
+    fileAttributes = null;
+  }
+
+  public string GetRemoteFile() {
+    if (useSftpChannel) {
+      return sftpSession.GetRemoteFileName();
+    }
+    return remoteFile;
+  }
+
+  public long GetStartByte() {
+    return startByte;
+  }
+
+  public void SetStartByte(long e) {
+    startByte = e;
+  }
+
+  public long GetTransferredDataLimit() {
+    return transferLimit;
+  }
+
+  public void SetTransferredDataLimit(long e) {
+    transferLimit = e;
+  }
+
+  public bool GetSuppressErrors() {
+    return suppressErrors;
+  }
+
+  public void SetSuppressErrors(bool e) {
+    suppressErrors = e;
+  }
+
+  public bool GetAutoReconnect2() {
+    return autoReconnect;
+  }
+
+  public void SetAutoReconnect(bool e) {
+    autoReconnect = e;
+  }
+
+  public bool GetUseSftpChannel() {
+    return useSftpChannel;
+  }
+
+  public void SetUseSftpChannel(bool e) {
+    useSftpChannel = e;
+  }
+
+  public void SetRemotePath(string e) {
+    if (useSftpChannel) {
+      sftpSession.ChangeRemoteDirectory(e);
+      return;
+    }
+    lock (_Hc) {
+      // A new path is canonicalised against the server when resolveRealPath is set. It is stored
+      // as given otherwise.
+      if (resolveRealPath) {
+        e = ResolvePath(e);
+      }
+      remotePath = e;
+    }
+  }
+
+  public void ChangeRemoteDirectory( string e) {
+    SetRemoteDirectory( e);
+  }
+
+  /*
+   * Changes the current remote directory.
+   */
+  public void SetRemoteDirectory(string e) {
+
+    if (useSftpChannel) {
+      sftpSession.ChangeRemoteDirectory(e);
+      return;
+    }
+
+    lock (_Hc) {
+      SetRequestTarget(e);
+
+      RunAction(11);
+    }
+  }
+
+  private string GetDefaultPath() {
+    return Period;
+  }
+
+  private void InitRemotePath() {
+    remotePath = GetDefaultPath();
+  }
+
+  public string GetRemoteDirectory() {
+    if (useSftpChannel) {
+      return sftpSession.GetRemoteWorkingDirectory();
+    }
+
+    lock (_Hc) {
+      return remotePath;
+    }
+  }
+
+  public void ChangeDirectory(string e) {
+    // Nothing is sent when the target equals the current path. An error from the change is cleared
+    // and thrown to the caller.
+    if (GetRemoteDirectory().Equals(e)) {
+      return;
+    }
+    SetRemoteDirectory(e);
+    EngineException o = GetLastError();
+    if (o != null) {
+      SetLastError(null);
+
+      throw o;
+    }
+  }
+
+  public void SetResolveRealPath(bool e) {
+    resolveRealPath = e;
+  }
+
+  public bool GetResolveRealPath() {
+    return resolveRealPath;
+  }
+
+  public void SetLastError(EngineException e) {
+    lastError = e;
+  }
+
+  public EngineException GetLastError() {
+    return lastError;
+  }
+
+  public void SetTimeout(int e) {
+    timeout = e;
+  }
+
+  public int GetTimeout() {
+    return timeout;
+  }
+
+  public long GetChannelBytes() {
+    if (sftpSession != null) {
+      return sftpSession.GetCacheSweepTime();
+    }
+    return 0;
+  }
+
+  public SftpAttributes GetCurrentAttributes() {
+    if (useSftpChannel) {
+      return sftpSession.GetCurrentEntry();
+    }
+    return currentEntryAttributes;
+  }
+
+  public override void ResetSessionState() {
+    base.ResetSessionState();
+    ResetState();
+  }
+
+  public void RequestCloseChannel() {
+    RunAction(2);
+  }
+
+  public void RequestDownload() {
+    RunAction(5);
+  }
+
+  /*
+   * Copies a range of a remote file to another remote file on the server.
+   */
+  public void RequestRemoteCopyData(string targetPath, long length, long targetOffset) {
+    copyTargetPath = targetPath;
+    copyLength = length;
+    copyDestOffset = targetOffset;
+    RunAction(28);
+  }
+
+  public void RequestRemoteCopyFile(string targetPath) {
+    copyTargetPath = targetPath;
+    RunAction(27);
+  }
+
+  public void RequestCreateFile(string e) {
+    if (useSftpChannel) {
+      sftpSession.SetRemoteFileName(e);
+      sftpSession.BeginOpenFile( false);
+    } else {
+      SetRequestTarget(e);
+      RunAction(14);
+    }
+  }
+
+  public void RequestAppendFile(string e) {
+    // The cached handle for the file is closed before it is deleted.
+    if (sftpSession != null) {
+      sftpSession.CloseCachedHandle((useSftpChannel ? sftpSession.GetRemoteWorkingDirectory() : GetRemoteDirectory()) + e);
+    }
+
+    if (useSftpChannel) {
+      sftpSession.SetRemoteFileName(e);
+      sftpSession.BeginDeleteFile( false);
+      return;
+    }
+
+    SetRequestTarget(e);
+    RunAction(6);
+  }
+
+  public void RequestStartTransfer() {
+    RunAction(3);
+  }
+
+  public int ReadCopyChunk(string directory, string fileName, long offset, int length, byte[] buffer) {
+    // Waits if another thread is opening the session, or opens it.
+    if (sftpSession == null || openingSession) {
+      EnsureSession();
+    }
+    return sftpSession.ReadRangeAndWait( directory, fileName, offset, length, buffer);
+  }
+
+  public void ReleaseCopyResource(string e) {
+    if (sftpSession != null) {
+      sftpSession.CloseCachedHandle( e);
+    }
+  }
+
+  public override void Cancel() {
+    RunAction(0);
+  }
+
+  public void RequestListDirectory() {
+    if (useSftpChannel) {
+      sftpSession.ListDirectory( false);
+      return;
+    }
+    RunAction(8);
+  }
+
+  protected internal override void ResetKeyState() {
+    if (useSftpChannel) {
+      base.ResetKeyState();
+      _rse();
+      sftpSession = null;
+      // Instead of a full reconnect, the auxiliary session is dropped and opened again, then its
+      // directory is reset.
+      EnsureSession();
+      sftpSession.ChangeRemoteDirectory( "");
+      return;
+    }
+
+    RunAction(1);
+  }
+
+  public override void Logoff() {
+    OnLog(1, "Starting SFTP logoff", InfoCategory);
+    RunAction(26);
+  }
+
+  public void RequestMakeDirectory(string e) {
+    if (useSftpChannel) {
+      sftpSession.BeginCreateDirectories( e, false);
+      return;
+    }
+    SetRequestTarget(e);
+    RunAction(9);
+  }
+
+  public void RequestRemoveDirectory(string e) {
+    if (useSftpChannel) {
+      sftpSession.BeginRemoveDirectory( e, false);
+      return;
+    }
+    SetRequestTarget(e);
+    RunAction(10);
+  }
+
+  public void RequestRename(string e) {
+    if (useSftpChannel) {
+      sftpSession.BeginRenameFile( e, false);
+      return;
+    }
+    SetRequestTarget(e);
+    RunAction(7);
+  }
+
+  public void SetLocalStream( ScpIO.StreamAdapter e) {
+    downloadStream = e;
+  }
+
+  public void RequestUpload() {
+    RunAction(4);
+  }
+
+  public void WriteCopyChunk(string directory, string fileName, long offset, int length, byte[] buffer) {
+    if (sftpSession == null || openingSession) {
+      EnsureSession();
+    }
+    sftpSession.WriteRangeAndWait( directory, fileName, offset, length, buffer);
+  }
+
+  public void SetOutputStream( ScpIO.StreamAdapter e) {
+    uploadStream = e;
+  }
+
+  public void RequestSetProperties() {
+    if (useSftpChannel) {
+      sftpSession.BeginSetAttributes(fileAttributes, false);
+      return;
+    }
+
+    RequestAction(12);
+  }
+
+  /// <summary>
+  /// The queue stores the second argument first, then the first. Consumers read index 0 as the
+  /// remote name and index 1 as the local name.
+  /// </summary>
+  public void QueueTransfer(string e, string o) {
+    lock (_Hc) {
+      transferQueue.Add( o);
+      transferQueue.Add( e);
+    }
+  }
+
+  public void ClearQueue() {
+    lock (_Hc) {
+      transferQueue.Clear();
+    }
+  }
+
+  public void FlushChannel() {
+    if (sftpSession != null) {
+      sftpSession.Process();
+    }
+  }
+
+  public bool CheckRemoteFileExists() {
+    return RemoteFileExists();
+  }
+
+  // Indicates if the server supports "copy-data".
+  public bool SupportsCopyData() {
+    string e = (string)ThreadWaiter._0NC(serverExtensions, "copy-data");
+    return (e != null && e.Equals("1"));
+  }
+
+  // Indicates if the server supports "copy-file".
+  public bool SupportsCopyFile() {
+    string e = (string)ThreadWaiter._0NC(serverExtensions, "copy-file");
+    return (e != null && e.Equals("1"));
+  }
+
+  // Indicates if the server supports "statvfs@openssh.com".
+  public bool SupportsStatVfs() {
+    string e = (string)ThreadWaiter._0NC(serverExtensions, "statvfs@openssh.com");
+    return (e != null && e.Equals("2"));
+  }
+
+  // Indicates if the server supports "check-file".
+  public bool SupportsCheckFile() {
+    string e = (string)ThreadWaiter._0NC(serverExtensions, "check-file");
+    return (e != null && e.Equals("1"));
+  }
+
+  /*
+   * Copies a remote file to another remote location, using the server's
+   * copy-file or copy-data extension when available and otherwise reading
+   * and writing the data through the client.
+   */
+  public void CopyFile(string sourceDir, string sourceFile, string destDir, string destFile, bool copyAttributes) {
+    // The destination path is built before the directory changes below, which alter remotePath.
+    string destPath = ProtocolHelpers.CombineUrl(allowBackslash, destDir, destFile);
+
+    // Copying a file onto itself is refused before any remote work.
+    if (sourceDir.Equals(destDir) && sourceFile.Equals(destFile)) {
+      throw new EngineException(1103, "SourcePath and DestinationPath refer to the same file.");
+    }
+
+    ChangeDirectory(sourceDir);
+    SetRemoteFile(sourceFile);
+
+    // Order of preference is the server "copy-file" extension, then "copy-data", then reading and
+    // writing through the client. A zero-size source is just created empty at the destination.
+    if (SupportsCopyFile()) {
+      copyTargetPath = destPath;
+      RunAction(27);
+    }
+    else {
+      SftpAttributes attributes = GetFileAttributes();
+
+      if (attributes == null) {
+        throw new EngineException(1103, "CopyFile failed: Cannot query source file attributes.");
+      }
+
+      long size = attributes.GetSize();
+
+      if (size == 0) {
+        ChangeDirectory(destDir);
+        RequestCreateFile(destFile);
+      }
+      else {
+        if (SupportsCopyData()) {
+          copyTargetPath = destPath;
+          SetStartByte(0L);
+          copyLength = 0L;
+          copyDestOffset = 0L;
+          RunAction(28);
+        }
+        else {
+          CopyFileData(sourceDir, sourceFile, destDir, destFile, size);
+        }
+      }
+
+      // Attributes are copied only on the fallback paths. The "copy-file" branch leaves them to
+      // the server.
+      if (copyAttributes) {
+        ChangeDirectory(destDir);
+        SetRemoteFile(destFile);
+        SetFileAttributes(attributes);
+        RequestSetProperties();
+      }
+    }
+  }
+
+  protected internal override string GetOrSetConfig(ConfigArgs e) {
+    if (e._CO("FileTimeFormat")) {
+      if (e._L6c()) {
+        return fileTimeFormat;
+      }
+      fileTimeFormat = e._KWC();
+      return "";
+    } else if (e._CO("TransferMode")) {
+      if (e._L6c()) {
+        return GetTransferMode().ToString();
+      }
+      SetTransferMode(e._pT());
+      return "";
+    } else if (e._CO("DisableRealPath")) {
+      if (e._L6c()) {
+        return (!GetResolveRealPath()).ToString();
+      }
+      SetResolveRealPath(!e._IUF());
+      return "";
+    } else if (e._CO("MaxFileData")) {
+      if (e._L6c()) {
+        return GetMaxFileDataSize().ToString();
+      }
+      SetMaxFileDataSize(e._pT());
+      return "";
+    } else if (e._CO("ProtocolVersion")) {
+      if (e._L6c()) {
+        return protocolVersion.ToString();
+      }
+      protocolVersion = e._pT();
+      return "";
+    } else if (e._CO("IgnoreFileMaskCasing")) {
+      if (e._L6c()) {
+        return GetIgnoreFileMaskCasing().ToString();
+      }
+      SetIgnoreFileMaskCasing(e._IUF());
+      return "";
+    } else if (e._CO("StartByte")) {
+      if (e._L6c()) {
+        return GetStartByte().ToString();
+      }
+      SetStartByte(e._7V());
+      return "";
+    } else if (e._CO("TransferredDataLimit")) {
+      if (e._L6c()) {
+        return GetTransferredDataLimit().ToString();
+      }
+      SetTransferredDataLimit(e._7V());
+      return "";
+    } else if (e._CO("ResetRemotePath")) {
+      if (e._L6c()) {
+        return remotePath;
+      }
+      SetRemotePathDirect(e._KWC());
+      return "";
+    } else if (e._CO("LocalEOL")) {
+      if (e._L6c()) {
+        return GetLocalEol();
+      }
+      SetLocalEol(e._KWC());
+      return "";
+    } else if (e._CO("ServerEOL")) {
+      if (e._L6c()) {
+        return GetServerEol();
+      }
+      SetServerEol(e._KWC());
+      return "";
+    } else if (e._CO("RealTimeUpload")) {
+      if (e._L6c()) {
+        return realTimeUpload.ToString();
+      }
+      realTimeUpload = e._IUF();
+      return "";
+    } else if (e._CO("CheckInterrupt")) {
+      if (e._L6c()) {
+        return checkInterrupt.ToString();
+      }
+      checkInterrupt = e._IUF();
+      return "";
+    } else if (e._CO("RealTimeUploadAgeLimit")) {
+      if (e._L6c()) {
+        return realTimeUploadAgeLimit.ToString();
+      }
+      realTimeUploadAgeLimit = e._pT();
+      return "";
+    } else if (e._CO("IgnoreEntries")) {
+      if (e._L6c()) {
+        return BufferHelper._WaA(ignoreEntries, ",");
+      }
+      ignoreEntries = BufferHelper._PFC(e._KWC(), ",", true, false);
+      return "";
+    } else if (e._CO("SimultaneousTransferLimit")) {
+      if (e._L6c()) {
+        return simultaneousTransferLimit.ToString();
+      }
+      simultaneousTransferLimit = e._pT();
+      return "";
+    } else if (e._CO("NegotiatedProtocolVersion") && e._L6c()) {
+      return NegotiatedProtocolVersion.ToString();
+    } else if (e._CO("RealPathControlFlag")) {
+      if (e._L6c()) {
+        return realPathControlFlag.ToString();
+      }
+      realPathControlFlag = e._pT();
+      return "";
+    } else if (e._CO("AllowBackslashInName")) {
+      if (e._L6c()) {
+        return allowBackslash.ToString();
+      }
+      allowBackslash = e._IUF();
+      return "";
+    } else if (e._CO("ReadLink") && !e._L6c()) {
+      return ReadLink(e._KWC());
+    } else if (e._CO("SendSFTPPacket") && !e._L6c()) {
+      return SendRawPacket(e._KWC());
+    } else if (e._CO("AsyncTransfer")) {
+      if (e._L6c()) {
+        return asyncTransfer.ToString();
+      }
+      asyncTransfer = e._IUF();
+      return "";
+    } else if (e._CO("PreserveFileTime")) {
+      if (e._L6c()) {
+        return preserveFileTime.ToString();
+      }
+      preserveFileTime = e._IUF();
+      return "";
+    } else if (e._CO("MaxOutstandingPackets")) {
+      if (e._L6c()) {
+        return maxOutstandingPackets.ToString();
+      }
+      maxOutstandingPackets = e._pT();
+      return "";
+    } else if (e._CO("FileMaskDelimiter")) {
+      if (e._L6c()) {
+        return fileMaskDelimiter;
+      }
+      fileMaskDelimiter = e._5lc();
+      return "";
+    } else if (e._CO("ExcludeFileMask")) {
+      if (e._L6c()) {
+        return excludeFileMask;
+      }
+      excludeFileMask = e._5lc();
+      return "";
+    } else if (e._CO("CheckFileHash") && e._L6c()) {
+      RunAction(15);
+      return true.ToString();
+    } else if (e._CO("FreeSpace") && e._L6c()) {
+      return freeSpace.ToString();
+    } else if (e._CO("TotalSpace") && e._L6c()) {
+      return totalSpace.ToString();
+    } else if (e._CO("GetSpaceInfo") && e._L6c()) {
+      if (useSftpChannel) {
+        sftpSession.BeginQueryFileSystem( false);
+        availableSpace = sftpSession.GetAvailableSpace();
+        freeSpace = sftpSession.GetFreeSpace();
+        totalSpace = sftpSession.GetTotalSpace();
+      } else {
+        RunAction(16);
+      }
+      return "";
+    } else if (e._CO("GetSymLinkAttrs")) {
+      if (e._L6c()) {
+        return symlinkAttrs.ToString();
+      }
+      // Cached attributes are dropped only when the LSTAT/STAT choice actually changes.
+      if (symlinkAttrs != e._IUF()) {
+        symlinkAttrs = e._IUF();
+        fileAttributes = null;
+      }
+      return "";
+    } else if (e._CO("NormalizeRemotePath")) {
+      if (e._L6c()) {
+        return normalizeRemotePath.ToString();
+      }
+      normalizeRemotePath = e._IUF();
+      return "";
+    } else if (e._CO("AttrAccessTime") && e._L6c()) {
+      if (currentEntryAttributes != null) {
+        return FormatTime(currentEntryAttributes.AccessTime);
+      }
+      return "";
+    } else if (e._CO("AttrCreationTime") && e._L6c()) {
+      if (currentEntryAttributes != null) {
+        return FormatTime(currentEntryAttributes.ModifyTime);
+      }
+      return "";
+    } else if (e._CO("AttrFileType") && e._L6c()) {
+      if (currentEntryAttributes != null) {
+        return "" + currentEntryAttributes.Version;
+      }
+      return "-1";
+    } else if (e._CO("AttrGroupId") && e._L6c()) {
+      if (currentEntryAttributes != null) {
+        return currentEntryAttributes.GroupName;
+      }
+      return "";
+    } else if (e._CO("AttrLinkCount") && e._L6c()) {
+      if (currentEntryAttributes != null) {
+        return "" + currentEntryAttributes.LinkCount;
+      }
+      return "-1";
+    } else if (e._CO("AttrOwnerId") && e._L6c()) {
+      if (currentEntryAttributes != null) {
+        return currentEntryAttributes.OwnerName;
+      }
+      return "";
+    } else if (e._CO("AttrPermission") && e._L6c()) {
+      if (currentEntryAttributes != null) {
+        return "" + currentEntryAttributes.Permissions;
+      }
+      return "-1";
+    } else if (e._CO("SftpServerExec") || e._CO("ExecFallbackCommand")) {
+      if (e._L6c()) {
+        return fallbackCommand;
+      }
+      fallbackCommand = e._KWC();
+      return "";
+    } else if (e._CO("UseFxpStat")) {
+      if (e._L6c()) {
+        return useFxpStat.ToString();
+      }
+      useFxpStat = e._IUF();
+      return "";
+    } else if (e._CO("UseServerFileTime")) {
+      if (e._L6c()) {
+        return useServerFileTime.ToString();
+      }
+      useServerFileTime = e._IUF();
+      return "";
+    } else if (e._CO("OpenFile") && e._L6c()) {
+      return BufferHelper._OiC(OpenRemoteFile(sftpSession.GetRemoteWorkingDirectory(), sftpSession.GetRemoteFileName(), true));
+    } else if (e._CO("CloseFile") && !e._L6c()) {
+      CloseFileHandle(BufferHelper._p4C(e._5lc()));
+    } else if (e._CO("SendFileData") && !e._L6c()) {
+      byte[] data = BufferHelper._p4C(e._5lc());
+      sftpSession.WriteRangeAndWait( sftpSession.GetRemoteWorkingDirectory(), sftpSession.GetRemoteFileName(), startByte, data.Length, data);
+    } else if (e._CO("UseSFTPChannel") || e._CO("EnableDirectUpload")) {
+      if (e._L6c()) {
+        return useSftpChannel.ToString();
+      }
+      useSftpChannel = e._IUF();
+      return "";
+    } else if (e._CO("IgnoreMkdirPathErrors")) {
+      if (e._L6c()) {
+        return ignoreMkdirErrors.ToString();
+      }
+      ignoreMkdirErrors = e._IUF();
+      return "";
+    } else if (e._CO("ForceMakeDirectory")) {
+      if (e._L6c()) {
+        return forceMakeDirectory.ToString();
+      }
+      forceMakeDirectory = e._IUF();
+      return "";
+    } else {
+      return base.GetOrSetConfig(e);
+    }
+
+    return "";
+  }
+
+  // Returns a string representation of the packet.
+  public static string FormatPacketLog(DataEventArgs e, bool outgoing, bool dumpData, bool includeFileData) {
+    const byte FxpInit = 1;
+    const byte FxpVersion = 2;
+    const byte FxpOpen = 3;
+    const byte FxpClose = 4;
+    const byte FxpRead = 5;
+    const byte FxpWrite = 6;
+    const byte FxpLstat = 7;
+    const byte FxpFstat = 8;
+    const byte FxpSetstat = 9;
+    const byte FxpFsetstat = 10;
+    const byte FxpOpendir = 11;
+    const byte FxpReaddir = 12;
+    const byte FxpRemove = 13;
+    const byte FxpMkdir = 14;
+    const byte FxpRmdir = 15;
+    const byte FxpRealpath = 16;
+    const byte FxpStat = 17;
+    const byte FxpRename = 18;
+    const byte FxpReadlink = 19;
+    const byte FxpSymlink = 20;
+    const byte FxpStatus = 101;
+    const byte FxpHandle = 102;
+    const byte FxpData = 103;
+    const byte FxpName = 104;
+    const byte FxpAttrs = 105;
+    const byte FxpExtended = 200;
+    const byte FxpExtendedReply = 201;
+
+    ScpIO.HexDumpBuilder builder = new ScpIO.HexDumpBuilder();
+
+    builder._ruc("[SFTP] ");
+    builder._ruc((outgoing) ? "Outgoing" : "Incoming");
+    builder._ruc(" packet type ");
+
+    int offset = ((outgoing) ? 4 : 0);
+
+    string typeName = "------";
+
+    // Outgoing buffers still hold the 4-byte length prefix, and incoming ones start at the type.
+    // offset skips the prefix for outgoing packets.
+    int type = e._lRA( offset) & 0xFF;
+
+    builder._ruc( "(" + type + ")");
+
+    // Pads the type number to line up the names. For example, "(5)  : ", "(12) : " and "(101): ".
+    builder._ruc( (type >= 100) ? ": " : (type >= 10) ? " : " : "  : ");
+
+    switch ((byte)type) {
+      case FxpInit:
+        typeName = "SSH_FXP_INIT";
+        break;
+
+      case FxpVersion:
+        typeName = "SSH_FXP_VERSION";
+        break;
+
+      case FxpOpen:
+        typeName = "SSH_FXP_OPEN";
+        break;
+
+      case FxpClose:
+        typeName = "SSH_FXP_CLOSE";
+        break;
+
+      case FxpRead:
+        typeName = "SSH_FXP_READ";
+        break;
+
+      case FxpWrite:
+        typeName = "SSH_FXP_WRITE";
+        break;
+
+      case FxpLstat:
+        typeName = "SSH_FXP_LSTAT";
+        break;
+
+      case FxpFstat:
+        typeName = "SSH_FXP_FSTAT";
+        break;
+
+      case FxpSetstat:
+        typeName = "SSH_FXP_SETSTAT";
+        break;
+
+      case FxpFsetstat:
+        typeName = "SSH_FXP_FSETSTAT";
+        break;
+
+      case FxpOpendir:
+        typeName = "SSH_FXP_OPENDIR";
+        break;
+
+      case FxpReaddir:
+        typeName = "SSH_FXP_READDIR";
+        break;
+
+      case FxpRemove:
+        typeName = "SSH_FXP_REMOVE";
+        break;
+
+      case FxpMkdir:
+        typeName = "SSH_FXP_MKDIR";
+        break;
+
+      case FxpRmdir:
+        typeName = "SSH_FXP_RMDIR";
+        break;
+
+      case FxpRealpath:
+        typeName = "SSH_FXP_REALPATH";
+        break;
+
+      case FxpStat:
+        typeName = "SSH_FXP_STAT";
+        break;
+
+      case FxpRename:
+        typeName = "SSH_FXP_RENAME";
+        break;
+
+      case FxpReadlink:
+        typeName = "SSH_FXP_READLINK";
+        break;
+
+      case FxpSymlink:
+        typeName = "SSH_FXP_SYMLINK";
+        break;
+
+      case FxpStatus:
+        typeName = "SSH_FXP_STATUS";
+        break;
+
+      case FxpHandle:
+        typeName = "SSH_FXP_HANDLE";
+        break;
+
+      case FxpData:
+        typeName = "SSH_FXP_DATA";
+        break;
+
+      case FxpName:
+        typeName = "SSH_FXP_NAME";
+        break;
+
+      case FxpAttrs:
+        typeName = "SSH_FXP_ATTRS";
+        break;
+
+      case FxpExtended:
+        typeName = "SSH_FXP_EXTENDED";
+        break;
+
+      case FxpExtendedReply:
+        typeName = "SSH_FXP_EXTENDED_REPLY";
+        break;
+    }
+
+    builder._ruc(typeName);
+    DataEventArgs reader = new DataEventArgs(e._gOc());
+
+    reader._bwb(offset);
+
+    // INIT and VERSION carry a version instead of a request id.
+    if (e._lRA(offset) != FxpInit && e._lRA(offset) != FxpVersion) {
+      builder._ruc(", RequestId: " + e._97B(offset + 1));
+    }
+
+    builder._ruc(", Size: " + (e._K3e() - offset));
+
+    long length = 0;
+    long fileOffset = 0;
+    byte[] handle = EmptyBytes._jxF;
+
+    switch (e._lRA(offset)) {
+      case FxpRead: {
+        reader._SjF();
+        reader._5Ad();
+        handle = reader._W9e();
+        fileOffset = reader._udb();
+        length = reader._5Ad() & 0xFFFFFFFFL;
+        builder._ruc(" (Offset=" + fileOffset + " Len=" + length + " Handle=" + BufferHelper._OiC(handle) + ")");
+        break;
+      }
+
+      case FxpWrite: {
+        reader._SjF();
+        reader._5Ad();
+        handle = reader._W9e();
+        fileOffset = reader._udb();
+        length = reader._5Ad() & 0xFFFFFFFFL;
+        builder._ruc(" (Offset=" + fileOffset + " Len=" + length + " Handle=" + BufferHelper._OiC(handle) + ")");
+        // File data is hex-dumped only when includeFileData is set. The header line is always
+        // logged.
+        if(!includeFileData) {
+          dumpData = false;
+        }
+        break;
+      }
+
+      case FxpStat: {
+        reader._SjF();
+        reader._5Ad();
+        builder._ruc(" (Path=" + reader._lDF( "UTF-8") + ")");
+        break;
+      }
+
+      case FxpLstat: {
+        reader._SjF();
+        reader._5Ad();
+        builder._ruc(" (Path=" + reader._lDF( "UTF-8") + ")");
+        break;
+      }
+
+      case FxpData: {
+        reader._SjF();
+        reader._5Ad();
+        builder._ruc(" (Len=" + reader._5Ad() + ")");
+        if(!includeFileData) {
+          dumpData = false;
+        }
+        break;
+      }
+
+      case FxpHandle: {
+        reader._SjF();
+        reader._5Ad();
+        handle = reader._W9e();
+        builder._ruc(" (Handle=" + BufferHelper._OiC(handle) + ")");
+        break;
+      }
+
+      case FxpOpen: {
+        reader._SjF();
+        reader._5Ad();
+        builder._ruc(" (Path=" + reader._lDF( "UTF-8") + ")");
+        break;
+      }
+
+      case FxpClose: {
+        reader._SjF();
+        reader._5Ad();
+        handle = reader._W9e();
+        builder._ruc(" (Handle=" + BufferHelper._OiC(handle) + ")");
+        break;
+      }
+    }
+
+    if (dumpData) {
+      DnReader dump = new DnReader();
+
+      dump._0PC(_lQC);
+      dump._KAE(e._gMC(offset, e._K3e() - offset));
+      builder._ruc(dump._8md());
+    }
+
+    return builder._SHC();
+  }
+
+  // Log SFTP packet
+  public void LogPacket(DataEventArgs e, bool o) {
+    // Log level 2 gives the header line, and above 2 the hex dump is added.
+    if (GetLogLevel() > 1) {
+      OnLog( GetLogLevel(), FormatPacketLog( e, o, (GetLogLevel() > 2), GetLogSftpFileData()), InfoCategory);
+    }
+  }
+
+  private void SetRemotePathDirect(string e) {
+    remotePath = e;
+  }
+
+  private bool IsBusyIo() {
+    lock (_Hc) {
+      return (sending || receiving);
+    }
+  }
+
+  private bool IsTransferring() {
+    lock (_Hc) {
+      return (currentAction == 3 || currentAction == 4 || currentAction == 8);
+    }
+  }
+
+  private bool IsIdleLocked() {
+    lock (_Hc) {
+      return (currentAction == 0);
+    }
+  }
+
+  /// <summary>
+  /// Cancels the current action. When nothing is transferring, the session layer is interrupted and
+  /// shut down. During a transfer, only the flag is set and waiters woken, so the transfer loop can
+  /// close handles properly. A caller on another thread then waits until the action changes.
+  /// </summary>
+  internal override void InterruptSession() {
+    if (! _0k()) {
+      return;
+    }
+    bool notTransferring = (! IsTransferring());
+
+    lock (_Hc) {
+      // The second and later interrupt calls do nothing until RunAction clears the flag.
+      if (interrupted) {
+        return;
+      }
+
+      interrupted = true;
+      ThreadWaiter._bfE(_Hc);
+    }
+
+    if (notTransferring) {
+      base.InterruptSession();
+      _QKF(false, false);
+    }
+    else if (ThreadWaiter._PdE() != _wgf()) {
+
+      int action = currentAction;
+
+      while (currentAction == action) {
+        _06();
+      }
+    }
+  }
+
+  /// <summary>
+  /// Opens the auxiliary session channel once. Callers waiting while another thread opens it block
+  /// on _Hc. The second null check inside try stays guarded by the finally that clears
+  /// openingSession.
+  /// </summary>
+  private void EnsureSession() {
+    lock (_Hc) {
+      while (openingSession) {
+        _06();
+      }
+
+      if (sftpSession != null) {
+        return;
+      }
+
+      openingSession = true;
+
+      try {
+        if (sftpSession != null) {
+          return;
+        }
+
+        // Searches for a free channel slot from NextChannelIndex, wrapping at the maximum count. A
+        // full circle means every slot is taken.
+        int index = NextChannelIndex;
+        while (ThreadWaiter._0NC(ChannelTable, index + "") != null) {
+          index = (index + 1) % GetMaxChannelCount();
+          if (index == NextChannelIndex) {
+            throw new EngineException(ErrorChannelOpen, "No channels available.");
+          }
+        }
+        NextChannelIndex = index;
+
+        LogInfo("Attempting to open \"session\" channel [" + index + "].");
+
+        sftpSession = new SftpSession(this, "session", "" + index);
+        sftpSession._sRD( index, GetMaxWindowSize(), GetMaxPacketSize());
+        ThreadWaiter._1rf(ChannelTable, "" + index, sftpSession);
+        sftpSession.SetOverwrite( resumeEnabled);
+        sftpSession.SetTransferFlags( transferMode);
+        sftpSession.SetWindowsPaths( allowBackslash);
+        sftpSession.SetMaxPayloadSize( maxFileData);
+        sftpSession.SetTextEncoding( localEol);
+        sftpSession.SetMaxDraftVersion( protocolVersion);
+        sftpSession.SetRetryDelayMs( timeout);
+        sftpSession.SetFallbackCommand( fallbackCommand);
+        sftpSession.SetTimeZone( fileTimeFormat);
+        sftpSession.NegotiateProtocol( this);
+      }
+      finally {
+        openingSession = false;
+      }
+    }
+  }
+
+  /// <summary>
+  /// Runs one numbered action synchronously. Only one action runs at a time, and 0 cancels the
+  /// running action instead. Errors are kept in lastError and rethrown unless suppressErrors is
+  /// set. currentAction is put back to its previous value in every case.
+  /// </summary>
+  private void RunAction(int e) {
+    // Read before the lock and restored in the finally block. An action started while another is
+    // running is rejected below, so the restored value is normally 0.
+    int previousAction = GetActionState();
+
+    lock (_Hc) {
+      // Cancel must not take the busy check below. Otherwise an interrupt could never reach a
+      // running action.
+      if (e == 0) {
+        InterruptSession();
+        return;
+      }
+
+      if (GetActionState() != 0) {
+        throw new EngineException(143, "Busy performing current action.");
+      }
+
+      // Reconnect (1), channel close (2), change directory (11) and logoff (26) are allowed while
+      // disconnected. Any other action either reconnects first when autoReconnect is set, or
+      // fails.
+      if (e != 1 && e != 2 && e != 11 && e != 26 && !_0k()) {
+        if (autoReconnect) {
+          RequestAction(1);
+        } else {
+          throw new EngineException(_HEf, "Connection disconnected.");
+        }
+      }
+
+      currentAction = e;
+
+      // Clears a leftover interrupt from the previous action, so it cannot cancel this one.
+      interrupted = false;
+    }
+
+    _rse();
+    lastError = null;
+
+    try {
+      DataEventArgs request = null;
+      DataEventArgs reply = null;
+      string path = null;
+
+      switch (e) {
+        case 1: {
+          // A fresh channel restarts request ids. Any discard range from the old channel would
+          // wrongly swallow new replies.
+          discardRange.Clear();
+
+          base.ResetKeyState();
+          _rse();
+          sftpSession = null;
+          sftpChannel = CreateChannelByName( "session");
+          int serverVersion;
+
+          try {
+            StartChannelService( sftpChannel, "subsystem", "sftp");
+          }
+          catch (EngineException ex) {
+            if (BufferHelper._02A(fallbackCommand)) {
+              LogInfo( "Request for sftp subsystem failed, fallback command is empty.");
+              throw ex;
+            }
+            LogInfo( "Request for sftp subsystem failed, attempting fallback.");
+            StartChannelService( sftpChannel, "exec", fallbackCommand);
+          }
+
+          request = ProtocolHelpers.CreateMessage( 1);
+          // INIT carries the client's highest wanted version. The session then uses the lower of
+          // that and the server's answer. For example, client 6 and server 3 give version 3.
+          request._PB( protocolVersion);
+
+          reply = SendAndReceive( request, 2, 0, "FXP initialization");
+          serverVersion = reply._5Ad();
+          NegotiatedProtocolVersion = Math.Min( protocolVersion, serverVersion);
+
+          serverExtensions.Clear();
+          // The rest of the VERSION packet is pairs of extension name and data. They are stored in
+          // serverExtensions, and the Supports* checks read them from there.
+          while (reply._pLA() < reply._K3e()) {
+            string extensionName = reply._ePb();
+            string extensionData = reply._ePb();
+            ThreadWaiter._1rf(serverExtensions, extensionName, extensionData);
+
+            // The "newline" extension replaces the server line ending only above version 3, which
+            // matches when the extension was introduced.
+            if ((NegotiatedProtocolVersion > 3) && (extensionName.Equals("newline"))) {
+              serverEol = BufferHelper._sMf(extensionData);
+            }
+          }
+
+          LogInfo( "Negotiated SFTP protocol draft version: " + NegotiatedProtocolVersion);
+
+          if (resolveRealPath) {
+            try {
+              // The starting remote path is canonicalised right after the handshake, so later
+              // relative names join onto an absolute, slash-terminated path.
+              remotePath = ResolvePath(AppendSlash(remotePath));
+            }
+            catch (EngineException ex) {
+              string message = "Could not resolve initial remote path \"" +
+               remotePath + "\": " + ex._VVD();
+              throw new EngineException(ex._2kd(), message);
+            }
+          }
+
+          break;
+        }
+
+        case 26: {
+          base.Logoff();
+
+          break;
+        }
+
+        case 3: {
+          if (asyncTransfer) {
+            DownloadAsync();
+          } else {
+            DownloadSync();
+          }
+
+          break;
+        }
+
+        // Actions 4 (upload) and 5 (append) share the upload code, which tells them apart by
+        // currentAction.
+        case 4:
+        case 5: {
+          if (asyncTransfer) {
+            UploadAsync();
+          } else {
+            UploadSync();
+          }
+
+          break;
+        }
+
+        case 14: {
+          string filePath = "";
+
+          // Names that start with the root separator are used as given. Any other name is joined
+          // onto remotePath.
+          if (requestTarget.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+           System.StringComparison.Ordinal)) {
+            filePath = requestTarget;
+          }
+          else {
+            filePath = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, requestTarget);
+          }
+
+          TransferTask task = null;
+
+          // Creating a file means opening it with action code 0 and closing the handle at once.
+          // The close runs in finally only if the open succeeded.
+          try {
+            task = OpenTransferFile( filePath, 0);
+          }
+          finally {
+            if (task != null) {
+              CloseFileHandle( task.GetData());
+            }
+          }
+
+          break;
+        }
+
+        case 6: {
+          string filePath = "";
+
+          if (requestTarget.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+           System.StringComparison.Ordinal)) {
+            filePath = requestTarget;
+          }
+          else {
+            filePath = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, requestTarget);
+          }
+
+          request = ProtocolHelpers.CreateMessage( 13);
+          request._Laf( filePath, _KVC());
+          SendAndReceive( request, 101, 0, "File delete");
+
+          break;
+        }
+
+        case 7: {
+          string newPath = requestTarget;
+
+          if (!requestTarget.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+           System.StringComparison.Ordinal)) {
+            newPath = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, newPath);
+          }
+
+          // Version 1 servers have no RENAME request, so the attempt fails before anything is
+          // sent.
+          if (NegotiatedProtocolVersion == 1) {
+            string message = "Server does not support renaming (version " +
+             NegotiatedProtocolVersion + ").";
+            throw new EngineException(1104, message);
+          }
+
+          // The old name always comes from remoteFile joined with remotePath. The new name is
+          // requestTarget, made absolute above.
+          path = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, remoteFile);
+          request = ProtocolHelpers.CreateMessage( 18);
+          request._Laf( path, _KVC());
+          request._Laf( newPath, _KVC());
+          SendAndReceive( request, 101, 0, "File rename");
+
+          break;
+        }
+
+        case 8: {
+          ListDirectoryEntries();
+
+          break;
+        }
+
+        case 9: {
+          string dirPath = null;
+
+          // An absolute target starts from "/". A relative one starts from the current remote
+          // path. Path parts are then added one at a time.
+          if (requestTarget.StartsWith(SshAlgorithms.PathSeparator, System.StringComparison.Ordinal)) {
+            dirPath = "/";
+          }
+          else {
+            dirPath = remotePath;
+          }
+
+          string[] parts = BufferHelper._FXe(requestTarget, SshAlgorithms.PathSeparator);
+
+          // With ignoreMkdirErrors set, every intermediate MKDIR is sent and its failure ignored,
+          // so existing parents do no harm. Only the last element's error is reported.
+          if (ignoreMkdirErrors) {
+            for (int i = 0; i < parts.Length - 1; i++) {
+              dirPath = ProtocolHelpers.CombineUrl(allowBackslash, dirPath, parts[i]);
+              request = ProtocolHelpers.CreateMessage(14);
+              request._Laf( dirPath, _KVC());
+              request._PB( 0x00000000);
+              // From version 4 the attribute block starts with a valid-attribute bits field, and
+              // permissions are flagged here. Earlier versions send only the zero flags.
+              if (NegotiatedProtocolVersion >= 4) {
+                request._iJA( (1 << 1)); /* SSH_FILEXFER_ATTR_PERMISSIONS */
+              }
+              try {
+                SendAndReceive( request, 101, 0, "Make directory");
+              }
+              catch (EngineException) {
+              }
+            }
+
+            dirPath = ProtocolHelpers.CombineUrl(allowBackslash, dirPath, parts[parts.Length - 1]);
+            request = ProtocolHelpers.CreateMessage(14);
+            request._Laf( dirPath, _KVC());
+            request._PB( 0x00000000);
+            if (NegotiatedProtocolVersion >= 4) {
+              request._iJA( (1 << 1)); /* SSH_FILEXFER_ATTR_PERMISSIONS */
+            }
+            SendAndReceive( request, 101, 0, "Make directory");
+          }
+          else {
+            for (int i = 0; i < parts.Length; i++) {
+              dirPath = ProtocolHelpers.CombineUrl(allowBackslash, dirPath, parts[i]);
+
+              // With forceMakeDirectory set, the last element is always sent as an MKDIR, even if
+              // the stat below would find it. Earlier elements that already exist are skipped.
+              if (forceMakeDirectory && i == parts.Length - 1) { /* always create the last element */
+              }
+              else if (CheckRemoteEntry( dirPath, true)) { /* skip existing elements */
+                continue;
+              }
+
+              request = ProtocolHelpers.CreateMessage(14);
+              request._Laf( dirPath, _KVC());
+              request._PB( 0x00000000);
+              if (NegotiatedProtocolVersion >= 4) {
+                request._iJA( (1 << 1)); /* SSH_FILEXFER_ATTR_PERMISSIONS */
+              }
+              SendAndReceive( request, 101, 0, "Make directory");
+            }
+          }
+
+          break;
+        }
+
+        case 10: {
+          string dirPath = "";
+
+          if (requestTarget.StartsWith(SshAlgorithms.PathSeparator, System.StringComparison.Ordinal)) {
+            dirPath = requestTarget;
+          }
+          else {
+            dirPath = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, requestTarget);
+          }
+
+          request = ProtocolHelpers.CreateMessage( 15);
+          request._Laf( dirPath, _KVC());
+          SendAndReceive( request, 101, 0, "Remove directory");
+          break;
+        }
+
+        case 11: {
+          path = requestTarget;
+
+          // An empty target means "." and resolves to the current directory.
+          if (path == null || path.Length == 0) {
+            path = GetDefaultPath();
+          }
+
+          // A relative target is joined onto the current path. "." is left alone so it resolves to
+          // the current directory.
+          if (remotePath != null && remotePath.Length > 0 &&
+           !path.Equals(GetDefaultPath())) {
+            path = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, path);
+          }
+
+          // Canonicalisation needs a live connection. When disconnected, the joined path is stored
+          // as it is.
+          if (_0k() && resolveRealPath) {
+            path = ResolvePath(AppendSlash(path));
+          }
+
+          remotePath = path;
+          // A cached listing belongs to the old directory and is dropped.
+          directoryListing.Clear();
+
+          break;
+        }
+
+        case 12: {
+          TransferTask handleTask;
+
+          // Setting properties needs attributes supplied through SetFileAttributes.
+          if (fileAttributes == null) {
+            string message = "FileAttributes must be set to a valid value before " +
+              "attempting to update remote file properties.";
+            throw new EngineException(1100, message);
+          }
+
+          handleTask = null;
+
+          try {
+            // Any cached handle for the file is closed first, so its state does not conflict with
+            // the update.
+            if (sftpSession != null) {
+              sftpSession.CloseCachedHandleForPath( remotePath, remoteFile);
+            }
+
+            // From version 4, attributes are set through an open handle (FSETSTAT). Older versions
+            // set them by path (SETSTAT).
+            if (NegotiatedProtocolVersion >= 4) {
+              handleTask = OpenTransferFile( remoteFile, startByte);
+            }
+
+            if (handleTask != null) {
+              request = ProtocolHelpers.CreateMessage( 10);
+              request._Kpc( handleTask.GetData());
+            }
+            else {
+              path = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, remoteFile);
+              request = ProtocolHelpers.CreateMessage( 9);
+              request._Laf( path, _KVC());
+            }
+
+            fileAttributes.WriteTo( request, NegotiatedProtocolVersion);
+            SendAndReceive( request, 101, 0, "Set file properties");
+          }
+          finally {
+            // The handle opened for FSETSTAT is closed only while still connected.
+            if (NegotiatedProtocolVersion >= 4) {
+              if (_0k() && handleTask != null) {
+                CloseFileHandle( handleTask.GetData());
+              }
+            }
+          }
+
+          // The attributes are read back after the update, so GetFileAttributes shows what the
+          // server now reports.
+          fileAttributes = QueryAttributes( remoteFile, symlinkAttrs);
+          break;
+        }
+
+        case 13: {
+          fileAttributes = QueryAttributes( remoteFile, symlinkAttrs);
+          break;
+        }
+
+        case 15: {
+          VerifyFileHash();
+
+          break;
+        }
+
+        case 16: {
+          QuerySpaceInfo();
+
+          break;
+        }
+
+        case 27: {
+          CopyRemoteFile();
+
+          break;
+        }
+
+        case 28: {
+          CopyRemoteData();
+
+          break;
+        }
+      }
+    }
+    catch (EngineException ex) {
+      OnError( ex._2kd(), ex._VVD());
+      lastError = ex;
+    }
+    finally {
+      // The cleanup runs for every outcome. requestTarget is kept only for reconnect (1). The
+      // throw happens under the lock after currentAction is restored, so the client is idle again
+      // before the caller sees the error.
+      _yaF();
+
+      lock (_Hc) {
+        if (currentAction != 1) {
+          requestTarget = "";
+        }
+        currentAction = previousAction;
+
+        if (lastError != null && (! suppressErrors)) {
+          throw lastError;
+        }
+
+        _GVD();
+      }
+
+      // Lets the session process whatever arrived during the action.
+      if (sftpSession != null) {
+        sftpSession.Process();
+      }
+    }
+  }
+
+  // Returns the file's attributes.
+  private SftpAttributes QueryAttributes(string e, bool o) {
+    if (! e.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+     System.StringComparison.Ordinal)) {
+      e = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, e);
+    }
+
+    if (useFxpStat) {
+      DataEventArgs request = ProtocolHelpers.CreateMessage((byte)((o) ? 7 : 17));
+      request._Laf( e, _KVC());
+      if (NegotiatedProtocolVersion >= 4) {
+        // From version 4 the request carries a mask of wanted attributes. All low 16 bits are
+        // asked for.
+        request._PB( 0x0000FFFF);
+      }
+
+      return new SftpAttributes( SendAndReceive( request, 105, 0, "Get file properties"), NegotiatedProtocolVersion);
+    }
+
+    // The scan always lists remotePath and compares entries with remoteFile. It does not use the
+    // path in e.
+    OpenRemoteDirectory( remotePath);
+    DataEventArgs readRequest;
+    bool done = false;
+
+    try {
+      do {
+        CheckInterrupted();
+
+        readRequest = ProtocolHelpers.CreateMessage(12);
+        readRequest._Kpc( directoryHandle);
+
+        DataEventArgs reply = SendAndReceive( readRequest, 104, 1, "Read remote directory");
+
+        if (SshSession.GetMessageType( reply) == 104) {
+          for (int count = reply._5Ad(), i = 0; i < count; i++) {
+            string name = reply._lDF( _KVC());
+
+            // Up to version 3 each entry carries a long name after the file name, which must be
+            // skipped to reach the attributes.
+            if (NegotiatedProtocolVersion <= 3) {
+              reply._lDF(_KVC());
+            }
+
+            SftpAttributes attributes = new SftpAttributes( reply, NegotiatedProtocolVersion);
+
+            if (name.Equals(remoteFile)) {
+              return attributes;
+            }
+          }
+        }
+        else if (SshSession.GetMessageType( reply) == 101) {
+          done = true;
+        }
+      }
+      while (! done);
+    }
+    finally {
+      // The directory handle is closed on every exit, including an early return on a match.
+      CloseRemoteDirectory();
+    }
+
+    return null;
+  }
+
+  /// <summary>
+  /// Compares a server-side hash of the whole remote file with a local hash of localFile. Both use
+  /// the algorithm the server picks from the offered list. Any mismatch, or a local hashing
+  /// failure, throws 1109.
+  /// </summary>
+  private void VerifyFileHash() {
+    TransferTask task = null;
+
+    try {
+      task = OpenTransferFile( remoteFile, startByte);
+
+      DataEventArgs request = ProtocolHelpers.CreateMessage( 200);
+      request._OkD( "check-file-handle");
+      request._Kpc( task.GetData());
+      // Offset 0, length 0 and block size 0 ask for one hash over the whole file.
+      request._OkD(EmptyBytes._1QA ? BasicHashAlgorithms : FullHashAlgorithms);
+      request._5xD( 0L); /* offset */
+      request._5xD( 0L); /* length */
+      request._PB( 0); /* block size */
+
+      DataEventArgs reply = SendAndReceive( request, 201, 0, "Check file hash");
+
+      string algorithm = reply._ePb();
+      // The reply holds the chosen algorithm name, then the hash bytes. The local hash must use
+      // the same algorithm.
+      byte[] remoteHash = reply._bwb( reply._B8D());
+
+      ByteQueue2 localHash = new ByteQueue2();
+      try {
+        long length = new ScpIO.LocalFileInfo( localFile)._WnA;
+        localHash._Nwe( ProtocolHelpers.ComputeHash(localFile, 0L, length, algorithm));
+      }
+      catch (System.Exception) {
+      }
+
+      if (localHash._6aD() == remoteHash.Length) {
+        bool match = true;
+
+        for (int i = 0; i < remoteHash.Length; i++) {
+          if (localHash._2Mf( i) != remoteHash[i]) {
+            match = false;
+            break;
+          }
+        }
+
+        if (match) {
+          return;
+        }
+      }
+
+      throw new EngineException(1109, "Hashes do not match. The remote file is different from the local" +
+        "file.");
+    }
+    finally {
+      if (task != null) {
+        CloseFileHandle( task.GetData());
+      }
+    }
+  }
+
+  // Returns the available space reported by the server.
+  public long GetAvailableSpace() {
+    return availableSpace;
+  }
+
+  // Queries the file system's available, free and total space.
+  private void QuerySpaceInfo() {
+    DataEventArgs request = ProtocolHelpers.CreateMessage( 200);
+    request._OkD( "statvfs@openssh.com");
+    request._OkD( remotePath);
+    DataEventArgs reply = new DataEventArgs();
+
+    try {
+      reply = SendAndReceive( request, 201, 0, "Statvfs");
+
+      long blockSize = 0;
+      long blocks = 0;
+      long freeBlocks = 0;
+      long availableBlocks = 0;
+
+      // The reply is a fixed sequence of 64-bit fields. All of them are read in order, even the
+      // unused ones.
+      blockSize = reply._udb(); /* file system block size */
+      reply._udb(); /* fundamental block size */
+      blocks = reply._udb(); /* total blocks */
+      freeBlocks = reply._udb(); /* free blocks */
+      availableBlocks = reply._udb(); /* free blocks for non-privileged users */
+      reply._udb(); /* total file nodes */
+      reply._udb(); /* free file nodes */
+      reply._udb(); /* free file nodes for non-privileged users */
+      reply._udb(); /* file system id */
+      reply._udb(); /* file system flags */
+      reply._udb(); /* maximum file name length */
+      availableSpace = availableBlocks * blockSize;
+      freeSpace = freeBlocks * blockSize;
+      totalSpace = blocks * blockSize;
+    }
+    catch (System.Exception ex) {
+      freeSpace = totalSpace = 0;
+
+      OnError( ex.GetHashCode(), EngineException._u0A( ex));
+      /* Fall back to the "space-available" extension. */
+      request = ProtocolHelpers.CreateMessage( 200);
+      request._OkD( "space-available");
+      request._OkD( remotePath);
+      reply = new DataEventArgs();
+
+      try {
+        reply = SendAndReceive( request, 201, 0, "Query available space");
+      }
+      catch (System.Exception inner) {
+        freeSpace = totalSpace = 0;
+
+        OnError( inner.GetHashCode(), EngineException._u0A( inner));
+        return;
+      }
+
+      try {
+        long bytesOnDevice = 0;
+        long unusedBytesOnDevice = 0;
+        long bytesAvailableToUser = 0;
+        long unusedBytesAvailableToUser = 0;
+
+        bytesOnDevice = reply._udb();
+        unusedBytesOnDevice = reply._udb();
+        bytesAvailableToUser = reply._udb();
+        unusedBytesAvailableToUser = reply._udb();
+        reply._5Ad(); /* bytes per allocation unit */
+
+        // A zero field from "space-available" falls back to the per-user or whole-device
+        // counterpart. For example, unusedBytesOnDevice 0 with unusedBytesAvailableToUser 500
+        // gives freeSpace 500 and availableSpace 500.
+        freeSpace = (unusedBytesOnDevice > 0) ? unusedBytesOnDevice : unusedBytesAvailableToUser;
+        availableSpace = (unusedBytesAvailableToUser > 0) ? unusedBytesAvailableToUser : freeSpace;
+        totalSpace = (bytesOnDevice > 0) ? bytesOnDevice : bytesAvailableToUser;
+      }
+      catch (System.Exception) {
+        freeSpace = totalSpace = 0;
+      }
+    }
+
+    return;
+  }
+
+  public void CopyRemoteFile() {
+    string source = remoteFile;
+
+    if (! source.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+     System.StringComparison.Ordinal)) {
+      source = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, remoteFile);
+    }
+
+    string target = copyTargetPath;
+
+    if (! target.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+     System.StringComparison.Ordinal)) {
+      target = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, copyTargetPath);
+    }
+
+    DataEventArgs request = ProtocolHelpers.CreateMessage( 200);
+    request._OkD( "copy-file");
+    request._OkD( source);
+    request._OkD( target);
+    // The trailing boolean is resumeEnabled, sent as the overwrite flag of the "copy-file"
+    // request.
+    request._yNF( resumeEnabled);
+
+    SendAndReceive( request, 101, 0, "Copy remote file");
+  }
+
+  // Copies data of a remote file to another remote file on the server.
+  public void CopyRemoteData() {
+    TransferTask source = null;
+    TransferTask target = null;
+
+    try {
+      string sourcePath = remoteFile;
+
+      if (! sourcePath.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+       System.StringComparison.Ordinal)) {
+        sourcePath = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, remoteFile);
+      }
+
+      // OpenTransferFile picks open flags and attribute queries from currentAction. Setting 3
+      // opens the source as a download, and 4 opens the target as an upload. currentAction goes
+      // back to 28 afterwards so the action stays identified.
+      try {
+        currentAction = 3;
+        source = OpenTransferFile( sourcePath, 0);
+      }
+      finally {
+        currentAction = 28;
+      }
+
+      string targetPath = copyTargetPath;
+
+      if (! targetPath.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+       System.StringComparison.Ordinal)) {
+        targetPath = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, copyTargetPath);
+      }
+
+      try {
+        currentAction = 4;
+        target = OpenTransferFile( targetPath, copyDestOffset);
+      }
+      finally {
+        currentAction = 28;
+      }
+
+      DataEventArgs request = ProtocolHelpers.CreateMessage( 200);
+      request._OkD( "copy-data");
+      request._Kpc( source.GetData()); /* source handle */
+      // The source offset is startByte and the destination offset copyDestOffset. CopyFile sets
+      // the length to 0, which asks for the whole file.
+      request._5xD( startByte); /* source offset */
+      request._5xD( copyLength); /* length */
+      request._Kpc( target.GetData()); /* destination handle */
+      request._5xD( copyDestOffset); /* destination offset */
+      SendAndReceive( request, 101, 0, "Copy remote data");
+    }
+    finally {
+      // Both handles are closed on every exit, whichever opens succeeded.
+      if (source != null) {
+        CloseHandle( source.GetData());
+      }
+      if (target != null) {
+        CloseHandle( target.GetData());
+      }
+    }
+  }
+
+  /*
+   * Copies a remote file by reading it and writing the data to the destination.
+   */
+  private void CopyFileData(string sourceDir, string sourceFile, string destDir, string destFile, long size) {
+    // Copies in chunks of at most maxFileData. The last chunk is shorter: for a 100,000-byte file
+    // with 32,768-byte chunks, the reads are 32,768 ×3 then 1,696. A read of zero or less before
+    // size is reached fails instead of looping.
+    byte[] buffer = new byte[maxFileData];
+    long offset = 0;
+
+    try {
+      while (offset < size) {
+        int toRead = (int) Math.Min( buffer.Length, size - offset);
+
+        int read = ReadCopyChunk( sourceDir, sourceFile, offset, toRead, buffer);
+        if (read <= 0) {
+          throw new EngineException(1103, "CopyFile failed: Unexpected end of source file.");
+        }
+
+        WriteCopyChunk( destDir, destFile, offset, read, buffer);
+
+        offset += read;
+      }
+
+      SftpAttributes attributes = new SftpAttributes();
+      attributes.SetSize( size);
+      attributes.SetFlags( 1);
+
+      RequestSetProperties();
+    }
+    finally {
+      // The source and target handle-cache keys are built as directory plus file name, to match
+      // the keys used for reads and writes.
+      ReleaseCopyResource( sourceDir + sourceFile);
+
+      ReleaseCopyResource( destDir + destFile);
+    }
+  }
+
+  // Sends a packet and returns the reply.
+  private DataEventArgs SendAndReceive(DataEventArgs e, byte expectedType, int acceptedStatus, string operation) {
+    // Sets receiving before the send, so IsBusyIo reports the exchange as busy from the start.
+    // lastStatusCode is cleared so a status from an earlier request cannot leak into this one's
+    // checks.
+    lock (_Hc) {
+      receiving = true;
+      lastStatusCode = 0;
+    }
+
+    try {
+      SendPacket( e);
+      // The expected id is read after SendPacket, which has just assigned it.
+      return ReceivePacket(expectedType, acceptedStatus, requestId, operation);
+    }
+    finally {
+      lock (_Hc) {
+        receiving = false;
+        ThreadWaiter._bfE(_Hc);
+      }
+    }
+  }
+
+  private string SendRawPacket(string e) {
+    byte[] data = FromHexString( e);
+    DataEventArgs request = new DataEventArgs();
+
+    request._PB(0);
+    request._H2E( data);
+
+    DataEventArgs reply = SendAndReceive( request, 0x00, -1, "");
+
+    return ToHexString( reply._gOc());
+  }
+
+  protected internal override bool IsKexComplete() {
+    return (base.IsKexComplete() && (! RenegotiationPending));
+  }
+
+  /// <summary>
+  /// Only one packet is written at a time, and never while a key exchange is in progress. Both
+  /// waits are on _Hc, and the flag is cleared and waiters woken in the finally block.
+  /// </summary>
+  private void SendPacket( DataEventArgs e) {
+    lock (_Hc) {
+      while (sending) {
+        _06();
+      }
+
+      if (! sending) {
+        while (! IsKexComplete()) {
+          _06();
+        }
+      }
+
+      sending = true;
+    }
+
+    try {
+      /* Set the packet length, excluding the 4 bytes of the length itself. */
+      e._igb(0, e._K3e() - 4);
+
+      // Every message except INIT (type 1) gets a fresh request id at offset 5, just after the
+      // length and type. requestId therefore always holds the id of the last sent request, and
+      // callers read it right after SendPacket.
+      if (e._lRA(4) != 0x01) {
+        e._igb(5, ++requestId);
+      }
+
+      sftpChannel._Kd(e._fcb(), 0, e._K3e());
+    }
+    finally {
+      // The packet is logged even if the write failed, so the log shows what was attempted.
+      LogPacket( e, true);
+
+      lock (_Hc) {
+        sending = false;
+        ThreadWaiter._bfE(_Hc);
+      }
+    }
+  }
+
+  /// <summary>
+  /// Blocks until a packet is queued, then checks it against the expected request id, reply type
+  /// and status. acceptedStatus of -1 skips the status and type checks, which raw packets rely on.
+  /// Otherwise a STATUS reply is accepted only when its code is 0 or equals acceptedStatus. This
+  /// lets callers treat EOF (1) or "no such file" (2) as a normal answer.
+  /// </summary>
+  protected internal DataEventArgs ReceivePacket(int expectedType, int acceptedStatus, int expectedId, string operation) {
+    DataEventArgs packet = null;
+    int type = 0;
+
+    while (true) {
+      lock (_Hc) {
+        receiving = true;
+
+        try {
+          // The wait loop rechecks the connection after every wake-up, so a server disconnect ends
+          // the wait with an error instead of blocking forever.
+          while (incomingPackets.Count == 0) {
+            _06();
+            if (! _0k()) {
+              string message = "Encountered error while waiting for packet: server disconnected.";
+              throw new EngineException(ErrorDisconnected, message);
+            }
+          }
+        }
+        finally {
+          receiving = false;
+          ThreadWaiter._bfE(_Hc);
+        }
+      }
+
+      packet = (DataEventArgs) incomingPackets[0];
+      incomingPackets.RemoveAt(0);
+
+      type = SshSession.GetMessageType( packet);
+
+      // The VERSION reply (type 2) carries no request id and is never discarded. When discardRange
+      // is empty, no requests have been abandoned and the first packet is always used.
+      if (type == 2 || discardRange.IsEmpty()) {
+        break;
+      }
+
+      // The request id sits right after the type byte, at offset 1.
+      int id = packet._97B( 0x01);
+
+      /* Replies outside the discard range are processed. */
+      if (! discardRange.Contains( id)) {
+        discardRange.Clear();
+        break;
+      }
+
+      /* Replies to abandoned requests are logged and discarded. */
+      LogPacket( packet, false);
+    }
+
+    try {
+      // Only non-VERSION packets have a request id to compare. A mismatch means the reply belongs
+      // to some other request and is treated as a protocol error.
+      if (type != 2) {
+        lastResponseId = packet._5Ad();
+
+        if (lastResponseId != expectedId) {
+          string message = "" + operation + " failed: received invalid response from server (expected response id " + expectedId + "; received "
+            + (lastResponseId) + ").";
+          throw new EngineException(_D8A, message);
+        }
+      }
+
+      if (acceptedStatus != -1) {
+        if (type == 101) {
+          lastStatusCode = packet._5Ad();
+          if (!(lastStatusCode == 0x00000000 || lastStatusCode == acceptedStatus)) {
+            string statusText = null;
+
+            // From version 3 on, STATUS carries a server message. Version 2 and below get a
+            // locally built text for the code.
+            if (NegotiatedProtocolVersion > 2) {
+              statusText = packet._lDF( _KVC());
+            }
+            else {
+              statusText = ProtocolHelpers.GetStatusMessage( lastStatusCode);
+            }
+
+            string message = operation + " failed [" + lastStatusCode + "]";
+            if (statusText != null && statusText.Length > 0) {
+              message = message + ": " + statusText;
+            }
+
+            // Error messages are normalised to end with a period, so the period is never doubled.
+            if (! message.EndsWith(Period, System.StringComparison.Ordinal)) {
+              message += Period;
+            }
+
+            throw new EngineException(1103, message);
+          }
+        }
+        else if (type != expectedType) {
+          string message = "" + operation + " failed: received invalid response from server (expected response "
+            + "type " + expectedType + "; received " + type + ").";
+          throw new EngineException(_D8A, message);
+        }
+      }
+
+      // Waits until the channel reports a positive value before returning. Callers that size
+      // requests from that value therefore never see zero or less.
+      while (sftpChannel._ZLe() <= 0L) {
+        _06();
+      }
+    }
+    finally {
+      LogPacket( packet, false);
+    }
+
+    return packet;
+  }
+
+  private void CloseHandle(byte[] e) {
+    if (! _0k()) {
+      return;
+    }
+
+    if (! ByteQueue2._I1A( e, EmptyBytes._jxF)) {
+      DataEventArgs request = ProtocolHelpers.CreateMessage( 4);
+      request._Kpc( e);
+
+      SendAndReceive( request, 101, 0, "Close file handle(" + BufferHelper._OiC(e) + ")");
+    }
+  }
+
+  // Marks outstanding replies for discarding and closes the open handles.
+  private void FinishTransfers(ScpIO.ObjectList e) {
+    int lowestId = requestId;
+    bool hasPending = false;
+
+    for (int i = 0; i < e.Count; i++) {
+      TransferTask task = (TransferTask)e[i];
+
+      // Only tasks with outstanding requests take part. The lowest id wins, and requestId is the
+      // starting upper bound.
+      if (task.PendingQueue._uSf() > 0 && task.PendingQueue._biD() <= lowestId) {
+        lowestId = task.PendingQueue._biD();
+        hasPending = true;
+      }
+    }
+
+    if (hasPending) {
+      // When a discard range already exists, only its end is moved forward, so earlier abandoned
+      // ids stay covered.
+      if (discardRange.IsEmpty()) {
+        discardRange.SetRange( lowestId, requestId);
+      } else {
+        discardRange.SetEnd( requestId);
+      }
+    }
+
+    try {
+      for (int i = 0; i < e.Count; i++) {
+        TransferTask task = (TransferTask)e[i];
+
+        if (! task.IsClosed()) {
+          task.Close();
+        }
+
+        if (task.GetData() != null && task.GetData().Length != 0) {
+          if (_0k()) {
+            // Handles are closed only for tasks whose state is below 7. At 7 or above, a CLOSE was
+            // already sent or the task is finished.
+            if (task.PendingQueue._CGd() < 7) {
+              CloseFileHandle( task.GetData());
+            }
+          }
+        }
+      }
+    }
+    finally {
+      // Closing handles above sends new requests whose replies are awaited in place. The range end
+      // is moved past them so it covers every id sent so far.
+      if (! discardRange.IsEmpty()) {
+        discardRange.SetEnd( requestId);
+      }
+    }
+  }
+
+  public void OpenRemoteDirectory(string e) {
+    if (useSftpChannel) {
+      sftpSession.BeginOpenDirectory( e);
+      return;
+    }
+    DataEventArgs request = ProtocolHelpers.CreateMessage( 11);
+    request._Laf( e, _KVC());
+    DataEventArgs reply = SendAndReceive( request, 102, 0, "Open remote directory");
+    directoryHandle = reply._W9e();
+  }
+
+  public void CloseRemoteDirectory() {
+    if (useSftpChannel) {
+      sftpSession.CloseOpenDirectory();
+      return;
+    }
+    CloseHandle( directoryHandle);
+    directoryHandle = EmptyBytes._jxF;
+  }
+
+  // Lists the current remote directory, applying the file masks.
+  private void ListDirectoryEntries() {
+    directoryListing.Clear();
+
+    if (remotePath == null || remotePath.Length == 0) {
+      string message = "You must set RemotePath before attempting to list the directory.";
+      throw new EngineException(1106, message);
+    }
+
+    OpenRemoteDirectory(remotePath);
+
+    bool done = false;
+
+    try {
+      RaiseStartTransfer(0x01, "",
+       remotePath);
+      for (DataEventArgs request; ; ) {
+        CheckInterrupted();
+
+        request = ProtocolHelpers.CreateMessage( 12);
+        request._Kpc( directoryHandle);
+
+        DataEventArgs reply = SendAndReceive( request, 104, 1, "Read remote directory");
+        if (SshSession.GetMessageType( reply) == 104) {
+          int count = reply._5Ad();
+
+          // A NAME reply with zero entries is treated as the end, which avoids looping on such
+          // servers.
+          if (count == 0) {
+            OnLog(1, "Empty directory listing packet. Aborting read remote " +
+              "directory.", InfoCategory);
+
+            done = true;
+          }
+
+          for (int i = 0; i < count; i++) {
+            string fileName = reply._lDF( _KVC());
+            string longName = fileName;
+
+            if (NegotiatedProtocolVersion <= 3) {
+              longName = reply._lDF( _KVC());
+            }
+
+            SftpAttributes attributes = new SftpAttributes( reply, NegotiatedProtocolVersion);
+            currentEntryAttributes = attributes;
+            DirectoryEntry entry = new DirectoryEntry( longName, fileName, attributes.IsDirectory, attributes.IsSymlink, attributes.Size, FormatTime( attributes.CreateTime));
+
+            entry._l2f( FormatTime( attributes.AccessTime));
+            entry._OgA( attributes.GetPermissions());
+
+            // Owner and group are numeric only when they parse as integers. Other values are left
+            // off the entry.
+            if (attributes.GetOwnerName().Length > 0) {
+              try {
+                entry._sTD( Int32.Parse(attributes.GetOwnerName()));
+              }
+              catch (System.Exception) {
+              }
+            }
+
+            if (attributes.GetGroupName().Length > 0) {
+              try {
+                entry._V3A( Int32.Parse(attributes.GetGroupName()));
+              }
+              catch (System.Exception) {
+              }
+            }
+
+            // With both masks empty, every entry is included without matching.
+            bool include = BufferHelper._02A(remoteFile) && BufferHelper._02A(excludeFileMask);
+            if (! include) {
+              if(!BufferHelper._02A(fileMaskDelimiter)) {
+                if(!BufferHelper._02A(remoteFile)) {
+                  string[] masks = BufferHelper._9LC(remoteFile, fileMaskDelimiter, true);
+                  for(int m = 0; (m < masks.Length) && (!include); m++) {
+                    include = FileMaskMatcher._OMB(fileName, masks[m], ignoreMaskCase);
+                  }
+                }
+                else {
+                  include = true;
+                }
+                if(!BufferHelper._02A(excludeFileMask)) {
+                    string[] excludes = BufferHelper._9LC(excludeFileMask, fileMaskDelimiter, true);
+                    bool excluded = false;
+                    for(int x = 0; (x < excludes.Length) && (!excluded); x++) {
+                        excluded = FileMaskMatcher._OMB(fileName, excludes[x], ignoreMaskCase);
+                    }
+                    if(excluded) {
+                        include = false;
+                    }
+                }
+              }
+              else {
+                if(!BufferHelper._02A(remoteFile)) {
+                  include = FileMaskMatcher._OMB(fileName, remoteFile, ignoreMaskCase);
+                }
+                else {
+                  include = true;
+                }
+                if((!BufferHelper._02A(excludeFileMask))
+                 && FileMaskMatcher._OMB(fileName, excludeFileMask, ignoreMaskCase)) {
+                  include = false;
+                }
+              }
+            }
+
+            if (include) {
+              AddDirectoryEntry(entry);
+            }
+
+            currentEntryAttributes = null;
+          }
+        }
+        else if (SshSession.GetMessageType( reply) == 101) {
+          done = true;
+        }
+
+        if (done) {
+          break;
+        }
+      }
+    }
+    catch (EngineException) {
+      if (discardRange.IsEmpty()) {
+        discardRange.SetRange( requestId, requestId);
+      } else {
+        discardRange.SetEnd( requestId);
+      }
+
+      CheckInterrupted();
+      throw;
+    }
+    finally {
+      try {
+        CloseRemoteDirectory();
+      }
+      catch (EngineException) {
+        if (discardRange.IsEmpty()) {
+          discardRange.SetRange( requestId, requestId);
+        } else {
+          discardRange.SetEnd( requestId);
+        }
+
+        CheckInterrupted();
+
+        throw;
+      }
+    }
+
+    RaiseEndTransfer( 0x01, "", remotePath);
+  }
+
+  public byte[] OpenRemoteFile(string directory, string fileName, bool append) {
+    if (useSftpChannel) {
+      return sftpSession.ReadAllBytes(directory, fileName, append);
+    }
+
+    DataEventArgs request = ProtocolHelpers.CreateOpenRequest(directory, fileName, ((append) ? 4 : 3), 0, NegotiatedProtocolVersion, transferMode, resumeEnabled, allowBackslash,
+     EmptyBytes._0j, _KVC());
+
+    return SendAndReceive( request, 102, 0, "Open remote file")._W9e();
+  }
+
+  /*
+   * Opens the remote file for the current action. For downloads and appends
+   * the file's attributes are queried first so that the size and times are known.
+   */
+  private TransferTask OpenTransferFile(string e, long o) {
+    if (e.Length == 0) {
+      string message = "You must set RemoteFile before attempting a download or upload.";
+      throw new EngineException(1107, message);
+    }
+
+    SftpAttributes attributes = null;
+    if (currentAction == 3 || (currentAction == 5 && FileExists( e))) {
+      attributes = QueryAttributes( e, false);
+    }
+
+    DataEventArgs request = ProtocolHelpers.CreateOpenRequest(remotePath, e, currentAction, o, NegotiatedProtocolVersion, transferMode, resumeEnabled, allowBackslash,
+     EmptyBytes._0j, _KVC());
+    DataEventArgs reply = SendAndReceive( request, 102, 0, "Open remote file");
+    TransferTask task = new TransferTask( e, reply._W9e());
+
+    if (currentAction == 5 && attributes != null) {
+      task.SetStartByte( attributes.Size);
+    } else {
+      task.SetStartByte( o);
+    }
+
+    // transferLimit of 0 means no limit. The read loops truncate only when TotalLength is above 0.
+    task.TotalLength = transferLimit;
+
+    if (attributes != null) {
+      task.SetBytesDone( attributes.Size);
+      task.SetMaxBytes( attributes.CreateTime);
+      task.SetChunkSize( attributes.AccessTime);
+      task.SetTimeout( attributes.ModifyTime);
+    }
+
+    return task;
+  }
+
+  public void CloseFileHandle(byte[] e) {
+    if (useSftpChannel) {
+      sftpSession.BeginCloseHandle( e);
+      return;
+    }
+    CloseHandle( e);
+  }
+
+  // Starts queued transfers, up to the simultaneous transfer limit.
+  private void StartQueuedTransfers(ScpIO.ObjectList e) {
+    lock (_Hc) {
+      while (transferQueue.Count >= 2 && e.Count < simultaneousTransferLimit) {
+        if (! _0k()) {
+          string message = "Connection closed unexpectedly.";
+          throw new EngineException(_HEf, message);
+        }
+        string remoteName = (string) transferQueue[0];
+        string localName = (string) transferQueue[1];
+
+        transferQueue.RemoveAt(0);
+        transferQueue.RemoveAt(0);
+
+        try {
+          TransferTask task = null;
+
+          if (currentAction == 3) {
+            task = OpenTransferFile( remoteName, 0);
+            task.PrepareDownload( localName, resumeEnabled);
+
+            RaiseStartTransfer(0x01, task.GetFilePath(),
+              task.GetFileName());
+          }
+          else {
+            long[] size = new long[1];
+            ScpIO.StreamAdapter stream = null;
+
+            try {
+              stream = TransferTask.OpenForUpload( localName, size, 0);
+              task = OpenTransferFile( remoteName, 0);
+              task.AttachSource( localName, stream, true);
+              task.SetBytesDone( size[0]);
+
+              RaiseStartTransfer(0x00, task.GetFilePath(),
+                task.GetFileName());
+            }
+            catch (EngineException ex) {
+              if (stream != null) {
+                try {
+                  stream._ZwE();
+                }
+                catch (System.IO.IOException) {
+                }
+              }
+              throw ex;
+            }
+          }
+
+          if (task != null) {
+            e.Add( task);
+          }
+        }
+        catch (EngineException ex) {
+          RaiseError( ex._2kd(), ex._VVD(), localName,
+           remoteName);
+        }
+      }
+    }
+  }
+
+  // Returns the target of a symbolic link.
+  private string ReadLink(string e) {
+    // READLINK does not exist before version 3.
+    if (NegotiatedProtocolVersion < 3) {
+      throw new EngineException(1103, "Not supported for SFTP version " + NegotiatedProtocolVersion);
+    }
+
+    DataEventArgs request = ProtocolHelpers.CreateMessage( 19);
+    request._Laf( e, _KVC());
+
+    // Status 2 ("no such file") is accepted as an answer and turned into a clear error about a
+    // missing link target.
+    DataEventArgs reply = SendAndReceive( request, 104, 5, "Read link.");
+
+    if (lastStatusCode == 5) {
+      string message = "Cannot resolve symbol link \"" + e + "\": link target does not exist.";
+      throw new EngineException(1106, message);
+    }
+
+    reply._5Ad();
+    e = reply._lDF( _KVC());
+
+    return e;
+  }
+
+  // Pipelined download of one or more files.
+  private void DownloadAsync() {
+    ScpIO.ObjectList tasks = new ScpIO.ObjectList();
+    bool singleFile = false;
+
+    lock (_Hc) {
+      if (transferQueue.Count <= 0) {
+        singleFile = true;
+
+        TransferTask primary = new TransferTask( remoteFile, null);
+        primary.TotalLength = transferLimit;
+        primary.SetStartByte( startByte);
+        primary.SetBytesTotal( startByte);
+        primary.SetFilePath( localFile);
+        primary.SetFileName( remoteFile);
+        primary.PendingQueue._11c( maxOutstandingPackets);
+
+        // With useFxpStat off, the STAT step is skipped and the task starts at the OPEN step.
+        if (useFxpStat) {
+          primary.PendingQueue._w3A(0);
+        } else {
+          primary.PendingQueue._w3A(3);
+        }
+
+        try {
+          if (downloadStream != null) {
+            primary.AttachOutput( downloadStream, _X8d);
+          } else {
+            primary.PrepareDownload( localFile, resumeEnabled);
+          }
+        } catch (EngineException ex) {
+          try {
+            primary.Close();
+          } catch (EngineException) {
+          }
+
+          throw ex;
+        }
+
+        tasks.Add( primary);
+
+        RaiseStartTransfer(0x01, primary.GetFilePath(),
+         primary.GetFileName());
+
+        // startByte applies only to the single-file transfer and is cleared once that task is
+        // built.
+        startByte = 0;
+      }
+    }
+
+    if (! _0k()) {
+      throw new EngineException(_HEf, "Connection closed unexpectedly.");
+    }
+
+    lock (_Hc) {
+      try {
+        while (transferQueue.Count > 0 || tasks.Count > 0) {
+          if (transferQueue.Count > 0) {
+            // After a cancel, queued files are not started. The loop ends once the running tasks
+            // have drained.
+            if (interrupted && tasks.Count == 0) {
+              return;
+            }
+
+            while (! interrupted && transferQueue.Count >= 2 && tasks.Count < simultaneousTransferLimit) {
+              if (! _0k()) {
+                throw new EngineException(_HEf, "Connection closed unexpectedly.");
+              }
+              string remoteName = (string) transferQueue[0];
+              string localName = (string) transferQueue[1];
+
+              transferQueue.RemoveAt(0);
+              transferQueue.RemoveAt(0);
+
+              try {
+                TransferTask queued = new TransferTask( remoteName, null);
+
+                queued.SetFilePath( localName);
+                queued.SetFileName( remoteName);
+                queued.PendingQueue._11c( maxOutstandingPackets);
+                if (useFxpStat) {
+                  queued.PendingQueue._w3A(0);
+                } else {
+                  queued.PendingQueue._w3A(3);
+                }
+
+                queued.PrepareDownload( localName, resumeEnabled);
+
+                RaiseStartTransfer(0x01, queued.GetFilePath(),
+                 queued.GetFileName());
+
+                if (queued != null) {
+                  tasks.Add( queued);
+                }
+              }
+              catch (EngineException ex) {
+                RaiseError( ex._2kd(), ex._VVD(), localName,
+                 remoteName);
+              }
+            }
+          }
+
+          for (int t = 0; t < tasks.Count; t++) {
+            if (! _0k()) {
+              throw new EngineException(_HEf, "Connection closed unexpectedly.");
+            }
+            TransferTask task = (TransferTask) tasks[t];
+
+            if (task.IsClosed()) {
+              /* done with this file */
+              task.PendingQueue._w3A(1);
+              continue;
+            }
+
+            if (interrupted || task.PendingQueue._PCD != null) {
+              /* Abort all, or just the current, transfer */
+              if (! task.PendingQueue._f4B()) {
+                if (3 < task.PendingQueue._CGd() &&
+                 task.PendingQueue._CGd() < 6) {
+                  /* File already opened - close it */
+                  if (task.GetData() != null) {
+                    task.PendingQueue._w3A(6);
+                  }
+                }
+                else if (task.PendingQueue._CGd() <= 3) {
+                  /* File not opened yet - finish */
+                  task.PendingQueue._w3A(10);
+                }
+              }
+            }
+
+            /* Send the next request for the file */
+            if (task.PendingQueue._CGd() == 0 && (! task.PendingQueue._f4B())) {
+              if (task.GetFileName().Length == 0) {
+                throw new EngineException(1107, "You must set RemoteFile before attempting a download or upload.");
+              }
+
+              string statPath = task.GetFileName();
+              if (! statPath.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+               System.StringComparison.Ordinal)) {
+                statPath = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, task.GetFileName());
+              }
+
+              DataEventArgs stat = ProtocolHelpers.CreateMessage( 17);
+              stat._Laf( statPath, _KVC());
+              if (NegotiatedProtocolVersion >= 4) {
+                stat._PB( 0xFFFF);
+              }
+
+              SendPacket( stat);
+              task.PendingQueue._Bdd( requestId);
+              task.PendingQueue._w3A(2);
+            }
+            else if (task.PendingQueue._CGd() == 3 && (! task.PendingQueue._f4B())) {
+              /* Open remote file */
+              DataEventArgs open = ProtocolHelpers.CreateOpenRequest(remotePath, task.GetFileName(), currentAction, startByte, NegotiatedProtocolVersion,
+               transferMode, resumeEnabled, allowBackslash, EmptyBytes._0j, _KVC());
+
+              SendPacket( open);
+              task.PendingQueue._Bdd( requestId);
+              task.PendingQueue._w3A(4);
+            }
+            else if (task.PendingQueue._CGd() == 5 && (! task.PendingQueue._f4B())) {
+              /* Request the next block of data */
+              long remainder = task.GetBytesTotal() - task.GetStartByte();
+              long readOffset = task.GetBytesTotal();
+
+              if ((task.GetBytesDone() == 0 || readOffset > task.GetBytesDone()) &&
+               task.PendingQueue._uSf() == 0 ||
+               readOffset <= task.GetBytesDone() && remainder <
+               sftpChannel._cub()) {
+
+                DataEventArgs read = ProtocolHelpers.CreateMessage( 5);
+                read._Kpc( task.GetData());
+                read._5xD( readOffset);
+
+                // For example, with a channel value of 65,536, remainder 40,000 and maxFileData
+                // 32,768, the read asks for 25,536 bytes instead of 32,768.
+                if (sftpChannel._cub() < remainder + maxFileData &&
+                 remainder < sftpChannel._cub()) {
+                  read._0bb( sftpChannel._cub() - remainder);
+                  task.SetBytesTotal( readOffset + sftpChannel._cub() - remainder);
+                }
+                else {
+                  read._PB( maxFileData);
+                  task.SetBytesTotal( readOffset + maxFileData);
+                }
+
+                SendPacket( read);
+                task.PendingQueue._Bdd( requestId);
+              }
+            }
+            else if (task.PendingQueue._CGd() == 6 && (! task.PendingQueue._f4B())) {
+              DataEventArgs close = ProtocolHelpers.CreateMessage( 4);
+              close._Kpc( task.GetData());
+
+              SendPacket( close);
+              task.PendingQueue._Bdd( requestId);
+              task.PendingQueue._w3A(7);
+            }
+
+            /* Receive the replies */
+            {
+              int pendingId = 0;
+
+              if (incomingPackets.Count == 0) {
+                OnKeepAliveTick(0x01);
+              }
+
+              try {
+                while (incomingPackets.Count > 0) {
+                  pendingId = requestId;
+                  // The reply to process next belongs to the task with the lowest outstanding id.
+                  // Sorted arrival keeps the head packet matched to that id.
+                  for (int p = 0; p < tasks.Count; p++) {
+                    TransferTask candidate = (TransferTask)tasks[p];
+
+                    if (candidate.PendingQueue._uSf() > 0 && candidate.PendingQueue._biD() <= pendingId) {
+                      task = candidate;
+                      pendingId = candidate.PendingQueue._biD();
+                    }
+                  }
+
+                  // A head packet with a higher id than any outstanding request is left for a
+                  // later pass.
+                  if (((DataEventArgs) incomingPackets[0])._97B(0x01) > pendingId) {
+                    break;
+                  }
+
+                  if (task.PendingQueue._CGd() == 2) {
+                    /* FXP_ATTRS */
+                    DataEventArgs attrs = ReceivePacket(
+                     105, 0, pendingId, "Get file properties");
+                    task.PendingQueue._K6B = new SftpAttributes( attrs, NegotiatedProtocolVersion);
+
+                    task.PendingQueue._HCC( pendingId);
+                    task.PendingQueue._w3A(3);
+                  }
+                  else if (task.PendingQueue._CGd() == 4) {
+                    /* FXP_HANDLE */
+                    DataEventArgs handle = ReceivePacket(
+                     102, 0, pendingId, "Open remote file");
+                    task.SetData( handle._W9e());
+
+                    if (task.PendingQueue._K6B != null) {
+                      task.SetBytesDone( task.PendingQueue._K6B.Size);
+                      task.SetMaxBytes( task.PendingQueue._K6B.CreateTime);
+                      task.SetChunkSize( task.PendingQueue._K6B.AccessTime);
+                      task.SetTimeout( task.PendingQueue._K6B.ModifyTime);
+                    }
+
+                    task.PendingQueue._HCC( pendingId);
+                    task.PendingQueue._w3A(5);
+                  }
+                  else if (task.PendingQueue._CGd() == 5) {
+                    /* FXP_DATA */
+                    DataEventArgs data = null;
+
+                    try {
+                      data = ReceivePacket(
+                       103, 0x00000001, pendingId, "Read remote file");
+                    }
+                    catch (EngineException) {
+                      // Status 23 is taken as an ordinary end of data while requested bytes run
+                      // past the known size. It becomes a placeholder STATUS so the task closes
+                      // normally.
+                      if (lastStatusCode == 23 &&
+                       task.GetBytesTotal() > task.GetBytesDone()) {
+                        data = new DataEventArgs();
+                        data._LXF( 101); /* placeholder status packet */
+                      }
+                      else {
+                        throw;
+                      }
+                    }
+
+                    task.PendingQueue._HCC( pendingId);
+
+                    if (SshSession.GetMessageType( data) == 103) {
+                      bool limitReached = false;
+                      byte[] chunk = data._W9e();
+
+                      // The last chunk is cut so the bytes written never exceed TotalLength.
+                      // limitReached presets the cancel flag, which ends the transfer after this
+                      // chunk.
+                      if (task.TotalLength > 0 &&
+                       chunk.Length + task.GetBytesWritten() > task.TotalLength) {
+                        /* Truncate to the transfer limit */
+                        chunk = BufferHelper._7kB( chunk, 0, (int)
+                         (task.TotalLength - task.GetBytesWritten()));
+                        limitReached = true;
+                      }
+
+                      task.SetStartByte( task.GetStartByte() + chunk.Length);
+                      // Once the received position reaches the known file size, the requested
+                      // position is pulled back to it, so no reads go beyond the end.
+                      if (task.GetStartByte() == task.GetBytesDone()) {
+                        task.SetBytesTotal( task.GetBytesDone());
+                      }
+                      task.AddBytesWritten( chunk.Length);
+
+                      ScpIO.StreamAdapter output = task.GetOutputStream();
+                      if (output != null) {
+                        // In ASCII mode with different line endings, the data is rewritten on the
+                        // way to the output. The state carries a partial line ending across chunk
+                        // boundaries.
+                        if (transferMode == 1 &&
+                         ProtocolHelpers.HasDifferentBytes(localEol, serverEol)) {
+
+                          int[] state = new int[] {
+                            task.GetStatusCode()};
+                          ProtocolHelpers.NormalizeNewlines( output, chunk, serverEol, localEol, state);
+                          task.SetStatusCode( state[0]);
+                        } else {
+                          output._MaB( chunk);
+                        }
+                      }
+
+                      // Percent is position ÷ known size × 100, or -1 when the size is unknown.
+                      // For example, 16,384 of 65,536 gives 25.
+                      int percent = (task.GetBytesDone() != 0) ?
+                       (int)((double)task.GetStartByte() /
+                        (task.GetBytesDone()) * 100) : -1;
+
+                      bool[] cancel = new bool[] {
+                        limitReached};
+
+                      RaiseTransfer( 0x01, task.GetFilePath(),
+                       task.GetFileName(), task.GetStartByte(), percent, chunk, cancel);
+
+                      if (cancel[0]) {
+                        task.PendingQueue._w3A(6);
+                      }
+                    }
+                    else if (SshSession.GetMessageType( data) == 101) {
+                      if (lastStatusCode == 1 ||
+                       (lastStatusCode == 23 && task.GetBytesTotal() > task.GetBytesDone())) {
+                        task.PendingQueue._w3A(6);
+                      }
+                    }
+                  }
+                  else if (task.PendingQueue._CGd() == 7) {
+                    /* FXP_STATUS for close */
+                    DataEventArgs status = null;
+
+                    try {
+                      status = ReceivePacket(
+                       103, 0x00000001, pendingId, "Close file handle(" +
+                       BufferHelper._OiC(task.GetData()) +
+                       ")");
+                    }
+                    catch (EngineException ex) {
+                      OnError( ex._2kd(), EngineException._u0A(ex));
+                      status = new DataEventArgs();
+                      status._LXF( 101); /* placeholder status packet */
+                    }
+
+                    task.PendingQueue._HCC( pendingId);
+
+                    if (SshSession.GetMessageType( status) == 101 &&
+                     task.PendingQueue._uSf() == 0) {
+                      task.PendingQueue._w3A( 10);
+                    }
+                  }
+                  else if (task.PendingQueue._CGd() == 6) {
+                    /* remaining replies before close */
+                    ReceivePacket(
+                     103, 0x00000001, pendingId, "Read remote file");
+
+                    task.PendingQueue._HCC( pendingId);
+                  }
+                  else if (task.PendingQueue._CGd() == 10) {
+                    break;
+                  }
+                }
+              }
+              catch (EngineException ex) {
+                task.PendingQueue._PCD = ex;
+                task.PendingQueue._HCC( pendingId);
+              }
+              catch (System.IO.IOException ex) {
+                string message = "Cannot write LocalFile: " + EngineException._u0A( ex);
+                task.PendingQueue._PCD = new EngineException(_LcC, message);
+                task.PendingQueue._HCC( pendingId);
+              }
+
+              if (task.PendingQueue._PCD == null || task.PendingQueue._uSf() <= 0) {
+                bool completed = false;
+                if (task.PendingQueue._CGd() == 10 || task.PendingQueue._PCD != null) {
+                  task.Close();
+                  // An error with code 1103 also deletes the partial local file.
+                  if (task.PendingQueue._PCD != null
+                   && task.PendingQueue._PCD._2kd() == 1103) {
+                    /* Delete the partial local file */
+                    ScpIO.LocalFileInfo partial = new ScpIO.LocalFileInfo( task.GetFilePath());
+                    partial._jwc();
+                  }
+
+                  completed = true;
+                }
+
+                if (task.PendingQueue._PCD != null) {
+                  // A single-file download throws the error to the caller. A queued batch reports
+                  // it per file through the error event and continues.
+                  if (singleFile) {
+                    throw task.PendingQueue._PCD;
+                  } else {
+                    RaiseError(task.PendingQueue._PCD._2kd(), task.PendingQueue._PCD._VVD(),
+                     task.GetFilePath(), task.GetFileName());
+                  }
+                }
+                else if (completed) {
+                  RaiseEndTransfer( 0x01, task.GetFilePath(),
+                   task.GetFileName());
+
+                  if (preserveFileTime) {
+                    SetLocalFileTimes( task.GetFilePath(),
+                     task.GetMaxBytes(), task.GetChunkSize(), task.GetTimeout());
+                  }
+                }
+              }
+            }
+          }
+
+          /* Remove completed entries from the list */
+          {
+            int r = 0;
+            while (r < tasks.Count) {
+              TransferTask entry = (TransferTask)tasks[r];
+
+              // Removes tasks that are closed or in state 10 or 1. One that is done but still open
+              // is closed here first, which raises its end event.
+              if (! (!entry.IsClosed() && entry.PendingQueue._CGd() != 10 &&
+               entry.PendingQueue._CGd() != 1)) {
+                if (! entry.IsClosed()) {
+                  entry.Close();
+                  RaiseEndTransfer( 0x01, entry.GetFilePath(),
+                   entry.GetFileName());
+                  if (preserveFileTime) {
+                    SetLocalFileTimes( entry.GetFilePath(),
+                     entry.GetMaxBytes(), entry.GetChunkSize(), entry.GetTimeout());
+                  }
+                }
+
+                tasks.RemoveAt(r);
+              }
+              else {
+                r++;
+              }
+            }
+          }
+        }
+      }
+      finally {
+        // Runs on every exit. A pending interrupt is raised first, then abandoned replies are
+        // marked and handles closed.
+        CheckInterrupted();
+        FinishTransfers(tasks);
+      }
+    }
+  }
+
+  // Download of one or more files, one request at a time.
+  private void DownloadSync() {
+    ScpIO.ObjectList tasks = new ScpIO.ObjectList();
+    bool throwErrors = false;
+    bool primaryOnly = false;
+
+    lock (_Hc) {
+      if(transferQueue.Count > 0) {
+        StartQueuedTransfers(tasks);
+      }
+      else {
+        primaryOnly = true;
+        throwErrors = true;
+        TransferTask primary = OpenTransferFile( remoteFile, startByte);
+        primary.TotalLength = transferLimit;
+
+        try {
+          if (downloadStream != null) {
+            primary.AttachOutput( downloadStream, _X8d);
+          } else {
+            primary.PrepareDownload( localFile, resumeEnabled);
+          }
+        } catch (EngineException ex) {
+          try {
+            primary.Close();
+            CloseFileHandle( primary.GetData());
+          } catch (EngineException) {
+          }
+
+          throw ex;
+        }
+
+        tasks.Add( primary);
+
+        RaiseStartTransfer(0x01, primary.GetFilePath(),
+         primary.GetFileName());
+
+        startByte = 0;
+      }
+    }
+
+    if (! _0k()) {
+      throw new EngineException(_HEf, "Connection closed unexpectedly.");
+    }
+
+    lock (_Hc) {
+      try {
+        while (true) {
+          bool anyFinished = false;
+
+          for (int t = 0; t < tasks.Count; t++) {
+            if (! _0k()) {
+              throw new EngineException(_HEf, "Connection closed unexpectedly.");
+            }
+
+            CheckInterrupted();
+            _GVD();
+
+            TransferTask task = (TransferTask)tasks[t];
+            if (task.IsClosed()) {
+              anyFinished = true;
+            } else {
+              EngineException error = null;
+              bool finished = false;
+
+              try {
+                DataEventArgs read = ProtocolHelpers.CreateMessage( 5);
+                read._Kpc( task.GetData());
+                read._5xD( task.GetStartByte());
+                // A READ never asks for more than the channel value or maxFileData, whichever is
+                // smaller.
+                if (sftpChannel._cub() < maxFileData) {
+                  read._PB( sftpChannel._cub());
+                } else {
+                  read._PB( maxFileData);
+                }
+
+                DataEventArgs reply = SendAndReceive( read, 103, 0x00000001, "Read remote file");
+
+                if (SshSession.GetMessageType( reply) == 103) {
+                  bool limitReached = false;
+                  byte[] chunk = reply._W9e();
+
+                  if (task.TotalLength > 0 &&
+                   chunk.Length + task.GetBytesWritten() > task.TotalLength) {
+                    /* Truncate to the transfer limit */
+                    chunk = BufferHelper._7kB( chunk, 0, (int)
+                     (task.TotalLength - task.GetBytesWritten()));
+                    limitReached = true;
+                  }
+
+                  task.SetStartByte( task.GetStartByte() + chunk.Length);
+                  task.AddBytesWritten( chunk.Length);
+
+                  ScpIO.StreamAdapter output = task.GetOutputStream();
+
+                  if (output != null) {
+                    if (transferMode == 1 &&
+                     ProtocolHelpers.HasDifferentBytes(localEol, serverEol)) {
+                      int[] state = new int[] {
+                        task.GetStatusCode()};
+                      ProtocolHelpers.NormalizeNewlines( output, chunk, serverEol,
+                       localEol, state);
+                      task.SetStatusCode( state[0]);
+                    }
+                    else {
+                      output._MaB( chunk);
+                    }
+                  }
+
+                  int percent = (task.GetBytesDone() != 0) ?
+                   (int)((double)task.GetStartByte() /
+                    (task.GetBytesDone()) * 100) : -1;
+
+                  bool[] cancel = new bool[] {
+                    limitReached};
+
+                  RaiseTransfer( 0x01, task.GetFilePath(),
+                   task.GetFileName(), task.GetStartByte(), percent, chunk, cancel);
+
+                  finished = cancel[0];
+                }
+                else if (SshSession.GetMessageType( reply) == 101) {
+                  // Only EOF (status 1) ends the file. Other accepted statuses just loop again.
+                  finished = lastStatusCode == 1;
+                }
+              }
+              catch (EngineException ex) {
+                error = ex;
+              }
+              catch (System.IO.IOException ex) {
+                string message = "Cannot write LocalFile: " + EngineException._u0A( ex);
+                error = new EngineException(_LcC, message);
+              }
+
+              if (finished || error != null) {
+                anyFinished = true;
+                task.Close();
+
+                // Error code 201 skips closing the remote handle. The task then stays in the list
+                // until the closed-task sweep below.
+                if (error == null || error._2kd() != 201) {
+                  try {
+                    CloseFileHandle( task.GetData());
+                    tasks.RemoveAt(t);
+                  }
+                  catch (EngineException ex) {
+                    if (error == null) {
+                      error = ex;
+                    } else {
+                      RaiseError(ex._2kd(), "Failed to close remote file: " + ex._VVD(), task.GetFilePath(),
+                       task.GetFileName());
+                    }
+                  }
+                }
+              }
+
+              if (error != null) {
+                if (throwErrors) {
+                  throw error;
+                } else {
+                  RaiseError(error._2kd(), error._VVD(), task.GetFilePath(),
+                   task.GetFileName());
+                }
+              }
+              else if (finished) {
+                RaiseEndTransfer( 0x01, task.GetFilePath(),
+                 task.GetFileName());
+
+                if (preserveFileTime) {
+                  SetLocalFileTimes( task.GetFilePath(),
+                   task.GetMaxBytes(), task.GetChunkSize(), task.GetTimeout());
+                }
+              }
+            }
+          }
+
+          /* Remove completed entries from the list */
+          {
+            int r = 0;
+            while (anyFinished && r < tasks.Count) {
+              if (((TransferTask)tasks[r]).IsClosed()) {
+                tasks.RemoveAt(r);
+              }
+              else {
+                r++;
+              }
+            }
+          }
+
+          if (! primaryOnly) {
+            OnKeepAliveTick(0x00);
+            StartQueuedTransfers(tasks);
+          }
+
+          if (tasks.Count <= 0) {
+            break;
+          }
+
+          // Once more than one file is in the list, later errors go to events instead of being
+          // thrown.
+          throwErrors = (throwErrors && (!(tasks.Count > 1)));
+        }
+      }
+      finally {
+        FinishTransfers(tasks);
+      }
+    }
+  }
+
+  // Pipelined upload of one or more files.
+  private void UploadAsync() {
+    ScpIO.ObjectList tasks = new ScpIO.ObjectList();
+    bool throwErrors = false;
+    bool primaryOnly = false;
+    byte[] buffer, lastChunk;
+
+    lock (_Hc) {
+      _rse();
+
+      if (transferQueue.Count <= 0) {
+        throwErrors = true;
+        primaryOnly = true;
+        long[] size = new long[1];
+        ScpIO.StreamAdapter stream = null;
+
+        try {
+          if (uploadStream == null) {
+            stream = TransferTask.OpenForUpload( localFile, size, startByte);
+          }
+        }
+        catch (EngineException ex) {
+          if (stream != null) {
+            try {
+              stream._ZwE();
+            }
+            catch (System.IO.IOException) {
+            }
+          }
+
+          throw ex;
+        }
+
+        TransferTask primary = new TransferTask( remoteFile, null);
+        primary.TotalLength = transferLimit;
+
+        primary.SetStartByte( startByte);
+        primary.SetFilePath( localFile);
+        primary.SetFileName( remoteFile);
+        primary.PendingQueue._11c( maxOutstandingPackets);
+
+        if (currentAction == 4) {
+          primary.PendingQueue._w3A(3);
+        } else if(currentAction == 5) {
+          primary.PendingQueue._w3A(0);
+        }
+
+        try {
+          if (uploadStream != null) {
+            try {
+              // A caller-supplied stream is skipped forward to startByte. A failed skip is
+              // reported but the upload continues.
+              if (startByte > 0) {
+                uploadStream._Pub( startByte);
+              }
+            }
+            catch (System.IO.IOException) {
+              OnError( _P0D, "Failed to skip '" + startByte +
+               "' bytes for upload stream.");
+            }
+
+            primary.AttachSource( "", uploadStream, _X8d);
+            try {
+              // For a plain upload from a stream, the total includes the skipped startByte, so
+              // percent counts from the file start. A stream whose length cannot be read leaves
+              // the total unset.
+              primary.SetBytesDone( uploadStream._FUb() + ((currentAction == 4) ? startByte : 0));
+            }
+            catch (System.Exception) {
+            }
+          }
+          else {
+            primary.AttachSource( localFile, stream, true);
+            // For append, the local bytes before startByte are not sent, so they are taken off the
+            // total.
+            primary.SetBytesDone( size[0] - ((currentAction == 4) ? 0 : startByte));
+          }
+
+          if(currentAction == 4) {
+            primary.AddBytesReceived( startByte);
+          }
+        } catch (EngineException ex) {
+          try {
+            primary.Close();
+            CloseFileHandle( primary.GetData());
+          } catch (EngineException) {
+          }
+
+          throw ex;
+        }
+
+        tasks.Add( primary);
+
+        RaiseStartTransfer(0x00, primary.GetFilePath(),
+         primary.GetFileName());
+      }
+    }
+
+    if (! _0k()) {
+      throw new EngineException(_HEf, "Connection closed unexpectedly.");
+    }
+
+    buffer = new byte[maxFileData];
+    lastChunk = null;
+
+    lock (_Hc) {
+      try {
+        while (transferQueue.Count > 0 || tasks.Count > 0) {
+          if (transferQueue.Count > 0) {
+            if (interrupted && tasks.Count == 0) {
+              return;
+            }
+
+            while (! interrupted && transferQueue.Count >= 2 &&
+             tasks.Count < simultaneousTransferLimit) {
+
+              if (! _0k()) {
+                throw new EngineException(_HEf, "Connection closed unexpectedly.");
+              }
+              string remoteName = (string) transferQueue[0];
+              string localName = (string) transferQueue[1];
+
+              transferQueue.RemoveAt(0);
+              transferQueue.RemoveAt(0);
+
+              try {
+                TransferTask queued = new TransferTask( remoteName, null);
+
+                queued.SetFilePath( localName);
+                queued.SetFileName( remoteName);
+                queued.PendingQueue._11c( maxOutstandingPackets);
+                if (currentAction == 4) {
+                  queued.PendingQueue._w3A(3);
+                } else if(currentAction == 5) {
+                  queued.PendingQueue._w3A(0);
+                }
+
+                long[] queuedSize = new long[1];
+                ScpIO.StreamAdapter queuedStream = null;
+
+                try {
+                  queuedStream = TransferTask.OpenForUpload( localName, queuedSize, 0);
+                  queued.AttachSource( localName, queuedStream, true);
+                  queued.SetBytesDone( queuedSize[0]);
+
+                  RaiseStartTransfer(0x00, queued.GetFilePath(),
+                   queued.GetFileName());
+                }
+                catch (EngineException ex) {
+                  if (queuedStream != null) {
+                    try {
+                      queuedStream._ZwE();
+                    }
+                    catch (System.IO.IOException) {
+                    }
+                  }
+                  throw ex;
+                }
+
+                if (queued != null) {
+                  tasks.Add( queued);
+                }
+              }
+              catch (EngineException ex) {
+                RaiseError( ex._2kd(), ex._VVD(), localName,
+                 remoteName);
+              }
+            }
+          }
+
+          for (int t = 0; t < tasks.Count; t++) {
+            if (! _0k()) {
+              throw new EngineException(_HEf, "Connection closed unexpectedly.");
+            }
+            TransferTask task = (TransferTask) tasks[t];
+
+            if (task.IsClosed()) {
+              task.PendingQueue._w3A(1);
+              continue;
+            }
+
+            if (interrupted || task.PendingQueue._PCD != null) {
+              /* Abort all, or just the current, transfer */
+              if (! task.PendingQueue._f4B()) {
+                if (3 < task.PendingQueue._CGd() &&
+                 task.PendingQueue._CGd() < 6) {
+                  /* File already opened - close it */
+                  if (task.GetData() != null) {
+                    task.PendingQueue._w3A(6);
+                  }
+                }
+                else if (task.PendingQueue._CGd() <= 3) {
+                  /* File not opened yet - finish */
+                  task.PendingQueue._w3A(10);
+                }
+              }
+            }
+
+            /* Send the next request for the file */
+            if (task.PendingQueue._CGd() == 0 && (! task.PendingQueue._f4B())) {
+              if (currentAction == 5) {
+                if (task.GetFileName().Length == 0) {
+                  throw new EngineException(1107, "You must set RemoteFile before attempting a download or upload.");
+                }
+
+                string statPath = task.GetFileName();
+
+                if (! statPath.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+                 System.StringComparison.Ordinal)) {
+                  statPath = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, task.GetFileName());
+                }
+
+                DataEventArgs stat = ProtocolHelpers.CreateMessage( 17);
+                stat._Laf( statPath, _KVC());
+                if (NegotiatedProtocolVersion >= 4) {
+                  stat._PB( 0xFFFF);
+                }
+
+                SendPacket( stat);
+                task.PendingQueue._Bdd( requestId);
+                task.PendingQueue._w3A(2);
+              }
+              else {
+                task.PendingQueue._w3A(3);
+                continue;
+              }
+            }
+            else if (task.PendingQueue._CGd() == 3 && (! task.PendingQueue._f4B())) {
+              /* Open remote file */
+              if (task.GetFileName().Length == 0) {
+                throw new EngineException(1107, "You must set RemoteFile before attempting a download or upload.");
+              }
+
+              DataEventArgs open = ProtocolHelpers.CreateOpenRequest(remotePath, task.GetFileName(), currentAction, startByte, NegotiatedProtocolVersion,
+               transferMode, resumeEnabled, allowBackslash, EmptyBytes._0j, _KVC());
+
+              SendPacket( open);
+              task.PendingQueue._Bdd( requestId);
+              task.PendingQueue._w3A(4);
+            }
+            else if (task.PendingQueue._CGd() == 5 && (! task.PendingQueue._f4B())) {
+              /* Read local data and write it to the remote file */
+              if (realTimeUpload && task.GetProgressHandler() == null) {
+                task.SetProgressHandler(
+                  new DateFormatter()._nTE(realTimeUploadAgeLimit));
+              }
+
+              try {
+                int read = task.GetSourceStream().
+                  _Lcd(buffer, 0, buffer.Length);
+                if (read <= 0) {
+                  if (realTimeUpload && task.GetProgressHandler()._rHE(
+                    DateFormatter._Upc()) > 0) {
+                    continue; /* wait for more data */
+                  }
+                  if (task.PendingQueue._uSf() == 0) {
+                    task.PendingQueue._w3A(6);
+                  }
+                }
+                else {
+                  DataEventArgs write = ProtocolHelpers.CreateMessage( 6);
+                  write._Kpc( task.GetData());
+                  write._5xD( task.GetStartByte());
+
+                  if (transferMode == 1 &&
+                   ProtocolHelpers.HasDifferentBytes(localEol, serverEol)) {
+                    int originalLength = read;
+
+                    int[] state = new int[] {
+                      task.GetStatusCode()};
+
+                    // Line-ending conversion changes the byte count. The remote offset advances by
+                    // the converted length, and the total is adjusted by the difference. For
+                    // example, 100 bytes with 10 LF turned into CRLF become 110, so the total
+                    // grows by 10.
+                    lastChunk = ProtocolHelpers.NormalizeNewlinesToBytes(buffer, localEol, serverEol, read,
+                      state);
+
+                    task.SetStatusCode( state[0]);
+                    read = lastChunk.Length;
+                    write._Zjd( lastChunk, 0, read);
+
+                    if (! realTimeUpload) {
+                      /* Adjust the total for the converted line endings. */
+                      task.SetBytesDone( task.GetBytesDone() +
+                       (read - originalLength));
+                    }
+                  }
+                  else {
+                    write._Zjd( buffer, 0, read);
+                    lastChunk = new byte[read];
+                    ScpIO.ArrayHelper._KtC( buffer, 0, lastChunk, 0, read);
+                  }
+
+                  SendPacket( write);
+                  task.PendingQueue._Bdd( requestId);
+
+                  task.SetStartByte(
+                    task.GetStartByte() + read);
+                  task.AddBytesReceived( read);
+                }
+              }
+              catch (EngineException ex) {
+                task.PendingQueue._PCD = ex;
+              }
+              catch (System.IO.IOException ex) {
+                string message = "Cannot read LocalFile: " + EngineException._u0A( ex);
+                task.PendingQueue._PCD = new EngineException(_P0D, message);
+              }
+
+              if (task.PendingQueue._PCD != null) {
+                continue;
+              }
+            }
+            else if (task.PendingQueue._CGd() == 6 && (! task.PendingQueue._f4B())) {
+              DataEventArgs close = ProtocolHelpers.CreateMessage( 4);
+              close._Kpc( task.GetData());
+
+              SendPacket( close);
+              task.PendingQueue._Bdd( requestId);
+              task.PendingQueue._w3A(7);
+            }
+            else if (task.PendingQueue._CGd() == 8 && (! task.PendingQueue._f4B())) {
+              DataEventArgs setTimes = BuildSetTimesPacket( task);
+
+              SendPacket( setTimes);
+              task.PendingQueue._Bdd( requestId);
+              task.PendingQueue._w3A(9);
+            }
+
+            /* Receive the replies */
+            {
+              int pendingId = 0;
+
+              if (incomingPackets.Count == 0) {
+                OnKeepAliveTick(0x01);
+              }
+
+              try {
+                while (incomingPackets.Count > 0) {
+                  pendingId = requestId;
+                  for (int p = 0; p < tasks.Count; p++) {
+                    TransferTask candidate = (TransferTask)tasks[p];
+
+                    if (candidate.PendingQueue._uSf() > 0 &&
+                     candidate.PendingQueue._biD() <= pendingId) {
+                      task = candidate;
+                      pendingId = candidate.PendingQueue._biD();
+                    }
+                  }
+
+                  if (((DataEventArgs) incomingPackets[0])._97B(0x01) > pendingId) {
+                    break;
+                  }
+
+                  if (task.PendingQueue._CGd() == 2) {
+                    /* FXP_ATTRS */
+                    try {
+                      DataEventArgs attrs = ReceivePacket(
+                       105, 0, pendingId, "Get file properties");
+                      task.PendingQueue._K6B = new SftpAttributes( attrs, NegotiatedProtocolVersion);
+                    }
+                    catch (EngineException) {
+                    }
+                    task.PendingQueue._HCC( pendingId);
+                    task.PendingQueue._w3A(3);
+                  }
+                  else if (task.PendingQueue._CGd() == 4) {
+                    /* FXP_HANDLE */
+                    DataEventArgs handle = null;
+                    if (primaryOnly) {
+                      handle = ReceivePacket(
+                       102, 0, pendingId, "Open remote file");
+                    }
+                    else {
+                      try {
+                        handle = ReceivePacket(
+                         102, 0, pendingId, "Open remote file");
+                      }
+                      catch (EngineException ex) {
+                        if (task.GetSourceStream() != null) {
+                          try {
+                            task.GetSourceStream()._ZwE();
+                          }
+                          catch (System.IO.IOException) {
+                          }
+                        }
+
+                        task.PendingQueue._HCC( pendingId);
+                        task.PendingQueue._w3A(10);
+
+                        RaiseError( ex._2kd(), ex._VVD(),
+                         task.GetFilePath(), task.GetFileName());
+                        continue;
+                      }
+                    }
+
+                    if (task.PendingQueue._PCD == null) {
+                      task.SetData( handle._W9e());
+
+                      // Append starts writing at the remote size found by the earlier STAT.
+                      if (currentAction == 5 && task.PendingQueue._K6B != null) {
+                        task.SetStartByte( task.PendingQueue._K6B.Size);
+                      }
+
+                      task.PendingQueue._w3A(5);
+                    }
+
+                    // startByte is used only by the first OPEN and cleared after it.
+                    startByte = 0;
+
+                    task.PendingQueue._HCC( pendingId);
+                  }
+                  else if (task.PendingQueue._CGd() == 5) {
+                    /* FXP_STATUS for write */
+                    try {
+                      ReceivePacket(101,
+                       0, pendingId, "Write remote file");
+                    }
+                    catch (EngineException ex) {
+                      /* Retry from the confirmed position */
+                      if (ex._2kd() == 1103) {
+                        task.PendingQueue._HCC(pendingId);
+                        if (task.PendingQueue._uSf() > 0) {
+                          task.PendingQueue._11c(
+                           task.PendingQueue._uSf());
+
+                          continue;
+                        }
+                      }
+
+                      throw;
+                    }
+
+                    task.PendingQueue._HCC( pendingId);
+                    int percent = (task.GetBytesDone() != 0 && (! realTimeUpload)) ?
+                     (int)((double)task.GetBytesReceived() /
+                      (task.GetBytesDone()) * 100) : -1;
+
+                    bool[] cancel = new bool[1];
+
+                    RaiseTransfer( 0x00, task.GetFilePath(),
+                     task.GetFileName(), task.GetBytesReceived(), percent, lastChunk, cancel);
+
+                    if (cancel[0]) {
+                      task.PendingQueue._w3A(6);
+                    }
+
+                    if (realTimeUpload) {
+                      task.SetProgressHandler(
+                        new DateFormatter()._nTE(realTimeUploadAgeLimit));
+                    }
+                  }
+                  else if (task.PendingQueue._CGd() == 7) {
+                    /* FXP_STATUS for close */
+                    DataEventArgs status = ReceivePacket(
+                     103, 1, pendingId, "Close file handle(" +
+                     BufferHelper._OiC(task.GetData()) +
+                     ")");
+
+                    task.PendingQueue._HCC( pendingId);
+
+                    if (SshSession.GetMessageType( status) == 101 &&
+                     task.PendingQueue._uSf() == 0) {
+                      // File times are set only after a clean close, and never on a cancelled run.
+                      if (preserveFileTime && ! interrupted) {
+                        task.PendingQueue._w3A(8);
+                      }
+                      else {
+                        task.PendingQueue._w3A(10);
+                      }
+                    }
+                  }
+                  else if (task.PendingQueue._CGd() == 9) {
+                    /* FXP_STATUS for set properties */
+                    DataEventArgs status = ReceivePacket(
+                     101, 0, pendingId, "Set file properties");
+
+                    task.PendingQueue._HCC( pendingId);
+
+                    if (SshSession.GetMessageType( status) == 101 &&
+                     task.PendingQueue._uSf() == 0) {
+                      task.PendingQueue._w3A(10);
+                    }
+                  }
+                  else if (task.PendingQueue._CGd() == 6) {
+                    /* remaining write replies before close */
+                    ReceivePacket(
+                     101, 0, pendingId, "Write remote file");
+
+                    task.PendingQueue._HCC( pendingId);
+                  }
+                  else if (task.PendingQueue._CGd() == 10) {
+                    break;
+                  }
+                }
+              }
+              catch (EngineException ex) {
+                task.PendingQueue._PCD = ex;
+                task.PendingQueue._HCC( pendingId);
+              }
+
+              if (task.PendingQueue._PCD == null || task.PendingQueue._uSf() <= 0) {
+                bool completed = false;
+                if (task.PendingQueue._CGd() == 10 || task.PendingQueue._PCD != null) {
+                  task.Close();
+
+                  completed = true;
+                }
+
+                if (task.PendingQueue._PCD != null) {
+                  if (throwErrors) {
+                    throw task.PendingQueue._PCD;
+                  } else {
+                    RaiseError(task.PendingQueue._PCD._2kd(), task.PendingQueue._PCD._VVD(),
+                     task.GetFilePath(), task.GetFileName());
+                  }
+                }
+                else if (completed) {
+                  RaiseEndTransfer( 0x00, task.GetFilePath(),
+                   task.GetFileName());
+                }
+              }
+            }
+          }
+
+          /* Remove completed entries from the list */
+          {
+            int r = 0;
+            while (r < tasks.Count) {
+              TransferTask entry = (TransferTask)tasks[r];
+
+              if (! (!entry.IsClosed() && entry.PendingQueue._CGd() != 10 &&
+               entry.PendingQueue._CGd() != 1)) {
+                if (! entry.IsClosed()) {
+                  entry.Close();
+                  RaiseEndTransfer( 0x00, entry.GetFilePath(),
+                   entry.GetFileName());
+                }
+
+                tasks.RemoveAt(r);
+              }
+              else {
+                r++;
+              }
+            }
+          }
+        }
+      }
+      finally {
+        CheckInterrupted();
+        FinishTransfers(tasks);
+      }
+    }
+  }
+
+  // Upload of one or more files, one write at a time.
+  private void UploadSync() {
+    ScpIO.ObjectList tasks = new ScpIO.ObjectList();
+    bool throwErrors = false;
+    ScpIO.ObjectList pendingWrites = null;
+
+    lock (_Hc) {
+      _rse();
+
+      if(transferQueue.Count > 0) {
+        StartQueuedTransfers(tasks);
+      }
+      else {
+        pendingWrites = new ScpIO.ObjectList();
+        throwErrors = true;
+
+        long[] size = new long[1];
+        ScpIO.StreamAdapter stream = null;
+
+        try {
+          if (uploadStream == null) {
+            stream = TransferTask.OpenForUpload( localFile, size, startByte);
+          }
+        }
+        catch (EngineException ex) {
+          if (stream != null) {
+            try {
+              stream._ZwE();
+            }
+            catch (System.IO.IOException) {
+            }
+          }
+
+          throw ex;
+        }
+
+        TransferTask primary = null;
+
+        // If the remote open fails, the local stream is closed here. The task that would own it
+        // does not exist yet.
+        try {
+          primary = OpenTransferFile( remoteFile, startByte);
+        }
+        catch (EngineException ex) {
+          if (stream != null) {
+            try {
+              stream._ZwE();
+            }
+            catch (System.IO.IOException) {
+            }
+          }
+
+          if (uploadStream != null && _X8d) {
+            try {
+              uploadStream._ZwE();
+            }
+            catch (System.IO.IOException) {
+            }
+          }
+
+          throw ex;
+        }
+
+        try {
+          if (uploadStream != null) {
+            try {
+              if (startByte > 0) {
+                uploadStream._Pub( startByte);
+              }
+            }
+            catch (System.IO.IOException) {
+              OnError( _P0D, "Failed to skip '" + startByte +
+               "' bytes for upload stream.");
+            }
+
+            primary.AttachSource( "", uploadStream, _X8d);
+            try {
+              primary.SetBytesDone( uploadStream._FUb() + ((currentAction == 4) ? startByte : 0));
+            }
+            catch (System.IO.IOException) {
+            }
+          }
+          else {
+            primary.AttachSource( localFile, stream, true);
+            primary.SetBytesDone( size[0] - ((currentAction == 4) ? 0 : startByte));
+          }
+
+          if(currentAction == 4) {
+            primary.AddBytesReceived( startByte);
+          }
+        } catch (EngineException ex) {
+          try {
+            primary.Close();
+            CloseFileHandle( primary.GetData());
+          } catch (EngineException) {
+          }
+
+          throw ex;
+        }
+
+        tasks.Add( primary);
+
+        RaiseStartTransfer(0x00, primary.GetFilePath(),
+         primary.GetFileName());
+
+        startByte = 0;
+      }
+    }
+
+    if (! _0k()) {
+      throw new EngineException(_HEf, "Connection closed unexpectedly.");
+    }
+
+    lock (_Hc) {
+      try {
+        byte[] buffer = new byte[maxFileData];
+
+        while (true) {
+          bool anyFinished = false;
+
+          for (int t = 0; t < tasks.Count; t++) {
+            if (! _0k()) {
+              throw new EngineException(_HEf, "Connection closed unexpectedly.");
+            }
+
+            CheckInterrupted();
+            _GVD();
+
+            TransferTask task = (TransferTask)tasks[t];
+
+            if (task.IsClosed()) {
+              anyFinished = true;
+            } else {
+              if (realTimeUpload && task.GetProgressHandler() == null) {
+                task.SetProgressHandler(
+                  new DateFormatter()._nTE(realTimeUploadAgeLimit));
+              }
+
+              EngineException error = null;
+              bool finished = false;
+
+              byte[] chunk = null;
+              try {
+                int read = task.GetSourceStream()._Lcd(
+                 buffer, 0, buffer.Length);
+                if (read <= 0) {
+                  if (realTimeUpload && task.GetProgressHandler()._rHE(DateFormatter._Upc())
+                        > 0) {
+                    continue; /* wait for more data */
+                  }
+
+                  finished = true;
+                }
+
+                if (! finished) {
+                  DataEventArgs write = ProtocolHelpers.CreateMessage( 6);
+                  write._Kpc( task.GetData());
+                  write._5xD( task.GetStartByte());
+
+                  if (transferMode == 1 &&
+                   ProtocolHelpers.HasDifferentBytes(localEol, serverEol)) {
+                    int originalLength = read;
+
+                    int[] state = new int[] {
+                      task.GetStatusCode()};
+                    chunk = ProtocolHelpers.NormalizeNewlinesToBytes(buffer, localEol, serverEol, read, state);
+
+                    task.SetStatusCode( state[0]);
+                    read = chunk.Length;
+                    write._Zjd( chunk, 0, read);
+
+                    if (! realTimeUpload) {
+                      /* Adjust the total for the converted line endings. */
+                      task.SetBytesDone( task.GetBytesDone() +
+                       (read - originalLength));
+                    }
+                  }
+                  else {
+                    write._Zjd( buffer, 0, read);
+                    chunk = new byte[read];
+                    ScpIO.ArrayHelper._KtC( buffer, 0, chunk, 0, read);
+                  }
+
+                  lastStatusCode = 0;
+
+                  if (pendingWrites != null) {
+                    SendPacket( write);
+                    pendingWrites.Add(requestId);
+
+                    /* Limit the number of unconfirmed writes. */
+                    if (pendingWrites._zPf() > 200) {
+                      OnKeepAliveTick(0x00);
+                    }
+
+                    /* Collect the replies that have arrived. */
+                    while (incomingPackets.Count > 0) {
+                      try {
+                        ReceivePacket(101,
+                         0, (int) pendingWrites[0], "Write remote file");
+                      }
+                      catch (EngineException ex) {
+                        if (error == null) {
+                          error = ex;
+                        }
+                      }
+                      finally {
+                        pendingWrites.RemoveAt(0);
+                      }
+                    }
+                  } else {
+                    SendAndReceive(write, 101, 0, "Write remote file");
+                  }
+
+                  task.SetStartByte( task.GetStartByte() + read);
+                  task.AddBytesReceived( read);
+
+                  int percent = (task.GetBytesDone() != 0 && (! realTimeUpload)) ?
+                   (int)((double)task.GetBytesReceived() /
+                    (task.GetBytesDone()) * 100) : -1;
+
+                  bool[] cancel = new bool[1];
+
+                  RaiseTransfer( 0x00, task.GetFilePath(),
+                   task.GetFileName(), task.GetBytesReceived(), percent, chunk, cancel);
+
+                  finished = cancel[0];
+
+                  if (realTimeUpload) {
+                    task.SetProgressHandler(
+                      new DateFormatter()._nTE(realTimeUploadAgeLimit));
+                  }
+                }
+              }
+              catch (EngineException ex) {
+                error = ex;
+              }
+              catch (System.IO.IOException ex) {
+                string message = "Cannot read LocalFile: " + EngineException._u0A( ex);
+                error = new EngineException(_P0D, message);
+              }
+
+              DataEventArgs setTimes = null;
+
+              if (finished || error != null) {
+                anyFinished = true;
+
+                /* Set the file times after the last write if requested. */
+                if (error == null & finished && preserveFileTime) {
+                  setTimes = BuildSetTimesPacket( task);
+                }
+
+                task.Close();
+
+                try {
+                  /* Receive the remaining write replies. */
+                  while (pendingWrites != null && pendingWrites.Count > 0) {
+                    try {
+                      ReceivePacket(101,
+                       0, (int) pendingWrites[0], "Write remote file");
+                    }
+                    catch (EngineException ex) {
+                      if (error == null) {
+                        error = ex;
+                      }
+                    }
+                    finally {
+                      pendingWrites.RemoveAt(0);
+                    }
+                  }
+
+                  pendingWrites = null;
+
+                  CloseFileHandle(task.GetData());
+
+                  tasks.RemoveAt(t);
+                }
+                catch (EngineException ex) {
+                  error = ex;
+                }
+              }
+
+              if (error != null) {
+                if (throwErrors) {
+                  throw error;
+                } else {
+                  RaiseError(error._2kd(), error._VVD(), task.GetFilePath(),
+                   task.GetFileName());
+                }
+              }
+              else if (finished) {
+                if (setTimes != null) {
+                  try {
+                    SendAndReceive(setTimes, 101, 0, "Set file properties");
+                  }
+                  catch (System.Exception ex) {
+                    OnError( 1100, "Failed to set remote file times. (" +
+                     EngineException._u0A( ex) + ")");
+                  }
+                }
+
+                RaiseEndTransfer( 0x00, task.GetFilePath(),
+                 task.GetFileName());
+              }
+            }
+          }
+
+          /* Remove completed entries from the list */
+          {
+            int r = 0;
+
+            while (anyFinished && r < tasks.Count) {
+              if (((TransferTask)tasks[r]).IsClosed()) {
+                tasks.RemoveAt(r);
+              }
+              else {
+                r++;
+              }
+            }
+          }
+
+          // Queued transfers start only in batch mode. A single file never has pendingWrites null
+          // at this point before its task ends.
+          if(pendingWrites == null) {
+            OnKeepAliveTick(0x00);
+            StartQueuedTransfers(tasks);
+          }
+
+          if (tasks.Count <= 0) {
+            break;
+          }
+
+          throwErrors = (throwErrors && (!(tasks.Count > 1)));
+        }
+      }
+      finally {
+        FinishTransfers(tasks);
+      }
+    }
+  }
+
+  /// <summary>
+  /// Builds a SETSTAT that copies the local file's create, access and modify times to the remote
+  /// file. On failure an error is raised and the request may be returned incomplete or null.
+  /// </summary>
+  private DataEventArgs BuildSetTimesPacket(TransferTask e) {
+    DataEventArgs request = null;
+
+    try {
+      string path = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, e.GetFileName());
+
+      request = ProtocolHelpers.CreateMessage( 9);
+      request._Laf( path, _KVC());
+
+      SftpAttributes attributes = new SftpAttributes();
+
+      ScpIO.LocalFileInfo info = new ScpIO.LocalFileInfo( e.GetFilePath());
+
+      // 0x38 marks the three time fields as present in the attribute block.
+      attributes.SetFlags( 0x38);
+      attributes.SetCreateTime( info._UgC());
+      attributes.SetAccessTime( info._Dfd());
+      attributes.SetModifyTime( info._5RE());
+
+      attributes.WriteTo( request, NegotiatedProtocolVersion);
+    }
+    catch (System.Exception ex) {
+      OnError( 1100, "Failed to set remote file times. (" + EngineException._u0A( ex) + ")");
+    }
+
+    return request;
+  }
+
+  /// <summary>
+  /// Gives waiting threads a turn on _Hc, then throws if a cancel was requested. With
+  /// checkInterrupt off it does nothing.
+  /// </summary>
+  private void CheckInterrupted() {
+    if (checkInterrupt) {
+      lock (_Hc) {
+        ThreadWaiter._9vB( _Hc, 0);
+
+        if (interrupted) {
+          throw new EngineException(_7Ub, "Interrupted.");
+        }
+      }
+    }
+  }
+
+  /// <summary>
+  /// Adds a trailing "/" only when normalisation is on and the path does not already end in "/",
+  /// "." or "..". For example, "home" becomes "home/" and "a/.." is unchanged.
+  /// </summary>
+  private string AppendSlash( string e) {
+    if(!BufferHelper._02A(e) && normalizeRemotePath && !e.EndsWith("/", System.StringComparison.Ordinal)
+     && !e.EndsWith(".", System.StringComparison.Ordinal) &&
+     !e.EndsWith("..", System.StringComparison.Ordinal)) {
+      return e + "/";
+    } else {
+      return e;
+    }
+  }
+
+  /// <summary>
+  /// Canonicalises a path with REALPATH. A control byte is added only for flag values 2 or 3. The
+  /// result always ends with the separator, so names can be appended directly.
+  /// </summary>
+  private string ResolvePath(string e) {
+    DataEventArgs request = ProtocolHelpers.CreateMessage( 16);
+
+    request._Laf( e, _KVC());
+    if (realPathControlFlag == 2 ||
+     realPathControlFlag == 3) {
+      request._LXF((byte)realPathControlFlag);
+    }
+
+    DataEventArgs reply = SendAndReceive( request, 104, 2, "Canonicalize path");
+
+    if (lastStatusCode == 2) {
+      string message = "Cannot resolve path \"" + e + "\": path does not exist.";
+      throw new EngineException(1106, message);
+    }
+
+    reply._5Ad();
+    e = reply._lDF( _KVC());
+    if (!e.EndsWith(SshAlgorithms.PathSeparator, System.StringComparison.Ordinal)) {
+      e += SshAlgorithms.PathSeparator;
+    }
+
+    return e;
+  }
+
+  public bool RemoteFileExists() {
+    return FileExists(remoteFile);
+  }
+
+  /*
+   * Returns true if the remote path exists.
+   */
+  public bool FileExists(string e) {
+    return CheckRemoteEntry(e, false);
+  }
+
+  /// <summary>
+  /// Stats a path. A STATUS other than 2 counts as existing. With o set and forceMakeDirectory set,
+  /// an existing entry counts only if it is a directory. This lets MKDIR go ahead where a plain
+  /// file has the name.
+  /// </summary>
+  public bool CheckRemoteEntry(string e, bool o) {
+    if (! _0k()) {
+      return false;
+    }
+    if (! e.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+     System.StringComparison.Ordinal)) {
+      e = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, e);
+    }
+
+    DataEventArgs request = ProtocolHelpers.CreateMessage( 17);
+    request._Laf( e, _KVC());
+    if (NegotiatedProtocolVersion >= 4) {
+      request._PB( 0); /* flags */
+    }
+
+    DataEventArgs reply = SendAndReceive( request, 105, 2, "Get file properties");
+
+    if (SshSession.GetMessageType( reply) == 101) {
+      return (lastStatusCode != 2);
+    }
+
+    SftpAttributes attributes = new SftpAttributes( reply, NegotiatedProtocolVersion);
+
+    return SshSession.GetMessageType( reply) == 105 &&
+     (! o || (! forceMakeDirectory || attributes.IsDirectory));
+  }
+
+  public void RefreshFileAttributes() {
+    if (useSftpChannel) {
+      fileAttributes = sftpSession.GetFileAttributes( false);
+      return;
+    }
+    RequestAction(13);
+  }
+
+  public long GetChannelPosition() {
+    if (sftpSession != null) {
+      return sftpSession.GetActiveRequestOffset();
+    }
+
+    return -1;
+  }
+
+  public string GetChannelRemoteName() {
+    if (sftpSession != null) {
+      return sftpSession.GetCurrentWritePath();
+    }
+
+    return "";
+  }
+
+  public SftpAttributes GetFileAttributes() {
+    if (fileAttributes == null) {
+      RefreshFileAttributes();
+    }
+
+    return fileAttributes;
+  }
+
+  public void SetFileAttributes( SftpAttributes e) {
+    fileAttributes = e;
+  }
+
+  public string FormatTime(long e) {
+    return ProtocolHelpers.FormatTimeWith(e, fileTimeFormat, "MM/dd/yyyy HH:mm:ss", useServerFileTime);
+  }
+
+  // Tries to set the file times on a local file.
+  private void SetLocalFileTimes(string e, long o, long @as, long by) {
+    ScpIO.LocalFileInfo info = new ScpIO.LocalFileInfo( e);
+
+    if (o > 0) {
+      try {
+        info._dUe( o);
+      }
+      catch (System.Exception) {
+        OnError( 1100, "Failed to set last modified time. (file: " + e + ")");
+      }
+    }
+
+    if (@as > 0) {
+      try {
+        info._5Ce( @as);
+      }
+      catch (System.Exception) {
+        OnError( 1100, "Failed to set last accessed time. (file: " + e + ")");
+      }
+    }
+
+    if (by > 0) {
+      try {
+        info._NmE( by);
+      }
+      catch (System.Exception) {
+        OnError( 1100, "Failed to set creation time. (file: " + e + ")");
+      }
+    }
+  }
+
+  public override void OnCloseReceived( int e, string o) {
+    if (eventHost != null) {
+      eventHost. FireConnected( e, o);
+    }
+  }
+
+  /// <summary>
+  /// Reassembles SFTP packets from channel data. Each packet is a 4-byte big-endian length followed
+  /// by that many bytes. Data can arrive split at any byte, so the state survives between calls.
+  /// readPhase 0 collects the length prefix into lengthBuffer. readPhase 1 fills packetBuffer until
+  /// packetLength bytes have arrived.
+  /// </summary>
+  protected internal override void NotifyChannelRequest( SshChannel e, DataEventArgs o) {
+    const int HeaderLength = 4;
+
+    int remaining = o._5Ad();
+    int count = 0;
+
+    while (remaining > 0) {
+      if (readPhase == 0) {
+        /* Reading the packet length. */
+
+        count = Math.Min( remaining, HeaderLength - lengthBytesRead);
+
+        o._ObE( lengthBuffer, lengthBytesRead, count);
+        lengthBytesRead += count;
+        remaining -= count;
+
+        if (lengthBytesRead >= HeaderLength) {
+          packetLength = BufferHelper._ZGd( lengthBuffer, 0);
+
+          // A length of zero or less, or above 0xA00000 (10 MiB), is rejected before any buffer is
+          // sized from it. A corrupt prefix therefore cannot force a huge allocation.
+          if (packetLength <= 0 ||
+                packetLength > 0xA00000) {
+            throw new EngineException(ErrorInvalidPacketLength, "Invalid SFTP packet length.");
+          }
+
+          // The buffer only ever grows. A packet larger than the default capacity replaces it with
+          // an exact-size array, which is kept for later packets.
+          if (packetLength > packetBuffer.Length) { /* Extend buffer size. */
+            packetBuffer = new byte[packetLength];
+          }
+
+          packetBytesRead = 0;
+          readPhase = 1;
+        }
+      }
+      else {
+
+        count = Math.Min (remaining, packetLength - packetBytesRead);
+
+        o._ObE( packetBuffer, packetBytesRead, count);
+        packetBytesRead += count;
+        remaining -= count;
+
+        if (packetBytesRead == packetLength) { /* packet complete */
+          // Builds the packet over packetBuffer. Resetting readPhase and lengthBytesRead below
+          // lets the next prefix start cleanly, even when it arrives in the same call.
+          DataEventArgs packet = new DataEventArgs( packetBuffer, 0, packetLength);
+          packet._SjF(); /* to the packet type */
+
+          // Incoming packets are kept in sorted order rather than arrival order. ReceivePacket and
+          // the pipelined loops always take element 0 and compare its request id with the lowest
+          // outstanding id.
+          ProtocolHelpers.InsertSorted( packet, incomingPackets);
+
+          lengthBytesRead = 0;
+          readPhase = 0;
+
+          // Wakes any thread blocked in ReceivePacket waiting for incomingPackets to become
+          // non-empty.
+          ThreadWaiter._bfE( _Hc);
+        }
+      }
+    }
+  }
+
+  public override void OnConnectionStatus( string e, int o, string @as, string by) {
+    if (eventHost != null) {
+      eventHost. FireConnectionStatus( e, o, @as);
+    }
+  }
+
+  protected internal override void NotifyChannelClosed( SshChannel e) {
+    base.NotifyChannelClosed( e);
+
+    // A channel closed by the server, outside a logoff, shuts the session down.
+    if (! loggingOff) {
+      _QKF(false, false);
+    }
+  }
+
+  /// <summary>
+  /// Entries whose name equals an IgnoreEntries value in lower case are dropped before listing and
+  /// events. The comparison is case-sensitive on the entry side.
+  /// </summary>
+  public void AddDirectoryEntry( DirectoryEntry e) {
+    for (int o = 0; o < ignoreEntries.Length; o++) {
+      if (e._Z3().Equals(ignoreEntries[o].ToLower(System.Globalization.CultureInfo.InvariantCulture))) {
+        return;
+      }
+    }
+
+    directoryListing.Add( e);
+
+    if (eventHost != null) {
+      eventHost.FireDirList( e._CsF(), e._Z3(), e._m5b(), e._NzD(), e._ze(), e._zmb());
+    }
+  }
+
+  public override void OnDisconnectReceived( int e, string o) {
+    if (eventHost != null) {
+      eventHost. FireDisconnected( e, o);
+    }
+  }
+
+  public void RaiseEndTransfer( int e, string o, string @as) {
+    if (eventHost != null) {
+      eventHost. FireEndTransfer( e, o, @as);
+    }
+  }
+
+  public override void OnErrorReceived( int e, string o) {
+    RaiseError( e, o, "", "");
+  }
+
+  public void RaiseError(int e, string o, string @as, string by) {
+    if (eventHost != null) {
+      eventHost. FireError( e, o, @as, by);
+    }
+  }
+
+  public void RaiseStartTransfer( int e, string o, string @as) {
+    if (eventHost != null) {
+      eventHost. FireStartTransfer( e, o, @as);
+    }
+  }
+
+  public void RaiseTransfer( int e, string o, string @as, long by, int ce, byte[] @do, bool[] @if) {
+    if (eventHost != null) {
+      eventHost. FireTransfer( e, o, @as, by, ce, @do, @if);
+    }
+  }
+
+  public string GetServerBanner() {
+    return "";
+  }
+
+  public void NotifyAuthPrompt(string e, int o, string @as, string by, string ce) {
+    RaiseError( o, @as, by, ce);
+  }
+
+  public void NotifyAuthData(string e, int o, string @as, string by, string ce, long @do, int @if,
+   byte[] @in, bool[] @is) {
+    RaiseTransfer( o, @as, by, @do, @if, @in, @is);
+  }
+
+  public void NotifyAuthList(string e, int o, string @as, string by, string ce, string[] @do) {
+    RaiseStartTransfer( o, @as, by);
+  }
+
+  public void NotifyAuthResult(string e, int o, string @as, string by, string ce) {
+    RaiseEndTransfer( o, @as, by);
+  }
+
+  public void NotifyProxy(string e, DirectoryEntry o) {
+    AddDirectoryEntry( o);
+  }
+
+  public void NotifyHostKey(string e, int o, string @as, string by, string ce, string @do) {
+  }
+
+  public void NotifyKeyOffer(string e, int o, string @as, string by, string ce, string @do) {
+  }
+
+  public void NotifyKeyAccept(string e, int o, string @as, string by, string ce, string @do) {
+  }
+
+  public void NotifyChannelOpen(string e, int o, string @as, string by, string ce) {
+  }
+
+  public void NotifyChannelClose(string e, int o, string @as, string by, string ce) {
+  }
+
+  public void NotifyChannelData(string e, int o, string @as, string by) {
+  }
+
+  public void NotifyChannelEof(string e, int o, string @as, string by) {
+  }
+
+  public void NotifyChannelRequest(string e, int o, string @as, string by, string ce) {
+  }
+
+  public void NotifyChannelReply(string e, int o, string @as, string by, string ce, string @do) {
+  }
+
+  public void NotifyChannelState(string e, int o, string @as, string by, string ce) {
+  }
+}
+}

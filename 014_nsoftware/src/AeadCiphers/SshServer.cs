@@ -1,0 +1,1163 @@
+using System;
+
+namespace AeadCiphers {
+  internal class SshServer : IConnectionHost {
+
+
+    # region Constructor, Destructor
+    public SshServer(object encl, object owner) : base(encl, owner) {
+      if (encl is ISSHServerState) {
+        enclosingControl = (ISSHServerState) encl;
+      }
+      InitializeDefaults();
+    }
+    /// <summary>
+    /// Runs from the constructor and again from ResetServer, so every setting restored here returns
+    /// to its default on reset. Fields only given initializers (maxPacketSize, keepAliveInterval,
+    /// maxStartupsConnections, kerberosRealm and the like) are not touched here and keep their
+    /// current values across a reset.
+    /// </summary>
+    private void InitializeDefaults() {
+
+      # region Initialization
+      channels = new System.Collections.Hashtable();
+
+      keyExchangeAlgorithms = SshAlgorithms.KeyExchangeAlgorithmsNoGss;
+      publicKeyAlgorithms = SshAlgorithms.HostKeyAlgorithmsAll;
+      encryptionAlgorithms = SshAlgorithms.CipherAlgorithmsAll;
+      macAlgorithms = SshAlgorithms.MacAlgorithmsAll;
+      compressionAlgorithms = SshAlgorithms.CompressionAlgorithmsAll;
+
+      // The identity list is emptied rather than replaced, so callers holding the list from
+      // GetAltCertificates keep seeing the live collection.
+      serverIdentities.Clear();
+      serverSshVersion = "";
+      authMethods = "password,publickey";
+      shutdownChannelOutputOnEof = false;
+      // 1 << 30 is computed as a long, so the threshold starts at 1,073,741,824; keep the cast if
+      // the shift is ever widened past 31 bits.
+      keyRenegotiationThreshold = (long) 1 << 30;
+      sessionList = new ScpIO.ObjectList();
+      serverName = "";
+      gssapiMechanism = 0;
+      kerberosSpn = "";
+      maxAuthAttempts = 3;
+      utf8Auth = true;
+      logLevel = 1;
+
+      _Ws(22);
+      SetDefaultTimeout(60);
+      // The version pattern is not reset here, so this default must still match whatever
+      // SSHVersionPattern is set to, or the reset throws.
+      SetServerSshVersion("SSH-2.0-RaldaRix Daemon 2026");
+      _USF(true);
+      _hGE(EmptyBytes._10A);
+      # endregion
+
+    }
+    # endregion
+
+
+    public bool GetUtf8Auth() {
+      return utf8Auth;
+    }
+
+    public void SetUtf8Auth(bool value) {
+      utf8Auth = value;
+    }
+
+    public ScpIO.ObjectList GetAltCertificates() {
+      return serverIdentities;
+    }
+
+    public string[] GetCompressionAlgorithms() {
+      return compressionAlgorithms;
+    }
+
+    public string[] GetEncryptionAlgorithms() {
+      return SshAlgorithms.FilterCipherAlgorithms(encryptionAlgorithms);
+    }
+
+    public string[] GetKeyExchangeAlgorithms() {
+      return SshAlgorithms.FilterKeyExchangeAlgorithms(keyExchangeAlgorithms);
+    }
+
+    public string[] GetMacAlgorithms() {
+      return SshAlgorithms.FilterMacAlgorithms(macAlgorithms);
+    }
+
+    public string[] GetPubKeyAuthSigAlgorithms() {
+      return SshAlgorithms.FilterSignatureAlgorithms(pubKeyAuthSigAlgorithms);
+    }
+
+    public string[] GetPublicKeyAlgorithms() {
+      return SshAlgorithms.FilterHostKeyAlgorithms(ComputeServerPublicKeyAlgorithms());
+    }
+
+    /// <summary>
+    /// Builds the host key algorithm list offered to clients from the configured certificates. Each
+    /// certificate adds its signature types once, in certificate order. With no usable certificate
+    /// type the full configured list is returned unfiltered. If filtering throws, an empty array is
+    /// returned, and CreateConnection then refuses the connection.
+    /// </summary>
+    public string[] ComputeServerPublicKeyAlgorithms() {
+      ScpIO.ObjectList certTypes = new ScpIO.ObjectList();
+
+      // A null entry or an unknown key type yields null from sshTypesFromCert and is skipped.
+      for (int i = 0; i < serverIdentities.Count; i++) {
+        string[] sigAlgs = sshTypesFromCert((NativeCertificate) serverIdentities[i]);
+        if (sigAlgs != null) {
+          for (int j = 0; j < sigAlgs.Length; j++) {
+            if (!certTypes.Contains(sigAlgs[j])) {
+              certTypes.Add(sigAlgs[j]);
+            }
+          }
+        }
+      }
+
+      if (certTypes.Count == 0) {
+        return publicKeyAlgorithms;
+      }
+
+      try {
+        return SshAlgorithms.FilterAlgorithms(publicKeyAlgorithms, "public key", BufferHelper._0hF(certTypes));
+      } catch (EngineException) {
+        return new string[0];
+      }
+    }
+
+    public string GetCompressionAlgorithmsString() {
+      return BufferHelper._JWb(",", GetCompressionAlgorithms());
+    }
+
+    public string GetEncryptionAlgorithmsString() {
+      return BufferHelper._JWb(",", GetEncryptionAlgorithms());
+    }
+
+    public string GetKeyExchangeAlgorithmsString() {
+      return BufferHelper._JWb(",", GetKeyExchangeAlgorithms());
+    }
+
+    public string GetMacAlgorithmsString() {
+      return BufferHelper._JWb(",", GetMacAlgorithms());
+    }
+
+    public string GetPublicKeyAlgorithmsString() {
+      return BufferHelper._JWb(",", GetPublicKeyAlgorithms());
+    }
+
+    public string GetPubKeyAuthSigAlgorithmsString() {
+      return BufferHelper._JWb(",", GetPubKeyAuthSigAlgorithms());
+    }
+
+    public bool GetSendExtInfoCReply() {
+      return sendExtInfoCReply;
+    }
+
+    /// <summary>The time, in seconds, between sending keepalive messages to the remote host.</summary>
+    public int GetKeepAliveInterval() {
+      return keepAliveInterval;
+    }
+
+    public int GetKeepAliveCountMax() {
+      return keepAliveCountMax;
+    }
+
+    public int GetMaxPacketSize() {
+      return maxPacketSize;
+    }
+
+    public bool GetFireAuthRequestAfterSig() {
+      return fireAuthRequestAfterSig;
+    }
+
+    public int GetMaxAuthAttempts() {
+      return maxAuthAttempts;
+    }
+
+    public int GetMaxStartupsConnections() {
+      return maxStartupsConnections;
+    }
+
+    public bool GetIncreaseBufFast() {
+      return increaseBufFast;
+    }
+
+    public bool GetMaskPublicKeys() {
+      return maskPublicKeys;
+    }
+
+    public void SetIncreaseBufFast(bool value) {
+      increaseBufFast = value;
+    }
+
+    public string GetServerName() {
+      return serverName;
+    }
+
+    public void SetServerName(string value) {
+      serverName = value != null ? value : "";
+    }
+
+    public ScpIO.ObjectList GetSessionList() {
+      return sessionList;
+    }
+
+    public int GetGssapiMechanism() {
+      return gssapiMechanism;
+    }
+
+    public void SetGssapiMechanism(int value) {
+      gssapiMechanism = value;
+    }
+
+    public override string GetKerberosSpn() {
+      return kerberosSpn;
+    }
+
+    public string GetKerberosRealm() {
+      return kerberosRealm;
+    }
+
+    public string GetKerberosUser() {
+      return kerberosUser;
+    }
+
+    public string GetKerberosPassword() {
+      return kerberosPassword;
+    }
+
+    public override void SetKerberosSpn(string value) {
+      kerberosSpn = value;
+    }
+
+    public override int GetLogLevel() {
+      return logLevel;
+    }
+
+    public override void SetLogLevel(int value) {
+      logLevel = value;
+    }
+
+    public bool GetLogDebug() {
+      return logDebug;
+    }
+
+    public void SetKeyRenegotiationThreshold(long value) {
+      keyRenegotiationThreshold = value;
+    }
+
+    public long GetKeyRenegotiationThreshold() {
+      return keyRenegotiationThreshold;
+    }
+
+    public void SetKeepAliveInterval(int value) {
+      keepAliveInterval = value;
+      OnKeepAliveIntervalChanged(value);
+    }
+
+    public override void ResetServer() {
+      base.ResetServer();
+      InitializeDefaults();
+    }
+
+    /* Returns the value of the named field */
+    protected internal override string ConfigureSetting(ConfigArgs e) {
+      if (e._CO("ServerSSHVersion") || e._CO("ServerSSHVersionString")) {
+        if (e._L6c()) {
+          return GetServerSshVersion();
+        } else {
+          SetServerSshVersion(e._KWC());
+        }
+      } else if ((e._CO("ClientSSHVersion") || e._CO("ClientSSHVersionString")) && e._L6c()) {
+        SshServerConnection conn = (SshServerConnection) _kcF(e._apF());
+        if (conn != null) {
+          return conn.GetLocalVersion();
+        }
+      } else if (e._CO("ShutdownChannelOutputOnEOF") || e._CO("ShutdownChannelOnEOF")) {
+        if (e._L6c()) {
+          return shutdownChannelOutputOnEof.ToString();
+        } else {
+          shutdownChannelOutputOnEof = e._IUF();
+        }
+      } else if (e._CO("SSHEncryptionAlgorithms")) {
+        if (e._L6c()) {
+          return GetEncryptionAlgorithmsString();
+        } else {
+          SetEncryptionAlgorithms(e._KWC());
+        }
+      } else if (e._CO("SSHMacAlgorithms")) {
+        if (e._L6c()) {
+          return GetMacAlgorithmsString();
+        } else {
+          SetMacAlgorithms(e._KWC());
+        }
+      } else if (e._CO("SSHCompressionAlgorithms")) {
+        if (e._L6c()) {
+          return GetCompressionAlgorithmsString();
+        } else {
+          SetCompressionAlgorithms(e._KWC());
+        }
+      } else if (e._CO("SSHKeyExchangeAlgorithms")) {
+        if (e._L6c()) {
+          return GetKeyExchangeAlgorithmsString();
+        } else {
+          SetKeyExchangeAlgorithms(e._KWC());
+        }
+      } else if (e._CO("SSHPublicKeyAlgorithms")) {
+        if (e._L6c()) {
+          return GetPublicKeyAlgorithmsString();
+        } else {
+          SetPublicKeyAlgorithms(e._KWC());
+        }
+      } else if (e._CO("GSSAPIMechanisms")) {
+        if (e._L6c()) {
+          return GetGssapiMechanism().ToString();
+        } else {
+          SetGssapiMechanism(e._pT());
+        }
+      } else if (e._CO("KerberosSPN")) {
+        if (e._L6c()) {
+          return GetKerberosSpn();
+        } else {
+          SetKerberosSpn(e._KWC());
+        }
+      } else if (e._CO("KerberosRealm")) {
+        if (e._L6c()) {
+          return kerberosRealm;
+        } else {
+          kerberosRealm = e._5lc();
+        }
+      } else if (e._CO("KerberosUser")) {
+        if (e._L6c()) {
+          return kerberosUser;
+        } else {
+          kerberosUser = e._5lc();
+        }
+      } else if (e._CO("KerberosPassword")) {
+        if (e._L6c()) {
+          return kerberosPassword;
+        } else {
+          kerberosPassword = e._5lc();
+        }
+      } else if (e._CO("LogDebug")) {
+        if (e._L6c()) {
+          return logDebug.ToString();
+        } else {
+          logDebug = e._IUF();
+        }
+      } else if (e._CO("LogSSHPackets")) {
+        // Turning packet logging on raises logLevel to 3. Turning it off lowers the level to 1,
+        // but never raises it, so a level of 0 stays 0.
+        if (e._L6c()) {
+          return (logLevel > 1).ToString();
+        } else {
+          if (e._IUF()) {
+            logLevel = 3;
+          } else {
+            logLevel = (logLevel < 1) ? logLevel : 1;
+          }
+        }
+      } else if (e._CO("LogSSHPacketsBytes")) {
+        if (e._L6c()) {
+          return (logLevel > 2).ToString();
+        } else {
+          if (e._IUF()) {
+            logLevel = 3;
+          } else {
+            // Off caps the level at 2, so packet logging stays on and only the byte dumps stop.
+            logLevel = (logLevel < 2) ? logLevel : 2;
+          }
+        }
+      } else if (e._CO("KeyRenegotiationThreshold")) {
+        if (e._L6c()) {
+          return GetKeyRenegotiationThreshold().ToString();
+        } else {
+          SetKeyRenegotiationThreshold(e._7V());
+        }
+      } else if (e._CO("MaxAuthAttempts")) {
+        if (e._L6c()) {
+          return maxAuthAttempts.ToString();
+        } else {
+          maxAuthAttempts = e._pT();
+        }
+      } else if (e._CO("UserAuthBanner")) {
+        SshServerConnection conn = (SshServerConnection) _kcF(e._apF());
+        if (conn != null) {
+          if (e._L6c()) {
+            return conn.GetAuthMessage();
+          } else {
+            conn.SetAuthMessage(e._KWC());
+          }
+        }
+      } else if (e._CO("KeyboardInteractivePrompts")) {
+        SshServerConnection conn = (SshServerConnection) _kcF(e._apF());
+        if (conn != null) {
+          if (e._L6c()) {
+            return conn.SerializePrompts();
+          } else {
+            conn.ParsePrompts(e._KWC());
+          }
+        }
+      } else if (e._CO("AcceptData") && !BufferHelper._02A(e._apF())) {
+        if (e._L6c()) {
+          return FindChannel(e._apF())._khF().ToString();
+        } else {
+          FindChannel(e._apF())._VnB(e._IUF());
+        }
+      } else if (e._CO("Utf8Auth")) {
+        if (e._L6c()) {
+          return utf8Auth.ToString();
+        } else {
+          utf8Auth = e._IUF();
+        }
+      } else if (e._CO("SSHKeepAliveInterval")) {
+        if (e._L6c()) {
+          return keepAliveInterval.ToString();
+        } else {
+          SetKeepAliveInterval(e._pT());
+        }
+      } else if (e._CO("SSHKeepAliveCountMax")) {
+        if (e._L6c()) {
+          return keepAliveCountMax.ToString();
+        } else {
+          keepAliveCountMax = e._pT();
+        }
+      } else if (e._CO("LogLevel")) {
+        if (e._L6c()) {
+          return logLevel.ToString();
+        } else {
+          logLevel = e._pT();
+        }
+      } else if (e._CO("SSHVersionPattern")) {
+        if (e._L6c()) {
+          return sshVersionPattern;
+        } else {
+          sshVersionPattern = e._5lc();
+        }
+      } else if (e._CO("SSHPubKeyAuthSigAlgorithms")) {
+        if (e._L6c()) {
+          return GetPubKeyAuthSigAlgorithmsString();
+        } else {
+          SetPubKeyAuthSigAlgorithms(e._KWC());
+        }
+      } else if (e._CO("SendExtInfoCReply")) {
+        if (e._L6c()) {
+          return sendExtInfoCReply.ToString();
+        } else {
+          sendExtInfoCReply = e._IUF();
+        }
+      } else if (e._CO("AltSSHCertCount")) {
+        if (e._L6c()) {
+          return serverIdentities.Count.ToString();
+        } else {
+          // The value given is one below the wanted list size; for example, 2 gives a list of 3
+          // entries, with the primary at index 0. The loop only ever grows the list, and the other
+          // branch trims it to intCount.
+          int intCount = e._pT() + 1;
+          if (intCount > 0 && serverIdentities.Count < intCount) {
+            while (intCount > 0 && serverIdentities.Count < intCount) {
+              serverIdentities.Add(new NativeCertificate());
+            }
+          } else {
+            serverIdentities._07b(intCount);
+          }
+        }
+      } else if (e._CO("AltSSHCertStoreType")) {
+        // Alternate certificates are indexed from 1, so alternate 0 is list entry 1. An
+        // out-of-range index reads and writes as a no-op returning an empty string.
+        int intCount = e._GMD() + 1;
+        if (intCount >= serverIdentities.Count) {
+          return "";
+        }
+        if (e._L6c()) {
+          return ((NativeCertificate) serverIdentities[intCount])._9QC().ToString();
+        } else {
+          ((NativeCertificate) serverIdentities[intCount])._KWb(e._pT());
+        }
+      } else if (e._CO("AltSSHCertStore")) {
+        int intCount = e._GMD() + 1;
+        if (intCount >= serverIdentities.Count) {
+          return "";
+        }
+        if (e._L6c()) {
+          return (BufferHelper._5Ib(((NativeCertificate) serverIdentities[intCount])._m5e()));
+        } else {
+          ((NativeCertificate) serverIdentities[intCount])._nhc(BufferHelper._rlA(e._5lc()));
+        }
+      } else if (e._CO("AltSSHCertStorePassword")) {
+        int intCount = e._GMD() + 1;
+        if (intCount >= serverIdentities.Count) {
+          return "";
+        }
+        if (e._L6c()) {
+          return ((NativeCertificate) serverIdentities[intCount])._OEc();
+        } else {
+          ((NativeCertificate) serverIdentities[intCount])._aZC(e._5lc());
+        }
+      } else if (e._CO("AltSSHCertSubject")) {
+        int intCount = e._GMD() + 1;
+        if (intCount >= serverIdentities.Count) {
+          return "";
+        }
+        if (e._L6c()) {
+          return ((NativeCertificate) serverIdentities[intCount])._3pc();
+        } else {
+          ((NativeCertificate) serverIdentities[intCount])._RAB(e._5lc());
+        }
+      } else if (e._CO("MaxPacketSize")) {
+        if (e._L6c()) {
+          return maxPacketSize.ToString();
+        } else {
+          maxPacketSize = e._pT();
+        }
+      } else if (e._CO("FireAuthRequestAfterSig")) {
+        if (e._L6c()) {
+          return fireAuthRequestAfterSig.ToString();
+        } else {
+          fireAuthRequestAfterSig = e._IUF();
+        }
+      } else if (e._CO("UseStrictKeyExchange")) {
+        if (e._L6c()) {
+          return useStrictKeyExchange.ToString();
+        } else {
+          useStrictKeyExchange = e._pT();
+        }
+      } else if (e._CO("IncreaseBufFast")) {
+        if (e._L6c()) {
+          return increaseBufFast ? "True" : "False";
+        } else {
+          increaseBufFast = e._IUF();
+        }
+      } else if (e._CO("NegotiatedStrictKex") && e._L6c()) {
+        SshServerConnection conn = (SshServerConnection) _kcF(e._apF());
+        if (conn != null) {
+          return conn.GetStrictKexNegotiated().ToString();
+        }
+      } else if (e._CO("MaskPublicKeys")) {
+        if (e._L6c()) {
+          return maskPublicKeys ? "True" : "False";
+        } else {
+          maskPublicKeys = e._IUF();
+        }
+      } else if (e._CO("MaxStartupsConnections")) {
+        if (e._L6c()) {
+          return GetMaxStartupsConnections().ToString();
+        } else {
+          maxStartupsConnections = e._pT();
+        }
+      } else {
+        return base.ConfigureSetting(e);
+      }
+
+      return "";
+    }
+
+    public int GetUseStrictKeyExchange() {
+      return useStrictKeyExchange;
+    }
+
+    public string GetServerSshVersion() {
+      return serverSshVersion;
+    }
+
+    /// <summary>
+    /// The string is checked against sshVersionPattern, whose default accepts both "SSH-1.99-" and
+    /// "SSH-2.0-" forms. On failure the old value is kept and error 1002 is thrown.
+    /// </summary>
+    public void SetServerSshVersion(string strRemoteSSHVersion) {
+      if (!SshSession.IsRemoteVersionValid(strRemoteSSHVersion, sshVersionPattern)) {
+        string desc = "Unrecognized remote SSH version string format: " + strRemoteSSHVersion;
+        throw new EngineException(1002, desc);
+      }
+      serverSshVersion = strRemoteSSHVersion;
+    }
+
+    public string GetAuthMethods() {
+      return authMethods;
+    }
+
+    public void SetAuthMethods(string strAuthMethodList) {
+      authMethods = strAuthMethodList;
+    }
+
+
+    public override void SetDefaultTimeout(int newVal) {
+      // Zero passes, so despite the message any non-negative value is accepted.
+      if (newVal < 0) {
+        throw new EngineException(202, "" + "DefaultTimeout must be a positive value.");
+      } else {
+        base.SetDefaultTimeout(newVal);
+      }
+    }
+
+    public void SetCompressionAlgorithms(string strCompressionAlgorithms) {
+      SetCompressionAlgorithmList(BufferHelper._9LC(strCompressionAlgorithms, ",", true));
+    }
+
+    public void SetEncryptionAlgorithms(string strEncryptionAlgorithms) {
+      SetEncryptionAlgorithmList(BufferHelper._9LC(strEncryptionAlgorithms, ",", true));
+    }
+
+    public void SetKeyExchangeAlgorithms(string strKeyExchangeAlgorithms) {
+      SetKeyExchangeAlgorithmList(BufferHelper._9LC(strKeyExchangeAlgorithms, ",", true));
+    }
+
+    public void SetMacAlgorithms(string strMacAlgorithms) {
+      SetMacAlgorithmList(BufferHelper._9LC(strMacAlgorithms, ",", true));
+    }
+
+    public void SetPublicKeyAlgorithms(string strPublicKeyAlgorithms) {
+      SetPublicKeyAlgorithmList(BufferHelper._9LC(strPublicKeyAlgorithms, ",", true));
+    }
+
+    public void SetPubKeyAuthSigAlgorithms(string strPublicKeyAlgorithms) {
+      SetPubKeyAuthSigAlgorithmList(BufferHelper._9LC(strPublicKeyAlgorithms, ",", true));
+    }
+
+    /// <summary>
+    /// Only the compression list stores the filtered result. The other setters below call the
+    /// filter only to validate, which can throw, and then store the list exactly as given.
+    /// </summary>
+    public void SetCompressionAlgorithmList(string[] newVal) {
+      compressionAlgorithms = SshAlgorithms.FilterCompressionAlgorithms(newVal);
+    }
+
+    public void SetEncryptionAlgorithmList(string[] newVal) {
+      SshAlgorithms.FilterCipherAlgorithms(newVal);
+      encryptionAlgorithms = newVal;
+    }
+
+    public void SetKeyExchangeAlgorithmList(string[] newVal) {
+      SshAlgorithms.FilterKeyExchangeAlgorithms(newVal);
+      keyExchangeAlgorithms = newVal;
+    }
+
+    public void SetMacAlgorithmList(string[] newVal) {
+      SshAlgorithms.FilterMacAlgorithms(newVal);
+      macAlgorithms = newVal;
+    }
+
+    public void SetPublicKeyAlgorithmList(string[] newVal) {
+      SshAlgorithms.FilterHostKeyAlgorithms(newVal);
+      publicKeyAlgorithms = newVal;
+    }
+
+    public void SetPubKeyAuthSigAlgorithmList(string[] newVal) {
+      SshAlgorithms.FilterSignatureAlgorithms(newVal);
+      pubKeyAuthSigAlgorithms = newVal;
+    }
+
+    public System.Collections.Hashtable GetChannels() {
+      return channels;
+    }
+
+    /// <summary>
+    /// Activation requires the primary identity, entry 0, to hold a private key; alternates alone
+    /// are not enough. Setting the current state again returns early without rechecking.
+    /// </summary>
+    public override void SetActive(bool newVal) {
+      if (newVal == _L1E()) {
+        return;
+      }
+      if (newVal) {
+        if (serverIdentities.Count == 0 || !((NativeCertificate) serverIdentities[0])._NZc()) {
+          throw new EngineException(SshServer.ErrorNoServerCertificate, "No server certificate specified or no private key found.");
+        }
+      }
+
+      base.SetActive(newVal);
+      // Reapplied after every state change so that keepalive handling follows activation.
+      OnKeepAliveIntervalChanged(keepAliveInterval);
+    }
+
+    /// <summary>Returns the channel associated with the given channel id.</summary>
+    public SshChannel FindChannel(string id) {
+      if (!channels.ContainsKey(id)) {
+        throw new EngineException(1021, "Invalid channel id.");
+      }
+      // The existence check and the fetch are separate steps, so a channel closed in between can
+      // still yield null.
+      return (SshChannel) ThreadWaiter._0NC(channels, id);
+    }
+
+    public void CloseChannel(string id) {
+      SshChannel channel = FindChannel(id);
+      channel._wUb();
+      channel._kLb();
+    }
+
+    /// <summary>
+    /// The channel is registered under its own id before that id is returned, so FindChannel works
+    /// as soon as the caller has it.
+    /// </summary>
+    public string OpenForwardedChannel(string connectionId, string remoteHost, int remotePort, string originatorHost, int originatorPort) {
+      SshServerConnection conn = (SshServerConnection) _kcF(connectionId);
+      if (conn != null) {
+        SshChannel channel = conn.CreateChannel("forwarded-tcpip");
+        conn.FillOpenChannelArgs(channel, remoteHost, remotePort, originatorHost, originatorPort);
+        ThreadWaiter._1rf(channels, channel._W3f(), channel);
+        return channel._W3f();
+      } else {
+        throw new EngineException(1021, "Invalid connection id.");
+      }
+    }
+
+    /// <summary>Gets the id of the connection with which the given channel is associated.</summary>
+    public string GetChannelBaseId(string strSSHChannelId) {
+      int i = strSSHChannelId.IndexOf(".");
+      if (channels.ContainsKey(strSSHChannelId) && i != -1) {
+        return BufferHelper._pcF(strSSHChannelId, 0, i);
+      } else {
+        throw new EngineException(1021, "Invalid channel id.");
+      }
+    }
+
+    public void SendToChannel(string strSSHChannelId, byte[] baData) {
+      SshChannel channel = FindChannel(strSSHChannelId);
+      channel._B7c(baData);
+    }
+
+    public void SendToChannelRange(string strSSHChannelId, byte[] baData, int iOffset, int iLength) {
+      SshChannel channel = FindChannel(strSSHChannelId);
+      channel._X2D(baData, iOffset, iLength);
+    }
+
+    public void SendChannelText(string strSSHChannelId, string strText) {
+      SendToChannel(strSSHChannelId, BufferHelper._kaD(strText, this._KVC()));
+    }
+
+    public void AdjustChannelWindow(string strSSHChannelId, int iChars) {
+      SshChannel channel = FindChannel(strSSHChannelId);
+      channel._wpc(iChars);
+    }
+
+    public byte[] TransformBytes(byte[] abKey, string strHashAlg) {
+      return CryptoHelper._aPE(abKey, strHashAlg);
+    }
+
+    public string TransformString(byte[] data, string charset) {
+      return CryptoHelper._nAf(data, charset);
+    }
+
+    public byte[] TransformBytesWithAlgorithm(byte[] data, string hostCharset, string outputCharset) {
+      return CryptoHelper._cLD(data, hostCharset, outputCharset);
+    }
+
+    public void SendRawToChannel(string strSSHChannelId, byte[] baData) {
+      SshChannel channel = FindChannel(strSSHChannelId);
+      channel._B7c(baData);
+    }
+
+    /// <summary>
+    /// An id without a dot is treated as a connection id and the packet goes on the connection
+    /// itself. An id with a dot addresses a channel, and the channel's value from _Gsb is written
+    /// first, ahead of the payload.
+    /// </summary>
+    public void SendChannelPacket(string strSSHChannelId, int messageId, byte[] baData) {
+      DataEventArgs sp = SshSession.NewPacket((byte) messageId);
+      if (strSSHChannelId.IndexOf(".") == -1) {
+        SshServerConnection conn = (SshServerConnection) _kcF(strSSHChannelId);
+        sp._H2E(baData);
+        conn.SendPacketInternal(sp, false, this._1CC() == 0);
+      } else {
+        SshChannel channel = this.FindChannel(strSSHChannelId);
+
+        sp._PB(channel._Gsb());
+        sp._H2E(baData);
+
+        channel._5uF(sp, false, this._1CC() == 0);
+      }
+    }
+
+    public void DisconnectConnection(string id) {
+      SshServerConnection conn = (SshServerConnection) _kcF(id);
+      if (conn != null) {
+        conn.RenegotiateKeys();
+      }
+    }
+
+    public string OpenChannel(string strConnectionId, string strType) {
+      SshServerConnection conn = (SshServerConnection) _kcF(strConnectionId);
+      if (conn != null) {
+        SshChannel channel = conn.CreateChannel(strType);
+        conn.OpenChannelRequest(channel, null);
+        ThreadWaiter._1rf(channels, channel._W3f(), channel);
+        return channel._W3f();
+      } else {
+        throw new EngineException(1021, "Invalid connection id.");
+      }
+    }
+
+    protected internal void OnKeepAliveIntervalChanged(int iSecs) {
+    }
+
+    /// <summary>
+    /// Each new connection gets a snapshot of the current settings, so later setting changes reach
+    /// only later connections. It throws 1005 when no configured host key algorithm fits the
+    /// certificates, which rejects the connection.
+    /// </summary>
+    protected internal override ConnectionBase CreateConnection(System.Net.Sockets.Socket connectedSocket, string o) {
+      SshServerConnection conn = new SshServerConnection(this, connectedSocket, o);
+      conn.SetHostKeyList(serverIdentities);
+      conn._81f(GetCompressionAlgorithms());
+      conn._EKD(GetEncryptionAlgorithms());
+      conn._eTc(GetKeyExchangeAlgorithms());
+      conn._viE(GetMacAlgorithms());
+      String[] availType = GetPublicKeyAlgorithms();
+      if (availType.Length == 0) {
+        throw new EngineException(1005, "The specified certificate does not support any configured SSHPublicKeyAlgorithms.");
+      }
+      conn._Zvc(availType);
+      conn.SetSignatureAlgorithms(GetPubKeyAuthSigAlgorithmsString());
+      conn.SetValidateHostKeys(GetSendExtInfoCReply());
+      conn.SetRemoteVersionString(serverSshVersion);
+      conn.SetProtocolVersion(GetGssapiMechanism());
+      conn.SetTargetName(GetKerberosSpn());
+      conn.SetLogDebug(GetLogDebug());
+      conn.SetLogLevel(GetLogLevel());
+      conn.SetAuthMethods(GetAuthMethods());
+      conn.SetKeyRenegotiationThreshold(GetKeyRenegotiationThreshold());
+      conn.SetMaxAuthAttempts(maxAuthAttempts);
+      conn.SetMaxPacketSize(GetMaxPacketSize());
+      conn.SetKeepAliveInterval(GetKeepAliveInterval());
+      conn.SetKeepAliveCountMax(GetKeepAliveCountMax());
+      conn.SetIgnoreInvalid(GetFireAuthRequestAfterSig());
+      conn.SetStrictKexMode(useStrictKeyExchange);
+      conn.SetForwardingAllowed(increaseBufFast);
+      conn.SetMaskPublicKeys(maskPublicKeys);
+      // A non-empty value from _fpD is combined with the connection id, for example "x" and "7"
+      // give "x_7".
+      if (_fpD().Length > 0) {
+        conn._ajF(_fpD() + "_" + o);
+      }
+      return conn;
+    }
+
+    /// <summary>
+    /// It iterates over a clone, because connections may be added or removed during the ticks. Only
+    /// connections with their own keepalive interval above zero are ticked, and nothing is ticked
+    /// while the server interval is zero.
+    /// </summary>
+    internal override void SendKeepAliveToConnections(int iSecs) {
+      base.SendKeepAliveToConnections(iSecs);
+      if (keepAliveInterval > 0) {
+        System.Collections.Hashtable clone = (System.Collections.Hashtable) _AtC.Clone();
+        System.Collections.IEnumerator en = ThreadWaiter._PoB(clone);
+        while (en.MoveNext()) {
+          object obj = en.Current;
+          SshServerConnection conn = (SshServerConnection) ThreadWaiter._0NC(clone, obj);
+          if (conn != null && conn.GetKeepAliveInterval() > 0) {
+            conn.OnKeepAliveTick(iSecs);
+          }
+        }
+      }
+    }
+
+    /// <summary>
+    /// Counts only connections that have not finished authentication; these are the startups
+    /// limited by MaxStartupsConnections.
+    /// </summary>
+    public int CountActiveConnections() {
+      int count = 0;
+      System.Collections.Hashtable clone = (System.Collections.Hashtable) _AtC.Clone();
+      System.Collections.IEnumerator en = ThreadWaiter._PoB(clone);
+      while (en.MoveNext()) {
+        object obj = en.Current;
+        SshServerConnection conn = (SshServerConnection) ThreadWaiter._0NC(clone, obj);
+        if (conn != null && conn.GetAuthenticationComplete() == false) {
+          count++;
+        }
+      }
+      return count;
+    }
+
+    public void LogInfo(String cid, String msg) {
+      WriteLog(cid, 1, msg, "Info");
+    }
+
+    public void LogDebugMessage(String cid, String msg, String type) {
+      WriteLog(cid, 3, msg, type);
+    }
+
+    public void LogDetailed(String cid, String msg, String type) {
+      WriteLog(cid, 2, msg, type);
+    }
+
+    /// <summary>
+    /// A message is passed on only when its level is at or below logLevel: Info is 1, Detailed is 2
+    /// and Debug is 3. A logLevel of 0 drops everything.
+    /// </summary>
+    public void WriteLog(String cid, int level, String msg, String type) {
+      if (level > logLevel) {
+        return;
+      }
+      OnLog(cid, level, msg, type);
+    }
+
+    protected internal override void DisposeConnection(object o) {
+      ((SshServerConnection) o).ResetKeyState();
+    }
+
+    /// <summary>  Determine the signature algorithms that can be used based on the given certificate.
+    /// </summary>
+    private String[] sshTypesFromCert(NativeCertificate cert) {
+      if (cert == null) {
+        return null;
+      }
+      if (cert._qYb() == 1) {
+        // RSA cert supports RSA and X509 signature algorithms.
+        if (cert._laF()) {
+          return new String[]{"rsa-sha2-256", "rsa-sha2-512", "ssh-rsa"};
+        }
+        return new String[]{"rsa-sha2-256", "rsa-sha2-512", "ssh-rsa", "x509v3-sign-rsa"};
+      } else if (cert._qYb() == 3) {
+        // ECDSA curve determines signature algorithim.
+        EcdsaKey ecParams = (EcdsaKey) SshSession.ToAsymmetricParameters(cert, true);
+        if (ecParams._XDd == 0) {
+          return new String[]{"ecdsa-sha2-nistp256"};
+        } else if (ecParams._XDd == 1) {
+          return new String[]{"ecdsa-sha2-nistp384"};
+        } else if (ecParams._XDd == 2) {
+          return new String[]{"ecdsa-sha2-nistp521"};
+        }
+      } else if (cert._qYb() == 4) {
+        // EdDSA curve determines signature algorithim.
+        if (EmptyBytes._1QA) {
+          throw new EngineException(271, "EdDSA is not supported in FIPS compliance mode.");
+        }
+        EcdsaKey ecParams = (EcdsaKey) SshSession.ToAsymmetricParameters(cert, true);
+        if (ecParams._XDd == 3) {
+          return new String[]{"ssh-ed25519"};
+        } else if (ecParams._XDd == 4) {
+          return new String[]{"ssh-ed448"};
+        }
+      } else if (cert._qYb() == 2) {
+        // DSA cert supports DSA and X509 signature algs.
+        if (cert._laF()) {
+          return new String[]{"ssh-dss"};
+        }
+        return new String[]{"ssh-dss", "x509v3-sign-dss"};
+      }
+      return null;
+    }
+
+    /// <summary>
+    /// The throttle only clears ab[0]. The hosting control still sees the request afterwards and
+    /// can set the value again.
+    /// </summary>
+    protected internal override void OnConnectionRequest(string ip, int port, bool[] ab) {
+      if (CountActiveConnections() >= GetMaxStartupsConnections()) {
+        LogInfo("-1", "MaxStartups throttling, drop connection from [" + ip + "]:" + port + " past MaxStartups");
+        ab[0] = false;
+      }
+      if (enclosingControl != null) {
+        enclosingControl.FireConnectionRequest(ip, port, ab);
+      }
+    }
+    #region Events
+
+    public virtual void OnChannelEof(string cid, string id) {
+      // With ShutdownChannelOutputOnEOF on, the channel is closed before the host hears of the
+      // EOF, so FindChannel will already fail for that id inside the event.
+      if (shutdownChannelOutputOnEof) {
+        CloseChannel(id);
+      }
+      if (enclosingControl != null) {
+        enclosingControl.FireSSHChannelEOF(cid, id);
+      }
+    }
+
+    public virtual void OnUserAuthRequest(string cid, string uname, string mname, string authResp, string svc, bool[] aok, bool[] rawPK, string[] reason, string mech) {
+      if (enclosingControl != null) {
+        enclosingControl.FireSSHUserAuthRequest(cid, uname, mname, authResp, svc, aok, rawPK, reason, mech);
+      }
+    }
+
+    public virtual void OnChannelOpenRequest(string cid, string id, string strType, byte[] baData, bool[] ref6) {
+      if (enclosingControl != null) {
+        enclosingControl.FireSSHChannelOpenRequest(cid, id, strType, baData, ref6);
+      }
+    }
+
+    public virtual void OnChannelDataIn(string cid, string id, byte[] data) {
+      if (enclosingControl != null) {
+        enclosingControl.FireSSHChannelDataIn(cid, id, data);
+      }
+    }
+
+    public virtual void OnChannelRequest(string cid, string id, string strType, byte[] baData, bool[] ref6) {
+      if (enclosingControl != null) {
+        enclosingControl.FireSSHChannelRequest(cid, id, strType, baData, ref6);
+      }
+    }
+
+    public virtual void OnChannelRequested(string cid, string id, string strType, byte[] baData) {
+      if (enclosingControl != null) {
+        enclosingControl.FireSSHChannelRequested(cid, id, strType, baData);
+      }
+    }
+
+    public virtual void OnServiceRequest(string cid, string s, bool[] aok) {
+      if (enclosingControl != null) {
+        enclosingControl.FireSSHServiceRequest(cid, s, aok);
+      }
+    }
+
+    public virtual void OnChannelReadyToSend(string cid, string id) {
+      if (enclosingControl != null) {
+        enclosingControl.FireSSHChannelReadyToSend(cid, id);
+      }
+    }
+
+    public virtual void OnStatus(string cid, string message) {
+      if (enclosingControl != null) {
+        enclosingControl.FireSSHStatus(cid, message);
+      }
+    }
+
+    public virtual void OnLog(string cid, int level, string message, string logType) {
+      if (enclosingControl != null) {
+        enclosingControl.FireLog(cid, level, message, logType);
+      }
+    }
+
+    /// <summary>
+    /// The channel is unregistered before the event fires, so handlers cannot look it up by id any
+    /// more.
+    /// </summary>
+    public virtual void OnChannelClosed(string cid, SshChannel chan) {
+      ThreadWaiter._9Tb(channels, chan._W3f());
+      if (enclosingControl != null) {
+        enclosingControl.FireSSHChannelClosed(cid, chan._W3f());
+      }
+    }
+
+    /// <summary>
+    /// The channel is registered before the event, so handlers can send to it immediately.
+    /// </summary>
+    public virtual void OnChannelOpened(string cid, SshChannel chan) {
+      ThreadWaiter._1rf(channels, chan._W3f(), chan);
+      if (enclosingControl != null) {
+        enclosingControl.FireSSHChannelOpened(cid, chan._W3f());
+      }
+    }
+
+    public virtual void OnConnected(string id, int afi, string wsaInfo, int[] errOut, string[] errMsgOut, string[] localAddressOut, string[] localPortOut) {
+      if (enclosingControl != null) {
+        enclosingControl.FireConnected(id, afi, wsaInfo, errOut, errMsgOut, localAddressOut, localPortOut);
+      }
+    }
+
+    /// <summary>
+    /// The host can supply a certificate through the out parameters. errOut defaults to 2 and the
+    /// port to "*". Only a non-empty value in errMsgOut[0] replaces the connection's host key and
+    /// its offered algorithm list.
+    /// </summary>
+    protected internal override void OnConnectedSetupKeys(string cid, int afi, string wsaInfo) {
+      int[] errOut            = new int[]{2};
+      string[] errMsgOut      = new string[]{""};
+      string[] localIpOut     = new string[]{""};
+      string[] localPortOut   = new string[]{"*"};
+      OnConnected(cid, afi, wsaInfo, errOut, errMsgOut, localIpOut, localPortOut);
+
+      if (!BufferHelper._02A(errMsgOut[0])) {
+        NativeCertificate unsafeCert = new NativeCertificate(errOut[0], errMsgOut[0], localIpOut[0], localPortOut[0]);
+        SshServerConnection conn = (SshServerConnection) _kcF(cid);
+        conn.SetHostKey(unsafeCert);
+        conn._Zvc(sshTypesFromCert(unsafeCert));
+      }
+    }
+
+    /// <summary>
+    /// Removes all of the connection's channels from the server table before reporting the
+    /// disconnect.
+    /// </summary>
+    protected internal override void OnDisconnected(string cid, int afi, string wsaInfo) {
+      System.Collections.IEnumerator en = ThreadWaiter._MSc(((SshServerConnection) _kcF(cid)).GetChannels().Values);
+      while (en.MoveNext()) {
+        SshChannel chan = (SshChannel) en.Current;
+        if (chan != null) {
+          ThreadWaiter._9Tb(channels, chan._W3f());
+        }
+      }
+      if (enclosingControl != null) {
+        enclosingControl.FireDisconnected(cid, afi, wsaInfo);
+      }
+    }
+
+    public virtual void OnTunnelRequested(string cid, int bindPort, string remoteHost, int[] remotePort, bool[] ref1) {
+      if (enclosingControl != null) {
+        enclosingControl.FireSSHTunnelRequested(cid, bindPort, remoteHost, remotePort, ref1);
+      }
+    }
+
+    public virtual void OnTunnelClosed(string cid, string sshTunnelChannelId, int boundPort) {
+      if (enclosingControl != null) {
+        enclosingControl.FireSSHTunnelClosed(cid, sshTunnelChannelId, boundPort);
+      }
+    }
+    #endregion
+
+    # region Fields
+    public const int ErrorInvalidCertificate = 1300;
+    public const int ErrorNoServerCertificate = 1301;
+    public const int LogLevelNone = 0;
+    public const int LogLevelInfo = 1;
+    public const int LogLevelDetailed = 2;
+    public const int LogLevelDebug = 3;
+    public const int LogLevelBasic = 1;
+    public const string InfoLogType = "Info";
+
+
+    private bool shutdownChannelOutputOnEof;
+    private int gssapiMechanism;
+    private bool logDebug;
+    private ISSHServerState enclosingControl;
+    private int keepAliveInterval;
+    private bool fireAuthRequestAfterSig;
+    private bool maskPublicKeys;
+    private bool increaseBufFast;
+
+    private string[] keyExchangeAlgorithms = SshAlgorithms.KeyExchangeAlgorithmsNoGss;
+    private string[] publicKeyAlgorithms = SshAlgorithms.HostKeyAlgorithmsAll;
+    private string[] encryptionAlgorithms = SshAlgorithms.CipherAlgorithmsAll;
+    private string[] macAlgorithms = SshAlgorithms.MacAlgorithmsAll;
+    private string[] compressionAlgorithms = SshAlgorithms.CompressionAlgorithmsAll;
+
+    System.Collections.Hashtable channels = new System.Collections.Hashtable();
+
+    string serverSshVersion = "";
+    string authMethods = "password,publickey";
+    /// <summary>
+    /// Default of 1 &lt;&lt; 30 = 1,073,741,824; the same value is restored by InitializeDefaults,
+    /// so both places must change together.
+    /// </summary>
+    long keyRenegotiationThreshold = (long) 1 << 30;
+    ScpIO.ObjectList sessionList = new ScpIO.ObjectList();
+    string serverName = "";
+    string kerberosSpn = "";
+    string kerberosRealm = "";
+    string kerberosUser = "";
+    string kerberosPassword = "";
+    int maxAuthAttempts = 3;
+    int maxPacketSize = 32768;
+    int maxStartupsConnections = 50;
+    bool utf8Auth = true;
+
+    int keepAliveCountMax = 5;
+    int logLevel = 1;
+    string sshVersionPattern = "*SSH-1.99-*,*SSH-2.0-*";
+
+    /// <summary>
+    /// The default accepted user-key signature list leaves out ssh-ed448, although host keys of
+    /// that type are offered.
+    /// </summary>
+    string[] pubKeyAuthSigAlgorithms = new string[] {"ssh-rsa", "rsa-sha2-256", "rsa-sha2-512", "x509v3-sign-rsa", "ssh-dss", "x509v3-sign-dss", "ecdsa-sha2-nistp256", "ecdsa-sha2-nistp384", "ecdsa-sha2-nistp521", "ssh-ed25519"};
+    bool sendExtInfoCReply = true;
+    int useStrictKeyExchange = 1;
+    private ScpIO.ObjectList serverIdentities = new ScpIO.ObjectList();
+    #endregion
+
+  }
+}

@@ -1,0 +1,27 @@
+using System.Security.Cryptography;
+namespace AeadCiphers
+{
+	/// <summary>
+	/// Encrypts through WideBlockCore using 64-byte blocks. processesDirectly sends each call whole
+	/// to the core, which encrypts chainBlock in place.
+	/// </summary>
+	internal class WideBlockEncryptor : BlockModeTransform
+	{
+		private WideBlockCore core = new WideBlockCore();
+
+		internal WideBlockEncryptor(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding, long macLen, int flag)
+			:
+		base(iv, 64, 64, mode, padding, 64)
+		{
+			core.Initialize(key, iv, macLen, flag);
+			processesDirectly = true;
+			canReuseTransform = true;
+			canTransformMultipleBlocks = true;
+		}
+
+		protected override void ComputeKeystream()
+		{
+			core.EncryptBlock(chainBlock);
+		}
+	}
+}

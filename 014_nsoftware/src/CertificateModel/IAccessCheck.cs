@@ -1,0 +1,8 @@
+namespace CertificateModel {
+    /// <summary>
+    /// Access test for a path alone.
+    /// </summary>
+    internal interface IAccessCheck {
+        bool CheckAccess(FilePath path);
+    }
+}

@@ -1,0 +1,127 @@
+namespace FileTransfer;
+
+internal partial class CacheService : SshSession2, ISftpOperations
+{
+    public async System.Threading.Tasks.Task ForwardToHostAsync(string key, string location, string label, FileInfoRecord options, bool overwrite, int[] counts)
+    {
+        // With no attached host the request is dropped silently.
+        if (host != null)
+            await host._Npc(key, location, label, options, overwrite, counts)
+                .ConfigureAwait(false);
+    }
+
+    public async System.Threading.Tasks.Task LogPacketAsync(Packet packet, bool compressed)
+    {
+        // Packets are logged only when the protocol minor is above 1; above 2 the log entry
+        // carries extra detail.
+        if (GetProtocolMinor() > 1)
+            await SendLogMessageAsync(
+                GetProtocolMinor(),
+                SftpSession2.FormatPacketLog(
+                    packet,
+                    compressed,
+                    GetProtocolMinor() > 2,
+                    GetIsPasswordAuth()),
+                "Info",
+                _wkc())
+                .ConfigureAwait(false);
+    }
+
+    public async System.Threading.Tasks.Task HandleAttributesRequestAsync(Packet packet)
+    {
+        int handle = packet._6H();
+        string path = packet._SFB("UTF-8");
+        FileInfoRecord attributes = new FileInfoRecord(packet, listStyle);
+        int[] results = new int[1];
+        // The callee reports its result through results[0], which is read only after the await
+        // finishes.
+        await RenameAsync(
+            path,
+            attributes,
+            results,
+            _wkc())
+            .ConfigureAwait(false);
+        await ProcessRangeAsync(handle, results[0])
+            .ConfigureAwait(false);
+    }
+
+    public async System.Threading.Tasks.Task HandleOpenRequestAsync(Packet packet)
+    {
+        int handle = packet._6H();
+        string path = packet._SFB("UTF-8");
+        string[] keys = new string[]
+        { "" };
+        int[] counts = new int[1];
+        await DeleteAsync(path, keys, counts, _wkc())
+            .ConfigureAwait(false);
+        // A zero count means success, so the returned key goes back as the handle reply; any other
+        // value is answered as a status.
+        if (counts[0] == 0)
+        {
+            Packet reply = CreateBuffer(102);
+            reply._bpD(handle);
+            reply._cCD(keys[0]);
+            await SendBufferAsync(reply)
+                .ConfigureAwait(false);
+        }
+        else
+            await ProcessRangeAsync(handle, counts[0])
+                .ConfigureAwait(false);
+    }
+
+    public async System.Threading.Tasks.Task HandleListRequestAsync(Packet packet)
+    {
+        int session = packet._6H();
+        string table = packet._9ae();
+        int[] status = new int[1];
+        string[] names = new string[]
+        { "" };
+        // A batch holds at most readTimeout entries, and all arrays share that size so index i
+        // lines up across them.
+        FileInfoRecord[] records = new FileInfoRecord[readTimeout];
+        string[] labels = new string[readTimeout];
+        string[] sources = new string[readTimeout];
+        int count = readTimeout;
+        for (int index = 0; index < readTimeout; index ++ )
+        {
+            records[index] = new FileInfoRecord();
+            await ChmodAsync(table, names, records[index], status, _wkc())
+                .ConfigureAwait(false);
+            labels[index] = names[0];
+            // Each entry records the host name as its source, whatever the callee returned for it.
+            sources[index] = hostName;
+            if (status[0] == 1)
+            {
+                // A status of 1 ends the batch; the entry filled in this pass is not sent, so
+                // count equals the number of entries read before it.
+                count = index;
+                break;
+            }
+        }
+        // With no entries read, the failing status is answered instead of an empty listing.
+        if (count > 0)
+        {
+            Packet reply = CreateBuffer(104);
+            reply._bpD(session);
+            reply._bpD(count);
+            for (int i = 0; i < count; i ++ )
+                WriteListingLine(reply, records[i], sources[i], labels[i]);
+            await SendBufferAsync(reply)
+                .ConfigureAwait(false);
+        }
+        else
+            await ProcessRangeAsync(session, status[0])
+                .ConfigureAwait(false);
+    }
+
+    public async System.Threading.Tasks.Task HandleHandleRequestAsync(Packet packet)
+    {
+        int session = packet._6H();
+        string handleText = packet._9ae();
+        int[] status = new int[1];
+        await SizeAsync(handleText, status, _wkc())
+            .ConfigureAwait(false);
+        await ProcessRangeAsync(session, status[0])
+            .ConfigureAwait(false);
+    }
+}

@@ -1,0 +1,20 @@
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.Net.NetworkInformation;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Runtime.Serialization.Json;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using CertificateModel;
+
+namespace FileTransfer {
+	/// <summary>
+	/// Key info comes through IConnectionInfoProvider, and the request channel is returned as a
+	/// BigNumber.
+	/// </summary>
+	internal interface IRequestProvider : IConnectionInfoProvider, PrivateKeyBlob, IDataProvider {
+		BigNumber GetRequestChannel();
+	}
+}

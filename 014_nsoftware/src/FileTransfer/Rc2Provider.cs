@@ -1,0 +1,95 @@
+using System.Security;
+using System.Security.Cryptography;
+
+namespace FileTransfer
+{
+    internal class Rc2Provider : ICipherCore
+    {
+      internal const int KeyTableWords = 16;
+
+      // public constructors
+
+      public Rc2Provider() {
+        LegalKeySizesValue = new KeySizes[] { new KeySizes(LicenseChecker._SDF ? 40 : 112, 128, 8) };
+        LegalBlockSizesValue = new KeySizes[] { new KeySizes(64, 64, 0) };
+        BlockSizeValue = 64;
+        FeedbackSizeValue = 64;
+        KeySizeValue = 128;
+        ModeValue = CipherMode.CBC;
+        PaddingValue = PaddingMode.None;
+      }
+
+      // public methods
+
+      public override ICryptoTransform CreateEncryptor(byte[] e, byte[] o) {
+        CipherDecryptorBase o3 = new Rc2Encryptor(e, o, ModeValue, PaddingValue, FeedbackSizeValue);
+        return o3;
+      }
+
+      public override ICryptoTransform CreateDecryptor(byte[] e, byte[] o) {
+        CipherEncryptorBase o3 = new Rc2Decryptor(e, o, ModeValue, PaddingValue, FeedbackSizeValue);
+        return o3;
+      }
+
+      public override void GenerateKey() {
+        SetKey(RandomBytes._NTF((int)(KeySizeValue / 8)));
+      }
+
+      public override void GenerateIV() {
+        _nYC(RandomBytes._NTF((int)(BlockSizeValue / 8)));
+      }
+
+      public override void SetKey(byte[] e) {
+        base.SetKey(e);
+      }
+    }
+
+    internal class Rc2Decryptor : CipherEncryptorBase
+    {
+      //-- fields -----------------
+      uint[] _keyTable = new uint[Rc2Provider.KeyTableWords];
+      byte[] _keyBytes = new byte[Rc2Provider.KeyTableWords];
+      int _keyLength = Rc2Provider.KeyTableWords;
+      //-- constructors -----------
+
+      internal Rc2Decryptor(byte[] e, byte[] o, CipherMode @as, PaddingMode by, int ce)
+        : base(o, 8, 8, @as, by, ce)
+      {
+        _keyLength = Rc2Core._u0C(e, _keyTable, _keyBytes);
+        _nbc = true;
+        _5Ud = true;
+      }
+
+      //-- methods ----------------
+
+      protected override void DecryptBlock() {
+        Rc2Core._G1d(_Z0f, _keyTable, _keyBytes, _keyLength);
+      }
+    }
+
+    internal class Rc2Encryptor : CipherDecryptorBase
+    {
+      //-- fields -----------------
+      uint[] _keyTable = new uint[Rc2Provider.KeyTableWords];
+      byte[] _keyBytes = new byte[Rc2Provider.KeyTableWords];
+      int _keyLength = Rc2Provider.KeyTableWords;
+
+      //-- constructors -----------
+      internal Rc2Encryptor(byte[] e, byte[] o, CipherMode @as, PaddingMode by, int ce)
+        : base(o, 8, 8, @as, by, ce)
+      {
+        _keyLength = Rc2Core._u0C(e, _keyTable, _keyBytes);
+        _nbc = true;
+        _5Ud = true;
+      }
+
+      //-- methods ----------------
+
+      protected override void EncryptBlock() {
+        if ((_FZd == CipherMode.CFB) || (_FZd == CipherMode.OFB))
+          Rc2Core._G1d(_Z0f, _keyTable, _keyBytes, _keyLength);
+        else
+          Rc2Core._hC(_Z0f, _keyTable, _keyBytes, _keyLength);
+      }
+    }
+}

@@ -1,0 +1,772 @@
+using System;
+using System.Collections.Concurrent;
+using System.Security.Cryptography.X509Certificates;
+using System.Collections;
+using System.Threading;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Net.NetworkInformation;
+using System.Globalization;
+using System.Runtime.CompilerServices;
+
+using CertificateModel;
+
+
+#pragma warning disable CS1591
+#pragma warning disable CS1573
+#pragma warning disable CS0219
+
+namespace FileTransfer
+{
+internal partial class SecureServer : ListenerBase{
+	public const int ErrorCode105 = 105;
+	public const int ErrorCode108 = 108;
+
+	protected internal bool IsActive;
+	protected internal IFileOperations _Xfc;
+	private bool keepAlive;
+	private int idleTimeout;
+	private int connectionTimeout;
+	private int defaultIdleTimeout;
+	private IRemoteFileOps remoteFileOps;
+	protected internal int MaxConnections = 100000;
+	protected internal SecurityOptions _swB = new SecurityOptions();
+	private int preferredDHGroupBits = 2048;
+	public ConcurrentDictionary<object,object> connections = new ConcurrentDictionary<object,object>();
+	public ConcurrentBag<object> pendingRemovals = new ConcurrentBag<object>();
+	private byte[] certificate = LicenseChecker._gtC;
+	private int maxLineLength = 2048;
+	private string allowedClients = "*";
+	private string blockedClients = "";
+
+	/// <summary>
+	/// The callback may implement either handler interface, or both. Each interface that is not
+	/// implemented leaves its field null, and the forwarding methods then return without doing
+	/// anything.
+	/// </summary>
+	public SecureServer(object callback, object cbParam) : base(callback, cbParam) {
+		IRemoteFileOps cbl = callback as IRemoteFileOps;
+		if (cbl != null) remoteFileOps = cbl;
+
+		ResetDefaults();
+	
+		IFileOperations cbs = callback as IFileOperations;
+		if (cbs != null) {
+			_Xfc = cbs;
+			_3gD(false);
+			try {
+				_yXD(3);
+			}
+			catch (SshException ) {}
+		}
+	}
+
+
+	public override async Task StartAsync() {
+		ResetDefaults();
+	}
+
+	/// <summary>
+	/// Both the constructor and StartAsync() run this. It replaces the connection map and the
+	/// removal bag with new, empty collections rather than clearing them.
+	/// </summary>
+	private void ResetDefaults() {
+		MaxConnections = 100000;
+		isShuttingDown = false;
+		IsActive = false;
+		_swB = new SecurityOptions();
+		_nPb(false);
+		_JKc(3072);
+		preferredDHGroupBits = 2048;
+		connections = new ConcurrentDictionary<object,object>();
+		pendingRemovals = new ConcurrentBag<object>();
+		certificate = LicenseChecker._gtC;
+		keepAlive = false;
+		idleTimeout = 0;
+		connectionTimeout = 0;
+		maxLineLength = 2048;
+		_T3c(0);
+		if (RuntimeInfo._aDc() >= 6) {
+			_hzb(65536);
+			_2Re(_Fub);
+		}
+		UseDefaultHost = false;
+		UseLoopbackFallback = true;
+	}
+
+	public const int ErrorInvalidConnection = 126;
+
+	private bool isShuttingDown = false;
+	/// <summary>
+	/// The shutdown is started without being awaited, so disposal does not block on connections
+	/// closing.
+	/// </summary>
+	public override void Dispose(bool disposing) {
+		if (disposing && !_Hj) TaskHelper._F2(ShutdownAsync());
+		base.Dispose(disposing);
+	}
+
+	public virtual async Task SendAsync(object connectionId, string text) {
+		await GetConnection(connectionId)._d3(text).ConfigureAwait(false);
+	}
+	public async Task SendStreamAsync(object connectionId, LocalFileStream stream) {
+		await GetConnection(connectionId)._g2(stream).ConfigureAwait(false);
+	}
+
+	public async Task SendDataAsync(object connectionId, byte[] data) {
+		await GetConnection(connectionId)._xGe(data).ConfigureAwait(false);
+	}
+	public async Task SendBytesToAsync(object connectionId, byte[] data) {
+		await GetConnection(connectionId)._71d(data).ConfigureAwait(false);
+	}
+	public async Task SendBytesRangeAsync(object connectionId, byte[] data, int offset, int count) {
+		await GetConnection(connectionId)._vwc(data, offset, count).ConfigureAwait(false);
+	}
+
+	public virtual async Task SetValueAsync(object connectionId, string text) {
+		await SendBytesToAsync(connectionId, StringHelper._mGB(text, _3HB())).ConfigureAwait(false);
+	}
+
+	public async Task ActivateAsync(object connectionId, LocalFileStream stream) {
+		await GetConnection(connectionId)._XkC(stream).ConfigureAwait(false);
+	}
+	public async Task WriteLineAsync(object connectionId, string line) {
+		// "\r\n" is appended so the peer receives a complete line.
+		await GetConnection(connectionId)._xGe(_jU._nyb(line+"\r\n")).ConfigureAwait(false);
+	}
+
+	public async Task ApplyAsync(object connectionId, LocalFileStream stream) {
+		await GetConnection(connectionId)._XkC(stream).ConfigureAwait(false);
+	}
+
+	public async Task SetTimeoutAsync(object connectionId, int timeout) {
+		await GetConnection(connectionId)._dhb(timeout).ConfigureAwait(false);
+	}
+
+	public async Task ClearAsync(object connectionId) {
+		await GetConnection(connectionId)._08E().ConfigureAwait(false);
+	}
+
+   	public async Task ProcessConnectionAsync(object connectionId) {
+		await GetConnection(connectionId)._De().ConfigureAwait(false);
+	}
+
+	public virtual async Task CloseAsync(object connectionId) {
+		await GetConnection(connectionId)._ZHb(false).ConfigureAwait(false);
+    }
+
+   	public async Task DeleteAsync(string connectionId) {
+		await GetConnection(connectionId)._3dd().ConfigureAwait(false);
+	}
+
+	public async Task ResetAsync() {
+		await ShutdownAsync().ConfigureAwait(false);
+	}
+
+	public async Task StopAsync2() {
+		await StartAsync(true).ConfigureAwait(false);
+	}
+
+	public async Task UpdateAsync() {
+		await StartAsync(false).ConfigureAwait(false);
+		
+	}
+
+	/// <summary>
+	/// The isShuttingDown flag makes this method non-reentrant, so a second call made while a
+	/// shutdown is in progress returns at once. The finally block clears the flag even if a step
+	/// throws.
+	/// </summary>
+	public virtual async Task ShutdownAsync() {
+        if (isShuttingDown) return;
+        isShuttingDown = true;
+		try {
+			// StartAsync(false) is called first so that no new connections are accepted while the
+			// existing ones are being drained.
+			await StartAsync(false).ConfigureAwait(false);
+		} catch (SshException ) {
+		}
+        try {
+            // This waits until every open connection has queued a removal, that is, each one has
+            // reported a zero-code disconnect through RemoveClientAsync.
+            while (pendingRemovals.Count < connections.Count) {
+            	await _GFe().ConfigureAwait(false);
+            }
+            // The same dictionary object is iterated. ConcurrentDictionary enumeration tolerates
+            // removals made during the loop, and the TryGetValue and null check skip entries that
+            // are already gone.
+            ConcurrentDictionary<object,object> snapshot = connections;
+            foreach (object key in snapshot.Keys) {
+				object entry = null;
+				connections.TryGetValue(key,out entry);
+				if (entry == null) continue;
+				await ((SshConnectionBase)entry)._EKA(false, false);
+            }
+			// The loop finishes only after RemoveSocketAsync has taken every entry out of the map.
+			while (connections.Count > 0) {
+	            await _GFe().ConfigureAwait(false);
+			}
+        	pendingRemovals.Clear();
+        } finally {
+		    isShuttingDown = false;
+        }
+	}
+
+	public async Task DisconnectAsync(object connectionId) {
+		SshConnectionBase connection = GetConnection(connectionId);
+		await connection._pfF(connection._9Kf()).ConfigureAwait(false);
+	}
+
+	public async Task RemoveAsync(object connectionId) {
+		await GetConnection(connectionId)._FIC().ConfigureAwait(false);
+	}
+
+
+    public override void SetIsActive( bool value ) { IsActive = value; }
+    public override bool GetIsActive(){ return this.IsActive; }
+
+	/// <summary>
+	/// A get is answered in the returned string. A set returns an empty string, and unknown keys
+	/// fall through to the base class.
+	/// </summary>
+	protected internal override async Task<string> HandleRequestAsync(OptionReader request) {
+		string result = "";
+        if (request._FJe("MaxConnections")) {
+            if (!request._Qdd()) {
+        		this.SetMaxConnections(request._HBC());
+            }
+            else {
+            	result = this.GetMaxConnections().ToString();
+            }
+        }
+        else if (request._FJe("MaxLineLength") || request._FJe("DefaultMaxLineLength")) {
+            if (!request._Qdd()) {
+        		this.SetMaxLineLength(request._HBC());
+            }
+            else {
+            	result = this.MaxLineLength2().ToString();
+            }
+        }
+        else if (request._FJe("PreferredDHGroupBits")) {
+            if (!request._Qdd()) {
+        		this.preferredDHGroupBits = request._HBC();
+            }
+            else {
+            	result = this.preferredDHGroupBits.ToString();
+            }
+        }
+        else if (request._FJe("SSLProvider")) {
+            if (!request._Qdd()) {
+        		this._j2e(request._ZGB());
+            }
+            else {
+            	result = this._4DE() ?? "";
+            }
+        }
+        else if (request._FJe("SSLCipherStrength")) {
+            if (!request._Qdd()) {
+        		this._NID(request._HBC());
+            }
+            else {
+            	result = this._H4B().ToString();
+            }
+        }
+        else if (request._FJe("SSLEnabledProtocols")) {
+            if (!request._Qdd()) {
+        		this._JKc(request._HBC());
+            }
+            else {
+            	result = this._3XC().ToString();
+            }
+        }
+
+        else if (request._FJe("SSLEnabledCipherSuites") || request._FJe("DefaultSSLEnabledCipherSuites")) {
+        	// When a connection id is given, the cipher-suite setting applies to that one
+        	// connection. Without an id, it becomes the server default that is copied to new
+        	// connections.
+        	if (!StringHelper._7BE(request._ZcC())) {
+        		ClientConnection client = (ClientConnection)this.GetConnection(request._ZcC());
+	            if (!request._Qdd()) {
+	            	client._XHF(request._ZGB());
+	            }
+	            else {
+	            	result = client._Vlb();
+	            }
+        	}
+            else {
+	            if (!request._Qdd()) {
+	        		_oED(request._qJF());
+	            }
+	            else {
+	            	result = _8Rc();
+	            }
+			}
+        }
+
+        else if (request._FJe("SSLSecurityFlags")) {
+            if (!request._Qdd()) {
+        		this._WTb(request._HBC());
+            }
+            else {
+            	result = this._WfE().ToString();
+            }
+        }
+
+        else if (request._FJe("SSLClientMode")) {
+            if (!request._Qdd()) {
+        		_3gD(request._0hA());
+            }
+            else {
+            	result = this._hhB().ToString();
+            }
+        }
+
+        else if (request._FJe("KeepAlive")) {
+            if (!request._Qdd()) {
+        		this._eqe(request._0hA());
+            }
+            else {
+            	result = this._Cld().ToString();
+            }
+        }
+
+        else if (request._FJe("Linger")) {
+            if (!request._Qdd()) {
+        		this._x0b(request._0hA());
+            }
+            else {
+            	result = this._d6B().ToString();
+            }
+        }
+
+        else if (request._FJe("DefaultConnectionTimeout")) {
+            if (!request._Qdd()) {
+        		this.SetConnectionTimeout(request._HBC());
+            }
+            else {
+            	result = this.GetConnectionTimeout().ToString();
+            }
+        }
+
+        else if (request._FJe("AllowedClients")) {
+            if (!request._Qdd()) {
+        		this.SetAllowedClients(request._ZGB());
+            }
+            else {
+            	result = this.GetAllowedClients();
+            }
+        }
+        else if (request._FJe("BlockedClients")) {
+            if (!request._Qdd()) {
+        		this.SetBlockedClients(request._ZGB());
+            }
+            else {
+            	result = this.GetBlockedClients();
+            }
+        }
+        else if (request._FJe("DefaultIdleTimeout")) {
+            if (!request._Qdd()) {
+        		this.SetDefaultIdleTimeout(request._HBC());
+            }
+            else {
+            	result = this.GetDefaultIdleTimeout().ToString();
+            }
+        }
+        else if (request._FJe("IdleTimeout")) {
+        	// IdleTimeout applies only to a single connection. Without a connection id the request
+        	// is ignored and the result stays an empty string.
+        	if (!StringHelper._7BE(request._ZcC())) {
+	        	SshConnectionBase connection = this.GetConnection(request._ZcC());
+	            if (!request._Qdd()) {
+	        		connection._JpA(request._HBC());
+	            }
+	            else {
+	            	result = connection._F9D().ToString();
+	            }
+        	}
+        }
+        else if ((request._FJe("SSLNegotiatedVersion") || request._FJe("SSLNegotiatedCipherEncAlg") || request._FJe("SSLNegotiatedCipher") || request._FJe("SSLNegotiatedCipherSuite") || request._FJe("SSLNegotiatedKeySize") || request._FJe("SSLNegotiatedKeyExchange") || request._FJe("SSLNegotiatedKeyExchangeSize")) && request._Qdd()) {
+        	if (!StringHelper._7BE(request._ZcC())) {
+	        	SshConnectionBase connection = this.GetConnection(request._ZcC());
+            	result = await connection._ouB(request._p0b()).ConfigureAwait(false);
+        	}
+    	}
+    	else {
+            result = await base.HandleRequestAsync(request).ConfigureAwait(false);
+    	}
+    	return result;
+	}
+
+
+	public byte[] GetCertificate() { return certificate; }
+	public void SetCertificate(byte[] value) { certificate = value; }
+	public bool GetKeepAlive() { return keepAlive; }
+	public void SetKeepAlive(bool value) { keepAlive = value; }
+
+	public string GetAllowedClients() { return allowedClients; }
+	public void SetAllowedClients(string value) { allowedClients = value; }
+	public string GetBlockedClients() { lock(_3dD) { return blockedClients; }}
+	public void SetBlockedClients(string value) { lock(_3dD){ blockedClients = value; }}
+
+	public int GetIdleTimeout() { return idleTimeout; }
+	public virtual void SetIdleTimeout( int value ) { idleTimeout = value; ThrottleHelper._Ukb( value > 0 ); }
+	public int GetConnectionTimeout() { return connectionTimeout; }
+	public void SetConnectionTimeout( int value ) { connectionTimeout = value; }
+	public virtual int GetDefaultIdleTimeout() { return defaultIdleTimeout; }
+	public virtual void SetDefaultIdleTimeout( int value ) { defaultIdleTimeout = value; }
+	public int MaxLineLength2() { return maxLineLength; }
+	public void SetMaxLineLength( int value ) { maxLineLength = value; }
+
+	public void SetMaxConnections(int value) { lock(_3dD){ MaxConnections = value; }}
+	public int GetMaxConnections() { lock(_3dD){ return MaxConnections; }}
+
+	/// <summary>
+	/// The check is not locked, so a burst of concurrent accepts can briefly go past
+	/// MaxConnections.
+	/// </summary>
+	protected internal override bool HasFreeSlot() { return connections.Count < MaxConnections; }
+
+	public ConcurrentDictionary<object,object> GetConnections() { return connections; }
+
+	/// <summary>
+	/// Activation checks happen only when activating and _7Ef() holds. A certificate is required,
+	/// and TLS 1.3 can be refused when the 12288 mask bits are both set in the enabled protocols
+	/// and _wmE() fails.
+	/// </summary>
+	public override async Task StartAsync(bool activate) {
+		if (activate && _7Ef()) {
+			if (_4Nd() == null) {
+				throw new SshException(282, "A valid certificate is required before the server can be activated.");
+			}
+			if (_10c == 1 && (_3XC() & 12288) == 12288 && !_wmE()) {
+				throw new SshException(202, "TLS1.3 is not supported on the current version of Windows.");
+			}
+			SshConnectionBase._Xwb(_Yhe(), _8Rc());
+		}
+		await base.StartAsync(activate).ConfigureAwait(false);
+	}
+
+	// helper functions
+	protected internal SshConnectionBase GetConnection(object connectionId)	{
+		object entry = null;
+		lock(_3dD) {
+			entry = CollectionHelper._PPF<object,object>(connections, connectionId);
+		}
+		if (entry==null) throw new SshException(ErrorInvalidConnection, "Invalid connectionID.");
+		return (SshConnectionBase)entry;
+	}
+	public bool IsHostName( string host ) {
+		if (host.Contains(":")) return false;
+
+		for (int i=0; i<host.Length; i++) {
+			if ((host[i] >= 97 && host[i] <= 122) || (host[i] >= 65 && host[i] <= 90) || host[i]==45) return true;
+		}
+		return false;
+	}
+
+	/// <summary>
+	/// A null, "*" or blank list allows every client. Otherwise the list is split on commas and
+	/// each trimmed entry is tried, first as a mask and then, if it looks like a host name, as a
+	/// DNS name whose resolved addresses are compared as strings.
+	/// </summary>
+	public bool IsClientAllowed(string address) {
+		if (allowedClients == null || allowedClients.Equals("*") || allowedClients.Trim().Equals("")) return true;
+		string[] patterns = StringHelper._LCD(allowedClients,",");
+		for (int i = 0; i < patterns.Length; i++) {
+			string pattern = patterns[i].Trim();
+			if (MaskMatcher._gsb(address,pattern)) return true;
+			if (IsHostName(pattern)) {
+				// A DNS lookup is done for each host-name pattern on every check, so each accept
+				// pays for that resolution.
+				IPAddress[] resolved = CollectionHelper._FiD(pattern);
+				for (int j=0; j < resolved.Length; j++) {
+					if (resolved[j].ToString().Equals(address)) return true;
+				}
+			}
+		}
+		return false;
+	}
+	/// <summary>
+	/// An empty list blocks no one. The list is read through its locked getter, so a
+	/// SetBlockedClients call running at the same moment is seen either whole or not at all.
+	/// </summary>
+	public bool IsClientBlocked(string address) {
+		string blocked = GetBlockedClients();
+		if (StringHelper._7BE(blocked)) return false;
+		string[] patterns = StringHelper._LCD(blocked,",");
+		for (int i = 0; i < patterns.Length; i++) {
+			string pattern = patterns[i].Trim();
+			if (MaskMatcher._gsb(address,pattern)) return true;
+			if (IsHostName(pattern)) {
+				IPAddress[] resolved = CollectionHelper._FiD(pattern);
+				for (int j=0; j < resolved.Length; j++) {
+					if (resolved[j].ToString().Equals(address)) return true;
+				}
+			}
+		}
+		return false;
+	}
+
+
+	/// <summary>
+	/// Decides whether an accepted socket becomes a session. The blocked list is checked before the
+	/// allowed list, so an address matching both is rejected. The callback's CheckConnectionAsync
+	/// runs after that and may change the verdict through the shared one-element array.
+	/// </summary>
+	protected internal override async Task<bool> AuthorizeConnectionAsync(Socket socket) {
+		ConnectionState state = new ConnectionState(this);
+		// A one-element array lets the awaited callback write its verdict back into this method,
+		// since async methods cannot take ref parameters.
+		bool[] accept = new bool[1];
+		accept[0] = !IsClientBlocked(CollectionHelper._8X(socket)) && IsClientAllowed(CollectionHelper._8X(socket));
+		await CheckConnectionAsync(CollectionHelper._8X(socket),CollectionHelper._bEF(socket),accept).ConfigureAwait(false);
+		if (accept[0]) {
+			// The id joins the socket's hash code with a clock reading, because hash codes alone
+			// can repeat across sockets over the life of the server.
+			string connectionId = socket.GetHashCode().ToString();
+			connectionId = connectionId + Clock._xSb().ToString();
+			// Every listener-level setting is copied onto the new connection before it is
+			// registered. Later changes to the server therefore do not reach connections that are
+			// already open.
+			state.Connection = CreateConnection(socket, connectionId);
+			state.Connection._m7f(false);
+			state.Connection._T3c(GetIdleTimeout());
+			state.Connection._2pe(GetConnectionTimeout());
+			state.Connection._kiE(GetCertificate());
+			await state.Connection._Ded(GetKeepAlive()).ConfigureAwait(false);
+			state.Connection._T0C(MaxLineLength2());
+			state.Connection._x0b(_d6B());
+			state.Connection._lhE(_RvF());
+			state.Connection._AqA(_qoF());
+			state.Connection._eqe(_Cld());
+			state.Connection._2Re(_gDb());
+			state.Connection._hzb(_CoC());
+			state.Connection._waA(_gND());
+			state.Connection._cGd(_eeD());
+			state.Connection._rG(_n4C());
+			state.Connection._iqb(_3HB());
+			state.Connection._5qe(_LWe());
+			state.Connection._AhF(_sgE());
+			state.Connection._NJE(_Jhb());
+			state.Connection._EUC(_XSd());
+			state.Connection._dWd(_ml);
+			state.Connection._2jf(_bMF());
+			state.Connection._NID(_H4B());
+			state.Connection._oED(_8Rc());
+			state.Connection._JKc(_3XC());
+			state.Connection._Djc(_RIF());
+			state.Connection._fP(_0sE());
+			state.Connection._LIf(_S8A());
+			state.Connection._vOC(_eV());
+			state.Connection._WTb(_WfE());
+			state.Connection._UrD(_x5C());
+			state.Connection._yXD(_uQB());
+			state.Connection._2jf(_bMF());
+			// Each session is forced out of SSL client mode, whatever the server-level SSL client
+			// mode setting holds.
+			state.Connection._3gD(false);
+			state.Connection._wwE(_4Nd());
+			state.Connection._ezD(_PM());
+			state.Connection._QLe(_22());
+			state.Connection._zIB(GetIsActive());
+			state.Connection._ul(this);
+			state.Connection._nPb(_N3E());
+			state.Connection._YLD = preferredDHGroupBits;
+			state.Connection._JpA(GetDefaultIdleTimeout());
+			state.Connection._PMF(_pQb());
+			state.Connection._4pF(_Dmc());
+			state.Connection._l5d(_tad());
+			state.Connection._jXd(_Rif());
+			state.Connection._4jE(_dJD());
+			state.Connection._2Kf(_si());
+
+			// The connection is added to the map before its worker starts, so GetConnection and
+			// the callbacks can find it as soon as it begins running.
+			CollectionHelper._wb(connections,connectionId,state.Connection);
+			
+			// Each session gets its own thread. Run marks it as a background thread so open
+			// sessions do not keep the process alive.
+			Thread worker = new Thread(new ThreadStart(state.Run));
+			ThreadPoolRunner._cTD(worker);
+		}
+		return accept[0];
+		
+	}
+
+	protected internal virtual SshConnectionBase CreateConnection(Socket socket, string connectionId) {
+		ClientConnection client = new ClientConnection(this, socket, _3dD, connectionId);
+		client._KYB(_swB);
+		return (SshConnectionBase)client;
+	}
+	/// <summary>
+	/// Culture settings are applied to the worker thread before the session runs. A culture name
+	/// that cannot be used is ignored, and the session still starts.
+	/// </summary>
+	protected internal virtual async Task ConnectAsync(object connection) {
+		ClientConnection client = (ClientConnection)connection;
+
+        try {
+                if (!StringHelper._7BE(_sgE())) {
+				System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(_sgE());
+                }
+                if (!StringHelper._7BE(_LWe())) {
+					System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(_LWe());
+                }
+        }
+        catch {}
+
+
+
+        client._vyB();
+
+
+        // Exceptions from the session loop are swallowed so that one failing session does not
+        // bring down its thread.
+        try {
+			await client._EKA(true, false).ConfigureAwait(false);
+        }
+        catch {}
+	}
+
+	protected internal virtual async Task CheckConnectionAsync(string address, int port, bool[] accept) {
+		if (remoteFileOps == null) return;
+		await remoteFileOps.ReadFileAsync(address, port, accept, _wkc()).ConfigureAwait(false);
+	}
+
+	/// <summary>
+	/// A code of 0 means a normal disconnect, so the id is queued for the shutdown count. Any other
+	/// code removes the entry straight away, after the callback has run.
+	/// </summary>
+	public async Task RemoveClientAsync(object connectionId, int code, string description) {
+		if (!connections.ContainsKey(connectionId)) return;
+		if (code == 0) {
+			lock(_3dD) {
+				pendingRemovals.Add(connectionId);
+			}
+		}
+		await SendAsyncLine((string)connectionId, code, description).ConfigureAwait(false);
+		if (code != 0 && connections.ContainsKey(connectionId)) {
+			object removed;
+			connections.TryRemove(connectionId, out removed);
+		}
+	}
+
+	protected internal virtual async Task SendAsyncLine(string connectionId, int code, string description) {
+		if (remoteFileOps == null) return;
+		await remoteFileOps.OpenFileAsync(connectionId, code, description, _wkc()).ConfigureAwait(false);
+	}
+
+	public async Task SendBytesToClientAsync(object connectionId, byte[] data, bool flag) {
+		await SendBytesAsync((string)connectionId, data, flag).ConfigureAwait(false);
+	}
+
+	protected internal virtual async Task SendBytesAsync(string connectionId, byte[] data, bool flag) {
+		if (remoteFileOps == null) return;
+		await remoteFileOps.WriteFileAsync(connectionId, data, flag, _wkc()).ConfigureAwait(false);
+	}
+
+	/// <summary>
+	/// The entry and one pending-removal token are taken out together under the lock. This keeps
+	/// pendingRemovals.Count no larger than the number of connections ShutdownAsync waits on.
+	/// </summary>
+	public async Task RemoveSocketAsync(object connectionId, int code, string description) {
+		if (!connections.ContainsKey(connectionId)) return;
+		await ExecuteCommandAsync((string)connectionId, code, description).ConfigureAwait(false);
+		lock(_3dD) {
+			object removed;
+			connections.TryRemove(connectionId, out removed);
+			object taken;
+			pendingRemovals.TryTake(out taken);
+		}
+	}
+
+	protected internal virtual async Task ExecuteCommandAsync(string connectionId, int code, string description) {
+		if (remoteFileOps == null) return;
+		await remoteFileOps.CloseFileAsync(connectionId, code, description, _wkc()).ConfigureAwait(false);
+	}
+
+	public async Task ClientLoopAsync(object connectionId) {
+		await ClientAsync((string)connectionId).ConfigureAwait(false);
+	}
+
+	public virtual async Task ClientAsync(string connectionId) {
+		if (remoteFileOps == null) return;
+		await remoteFileOps.UnlockFileAsync(connectionId, _wkc()).ConfigureAwait(false);
+	}
+
+	public async Task SendLineToClientAsync(object connectionId, int code, string text) {
+		await SendLineAsync((string)connectionId, code, text).ConfigureAwait(false);
+	}
+
+	protected internal virtual async Task SendLineAsync(string connectionId, int code, string text) {
+		if (remoteFileOps == null) return;
+		// The connection id is prefixed to the text so the handler can tell which session the line
+		// belongs to. Server-level lines use the id "0".
+		await remoteFileOps.LockFileAsync(connectionId, code, connectionId + ": " + text, _wkc()).ConfigureAwait(false);
+	}
+
+	public override async Task SendLine(int code, string text, System.Threading.CancellationToken cancellationToken) {
+		await SendLineAsync("0", code, text).ConfigureAwait(false);
+	}
+
+	public override void SendError(int code, string text) {
+		TaskHelper._F2(SendLineAsync("0", code, text));
+	}
+
+	public virtual async Task SetAsync(object connectionId, string text) {
+		if (_Xfc == null) return;
+		await _Xfc.RemoveFileEntry((string)connectionId, text, _wkc()).ConfigureAwait(false);
+	}
+	public virtual async Task CreateClientAsync(object connectionId, byte[] data, string path, string user, string mode, bool[] accept) {
+		if (_Xfc == null) return;
+		await _Xfc.UploadFileData((string)connectionId, data, path, user, mode, accept, _wkc()).ConfigureAwait(false);
+	}
+	public virtual async Task SetupAsync(object connectionId, string name, string value, int[] flags, string[] names, string[] values, string[] extra) {
+		if (_Xfc == null) return;
+		await _Xfc.SetFileAttributesAsync((string)connectionId, name, value, flags, names, values, extra, _wkc()).ConfigureAwait(false);
+	}
+
+	/// <summary>
+	/// A tick is passed only to connections whose idle timeout is positive, so connections with no
+	/// timeout are never timed out this way.
+	/// </summary>
+	internal override async Task ProcessAsync(int value) {
+		await base.ProcessAsync(value).ConfigureAwait(false);
+		ConcurrentDictionary<object,object> snapshot = connections;
+		IEnumerator keys = CollectionHelper._fGc(snapshot);
+		while (keys.MoveNext()) {
+			SshConnectionBase connection = (SshConnectionBase)CollectionHelper._PPF<object,object>(snapshot, keys.Current);
+			if (connection == null || connection._F9D() <= 0) continue;
+			await connection._gAf(value).ConfigureAwait(false);
+		}
+	}
+
+	private sealed class ConnectionState {
+		public ConnectionState(SecureServer server) { this.Server=server; }
+
+		public SecureServer Server;
+		public SshConnectionBase Connection = null;
+
+
+		/// <summary>
+		/// This is async void because it runs as a thread entry point. Exceptions are caught
+		/// inside, since nothing could observe them from outside.
+		/// </summary>
+		internal async void Run() {
+			Thread.CurrentThread.IsBackground = true;
+			try {
+				await Server.ConnectAsync(Connection);
+			} catch {}
+		}
+	}
+
+}
+
+
+
+
+}

@@ -1,0 +1,226 @@
+using System;
+using System.Threading.Tasks;
+
+namespace FileTransfer
+{
+    /// <summary>
+    ///   <strong>For Internal Use Only</strong>
+    /// </summary>
+    internal partial class ServerHandshake : ICancellationProvider, ISshSession
+    {
+        private async Task<byte[]> CalculatePskBinderAsync(byte[] clientHello, TlsKeyDerivation cipher, byte[] resumptionSecret, byte[] nonce)
+        {
+            await _DXD("CalcPSKBinder ClientHello", clientHello).ConfigureAwait(false);
+            await _DXD("CalcPSKBinder Cipher", StringHelper._6oE(cipher._I8B())).ConfigureAwait(false);
+            await _DXD("CalcPSKBinder ResumptionSecret", resumptionSecret).ConfigureAwait(false);
+            await _DXD("CalcPSKBinder Nonce", nonce).ConfigureAwait(false);
+
+            // The binder covers the ClientHello only up to the binders list, so the trailing 3
+            // bytes (list length plus entry length) and one hash-sized binder are cut off; with a
+            // 32-byte hash, 35 bytes are dropped.
+            Packet truncatedHello = new Packet(clientHello, 0, clientHello.Length - (3 + cipher._Zed()));
+            byte[] psk = TlsKeyDerivation._2Ve(cipher._Cw(), resumptionSecret, TlsKeyConstants._z8e, nonce, cipher._Zed(), TlsKeyConstants._lyB);
+            // The early secret is extracted with an all-zero salt whose length equals the hash
+            // size.
+            byte[] earlySecret = TlsKeyDerivation._rEc(cipher._Cw(), new byte[cipher._Zed()], psk);
+            // The binder key is derived over the hash of an empty-transcript value, not the
+            // ClientHello; the ClientHello hash enters only in the final HMAC.
+            byte[] binderKey = TlsKeyDerivation._b8e(cipher._Cw(), earlySecret, TlsKeyConstants._FPb, CipherTransform._7pd(cipher._JLC(), LicenseChecker._gtC), TlsKeyConstants._lyB);
+            byte[] transcriptHash = CipherTransform._7pd(cipher._JLC(), truncatedHello._r6D());
+            byte[] finishedKey = TlsKeyDerivation._2Ve(cipher._Cw(), binderKey, TlsKeyConstants._weC, LicenseChecker._gtC, cipher._Zed(), TlsKeyConstants._lyB);
+
+            // The binder is the HMAC of the truncated-hello hash, keyed with the finished key
+            // derived from the binder key.
+            CipherTransform hmac = new CipherTransform();
+            hmac._gyf(TlsKeyDerivation._joD(cipher._Cw()), finishedKey);
+            hmac._Ivc(transcriptHash, true);
+            return hmac._dJA();
+        }
+
+        private async Task<byte[]> CalculateVerifyDataAsync(ConnectionState context, byte[] payload, bool isServer)
+        {
+            byte[] masterSecret = context._YVC;
+            byte[] handshakeData = GetPayloadBytes();
+            await _DXD("masterSecret", masterSecret).ConfigureAwait(false);
+            await _DXD("data for hsMessages", handshakeData).ConfigureAwait(false);
+
+            // Three verify-data paths are chosen by connection state; the first returns without
+            // logging a hash, the second uses an HMAC keyed per side via isServer.
+            if (context._2ue())
+            {
+                return _h3c(payload, masterSecret, handshakeData);
+            }
+
+            if (context._ctE())
+            {
+                byte[] handshakeHash = context._nIE(handshakeData);
+                await _DXD("hash", handshakeHash).ConfigureAwait(false);
+                TlsKeyDerivation hmacCipher = context._Uh(isServer);
+                await _DXD("cipher hmac base key", hmacCipher._uVc()).ConfigureAwait(false);
+                return hmacCipher._jjE(handshakeHash);
+            }
+
+            byte[] hash = context._nIE(handshakeData);
+            TlsKeyDerivation suite = context._wif._HzB;
+            // When the first state holds no suite, the suite comes from the second state; one of
+            // the two is expected to be set here.
+            if (suite == null)
+            {
+                suite = context._ope._HzB;
+            }
+            return _yge._mFA(masterSecret, payload, hash, suite._Kwe());
+        }
+
+        private async Task<short> SelectVersionAsync(short clientVersion)
+        {
+            if (clientVersion < _Zib)
+            {
+                throw new SshException(_EZe, "SSL 2.0 not supported");
+            }
+            // Versions are tried highest first, so the result is the highest enabled version not
+            // above the client's offer; 771, 770 and 769 are the wire codes 0x0303, 0x0302 and
+            // 0x0301.
+            if ((_NQf() || _Aj()) && clientVersion >= 771)
+            {
+                return 771;
+            }
+            if (_7de() && clientVersion >= 770)
+            {
+                return 770;
+            }
+            if (_jne() && clientVersion >= 769)
+            {
+                return 769;
+            }
+            if (_WRF() && clientVersion >= _Zib)
+            {
+                return _Zib;
+            }
+
+            // The peer is alerted before the exception is thrown so it learns why the handshake
+            // ended.
+            await ProcessCodeAsync(2, 40).ConfigureAwait(false);
+            throw new SshException(_red, string.Concat("Client wants ", _QgF(clientVersion), " protocol, but the lowest enabled protocol is ", _QgF(_6QE())));
+        }
+
+        private async Task<short> NegotiateVersionAsync(ClientHelloMessage clientHello, bool excludeTls13)
+        {
+            if (clientHello._dLE < _Zib)
+            {
+                throw new SshException(_EZe, "SSL 2.0 not supported");
+            }
+
+            int[] versions = clientHello._uo();
+            string versionList = "";
+            // The client's list order decides: the first entry the server has enabled wins, even
+            // if a higher enabled one comes later; 772 is accepted only when excludeTls13 is
+            // false.
+            for (int i = 0; i < versions.Length; i++)
+            {
+                int version = versions[i];
+                if (!excludeTls13 && version == 772 && _Aj() || (version == 771 && _NQf() || (version == 770 && _7de() || (version == 769 && _jne() || version == _Zib && _WRF()))))
+                {
+                    return (short)version;
+                }
+                // The list is built only for the failure message, so it holds every offered
+                // version when none matched.
+                if (versionList.Length > 0)
+                {
+                    versionList += ",";
+                }
+                versionList += _QgF((short)version);
+            }
+
+            await ProcessCodeAsync(2, 40).ConfigureAwait(false);
+            throw new SshException(_red, string.Concat("Negotiate SSL version failed: client wants ", versionList));
+        }
+
+        private async Task SendRecordAsync(byte[] buffer, int offset, int count)
+        {
+            if (count == 0)
+            {
+                return;
+            }
+
+            Exception error = null;
+            Packet packet = null;
+            // The prefix is copied under the lock so a concurrent change cannot leave the packet
+            // length and the copied prefix out of step.
+            lock (_glD)
+            {
+                int prefixLength = _23C != null ? _23C.Length : 0;
+                packet = new Packet(prefixLength + count);
+                if (prefixLength > 0)
+                {
+                    packet._cuC(_23C);
+                }
+                packet._eUA(buffer, offset, count);
+            }
+
+            try
+            {
+                await _9hf(packet).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
+
+            // The failure is reported through the error handler before rethrowing; any non-library
+            // exception is wrapped so callers see one exception type.
+            if (error != null)
+            {
+                await _gXA(error).ConfigureAwait(false);
+                if (error is SshException)
+                {
+                    throw (SshException)error;
+                }
+                throw new SshException(error);
+            }
+
+            if (_w8C == _mhC && _qDb != null)
+            {
+                _qDb._JNA(true);
+            }
+        }
+
+        private async Task WriteRecordAsync(byte[] buffer, int offset, int count, int options)
+        {
+            // In this mode the write is handed off and this method does none of the busy waiting
+            // or error wrapping below.
+            if (_w8C == _mhC && _qDb != null)
+            {
+                await _qDb._4nB(buffer, offset, count, options, count).ConfigureAwait(false);
+                return;
+            }
+
+            // Writes wait while the connection is busy, unless the flag stops the wait early.
+            while (_zqb() && !_g)
+            {
+                await _rRE().ConfigureAwait(false);
+            }
+
+            try
+            {
+                await _Ez(buffer, offset, count, options).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                await _gXA(ex).ConfigureAwait(false);
+                if (ex is SshException)
+                {
+                    throw;
+                }
+                throw new SshException(ex);
+            }
+        }
+
+        private async Task LogSeparatorAsync(string suffix)
+        {
+            if (_JMd)
+            {
+                await _mzf("==" + suffix).ConfigureAwait(false);
+            }
+        }
+    }
+}

@@ -1,0 +1,284 @@
+using System;
+using System.Threading.Tasks;
+using CertificateModel;
+
+namespace FileTransfer
+{
+	internal partial class ServerHandshake : ICancellationProvider, ISshSession
+	{
+		private async Task HandleClientHelloAsync(Packet reader)
+		{
+			// A repeated hello on this state with renegotiation disabled gets an alert and is
+			// otherwise ignored.
+			if (_w8C == ExtendedOptionId && !_gNE())
+			{
+				await _mzf("Renegotiate is disabled. Send NO_RENEGOTIATION alert message.").ConfigureAwait(continueOnCapturedContext: false);
+				await ProcessCodeAsync(1, 100).ConfigureAwait(continueOnCapturedContext: false);
+				return;
+			}
+			if (_w8C != ExtendedOptionId && _w8C != 2)
+			{
+				await LookupAsync("ClientHello").ConfigureAwait(continueOnCapturedContext: false);
+			}
+			await _mzf(_16E()).ConfigureAwait(continueOnCapturedContext: false);
+			ConnectionState connectionState = await _ygc().ConfigureAwait(continueOnCapturedContext: false);
+			torrent = connectionState;
+			ClientHelloMessage clientHello = new ClientHelloMessage();
+			clientHello._uPc(reader._W9(), new int[1] { reader._3wC() });
+			reader._ncB();
+			torrent._h2c = (short)clientHello._dLE;
+			short selectedCipherSuite = await _AvA(clientHello, true).ConfigureAwait(continueOnCapturedContext: false);
+			byte[] downgradeMarker;
+			// The marker is chosen from the suite value returned by _AvA, so it must run after
+			// that call and before _tFd is used in the reply.
+			if (_Aj())
+			{
+				downgradeMarker = null;
+				if (selectedCipherSuite == 771)
+				{
+					downgradeMarker = TlsKeyConstants._Ekc;
+				}
+				else if (selectedCipherSuite == 770)
+				{
+					downgradeMarker = TlsKeyConstants._kOB;
+				}
+				if (downgradeMarker != null)
+				{
+					// Overwrites the trailing bytes of _tFd with the marker, so _tFd must be at
+					// least as long as the marker; earlier bytes are left as they are.
+					Array.Copy(downgradeMarker, 0, torrent._tFd, torrent._tFd.Length - downgradeMarker.Length, downgradeMarker.Length);
+				}
+			}
+			_4wc = false;
+			torrent._RCE = selectedCipherSuite;
+			torrent._UOC = reader._1bD(_YND);
+			int sessionIdLength = reader._V2D();
+			byte[] sessionId = reader._1bD(sessionIdLength);
+			CachedSession cachedSession = _eUd(sessionId);
+			if (cachedSession != null)
+			{
+				await _mzf("Resuming previous SSL session.").ConfigureAwait(continueOnCapturedContext: false);
+			}
+			// The list length is in bytes and each entry takes two, so an odd length leaves its
+			// last byte unread by this loop.
+			int cipherCount = reader._ncB() / 2;
+			int[] cipherSuites = new int[cipherCount];
+			for (int i = 0; i < cipherCount; i++)
+			{
+				// Masking keeps the value in the 0 to 65535 range even if the read returns a
+				// negative short.
+				cipherSuites[i] = reader._ncB() & 0xFFFF;
+			}
+			await _mzf(_wKC(cipherSuites)).ConfigureAwait(continueOnCapturedContext: false);
+			byte[] compressionMethods = reader._1bD(reader._V2D());
+			// Stays -1 unless the client offers method 0; any other offered method is ignored, and
+			// the handshake fails with an alert below.
+			int compressionMethod = -1;
+			for (int j = 0; j < compressionMethods.Length; j++)
+			{
+				if (compressionMethods[j] == 0)
+				{
+					compressionMethod = compressionMethods[j];
+					break;
+				}
+			}
+			if (compressionMethod != 0)
+			{
+				await ProcessCodeAsync(2, 40).ConfigureAwait(continueOnCapturedContext: false);
+				throw new SshException(_EZe, "Could not agree on a compression method");
+			}
+			AlgorithmList extensionList = new AlgorithmList();
+			AlgorithmList extensionData = new AlgorithmList();
+			int extensionsLength = reader._0WE();
+			// A mismatch between the declared extensions length and the bytes parsed sends an
+			// alert but does not stop processing here.
+			if (extensionsLength > 0 && _0QB(reader, 2, 2, 2, extensionList, extensionData) != extensionsLength)
+			{
+				await _CfE(50, "Invalid Extensions.").ConfigureAwait(continueOnCapturedContext: false);
+			}
+			AlgorithmList supportedGroups = new AlgorithmList();
+			AlgorithmList signatureAlgorithms = new AlgorithmList();
+			for (int extensionIndex = 0; extensionIndex < extensionList.Count; extensionIndex++)
+			{
+				int extensionType = (int)extensionList[extensionIndex] & 0xFFFF;
+				byte[] data = (byte[])extensionData[extensionIndex];
+				string[] configuredGroups;
+				int groupIndex;
+				switch (extensionType)
+				{
+				case 10:
+				{
+					AlgorithmList supportedGroupList = new AlgorithmList();
+					if (_TmB(new Packet(data), 2, 2, supportedGroupList) != data.Length)
+					{
+						await _CfE(50, "Invalid EXT_SUPPORTED_GROUPS").ConfigureAwait(continueOnCapturedContext: false);
+					}
+					// Only groups that the client offers and that also appear in peerIds are kept,
+					// in the client's order, so supportedGroups[0] below is the client's most
+					// preferred group that is also configured.
+					configuredGroups = StringHelper._ryd(peerIds, ",", true, false);
+					for (int j = 0; j < supportedGroupList.Count; j++)
+					{
+						int group = (int)supportedGroupList[j];
+						for (groupIndex = 0; groupIndex < configuredGroups.Length; groupIndex++)
+						{
+							if (TlsKeyConstants._RMD(configuredGroups[groupIndex]) == group)
+							{
+								supportedGroups.Add(group);
+								break;
+							}
+						}
+					}
+					break;
+				}
+				case 65281:
+				{
+					Packet renegotiationInfo = new Packet(data);
+					int infoLength = renegotiationInfo._V2D();
+					// Only the lengths 0, 12 and 36 are accepted. A length of 0 resets
+					// priorityBlock, and 12 or 36 must match the stored priorityBlock, otherwise
+					// the handshake fails.
+					switch (infoLength)
+					{
+					case 0:
+						priorityBlock = (_vEf = LicenseChecker._gtC);
+						usePriority = true;
+						break;
+					case 12:
+					case 36:
+						if (!StringHelper._aHe(renegotiationInfo._1bD(infoLength), priorityBlock))
+						{
+							await ProcessCodeAsync(2, 47).ConfigureAwait(continueOnCapturedContext: false);
+							throw new SshException(_3od, "Invalid EXT_RENEGOTIATION_INFO");
+						}
+						if (_w8C == ExtendedOptionId)
+						{
+							_g = true;
+							await _mzf("Rehandshake start").ConfigureAwait(continueOnCapturedContext: false);
+						}
+						usePriority = true;
+						break;
+					default:
+						await ProcessCodeAsync(2, 47).ConfigureAwait(continueOnCapturedContext: false);
+						throw new SshException(_3od, "Invalid EXT_RENEGOTIATION_INFO");
+					}
+					break;
+				}
+				case 13:
+					if (_TmB(new Packet(data), 2, 2, signatureAlgorithms) != data.Length)
+					{
+						await _CfE(50, "Invalid EXT_SIG_ALG").ConfigureAwait(continueOnCapturedContext: false);
+					}
+					break;
+				case 23:
+					if (features._zfC)
+					{
+						encryptionRequested = true;
+					}
+					break;
+				}
+			}
+			string cipherNames = "";
+			for (int j = 0; j < cipherSuites.Length; j++)
+			{
+				// This suite value triggers the same reset as an empty renegotiation-info
+				// extension.
+				if (cipherSuites[j] == 255)
+				{
+					usePriority = true;
+					_vEf = (priorityBlock = LicenseChecker._gtC);
+				}
+				string cipherName = TlsKeyDerivation._mff(cipherSuites[j]);
+				// Suites and algorithms without a known name are left out of the lists passed to
+				// the application.
+				if (!cipherName.StartsWith("Unknown", StringComparison.Ordinal))
+				{
+					if (cipherNames.Length > 0)
+					{
+						cipherNames += ",";
+					}
+					cipherNames += cipherName;
+				}
+			}
+			string signatureNames = "";
+			for (int j = 0; j < signatureAlgorithms.Count; j++)
+			{
+				string algorithmName = TlsKeyConstants._nOA((int)signatureAlgorithms[j]);
+				string displayName = algorithmName;
+				// A name that is only the numeric value marks an unnamed algorithm, which is left
+				// out of the list.
+				bool isUnnamed = displayName.Equals(((int)signatureAlgorithms[j]).ToString() ?? "");
+				if (!isUnnamed)
+				{
+					if (signatureNames.Length > 0)
+					{
+						signatureNames += ",";
+					}
+					signatureNames += algorithmName;
+				}
+			}
+			string certificateData = StringHelper._YFc(_EnF._KZD());
+			// One-element arrays let _2df return a replacement certificate through the same slots.
+			int[] certificateIds = [_EnF._5UF()];
+			string[] certificateChains = [certificateData];
+			string[] certificateKeyNames = [_EnF._PLb()];
+			string[] certificatePaths = [_EnF._osA()];
+			await _2df(cipherNames, signatureNames, certificateIds, certificateChains, certificateKeyNames, certificatePaths).ConfigureAwait(continueOnCapturedContext: false);
+			// The certificate is replaced only when all three string slots are non-null and at
+			// least one slot differs from the current certificate. A partly cleared answer keeps
+			// the old certificate.
+			if (certificateChains[0] != null && certificateKeyNames[0] != null && certificatePaths[0] != null && (certificateIds[0] != _EnF._5UF() || !certificateChains[0].Equals(certificateData) || !certificateKeyNames[0].Equals(_EnF._PLb()) || !certificatePaths[0].Equals(_EnF._osA())))
+			{
+				_EnF = new CertificateHandle(certificateIds[0], certificateChains[0], certificateKeyNames[0], certificatePaths[0]);
+				torrent._ige = _EnF;
+				await _mzf("The certificate is changed in the event SSLConnectionRequest.").ConfigureAwait(continueOnCapturedContext: false);
+			}
+			TlsKeyDerivation cipherSuite = TlsKeyDerivation._Ifb(cipherSuites, _EnF, supportedGroups, _s3c, _LWB, _0ND, false, selectedCipherSuite);
+			if (cipherSuite == null)
+			{
+				await ProcessCodeAsync(2, 40).ConfigureAwait(continueOnCapturedContext: false);
+				throw new SshException(_EZe, "Could not agree on a cipher suite");
+			}
+			await _mzf(_7DF(selectedCipherSuite)).ConfigureAwait(continueOnCapturedContext: false);
+			await _mzf("Selected Cipher Suite: " + cipherSuite).ConfigureAwait(continueOnCapturedContext: false);
+			if (cipherSuite._PlB())
+			{
+				int groupId;
+				// When this branch is taken, the group comes from the certificate's EC curve and
+				// not from the client's list, so an empty supportedGroups is no error here.
+				if (cipherSuite._AQE())
+				{
+					groupId = HandshakeTranscript._lOA(((EcCurveKey)CertificateBuilder.GetEcParameters(_EnF))._LCb);
+				}
+				else
+				{
+					if (supportedGroups.Count == 0)
+					{
+						await ProcessCodeAsync(2, 40).ConfigureAwait(continueOnCapturedContext: false);
+						throw new SshException(_EZe, "Could not agree on a group");
+					}
+					groupId = (int)supportedGroups[0];
+				}
+				await _mzf("Selected Group: " + TlsKeyConstants._mcd(groupId)).ConfigureAwait(continueOnCapturedContext: false);
+				ExtensionSet keyShare = ExtensionSet._4yc();
+				((HandshakeTranscript)(object)keyShare)._nvc(groupId, false);
+				torrent._45 = keyShare;
+			}
+			// A new session id is issued unless a cached session was found or _4wc is set; on
+			// resumption the client's id is echoed back.
+			if (!_4wc && cachedSession == null)
+			{
+				sessionId = _5Le();
+			}
+			torrent._ePB = sessionId;
+			// Both _ope and _wif get the same suite and compression, and _76d runs only after both
+			// are set.
+			torrent._ope._EAD(cipherSuite);
+			torrent._ope._kEd(compressionMethod);
+			torrent._wif._EAD(cipherSuite);
+			torrent._wif._kEd(compressionMethod);
+			torrent._76d();
+			await SendIdentityAsync(cachedSession).ConfigureAwait(continueOnCapturedContext: false);
+		}
+	}
+}

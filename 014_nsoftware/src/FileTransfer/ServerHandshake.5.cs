@@ -1,0 +1,238 @@
+using System.Threading.Tasks;
+
+namespace FileTransfer
+{
+	internal partial class ServerHandshake : ICancellationProvider, ISshSession
+	{
+		private async Task LockedSendAsync()
+		{
+			if (this._w8C == _mhC)
+			{
+				return;
+			}
+			// A fast-path check outside the semaphore avoids waiting when the step is already
+			// done; the check is repeated inside because another caller may have finished it while
+			// this one waited.
+			await this._YeA.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+			try
+			{
+				if (this._w8C != _mhC)
+				{
+					await this.ProcessCodeAsync(1, 0).ConfigureAwait(continueOnCapturedContext: false);
+					// The marker is set only after ProcessCodeAsync completes, so if it throws,
+					// the step runs again on the next call.
+					this._w8C = _mhC;
+				}
+			}
+			finally
+			{
+				// Released in finally so a failing step never leaves later callers blocked on the
+				// semaphore.
+				this._YeA.Release();
+			}
+		}
+
+		private async Task SendDhServerKeyExchangeAsync()
+		{
+			ExtensionSet keyExchange = ExtensionSet._aaF();
+			// The three parameter fields follow the order prime, generator, public value;
+			// serverParams is signed as written, so reordering them changes what the signature
+			// covers.
+			keyExchange._5Hc(this.torrent._ope._HzB._uBA(), this._QPd, false);
+			byte[] prime = ConnectionState._qxC(keyExchange._gPf());
+			byte[] generator = keyExchange._CMe();
+			byte[] publicValue = ConnectionState._qxC(keyExchange._GYc());
+			// Each of the three values carries a 2-byte length prefix, hence the extra 6 bytes of
+			// capacity.
+			Packet parameters = new Packet(prime.Length + generator.Length + publicValue.Length + 6);
+			parameters._dwd(prime.Length);
+			parameters._cuC(prime);
+			parameters._dwd(generator.Length);
+			parameters._cuC(generator);
+			parameters._dwd(publicValue.Length);
+			parameters._cuC(publicValue);
+			byte[] serverParams = parameters._r6D();
+			Packet message = this._CuB(_oiB);
+			message._cuC(serverParams);
+			if (!this.torrent._ope._HzB._8JC())
+			{
+				bool isRsa = this.torrent._ope._HzB._OIE();
+				string hashName = isRsa ? "MD5SHA1" : "SHA1";
+				if (this.torrent._b1A())
+				{
+					string hashAlgorithm = "sha1";
+					// Only RSA keys move up to SHA-256 or SHA-384; DSA always stays on SHA-1.
+					if (isRsa && this.torrent._wHc == 1)
+					{
+						hashAlgorithm = "sha256";
+						hashName = "SHA256";
+					}
+					if (isRsa && this.torrent._wHc == 2)
+					{
+						hashAlgorithm = "sha384";
+						hashName = "SHA384";
+					}
+					// The algorithm label is written only when _b1A() holds; otherwise the
+					// signature follows the parameters directly.
+					message._cuC(_wcd(hashAlgorithm + (isRsa ? "-rsa" : "-dsa")));
+				}
+				byte[] signature = this._pmf(serverParams, hashName);
+				message._dwd(signature.Length);
+				message._cuC(signature);
+				this._H6f = this._E0B(this.torrent._ige, hashName, false);
+			}
+			// Stores the key-exchange object on torrent; SendEcdhServerKeyExchangeAsync reads it
+			// back from the same field.
+			this.torrent._45 = keyExchange;
+			await this._P1(message).ConfigureAwait(continueOnCapturedContext: false);
+			await this._mzf("ServerKeyExchange message with Diffie-Hellman keys sent").ConfigureAwait(continueOnCapturedContext: false);
+		}
+
+		private async Task SendEcdhServerKeyExchangeAsync()
+		{
+			HandshakeTranscript keyExchange = (HandshakeTranscript)(object)this.torrent._45;
+			keyExchange._skC();
+			byte[] publicKey = keyExchange._GYc();
+			Packet parameters = new Packet();
+			// The leading byte 3 comes before a 2-byte value and a public key with a 1-byte length
+			// prefix, so that key must stay under 256 bytes.
+			parameters._YuF(3);
+			parameters._dwd(keyExchange._ut());
+			parameters._YuF(publicKey.Length);
+			parameters._cuC(publicKey);
+			byte[] serverParams = parameters._r6D();
+			Packet message = this._CuB(_oiB);
+			message._cuC(serverParams);
+			if (!this.torrent._ope._HzB._8JC())
+			{
+				// MD5SHA1 is kept only when _b1A() is false; otherwise the wHc value selects the
+				// hash, with SHA-1 as the default.
+				string hashName = "MD5SHA1";
+				if (this.torrent._b1A())
+				{
+					int hashAlgorithm;
+					int signatureAlgorithm;
+					if (this.torrent._wHc == 1)
+					{
+						hashAlgorithm = 4;
+						hashName = "sha256";
+					}
+					else if (this.torrent._wHc == 2)
+					{
+						hashAlgorithm = 5;
+						hashName = "sha384";
+					}
+					else
+					{
+						hashAlgorithm = 2;
+						hashName = "sha1";
+					}
+					// A key type of 11 selects signature algorithm 3; every other key type uses 1.
+					if (this.torrent._ope._HzB._Jvf() == 11)
+					{
+						signatureAlgorithm = 3;
+					}
+					else
+					{
+						signatureAlgorithm = 1;
+					}
+					message._YuF(hashAlgorithm);
+					message._YuF(signatureAlgorithm);
+				}
+				byte[] signature = this._pmf(serverParams, hashName);
+				message._dwd(signature.Length);
+				message._cuC(signature);
+				this._H6f = this._E0B(this.torrent._ige, hashName, false);
+			}
+			await this._P1(message).ConfigureAwait(continueOnCapturedContext: false);
+			await this._mzf("ServerKeyExchange message with Elliptic Curve Diffie-Hellman keys sent").ConfigureAwait(continueOnCapturedContext: false);
+		}
+
+		private async Task SendEncryptedExtensionsAsync()
+		{
+			Packet message = this._CuB(8);
+			ExtensionList extensions = new ExtensionList();
+			if (this._cvE)
+			{
+				extensions._9sD(new TlsExtension(42, LicenseChecker._gtC));
+			}
+			message._cuC(extensions._krC());
+			await this._P1(message).ConfigureAwait(continueOnCapturedContext: false);
+			await this._mzf("Encrypted Extensions message sent").ConfigureAwait(continueOnCapturedContext: false);
+		}
+
+		private async Task SendClientKeyExchangeAsync()
+		{
+			byte[] premasterSecret = CipherTransform._Wye(_sNf);
+			// The first two bytes of the secret are overwritten with _h2c, high byte first; for
+			// 0x0303 they become 3 and 3.
+			premasterSecret[0] = (byte)(this.torrent._h2c >> 8);
+			premasterSecret[1] = (byte)(this.torrent._h2c & 255);
+			Packet message = this._CuB(16);
+			byte[] encrypted = this.torrent._fke(premasterSecret);
+			// The 2-byte length prefix on the encrypted secret is written only when _BAb() holds.
+			if (this.torrent._BAb())
+			{
+				message._dwd(encrypted.Length);
+			}
+			message._cuC(encrypted);
+			await this._P1(message).ConfigureAwait(continueOnCapturedContext: false);
+			await this._mzf("ClientKeyExchange message with encrypted pre-master-secret sent").ConfigureAwait(continueOnCapturedContext: false);
+			await this._gUf(premasterSecret).ConfigureAwait(continueOnCapturedContext: false);
+			// _sub runs only after the secret has been sent and passed to _gUf, since both still
+			// need its bytes.
+			this._sub(premasterSecret);
+		}
+
+		private async Task SendFinishedAsync(ConnectionState session)
+		{
+			byte[] handshakeHash = session._oUA(true);
+			Packet writer = this._CuB(_mhC);
+			if (this._gbc())
+			{
+				this.priorityBlock = await this._Wtd(session, handshakeHash, true).ConfigureAwait(continueOnCapturedContext: false);
+				writer._cuC(this.priorityBlock);
+			}
+			else
+			{
+				this._vEf = await this._Wtd(session, handshakeHash, true).ConfigureAwait(continueOnCapturedContext: false);
+				writer._cuC(this._vEf);
+			}
+			await this._P1(writer).ConfigureAwait(continueOnCapturedContext: false);
+			await this._mzf("Finished message sent").ConfigureAwait(continueOnCapturedContext: false);
+		}
+
+		private async Task SendHandshakeRecordAsync(Packet message)
+		{
+			this._dT(message);
+			// The message bytes are appended to packetBuffer before the record is sent.
+			this.packetBuffer._cuC(message._W9());
+			await this._KFC(22, this.torrent._RCE, message).ConfigureAwait(continueOnCapturedContext: false);
+		}
+
+		private async Task SendHelloRetryRequestAsync(ConnectionState session, int cipherSuite, int namedGroup)
+		{
+			Packet message = this._CuB(2);
+			message._dwd(771);
+			message._cuC(TlsKeyConstants._Dvd);
+			message._YuF(session._ePB.Length);
+			message._cuC(session._ePB);
+			message._dwd(cipherSuite);
+			message._YuF(session._ope._Y1A());
+			Packet extensions = new Packet();
+			extensions._dwd(51);
+			extensions._dwd(2);
+			extensions._dwd(namedGroup);
+			extensions._dwd(43);
+			extensions._dwd(2);
+			extensions._2Lf(session._RCE);
+			message._dwd(extensions._bPB());
+			message._cuC(extensions._r6D());
+			await this._P1(message).ConfigureAwait(continueOnCapturedContext: false);
+			await this._mzf("HelloRetryRequest message sent").ConfigureAwait(continueOnCapturedContext: false);
+			// The flag is set only after the message has been sent, so it stays false if sending
+			// fails.
+			session._wqe = true;
+		}
+	}
+}

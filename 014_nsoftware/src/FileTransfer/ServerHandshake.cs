@@ -1,0 +1,244 @@
+namespace FileTransfer {
+internal partial class ServerHandshake : ICancellationProvider, ISshSession {
+
+    /// <summary>
+    /// Keeps only the codes from schemeList that the certificate's key type can sign with, in the
+    /// order given. A null certificate gives key type 0, so the result is empty.
+    /// </summary>
+    private static CertificateModel.AlgorithmList FilterExtensionCodes(CertificateHandle certificate, string schemeList) {
+    string[] names = StringHelper._ryd(schemeList, ",", true, false);
+    int[] codes = new int[names.Length];
+    CertificateModel.AlgorithmList result;
+    int keyType;
+    for (int i = 0; i < names.Length; i++) {
+    codes[i] = TlsKeyConstants._nNC(names[i]);
+    }
+    result = new CertificateModel.AlgorithmList();
+    keyType = 0;
+    if (certificate != null) {
+    keyType = certificate._FCc();
+    }
+    if (keyType == 1) {
+    for (int i = 0; i < codes.Length; i++) {
+    int code = codes[i];
+    if (code == 2052 || code == 2053 || code == 2054) {
+    result.Add(code);
+    }
+    }
+    }
+    else if (keyType == 3) {
+    // For key type 3 each curve id admits exactly one code, so at most one distinct code per curve
+    // passes the filter.
+    int curve = ((EcCurveKey)CertificateBuilder.GetEcParameters(certificate))._LCb;
+    for (int i = 0; i < codes.Length; i++) {
+    int code = codes[i];
+    if (curve == 0 && code == 1027) {
+    result.Add(code);
+    }
+    else if (curve == 1 && code == 1283) {
+    result.Add(code);
+    }
+    else if (curve == 2 && code == 1539) {
+    result.Add(code);
+    }
+    }
+    }
+    else if (keyType == 4) {
+    int curve = ((EcCurveKey)CertificateBuilder.GetEdParameters(certificate))._LCb;
+    for (int i = 0; i < codes.Length; i++) {
+    int code = codes[i];
+    if (curve == 3 && code == 2055) {
+    result.Add(code);
+    }
+    else if (curve == 4 && code == 2056) {
+    result.Add(code);
+    }
+    }
+    }
+    return result;
+    }
+
+    /// <summary>
+    /// Each entry takes a 2-byte type, a 2-byte length and then its body, which is why remaining
+    /// drops by 4 plus length. The loop assumes every case consumes exactly length body bytes.
+    /// </summary>
+    private void ParseOptions(Packet packet, int remaining) {
+    int type;
+    int length;
+    while (remaining > 0) {
+    type = packet._ncB();
+    length = packet._ncB();
+
+    switch (type) {
+    case 16:
+    // Type 16 is a list of names, each with a 1-byte length prefix. They are appended
+    // comma-separated, so two entries "a" and "b" give "a,b".
+    int listLength = packet._ncB();
+    while (listLength > 0) {
+    int nameLength = packet._V2D();
+    if (parsedExtensions.Length > 0) {
+    parsedExtensions += ",";
+    }
+    parsedExtensions += StringHelper._Kpf(packet._1bD(nameLength));
+    // The extra 1 counts that entry's length byte. For example, a 3-byte name uses 4 bytes of the
+    // list.
+    listLength -= nameLength + 1;
+    }
+    break;
+    case 23:
+    // Type 23 only takes effect when the feature was offered; its length is taken as zero, so no
+    // body is read.
+    if (features._zfC) {
+    encryptionRequested = true;
+    }
+    break;
+    default:
+    packet._1bD(length);
+    break;
+    }
+
+    remaining -= 4 + length;
+    }
+    }
+
+    private Packet BuildRequest() {
+    Packet packet = _CuB(1);
+    packet._2Lf(torrent._h2c);
+    packet._cuC(torrent._UOC);
+    if (torrent._ePB != null) {
+    packet._YuF(torrent._ePB.Length);
+    packet._cuC(torrent._ePB);
+    }
+    else {
+    packet._YuF(0);
+    }
+    packet._dwd(portCodes.Length * 2);
+    Packet options;
+    for (int i = 0; i < portCodes.Length; i++) {
+    packet._dwd(portCodes[i]);
+    }
+    // One compression method, value 0.
+    packet._YuF(1);
+    packet._YuF(0);
+    options = BuildOptions();
+    // The 2-byte block length is written even when it is 0, and the body only when non-empty.
+    packet._dwd(options._bPB());
+    if (options._bPB() > 0) {
+    packet._cuC(options._r6D());
+    }
+    return packet;
+    }
+
+    /// <summary>
+    /// The outer length covers the inner length prefix too. For example, 6 data bytes with a 2-byte
+    /// prefix give an outer length of 8.
+    /// </summary>
+    private void WriteOption(Packet packet, int type, byte[] data, int lengthSize) {
+    packet._dwd(type);
+    packet._dwd(data.Length + lengthSize);
+    if (lengthSize == 1) {
+    packet._YuF(data.Length);
+    }
+    else {
+    packet._dwd(data.Length);
+    }
+    packet._cuC(data);
+    }
+
+    private Packet BuildOptions() {
+    Packet options = new Packet();
+    if (_rwD(hashHex)) {
+    byte[] hostBytes = StringHelper._Uvc(hashHex);
+    options._dwd(0);
+    // The outer length is host + 5 and the list length is host + 3. For a 9-byte host these are 14
+    // and 12.
+    options._dwd(hostBytes.Length + 1 + 2 + 2);
+    options._dwd(hostBytes.Length + 1 + 2);
+    options._YuF(0);
+    options._dwd(hostBytes.Length);
+    options._cuC(hostBytes);
+    }
+    if (TlsKeyDerivation._N5(portCodes)) {
+    Packet list = new Packet();
+    foreach (string name in StringHelper._ryd(peerIds, ",", true, false)) {
+    int code = TlsKeyConstants._RMD(name);
+    list._dwd(code);
+    }
+    WriteOption(options, ExtendedOptionId, list._r6D(), 2);
+    list._y9e();
+    for (int i = 0; i < KnownCodes.Length; i++) {
+    list._YuF(KnownCodes[i]);
+    }
+    WriteOption(options, 11, list._r6D(), 1);
+    }
+    if (_NQf() && !StringHelper._7BE(clientVersion)) {
+    byte[] versionBytes = _wcd(clientVersion);
+    if (versionBytes.Length != 0) {
+    options._dwd(13);
+    options._dwd(versionBytes.Length + 2);
+    options._dwd(versionBytes.Length);
+    options._cuC(versionBytes);
+    }
+    }
+    if (!StringHelper._7BE(supportedExtensions)) {
+    string[] protocols = StringHelper._LCD(supportedExtensions, ",");
+    if (protocols.Length != 0) {
+    Packet protocolList = new Packet();
+    byte[] protocolBytes;
+    for (int i = 0; i < protocols.Length; i++) {
+    if (protocols[i].Length <= 255) {
+    // Names longer than 255 are skipped because their length must fit in one byte.
+    protocolList._5lC((byte)(protocols[i].Length & 255));
+    protocolList._cuC(StringHelper._6oE(protocols[i]));
+    }
+    }
+    protocolBytes = protocolList._r6D();
+    options._dwd(16);
+    options._dwd(protocolBytes.Length + 2);
+    options._dwd(protocolBytes.Length);
+    options._cuC(protocolBytes);
+    }
+    }
+    if (features._zfC) {
+    options._cuC(new byte[]{0, 23, 0, 0});
+    }
+    if (usePriority) {
+    WriteOption(options, 65281, priorityBlock, 1);
+    }
+    if (hasExtraPayload && extraPayload != null) {
+    options._dwd(57);
+    options._dwd(extraPayload.Length);
+    options._cuC(extraPayload);
+    }
+    if (extraData != null && extraData.Length != 0) {
+    options._cuC(extraData);
+    }
+    // Either the stored ticket is sent, or an empty type-35 entry asks for a new one. The entry is
+    // always present either way.
+    if (_XyC() && peerIdentity._KTD().Length != 0 && !peerIdentity._QZA()) {
+    options._dwd(35);
+    options._dwd(peerIdentity._KTD().Length);
+    options._cuC(peerIdentity._KTD());
+    }
+    else {
+    options._cuC(new byte[]{0, 35, 0, 0});
+    }
+    return options;
+    }
+
+    private void ApplyConfig(ConnectionState state) {
+    state._ope._IKC(state._ope._HzB._Bgc());
+    state._wif._IKC(state._wif._HzB._Bgc());
+    state._k0C(state._2gF, state._GbA);
+    state._iBE(state._TtF, state._pte);
+    state._0Xb(state._GbA, state._pte);
+    state._ope._Obc();
+    state._wif._Obc();
+    }
+
+    private byte[] GetPayloadBytes() {
+    return packetBuffer._r6D();
+    }
+}
+
+}

@@ -1,0 +1,6 @@
+namespace FileTransfer
+{
+    partial class SftpSession2 : SshSession3, ISftpRequestSender
+    {
+    }
+}

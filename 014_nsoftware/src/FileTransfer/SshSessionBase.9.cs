@@ -1,0 +1,193 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
+
+namespace FileTransfer
+{
+	internal abstract partial class SshSessionBase : SshConnectionBase {
+		private async Task<byte[]> DeriveKeyAsync(char kind, int length) {
+			bool useEngine = (ExchangeHash2 != null);
+			byte[] prefix = null;
+			Packet keyPacket = new Packet();
+			try {
+				byte[] result = new byte[length];
+				byte[] data = await ReadDataAsync();
+				Packet hashInput = new Packet();
+				if (useEngine) {
+					prefix = ExchangeHash2._6cA();
+					hashInput._pgE(prefix);
+				}
+				else {
+					keyPacket._bpD(RetryDelay);
+					// Writes a zero after the value only when RetryDelay leaves remainder 1 modulo
+					// 8.
+					if (RetryDelay % 8 == 1) {
+						keyPacket._YuF(0);
+					}
+				}
+				hashInput._cuC(data);
+				// The kind character separates otherwise identical inputs, so each key kind comes
+				// out different.
+				hashInput._5lC((byte)kind);
+				hashInput._cuC(ExchangeHash);
+				byte[] digest = null;
+				if (useEngine) {
+					digest = DhEngine._GEe(hashInput._r6D());
+				}
+				else if (_t0b()) {
+					digest = CryptoAlgorithm._RSA(ReceiveMacKey, SendMacKey, PublicValue, Prime, Generator, ChecksumTypes._MkA, GetHashName(DhEngine), keyPacket._r6D(), hashInput._r6D());
+				}
+				else {
+					digest = CryptoAlgorithm._RSA(SendMacKey, ReceiveMacKey, PublicValue, Prime, Generator, ChecksumTypes._MkA, GetHashName(DhEngine), keyPacket._r6D(), hashInput._r6D());
+				}
+				// A digest longer than the requested length is truncated to it.
+				int copied = Math.Min(digest.Length, length);
+				CertificateModel.Clock._b9e(digest, 0, result, 0, copied);
+				// Extends the key when one digest is shorter than length: each round hashes the
+				// shared data followed by all key bytes produced so far. A 20-byte digest asked
+				// for 48 bytes takes three rounds: 20, 40, then 8 of the last 20.
+				while (copied < result.Length) {
+					hashInput = new Packet();
+					if (useEngine) {
+						hashInput._pgE(prefix);
+					}
+					hashInput._cuC(data);
+					hashInput._eUA(result, 0, copied);
+					if (useEngine) {
+						digest = DhEngine._GEe(hashInput._r6D());
+					}
+					else if (_t0b()) {
+						digest = CryptoAlgorithm._RSA(ReceiveMacKey, SendMacKey, PublicValue, Prime, Generator, ChecksumTypes._MkA, GetHashName(DhEngine), keyPacket._r6D(), hashInput._r6D());
+					}
+					else {
+						digest = CryptoAlgorithm._RSA(SendMacKey, ReceiveMacKey, PublicValue, Prime, Generator, ChecksumTypes._MkA, GetHashName(DhEngine), keyPacket._r6D(), hashInput._r6D());
+					}
+					// Copies at most the bytes still needed, so the last digest may be cut short;
+					// copied can then pass length, which only ends the loop.
+					CertificateModel.Clock._b9e(digest, 0, result, copied, Math.Min(length - copied, digest.Length));
+					copied += digest.Length;
+				}
+				return result;
+			} catch (CryptographicException ex) {
+				string message = "Failed to calculate key '" + kind.ToString() + "': " + SshException._NSE(ex);
+				throw new SshException(ErrorMac, message);
+			}
+		}
+		private async Task CloseChannelsAsync(int mode) {
+			await ReceiveLock.WaitAsync();
+			// Channels are collected under ReceiveLock and closed after it is released, so the
+			// awaits below never run while holding it.
+			List<SshChannel2> closing = new List<SshChannel2>();
+			try {
+				IEnumerator keys = CollectionHelper._fGc(Properties);
+				while (keys.MoveNext()) {
+					SshChannel2 channel = (SshChannel2)CollectionHelper._c3B(Properties, keys.Current);
+					// Mode 1 clears close-state bit 4 and mode 2 clears bit 2; any other mode only
+					// collects channels that are already fully closed.
+					if (mode == 1)
+					{
+						channel.SetCloseState(channel.GetCloseState() & ~4);
+					}
+					else if (mode == 2) {
+						channel.SetCloseState(channel.GetCloseState() & ~2);
+					}
+					if (channel.IsFullyClosed()) {
+						closing.Add(channel);
+					}
+				}
+			} finally {
+				ReceiveLock.Release();
+			}
+			try {
+				await SendIgnoreAsync(true).ConfigureAwait(false);
+			} catch (SshException ex) {
+				// Errors with code 135 or MsgDisconnect are ignored here; any other is passed to
+				// _K6E and closing continues.
+				if (ex._Suc() != 135 && ex._Suc() != MsgDisconnect) {
+					_K6E(ex);
+				}
+			}
+			foreach (SshChannel2 channel in closing) {
+				await channel.writeLock.WaitAsync();
+				try {
+					// Checked again under the channel's write lock because the state can change
+					// after ReceiveLock was released.
+					if (channel.IsFullyClosed()) {
+						await OnChannelClosedAsync(channel, _wkc()).ConfigureAwait(false);
+					}
+				} finally {
+					channel.writeLock.Release();
+				}
+			}
+		}
+		private async Task<SshChannel2> OpenChannelAsync(string channelType) {
+			SshChannel2 channel = await SendGlobalRequestAsync(channelType, null).ConfigureAwait(false);
+			return channel;
+		}
+		private async Task<SshChannel2> OpenDirectChannelAsync(string host, int port, string originHost, int originPort) {
+			SshChannel2 channel = await ReceiveChannelAsync().ConfigureAwait(false);
+			await SendChannelDataAsync(channel, host, port, originHost, originPort).ConfigureAwait(false);
+			return channel;
+		}
+		private async Task<SshChannel2> SendGlobalRequestAsync(string channelType, object[] args) {
+			SshChannel2 channel = await RequestServiceAsync(channelType).ConfigureAwait(false);
+			await SendChannelMessageAsync(channel, args).ConfigureAwait(false);
+			return channel;
+		}
+		private async Task SendChannelDataAsync(SshChannel2 channel, string host, int port, string originHost, int originPort) {
+			await SendChannelMessageAsync(channel, new object[] { host, port, originHost, originPort }).ConfigureAwait(false);
+		}
+		private async Task SendChannelMessageAsync(SshChannel2 channel, object[] args) {
+			if (!_7ee()) {
+				throw new SshException(ErrorKeyExchange, "Action impossible while not connected.");
+			}
+			string channelType = channel.GetChannelType();
+			Packet request = ToPacket(90);
+			request._cCD(channelType);
+			request._bpD(channel.GetLocalWindow());
+			request._bpD(channel.GetRemoteWindow());
+			request._bpD(channel.GetLocalPacketSize());
+			// Both TCP channel types carry host, port, origin host, origin port; args must hold a
+			// string, int, string, int in that order.
+			if (StringHelper._i4e(channelType, "direct-tcpip") || StringHelper._i4e(channelType, "forwarded-tcpip")) {
+				request._cCD((string)(args[0]));
+				request._bpD((int)(args[1]));
+				request._cCD((string)(args[2]));
+				request._bpD((int)(args[3]));
+			}
+			// The local-socket type reads args as string, string, int.
+			if (StringHelper._i4e(channelType, "direct-streamlocal@openssh.com")) {
+				request._cCD((string)(args[0]));
+				request._cCD((string)(args[1]));
+				request._bpD((int)(args[2]));
+			}
+			Packet reply = await ReadPayloadAsync(request, new byte[] { 91, 92 }).ConfigureAwait(false);
+			switch (ReadMessageType(reply)) {
+				case 91:
+					channel = await ProcessPacketAsync(reply, false).ConfigureAwait(false);
+					if (channel != null)
+					{
+						channel.SetRemoteWindow(reply._6H(), reply._F3E(4), reply._6H());
+						await SendMessageAsync("Successfully opened \"" + channel.GetChannelType() + "\" channel [" + channel.GetLabel() + "].").ConfigureAwait(false);
+						await ReceiveMessageAsync(channel, _wkc()).ConfigureAwait(false);
+						await OnChannelClosedAsync(channel, _wkc()).ConfigureAwait(false);
+					}
+					break;
+				case 92:
+					channel = await ProcessPacketAsync(reply, false).ConfigureAwait(false);
+					if (channel != null) {
+						// A refused channel is removed from Properties before the error is thrown,
+						// so it is not left registered.
+						Properties.Remove(channel.GetLabel());
+						throw new SshException(StateIdle, "Could not open channel.");
+					}
+					break;
+			}
+		}
+	}
+}

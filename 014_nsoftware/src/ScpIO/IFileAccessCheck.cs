@@ -1,0 +1,10 @@
+using AeadCiphers;
+
+namespace ScpIO {
+    /// <summary>
+    /// Decides whether a local file may be used.
+    /// </summary>
+    internal interface IFileAccessCheck {
+        bool CheckFile(LocalFileInfo file);
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace nsoftware.RaldaRix {
+	/// <summary>
+	/// Data for a closed connection; values are read-only to handlers.
+	/// </summary>
+	public class SShellDisconnectedEventArgs : EventArgs { 
+    internal string Charset;
+		internal int _StatusCode;
+		public int StatusCode { get { return _StatusCode; } }
+
+		internal string _Description;
+		public string Description { get { return _Description; } }
+
+	}
+
+	
+}

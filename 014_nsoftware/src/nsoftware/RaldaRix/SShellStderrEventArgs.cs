@@ -1,0 +1,17 @@
+using System;
+
+namespace nsoftware.RaldaRix {
+	public class SShellStderrEventArgs : EventArgs { 
+    internal string Charset;
+		internal byte[] _TextB;
+		public byte[] TextB { get { return _TextB; } }
+
+		/// <summary>
+		/// Decoded from the raw bytes with Charset on each read.
+		/// </summary>
+		public string Text { get { return SshCore.ByteTextConverter.DecodeBytes(TextB, Charset); } }
+
+	}
+
+	
+}
