@@ -11,6 +11,7 @@ internal enum ExportState
     Queued,
     Failed,
     Unknown,
+    InProgress,
 }
 
 // The one call the runner makes over the company's messaging socket. Cut as an

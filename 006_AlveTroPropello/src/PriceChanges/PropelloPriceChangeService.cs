@@ -7,21 +7,6 @@ using AlveTro.Propello.Timing;
 
 namespace AlveTro.Propello.PriceChanges;
 
-/// <summary>Outcome of a <see cref="PropelloPriceChangeService"/> push run.</summary>
-public sealed record PropelloPushResult(
-	int Requested,
-	int Added,
-	int Updated,
-	IReadOnlyList<PriceChangeFailure> Failures,
-	IReadOnlyList<ChunkTiming> Chunks)
-{
-	/// <summary>Rows that could not be pushed for any reason.</summary>
-	public int Skipped => Failures.Count;
-
-	/// <summary>Rows that are now in Propello's Price Review (added or updated).</summary>
-	public int Uploaded => Added + Updated;
-}
-
 /// <summary>
 /// Pushes retail changes into Propello's Price Review queue and verifies each one landed.
 /// </summary>
@@ -400,7 +385,7 @@ public sealed class PropelloPriceChangeService
 			// leaving it as a "row was rejected" reason sent people looking at their data
 			// when the real fix is Settings.
 			if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
-				throw new PropelloPermissionException("single add", (int)response.StatusCode);
+				throw new PropelloPermissionException("single add", (int)response.StatusCode, $"single add returned {(int)response.StatusCode} {response.ReasonPhrase}.");
 
 			var reason = response.StatusCode == System.Net.HttpStatusCode.BadRequest
 				? PriceChangeEndpoints.ReadRejection(body)
@@ -620,7 +605,7 @@ public sealed class PropelloPriceChangeService
 	static void EnsureSuccess(HttpResponseMessage response, string step)
 	{
 		if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
-			throw new PropelloPermissionException(step, (int)response.StatusCode);
+			throw new PropelloPermissionException(step, (int)response.StatusCode, $"{step} returned {(int)response.StatusCode} {response.ReasonPhrase}.");
 		if (!response.IsSuccessStatusCode)
 			throw new PropelloEndpointChangedException($"{step} returned {(int)response.StatusCode} {response.ReasonPhrase}.");
 	}

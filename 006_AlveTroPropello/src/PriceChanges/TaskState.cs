@@ -12,4 +12,8 @@ internal enum TaskState
     Complete,
     Skipped,
     PartialFailure,
+    FinishedWithSuccess,
+    FailedToStart,
+    FailedWhileRunning,
+    Cancelled,
 }
