@@ -14,4 +14,11 @@ public enum LessonTargetKind
     Tab = 5,
     Window = 6,
     Select = 7,
+    // The names the program's host switches on: each is the kind of the same value above.
+    MenuPath = Menu,
+    MainWindowCommand = Command,
+    NamedElement = Element,
+    OptionsTabHeader = Tab,
+    WindowCommand = Window,
+    ListItem = Select,
 }
