@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using AlveTro.Common.Models.DapperModels;
+using AlveTro.Common.Models.FileHelpersModels;
 
 
 

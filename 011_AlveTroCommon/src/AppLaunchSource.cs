@@ -12,5 +12,7 @@ public enum AppLaunchSource
     /// <summary>Launched manually.</summary>
     Manual,
     /// <summary>Relaunched after a restore.</summary>
-    Restore
+    Restore,
+    BackgroundService,
+    Interactive,
 }

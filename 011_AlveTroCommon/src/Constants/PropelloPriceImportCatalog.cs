@@ -7,7 +7,8 @@ public enum PropelloDirectAvailability
 	/// Only these two states; there is no unknown value.
 	/// </summary>
 	NotAvailable,
-	Available
+	Available,
+	Unavailable,
 }
 
 // Import route selection.

@@ -6,5 +6,9 @@ public enum ApplySpecialFiltersListType
     /// None is the default value, meaning no special filter list.
     /// </summary>
     None,
-    MultiStoreExport
+    MultiStoreExport,
+    MultiStore,
+    Normal,
+    NotSet,
+    StandardViews,
 }

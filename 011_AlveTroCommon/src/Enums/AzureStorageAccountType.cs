@@ -6,6 +6,18 @@ namespace AlveTro.Common.Enums
        /// Storage account names; lower-case members suggest the names are used as written.
        /// </summary>
        alvetro,
-       lorrabex
+       lorrabex,
+       AlveTroPublic,
+       DatabaseBackups,
+       Default,
+       DemoDownloadDevelopment,
+       Development,
+       Documents,
+       MM,
+       PridaVex,
+       Primary,
+       RDLDATA,
+       Release,
+       StrategyEventDiscountBackup,
     }
 }

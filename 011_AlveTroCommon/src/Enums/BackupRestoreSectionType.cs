@@ -24,5 +24,6 @@ public enum BackupRestoreSectionType
     ColumnViews,
     CustomFieldNames,
     CustomSortOrders,
-    StoreMatchUps
+    StoreMatchUps,
+    StoreMatchUpConfigs,
 }

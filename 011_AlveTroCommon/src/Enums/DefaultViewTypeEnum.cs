@@ -14,5 +14,15 @@ public enum DefaultViewTypeEnum
 	DRAVEZA,
 	DRAVEZA_NoPos,
 	Ireland,
-	MM
+	MM,
+	AlveTro_DOIT_FIELDNAMESVIEW,
+	AlveTro_DOIT_NOPOS_FIELDNAMESVIEW,
+	AlveTro_FIELDNAMESVIEW,
+	AlveTro_SYBEFEN_FIELDNAMESVIEW,
+	AlveTro_SYBEFEN_NOPOS_FIELDNAMESVIEW,
+	AlveTro_TRUSERV_FIELDNAMESVIEW,
+	Default,
+	MileRio,
+	None,
+	SybefenBackAwayPriceRule,
 }

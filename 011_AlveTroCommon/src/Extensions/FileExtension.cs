@@ -101,7 +101,7 @@ namespace AlveTro.Common.Extensions
             }
         }
 
-        public static bool TryDelete(string? filePath)
+        public static bool TryDelete(this string? filePath)
         {
             try
             {

@@ -18,5 +18,9 @@ public enum ImportFileKind
     Pdf,
 
     /// <summary>None of the above: binary content with no recognized container signature.</summary>
-    Binary
+    Binary,
+    Archive,
+    BinaryOrStructured,
+    LegacyOfficeDocument,
+    Workbook,
 }

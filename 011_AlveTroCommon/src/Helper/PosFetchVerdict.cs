@@ -12,5 +12,7 @@ public enum PosFetchVerdict
 
     ConfirmWithUser,
 
-    Abort
+    Abort,
+    Confirm,
+    ConfirmationRequired,
 }

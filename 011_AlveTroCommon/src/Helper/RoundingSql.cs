@@ -1,4 +1,3 @@
-using AlveTro.Common.Core.Extensions;
 using System;
 using System.Linq;
 using System.Text;

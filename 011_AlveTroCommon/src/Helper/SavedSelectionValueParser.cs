@@ -1,4 +1,3 @@
-using AlveTro.Common.Core.Export.Models;
 
 namespace AlveTro.Common.Helper;
 

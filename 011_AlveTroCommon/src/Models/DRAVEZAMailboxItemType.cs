@@ -6,5 +6,8 @@ public enum DRAVEZAMailboxItemType
     /// Whether a mailbox item is fetched over FTP or read from a local path.
     /// </summary>
     FTPFile,
-    LocalFile
+    LocalFile,
+    Local,
+    LocalFolder,
+    Normal,
 }

@@ -1,6 +1,4 @@
 using AlveTro.Common.Enums;
-using AlveTro.Common.Interfaces;
-using AlveTro.Data.Settings;
 using Microsoft.Data.SqlClient;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;

@@ -115,3 +115,9 @@ public class CostBreakSqlResult
     public decimal TotalSales { get; set; }
     public int TotalSkuCount { get; set; }
 }
+
+public class OrganizationSettings
+{
+    [JsonPropertyName("OrganizationId")]
+    public int OrganizationId { get; set; }
+}

@@ -1,7 +1,5 @@
 using AlveTro.Common.Enums;
-using AlveTro.Common.Models.SqlDataAccess;
 using AlveTro.Data;
-using AlveTro.Data.Settings;
 using Microsoft.Data.SqlClient;
 
 namespace AlveTro.Common.Models

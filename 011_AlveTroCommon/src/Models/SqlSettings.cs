@@ -1,4 +1,3 @@
-using AlveTro.Data.Settings;
 using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using AlveTro.Common.Enums;
-using AlveTro.Common.Models.LorraBex;
 using System.Collections.Generic;
 
 namespace AlveTro.Common.Models

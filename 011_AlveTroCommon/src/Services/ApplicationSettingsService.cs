@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
-using AlveTro.Common.Core_Objects;
-using AlveTro.Common.DynamicLocator.Core;
 using AlveTro.Common.Enums;
-using AlveTro.Common.Exceptions;
-using AlveTro.Common.Handlers;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Data;
@@ -192,7 +188,12 @@ public enum SqlOperationType
     ScriptExecution,
     TimeoutManagement,
     DataUpdate,
-    Default
+    Default,
+    DROP,
+    Read,
+    SelectOrHinting,
+    SqlTimeout,
+    Write,
 }
 
 /// <summary>
@@ -204,5 +205,6 @@ public enum SqlResourceFailureKind
     OutOfMemory,
     LogFull,
     DataFileFull,
-    ExpressSizeLimit
+    ExpressSizeLimit,
+    Memory,
 }

@@ -3,6 +3,7 @@ using Dapper;
 using Microsoft.Data.SqlClient;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Helper;
+using AlveTro.Common.Extensions.Cancellation;
 
 namespace AlveTro.Common.Services;
 

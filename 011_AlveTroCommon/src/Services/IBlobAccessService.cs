@@ -5,13 +5,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using Azure.Core;
 using Azure.Storage.Blobs;
-using AlveTro.Common.Abstractions.Repositories;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Extensions;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.DTO;
-using AlveTro.Data.Blob;
 using Microsoft.Extensions.Logging;
 
 namespace AlveTro.Common.Services;
@@ -24,7 +22,11 @@ public enum BlobTransferActionType
     Uploading,
     Downloading,
     Completed,
-    Error
+    Error,
+    Done,
+    Failed,
+    Inprogress,
+    Progress,
 }
 
 /// <summary>

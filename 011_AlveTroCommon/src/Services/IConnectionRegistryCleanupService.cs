@@ -1,5 +1,3 @@
-using AlveTro.Common.DynamicLocator.Core;
-using AlveTro.Common.Exceptions;
 using AlveTro.Common.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Services;
-using AlveTro.Common.Services.Protection;
 
 namespace AlveTro.Common.Services;
 

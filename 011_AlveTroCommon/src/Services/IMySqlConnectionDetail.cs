@@ -1,4 +1,3 @@
-using AlveTro.Common.DynamicLocator.Core;
 using AlveTro.Common.Models.DapperModels;
 
 namespace AlveTro.Common.Services;

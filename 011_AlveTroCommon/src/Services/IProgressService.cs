@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using AlveTro.Common.Core_Objects;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Helper;
 
@@ -37,7 +36,7 @@ public interface IProgressService
     /// </summary>
     void SetSplashScreenProgress(string sourceName, double progress, double maxProgress = 100.0);
 
-    (IProgressUpdaterService, Debouncer) GetProgressUpdaterConfiguration(string name);
+    (IProgressUpdaterService progressUpdater, Debouncer debouncer) GetProgressUpdaterConfiguration(string name);
 
     /// <summary>
     /// Raised for each progress action so a display can react to it.

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading.Tasks;
-using AlveTro.Common.Core_Objects;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Extensions;
 using AlveTro.Common.Models;

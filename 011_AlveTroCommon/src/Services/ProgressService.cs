@@ -16,7 +16,7 @@ namespace AlveTro.Common.Services
 			_logger = logger;
 		}
 
-		public (IProgressUpdaterService progressService,Debouncer debouncer) GetProgressUpdaterConfiguration(string name)
+		public (IProgressUpdaterService progressUpdater,Debouncer debouncer) GetProgressUpdaterConfiguration(string name)
 		{
 			IProgressUpdaterService progressUpdateService = this.progressUpdaterServiceFactory.Invoke(name);
 			Debouncer debouncer = new Debouncer(name);

@@ -185,7 +185,7 @@ public class SchemaConfig(
     {
         // For Version information screen 
         nameof(About),
-        nameof(ApplicationSetting),
+        nameof(AlveTro.Data.Entities.Models.ApplicationSetting),
         // Margin Pricing tables
         "CostBreak",
         "CostBreakDetail",
@@ -195,7 +195,7 @@ public class SchemaConfig(
         "ImportProcessing",
         nameof(MainTable),
         "ManualCatalogItem",
-        nameof(MarginAnalysis),
+        nameof(AlveTro.Data.Entities.Models.MarginAnalysis),
         "MinimumMargin",
         "MMVendorData",
         "PriceTable",
@@ -218,7 +218,7 @@ public class SchemaConfig(
         "RoundingRollbackRule",
         "Rsc",
         "SelectionList",
-        nameof(SqlTimeout),
+        nameof(AlveTro.Data.Entities.Models.SqlTimeout),
         "Store",
         "StoreGroup",
         "StoreGroupDetail",

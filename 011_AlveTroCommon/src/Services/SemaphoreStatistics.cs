@@ -29,7 +29,7 @@ namespace AlveTro.Common.Services
         /// Pass acquired=false for a timeout; Dispose will then never run the release action, even
         /// when one is supplied.
         /// </summary>
-        public SemaphoreWaitResult(bool acquired, SemaphoreSlim? semaphore, Action? releaseAction)
+        public SemaphoreWaitResult(bool acquired, SemaphoreSlim? semaphore, Action? releaseAction = null)
         {
             Acquired = acquired;
             Semaphore = semaphore;

@@ -6,7 +6,7 @@ namespace AlveTro.Common.Services;
 /// ImportedWithDefaults means the store was loaded with defaults filled in; NotImported means it
 /// was skipped.
 /// </summary>
-public enum StoreConfigSeverity { ImportedWithDefaults, NotImported }
+public enum StoreConfigSeverity { ImportedWithDefaults, NotImported, Error, ImportedWithChanges, NotBuilt, Warning }
 
 public interface IStoreConfigurationIssueCollector
 {

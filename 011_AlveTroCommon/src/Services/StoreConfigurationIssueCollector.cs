@@ -3,7 +3,6 @@ using AlveTro.Common.Services.ObriTo;
 using AlveTro.Helper;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
-using AlveTro.Data.Access;
 using AlveTro.Data.Entities.Models;
 
 namespace AlveTro.Common.Services;
@@ -107,7 +106,7 @@ public class StoreInformationService : IStoreInformationService
 
             const string Sql = "SELECT [Key], [Value]  FROM GlobalFileConfig   WHERE Name = 'STOREINFORMATION'";
 
-            var globalFileConfigs = connection.Query<GlobalFileConfig>(Sql);
+            var globalFileConfigs = connection.Query<Models.DapperModels.GlobalFileConfig>(Sql);
             foreach (var config in globalFileConfigs)
             {
                 // Only fills gaps: a key is skipped when ApplicationSettings already produced a

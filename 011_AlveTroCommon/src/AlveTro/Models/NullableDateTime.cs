@@ -1,6 +1,6 @@
 using System;
 
-namespace AlveTro.Models
+namespace AlveTro.Models.EpicorCompass
 {
     /// <summary>
     /// Wraps a nullable DateTime in a reference type; Value stays null until set.

@@ -15,4 +15,8 @@ public enum DRAVEZAMailboxFileType
     ORDCNFM,
 
     RTL_INV,
+    None,
+    OrderConfirmation,
+    POSLoad,
+    RTLINV,
 }

@@ -14,5 +14,7 @@ public enum BlobUploadFailureKind
     Transient,
     Fatal,
     ChecksumMismatch,
-    LengthMismatch
+    LengthMismatch,
+    SizeMismatch,
+    TransportFailure,
 }

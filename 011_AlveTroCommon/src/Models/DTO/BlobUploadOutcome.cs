@@ -8,9 +8,9 @@ namespace AlveTro.Common.Models.DTO
         int BlocksStaged,
         int BlocksSkipped,
         BlobUploadFailureKind FailureKind,
-        int? AzureStatus,
-        string AzureErrorCode,
-        string ErrorMessage
+        int? AzureStatus = null,
+        string AzureErrorCode = null,
+        string ErrorMessage = null
     )
     {
         /// <summary>

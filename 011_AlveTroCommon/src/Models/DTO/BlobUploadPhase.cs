@@ -24,5 +24,8 @@ public enum BlobUploadPhase
     Registering,
 
     Done,
-    Failed
+    Failed,
+    Completed,
+    Transferring,
+    Uploaded,
 }

@@ -1,5 +1,3 @@
-using AlveTro.Common.Models.DBClasses;
-using AlveTro.Data.Models;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;

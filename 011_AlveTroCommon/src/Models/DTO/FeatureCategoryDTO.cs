@@ -1,4 +1,3 @@
-using AlveTro.Common.Models.DBClasses;
 using System;
 
 namespace AlveTro.Common.Models.DTO

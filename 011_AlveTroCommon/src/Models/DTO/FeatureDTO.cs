@@ -1,5 +1,4 @@
 using System;
-using AlveTro.Common.Models.DBClasses;
 using AlveTro.Common.Enums;
 
 namespace AlveTro.Common.Models.DTO

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using AlveTro.Common.Models.DBClasses;
 
 namespace AlveTro.Common.Models.DTO
 {

@@ -1,4 +1,3 @@
-using AlveTro.Common.ViewModels.Forms;
 using Newtonsoft.Json;
 
 namespace AlveTro.Common.Models.DTO

@@ -21,7 +21,7 @@ namespace AlveTro.Common.Models.DapperModels
         { 
             get
             {
-                return Helper.DRAVEZA.PaddedMemberNumber(memberNumber);
+                return AlveTro.Helper.DRAVEZA.PaddedMemberNumber(memberNumber);
             }
             set
             {

@@ -15,7 +15,7 @@ namespace AlveTro.Common.Models.DapperModels
             {
                 // The stored value is padded each time it is read, so what was set and what is
                 // read back can differ.
-                return DRAVEZA.PaddedMemberNumber(memberNumber);
+                return AlveTro.Helper.DRAVEZA.PaddedMemberNumber(memberNumber);
             }
             set
             {

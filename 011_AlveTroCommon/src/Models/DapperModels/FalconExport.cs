@@ -1,6 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 
 namespace AlveTro.Common.Models.DapperModels;
 

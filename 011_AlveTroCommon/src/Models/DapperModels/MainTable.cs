@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 
 namespace AlveTro.Common.Models.DapperModels
 {

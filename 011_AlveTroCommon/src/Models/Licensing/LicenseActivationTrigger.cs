@@ -8,4 +8,11 @@ public enum LicenseActivationTrigger
     HelpMenu,
     PriceExport,
     MailboxFinalize,
+    ActivateLicenseButtonClicked,
+    Activation,
+    BeforePrice,
+    DRAVEZASubmission,
+    ExportCsv,
+    RecordsActionPerformed,
+    SyrelinExport,
 }

@@ -12,5 +12,7 @@ public enum IssueAttachmentClassification
 
     DatabaseBackup,
 
-    LogFile
+    LogFile,
+    Database,
+    Log,
 }

@@ -183,7 +183,7 @@ public class RoundingSchemeDataService
             // With nothing to migrate this counts as success and shows no per-scheme progress.
             if (oldRules.Count == 0)
             {
-                result.MigrationStatus = MigrationStatus.Success;
+                result.MigrationStatus = MigrationStatus.NothingToMigrate;
                 return Common.Models.Result<RoundingSchemeMigrationResult>.Success(result);
             }
             // This context owns the tracked scheme entity that all Convert* steps share. Most rule

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using AlveTro.Common.DynamicLocator.Core;
 using AlveTro.Common.Rounding.Models;
 using AlveTro.Data.Entities.Models;
 using Microsoft.Extensions.Logging;

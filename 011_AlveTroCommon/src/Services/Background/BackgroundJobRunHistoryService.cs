@@ -1,6 +1,5 @@
 using Dapper;
 using Microsoft.Data.SqlClient;
-using AlveTro.Common.Models.Background;
 
 namespace AlveTro.Common.Services.Background;
 

@@ -8,7 +8,20 @@ public enum BackgroundJobType
     Vendor,
     Pos,
     Updates,
-    DataUpdate
+    DataUpdate,
+    AppUpdate,
+    AutoPriceChange,
+    CombinedUpdate,
+    Data,
+    ImportPosData,
+    InstallUpdates,
+    Manual,
+    Nightly,
+    PosImport,
+    Update,
+    UpdateCheck,
+    VendorSync,
+    WeeklyBackup,
 }
 
 public enum BackgroundJobState
@@ -17,7 +30,9 @@ public enum BackgroundJobState
     Running,
     Succeeded,
     Failed,
-    Skipped
+    Skipped,
+    Cancelled,
+    Completed,
 }
 
 /// <summary>
@@ -40,4 +55,6 @@ public enum DataUpdateStep
     SyncVendor,
     Rebuild,
     ExecuteStrategy,
+    ImportVendor,
+    RecalculateStores,
 }

@@ -13,6 +13,10 @@ public enum BackgroundJobOwnerKind
     Interactive,
     Service,
     Manual,
+    App,
+    Desktop,
+    ForegroundUi,
+    Scheduled,
 }
 
 /// <summary>

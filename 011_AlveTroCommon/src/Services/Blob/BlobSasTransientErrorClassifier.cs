@@ -24,4 +24,5 @@ public enum SlotProbe
     NotSupported,
 
     Refused,
+    FileTooLarge,
 }

@@ -286,7 +286,7 @@ namespace AlveTro.Common.Services.Blob
 			return new BlobUploadOutcome(
 				Success: true,
 				BlobName: request.BlobName,
-				TotalBytes: state.TotalBytes,
+				BytesTransferred: state.TotalBytes,
 				BytesResumed: state.BytesResumed,
 				BlocksStaged: state.BlocksStaged,
 				BlocksSkipped: state.BlocksSkipped,

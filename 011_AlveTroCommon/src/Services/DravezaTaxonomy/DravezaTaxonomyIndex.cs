@@ -90,6 +90,20 @@ public sealed class DravezaTaxonomyIndex
     }
 
     /// <summary>
+    /// The field a taxonomy selection box shows, from its main-table field type
+    /// (DRAVEZA_Taxonomy1 .. DRAVEZA_Taxonomy4Desc). Any other field type throws.
+    /// </summary>
+    public static DravezaTaxonomyField FieldOf(MainTableFieldTypeEnum fieldType)
+    {
+        if (TryGetField(fieldType.ToString(), out DravezaTaxonomyField field))
+        {
+            return field;
+        }
+
+        throw new ArgumentOutOfRangeException(nameof(fieldType), fieldType, "Not a DRAVEZA taxonomy field.");
+    }
+
+    /// <summary>
     /// The values a selection box for <paramref name="field"/> should list given the current
     /// selections: the union over every path that passes the selections of the levels left of it.
     ///

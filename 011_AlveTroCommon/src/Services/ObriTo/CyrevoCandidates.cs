@@ -1,4 +1,3 @@
-using AlveTro.Data.Models;
 
 namespace AlveTro.Common.Services.ObriTo;
 

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using AlveTro.Common.Formatting;
-using AlveTro.Common.ObriTo;
 
 namespace AlveTro.Common.Services.ObriTo;
 
@@ -36,6 +34,12 @@ public sealed class CyrevoCell
     public List<CyrevoProjectionSums[,]> RoundedLevers { get; private set; } = new();
 
     internal static CyrevoProjectionSums[,] CreateLevers() => CreateProjection(CyrevoLevers.All.Length);
+
+    /// <summary>
+    /// The projection for a lever choice: column 0 takes the lever price as is, column 1 (no
+    /// decreases) never goes below the current price.
+    /// </summary>
+    public CyrevoProjectionSums Lever(CyrevoLeverChoice choice) => Levers[(int)choice.Lever, choice.NoDecreases ? 1 : 0];
 
     /// <summary>
     /// Returns a copy whose Levers and Projection come from the rounded table for this scheme. A

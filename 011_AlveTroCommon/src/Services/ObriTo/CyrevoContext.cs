@@ -1,5 +1,3 @@
-using AlveTro.Common.Analysis;
-using AlveTro.Data.Models;
 
 namespace AlveTro.Common.Services.ObriTo;
 

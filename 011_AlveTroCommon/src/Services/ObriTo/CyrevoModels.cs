@@ -15,7 +15,8 @@ namespace AlveTro.Common.Services.ObriTo
         TvLevel2,
         TvLevel2Plus3,
         TvLevel2Plus6,
-        TvLevel2Plus10
+        TvLevel2Plus10,
+        ExactSmallestCost,
     }
 
     /// <summary>
@@ -24,7 +25,9 @@ namespace AlveTro.Common.Services.ObriTo
     public enum CyrevoKeying
     {
         DravezaSku,
-        TvItem
+        TvItem,
+        AsIs,
+        ConvertTvtoDraveza,
     }
 
     /// <summary>
@@ -42,7 +45,9 @@ namespace AlveTro.Common.Services.ObriTo
         /// <summary>
         /// The group is in no per-level catalog.
         /// </summary>
-        Unassigned
+        Unassigned,
+        HighAwareness,
+        PriceSensitive,
     }
 
     /// <summary>
@@ -56,7 +61,18 @@ namespace AlveTro.Common.Services.ObriTo
         TvLevel15,
         TvLevel1,
         TvLevel2,
-        DravezaSuggestedRetail
+        DravezaSuggestedRetail,
+        HighKfs,
+        Level1,
+        Level15,
+        Level2,
+        LowKf,
+        MiddleDraveZa,
+        One,
+        PlusFifteen,
+        Retail,
+        SuggestedRetail,
+        Two,
     }
 
     /// <summary>
@@ -69,7 +85,8 @@ namespace AlveTro.Common.Services.ObriTo
         MarginDrops,
         DepartmentStep,
         SensitiveDecreases,
-        PackSize
+        PackSize,
+        ProgramLevel,
     }
 
     /// <summary>
@@ -91,6 +108,8 @@ namespace AlveTro.Common.Services.ObriTo
         MinimizeChanges,
         ProtectMargin,
         StayCompetitive,
-        ImproveMargin
+        ImproveMargin,
+        ImproveGrossProfit,
+        MinimizePriceChanges,
     }
 }

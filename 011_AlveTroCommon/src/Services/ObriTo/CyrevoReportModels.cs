@@ -1,4 +1,3 @@
-using AlveTro.Common.ObriTo;
 
 namespace AlveTro.Common.Services.ObriTo;
 

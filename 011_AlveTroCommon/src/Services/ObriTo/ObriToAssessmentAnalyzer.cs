@@ -705,7 +705,7 @@ namespace AlveTro.Common.Services.ObriTo
                 questions.Add(new CyrevoQuestion(
                     CyrevoQuestionKind.MisKeyed, "SKU keying",
                     findings.MisKeyedMessage ?? "The POS item numbers do not match how this database is set up.",
-                    Array.Empty<string>(), Allowed: true, Answered: false));
+                    Array.Empty<string>(), Blocking: true, Answered: false));
             }
 
             // Ask for the program level only when the two closest levels need about the same number of changes.
@@ -723,7 +723,7 @@ namespace AlveTro.Common.Services.ObriTo
                         ? "Which ObriTo program were you on?" : "Which level does the store price to?"),
                     profile.Levels.Where(l => l.Slot != CyrevoCandidate.DravezaSuggestedRetail)
                         .Select(l => l.Name).Append("Not sure").ToList(),
-                    Allowed: false, Answered: options.ProgramLevel.HasValue));
+                    Blocking: false, Answered: options.ProgramLevel.HasValue));
             }
 
             // With "Margin must not drop" set, such a plan would already have been filtered out of
@@ -736,7 +736,7 @@ namespace AlveTro.Common.Services.ObriTo
                     + winner.Outcome.MarginBefore.ToString("P2") + " to a future sitting margin of "
                     + winner.Outcome.MarginAfter.ToString("P2") + ". Allow it, or require the margin to hold?",
                     new[] { "Allow it", "Margin must not drop" },
-                    Allowed: false, Answered: options.AcceptMarginDrop));
+                    Blocking: false, Answered: options.AcceptMarginDrop));
             }
 
             if (winner != null)
@@ -749,7 +749,7 @@ namespace AlveTro.Common.Services.ObriTo
                         "Department " + dept + " fits " + profile.LevelName(step.Level) + " better than the base level ("
                         + profile.LevelName(winner.BaseLevel) + "). Price it at " + profile.LevelName(step.Level) + "?",
                         new[] { "Yes", "Keep it on the base level" },
-                        Allowed: false, Answered: options.ConfirmedDepartmentSteps.Contains(dept)));
+                        Blocking: false, Answered: options.ConfirmedDepartmentSteps.Contains(dept)));
                 }
 
                 if (!winner.NoDecreases && !options.LeaveSensitiveAtCurrent)
@@ -770,7 +770,7 @@ namespace AlveTro.Common.Services.ObriTo
                             (lowered / sensitiveUnits).ToString("P0") + " of your price-sensitive ("
                             + profile.SensitiveCodes + ") volume would come down to the program level. Lower them, or keep their current prices?",
                             new[] { "Lower them", "Keep current prices" },
-                            Allowed: false, Answered: options.AcceptSensitiveDecreases));
+                            Blocking: false, Answered: options.AcceptSensitiveDecreases));
                     }
                 }
             }
@@ -784,7 +784,7 @@ namespace AlveTro.Common.Services.ObriTo
                     org.PackSizeSuspectItems.ToString("N0") + " items are priced at less than half or more than double the suggested retail. "
                     + "That often means the store and the catalog price a different unit (sold each, listed by the box). "
                     + "The strategy keeps them at their current prices; review the list and price them yourself.",
-                    new[] { "Reviewed" }, Allowed: false, Answered: options.PackSizeReviewed));
+                    new[] { "Reviewed" }, Blocking: false, Answered: options.PackSizeReviewed));
             }
 
             return questions;

@@ -1,4 +1,3 @@
-using AlveTro.Common.Models.Chain;
 
 namespace AlveTro.Common.Services.ObriTo
 {
@@ -114,11 +113,11 @@ namespace AlveTro.Common.Services.ObriTo
             // Rounding and no-decreases only mean something when a lever sets a price action, so
             // both are added only when the lever is not None.
             conditions.AddRange(CyrevoLevers.ActionTokens(choice.Lever, profile));
-            if (choice.Lever != CyrevoLever.None)
+            if (choice.Lever != CyrevoLever.KeepCurrent)
             {
                 conditions.AddRange(RoundingToken(rounding));
             }
-            if (choice.NoDecreases && choice.Lever != CyrevoLever.None)
+            if (choice.NoDecreases && choice.Lever != CyrevoLever.KeepCurrent)
             {
                 conditions.Add("ACTIONNODECREASES~NONE");
             }

@@ -1,5 +1,4 @@
 using System.Text;
-using AlveTro.Common.Models.Chain;
 
 namespace AlveTro.Common.Services.ObriTo
 {

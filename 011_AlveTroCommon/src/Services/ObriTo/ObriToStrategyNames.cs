@@ -85,11 +85,11 @@ public static class ObriToStrategyNames
         profile ??= StoreAssessmentProfile.ObriTo;
         var uplift = CyrevoLevers.UpliftPercent(choice.Lever);
         // An uplift of 0.05 reads as "+5%" after the top level's step label.
-        var label = choice.Lever == CyrevoLever.Keep ? "Keep"
+        var label = choice.Lever == CyrevoLever.KeepCurrent ? "Keep"
             : uplift > 0m ? $"{profile.Level(profile.TopLevel).StepLabel}+{uplift * 100:0}%"
             : profile.Level(CyrevoLevers.Candidate(choice.Lever, profile.DefaultBase)).StepLabel;
         // Keep never moves a price, so a no-decrease flag adds nothing to it.
-        return choice.NoDecreases && choice.Lever != CyrevoLever.Keep ? label + " ND" : label;
+        return choice.NoDecreases && choice.Lever != CyrevoLever.KeepCurrent ? label + " ND" : label;
         }
 
     /// <summary>

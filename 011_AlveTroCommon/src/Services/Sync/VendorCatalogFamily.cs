@@ -12,6 +12,8 @@ namespace AlveTro.Common.Services.Sync
         /// </summary>
         None,
         Sybefen,
-        TorlaTec
+        TorlaTec,
+        MmVendorData,
+        TorlaTecCatalog,
     }
 }

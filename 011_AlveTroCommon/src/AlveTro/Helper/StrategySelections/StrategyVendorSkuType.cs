@@ -11,6 +11,9 @@ namespace AlveTro.Helper.StrategySelections
         /// </summary>
         All,
         Vendor,
-        NonVendor
+        NonVendor,
+        ALL,
+        NON,
+        VEND,
     }
 }

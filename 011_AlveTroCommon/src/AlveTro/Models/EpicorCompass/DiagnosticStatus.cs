@@ -14,5 +14,9 @@ public enum DiagnosticStatus
     Skipped,
     Pass,
     Warn,
-    Fail
+    Fail,
+    Failed,
+    Failure,
+    Passed,
+    Warning,
 }

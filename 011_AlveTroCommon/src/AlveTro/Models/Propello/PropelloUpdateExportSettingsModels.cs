@@ -50,7 +50,11 @@ namespace AlveTro.Models.Propello
         /// <summary>
         /// DefinePromotionalPrice - creates specified number of alternate pricing types
         /// </summary>
-        AlternatePrices
+        AlternatePrices,
+        AlternateRetailPrices,
+        Default,
+        PriceChangeRecordsOnly,
+        PriceChanges,
 
     }
 }

@@ -27,7 +27,7 @@ namespace AlveTro.Common.Models.DRAVEZA.ORDCNFM
 
 
             string timeString = line.Substring(24, 6);
-            Time = DRAVEZA.CreateTimeSpanFromSixDigits(timeString);
+            Time = AlveTro.Helper.DRAVEZA.CreateTimeSpanFromSixDigits(timeString);
               
             // The version is read from offset 30, right after the six-digit time.
             VersionNumber = line.Substring(30, 4);

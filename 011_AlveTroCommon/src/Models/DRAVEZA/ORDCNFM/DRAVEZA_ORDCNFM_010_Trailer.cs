@@ -28,7 +28,7 @@ namespace AlveTro.Common.Models.DRAVEZA.ORDCNFM
             FileType = line.Substring(3, 7);
             MemberNumber = line.Substring(10, 6);
             Date = DateTime.ParseExact(line.Substring(16, 8), "yyyyMMdd", null);
-            Time = DRAVEZA.CreateTimeSpanFromSixDigits(line.Substring(24, 6));
+            Time = AlveTro.Helper.DRAVEZA.CreateTimeSpanFromSixDigits(line.Substring(24, 6));
             // A non-numeric count throws, and the loader then keeps the file with no trailer.
             TotalRecords = int.Parse(line.Substring(30, 7));
         }

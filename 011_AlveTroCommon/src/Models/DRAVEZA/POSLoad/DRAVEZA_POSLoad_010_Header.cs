@@ -33,7 +33,7 @@ namespace AlveTro.Common.Models.DRAVEZA.POSLoad
             }
 
             string timeString = line.Substring(24, 6);
-            Time = DRAVEZA.CreateTimeSpanFromSixDigits(timeString);
+            Time = AlveTro.Helper.DRAVEZA.CreateTimeSpanFromSixDigits(timeString);
             // Starts at 31 and skips offset 30, unlike the order confirmation header, which reads
             // the version from 30.
             VersionNumber = line.Substring(31, 4);

@@ -34,7 +34,7 @@ namespace AlveTro.Common.Models.DRAVEZA.POSLoad
             Date =  DateTime.ParseExact(line.Substring(16, 8), "yyyyMMdd", null);
                 
             string timeString = line.Substring(24, 6);
-            Time = DRAVEZA.CreateTimeSpanFromSixDigits(timeString);
+            Time = AlveTro.Helper.DRAVEZA.CreateTimeSpanFromSixDigits(timeString);
 
             // A seven-digit count: "0000125" gives 125.
             TotalRecords = int.Parse(line.Substring(30, 7));
