@@ -1,5 +1,5 @@
 using System;
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 using System.Globalization;
 
 namespace GarteLor
@@ -25,15 +25,15 @@ namespace GarteLor
         /// Free-text columns may arrive quoted or unquoted, so quoting is optional here, which lets
         /// them carry embedded commas when quoted.
         /// </summary>
-        [FieldQuoted(AlveTro.FileHelpers.Core.QuoteMode.OptionalForBoth)]
+        [FieldQuoted(FileHelpers.QuoteMode.OptionalForBoth)]
         public string Class { get; set; }
 
-        [FieldQuoted(AlveTro.FileHelpers.Core.QuoteMode.OptionalForBoth)]
+        [FieldQuoted(FileHelpers.QuoteMode.OptionalForBoth)]
         public string Description { get; set; }
         [FieldCaption("Desc2")]
-        [FieldQuoted(AlveTro.FileHelpers.Core.QuoteMode.OptionalForBoth)]
+        [FieldQuoted(FileHelpers.QuoteMode.OptionalForBoth)]
         public string Description2 { get; set; }
-        [FieldQuoted(AlveTro.FileHelpers.Core.QuoteMode.OptionalForBoth)]
+        [FieldQuoted(FileHelpers.QuoteMode.OptionalForBoth)]
         public string Location { get; set; }
         /// <summary>
         /// An empty price column is read as 0 instead of failing the row.
@@ -51,7 +51,7 @@ namespace GarteLor
         public string PrimeVendor { get; set; }
         public string AVendor { get; set; }
         [FieldCaption("PG")]
-        [FieldQuoted(AlveTro.FileHelpers.Core.QuoteMode.OptionalForBoth)]
+        [FieldQuoted(FileHelpers.QuoteMode.OptionalForBoth)]
         public string ProductGroup { get; set; }
         /// <summary>
         /// Retail units (RU) is read here to keep the column positions aligned, but IgnoreField

@@ -1,5 +1,5 @@
 using System;
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 using System.Globalization;
 
 namespace GarteLor
@@ -336,9 +336,8 @@ namespace GarteLor
                     }
                     catch (Exception) { }
                 }
-                // Null, empty and unparseable input all come back as the integer 0 rather than as
-                // a decimal.
-                return 0;
+                // Null, empty and unparseable input all come back as a decimal 0.
+                return 0m;
             }
 
             public override string FieldToString(object fieldValue)
@@ -386,7 +385,7 @@ namespace GarteLor
                     }
                     catch (Exception) { }
                 }
-                return 0;
+                return 0m;
             }
 
             public override string FieldToString(object fieldValue)

@@ -1,4 +1,4 @@
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

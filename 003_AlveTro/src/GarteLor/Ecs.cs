@@ -1,4 +1,4 @@
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 using System;
 
 namespace GarteLor
@@ -95,7 +95,7 @@ namespace GarteLor
                 if (!String.IsNullOrEmpty(from))
                     return System.Convert.ToDecimal(decimal.Parse(from));
                 else
-                    return 0;
+                    return 0m;
             }
             /// <summary>
             /// Formats with "#.##" and then drops the decimal point. For example, 12.5 gives "12.5"

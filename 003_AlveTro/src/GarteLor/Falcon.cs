@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 
 namespace GarteLor
 {
@@ -195,7 +195,7 @@ namespace GarteLor
                     {
                     }
                 }
-                return 0;
+                return 0m;
             }
 
             public override string FieldToString(object fieldValue)
@@ -247,7 +247,7 @@ namespace GarteLor
                     {
                     }
                 }
-                return 0;
+                return 0m;
             }
 
             public override string FieldToString(object fieldValue)

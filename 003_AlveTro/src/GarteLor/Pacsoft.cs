@@ -1,6 +1,6 @@
 using System;
-using AlveTro.FileHelpers.Core;
-using AlveTro.FileHelpers.Core.Events;
+using FileHelpers;
+using FileHelpers.Events;
 
 namespace GarteLor
 {

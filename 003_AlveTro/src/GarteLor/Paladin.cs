@@ -1,5 +1,5 @@
 using System;
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 using System.Linq;
 using System.Globalization;
 
@@ -203,7 +203,7 @@ namespace GarteLor
                         return Convert.ToDecimal(resultDouble);
                     }
                 }
-                return 0;
+                return 0m;
             }
 
             public override string FieldToString(object fieldValue)
@@ -225,7 +225,7 @@ namespace GarteLor
                     // non-numeric text makes decimal.Parse throw.
                     return Convert.ToDecimal(decimal.Parse(from) / 100);
                 }
-                return 0;
+                return 0m;
             }
             public override string FieldToString(object fieldValue)
             {

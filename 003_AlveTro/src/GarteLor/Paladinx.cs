@@ -1,5 +1,5 @@
 using System;
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 using System.Linq;
 using System.Globalization;
 
@@ -326,7 +326,7 @@ namespace GarteLor
                         return Convert.ToDecimal(resultDouble);
                     }
                 }
-                return 0;
+                return 0m;
             }
         }
 
@@ -346,7 +346,7 @@ namespace GarteLor
                     // "250" becomes 2.50; text that is not a number throws.
                     return Convert.ToDecimal(decimal.Parse(from) / 100);
                 }
-                return 0;
+                return 0m;
             }
         }
     }

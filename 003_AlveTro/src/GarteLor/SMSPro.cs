@@ -1,5 +1,5 @@
 using System;
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 using System.Linq;
 using System.Globalization;
 

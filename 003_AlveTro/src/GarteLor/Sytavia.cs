@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 
 namespace GarteLor
 {

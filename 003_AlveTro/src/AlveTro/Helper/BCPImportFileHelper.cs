@@ -291,7 +291,8 @@ public class BCPImportFileSplitter
     {
         // Removes only top-level files matching MMIMPORT*.* in the temp folder and leaves folders
         // in place.
-        return TempFilePath.TryDelete(
+        return FileExtension.TryDelete(
+            TempFilePath,
             "MMIMPORT*.*",
             SearchOption.TopDirectoryOnly,
             false  // Delete files only, not folders

@@ -1,5 +1,5 @@
 using AlveTro.DataImport.Models;
-using AlveTro.FileHelpers.Core.Detection;
+using FileHelpers.Detection;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -8,7 +8,6 @@ using System.Security.AccessControl;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using AlveTro.Common;
-using AlveTro.DataImport.Constants;
 
 namespace AlveTro.DataImport.Helpers
 {

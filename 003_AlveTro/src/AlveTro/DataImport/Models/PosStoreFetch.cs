@@ -8,4 +8,4 @@ public sealed record PosStoreFetch(
     int RowsFetched,
     bool Succeeded,
     bool BulkUploadSucceeded,
-    string FailureReason);
+    string? FailureReason = null);

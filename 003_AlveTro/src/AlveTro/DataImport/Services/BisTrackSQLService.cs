@@ -150,7 +150,7 @@ namespace AlveTro.DataImport.Services
 
 					//Mark the Store Number as Complete
 					string command = MeltaNex.UpdateStoresToProcessSQL();
-					await databaseService.ExecuteAsync(command, new { POSStoreNumber = posStoreNumber, ProcessDate = DateTime.Now, DLLName = applicationSettingsService.PointOfSaleSystemTypeName });
+					await databaseService.ExecuteAsync(command, new { StoreNumber = posStoreNumber, CurrentDate = DateTime.Now, MappingName = applicationSettingsService.PointOfSaleSystemTypeName });
 
 					//MergeResults Table
 					string pos_store_Import_TableName = $"{baseTableName}_import";

@@ -25,7 +25,7 @@ public class DelimitedFileReader : IFileReader
     public Task<List<string>> ReadHeadersAsync(string fileName)
     {
         // Sep takes the first line as the header.
-        using var reader = Sep.New(Delimiter).Reader().FromFile(fileName);
+        using var reader = Sep.New(Delimiter).Reader(o => o with { Unescape = true }).FromFile(fileName);
         return Task.FromResult(reader.Header.ColNames.ToList());
     }
 
@@ -37,7 +37,7 @@ public class DelimitedFileReader : IFileReader
         foreach (var columnName in columnNames)
             dt.Columns.Add(columnName, typeof(string));
 
-        using var reader = Sep.New(Delimiter).Reader().FromFile(fileName);
+        using var reader = Sep.New(Delimiter).Reader(o => o with { Unescape = true }).FromFile(fileName);
         var rowCount = 0;
         var lastReportedProgress = 0;
 

@@ -1,4 +1,4 @@
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 
 using AlveTro.Common;
 using AlveTro.Common.Models;
@@ -953,6 +953,13 @@ public class IxvaTecImportExportService : IIxvaTecImportExportService
     /// </summary>
     private sealed class IxvaTecPartialExportException : Exception
     {
+        public IxvaTecPartialExportException(int written, int eligible, Exception innerException)
+            : base($"The IxvaTec export stopped after writing {written} of {eligible} rows.", innerException)
+        {
+            Written = written;
+            Eligible = eligible;
+        }
+
         /// <summary>
         /// This is the number of inserts that succeeded before the failure.
         /// </summary>

@@ -1,7 +1,6 @@
 using AlveTro.Common.Enums;
-using AlveTro.Common.Models.Entities;
 using AlveTro.DataImport.Abstractions;
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 using Microsoft.Extensions.Logging;
 
 namespace AlveTro.DataImport.Services;

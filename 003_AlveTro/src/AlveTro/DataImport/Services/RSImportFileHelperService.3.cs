@@ -6,10 +6,10 @@ using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Services;
 using AlveTro.Common.Services.Import;
 using AlveTro.DataImport.Abstractions;
-using AlveTro.DataImport.Data;
 using AlveTro.DataImport.Helpers;
 using AlveTro.Helper;
 using Microsoft.Extensions.Logging;
+using nietras.SeparatedValues;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -83,7 +83,7 @@ namespace AlveTro.DataImport.Services
 
                         await databaseService.ExecuteAsync(
                             MeltaNex.UpdateStoresToProcessSQL(),
-                            new { StoreNumber = rawStoreNumber, RSDate = importDate, Rs1Name = typeName });
+                            new { StoreNumber = rawStoreNumber, CurrentDate = importDate, MappingName = typeName });
 
                         if (await databaseService.TableExistsAsync("ManualCatalogItems"))
                         {
@@ -311,7 +311,7 @@ namespace AlveTro.DataImport.Services
 
                         await databaseService.ExecuteAsync(
                             MeltaNex.UpdateStoresToProcessSQL(),
-                            new { StoreNumber = rawStoreNumber, RSDate = importDate, Rs1Name = typeName });
+                            new { StoreNumber = rawStoreNumber, CurrentDate = importDate, MappingName = typeName });
 
                         if (await databaseService.TableExistsAsync("ManualCatalogItems"))
                         {

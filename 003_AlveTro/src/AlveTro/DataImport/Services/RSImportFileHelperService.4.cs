@@ -511,19 +511,11 @@ namespace AlveTro.DataImport.Services
                     // Both branches currently issue the same call.
                     if (this.settingsProvider.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.BisTrackDraveza6828)
                     {
-                        bulkImportTask = Task.Run(() => sqlService.BulkParsedImportFileOptimized(
-                            modelType: importType,
-                            dataPath: this.dataFileName!,
-                            storeNumberLimit: this.StoreNumber,
-                            pfnHook: sqlService.Connection_SqlRowsCopied));
+                        bulkImportTask = Task.Run(() => sqlService.BulkImportFile(importType, this.dataFileName!));
                     }
                     else
                     {
-                        bulkImportTask = Task.Run(() => sqlService.BulkParsedImportFileOptimized(
-                            modelType: importType,
-                            dataPath: this.dataFileName!,
-                            storeNumberLimit: this.StoreNumber,
-                            pfnHook: sqlService.Connection_SqlRowsCopied));
+                        bulkImportTask = Task.Run(() => sqlService.BulkImportFile(importType, this.dataFileName!));
                     }
 
                     var (bulkImportCompleted, bulkImportResult) = await TaskTimeoutHelper.WaitOrTimeoutAsync(bulkImportTask, bulkImportTimeout);

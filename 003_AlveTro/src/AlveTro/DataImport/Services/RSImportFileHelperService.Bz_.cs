@@ -1,8 +1,7 @@
-using AlveTro.Common.Enums.Constants;
 using AlveTro.Common.Helper;
 using AlveTro.DataImport.Helpers;
 using AlveTro.Helper;
-using AlveTro.InFile.FileHelpers.Core;
+using FileHelpers;
 using AlveTro.Models;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;

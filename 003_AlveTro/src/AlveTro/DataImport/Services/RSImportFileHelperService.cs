@@ -8,8 +8,6 @@ using AlveTro.DataImport.DataMappings.Compiled;
 using AlveTro.DataImport.Helpers;
 using AlveTro.DataImport.Models;
 using AlveTro.Helper;
-using AlveTro.Ftp.Models;
-using AlveTro.Ftp.Services;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Z.BulkOperations;
@@ -32,7 +30,6 @@ using System.Threading.Tasks;
 using System.Timers;
 using Timer = System.Timers.Timer;
 using Dapper.FastCrud;
-using AlveTro.Epicor.Infile.DTO;
 
 namespace AlveTro.DataImport.Services;
 
@@ -424,13 +421,13 @@ public partial class RSImportFileHelperService : IRSImportFileHelperService
                 var fileHelperEngine = FileHelpersHelper.CreateFileHelperEngine(type);
                 // With SaveAndContinue, bad lines are recorded and skipped, so the rewritten file
                 // can hold fewer records than the original.
-                fileHelperEngine.ErrorManager.ErrorMode = AlveTro.FileHelpers.Core.ErrorMode.SaveAndContinue;
+                fileHelperEngine.ErrorManager.ErrorMode = FileHelpers.ErrorMode.SaveAndContinue;
                 var beforeReadRecordMethod = type.GetMethod("Engine_BeforeReadRecord", BindingFlags.Public | BindingFlags.Static);
                 var afterReadRecordMethod = type.GetMethod("Engine_AfterReadRecord", BindingFlags.Public | BindingFlags.Static);
                 if (beforeReadRecordMethod is not null)
                 {
-                    var ev = typeof(AlveTro.FileHelpers.Core.FileHelperEngine).GetEvent("BeforeReadRecord");
-                    var handlerType = typeof(AlveTro.FileHelpers.Core.Events.BeforeReadHandler<DataMappings.Compiled.Procom>);
+                    var ev = typeof(FileHelpers.FileHelperEngine).GetEvent("BeforeReadRecord");
+                    var handlerType = typeof(FileHelpers.Events.BeforeReadHandler<DataMappings.Compiled.Procom>);
                     // The handler types are bound to the Procom record type, so a layout hook
                     // whose signature differs makes CreateDelegate throw, and the catch below
                     // turns that into a false result.
@@ -439,8 +436,8 @@ public partial class RSImportFileHelperService : IRSImportFileHelperService
                 }
                 if (afterReadRecordMethod is not null)
                 {
-                    var ev = typeof(AlveTro.FileHelpers.Core.FileHelperEngine).GetEvent("AfterReadRecord");
-                    var handlerType = typeof(AlveTro.FileHelpers.Core.Events.BeforeReadHandler<DataMappings.Compiled.Procom>);
+                    var ev = typeof(FileHelpers.FileHelperEngine).GetEvent("AfterReadRecord");
+                    var handlerType = typeof(FileHelpers.Events.BeforeReadHandler<DataMappings.Compiled.Procom>);
                     var del = Delegate.CreateDelegate(handlerType, afterReadRecordMethod);
                     ev?.AddEventHandler(fileHelperEngine, del);
                 }
@@ -471,7 +468,7 @@ public partial class RSImportFileHelperService : IRSImportFileHelperService
             catch (Exception ex)
             {
                 if (logger.IsEnabled(LogLevel.Error))
-                    logger.LogError(ex, "{Method}", (MethodBase.GetCurrentMethod()?.FullMethodName()));
+                    logger.LogError(ex, "{Method}", MethodHelper.FullMethodName(MethodBase.GetCurrentMethod()));
             }
             return false;
         });

@@ -9,11 +9,10 @@ using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Services;
 using AlveTro.DataImport.Abstractions;
-using AlveTro.DataImport.DataMappings.Builtin;
 using AlveTro.DataImport.DataMappings.Compiled;
 using AlveTro.DataImport.Helpers;
 using AlveTro.DataImport.Models;
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.Emit;
@@ -560,7 +559,7 @@ namespace AlveTro.DataImport.Services
 				// The table is dropped first so the create script always runs against a missing
 				// table.
 				var script = MeltaNex.DropTableIfExistsSQL(posName_bcp_Table);
-				await databaseService.ExecuteAsync(sql: script, completionHandler: null);
+				await databaseService.ExecuteAsync(sql: script);
 
 				// Every {tableName} placeholder in the create script is replaced with the _bcp
 				// table name.
@@ -574,7 +573,7 @@ namespace AlveTro.DataImport.Services
 				};
                  
 				var scriptPosName_CreateBCPTable = await sqlScriptService.LoadScriptAsync(posName_CreateBCPTable_ScriptFileName, importFileLayouts_PosName_DirectoryName, scriptVariables);
-                await databaseService.ExecuteAsync(sql: scriptPosName_CreateBCPTable, completionHandler: null);
+                await databaseService.ExecuteAsync(sql: scriptPosName_CreateBCPTable);
                 
                 return true;
 

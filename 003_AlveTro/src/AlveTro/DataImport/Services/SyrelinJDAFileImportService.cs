@@ -711,7 +711,7 @@ GROUP BY LTRIM(RTRIM([Store])), SybefenStoreNumber", commandTimeout: 600)).ToLis
                 if (useStoreManager)
                 {
                     await StoreManagerInfoWriter.EnsureTableAsync(_databaseService);
-                    await StoreManagerInfoWriter.RepairGenericPosOrdinalCorruptionAsync(_databaseService, verbose: false);
+                    await StoreManagerInfoWriter.RepairGenericPosOrdinalCorruptionAsync(_databaseService, isEpicorCharBased: false);
                 }
 
                 // The temp table lives on this connection, so every later step must run on the

@@ -127,7 +127,7 @@ SELECT @moved AS Moved, @filled AS Filled, @added AS Added, @retired AS Retired;
         public static async Task<SyrelinStoreManagerRepair> RepairStoreManagerAsync(Abstractions.IImportDatabaseService databaseService)
         {
             await StoreManagerInfoWriter.EnsureTableAsync(databaseService);
-            await StoreManagerInfoWriter.RepairGenericPosOrdinalCorruptionAsync(databaseService, reportOnly: false);
+            await StoreManagerInfoWriter.RepairGenericPosOrdinalCorruptionAsync(databaseService, isEpicorCharBased: false);
             return await databaseService.QueryFirstOrDefaultAsync<SyrelinStoreManagerRepair>(RepairStoreManagerSql, commandTimeout: 600)
                    ?? new SyrelinStoreManagerRepair();
         }

@@ -1,6 +1,6 @@
 using System;
 using System.ComponentModel.DataAnnotations;
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 
 namespace AlveTro.DataImport.DataMappings.Compiled
 {

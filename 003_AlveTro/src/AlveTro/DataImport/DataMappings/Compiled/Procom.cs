@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
-using AlveTro.FileHelpers.Core;
-using AlveTro.FileHelpers.Core.Events;
+using FileHelpers;
+using FileHelpers.Events;
 
 namespace AlveTro.DataImport.DataMappings.Compiled
 {

@@ -2,7 +2,7 @@ namespace AlveTro.DataImport.DataMappings.Compiled
 {
     using System;
     using System.Globalization;
-    using AlveTro.FileHelpers.Core;
+    using FileHelpers;
 
     /// <summary>
     /// Tab-delimited; the first line is skipped as a header.
@@ -85,7 +85,7 @@ namespace AlveTro.DataImport.DataMappings.Compiled
             /// <summary>
             /// Parsing uses the current culture, so the decimal separator depends on the machine
             /// running the import: "1,5" reads as 1.5 under a comma-decimal culture. Null, empty or
-            /// invalid input returns integer 0.
+            /// invalid input returns a decimal 0.
             /// </summary>
             public override object StringToField(string? from)
             {
@@ -103,7 +103,7 @@ namespace AlveTro.DataImport.DataMappings.Compiled
                     {
                     }
                 }
-                return 0;
+                return 0m;
             }
 
             public override string FieldToString(object fieldValue)

@@ -3,9 +3,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using AlveTro.DataImport.Abstractions;
 
-using AlveTro.FileHelpers.Core;
-using AlveTro.Epicor.Infile;
-using AlveTro.Epicor.Infile.Models;
+using FileHelpers;
 
 namespace AlveTro.DataImport.DataMappings.Compiled
 {

@@ -35,9 +35,9 @@ namespace AlveTro.DataImport.Services.SingleMainTable
 
         // Stores eligible for a main-table store row: PosStoreCharOrdinal + the derived store key.
         public static string EligibleStoresSql =>
-            "SELECT StoreManagerInfoId, PosStoreCharOrdinal, VendorStoreNumber, " + KeyExpr() + " AS StoreKey, StoreGroupID\n" +
+            "SELECT StoreManagerInfoId, PosStoreCharOrdinal, VendorStoreNumber, " + KeyExpr(true) + " AS StoreKey, StoreGroupID\n" +
             "FROM StoreManagerInfo\n" +
-            "WHERE DeleteDate IS NULL AND Excluded = 0 AND IsNotFound = 0 AND " + EligiblePredicate() + "\n" +
+            "WHERE DeleteDate IS NULL AND Excluded = 0 AND IsNotFound = 0 AND " + EligiblePredicate(true) + "\n" +
             "ORDER BY StoreManagerInfoId";
 
         /// <summary>
@@ -46,9 +46,9 @@ namespace AlveTro.DataImport.Services.SingleMainTable
         /// store-grain rows are deduplicated later.
         /// </summary>
         static string EligibleStoresJoin(string alias) => $@"INNER JOIN (
-    SELECT PosStoreCharOrdinal, {KeyExpr()} AS StoreKey, StoreGroupID
+    SELECT PosStoreCharOrdinal, {KeyExpr(true)} AS StoreKey, StoreGroupID
     FROM StoreManagerInfo
-    WHERE DeleteDate IS NULL AND Excluded = 0 AND IsNotFound = 0 AND {EligiblePredicate()}
+    WHERE DeleteDate IS NULL AND Excluded = 0 AND IsNotFound = 0 AND {EligiblePredicate(true)}
 ) {alias} ON ASCII(c.[in_store]) = {alias}.PosStoreCharOrdinal";
 
         // Epicor columns written on every main-table row.
@@ -285,10 +285,10 @@ END";
 
         // Zone per store key: ZoneNumberOverride, else ZoneNumberAssigned, else 99999.
         public static string StoreZonesSql =>
-            "SELECT " + KeyExpr() + " AS Scope,\n" +
+            "SELECT " + KeyExpr(true) + " AS Scope,\n" +
             "       CAST(ISNULL(NULLIF(ZoneNumberOverride, 0), ISNULL(NULLIF(ZoneNumberAssigned, 0), 99999)) AS varchar(10)) AS Zone\n" +
             "FROM StoreManagerInfo\n" +
-            "WHERE DeleteDate IS NULL AND Excluded = 0 AND " + EligiblePredicate();
+            "WHERE DeleteDate IS NULL AND Excluded = 0 AND " + EligiblePredicate(true);
 
         // StoreGroup zone scope = StoreGroups.GroupName; zone from ZoneNumberOverride (group default 99999).
         public static string GroupZonesSql =>
@@ -375,9 +375,9 @@ UPDATE [{table}] SET UserE1 = 'N' WHERE VendorOwned = 'VEND' AND UserE1 <> 'Y' A
         public static string CountGrainRows(string table, bool groupGrain) => "SELECT COUNT(*) FROM [" + table + "] WHERE " + SingleMainTablePolicy.GrainScopeSql(groupGrain);
 
         static string EligibleStoresJoinOnRow(string alias) => $@"INNER JOIN (
-    SELECT PosStoreCharOrdinal, {KeyExpr()} AS StoreKey
+    SELECT PosStoreCharOrdinal, {KeyExpr(true)} AS StoreKey
     FROM StoreManagerInfo
-    WHERE DeleteDate IS NULL AND Excluded = 0 AND IsNotFound = 0 AND {EligiblePredicate()}
+    WHERE DeleteDate IS NULL AND Excluded = 0 AND IsNotFound = 0 AND {EligiblePredicate(true)}
 ) {alias} ON {alias}.StoreKey = m.[StoreNumber]";
     }
 }

@@ -23,7 +23,7 @@ namespace AlveTro.DataImport.Services.SingleMainTable
         // Every non-NULL store value from the POS table, blank ones included.
         public static string DravezaDistinctPosStoresSql => "SELECT DISTINCT [StoreNumber] FROM [" + PosTable + "] WHERE [StoreNumber] IS NOT NULL ORDER BY [StoreNumber]";
 
-        public static string ExcludedStoresSql(string storeManagerTable) => ExcludedKeysSql(storeManagerTable);
+        public static string ExcludedStoresSql(string storeManagerTable) => ExcludedKeysSql(storeManagerTable, true);
 
         /// <summary>
         /// Keys that are empty, whitespace or contain '*' are rejected.

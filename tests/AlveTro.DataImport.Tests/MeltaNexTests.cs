@@ -1,0 +1,55 @@
+using System.Text.RegularExpressions;
+using AlveTro.DataImport.Helpers;
+
+namespace AlveTro.DataImport.Tests;
+
+public class MeltaNexTests
+{
+    [Fact]
+    public void FalconColumnsMapOntoTheStoreTable()
+    {
+        var sql = MeltaNex.InsertInto_pos_store_StoreFromPOS_store_CurrentSQL(typeof(GarteLor.Falcon), "Store", "Falcon_7");
+        var parts = sql.Split("SELECT");
+        var targets = Regex.Matches(parts[0], @"\[Store\]\.\[(\w+)\]").Select(m => m.Groups[1].Value).ToList();
+        var sources = Regex.Matches(parts[1], @"\[Falcon_7_current\]\.\[(\w+)\]").Select(m => m.Groups[1].Value).ToList();
+
+        Assert.Equal(targets.Count, sources.Count);
+        var map = targets.Zip(sources).ToDictionary(p => p.Second, p => p.First);
+        Assert.Equal("CurrentPrice", map["Retail"]);
+        Assert.Equal("StoreNumber", map["Store"]);
+        Assert.Equal("AltSku", map["StockNumber"]);
+        Assert.Equal("Location", map["RU"]);
+        Assert.Equal("History12", map["H12"]);
+        Assert.Equal("Sku", map["Sku"]);          // unmapped names keep their own name
+        Assert.False(map.ContainsKey("PriceUM"));  // ignored by the layout
+        Assert.Equal("Created", map["CreateDate"]);
+        Assert.Contains("FROM [Falcon_7_current]", sql);
+    }
+
+    [Fact]
+    public void StoreImportTableIsKeyedOnStoreAndSku()
+    {
+        var sql = MeltaNex.CreateImportTableFromTypeSQL(typeof(GarteLor.Falcon), "Falcon_7_current");
+
+        Assert.Contains("CREATE TABLE [dbo].[Falcon_7_current]", sql);
+        Assert.DoesNotContain("IDENTITY", sql);
+        Assert.Matches(@"\[Sku\] \S+ NOT NULL", sql);
+        Assert.Matches(@"\[Store\] \S+ NOT NULL", sql);
+        Assert.Matches(@"\[Description\] \S+ NULL", sql);
+        Assert.Matches(@"PRIMARY KEY CLUSTERED\s*\(\s*\[Sku\], \[Store\]", sql);
+    }
+
+    [Fact]
+    public void StoreTableHelpersQuoteNamesAndTakeValuesAsParameters()
+    {
+        Assert.Equal("SELECT [Store] FROM [Falcon_bcp] GROUP BY [Store]",
+            Regex.Replace(MeltaNex.StoreListFromImportTableSQL("Falcon_bcp"), @"\s+", " ").Trim());
+        Assert.Contains("TRUNCATE TABLE [odd]]name]", MeltaNex.TruncateTableIfExistsSQL("odd]name"));
+        Assert.Contains("OBJECT_ID(N'[o''dd]]name]', 'U')", MeltaNex.TableExistsEquals1SQL("o'dd]name"));
+
+        var queue = MeltaNex.UpdateStoresToProcessSQL();
+        Assert.Contains("WHERE [StoreNumber] = @StoreNumber", queue);
+        Assert.Contains("VALUES (@StoreNumber, @MappingName, @CurrentDate)", queue);
+        Assert.DoesNotContain("'", queue);
+    }
+}

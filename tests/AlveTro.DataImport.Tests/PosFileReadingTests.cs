@@ -1,0 +1,90 @@
+using System.Globalization;
+using AlveTro.DataImport.DataMappings.Compiled;
+using AlveTro.DataImport.Helpers;
+using AlveTro.DataImport.Services.Handlers.BisTrack;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace AlveTro.DataImport.Tests;
+
+public class PosFileReadingTests
+{
+    public PosFileReadingTests() => CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
+
+    [Fact]
+    public void FalconCsvReadsQuotedDescriptionAndMoney()
+    {
+        using var files = new TempFiles();
+        var path = files.Write("MM001.csv",
+            "Stock #,Vendor's Stock #,Price U/M,Warehouse #,Department,Class,Description,Retail,Cost,On Hand,RU,H0,H1,H2,H3,H4,H5,H6,H7,H8,H9,H10,H11,H12",
+            "A1,205370,EA,7,LUM,2X4,\"PKGW,15 B P,ED-80\",\"1234.50\",3.25-,12,R1,1,2,3,4,5,6,7,8,9,10,11,12,x");
+
+        var engine = FileHelpersHelper.CreateFileHelperEngine(typeof(GarteLor.Falcon));
+        var row = (GarteLor.Falcon)Assert.Single(engine.ReadFile(path));
+
+        Assert.Equal(("205370", "7"), (row.Sku, row.Store));
+        Assert.Equal("PKGW-15 B P-ED-80", row.Description);
+        Assert.Equal(1234.50m, row.Retail);
+        Assert.Equal(-3.25m, row.Cost);
+        Assert.Equal(12m, row.H11);
+        Assert.Equal(0m, row.H12); // unreadable history counts as zero, the row still loads
+    }
+
+    [Fact]
+    public void BisTrackCsvReadsOptionallyQuotedText()
+    {
+        using var files = new TempFiles();
+        var header = "Sku,Alt Sku,Store,Dept,Class,Description,Desc2,Location,Current Price,On Hand,Prime Vendor,AVendor,PG,OM,RU,"
+                     + "H0,H1,H2,H3,H4,H5,H6,H7,H8,H9,H10,H11,H12,COST,Comp1,Comp2,Comp3,Comp4,Comp5,CompA,CompMemo,sVelocity";
+        var path = files.Write("yard12.csv", header,
+            "100,A-100,12,HW,\"Nails, common\",\"Box, 1 lb\",,B4,4.99,30,V1,V2,PG1,1,EA,,1,1,1,1,1,1,1,1,1,1,1,1,2.10,0,0,0,0,0,,,A");
+
+        var engine = FileHelpersHelper.CreateFileHelperEngine(typeof(GarteLor.BisTrack));
+        var row = (GarteLor.BisTrack)Assert.Single(engine.ReadFile(path));
+
+        Assert.Equal("Nails, common", row.Class);
+        Assert.Equal("Box, 1 lb", row.Description);
+        Assert.Equal(4.99m, row.CurrentPrice);
+        Assert.Equal(0m, row.H0);
+        Assert.Equal(2.10m, row.COST);
+    }
+
+    [Fact]
+    public void SpruceWareNetPipeFileRoundTripsThroughItsEngine()
+    {
+        using var files = new TempFiles();
+        var path = files.PathOf("SpruceWareNet-3-Data.txt");
+        var engine = new FileHelpers.FileHelperEngine<SpruceWareNet>();
+        engine.HeaderText = engine.GetFileHeader();
+
+        engine.WriteFile(path, [new SpruceWareNet { SKU = "77", STORE = "3", DESCRIPTION = "Saw\tblade 24in", RETAILPRICE = 19.99m }]);
+        var lines = File.ReadAllLines(path);
+        Assert.Equal(2, lines.Length);
+        Assert.Contains("|77|", lines[1]);
+
+        var row = Assert.Single(engine.ReadFile(path));
+        Assert.Equal(("77", "3", 19.99m), (row.SKU, row.STORE, row.RETAILPRICE));
+        Assert.Equal("Sawblade 24in", row.DESCRIPTION); // tabs are stripped on read
+    }
+
+    [Fact]
+    public async Task BisTrackHandlersTellTheTwoFeedsApart()
+    {
+        using var files = new TempFiles();
+        var standard = files.Write("std.csv",
+            "Sku,\"Alt Sku\",Store,Dept,Class,Description,Desc2,Location,Current Price,On Hand,Prime Vendor,OM,H0,H1,Cost",
+            "1,2,12,A,B,C,D,E,1,2,V,1,0,0,1");
+        var draveza = files.Write("d6828.csv",
+            "Sku,Alt_Sku,Whs,Dept,Class,Description,Desc2,Current_Price,Cur_On_Hnd,OM,H0,H1,H2,Cost,VendorName",
+            "1,2,12,A,B,C,D,1,2,1,0,0,0,1,V");
+        var tooFew = files.Write("other.csv", "Sku,Store,Price", "1,2,3");
+
+        var standardHandler = new BisTrackDraveza1040Handler(NullLogger<BisTrackDraveza1040Handler>.Instance, null!);
+        var dravezaHandler = new BisTrackDraveza6828Handler(NullLogger<BisTrackDraveza6828Handler>.Instance, null!);
+
+        Assert.True(await standardHandler.CanHandleAsync([standard]));
+        Assert.False(await dravezaHandler.CanHandleAsync([standard]));
+        Assert.True(await dravezaHandler.CanHandleAsync([draveza]));
+        Assert.False(await standardHandler.CanHandleAsync([tooFew]));
+        Assert.False(await standardHandler.CanHandleAsync([Path.Combine(Path.GetTempPath(), "missing-" + Guid.NewGuid())]));
+    }
+}
