@@ -97,7 +97,7 @@ namespace AlveTro.CloudSync.Examples
 			var result = await service.SyncMultipleVendorsAsync(
 				cloudConnectionString: cloudConn,
 				localConnectionString: localConn,
-				vendorRequests: multiVendorRequest,
+				request: multiVendorRequest,
 				onStateChanged: (state) => Console.WriteLine($"[{DateTime.Now:HH:mm:ss}] {state}"),
 				onProgressChanged: (p) => Console.Write($"\rOverall Progress: {p:P1}")
 			);
@@ -293,7 +293,7 @@ namespace AlveTro.CloudSync.Examples
 				tableName, // schemaTableName: "dbo.SybefenCatalogRecords"
 				syncType, // syncType: "Full", "Incremental"
 				requiresFullRefresh, // isForceRecreate
-				filterCriteria: "StoreNumber IN ('4769','3178') AND Zone = 99999"
+				filterApplied: "StoreNumber IN ('4769','3178') AND Zone = 99999"
 			);
 
 			// Track actual row counts before and after
@@ -371,19 +371,18 @@ namespace AlveTro.CloudSync.Examples
 						var netChange = (int)(totalRowsAfter - totalRowsBefore);
 
 						await SyncStatisticsManager.RecordSyncSuccessAsync(
-							localConnectionString: localConnectionString,
+							connectionString: localConnectionString,
 							syncId: syncId,
-							rowsInserted: netChange > 0 ? netChange : 0, // Positive = net inserts
-							rowsUpdated: 0, // Can't separate from net change
-							rowsDeleted: netChange < 0 ? Math.Abs(netChange) : 0, // Negative = net deletes
-							recordsSynced: result.RecordsSynced,
-							rowsBeforeSync: totalRowsBefore,
-							rowsAfterSync: totalRowsAfter,
-							cloudMaxRowVersion: null,
-							chunksProcessed: null,
+							recordsInserted: netChange > 0 ? netChange : 0, // Positive = net inserts
+							recordsUpdated: 0, // Can't separate from net change
+							recordsDeleted: netChange < 0 ? Math.Abs(netChange) : 0, // Negative = net deletes
+							recordsProcessed: result.RecordsSynced,
+							totalRowsBefore: totalRowsBefore,
+							totalRowsAfter: totalRowsAfter,
+							maxRowVersionHex: null,
+							batchCount: null,
 							batchSize: 10000,
-							wasForceRecreate: requiresFullRefresh,
-							sessionResult: null
+							schemaRecreated: requiresFullRefresh
 						);
 
 						logger.LogInformation("✅ Sync completed successfully: {Records:N0} records in {Duration}", result.RecordsSynced, result.Duration);
@@ -393,10 +392,10 @@ namespace AlveTro.CloudSync.Examples
 					else
 					{
 						await SyncStatisticsManager.RecordSyncFailureAsync(
-							localConnectionString: localConnectionString,
+							connectionString: localConnectionString,
 							syncId: syncId,
 							errorMessage: result.Error?.Message ?? "Unknown error",
-							errorStackTrace: result.Error?.ToString()
+							errorDetails: result.Error?.ToString()
 						);
 
 						logger.LogError("❌ Sync failed: {Error}", result.Error?.Message);
@@ -407,10 +406,10 @@ namespace AlveTro.CloudSync.Examples
 			{
 				// Record failure for any unexpected errors
 				await SyncStatisticsManager.RecordSyncFailureAsync(
-					localConnectionString: localConnectionString,
+					connectionString: localConnectionString,
 					syncId: syncId,
 					errorMessage: ex.Message,
-					errorStackTrace: ex.ToString()
+					errorDetails: ex.ToString()
 				);
 
 				logger.LogError(ex, "❌ Unexpected sync error");

@@ -9,10 +9,8 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
-using AlveTro.CloudSync.Abstractions;
 using Microsoft.Data.SqlClient;
 using Serilog;
-using Shared.Migrations;
 using Z.BulkOperations;
 
 namespace AlveTro.CloudSync.Helpers

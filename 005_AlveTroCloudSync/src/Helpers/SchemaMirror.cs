@@ -403,7 +403,7 @@ ORDER BY ic.key_ordinal;";
         // Only the PK column names, in key order, enter the hash. The "PK|" marker keeps a table
         // with no PK distinct from the column lines above it.
         sb.Append("PK|");
-        if (pk is not null) sb.Append(string.Join(",", pk.Columns.Select(x => x.Name)));
+        if (pk is not null) sb.Append(string.Join(",", pk.Columns.Select(x => x.Column)));
 
         using var sha = SHA256.Create();
         var bytes = Encoding.UTF8.GetBytes(sb.ToString());
@@ -487,7 +487,7 @@ ORDER BY ic.key_ordinal;";
 
         if (pk is not null && pk.Columns.Count > 0)
         {
-            var pkCols = string.Join(", ", pk.Columns.Select(x => TableName.Bracket(x.Name)));
+            var pkCols = string.Join(", ", pk.Columns.Select(x => TableName.Bracket(x.Column)));
             // Each column line already ends in a newline. The leading comma here separates the
             // last column from the constraint whether or not that column printed one.
             sb.Append(",")

@@ -136,17 +136,6 @@ public class TableSyncRequest
 }
 
 /// <summary>
-/// Strongly-typed table filter parameters for type-safe table-specific filtering.
-/// </summary>
-public interface ITableFilterParameters
-{
-    /// <summary>
-    /// Builds a SyncFilter instance from these strongly-typed parameters.
-    /// </summary>
-    SyncFilter BuildFilter();
-}
-
-/// <summary>
 /// Type-safe WhereIn filter parameters for any numeric type.
 /// </summary>
 /// <typeparam name="T">The underlying data type (int, long, Guid, etc.)</typeparam>

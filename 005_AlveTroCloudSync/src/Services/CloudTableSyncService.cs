@@ -134,30 +134,22 @@ public class CloudTableSyncService
 			// Schema creation and data copy both happen in this call. Identity insert is requested
 			// whenever any key column is an identity, so that cloud key values are kept locally.
 			var recordsSynced = await SchemaMirror.EnsureAndSyncAsync(
-				cloudConnectionString: config.CloudConnectionString,
-				localConnectionString: config.LocalConnectionString,
-				sourceTable: config.CloudTableName,
-				targetTable: localTableName,
+				remoteConn: config.CloudConnectionString,
+				localConn: config.LocalConnectionString,
+				remoteTable: config.CloudTableName,
+				localTable: localTableName,
 				keyColumns: keyDefinition.Columns,
-				rowVersionColumn: config.RowVersionColumn,
-				deleteDateColumn: config.DeleteDateColumn,
-				needsIdentityInsert: keyDefinition.AnyIdentity,
+				rowVersionCol: config.RowVersionColumn,
+				deleteDateCol: config.DeleteDateColumn,
+				includeIdentityInInsert: keyDefinition.AnyIdentity,
 				batchSize: config.BatchSize,
 				reporter: reporter,
-				cancellationToken: cancellationToken,
+				ct: cancellationToken,
 				sourceFilter: config.SourceFilter,
 				applyFilterToLocalDeletes: config.ApplyFilterToLocalDeletes,
 				targetDeleteFilterOverride: config.TargetDeleteFilterOverride,
 				pruneOutOfScopeRows: config.PruneOutOfScopeRows,
-				targetPruneFilterOverride: config.TargetPruneFilterOverride,
-				bypassHashTracking: false,
-				externalSnapshotFile: null,
-				externalSnapshotTable: null,
-				externalSnapshotTableUsesIdColumn: false,
-				forceFullDelete: false,
-				localTrackingFilter: null,
-				cloudTrackingFilter: null,
-				includeDeleteTracking: false
+				targetPruneFilterOverride: config.TargetPruneFilterOverride
 			);
 
 			result.RecordsSynced = recordsSynced;

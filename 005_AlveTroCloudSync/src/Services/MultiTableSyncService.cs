@@ -150,7 +150,7 @@ public class MultiTableSyncService : IMultiTableSyncService
                         localConnectionString,
                         request.TableName,
                         syncType: request.ForceRecreateTable || request.StartingRowVersionOverride != null ? "Full" : "Incremental",
-                        schemaRecreated: request.ForceRecreateTable || requiresFullRefresh,
+                        forcedFullRefresh: request.ForceRecreateTable || requiresFullRefresh,
                         filterApplied: filterApplied);
                 }
                 catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -293,13 +293,11 @@ public class MultiTableSyncService : IMultiTableSyncService
                 request.TableName,       // local destination table
                 key.Columns,
                 batchSize: request.BatchSize ?? 10000,
-                report: reporter,
-                cancellationToken: cancellationToken,
-                filter: filter,
-                enableMaxRowVersionProbe: true,
-                customRowVersionColumnName: null,                              // defaults to RowVersion
-                customDeleteDateColumnName: "DeleteDate",                      // soft-delete timestamp
-                includeDeleteDate: key.AnyIdentity,                            // only {id} payload tables can carry orphan deletes
+                reporter: reporter,
+                ct: cancellationToken,
+                sourceFilter: filter,
+                deleteDateCol: "DeleteDate",                                   // soft-delete timestamp
+                includeIdentityInInsert: key.AnyIdentity,                      // keep cloud identity key values locally
                 pruneOutOfScopeRows: request.PruneOutOfScopeRows,              // remove local rows that left the cloud scope (default: off)
                 forceRecreateTable: request.ForceRecreateTable,                // Recreate table when TableSyncRequest.ForceRecreateTable=true
                 startingRowVersionOverride: request.StartingRowVersionOverride, // Start from row version 0 to rebuild infrastructure tables
@@ -377,14 +375,14 @@ FROM [{cleanTableName}]", conn);
                     await SyncStatisticsManager.RecordSyncSuccessAsync(
                         localConnectionString,
                         syncStatisticsId.Value,
-                        rowsInserted: inserted > 0 ? inserted : 0,
-                        rowsUpdated: Math.Max(0, recordsSynced - Math.Abs(inserted)),
-                        rowsDeleted: inserted < 0 ? Math.Abs(inserted) : 0,
-                        rowsTotal: recordsSynced,
+                        recordsInserted: inserted > 0 ? inserted : 0,
+                        recordsUpdated: Math.Max(0, recordsSynced - Math.Abs(inserted)),
+                        recordsDeleted: inserted < 0 ? Math.Abs(inserted) : 0,
+                        recordsProcessed: recordsSynced,
                         totalRowsBefore,
                         totalRowsAfter,
-                        cloudRowVersionHex: maxRowVersionHex,
-                        batchSizeUsed: optimizer?.CurrentBatchSize ?? request.BatchSize ?? 10000,
+                        maxRowVersionHex: maxRowVersionHex,
+                        batchSize: optimizer?.CurrentBatchSize ?? request.BatchSize ?? 10000,
                         schemaRecreated: schemaRecreated || request.ForceRecreateTable,
                         tombstonesKept: tombstonesKept);
                 }
@@ -977,7 +975,7 @@ FROM [{cleanTableName}]", conn);
         => ActiveRowCounter.GetAsync(
             cloudConnectionString, localConnectionString, tableName, tableName,
             filter, "DeleteDate",
-            queryTimeout: 300,
+            commandTimeoutSeconds: 300,
             cloudSyncProxy, proxyFilter, cancellationToken);
 
     /// <summary>

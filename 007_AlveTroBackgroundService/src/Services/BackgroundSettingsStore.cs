@@ -213,7 +213,7 @@ public sealed class BackgroundSettingsStore
 
         // The path is returned as stored. It is null if the setting or its table is missing, or if
         // the read fails.
-        return await GetRawAsync(connection, nameof(ApplicationSettingKey.BackgroundServiceExePath), ct).ConfigureAwait(false);
+        return await GetRawAsync(connection, nameof(ApplicationSettingKey.AlveTroExePath), ct).ConfigureAwait(false);
 
     }
 
@@ -410,7 +410,7 @@ public sealed class BackgroundSettingsStore
 
 
 
-    private static (string enabled, string days, string time, string lastRun) KeysFor(BackgroundJobType jobType)
+    internal static (string enabled, string days, string time, string lastRun) KeysFor(BackgroundJobType jobType)
 
     {
 
@@ -641,7 +641,7 @@ public sealed class BackgroundSettingsStore
 
 
 
-    private static bool ParseBool(string raw)
+    internal static bool ParseBool(string raw)
 
     {
 
@@ -675,7 +675,7 @@ public sealed class BackgroundSettingsStore
 
 
 
-    private static TimeSpan ParseTime(string raw, TimeSpan fallback)
+    internal static TimeSpan ParseTime(string raw, TimeSpan fallback)
 
     {
 
@@ -697,7 +697,7 @@ public sealed class BackgroundSettingsStore
 
 
 
-    private static DateTime? ParseUtc(string raw)
+    internal static DateTime? ParseUtc(string raw)
 
     {
 

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using AlveTro.Common.Models.DTO;
-using AlveTro.Common.Providers;
 using AlveTro.Common.Services.Background;
 
 using Microsoft.Extensions.Logging;

@@ -233,17 +233,29 @@ namespace AlveTro.Database.Services
             // No timeout is set, because reading the file list of a large backup can be slow.
             cmd.CommandTimeout = 0;
 
-            var moves = new StringBuilder();
+            var files = new List<(string LogicalName, string Type)>();
             using var reader = await cmd.ExecuteReaderAsync(ct);
+            while (await reader.ReadAsync(ct))
+            {
+                files.Add((reader.GetString(reader.GetOrdinal("LogicalName")), reader.GetString(reader.GetOrdinal("Type"))));
+            }
+
+            return BuildMoveClause(files, dbName, dataDir, logDir);
+        }
+
+        /// <summary>
+        /// The MOVE clauses for the file list of a backup, in the order the backup lists its files.
+        /// </summary>
+        internal static string BuildMoveClause(
+            IEnumerable<(string LogicalName, string Type)> files, string dbName, string dataDir, string logDir)
+        {
+            var moves = new StringBuilder();
             // The first data file gets .mdf and later ones get .ndf with an index. For "Sales"
             // that gives Sales.mdf, Sales_1.ndf, Sales_2.ndf.
             int dataFileIndex = 0;
 
-            while (await reader.ReadAsync(ct))
+            foreach (var (logicalName, fileType) in files)
             {
-                var logicalName = reader.GetString(reader.GetOrdinal("LogicalName"));
-                var fileType = reader.GetString(reader.GetOrdinal("Type"));
-
                 string targetPath;
                 // Every file typed "L" maps to the same log name. Every other type goes to the
                 // data folder.

@@ -484,7 +484,6 @@ public enum ApplicationSettingKey
     BackgroundServiceDataUpdateIncludePos,
     BackgroundServiceDataUpdateIncludeVendor,
     BackgroundServiceEnabled,
-    BackgroundServiceExePath,
     BackgroundServiceGrantLastAttemptUtc,
     BackgroundServiceGrantVerified,
     BackgroundServiceInstallRelocated,

@@ -44,7 +44,7 @@ public class DiagnosticSessionLogger
     {
         // Issues are flattened to "[Severity] Message" strings; no other issue fields are sent.
         _modules.Add(new ModuleSessionEntry(
-            ModuleName: result.ModuleName,
+            Name: result.ModuleName,
             RanAt: result.RanAt,
             DurationMs: (long)result.Duration.TotalMilliseconds,
             IssueCount: result.Issues.Count,
@@ -62,7 +62,7 @@ public class DiagnosticSessionLogger
         var session = new DiagnosticSession(
             SessionId: _sessionId,
             MachineId: _machineId,
-            ToolVersion: GetAppVersion(),
+            AppVersion: GetAppVersion(),
             StoreNumber: _identity.StoreNumber,
             VendorId: _identity.VendorId,
             StartedAt: _startedAt,

@@ -22,7 +22,7 @@ public enum IssueSeverity
 /// <summary>
 /// Interface for diagnostic modules that check different aspects of the system.
 /// </summary>
-public interface IDiagnosticModule
+public partial interface IDiagnosticModule
 {
     /// <summary>
     /// Display title for the module in the UI.

@@ -3,13 +3,8 @@ namespace AlveTro.DiagnosticTool.Modules.Core;
 /// <summary>
 /// Contract for all modular diagnostic actions and fixes.
 /// </summary>
-public interface IDiagnosticModule
+public partial interface IDiagnosticModule
 {
-    string Title       { get; }
-    string Description { get; }
-    string Category    { get; }
-
-    Task<DiagnosticResult> RunAsync(DiagnosticContext context, IProgress<string> progress, CancellationToken ct = default);
 }
 
 /// <summary>

@@ -27,7 +27,7 @@ public class PowerShellRunnerModule : IDiagnosticModule
         string? command = null;
         System.Windows.Application.Current.Dispatcher.Invoke(() =>
         {
-            var dlg = new AlveTro.DiagnosticTool.Views.PowerShellInputDialog();
+            var dlg = new global::AlveTro.DiagnosticTool.Views.PowerShellInputDialog();
             if (dlg.ShowDialog() == true)
                 command = dlg.Command;
         });

@@ -6,7 +6,7 @@ namespace AlveTro.Database.Extensions;
 /// <summary>
 /// Extension methods for registering CloudSync services with dependency injection
 /// </summary>
-public static class ServiceCollectionExtensions
+public static class CloudSyncServiceCollectionExtensions
 {
     /// <summary>
     /// Registers the MultiTableSyncService and all its dependencies in the DI container.

@@ -1,0 +1,55 @@
+using AlveTro.Database.Services;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace AlveTro.Database.Tests;
+
+public class DatabaseServiceTests
+{
+    [Fact]
+    public void MoveClause_PlacesEachBackupFileUnderTheNewDatabaseName()
+    {
+        var files = new[] { ("Sales", "D"), ("Sales_log", "L"), ("Sales_2", "D") };
+
+        var move = SqlRestoreService.BuildMoveClause(files, "Copy", "data", "log");
+
+        Assert.Equal(
+            $", MOVE N'Sales' TO N'{Path.Combine("data", "Copy.mdf")}'" +
+            $", MOVE N'Sales_log' TO N'{Path.Combine("log", "Copy_log.ldf")}'" +
+            $", MOVE N'Sales_2' TO N'{Path.Combine("data", "Copy_1.ndf")}'",
+            move);
+    }
+
+    [Fact]
+    public void MoveClause_DoublesQuotesInNamesAndPaths()
+    {
+        var move = SqlRestoreService.BuildMoveClause(new[] { ("O'Hara", "D") }, "Store's", "data", "log");
+
+        Assert.Equal($", MOVE N'O''Hara' TO N'{Path.Combine("data", "Store''s.mdf")}'", move);
+    }
+
+    [Theory]
+    [InlineData("")]
+    [InlineData("Server=.;Integrated Security=true")]
+    [InlineData("not a connection string")]
+    public async Task Backup_RefusesAConnectionWithoutADatabase_BeforeConnecting(string connectionString)
+    {
+        var service = new SqlBackupService(NullLogger<SqlBackupService>.Instance);
+
+        var result = await service.BackupDatabaseToFileAsync(connectionString, Path.Combine(Path.GetTempPath(), "x.bak"), new BackupOptions());
+
+        Assert.False(result.Success);
+        Assert.Equal(string.Empty, result.FilePath);
+        Assert.IsType<BackupFailedException>(result.Error);
+    }
+
+    [Fact]
+    public async Task Manager_ReportsAMalformedConnectionAsAFailedResult()
+    {
+        var manager = new DatabaseManager(null!, null!, NullLogger<DatabaseManager>.Instance);
+
+        var result = await manager.ValidateDatabaseSchemaAsync("not a connection string");
+
+        Assert.False(result.IsSuccess);
+        Assert.NotNull(result.Error);
+    }
+}
