@@ -205,6 +205,8 @@ namespace DevExpress.Xpf.Grid
         public event GridSelectionChangedEventHandler SelectionChanged { add { } remove { } }
         public event CurrentColumnChangedEventHandler CurrentColumnChanged { add { } remove { } }
 
+        // The stand-in holds no rows.
+        public object GetRow(int rowHandle) => null;
         public void RefreshRow(int rowHandle) { }
         public void BeginSelection() { }
         public void EndSelection() { }
@@ -231,9 +233,7 @@ namespace DevExpress.Xpf.Grid
 
         public GridColumnCollection Columns { get; } = new();
 
-        // The stand-in holds no rows.
         public int VisibleRowCount => 0;
-        public object GetRow(int rowHandle) => null;
         public int GetRowHandleByVisibleIndex(int visibleIndex) => visibleIndex;
         public bool IsGroupRowHandle(int rowHandle) => false;
         public object GetCellValue(int rowHandle, string fieldName) => null;
@@ -290,6 +290,7 @@ namespace DevExpress.Xpf.Grid
 
     public class RowDoubleClickEventArgs : RoutedEventArgs
     {
+        public new DataViewBase Source { get; set; }
         public TableViewHitInfo HitInfo { get; set; }
     }
 
