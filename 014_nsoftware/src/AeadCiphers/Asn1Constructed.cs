@@ -1,5 +1,5 @@
 namespace AeadCiphers {
-internal abstract class Asn1Constructed : DerValue {
+internal abstract partial class Asn1Constructed : DerValue {
 	#region Fields (1) 
 
 	private int consumedLength;

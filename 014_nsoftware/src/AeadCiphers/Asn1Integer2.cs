@@ -1,5 +1,5 @@
 namespace AeadCiphers {
-internal class Asn1Integer2 : DerValue {
+internal partial class Asn1Integer2 : DerValue {
 	#region Fields (2) 
 
 	private const int MaxLength = 4;

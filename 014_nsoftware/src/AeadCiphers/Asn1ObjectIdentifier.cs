@@ -1,7 +1,7 @@
 using System.Text;
 
 namespace AeadCiphers {
-internal class Asn1ObjectIdentifier : DerValue {
+internal partial class Asn1ObjectIdentifier : DerValue {
 	#region Fields (1) 
 
 	internal string oid;

@@ -1,5 +1,5 @@
 namespace AeadCiphers {
-internal class Asn1OctetString : DerValue {
+internal partial class Asn1OctetString : DerValue {
 	#region Constructors (2) 
 
 	public Asn1OctetString()

@@ -1,4 +1,3 @@
-using nsoftware.System.Collections;
 using System.Security.Cryptography;
 using AeadCiphers;
 

@@ -4,7 +4,7 @@ namespace AeadCiphers {
 	/// Fixed-size FIFO of pending ids; Enqueue and RemoveIfAtFront return 0 on success and 1 when
 	/// the queue is full or the id is not at the front.
 	/// </summary>
-	internal class ByteQueue {
+	internal partial class ByteQueue {
 		private int[] items;
 		private int count;
 		private int tag;

@@ -6,7 +6,7 @@ namespace AeadCiphers {
 	/// Holds loaded store entries and a selection index. When no valid selection exists, reads fall
 	/// back to the first entry, so a single-entry store works without calling SelectBySubject.
 	/// </summary>
-	internal class CertificateBundle {
+	internal partial class CertificateBundle {
 		/// <summary>
 		/// An out-of-range index, including the initial -1, is treated as "no selection" and yields
 		/// entry 0. Null is returned only when the store is empty.

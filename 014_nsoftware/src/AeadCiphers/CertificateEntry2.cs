@@ -3,7 +3,7 @@ namespace AeadCiphers
 	/// <summary>
 	/// Pairs a parsed certificate with a key handle built from its public key.
 	/// </summary>
-	internal class CertificateEntry2
+	internal partial class CertificateEntry2
 	{
 		public CertificateParser Structure;
 		public KeyHandle Certificate;

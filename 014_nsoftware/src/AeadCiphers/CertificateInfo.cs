@@ -7,7 +7,7 @@ namespace AeadCiphers {
 	/// A plain holder for certificate and key details. Every string starts as "" rather than null,
 	/// and the getters return the stored objects themselves.
 	/// </summary>
-	internal class CertificateInfo {
+	internal partial class CertificateInfo {
 		private int iterations;
 		private bool isEncrypted;
 

@@ -107,8 +107,8 @@ namespace AeadCiphers
 				{
 					CertificateEntry2 bundleEntry = (CertificateEntry2)entries[i];
                     CertificateEntry entry = new CertificateEntry();
-					entry.Certificate = bundleEntry.Certificate;
-                    entry.SubjectName = GetSubjectName(bundleEntry.Certificate);
+					entry.Certificate = bundleEntry.Structure;
+                    entry.SubjectName = GetSubjectName(bundleEntry.Structure);
 					this.Certificates.Add(entry);
 				}
 

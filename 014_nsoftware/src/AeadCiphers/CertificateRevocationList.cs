@@ -3,7 +3,7 @@ namespace AeadCiphers
 	/// <summary>
 	/// Parses a DER revocation list; field names do not match what they hold.
 	/// </summary>
-	internal class CertificateRevocationList
+	internal partial class CertificateRevocationList
 	{
 		public int Version;
 		public string AlgorithmName;

@@ -149,7 +149,7 @@ namespace AeadCiphers
     }
   }
   }
-	class ClientEngine: SftpClient, IServerEvents
+	partial class ClientEngine: SftpClient, IServerEvents
 	{
   public ClientEngine(Object owner, Object context)
     : base (owner, context)

@@ -10,7 +10,7 @@ namespace AeadCiphers
     /// Reads and writes the fields of channel request packets by field name or by an explicit "%"
     /// format.
     /// </summary>
-    internal class CryptoHelper : ProtocolConstants
+    internal partial class CryptoHelper : ProtocolConstants
     {
         public const int ParameterErrorCode = 1500;
 
@@ -162,11 +162,11 @@ namespace AeadCiphers
             else if (BufferHelper.EqualsIgnoreCase(paramType, "sb"))
             {
                 // Decoded with the same codec number 8 that PacketToString and StringToPacket use.
-                writer.WriteBytes(BufferHelper.Decode(8, BufferHelper.StringToBytes(param)));
+                writer.WriteBlob(BufferHelper.Decode(8, BufferHelper.StringToBytes(param)));
             }
             else if (BufferHelper.EqualsIgnoreCase(paramType, "m"))
             {
-                writer.WriteBytes(new Asn1Integer(BufferHelper.Substring(param, prefixLength), radix).ToByteArray());
+                writer.WriteBlob(new Asn1Integer(BufferHelper.Substring(param, prefixLength), radix).ToByteArray());
             }
             else if (BufferHelper.EqualsIgnoreCase(paramType, "l"))
             {

@@ -1,7 +1,7 @@
 using System.Collections;
 
 namespace AeadCiphers {
-internal class DerValue {
+internal partial class DerValue {
 	internal int expectedTag = 5;
 	internal int headerLength;
 	internal int rawTag;

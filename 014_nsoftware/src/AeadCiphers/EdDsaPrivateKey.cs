@@ -3,7 +3,7 @@ namespace AeadCiphers
 	/// <summary>
 	/// Raw EdDSA private and public bytes with their curve.
 	/// </summary>
-	internal class EdDsaPrivateKey : PrivateKeyInfo, IPayloadSource
+	internal class EdDsaPrivateKey : PrivateKeyInfo, IPayloadSource, EdwardsPrivateKey
 	{
 		private byte[] _privateBytes;
 		private byte[] _publicBytes;

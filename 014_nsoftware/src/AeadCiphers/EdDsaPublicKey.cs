@@ -3,7 +3,7 @@ namespace AeadCiphers
 	/// <summary>
 	/// Raw EdDSA public key bytes with their curve.
 	/// </summary>
-	internal class EdDsaPublicKey : CertificateKeyInfo, IPayloadSource
+	internal class EdDsaPublicKey : CertificateKeyInfo, IPayloadSource, EdwardsPublicKey
 	{
 		private byte[] _keyBytes;
 		private EdDsaCurve _curve;

@@ -273,7 +273,7 @@ namespace AeadCiphers {
 namespace AeadCiphers {
 	/// An SSH channel opened by the server for a forwarded (reverse tunnel) connection. It holds the
 	/// addresses reported by the server and the local destination the connection is relayed to.
-	internal class ReverseTunnelChannel : SshChannel {
+	internal partial class ReverseTunnelChannel : SshChannel {
 		private int originPort;
 		private int connectedPort;
 		private int localPort;
@@ -335,7 +335,7 @@ namespace AeadCiphers {
 		}
 	}
 	/// Block, key and MAC sizes of the supported SSH algorithms.
-	internal class AlgorithmSizes {
+	internal partial class AlgorithmSizes {
 		public static int GetCipherBlockSize(string algorithm) {
 			if (algorithm.Equals("aes256-cbc") || algorithm.Equals("aes256-ctr") || algorithm.Equals("aes192-cbc") || algorithm.Equals("aes192-ctr") || algorithm.Equals("aes128-cbc") || algorithm.Equals("aes128-ctr")) {
 				return 16;

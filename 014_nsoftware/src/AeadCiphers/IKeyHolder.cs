@@ -4,5 +4,6 @@ namespace AeadCiphers {
     /// </summary>
     internal interface IKeyHolder {
         KeyPairInfo GetKeyInfo();
+        KeyPairInfo _eid() { return GetKeyInfo(); }
     }
 }

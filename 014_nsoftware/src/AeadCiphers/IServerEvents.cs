@@ -4,6 +4,7 @@ namespace AeadCiphers {
     /// </summary>
     internal interface IServerEvents {
         bool IsConnected();
+        void OnError(int code, string description);
         string GetServerBanner();
         void NotifyAuthPrompt(string connectionId, int code, string user, string service, string method);
         void NotifyAuthData(string connectionId, int code, string user, string path, string handle, long offset, int length, byte[] data, bool[] accept);

@@ -4,5 +4,6 @@ namespace AeadCiphers {
     /// </summary>
     internal interface IStateProvider {
         IResourceProvider GetState();
+        IResourceProvider _fkC() { return GetState(); }
     }
 }

@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 
 namespace AeadCiphers 
 {
-	internal class PaddingHelper : CngCipherBase 
+	internal partial class PaddingHelper : CngCipherBase 
 	{
 		private const CipherMode XtsMode = (CipherMode) 7;
 

@@ -1157,7 +1157,7 @@ namespace AeadCiphers
 		public static DataEventArgs CreateReadRequest(byte[] id, long position, int length)
 		{
 			DataEventArgs bp = CreateMessage(SSH_FXP_READ);
-			bp.WriteBytes(id);
+			bp.WriteBlob(id);
 			bp.WriteLong(position);
 			bp.WriteInt(length);
 			return bp;
@@ -1171,7 +1171,7 @@ namespace AeadCiphers
 		public static DataEventArgs CreateWriteRequest(byte[] data, long position, byte[] buffer, int start, int len, int unClosedType, byte[] transText, byte[] nlDef, int[] readExtChar)
 		{
 			DataEventArgs bp = CreateMessage(SSH_FXP_WRITE);
-			bp.WriteBytes(data);
+			bp.WriteBlob(data);
 			bp.WriteLong(position);
 			byte[] transData = null;
 			if (unClosedType == OP_MODE_ASCII && HasDifferentBytes(transText, nlDef))

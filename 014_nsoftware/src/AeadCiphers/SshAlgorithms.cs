@@ -659,7 +659,7 @@ namespace AeadCiphers
             if (NtlmOid.Equals(oid))
                 return "NTLM";
 
-            throw new SshException(Code1005, "Unknown GSSAPI Mechanism: " + oid);
+            throw new EngineException(Code1005, "Unknown GSSAPI Mechanism: " + oid);
         }
 
         /// <summary>
@@ -667,7 +667,7 @@ namespace AeadCiphers
         /// allow. The peer's order therefore decides the result, not the local one. Zero is treated
         /// as 255, as in GetGssApiMechanisms.
         /// </summary>
-        public static String NegotiateGssApiMechanism(SshPacket packet, int flags)
+        public static String NegotiateGssApiMechanism(DataEventArgs packet, int flags)
         {
             int count = packet.ReadUInt32();
 
@@ -690,7 +690,7 @@ namespace AeadCiphers
             }
 
             // Thrown when the count is zero or no offered OID is permitted by the flags.
-            throw new SshException(Code1005, "Could not agree on GSSAPI Mechanism.");
+            throw new EngineException(Code1005, "Could not agree on GSSAPI Mechanism.");
         }
 
         /// <summary>
@@ -842,7 +842,7 @@ namespace AeadCiphers
                     "\"" + StringUtil2.Join(requested, ",") + "\"" +
                     ". Please use one of the following algorithms: " +
                     "\"" + StringUtil2.Join(supported, ",") + "\"" + ".";
-                throw new SshException(Code1005, message);
+                throw new EngineException(Code1005, message);
             }
             return StringUtil2.ToStringArray(result);
         }

@@ -13,7 +13,7 @@ namespace AeadCiphers
 	/// channels going at any one time, each having its own type and state. This class
 	/// also provides methods for modifying and handling each channel.
 	/// </remarks>
-	internal class SshChannel : ArgumentBase
+	internal partial class SshChannel : ArgumentBase
 	{
         public const int FlagNone = 0;
 

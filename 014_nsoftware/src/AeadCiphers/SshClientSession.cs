@@ -1,4 +1,3 @@
-using nsoftware.RaldaRix.System;
 using nsoftware.RaldaRix;
 using ScpIO;
 using System;
@@ -12,7 +11,7 @@ using System.Text.RegularExpressions;
 
 namespace AeadCiphers
 {
-  internal class SshClientSession : SshSession
+  internal partial class SshClientSession : SshSession
   {
     private string acceptedFingerprints = "";
     private string caServerKey = "";
@@ -945,7 +944,8 @@ namespace AeadCiphers
 
     /// <summary>
     /// Prepares a fresh exchange: the old host key is forgotten so the new connection runs the full
-    /// trust check, the socket is opened if needed, and the connection service is requested.
+    /// trust check, the socket is opened if needed, and the user is authenticated for the
+    /// connection service.
     /// </summary>
     protected internal override void ResetKeyState()
     {
@@ -960,7 +960,7 @@ namespace AeadCiphers
         base.OpenConnection(true, true);
       }
       base.ResetKeyState();
-      RequestService("ssh-connection");
+      AuthenticateUser("ssh-connection");
       EndWait();
     }
 

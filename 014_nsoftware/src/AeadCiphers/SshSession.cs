@@ -13,7 +13,7 @@ namespace AeadCiphers {
 /// exchange, frames, encrypts, authenticates and compresses packets, and multiplexes channels.
 /// Subclasses supply the exchange-specific steps through the abstract members below.
 /// </summary>
-internal abstract class SshSession : ConnectionBase {
+internal abstract partial class SshSession : ConnectionBase {
 public const int ErrorSendFailed = 1000;
 public const int ErrorDisconnected = 1001;
 public const int ErrorVersionFormat = 1002;
@@ -3183,7 +3183,7 @@ return channel;
 
 protected internal void SendWindowAdjust(SshChannel channel) {
 // Tops the local window back up to MaxWindowSize.
-int increment = MaxWindowSize - channel.GetLocalWindow();
+int increment = MaxWindowSize - (int)channel.GetLocalWindow();
 DataEventArgs packet = NewPacket(93);
 packet.WriteInt(channel.GetRemoteId());
 packet.WriteInt(increment);

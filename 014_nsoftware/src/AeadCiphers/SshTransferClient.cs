@@ -1883,7 +1883,7 @@ namespace AeadCiphers
 			_directoryListing.Add(entry);
 			if (_events != null)
 			{
-				_events.FireDirList(operationId, entry.GetEntryText(), entry.GetFileName(), entry.GetFileSize(), entry.GetModifiedTime(), entry.IsDirectory(), entry.IsSymlink());
+				_events.FireDirList(operationId, entry.GetEntryText(), entry.GetFileName(), entry.IsDirectory(), entry.GetFileSize(), entry.GetModifiedTime(), entry.IsSymlink());
 			}
 		}
 		public void NotifyAuthResult(string operationId, int direction, string description, string remotePath, string localPath)

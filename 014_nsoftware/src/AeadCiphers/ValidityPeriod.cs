@@ -3,7 +3,7 @@ using System.Text;
 using System.Globalization;
 
 namespace AeadCiphers {
-internal class ValidityPeriod : DerValue {
+internal partial class ValidityPeriod : DerValue {
 	#region Fields (1) 
 
 	internal string time = "";

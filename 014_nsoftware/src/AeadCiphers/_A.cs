@@ -2,7 +2,7 @@ namespace AeadCiphers {
 	/// <summary>
 	/// A SEQUENCE (tag 48) of two required parts followed by an optional SEQUENCE.
 	/// </summary>
-	internal class Pkcs7Envelope : DerValue {
+	internal partial class Pkcs7Envelope : DerValue {
 		private bool optionalChecked;
 
 		internal CertVersion DataContentInfo = new CertVersion();
@@ -68,7 +68,7 @@ namespace AeadCiphers {
 	/// <summary>
 	/// A SEQUENCE holding an OID, an octet string and an optional trailing INTEGER.
 	/// </summary>
-	internal class PfxAttributes : DerValue {
+	internal partial class PfxAttributes : DerValue {
 		private bool optionalChecked;
 
 		internal ContentTypeOid ContentTypeId = new ContentTypeOid();

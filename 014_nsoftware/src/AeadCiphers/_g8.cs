@@ -4,7 +4,7 @@ namespace AeadCiphers {
 	/// <summary>
 	/// The bag value is parsed according to the bag OID: shrouded key, certificate or plain key.
 	/// </summary>
-	internal class SafeBag : DerValue {
+	internal partial class SafeBag : DerValue {
 		//SafeBag Structure
 		//  SafeBag ::= SEQUENCE {
 		//       bagId          BAG-TYPE.&id ({PKCS12BagSet})
@@ -93,7 +93,7 @@ namespace AeadCiphers {
 	{
 	}
 
-	internal class Asn1Attribute : Attribute
+	internal partial class Asn1Attribute : Attribute
 	{
 	}
 
@@ -133,7 +133,7 @@ namespace AeadCiphers {
 	/// <summary>
 	/// A SEQUENCE of an octet string followed by an INTEGER, and both are required.
 	/// </summary>
-	internal class PbeParameters : DerValue
+	internal partial class PbeParameters : DerValue
 	{
 		internal Asn1OctetString KeyAlgorithm = new Asn1OctetString();
 		internal Asn1Integer2 EncryptedKeyData = new Asn1Integer2();
@@ -169,7 +169,7 @@ namespace AeadCiphers {
 	/// The certificate value is parsed as an octet string only when certId is the X.509 certificate
 	/// bag OID.
 	/// </summary>
-	internal class CertBagInfo : DerValue
+	internal partial class CertBagInfo : DerValue
 	{
 		//X509CertBag ::= SEQUENCE {
 		//    certId      BAG-TYPE.&id ({CertTypes}),

@@ -1,3 +1,5 @@
+using FilePath = ScpIO.LocalFileInfo;
+
 namespace CertificateModel {
     /// <summary>
     /// Access test for a path with an extra name.

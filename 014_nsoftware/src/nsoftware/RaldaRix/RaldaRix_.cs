@@ -6,7 +6,6 @@ using System.Text;
 using System.Security.Cryptography.X509Certificates;
 using System.Diagnostics.SymbolStore;
 using nsoftware.RaldaRix;
-using nsoftware.RaldaRix.System;
 
 #endregion
 namespace nsoftware.RaldaRix {

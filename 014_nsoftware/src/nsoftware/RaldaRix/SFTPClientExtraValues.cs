@@ -22,7 +22,7 @@ namespace nsoftware.RaldaRix {
         try { licenseKey = context.GetSavedLicenseKey(type, null); } catch (Exception) { }
         if (licenseKey != null) {
           // A NUL terminator is appended before the key is converted to bytes.
-          l = new Engine.ByteLicense(Encoding.Default.GetBytes(licenseKey + "\0"));
+          l = new AeadCiphers.ByteLicense(Encoding.Default.GetBytes(licenseKey + "\0"));
           ((SFTPClient)instance).RuntimeLicense = licenseKey;
         }
         if (l != null)
@@ -32,14 +32,14 @@ namespace nsoftware.RaldaRix {
         string licenseKey = null;
         int isUserKey = 0;
         // Lookup failures are also ignored, which leaves licenseKey null and skips the save.
-        try { licenseKey = Engine.RuntimeLicenseHelper.ReferenceLicense(17, type, ref isUserKey); } catch (Exception) { }
+        try { licenseKey = AeadCiphers.RuntimeLicenseHelper.ReferenceLicense(17, type, ref isUserKey); } catch (Exception) { }
         if (licenseKey != null) {
           // The saved key is what GetSavedLicenseKey reads back on a later runtime pass.
           context.SetSavedLicenseKey(type, licenseKey);
         }
       }
       // This is reached whether or not a key was found or saved.
-      return new Engine.ByteLicense(null);
+      return new AeadCiphers.ByteLicense(null);
     }
   }
 }

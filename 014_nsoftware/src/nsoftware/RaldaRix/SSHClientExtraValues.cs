@@ -9,7 +9,6 @@ using System.Runtime;
 
 
 
-using nsoftware.RaldaRix.System;
 
 namespace nsoftware.RaldaRix
 {
@@ -21,7 +20,7 @@ namespace nsoftware.RaldaRix
   {
     public override License GetLicense(LicenseContext context, Type componentType, object instance, bool allowExceptions)
     {
-      Engine.ByteLicense lic = null;
+      AeadCiphers.ByteLicense lic = null;
       // Without a licensing context there is nothing to read or save, so no licence is returned.
       if ((context == null)) return null;
       if (context.UsageMode == LicenseUsageMode.Runtime)
@@ -42,7 +41,7 @@ namespace nsoftware.RaldaRix
           Encoding enc = Encoding.Default;
         // The key text is passed on with a trailing zero byte appended.
         byte[] bArr = enc.GetBytes(savedKey + '\0');
-        lic = new Engine.ByteLicense(bArr);
+        lic = new AeadCiphers.ByteLicense(bArr);
           ((SSHClient)instance).RuntimeLicense = savedKey;
         }
         // A saved key ends the check at runtime, so the runtime-key lookup below is skipped.
@@ -57,7 +56,7 @@ namespace nsoftware.RaldaRix
         {
           // Only a non-null key is stored in the context, so later runtime calls can find it as
           // the saved key.
-          key = Engine.RuntimeLicenseHelper.GetRuntimeKey(0x5C, componentType, ref finalKeyBase);
+          key = AeadCiphers.RuntimeLicenseHelper.GetRuntimeKey(0x5C, componentType, ref finalKeyBase);
         }
         catch (Exception)
         {
@@ -68,7 +67,7 @@ namespace nsoftware.RaldaRix
         }
       }
       // When no saved key is found, the result is always a licence built from null.
-      License license = new Engine.ByteLicense(null);
+      License license = new AeadCiphers.ByteLicense(null);
       return license;
     }
   }

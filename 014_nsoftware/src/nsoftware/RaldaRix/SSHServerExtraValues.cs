@@ -37,7 +37,7 @@ namespace nsoftware.RaldaRix{
 				{
 					// Failures from the helper are swallowed, leaving rtkeysig null so nothing is
 					// saved.
-					rtkeysig = RuntimeLicenseHelper.GetLicenseKey(1, type, out rtkeysiglen);
+					rtkeysig = RuntimeLicenseHelper.GetLicenseKey(1, type, ref rtkeysiglen);
 				}
 				catch(System.Exception){}
 

@@ -12,7 +12,7 @@ namespace nsoftware.RaldaRix {
 		/// <summary>
 		/// Decoded on each read with the event's Charset, so it can differ from the raw bytes.
 		/// </summary>
-		public string HostKey { get { return SshCore.ByteTextConverter.DecodeBytes(HostKeyB, Charset); } }
+		public string HostKey { get { return ScpIO.ByteTextConverter.DecodeBytes(HostKeyB, Charset); } }
 
 		internal string _Fingerprint;
 		public string Fingerprint { get { return _Fingerprint; } }

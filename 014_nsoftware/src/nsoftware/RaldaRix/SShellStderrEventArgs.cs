@@ -9,7 +9,7 @@ namespace nsoftware.RaldaRix {
 		/// <summary>
 		/// Decoded from the raw bytes with Charset on each read.
 		/// </summary>
-		public string Text { get { return SshCore.ByteTextConverter.DecodeBytes(TextB, Charset); } }
+		public string Text { get { return ScpIO.ByteTextConverter.DecodeBytes(TextB, Charset); } }
 
 	}
 

@@ -4,67 +4,17 @@ namespace nsoftware.RaldaRix {
 	using System.Collections.Generic;
 	using System.ComponentModel;
 
-	#region SSHConnection Class
-
-	/// <summary>
-	/// Turns the entries of a non-generic dictionary enumerator into key/value pairs. The value is
-	/// wrapped on each read of Current, so two reads of the same entry give two different wrapper
-	/// objects.
-	/// </summary>
-	public class SSHConnectionMapEnumerator : System.Collections.Generic.IEnumerator<System.Collections.Generic.KeyValuePair<object, SSHConnection>> {
-		private System.Collections.IEnumerator m_Enumerator;
-		private Engine.WrapFunction Wrap;
-		internal SSHConnectionMapEnumerator(System.Collections.IEnumerator enumerator, Engine.WrapFunction wrap) {
-			m_Enumerator = enumerator; 
-			Wrap = wrap;
-		}
-		protected object WrapHelper(object o) {
-			if (o != null)
-				return Wrap(o);
-			return null;
-		}
-		public System.Collections.Generic.KeyValuePair<object, SSHConnection> Current {
-			get {
-				System.Collections.DictionaryEntry de = (System.Collections.DictionaryEntry)m_Enumerator.Current;
-				return new System.Collections.Generic.KeyValuePair<object, SSHConnection>(de.Key, (SSHConnection)WrapHelper(de.Value));
-			}
-		}
-		/// <summary>
-		/// The non-generic Current gives only the wrapped value and drops the key. Code that
-		/// enumerates through IEnumerator sees values only.
-		/// </summary>
-		System.Object System.Collections.IEnumerator.Current { 
-			get {
-				System.Collections.DictionaryEntry de = (System.Collections.DictionaryEntry)m_Enumerator.Current;
-				return WrapHelper(de.Value);
-			}
-		}
-		public bool MoveNext() { 
-			return m_Enumerator.MoveNext(); 
-		}
-		public void Reset() { 
-			m_Enumerator.Reset(); 
-		}
-		/// <summary>
-		/// After Dispose the inner enumerator is null, so any later MoveNext, Reset or Current
-		/// throws NullReferenceException.
-		/// </summary>
-		public void Dispose() { 
-			m_Enumerator = null; 
-		}
-	}
-	#endregion
 	#region SSHPlexOperation Class
 
 	/// <summary>An operation belonging to an SSHPlex.</summary>
 	[TypeConverter(typeof(System.ComponentModel.ExpandableObjectConverter))]
-	public class SSHPlexOperation : ICloneable, IDisposable, Engine.IDescriptiveProps {
-		private Engine.ScpArgument obj;
-		internal SSHPlexOperation(Engine.ScpArgument obj){
+	public class SSHPlexOperation : ICloneable, IDisposable, AeadCiphers.IPropertyDescriber {
+		private AeadCiphers.ScpArgument obj;
+		internal SSHPlexOperation(AeadCiphers.ScpArgument obj){
 			this.obj = obj;
 		}
 
-		internal Engine.ScpArgument Unwrap() {
+		internal AeadCiphers.ScpArgument Unwrap() {
 			return obj;
 		}
 
@@ -75,7 +25,7 @@ namespace nsoftware.RaldaRix {
 				try {
 					return obj.GetTextOrEmpty();
 				}
-				catch(Engine.NativeException e) {
+				catch(AeadCiphers.EngineException e) {
 					throw new RaldaRixException(e); 
 				}
 			}
@@ -96,19 +46,19 @@ namespace nsoftware.RaldaRix {
 		/// Clones the inner object, so the copy and the source can be disposed on their own.
 		/// </summary>
 		public object Clone() {
-			return new SSHPlexOperation((Engine.ScpArgument)obj.Clone());
+			return new SSHPlexOperation((AeadCiphers.ScpArgument)obj.Clone());
 		}
 
 		[System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
 		public string[] GetDescriptiveProps() {
 			// Returns an empty array, never null, when the inner object does not implement
 			// IDescriptiveProps.
-			return (obj as Engine.IDescriptiveProps) != null ? ((Engine.IDescriptiveProps)obj).GetDescriptiveProps() : new string[0];
+			return (obj as AeadCiphers.IPropertyDescriber) != null ? ((AeadCiphers.IPropertyDescriber)obj).GetDescriptiveProps() : new string[0];
 		}
 
 		[System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
 		public bool GetShouldSerialize() {
-			return ((obj as Engine.IDescriptiveProps) != null && ((Engine.IDescriptiveProps)obj).GetShouldSerialize());
+			return ((obj as AeadCiphers.IPropertyDescriber) != null && ((AeadCiphers.IPropertyDescriber)obj).GetShouldSerialize());
 		}
 	}
 
@@ -140,7 +90,7 @@ namespace nsoftware.RaldaRix {
 
 		public System.Collections.Generic.ICollection<object> Keys {
 			get {
-				return new Engine.KeyCollection(map.Keys, true);
+				return new AeadCiphers.KeyCollection(map.Keys, true);
 			}
 		}
 
@@ -183,7 +133,7 @@ namespace nsoftware.RaldaRix {
 		}
 
 		System.Collections.Generic.IEnumerator<System.Collections.Generic.KeyValuePair<object, SSHPlexOperation>> System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<object, SSHPlexOperation>>.GetEnumerator() {
-			return new SSHPlexOperationMapEnumerator(map.GetEnumerator(), new Engine.WrapFunction(Wrap));
+			return new SSHPlexOperationMapEnumerator(map.GetEnumerator(), new AeadCiphers.ObjectConverter(Wrap));
 		}
 
 		/// <summary>
@@ -197,7 +147,7 @@ namespace nsoftware.RaldaRix {
 		}
 
 		public System.Collections.IEnumerator GetEnumerator() {
-			return new Engine.WrappedDictionaryEnumerator(map.GetEnumerator(), new Engine.WrapFunction(Wrap));
+			return new AeadCiphers.WrappingDictionaryEnumerator(map.GetEnumerator(), new AeadCiphers.ObjectConverter(Wrap));
 		}
 
 		internal SSHPlexOperationMap(System.Collections.IDictionary map) {
@@ -211,7 +161,7 @@ namespace nsoftware.RaldaRix {
 		private static object Wrap(object o) {
 			if (o is SSHPlexOperation)
 				return o;
-			return new SSHPlexOperation((Engine.ScpArgument)o);
+			return new SSHPlexOperation((AeadCiphers.ScpArgument)o);
 		}
 
 		/// <summary>
@@ -219,7 +169,7 @@ namespace nsoftware.RaldaRix {
 		/// internal object is ever kept in the map.
 		/// </summary>
 		private static object Unwrap(object o) {
-			if (o is Engine.ScpArgument)
+			if (o is AeadCiphers.ScpArgument)
 				return o;
 			return ((SSHPlexOperation)o).Unwrap();
 		}
@@ -324,17 +274,17 @@ namespace nsoftware.RaldaRix {
 		}
 
 		public System.Collections.Generic.IEnumerator<SSHPlexOperation> GetEnumerator() {
-			return new SSHPlexOperationEnumerator(m_List.GetEnumerator(), new Engine.WrapFunction(Wrap));
+			return new SSHPlexOperationEnumerator(m_List.GetEnumerator(), new AeadCiphers.ObjectConverter(Wrap));
 		}
 
 		private static object Wrap(object o) {
 			if(o is SSHPlexOperation)
 				return o;
-			return new SSHPlexOperation((Engine.ScpArgument)o);
+			return new SSHPlexOperation((AeadCiphers.ScpArgument)o);
 		}
 
 		private static object Unwrap(object o) {
-			if(o is Engine.ScpArgument)
+			if(o is AeadCiphers.ScpArgument)
 				return o;
 			return ((SSHPlexOperation)o).Unwrap();
 		}
@@ -369,7 +319,7 @@ namespace nsoftware.RaldaRix {
 			}
 		}
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() {
-			return new Engine.WrappedListEnumerator(m_List.GetEnumerator(), new Engine.WrapFunction(Wrap));
+			return new AeadCiphers.WrappingEnumerator(m_List.GetEnumerator(), new AeadCiphers.ObjectConverter(Wrap));
 		}
 	}
 
@@ -379,8 +329,8 @@ namespace nsoftware.RaldaRix {
 	/// </summary>
 	public class SSHPlexOperationEnumerator : System.Collections.Generic.IEnumerator<SSHPlexOperation> {
 		private System.Collections.IEnumerator m_Enumerator;
-		private Engine.WrapFunction Wrap;
-		internal SSHPlexOperationEnumerator(System.Collections.IEnumerator enumerator, Engine.WrapFunction wrap) {
+		private AeadCiphers.ObjectConverter Wrap;
+		internal SSHPlexOperationEnumerator(System.Collections.IEnumerator enumerator, AeadCiphers.ObjectConverter wrap) {
 			m_Enumerator = enumerator; 
 			Wrap = wrap;
 		}
@@ -415,8 +365,8 @@ namespace nsoftware.RaldaRix {
 	/// </summary>
 	public class SSHPlexOperationMapEnumerator : System.Collections.Generic.IEnumerator<System.Collections.Generic.KeyValuePair<object, SSHPlexOperation>> {
 		private System.Collections.IEnumerator m_Enumerator;
-		private Engine.WrapFunction Wrap;
-		internal SSHPlexOperationMapEnumerator(System.Collections.IEnumerator enumerator, Engine.WrapFunction wrap) {
+		private AeadCiphers.ObjectConverter Wrap;
+		internal SSHPlexOperationMapEnumerator(System.Collections.IEnumerator enumerator, AeadCiphers.ObjectConverter wrap) {
 			m_Enumerator = enumerator; 
 			Wrap = wrap;
 		}
@@ -452,22 +402,22 @@ namespace nsoftware.RaldaRix {
 
 	/// <summary>A prompt matched against text returned from an SSH server.</summary>
 	[TypeConverter(typeof(System.ComponentModel.ExpandableObjectConverter))]
-	public class SSHPrompt : ICloneable, IDisposable, Engine.IDescriptiveProps {
-		private Engine.FileEntry obj;
+	public class SSHPrompt : ICloneable, IDisposable, AeadCiphers.IPropertyDescriber {
+		private AeadCiphers.FileEntry obj;
 		/// <summary>Creates a new SSHPrompt.</summary>
 		public SSHPrompt() : base() {
-			obj = new Engine.FileEntry();
+			obj = new AeadCiphers.FileEntry();
 		}
 
 		/// <summary>Creates a new SSHPrompt.</summary>
 		public SSHPrompt(string prompt, bool echo) {
-			obj = new Engine.FileEntry(prompt, echo);
+			obj = new AeadCiphers.FileEntry(prompt, echo);
 		}
-		internal SSHPrompt(Engine.FileEntry obj){
+		internal SSHPrompt(AeadCiphers.FileEntry obj){
 			this.obj = obj;
 		}
 
-		internal Engine.FileEntry Unwrap() {
+		internal AeadCiphers.FileEntry Unwrap() {
 			return obj;
 		}
 
@@ -478,13 +428,13 @@ namespace nsoftware.RaldaRix {
 				try {
 					return obj.GetIsDirectory();
 				}
-				catch(Engine.NativeException e) { throw new RaldaRixException(e); }
+				catch(AeadCiphers.EngineException e) { throw new RaldaRixException(e); }
 			}
 			set {
 				try {
 					obj.SetIsDirectory(value);
 				}
-				catch(Engine.NativeException e) { throw new RaldaRixException(e); }
+				catch(AeadCiphers.EngineException e) { throw new RaldaRixException(e); }
 			}
 		}
 
@@ -495,13 +445,13 @@ namespace nsoftware.RaldaRix {
 				try {
 					return obj.GetName();
 				}
-				catch(Engine.NativeException e) { throw new RaldaRixException(e); }
+				catch(AeadCiphers.EngineException e) { throw new RaldaRixException(e); }
 			}
 			set {
 				try {
 					obj.SetName(value);
 				}
-				catch(Engine.NativeException e) { throw new RaldaRixException(e); }
+				catch(AeadCiphers.EngineException e) { throw new RaldaRixException(e); }
 			}
 		}
 
@@ -512,17 +462,17 @@ namespace nsoftware.RaldaRix {
 		}
 
 		public object Clone() {
-			return new SSHPrompt((Engine.FileEntry)obj.Clone());
+			return new SSHPrompt((AeadCiphers.FileEntry)obj.Clone());
 		}
 
 		[System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
 		public string[] GetDescriptiveProps() {
-			return (obj as Engine.IDescriptiveProps) != null ? ((Engine.IDescriptiveProps)obj).GetDescriptiveProps() : new string[0];
+			return (obj as AeadCiphers.IPropertyDescriber) != null ? ((AeadCiphers.IPropertyDescriber)obj).GetDescriptiveProps() : new string[0];
 		}
 
 		[System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
 		public bool GetShouldSerialize() {
-			return ((obj as Engine.IDescriptiveProps) != null && ((Engine.IDescriptiveProps)obj).GetShouldSerialize());
+			return ((obj as AeadCiphers.IPropertyDescriber) != null && ((AeadCiphers.IPropertyDescriber)obj).GetShouldSerialize());
 		}
 	}
 
@@ -548,7 +498,7 @@ namespace nsoftware.RaldaRix {
 			try {
 				m_List.Add(UnwrapHelper(value));
 			}
-			catch(Engine.NativeException e) {
+			catch(AeadCiphers.EngineException e) {
 				throw new RaldaRixException(e);
 			}
 		}
@@ -599,7 +549,7 @@ namespace nsoftware.RaldaRix {
 		}
 
 		public System.Collections.Generic.IEnumerator<SSHPrompt> GetEnumerator() {
-			return new SSHPromptEnumerator(m_List.GetEnumerator(), new Engine.WrapFunction(Wrap));
+			return new SSHPromptEnumerator(m_List.GetEnumerator(), new AeadCiphers.ObjectConverter(Wrap));
 		}
 
 		/// <summary>
@@ -658,11 +608,11 @@ namespace nsoftware.RaldaRix {
 		private static object Wrap(object o) {
 			if(o is SSHPrompt)
 				return o;
-			return new SSHPrompt((Engine.FileEntry)o);
+			return new SSHPrompt((AeadCiphers.FileEntry)o);
 		}
 
 		private static object Unwrap(object o) {
-			if(o is Engine.FileEntry)
+			if(o is AeadCiphers.FileEntry)
 				return o;
 			return ((SSHPrompt)o).Unwrap();
 		}
@@ -773,7 +723,7 @@ namespace nsoftware.RaldaRix {
 		}
 
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() {
-			return new Engine.WrappedListEnumerator(m_List.GetEnumerator(), new Engine.WrapFunction(Wrap));
+			return new AeadCiphers.WrappingEnumerator(m_List.GetEnumerator(), new AeadCiphers.ObjectConverter(Wrap));
 		}
 
 		/// <summary>
@@ -781,7 +731,7 @@ namespace nsoftware.RaldaRix {
 		/// over to the copy.
 		/// </summary>
 		public object Clone() {
-			SshCore.ObjectList copy = new SshCore.ObjectList();
+			ScpIO.ObjectList copy = new ScpIO.ObjectList();
 			for(int i = 0; i < this.Count; i++) {
 				copy.Add(((SSHPrompt)this[i]).Clone());
 			}
@@ -794,8 +744,8 @@ namespace nsoftware.RaldaRix {
 	/// </summary>
 	public class SSHPromptEnumerator : System.Collections.Generic.IEnumerator<SSHPrompt> {
 		private System.Collections.IEnumerator m_Enumerator;
-		private Engine.WrapFunction Wrap;
-		internal SSHPromptEnumerator(System.Collections.IEnumerator enumerator, Engine.WrapFunction wrap) {
+		private AeadCiphers.ObjectConverter Wrap;
+		internal SSHPromptEnumerator(System.Collections.IEnumerator enumerator, AeadCiphers.ObjectConverter wrap) {
 			m_Enumerator = enumerator; 
 			Wrap = wrap;
 		}
@@ -829,13 +779,13 @@ namespace nsoftware.RaldaRix {
 
 	/// <summary>An open SSH channel.</summary>
 	[TypeConverter(typeof(System.ComponentModel.ExpandableObjectConverter))]
-	public class SSHRTChannel : ICloneable, IDisposable, Engine.IDescriptiveProps {
-		private Engine.ReverseTunnelChannel obj;
-		internal SSHRTChannel(Engine.ReverseTunnelChannel obj){
+	public class SSHRTChannel : ICloneable, IDisposable, AeadCiphers.IPropertyDescriber {
+		private AeadCiphers.ReverseTunnelChannel obj;
+		internal SSHRTChannel(AeadCiphers.ReverseTunnelChannel obj){
 			this.obj = obj;
 		}
 
-		internal Engine.ReverseTunnelChannel Unwrap() {
+		internal AeadCiphers.ReverseTunnelChannel Unwrap() {
 			return obj;
 		}
 
@@ -846,7 +796,7 @@ namespace nsoftware.RaldaRix {
 				try {
 					return obj.GetBytesSent();
 				}
-				catch(Engine.NativeException e) {
+				catch(AeadCiphers.EngineException e) {
 					throw new RaldaRixException(e); 
 				}
 			}
@@ -859,7 +809,7 @@ namespace nsoftware.RaldaRix {
 				try {
 					return obj.GetChannelId();
 				}
-				catch(Engine.NativeException e) {
+				catch(AeadCiphers.EngineException e) {
 					throw new RaldaRixException(e); 
 				}
 			}
@@ -872,7 +822,7 @@ namespace nsoftware.RaldaRix {
 				try {
 					return obj.GetOriginHost();
 				}
-				catch(Engine.NativeException e) {
+				catch(AeadCiphers.EngineException e) {
 					throw new RaldaRixException(e); 
 				}
 			}
@@ -885,7 +835,7 @@ namespace nsoftware.RaldaRix {
 				try {
 					return obj.GetOriginPort();
 				}
-				catch(Engine.NativeException e) {
+				catch(AeadCiphers.EngineException e) {
 					throw new RaldaRixException(e); 
 				}
 			}
@@ -898,13 +848,13 @@ namespace nsoftware.RaldaRix {
 				try {
 					return obj.GetLocalHost();
 				}
-				catch(Engine.NativeException e) { throw new RaldaRixException(e); }
+				catch(AeadCiphers.EngineException e) { throw new RaldaRixException(e); }
 			}
 			set {
 				try {
 					obj.SetLocalHost(value);
 				}
-				catch(Engine.NativeException e) { throw new RaldaRixException(e); }
+				catch(AeadCiphers.EngineException e) { throw new RaldaRixException(e); }
 			}
 		}
 
@@ -915,13 +865,13 @@ namespace nsoftware.RaldaRix {
 				try {
 					return obj.GetLocalPort();
 				}
-				catch(Engine.NativeException e) { throw new RaldaRixException(e); }
+				catch(AeadCiphers.EngineException e) { throw new RaldaRixException(e); }
 			}
 			set {
 				try {
 					obj.SetLocalPort(value);
 				}
-				catch(Engine.NativeException e) { throw new RaldaRixException(e); }
+				catch(AeadCiphers.EngineException e) { throw new RaldaRixException(e); }
 			}
 		}
 
@@ -932,7 +882,7 @@ namespace nsoftware.RaldaRix {
 				try {
 					return obj.GetConnectedHost();
 				}
-				catch(Engine.NativeException e) {
+				catch(AeadCiphers.EngineException e) {
 					throw new RaldaRixException(e); 
 				}
 			}
@@ -945,7 +895,7 @@ namespace nsoftware.RaldaRix {
 				try {
 					return obj.GetConnectedPort();
 				}
-				catch(Engine.NativeException e) {
+				catch(AeadCiphers.EngineException e) {
 					throw new RaldaRixException(e); 
 				}
 			}
@@ -958,7 +908,7 @@ namespace nsoftware.RaldaRix {
 				try {
 					return obj.GetService();
 				}
-				catch(Engine.NativeException e) {
+				catch(AeadCiphers.EngineException e) {
 					throw new RaldaRixException(e); 
 				}
 			}
@@ -971,17 +921,17 @@ namespace nsoftware.RaldaRix {
 		}
 
 		public object Clone() {
-			return new SSHRTChannel((Engine.ReverseTunnelChannel)obj.Clone());
+			return new SSHRTChannel((AeadCiphers.ReverseTunnelChannel)obj.Clone());
 		}
 
 		[System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
 		public string[] GetDescriptiveProps() {
-			return (obj as Engine.IDescriptiveProps) != null ? ((Engine.IDescriptiveProps)obj).GetDescriptiveProps() : new string[0];
+			return (obj as AeadCiphers.IPropertyDescriber) != null ? ((AeadCiphers.IPropertyDescriber)obj).GetDescriptiveProps() : new string[0];
 		}
 
 		[System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
 		public bool GetShouldSerialize() {
-			return ((obj as Engine.IDescriptiveProps) != null && ((Engine.IDescriptiveProps)obj).GetShouldSerialize());
+			return ((obj as AeadCiphers.IPropertyDescriber) != null && ((AeadCiphers.IPropertyDescriber)obj).GetShouldSerialize());
 		}
 	}
 
@@ -1012,7 +962,7 @@ namespace nsoftware.RaldaRix {
 
 		public System.Collections.Generic.ICollection<object> Keys {
 			get {
-				return new Engine.KeyCollection(map.Keys, true);
+				return new AeadCiphers.KeyCollection(map.Keys, true);
 			}
 		}
 
@@ -1048,7 +998,7 @@ namespace nsoftware.RaldaRix {
 		}
 
 		System.Collections.Generic.IEnumerator<System.Collections.Generic.KeyValuePair<object, SSHRTChannel>> System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<object, SSHRTChannel>>.GetEnumerator() {
-			return new SSHRTChannelMapEnumerator(map.GetEnumerator(), new Engine.WrapFunction(Wrap));
+			return new SSHRTChannelMapEnumerator(map.GetEnumerator(), new AeadCiphers.ObjectConverter(Wrap));
 		}
 
 		/// <summary>
@@ -1062,7 +1012,7 @@ namespace nsoftware.RaldaRix {
 		}
 
 		public System.Collections.IEnumerator GetEnumerator() {
-			return new Engine.WrappedDictionaryEnumerator(map.GetEnumerator(), new Engine.WrapFunction(Wrap));
+			return new AeadCiphers.WrappingDictionaryEnumerator(map.GetEnumerator(), new AeadCiphers.ObjectConverter(Wrap));
 		}
 
 		internal SSHRTChannelMap(System.Collections.IDictionary map) {
@@ -1072,11 +1022,11 @@ namespace nsoftware.RaldaRix {
 		private static object Wrap(object o) {
 			if (o is SSHRTChannel)
 				return o;
-			return new SSHRTChannel((Engine.ReverseTunnelChannel)o);
+			return new SSHRTChannel((AeadCiphers.ReverseTunnelChannel)o);
 		}
 
 		private static object Unwrap(object o) {
-			if (o is Engine.ReverseTunnelChannel)
+			if (o is AeadCiphers.ReverseTunnelChannel)
 				return o;
 			return ((SSHRTChannel)o).Unwrap();
 		}

@@ -1,5 +1,4 @@
 using nsoftware.RaldaRix;
-using nsoftware.InRuntime;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -123,7 +122,8 @@ namespace nsoftware.RaldaRix
         sftSocket = 6,
         sftCharDevice = 7,
         sftBlockDevice = 8,
-        sftFIFO = 9
+        sftFIFO = 9,
+        sftpfBlockDevice = sftBlockDevice
     }
 
     public enum SSHClientSSHAuthModes

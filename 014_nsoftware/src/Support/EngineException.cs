@@ -1,0 +1,85 @@
+using System;
+using System.IO;
+
+namespace AeadCiphers
+{
+	/// <summary>
+	/// The error every engine class throws: a numeric code and a message. The public components
+	/// turn it into a RaldaRixException carrying the same code. The obfuscated members (_2kd, _VVD,
+	/// _u0A, _cWf) are the names some callers use for GetCode, GetMessage, MessageOf and CodeOf.
+	/// </summary>
+	internal class EngineException : Exception
+	{
+		private readonly int code;
+
+		public EngineException(string message) : this(-1, message) { }
+
+		public EngineException(int code, string message) : base(message)
+		{
+			this.code = code;
+		}
+
+		public EngineException(Exception inner, int code, string message) : base(message, inner)
+		{
+			this.code = code;
+		}
+
+		public EngineException(Exception inner, string message) : this(inner, CodeOf(inner), message) { }
+
+		/// <summary>
+		/// Wraps another exception, keeping its code when it is an engine error.
+		/// </summary>
+		public EngineException(Exception inner) : this(inner, CodeOf(inner), MessageOf(inner)) { }
+
+		public int GetCode() { return code; }
+		public int _2kd() { return code; }
+		public int ErrorCode() { return code; }
+		public int GetErrorCode() { return code; }
+
+		public string GetMessage() { return Message; }
+		public string GetMessageText() { return Message; }
+		public string GetDescription() { return Message; }
+		public string GetErrorText() { return Message; }
+		public string GetErrorMessage() { return Message; }
+		public string _VVD() { return Message; }
+
+		/// <summary>
+		/// The code of an engine error, or -1 for any other exception.
+		/// </summary>
+		public static int CodeOf(Exception e)
+		{
+			return e is EngineException ee ? ee.code : -1;
+		}
+
+		public static int GetErrorCode(Exception e) { return CodeOf(e); }
+		public static int _cWf(Exception e) { return CodeOf(e); }
+
+		/// <summary>
+		/// The message of any exception; an empty message falls back to the exception type name.
+		/// </summary>
+		public static string MessageOf(Exception e)
+		{
+			if (e == null) return "";
+			string message = e.Message;
+			return string.IsNullOrEmpty(message) ? e.GetType().Name : message;
+		}
+
+		public static string Describe(Exception e) { return MessageOf(e); }
+		public static string DescribeError(Exception e) { return MessageOf(e); }
+		public static string FormatMessage(Exception e) { return MessageOf(e); }
+		public static string GetErrorMessage(Exception e) { return MessageOf(e); }
+		public static string GetMessage(IOException e) { return MessageOf(e); }
+		public static string GetDescription(IOException e) { return MessageOf(e); }
+		public static string GetMessageText(EngineException e) { return MessageOf(e); }
+		public static string _u0A(Exception e) { return MessageOf(e); }
+
+		/// <summary>
+		/// The message followed by the stack trace, for I/O failures that are reported as text.
+		/// </summary>
+		public static string GetStackTrace(Exception e)
+		{
+			if (e == null) return "";
+			return e.StackTrace == null ? MessageOf(e) : MessageOf(e) + Environment.NewLine + e.StackTrace;
+		}
+	}
+}
