@@ -3,7 +3,7 @@ namespace AlveTro.Ftp
 
     public class DIBFTPFile
     {
-        public DIBFTPFile(string fileName, System.DateTime? fileDate, long? size)
+        public DIBFTPFile(string fileName, System.DateTime? fileDate, long? size = null)
         {
             this.FileName = fileName;
             // A missing date becomes the local time at construction, so such files appear newly

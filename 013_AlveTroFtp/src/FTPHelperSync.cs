@@ -3,7 +3,6 @@ using AlveTro.Common;
 using AlveTro.Common.Helper;
 using AlveTro.Common.Services;
 using AlveTro.Common.Extensions;
-using AlveTro.Common.Models.DataDownload;
 using AlveTro.Ftp.Licensing;
 using System;
 using System.Collections;
@@ -27,6 +26,13 @@ namespace AlveTro.Ftp
         private nsoftware.BribeNex.FTP FTPClient;
         private nsoftware.RaldaRix.SFTPClient sftp;
         public const string SshEncryptionAlgorithms = "aes256-ctr,aes192-ctr,aes128-ctr,3des-ctr,aes256-gcm@openssh.com,aes128-gcm@openssh.com,chacha20-poly1305@openssh.com,aes256-cbc,aes192-cbc,aes128-cbc,3des-cbc";
+
+        public FTPHelperSync(ILogger<FTPHelperSync> logger, IGlobalFileConfigService globalFileConfigService, IBribeNexLicenseService bribeNexLicenseService)
+        {
+            this.logger = logger;
+            this.globalFileConfigService = globalFileConfigService;
+            this.bribeNexLicenseService = bribeNexLicenseService;
+        }
 
         internal static nsoftware.RaldaRix.SFTPClient CreateSftpClient(string runtimeLicense)
         {
@@ -617,7 +623,7 @@ namespace AlveTro.Ftp
             }
         }
 
-        public bool UploadFileFTP(string localFilePath, string localFileName, string remoteFolderPrefix, bool overwrite)
+        public bool UploadFileFTP(string localFilePath, string localFileName, string remoteFolderPrefix, bool overwrite = false)
         {
             try
             {

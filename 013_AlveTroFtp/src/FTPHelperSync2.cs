@@ -20,14 +20,17 @@ namespace AlveTro.Ftp;
 public enum FTPDirectionType
 {
     FROM,
-    TO
+    TO,
+    // Names the callers use for the same two directions: a download is from the server, an upload to it.
+    Download = FROM,
+    Upload = TO
 }
 
 /// <summary>
 /// Factory signature for building an FTPHelperSync2 with only the connection values; the other
 /// constructor arguments are left to whoever supplies the delegate.
 /// </summary>
-public delegate FTPHelperSync2 FTPHelperSync2FactoryDelegate(string inIP, string inUser, string inPass, FTPDirectionType fromTo, string inPort, Action<string> setSplashScreenState, Action<SetSplashScreenProgressEventArgs> setSplashScreenProgress);
+public delegate FTPHelperSync2 FTPHelperSync2FactoryDelegate(string inIP, string inUser, string inPass, FTPDirectionType fromTo, string inPort, Action<string> setSplashScreenState = null, Action<SetSplashScreenProgressEventArgs> setSplashScreenProgress = null);
 
 /// <summary>
 /// Wraps one FTPS connection that is opened lazily on first use and reused until disposed. Failures
@@ -87,8 +90,7 @@ public class FTPHelperSync2 : IFTPHelperSync2
         this.DIBFTPFiles = new List<DIBFTPFile>();
 
         // Only FROM and TO exist, so any value other than FROM fills the To* fields.
-        // CreateConnection reads only the From* fields, so a TO helper connects with empty host
-        // and credentials.
+        // CreateConnection connects with whichever side was filled here.
         if (fromTo.Equals(FTPDirectionType.FROM))
         {
             FromFtpIP = inIP;
@@ -347,20 +349,22 @@ public class FTPHelperSync2 : IFTPHelperSync2
             FTPConnecton.OnPITrail += OnPITrail;
             FTPConnecton.OnDirList += OnDirList;
 
-            FTPConnecton.RemoteHost = FromFtpIP;
-            FTPConnecton.User = FromFtpUser;
+            var isTo = string.IsNullOrEmpty(FromFtpIP);
+            FTPConnecton.RemoteHost = isTo ? ToFtpIP : FromFtpIP;
+            FTPConnecton.User = isTo ? ToFtpUser : FromFtpUser;
             FTPConnecton.Timeout = 45;
 
             // The value "NONE" keeps the component's default port. Any other non-numeric value
             // makes int.Parse throw, which is caught below.
-            if (FromFtpPort != "NONE")
+            var port = isTo ? ToFtpPort : FromFtpPort;
+            if (port != "NONE")
             {
-                FTPConnecton.RemotePort = int.Parse(FromFtpPort);
+                FTPConnecton.RemotePort = int.Parse(port);
             }
 
             // Explicit mode connects in clear text and then upgrades with AUTH before the logon.
             FTPConnecton.SSLStartMode = FTPSSLStartModes.sslExplicit; //Explicit SSL/TLS , AUTH after CONNECT in clear
-            FTPConnecton.Password = FromFtpPass;
+            FTPConnecton.Password = isTo ? ToFtpPass : FromFtpPass;
             FTPConnecton.Logon();
             // These are set after Logon, so they apply to the data transfers that follow, not to
             // the logon itself.

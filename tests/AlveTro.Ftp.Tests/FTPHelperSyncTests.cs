@@ -1,0 +1,88 @@
+using System.Reflection;
+using AlveTro.Common.Services;
+using AlveTro.Ftp;
+using AlveTro.Ftp.Licensing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using nsoftware.BribeNex;
+using nsoftware.RaldaRix;
+
+namespace AlveTro.Ftp.Tests;
+
+/// <summary>
+/// FTPHelperSync built as the program registers it, with runtime keys in configuration. Neither
+/// component accepts any key, so downloads end in the licence refusal before any connection.
+/// </summary>
+public class FTPHelperSyncTests
+{
+    private static FTPHelperSync CreateHelper()
+    {
+        var configuration = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["NSoftwareLicenses:BribeNex"] = " ftp-runtime-key ",
+                ["NSoftwareLicenses:RaldaRix"] = "sftp-runtime-key",
+            })
+            .Build();
+        var provider = new ServiceCollection()
+            .AddLogging()
+            .AddSingleton<IConfiguration>(configuration)
+            .AddSingleton<IGlobalFileConfigService>(_ => null!) // FTPHelperSync never calls it
+            .AddSingleton<IBribeNexLicenseService, BribeNexLicenseService>()
+            .AddTransient<IFTPHelperSync, FTPHelperSync>()
+            .BuildServiceProvider();
+        var helper = (FTPHelperSync)provider.GetRequiredService<IFTPHelperSync>();
+        helper.Initialize(null, null);
+        helper.FromFtpIP = "ftp.invalid";
+        helper.FromFtpUser = "user";
+        helper.FromFtpPass = "secret";
+        return helper;
+    }
+
+    [Theory]
+    [InlineData("SALES.CSV", "SALES.CSV")]
+    [InlineData("*SALES*", "SALES.CSV,SALES.TXT,OLD_SALES.CSV")]
+    [InlineData("*.CSV", "SALES.CSV,OLD_SALES.CSV,REPORT.CSV")]
+    [InlineData("SALES*", "SALES.CSV,SALES.TXT")]
+    public void FtpListFilterKeepsOnlyMatchingEntries(string filter, string expected)
+    {
+        var helper = CreateHelper();
+        helper.FTPListFilter = filter;
+        var onDirList = typeof(FTPHelperSync).GetMethod("OnDirList", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        foreach (var name in new[] { "SALES.CSV", "SALES.TXT", "OLD_SALES.CSV", "REPORT.CSV" })
+        {
+            var entry = Activator.CreateInstance(typeof(FTPDirListEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null,
+                new object[] { "-rw-r--r-- 1 u g 10 Mar 05 14:07 " + name, name, 10L, "Mar 05 14:07" }, null);
+            onDirList.Invoke(helper, new[] { null, entry });
+        }
+
+        Assert.Equal(expected.Split(','), helper.FTPList);
+        Assert.Equal(expected.Split(','), helper.processingQueue.Cast<string>());
+    }
+
+    [Fact]
+    public void FtpDownloadEndsInTheLicenceRefusal()
+    {
+        var helper = CreateHelper();
+
+        Assert.False(helper.DownloadEpicorFile("SALES.CSV", Path.Combine(Path.GetTempPath(), "AlveTro.Ftp.Tests"), "/in/"));
+
+        var error = Assert.IsType<BribeNexException>(helper.Exception);
+        Assert.Contains("not accepted", error.Message); // a key was set, and refused
+        Assert.Equal(error.Message, helper.ErrorMessage);
+        Assert.Null(helper.LastErrorCode);
+    }
+
+    [Fact]
+    public async Task SftpDownloadEndsInTheLicenceRefusal()
+    {
+        var helper = CreateHelper();
+
+        Assert.False(await helper.DownloadFileSSHAsync("IN.TXT", Path.GetTempPath(), "/u1/"));
+
+        var error = Assert.IsType<RaldaRixException>(helper.Exception);
+        Assert.Equal(9000, helper.LastErrorCode);
+        Assert.Equal(error.Message, helper.ErrorMessage);
+    }
+}
