@@ -68,7 +68,7 @@ namespace AeadCiphers
 			writer.WriteInteger(twosComplement == null || twosComplement.Length == 0 ? new byte[] { 0 } : twosComplement);
 		}
 
-		internal static DerValue RawValue(ReadOnlyMemory<byte> encoded)
+		internal static DerValue RawElement(ReadOnlyMemory<byte> encoded)
 		{
 			DerValue value = new DerValue();
 			value.SetEncoded(encoded.ToArray());
@@ -93,7 +93,7 @@ namespace AeadCiphers
 			Algorithm.Oid = seq.ReadObjectIdentifier();
 			if (seq.HasData)
 			{
-				Parameters = RawValue(seq.ReadEncodedValue());
+				Parameters = RawElement(seq.ReadEncodedValue());
 			}
 			else
 			{
@@ -106,7 +106,15 @@ namespace AeadCiphers
 		{
 			writer.PushSequence();
 			writer.WriteObjectIdentifier(Algorithm.Oid ?? "");
-			if (Parameters != null && Parameters.IsEncoded()) WriteRaw(writer, Parameters);
+			if (Parameters is Asn1Null && Parameters.content != null && Parameters.content.Length > 0)
+			{
+				// Parameters given as a whole encoding (SetEncoded) on the default NULL value.
+				writer.WriteEncodedValue(DerTlv.Encode(Parameters.expectedTag, Parameters.content));
+			}
+			else if (Parameters != null && Parameters.IsEncoded())
+			{
+				WriteRaw(writer, Parameters);
+			}
 			writer.PopSequence();
 		}
 	}
@@ -611,7 +619,10 @@ namespace AeadCiphers
 			Asn1Tag tag = reader.PeekTag();
 			ValidityPeriod period = new ValidityPeriod();
 			period.TimeType = tag.TagValue;
-			period.Time = Encoding.ASCII.GetString(reader.ReadOctetString(tag));
+			byte[] element = reader.ReadEncodedValue().ToArray();
+			int t, start, length;
+			DerTlv.TryRead(element, 0, element.Length, out t, out start, out length);
+			period.Time = Encoding.ASCII.GetString(element, start, length);
 			return period;
 		}
 

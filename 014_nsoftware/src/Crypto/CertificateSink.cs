@@ -652,8 +652,8 @@ namespace AeadCiphers
 			if (!issuer.HasPrivateKey) throw new EngineException(282, "The selected certificate has no private key to sign with.");
 			string text = TextOf(csr);
 			System.Security.Cryptography.X509Certificates.CertificateRequest request = text != null && text.Contains("-----BEGIN")
-				? System.Security.Cryptography.X509Certificates.CertificateRequest.LoadSigningRequestPem(text, HashName(), CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions)
-				: System.Security.Cryptography.X509Certificates.CertificateRequest.LoadSigningRequest(csr, HashName(), CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions);
+				? System.Security.Cryptography.X509Certificates.CertificateRequest.LoadSigningRequestPem(text, HashName(), CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions, RSASignaturePadding.Pkcs1)
+				: System.Security.Cryptography.X509Certificates.CertificateRequest.LoadSigningRequest(csr, HashName(), CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions, RSASignaturePadding.Pkcs1);
 			X509Certificate2 signed = SignWithIssuer(request, issuer, serialNumber);
 			return new string(PemEncoding.Write("CERTIFICATE", signed.RawData)) + "\r\n";
 		}

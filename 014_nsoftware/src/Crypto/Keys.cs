@@ -326,47 +326,6 @@ namespace AeadCiphers
 		}
 	}
 
-	/// <summary>EdDSA public key from raw bytes.</summary>
-	internal class EdwardsPublicKeyImpl : EdwardsPublicKey, IPayloadSource
-	{
-		private readonly byte[] key;
-		private readonly EdDsaCurve curve;
-
-		public EdwardsPublicKeyImpl(byte[] keyBytes, EdDsaCurve curveValue) { key = keyBytes; curve = curveValue; }
-
-		public byte[] GetKeyBytes() { return key; }
-		public EdDsaCurve GetCurve() { return curve; }
-		public string GetAlgorithm() { return "EdDSA"; }
-		public string GetAlgorithmParameterName() { return ""; }
-		public byte[] GetPayload() { return KeyEncoding.SubjectPublicKeyInfo(EdDsaKeyData.GetCurveOid(curve.GetCurveId()), null, key); }
-
-		public override bool Equals(object obj) { return KeyEncoding.SameEncoding(this, obj); }
-		public override int GetHashCode() { return key.Length; }
-	}
-
-	/// <summary>EdDSA private key from raw bytes.</summary>
-	internal class EdwardsPrivateKeyImpl : EdwardsPrivateKey, IPayloadSource
-	{
-		private readonly byte[] key;
-		private readonly byte[] publicKey;
-		private readonly EdDsaCurve curve;
-
-		public EdwardsPrivateKeyImpl(byte[] privateBytes, byte[] publicBytes, EdDsaCurve curveValue) { key = privateBytes; publicKey = publicBytes; curve = curveValue; }
-
-		public byte[] GetPrivateBytes() { return key; }
-		public byte[] GetPublicBytes() { return publicKey; }
-		public EdDsaCurve GetCurve() { return curve; }
-		public string GetAlgorithm() { return "EdDSA"; }
-		public string GetAlgorithmParameterName() { return ""; }
-
-		public byte[] GetPayload()
-		{
-			AsnWriter inner = new AsnWriter(AsnEncodingRules.DER);
-			inner.WriteOctetString(key);
-			return KeyEncoding.Pkcs8(EdDsaKeyData.GetCurveOid(curve.GetCurveId()), null, inner.Encode(), publicKey);
-		}
-	}
-
 	/// <summary>A public key compared by its encoding (the host-key pinning check).</summary>
 	internal class EncodedPublicKeyInfo : CertificateKeyInfo, IPayloadSource
 	{

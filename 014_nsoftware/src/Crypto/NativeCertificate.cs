@@ -848,7 +848,9 @@ namespace AeadCiphers
 					using (DSA dsa = DSA.Create())
 					{
 						dsa.ImportParameters(new DSAParameters { P = key._szA.P, Q = key._szA.Q, G = key._szA.G, Y = key._szA.Y });
-						return dsa.VerifyData(data, signature, HashAlgorithmName.SHA1, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+						// r||s (SSH) or the DER SEQUENCE of X.509/CMS signatures.
+						if (dsa.VerifyData(data, signature, hash, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) return true;
+						return signature.Length > 0 && signature[0] == 0x30 && dsa.VerifyData(data, signature, hash, DSASignatureFormat.Rfc3279DerSequence);
 					}
 				case 3:
 					using (ECDsa ec = ECDsa.Create())
@@ -856,7 +858,8 @@ namespace AeadCiphers
 						EcdsaKey k = key.EcParameters;
 						int n = k.GetKeySize();
 						ec.ImportParameters(new ECParameters { Curve = CurveNames.DotNetCurve(k.CurveId), Q = new ECPoint { X = EcdsaKey.PadTo(k.X, n), Y = EcdsaKey.PadTo(k.Y, n) } });
-						return ec.VerifyData(data, signature, hash, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+						if (signature.Length == 2 * n && ec.VerifyData(data, signature, hash, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) return true;
+						return signature.Length > 0 && signature[0] == 0x30 && ec.VerifyData(data, signature, hash, DSASignatureFormat.Rfc3279DerSequence);
 					}
 				case 4:
 					{

@@ -458,14 +458,15 @@ namespace AeadCiphers
 			if (text.Length == 0) return new X500DistinguishedName(new byte[] { 0x30, 0x00 });
 			try
 			{
-				return new X500DistinguishedName(text, X500DistinguishedNameFlags.Reversed | X500DistinguishedNameFlags.UseCommas | X500DistinguishedNameFlags.UseSemicolons);
+				// Most-specific RDN first, separated by "," or ";" (the usual X500DistinguishedName text).
+				return new X500DistinguishedName(text);
 			}
 			catch (CryptographicException)
 			{
 			}
 			try
 			{
-				return new X500DistinguishedName(text);
+				return new X500DistinguishedName(text, X500DistinguishedNameFlags.Reversed | X500DistinguishedNameFlags.UseSemicolons);
 			}
 			catch (CryptographicException ex)
 			{
