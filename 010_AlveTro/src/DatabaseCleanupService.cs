@@ -1,3 +1,4 @@
+using AlveTro.Server.Operations;
 using Dapper;
 
 using AlveTro.Common;
@@ -69,7 +70,7 @@ public class DatabaseCleanupService : IDatabaseCleanupService
         {
             List<string>? tables = await databaseService
                 .QueryAsync<string>("SELECT name FROM sys.tables WHERE is_ms_shipped = 0 ORDER BY name",
-                    commandTimeoutSeconds: 600);
+                    commandTimeout: 600);
 
             // An empty database and a null result give the same empty scan, and the drop step then
             // returns 0.
@@ -189,7 +190,7 @@ public class DatabaseCleanupService : IDatabaseCleanupService
         try
         {
             // Closing brackets are doubled so the name stays a single quoted identifier.
-            await databaseService.ExecuteAsync($"DROP TABLE [{table.Replace("]", "]]")}]", commandTimeoutSeconds: 300);
+            await databaseService.ExecuteAsync($"DROP TABLE [{table.Replace("]", "]]")}]", commandTimeout: 300);
             logger.LogInformation("Dropped obsolete table: {Table}", table);
             return 1;
         }
@@ -248,7 +249,7 @@ public class DatabaseCleanupService : IDatabaseCleanupService
                 try
                 {
                     // DBCC SHRINKDATABASE shrinks the database and all its files
-                    await databaseService.ExecuteAsync("DBCC SHRINKDATABASE (0, 10)", commandTimeoutSeconds: 600);
+                    await databaseService.ExecuteAsync("DBCC SHRINKDATABASE (0, 10)", commandTimeout: 600);
 
                     logger.LogInformation("Database shrink complete.");
 
@@ -273,7 +274,7 @@ public class DatabaseCleanupService : IDatabaseCleanupService
                         DECLARE @logfile NVARCHAR(128);
                         SELECT @logfile = name FROM sys.database_files WHERE type_desc = 'LOG';
                         DBCC SHRINKFILE(@logfile, 10);
-                    ", commandTimeoutSeconds: 600);
+                    ", commandTimeout: 600);
 
                     logger.LogInformation("Log file shrink complete.");
                 }
@@ -343,7 +344,7 @@ public class DatabaseCleanupService : IDatabaseCleanupService
             {
                 // sp_updatestats refreshes only the statistics it considers out of date, across
                 // the whole current database.
-                await databaseService.ExecuteAsync("EXEC sp_updatestats", commandTimeoutSeconds: 600);
+                await databaseService.ExecuteAsync("EXEC sp_updatestats", commandTimeout: 600);
                 logger.LogInformation("Statistics update complete.");
             }
             catch (Exception exStats)
@@ -430,7 +431,7 @@ public class DatabaseCleanupService : IDatabaseCleanupService
         try
         {
             List<FragmentedIndex> candidates = await databaseService
-                .QueryAsync<FragmentedIndex>(query, commandTimeoutSeconds: 600);
+                .QueryAsync<FragmentedIndex>(query, commandTimeout: 600);
 
             // Candidate selection lives in IndexMaintenancePolicy.
             return IndexMaintenancePolicy.SelectCandidates(candidates);
@@ -584,7 +585,7 @@ public class DatabaseCleanupService : IDatabaseCleanupService
             SUM(FILEPROPERTY(name, 'SpaceUsed')) * 8.0 / 1024 AS UsedMB,
             SUM(size - FILEPROPERTY(name, 'SpaceUsed')) * 8.0 / 1024 AS UnusedMB
         FROM sys.database_files";
-            var report = await databaseService.QueryFirstOrDefaultAsync<DatabaseSpaceReport>(query, commandTimeoutSeconds: 600);
+            var report = await databaseService.QueryFirstOrDefaultAsync<DatabaseSpaceReport>(query, commandTimeout: 600);
 
             // QueryFirstOrDefault gives null when no row maps, and callers treat null as "no
             // report available".

@@ -2,7 +2,6 @@ using DevExpress.Mvvm;
 using DevExpress.Mvvm.Xpf;
 using AlveTro.Common;
 using AlveTro.Data;
-using AlveTro.Data.Models;
 using Serilog;
 
 namespace AlveTro;

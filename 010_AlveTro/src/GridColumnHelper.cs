@@ -53,16 +53,6 @@ public static class GridColumnHelper {
     static BaseEditSettings CloneEditSettings(BaseEditSettings original) {
         switch (original)
         {
-            case TextEditSettings text:
-                var clone = new TextEditSettings
-                {
-                    Mask = text.Mask,
-                    MaskType = text.MaskType,
-                    AllowNullInput = text.AllowNullInput,
-                    MaskUseAsDisplayFormat = text.MaskUseAsDisplayFormat,
-                    DisplayFormat = text.DisplayFormat
-                };
-                return clone;
             case SpinEditSettings spin:
                 var spinClone = new SpinEditSettings
                 {
@@ -74,6 +64,16 @@ public static class GridColumnHelper {
                     MaskUseAsDisplayFormat = spin.MaskUseAsDisplayFormat
                 };
                 return spinClone;
+            case TextEditSettings text:
+                var clone = new TextEditSettings
+                {
+                    Mask = text.Mask,
+                    MaskType = text.MaskType,
+                    AllowNullInput = text.AllowNullInput,
+                    MaskUseAsDisplayFormat = text.MaskUseAsDisplayFormat,
+                    DisplayFormat = text.DisplayFormat
+                };
+                return clone;
             default:
                 // Edit settings matching neither case throw, so the whole column clone fails.
                 throw new NotSupportedException("Unsupported EditSettings type: " + original.GetType().Name);

@@ -1,3 +1,4 @@
+using AlveTro.Server.Operations;
 public interface IDatabaseCleanupService
 {
     Task<DatabaseTableScan> ScanTablesAsync();

@@ -6,7 +6,6 @@ using AlveTro.Common.Services;
 using AlveTro.Common.Services.Blob;
 using AlveTro.DataImport;
 using AlveTro.DataImport.Abstractions;
-using AlveTro.DataImport.Extensions;
 using AlveTro.DataImport.Helpers;
 using AlveTro.DataImport.Services;
 using AlveTro.Ftp;
@@ -28,6 +27,7 @@ using AlveTro.ViewModels.OptionViewModels;
 using AlveTro.ViewModels.Presenters.Error;
 using AlveTro.ViewModels.Presenters.SqlConfiguration;
 using AlveTro.Views;
+using AlveTro.Views.DowngradeApplication;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -48,7 +48,6 @@ public static class ServiceExtension
     /// <param name="services"></param>
     public static void AddMMServiceClasses(this IServiceCollection services)
     {
-        services.AddSingleton<MethodHelper>();
         services.AddSingleton<AlveTro.Services.IPathService, AlveTro.Services.PathService>();
         services.AddSingleton<IApiResponseCacheService, ApiResponseCacheService>();
         services.AddSingleton<IApiClientService, ApiClientService>();
@@ -83,8 +82,8 @@ public static class ServiceExtension
                 async () => await apiClient.GetLorraBexServerUrlAsync(false),
                 sp.GetRequiredService<ILogger<BlobAccessService>>(),
                 async () => await tokenManager.GetTokenAsync(),
-                softwareVersion: AlveTroVersionSettings.ProgramVersionSemVer,
-                tokenRefreshCallback: async () => await tokenManager.RefreshTokenAsync()
+                clientVersion: AlveTroVersionSettings.ProgramVersionSemVer,
+                refreshBearerToken: async () => await tokenManager.RefreshTokenAsync()
             );
         });
         services.AddSingleton<IResumableBlobUploader, ResumableBlobUploader>();

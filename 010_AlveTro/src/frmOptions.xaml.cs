@@ -18,10 +18,7 @@ namespace AlveTro
     using AlveTro.Common.Models.DRAVEZA;
     using AlveTro.Common.Models.DTO;
     using AlveTro.Common.Services;
-    using AlveTro.Common.Services.FactoryServices;
-    using AlveTro.Data.Models;
     using AlveTro.Extensions;
-    using AlveTro.Extensions.FtpExtensions;
     using AlveTro.Models;
     using AlveTro.Services;
     using AlveTro.Services.ConfigurationServices;
@@ -456,7 +453,7 @@ namespace AlveTro
 
                         foreach (var connection in connections)
                         {
-                            var mailboxConnectionResult = await dravezaMailboxService.ValidateMailboxConnectionAsync(connection.UserName, connection.Password, connection.Host, connection.Port);
+                            var mailboxConnectionResult = await dravezaMailboxService.ValidateMailboxConnectionAsync(connection.UserName, connection.Password, connection.Host, connection.Port, null, null);
 
                             if (mailboxConnectionResult.IsSuccess)
                             {
@@ -1725,6 +1722,29 @@ namespace AlveTro
             if (!ApplyWhenClosed.Contains(name))
             {
                 ApplyWhenClosed.Add(name);
+            }
+        }
+
+        /// <summary>
+        /// Saves what LoadExportMappingTab and SetExportMappingTab read back: the header flag, the
+        /// delimiter, the file format (TXT or CSV) and the selected fields as '|'-separated long
+        /// names, in the order of the selected list.
+        /// </summary>
+        private async Task SaveExportMappingTabAsync()
+        {
+            try
+            {
+                await this.applicationSettingsService.SetValueAsync(ApplicationSettingKey.ExportUseHeaderSettings, this.chkExportUseHeaders.IsChecked == true);
+                await this.applicationSettingsService.SetValueAsync(ApplicationSettingKey.ExportDelimiter, this.cmbDelimiter.Text ?? string.Empty);
+                await this.applicationSettingsService.SetValueAsync(ApplicationSettingKey.ExportFileFormat, this.rdbUseCSV.IsChecked == true ? "CSV" : "TXT");
+
+                var names = this.lstTabs.Items.OfType<Label>()
+                    .Select(label => this.fieldSettingsService.GetReverseMappingLongName((label.Content?.ToString() ?? string.Empty).Trim()));
+                await this.applicationSettingsService.SetValueAsync(ApplicationSettingKey.ExportFileList, string.Join("|", names));
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, ex.Message);
             }
         }
 

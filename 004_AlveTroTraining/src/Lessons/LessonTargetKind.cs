@@ -14,6 +14,10 @@ public enum LessonTargetKind
     Tab = 5,
     Window = 6,
     Select = 7,
+    // A command item of an open menu: choosing it may open a window.
+    MenuItem = 8,
+    // A keystroke, which has no place on the screen.
+    Key = 9,
     // The names the program's host switches on: each is the kind of the same value above.
     MenuPath = Menu,
     MainWindowCommand = Command,

@@ -10,7 +10,7 @@ namespace AlveTro.CloudSync.Services;
 public interface ICloudSyncProxy
 {
     Task<(IReadOnlyList<ColumnDef> Columns, PrimaryKeyDef PrimaryKey)> GetTableSchemaAsync(string tableName, CancellationToken ct = default);
-    Task<IReadOnlyDictionary<string, (bool AllowNull, bool IsComputed)>> GetTableColumnsAsync(string tableName, CancellationToken ct = default);
+    Task<IReadOnlyDictionary<string, (bool IsIdentity, bool IsComputed)>> GetTableColumnsAsync(string tableName, CancellationToken ct = default);
     /// <summary>
     /// lastRowVersion is the row-version watermark of the previous sync, passed as raw bytes. The
     /// same filter should go to the count and the fetch calls so their totals agree.

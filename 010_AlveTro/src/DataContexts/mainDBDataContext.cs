@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using AlveTro.Common.Models.EntitiesOld;
+using AlveTro.Common.Models.EpicorCompass;
 
 namespace AlveTro.DataContexts;
 /// <summary>
@@ -11,7 +12,7 @@ public class mainDBDataContext : DbContext {
     public mainDBDataContext(DbContextOptions<mainDBDataContext> options)
         : base(options) { }
 
-    public DbSet<Compass_ST_EXT> Compass_ST_EXTs { get; set; }
+    public DbSet<ST_EXT_Sql> Compass_ST_EXTs { get; set; }
     public DbSet<Compass_ST> Compass_STs { get; set; }
     public DbSet<CompassStore> CompassStores { get; set; }
     public DbSet<DRAVEZA_Cost> DRAVEZA_Costs { get; set; }

@@ -1,5 +1,5 @@
-using AlveTro.FileHelpers.Core;
-using AlveTro.FileHelpers.Core.Events;
+using FileHelpers;
+using FileHelpers.Events;
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 using AlveTro.Models;
 using System;
 

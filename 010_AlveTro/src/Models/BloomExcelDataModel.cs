@@ -1,4 +1,4 @@
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 
 namespace AlveTro.Models
 {

@@ -1,3 +1,4 @@
+using AlveTro.Common.Services;
 using Dapper.FastCrud;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Services;

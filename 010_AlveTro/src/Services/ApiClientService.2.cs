@@ -4,7 +4,6 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using Microsoft.Extensions.Logging;
-using AlveTro.Common.Logging;
 using Newtonsoft.Json;
 
 namespace AlveTro.Services
@@ -168,7 +167,7 @@ namespace AlveTro.Services
         /// <param name="sessionId">Client-generated id shared by every
         /// /ai/messages call in one turn. Empty leaves the session header off.</param>
         /// <param name="sequence">Sent as the X-AI-Sequence header.</param>
-        public async Task<(int statusCode, string responseBody)> SendAiMessagesAsync(string requestJson, string? feature, string? sessionId, int sequence)
+        public async Task<(int StatusCode, string ResponseJson)> SendAiMessagesAsync(string requestJson, string? feature, string? sessionId, int sequence)
         {
             try
             {
@@ -762,12 +761,12 @@ namespace AlveTro.Services
         /// Fetches and deserializes a JSON response from a LorraBex API endpoint.
         /// </summary>
         public Task<T?> GetObjectAsync<T>(string url, int timeoutSeconds = DefaultTimeoutSeconds) where T : class
-            => GetObjectCoreAsync<T>(url, timeoutSeconds, supportEndpoint: false);
+            => GetObjectCoreAsync<T>(url, timeoutSeconds, asSupportMachine: false);
 
         /// <summary>
         /// Support-chat-client variant of <see cref="GetObjectAsync{T}"/>.
         /// </summary>
         public Task<T?> GetSupportObjectAsync<T>(string url, int timeoutSeconds = DefaultTimeoutSeconds) where T : class
-            => GetObjectCoreAsync<T>(url, timeoutSeconds, supportEndpoint: true);
+            => GetObjectCoreAsync<T>(url, timeoutSeconds, asSupportMachine: true);
     }
 }

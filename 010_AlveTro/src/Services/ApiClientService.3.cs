@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
-using AlveTro.Common.DTO;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DTO;
 using Microsoft.Data.SqlClient;

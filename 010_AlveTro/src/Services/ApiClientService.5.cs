@@ -1,14 +1,12 @@
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
-using AlveTro.Common.Models.Stored;
 using AlveTro.Common.Models.DTO;
 using AlveTro.Common.Models.Support;
-using AlveTro.Common.Models.LorraBex;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using AlveTro.Common;
 using System.IO;
-using AlveTro.Common.HttpOverrides;
 using System.Diagnostics.CodeAnalysis;
 using AlveTro.Common.Services.Blob;
 
@@ -30,7 +28,7 @@ namespace AlveTro.Services
                     logger.LogWarning("Magic link skipped for {TargetPath} — no internet connection", targetPath);
                     return null;
                 }
-                var serverUrl = await GetLorraBexServerUrlAsync(attemptNetworkChange: false);
+                var serverUrl = await GetLorraBexServerUrlAsync(forceRevalidation: false);
                 if (string.IsNullOrEmpty(serverUrl))
                 {
                     logger.LogWarning("Magic link skipped for {TargetPath} — server URL unavailable", targetPath);
@@ -42,7 +40,7 @@ namespace AlveTro.Services
                 var json = JsonConvert.SerializeObject(request);
                 using var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                using var httpClient = CreateHttpClientWithTimeout(seconds: DefaultTimeoutSeconds);
+                using var httpClient = CreateHttpClientWithTimeout(timeoutSeconds: DefaultTimeoutSeconds);
                 // The content and client are declared with using, so they stay alive until the
                 // response, including any auth retry, has completed.
                 using var response = await SendWithAuthRetryAsync(httpClient, () => httpClient.PostAsync(url, content)).ConfigureAwait(false);
@@ -82,7 +80,7 @@ namespace AlveTro.Services
         {
             try
             {
-                var serverUrl = await GetLorraBexServerUrlAsync(attemptNetworkChange: false);
+                var serverUrl = await GetLorraBexServerUrlAsync(forceRevalidation: false);
                 if (string.IsNullOrEmpty(serverUrl))
                 {
                     return 0;
@@ -90,7 +88,7 @@ namespace AlveTro.Services
 
                 var url = $"{serverUrl}/api/schedule/available-count";
 
-                using var httpClient = CreateHttpClientWithTimeout(seconds: DefaultTimeoutSeconds);
+                using var httpClient = CreateHttpClientWithTimeout(timeoutSeconds: DefaultTimeoutSeconds);
                 using var response = await SendWithAuthRetryAsync(httpClient, () => httpClient.GetAsync(url)).ConfigureAwait(false);
 
                 if (!response.IsSuccessStatusCode)
@@ -117,7 +115,7 @@ namespace AlveTro.Services
         {
             try
             {
-                var serverUrl = await GetLorraBexServerUrlAsync(attemptNetworkChange: false);
+                var serverUrl = await GetLorraBexServerUrlAsync(forceRevalidation: false);
                 if (string.IsNullOrEmpty(serverUrl))
                 {
                     return null;
@@ -125,7 +123,7 @@ namespace AlveTro.Services
 
                 var url = $"{serverUrl}/api/auth/booking-link";
 
-                using var httpClient = CreateHttpClientWithTimeout(seconds: DefaultTimeoutSeconds);
+                using var httpClient = CreateHttpClientWithTimeout(timeoutSeconds: DefaultTimeoutSeconds);
                 // The booking link is requested with a POST that has no body.
                 using var response = await SendWithAuthRetryAsync(httpClient, () => httpClient.PostAsync(url, null)).ConfigureAwait(false);
 
@@ -156,7 +154,7 @@ namespace AlveTro.Services
                 {
                     return [];
                 }
-                var serverUrl = await GetLorraBexServerUrlAsync(attemptNetworkChange: false);
+                var serverUrl = await GetLorraBexServerUrlAsync(forceRevalidation: false);
                 if (string.IsNullOrEmpty(serverUrl))
                 {
                     return [];
@@ -167,7 +165,7 @@ namespace AlveTro.Services
                 // header. They are called with plain GetAsync, not through SendWithAuthRetryAsync.
                 var machineHash = HashMachineName(Environment.MachineName);
 
-                using var httpClient = CreateHttpClientWithTimeout(seconds: 15);
+                using var httpClient = CreateHttpClientWithTimeout(timeoutSeconds: 15);
                 // The header is added to a client created for this call only, so it never leaks
                 // onto other requests.
                 httpClient.DefaultRequestHeaders.Add("X-Machine-Hash", machineHash);
@@ -200,7 +198,7 @@ namespace AlveTro.Services
                 {
                     return [];
                 }
-                var serverUrl = await GetLorraBexServerUrlAsync(attemptNetworkChange: false);
+                var serverUrl = await GetLorraBexServerUrlAsync(forceRevalidation: false);
                 if (string.IsNullOrEmpty(serverUrl))
                 {
                     return [];
@@ -211,7 +209,7 @@ namespace AlveTro.Services
 
                 // The replication list is given 30 seconds, twice the timeout of the open-issue
                 // list.
-                using var httpClient = CreateHttpClientWithTimeout(seconds: 30);
+                using var httpClient = CreateHttpClientWithTimeout(timeoutSeconds: 30);
                 httpClient.DefaultRequestHeaders.Add("X-Machine-Hash", machineHash);
 
                 using var response = await httpClient.GetAsync(url).ConfigureAwait(false);
@@ -240,7 +238,7 @@ namespace AlveTro.Services
                 {
                     return null;
                 }
-                var serverUrl = await GetLorraBexServerUrlAsync(attemptNetworkChange: false);
+                var serverUrl = await GetLorraBexServerUrlAsync(forceRevalidation: false);
                 if (string.IsNullOrEmpty(serverUrl))
                 {
                     return null;
@@ -249,7 +247,7 @@ namespace AlveTro.Services
                 var url = $"{serverUrl}/api/support/issues/{issueId}/detail";
                 var machineHash = HashMachineName(Environment.MachineName);
 
-                using var httpClient = CreateHttpClientWithTimeout(seconds: 15);
+                using var httpClient = CreateHttpClientWithTimeout(timeoutSeconds: 15);
                 httpClient.DefaultRequestHeaders.Add("X-Machine-Hash", machineHash);
 
                 using var response = await httpClient.GetAsync(url).ConfigureAwait(false);
@@ -317,7 +315,7 @@ namespace AlveTro.Services
                         ErrorMessage = "Internet connection not available"
                     };
                 }
-                var serverUrl = await GetLorraBexServerUrlAsync(attemptNetworkChange: false);
+                var serverUrl = await GetLorraBexServerUrlAsync(forceRevalidation: false);
                 if (string.IsNullOrEmpty(serverUrl))
                 {
                     return new IssueSubmitResponse
@@ -331,7 +329,7 @@ namespace AlveTro.Services
                 var json = JsonConvert.SerializeObject(request);
                 using var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                using var httpClient = CreateHttpClientWithTimeout(seconds: 30);
+                using var httpClient = CreateHttpClientWithTimeout(timeoutSeconds: 30);
                 logger.LogInformation("{Method}: Submitting issue to {Url}", nameof(SubmitIssueAsync), url);
                 using var response = await SendWithAuthRetryAsync(
                     httpClient, () => httpClient.PostAsync(url, content))
@@ -425,7 +423,7 @@ namespace AlveTro.Services
                     return false;
                 }
 
-                var serverUrl = await GetLorraBexServerUrlAsync(attemptNetworkChange: false);
+                var serverUrl = await GetLorraBexServerUrlAsync(forceRevalidation: false);
                 if (string.IsNullOrEmpty(serverUrl))
                 {
                     logger.LogWarning("{Method}: Unable to resolve server URL", nameof(CompleteIssueSubmissionAsync));
@@ -434,7 +432,7 @@ namespace AlveTro.Services
 
                 // The issue id is placed directly in the route. Completion is a POST with no body.
                 var url = $"{serverUrl}/api/issues/{issueId}/complete-submission";
-                using var httpClient = CreateHttpClientWithTimeout(seconds: 30);
+                using var httpClient = CreateHttpClientWithTimeout(timeoutSeconds: 30);
                 logger.LogInformation("{Method}: Completing submission for issue {IssueId}",
                     nameof(CompleteIssueSubmissionAsync), issueId);
 
@@ -513,7 +511,7 @@ namespace AlveTro.Services
                     };
                 }
 
-                var serverUrl = await GetLorraBexServerUrlAsync(attemptNetworkChange: false);
+                var serverUrl = await GetLorraBexServerUrlAsync(forceRevalidation: false);
                 if (string.IsNullOrEmpty(serverUrl))
                 {
                     return new IssueAttachmentUploadResponse
@@ -527,7 +525,7 @@ namespace AlveTro.Services
 
                 // A 1800-second timeout allows up to 30 minutes for a large multipart body. The
                 // other calls in this class use 15 to 30 seconds.
-                using var httpClient = CreateHttpClientWithTimeout(seconds: 1800);
+                using var httpClient = CreateHttpClientWithTimeout(timeoutSeconds: 1800);
 
                 // The form content, file stream and file content are all disposed when the method
                 // returns. They therefore outlive the send, including any retry inside
@@ -662,7 +660,7 @@ namespace AlveTro.Services
                     };
                 }
 
-                var baseUrl = await GetLorraBexServerUrlAsync(attemptNetworkChange: false);
+                var baseUrl = await GetLorraBexServerUrlAsync(forceRevalidation: false);
                 if (string.IsNullOrEmpty(baseUrl))
                 {
                     return new IssueAttachmentUploadResponse

@@ -224,7 +224,7 @@ namespace AlveTro.Services
                 {
                     try
                     {
-                        using var httpClient = CreateHttpClientWithCustomHandler(timeOutSeconds: 5);
+                        using var httpClient = CreateHttpClientWithCustomHandler(timeoutSeconds: 5);
                         logger.LogInformation("Checking internet connection to {Url}", checkUrl);
 
                         // Any HTTP response (including an HTML 5xx from a captive portal) proves connectivity.
@@ -288,7 +288,7 @@ namespace AlveTro.Services
             try
             {
                 if (!await InternetConnectionIsAvailableAsync()) { logger.LogWarning("Internet connection not available."); return null; }
-                using var client = CreateHttpClientWithCustomHandler(timeOutSeconds: clientTimeoutSeconds);
+                using var client = CreateHttpClientWithCustomHandler(timeoutSeconds: clientTimeoutSeconds);
                 var fullUrl = await GetServerUrlAsync(url);
                 var json = JsonConvert.SerializeObject(obj);
                 using var content = new StringContent(json, Encoding.UTF8, "application/json");
@@ -357,7 +357,7 @@ namespace AlveTro.Services
                 var fullUrl = await GetServerUrlAsync(url);
                 var json = JsonConvert.SerializeObject(request);
                 using var content = new StringContent(json, Encoding.UTF8, "application/json");
-                using var client = CreateHttpClientWithTimeout(timeOutSeconds: timeoutSeconds);
+                using var client = CreateHttpClientWithTimeout(timeoutSeconds: timeoutSeconds);
                 using var response = await SendWithAuthRetryAsync(client, () => client.PostAsync(fullUrl, content));
 
                 if (!response.IsSuccessStatusCode)
@@ -438,7 +438,7 @@ namespace AlveTro.Services
         /// failure just like an exception. With maxRetries of 0 or less the loop never runs and
         /// null is returned.
         /// </summary>
-        private async Task<T?> RetryOperationAsync<T>(Func<Task<T?>> operation, string operationName, int maxRetries) where T : class
+        private async Task<T?> RetryOperationAsync<T>(Func<Task<T?>> operation, string operationName, int maxRetries = DefaultRetryCount) where T : class
         {
             if (operation == null)
             {
@@ -592,7 +592,7 @@ namespace AlveTro.Services
                 string url = $"{lorraBexServerUrl}/api/strategy-execution";
                 var json = JsonConvert.SerializeObject(request);
                 using var content = new StringContent(json, Encoding.UTF8, "application/json");
-                using var client = CreateHttpClientWithTimeout(timeOutSeconds: 30);
+                using var client = CreateHttpClientWithTimeout(timeoutSeconds: 30);
 
                 logger.LogInformation("{Method}: Posting strategy execution to {Url}",
                     nameof(PostStrategyExecutionAsync), url);

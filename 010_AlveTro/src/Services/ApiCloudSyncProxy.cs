@@ -70,7 +70,7 @@ public class ApiCloudSyncProxy : ICloudSyncProxy
         _logger = logger;
     }
 
-    public async Task<(IReadOnlyList<ColumnDef> Columns, PrimaryKeyDef? Pk)> GetTableSchemaAsync(
+    public async Task<(IReadOnlyList<ColumnDef> Columns, PrimaryKeyDef? PrimaryKey)> GetTableSchemaAsync(
         string tableName, CancellationToken ct = default)
     {
         tableName = NormalizeTableName(tableName);

@@ -27,7 +27,7 @@ namespace AlveTro.Services
         /// hive before the WOW6432Node one. Rows whose UninstallString is empty are skipped, and
         /// the search moves on.
         /// </summary>
-        public Result<(string uninstallCommand, string displayName)> CheckProgramInstalled(string identifier, string? displayName = null, string? productCode = null, CancellationToken cancellationToken = default)
+        public Result<(string uninstallString, string displayName)> CheckProgramInstalled(string identifier, string? displayName = null, string? productCode = null, CancellationToken cancellationToken = default)
         {
             if (string.IsNullOrWhiteSpace(identifier))
             {

@@ -106,7 +106,7 @@ namespace AlveTro.Services
                 // The listing is collected in full before any deletes start, so the paged
                 // enumeration never runs while blobs are being removed.
                 var blobList = new List<BlobItem>();
-                await foreach (var blobItem in containerClient.GetBlobsAsync(BlobTraits.None, BlobStates.None, subFolder.ToLower()))
+                await foreach (var blobItem in containerClient.GetBlobsAsync(BlobTraits.None, BlobStates.None, subFolder.ToLower(), CancellationToken.None))
                 {
                     blobList.Add(blobItem);
                 }
@@ -156,7 +156,7 @@ namespace AlveTro.Services
             {
                 var containerClient = await ContainerAsync(containerName, permissions);
                 // An empty prefix lists the whole container.
-                await foreach (var blobItem in containerClient.GetBlobsAsync(BlobTraits.None, BlobStates.None, prefix))
+                await foreach (var blobItem in containerClient.GetBlobsAsync(BlobTraits.None, BlobStates.None, prefix, CancellationToken.None))
                 {
                     responseModel.ContainerBlobs.Add(containerClient.GetBlobClient(blobItem.Name));
                 }
@@ -382,7 +382,7 @@ namespace AlveTro.Services
                     BlockSizeBytes = 8L * 1024 * 1024,
                     SasExpiresAtUtc = sasLease.ExpiresAtUtc,
                     ServerUtcNowAtIssue = sasLease.ServerUtcNow,
-                    RenewSasAsync = _ => blobAccessService.GetBlobSasLeaseAsync(AccountName, container, blobName, UploadPermissions, forceRefresh: true)
+                    RenewSasAsync = _ => blobAccessService.GetBlobSasLeaseAsync(AccountName, container, blobName, UploadPermissions, forceFresh: true)
                 };
 
                 var outcome = await uploader.UploadAsync(request, new SplashProgress(this, fileName));

@@ -5,10 +5,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Dapper;
 using Dapper.FastCrud;
-using AlveTro.Common.Interfaces;
 using AlveTro.Common.Models;
-using AlveTro.Common.Models.Entities;
-using AlveTro.Data.Contexts;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

@@ -132,7 +132,7 @@ namespace AlveTro.Services
 						// Schemes that exist only in the live database are therefore dropped and
 						// not merged. This delete runs only when the backup holds at least one
 						// rounding entry.
-						await databaseService.ExecuteAsync("DELETE FROM GlobalFileConfig WHERE Section = 'ROUNDING'", commandTimeoutSeconds: 300);
+						await databaseService.ExecuteAsync("DELETE FROM GlobalFileConfig WHERE Section = 'ROUNDING'", commandTimeout: 300);
 						await RestoreGlobalFileConfigs(roundingEntries);
 						// The headers are seeded from the same entries after the rows are written.
 						await SeedRoundingSchemeHeadersAsync(roundingEntries);
@@ -190,8 +190,8 @@ namespace AlveTro.Services
 					// StoreGroups is truncated before StoreGroupDetails, and the details are
 					// rebuilt from the backup only; any group that is not in the file is lost once
 					// this part runs.
-					await databaseService.ExecuteAsync(MeltaNex.TruncateTableIfExistsSQL("StoreGroups"), commandTimeoutSeconds: 300);
-					await databaseService.ExecuteAsync(MeltaNex.TruncateTableIfExistsSQL("StoreGroupDetails"), commandTimeoutSeconds: 300);
+					await databaseService.ExecuteAsync(MeltaNex.TruncateTableIfExistsSQL("StoreGroups"), commandTimeout: 300);
+					await databaseService.ExecuteAsync(MeltaNex.TruncateTableIfExistsSQL("StoreGroupDetails"), commandTimeout: 300);
 					foreach (var sg in backupModel.StoreGroups)
 					{
 						var storeGroup = new StoreGroup { CreateDate = sg.CreateDate, GroupName = sg.GroupName };
@@ -251,11 +251,11 @@ namespace AlveTro.Services
 					await databaseService.ExecuteAsync(
 						"DELETE FROM GlobalFileConfig WHERE Section = 'COSTBREAKVIEW' AND Name = 'MODELS' AND [Key] = @Key",
 						new { Key = cb.Name },
-						commandTimeoutSeconds: 300);
+						commandTimeout: 300);
 					await databaseService.ExecuteAsync(
 						"INSERT INTO GlobalFileConfig (Section, Name, [Key], Value) VALUES ('COSTBREAKVIEW', 'MODELS', @Key, @Value)",
 						new { Key = cb.Name, Value = cb.RawGfcValue },
-						commandTimeoutSeconds: 300);
+						commandTimeout: 300);
 				}
 			}
 		}
@@ -268,7 +268,7 @@ namespace AlveTro.Services
 			}
 
 			// All min/max models are cleared first, so the backup list becomes the full set.
-			await databaseService.ExecuteAsync("DELETE FROM GlobalFileConfig WHERE Section = 'MINMAXSTRATEGIES' AND Name = 'MODELS'", commandTimeoutSeconds: 300);
+			await databaseService.ExecuteAsync("DELETE FROM GlobalFileConfig WHERE Section = 'MINMAXSTRATEGIES' AND Name = 'MODELS'", commandTimeout: 300);
 			foreach (var s in strategies)
 			{
 				// The whole backup object is serialized as the stored value. When Name is null,
@@ -293,13 +293,13 @@ namespace AlveTro.Services
 
 			// The table is truncated, so the backup replaces every row. A missing table is
 			// tolerated by the helper's if-exists SQL.
-			await databaseService.ExecuteAsync(MeltaNex.TruncateTableIfExistsSQL("MinimumMargins"), commandTimeoutSeconds: 300);
+			await databaseService.ExecuteAsync(MeltaNex.TruncateTableIfExistsSQL("MinimumMargins"), commandTimeout: 300);
 			foreach (var m in margins)
 			{
 				await databaseService.ExecuteAsync(
 					"INSERT INTO MinimumMargins (Sku, StoreNumber, SkuMinMargin) VALUES (@Sku, @StoreNumber, @SkuMinMargin)",
 					new { Sku = m.Sku, StoreNumber = m.StoreNumber, SkuMinMargin = m.SkuMinMargin },
-					commandTimeoutSeconds: 300);
+					commandTimeout: 300);
 			}
 		}
 
@@ -316,7 +316,7 @@ namespace AlveTro.Services
 				await databaseService.ExecuteAsync(
 					"DELETE FROM GlobalFileConfig WHERE Section = 'VIEWMANAGER' AND Name = 'SELECTIONBOXVIEW' AND [Key] = @Key",
 					new { Key = view.ViewName },
-					commandTimeoutSeconds: 300);
+					commandTimeout: 300);
 				await RestoreGlobalFileConfigs(view.Entries);
 			}
 		}
@@ -337,7 +337,7 @@ namespace AlveTro.Services
 					await databaseService.ExecuteAsync(
 						"DELETE FROM GlobalFileConfig WHERE Section = @Section AND Name = @Name AND [Key] = @Key",
 						new { Section = entry.Section, Name = entry.Name ?? string.Empty, entry.Key },
-						commandTimeoutSeconds: 300);
+						commandTimeout: 300);
 				}
 				await RestoreGlobalFileConfigs(view.Entries);
 			}
@@ -352,7 +352,7 @@ namespace AlveTro.Services
 
 			// The name mappings are kept as one JSON row under USER, which is the same row
 			// ExtractCustomFieldNames reads back.
-			await databaseService.ExecuteAsync("DELETE FROM GlobalFileConfig WHERE Section = 'VIEWMANAGER' AND Name = 'NAMEMAPPINGS' AND [Key] = 'USER'", commandTimeoutSeconds: 300);
+			await databaseService.ExecuteAsync("DELETE FROM GlobalFileConfig WHERE Section = 'VIEWMANAGER' AND Name = 'NAMEMAPPINGS' AND [Key] = 'USER'", commandTimeout: 300);
 			var json = JsonConvert.SerializeObject(fieldNames);
 			await databaseService.InsertAsync(new GlobalFileConfig
 			{
@@ -379,12 +379,12 @@ namespace AlveTro.Services
 				await databaseService.ExecuteAsync(
 					"DELETE FROM ApplicationSettings WHERE Setting = @Setting",
 					new { Setting = setting },
-					commandTimeoutSeconds: 300);
+					commandTimeout: 300);
 				await databaseService.ExecuteAsync(
 					@"INSERT INTO ApplicationSettings (Setting, Value, ValueType, CreateDate, LastUpdate)
                   VALUES (@Setting, @Value, 'String', @Now, @Now)",
 					new { Setting = setting, Value = so.JsonValue, Now = DateTime.Now },
-					commandTimeoutSeconds: 300);
+					commandTimeout: 300);
 			}
 		}
 
@@ -397,7 +397,7 @@ namespace AlveTro.Services
 
 			// All store match-ups are replaced. Each one is stored with the vendor store number as
 			// the key and the POS store number as the value.
-			await databaseService.ExecuteAsync("DELETE FROM GlobalFileConfig WHERE Section = 'SETTINGS' AND Name = 'STOREMATCHUP'", commandTimeoutSeconds: 300);
+			await databaseService.ExecuteAsync("DELETE FROM GlobalFileConfig WHERE Section = 'SETTINGS' AND Name = 'STOREMATCHUP'", commandTimeout: 300);
 			foreach (var mu in matchUps)
 			{
 				await databaseService.InsertAsync(new GlobalFileConfig

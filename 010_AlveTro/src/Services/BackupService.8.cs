@@ -2,10 +2,8 @@ using AlveTro.Common;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Helper;
 using AlveTro.Common.Models;
-using AlveTro.Common.Models.ApiM21;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Services;
-using AlveTro.Common.Services.ApiM21;
 using AlveTro.Database;
 using AlveTro.DataImport.Helpers;
 using AlveTro.Helper;
@@ -338,6 +336,9 @@ public partial class BackupService : IBackupService
             return await this.SendStrategyToCloudAsync(force, backupRestoreOptions);
         }).GetAwaiter().GetResult();
     }
+
+    public Task<BackupDataToCloudResult> SendStrategyToCloudAsync(bool coreSendIfDirty = true) =>
+        SendStrategyToCloudAsync(force: !coreSendIfDirty, BackupRestoreOptions.BackupAll());
 
     public async Task<BackupDataToCloudResult> SendStrategyToCloudAsync(bool force, BackupRestoreOptions backupRestoreOptions)
     {

@@ -1,5 +1,4 @@
 using Dapper;
-using AlveTro.Common.Interfaces;
 using AlveTro.Common.Models;
 using AlveTro.DataImport.Services;
 using AlveTro.Services.ConfigurationServices;

@@ -8,20 +8,14 @@ using AlveTro.Common;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Extensions;
 using AlveTro.Common.Helper;
-using AlveTro.Common.Interfaces;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Services;
 using AlveTro.Data;
 using AlveTro.DataImport.Helpers;
-using AlveTro.Database.Helpers.FilterHelpers;
 using AlveTro.Database.Models;
-using AlveTro.Interfaces;
-using AlveTro.Logging;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.Factories.Interfaces;
 using AlveTro.ViewModels;
-using AlveTro.WeakReferenceMessenger;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 
@@ -173,7 +167,7 @@ public partial class BackupService: IBackupService
             if (File.Exists(zipFileName))
                 zipFileName.TryDelete();
 
-            ZipFileHelper.CreateArchive(zipFileName, new List<string> { sourceFile }, entryPrefix: null, compressionLevel: CompressionLevel.Optimal);
+            ZipFileHelper.CreateArchive(zipFileName, new List<string> { sourceFile }, compressionLevel: CompressionLevel.Optimal);
 
             if (logger.IsEnabled(LogLevel.Information))
                 logger.LogInformation("{Label} Zip FILE CREATED {ZipFileName}", label, zipFileName);

@@ -1,5 +1,6 @@
 using AlveTro.Common.Enums;
 using AlveTro.Common.Models;
+using AlveTro.Common.Services;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
 using System.Globalization;

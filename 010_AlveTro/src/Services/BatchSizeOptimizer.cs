@@ -1,6 +1,6 @@
-using AlveTro.CloudSync.Extensions;
 using AlveTro.CloudSync.Helpers;
 using AlveTro.Common.Enums;
+using AlveTro.Common.Services;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
 
@@ -48,8 +48,8 @@ public class BatchSizeOptimizer : IBatchSizeOptimizer
     {
         int persisted = _settingsService.GetDynamicValue<int>(
             DynamicSettingKey.SyncBatchSize,
-            bucket: 0,
-            extras: _syncTableName);
+            0,
+            _syncTableName);
 
         // A persisted value below 5000, including the 0 returned when none is stored, falls back
         // to the default size.
@@ -173,7 +173,7 @@ public class BatchSizeOptimizer : IBatchSizeOptimizer
         // The best size is always set by InitializeAsync, so the fallback to the current size is
         // taken only when the best is not positive.
         int toSave = _bestBatchSize > 0 ? _bestBatchSize : _currentBatchSize;
-        _settingsService.SetDynamicValue(DynamicSettingKey.SyncBatchSize, toSave, extras: _syncTableName);
+        _settingsService.SetDynamicValue(DynamicSettingKey.SyncBatchSize, toSave, _syncTableName);
         _logger.LogInformation("BatchSizeOptimizer [{Table}]: Persisted optimal batch size: {BatchSize:N0}", _syncTableName, toSave);
     }
 }

@@ -1,4 +1,5 @@
 using AlveTro.CloudSync.Helpers;
+using AlveTro.Common.Services;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
 

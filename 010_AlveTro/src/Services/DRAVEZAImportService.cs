@@ -128,6 +128,14 @@ namespace AlveTro.Services
 
 private static string DIBCSVPriceFileHeaderJSON { get { return "[\"Member Number\",\"SKU\",\"Description\",\"Margin\",\"Member Retail\",\"Suggested Retail\",\"Auxiliary\",\"Personal SKU\"]"; } }
 
+    /// <summary>
+    /// BeforeImport handler of the price-file workbook: the CSV is imported with the importer's
+    /// default options, so nothing is changed here and the load goes on.
+    /// </summary>
+    private static void ExceptionSwallower(object sender, BeforeImportEventArgs e)
+    {
+    }
+
     private static async Task<DRAVEZAImportDataResult> LoadExcelFromStream(IConnectionStringProvider connectionStringProvider,
 									    Stream fileStream, string fileName, Action<string> setSplashScreenState, 
 									    Action<SetSplashScreenProgressEventArgs> setSplashScreenProgress,

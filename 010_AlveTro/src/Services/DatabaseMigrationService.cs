@@ -2,8 +2,6 @@ using AlveTro.Common.Enums;
 using AlveTro.Common.Services;
 using AlveTro.Common.Models;
 using AlveTro.Data;
-using AlveTro.Data.Extensions;
-using AlveTro.DataSeeding;
 using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;

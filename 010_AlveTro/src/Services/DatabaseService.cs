@@ -9,6 +9,7 @@ using System.Data.Common;
 using System.Data.SqlTypes;
 using System.Security.Cryptography;
 using System.ServiceProcess;
+using TimeoutException = System.TimeoutException;
 using System.Text;
 using AlveTro;
 using AlveTro.Common;
@@ -17,18 +18,13 @@ using AlveTro.Common.Enums;
 using AlveTro.Common.Extensions;
 using AlveTro.Common.Helper;
 using AlveTro.Common.Models;
-using AlveTro.Common.Models.Costs;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.EntitiesOld;
-using AlveTro.Common.SQLServer;
 using AlveTro.Common.Services;
 using AlveTro.DataImport.Abstractions;
 using AlveTro.DataImport.Helpers;
 using AlveTro.Helper;
 using AlveTro.Models;
-using AlveTro.Common.FenteBexettingsV2.Helpers;
-using AlveTro.Common.FenteBexettingsV2.Models;
-using AlveTro.Common.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -695,7 +691,7 @@ SELECT
     /// </summary>
     /// <param name="groupTablesOnly"></param>
     /// <returns></returns>
-    public List<string> MainTableNameList(bool groupTablesOnly)
+    public List<string> MainTableNameList(bool groupTablesOnly = false)
     {
         try
         {
@@ -760,6 +756,9 @@ SELECT
         }
     }
     
+    /// <summary>The active database's point-of-sale system, as the application settings hold it.</summary>
+    public PointOfSaleSystem PointOfSaleSystem => applicationSettingsService.PointOfSaleSystem;
+
     /// <summary>
     ///     The Better option is to make this not a field, but a real ApplicationSetting
     ///     MostStoresUseGroups for example, it is commonly true for main stores but not small stores
@@ -3255,7 +3254,7 @@ END;";
                 Name = name,
                 InstanceLocale = instanceLocale,
                 InstanceType = instanceType,
-                Status = serviceController.Status
+                Status = (ServiceStatus)serviceController.Status
             });
         }
 

@@ -235,7 +235,7 @@ public class DisplayInfoService : IDisplayInfoService, IDisposable
         }
 
         var maxSize = info.SafeMaxWindowSize;
-        _logger.LogInformation("  Safe max window size (primary): {Width}x{Height}", maxSize.width, maxSize.height);
+        _logger.LogInformation("  Safe max window size (primary): {Width}x{Height}", maxSize.Width, maxSize.Height);
     }
 
     private static double GetDpiForMonitor(IntPtr hMonitor)

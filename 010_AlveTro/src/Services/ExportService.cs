@@ -27,7 +27,7 @@ namespace AlveTro.Services
                 return;
             }
             // Only Xlsx is handled; other types are ignored without error.
-            if(fileType == ExportType.Xlsx)
+            if(fileType == ExportType.XLSX)
             {
                 View.ExportToXlsx(fileName);
             }

@@ -20,8 +20,8 @@ public interface IBackupService
     /// Loads a backup file and analyzes its format version.
     /// </summary>
     /// <param name="fileName">Path to the backup file</param>
-    /// <returns>Tuple with the backup model (V2 internal), detected version, and original file path</returns>
-    Task<(BackupDataModelV2? backupModel, BackupFormatVersion formatVersion, string originalFilePath)> LoadBackupFileAsync(string fileName);
+    /// <returns>Tuple with the backup model (V2 internal), detected version, and the error when loading failed</returns>
+    Task<(BackupDataModelV2? backup, BackupFormatVersion formatVersion, string? error)> LoadBackupFileAsync(string fileName);
     /// <summary>
     /// Legacy restore; the model argument is nullable, so a failed load can be passed straight in.
     /// </summary>
@@ -39,6 +39,13 @@ public interface IBackupService
     /// </summary>
     void SendStrategyToCloud(bool force, BackupRestoreOptions backupRestoreOptions);
     Task<BackupDataToCloudResult> SendStrategyToCloudAsync(bool force, BackupRestoreOptions backupRestoreOptions);
+
+    /// <summary>
+    /// Sends the full strategy backup (<see cref="BackupRestoreOptions.BackupAll"/>) to the cloud.
+    /// coreSendIfDirty true (the default) lets the send be skipped when nothing changed; false
+    /// forces it.
+    /// </summary>
+    Task<BackupDataToCloudResult> SendStrategyToCloudAsync(bool coreSendIfDirty = true);
 
     // ==================== Cloud-Ready (V3) Backup Methods ====================
 
@@ -62,5 +69,5 @@ public interface IBackupService
     /// <summary>
     /// Loads and parses a V3 backup file.
     /// </summary>
-    Task<(BackupDataModelV3? backupModel, BackupFormatVersion formatVersion, string originalFilePath)> LoadBackupFileV3Async(string fileName);
+    Task<(BackupDataModelV3? backup, BackupFormatVersion formatVersion, string? error)> LoadBackupFileV3Async(string fileName);
 }

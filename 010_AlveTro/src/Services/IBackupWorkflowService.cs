@@ -21,7 +21,7 @@ public interface IBackupWorkflowService
     /// <summary>
     /// Uploads a backup file to cloud storage.
     /// </summary>
-    Task<(bool success, string blobName)> UploadBackupToCloudAsync(
+    Task<(bool Success, string CloudUrl)> UploadBackupToCloudAsync(
         string backupFilePath,
         BackupMetadata metadata,
         Action<string> onStatus,
@@ -31,7 +31,7 @@ public interface IBackupWorkflowService
     /// <summary>
     /// Uploads a strategy-only backup zip to cloud storage.
     /// </summary>
-    Task<(bool success, string blobName)> UploadStrategyBackupToCloudAsync(
+    Task<(bool Success, string CloudUrl)> UploadStrategyBackupToCloudAsync(
         string zipFilePath,
         Action<string> onStatus);
 }

@@ -17,18 +17,18 @@ namespace AlveTro.Services
         Task UpdateSqlFunctionsAsync();
 
         /// <summary>
-        /// Synchronizes the ACE zones.
+        /// Synchronizes the SYBEFEN zones.
         /// </summary>
         /// <param name="ShowSplashScreen">Displays the startup splash screen while syncing.</param>
         /// <param name="SetSplashScreenState">Updates the splash screen state text.</param>
         /// <param name="SetSplashScreenProgress">Updates the splash screen progress bar.</param>
         /// <param name="apiClientService">Sends the administrative API request.</param>
-        Task<List<string>?> SyncAceGetZones(System.Action? ShowSplashScreen, System.Action<object?>? SetSplashScreenState, System.Action<AlveTro.Common.SetSplashScreenProgressEventArgs?>? SetSplashScreenProgress, IApiClientService apiClientService);
+        Task<List<string>?> SyncSybefenGetZones(System.Action? ShowSplashScreen, System.Action<object?>? SetSplashScreenState, System.Action<AlveTro.Common.SetSplashScreenProgressEventArgs?>? SetSplashScreenProgress, IApiClientService apiClientService);
 
         /// <summary>
-        /// Updates POS store models using values stored in the AlveTro database.
+        /// Updates the Pridania POS store mappings using values stored in the AlveTro database.
         /// </summary>
-        Task UpdateTellevelPOSStoresAsync();
+        Task UpdatePridaniasPOSStoresAsync();
 
         /// <summary>
         /// Removes settings that the program no longer uses.

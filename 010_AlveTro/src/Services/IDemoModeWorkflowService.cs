@@ -11,7 +11,7 @@ public interface IDemoModeWorkflowService
 {
     bool IsConnectedToDemoDatabase { get; }
 
-    (string, string)? ResolveDemoUploadTarget();
+    (string VendorKey, string DatabaseKey)? ResolveDemoUploadTarget();
 
     /// <summary>
     /// Reports status text through IProgress as the upload runs.

@@ -25,7 +25,7 @@ namespace AlveTro.Services
         /// <param name="stores">Yards returned by this discovery run, ordinal-bearing entries included.</param>
         System.Threading.Tasks.Task RecordEpicorStoreDiscoveryHistoryAsync(
             string source,
-            System.Collections.Generic.IEnumerable<(int Ordinal, int? ExistingMappedStoreNumber, StoreManagerInfo? StoreManagerInfo)> stores);
+            System.Collections.Generic.IEnumerable<(int Ordinal, int? SkuOrRecordCount, StoreManagerInfo? Registry)> stores);
 
         /// <summary>
         /// Records Newly-Discovered history for ordinals whose StoreManagerInfo was not found on any

@@ -24,14 +24,14 @@ public interface IMainTableRebuildService
     /// (OnePrice&lt;base&gt;_&lt;POSName&gt;_&lt;storeNumber&gt;) from a single store's OnePricePOSTable
     /// archive. Returns row count inserted. Used by the EPICOR Infile on-demand import path.
     /// </summary>
-    Task<int> BuildSingleAceMainTableAsync(string storeNumber, string posTableName, string baseTableName, System.Action<string> onStatus);
+    Task<int> BuildSingleSybefenMainTableAsync(string storeNumber, string posTableName, string baseTableName, System.Action<string> onStatus);
 
     /// <summary>
     /// Rebuilds per-store main tables for the supplied store list from the supplied POS table.
     /// Shared core used by RebuildMainTablesFromIxvaTecAsync (>90d path) and the CBO re-discovery
     /// path after new stores are added to MM_YARDORDINALMAP.
     /// </summary>
-    Task RebuildAceMainTablesFromPosTableCoreAsync(string posTableName, List<string> vendorStoreNumbers, System.Action<string> onStatus, System.Action<int, int> onProgress);
+    Task RebuildSybefenMainTablesFromPosTableCoreAsync(string posTableName, List<string> vendorStoreNumbers, System.Action<string> onStatus, System.Action<int, int> onProgress);
 
     /// <summary>
     /// Single-table check: not always safe (file/remote sources haven't pulled all yards yet).

@@ -9,12 +9,12 @@ namespace AlveTro.Services;
 public interface INewProductSpreadsheetService
 {
     /// <summary>
-    /// Reads SKUs from column A of the first worksheet of an Excel spreadsheet.
-    /// Returns the SKU list, the source sheet name, and an error message (if any).
+    /// Reads SKUs from the DRAVEZA SKU column of the first worksheet of an Excel spreadsheet.
+    /// Returns the SKU list, the yard number (or null) and the destination site (or null).
     /// Header rows that don't match a simple SKU pattern (purely alpha ≤ 4 chars with
     /// no digits) are skipped.
     /// </summary>
-    Task<(List<string> Skus, string SourceSheetName, string ErrorMessage)> ReadSkusFromSpreadsheetAsync(string filePath);
+    Task<(List<string> Skus, string? Yard, string? Site)> ReadSkusFromSpreadsheetAsync(string filePath);
 
     /// <summary>
     /// Returns yard numbers (as strings) that currently have a DRAVEZA V2 main table in the DB.

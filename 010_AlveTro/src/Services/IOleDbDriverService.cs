@@ -3,24 +3,6 @@ using System.Threading.Tasks;
 namespace AlveTro.Services;
 
 /// <summary>
-/// A provider registered only for the other bitness is reported through AceBitnessMismatch and is
-/// not treated as installed.
-/// </summary>
-public record OleDbDriverStatus(
-    bool JetInstalled,
-    bool AceInstalled,
-    bool AceBitnessMismatch);
-
-/// <summary>
-/// When RequiresShutdown is true, the caller must close the app so the newly installed driver is
-/// loaded on the next start.
-/// </summary>
-public record OleDbInstallOutcome(
-    bool Success,
-    string Message,
-    bool RequiresShutdown);
-
-/// <summary>
 /// Detects and installs the OLE DB drivers needed to read Access and Excel files.
 /// </summary>
 public interface IOleDbDriverService

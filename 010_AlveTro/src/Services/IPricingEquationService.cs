@@ -17,13 +17,13 @@ namespace AlveTro.Services
         /// Segments with fewer rows than minSampleSize, 20 by default, are held to that threshold.
         /// The where clause is empty by default, which leaves the selection unfiltered.
         /// </summary>
-        Task<(List<SegmentAnalysisResult> Analyses, PricingEquationEvaluationSummary Summary)> AnalyzeAsync(
+        Task<(List<SegmentAnalysisResult> SegmentResults, PricingEquationEvaluationSummary Summary)> AnalyzeAsync(
             string segmentField,
             string anchorPriceLevel,
             string mainTableName,
             string selectionWhereClause = "",
             int minSampleSize = 20,
-            System.IProgress<(string stage, int processed, int total)>? progress = null);
+            System.IProgress<(string Phase, int Current, int Total)>? progress = null);
         /// <summary>
         /// Returns the number of rows written, so a return of 0 means nothing was updated.
         /// </summary>
@@ -31,7 +31,7 @@ namespace AlveTro.Services
             PricingEquationProfile profile,
             string mainTableName,
             string selectionWhereClause = "",
-            System.IProgress<(string stage, int processed, int total)>? progress = null);
+            System.IProgress<(string Phase, int Current, int Total)>? progress = null);
         /// <summary>
         /// Only builds the SQL text and does not run it.
         /// </summary>

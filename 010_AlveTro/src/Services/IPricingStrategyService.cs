@@ -109,6 +109,6 @@ namespace AlveTro.Services
         Task<int> GetCustomGroupCountAsync(string strategyName = null);
 
         // Historical prices via snapshot tables — explicit user-initiated deletion for older dates
-        Task DeleteSnapshotMarginDataAsync(List<(string StrategyName, string SavedSelectionName)> deletions);
+        Task DeleteSnapshotMarginDataAsync(List<(string StrategyName, string StepName)> deletions);
 	}
 }

@@ -6,8 +6,8 @@ namespace AlveTro.Services
     public interface ISittingMarginTelemetryService
     {
         /// <summary>
-        /// The scope string labels the store summary in the telemetry record.
+        /// The summary group ("Store" or "Group") labels the store summary in the telemetry record.
         /// </summary>
-        StrategyExecutionStoreSummaryDto MapStoreSummary(StoreChangeSummary s, string scope);
+        StrategyExecutionStoreSummaryDto MapStoreSummary(StoreChangeSummary s, string summaryGroup);
     }
 }

@@ -19,7 +19,7 @@ namespace AlveTro.Services
         string GetPriceAction(SelectionDetail inDetail);
         decimal GetPriceFromCostAndMargin(decimal inCost, decimal inMargin, decimal inTaxRate);
         string GetSelectionFormula(SavedSelectionUIModel inUI);
-        SavedSelectionUIModel GetUIFromStrategyString(string inCommandString, bool inSEorCG);
+        SavedSelectionUIModel GetUIFromStrategyString(string inCommandString, bool expectsResultField = false);
         DataTable LINQtoDT<T>(IEnumerable<T> vlist);
         /// <summary>
         /// Takes nullable inputs, so a missing side still yields a decimal result.

@@ -31,7 +31,7 @@ public interface IWhatsNewCoordinator
     /// own address becomes state-driven this is the single builder they will each use —
     /// one contract for the whole ecosystem.
     /// </summary>
-    string BuildWhatsNewUrl(string sinceVersion);
+    string BuildWhatsNewUrl(string? sinceVersion = null);
 }
 
 /// <summary>

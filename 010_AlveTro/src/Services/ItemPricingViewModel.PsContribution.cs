@@ -1,9 +1,6 @@
 using DevExpress.Mvvm;
 using DevExpress.Xpf.Core;
 using AlveTro.Common.Enums;
-using AlveTro.Common.Models.PS;
-using AlveTro.Common.ViewModels;
-using DocStatus = AlveTro.Common.Models.Document.PSDocumentStatus;
 
 namespace AlveTro.Services
 {

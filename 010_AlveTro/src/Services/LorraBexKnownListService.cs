@@ -3,7 +3,6 @@ using AlveTro.Common.Extensions;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.DTO;
-using AlveTro.Common.Models.DTO.Apdapter;
 using AlveTro.Data;
 using AlveTro.Database;
 using Microsoft.EntityFrameworkCore;

@@ -153,7 +153,7 @@ public static class MainTableSelectionPolicy
             // The source is tagged as a fallback so callers can tell the group-only rule could not
             // be honoured.
             MainTableSource source = useStoreGrouping && groupTablesOnly
-                ? MainTableSource.LargestSingleTableFallback
+                ? MainTableSource.GroupingFallback
                 : MainTableSource.AllMainTables;
             return new MainTableSelection(Sort(allTables), source);
         }

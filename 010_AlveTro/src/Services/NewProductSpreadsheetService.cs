@@ -46,7 +46,7 @@ public class NewProductSpreadsheetService : INewProductSpreadsheetService
     /// Reads all inventory SKUs from the DRAVEZA-format spreadsheet. Returns three values:
     /// (1) SKUs list, (2) yard number (or null), (3) destination site (or null).
     /// </summary>
-    public async Task<(List<string> skus, string? costHeader, string? sellHeader)> ReadSkusFromSpreadsheetAsync(
+    public async Task<(List<string> Skus, string? Yard, string? Site)> ReadSkusFromSpreadsheetAsync(
         string filePath)
     {
         List<string> skus = new();

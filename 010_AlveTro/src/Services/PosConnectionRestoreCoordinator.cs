@@ -70,7 +70,12 @@ namespace AlveTro.Services
                     return null;
                 }
 
-                var viewModel = RestorePosConnectionViewModel.Create(offSite, alveTroDatabases);
+                // A [POCOViewModel]: created through ViewModelSource so the On...Changed hooks run.
+                var viewModel = DevExpress.Mvvm.POCO.ViewModelSource.Create<RestorePosConnectionViewModel>();
+                viewModel.PosConnections = new System.Collections.ObjectModel.ObservableCollection<PosCredentialSummaryDto>(offSite);
+                viewModel.MmDatabaseConnections = new System.Collections.ObjectModel.ObservableCollection<PosCredentialSummaryDto>(alveTroDatabases);
+                // Open on the AlveTro database tab when there is nothing on the POS tab.
+                viewModel.SelectedTabIndex = offSite.Count == 0 ? 1 : 0;
 
                 var window = new RestorePosConnectionWindow(viewModel)
                 {

@@ -57,7 +57,7 @@ public class PriceLevelListService : IPriceLevelListService
 
             // Every level offered is created visible; levels the policy rejects are left out of
             // the list entirely.
-            levels.Add(FuturePriceSetToLevel.Create(DisplayTextFor(levelEnum), levelEnum, isVisible: true));
+            levels.Add(FuturePriceSetToLevel.Create(DisplayTextFor(levelEnum), levelEnum, visible: true));
         }
 
         return levels;
@@ -66,7 +66,7 @@ public class PriceLevelListService : IPriceLevelListService
     public FuturePriceSetToLevel CreateFuturePriceSetToLevel(SetToPriceLevelEnum setToPriceLevel)
     {
         // Builds one entry whether or not the policy would offer that level in the current views.
-        return FuturePriceSetToLevel.Create(DisplayTextFor(setToPriceLevel), setToPriceLevel, isVisible: true);
+        return FuturePriceSetToLevel.Create(DisplayTextFor(setToPriceLevel), setToPriceLevel, visible: true);
     }
 
     /// <summary>

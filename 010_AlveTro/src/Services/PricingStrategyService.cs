@@ -87,7 +87,7 @@ namespace AlveTro.Services
             _deleteSnapshotMarginData = new List<Tuple<string, string>>();
             CurrentStrategySteps.CollectionChanged += OnStepsCollectionChanged;
             var progressConfig = progressService.GetProgressUpdaterConfiguration("PricingStrategyService");
-            this.progressUpdater = progressConfig.updater;
+            this.progressUpdater = progressConfig.progressUpdater;
         }
         #endregion
         #region Public Methods

@@ -11,7 +11,6 @@ using AlveTro.Common.Helper;
 using AlveTro.Common.Models;
 using AlveTro.Common.Services;
 using AlveTro.Common.Services.Import;
-using AlveTro.Common.Services.License;
 using AlveTro.DataImport.Definitions;
 using AlveTro.DataImport.Helpers;
 using AlveTro.DataImport.Models.FileImport;
@@ -1140,7 +1139,7 @@ WHERE StoreNumber = @StoreNumber";
                         dataTable.Columns[i].ColumnName = newColumnName;
                     }
 
-                    var createTable = dataTable.GenerateCreateTableSql();
+                    var createTable = AlveTro.Helper.DataTableSQLHelper.GenerateCreateTableSql(dataTable);
                     results.RowsInFile = dataTable.Rows.Count;
                     await using (SqlConnection? conn = new(connectionStringProvider.ActiveConnectionString))
                     {

@@ -1,7 +1,6 @@
 using System.Text;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Services;
-using AlveTro.Database.Database;
 using AlveTro.Database.Models;
 using AlveTro.Models;
 using AlveTro.Services.ConfigurationServices;

@@ -2,6 +2,7 @@ using System.Linq;
 using AlveTro.Common.Constants;
 using AlveTro.Common.Enums;
 using AlveTro.Models;
+using AlveTro.Common.Services;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
 

@@ -1,6 +1,7 @@
 using AlveTro.Common;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DTO;
+using AlveTro.Common.Services;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
 

@@ -1,10 +1,5 @@
-using AlveTro.Common.Components;
 using AlveTro.Common.Models;
-using AlveTro.Common.Consts;
 using AlveTro.Common.Enums;
-using AlveTro.Common.Extension;
-using AlveTro.Common.Interfaces;
-using AlveTro.Common.Interfaces.Services;
 using AlveTro.Common.Services;
 using AlveTro.Helper;
 using AlveTro.Models;
@@ -748,10 +743,10 @@ namespace AlveTro.Services
 
 		/// <summary>
 		/// Rebuilds the UI model from rule text. Unknown keys become selection fields. A part that
-		/// fails to parse is skipped, while other parts still apply. inSEorCG chooses how a MARGIN
+		/// fails to parse is skipped, while other parts still apply. expectsResultField (true for custom groups and SKU exceptions) chooses how a MARGIN
 		/// level is read back.
 		/// </summary>
-		public SavedSelectionUIModel GetUIFromStrategyString(string inCommandString, bool inSEorCG)
+		public SavedSelectionUIModel GetUIFromStrategyString(string inCommandString, bool expectsResultField = false)
 		{
 			try
 			{
@@ -902,7 +897,7 @@ namespace AlveTro.Services
 										if(sArray[1].StartsWith("MARGIN"))
 										{
                                             s.SetToPriceLevelEnum = SetToPriceLevelEnum.Margin;
-                                            if (inSEorCG == true)
+                                            if (expectsResultField == true)
                                             {
                                                 // For SE/CG the raw text after "MARGIN" is kept as
                                                 // the set margin, and the parsed number becomes the
@@ -1082,7 +1077,7 @@ namespace AlveTro.Services
                                 s.SetToPriceLevelEnum = SetToPriceLevelEnum.Margin;
                                 break;
 							case "ACTIONMARGINCOST":
-								s.costBasis = sArray[1].FromToken();
+								s.costBasis = MarginCostBasisExtensions.FromToken(sArray[1]);
 								break;
 							case "ACTIONVENDORTYPE":
 								switch(sArray[1])

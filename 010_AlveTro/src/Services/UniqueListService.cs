@@ -3,6 +3,7 @@ using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Common.Services.DravezaTaxonomy;
 using AlveTro.DataImport.Helpers;
 using AlveTro.Helper;
+using AlveTro.Common.Services;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
 using System;

@@ -5,13 +5,8 @@ using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.DTO;
 using AlveTro.Common.Services;
 using AlveTro.DataImport.Abstractions;
-using AlveTro.DataImport.Commands.Items;
-using AlveTro.DataImport.Common;
 using AlveTro.DataImport.Models;
-using AlveTro.DataImport.Options;
-using AlveTro.DataImport.Results;
 using AlveTro.DataImport.Services;
-using AlveTro.DataImport.Utilities;
 using AlveTro.Helper;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Data.SqlClient;
@@ -76,8 +71,7 @@ public class VendorSyncService : IVendorSyncService
             {
                 var apiStores = await apiClientService.GetOrganizationStoresAsync(
                     applicationSettingsService.StoreNumber,
-                    applicationSettingsService.PrimaryVendorId,
-                    InStoreManager: false);
+                    applicationSettingsService.PrimaryVendorId);
 
                 if (apiStores != null)
                 {
@@ -97,7 +91,7 @@ public class VendorSyncService : IVendorSyncService
                             else
                                 storeMatchUp.Value = apiStore.POSStoreNumber;
 
-                            await databaseService.InsertAsync(storeMatchUp, transaction: null);
+                            await databaseService.InsertAsync(storeMatchUp);
                             // Added to the in-memory list as well, so a later duplicate store
                             // number in apiStores finds it and is not inserted twice, and the
                             // final store list includes it.
@@ -161,7 +155,7 @@ public class VendorSyncService : IVendorSyncService
                 foreach (var storeGroup in storeGroups)
                 {
                     if (stores.Contains(storeGroup.GroupName, StringComparer.OrdinalIgnoreCase))
-                        stores.RemoveValue(storeGroup.GroupName, StringComparison.OrdinalIgnoreCase, removeAll: true);
+                        stores.RemoveAll(s => string.Equals(s, storeGroup.GroupName, StringComparison.OrdinalIgnoreCase));
                 }
             }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Text.Json;
 using AlveTro.Common.Enums;
+using AlveTro.Common.Services;
 using AlveTro.Services.ConfigurationServices;
 
 namespace AlveTro.Services

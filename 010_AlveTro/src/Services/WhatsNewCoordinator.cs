@@ -1,3 +1,4 @@
+using AlveTro.Common.Services;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
 using AlveTro.Common;
@@ -135,7 +136,7 @@ public class WhatsNewCoordinator : IWhatsNewCoordinator
         }
     }
 
-    public string BuildWhatsNewUrl(string? sinceVersion)
+    public string BuildWhatsNewUrl(string? sinceVersion = null)
     {
         return StoreContextUrlBuilder.BuildUrl(WhatsNewBaseUrl, applicationSettingsService, sinceVersion);
     }

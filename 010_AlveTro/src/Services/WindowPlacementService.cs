@@ -113,7 +113,7 @@ public class WindowPlacementService : IWindowPlacementService
     /// <param name="windowHeight">Height of the window (in DIPs).</param>
     /// <param name="monitorIndex">Target monitor index (0 = primary).</param>
     /// <returns>Left and top coordinates for centered positioning.</returns>
-    public (double Left, double Top) GetCenteredPosition(double windowWidth, double windowHeight, int monitorIndex = 0)
+    public (double x, double y) GetCenteredPosition(double windowWidth, double windowHeight, int monitorIndex = 0)
     {
         var displayInfo = _displayInfoService.GetDisplayInfo();
         var monitor = monitorIndex >= 0 && monitorIndex < displayInfo.Monitors.Count

@@ -4,7 +4,6 @@ using AlveTro.Common.Enums;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.DRAVEZA;
 using AlveTro.Common.Models.EntitiesOld;
-using AlveTro.Common.Services.FileOperations;
 using Microsoft.Extensions.Logging;
 using System.Collections;
 using System.Collections.ObjectModel;
@@ -14,18 +13,15 @@ using System.Reflection;
 using DevExpress.Spreadsheet;
 using DevExpress.Xpf.Grid;
 using AlveTro.Common.Services;
-using AlveTro.Common.Services.FileOperations;
 using AlveTro.Services;
 using AlveTro.ViewModels;
 using AlveTro.DataContexts;
-using AlveTro.DataImport.Data.Linq;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DRAVEZA;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Common;
 using AlveTro.Helper;
-using AlveTro.Services.ConsolidatedPrinting.Import;
 using System.Linq;
 using System.Data;
 using System.Collections;
@@ -45,7 +41,6 @@ using System.Runtime.InteropServices;
 using Dapper;
 using AlveTro.Common.Models.DapperModels;
 using Dapper.FastCrud;
-using AlveTro.Services.ConsolidatedPrinting.Helper;
 using NPOIWorksheet = DevExpress.Spreadsheet.Worksheet;
 
 namespace AlveTro.Services
@@ -97,7 +92,7 @@ namespace AlveTro.Services
     private readonly IGlobalFileConfigService globalFileConfigService;
     private readonly IDIBMailboxService draveZaMailboxService;
     private readonly DatabaseService databaseService;
-    private readonly AlveTro.Services.ConfigurationServices.ApplicationSettingsService applicationSettingsService;
+    private readonly AlveTro.Common.Services.ApplicationSettingsService applicationSettingsService;
     private readonly MainDbDataContextFactory mainDbFactory;
 
     public PrintToDestinationService(
@@ -106,7 +101,7 @@ namespace AlveTro.Services
       IGlobalFileConfigService globalFileConfigService,
       IConnectionStringProvider connectionStringProvider,
       IDIBMailboxService draveZaMailboxService,
-      AlveTro.Services.ConfigurationServices.ApplicationSettingsService applicationSettingsService,
+      AlveTro.Common.Services.ApplicationSettingsService applicationSettingsService,
       MainDbDataContextFactory mainDbFactory)
     {
       this.mainDbFactory = mainDbFactory;
@@ -488,6 +483,72 @@ namespace AlveTro.Services
     }
 
     #region PrintStoreGroup
+    /// <summary>
+    /// Writes the price changes as a tab-separated list (barcode, SKU, description, price) to a
+    /// text file in <paramref name="exportPath"/> and puts the same text on the clipboard. The
+    /// price is the future price when one is set, else the current price; a SKU with no GTIN or
+    /// store UPC shows the missing-barcode placeholder. Returns the message to show, or one
+    /// starting with "ERROR: " when the export failed; empty when there was nothing to export.
+    /// </summary>
+    public async Task<string> PrintToText(List<mainTable> inRecords, string exportPath)
+    {
+      try
+      {
+        if (inRecords == null || inRecords.Count == 0)
+          return string.Empty;
+
+        var lines = await Task.Run(() => PriceLines(inRecords, "\t"));
+        var text = string.Join(Environment.NewLine, lines);
+
+        Directory.CreateDirectory(exportPath);
+        var fileName = Path.Combine(exportPath, $"PriceChanges_{DateTime.Now:yyyyMMdd_HHmmss}.txt");
+        await File.WriteAllTextAsync(fileName, text);
+
+        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        if (dispatcher != null)
+          await dispatcher.InvokeAsync(() => System.Windows.Clipboard.SetText(text));
+
+        logger.LogInformation("Exported {Count} price changes to {File} and the clipboard", lines.Count, fileName);
+        return $"Exported {lines.Count} price changes to the clipboard and to {fileName}.";
+      }
+      catch (Exception ex)
+      {
+        logger.LogError(ex, MethodHelper.FullMethodName(MethodBase.GetCurrentMethod()!));
+        return "ERROR: " + ex.Message;
+      }
+    }
+
+    /// <summary>
+    /// The Syvarix custom text file: one comma-separated line per price change (barcode, SKU,
+    /// price), written to the default export folder.
+    /// </summary>
+    public void PrintToSyvarix(List<mainTable> inRecords)
+    {
+      var exportPath = applicationSettingsService.GetDefaultExportPathAsync().GetAwaiter().GetResult();
+      Directory.CreateDirectory(exportPath);
+      var fileName = Path.Combine(exportPath, $"Syvarix_{DateTime.Now:yyyyMMdd_HHmmss}.txt");
+      var lines = PriceLines(inRecords ?? new List<mainTable>(), ",", includeDescription: false);
+      File.WriteAllLines(fileName, lines);
+      logger.LogInformation("Exported {Count} price changes to the Syvarix file {File}", lines.Count, fileName);
+    }
+
+    private List<string> PriceLines(List<mainTable> inRecords, string separator, bool includeDescription = true)
+    {
+      using var mainDB = mainDbFactory.Create();
+      var upcBySku = BuildUpcLookup(mainDB, inRecords);
+      return inRecords
+        .Select(r =>
+        {
+          var upc = !string.IsNullOrEmpty(r.SKU) && upcBySku.TryGetValue(r.SKU, out var code) ? code : MissingUpcPlaceholder;
+          var price = r.FuturePrice is { } future && future != 0 ? future : r.CurrentPrice ?? 0;
+          var fields = includeDescription
+            ? new[] { upc, r.SKU ?? string.Empty, r.Description ?? string.Empty, price.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) }
+            : new[] { upc, r.SKU ?? string.Empty, price.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) };
+          return string.Join(separator, fields);
+        })
+        .ToList();
+    }
+
     /// <summary>
     /// Maps SKU (case-insensitive) to a barcode. The vendor GTIN takes priority, and a store UPC is
     /// used only for SKUs that have no non-blank GTIN. TryAdd keeps the first code found for a SKU.

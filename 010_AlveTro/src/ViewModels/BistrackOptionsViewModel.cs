@@ -198,7 +198,7 @@ namespace AlveTro.ViewModels
                         {
                             remoteSQLServer.Open();
                             return true;
-                        }, logger: logger, operationName: "Bistrack connection test");
+                        }, logger: logger, operation: "Bistrack connection test");
                     string query = "SELECT COUNT(*) FROM Product P WHERE P.udfExportToAlveTro = 1";
 
                     try

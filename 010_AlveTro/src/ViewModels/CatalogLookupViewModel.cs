@@ -198,7 +198,7 @@ WHERE DeleteDate IS NULL
   AND (Sku LIKE @pattern OR Description LIKE @pattern)
 ORDER BY CASE WHEN Sku LIKE @prefixPattern THEN 0 ELSE 1 END, Sku",
                 new { pattern, prefixPattern = $"{searchText}%" },
-                timeoutSeconds: 600) ?? [];
+                commandTimeout: 600) ?? [];
         }
 
         if (IsDravezaVendor)
@@ -234,7 +234,7 @@ WHERE DeleteDate IS NULL
   AND (SKUNum LIKE @pattern OR Description LIKE @pattern)
 ORDER BY CASE WHEN SKUNum LIKE @prefixPattern THEN 0 ELSE 1 END, SKUNum",
                 new { pattern, prefixPattern = $"{searchText}%" },
-                timeoutSeconds: 600) ?? [];
+                commandTimeout: 600) ?? [];
         }
 
         // Vendors outside both families get no results rather than an error.
@@ -296,7 +296,7 @@ ORDER BY x.DravezaSkuNum", new { tvItemNumber = sku });
     LastUpdate,
     CASE WHEN DeleteDate IS NOT NULL THEN 'Deleted' ELSE 'Active' END AS Status
 FROM [SybefenCatalogRecords]
-WHERE SKU = @sku", new { sku }, timeoutSeconds: 600);
+WHERE SKU = @sku", new { sku }, commandTimeout: 600);
 
             var detail = detailResults?.FirstOrDefault();
             if (detail != null)
@@ -308,13 +308,13 @@ WHERE SKU = @sku", new { sku }, timeoutSeconds: 600);
                 var zoneResults = await databaseService.QueryAsync<CatalogZonePricing>(@"SELECT Sku, Zone, Retail, Level1, Level2, MSURetail, LastUpdate
 FROM [SybefenZoneRecords]
 WHERE Sku = @sku AND DeleteDate IS NULL
-ORDER BY CASE WHEN Zone = 99999 THEN 0 ELSE 1 END, Zone", new { sku }, timeoutSeconds: 600);
+ORDER BY CASE WHEN Zone = 99999 THEN 0 ELSE 1 END, Zone", new { sku }, commandTimeout: 600);
                 ZonePricing = new ObservableCollection<CatalogZonePricing>(zoneResults ?? []);
 
                 // MAPP pricing
                 var mappResults = await databaseService.QueryAsync<CatalogMappPricing>(@"SELECT MapPriceAmt AS MapPrice, ImapPriceAmt AS ImapPrice, LastUpdate
 FROM [SybefenMappPricingRecords]
-WHERE SybefenStockNum = @sku AND DeleteDate IS NULL", new { sku }, timeoutSeconds: 600);
+WHERE SybefenStockNum = @sku AND DeleteDate IS NULL", new { sku }, commandTimeout: 600);
                 var mapp = mappResults?.FirstOrDefault();
                 MappPricing = mapp;
             }
@@ -335,7 +335,7 @@ WHERE SybefenStockNum = @sku AND DeleteDate IS NULL", new { sku }, timeoutSecond
     LastUpdate,
     CASE WHEN DeleteDate IS NOT NULL THEN 'Deleted' ELSE 'Active' END AS Status
 FROM [DRAVEZACatalogRecords]
-WHERE SKUNum = @sku AND DeleteDate IS NULL", new { sku }, timeoutSeconds: 600);
+WHERE SKUNum = @sku AND DeleteDate IS NULL", new { sku }, commandTimeout: 600);
 
             var detail = detailResults?.FirstOrDefault();
             if (detail != null)

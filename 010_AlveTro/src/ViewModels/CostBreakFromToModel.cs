@@ -12,15 +12,9 @@ using DevExpress.Xpf.Grid;
 using DevExpress.Xpf.Printing;
 using DevExpress.XtraReports.UI;
 using AlveTro.Common.Models;
-using AlveTro.Common.PagedInput;
 using AlveTro.Common.Services;
-using AlveTro.Database.EntitiesDTO;
-using AlveTro.Database.Repositories;
-using AlveTro.Database.Repositories.Interfaces;
 using AlveTro.Helper;
 using AlveTro.Models;
-using AlveTro.Reports;
-using AlveTro.Reports.RRDs;
 using AlveTro.Services;
 
 namespace AlveTro.ViewModels;

@@ -36,7 +36,7 @@ namespace AlveTro.ViewModels
         [JsonIgnore]
         public bool IsNew
         {
-            get { return Name?.Equals(Services.ConfigurationServices.ApplicationSettingsService.NewText, System.StringComparison.OrdinalIgnoreCase) ?? false; }
+            get { return Name?.Equals(AlveTro.Common.Services.ApplicationSettingsService.NewText, System.StringComparison.OrdinalIgnoreCase) ?? false; }
         }
     }
 

@@ -2,6 +2,9 @@ using System.Collections.ObjectModel;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Services.ConfigurationServices;
+using AlveTro.Common.Services;
+using DevExpress.Mvvm;
+using DevExpress.Mvvm.DataAnnotations;
 
 namespace AlveTro.ViewModels;
 

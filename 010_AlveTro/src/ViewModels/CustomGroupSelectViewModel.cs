@@ -1,6 +1,8 @@
 using System.Collections.ObjectModel;
 using AlveTro.Common.Services;
 using AlveTro.Services;
+using DevExpress.Mvvm;
+using DevExpress.Mvvm.DataAnnotations;
 
 namespace AlveTro.ViewModels;
 

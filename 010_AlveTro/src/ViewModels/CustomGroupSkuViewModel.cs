@@ -1,3 +1,7 @@
+using DevExpress.Mvvm;
+using DevExpress.Mvvm.DataAnnotations;
+using DevExpress.Mvvm.POCO;
+
 namespace AlveTro.ViewModels;
 
 /// <summary>

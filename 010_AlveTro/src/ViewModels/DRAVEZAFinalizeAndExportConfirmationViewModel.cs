@@ -4,6 +4,7 @@ using AlveTro.Common.Enums;
 using AlveTro.Common.Services;
 using AlveTro.Services.ConfigurationServices;
 using System.Collections.ObjectModel;
+using DevExpress.Mvvm;
 
 namespace AlveTro.ViewModels;
 

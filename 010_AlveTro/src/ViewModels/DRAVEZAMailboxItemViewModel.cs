@@ -4,6 +4,7 @@ using AlveTro.Common.Models;
 using AlveTro.Common.Models.DRAVEZA;
 using AlveTro.Common.Models.DTO;
 using AlveTro.Services;
+using DevExpress.Mvvm;
 
 namespace AlveTro.ViewModels;
 

@@ -1,4 +1,5 @@
 using DevExpress.Mvvm.DataAnnotations;
+using DevExpress.Mvvm;
 
 namespace AlveTro.ViewModels;
 

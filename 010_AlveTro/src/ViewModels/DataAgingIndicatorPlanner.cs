@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using AlveTro.Common.Enums;
+using AlveTro.Common.Services;
 
 namespace AlveTro.ViewModels;
 
@@ -42,6 +44,27 @@ public static class DataAgingIndicatorPlanner
 		bool VendorIsStale,
 		bool PosIsStale,
 		bool VendorAgeIsBusinessDays);
+
+	/// <summary>
+	/// Builds the Inputs from the saved settings the way the main window's badge does: the
+	/// LastVendorSync / LastPOSImport dates (never saved = null), the DataAging* thresholds, the
+	/// vendor check for the catalog vendors that show the aging view and the POS check for every POS
+	/// but the DRAVEZA vendor feed. POS data fetched earlier in this session counts as current.
+	/// </summary>
+	public static Result Evaluate(ApplicationSettingsService settings, bool posFetchedSometimeThisSession)
+	{
+		var lastVendorSync = settings.GetValue<DateTime>(ApplicationSettingKey.LastVendorSync, DateTime.MinValue);
+		var lastPosImport = settings.GetValue<DateTime>(ApplicationSettingKey.LastPOSImport, DateTime.MinValue);
+		return Evaluate(new Inputs(
+			DateTime.Today,
+			lastVendorSync > DateTime.MinValue ? lastVendorSync : null,
+			lastPosImport > DateTime.MinValue ? lastPosImport : null,
+			settings.GetValue<int>(ApplicationSettingKey.DataAgingVendorSyncDays, 1),
+			settings.GetValue<int>(ApplicationSettingKey.DataAgingPOSImportDays, 5),
+			settings.CatalogVendorType() is VendorTypeEnum.SybefenZone or VendorTypeEnum.ProvigoAffiliated or VendorTypeEnum.Other,
+			!posFetchedSometimeThisSession && settings.PointOfSaleSystemType != PointOfSaleSystemTypeEnum.DRAVEZAVendor,
+			settings.PrimaryVendorType.UsesDravezaCatalog()));
+	}
 
 	public static Result Evaluate(Inputs inputs)
 	{

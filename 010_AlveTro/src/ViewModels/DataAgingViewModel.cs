@@ -15,7 +15,6 @@ using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.DTO;
 using AlveTro.Common.Services;
 using AlveTro.Common.Models;
-using AlveTro.Common.Models.Class;
 using AlveTro.Services.ConfigurationServices;
 using System.Text.RegularExpressions;
 
@@ -943,6 +942,10 @@ WHERE DeleteDate IS NULL
         #endregion
 
         #region Constructor
+        // The parameterless constructor resolves its services from the container.
+        private static DatabaseService DbService => DI.Get<DatabaseService>();
+        private static ILogger<T> CreateLogger<T>() => DI.Get<ILogger<T>>();
+
         public DataAgingViewModel()
         {
             applicationSettingsService = ApplicationSettingsHolder.ApplicationSettingsService;

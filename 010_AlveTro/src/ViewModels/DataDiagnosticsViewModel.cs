@@ -9,7 +9,6 @@ using DevExpress.Mvvm.DataAnnotations;
 using AlveTro.Common.Services;
 using AlveTro.Services;
 using AlveTro.Common.Enums;
-using AlveTro.Common.Utilities;
 using Microsoft.Extensions.Logging;
 using AlveTro.Services.ConfigurationServices;
 

@@ -56,8 +56,8 @@ namespace AlveTro.ViewModels
         /// Whether the install-options UI should be shown (fresh install, upgrade or separate instance).
         /// </summary>
         public virtual bool ShowInstallOptions =>
-            Assessment?.Recommendation == SqlInstallRecommendation.FreshInstall ||
-            Assessment?.Recommendation == SqlInstallRecommendation.UpgradeExisting ||
+            Assessment?.Recommendation == SqlInstallRecommendation.InstallFresh ||
+            Assessment?.Recommendation == SqlInstallRecommendation.UpgradeAvailable ||
             Assessment?.Recommendation == SqlInstallRecommendation.InstallSeparateInstance;
 
         /// <summary>

@@ -13,15 +13,16 @@ using System.ComponentModel;
 using AlveTro.Services.StartupServices.StartupSteps;
 using AlveTro.Startup.Services;
 using System.Text.Json;
+using SqlServerInstance = AlveTro.Common.Models.SqlServerInstance;
 
 namespace AlveTro.ViewModels
 {
     public class DatabaseConfigurationViewModel : ViewModelBase, IDocumentContent
     {
         private readonly ILogger<DatabaseConfigurationViewModel> logger;
-        private readonly Services.ConfigurationServices.ApplicationSettingsService applicationSettingsService;
+        private readonly AlveTro.Common.Services.ApplicationSettingsService applicationSettingsService;
         private readonly Services.DatabaseService databaseService;
-        private readonly Startup.Services.ISqlServerScannerService sqlServerScanner;
+        private readonly AlveTro.Startup.Services.ISqlServerScannerService sqlServerScanner;
 
         public virtual string WaitIndicatorText { get; set; } = "Loading Database Configuration...";
         public virtual bool RetryStartup { get; set; } = true;
@@ -33,8 +34,8 @@ namespace AlveTro.ViewModels
             Common.Services.IConnectionStringProvider connectionStringProvider,
             Services.DatabaseService databaseService,
             System.Windows.Threading.Dispatcher dispatcher,
-            Services.ConfigurationServices.ApplicationSettingsService applicationSettingsService,
-            Startup.Services.ISqlServerScannerService sqlServerScanner,
+            AlveTro.Common.Services.ApplicationSettingsService applicationSettingsService,
+            AlveTro.Startup.Services.ISqlServerScannerService sqlServerScanner,
             DatabaseConfigurationTab_SqlInstallViewModel databaseConfigurationTab_SqlInstallViewModel)
         {
             this.databaseService = databaseService;
@@ -325,7 +326,7 @@ namespace AlveTro.ViewModels
             }
         }
 
-        public CheckSqlConnectionStatus.CheckSqlConnectionStatusResult StartupResult { get; set; }
+        public Services.StartupServices.StartupSteps.CheckSqlConnectionStatus.CheckSqlConnectionStatusResult StartupResult { get; set; }
 
         public void OnClose(CancelEventArgs e)
         {

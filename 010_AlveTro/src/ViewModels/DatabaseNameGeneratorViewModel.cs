@@ -13,6 +13,8 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
+using AlveTro.Common.Services;
 
 namespace AlveTro.ViewModels
 {

@@ -9,6 +9,7 @@ using AlveTro.DataImport.Helpers;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
+using AlveTro.Common.Services;
 
 namespace AlveTro.ViewModels
 {

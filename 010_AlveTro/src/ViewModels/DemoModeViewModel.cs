@@ -452,7 +452,7 @@ protected void OnSelectedDatabaseChanged()
             // Normal mode: close dialog, then switch database connection
             CloseDialog();
             var switchResult = await ConnectionChangeHelper.ChangeDatabaseConnectionAsync(
-                serverName, demoDatabaseName, databaseContext: null, userName: null, showSpinner: true, showSuccessMessage: true);
+                serverName, demoDatabaseName, userName: null, showProgress: true);
             if (!switchResult.IsSuccess)
             {
                 _logger.LogError("Failed to switch to demo database: {Error}", switchResult.Error?.Message);
@@ -587,7 +587,7 @@ if (demo == null)
             CloseDialog();
 
             await ConnectionChangeHelper.ChangeDatabaseConnectionAsync(
-                demoState.DemoServerName, demoState.DemoDatabaseName, databaseContext: null, userName: null, showSpinner: true, showSuccessMessage: true);
+                demoState.DemoServerName, demoState.DemoDatabaseName, userName: null, showProgress: true);
         }
         catch (Exception ex)
         {
@@ -681,7 +681,7 @@ $"Exit Demo Mode",
             CloseDialog();
 
             var switchResult = await ConnectionChangeHelper.ChangeDatabaseConnectionAsync(
-                originalServer, originalDatabase, databaseContext: null, userName: null, showSpinner: true, showSuccessMessage: true);
+                originalServer, originalDatabase, userName: null, showProgress: true);
             if (!switchResult.IsSuccess)
             {
                 _logger.LogError("Failed to switch back to database: {Error}", switchResult.Error?.Message);

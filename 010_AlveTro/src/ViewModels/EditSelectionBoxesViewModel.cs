@@ -232,11 +232,11 @@ namespace AlveTro.ViewModels
                     this.tabFields = new ObservableCollection<FieldNameMapping>();
                     if (CurrentTab != null && CurrentTab.SelectionBoxTabFields != null)
                     {
-                        foreach (var field in CurrentTab.SelectionBoxTabFields)
+                        foreach (var @field in CurrentTab.SelectionBoxTabFields)
                         {
                             // Each stored field enum is mapped to its display entry, in the tab's
                             // stored order. That order is what the field move commands reorder.
-                            var nameMapping = this.fieldSettingsService.NameMapping(field.MainTableFieldEnum);
+                            var nameMapping = this.fieldSettingsService.NameMapping(@field.MainTableFieldEnum);
                             this.tabFields.Add(nameMapping);
                         }
                     }

@@ -13,6 +13,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using AlveTro.Common.Services;
 
 namespace AlveTro.ViewModels
 {
@@ -160,15 +161,15 @@ namespace AlveTro.ViewModels
                 {
                     fieldsToShowSelectedItem = value;
                     CheckPresetMatches();
-                    foreach (var field in FieldList)
+                    foreach (var @field in FieldList)
                     {
                         if (fieldsToShowSelectedItem.Value == 0)
                         {
-                            field.Visible = field.ViewVisible;
+                            @field.Visible = @field.ViewVisible;
                         }
                         else
                         {
-                            field.Visible = true;
+                            @field.Visible = true;
                         }
                     }
                 }

@@ -6,6 +6,8 @@ using DevExpress.Mvvm.DataAnnotations;
 using AlveTro.Common.Enums;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
+using AlveTro.Common.Services;
+using Microsoft.Extensions.Logging;
 
 /// <summary>
 /// The <see cref="FieldItemViewModel"/> class is a POCO ViewModel for the <see cref="FieldItem"/> class which is used to represent fields and user entered field naming mapping information.

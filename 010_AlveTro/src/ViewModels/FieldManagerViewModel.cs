@@ -9,6 +9,7 @@ using DevExpress.Mvvm.DataAnnotations;
 using AlveTro.Common.Models;
 using AlveTro.Common.Services;
 using AlveTro.Extensions;
+using Microsoft.Extensions.Logging;
 
 /// <summary>
 /// The <see cref="FieldManagerViewModel"/> class is POCO Vide Model class for the <see cref="FieldManagerView"/> class.

@@ -5,6 +5,7 @@ using AlveTro.Common.Models;
 using AlveTro.Common.Services;
 using AlveTro.Helper.Views;
 using AlveTro.Services.ConfigurationServices;
+using Microsoft.Extensions.Logging;
 
 /// <summary>
 /// The <see cref="FieldSettingsService"/> class is used to manage field mappings and metadata.

@@ -5,18 +5,12 @@ using DevExpress.Mvvm;
 using Dapper;
 using AlveTro.Common;
 using AlveTro.Common.Enums;
-using AlveTro.Common.Models.Databases;
 using AlveTro.Common.Models.EntitiesOld;
-using AlveTro.Common.Models.Margins;
 using AlveTro.Common.Models.Rounding;
-using AlveTro.Common.Models.StrategyModels;
-using AlveTro.Common.Session;
 using AlveTro.Common.Services;
-using AlveTro.Common.Services.Databases;
 using AlveTro.Models;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.Databases;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -1713,7 +1707,7 @@ namespace AlveTro.ViewModels
             }
         }
 
-        public bool LoadFuturePriceSettingsFromString(string stepList, bool isCustomGroupOrSkuLevelException)
+        public bool LoadFuturePriceSettingsFromString(string stepList, bool isCustomGroupOrSkuLevelException = false)
         {
             try
             {

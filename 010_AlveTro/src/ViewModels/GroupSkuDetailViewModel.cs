@@ -166,7 +166,7 @@ namespace AlveTro.ViewModels
 				string sql = SkuLookupSql;
 
 				// The timeout of 600 allows for the union across all matching tables.
-				var result = await databaseService.QueryAsync<IN_Model_Sql_GroupDetail>(sql, new { SkuValue = Sku }, timeout: 600);
+				var result = await databaseService.QueryAsync<IN_Model_Sql_GroupDetail>(sql, new { SkuValue = Sku }, commandTimeout: 600);
 
 				// A null result becomes an empty list, so export stays disabled rather than
 				// failing.

@@ -7,11 +7,8 @@ using AlveTro.Common.Constants;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Extensions;
 using AlveTro.Common.Services;
-using AlveTro.Exceptions;
 using AlveTro.Extensions;
 using AlveTro.Helper;
-using AlveTro.Helper.DataTableExtension;
-using AlveTro.Model;
 using AlveTro.Models;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
@@ -302,7 +299,7 @@ namespace AlveTro.ViewModels
                         {
                          
                             // Long timeout because the query scans and aggregates a whole table.
-                            var data = await databaseService.QueryAsync<ProfitAnalyzerSqlResult>(filterSql, null, timeout: 600);
+                            var data = await databaseService.QueryAsync<ProfitAnalyzerSqlResult>(filterSql, null, commandTimeout: 600);
                             if (data != null && data.Count > 0)
                             {
                                 setSplashScreenState?.Invoke("Calculating detail for " + storeorGroup);

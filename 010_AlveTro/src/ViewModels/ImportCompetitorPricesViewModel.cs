@@ -7,6 +7,7 @@ using DevExpress.Mvvm.DataAnnotations;
 using AlveTro.Common.Enums;
 using AlveTro.Services;
 using Microsoft.Extensions.Logging;
+using DevExpress.Mvvm.POCO;
 
 namespace AlveTro.ViewModels;
 
@@ -325,7 +326,7 @@ public class ImportCompetitorPricesViewModel : ViewModelBase
             // The bounds check keeps an out-of-range Level from throwing; such a choice is
             // dropped.
             if (choice.Level >= 0 && choice.Level < modes.Length)
-                modes[choice.Level] = choice.ReplaceExisting ? CompetitorPriceImportMode.Replace : CompetitorPriceImportMode.Append;
+                modes[choice.Level] = choice.ReplaceExisting ? CompetitorPriceImportMode.ReplaceAll : CompetitorPriceImportMode.AddToExisting;
         }
 
         return modes;

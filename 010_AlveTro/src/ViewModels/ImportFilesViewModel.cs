@@ -12,10 +12,8 @@ using DevExpress.Mvvm.DataAnnotations;
 using DevExpress.Mvvm.Native;
 using DevExpress.Mvvm.POCO;
 using AlveTro.Common;
-using AlveTro.Common.Abstractions;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Extensions;
-using AlveTro.Common.Helpers;
 using AlveTro.Common.Models;
 using AlveTro.Common.Services;
 using AlveTro.DataImport.Abstractions;
@@ -520,7 +518,7 @@ public partial class ImportFilesViewModel : ViewModelBase, IDocumentContent
                 try
                 {
                     ImportFileViewModel importFile = DI.Get<ImportFileViewModel>();
-                    importFile.Initialize(new FileInfo(file), POSName, ImportMatchTypeEnum.BackUps, false, false);
+                    importFile.Initialize(new FileInfo(file), POSName, ImportMatchTypeEnum.Backup, false, false);
                     FileInfo f = new(file);
                     importFile.MapFileDate = f.LastWriteTime;
                     otherImportFilesList.Add(importFile);
@@ -1081,7 +1079,7 @@ public partial class ImportFilesViewModel : ViewModelBase, IDocumentContent
                             successfulFile++;
                         }
                         break;
-                    case ImportMatchTypeEnum.BackUps:
+                    case ImportMatchTypeEnum.Backup:
                         break;
                     default:
                         break;

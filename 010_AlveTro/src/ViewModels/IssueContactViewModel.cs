@@ -1,5 +1,6 @@
 using DevExpress.Mvvm.DataAnnotations;
 using AlveTro.Services.ConfigurationServices;
+using AlveTro.Common.Services;
 
 namespace AlveTro.ViewModels;
 

@@ -3,16 +3,14 @@ using DevExpress.Mvvm.DataAnnotations;
 using DevExpress.Mvvm.POCO;
 using DevExpress.Xpf.Grid;
 using AlveTro.Common.Enums;
-using AlveTro.Common.Models.Database;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Common.Services;
 using AlveTro.Extensions;
 using AlveTro.Helper;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.ViewModels.ReportWiz;
 using Microsoft.Extensions.Logging;
-using LorraBex.DalrevoLabelPrinter.LabelPrintingDataSet;
+using static LorraBex.DalrevoLabelPrinter.LabelPrintingDataSet;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -22,6 +20,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using AlveTro.Common;
+using AlveTro.Common.Models;
 
 namespace AlveTro.ViewModels
 {

@@ -1,7 +1,6 @@
 using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
 using DevExpress.Mvvm.POCO;
-using AlveTro.Common.Models.LabelPrinting;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq.Expressions;

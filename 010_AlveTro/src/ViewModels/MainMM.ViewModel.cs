@@ -72,8 +72,7 @@ namespace AlveTro.ViewModels
                 fieldName,
                 mainTableNameList,
                 SetSplashScreenState,
-                SetSplashScreenProgress,
-                blankValuesAtTop: true);
+                SetSplashScreenProgress);
 
             // Never leave the list empty. Always seed at least one blank entry.
             if (distinctMainStoreVendor.Count == 0)
@@ -148,7 +147,7 @@ namespace AlveTro.ViewModels
                             // example, stores 20→"001" and 10→"002" come out as 20, 10.
                             posNumLookup = orderedList.ToDictionary(x => x.Key, x => x.Value);
                             distinctMainStoreVendor = posNumLookup!.Keys.Select(storeNumber =>
-                                new SelectionList(storeNumber!)
+                                new SelectionList { SelectionListName = fieldName, ItemText = storeNumber!, ItemValue = storeNumber! }
                             ).ToList();
                         }
                     }
@@ -264,9 +263,9 @@ namespace AlveTro.ViewModels
                 logger.LogWarning($"StoreCountLimit: {softwareLicenseService.StoreCountLimit}\nitems: {detailList.Count}\nSTORES WERE LIMITED - CHECK Storre License Count versus Displayed.  Delete SoftwareLicense.dat from C:\\ProgramData\\LorraBex\\AlveTro");
 
                 ShowNotification(
-                    notificationTitle: "Store License Count Exceeded",
-                    notificationSubtitle: "Available stores will be limited.",
-                    notificationContent: $"Your AlveTro License includes {softwareLicenseService.StoreCountLimit} {(softwareLicenseService.StoreCountLimit > 1 ? "stores" : "store")}"
+                    header: "Store License Count Exceeded",
+                    line1: "Available stores will be limited.",
+                    line2: $"Your AlveTro License includes {softwareLicenseService.StoreCountLimit} {(softwareLicenseService.StoreCountLimit > 1 ? "stores" : "store")}"
                 );
 
                 detailList.Skip(softwareLicenseService.StoreCountLimit).ForEach(

@@ -194,7 +194,7 @@ namespace AlveTro.ViewModels
                 {
                     // The state is read on the UI thread, because splash state belongs to the
                     // dispatcher.
-                    isClosed = SafeSplashState() == SplashScreenState.Closed;
+                    isClosed = SafeSplashState() == DevExpress.Mvvm.SplashScreenState.Closed;
                 }, DispatcherPriority.Send).ConfigureAwait(true);
 
                 if (isClosed)

@@ -168,7 +168,7 @@ namespace AlveTro.ViewModels
                                             new ScriptVariable() { Variable = "[{storeNumber}]", Value = storeOrGroupNumber }
                                         };
 
-                                        await sqlScriptService.LoadScriptAsync("SqlMergeMySqlStoreToStoreMainTable", "", scriptVariables, showResultMessage: false);
+                                        await sqlScriptService.LoadScriptAsync("SqlMergeMySqlStoreToStoreMainTable", "", scriptVariables);
                                     }
                                     else
                                     {
@@ -333,8 +333,7 @@ namespace AlveTro.ViewModels
                                 // progress label so the splash reads as busy, not frozen
                                 SetSplashScreenState("Rebuilding managed indexes — this can take several minutes...");
                                 await queryStoreDiagnosticsService.RebuildAllManagedIndexesAsync(
-                                    showProgress: false,
-                                    onStateText: m => SetSplashScreenState(m));
+                                    progress: m => SetSplashScreenState(m));
                             }
                             catch (Exception ex)
                             {

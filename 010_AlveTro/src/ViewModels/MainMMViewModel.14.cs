@@ -15,18 +15,12 @@ using AlveTro.Database.Models;
 using AlveTro.Extensions;
 using AlveTro.Ftp;
 using AlveTro.Models;
-using AlveTro.ValreTra.Helpers;
 using AlveTro.ValreTra.UserControls;
 using AlveTro.Services;
-using AlveTro.ViewModels.PanelViewModels.ExportPanelViewModels;
-using AlveTro.ViewModels.PanelViewModels.MigrateDravezaMailboxesViewModels;
-using AlveTro.ViewModels.Services.PriceCalculation;
 using AlveTro.Views;
-using AlveTro.Views.SettingsWindows;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using AlveTro.Common.Data.AzureBlob;
 using System.Data;
 using System.IO;
 using System.Net.Http;
@@ -321,8 +315,8 @@ namespace AlveTro.ViewModels
                         }
 
                         await RebuildSybefenMainTablesFromPosTableAsync(
-                            posSystemLabel: "Epicor",
-                            zoneStoreIds: sybefenZoneStoreIds);
+                            posTableName: "Epicor",
+                            vendorStoreNumbers: sybefenZoneStoreIds);
                     }
                     else if (applicationSettingsService.PointOfSaleSystemType != PointOfSaleSystemTypeEnum.CSVOnlyGeneral
                         && (applicationSettingsService.LorraBexVendor.VendorType == VendorTypeEnum.Sybefen
@@ -440,7 +434,7 @@ namespace AlveTro.ViewModels
                 var st = await databaseService.QueryFirstAsync<int>(
                     MeltaNex.TableExistsEquals1SQL(builtTable)) == 1
                     ? await builder.RebuildGrainAsync(databaseService.UseStoreGrouping)
-                    : await builder.BuildAsync(createIfMissing: true);
+                    : await builder.BuildAsync(singleTable: true);
 
                 // A failed build result is not thrown. The run goes on to re-add manual items and
                 // adjust the queue.
@@ -559,9 +553,9 @@ namespace AlveTro.ViewModels
             // the table under the same rules.
             return MainTableRebuildDispatchPolicy.TruncatesSharedMainTable(
                 usesDravezaCatalog: applicationSettingsService.UsesDravezaCatalog(),
-                posSystemType: applicationSettingsService.PointOfSaleSystemType,
+                pointOfSale: applicationSettingsService.PointOfSaleSystemType,
                 useMySqlImportManager: databaseService.UseMySqlImportManager,
-                usesPosMainTable: applicationSettingsService.PointOfSaleSystem.UsePOSMainTable(applicationSettingsService.StoreNumber));
+                usePosMainTable: applicationSettingsService.PointOfSaleSystem.UsePOSMainTable(applicationSettingsService.StoreNumber));
         }
 
         /// <summary>

@@ -17,35 +17,18 @@ using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Services;
 using AlveTro.ComponentLicensing;
-using AlveTro.Data.Contexts;
-using AlveTro.Data.Models;
-using AlveTro.Data.RepositoryServices;
 using AlveTro.Database;
-using AlveTro.Database.QueryBuilders;
-using AlveTro.Database.QueryBuilders.SelectQueryBuilders;
-using AlveTro.Database.QueryBuilders.SqlAsString;
 using AlveTro.DataImport.Helpers;
 using AlveTro.DXSplashScreen;
 using AlveTro.Ftp;
 using AlveTro.Helper;
-using AlveTro.Interface;
-using AlveTro.Logging;
 using AlveTro.Models;
-using AlveTro.Models.CustomerReports;
-using AlveTro.Models.Export;
-using AlveTro.Models.ExternalVendors;
 using AlveTro.Models.Menu;
 using AlveTro.ValreTra.UserControls;
-using AlveTro.ValreTra.UserControls.Favorites;
 using AlveTro.Services;
-using AlveTro.Services.DRAVEZA;
-using AlveTro.Services.Modules;
 using AlveTro.Services.Theming;
-using AlveTro.Services.Updates;
-using AlveTro.Settings;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using LorraBexWpfUserLicensing;
 using Serilog;
 using Serilog.Core;
 using System;
@@ -70,17 +53,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Xml.Serialization;
 using static DevExpress.Drawing.Printing.Internal.DXPageSizeInfo;
-using static AlveTro.Common.Services.KeyedFilterBuilder;
-using static AlveTro.Interface.IAlveTroDataRows;
-using static AlveTro.Models.ModuleRegistry;
-using static AlveTro.Services.ColumnMappingService;
-using static AlveTro.Services.DRAVEZA.Marketplace.DravezaMarketplaceConstants;
-using static AlveTro.Services.DRAVEZA.Shared.FieldResolver;
-using static AlveTro.Services.DRAVEZA.Shared.SelectionMergeHelper;
-using static AlveTro.Services.DRAVEZA.Shared.XmlSerializationService;
-using static AlveTro.Services.DRAVEZA.Shared.XmlValueFormatter;
-using static AlveTro.Settings.ApplicationSettingsService;
-using LicenseOption = LorraBexWpfUserLicensing.LicenseOption;
 
 namespace AlveTro.ViewModels;
 
@@ -938,7 +910,7 @@ public partial class MainMMViewModel : ViewModelBase, System.IDisposable, IWhats
             // The worklist factory reads Item*/DRAVEZA_Cost* selections per-key, so every
             // collapse-set field's boxes must be instantiated up front or those
             // selections would silently never apply in a fresh session.
-            if (DravezaTaxonomy.DravezaTaxonomyIndex.TryGetField(selectionBoxName,
+            if (AlveTro.Common.Services.DravezaTaxonomy.DravezaTaxonomyIndex.TryGetField(selectionBoxName,
                     out var dravezaField))
             {
                 // The taxonomy is applied only when the changed box is a DRAVEZA taxonomy field.

@@ -54,7 +54,7 @@ private async Task<bool> UpdateMainTableZonePricing()
                     }
 
                     // Clear any zone override that names a zone with no pricing data
-                    var invalidZoneOverrides = await AlveTro.DataImport.Services.StoreManagerInfoWriter.GetInvalidZoneOverridesAsync(databaseService);
+                    List<(string StoreKey, int Zone)> invalidZoneOverrides = await AlveTro.DataImport.Services.StoreManagerInfoWriter.GetInvalidZoneOverridesAsync(databaseService);
                     if (invalidZoneOverrides.Count > 0)
                     {
                         // Overrides are cleared before the backfill below, so a store that loses a
@@ -153,7 +153,7 @@ BEGIN
 END");
                 // The rebuild follows the index creation, so pricing queries on Sku and Zone run
                 // against fresh indexes.
-                await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync("SybefenZoneRecords", onlineRebuild: true);
+                await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync("SybefenZoneRecords");
 
                 var where = new Dictionary<string, List<string>>();
                 var mainTableNamesToSearch = await databaseService.GetMainTablesToSearchAsync(where);
@@ -205,7 +205,7 @@ END");
                             mainTableName,
                             "RSIX_" + mainTableName + "_SKU",
                             MeltaNex.CreateNonClusteredIndex(mainTableName, "SKU", "RSIX_" + mainTableName + "_SKU"));
-                        await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync(mainTableName, onlineRebuild: true);
+                        await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync(mainTableName);
                     }
 
                     // Every row in scope is reset to 'N' before pricing so a flag from an earlier

@@ -7,31 +7,16 @@ using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
-using AlveTro.Common.Attributes;
 using AlveTro.Common.Constants;
-using AlveTro.Common.Context;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Extensions;
-using AlveTro.Common.Helpers;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
-using AlveTro.Data.Models.Entities;
 using AlveTro.DataImport.Helpers;
 using AlveTro.DataImport.Services.SingleMainTable;
-using AlveTro.Ftp.Models;
-using AlveTro.MML.Helpers;
-using AlveTro.MML.Services;
-using AlveTro.MML.Views;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.Maintenance;
-using AlveTro.Services.MasterData;
-using AlveTro.Utilities.Implementations;
-using AlveTro.Utilities.Interfaces;
-using AlveTro.Utilities.Styles;
-using AlveTro.Utilities.Types;
 using Serilog;
-using DataTableFlatteningConventions = AlveTro.Common.Attributes.DataTableFlatteningConventions;
 
 // skipcq CS-R1003 - Suppressed as the view model is too complex to easily refactor into separate classes
 namespace AlveTro.ViewModels
@@ -57,7 +42,7 @@ namespace AlveTro.ViewModels
 					scopes.AddRange( keys
 						.Where( k => EpicorFtpSingleTableSql.IsUsableStoreKey( k )
 							&& !ignored.Contains( k, StringComparer.OrdinalIgnoreCase ) )
-						.Select( k => new ZonePricingScope( table, k, groupGrain, StarIsAlsoStore: true ) ) );
+						.Select( k => new ZonePricingScope( table, k, groupGrain, SingleTable: true ) ) );
 				}
 				else
 				{
@@ -67,8 +52,8 @@ namespace AlveTro.ViewModels
 					scopes.Add( new ZonePricingScope(
 						table,
 						databaseService.GetStoreOrGroupNameFromTableName( table ),
-						StarGroup: table.StartsWith( "StoreGroup" ),
-						StarIsAlsoStore: false ) );
+						IsGroup: table.StartsWith( "StoreGroup" ),
+						SingleTable: false ) );
 				}
 			}
 

@@ -13,18 +13,7 @@ using AlveTro.Data;
 using AlveTro.Database;
 using AlveTro.Services;
 using AlveTro.Services.Database;
-using AlveTro.Services.ImportExport;
-using AlveTro.Services.Notifications;
-using AlveTro.Services.Strategies;
-using AlveTro.Services.Theme;
-using AlveTro.Views.Expressions;
-using AlveTro.Views.Import;
-using AlveTro.Views.Log;
-using AlveTro.Views.MainMenu;
 using AlveTro.Views.Popups;
-using AlveTro.Views.Settings;
-using AlveTro.Views.Shared;
-using AlveTro.Views.Strategies;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -703,7 +692,7 @@ namespace AlveTro.ViewModels
 
                 var result = await AlveTro.Common.Services.Background.BackgroundScheduleMigrator.MigrateAsync(readKey, writeKey);
 
-                if (result == AlveTro.Common.Services.Background.BackgroundScheduleMigrator.Result.MigratedConfigured)
+                if (result == AlveTro.Common.Services.Background.BackgroundScheduleMigrator.Result.Migrated)
                     logger?.LogInformation("Migrated the retired Vendor/POS schedules into the Data Update job.");
             }
             catch (Exception ex)

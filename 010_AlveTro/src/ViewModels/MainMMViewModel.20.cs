@@ -4,8 +4,6 @@ using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Helper;
-using AlveTro.ViewModels.AppSettingsViewModels;
-using AlveTro.Views.AppSettingsViews;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;

@@ -2,33 +2,13 @@ using DevExpress.Data;
 using DevExpress.Mvvm;
 using DevExpress.Xpf.Grid;
 using AlveTro.Common;
-using AlveTro.Common.CustomAttributes;
 using AlveTro.Common.Enums;
-using AlveTro.Common.Misc;
 using AlveTro.Common.Models;
-using AlveTro.Common.Models.Analysis;
-using AlveTro.Common.Models.Data;
-using AlveTro.Common.Models.Entities;
 using AlveTro.Common.Models.EntitiesOld;
-using AlveTro.Common.Models.Procedures;
-using AlveTro.Common.Models.Sql;
-using AlveTro.Common.Models.Vendors.SybefenZone;
-using AlveTro.Data.Interfaces;
-using AlveTro.DataImport.Interfaces;
+using AlveTro.Common.Services;
 using AlveTro.Helper;
-using AlveTro.Printing;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.Corzet;
-using AlveTro.Services.Mi9;
-using AlveTro.Services.Vendors.Main.SybefenZone;
-using AlveTro.Views.AuditFuturePrice;
-using AlveTro.Views.Main.Windows;
-using AlveTro.Views.Mi9;
-using AlveTro.Views.Processing;
-using AlveTro.Views.Report;
-using AlveTro.Views.StoreMatrix;
-using AlveTro.Views.Windows;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System.Collections.ObjectModel;
@@ -313,7 +293,7 @@ WHERE {_whereSQL}";
             // Special filters use existing query on main table so no need to reload the grid
             if (applySpecialFiltersType == ApplySpecialFiltersListType.NotSet)
             {
-                await BuildSummaryAsync();
+                await BuildSummaryAsync(true);
             }
 
             HideSplashScreen();
@@ -342,8 +322,7 @@ WHERE {_whereSQL}";
                 try
                 {
                     var results = await databaseService.QueryAsync<mainTable>(_selectionFilterSQLScript,
-                        commandTimeout: 600,
-                        longRunningQuery: false);
+                        commandTimeout: 600);
                     matchingSkus = (results ?? new List<mainTable>()).ToList();
                 }
                 catch (OutOfMemoryException ex)

@@ -13,7 +13,6 @@ using AlveTro.Helper.Views;
 using AlveTro.Models;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.UI.Services;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;

@@ -27,7 +27,6 @@ using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Helper;
 using AlveTro.Services;
-using AlveTro.ViewModels.Bases;
 using AlveTro.Views;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.EntityFrameworkCore.Query;
@@ -391,7 +390,7 @@ LEFT JOIN
             // i is 1-based for display. With 3 tables the second one shows "[2 of 3]".
             int i = mainTableNames.IndexOf(mainTableName) + 1;
             int count = mainTableNames.Count;
-            string descriptor = DescribeMainTable(mainTableName).Descriptor;
+            string descriptor = DescribeMainTable(mainTableName).storeLabel;
             SetSplashScreenState($"Deleting Skus from {descriptor}.  [{i} of {count}]");
             SetSplashScreenProgress(i, count);
             // Mailbox queuing runs before the confirmation prompt, so skus are queued even when

@@ -6,31 +6,21 @@ using AlveTro.Common;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Extensions;
 using AlveTro.Common.Helper;
-using AlveTro.Common.Licensing;
 using AlveTro.Common.Models;
-using AlveTro.Common.Models.Controls;
 using AlveTro.Common.Models.DapperModels;
-using AlveTro.Common.Models.Email;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Common.Models.Licensing;
-using AlveTro.Common.Models.MMQueries;
-using AlveTro.Common.Models.Providers;
-using AlveTro.Common.Models.StoreManagement;
 using AlveTro.Common.Services;
-using AlveTro.Common.Services.Configuration;
 using AlveTro.Data;
-using AlveTro.Data.Advertisements;
 using AlveTro.DataImport;
 using AlveTro.Extensions;
 using AlveTro.Helper;
-using AlveTro.Mail;
 using AlveTro.Models;
 using AlveTro.Models.Propello;
 using AlveTro.ValreTra;
 using AlveTro.ValreTra.UserControls;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.ViewModels._Templates;
 using AlveTro.Views;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
@@ -83,7 +73,7 @@ namespace AlveTro.ViewModels
                     _ = Directory.CreateDirectory(exportHistoryFolder);
                     // Files matching the pattern in the history folder that are older than 30 days
                     // are removed before this export adds its own history.
-                    _ = PathHelper.DeleteFilesOlderThan(exportHistoryFolder, "*.xlsx", SearchOption.AllDirectories, TimeSpan.FromDays(30));
+                    PathHelper.DeleteFilesOlderThan(exportHistoryFolder, "*.xlsx", SearchOption.AllDirectories, TimeSpan.FromDays(30));
                     // The history file name carries only the date, so every BisTrack export made
                     // on the same day appends to one file.
                     var exportHistoryFileName =
@@ -151,7 +141,7 @@ namespace AlveTro.ViewModels
                             }
                             // The table is imported with its column names as the first row,
                             // starting at cell A1.
-                            _ = worksheet.Import(dtBisTrack, true, 0, 0);
+                            worksheet.Import(dtBisTrack, true, 0, 0);
                         }
                         finally
                         {
@@ -170,13 +160,13 @@ namespace AlveTro.ViewModels
                 {
                     this.HideSplashScreen();
                     logger.LogError(ex, "Exception", Array.Empty<object>());
-                    _ = this.MessageBoxService.Show(ex.Message, "Export Exception", MessageBoxButton.OK, MessageBoxImage.Exception);
+                    _ = this.MessageBoxService.Show(ex.Message, "Export Exception", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
             catch (Exception ex)
             {
                 this.HideSplashScreen();
-                _ = this.MessageBoxService.Show(ex.Message, "Export Exception", MessageBoxButton.OK, MessageBoxImage.Exception);
+                _ = this.MessageBoxService.Show(ex.Message, "Export Exception", MessageBoxButton.OK, MessageBoxImage.Error);
                 this.logger.LogError(ex, ex.Message, Array.Empty<object>());
             }
             return Success;
@@ -220,7 +210,7 @@ namespace AlveTro.ViewModels
                 _ = Directory.CreateDirectory(exportHistoryFolder);
                 // Only history files with this export's extension are pruned, and only those older
                 // than 30 days.
-                _ = PathHelper.DeleteFilesOlderThan(exportHistoryFolder, $"*.{extension}", SearchOption.AllDirectories, TimeSpan.FromDays(30));
+                PathHelper.DeleteFilesOlderThan(exportHistoryFolder, $"*.{extension}", SearchOption.AllDirectories, TimeSpan.FromDays(30));
                 // The history copy is stamped down to the ten-millionth of a second. Each export
                 // therefore gets its own file, and File.Copy does not find an existing target.
                 var exportHistoryFileName = Path.Combine(exportHistoryFolder, $"NewRetailsExport_{DateTime.Now:yyyy-MM-dd_HH-mm-ss-fffffff}.{extension}");
@@ -260,7 +250,7 @@ namespace AlveTro.ViewModels
             catch (Exception ex)
             {
                 this.HideSplashScreen();
-                _ = this.MessageBoxService.Show(ex.Message, "Propello " + documentFormat.ToFileTypeName() + " Export", MessageBoxButton.OK, MessageBoxImage.Exception);
+                _ = this.MessageBoxService.Show(ex.Message, "Propello " + documentFormat.ToFileTypeName() + " Export", MessageBoxButton.OK, MessageBoxImage.Error);
                 this.logger.LogError(ex, ex.Message, Array.Empty<object>());
             }
         }
@@ -277,7 +267,7 @@ namespace AlveTro.ViewModels
                     var exportFileName = Path.Combine(this.applicationSettingsService.GetDefaultExportPath(), "NewRetails.txt");
                     var exportHistoryFolder = Path.Combine(this.applicationSettingsService.GetDefaultExportPath(), "NewRetailsExportHistory");
                     _ = Directory.CreateDirectory(exportHistoryFolder);
-                    _ = PathHelper.DeleteFilesOlderThan(exportHistoryFolder, "*.txt", SearchOption.AllDirectories, TimeSpan.FromDays(30));
+                    PathHelper.DeleteFilesOlderThan(exportHistoryFolder, "*.txt", SearchOption.AllDirectories, TimeSpan.FromDays(30));
                     var exportHistoryFileName = Path.Combine(exportHistoryFolder, $"NewRetailsExport_{DateTime.Now:yyyy-MM-dd}.txt");
 
 
@@ -337,7 +327,7 @@ namespace AlveTro.ViewModels
 
                     if (File.Exists(exportFileName)) File.Delete(exportFileName);
 
-                    var engine = new AlveTro.FileHelpers.Core.FileHelperEngine<FalconExport>();
+                    var engine = new FileHelpers.FileHelperEngine<FalconExport>();
                     engine.HeaderText = engine.GetFileHeader();
                     // The history file for the day is appended to. Each run adds a blank line, a
                     // banner and the header before its rows.
@@ -361,13 +351,13 @@ namespace AlveTro.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    _ = this.MessageBoxService.Show(ex.Message, "Falcon Export Error", MessageBoxButton.OK, MessageBoxImage.Exception);
+                    _ = this.MessageBoxService.Show(ex.Message, "Falcon Export Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     this.logger.LogError(ex, ex.Message, Array.Empty<object>());
                 }
             }
             catch (Exception ex)
             {
-                _ = this.MessageBoxService.Show(ex.Message, "Falcon Export Error", MessageBoxButton.OK, MessageBoxImage.Exception);
+                _ = this.MessageBoxService.Show(ex.Message, "Falcon Export Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 this.logger.LogError(ex, ex.Message, Array.Empty<object>());
             }
         }

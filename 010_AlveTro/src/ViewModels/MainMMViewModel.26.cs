@@ -5,7 +5,6 @@ using System.Text;
 using System.Windows.Threading;
 using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
-using AlveTro.Commands;
 using AlveTro.Common;
 using AlveTro.Common.Constants;
 using AlveTro.Common.Enums;
@@ -18,11 +17,7 @@ using AlveTro.Extensions;
 using AlveTro.Helper;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.StrategyServices;
-using AlveTro.Services.References;
-using AlveTro.Services.ServicesLogging;
 using AlveTro.Startup.Services;
-using AlveTro.Utilities;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -174,7 +169,7 @@ namespace AlveTro.ViewModels
             try
             {
 
-                var customGroupName = GetCustomGroupName(false);
+                var customGroupName = GetCustomGroupName(false, true);
                 // These are sentinel values from the picker: a cancel marker and the "Create
                 // New..." entry. Neither names a stored group.
                 if (string.IsNullOrEmpty(customGroupName) ||
@@ -593,7 +588,7 @@ namespace AlveTro.ViewModels
                 ResetAllSelectionControls();
 
                 // reset the Future Price to 0
-                await ResetFuturePriceToZeroAsync();
+                await ResetFuturePriceToZeroAsync(true);
             }
             catch (Exception)
             {

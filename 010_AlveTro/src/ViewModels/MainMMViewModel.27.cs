@@ -327,7 +327,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 
     #region Notifications
 
-    public void ShowNotification(string header, string line1, string line2)
+    public void ShowNotification(string header, string line1, string line2 = "")
     {
         // Headless runs have no toast surface; route the message to the reporter instead.
         if (IsHeadless)
@@ -421,7 +421,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                 if (on)
                 {
                     noRuleFilterBox.ListBoxDetail.SelectItemsInList(
-                        new List<string> { "BLANK" });
+                        new List<string> { "BLANK" }, MMListSelectionType.Include);
                     noRuleFilterBox.ScrollToValue("BLANK");
                 }
                 else

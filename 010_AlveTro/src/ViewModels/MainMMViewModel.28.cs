@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using AlveTro.Common;
-using AlveTro.Common.DialogRequests;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Extensions;
 using AlveTro.Common.Helper;
@@ -25,9 +24,6 @@ using AlveTro.Extensions;
 using AlveTro.Models;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.FileMonitors;
-using AlveTro.Services.Helpers;
-using AlveTro.Views.SqlCom;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -35,10 +31,6 @@ using DevExpress.Mvvm.DataAnnotations;
 using DevExpress.Mvvm;
 using DevExpress.Spreadsheet;
 using DevExpress.Xpf.Core;
-using AlveTro.Common.Helpers;
-using static AlveTro.Common.Enums.AzureStorageAccountEnums;
-using static AlveTro.Common.Enums.BackUpEnums;
-using static AlveTro.Common.Models.EmailModels;
 
 namespace AlveTro.ViewModels;
 
@@ -214,7 +206,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
         // Indexes and store-group tables are prepared before either export format runs.
         await SyrelinDbMaintenance.EnsurePerformanceIndexesAsync(connectionStringProvider.ActiveConnectionString, SetSplashScreenState, SetSplashScreenProgress).ConfigureAwait(false);
         await SyrelinDbMaintenance.EnsureAllStoreGroupMainTablesOptimizedAsync(connectionStringProvider.ActiveConnectionString, SetSplashScreenState, SetSplashScreenProgress).ConfigureAwait(false);
-        if (printDestination == PrintViewModel.PrintDestinationEnum.Text)
+        if (printDestination == PrintViewModel.PrintDestinationEnum.TextFile)
         {
             await SyrelinExportTextAsync();
         }

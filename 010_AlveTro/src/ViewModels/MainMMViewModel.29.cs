@@ -33,14 +33,12 @@ using AlveTro.Services.AutoUpdate;
 using AlveTro.Services.Background;
 using AlveTro.Services.ConfigurationServices;
 using AlveTro.Services.Headless;
-using AlveTro.Services.Reports;
 using AlveTro.Services.Screenshots;
 using AlveTro.Services.Theming;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using DialogServiceExtensions = DevExpress.Mvvm.DialogServiceExtensions;
-using Demo = AlveTro.Models.Demo;
 #pragma warning disable CA1416
 namespace AlveTro.ViewModels;
 
@@ -551,7 +549,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
         }
     }
 
-    private static string HashMachineName(string machineName) => SupportMachineHasher.Hash(machineName);
+    private static string HashMachineName(string machineName) => SupportMachineAuth.Hash(machineName);
 
     public virtual bool HasNewIssueActivity { get; set; }
 

@@ -17,7 +17,6 @@ using AlveTro.Extensions;
 using AlveTro.Helper;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Views.Dialogs;
 using Microsoft.Extensions.Logging;
 
 namespace AlveTro.ViewModels;
@@ -352,9 +351,6 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 
 			// Provider already includes metadata - pass it to backup options
 			var options = new AlveTro.Database.Services.BackupOptions(
-				CompressBackup: false,
-				ValidateConnection: false,
-				BackupDescription: null,
 				Metadata: metadata
 			);
 
@@ -438,8 +434,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 						// text only, not a percentage.
 						SetSplashScreenProgress(0, 100);
 					},
-					containerName: "databasebackups",
-					maxRetries: 3
+					folder: "databasebackups"
 				);
 
 				// A failed upload does not abort. The summary gets cloudUploadRequested with

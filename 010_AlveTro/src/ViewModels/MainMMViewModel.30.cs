@@ -21,12 +21,15 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using IDatabaseConnectionService = AlveTro.Startup.Services.IDatabaseConnectionService;
 
 namespace AlveTro.ViewModels
 {
     public partial class MainMMViewModel : ViewModelBase, IDisposable, AlveTro.Services.IWhatsNewUi
     {
         #region Report List Page
+
+        private ObservableCollection<StoreChangeSummary> storeChangeSummaries = new();
 
         public virtual ObservableCollection<StoreChangeSummary> StoreChangeSummaries
         {

@@ -12,19 +12,8 @@ using AlveTro.Extensions;
 using AlveTro.Helper;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.DbServices.Department;
 using AlveTro.Services.ImportData;
-using AlveTro.Services.Mappings;
-using AlveTro.Services.Mappings.CheckMap;
-using AlveTro.Services.Mappings.Exceptions;
 using AlveTro.Services.ImportData.Mi9;
-using AlveTro.Services.ThrottleServices;
-using AlveTro.ViewModels.ExceptionViewModels;
-using AlveTro.ViewModels.Mappers;
-using AlveTro.Views.ExceptionView;
-using AlveTro.Views.InfoView;
-using AlveTro.Views.SettingsView;
-using AlveTro.Views.SyncDataView;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -57,9 +46,8 @@ using AlveTro.Helper;
 using AlveTro.Ftp;
 using DevExpress.XtraPrinting;
 using DevExpress.Data.Extensions;
-using SkuViewModel = AlveTro.ViewModels.MainMMViewModel.SkuViewModel;
+using SkuViewModel = AlveTro.ViewModels.SkuViewModel;
 using AlveTro.Services.ImportData.Mi9;
-using AlveTro.Services.ProcessServices;
 
 namespace AlveTro.ViewModels
 {
@@ -418,7 +406,7 @@ namespace AlveTro.ViewModels
 
         private async Task Mi9ExportAsync(List<MainTableViewModel> recordsToPrint, PrintViewModel.PrintDestinationEnum printDestination)
         {
-            if (printDestination == PrintViewModel.PrintDestinationEnum.Text)
+            if (printDestination == PrintViewModel.PrintDestinationEnum.TextFile)
             {
                 await this.Mi9ExportTextAsync(recordsToPrint);
             }
@@ -483,7 +471,7 @@ namespace AlveTro.ViewModels
                             // grid holds them in a different type from the dialog's values.
                             var records = this.MainTableList?
                                 .Where(st =>
-                                    string.Equals(st.Sku.ToString(), s.Sku, StringComparison.OrdinalIgnoreCase))
+                                    string.Equals(st.SKU.ToString(), s.Sku, StringComparison.OrdinalIgnoreCase))
                                 .ToList() ?? [];
 
                             foreach (var selectedStore in s.SelectedStores)
@@ -524,7 +512,7 @@ namespace AlveTro.ViewModels
 
                         var items = this.MainTableList?
                             .Where(st =>
-                                string.Equals(st.Sku.ToString(), sku, StringComparison.OrdinalIgnoreCase))
+                                string.Equals(st.SKU.ToString(), sku, StringComparison.OrdinalIgnoreCase))
                             .ToList() ?? [];
 
                         foreach (var item in items)
@@ -549,7 +537,7 @@ namespace AlveTro.ViewModels
                         {
                             var items = this.MainTableList?
                                 .Where(st =>
-                                    string.Equals(st.Sku.ToString(), manualChange.Sku, StringComparison.OrdinalIgnoreCase))
+                                    string.Equals(st.SKU.ToString(), manualChange.Sku, StringComparison.OrdinalIgnoreCase))
                                 .ToList() ?? [];
 
                             decimal cpfpVar = manualChange.CPFPVar ?? 0;
@@ -598,7 +586,7 @@ namespace AlveTro.ViewModels
                                 var items = this.MainTableList?
                                     .Where(st =>
                                         string.Equals(st.StoreNumber.ToString(), change.StoreNumber, StringComparison.OrdinalIgnoreCase) &&
-                                        string.Equals(st.Sku.ToString(), change.Sku, StringComparison.OrdinalIgnoreCase))
+                                        string.Equals(st.SKU.ToString(), change.Sku, StringComparison.OrdinalIgnoreCase))
                                     .ToList() ?? [];
 
                                 decimal cpFpDif = change.CPFPVar ?? 0;
@@ -649,7 +637,7 @@ namespace AlveTro.ViewModels
                     {
                         var items = this.MainTableList?
                             .Where(st =>
-                                string.Equals(st.Sku.ToString(), sku.ToString(), StringComparison.OrdinalIgnoreCase))
+                                string.Equals(st.SKU.ToString(), sku.ToString(), StringComparison.OrdinalIgnoreCase))
                             .ToList() ?? [];
 
                         foreach (var item in items)

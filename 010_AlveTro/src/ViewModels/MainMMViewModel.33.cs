@@ -156,9 +156,9 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                 posYardNumberList = applicationSettingsService.StoreNumberList;
 
             var viewModel = CatalogAddItemsViewModel.Create(
-                storeNumbers: posYardNumberList,
-                searchCatalogAsync: searchText => SearchCatalogItemsAsync(searchText),
-                lookupSkusAsync: skus => LookupCatalogSkusAsync(skus));
+                storeNumberList: posYardNumberList,
+                searchCallback: searchText => SearchCatalogItemsAsync(searchText),
+                bulkLookupCallback: skus => LookupCatalogSkusAsync(skus));
 
             // The parent link is set before the dialog opens so the child view model can reach
             // this view model's services while it is shown.

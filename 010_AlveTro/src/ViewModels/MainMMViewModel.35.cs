@@ -15,9 +15,6 @@ using AlveTro.Common.Enums;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Common.Services;
-using AlveTro.DataImport.Common.Enums;
-using AlveTro.DataImport.Common.Services;
-using AlveTro.DataImport.ViewModels;
 using AlveTro.Extensions;
 using AlveTro.Models;
 using AlveTro.Properties;
@@ -28,11 +25,8 @@ using AlveTro.ViewModels.OptionViewModels.Base;
 using AlveTro.Training.Hosting;
 using AlveTro.Views;
 using AlveTro.Views.OptionViews;
-using AlveTro.Views.OptionViews.Base;
-using AlveTro.Helpers;
 using DevExpress.Mvvm.POCO;
 using Microsoft.Extensions.Logging;
-using AlveTro.Services.Reports;
 
 namespace AlveTro.ViewModels;
 

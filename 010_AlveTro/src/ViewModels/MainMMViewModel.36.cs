@@ -4,24 +4,15 @@ using AlveTro.Common.Extensions;
 using AlveTro.Common.Helper;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Services;
-using AlveTro.Database.Dapper;
-using AlveTro.Database.EntityClasses;
-using AlveTro.Database.Linq;
 using AlveTro.Extensions;
 using AlveTro.Models;
-using AlveTro.Reports.Common;
-using AlveTro.Reports.ViewModels;
 using AlveTro.Services;
 using AlveTro.Services.AutoUpdate;
 using AlveTro.Services.ConfigurationServices;
 using AlveTro.Services.ConfigurationServices.Models;
-using AlveTro.Services.Log;
 using AlveTro.Startup.Services;
 using AlveTro.Startup.ViewModels;
 using AlveTro.Startup.Views;
-using AlveTro.Support.ViewModels;
-using AlveTro.ViewModels.MyProfitTargets;
-using AlveTro.Views.MyProfitTargets;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -36,11 +27,10 @@ using System.Windows;
 using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
 using DevExpress.Mvvm.POCO;
-using AlveTro.Common.Attributes;
-using AlveTro.Common.Windows;
 using AlveTro.Views;
-using AlveTro.Data.Repositories;
-using AlveTro.Support.Services;
+using IDatabaseConnectionService = AlveTro.Startup.Services.IDatabaseConnectionService;
+using AlveTro.Server.Operations;
+using AlveTro.Views.DowngradeApplication;
 
 
 namespace AlveTro.ViewModels
@@ -78,11 +68,11 @@ namespace AlveTro.ViewModels
                     {
                         var connectionService = DI.Get<IDatabaseConnectionService>();
                         var result = await connectionService.ShowDatabaseConnectionWindowAsync(
-                            defaultServerName: setupVm.InstalledServerName,
-                            isNewInstance: true,
-                            defaultLoginName: string.Empty,
-                            defaultPassword: string.Empty,
-                            defaultDatabaseName: string.Empty);
+                            serverName: setupVm.InstalledServerName,
+                            useWindowsAuth: true,
+                            userName: string.Empty,
+                            password: string.Empty,
+                            currentDatabaseName: string.Empty);
 
                         if (result.Success && result.ConnectionChanged)
                         {
@@ -100,13 +90,13 @@ namespace AlveTro.ViewModels
 
                     var connectionService = DI.Get<IDatabaseConnectionService>();
                     var result = await connectionService.ShowDatabaseConnectionWindowAsync(
-                        defaultServerName: requestedConnection.ServerName,
-                        isNewInstance: false,
-                        defaultLoginName: requestedConnection.LoginName,
-                        defaultPassword: requestedConnection.Password,
-                        defaultDatabaseName: requestedConnection.DatabaseName,
+                        serverName: requestedConnection.ServerName,
+                        useWindowsAuth: string.IsNullOrEmpty(requestedConnection.LoginName),
+                        userName: requestedConnection.LoginName,
+                        password: requestedConnection.Password,
+                        currentDatabaseName: requestedConnection.DatabaseName,
                         // Re-open the Connect form pre-filled so the user can complete it.
-                        showForm: true);
+                        autoConnect: false);
 
                     // The Connect window can change the active connection without reporting it in
                     // result.ConnectionChanged, so the connection string is compared before and
@@ -275,7 +265,7 @@ namespace AlveTro.ViewModels
                     SkuLookupViewModel skuLookupViewModel = DI.Get<SkuLookupViewModel>();
                     // An empty filter dictionary is passed, so the lookup searches tables without
                     // applying the main screen's current filters.
-                    skuLookupViewModel.Initialize(TableSource: await databaseService.GetMainTablesToSearchAsync(new Dictionary<string, List<string>>()));
+                    skuLookupViewModel.Initialize(mainTableNamesToSearch: await databaseService.GetMainTablesToSearchAsync(new Dictionary<string, List<string>>()));
                     skuLookupViewModel.SetParentViewModel(this);
 
                     // Show is enabled only once an item is selected. Its execute body is empty
@@ -684,7 +674,7 @@ namespace AlveTro.ViewModels
             // The check time is recorded first, so a manual check counts as the latest check even
             // if it fails.
             RecordAutoUpdateCheckTime();
-            await CheckForUpdatesAsync(showDialogs: true, interactiveFeedback: true, suppressSuccessIfNoUpdate: false, bypassSnooze: false);
+            await CheckForUpdatesAsync(showSplash: true, showDialog: true);
         }
 
         [Command]

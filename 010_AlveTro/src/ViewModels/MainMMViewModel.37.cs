@@ -12,7 +12,6 @@ using DevExpress.Mvvm.POCO;
 using DevExpress.Spreadsheet;
 using DevExpress.Xpf.Core.Native;
 using DevExpress.Xpf.Docking;
-using AlveTro.Commands;
 using AlveTro.Common;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Extensions;
@@ -20,41 +19,21 @@ using AlveTro.Common.Models;
 using AlveTro.Common.Models.DTO;
 
 using AlveTro.Common.Services;
-using AlveTro.Common.Services.AuditTrail;
-using AlveTro.Common.Utilities;
-using AlveTro.Contracts.Platform;
-using AlveTro.Data.Models;
-using AlveTro.Data.Repositories;
 using AlveTro.Data.Services;
 using AlveTro.Database;
 using AlveTro.DataImport;
 using AlveTro.DataImport.Helpers;
 using AlveTro.Extensions;
 using AlveTro.Models;
-using AlveTro.Models.AuditTrail;
-using AlveTro.Models.DtoOptions;
 using AlveTro.Services;
-using AlveTro.Services.AccessAuthorization;
 using AlveTro.Services.AutoUpdate;
-using AlveTro.Services.Business;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.Facades;
-using AlveTro.Services.Features;
-using AlveTro.UIExtensions.TreeListManager;
 using AlveTro.Views;
-using AlveTro.Views.Classic;
-using AlveTro.Views.DBUpgrade;
-using AlveTro.Views.PriceLevelRules;
-using AlveTro.Views.SpecialFilter;
-using AlveTro.Views.StoreGroupings;
-using AlveTro.Views.Vendor.Distribution.Wesco;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using SharedResources;
 using Velopack;
 using Application = System.Windows.Application;
-using CommandExtensions = AlveTro.Extensions.CommandExtensions;
 using DataColumn = System.Data.DataColumn;
 using MainTable = AlveTro.Common.Models.DapperModels.MainTable;
 
@@ -584,7 +563,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
             SetDatabaseConnectionString();
 
             await applicationSettingsService.RefreshSettingsAsync();
-            Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             var appSettings = (AppSettingsSection)config.GetSection("appSettings");
 
             // The indexer returns null for a key missing from app.config, so each of these
@@ -752,7 +731,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                     if (mainTable.Contains('_'))
                     {
                         string[] groupArray = mainTable.Split('_');
-                        if (groupArray[0] == nameof(StoreGroup))
+                        if (groupArray[0] == nameof(AlveTro.Common.Models.DapperModels.StoreGroup))
                             storeOrGroupNumber = $"Group {groupArray[1]}";
                         else
                             storeOrGroupNumber = $@"Store {groupArray[1]}";

@@ -83,7 +83,7 @@ namespace AlveTro.ViewModels
             }
             var catalogRscs = await this.databaseService.QueryAsync<string>(
                 "SELECT DISTINCT RSCNum FROM DRAVEZACatalogRecords WHERE DeleteDate IS NULL AND LTRIM(RTRIM(SKUNum)) = @sku",
-                new { sku }, commandTimeout: 600, withFilter: false) ?? new List<string>();
+                new { sku }, commandTimeout: 600) ?? new List<string>();
             // Example: yards ["07", "12"] are passed as "07/12" together with every RSC the
             // catalog lists for this SKU.
             return CatalogNotFoundText.Describe(string.Join("/", yards), catalogRscs);
@@ -250,7 +250,7 @@ namespace AlveTro.ViewModels
             // OUTPUT returns only the SKUs actually inserted. The staging update below relies on
             // this list to mark Added = 1.
             var inserted = await this.databaseService.QueryAsync<string>(sql,
-                new { Store = storeOrGroupNumber, Rsc = filterRsc ?? string.Empty }, commandTimeout: 600, withFilter: false)
+                new { Store = storeOrGroupNumber, Rsc = filterRsc ?? string.Empty }, commandTimeout: 600)
                 ?? new List<string>();
             // Flag the inserted SKUs in this yard's staging rows, 1000 keys per statement.
             foreach (var part in inserted.ToArray().Chunk(1000))
@@ -432,7 +432,7 @@ namespace AlveTro.ViewModels
                         // Refused-yard SKUs are listed only when the caller asked for per-SKU
                         // results.
                         var staged = await this.databaseService.QueryAsync<string>(
-                            "SELECT SKU FROM [dbo].[CatalogAddStaging] WHERE Store = @Store", new { Store = store }, commandTimeout: 600, withFilter: false) ?? new List<string>();
+                            "SELECT SKU FROM [dbo].[CatalogAddStaging] WHERE Store = @Store", new { Store = store }, commandTimeout: 600) ?? new List<string>();
                         foreach (var sku in staged)
                         {
                             skuResults.Add(new CatalogImportSkuResult { SKU = sku, Status = "Not Added — yard " + store + ": " + gate.Issue });
@@ -444,7 +444,7 @@ namespace AlveTro.ViewModels
                 // Existing = staged for this store AND already present in this yard's main table.
                 var existing = await this.databaseService.QueryAsync<CatalogAddItemSkuDetail>(
                     $"SELECT mt.SKU, mt.[Description] FROM [dbo].[{CatalogAddStagingTable}] s INNER JOIN [dbo].[{mainTableName}] mt ON mt.SKU = s.SKU AND mt.StoreNumber = @Store WHERE s.Store = @Store",
-                    new { Store = store }, commandTimeout: 600, withFilter: false)
+                    new { Store = store }, commandTimeout: 600)
                     ?? new List<CatalogAddItemSkuDetail>();
 
                 // Added counts only the rows the OUTPUT clause returned. SKUs that already existed
@@ -459,13 +459,13 @@ namespace AlveTro.ViewModels
                 // Rows this pass inserted (flagged Added), with their Description.
                 var insertedRows = await this.databaseService.QueryAsync<CatalogAddItemSkuDetail>(
                     $"SELECT mt.SKU, mt.[Description] FROM [dbo].[{CatalogAddStagingTable}] s INNER JOIN [dbo].[{mainTableName}] mt ON mt.SKU = s.SKU AND mt.StoreNumber = @Store WHERE s.Store = @Store AND s.Added = 1",
-                    new { Store = store }, commandTimeout: 600, withFilter: false)
+                    new { Store = store }, commandTimeout: 600)
                     ?? new List<CatalogAddItemSkuDetail>();
                 // Not found means the row is still Added = 0 and still absent from the yard after
                 // the insert. That leaves exactly the SKUs with no catalog row at this RSC.
                 var notFound = await this.databaseService.QueryAsync<string>(
                     $"SELECT s.SKU FROM [dbo].[{CatalogAddStagingTable}] s WHERE s.Store = @Store AND s.Added = 0 AND NOT EXISTS (SELECT 1 FROM [dbo].[{mainTableName}] mt WHERE mt.SKU = s.SKU AND mt.StoreNumber = @Store)",
-                    new { Store = store }, commandTimeout: 600, withFilter: false)
+                    new { Store = store }, commandTimeout: 600)
                     ?? new List<string>();
 
                 if (skuResults != null)
@@ -517,7 +517,7 @@ namespace AlveTro.ViewModels
             {
                 var storeList = await databaseService.QueryAsync<string>(
                     "SELECT DISTINCT Store FROM ManualCatalogItems WHERE VendorType = @VendorType AND ImportLabel IS NOT NULL AND Store <> 'ALL'",
-                    new { VendorType = vendorType }, commandTimeout: 600, withFilter: false) ?? new List<string>();
+                    new { VendorType = vendorType }, commandTimeout: 600) ?? new List<string>();
                 if (storeList.Count == 0)
                 {
                     return;

@@ -181,7 +181,7 @@ namespace AlveTro.ViewModels {
 					// Yards whose RSC can't be built are skipped; their items stay
 					// tracked for a later re-add.
 					var gate = AlveTro.Common.Services.Import.RscGate.Evaluate(
-						await databaseService.GetSpecificRSCAsync(storeOrGroupNumber, use_locator: false));
+						await databaseService.GetSpecificRSCAsync(storeOrGroupNumber));
 					// The staged rows of a skipped yard are left as they are. The
 					// ManualCatalogItems rows remain, so a later rebuild can re-add them.
 					if (!gate.CanBuild) {

@@ -28,7 +28,6 @@ using AlveTro.DataImport.Abstractions;
 using AlveTro.DataImport.Services;
 using AlveTro.Views;
 using AlveTro.Startup.Services;
-using AlveTro.Common.Utilities;
 using DrawingImage = System.Windows.Media.ImageSource;
 using Microsoft.Extensions.Configuration;
 using AlveTro.Extensions;
@@ -382,7 +381,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
         {
             var databaseConnectionService = DI.Get<IDatabaseConnectionService>();
             var result = await databaseConnectionService.ShowRestoreDatabaseWindowAsync(
-                currentConnectionString: connectionStringProvider.ActiveConnectionString ?? string.Empty);
+                connectionString: connectionStringProvider.ActiveConnectionString ?? string.Empty);
 
             // The app switches only when the restore window reports that the connection should
             // change. A restore without that flag leaves the current database active.

@@ -18,46 +18,24 @@ using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Core.Filtering;
 using DevExpress.Xpf.Grid;
 
-using AlveTro.ViewModels.Accordions;
-using AlveTro.Views.Accordions;
 using AlveTro.Services;
 using AlveTro.Common.Models.EntitiesOld;
-using AlveTro.Common.Models.EntitiesOld.Accordion;
-using AlveTro.Common.Models.EntitiesOld.Display;
-using AlveTro.Common.Models.EntitiesOld.Filter;
-using AlveTro.Common.Models.EntitiesOld.FuturePrice;
-using AlveTro.Common.Models.EntitiesOld.Grid;
-using AlveTro.Common.Models.EntitiesOld.Lock;
-using AlveTro.Common.Models.EntitiesOld.Reconcile;
-using AlveTro.Common.Models.EntitiesOld.Scenario;
-using AlveTro.Common.Models.EntitiesOld.Simulation;
-using AlveTro.Common.Models.EntitiesOld.Simulation.MDMA;
-using AlveTro.Common.Models.PointOfSaleSpecificModels;
 using AlveTro.Common.Services;
 using AlveTro.Common.Services.DravezaTaxonomy;
-using AlveTro.Common.Repositories;
 using AlveTro.ValreTra.UserControls;
 using AlveTro.Common.Helper;
 
 using AlveTro.Common.Enums;
 using AlveTro.Common;
-using AlveTro.Common.ViewModels;
-using AlveTro.Common.Services.ConfigurationServices;
-using AlveTro.Common.Services.Print;
 
 using Newtonsoft.Json;
 
-using AlveTro.Common.Services.VendorPrograms;
 
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 
 using System.IO;
-using AlveTro.Data.Models;
-using AlveTro.Data.Models.Configuration;
-using AlveTro.Data.Repositories;
 using AlveTro.Common.Models;
-using AlveTro.Logging;
 
 namespace AlveTro.ViewModels
 {
@@ -220,9 +198,7 @@ namespace AlveTro.ViewModels
                 // Change connection (updates settings and AppSettings.Default.MainSqlConnection)
                 var changeResult = await ConnectionChangeHelper.ChangeDatabaseConnectionAsync(
                     serverName,
-                    databaseName,
-                    validateFirst: true,
-                    updateRecentList: true
+                    databaseName
                 );
 
                 if (changeResult.IsSuccess)

@@ -645,7 +645,7 @@ WHERE {RoundingSql.UnpricedPredicate(effectiveCost)};";
             // Reset UI/state
             MainTableList = new ObservableCollection<MainTableViewModel>();
             ShowSplashScreenImmediate("Loading Strategy");
-            EnableSplashScreenCancel("strategy execution", enableCancelButton: true);
+            EnableSplashScreenCancel("strategy execution", true);
 
             executingStrategy = true;
             strategyErrorActionForExecution = null;
@@ -683,9 +683,9 @@ WHERE {RoundingSql.UnpricedPredicate(effectiveCost)};";
         {
             return new MessageRotator(
                 new[] { "Executing Strategy", $"Processing {stepCount} steps..." },
-                timerIntervalMs: 1500,
-                stateUpdateAction: SetSplashScreenState,
-                progressUpdateAction: SetSplashScreenProgress);
+                intervalMilliseconds: 1500,
+                onMessageChanged: SetSplashScreenState,
+                onProgressChanged: SetSplashScreenProgress);
         }
 
         private async Task<bool> ExecuteRegularStrategyStepsAsync(
@@ -718,7 +718,7 @@ WHERE {RoundingSql.UnpricedPredicate(effectiveCost)};";
                     await ConfigureRoundingForStepAsync(step);
 
                     // Execute the strategy step
-                    var strategyResult = await ExecuteStrategyStepAsync(step, stepNumber, stepCount, mainTableNamesToSearch);
+                    var strategyResult = await ExecuteStrategyStepAsync(step, stepNumber, stepCount);
                     CaptureStepConfigSnapshot(strategyResult, step);
                     strategyProcessingStepResults.Add(strategyResult);
                     // The affected count is written back to the step so it shows against that step
@@ -741,7 +741,7 @@ WHERE {RoundingSql.UnpricedPredicate(effectiveCost)};";
                         step.Name, 
                         stepNumber, 
                         stepCount, 
-                        isCompletedSuccessfully: true);
+                        stepInactive: true);
                     CaptureStepConfigSnapshot(skippedResult, step);
                     strategyProcessingStepResults.Add(skippedResult);
                 }

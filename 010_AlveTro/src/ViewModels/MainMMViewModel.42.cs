@@ -13,19 +13,14 @@ using Microsoft.Extensions.Logging;
 
 namespace AlveTro.ViewModels;
 
-[POCOViewModel]
 public partial class MainMMViewModel : ViewModelBase,IDisposable,IWhatsNewUi
 {
     private readonly IPricingStrategyService pricingStrategyService;
     private readonly IStrategyExecutionLoggerService strategyExecutionLoggerService;
-    private readonly ILogger<MainMMViewModel> logger;
-    private readonly DatabaseService databaseService;
 
     // Batch size for SKU Level Exceptions processing
     private const int SKU_BATCH_SIZE = 100;
 
-    private string ActiveStrategy { get; set; }
-    public virtual string LoadedSavedSelectionName { get; set; }
 
     /// <summary>
     /// Counts SKU Level Exception rules that were requested with a lock icon but

@@ -9,20 +9,12 @@ using ExcelImporter.Models;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Helper;
 using AlveTro.Common.Models;
-using AlveTro.Common.Models.ApplicationModels;
 using AlveTro.Common.Models.DapperModels;
-using AlveTro.Common.Models.POS;
-using AlveTro.Common.Reporting;
 using AlveTro.Common.Services;
-using AlveTro.Data.Models.Import_Models;
 using AlveTro.DataImport;
-using AlveTro.DataImport.Controllers.Abstractions;
 using AlveTro.DataImport.Helpers;
-using AlveTro.DataImport.Services.ImportData;
-using AlveTro.DataImport.Services.Mi9.ImportModels;
 using AlveTro.Extensions;
 using AlveTro.Helper;
-using AlveTro.Helper.BindableBase;
 using AlveTro.Helper.Views;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
@@ -38,7 +30,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using ViewModelSettings = AlveTro.Common.Models.ViewModelSettings;
 
 namespace AlveTro.ViewModels;
 
@@ -560,7 +551,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, AlveTro.Servi
                     // inventory/basepricing tables and their indexes, which is slow and unnecessary here.
                     this.ShowSplashScreen();
                     await this.applicationSettingsService.SetValueAsync(ApplicationSettingKey.LastDataUpdateDate, DateTime.Now.ToString());
-                    await this.UpdatePosDataFreshnessDisplayAsync(forcePublish: false);
+                    await this.UpdatePosDataFreshnessDisplayAsync(importFailed: false);
 
                     // Refresh the data-age warning AFTER the per-branch freshness baseline so it reads the
                     // post-import oldest-branch date — and lets the amber banner self-clear once every branch
@@ -568,7 +559,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, AlveTro.Servi
                     await this.RefreshDataAgingIndicatorAsync();
 
                     this.SetSplashScreenState("Rebuilding Internal Database");
-                    this.SetSplashScreenProgress(step: 3, totalSteps: 4);
+                    this.SetSplashScreenProgress(3, 4);
                     await this.databaseService.UpdateDataUpdateDateAsync("STORE");
 
                     // Ask the planner which of the always-on rebuild passes this import needs and queue ONLY

@@ -12,27 +12,9 @@ using AlveTro.DataImport.Services;
 using AlveTro.ComponentLicensing;
 using AlveTro.Extensions;
 using AlveTro.Models.Propello;
-using AlveTro.Presentation.ViewModels.DialogModels;
-using AlveTro.Presentation.ViewModels.FolderCheck;
-using AlveTro.Presentation.ViewModels.FtpImport;
-using AlveTro.Presentation.ViewModels.FullKitView;
-using AlveTro.Presentation.ViewModels.Login;
-using AlveTro.Presentation.ViewModels.MainMM.Helpers;
-using AlveTro.Presentation.ViewModels.Module;
-using AlveTro.Presentation.ViewModels.Module.PriceEditor;
-using AlveTro.Presentation.ViewModels.Options;
-using AlveTro.Presentation.ViewModels.PackageViewModel;
-using AlveTro.Presentation.ViewModels.POEditing;
-using AlveTro.Presentation.ViewModels.PriceEditing;
-using AlveTro.Presentation.ViewModels.ProcurementReview;
-using AlveTro.Presentation.ViewModels.PriceGroup;
-using AlveTro.Presentation.ViewModels.SecurityFeatures;
-using AlveTro.Presentation.Views;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.MMFtp.EnumsAndConstants;
 using AlveTro.Services.Propello;
-using AlveTro.Services.VelopackService;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System;
@@ -50,23 +32,12 @@ using System.Threading.Tasks;
 using System.Windows;
 
 using AlveTro.Database.Extensions;
-using AlveTro.Database.Repositories;
-using AlveTro.Ftp.Models;
-using AlveTro.Common.Models.DapperModels.PriceEditor;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using System.Threading.RateLimiting;
 
-using AlveTro.Common.DatabaseExtensions;
-using AlveTro.Common.Databases.Events;
-using AlveTro.Common.Databases.Interfaces;
 using AlveTro.Common.Helper;
 using AlveTro.Data;
-using AlveTro.Data.Models.PriceEditor;
-using AlveTro.Presentation.ViewModels.WhatsNew;
-using AlveTro.Presentation.ViewModels.Logging;
-using AlveTro.Presentation.ViewModels.LayoutHelpers;
-using AlveTro.Presentation.ViewModels.ProcurReviewBackup;
 
 namespace AlveTro.ViewModels
 {

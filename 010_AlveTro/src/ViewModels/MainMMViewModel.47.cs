@@ -5,29 +5,18 @@ using AlveTro.Common;
 using AlveTro.Common.Constants;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Helper;
-using AlveTro.Common.Interfaces;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
-using AlveTro.Common.Models.DTOs;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Common.Models.EpicorCompass;
-using AlveTro.Common.Services.AzureStorageContainer;
-using AlveTro.ClassLibraries.Cirrus;
-using AlveTro.ClassLibraries.Constants;
 using AlveTro.Common.Services.Background;
-using AlveTro.Database.Helper;
 using AlveTro.Database.Services;
 using AlveTro.DataImport.Models;
 using AlveTro.DataImport.Services;
-using AlveTro.DataImport.Services.AzureStorage;
 using AlveTro.Extensions;
 using AlveTro.Helper;
 using AlveTro.Services;
-using AlveTro.Services.AzureBlobServices;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.ExportMySqlRawDataServices;
-using AlveTro.Services.FileParser.Models;
-using AlveTro.Services.FileParser.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
@@ -47,8 +36,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Media;
-using AlveTro.DataImport.Services.EpicorEdiService;
-using static AlveTro.Common.Constants.ConstantStrings;
 
 namespace AlveTro.ViewModels
 {

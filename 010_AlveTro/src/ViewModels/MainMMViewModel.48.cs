@@ -1,6 +1,5 @@
 using System.Data;
 using System.Diagnostics;
-using Axios.Client.Shared.Helpers;
 using DevExpress.Data.Filtering;
 using DevExpress.LookAndFeel;
 using DevExpress.Mvvm;
@@ -11,81 +10,25 @@ using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraPrintingLinks;
 using DevExpress.XtraReports.UI;
-using AlveTro.ClassLibraries.BlobService.BlobStorage;
-using AlveTro.ClassLibraries.BlobService.Constants;
-using AlveTro.ClassLibraries.BlobService.RequestModels;
 using AlveTro.ClassLibraries.BlobService.ResponseModels;
-using AlveTro.Constants;
 using AlveTro.ComponentLicensing;
 using AlveTro.Common;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Helper;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
-using AlveTro.Common.Models.Entities;
-using AlveTro.Common.Models.Entities.Month.Stocking;
 using AlveTro.Common.Models.EntitiesOld;
-using AlveTro.Common.Models.Paging;
-using AlveTro.Common.Models.Paging.Queries.Employee;
-using AlveTro.Common.Models.Paging.Queries.Orders;
-using AlveTro.Common.Models.Paging.Queries.PosData;
-using AlveTro.Common.Models.Paging.Queries.ValidatePos;
-using AlveTro.Common.Models.Paging.Queries.Vendors;
-using AlveTro.Common.Models.Pipelines;
 using AlveTro.Common.Services;
-using AlveTro.Common.Services.Factories;
-using AlveTro.Database.Queries.Employee;
-using AlveTro.Database.Queries.Orders;
-using AlveTro.Database.Queries.PosData;
-using AlveTro.Database.Queries.Vendors;
-using AlveTro.Database.Services.Factories;
-using AlveTro.DataImport.Factories;
 using AlveTro.DataImport.Helpers;
-using AlveTro.DataImport.HelperClasses.Tables;
 using AlveTro.DataImport.Services;
-using AlveTro.DataProvider.Providers;
-using AlveTro.DataProvider.Providers.OrderProviders;
-using AlveTro.DataProvider.Providers.OrderProviders.Month.Store;
-using AlveTro.Dialogs;
-using AlveTro.DocProcessing.Services;
-using AlveTro.DocProcessing.Services.PdfConversion.InDev.Services;
-using AlveTro.DocProcessing.Services.PdfConversionService;
 using AlveTro.Extensions;
-using AlveTro.Factories;
-using AlveTro.Factories.SplashScreenFactory;
 using AlveTro.Ftp;
-using AlveTro.Ftp.Interfaces;
-using AlveTro.Handlers;
 using Dapper;
 using AlveTro.Helper;
-using AlveTro.ImageServer;
-using AlveTro.Managers.ExportUtilitiesManager;
-using AlveTro.Managers.ExportUtilitiesManager.Interfaces;
-using AlveTro.Managers.ReportManagerViewManager;
-using AlveTro.Managers.ReportManagerViewManager.Interfaces;
-using AlveTro.MasterData;
-using AlveTro.Messaging.Messages;
 using AlveTro.Models;
-using AlveTro.Models.AI;
-using AlveTro.Models.Designer;
-using AlveTro.Models.Enums;
-using AlveTro.Models.ViewModelLayerModels;
-using AlveTro.Reporting.Reports.PrintOutReports;
-using AlveTro.Reporting.Reports.WinterSeasonReport;
 using AlveTro.SQLScripts;
 using AlveTro.Services;
-using AlveTro.Services.FileImport;
-using AlveTro.Services.OrderService;
-using AlveTro.Services.Providers;
-using AlveTro.TabulatorGrid.Controls;
 using AlveTro.ViewModels;
-using AlveTro.ViewModels.MonthEnd.Input;
-using AlveTro.ViewModels.MonthEnd.Month.IndividualStore;
-using AlveTro.ViewModels.Month.Stocking;
-using AlveTro.ViewModels.Month.Year;
-using AlveTro.WinterSeasonGrid.Controls;
-using AlveTro.WinterSeasonGrid.ViewModels;
-using AlveTro.WinterSeasonGrid.Windows;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
@@ -106,27 +49,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using TapeStageExportFormat = AlveTro.Common.Models.Entities.TapeStageExportFormat;
-using TapeStageExportSettings = AlveTro.Common.Models.Entities.TapeStageExportSettings;
-using TapeStage = AlveTro.Common.Models.Entities.TapeStage;
-using TapeStageExportFormatSaveModel = AlveTro.Common.Models.DapperModels.TapeStageExportFormatSaveModel;
-using TapeStageExportSettingsSaveModel = AlveTro.Common.Models.DapperModels.TapeStageExportSettingsSaveModel;
-using DashboardVendorStatsViewModel = AlveTro.Common.Models.Entities.DashboardVendorStatsViewModel;
-using TapeAuditVendorStatsViewModel = AlveTro.Common.Models.Entities.TapeAuditVendorStatsViewModel;
-using TapeAuditStoreVendorProgressViewModel = AlveTro.Common.Models.Entities.TapeAuditStoreVendorProgressViewModel;
-using TapeAuditSessionHistoryViewModel = AlveTro.Common.Models.Entities.TapeAuditSessionHistoryViewModel;
-using TapeAuditInProgressItem = AlveTro.Common.Models.Entities.TapeAuditInProgressItem;
-using TapeAuditByStoreVendorEntry = AlveTro.Common.Models.Entities.TapeAuditByStoreVendorEntry;
-using TapeAuditStoreSummaryViewModel = AlveTro.Common.Models.Entities.TapeAuditStoreSummaryViewModel;
-using ScanRecheckSession = AlveTro.Common.Models.Entities.ScanRecheckSession;
-using ScanRecheckEntry = AlveTro.Common.Models.Entities.ScanRecheckEntry;
-using TapeAuditVendorStatsSql = AlveTro.Common.Models.Entities.TapeAuditVendorStatsSql;
-using TapeAuditAnalysisSql = AlveTro.Common.Models.Entities.TapeAuditAnalysisSql;
-using TapeStageBarcodeStatus = AlveTro.Common.Models.Entities.TapeStageBarcodeStatus;
-using ScanRecheckItemStatus = AlveTro.Common.Models.Entities.ScanRecheckItemStatus;
-using MySQLTestStatus = AlveTro.Models.EpicorCompass.MySQLTestStatus;
-using static AlveTro.Common.Models.MainMM.Extensions;
-using static AlveTro.Design.SettingsModels;
 using Result = AlveTro.Common.Models.Result;
 using TimeSpan = System.TimeSpan;
 
@@ -178,7 +100,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 
         // Run reconciliation BEFORE reading the SQL Server store table so any newly-created
         // stores get the correct POS-prefix flag and store key persisted before we read them.
-        await ReconcileStoreManagerWithMySqlAsync(importAllEpicorStoreNumbers: true);
+        await ReconcileStoreManagerWithMySqlAsync();
 
         var mySqlStoreManagerInfoViewModels = (await databaseService.QueryAsync<StoreManagerInfo>("SELECT * FROM StoreManagerInfo WHERE DeleteDate IS NULL")
             ?? []).ToList();
@@ -315,7 +237,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 
                     if (dueForReconcile)
                     {
-                        var vendorWhereSql = await epicorStoreNumberService.GetMySqlPipedVendorWhereSqlAsync();
+                        var vendorWhereSql = await epicorStoreNumberService.GetMySqlPipedVendorWhereSqlAsync("AND", "in");
                         var connectionString = mySqlConnectionDetail.MySqlConnectionString;
                         // Only stores with a store character can be reconciled, because that
                         // character is what is passed to the reconcile call. The list is copied
@@ -470,7 +392,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                 "Import POS Data", null);
             // force: true refreshes the freshness display even though no import ran, so it shows
             // the failed attempt.
-            await UpdatePosDataFreshnessDisplayAsync(force: true);
+            await UpdatePosDataFreshnessDisplayAsync(importFailed: true);
             return false;
         }
         catch (Exception ex)

@@ -6,36 +6,22 @@ using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Core.ServerMode;
 using DevExpress.Xpf.Docking;
 using DevExpress.XtraReports.UI;
-using AlveTro.ClassLibraries.BlobService.RequestModels;
 using AlveTro.ClassLibraries.BlobService.ResponseModels;
 using AlveTro.Common.Constants;
-using AlveTro.Common.EpicorDtos;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Extensions;
-using AlveTro.Common.Extensions.ServiceCollection;
 using AlveTro.Common.Helper;
-using AlveTro.Common.Messages;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Common.Models.EpicorCompass;
-using AlveTro.Common.Models.Excel;
 using AlveTro.Common.Services;
-using AlveTro.Common.ViewModels;
-using AlveTro.Common.Wrapper;
 using AlveTro.Data;
 using AlveTro.Database;
 using AlveTro.DataImport;
 using AlveTro.DataImport.Abstractions;
 using AlveTro.DataImport.Helpers;
 using AlveTro.DataImport.Services;
-using AlveTro.DataManagement;
-using AlveTro.DataManagement.Customizations;
-using AlveTro.DataManagement.ViewModels;
-using AlveTro.DataManagement.Views.Dialogs;
-using AlveTro.Ftp.Services;
-using AlveTro.ImportManager.Views.Dialogs;
-using AlveTro.Pricing.Services;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Data.SqlClient;
@@ -46,7 +32,6 @@ using Microsoft.Extensions.Http;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Win32;
-using AlveTro.ImportManager.Services;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -72,11 +57,9 @@ using System.Windows.Input;
 using System.Windows.Media.TextFormatting;
 using System.Xml.Linq;
 using Velopack.Locators;
-using static AlveTro.Common.Constants.ApplicationConstants;
 using static System.Runtime.CompilerServices.RuntimeHelpers;
 using Tuple = System.Tuple;
 using IDbConnection = System.Data.IDbConnection;
-using ExternalReportingDatabaseService = AlveTro.Database.ExternalReportingDatabaseService;
 using Serilog.Events;
 using Velopack;
 using System.ServiceProcess;
@@ -239,11 +222,10 @@ namespace AlveTro.ViewModels
 
                             if (!es.Ignore)
                             {
-                                // The description is matched by text: a row is kept only if it is
-                                // a "Prices updated to Store" row marked ToDelete for a store that
-                                // is not ignored. Every row left in the list after this loop is
-                                // deleted below.
-                                foreach (ImportProcessing ip in importProcessings.Where(x => x.Description.Contains(" Prices updated to Store ") && x.ToDelete && x.Description.Contains($" to Store {es.POSStoreNumber}")).ToList())
+                                // A row is kept when it belongs to a store that is not ignored
+                                // (its POSStoreNumber matches). Every row left in the list after
+                                // this loop is deleted below.
+                                foreach (ImportProcessing ip in importProcessings.Where(x => string.Equals(x.POSStoreNumber?.Trim(), es.POSStoreNumber, StringComparison.Ordinal)).ToList())
                                 {
                                     importProcessings.Remove(ip);
                                 }

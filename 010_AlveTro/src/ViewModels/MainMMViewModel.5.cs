@@ -7,9 +7,6 @@ using DevExpress.Mvvm;
 using DevExpress.Mvvm.POCO;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.Diagnostics;
-using AlveTro.DataImport.Services.Interfaces;
-using AlveTro.DataImport.Utils;
-using AlveTro.DataImport.ViewModels.CompetitorPriceImport;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Services;
 using AlveTro.Extensions;
@@ -17,7 +14,6 @@ using AlveTro.Helper.Views;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
 using AlveTro.Services.Diagnostics;
-using AlveTro.Services.Interfaces;
 using Microsoft.Extensions.Logging;
 
 namespace AlveTro.ViewModels
@@ -58,7 +54,7 @@ namespace AlveTro.ViewModels
             // The freshness display is refreshed before any dialog appears, so it already reflects
             // the failed import while the user reads the message; a dash is shown when the last
             // good import date cannot be determined.
-            await UpdatePosDataFreshnessDisplayAsync(showDashWhenUnknown: true);
+            await UpdatePosDataFreshnessDisplayAsync(importFailed: true);
 
             // The wording depends on whether live data was left untouched. When it was, the user
             // is told nothing changed; otherwise they are told to import again once the problem is

@@ -2,57 +2,21 @@ using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
 using DevExpress.XtraReports.UI;
 using AlveTro.ClassLibraries.BlobService;
-using AlveTro.ClassLibraries.BlobService.RequestModels;
 using AlveTro.ClassLibraries.BlobService.ResponseModels;
-using AlveTro.ClassLibraries.ComponentLicensing.Keygen;
 using AlveTro.Common.Constants;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Extensions;
-using AlveTro.Common.Helpers;
 using AlveTro.Common.Models.EntitiesOld;
-using AlveTro.Common.Models.FTP.UploadFile;
 using AlveTro.Common.Services;
-using AlveTro.Data.ADO.Models;
-using AlveTro.Data.ADOProviders;
-using AlveTro.Data.ADOProviders.Providers;
 using AlveTro.DataImport.Helpers;
 using AlveTro.DataImport.Models;
 using AlveTro.DataImport.Services;
-using AlveTro.ExcelLibrary;
 using AlveTro.Ftp;
-using AlveTro.Ftp.RequestModels;
-using AlveTro.Ftp.ResponseModels;
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.QueryHelpers;
-using AlveTro.Services.FileWatcherServices;
-using AlveTro.Services.Interfaces;
-using AlveTro.Services.ReleaseManagementServices;
-using AlveTro.Services.ReleaseManagementServices.Models;
 using AlveTro.Services.StartupServices;
-using AlveTro.Telemetry.Models;
-using AlveTro.ViewModels.ConflictsResolveges;
-using AlveTro.ViewModels.ConflictsResolveges.Interfaces;
-using AlveTro.ViewModels.Export;
-using AlveTro.ViewModels.Export.Configurations.Crosstab;
-using AlveTro.ViewModels.Export.Configurations.Impact;
-using AlveTro.ViewModels.Export.Configurations.InterimSummary;
-using AlveTro.ViewModels.Export.Configurations.Price;
-using AlveTro.ViewModels.Export.Configurations.Room;
-using AlveTro.ViewModels.Export.Progress;
-using AlveTro.ViewModels.NewStoreSetup;
-using AlveTro.ViewModels.NewStoreSetup.ALMAR;
-using AlveTro.ViewModels.NewStoreSetup.Compass;
 using AlveTro.Common.Models.EpicorCompass;
-using AlveTro.Common.Models.Shared;
-using AlveTro.ViewModels.SendPriceFile;
-using AlveTro.ViewModels.UploadOnline;
-using AlveTro.Views.MessageBoxWindow;
-using AlveTro.Views.N4TransferWindow;
-using AlveTro.Views.ReleaseManagementWindows;
-using AlveTro.Views.UploadNewVendorFileWindow;
-using AlveTro.Views.UploadOnlineWindow;
 using AlveTro.Data;
 using AlveTro.Database;
 using Microsoft.EntityFrameworkCore;
@@ -71,7 +35,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using ApplicationAction = AlveTro.Views.Common.ApplicationAction;
 using Dapper;
 using System.Text.Json;
 
@@ -264,7 +227,7 @@ namespace AlveTro.ViewModels
 	[Location] = ISNULL([Location],'')";
                 
                 await databaseService.ExecuteAsync(updateQuery,
-                    timeoutInSeconds: 300);
+                    commandTimeout: 300);
 
                 // Only rows whose SKU matches MMVendorData are updated, so VendorOwned is always
                 // VEND here; unmatched rows are handled later by UpdateMainTableNullVendorOwned. A
@@ -362,7 +325,7 @@ INNER JOIN MMVendorData ON MMVendorData.SKU = m.SKU
                 SetSplashScreenState("Updating missing Current Pricing");
 
                 await databaseService.ExecuteAsync(updateCurrentPrice,
-                    timeoutInSeconds: 300);
+                    commandTimeout: 300);
 
                 // Returns 0 both when the table is missing and when it is empty, so the csv step
                 // runs only when there are rows to apply.
@@ -372,7 +335,7 @@ INNER JOIN MMVendorData ON MMVendorData.SKU = m.SKU
                                             SELECT 0;";
 
                 var exists = await databaseService.ExecuteScalarAsync<int>(checkExistsSql,
-                    timeoutInSeconds: 300) > 0;
+                    commandTimeout: 300) > 0;
 
                 if (exists)
                 {
@@ -394,7 +357,7 @@ INNER JOIN MMVendorData ON MMVendorData.SKU = m.SKU
                                             TRUNCATE TABLE [DRAVEZA_CSV_PriceFile]";
 
                     await databaseService.ExecuteAsync(updateCurrentPrice,
-                        timeoutInSeconds: 300);
+                        commandTimeout: 300);
                 }
 
                 SetSplashScreenState("Calculating Margins/Variances");
@@ -406,12 +369,12 @@ INNER JOIN MMVendorData ON MMVendorData.SKU = m.SKU
                 SetSplashScreenState("Removing any Duplicates");
                 
                 await databaseService.ExecuteAsync(sql,
-                    timeoutInSeconds: 300);
+                    commandTimeout: 300);
 
                 await databaseService.ExecuteAsync(MeltaNex.UpdateMainTableCurrentPriceVariances("mainTable"),
-                    timeoutInSeconds: 300);
+                    commandTimeout: 300);
                 await databaseService.ExecuteAsync(MeltaNex.UpdateMainTableNullVendorOwned("mainTable"),
-                    timeoutInSeconds: 300);
+                    commandTimeout: 300);
                 
                 logger.LogInformation("Updated mainTable variances");
 

@@ -325,7 +325,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
         }
 
         // Drop the main tables of previously excluded stores, with a confirmation prompt.
-        await PromptAndDropExcludedStoreMainTablesAsync(applicationSettingsService.PointOfSaleSystemTypeName, allowPrompt: true);
+        await PromptAndDropExcludedStoreMainTablesAsync(applicationSettingsService.PointOfSaleSystemTypeName);
 
         // The final steps are queued only after every store has been processed and excluded tables
         // dropped. They are queued in this order even when no store was rebuilt.

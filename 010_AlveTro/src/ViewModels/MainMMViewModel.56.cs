@@ -13,9 +13,6 @@ using DevExpress.Mvvm.UI;
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Docking;
 using DevExpress.Xpf.Grid;
-using AlveTro.Application;
-using AlveTro.Application.Common;
-using AlveTro.Application.Common.AppDependency;
 using AlveTro.Common.Helper;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.EpicorCompass;
@@ -24,13 +21,10 @@ using AlveTro.DataImport.Services;
 using AlveTro.Services;
 using AlveTro.Data.Services;
 using AlveTro.DataImport;
-using AlveTro.DataImport.Common;
-using AlveTro.DataImport.Common.Enums;
 using AlveTro.Views;
 using Dapper;
 using Microsoft.Extensions.Logging;
 using System.ServiceProcess;
-using TestResult = AlveTro.Common.Services.TestResult;
 using System.ComponentModel.DataAnnotations;
 using AlveTro.Services.ConfigurationServices;
 using AlveTro.Common.Enums;
@@ -136,7 +130,7 @@ namespace AlveTro.ViewModels {
                             logger.LogInformation( "Exporting MySqlRawData is ENABLED in Tools/Options/MySql (Default is Disabled)\n"
                                 + "Exporting MySqlRawData to File: " + exportMySqlRawDataFileName );
                             try {
-                                var myEngine = new FileHelpers.Core.DelimitedFileEngine<IN_Model_mySql>( System.Text.Encoding.UTF8 );
+                                var myEngine = new FileHelpers.DelimitedFileEngine<IN_Model_mySql>( System.Text.Encoding.UTF8 );
                                 // The first block writes the header and overwrites any file from
                                 // an earlier run. Later blocks append without a header.
                                 if (!exported_header) {

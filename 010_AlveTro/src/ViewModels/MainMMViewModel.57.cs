@@ -22,23 +22,16 @@ using AlveTro.Common.Extensions;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Common.Models.EpicorCompass;
-using AlveTro.Common.Popups;
 using AlveTro.Common.Services;
 using AlveTro.ComponentLicensing;
 using AlveTro.Data;
 using AlveTro.Data.Services;
-using AlveTro.Database.Entities;
-using AlveTro.DataGateway.Models;
-using AlveTro.DataGateway.Models.DataGridModelViews;
-using AlveTro.DataImport.Extensions;
 using AlveTro.DataImport.Models;
 using AlveTro.DataImport.Services;
-using AlveTro.Events;
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 using AlveTro.Ftp;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.ViewModels.Base;
 using AlveTro.Views;
 using AlveTro.Views.Popups;
 using Dapper;
@@ -499,7 +492,7 @@ public partial class MainMMViewModel : DevExpress.Mvvm.ViewModelBase, IDisposabl
 
                 // dropIfTableExists is forced off so this import can never drop the shared or
                 // store table it is refilling.
-                await mySqlCompassLocalDataService.BulkInsertMySqlINDataAsync(blockitems, dropIfTableExists: false, storeTableName);
+                await mySqlCompassLocalDataService.BulkInsertMySqlINDataAsync(blockitems, dropTableIfExists: false, iN_tableName: storeTableName);
 
                 block++;
                 sql = $"SELECT * FROM `IN` " +

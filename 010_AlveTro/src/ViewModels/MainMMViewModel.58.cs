@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Helper;
 using AlveTro.Common.Models.EpicorCompass;
+using MergeResult = AlveTro.Common.Models.MergeResult;
 using AlveTro.Common.Services;
 using AlveTro.Common.Services.Import;
 using AlveTro.DataImport.Helpers;
@@ -286,7 +287,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                     "RSIX_" + storemainTableName + "_StoreNumber",
                     $"CREATE NONCLUSTERED INDEX [RSIX_{storemainTableName}_StoreNumber] ON [{storemainTableName}] ([StoreNumber] ASC)",
                     "Seed");
-                await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync(storemainTableName, dataOnChange: true);
+                await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync(storemainTableName);
             }
             else
             {
@@ -435,7 +436,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 
                     // A null vendor store number is passed as an empty string so the RSC lookup
                     // still runs.
-                    var rscResponse = await databaseService.GetSpecificRSCAsync(mySqlStoreManagerInfoViewModel.VendorStoreNumber ?? string.Empty, useMySqlCompass: true);
+                    var rscResponse = await databaseService.GetSpecificRSCAsync(mySqlStoreManagerInfoViewModel.VendorStoreNumber ?? string.Empty, storeNumberIsVendorNumber: true);
                     logger.LogInformation("Specific RSC for Member# " + mySqlStoreManagerInfoViewModel.VendorStoreNumber + " is RSC Code: " + rscResponse.RSC);
 
                     var rscGate = RscGate.Evaluate(rscResponse);

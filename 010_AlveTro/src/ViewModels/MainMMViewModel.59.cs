@@ -471,7 +471,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
             return false;
         try
         {
-            var tableNames = databaseService.MainTableNameList(useDecimalPlaces: true);
+            var tableNames = databaseService.MainTableNameList();
             if (tableNames.Count == 0)
                 return false;
             foreach (var (fieldName, values) in fieldsToValues)

@@ -28,8 +28,6 @@ using AlveTro.Helper;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
 using AlveTro.Services.Propello;
-using AlveTro.Services.Services;
-using AlveTro.Views.Views;
 using Microsoft.Extensions.Logging;
 
 namespace AlveTro.ViewModels
@@ -190,7 +188,7 @@ namespace AlveTro.ViewModels
                     var fileResults = new List<CatalogImportSkuResult>();
                     // The results for this file are collected separately, so the counts below
                     // describe only this file while allResults keeps the whole run.
-                    await AddCatalogItemsToStore(skuDetails, warnIfAlreadyHasItems: true, outResults: fileResults, importLabel: importLabel);
+                    await AddCatalogItemsToStore(skuDetails, suppressUI: true, skuResults: fileResults, importLabel: importLabel);
                     allResults.AddRange(fileResults);
 
                     // Statuses are matched as exact strings, so a status text change in the add
@@ -354,7 +352,7 @@ ORDER BY StoreNumber, SKU;";
                     {
                         // Each table gets up to 600 seconds, since the reason expression is
                         // evaluated over every row of a main table.
-                        var tableRows = await databaseService.QueryAsync<NotPricedExportRow>(sql, commandTimeoutSeconds: 600);
+                        var tableRows = await databaseService.QueryAsync<NotPricedExportRow>(sql, commandTimeout: 600);
                         if (tableRows != null && tableRows.Count > 0)
                         {
                             rows.AddRange(tableRows);

@@ -2,45 +2,25 @@ using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
 using DevExpress.Xpf.Core;
 using AlveTro.Common;
-using AlveTro.Common.Bands;
-using AlveTro.Common.ComponentLicensing;
-using AlveTro.Common.Data.Services;
-using AlveTro.Common.Data.SkuExceptions;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Models;
-using AlveTro.Common.Responses;
 using AlveTro.Common.Services;
-using AlveTro.Common.Services.CatalogAdd;
-using AlveTro.Common.Services.Taskbar;
-using AlveTro.Data.Repositories;
-using AlveTro.Data.Views;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.Orchestration;
 using AlveTro.DataImport.Helpers;
 using AlveTro.DataImport.Services;
 using AlveTro.Database.Extensions;
 using AlveTro.Extensions;
-using AlveTro.Helper.Configuration;
-using AlveTro.Helper.ImportService;
-using AlveTro.Helper.Updates;
 using System.Diagnostics;
+using System.IO;
 using System.Net.Http;
 using System.Text.Json;
-using AlveTro.Helper.UserStats;
 using AlveTro.Helper.Views;
-using AlveTro.Models.Enums;
-using AlveTro.Resources;
 using AlveTro.Services;
 using AlveTro.Startup.Services;
 using AlveTro.Views;
-using AlveTro.Views.Licensing;
 using System.Windows;
-using AlveTro.Common.Services.Update;
-using AlveTro.Controls.Services.Dialogs;
 using AlveTro.Common.Helper;
-using AlveTro.Resources.Messages;
 using AlveTro.Services.Screenshots;
-using AlveTro.ViewModels.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -132,7 +112,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                     logger.LogWarning(
                         "PO {Label}: yard {Branch} has no data in AlveTro ([{Table}] does not exist), so its {Count} item(s) cannot be tagged — import that yard's file first.",
                         po.Label, po.Branch, mainTable, po.Skus.Count);
-                    skippedNoBranch.Add(new PurchaseOrderReadinessItem(po.Label, po.Branch, po.Skus.Count, DataInTableExists: false));
+                    skippedNoBranch.Add(new PurchaseOrderReadinessItem(po.Label, po.Branch, po.Skus.Count, YardHasData: false));
                     continue;
                 }
 
@@ -181,7 +161,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                 if (missing.Count > 0)
                 {
                     var results = new List<CatalogImportSkuResult>();
-                    await AddCatalogItemsToStore(missing, parallelMode: true, results);
+                    await AddCatalogItemsToStore(missing, true, results, null);
                     // Only results whose Status is exactly "Added" count as added. Any other
                     // status falls into the not-in-catalog count, because notFoundHere is missing
                     // minus added.
@@ -223,7 +203,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                 {
                     var n = await databaseService.ExecuteAsync(
                         "UPDATE " + quotedTable + " SET User1 = @label WHERE SKU IN @skus",
-                        new { label = po.Label, skus = chunk }, commandTimeoutSeconds: 300);
+                        new { label = po.Label, skus = chunk }, commandTimeout: 300);
                     // A negative count is the failure signal from ExecuteAsync. Adding it to
                     // taggedHere would shrink the reported total, so it is counted apart and
                     // skipped.
@@ -266,7 +246,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                 AddedItems: addedTotal,
                 NotInCatalog: notInCatalogTotal,
                 SkippedNoBranch: skippedNoBranch,
-                ImportFolder: importFolder,
+                SearchedFolder: importFolder,
                 FailedTagBatches: failedTagBatches,
                 ClearedPOs: clearedPOs);
         }
@@ -315,7 +295,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                 // processed.
                 var rows = await databaseService.ExecuteAsync(
                     "UPDATE [" + mainTable + "] SET User1 = NULL WHERE " + filter,
-                    new { keep }, commandTimeoutSeconds: 300);
+                    new { keep }, commandTimeout: 300);
                 if (rows < 0)
                 {
                     logger.LogWarning(
@@ -641,7 +621,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
             try
             {
                 // Failing to create the table is only logged, so startup continues without it.
-                await databaseService.ExecuteAsync(MeltaNex.CreateSkuExceptionsTable(), commandTimeoutSeconds: 300);
+                await databaseService.ExecuteAsync(MeltaNex.CreateSkuExceptionsTable(), commandTimeout: 300);
             }
             catch (Exception ex)
             {

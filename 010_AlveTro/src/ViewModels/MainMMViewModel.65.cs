@@ -177,7 +177,7 @@ WHERE m.DeleteDate IS NULL AND m.Excluded = 0 AND {StoreManagerSql.EligiblePredi
             {
                 // Any exception, including one from the splash screen or the settings, ends here
                 // as a GeneralSyncError; nothing is rethrown.
-                stats.FinishProcessing(successfulCompletion: false);
+                stats.FinishProcessing(success: false);
                 stats.AddProcessingMessage($"EXCEPTION: {ex.Message}");
                 stats.Exception = ex;
                 stats.AddError(SyncError.GeneralSyncError);
@@ -293,7 +293,7 @@ WHERE m.DeleteDate IS NULL AND m.Excluded = 0 AND {StoreManagerSql.EligiblePredi
                 // Unlike the Sybefen path, no GeneralSyncError is added here; only the exception and
                 // the log record the failure.
                 stats.Exception = ex;
-                stats.FinishProcessing(successfulCompletion: false);
+                stats.FinishProcessing(success: false);
 
                 var methodName = MethodBase.GetCurrentMethod()?.Name ?? "UnknownMethod";
                 var className = MethodBase.GetCurrentMethod()?.ReflectedType?.Name ?? "UnknownClass";

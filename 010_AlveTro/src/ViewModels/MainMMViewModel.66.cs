@@ -1,22 +1,15 @@
 using DevExpress.Mvvm;
 using DevExpress.Mvvm.POCO;
 using AlveTro.Common;
-using AlveTro.Common.Configuration;
 using AlveTro.Common.Constants;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Helper;
 using AlveTro.Common.Models;
 using AlveTro.Common.Services;
 using AlveTro.Common.Services.Background;
-using AlveTro.Common.Services.Data;
-using AlveTro.Common.Services.Diagnostics;
 using AlveTro.Common.Services.Sync;
-using AlveTro.Common.Utilities;
-using AlveTro.Data.Jobs;
 using AlveTro.DataImport.Abstractions;
-using AlveTro.DataImport.Factories;
 using AlveTro.DataImport.Models;
-using AlveTro.DataImport.Orchestration;
 using AlveTro.Database.Extensions;
 using AlveTro.Extensions;
 using AlveTro.Ftp;
@@ -104,7 +97,7 @@ namespace AlveTro.ViewModels
             // target than the one that was blocked.
             if (!applyDirectly)
             {
-                await CheckForUpdatesAsync(userInitiated: true, manual: true, promptForStoppingService: true, addLineBreak: false).ConfigureAwait(continueOnCapturedContext: true);
+                await CheckForUpdatesAsync(showSplash: true, showDialog: true).ConfigureAwait(continueOnCapturedContext: true);
                 return;
             }
             IAutoUpdateService autoUpdate = DI.Get<IAutoUpdateService>();

@@ -11,24 +11,12 @@ using AlveTro.Common.Enums;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.DRAVEZA.POSLoad;
-using AlveTro.Common.Models.SQL.Parameters;
-using AlveTro.Common.Models.SQL.Results;
 using AlveTro.Common.Services;
 using AlveTro.Common.Services.Import;
-using AlveTro.Data.Repositories.Dapper;
-using AlveTro.Database.DapperFastCrud.Entities;
-using AlveTro.Database.DapperFastCrud.Repositories;
-using AlveTro.Database.Entities;
-using AlveTro.Database.Repositories;
 using AlveTro.DataImport.Helpers;
 using AlveTro.DataImport.Services;
 using AlveTro.Helper;
-using AlveTro.Repositories;
-using AlveTro.Repositories.SQL;
 using AlveTro.Services;
-using static AlveTro.Csv.Extensions.PriceLevelListHelper;
-using static AlveTro.Csv.Extensions.PriceLevelListHelper.CatalogRepositoryExtensions;
-using static AlveTro.Helper.XtraReportExtension;
 
 namespace AlveTro.ViewModels
 {
@@ -894,10 +882,10 @@ GROUP BY Action";
                     var storeOrGroupNumber = databaseService.GetStoreOrGroupNameFromTableName(mainTable);
                     if (!sybefen_zones.ContainsKey(storeOrGroupNumber))
                     {
-                        // Finds the region of this store, then the department 1 zone in that
-                        // region; Find returns null when no entry has this AlveTroNumber, and
-                        // reading Region from it then throws.
-                        var zone = sybefen_zone_list.Where(z => (z.Region == sybefen_zone_list.Find(r => r.AlveTroNumber.Equals(storeOrGroupNumber)).Region) && (z.Dept == "1")).FirstOrDefault();
+                        // Finds the Sybefen store of this store, then the department 1 zone of that
+                        // Sybefen store; Find returns null when no entry has this MMStoreNumber, and
+                        // reading SybefenStoreNumber from it then throws.
+                        var zone = sybefen_zone_list.Where(z => (z.SybefenStoreNumber == sybefen_zone_list.Find(r => r.MMStoreNumber.Equals(storeOrGroupNumber)).SybefenStoreNumber) && (z.Department == "1")).FirstOrDefault();
                         if (zone != null)
                         {
                             sybefen_zones.Add(storeOrGroupNumber, zone.Zone);

@@ -14,8 +14,6 @@ using AlveTro.Common.Models.Rounding;
 using AlveTro.Helper;
 using AlveTro.Models;
 using AlveTro.Services;
-using AlveTro.Services.MarginSnapshot;
-using AlveTro.Services.ProcessSnapshotAudit;
 
 namespace AlveTro.ViewModels
 {

@@ -126,9 +126,9 @@ namespace AlveTro.ViewModels
                         await await Application.Current.Dispatcher.InvokeAsync(async () =>
                         {
                             return await ProcessAutoUpdateInstallationAsync(
-                                updateBackgroundCheckUpdateMsg: true,
-                                selectRecordAfterUpdate: false,
-                                forceAutoApplyDueToDeferralLimit: true,
+                                showSplash: true,
+                                showDialog: false,
+                                forceUpdate: true,
                                 autoUpdateService,
                                 checkForUpdateResult);
                         });
@@ -505,7 +505,7 @@ namespace AlveTro.ViewModels
                         if (!executingStrategy)
                             SetSplashScreenState($"Setting Future Price for {tableDescription}.  [{tableNumber} of {tableCount}]");
 
-                        Result<int> sqlResult = await ApplyFuturePriceSqlAsync(mainTableName, filtersDictionary, futurePriceActionList, plusminusOption, applyRounding, roundingName, noDecreases, lockIcon, stepName, null);
+                        Result<int> sqlResult = await ApplyFuturePriceSqlAsync(filtersDictionary, mainTableName, futurePriceActionList, stepName: stepName, applyRounding: applyRounding, roundingName: roundingName, plusminusOption: plusminusOption, marginSnapshotRequest: null, noDecreases: noDecreases, lockIcon: lockIcon);
                         if (sqlResult.IsSuccess)
                         {
                             int skusAffected = sqlResult.Value;
@@ -604,7 +604,7 @@ namespace AlveTro.ViewModels
                     futurePriceActionList.RemoveValue(existingLevelAction, StringComparison.OrdinalIgnoreCase, true);
                 futurePriceActionList.Add(levelAction);
 
-                Result<int> sqlResult = await ApplyFuturePriceSqlAsync(mainTableName, filters, futurePriceActionList, plusminusOption, applyRounding, roundingName, noDecreases, lockIcon, stepName, null);
+                Result<int> sqlResult = await ApplyFuturePriceSqlAsync(filters, mainTableName, futurePriceActionList, stepName: stepName, applyRounding: applyRounding, roundingName: roundingName, plusminusOption: plusminusOption, marginSnapshotRequest: null, noDecreases: noDecreases, lockIcon: lockIcon);
                 if (sqlResult.IsSuccess)
                 {
                     // This holds only the last successful table's count, not a sum; each table's

@@ -148,6 +148,11 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, AlveTro.Servi
     }
 
     /// <summary>
+    /// Evaluates the vendor sync guard for the primary vendor's tables (the headless runner asks too).
+    /// </summary>
+    internal Task<VendorSyncGuard.Decision> EvaluateVendorSyncGuardAsync() => evaluateVendorSyncGuardAsync();
+
+    /// <summary>
     /// Evaluates the vendor sync guard for the primary vendor's tables.
     /// </summary>
     private async Task<VendorSyncGuard.Decision> evaluateVendorSyncGuardAsync()

@@ -21,7 +21,7 @@ namespace AlveTro.ViewModels
         /// <param name="stepCount">Total number of steps</param>
         /// <returns>StrategyProcessingStepResult containing execution details</returns>
         public async Task<StrategyProcessingStepResult> ExecuteStrategyStepAsync(
-            StrategyStep step,
+            StrategyStepDisplayModel step,
             int stepNumber,
             int stepCount)
         {
@@ -243,7 +243,7 @@ namespace AlveTro.ViewModels
                         try
                         {
                             // Apply the future price changes to the grid items
-                            ApplyFuturePriceActionsResult results = await ApplyFuturePriceActionsAsync(futurePriceActions);
+                            ApplyFuturePriceActionsResult results = await ApplyFuturePriceActionsAsync(futurePriceActions, false);
 
                             // ✅ Check for exceptions BEFORE considering this a success
                             // Even if RecordsUpdated > 0, the SQL might have failed

@@ -12,23 +12,16 @@ using DevExpress.Xpf.Core.Serialization.Registrator;
 using DevExpress.Xpf.Docking;
 using DevExpress.Xpf.Grid;
 using DevExpress.Xpf.LayoutControl;
-using AlveTro.Common.Caching;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Helper;
 using AlveTro.Common.Models;
-using AlveTro.Common.Resources;
-using AlveTro.Common.Settings;
-using AlveTro.Controllers;
 using AlveTro.DataImport.Services;
 using AlveTro.Ftp;
-using AlveTro.Repository.Repositories;
 using AlveTro.ValreTra.UserControls;
 using AlveTro.Services;
 using AlveTro.Models;
-using AlveTro.Models.Decorators;
-using AlveTro.Views.Properties;
 using Microsoft.Win32;
-using AlveTro.Common.Pipeline;
+using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
 
 namespace AlveTro.ViewModels;
@@ -362,7 +355,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
             // This runs after all boxes are filled, so the taxonomy reflects the loaded selection.
             // Default filters and the current tree selection are left untouched so the loaded
             // values are not replaced.
-            ApplyDravezaTaxonomy(applyDefaultFilters: false, clearTreeSelection: false);
+            ApplyDravezaTaxonomy(false, false);
 
             // The list exists only while a strategy is executing, so that panel errors raised
             // during the load can be gathered. Outside execution it is null.

@@ -20,33 +20,17 @@ using DevExpress.XtraReports.UI;
 using AlveTro.Common;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Models;
-using AlveTro.Common.Models.ApplicationSettings;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Common.Models.Licensing;
-using AlveTro.Common.Models.Mi9;
-using AlveTro.Common.Models.PrimeExchange;
 using AlveTro.Common.Services;
-using AlveTro.Common.Services.Mi9;
-using AlveTro.Common.Services.Mi9.Models;
-using AlveTro.Common.Utils.Logging;
-using AlveTro.ComponentLicensing.Services;
 using AlveTro.DataImport.Models;
 using AlveTro.DataImport.Services;
-using AlveTro.DataImport.Services.ComponentLicensing;
 using AlveTro.Extensions;
 using AlveTro.Helper;
-using AlveTro.Models.Exporting;
-using AlveTro.PrimeExchange.Client;
-using AlveTro.Reports;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
 using AlveTro.ViewModels;
-using AlveTro.ViewModels.Auth;
-using AlveTro.ViewModels.DevTools;
-using AlveTro.ViewModels.MainMM.Licensing;
 using AlveTro.Views;
-using AlveTro.Views.Licensing;
-using AlveTro.Views.Utils;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -87,7 +71,7 @@ public partial class MainMMViewModel
                 // The branches are tested in order and the first match wins. The system-specific
                 // Clipboard branches must stay above the generic Clipboard branch, or those
                 // systems would fall through to a plain text export.
-                if (printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.Clipboard && applicationSettingsService?.PointOfSaleSystem?.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.BaronFirstResults)
+                if (printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.TextFile && applicationSettingsService?.PointOfSaleSystem?.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.BaronFirstResults)
                 {
                     SetSplashScreenState("Exporting changes");
                     var ixvaTecExportService = DI.Get<IIxvaTecImportExportService>();
@@ -138,7 +122,7 @@ public partial class MainMMViewModel
                             MessageIcon.Error);
                     }
                 }
-                else if ((printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.Clipboard ||
+                else if ((printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.TextFile ||
                           printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.CustomTextFile) &&
                          applicationSettingsService?.PointOfSaleSystem?.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.PelmeVel)
                 {
@@ -150,7 +134,7 @@ public partial class MainMMViewModel
                     HideSplashScreenImmediate();
                     await Task.Yield();
                 }
-                else if ((printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.Clipboard ||
+                else if ((printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.TextFile ||
                           printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.ExcelFile) &&
                          applicationSettingsService?.PointOfSaleSystem?.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.GoldenColorado)
                 {
@@ -159,7 +143,7 @@ public partial class MainMMViewModel
                     HideSplashScreenImmediate();
                     await Task.Yield();
                 }
-                else if ((printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.Clipboard) &&
+                else if ((printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.TextFile) &&
                          applicationSettingsService?.PointOfSaleSystem?.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Propello)
                 {
                     SetSplashScreenState("Exporting Propello Price Changes");
@@ -167,7 +151,7 @@ public partial class MainMMViewModel
                     HideSplashScreenImmediate();
                     await Task.Yield();
                 }
-                else if ((printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.Clipboard) &&
+                else if ((printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.TextFile) &&
                          applicationSettingsService?.PointOfSaleSystem?.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Falcon)
                 {
                     SetSplashScreenState("Exporting Falcon Price Changes");
@@ -175,7 +159,7 @@ public partial class MainMMViewModel
                     HideSplashScreenImmediate();
                     await Task.Yield();
                 }
-                else if ((printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.Clipboard) &&
+                else if ((printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.TextFile) &&
                          applicationSettingsService?.PointOfSaleSystem?.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.StellerSuperX &&
                          applicationSettingsService?.PrimaryVendorType == VendorTypeEnum.BisTrack &&
                          applicationSettingsService.StoreNumber.Equals("5690"))
@@ -192,7 +176,7 @@ public partial class MainMMViewModel
                         await ExportBisTrackAsync(printViewModel.RecordsToPrint, effectiveDate);
                     }
                 }
-                else if (printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.Clipboard)
+                else if (printViewModel.PrintDestination == PrintViewModel.PrintDestinationEnum.TextFile)
                 {
                     SetSplashScreenState("Exporting changes");
                     // exportPath is reused here to hold the service's result message rather than a

@@ -15,23 +15,15 @@ using AlveTro.Common;
 using AlveTro.Common.Constants;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Extensions;
-using AlveTro.Common.Helpers;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DTO;
 using AlveTro.Common.Services;
-using AlveTro.Common.Services.Interfaces;
-using AlveTro.Converter.Services;
-using AlveTro.Data.Models.Epicor;
 using AlveTro.DataImport.Abstractions;
-using AlveTro.DataImport.Epicor;
 using AlveTro.Extensions;
-using AlveTro.Helpers;
 using AlveTro.Models;
 using AlveTro.Services;
 using AlveTro.Services.AutoUpdate;
-using AlveTro.Services.AutoUpdate.Velopack;
 using AlveTro.Services.Propello;
-using AlveTro.Services.Propello.Models;
 using AlveTro.Views;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -390,9 +382,9 @@ public partial class MainMMViewModel
                     _ = Task.Run(async () =>
                     {
                         await ProcessAutoUpdateInstallationAsync(
-                            immediate: true,
-                            restartAfter: true,
-                            showObserverUi: false,
+                            showSplash: false,
+                            showDialog: false,
+                            forceUpdate: true,
                             autoUpdateService: autoUpdateService,
                             checkForUpdateResult: checkForUpdateResult).ConfigureAwait(false);
                     });
@@ -428,9 +420,9 @@ public partial class MainMMViewModel
             {
                 case UpdateSnoozeResult.UpdateNow:
                     await ProcessAutoUpdateInstallationAsync(
-                        immediate: true,
-                        restartAfter: true,
-                        showObserverUi: true,
+                        showSplash: true,
+                        showDialog: false,
+                        forceUpdate: true,
                         autoUpdateService: autoUpdateService,
                         checkForUpdateResult: checkForUpdateResult);
                     break;

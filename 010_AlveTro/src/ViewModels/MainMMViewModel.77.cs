@@ -19,7 +19,9 @@ namespace AlveTro.ViewModels
             BatchSkus,
             StoreGroupSkuLookup,
             SybefenCriticalPricing,
-            StrategyStepAffected
+            StrategyStepAffected,
+            NewProductItems,
+            Default = Normal
         }
 
         /// <summary>

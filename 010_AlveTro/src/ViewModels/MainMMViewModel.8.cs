@@ -10,7 +10,6 @@ using AlveTro.Common.Helper;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Services;
-using AlveTro.Common.Services.Layout;
 using AlveTro.DataImport.Helpers;
 using AlveTro.DataImport.Services;
 using AlveTro.DataImport.Services.Mi9;
@@ -19,10 +18,7 @@ using AlveTro.Helper;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
 using AlveTro.Services.Diagnostics;
-using AlveTro.Services.Dialog;
-using AlveTro.Services.ExportToExcel;
 using AlveTro.Services.ImportData;
-using AlveTro.Settings.Reports.Helpers;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System;
@@ -54,7 +50,7 @@ namespace AlveTro.ViewModels
           SetSplashScreenState("Rebuilding the store group rows of the single main table...");
           await databaseService.ExecuteAsync(MeltaNex.TruncateTableIfExistsSQL("SelectionLists"), commandTimeout: 300);
           busyDebouncer.AddSourceListener(grainBuilder.ProgressSourceName);
-          var singleResult = await grainBuilder.RebuildGrainAsync(resetReportTables: true);
+          var singleResult = await grainBuilder.RebuildGrainAsync(groupGrain: databaseService.UseStoreGrouping);
           if (!singleResult.IsSuccess)
             logger.LogError(singleResult.Error, "Rebuilding the store group rows failed: {Message}", singleResult.ErrorMessage);
           return singleResult.IsSuccess;
@@ -83,7 +79,7 @@ namespace AlveTro.ViewModels
                       END",
             "Seed");
 
-          await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync("Compass_IN", includeSelectionLists: true);
+          await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync("Compass_IN");
           success = await BuildGroupTablesMySqlImportManagerAsync();
         }
         else if (applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Mi9)
@@ -95,7 +91,7 @@ namespace AlveTro.ViewModels
             var x = await Extensions.DI.Get<Mi9DataService>().LoadMi9DataToStoreGroupTableAsync();
             mi9GroupResul = x;
             success = mi9GroupResul.IsSuccess;
-          }, title: "Processing Mi9 Data...", group: null);
+          }, status: "Processing Mi9 Data...");
           // The result stays null if the splash runner never invokes the delegate; then no error
           // is shown and success stays false.
           if (mi9GroupResul is not null && !mi9GroupResul.IsSuccess)

@@ -1,29 +1,16 @@
 using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
 using AlveTro.Common.Constants;
-using AlveTro.Common.Contracts.Core;
 using AlveTro.Common.Helper;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.EntitiesOld;
-using AlveTro.Common.Models.MySql;
-using AlveTro.Common.Models.ViewModel.UtilityBar.Utilities;
-using AlveTro.Common.Utilities;
 using AlveTro.ComponentLicensing;
-using AlveTro.ComponentLicensing.Contracts;
-using AlveTro.Core.ViewModels.ReportsViewModels.AlveTro.Core.ViewModels;
-using AlveTro.Core.ViewModels.UtilityBar.Background;
-using AlveTro.Core.Views.Dialogs;
-using AlveTro.DataImport.Exceptions;
 using AlveTro.DataImport.Helpers;
-using AlveTro.DataImport.Imports;
-using AlveTro.Database.Models.New;
-using AlveTro.Database.Repositories.ActiveDirectoryInfo;
 using AlveTro.Ftp;
 using AlveTro.Models;
 using AlveTro.SQLScripts;
 using AlveTro.Services;
-using AlveTro.ViewModels.ReportsSetup;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System;
@@ -34,7 +21,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Documents;
-using static AlveTro.Services.AboutUpdate;
 
 namespace AlveTro.ViewModels
 {

@@ -8,19 +8,13 @@ using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.DRAVEZA;
 using AlveTro.Common.Models.Licensing;
-using AlveTro.Common.Models.SageX3;
-using AlveTro.Common.Models.XAF;
 using AlveTro.Common.Services;
 using AlveTro.Common.Services.DravezaTaxonomy;
-using AlveTro.Data.Helpers;
-using AlveTro.Data.Reporting;
 using AlveTro.Database;
 using AlveTro.DataImport.Helpers;
 using AlveTro.Extensions;
 using AlveTro.Helper;
-using AlveTro.Math;
 using AlveTro.ValreTra;
-using AlveTro.ValreTra.PopupWindows;
 using AlveTro.ValreTra.UserControls;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
@@ -89,9 +83,9 @@ namespace AlveTro.ViewModels
             string batchesText = batches.Count == 1 ? "batch" : "batches";
             int batchesSumittedSuccessfully = 0;
 
-            // Any stored value other than AllRecords is treated as ChangedRecords.
+            // Any stored value other than AllRecords is treated as ChangeRecords.
             var currentRecordSet = applicationSettingsService.GetValue<int>(ApplicationSettingKey.DRAVEZA_RecordsToUpload_Default, defaultValue: (int)DRAVEZARecordsToUploadType.AllRecords);
-            var RecordsToUpload = currentRecordSet == (int)DRAVEZARecordsToUploadType.AllRecords ? DRAVEZARecordsToUploadType.AllRecords : DRAVEZARecordsToUploadType.ChangedRecords;
+            var RecordsToUpload = currentRecordSet == (int)DRAVEZARecordsToUploadType.AllRecords ? DRAVEZARecordsToUploadType.AllRecords : DRAVEZARecordsToUploadType.ChangeRecords;
             var AlwaysUseCurrentRecordSet = applicationSettingsService.GetValue<bool>(ApplicationSettingKey.DRAVEZA_RecordsToUpload_AlwaysUseCurrentRecordSet, defaultValue: false);
             // When the user chose to always use the current record set, the confirmation dialog is
             // skipped and the export goes ahead.
@@ -481,7 +475,7 @@ LEFT OUTER JOIN (
                 if (!applicationSettingsService.UsesDravezaCatalog())
                 {
                     // Calling with no format leaves these boxes without the taxonomy menu.
-                    await Application.Current.Dispatcher.InvokeAsync(() => boxes.ForEach(b => b.ConfigureTaxonomyMenu()));
+                    await Application.Current.Dispatcher.InvokeAsync(() => boxes.ForEach(b => b.ConfigureTaxonomyMenu(null)));
                     return;
                 }
                 // Reattached each time taxonomy is loaded so the box menus reflect the current
@@ -508,7 +502,7 @@ LEFT OUTER JOIN (
                         box.TaxonomyDisplayFormatRequested += OnTaxonomyDisplayFormatRequested;
                     }
                     // The current selection is reapplied without unchecking hidden items.
-                    ApplyDravezaTaxonomyCore(uncheckHidden: false);
+                    ApplyDravezaTaxonomyCore(uncheckHidden: false, resort: true);
                 });
 
                 logger.LogInformation("Do it Best taxonomy drill-down ready: {PathCount} paths, {BoxCount} boxes, format {Format}", index.PathCount, boxes.Count, dravezaTaxonomyFormat);

@@ -9,7 +9,6 @@ using AlveTro.Helper;
 using AlveTro.Models.Propello;
 using AlveTro.Services;
 using AlveTro.Services.Propello;
-using AlveTro.ViewModels.Options;
 using AlveTro.Views;
 using Microsoft.Extensions.Logging;
 using System;
@@ -52,7 +51,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, AlveTro.Servi
             SetSplashScreenProgress(0, 0);
             // propelloConnected is true only for the downloaded file. The fallback path passes
             // false.
-            return await ImportPropelloFileAsync(result.FilePath, propelloConnected: true);
+            return await ImportPropelloFileAsync(result.FilePath, deleteAfterSuccess: true);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
@@ -89,7 +88,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, AlveTro.Servi
                 return false;
             }
             logger.LogInformation("Propello: importing user-selected export file {File}", path);
-            return await ImportPropelloFileAsync(path, propelloConnected: false);
+            return await ImportPropelloFileAsync(path, deleteAfterSuccess: false);
         }
     }
 
@@ -172,7 +171,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, AlveTro.Servi
         ShowSplashScreen();
         EnableSplashScreenCancel(
             "the Propello upload",
-            warning: "Cancel the upload to Propello?\n\nChanges already saved to Price Review will remain there.");
+            confirmationText: "Cancel the upload to Propello?\n\nChanges already saved to Price Review will remain there.");
         var token = CancellationTokenSource.Token;
         var progress = new PropelloSplashProgressSink(this);
         // Outcome stays null unless the try block completes. Every catch returns, so the report
@@ -208,7 +207,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, AlveTro.Servi
                 ShowSplashScreen();
                 EnableSplashScreenCancel(
                     "the Propello upload",
-                    warning: "Cancel the upload to Propello?\n\nChanges already saved to Price Review will remain there.");
+                    confirmationText: "Cancel the upload to Propello?\n\nChanges already saved to Price Review will remain there.");
                 // Re-read the token because cancel was re-armed for the reopened splash. Keeping
                 // the old token would miss a cancel pressed during the push.
                 token = CancellationTokenSource.Token;
@@ -245,7 +244,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, AlveTro.Servi
                 "Propello Price Review",
                 $"FAIL  {error.Title}",
                 $"{error.Message}\n\n{ex}",
-                isFailure: true);
+                isError: true);
             return;
         }
         finally
@@ -263,7 +262,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, AlveTro.Servi
             title,
             $"{(outcome.AllUploaded ? "OK" : "PARTIAL")}  Uploaded {outcome.Uploaded:N0} of {outcome.Requested:N0} (added {outcome.Added:N0}, updated {outcome.Updated:N0})",
             BuildPropelloPushReport(outcome, stores, effectiveDate),
-            isFailure: !outcome.AllUploaded);
+            isError: !outcome.AllUploaded);
         BringWindowToFront();
     }
 

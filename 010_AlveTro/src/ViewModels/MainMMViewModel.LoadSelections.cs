@@ -71,7 +71,7 @@ ORDER BY ID";
                 if (strategySteps == null) { strategySteps = new List<GlobalFileConfigWithRuleNumber>(); }
 
                 // If two steps share a name, only the first match is used.
-                var step = strategySteps.Where(s => s.SelectionName == saveSelectionName).FirstOrDefault();
+                var step = strategySteps.Where(s => s.Key == saveSelectionName).FirstOrDefault();
 
                 if (step != null && !string.IsNullOrEmpty(step.Value))
                 {

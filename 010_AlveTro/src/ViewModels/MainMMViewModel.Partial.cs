@@ -9,9 +9,10 @@ using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.Licensing;
 using AlveTro.Common.Services;
-using AlveTro.FileHelpers.Core;
+using FileHelpers;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
+using AlveTro.Common.Models.FileHelpersModels;
 
 using Microsoft.Extensions.Logging;
 

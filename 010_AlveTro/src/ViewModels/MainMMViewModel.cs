@@ -4,12 +4,9 @@ using DevExpress.Mvvm.POCO;
 using DevExpress.Xpf.Grid;
 using DevExpress.XtraReports;
 using AlveTro.Common.Enums;
-using AlveTro.Common.Interfaces;
 using AlveTro.Common.Models;
-using AlveTro.Common.Models.EFModels;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Common.Services.Background;
-using AlveTro.DevXpf.Models;
 using AlveTro.Extensions;
 using AlveTro.Helper;
 using AlveTro.Services;
@@ -17,19 +14,13 @@ using AlveTro.Services.Ai;
 using AlveTro.Services.Ai.Strategy;
 using AlveTro.Services.Background;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.Messaging;
-using AlveTro.Views.Dialogs;
-using AlveTro.Views.Utilities;
-using AlveTro.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System.Data;
 using System.Windows;
 using System.Windows.Threading;
 using Velopack;
-using static AlveTro.Services.EventUiController;
 using static AlveTro.ViewModels.MainTableViewModel;
-using HAPIConfiguration = AlveTro.DataImport.IntegratedAPI.Configuration;
 
 namespace AlveTro.ViewModels
 {

@@ -2,25 +2,14 @@ using DevExpress.Data.Filtering;
 using DevExpress.Utils;
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Grid;
-using AlveTro.Common.Exceptions;
-using AlveTro.Common.Mappers;
 using AlveTro.Common.Models;
 using AlveTro.Data;
-using AlveTro.Data.Models;
-using AlveTro.Data.Repository;
-using AlveTro.Dialogs;
-using AlveTro.Dialogs.Popups;
 using AlveTro.Extensions;
-using AlveTro.Features.ExistingStrategies;
 using AlveTro.Helper;
-using AlveTro.Helper.Persistence;
-using AlveTro.Repositories;
 using AlveTro.Services;
-using AlveTro.Services.Features.Adhoc;
 using AlveTro.ViewModels;
 using AlveTro.Views;
 using AlveTro.Models;
-using AlveTro.SpreadSheet;
 using Microsoft.Extensions.Logging;
 using System.Data;
 using System.Diagnostics;
@@ -121,7 +110,7 @@ namespace AlveTro.ViewModels
 
                 // A group runs only if it is active and has a price level. Every other group
                 // becomes a skipped entry, so all groups still show up in the results.
-                if (customGroupViewModel.Active && customGroupViewModel.FuturePricePanelViewModel.SelectedFuturePriceLevel != FuturePriceLevel.None)
+                if (customGroupViewModel.Active && customGroupViewModel.FuturePricePanelViewModel.SelectedFuturePriceLevel != AlveTro.Common.Enums.SetToPriceLevelEnum.NotSet)
                 {
                     await ExecuteSingleCustomGroupAsync(customGroupViewModel, stepNumber, stepCount, strategyProcessingStepResults, messageRotator);
                 }
@@ -371,7 +360,7 @@ namespace AlveTro.ViewModels
                 // Configure filters for this batch
                 ConfigureFiltersForBatch(filters, skuList, storeNumberDictionary);
 
-                var outcome = await ApplyFuturePriceActionsAsync(futurePriceActionList: futureActionList, previewFpa: false, filters: filters);
+                var outcome = await ApplyFuturePriceActionsAsync(futureActionList, false, filters);
 
                 if (outcome.Exception == null)
                 {
@@ -480,7 +469,7 @@ namespace AlveTro.ViewModels
                 reason = "group is disabled";
                 logger.LogInformation($"⊘ Custom Group '{customGroup.GroupName}' skipped - marked as inactive");
             }
-            else if (customGroup.FuturePricePanelViewModel.SelectedFuturePriceLevel == FuturePriceLevel.None)
+            else if (customGroup.FuturePricePanelViewModel.SelectedFuturePriceLevel == AlveTro.Common.Enums.SetToPriceLevelEnum.NotSet)
             {
                 reason = "no future price level set — the group has nothing to price with";
                 logger.LogWarning($"⊘ Custom Group '{customGroup.GroupName}' skipped - no future price level set");

@@ -127,14 +127,14 @@ namespace AlveTro.ViewModels
                 Glyph = new BitmapImage(new Uri("/Images/Camera32.png", UriKind.Relative))
             };
 
-            // Re-label the save button as the selection state changes (e.g. a single
-            // non-Other-Vendors rule now prefixes the zone name onto the strategy name).
+            // Re-label the save button as the selection state changes (one included
+            // check saves a single strategy, several save one strategy each).
             ((INotifyPropertyChanged)optionsVm).PropertyChanged += (s, e) =>
             {
                 if (e.PropertyName == nameof(SybefenCriticalPricingOptionsViewModel.HasSelection)
-                    || e.PropertyName == nameof(SybefenCriticalPricingOptionsViewModel.Zone)
-                    || e.PropertyName == nameof(SybefenCriticalPricingOptionsViewModel.ManufacturerList)
-                    || e.PropertyName == nameof(SybefenCriticalPricingOptionsViewModel.OtherVendors))
+                    || e.PropertyName == nameof(SybefenCriticalPricingOptionsViewModel.IncludeCost)
+                    || e.PropertyName == nameof(SybefenCriticalPricingOptionsViewModel.IncludeMap)
+                    || e.PropertyName == nameof(SybefenCriticalPricingOptionsViewModel.IncludeImap))
                 {
                     saveAsStrategiesCommand.Caption = AlveTro.Helper.SybefenCriticalPricingHelper.GetSaveStrategyCaption(optionsVm);
                 }
@@ -404,7 +404,7 @@ namespace AlveTro.ViewModels
                 // Each step is saved under its key into the active strategy. A failure is recorded
                 // and the loop continues, so the message reports a partial save as "saved X of Y".
                 var saveResult = await pricingStrategyService.SaveOrUpdateStrategyToActiveStrategyAsync(
-                    key, sqlSelectString, isCloudBackupRestore: false);
+                    key, sqlSelectString);
                 if (saveResult.IsSuccess)
                 {
                     savedCount++;

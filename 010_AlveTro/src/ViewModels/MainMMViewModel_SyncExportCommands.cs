@@ -244,7 +244,7 @@ public partial class MainMMViewModel
 
                         var supplementalRequest = new VelleRexSyncRequest
                         {
-                            TablesToSync = [SyncableTable.VelleRexStoreSpecific],
+                            TablesToSync = [SyncableTable.SybefenZoneRecords],
                             Zones = [.. newSybefenZones],
                             BatchSize = 20000,
                         };

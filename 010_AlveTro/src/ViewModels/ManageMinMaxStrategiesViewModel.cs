@@ -7,11 +7,9 @@ using DevExpress.Mvvm.DataAnnotations;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Models.Rounding;
 using AlveTro.Common.Services;
-using AlveTro.Common.Services.DataImportData;
 using AlveTro.Models;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.DataImportData;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 

@@ -2,7 +2,6 @@ using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
 using DevExpress.Mvvm.POCO;
 using DevExpress.Spreadsheet;
-using AlveTro.Colors;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Helper;
 using AlveTro.Common.Models;
@@ -30,6 +29,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
+using AlveTro.Common;
 
 namespace AlveTro.ViewModels
 {

@@ -14,7 +14,6 @@ using AlveTro.Models;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
 using AlveTro.Services.Database;
-using AlveTro.Services.Excel;
 using AlveTro.ViewModels;
 using AlveTro.Views;
 using Microsoft.Extensions.Logging;
@@ -585,9 +584,9 @@ namespace AlveTro.ViewModels
                 // SetLoadErrorAction keeps the cache and the stored setting in sync.
                 if (!_loadErrorActionLoaded)
                 {
-                    _loadErrorAction = applicationSettingsService.GetEnum(
+                    _loadErrorAction = applicationSettingsService.GetEnum<StrategyLoadErrorAction>(
                         nameof(StrategyLoadErrorAction),
-                        StrategyLoadErrorAction.Wait);
+                        StrategyLoadErrorAction.Wait) ?? StrategyLoadErrorAction.Wait;
 
                     _loadErrorActionLoaded = true;
                 }

@@ -104,7 +104,7 @@ namespace AlveTro.ViewModels
                     UpdateDataBase();
                 }
 
-                asyncActionHandler?.Invoke(new StaticViewModelAction_RaisePropertyChanged(nameof(IsFuturePriceEditable)));
+                asyncActionHandler?.Invoke(new StaticViewModelAction_RaisePropertyChanged(nameof(MainTableViewModel.IsFuturePriceEditable)));
                 OnPropertyChanged();
             }
         }

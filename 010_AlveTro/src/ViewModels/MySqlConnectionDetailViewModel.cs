@@ -4,7 +4,6 @@ using System.Windows;
 using DevExpress.Mvvm.DataAnnotations;
 using AlveTro.Common;
 using AlveTro.Common.Enums;
-using AlveTro.Common.Events;
 using AlveTro.Common.Helper;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DTO;
@@ -15,6 +14,7 @@ using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
 using AlveTro.ViewModels;
 using Microsoft.Extensions.Logging;
+using DevExpress.Mvvm;
 
 namespace AlveTro.ViewModels;
 
@@ -523,11 +523,11 @@ public class MySqlConnectionDetailViewModel : ViewModelBase, IMySqlConnectionDet
                 // target is skipped without stopping the others.
                 var result = await localNetworkService.ScanNetworkForMySql(
                     subnetAddress,
-                    mySqlPort: int.TryParse(Port, out var port) ? port : 3306,
-                    username: Uid,
-                    password: Pwd,
+                    port: int.TryParse(Port, out var port) ? port : 3306,
+                    uid: Uid,
+                    pwd: Pwd,
                     200,
-                    progressBar: (ProgressEventArgs e) =>
+                    progressAction: (ProgressEventArgs e) =>
                     {
                         // Progress callbacks may arrive off the UI thread, so bound properties are
                         // updated through the dispatcher.
@@ -610,7 +610,7 @@ public class MySqlConnectionDetailViewModel : ViewModelBase, IMySqlConnectionDet
 
             report = await localNetworkService.RunMySqlDiagnosticsAsync(
                 request,
-                progressBar: (ProgressEventArgs e) =>
+                progressAction: (ProgressEventArgs e) =>
                 {
                     OnUi(() =>
                     {

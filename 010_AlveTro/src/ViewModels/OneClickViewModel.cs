@@ -7,6 +7,7 @@ using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using AlveTro.Common.Services;
 
 namespace AlveTro.ViewModels;
 

@@ -5,21 +5,6 @@ using DevExpress.Mvvm.DataAnnotations;
 namespace AlveTro.ViewModels;
 
 /// <summary>
-/// Controls which button the user clicked on the POS import failure modal.
-/// </summary>
-public enum PosImportFailureResult
-{
-    /// <summary>User clicked Try Again.</summary>
-    TryAgain,
-
-    /// <summary>User clicked Contact Support.</summary>
-    ContactSupport,
-
-    /// <summary>User closed the window without an action (X button or programmatic close).</summary>
-    Closed
-}
-
-/// <summary>
 /// ViewModel for the POS / Vendor import failure modal. The clicked button is exposed through
 /// the Result property after the window closes.
 /// </summary>

@@ -14,6 +14,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using AlveTro.Common.Services;
 
 namespace AlveTro.ViewModels
 {

@@ -15,12 +15,9 @@ using AlveTro.Common.Helper;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.DXSplashScreen;
 using AlveTro.Extensions;
-using AlveTro.LabelQueue.Models;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.License;
 using AlveTro.Services.Propello;
-using AlveTro.Services.Messages;
 using AlveTro.Common.Services;
 using Microsoft.Extensions.Logging;
 
@@ -466,5 +463,16 @@ public class PrintViewModel : ViewModelBase, IDocumentContent
         ExcelFile = 1,
         LabelMaster = 2,
         CustomTextFile = 3
+    }
+
+    /// <summary>
+    /// Values match the order of the future price options, since FuturePriceOptionSelectedIndex is
+    /// compared with them directly (0 = only records with a future price, 1 = the current price
+    /// stands in for a missing future price).
+    /// </summary>
+    public enum FuturePriceOptionEnum
+    {
+        OnlyExportRecordsWithSetFuturePrice = 0,
+        DefaultMissingFuturePrices = 1
     }
 }

@@ -14,7 +14,6 @@ using AlveTro.Common.Services;
 using AlveTro.Extensions;
 using AlveTro.Helper;
 using AlveTro.Models;
-using AlveTro.Models.Interfaces;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
@@ -259,7 +258,7 @@ namespace AlveTro.ViewModels
                         if (applicationSettingsService.PointOfSaleSystemType != PointOfSaleSystemTypeEnum.GSales)
                             databaseService.RemoveStoreRoutingFilters(selectionFiltersDictionary, mainTableNamesToSearch);
                         var whereSQL= selectionService.WhereMainTableSQL(selectionFiltersDictionary);
-                        var sql = SittingMarginQueryBuilder.BuildBucketQuery(
+                        var bucketSql = SittingMarginQueryBuilder.BuildBucketQuery(
                             mainTableName,
                             storenumberorGroup,
                             whereSQL,
@@ -268,7 +267,7 @@ namespace AlveTro.ViewModels
 
                         try
                         {
-                            var queryResult = await databaseService.QueryAsync<ProfitAnalyzerSqlResult>(sql, null, 300, false);
+                            var queryResult = await databaseService.QueryAsync<ProfitAnalyzerSqlResult>(bucketSql, null, 300, false);
                             if (queryResult != null)
                             {
                                 // A table that returns no rows gets no tab and does not count

@@ -656,8 +656,7 @@ public class QuickIssueSubmitViewModel : ViewModelBase, IDisposable
 
             var storeNumber = applicationSettingsService.StoreNumber ?? "Unknown";
             var result = await apiClientService.UploadIssueAttachmentViaBlobAsync(
-                issueId, storeNumber, zipPath, "Database backup", uploadProgress,
-                isBackup: true);
+                issueId, storeNumber, zipPath, "Database backup", uploadProgress);
 
             if (!result.IsSuccess)
             {

@@ -628,14 +628,14 @@ public class ReplicateIssueFilesViewModel : ViewModelBase, IDocumentContent
             return;
         }
 
-        // OverwriteExisting replaces a database of the same name that already exists on the
+        // OverwriteIfExists replaces a database of the same name that already exists on the
         // server.
         RestoreResult result = await _sqlRestoreService.RestoreFromSourceAsync(
             sourcePath: bakPath,
-            isZipBacked: false,
-            masterConnectionString: masterConnection,
-            backupRootPath: string.Empty,
-            options: new RestoreOptions(OverwriteExisting: true, RehydrateUserDatabase: true));
+            sourceIsBlob: false,
+            connectionMasterString: masterConnection,
+            blobContainer: string.Empty,
+            options: new RestoreOptions(OverwriteIfExists: true));
 
         if (result.Success)
         {

@@ -20,6 +20,7 @@ using AlveTro.Startup.Services;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using AlveTro.Database.Services;
+using IDatabaseConnectionService = AlveTro.Common.Services.IDatabaseConnectionService;
 
 namespace AlveTro.ViewModels;
 
@@ -1191,13 +1192,13 @@ public class RestoreDatabaseViewModel : ViewModelBase, IDocumentContent
                         logger.LogInformation("Found {Count} stores in organization for cloud backup scan", orgStores.Count);
                         foreach (var store in orgStores)
                         {
-                            var containerName = GetCloudContainerNameForStore(store.VendorId, store.StoreNumber);
+                            var storeContainerName = GetCloudContainerNameForStore(store.VendorId, store.StoreNumber);
                             // Several stores can map to the same container name. Only the first
                             // one is kept.
-                            if (!string.IsNullOrEmpty(containerName) && !containers.Any(r => r.ContainerName == containerName))
+                            if (!string.IsNullOrEmpty(storeContainerName) && !containers.Any(r => r.ContainerName == storeContainerName))
                             {
                                 var vendorShort = new LorraBexVendor(store.VendorId).NameShort;
-                                containers.Add(new CloudContainerInfo(containerName, vendorShort, store.StoreNumber, store.Name ?? string.Empty));
+                                containers.Add(new CloudContainerInfo(storeContainerName, vendorShort, store.StoreNumber, store.Name ?? string.Empty));
                             }
                         }
 
@@ -2083,7 +2084,7 @@ public class RestoreDatabaseViewModel : ViewModelBase, IDocumentContent
             }
 
             var moveClause = await AlveTro.Database.Services.SqlRestoreService.BuildMoveClauseAsync(
-                conn, backupFilePath, restoreDbName, dataPath, logPath);
+                conn, backupFilePath, restoreDbName, dataPath, logPath, CancellationToken.None);
             void ThrowIfSqlErrors(string step)
             {
                 if (sqlErrors.Count > 0)
@@ -2169,7 +2170,7 @@ public class RestoreDatabaseViewModel : ViewModelBase, IDocumentContent
                     SelectedSQLServer?.ServerName ?? ".", restoreDbName);
 
                 var changeResult = await ConnectionChangeHelper.ChangeDatabaseConnectionAsync(
-                    SelectedSQLServer?.ServerName ?? ".", restoreDbName, updateFileConfig: true);
+                    SelectedSQLServer?.ServerName ?? ".", restoreDbName);
                 if (changeResult.IsSuccess)
                 {
                     logger.LogInformation("Set {Database} as active database and re-initialized", restoreDbName);

@@ -1519,7 +1519,7 @@ public class RoundingEditViewModel : ViewModelBase, IDocumentContent, IDisposabl
                     RaisePropertiesChanged([nameof(RoundingSchemes), nameof(RoundingSchemeNames), nameof(RoundingSchemeSelected),
                     nameof(KnownRoundingScheme), nameof(CanEdit), nameof(CanDelete), nameof(CanCopy), nameof(CanRename)]);
 
-                    this.OnNotification?.Invoke(this, new NotificationEventArgs($"Rounding Scheme {NewName}", "Copied Successfully"));
+                    this.OnNotification?.Invoke(this, new NotificationEventArgs($"Rounding Scheme {NewName}", "Copied Successfully", string.Empty));
                 }
                 else
                 {
@@ -1642,7 +1642,7 @@ public class RoundingEditViewModel : ViewModelBase, IDocumentContent, IDisposabl
                     RaisePropertiesChanged([nameof(RoundingSchemes), nameof(RoundingSchemeNames), nameof(RoundingSchemeSelected),
                     nameof(KnownRoundingScheme), nameof(CanEdit), nameof(CanDelete), nameof(CanCopy), nameof(CanRename)]);
 
-                    this.OnNotification?.Invoke(this, new NotificationEventArgs($"Rounding Scheme {schemeName}", "Deleted Successfully"));
+                    this.OnNotification?.Invoke(this, new NotificationEventArgs($"Rounding Scheme {schemeName}", "Deleted Successfully", string.Empty));
                 }
             }
         }
@@ -2675,7 +2675,7 @@ public class RoundingEditViewModel : ViewModelBase, IDocumentContent, IDisposabl
 
                     this.OnNotification?.Invoke(this,
                         new NotificationEventArgs($"Rounding Scheme {RoundingSchemeSelected.SchemeName}",
-                            "Saved Successfully"));
+                            "Saved Successfully", string.Empty));
                 }
                 else
                 {
@@ -2978,7 +2978,7 @@ public class RoundingEditViewModel : ViewModelBase, IDocumentContent, IDisposabl
 
                     this.OnNotification?.Invoke(this,
                         new NotificationEventArgs($"Rounding Scheme {schemeToSave.SchemeName}",
-                            "Saved Successfully"));
+                            "Saved Successfully", string.Empty));
                 }, $"Saving {roundingSchemeService.ActiveSchemeName}");
             }
             catch (Exception ex)

@@ -94,7 +94,7 @@ namespace AlveTro.ViewModels
         public async Task RefreshAsync()
         {
             await progressUpdater.RunWithSplashAsync(
-                    work: async () => {
+                    action: async () => {
                         await Task.Run(() =>
                         {
                             // Limits builds a new collection on each read, so this always indexes
@@ -102,8 +102,8 @@ namespace AlveTro.ViewModels
                             LoadRoundingPoints(Limits[LimitIndex]);
                         });
                     },
-                    message: "Loading Rounding Points",
-                    status: "Please wait...");
+                    status: "Loading Rounding Points",
+                    substatus: "Please wait...");
         }
 
         #endregion Initialization
@@ -293,15 +293,15 @@ namespace AlveTro.ViewModels
         private void LoadRoundingPoints(int v)
         {
             progressUpdater.RunWithSplash(
-                work: () =>
+                action: () =>
                 {
                     decimal limit = Convert.ToDecimal(v);
                     List<RoundingPoint> roundingPoints = roundingSchemeService.GenerateRoundingPointListFromActiveScheme(limit);
 
                     RoundingPoints = new ObservableCollection<RoundingPoint>(roundingPoints);
                 },
-                message: "Loading Rounding Points",
-                status: "Please wait...");
+                status: "Loading Rounding Points",
+                substatus: "Please wait...");
         }
 
         /// <summary>

@@ -27,6 +27,7 @@ public partial class SharedStrategyCatalogRow
     /// </summary>
     public string     LocalStrategyName { get; set; }   // null = not installed locally
     public int?       InstalledVersion { get; set; }     // version of local copy
+    public bool       IsInstalled => LocalStrategyName is not null;
     /// <summary>
     /// Only a strictly higher catalog version counts; e.g. installed 3, catalog 4 gives true;
     /// installed 4, catalog 3 gives false.

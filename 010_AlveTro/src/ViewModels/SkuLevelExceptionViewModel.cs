@@ -14,6 +14,7 @@ using AlveTro.Models;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
+using AlveTro.Common.Services;
 
 namespace AlveTro.ViewModels;
 
@@ -282,7 +283,7 @@ public class SkuLevelExceptionViewModel : DevExpress.Mvvm.ViewModelBase, IDispos
             }
 
             // Synchronize Future Price Panel with parsed rule text
-            futurePricePanelViewModel?.LoadFuturePriceSettingsFromString(GroupInstructions, skipValueChangedEvent: true);
+            futurePricePanelViewModel?.LoadFuturePriceSettingsFromString(GroupInstructions, isCustomGroupOrSkuLevelException: true);
 
             SetDirty();
             RaisePropertiesChanged(nameof(GroupInstructions), nameof(FuturePriceAction), nameof(ExceptionType));
@@ -705,7 +706,7 @@ public class SkuLevelExceptionViewModel : DevExpress.Mvvm.ViewModelBase, IDispos
         
         if (futurePricePanelViewModel is not null && !string.IsNullOrEmpty(ruleTextForFuturePrice))
         {
-            futurePricePanelViewModel.LoadFuturePriceSettingsFromString(ruleTextForFuturePrice, skipValueChangedEvent: true);
+            futurePricePanelViewModel.LoadFuturePriceSettingsFromString(ruleTextForFuturePrice, isCustomGroupOrSkuLevelException: true);
             _model.FuturePriceSettings = futurePricePanelViewModel.GetSettings();
         }
         
@@ -774,7 +775,7 @@ public class SkuLevelExceptionViewModel : DevExpress.Mvvm.ViewModelBase, IDispos
         {
             // This loads the panel from the raw rule text before InitializeInternal rebuilds it
             // from the parsed instruction set.
-            futurePricePanelViewModel.LoadFuturePriceSettingsFromString(ruleText, skipValueChangedEvent: true);
+            futurePricePanelViewModel.LoadFuturePriceSettingsFromString(ruleText, isCustomGroupOrSkuLevelException: true);
         }
 
         InitializeInternal();
@@ -1329,7 +1330,7 @@ public class SkuLevelExceptionViewModel : DevExpress.Mvvm.ViewModelBase, IDispos
 
         // The panel reloads from the saved text so that its own dirty state matches the new
         // baseline.
-        futurePricePanelViewModel?.LoadFuturePriceSettingsFromString(originalInstructions, skipValueChangedEvent: true);
+        futurePricePanelViewModel?.LoadFuturePriceSettingsFromString(originalInstructions, isCustomGroupOrSkuLevelException: true);
         
         // Reset dirty state after successful save
         IsDirty = false;

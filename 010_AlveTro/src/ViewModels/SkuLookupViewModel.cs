@@ -8,6 +8,7 @@ using AlveTro.Common.Enums;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
+using AlveTro.Common.Services;
 
 namespace AlveTro.ViewModels;
 

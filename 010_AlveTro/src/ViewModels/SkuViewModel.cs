@@ -5,7 +5,6 @@ using AlveTro.Common.Services;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
-using SpotLessCommon;
 using System.ComponentModel;
 
 namespace AlveTro.ViewModels

@@ -1,6 +1,5 @@
 using DevExpress.Mvvm;
 using AlveTro.Services.ConfigurationServices.Models;
-using AlveTro.Services.FileServices.Data;
 
 namespace AlveTro.ViewModels
 {

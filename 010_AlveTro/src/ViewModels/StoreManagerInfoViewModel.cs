@@ -232,7 +232,7 @@ public class StoreManagerInfoViewModel : ViewModelBase
                         {
                             POSStoreNumber = StoreManagerInfo.PosStoreNumber ?? string.Empty,
                             StoreGroups_ID = value,
-                            EpicorStoreNumber = StoreManagerInfo.IsEpicorCharBased ? StoreManagerInfo.EpicorStoreChar : null,
+                            EpicorStoreNumber = StoreManagerInfo.IsEpicorCharBased ? StoreManagerInfo.EpicorStoreChar?.ToString() : null,
                             LastUpdate = DateTime.Now,
                             StoreNumber = databaseService.StoreGroupDetailStoreNumberIsPosStoreNumber
                                 ? StoreManagerInfo.PosStoreNumber ?? string.Empty

@@ -486,7 +486,7 @@ namespace AlveTro.ViewModels
             }
             // Runs after a failure too, so the screen reloads from the database; it is skipped
             // only when the user cancels.
-            await InitializeAsync();
+            await InitializeAsync(null);
         }
     }
 }

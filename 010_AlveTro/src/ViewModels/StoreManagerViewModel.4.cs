@@ -15,12 +15,10 @@ using AlveTro.DataImport.Services;
 using AlveTro.Ftp;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.ViewModels.Common;
 using AlveTro.Views;
 using AlveTro.Common.Models;
 using AlveTro.Common.Helper;
 using AlveTro.Common.Services;
-using AlveTro.Common.StronglyTypedIds;
 using System;
 
 
@@ -533,9 +531,9 @@ namespace AlveTro.ViewModels
             if (MessageBoxService.ShowMessage("Are you sure you want to delete this row?", "Attention!", MessageButton.YesNo, MessageIcon.Question) == MessageResult.Yes)
             {
                 // Delete is a soft delete; the row is kept with a DeleteDate.
-                vm.Entity.DeleteDate = DateTime.Now;
-                vm.Entity.LastUpdate = DateTime.Now;
-                await hjm.SaveEntityChangesAsync(vm.Entity);
+                vm.StoreManagerInfo.DeleteDate = DateTime.Now;
+                vm.StoreManagerInfo.LastUpdate = DateTime.Now;
+                await hjm.UpdateAsync(vm.StoreManagerInfo);
                 await InitializeAsync(null);
             }
         }
@@ -554,11 +552,11 @@ namespace AlveTro.ViewModels
                 // while iterating.
                 foreach (StoreManagerInfoViewModel vm in SelectedStores.ToList())
                 {
-                    vm.Entity.DeleteDate = DateTime.Now;
-                    vm.Entity.LastUpdate = DateTime.Now;
+                    vm.StoreManagerInfo.DeleteDate = DateTime.Now;
+                    vm.StoreManagerInfo.LastUpdate = DateTime.Now;
                     // Each row is saved separately; a failure partway leaves earlier rows deleted
                     // and skips the reload.
-                    await hjm.SaveEntityChangesAsync(vm.Entity);
+                    await hjm.UpdateAsync(vm.StoreManagerInfo);
                 }
 
                 await InitializeAsync(null);

@@ -3,19 +3,12 @@ using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
 using DevExpress.Mvvm.POCO;
 using AlveTro.ClassLibraries.ExcelImporter.ViewModels;
-using AlveTro.ClassLibraries.Mailer;
-using AlveTro.ClassLibraries.StoreFilterWindow;
-using AlveTro.Common.Configuration;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.DTO;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.EpicorImport;
-using AlveTro.ViewModels.Models;
-using AlveTro.ViewModels.Services;
 using AlveTro.Views;
-using AlveTro.CircularRef;
 using Microsoft.Extensions.Logging;
 using System.ComponentModel;
 
@@ -25,7 +18,6 @@ using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using Dapper;
 using System.Data;
-using PrintableReports;
 using AlveTro.Common.Constants;
 using System.IO;
 using System.Windows;
@@ -174,8 +166,6 @@ namespace AlveTro.ViewModels
             }
             catch { return []; }
         }
-
-        protected IMessageBoxService MessageBoxService { get { return GetService<IMessageBoxService>(); } }
 
         protected IDialogService DialogService_StoreGroupNameView { get { return GetService<IDialogService>("StoreGroupNameView"); } }
 

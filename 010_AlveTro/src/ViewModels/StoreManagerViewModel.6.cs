@@ -41,7 +41,7 @@ ORDER BY ISNULL(PosStoreCharOrdinal, 0), TRY_CONVERT(INT, PosStoreNumber), PosSt
     /// <summary>
     /// Initializes StoreManagerViewModel asynchronously with progress reporting.
     /// </summary>
-    private async Task InitializeAsync(Action<int, string> progressCallback)
+    internal async Task InitializeAsync(Action<int, string> progressCallback)
     {
         // IsBusy is cleared in the finally block, so a failed step never leaves the view stuck
         // busy.

@@ -3,13 +3,11 @@ using System.ComponentModel;
 using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
 using DevExpress.Xpf.Grid;
-using AlveTro.Common.Data;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.DTO;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Common.Services;
-using AlveTro.DataImport.Data.Extraction;
 using AlveTro.DataImport.Services;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
@@ -533,7 +531,7 @@ WHERE DeleteDate IS NULL AND TRY_CAST(StoreNumber AS INT) IS NOT NULL
 GROUP BY TRY_CAST(StoreNumber AS INT)");
                     // ToDictionary would throw on a duplicate key. The GROUP BY on the int value
                     // gives one row per number, so that does not happen here.
-                    var zoneByStore = (zoneRows ?? Array.Empty<(string StoreNumber, int Zone)>())
+                    var zoneByStore = (zoneRows ?? new List<(string StoreNumber, int Zone)>())
                         .ToDictionary(r => r.StoreNumber.TrimStart('0'), r => r.Zone, StringComparer.OrdinalIgnoreCase);
 
                     foreach (var vm in vmList)

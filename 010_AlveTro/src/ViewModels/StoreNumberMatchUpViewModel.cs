@@ -1,7 +1,6 @@
 using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
 using Dapper.FastCrud.Configuration.StatementOptions;
-using AlveTro.Common.Configuration;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Common.Models.DTO;
@@ -9,8 +8,6 @@ using AlveTro.Common.Services;
 using AlveTro.Helper;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
-using AlveTro.Services.FileServiceImport;
-using AlveTro.Services.ReferenceData;
 using Microsoft.Extensions.Logging;
 using System.Collections.ObjectModel;
 using System.ComponentModel;

@@ -12,6 +12,7 @@ using AlveTro.Models;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
+using AlveTro.Common.Services;
 
 namespace AlveTro.ViewModels
 {

@@ -4,6 +4,8 @@ using AlveTro.Common.Enums;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
 using System.Collections.ObjectModel;
+using AlveTro.Common.Services;
+using DevExpress.Mvvm.POCO;
 
 namespace AlveTro.ViewModels
 {

@@ -509,7 +509,7 @@ public class SubmitIssueViewModel : ViewModelBase, IDisposable
                 // never fetched, and the lists stay empty apart from the placeholder.
                 if (!string.IsNullOrEmpty(storeNumber) && vendorId > 0)
                 {
-                    contactsTask = apiClientService.GetStoreContactsAsync(storeNumber, vendorId, fetchAll: true, showDeleted: ShowDeletedContacts);
+                    contactsTask = apiClientService.GetStoreContactsAsync(storeNumber, vendorId, includeSupportEmployees: true, showDeleted: ShowDeletedContacts);
                     openIssuesTask = apiClientService.GetOpenIssuesForStoreAsync(storeNumber, vendorId);
                 }
 
@@ -790,7 +790,7 @@ public class SubmitIssueViewModel : ViewModelBase, IDisposable
         }
 
         var response = await apiClientService.GetStoreContactsAsync(
-            storeNumber, vendorId, fetchAll: true, showDeleted: ShowDeletedContacts);
+            storeNumber, vendorId, includeSupportEmployees: true, showDeleted: ShowDeletedContacts);
 
         // Both lists are rebuilt with the same filtering as InitializeAsync. PreSelectContactId is
         // not applied again here.
@@ -1453,7 +1453,7 @@ public class SubmitIssueViewModel : ViewModelBase, IDisposable
 
         if (!string.IsNullOrEmpty(publicId))
         {
-            var baseUrl = await apiClientService.GetLorraBexServerUrlAsync(localHostOnly: false);
+            var baseUrl = await apiClientService.GetLorraBexServerUrlAsync();
             if (!string.IsNullOrEmpty(baseUrl))
             {
                 ResultIssueUrl = $"{baseUrl}/support/ticket/{publicId}";
@@ -2017,11 +2017,7 @@ public class SubmitIssueViewModel : ViewModelBase, IDisposable
             var backupResult = await sqlBackupService.BackupDatabaseToFileAsync(
                 connectionString,
                 backupPath,
-                new BackupOptions(
-                    CopyOnly: false,
-                    Compression: false,
-                    Description: null,
-                    Metadata: fileMetadata),
+                new BackupOptions(Metadata: fileMetadata),
                 backupProgress);
 
             if (!backupResult.Success)
@@ -2069,9 +2065,8 @@ public class SubmitIssueViewModel : ViewModelBase, IDisposable
                 storeNumber,
                 gzPath,
                 "Database backup",
-                progress: null,
-                forceBlob: true,
-                blobProgress: uploadProgress);
+                uploadProgress: null,
+                detailedProgress: uploadProgress);
 
             if (!uploadResponse.IsSuccess)
             {

@@ -285,8 +285,8 @@ public class SupportIssuesViewModel : ViewModelBase, IDisposable
                         SelectedIssue.IssueId,
                         storeNumber: storeNumber,
                         filePath: staged.FilePath,
-                        displayName: null,
-                        progress: progress);
+                        description: null,
+                        uploadProgress: progress);
 
                     if (!result.IsSuccess)
                     {

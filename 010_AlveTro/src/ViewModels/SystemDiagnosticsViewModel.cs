@@ -14,6 +14,7 @@ using AlveTro.Common.Models;
 using AlveTro.Common.Services;
 using AlveTro.Services;
 using AlveTro.Startup.Services;
+using SqlServerInstance = AlveTro.Common.Models.SqlServerInstance;
 
 namespace AlveTro.ViewModels;
 

@@ -10,7 +10,7 @@ namespace AlveTro.Views
         {
             // Nodes of other types, and nodes whose Children is null, yield an empty sequence so
             // the grid treats them as leaves.
-            return (item as StrategyComparisonTreeNode)?.Children ?? System.Array.Empty<object>();
+            return (IEnumerable?)(item as StrategyComparisonTreeNode)?.Children ?? System.Array.Empty<object>();
         }
     }
 }

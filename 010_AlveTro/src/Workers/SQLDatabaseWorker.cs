@@ -6,7 +6,6 @@ using System.Data;
 using System.ServiceProcess;
 using AlveTro.Common.Enums;
 using AlveTro.Models;
-using AlveTro.Properties;
 using AlveTro.ViewModels.ConfigurationViewModels;
 using System;
 using System.Linq;

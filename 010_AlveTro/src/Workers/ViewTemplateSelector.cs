@@ -48,17 +48,17 @@ public class ViewTemplateSelector : DataTemplateSelector
             return SQLServiceViewModel;
         }
 
-        if (item is AlveTro.ViewModels.ConfigurationViewModels.DatabaseSelectionViewModel)
+        if (item is AlveTro.ViewModels.DatabaseSelectionViewModel)
         {
             return DatabaseSelectionViewModel;
         }
 
-        if(item is AlveTro.ViewModels.ConfigurationViewModels.InvalidStartupEnvironmentViewModel)
+        if(item is AlveTro.ViewModels.InvalidStartupEnvironmentViewModel)
         {
             return InvalidStartupEnvironmentViewModel;
         }
 
-        if (item is AlveTro.ViewModels.ConfigurationViewModels.ApplicationLicenseViewModel)
+        if (item is AlveTro.ViewModels.Presenters.LicenseConfiguration.LicenseConfigurationViewModel)
         {
             return ApplicationLicenseViewModel;
         }

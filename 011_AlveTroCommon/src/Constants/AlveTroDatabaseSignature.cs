@@ -17,4 +17,34 @@ public static class AlveTroDatabaseSignature
         "model",
         "msdb",
     ];
+
+    /// <summary>
+    /// The dbo tables every AlveTro database holds, whatever its point-of-sale system. A database is
+    /// recognised by how many of them it has, not by its name.
+    /// </summary>
+    public static readonly IReadOnlyList<string> CoreTables =
+    [
+        "mainTable",
+        "Store",
+        "About",
+        "GlobalFileConfig",
+        "MMVendorData",
+        "RoundingScheme",
+    ];
+
+    /// <summary>
+    /// How many of the <see cref="CoreTables"/> a database must hold to count as a AlveTro
+    /// database; one or two may be missing (e.g. not yet created by an older version).
+    /// </summary>
+    private const int RequiredCoreTableCount = 4;
+
+    /// <summary>
+    /// True when the given table names (those of a database's dbo tables) include at least four of
+    /// the <see cref="CoreTables"/>; names compare without case.
+    /// </summary>
+    public static bool IsAlveTroDatabase(IEnumerable<string> presentTables)
+    {
+        var present = new HashSet<string>(presentTables ?? [], StringComparer.OrdinalIgnoreCase);
+        return CoreTables.Count(present.Contains) >= RequiredCoreTableCount;
+    }
 }

@@ -226,9 +226,9 @@ public static class SingleMainTablePolicy
         $"ISNULL({prefix}[SKU], '') + '|' + ISNULL({prefix}[AltSku], '')";
 
     /// <summary>
-    /// Scope predicate: group rows when store grouping is on, otherwise store rows.
+    /// Scope predicate: group rows when store grouping is on, otherwise (the default) store rows.
     /// </summary>
-    public static string GrainScopeSql(bool useStoreGrouping, string prefix = "") =>
+    public static string GrainScopeSql(bool useStoreGrouping = false, string prefix = "") =>
         useStoreGrouping
             ? $"{prefix}[StoreNumber] = {prefix}[StoreGroup]"
             : $"({prefix}[StoreGroup] IS NULL OR {prefix}[StoreNumber] <> {prefix}[StoreGroup])";

@@ -70,6 +70,37 @@ public static class PointOfSale
     /// One entry per <see cref="PointOfSaleSystemTypeEnum"/> value, in enum order; each read
     /// builds new objects.
     /// </summary>
-    public static IEnumerable<PointOfSaleSystem> SystemList =>
+    public static List<PointOfSaleSystem> SystemList =>
         Enum.GetValues<PointOfSaleSystemTypeEnum>().Distinct().Select(type => new PointOfSaleSystem(type)).ToList();
+
+    /// <summary>The point-of-sale system of the given type.</summary>
+    public static PointOfSaleSystem SystemType(PointOfSaleSystemTypeEnum type) => new PointOfSaleSystem(type);
+
+    /// <summary>
+    /// The point-of-sale system a stored or typed name stands for (see <see cref="CanonicalName"/>);
+    /// an unrecognised name gives <see cref="PointOfSaleSystemTypeEnum.Unknown"/>.
+    /// </summary>
+    public static PointOfSaleSystem SystemType(string? name) => new PointOfSaleSystem(CanonicalName(name) ?? string.Empty);
+
+    /// <summary>
+    /// The enum name the application stores for a point-of-sale name as other sources spell it: the
+    /// enum name in any case, its number, or the name with spaces and punctuation left out
+    /// ("Spruce Ware Net" gives "SpruceWareNet"). Null when the name is empty or names no system.
+    /// </summary>
+    public static string? CanonicalName(string? name)
+    {
+        var text = (name ?? string.Empty).Trim();
+        if (text.Length == 0)
+            return null;
+
+        if (Enum.TryParse(text, ignoreCase: true, out PointOfSaleSystemTypeEnum parsed) && Enum.IsDefined(parsed))
+            return parsed == PointOfSaleSystemTypeEnum.Unknown ? null : parsed.ToString();
+
+        static string Letters(string value) => new string(value.Where(char.IsLetterOrDigit).ToArray());
+        var squeezed = Letters(text);
+        var match = Enum.GetValues<PointOfSaleSystemTypeEnum>()
+            .Where(type => type != PointOfSaleSystemTypeEnum.Unknown)
+            .FirstOrDefault(type => Letters(type.ToString()).Equals(squeezed, StringComparison.OrdinalIgnoreCase));
+        return match == PointOfSaleSystemTypeEnum.Unknown ? null : match.ToString();
+    }
 }

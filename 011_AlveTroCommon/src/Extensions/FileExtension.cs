@@ -5,7 +5,7 @@ namespace AlveTro.Common.Extensions
 
     public static class FileExtension
     {
-        public static bool TryMove(string? oldFileName, string? newFileName, bool overwrite)
+        public static bool TryMove(this string? oldFileName, string? newFileName, bool overwrite)
         {
             try
             {

@@ -22,6 +22,19 @@ namespace AlveTro.Common.Models
         private int skusAffected;
         private readonly bool StepInactive;
 
+        /// <summary>
+        /// stepType and name label the log row; indexOf and totalCount give its "[n of m]" position.
+        /// stepInactive marks a step that is disabled in the strategy, which is logged as INACTIVE.
+        /// </summary>
+        public StrategyProcessingStepResult(string stepType, string name, int indexOf, int totalCount, bool stepInactive = false)
+        {
+            StepType = stepType;
+            Name = name;
+            IndexOf = indexOf;
+            TotalCount = totalCount;
+            StepInactive = stepInactive;
+        }
+
         #region Strategy Selection Settings
         public bool SkippedDueToLoadFailure { get; set; } = false;
         public bool SkippedNoMatchingData { get; set; } = false;

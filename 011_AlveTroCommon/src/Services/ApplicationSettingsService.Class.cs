@@ -15,6 +15,9 @@ namespace AlveTro.Common.Services;
 /// </summary>
 public class ApplicationSettingsService : IApplicationSettingsService
 {
+    /// <summary>The "create new" entry that lists of named items (cost breaks, store groups) put first.</summary>
+    public const string NewText = "(Create New...)";
+
     private const string SelectAllSql = "SELECT Setting, Value, ValueType FROM dbo.ApplicationSettings ORDER BY ApplicationSettingId DESC;";
 
     private const string EnsureTableSql = @"

@@ -1,3 +1,4 @@
+using AlveTro.ViewModels;
 using Microsoft.Extensions.Logging;
 using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;

@@ -23,6 +23,35 @@ namespace AlveTro.Common.Models
         private readonly List<string> visbleTitles;
         private readonly SelectionListItem selectionListItemSelected;
 
+        /// <summary>
+        /// A list box of the given type; storeCountLimit is the licensed store count the StoreNumber
+        /// list warns about.
+        /// </summary>
+        public SelectionBoxDetail(MMListBoxType listBoxType, int storeCountLimit)
+            : this(listBoxType, string.Empty, new List<CompListItem>(), false)
+        {
+            this.storeCountLimit = storeCountLimit;
+        }
+
+        public SelectionBoxDetail(MMListBoxType listBoxType, string levelListShortNames)
+            : this(listBoxType, levelListShortNames, new List<CompListItem>(), false)
+        {
+        }
+
+        /// <summary>
+        /// The comp levels, level names and VelleRex flag are set before the type, because setting
+        /// the type builds the rows from them.
+        /// </summary>
+        public SelectionBoxDetail(MMListBoxType listBoxType, string levelListShortNames, List<CompListItem> compLevelList, bool isVelleRex)
+        {
+            visbleTitles = new List<string> { "Set the Future Price to:" };
+            ItemsToLoadNotInList = new List<string>();
+            LevelListShortNames = levelListShortNames;
+            CompLevelList = compLevelList ?? new List<CompListItem>();
+            _IsVelleRex = isVelleRex;
+            ListBoxType = listBoxType;
+        }
+
         private void AddComparisonRetails()
         {
             // Retail starts checked only when there are no comp levels, so an empty comp list
@@ -336,7 +365,7 @@ namespace AlveTro.Common.Models
         public void SelectItemsInList(
           List<string> itemsToSelect,
           MMListSelectionType includeExclude,
-          bool deselectDefault)
+          bool deselectDefault = true)
         {
             // Reset on each call, so it lists only the texts from this call that matched no item.
             ItemsToLoadNotInList = new List<string>();

@@ -1,14 +1,11 @@
 using System.Threading.Tasks;
 using AlveTro.Common.Enums;
-using AlveTro.Common.Exceptions;
 using AlveTro.Common.Models.DapperModels;
 using AlveTro.Services.ConfigurationServices;
 using Dapper;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using AlveTro.ViewModels;
-using AlveTro.Database.DataAccess;
-using AlveTro.Common.AppConfiguration;
 
 namespace AlveTro.Common.Services;
 

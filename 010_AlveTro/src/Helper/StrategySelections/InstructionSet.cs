@@ -2,7 +2,6 @@ using AlveTro.Common.Enums;
 using AlveTro.Common.Models;
 using AlveTro.Common.Services;
 using AlveTro.Extensions;
-using AlveTro.Helper.CommonHelpers;
 using AlveTro.Models;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
@@ -284,7 +283,7 @@ namespace AlveTro.Helper.StrategySelections
 
             // An adjustment of unit type None is not written, so after a round trip PlusOrMinus is
             // null rather than None.
-            if (PlusOrMinus != null && PlusOrMinus.AddSubtractUnitType != AddSubtractUnitTypeEnum.None)
+            if (PlusOrMinus != null && PlusOrMinus.AddSubtractUnitType != StrategyAddSubtractUnitType.None)
             {
                 AddTrailingChar(result);
                 result.Append(PlusOrMinus.ToString());

@@ -1,3 +1,4 @@
+using AlveTro.Common.Services;
 using Newtonsoft.Json;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Models;

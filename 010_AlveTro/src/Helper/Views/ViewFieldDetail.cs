@@ -1,3 +1,4 @@
+using AlveTro.Common.Services;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Models;
 using AlveTro.Services.ConfigurationServices;

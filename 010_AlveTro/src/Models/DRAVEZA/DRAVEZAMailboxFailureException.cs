@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using AlveTro.Common.Models.Helper;
 using Microsoft.Extensions.Logging;
 
 namespace AlveTro.Models.DRAVEZA

@@ -1,6 +1,7 @@
 using AlveTro.Common.Enums;
 using AlveTro.Common.Models;
 using AlveTro.DataImport.Abstractions;
+using AlveTro.Common.Services;
 using AlveTro.Services.ConfigurationServices;
 
 namespace AlveTro.Services.Adapters;

@@ -38,41 +38,41 @@ public sealed class AiRoundingToolset
         new AiTool(
             Name: "list_main_tables",
             Description: "List the store's main pricing tables (the item tables that hold CurrentPrice and 12-month sales). Call this first to learn the table name to pass to the scoring tools.",
-            ParametersSchema: EmptySchema(),
-            HandlerAsync: _ => RunToJsonAsync(
+            InputSchema: EmptySchema(),
+            ExecuteAsync: _ => RunToJsonAsync(
                 "SELECT name FROM sys.tables WHERE name LIKE '%mainTable%' AND name NOT LIKE 'temp%' ORDER BY name")),
 
         new AiTool(
             Name: "list_rounding_schemes",
             Description: "List all rounding schemes for this store with their id and name. Use the id with the scoring tools.",
-            ParametersSchema: EmptySchema(),
-            HandlerAsync: _ => RunToJsonAsync(
+            InputSchema: EmptySchema(),
+            ExecuteAsync: _ => RunToJsonAsync(
                 "SELECT ID, LTRIM(RTRIM(SchemeName)) AS SchemeName FROM RoundingScheme ORDER BY SchemeName")),
 
         new AiTool(
             Name: "get_active_rounding_scheme",
             Description: "Return the name of the store's currently active rounding scheme.",
-            ParametersSchema: EmptySchema(),
-            HandlerAsync: _ => RunToJsonAsync(
+            InputSchema: EmptySchema(),
+            ExecuteAsync: _ => RunToJsonAsync(
                 "SELECT [Value] AS ActiveScheme FROM ApplicationSettings WHERE Setting = 'RoundingSchemeName'")),
 
         new AiTool(
             Name: "score_rounding_scheme",
             Description: "Score a rounding scheme against the store's real items: item count, items changed, up/down split, annual volume-weighted profit impact (ImpactDollars), average change, charm-ending % by units, count pushed over a whole dollar, and count landing above the lowest competitor. Impact = SUM((SchemeRoundedPrice - CurrentPrice) * units sold in 12 months).",
-            ParametersSchema: SchemeAndTableSchema(),
-            HandlerAsync: input => ScoreAsync(input)),
+            InputSchema: SchemeAndTableSchema(),
+            ExecuteAsync: input => ScoreAsync(input)),
 
         new AiTool(
             Name: "ending_transitions",
             Description: "Show where a scheme's impact comes from: the top price-ending transitions (e.g. .79 -> .99) by profit dollars, with item and unit counts. High units with a modest per-item change are the 'small tweak, big gain' opportunities.",
-            ParametersSchema: SchemeAndTableSchema(),
-            HandlerAsync: input => EndingTransitionsAsync(input)),
+            InputSchema: SchemeAndTableSchema(),
+            ExecuteAsync: input => EndingTransitionsAsync(input)),
 
         new AiTool(
             Name: "top_skus_by_impact",
             Description: "List the individual SKUs where a scheme moves the most annual profit (by absolute impact).",
-            ParametersSchema: SchemeAndTableSchema(),
-            HandlerAsync: input => TopSkusAsync(input)),
+            InputSchema: SchemeAndTableSchema(),
+            ExecuteAsync: input => TopSkusAsync(input)),
     ];
 
     private async Task<string> ScoreAsync(JsonObject input)

@@ -12,6 +12,6 @@ namespace AlveTro.Services.Ai
         /// <summary>
         /// Returns a status code and response body; the sequence orders messages within a session.
         /// </summary>
-        Task<(int, string)> SendAsync(string requestJson, string feature, string sessionId, int sequence);
+        Task<(int Status, string Body)> SendAsync(string requestJson, string feature, string sessionId, int sequence);
     }
 }

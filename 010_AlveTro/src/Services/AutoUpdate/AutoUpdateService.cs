@@ -757,7 +757,7 @@ namespace AlveTro.Services.AutoUpdate
 			}
 		}
 
-		public Result<bool> ApplyUpdatesAndRestart(string[]? restartArgs)
+		public Result<bool> ApplyUpdatesAndRestart(params string[]? restartArgs)
 		{
 			EnsureInitialized();
 			try

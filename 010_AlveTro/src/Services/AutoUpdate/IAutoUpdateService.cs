@@ -54,7 +54,7 @@ namespace AlveTro.Services.AutoUpdate
         /// delivered to the new process. Used by the boot fast-path and any future flow that
         /// needs to bounce the app with parameters even when no updater UI is present.
         /// </summary>
-        Result<bool> ApplyUpdatesAndRestart(string[] restartArgs);
+        Result<bool> ApplyUpdatesAndRestart(params string[] restartArgs);
         /// <summary>
         /// Only polls for an update; downloading is done by the separate download methods.
         /// </summary>

@@ -204,25 +204,25 @@ public static class UpdateHealthState
     /// The version recorded as downloaded and waiting to be applied.
     /// </summary>
     public static string GetPendingVersion(AlveTro.Common.Services.IApplicationSettingsService settings)
-        => settings.GetDynamicValue<string>(AlveTro.Common.Enums.DynamicSettingKey.UpdatePendingVersion, string.Empty, machine: Machine);
+        => settings.GetDynamicValue<string>(AlveTro.Common.Enums.DynamicSettingKey.UpdatePendingVersion, string.Empty, Machine);
 
     public static string GetPendingFromVersion(AlveTro.Common.Services.IApplicationSettingsService settings)
-        => settings.GetDynamicValue<string>(AlveTro.Common.Enums.DynamicSettingKey.UpdatePendingFromVersion, string.Empty, machine: Machine);
+        => settings.GetDynamicValue<string>(AlveTro.Common.Enums.DynamicSettingKey.UpdatePendingFromVersion, string.Empty, Machine);
 
     public static void MarkPending(AlveTro.Common.Services.IApplicationSettingsService settings, string targetVersion)
     {
-        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdatePendingVersion, targetVersion, machine: Machine);
+        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdatePendingVersion, targetVersion, Machine);
         // The running version at mark time; ClassifyPendingUpdate compares against it on a later
         // launch.
         settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdatePendingFromVersion,
-            AlveTro.Common.AlveTroVersionSettings.ProgramVersionSemVer, machine: Machine);
+            AlveTro.Common.AlveTroVersionSettings.ProgramVersionSemVer, Machine);
     }
 
     public static void ClearPending(AlveTro.Common.Services.IApplicationSettingsService settings)
     {
         // Both fields are cleared together, so no from-version outlives its pending version.
-        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdatePendingVersion, string.Empty, machine: Machine);
-        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdatePendingFromVersion, string.Empty, machine: Machine);
+        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdatePendingVersion, string.Empty, Machine);
+        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdatePendingFromVersion, string.Empty, Machine);
     }
 
     /// <summary>
@@ -231,11 +231,11 @@ public static class UpdateHealthState
     public static void SaveLastDownload(AlveTro.Common.Services.IApplicationSettingsService settings,
         AlveTro.Common.Models.DTO.UpdateDownloadReport report)
         => settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateLastDownload,
-            System.Text.Json.JsonSerializer.Serialize(report), machine: Machine);
+            System.Text.Json.JsonSerializer.Serialize(report), Machine);
 
     public static AlveTro.Common.Models.DTO.UpdateDownloadReport? GetLastDownload(AlveTro.Common.Services.IApplicationSettingsService settings)
     {
-        var json = settings.GetDynamicValue<string>(AlveTro.Common.Enums.DynamicSettingKey.UpdateLastDownload, string.Empty, machine: Machine);
+        var json = settings.GetDynamicValue<string>(AlveTro.Common.Enums.DynamicSettingKey.UpdateLastDownload, string.Empty, Machine);
         // Empty or whitespace means no report.
         if (string.IsNullOrWhiteSpace(json))
         {
@@ -254,25 +254,25 @@ public static class UpdateHealthState
     }
 
     public static void ClearLastDownload(AlveTro.Common.Services.IApplicationSettingsService settings)
-        => settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateLastDownload, string.Empty, machine: Machine);
+        => settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateLastDownload, string.Empty, Machine);
 
     public static int GetConsecutiveFailures(AlveTro.Common.Services.IApplicationSettingsService settings)
-        => settings.GetDynamicValue<int>(AlveTro.Common.Enums.DynamicSettingKey.UpdateConsecutiveFailures, 0, machine: Machine);
+        => settings.GetDynamicValue<int>(AlveTro.Common.Enums.DynamicSettingKey.UpdateConsecutiveFailures, 0, Machine);
 
     public static string GetLastFailureTarget(AlveTro.Common.Services.IApplicationSettingsService settings)
-        => settings.GetDynamicValue<string>(AlveTro.Common.Enums.DynamicSettingKey.UpdateFailureTarget, string.Empty, machine: Machine);
+        => settings.GetDynamicValue<string>(AlveTro.Common.Enums.DynamicSettingKey.UpdateFailureTarget, string.Empty, Machine);
 
     public static string GetLastFailureReason(AlveTro.Common.Services.IApplicationSettingsService settings)
-        => settings.GetDynamicValue<string>(AlveTro.Common.Enums.DynamicSettingKey.UpdateFailureReason, string.Empty, machine: Machine);
+        => settings.GetDynamicValue<string>(AlveTro.Common.Enums.DynamicSettingKey.UpdateFailureReason, string.Empty, Machine);
 
     /// <summary>UpdateProblemPromptLastUtc — when the update-problem bar was last shown.</summary>
     public static string GetProblemPromptLastUtc(AlveTro.Common.Services.IApplicationSettingsService settings)
-        => settings.GetDynamicValue<string>(AlveTro.Common.Enums.DynamicSettingKey.UpdateProblemPromptLastUtc, string.Empty, machine: Machine);
+        => settings.GetDynamicValue<string>(AlveTro.Common.Enums.DynamicSettingKey.UpdateProblemPromptLastUtc, string.Empty, Machine);
 
     /// <summary>Stamps the bar as shown now (the daily repeat gate).</summary>
     public static void StampProblemPrompt(AlveTro.Common.Services.IApplicationSettingsService settings)
         => settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateProblemPromptLastUtc,
-            DateTime.Now.ToString("o"), machine: Machine);
+            DateTime.Now.ToString("o"), Machine);
 
     /// <summary>
     /// Records one more failed apply attempt — <see cref="UpdateHealthPolicy"/> trigger (A).
@@ -283,24 +283,24 @@ public static class UpdateHealthState
         // The first failure stores 1. The new count is returned so callers can compare it with
         // FailureThreshold.
         var count = GetConsecutiveFailures(settings) + 1;
-        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateConsecutiveFailures, count, machine: Machine);
+        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateConsecutiveFailures, count, Machine);
         settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateLastFailureUtc,
-            DateTime.Now.ToString("o"), machine: Machine);
+            DateTime.Now.ToString("o"), Machine);
         // Null target or reason is stored as empty, which IsAutoApplyBlocked and
         // ShouldReportSwapNoOp never match.
-        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateFailureTarget, targetVersion ?? string.Empty, machine: Machine);
-        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateFailureReason, reason ?? string.Empty, machine: Machine);
+        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateFailureTarget, targetVersion ?? string.Empty, Machine);
+        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateFailureReason, reason ?? string.Empty, Machine);
         return count;
     }
 
     /// <summary>Success or repair resets the trigger-(A) record; the bar prompt stamp goes with it.</summary>
     public static void ClearFailureState(AlveTro.Common.Services.IApplicationSettingsService settings)
     {
-        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateConsecutiveFailures, 0, machine: Machine);
-        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateFailureTarget, string.Empty, machine: Machine);
-        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateFailureReason, string.Empty, machine: Machine);
+        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateConsecutiveFailures, 0, Machine);
+        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateFailureTarget, string.Empty, Machine);
+        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateFailureReason, string.Empty, Machine);
         // Clearing the prompt stamp lets the next trouble show the bar immediately.
-        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateProblemPromptLastUtc, string.Empty, machine: Machine);
+        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateProblemPromptLastUtc, string.Empty, Machine);
     }
 
     /// <remarks>
@@ -312,7 +312,7 @@ public static class UpdateHealthState
     {
         // The flag is checked first and written last, so an interrupted run repeats in full next
         // time.
-        if (settings.GetDynamicValue<bool>(AlveTro.Common.Enums.DynamicSettingKey.UpdateStateMigratedV26103, false, machine: Machine))
+        if (settings.GetDynamicValue<bool>(AlveTro.Common.Enums.DynamicSettingKey.UpdateStateMigratedV26103, false, Machine))
         {
             return;
         }
@@ -326,14 +326,14 @@ public static class UpdateHealthState
         // they are. The legacy values are read but not cleared.
         if (legacyFailures > 0)
         {
-            settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateConsecutiveFailures, legacyFailures, machine: Machine);
+            settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateConsecutiveFailures, legacyFailures, Machine);
             settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateFailureTarget,
-                settings.GetValue<string>(AlveTro.Common.Enums.ApplicationSettingKey.UpdateFailureTarget, string.Empty), machine: Machine);
+                settings.GetValue<string>(AlveTro.Common.Enums.ApplicationSettingKey.UpdateFailureTarget, string.Empty), Machine);
             settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateFailureReason,
-                settings.GetValue<string>(AlveTro.Common.Enums.ApplicationSettingKey.UpdateFailureReason, string.Empty), machine: Machine);
+                settings.GetValue<string>(AlveTro.Common.Enums.ApplicationSettingKey.UpdateFailureReason, string.Empty), Machine);
         }
 
         // Written last; see the check at the top.
-        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateStateMigratedV26103, true, machine: Machine);
+        settings.SetDynamicValue(AlveTro.Common.Enums.DynamicSettingKey.UpdateStateMigratedV26103, true, Machine);
     }
 }

@@ -20,7 +20,7 @@ public sealed record ServiceInstallOfferState(string? AskedVersion = null, bool 
     private const string FileName = "service-install-offer.json";
 
     public static string DefaultPath =>
-        Path.Combine(PathHelper.GetLocalApplicationDataLorraBexApplicationSubPath(), FileName);
+        Path.Combine(PathHelper.GetLocalApplicationDataLorraBexApplicationSubPath(AlveTro.Common.Enums.LorraBexApplicationType.AlveTro, string.Empty), FileName);
 
     /// <summary>
     /// Never throws: a missing, unreadable or malformed file, or a JSON null, all yield the empty

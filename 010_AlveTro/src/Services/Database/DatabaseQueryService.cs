@@ -37,7 +37,7 @@ public class DatabaseQueryService
         {
             try
             {
-                timeouts = timeoutService.GetSqlTimeout(sql, commandTimeout, methodName: nameof(Query));
+                timeouts = timeoutService.GetSqlTimeout(sql, commandTimeout, callerMemberName: nameof(Query));
             }
             catch (SqlException ex)
             {
@@ -60,7 +60,7 @@ public class DatabaseQueryService
         {
             try
             {
-                timeouts = await timeoutService.GetSqlTimeoutAsync(sql, commandTimeout, methodName: nameof(QueryAsync)).ConfigureAwait(false);
+                timeouts = await timeoutService.GetSqlTimeoutAsync(sql, commandTimeout, callerMemberName: nameof(QueryAsync)).ConfigureAwait(false);
             }
             catch (SqlException ex)
             {

@@ -61,7 +61,7 @@ namespace AlveTro.Services.Diagnostics
         /// <summary>
         /// Records one already-created index in the managed-index table, so the Settings tab shows it.
         /// </summary>
-        Task AddManagedIndexDirectAsync(string tableName, string indexName, string createStatement, string source);
+        Task AddManagedIndexDirectAsync(string tableName, string indexName, string createStatement, string source = "Seed");
 
         /// <summary>
         /// Unified index-creation helper for the SelectionBoxField flow.

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using Serilog;
-using Windows.Win32.System.Diagnostics.Debug;
 
 namespace AlveTro.Services.Diagnostics;
 
@@ -176,6 +175,13 @@ public static class NativeCrashHandler {
     /// Pack = 4 keeps this layout matched to the native MINIDUMP_EXCEPTION_INFORMATION that dbghelp
     /// reads through the pointer.
     /// </summary>
+    /// <summary>
+    /// The dbghelp MINIDUMP_TYPE flag the dump is written with (minidumpapiset.h).
+    /// </summary>
+    private enum MINIDUMP_TYPE {
+        MiniDumpWithThreadInfo = 0x00001000,
+    }
+
     [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct MINIDUMP_EXCEPTION_INFORMATION {
         public uint ThreadId;

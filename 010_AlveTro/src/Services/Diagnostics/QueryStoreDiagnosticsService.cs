@@ -665,7 +665,7 @@ WHERE mi.IsEnabled = 1");
         }
     }
 
-    public async Task AddManagedIndexDirectAsync(string tableName, string indexName, string createStatement, string source)
+    public async Task AddManagedIndexDirectAsync(string tableName, string indexName, string createStatement, string source = "Seed")
     {
         try
         {

@@ -56,7 +56,7 @@ public sealed class SqlServerResourceDiagnosticsService : ISqlServerResourceDiag
     }
 
     /// <inheritdoc />
-    public async Task<(SqlResourceDiagnosis Diagnosis, SqlMemorySnapshot? Memory)> DiagnoseAsync(SqlResourceFailureKind kind)
+    public async Task<(SqlResourceDiagnosis Diagnosis, SqlMemorySnapshot? Snapshot)> DiagnoseAsync(SqlResourceFailureKind kind)
     {
         // The memory state is only consulted for a memory exhaustion; skip the round-trip otherwise.
         var memory = kind == SqlResourceFailureKind.Memory ? await ReadMemorySnapshotAsync().ConfigureAwait(false) : null;

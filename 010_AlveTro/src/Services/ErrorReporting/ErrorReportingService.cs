@@ -4,7 +4,6 @@ using System.Net.Http.Json;
 using System.Reflection;
 using AlveTro.Common.Models.ErrorReporting;
 using AlveTro.Common.Services;
-using AlveTro.Common.Services.ApiTokenManager;
 using Microsoft.Extensions.Logging;
 using Serilog.Events;
 
@@ -141,7 +140,7 @@ public sealed class ErrorReportingService : IErrorReportingService, IDisposable
                 return;
             }
 
-            string? baseUrl = await _apiClient.GetLorraBexServerUrlAsync(suppressErrors: false);
+            string? baseUrl = await _apiClient.GetLorraBexServerUrlAsync(forceRevalidation: false);
             if (string.IsNullOrEmpty(baseUrl))
             {
                 return;
@@ -278,7 +277,7 @@ public sealed class ErrorReportingService : IErrorReportingService, IDisposable
 
         try
         {
-            string? baseUrl = await _apiClient.GetLorraBexServerUrlAsync(suppressErrors: false);
+            string? baseUrl = await _apiClient.GetLorraBexServerUrlAsync(forceRevalidation: false);
             if (string.IsNullOrEmpty(baseUrl))
             {
                 // Dequeued reports are not re-queued on any failure; each batch gets one attempt.

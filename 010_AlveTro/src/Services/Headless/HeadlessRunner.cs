@@ -3,7 +3,6 @@ using AlveTro.Common;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Services;
 using AlveTro.Common.Services.Background;
-using AlveTro.Common.Services.Pipeline;
 using AlveTro.Common.Services.Sync;
 using AlveTro.Services.Screenshots;
 using AlveTro.ViewModels;

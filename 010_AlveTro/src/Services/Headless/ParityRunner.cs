@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using DevExpress.Mvvm;
+using AlveTro.Common.Services;
 using AlveTro.Services.ConfigurationServices;
 using AlveTro.ViewModels;
 using Microsoft.Extensions.DependencyInjection;

@@ -14,7 +14,7 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
 {
     private readonly Microsoft.Extensions.Logging.ILogger<ObriToAssessmentDataService> gms;
     private readonly DatabaseService gmt;
-    private readonly AlveTro.Services.ConfigurationServices.ApplicationSettingsService gmu;
+    private readonly AlveTro.Common.Services.ApplicationSettingsService gmu;
     private readonly IRoundingSchemeService gmv;
 
     /// <summary>Most rounding schemes offered by the assessment.</summary>
@@ -25,7 +25,7 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
     public ObriToAssessmentDataService(
         Microsoft.Extensions.Logging.ILogger<ObriToAssessmentDataService> logger,
         DatabaseService databaseService,
-        AlveTro.Services.ConfigurationServices.ApplicationSettingsService applicationSettingsService,
+        AlveTro.Common.Services.ApplicationSettingsService applicationSettingsService,
         IRoundingSchemeService roundingSchemeService)
     {
         gms = logger;
@@ -88,7 +88,7 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
             var bands = await gmt.QueryAsync<BandDto>(
                 "SELECT CAST(FromAmount AS decimal(18,2)) FromAmount, CAST(ToAmount AS decimal(18,2)) ToAmount, "
                 + "CAST(SetAmount AS decimal(18,2)) SetAmount FROM RoundingSchemeDetail WHERE RoundingScheme_ID = @Id",
-                new { Id = id }, timingEnabled: false) ?? new System.Collections.Generic.List<BandDto>();
+                new { Id = id }, skipTimeout: true) ?? new System.Collections.Generic.List<BandDto>();
             AlveTro.Common.Services.ObriTo.CyrevoIncrement? increment = null;
             var model = gmv.GetSchemeModel(name);
             var levels = model?.RoundingIncrement ?? new System.Collections.Generic.List<AlveTro.Common.Models.Rounding.RoundingLevel>();
@@ -224,7 +224,7 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
                         profile,
                         singleMainTable ? (bool?)gmt.UseStoreGrouping : null);
                 }
-                var rows = await gmt.QueryAsync<RowDto>(query, new { Store = rsc }, commandTimeout: 900, timingEnabled: false);
+                var rows = await gmt.QueryAsync<RowDto>(query, new { Store = rsc }, commandTimeout: 900, skipTimeout: true);
                 // A table that returns no result set adds a warning, is skipped and is not counted
                 // in tablesRead.
                 if (rows == null)
@@ -312,7 +312,7 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
     private async System.Threading.Tasks.Task<string?> StoreRscAsync(string store)
     {
         var rsc = AlveTro.Common.Services.Import.RscGate.Evaluate(
-            await gmt.GetSpecificRSCAsync(store, force: false));
+            await gmt.GetSpecificRSCAsync(store));
         // The RSC filter is used only when the gate allows a build. Otherwise null is returned and
         // the row query runs without a store value.
         return rsc.CanBuild ? rsc.FilterRsc : null;

@@ -3,11 +3,6 @@ using AlveTro.Common.Services.ObriTo;
 namespace AlveTro.Services.ObriTo;
 
 /// <summary>
-/// The automated program level an item is eligible for.
-/// </summary>
-public enum ObriToProgramLevel { Level1, Level15, Level2 }
-
-/// <summary>
 /// Names the strategy and rules that a chosen assessment level deploys.
 /// </summary>
 public static class ObriToStrategy

@@ -3,6 +3,7 @@ using AlveTro.Common.Constants;
 using AlveTro.Common.Enums;
 using AlveTro.Propello.Export;
 using AlveTro.Propello.PriceChanges;
+using AlveTro.Common.Services;
 using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
 
@@ -90,10 +91,9 @@ public sealed class PropelloConnectionService : IPropelloConnectionService
 
         _settings.SetValue(ApplicationSettingKey.PropelloUrl, s.Url ?? string.Empty);
         _settings.SetValue(ApplicationSettingKey.PropelloUsername, s.Username ?? string.Empty);
-        // Password goes through the unencrypted channel so the server
-        // encrypts it on SaveChanges when one was entered.
-        await _settings.SetValueAsync("PropelloPassword", s.Password ?? string.Empty,
-            dataType: "string", needsEncryption: !string.IsNullOrEmpty(s.Password));
+        // The password is stored through the same settings channel as the url and username;
+        // the settings service has no encrypted channel.
+        await _settings.SetValueAsync("PropelloPassword", s.Password ?? string.Empty);
     }
 
     public async Task<PropelloTestResult> TestConnectionAsync(PropelloConnectionSettings s,
@@ -103,7 +103,7 @@ public sealed class PropelloConnectionService : IPropelloConnectionService
         // created.
         var uri = PropelloUrlNormalizer.Normalize(s.Url);
         using var http = CreateClient(uri);
-        var exporter = new PropelloExportService(http, _loggerFactory.CreateLogger<PropelloExportService>(), null);
+        var exporter = new AlveTro.Propello.Export.PropelloExportService(http, _loggerFactory.CreateLogger<AlveTro.Propello.Export.PropelloExportService>(), null);
         // The test only ensures the view exists, so it passes the temp folder and a zero timeout
         // instead of a real destination.
         var options = new PropelloOptions(uri, s.Username, s.Password, Path.GetTempPath(), TimeSpan.Zero);
@@ -124,7 +124,7 @@ public sealed class PropelloConnectionService : IPropelloConnectionService
         // can still leave an empty folder behind.
         Directory.CreateDirectory(destinationFolder);
         using var http = CreateClient(uri);
-        var exporter = new PropelloExportService(http, _loggerFactory.CreateLogger<PropelloExportService>(), null);
+        var exporter = new AlveTro.Propello.Export.PropelloExportService(http, _loggerFactory.CreateLogger<AlveTro.Propello.Export.PropelloExportService>(), null);
         var options = new PropelloOptions(uri, s.Username, s.Password, destinationFolder, ExportTimeout);
         var result = await exporter.DownloadProductExportAsync(options, new ProgressAdapter(progress), ct);
         // A change in the view's columns is only logged; the download still returns normally and

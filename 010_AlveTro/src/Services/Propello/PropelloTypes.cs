@@ -1,4 +1,3 @@
-using AlveTro.Contracts.Propello;
 
 namespace AlveTro.Services.Propello;
 

@@ -81,11 +81,11 @@ public static class RecordRunner
             facts = string.IsNullOrEmpty(connectionString)
                 ? new DemoDataProvenanceFacts(
                     database,
-                    provenanceVersion: null,
-                    distinctCodes: Array.Empty<string>(),
-                    syntheticMarkers: Array.Empty<string>(),
-                    liveMarkers: Array.Empty<string>(),
-                    inventoryCodes: Array.Empty<string>())
+                    SyntheticMarker: null,
+                    PopulatedSensitiveSettings: Array.Empty<string>(),
+                    StrategyNames: Array.Empty<string>(),
+                    RawPosStagingTables: Array.Empty<string>(),
+                    ForeignPosStoreNumbers: Array.Empty<string>())
                 : await DemoDataProvenanceReader.ReadAsync(connectionString);
         }
         catch (Exception ex)
@@ -207,7 +207,7 @@ public static class RecordRunner
         mainWindow.Show();
         try
         {
-            await startupDone.Task.WaitOrTimeoutAsync(StartupTimeout);
+            await startupDone.Task.WaitAsync(StartupTimeout);
         }
         catch (TimeoutException)
         {

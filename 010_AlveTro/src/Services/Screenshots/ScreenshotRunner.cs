@@ -72,7 +72,7 @@ public static class ScreenshotRunner
 		// Differences between POS systems would make the same screen render
 		// differently, so a screen can pin the POS it needs and be skipped
 		// (loudly) on the others, instead of silently producing the wrong image.
-		var posName = services.GetRequiredService<AlveTro.Services.ConfigurationServices.ApplicationSettingsService>()
+		var posName = services.GetRequiredService<AlveTro.Common.Services.ApplicationSettingsService>()
 			.PointOfSaleSystem?.DisplayName ?? string.Empty;
 
 		var failures = 0;
@@ -524,7 +524,7 @@ public static class ScreenshotRunner
 	/// Calls a public method on the target: none-arg first, then the one-string
 	/// overload, and awaits it when it returns a task.
 	/// </summary>
-	internal static async Task InvokeAsync(object target, string method, string? value)
+	internal static async Task InvokeAsync(object target, string method, string? value = null)
 	{
 		if(InvokeOnViewModel(target, method, value) is Task task)
 			await task;
@@ -533,7 +533,7 @@ public static class ScreenshotRunner
 	/// <summary>
 	/// Calls a public method on the target (none-arg first, then one-string) and returns its result.
 	/// </summary>
-	internal static object? InvokeOnViewModel(object target, string method, string? value)
+	internal static object? InvokeOnViewModel(object target, string method, string? value = null)
 	{
 		// The parameterless overload wins. When it exists, the value argument is ignored even if a
 		// one-string overload also exists.

@@ -152,7 +152,7 @@ public class SharedStrategyPublishService : ISharedStrategyPublishService
             var request = new PublishSharedStrategyRequest
             {
                 Definition = definition,
-                MachineHash = SupportMachineHasher.Hash(Environment.MachineName)
+                MachineHash = SupportMachineAuth.Hash(Environment.MachineName)
             };
 
             // A null response means the server did not accept the request.

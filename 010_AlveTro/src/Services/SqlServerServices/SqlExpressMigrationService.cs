@@ -673,10 +673,7 @@ public class SqlExpressMigrationService : ISqlExpressMigrationService
 			var backupResult = await backupService.BackupDatabaseToFileAsync(
 				dbConnectionString,
 				backupFilePath,
-				new BackupOptions(
-					isCopyOnly: false,
-					allDatabases: false,
-					backupMetadata: backupMetadata),
+				new BackupOptions(false, false, null, backupMetadata),
 				backupProgress,
 				cancellationToken);
 
@@ -1065,13 +1062,10 @@ public class SqlExpressMigrationService : ISqlExpressMigrationService
 
 			var restoreResult = await restoreService.RestoreFromSourceAsync(
 				backupPath,
-				recoveryMode: false,
-				masterConnectionString: masterConnectionString,
-				defaultDataLocation: string.Empty,
-				options: new RestoreOptions(
-					checkSuper: false,
-					absoluteNewDatabaseName: dbName,
-					recoveryMode: false),
+				false,
+				masterConnectionString,
+				string.Empty,
+				new RestoreOptions(false, dbName, false),
 				restoreProgress,
 				cancellationToken);
 

@@ -7,6 +7,7 @@ using DevExpress.Xpf.Bars;
 using DevExpress.Xpf.Core;
 using AlveTro.Common.Enums;
 using AlveTro.Controls;
+using AlveTro.Common.Services;
 using AlveTro.Services.ConfigurationServices;
 using AlveTro.Services.Screenshots;
 using AlveTro.Training.Hosting;

@@ -31,7 +31,7 @@ public class DatabaseConnectionService : IDatabaseConnectionService
     private readonly ILogger<DatabaseConnectionService> _logger;
 
     // Common library services
-    private readonly IDatabaseConnectionService _commonDbConnectionService;
+    private readonly AlveTro.Common.Services.IDatabaseConnectionService _commonDbConnectionService;
     private readonly IConnectionStringProvider _connectionStringProvider;
 
     /// <summary>
@@ -47,7 +47,7 @@ public class DatabaseConnectionService : IDatabaseConnectionService
         ISqlServerScannerService sqlServerScanner,
         IServiceProvider serviceProvider,
         ILogger<DatabaseConnectionService> logger,
-        IDatabaseConnectionService commonDbConnectionService,  // Common service
+        AlveTro.Common.Services.IDatabaseConnectionService commonDbConnectionService,  // Common service
         IConnectionStringProvider connectionStringProvider,  // Common service
         IDatabaseCreatorService databaseCreator,
         IConfiguration configuration)

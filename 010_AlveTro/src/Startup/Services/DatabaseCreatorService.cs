@@ -171,8 +171,8 @@ public class DatabaseCreatorService : IDatabaseCreatorService
                 var schemaResult = await _schemaCreator.CreateSchemaFromMigrationsAsync(
                     databaseConnectionString,
                     creationSchemaConfig,
-                    onTableCreated: tableName => _creationLogger.LogTableCreated(tableName),
-                    onProgress: message => _creationLogger.LogStep(message),
+                    logTableCreated: tableName => _creationLogger.LogTableCreated(tableName),
+                    logMessage: message => _creationLogger.LogStep(message),
                     cancellationToken);
 
                 if (!schemaResult.Success)
@@ -232,7 +232,7 @@ public class DatabaseCreatorService : IDatabaseCreatorService
                 var verificationResult = await _schemaVerifier.VerifyDatabaseSchemaAsync(
                     databaseConnectionString,
                     creationSchemaConfig,
-                    onProgress: message => _creationLogger.LogStep(message),
+                    logMessage: message => _creationLogger.LogStep(message),
                     cancellationToken: cancellationToken);
 
                 // The verifier's result is copied into the model type returned to the startup UI.
@@ -756,8 +756,8 @@ public class DatabaseCreatorService : IDatabaseCreatorService
         var result = await _schemaCreator.CreateSchemaFromMigrationsAsync(
             connectionString,
             creationSchemaConfig,
-            onTableCreated: tableName => _logger.LogDebug("Table ensured: {TableName}", tableName),
-            onProgress: message => _logger.LogDebug("{Message}", message),
+            logTableCreated: tableName => _logger.LogDebug("Table ensured: {TableName}", tableName),
+            logMessage: message => _logger.LogDebug("{Message}", message),
             cancellationToken);
 
         if (!result.Success)
@@ -785,7 +785,7 @@ public class DatabaseCreatorService : IDatabaseCreatorService
             var verResult = await _schemaVerifier.VerifyDatabaseSchemaAsync(
                 connectionString,
                 creationSchemaConfig,
-                onProgress: message => _logger.LogDebug("{Message}", message),
+                logMessage: message => _logger.LogDebug("{Message}", message),
                 cancellationToken: cancellationToken);
 
             if (!verResult.IsValid)

@@ -43,7 +43,7 @@ public interface ISqlServerScannerService
     /// </summary>
     /// <param name="serverName">The name of the SQL Server instance (e.g., ".\SQLEXPRESS", "SERVER\INSTANCE").</param>
     /// <returns>A tuple containing the version and edition strings for the specified server.</returns>
-    (string version, string edition) GetServerInfo(string serverName);
+    (string Version, string Edition) GetServerInfo(string serverName);
 
     /// <summary>
     /// Invalidates the cache, forcing a fresh scan on the next call.

@@ -180,7 +180,7 @@ public class LicenseValidationService : ILicenseValidationService
             _serviceProvider.GetService<IApiTokenManager>()?.InvalidateToken();
             // Offline license mode is cleared so that the new database is not treated as offline
             // on the strength of the old one.
-            _applicationSettingsService.SetOfflineLicenseMode(false);
+            _applicationSettingsService.SetOfflineLicenseMode(false, 0);
         }
         catch (Exception ex)
         {

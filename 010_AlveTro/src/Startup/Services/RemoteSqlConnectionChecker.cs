@@ -143,7 +143,7 @@ public sealed class RemoteSqlConnectionChecker : IRemoteSqlConnectionChecker
 
                 report.Add("Find the host", DiagnosticStatus.Pass,
                     $"{share.HostMachine} is at {list}.",
-                    durationMilliseconds: (int)timer.ElapsedMilliseconds);
+                    durationMs: (int)timer.ElapsedMilliseconds);
                 // The name is returned, not an address, so later steps and the chosen server name
                 // keep working if the host's address changes.
                 return share.HostMachine;
@@ -215,7 +215,7 @@ public sealed class RemoteSqlConnectionChecker : IRemoteSqlConnectionChecker
 
         report.Add("SQL Server Browser", DiagnosticStatus.Pass,
             $"The host lists {share.InstanceName} on TCP port {found.TcpPort.Value}.",
-            durationMilliseconds: elapsed);
+            durationMs: elapsed);
         return (true, found.TcpPort.Value);
     }
 
@@ -279,7 +279,7 @@ public sealed class RemoteSqlConnectionChecker : IRemoteSqlConnectionChecker
         {
             report.Add($"SQL Server port {target.Value}", DiagnosticStatus.Pass,
                 $"The host accepted a connection on TCP port {target.Value}.",
-                durationMilliseconds: elapsed);
+                durationMs: elapsed);
             return;
         }
 

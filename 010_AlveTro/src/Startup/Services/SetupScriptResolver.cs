@@ -3,7 +3,6 @@ using System.Reflection;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Services;
 using Microsoft.Extensions.DependencyInjection;
-using AlveTro.Common.Utility;
 
 using Microsoft.Extensions.Logging;
 

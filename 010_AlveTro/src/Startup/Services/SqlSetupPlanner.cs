@@ -346,7 +346,7 @@ public static class SqlSetupPlanner
     /// Maps a major version to its release year. For example, 15 gives "SQL Server 2019", and
     /// anything outside 11 to 17 gets generic wording.
     /// </summary>
-    private static string VersionYearName(int major) => major switch
+    internal static string VersionYearName(int major) => major switch
     {
         11 => "SQL Server 2012",
         12 => "SQL Server 2014",

@@ -37,8 +37,8 @@ public class SsmsDetectionService : ISsmsDetectionService
             }
 
             var status = IsSatisfactoryVersion(version)
-                ? SsmsDetectionStatus.Installed
-                : SsmsDetectionStatus.Outdated;
+                ? SsmsDetectionStatus.UpToDate
+                : SsmsDetectionStatus.NeedsUpgrade;
 
             return Task.FromResult(new SsmsInfo(status, version, path));
         }

@@ -34,8 +34,8 @@ namespace AlveTro.Startup.Services
     public partial class StartupCheckService : IStartupCheckService
     {
         /// <summary>
-        /// This flag is cleared by ResetStartupChecksFlag when the database changes. Nothing shown
-        /// here sets it to true.
+        /// Set once InitializeServicesAsync has finished; cleared by ResetStartupChecksFlag when the
+        /// database changes.
         /// </summary>
         public bool AppStartupChecksCompleted { get; private set; } = false;
 
@@ -1093,6 +1093,41 @@ namespace AlveTro.Startup.Services
             });
 
             return (completedSteps, false);
+        }
+
+        /// <summary>
+        /// Step 4: loads the nsoftware runtime keys, validates the FTP (BribeNex) and SFTP (RaldaRix)
+        /// licenses, writes the component license report and marks the startup checks completed.
+        /// A failed or missing component license is reported, not thrown: only the features that
+        /// need it are unavailable.
+        /// </summary>
+        private async Task InitializeServicesAsync(Action<StartupProgress> progressCallback, CancellationToken cancellationToken, int completedSteps)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            progressCallback(new StartupProgress
+            {
+                Message = "Initializing Services",
+                PercentComplete = (completedSteps * 100) / TotalSteps,
+                CompletedSteps = completedSteps,
+                TotalSteps = TotalSteps,
+                StepCompleted = false
+            });
+
+            await _bribeNexLicenseService.InitializeAsync();
+            var ftp = await ValidateNsoftwareLicenseAsync("FTP", "BribeNex", _bribeNexLicenseService.BribeNex, _bribeNexLicenseValidator.ValidateFtp);
+            var sftp = await ValidateNsoftwareLicenseAsync("SFTP", "RaldaRix", _bribeNexLicenseService.RaldaRix, _bribeNexLicenseValidator.ValidateSftp);
+            LogComponentLicenseReport(ftp, sftp, _bribeNexLicenseValidator.DetectLicenseBuildDrift());
+
+            completedSteps++;
+            AppStartupChecksCompleted = true;
+            progressCallback(new StartupProgress
+            {
+                Message = "Services Initialized",
+                PercentComplete = (completedSteps * 100) / TotalSteps,
+                CompletedSteps = completedSteps,
+                TotalSteps = TotalSteps,
+                StepCompleted = true
+            });
         }
 
         /// <summary>

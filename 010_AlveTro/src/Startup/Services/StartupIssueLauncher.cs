@@ -21,7 +21,7 @@ public static class StartupIssueLauncher
     /// blank or the vendor id is zero or negative, the user is asked for identity first, and
     /// cancelling that prompt ends the call without opening anything.
     /// </summary>
-    public static async Task ShowAsync(IServiceProvider serviceProvider, Window? owner,
+    public static async Task ShowAsync(IServiceProvider serviceProvider, Window? owner = null,
         string? storeNumber = null, string? storeName = null, string? vendorName = null,
         int vendorId = 0, string? serverName = null, string? errorMessage = null)
     {

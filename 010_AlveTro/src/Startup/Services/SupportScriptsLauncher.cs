@@ -63,7 +63,7 @@ public static class SupportScriptsLauncher
     /// Returns true only when OK was pressed and the password matched. The out flag is set true
     /// whenever OK was not pressed, so closing the window counts as cancel.
     /// </summary>
-    private static bool PromptForPassword(System.Windows.Window owner, out bool cancelled)
+    internal static bool PromptForPassword(System.Windows.Window owner, out bool cancelled)
     {
         cancelled = false;
 

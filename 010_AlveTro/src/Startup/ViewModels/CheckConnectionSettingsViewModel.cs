@@ -317,9 +317,9 @@ public class CheckConnectionSettingsViewModel : INotifyPropertyChanged
             // collected.
             var scriptPath = await _scriptResolver.ResolveAsync(
                 ScriptFileName,
-                resourcePrefix: "SqlScripts.Powershell",
-                repoRelativePath: "scripts/Enable-SQLRemoteAccess.ps1",
-                parameterNames: ["LogFile", "InstanceName", "Apply"]);
+                resourceSubPath: "SqlScripts.Powershell",
+                blobPath: "scripts/Enable-SQLRemoteAccess.ps1",
+                requiredParameters: ["LogFile", "InstanceName", "Apply"]);
 
             // For a default instance, InstanceName is whatever the host reports. The headline in
             // InitializeAsync shows only the machine name in that case.
@@ -329,7 +329,7 @@ public class CheckConnectionSettingsViewModel : INotifyPropertyChanged
                 arguments.Add("-Apply");
             }
 
-            var result = await _scriptRunner.RunAsync(scriptPath, arguments);
+            var result = await _scriptRunner.RunAsync(scriptPath, arguments, onOutput: null);
 
             // A declined elevation returns before HostChecks is touched, so the rows from the
             // previous run stay visible.

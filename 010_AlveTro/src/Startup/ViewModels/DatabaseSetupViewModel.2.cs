@@ -9,16 +9,13 @@ using DevExpress.Xpf.Bars;
 using DevExpress.Mvvm.Native;
 using DevExpress.Xpf.Core;
 using AlveTro.Common.Enums;
-using AlveTro.Common.Events;
 using AlveTro.ComponentLicensing;
 using AlveTro.Data;
 using AlveTro.Data.Entities.Models;
 using AlveTro.Startup.Enums;
-using AlveTro.Startup.Interfaces;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using AlveTro.Common.Logging;
 
 namespace AlveTro.Startup.ViewModels
 {

@@ -10,10 +10,11 @@ using Microsoft.Extensions.Logging;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Models;
 using AlveTro.Common.Models.DapperModels;
-using AlveTro.Common.Utilities.Extensions;
 using AlveTro.Data;
 using Dapper;
 using AlveTro.Services;
+using About = AlveTro.Common.Models.DapperModels.About;
+using SqlServerInstance = AlveTro.Common.Models.SqlServerInstance;
 
 namespace AlveTro.Startup.ViewModels;
 

@@ -13,7 +13,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using AlveTro.Startup.Views;
 using AlveTro.ViewModels.Presenters.SqlConfiguration;
-using AlveTro.ViewModels.Presenters.UserCreation;
 
 
 namespace AlveTro.Startup.ViewModels;

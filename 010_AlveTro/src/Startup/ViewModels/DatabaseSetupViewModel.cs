@@ -16,6 +16,7 @@ using AlveTro.Startup.Commands;
 using AlveTro.Startup.Enums;
 using AlveTro.Startup.Services;
 using AlveTro.ViewModels.Presenters.SqlConfiguration;
+using RelayCommand = AlveTro.Startup.Commands.RelayCommand;
 
 namespace AlveTro.Startup.ViewModels;
 

@@ -8,6 +8,7 @@ using AlveTro.Startup.Commands;
 using AlveTro.Common.Helper;
 using AlveTro.Common.Services;
 using AlveTro.Startup.Services;
+using IDatabaseConnectionService = AlveTro.Common.Services.IDatabaseConnectionService;
 
 namespace AlveTro.Startup.ViewModels
 {
@@ -420,7 +421,7 @@ namespace AlveTro.Startup.ViewModels
                 var result = await _migrationService.CopyDatabaseAsync(
                     server, oldName,
                     server, newName,
-                    replaceExisting: false,
+                    dropSourceAfterSuccess: false,
                     status, progress);
 
                 ResultIsSuccess = result.Success;
@@ -485,8 +486,8 @@ namespace AlveTro.Startup.ViewModels
             {
                 StatusMessage = $"Connecting AlveTro to {newName}...";
                 var switched = await ConnectionChangeHelper.ChangeDatabaseConnectionAsync(
-                    server, newName, mdbPath: null, currentMdbDir: null,
-                    upgradeDataStore: true, saveSettings: true);
+                    server, newName, userName: null, password: null,
+                    reRunStartupFlow: true, showProgress: true);
 
                 if (switched.IsSuccess)
                 {
@@ -511,7 +512,7 @@ namespace AlveTro.Startup.ViewModels
             {
                 status.Report($"Removing the old '{oldName}'...");
                 var result = await _migrationService.DeleteDatabaseAsync(
-                    server, oldName, upload: false, backupDirectory: null);
+                    server, oldName, backupFirst: false);
 
                 if (result.Success)
                 {

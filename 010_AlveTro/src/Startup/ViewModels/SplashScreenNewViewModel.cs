@@ -108,7 +108,7 @@ namespace AlveTro.Startup.ViewModels
                 await _startupCheckService.RunStartupChecksAsync(progress =>
                 {
                     UpdateProgress(progress);
-                });
+                }, System.Threading.CancellationToken.None);
 
                 // Create and show main window
                 await Application.Current.Dispatcher.InvokeAsync(() =>
@@ -154,7 +154,7 @@ namespace AlveTro.Startup.ViewModels
                 TotalSteps = progress.TotalSteps;
                 
                 // Every report adds a new line, even with the same message as the last.
-                AddStatusMessage(progress.Message, progress.IsError ? StatusType.Error : StatusType.InProgress);
+                AddStatusMessage(progress.Message, progress.IsError ? StatusType.Failed : StatusType.Running);
                 
                 if (progress.StepCompleted && StatusMessages.Count > 0)
                 {

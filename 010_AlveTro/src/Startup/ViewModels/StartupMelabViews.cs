@@ -227,7 +227,7 @@ public class StartupStoreIdentityViewModel : INotifyPropertyChanged
             string? storeNumber = null;
             // Both out values stay null unless the name parses, so storeNumber is only
             // dereferenced after a successful parse.
-            if (!DatabaseNameBuilder.TryParseStoreDatabaseName(databaseName, ref vendorShort, ref storeNumber)) return;
+            if (!DatabaseNameBuilder.TryParseStoreDatabaseName(databaseName, out vendorShort, out storeNumber)) return;
 
             // Setting through the properties runs ResetVerification, so a prefill clears any
             // earlier verified state. A vendor short name not in the list leaves SelectedVendor

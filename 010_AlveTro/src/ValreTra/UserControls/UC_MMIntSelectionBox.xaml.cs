@@ -320,7 +320,7 @@ namespace AlveTro.ValreTra.UserControls;
             set
             {
                 List<string> _selList = [value.SelectionText];
-                UC_MMSelectionBox1.ListBoxDetail.SelectItemsInList(_selList, Common.Enums.MMListSelectionType.Replacement, deselect: true);
+                UC_MMSelectionBox1.ListBoxDetail.SelectItemsInList(_selList, Common.Enums.MMListSelectionType.Replacement, deselectDefault: true);
 
                 txtRangeFrom1.Text = value.FromText;
                 txtRangeTo1.Text = value.ToText;
@@ -343,7 +343,7 @@ namespace AlveTro.ValreTra.UserControls;
             set
             {
                 List<string> _selList = [value.SelectionText];
-                UC_MMSelectionBox2.ListBoxDetail.SelectItemsInList(_selList, Common.Enums.MMListSelectionType.Replacement, deselect: true);
+                UC_MMSelectionBox2.ListBoxDetail.SelectItemsInList(_selList, Common.Enums.MMListSelectionType.Replacement, deselectDefault: true);
 
                 txtRangeFrom2.Text = value.FromText;
                 txtRangeTo2.Text = value.ToText;

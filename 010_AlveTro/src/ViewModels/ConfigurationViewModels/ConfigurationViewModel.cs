@@ -1,3 +1,11 @@
+using DevExpress.Mvvm;
+using DevExpress.Mvvm.DataAnnotations;
+using Microsoft.Extensions.Logging;
+using AlveTro.Common.Enums;
+using AlveTro.Common.Models.DTO;
+using AlveTro.Common.Services;
+using AlveTro.Services;
+
 namespace AlveTro.ViewModels.ConfigurationViewModels;
 
 [POCOViewModel]

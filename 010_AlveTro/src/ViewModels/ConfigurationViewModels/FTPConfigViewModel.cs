@@ -1,3 +1,9 @@
+using DevExpress.Mvvm;
+using DevExpress.Mvvm.DataAnnotations;
+using DevExpress.Mvvm.POCO;
+using AlveTro.Common.Enums;
+using AlveTro.Common.Models;
+
 namespace AlveTro.ViewModels.ConfigurationViewModels;
 
 /// <summary>

@@ -1,3 +1,15 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.ServiceProcess;
+using DevExpress.Mvvm;
+using DevExpress.Mvvm.DataAnnotations;
+using Microsoft.Extensions.Logging;
+using AlveTro.Common.Enums;
+using System.Diagnostics;
+using System.Text;
+using System.Windows;
+using DevExpress.Mvvm.POCO;
+
 namespace AlveTro.ViewModels.ConfigurationViewModels;
 
 [POCOViewModel]

@@ -3,6 +3,7 @@ using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
 using DevExpress.Mvvm.DataAnnotations;
 using AlveTro.ViewModels.OptionViewModels.Base;
+using AlveTro.Common.Services;
 
 namespace AlveTro.ViewModels.OptionViewModels
 {

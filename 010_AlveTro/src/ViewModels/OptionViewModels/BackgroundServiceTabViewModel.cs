@@ -1,7 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
-using AlveTro.Common.Contracts.Caching;
-using AlveTro.Common.Contracts.ConfigurationServices;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Models;
 using AlveTro.Common.Services.Background;
@@ -11,6 +9,7 @@ using AlveTro.ViewModels.OptionViewModels.Base;
 using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
 using Microsoft.Extensions.Logging;
+using AlveTro.Common.Services;
 
 namespace AlveTro.ViewModels.OptionViewModels
 {

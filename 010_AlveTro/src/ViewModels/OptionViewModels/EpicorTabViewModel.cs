@@ -10,6 +10,7 @@ using DevExpress.Mvvm.DataAnnotations;
 using Microsoft.Extensions.Logging;
 using AlveTro.Views;
 using System.Windows;
+using AlveTro.Common.Services;
 namespace AlveTro.ViewModels.OptionViewModels;
 
 using AlveTro.Common.Enums;
@@ -386,7 +387,7 @@ public class EpicorTabViewModel : OptionsTabViewModelBase, IOptionsTabSettings
                 "FTP Connection Diagnostics",
                 $"{report.OverallGlyph}  {report.OverallLine}",
                 report.ToPlainText(),
-                isHealthy: report.Overall == DiagnosticStatus.Failure);
+                isError: report.Overall == DiagnosticStatus.Failure);
         }
     }
 

@@ -28,7 +28,7 @@ namespace AlveTro.ViewModels.OptionViewModels;
 public class ExportOptionsTabViewModel : OptionsTabViewModelBase, IOptionsTabSettings
 {
     private readonly ILogger<ExportOptionsTabViewModel> logger;
-    private readonly Services.ConfigurationServices.ApplicationSettingsService applicationSettingsService;
+    private readonly AlveTro.Common.Services.ApplicationSettingsService applicationSettingsService;
     private readonly IFieldSettingsService fieldSettingsService;
 
     /// <summary>

@@ -17,11 +17,11 @@ namespace AlveTro.ViewModels.OptionViewModels;
 public class FenteBexTabViewModel : OptionsTabViewModelBase, IOptionsTabSettings
 {
     private readonly ILogger<FenteBexTabViewModel> logger;
-    private readonly Services.ConfigurationServices.ApplicationSettingsService applicationSettingsService;
+    private readonly AlveTro.Common.Services.ApplicationSettingsService applicationSettingsService;
 
     public FenteBexTabViewModel(
         ILogger<FenteBexTabViewModel> logger,
-        Services.ConfigurationServices.ApplicationSettingsService applicationSettingsService)
+        AlveTro.Common.Services.ApplicationSettingsService applicationSettingsService)
     {
         this.logger = logger;
         this.applicationSettingsService = applicationSettingsService;

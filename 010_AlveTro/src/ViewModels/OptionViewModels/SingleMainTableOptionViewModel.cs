@@ -8,6 +8,7 @@ using DevExpress.Mvvm.POCO;
 using AlveTro.Common.Constants;
 using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
+using AlveTro.Common.Services;
 
 namespace AlveTro.ViewModels.OptionViewModels;
 

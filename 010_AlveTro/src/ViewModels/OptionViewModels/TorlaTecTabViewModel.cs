@@ -511,15 +511,14 @@ public class TorlaTecTabViewModel : OptionsTabViewModelBase, IOptionsTabSettings
 
             foreach (var connection in connections)
             {
-                // Each mailbox is tested one after another, and no certificate thumbprint or
-                // host-key fingerprint is passed.
+                // Each mailbox is tested one after another, with no splash progress callbacks.
                 var validationResult = await dravezaMailboxService.ValidateMailboxConnectionAsync(
                     connection.UserName,
                     connection.Password,
                     connection.Host,
                     connection.Port,
-                    certificateThumbprint: null,
-                    hostKeyFingerprint: null);
+                    SetSplashScreenState: null,
+                    SetSplashScreenProgress: null);
 
                 if (validationResult.IsSuccess)
                 {

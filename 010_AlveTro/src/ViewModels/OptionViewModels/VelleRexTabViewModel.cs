@@ -3,6 +3,7 @@ using AlveTro.Services.ConfigurationServices;
 using Microsoft.Extensions.Logging;
 using AlveTro.ViewModels.OptionViewModels.Base;
 using DevExpress.Mvvm.DataAnnotations;
+using AlveTro.Common.Services;
 
 namespace AlveTro.ViewModels.OptionViewModels
 {

@@ -179,8 +179,8 @@ public class DowngradeApplicationViewModel : ViewModelBase, IDocumentContent, ID
             // Get all blobs from the release container
             var serviceResponse = await _azureBlobService.GetContainerBlobsAsync(
                 containerName: containerName,
-                directoryPath: "", // Empty to get all blobs
-                containerSuffix: "rl" // Release container
+                prefix: "", // Empty to get all blobs
+                permissions: "rl" // Release container
             );
 
             // Filter for full .nupkg files

@@ -1,7 +1,6 @@
 using DevExpress.Xpf.Accordion;
 using DevExpress.Xpf.Editors;
 using DevExpress.Xpf.Editors.Settings;
-using AlveTro.Resources;
 using AlveTro.ViewModels;
 using Microsoft.Data.SqlClient;
 using System.Security.Policy;
@@ -12,7 +11,6 @@ using DevExpress.Mvvm;
 using AlveTro.Data;
 using DevExpress.XtraPrinting;
 using System.Runtime.InteropServices.ComTypes;
-using AlveTro.Messages;
 
 namespace AlveTro.Views.OptionViews;
 

@@ -11,6 +11,12 @@ namespace AlveTro.Common.Models.DTO
         public string FileName { get; set; } = string.Empty;
 
         /// <summary>
+        /// Path of the file within the bundle, '/'-separated (e.g., "getting-started/main-window.md");
+        /// the documentation folder is laid out by it.
+        /// </summary>
+        public string Path { get; set; } = string.Empty;
+
+        /// <summary>
         /// Text content of the file
         /// </summary>
         public string? Content { get; set; }

@@ -42,6 +42,15 @@ namespace AlveTro.Common.Models.EpicorCompass
         public bool Ignore { get; }
         public int SkuCount { get; }
         /// <summary>
+        /// True for a store with no match-up entry, which carries the "XXXXX" vendor store number.
+        /// </summary>
+        public bool IsUnmapped => VendorStoreNumber == "XXXXX";
+        /// <summary>
+        /// The character code of the POS store character, as stored in StoreManagerInfo.PosStoreCharOrdinal;
+        /// -1 for an invalid store with no character.
+        /// </summary>
+        public int PosStoreCharOrdinal => POSStoreNumber_char.HasValue ? POSStoreNumber_char.Value : -1;
+        /// <summary>
         /// 'A' gives "Big-A" and 'a' gives "Little-a". A digit or any non-letter comes back
         /// unchanged.
         /// </summary>

@@ -39,5 +39,17 @@ namespace AlveTro.Common.Services.Background
         public DateTime? HeartbeatUtc { get; set; }
         public string SidesRefreshed { get; set; }
         public bool IsDestructivePhase { get; set; }
+
+        /// <summary>
+        /// True while the job is running and its last heartbeat is younger than
+        /// <paramref name="staleAfter"/>; a running job that stopped beating (its process died) is
+        /// stale, as the job lock treats it.
+        /// </summary>
+        public bool IsLive(TimeSpan staleAfter)
+        {
+            return State == BackgroundJobState.Running
+                && HeartbeatUtc.HasValue
+                && DateTime.UtcNow - HeartbeatUtc.Value < staleAfter;
+        }
     }
 }

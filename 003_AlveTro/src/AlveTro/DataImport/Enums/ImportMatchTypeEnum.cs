@@ -9,5 +9,8 @@ public enum ImportMatchTypeEnum
     FileHelpers,
     HardCoded,
     Backup,
-    ExcelImportMap
+    ExcelImportMap,
+    Error,
+    LegacyMe,
+    PrimaryPos
 }

@@ -21,7 +21,7 @@ public class BlobTransferProgressEventArgs
         elapsed = DateTime.Now - startTime;
     }
 
-    public string ElapsedText => Extensions.TimeSpanText(elapsed);
+    public string ElapsedText => elapsed.TimeSpanText();
 
     public string EventDescription { get; }
 
@@ -56,7 +56,7 @@ public class BlobTransferProgressEventArgs
             TimeSpan timeInFuture =
                 TimeSpan.FromMilliseconds(totalMilliseconds / PercentComplete - totalMilliseconds);
 
-            return "Approximately " + Extensions.TimeSpanText(timeInFuture) + " Remaining";
+            return "Approximately " + timeInFuture.TimeSpanText() + " Remaining";
         }
     }
 }

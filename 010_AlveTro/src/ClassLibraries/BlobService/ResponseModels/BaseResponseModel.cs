@@ -15,7 +15,7 @@ public class BaseResponseModel
         }
     }
 
-    public string ElapsedText => Extensions.TimeSpanText(Elapsed);
+    public string ElapsedText => Elapsed.TimeSpanText();
 
     public DateTime? EndTime { get; set; }
 

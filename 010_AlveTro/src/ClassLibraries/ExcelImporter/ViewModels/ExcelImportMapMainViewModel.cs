@@ -4,7 +4,6 @@ using DevExpress.Mvvm.POCO;
 using DevExpress.Mvvm.UI;
 using ExcelImporter.Helpers;
 using ExcelImporter.Models;
-using ExcelImporter.Services;
 using AlveTro.ClassLibraries.ExcelImporter.Helpers;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Extensions;

@@ -182,12 +182,12 @@ public sealed class StrategyReviewService
         StrategyReview review = StrategyReviewScorer.Score(new StrategyReviewInput(
             StrategyName: strategy,
             Steps: reviewSteps,
-            UnitsByMatchAttribute: unitsByRule,
+            UnitsByRule: unitsByRule,
             TotalUnits: totalUnits,
             TotalItems: totalItems,
             CoveredItems: coveredItems,
-            PricePointsByRoundingScheme: pricePoints,
-            ExceptionSkuCount: exceptionCount,
+            PricePointsByScheme: pricePoints,
+            RawExceptionCount: exceptionCount,
             TotalNonVendorUnits: totalNonVendor,
             CoveredNonVendorUnits: coveredNonVendor,
             VendorDefaultPricePoints: vendorDefaultPricePoints));
@@ -236,7 +236,7 @@ public sealed class StrategyReviewService
 
             try
             {
-                StrategyStepModel step = _stepService.BuildStrategyStepModel(config, order++, processOrder: 0, stepType: stepType);
+                StrategyStepModel step = _stepService.BuildStrategyStepModel(config, order++, skuCount: 0, stepType: stepType);
                 // This fills in the Name only when the builder left it null, using the raw config
                 // key.
                 step.Name ??= key;
@@ -484,18 +484,18 @@ public sealed class StrategyReviewService
         return new ReviewStep(
             Name: s.Name ?? string.Empty,
             Active: s.Active,
-            IsManagerList: s.StepType == StrategyStepType.SkuException,
-            UseRounding: s.UseRounding,
-            RoundingSchemeName: string.IsNullOrWhiteSpace(s.RoundingSchemeName) ? null : s.RoundingSchemeName!.Trim(),
-            Shape: shape,
-            MatchKeys: matchKeys,
-            NamesSpecificVendorOrTaxonomy: namesSpecificVendor,
-            NamesSpecificPricingStrategy: namesSpecificPricingStrategy,
-            UsesCostOrMarginAction: usesCost,
+            IsExceptionContainer: s.StepType == StrategyStepType.SkuException,
+            HasRounding: s.UseRounding,
+            RoundingScheme: string.IsNullOrWhiteSpace(s.RoundingSchemeName) ? string.Empty : s.RoundingSchemeName!.Trim(),
+            PricingSignature: shape,
+            HierarchyLevelsUsed: matchKeys,
+            UsesNameToken: namesSpecificVendor,
+            UsesPricingStrategyCode: namesSpecificPricingStrategy,
+            IsCostBreakOrMargin: usesCost,
             TargetsNonVendorOnly: targetsNonVendorOnly,
-            IsNoop: isNoop,
-            ReferencesNonexistentScheme: references,
-            IsUniversalMatch: match);
+            IsNoOp: isNoop,
+            HasMissingAsset: references,
+            IsBroadAll: match);
     }
 
     private static bool IsCostBreakOrMarginBasis(string? action)

@@ -1,4 +1,3 @@
-using AlveTro.Common.Interfaces;
 using Microsoft.Extensions.Logging;
 
 namespace AlveTro.ViewModels.Presenters.Error

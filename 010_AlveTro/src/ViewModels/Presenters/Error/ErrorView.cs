@@ -40,7 +40,7 @@ namespace AlveTro.ViewModels.Presenters.Error
                 var dialogResult = _window.DialogResult;
                 // A null DialogResult, as when the window is closed without setting it, maps to
                 // Cancel.
-                tcs.SetResult(dialogResult ? DialogResult.OK : DialogResult.Cancel);
+                tcs.SetResult(dialogResult == true ? DialogResult.OK : DialogResult.Cancel);
             };
             _window.Closed += onClosed;
 

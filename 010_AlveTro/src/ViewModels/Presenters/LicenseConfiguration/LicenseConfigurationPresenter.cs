@@ -2,6 +2,8 @@ using System.Windows.Threading;
 using AlveTro.Startup.Services;
 using AlveTro.Views;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using System.Windows;
 
 namespace AlveTro.ViewModels.Presenters.LicenseConfiguration;
 

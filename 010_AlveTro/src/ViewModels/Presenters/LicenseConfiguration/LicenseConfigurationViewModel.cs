@@ -11,6 +11,8 @@ using AlveTro.Services;
 using AlveTro.Services.ConfigurationServices;
 using AlveTro.Startup.Services;
 using System.Linq;
+using AlveTro.Common.Services;
+using Microsoft.Extensions.Logging;
 
 namespace AlveTro.ViewModels.Presenters.LicenseConfiguration;
 
