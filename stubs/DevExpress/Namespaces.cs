@@ -1,6 +1,5 @@
 // Compile-only stand-in for the DevExpress suite, not DevExpress. AlveTro's code imports these namespaces
 // but uses no type from them; an internal marker makes each namespace exist so the using lines compile.
-namespace DevExpress.Data.Extensions { internal static class NamespaceMarker { } }
 namespace DevExpress.Data.Filtering { internal static class NamespaceMarker { } }
 namespace DevExpress.Data.Mask { internal static class NamespaceMarker { } }
 namespace DevExpress.Data.VirtualData { internal static class NamespaceMarker { } }
@@ -9,12 +8,10 @@ namespace DevExpress.Docs { internal static class NamespaceMarker { } }
 namespace DevExpress.Entity.Model { internal static class NamespaceMarker { } }
 namespace DevExpress.Export { internal static class NamespaceMarker { } }
 namespace DevExpress.LookAndFeel { internal static class NamespaceMarker { } }
-namespace DevExpress.Mvvm.Native { internal static class NamespaceMarker { } }
 namespace DevExpress.Mvvm.Xpf.Core.Native { internal static class NamespaceMarker { } }
 namespace DevExpress.Printing.Core.Native { internal static class NamespaceMarker { } }
 namespace DevExpress.Printing.ExportHelpers { internal static class NamespaceMarker { } }
 namespace DevExpress.Utils.Drawing { internal static class NamespaceMarker { } }
-namespace DevExpress.Utils.Extensions { internal static class NamespaceMarker { } }
 namespace DevExpress.Utils.Svg { internal static class NamespaceMarker { } }
 namespace DevExpress.Xpf.Charts { internal static class NamespaceMarker { } }
 namespace DevExpress.Xpf.CodeView { internal static class NamespaceMarker { } }

@@ -1,3 +1,5 @@
+using Microsoft.Extensions.Logging;
+
 namespace AlveTro.Extensions;
 
 public static class DI
@@ -8,4 +10,5 @@ public static class DI
     public static T Get<T>() where T : class => (T)DISource.Resolver?.Invoke(typeof(T), null, null)!;
     public static T GetNamed<T>(string name) where T : class => (T)DISource.Resolver?.Invoke(typeof(T), null, name)!;
     public static T GetKeyed<T>(object key) where T : class => (T)DISource.Resolver?.Invoke(typeof(T), key, null)!;
+    public static ILogger<T> LoggerFor<T>() => Get<ILogger<T>>();
 }

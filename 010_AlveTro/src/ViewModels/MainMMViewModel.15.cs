@@ -389,6 +389,9 @@ public partial class MainMMViewModel : ViewModelBase, System.IDisposable, IWhats
 
     private async Task SetDatabaseMenuItems()
     {
+#if ALVETRO_FOREIGN_API
+        // Left out of the build: this module-menu loader is built on GlobalProperties, AppModHeaderMenu,
+        // AuthorizationBase, UserDetails, AppMenu and ModuleRegistry, none of which exist in the tree.
         if (!GlobalProperties.MenuBarEnabledInMainApp)
         {
             return;
@@ -439,6 +442,23 @@ public partial class MainMMViewModel : ViewModelBase, System.IDisposable, IWhats
             ShowError(ex.Message + ".  Stop and proceed to log file for details.");
         }
 
+#endif
+        // The recent-databases menu is rebuilt from the saved connections; the saved items carry
+        // the check mark of the active database.
+        try
+        {
+            var savedItems = applicationSettingsService.GetDatabaseMenuItems() ?? new List<DatabaseMenuItem>();
+            ExecuteOnDispatcher(() =>
+            {
+                DatabaseMenuItems = new ObservableCollection<DatabaseMenuItemViewModel>(savedItems.Select(DatabaseMenuItemViewModel.Create));
+                ShowDatabaseMenuItems = DatabaseMenuItems.Count > 0;
+            });
+        }
+        catch (Exception ex)
+        {
+            logger.LogError(ex, "Could not rebuild the database menu");
+        }
+
         try
         {
             // Kept in its own try so toolbar state refreshes even when module loading failed.
@@ -462,12 +482,16 @@ public partial class MainMMViewModel : ViewModelBase, System.IDisposable, IWhats
         // If the value is null in the Gridcontextstore it wont' save so that's why we are doing this.
         SetDefaultIfEmpty(ApplicationSettingKey.UserUserName1TextEntry, applicationSettingsService.UserName);
 
+#if ALVETRO_FOREIGN_API
+        // Left out of the build: AlveTroVersionSettings has no such FTP addresses, and no code reads
+        // these three settings.
         SetDefaultIfEmpty(ApplicationSettingKey.TransactionalImportsFTPAddress,
             AlveTroVersionSettings.TransactionalImportsFTPAddress);
         SetDefaultIfEmpty(ApplicationSettingKey.TimedImportsFTPAddress,
             AlveTroVersionSettings.TimedImportsFTPAddress);
         SetDefaultIfEmpty(ApplicationSettingKey.PriceBookAutoImportFTPAddress,
             AlveTroVersionSettings.PriceBookAutoImportFTPAddress);
+#endif
     }
 
     private void SetDefaultIfEmpty(ApplicationSettingKey key, string defaultValue)

@@ -108,6 +108,12 @@ namespace AlveTro.ViewModels
             return imported;
         }
 
+#if ALVETRO_FOREIGN_API
+        // Left out of the build: uncalled; built on PricingService, ZoneService, SybefenGridList,
+        // RefreshStoreData, WindowFactory, NotificationPopUpWindowViewModel,
+        // progressService.CreateProgressLogTask, SplashScreenHelper and CatalogAddItemSkuDetail
+        // members (VendorID, ZoneDeptId, RetailSku, RowNumber) absent from the tree. Catalog items
+        // are added by AddCatalogItemsToMainTablesAsync (MainMMViewModel.68).
         public async Task<int> ImportBisTrackCatalog(List<CatalogAddItemSkuDetail> addItemList, bool suppressUI = false, string? importLabel = null) {
             // An empty or null list returns 0 before any progress task, lookup or message box is
             // created.
@@ -228,6 +234,7 @@ namespace AlveTro.ViewModels
 
             return skuResults.Count;
         }
+#endif
 
         public async Task ShowManualImportView() {
             // The VPN check runs before the permission check, so a user off the VPN never reaches

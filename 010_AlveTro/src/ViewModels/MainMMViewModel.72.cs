@@ -132,9 +132,9 @@ namespace AlveTro.ViewModels
                 }
                 else
                 {
-                    // BrowseAndProcessImportFile runs on the dispatcher thread because it opens a
-                    // dialog.
-                    DispatcherService.Invoke(() => importFilesViewModel.BrowseAndProcessImportFile());
+                    // The Import Files dialog is shown on the dispatcher thread, where the user
+                    // picks and processes the import files.
+                    DispatcherService.Invoke(() => DialogService_ImportFilesView.ShowDialog(Array.Empty<UICommand>(), "Import Files", importFilesViewModel));
                 }
                 BringWindowToFront();
 
@@ -213,6 +213,11 @@ namespace AlveTro.ViewModels
             return refreshDataOnClose;
         }
 
+#if ALVETRO_FOREIGN_API
+        // Left out of the build: uncalled; built on StrategyMethodRepositoryDapper,
+        // FileImportProcessingRepositoryXpo, LoadSelection, IUserSettingsService/UserSettingKey,
+        // SaveSelectionLoadException(s), SavedSelectionLoadResult.Builder,
+        // WindowOptions/ItemsEventArgs and StatusInfo, none of which exist in the tree.
         /// <summary>
         /// Loads a saved selection and turns a failed load into a stored prompt and a resubmit
         /// decision; exceptions never escape.
@@ -396,5 +401,6 @@ namespace AlveTro.ViewModels
             .WithProcessingStepResults(processingStepResults)
             .Build();
         }
+#endif
     }
 }

@@ -171,13 +171,13 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                                     _costComparisonControl.ListBoxShortName = modelShortName;
                                     List<string> errors = modelComparisonText switch
                                     {
-                                        "EQUAL" => _costComparisonControl.SetSelectedText("IS = TO", modelToText, string.Empty),
-                                        "GREATER" => _costComparisonControl.SetSelectedText("IS > THAN", modelToText, string.Empty),
-                                        "GREATEREQUAL" => _costComparisonControl.SetSelectedText("IS >= TO", modelToText, string.Empty),
-                                        "LESS" => _costComparisonControl.SetSelectedText("IS < THAN", modelToText, string.Empty),
-                                        "LESSEQUAL" => _costComparisonControl.SetSelectedText("IS <= TO", modelToText, string.Empty),
-                                        "GREATERLESS" => _costComparisonControl.SetSelectedText("> AND <", modelToText, modelFromText),
-                                        "GREATERLESSEQUAL" => _costComparisonControl.SetSelectedText(">= AND <=", modelToText, modelFromText),
+                                        "EQUAL" => _costComparisonControl.SetSelectedText("IS = TO", modelToText, string.Empty, deselectDefault: true),
+                                        "GREATER" => _costComparisonControl.SetSelectedText("IS > THAN", modelToText, string.Empty, deselectDefault: true),
+                                        "GREATEREQUAL" => _costComparisonControl.SetSelectedText("IS >= TO", modelToText, string.Empty, deselectDefault: true),
+                                        "LESS" => _costComparisonControl.SetSelectedText("IS < THAN", modelToText, string.Empty, deselectDefault: true),
+                                        "LESSEQUAL" => _costComparisonControl.SetSelectedText("IS <= TO", modelToText, string.Empty, deselectDefault: true),
+                                        "GREATERLESS" => _costComparisonControl.SetSelectedText("> AND <", modelToText, modelFromText, deselectDefault: true),
+                                        "GREATERLESSEQUAL" => _costComparisonControl.SetSelectedText(">= AND <=", modelToText, modelFromText, deselectDefault: true),
                                         _ => [],
                                     };
                                     // The setter's error list decides whether this key is
@@ -195,13 +195,13 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                                     _fPriceSelectionBox.ListBoxShortName = modelShortName;
                                     List<string> errors = modelComparisonText switch
                                     {
-                                        "EQUAL" => _fPriceSelectionBox.SetSelectedText("IS = TO", modelToText, string.Empty),
-                                        "GREATER" => _fPriceSelectionBox.SetSelectedText("IS > THAN", modelToText, string.Empty),
-                                        "GREATEREQUAL" => _fPriceSelectionBox.SetSelectedText("IS >= TO", modelToText, string.Empty),
-                                        "LESS" => _fPriceSelectionBox.SetSelectedText("IS < THAN", modelToText, string.Empty),
-                                        "LESSEQUAL" => _fPriceSelectionBox.SetSelectedText("IS <= TO", modelToText, string.Empty),
-                                        "GREATERLESS" => _fPriceSelectionBox.SetSelectedText("> AND <", modelToText, modelFromText),
-                                        "GREATERLESSEQUAL" => _fPriceSelectionBox.SetSelectedText(">= AND <=", modelToText, modelFromText),
+                                        "EQUAL" => _fPriceSelectionBox.SetSelectedText("IS = TO", modelToText, string.Empty, deselectDefault: true),
+                                        "GREATER" => _fPriceSelectionBox.SetSelectedText("IS > THAN", modelToText, string.Empty, deselectDefault: true),
+                                        "GREATEREQUAL" => _fPriceSelectionBox.SetSelectedText("IS >= TO", modelToText, string.Empty, deselectDefault: true),
+                                        "LESS" => _fPriceSelectionBox.SetSelectedText("IS < THAN", modelToText, string.Empty, deselectDefault: true),
+                                        "LESSEQUAL" => _fPriceSelectionBox.SetSelectedText("IS <= TO", modelToText, string.Empty, deselectDefault: true),
+                                        "GREATERLESS" => _fPriceSelectionBox.SetSelectedText("> AND <", modelToText, modelFromText, deselectDefault: true),
+                                        "GREATERLESSEQUAL" => _fPriceSelectionBox.SetSelectedText(">= AND <=", modelToText, modelFromText, deselectDefault: true),
                                         _ => [],
                                     };
                                     RecordComparisonLoadOutcome(unableToLoadSelectionBoxNames, modelKey, errors);
@@ -224,25 +224,25 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                                     switch (modelComparisonText)
                                     {
                                         case "EQUAL":
-                                            _cstPriceSelectionBox.SetToFromSelectionText("IS = TO", modelToText, string.Empty);
+                                            _cstPriceSelectionBox.SetToFromSelectionText("IS = TO", modelToText, string.Empty, deselectDefault: true);
                                             break;
                                         case "GREATER":
-                                            _cstPriceSelectionBox.SetToFromSelectionText("IS > THAN", modelToText, string.Empty);
+                                            _cstPriceSelectionBox.SetToFromSelectionText("IS > THAN", modelToText, string.Empty, deselectDefault: true);
                                             break;
                                         case "GREATEREQUAL":
-                                            _cstPriceSelectionBox.SetToFromSelectionText("IS >= TO", modelToText, string.Empty);
+                                            _cstPriceSelectionBox.SetToFromSelectionText("IS >= TO", modelToText, string.Empty, deselectDefault: true);
                                             break;
                                         case "LESS":
-                                            _cstPriceSelectionBox.SetToFromSelectionText("IS < THAN", modelToText, string.Empty);
+                                            _cstPriceSelectionBox.SetToFromSelectionText("IS < THAN", modelToText, string.Empty, deselectDefault: true);
                                             break;
                                         case "LESSEQUAL":
-                                            _cstPriceSelectionBox.SetToFromSelectionText("IS <= TO", modelToText, string.Empty);
+                                            _cstPriceSelectionBox.SetToFromSelectionText("IS <= TO", modelToText, string.Empty, deselectDefault: true);
                                             break;
                                         case "GREATERLESS":
-                                            _cstPriceSelectionBox.SetToFromSelectionText("> AND <", modelToText, relativeToText);
+                                            _cstPriceSelectionBox.SetToFromSelectionText("> AND <", modelToText, relativeToText, deselectDefault: true);
                                             break;
                                         case "GREATERLESSEQUAL":
-                                            _cstPriceSelectionBox.SetToFromSelectionText(">= AND <=", modelToText, relativeToText);
+                                            _cstPriceSelectionBox.SetToFromSelectionText(">= AND <=", modelToText, relativeToText, deselectDefault: true);
                                             break;
                                     }
                                 }
@@ -258,25 +258,25 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                                     switch (modelComparisonText)
                                     {
                                         case "EQUAL":
-                                            _intSelectionBox.SetToFromSelectionText("IS = TO", modelToText, string.Empty);
+                                            _intSelectionBox.SetToFromSelectionText("IS = TO", modelToText, string.Empty, deselectDefault: true);
                                             break;
                                         case "GREATER":
-                                            _intSelectionBox.SetToFromSelectionText("IS > THAN", modelToText, string.Empty);
+                                            _intSelectionBox.SetToFromSelectionText("IS > THAN", modelToText, string.Empty, deselectDefault: true);
                                             break;
                                         case "GREATEREQUAL":
-                                            _intSelectionBox.SetToFromSelectionText("IS >= TO", modelToText, string.Empty);
+                                            _intSelectionBox.SetToFromSelectionText("IS >= TO", modelToText, string.Empty, deselectDefault: true);
                                             break;
                                         case "LESS":
-                                            _intSelectionBox.SetToFromSelectionText("IS < THAN", modelToText, string.Empty);
+                                            _intSelectionBox.SetToFromSelectionText("IS < THAN", modelToText, string.Empty, deselectDefault: true);
                                             break;
                                         case "LESSEQUAL":
-                                            _intSelectionBox.SetToFromSelectionText("IS <= TO", modelToText, string.Empty);
+                                            _intSelectionBox.SetToFromSelectionText("IS <= TO", modelToText, string.Empty, deselectDefault: true);
                                             break;
                                         case "GREATERLESS":
-                                            _intSelectionBox.SetToFromSelectionText("> AND <", modelToText, relativeToText);
+                                            _intSelectionBox.SetToFromSelectionText("> AND <", modelToText, relativeToText, deselectDefault: true);
                                             break;
                                         case "GREATERLESSEQUAL":
-                                            _intSelectionBox.SetToFromSelectionText(">= AND <=", modelToText, relativeToText);
+                                            _intSelectionBox.SetToFromSelectionText(">= AND <=", modelToText, relativeToText, deselectDefault: true);
                                             break;
                                     }
                                 }
@@ -468,6 +468,12 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
         }
     }
 
+#if ALVETRO_FOREIGN_API
+    // Left out of the build: uncalled; built on repositoryDapper, configurationService,
+    // loggerFactory, CreateExcelFileAsync, TemplateNameSKUDetailExport, ApplicationVersion,
+    // MvvmServices and PrintViewModel members (FileNameWithoutExtension, UserCanType,
+    // OpenAfterSave, ShowPriceAttributeSheet, SavedTemplateName, SQLForceTableName) absent from the
+    // tree. Print/Export runs through PrintExport (MainMMViewModel.74).
     public virtual async Task ExecutePrintSelection(PrintViewModel printViewModel)
     {
         FileNameWithoutExtension = printViewModel.FileNameWithoutExtension;
@@ -496,4 +502,5 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
             }
         }
     }
+#endif
 }

@@ -43,7 +43,7 @@ public partial class MainMMViewModel
         {
             // Compass selects MySQL transport; otherwise the Epicor import uses FTP.
             bool compass = await UseMySqlCompassImportAsync();
-            return new PosImportPath(
+            return CreateImportPath(
                 posType,
                 SourceLabel: compass ? "MySQL-Compass" : "FTP INFILE",
                 Qualifier : "n/a",
@@ -54,7 +54,7 @@ public partial class MainMMViewModel
 
         if (posType == PointOfSaleSystemTypeEnum.Mi9DataService)
         {
-            return new PosImportPath(
+            return CreateImportPath(
                 posType,
                 SourceLabel: "Files",
                 Qualifier : "n/a",
@@ -64,7 +64,7 @@ public partial class MainMMViewModel
 
         if (posType == PointOfSaleSystemTypeEnum.FalconDirect)
         {
-            return new PosImportPath(
+            return CreateImportPath(
                 posType,
                 SourceLabel: "auto",
                 Qualifier : ".csv/.xlsx",
@@ -75,7 +75,7 @@ public partial class MainMMViewModel
 
         if (posType == PointOfSaleSystemTypeEnum.IxvaTecExport)
         {
-            return new PosImportPath(
+            return CreateImportPath(
                 posType,
                 SourceLabel: "MS-Access/OLEDB",
                 Qualifier : "n/a",
@@ -88,7 +88,7 @@ public partial class MainMMViewModel
             || posType == PointOfSaleSystemTypeEnum.R14MultiScreenMax)
         {
             // IxvaTecMax and R14MultiScreenMax share the SprucewareNetIxvaTecMax route.
-            return new PosImportPath(
+            return CreateImportPath(
                 posType,
                 SourceLabel: "SQL view",
                 Qualifier : "n/a",
@@ -100,14 +100,13 @@ public partial class MainMMViewModel
         {
             // The route keeps BloomRetail selectable but every run reports a failed import, with
             // no post-processing and no sample use.
-            return new PosImportPath(
+            return CreateImportPath(
                 posType,
                 SourceLabel: "disabled",
                 Qualifier : "n/a",
                 Label     : "BloomRetail(disabled)",
                 RunAsync  : _ => FailNoRouteImportResult(PointOfSaleSystemTypeEnum.BloomRetail),
-                PostProcessing: PostProcessingProfile.None,
-                SampleEligible: false);
+                PostProcessing: PostProcessingProfile.None);
         }
 
         // BisTrack takes the direct SQL route only when both the native and direct-connect
@@ -116,7 +115,7 @@ public partial class MainMMViewModel
             && applicationSettingsService.GetValue<bool>(ApplicationSettingKey.BisTrackIsNative, false)
             && applicationSettingsService.GetValue<bool>(ApplicationSettingKey.BisTrackIsDirectConnect, false))
         {
-            return new PosImportPath(
+            return CreateImportPath(
                 posType,
                 SourceLabel: "Direct SQL",
                 Qualifier : "n/a",
@@ -127,7 +126,7 @@ public partial class MainMMViewModel
 
         if (posType == PointOfSaleSystemTypeEnum.NCRCounterpoint)
         {
-            return new PosImportPath(
+            return CreateImportPath(
                 posType,
                 SourceLabel: "Direct SQL",
                 Qualifier : "n/a",
@@ -143,7 +142,7 @@ public partial class MainMMViewModel
             // qualifier.
             var (_, propelloEffectiveRoute) = PropelloDirectIntegrationPolicy.ResolveImportRoute(
                 propello != null && propello.GetSettings().IsConfigured, propello?.GetAvailability() ?? PropelloDirectAvailability.Unavailable);
-            return new PosImportPath(
+            return CreateImportPath(
                 posType,
                 SourceLabel: applicationSettingsService.SkuVendorType() == VendorTypeEnum.TorlaTec ? "DRAVEZA" : "Sybefen",
                 Qualifier : propelloEffectiveRoute,
@@ -155,7 +154,7 @@ public partial class MainMMViewModel
         if (posType == PointOfSaleSystemTypeEnum.MemberRetail
             && applicationSettingsService.SkuVendorType() == VendorTypeEnum.TorlaTec)
         {
-            return new PosImportPath(
+            return CreateImportPath(
                 posType,
                 SourceLabel: "DRAVEZA member-retail",
                 Qualifier : "mbr*.csv",
@@ -165,7 +164,7 @@ public partial class MainMMViewModel
 
         // Any type not matched above, including BisTrack without direct connect, uses the legacy
         // file pipeline, labelled with the enum name.
-        return new PosImportPath(
+        return CreateImportPath(
             posType,
             SourceLabel: "file",
             Qualifier : "legacy BCP",
@@ -174,6 +173,11 @@ public partial class MainMMViewModel
                 progress, modifierKeys, sourceName: posType.ToString()));
     }
 
+#if ALVETRO_FOREIGN_API
+    // Left out of the build: uncalled; it reads about 80 company-profile members (CompanyName,
+    // EdiStore, RsGroup1..5, IsCurrent, DatabaseMenuItemKey, ...) that DatabaseMenuItem,
+    // DatabaseMenuItemViewModel and ApplicationSettingsService do not have. SetDatabaseMenuItems
+    // (MainMMViewModel.15) rebuilds the database menu.
     private async Task PopulateDatabaseMenuItems()
     {
         await Task.Delay(0);
@@ -286,6 +290,7 @@ public partial class MainMMViewModel
 
         DatabaseMenuItems = new ObservableCollection<DatabaseMenuItemViewModel>(menuItems);
     }
+#endif
 
     /// <summary>
     /// Seeds default settings once per install. A flag prevents overwriting the

@@ -87,3 +87,41 @@ public static class EpicorSingleMainTableBuilder
         public int? StoreGroupID { get; set; }
     }
 }
+
+/// <summary>
+/// The vendor SKU view of the main grid, in the order of VendorSkuTypeSelectedIndex: primary-vendor
+/// SKUs (VEND), non-primary SKUs (NON), or all.
+/// </summary>
+public enum VendorSkuTypeEnum
+{
+    Primary,
+    NonPrimary,
+    All
+}
+
+/// <summary>The permissions that open the staff-only windows (Import Files).</summary>
+public enum AppPermissionEnum
+{
+    MikePk,
+    TonyPk,
+    ChrisPk,
+    DavidPk,
+    JanePk,
+    Admin,
+    SuperUser,
+    AllStore
+}
+
+/// <summary>
+/// The permissions of the current session. The staff permissions belong to LorraBex staff, whose
+/// machines the support API confirms at startup (IsSupportMachine); any other machine holds none.
+/// </summary>
+public static class SessionManager
+{
+    /// <summary>True when the session holds at least one of the given permissions.</summary>
+    public static bool ContainsPermissions(IEnumerable<AppPermissionEnum> anyOf)
+    {
+        var settings = AlveTro.Extensions.DI.Get<AlveTro.Common.Services.ApplicationSettingsService>();
+        return settings != null && settings.IsSupportMachine && (anyOf ?? Enumerable.Empty<AppPermissionEnum>()).Any();
+    }
+}

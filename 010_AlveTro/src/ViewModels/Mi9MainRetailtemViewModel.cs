@@ -29,6 +29,18 @@ namespace AlveTro.ViewModels
 
         public List<int> Options { get; set; }
 
+        /// <summary>
+        /// Wraps <paramref name="mainViewModel"/>; the handler runs the SQL saves and raises the row's
+        /// property changes. The option list holds the four option indexes.
+        /// </summary>
+        public Mi9MainRetailtemViewModel(MainTableViewModel mainViewModel, Func<Object, Task> asyncActionHandler)
+        {
+            this.mainViewModel = mainViewModel;
+            this.asyncActionHandler = asyncActionHandler;
+            Options = [0, 1, 2, 3];
+            InitialSetup();
+        }
+
         public int OptionSelectedIndex
         {
             get { return optionSelectedIndex; }

@@ -304,6 +304,11 @@ namespace AlveTro.ViewModels
         public mainTable MainTableData { get; set; }
 
         /// <summary>
+        /// Also carries the markers of manual price changes the SKU detail dialog hands back (99, 999, 888).
+        /// </summary>
+        public virtual decimal PackCost { get; set; }
+
+        /// <summary>
         /// PSRuleHistory is a pipe-separated list of rule indexes; empty segments are skipped, e.g.
         /// "2||3" yields two names.
         /// </summary>

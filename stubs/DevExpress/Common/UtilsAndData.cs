@@ -10,6 +10,35 @@ namespace DevExpress.Utils
     }
 }
 
+namespace DevExpress.Utils.Extensions
+{
+    public static class EnumerableExtensions
+    {
+        public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
+        {
+            foreach (var item in source) action(item);
+        }
+    }
+}
+
+namespace DevExpress.Data.Extensions
+{
+    public static class EnumerableExtensions
+    {
+        // Index of the first item that matches, -1 when none does.
+        public static int FindIndex<T>(this IEnumerable<T> source, Func<T, bool> predicate)
+        {
+            var index = 0;
+            foreach (var item in source)
+            {
+                if (predicate(item)) return index;
+                index++;
+            }
+            return -1;
+        }
+    }
+}
+
 namespace DevExpress.Utils.CommonDialogs.Internal
 {
     public enum DialogResult { None, OK, Cancel }

@@ -378,5 +378,22 @@ namespace DevExpress.Mvvm.POCO
         {
             if (viewModel is ViewModelBase child) child.ParentViewModel = parentViewModel;
         }
+
+        // No view registers services with the stand-in, so no service is found.
+        public static T GetService<T>(this object viewModel) where T : class => null;
+        public static T GetService<T>(this object viewModel, string key) where T : class => null;
+        public static T GetRequiredService<T>(this object viewModel) where T : class
+            => throw new NotSupportedException("The DevExpress stand-in registers no services.");
+    }
+}
+
+namespace DevExpress.Mvvm.Native
+{
+    public static class LinqExtensions
+    {
+        public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
+        {
+            foreach (var item in source) action(item);
+        }
     }
 }

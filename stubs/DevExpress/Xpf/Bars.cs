@@ -1,10 +1,14 @@
 // Compile-only stand-in for the DevExpress suite (DevExpress.Xpf.Bars), not DevExpress: only the names AlveTro's XAML and code use.
 // Bar items are plain WPF content elements that hold what the XAML and code give them; nothing raises their events.
+using System.Collections;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
+using DevExpress.Xpf.Editors;
+using DevExpress.Xpf.Editors.Settings;
 
 namespace DevExpress.Xpf.Bars
 {
@@ -18,6 +22,10 @@ namespace DevExpress.Xpf.Bars
     public class BarItemLink : FrameworkContentElement
     {
         public FrameworkElement LinkControl { get; set; }
+
+        public static readonly DependencyProperty BarItemNameProperty =
+            DependencyProperty.Register(nameof(BarItemName), typeof(string), typeof(BarItemLink));
+        public string BarItemName { get => (string)GetValue(BarItemNameProperty); set => SetValue(BarItemNameProperty, value); }
     }
 
     public class BarSubItemLink : BarItemLink { }
@@ -34,6 +42,22 @@ namespace DevExpress.Xpf.Bars
 
         public ObservableCollection<BarItemLink> Links { get; } = new();
 
+        public static readonly DependencyProperty CommandProperty =
+            DependencyProperty.Register(nameof(Command), typeof(ICommand), typeof(BarItem));
+        public ICommand Command { get => (ICommand)GetValue(CommandProperty); set => SetValue(CommandProperty, value); }
+
+        public static readonly DependencyProperty CommandParameterProperty =
+            DependencyProperty.Register(nameof(CommandParameter), typeof(object), typeof(BarItem));
+        public object CommandParameter { get => GetValue(CommandParameterProperty); set => SetValue(CommandParameterProperty, value); }
+
+        public static readonly DependencyProperty IsVisibleProperty =
+            DependencyProperty.Register(nameof(IsVisible), typeof(bool), typeof(BarItem), new PropertyMetadata(true));
+        public bool IsVisible { get => (bool)GetValue(IsVisibleProperty); set => SetValue(IsVisibleProperty, value); }
+
+        public static readonly DependencyProperty HintProperty =
+            DependencyProperty.Register(nameof(Hint), typeof(object), typeof(BarItem));
+        public object Hint { get => GetValue(HintProperty); set => SetValue(HintProperty, value); }
+
         public event ItemClickEventHandler ItemClick { add { } remove { } }
     }
 
@@ -49,17 +73,50 @@ namespace DevExpress.Xpf.Bars
 
     public class BarStaticItem : BarItem { }
 
-    public class BarEditItem : BarItem { }
+    public class BarEditItem : BarItem
+    {
+        public static readonly DependencyProperty EditValueProperty =
+            DependencyProperty.Register(nameof(EditValue), typeof(object), typeof(BarEditItem),
+                new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+        public object EditValue { get => GetValue(EditValueProperty); set => SetValue(EditValueProperty, value); }
+
+        public static readonly DependencyProperty EditSettingsProperty =
+            DependencyProperty.Register(nameof(EditSettings), typeof(BaseEditSettings), typeof(BarEditItem));
+        public BaseEditSettings EditSettings { get => (BaseEditSettings)GetValue(EditSettingsProperty); set => SetValue(EditSettingsProperty, value); }
+
+        public static readonly DependencyProperty EditWidthProperty =
+            DependencyProperty.Register(nameof(EditWidth), typeof(double), typeof(BarEditItem), new PropertyMetadata(double.NaN));
+        public double EditWidth { get => (double)GetValue(EditWidthProperty); set => SetValue(EditWidthProperty, value); }
+
+        public event EditValueChangedEventHandler EditValueChanged { add { } remove { } }
+    }
 
     public class BarItemSeparator : BarItem { }
 
-    public class BarLinkContainerItem : BarItem { }
+    public class BarLinkContainerItem : BarItem
+    {
+        public static readonly DependencyProperty ItemLinksSourceProperty =
+            DependencyProperty.Register(nameof(ItemLinksSource), typeof(IEnumerable), typeof(BarLinkContainerItem));
+        public IEnumerable ItemLinksSource { get => (IEnumerable)GetValue(ItemLinksSourceProperty); set => SetValue(ItemLinksSourceProperty, value); }
+
+        public static readonly DependencyProperty ItemTemplateProperty =
+            DependencyProperty.Register(nameof(ItemTemplate), typeof(DataTemplate), typeof(BarLinkContainerItem));
+        public DataTemplate ItemTemplate { get => (DataTemplate)GetValue(ItemTemplateProperty); set => SetValue(ItemTemplateProperty, value); }
+    }
 
     [ContentProperty(nameof(Items))]
     public class BarSubItem : BarItem
     {
         public ObservableCollection<BarItem> Items { get; } = new();
         public event EventHandler Popup { add { } remove { } }
+
+        public static readonly DependencyProperty ItemLinksSourceProperty =
+            DependencyProperty.Register(nameof(ItemLinksSource), typeof(IEnumerable), typeof(BarSubItem));
+        public IEnumerable ItemLinksSource { get => (IEnumerable)GetValue(ItemLinksSourceProperty); set => SetValue(ItemLinksSourceProperty, value); }
+
+        public static readonly DependencyProperty ItemTemplateProperty =
+            DependencyProperty.Register(nameof(ItemTemplate), typeof(DataTemplate), typeof(BarSubItem));
+        public DataTemplate ItemTemplate { get => (DataTemplate)GetValue(ItemTemplateProperty); set => SetValue(ItemTemplateProperty, value); }
     }
 
     public class BarDockInfo
@@ -74,6 +131,8 @@ namespace DevExpress.Xpf.Bars
         public bool IsMainMenu { get => (bool)GetValue(IsMainMenuProperty); set => SetValue(IsMainMenuProperty, value); }
 
         public BarDockInfo DockInfo { get; } = new();
+
+        public ObservableCollection<BarItemLink> ItemLinks { get; } = new();
     }
 
     public interface IPopupControl { }

@@ -33,12 +33,20 @@ namespace DevExpress.Xpf.Core
 
     public class DialogService : ServiceBase, IDialogService
     {
+        public static readonly DependencyProperty ViewTemplateProperty =
+            DependencyProperty.Register(nameof(ViewTemplate), typeof(DataTemplate), typeof(DialogService));
+        public DataTemplate ViewTemplate { get => (DataTemplate)GetValue(ViewTemplateProperty); set => SetValue(ViewTemplateProperty, value); }
+
         public UICommand ShowDialog(IEnumerable<UICommand> dialogCommands, string title, string documentType, object viewModel, object parameter, object parentViewModel)
             => throw new NotSupportedException("The DevExpress stand-in shows no dialogs.");
     }
 
     public class SplashScreenManagerService : ServiceBase, ISplashScreenManagerService
     {
+        public static readonly DependencyProperty SplashScreenTypeProperty =
+            DependencyProperty.Register(nameof(SplashScreenType), typeof(Type), typeof(SplashScreenManagerService));
+        public Type SplashScreenType { get => (Type)GetValue(SplashScreenTypeProperty); set => SetValue(SplashScreenTypeProperty, value); }
+
         public SplashScreenState State { get; private set; }
         public DXSplashScreenViewModel ViewModel { get; set; }
         public void Show(string documentType, int startupDelay) => State = SplashScreenState.Shown;
@@ -46,6 +54,12 @@ namespace DevExpress.Xpf.Core
     }
 
     public class SplashScreenViewModel : BindableBase { }
+
+    public class DXMessageBoxService : ServiceBase, IMessageBoxService
+    {
+        public MessageResult Show(string messageBoxText, string caption, MessageButton button, MessageIcon icon, MessageResult defaultResult)
+            => throw new NotSupportedException("The DevExpress stand-in shows no message boxes.");
+    }
 
     // The stand-in opens no splash screens, so none is ever active.
     public class SplashScreenManager

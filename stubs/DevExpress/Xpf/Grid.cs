@@ -15,6 +15,7 @@ namespace DevExpress.Xpf.Grid
     public enum AutoGenerateColumnsMode { None, AddNew, KeepOld, RemoveOld }
     public enum GridMenuType { Column }
     public enum TableViewHitTest { None }
+    public enum MultiSelectMode { None, Row, Cell, MultipleRow }
 
     public interface IChildNodesSelector
     {
@@ -159,6 +160,8 @@ namespace DevExpress.Xpf.Grid
             DependencyProperty.Register(nameof(FocusedRowHandle), typeof(int), typeof(DataViewBase));
         public int FocusedRowHandle { get => (int)GetValue(FocusedRowHandleProperty); set => SetValue(FocusedRowHandleProperty, value); }
 
+        public event FocusedRowChangedEventHandler FocusedRowChanged { add { } remove { } }
+
         public void ShowEditor() { }
         public void PostEditor() { }
         public void ExportToXlsx(string filePath) => throw new NotSupportedException("The DevExpress stand-in exports no grids.");
@@ -177,6 +180,7 @@ namespace DevExpress.Xpf.Grid
         public bool ShowGroupPanel { get => (bool)GetValue(ShowGroupPanelProperty); set => SetValue(ShowGroupPanelProperty, value); }
 
         public event CellValueChangedEventHandler CellValueChanged { add { } remove { } }
+        public event CellValueChangedEventHandler CellValueChanging { add { } remove { } }
     }
 
     public class TableView : GridViewBase
@@ -200,6 +204,14 @@ namespace DevExpress.Xpf.Grid
             DependencyProperty.Register(nameof(SelectedItem), typeof(object), typeof(DataControlBase),
                 new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
         public object SelectedItem { get => GetValue(SelectedItemProperty); set => SetValue(SelectedItemProperty, value); }
+
+        public static readonly DependencyProperty SelectedItemsProperty =
+            DependencyProperty.Register(nameof(SelectedItems), typeof(IList), typeof(DataControlBase));
+        public IList SelectedItems { get => (IList)GetValue(SelectedItemsProperty); set => SetValue(SelectedItemsProperty, value); }
+
+        public static readonly DependencyProperty SelectionModeProperty =
+            DependencyProperty.Register(nameof(SelectionMode), typeof(MultiSelectMode), typeof(DataControlBase));
+        public MultiSelectMode SelectionMode { get => (MultiSelectMode)GetValue(SelectionModeProperty); set => SetValue(SelectionModeProperty, value); }
 
         public event SelectedItemChangedEventHandler SelectedItemChanged { add { } remove { } }
         public event GridSelectionChangedEventHandler SelectionChanged { add { } remove { } }
@@ -253,6 +265,22 @@ namespace DevExpress.Xpf.Grid
     public class TreeViewControl : DataControlBase
     {
         public ObservableCollection<TreeListNode> Nodes { get; } = new();
+
+        public static readonly DependencyProperty ChildNodesPathProperty =
+            DependencyProperty.Register(nameof(ChildNodesPath), typeof(string), typeof(TreeViewControl));
+        public string ChildNodesPath { get => (string)GetValue(ChildNodesPathProperty); set => SetValue(ChildNodesPathProperty, value); }
+
+        public static readonly DependencyProperty TreeViewFieldNameProperty =
+            DependencyProperty.Register(nameof(TreeViewFieldName), typeof(string), typeof(TreeViewControl));
+        public string TreeViewFieldName { get => (string)GetValue(TreeViewFieldNameProperty); set => SetValue(TreeViewFieldNameProperty, value); }
+
+        public static readonly DependencyProperty ShowCheckboxesProperty =
+            DependencyProperty.Register(nameof(ShowCheckboxes), typeof(bool), typeof(TreeViewControl));
+        public bool ShowCheckboxes { get => (bool)GetValue(ShowCheckboxesProperty); set => SetValue(ShowCheckboxesProperty, value); }
+
+        public static readonly DependencyProperty CheckBoxFieldNameProperty =
+            DependencyProperty.Register(nameof(CheckBoxFieldName), typeof(string), typeof(TreeViewControl));
+        public string CheckBoxFieldName { get => (string)GetValue(CheckBoxFieldNameProperty); set => SetValue(CheckBoxFieldNameProperty, value); }
     }
 
     public class SelectedItemChangedEventArgs : RoutedEventArgs
@@ -287,6 +315,8 @@ namespace DevExpress.Xpf.Grid
     public class GridEventArgs : RoutedEventArgs { }
 
     public class FocusedRowChangedEventArgs : RoutedEventArgs { }
+
+    public delegate void FocusedRowChangedEventHandler(object sender, FocusedRowChangedEventArgs e);
 
     public class RowDoubleClickEventArgs : RoutedEventArgs
     {

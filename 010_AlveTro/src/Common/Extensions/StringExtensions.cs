@@ -13,5 +13,7 @@ namespace AlveTro.Common.Extensions
      
             return source.Contains(toCheck, comp);
         }
+
+        public static bool IsNotNullOrEmpty(this string? value) => !string.IsNullOrEmpty(value);
     }
 }

@@ -566,6 +566,16 @@ namespace AlveTro.Common.Models
 
         public string ListBoxFieldName { get; set; }
 
+        /// <summary>
+        /// The main-table field this box lists, from ListBoxFieldName; Unknown when the name is no
+        /// main-table field.
+        /// </summary>
+        public MainTableFieldTypeEnum SelectionBoxType =>
+            Enum.TryParse(ListBoxFieldName, true, out MainTableFieldTypeEnum fieldType) ? fieldType : MainTableFieldTypeEnum.Unknown;
+
+        /// <summary>True when the box lists one of the DRAVEZA taxonomy fields (a number or its description).</summary>
+        public bool IsTaxonomyLevelBox => AlveTro.Common.Services.DravezaTaxonomy.DravezaTaxonomyIndex.TryGetField(ListBoxFieldName, out _);
+
         public string ListBoxTitle { get; set; }
 
         public MMListBoxType ListBoxType

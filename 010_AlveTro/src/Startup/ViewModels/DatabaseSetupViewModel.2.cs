@@ -13,6 +13,7 @@ using AlveTro.ComponentLicensing;
 using AlveTro.Data;
 using AlveTro.Data.Entities.Models;
 using AlveTro.Startup.Enums;
+using AlveTro.Startup.Views;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

@@ -342,8 +342,8 @@ public class EpicorTabViewModel : OptionsTabViewModelBase, IOptionsTabSettings
                     ProgressPercent = e.Progress;         // exact % where the engine reports it
                 }));
 
-            // Any result other than Failure counts as verified, so a Warning still verifies.
-            var verified = report.Overall != DiagnosticStatus.Failure;
+            // Any result other than Fail counts as verified, so a Warning still verifies.
+            var verified = report.Overall != DiagnosticStatus.Fail;
             if (markVerified)
             {
                 IsVerified = verified;
@@ -387,7 +387,7 @@ public class EpicorTabViewModel : OptionsTabViewModelBase, IOptionsTabSettings
                 "FTP Connection Diagnostics",
                 $"{report.OverallGlyph}  {report.OverallLine}",
                 report.ToPlainText(),
-                isError: report.Overall == DiagnosticStatus.Failure);
+                isError: report.Overall == DiagnosticStatus.Fail);
         }
     }
 

@@ -5,7 +5,7 @@ namespace AlveTro.Startup.Views.Panels;
 public partial class MigrateDatabasePanel : UserControl
 {
     /// <summary>
-    /// InitializeComponent loads the XAML; the markup holds only an empty grid.
+    /// InitializeComponent loads the XAML; the markup binds to the view model the host sets as DataContext.
     /// </summary>
     public MigrateDatabasePanel() => InitializeComponent();
 }

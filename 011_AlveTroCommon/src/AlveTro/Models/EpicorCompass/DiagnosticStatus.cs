@@ -15,8 +15,9 @@ public enum DiagnosticStatus
     Pass,
     Warn,
     Fail,
-    Failed,
-    Failure,
-    Passed,
-    Warning,
+    // Other spellings callers use for the same three outcomes.
+    Failed = Fail,
+    Failure = Fail,
+    Passed = Pass,
+    Warning = Warn,
 }
