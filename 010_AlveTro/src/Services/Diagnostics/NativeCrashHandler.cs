@@ -172,16 +172,16 @@ public static class NativeCrashHandler {
     private delegate int TopLevelExceptionFilter(nint exceptionInfo);
 
     /// <summary>
-    /// Pack = 4 keeps this layout matched to the native MINIDUMP_EXCEPTION_INFORMATION that dbghelp
-    /// reads through the pointer.
-    /// </summary>
-    /// <summary>
     /// The dbghelp MINIDUMP_TYPE flag the dump is written with (minidumpapiset.h).
     /// </summary>
     private enum MINIDUMP_TYPE {
         MiniDumpWithThreadInfo = 0x00001000,
     }
 
+    /// <summary>
+    /// Pack = 4 keeps this layout matched to the native MINIDUMP_EXCEPTION_INFORMATION that dbghelp
+    /// reads through the pointer.
+    /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct MINIDUMP_EXCEPTION_INFORMATION {
         public uint ThreadId;
