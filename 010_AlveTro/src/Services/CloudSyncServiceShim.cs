@@ -19,6 +19,16 @@ namespace AlveTro.Services
       private ILegacyCloudSyncService _legacyService;
       private ApplicationSettingsService _appSettings;
       private IBatchSizeOptimizerFactory _batchSizeOptimizer;
+
+      public CloudSyncServiceShim(
+          ILegacyCloudSyncService legacyService,
+          ApplicationSettingsService appSettings,
+          IBatchSizeOptimizerFactory batchSizeOptimizer)
+      {
+          _legacyService = legacyService;
+          _appSettings = appSettings;
+          _batchSizeOptimizer = batchSizeOptimizer;
+      }
       private string? _localConnectionString;
       private string? _cloudConnectionString;
       private Action<string>? _setSplashScreenState;

@@ -42,6 +42,24 @@ namespace AlveTro.ViewModels
         private readonly Dispatcher _dispatcher;
         private readonly ApplicationSettingsService _applicationSettingsService;
 
+        public CostBreakViewModel(
+            ILogger<CostBreakViewModel> logger,
+            IGlobalFileConfigService globalFileConfigService,
+            ICostBreakService costBreakService,
+            DatabaseService databaseService,
+            ISelectionService selectionService,
+            Dispatcher dispatcher,
+            ApplicationSettingsService applicationSettingsService)
+        {
+            _logger = logger;
+            _globalFileConfigService = globalFileConfigService;
+            _costBreakService = costBreakService;
+            _databaseService = databaseService;
+            _selectionService = selectionService;
+            _dispatcher = dispatcher;
+            _applicationSettingsService = applicationSettingsService;
+        }
+
         public string breakType;
         private decimal breakCount;
         private List<string> breakTypes;

@@ -12,6 +12,12 @@ namespace AlveTro.ViewModels;
 public class CreateMailboxBatchViewModel : ViewModelBase {
     private ApplicationSettingsService _applicationSettingsService;
 
+    public CreateMailboxBatchViewModel(
+        ApplicationSettingsService applicationSettingsService)
+    {
+        _applicationSettingsService = applicationSettingsService;
+    }
+
     private ObservableCollection<mainTable> MainTableList;
 
     public void Initialize(ObservableCollection<mainTable> mainTableList) {

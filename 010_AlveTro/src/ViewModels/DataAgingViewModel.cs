@@ -950,6 +950,7 @@ WHERE DeleteDate IS NULL
         {
             applicationSettingsService = ApplicationSettingsHolder.ApplicationSettingsService;
             globalFileConfigService = DI.Get<IGlobalFileConfigService>()!;
+            knownListService = DI.Get<ILorraBexKnownListService>()!;
             databaseService = DbService;
             logger = CreateLogger<DataAgingViewModel>();
 

@@ -70,6 +70,21 @@ public partial class ImportFilesViewModel : ViewModelBase, IDocumentContent
     private int _selectedFilesToShow = 0;
 
     private readonly CancellationTokenSource CancellationTokenSource;
+
+    public ImportFilesViewModel(
+        ILogger<ImportFilesViewModel> logger,
+        IRSImportFileHelperService rsImportFileHelperService,
+        IPosImportHandlerFactory posImportFactory,
+        ApplicationSettingsService applicationSettingsService,
+        IImportDatabaseService db)
+    {
+        _logger = logger;
+        _rsImportFileHelperService = rsImportFileHelperService;
+        _posImportFactory = posImportFactory;
+        _applicationSettingsService = applicationSettingsService;
+        _db = db;
+        CancellationTokenSource = new CancellationTokenSource();
+    }
     private readonly List<string> IgnoreFiles = ["ZALVIMEX BisTrack "];
     private bool importedFiles = false;
     private readonly System.Data.DataTable importFilesDataTable = new();

@@ -250,7 +250,7 @@ namespace AlveTro.ViewModels
                 return;
             }
 
-            ImportFilesViewModel importFilesViewModel = new();
+            ImportFilesViewModel importFilesViewModel = DI.Get<ImportFilesViewModel>();
             DialogService_ImportFilesView.ShowDialog(Array.Empty<UICommand>(), "Import Files", importFilesViewModel);
         }
     }

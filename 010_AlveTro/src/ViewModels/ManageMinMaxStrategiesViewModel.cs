@@ -25,6 +25,24 @@ namespace AlveTro.ViewModels
         private readonly IPriceLevelListService _priceLevelListService;
         private readonly IRoundingSchemeService _roundingSchemeService;
         private readonly DatabaseService _databaseService;
+
+        public ManageMinMaxStrategiesViewModel(
+            ILogger<ManageMinMaxStrategiesViewModel> logger,
+            IGlobalFileConfigService appSettingsService,
+            ApplicationSettingsService settingsService,
+            IMinMaxService minMaxService,
+            IPriceLevelListService priceLevelListService,
+            IRoundingSchemeService roundingSchemeService,
+            DatabaseService databaseService)
+        {
+            _logger = logger;
+            _appSettingsService = appSettingsService;
+            _settingsService = settingsService;
+            _minMaxService = minMaxService;
+            _priceLevelListService = priceLevelListService;
+            _roundingSchemeService = roundingSchemeService;
+            _databaseService = databaseService;
+        }
         private MinMaxStrategyViewModel minMaxStrategyViewModelSelected;
         private static readonly List<SetToPriceLevelEnum> InvalidEnums = [
             SetToPriceLevelEnum.none,

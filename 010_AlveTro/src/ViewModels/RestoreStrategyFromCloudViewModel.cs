@@ -14,6 +14,14 @@ public class RestoreStrategyFromCloudViewModel : ViewModelBase
     private readonly IApiClientService _apiClientService;
     private readonly IApplicationSettingsService _settingsService;
 
+    public RestoreStrategyFromCloudViewModel(
+        IApiClientService apiClientService,
+        IApplicationSettingsService settingsService)
+    {
+        _apiClientService = apiClientService;
+        _settingsService = settingsService;
+    }
+
     public virtual ObservableCollection<StrategyBackupListItemDto> BackupEntries { get; set; }
     public virtual StrategyBackupListItemDto? SelectedEntry { get; set; }
     public virtual bool IsLoading { get; set; }

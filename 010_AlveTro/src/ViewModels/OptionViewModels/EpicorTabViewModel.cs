@@ -34,6 +34,22 @@ public class EpicorTabViewModel : OptionsTabViewModelBase, IOptionsTabSettings
     private readonly IPosConnectionRestoreCoordinator restoreCoordinator;
     private readonly ILocalNetworkService localNetworkService;
 
+    public EpicorTabViewModel(
+        ILogger<EpicorTabViewModel> logger,
+        ApplicationSettingsService applicationSettingsService,
+        MySqlConnectionDetailViewModel mySqlViewModel,
+        IPosCredentialService posCredentialService,
+        IPosConnectionRestoreCoordinator restoreCoordinator,
+        ILocalNetworkService localNetworkService)
+    {
+        this.logger = logger;
+        this.applicationSettingsService = applicationSettingsService;
+        this.mySqlViewModel = mySqlViewModel;
+        this.posCredentialService = posCredentialService;
+        this.restoreCoordinator = restoreCoordinator;
+        this.localNetworkService = localNetworkService;
+    }
+
     #endregion
 
     #region Properties

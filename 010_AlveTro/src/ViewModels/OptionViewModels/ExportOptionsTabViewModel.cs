@@ -31,6 +31,16 @@ public class ExportOptionsTabViewModel : OptionsTabViewModelBase, IOptionsTabSet
     private readonly AlveTro.Common.Services.ApplicationSettingsService applicationSettingsService;
     private readonly IFieldSettingsService fieldSettingsService;
 
+    public ExportOptionsTabViewModel(
+        ILogger<ExportOptionsTabViewModel> logger,
+        AlveTro.Common.Services.ApplicationSettingsService applicationSettingsService,
+        IFieldSettingsService fieldSettingsService)
+    {
+        this.logger = logger;
+        this.applicationSettingsService = applicationSettingsService;
+        this.fieldSettingsService = fieldSettingsService;
+    }
+
     /// <summary>
     /// Ordered list of fields that will be exported; its order is what PersistExportLayout writes,
     /// so moving an item changes the saved export column order.

@@ -31,6 +31,18 @@ public class PropelloTabViewModel : OptionsTabViewModelBase, IOptionsTabSettings
     private readonly IPosCredentialService? _posCredentials;
     private readonly IPosConnectionRestoreCoordinator? _restoreCoordinator;
 
+    public PropelloTabViewModel(
+        ILogger<PropelloTabViewModel> logger,
+        IPropelloConnectionService propello,
+        IPosCredentialService posCredentials,
+        IPosConnectionRestoreCoordinator restoreCoordinator)
+    {
+        _logger = logger;
+        _propello = propello;
+        _posCredentials = posCredentials;
+        _restoreCoordinator = restoreCoordinator;
+    }
+
     private const string DefaultHelpTitle = "About these settings";
     private const string DefaultHelpText =
         "Click into a field for details about it. Settings are saved after a successful Save & Test.";

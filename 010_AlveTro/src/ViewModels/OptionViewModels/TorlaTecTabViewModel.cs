@@ -35,6 +35,23 @@ public class TorlaTecTabViewModel : OptionsTabViewModelBase, IOptionsTabSettings
     private IPosConnectionRestoreCoordinator restoreCoordinator;
     private readonly Dictionary<string, (string Username, string Password)> mailboxKeeper;
 
+    public TorlaTecTabViewModel(
+        ILogger<TorlaTecTabViewModel> logger,
+        IGlobalFileConfigService configuration,
+        ApplicationSettingsService applicationSettingsService,
+        IDIBMailboxService dravezaMailboxService,
+        IPosCredentialService posCredentialService,
+        IPosConnectionRestoreCoordinator restoreCoordinator)
+    {
+        this.logger = logger;
+        this.configuration = configuration;
+        this.applicationSettingsService = applicationSettingsService;
+        this.dravezaMailboxService = dravezaMailboxService;
+        this.posCredentialService = posCredentialService;
+        this.restoreCoordinator = restoreCoordinator;
+        mailboxKeeper = new Dictionary<string, (string Username, string Password)>();
+    }
+
     #endregion
 
     #region Restore from Cloud
