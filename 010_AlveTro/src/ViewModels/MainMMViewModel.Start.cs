@@ -35,6 +35,133 @@ namespace AlveTro.ViewModels;
 
 public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 {
+#if ALVETRO_FOREIGN_API
+    // Left out of the build: uncalled (strategy steps use the overload in MainMMViewModel.69);
+    // built on FuturePriceParameterService, PriceInfoQueryService and AuditStep members
+    // (BeforeMinMax, BeforeNoDecreases) absent from the tree.
+    private async Task<Result<int>> ApplyFuturePriceSqlAsync(
+        string mainTableName,
+        Dictionary<string, List<string>> filters,
+        List<string> futurePriceActionList,
+        string plusminusOption,
+        bool applyRounding,
+        string roundingName,
+        bool noDecreases,
+        string lockIcon,
+        string stepName,
+        MarginSnapshotRequest? marginSnapshotRequest = null)
+    {
+        if (!executingStrategy)
+        {
+            SetSplashScreenState("Applying future price...");
+        }
+
+        // Apply the future price changes via FuturePriceSqlQueryService
+        // Wrap the execution in a performance measurement context
+        string whereMainTableSQL = selectionService.WhereMainTableSQL(filters);
+
+        string futurePriceSQL = FuturePriceParameterService.GetQuery(
+            mainTableName,
+            plusminusOption,
+            applyRounding,
+            roundingName,
+            noDecreases,
+            lockIcon,
+            stepName,
+            whereMainTableSQL,
+            marginSnapshotRequest);
+
+        // Audit Step 1: Initial state before formula
+        if (AuditFuturePriceSteps())
+            await ProcessAuditStepAsync(AuditStep.BeforeStep, mainTableName, futurePriceSQL, stepName);
+
+        // The action list goes as a parameter so the generated query can use it without inlining.
+        // The count returned is the value this method reports, not any later step's count.
+        int result = (int)await databaseService.ExecuteAsync(
+            futurePriceSQL,
+            new { FuturePriceActionList = futurePriceActionList });
+
+        // Audit: after formula
+        if (AuditFuturePriceSteps())
+            await ProcessAuditStepAsync(AuditStep.AfterStep, mainTableName, futurePriceSQL, stepName, "AfterStep");
+
+        // The result is captured before the min/max and no-decrease updates, so it reflects only
+        // the main formula's row count.
+        int impactMarginSqlResult = result;
+
+        // Apply min/max calculations to new columns (MinFuturePrice, MaxFuturePrice, MinMaxFuturePrice)
+        // Include whereMainTableSQL so the min/max enforcement only applies to the same filtered scope
+        string futurePriceMinMaxSQL = PriceInfoQueryService.CalculateMinMaxSQL(mainTableName, whereMainTableSQL);
+        if (!executingStrategy)
+        {
+            SetSplashScreenState("Applying future price min/max...");
+        }
+
+        // This call sends BeforeMinMax, which ProcessAuditStepAsync rejects with an
+        // ArgumentException whenever auditing is on.
+        if (AuditFuturePriceSteps())
+            await ProcessAuditStepAsync(AuditStep.BeforeMinMax, mainTableName, futurePriceMinMaxSQL, stepName);
+
+        await databaseService.ExecuteAsync(futurePriceMinMaxSQL);
+
+        // Audit: after min/max
+        if (AuditFuturePriceSteps())
+            await ProcessAuditStepAsync(AuditStep.AfterMinMax, mainTableName, futurePriceMinMaxSQL, stepName, "AfterMinMax");
+
+
+        // Apply No Decreases calculations to a dedicated NoDecreasesFuturePrice column
+        if (noDecreases)
+        {
+            if (!executingStrategy)
+            {
+                SetSplashScreenState("Applying future price no decreases...");
+            }
+
+            string futurePriceNoDecreasesSQL = PriceInfoQueryService.CalculateNoDecreasesSQL(mainTableName, whereMainTableSQL);
+
+            if (AuditFuturePriceSteps())
+                await ProcessAuditStepAsync(AuditStep.BeforeNoDecreases, mainTableName, futurePriceNoDecreasesSQL, stepName);
+
+            await databaseService.ExecuteAsync(futurePriceNoDecreasesSQL);
+
+            // Audit: after no decreases
+            if (AuditFuturePriceSteps())
+                await ProcessAuditStepAsync(AuditStep.AfterNoDecreases, mainTableName, futurePriceNoDecreasesSQL, stepName, "AfterNoDecreases");
+
+        }
+
+        // Cleanup audit: remove 0 future prices and rows where futureprice didnt change
+        if (AuditFuturePriceSteps())
+            await ProcessAuditStepAsync(AuditStep.Cleanup, mainTableName, null, stepName);
+
+
+        // ImpactOnMarginPointsDollars/ImpactOnMarginPointsPercentage are already recalculated by
+        // PriceDependentColumnsQueryService as @FuturePrice - CorporateTargetMargin (or legacy
+        // @FuturePrice - ProfitFloor when CorporateTargetMargin is NULL). The later
+        // PriceInfoQueryService.UpdateCalculateMarginPointsSQL step overwrites these ImpactOnMargin
+        // columns with the CorporateTargetMargin-based calculation, which can bypass min/max rules meant
+        // to protect the editable remaining values.
+        logger.LogTrace($"[FuturePriceService.ApplyFuturePriceAsync] Skipping PriceInfoQueryService.UpdateCalculateMarginPointsSQL after min/max to preserve the min/max-protected ImpactOnMarginPoints calculation");
+        // Note: PriceRounding Plus/Minus/Rounding by Major/Minor Category is now applied inside
+        // FuturePriceSqlQueryService.GetQuery (as part of FuturePriceSql) so that ALL pricing
+        // strategy executions produce rounded FuturePrice values — not just the Update Pricing
+        // Grid path, which is the only path that calls this method directly.
+
+        if (!executingStrategy)
+        {
+            SetSplashScreenState("Calculating margins...");
+        }
+
+        // The grid redraw happens once here, after every price update, because drawing is CPU
+        // heavy. Impact is calculated afterward, so the grid does not yet show it.
+        RefreshGridDataSQL(false); //61856 ms: UI consumes CPU doing grid drawing with new data.. do this once at the end when all calculation for price changes is finsihed.
+
+        await CalculateMi9ImpactAsync(mainTableName, filters);
+
+        return new Result<int>(impactMarginSqlResult);
+    }
+#endif
+
     /// <summary>
     /// Auditing is on when a debugger is attached or the point-of-sale type is RTT. Every audit
     /// helper and the table creation rely on this same test.
