@@ -203,21 +203,23 @@ namespace AlveTro.DataImport.Services
         /// <summary>
         /// Reads a BisTrack CSV using the nietras.SeparatedValues reader.
         /// Splits by comma, maps each column via the setter delegate stored per-column.
-        /// Empty values are skipped to preserve defaults.
+        /// Empty values are skipped to preserve defaults. The row model's header map and setter
+        /// lookup choose the columns.
         /// </summary>
-        private (List<BisTrackBcpRow> Rows, string Store) ReadBisTrackCsv(string csvPath)
+        private (List<TRow> Rows, string Store) ReadBisTrackCsv<TRow>(string csvPath,
+            Dictionary<string, string> headerToSqlColumn, Func<string, Action<TRow, string?>?> getSetter) where TRow : new()
         {
             using var reader = nietras.SeparatedValues.Sep.New(',').Reader().FromFile(csvPath);
             var headerNames = reader.Header.ColNames.ToList();
 
-            var colMappings = new List<(int ColIdx, Action<BisTrackBcpRow, string> Setter)>();
+            var colMappings = new List<(int ColIdx, Action<TRow, string?> Setter)>();
             int storeColIdx = -1;
 
             for (int c = 0; c < headerNames.Count; c++)
             {
                 string normalized = NormalizeBisTrackHeader(headerNames[c]);
-                if (!BisTrackCsvHeaderToSqlColumn.TryGetValue(normalized, out string sqlProp)) continue;
-                var setter = BisTrackBcpRow.GetSetter(sqlProp);
+                if (!headerToSqlColumn.TryGetValue(normalized, out string sqlProp)) continue;
+                var setter = getSetter(sqlProp);
                 if (setter == null) continue;
                 colMappings.Add((c, setter));
                 if (sqlProp == "Store")
@@ -228,15 +230,15 @@ namespace AlveTro.DataImport.Services
             {
                 logger.LogWarning("ReadBisTrackCsv: no column mappings found for {File}",
                     Path.GetFileName(csvPath));
-                return (new List<BisTrackBcpRow>(), null);
+                return (new List<TRow>(), null);
             }
 
-            var rows = new List<BisTrackBcpRow>();
+            var rows = new List<TRow>();
             string firstStoreNorm = null;
 
             foreach (var csvRow in reader)
             {
-                var row = new BisTrackBcpRow();
+                var row = new TRow();
                 for (int m = 0; m < colMappings.Count; m++)
                 {
                     string val = csvRow[colMappings[m].ColIdx].ToString().Trim();

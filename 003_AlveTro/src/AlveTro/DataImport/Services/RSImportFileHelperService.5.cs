@@ -300,81 +300,39 @@ namespace AlveTro.DataImport.Services
         }
 
         /// <summary>
-        /// Reads a DRAVEZA6828 BisTrack CSV like <see cref="ReadBisTrackCsv"/>, with the
-        /// DRAVEZA6828 header map and row model. Returns the rows and the first row's store.
+        /// Reads a BisTrack item CSV with the BisTrack header map and row model.
         /// </summary>
-        private (List<BisTrackDraveza6828BcpRow> Rows, string Store) ReadBisTrackDraveza6828Csv(string csvPath)
-        {
-            using var reader = Sep.New(',').Reader().FromFile(csvPath);
-            var headerNames = reader.Header.ColNames.ToList();
+        private (List<BisTrackBcpRow> Rows, string Store) ReadBisTrackCsv(string csvPath) =>
+            ReadBisTrackCsv<BisTrackBcpRow>(csvPath, BisTrackCsvHeaderToSqlColumn, BisTrackBcpRow.GetSetter);
 
-            var colMappings = new List<(int ColIdx, Action<BisTrackDraveza6828BcpRow, string?> Setter)>();
-            int storeColIdx = -1;
-
-            for (int c = 0; c < headerNames.Count; c++)
-            {
-                string normalized = NormalizeBisTrackHeader(headerNames[c]);
-                if (!BisTrackDraveza6828BcpRow.CsvHeaderToSqlColumn.TryGetValue(normalized, out var sqlProp)) continue;
-                var setter = BisTrackDraveza6828BcpRow.GetSetter(sqlProp);
-                if (setter == null) continue;
-                colMappings.Add((c, setter));
-                if (sqlProp == "Store")
-                    storeColIdx = colMappings.Count - 1;
-            }
-
-            if (colMappings.Count == 0)
-            {
-                logger.LogWarning("ReadBisTrackDraveza6828Csv: no column mappings found for {File}", Path.GetFileName(csvPath));
-                return (new List<BisTrackDraveza6828BcpRow>(), null!);
-            }
-
-            var rows = new List<BisTrackDraveza6828BcpRow>();
-            string? firstStoreNorm = null;
-
-            foreach (var csvRow in reader)
-            {
-                var row = new BisTrackDraveza6828BcpRow();
-                for (int m = 0; m < colMappings.Count; m++)
-                {
-                    string val = csvRow[colMappings[m].ColIdx].ToString().Trim();
-                    if (val.Length > 0)
-                        colMappings[m].Setter(row, val);
-                }
-                if (firstStoreNorm == null && storeColIdx >= 0)
-                    firstStoreNorm = csvRow[colMappings[storeColIdx].ColIdx].ToString().Trim().Trim('"');
-                rows.Add(row);
-            }
-            return (rows, firstStoreNorm!);
-        }
+        /// <summary>
+        /// Reads a DRAVEZA6828 BisTrack CSV with the DRAVEZA6828 header map and row model.
+        /// </summary>
+        private (List<BisTrackDraveza6828BcpRow> Rows, string Store) ReadBisTrackDraveza6828Csv(string csvPath) =>
+            ReadBisTrackCsv<BisTrackDraveza6828BcpRow>(csvPath, BisTrackDraveza6828BcpRow.CsvHeaderToSqlColumn, BisTrackDraveza6828BcpRow.GetSetter);
 
         /// <summary>
         /// Bulk inserts a batch of BisTrack rows into the preload table on the open connection.
         /// </summary>
-        private async Task FlushBisTrackRowsAsync(SqlConnection connection, List<BisTrackBcpRow> batch)
-        {
-            using var bulk = new BulkOperation<BisTrackBcpRow>(connection)
-            {
-                DestinationTableName = BisTrackPosDataTable,
-                BatchSize = BisTrackBulkBatchSize,
-                BatchTimeout = BisTrackBulkTimeout
-            };
-            await bulk.BulkInsertAsync(batch);
-            logger.LogInformation("Flushed {Count:N0} BisTrack rows into [{Table}]", batch.Count, BisTrackPosDataTable);
-        }
+        private Task FlushBisTrackRowsAsync(SqlConnection connection, List<BisTrackBcpRow> batch) =>
+            FlushPreloadRowsAsync(connection, batch, BisTrackPosDataTable);
 
         /// <summary>
         /// Bulk inserts a batch of DRAVEZA6828 rows into their preload table on the open connection.
         /// </summary>
-        private async Task FlushBisTrackDraveza6828RowsAsync(SqlConnection connection, List<BisTrackDraveza6828BcpRow> batch)
+        private Task FlushBisTrackDraveza6828RowsAsync(SqlConnection connection, List<BisTrackDraveza6828BcpRow> batch) =>
+            FlushPreloadRowsAsync(connection, batch, BisTrackDraveza6828PosDataTable);
+
+        private async Task FlushPreloadRowsAsync<TRow>(SqlConnection connection, List<TRow> batch, string tableName) where TRow : class
         {
-            using var bulk = new BulkOperation<BisTrackDraveza6828BcpRow>(connection)
+            using var bulk = new BulkOperation<TRow>(connection)
             {
-                DestinationTableName = BisTrackDraveza6828PosDataTable,
+                DestinationTableName = tableName,
                 BatchSize = BisTrackBulkBatchSize,
                 BatchTimeout = BisTrackBulkTimeout
             };
             await bulk.BulkInsertAsync(batch);
-            logger.LogInformation("Flushed {Count:N0} DRAVEZA6828 rows into [{Table}]", batch.Count, BisTrackDraveza6828PosDataTable);
+            logger.LogInformation("Flushed {Count:N0} rows into [{Table}]", batch.Count, tableName);
         }
 
         /// <summary>Escapes LIKE wildcards ('\' is the escape character).</summary>
