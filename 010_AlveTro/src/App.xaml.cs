@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 
+using AlveTro.Common;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Helper;
 using AlveTro.Database.Extensions;
@@ -41,6 +42,7 @@ namespace AlveTro
         private static IHost _host = null!;
         private readonly string[] _args;
         private readonly HeadlessCommand _command;
+        private readonly bool _headless;
 
         public App()
         {
@@ -49,6 +51,10 @@ namespace AlveTro
 
             _args = Environment.GetCommandLineArgs().Skip(1).ToArray();
             _command = HeadlessRunner.ParseCommand(_args);
+            // --headless with no command it knows still runs without a window, so HeadlessRunner
+            // can end it with the bad-command code.
+            _headless = _command != HeadlessCommand.None
+                || _args.Any(arg => arg.Trim().TrimStart('-', '/').Equals("headless", StringComparison.OrdinalIgnoreCase));
             // Before the host starts, so a connection formed while a singleton is built carries the
             // right name.
             HeadlessRunner.ApplyLaunchContext(_command, _args);
@@ -75,7 +81,7 @@ namespace AlveTro
             catch (Exception ex)
             {
                 Log.Error(ex, "AlveTro startup failed");
-                if (_command == HeadlessCommand.None)
+                if (!_headless)
                 {
                     MessageBox.Show($"Startup failed: {ex.Message}", "AlveTro", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
@@ -155,13 +161,16 @@ namespace AlveTro
             {
                 await _host.StartAsync();
 
-                if (_command != HeadlessCommand.None)
+                if (_headless)
                 {
                     // No window decides the end of a headless run: the process exits with the run's code.
                     ShutdownMode = ShutdownMode.OnExplicitShutdown;
                     Shutdown(await RunHeadlessAsync(_host.Services));
                     return;
                 }
+
+                // Tells the background service and headless runs that the app is open; released on exit.
+                InteractiveSessionPresence.Acquire();
 
                 var splashViewModel = _host.Services.GetRequiredService<SplashScreenNewViewModel>();
                 var splash = new SplashScreenView { DataContext = splashViewModel };
@@ -187,7 +196,7 @@ namespace AlveTro
             catch (Exception ex)
             {
                 Log.Error(ex, "Failed to start AlveTro");
-                if (_command == HeadlessCommand.None)
+                if (!_headless)
                 {
                     MessageBox.Show($"Failed to start: {ex.Message}", "AlveTro", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
@@ -207,6 +216,8 @@ namespace AlveTro
             {
                 switch (_command)
                 {
+                    // No known command: HeadlessRunner ends the run with the bad-command code.
+                    case HeadlessCommand.None:
                     // The update runs without the store database: it takes its own lock and
                     // restarts the background service on the new build.
                     case HeadlessCommand.InstallUpdates:
@@ -285,6 +296,7 @@ namespace AlveTro
             }
             finally
             {
+                InteractiveSessionPresence.Release();
                 Log.CloseAndFlush();
             }
 

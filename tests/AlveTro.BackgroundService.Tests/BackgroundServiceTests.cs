@@ -107,6 +107,16 @@ public class ScheduleSettingsTests
         Assert.Equal("DataUpdateBackgroundLastRunUtc", BackgroundSettingsStore.KeysFor(BackgroundJobType.UpdateCheck).lastRun);
     }
 
+    [Fact]
+    public void TheServiceReadsTheNamesTheOptionsTabWrites()
+    {
+        // The names 010's BackgroundServiceTabViewModel saves the data update's schedule, sources and interval under.
+        var (enabled, days, time, _) = BackgroundSettingsStore.KeysFor(BackgroundJobType.DataUpdate);
+        Assert.Equal(("BackgroundDataUpdateEnabled", "BackgroundDataUpdateDays", "BackgroundDataUpdateTime"), (enabled, days, time));
+        Assert.Equal(("BackgroundIncludePos", "BackgroundIncludeVendor", "BackgroundExecuteStrategy"), BackgroundSettingsStore.DataUpdateOptionKeys);
+        Assert.Equal("BackgroundCheckIntervalMinutes", BackgroundSettingsStore.TickIntervalKey);
+    }
+
     [Theory]
     [InlineData("True", true)]
     [InlineData(" yes ", true)]

@@ -121,11 +121,11 @@ public sealed class BackgroundSettingsStore
 
         {
 
-            IncludePos = ParseBool(await GetRawAsync(connection, nameof(ApplicationSettingKey.BackgroundServiceDataUpdateIncludePos), ct)),
+            IncludePos = ParseBool(await GetRawAsync(connection, DataUpdateOptionKeys.includePos, ct)),
 
-            IncludeVendor = ParseBool(await GetRawAsync(connection, nameof(ApplicationSettingKey.BackgroundServiceDataUpdateIncludeVendor), ct)),
+            IncludeVendor = ParseBool(await GetRawAsync(connection, DataUpdateOptionKeys.includeVendor, ct)),
 
-            ExecuteStrategy = ParseBool(await GetRawAsync(connection, nameof(ApplicationSettingKey.BackgroundServiceDataUpdateExecuteStrategy), ct)),
+            ExecuteStrategy = ParseBool(await GetRawAsync(connection, DataUpdateOptionKeys.executeStrategy, ct)),
 
         };
 
@@ -399,7 +399,7 @@ public sealed class BackgroundSettingsStore
 
 
 
-        var raw = await GetRawAsync(connection, nameof(ApplicationSettingKey.BackgroundServiceTickIntervalMinutes), ct).ConfigureAwait(false);
+        var raw = await GetRawAsync(connection, TickIntervalKey, ct).ConfigureAwait(false);
 
         // ParseInt accepts zero and negative values, so the clamp keeps the interval at one minute
         // or more. For example, a stored "0" or "-5" gives 1, and unreadable text gives the
@@ -409,6 +409,15 @@ public sealed class BackgroundSettingsStore
     }
 
 
+
+    /// <summary>The Data Update job's include switches, under the names the options tab saves them.</summary>
+    internal static (string includePos, string includeVendor, string executeStrategy) DataUpdateOptionKeys => (
+        nameof(ApplicationSettingKey.BackgroundIncludePos),
+        nameof(ApplicationSettingKey.BackgroundIncludeVendor),
+        nameof(ApplicationSettingKey.BackgroundExecuteStrategy));
+
+    /// <summary>The interval the options tab saves as how often the service checks for due work.</summary>
+    internal const string TickIntervalKey = nameof(ApplicationSettingKey.BackgroundCheckIntervalMinutes);
 
     internal static (string enabled, string days, string time, string lastRun) KeysFor(BackgroundJobType jobType)
 
@@ -433,11 +442,11 @@ public sealed class BackgroundSettingsStore
 
             _ => (
 
-                nameof(ApplicationSettingKey.DataUpdateBackgroundEnabled),
+                nameof(ApplicationSettingKey.BackgroundDataUpdateEnabled),
 
-                nameof(ApplicationSettingKey.DataUpdateBackgroundScheduleDays),
+                nameof(ApplicationSettingKey.BackgroundDataUpdateDays),
 
-                nameof(ApplicationSettingKey.DataUpdateBackgroundTimeOfDay),
+                nameof(ApplicationSettingKey.BackgroundDataUpdateTime),
 
                 nameof(ApplicationSettingKey.DataUpdateBackgroundLastRunUtc)),
 

@@ -49,6 +49,7 @@ public class MainViewModel
     private readonly DiagnosticModuleRegistry _registry;
     private readonly IClaudeAnalysisService _claude;
     private readonly DiagnosticApiClient _apiClient;
+    private readonly DiagnosticSessionLogger _sessionLogger;
     private readonly ILogger<MainViewModel> _logger;
     private CancellationTokenSource? _runCts;
     private CancellationTokenSource? _claudeCts;
@@ -59,12 +60,14 @@ public class MainViewModel
         DiagnosticModuleRegistry registry,
         IClaudeAnalysisService claude,
         DiagnosticApiClient apiClient,
+        DiagnosticSessionLogger sessionLogger,
         ILogger<MainViewModel> logger)
     {
         _identity = identity;
         _registry = registry;
         _claude = claude;
         _apiClient = apiClient;
+        _sessionLogger = sessionLogger;
         _logger = logger;
 
         // Updates the status bar whenever the analysis service reports a new remaining token
@@ -274,6 +277,39 @@ public class MainViewModel
     /// while a module runs.
     /// </summary>
     public bool CanCancelRun() => IsRunning;
+
+    /// <summary>
+    /// Applies the fix a module suggested for one of the listed issues. Like a module run, it is
+    /// refused while something runs, reports into the terminal and stops on CancelRun.
+    /// </summary>
+    [Command]
+    public async Task ApplyFix(object? fix)
+    {
+        if (fix is not DiagnosticFix f || IsRunning) return;
+        SelectedTabIndex = 0;
+
+        IsRunning = true;
+        AppendTerminalLine($"=== {f.Description} ===", TerminalLineType.Command);
+        StatusMessage = $"Applying: {f.Description}...";
+        try
+        {
+            await f.Action();
+            StatusMessage = "Fix applied.";
+        }
+        catch (OperationCanceledException)
+        {
+            StatusMessage = "Run cancelled.";
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Fix {Fix} failed", f.Description);
+            StatusMessage = $"Error: {ex.Message}";
+        }
+        finally
+        {
+            IsRunning = false;
+        }
+    }
 
     [Command]
     public async Task RunClaudeCommand(object? command)
@@ -560,6 +596,11 @@ public class MainViewModel
         }
         AppendTerminalLine(summary, summaryType);
         StatusMessage = $"{module.Title} complete.";
+
+        // The session so far goes up after every run, so a tool closed without warning still
+        // leaves its runs recorded. Not awaited: the client logs and swallows its own failures.
+        _sessionLogger.RecordModuleResult(result);
+        _ = _sessionLogger.PostSessionAsync();
     }
 
     /// <summary>

@@ -6,7 +6,8 @@ namespace AlveTro.Services.Headless
     public enum HeadlessCommand
     {
         /// <summary>
-        /// None means an ordinary interactive launch.
+        /// None means no command was named: an ordinary interactive launch, or with --headless a bad
+        /// command.
         /// </summary>
         None,
         /// <summary>

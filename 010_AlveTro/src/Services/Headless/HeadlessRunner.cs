@@ -422,11 +422,11 @@ public static class HeadlessRunner
 
         return new DataUpdateOptions
         {
-            IncludePos = settings.GetValue<bool>(ApplicationSettingKey.Bkgrd_IncludePos, false),
-            IncludeVendor = settings.GetValue<bool>(ApplicationSettingKey.Bkgrd_IncludeVendor, false),
+            IncludePos = settings.GetValue<bool>(ApplicationSettingKey.BackgroundIncludePos, false),
+            IncludeVendor = settings.GetValue<bool>(ApplicationSettingKey.BackgroundIncludeVendor, false),
             // The pricing-strategy gate. Default OFF: a user who has not opted in never gets
             // a strategy step, so a background run leaves their existing strategy as it was.
-            ExecuteStrategy = settings.GetValue<bool>(ApplicationSettingKey.Bkgrd_ExecuteStrategy, false)
+            ExecuteStrategy = settings.GetValue<bool>(ApplicationSettingKey.BackgroundExecuteStrategy, false)
         };
     }
 

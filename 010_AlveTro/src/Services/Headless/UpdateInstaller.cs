@@ -195,7 +195,7 @@ var settings = services.GetService<IApplicationSettingsService>();
 if (settings is not null)
 {
 await settings.SetValueAsync(
-ApplicationSettingKey.UpdateInstalledVersion,
+ApplicationSettingKey.ServiceInstalledVersion,
 AlveTroVersionSettings.ProgramVersionSemVer);
 }
 }
