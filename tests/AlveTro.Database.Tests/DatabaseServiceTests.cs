@@ -27,6 +27,16 @@ public class DatabaseServiceTests
         Assert.Equal($", MOVE N'O''Hara' TO N'{Path.Combine("data", "Store''s.mdf")}'", move);
     }
 
+    [Fact]
+    public void Rehydrate_RelinksTheRestoredDatabasesSqlUsersToTheSameNamedLogins()
+    {
+        var sql = SqlRestoreService.BuildRehydrateSql("Store]1");
+
+        Assert.StartsWith("USE [Store]]1];", sql);
+        Assert.Contains("N'ALTER USER ' + QUOTENAME(dp.name) + N' WITH LOGIN = ' + QUOTENAME(sp.name)", sql);
+        Assert.Contains("dp.sid <> sp.sid", sql);
+    }
+
     [Theory]
     [InlineData("")]
     [InlineData("Server=.;Integrated Security=true")]

@@ -59,6 +59,11 @@ namespace AlveTro.CloudSync.Helpers
         public IBatchSizeOptimizer? BatchSizeOptimizer { get; init; } = null;
 
         public bool ApplyFilterToRowVersionQuery { get; init; } = false;
+        /// <summary>
+        /// Before counting pending rows, read the source's highest committed row version and skip
+        /// the count when it is not above the starting one.
+        /// </summary>
+        public bool EnableMaxRowVersionProbe { get; init; } = false;
 
         // Proxy filter and transport
         public ProxySyncFilter ProxyFilter { get; init; } = ProxySyncFilter.None;

@@ -102,7 +102,11 @@ namespace AlveTro.CloudSync.Helpers
             if (cfg.EstimateTotalCount)
             {
                 reporter?.State("Analyzing changes...");
-                estimatedTotal = await CountPendingAsync(cfg, startRV).ConfigureAwait(false);
+                // The max-row-version probe reads one value; when the source holds nothing above the
+                // cursor, the count is skipped.
+                estimatedTotal = cfg.EnableMaxRowVersionProbe && !await SourceHasNewerRowVersionAsync(cfg, startRV).ConfigureAwait(false)
+                    ? 0
+                    : await CountPendingAsync(cfg, startRV).ConfigureAwait(false);
                 // A zero count returns before any fetch, but the reconcile and scope stamp still
                 // run. A scope change with nothing pending is still recorded.
                 if (estimatedTotal == 0)
@@ -195,7 +199,10 @@ namespace AlveTro.CloudSync.Helpers
             reporter?.State("Finalizing changes...");
             // Deleted-row cleanup runs once after all batches, so rows whose delete marker arrived
             // in any batch of this run are included.
-            var deleted = await DeleteLocallyMarkedDeletesAsync(cfg).ConfigureAwait(false);
+            // Without the delete-date column in the sync there are no delete markers to act on.
+            var deleted = cfg.Columns.Contains(cfg.DeleteDateColumn, StringComparer.OrdinalIgnoreCase)
+                ? await DeleteLocallyMarkedDeletesAsync(cfg).ConfigureAwait(false)
+                : 0;
             if (deleted > 0)
                 reporter?.State($"Removed {FormatCount(deleted)} deleted by the vendor");
 
@@ -263,6 +270,27 @@ WHERE [{cfg.RowVersionColumn}] > @lastRv
                 foreach (var p in filt.Parameters) cmd.Parameters.Add((SqlParameter)((ICloneable)p).Clone());
             var scalar = await cmd.ExecuteScalarAsync();
             return scalar is DBNull or null ? 0L : Convert.ToInt64(scalar);
+        }
+
+        /// <summary>
+        /// The source's highest committed row version, within the source filter.
+        /// </summary>
+        public static string BuildMaxRowVersionProbeSql(RowVersionSyncConfig cfg) => $@"SELECT MAX(CAST([{cfg.RowVersionColumn}] AS varbinary(8)))
+FROM {cfg.SourceTable}
+WHERE [{cfg.RowVersionColumn}] < MIN_ACTIVE_ROWVERSION()"
+            + (cfg.SourceFilter is { } f && !string.IsNullOrWhiteSpace(f.WhereSql) ? " AND (" + f.WhereSql + ")" : string.Empty) + ";";
+
+        private static async Task<bool> SourceHasNewerRowVersionAsync(RowVersionSyncConfig cfg, byte[] lastRv)
+        {
+            // The proxy has no max lookup, so its count decides.
+            if (cfg.CloudSyncProxy != null) return true;
+
+            using var conn = new SqlConnection(cfg.SourceConnectionString);
+            await conn.OpenAsync().ConfigureAwait(false);
+            using var cmd = new SqlCommand(BuildMaxRowVersionProbeSql(cfg), conn) { CommandTimeout = cfg.CommandTimeoutSeconds };
+            if (cfg.SourceFilter is { } filt)
+                foreach (var p in filt.Parameters) cmd.Parameters.Add((SqlParameter)((ICloneable)p).Clone());
+            return await cmd.ExecuteScalarAsync().ConfigureAwait(false) is byte[] max && CompareRowVersion(max, lastRv) > 0;
         }
 
         private static async Task<byte[]?> GetLastRowVersionAsync(RowVersionSyncConfig cfg)

@@ -24,6 +24,10 @@ public static class SchemaMirror
     /// Skip the per-table schema diff/recreate step entirely. The caller must guarantee
     /// that the local table already matches the remote one.
     /// </param>
+    /// <param name="enableMaxRowVersionProbe">Forwarded to <see cref="RowVersionSyncConfig.EnableMaxRowVersionProbe"/>.</param>
+    /// <param name="includeDeleteDate">
+    /// Sync the delete-date column even when it is not among the common columns, so soft deletes reach the target.
+    /// </param>
     public static async Task<int> EnsureAndSyncAsync(
         string remoteConn,
         string localConn,
@@ -48,7 +52,9 @@ public static class SchemaMirror
         bool skipSchemaCheck = false,
         ICloudSyncProxy? cloudSyncProxy = null,
         ProxySyncFilter? proxyFilter = null,
-        bool reconcileKeys = false)
+        bool reconcileKeys = false,
+        bool enableMaxRowVersionProbe = false,
+        bool includeDeleteDate = false)
     {
         // 1) load remote schema and (re)create local
         if (!skipSchemaCheck)
@@ -67,12 +73,12 @@ public static class SchemaMirror
 
         // Make sure keys / rowversion / tombstone are included
         var HashSetCols = new HashSet<string>(cols, StringComparer.OrdinalIgnoreCase);
-        // Keys, rowversion and tombstone columns are forced into the list even when they are
-        // missing from the common columns. The sync relies on them, so a missing one fails later
-        // rather than being silently dropped.
+        // Keys and rowversion columns, and the tombstone column when includeDeleteDate is set, are
+        // forced into the list even when they are missing from the common columns. The sync relies
+        // on them, so a missing one fails later rather than being silently dropped.
         foreach (var k in keyColumns) if (!HashSetCols.Contains(k)) HashSetCols.Add(k);
         if (!HashSetCols.Contains(rowVersionCol)) HashSetCols.Add(rowVersionCol);
-        if (!HashSetCols.Contains(deleteDateCol)) HashSetCols.Add(deleteDateCol);
+        if (includeDeleteDate && !HashSetCols.Contains(deleteDateCol)) HashSetCols.Add(deleteDateCol);
         // The HashSet does not keep the order of the common columns, so the column order passed to
         // the sync may differ from the table order.
         cols = HashSetCols.ToArray();
@@ -116,6 +122,7 @@ public static class SchemaMirror
             StartingRowVersionOverride = startingRowVersionOverride,
             BatchSizeOptimizer = batchSizeOptimizer,
             ApplyFilterToRowVersionQuery = applyFilterToRowVersionQuery,
+            EnableMaxRowVersionProbe = enableMaxRowVersionProbe,
             CloudSyncProxy = cloudSyncProxy,
             ProxyFilter = proxyFilter ?? ProxySyncFilter.None
         });

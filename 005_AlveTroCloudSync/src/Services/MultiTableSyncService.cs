@@ -296,8 +296,9 @@ public class MultiTableSyncService : IMultiTableSyncService
                 reporter: reporter,
                 ct: cancellationToken,
                 sourceFilter: filter,
+                enableMaxRowVersionProbe: true,
                 deleteDateCol: "DeleteDate",                                   // soft-delete timestamp
-                includeIdentityInInsert: key.AnyIdentity,                      // keep cloud identity key values locally
+                includeDeleteDate: key.AnyIdentity,                            // only {id} payload tables can carry orphan deletes
                 pruneOutOfScopeRows: request.PruneOutOfScopeRows,              // remove local rows that left the cloud scope (default: off)
                 forceRecreateTable: request.ForceRecreateTable,                // Recreate table when TableSyncRequest.ForceRecreateTable=true
                 startingRowVersionOverride: request.StartingRowVersionOverride, // Start from row version 0 to rebuild infrastructure tables

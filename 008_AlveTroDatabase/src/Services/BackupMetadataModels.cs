@@ -18,10 +18,15 @@ public record BackupResult(
     string FilePath,
     Exception? Error = null);
 
+/// <summary>
+/// RehydrateUserDatabase re-links the restored database's SQL users to the same-named logins of
+/// this server, since a backup from another server leaves them orphaned.
+/// </summary>
 public record RestoreOptions(
     bool OverwriteIfExists = false,
     string? RenameTo = null,
-    bool DeleteAfterRestore = false);
+    bool DeleteAfterRestore = false,
+    bool RehydrateUserDatabase = false);
 
 public record RestoreResult(
     bool Success,

@@ -30,8 +30,9 @@ namespace AlveTro.Database.Services
 
         /// <summary>
         /// The order matters: fetch and unpack the file, check the name, take the database
-        /// single-user, place the files, restore, reopen it to all users, then poll its state. Any
-        /// exception comes back as a failed result with an empty name.
+        /// single-user, place the files, restore, reopen it to all users, poll its state, then
+        /// re-link its users when asked. Any exception comes back as a failed result with an empty
+        /// name.
         /// </summary>
         public async Task<RestoreResult> RestoreFromSourceAsync(
             string sourcePath,
@@ -182,6 +183,13 @@ namespace AlveTro.Database.Services
                     await Task.Delay(1000, cancellationToken);
                 }
 
+                if (options.RehydrateUserDatabase)
+                {
+                    using var rehydrateCmd = new SqlCommand(BuildRehydrateSql(finalDbName), conn);
+                    rehydrateCmd.CommandTimeout = 60;
+                    await rehydrateCmd.ExecuteNonQueryAsync(cancellationToken);
+                }
+
                 // localFile is the extracted entry after unzipping, so a zip stays on disk. For a
                 // plain local source, this deletes the caller's own file.
                 if (options.DeleteAfterRestore)
@@ -196,6 +204,18 @@ namespace AlveTro.Database.Services
                 return new RestoreResult(false, string.Empty, ex);
             }
         }
+
+        /// <summary>
+        /// Points every SQL user of the restored database whose SID no longer matches a login of
+        /// the same name at that login, so the users of the source server work here.
+        /// </summary>
+        internal static string BuildRehydrateSql(string dbName) => $@"USE [{dbName.Replace("]", "]]")}];
+DECLARE @sql nvarchar(max) = N'';
+SELECT @sql += N'ALTER USER ' + QUOTENAME(dp.name) + N' WITH LOGIN = ' + QUOTENAME(sp.name) + N';'
+FROM sys.database_principals dp
+INNER JOIN sys.server_principals sp ON sp.name = dp.name COLLATE DATABASE_DEFAULT
+WHERE dp.type = 'S' AND sp.type = 'S' AND dp.sid <> sp.sid AND dp.principal_id > 4;
+EXEC sys.sp_executesql @sql;";
 
         /// <summary>
         /// Returns null when the property is empty or missing, so the caller falls back to the

@@ -23,10 +23,11 @@ public class SQLHeaderHelper : INotifyPropertyChanged
     #region Constructors
 
     /// <summary>
-    /// Ten-minute timeout because RESTORE commands against large backups can be slow.
+    /// Ten-minute timeout and unbuffered results because RESTORE commands against large backups can
+    /// be slow.
     /// </summary>
     public SQLHeaderHelper(string backupFileName, DatabaseService databaseService, ILogger? logger = null)
-        : this(backupFileName, (sql, param) => databaseService.Query<object>(sql, param, commandTimeout: 600), logger) { }
+        : this(backupFileName, (sql, param) => databaseService.Query<object>(sql, param, commandTimeout: 600, bufferedResults: false), logger) { }
 
     public SQLHeaderHelper(string backupFileName, string connectionString, ILogger? logger = null)
         : this(backupFileName, (sql, param) =>

@@ -485,9 +485,11 @@ namespace AlveTro.Services
         /// <summary>
         /// Retrieves contacts for a specific store from the API. Uses a 7-day cache
         /// with stale fallback; the cache key depends on whether support employees are included.
+        /// fetchAll fetches every contact, the support employees included.
         /// </summary>
-        public async Task<StoreContactsResponse> GetStoreContactsAsync(string storeNumber, int vendorId, bool includeSupportEmployees = false, bool showDeleted = false)
+        public async Task<StoreContactsResponse> GetStoreContactsAsync(string storeNumber, int vendorId, bool includeSupportEmployees = false, bool showDeleted = false, bool fetchAll = false)
         {
+            includeSupportEmployees |= fetchAll;
             // showDeleted is not part of the cache key, so a call with showDeleted=true can share
             // a cache entry with one made without it, and the reverse.
             return await WithCacheAsync(ApiCacheKeys.StoreContacts(storeNumber, vendorId, includeSupportEmployees), ApiCacheTtl.Days7, async () =>

@@ -647,7 +647,8 @@ namespace AlveTro.Services
             IProgress<double>? uploadProgress = null,
             bool replacePriorByDescription = false,
             IProgress<BlobUploadProgress>? detailedProgress = null,
-            CancellationToken ct = default)
+            CancellationToken ct = default,
+            bool isBackup = false)
         {
             try
             {
@@ -705,7 +706,7 @@ namespace AlveTro.Services
                     return await UploadViaSlotAsync(
                         baseUrl, issueId, filePath, fileName, file, slotResponse,
                         description, replacePriorByDescription,
-                        uploadProgress, detailedProgress, ct).ConfigureAwait(false);
+                        uploadProgress, detailedProgress, ct, isBackup).ConfigureAwait(false);
                 }
 
                 // No usable upload slot: fall back to the non-resumable upload-target path.
@@ -717,7 +718,7 @@ namespace AlveTro.Services
                 // reporter. Only the plain progress reporter and the replace flag carry over.
                 return await UploadViaLegacyTargetAsync(
                     baseUrl, issueId, filePath, fileName, description,
-                    uploadProgress, replacePriorByDescription).ConfigureAwait(false);
+                    uploadProgress, replacePriorByDescription, isBackup).ConfigureAwait(false);
             }
             catch (HttpRequestException hex)
             {

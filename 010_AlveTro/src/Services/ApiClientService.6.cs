@@ -160,7 +160,7 @@ namespace AlveTro.Services
             string baseUrl, int issueId, string filePath, string fileName, System.IO.FileInfo fileInfo,
             AlveTro.Common.Models.DTO.IssueUploadSlotResponse slot, string description, bool replacePriorByDescription,
             System.IProgress<double> uploadProgress, System.IProgress<AlveTro.Common.Models.DTO.BlobUploadProgress> detailedProgress,
-            System.Threading.CancellationToken ct)
+            System.Threading.CancellationToken ct, bool isBackup = false)
         {
             var key = new ApiClientService.SlotCacheKey(issueId, filePath, fileInfo.Length, fileInfo.LastWriteTimeUtc);
 
@@ -227,7 +227,7 @@ namespace AlveTro.Services
             // opens a new slot rather than resuming a finished one, even if registration fails.
             openUploadSlots.TryRemove(key, out _);
             var registered = await RegisterBlobAsync(
-                baseUrl, issueId, slot.BlobName, fileName, description, fileInfo.Length, replacePriorByDescription);
+                baseUrl, issueId, slot.BlobName, fileName, description, fileInfo.Length, replacePriorByDescription, isBackup);
 
             // The transfer counters come from the upload, not from the register response, so they
             // are copied over.
@@ -369,7 +369,7 @@ namespace AlveTro.Services
         /// through the older multipart upload instead.
         /// </summary>
         private async Task<AlveTro.Common.Models.DTO.IssueAttachmentUploadResponse> UploadViaLegacyTargetAsync(
-            string baseUrl, int issueId, string filePath, string fileName, string description, System.IProgress<double> uploadProgress, bool replacePriorByDescription = false)
+            string baseUrl, int issueId, string filePath, string fileName, string description, System.IProgress<double> uploadProgress, bool replacePriorByDescription = false, bool isBackup = false)
         {
             // fileName is escaped because it travels as a query value.
             string targetUrl = $"{baseUrl}/api/issues/{issueId}/upload-target?fileName={System.Uri.EscapeDataString(fileName)}";
@@ -533,7 +533,7 @@ namespace AlveTro.Services
                     // Reached only after the blob upload returned without throwing. Every failure
                     // path above returns before registration.
                     var registered = await RegisterBlobAsync(
-                        baseUrl, issueId, blobName, fileName, description, fileInfo.Length, replacePriorByDescription);
+                        baseUrl, issueId, blobName, fileName, description, fileInfo.Length, replacePriorByDescription, isBackup);
 
                     return registered;
                 }
@@ -541,7 +541,7 @@ namespace AlveTro.Services
         }
 
         private async Task<AlveTro.Common.Models.DTO.IssueAttachmentUploadResponse> RegisterBlobAsync(
-            string baseUrl, int issueId, string blobName, string fileName, string description, long fileLength, bool replacePriorByDescription = false)
+            string baseUrl, int issueId, string blobName, string fileName, string description, long fileLength, bool replacePriorByDescription = false, bool isBackup = false)
         {
             var registerRequest = new RegisterBlobAttachmentRequest
             {
@@ -549,7 +549,8 @@ namespace AlveTro.Services
                 FileName = fileName,
                 Description = description,
                 FileSizeBytes = fileLength,
-                ReplacePriorByDescription = replacePriorByDescription
+                ReplacePriorByDescription = replacePriorByDescription,
+                IsBackup = isBackup
             };
 
             string registerUrl = $"{baseUrl}/api/issues/{issueId}/attachments/register";

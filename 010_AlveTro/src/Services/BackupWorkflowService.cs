@@ -1,3 +1,4 @@
+using AlveTro.ClassLibraries.BlobService.ResponseModels;
 using AlveTro.Common.Enums;
 using AlveTro.Common.Models;
 using AlveTro.Common.Services;
@@ -106,7 +107,8 @@ public class BackupWorkflowService : IBackupWorkflowService
         BackupMetadata metadata,
         Action<string> onStatus,
         string folder = "databasebackups",
-        int filesToKeep = 3)
+        int filesToKeep = 3,
+        int maxRetries = 1)
     {
         try
         {
@@ -137,11 +139,18 @@ public class BackupWorkflowService : IBackupWorkflowService
 
             Dictionary<string, string> metadataDictionary = metadata.ToMetadataDictionary();
 
-            var uploadResult = await this.azureBlobService.UploadFileToBlobAsync(
-                backupFilePath,
-                containerName,
-                folder,
-                metadataDictionary);
+            // The upload is tried up to maxRetries times before it counts as failed.
+            UploadFilesToBlobsResponseModel uploadResult;
+            int attempt = 0;
+            do
+            {
+                uploadResult = await this.azureBlobService.UploadFileToBlobAsync(
+                    backupFilePath,
+                    containerName,
+                    folder,
+                    metadataDictionary);
+            }
+            while (!uploadResult.Success && ++attempt < maxRetries);
 
             if (uploadResult.Success)
             {

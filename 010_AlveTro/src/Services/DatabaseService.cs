@@ -1447,7 +1447,7 @@ END;";
     ///    Gets a SqlTimeout by hash code to use the best command timeout.
     /// </summary>
     public List<TEntity> Query<TEntity>(string sql, object? param = null, int commandTimeout = 600,
-        bool skipTimeout = false)
+        bool skipTimeout = false, bool bufferedResults = true)
     {
         SqlTimeouts? sqlTimeout = null;
         // skipTimeout skips the SqlTimeouts lookup entirely. The retry loop then starts at 30 s
@@ -1471,7 +1471,7 @@ END;";
             }
         }
 
-        return ExecuteQueryWithRetry<TEntity>(sql, param, sqlTimeout);
+        return ExecuteQueryWithRetry<TEntity>(sql, param, sqlTimeout, bufferedResults);
     }
 
     /// <summary>
@@ -1480,10 +1480,11 @@ END;";
     ///    Gets a SqlTimeout by hash code to use the best command timeout.
     /// </summary>
     public async Task<List<TEntity>> QueryAsync<TEntity>(string sql, object? param = null, int commandTimeout = 600,
-        bool skipTimeout = false)
+        bool skipTimeout = false, bool timingEnabled = true)
     {
-        SqlTimeouts? timeouts = null;
-        if (!skipTimeout)
+        // With timing off, the given timeout is used and no SqlTimeouts record is read or kept.
+        SqlTimeouts? timeouts = timingEnabled ? null : new SqlTimeouts { CommandTimeout = commandTimeout, LastUpdate = DateTime.UtcNow };
+        if (!skipTimeout && timingEnabled)
         {
             try
             {
@@ -2102,7 +2103,8 @@ END;";
     /// <summary>
     /// Sync execute with handling for deadlocks, timeouts
     /// </summary>
-    private List<TEntity> ExecuteQueryWithRetry<TEntity>(string sql, object? param = null, SqlTimeouts timeouts = null)
+    private List<TEntity> ExecuteQueryWithRetry<TEntity>(string sql, object? param = null, SqlTimeouts timeouts = null,
+        bool bufferedResults = true)
     {
         // Fallback if GetSqlTimeout fails - create a default timeout object
         if (timeouts == null)
@@ -2124,10 +2126,10 @@ END;";
                 // No locking here - connection pooling handles concurrent connections
                 using (var connection = new SqlConnection(connectionString))
                 {
-                    // buffered: true reads every row before the using block disposes the
-                    // connection. The ToList below therefore does not touch a closed reader.
+                    // Unbuffered results are streamed by the ToList below, which runs before the
+                    // using block disposes the connection.
                     var results = connection.Query<TEntity>(sql, param,
-                        buffered: true, commandTimeout: timeouts.CommandTimeout);
+                        buffered: bufferedResults, commandTimeout: timeouts.CommandTimeout);
 
                     // Adjusting timeouts:
                     // after 24 hours, we reset the timeout count, and the timeout is kept at a minimum of 600 seconds

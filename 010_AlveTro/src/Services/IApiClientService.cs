@@ -54,7 +54,8 @@ public interface IApiClientService
     /// <summary>
     /// Blob-based upload that needs the store number. With replacePriorByDescription true, an
     /// earlier attachment with the same description is replaced. detailedProgress reports richer
-    /// progress than the double-only callback.
+    /// progress than the double-only callback. isBackup registers the attachment as a database
+    /// backup.
     /// </summary>
     Task<IssueAttachmentUploadResponse> UploadIssueAttachmentViaBlobAsync(
         int issueId,
@@ -64,7 +65,8 @@ public interface IApiClientService
         IProgress<double>? uploadProgress = null,
         bool replacePriorByDescription = false,
         IProgress<BlobUploadProgress>? detailedProgress = null,
-        CancellationToken ct = default);
+        CancellationToken ct = default,
+        bool isBackup = false);
 
     /// <summary>
     /// Forces the next URL lookup to resolve the server again instead of reusing the cached value.
@@ -199,13 +201,14 @@ public interface IApiClientService
     // ========== Support chat ==========
 
     /// <summary>
-    /// All contacts recorded against one store.
+    /// All contacts recorded against one store; fetchAll adds the support employees as well.
     /// </summary>
     Task<StoreContactsResponse> GetStoreContactsAsync(
         string storeNumber,
         int vendorId,
         bool includeSupportEmployees = false,
-        bool showDeleted = false);
+        bool showDeleted = false,
+        bool fetchAll = false);
 
     /// <summary>
     /// Open issues for one store/vendor.

@@ -19,14 +19,15 @@ public interface IBackupWorkflowService
     string GetCloudContainerName();
 
     /// <summary>
-    /// Uploads a backup file to cloud storage.
+    /// Uploads a backup file to cloud storage, trying the upload up to maxRetries times.
     /// </summary>
     Task<(bool Success, string CloudUrl)> UploadBackupToCloudAsync(
         string backupFilePath,
         BackupMetadata metadata,
         Action<string> onStatus,
         string folder = "databasebackups",
-        int filesToKeep = 3);
+        int filesToKeep = 3,
+        int maxRetries = 1);
 
     /// <summary>
     /// Uploads a strategy-only backup zip to cloud storage.

@@ -11,10 +11,10 @@ namespace AlveTro.Services
         Task<List<DravezaTaxonomyPath>> GetDravezaTaxonomyPathsAsync(List<string> mainTableNames);
         /// <summary>
         /// By default the field list comes from the cache; forceMainTableQuery rescans the main
-        /// tables.
+        /// tables. blankValuesAtTop puts the entries with no text first.
         /// </summary>
         Task<List<SelectionList>> CreateUniqueFieldListFromMainTableAsync(string inFieldName, List<string> mainTableNames, System.Action<string> SetSplashScreenState, System.Action<double, double> SetSplashScreenProgress, 
-bool forceMainTableQuery = false);
+bool forceMainTableQuery = false, bool blankValuesAtTop = false);
         /// <summary>
         /// Returns objects rather than strings, so callers must cast the store numbers.
         /// </summary>

@@ -311,7 +311,8 @@ DROP TABLE #TempSelectionList;
 			List<string> mainTableNames,
 			Action<string> SetSplashScreenState,
 			Action<double, double> SetSplashScreenProgress,
-			bool forceMainTableQuery = false)
+			bool forceMainTableQuery = false,
+			bool blankValuesAtTop = false)
 		{
 			Stopwatch fieldStopwatch = Stopwatch.StartNew();
 
@@ -462,6 +463,12 @@ DROP TABLE #TempSelectionList;
 						}
 						items = sorted;
 					}
+				}
+
+				// Entries with no text move to the front, in their order, so a caller need only check the first.
+				if (blankValuesAtTop)
+				{
+					items = items.OrderBy(x => !string.IsNullOrEmpty(x.ItemText)).ToList();
 				}
 
 				return items;

@@ -1707,8 +1707,13 @@ namespace AlveTro.ViewModels
             }
         }
 
-        public bool LoadFuturePriceSettingsFromString(string stepList, bool isCustomGroupOrSkuLevelException = false)
+        public bool LoadFuturePriceSettingsFromString(string stepList, bool isCustomGroupOrSkuLevelException = false, bool skipValueChangedEvent = false)
         {
+            // With skipValueChangedEvent the value-changed handlers are detached for the load, so
+            // none of them runs while the panel fills.
+            var valueChanged = OnFuturePricePanelViewModelValueChanged;
+            if (skipValueChangedEvent)
+                OnFuturePricePanelViewModelValueChanged = null;
             try
             {
                 // A null parse result means the string could not be turned into settings, and the
@@ -1722,6 +1727,11 @@ namespace AlveTro.ViewModels
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                if (skipValueChangedEvent)
+                    OnFuturePricePanelViewModelValueChanged = valueChanged;
             }
 
             return false;

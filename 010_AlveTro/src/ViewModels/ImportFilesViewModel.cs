@@ -193,6 +193,37 @@ public partial class ImportFilesViewModel : ViewModelBase, IDocumentContent
         }
     }
 
+    /// <summary>
+    ///     Lets the user pick one import file and imports it at once, without the Import Files
+    ///     window. Runs on the dispatcher thread, which keeps pumping until the import has ended.
+    /// </summary>
+    public void BrowseAndProcessImportFile()
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog { Title = "Select Import File", InitialDirectory = ImportFilePath, Multiselect = false };
+        if (dialog.ShowDialog() != true)
+        {
+            Cancelled = true;
+            return;
+        }
+
+        var frame = new System.Windows.Threading.DispatcherFrame();
+        ProcessPickedImportFileAsync(dialog.FileName).ContinueWith(_ => frame.Continue = false, TaskScheduler.FromCurrentSynchronizationContext());
+        System.Windows.Threading.Dispatcher.PushFrame(frame);
+    }
+
+    private async Task ProcessPickedImportFileAsync(string fileName)
+    {
+        // The picked file's folder is scanned so the file is matched as in the window; only it is marked.
+        ImportFilePath = Path.GetDirectoryName(fileName);
+        ImportFileViewModels = new ObservableCollection<ImportFileViewModel>(await GetImportFilesAsync());
+        foreach (ImportFileViewModel file in ImportFileViewModels)
+        {
+            file.Import = file.FullName.Equals(fileName, StringComparison.OrdinalIgnoreCase) && file.Exception == null;
+        }
+
+        await ProcessImportFiles();
+    }
+
     private async Task CheckForAutoImportStart()
     {
         // The window starts importing by itself once the checked files reach the configured count,

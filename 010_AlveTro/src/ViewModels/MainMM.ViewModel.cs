@@ -72,7 +72,8 @@ namespace AlveTro.ViewModels
                 fieldName,
                 mainTableNameList,
                 SetSplashScreenState,
-                SetSplashScreenProgress);
+                SetSplashScreenProgress,
+                blankValuesAtTop: true);
 
             // Never leave the list empty. Always seed at least one blank entry.
             if (distinctMainStoreVendor.Count == 0)

@@ -490,6 +490,28 @@ namespace AlveTro.ViewModels
             await Task.CompletedTask;
         }
 
+        /// <summary>
+        /// Refreshes the notice where no import result is at hand. force shows the failed attempt
+        /// although no import ran; showDashWhenUnknown does too, with a dash for a last import date
+        /// that is not known. Otherwise the data counts as current, and an unchanged notice is only
+        /// published again when forcePublish is set.
+        /// </summary>
+        private async Task UpdatePosDataFreshnessDisplayAsync(bool force = false, bool forcePublish = false, bool showDashWhenUnknown = false)
+        {
+            bool importFailed = force || showDashWhenUnknown;
+            if (!importFailed && !forcePublish && !PosDataIsStale)
+            {
+                return;
+            }
+
+            await UpdatePosDataFreshnessDisplayAsync(importFailed);
+            if (showDashWhenUnknown && applicationSettingsService.GetValue(ApplicationSettingKey.ImportEndDateTime, DateTime.MinValue) <= DateTime.MinValue)
+            {
+                PosDataStaleMessage = "Could not reach your point of sale — last import: —";
+                RaisePropertiesChanged(nameof(PosDataStaleMessage), nameof(ShowPosDataStaleBanner));
+            }
+        }
+
         private async Task LoadBatchSkus(int BatchId, DateTime batchCreateDate)
         {
             bool alteredPrices = false;

@@ -153,7 +153,7 @@ BEGIN
 END");
                 // The rebuild follows the index creation, so pricing queries on Sku and Zone run
                 // against fresh indexes.
-                await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync("SybefenZoneRecords");
+                await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync("SybefenZoneRecords", onlineRebuild: true);
 
                 var where = new Dictionary<string, List<string>>();
                 var mainTableNamesToSearch = await databaseService.GetMainTablesToSearchAsync(where);
@@ -205,7 +205,7 @@ END");
                             mainTableName,
                             "RSIX_" + mainTableName + "_SKU",
                             MeltaNex.CreateNonClusteredIndex(mainTableName, "SKU", "RSIX_" + mainTableName + "_SKU"));
-                        await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync(mainTableName);
+                        await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync(mainTableName, onlineRebuild: true);
                     }
 
                     // Every row in scope is reset to 'N' before pricing so a flag from an earlier

@@ -434,7 +434,8 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 						// text only, not a percentage.
 						SetSplashScreenProgress(0, 100);
 					},
-					folder: "databasebackups"
+					folder: "databasebackups",
+					maxRetries: 3
 				);
 
 				// A failed upload does not abort. The summary gets cloudUploadRequested with

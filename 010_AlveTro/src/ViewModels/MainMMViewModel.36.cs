@@ -69,6 +69,7 @@ namespace AlveTro.ViewModels
                         var connectionService = DI.Get<IDatabaseConnectionService>();
                         var result = await connectionService.ShowDatabaseConnectionWindowAsync(
                             serverName: setupVm.InstalledServerName,
+                            isNewInstance: true,
                             useWindowsAuth: true,
                             userName: string.Empty,
                             password: string.Empty,

@@ -163,8 +163,10 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
     /// showDialog   – true when triggered by the "Check for Updates..." menu item (user-initiated).
     /// backgroundDownload – true to download silently without blocking the user (used on startup
     ///                       to proactively prepare an update while the user is working).
+    /// promptForStoppingService – true to offer stopping the background service, which holds the
+    ///                       install folder, before the update is installed.
     /// </summary>
-    public async Task CheckForUpdatesAsync(bool showSplash = true, bool showDialog = false, bool forceUpdate = false, bool backgroundDownload = false)
+    public async Task CheckForUpdatesAsync(bool showSplash = true, bool showDialog = false, bool forceUpdate = false, bool backgroundDownload = false, bool promptForStoppingService = false)
     {
         try
         {
@@ -252,6 +254,14 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                         }
                     });
                 });
+                return;
+            }
+
+            // A running background service would block the install; the stop dialog runs this
+            // check again once the service is stopped.
+            if (promptForStoppingService && DI.Get<AlveTro.Services.Background.InstallDirectoryUnlocker>().IsServiceRunning())
+            {
+                await ShowStopServiceForUpdateDialogAsync(autoUpdateService.TargetFullRelease, applyDirectly: false);
                 return;
             }
 

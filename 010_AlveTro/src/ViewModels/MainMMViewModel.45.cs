@@ -551,7 +551,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, AlveTro.Servi
                     // inventory/basepricing tables and their indexes, which is slow and unnecessary here.
                     this.ShowSplashScreen();
                     await this.applicationSettingsService.SetValueAsync(ApplicationSettingKey.LastDataUpdateDate, DateTime.Now.ToString());
-                    await this.UpdatePosDataFreshnessDisplayAsync(importFailed: false);
+                    await this.UpdatePosDataFreshnessDisplayAsync(forcePublish: false);
 
                     // Refresh the data-age warning AFTER the per-branch freshness baseline so it reads the
                     // post-import oldest-branch date — and lets the amber banner self-clear once every branch

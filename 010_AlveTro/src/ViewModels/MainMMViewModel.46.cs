@@ -694,7 +694,11 @@ namespace AlveTro.ViewModels
         /// <param name="deleteAfterSuccess">
         /// Only the PC-writes-the-file path should ask for this. The user's own export stays put.
         /// </param>
-        private async Task<bool> ImportPropelloFileAsync(string file, bool deleteAfterSuccess)
+        /// <param name="propelloConnected">
+        /// The file was downloaded through the Propello connection, so it is this PC's copy and is
+        /// removed after a successful import.
+        /// </param>
+        private async Task<bool> ImportPropelloFileAsync(string file, bool deleteAfterSuccess = false, bool propelloConnected = false)
         {
             ShowSplashScreen();
 
@@ -713,7 +717,7 @@ namespace AlveTro.ViewModels
                 // The file is deleted only after a successful import and only when the caller
                 // asked for it. If the delete fails, it is logged and the import still counts as
                 // done.
-                if (deleteAfterSuccess && FileExtension.TryDelete(file) == false)
+                if ((deleteAfterSuccess || propelloConnected) && FileExtension.TryDelete(file) == false)
                 {
                     logger.LogWarning("Could not remove the downloaded Propello export {File} after import", file);
                 }

@@ -100,7 +100,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 
         // Run reconciliation BEFORE reading the SQL Server store table so any newly-created
         // stores get the correct POS-prefix flag and store key persisted before we read them.
-        await ReconcileStoreManagerWithMySqlAsync();
+        await ReconcileStoreManagerWithMySqlAsync(importAllEpicorStoreNumbers: true);
 
         var mySqlStoreManagerInfoViewModels = (await databaseService.QueryAsync<StoreManagerInfo>("SELECT * FROM StoreManagerInfo WHERE DeleteDate IS NULL")
             ?? []).ToList();
@@ -392,7 +392,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                 "Import POS Data", null);
             // force: true refreshes the freshness display even though no import ran, so it shows
             // the failed attempt.
-            await UpdatePosDataFreshnessDisplayAsync(importFailed: true);
+            await UpdatePosDataFreshnessDisplayAsync(force: true);
             return false;
         }
         catch (Exception ex)

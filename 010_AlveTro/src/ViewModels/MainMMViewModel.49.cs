@@ -222,10 +222,11 @@ namespace AlveTro.ViewModels
 
                             if (!es.Ignore)
                             {
-                                // A row is kept when it belongs to a store that is not ignored
-                                // (its POSStoreNumber matches). Every row left in the list after
-                                // this loop is deleted below.
-                                foreach (ImportProcessing ip in importProcessings.Where(x => string.Equals(x.POSStoreNumber?.Trim(), es.POSStoreNumber, StringComparison.Ordinal)).ToList())
+                                // The description is matched by text: a row is kept only if it is
+                                // a "Prices updated to Store" row marked ToDelete for a store that
+                                // is not ignored. Every row left in the list after this loop is
+                                // deleted below.
+                                foreach (ImportProcessing ip in importProcessings.Where(x => x.Description.Contains(" Prices updated to Store ") && x.ToDelete && x.Description.Contains($" to Store {es.POSStoreNumber}")).ToList())
                                 {
                                     importProcessings.Remove(ip);
                                 }

@@ -54,7 +54,7 @@ namespace AlveTro.ViewModels
             // The freshness display is refreshed before any dialog appears, so it already reflects
             // the failed import while the user reads the message; a dash is shown when the last
             // good import date cannot be determined.
-            await UpdatePosDataFreshnessDisplayAsync(importFailed: true);
+            await UpdatePosDataFreshnessDisplayAsync(showDashWhenUnknown: true);
 
             // The wording depends on whether live data was left untouched. When it was, the user
             // is told nothing changed; otherwise they are told to import again once the problem is

@@ -23,10 +23,12 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
     /// and new ordinals are added as stores.
     /// When <paramref name="recordAndPrompt"/> is true the discovery history is recorded and each new store
     /// is prompted for a Vendor Store #.
+    /// With <paramref name="importAllEpicorStoreNumbers"/> every live store number is brought into
+    /// Store Manager even where Store Manager is not switched on.
     /// </summary>
-    private async Task ReconcileStoreManagerWithMySqlAsync(bool recordAndPrompt = false)
+    private async Task ReconcileStoreManagerWithMySqlAsync(bool recordAndPrompt = false, bool importAllEpicorStoreNumbers = false)
     {
-        if (!databaseService.UseStoreManagerInfo)
+        if (!databaseService.UseStoreManagerInfo && !importAllEpicorStoreNumbers)
             return;
 
         // A failed refresh ends the reconcile before any row is touched, so stale or partial data

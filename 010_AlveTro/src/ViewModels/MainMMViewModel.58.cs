@@ -287,7 +287,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                     "RSIX_" + storemainTableName + "_StoreNumber",
                     $"CREATE NONCLUSTERED INDEX [RSIX_{storemainTableName}_StoreNumber] ON [{storemainTableName}] ([StoreNumber] ASC)",
                     "Seed");
-                await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync(storemainTableName);
+                await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync(storemainTableName, dataOnChange: true);
             }
             else
             {

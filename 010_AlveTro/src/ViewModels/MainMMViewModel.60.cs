@@ -188,7 +188,7 @@ namespace AlveTro.ViewModels
                     var fileResults = new List<CatalogImportSkuResult>();
                     // The results for this file are collected separately, so the counts below
                     // describe only this file while allResults keeps the whole run.
-                    await AddCatalogItemsToStore(skuDetails, suppressUI: true, skuResults: fileResults, importLabel: importLabel);
+                    await AddCatalogItemsToStore(skuDetails, warnIfAlreadyHasItems: true, outResults: fileResults, importLabel: importLabel);
                     allResults.AddRange(fileResults);
 
                     // Statuses are matched as exact strings, so a status text change in the add

@@ -161,7 +161,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                 if (missing.Count > 0)
                 {
                     var results = new List<CatalogImportSkuResult>();
-                    await AddCatalogItemsToStore(missing, true, results, null);
+                    await AddCatalogItemsToStore(missing, parallelMode: true, results);
                     // Only results whose Status is exactly "Added" count as added. Any other
                     // status falls into the not-in-catalog count, because notFoundHere is missing
                     // minus added.

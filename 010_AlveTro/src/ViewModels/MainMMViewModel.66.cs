@@ -97,7 +97,7 @@ namespace AlveTro.ViewModels
             // target than the one that was blocked.
             if (!applyDirectly)
             {
-                await CheckForUpdatesAsync(showSplash: true, showDialog: true).ConfigureAwait(continueOnCapturedContext: true);
+                await CheckForUpdatesAsync(showSplash: true, showDialog: true, promptForStoppingService: true).ConfigureAwait(continueOnCapturedContext: true);
                 return;
             }
             IAutoUpdateService autoUpdate = DI.Get<IAutoUpdateService>();

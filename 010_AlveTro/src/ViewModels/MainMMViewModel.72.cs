@@ -132,9 +132,9 @@ namespace AlveTro.ViewModels
                 }
                 else
                 {
-                    // The Import Files dialog is shown on the dispatcher thread, where the user
-                    // picks and processes the import files.
-                    DispatcherService.Invoke(() => DialogService_ImportFilesView.ShowDialog(Array.Empty<UICommand>(), "Import Files", importFilesViewModel));
+                    // BrowseAndProcessImportFile runs on the dispatcher thread because it opens a
+                    // dialog.
+                    DispatcherService.Invoke(() => importFilesViewModel.BrowseAndProcessImportFile());
                 }
                 BringWindowToFront();
 

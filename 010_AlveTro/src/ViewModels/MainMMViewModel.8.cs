@@ -50,7 +50,7 @@ namespace AlveTro.ViewModels
           SetSplashScreenState("Rebuilding the store group rows of the single main table...");
           await databaseService.ExecuteAsync(MeltaNex.TruncateTableIfExistsSQL("SelectionLists"), commandTimeout: 300);
           busyDebouncer.AddSourceListener(grainBuilder.ProgressSourceName);
-          var singleResult = await grainBuilder.RebuildGrainAsync(groupGrain: databaseService.UseStoreGrouping);
+          var singleResult = await grainBuilder.RebuildGrainAsync(resetReportTables: true);
           if (!singleResult.IsSuccess)
             logger.LogError(singleResult.Error, "Rebuilding the store group rows failed: {Message}", singleResult.ErrorMessage);
           return singleResult.IsSuccess;
@@ -79,7 +79,7 @@ namespace AlveTro.ViewModels
                       END",
             "Seed");
 
-          await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync("Compass_IN");
+          await queryStoreDiagnosticsService.RebuildManagedIndexesForTableAsync("Compass_IN", includeSelectionLists: true);
           success = await BuildGroupTablesMySqlImportManagerAsync();
         }
         else if (applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Mi9)

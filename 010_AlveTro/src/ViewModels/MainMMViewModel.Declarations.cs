@@ -294,12 +294,13 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
     private Task SubmitSpecificIssueResolvedByUserAsync(string publicId) => LookupResolvedIssueByPublicId(publicId);
 
     /// <summary>
-    /// Adds catalog items to the main tables; batch callers suppress the per-call messages and
-    /// collect the per-SKU results themselves.
+    /// Adds catalog items to the main tables. In parallel mode the caller runs the add as part of
+    /// its own batch, so the per-call messages and the rebuild prompt are left out unless it asks
+    /// to be warned of items the store already has; the per-SKU results go to outResults.
     /// </summary>
-    private Task<int> AddCatalogItemsToStore(List<CatalogAddItemSkuDetail> addItemList, bool suppressUI,
-        List<CatalogImportSkuResult>? skuResults, string? importLabel) =>
-        AddCatalogItemsToMainTablesAsync(addItemList, importLabel, skuResults, suppressUI);
+    private Task<int> AddCatalogItemsToStore(List<CatalogAddItemSkuDetail> addItemList, bool parallelMode = false,
+        List<CatalogImportSkuResult>? outResults = null, string? importLabel = null, bool warnIfAlreadyHasItems = false) =>
+        AddCatalogItemsToMainTablesAsync(addItemList, importLabel, outResults, suppressUI: parallelMode && !warnIfAlreadyHasItems);
 
     #endregion
 

@@ -51,7 +51,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, AlveTro.Servi
             SetSplashScreenProgress(0, 0);
             // propelloConnected is true only for the downloaded file. The fallback path passes
             // false.
-            return await ImportPropelloFileAsync(result.FilePath, deleteAfterSuccess: true);
+            return await ImportPropelloFileAsync(result.FilePath, propelloConnected: true);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
@@ -88,7 +88,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, AlveTro.Servi
                 return false;
             }
             logger.LogInformation("Propello: importing user-selected export file {File}", path);
-            return await ImportPropelloFileAsync(path, deleteAfterSuccess: false);
+            return await ImportPropelloFileAsync(path, propelloConnected: false);
         }
     }
 

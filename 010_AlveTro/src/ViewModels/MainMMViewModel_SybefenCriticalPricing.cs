@@ -128,10 +128,14 @@ namespace AlveTro.ViewModels
             };
 
             // Re-label the save button as the selection state changes (one included
-            // check saves a single strategy, several save one strategy each).
+            // check saves a single strategy, several save one strategy each), and as the zone or
+            // vendors change.
             ((INotifyPropertyChanged)optionsVm).PropertyChanged += (s, e) =>
             {
                 if (e.PropertyName == nameof(SybefenCriticalPricingOptionsViewModel.HasSelection)
+                    || e.PropertyName == nameof(SybefenCriticalPricingOptionsViewModel.Zone)
+                    || e.PropertyName == nameof(SybefenCriticalPricingOptionsViewModel.ManufacturerList)
+                    || e.PropertyName == nameof(SybefenCriticalPricingOptionsViewModel.OtherVendors)
                     || e.PropertyName == nameof(SybefenCriticalPricingOptionsViewModel.IncludeCost)
                     || e.PropertyName == nameof(SybefenCriticalPricingOptionsViewModel.IncludeMap)
                     || e.PropertyName == nameof(SybefenCriticalPricingOptionsViewModel.IncludeImap))

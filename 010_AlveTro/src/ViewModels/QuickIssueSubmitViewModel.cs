@@ -656,7 +656,8 @@ public class QuickIssueSubmitViewModel : ViewModelBase, IDisposable
 
             var storeNumber = applicationSettingsService.StoreNumber ?? "Unknown";
             var result = await apiClientService.UploadIssueAttachmentViaBlobAsync(
-                issueId, storeNumber, zipPath, "Database backup", uploadProgress);
+                issueId, storeNumber, zipPath, "Database backup", uploadProgress,
+                isBackup: true);
 
             if (!result.IsSuccess)
             {

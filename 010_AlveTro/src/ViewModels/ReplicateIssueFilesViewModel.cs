@@ -635,7 +635,7 @@ public class ReplicateIssueFilesViewModel : ViewModelBase, IDocumentContent
             sourceIsBlob: false,
             connectionMasterString: masterConnection,
             blobContainer: string.Empty,
-            options: new RestoreOptions(OverwriteIfExists: true));
+            options: new RestoreOptions(OverwriteIfExists: true, RehydrateUserDatabase: true));
 
         if (result.Success)
         {

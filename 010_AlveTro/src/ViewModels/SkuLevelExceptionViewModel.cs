@@ -283,7 +283,7 @@ public class SkuLevelExceptionViewModel : DevExpress.Mvvm.ViewModelBase, IDispos
             }
 
             // Synchronize Future Price Panel with parsed rule text
-            futurePricePanelViewModel?.LoadFuturePriceSettingsFromString(GroupInstructions, isCustomGroupOrSkuLevelException: true);
+            futurePricePanelViewModel?.LoadFuturePriceSettingsFromString(GroupInstructions, skipValueChangedEvent: true);
 
             SetDirty();
             RaisePropertiesChanged(nameof(GroupInstructions), nameof(FuturePriceAction), nameof(ExceptionType));
@@ -706,7 +706,7 @@ public class SkuLevelExceptionViewModel : DevExpress.Mvvm.ViewModelBase, IDispos
         
         if (futurePricePanelViewModel is not null && !string.IsNullOrEmpty(ruleTextForFuturePrice))
         {
-            futurePricePanelViewModel.LoadFuturePriceSettingsFromString(ruleTextForFuturePrice, isCustomGroupOrSkuLevelException: true);
+            futurePricePanelViewModel.LoadFuturePriceSettingsFromString(ruleTextForFuturePrice, skipValueChangedEvent: true);
             _model.FuturePriceSettings = futurePricePanelViewModel.GetSettings();
         }
         
@@ -775,7 +775,7 @@ public class SkuLevelExceptionViewModel : DevExpress.Mvvm.ViewModelBase, IDispos
         {
             // This loads the panel from the raw rule text before InitializeInternal rebuilds it
             // from the parsed instruction set.
-            futurePricePanelViewModel.LoadFuturePriceSettingsFromString(ruleText, isCustomGroupOrSkuLevelException: true);
+            futurePricePanelViewModel.LoadFuturePriceSettingsFromString(ruleText, skipValueChangedEvent: true);
         }
 
         InitializeInternal();
@@ -1330,7 +1330,7 @@ public class SkuLevelExceptionViewModel : DevExpress.Mvvm.ViewModelBase, IDispos
 
         // The panel reloads from the saved text so that its own dirty state matches the new
         // baseline.
-        futurePricePanelViewModel?.LoadFuturePriceSettingsFromString(originalInstructions, isCustomGroupOrSkuLevelException: true);
+        futurePricePanelViewModel?.LoadFuturePriceSettingsFromString(originalInstructions, skipValueChangedEvent: true);
         
         // Reset dirty state after successful save
         IsDirty = false;

@@ -509,7 +509,7 @@ public class SubmitIssueViewModel : ViewModelBase, IDisposable
                 // never fetched, and the lists stay empty apart from the placeholder.
                 if (!string.IsNullOrEmpty(storeNumber) && vendorId > 0)
                 {
-                    contactsTask = apiClientService.GetStoreContactsAsync(storeNumber, vendorId, includeSupportEmployees: true, showDeleted: ShowDeletedContacts);
+                    contactsTask = apiClientService.GetStoreContactsAsync(storeNumber, vendorId, fetchAll: true, showDeleted: ShowDeletedContacts);
                     openIssuesTask = apiClientService.GetOpenIssuesForStoreAsync(storeNumber, vendorId);
                 }
 
@@ -790,7 +790,7 @@ public class SubmitIssueViewModel : ViewModelBase, IDisposable
         }
 
         var response = await apiClientService.GetStoreContactsAsync(
-            storeNumber, vendorId, includeSupportEmployees: true, showDeleted: ShowDeletedContacts);
+            storeNumber, vendorId, fetchAll: true, showDeleted: ShowDeletedContacts);
 
         // Both lists are rebuilt with the same filtering as InitializeAsync. PreSelectContactId is
         // not applied again here.

@@ -49,6 +49,13 @@ public class SybefenCriticalPricingOptionsViewModel
 
     public virtual bool UseFuturePrice { get; set; } = false;
 
+    /// <summary>The pricing zone the rules are for.</summary>
+    public virtual string Zone { get; set; } = string.Empty;
+    /// <summary>The manufacturers the rules are for.</summary>
+    public virtual string ManufacturerList { get; set; } = string.Empty;
+    /// <summary>The rules are for the other vendors.</summary>
+    public virtual bool OtherVendors { get; set; }
+
     public virtual CriticalPricingComparisonOption CostComparison { get; set; } = DefaultComparison;
     public virtual CriticalPricingComparisonOption MapComparison { get; set; } = DefaultComparison;
     public virtual CriticalPricingComparisonOption ImapComparison { get; set; } = DefaultComparison;

@@ -21,6 +21,9 @@ public static class ApplicationSettingsConventions
 
 	public static bool IsEncrypted(string valueType) => valueType?.StartsWith(EncryptedTypePrefix, StringComparison.Ordinal) == true;
 
+	/// <summary>The ValueType tag for a value of dataType, marked for encryption when asked.</summary>
+	public static string ValueTypeFor(string dataType, bool needsEncryption) => needsEncryption ? EncryptedTypePrefix + dataType : dataType;
+
 	/// <summary>Maps a .NET value to its stored (value, valueType) pair.</summary>
 	public static (string value, string valueType) Serialize<T>(T value)
 	{

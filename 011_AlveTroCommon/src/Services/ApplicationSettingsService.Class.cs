@@ -241,10 +241,22 @@ END";
         }
     }
 
-    public async Task SetValueAsync<T>(string key, T value)
+    public Task SetValueAsync<T>(string key, T value)
+    {
+        var (text, valueType) = ApplicationSettingsConventions.Serialize(value);
+        return SetStoredValueAsync(key, text, valueType);
+    }
+
+    /// <summary>
+    /// Stores text under the given data type; with needsEncryption the ValueType is tagged
+    /// "encrypted:" + dataType, the convention for values that are to be kept encrypted.
+    /// </summary>
+    public Task SetValueAsync(string setting, string value, string dataType, bool needsEncryption) =>
+        SetStoredValueAsync(setting, value, ApplicationSettingsConventions.ValueTypeFor(dataType, needsEncryption));
+
+    private async Task SetStoredValueAsync(string key, string text, string valueType)
     {
         await EnsureInitializedAsync().ConfigureAwait(false);
-        var (text, valueType) = ApplicationSettingsConventions.Serialize(value);
         cache[key] = (text, valueType);
         try
         {

@@ -46,8 +46,11 @@ namespace AlveTro.Services.Diagnostics
         Task RemoveManagedIndexAsync(string indexName);
         /// <summary>
         /// forceRebuild defaults to true, so indexes are rebuilt even when they already exist.
+        /// onlineRebuild builds them online where the edition allows; dataOnChange rebuilds the
+        /// ones already on disk; includeSelectionLists also rebuilds those of SelectionLists.
         /// </summary>
-        Task RebuildManagedIndexesForTableAsync(string tableName, bool forceRebuild = true);
+        Task RebuildManagedIndexesForTableAsync(string tableName, bool forceRebuild = true,
+            bool onlineRebuild = false, bool dataOnChange = false, bool includeSelectionLists = false);
         /// <summary>
         /// Progress messages are optional; null runs silently.
         /// </summary>

@@ -433,12 +433,22 @@ DELETE FROM dbo.ManagedIndexes WHERE IndexName = @IndexName",
         }
     }
 
-    public async Task RebuildManagedIndexesForTableAsync(string tableName, bool forceRebuild = true)
+    public async Task RebuildManagedIndexesForTableAsync(string tableName, bool forceRebuild = true,
+        bool onlineRebuild = false, bool dataOnChange = false, bool includeSelectionLists = false)
     {
+        if (includeSelectionLists)
+        {
+            await RebuildManagedIndexesForTableAsync("SelectionLists", forceRebuild, onlineRebuild, dataOnChange);
+        }
+
         try
         {
             await EnsureManagedIndexTableAsync();
             await using var connection = await OpenIndexMaintenanceConnectionAsync();
+            // Online index operations exist on Enterprise/Developer (3), Azure SQL Database (5) and
+            // Managed Instance (8); elsewhere the build runs offline.
+            bool online = onlineRebuild
+                && await connection.ExecuteScalarAsync<int>("SELECT CAST(SERVERPROPERTY('EngineEdition') AS int);") is 3 or 5 or 8;
 
             var indexes = await connection.QueryAsync<ManagedIndex>(@"
 SELECT Id, TableName, IndexName, CreateStatement FROM dbo.ManagedIndexes WHERE TableName = @TableName AND IsEnabled = 1",
@@ -450,7 +460,7 @@ SELECT Id, TableName, IndexName, CreateStatement FROM dbo.ManagedIndexes WHERE T
             // When not forcing a full rebuild, check which indexes already exist on the target table
             // to avoid unnecessary CREATE INDEX calls that can trigger schema-change contention
             var existingOnDisk = new HashSet<string>();
-            if (!forceRebuild)
+            if (!forceRebuild || dataOnChange)
             {
                 var diskCheck = await connection.QueryAsync<string>(@"
 SELECT mi.IndexName
@@ -472,7 +482,12 @@ WHERE mi.TableName = @TableName AND mi.IsEnabled = 1",
 
                 try
                 {
-                    await connection.ExecuteAsync(index.CreateStatement, commandTimeout: IndexMaintenanceCommandTimeoutSeconds);
+                    // When the table's data has changed, an index already on disk is rebuilt
+                    // rather than left as it is.
+                    var sql = dataOnChange && existingOnDisk.Contains(index.IndexName)
+                        ? $"ALTER INDEX [{index.IndexName.Replace("]", "]]")}] ON [{tableName.Replace("]", "]]")}] REBUILD" + (online ? " WITH (ONLINE = ON)" : "")
+                        : online ? WithOnlineOption(index.CreateStatement) : index.CreateStatement;
+                    await connection.ExecuteAsync(sql, commandTimeout: IndexMaintenanceCommandTimeoutSeconds);
                     await connection.ExecuteAsync(@"
 UPDATE dbo.ManagedIndexes SET LastRebuiltDate = GETDATE(), FailureCount = 0 WHERE Id = @Id",
                         new { Id = index.Id });
@@ -516,6 +531,18 @@ UPDATE dbo.ManagedIndexes SET IsEnabled = 0 WHERE Id = @Id",
             _logger.LogWarning(ex, "Failed to rebuild managed indexes for {TableName}", tableName);
         }
     }
+
+    // The CREATE INDEX clause of a managed statement: up to its ';', the END of its IF block, or the end.
+    private static readonly System.Text.RegularExpressions.Regex CreateIndexClause = new(
+        @"(CREATE\s+(?:UNIQUE\s+)?(?:(?:NON)?CLUSTERED\s+)?INDEX\b.*?)(?=\s*;|\s+END\b|\s*$)",
+        System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
+
+    /// <summary>
+    /// Adds ONLINE = ON to the CREATE INDEX of a managed statement; managed statements carry no
+    /// WITH clause of their own.
+    /// </summary>
+    private static string WithOnlineOption(string createStatement) =>
+        CreateIndexClause.Replace(createStatement, "$1 WITH (ONLINE = ON)", 1);
 
     public async Task RebuildAllManagedIndexesAsync(bool forceRebuild = true, Action<string>? progress = null)
     {

@@ -88,7 +88,7 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
             var bands = await gmt.QueryAsync<BandDto>(
                 "SELECT CAST(FromAmount AS decimal(18,2)) FromAmount, CAST(ToAmount AS decimal(18,2)) ToAmount, "
                 + "CAST(SetAmount AS decimal(18,2)) SetAmount FROM RoundingSchemeDetail WHERE RoundingScheme_ID = @Id",
-                new { Id = id }, skipTimeout: true) ?? new System.Collections.Generic.List<BandDto>();
+                new { Id = id }, timingEnabled: false) ?? new System.Collections.Generic.List<BandDto>();
             AlveTro.Common.Services.ObriTo.CyrevoIncrement? increment = null;
             var model = gmv.GetSchemeModel(name);
             var levels = model?.RoundingIncrement ?? new System.Collections.Generic.List<AlveTro.Common.Models.Rounding.RoundingLevel>();
@@ -224,7 +224,7 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
                         profile,
                         singleMainTable ? (bool?)gmt.UseStoreGrouping : null);
                 }
-                var rows = await gmt.QueryAsync<RowDto>(query, new { Store = rsc }, commandTimeout: 900, skipTimeout: true);
+                var rows = await gmt.QueryAsync<RowDto>(query, new { Store = rsc }, commandTimeout: 900, timingEnabled: false);
                 // A table that returns no result set adds a warning, is skipped and is not counted
                 // in tablesRead.
                 if (rows == null)

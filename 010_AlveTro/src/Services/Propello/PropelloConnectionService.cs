@@ -91,9 +91,10 @@ public sealed class PropelloConnectionService : IPropelloConnectionService
 
         _settings.SetValue(ApplicationSettingKey.PropelloUrl, s.Url ?? string.Empty);
         _settings.SetValue(ApplicationSettingKey.PropelloUsername, s.Username ?? string.Empty);
-        // The password is stored through the same settings channel as the url and username;
-        // the settings service has no encrypted channel.
-        await _settings.SetValueAsync("PropelloPassword", s.Password ?? string.Empty);
+        // Password goes through the unencrypted channel so the server
+        // encrypts it on SaveChanges when one was entered.
+        await _settings.SetValueAsync("PropelloPassword", s.Password ?? string.Empty,
+            dataType: "string", needsEncryption: !string.IsNullOrEmpty(s.Password));
     }
 
     public async Task<PropelloTestResult> TestConnectionAsync(PropelloConnectionSettings s,

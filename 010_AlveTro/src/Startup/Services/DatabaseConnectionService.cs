@@ -281,13 +281,15 @@ public class DatabaseConnectionService : IDatabaseConnectionService
     /// Called when user clicks SQL server icon in main window while connected.
     /// </summary>
     /// <param name="autoConnect">If true, the dialog opens and immediately connects to the server.</param>
+    /// <param name="isNewInstance">The server is a newly installed instance, so the window stays on it.</param>
     public async Task<DatabaseConnectionResult> ShowDatabaseConnectionWindowAsync(
         string serverName,
         bool useWindowsAuth,
         string? userName = null,
         string? password = null,
         string? currentDatabaseName = null,
-        bool autoConnect = false)
+        bool autoConnect = false,
+        bool isNewInstance = false)
     {
         HideStartupUI();
 
@@ -312,6 +314,7 @@ public class DatabaseConnectionService : IDatabaseConnectionService
 
                 // Enable auto-connect so dialog opens and immediately connects to the server
                 setupViewModel.AutoConnectWhenReady = autoConnect;
+                setupViewModel.IsNewInstance = isNewInstance;
 
                 var setupWindow = new DatabaseSetupWindow(setupViewModel)
                 {

@@ -24,6 +24,7 @@ public interface IDatabaseConnectionService
     /// Shows the database connection screen with the values given, without going through
     /// the small "Connection OK" step. Used when the data engine or the server has
     /// changed and a current store id has to be read again from the new connection.
+    /// isNewInstance tells the window that the server is a newly installed, still empty instance.
     /// </summary>
     Task<DatabaseConnectionResult> ShowDatabaseConnectionWindowAsync(
         string serverName,
@@ -31,7 +32,8 @@ public interface IDatabaseConnectionService
         string? userName = null,
         string? password = null,
         string? currentDatabaseName = null,
-        bool autoConnect = false);
+        bool autoConnect = false,
+        bool isNewInstance = false);
 
     /// <summary>
     /// Opens the create-new-database window against the server in the given connection string.

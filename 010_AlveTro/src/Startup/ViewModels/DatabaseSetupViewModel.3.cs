@@ -499,8 +499,8 @@ public partial class DatabaseSetupViewModel : INotifyPropertyChanged
                     db.Contains("AlveTro", StringComparison.OrdinalIgnoreCase));
 
                 // Only on first run, so a configured database's server is never switched away from
-                // silently.
-                if (IsFirstRun && !hasAlveTroDb && AvailableServers.Count > 1)
+                // silently, and never away from a new instance, which is empty by design.
+                if (IsFirstRun && !IsNewInstance && !hasAlveTroDb && AvailableServers.Count > 1)
                 {
                     _logger.LogInformation(
                         "Pre-selected server {ServerName} has no AlveTro databases, checking other instances...",

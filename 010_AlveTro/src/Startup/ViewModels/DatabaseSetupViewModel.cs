@@ -704,6 +704,8 @@ public partial class DatabaseSetupViewModel : INotifyPropertyChanged
 
     public bool DialogResult { get; set; }
     public bool AutoConnectWhenReady { get; set; }
+    /// <summary>The server is a SQL Server instance just installed, so it has no databases yet.</summary>
+    public bool IsNewInstance { get; set; }
 
     private void ExecuteProceed(object? parameter)
     {

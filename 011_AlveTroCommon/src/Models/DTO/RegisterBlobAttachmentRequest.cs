@@ -25,5 +25,8 @@ namespace AlveTro.Common.Models.DTO
         /// Same semantics as the multipart <c>replacePriorByDescription</c> flag.
         /// </summary>
         public bool ReplacePriorByDescription { get; set; }
+
+        /// <summary>The attachment is a database backup.</summary>
+        public bool IsBackup { get; set; }
     }
 }

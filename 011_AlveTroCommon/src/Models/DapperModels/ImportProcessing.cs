@@ -27,5 +27,18 @@ namespace AlveTro.Common.Models.DapperModels
         public int RecordsImported { get; set; }
 
         public DateTime CreateDate { get; set; }
+
+        /// <summary>
+        /// What the run did, e.g. a "Prices updated to Store" row. Not a column of the table this
+        /// program creates, so it is never written; "SELECT *" reads it where the table has it.
+        /// </summary>
+        [NotMapped]
+        public string Description { get; set; } = string.Empty;
+
+        /// <summary>
+        /// Marks a row that is to be cleared; read like <see cref="Description"/>.
+        /// </summary>
+        [NotMapped]
+        public bool ToDelete { get; set; }
     }
 }

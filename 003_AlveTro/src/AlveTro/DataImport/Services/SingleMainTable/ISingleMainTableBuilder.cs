@@ -22,7 +22,8 @@ public interface ISingleMainTableBuilder
     Task<AlveTro.Common.Models.Result<SingleMainTableBuildResult>> BuildAsync(bool singleTable);
 
     /// <summary>
-    /// Grain rebuild.
+    /// Grain rebuild. Without <paramref name="groupGrain"/> the application setting picks the grain;
+    /// <paramref name="resetReportTables"/> recreates the table instead of replacing only this grain.
     /// </summary>
-    Task<AlveTro.Common.Models.Result<SingleMainTableBuildResult>> RebuildGrainAsync(bool groupGrain);
+    Task<AlveTro.Common.Models.Result<SingleMainTableBuildResult>> RebuildGrainAsync(bool? groupGrain = null, bool resetReportTables = false);
 }

@@ -26,15 +26,16 @@ public sealed class Mi9SingleMainTableBuilder : ISingleMainTableBuilder
         RunAsync(singleTable, () => _mi9DataService.LoadMi9DataToStoreGroupTableAsync(singleTable, null, false));
 
     /// <summary>
-    /// Grain rebuild always runs in single-table mode and passes true as the third load argument.
+    /// Grain rebuild always runs in single-table mode; it is additive (the third load argument)
+    /// unless the tables are reset.
     /// </summary>
-    public Task<Result<SingleMainTableBuildResult>> RebuildGrainAsync(bool groupGrain) =>
+    public Task<Result<SingleMainTableBuildResult>> RebuildGrainAsync(bool? groupGrain = null, bool resetReportTables = false) =>
         RunAsync(
             singleTable: true,
             () => _mi9DataService.LoadMi9DataToStoreGroupTableAsync(
                 true,
                 groupGrain,
-                true));
+                !resetReportTables));
 
     private static async Task<Result<SingleMainTableBuildResult>> RunAsync(
         bool singleTable,
