@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Reflection;
 using AlveTro.Common.Models;
 
@@ -140,6 +141,26 @@ public static class AlveTroVersionSettings
             return "1.0.0.0 (unknown)";
         }
     }
+
+    /// <summary>
+    /// Default FTP address for transactional imports: the TransactionalImportsFTPAddress entry of
+    /// the app's appSettings, or empty when it is not set.
+    /// </summary>
+    public static string TransactionalImportsFTPAddress => AppSetting(nameof(TransactionalImportsFTPAddress));
+
+    /// <summary>
+    /// Default FTP address for timed imports: the TimedImportsFTPAddress entry of the app's
+    /// appSettings, or empty when it is not set.
+    /// </summary>
+    public static string TimedImportsFTPAddress => AppSetting(nameof(TimedImportsFTPAddress));
+
+    /// <summary>
+    /// Default FTP address for the price book auto import: the PriceBookAutoImportFTPAddress entry
+    /// of the app's appSettings, or empty when it is not set.
+    /// </summary>
+    public static string PriceBookAutoImportFTPAddress => AppSetting(nameof(PriceBookAutoImportFTPAddress));
+
+    private static string AppSetting(string key) => ConfigurationManager.AppSettings[key] ?? string.Empty;
 
     /// <summary>
     /// Details of the SQL Server version in use; null until set.

@@ -26,6 +26,7 @@ using AlveTro.Models;
 using AlveTro.Models.Menu;
 using AlveTro.ValreTra.UserControls;
 using AlveTro.Services;
+using AlveTro.Services.Modules;
 using AlveTro.Services.Theming;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -389,9 +390,6 @@ public partial class MainMMViewModel : ViewModelBase, System.IDisposable, IWhats
 
     private async Task SetDatabaseMenuItems()
     {
-#if ALVETRO_FOREIGN_API
-        // Left out of the build: this module-menu loader is built on GlobalProperties, AppModHeaderMenu,
-        // AuthorizationBase, UserDetails, AppMenu and ModuleRegistry, none of which exist in the tree.
         if (!GlobalProperties.MenuBarEnabledInMainApp)
         {
             return;
@@ -442,7 +440,6 @@ public partial class MainMMViewModel : ViewModelBase, System.IDisposable, IWhats
             ShowError(ex.Message + ".  Stop and proceed to log file for details.");
         }
 
-#endif
         // The recent-databases menu is rebuilt from the saved connections; the saved items carry
         // the check mark of the active database.
         try
@@ -482,16 +479,12 @@ public partial class MainMMViewModel : ViewModelBase, System.IDisposable, IWhats
         // If the value is null in the Gridcontextstore it wont' save so that's why we are doing this.
         SetDefaultIfEmpty(ApplicationSettingKey.UserUserName1TextEntry, applicationSettingsService.UserName);
 
-#if ALVETRO_FOREIGN_API
-        // Left out of the build: AlveTroVersionSettings has no such FTP addresses, and no code reads
-        // these three settings.
         SetDefaultIfEmpty(ApplicationSettingKey.TransactionalImportsFTPAddress,
             AlveTroVersionSettings.TransactionalImportsFTPAddress);
         SetDefaultIfEmpty(ApplicationSettingKey.TimedImportsFTPAddress,
             AlveTroVersionSettings.TimedImportsFTPAddress);
         SetDefaultIfEmpty(ApplicationSettingKey.PriceBookAutoImportFTPAddress,
             AlveTroVersionSettings.PriceBookAutoImportFTPAddress);
-#endif
     }
 
     private void SetDefaultIfEmpty(ApplicationSettingKey key, string defaultValue)
