@@ -149,9 +149,10 @@ public class EpicorINRecord
             {
                 // Strip the per-record header so that field offsets start at 0.
                 parseString = EagleFileSpecification.TrimStart(rawData, this.eagleFileSpecification.RecordHeaderLength);
-                if (string.IsNullOrEmpty(EagleParser.ParseString(parseString, 0, 14)))
+                // A blank SKU reads as 14 spaces, so spaces alone count as no SKU.
+                if (string.IsNullOrWhiteSpace(EagleParser.ParseString(parseString, 0, 14)))
                 {
-                    InvalidReason = $"EagleParser.ParseString(parseString, 0, 14) IsNullOrEmpty";
+                    InvalidReason = $"EagleParser.ParseString(parseString, 0, 14) IsNullOrWhiteSpace";
                     return false;
                 }
                 

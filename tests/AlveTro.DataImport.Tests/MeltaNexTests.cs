@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using AlveTro.DataImport.Helpers;
+using Microsoft.SqlServer.TransactSql.ScriptDom;
 
 namespace AlveTro.DataImport.Tests;
 
@@ -48,8 +49,20 @@ public class MeltaNexTests
         Assert.Contains("OBJECT_ID(N'[o''dd]]name]', 'U')", MeltaNex.TableExistsEquals1SQL("o'dd]name"));
 
         var queue = MeltaNex.UpdateStoresToProcessSQL();
+        Assert.Contains("CREATE TABLE [dbo].[StoresToProcess]", queue);
         Assert.Contains("WHERE [StoreNumber] = @StoreNumber", queue);
         Assert.Contains("VALUES (@StoreNumber, @MappingName, @CurrentDate)", queue);
-        Assert.DoesNotContain("'", queue);
+        Assert.DoesNotContain("'", queue[queue.IndexOf("UPDATE")..]);
+    }
+
+    [Fact]
+    public void StoreToMainTableInsertAndStoreQueueParseAsTSql()
+    {
+        var parser = new TSql160Parser(initialQuotedIdentifiers: true);
+        foreach (var sql in new[] { MeltaNex.InsertStoreTempToMainTableSQL("Falcon_7_current", "Falcon_7_mainTable", useNoLock: true), MeltaNex.UpdateStoresToProcessSQL() })
+        {
+            parser.Parse(new StringReader(sql), out var errors);
+            Assert.Empty(errors);
+        }
     }
 }

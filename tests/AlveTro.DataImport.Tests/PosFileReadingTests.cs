@@ -1,6 +1,9 @@
 using System.Globalization;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using AlveTro.DataImport.DataMappings.Compiled;
 using AlveTro.DataImport.Helpers;
+using AlveTro.DataImport.Services;
 using AlveTro.DataImport.Services.Handlers.BisTrack;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -27,6 +30,74 @@ public class PosFileReadingTests
         Assert.Equal(-3.25m, row.Cost);
         Assert.Equal(12m, row.H11);
         Assert.Equal(0m, row.H12); // unreadable history counts as zero, the row still loads
+    }
+
+    [Fact]
+    public void ImportReadPathHandsEmptyCellsToTheLayoutsAndRunsTheirHooks()
+    {
+        using var files = new TempFiles();
+        var ecs = (GarteLor.Ecs)Assert.Single(Read(typeof(GarteLor.Ecs), files.Write("ecs.txt", "header", EcsRow("100", store: "", price: ""))));
+        Assert.Equal(("0", 0m, 7m), (ecs.Store, ecs.CurrentPrice, ecs.OnHand));
+
+        var units = string.Join(",", Enumerable.Range(1, 13));
+        var dimensionFile = files.Write("dim.csv", "CATALOG,DESCRIPTION,DEPARTMENT,LIST,COST,SALES,ON HAND," + units,
+            $"D1,{new string('x', 120)},HW,,2.50,3,4,{units}");
+        var dimension = (GarteLor.Dimension)Assert.Single(Read(typeof(GarteLor.Dimension), dimensionFile));
+        Assert.Equal((100, "1", 0m, 13m), (dimension.Description.Length, dimension.Store, dimension.List, dimension.Units13));
+    }
+
+    [Fact]
+    public void StoreLimitLeavesOtherStoresRowsOut()
+    {
+        using var files = new TempFiles();
+        var path = files.Write("ecs.txt", "header", EcsRow("1", "0012"), EcsRow("2", "13"), EcsRow("3", "12"));
+
+        Assert.Equal(["1", "3"], Read(typeof(GarteLor.Ecs), path, storeNumberLimit: "12").Cast<GarteLor.Ecs>().Select(r => r.Sku));
+    }
+
+    [Fact]
+    public void UnreadableFilesAreRefusedWithoutStoppingTheNextOne()
+    {
+        using var files = new TempFiles();
+        var service = ServiceWithLayout(typeof(GarteLor.Ecs));
+
+        Assert.False(service.ImportFileIsValid(files.Write("empty.txt")));
+        Assert.False(service.ImportFileIsValid(files.Write("header.txt", "header")));
+        Assert.False(service.ImportFileIsValid(files.Write("short.txt", "header", "100|A-100|12")));
+        Assert.Null(service.Exception); // the import window imports a file only while this is null
+        Assert.True(service.ImportFileIsValid(files.Write("good.txt", "header", EcsRow("100", "12"))));
+    }
+
+    [Fact]
+    public void SyrelinBulkLineReadsADollarPrice()
+    {
+        var fields = Enumerable.Repeat(string.Empty, 47).ToArray();
+        (fields[0], fields[1], fields[7]) = ("100", "12", "$19.99");
+
+        Assert.Equal(19.99m, SyrelinBulkNew.CreateFromImportLine(string.Join('\t', fields))!.CurrentPrice);
+    }
+
+    /// <summary>An ECS line: SKU, store and price as given, on hand 7, empty history.</summary>
+    private static string EcsRow(string sku, string store, string price = "4.99") =>
+        string.Join("|", [sku, "A-" + sku, store, "HW", "NAILS", "Box nails", "", "B4", price, "7", "V1", "V2", "1", .. Enumerable.Repeat("", 13), "2.10", "0", "0", "0", "0", "0", "A"]);
+
+    /// <summary>The records the bulk import reads from the file, as SQLService reads them.</summary>
+    private static List<object> Read(Type layout, string path, string? storeNumberLimit = null)
+    {
+        using var reader = new StreamReader(path);
+        return FileHelpersHelper.ReadRecords(FileHelpersHelper.CreateFileHelperAsyncEngine(layout), reader, storeNumberLimit).ToList();
+    }
+
+    /// <summary>
+    /// The service with its POS layout already resolved. Its constructor is skipped because it
+    /// creates the layouts folder beside the running program, here the dotnet host.
+    /// </summary>
+    private static RSImportFileHelperService ServiceWithLayout(Type layout)
+    {
+        var service = (RSImportFileHelperService)RuntimeHelpers.GetUninitializedObject(typeof(RSImportFileHelperService));
+        foreach (var (field, value) in new (string, object)[] { ("logger", NullLogger<RSImportFileHelperService>.Instance), ("assemblyType", layout), ("assemblyTypeProbed", true) })
+            typeof(RSImportFileHelperService).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(service, value);
+        return service;
     }
 
     [Fact]

@@ -49,7 +49,7 @@ public class EpicorINRecordTests
     }
 
     [Fact]
-    public void Excluded_unmapped_and_deleted_records_are_rejected()
+    public void Excluded_unmapped_deleted_and_blank_sku_records_are_rejected()
     {
         var excluded = Parse(Record("B"), excluded: ["B"]);
         Assert.False(excluded.IsValid);
@@ -61,5 +61,9 @@ public class EpicorINRecordTests
 
         // A deleted record carries 0x04 as its first data byte.
         Assert.False(Parse(Record("A", firstSkuByte: 0x04)).IsValid);
+
+        var blankSku = Record("A");
+        Array.Fill(blankSku, (byte)' ', LinuxIn.RecordHeaderLength, 14);
+        Assert.False(Parse(blankSku).IsValid);
     }
 }

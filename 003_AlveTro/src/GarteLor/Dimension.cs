@@ -106,9 +106,8 @@ namespace GarteLor
         public decimal Units13 { get; set; }
 
         /// <summary>
-        /// An empty input returns the int 0, not a string. Otherwise leading zeros are stripped,
-        /// and PadLeft(1) keeps a single "0" when the input was all zeros, so "007" gives "7" and
-        /// "000" gives "0".
+        /// An empty input gives "0". Otherwise leading zeros are stripped, and PadLeft(1) keeps a
+        /// single "0" when the input was all zeros, so "007" gives "7" and "000" gives "0".
         /// </summary>
         public class TrimLeadingZeros : ConverterBase
         {
@@ -117,7 +116,7 @@ namespace GarteLor
                 if (!string.IsNullOrEmpty(from))
                     return from.TrimStart('0').PadLeft(1, '0');
                 else
-                    return 0;
+                    return "0";
             }
             public override string FieldToString(object fieldValue)
             {
@@ -127,8 +126,8 @@ namespace GarteLor
 
         /// <summary>
         /// This is the last column and must stay last, because the value is supplied by the ",1"
-        /// appended in Engine_BeforeReadRecord. It is optional, and an empty value falls back to
-        /// "1".
+        /// appended in Engine_BeforeReadRecord. It is optional; a missing or empty value reaches
+        /// TrimLeadingZeros and gives "0".
         /// </summary>
         [FieldOptional()]
         [FieldNullValue(typeof(string), "1")]
@@ -257,13 +256,15 @@ namespace GarteLor
         }
         /// <summary>
         /// Cuts Description to 100 characters, matching FieldMaxLength for Description. A null
-        /// description is left alone, because ?. makes the comparison false.
+        /// description is left alone, because ?. makes the comparison false. Declared like
+        /// Engine_BeforeReadRecord, so the reading engine's AfterReadRecord event can call it.
         /// </summary>
-        public void Engine_AfterReadRecord(AfterReadEventArgs<Dimension> e)
+        public static void Engine_AfterReadRecord(EngineBase engine, AfterReadEventArgs<object> e)
         {
-            if (e.Record.Description?.Length > 100)
+            var record = (Dimension)e.Record;
+            if (record.Description?.Length > 100)
             {
-                e.Record.Description = e.Record.Description.Substring(0, 100);
+                record.Description = record.Description.Substring(0, 100);
             }
         }
 

@@ -133,7 +133,7 @@ namespace GarteLor
                 if (!String.IsNullOrEmpty(from))
                     return from.TrimStart('0').PadLeft(1, '0');
                 else
-                    return 0;
+                    return "0";
             }
             public override string FieldToString(object fieldValue)
             {

@@ -30,6 +30,14 @@ namespace AlveTro.Services
 
         BulkImportProcessingResult BulkImportFile(Type type, string dataFileName);
 
+        /// <summary>
+        /// BulkImportFile for the records of storeNumberLimit alone (every record when it is
+        /// empty); pfnHook gets the bulk copy's rows-copied notifications.
+        /// </summary>
+        BulkImportProcessingResult BulkParsedImportFileOptimized(Type type, string dataFileName, string storeNumberLimit, SqlRowsCopiedEventHandler pfnHook);
+
+        void Connection_SqlRowsCopied(object sender, SqlRowsCopiedEventArgs e);
+
         BulkImportProcessingResult BulkImportFileProsperity(string dataFileName);
 
         void ClearException();

@@ -26,6 +26,7 @@ namespace AlveTro.Services
 
         private readonly SqlConnection connection;
         private readonly ILogger<SQLService> logger;
+        private DateTime bulkImportStarted;
 
         public SQLService(IConnectionStringProvider connectionStringProvider, ILogger<SQLService> logger)
         {
@@ -79,12 +80,17 @@ namespace AlveTro.Services
         public BulkImportProcessingResult BulkImportFileProsperity(string dataFileName) =>
             BulkImportFile(typeof(Prosperity), dataFileName);
 
+        public BulkImportProcessingResult BulkImportFile(Type type, string dataFileName) =>
+            BulkParsedImportFileOptimized(type, dataFileName, string.Empty, Connection_SqlRowsCopied);
+
         /// <summary>
-        /// Reads the file with the record type (bad lines are skipped and written to an errors file
-        /// beside it) and bulk copies the records into [dbo].[type name], matching columns by name.
-        /// Properties the type flags with IgnoreField are left out.
+        /// Reads the file with the record type and its read hooks (bad lines are skipped and
+        /// written to an errors file beside it) and bulk copies the records into [dbo].[type name],
+        /// matching columns by name; with a store number limit only that store's records are
+        /// copied. Properties the type flags with IgnoreField are left out. pfnHook gets the bulk
+        /// copy's rows-copied notifications, counted from the start of the file.
         /// </summary>
-        public BulkImportProcessingResult BulkImportFile(Type type, string dataFileName)
+        public BulkImportProcessingResult BulkParsedImportFileOptimized(Type type, string dataFileName, string storeNumberLimit, SqlRowsCopiedEventHandler pfnHook)
         {
             var result = new BulkImportProcessingResult(type, dataFileName);
             var tableName = type.Name;
@@ -103,7 +109,7 @@ namespace AlveTro.Services
                     table.Columns.Add(property.Name, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
 
                 EnsureOpen();
-                var started = DateTime.Now;
+                bulkImportStarted = DateTime.Now;
                 var fileLength = Math.Max(1, new FileInfo(dataFileName).Length);
                 long rowsCopied = 0;
 
@@ -116,16 +122,15 @@ namespace AlveTro.Services
                 };
                 foreach (DataColumn column in table.Columns)
                     bulkCopy.ColumnMappings.Add(column.ColumnName, column.ColumnName);
-                bulkCopy.SqlRowsCopied += (_, e) => OnSqlRowsCopied?.Invoke(this, new SQLBulkUploadEventArgs(started, rowsCopied + e.RowsCopied));
+                bulkCopy.SqlRowsCopied += (sender, e) => pfnHook?.Invoke(sender, new SqlRowsCopiedEventArgs(rowsCopied + e.RowsCopied));
 
                 Status($"Importing {Path.GetFileName(dataFileName)} into {tableName}");
                 var engine = FileHelpersHelper.CreateFileHelperAsyncEngine(type);
                 engine.ErrorManager.ErrorMode = ErrorMode.SaveAndContinue;
                 using (var stream = new FileStream(dataFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (var reader = new StreamReader(stream))
-                using (engine.BeginReadStream(reader))
                 {
-                    foreach (var record in engine)
+                    foreach (var record in FileHelpersHelper.ReadRecords(engine, reader, storeNumberLimit))
                     {
                         var row = table.NewRow();
                         foreach (var property in properties)
@@ -148,7 +153,7 @@ namespace AlveTro.Services
                     rowsCopied += table.Rows.Count;
                 }
 
-                OnSqlRowsCopied?.Invoke(this, new SQLBulkUploadEventArgs(started, rowsCopied));
+                pfnHook?.Invoke(this, new SqlRowsCopiedEventArgs(rowsCopied));
                 OnPercentComplete?.Invoke(this, 100d);
 
                 result.RecordsImported = rowsCopied;
@@ -176,6 +181,13 @@ namespace AlveTro.Services
 
             return result;
         }
+
+        /// <summary>
+        /// Passes a bulk copy's rows-copied notification on as <see cref="OnSqlRowsCopied"/>, timed
+        /// from the start of the current bulk import.
+        /// </summary>
+        public void Connection_SqlRowsCopied(object sender, SqlRowsCopiedEventArgs e) =>
+            OnSqlRowsCopied?.Invoke(this, new SQLBulkUploadEventArgs(bulkImportStarted, e.RowsCopied));
 
         /// <summary>
         /// Runs a MERGE whose OUTPUT gives one row per change ($action); returns the count per

@@ -150,10 +150,12 @@ namespace AlveTro.DataImport
             // One hook for the process: the desktop app sets its Handler, the single-main-table builders read it.
             services.AddSingleton<AlveTro.DataImport.Services.SingleMainTable.MultiTableRebuildHook>();
             services.AddTransient<AlveTro.DataImport.Services.SingleMainTable.ISingleMainTableBuilder, AlveTro.DataImport.Services.SingleMainTable.Mi9SingleMainTableBuilder>();
-            // The POS import handlers the factory picks from, by POS system.
+            // The POS import handlers the factory picks from, by POS system; the first registered
+            // that accepts the files wins. A DRAVEZA6828 file also carries enough known headers for
+            // the 1040 handler, so the 6828 handler, which needs its own headers, is asked first.
             services.AddTransient<AlveTro.DataImport.Abstractions.IPosImportHandler, AlveTro.DataImport.Services.Handlers.BisTrack.BisTrackDirectConnectHandler>();
-            services.AddTransient<AlveTro.DataImport.Abstractions.IPosImportHandler, AlveTro.DataImport.Services.Handlers.BisTrack.BisTrackDraveza1040Handler>();
             services.AddTransient<AlveTro.DataImport.Abstractions.IPosImportHandler, AlveTro.DataImport.Services.Handlers.BisTrack.BisTrackDraveza6828Handler>();
+            services.AddTransient<AlveTro.DataImport.Abstractions.IPosImportHandler, AlveTro.DataImport.Services.Handlers.BisTrack.BisTrackDraveza1040Handler>();
             services.AddTransient<AlveTro.DataImport.Abstractions.IPosImportHandlerFactory, AlveTro.DataImport.Services.Handlers.PosImportHandlerFactory>();
             return services;
         }

@@ -3,9 +3,10 @@ namespace AlveTro.Common.Models
     public class SqlInsertField
     {
         /// <summary>
-        /// Bracket fixing is on unless the caller turns it off.
+        /// Bracket fixing is off unless the caller turns it on for a bare "table.column" value, so
+        /// an expression value is written as it is.
         /// </summary>
-        public SqlInsertField(string field, string value, bool fixBrackets = true)
+        public SqlInsertField(string field, string value, bool fixBrackets = false)
         {
             FixBrackets = fixBrackets;
             Field = field;
@@ -14,6 +15,6 @@ namespace AlveTro.Common.Models
 
         public string Field { get; set; }
         public string Value { get; set; }
-        public bool FixBrackets { get; set; } = true;
+        public bool FixBrackets { get; set; }
     }
 }

@@ -22,6 +22,11 @@ public class ImportSqlServiceAdapter(ISQLService sqlService) : IImportSqlService
     public BulkImportProcessingResult BulkImportFile(Type type, string? dataFileName)
         => sqlService.BulkImportFile(type, dataFileName ?? string.Empty);
     
+    public BulkImportProcessingResult BulkParsedImportFileOptimized(Type modelType, string? dataPath, string storeNumberLimit, SqlRowsCopiedEventHandler pfnHook)
+        => sqlService.BulkParsedImportFileOptimized(modelType, dataPath ?? string.Empty, storeNumberLimit, pfnHook);
+
+    public void Connection_SqlRowsCopied(object sender, SqlRowsCopiedEventArgs e) => sqlService.Connection_SqlRowsCopied(sender, e);
+
     public BulkImportProcessingResult BulkImportFileProsperity(string? dataFileName)
         => sqlService.BulkImportFileProsperity(dataFileName ?? string.Empty);
     

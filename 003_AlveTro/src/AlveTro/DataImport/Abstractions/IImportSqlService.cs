@@ -19,6 +19,18 @@ public interface IImportSqlService
     /// type is the record layout class used to parse dataFileName.
     /// </summary>
     BulkImportProcessingResult BulkImportFile(Type type, string dataFileName);
+
+    /// <summary>
+    /// BulkImportFile for the records of storeNumberLimit alone (every record when it is empty);
+    /// pfnHook gets the bulk copy's rows-copied notifications.
+    /// </summary>
+    BulkImportProcessingResult BulkParsedImportFileOptimized(Type modelType, string dataPath, string storeNumberLimit, SqlRowsCopiedEventHandler pfnHook);
+
+    /// <summary>
+    /// Passes a bulk copy's rows-copied notification on as <see cref="OnSqlRowsCopied"/>.
+    /// </summary>
+    void Connection_SqlRowsCopied(object sender, SqlRowsCopiedEventArgs e);
+
     BulkImportProcessingResult BulkImportFileProsperity(string dataFileName);
 
     /// <summary>

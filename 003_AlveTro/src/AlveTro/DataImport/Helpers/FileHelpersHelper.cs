@@ -4,6 +4,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
+using System.IO;
+using System.Reflection;
 
 namespace AlveTro.DataImport.Helpers;
 
@@ -43,12 +45,13 @@ public static class FileHelpersHelper
     public static List<T> CreateBlobList<T>() where T : class => Activator.CreateInstance(typeof(List<T>)) as List<T>;
 
     /// <summary>
-    /// Only class record types are accepted; value types throw before an engine is built.
+    /// Only class record types are accepted; value types throw before an engine is built. The
+    /// layout's read hooks are attached (see <see cref="AttachReadHooks"/>).
     /// </summary>
     public static FileHelperAsyncEngine CreateFileHelperAsyncEngine(Type type)
     {
         return type.IsClass
-                ? new FileHelperAsyncEngine(type)
+                ? AttachReadHooks(new FileHelperAsyncEngine(type), type)
                 : throw new InvalidCastException($"Cannot use '{type.FullName}' as it is not a class");
     }
 
@@ -60,6 +63,46 @@ public static class FileHelpersHelper
             ? new FileHelperEngine(type)
             : throw new InvalidCastException($"Cannot use '{type.FullName}' as it is not a class");
     }
+
+    /// <summary>
+    /// Attaches the layout's public static Engine_BeforeReadRecord and Engine_AfterReadRecord to
+    /// the engine's read events of those names, each bound as that event's own handler type, so
+    /// the layout's line and record fixes run as the engine reads.
+    /// </summary>
+    private static FileHelperAsyncEngine AttachReadHooks(FileHelperAsyncEngine engine, Type type)
+    {
+        foreach (var eventName in new[] { "BeforeReadRecord", "AfterReadRecord" })
+        {
+            var hook = type.GetMethod("Engine_" + eventName, BindingFlags.Public | BindingFlags.Static);
+            var readEvent = typeof(FileHelperAsyncEngine).GetEvent(eventName)!;
+            if (hook is not null)
+                readEvent.AddEventHandler(engine, Delegate.CreateDelegate(readEvent.EventHandlerType!, hook));
+        }
+        return engine;
+    }
+
+    /// <summary>
+    /// The records the engine reads from the reader. With a store number limit, only the records
+    /// whose Store is that store (leading zeros and surrounding spaces aside) are returned, so rows
+    /// of other stores in the file are left out; a layout without a Store keeps every record.
+    /// </summary>
+    public static IEnumerable<object> ReadRecords(FileHelperAsyncEngine engine, TextReader reader, string? storeNumberLimit = null)
+    {
+        var store = string.IsNullOrWhiteSpace(storeNumberLimit)
+            ? null
+            : engine.RecordType.GetProperty("Store", BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+        using (engine.BeginReadStream(reader))
+        {
+            foreach (var record in engine)
+            {
+                if (store is null || SameStore(store.GetValue(record) as string, storeNumberLimit!))
+                    yield return record;
+            }
+        }
+    }
+
+    private static bool SameStore(string? store, string storeNumber) =>
+        string.Equals((store ?? string.Empty).Trim().TrimStart('0').PadLeft(1, '0'), storeNumber.Trim().TrimStart('0').PadLeft(1, '0'), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Creates an empty List of the given element type, typed as a non-generic IList.

@@ -39,12 +39,12 @@ public static partial class MeltaNex
 
     /// <summary>
     /// Records a store in the StoresToProcess queue, one row per store: an existing row gets the
-    /// new mapping name and date, otherwise a row is added. Parameters: @StoreNumber,
-    /// @MappingName, @CurrentDate.
+    /// new mapping name and date, otherwise a row is added. The queue is created first if absent.
+    /// Parameters: @StoreNumber, @MappingName, @CurrentDate.
     /// </summary>
     public static string UpdateStoresToProcessSQL()
     {
-        StringBuilder sb = new StringBuilder();
+        StringBuilder sb = new StringBuilder(CreateStoresToProcessTable());
         sb.AppendLine("UPDATE [dbo].[StoresToProcess] ");
         sb.AppendLine("SET [MappingName] = @MappingName, ");
         sb.AppendLine("\t[CreateDate] = @CurrentDate ");

@@ -369,6 +369,22 @@ namespace AlveTro.DataImport.Helpers
         }
 
 
+        /// <summary>
+        /// Creates the queue of stores an import has loaded if absent: one row per store number,
+        /// with the mapping it was loaded with and when (see UpdateStoresToProcessSQL).
+        /// </summary>
+        public static string CreateStoresToProcessTable()
+        {
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine(@"IF NOT EXISTS(SELECT * FROM sysobjects WHERE name = 'StoresToProcess' and xtype = 'U') ");
+            sb.AppendLine(@" CREATE TABLE [dbo].[StoresToProcess]( ");
+            sb.AppendLine(" \t[StoreNumber] [nvarchar](10) NOT NULL PRIMARY KEY, ");
+            sb.AppendLine(" \t[MappingName] [nvarchar](100) NULL, ");
+            sb.AppendLine(" \t[CreateDate] [datetime] NULL ");
+            sb.AppendLine(@" ) ");
+            return sb.ToString();
+        }
+
 
         /// <summary>
         /// Builds a CREATE TABLE script from the public properties of type. The optional static

@@ -60,7 +60,11 @@ namespace AlveTro.DataImport.Helpers
             return $"COALESCE(NULLIF([{tempTableName}].[AverageCost], 0), [{tempTableName}].[ReplacementCost], [{tempTableName}].[COST], 0)";
         }
 
-        public static string InsertStoreTempToMainTableSQL(string tempTableName, string tempmainTableName = "mainTable", bool useAverageCost = false)
+        /// <summary>
+        /// Copies the store's rows of the temp table into the main table; with useNoLock the temp
+        /// table is read WITH (NOLOCK).
+        /// </summary>
+        public static string InsertStoreTempToMainTableSQL(string tempTableName, string tempmainTableName = "mainTable", bool useAverageCost = false, bool useNoLock = false)
         {
             var InsertFieldList = new List<SqlInsertField>(121)
             {
@@ -232,7 +236,7 @@ namespace AlveTro.DataImport.Helpers
                     if (isFirst)
                         isFirst = false;
                 }
-                sbJoins.AppendLine($"FROM [{tempTableName}]");
+                sbJoins.AppendLine($"FROM [{tempTableName}]{(useNoLock ? " WITH (NOLOCK)" : string.Empty)}");
                 // LEFT JOIN keeps store items with no vendor match; their vendor columns come
                 // through as NULL, or 0 where wrapped in ISNULL, and VendorOwned becomes 'NON'.
                 sbJoins.AppendLine($"LEFT JOIN [MMVendorData] ON [MMVendorData].[SKU] = [{tempTableName}].[SKU]");

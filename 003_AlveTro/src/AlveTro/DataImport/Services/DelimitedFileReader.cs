@@ -24,7 +24,8 @@ public class DelimitedFileReader : IFileReader
 
     public Task<List<string>> ReadHeadersAsync(string fileName)
     {
-        // Sep takes the first line as the header.
+        // Sep takes the first line as the header. Unescape hands quoted headers and values back
+        // without their quotes (a Falcon CSV quotes descriptions that hold commas).
         using var reader = Sep.New(Delimiter).Reader(o => o with { Unescape = true }).FromFile(fileName);
         return Task.FromResult(reader.Header.ColNames.ToList());
     }

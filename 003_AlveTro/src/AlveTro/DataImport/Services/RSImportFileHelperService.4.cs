@@ -511,11 +511,19 @@ namespace AlveTro.DataImport.Services
                     // Both branches currently issue the same call.
                     if (this.settingsProvider.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.BisTrackDraveza6828)
                     {
-                        bulkImportTask = Task.Run(() => sqlService.BulkImportFile(importType, this.dataFileName!));
+                        bulkImportTask = Task.Run(() => sqlService.BulkParsedImportFileOptimized(
+                            modelType: importType,
+                            dataPath: this.dataFileName!,
+                            storeNumberLimit: this.StoreNumber,
+                            pfnHook: sqlService.Connection_SqlRowsCopied));
                     }
                     else
                     {
-                        bulkImportTask = Task.Run(() => sqlService.BulkImportFile(importType, this.dataFileName!));
+                        bulkImportTask = Task.Run(() => sqlService.BulkParsedImportFileOptimized(
+                            modelType: importType,
+                            dataPath: this.dataFileName!,
+                            storeNumberLimit: this.StoreNumber,
+                            pfnHook: sqlService.Connection_SqlRowsCopied));
                     }
 
                     var (bulkImportCompleted, bulkImportResult) = await TaskTimeoutHelper.WaitOrTimeoutAsync(bulkImportTask, bulkImportTimeout);
@@ -992,7 +1000,7 @@ namespace AlveTro.DataImport.Services
                                         var useNoLock = settingsProvider.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.LegacyControllerPos
                                             ? settingsProvider.GetValue<bool>(ApplicationSettingKey.UseNoLockInImportStoreToMainTableTransfer, false)
                                             : false;
-                                        mainTableSql = MeltaNex.InsertStoreTempToMainTableSQL(storePosTableName, storeMainTable, useNoLock);
+                                        mainTableSql = MeltaNex.InsertStoreTempToMainTableSQL(storePosTableName, storeMainTable, useNoLock: useNoLock);
                                         if (rscGate.FilterRsc != null)
                                         {
                                             // The RSC filter is applied by rewriting the generated

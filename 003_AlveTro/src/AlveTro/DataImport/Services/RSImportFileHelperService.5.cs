@@ -102,6 +102,11 @@ namespace AlveTro.DataImport.Services
 
         public bool ImportSuccess { get; private set; }
 
+        /// <summary>
+        /// The store this installation imports for; the parsed bulk import loads only its rows.
+        /// </summary>
+        public string StoreNumber => settingsProvider.StoreNumber;
+
         public StringBuilder ProcessingLog
         {
             get => processingLog;
@@ -178,7 +183,9 @@ namespace AlveTro.DataImport.Services
 
         /// <summary>
         /// True when the first record of the file reads with the POS layout. A read failure is
-        /// kept in <see cref="Exception"/> and gives false; so does a file with no record.
+        /// logged with its message and gives false; so does a file with no record. The failure
+        /// belongs to this file alone, so it is not kept in <see cref="Exception"/>, where it would
+        /// stop the caller from importing the files after it.
         /// </summary>
         public bool ImportFileIsValid(string fileName)
         {
@@ -196,7 +203,6 @@ namespace AlveTro.DataImport.Services
             }
             catch (Exception ex)
             {
-                Exception = ex;
                 logger.LogWarning(ex, "{File} does not read with the {Layout} layout", fileName, type.Name);
                 return false;
             }

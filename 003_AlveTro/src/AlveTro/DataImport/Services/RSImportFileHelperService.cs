@@ -427,17 +427,17 @@ public partial class RSImportFileHelperService : IRSImportFileHelperService
                 if (beforeReadRecordMethod is not null)
                 {
                     var ev = typeof(FileHelpers.FileHelperEngine).GetEvent("BeforeReadRecord");
-                    var handlerType = typeof(FileHelpers.Events.BeforeReadHandler<DataMappings.Compiled.Procom>);
-                    // The handler types are bound to the Procom record type, so a layout hook
-                    // whose signature differs makes CreateDelegate throw, and the catch below
-                    // turns that into a false result.
+                    // Each hook is bound as its event's own handler type, which the layouts'
+                    // hooks are declared for; a hook whose signature differs makes CreateDelegate
+                    // throw, and the catch below turns that into a false result.
+                    var handlerType = ev!.EventHandlerType!;
                     var del = Delegate.CreateDelegate(handlerType, beforeReadRecordMethod);
                     ev?.AddEventHandler(fileHelperEngine, del);
                 }
                 if (afterReadRecordMethod is not null)
                 {
                     var ev = typeof(FileHelpers.FileHelperEngine).GetEvent("AfterReadRecord");
-                    var handlerType = typeof(FileHelpers.Events.BeforeReadHandler<DataMappings.Compiled.Procom>);
+                    var handlerType = ev!.EventHandlerType!;
                     var del = Delegate.CreateDelegate(handlerType, afterReadRecordMethod);
                     ev?.AddEventHandler(fileHelperEngine, del);
                 }

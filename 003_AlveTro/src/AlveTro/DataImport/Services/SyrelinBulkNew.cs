@@ -5,7 +5,7 @@ namespace AlveTro.DataImport.Services;
 /// <summary>
 /// PreMap row for WSBULKNEW: one per SKU x store. Built from a tab-separated Syrelin
 /// line of at least 47 columns, read in column order. Decimal columns are parsed as
-/// currency in the invariant culture; integer columns accept thousands separators and
+/// US dollar amounts (en-US currency); integer columns accept thousands separators and
 /// a zero fraction ("1,234.00"). Values that do not parse become zero.
 /// </summary>
 public class SyrelinBulkNew
@@ -131,12 +131,12 @@ public class SyrelinBulkNew
     }
 
     /// <summary>
-    /// Currency style admits a leading "$", thousands separators and parentheses, so "(1,234.50)"
-    /// parses as -1234.50; empty or unparseable text becomes 0, which cannot be told apart from a
-    /// real zero.
+    /// Currency style under en-US admits a leading "$", thousands separators and parentheses, so
+    /// "$19.99" parses as 19.99 and "(1,234.50)" as -1234.50; empty or unparseable text becomes 0,
+    /// which cannot be told apart from a real zero.
     /// </summary>
     private static decimal ParseDecimal(string value) =>
-        decimal.TryParse(value, NumberStyles.Currency, CultureInfo.InvariantCulture, out var result) ? result : 0m;
+        decimal.TryParse(value, NumberStyles.Currency, CultureInfo.GetCultureInfo("en-US"), out var result) ? result : 0m;
 
     // accepts "1,234"- and "12.00"-style strings; anything else gives zero
     private static int ParseInt(string value) =>
