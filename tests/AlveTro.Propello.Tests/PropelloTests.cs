@@ -88,6 +88,20 @@ public class PropelloEndpointTests
         Assert.Equal(2, task!.Id);
     }
 
+    [Theory]
+    [InlineData(3)]
+    [InlineData(4)]
+    public void ATaskReportedFailedOrCompleteIsFinished(int status)
+    {
+        var body = JsonNode.Parse($$"""
+        {"results":[{"id":1,"task_name":"Price Change Operation","user":5,"start_datetime":"2026-04-01T10:00:00","status":{{status}}}]}
+        """)!;
+
+        var task = new PriceChangeEndpoints().FindTask(body, 5, new DateTimeOffset(2026, 4, 1, 10, 0, 0, TimeSpan.Zero));
+
+        Assert.True(task!.IsFinished);
+    }
+
     [Fact]
     public void ReadsLoginAndExportReplies()
     {

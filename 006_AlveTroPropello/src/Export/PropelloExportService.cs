@@ -197,7 +197,9 @@ public sealed class PropelloExportService
     /// <summary>Downloads the report into the folder under the name the server gave it.</summary>
     private async Task<(string FilePath, long Bytes)> DownloadAsync(PropelloSession session, string url, string folder, CancellationToken ct)
     {
-        var uri = Uri.TryCreate(url, UriKind.Absolute, out var absolute) ? absolute : new Uri(_http.BaseAddress!, url);
+        // An absolute link is kept as it is; a site-relative one ("/media/x.csv") is resolved
+        // against the server's address, which on Linux a lone absolute parse would take for a file.
+        var uri = new Uri(_http.BaseAddress!, url);
         using var response = await session.SendAsync(() => new HttpRequestMessage(HttpMethod.Get, uri), App, ct).ConfigureAwait(false);
         EnsureSuccess(response, "Download");
 

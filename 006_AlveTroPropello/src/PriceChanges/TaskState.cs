@@ -12,8 +12,11 @@ internal enum TaskState
     Complete,
     Skipped,
     PartialFailure,
-    FinishedWithSuccess,
-    FailedToStart,
-    FailedWhileRunning,
-    Cancelled,
+    // The server sends the values above; these names, which IsFinished reads, are its four ends.
+    // A task that failed to start applied nothing, so it takes the Failed branch; one that failed
+    // while running may have applied some rows, which the save's check finds.
+    FinishedWithSuccess = Complete,
+    FailedToStart = Failed,
+    FailedWhileRunning = PartialFailure,
+    Cancelled = Skipped,
 }

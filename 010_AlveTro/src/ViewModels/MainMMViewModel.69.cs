@@ -164,10 +164,10 @@ namespace AlveTro.ViewModels
                         await databaseService.ExecuteAsync(
                             RoundingSql.Rounding_Increment(mainTableName, noDecreases, additionalCriteria),
                             new { Increment = incLevel.IncrementAmount,
-                                  RoundingMethodIndex = incLevel.RoundingMethodIndex,
-                                  WholeNumbers = 0,
+                                  RoundingMethod = incLevel.RoundingMethodIndex,
+                                  PlusMinus = 0,
                                   AboveAmount = incLevel.AboveAmount,
-                                  OffsetAmount = incLevel.OffsetAmount },
+                                  Offset = incLevel.OffsetAmount },
                             commandTimeout: 300);
                     }
                 }

@@ -1421,7 +1421,7 @@ ORDER BY cg.GroupName;";
                                 // In grouped mode, the SKU and fixed-retail sources come from the
                                 // saved strategy actions rather than from the panel's text fields.
                                 var strategyAction = SkuExceptionsViewModel.SelectedSkuLevelException.InstructionSet.StrategyActions
-                                                .Where(x => x.StrategyActionType == StrategyActionType.SetFuturePriceAction && x.ActionFormula.Contains("~SKU"))
+                                                .Where(x => x.StrategyActionType == StrategyActionType.Level && x.ActionFormula.Contains("~SKU"))
                                                 .FirstOrDefault();
                                 if (strategyAction != null)
                                 {
@@ -1433,7 +1433,7 @@ ORDER BY cg.GroupName;";
                                 break;
                             case SetToPriceLevelEnum.FixedRetail:
                                 var fixedRetailAction = SkuExceptionsViewModel.SelectedSkuLevelException.InstructionSet.StrategyActions
-                                                .Where(x => x.StrategyActionType == StrategyActionType.SetFixedRetailAction)
+                                                .Where(x => x.StrategyActionType == StrategyActionType.SetPrice)
                                                 .FirstOrDefault();
                                 if (fixedRetailAction != null)
                                 {

@@ -65,10 +65,14 @@ namespace AlveTro.Common.Models
       {
         if (StrategyActionType == StrategyActionType.VendorType)
         {
-          // Writes the enum name in upper case, so the stored text is "VENDOR" or "NONVENDOR"
-          // rather than the "VEND" and "NON" codes the getter matches on, and reading it back
-          // gives All.
-          Action = value.ToString().ToUpper(CultureInfo.InvariantCulture);
+          // Vendor and VEND (NonVendor and NON, All and ALL) are one type under two names: each is
+          // written as the code the getter reads back.
+          Action = value switch
+          {
+            StrategyVendorSkuType.Vendor or StrategyVendorSkuType.VEND => "VEND",
+            StrategyVendorSkuType.NonVendor or StrategyVendorSkuType.NON => "NON",
+            _ => value.ToString().ToUpper(CultureInfo.InvariantCulture),
+          };
         }
       }
     }

@@ -200,6 +200,10 @@ namespace DevExpress.Xpf.Grid
             DependencyProperty.Register(nameof(ItemsSource), typeof(object), typeof(DataControlBase));
         public object ItemsSource { get => GetValue(ItemsSourceProperty); set => SetValue(ItemsSourceProperty, value); }
 
+        public static readonly DependencyProperty ColumnsSourceProperty =
+            DependencyProperty.Register(nameof(ColumnsSource), typeof(IEnumerable), typeof(DataControlBase));
+        public IEnumerable ColumnsSource { get => (IEnumerable)GetValue(ColumnsSourceProperty); set => SetValue(ColumnsSourceProperty, value); }
+
         public static readonly DependencyProperty SelectedItemProperty =
             DependencyProperty.Register(nameof(SelectedItem), typeof(object), typeof(DataControlBase),
                 new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));

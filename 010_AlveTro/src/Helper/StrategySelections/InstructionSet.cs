@@ -418,7 +418,7 @@ namespace AlveTro.Helper.StrategySelections
         #region Private Methods
 
         /// <summary>
-        /// A ManualLevel action takes priority over SetLevelAmount. Other action types give an
+        /// A Level action takes priority over SetPrice. Other action types give an
         /// empty string.
         /// </summary>
         private string ActionLevelText()
@@ -430,7 +430,7 @@ namespace AlveTro.Helper.StrategySelections
                 StrategyAction strategyAction;
 
 
-                strategyAction = StrategyActions.Where(x => x.StrategyActionType == StrategyActionType.ManualLevel).FirstOrDefault();
+                strategyAction = StrategyActions.Where(x => x.StrategyActionType == StrategyActionType.Level).FirstOrDefault();
                 if(strategyAction != null)
                 {
                     // Example: "MARGIN35" gives "a 35% Margin"; Substring(6) skips the six letters
@@ -515,7 +515,7 @@ namespace AlveTro.Helper.StrategySelections
                     }
                 }
 
-                strategyAction = StrategyActions.Where(m => m.StrategyActionType == StrategyActionType.SetLevelAmount).FirstOrDefault();
+                strategyAction = StrategyActions.Where(m => m.StrategyActionType == StrategyActionType.SetPrice).FirstOrDefault();
                 if(strategyAction != null)
                 {
                     return "to $" + strategyAction.Action;
@@ -528,7 +528,7 @@ namespace AlveTro.Helper.StrategySelections
         /// <summary>
         /// This returns a one-letter code: M for margin or percent, C for cost break, D for other
         /// manual levels, S for rate, R for amount, U when nothing matches. Checks run in the order
-        /// shown, so a ManualLevel action wins over the rest.
+        /// shown, so a Level action wins over the rest.
         /// </summary>
         private string ActionType()
         {
@@ -536,7 +536,7 @@ namespace AlveTro.Helper.StrategySelections
             {
                 StrategyAction strategyAction;
 
-                strategyAction = StrategyActions.Where(x => x.StrategyActionType == StrategyActionType.ManualLevel).FirstOrDefault();
+                strategyAction = StrategyActions.Where(x => x.StrategyActionType == StrategyActionType.Level).FirstOrDefault();
                 if (strategyAction != null)
                 {
                     if (strategyAction.Action.Contains("MARGIN"))
@@ -553,7 +553,7 @@ namespace AlveTro.Helper.StrategySelections
                     }
                 }
 
-                strategyAction = StrategyActions.Where(x => x.StrategyActionType == StrategyActionType.SetLevelPercent).FirstOrDefault();
+                strategyAction = StrategyActions.Where(x => x.StrategyActionType == StrategyActionType.SetMargin).FirstOrDefault();
                 if (strategyAction != null)
                 {
                     return "M";
@@ -565,7 +565,7 @@ namespace AlveTro.Helper.StrategySelections
                     return "S";
                 }
 
-                strategyAction = StrategyActions.Where(x => x.StrategyActionType == StrategyActionType.SetLevelAmount).FirstOrDefault();
+                strategyAction = StrategyActions.Where(x => x.StrategyActionType == StrategyActionType.SetPrice).FirstOrDefault();
                 if (strategyAction != null)
                 {
                     return "R";
@@ -703,12 +703,15 @@ namespace AlveTro.Helper.StrategySelections
                             switch (StrategyVendorSkuType)
                             {
                                 case StrategyVendorSkuType.VEND:
+                                case StrategyVendorSkuType.Vendor:
                                     ApplyToSkusSelectedIndex = 0;
                                     break;
                                 case StrategyVendorSkuType.NON:
+                                case StrategyVendorSkuType.NonVendor:
                                     ApplyToSkusSelectedIndex = 1;
                                     break;
                                 case StrategyVendorSkuType.ALL:
+                                case StrategyVendorSkuType.All:
                                     ApplyToSkusSelectedIndex = 2;
                                     break;
                             }
@@ -1177,9 +1180,11 @@ namespace AlveTro.Helper.StrategySelections
             switch (strategyVendorSkuType)
             {
                 case StrategyVendorSkuType.VEND:
+                case StrategyVendorSkuType.Vendor:
                     result = "VEND";
                     break;
                 case StrategyVendorSkuType.NON:
+                case StrategyVendorSkuType.NonVendor:
                     result = "NON";
                     break;
                 default:

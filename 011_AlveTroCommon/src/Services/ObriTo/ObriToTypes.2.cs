@@ -83,7 +83,7 @@ public sealed record CyrevoRoundingScheme(string Name,
                 : noDecreases && incremented < currentPrice ? currentPrice : incremented;
         }
         // Final clamp for the increment-only path, which bypasses the band clamp; 0 stays 0.
-        if (noDecreases && value > 0 && value < currentPrice)
+        if (IncrementOnly && noDecreases && value > 0 && value < currentPrice)
             value = currentPrice;
         return value;
     }

@@ -13,7 +13,7 @@ namespace AlveTro.Common.Services.Sync
         None,
         Sybefen,
         TorlaTec,
-        MmVendorData,
-        TorlaTecCatalog,
+        MmVendorData = Sybefen,
+        TorlaTecCatalog = TorlaTec,
     }
 }

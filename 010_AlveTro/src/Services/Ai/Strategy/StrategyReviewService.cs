@@ -421,7 +421,7 @@ public sealed class StrategyReviewService
         bool isMgrList = s.StepType is StrategyStepType.ProductGroupMasterFile or StrategyStepType.SkuException;
 
         // Price source and target actions form the step's shape.
-        string source = s.StrategyActions.FirstOrDefault(a => a.StrategyActionType == StrategyActionType.PriceSource)?.Action?.ToUpperInvariant() ?? "-";
+        string source = s.StrategyActions.FirstOrDefault(a => a.StrategyActionType == StrategyActionType.Level)?.Action?.ToUpperInvariant() ?? "-";
         string target = s.StrategyActions.FirstOrDefault(a => a.StrategyActionType == StrategyActionType.PriceTarget)?.Action?.ToUpperInvariant() ?? "None";
 
         // Set-style steps are shaped by their type alone. Other steps get 'SOURCE|TARGET|Rnd' or
@@ -460,10 +460,10 @@ public sealed class StrategyReviewService
         // Dimension 4 facts: does this step touch cost/margin, and is it scoped to NON-vendor?
         bool usesCost = s.StrategyActions.Any(a =>
             a.StrategyActionType == StrategyActionType.CostBreak ||
-            (a.StrategyActionType == StrategyActionType.PriceSource && IsCostBreakOrMarginBasis(a.Action)));
+            (a.StrategyActionType == StrategyActionType.Level && IsCostBreakOrMarginBasis(a.Action)));
 
         bool targetsNonVendorOnly = s.StrategyActions.Any(a =>
-            a.StrategyActionType == StrategyActionType.VendorOwned &&
+            a.StrategyActionType == StrategyActionType.VendorType &&
             (a.Action ?? string.Empty).Equals("NON", StringComparison.OrdinalIgnoreCase));
 
         // Universal: no specific conditions (or ALL) on a non-set step.
