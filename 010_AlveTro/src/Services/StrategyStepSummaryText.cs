@@ -55,7 +55,7 @@ public static class StrategyStepSummaryText
     }
 
     var sb = new StringBuilder();
-    sb.Append(m.MinMaxType == MinMaxType.Maximum ? "Maximum" : "Minimum");
+    sb.Append(m.MinMaxType == MinMaxType.Max ? "Maximum" : "Minimum");
     sb.Append(" of Future Price and ");
     sb.Append(m.SetToPriceLevelEnum.ToString());
 

@@ -541,7 +541,7 @@ namespace AlveTro.ViewModels
                 if (result.IsSuccess)
                 {
                     var setTo = new StringBuilder();
-                    setTo.Append(result.Value!.MinMaxType == MinMaxType.Maximum ? "Maximum" : "Minimum");
+                    setTo.Append(result.Value!.MinMaxType == MinMaxType.Max ? "Maximum" : "Minimum");
                     var level = PriceLevelList.FirstOrDefault(x => x.PriceLevelEnum == result.Value.SetToPriceLevelEnum)
                         ?? PriceLevelList.FirstOrDefault();
                     setTo.Append($""" of Future Price and '{level?.DisplayText}'""");

@@ -240,7 +240,7 @@ public class StrategyStepViewModel : ViewModelBase
                 return "Not Set";
 
             var sb = new StringBuilder();
-            sb.Append(minMaxResult.Value.MinMaxType == MinMaxType.Maximum ? "Maximum" : "Minimum");
+            sb.Append(minMaxResult.Value.MinMaxType == MinMaxType.Max ? "Maximum" : "Minimum");
             // If the level is not found, the first entry is used; if the list is empty, the text
             // ends with a blank level name.
             var priceLevel = PriceLevelList

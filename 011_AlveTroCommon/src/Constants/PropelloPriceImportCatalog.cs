@@ -8,7 +8,7 @@ public enum PropelloDirectAvailability
 	/// </summary>
 	NotAvailable,
 	Available,
-	Unavailable,
+	Unavailable = NotAvailable,
 }
 
 // Import route selection.

@@ -134,9 +134,10 @@ public enum LayoutChangedType
     ColumnWidth,
     ColumnVisible,
     None,
-    SortOrderChanged,
-    VisibleIndex,
-    WidthChanged,
+    // Other names callers use for a column's position (its place in the column order) and width.
+    SortOrderChanged = ColumnVisibleIndex,
+    VisibleIndex = ColumnVisibleIndex,
+    WidthChanged = ColumnWidth,
 }
 public enum Level
 {
@@ -224,9 +225,9 @@ public enum MMListSelectionType
     Include,
     Exclude,
     CommaDelimitedIncludeDynamcSQLIn,
-    EXCLUDE,
-    INCLUDE,
-    ListBox,
+    EXCLUDE = Exclude,
+    INCLUDE = Include,
+    ListBox = CommaDelimitedIncludeDynamcSQLIn + 1,
     Multi,
     NoneSelectable,
     Not,
@@ -808,13 +809,14 @@ public enum MarginAdjustmentType
     Minimum,
     Fixed,
     Maximum,
-    ApplyFixedMargins,
-    ApplyMaximumMargins,
-    ApplyMinimumMargins,
-    FixedMargin,
-    MaximumMargin,
-    MinimumMargin,
-    None,
+    // Other names callers use for the same three adjustments.
+    ApplyFixedMargins = Fixed,
+    ApplyMaximumMargins = Maximum,
+    ApplyMinimumMargins = Minimum,
+    FixedMargin = Fixed,
+    MaximumMargin = Maximum,
+    MinimumMargin = Minimum,
+    None = Maximum + 1,
 }
 /// <summary>
 /// Default is the first member and so the zero value; an unset basis reads as Default rather than
@@ -831,20 +833,21 @@ public enum MarginCostBasis
     Acv,
     Bestp,
     BillCost,
-    CurrentCost,
-    DeliveredAverage,
-    Full,
-    KitCost,
+    // The default basis (no ACTIONMARGINCOST token; store cost, else cost) goes by these names too.
+    CurrentCost = Default,
+    DeliveredAverage = BillCost + 1,
+    Full = Default,
+    KitCost = DeliveredAverage + 1,
     ListCost,
     MAP,
     MSRP,
     MillCost,
-    ProductCost,
-    RegularCost,
-    Standard,
-    StandardCost,
-    StoreCost,
-    VendorAndLabor,
+    ProductCost = Default,
+    RegularCost = Default,
+    Standard = Default,
+    StandardCost = Default,
+    StoreCost = Default,
+    VendorAndLabor = Default,
 }
 public enum MinMaxType
 {
@@ -867,8 +870,8 @@ public enum PlusMinusType
     None,
     Plus,
     Minus,
-    Add,
-    Subtract,
+    Add = Plus,
+    Subtract = Minus,
 }
 public enum PlusMinusUnitsType
 {
@@ -876,11 +879,12 @@ public enum PlusMinusUnitsType
     Points,
     Cents,
     Dollars,
-    Basis,
-    Dollar,
-    None,
-    Percentage,
-    Point,
+    // Other names callers use for the same units; Basis is rounding points ("10 RP").
+    Basis = Points,
+    Dollar = Dollars,
+    None = Dollars + 1,
+    Percentage = Percent,
+    Point = Points,
 }
 public enum PointOfSaleSystemTypeEnum
 {

@@ -333,7 +333,7 @@ namespace AlveTro.Services.AutoUpdate
 					AlveTroVersionSettings.ProgramVersionSemVer,
 					_updateChannel,
 					lastDownload,
-					LaunchContext.Source == AppLaunchSource.BackgroundService
+					LaunchContext.Source == AppLaunchSource.Service
 				);
 
 				logger.LogInformation("Checking for updates via Manager API (store {StoreNumber}, version {Version})",

@@ -724,7 +724,7 @@ public static class HeadlessRunner
         {
             // Reset explicitly: in a test process RunAsync is called directly, and a
             // prior test's context would otherwise leak into this one.
-            LaunchContext.Source = AppLaunchSource.Interactive;
+            LaunchContext.Source = AppLaunchSource.Desktop;
             LaunchContext.Job = null;
             LaunchContext.IsHeadless = false;
             return;
