@@ -122,7 +122,7 @@ namespace AlveTro.ViewModels
                 case PosImportFailureResult.ContactSupport:
                     logger.LogInformation("Import failure dialog: user chose Contact Support");
                     // Any resource kind other than Memory is described as running out of space.
-                    await SubmitIssueAsync("POS import stopped: SQL Server ran out of " + (kind == SqlResourceFailureKind.Memory ? "memory" : "space"),
+                    await SubmitIssueAsync("POS import stopped: SQL Server ran out of " + (kind == SqlResourceFailureKind.OutOfMemory ? "memory" : "space"),
                         BuildImportFailureSupportDescription(posName, failure, kind, diagnosis, memory))
                         .ConfigureAwait(true);
                     break;
@@ -144,7 +144,7 @@ namespace AlveTro.ViewModels
             string Mb(long? mb) => mb is { } value ? $"{value:N0} MB" : "(could not read)";
 
             var details = new System.Text.StringBuilder();
-            details.AppendLine($"My {posName} import stopped because SQL Server ran out of {(kind == SqlResourceFailureKind.Memory ? "memory" : "space")}.");
+            details.AppendLine($"My {posName} import stopped because SQL Server ran out of {(kind == SqlResourceFailureKind.OutOfMemory ? "memory" : "space")}.");
             details.AppendLine();
             details.AppendLine($"AlveTro's diagnosis: {diagnosis.WhatHappened}");
             details.AppendLine();

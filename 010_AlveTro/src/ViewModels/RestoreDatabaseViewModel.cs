@@ -332,7 +332,7 @@ public class RestoreDatabaseViewModel : ViewModelBase, IDocumentContent
     /// A server with no known databases is also treated as needing SQL authentication.
     /// </summary>
     public virtual bool SelectedServerRequiresSQLAuth =>
-        (SelectedSQLServer?.SqlServerDatabases?.Any(d => d.AuthenticationMode == SqlAuthenticationMode.SQL) == true)
+        (SelectedSQLServer?.SqlServerDatabases?.Any(d => d.AuthenticationMode == SqlAuthenticationMode.SQLServerAuthentication) == true)
         || (SelectedSQLServer != null && SelectedSQLServer.SqlServerDatabases?.Any() != true);
 
     #endregion
@@ -2499,7 +2499,7 @@ SELECT session_id, host_name, program_name, login_name FROM @holders;";
             var db = SelectedSQLServer.SqlServerDatabases?.FirstOrDefault();
             if (db != null)
             {
-                if (db.AuthenticationMode == SqlAuthenticationMode.SQL)
+                if (db.AuthenticationMode == SqlAuthenticationMode.SQLServerAuthentication)
                 {
                     b.IntegratedSecurity = false;
                     b.UserID = db.UserName;

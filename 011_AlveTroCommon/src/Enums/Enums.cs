@@ -1526,9 +1526,10 @@ public enum SyncMode
 {
     Quick,
     Full,
-    Incremental,
-    NeedsFastSync,
-    NeedsFullSync,
+    // Other names callers use: the not-full (quick, incremental) sync and the full one.
+    Incremental = Quick,
+    NeedsFastSync = Quick,
+    NeedsFullSync = Full,
 }
 public enum SyncTableType
 {
@@ -1678,10 +1679,11 @@ public enum ZoneProcessingStatus
     ReadyForProcessing,
     ImportDataFirst,
     Failure,
-    MissingMMStoreNumbers,
-    NoStoreRecordsToUpdate,
-    ProcessingZonesReady,
-    Ready,
-    VendorStoreMappingMissing,
-    ZonesNotProcessed,
+    // Other names callers use: zones whose store numbers are not assigned, zones ready, no zones.
+    MissingMMStoreNumbers = AssignmentsMissing,
+    NoStoreRecordsToUpdate = Failure + 1,
+    ProcessingZonesReady = ReadyForProcessing,
+    Ready = ReadyForProcessing,
+    VendorStoreMappingMissing = AssignmentsMissing,
+    ZonesNotProcessed = NoZonesFound,
 }

@@ -20,7 +20,9 @@ public enum ImportFileKind
     /// <summary>None of the above: binary content with no recognized container signature.</summary>
     Binary,
     Archive,
-    BinaryOrStructured,
-    LegacyOfficeDocument,
-    Workbook,
+    // Other names callers use: a zip is read as a workbook (.xlsx), an OLE2 file as a legacy
+    // Office document (.xls).
+    BinaryOrStructured = Binary,
+    LegacyOfficeDocument = Ole2,
+    Workbook = Zip,
 }

@@ -13,6 +13,6 @@ public enum PosFetchVerdict
     ConfirmWithUser,
 
     Abort,
-    Confirm,
-    ConfirmationRequired,
+    Confirm = ConfirmWithUser,
+    ConfirmationRequired = ConfirmWithUser,
 }

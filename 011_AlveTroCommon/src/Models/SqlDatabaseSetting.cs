@@ -49,7 +49,7 @@ public class SqlDatabaseSetting : IIdentifiable<string>
 
         // Falls back to integrated security when both credentials are empty, even in SQL
         // authentication mode.
-        if (AuthenticationMode == Common.Enums.SqlAuthenticationMode.Windows ||
+        if (AuthenticationMode == Common.Enums.SqlAuthenticationMode.WindowsAuthentication ||
             (string.IsNullOrEmpty(Username) && string.IsNullOrEmpty(Password)))
         {
             builder.IntegratedSecurity = true;
@@ -77,7 +77,7 @@ public class SqlDatabaseSetting : IIdentifiable<string>
 
         // Unlike GetConnectionString, SQL mode has no fallback to integrated security when
         // credentials are missing.
-        if (AuthenticationMode == Common.Enums.SqlAuthenticationMode.Windows)
+        if (AuthenticationMode == Common.Enums.SqlAuthenticationMode.WindowsAuthentication)
         {
             builder.IntegratedSecurity = true;
         }

@@ -23,10 +23,11 @@ public enum BlobTransferActionType
     Downloading,
     Completed,
     Error,
-    Done,
-    Failed,
-    Inprogress,
-    Progress,
+    // Other names callers use for the same phases; the in-progress reports come from uploads.
+    Done = Completed,
+    Failed = Error,
+    Inprogress = Uploading,
+    Progress = Uploading,
 }
 
 /// <summary>

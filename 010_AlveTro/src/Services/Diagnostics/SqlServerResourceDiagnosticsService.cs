@@ -59,7 +59,7 @@ public sealed class SqlServerResourceDiagnosticsService : ISqlServerResourceDiag
     public async Task<(SqlResourceDiagnosis Diagnosis, SqlMemorySnapshot? Snapshot)> DiagnoseAsync(SqlResourceFailureKind kind)
     {
         // The memory state is only consulted for a memory exhaustion; skip the round-trip otherwise.
-        var memory = kind == SqlResourceFailureKind.Memory ? await ReadMemorySnapshotAsync().ConfigureAwait(false) : null;
+        var memory = kind == SqlResourceFailureKind.OutOfMemory ? await ReadMemorySnapshotAsync().ConfigureAwait(false) : null;
         // For every kind other than Memory, this receives a null snapshot, so Diagnose has to
         // decide without any memory figures.
         var diagnosis = SqlResourceDiagnosis.Diagnose(kind, memory);

@@ -15,6 +15,7 @@ public enum BlobUploadFailureKind
     Fatal,
     ChecksumMismatch,
     LengthMismatch,
-    SizeMismatch,
-    TransportFailure,
+    // Other names callers use for the same two failures.
+    SizeMismatch = LengthMismatch,
+    TransportFailure = Transient,
 }

@@ -25,7 +25,8 @@ public enum BlobUploadPhase
 
     Done,
     Failed,
-    Completed,
-    Transferring,
-    Uploaded,
+    // Other names callers use: a finished upload, and the staging of its blocks.
+    Completed = Done,
+    Transferring = Staging,
+    Uploaded = Failed + 1,
 }

@@ -13,6 +13,6 @@ public enum IssueAttachmentClassification
     DatabaseBackup,
 
     LogFile,
-    Database,
-    Log,
+    Database = DatabaseBackup,
+    Log = LogFile,
 }
