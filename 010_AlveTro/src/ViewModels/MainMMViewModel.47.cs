@@ -94,7 +94,7 @@ namespace AlveTro.ViewModels
                 // can change the import path. Shift with a debugger attached never gets this far.
                 if (await ImportPOSData(Keyboard.Modifiers))
                 {
-                    outcome = BackgroundJobState.Completed;
+                    outcome = BackgroundJobState.Succeeded;
                     await ShowDataAgingViewAsync();
                     if (await ReloadGridAfterImportAsync())
                         NotifyStrategyRunNeededAfterImport();
@@ -116,7 +116,7 @@ namespace AlveTro.ViewModels
                 // reported while the splash is still up.
                 await EnsureSplashClosedAsync(nameof(ImportPOSDataButton));
                 await EndInteractivePipelineAsync(BackgroundJobType.ImportPosData, outcome,
-                    outcome switch { BackgroundJobState.Completed => "Completed.", BackgroundJobState.Cancelled => "Cancelled.", _ => "Failed." });
+                    outcome switch { BackgroundJobState.Succeeded => "Completed.", BackgroundJobState.Cancelled => "Cancelled.", _ => "Failed." });
             }
         }
 

@@ -1817,7 +1817,7 @@ namespace AlveTro.ViewModels
             rangeToMerge.Alignment.Horizontal = SpreadsheetHorizontalAlignment.Center;
 
             // Import SteList to export
-            foreach (var step in StepList.Where(x => x.Model.StepType == StrategyStepType.Step).OrderBy(x => x.Sequence))
+            foreach (var step in StepList.Where(x => x.Model.StepType == StrategyStepType.Standard).OrderBy(x => x.Sequence))
             {
                 var listDataSource = new ArrayList();
                 var _step = step.Model;

@@ -152,7 +152,7 @@ public class StrategyStepDisplayModel : INotifyPropertyChanged
 
     public Common.Enums.StrategyStepType StepType => model.StepType;
 
-    public bool IsSpecial => model.StepType != Common.Enums.StrategyStepType.Normal;
+    public bool IsSpecial => model.StepType != Common.Enums.StrategyStepType.Standard;
 
     public string MinMaxStrategyName
     {

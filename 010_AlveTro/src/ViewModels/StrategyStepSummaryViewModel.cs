@@ -153,7 +153,7 @@ public class StrategyStepSummaryViewModel : ViewModelBase
         // Only user steps are searched, so a Sku Level step with the same name is never picked up
         // here.
         StrategyStepModel? step = pricingStrategyService.CurrentStrategySteps.Select( d => d.Model )
-            .FirstOrDefault( m => m.StepType == StrategyStepType.UserStep
+            .FirstOrDefault( m => m.StepType == StrategyStepType.Standard
                                && string.Equals( m.Name, reference.Name, StringComparison.OrdinalIgnoreCase ) );
 
         /// The report is read from the database, so it can outlive the strategy it was
@@ -219,7 +219,7 @@ public class StrategyStepSummaryViewModel : ViewModelBase
         // The wrapper text becomes the model's key, which is why the header and the step name read
         // the same.
         StrategyStepModel model = strategyStepService.BuildStrategyStepModel(
-            new GlobalFileConfig { Key = wrapper, Value = exception.RuleText }, 0, 1, StrategyStepType.SkuLevel );
+            new GlobalFileConfig { Key = wrapper, Value = exception.RuleText }, 0, 1, StrategyStepType.SkuLevelExceptions );
 
         /// One written for all stores applies to every store of the item.
         string applyTo = exception.StoreNumber == "~"

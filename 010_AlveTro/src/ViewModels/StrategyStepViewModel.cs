@@ -85,7 +85,7 @@ public class StrategyStepViewModel : ViewModelBase
         // writes model.MinMaxStrategyName.
         this.model = model;
         // Mark special steps using the enum-backed property used by templates
-        IsSpecial = model.StepType != StrategyStepType.Step;
+        IsSpecial = model.StepType != StrategyStepType.Standard;
 
         // Load Min/Max strategy names
         LoadMinMaxStrategyNames();
@@ -491,7 +491,7 @@ public class StrategyStepViewModel : ViewModelBase
     /// <summary>
     /// Type of strategy step.
     /// </summary>
-    public virtual StrategyStepType StepType => model?.StepType ?? StrategyStepType.Step;
+    public virtual StrategyStepType StepType => model?.StepType ?? StrategyStepType.Standard;
 
     /// <summary>
     /// Indicates if this is a special step (FinalRow or PriceChangeFollowup).
@@ -539,7 +539,7 @@ public class StrategyStepViewModel : ViewModelBase
     /// <summary>
     /// Determines if the strategy selection name can be edited.
     /// </summary>
-    public virtual bool CanEditSelectionName => Active && StepType == StrategyStepType.Step;
+    public virtual bool CanEditSelectionName => Active && StepType == StrategyStepType.Standard;
 
     /// <summary>
     /// List of available rounding scheme names.
@@ -631,7 +631,7 @@ public class StrategyStepViewModel : ViewModelBase
         displayModel = newDisplayModel;
         // The cached rounding scheme belongs to the old model's scheme name, so it is cleared
         // here.
-        IsSpecial = newModel.StepType != StrategyStepType.Step;
+        IsSpecial = newModel.StepType != StrategyStepType.Standard;
 
         // Clear the cached rounding scheme selection so it resolves on next access
         _roundingSchemeSelected = null;

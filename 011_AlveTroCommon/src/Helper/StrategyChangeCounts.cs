@@ -73,8 +73,10 @@ public static class StrategyChangeCounts
         switch( type )
         {
             case StrategyStepType.CustomGroups:
+            case StrategyStepType.CustomGroup:
                 return Sum( totals, static k => k.StartsWith( "CustomGroup-", StringComparison.OrdinalIgnoreCase ) );
             case StrategyStepType.SkuLevelExceptions:
+            case StrategyStepType.SkuLevelException:
                 return Sum( totals, static k => k.StartsWith( "SkuException", StringComparison.OrdinalIgnoreCase ) );
             default:
                 return totals.TryGetValue( stepKey, out var counts ) ? counts : ( 0, 0 );

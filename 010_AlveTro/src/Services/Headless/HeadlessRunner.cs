@@ -154,7 +154,7 @@ public static class HeadlessRunner
 
                 // A parked or nothing-to-do outcome still counts as Completed and exits 0; the
                 // difference shows only in the message.
-                finalState = BackgroundJobState.Completed;
+                finalState = BackgroundJobState.Succeeded;
 
                 message = outcome switch
                 {
@@ -184,7 +184,7 @@ public static class HeadlessRunner
             await RecordRunAsync(services, jobType, ownerKind, startedUtc, stopwatch.Elapsed,
                 finalState, message, viewModel, logger);
 
-            return finalState == BackgroundJobState.Completed ? ExitSuccess : ExitFailed;
+            return finalState == BackgroundJobState.Succeeded ? ExitSuccess : ExitFailed;
         }
         finally
         {

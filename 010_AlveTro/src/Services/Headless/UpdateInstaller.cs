@@ -24,7 +24,7 @@ public static class UpdateInstaller
 {
 public static async Task<int> RunAsync(
 IServiceProvider services,
-BackgroundJobOwnerKind ownerKind = BackgroundJobOwnerKind.ForegroundUi)
+BackgroundJobOwnerKind ownerKind = BackgroundJobOwnerKind.Interactive)
 {
 var logger = services.GetRequiredService<ILogger<AutoUpdate.AutoUpdateService>>();
 var statusService = services.GetRequiredService<IBackgroundJobStatusService>();

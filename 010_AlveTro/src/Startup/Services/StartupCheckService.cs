@@ -946,7 +946,7 @@ namespace AlveTro.Startup.Services
                     // a stale job. Only a live, non-desktop job in a destructive phase does.
                     var rebuildingJob = jobs.FirstOrDefault(r =>
                         r.IsDestructivePhase
-                        && r.TriggeredBy != BackgroundJobOwnerKind.Desktop
+                        && r.TriggeredBy != BackgroundJobOwnerKind.Interactive
                         && r.IsLive(StaleAfter));
 
                     if (rebuildingJob == null)

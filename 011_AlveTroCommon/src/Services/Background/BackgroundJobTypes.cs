@@ -55,6 +55,7 @@ public enum DataUpdateStep
     SyncVendor,
     Rebuild,
     ExecuteStrategy,
-    ImportVendor,
-    RecalculateStores,
+    // The names the data-update runner reads for the vendor sync and rebuild steps.
+    ImportVendor = SyncVendor,
+    RecalculateStores = Rebuild,
 }

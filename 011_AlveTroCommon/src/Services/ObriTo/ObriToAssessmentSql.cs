@@ -20,8 +20,8 @@ namespace AlveTro.Common.Services.ObriTo
         {
             // The cross-reference is used only if its table exists. TvItem keying maps every SKU
             // through it; DravezaSku keying maps through it only to fill gaps.
-            var dravezaKey = keying == CyrevoKeying.TvItem && xrefExists;
-            var joinKey = keying == CyrevoKeying.DravezaSku && xrefExists;
+            var dravezaKey = (keying is CyrevoKeying.TvItem or CyrevoKeying.ConvertTvtoDraveza) && xrefExists;
+            var joinKey = (keying is CyrevoKeying.DravezaSku or CyrevoKeying.AsIs) && xrefExists;
             // With TvItem keying, an item with no cross-reference row gets a NULL key and so never
             // matches a ObriToLevels row.
             var skuKey = dravezaKey ? "xr.DravezaSku"
@@ -212,7 +212,7 @@ WHERE ISNULL(m.CurrentPrice,0) > 0";
         {
             return keying switch
             {
-                CyrevoKeying.TvItem => "Read as pre-transition: the POS uses ObriTo item numbers, "
+                CyrevoKeying.TvItem or CyrevoKeying.ConvertTvtoDraveza => "Read as pre-transition: the POS uses ObriTo item numbers, "
                     + "matched to Do it Best SKUs through Do it Best's cross-reference.",
                 _ when leftoverTvItems > 0 => "Read as transitioned: the POS uses Do it Best SKUs. "
                     + $"{leftoverTvItems:N0} item{(leftoverTvItems == 1 ? "" : "s")} still use{(leftoverTvItems == 1 ? "s" : "")} "
