@@ -104,7 +104,8 @@ public class ScheduleSettingsTests
     public void PosImport_HasItsOwnKeys_EveryOtherJobUsesTheDataUpdateKeys()
     {
         Assert.Equal("PosImportBackgroundEnabled", BackgroundSettingsStore.KeysFor(BackgroundJobType.PosImport).enabled);
-        Assert.Equal("DataUpdateBackgroundLastRunUtc", BackgroundSettingsStore.KeysFor(BackgroundJobType.UpdateCheck).lastRun);
+        // The last-run marker is the one the headless data update writes.
+        Assert.Equal("Bkgrd_LastRun_DataUpdate", BackgroundSettingsStore.KeysFor(BackgroundJobType.UpdateCheck).lastRun);
     }
 
     [Fact]
@@ -115,6 +116,18 @@ public class ScheduleSettingsTests
         Assert.Equal(("BackgroundDataUpdateEnabled", "BackgroundDataUpdateDays", "BackgroundDataUpdateTime"), (enabled, days, time));
         Assert.Equal(("BackgroundIncludePos", "BackgroundIncludeVendor", "BackgroundExecuteStrategy"), BackgroundSettingsStore.DataUpdateOptionKeys);
         Assert.Equal("BackgroundCheckIntervalMinutes", BackgroundSettingsStore.TickIntervalKey);
+    }
+
+    [Fact]
+    public async Task AMigratedVendorSchedule_IsIncludedUnderTheNameTheServiceReads()
+    {
+        var store = new Dictionary<string, string> { ["BackgroundSyncVendorEnabled"] = "true", ["BackgroundSyncVendorDailyTime"] = "03:30" };
+        var result = await AlveTro.Common.Services.Background.BackgroundScheduleMigrator.MigrateAsync(
+            k => Task.FromResult(store.GetValueOrDefault(k)), (k, v) => { store[k] = v; return Task.CompletedTask; });
+
+        Assert.Equal(AlveTro.Common.Services.Background.BackgroundScheduleMigrator.Result.Migrated, result);
+        Assert.Equal("true", store[BackgroundSettingsStore.DataUpdateOptionKeys.includeVendor]);
+        Assert.Equal("true", store[BackgroundSettingsStore.KeysFor(BackgroundJobType.DataUpdate).enabled]);
     }
 
     [Theory]

@@ -448,7 +448,7 @@ public sealed class BackgroundSettingsStore
 
                 nameof(ApplicationSettingKey.BackgroundDataUpdateTime),
 
-                nameof(ApplicationSettingKey.DataUpdateBackgroundLastRunUtc)),
+                nameof(ApplicationSettingKey.Bkgrd_LastRun_DataUpdate)),
 
         };
 

@@ -718,7 +718,7 @@ WHERE {RoundingSql.UnpricedPredicate(effectiveCost)};";
                     await ConfigureRoundingForStepAsync(step);
 
                     // Execute the strategy step
-                    var strategyResult = await ExecuteStrategyStepAsync(step, stepNumber, stepCount);
+                    var strategyResult = await ExecuteStrategyStepAsync(step, stepNumber, stepCount, mainTableNamesToSearch);
                     CaptureStepConfigSnapshot(strategyResult, step);
                     strategyProcessingStepResults.Add(strategyResult);
                     // The affected count is written back to the step so it shows against that step

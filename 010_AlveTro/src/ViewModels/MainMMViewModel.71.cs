@@ -19,11 +19,13 @@ namespace AlveTro.ViewModels
         /// <param name="step">The step to execute</param>
         /// <param name="stepNumber">Current step number</param>
         /// <param name="stepCount">Total number of steps</param>
+        /// <param name="mainTableNamesToSearch">The main tables validated at strategy start; the step prices only those of its own tables</param>
         /// <returns>StrategyProcessingStepResult containing execution details</returns>
         public async Task<StrategyProcessingStepResult> ExecuteStrategyStepAsync(
             StrategyStepDisplayModel step,
             int stepNumber,
-            int stepCount)
+            int stepCount,
+            List<string>? mainTableNamesToSearch = null)
         {
             // Every return path hands back this one result object; callers read Exception,
             // SkusAffected and the skip flags on it to decide whether the strategy continues.
@@ -243,7 +245,12 @@ namespace AlveTro.ViewModels
                         try
                         {
                             // Apply the future price changes to the grid items
-                            ApplyFuturePriceActionsResult results = await ApplyFuturePriceActionsAsync(futurePriceActions, false);
+                            // The step's own tables (its filters pick them, as ApplyFuturePriceActionsAsync
+                            // would), kept to those validated at strategy start.
+                            var stepFilters = mainTableNamesToSearch == null ? null : GetFiltersDictionary();
+                            var stepTables = stepFilters == null ? null
+                                : (await databaseService.GetMainTablesToSearchAsync(stepFilters)).Intersect(mainTableNamesToSearch, StringComparer.OrdinalIgnoreCase).ToList();
+                            ApplyFuturePriceActionsResult results = await ApplyFuturePriceActionsAsync(futurePriceActions, false, stepFilters, stepTables);
 
                             // ✅ Check for exceptions BEFORE considering this a success
                             // Even if RecordsUpdated > 0, the SQL might have failed

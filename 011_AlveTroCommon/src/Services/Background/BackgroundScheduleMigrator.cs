@@ -74,11 +74,11 @@ namespace AlveTro.Common.Services.Background
             // 01:00.
             var earliest = EarlierOf(vendorWasOn ? vendorTime : null, posWasOn ? posTime : null);
 
-            await setAsync(ApplicationSettingKey.BackgroundDataUpdateIncludeVendor.ToString(), vendorWasOn ? "true" : "false").ConfigureAwait(false);
-            await setAsync(ApplicationSettingKey.BackgroundDataUpdateIncludePos.ToString(), posWasOn ? "true" : "false").ConfigureAwait(false);
+            await setAsync(ApplicationSettingKey.BackgroundIncludeVendor.ToString(), vendorWasOn ? "true" : "false").ConfigureAwait(false);
+            await setAsync(ApplicationSettingKey.BackgroundIncludePos.ToString(), posWasOn ? "true" : "false").ConfigureAwait(false);
             // Always written off, so a migrated schedule plans no strategy step until the user
             // turns it on.
-            await setAsync(ApplicationSettingKey.BackgroundDataUpdateExecuteStrategy.ToString(), "false").ConfigureAwait(false);
+            await setAsync(ApplicationSettingKey.BackgroundExecuteStrategy.ToString(), "false").ConfigureAwait(false);
             await setAsync(ApplicationSettingKey.BackgroundDataUpdateEnabled.ToString(), "true").ConfigureAwait(false);
             await setAsync(ApplicationSettingKey.BackgroundDataUpdateDays.ToString(), BackgroundSchedule.FormatDays(Enum.GetValues<DayOfWeek>())).ConfigureAwait(false);
             // Only hours and minutes are kept. Seconds and any day part of the parsed value are
