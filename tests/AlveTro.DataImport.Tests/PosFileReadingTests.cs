@@ -47,6 +47,16 @@ public class PosFileReadingTests
     }
 
     [Fact]
+    public void ProcomHistoryReadsSignedAndEmptyCellsAsDecimals()
+    {
+        using var files = new TempFiles();
+        var path = files.Write("procom.txt", string.Join("|", ["12", "100", "A-100", "Box nails", "", "HW", "NAILS", "PG1", "EA", "2.10", "4.99", "A", "B4", "12-", "+3", .. Enumerable.Repeat("", 11), "V1", "7"]));
+
+        var row = (Procom)Assert.Single(Read(typeof(Procom), path));
+        Assert.Equal((-12m, 3m, 0m, 7m), (row.H0, row.H1, row.H12, row.OnHand));
+    }
+
+    [Fact]
     public void StoreLimitLeavesOtherStoresRowsOut()
     {
         using var files = new TempFiles();

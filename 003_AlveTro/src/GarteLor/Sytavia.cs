@@ -238,7 +238,7 @@ namespace GarteLor
                 try
                 {
                     if (from == null)
-                        return 0;
+                        return (short)0;
                     if (!string.IsNullOrEmpty(from))
                     {
                         // Need to set these parameters to allow .NET to parse the trailing - char.
@@ -265,7 +265,7 @@ namespace GarteLor
                 catch (Exception)
                 {
                 }
-                return 0;
+                return (short)0;
             }
 
             public override string FieldToString(object fieldValue)
@@ -282,7 +282,7 @@ namespace GarteLor
                 {
                     return from.TrimStart('0').PadLeft(1, '0');
                 }
-                return 0;
+                return "0";
             }
 
             public override string FieldToString(object fieldValue)

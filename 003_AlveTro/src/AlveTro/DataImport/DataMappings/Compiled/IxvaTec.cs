@@ -108,7 +108,7 @@ namespace AlveTro.DataImport.DataMappings.Compiled
 
             /// <summary>
             /// "0042" becomes "42". An all-zero store like "000" trims to empty and PadLeft
-            /// restores a single "0". Empty input returns integer 0 rather than a string.
+            /// restores a single "0". Empty input also gives "0".
             /// </summary>
             public override object? StringToField(string? from)
             {
@@ -117,7 +117,7 @@ namespace AlveTro.DataImport.DataMappings.Compiled
                     return from.TrimStart('0').PadLeft(1, '0');
                 }
                 else
-                    return 0;
+                    return "0";
             }
         }
 

@@ -83,8 +83,8 @@ namespace AlveTro.DataImport.DataMappings.Compiled
         public decimal OnHand { get; set; }
 
         /// <summary>
-        /// Moves a sign to the front: "12-" becomes "-12", "+5" becomes "5". Any '-' anywhere in
-        /// the text makes the value negative, and every '-' is removed.
+        /// Moves a sign to the front and reads the decimal: "12-" becomes -12, "+5" becomes 5. Any
+        /// '-' anywhere in the text makes the value negative, and every '-' is removed.
         /// </summary>
         public class PlusMinusDecimalCleaner : ConverterBase
         {
@@ -93,22 +93,21 @@ namespace AlveTro.DataImport.DataMappings.Compiled
             {
                 try
                 {
-                    // Empty or null input yields integer 0 rather than a decimal.
+                    // Empty or null input, and text that does not read as a number, give a
+                    // decimal 0.
                     if (!string.IsNullOrEmpty(from))
                     {
-                        // The result is a string; the declared decimal property relies on the
-                        // caller converting it.
                         if (from.Contains('-'))
-                            return ("-" + from.Replace("-", string.Empty));
-                        return (from.Replace("+", string.Empty));
+                            return decimal.Parse("-" + from.Replace("-", string.Empty));
+                        return decimal.Parse(from.Replace("+", string.Empty));
                     }
                     else
-                        return 0;
+                        return 0m;
                 }
                 catch (Exception)
                 {
                 }
-                return 0;
+                return 0m;
             }
             public override string FieldToString(object fieldValue)
             {
