@@ -280,7 +280,7 @@ public class MainViewModel
 
     /// <summary>
     /// Applies the fix a module suggested for one of the listed issues. Like a module run, it is
-    /// refused while something runs, reports into the terminal and stops on CancelRun.
+    /// refused while something runs and reports into the terminal.
     /// </summary>
     [Command]
     public async Task ApplyFix(object? fix)
