@@ -640,7 +640,7 @@ namespace AlveTro
                 this.tabNCRCounterpoint.Visibility = Visibility.Collapsed;
             }
 
-            if (systemType == PointOfSaleSystemTypeEnum.Bistrack)
+            if (systemType == PointOfSaleSystemTypeEnum.BisTrack)
             {
                 LoadBistrackTab();
             }
@@ -799,7 +799,7 @@ namespace AlveTro
         {
             try
             {
-                if (this.applicationSettingsService?.PointOfSaleSystem?.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Bistrack)
+                if (this.applicationSettingsService?.PointOfSaleSystem?.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.BisTrack)
                 {
                     this.tabBistrack.Visibility = Visibility.Visible;
                     var optionsVm = DI.Get<BistrackOptionsViewModel>();
@@ -1509,7 +1509,7 @@ namespace AlveTro
 
                 // NCR Counterpoint and Bistrack never show store grouping.
                 if (this.applicationSettingsService?.PointOfSaleSystem?.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.NCRCounterpoint ||
-                    this.applicationSettingsService?.PointOfSaleSystem?.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Bistrack)
+                    this.applicationSettingsService?.PointOfSaleSystem?.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.BisTrack)
                 {
                     this.grpStoreGrouping.Visibility = Visibility.Hidden;
                 }

@@ -10,7 +10,7 @@ namespace AlveTro.Models;
 public class FuturePriceSettingsModel
 {
     #region Price Level Settings
-    public SetToPriceLevelEnum SelectedPriceLevel { get; set; } = SetToPriceLevelEnum.None;
+    public SetToPriceLevelEnum SelectedPriceLevel { get; set; } = SetToPriceLevelEnum.NotSet;
     public PlusMinusType PlusMinusType { get; set; } = PlusMinusType.None;
     public PlusMinusUnitsType UnitsType { get; set; } = PlusMinusUnitsType.None;
     public decimal UnitsValue { get; set; } = 0m;
@@ -98,7 +98,7 @@ public class FuturePriceSettingsModel
     /// </summary>
     public void Reset()
     {
-        SelectedPriceLevel = SetToPriceLevelEnum.None;
+        SelectedPriceLevel = SetToPriceLevelEnum.NotSet;
         PlusMinusType = PlusMinusType.None;
         UnitsType = PlusMinusUnitsType.None;
         UnitsValue = 0m;
@@ -132,7 +132,7 @@ public class FuturePriceSettingsModel
         // settings passed.
         var errors = new List<string>();
 
-        if (SelectedPriceLevel == SetToPriceLevelEnum.None)
+        if (SelectedPriceLevel == SetToPriceLevelEnum.NotSet)
         {
             errors.Add("Price level must be selected");
         }
@@ -149,12 +149,12 @@ public class FuturePriceSettingsModel
             errors.Add("Margin value is required");
         }
 
-        if (SelectedPriceLevel == SetToPriceLevelEnum.SKU && string.IsNullOrEmpty(SpecificSkuValue))
+        if (SelectedPriceLevel == SetToPriceLevelEnum.Sku && string.IsNullOrEmpty(SpecificSkuValue))
         {
             errors.Add("SKU value is required");
         }
 
-        if (SelectedPriceLevel == SetToPriceLevelEnum.FixedRetailOverride && string.IsNullOrEmpty(SpecificFixedRetailValue))
+        if (SelectedPriceLevel == SetToPriceLevelEnum.FixedRetail && string.IsNullOrEmpty(SpecificFixedRetailValue))
         {
             errors.Add("Fixed retail value is required");
         }
@@ -169,7 +169,7 @@ public class FuturePriceSettingsModel
     {
         // A cost break whose value is the literal "NEW" cannot be saved, even though Validate
         // accepts it as non-empty.
-        return SelectedPriceLevel != SetToPriceLevelEnum.None &&
+        return SelectedPriceLevel != SetToPriceLevelEnum.NotSet &&
                (SelectedPriceLevel != SetToPriceLevelEnum.CostBreak ||
                 SpecificCostBreakValue != "NEW");
     }

@@ -50,7 +50,7 @@ public class MinMaxStrategyModel
 
     private string GetMinMaxCaseExpression(string mainTableName)
     {
-        if (SetToPriceLevelEnum == SetToPriceLevelEnum.None)
+        if (SetToPriceLevelEnum == SetToPriceLevelEnum.NotSet)
             throw new InvalidOperationException("SetToPriceLevelEnum must be set before generating SQL.");
 
         // Every switch case falls to the default, so the enum name must be exactly the name of a
@@ -150,7 +150,7 @@ public class MinMaxStrategyModel
         if (string.IsNullOrEmpty(mainTableName))
             throw new ArgumentNullException(nameof(mainTableName));
 
-        if (SetToPriceLevelEnum == SetToPriceLevelEnum.None)
+        if (SetToPriceLevelEnum == SetToPriceLevelEnum.NotSet)
             throw new InvalidOperationException("SetToPriceLevelEnum must be set before generating SQL.");
 
         // Handle Rounding Points separately
@@ -225,7 +225,7 @@ public class MinMaxStrategyModel
         if (string.IsNullOrEmpty(mainTableName))
             throw new ArgumentNullException(nameof(mainTableName));
 
-        if (SetToPriceLevelEnum == SetToPriceLevelEnum.None)
+        if (SetToPriceLevelEnum == SetToPriceLevelEnum.NotSet)
             throw new InvalidOperationException("SetToPriceLevelEnum must be set before generating SQL.");
 
         var calculatedFuturePrice = GetFuturePriceEqualsSQL(mainTableName);
@@ -268,7 +268,7 @@ public class MinMaxStrategyModel
         if (string.IsNullOrEmpty(mainTableName))
             throw new ArgumentNullException(nameof(mainTableName));
 
-        if (SetToPriceLevelEnum == SetToPriceLevelEnum.None)
+        if (SetToPriceLevelEnum == SetToPriceLevelEnum.NotSet)
             throw new InvalidOperationException("SetToPriceLevelEnum must be set before generating SQL.");
 
         var minMaxResult = GetMinMaxCaseExpression(mainTableName);

@@ -177,20 +177,20 @@ namespace AlveTro.Models
 			// extra value.
 			switch (futurePricePanel.SelectedFuturePriceLevel)
 			{
-				case SetToPriceLevelEnum.SpecificMargin:
+				case SetToPriceLevelEnum.Margin:
 					marginName = futurePricePanel.FutureSpecificMarginValue;
 					costBasis = futurePricePanel.FutureMarginCostBasis;
 					break;
 
-				case SetToPriceLevelEnum.SpecificCostBreak:
+				case SetToPriceLevelEnum.CostBreak:
 					costBreakName = futurePricePanel.FutureSpecificCostBreakValue;
 					break;
 
-				case SetToPriceLevelEnum.VendorUPCRetail:
+				case SetToPriceLevelEnum.Sku:
 					skuName = futurePricePanel.FutureSpecificSkuValue;
 					break;
 
-				case SetToPriceLevelEnum.SpecificRetail:
+				case SetToPriceLevelEnum.FixedRetail:
 					setPrice = futurePricePanel.FutureSpecificFixedRetailValue;
 					break;
 			}

@@ -224,15 +224,15 @@ namespace AlveTro.Services
             return fileType switch
             {
                 DRAVEZAMailboxFileType.ORDCNFM => "ORDCNFM_010",
-                DRAVEZAMailboxFileType.POSLoad => "POSLOAD_010",
-                DRAVEZAMailboxFileType.RTLINV => "RTL_INV_010",
+                DRAVEZAMailboxFileType.POSLOAD => "POSLOAD_010",
+                DRAVEZAMailboxFileType.RTL_INV => "RTL_INV_010",
                 _ => string.Empty,
             };
         }
         
         /// <summary>
         /// The file type is taken from DRAVEZAMailboxFileIdentity, and the document is then parsed to
-        /// fill in ProperFileName, FileDate and the padded MemberNumber. RTLINV and None fall to
+        /// fill in ProperFileName, FileDate and the padded MemberNumber. RTL_INV and Unknown fall to
         /// the failure branch. The value 25 is passed through to the loader unchanged.
         /// </summary>
         public async Task<Result<DRAVEZAMailboxFileIdentity>> GetMailboxFileIdentityAsync(DRAVEZAMailboxItem dravezaMailboxItem, Action<string> setSplashScreenState)
@@ -241,7 +241,7 @@ namespace AlveTro.Services
 
             switch (dravezaMailboxFileIdentity.DRAVEZAMailboxFileType)
             {
-                case DRAVEZAMailboxFileType.POSLoad:
+                case DRAVEZAMailboxFileType.POSLOAD:
                     var loadResult = await DRAVEZA_POSLoad_010.LoadDocumentAsync(dravezaMailboxItem.LocalFileName, setSplashScreenState, 25);
 
                     if (!loadResult.IsSuccess)
@@ -420,7 +420,7 @@ namespace AlveTro.Services
 
         private async Task AddDRAVEZAMailboxItemsFromDownloadTempFilesAsync(List<DRAVEZAMailboxItemViewModel> dravezaMailboxItems, Action<string> setSplashScreenState)
         {
-            var dravezaMailboxItemFileTypeList = Enum.GetValues<DRAVEZAMailboxFileType>().Cast<DRAVEZAMailboxFileType>().Where(t => t != DRAVEZAMailboxFileType.None);
+            var dravezaMailboxItemFileTypeList = Enum.GetValues<DRAVEZAMailboxFileType>().Cast<DRAVEZAMailboxFileType>().Where(t => t is DRAVEZAMailboxFileType.POSLOAD or DRAVEZAMailboxFileType.ORDCNFM or DRAVEZAMailboxFileType.RTL_INV);
 
             string mailboxFolderPath = Path.Combine(this.TempFilePath);
             Directory.CreateDirectory(mailboxFolderPath);
@@ -439,7 +439,7 @@ namespace AlveTro.Services
         /// </summary>
         private void MigrateOldMailboxFiles()
         {
-            var dravezaMailboxItemFileTypeList = Enum.GetValues<DRAVEZAMailboxFileType>().Cast<DRAVEZAMailboxFileType>().Where(dravezaMailboxConnection => dravezaMailboxConnection != DRAVEZAMailboxFileType.None);
+            var dravezaMailboxItemFileTypeList = Enum.GetValues<DRAVEZAMailboxFileType>().Cast<DRAVEZAMailboxFileType>().Where(dravezaMailboxConnection => dravezaMailboxConnection is DRAVEZAMailboxFileType.POSLOAD or DRAVEZAMailboxFileType.ORDCNFM or DRAVEZAMailboxFileType.RTL_INV);
 
             foreach (var dravezaMailboxItemType in dravezaMailboxItemFileTypeList)
             {
@@ -515,7 +515,7 @@ namespace AlveTro.Services
                             DirectoryHelper.MoveFolderToFolder(memberNumberOldNoPaddingPath, memberNumberPath, true);
                         }
 
-                        var dravezaMailboxItemFileTypeList = Enum.GetValues<DRAVEZAMailboxFileType>().Cast<DRAVEZAMailboxFileType>().Where(t => t != DRAVEZAMailboxFileType.None);
+                        var dravezaMailboxItemFileTypeList = Enum.GetValues<DRAVEZAMailboxFileType>().Cast<DRAVEZAMailboxFileType>().Where(t => t is DRAVEZAMailboxFileType.POSLOAD or DRAVEZAMailboxFileType.ORDCNFM or DRAVEZAMailboxFileType.RTL_INV);
 
                         foreach (var dravezaMailboxItemType in dravezaMailboxItemFileTypeList)
                         {
@@ -787,9 +787,9 @@ namespace AlveTro.Services
         {
             string file = Path.GetFileName(fileName);
             if (file.Contains("ORDCNFM", StringComparison.OrdinalIgnoreCase)) return DRAVEZAMailboxFileType.ORDCNFM;
-            if (file.Contains("POSLOAD", StringComparison.OrdinalIgnoreCase)) return DRAVEZAMailboxFileType.POSLoad;
-            if (file.Contains("RTL_INV", StringComparison.OrdinalIgnoreCase)) return DRAVEZAMailboxFileType.RTLINV;
-            return DRAVEZAMailboxFileType.None;
+            if (file.Contains("POSLOAD", StringComparison.OrdinalIgnoreCase)) return DRAVEZAMailboxFileType.POSLOAD;
+            if (file.Contains("RTL_INV", StringComparison.OrdinalIgnoreCase)) return DRAVEZAMailboxFileType.RTL_INV;
+            return DRAVEZAMailboxFileType.Unknown;
         }
 
         /// <summary>
@@ -871,7 +871,7 @@ namespace AlveTro.Services
 
             return importResult.DRAVEZAMailboxFileType switch
             {
-                DRAVEZAMailboxFileType.POSLoad => await this.UpdateMainTableFromPOSLoadImportResultAsync(importResult, setSplashScreenState ?? (_ => { })),
+                DRAVEZAMailboxFileType.POSLOAD => await this.UpdateMainTableFromPOSLoadImportResultAsync(importResult, setSplashScreenState ?? (_ => { })),
                 DRAVEZAMailboxFileType.ORDCNFM => await this.UpdateMainTableFromORDCNFMImportResultAsync(importResult, setSplashScreenState ?? (_ => { })),
                 _ => Result<DRAVEZAMailboxUpdateMainTableFromImportResult>.Failure(new Exception("Unknown File Type")),
             };
@@ -1670,7 +1670,7 @@ GROUP BY Action";
             {
                 return await this.ImportORDCNFMFileToSQLAsync(fileName, setSplashScreenState);
             }
-            else if (DRAVEZAMailboxFileImportResult.DRAVEZAMailboxFileType == DRAVEZAMailboxFileType.POSLoad)
+            else if (DRAVEZAMailboxFileImportResult.DRAVEZAMailboxFileType == DRAVEZAMailboxFileType.POSLOAD)
             {
                 return await this.ImportPOSLoadFileToSQLAsync(fileName, setSplashScreenState);
             }

@@ -2457,7 +2457,7 @@ END;";
     /// that column for them.
     /// </summary>
     private string StoreGroupDetailStoreColumn =>
-        applicationSettingsService.PointOfSaleSystemType is PointOfSaleSystemTypeEnum.MI9 or PointOfSaleSystemTypeEnum.MARKETPOINTPLUS
+        applicationSettingsService.PointOfSaleSystemType is PointOfSaleSystemTypeEnum.Mi9 or PointOfSaleSystemTypeEnum.MARKETPOINTPLUS
             ? "POSStoreNumber"   // MI9, MarketPoint: StoreGroupDetail.POSStoreNumber holds branch codes
             : "StoreNumber";     // all other POS types: standard StoreNumber
 
@@ -2594,7 +2594,7 @@ END;";
     /// </summary>
     public async Task<List<string>> GetStoreGroupNamesAsync()
     {
-        var sql = applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.MI9
+        var sql = applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Mi9
             ? """
               SELECT DISTINCT g.GroupName FROM (SELECT LTRIM(RTRIM(m.PosStoreNumber)) AS BranchCode, sg.GroupName, sg.ID AS StoreGroupId,
                       m.IgnoreRetailForGroupPrice
@@ -2615,7 +2615,7 @@ END;";
     /// </summary>
     private async Task<List<string>> ResolveStoreGroupsForStoresAsync(List<string> stores)
     {
-        if (applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.MI9)
+        if (applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Mi9)
         {
             var branchCodes = stores
                 .Where(x => !string.IsNullOrWhiteSpace(x))
@@ -2668,7 +2668,7 @@ END;";
             await ApplySingleTableGrainKeysAsync(selectionFiltersDictionary);
             return new List<string> { SingleMainTableName };
         }
-        if (applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.MI9 && selectionFiltersDictionary.ContainsKey("StoreNumber"))
+        if (applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Mi9 && selectionFiltersDictionary.ContainsKey("StoreNumber"))
         {
             var mi9Tables = await GetMi9MainTablesToSearchByStoreNumberAsync(selectionFiltersDictionary);
             if (mi9Tables?.Count > 0) return mi9Tables;
@@ -2815,7 +2815,7 @@ END;";
 
             // For MI9 with a StoreNumber filter, the group tables come from StoreManagerInfo. An
             // empty result falls through to normal discovery.
-            if (applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.MI9 && selectionFiltersDictionary.ContainsKey("StoreNumber"))
+            if (applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Mi9 && selectionFiltersDictionary.ContainsKey("StoreNumber"))
         {
             var mi9Tables = await GetMi9MainTablesToSearchByStoreNumberAsync(selectionFiltersDictionary);
             if (mi9Tables?.Count > 0) return mi9Tables;

@@ -32,9 +32,9 @@ public static class FuturePriceSetToLevelPolicy
             case SetToPriceLevelEnum.Margin:
             case SetToPriceLevelEnum.CostBreak:
             case SetToPriceLevelEnum.StoreCost:
-            case SetToPriceLevelEnum.ListedPrice:
-            case SetToPriceLevelEnum.SetFixedRetail:
-            case SetToPriceLevelEnum.SnapshotMargin:
+            case SetToPriceLevelEnum.Sku:
+            case SetToPriceLevelEnum.FixedRetail:
+            case SetToPriceLevelEnum.MarginSnapshot:
                 return true;
 
             case SetToPriceLevelEnum.Sybefen_MapPriceAmt:

@@ -148,7 +148,7 @@ namespace AlveTro.Services
 							_settings.GetValue<string>(ApplicationSettingKey.NCRCounterpoint_Connection, string.Empty));
 						break;
 
-					case PointOfSaleSystemTypeEnum.PROPELLO:
+					case PointOfSaleSystemTypeEnum.Propello:
 						var propelloServer = _settings.GetValue<string>(ApplicationSettingKey.PROPELO_SERVER_URL, string.Empty);
 						var propelloStoreId = _settings.GetValue<string>(ApplicationSettingKey.PROPELO_STORE_ID, string.Empty);
 						// Propello is reported only when both the server URL and store id are set;

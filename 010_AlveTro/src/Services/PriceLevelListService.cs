@@ -49,8 +49,10 @@ public class PriceLevelListService : IPriceLevelListService
         foreach (SetToPriceLevelEnum levelEnum in Enum.GetValues<SetToPriceLevelEnum>())
         {
             // Levels come out in enum declaration order, so reordering SetToPriceLevelEnum
-            // reorders the list offered.
-            if (!FuturePriceSetToLevelPolicy.IsOffered(levelEnum, activeViewFields, hasVersantPointOfSale, hasPrimaryVendor, isObriToShop))
+            // reorders the list offered. A second name of a level is left out, so each level is
+            // listed once, under its first name.
+            if (levelEnum.FirstName() != levelEnum
+                || !FuturePriceSetToLevelPolicy.IsOffered(levelEnum, activeViewFields, hasVersantPointOfSale, hasPrimaryVendor, isObriToShop))
             {
                 continue;
             }
@@ -117,23 +119,23 @@ public class PriceLevelListService : IPriceLevelListService
     {
         switch (setToPriceLevel)
         {
-            case SetToPriceLevelEnum.None:
+            case SetToPriceLevelEnum.NotSet:
                 return "Not Set";
-            case SetToPriceLevelEnum.RemovePriceChange:
+            case SetToPriceLevelEnum.RemoveChange:
                 // The currency symbol follows the current culture, so this label changes with the
                 // user's regional settings.
                 return CultureInfo.CurrentCulture.NumberFormat.CurrencySymbol + "0.00 (Remove Change)";
-            case SetToPriceLevelEnum.SetToMargin:
+            case SetToPriceLevelEnum.Margin:
                 return "??? Margin";
-            case SetToPriceLevelEnum.SetToCostBreakSpecific:
+            case SetToPriceLevelEnum.CostBreak:
                 return "Cost Break: ???";
-            case SetToPriceLevelEnum.SetToFixedRetailSpecific:
+            case SetToPriceLevelEnum.FixedRetail:
                 return "Fixed Retail: ???";
             case SetToPriceLevelEnum.MarginSnapshot:
                 return "Margin Snapshot";
             case SetToPriceLevelEnum.VersantCost:
                 return fieldSettingsService.NameMapping(MainTableFieldTypeEnum.RegularCost).DisplayText;
-            case SetToPriceLevelEnum.SetToSku:
+            case SetToPriceLevelEnum.Sku:
                 return fieldSettingsService.NameMapping(MainTableFieldTypeEnum.UPC).DisplayText;
             default:
                 // Other members take the label of the field whose name matches
@@ -189,7 +191,7 @@ public class PriceLevelListService : IPriceLevelListService
     public void SetFutureSpecificCostBreakValue(List<FuturePriceSetToLevel> list, string futureSpecificCostBreakValue)
     {
         // Only the first matching entry is updated; a list without this level is left unchanged.
-        FuturePriceSetToLevel? item = list.FirstOrDefault(x => x.PriceLevelEnum == SetToPriceLevelEnum.SetToCostBreakSpecific);
+        FuturePriceSetToLevel? item = list.FirstOrDefault(x => x.PriceLevelEnum == SetToPriceLevelEnum.CostBreak);
         if (item != null)
         {
             // The text is taken as entered, with no parsing, unlike the fixed retail value.
@@ -199,7 +201,7 @@ public class PriceLevelListService : IPriceLevelListService
 
     public void SetFutureSpecificFixedRetailValue(List<FuturePriceSetToLevel> list, string futureSpecificFixedRetailValue)
     {
-        FuturePriceSetToLevel? item = list.FirstOrDefault(x => x.PriceLevelEnum == SetToPriceLevelEnum.SetToFixedRetailSpecific);
+        FuturePriceSetToLevel? item = list.FirstOrDefault(x => x.PriceLevelEnum == SetToPriceLevelEnum.FixedRetail);
         // Input that does not parse as a decimal leaves the "???" placeholder in place; a parsed
         // value is shown as currency in the current culture, so 12.5 shows as $12.50 under en-US.
         if (item != null && decimal.TryParse(futureSpecificFixedRetailValue, out decimal amount))
@@ -210,7 +212,7 @@ public class PriceLevelListService : IPriceLevelListService
 
     public void SetFutureSpecificMarginValue(List<FuturePriceSetToLevel> list, string futureSpecificMarginValue)
     {
-        FuturePriceSetToLevel? item = list.FirstOrDefault(x => x.PriceLevelEnum == SetToPriceLevelEnum.SetToMargin);
+        FuturePriceSetToLevel? item = list.FirstOrDefault(x => x.PriceLevelEnum == SetToPriceLevelEnum.Margin);
         if (item != null)
         {
             // The percent sign is appended here, so the value passed in should not already carry
@@ -221,7 +223,7 @@ public class PriceLevelListService : IPriceLevelListService
 
     public void SetFutureSpecificSkuValue(List<FuturePriceSetToLevel> list, string futureSpecificSkuValue)
     {
-        FuturePriceSetToLevel? item = list.FirstOrDefault(x => x.PriceLevelEnum == SetToPriceLevelEnum.SetToSku);
+        FuturePriceSetToLevel? item = list.FirstOrDefault(x => x.PriceLevelEnum == SetToPriceLevelEnum.Sku);
         if (item != null)
         {
             item.DisplayText = $"Sku: {futureSpecificSkuValue}";

@@ -75,7 +75,7 @@ public static class RoundingSchemeConfigParser
                 var index = typeDefinitions.IndexOf(rd) + 1;
 
                 // Range levels keep the ToValue stored with their definition.
-                if (roundingType != RoundingType.Range &&
+                if (roundingType != RoundingType.RoundingRange &&
                     roundingType != RoundingType.WholeDollarIgnore)
                 {
                     if (index < typeDefinitions.Count)
@@ -95,13 +95,13 @@ public static class RoundingSchemeConfigParser
 
                 switch (rd.RoundingType)
                 {
-                    case RoundingType.Normal:
+                    case RoundingType.RightType:
                         model.RoundingRight.Add(newItem);
                         break;
-                    case RoundingType.LeftNormal:
+                    case RoundingType.LeftType:
                         model.RoundingLeft.Add(newItem);
                         break;
-                    case RoundingType.RollBackOneDigit:
+                    case RoundingType.RollBackType:
                         // A roll-back SetValue equal to the maximum retail value is reset to zero,
                         // with ToValue zeroed too.
                         if (newItem.SetValue == maximumRetailValue)
@@ -115,10 +115,10 @@ public static class RoundingSchemeConfigParser
                     case RoundingType.Increment:
                         model.RoundingIncrement.Add(newItem);
                         break;
-                    case RoundingType.Range:
+                    case RoundingType.RoundingRange:
                         model.RoundingRange.Add(newItem);
                         break;
-                    case RoundingType.MaximimRetail:
+                    case RoundingType.MaximumRetail:
                         model.MaximimRetail.Add(newItem);
                         break;
                     case RoundingType.Static:

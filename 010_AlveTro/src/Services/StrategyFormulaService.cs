@@ -527,13 +527,13 @@ namespace AlveTro.Services
                             case SetToPriceLevelEnum.StoreCost:
                                 s += "ACTIONLEVEL~STORECOST|";
                                 break;
-                            case SetToPriceLevelEnum.SybefenMSURetail:
+                            case SetToPriceLevelEnum.Sybefen_MSURetail:
                                 s += "ACTIONLEVEL~Sybefen_MSURetail|";
                                 break;
-                            case SetToPriceLevelEnum.SybefenMAPPrice:
+                            case SetToPriceLevelEnum.Sybefen_MapPriceAmt:
                                 s += "ACTIONLEVEL~Sybefen_MapPriceAmt|";
                                 break;
-                            case SetToPriceLevelEnum.SybefenIMAPPrice:
+                            case SetToPriceLevelEnum.Sybefen_ImapPriceAmt:
                                 s += "ACTIONLEVEL~Sybefen_ImapPriceAmt|";
                                 break;
                             case SetToPriceLevelEnum.Comp1:
@@ -555,10 +555,10 @@ namespace AlveTro.Services
                             case SetToPriceLevelEnum.MfgCost:
                                 s += "ACTIONLEVEL~MFGCOST|";
                                 break;
-                            case SetToPriceLevelEnum.SnapshotMargin:
+                            case SetToPriceLevelEnum.MarginSnapshot:
                                 s += "ACTIONLEVEL~SnapshotMargin|";
                                 break;
-                            case SetToPriceLevelEnum.SKU:
+                            case SetToPriceLevelEnum.Sku:
                             {
                                 string sku = inUI.skuName;
                                 // skuName is expected in "Sku: X" form and is written as "SKUX". A
@@ -594,7 +594,7 @@ namespace AlveTro.Services
                             case SetToPriceLevelEnum.CostBreak:
                                 s += "ACTIONLEVEL~COSTBREAK" + inUI.costBreakName + "|";
                                 break;
-                            case SetToPriceLevelEnum.SetPrice:
+                            case SetToPriceLevelEnum.FixedRetail:
                             {
                                 // The label, currency sign and colon are stripped before parsing.
                                 // Text that does not parse is written as 0.
@@ -877,19 +877,19 @@ namespace AlveTro.Services
 										s.PriceLevelSelectedIndex = 9;
 										break;
 									case "Sybefen_MSURetail":
-										s.SetToPriceLevelEnum = SetToPriceLevelEnum.SybefenMSURetail;
+										s.SetToPriceLevelEnum = SetToPriceLevelEnum.Sybefen_MSURetail;
 										s.PriceLevelSelectedIndex = 9;
 										break;
 									case "Sybefen_MapPriceAmt":
-										s.SetToPriceLevelEnum = SetToPriceLevelEnum.SybefenMAPPrice;
+										s.SetToPriceLevelEnum = SetToPriceLevelEnum.Sybefen_MapPriceAmt;
 										s.PriceLevelSelectedIndex = 9;
 										break;
 									case "Sybefen_ImapPriceAmt":
-										s.SetToPriceLevelEnum = SetToPriceLevelEnum.SybefenIMAPPrice;
+										s.SetToPriceLevelEnum = SetToPriceLevelEnum.Sybefen_ImapPriceAmt;
 										s.PriceLevelSelectedIndex = 9;
 										break;
 									case "SnapshotMargin":
-										s.SetToPriceLevelEnum = SetToPriceLevelEnum.SnapshotMargin;
+										s.SetToPriceLevelEnum = SetToPriceLevelEnum.MarginSnapshot;
 										s.PriceLevelSelectedIndex = 10;
 										break;
 									default:
@@ -919,7 +919,7 @@ namespace AlveTro.Services
                                         }
 										else if(sArray[1].StartsWith("SKU"))
 										{
-                                            s.SetToPriceLevelEnum = SetToPriceLevelEnum.SKU;
+                                            s.SetToPriceLevelEnum = SetToPriceLevelEnum.Sku;
                                             s.skuName = sArray[1].Substring(3);
                                             break;
                                         }
@@ -1070,7 +1070,7 @@ namespace AlveTro.Services
                                 break;
 							case "ACTIONSETPRICE":
 								s.setPrice = sArray[1];
-                                s.SetToPriceLevelEnum = SetToPriceLevelEnum.SetPrice;
+                                s.SetToPriceLevelEnum = SetToPriceLevelEnum.FixedRetail;
 								break;
 							case "ACTIONSETMARGIN":
 								s.marginName = sArray[1];

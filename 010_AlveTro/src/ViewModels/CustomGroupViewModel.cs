@@ -264,7 +264,7 @@ namespace AlveTro.ViewModels
         /// <summary>
         /// Matching is exact and case sensitive, so "level1" is not recognised. The three prefixed
         /// forms keep the rest of the text as the value: "SKU123" gives "123", "MARGIN35" gives
-        /// "35" and "COSTBREAK2" gives "2". An unknown value sets the level to Null and logs a
+        /// "35" and "COSTBREAK2" gives "2". An unknown value sets the level to NotSet and logs a
         /// warning rather than failing the load.
         /// </summary>
         private void ParsePriceLevelIntoSettings(string levelValue)
@@ -304,17 +304,17 @@ namespace AlveTro.ViewModels
                 _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.StoreCost;
             else if (levelValue.StartsWith("SKU"))
             {
-                _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.SkuSpecific;
+                _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.Sku;
                 _model.FuturePriceSettings.SpecificSkuValue = levelValue.Substring(3);
             }
             else if (levelValue.StartsWith("MARGIN"))
             {
-                _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.MarginSpecific;
+                _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.Margin;
                 _model.FuturePriceSettings.SpecificMarginValue = levelValue.Substring(6);
             }
             else if (levelValue.StartsWith("COSTBREAK"))
             {
-                _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.CostBreakSpecific;
+                _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.CostBreak;
                 _model.FuturePriceSettings.SpecificCostBreakValue = levelValue.Substring(9);
             }
             else if (levelValue == "Comp1")
@@ -334,14 +334,14 @@ namespace AlveTro.ViewModels
             else if (levelValue == "Sybefen_ImapPriceAmt")
                 _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.Sybefen_ImapPriceAmt;
             else if (levelValue == "SnapshotMargin")
-                _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.SnapshotMargin;
+                _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.MarginSnapshot;
             else if (levelValue == "LISTPRICE")
                 _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.ListPrice;
             else if (levelValue == "MFGCOST")
                 _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.MfgCost;
             else
             {
-                _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.Null;
+                _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.NotSet;
                 logger.LogWarning($"Unknown price level value: {levelValue}");
             }
         }
@@ -412,7 +412,7 @@ namespace AlveTro.ViewModels
                     var priceValue = part.Substring("ACTIONSETPRICE~".Length);
                     // A fixed price overrides any level chosen by an earlier ACTIONLEVEL entry,
                     // and a later ACTIONLEVEL entry overrides it in turn.
-                    _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.PriceSpecific;
+                    _model.FuturePriceSettings.SelectedPriceLevel = SetToPriceLevelEnum.FixedRetail;
                     _model.FuturePriceSettings.SpecificFixedRetailValue = priceValue;
                     continue;
                 }

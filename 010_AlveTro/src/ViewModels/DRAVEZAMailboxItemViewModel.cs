@@ -128,8 +128,8 @@ public class DRAVEZAMailboxItemViewModel : ViewModelBase
 
     public virtual string DRAVEZAMailboxFileTypeText => DRAVEZAMailboxFileType switch
     {
-        DRAVEZAMailboxFileType.POSLoad => $"POS Load [{DRAVEZAMailboxFileType}]",
-        DRAVEZAMailboxFileType.OrderConfirmation => $"Order Confirmation [{DRAVEZAMailboxFileType}]",
+        DRAVEZAMailboxFileType.POSLOAD => $"POS Load [{DRAVEZAMailboxFileType}]",
+        DRAVEZAMailboxFileType.ORDCNFM => $"Order Confirmation [{DRAVEZAMailboxFileType}]",
         _ => "Unknown",
     };
 }

@@ -226,11 +226,11 @@ namespace AlveTro.ViewModels
         {
             get
             {
-                // None, RemoveChange and SnapshotMargin take no plus/minus amount, so the amount
+                // NotSet, RemoveChange and MarginSnapshot take no plus/minus amount, so the amount
                 // controls are disabled for them.
-                if (this.PriceLevelList[this.FuturePriceSetToSelectedIndex].PriceLevelEnum == SetToPriceLevelEnum.None
+                if (this.PriceLevelList[this.FuturePriceSetToSelectedIndex].PriceLevelEnum == SetToPriceLevelEnum.NotSet
                     || this.PriceLevelList[this.FuturePriceSetToSelectedIndex].PriceLevelEnum == SetToPriceLevelEnum.RemoveChange
-                    || this.PriceLevelList[this.FuturePriceSetToSelectedIndex].PriceLevelEnum == SetToPriceLevelEnum.SnapshotMargin)
+                    || this.PriceLevelList[this.FuturePriceSetToSelectedIndex].PriceLevelEnum == SetToPriceLevelEnum.MarginSnapshot)
                     return false;
                 else
                     return true;
@@ -248,8 +248,8 @@ namespace AlveTro.ViewModels
             get
             {
                 // The index is derived from the model's level on every read; it is never stored.
-                // None, or a level not present in PriceLevelList, both read back as 0.
-                if (_model.SelectedPriceLevel == SetToPriceLevelEnum.None)
+                // NotSet, or a level not present in PriceLevelList, both read back as 0.
+                if (_model.SelectedPriceLevel == SetToPriceLevelEnum.NotSet)
                     return 0;
                 var index = PriceLevelList.FirstOrDefault(x => x.PriceLevelEnum == _model.SelectedPriceLevel);
                 return index == null ? 0 : PriceLevelList.IndexOf(index);
@@ -921,7 +921,7 @@ namespace AlveTro.ViewModels
                     FutureSpecificValueCostBreakVisible = false;
                     FutureSpecificValueFixedRetailVisible = false;
                     break;
-                case SetToPriceLevelEnum.FixedRetailPrice:
+                case SetToPriceLevelEnum.FixedRetail:
                     FutureSpecificValueSkuVisible = false;
                     FutureSpecificValuePercentVisible = false;
                     FutureSpecificValueCostBreakVisible = false;
@@ -950,16 +950,16 @@ namespace AlveTro.ViewModels
 
         /// <summary>
         /// The set-to level to serialize: the level the UI resolved from the
-        /// index, unless that resolves to None while the model holds a level,
+        /// index, unless that resolves to NotSet while the model holds a level,
         /// in which case fall back to the model so a level that's active on
         /// the model never silently drops from the generated rule text.
         /// </summary>
         private SetToPriceLevelEnum ResolveLevelToSerialize()
         {
             // FuturePriceSetToSelectedIndex returns 0 when the model's level is missing from the
-            // list. Entry 0 resolves to None, which is what triggers the model fallback below.
+            // list. Entry 0 resolves to NotSet, which is what triggers the model fallback below.
             var resolved = PriceLevelList[FuturePriceSetToSelectedIndex].PriceLevelEnum;
-            if (resolved == SetToPriceLevelEnum.None && _model.SelectedPriceLevel != SetToPriceLevelEnum.None)
+            if (resolved == SetToPriceLevelEnum.NotSet && _model.SelectedPriceLevel != SetToPriceLevelEnum.NotSet)
             {
                 logger.LogWarning(
                     "Price level {Level} is not in this machine's price level list; serializing it from the model rather than dropping it.",
@@ -1088,7 +1088,7 @@ namespace AlveTro.ViewModels
                         if (FutureMarginCostBasis != MarginCostBasis.ProductCost)
                             actions.Add("ACTIONMARGINCOST~" + FutureMarginCostBasis.ToToken());
                         break;
-                    case SetToPriceLevelEnum.FixedRetailPrice:
+                    case SetToPriceLevelEnum.FixedRetail:
                         // The vendor-type marker is stripped from the fixed retail value and
                         // written straight to the model, not through the property. So this
                         // serialization step can change the model without raising change
@@ -1137,7 +1137,7 @@ namespace AlveTro.ViewModels
                     case SetToPriceLevelEnum.MfgCost:
                         actions.Add("ACTIONLEVEL~MFGCOST");
                         break;
-                    case SetToPriceLevelEnum.SnapshotMargin:
+                    case SetToPriceLevelEnum.MarginSnapshot:
                         actions.Add("ACTIONLEVEL~SnapshotMargin");
                         break;
                 }
@@ -1467,7 +1467,7 @@ namespace AlveTro.ViewModels
                     // follow it the same way as a manual selection.
                     this.FuturePriceSetToSelectedIndex = this.PriceLevelList.IndexOf(savedLevel);
                 }
-                else if (savedSelectionUI.SetToPriceLevelEnum != SetToPriceLevelEnum.None)
+                else if (savedSelectionUI.SetToPriceLevelEnum != SetToPriceLevelEnum.NotSet)
                 {
                     // A saved level that is not in this machine's offered set-to list
                     // is restored as an ad-hoc entry in enum order so the rule stays editable.
@@ -1531,7 +1531,7 @@ namespace AlveTro.ViewModels
                 {
                     this.FutureSpecificSkuValue = savedSelectionUI.skuName;
                 }
-                else if (selectedLevel.PriceLevelEnum == SetToPriceLevelEnum.FixedRetailPrice)
+                else if (selectedLevel.PriceLevelEnum == SetToPriceLevelEnum.FixedRetail)
                 {
                     this.FutureSpecificFixedRetailValue = savedSelectionUI.setPrice;
                     // The fixed price label uses two-decimal currency formatting, for example
@@ -1747,7 +1747,7 @@ namespace AlveTro.ViewModels
                 // Every model field is reset here. A new field on FuturePriceSettingsModel must
                 // also be added to this list and to LoadSettings, or it will carry over between
                 // rules.
-                _model.SelectedPriceLevel = SetToPriceLevelEnum.None;
+                _model.SelectedPriceLevel = SetToPriceLevelEnum.NotSet;
                 _model.PlusMinusType = PlusMinusType.None;
                 _model.UnitsType = PlusMinusUnitsType.Percentage;
                 _model.UnitsValue = 0m;

@@ -692,7 +692,7 @@ namespace AlveTro.ViewModels
         private async Task<GridColumn> AddStaticGridColumnAsync(ColumnViewInfo columnViewInfo)
         {
             // At this time, we only need to add a static column  if the point of sale is MI9
-            if (this.applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.MI9)
+            if (this.applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Mi9)
             {
                 return await AddStaticMi9GridColumnAsync(columnViewInfo);
             }

@@ -166,7 +166,7 @@ namespace AlveTro.ViewModels
                     {
                         // KPOS360 and Syrelin are left out of the description rebuild queued
                         // here.
-                        if (applicationSettingsService.PointOfSaleSystemType != PointOfSaleSystemTypeEnum.KPOS360 && applicationSettingsService.PointOfSaleSystemType != PointOfSaleSystemTypeEnum.Syrelin)
+                        if (applicationSettingsService.PointOfSaleSystemType != PointOfSaleSystemTypeEnum.KPOS360 && applicationSettingsService.PointOfSaleSystemType != PointOfSaleSystemTypeEnum.SyreLin)
                         {
                             PostUpdateProcessingStep(new PostUpdateProcessingAddRemoveEventArg(PostUpdateProcessingStepType.RebuildMainTableDescriptions, PostUpdateProcessingAddRemoveEventArg.AddRemoveType.Add));
                         }
@@ -224,7 +224,7 @@ namespace AlveTro.ViewModels
                 return; // do not process anything
 
             // Syrelin with store grouping builds from groups, so this method does nothing for it.
-            if (databaseService.UseStoreGrouping && applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Syrelin)
+            if (databaseService.UseStoreGrouping && applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.SyreLin)
                 return; // groups-based build
 
             // A POS with a single-main-table builder gets its one main table from that builder.
@@ -340,7 +340,7 @@ namespace AlveTro.ViewModels
                     }
                     else if (applicationSettingsService.LorraBexVendor.VendorType.UsesDravezaCatalog()
                         && applicationSettingsService.PointOfSaleSystem.UsePOSMainTable(applicationSettingsService.StoreNumber)
-                        && applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Transact)
+                        && applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.TransAct)
                     {
                         await RebuildMainTablesFromTransactAsync();
                     }

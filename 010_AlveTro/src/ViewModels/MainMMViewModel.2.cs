@@ -165,7 +165,7 @@ namespace AlveTro.ViewModels
                 BackgroundJobBannerIsSuccess = true;
                 BackgroundJobBannerIsError = false;
 
-                if (r.JobType == BackgroundJobType.AppUpdate)
+                if (r.JobType == BackgroundJobType.Updates)
                 {
                     // An installed app update has no grid data to reload, so clicking it only
                     // clears the banner.
@@ -180,7 +180,7 @@ namespace AlveTro.ViewModels
                     completedReloadJobType = r.JobType;
                     // A Data job may have refreshed only one side, so its label comes from
                     // SidesRefreshed instead of the generic noun.
-                    var label = r.JobType == BackgroundJobType.Data
+                    var label = r.JobType == BackgroundJobType.DataUpdate
                         ? Common.Services.Background.BackgroundRunSides.Noun(r.SidesRefreshed, r.JobType, PosSystemLabel)
                         : JobNoun(r.JobType);
                     BackgroundJobBannerText = $"New {label} ready — click to load";
@@ -289,15 +289,15 @@ namespace AlveTro.ViewModels
         {
             BackgroundJobType.Vendor => "Vendor Data",
             BackgroundJobType.Pos => $"{PosSystemLabel} Data",
-            BackgroundJobType.Data => "Data",
-            BackgroundJobType.AppUpdate => "App Update",
+            BackgroundJobType.DataUpdate => "Data",
+            BackgroundJobType.Updates => "App Update",
             _ => "Background Job"
         };
 
         /// <summary>
         /// Progress wording for a job that is still running. An app update reads as installing; any other job as updating.
         /// </summary>
-        private string RunningLabel(BackgroundJobType jobType) => jobType == BackgroundJobType.AppUpdate
+        private string RunningLabel(BackgroundJobType jobType) => jobType == BackgroundJobType.Updates
             ? "Installing App Update"
             : $"{JobNoun(jobType)} Updating";
 
@@ -597,7 +597,7 @@ namespace AlveTro.ViewModels
                     .Where(r => r.TriggeredBy != BackgroundJobOwnerKind.Interactive &&
                                 r.State == BackgroundJobState.Succeeded &&
                                 r.FinishedUtc != null &&
-                                r.JobType != BackgroundJobType.AppUpdate)
+                                r.JobType != BackgroundJobType.Updates)
                     .OrderByDescending(r => r.FinishedUtc)
                     .FirstOrDefault();
 

@@ -178,14 +178,14 @@ public partial class MainMMViewModel
         {
             await InitializeAuditFuturePriceStepsTableAsync();
 
-            if (FuturePricePanel.SelectedFuturePriceLevel == SetToPriceLevelEnum.SnapshotMargin && !LoadedSavedSelectionNameVisible)
+            if (FuturePricePanel.SelectedFuturePriceLevel == SetToPriceLevelEnum.MarginSnapshot && !LoadedSavedSelectionNameVisible)
             {
                 ShowNotification("Margin Snapshot MUST be Loaded",
                     "A Margin Snapshot Saved Selection must be loaded before clicking 'Apply'. Load a Margin Snapshot Saved Selection and try again.", string.Empty);
                 return;
             }
 
-            if (FuturePricePanel.SelectedFuturePriceLevel == SetToPriceLevelEnum.SpecificCostBreakModel
+            if (FuturePricePanel.SelectedFuturePriceLevel == SetToPriceLevelEnum.CostBreak
                 && !FuturePricePanelViewModel.IsCostBreakModelChosen(FuturePricePanel.FutureSpecificCostBreakValue))
             {
                 ShowNotification("Cost Break Model MUST be Selected",

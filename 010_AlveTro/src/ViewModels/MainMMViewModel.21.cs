@@ -476,7 +476,7 @@ WHERE {_whereSQL}";
 
         public bool CanPrintAsync()
         {
-            return applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Syrelin ||
+            return applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.SyreLin ||
                 (MainTableList != null && MainTableList.Count > 0);
         }
 
@@ -536,10 +536,10 @@ WHERE {_whereSQL}";
                 {
                     switch (PriceLevelList[FuturePricePanel.FuturePriceSetToSelectedIndex].PriceLevelEnum)
                     {
-                        case SetToPriceLevelEnum.None:
+                        case SetToPriceLevelEnum.NotSet:
                             return false;
 
-                        case SetToPriceLevelEnum.SetToSpecificMargin:
+                        case SetToPriceLevelEnum.Margin:
 
                             // Text box of specific margin must be greater than zero
                             if (decimal.TryParse(FutureSpecificMarginValue, out decimal value))
@@ -551,7 +551,7 @@ WHERE {_whereSQL}";
                                 return false;
                             }
 
-                        case SetToPriceLevelEnum.SetToSpecificSku:
+                        case SetToPriceLevelEnum.Sku:
                             if (string.IsNullOrEmpty(FutureSpecificSkuValue))
                             {
                                 return false;
@@ -561,7 +561,7 @@ WHERE {_whereSQL}";
                                 return true;
                             }
 
-                        case SetToPriceLevelEnum.GP1_Change:
+                        case SetToPriceLevelEnum.CostBreak:
                             // "<< New >>" is a placeholder entry in the cost break choices, so
                             // choosing it does not count as a selection.
                             if (string.IsNullOrEmpty(FutureSpecificCostBreakValue) || FutureSpecificCostBreakValue == "<< New >>")

@@ -673,7 +673,7 @@ namespace AlveTro.ViewModels
                     // Unknown and DRAVEZA vendor POS types get a generic label; otherwise the POS
                     // display name is used, with a MySql suffix when the Compass MySQL source is
                     // active.
-                    return ((applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.DRAVEZAVendor || applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.UnKnown) ? $"Import POS Data" : UseMySqlCompass ? $"Import {applicationSettingsService.PointOfSaleSystem.DisplayName} Data (MySql)" : $"Import {applicationSettingsService.PointOfSaleSystem.DisplayName} Data");
+                    return ((applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.DRAVEZAVendor || applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Unknown) ? $"Import POS Data" : UseMySqlCompass ? $"Import {applicationSettingsService.PointOfSaleSystem.DisplayName} Data (MySql)" : $"Import {applicationSettingsService.PointOfSaleSystem.DisplayName} Data");
                 }
             }
         }
@@ -768,7 +768,7 @@ namespace AlveTro.ViewModels
         public virtual int SelectedTabIndex { get; set; }
 
         public virtual bool SyrelinLoadStoreGroupsVisible => POSSystemIsSyrelin && !databaseService.UseStoreManagerInfo;
-        public virtual bool POSSystemIsSyrelin => applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Syrelin;
+        public virtual bool POSSystemIsSyrelin => applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.SyreLin;
 
         public virtual int VendorSkuTypeSelectedIndex
         {

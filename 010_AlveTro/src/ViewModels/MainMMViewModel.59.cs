@@ -384,7 +384,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
     {
         // A per-execution preference overrides the persisted setting even when that setting holds
         // a different action.
-        var previouslySelectedAction = perExecutionPreference ?? applicationSettingsService.GetEnum<StrategyLoadErrorAction>("StrategyLoadErrorAction");
+        var previouslySelectedAction = (perExecutionPreference ?? applicationSettingsService.GetEnum<StrategyLoadErrorAction>("StrategyLoadErrorAction"))?.ToDialogChoice();
 
         // If an action other than SKIP is set and the prompt is hidden on automation, apply it without showing the dialog
         if (previouslySelectedAction is not null && previouslySelectedAction != StrategyLoadErrorAction.Skip && applicationSettingsService.GetValue<bool>(ApplicationSettingKey.StrategyLoadErrorHidePromptOnAutomation))
@@ -514,7 +514,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
     {
         // This must keep the same conditions as the early return in ShowStrategyLoadErrorDialog,
         // or callers will predict a dialog that never appears, or the reverse.
-        var previouslySelectedAction = perExecutionPreference ?? applicationSettingsService.GetEnum<StrategyLoadErrorAction>("StrategyLoadErrorAction");
+        var previouslySelectedAction = (perExecutionPreference ?? applicationSettingsService.GetEnum<StrategyLoadErrorAction>("StrategyLoadErrorAction"))?.ToDialogChoice();
         return previouslySelectedAction is not null
                && previouslySelectedAction != StrategyLoadErrorAction.Skip
                && applicationSettingsService.GetValue<bool>(ApplicationSettingKey.StrategyLoadErrorHidePromptOnAutomation);

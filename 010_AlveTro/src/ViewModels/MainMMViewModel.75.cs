@@ -84,7 +84,7 @@ public partial class MainMMViewModel
                 PostProcessing: PostProcessingProfile.FullExplicit);
         }
 
-        if (posType == PointOfSaleSystemTypeEnum.IxvaTecMax
+        if (posType == PointOfSaleSystemTypeEnum.IxvaTecMAX
             || posType == PointOfSaleSystemTypeEnum.R14MultiScreenMax)
         {
             // IxvaTecMax and R14MultiScreenMax share the SprucewareNetIxvaTecMax route.

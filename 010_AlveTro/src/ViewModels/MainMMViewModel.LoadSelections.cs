@@ -388,9 +388,9 @@ ORDER BY ID";
                             {
                                 var choiceText = loadErrorUserChoice switch
                                 {
-                                    StrategyLoadErrorAction.ContinueIgnore => "CONTINUE (Ignore Error)",
-                                    StrategyLoadErrorAction.ContinueWithUserInputPrompt => "CONTINUE (Wait for User Input)",
-                                    StrategyLoadErrorAction.Terminate => "TERMINATE (Abort Execution)",
+                                    StrategyLoadErrorAction.IgnoreAndContinue => "CONTINUE (Ignore Error)",
+                                    StrategyLoadErrorAction.Wait => "CONTINUE (Wait for User Input)",
+                                    StrategyLoadErrorAction.Abort => "TERMINATE (Abort Execution)",
                                     _ => "UNKNOWN"
                                 };
 
@@ -403,9 +403,9 @@ ORDER BY ID";
                                     StrategyName = ActiveStrategy,
                                     StepName = saveSelectionName,
                                     StepNumber = ruleNumber,
-                                    UserChoseToContinue = loadErrorUserChoice != StrategyLoadErrorAction.Terminate,
+                                    UserChoseToContinue = loadErrorUserChoice != StrategyLoadErrorAction.Abort,
                                     LoadFailureReason = $"Action: {choiceText}",
-                                    Status = loadErrorUserChoice == StrategyLoadErrorAction.Terminate ? "User Terminated" : "User Continued"
+                                    Status = loadErrorUserChoice == StrategyLoadErrorAction.Abort ? "User Terminated" : "User Continued"
                                 };
                                 await strategyExecutionLoggerService.LogStepDetailAsync(userChoiceLog);
                             }
@@ -414,7 +414,7 @@ ORDER BY ID";
                                 logger.LogWarning(logEx, "Failed to log user choice for '{StepName}'", saveSelectionName);
                             }
 
-                            if (loadErrorUserChoice == StrategyLoadErrorAction.Terminate)
+                            if (loadErrorUserChoice == StrategyLoadErrorAction.Abort)
                             {
                                 if (autoApplyFailureAction)
                                     HideSplashScreen();
@@ -511,7 +511,7 @@ ORDER BY ID";
                 strategyErrorActionForExecution = loadErrorUserChoice;
                 successfulStepLoad.AutoContinued = loadErrorUserChoiceAutoApplied;
 
-                if (loadErrorUserChoice == StrategyLoadErrorAction.Terminate)
+                if (loadErrorUserChoice == StrategyLoadErrorAction.Abort)
                 {
                     if (autoApplyFailureAction)
                         HideSplashScreen();

@@ -557,7 +557,7 @@ IF OBJECT_ID('dbo.StoreManagerInfo', 'U') IS NOT NULL
                 }
 
                 // MM-1708: repair Syrelin Store Manager rows and group its stores
-                if (applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Syrelin
+                if (applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.SyreLin
                     && databaseService.UseStoreManagerInfo)
                 {
                     try

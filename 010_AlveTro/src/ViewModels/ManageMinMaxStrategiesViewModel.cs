@@ -45,7 +45,7 @@ namespace AlveTro.ViewModels
         }
         private MinMaxStrategyViewModel minMaxStrategyViewModelSelected;
         private static readonly List<SetToPriceLevelEnum> InvalidEnums = [
-            SetToPriceLevelEnum.none,
+            SetToPriceLevelEnum.NotSet,
             SetToPriceLevelEnum.ClassForest,
             SetToPriceLevelEnum.ClassForestD,
             SetToPriceLevelEnum.ClassForestPrice,

@@ -513,7 +513,7 @@ namespace AlveTro.ViewModels
                     // The setting is read once and cached. When no setting is stored, the value
                     // falls back to Wait.
                     _loadErrorAction = applicationSettingsService.GetEnum<StrategyLoadErrorAction>(
-                        "StrategyLoadErrorAction", null) ?? StrategyLoadErrorAction.Wait;
+                        "StrategyLoadErrorAction", null)?.ToDialogChoice() ?? StrategyLoadErrorAction.Wait;
                     _loadErrorActionLoaded = true;
                 }
                 return _loadErrorAction;
@@ -533,8 +533,8 @@ namespace AlveTro.ViewModels
 
         public virtual bool IsLoadErrorIgnore
         {
-            get => LoadErrorAction == StrategyLoadErrorAction.Ignore;
-            set { if (value) SetLoadErrorAction(StrategyLoadErrorAction.Ignore); }
+            get => LoadErrorAction == StrategyLoadErrorAction.IgnoreAndContinue;
+            set { if (value) SetLoadErrorAction(StrategyLoadErrorAction.IgnoreAndContinue); }
         }
 
         public virtual bool IsLoadErrorWait

@@ -586,7 +586,7 @@ namespace AlveTro.ViewModels
                 {
                     _loadErrorAction = applicationSettingsService.GetEnum<StrategyLoadErrorAction>(
                         nameof(StrategyLoadErrorAction),
-                        StrategyLoadErrorAction.Wait) ?? StrategyLoadErrorAction.Wait;
+                        StrategyLoadErrorAction.Wait)?.ToDialogChoice() ?? StrategyLoadErrorAction.Wait;
 
                     _loadErrorActionLoaded = true;
                 }
@@ -610,10 +610,10 @@ namespace AlveTro.ViewModels
 
         public virtual bool IsLoadErrorIgnore
         {
-            get => LoadErrorAction == StrategyLoadErrorAction.Ignore;
+            get => LoadErrorAction == StrategyLoadErrorAction.IgnoreAndContinue;
             // Setting the flag to false is ignored. A radio button being unchecked must not
             // overwrite the option the user just chose.
-            set { if (value) SetLoadErrorAction(StrategyLoadErrorAction.Ignore); }
+            set { if (value) SetLoadErrorAction(StrategyLoadErrorAction.IgnoreAndContinue); }
         }
 
         public virtual bool IsLoadErrorWait

@@ -133,7 +133,7 @@ namespace AlveTro.ViewModels
         /// </summary>
         private List<SetToPriceLevelEnum> invalidEnums => new List<SetToPriceLevelEnum>() 
         { 
-            SetToPriceLevelEnum.NONE,
+            SetToPriceLevelEnum.NotSet,
             SetToPriceLevelEnum.Static_STTT, 
             SetToPriceLevelEnum.Static_STSP, 
             SetToPriceLevelEnum.Static_STST, 

@@ -101,7 +101,7 @@ public class OptionsViewModel : ViewModelBase, IDocumentContent
 		// The POS display name becomes the header when one is set, and the fixed label is used
 		// when it is null.
 		await AddTabAsync<SpruceIxvatecTabViewModel>(posGroup, applicationSettingsService.PointOfSaleSystem?.DisplayName ?? "SpruceNet/IxvatecMax", isVisible: !demo && (posType == PointOfSaleSystemTypeEnum.SpruceRs || posType == PointOfSaleSystemTypeEnum.IxvaTecPassword));
-		await AddTabAsync<NCRCounterpointTabViewModel>(posGroup, "NCR Counterpoint", isVisible: !demo && posType == PointOfSaleSystemTypeEnum.NcrCounterpoint);
+		await AddTabAsync<NCRCounterpointTabViewModel>(posGroup, "NCR Counterpoint", isVisible: !demo && posType == PointOfSaleSystemTypeEnum.NCRCounterpoint);
 		// The IxvaTec tab has no entry in the map in UpdatePosTabVisibilityAsync, so a POS
 		// change never shows or hides it.
 		await AddTabAsync<IxvaTecTabViewModel>(posGroup, "IxvaTec", isVisible: !demo && posType == PointOfSaleSystemTypeEnum.IxvaTec);
@@ -475,7 +475,7 @@ public class OptionsViewModel : ViewModelBase, IDocumentContent
 				[typeof(EpicorTabViewModel)]              = !demo &&  isEpicor,
 				[typeof(Mi9TabViewModel)]                 = !demo &&  newPosType == PointOfSaleSystemTypeEnum.Booth,
 				[typeof(SpruceIxvatecTabViewModel)]     = !demo &&  (newPosType == PointOfSaleSystemTypeEnum.SpruceRs || newPosType == PointOfSaleSystemTypeEnum.IxvaTecPassword),
-				[typeof(NCRCounterpointTabViewModel)]     = !demo &&  newPosType == PointOfSaleSystemTypeEnum.NcrCounterpoint,
+				[typeof(NCRCounterpointTabViewModel)]     = !demo &&  newPosType == PointOfSaleSystemTypeEnum.NCRCounterpoint,
 				[typeof(BistrackTabViewModel)]            = !demo &&  newPosType == PointOfSaleSystemTypeEnum.BistrackMySql,
 				[typeof(PropelloTabViewModel)]            = !demo &&  newPosType == PointOfSaleSystemTypeEnum.ProPaks,
 			};

@@ -1143,16 +1143,16 @@ ORDER BY cg.GroupName;";
                             case SetToPriceLevelEnum.Level5Zone:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.Level5Zone);
                                 break;
-                            case SetToPriceLevelEnum.CurrentRetail:
+                            case SetToPriceLevelEnum.CurrentPrice:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.CurrentPrice);
                                 break;
-                            case SetToPriceLevelEnum.FutureRetail:
+                            case SetToPriceLevelEnum.FuturePrice:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.FuturePrice);
                                 break;
                             case SetToPriceLevelEnum.ManualEntry:
                                 parsedFuturePriceRetail = 0.00m;
                                 break;
-                            case SetToPriceLevelEnum.TargetMargin:
+                            case SetToPriceLevelEnum.Margin:
                                 decimal targetMargin;
                                 // Retail = cost / (1 - margin/100). For example, cost 6.00 and
                                 // margin 40 give 6.00 / 0.60 = 10.00. A margin of 100 or more
@@ -1169,19 +1169,19 @@ ORDER BY cg.GroupName;";
                             case SetToPriceLevelEnum.StoreCost:
                                 parsedFuturePriceRetail = Convert.ToDecimal(skuViewModel.MainTableData.StoreCost);
                                 break;
-                            case SetToPriceLevelEnum.Competitor1:
+                            case SetToPriceLevelEnum.Comp1:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.Comp1);
                                 break;
-                            case SetToPriceLevelEnum.Competitor2:
+                            case SetToPriceLevelEnum.Comp2:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.Comp2);
                                 break;
-                            case SetToPriceLevelEnum.Competitor3:
+                            case SetToPriceLevelEnum.Comp3:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.Comp3);
                                 break;
-                            case SetToPriceLevelEnum.Competitor4:
+                            case SetToPriceLevelEnum.Comp4:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.Comp4);
                                 break;
-                            case SetToPriceLevelEnum.Competitor5:
+                            case SetToPriceLevelEnum.Comp5:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.Comp5);
                                 break;
                             case SetToPriceLevelEnum.Sybefen_MSURetail:
@@ -1202,12 +1202,12 @@ ORDER BY cg.GroupName;";
                                     parsedFuturePriceRetail = futurePricingFixedRetail;
                                 }
                                 break;
-                            case SetToPriceLevelEnum.None:
+                            case SetToPriceLevelEnum.NotSet:
                                 break;
                         }
 
                         // A zero result means nothing was resolved, for example manual entry,
-                        // None, or a missing level. Adjustments, rounding and the no-decrease
+                        // NotSet, or a missing level. Adjustments, rounding and the no-decrease
                         // floor are then skipped, and zero is written as the preview price.
                         if (parsedFuturePriceRetail != 0.00m)
                         {
@@ -1375,16 +1375,16 @@ ORDER BY cg.GroupName;";
                             case SetToPriceLevelEnum.Level5Zone:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.Level5Zone);
                                 break;
-                            case SetToPriceLevelEnum.CurrentRetail:
+                            case SetToPriceLevelEnum.CurrentPrice:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.CurrentPrice);
                                 break;
-                            case SetToPriceLevelEnum.FutureRetail:
+                            case SetToPriceLevelEnum.FuturePrice:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.FuturePrice);
                                 break;
                             case SetToPriceLevelEnum.ManualEntry:
                                 parsedFuturePriceRetail = 0.00m;
                                 break;
-                            case SetToPriceLevelEnum.TargetMargin:
+                            case SetToPriceLevelEnum.Margin:
                                 decimal targetMargin;
                                 // Same target-margin formula as the per-store branch: cost / (1 -
                                 // margin/100), with -99.97 when the text does not parse or the
@@ -1399,19 +1399,19 @@ ORDER BY cg.GroupName;";
                             case SetToPriceLevelEnum.StoreCost:
                                 parsedFuturePriceRetail = Convert.ToDecimal(skuViewModel.MainTableData.StoreCost);
                                 break;
-                            case SetToPriceLevelEnum.Competitor1:
+                            case SetToPriceLevelEnum.Comp1:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.Comp1);
                                 break;
-                            case SetToPriceLevelEnum.Competitor2:
+                            case SetToPriceLevelEnum.Comp2:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.Comp2);
                                 break;
-                            case SetToPriceLevelEnum.Competitor3:
+                            case SetToPriceLevelEnum.Comp3:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.Comp3);
                                 break;
-                            case SetToPriceLevelEnum.Competitor4:
+                            case SetToPriceLevelEnum.Comp4:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.Comp4);
                                 break;
-                            case SetToPriceLevelEnum.Competitor5:
+                            case SetToPriceLevelEnum.Comp5:
                                 parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.Comp5);
                                 break;
                             case SetToPriceLevelEnum.Sybefen_MSURetail:
@@ -1443,7 +1443,7 @@ ORDER BY cg.GroupName;";
                                     parsedFuturePriceRetail = retail;
                                 }
                                 break;
-                            case SetToPriceLevelEnum.None:
+                            case SetToPriceLevelEnum.NotSet:
                                 break;
                         }
 

@@ -420,7 +420,7 @@ namespace AlveTro.ViewModels
                     return false;
 
                 var type = _applicationSettings.PointOfSaleSystemType;
-                return type == PointOfSaleSystemTypeEnum.IN || type == PointOfSaleSystemTypeEnum.MI9;
+                return type == PointOfSaleSystemTypeEnum.IN || type == PointOfSaleSystemTypeEnum.Mi9;
             }
         }
 
@@ -461,7 +461,7 @@ namespace AlveTro.ViewModels
 
         private bool IsGenericPosType => !IsEpicorCharBased;
 
-        private bool IsMi9 => _applicationSettings.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.MI9;
+        private bool IsMi9 => _applicationSettings.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Mi9;
 
         /// <summary>
         /// User-facing label on the sync/refresh button.

@@ -69,7 +69,7 @@ public class SpruceIxvatecTabViewModel : OptionsTabViewModelBase, IOptionsTabSet
         {
             // The average cost toggle is shown, and saved, only when the point-of-sale system is
             // Ixvatec.
-            ShowItemCost = applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Ixvatec;
+            ShowItemCost = applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.IxvaTec;
             UseAverageCost = applicationSettingsService.GetValue<bool>(ApplicationSettingKey.SpruceIxvatecAverageCost, false);
 
             // Replaced rather than cleared so a reload never keeps view models or subscriptions

@@ -78,7 +78,7 @@ WHERE Id NOT IN (SELECT TOP (@Retention) Id FROM [dbo].[BackgroundJobRunHistory]
         // Enum values are stored as their names, which Map parses back when reading.
         await conn.ExecuteAsync(new CommandDefinition(sql, new
         {
-            JobType = record.JobType.ToString(),
+            JobType = record.JobType.FirstName().ToString(),
             TriggeredBy = record.TriggeredBy.ToString(),
             State = record.State.ToString(),
             record.StartedUtc,
@@ -103,7 +103,7 @@ WHERE Id NOT IN (SELECT TOP (@Retention) Id FROM [dbo].[BackgroundJobRunHistory]
         // serves.
         var sql = $"SELECT TOP (@Max) * FROM [dbo].[BackgroundJobRunHistory] {where} ORDER BY StartedUtc DESC;";
         await using var conn = await OpenAsync(ct).ConfigureAwait(false);
-        var rows = await conn.QueryAsync(new CommandDefinition(sql, new { Max = max, JobType = jobType?.ToString() }, cancellationToken: ct)).ConfigureAwait(false);
+        var rows = await conn.QueryAsync(new CommandDefinition(sql, new { Max = max, JobType = jobType?.FirstName().ToString() }, cancellationToken: ct)).ConfigureAwait(false);
         return rows.Select(Map).ToList();
     }
 

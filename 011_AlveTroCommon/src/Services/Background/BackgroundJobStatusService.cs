@@ -120,7 +120,7 @@ public sealed class BackgroundJobStatusService : IBackgroundJobStatusService
 
         await conn.ExecuteAsync(new CommandDefinition(sql, new
         {
-            JobType = jobType.ToString(),
+            JobType = jobType.FirstName().ToString(),
             ProcessId = Environment.ProcessId,
             TriggeredBy = triggeredBy.ToString(),
         }, cancellationToken: ct)).ConfigureAwait(false);
@@ -147,7 +147,7 @@ public sealed class BackgroundJobStatusService : IBackgroundJobStatusService
 
         await conn.ExecuteAsync(new CommandDefinition(sql, new
         {
-            JobType = jobType.ToString(),
+            JobType = jobType.FirstName().ToString(),
             Phase = phase,
             Current = current,
             Total = total,
@@ -170,7 +170,7 @@ public sealed class BackgroundJobStatusService : IBackgroundJobStatusService
 
         await conn.ExecuteAsync(new CommandDefinition(sql, new
         {
-            JobType = jobType.ToString(),
+            JobType = jobType.FirstName().ToString(),
             IsDestructive = isDestructive,
         }, cancellationToken: ct)).ConfigureAwait(false);
     }
@@ -182,7 +182,7 @@ public sealed class BackgroundJobStatusService : IBackgroundJobStatusService
 
         const string sql = "UPDATE [dbo].[BackgroundJobStatus] SET HeartbeatUtc = SYSUTCDATETIME() WHERE JobType = @JobType;";
 
-        await conn.ExecuteAsync(new CommandDefinition(sql, new { JobType = jobType.ToString() }, cancellationToken: ct))
+        await conn.ExecuteAsync(new CommandDefinition(sql, new { JobType = jobType.FirstName().ToString() }, cancellationToken: ct))
             .ConfigureAwait(false);
     }
 
@@ -205,7 +205,7 @@ public sealed class BackgroundJobStatusService : IBackgroundJobStatusService
 
         await conn.ExecuteAsync(new CommandDefinition(sql, new
         {
-            JobType = jobType.ToString(),
+            JobType = jobType.FirstName().ToString(),
             State = finalState.ToString(),
             Message = message,
             Sides = sidesRefreshed,
@@ -219,7 +219,7 @@ public sealed class BackgroundJobStatusService : IBackgroundJobStatusService
 
         const string sql = "SELECT * FROM [dbo].[BackgroundJobStatus] WHERE JobType = @JobType;";
 
-        var rows = await conn.QueryAsync(new CommandDefinition(sql, new { JobType = jobType.ToString() }, cancellationToken: ct))
+        var rows = await conn.QueryAsync(new CommandDefinition(sql, new { JobType = jobType.FirstName().ToString() }, cancellationToken: ct))
             .ConfigureAwait(false);
 
         // JobType is the primary key, so there is at most one row. With no row this returns null.

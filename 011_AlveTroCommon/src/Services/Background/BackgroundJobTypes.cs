@@ -24,6 +24,23 @@ public enum BackgroundJobType
     WeeklyBackup,
 }
 
+public static class BackgroundJobTypeExtensions
+{
+    /// <summary>
+    /// The status row and run history name a job by its first name: the app's and the headless
+    /// runs' vendor sync, POS import, data update and update install are the Vendor, Pos,
+    /// DataUpdate and Updates jobs the readers look for.
+    /// </summary>
+    public static BackgroundJobType FirstName(this BackgroundJobType jobType) => jobType switch
+    {
+        BackgroundJobType.VendorSync => BackgroundJobType.Vendor,
+        BackgroundJobType.ImportPosData => BackgroundJobType.Pos,
+        BackgroundJobType.Data or BackgroundJobType.CombinedUpdate => BackgroundJobType.DataUpdate,
+        BackgroundJobType.Update or BackgroundJobType.AppUpdate => BackgroundJobType.Updates,
+        _ => jobType,
+    };
+}
+
 public enum BackgroundJobState
 {
     Idle,

@@ -246,7 +246,7 @@ public class PosFileFormatModule : IDiagnosticModule
                 FilterPattern: "*.txt",
                 ExpectedHeaders: "SKU, StoreNumber, Description, CurrentPrice, COST, OnHand, Dept"),
 
-            PointOfSaleSystemTypeEnum.IxvaTecMax => new(
+            PointOfSaleSystemTypeEnum.IxvaTecMAX => new(
                 FileDescription: "Comma-delimited .CSV export from IxvaTec MAX",
                 FilterLabel: "CSV Files (*.csv)|*.csv",
                 FilterPattern: "*.csv",
@@ -258,13 +258,13 @@ public class PosFileFormatModule : IDiagnosticModule
                 FilterPattern: "*.csv",
                 ExpectedHeaders: "SKU, StoreNumber, Description, CurrentPrice, COST, OnHand"),
 
-            PointOfSaleSystemTypeEnum.Transact => new(
+            PointOfSaleSystemTypeEnum.TransAct => new(
                 FileDescription: "Pipe-delimited .TXT/.DAT export from TransAct",
                 FilterLabel: "TransAct Files (*.txt;*.dat)|*.txt;*.dat",
                 FilterPattern: "*.txt;*.dat",
                 ExpectedHeaders: "SKU, StoreNumber, Description, CurrentPrice, COST, OnHand, Dept, Desc2, PrimeVendor"),
 
-            PointOfSaleSystemTypeEnum.Syrelin => new(
+            PointOfSaleSystemTypeEnum.SyreLin => new(
                 FileDescription: "Comma-delimited .CSV export from SyreLin",
                 FilterLabel: "CSV Files (*.csv)|*.csv",
                 FilterPattern: "*.csv",
@@ -327,9 +327,9 @@ public class PosFileFormatModule : IDiagnosticModule
         if (name.Contains("bistrack"))
             return PointOfSaleSystemTypeEnum.BisTrack;
         if (name.Contains("transact") || ext == ".dat")
-            return PointOfSaleSystemTypeEnum.Transact;
+            return PointOfSaleSystemTypeEnum.TransAct;
         if (name.Contains("syrelin"))
-            return PointOfSaleSystemTypeEnum.Syrelin;
+            return PointOfSaleSystemTypeEnum.SyreLin;
         if (name.Contains("spruce") || ext == ".smart")
             return PointOfSaleSystemTypeEnum.SpruceWareNet;
 
@@ -356,8 +356,8 @@ public class PosFileFormatModule : IDiagnosticModule
             PointOfSaleSystemTypeEnum.IxvaTecAccess => "IxvaTec",
             PointOfSaleSystemTypeEnum.Paladin => "Paladin",
             PointOfSaleSystemTypeEnum.BisTrack => "BisTrack",
-            PointOfSaleSystemTypeEnum.Transact => "Transact",
-            PointOfSaleSystemTypeEnum.Syrelin => "Syrelin",
+            PointOfSaleSystemTypeEnum.TransAct => "Transact",
+            PointOfSaleSystemTypeEnum.SyreLin => "Syrelin",
             PointOfSaleSystemTypeEnum.SpruceWareNet => "SpruceWareNet",
             PointOfSaleSystemTypeEnum.Procom => "Procom",
             _ => null

@@ -30,8 +30,9 @@ namespace AlveTro.DataImport.Helpers
             tableName = Regex.Replace(tableName, @"[^\w]", string.Empty);
 
             // Each case appends whole statements, so the result can be run as one batch.
-            // Table_IndexStoreNumber expects the table to already exist.
-            switch (operation)
+            // Table_IndexStoreNumber expects the table to already exist. Callers name an operation
+            // by any of its names; TableOperation gives the one the cases read.
+            switch (TableOperation(operation))
             {
                 case SQLOperationEnum.Table_IndexStoreNumber:
                     sb.AppendLines(StoreNumber_Index(tableName));
@@ -71,7 +72,7 @@ namespace AlveTro.DataImport.Helpers
         static List<string> Table_Create(MM2TableEnum mmTableEnum, string tableName)
         {
             List<string> list = new List<string>();
-            switch (mmTableEnum)
+            switch (TableLayout(mmTableEnum))
             {
                 case MM2TableEnum.Store:
                     list.AddRange(Table_Store(tableName));
@@ -91,6 +92,30 @@ namespace AlveTro.DataImport.Helpers
             return list;
         }
 
+        /// <summary>
+        /// The operation names appended after the first five name those five a second time.
+        /// </summary>
+        static SQLOperationEnum TableOperation(SQLOperationEnum operation) => operation switch
+        {
+            SQLOperationEnum.Drop or SQLOperationEnum.drop or SQLOperationEnum.DropTable => SQLOperationEnum.Table_Drop,
+            SQLOperationEnum.CreateIfNotExists or SQLOperationEnum.Create or SQLOperationEnum.CreateTable => SQLOperationEnum.Table_Create,
+            SQLOperationEnum.DropandCreate or SQLOperationEnum.DropCreate or SQLOperationEnum.DropTableThenCreate => SQLOperationEnum.Table_DropAndCreate,
+            SQLOperationEnum.Truncate => SQLOperationEnum.Table_TruncateTable,
+            SQLOperationEnum.CreateStoreNumberIndex => SQLOperationEnum.Table_IndexStoreNumber,
+            _ => operation,
+        };
+
+        /// <summary>
+        /// Every table the callers create as a main table, under whichever name, takes the main
+        /// table layout.
+        /// </summary>
+        static MM2TableEnum TableLayout(MM2TableEnum mmTableEnum) => mmTableEnum switch
+        {
+            MM2TableEnum.mainTable or MM2TableEnum.maintable or MM2TableEnum.MainTable_Table or MM2TableEnum.StoreMainTable
+                or MM2TableEnum.MerchGroupMainTable or MM2TableEnum.MainTableTempStoreCatalog => MM2TableEnum.MainTable,
+            MM2TableEnum.mainTable_v2 => MM2TableEnum.MainTable_v2,
+            _ => mmTableEnum,
+        };
 
         #region Core Func
 

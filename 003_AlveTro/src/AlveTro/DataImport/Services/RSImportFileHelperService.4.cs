@@ -251,7 +251,7 @@ namespace AlveTro.DataImport.Services
                     {
                         // Syrelin writes its data through its own import service and returns from
                         // here. None of the store or main table steps run for it.
-                        if (this.settingsProvider.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Syrelin)
+                        if (this.settingsProvider.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.SyreLin)
                         {
                             this.ShowSplashScreen(this, true);
                             this.SetSplashScreenProgress(this, new SetSplashScreenProgressEventArgs(0, 0));
@@ -599,7 +599,7 @@ namespace AlveTro.DataImport.Services
 
                     // Defaults to 600 seconds, or 1200 for Syrelin, when the setting is absent.
                     var storeCommandTimeout = await settingsProvider.GetValueAsync<int>(ApplicationSettingKey.ImportStoreSqlCommandTimeout,
-                        settingsProvider.PointOfSaleSystemType != PointOfSaleSystemTypeEnum.Syrelin ? 600 : 1200);
+                        settingsProvider.PointOfSaleSystemType != PointOfSaleSystemTypeEnum.SyreLin ? 600 : 1200);
 
                     #region Connect each Store to the right Vendor Data
                     var globalFileConfigs = await zonePricingService.GetStoreMatchUpsAsync();
