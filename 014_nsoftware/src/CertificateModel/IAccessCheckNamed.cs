@@ -1,5 +1,3 @@
-using FilePath = ScpIO.LocalFileInfo;
-
 namespace CertificateModel {
     /// <summary>
     /// Access test for a path with an extra name.

@@ -136,7 +136,7 @@ namespace nsoftware.RaldaRix
 	}
 
 	/// <summary>List of Certificate instances (the engine list holds NativeCertificate).</summary>
-	public sealed class CertificateList : EngineListView<Certificate>
+	public class CertificateList : EngineListView<Certificate>
 	{
 		internal CertificateList(IList list, bool readOnly) : base(list, readOnly) { }
 
@@ -149,7 +149,7 @@ namespace nsoftware.RaldaRix
 	}
 
 	/// <summary>List of CertExtension instances (the engine list holds CertificateExtension).</summary>
-	public sealed class CertExtensionList : EngineListView<CertExtension>
+	public class CertExtensionList : EngineListView<CertExtension>
 	{
 		internal CertExtensionList(IList list, bool readOnly) : base(list, readOnly) { }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 
-using nsoftware.RaldaRix.System;
 
 #pragma warning disable 1591
 #pragma warning disable 1573

@@ -11,16 +11,6 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
     await SendChannelMessageAsync(channel, args).ConfigureAwait(false);
   }
 
-  private async Task SendMessageAsync(string message) {
-    // Debug lines are sent only in strict mode and always end in CRLF.
-    if (!IsStrictMode) {
-      return;
-    }
-    if (!message.EndsWith("\r\n", StringComparison.Ordinal)) {
-      message = message + "\r\n";
-    }
-    await SendBannerAsync("[Debug] " + message, _wkc()).ConfigureAwait(false);
-  }
 
   private async Task NegotiateAlgorithmsAsync(Packet reader) {
     string[] kexAlgorithms;

@@ -7,29 +7,6 @@ using System.Security.Cryptography;
 
     internal abstract partial class SshSessionBase : SshConnectionBase {
 
-  public const int ErrorGenerateX = 1006;
-  public const int ErrorHostKey = 1010;
-  public const int ErrorCompression = 1013;
-  public const int ErrorDhGroup = 1034;
-
-  protected internal bool IsRekeying = false;
-  private CertificateHandle HostCertificate = null;
-  protected internal BigNumber Prime = null;
-  protected internal BigNumber Generator = null;
-  protected internal BigNumber PublicValue = null;
-  protected internal BigNumber ExchangeHash2 = null;
-  protected internal BigNumber SendMacKey = null;
-  protected internal BigNumber ReceiveMacKey = null;
-  protected internal CipherTransform DhEngine = null;
-  protected internal byte[] HostKey = null;
-  private bool IsCompressed = false;
-  protected internal byte[] ClientKexPayload = null;
-  protected internal byte[] ServerKexPayload = null;
-  public abstract void SetPrivateValue(BigNumber value);
-  protected internal string GroupName = "";
-  private long MaxSessionBytes = 0;
-  protected internal int InitialWindow = 2048;
-  protected KerberosAuthenticator ExchangeState = new KerberosAuthenticator();
   protected internal bool VerifySignature(CertificateHandle certificate, string algorithm, byte[] signatureBlob,
       byte[] data) {
     Packet reader = new Packet(signatureBlob);

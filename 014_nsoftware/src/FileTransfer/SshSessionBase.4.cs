@@ -389,10 +389,6 @@ namespace FileTransfer
 		{
 			WriteLogMessage(1, message);
 		}
-		public async Task SendLogAsync(int stage, string name)
-		{
-			await _joe(stage, name).ConfigureAwait(false);
-		}
 		public void WriteLogMessage(int level, string message)
 		{
 			LogIfEnabled(level, message, InfoCategory);
@@ -411,10 +407,6 @@ namespace FileTransfer
 		public async Task AuthenticateAsync(string name, string data)
 		{
 			await _O3G(name, data).ConfigureAwait(false);
-		}
-		public async Task SendServiceMessageAsync(int index, string name, string data)
-		{
-			await _eDF(index, name, data).ConfigureAwait(false);
 		}
 		public void LogIfEnabled(int level, string message, string category)
 		{

@@ -54,12 +54,6 @@ namespace FileTransfer
 			ProcessInput(LicenseChecker.EmptyBytes);
 		}
 
-		private async Task ReportWarningAsync(int code, string message)
-		{
-			await CallBaseReportWarningAsync(code, message).ConfigureAwait(false);
-			// MaxPacketSize is cleared only after the base warning has been reported.
-			MaxPacketSize = 0;
-		}
 
 		private async Task ProcessReceivedDataAsync(byte[] buffer)
 		{

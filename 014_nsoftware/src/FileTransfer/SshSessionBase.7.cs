@@ -6,14 +6,6 @@ using System.Threading.Tasks;
 
 internal abstract partial class SshSessionBase : SshConnectionBase {
 
-	internal async Task ReportErrorAsync(int code, string hostName)
-	{
-		// The base report runs first; only afterwards are the packet size and state zeroed, so the
-		// reset doesn't touch what the base call sees.
-		await this.CallBaseReportErrorAsync(code, hostName).ConfigureAwait(false);
-		this.MaxPacketSize = 0;
-		this.State = (byte) 0;
-	}
 
 	internal async Task WaitForReplyAsync()
 	{

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 namespace FileTransfer
 {
 	internal abstract partial class SshSessionBase : SshConnectionBase {
-		private async Task<byte[]> DeriveKeyAsync(char kind, int length) {
+		private async Task<byte[]> ReadUntilAsync(char kind, int length) {
 			bool useEngine = (ExchangeHash2 != null);
 			byte[] prefix = null;
 			Packet keyPacket = new Packet();

@@ -1,5 +1,4 @@
 using nsoftware.RaldaRix;
-using nsoftware.InRuntime;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;

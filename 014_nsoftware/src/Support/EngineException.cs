@@ -7,22 +7,16 @@ namespace AeadCiphers
 	/// The error every engine class throws: a numeric code and a message. The public components
 	/// turn it into a RaldaRixException carrying the same code. The obfuscated members (_2kd, _VVD,
 	/// _u0A, _cWf) are the names some callers use for GetCode, GetMessage, MessageOf and CodeOf.
+	/// It is the async half's SshException with the sync half's names, so the async engine's
+	/// handlers also catch the errors of the helpers both halves share.
 	/// </summary>
-	internal class EngineException : Exception
+	internal class EngineException : FileTransfer.SshException
 	{
-		private readonly int code;
-
 		public EngineException(string message) : this(-1, message) { }
 
-		public EngineException(int code, string message) : base(message)
-		{
-			this.code = code;
-		}
+		public EngineException(int code, string message) : base(code, message) { }
 
-		public EngineException(Exception inner, int code, string message) : base(message, inner)
-		{
-			this.code = code;
-		}
+		public EngineException(Exception inner, int code, string message) : base(inner, code, message) { }
 
 		public EngineException(Exception inner, string message) : this(inner, CodeOf(inner), message) { }
 
@@ -48,7 +42,7 @@ namespace AeadCiphers
 		/// </summary>
 		public static int CodeOf(Exception e)
 		{
-			return e is EngineException ee ? ee.code : -1;
+			return e is FileTransfer.SshException se ? se.Code : -1;
 		}
 
 		public static int GetErrorCode(Exception e) { return CodeOf(e); }

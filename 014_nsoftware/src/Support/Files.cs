@@ -649,7 +649,7 @@ namespace nsoftware.RaldaRix
 	}
 
 	/// <summary>The entries of the last directory listing (read-only).</summary>
-	public sealed class DirEntryList : System.Collections.ObjectModel.ReadOnlyCollection<DirEntry>
+	public class DirEntryList : System.Collections.ObjectModel.ReadOnlyCollection<DirEntry>
 	{
 		internal DirEntryList(ScpIO.ObjectList entries, bool readOnly) : base(Wrap(entries)) { }
 

@@ -742,7 +742,7 @@ namespace nsoftware.@async.RaldaRix {
 		public Firewall Firewall {
 			get {
 				try {
-					FileTransfer.FirewallSettings cfg = obj.GetFirewall();
+					FirewallSettings cfg = obj.GetFirewall();
 					// A null setting maps to a null property. Otherwise a new wrapper is built
 					// around the session's settings on each read.
 					return cfg != null ? new Firewall(cfg) : null;
@@ -839,7 +839,7 @@ namespace nsoftware.@async.RaldaRix {
 		public Certificate SSHAcceptServerHostKey {
 			get {
 				try {
-					FileTransfer.CertificateHandle cfg = obj.GetCertificate();
+					CertificateHandle cfg = obj.GetCertificate();
 					return cfg != null ? new Certificate(cfg) : null;
 				}
 				catch (FileTransfer.SshException e) {
@@ -903,7 +903,7 @@ namespace nsoftware.@async.RaldaRix {
 		public Certificate SSHCert {
 			get {
 				try {
-					FileTransfer.CertificateHandle cfg = obj.GetClientCertificate();
+					CertificateHandle cfg = obj.GetClientCertificate();
 					return cfg != null ? new Certificate(cfg) : null;
 				}
 				catch (FileTransfer.SshException e) {

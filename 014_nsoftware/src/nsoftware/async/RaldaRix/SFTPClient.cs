@@ -923,7 +923,7 @@ namespace nsoftware.async.RaldaRix {
     public Firewall Firewall {
       get {
       try {
-        FileTransfer.FirewallSettings __v = obj.GetFirewall();
+        FirewallSettings __v = obj.GetFirewall();
         return __v == null ? null : new Firewall(__v);
       }
       catch (FileTransfer.SshException _ex) {
@@ -932,7 +932,7 @@ namespace nsoftware.async.RaldaRix {
       }
       set {
       try {
-        obj.SetFirewall(value == null ? null : (FileTransfer.FirewallSettings) value.Unwrap());
+        obj.SetFirewall(value == null ? null : (FirewallSettings) value.Unwrap());
       }
       catch (FileTransfer.SshException _ex) {
         throw new nsoftware.async.RaldaRix.RaldaRixException(_ex, "SFTPClient");
@@ -1132,7 +1132,7 @@ namespace nsoftware.async.RaldaRix {
     public Certificate SSHAcceptServerHostKey {
       get {
       try {
-        FileTransfer.CertificateHandle __v = obj.GetSSHAcceptServerHostKey();
+        CertificateHandle __v = obj.GetSSHAcceptServerHostKey();
         return __v == null ? null : new Certificate(__v);
       }
       catch (FileTransfer.SshException _ex) {
@@ -1141,7 +1141,7 @@ namespace nsoftware.async.RaldaRix {
       }
       set {
       try {
-        obj.SetSSHAcceptServerHostKey(value == null ? null : (FileTransfer.CertificateHandle) value.Unwrap());
+        obj.SetSSHAcceptServerHostKey(value == null ? null : (CertificateHandle) value.Unwrap());
       }
       catch (FileTransfer.SshException _ex) {
         throw new nsoftware.async.RaldaRix.RaldaRixException(_ex, "SFTPClient");
@@ -1197,7 +1197,7 @@ namespace nsoftware.async.RaldaRix {
     public Certificate SSHCert {
       get {
       try {
-        FileTransfer.CertificateHandle __v = obj.GetSSHCert();
+        CertificateHandle __v = obj.GetSSHCert();
         return __v == null ? null : new Certificate(__v);
       }
       catch (FileTransfer.SshException _ex) {
@@ -1206,7 +1206,7 @@ namespace nsoftware.async.RaldaRix {
       }
       set {
       try {
-        obj.SetSSHCert(value == null ? null : (FileTransfer.CertificateHandle) value.Unwrap());
+        obj.SetSSHCert(value == null ? null : (CertificateHandle) value.Unwrap());
       }
       catch (FileTransfer.SshException _ex) {
         throw new nsoftware.async.RaldaRix.RaldaRixException(_ex, "SFTPClient");

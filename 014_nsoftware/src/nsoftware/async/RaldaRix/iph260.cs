@@ -7,7 +7,6 @@ using System.Threading;
 using System.Security.Cryptography.X509Certificates;
 using System.Linq;
 using System.Text;
-using nsoftware.RaldaRix.System;
 namespace nsoftware.@async.RaldaRix {
     // This class is used to activate the run-time license.
     internal class SExecExtraValues : LicenseProvider {

@@ -1,0 +1,70 @@
+// The async half (FileTransfer, nsoftware.async.RaldaRix) names the engine helpers it shares
+// with the sync half (AeadCiphers, ScpIO) by its own names. Each alias points such a name at the
+// sync half's class of the same role; the members the async callers use by their own names sit
+// in that class's async partial (AsyncSupport/*.Twins.cs). Names the sync half also declares
+// (BigNumber, CipherTransform, KeyBag, PrivateKeyInfo, FileEntry, ...) keep their sync meaning
+// inside namespace AeadCiphers, whose own types come before these aliases.
+global using Packet = AeadCiphers.DataEventArgs;
+global using ReplyMessage = AeadCiphers.DataEventArgs;
+global using StringHelper = AeadCiphers.BufferHelper;
+global using ByteArrayUtil = AeadCiphers.BufferHelper;
+global using EdwardsMath = AeadCiphers.EdwardsMath2;
+global using CertificateHandle = AeadCiphers.NativeCertificate;
+global using BigNumber = AeadCiphers.Asn1Integer;
+global using EcCurveKey = AeadCiphers.EcdsaKey;
+global using CertificateInfo2 = AeadCiphers.CertificateParser;
+global using OptionReader = AeadCiphers.ConfigArgs;
+global using CommandOptions = AeadCiphers.ConfigArgs;
+global using ByteAccumulator = AeadCiphers.ByteQueue2;
+global using KeyMaterial = AeadCiphers.CertificateKeyInfo;
+global using CipherTransform = AeadCiphers.CryptoEngine;
+global using PrivateKeyBlob = AeadCiphers.PrivateKeyInfo;
+global using PrivateKeyInfo = AeadCiphers.PrivateKeyInfo2;
+global using ICipherCore = AeadCiphers.SymmetricAlgorithmBase;
+global using ChunkInfo = AeadCiphers.DateFormatter;
+global using FileEntry = AeadCiphers.DirectoryEntry;
+global using CertificateFileReader = AeadCiphers.CertificateBundle;
+global using RuntimeInfo = AeadCiphers.ProtocolConstants;
+global using ChecksumTypes = AeadCiphers.BCryptNative;
+global using RdnSequence = AeadCiphers.DistinguishedNameSequence;
+global using AnsiStripFilter = AeadCiphers.TransformFilter;
+global using AsnElement = AeadCiphers.DerValue;
+global using AuthKeyMaterial = AeadCiphers.KeyPairInfo;
+global using EcPoint = AeadCiphers.SessionState;
+global using EdPrivateKey = AeadCiphers.EdwardsPrivateKey;
+global using EdPublicKey = AeadCiphers.EdwardsPublicKey;
+global using FirewallSettings = AeadCiphers.NativeFirewall;
+global using HmacHasher = AeadCiphers.HmacEngine;
+global using KeyBag = AeadCiphers.EncryptedBundle;
+global using KeyParametersBase = AeadCiphers.KeyPair;
+global using PlainPrivateKeyInfo = AeadCiphers.KeyBag2;
+global using RandomAccessFile = AeadCiphers.RemoteFile;
+global using SymmetricCipher = AeadCiphers.SymmetricCipher2;
+global using AlgorithmIdentifier = AeadCiphers.SignatureInfo;
+global using Decompressor = AeadCiphers.ZlibInflater;
+global using Compressor = AeadCiphers.ZlibDeflater;
+global using CipherEncryptorBase = AeadCiphers.BlockCipherEncryptorBase;
+global using CipherDecryptorBase = AeadCiphers.BlockCipherDecryptorBase;
+global using TeaPrimitives = AeadCiphers.CoreBase;
+global using CipherInitializerBase = AeadCiphers.CngCipherBase;
+global using CloneableNode = AeadCiphers.ArgumentBase;
+global using CollectionHelper = AeadCiphers.ThreadWaiter;
+global using RandomBytes = AeadCiphers.RandomGenerator;
+global using CurveDomain2 = AeadCiphers.CurveDomain;
+global using Block64Rounds = AeadCiphers.DesCore;
+global using GcmProcessor = AeadCiphers.GcmEngine;
+global using AesBlockCipher = AeadCiphers.AesEngine;
+global using Block128Core = AeadCiphers.BlockCipher128Core;
+global using KeyProvider = AeadCiphers.KeyProviderHelper;
+global using MaskMatcher = AeadCiphers.FileMaskMatcher;
+global using CryptoAlgorithm = AeadCiphers.FipsKeyAgreement;
+global using DateTimeUtil = AeadCiphers.FileTimeConverter;
+global using TlsKeyConstants = AeadCiphers.ChainStatus;
+global using CertificateInfo = AeadCiphers.CertificateInfo;
+global using KeyHandle = AeadCiphers.KeyHandle;
+global using ContentInfo = AeadCiphers.ContentInfo;
+global using CertificateSink = AeadCiphers.CertificateSink;
+global using CertificateRequest = AeadCiphers.CertificateWrapper;
+global using AlgorithmList = CertificateModel.AlgorithmList;
+global using LocalFileStream = CertificateModel.LocalFileStream;
+global using FilePath = CertificateModel.FilePath;

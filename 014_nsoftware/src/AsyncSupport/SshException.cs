@@ -1,0 +1,31 @@
+using System;
+
+namespace FileTransfer
+{
+	/// <summary>
+	/// The error the async engine throws: a numeric code and a message. The async components turn
+	/// it into their RaldaRixException with the same code. The sync half's EngineException derives
+	/// from it, so errors of the helpers both halves share are caught here as well.
+	/// </summary>
+	internal class SshException : Exception
+	{
+		protected readonly int code;
+
+		public SshException(string message) : this(-1, message) { }
+
+		public SshException(int code, string message) : base(message)
+		{
+			this.code = code;
+		}
+
+		public SshException(Exception inner, int code, string message) : base(message, inner)
+		{
+			this.code = code;
+		}
+
+		/// <summary>Wraps another exception, keeping its code when it is an engine error.</summary>
+		public SshException(Exception inner) : this(inner, AeadCiphers.EngineException.CodeOf(inner), AeadCiphers.EngineException.MessageOf(inner)) { }
+
+		public int Code { get { return code; } }
+	}
+}
