@@ -77,6 +77,7 @@ namespace CertificateModel
 		public static string DecodeString(byte[] data, string charset) { return BytesToString(data, charset); }
 		public static string GetString(byte[] data, string charset) { return BytesToString(data, charset); }
 		public static string Decode(byte[] data, string charset) { return BytesToString(data, charset); }
+		public static string _kHF(byte[] data, string charset) { return BytesToString(data, charset); }
 		public static byte[] StringToBytes(string text, string charset) { return ScpIO.ByteTextConverter.StringToBytes(text, charset); }
 		public static byte[] Encode(string text, string charset) { return StringToBytes(text, charset); }
 	}

@@ -254,7 +254,19 @@ namespace AeadCiphers
 		protected ICryptoTransform transform;
 		protected bool decrypting;
 
-		public abstract void Initialize(string algorithmName, byte[] key, byte[] iv, bool decrypt, CipherMode mode, PaddingMode padding, string config);
+		/// <summary>
+		/// Sets up the algorithm and its transform. The sync front ends override Initialize, the
+		/// async one (FileTransfer.PaddingHelper) InitializeCipher; each name leads to the other.
+		/// </summary>
+		public virtual void Initialize(string algorithmName, byte[] key, byte[] iv, bool decrypt, CipherMode mode, PaddingMode padding, string config)
+		{
+			InitializeCipher(algorithmName, key, iv, decrypt, mode, padding, config);
+		}
+
+		public virtual void InitializeCipher(string algorithmName, byte[] key, byte[] iv, bool decrypt, CipherMode mode, PaddingMode padding, string config)
+		{
+			Initialize(algorithmName, key, iv, decrypt, mode, padding, config);
+		}
 
 		public virtual byte[] Process(byte[] data, int offset, int count, bool final)
 		{

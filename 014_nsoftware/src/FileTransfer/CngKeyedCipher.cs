@@ -194,7 +194,7 @@ namespace FileTransfer
 				private class CngAuthenticatedTransform : IEncryptionTransform, ICryptoTransform, IDisposable
 				{
 						private CngKeyedCipher owner;
-						private ChecksumTypes.CipherModeState modeState;
+						private ChecksumTypes.AuthenticatedCipherModeInfo modeState;
 						private byte[] macContext;
 						private bool encrypting;
 						private bool finalized;
@@ -235,7 +235,7 @@ namespace FileTransfer
 
 										//dispose of previous state
 										modeState.Dispose();
-										modeState = new ChecksumTypes.CipherModeState(iv, aad, tag, maxTagLength);
+										modeState = new ChecksumTypes.AuthenticatedCipherModeInfo(iv, aad, tag, maxTagLength);
 
 										if (owner.IsAuthenticatedMode)
 										{

@@ -80,7 +80,7 @@ internal class WindowsCertificate :CertificateBase, ISshChannelSession, IDisposa
     SetChannelInfo(store_type,o,_gfA);
   }
 
-  public override byte[] GetCertificateBytes()
+  public override byte[] GetCertificateData()
   {
     return _riD;
   }

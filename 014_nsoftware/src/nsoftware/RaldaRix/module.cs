@@ -289,7 +289,8 @@ namespace nsoftware.@async.RaldaRix
         sftSocket = 6,
         sftCharDevice = 7,
         sftBlockDevice = 8,
-        sftFIFO = 9
+        sftFIFO = 9,
+        stFile = sftRegular
     }
 
     public enum SSHClientSSHAuthModes

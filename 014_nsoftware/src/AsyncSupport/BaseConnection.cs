@@ -1,0 +1,6 @@
+namespace FileTransfer
+{
+	internal class BaseConnection
+	{
+	}
+}

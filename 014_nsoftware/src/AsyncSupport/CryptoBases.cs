@@ -1,0 +1,142 @@
+using System;
+using System.Security.Cryptography;
+using AeadCiphers;
+
+namespace FileTransfer
+{
+	/// <summary>
+	/// The async half's authenticated-cipher base: the sync half's AeadAlgorithmBase, creating the
+	/// async IEncryptionTransform. The ciphers override either CreateEncryptor/CreateDecryptor with
+	/// associated data or CreateEncryptorWithAad/CreateDecryptorWithTag; each pair leads to the
+	/// other. _YCc, _n6D, _fpA, _DRd and _nYC are the names the ciphers use for the legal tag
+	/// sizes, SetTagSize, GetTagSize, SetKey and SetIV.
+	/// </summary>
+	internal abstract class AeadCipherBase : AeadAlgorithmBase
+	{
+		protected KeySizes[] _YCc { get { return LegalTagSizesValue; } set { LegalTagSizesValue = value; } }
+
+		public void _n6D(int bits) { SetTagSize(bits); }
+		public int _fpA() { return GetTagSize(); }
+		public void _DRd(byte[] key) { SetKey(key); }
+		public void _nYC(byte[] iv) { SetIV(iv); }
+
+		public new virtual IEncryptionTransform CreateEncryptor(byte[] key, byte[] iv, byte[] aad) { return CreateEncryptorWithAad(key, iv, aad); }
+		public new virtual IEncryptionTransform CreateDecryptor(byte[] key, byte[] iv, byte[] aad, byte[] tag) { return CreateDecryptorWithTag(key, iv, aad, tag); }
+		public virtual IEncryptionTransform CreateEncryptorWithAad(byte[] key, byte[] iv, byte[] aad) { return CreateEncryptor(key, iv, aad); }
+		public virtual IEncryptionTransform CreateDecryptorWithTag(byte[] key, byte[] iv, byte[] aad, byte[] tag) { return CreateDecryptor(key, iv, aad, tag); }
+
+		public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV) { return CreateEncryptor(rgbKey, rgbIV, GetAssociatedData()); }
+		public override ICryptoTransform CreateDecryptor(byte[] rgbKey, byte[] rgbIV) { return CreateDecryptor(rgbKey, rgbIV, GetAssociatedData(), GetExpectedTag()); }
+	}
+
+	/// <summary>
+	/// The async half's encrypting block-mode transform: the sync half's BlockModeTransform. The
+	/// block primitive, which works on _Z0f (the chain block) in place, goes by several names in
+	/// the ciphers (EncryptBlock, DecryptBlock, ProcessEncryptBlock, ResetState, FinalizeBlock),
+	/// each leading to the next, so a cipher overrides any one of them; ProcessBlock is
+	/// the direct path and ProcessChunk the associated-data call.
+	/// </summary>
+	internal abstract class CipherEncryptorBase : BlockModeTransform
+	{
+		protected CipherEncryptorBase(byte[] iv, int inputSize, int outputSize, CipherMode cipherMode, PaddingMode paddingMode, int feedback)
+			: base(iv, inputSize, outputSize, cipherMode, paddingMode, feedback)
+		{
+		}
+
+		protected byte[] _Z0f { get { return chainBlock; } set { chainBlock = value; } }
+		protected bool _nbc { get { return canReuseTransform; } set { canReuseTransform = value; } }
+		protected bool _5Ud { get { return canTransformMultipleBlocks; } set { canTransformMultipleBlocks = value; } }
+		protected bool _QUF { get { return processesDirectly; } set { processesDirectly = value; } }
+		protected CipherMode _FZd { get { return mode; } set { mode = value; } }
+
+		protected override void ComputeKeystream() { EncryptBlock(); }
+		protected virtual void EncryptBlock() { DecryptBlock(); }
+		protected virtual void DecryptBlock() { ProcessEncryptBlock(); }
+		protected virtual void ProcessEncryptBlock() { ResetState(); }
+		protected virtual void ResetState() { FinalizeBlock(); }
+		protected virtual void FinalizeBlock() { }
+
+		protected override void ProcessDirect(byte[] input, int inputOffset, int count, byte[] output, int outputOffset)
+		{
+			ProcessBlock(input, inputOffset, count, output, outputOffset);
+		}
+
+		protected virtual void ProcessBlock(byte[] input, int inputOffset, int count, byte[] output, int outputOffset)
+		{
+			base.ProcessDirect(input, inputOffset, count, output, outputOffset);
+		}
+
+		public override void ProcessAdditionalData(byte[] iv, byte[] aad, int tagLength) { ProcessChunk(iv, aad, tagLength); }
+		public virtual void ProcessChunk(byte[] iv, byte[] aad, int tagLength) { }
+		public virtual void Reinitialize(byte[] iv, byte[] aad, int tagBits) { }
+	}
+
+	/// <summary>
+	/// The async half's decrypting block-mode transform: the sync half's CngDecryptorBase, with
+	/// the same names as CipherEncryptorBase (DecryptBlock, EncryptBlock, ProcessDecryptBlock,
+	/// ResetState, FinalizeBlock for the block primitive).
+	/// </summary>
+	internal abstract class CipherDecryptorBase : CngDecryptorBase
+	{
+		protected CipherDecryptorBase(byte[] iv, int inputSize, int outputSize, CipherMode cipherMode, PaddingMode paddingMode, int feedback)
+			: base(iv, inputSize, outputSize, cipherMode, paddingMode, feedback)
+		{
+		}
+
+		protected byte[] _Z0f { get { return chainBlock; } set { chainBlock = value; } }
+		protected bool _nbc { get { return canReuseTransform; } set { canReuseTransform = value; } }
+		protected bool _5Ud { get { return canTransformMultipleBlocks; } set { canTransformMultipleBlocks = value; } }
+		protected bool _QUF { get { return processesDirectly; } set { processesDirectly = value; } }
+		protected CipherMode _FZd { get { return mode; } set { mode = value; } }
+
+		protected override void DecryptBlock() { EncryptBlock(); }
+		protected virtual void EncryptBlock() { ProcessDecryptBlock(); }
+		protected virtual void ProcessDecryptBlock() { ResetState(); }
+		protected virtual void ResetState() { FinalizeBlock(); }
+		protected virtual void FinalizeBlock() { }
+
+		protected override void ProcessDirect(byte[] input, int inputOffset, int count, byte[] output, int outputOffset)
+		{
+			ProcessBlock(input, inputOffset, count, output, outputOffset);
+		}
+
+		protected virtual void ProcessBlock(byte[] input, int inputOffset, int count, byte[] output, int outputOffset)
+		{
+			base.ProcessDirect(input, inputOffset, count, output, outputOffset);
+		}
+
+		public override void ProcessBlock(byte[] nonce, byte[] aad, byte[] tag, int tagSize) { ProcessChunk(nonce, aad, tag, tagSize); }
+		public virtual void ProcessChunk(byte[] iv, byte[] aad, byte[] tag, int tagLength) { }
+		public virtual void Reinitialize(byte[] iv, byte[] aad, byte[] tag, int tagBits) { }
+	}
+}
+
+namespace FileTransfer
+{
+	/// <summary>
+	/// The async half's symmetric-algorithm base: the sync half's SymmetricAlgorithmBase, where
+	/// GenerateIv is the IV generator's name.
+	/// </summary>
+	internal abstract class ICipherCore : SymmetricAlgorithmBase
+	{
+		public override void GenerateIVCore() { GenerateIv(); }
+		public virtual void GenerateIv() { base.GenerateIVCore(); }
+	}
+
+	/// <summary>
+	/// The async half's Keccak sponge: the sync half's SpongeAlgorithm. _nnd is the rate in bytes,
+	/// _WzE/_OSE the pending input and its length, _l9e the lane state, _NCc the absorb step, and
+	/// SqueezeOutput the hash's final step.
+	/// </summary>
+	internal abstract class SpongeHashAlgorithm : SpongeAlgorithm
+	{
+		protected int _nnd { get { return _dqB; } set { _dqB = value; } }
+		protected byte[] _WzE { get { return _dOf; } set { _dOf = value; } }
+		protected int _OSE { get { return _vBd; } set { _vBd = value; } }
+		protected ulong[][] _l9e { get { return _96b; } set { _96b = value; } }
+		protected void _NCc(byte[] block, int length) { _8tb(block, length); }
+
+		protected override byte[] HashFinal() { return SqueezeOutput(); }
+		protected abstract byte[] SqueezeOutput();
+	}
+}
