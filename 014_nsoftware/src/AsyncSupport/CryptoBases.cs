@@ -11,7 +11,7 @@ namespace FileTransfer
 	/// other. _YCc, _n6D, _fpA, _DRd and _nYC are the names the ciphers use for the legal tag
 	/// sizes, SetTagSize, GetTagSize, SetKey and SetIV.
 	/// </summary>
-	internal abstract class AeadCipherBase : AeadAlgorithmBase
+	internal abstract partial class AeadCipherBase : AeadAlgorithmBase
 	{
 		protected KeySizes[] _YCc { get { return LegalTagSizesValue; } set { LegalTagSizesValue = value; } }
 
@@ -36,7 +36,7 @@ namespace FileTransfer
 	/// each leading to the next, so a cipher overrides any one of them; ProcessBlock is
 	/// the direct path and ProcessChunk the associated-data call.
 	/// </summary>
-	internal abstract class CipherEncryptorBase : BlockModeTransform
+	internal abstract partial class CipherEncryptorBase : BlockModeTransform
 	{
 		protected CipherEncryptorBase(byte[] iv, int inputSize, int outputSize, CipherMode cipherMode, PaddingMode paddingMode, int feedback)
 			: base(iv, inputSize, outputSize, cipherMode, paddingMode, feedback)
@@ -76,7 +76,7 @@ namespace FileTransfer
 	/// the same names as CipherEncryptorBase (DecryptBlock, EncryptBlock, ProcessDecryptBlock,
 	/// ResetState, FinalizeBlock for the block primitive).
 	/// </summary>
-	internal abstract class CipherDecryptorBase : CngDecryptorBase
+	internal abstract partial class CipherDecryptorBase : CngDecryptorBase
 	{
 		protected CipherDecryptorBase(byte[] iv, int inputSize, int outputSize, CipherMode cipherMode, PaddingMode paddingMode, int feedback)
 			: base(iv, inputSize, outputSize, cipherMode, paddingMode, feedback)
@@ -117,7 +117,7 @@ namespace FileTransfer
 	/// The async half's symmetric-algorithm base: the sync half's SymmetricAlgorithmBase, where
 	/// GenerateIv is the IV generator's name.
 	/// </summary>
-	internal abstract class ICipherCore : SymmetricAlgorithmBase
+	internal abstract partial class ICipherCore : SymmetricAlgorithmBase
 	{
 		public override void GenerateIVCore() { GenerateIv(); }
 		public virtual void GenerateIv() { base.GenerateIVCore(); }
@@ -138,5 +138,23 @@ namespace FileTransfer
 
 		protected override byte[] HashFinal() { return SqueezeOutput(); }
 		protected abstract byte[] SqueezeOutput();
+	}
+}
+
+namespace FileTransfer
+{
+	/// <summary>
+	/// The async half's DER reader/writer: the sync half's DerEncoder. (A FileTransfer class, not a
+	/// global alias, so System.Formats.Asn1.AsnWriter keeps its meaning elsewhere.)
+	/// </summary>
+	internal partial class AsnWriter : DerEncoder
+	{
+		private readonly byte[] source;
+
+		public AsnWriter() { }
+		public AsnWriter(byte[] data) : base(data) { source = data; }
+
+		/// <summary>The mechanism OID of the GSS-API token the reader was made over.</summary>
+		public string _zOc() { return new GssApiToken(source).GetMechanismOid(); }
 	}
 }

@@ -31,7 +31,7 @@ namespace FileTransfer
 	/// sync half's EmptyBytes. Its licence questions answer that no machine-wide licence is
 	/// present, so the components go on to the runtime-key check, which refuses.
 	/// </summary>
-	internal class LicenseChecker : EmptyBytes
+	internal partial class LicenseChecker : EmptyBytes
 	{
 		public LicenseChecker() { }
 		public LicenseChecker(object syncRoot) : base(syncRoot) { }

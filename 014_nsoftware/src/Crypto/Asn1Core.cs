@@ -128,7 +128,7 @@ namespace AeadCiphers
 	/// Signed arbitrary-precision integer (the engine's big integer type) on top of
 	/// System.Numerics.BigInteger. The obfuscated members keep the names their callers use.
 	/// </summary>
-	internal class Asn1Integer : IComparable
+	internal partial class Asn1Integer : IComparable
 	{
 		internal BigInteger Value;
 

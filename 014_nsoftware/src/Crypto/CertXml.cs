@@ -10,7 +10,7 @@ namespace AeadCiphers
 	/// A growable text buffer with a read cursor at its start (the callers use it both to build
 	/// text and to take a distinguished name apart token by token).
 	/// </summary>
-	internal class DnReader
+	internal partial class DnReader
 	{
 		private readonly StringBuilder text = new StringBuilder();
 

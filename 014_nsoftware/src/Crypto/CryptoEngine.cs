@@ -18,7 +18,7 @@ namespace AeadCiphers
 	/// Poly1305 for chacha20-poly1305@openssh.com), X25519 and ML-KEM use BouncyCastle.
 	/// Obfuscated members are the names older callers use for the same operations.
 	/// </summary>
-	internal class CryptoEngine
+	internal partial class CryptoEngine
 	{
 		public const int MLKEM768_CIPHERTEXT_SIZE = 1088;
 		public const int X25519_PK_SIZE = 32;
@@ -626,7 +626,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>Cipher front end of the ECIES code: a CryptoEngine cipher with AEAD settings.</summary>
-	internal class SymmetricCipher2
+	internal partial class SymmetricCipher2
 	{
 		private readonly CryptoEngine engine = new CryptoEngine();
 

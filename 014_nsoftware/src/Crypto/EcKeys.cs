@@ -77,7 +77,7 @@ namespace AeadCiphers
 	/// a Weierstrass curve, or the raw private and public bytes of an Edwards/Montgomery curve.
 	/// The obfuscated members are the names older callers use for the same fields.
 	/// </summary>
-	internal class EcdsaKey
+	internal partial class EcdsaKey
 	{
 		public int CurveId = -1;
 
@@ -488,7 +488,7 @@ namespace AeadCiphers
 	/// Raw domain parameters of a curve (big-endian bytes): prime, a, b, generator, order and
 	/// cofactor; the named curves come from BouncyCastle's curve table.
 	/// </summary>
-	internal class CurveDomain
+	internal partial class CurveDomain
 	{
 		public byte[] _Z3C, _OqF, _GnB, _Fz, _phF, _eNF;
 		public int _60 = 1;
@@ -611,7 +611,7 @@ namespace AeadCiphers
 	/// plus X25519/X448 (BouncyCastle). Scalars are little-endian; 448-bit scalars are 14
 	/// little-endian 32-bit words.
 	/// </summary>
-	internal static class EdwardsMath2
+	internal static partial class EdwardsMath2
 	{
 		private sealed class Curve
 		{

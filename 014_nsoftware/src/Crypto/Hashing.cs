@@ -161,7 +161,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>Named HMAC with running updates.</summary>
-	internal class HmacEngine
+	internal partial class HmacEngine
 	{
 		private HashCalculator hash;
 		private byte[] value;
@@ -192,7 +192,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>SHAKE256 with a chosen output length, as a HashAlgorithm (BouncyCastle).</summary>
-	internal class ShakeHash2 : HashAlgorithm
+	internal partial class ShakeHash2 : HashAlgorithm
 	{
 		private ShakeDigest shake = new ShakeDigest(256);
 		private int outputBits = 512;
@@ -253,7 +253,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>TLS 1.2 pseudo-random function, P_SHA256 (RFC 5246 section 5).</summary>
-	internal static class TlsPrf
+	internal static partial class TlsPrf
 	{
 		public static byte[] Compute(byte[] secret, byte[] labelSeed, int length)
 		{
@@ -279,14 +279,14 @@ namespace AeadCiphers
 	}
 
 	/// <summary>r and s of an ECDSA/DSA signature.</summary>
-	internal class SignatureComponents
+	internal partial class SignatureComponents
 	{
 		public byte[] R;
 		public byte[] S;
 	}
 
 	/// <summary>DER form of (r, s) signatures and tidying of key parameters for export.</summary>
-	internal static class SignatureCodec
+	internal static partial class SignatureCodec
 	{
 		public static byte[] Encode(byte[] r, byte[] s)
 		{

@@ -14,7 +14,7 @@ namespace AeadCiphers
 	/// AES-GCM) with the same calling conventions (NTSTATUS-style return codes, IV updated in
 	/// place).
 	/// </summary>
-	internal static class BCryptNative
+	internal static partial class BCryptNative
 	{
 		public const string ChainingModeProperty = "ChainingMode";
 		public const string ChainingModeCbc = "ChainingModeCBC";
@@ -443,7 +443,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>BCRYPT_PSS_PADDING_INFO.</summary>
-		internal struct PssPaddingInfo
+		internal partial struct PssPaddingInfo
 		{
 			public string AlgorithmId;
 			public int SaltSize;
@@ -457,7 +457,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>RSA part of the CNG replacement: key handles hold a System.Security.Cryptography.RSA.</summary>
-	internal static class BCryptNative2
+	internal static partial class BCryptNative2
 	{
 		public const int PadPkcs1 = 2;
 		public const int PadPss = 8;

@@ -10,7 +10,7 @@ namespace AeadCiphers
 	/// <summary>
 	/// Cryptographically strong random bytes (RandomNumberGenerator).
 	/// </summary>
-	internal static class RandomGenerator
+	internal static partial class RandomGenerator
 	{
 		public static byte[] GetBytes(int count)
 		{
@@ -233,7 +233,7 @@ namespace AeadCiphers
 	/// <summary>
 	/// Base of the DES family.
 	/// </summary>
-	internal abstract class DesAlgorithmBase : SymmetricAlgorithmBase
+	internal abstract partial class DesAlgorithmBase : SymmetricAlgorithmBase
 	{
 		protected DesAlgorithmBase()
 		{
@@ -663,7 +663,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>AES block functions and a small AES algorithm (ECB, CBC and counter mode).</summary>
-	internal class AesEngine : SymmetricAlgorithmBase
+	internal partial class AesEngine : SymmetricAlgorithmBase
 	{
 		private const CipherMode CounterModeValue = (CipherMode)6;
 
@@ -775,7 +775,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>CBC-MAC over an engine algorithm with byte-wise input.</summary>
-	internal class CbcMac : CbcMacHash
+	internal partial class CbcMac : CbcMacHash
 	{
 		public CbcMac(SymmetricAlgorithmBase algorithm, byte[] key)
 			: base(algorithm, key)
@@ -924,7 +924,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>State of one GcmEngine message.</summary>
-	internal class GcmEngineState
+	internal partial class GcmEngineState
 	{
 		public uint[] RoundKeys;
 		public int Rounds;
@@ -936,7 +936,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>AES-GCM over a GcmEngineState whose key was prepared by AesEngine.ExpandKey.</summary>
-	internal static class GcmEngine
+	internal static partial class GcmEngine
 	{
 		private static readonly ConditionalWeakTable<uint[], byte[]> keys = new ConditionalWeakTable<uint[], byte[]>();
 
@@ -982,7 +982,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>AES-GCM over the GcmContext of AesGcmManaged.</summary>
-	internal static class GcmManagedCore
+	internal static partial class GcmManagedCore
 	{
 		private sealed class Holder
 		{
@@ -1082,7 +1082,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>DES block functions for the triple-DES classes (BouncyCastle DES engine).</summary>
-	internal static class DesCore
+	internal static partial class DesCore
 	{
 		/// <summary>Prepares the schedule for the eight key bytes at offset.</summary>
 		public static void _BXb(byte[] key, int offset, uint[] schedule)
@@ -1115,7 +1115,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>Twofish block functions (BouncyCastle Twofish engine).</summary>
-	internal static class BlockCipher128Core
+	internal static partial class BlockCipher128Core
 	{
 		public static void _1YF(byte[] key, uint[] subkeys, uint[] sBoxes)
 		{
@@ -1127,7 +1127,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>CAST-128 block functions (BouncyCastle CAST5 engine).</summary>
-	internal static class CipherCore
+	internal static partial class CipherCore
 	{
 		public static int ExpandKey(byte[] key, uint[] maskingKeys, byte[] rotationKeys)
 		{

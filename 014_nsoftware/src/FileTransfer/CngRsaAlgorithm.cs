@@ -271,8 +271,8 @@ namespace FileTransfer
 						{
 								// This padding-info struct carries only the algorithm id and is
 								// used for PKCS#1 v1.5 signing.
-								ChecksumTypes.OaepPaddingInfo pkcsInfo;
-								pkcsInfo = new ChecksumTypes.OaepPaddingInfo();
+								ChecksumTypes.Pkcs1PaddingInfo pkcsInfo;
+								pkcsInfo = new ChecksumTypes.Pkcs1PaddingInfo();
 								pkcsInfo.AlgorithmId = (includeAlgorithmId) ? NormalizeHashAlgorithm(hashAlgorithm) : null;
 								status = NCryptNative.SignHashPkcs1(keyHandle, ref pkcsInfo, hash, hash.Length, null, 0, out size,
 									NCryptNative.PadPkcs1);
@@ -334,8 +334,8 @@ namespace FileTransfer
 						}
 						else
 						{
-								ChecksumTypes.OaepPaddingInfo pkcsInfo;
-								pkcsInfo = new ChecksumTypes.OaepPaddingInfo();
+								ChecksumTypes.Pkcs1PaddingInfo pkcsInfo;
+								pkcsInfo = new ChecksumTypes.Pkcs1PaddingInfo();
 								pkcsInfo.AlgorithmId = (includeAlgorithmId) ? NormalizeHashAlgorithm(hashAlgorithm) : null;
 
 								status = NCryptNative.VerifySignaturePkcs1(keyHandle, ref pkcsInfo, hash, hash.Length, signature, signature.Length,

@@ -4,7 +4,7 @@ namespace FileTransfer
     /// Groups a HashState with chain, auxiliary and expanded word arrays plus an output byte
     /// buffer.
     /// </summary>
-    internal class HashContext
+    internal partial class HashContext
     {
         #region Fields
         public HashState state;

@@ -7,7 +7,7 @@ namespace FileTransfer
 		/// Builds a CNG-backed symmetric transform from an algorithm name and a comma-separated
 		/// option string. It also provides static block padding helpers.
 		/// </summary>
-		internal class PaddingHelper : CipherInitializerBase
+		internal partial class PaddingHelper : CipherInitializerBase
 		{
 				//XTS mode, which has no named CipherMode member
 				private const CipherMode XtsMode = (CipherMode)7;

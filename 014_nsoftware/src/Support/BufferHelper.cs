@@ -12,7 +12,7 @@ namespace AeadCiphers
 	/// is hex. The obfuscated members are the names some callers use for the plain ones beside
 	/// them.
 	/// </summary>
-	internal static class BufferHelper
+	internal static partial class BufferHelper
 	{
 		public const int CodecBase64 = 1;
 		public const int CodecHex = 8;

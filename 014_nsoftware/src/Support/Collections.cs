@@ -99,7 +99,7 @@ namespace AeadCiphers
 	/// Monitor, hashtable and file-system helpers. Wait and the pulse calls take the lock
 	/// themselves when the caller does not hold it.
 	/// </summary>
-	internal static class ThreadWaiter
+	internal static partial class ThreadWaiter
 	{
 		public static void Wait(object syncRoot, int milliseconds)
 		{
@@ -198,7 +198,7 @@ namespace AeadCiphers
 	/// A growable byte buffer read from the front: append at the end, take and remove from the
 	/// start. The obfuscated members are the names some callers use for the plain ones.
 	/// </summary>
-	internal class ByteQueue2
+	internal partial class ByteQueue2
 	{
 		private byte[] data = new byte[256];
 		private int count;

@@ -11,7 +11,7 @@ namespace AeadCiphers
 	/// "raw" members carry no length. The obfuscated members are the names some callers use for
 	/// the plain ones beside them.
 	/// </summary>
-	internal class DataEventArgs : EventArgs
+	internal partial class DataEventArgs : EventArgs
 	{
 		private byte[] data;
 		private int length;

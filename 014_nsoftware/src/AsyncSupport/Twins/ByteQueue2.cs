@@ -1,0 +1,23 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of ByteQueue2.</summary>
+	partial class ByteQueue2
+	{
+		public static bool AreEqual(byte[] a, int aOffset, byte[] b, int bOffset, int length) { return RangeEquals(a, aOffset, b, bOffset, length); }
+		public byte[] _4JC() { return _u0(); }
+		public int _OUb() { return _6aD(); }
+		public byte[] _OyB() { return GetBuffer(); }
+		public void _XuE(byte[] source) { Append(source); }
+		public void _XuE(byte[] source, int offset, int length) { Append(source, offset, length); }
+	}
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Security.Cryptography;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of DataEventArgs.</summary>
+	partial class DataEventArgs
+	{
+		public int _6H() { return _5Ad(); }
+		public byte[] _n0A() { return _W9e(); }
+	}
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Parameters;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of RandomGenerator.</summary>
+	static partial class RandomGenerator
+	{
+		public static byte[] Generate(int count) { return GetBytes(count); }
+		public static void _KMD(byte[] buffer, int offset, int count) { _HvD(buffer, offset, count); }
+		public static byte[] _NTF(int count) { return GetBytes(count); }
+	}
+}

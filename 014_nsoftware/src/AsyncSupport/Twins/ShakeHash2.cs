@@ -1,0 +1,15 @@
+using System;
+using System.Security.Cryptography;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Macs;
+using Org.BouncyCastle.Crypto.Parameters;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of ShakeHash2.</summary>
+	partial class ShakeHash2
+	{
+		public void _yze(int bits) { SetOutputBits(bits); }
+	}
+}

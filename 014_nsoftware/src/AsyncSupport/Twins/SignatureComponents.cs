@@ -1,0 +1,16 @@
+using System;
+using System.Security.Cryptography;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Macs;
+using Org.BouncyCastle.Crypto.Parameters;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of SignatureComponents.</summary>
+	partial class SignatureComponents
+	{
+		public byte[] _Pn { get { return R; } set { R = value; } }
+		public byte[] _z2B { get { return S; } set { S = value; } }
+	}
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Security.Cryptography;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Macs;
+using Org.BouncyCastle.Crypto.Parameters;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of TlsPrf.</summary>
+	static partial class TlsPrf
+	{
+		public static byte[] _6N(byte[] secret, byte[] labelSeed, int length) { return Compute(secret, labelSeed, length); }
+	}
+}
