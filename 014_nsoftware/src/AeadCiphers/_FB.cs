@@ -4,7 +4,7 @@ namespace AeadCiphers {
 	/// <summary>
 	/// A SET (tag 49) of values of any type.
 	/// </summary>
-	internal class AttributeValueSet : Asn1Constructed {
+	internal partial class AttributeValueSet : Asn1Constructed {
 		public AttributeValueSet() {
 			this.expectedTag = 49;
 		}

@@ -100,7 +100,7 @@ namespace AeadCiphers {
 	/// <summary>
 	/// A SET (tag 49) that accepts only Asn1Attribute children when encoding.
 	/// </summary>
-	internal class Pkcs12AttributeSet : Asn1Constructed {
+	internal partial class Pkcs12AttributeSet : Asn1Constructed {
 		//PKCS12Attributes ::= SET OF PKCS12Attribute
 
 		public Pkcs12AttributeSet() {

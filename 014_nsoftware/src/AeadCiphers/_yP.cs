@@ -32,7 +32,7 @@ namespace AeadCiphers {
 	/// <summary>
 	/// Only SafeBag children may be encoded. Any other child throws error 222.
 	/// </summary>
-	internal class Asn1Sequence : Asn1Constructed {
+	internal partial class Asn1Sequence : Asn1Constructed {
 		//SafeContents ::= SEQUENCE SIZE (1..MAX) OF SafeBag
 		public Asn1Sequence() {
 			this.expectedTag = 48;

@@ -61,6 +61,7 @@ namespace FileTransfer
 
 		/// <summary>Marks the end of an event's handlers on the current flow.</summary>
 		public void ExitEvent() { if (eventDepth.Value > 0) eventDepth.Value = eventDepth.Value - 1; }
+		public void Exit() { ExitEvent(); }
 		public void Leave() { ExitEvent(); }
 		public void ExitEventHandler() { ExitEvent(); }
 		public void ExitEventScope() { ExitEvent(); }

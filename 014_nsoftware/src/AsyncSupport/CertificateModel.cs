@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace CertificateModel
 {
 	/// <summary>The async engine's untyped list: the sync half's ObjectList.</summary>
-	internal class AlgorithmList : ScpIO.ObjectList
+	internal partial class AlgorithmList : ScpIO.ObjectList
 	{
 		public AlgorithmList() { }
 		public AlgorithmList(int capacity) : base(capacity) { }
@@ -22,7 +22,7 @@ namespace CertificateModel
 	}
 
 	/// <summary>A local file or directory by path: the sync half's LocalFileInfo.</summary>
-	internal class FilePath : ScpIO.LocalFileInfo
+	internal partial class FilePath : ScpIO.LocalFileInfo
 	{
 		public FilePath(string path) : base(path) { }
 		public FilePath(string directory, string name) : base(directory, name) { }
@@ -45,7 +45,7 @@ namespace CertificateModel
 	}
 
 	/// <summary>A chaining text builder: the sync half's HexDumpBuilder.</summary>
-	internal class StringAccumulator : ScpIO.HexDumpBuilder
+	internal partial class StringAccumulator : ScpIO.HexDumpBuilder
 	{
 	}
 

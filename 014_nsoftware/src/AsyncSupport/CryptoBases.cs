@@ -158,3 +158,12 @@ namespace FileTransfer
 		public string _zOc() { return new GssApiToken(source).GetMechanismOid(); }
 	}
 }
+
+namespace FileTransfer
+{
+	/// <summary>DSA private-key parameters in the async half's order: x, p, g, q.</summary>
+	internal class DsaKeyParameters2 : DsaKeyParameters
+	{
+		public DsaKeyParameters2(BigNumber x, BigNumber p, BigNumber g, BigNumber q) : base(x, p, q, g) { }
+	}
+}

@@ -77,7 +77,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>X.509 AlgorithmIdentifier: Algorithm (_NaD) and optional Parameters (_3aF).</summary>
-	internal class AlgorithmIdentifier2 : Asn1Record
+	internal partial class AlgorithmIdentifier2 : Asn1Record
 	{
 		public Asn1ObjectIdentifier Algorithm = new Asn1ObjectIdentifier();
 		public DerValue Parameters = new Asn1Null();
@@ -157,7 +157,7 @@ namespace AeadCiphers
 	/// An explicitly tagged value ([0] by default): Inner (also _VlB and Value) holds the
 	/// decoded contents.
 	/// </summary>
-	internal class ContextSpecificContent : DerValue
+	internal partial class ContextSpecificContent : DerValue
 	{
 		public DerValue Inner;
 
@@ -209,7 +209,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>PKCS#7 ContentInfo: ContentType and Content, decoded by type (data, signedData, encryptedData).</summary>
-	internal class ContentInfo : Asn1Record
+	internal partial class ContentInfo : Asn1Record
 	{
 		public Asn1ObjectIdentifier ContentType = new Asn1ObjectIdentifier();
 		public ContentBody Content = new ContentBody();
@@ -257,14 +257,14 @@ namespace AeadCiphers
 	}
 
 	/// <summary>EncapsulatedContentInfo of SignedData.</summary>
-	internal class EncapsulatedContentInfo
+	internal partial class EncapsulatedContentInfo
 	{
 		public Asn1ObjectIdentifier ContentType = new Asn1ObjectIdentifier();
 		public DerValue Content = new DerValue();
 	}
 
 	/// <summary>List of certificates held by SignedData.</summary>
-	internal class CertificateSet
+	internal partial class CertificateSet
 	{
 		private readonly List<CertificateParser> items = new List<CertificateParser>();
 
@@ -276,7 +276,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>PKCS#7 SignedData as used for certificate bundles (no signer infos are created).</summary>
-	internal class SignedData : Asn1Record
+	internal partial class SignedData : Asn1Record
 	{
 		public int Version = 1;
 		public List<byte[]> DigestAlgorithms = new List<byte[]>();
@@ -395,7 +395,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>PKCS#8 PrivateKeyInfo (OneAsymmetricKey).</summary>
-	internal class PrivateKeyInfo2 : Asn1Record
+	internal partial class PrivateKeyInfo2 : Asn1Record
 	{
 		public CertVersion Version = new CertVersion();
 		public AlgorithmIdentifier2 AlgorithmId = new AlgorithmIdentifier2();
@@ -444,13 +444,13 @@ namespace AeadCiphers
 	}
 
 	/// <summary>An INTEGER kept as its two's-complement content.</summary>
-	internal class IntegerValue : DerValue
+	internal partial class IntegerValue : DerValue
 	{
 		public IntegerValue() { expectedTag = 2; }
 	}
 
 	/// <summary>PKCS#1 RSAPrivateKey.</summary>
-	internal class PrivateKeyInfoBuilder : Asn1Record
+	internal partial class PrivateKeyInfoBuilder : Asn1Record
 	{
 		public Asn1Integer2 _66C = new Asn1Integer2();
 		public IntegerValue Modulus = new IntegerValue(), PublicExponent = new IntegerValue(), PrivateExponent = new IntegerValue(),
@@ -592,7 +592,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>X.509 TBSCertificate.</summary>
-	internal class TbsCertificateValue : Asn1Record
+	internal partial class TbsCertificateValue : Asn1Record
 	{
 		public ContextSpecificContent VersionTag = new ContextSpecificContent(0xA0);
 		public IntegerValue SerialNumber = new IntegerValue();
@@ -689,7 +689,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>X.509 Certificate: TbsCertificate (_JxE), SignatureAlgorithm and SignatureValue (bit string content).</summary>
-	internal class CertificateWrapper : Asn1Record
+	internal partial class CertificateWrapper : Asn1Record
 	{
 		public TbsCertificateValue TbsCertificate = new TbsCertificateValue();
 		public AlgorithmIdentifier2 SignatureAlgorithm = new AlgorithmIdentifier2();
@@ -725,7 +725,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>A parsed certificate (Structure, also Certificate).</summary>
-	internal class CertificateParser : DerValue
+	internal partial class CertificateParser : DerValue
 	{
 		public CertificateWrapper Structure = new CertificateWrapper();
 
@@ -904,7 +904,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>AlgorithmIdentifier read with DerReader: AlgorithmOid (_KNE), ParameterBytes (_XoA) and Parameters (_lDD) decoded by OID.</summary>
-	internal class SignatureInfo
+	internal partial class SignatureInfo
 	{
 		public string AlgorithmOid = "";
 		public byte[] ParameterBytes = new byte[0];
@@ -1082,7 +1082,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>EncryptedPrivateKeyInfo read with DerReader: Algorithm (_FwB) and EncryptedData (_aBB).</summary>
-	internal class EncryptedPrivateKeyInfo3
+	internal partial class EncryptedPrivateKeyInfo3
 	{
 		public SignatureInfo Algorithm = new SignatureInfo();
 		public byte[] EncryptedData = new byte[0];
@@ -1102,7 +1102,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>EncryptedContentInfo read with DerReader: EncryptionAlgorithm (_dhD), EncryptedContent (_zdE).</summary>
-	internal class EncryptedContentInfo3
+	internal partial class EncryptedContentInfo3
 	{
 		public string ContentType = "";
 		public SignatureInfo EncryptionAlgorithm = new SignatureInfo();
@@ -1113,7 +1113,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>PKCS#7 EncryptedData inside an authenticated safe (ContentInfo, also _F0B).</summary>
-	internal class EncryptedBag2
+	internal partial class EncryptedBag2
 	{
 		public int Version;
 		public EncryptedContentInfo3 ContentInfo = new EncryptedContentInfo3();
@@ -1155,7 +1155,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>One ContentInfo of an authenticated safe: plain Data (_yxE) or EncryptedData (_e5C).</summary>
-	internal class SafeBag2
+	internal partial class SafeBag2
 	{
 		public byte[] Data;
 		public EncryptedBag2 EncryptedData;
@@ -1165,7 +1165,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>AuthenticatedSafe: SEQUENCE OF ContentInfo (Bags, also _E8B).</summary>
-	internal class SafeBagCollection
+	internal partial class SafeBagCollection
 	{
 		public List<SafeBag2> Bags = new List<SafeBag2>();
 
@@ -1288,14 +1288,14 @@ namespace AeadCiphers
 	}
 
 	/// <summary>RevokedInfo: revocation time (_HIA) and reason (_QUA).</summary>
-	internal class RevokedInfo
+	internal partial class RevokedInfo
 	{
 		public string _HIA = "";
 		public int _QUA;
 	}
 
 	/// <summary>OCSP SingleResponse: CertId, status (_ECe: 0 good, 1 revoked, 2 unknown), revocation info (_hTc), thisUpdate, nextUpdate.</summary>
-	internal class OcspSingleResponse
+	internal partial class OcspSingleResponse
 	{
 		public CertificateId CertId = new CertificateId();
 		public int _ECe;
@@ -1362,7 +1362,7 @@ namespace AeadCiphers
 	/// An OCSP request for one certificate (_0ff issuer, _05d certificate, _vdd proxy) and its
 	/// response (_qAB parses, _TGc returns the single responses).
 	/// </summary>
-	internal class OcspRequest
+	internal partial class OcspRequest
 	{
 		private byte[] issuer;
 		private byte[] certificate;
@@ -1411,7 +1411,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>A certificate chain as DER: SEQUENCE OF Certificate (_Oee holds CertificateWrapper entries).</summary>
-	internal class ChainBuilder
+	internal partial class ChainBuilder
 	{
 		public ScpIO.ObjectList _Oee = new ScpIO.ObjectList();
 
@@ -1439,7 +1439,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>Chain validation status codes.</summary>
-	internal static class ChainStatus
+	internal static partial class ChainStatus
 	{
 		/// <summary>The chain is valid.</summary>
 		public const uint _Zkf = 0;
@@ -1505,7 +1505,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>OpenSSL's legacy PEM key derivation (EVP_BytesToKey) with MD5 or another named hash.</summary>
-	internal class PbkdfDeriver
+	internal partial class PbkdfDeriver
 	{
 		private string hashName = "MD5";
 		private byte[] password = new byte[0];
@@ -1544,7 +1544,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>PKCS#12 key derivation (RFC 7292 appendix B): key (ID 1), IV (ID 2) and MAC key (ID 3).</summary>
-	internal class Pkcs12KeyDerivation
+	internal partial class Pkcs12KeyDerivation
 	{
 		private byte[] salt = new byte[0];
 		private string hashName = "SHA1";

@@ -195,7 +195,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>An element of a stored XML document: name, text, attributes and child elements.</summary>
-	internal class StoreNode
+	internal partial class StoreNode
 	{
 		private readonly StoreNode parent;
 		private readonly ResourceLocator name;
@@ -270,7 +270,7 @@ namespace AeadCiphers
 	/// A stored XML document: parses XML text (System.Xml) into StoreNode elements, or is filled
 	/// by StoreFileReader.
 	/// </summary>
-	internal class StoreContext
+	internal partial class StoreContext
 	{
 		private readonly object owner;
 		private readonly object syncRoot;

@@ -16,9 +16,9 @@ namespace AeadCiphers
 	/// (X509Store, X509Certificate2, CertificateRequest, X509Chain). Key containers are the
 	/// in-process KeyProviderHelper table. Events go to the owning CertMgr.
 	/// </summary>
-	internal class CertificateSink : IDisposable
+	internal partial class CertificateSink : IDisposable
 	{
-		private readonly CertMgr owner;
+		private readonly ICertManagerEvents owner;
 		private object syncRoot;
 
 		private string productName = "";
@@ -31,7 +31,7 @@ namespace AeadCiphers
 		private bool exportPrivateKey = true;
 		private byte[] exportedCert = new byte[0];
 		private string charset = "UTF-8";
-		private EngineException pendingError;
+		private FileTransfer.SshException pendingError;
 
 		private int keySize = 2048;
 		private string keyAlgorithm = "RSA";
@@ -40,7 +40,7 @@ namespace AeadCiphers
 		private int validityStartDays;
 		private readonly Hashtable settings = new Hashtable(StringComparer.OrdinalIgnoreCase);
 
-		public CertificateSink(CertMgr owner, object syncRoot)
+		public CertificateSink(ICertManagerEvents owner, object syncRoot)
 		{
 			this.owner = owner;
 			this.syncRoot = syncRoot ?? new object();
@@ -97,7 +97,7 @@ namespace AeadCiphers
 
 		private void ThrowPendingError()
 		{
-			EngineException error = pendingError;
+			FileTransfer.SshException error = pendingError;
 			pendingError = null;
 			if (error != null) throw error;
 		}

@@ -454,7 +454,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>Affine curve point (ECPoint).</summary>
-	internal class SessionState
+	internal partial class SessionState
 	{
 		private readonly Asn1Integer x, y;
 		public SessionState(Asn1Integer xValue, Asn1Integer yValue) { x = xValue; y = yValue; }

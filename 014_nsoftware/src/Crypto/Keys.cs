@@ -418,7 +418,7 @@ namespace AeadCiphers
 	/// (EcParameters) or EdDSA (EdwardsParameters); _oS is the type 1-4. The obfuscated getters
 	/// are the names CertificateBundle uses.
 	/// </summary>
-	internal class KeyHandle
+	internal partial class KeyHandle
 	{
 		public int _oS;
 		public RSAParameters _Vd;
@@ -639,7 +639,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>A store's key: the key objects of the loaded data and the algorithm code (1 RSA, 2 DSA, 3 EC, 4 EdDSA).</summary>
-	internal class KeyPair
+	internal partial class KeyPair
 	{
 		private readonly CertificateKeyInfo publicKey;
 		private readonly PrivateKeyInfo privateKey;

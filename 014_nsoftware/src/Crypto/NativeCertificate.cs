@@ -10,7 +10,7 @@ using System.Globalization;
 namespace AeadCiphers
 {
 	/// <summary>Basic-constraints result of a certificate (_qzE: the subject is a CA).</summary>
-	internal class BasicConstraintsInfo
+	internal partial class BasicConstraintsInfo
 	{
 		public bool _qzE;
 		public int PathLength = -1;
@@ -23,7 +23,7 @@ namespace AeadCiphers
 	/// are 1 RSA, 2 DSA, 3 ECDSA and 4 EdDSA. The obfuscated members are the names older callers
 	/// use (for instance _3pc subject, _Bvb issuer, _ACf encoding).
 	/// </summary>
-	internal class NativeCertificate
+	internal partial class NativeCertificate
 	{
 		private X509Certificate2 x509;
 		private KeyHandle key;

@@ -669,7 +669,7 @@ namespace AeadCiphers
 	/// Key containers of the platform key storage provider: a process-wide table of exported
 	/// PKCS#8 key blobs by container name (CNG key storage is Windows-only).
 	/// </summary>
-	internal static class KeyProviderHelper
+	internal static partial class KeyProviderHelper
 	{
 		private static readonly Dictionary<string, byte[]> containers = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
 

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace FileTransfer
 {
-    internal class CertificateBase : LicenseChecker, ISshChannelSession, IDisposable
+    internal partial class CertificateBase : LicenseChecker, ISshChannelSession, IDisposable
     {
         protected internal int StoreType;
         protected internal KeyParametersBase Key;
@@ -774,7 +774,7 @@ namespace FileTransfer
     /// One certificate in the store with lazily computed thumbprints. An empty cache string means
     /// "not computed yet".
     /// </summary>
-    internal class CertificateRecord
+    internal partial class CertificateRecord
     {
         internal CertificateInfo2 Certificate;
         internal string Subject = "";

@@ -9,7 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using nsoftware.Sys.Internal.Public;
 
-internal class WindowsCertificate :CertificateBase, ISshChannelSession, IDisposable
+internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, IDisposable
 {
   //////
   // Fields

@@ -74,7 +74,7 @@ namespace ScpIO
 	/// <summary>
 	/// A text builder whose Append/_ruc calls chain.
 	/// </summary>
-	internal class HexDumpBuilder
+	internal partial class HexDumpBuilder
 	{
 		private readonly StringBuilder sb = new StringBuilder();
 

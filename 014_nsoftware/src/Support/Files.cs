@@ -304,7 +304,7 @@ namespace AeadCiphers
 	/// formatting. Start and _nTE make deadlines; GetRemainingDelay and _rHE tell how long is
 	/// left until one.
 	/// </summary>
-	internal class DateFormatter
+	internal partial class DateFormatter
 	{
 		private long millis;
 		private bool utc;

@@ -1,3 +1,5 @@
+using ScpIO;
+using AeadCiphers;
 using System;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;

@@ -37,5 +37,6 @@ namespace AeadCiphers
 		public void _yqB() { _qKA(); }
 		public static bool _zX() { return AeadCiphers.AlgorithmSizes.IsEdDsaSupported(); }
 		public static int _zce(string hashName) { return GetHashSize(hashName); }
+		public static byte[] _Wye(int count) { return AeadCiphers.CryptoEngine._DxF(count); }
 	}
 }

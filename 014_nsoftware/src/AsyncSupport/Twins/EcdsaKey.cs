@@ -36,5 +36,7 @@ namespace AeadCiphers
 		public byte[] _q() { return GetPrivateKey(); }
 		public byte[] _qzb { get { return X; } set { X = value; } }
 		public byte[] _raB { get { return PublicKey; } }
+		public static int GetFieldSize(int curveId) { return AeadCiphers.EcdsaKey._bLb(curveId); }
+		public static byte[] PadToLength(byte[] value, int length) { return AeadCiphers.EcdsaKey._Drd(value, length); }
 	}
 }

@@ -1,3 +1,4 @@
+using ScpIO;
 using System;
 using System.Security.Cryptography;
 using AeadCiphers;

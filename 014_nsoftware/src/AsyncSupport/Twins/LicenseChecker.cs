@@ -1,3 +1,4 @@
+using ScpIO;
 using System;
 using AeadCiphers;
 
@@ -9,5 +10,10 @@ namespace FileTransfer
 		public static byte[] EmptyBytes { get { return Empty; } }
 		public static bool _Kqf { get { return FipsMode; } set { FipsMode = value; } }
 		public static bool _SDF { get { return LegacyKeySizes; } set { LegacyKeySizes = value; } }
+		public static int CertificateStoreErrorCode { get { return ErrorNotPfx; } }
+		public static bool IsApplePlatform() { return _bKE(); }
+		public static int NotSupportedErrorCode { get { return ErrorStoreType; } }
+		public static bool _gLc() { return _pNE(); }
+		public static byte[] _gtC { get { return _jxF; } }
 	}
 }

@@ -1,3 +1,5 @@
+using ScpIO;
+using AeadCiphers;
 using System;
 using System.Security.Cryptography;
 

@@ -1,0 +1,18 @@
+using ScpIO;
+using AeadCiphers;
+using System;
+using System.Collections;
+using System.IO;
+using System.Net;
+using System.Threading.Tasks;
+
+namespace CertificateModel
+{
+	/// <summary>The names the async half uses for members of AlgorithmList.</summary>
+	partial class AlgorithmList
+	{
+		public object Get(int index) { return _oRf(index); }
+		public void _iIf(object item, int index) { InsertAt(item, index); }
+		public object _TvB(int index) { return _oRf(index); }
+	}
+}

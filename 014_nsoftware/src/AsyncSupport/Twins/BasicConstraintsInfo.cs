@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.Formats.Asn1;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Globalization;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of BasicConstraintsInfo.</summary>
+	partial class BasicConstraintsInfo
+	{
+		public bool _VkF { get { return _qzE; } set { _qzE = value; } }
+	}
+}

@@ -1,0 +1,34 @@
+using ScpIO;
+using AeadCiphers;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using CertificateModel;
+
+namespace FileTransfer
+{
+	/// <summary>The names the async half uses for members of CertificateBuilder.</summary>
+	partial class CertificateBuilder
+	{
+		public static CertificateWrapper BuildCertificate(KeyHandle key, string subject, int serialNumber, int startOffsetDays, int validDays, NativeCertificate issuer, ObjectList extensions, string signatureAlgorithm) { return AeadCiphers.PkcsCertificates.CreateCertificate(key, subject, serialNumber, startOffsetDays, validDays, issuer, extensions, signatureAlgorithm); }
+		public static string CreateKeyMaterial(PublicKeyInfoValue info) { return AeadCiphers.PkcsCertificates.KeyParameters(info); }
+		public static KeyPair CreateKeyParameters(KeyHandle key, string subjectFilter) { return AeadCiphers.PkcsCertificates.CreateKeyPair(key, subjectFilter); }
+		public static byte[] ExportPfx(CertificateWrapper certificate, string password, KeyHandle key, NativeCertificate chain, string keyAlgorithm, string certAlgorithm) { return AeadCiphers.PkcsCertificates.CreatePkcs12(certificate, password, key, chain, keyAlgorithm, certAlgorithm); }
+		public static string GetKeyAlgorithmName(PublicKeyInfoValue info) { return AeadCiphers.PkcsCertificates.KeyParameters(info); }
+		public static string GetKeyOid(PublicKeyInfoValue info) { return AeadCiphers.PkcsCertificates.KeyParameters(info); }
+		public static int GetKeySize(PublicKeyInfoValue info) { return AeadCiphers.PkcsCertificates.KeySize(info); }
+		public static string GetSignatureAlgorithmName(string oid) { return AeadCiphers.PkcsCertificates.AlgorithmName(oid); }
+		public static byte[] LoadStoreData(string path) { return AeadCiphers.PkcsCertificates.ReadAllBytes(path); }
+		public static ObjectList ReadKeyUsages(ExtensionList extensions) { return AeadCiphers.PkcsCertificates.ListExtensions(extensions); }
+		public static NativeCertificate[] ToHandleArray(ObjectList list) { return AeadCiphers.PkcsCertificates.ToCertificateArray(list); }
+		public static bool VerifySignature(NativeCertificate certificate, byte[] signature, byte[] data, SignatureInfo signatureInfo) { return AeadCiphers.PkcsCertificates.VerifyHashSignature(certificate, signature, data, signatureInfo); }
+		public static byte[] _8UC(KeyHandle key) { return AeadCiphers.PkcsCertificates._PUC(key); }
+		public static void _DJF(byte[] certificate, ref int flags, ref int status) { AeadCiphers.PkcsCertificates._WAf(certificate, ref flags, ref status); }
+		public static List<NativeCertificate> _LJb(string files) { return AeadCiphers.PkcsCertificates._WPE(files); }
+		public static KeyHandle _Tn(byte[] pkcs8) { return AeadCiphers.PkcsCertificates._F6f(pkcs8); }
+		public static byte[] _XwF(string path) { return AeadCiphers.PkcsCertificates.ReadFile(path); }
+		public static List<NativeCertificate> _nEb(string storeName, bool includeMachineStore) { return AeadCiphers.PkcsCertificates._Ctf(storeName, includeMachineStore); }
+		public static string _ooC(int keyType) { return AeadCiphers.PkcsCertificates._Dub(keyType); }
+	}
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Formats.Asn1;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of CertificateSet.</summary>
+	partial class CertificateSet
+	{
+		public int _JTA() { return GetCount(); }
+		public CertificateParser _OzA(int index) { return GetAt(index); }
+		public void _m8c(CertificateParser certificate) { Append(certificate); }
+	}
+}

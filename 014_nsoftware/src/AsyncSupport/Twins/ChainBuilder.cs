@@ -1,0 +1,17 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Formats.Asn1;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of ChainBuilder.</summary>
+	partial class ChainBuilder
+	{
+		public ScpIO.ObjectList _ahC { get { return _Oee; } set { _Oee = value; } }
+		public byte[] _tqc() { return _EiB(); }
+	}
+}

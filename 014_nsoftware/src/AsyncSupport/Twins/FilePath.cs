@@ -1,0 +1,16 @@
+using ScpIO;
+using AeadCiphers;
+using System;
+using System.Collections;
+using System.IO;
+using System.Net;
+using System.Threading.Tasks;
+
+namespace CertificateModel
+{
+	/// <summary>The names the async half uses for members of FilePath.</summary>
+	partial class FilePath
+	{
+		public string _Lf() { return GetName(); }
+	}
+}

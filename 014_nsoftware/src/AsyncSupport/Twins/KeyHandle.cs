@@ -1,0 +1,17 @@
+using System;
+using System.Collections;
+using System.Formats.Asn1;
+using System.Security.Cryptography;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of KeyHandle.</summary>
+	partial class KeyHandle
+	{
+		public bool HasCertificate() { return IsCertificate(); }
+		public bool _EwF() { return _6Sd(); }
+		public RSAParameters _TZD { get { return _Vd; } set { _Vd = value; } }
+		public DSAParameters _grd { get { return _szA; } set { _szA = value; } }
+		public int _zuC { get { return _oS; } set { _oS = value; } }
+	}
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Formats.Asn1;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of Pkcs12KeyDerivation.</summary>
+	partial class Pkcs12KeyDerivation
+	{
+		public void SetHashAlgorithm(string name) { SetHash(name); }
+		public void SetIterations(byte[] value) { SetSalt(value); }
+	}
+}

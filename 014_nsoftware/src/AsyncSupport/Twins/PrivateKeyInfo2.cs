@@ -1,0 +1,17 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Formats.Asn1;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of PrivateKeyInfo2.</summary>
+	partial class PrivateKeyInfo2
+	{
+		public AlgorithmIdentifier2 Algorithm { get { return _I2D; } }
+		public AlgorithmIdentifier2 PrivateKeyAlgorithm { get { return AlgorithmId; } set { AlgorithmId = value; } }
+	}
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Formats.Asn1;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of SafeBagCollection.</summary>
+	partial class SafeBagCollection
+	{
+		public List<SafeBag2> Items { get { return Bags; } set { Bags = value; } }
+		public void Load(DerReader reader) { Read(reader); }
+	}
+}

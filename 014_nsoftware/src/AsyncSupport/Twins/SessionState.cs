@@ -1,0 +1,15 @@
+using System;
+using System.Security.Cryptography;
+using Org.BouncyCastle.Math.EC.Rfc7748;
+using Org.BouncyCastle.Math.EC.Rfc8032;
+using Org.BouncyCastle.Security;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of SessionState.</summary>
+	partial class SessionState
+	{
+		public Asn1Integer GetX() { return _3uF(); }
+		public Asn1Integer GetY() { return _bVe(); }
+	}
+}

@@ -1,0 +1,18 @@
+using ScpIO;
+using AeadCiphers;
+using System;
+using System.Collections;
+using System.IO;
+using System.Net;
+using System.Threading.Tasks;
+
+namespace CertificateModel
+{
+	/// <summary>The names the async half uses for members of StringAccumulator.</summary>
+	partial class StringAccumulator
+	{
+		public string GetString() { return _SHC(); }
+		public string _SCc() { return _SHC(); }
+		public HexDumpBuilder _quA(string text) { return _ruc(text); }
+	}
+}
