@@ -1,20 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace FileTransfer
-{
-	/// <summary>The async CertMgr's events: the sync half's ICertManagerEvents, awaited and cancellable.</summary>
-	public interface ICertificateEvents
-	{
-		Task FireCertChain(byte[] certEncoded, string certSubject, string certIssuer, string certSerialNumber, int trustStatus, int trustInfo, CancellationToken cancellationToken);
-		Task FireCertList(byte[] certEncoded, string certSubject, string certIssuer, string certSerialNumber, bool hasPrivateKey, CancellationToken cancellationToken);
-		Task FireError(int errorCode, string description, CancellationToken cancellationToken);
-		Task FireKeyList(string keyContainer, int keyType, string algId, int keyLen, CancellationToken cancellationToken);
-		Task FireLog(int logLevel, string message, string logType, CancellationToken cancellationToken);
-		Task FireStoreList(string certStore, CancellationToken cancellationToken);
-	}
-}
-
 namespace AeadCiphers
 {
 	/// <summary>

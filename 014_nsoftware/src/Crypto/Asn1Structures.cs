@@ -548,7 +548,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>X.509 Name: Rdns (X500DistinguishedName) and its text (Name).</summary>
-	internal class X509NameValue : Asn1Record
+	internal partial class X509NameValue : Asn1Record
 	{
 		public X500DistinguishedName Rdns = new X500DistinguishedName(new byte[] { 0x30, 0x00 });
 

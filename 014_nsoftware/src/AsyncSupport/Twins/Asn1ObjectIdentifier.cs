@@ -7,5 +7,6 @@ namespace AeadCiphers
 	{
 		public string Id { get { return Identifier; } }
 		public string _hZE { get { return Oid; } }
+		public void _3GA(bool value) { SetPresent(value); }
 	}
 }

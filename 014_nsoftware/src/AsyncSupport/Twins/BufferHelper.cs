@@ -63,5 +63,7 @@ namespace AeadCiphers
 		public static byte[] _vcC(int codec, byte[] data) { return AeadCiphers.BufferHelper._OOe(codec, data); }
 		public static byte[] _w9f(string s) { return AeadCiphers.BufferHelper._sMf(s); }
 		public static byte[] _wdb(string text) { return AeadCiphers.BufferHelper._p4C(text); }
+		public static bool ArraysEqual(byte[] a, byte[] b) { return BytesEqual(a, b); }
+		public static string ToRawString(byte[] b) { return BytesToString(b); }
 	}
 }

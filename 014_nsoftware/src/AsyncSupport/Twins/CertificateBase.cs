@@ -21,5 +21,8 @@ namespace FileTransfer
 		public string _gfA { get { return Password; } set { Password = value; } }
 		public string _kbf { get { return Alias; } set { Alias = value; } }
 		public static int _tZ { get { return ErrorOpenFile; } }
+		protected internal byte[] _riD = AeadCiphers.EmptyBytes.Empty;
+		protected internal byte[] _vPB = AeadCiphers.EmptyBytes.Empty;
+		protected internal int _xZd;
 	}
 }

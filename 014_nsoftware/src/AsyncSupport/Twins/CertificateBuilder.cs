@@ -30,5 +30,7 @@ namespace FileTransfer
 		public static byte[] _XwF(string path) { return AeadCiphers.PkcsCertificates.ReadFile(path); }
 		public static List<NativeCertificate> _nEb(string storeName, bool includeMachineStore) { return AeadCiphers.PkcsCertificates._Ctf(storeName, includeMachineStore); }
 		public static string _ooC(int keyType) { return AeadCiphers.PkcsCertificates._Dub(keyType); }
+		public const string BadPasswordMessage = "The data is not a valid PFX (PKCS#12) archive.";
+		public const string PasswordRequiredMessage = "The specified password is not correct.";
 	}
 }

@@ -12,5 +12,6 @@ namespace AeadCiphers
 	partial class CertificateWrapper
 	{
 		public void _F8C(byte[] data) { Decode(data); }
+		public TbsCertificateValue _x0c { get { return _auF; } }
 	}
 }

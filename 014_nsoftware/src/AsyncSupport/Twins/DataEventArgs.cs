@@ -8,5 +8,7 @@ namespace AeadCiphers
 	{
 		public int _6H() { return _5Ad(); }
 		public byte[] _n0A() { return _W9e(); }
+		public void WritePaddingLength(byte value) { WriteByte(value); }
+		public void WritePaddingLength(int value) { WriteByte(value); }
 	}
 }

@@ -1,6 +1,0 @@
-namespace FileTransfer
-{
-	internal class BaseConnection
-	{
-	}
-}
