@@ -4,8 +4,7 @@
 // in that class's async partial (AsyncSupport/*.Twins.cs). Names the sync half also declares
 // (BigNumber, CipherTransform, KeyBag, PrivateKeyInfo, FileEntry, ...) keep their sync meaning
 // inside namespace AeadCiphers, whose own types come before these aliases.
-global using Packet = AeadCiphers.DataEventArgs;
-global using ReplyMessage = AeadCiphers.DataEventArgs;
+global using ReplyMessage = FileTransfer.Packet;
 global using StringHelper = AeadCiphers.BufferHelper;
 global using ByteArrayUtil = AeadCiphers.BufferHelper;
 global using EdwardsMath = AeadCiphers.EdwardsMath2;

@@ -2,7 +2,7 @@ namespace FileTransfer{
 using System;
 using CertificateModel;
 
-internal class SftpSession: UploadSession {
+internal partial class SftpSession: UploadSession {
 public const int ModeNone2 = 0;
 public const int ModeMaximum = 99;
 public const int LevelOne = 1;
