@@ -9,7 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using nsoftware.Sys.Internal.Public;
 
-internal class WindowsCertificate :CertificateBase, ISshChannelSession, IDisposable
+internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, IDisposable
 {
   //////
   // Fields
@@ -80,7 +80,7 @@ internal class WindowsCertificate :CertificateBase, ISshChannelSession, IDisposa
     SetChannelInfo(store_type,o,_gfA);
   }
 
-  public override byte[] GetCertificateBytes()
+  public override byte[] GetCertificateData()
   {
     return _riD;
   }

@@ -304,7 +304,7 @@ namespace AeadCiphers
 	/// formatting. Start and _nTE make deadlines; GetRemainingDelay and _rHE tell how long is
 	/// left until one.
 	/// </summary>
-	internal class DateFormatter
+	internal partial class DateFormatter
 	{
 		private long millis;
 		private bool utc;
@@ -649,7 +649,7 @@ namespace nsoftware.RaldaRix
 	}
 
 	/// <summary>The entries of the last directory listing (read-only).</summary>
-	public sealed class DirEntryList : System.Collections.ObjectModel.ReadOnlyCollection<DirEntry>
+	public class DirEntryList : System.Collections.ObjectModel.ReadOnlyCollection<DirEntry>
 	{
 		internal DirEntryList(ScpIO.ObjectList entries, bool readOnly) : base(Wrap(entries)) { }
 
