@@ -15,7 +15,7 @@ namespace CertificateModel
 	}
 
 	/// <summary>A stream over an inner .NET stream: the sync half's StreamAdapter.</summary>
-	internal class LocalFileStream : ScpIO.StreamAdapter
+	internal partial class LocalFileStream : ScpIO.StreamAdapter
 	{
 		public LocalFileStream() { }
 		public LocalFileStream(Stream inner) : base(inner) { }

@@ -86,9 +86,9 @@ namespace FileTransfer
 					{
 						end = line.Length;
 					}
-					// Parsed as long, then narrowed to int. VerifyCrc also narrows the computed
-					// CRC, so values with the high bit set still compare equal.
-					return (int)StringHelper.ParseLong(StringHelper.Slice(line, start + key.Length, end));
+					// yEnc writes CRCs in hex. Parsed as long, then narrowed to int. VerifyCrc also
+					// narrows the computed CRC, so values with the high bit set still compare equal.
+					return (int)StringHelper.ParseLong(StringHelper.Slice(line, start + key.Length, end), 16);
 				}
 				catch (Exception)
 				{
@@ -429,7 +429,7 @@ namespace FileTransfer
 						charBuffer[charCount++] = Base64DecodeTable[value];
 						continue;
 					}
-					// In this mode '+' and byte 95 ('_') are also accepted as values 62 and 63.
+					// In this mode '-' and byte 95 ('_') are also accepted as values 62 and 63.
 					if (padIncomplete && (value == PlusChar || value == 95))
 					{
 						if (value == PlusChar)

@@ -56,7 +56,7 @@ namespace ScpIO
 		public override int ReadByte() { return InnerStream.ReadByte(); }
 		public override void Write(byte[] buffer, int offset, int count) { InnerStream.Write(buffer, offset, count); }
 		public override void WriteByte(byte value) { InnerStream.WriteByte(value); }
-		public void WriteByte(int value) { WriteByte((byte)value); }
+		public void WriteByte(int value) { ((Stream)this).WriteByte((byte)value); }
 		public void Write(byte[] buffer) { Write(buffer, 0, buffer.Length); }
 		public override void Flush() { if (InnerStream != null) InnerStream.Flush(); }
 		public override long Seek(long offset, SeekOrigin origin) { return InnerStream.Seek(offset, origin); }
