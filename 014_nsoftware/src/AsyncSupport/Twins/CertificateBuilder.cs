@@ -20,7 +20,7 @@ namespace FileTransfer
 		public static int GetKeySize(PublicKeyInfoValue info) { return AeadCiphers.PkcsCertificates.KeySize(info); }
 		public static string GetSignatureAlgorithmName(string oid) { return AeadCiphers.PkcsCertificates.AlgorithmName(oid); }
 		public static byte[] LoadStoreData(string path) { return AeadCiphers.PkcsCertificates.ReadAllBytes(path); }
-		public static ObjectList ReadKeyUsages(ExtensionList extensions) { return AeadCiphers.PkcsCertificates.ListExtensions(extensions); }
+		public static ObjectList ReadKeyUsages(AeadCiphers.ExtensionList extensions) { return AeadCiphers.PkcsCertificates.ListExtensions(extensions); }
 		public static NativeCertificate[] ToHandleArray(ObjectList list) { return AeadCiphers.PkcsCertificates.ToCertificateArray(list); }
 		public static bool VerifySignature(NativeCertificate certificate, byte[] signature, byte[] data, SignatureInfo signatureInfo) { return AeadCiphers.PkcsCertificates.VerifyHashSignature(certificate, signature, data, signatureInfo); }
 		public static byte[] _8UC(KeyHandle key) { return AeadCiphers.PkcsCertificates._PUC(key); }

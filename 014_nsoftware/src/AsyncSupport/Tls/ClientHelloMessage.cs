@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using CertificateModel;
+
+namespace FileTransfer
+{
+	/// <summary>Engine error codes of TLS handshake failures.</summary>
+	internal static class HandshakeAlerts
+	{
+		/// <summary>The peers could not agree, or a handshake message was malformed or unexpected.</summary>
+		public const int ErrorHandshake = 280;
+		/// <summary>No protocol version both sides have enabled.</summary>
+		public const int ErrorProtocolVersion = 281;
+		/// <summary>A renegotiation_info extension did not match the earlier Finished messages.</summary>
+		public const int ErrorRenegotiation = 282;
+	}
+
+	/// <summary>One TLS extension: its type and body, with readers for the bodies a server looks into.</summary>
+	internal class TlsExtension
+	{
+		public readonly int Type;
+		public readonly byte[] Data;
+
+		public TlsExtension(int type, byte[] data)
+		{
+			Type = type;
+			Data = data;
+		}
+
+		/// <summary>The body of a pre_shared_key extension (identities, then binders).</summary>
+		public byte[] pskData { get { return Data; } }
+
+		/// <summary>The 16-bit values of a list with a 2-byte length (supported_groups, signature_algorithms).</summary>
+		private AlgorithmList ReadList()
+		{
+			AlgorithmList values = new AlgorithmList();
+			Packet reader = new Packet(Data);
+			int length = reader._ncB();
+			for (int i = 0; i + 1 < length; i += 2)
+			{
+				values.Add(reader._ncB());
+			}
+			return values;
+		}
+
+		public AlgorithmList GetSupportedGroups() { return ReadList(); }
+		public AlgorithmList GetSignatureSchemes() { return ReadList(); }
+
+		/// <summary>The entries of a ClientHello key_share: group and key exchange value.</summary>
+		public List<KeyShareEntry> GetKeyShares()
+		{
+			List<KeyShareEntry> shares = new List<KeyShareEntry>();
+			Packet reader = new Packet(Data);
+			int end = reader._ncB() + 2;
+			while (reader.GetPosition() + 4 <= end)
+			{
+				int group = reader._ncB();
+				shares.Add(new KeyShareEntry(group, reader._1bD(reader._ncB())));
+			}
+			return shares;
+		}
+	}
+
+	/// <summary>The extensions of a handshake message in their order.</summary>
+	internal class ExtensionList
+	{
+		private readonly List<TlsExtension> items = new List<TlsExtension>();
+
+		public void Add(TlsExtension extension) { items.Add(extension); }
+		public void _9sD(TlsExtension extension) { Add(extension); }
+
+		public bool Contains(int type) { return Get(type) != null; }
+
+		public TlsExtension Get(int type)
+		{
+			foreach (TlsExtension extension in items)
+			{
+				if (extension.Type == type) return extension;
+			}
+			return null;
+		}
+
+		/// <summary>The wire form: a 2-byte length, then each type, 2-byte length and body.</summary>
+		public byte[] _krC()
+		{
+			Packet body = new Packet();
+			foreach (TlsExtension extension in items)
+			{
+				body._dwd(extension.Type);
+				body._dwd(extension.Data.Length);
+				body._cuC(extension.Data);
+			}
+			Packet result = new Packet();
+			result._dwd(body._bPB());
+			result._cuC(body._r6D());
+			return result._r6D();
+		}
+	}
+
+	/// <summary>A ClientHello body (RFC 8446 section 4.1.2) as read by the server.</summary>
+	internal class ClientHelloMessage
+	{
+		/// <summary>The whole message with its 4-byte handshake header, as it enters the transcript.</summary>
+		public byte[] rawData = LicenseChecker.DefaultValue;
+		public int clientVersion;
+		public byte[] random;
+		public byte[] sessionId;
+		public int[] cipherSuites;
+		public byte[] compressionMethods;
+		public ExtensionList extensions = new ExtensionList();
+
+		public byte[] RawBytes { get { return rawData; } }
+		public int _dLE { get { return clientVersion; } }
+
+		/// <summary>Reads the body from data at offset[0] and leaves offset[0] just past it.</summary>
+		public void Parse(byte[] data, int[] offset)
+		{
+			Packet reader = new Packet(data);
+			reader.SetPosition(offset[0]);
+			clientVersion = reader._ncB();
+			random = reader._1bD(32);
+			sessionId = reader._1bD(reader._V2D());
+			cipherSuites = new int[reader._ncB() / 2];
+			for (int i = 0; i < cipherSuites.Length; i++)
+			{
+				cipherSuites[i] = reader._ncB();
+			}
+			compressionMethods = reader._1bD(reader._V2D());
+			int extensionsLength = reader._0WE();
+			int end = reader.GetPosition() + extensionsLength;
+			while (reader.GetPosition() + 4 <= end)
+			{
+				int type = reader._ncB();
+				extensions.Add(new TlsExtension(type, reader._1bD(reader._ncB())));
+			}
+			offset[0] = reader.GetPosition();
+		}
+
+		public void _uPc(byte[] data, int[] offset) { Parse(data, offset); }
+
+		/// <summary>The versions of the supported_versions extension, or the legacy version alone without it.</summary>
+		public int[] _uo()
+		{
+			TlsExtension supported = extensions.Get(43);
+			if (supported == null)
+			{
+				return new int[] { clientVersion };
+			}
+			int count = supported.Data[0] / 2;
+			int[] versions = new int[count];
+			for (int i = 0; i < count; i++)
+			{
+				versions[i] = (supported.Data[1 + 2 * i] << 8) | supported.Data[2 + 2 * i];
+			}
+			return versions;
+		}
+	}
+
+	/// <summary>A session ticket the server issued and can resume (TLS 1.3 PSK).</summary>
+	internal class SessionTicket
+	{
+		public byte[] Identity;
+		/// <summary>The resumption master secret of the session the ticket came from.</summary>
+		public byte[] ResumptionSecret;
+		public byte[] Nonce;
+		public int CipherSuite;
+		public int MaxEarlyData;
+		/// <summary>The psk_key_exchange_modes the client sent with it.</summary>
+		public byte[] KeyExchangeMode = LicenseChecker.DefaultValue;
+	}
+}
