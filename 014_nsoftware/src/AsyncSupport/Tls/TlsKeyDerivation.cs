@@ -103,6 +103,9 @@ namespace FileTransfer
 			return copy;
 		}
 
+		/// <summary>A copy of the suite for one direction of a connection.</summary>
+		public TlsKeyDerivation _Bgc() { return Copy(); }
+
 		public int GetId() { return id; }
 
 		/// <summary>772 for a TLS 1.3 suite, 771 for one of TLS 1.2 only, 0 for one of any version before 1.3.</summary>
@@ -342,6 +345,64 @@ namespace FileTransfer
 				case KeyExchangeEcdhRsa: return false;
 				default: return keyType == 1;
 			}
+		}
+	}
+
+	/// <summary>The pseudo-random function of TLS 1.2 (P_hash over HMAC, RFC 5246 section 5) and of TLS 1.0 and 1.1 ("MD5SHA1": P_MD5 xor P_SHA1, RFC 2246 section 5).</summary>
+	internal class TlsPrfFunction
+	{
+		public static byte[] Compute(byte[] secret, byte[] label, byte[] seed, string hashName, int length)
+		{
+			byte[] labelSeed = new byte[label.Length + seed.Length];
+			Buffer.BlockCopy(label, 0, labelSeed, 0, label.Length);
+			Buffer.BlockCopy(seed, 0, labelSeed, label.Length, seed.Length);
+			if (hashName != "MD5SHA1")
+			{
+				return Expand(HashAlgorithmFor(hashName), secret, labelSeed, length);
+			}
+			int half = (secret.Length + 1) / 2;
+			byte[] md5 = Expand(HashAlgorithmName.MD5, secret.AsSpan(0, half).ToArray(), labelSeed, length);
+			byte[] sha1 = Expand(HashAlgorithmName.SHA1, secret.AsSpan(secret.Length - half, half).ToArray(), labelSeed, length);
+			for (int i = 0; i < length; i++)
+			{
+				md5[i] ^= sha1[i];
+			}
+			return md5;
+		}
+
+		/// <summary>The 12-byte verify_data of a Finished message.</summary>
+		public byte[] _mFA(byte[] masterSecret, byte[] label, byte[] handshakeHash, string hashName)
+		{
+			return Compute(masterSecret, label, handshakeHash, hashName, 12);
+		}
+
+		private static HashAlgorithmName HashAlgorithmFor(string hashName)
+		{
+			switch ((hashName ?? "").ToUpperInvariant())
+			{
+				case "SHA384": return HashAlgorithmName.SHA384;
+				case "SHA512": return HashAlgorithmName.SHA512;
+				default: return HashAlgorithmName.SHA256;
+			}
+		}
+
+		private static byte[] Expand(HashAlgorithmName hash, byte[] secret, byte[] labelSeed, int length)
+		{
+			byte[] output = new byte[length];
+			byte[] a = labelSeed;
+			int filled = 0;
+			while (filled < length)
+			{
+				a = CryptographicOperations.HmacData(hash, secret, a);
+				byte[] input = new byte[a.Length + labelSeed.Length];
+				Buffer.BlockCopy(a, 0, input, 0, a.Length);
+				Buffer.BlockCopy(labelSeed, 0, input, a.Length, labelSeed.Length);
+				byte[] block = CryptographicOperations.HmacData(hash, secret, input);
+				int count = Math.Min(block.Length, length - filled);
+				Buffer.BlockCopy(block, 0, output, filled, count);
+				filled += count;
+			}
+			return output;
 		}
 	}
 }

@@ -1,0 +1,450 @@
+using System;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+
+namespace FileTransfer
+{
+	/// <summary>
+	/// One direction of a TLS connection: its cipher suite, compression, keys and record sequence
+	/// number. Until Activate records go out in the clear; after it they are sealed with the keys.
+	/// </summary>
+	internal class RecordState
+	{
+		private TlsKeyDerivation suite;
+		private int compression;
+		private bool active;
+		private long sequence;
+		internal byte[] key = LicenseChecker.DefaultValue;
+		internal byte[] iv = LicenseChecker.DefaultValue;
+		internal byte[] macKey = LicenseChecker.DefaultValue;
+		/// <summary>The version whose record format applies (772 seals TLS 1.3 records).</summary>
+		internal short version;
+
+		public TlsKeyDerivation _HzB { get { return suite; } }
+		public TlsKeyDerivation CipherSuite { get { return suite; } }
+		public void SetCipherSuite(TlsKeyDerivation value) { suite = value; }
+		public void _EAD(TlsKeyDerivation value) { suite = value; }
+		public void _IKC(TlsKeyDerivation value) { suite = value; }
+		public void _kEd(int method) { compression = method; }
+		public int _Y1A() { return compression; }
+		public bool IsActive() { return active; }
+
+		/// <summary>Starts sealing records with the keys set, from sequence number 0.</summary>
+		public void Activate()
+		{
+			active = true;
+			sequence = 0;
+		}
+
+		public void _Obc() { Activate(); }
+
+		/// <summary>
+		/// A whole record (5-byte header and fragment) of the content. Sealed, a TLS 1.3 record hides
+		/// its type as application data (23); a TLS 1.2 AEAD record carries the explicit nonce or, for
+		/// ChaCha20-Poly1305, none; a CBC record its MAC, padding and, from TLS 1.1, an explicit IV.
+		/// </summary>
+		public byte[] SealRecord(int contentType, short recordVersion, byte[] data, int offset, int count)
+		{
+			byte[] fragment;
+			int outerType = contentType;
+			if (!active)
+			{
+				fragment = data.AsSpan(offset, count).ToArray();
+			}
+			else if (version == 772)
+			{
+				byte[] inner = new byte[count + 1];
+				Buffer.BlockCopy(data, offset, inner, 0, count);
+				inner[count] = (byte)contentType;
+				outerType = 23;
+				byte[] header = Header(23, 0x0303, inner.Length + 16);
+				fragment = Aead(NonceFromIv(), header, inner);
+			}
+			else if (suite.GetCipher() == TlsKeyDerivation.CipherAesCbc)
+			{
+				fragment = SealCbc(contentType, recordVersion, data, offset, count);
+			}
+			else
+			{
+				byte[] additional = new byte[13];
+				WriteSequence(additional);
+				Buffer.BlockCopy(Header(contentType, recordVersion, count), 0, additional, 8, 5);
+				byte[] plain = data.AsSpan(offset, count).ToArray();
+				if (suite.GetCipher() == TlsKeyDerivation.CipherAesGcm)
+				{
+					byte[] nonce = new byte[12];
+					Buffer.BlockCopy(iv, 0, nonce, 0, 4);
+					WriteSequence(nonce.AsSpan(4));
+					byte[] sealedData = Aead(nonce, additional, plain);
+					fragment = new byte[8 + sealedData.Length];
+					Buffer.BlockCopy(nonce, 4, fragment, 0, 8);
+					Buffer.BlockCopy(sealedData, 0, fragment, 8, sealedData.Length);
+				}
+				else
+				{
+					fragment = Aead(NonceFromIv(), additional, plain);
+				}
+			}
+			if (active)
+			{
+				sequence++;
+			}
+			byte[] record = new byte[5 + fragment.Length];
+			Buffer.BlockCopy(Header(outerType, active && version == 772 ? (short)0x0303 : recordVersion, fragment.Length), 0, record, 0, 5);
+			Buffer.BlockCopy(fragment, 0, record, 5, fragment.Length);
+			return record;
+		}
+
+		private static byte[] Header(int type, int recordVersion, int length)
+		{
+			return new byte[] { (byte)type, (byte)(recordVersion >> 8), (byte)recordVersion, (byte)(length >> 8), (byte)length };
+		}
+
+		private void WriteSequence(Span<byte> target)
+		{
+			for (int i = 0; i < 8; i++)
+			{
+				target[i] = (byte)(sequence >> (56 - 8 * i));
+			}
+		}
+
+		/// <summary>The per-record nonce of TLS 1.3 and ChaCha20-Poly1305: the IV xor the sequence number.</summary>
+		private byte[] NonceFromIv()
+		{
+			byte[] nonce = (byte[])iv.Clone();
+			for (int i = 0; i < 8; i++)
+			{
+				nonce[nonce.Length - 1 - i] ^= (byte)(sequence >> (8 * i));
+			}
+			return nonce;
+		}
+
+		/// <summary>Ciphertext followed by the 16-byte tag.</summary>
+		private byte[] Aead(byte[] nonce, byte[] additional, byte[] plain)
+		{
+			byte[] output = new byte[plain.Length + 16];
+			Span<byte> tag = output.AsSpan(plain.Length);
+			if (suite.GetCipher() == TlsKeyDerivation.CipherChaCha20Poly1305)
+			{
+				using (ChaCha20Poly1305 cipher = new ChaCha20Poly1305(key))
+				{
+					cipher.Encrypt(nonce, plain, output.AsSpan(0, plain.Length), tag, additional);
+				}
+			}
+			else
+			{
+				using (System.Security.Cryptography.AesGcm cipher = new System.Security.Cryptography.AesGcm(key, 16))
+				{
+					cipher.Encrypt(nonce, plain, output.AsSpan(0, plain.Length), tag, additional);
+				}
+			}
+			return output;
+		}
+
+		/// <summary>MAC-then-encrypt (RFC 5246 section 6.2.3.2); TLS 1.0 chains the IV from the last record.</summary>
+		private byte[] SealCbc(int contentType, short recordVersion, byte[] data, int offset, int count)
+		{
+			if (recordVersion < 769)
+			{
+				throw new SshException(HandshakeAlerts.ErrorProtocolVersion, "SSL 3.0 records are not supported.");
+			}
+			byte[] macInput = new byte[13 + count];
+			WriteSequence(macInput);
+			Buffer.BlockCopy(Header(contentType, recordVersion, count), 0, macInput, 8, 5);
+			Buffer.BlockCopy(data, offset, macInput, 13, count);
+			byte[] mac = CryptographicOperations.HmacData(suite.GetMacHashId() == TlsKeyDerivation.HashSha1 ? HashAlgorithmName.SHA1 : HashAlgorithmName.SHA256, macKey, macInput);
+			int padding = 16 - (count + mac.Length) % 16;
+			byte[] plain = new byte[count + mac.Length + padding];
+			Buffer.BlockCopy(data, offset, plain, 0, count);
+			Buffer.BlockCopy(mac, 0, plain, count, mac.Length);
+			for (int i = count + mac.Length; i < plain.Length; i++)
+			{
+				plain[i] = (byte)(padding - 1);
+			}
+			bool explicitIv = recordVersion >= 770;
+			byte[] recordIv = explicitIv ? RandomNumberGenerator.GetBytes(16) : iv;
+			byte[] encrypted;
+			using (Aes aes = Aes.Create())
+			{
+				aes.Key = key;
+				encrypted = aes.EncryptCbc(plain, recordIv, PaddingMode.None);
+			}
+			if (!explicitIv)
+			{
+				iv = encrypted.AsSpan(encrypted.Length - 16).ToArray();
+				return encrypted;
+			}
+			byte[] fragment = new byte[16 + encrypted.Length];
+			Buffer.BlockCopy(recordIv, 0, fragment, 0, 16);
+			Buffer.BlockCopy(encrypted, 0, fragment, 16, encrypted.Length);
+			return fragment;
+		}
+
+		internal void CopyFrom(RecordState other)
+		{
+			suite = other.suite;
+			compression = other.compression;
+			active = other.active;
+			sequence = other.sequence;
+			key = other.key;
+			iv = other.iv;
+			macKey = other.macKey;
+			version = other.version;
+		}
+	}
+
+	/// <summary>
+	/// The security state of one TLS connection being negotiated or in use: versions, randoms,
+	/// session id, certificate, key exchange, secrets and the read and write record states. The
+	/// server reads what the client writes, so a server's read state takes the client's keys.
+	/// </summary>
+	internal class ConnectionState
+	{
+		private static readonly byte[] ClientFinishedLabel = Encoding.ASCII.GetBytes("client finished");
+		private static readonly byte[] ServerFinishedLabel = Encoding.ASCII.GetBytes("server finished");
+		private static readonly byte[] MasterSecretLabel = Encoding.ASCII.GetBytes("master secret");
+		private static readonly byte[] KeyExpansionLabel = Encoding.ASCII.GetBytes("key expansion");
+
+		/// <summary>Whether this end is the server.</summary>
+		public bool isServer;
+		/// <summary>The version the client offered (legacy_version).</summary>
+		public short _h2c;
+		/// <summary>The version agreed.</summary>
+		public short _RCE;
+		public byte[] _UOC = LicenseChecker.DefaultValue;
+		/// <summary>The server random; a new state gets a fresh one.</summary>
+		public byte[] _tFd = RandomNumberGenerator.GetBytes(32);
+		public byte[] _ePB = LicenseChecker.DefaultValue;
+		public CertificateHandle _ige;
+		public ExtensionSet _45;
+		public RecordState _ope = new RecordState();
+		public RecordState _wif = new RecordState();
+		public bool _wqe;
+		public byte[] _YVC = LicenseChecker.DefaultValue;
+		/// <summary>The TLS 1.2 pre-master secret.</summary>
+		public byte[] _2gF = LicenseChecker.DefaultValue;
+		/// <summary>Hash of the TLS 1.2 ServerKeyExchange signature: 0 SHA-1, 1 SHA-256, 2 SHA-384.</summary>
+		public int _wHc = 1;
+		public int peerSignatureScheme;
+		public int ourSignatureScheme;
+		public byte[] PreSharedKey;
+		public byte[] ClientEarlyKey;
+		public byte[] ClientEarlyIv;
+		public byte[] ClientHandshakeKey;
+		public byte[] ClientHandshakeIv;
+		public byte[] ClientFinishedKey;
+		private byte[] serverFinishedKey;
+		private byte[] keyBlock = LicenseChecker.DefaultValue;
+
+		public short clientVersion { get { return _h2c; } set { _h2c = value; } }
+		public short negotiatedVersion { get { return _RCE; } set { _RCE = value; } }
+		public byte[] clientRandom { get { return _UOC; } set { _UOC = value; } }
+		public byte[] ClientRandom { get { return _UOC; } set { _UOC = value; } }
+		public byte[] sessionId { get { return _ePB; } set { _ePB = value; } }
+		public CertificateHandle certificate { get { return _ige; } set { _ige = value; } }
+		public ExtensionSet keyShare { get { return _45; } set { _45 = value; } }
+		public ExtensionSet KeyExchange { get { return _45; } set { _45 = value; } }
+		public RecordState readState { get { return _ope; } }
+		public RecordState ReadState { get { return _ope; } }
+		public RecordState writeState { get { return _wif; } }
+		public RecordState WriteState { get { return _wif; } }
+		public bool helloRetrySent { get { return _wqe; } set { _wqe = value; } }
+		public byte[] MasterSecret { get { return _YVC; } set { _YVC = value; } }
+
+		/// <summary>client_random + server_random, the seed of the master secret.</summary>
+		public byte[] _GbA { get { return Concat(_UOC, _tFd); } }
+		/// <summary>server_random + client_random, the seed of the key block.</summary>
+		public byte[] _pte { get { return Concat(_tFd, _UOC); } }
+		/// <summary>The master secret the key block is expanded from.</summary>
+		public byte[] _TtF { get { return _YVC; } }
+
+		/// <summary>Whether the TLS 1.3 handshake applies to the version.</summary>
+		public static bool IsSupportedVersion(short version) { return version >= 772; }
+
+		/// <summary>An unsigned big-endian integer without leading zero bytes.</summary>
+		public static byte[] _qxC(byte[] value)
+		{
+			int start = 0;
+			while (start < value.Length - 1 && value[start] == 0) start++;
+			return value.AsSpan(start).ToArray();
+		}
+
+		public bool _2ue() { return _RCE == 768; }
+		public bool _ctE() { return _RCE == 772; }
+		/// <summary>TLS 1.2: the ServerKeyExchange names its signature's hash and algorithm.</summary>
+		public bool _b1A() { return _RCE >= 771; }
+		/// <summary>From TLS 1.0 the encrypted pre-master secret carries a 2-byte length.</summary>
+		public bool _BAb() { return _RCE > 768; }
+
+		private TlsKeyDerivation Suite() { return _wif._HzB ?? _ope._HzB; }
+
+		/// <summary>Hash of the handshake transcript: the suite's hash from TLS 1.2, MD5 and SHA-1 joined below it.</summary>
+		public byte[] _nIE(byte[] transcript)
+		{
+			if (_RCE < 771)
+			{
+				return Concat(MD5.HashData(transcript), SHA1.HashData(transcript));
+			}
+			return AeadCiphers.CryptoEngine.ComputeHash(Suite().GetHashName(), transcript);
+		}
+
+		public byte[] ComputeHash(byte[] transcript) { return _nIE(transcript); }
+		public byte[] HashTranscript(byte[] transcript) { return _nIE(transcript); }
+
+		/// <summary>The Finished label of a side: "SRVR"/"CLNT" in SSL 3.0, "server finished"/"client finished" after.</summary>
+		public byte[] _oUA(bool server)
+		{
+			if (_2ue())
+			{
+				return Encoding.ASCII.GetBytes(server ? "SRVR" : "CLNT");
+			}
+			return server ? ServerFinishedLabel : ClientFinishedLabel;
+		}
+
+		/// <summary>The suite keyed with a side's TLS 1.3 finished key, for its Finished HMAC.</summary>
+		public TlsKeyDerivation _Uh(bool server)
+		{
+			return Suite().WithMacKey(server ? serverFinishedKey : ClientFinishedKey);
+		}
+
+		/// <summary>Readies both record states for the agreed version once their suites are set.</summary>
+		public void _76d()
+		{
+			foreach (RecordState state in new RecordState[] { _ope, _wif })
+			{
+				state.version = _RCE;
+				if (state._HzB != null && _RCE < 771)
+				{
+					state._HzB.prfHashName = "MD5SHA1";
+				}
+			}
+		}
+
+		public void Prepare() { _76d(); }
+
+		/// <summary>TLS 1.3 record states use the agreed version's record format from here on.</summary>
+		public void InitializeCiphers() { _76d(); }
+
+		/// <summary>The TLS 1.2 master secret from the pre-master secret and client + server random.</summary>
+		public void _k0C(byte[] preMasterSecret, byte[] seed)
+		{
+			_YVC = TlsPrfFunction.Compute(preMasterSecret, MasterSecretLabel, seed, Suite()._Kwe(), 48);
+		}
+
+		/// <summary>The TLS 1.2 key block from the master secret and server + client random.</summary>
+		public void _iBE(byte[] masterSecret, byte[] seed)
+		{
+			TlsKeyDerivation suite = Suite();
+			int length = 2 * (suite.MacLength() + suite.KeyLength() + suite.IvLength());
+			keyBlock = TlsPrfFunction.Compute(masterSecret, KeyExpansionLabel, seed, suite._Kwe(), length);
+		}
+
+		/// <summary>
+		/// Hands the key block out: client MAC key, server MAC key, client key, server key, client
+		/// IV, server IV. The randoms are folded in only by export suites, of which none is offered.
+		/// </summary>
+		public void _0Xb(byte[] clientServerRandom, byte[] serverClientRandom)
+		{
+			TlsKeyDerivation suite = Suite();
+			int macLength = suite.MacLength();
+			int keyLength = suite.KeyLength();
+			int ivLength = suite.IvLength();
+			int position = 0;
+			byte[] clientMac = Take(ref position, macLength);
+			byte[] serverMac = Take(ref position, macLength);
+			byte[] clientKey = Take(ref position, keyLength);
+			byte[] serverKey = Take(ref position, keyLength);
+			byte[] clientIv = Take(ref position, ivLength);
+			byte[] serverIv = Take(ref position, ivLength);
+			RecordState client = isServer ? _ope : _wif;
+			RecordState server = isServer ? _wif : _ope;
+			client.macKey = clientMac;
+			client.key = clientKey;
+			client.iv = clientIv;
+			server.macKey = serverMac;
+			server.key = serverKey;
+			server.iv = serverIv;
+		}
+
+		private byte[] Take(ref int position, int count)
+		{
+			byte[] part = keyBlock.AsSpan(position, count).ToArray();
+			position += count;
+			return part;
+		}
+
+		public void SetClientKeys(byte[] key, byte[] iv)
+		{
+			RecordState client = isServer ? _ope : _wif;
+			client.key = key;
+			client.iv = iv;
+		}
+
+		public void SetServerKeys(byte[] key, byte[] iv)
+		{
+			RecordState server = isServer ? _wif : _ope;
+			server.key = key;
+			server.iv = iv;
+		}
+
+		public void SetIvs(byte[] clientIv, byte[] serverIv)
+		{
+			(isServer ? _ope : _wif).iv = clientIv;
+			(isServer ? _wif : _ope).iv = serverIv;
+		}
+
+		public void SetFinishedKeys(byte[] clientKey, byte[] serverKey)
+		{
+			ClientFinishedKey = clientKey;
+			serverFinishedKey = serverKey;
+		}
+
+		/// <summary>The pre-master secret encrypted to the server certificate's RSA key (PKCS #1 v1.5).</summary>
+		public byte[] _fke(byte[] preMasterSecret)
+		{
+			_2gF = preMasterSecret;
+			using (RSA rsa = _ige.GetX509().GetRSAPublicKey())
+			{
+				return rsa.Encrypt(preMasterSecret, RSAEncryptionPadding.Pkcs1);
+			}
+		}
+
+		/// <summary>Takes over another state's values, the record states' included.</summary>
+		public void CopyFrom(ConnectionState other)
+		{
+			isServer = other.isServer;
+			_h2c = other._h2c;
+			_RCE = other._RCE;
+			_UOC = other._UOC;
+			_tFd = other._tFd;
+			_ePB = other._ePB;
+			_ige = other._ige;
+			_45 = other._45;
+			_ope.CopyFrom(other._ope);
+			_wif.CopyFrom(other._wif);
+			_wqe = other._wqe;
+			_YVC = other._YVC;
+			_2gF = other._2gF;
+			_wHc = other._wHc;
+			peerSignatureScheme = other.peerSignatureScheme;
+			ourSignatureScheme = other.ourSignatureScheme;
+			PreSharedKey = other.PreSharedKey;
+			ClientEarlyKey = other.ClientEarlyKey;
+			ClientEarlyIv = other.ClientEarlyIv;
+			ClientHandshakeKey = other.ClientHandshakeKey;
+			ClientHandshakeIv = other.ClientHandshakeIv;
+			ClientFinishedKey = other.ClientFinishedKey;
+			serverFinishedKey = other.serverFinishedKey;
+			keyBlock = other.keyBlock;
+		}
+
+		private static byte[] Concat(byte[] first, byte[] second)
+		{
+			byte[] result = new byte[first.Length + second.Length];
+			Buffer.BlockCopy(first, 0, result, 0, first.Length);
+			Buffer.BlockCopy(second, 0, result, first.Length, second.Length);
+			return result;
+		}
+	}
+}
