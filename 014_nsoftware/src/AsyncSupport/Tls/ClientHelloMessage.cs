@@ -167,5 +167,14 @@ namespace FileTransfer
 		public int MaxEarlyData;
 		/// <summary>The psk_key_exchange_modes the client sent with it.</summary>
 		public byte[] KeyExchangeMode = LicenseChecker.DefaultValue;
+		/// <summary>When the ticket was issued (Clock milliseconds) and for how many seconds it holds; 0 is no limit.</summary>
+		public long IssuedAt = Clock.Now();
+		public long LifetimeSeconds;
+
+		/// <summary>The ticket identity, empty when there is none.</summary>
+		public byte[] _KTD() { return Identity ?? LicenseChecker.DefaultValue; }
+
+		/// <summary>Whether the ticket's lifetime has run out.</summary>
+		public bool _QZA() { return LifetimeSeconds > 0 && Clock.Now() > IssuedAt + LifetimeSeconds * 1000; }
 	}
 }

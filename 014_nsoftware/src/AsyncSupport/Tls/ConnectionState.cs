@@ -18,7 +18,7 @@ namespace FileTransfer
 		internal byte[] key = LicenseChecker.DefaultValue;
 		internal byte[] iv = LicenseChecker.DefaultValue;
 		internal byte[] macKey = LicenseChecker.DefaultValue;
-		/// <summary>The version whose record format applies (772 seals TLS 1.3 records).</summary>
+		/// <summary>The version whose record format applies: 772 seals TLS 1.3 records, all of which carry 0x0303.</summary>
 		internal short version;
 
 		public TlsKeyDerivation _HzB { get { return suite; } }
@@ -91,7 +91,7 @@ namespace FileTransfer
 				sequence++;
 			}
 			byte[] record = new byte[5 + fragment.Length];
-			Buffer.BlockCopy(Header(outerType, active && version == 772 ? (short)0x0303 : recordVersion, fragment.Length), 0, record, 0, 5);
+			Buffer.BlockCopy(Header(outerType, version == 772 ? (short)0x0303 : recordVersion, fragment.Length), 0, record, 0, 5);
 			Buffer.BlockCopy(fragment, 0, record, 5, fragment.Length);
 			return record;
 		}

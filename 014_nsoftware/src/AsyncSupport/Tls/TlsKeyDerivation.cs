@@ -237,6 +237,14 @@ namespace FileTransfer
 
 		public static byte[] _b8e(int hashId, byte[] secret, byte[] label, byte[] transcriptHash, int mode) { return DeriveSecret(hashId, secret, label, transcriptHash, mode); }
 
+		/// <summary>The numbers of every suite this library offers, TLS 1.3 first.</summary>
+		public static int[] AllSuiteIds()
+		{
+			int[] ids = new int[suites.Length];
+			for (int i = 0; i < suites.Length; i++) ids[i] = suites[i].id;
+			return ids;
+		}
+
 		private static TlsKeyDerivation Find(int id)
 		{
 			foreach (TlsKeyDerivation suite in suites)

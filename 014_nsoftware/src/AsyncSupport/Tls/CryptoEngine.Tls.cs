@@ -1,0 +1,17 @@
+namespace AeadCiphers
+{
+	/// <summary>The TLS handshake's names for members of CryptoEngine and BufferHelper.</summary>
+	partial class CryptoEngine
+	{
+		/// <summary>The hash (by name, "SHA256") of data.</summary>
+		public static byte[] _7pd(string hashName, byte[] data) { return ComputeHash(hashName, data); }
+	}
+
+	static partial class BufferHelper
+	{
+		/// <summary>A host name's bytes as the server_name extension carries them (ASCII).</summary>
+		public static byte[] _Uvc(string hostName) { return System.Text.Encoding.ASCII.GetBytes(hostName ?? ""); }
+
+		public static string[] Split(string s, string delimiter, bool trim, bool skipEmpty) { return SplitList(s, delimiter, trim, skipEmpty); }
+	}
+}
