@@ -204,6 +204,7 @@ namespace FileTransfer
 		private static readonly byte[] ClientFinishedLabel = Encoding.ASCII.GetBytes("client finished");
 		private static readonly byte[] ServerFinishedLabel = Encoding.ASCII.GetBytes("server finished");
 		private static readonly byte[] MasterSecretLabel = Encoding.ASCII.GetBytes("master secret");
+		private static readonly byte[] ExtendedMasterSecretLabel = Encoding.ASCII.GetBytes("extended master secret");
 		private static readonly byte[] KeyExpansionLabel = Encoding.ASCII.GetBytes("key expansion");
 
 		/// <summary>Whether this end is the server.</summary>
@@ -236,6 +237,9 @@ namespace FileTransfer
 		public byte[] ClientFinishedKey;
 		private byte[] serverFinishedKey;
 		private byte[] keyBlock = LicenseChecker.DefaultValue;
+		/// <summary>Whether the master secret is the extended one (RFC 7627), made over sessionHash.</summary>
+		public bool extendedMasterSecret;
+		public byte[] sessionHash = LicenseChecker.DefaultValue;
 
 		public short clientVersion { get { return _h2c; } set { _h2c = value; } }
 		public short negotiatedVersion { get { return _RCE; } set { _RCE = value; } }
@@ -326,9 +330,17 @@ namespace FileTransfer
 		/// <summary>TLS 1.3 record states use the agreed version's record format from here on.</summary>
 		public void InitializeCiphers() { _76d(); }
 
-		/// <summary>The TLS 1.2 master secret from the pre-master secret and client + server random.</summary>
+		/// <summary>
+		/// The TLS 1.2 master secret from the pre-master secret and client + server random, or, when
+		/// extended, from the session hash in place of the randoms.
+		/// </summary>
 		public void _k0C(byte[] preMasterSecret, byte[] seed)
 		{
+			if (extendedMasterSecret)
+			{
+				_YVC = TlsPrfFunction.Compute(preMasterSecret, ExtendedMasterSecretLabel, sessionHash, Suite()._Kwe(), 48);
+				return;
+			}
 			_YVC = TlsPrfFunction.Compute(preMasterSecret, MasterSecretLabel, seed, Suite()._Kwe(), 48);
 		}
 
@@ -437,6 +449,8 @@ namespace FileTransfer
 			ClientFinishedKey = other.ClientFinishedKey;
 			serverFinishedKey = other.serverFinishedKey;
 			keyBlock = other.keyBlock;
+			extendedMasterSecret = other.extendedMasterSecret;
+			sessionHash = other.sessionHash;
 		}
 
 		private static byte[] Concat(byte[] first, byte[] second)

@@ -116,10 +116,14 @@ namespace FileTransfer
 		public byte[] GetSharedSecret() { return sharedSecret; }
 	}
 
-	/// <summary>ECDH over a NIST curve (secp256r1, secp384r1, secp521r1); points are uncompressed (0x04, X, Y).</summary>
+	/// <summary>
+	/// ECDH over a named curve of a TLS 1.2 or 1.3 exchange: a NIST curve (secp256r1, secp384r1,
+	/// secp521r1, points uncompressed: 0x04, X, Y) or X25519 and X448, which go through EcdhKeyShare.
+	/// </summary>
 	internal class HandshakeTranscript : ExtensionSet
 	{
 		private ECDiffieHellman key;
+		private EcdhKeyShare montgomery;
 
 		/// <summary>The group of a certificate's curve index (0 P-256, 1 P-384, 2 P-521).</summary>
 		public static int _lOA(int curveIndex)
@@ -146,7 +150,10 @@ namespace FileTransfer
 		/// <summary>Takes the curve of a group; a key pair is made by GenerateKeyPair.</summary>
 		public void SetCurve(int group, bool isTls13)
 		{
-			Curve(group);
+			if (group != 29 && group != 30)
+			{
+				Curve(group);
+			}
 			this.group = group;
 		}
 
@@ -157,6 +164,13 @@ namespace FileTransfer
 
 		public void GenerateKeyPair()
 		{
+			if (group == 29 || group == 30)
+			{
+				montgomery = new EcdhKeyShare();
+				montgomery.SetGroup(group);
+				publicKey = montgomery._GYc();
+				return;
+			}
 			key = ECDiffieHellman.Create(Curve(group));
 			ECParameters parameters = key.ExportParameters(false);
 			publicKey = new byte[1 + parameters.Q.X.Length + parameters.Q.Y.Length];
@@ -178,6 +192,13 @@ namespace FileTransfer
 
 		public override void ComputeSharedSecret()
 		{
+			if (montgomery != null)
+			{
+				montgomery.SetPeerKey(peerKey);
+				montgomery.ComputeSharedSecret();
+				sharedSecret = montgomery.GetSharedSecret();
+				return;
+			}
 			int size = (publicKey.Length - 1) / 2;
 			if (peerKey == null || peerKey.Length != publicKey.Length || peerKey[0] != 4)
 			{

@@ -364,10 +364,6 @@ namespace FileTransfer
 			alert._YuF(level);
 			alert._YuF(description);
 			await _KFC(21, torrent != null ? torrent._RCE : (short)0x0303, alert).ConfigureAwait(false);
-			if (level == 2)
-			{
-				_w8C = _mhC;
-			}
 		}
 
 		/// <summary>Sends a fatal alert of the description and fails the handshake.</summary>
@@ -522,10 +518,15 @@ namespace FileTransfer
 
 		// ---- keys and signatures ----
 
-		/// <summary>Takes the TLS 1.2 pre-master secret and makes the master secret and record keys from it.</summary>
+		/// <summary>
+		/// Takes the TLS 1.2 pre-master secret and makes the master secret and record keys from it;
+		/// with the extended master secret agreed, over the transcript so far (RFC 7627).
+		/// </summary>
 		private Task _gUf(byte[] preMasterSecret)
 		{
 			torrent._2gF = preMasterSecret;
+			torrent.extendedMasterSecret = encryptionRequested;
+			torrent.sessionHash = torrent._nIE(packetBuffer._r6D());
 			ApplyConfig(torrent);
 			return Task.CompletedTask;
 		}
