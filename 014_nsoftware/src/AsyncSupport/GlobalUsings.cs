@@ -120,3 +120,7 @@ global using OctetString = AeadCiphers.CertificateBag;
 global using EncryptedBag = AeadCiphers.EncryptedBag2;
 global using EdCurveInfo = AeadCiphers.EdDsaCurve;
 global using CertificateExtension = AeadCiphers.CertificateExtension;
+// certs
+global using ListHelpers = AeadCiphers.CollectionHelper;
+global using EcCurveNames = AeadCiphers.CurveNames;
+global using PbeParameters = AeadCiphers.Pbes2Parameters;

@@ -23,6 +23,9 @@ namespace FileTransfer
 			this.code = code;
 		}
 
+		/// <summary>Wraps another exception with a new message, keeping its code when it is an engine error.</summary>
+		public SshException(Exception inner, string message) : this(inner, AeadCiphers.EngineException.CodeOf(inner), message) { }
+
 		/// <summary>Wraps another exception, keeping its code when it is an engine error.</summary>
 		public SshException(Exception inner) : this(inner, AeadCiphers.EngineException.CodeOf(inner), AeadCiphers.EngineException.MessageOf(inner)) { }
 

@@ -20,7 +20,7 @@ namespace AeadCiphers
 
 		public bool _Xc { get { return encoded; } set { encoded = value; } }
 		public bool Present { get { return encoded; } set { encoded = value; } }
-		public bool IsPresent { get { return encoded; } }
+		public bool IsPresent { get { return encoded; } set { encoded = value; } }
 		public void SetPresent(bool value) { encoded = value; }
 
 		public void SetTag(int tag) { expectedTag = tag; }

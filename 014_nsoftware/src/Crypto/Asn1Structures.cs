@@ -990,7 +990,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>PBES2-params: KeyDerivationFunc with KeyDerivationParams (_DWE), EncryptionScheme (_Q2b).</summary>
-	internal class Pbes2Parameters
+	internal partial class Pbes2Parameters
 	{
 		public SignatureInfo KeyDerivationFunc = new SignatureInfo { AlgorithmOid = "1.2.840.113549.1.5.12" };
 		public Pbes2Derivation KeyDerivationParams = new Pbes2Derivation();
@@ -1450,7 +1450,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>Named certificate lists loaded from the platform stores or files, kept per process.</summary>
-	internal sealed class CertificateCache
+	internal sealed partial class CertificateCache
 	{
 		private static readonly Dictionary<string, List<NativeCertificate>> cache = new Dictionary<string, List<NativeCertificate>>();
 

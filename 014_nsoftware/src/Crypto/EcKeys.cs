@@ -11,7 +11,7 @@ namespace AeadCiphers
 	/// The engine's curve ids: 0 P-256, 1 P-384, 2 P-521, 3 Ed25519, 4 Ed448, 5 X25519, 6 X448,
 	/// 7 secp256k1.
 	/// </summary>
-	internal static class CurveNames
+	internal static partial class CurveNames
 	{
 		internal sealed class Info
 		{

@@ -96,7 +96,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>Builds key objects from key specifications (the Java-style KeyFactory).</summary>
-	internal class KeyFactory
+	internal partial class KeyFactory
 	{
 		private readonly string algorithm;
 

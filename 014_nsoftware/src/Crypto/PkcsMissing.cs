@@ -851,6 +851,7 @@ namespace AeadCiphers
 			try
 			{
 				if (item is CertificateEntry) return X509CertificateLoader.LoadCertificate(((CertificateEntry)item).Certificate.GetEncoded());
+				if (item is FileTransfer.CertificateRecord) return X509CertificateLoader.LoadCertificate(((FileTransfer.CertificateRecord)item).Certificate.GetEncoded());
 				if (item is CertificateParser) return X509CertificateLoader.LoadCertificate(((CertificateParser)item).GetEncoded());
 				if (item is CertificateEntry2) return X509CertificateLoader.LoadCertificate(((CertificateEntry2)item).GetEncoded());
 				if (item is NativeCertificate) return ((NativeCertificate)item).GetX509();
@@ -864,7 +865,8 @@ namespace AeadCiphers
 		/// <summary>
 		/// Orders a certificate list so that every issuer comes before the certificates it
 		/// issued (roots first, end-entity certificates last). Items are CertificateEntry,
-		/// CertificateParser, CertificateEntry2 or NativeCertificate.
+		/// CertificateParser, CertificateEntry2, NativeCertificate or the async half's
+		/// CertificateRecord.
 		/// </summary>
 		public static void SortCertificates(ObjectList certificates)
 		{

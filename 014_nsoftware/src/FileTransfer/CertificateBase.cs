@@ -97,8 +97,8 @@ namespace FileTransfer
                 {
                     CertificateHolder holder = (CertificateHolder) holders[index];
                     CertificateRecord record = new CertificateRecord();
-                    record.Certificate = holder.Certificate;
-                    record.Subject = GetSubjectName(holder.Certificate);
+                    record.Certificate = holder.Structure;
+                    record.Subject = GetSubjectName(holder.Structure);
                     Certificates.Add(record);
                 }
 
@@ -396,7 +396,7 @@ namespace FileTransfer
             if (certificate.Structure.TbsCertificate.KeyUsage.IsPresent)
             {
                 ExtensionReader reader = new ExtensionReader();
-                reader.Read(certificate.Structure.TbsCertificate.KeyUsage.Bytes);
+                reader.Decode(certificate.Structure.TbsCertificate.KeyUsage.Bytes);
                 return CertificateBuilder.ReadKeyUsages(reader);
             }
             return new CertificateModel.AlgorithmList();
@@ -462,7 +462,7 @@ namespace FileTransfer
         {
             // The stored version number is zero-based, so 0..2 map to V1..V3. Any other value
             // yields "".
-            switch (((VersionInteger) certificate.Structure.TbsCertificate.Version.Number).Value)
+            switch (((VersionInteger) certificate.Structure.TbsCertificate.Version.Number).Number)
             {
                 case 0:
                     return "V1";

@@ -493,7 +493,7 @@ internal partial class CertificateBuilder
 					CertificateModel.AlgorithmList entries = reader.GetCertificates();
 					for (int j = 0; j < entries.Count(); j++)
 					{
-						CertificateBagItem item = ((CertificateHolder)entries.Get(j)).Certificate;
+						CertificateBagItem item = ((CertificateHolder)entries.Get(j)).Structure;
 						fileCertificates.Add(new CertificateHandle(item.GetEncoded()));
 					}
 					certificateCache.Put(fileName, fileCertificates);
@@ -891,7 +891,7 @@ internal partial class CertificateBuilder
 				AsnWriter writer = new AsnWriter();
 				writer.BeginSequence();
 				writer.WriteInteger(1);
-				byte[] privateValue = EcCurveKey.PadToLength(key.PrivateValue, EcCurveKey.GetFieldSize(key.GetCurve()));
+				byte[] privateValue = EcCurveKey.PadToLength(key.PrivateValue, EcCurveKey.GetFieldSize(key.CurveId));
 				writer.WriteTagged(privateValue, 0x04); // Contains an octet string
 				byte[] publicPoint = key.GetPublicPoint(false);
 				writer.BeginTag(0xa1); // Explicit [1] tag for public fields

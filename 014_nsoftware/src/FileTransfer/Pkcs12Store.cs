@@ -366,7 +366,7 @@ internal class Pkcs12Store : CertificateBase {
 		if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")) {
 			byte[] by = StringHelper.Copy(py.PrivateKey.Data);
 			py = new PrivateKeyInfo();
-			py.Version.Value = 0;
+			py.Version.Number = 0;
 			// RSA keeps only the algorithm OID, so the rebuilt structure carries no algorithm
 			// parameters.
 			py.PrivateKeyAlgorithm.Algorithm.Id = keyAlgorithmOid;
@@ -378,7 +378,7 @@ internal class Pkcs12Store : CertificateBase {
 				byte[] by = StringHelper.Copy(py.PrivateKey.Data);
 				return StringHelper.Copy((new PrivateKeyInfo() {
 					Version = {
-						Value = 0
+						Number = 0
 					},
 					PrivateKeyAlgorithm = py.PrivateKeyAlgorithm,
 					PrivateKey = {
@@ -391,7 +391,7 @@ internal class Pkcs12Store : CertificateBase {
 					byte[] by = StringHelper.Copy(py.PrivateKey.Data);
 					return StringHelper.Copy((new PrivateKeyInfo() {
 						Version = {
-							Value = 0
+							Number = 0
 						},
 						PrivateKeyAlgorithm = py.PrivateKeyAlgorithm,
 						PrivateKey = {
@@ -404,7 +404,7 @@ internal class Pkcs12Store : CertificateBase {
 						byte[] by = StringHelper.Copy(py.PrivateKey.Data);
 						PrivateKeyInfo result = new PrivateKeyInfo() {
 							Version = {
-								Value = 1
+								Number = 1
 							},
 							PrivateKeyAlgorithm = py.PrivateKeyAlgorithm,
 							PrivateKey = {

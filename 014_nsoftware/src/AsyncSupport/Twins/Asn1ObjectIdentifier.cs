@@ -5,8 +5,8 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of Asn1ObjectIdentifier.</summary>
 	partial class Asn1ObjectIdentifier
 	{
-		public string Id { get { return Identifier; } }
-		public string _hZE { get { return Oid; } }
+		public string Id { get { return Identifier; } set { Identifier = value; } }
+		public string _hZE { get { return Oid; } set { Oid = value; } }
 		public void _3GA(bool value) { SetPresent(value); }
 	}
 }

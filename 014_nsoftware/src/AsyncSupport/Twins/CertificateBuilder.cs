@@ -12,15 +12,15 @@ namespace FileTransfer
 	partial class CertificateBuilder
 	{
 		public static CertificateWrapper BuildCertificate(KeyHandle key, string subject, int serialNumber, int startOffsetDays, int validDays, NativeCertificate issuer, ObjectList extensions, string signatureAlgorithm) { return AeadCiphers.PkcsCertificates.CreateCertificate(key, subject, serialNumber, startOffsetDays, validDays, issuer, extensions, signatureAlgorithm); }
-		public static string CreateKeyMaterial(PublicKeyInfoValue info) { return AeadCiphers.PkcsCertificates.KeyParameters(info); }
+		public static CertificateKeyInfo CreateKeyMaterial(PublicKeyInfoValue info) { return AeadCiphers.PkcsCertificates.CreatePublicKey(info); }
 		public static KeyPair CreateKeyParameters(KeyHandle key, string subjectFilter) { return AeadCiphers.PkcsCertificates.CreateKeyPair(key, subjectFilter); }
 		public static byte[] ExportPfx(CertificateWrapper certificate, string password, KeyHandle key, NativeCertificate chain, string keyAlgorithm, string certAlgorithm) { return AeadCiphers.PkcsCertificates.CreatePkcs12(certificate, password, key, chain, keyAlgorithm, certAlgorithm); }
-		public static string GetKeyAlgorithmName(PublicKeyInfoValue info) { return AeadCiphers.PkcsCertificates.KeyParameters(info); }
+		public static string GetKeyAlgorithmName(PublicKeyInfoValue info) { return AeadCiphers.PkcsCertificates.KeyAlgorithmName(info); }
 		public static string GetKeyOid(PublicKeyInfoValue info) { return AeadCiphers.PkcsCertificates.KeyParameters(info); }
 		public static int GetKeySize(PublicKeyInfoValue info) { return AeadCiphers.PkcsCertificates.KeySize(info); }
 		public static string GetSignatureAlgorithmName(string oid) { return AeadCiphers.PkcsCertificates.AlgorithmName(oid); }
 		public static byte[] LoadStoreData(string path) { return AeadCiphers.PkcsCertificates.ReadAllBytes(path); }
-		public static ObjectList ReadKeyUsages(ExtensionList extensions) { return AeadCiphers.PkcsCertificates.ListExtensions(extensions); }
+		public static AlgorithmList ReadKeyUsages(ExtensionList extensions) { return new AlgorithmList(AeadCiphers.PkcsCertificates.ListExtensions(extensions)); }
 		public static NativeCertificate[] ToHandleArray(ObjectList list) { return AeadCiphers.PkcsCertificates.ToCertificateArray(list); }
 		public static bool VerifySignature(NativeCertificate certificate, byte[] signature, byte[] data, SignatureInfo signatureInfo) { return AeadCiphers.PkcsCertificates.VerifyHashSignature(certificate, signature, data, signatureInfo); }
 		public static byte[] _8UC(KeyHandle key) { return AeadCiphers.PkcsCertificates._PUC(key); }

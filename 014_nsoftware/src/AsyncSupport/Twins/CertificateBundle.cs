@@ -6,8 +6,8 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of CertificateBundle.</summary>
 	partial class CertificateBundle
 	{
-		public ScpIO.ObjectList GetCertificates() { return GetEntries(); }
+		public CertificateModel.AlgorithmList GetCertificates() { return new CertificateModel.AlgorithmList(GetEntries()); }
 		public bool HasPublicKey() { return ImportKeyAsCertificate(); }
-		public ScpIO.ObjectList _vY() { return _ojB(); }
+		public CertificateModel.AlgorithmList _vY() { return new CertificateModel.AlgorithmList(_ojB()); }
 	}
 }

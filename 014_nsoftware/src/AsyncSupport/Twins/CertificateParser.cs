@@ -11,6 +11,6 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of CertificateParser.</summary>
 	partial class CertificateParser
 	{
-		public CertificateWrapper _OhF { get { return _JxE; } }
+		public CertificateWrapper _OhF { get { return Structure; } set { Structure = value; } }
 	}
 }

@@ -38,10 +38,10 @@ namespace AeadCiphers
 		public byte[] _raB { get { return PublicKey; } }
 		public static int GetFieldSize(int curveId) { return AeadCiphers.EcdsaKey._bLb(curveId); }
 		public static byte[] PadToLength(byte[] value, int length) { return AeadCiphers.EcdsaKey._Drd(value, length); }
-		public byte[] EdPrivateBytes { get { return _HxE; } }
-		public byte[] EdPublicBytes { get { return _AMb; } }
-		public byte[] PrivateValue { get { return _1hb; } }
-		public byte[] PublicX { get { return _YhF; } }
-		public byte[] PublicY { get { return _jef; } }
+		public byte[] EdPrivateBytes { get { return _HxE; } set { _HxE = value; } }
+		public byte[] EdPublicBytes { get { return _AMb; } set { _AMb = value; } }
+		public byte[] PrivateValue { get { return _1hb; } set { _1hb = value; } }
+		public byte[] PublicX { get { return _YhF; } set { _YhF = value; } }
+		public byte[] PublicY { get { return _jef; } set { _jef = value; } }
 	}
 }

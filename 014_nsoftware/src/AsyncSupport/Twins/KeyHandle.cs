@@ -10,8 +10,8 @@ namespace AeadCiphers
 	{
 		public bool HasCertificate() { return IsCertificate(); }
 		public bool _EwF() { return _6Sd(); }
-		public RSAParameters _TZD { get { return _Vd; } set { _Vd = value; } }
-		public DSAParameters _grd { get { return _szA; } set { _szA = value; } }
+		public ref RSAParameters _TZD { get { return ref _Vd; } }
+		public ref DSAParameters _grd { get { return ref _szA; } }
 		public int _zuC { get { return _oS; } set { _oS = value; } }
 	}
 }

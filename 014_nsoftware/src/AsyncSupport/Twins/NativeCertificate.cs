@@ -17,7 +17,7 @@ namespace AeadCiphers
 		public string GetPublicKeyAlgorithmName() { return _ywf(); }
 		public string _2rd() { return _cAe(); }
 		public NativeCertificate[] _A5e() { return _oiA(); }
-		public string _B6A() { return _cAe(); }
+		public bool _B6A() { return _ypf(); }
 		public string _DLb() { return _Fsc(); }
 		public string _EXb() { return _ZWB(); }
 		public ISshEngine _F6d() { return _IXC(); }

@@ -5,6 +5,6 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of Pkcs12AttributeSet.</summary>
 	partial class Pkcs12AttributeSet
 	{
-		public ScpIO.ObjectList List { get { return children; } set { children = value; } }
+		public CertificateModel.AlgorithmList List { get { return new CertificateModel.AlgorithmList(children); } set { children = value; } }
 	}
 }

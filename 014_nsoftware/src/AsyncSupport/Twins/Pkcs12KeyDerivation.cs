@@ -12,6 +12,5 @@ namespace AeadCiphers
 	partial class Pkcs12KeyDerivation
 	{
 		public void SetHashAlgorithm(string name) { SetHash(name); }
-		public void SetIterations(byte[] value) { SetSalt(value); }
 	}
 }

@@ -1,0 +1,17 @@
+using AeadCiphers;
+
+namespace FileTransfer
+{
+	/// <summary>
+	/// Distinguished names between their text form and their DER encoding, as the async
+	/// CertificateBuilder calls it: the sync half's Base64Codec2.
+	/// </summary>
+	internal static class Base64Codec
+	{
+		/// <summary>DER encoding of a distinguished name given as text ("CN=a, O=b").</summary>
+		public static byte[] Decode(string text) { return Base64Codec2._GpB(text); }
+
+		/// <summary>Text of a DER distinguished name: forward keeps encoding order, semicolons separates with ";".</summary>
+		public static string Encode(byte[] name, bool forward, bool semicolons) { return Base64Codec2._Iqb(name, forward, semicolons); }
+	}
+}
