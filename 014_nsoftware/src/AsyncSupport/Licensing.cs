@@ -9,7 +9,7 @@ namespace FileTransfer
 	/// licence error (code 9000), no installed development licence is found, and FIPS mode, a
 	/// licensed setting, is refused. Only the informational calls answer.
 	/// </summary>
-	internal static class LicenseHelper
+	internal static partial class LicenseHelper
 	{
 		public static void ValidateRuntimeKey(int productId, Type type, string rtk) { RuntimeLicenseHelper.CheckRuntimeLicense(productId, type, rtk); }
 		public static void CheckRuntimeKey(int productId, Type type, string rtk) { RuntimeLicenseHelper.CheckRuntimeLicense(productId, type, rtk); }

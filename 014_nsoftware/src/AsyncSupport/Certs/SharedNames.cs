@@ -45,6 +45,10 @@ namespace FileTransfer
 		/// <summary>The count of an untyped list (its Count).</summary>
 		public static int Count(this AlgorithmList list) { return list.Count; }
 
+		// ---------- errors ----------
+
+		public static string GetMessage(this SshException error) { return SshException.GetMessage(error); }
+
 		// ---------- option entries and dates ----------
 
 		public static bool IsNamed(this OptionReader option, string candidate) { return option.NameEquals(candidate); }

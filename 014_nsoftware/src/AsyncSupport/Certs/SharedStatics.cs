@@ -5,6 +5,7 @@ namespace AeadCiphers
 	{
 		/// <summary>A copy of the bytes (null stays null).</summary>
 		public static byte[] CopyBytes(byte[] data) { return Copy(data); }
+		public static byte[] CopyBytes(byte[] data, int offset, int length) { return Copy(data, offset, length); }
 
 		/// <summary>The bytes in the given codec (1 Base64, 8 hex) as ASCII bytes.</summary>
 		public static byte[] EncodeFingerprint(int codec, byte[] data, int offset, int length) { return _9MD(codec, data, offset, length); }
