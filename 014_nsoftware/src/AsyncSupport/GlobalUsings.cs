@@ -122,3 +122,7 @@ global using EdCurveInfo = AeadCiphers.EdDsaCurve;
 global using CertificateExtension = AeadCiphers.CertificateExtension;
 // tls
 global using CipherSuite = FileTransfer.TlsKeyDerivation;
+// certs
+global using ListHelpers = AeadCiphers.CollectionHelper;
+global using EcCurveNames = AeadCiphers.CurveNames;
+global using PbeParameters = AeadCiphers.Pbes2Parameters;
