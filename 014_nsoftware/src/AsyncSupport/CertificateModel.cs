@@ -15,7 +15,7 @@ namespace CertificateModel
 	}
 
 	/// <summary>A stream over an inner .NET stream: the sync half's StreamAdapter.</summary>
-	internal class LocalFileStream : ScpIO.StreamAdapter
+	internal partial class LocalFileStream : ScpIO.StreamAdapter
 	{
 		public LocalFileStream() { }
 		public LocalFileStream(Stream inner) : base(inner) { }
@@ -28,20 +28,20 @@ namespace CertificateModel
 		public FilePath(string directory, string name) : base(directory, name) { }
 	}
 
-	/// <summary>A local file opened for reading: the sync half's ReadOnlyFileStream.</summary>
-	internal class LocalFileReader : ScpIO.ReadOnlyFileStream
+	/// <summary>A local file opened for reading: the sync half's ReadOnlyFileStream, as a LocalFileStream.</summary>
+	internal class LocalFileReader : LocalFileStream
 	{
-		internal LocalFileReader(ScpIO.LocalFileInfo file) : base(file) { }
-		internal LocalFileReader(string fileName) : base(fileName) { }
+		internal LocalFileReader(ScpIO.LocalFileInfo file) : base(new ScpIO.ReadOnlyFileStream(file)) { }
+		internal LocalFileReader(string fileName) : base(new ScpIO.ReadOnlyFileStream(fileName)) { }
 	}
 
-	/// <summary>A local file opened for writing: the sync half's WriteFileStream.</summary>
-	internal class LocalFileWriter : ScpIO.WriteFileStream
+	/// <summary>A local file opened for writing: the sync half's WriteFileStream, as a LocalFileStream.</summary>
+	internal class LocalFileWriter : LocalFileStream
 	{
-		internal LocalFileWriter(ScpIO.LocalFileInfo file) : base(file) { }
-		internal LocalFileWriter(ScpIO.LocalFileInfo file, bool append) : base(file, append) { }
-		internal LocalFileWriter(string name) : base(name) { }
-		internal LocalFileWriter(string name, bool append) : base(name, append) { }
+		internal LocalFileWriter(ScpIO.LocalFileInfo file) : base(new ScpIO.WriteFileStream(file)) { }
+		internal LocalFileWriter(ScpIO.LocalFileInfo file, bool append) : base(new ScpIO.WriteFileStream(file, append)) { }
+		internal LocalFileWriter(string name) : base(new ScpIO.WriteFileStream(name)) { }
+		internal LocalFileWriter(string name, bool append) : base(new ScpIO.WriteFileStream(name, append)) { }
 	}
 
 	/// <summary>A chaining text builder: the sync half's HexDumpBuilder.</summary>
@@ -50,7 +50,7 @@ namespace CertificateModel
 	}
 
 	/// <summary>Splits text at delimiters: the sync half's StringTokenizer.</summary>
-	internal class StringTokenizer : AeadCiphers.StringTokenizer
+	internal partial class StringTokenizer : AeadCiphers.StringTokenizer
 	{
 		public StringTokenizer(string text, string delimiters, bool returnDelimiters) : base(text, delimiters, returnDelimiters) { }
 	}
@@ -83,7 +83,7 @@ namespace CertificateModel
 	}
 
 	/// <summary>Runs a task to its end from synchronous code, or lets it run unobserved.</summary>
-	internal static class TaskHelper
+	internal static partial class TaskHelper
 	{
 		/// <summary>Waits for the task and rethrows its own exception, not an AggregateException.</summary>
 		public static void RunSync(Task task)

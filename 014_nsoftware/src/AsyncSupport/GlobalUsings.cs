@@ -120,3 +120,5 @@ global using OctetString = AeadCiphers.CertificateBag;
 global using EncryptedBag = AeadCiphers.EncryptedBag2;
 global using EdCurveInfo = AeadCiphers.EdDsaCurve;
 global using CertificateExtension = AeadCiphers.CertificateExtension;
+// channels
+global using BufferedStreamWriter = ScpIO.RelayStream;

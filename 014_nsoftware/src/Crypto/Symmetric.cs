@@ -1271,7 +1271,7 @@ namespace AeadCiphers
 	/// Removes ANSI/VT100 escape sequences (CSI, OSC and two-byte ESC sequences) from terminal
 	/// output; a sequence split across calls is completed on the next call.
 	/// </summary>
-	internal class TransformFilter
+	internal partial class TransformFilter
 	{
 		private int state;
 

@@ -71,7 +71,7 @@ namespace AeadCiphers
 	/// <summary>
 	/// Protocol text constants; the base of CryptoHelper.
 	/// </summary>
-	internal class ProtocolConstants
+	internal partial class ProtocolConstants
 	{
 		public static readonly byte[] EmptyData = EmptyBytes.Empty;
 		public static readonly byte[] _X2E = EmptyBytes.Empty;

@@ -1,0 +1,10 @@
+namespace FileTransfer
+{
+	/// <summary>The regular-expression test on terminal output: the sync half's RegexMatcher.</summary>
+	internal class PatternMatcher2 : AeadCiphers.RegexMatcher
+	{
+		public PatternMatcher2(string pattern, int flags) : base(pattern, flags) { }
+
+		public bool _O9C(string text) { return IsMatch(text); }
+	}
+}
