@@ -17,7 +17,7 @@ namespace FileTransfer
     /// <summary>
     /// Message structs for SSH datastreams
     /// </summary>
-    internal class ChannelRequestCodec : RuntimeInfo
+    internal partial class ChannelRequestCodec : RuntimeInfo
     {
         public const int ErrorCode = 1500;
 

@@ -5,7 +5,7 @@ namespace FileTransfer {
 	/// <summary>
 	/// Check IsReady before sending requests; GetCurrentPath returns the remote working directory.
 	/// </summary>
-	internal interface ISftpRequestSender {
+	internal partial interface ISftpRequestSender {
 		bool IsReady();
 		string GetCurrentPath();
 		Task SendOpenRequest(string socketInputStream, int socketInputStreamLength, string socketInputFile, string cmdInputStream, string cmdInputFile, CancellationToken cancellationToken);

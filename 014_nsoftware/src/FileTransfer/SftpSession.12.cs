@@ -75,7 +75,7 @@ namespace FileTransfer {
 				throw(operationError);
 			}
 			string[] startText = new string[] {""};
-			await encodingSettings.FireStartTransferAsync(transfer.ConnectionId, 0, transfer.LocalFile, transfer.RemoteFile, transfer.RemotePath, startText, GetContext()).ConfigureAwait(false);
+			await encodingSettings.FireStartTransferAsync(transfer.ConnectionId, 0, transfer.LocalFile, transfer.RemoteFile, transfer.Host, startText, GetContext()).ConfigureAwait(false);
 		}
 		/// <summary>
 		/// Resumable state machine: each waiting step returns once no reply is queued and runs
@@ -88,7 +88,7 @@ namespace FileTransfer {
 				// A remote name that already starts at the root is used as is; any other name is
 				// joined to RemotePath.
 				if(!remoteName.StartsWith(FileHelpers.ConvertBackslashRoot(transfer.WindowsPaths, "\\"), StringComparison.Ordinal)) {
-					remoteName = FileHelpers.JoinPathForHost(transfer.WindowsPaths, transfer.RemotePath, transfer.RemoteFile);
+					remoteName = FileHelpers.JoinPathForHost(transfer.WindowsPaths, transfer.Host, transfer.RemoteFile);
 				}
 				Packet request = FileHelpers.CreateRequest(17);
 				request.WriteString(remoteName, GetSession().GetEncoding());
@@ -120,7 +120,7 @@ namespace FileTransfer {
 				transfer.Step = 3;
 			}
 			if(transfer.Step == 3) {
-				Packet openRequest = FileHelpers.CreateOpenRequest(transfer.RemotePath, transfer.RemoteFile, transfer.Mode, transfer.StartByte, status, transfer.Options, transfer.Overwrite, transfer.WindowsPaths, "\\", GetSession().GetEncoding());
+				Packet openRequest = FileHelpers.CreateOpenRequest(transfer.Host, transfer.RemoteFile, transfer.Mode, transfer.StartByte, status, transfer.Window, transfer.Verbose, transfer.WindowsPaths, "\\", GetSession().GetEncoding());
 				int openRequestId = await SendRequestIdAsync(openRequest).ConfigureAwait(false);
 				transfer.AddRequest(openRequestId);
 				transfer.Step = 4;
@@ -173,7 +173,7 @@ namespace FileTransfer {
 								}
 							}
 							int[] lineState = new int[] {transfer.LineState};
-							Packet writeRequest = FileHelpers.CreateWriteRequest(transfer.Handle, transfer.RemoteOffset, transfer.Buffer, 0, count, transfer.Options, transfer.EolMode, transfer.EolChars, lineState);
+							Packet writeRequest = FileHelpers.CreateWriteRequest(transfer.Handle, transfer.RemoteOffset, transfer.Buffer, 0, count, transfer.Window, transfer.EolMode, transfer.EolChars, lineState);
 							transfer.LineState = lineState[0];
 							int writeRequestId = await SendRequestIdAsync(writeRequest).ConfigureAwait(false);
 							transfer.AddRequest(writeRequestId);
@@ -206,7 +206,7 @@ namespace FileTransfer {
 					// sizes differ. For example, 300 of 1200 bytes gives 25.
 					int percent = (transfer.TotalBytes != 0L) && !transfer.TextMode ? (int)(((double)(transfer.BytesTransferred)/(double)(transfer.TotalBytes))*100) : (-1);
 					bool[] flags = new bool[] {false};
-					await encodingSettings.FireTransferAsync(transfer.ConnectionId, 0, transfer.LocalFile, transfer.RemoteFile, transfer.RemotePath, transfer.BytesTransferred, percent, transfer.Buffer, flags, GetContext()).ConfigureAwait(false);
+					await encodingSettings.FireTransferAsync(transfer.ConnectionId, 0, transfer.LocalFile, transfer.RemoteFile, transfer.Host, transfer.BytesTransferred, percent, transfer.Buffer, flags, GetContext()).ConfigureAwait(false);
 					if(transfer.TextMode) {
 						transfer.TextConverter = new ChunkInfo().Create(transfer.TextEncoding);
 					}
@@ -303,15 +303,15 @@ namespace FileTransfer {
 			}
 			if(transfer.Step == TypeEleven) {
 				await transfer.CloseStreamAsync().ConfigureAwait(false);
-				await encodingSettings.FireEndTransferAsync(transfer.ConnectionId, 0, transfer.LocalFile, transfer.RemoteFile, transfer.RemotePath, GetContext()).ConfigureAwait(false);
+				await encodingSettings.FireEndTransferAsync(transfer.ConnectionId, 0, transfer.LocalFile, transfer.RemoteFile, transfer.Host, GetContext()).ConfigureAwait(false);
 				if(!StringHelper.IsBlank(transfer.ConnectionId)) {
 					int code = transfer.Error == null ? 0 : transfer.Error.GetCode();
 					string message = transfer.Error == null ? "" : transfer.Error.GetMessage();
 					if(transfer.Mode == 5) {
-						await encodingSettings.FireAppendResultAsync(transfer.ConnectionId, code, message, transfer.LocalFile, transfer.RemoteFile, transfer.RemotePath, GetContext()).ConfigureAwait(false);
+						await encodingSettings.FireAppendResultAsync(transfer.ConnectionId, code, message, transfer.LocalFile, transfer.RemoteFile, transfer.Host, GetContext()).ConfigureAwait(false);
 					}
 					if(transfer.Mode == 4) {
-						await encodingSettings.FireResumeResultAsync(transfer.ConnectionId, code, message, transfer.LocalFile, transfer.RemoteFile, transfer.RemotePath, GetContext()).ConfigureAwait(false);
+						await encodingSettings.FireResumeResultAsync(transfer.ConnectionId, code, message, transfer.LocalFile, transfer.RemoteFile, transfer.Host, GetContext()).ConfigureAwait(false);
 					}
 				}
 				// Marks the transfer finished before it is removed, so a later call does nothing.

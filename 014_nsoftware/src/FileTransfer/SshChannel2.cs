@@ -9,7 +9,7 @@ namespace FileTransfer
     /// as packets through the session; incoming bytes collect in pendingBuffer, which is locked on
     /// every access.
     /// </summary>
-    internal class SshChannel2 : CloneableNode
+    internal partial class SshChannel2 : CloneableNode
     {
         public const int FlagNone = 0;
         public const int FlagReady = 1;

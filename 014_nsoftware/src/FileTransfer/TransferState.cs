@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace FileTransfer
 {
-	internal class TransferState
+	internal partial class TransferState
 	{
 		public string Host = "";
 		public string RemotePath = "";

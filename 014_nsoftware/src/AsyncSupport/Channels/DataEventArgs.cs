@@ -25,5 +25,6 @@ namespace AeadCiphers
 		public string _9ae() { return ReadString(); }
 		public string _SFB(string charset) { return ReadString(charset); }
 		public string ReadRawString() { return ReadString(); }
+		public void WriteTag(string value) { WriteString(value); }
 	}
 }
