@@ -6,7 +6,7 @@ namespace FileTransfer {
   /// Fixed-capacity FIFO of ints stored in a flat array, front at index 0. Enqueue and removal
   /// return 0 on success and 1 on failure rather than throwing.
   /// </summary>
-  internal class BoundedIntQueue {
+  internal partial class BoundedIntQueue {
     private int[] items = null;
     private int count = 0;
     private int marker = 0;

@@ -27,5 +27,6 @@ namespace FileTransfer
 		internal Task _Ekd(string label, int code, string message) { return OpenSessionAsync(label, code, message); }
 		internal Task _zBd(string label, SshChannel2 channel, byte[] data) { return SendBytesAsync(label, channel, data); }
 		internal Task _FuC(string label, SshChannel2 channel, byte[] data) { return SendPayloadAsync(label, channel, data); }
+		internal Task SendRequestAsync(Packet packet, bool outgoing) { return LogRequestAsync(packet, outgoing); }
 	}
 }

@@ -123,11 +123,23 @@ namespace FileTransfer
 					case 7:
 						await RenameFileAsync(task).ConfigureAwait(false);
 						break;
+					case 12:
+						await SetAttributesAsync(task).ConfigureAwait(false);
+						break;
+					case 20:
+						await CheckExistsAsync(task).ConfigureAwait(false);
+						break;
+					case 13:
+						await GetAttributesAsync(task).ConfigureAwait(false);
+						break;
 					case 21:
 						await ReadLinkAsync(task).ConfigureAwait(false);
 						break;
 					case 22:
 						await CanonicalizeAsync(task).ConfigureAwait(false);
+						break;
+					case 16:
+						await QueryFileSystemAsync(task).ConfigureAwait(false);
 						break;
 					case 23:
 						await OpenRemoteDirectoryAsync(task).ConfigureAwait(false);

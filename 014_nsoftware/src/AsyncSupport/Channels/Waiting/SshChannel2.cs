@@ -1,4 +1,6 @@
+using System;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace FileTransfer
 {
@@ -16,5 +18,13 @@ namespace FileTransfer
 		{
 			SetSession(owner);
 		}
+
+		/// <summary>The window the peer still grants (the sync twin's _ZLe).</summary>
+		public long GetAvailable() { return GetRemoteWindow(); }
+
+		/// <summary>The window this end grants, as an int (the sync twin's _cub).</summary>
+		public int GetLimit() { return (int)Math.Min(int.MaxValue, GetRemoteWindowBytes()); }
+
+		public Task WriteAsync(byte[] data) { return WriteAllAsync(data); }
 	}
 }
