@@ -126,3 +126,5 @@ global using CipherSuite = FileTransfer.TlsKeyDerivation;
 global using ListHelpers = AeadCiphers.CollectionHelper;
 global using EcCurveNames = AeadCiphers.CurveNames;
 global using PbeParameters = AeadCiphers.Pbes2Parameters;
+// channels
+global using BufferedStreamWriter = ScpIO.RelayStream;
