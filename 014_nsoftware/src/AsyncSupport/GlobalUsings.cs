@@ -120,3 +120,6 @@ global using OctetString = AeadCiphers.CertificateBag;
 global using EncryptedBag = AeadCiphers.EncryptedBag2;
 global using EdCurveInfo = AeadCiphers.EdDsaCurve;
 global using CertificateExtension = AeadCiphers.CertificateExtension;
+// core
+global using EcCurveNames = AeadCiphers.CurveNames;
+global using SignatureProvider = AeadCiphers.CertSigner;

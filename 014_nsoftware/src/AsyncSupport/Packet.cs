@@ -5,7 +5,7 @@ namespace FileTransfer
 	/// two halves use with different meanings is WriteBytes: here it writes a length-prefixed
 	/// string (the sync half's WriteBlob); the raw write is WriteRaw.
 	/// </summary>
-	internal class Packet : AeadCiphers.DataEventArgs
+	internal partial class Packet : AeadCiphers.DataEventArgs
 	{
 		public Packet() { }
 

@@ -7,7 +7,7 @@ namespace FileTransfer
 	/// it into their RaldaRixException with the same code. The sync half's EngineException derives
 	/// from it, so errors of the helpers both halves share are caught here as well.
 	/// </summary>
-	internal class SshException : Exception
+	internal partial class SshException : Exception
 	{
 		protected readonly int code;
 

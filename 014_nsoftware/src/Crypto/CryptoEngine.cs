@@ -611,7 +611,7 @@ namespace AeadCiphers
 	/// given input (the key-agreement object of FIPS mode): H(input || K [|| extra]), where input
 	/// already holds the mpint length prefix of K.
 	/// </summary>
-	internal static class FipsKeyAgreement
+	internal static partial class FipsKeyAgreement
 	{
 		public static byte[] DeriveHash(Asn1Integer peerPublic, Asn1Integer ownPublic, Asn1Integer privateValue, Asn1Integer prime, Asn1Integer generator, string algorithmId, string hashName, byte[] input, byte[] extra)
 		{

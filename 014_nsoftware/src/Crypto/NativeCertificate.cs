@@ -824,7 +824,7 @@ namespace AeadCiphers
 	/// fixed-width r||s form, EdDSA (RFC 8032). System.Security.Cryptography for RSA/DSA/ECDSA,
 	/// BouncyCastle for Ed25519/Ed448.
 	/// </summary>
-	internal static class CertSigner
+	internal static partial class CertSigner
 	{
 		public static bool Verify(NativeCertificate certificate, byte[] signature, byte[] data, string hashName)
 		{

@@ -6,7 +6,7 @@ namespace FileTransfer {
   /// Thin wrapper over one Kerberos instance; the static members act on the shared credential
   /// cache, not on this instance.
   /// </summary>
-  internal class KerberosAuthenticator {
+  internal partial class KerberosAuthenticator {
     private Kerberos kerberos;
 
     public KerberosAuthenticator() {

@@ -60,26 +60,21 @@ namespace FileTransfer {
 			Transport._sBD(remaining);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.SendState))]
-		private Task SendAsync(byte []data) {
-			SendState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Data = data;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<SendState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		private async Task SendAsync(byte []data) {
+			// Raw bytes to the proxy during the negotiation.
+			await Transport.WriteBytesAsync(data).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.ConnectSendState))]
-		private Task SendFramedAsync(byte []data, bool flush)  {
-			ConnectSendState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Buffer = data;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<ConnectSendState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		private async Task SendFramedAsync(byte []data, bool flush) {
+			// Bytes of the protocol above: while the firewall is still negotiated they wait in
+			// pendingOutput and FlushOutputAsync sends them once the tunnel is open.
+			if (connectionState == 1) {
+				lock (pendingOutput) {
+					pendingOutput.Write(data, 0, data.Length);
+				}
+				return;
+			}
+			await Transport.WriteBytesAsync(data).ConfigureAwait(false);
 		}
 
 		private void SendInitialPayload() {
@@ -91,15 +86,13 @@ namespace FileTransfer {
 		protected internal virtual void OnSessionChanged(object session) {
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.HandleErrorState))]
-		internal Task HandleErrorAsync(SshException error) {
-			HandleErrorState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Error = error;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<HandleErrorState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		internal async Task HandleErrorAsync(SshException error) {
+			// ReportError: an error that does not end the current call goes to the Error event,
+			// unless the transport is already being torn down.
+			if (error != null && Transport._yDB()) {
+				return;
+			}
+			await NotifyErrorAsync(error).ConfigureAwait(false);
 		}
 
 		public override void ReportException(Exception e)  {
@@ -112,84 +105,60 @@ namespace FileTransfer {
 			base.ReportException(e);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.WriteDataState))]
-		internal Task WriteDataAsync(byte []data, bool flush)  {
-			WriteDataState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Data = data;
-			stateMachine_.Flush = flush;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<WriteDataState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		internal async Task WriteDataAsync(byte []data, bool flush) {
+			if (connectionState != 2) {
+				throw new SshException(_uXA, "Action impossible while not connected.");
+			}
+			await _Lib(data, 0, data.Length, flush ? 1 : 0, 0x10000).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.ReceiveDataState))]
-		protected internal virtual Task ReceiveDataAsync(byte []data) {
-			ReceiveDataState stateMachine_;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<ReceiveDataState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		protected internal virtual async Task ReceiveDataAsync(byte []data) {
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.NotifyErrorState))]
-		internal Task NotifyErrorAsync(SshException error) {
-			NotifyErrorState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Error = error;
-			stateMachine_.State = -1;
-			// Only the error is captured here; the sender and args passed to
-			// RaiseStatusWithFlagAsync are not stored in the state machine.
-			stateMachine_.Builder.Start<NotifyErrorState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		internal async Task NotifyErrorAsync(SshException error) {
+			await OnErrorWithTokenAsync(error.GetCode(), error.GetMessage(), GetCancellationToken()).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.ShutdownWithErrorState))]
-		internal Task ShutdownWithErrorAsync(SshException error)  {
-			ShutdownWithErrorState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Error = error;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<ShutdownWithErrorState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		internal async Task ShutdownWithErrorAsync(SshException error) {
+			// The connection ends because of the error: the socket is dropped and Disconnected
+			// carries the error's code and text.
+			connectionState = 0;
+			Transport.ResetConnection();
+			await OnErrorAsync(error.GetCode(), error.GetMessage()).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.FinishPendingState))]
-		internal Task FinishPendingAsync()  {
-			FinishPendingState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<FinishPendingState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		internal async Task FinishPendingAsync() {
+			// A handshake result that arrived on another task is taken over by the waiting
+			// operation: the kept error is thrown here.
+			HandshakePending = false;
+			SshException error = errorSink.Take();
+			if (error != null) {
+				throw error;
+			}
+			await FlushOutputAsync().ConfigureAwait(false);
 		}
 
 		internal void ClearHandshakePending() {
 			HandshakePending = false;
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.CanReadState))]
-		private Task<bool> CanReadAsync(int timeout) {
-			CanReadState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder<bool>.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Timeout = timeout;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<CanReadState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		private async Task<bool> CanReadAsync(int timeout) {
+			// Waits up to timeout milliseconds for data to arrive.
+			long deadline = Clock.Now() + timeout;
+			while (IsConnected()) {
+				if (Transport._f3C() > 0) {
+					return true;
+				}
+				if (Clock.Now() >= deadline) {
+					break;
+				}
+				await Transport.WaitForDataAsync().ConfigureAwait(false);
+			}
+			return Transport._f3C() > 0;
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.NegotiateState))]
-		private Task NegotiateAsync() {
-			NegotiateState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<NegotiateState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		private async Task NegotiateAsync() {
+			await StartFirewallAsync().ConfigureAwait(false);
 		}
 
 		public void ValidateSslSettings() {
@@ -291,115 +260,93 @@ namespace FileTransfer {
 			}
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.DisposeSessionState))]
-		private Task DisposeSessionAsync() {
-			DisposeSessionState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<DisposeSessionState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		private async Task DisposeSessionAsync() {
+			// The proxy has opened the tunnel: the connection is up and the protocol above starts.
+			if (traceEnabled) {
+				await LogEventAsync("Firewall negotiation complete.", null).ConfigureAwait(false);
+			}
+			connectionState = 2;
+			receiveBuffer.Clear();
+			challengeBuffer.Clear();
+			if (ntlm != null) {
+				ntlm.Dispose();
+				ntlm = null;
+			}
+			await FlushOutputAsync().ConfigureAwait(false);
+			await AnnounceConnectedAsync(0, "OK").ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.ShutdownState))]
-		private Task ShutdownAsync() {
-			ShutdownState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<ShutdownState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		private async Task ShutdownAsync() {
+			connectionState = 0;
+			await Transport.CloseAsync(false, false).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.SendAlertsState))]
-		protected internal virtual Task SendAlertsAsync() {
-			SendAlertsState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<SendAlertsState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		protected internal virtual async Task SendAlertsAsync() {
+			// Wakes the operation that waits for a completion made on another task.
+			errorSink.Signal();
+			await Task.CompletedTask.ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.WriteSegmentState))]
-		private Task WriteSegmentAsync(byte []buffer, int offset, int count, bool flush) {
-			WriteSegmentState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Buffer = buffer;
-			stateMachine_.Offset = offset;
-			stateMachine_.Count = count;
-			stateMachine_.Flush = flush;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<WriteSegmentState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		private async Task WriteSegmentAsync(byte []buffer, int offset, int count, bool flush) {
+			if (connectionState != 2) {
+				throw new SshException(_uXA, "Action impossible while not connected.");
+			}
+			await _Lib(buffer, offset, count, flush ? 1 : 0, 0x10000).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.ReadNextRecordState))]
-		public override Task ReadNextRecordAsync() {
-			ReadNextRecordState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<ReadNextRecordState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		public override async Task ReadNextRecordAsync() {
+			// The socket is connected: a firewall is negotiated first, otherwise the connection is
+			// announced at once.
+			FirewallSettings firewall = GetFirewall();
+			if (firewall != null && firewall.FirewallType != 0) {
+				// The proxy's replies are delivered to the negotiation as they arrive, until the
+				// tunnel is open or the connection is dropped.
+				bool wasReceiving = Transport.IsReceiving();
+				Transport.SetReceiving(true);
+				try {
+					await NegotiateAsync().ConfigureAwait(false);
+					while (connectionState == 1 && Transport.IsConnected()) {
+						await Transport.WaitForDataAsync().ConfigureAwait(false);
+					}
+				} finally {
+					Transport.SetReceiving(wasReceiving);
+				}
+				if (connectionState != 2) {
+					throw new SshException(FirewallErrorCode, "Firewall error: the connection was closed during the firewall negotiation.");
+				}
+				return;
+			}
+			connectionState = 2;
+			await AnnounceConnectedAsync(0, "OK").ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.SendRequestState))]
-		internal Task SendRequestAsync(string request)  {
-			SendRequestState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Request = request;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<SendRequestState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		internal async Task SendRequestAsync(string request) {
+			if (traceEnabled) {
+				await LogEventAsync("Sending firewall request: " + request.Replace("\r\n", " "), null).ConfigureAwait(false);
+			}
+			await SendAsync(StringHelper.ToBytes(request)).ConfigureAwait(false);
 		}
 
 		public virtual void OnClosed() {
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.ImportKeyState))]
-		public virtual Task ImportKey(string keyData, CancellationToken cancellationToken) {
-			ImportKeyState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.KeyData = keyData;
-			stateMachine_.CancellationToken = cancellationToken;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<ImportKeyState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		public virtual async Task ImportKey(string keyData, CancellationToken cancellationToken) {
+			// SSLStatus.
+			if (sslEvents != null && !ReferenceEquals(sslEvents, this)) {
+				await sslEvents.ImportKey(keyData, cancellationToken).ConfigureAwait(false);
+			}
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.SendClientHelloState))]
-		internal Task SendClientHelloAsync(byte []data, string name, string value, string extra, bool []flags)  {
-			SendClientHelloState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Data = data;
-			stateMachine_.Name = name;
-			stateMachine_.Value = value;
-			stateMachine_.Extra = extra;
-			stateMachine_.Flags = flags;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<SendClientHelloState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		internal async Task SendClientHelloAsync(byte []data, string name, string value, string extra, bool []flags) {
+			// SSLServerAuthentication, raised with the operation's token.
+			await ExportKey(data, name, value, extra, flags, GetCancellationToken()).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.ExportKeyState))]
-		public virtual Task ExportKey(byte []data, string name, string value, string extra, bool []flags, CancellationToken cancellationToken)  {
-			ExportKeyState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Data = data;
-			stateMachine_.Name = name;
-			stateMachine_.Value = value;
-			stateMachine_.Extra = extra;
-			stateMachine_.Flags = flags;
-			stateMachine_.CancellationToken = cancellationToken;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<ExportKeyState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		public virtual async Task ExportKey(byte []data, string name, string value, string extra, bool []flags, CancellationToken cancellationToken) {
+			// SSLServerAuthentication: flags[0] carries the handler's accept.
+			if (sslEvents != null && !ReferenceEquals(sslEvents, this)) {
+				await sslEvents.ExportKey(data, name, value, extra, flags, cancellationToken).ConfigureAwait(false);
+			}
 		}
 
 		public virtual void HandleConnectionCompleted(SshException error) {
@@ -468,154 +415,86 @@ namespace FileTransfer {
 			HandshakeState = 0;
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.SendStatusState))]
-		internal Task SendStatusAsync(SshException error, object sender, object args) {
-			SendStatusState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Error = error;
-			stateMachine_.Sender = sender;
-			stateMachine_.Args = args;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<SendStatusState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		internal async Task SendStatusAsync(SshException error, object sender, object args) {
+			await RaiseStatusAsync(error, sender, args).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.RaiseStatusState))]
-		internal Task RaiseStatusAsync(SshException error, object sender, object args) {
-			RaiseStatusState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Error = error;
-			stateMachine_.Sender = sender;
-			stateMachine_.Args = args;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<RaiseStatusState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		internal async Task RaiseStatusAsync(SshException error, object sender, object args) {
+			await RaiseStatusWithFlagAsync(error, sender, args, false).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.RaiseStatusWithFlagState))]
-		internal Task RaiseStatusWithFlagAsync(SshException error, object sender, object args, bool flag)  {
-			RaiseStatusWithFlagState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Error = error;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<RaiseStatusWithFlagState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		internal async Task RaiseStatusWithFlagAsync(SshException error, object sender, object args, bool flag) {
+			// A completion callback: it is handled as the end of the handshake.
+			HandleConnectionCompleted(error);
+			await Task.CompletedTask.ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.FlushOutputState))]
-		private Task FlushOutputAsync() {
-			FlushOutputState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<FlushOutputState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		private async Task FlushOutputAsync() {
+			byte[] pending;
+			lock (pendingOutput) {
+				pending = pendingOutput.ToArray();
+				pendingOutput.Clear();
+			}
+			if (pending.Length > 0) {
+				await Transport.WriteBytesAsync(pending).ConfigureAwait(false);
+			}
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.ConnectThroughProxyState))]
-		public virtual Task ConnectThroughProxyAsync(string host, string user, string []args) {
-			ConnectThroughProxyState stateMachine_;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<ConnectThroughProxyState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		public virtual async Task ConnectThroughProxyAsync(string host, string user, string []args) {
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.LogEventState))]
-		public Task LogEventAsync(string message, SshException error)  {
-			LogEventState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Message = message;
-			stateMachine_.Error = error;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<LogEventState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		public async Task LogEventAsync(string message, SshException error) {
+			// SSLStatus lines; an error, when given, is appended.
+			string text = error == null ? message : message + " " + error.GetMessage();
+			await ImportKey(text, GetCancellationToken()).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.SendErrorState))]
-		public Task SendErrorAsync(SshException error)  {
-			SendErrorState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Error = error;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<SendErrorState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		public async Task SendErrorAsync(SshException error) {
+			// The end of the handshake: success announces the connection, an error ends it.
+			if (error == null) {
+				connectionState = 2;
+				await AnnounceConnectedAsync(0, "OK").ConfigureAwait(false);
+				return;
+			}
+			await ShutdownWithErrorAsync(error).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.HandleFailureState))]
-		public Task HandleFailureAsync(SshException error) {
-			HandleFailureState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Error = error;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<HandleFailureState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		public async Task HandleFailureAsync(SshException error) {
+			// A failure while connecting: the connection is dropped with the error, which the
+			// waiting operation then throws.
+			errorSink._F8A(error);
+			await ShutdownWithErrorAsync(error).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.SendSocksReplyState))]
-		public virtual Task SendSocksReplyAsync(int code, string message)  {
-			SendSocksReplyState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Code = code;
-			stateMachine_.Message = message;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<SendSocksReplyState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		public virtual async Task SendSocksReplyAsync(int code, string message) {
+			// Connected.
+			if (logger != null) {
+				await logger.RequestPtyAsync(code, message, GetCancellationToken()).ConfigureAwait(false);
+			}
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.SendConnectRequestState))]
-		public virtual Task SendConnectRequestAsync(string host, int port, string user, string password, CancellationToken cancellationToken) {
-			SendConnectRequestState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Host = host;
-			stateMachine_.Port = port;
-			stateMachine_.User = user;
-			stateMachine_.CancellationToken = cancellationToken;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<SendConnectRequestState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		public virtual async Task SendConnectRequestAsync(string host, int port, string user, string password, CancellationToken cancellationToken) {
+			// ConnectionStatus (event, status code, description).
+			if (logger != null) {
+				await logger.RequestExecAsync(host, port, user, cancellationToken).ConfigureAwait(false);
+			}
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.SendDataState))]
-		public virtual Task SendDataAsync(byte []data, bool flush)  {
-			SendDataState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Data = data;
-			stateMachine_.Flush = flush;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<SendDataState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		public virtual async Task SendDataAsync(byte []data, bool flush) {
+			// DataIn.
+			if (logger != null) {
+				await logger.RequestDataAsync(data, flush, GetCancellationToken()).ConfigureAwait(false);
+			}
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.SendPacketState))]
-		public virtual Task SendPacketAsync(int type, byte []payload) {
-			SendPacketState stateMachine_;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<SendPacketState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		public virtual async Task SendPacketAsync(int type, byte []payload) {
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.ConnectRequestState))]
-		public override Task ConnectRequestAsync(int code, string message, CancellationToken cancellationToken)  {
-			ConnectRequestState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Code = code;
-			stateMachine_.Message = message;
-			stateMachine_.CancellationToken = cancellationToken;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<ConnectRequestState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		public override async Task ConnectRequestAsync(int code, string message, CancellationToken cancellationToken) {
+			// Error.
+			if (logger != null) {
+				await logger.RequestSubsystemAsync(code, message, cancellationToken).ConfigureAwait(false);
+			}
 		}
 
 		public override void LogProtocolMessage(int level, string message) {
@@ -624,35 +503,21 @@ namespace FileTransfer {
 			}
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.DrainReceiveBufferState))]
-		public virtual Task DrainReceiveBufferAsync()  {
-			DrainReceiveBufferState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<DrainReceiveBufferState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		public virtual async Task DrainReceiveBufferAsync() {
+			// ReadyToSend.
+			if (logger != null) {
+				await logger.RequestEofAsync(GetCancellationToken()).ConfigureAwait(false);
+			}
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.SendUserAuthState))]
-		public virtual Task SendUserAuthAsync(int code, string user) {
-			SendUserAuthState stateMachine_ = default;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.Owner = this;
-			stateMachine_.Code = code;
-			stateMachine_.User = user;
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<SendUserAuthState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		public virtual async Task SendUserAuthAsync(int code, string user) {
+			// Disconnected.
+			if (logger != null) {
+				await logger.RequestSignalAsync(code, user, GetCancellationToken()).ConfigureAwait(false);
+			}
 		}
 
-		[AsyncStateMachine(typeof(SshConnectionBase.SendAuthDataState))]
-		public virtual Task SendAuthDataAsync(int code, string user, string data, CancellationToken cancellationToken) {
-			SendAuthDataState stateMachine_;
-			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine_.State = -1;
-			stateMachine_.Builder.Start<SendAuthDataState>(ref stateMachine_);
-			return stateMachine_.Builder.Task;
+		public virtual async Task SendAuthDataAsync(int code, string user, string data, CancellationToken cancellationToken) {
 		}
 
 		public virtual void OnProxyResponse(int code, string host, string message) {

@@ -321,7 +321,7 @@ namespace FileTransfer
 			}
 		}
 
-		internal async Task CloseAsync()
+		internal async Task SendHeartbeatAsync()
 		{
 			// Closing here consists only of this read. Any exception propagates to the caller.
 			await ReadKexInitAsync().ConfigureAwait(false);

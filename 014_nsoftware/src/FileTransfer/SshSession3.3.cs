@@ -5,7 +5,7 @@ namespace FileTransfer
 {
 	internal partial class SshSession3 : SshSessionBase
     {
-        private async Task OnChannelOpenedAsync(SshChannel2 channel, CancellationToken cancellation)
+        private async Task FireChannelOpenedAsync(SshChannel2 channel, CancellationToken cancellation)
 		{
 			// Listeners are optional. With no sink attached, each of these events does nothing.
 			if (errorSink != null)

@@ -62,7 +62,7 @@ namespace FileTransfer
         /// <summary>
         /// Sends the new key packet and applies the client keys.
         /// </summary>
-        private async Task SendNewKeysAsync()
+        private async Task SendNewKeysPacketAsync()
         {
             await SendMessageAsync("Sending new key packet to server. Setting client keys.").ConfigureAwait(false);
             await ReadPacketInternalAsync(ToPacket(21), true).ConfigureAwait(false);

@@ -34,7 +34,7 @@ namespace FileTransfer
             return await ReadPayloadAsync(packet, new byte[] { messageType }).ConfigureAwait(false);
         }
 
-        protected async Task RequestServiceAsync(string serviceName)
+        protected async Task RequestSshServiceAsync(string serviceName)
         {
             await SendMessageAsync("Requesting service: \"" + serviceName + "\".").ConfigureAwait(false);
 
@@ -53,7 +53,7 @@ namespace FileTransfer
             return await ParsePacketAsync(data).ConfigureAwait(false);
         }
 
-        protected async Task ReadBufferAsync(SshChannel2 channel, byte[] buffer, int offset, int length)
+        protected internal virtual async Task ReadBufferAsync(SshChannel2 channel, byte[] buffer, int offset, int length)
         {
             int sent = 0;
             int chunk = 0;

@@ -102,7 +102,7 @@ namespace FileTransfer
             IsPaused = false;
             ChannelCount = 0;
             ChannelIndex = 0;
-            WindowAdjusts = 0L;
+            WindowAdjusts = 0;
             SendKeyBuffer = LicenseChecker._gtC;
             SendIvBuffer = LicenseChecker._gtC;
             ReceiveKeyBuffer = LicenseChecker._gtC;

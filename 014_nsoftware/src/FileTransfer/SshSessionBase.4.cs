@@ -11,9 +11,14 @@ namespace FileTransfer
 	{
 		async Task SendBannerAsync(string message)
 		{
-			Packet packet = ToPacket(135);
-			packet._oTC(message);
-			await SendPacketInternalAsync(packet).ConfigureAwait(false);
+			// Debug lines go to the SSHStatus event only in strict mode, and always end in CRLF.
+			if (!IsStrictMode) {
+				return;
+			}
+			if (!message.EndsWith("\r\n", StringComparison.Ordinal)) {
+				message = message + "\r\n";
+			}
+			await SendBannerAsync("[Debug] " + message, _wkc()).ConfigureAwait(false);
 		}
 		/// <summary>
 		/// Writes raw bytes while holding ReceiveLock. The lock is released in the outer finally,
@@ -313,7 +318,7 @@ namespace FileTransfer
 		/// limit is used as the running count of bytes already sent, so it is reset to 0 first and
 		/// restored afterwards only when called inside a channel callback.
 		/// </summary>
-		async Task ReadFromStreamAsync(SshChannel2 channel, byte[] buffer, int offset, int length)
+		internal async Task ReadFromStreamAsync(SshChannel2 channel, byte[] buffer, int offset, int length)
 		{
 			await channel.readLock.WaitAsync();
 			bool useWindow = SshChannel2.isInCallback.Value;
@@ -383,7 +388,8 @@ namespace FileTransfer
 		}
 		public async Task SendMessageAsync(string version)
 		{
-			await SendBannerAsync(version).ConfigureAwait(false);
+			LogIfEnabled(1, version, InfoCategory);
+			await SendBannerAsync(version, _wkc()).ConfigureAwait(false);
 		}
 		public void WriteInfo(string message)
 		{

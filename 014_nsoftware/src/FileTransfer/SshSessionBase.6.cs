@@ -212,7 +212,7 @@ namespace FileTransfer
 							}
 							else
 							{
-								ReceiveSequence = 4 + StringHelper.ReadBigEndian(ReceiveBuffer, 0, 4) + 16;
+								ReceiveSequence = 4 + (int)StringHelper.ReadBigEndian(ReceiveBuffer, 0, 4) + 16;
 							}
 						}
 						else

@@ -125,7 +125,7 @@ namespace FileTransfer
 				}
 			}
 		}
-		private async Task<SshChannel2> OpenChannelAsync(string channelType) {
+		protected internal async Task<SshChannel2> OpenChannelAsync(string channelType) {
 			SshChannel2 channel = await SendGlobalRequestAsync(channelType, null).ConfigureAwait(false);
 			return channel;
 		}
@@ -134,7 +134,7 @@ namespace FileTransfer
 			await SendChannelDataAsync(channel, host, port, originHost, originPort).ConfigureAwait(false);
 			return channel;
 		}
-		private async Task<SshChannel2> SendGlobalRequestAsync(string channelType, object[] args) {
+		protected internal async Task<SshChannel2> SendGlobalRequestAsync(string channelType, object[] args) {
 			SshChannel2 channel = await RequestServiceAsync(channelType).ConfigureAwait(false);
 			await SendChannelMessageAsync(channel, args).ConfigureAwait(false);
 			return channel;
@@ -142,7 +142,7 @@ namespace FileTransfer
 		private async Task SendChannelDataAsync(SshChannel2 channel, string host, int port, string originHost, int originPort) {
 			await SendChannelMessageAsync(channel, new object[] { host, port, originHost, originPort }).ConfigureAwait(false);
 		}
-		private async Task SendChannelMessageAsync(SshChannel2 channel, object[] args) {
+		protected internal async Task SendChannelMessageAsync(SshChannel2 channel, object[] args) {
 			if (!_7ee()) {
 				throw new SshException(ErrorKeyExchange, "Action impossible while not connected.");
 			}

@@ -735,32 +735,13 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
 
     #region Asynchronous Operations
 
-    /// <summary>
-    /// Each async entry point starts a state machine at state -1, which means not yet started.
-    /// Start runs the body on the calling thread until the first await that does not complete at
-    /// once. Then the returned task tracks the rest of the work.
-    /// </summary>
-    public override Task ConnectAsync() {
-        ResetAsyncMachine machine = default;
-        machine.builder = AsyncTaskMethodBuilder.Create();
-        machine.owner = this;
-        machine.state = -1;
-        machine.builder.Start(ref machine);
-        return machine.builder.Task;
+    public override async Task ConnectAsync() {
+        await base.ConnectAsync().ConfigureAwait(false);
+        ResetState();
     }
 
-    /// <summary>
-    /// The channel number is stored in the state machine before Start, so the body can already read
-    /// it on its first step.
-    /// </summary>
-    internal override Task ReadAsync(int channelNumber) {
-        SingleStepVoidState machine = default;
-        machine.Builder = AsyncTaskMethodBuilder.Create();
-        machine.Owner = this;
-        machine.ChannelNumber = channelNumber;
-        machine.State = -1;
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
+    internal override async Task ReadAsync(int channelNumber) {
+        await StartChannelAsync(channelNumber).ConfigureAwait(false);
     }
 
     protected internal Task DisconnectAsync2() {
@@ -772,112 +753,51 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
         return machine.Builder.Task;
     }
 
-    /// <summary>
-    /// wantReply is passed into the state machine before it starts, and the close sequence reads it
-    /// from there.
-    /// </summary>
-    public Task CloseAsync(bool wantReply) {
-        KeepAliveStateMachine2 machine = default;
-        machine.Builder = AsyncTaskMethodBuilder.Create();
-        machine.Connection = this;
-        machine.WantReply = wantReply;
-        machine.State = -1;
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
+    public async Task CloseAsync(bool wantReply) {
+        await SendKeepAliveAsync(wantReply).ConfigureAwait(false);
     }
 
-    protected internal Task ReconnectAsync() {
-        KeepAliveStateMachine machine = default;
-        machine.builder = AsyncTaskMethodBuilder.Create();
-        machine.owner = this;
-        machine.state = -1;
-        machine.builder.Start(ref machine);
-        return machine.builder.Task;
+    protected internal async Task ReconnectAsync() {
+        await SendKeepAliveAsync().ConfigureAwait(false);
     }
 
-    /// <summary>
-    /// The task's result is the string produced for the given request. It completes only when the
-    /// whole state machine finishes.
-    /// </summary>
-    protected internal override Task<string> RequestPromptAsync(OptionReader request) {
-        ConfigPropertyState machine = default;
-        machine.Builder = AsyncTaskMethodBuilder<string>.Create();
-        machine.Owner = this;
-        machine.Request = request;
-        machine.State = -1;
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
+    protected internal override async Task<string> RequestPromptAsync(OptionReader request) {
+        return await ConfigPropertyAsync(request).ConfigureAwait(false);
     }
 
-    public Task SendChannelDataAsync(string channelType, int mode) {
-        ChannelOperationState machine = default;
-        machine.Builder = AsyncTaskMethodBuilder.Create();
-        machine.Owner = this;
-        machine.ChannelType = channelType;
-        machine.Mode = mode;
-        machine.State = -1;
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
+    public async Task SendChannelDataAsync(string channelType, int mode) {
+        await SetChannelPacketSizeAsync(channelType, mode).ConfigureAwait(false);
     }
 
-    public Task SendFileAsync(string name, byte[] payload) {
-        WriteChannelMachine machine = default;
-        machine.builder = AsyncTaskMethodBuilder.Create();
-        machine.owner = this;
-        machine.name = name;
-        machine.payload = payload;
-        machine.state = -1;
-        machine.builder.Start(ref machine);
-        return machine.builder.Task;
+    public async Task SendFileAsync(string name, byte[] payload) {
+        await GetChannelById(name).SendDataAsync(payload, 0, payload.Length).ConfigureAwait(false);
     }
 
     /// <summary>
     /// offset and count are passed on without any check here. They pick the part of data that is
     /// sent.
     /// </summary>
-    public Task SendBlockAsync(string name, byte[] data, int offset, int count) {
-        WriteChunkMachine machine = default;
-        machine.builder = AsyncTaskMethodBuilder.Create();
-        machine.owner = this;
-        machine.name = name;
-        machine.data = data;
-        machine.offset = offset;
-        machine.count = count;
-        machine.state = -1;
-        machine.builder.Start(ref machine);
-        return machine.builder.Task;
+    public async Task SendBlockAsync(string name, byte[] data, int offset, int count) {
+        await GetChannelById(name).SendDataAsync(data, offset, count).ConfigureAwait(false);
     }
 
-    public Task SendTextAsync(string first, string second) {
-        SendNamedMachine machine = default;
-        machine.builder = AsyncTaskMethodBuilder.Create();
-        machine.owner = this;
-        machine.first = first;
-        machine.second = second;
-        machine.state = -1;
-        machine.builder.Start(ref machine);
-        return machine.builder.Task;
+    public async Task SendTextAsync(string first, string second) {
+        await SendFileAsync(first, CertificateModel.TextConverter.StringToBytes(second, GetEncoding())).ConfigureAwait(false);
     }
 
-    public Task SendBinaryAsync(string name, byte[] data) {
-        FlushMachine machine = default;
-        machine.builder = AsyncTaskMethodBuilder.Create();
-        machine.owner = this;
-        machine.name = name;
-        machine.data = data;
-        machine.state = -1;
-        machine.builder.Start(ref machine);
-        return machine.builder.Task;
+    public async Task SendBinaryAsync(string name, byte[] data) {
+        // With a timeout the call waits until the remote window takes all the data; without one
+        // it sends what the window allows now.
+        SshChannel2 channel = GetChannelById(name);
+        if (GetTimeout() > 0) {
+            await WriteAllAsync(channel, data).ConfigureAwait(false);
+        } else {
+            await SendChannelDataAsync(channel, data).ConfigureAwait(false);
+        }
     }
 
-    public Task SendCommandAsync(string channelKey) {
-        ChannelFollowUpState machine = default;
-        machine.Builder = AsyncTaskMethodBuilder.Create();
-        machine.Owner = this;
-        machine.ChannelKey = channelKey;
-        machine.State = -1;
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
+    public async Task SendCommandAsync(string channelKey) {
+        await RemoveChannelByKeyAsync(channelKey).ConfigureAwait(false);
     }
 
     #endregion
@@ -888,18 +808,8 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
         return VerifyHostKey(key, "", data, signature);
     }
 
-    /// <summary>
-    /// Runs on the pool of state machines but does not set an owner. The work depends only on data
-    /// and key, not on session state.
-    /// </summary>
-    public Task<byte[]> EncryptAsync(byte[] data, string key) {
-        EncryptMachine machine = default;
-        machine.builder = AsyncTaskMethodBuilder<byte[]>.Create();
-        machine.data = data;
-        machine.key = key;
-        machine.state = -1;
-        machine.builder.Start(ref machine);
-        return machine.builder.Task;
+    public async Task<byte[]> EncryptAsync(byte[] data, string key) {
+        return await Task.FromResult(ChannelRequestCodec.ReadField(data, key)).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -910,55 +820,32 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
         return ChannelRequestCodec.ReadField(data, key);
     }
 
-    public Task<string> DecryptAsync(byte[] data, string key) {
-        DecodeMachine machine = default;
-        machine.builder = AsyncTaskMethodBuilder<string>.Create();
-        machine.data = data;
-        machine.key = key;
-        machine.state = -1;
-        machine.builder.Start(ref machine);
-        return machine.builder.Task;
+    public async Task<string> DecryptAsync(byte[] data, string key) {
+        return await Task.FromResult(ChannelRequestCodec.ReadFieldText(data, key)).ConfigureAwait(false);
     }
 
     public string DecryptBlock(byte[] data, string key) {
         return ChannelRequestCodec.ReadFieldText(data, key);
     }
 
-    public Task<byte[]> HashAsync(byte[] data, string key, string secondKey) {
-        EncryptWithKeysMachine machine = default;
-        machine.builder = AsyncTaskMethodBuilder<byte[]>.Create();
-        machine.data = data;
-        machine.key = key;
-        machine.secondKey = secondKey;
-        machine.state = -1;
-        machine.builder.Start(ref machine);
-        return machine.builder.Task;
+    public async Task<byte[]> HashAsync(byte[] data, string key, string secondKey) {
+        return await Task.FromResult(ChannelRequestCodec.WriteField(data, key, secondKey)).ConfigureAwait(false);
     }
 
     public byte[] HashBlock(byte[] data, string key, string secondKey) {
         return ChannelRequestCodec.WriteField(data, key, secondKey);
     }
 
-    public Task<string> EncodeAsync(byte[] data) {
-        BytesToTextMachine machine = default;
-        machine.builder = AsyncTaskMethodBuilder<string>.Create();
-        machine.data = data;
-        machine.state = -1;
-        machine.builder.Start(ref machine);
-        return machine.builder.Task;
+    public async Task<string> EncodeAsync(byte[] data) {
+        return await Task.FromResult(ChannelRequestCodec.BytesToText(data)).ConfigureAwait(false);
     }
 
     public string EncodeBlock(byte[] data) {
         return ChannelRequestCodec.BytesToText(data);
     }
 
-    public Task<byte[]> DecodeAsync(string text) {
-        ConvertToBytesMachine machine = default;
-        machine.builder = AsyncTaskMethodBuilder<byte[]>.Create();
-        machine.text = text;
-        machine.state = -1;
-        machine.builder.Start(ref machine);
-        return machine.builder.Task;
+    public async Task<byte[]> DecodeAsync(string text) {
+        return await Task.FromResult(ChannelRequestCodec.TextToBytes(text)).ConfigureAwait(false);
     }
 
     public byte[] DecodeBlock(string text) {
@@ -969,27 +856,29 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
 
     #region Packet Operations
 
-    public Task SendKeyAsync(string name, int type, byte[] payload) {
-        SendPacketMachine machine = default;
-        machine.builder = AsyncTaskMethodBuilder.Create();
-        machine.owner = this;
-        machine.name = name;
-        machine.type = type;
-        machine.payload = payload;
-        machine.state = -1;
-        machine.builder.Start(ref machine);
-        return machine.builder.Task;
+    public async Task SendKeyAsync(string name, int type, byte[] payload) {
+        // A raw message of the given type; with a channel name it is addressed to that channel.
+        Packet packet = ToPacket((byte)type);
+        if (!name.Equals("")) {
+            packet.WriteUInt32(GetChannelById(name).GetRecipientChannel());
+        }
+        packet._cuC(payload);
+        await SendPacketInternalAsync(packet).ConfigureAwait(false);
     }
 
-    public Task SendHostKeyAsync(string name, byte[] buffer) {
-        CopyMachine machine = default;
-        machine.builder = AsyncTaskMethodBuilder.Create();
-        machine.owner = this;
-        machine.name = name;
-        machine.buffer = buffer;
-        machine.state = -1;
-        machine.builder.Start(ref machine);
-        return machine.builder.Task;
+    public async Task SendHostKeyAsync(string name, byte[] buffer) {
+        // Once a channel has queued data, new data goes behind it, so the stream stays in order
+        // when the window opens again.
+        SshChannel2 channel = GetChannelById(name);
+        if (channel.GetRemoteWindow() <= 0 || channel.HasPendingData()) {
+            channel.AppendData(buffer, 0, buffer.Length);
+            return;
+        }
+        int size = channel.CalculateSendSize(buffer.Length, MaxReceiveBuffer);
+        await WriteBufferAsync(channel, buffer, 0, size).ConfigureAwait(false);
+        if (size < buffer.Length) {
+            channel.AppendData(buffer, size, buffer.Length - size);
+        }
     }
 
     /// <summary>
@@ -1040,33 +929,12 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
     protected internal virtual void OnInitialize() {
     }
 
-    /// <summary>
-    /// Every outgoing packet goes through this state machine, which holds the packet until it is
-    /// sent.
-    /// </summary>
-    protected internal Task SendPacketInternalAsync(Packet packet) {
-        SendAsyncStateMachine machine = default;
-        machine.Builder = AsyncTaskMethodBuilder.Create();
-        machine.Session = this;
-        machine.OutgoingMessage = packet;
-        machine.State = -1;
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
+    protected internal async Task SendPacketInternalAsync(Packet packet) {
+        await ReadPacketInternalAsync(packet, false).ConfigureAwait(false);
     }
 
-    /// <summary>
-    /// isServer tells the receive state machine which side of the connection the packet is handled
-    /// for.
-    /// </summary>
-    protected internal Task ReadPacketInternalAsync(Packet packet, bool isServer) {
-        ReceiveAsyncStateMachine machine = default;
-        machine.Builder = AsyncTaskMethodBuilder.Create();
-        machine.Session = this;
-        machine.IncomingMessage = packet;
-        machine.IsServer = isServer;
-        machine.State = -1;
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
+    protected internal async Task ReadPacketInternalAsync(Packet packet, bool isServer) {
+        await ProcessKeyExchangeAsync(packet, isServer, false).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -1080,63 +948,27 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
     /// isKeyExchangeRequested and isReExchange are kept apart, so the first exchange and a later
     /// rekey can run different steps with the same packet.
     /// </summary>
-    protected internal Task ProcessKeyExchangeAsync(Packet packet, bool isKeyExchangeRequested, bool isReExchange) {
-        SendPacketStateMachine machine = default;
-        machine.Builder = AsyncTaskMethodBuilder.Create();
-        machine.Session = this;
-        machine.Packet = packet;
-        machine.IsKeyExchangeRequested = isKeyExchangeRequested;
-        machine.IsReExchange = isReExchange;
-        machine.State = -1;
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
+    protected internal async Task ProcessKeyExchangeAsync(Packet packet, bool isKeyExchangeRequested, bool isReExchange) {
+        await SendPacketCoreAsync(packet, isKeyExchangeRequested, isReExchange).ConfigureAwait(false);
     }
 
     /// <summary>
     /// Starts the receive loop. The returned task finishes only when the loop itself ends.
     /// </summary>
-    internal override Task ReceiveLoopAsync() {
-        KeepAliveLoopStateMachine machine = default;
-        machine.Builder = AsyncTaskMethodBuilder.Create();
-        machine.Owner = this;
-        machine.State = -1;
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
+    internal override async Task ReceiveLoopAsync() {
+        await ProcessPendingAsync().ConfigureAwait(false);
     }
 
-    protected internal Task<Packet> ReadNextPacketAsync() {
-        ReceivePacketStateMachine machine = default;
-        machine.Builder = AsyncTaskMethodBuilder<Packet>.Create();
-        machine.Connection = this;
-        machine.State = -1;
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
+    protected internal async Task<Packet> ReadNextPacketAsync() {
+        return await ReceivePacketAsync().ConfigureAwait(false);
     }
 
-    /// <summary>
-    /// The disconnect code and description are stored in the state machine before it starts, so
-    /// they are in place when the disconnect message is built.
-    /// </summary>
-    protected internal Task DisconnectWithReasonAsync(int code, string description) {
-        DisconnectStateMachine machine = default;
-        machine.Builder = AsyncTaskMethodBuilder.Create();
-        machine.Connection = this;
-        machine.Code = code;
-        machine.Description = description;
-        machine.State = -1;
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
+    protected internal async Task DisconnectWithReasonAsync(int code, string description) {
+        await DisconnectAsync(code, description).ConfigureAwait(false);
     }
 
-    protected internal Task SendErrorAsync(int index, string name) {
-        SendThenFlushState machine = default;
-        machine.Builder = AsyncTaskMethodBuilder.Create();
-        machine.Owner = this;
-        machine.Index = index;
-        machine.Name = name;
-        machine.State = -1;
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
+    protected internal async Task SendErrorAsync(int index, string name) {
+        await SendThenFlushAsync(index, name).ConfigureAwait(false);
     }
 
     /// <summary>

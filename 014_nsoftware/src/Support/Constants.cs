@@ -71,10 +71,10 @@ namespace AeadCiphers
 	/// <summary>
 	/// Protocol text constants; the base of CryptoHelper.
 	/// </summary>
-	internal class ProtocolConstants
+	internal partial class ProtocolConstants
 	{
-		public static readonly byte[] EmptyData = EmptyBytes.Empty;
-		public static readonly byte[] _X2E = EmptyBytes.Empty;
+		public static readonly byte[] EmptyData = AeadCiphers.EmptyBytes.Empty;
+		public static readonly byte[] _X2E = AeadCiphers.EmptyBytes.Empty;
 		/// <summary>SCP control lines end with a line feed.</summary>
 		public const string Newline = "\n";
 		public static readonly byte[] NewlineBytes = Encoding.ASCII.GetBytes(Newline);

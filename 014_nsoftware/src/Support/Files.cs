@@ -384,7 +384,7 @@ namespace AeadCiphers
 	/// Wildcard matching: '*' any run, '?' one character, '[abc]' / '[a-z]' / '[!abc]' one of a
 	/// set.
 	/// </summary>
-	internal static class FileMaskMatcher
+	internal static partial class FileMaskMatcher
 	{
 		public static bool Matches(string name, string mask, bool ignoreCase)
 		{

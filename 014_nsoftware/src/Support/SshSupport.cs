@@ -14,7 +14,7 @@ namespace AeadCiphers
 	/// Names compare without regard to case. The obfuscated members are the names some callers
 	/// use for the plain ones.
 	/// </summary>
-	internal class ConfigArgs
+	internal partial class ConfigArgs
 	{
 		private readonly string name;
 		private readonly string index;
@@ -272,7 +272,7 @@ namespace AeadCiphers
 	/// Firewall (proxy) settings of a connection and the proxy handshakes: HTTP CONNECT tunnel,
 	/// SOCKS4, SOCKS4A and SOCKS5 (with user/password authentication).
 	/// </summary>
-	internal class NativeFirewall : ICloneable
+	internal partial class NativeFirewall : ICloneable
 	{
 		public const int TypeNone = 0;
 		public const int TypeTunnel = 1;

@@ -1,0 +1,13 @@
+using System;
+using System.Runtime.InteropServices;
+using AeadCiphers;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of BCryptNative.</summary>
+	static partial class BCryptNative
+	{
+		public static string Default { get { return DhAlgorithmId; } }
+		public static string _MkA { get { return DhAlgorithmId; } }
+	}
+}

@@ -1,0 +1,33 @@
+using System;
+using System.Collections;
+using System.Globalization;
+using System.Text;
+using ScpIO;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of BufferHelper.</summary>
+	static partial class BufferHelper
+	{
+		public static byte[] GetNonceBytes(long value) { return LongToBytes(value); }
+		public static byte[] GetNonceBytes(long value, int length) { return LongToBytes(value, length); }
+		public static byte[] GetSequenceBytes(int value) { return IntToBytes(value); }
+		public static byte[] GetSequenceBytes(int value, int length) { return IntToBytes(value, length); }
+		public static byte[] HexToBytes(string text) { return FromHex(text); }
+		public static bool Matches(string name, string mask, bool ignoreCase) { return AeadCiphers.FileMaskMatcher._OMB(name, mask, ignoreCase); }
+		public static bool MatchesName(string a, string b) { return AlgorithmEquals(a, b); }
+		public static long ParseNumber(string s) { return ParseLong(s); }
+		public static long ParseNumber(string s, int radix) { return ParseLong(s, radix); }
+		public static string _9y(byte value) { return ToHex(value); }
+		public static string _9y(long value, int bytes, bool upper) { return ToHex(value, bytes, upper); }
+			public static string _3BB(byte value) { return ToHex(value); }
+		public static string _FTA(byte[] data) { return ToHexString(data, 0, data.Length, false); }
+		public static byte[] ToBytes(long value) { return LongToBytes(value); }
+		public static string Join(string separator, string[] items, int start, int count) { return JoinRange(separator, items, start, count); }
+		public static int ReadInt32(byte[] data, int offset, int length) { return ReadIntBytes(data, offset, length); }
+		public static bool Matches(string a, string b) { return AlgorithmEquals(a, b); }
+		public static string[] Split(string s, string delimiter, bool trim, bool skipEmpty) { return SplitList(s, delimiter, trim, skipEmpty); }
+		public static byte[] EncodeBytes(int encoding, byte[] data) { return Decode(encoding, data); }
+		public static byte[] DecodeBytes(int encoding, byte[] data) { return Encode(encoding, data); }
+}
+}

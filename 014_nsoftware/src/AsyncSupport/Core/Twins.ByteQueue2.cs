@@ -1,0 +1,26 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of ByteQueue2.</summary>
+	partial class ByteQueue2
+	{
+		public byte[] _EJC(int start, int end) { return Slice(start, end); }
+		public void _N1D(byte[] source) { Append(source); }
+		public void _N1D(byte[] source, int offset, int length) { Append(source, offset, length); }
+		public ByteQueue2 _aAC(int start, int end) { return Remove(start, end); }
+		public void _jhA() { _c3A(); }
+		public int _klf(byte[] pattern) { return IndexOf(pattern); }
+		public static int _klf(byte[] data, byte[] pattern) { return IndexOf(data, pattern); }
+			public void _Mc(byte[] data, int offset, int length) { AppendSegment(data, offset, length); }
+		public static bool AreEqual(byte[] a, byte[] b) { return BufferHelper.BytesEqual(a, b); }
+}
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Globalization;
+using System.Text;
+using System.Xml;
+using ScpIO;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of DnReader.</summary>
+	partial class DnReader
+	{
+		public void _hOe(byte[] data, int offset, int length) { AppendHexDump(data, offset, length); }
+		public void _io(string format, params object[] args) { AppendFormat(format, args); }
+	}
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Security.Cryptography;
+using Org.BouncyCastle.Math.EC.Rfc7748;
+using Org.BouncyCastle.Math.EC.Rfc8032;
+using Org.BouncyCastle.Security;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of EcdsaKey.</summary>
+	partial class EcdsaKey
+	{
+		public byte[] GetPublicKey(bool compressed) { return EncodePublicPoint(compressed); }
+		public static byte[] _vyE(byte[] value, int length) { return PadTo(value, length); }
+	}
+}

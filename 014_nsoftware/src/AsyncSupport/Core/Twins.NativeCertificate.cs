@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.Formats.Asn1;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Globalization;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of NativeCertificate.</summary>
+	partial class NativeCertificate
+	{
+		public string GetFormat() { return GetIssuer(); }
+		public CertificateKeyInfo GetKeyMaterial() { return GetKeyInfo(); }
+		public string GetName() { return GetSubject(); }
+		public bool IsPlainKey() { return IsX509(); }
+		public CertificateKeyInfo _0uF() { return GetPublicKey(); }
+		public int _FCc() { return GetKeyType(); }
+		public PrivateKeyInfo _qBB() { return GetPrivateKey(); }
+			/// <summary>Whether the certificate holds a key this end can sign with.</summary>
+		public bool IsValid() { return HasPrivateKey(); }
+}
+}

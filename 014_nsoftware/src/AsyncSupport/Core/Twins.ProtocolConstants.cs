@@ -1,0 +1,14 @@
+using System;
+using AeadCiphers;
+using ScpIO;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of ProtocolConstants.</summary>
+	partial class ProtocolConstants
+	{
+		/// <summary>The name of the running platform.</summary>
+		public static string _nnC() { return System.Runtime.InteropServices.RuntimeInformation.OSDescription; }
+			public static byte[] EmptyBytes { get { return AeadCiphers.EmptyBytes.Empty; } }
+}
+}
