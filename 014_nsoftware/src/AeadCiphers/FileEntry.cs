@@ -4,7 +4,7 @@ namespace AeadCiphers
 	/// <summary>
 	/// A name together with a flag that says whether it is a directory.
 	/// </summary>
-	class FileEntry
+	partial class FileEntry
 	{
 		private string name = "";
 

@@ -123,3 +123,4 @@ global using CertificateExtension = AeadCiphers.CertificateExtension;
 // core
 global using EcCurveNames = AeadCiphers.CurveNames;
 global using SignatureProvider = AeadCiphers.CertSigner;
+global using Label = AeadCiphers.FileEntry;

@@ -4,7 +4,7 @@ namespace FileTransfer
     /// SSH server built on SecureServer. It holds the negotiation settings, the shared channel
     /// table and the alternate certificates, and passes events to the owning component.
     /// </summary>
-    internal class SshServer : SecureServer
+    internal partial class SshServer : SecureServer
     {
         public const int ErrorAuthFailed = 1300;
         public const int ErrorNoServerCertificate = 1301;

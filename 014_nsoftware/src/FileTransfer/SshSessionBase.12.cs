@@ -182,7 +182,7 @@ namespace FileTransfer
             return packet;
         }
 
-        private async Task<Packet> ReadMessageAsync(byte messageType)
+        protected internal async Task<Packet> ReadMessageAsync(byte messageType)
         {
             return await ParsePacketAsync(new byte[] { messageType }).ConfigureAwait(false);
         }

@@ -347,7 +347,6 @@ namespace FileTransfer
 		private void SetSessionIdentifier(byte[] value) { SetSendKeys(value); }
 		private void SetHostKeyBytes(byte[] value) { SetReceiveKeys(value); }
 		private void SetOutboundHandler(BigNumber value) { SetReceiveCipher(value); }
-		private Task SendKexReplyAsync() { return DeriveKeysAsync(); }
 		private Task HandleServiceAsync() { return ReadPacketAsync(); }
 		private Task UploadChunkAsync(byte[] hostKey, string fingerprint, string keyAlgorithm, string certSubject, string certIssuer, string status, bool[] accept)
 		{

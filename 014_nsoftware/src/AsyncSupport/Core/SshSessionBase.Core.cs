@@ -66,6 +66,23 @@ namespace FileTransfer
 		}
 		#endregion
 
+		#region the server session's names for members of the session
+		/// <summary>DeriveKeys.</summary>
+		protected internal Task SendKexReplyAsync() { return DeriveKeysAsync(); }
+		/// <summary>SetConnected.</summary>
+		protected internal Task BeginKeyExchangeAsync(bool connect) { return SetBlockingAsync(connect); }
+		protected internal Task CloseConnectionAsync(bool serve, bool abort) { return CloseAsync(serve, abort); }
+		/// <summary>EndOperation: waiters on the session are woken.</summary>
+		protected internal void CompleteHandshake() { AeadCiphers.ThreadWaiter.NotifyAll(_3dD); }
+		/// <summary>The exchange hash of the first key exchange (the session id).</summary>
+		protected internal Task<byte[]> ReadAllAsync() { return GetExchangeHashAsync(); }
+		/// <summary>AuthenticateKerberos (isServer, mutual, user, password, realm, service principal).</summary>
+		protected internal Task SendUserAuthAsync(bool isServer, bool mutual, string user, string password, string realm, string servicePrincipal)
+		{
+			return AuthenticateAsync(realm, user, password, servicePrincipal, isServer, mutual);
+		}
+		#endregion
+
 		#region kickoffs of the hand-written state machines
 		/// <summary>DeriveKeys: the six keys A to F of the new key set.</summary>
 		protected internal Task DeriveKeysAsync()

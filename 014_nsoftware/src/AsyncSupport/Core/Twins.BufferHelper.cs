@@ -29,5 +29,7 @@ namespace AeadCiphers
 		public static string[] Split(string s, string delimiter, bool trim, bool skipEmpty) { return SplitList(s, delimiter, trim, skipEmpty); }
 		public static byte[] EncodeBytes(int encoding, byte[] data) { return Decode(encoding, data); }
 		public static byte[] DecodeBytes(int encoding, byte[] data) { return Encode(encoding, data); }
+		public static byte[] EncodePem(byte[] data, string label, int dashes) { return _8tA(data, label, dashes); }
+		public static string ToHex(byte[] data) { return ToHexString(data, 0, data.Length, false); }
 }
 }

@@ -11,5 +11,9 @@ namespace AeadCiphers
 	{
 		public void _hOe(byte[] data, int offset, int length) { AppendHexDump(data, offset, length); }
 		public void _io(string format, params object[] args) { AppendFormat(format, args); }
-	}
+			public void AppendText(string text) { _0PC(text); }
+		public string GetText() { return _8md(); }
+		public bool Matches(string text) { return _ygC(text); }
+		public void TrimStart() { _H6C(); }
+}
 }

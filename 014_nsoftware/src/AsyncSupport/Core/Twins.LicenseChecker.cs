@@ -20,5 +20,7 @@ namespace FileTransfer
 		public static bool _46c = true;
 		/// <summary>The process-wide answer of the TLS 1.3 platform check: -1 until it is computed.</summary>
 		public static int _6jE = -1;
+		public static bool GssapiSupported { get { return _5rC; } }
+		public static bool IsGssapiAvailable() { return _pNE(); }
 }
 }
