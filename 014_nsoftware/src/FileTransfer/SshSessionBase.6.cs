@@ -91,11 +91,6 @@ namespace FileTransfer
 					IsDirty = true;
 					return;
 				}
-				else if (IsDirty == false)
-				{
-					IsDirty = true;
-					return;
-				}
 
 				remaining = buffer.Length;
 				offset = 0;

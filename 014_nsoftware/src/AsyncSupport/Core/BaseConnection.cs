@@ -87,6 +87,7 @@ namespace FileTransfer
 		private int logLevel = 1;
 		private string kerberosSpn = "";
 		private bool active;
+		private int state;
 		#endregion
 
 		public BaseConnection(object owner, object context) : this(owner, null, context) { }
@@ -303,6 +304,13 @@ namespace FileTransfer
 		#region connection
 		public virtual bool IsConnected() { return connected && socket != null; }
 		public bool IsConnecting() { return connecting; }
+		public bool _7ee() { return IsConnected(); }
+		/// <summary>True on the client end of the connection.</summary>
+		public bool _t0b() { return IsClient(); }
+		public int _Ec() { return GetBytesWritten(); }
+		public void _K6E(Exception e) { ReportException(e); }
+		/// <summary>The Error notification, awaited.</summary>
+		public Task _Hlb(int code, string description, CancellationToken cancellationToken) { return OnErrorWithTokenAsync(code, description, cancellationToken); }
 
 		/// <summary>
 		/// Opens the TCP connection to the remote host and port (or the default port), binding
@@ -711,6 +719,19 @@ namespace FileTransfer
 			}
 			return -1;
 		}
+
+		public Task _xGe(byte[] data) { return WriteBytesAsync(data); }
+		public bool _jX() { return IsReceiving(); }
+		public Task _Tvd(bool receiving) { SetReceiving(receiving); return Task.CompletedTask; }
+		public bool _yOA() { return IsConnecting(); }
+		/// <summary>The sync twin's _0k (IsConnected), the name a forwarding channel uses.</summary>
+		public bool IsClosed() { return IsConnected(); }
+		/// <summary>The state number of a forwarding channel (its twin's _MtF).</summary>
+		public void SetState(int value) { state = value; }
+		public int GetState() { return state; }
+
+		/// <summary>DoEvents.</summary>
+		public Task _GFe() { return WaitForDataAsync(); }
 
 		/// <summary>The number of received bytes not yet read or delivered.</summary>
 		public int _f3C() { lock (input) return input.GetLength(); }

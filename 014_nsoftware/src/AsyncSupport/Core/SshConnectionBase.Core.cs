@@ -190,8 +190,8 @@ namespace FileTransfer
 			if (Volatile.Read(ref reentrancyCount) == 0) TaskHelper._F2(SendAlertsAsync());
 		}
 
-		private bool _Yhe() { return SslProvider == 1 && LicenseChecker._gLc(); }
-		private int _3XC() { return EnabledProtocols; }
+		protected internal bool _Yhe() { return SslProvider == 1 && LicenseChecker._gLc(); }
+		protected internal int _3XC() { return EnabledProtocols; }
 		private static bool _vEb(string name, ref uint id)
 		{
 			TlsCipherSuite suite;
@@ -226,6 +226,36 @@ namespace FileTransfer
 			}
 			return token ?? "";
 		}
+
+		#region TLS settings of a listener and its connections (SSLStartMode, SSLCert, SSLEnabledCipherSuites)
+		/// <summary>The configured local host of a listener.</summary>
+		protected internal string _2C;
+		/// <summary>0 automatic, 1 implicit, 2 explicit, 3 none (the SSH servers use none).</summary>
+		private int sslStartMode = 3;
+		private CertificateHandle sslCertificate;
+		private string sslCipherSuites = "*";
+		private bool useIPv6;
+		private int dualStackMode;
+
+		public int _uQB() { return sslStartMode; }
+		public void _yXD(int value) { sslStartMode = value; }
+		public CertificateHandle _4Nd() { return sslCertificate; }
+		public void _wwE(CertificateHandle value) { sslCertificate = value; }
+		public string _8Rc() { return sslCipherSuites; }
+		public void _oED(string value) { sslCipherSuites = value ?? "*"; }
+		/// <summary>Whether a listener binds IPv6 (with no local host set).</summary>
+		public bool _BOC() { return useIPv6; }
+		public void SetUseIPv6(bool value) { useIPv6 = value; }
+		/// <summary>2: an IPv6 listener also accepts IPv4 clients.</summary>
+		public int _Xd() { return dualStackMode; }
+		public void SetDualStackMode(int value) { dualStackMode = value; }
+		/// <summary>ValidateCipherSuites.</summary>
+		public static void _Xwb(bool useInternal, string suites) { ValidateCipherSuites(useInternal, suites); }
+		/// <summary>ValidateProtocols.</summary>
+		protected internal void _jTe() { ValidateProtocols(); }
+		/// <summary>A new start: an error kept from before no longer applies.</summary>
+		protected internal void _Tf() { errorSink.Clear(); _Xf(); }
+		#endregion
 
 		#region firewall negotiation
 		/// <summary>

@@ -483,16 +483,10 @@ namespace FileTransfer
 
 		private bool IsReady() { return IsConnected(); }
 		private bool IsChannelPollingEnabled() { return IsConnected(); }
-		internal bool _7ee() { return IsConnected(); }
-		/// <summary>True on the client end of the connection.</summary>
-		internal bool _t0b() { return IsClient(); }
 		private bool IsStrictKeyExchange() { return IsClient(); }
 		internal int _9Kf() { return GetTimeout(); }
 		/// <summary>Passwords in logged packets are masked unless the log level asks for raw data.</summary>
 		private bool _Ftf() { return GetProtocolMinor() < 4; }
-		private int _Ec() { return GetBytesWritten(); }
-		internal void _K6E(Exception e) { ReportException(e); }
-		internal Task _Hlb(int code, string description, CancellationToken cancellationToken) { return OnErrorWithTokenAsync(code, description, cancellationToken); }
 
 		private Task StartKeyExchangeAsync(bool lineMode) { SetLineMode(lineMode); return Task.CompletedTask; }
 		private void ProcessInput(byte[] terminator) { SetLineTerminator(terminator); }

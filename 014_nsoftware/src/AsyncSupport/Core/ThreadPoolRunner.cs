@@ -1,0 +1,11 @@
+using System;
+using System.Threading.Tasks;
+
+namespace FileTransfer
+{
+	/// <summary>Runs work on the thread pool (a listener's accept loop).</summary>
+	internal static class ThreadPoolRunner
+	{
+		public static Task _HIc(Func<Task> work) { return Task.Run(work); }
+	}
+}
