@@ -69,6 +69,8 @@ namespace FileTransfer
 		private readonly SemaphoreSlim pumpLock = new SemaphoreSlim(1, 1);
 		private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
 		private CancellationTokenSource cancellation = new CancellationTokenSource();
+		private CancellationToken callerToken = CancellationToken.None;
+		private CancellationTokenSource linked;
 		private long lastActivity;
 		private long lastTick;
 		private int bytesWritten;
@@ -108,22 +110,65 @@ namespace FileTransfer
 		#region ownership, cancellation and waiting
 		public object GetSyncRoot() { return _3dD; }
 
-		/// <summary>The token of the running operation: cancelled by Interrupt.</summary>
-		public CancellationToken GetCancellationToken() { return cancellation.Token; }
+		/// <summary>
+		/// The token of the running operation: the caller's token (set by the component for each
+		/// call), cancelled as well by Interrupt.
+		/// </summary>
+		public CancellationToken GetCancellationToken()
+		{
+			CancellationTokenSource current = linked;
+			return current != null ? current.Token : cancellation.Token;
+		}
+
+		/// <summary>The component's token for the call it is making (CancellationToken.None after it).</summary>
+		public void SetCancellationToken(CancellationToken token)
+		{
+			callerToken = token;
+			Relink();
+		}
+
+		private void Relink()
+		{
+			CancellationTokenSource old = linked;
+			linked = callerToken.CanBeCanceled ? CancellationTokenSource.CreateLinkedTokenSource(callerToken, cancellation.Token) : null;
+			if (old != null) old.Dispose();
+		}
+
+		public void SetCancellation(CancellationToken token) { SetCancellationToken(token); }
+		public void setCurrentToken(CancellationToken token) { SetCancellationToken(token); }
+
+		/// <summary>The component's DoEvents.</summary>
+		public Task DoEventsAsync() { return WaitForDataAsync(); }
+
+		/// <summary>The component's Interrupt: the running operation stops (InterruptSession, then its wait throws).</summary>
+		public async Task InterruptAsync()
+		{
+			await ReceiveLoopAsync().ConfigureAwait(false);
+			Interrupt();
+		}
+
+		/// <summary>The component's Reset: disconnects and forgets the session.</summary>
+		public virtual async Task ResetAsync()
+		{
+			if (IsConnected()) await CloseAsync(false, true).ConfigureAwait(false);
+			await ConnectAsync().ConfigureAwait(false);
+		}
 		public CancellationToken _wkc() { return GetCancellationToken(); }
 
 		/// <summary>BeginOperation: a new operation starts; an interrupt of the previous one no longer applies.</summary>
 		public void _Xf()
 		{
-			if (cancellation.IsCancellationRequested) cancellation = new CancellationTokenSource();
+			if (cancellation.IsCancellationRequested)
+			{
+				cancellation = new CancellationTokenSource();
+				Relink();
+			}
 		}
 
-		/// <summary>Asks the running operation to stop; its next wait throws "Interrupted".</summary>
+		/// <summary>Asks the running operation to stop; its waits throw "Interrupted" until the next operation begins (_Xf).</summary>
 		public virtual void Interrupt()
 		{
-			CancellationTokenSource old = cancellation;
-			cancellation = new CancellationTokenSource();
-			old.Cancel();
+			cancellation.Cancel();
 		}
 
 		/// <summary>Event-driven use: no timeout, the caller pumps events itself.</summary>
