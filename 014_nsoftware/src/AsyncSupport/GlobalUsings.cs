@@ -128,3 +128,6 @@ global using EcCurveNames = AeadCiphers.CurveNames;
 global using PbeParameters = AeadCiphers.Pbes2Parameters;
 // channels
 global using BufferedStreamWriter = ScpIO.RelayStream;
+// core
+global using SignatureProvider = AeadCiphers.CertSigner;
+global using Label = AeadCiphers.FileEntry;

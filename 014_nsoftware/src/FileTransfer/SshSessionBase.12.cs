@@ -102,7 +102,7 @@ namespace FileTransfer
             IsPaused = false;
             ChannelCount = 0;
             ChannelIndex = 0;
-            WindowAdjusts = 0L;
+            WindowAdjusts = 0;
             SendKeyBuffer = LicenseChecker._gtC;
             SendIvBuffer = LicenseChecker._gtC;
             ReceiveKeyBuffer = LicenseChecker._gtC;
@@ -182,7 +182,7 @@ namespace FileTransfer
             return packet;
         }
 
-        private async Task<Packet> ReadMessageAsync(byte messageType)
+        protected internal async Task<Packet> ReadMessageAsync(byte messageType)
         {
             return await ParsePacketAsync(new byte[] { messageType }).ConfigureAwait(false);
         }

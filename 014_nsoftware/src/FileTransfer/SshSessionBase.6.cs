@@ -91,11 +91,6 @@ namespace FileTransfer
 					IsDirty = true;
 					return;
 				}
-				else if (IsDirty == false)
-				{
-					IsDirty = true;
-					return;
-				}
 
 				remaining = buffer.Length;
 				offset = 0;
@@ -212,7 +207,7 @@ namespace FileTransfer
 							}
 							else
 							{
-								ReceiveSequence = 4 + StringHelper.ReadBigEndian(ReceiveBuffer, 0, 4) + 16;
+								ReceiveSequence = 4 + (int)StringHelper.ReadBigEndian(ReceiveBuffer, 0, 4) + 16;
 							}
 						}
 						else

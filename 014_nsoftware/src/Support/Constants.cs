@@ -73,8 +73,8 @@ namespace AeadCiphers
 	/// </summary>
 	internal partial class ProtocolConstants
 	{
-		public static readonly byte[] EmptyData = EmptyBytes.Empty;
-		public static readonly byte[] _X2E = EmptyBytes.Empty;
+		public static readonly byte[] EmptyData = AeadCiphers.EmptyBytes.Empty;
+		public static readonly byte[] _X2E = AeadCiphers.EmptyBytes.Empty;
 		/// <summary>SCP control lines end with a line feed.</summary>
 		public const string Newline = "\n";
 		public static readonly byte[] NewlineBytes = Encoding.ASCII.GetBytes(Newline);

@@ -1,0 +1,20 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+
+namespace AeadCiphers
+{
+	/// <summary>The names the async half uses for members of ByteQueue2.</summary>
+	partial class ByteQueue2
+	{
+		public void _N1D(byte[] source, int offset, int length) { Append(source, offset, length); }
+		public static int _klf(byte[] data, byte[] pattern) { return IndexOf(data, pattern); }
+			public void _Mc(byte[] data, int offset, int length) { AppendSegment(data, offset, length); }
+}
+}
