@@ -93,6 +93,12 @@ namespace CertificateModel
 
 		public static void RunSynchronously(Task task) { RunSync(task); }
 
+		/// <summary>Waits for the task and returns its result, rethrowing its own exception.</summary>
+		public static T RunSync<T>(Task<T> task)
+		{
+			return task.GetAwaiter().GetResult();
+		}
+
 		/// <summary>Lets the task run on; a fault is observed so it is not rethrown later.</summary>
 		public static void Forget(Task task)
 		{

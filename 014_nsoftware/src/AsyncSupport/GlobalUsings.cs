@@ -131,3 +131,5 @@ global using BufferedStreamWriter = ScpIO.RelayStream;
 // core
 global using SignatureProvider = AeadCiphers.CertSigner;
 global using Label = AeadCiphers.FileEntry;
+// client (until _xde.cs, which holds the async CipherSizes, comes in with the server)
+global using CipherSizes = AeadCiphers.AlgorithmSizes;

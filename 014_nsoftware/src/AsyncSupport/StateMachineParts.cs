@@ -13,4 +13,21 @@ namespace FileTransfer
 			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine) { Builder.SetStateMachine(stateMachine); }
 		}
 	}
+
+	internal partial class SftpSession2
+	{
+		// SftpSession2.7 holds only the SetStateMachine of this machine: its fields and MoveNext
+		// are completed as those of the empty methods' machines beside it (NoAwaitStateA-E).
+		private partial struct BuilderHolderState
+		{
+			public int State;
+			public AsyncTaskMethodBuilder Builder;
+
+			void IAsyncStateMachine.MoveNext()
+			{
+				State = -2;
+				Builder.SetResult();
+			}
+		}
+	}
 }

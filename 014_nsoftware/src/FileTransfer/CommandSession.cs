@@ -8,7 +8,7 @@ using CertificateModel;
 using FileTransfer;
 #pragma warning disable CA2007
 namespace FileTransfer {
-    class CommandSession : ChannelSession {
+    partial class CommandSession : ChannelSession {
 
     private LocalFileReader stdInFile;
 

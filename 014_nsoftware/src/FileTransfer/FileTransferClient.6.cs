@@ -98,7 +98,7 @@ namespace FileTransfer
 		{
 			// Attribute operations require channel type 3, and a null handler is rejected before
 			// any operation is queued.
-			base.RequireChannelType(3);
+			RequireChannelType(3);
 			if (handler == null)
 			{
 				string msg = "FileAttributes must be set to a valid value before attempting to update remote file properties.";
@@ -109,7 +109,7 @@ namespace FileTransfer
 
 		internal async Task ValidateAttributesAsync()
 		{
-			base.RequireChannelType(3);
+			RequireChannelType(3);
 			if (handler == null)
 			{
 				string msg = "FileAttributes must be set to a valid value before attempting to update remote file properties.";
@@ -120,7 +120,7 @@ namespace FileTransfer
 
 		internal async Task<string> ValidateTransferAsync()
 		{
-			base.ValidateChannelTypes(2, 3);
+			ValidateChannelTypes(2, 3);
 			// For type 2 a missing remote target or local destination is reported through the
 			// error callback and yields an empty result instead of throwing, while type 3 throws
 			// SshException 1107.
@@ -159,7 +159,7 @@ namespace FileTransfer
 
 		internal async Task ValidateTransferVoidAsync()
 		{
-			base.ValidateChannelTypes(2, 3);
+			ValidateChannelTypes(2, 3);
 			if (channelType == 2)
 			{
 				if (StringHelper._7BE(scpChannel._4Cb()) && StringHelper._7BE(scpChannel._cod()))

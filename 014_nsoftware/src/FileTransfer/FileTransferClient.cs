@@ -25,28 +25,9 @@ namespace FileTransfer
 {
 internal partial class FileTransferClient : SshSession3, ISftpRequestSender
 {
-    /// <summary>
-    /// Hand-built async method: the state machine struct is filled with the arguments and started
-    /// in state -1, and the returned task completes when its MoveNext reaches a final state.
-    /// </summary>
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(ConnectStateMachine2))]
-    public override Task ConnectAsync(int code, string message, CancellationToken cancelToken)
+    public override async Task ConnectAsync(int code, string message, CancellationToken cancelToken)
     {
-        // The struct starts from default, so any field not assigned here begins as null or zero in
-        // MoveNext.
-        ConnectStateMachine2 stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Code = code;
-        stateMachine.Message = message;
-        stateMachine.CancelToken = cancelToken;
-        // -1 means not yet started or currently running; MoveNext treats any state other than a
-        // resume point as a fresh start.
-        stateMachine.State = -1;
-        // Start runs MoveNext synchronously on this thread up to the first await that does not
-        // finish at once.
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseErrorAsync(code, message, cancelToken).ConfigureAwait(false);
     }
 
 	/// <summary>
@@ -63,353 +44,119 @@ internal partial class FileTransferClient : SshSession3, ISftpRequestSender
 		}
 	}
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(ErrorWithStatusStateMachine))]
-    public Task OpenSessionAsync(string message, int code, string detail)
+    public async Task OpenSessionAsync(string message, int code, string detail)
     {
-        ErrorWithStatusStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Message = message;
-        stateMachine.Code = code;
-        stateMachine.Detail = detail;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseErrorAsync(message, code, detail).ConfigureAwait(false);
     }
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(ErrorFullStateMachine))]
-    public Task SendOpenRequest(string message, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
+    public async Task SendOpenRequest(string message, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
     {
-        ErrorFullStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Message = message;
-        stateMachine.Code = code;
-        stateMachine.Status = status;
-        stateMachine.RemotePath = remotePath;
-        stateMachine.LocalPath = localPath;
-        stateMachine.CancelToken = cancelToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseErrorAsync(message, code, status, remotePath, localPath, cancelToken).ConfigureAwait(false);
     }
 
     /// <summary>
-    /// Only the text and data are copied into the state machine; the channel argument is not
-    /// assigned to any field here.
+    /// The channel's stderr data goes to the listener; the channel argument is not used.
     /// </summary>
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(SendBytesStateMachine))]
-    public Task SendBytesAsync(string text, SshChannel2 channel, byte[] data)
+    public async Task SendBytesAsync(string text, SshChannel2 channel, byte[] data)
     {
-        SendBytesStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Text = text;
-        stateMachine.Data = data;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseStderrAsync(text, data).ConfigureAwait(false);
     }
 
     /// <summary>
-    /// Set up the same way as SendBytesAsync: text and data go into the state machine, and the
-    /// channel argument is not assigned.
+    /// The channel's stdout data, the same way as SendBytesAsync; the channel argument is not
+    /// used.
     /// </summary>
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(SendPayloadStateMachine))]
-    public Task SendPayloadAsync(string text, SshChannel2 channel, byte[] data)
+    public async Task SendPayloadAsync(string text, SshChannel2 channel, byte[] data)
     {
-        SendPayloadStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Text = text;
-        stateMachine.Data = data;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseStdoutAsync(text, data).ConfigureAwait(false);
     }
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(DirListStateMachine))]
-    public Task SendSetStatRequest(string path, FileEntry entry, CancellationToken cancelToken)
+    public async Task SendSetStatRequest(string path, FileEntry entry, CancellationToken cancelToken)
     {
-        DirListStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Path = path;
-        stateMachine.Entry = entry;
-        stateMachine.CancelToken = cancelToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseDirListAsync(entry, path, cancelToken).ConfigureAwait(false);
     }
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(EndTransferStateMachine))]
-    public Task SendReadRequest(string name, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
+    public async Task SendReadRequest(string name, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
     {
-        EndTransferStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Name = name;
-        stateMachine.Code = code;
-        stateMachine.Status = status;
-        stateMachine.RemotePath = remotePath;
-        stateMachine.LocalPath = localPath;
-        stateMachine.CancelToken = cancelToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseEndTransferAsync(name, code, status, remotePath, localPath, cancelToken).ConfigureAwait(false);
     }
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(InvokeWithArgumentsStateMachine))]
-    public Task SendBatchRequest(string path, int chunkSize, string fileName, string destination, string checksum, string[] options, CancellationToken cancelToken)
+    public async Task SendBatchRequest(string path, int chunkSize, string fileName, string destination, string checksum, string[] options, CancellationToken cancelToken)
     {
-        InvokeWithArgumentsStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Path = path;
-        stateMachine.ChunkSize = chunkSize;
-        stateMachine.FileName = fileName;
-        stateMachine.Destination = destination;
-        stateMachine.Checksum = checksum;
-        stateMachine.Options = options;
-        stateMachine.CancelToken = cancelToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseStartTransferAsync(path, chunkSize, fileName, destination, checksum, options, cancelToken).ConfigureAwait(false);
     }
 
     /// <summary>
     /// Offset is a long so positions beyond 2 GB in a file can be expressed, while a single chunk
     /// length is an int.
     /// </summary>
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(TransferChunkState))]
-    public Task WriteRecordAsync(string path, int id, string fileName, string destination, string checksum, long offset, int length, byte[] data)
+    public async Task WriteRecordAsync(string path, int id, string fileName, string destination, string checksum, long offset, int length, byte[] data)
     {
-        TransferChunkState stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Path = path;
-        stateMachine.Id = id;
-        stateMachine.FileName = fileName;
-        stateMachine.Destination = destination;
-        stateMachine.Checksum = checksum;
-        stateMachine.Offset = offset;
-        stateMachine.Length = length;
-        stateMachine.Data = data;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseTransferAsync(path, id, fileName, destination, checksum, offset, length, data).ConfigureAwait(false);
     }
 
     /// <summary>
-    /// The results array is passed by reference into the state machine, so outcomes written to it
-    /// are visible to the caller after the task completes.
+    /// The results array is handed to the listener, so outcomes written to it are visible to the
+    /// caller after the task completes.
     /// </summary>
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(TransferState))]
-    public Task SendWriteRequest(string path, int id, string fileName, string destination, string checksum, long offset, int length, byte[] data, bool[] results, CancellationToken cancelToken)
+    public async Task SendWriteRequest(string path, int id, string fileName, string destination, string checksum, long offset, int length, byte[] data, bool[] results, CancellationToken cancelToken)
     {
-        TransferState stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Path = path;
-        stateMachine.Id = id;
-        stateMachine.FileName = fileName;
-        stateMachine.Destination = destination;
-        stateMachine.Checksum = checksum;
-        stateMachine.Offset = offset;
-        stateMachine.Length = length;
-        stateMachine.Data = data;
-        stateMachine.Results = results;
-        stateMachine.CancelToken = cancelToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseTransferAsync(path, id, fileName, destination, checksum, offset, length, data, results, cancelToken).ConfigureAwait(false);
     }
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(ExecuteCompleteStateMachine))]
-    public Task ResolveAddressAsync(string fileName, int code, string status, int flags)
+    public async Task ResolveAddressAsync(string fileName, int code, string status, int flags)
     {
-        ExecuteCompleteStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.FileName = fileName;
-        stateMachine.Code = code;
-        stateMachine.Status = status;
-        stateMachine.Flags = flags;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseExecuteCompleteAsync(fileName, code, status, flags).ConfigureAwait(false);
     }
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(DownloadCompleteStateMachine))]
-    public Task SendRenameRequest(string fileName, int code, string status, string remotePath, string localPath, string detail, CancellationToken cancelToken)
+    public async Task SendRenameRequest(string fileName, int code, string status, string remotePath, string localPath, string detail, CancellationToken cancelToken)
     {
-        DownloadCompleteStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.FileName = fileName;
-        stateMachine.Code = code;
-        stateMachine.Status = status;
-        stateMachine.RemotePath = remotePath;
-        stateMachine.LocalPath = localPath;
-        stateMachine.Detail = detail;
-        stateMachine.CancelToken = cancelToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseDownloadCompleteAsync(fileName, code, status, remotePath, localPath, detail, cancelToken).ConfigureAwait(false);
     }
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(QueryRecordsStateMachine))]
-    public Task SendSymlinkRequest(string uploadKey, int length, string fileName, string contentType, string hash, string location, CancellationToken cancelToken)
+    public async Task SendSymlinkRequest(string uploadKey, int length, string fileName, string contentType, string hash, string location, CancellationToken cancelToken)
     {
-        QueryRecordsStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.UploadKey = uploadKey;
-        stateMachine.Length = length;
-        stateMachine.FileName = fileName;
-        stateMachine.ContentType = contentType;
-        stateMachine.Hash = hash;
-        stateMachine.Location = location;
-        stateMachine.CancelToken = cancelToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await OnUploadCompleteAsync(uploadKey, length, fileName, contentType, hash, location, cancelToken).ConfigureAwait(false);
     }
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(AppendCompleteStateMachine))]
-    public Task SendHardLinkRequest(string fileName, int code, string name, string remotePath, string localPath, string description, CancellationToken cancelToken)
+    public async Task SendHardLinkRequest(string fileName, int code, string name, string remotePath, string localPath, string description, CancellationToken cancelToken)
     {
-        AppendCompleteStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.FileName = fileName;
-        stateMachine.Code = code;
-        stateMachine.Name = name;
-        stateMachine.RemotePath = remotePath;
-        stateMachine.LocalPath = localPath;
-        stateMachine.Description = description;
-        stateMachine.CancelToken = cancelToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseAppendCompleteAsync(fileName, code, name, remotePath, localPath, description, cancelToken).ConfigureAwait(false);
     }
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(CreateFileCompleteStateMachine))]
-    public Task SendCloseRequest(string fileName, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
+    public async Task SendCloseRequest(string fileName, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
     {
-        CreateFileCompleteStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.FileName = fileName;
-        stateMachine.Code = code;
-        stateMachine.Status = status;
-        stateMachine.RemotePath = remotePath;
-        stateMachine.LocalPath = localPath;
-        stateMachine.CancelToken = cancelToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseCreateFileCompleteAsync(fileName, code, status, remotePath, localPath, cancelToken).ConfigureAwait(false);
     }
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(DeleteFileCompleteStateMachine))]
-    public Task SendStatRequest(string fileName, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
+    public async Task SendStatRequest(string fileName, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
     {
-        DeleteFileCompleteStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.FileName = fileName;
-        stateMachine.Code = code;
-        stateMachine.Status = status;
-        stateMachine.RemotePath = remotePath;
-        stateMachine.LocalPath = localPath;
-        stateMachine.CancelToken = cancelToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseDeleteFileCompleteAsync(fileName, code, status, remotePath, localPath, cancelToken).ConfigureAwait(false);
     }
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(ListDirectoryCompleteState))]
-    public Task SendRemoveRequest(string path, int depth, string filter, string sortOrder, CancellationToken cancelToken)
+    public async Task SendRemoveRequest(string path, int depth, string filter, string sortOrder, CancellationToken cancelToken)
     {
-        ListDirectoryCompleteState stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Path = path;
-        stateMachine.Depth = depth;
-        stateMachine.Filter = filter;
-        stateMachine.SortOrder = sortOrder;
-        stateMachine.CancelToken = cancelToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseListDirectoryCompleteAsync(path, depth, filter, sortOrder, cancelToken).ConfigureAwait(false);
     }
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(FetchItemsStateMachine))]
-    public Task SendMkdirRequest(string path, int mode, string description, string label, CancellationToken cancelToken)
+    public async Task SendMkdirRequest(string path, int mode, string description, string label, CancellationToken cancelToken)
     {
-        FetchItemsStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Path = path;
-        stateMachine.Mode = mode;
-        stateMachine.Description = description;
-        stateMachine.Label = label;
-        stateMachine.CancelToken = cancelToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseMakeDirectoryCompleteAsync(path, mode, description, label, cancelToken).ConfigureAwait(false);
     }
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(RemoveDirectoryCompleteState))]
-    public Task SendRmdirRequest(string path, int depth, string pattern, string option, string context, CancellationToken cancelToken)
+    public async Task SendRmdirRequest(string path, int depth, string pattern, string option, string context, CancellationToken cancelToken)
     {
-        RemoveDirectoryCompleteState stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Path = path;
-        stateMachine.Depth = depth;
-        stateMachine.Pattern = pattern;
-        stateMachine.Option = option;
-        stateMachine.Context = context;
-        stateMachine.CancelToken = cancelToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseRemoveDirectoryCompleteAsync(path, depth, pattern, option, context, cancelToken).ConfigureAwait(false);
     }
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(RenameFileCompleteState))]
-    public Task SendOpenDirRequest(string sourcePath, int flags, string sourceName, string targetPath, string targetName, string context, CancellationToken cancelToken)
+    public async Task SendOpenDirRequest(string sourcePath, int flags, string sourceName, string targetPath, string targetName, string context, CancellationToken cancelToken)
     {
-        RenameFileCompleteState stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.SourcePath = sourcePath;
-        stateMachine.Flags = flags;
-        stateMachine.SourceName = sourceName;
-        stateMachine.TargetPath = targetPath;
-        stateMachine.TargetName = targetName;
-        stateMachine.Context = context;
-        stateMachine.CancelToken = cancelToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseRenameFileCompleteAsync(sourcePath, flags, sourceName, targetPath, targetName, context, cancelToken).ConfigureAwait(false);
     }
 
-    [System.Runtime.CompilerServices.AsyncStateMachine(typeof(PublishEventStateMachine))]
-    public Task SendReadDirRequest(string path, int attributes, string modifiedTime, string createdTime, string accessedTime, CancellationToken cancelToken)
+    public async Task SendReadDirRequest(string path, int attributes, string modifiedTime, string createdTime, string accessedTime, CancellationToken cancelToken)
     {
-        PublishEventStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Path = path;
-        stateMachine.Attributes = attributes;
-        stateMachine.ModifiedTime = modifiedTime;
-        stateMachine.CreatedTime = createdTime;
-        stateMachine.AccessedTime = accessedTime;
-        stateMachine.CancelToken = cancelToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await RaiseUpdateFileAttributesCompleteAsync(path, attributes, modifiedTime, createdTime, accessedTime, cancelToken).ConfigureAwait(false);
     }
 
 

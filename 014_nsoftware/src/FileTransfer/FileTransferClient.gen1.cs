@@ -466,13 +466,13 @@ namespace FileTransfer
 				return sftpChannel.GetAttributes() == null ? "-1" : sftpChannel.GetAttributes().FileType.ToString();
 			}
 			if (context.Is("AttrGroupId") && context.IsQuery()) {
-				return sftpChannel.GetAttributes() == null ? "" : sftpChannel.GetAttributes().GroupId;
+				return sftpChannel.GetAttributes() == null ? "" : sftpChannel.GetAttributes().GroupName;
 			}
 			if (context.Is("AttrLinkCount") && context.IsQuery()) {
 				return sftpChannel.GetAttributes() == null ? "-1" : sftpChannel.GetAttributes().LinkCount.ToString();
 			}
 			if (context.Is("AttrOwnerId") && context.IsQuery()) {
-				return sftpChannel.GetAttributes() == null ? "" : sftpChannel.GetAttributes().OwnerId;
+				return sftpChannel.GetAttributes() == null ? "" : sftpChannel.GetAttributes().OwnerName;
 			}
 			if (context.Is("AttrPermission") && context.IsQuery()) {
 				return sftpChannel.GetAttributes() == null ? "-1" : sftpChannel.GetAttributes().Permissions.ToString();
@@ -491,11 +491,11 @@ namespace FileTransfer
 				return "";
 			}
 			if (context.Is("CreateFile") && !context.IsQuery()) {
-				await WriteTextAsync(context.GetValue()).ConfigureAwait(false);
+				await ProcessRemoteFileAsync(context.GetValue()).ConfigureAwait(false);
 				return "";
 			}
 			if (context.Is("DeleteFile") && !context.IsQuery()) {
-				await SendCommandAsync(context.GetValue()).ConfigureAwait(false);
+				await ProcessRemotePathAsync(context.GetValue()).ConfigureAwait(false);
 				return "";
 			}
 			if (context.Is("Download") && context.IsQuery()) {

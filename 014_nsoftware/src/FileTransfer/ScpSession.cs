@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Globalization;
 namespace FileTransfer {
-	class ScpSession : UploadSession  {
+	partial class ScpSession : UploadSession  {
 		
 		public const int StageStart = 0;
 	

@@ -10,7 +10,7 @@ namespace FileTransfer
 		/// Drives every queued download as a per-file state machine, interleaving requests for
 		/// several files and matching replies to files by request id.
 		/// </summary>
-		override public async Task DownloadAsync()
+		public async Task DownloadAsync()
 		{
 			AlgorithmList pendingTasks = new AlgorithmList();
 			bool isAborted = false;

@@ -231,7 +231,7 @@ namespace FileTransfer {
 	        }
 	    }
 	
-	    private async Task<string> ReadLinkAsync(string name)
+	    private async Task<string> ResolvePathAsync(string name)
 	    {
 	        var namePortion = (await DecodeAsync(name).ConfigureAwait(false));
 	        var req = new Packet();

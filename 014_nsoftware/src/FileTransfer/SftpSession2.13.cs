@@ -113,7 +113,7 @@ namespace FileTransfer {
             if (useUtf8) {
               await ValidateAsync().ConfigureAwait(false);
             } else {
-              await ResetAsync().ConfigureAwait(false);
+              await UploadSequentialAsync().ConfigureAwait(false);
             }
             break;
           }
@@ -334,7 +334,7 @@ namespace FileTransfer {
             break;
           }
           case 27: {
-            await FlushAsync().ConfigureAwait(false);
+            await CopyRemoteFileAsync().ConfigureAwait(false);
             break;
           }
           case 28: {

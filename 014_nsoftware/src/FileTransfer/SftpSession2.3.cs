@@ -134,9 +134,9 @@ namespace FileTransfer
 			await ReadBlockAsync(packet, 101, 0, "Close file handle(" + StringHelper.ToHex(handle) + ")").ConfigureAwait(false);
 		}
 
-		private async Task FlushAsync() {
+		private async Task CommitAsync() {
 			if (isRemoteMode) {
-				await entry.FlushAsync().ConfigureAwait(false);
+				await entry.CloseDirectoryAsync().ConfigureAwait(false);
 				return;
 			}
 			await WriteBytesAsync(emptyBytes).ConfigureAwait(false);

@@ -69,7 +69,7 @@ namespace FileTransfer
     }
 
 
-    public async Task CloseAsync()
+    public async Task RequestCloseChannelAsync()
     {
       await ReadStatusAsync(2).ConfigureAwait(false);
     }

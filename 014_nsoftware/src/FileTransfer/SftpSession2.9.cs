@@ -121,7 +121,7 @@ namespace FileTransfer {
             }
         }
 
-        private async Task<string> ReadLinkAsync(string linkPath) {
+        private async Task<string> ReadTextAsync(string linkPath) {
             Packet request;
             // Reading a link needs protocol version 3 or higher. Lower versions fail at once with
             // error 1103.

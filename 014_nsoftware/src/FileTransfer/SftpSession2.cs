@@ -227,14 +227,9 @@ namespace FileTransfer
 			_2Re(_n5E);
 		}
 
-		private Task InitializeAsync()
+		private async Task InitializeAsync()
 		{
-			InitializeMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Client = this;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			await ResetSessionAsync().ConfigureAwait(false);
 		}
 
 		/// <summary>
@@ -249,15 +244,9 @@ namespace FileTransfer
 			base.AttachContext(host);
 		}
 
-		public Task ReadChunkAsync(int id)
+		public async Task ReadChunkAsync(int id)
 		{
-			DeleteFileState machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Id = id;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			await ReadStatusAsync(id).ConfigureAwait(false);
 		}
 
 		public int GetConnectionState()
@@ -420,37 +409,30 @@ namespace FileTransfer
 		{			this.isRemoteMode = value;
 		}
 
-		public Task ChangeDirectoryAsync(string path)
+		public async Task ChangeDirectoryAsync(string path)
 		{
-			ChangeDirectoryMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Path = path;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			if (isRemoteMode) {
+				await entry._VdD(path).ConfigureAwait(false);
+				return;
+			}
+			remoteDirectory = path;
+			await ReadStatusAsync(11).ConfigureAwait(false);
 		}
 
-		public Task MakeDirectoryAsync(string name)
-		{
-			MakeDirectoryMachine machine = default;
-			machine.builder = AsyncTaskMethodBuilder.Create();
-			machine.host = this;
-			machine.requestName = name;
-			machine.state = -1;
-			machine.builder.Start(ref machine);
-			return machine.builder.Task;
-		}
 
-		public Task ListDirectoryAsync(string name)
+		public async Task ListDirectoryAsync(string name)
 		{
-			ListDirectoryMachine2 machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Name = name;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			// Nothing is sent when the target equals the current path; an error of the change is cleared
+			// and thrown to the caller.
+			if (GetPathSeparator().Equals(name)) {
+				return;
+			}
+			await ChangeDirectoryAsync(name).ConfigureAwait(false);
+			ProtocolException error = GetLastError();
+			if (error != null) {
+				SetLastError(null);
+				throw error;
+			}
 		}
 
 		private string GetDefaultSeparator()
@@ -473,15 +455,9 @@ namespace FileTransfer
 			}
 		}
 
-		public Task StatAsync(string name)
+		public async Task StatAsync(string name)
 		{
-			CheckExistsState machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Name = name;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			await ListDirectoryAsync(name).ConfigureAwait(false);
 		}
 
 		public void SetNotifyEnabled(bool value)
@@ -528,249 +504,150 @@ namespace FileTransfer
 			return this.defaultAttributes;
 		}
 
-		public override Task LoginAsync()
+		public override async Task LoginAsync()
 		{
-			OpenChannelMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			await base.LoginAsync().ConfigureAwait(false);
+			ResetState();
 		}
 
-		public Task CloseSessionAsync()
+		public async Task CloseSessionAsync()
 		{
-			CloseMachine machine = default;
-			machine.builder = AsyncTaskMethodBuilder.Create();
-			machine.host = this;
-			machine.state = -1;
-			machine.builder.Start(ref machine);
-			return machine.builder.Task;
+			await RequestCloseChannelAsync().ConfigureAwait(false);
 		}
 
-		public Task FlushAsync2()
+		public async Task FlushAsync2()
 		{
-			FlushMachine machine = default;
-			machine.builder = AsyncTaskMethodBuilder.Create();
-			machine.host = this;
-			machine.state = -1;
-			machine.builder.Start(ref machine);
-			return machine.builder.Task;
+			await FlushAsync().ConfigureAwait(false);
 		}
 
-		public Task ReadRangeAsync(string remotePath, long position, long count)
+
+
+
+		public async Task CreateDirectoryAsync(string key)
 		{
-			ReadRangeMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Session = this;
-			machine.RemotePath = remotePath;
-			machine.Position = position;
-			machine.Length = count;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			// The cached handle for the file is closed before it is deleted.
+			if (entry != null) {
+				await entry.ConnectAsync((isRemoteMode ? entry.GetBasePath() : GetPathSeparator()) + key).ConfigureAwait(false);
+			}
+			if (isRemoteMode) {
+				entry._YEE(key);
+				await entry._1mB(false).ConfigureAwait(false);
+				return;
+			}
+			remoteDirectory = key;
+			await ReadStatusAsync(6).ConfigureAwait(false);
 		}
 
-		public Task DeleteFileAsync(string remotePath)
+		public async Task DisconnectAsync()
 		{
-			DeleteFileMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Session = this;
-			machine.RemotePath = remotePath;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
-		}
-
-		public Task RemoveDirectoryAsync(string remotePath)
-		{
-			RemoveDirectoryMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Session = this;
-			machine.RemotePath = remotePath;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
-		}
-
-		public Task CreateDirectoryAsync(string key)
-		{
-			CreateDirectoryMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Session = this;
-			machine.Key = key;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
-		}
-
-		public Task DisconnectAsync()
-		{
-			DisconnectMachine machine = default;
-			machine.builder = AsyncTaskMethodBuilder.Create();
-			machine.owner = this;
-			machine.state = -1;
-			machine.builder.Start(ref machine);
-			return machine.builder.Task;
+			await ReadStatusAsync(3).ConfigureAwait(false);
 		}
 
 		/// <summary>
-		/// Returns the state machine's int result.
+		/// Reads a range of a remote file into the buffer (the component's DownloadRange) and
+		/// returns the number of bytes read.
 		/// </summary>
-		public Task<int> WriteChunkAsync(string name, string path, long offset, int count, byte[] buffer)
+		public async Task<int> WriteChunkAsync(string name, string path, long offset, int count, byte[] buffer)
 		{
-			WriteBlockStateMachine machine = default;
-			machine.builder = AsyncTaskMethodBuilder<int>.Create();
-			machine.owner = this;
-			machine.Name = name;
-			machine.Path = path;
-			machine.Offset = offset;
-			machine.Count = count;
-			machine.Buffer = buffer;
-			machine.state = -1;
-			machine.builder.Start(ref machine);
-			return machine.builder.Task;
+			// Waits while another call opens the session channel, or opens it.
+			if (entry == null || isCanceled) {
+				await WaitForReplyAsync().ConfigureAwait(false);
+			}
+			return await entry.ReadRangeAndWaitAsync(name, path, offset, count, buffer).ConfigureAwait(false);
 		}
 
-		public Task SymlinkAsync(string channelKey)
+		public async Task SymlinkAsync(string channelKey)
 		{
-			CloseSessionStateMachine machine = default;
-			machine.builder = AsyncTaskMethodBuilder.Create();
-			machine.host = this;
-			machine.channelKey = channelKey;
-			machine.state = -1;
-			machine.builder.Start(ref machine);
-			return machine.builder.Task;
+			await AllowIPAsyncAsync(channelKey).ConfigureAwait(false);
 		}
 
-		public override Task ShutdownAsync2()
+		public override async Task ShutdownAsync2()
 		{
-			InitializeStateMachine machine = default;
-			machine.builder = AsyncTaskMethodBuilder.Create();
-			machine.owner = this;
-			machine.state = -1;
-			machine.builder.Start(ref machine);
-			return machine.builder.Task;
+			await base.ShutdownAsync2().ConfigureAwait(false);
 		}
 
-		public Task ReadVersionAsync()
+		public async Task ReadVersionAsync()
 		{
-			ReadKeyStateMachine machine = default;
-			machine.builder = AsyncTaskMethodBuilder.Create();
-			machine.owner = this;
-			machine.state = -1;
-			machine.builder.Start(ref machine);
-			return machine.builder.Task;
+			if (isRemoteMode) {
+				await entry._cqF(false).ConfigureAwait(false);
+				return;
+			}
+			await ReadStatusAsync(8).ConfigureAwait(false);
 		}
 
-		protected internal override Task CloseAsync()
+		protected internal override async Task CloseAsync()
 		{
-			ReadExtensionsMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Worker = this;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			await ReadExtensionsAsync().ConfigureAwait(false);
 		}
 
-		public override Task ResetAsync()
+		public override async Task ResetAsync()
 		{
-			KeepAliveMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			OnLog(1, "Starting SFTP logoff", InfoCategory);
+			await ReadStatusAsync(26).ConfigureAwait(false);
 		}
 
-		public Task ReadLinkAsync(string key)
+		public async Task ReadLinkAsync(string key)
 		{
-			ReadLinkMachine machine = default;
-			machine.builder = AsyncTaskMethodBuilder.Create();
-			machine.owner = this;
-			machine.Key = key;
-			machine.state = -1;
-			machine.builder.Start(ref machine);
-			return machine.builder.Task;
+			if (isRemoteMode) {
+				await entry._z8(key, false).ConfigureAwait(false);
+				return;
+			}
+			remoteDirectory = key;
+			await ReadStatusAsync(9).ConfigureAwait(false);
 		}
 
-		public Task RealPathAsync(string key)
+		public async Task RealPathAsync(string key)
 		{
-			ReadNameStateMachine machine = default;
-			machine.builder = AsyncTaskMethodBuilder.Create();
-			machine.owner = this;
-			machine.Key = key;
-			machine.state = -1;
-			machine.builder.Start(ref machine);
-			return machine.builder.Task;
+			if (isRemoteMode) {
+				await entry._Yf(key, false).ConfigureAwait(false);
+				return;
+			}
+			remoteDirectory = key;
+			await ReadStatusAsync(10).ConfigureAwait(false);
 		}
 
-		public Task StatPathAsync(string key)
+		public async Task StatPathAsync(string key)
 		{
-			ReadTextStateMachine machine = default;
-			machine.builder = AsyncTaskMethodBuilder.Create();
-			machine.owner = this;
-			machine.Key = key;
-			machine.state = -1;
-			machine.builder.Start(ref machine);
-			return machine.builder.Task;
+			if (isRemoteMode) {
+				await entry._hmC(key, false).ConfigureAwait(false);
+				return;
+			}
+			remoteDirectory = key;
+			await ReadStatusAsync(7).ConfigureAwait(false);
 		}
 
 		public Task AttachStreamAsync(LocalFileStream info)
 		{
-			ApplyConnectionInfoMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Info = info;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			controlStream = info;
+			return Task.CompletedTask;
 		}
 
-		public Task ResumeAsync()
+		public async Task ResumeAsync()
 		{
-			ResumeMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			await ReadStatusAsync(4).ConfigureAwait(false);
 		}
 
-		public Task UploadChunkAsync(string folder, string fileName, long size, int mode, byte[] content)
+		public async Task UploadChunkAsync(string folder, string fileName, long size, int mode, byte[] content)
 		{
-			UploadChunkMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Folder = folder;
-			machine.FileName = fileName;
-			machine.Size = size;
-			machine.Mode = mode;
-			machine.Content = content;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			if (entry == null || isCanceled) {
+				await WaitForReplyAsync().ConfigureAwait(false);
+			}
+			await entry.BeginWriteAsync(folder, fileName, size, mode, content).ConfigureAwait(false);
 		}
 
 		public Task DetachStreamAsync(LocalFileStream info)
 		{
-			ApplyRemoteInfoMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Info = info;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			dataStream = info;
+			return Task.CompletedTask;
 		}
 
-		public Task NegotiateAsync()
+		public async Task NegotiateAsync()
 		{
-			NegotiateMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			if (isRemoteMode) {
+				await entry._ZSc(cachedInfo, false).ConfigureAwait(false);
+				return;
+			}
+			await ReadChunkAsync(12).ConfigureAwait(false);
 		}
 
 		/// <summary>
@@ -779,44 +656,33 @@ namespace FileTransfer
 		/// </summary>
 		public Task RenameFileAsync(string oldName, string newName)
 		{
-			AddPairStateMachine machine = default;
-			machine.builder = AsyncTaskMethodBuilder.Create();
-			machine.owner = this;
-			machine.Second = oldName;
-			machine.First = newName;
-			machine.state = -1;
-			machine.builder.Start(ref machine);
-			return machine.builder.Task;
+			// The remote name goes in first, then the local one: consumers read index 0 as the remote
+			// name and index 1 as the local name.
+			lock (_3dD) {
+				scratchPacket.Add(newName);
+				scratchPacket.Add(oldName);
+			}
+			return Task.CompletedTask;
 		}
 
 		public Task ReloadAsync()
 		{
-			ClearListMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			lock (_3dD) {
+				scratchPacket.Clear();
+			}
+			return Task.CompletedTask;
 		}
 
-		public Task ReadCommandAsync()
+		public async Task ReadCommandAsync()
 		{
-			ClientCloseMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			if (entry != null) {
+				await entry.CompleteAsync().ConfigureAwait(false);
+			}
 		}
 
-		public Task<bool> IsSupportedAsync()
+		public async Task<bool> IsSupportedAsync()
 		{
-			CheckReadyStateMachine machine = default;
-			machine.builder = AsyncTaskMethodBuilder<bool>.Create();
-			machine.host = this;
-			machine.state = -1;
-			machine.builder.Start(ref machine);
-			return machine.builder.Task;
+			return await ProbeAsync().ConfigureAwait(false);
 		}
 
 		public bool SupportsCopyData()
@@ -841,30 +707,10 @@ namespace FileTransfer
 			return ((value != null) && (value.Equals("1")));
 		}
 
-		public Task CopyFileAsync(string sourceFile, string destinationFile, string sourcePath, string destinationPath, bool restoreAttributes)
-		{
-			CopyFileMachine machine = default;
-			machine.builder = AsyncTaskMethodBuilder.Create();
-			machine.owner = this;
-			machine.SourceFile = sourceFile;
-			machine.DestinationFile = destinationFile;
-			machine.SourcePath = sourcePath;
-			machine.DestinationPath = destinationPath;
-			machine.restoreAttributes = restoreAttributes;
-			machine.state = -1;
-			machine.builder.Start(ref machine);
-			return machine.builder.Task;
-		}
 
-		protected internal override Task<string> ReadHostIdentityAsync(OptionReader options)
+		protected internal override async Task<string> ReadHostIdentityAsync(OptionReader options)
 		{
-			OptionDispatchAsync machine = default;
-			machine.Builder = AsyncTaskMethodBuilder<string>.Create();
-			machine.Session = this;
-			machine.Options = options;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return await ConfigAsync(options).ConfigureAwait(false);
 		}
 
 		/// <summary>
@@ -1058,16 +904,9 @@ namespace FileTransfer
 			return text._SCc();
 		}
 
-		public Task ProcessPacketAsync(ReplyMessage packet, bool verbose)
+		public async Task ProcessPacketAsync(ReplyMessage packet, bool verbose)
 		{
-			InfoAsyncState machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Client = this;
-			machine.Attributes = packet;
-			machine.Verbose = verbose;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			await InfoAsync(packet, verbose).ConfigureAwait(false);
 		}
 
 		private void SetDirectorySeparator(string value)
@@ -1098,35 +937,19 @@ namespace FileTransfer
 			}
 		}
 
-		internal override Task ProcessQueueAsync()
+		internal override async Task ProcessQueueAsync()
 		{
-			ConnectLoopAsyncState machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Client = this;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			await ConnectLoopAsync().ConfigureAwait(false);
 		}
 
-		private Task WaitForReplyAsync()
+		private async Task WaitForReplyAsync()
 		{
-			IdleStateMachine machine = default;
-			machine.builder = AsyncTaskMethodBuilder.Create();
-			machine.host = this;
-			machine.state = -1;
-			machine.builder.Start(ref machine);
-			return machine.builder.Task;
+			await AddChannelAsync().ConfigureAwait(false);
 		}
 
-		private Task ReadStatusAsync(int count)
+		private async Task ReadStatusAsync(int count)
 		{
-			BuilderOnlyStateMachine machine = default;
-			machine.Builder = AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Count = count;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			await _SendCommandAsyncCore(count).ConfigureAwait(false);
 		}
 	}
 }

@@ -5,7 +5,7 @@ using System.IO;
 using CertificateModel;
 
 namespace FileTransfer {
-	internal abstract class SshChannel : SshSession3 {
+	internal abstract partial class SshChannel : SshSession3 {
 		protected internal bool UseTerminal = true;
 		protected internal string TerminalType = "vt100";
 		protected internal string CommandEol = "\n";

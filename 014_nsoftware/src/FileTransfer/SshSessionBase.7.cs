@@ -25,7 +25,7 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
 	{
 	}
 
-	public async Task ProcessQueueAsync()
+	public async Task ProcessQueuedMessagesAsync()
 	{
 		// The head entry is removed in the finally block even when handling throws or returns
 		// false, so a failing packet is never retried. The loop stops at the first unhandled

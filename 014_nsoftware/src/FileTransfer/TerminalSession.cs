@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace FileTransfer
 {
-    internal class TerminalSession : ChannelSession
+    internal partial class TerminalSession : ChannelSession
     {
         private AnsiStripFilter _cipherFilter = null;
         private byte[] _primaryMatch = RuntimeInfo._HJA;

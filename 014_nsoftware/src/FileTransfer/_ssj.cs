@@ -23,7 +23,7 @@ namespace FileTransfer
 	/// One file attribute record. The read and write order of fields must match the wire layout for
 	/// each protocol version, since every field is present only when its bit in Fields is set.
 	/// </summary>
-	internal class FileInfoRecord
+	internal partial class FileInfoRecord
 	{
 		internal FileInfoRecord()
 		{

@@ -54,7 +54,7 @@ namespace FileTransfer
     {
         int GetStatus();
     }
-    internal interface ISftpOperations
+    internal partial interface ISftpOperations
     {
         /// <summary>
         /// The int[] status parameters on these operations are out-slots: the implementer writes

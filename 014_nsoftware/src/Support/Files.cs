@@ -465,7 +465,7 @@ namespace AeadCiphers
 	/// <summary>
 	/// One entry of a remote directory listing, as reported through DirList.
 	/// </summary>
-	internal class DirectoryEntry
+	internal partial class DirectoryEntry
 	{
 		private readonly string entryText;
 		private readonly string fileName;

@@ -63,7 +63,13 @@ namespace FileTransfer
 		private bool linger;
 		private bool keepAliveEnabled;
 		private bool exclusiveAddressUse;
-		private int receiveBufferSize = 65536;
+		private int receiveBufferSize = _n5E;
+		/// <summary>The default size of the socket's receive buffer.</summary>
+		public const int _n5E = 65536;
+		private bool singleChannel;
+		private object ownerContext;
+		/// <summary>Whether the engine closes the component's streams when a transfer ends.</summary>
+		protected internal bool _yIe;
 		private int sendBufferSize = 65536;
 		private readonly ByteAccumulator input = new ByteAccumulator();
 		private readonly SemaphoreSlim pumpLock = new SemaphoreSlim(1, 1);
@@ -143,11 +149,30 @@ namespace FileTransfer
 		/// <summary>The component's Interrupt: the running operation stops (InterruptSession, then its wait throws).</summary>
 		public async Task InterruptAsync()
 		{
-			await ReceiveLoopAsync().ConfigureAwait(false);
+			await WaitForIdleAsync().ConfigureAwait(false);
 			Interrupt();
 		}
 
-		/// <summary>The component's Reset: disconnects and forgets the session.</summary>
+		/// <summary>The component's Interrupt as the SFTP client names it.</summary>
+		public virtual Task ShutdownAsync2() { return InterruptAsync(); }
+
+		/// <summary>Cancel: stops the running operation.</summary>
+		public virtual Task CancelAsync() { return InterruptAsync(); }
+
+		/// <summary>
+		/// InterruptSession: the session's part of an interrupt. The engines override it under
+		/// either name; the default is the connection's interrupt hook.
+		/// </summary>
+		internal virtual Task WaitForIdleAsync() { return ProcessQueueAsync(); }
+		internal virtual Task ProcessQueueAsync() { return ReceiveLoopAsync(); }
+
+		/// <summary>OnData: bytes the component sends on the connection (a shell session sends them to its channel).</summary>
+		public virtual Task WriteAllAsync(byte[] data) { return WriteBytesAsync(data); }
+
+		/// <summary>DisposeChannels: one processing pass over the session's channels (the multiplexing client's DoEvents); none here.</summary>
+		public virtual Task WaitForReady() { return Task.CompletedTask; }
+
+		/// <summary>The component's Reset: disconnects and forgets the session (a client session's Logoff).</summary>
 		public virtual async Task ResetAsync()
 		{
 			if (IsConnected()) await CloseAsync(false, true).ConfigureAwait(false);
@@ -158,12 +183,22 @@ namespace FileTransfer
 		/// <summary>BeginOperation: a new operation starts; an interrupt of the previous one no longer applies.</summary>
 		public void _Xf()
 		{
+			ownerContext = AeadCiphers.ThreadWaiter.GetCurrentContext();
 			if (cancellation.IsCancellationRequested)
 			{
 				cancellation = new CancellationTokenSource();
 				Relink();
 			}
 		}
+
+		/// <summary>EndOperation: no operation runs any more.</summary>
+		public void _ZDb() { ownerContext = null; }
+
+		/// <summary>The context of the running operation (the sync twin's owner thread), null when none runs.</summary>
+		public object _Yde() { return ownerContext; }
+
+		/// <summary>SignalStateChanged: code waiting for the state to change looks again.</summary>
+		public void _2QF() { AeadCiphers.ThreadWaiter.NotifyAll(_3dD); }
 
 		/// <summary>Asks the running operation to stop; its waits throw "Interrupted" until the next operation begins (_Xf).</summary>
 		public virtual void Interrupt()
@@ -228,6 +263,18 @@ namespace FileTransfer
 		public virtual void SetTargetName(string value) { targetName = value ?? ""; }
 
 		public void SetBlocking(bool value) { blocking = value; }
+		public void _BZE(bool value) { blocking = value; }
+		public void _zAB(bool value) { singleChannel = value; }
+		public void _iqb(string value) { SetCharset(value); }
+		/// <summary>The size of the socket's receive buffer.</summary>
+		public void _2Re(int value)
+		{
+			receiveBufferSize = value;
+			if (socket != null) socket.ReceiveBufferSize = value;
+		}
+		/// <summary>The timeout in seconds (0: event-driven).</summary>
+		public int _sGE { get { return GetTimeout(); } }
+		public const int _ovE = ErrorInterrupted;
 		public void SetBlockingMode(bool value) { blocking = value; }
 		public bool IsBlocking() { return blocking; }
 
@@ -265,6 +312,8 @@ namespace FileTransfer
 		public int GetIdleTimeout() { return idleTimeout; }
 		public void SetIdleTimeout(int seconds) { idleTimeout = seconds; ResetIdleTimer(); }
 		private void ResetIdleTimer() { idleDeadline = idleTimeout > 0 ? Clock.Now() + idleTimeout * 1000L : 0; }
+		/// <summary>Restarts the idle timer with the given seconds (0: no idle deadline).</summary>
+		public void _BRF(int seconds) { idleDeadline = seconds > 0 ? Clock.Now() + seconds * 1000L : 0; }
 
 		public bool IsSingleLineMode() { return singleLineMode; }
 		public void SetSingleLineMode(bool value) { singleLineMode = value; }
@@ -347,7 +396,7 @@ namespace FileTransfer
 		#endregion
 
 		#region connection
-		public virtual bool IsConnected() { return connected && socket != null; }
+		protected internal virtual bool IsConnected() { return connected && socket != null; }
 		public bool IsConnecting() { return connecting; }
 		public bool _7ee() { return IsConnected(); }
 		/// <summary>True on the client end of the connection.</summary>
@@ -797,12 +846,13 @@ namespace FileTransfer
 		//   data received:   DeliverAsync -> ReceiveDataAsync
 		//   connected:       SendDisconnectAsync(int, string) -> ReportWarningAsync -> OnConnectedAsync
 		//   disconnected:    OnErrorAsync(int, string) -> ReportErrorAsync -> OnDisconnectedAsync
-		//   error:           OnErrorWithTokenAsync -> ConnectRequestAsync (and OnError for the sync callers)
+		//   error:           OnErrorWithTokenAsync -> SendLine -> ConnectAsync(int, string, token) -> ConnectRequestAsync (and OnError for the sync callers)
 		//   status:          ConnectAsync(string, int, string, string, token) -> OnConnectionStatusAsync
 		//   configuration:   ReadHostIdentityAsync -> RequestPromptAsync -> HandleRequestAsync -> _UUD
 		//   log level:       GetLogLevel -> GetProtocolMinor (and the setters)
 		//   timeout:         SetOperationTimeout -> SetTimeoutSeconds -> SetTimeout (GetTimeoutSeconds -> GetTimeout)
 		//   target name:     GetKerberosSpn -> GetServerIdentification -> GetTargetName (and the setters)
+		//   interrupt:       ShutdownAsync2 / CancelAsync -> InterruptAsync; InterruptSession: WaitForIdleAsync -> ProcessQueueAsync -> ReceiveLoopAsync
 
 		private async Task RaiseConnectedAsync(int code, string description)
 		{
@@ -838,7 +888,8 @@ namespace FileTransfer
 		public virtual Task OnDisconnectedAsync(int code, string description) { return Task.CompletedTask; }
 
 		public virtual Task OnErrorWithTokenAsync(int code, string description, CancellationToken cancellationToken) { return SendLine(code, description, cancellationToken); }
-		public virtual Task SendLine(int code, string description, CancellationToken cancellationToken) { return ConnectRequestAsync(code, description, cancellationToken); }
+		public virtual Task SendLine(int code, string description, CancellationToken cancellationToken) { return ConnectAsync(code, description, cancellationToken); }
+		public virtual Task ConnectAsync(int code, string description, CancellationToken cancellationToken) { return ConnectRequestAsync(code, description, cancellationToken); }
 		/// <summary>An error that does not end the current call (the connection's Error event).</summary>
 		public virtual Task ConnectRequestAsync(int code, string description, CancellationToken cancellationToken) { return Task.CompletedTask; }
 		/// <summary>The synchronous form of the error notification.</summary>

@@ -75,7 +75,7 @@ namespace FileTransfer
 		private bool rekeyPending;                   // fallbackKeyboardAuth
 		private bool paused;                         // forceDisconnect
 		private bool sessionActive;                  // waitForServerDisconnect
-		private bool loggingOff;
+		protected internal bool loggingOff;
 		private bool isServer;                       // tryAllAuthMethods
 		private bool keepAlive;                      // fallbackPasswordAuth
 		private string servicePrincipal = "";
@@ -269,8 +269,8 @@ namespace FileTransfer
 		private Task ResetBaseAsync() { return base.NegotiateAsync(); }
 		private void MarkReady() { AeadCiphers.ThreadWaiter.NotifyAll(_3dD); }
 
-		/// <summary>Logoff.</summary>
-		public virtual async Task LogoffAsync()
+		/// <summary>Logoff (the components' SSHLogoff).</summary>
+		public override async Task ResetAsync()
 		{
 			OnLog(1, "Starting SSH client logoff", InfoCategory);
 			await SetBlockingAsync(false).ConfigureAwait(false);
@@ -313,13 +313,13 @@ namespace FileTransfer
 		private Task<string> GetBaseStatusAsync(OptionReader reader) { return base.RequestPromptAsync(reader); }
 
 		/// <summary>ResizeTerminal: "UpdateTerminalSize".</summary>
-		private Task SendChannelOpenAsync(SshChannel2 channel, int width, int height, bool inPixels)
+		internal Task SendChannelOpenAsync(SshChannel2 channel, int width, int height, bool inPixels)
 		{
 			return UpdateTerminalSizeAsync(channel, inPixels, width, height);
 		}
 
 		/// <summary>OpenTerminalChannel: a pseudo-terminal ("pty-req") on the channel.</summary>
-		private async Task SendChannelDataAsync(SshChannel2 channel, string terminal, int width, int height, bool inPixels, string modes)
+		internal async Task SendChannelDataAsync(SshChannel2 channel, string terminal, int width, int height, bool inPixels, string modes)
 		{
 			int channelId = channel.GetLocalWindow();
 			await SendMessageAsync("Attempting to open " + terminal + " terminal for channel [" + channelId.ToString() + "].").ConfigureAwait(false);

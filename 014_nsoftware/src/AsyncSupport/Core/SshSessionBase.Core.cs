@@ -481,7 +481,7 @@ namespace FileTransfer
 		private void SetReconnectDelay(int port) { SetRemotePort(port); }
 		private string _MaD() { return GetRemoteAddress(); }
 
-		private bool IsReady() { return IsConnected(); }
+		public bool IsReady() { return IsConnected(); }
 		private bool IsChannelPollingEnabled() { return IsConnected(); }
 		private bool IsStrictKeyExchange() { return IsClient(); }
 		internal int _9Kf() { return GetTimeout(); }
@@ -504,7 +504,7 @@ namespace FileTransfer
 		protected internal Task<SshChannel2> OpenChannelAsync(string host, int port, string originHost, int originPort) { return OpenDirectChannelAsync(host, port, originHost, originPort); }
 		private Task<byte[]> ReadLineAsync(char letter, int length) { return DeriveKeyAsync(letter, length); }
 		private Task SendKexInitAsync(bool isLocal, string[] kex, string[] hostKey, string[] encryption, string[] mac, string[] compression) { return LogAlgorithmsAsync(kex, hostKey, encryption, mac, compression, isLocal); }
-		private Task ProcessKeyExchangeAsync() { return ProcessQueueAsync(); }
+		private Task ProcessKeyExchangeAsync() { return ProcessQueuedMessagesAsync(); }
 		private Task WaitForReplyAsync(int mode) { return CloseChannelsAsync(mode); }
 		private Task SendIgnoreAsync(bool nonBlocking) { return FlushOutputAsync(nonBlocking); }
 		internal Task CloseChannelAsync(SshChannel2 channel) { return SendWindowAdjustAsync(channel); }

@@ -15,8 +15,29 @@ namespace AeadCiphers
 	{
 		public static void Clear(object syncRoot) { NotifyAll(syncRoot); }
 		public static void SetValue(Hashtable table, object key, object value) { Put(table, key, value); }
-			/// <summary>The id of the running thread (an operation compares it with the one it started on).</summary>
-		public static object _pcC() { return Environment.CurrentManagedThreadId; }
+		private static readonly AsyncLocal<object> operationContext = new AsyncLocal<object>();
+
+		/// <summary>
+		/// The context the calling code runs in (the sync twin's current thread): an object taken
+		/// on first use and seen by the code that awaits from there, so an operation compares it
+		/// with the one it started in.
+		/// </summary>
+		public static object GetCurrentContext()
+		{
+			object context = operationContext.Value;
+			if (context == null)
+			{
+				context = new object();
+				operationContext.Value = context;
+			}
+			return context;
+		}
+		public static object _pcC() { return GetCurrentContext(); }
+		public static void Add(Hashtable table, object key, object value) { Put(table, key, value); }
+		public static void Pulse(object syncRoot) { PulseAll(syncRoot); }
+		/// <summary>Wakes the code waiting on the object (Notify).</summary>
+		public static void Set(object signal) { Notify(signal); }
+		public static System.Threading.Tasks.Task ProcessEventsAsync(object syncRoot, int milliseconds) { return _pBD(syncRoot, milliseconds); }
 		public static System.Collections.IEnumerator GetEnumerator(System.Collections.ICollection items) { return Enumerate(items); }
 		/// <summary>The local port of a bound socket.</summary>
 		public static int _Ohc(Socket socket) { return socket.LocalEndPoint is IPEndPoint ep ? ep.Port : 0; }

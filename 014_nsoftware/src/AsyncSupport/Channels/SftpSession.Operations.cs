@@ -24,7 +24,10 @@ namespace FileTransfer
 		internal Task _R5f(string directory, string file, long offset, int length, byte[] buffer) { return BeginWriteAsync(directory, file, offset, length, buffer); }
 		internal Task SetPathsAsync(string directory, string file) { return SendFileAsync(directory, file); }
 		internal Task CompleteAsync() { return FinalizeAsync(); }
-		internal Task ConnectAsync(string path) { return _VdD(path); }
+		/// <summary>CloseCachedHandle: the cached handles of the file are closed.</summary>
+		internal Task ConnectAsync(string path) { return RemoveCachedEntriesAsync(path); }
+		/// <summary>ReadRangeAndWait: the bytes read into the buffer.</summary>
+		internal Task<int> ReadRangeAndWaitAsync(string directory, string file, long offset, int length, byte[] buffer) { return DownloadAsync(directory, file, offset, length, buffer); }
 
 		/// <summary>Cancels every queued request and lets each report it. (Twin: CancelAll.)</summary>
 		internal async Task FlushAsync()

@@ -1,0 +1,98 @@
+using System.Threading.Tasks;
+
+namespace FileTransfer
+{
+	/// <summary>
+	/// Names the channel classes and the client engines call on their session, each the session
+	/// member of the same role (the sync twin's GetCharset, LogInfo, SyncRoot and DoEvents).
+	/// </summary>
+	partial class SshSessionBase
+	{
+		/// <summary>The charset of file names and commands (GetCharset).</summary>
+		internal string _3HB() { return GetCharset(); }
+		/// <summary>LogInfo.</summary>
+		internal Task _SdB(string message) { return SendMessageAsync(message); }
+		internal Task LogAsync(string message) { return SendMessageAsync(message); }
+		internal object SyncRoot { get { return _3dD; } }
+		/// <summary>
+		/// DoEvents: a channel waiting for its reply pumps the session's events. A shell or command
+		/// session overrides it as its end of input (HandleEof).
+		/// </summary>
+		public virtual Task FlushAsync() { return _GFe(); }
+
+		/// <summary>OnLog: a log line of the level and category.</summary>
+		public virtual Task ReportStatusAsync(int level, string message, string category, System.Threading.CancellationToken cancellationToken) { return LogAsync(level, message, category, cancellationToken); }
+		/// <summary>NotifyServiceRequest: an SSHStatus message.</summary>
+		protected internal virtual Task CloseAsync(string message, System.Threading.CancellationToken cancellationToken) { return SendBannerAsync(message, cancellationToken); }
+		/// <summary>GetOpenSshCompatible (OpenSSHCompatible).</summary>
+		internal bool _Gke() { return AllowRekey; }
+
+		/// <summary>CreateChannelByName: a new channel of the type, opened.</summary>
+		internal Task<SshChannel2> _gwe(string channelType) { return OpenChannelAsync(channelType); }
+		/// <summary>SendChannelDataAll.</summary>
+		internal Task _NZd(SshChannel2 channel, byte[] data) { return WriteAllAsync(channel, data); }
+		/// <summary>SendChannelDataWindow.</summary>
+		internal Task _z5b(SshChannel2 channel, byte[] data, int offset, int length) { return ReadBufferAsync(channel, data, offset, length); }
+		/// <summary>CloseChannelInternal.</summary>
+		internal Task _2te(SshChannel2 channel) { return RemoveChannelAsync(channel); }
+		/// <summary>SetLogSshPackets: the packet logging of LogSSHPackets.</summary>
+		internal void _EED(bool value)
+		{
+			if (value)
+			{
+				LogLevelThreshold = 3;
+			}
+			else if (LogLevelThreshold > 1)
+			{
+				LogLevelThreshold = 1;
+			}
+		}
+	}
+
+	partial class SshSession3
+	{
+		/// <summary>
+		/// ConnectTo: the host and port are switched only when they change or nothing is connected,
+		/// then the session connects (and logs on); AutoReconnect 2 enables reconnecting even when
+		/// the connect throws.
+		/// </summary>
+		public virtual async Task ConnectPortAsync(string host, int port)
+		{
+			try
+			{
+				if (!IsConnected() || !GetRemoteHost().Equals(host) || GetRemotePort() != port)
+				{
+					SetRemoteHost(host);
+					SetRemotePort(port);
+				}
+				await SetBlockingAsync(true).ConfigureAwait(false);
+			}
+			finally
+			{
+				if (GetAuthState() == 2)
+				{
+					disconnecting = true;
+				}
+				_ZDb();
+				_2QF();
+			}
+		}
+
+		/// <summary>The session's InterruptSession (not the transport close of SshConnectionBase).</summary>
+		internal Task ShutdownAsync() { return WaitForIdleAsync(); }
+
+		/// <summary>The components' Disconnect (SetConnected false).</summary>
+		public Task CloseConnectionAsync() { return SetBlockingAsync(false); }
+
+		// The components' packet helpers (EncodePacket, DecodePacket, GetSSHParam, GetSSHParamBytes,
+		// SetSSHParam), done as the sync twin does them.
+		public Task<string> EncodePacketAsync(byte[] packet) { return Task.FromResult(AeadCiphers.CryptoHelper.PacketToString(packet)); }
+		public Task<byte[]> DecodePacketAsync(string packet) { return Task.FromResult(AeadCiphers.CryptoHelper.StringToPacket(packet)); }
+		public Task<string> GetSSHParamAsync(byte[] payload, string field) { return Task.FromResult(AeadCiphers.CryptoHelper.GetParameterString(payload, field)); }
+		public Task<byte[]> GetSSHParamBytesAsync(byte[] payload, string field) { return Task.FromResult(AeadCiphers.CryptoHelper.GetParameter(payload, field)); }
+		public Task<byte[]> SetSSHParamAsync(byte[] payload, string fieldType, string fieldValue) { return Task.FromResult(AeadCiphers.CryptoHelper.AppendParameter(payload, fieldType, fieldValue)); }
+
+		/// <summary>StartChannelService: a "subsystem", "exec" or "shell" request on the channel.</summary>
+		internal Task SendChannelRequestAsync(SshChannel2 channel, string service, string parameter) { return StartServiceAsync(service, parameter, channel); }
+	}
+}

@@ -1,0 +1,154 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+// The names the client engines (SftpSession2, ScpSession2, the shell sessions) use for members of
+// the shared helper types, each forwarding to the member of the same role the sync twin calls.
+
+namespace AeadCiphers
+{
+	partial class AlgorithmSizes
+	{
+		public static int GetMacKeySize(string algorithm, bool truncated) { return GetMacSize(algorithm, truncated); }
+	}
+
+	partial class BufferHelper
+	{
+		/// <summary>Text to bytes and back, one character per byte as the sync twin stores terminal modes.</summary>
+		public static byte[] GetRawBytes(string s) { return StringToBytes(s); }
+		public static string GetRawString(byte[] b) { return BytesToString(b); }
+		public static byte[] ToBytes(string s, string charset) { return GetBytes(s, charset); }
+		public static byte[] _mGB(string s, string charset) { return GetBytes(s, charset); }
+		public static string[] SplitToList(string s, string delimiter, bool trim, bool skipEmpty) { return SplitList(s, delimiter, trim, skipEmpty); }
+		/// <summary>The escaped line end of the "newline" extension.</summary>
+		public static byte[] Unescape(string s) { return _sMf(s); }
+		/// <summary>A big-endian 32-bit value at the offset.</summary>
+		public static int _OyF(byte[] data, int offset) { return _ZGd(data, offset); }
+		/// <summary>Hex text of the bytes.</summary>
+		public static string _teC(byte[] data) { return _OiC(data); }
+	}
+
+	partial class ByteQueue2
+	{
+		public void Advance(byte[] source) { KeepTail(source); }
+	}
+
+	partial class DateFormatter
+	{
+		public static DateFormatter EmptyBuffer() { return _Upc(); }
+		public int Flush(DateFormatter now) { return _rHE(now); }
+		public DateFormatter Init(int seconds) { return _nTE(seconds); }
+	}
+
+	partial class DirectoryEntry
+	{
+		public bool GetIsDir() { return IsDirectory(); }
+		public bool GetIsLink() { return IsSymlink(); }
+		public string GetName() { return GetFileName(); }
+		public string GetRawText() { return GetEntryText(); }
+		public long GetSize() { return GetFileSize(); }
+		public string GetTime() { return GetModifiedTime(); }
+		public void SetGroupId(int value) { _V3A(value); }
+		public void SetMode(int value) { _OgA(value); }
+		public void SetModifiedTime(string value) { _l2f(value); }
+		public void SetOwnerId(int value) { _sTD(value); }
+	}
+
+	partial class DnReader
+	{
+		/// <summary>A hex dump of the bytes.</summary>
+		public void _NBb(byte[] data) { _KAE(data); }
+	}
+
+	partial class TransformFilter
+	{
+		/// <summary>The data with the terminal's control sequences removed.</summary>
+		public byte[] Strip(byte[] data) { return Apply(data); }
+	}
+}
+
+namespace CertificateModel
+{
+	partial class FilePath
+	{
+		public long GetChangeTime() { return _UgC(); }
+	}
+
+	partial class LocalFileStream
+	{
+		public Task _9vD(byte[] buffer, int offset, int count, CancellationToken cancellationToken) { return WriteAsync(buffer, offset, count, cancellationToken); }
+	}
+}
+
+namespace FileTransfer
+{
+	partial class Packet
+	{
+		public void AddBytes(byte[] value) { _Kpc(value); }
+		public void AddInt(int value) { _PB(value); }
+		public void AddLong(long value) { _5xD(value); }
+		public void AddPath(string value, string charset) { _Laf(value, charset); }
+		public void AddString(string value) { _OkD(value); }
+		public void AppendBoolean(bool value) { _yNF(value); }
+		public void AppendBytes(byte[] value) { _Kpc(value); }
+		public void AppendInt64(long value) { _5xD(value); }
+		public void AppendString(string value) { _OkD(value); }
+		public int Length() { return _K3e(); }
+		public int Position() { return _pLA(); }
+		/// <summary>The 32-bit value at the index, the read position unchanged.</summary>
+		public int PeekInt(int index) { return _97B(index); }
+		public int ReadIntAt(int index) { return _97B(index); }
+		/// <summary>The whole packet.</summary>
+		public byte[] ReadBinary() { return _gOc(); }
+		public string ReadEncodedString(string charset) { return _lDF(charset); }
+		/// <summary>The message type byte.</summary>
+		public void SetType(int value) { _LXF(value); }
+		/// <summary>A read length, as a 32-bit value.</summary>
+		public void WriteLength(long value) { _0bb(value); }
+		public void WriteUInt8(int value) { _LXF(value); }
+		/// <summary>The closing zero byte of a terminal mode list.</summary>
+		public void WriteEnd(int value) { _LXF(value); }
+		public byte[] _4Bb(int offset, int count) { return _gMC(offset, count); }
+		public long _hDA() { return _udb(); }
+		public void _yve(byte[] target, int offset, int count) { _ObE(target, offset, count); }
+	}
+
+	partial class SshException
+	{
+		public static string GetErrorMessage(Exception e) { return AeadCiphers.EngineException.MessageOf(e); }
+		public string GetErrorMessage() { return Message; }
+		public string GetMessageText() { return Message; }
+		public string GetText() { return Message; }
+	}
+
+	partial class FileInfoRecord
+	{
+		// The attribute fields under the names of the client's attribute queries (AttrAccessTime,
+		// AttrCreationTime, AttrFileType, AttrGroupId, AttrLinkCount, AttrOwnerId, AttrPermission),
+		// each the field the sync twin's query reads.
+		internal long _SDB { get { return AccessTime; } }
+		internal long _xqD { get { return ChangeTime; } }
+		internal int _eAe { get { return Revision; } }
+		internal string _3zd { get { return GroupName; } }
+		internal int _c6 { get { return ExtraFlags; } }
+		internal string _Ayd { get { return OwnerName; } }
+		internal int _HuA { get { return Mode; } }
+		// The same fields under the names of the multiplexing client's attribute queries.
+		internal long CreationTime { get { return ChangeTime; } }
+		internal int FileType { get { return Revision; } }
+		internal int LinkCount { get { return ExtraFlags; } }
+		internal int Permissions { get { return Mode; } }
+	}
+
+	partial class WrappingRange
+	{
+		// The discard range of the SFTP client: request ids whose replies are dropped.
+		internal bool UsesRanges() { return IsEmpty(); }
+		internal bool IsMarked() { return IsEmpty(); }
+		internal void AddRange(int start, int end) { SetRange(start, end); }
+		internal void Mark(int start, int end) { SetRange(start, end); }
+		internal void Add(int end) { SetEnd(end); }
+		internal void Restore(int end) { SetEnd(end); }
+		internal void Reset() { Clear(); }
+	}
+}
