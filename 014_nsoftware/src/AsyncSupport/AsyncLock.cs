@@ -52,6 +52,7 @@ namespace FileTransfer
 		public void ExitIf(bool entered) { Exit(entered); }
 		public void Release(bool entered) { Exit(entered); }
 		public void EndCall(bool entered) { Exit(entered); }
+		public void Leave(bool entered) { Exit(entered); }
 
 		/// <summary>Marks the start of an event's handlers on the current flow.</summary>
 		public void EnterEvent() { eventDepth.Value = eventDepth.Value + 1; }

@@ -12,6 +12,12 @@ namespace CertificateModel
 		public AlgorithmList() { }
 		public AlgorithmList(int capacity) : base(capacity) { }
 		public AlgorithmList(ICollection items) : base(items) { }
+
+		/// <summary>Trims the list to count entries (a count at or past the end leaves it as it is).</summary>
+		public void _YX(int count)
+		{
+			if (count >= 0 && count < Count) RemoveRange(count, Count - count);
+		}
 	}
 
 	/// <summary>A stream over an inner .NET stream: the sync half's StreamAdapter.</summary>
@@ -19,6 +25,12 @@ namespace CertificateModel
 	{
 		public LocalFileStream() { }
 		public LocalFileStream(Stream inner) : base(inner) { }
+
+		/// <summary>A component's .NET stream as a LocalFileStream (null stays null).</summary>
+		public static new LocalFileStream FromStream(Stream stream) { return stream == null ? null : new LocalFileStream(stream); }
+		public static LocalFileStream wrapStream(Stream stream) { return FromStream(stream); }
+		/// <summary>A component's .NET stream as a LocalFileStream; a LocalFileStream is returned as it is.</summary>
+		public static new LocalFileStream Wrap(Stream stream) { return stream as LocalFileStream ?? FromStream(stream); }
 	}
 
 	/// <summary>A local file or directory by path: the sync half's LocalFileInfo.</summary>

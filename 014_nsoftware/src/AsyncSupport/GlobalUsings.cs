@@ -63,6 +63,7 @@ global using CertificateSink = AeadCiphers.CertificateSink;
 global using CertificateRequest = AeadCiphers.CertificateWrapper;
 global using AlgorithmList = CertificateModel.AlgorithmList;
 global using LocalFileStream = CertificateModel.LocalFileStream;
+global using ChannelCollection = System.Collections.Hashtable;
 global using FilePath = CertificateModel.FilePath;
 global using GcmState = AeadCiphers.GcmEngineState;
 global using BlockCipherBase2 = AeadCiphers.DesAlgorithmBase;
@@ -131,5 +132,3 @@ global using BufferedStreamWriter = ScpIO.RelayStream;
 // core
 global using SignatureProvider = AeadCiphers.CertSigner;
 global using Label = AeadCiphers.FileEntry;
-// client (until _xde.cs, which holds the async CipherSizes, comes in with the server)
-global using CipherSizes = AeadCiphers.AlgorithmSizes;

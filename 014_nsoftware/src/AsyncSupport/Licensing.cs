@@ -13,11 +13,15 @@ namespace FileTransfer
 	{
 		public static void ValidateRuntimeKey(int productId, Type type, string rtk) { RuntimeLicenseHelper.CheckRuntimeLicense(productId, type, rtk); }
 		public static void CheckRuntimeKey(int productId, Type type, string rtk) { RuntimeLicenseHelper.CheckRuntimeLicense(productId, type, rtk); }
+		public static void CheckRuntimeLicense(int productId, Type type, string rtk) { RuntimeLicenseHelper.CheckRuntimeLicense(productId, type, rtk); }
 
 		public static string GetRuntimeKey(int productId, Type type, ref int status) { return RuntimeLicenseHelper.GetRuntimeLicense(productId, type, ref status); }
 		public static string GetRuntimeLicense(int productId, Type type, ref int status) { return RuntimeLicenseHelper.GetRuntimeLicense(productId, type, ref status); }
 		public static string GetLicenseKey(int productId, Type type, ref int status) { return RuntimeLicenseHelper.GetRuntimeLicense(productId, type, ref status); }
 		public static string ReadLicenseKey(int productId, Type type, ref int status) { return RuntimeLicenseHelper.GetRuntimeLicense(productId, type, ref status); }
+		/// <summary>The key of the installed development licence the licence providers save: none is installed.</summary>
+		public static string RequestLicenseKey(int productId, Type type, ref int status) { return RuntimeLicenseHelper.GetRuntimeLicense(productId, type, ref status); }
+		public static string GetProductKey(int productId, Type type, ref int status) { return RuntimeLicenseHelper.GetRuntimeLicense(productId, type, ref status); }
 
 		public static string GetLicenseInfo(int productId, Type type, string rtk, string extra) { return RuntimeLicenseHelper.GetLicenseInfo(productId, type, rtk, extra); }
 

@@ -38,7 +38,7 @@ internal async System.Threading.Tasks.Task CloseSessionAsync(int code, string de
 CloseAllTransfers();
 await ForwardErrorAsync(code, description).ConfigureAwait(false);
 }
-internal async System.Threading.Tasks.Task HandleError(SshException error) {
+protected internal override async System.Threading.Tasks.Task HandleError(SshException error) {
 if (host != null) {
 await host.NotifyErrorAsync(GetConnectionId(), error.GetCode(), error.GetMessage()).ConfigureAwait(false);
 }

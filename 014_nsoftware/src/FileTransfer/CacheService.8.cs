@@ -128,15 +128,5 @@ namespace FileTransfer {
 			await this.ProcessRangeAsync(requestId, result[0]).ConfigureAwait(false);
 		}
 
-		[StructLayout(LayoutKind.Auto)]
-		private partial struct JxfAsyncState : System.Runtime.CompilerServices.IAsyncStateMachine {
-			public int State;
-			public System.Runtime.CompilerServices.AsyncTaskMethodBuilder Builder;
-			public byte[] Buffer;
-			public CacheService Session;
-			private int remainingBytes;
-			private int readOffset;
-			private System.Runtime.CompilerServices.ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
-		}
 	}
 }

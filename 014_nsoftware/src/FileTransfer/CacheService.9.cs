@@ -164,7 +164,7 @@ namespace FileTransfer {
 
    // The range excludes the trailing 4 bytes after the parsed fields.
    packet.SetRange(packet.GetPosition(), _packetBytesRead - packet.GetPosition() - 4);
-   packet.Skip(1);
+   packet.SetPosition(1);
    await ProtectedRequestAsync(packet).ConfigureAwait(false);
   }
 

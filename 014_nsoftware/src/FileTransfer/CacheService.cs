@@ -459,190 +459,83 @@ namespace FileTransfer
 
 		public System.Threading.Tasks.Task ReadRequestAsync(Packet p, bool compressed)
 		{
-			ReadRequestAsyncState machine = default(ReadRequestAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Writer = p;
-			machine.Compressed = compressed;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.LogPacketAsync(p, compressed);
 		}
         
-		protected internal System.Threading.Tasks.Task ProtectedRequestAsync(Packet p)
-		{
-			DispatchPacketStateMachine machine = default(DispatchPacketStateMachine);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Session = this;
-			machine.Packet = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
-		}
 
 		protected internal virtual System.Threading.Tasks.Task NvdAsync(Packet p)
 		{
-			NegotiateVersionStateMachine machine = default(NegotiateVersionStateMachine);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Packet = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.HandleInitAsync(p);
 		}
 
 		protected internal virtual System.Threading.Tasks.Task PxeAsync(Packet p)
 		{
-			OpenFileStateMachine machine = default(OpenFileStateMachine);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Packet = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.HandleRealPathAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task Q4dAsync(Packet p)
 		{
-			PageLookupAsyncState machine = default(PageLookupAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Writer = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.HandleOpenRequestAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task I2cAsync(Packet p)
 		{
-			I2cAsyncState machine = default(I2cAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Writer = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.HandleHandleRequestAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task NvdTwoAsync(Packet p)
 		{
-			BatchUploadAsyncState machine = default(BatchUploadAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Writer = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.HandleListRequestAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task DcfAsync(Packet p)
 		{
-			DcfAsyncState machine = default(DcfAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Packet = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.HandleRetrieveAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task NdAsync(Packet p)
 		{
-			NdAsyncState machine = default(NdAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Packet = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.HandleAppendAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task C3aAsync(Packet p)
 		{
-			C3aAsyncState machine = default(C3aAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Writer = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.HandleAttributesRequestAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task HncAsync(Packet p)
 		{
-			HncAsyncState machine = default(HncAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Packet = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.HandleModifyTimeAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task UfAsync(Packet p)
 		{
-			DeleteStateMachine machine = default(DeleteStateMachine);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Packet = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.HandleSyncTreeAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task QkdAsync(Packet p)
 		{
-			QkdAsyncState machine = default(QkdAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Packet = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.HandleMakeDirectoryAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task TzbAsync(Packet p)
 		{
-			ReadTextStateMachine machine = default(ReadTextStateMachine);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Reader = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.HandleOpenAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task PxbAsync(Packet p)
 		{
-			PxbAsyncState machine = default(PxbAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Reader = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.HandleReadAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task QgfAsync(Packet p)
 		{
-			QgfAsyncState machine = default(QgfAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Reader = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.HandleWriteAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task ByBAsync(Packet p)
 		{
-			BlobTransferAsyncState machine = default(BlobTransferAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Reader = p;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.HandleCheckFileAsync(p);
 		}
 
 		protected internal override SshChannel2 CreateChannel(SshSessionBase session, string type, string id)
@@ -662,27 +555,12 @@ namespace FileTransfer
 
 		protected internal override System.Threading.Tasks.Task SendMessageAsync(SshChannel2 channel, System.Threading.CancellationToken token)
 		{
-			OpenChannelAsyncState machine = default(OpenChannelAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Request = channel;
-			machine.Token = token;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.OpenChannelAsync(channel, token);
 		}
 
 		protected internal override System.Threading.Tasks.Task SendPacketAsync(SshChannel2 channel, Packet packet, System.Threading.CancellationToken token)
 		{
-			TransferAsyncState machine = default(TransferAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Request = channel;
-			machine.Options = packet;
-			machine.Token = token;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.TransferAsync(channel, packet, token);
 		}
 
 		/// <summary>
@@ -698,35 +576,14 @@ namespace FileTransfer
 
 		protected internal virtual System.Threading.Tasks.Task SendPayloadAsync(byte[] data)
 		{
-			OrdAsyncState machine = default(OrdAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Session = this;
-			machine.Data = data;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.ReceiveDataAsync(data);
 		}
 
 		protected internal System.Threading.Tasks.Task CloseAsync()
 		{
-			CloseAsyncState machine = default(CloseAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Session = this;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.ProcessBufferedPacketAsync();
 		}
 
-		protected internal System.Threading.Tasks.Task SendBytesAsync(byte[] buffer)
-		{
-			JxfAsyncState machine = default(JxfAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Session = this;
-			machine.Buffer = buffer;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
-		}
 
 		/// <summary>
 		/// The handle's name is set before it is inserted, because the name is its key in the
@@ -845,101 +702,35 @@ namespace FileTransfer
 			return FileHelpers.GetCanonicalPath(this.GetCurrentDirectory(), path);
 		}
 
-		public override System.Threading.Tasks.Task HandleError(SshException error)
-		{
-			CloseStateMachine machine = default(CloseStateMachine);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Error = error;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
-		}
 
 		protected internal override System.Threading.Tasks.Task OnChannelOpenedAsync(SshChannel2 channel, System.Threading.CancellationToken token)
 		{
-			ChannelAsyncState machine = default(ChannelAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Request = channel;
-			machine.Token = token;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.ReopenChannelAsync(channel, token);
 		}
 
 		public override System.Threading.Tasks.Task ReportErrorAsync(int index, string name)
 		{
-			CommandAsyncState machine = default(CommandAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Index = index;
-			machine.Name = name;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.CloseSessionAsync(index, name);
 		}
 
 		protected internal override System.Threading.Tasks.Task SendUserAuthRequestAsync(string sourceFile, string destinationDir, string searchPattern, string excludePattern, bool[] success, bool[] matches, string[] excluded, string filter)
 		{
-			ListAsyncState machine = default(ListAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.SourceFile = sourceFile;
-			machine.DestinationDir = destinationDir;
-			machine.SearchPattern = searchPattern;
-			machine.ExcludePattern = excludePattern;
-			machine.Success = success;
-			machine.Matches = matches;
-			machine.Excluded = excluded;
-			machine.Filter = filter;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.ListAsync(sourceFile, destinationDir, searchPattern, excludePattern, success, matches, excluded, filter);
 		}
 
 		public virtual System.Threading.Tasks.Task StoreAsync(string path, int mode, string[] patterns, string[] results, int[] status, System.Threading.CancellationToken token)
 		{
-			CopyFilesStateMachine machine = default(CopyFilesStateMachine);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.CurrentPath = path;
-			machine.Mode = mode;
-			machine.Patterns = patterns;
-			machine.Results = results;
-			machine.Status = status;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.CopyFilesAsync(path, patterns, status, results, mode);
 		}
 
 		public virtual System.Threading.Tasks.Task RetrieveAsync(string name, bool isExisting, int timeout, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
 		{
-			ProcessFileStateMachine2 machine = default(ProcessFileStateMachine2);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Name = name;
-			machine.IsExisting = isExisting;
-			machine.Timeout = timeout;
-			machine.Options = options;
-			machine.Status = status;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.ProcessFileAsync(isExisting, name, status, options, timeout);
 		}
 
 		public virtual System.Threading.Tasks.Task AppendAsync(string key, bool useEntry, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
 		{
-			AppendAsyncState machine = default(AppendAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Key = key;
-			machine.UseEntry = useEntry;
-			machine.Options = options;
-			machine.Status = status;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.AppendAsync(useEntry, key, status, options);
 		}
 
 		private System.Threading.Tasks.Task SendListingAsync(FileInfoRecord options, int[] statusCodes, string path)
@@ -957,131 +748,47 @@ namespace FileTransfer
 
 		public virtual System.Threading.Tasks.Task RenameAsync(string path, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
 		{
-			RenameAsyncState machine = default(RenameAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.CurrentPath = path;
-			machine.Options = options;
-			machine.Status = status;
-			machine.Token = token;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.MakeDirectoryAsync(path, status, options, token);
 		}
 
 		public System.Threading.Tasks.Task MakeDirectoryAsync(string path, int[] status, System.Threading.CancellationToken token)
 		{
-			LoadFileStateMachine machine = default(LoadFileStateMachine);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.FilePath = path;
-			machine.Status = status;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.RemoveDirectoryAsync(path, status);
 		}
 
 		public virtual System.Threading.Tasks.Task DeleteAsync(string path, string[] names, int[] status, System.Threading.CancellationToken token)
 		{
-			DeleteAsyncState machine = default(DeleteAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Path = path;
-			machine.Names = names;
-			machine.Status = status;
-			machine.Token = token;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.ListDirectoryAsync(path, status, names, token);
 		}
 
 		public virtual System.Threading.Tasks.Task ChmodAsync(string path, string[] names, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
 		{
-			CheckEntryStateMachine machine = default(CheckEntryStateMachine);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Path = path;
-			machine.Names = names;
-			machine.Options = options;
-			machine.Status = status;
-			machine.Token = token;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.NextListingEntryAsync(path, status, names, options, token);
 		}
 
 		public virtual System.Threading.Tasks.Task SiteAsync(string path, int mode, int flags, FileInfoRecord entry, string[] names, int[] status, System.Threading.CancellationToken token)
 		{
-			SiteAsyncState machine = default(SiteAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.FilePath = path;
-			machine.Mode = mode;
-			machine.Flags = flags;
-			machine.Entry = entry;
-			machine.Names = names;
-			machine.Status = status;
-			machine.Token = token;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.OpenFileAsync(path, mode, flags, entry, names, status, token);
 		}
 
 		public virtual System.Threading.Tasks.Task SizeAsync(string fileName, int[] status, System.Threading.CancellationToken token)
 		{
-			ProcessFileStateMachine machine = default(ProcessFileStateMachine);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.FileName = fileName;
-			machine.Status = status;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.CloseFileAsync(fileName, status);
 		}
 
 		public virtual System.Threading.Tasks.Task<int> ReadBytesAsync(string path, long offset, int length, byte[] buffer, int[] status, System.Threading.CancellationToken token)
 		{
-			ReadBytesAsyncState machine = default(ReadBytesAsyncState);
-			machine.ResultBuilder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<int>.Create();
-			machine.Owner = this;
-			machine.Path = path;
-			machine.Offset = offset;
-			machine.Length = length;
-			machine.Buffer = buffer;
-			machine.Status = status;
-			machine.Token = token;
-			machine.State = -1;
-			machine.ResultBuilder.Start(ref machine);
-			return machine.ResultBuilder.Task;
+			return this.ReadFileAsync(path, buffer, offset, length, status, token);
 		}
 
 		public virtual System.Threading.Tasks.Task WriteBytesAsync(string path, byte[] data, long offset, int[] status, System.Threading.CancellationToken token)
 		{
-			WriteBytesAsyncState machine = default(WriteBytesAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.Path = path;
-			machine.Data = data;
-			machine.Offset = offset;
-			machine.Status = status;
-			machine.Token = token;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.WriteBytesAsync(data, path, status, offset, token);
 		}
 
 		public virtual System.Threading.Tasks.Task ModifyTimeAsync(string sourcePath, string targetPath, int overwrite, int[] status, System.Threading.CancellationToken token)
 		{
-			ModifyTimeAsyncState machine = default(ModifyTimeAsyncState);
-			machine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-			machine.Owner = this;
-			machine.SourcePath = sourcePath;
-			machine.TargetPath = targetPath;
-			machine.Overwrite = overwrite;
-			machine.Status = status;
-			machine.State = -1;
-			machine.Builder.Start(ref machine);
-			return machine.Builder.Task;
+			return this.RenameEntryAsync(sourcePath, targetPath, status, overwrite);
 		}
 
 		/// <summary>

@@ -7,7 +7,7 @@ namespace FileTransfer {
   using System.Timers;
   using System.Runtime.CompilerServices;
   
-  internal class ServerEngine : SshServer {
+  internal partial class ServerEngine : SshServer {
     public const int ErrProtocolVersionTooHigh = 2000;
     public const int ErrInvalidRootDirectory = 2001;
     public const int ErrFileNameNotAbsolute = 2002;

@@ -275,7 +275,7 @@ namespace FileTransfer
 		await _client.ReceiveLoopAsync().ConfigureAwait(false);
 	}
 
-	public override bool IsConnected()
+	protected internal override bool IsConnected()
 	{
 		return _client._7ee();
 	}

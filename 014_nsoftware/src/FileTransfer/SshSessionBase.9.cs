@@ -139,7 +139,7 @@ namespace FileTransfer
 			await SendChannelMessageAsync(channel, args).ConfigureAwait(false);
 			return channel;
 		}
-		private async Task SendChannelDataAsync(SshChannel2 channel, string host, int port, string originHost, int originPort) {
+		internal async Task SendChannelDataAsync(SshChannel2 channel, string host, int port, string originHost, int originPort) {
 			await SendChannelMessageAsync(channel, new object[] { host, port, originHost, originPort }).ConfigureAwait(false);
 		}
 		protected internal async Task SendChannelMessageAsync(SshChannel2 channel, object[] args) {

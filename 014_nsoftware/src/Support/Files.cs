@@ -374,7 +374,7 @@ namespace AeadCiphers
 		}
 	}
 
-	internal static class FileTimeConverter
+	internal static partial class FileTimeConverter
 	{
 		/// <summary>DateTime ticks (UTC) for milliseconds since 1970-01-01 UTC.</summary>
 		public static long ToTicks(long millis) { return DateTime.UnixEpoch.Ticks + millis * TimeSpan.TicksPerMillisecond; }

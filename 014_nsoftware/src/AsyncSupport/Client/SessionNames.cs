@@ -8,8 +8,6 @@ namespace FileTransfer
 	/// </summary>
 	partial class SshSessionBase
 	{
-		/// <summary>The charset of file names and commands (GetCharset).</summary>
-		internal string _3HB() { return GetCharset(); }
 		/// <summary>LogInfo.</summary>
 		internal Task _SdB(string message) { return SendMessageAsync(message); }
 		internal Task LogAsync(string message) { return SendMessageAsync(message); }
@@ -80,6 +78,11 @@ namespace FileTransfer
 
 		/// <summary>The session's InterruptSession (not the transport close of SshConnectionBase).</summary>
 		internal Task ShutdownAsync() { return WaitForIdleAsync(); }
+
+		/// <summary>OnKeyboardInteractive: the SSHKeyboardInteractive event (a session of a server forwards it).</summary>
+		protected internal virtual Task SubscribeAsync(string name, string instruction, string language, string[] prompts, bool echoPrompts) { return OnKeyboardInteractiveAsync(name, instruction, language, prompts, echoPrompts); }
+		/// <summary>OnCustomAuth: the SSHCustomAuth event (a session of a server forwards it).</summary>
+		protected internal virtual Task JoinGroupsAsync(string[] responses) { return OnCustomAuthAsync(responses); }
 
 		/// <summary>The components' Disconnect (SetConnected false).</summary>
 		public Task CloseConnectionAsync() { return SetBlockingAsync(false); }

@@ -43,6 +43,28 @@ namespace FileTransfer
 
 		/// <summary>The component's Connect: connects and logs on to SSHHost:SSHPort.</summary>
 		public new Task ConnectAsync() { return ConnectPortAsync(GetRemoteHost(), GetRemotePort()); }
+		// The component's settings (the sync ClientEngine's names).
+		public void SetSSHHost(string host) { SetRemoteHost(host); }
+		public string GetSSHHost() { return GetRemoteHost(); }
+		public void SetSSHPort(int port) { SetRemotePort(port); }
+		public int GetSSHPort() { return GetRemotePort(); }
+		public void SetSSHUser(string user) { SetUsername(user); }
+		public string GetSSHUser() { return GetUsername(); }
+		public void SetSSHPassword(string password) { SetPassword(password); }
+		public string GetSSHPassword() { return GetPassword(); }
+		public void SetSSHAuthMode(int mode) { SetAuthMode(mode); }
+		public int GetSSHAuthMode() { return GetAuthMode(); }
+		public void SetSSHCompressionAlgorithms(string value) { SetKexList(value); }
+		public string GetSSHCompressionAlgorithms() { return GetAlgorithmsKex(); }
+		public void SetSSHEncryptionAlgorithms(string value) { SetCipherList(value); }
+		public string GetSSHEncryptionAlgorithms() { return GetAlgorithmsCipher(); }
+		/// <summary>The host key to accept (instead of asking through SSHServerAuthentication).</summary>
+		public void SetSSHAcceptServerHostKey(CertificateHandle key) { SetTrustedHostKey(key); }
+		public CertificateHandle GetSSHAcceptServerHostKey() { return GetTrustedHostKey(); }
+		/// <summary>The client key for public-key authentication.</summary>
+		public void SetSSHCert(CertificateHandle certificate) { SetHostCertificate(certificate); }
+		public CertificateHandle GetSSHCert() { return GetHostCertificate(); }
+
 		/// <summary>The component's SSHLogon.</summary>
 		public Task SSHLogonAsync(string host, int port) { return ConnectPortAsync(host, port); }
 

@@ -7,11 +7,6 @@ using System.Threading.Tasks;
 
 namespace AeadCiphers
 {
-	partial class AlgorithmSizes
-	{
-		public static int GetMacKeySize(string algorithm, bool truncated) { return GetMacSize(algorithm, truncated); }
-	}
-
 	partial class BufferHelper
 	{
 		/// <summary>Text to bytes and back, one character per byte as the sync twin stores terminal modes.</summary>

@@ -67,6 +67,8 @@ namespace FileTransfer
 		/// <summary>The default size of the socket's receive buffer.</summary>
 		public const int _n5E = 65536;
 		private bool singleChannel;
+		private string productName = "";
+		private string buildNumber = "";
 		private object ownerContext;
 		/// <summary>Whether the engine closes the component's streams when a transfer ends.</summary>
 		protected internal bool _yIe;
@@ -264,6 +266,15 @@ namespace FileTransfer
 
 		public void SetBlocking(bool value) { blocking = value; }
 		public void _BZE(bool value) { blocking = value; }
+		/// <summary>The component's name and build, for BuildInfo.</summary>
+		public void SetProductName(string value) { productName = value ?? ""; }
+		public string GetProductName() { return productName; }
+		public void SetBuildNumber(string value) { buildNumber = value ?? ""; }
+		public string GetBuildNumber() { return buildNumber; }
+		/// <summary>The object the connection's state is locked on (the component's gate).</summary>
+		public void SetSyncRoot(object value) { if (value != null) _3dD = value; }
+		/// <summary>An error of an event handler: reported on the connection's Error event.</summary>
+		public void ReportError(SshException error) { ReportException(error); }
 		public void _zAB(bool value) { singleChannel = value; }
 		public void _iqb(string value) { SetCharset(value); }
 		/// <summary>The size of the socket's receive buffer.</summary>
@@ -588,6 +599,7 @@ namespace FileTransfer
 		public virtual void Dispose(bool disposing)
 		{
 			ResetConnection();
+			MarkDisposed();
 		}
 		#endregion
 

@@ -10,5 +10,27 @@ namespace FileTransfer
 
 		/// <summary>A session is disconnected (the server's Disconnected event).</summary>
 		internal Task OnErrorAsync(string connectionId, int code, string description) { return ExecuteCommandAsync(connectionId, code, description); }
+
+		/// <summary>The idle watch's pending signal (RestartSignal): the watch and its restart take turns on the one slot.</summary>
+		private ref TaskCompletionSource<int> _C8e { get { return ref RestartSignal; } }
+
+		/// <summary>The line ending an SFTP server starts with (the sync ServerBase's DefaultServerEol).</summary>
+		public const string DefaultEol = "\r\n";
+		/// <summary>The channel buffer size an SFTP server starts with (the sync ServerBase's DefaultWindowSize).</summary>
+		public const int DefaultBufferSize = 2097152;
+
+		private int inBufferSize = DefaultBufferSize;
+		private int outBufferSize = DefaultBufferSize;
+		/// <summary>The server's receive and send buffer sizes (the sync ServerBase's window sizes; kept, as there).</summary>
+		public void SetInBufferSize(int value) { inBufferSize = value; }
+		public int GetInBufferSize() { return inBufferSize; }
+		public void SetOutBufferSize(int value) { outBufferSize = value; }
+		public int GetOutBufferSize() { return outBufferSize; }
+
+		/// <summary>A channel of the server by id (the sync twin's FindChannel).</summary>
+		public SshChannel2 _DbF(string channelId) { return GetChannel(channelId); }
+
+		/// <summary>The token the server's events are raised with: the current call's.</summary>
+		protected internal System.Threading.CancellationToken GetEventOwner() { return _wkc(); }
 	}
 }

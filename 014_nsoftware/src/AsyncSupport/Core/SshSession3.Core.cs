@@ -348,7 +348,8 @@ namespace FileTransfer
 		private void SetHostKeyBytes(byte[] value) { SetReceiveKeys(value); }
 		private void SetOutboundHandler(BigNumber value) { SetReceiveCipher(value); }
 		private Task HandleServiceAsync() { return ReadPacketAsync(); }
-		private Task UploadChunkAsync(byte[] hostKey, string fingerprint, string keyAlgorithm, string certSubject, string certIssuer, string status, bool[] accept)
+		/// <summary>OnServerAuthentication: the SSHServerAuthentication event (a session of a server forwards it).</summary>
+		protected internal virtual Task UploadChunkAsync(byte[] hostKey, string fingerprint, string keyAlgorithm, string certSubject, string certIssuer, string status, bool[] accept)
 		{
 			return OnServerAuthenticationAsync(hostKey, fingerprint, keyAlgorithm, certSubject, certIssuer, status, accept);
 		}
@@ -732,7 +733,7 @@ namespace FileTransfer
 					string prompt = reply.ReadString();
 					bool echo = reply.ReadBoolean();
 					string[] response = new string[] { GetPassword() };
-					await OnKeyboardInteractiveAsync(name, instruction, prompt, response, echo).ConfigureAwait(false);
+					await SubscribeAsync(name, instruction, prompt, response, echo).ConfigureAwait(false);
 					answer.WriteString(response[0] ?? "");
 				}
 				reply = await SendUserAuthAsync(answer).ConfigureAwait(false);

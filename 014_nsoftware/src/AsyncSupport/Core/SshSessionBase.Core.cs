@@ -484,7 +484,6 @@ namespace FileTransfer
 		public bool IsReady() { return IsConnected(); }
 		private bool IsChannelPollingEnabled() { return IsConnected(); }
 		private bool IsStrictKeyExchange() { return IsClient(); }
-		internal int _9Kf() { return GetTimeout(); }
 		/// <summary>Passwords in logged packets are masked unless the log level asks for raw data.</summary>
 		private bool _Ftf() { return GetProtocolMinor() < 4; }
 

@@ -7,5 +7,7 @@ namespace FileTransfer
 	internal static class ThreadPoolRunner
 	{
 		public static Task _HIc(Func<Task> work) { return Task.Run(work); }
+		/// <summary>Starts a connection's own worker thread.</summary>
+		public static void _cTD(System.Threading.Thread worker) { worker.Start(); }
 	}
 }

@@ -28,5 +28,13 @@ namespace AeadCiphers
 		public static bool Matches(string a, string b) { return AlgorithmEquals(a, b); }
 		public static byte[] EncodePem(byte[] data, string label, int dashes) { return _8tA(data, label, dashes); }
 		public static string ToHex(byte[] data) { return ToHexString(data, 0, data.Length, false); }
+		/// <summary>The items joined with the separator (_JWb).</summary>
+		public static string _CZc(string separator, string[] items) { return _JWb(separator, items); }
+		/// <summary>Whether a listener's local host is an IPv6 address (it then binds IPv6).</summary>
+		public static bool _SyE(string host)
+		{
+			System.Net.IPAddress address;
+			return !string.IsNullOrEmpty(host) && System.Net.IPAddress.TryParse(host, out address) && address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6;
+		}
 }
 }

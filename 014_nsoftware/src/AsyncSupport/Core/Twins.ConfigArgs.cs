@@ -21,5 +21,12 @@ namespace AeadCiphers
 		public string _ZGB() { return _KWC(); }
 		public string _ZcC() { return GetIndex(); }
 		public string _qJF() { return _5lc(); }
+		/// <summary>The configuration name (the SSLNegotiated* settings are asked of the connection by it).</summary>
+		public string _p0b() { return GetName(); }
+		/// <summary>The bracket index as a number (-1: none).</summary>
+		public int _QrD() { return _GMD(); }
+		/// <summary>The bracket index: the connection id of a per-connection setting.</summary>
+		public string GetConnectionId() { return GetIndex(); }
+		public bool IsGetter() { return IsQuery(); }
 	}
 }

@@ -19,5 +19,32 @@ namespace AeadCiphers
 		public static object _c3B(Hashtable table, object key) { return AeadCiphers.ThreadWaiter._0NC(table, key); }
 		public static IEnumerator _fGc(Hashtable table) { return AeadCiphers.ThreadWaiter._PoB(table); }
 		public static int _srf(Hashtable table) { return AeadCiphers.ThreadWaiter.Count(table); }
+
+		// A server's connection and channel maps (ConcurrentDictionary): get (null when absent),
+		// put, remove, and a snapshot of the keys or values to walk while the map changes.
+		public static V _PPF<K, V>(System.Collections.Concurrent.ConcurrentDictionary<K, V> map, K key) where V : class
+		{
+			V value;
+			return key != null && map.TryGetValue(key, out value) ? value : null;
+		}
+		public static void _wb<K, V>(System.Collections.Concurrent.ConcurrentDictionary<K, V> map, K key, V value) { map[key] = value; }
+		public static void _aQd<K, V>(System.Collections.Concurrent.ConcurrentDictionary<K, V> map, K key)
+		{
+			V removed;
+			if (key != null) map.TryRemove(key, out removed);
+		}
+		public static IEnumerator _fGc<K, V>(System.Collections.Concurrent.ConcurrentDictionary<K, V> map) { return new ArrayList((ICollection)map.Keys).GetEnumerator(); }
+		public static IEnumerator _geB(ICollection items) { return AeadCiphers.ThreadWaiter._MSc(items); }
+		/// <summary>The addresses a host name resolves to; none when it does not resolve.</summary>
+		public static System.Net.IPAddress[] _FiD(string host)
+		{
+			try { return System.Net.Dns.GetHostAddresses(host); }
+			catch (System.Net.Sockets.SocketException) { return new System.Net.IPAddress[0]; }
+			catch (ArgumentException) { return new System.Net.IPAddress[0]; }
+		}
+		/// <summary>The remote address of an accepted socket.</summary>
+		public static string _8X(System.Net.Sockets.Socket socket) { return AeadCiphers.ThreadWaiter._LFB(socket); }
+		/// <summary>The remote port of an accepted socket.</summary>
+		public static int _bEF(System.Net.Sockets.Socket socket) { return AeadCiphers.ThreadWaiter._77D(socket); }
 	}
 }

@@ -1276,8 +1276,8 @@ namespace nsoftware.@async.RaldaRix {
 			SSHPlexErrorEventArgs args = new SSHPlexErrorEventArgs(cancellationToken);
 			// Code and message come from the wrapping SshException, so ErrorCode is -1 for handler
 			// failures.
-			args._ErrorCode = ce.get_Code();
-			args._Description = ce.get_Message();
+			args._ErrorCode = ce.Code;
+			args._Description = ce.Message;
 
 			try {
 				foreach (AsyncEventHandler<SSHPlexErrorEventArgs> handler in OnError.GetInvocationList()) {
@@ -1337,8 +1337,8 @@ namespace nsoftware.@async.RaldaRix {
 		public object SyncRoot
 		{
 			// Sync object storage lives in the client; this property only forwards it.
-			get { return obj.get_SyncRoot(); }
-			set { obj.set_SyncRoot(value); }
+			get { return obj.SyncRoot; }
+			set { obj.SetSyncRoot(value); }
 		}
 
 
