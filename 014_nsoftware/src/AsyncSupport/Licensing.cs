@@ -11,9 +11,20 @@ namespace FileTransfer
 	/// </summary>
 	internal static partial class LicenseHelper
 	{
-		public static void ValidateRuntimeKey(int productId, Type type, string rtk) { RuntimeLicenseHelper.CheckRuntimeLicense(productId, type, rtk); }
-		public static void CheckRuntimeKey(int productId, Type type, string rtk) { RuntimeLicenseHelper.CheckRuntimeLicense(productId, type, rtk); }
-		public static void CheckRuntimeLicense(int productId, Type type, string rtk) { RuntimeLicenseHelper.CheckRuntimeLicense(productId, type, rtk); }
+		/// <summary>
+		/// Checks a runtime key: every key, and no key, is refused with the licence error of the
+		/// sync half (code 9000, the same message), thrown as the async components' exception type
+		/// so their callers catch the one exception type the component documents.
+		/// </summary>
+		public static void ValidateRuntimeKey(int productId, Type type, string rtk) { throw LicenseError(productId, type); }
+		public static void CheckRuntimeKey(int productId, Type type, string rtk) { throw LicenseError(productId, type); }
+		public static void CheckRuntimeLicense(int productId, Type type, string rtk) { throw LicenseError(productId, type); }
+
+		private static nsoftware.async.RaldaRix.RaldaRixException LicenseError(int productId, Type type)
+		{
+			nsoftware.RaldaRix.RaldaRixException refusal = RuntimeLicenseHelper.LicenseError(productId, type);
+			return new nsoftware.async.RaldaRix.RaldaRixException(refusal.Code, refusal.Message, refusal.Source);
+		}
 
 		public static string GetRuntimeKey(int productId, Type type, ref int status) { return RuntimeLicenseHelper.GetRuntimeLicense(productId, type, ref status); }
 		public static string GetRuntimeLicense(int productId, Type type, ref int status) { return RuntimeLicenseHelper.GetRuntimeLicense(productId, type, ref status); }
