@@ -11,8 +11,6 @@ namespace FileTransfer
 	/// </summary>
 	partial class SshSessionBase
 	{
-		/// <summary>An error of a component's event handler (ReportError).</summary>
-		public void SetEventError(SshException error) { ReportError(error); }
 		/// <summary>The channels of the session by id (GetChannels).</summary>
 		public Hashtable GetChannels() { return Properties; }
 		public string GetHost() { return GetRemoteHost(); }

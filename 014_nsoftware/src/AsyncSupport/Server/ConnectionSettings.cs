@@ -36,6 +36,9 @@ namespace FileTransfer
 			return (ep.Address.IsIPv4MappedToIPv6 ? ep.Address.MapToIPv4() : ep.Address).ToString();
 		}
 
+		/// <summary>An error an event handler threw: reported as the connection's error (the component's Error event).</summary>
+		public void SetEventError(SshException error) { ReportError(error); }
+
 		/// <summary>The timeout in seconds (the sync twin's _1CC).</summary>
 		public int _9Kf() { return GetTimeout(); }
 		/// <summary>The charset of text the connection sends (GetCharset).</summary>
@@ -140,6 +143,17 @@ namespace FileTransfer
 		#endregion
 
 		#region settings with a meaning
+		/// <summary>
+		/// The connection's end-of-line bytes (EOL; a server's DefaultEOL, which SecureServer keeps
+		/// as its "certificate" bytes): they break incoming data into lines in line mode and end the
+		/// data a tunnel forwards.
+		/// </summary>
+		public void _kiE(byte[] value) { SetLineTerminator(value); }
+		protected internal byte[] _CGD() { return GetLineTerminator(); }
+		/// <summary>Sends the bytes (the sync ConnectionBase's Send with a mode).</summary>
+		public Task _Iyf(byte[] data, int mode) { return WriteBytesAsync(data); }
+		public string _LC() { return GetRemoteAddress(); }
+		public int _CqE() { return GetRemotePort(); }
 		/// <summary>Line mode (a server's connections start without it).</summary>
 		public void _m7f(bool value) { SetLineMode(value); }
 		/// <summary>The timeout a server gives new connections (DefaultTimeout).</summary>
@@ -194,7 +208,6 @@ namespace FileTransfer
 		/// <summary>The line limit and least chunk of a session (the sync twin's InitializeLimits).</summary>
 		public void _mwb(int maxLines, int minChunk) { SetSetting("LineLimit", maxLines); SetSetting("MinChunk", minChunk); }
 		public void _2pe(int value) { SetSetting("ConnectionTimeout", value); }
-		public void _kiE(byte[] value) { SetSetting("Certificate", value); }
 		public Task _Ded(bool value) { SetSetting("Persistent", value); return Task.CompletedTask; }
 		public void _lhE(object value) { SetSetting("_lhE", value); }
 		public object _RvF() { return Setting("_lhE"); }

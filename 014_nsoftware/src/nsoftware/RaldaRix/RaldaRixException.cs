@@ -6,7 +6,7 @@ using AeadCiphers;
 
 namespace nsoftware.RaldaRix {
 [Serializable()]
-public class RaldaRixException : SystemException
+public partial class RaldaRixException : SystemException
 {
 	private int code = -1;
 #pragma warning disable 1591
