@@ -67,14 +67,15 @@ public static class FileHelpersHelper
     /// <summary>
     /// Attaches the layout's public static Engine_BeforeReadRecord and Engine_AfterReadRecord to
     /// the engine's read events of those names, each bound as that event's own handler type, so
-    /// the layout's line and record fixes run as the engine reads.
+    /// the layout's line and record fixes run as the engine reads. A hook whose signature differs
+    /// makes CreateDelegate throw.
     /// </summary>
-    private static FileHelperAsyncEngine AttachReadHooks(FileHelperAsyncEngine engine, Type type)
+    internal static TEngine AttachReadHooks<TEngine>(TEngine engine, Type type) where TEngine : class
     {
         foreach (var eventName in new[] { "BeforeReadRecord", "AfterReadRecord" })
         {
             var hook = type.GetMethod("Engine_" + eventName, BindingFlags.Public | BindingFlags.Static);
-            var readEvent = typeof(FileHelperAsyncEngine).GetEvent(eventName)!;
+            var readEvent = engine.GetType().GetEvent(eventName)!;
             if (hook is not null)
                 readEvent.AddEventHandler(engine, Delegate.CreateDelegate(readEvent.EventHandlerType!, hook));
         }

@@ -422,25 +422,9 @@ public partial class RSImportFileHelperService : IRSImportFileHelperService
                 // With SaveAndContinue, bad lines are recorded and skipped, so the rewritten file
                 // can hold fewer records than the original.
                 fileHelperEngine.ErrorManager.ErrorMode = FileHelpers.ErrorMode.SaveAndContinue;
-                var beforeReadRecordMethod = type.GetMethod("Engine_BeforeReadRecord", BindingFlags.Public | BindingFlags.Static);
-                var afterReadRecordMethod = type.GetMethod("Engine_AfterReadRecord", BindingFlags.Public | BindingFlags.Static);
-                if (beforeReadRecordMethod is not null)
-                {
-                    var ev = typeof(FileHelpers.FileHelperEngine).GetEvent("BeforeReadRecord");
-                    // Each hook is bound as its event's own handler type, which the layouts'
-                    // hooks are declared for; a hook whose signature differs makes CreateDelegate
-                    // throw, and the catch below turns that into a false result.
-                    var handlerType = ev!.EventHandlerType!;
-                    var del = Delegate.CreateDelegate(handlerType, beforeReadRecordMethod);
-                    ev?.AddEventHandler(fileHelperEngine, del);
-                }
-                if (afterReadRecordMethod is not null)
-                {
-                    var ev = typeof(FileHelpers.FileHelperEngine).GetEvent("AfterReadRecord");
-                    var handlerType = ev!.EventHandlerType!;
-                    var del = Delegate.CreateDelegate(handlerType, afterReadRecordMethod);
-                    ev?.AddEventHandler(fileHelperEngine, del);
-                }
+                // A layout hook whose signature differs makes the attach throw, and the catch below
+                // turns that into a false result.
+                FileHelpersHelper.AttachReadHooks(fileHelperEngine, type);
 
                 // The whole file is read into memory before the original is moved, so a read
                 // failure leaves the file untouched.
