@@ -318,7 +318,7 @@ namespace AlveTro.Data.Migrations
 
             modelBuilder.Entity("AlveTro.Data.Rounding.Models.RoundingIgnoreWholeDollarRule", b =>
                 {
-                    b.HasOne("RoundingScheme", null)
+                    b.HasOne("RoundingScheme", "RoundingScheme")
                         .WithMany("IgnoreWholeDollarRules")
                         .HasForeignKey("RoundingSchemeId")
                         .OnDelete(DeleteBehavior.Cascade)
@@ -329,7 +329,7 @@ namespace AlveTro.Data.Migrations
 
             modelBuilder.Entity("AlveTro.Data.Rounding.Models.RoundingIncrementRule", b =>
                 {
-                    b.HasOne("RoundingScheme", null)
+                    b.HasOne("RoundingScheme", "RoundingScheme")
                         .WithMany("IncrementRules")
                         .HasForeignKey("RoundingSchemeId")
                         .OnDelete(DeleteBehavior.Cascade)
@@ -362,7 +362,7 @@ namespace AlveTro.Data.Migrations
 
             modelBuilder.Entity("AlveTro.Data.Rounding.Models.RoundingPoint", b =>
                 {
-                    b.HasOne("RoundingScheme", null)
+                    b.HasOne("RoundingScheme", "RoundingScheme")
                         .WithMany("RoundingPoints")
                         .HasForeignKey("RoundingSchemeId")
                         .OnDelete(DeleteBehavior.Cascade)
@@ -373,7 +373,7 @@ namespace AlveTro.Data.Migrations
 
             modelBuilder.Entity("AlveTro.Data.Rounding.Models.RoundingRangeRule", b =>
                 {
-                    b.HasOne("RoundingScheme", null)
+                    b.HasOne("RoundingScheme", "RoundingScheme")
                         .WithMany("RangeRules")
                         .HasForeignKey("RoundingSchemeId")
                         .OnDelete(DeleteBehavior.Cascade)
@@ -384,7 +384,7 @@ namespace AlveTro.Data.Migrations
 
             modelBuilder.Entity("AlveTro.Data.Rounding.Models.RoundingRightRule", b =>
                 {
-                    b.HasOne("RoundingScheme", null)
+                    b.HasOne("RoundingScheme", "RoundingScheme")
                         .WithMany("RightRules")
                         .HasForeignKey("RoundingSchemeId")
                         .OnDelete(DeleteBehavior.Cascade)
@@ -406,7 +406,7 @@ namespace AlveTro.Data.Migrations
 
             modelBuilder.Entity("AlveTro.Data.Rounding.Models.RoundingRollbackRule", b =>
                 {
-                    b.HasOne("RoundingScheme", null)
+                    b.HasOne("RoundingScheme", "RoundingScheme")
                         .WithMany("RollbackRules")
                         .HasForeignKey("RoundingSchemeId")
                         .OnDelete(DeleteBehavior.Cascade)
