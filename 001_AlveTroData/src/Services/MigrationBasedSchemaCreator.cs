@@ -14,7 +14,7 @@ namespace AlveTro.Data.Services;
 
 /// <summary>
 /// Builds the whole database straight from the EF Core model rather than by applying migrations:
-/// one CREATE TABLE per entity, then foreign keys, then indexes. It assumes the target tables do
+/// one CREATE TABLE per table, then foreign keys, then indexes. It assumes the target tables do
 /// not exist yet.
 /// </summary>
 public class MigrationBasedSchemaCreator : IMigrationBasedSchemaCreator
@@ -202,6 +202,16 @@ public class MigrationBasedSchemaCreator : IMigrationBasedSchemaCreator
             if (string.IsNullOrEmpty(tableName))
                 continue;
 
+            // Entity types sharing a table (inheritance, owned types) get one CREATE TABLE,
+            // emitted for the owner or root type with the columns of every sharing type.
+            var tableTypes = model.GetEntityTypes()
+                .Where(e => e.GetTableName() == tableName)
+                .OrderBy(e => e.IsOwned())
+                .ThenBy(e => e.BaseType != null)
+                .ToList();
+            if (tableTypes[0] != entityType)
+                continue;
+
             // Log table being created
             if (logTableCreated != null)
                 logTableCreated(tableName);
@@ -211,11 +221,14 @@ public class MigrationBasedSchemaCreator : IMigrationBasedSchemaCreator
             sb.AppendLine($"CREATE TABLE [{tableName}] (");
 
             var columns = new List<string>();
+            var seenColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             // Add columns
-            foreach (var property in entityType.GetProperties())
+            foreach (var property in tableTypes.SelectMany(e => e.GetProperties()))
             {
                 var columnName = property.GetColumnName() ?? property.Name;
+                if (!seenColumns.Add(columnName))
+                    continue;
                 // Properties without an explicit column type become NVARCHAR(MAX), which SQL
                 // Server cannot use as a key or index column.
                 var columnType = property.GetColumnType() ?? "NVARCHAR(MAX)";
@@ -336,6 +349,10 @@ REFERENCES [{principalTable}] ({string.Join(", ", principalColumns)});";
             bool b => b ? "1" : "0",
             string s => "N'" + s.Replace("'", "''") + "'",
             DateTime dt => $"'{dt:yyyy-MM-ddTHH:mm:ss.fff}'",
+            DateTimeOffset dto => "'" + dto.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz", CultureInfo.InvariantCulture) + "'",
+            Guid g => "'" + g.ToString() + "'",
+            char c => "N'" + (c == '\'' ? "''" : c.ToString()) + "'",
+            TimeSpan ts => "'" + ts.ToString("c", CultureInfo.InvariantCulture) + "'",
             Enum e => Convert.ToInt64(e).ToString(CultureInfo.InvariantCulture),
             _ => Convert.ToString(value, CultureInfo.InvariantCulture) ?? "NULL",
         };
