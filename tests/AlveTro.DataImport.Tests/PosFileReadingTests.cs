@@ -57,6 +57,16 @@ public class PosFileReadingTests
     }
 
     [Fact]
+    public void ProcomLineWrappedInPipesKeepsItsEmptyLastColumn()
+    {
+        using var files = new TempFiles();
+        var path = files.Write("procom.txt", "|" + string.Join("|", ["12", "100", "A-100", "Box nails", "", "HW", "NAILS", "PG1", "EA", "2.10", "4.99", "A", "B4", .. Enumerable.Repeat("", 13), "V1", ""]) + "|");
+
+        var row = (Procom)Assert.Single(Read(typeof(Procom), path));
+        Assert.Equal(("12", "V1", 0m), (row.Store, row.AVendor, row.OnHand));
+    }
+
+    [Fact]
     public void StoreLimitLeavesOtherStoresRowsOut()
     {
         using var files = new TempFiles();

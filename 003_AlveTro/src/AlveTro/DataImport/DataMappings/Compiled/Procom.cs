@@ -134,7 +134,12 @@ namespace AlveTro.DataImport.DataMappings.Compiled
         {
             if (e.RecordLine.StartsWith('|') || e.RecordLine.EndsWith('|'))
             {
-                e.RecordLine = e.RecordLine.TrimStart('|').TrimEnd('|');
+                string line = e.RecordLine;
+                if (line.StartsWith('|'))
+                    line = line.Substring(1);
+                if (line.EndsWith('|'))
+                    line = line.Substring(0, line.Length - 1);
+                e.RecordLine = line;
             }
         }
 
