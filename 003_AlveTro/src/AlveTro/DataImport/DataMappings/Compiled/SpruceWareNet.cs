@@ -194,12 +194,12 @@ namespace AlveTro.DataImport.DataMappings.Compiled
         }
         
         /// <summary>
-        /// Concatenates without a separator, so store 1 with SKU 23 and store 12 with SKU 3 both
-        /// give 123.
+        /// Joins store and SKU with the field delimiter, so store 1 with SKU 23 and store 12 with
+        /// SKU 3 give different values.
         /// </summary>
         public string DuplicateCheckValue()
         {
-            return STORE + SKU;
+            return STORE + "|" + SKU;
         }
 
         public class DescriptionConverter : ConverterBase
