@@ -428,6 +428,9 @@ namespace AlveTro.DataImport.Helpers
                     if (isKeyMethod != null)
                         isKey = Convert.ToBoolean(isKeyMethod.Invoke(null, new object[] { propertyInfo.Name }));
 
+                    if (isKey && ignoreMethod != null)
+                        isKey = !Convert.ToBoolean(ignoreMethod.Invoke(null, new object[] { propertyInfo.Name }));
+
                     if (isKey)
                     {
                         hasKey = true;
@@ -459,6 +462,9 @@ namespace AlveTro.DataImport.Helpers
 
                     if (ignoreMethod != null)
                         ignore = Convert.ToBoolean(ignoreMethod.Invoke(null, new object[] { propertyInfo.Name }));
+
+                    if (ignore)
+                        continue;
 
                     // Only the first property column skips the separator. Every later column
                     // starts with ", ".
