@@ -302,6 +302,7 @@ IF @dropViewSql <> N'''' EXEC sp_executesql @dropViewSql;';";
         {
 			return @"
       DECLARE @TableName NVARCHAR(255)
+      DECLARE @SQL NVARCHAR(MAX)
       DECLARE table_cursor CURSOR FOR
       SELECT TABLE_NAME
       FROM INFORMATION_SCHEMA.TABLES
