@@ -28,6 +28,15 @@ public class MeltaNexTests
     }
 
     [Fact]
+    public void StoreTempToMainTableInsertTakesUserE5FromItsOwnColumn()
+    {
+        var sql = MeltaNex.InsertStoreTempToMainTableSQL("Falcon_7_current", "Falcon_7_mainTable");
+
+        Assert.Contains("[Falcon_7_current].[UserE4] as [UserE4]", sql);
+        Assert.Contains("[Falcon_7_current].[UserE5] as [UserE5]", sql);
+    }
+
+    [Fact]
     public void StoreImportTableIsKeyedOnStoreAndSku()
     {
         var sql = MeltaNex.CreateImportTableFromTypeSQL(typeof(GarteLor.Falcon), "Falcon_7_current");

@@ -180,7 +180,7 @@ namespace AlveTro.DataImport.Helpers
                 new("UserE2", $"{tempTableName}.UserE2", true),
                 new("UserE3", $"{tempTableName}.UserE3", true),
                 new("UserE4", $"{tempTableName}.UserE4", true),
-                new("UserE5", $"{tempTableName}.UserE4", true),
+                new("UserE5", $"{tempTableName}.UserE5", true),
                 new("RetailZone", $"MMVendorData.Retail", true),
                 new("Level1Zone", $"MMVendorData.Level1", true),
                 new("Level2Zone", $"MMVendorData.Level2", true),
