@@ -28,17 +28,17 @@ namespace AlveTro.DataImport.Helpers
                 case "Int64":
                     return "[bigint]";
                 case "Byte":
-                    return "[tinyint] UNSIGNED";
+                    return "[tinyint]";
                 case "UInt16":
-                    return "[smallint] UNSIGNED";
+                    return "[int]";
                 case "UInt32":
-                    return "[int] UNSIGNED";
+                    return "[bigint]";
                 case "UInt64":
-                    return "[bigint] UNSIGNED";
+                    return "[decimal](20, 0)";
                 case "Single":
                     return "[float]";
                 case "Double":
-                    return "[double]";
+                    return "[float]";
                 case "Decimal":
                     return "[decimal]";
                 case "DateTime":
@@ -234,7 +234,7 @@ SELECT mysql.GroupName,
         /// <summary>
         /// Per-store summary over one main table using History1..History12 as the monthly units and
         /// OnHand as inventory; unlike the Compass variant, this one applies no FuturePrice filter
-        /// and has no GROUP BY.
+        /// and has no GROUP BY: the caller appends its WHERE clause and then GROUP BY StoreNumber.
         /// </summary>
         public static string ChangeSummarySelectSQL(string mainTableName)
         {
