@@ -96,12 +96,11 @@ namespace AlveTro.DataImport.Services
 				{
 					logger.LogInformation("Processing Store {StoreNumber}", rawStoreNumber);
 
-					// The lookup uses the trimmed POS value, but a new row stores the stripped
-					// number, so a store with leading zeros is not found again on later runs and
-					// gets another row.
+					// The lookup and a new row both use the stripped number, so a store with
+					// leading zeros is found again on later runs.
 					var ipResult = await databaseService.QueryFirstOrDefaultAsync<ImportProcessing>(
 						"SELECT * FROM ImportProcessing WHERE POSNAME=@PosName AND DLLName=@DllName AND POSStoreNumber=@POSStoreNumber",
-						new { PosName = applicationSettingsService.PointOfSaleSystemTypeName, DllName = applicationSettingsService.PointOfSaleSystemTypeName, POSStoreNumber = posStoreNumber.Trim() },
+						new { PosName = applicationSettingsService.PointOfSaleSystemTypeName, DllName = applicationSettingsService.PointOfSaleSystemTypeName, POSStoreNumber = rawStoreNumber },
 						600);
 					if (ipResult == null)
 					{
@@ -225,8 +224,8 @@ namespace AlveTro.DataImport.Services
 			try
 			{
 				var vars = new List<ScriptVariable>() { new() { Variable = "{mmTable}", Value = bistrackBulkImportTableName } };
-				// If the create-table script cannot be loaded, nothing is uploaded and the return
-				// value is whatever Success already held.
+				// If the create-table script cannot be loaded, nothing is uploaded and the method
+				// reports failure.
 				if (TryGetBulkBistrackSql("BisTrackDirectConnectCreateTable", vars, out var mmtable))
 				{
 					await databaseService.ExecuteAsync(mmtable, null, null, 600);
@@ -292,6 +291,7 @@ namespace AlveTro.DataImport.Services
 							catch (Exception ex)
 							{
 								logger.LogError(ex, "SQL Processing Error");
+								Success = false;
 								await Task.Delay(2500);
 							}
 						}
@@ -303,6 +303,10 @@ namespace AlveTro.DataImport.Services
 							return false;
 						}
 					}
+				}
+				else
+				{
+					Success = false;
 				}
 			}
 			catch (Exception ex)
@@ -359,6 +363,10 @@ namespace AlveTro.DataImport.Services
 						Success = true;
 						ElapsedMilliseconds = DateTime.Now.Subtract(startSqlDateTime).TotalMilliseconds;
 					}
+				}
+				else
+				{
+					Success = false;
 				}
 			}
 			catch (Exception ex)
