@@ -156,9 +156,18 @@ public class FileImportService : IFileImportService
         var historyIndex = 0;
         var culture = new System.Globalization.CultureInfo("en-US");
         var aliasMap = BuildAliasMap(definition);
+        var reservedHistory = rawHeaders
+            .Select(h => aliasMap.TryGetValue(h.Trim(), out var m) ? m : null)
+            .Where(m => m is not null)
+            .Select(m => m!)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         foreach (var header in rawHeaders)
         {
+            while (reservedHistory.Contains($"H{historyIndex}"))
+            {
+                historyIndex++;
+            }
             // Date-like headers are taken as history columns only until MaxHistoryColumns are
             // assigned; later dated headers fall through to alias lookup or stay as-is. With a
             // limit of 2 and headers "Jan-24", "Feb-24", "Mar-24", the result is H0, H1, then
@@ -169,7 +178,7 @@ public class FileImportService : IFileImportService
                     System.Globalization.DateTimeStyles.None, out _))
             {
                 // History indexes follow file order, not the dates themselves, so the first dated
-                // column is always H0.
+                // column takes the lowest index not claimed by an alias in the file.
                 resolved.Add($"H{historyIndex}");
                 historyIndex++;
                 continue;
