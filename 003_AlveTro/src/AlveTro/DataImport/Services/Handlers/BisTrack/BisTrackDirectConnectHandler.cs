@@ -46,8 +46,8 @@ public class BisTrackDirectConnectHandler : AlveTro.DataImport.Abstractions.IPos
         AlveTro.DataImport.Abstractions.IPosImportProgress progress,
         CancellationToken                      ct = default)
     {
-        // The splash screen opened here is only closed in BuildAllStoresAsync. An early false
-        // return leaves it open.
+        // The splash screen opened here is closed in BuildAllStoresAsync, or here on an early
+        // false return.
         progress.ShowSplash(true);
         progress.SetStatus("Reading data from BisTrack server...");
         progress.SetProgress(0, 100);
@@ -56,6 +56,7 @@ public class BisTrackDirectConnectHandler : AlveTro.DataImport.Abstractions.IPos
         if (!await bisTrackSQLService.ReadMMDataFromServer())
         {
             logger.LogWarning("BisTrackDirectConnectHandler: ReadMMDataFromServer returned false");
+            progress.ShowSplash(false);
             return false;
         }
 
@@ -65,6 +66,7 @@ public class BisTrackDirectConnectHandler : AlveTro.DataImport.Abstractions.IPos
         if (!await bisTrackSQLService.BulkUploadDataToMMDB())
         {
             logger.LogWarning("BisTrackDirectConnectHandler: BulkUploadDataToMMDB returned false");
+            progress.ShowSplash(false);
             return false;
         }
 
