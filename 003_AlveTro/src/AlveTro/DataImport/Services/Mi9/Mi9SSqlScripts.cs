@@ -211,7 +211,7 @@ END
 IF OBJECT_ID('dbo.Mi9StorePriceWithLast12', 'V') IS NULL
     EXEC('CREATE VIEW dbo.Mi9StorePriceWithLast12 AS SELECT 1 AS Dummy;'); -- placeholder
 
-ALTER VIEW dbo.Mi9StorePriceWithLast12
+EXEC('ALTER VIEW dbo.Mi9StorePriceWithLast12
 AS
 SELECT 
     StoreNumber,
@@ -223,7 +223,7 @@ SELECT
     END AS CurrentPrice,
     (History1 + History2 + History3 + History4 + History5 + History6 +
      History7 + History8 + History9 + History10 + History11 + History12) AS Last12
-FROM dbo.Mi9PointOfSaleData;
+FROM dbo.Mi9PointOfSaleData;');
 ";
     }
 }
