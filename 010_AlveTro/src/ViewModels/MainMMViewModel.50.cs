@@ -400,6 +400,7 @@ public partial class MainMMViewModel
 
                 //estimate the count of blocks needed for logging
                 var blocks = (updateCount / blockSize) + 1;
+                var blockAttempts = 0;
                 // The loop ends only when a block query returns no rows. The block count above is
                 // used only for the splash text. For example, 25000 rows with blockSize 10000
                 // gives blocks = 3. An exact 20000 also shows 3, although the data fits in two
@@ -465,6 +466,7 @@ public partial class MainMMViewModel
                         // cleared right after, so later blocks append rather than wipe earlier
                         // ones.
                         await mySqlCompassLocalDataService.BulkInsertMySqlDWItemDataAsync(itemList, dropIfTableExists, storeTableName);
+                        blockAttempts = 0;
 
                         //Last time the tables are recreated
                         dropIfTableExists = false;
@@ -485,6 +487,9 @@ public partial class MainMMViewModel
                     catch (Exception p)
                     {
                         logger.LogError(p, $"Error 2000 - {p.Message} from ");
+                        // Three failures in a row on the same block end this store's update
+                        // rather than retrying it forever.
+                        if (++blockAttempts >= 3) break;
                     }
                 }
             }

@@ -114,6 +114,7 @@ namespace AlveTro.ViewModels
                     // blockSize 10,000 give 3 blocks; an exact multiple such as 20,000 also gives
                     // 3, so the last shown figure can stay below 100%.
                     var blocks = (updateCount / blockSize) + 1;
+                    var blockAttempts = 0;
                     // The loop ends only when a block query returns no rows, not when blocks is
                     // reached, so a short final block is followed by one more query that comes
                     // back empty.
@@ -157,6 +158,7 @@ namespace AlveTro.ViewModels
                             SetSplashScreenState($"Updating Deleted Items for Store {mySqlStoreManagerInfoViewModel.VendorStoreNumber} - {pct:P0} {progress}");
                             
                             await mySqlCompassLocalDataService.BulkInsertMySqlDWItemDataAsync(itemList, dropIfTableExists, storeTableName);
+                            blockAttempts = 0;
                             block += 1;
 
                             // The OFFSET is rebuilt from the incremented block, so block n reads
@@ -175,6 +177,9 @@ namespace AlveTro.ViewModels
                         catch (Exception ex)
                         {
                             logger.LogError(ex, "Error 2000 - " + ex.Message + " from ");
+                            // Three failures in a row on the same block end this store's update
+                            // rather than retrying it forever.
+                            if (++blockAttempts >= 3) break;
                         }
                     }
                 }

@@ -81,7 +81,7 @@ public class MySqlCompassLocalDataService : IMySqlCompassLocalDataService
                     // Get data type info
                     var dataTypeInfo = await connection.QuerySingleAsync<dynamic>(
                         @"
-                SELECT DATA_TYPE, CHARACTER_MAXIMUM_LENGTH
+                SELECT DATA_TYPE, CHARACTER_MAXIMUM_LENGTH, IS_NULLABLE
                 FROM INFORMATION_SCHEMA.COLUMNS
                 WHERE TABLE_NAME = @tableName
                 AND COLUMN_NAME = @columnName",
@@ -89,6 +89,8 @@ public class MySqlCompassLocalDataService : IMySqlCompassLocalDataService
 
                     string dataType = dataTypeInfo.DATA_TYPE;
                     int? maxLength = dataTypeInfo.CHARACTER_MAXIMUM_LENGTH;
+                    string isNullable = dataTypeInfo.IS_NULLABLE;
+                    string nullability = string.Equals(isNullable, "NO", StringComparison.OrdinalIgnoreCase) ? " NOT NULL" : " NULL";
 
                     // Build the type string
                     string typeString = dataType;
@@ -96,12 +98,16 @@ public class MySqlCompassLocalDataService : IMySqlCompassLocalDataService
                     {
                         typeString = $"{dataType}({maxLength})";
                     }
+                    else if (maxLength == -1)
+                    {
+                        typeString = $"{dataType}(max)";
+                    }
 
                     // Generate and execute ALTER TABLE
                     string alterSql = $@"
                 ALTER TABLE {tableName}
                 ALTER COLUMN {columnName} {typeString}
-                COLLATE {desiredCollation}";
+                COLLATE {desiredCollation}{nullability}";
 
                     await connection.ExecuteAsync(alterSql);
                     _logger.LogInformation($"\tSuccessfully altered collation of {columnName} in {tableName} to {desiredCollation}");
@@ -233,6 +239,7 @@ public class MySqlCompassLocalDataService : IMySqlCompassLocalDataService
                     catch (Exception ex)
                     {
                         _logger.LogError(ex, $"Bulk merge failed for table {dw_item_tableName}: {ex.Message}");
+                        throw;
                     }
                 }
             }
@@ -240,6 +247,7 @@ public class MySqlCompassLocalDataService : IMySqlCompassLocalDataService
         catch (Exception ex)
         {
             _logger.LogError(ex, $"Failed to bulk insert data into {dw_item_tableName}: {ex.Message}");
+            throw;
         }
     }
 
@@ -378,6 +386,7 @@ public class MySqlCompassLocalDataService : IMySqlCompassLocalDataService
         catch (Exception ex)
         {
             _logger.LogError(ex, ex.Message);
+            throw;
         }
     }
 
@@ -617,7 +626,7 @@ public class MySqlCompassLocalDataService : IMySqlCompassLocalDataService
                                                     GROUP BY `in_store`;";
                 if (!string.IsNullOrEmpty(whereSql))
                 {
-                    query = query.Replace("WHERE `in_store` is not null", whereSql + " AND (`in_store` is not null)");
+                    query = query.Replace("WHERE ORD(`in_store`) > 0", whereSql + " AND ORD(`in_store`) > 0");
                 }
                 _logger.LogInformation("MySql Query: " + query);
                 List<IN_POSStoreNumberInfo> dbInfo = (await compassConnection.QueryAsync<IN_POSStoreNumberInfo>(query)).ToList();
@@ -757,7 +766,7 @@ public class MySqlCompassLocalDataService : IMySqlCompassLocalDataService
 
             // ── Step 3: Find local SKUs that don't exist on the remote server ──
             var orphanedSkus = localSkus
-                .Where(sku => !string.IsNullOrWhiteSpace(sku) && !remoteSkus.Contains(sku))
+                .Where(sku => !string.IsNullOrWhiteSpace(sku) && !remoteSkus.Contains(sku.Trim()))
                 .ToList();
 
             if (orphanedSkus.Count == 0)
