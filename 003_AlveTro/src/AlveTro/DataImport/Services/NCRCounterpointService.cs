@@ -225,8 +225,8 @@ public class NCRCounterpointService(Action showSplashScreen, Action<string> setS
     }
 
     /// <summary>
-    /// Both joins are LEFT, so an item without stock rows gives null Location, OnHand, COST and
-    /// STR_ID; an item with several SKU rows repeats its inventory rows.
+    /// The inventory join is INNER, so an item without stock rows is left out; the SKU join takes
+    /// one SKU row per item, so an item with several SKU rows does not repeat its inventory rows.
     /// </summary>
     public static string MM_InventoryView2 = """
 
@@ -265,10 +265,10 @@ public class NCRCounterpointService(Action showSplashScreen, Action<string> setS
                 
                     FROM
                         [dbo].[IM_ITEM] i
-                    LEFT JOIN
+                    INNER JOIN
                         [dbo].[IM_INV] inv ON i.ITEM_NO = inv.ITEM_NO
                     LEFT JOIN
-                        [dbo].[IM_SKU] sku ON i.ITEM_NO = sku.ITEM_NO
+                        (SELECT ITEM_NO, MIN(SKU_ID) AS SKU_ID FROM [dbo].[IM_SKU] GROUP BY ITEM_NO) sku ON i.ITEM_NO = sku.ITEM_NO
 
                 """;
 
@@ -329,8 +329,8 @@ public class NCRCounterpointService(Action showSplashScreen, Action<string> setS
 
 
     /// <summary>
-    /// Rows are keyed on SKU and STR_ID; a null STR_ID from inventory becomes a null Store, which
-    /// the NOT NULL key column of the destination rejects. AVendor uses TOP 1 without an ORDER BY,
+    /// Rows are keyed on SKU and STR_ID; STR_ID comes from the inventory rows that the inventory
+    /// view joins with INNER JOIN, and becomes Store. AVendor uses TOP 1 without an ORDER BY,
     /// so when several alternate vendors exist, the one returned is not fixed.
     /// </summary>
     public static string MM_AlveTroView2 = """
