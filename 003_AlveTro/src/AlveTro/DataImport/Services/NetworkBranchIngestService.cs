@@ -264,9 +264,13 @@ public sealed class NetworkBranchIngestService(ILogger<NetworkBranchIngestServic
                 ct.ThrowIfCancellationRequested();
 
                 FileInfo now;
+                long nowSize;
+                DateTime nowWriteUtc;
                 try
                 {
                     now = new FileInfo(src);
+                    nowSize = now.Length;
+                    nowWriteUtc = now.LastWriteTimeUtc;
                 }
                 catch (Exception ex)
                 {
@@ -276,7 +280,7 @@ public sealed class NetworkBranchIngestService(ILogger<NetworkBranchIngestServic
 
                 // Any change in size or last-write time since the snapshot means the branch is
                 // still writing; the file is left for a later run rather than copied half-written.
-                if (now.Length != size || now.LastWriteTimeUtc != writeUtc)
+                if (nowSize != size || nowWriteUtc != writeUtc)
                 {
                     incomplete++;
                     logger.LogWarning(
