@@ -76,6 +76,7 @@ namespace AlveTro.DataImport.Services
                 }
 
                 var detectedStoreNumber = string.Empty;
+                var clearDetectedStoreRows = false;
                 var tableName = type.Name;
                 // Starts as the mapping name and becomes "{type}_{store}" when the BCP table is
                 // split per store.
@@ -303,7 +304,7 @@ namespace AlveTro.DataImport.Services
                         }
                         else
                         {
-                            await databaseService.ExecuteAsync(tempStr, CommandType.Text);
+                            await databaseService.ExecuteAsync(MeltaNex.CreateImportTableFromTypeSQL(type, BCPFileTableName));
                         }
                     }
 
@@ -430,9 +431,9 @@ namespace AlveTro.DataImport.Services
                                         await databaseService.ExecuteAsync(MeltaNex.DropTableIfExistsSQL(BCPFileTableName));
                                         BCPFileTableName = storeBcpTableName;
 
-                                        // Clears the detected store's Store rows before it is
-                                        // re-imported.
-                                        await databaseService.ExecuteAsync("DELETE FROM Store WHERE StoreNumber = @StoreNumber", new { StoreNumber = detectedStoreNumber });
+                                        // Marks the detected store's Store rows to be cleared
+                                        // before it is re-imported.
+                                        clearDetectedStoreRows = true;
                                         POS_mainTableName = $"{tableName}_{detectedStoreNumber}";
                                     }
                                 }
@@ -855,6 +856,11 @@ namespace AlveTro.DataImport.Services
                             // the UsePOSMainTable branch below may replace them again.
                             if (string.IsNullOrEmpty(aggregateBulkProcessingResult.SQL_InsertIntoPos_Store_StoreFromPos_Store_Current))
                             {
+                                if (clearDetectedStoreRows)
+                                {
+                                    await databaseService.ExecuteAsync("DELETE FROM Store WHERE StoreNumber = @StoreNumber", new { StoreNumber = detectedStoreNumber });
+                                    clearDetectedStoreRows = false;
+                                }
                                 var scriptsql = AlveTro.DataImport.Helpers.MeltaNex.InsertInto_pos_store_StoreFromPOS_store_CurrentSQL(type, "Store", storeTableBaseName);
                                 sqlService.ExportQueryToFile("InsertCurrentIntoStore.sql", scriptsql);
                                 rowsInserted = await sqlService.ExecuteNonQueryAsync(scriptsql, CommandType.Text, storeCommandTimeout, new SqlParameter[] {
