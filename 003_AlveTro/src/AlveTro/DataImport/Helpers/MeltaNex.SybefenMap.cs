@@ -11,13 +11,13 @@ namespace AlveTro.DataImport.Helpers
         public static string UpdateSybefenMapPricing(string mainTableName, string additionalWhere = "") => $@"IF OBJECT_ID('[{mainTableName}]', 'U') IS NOT NULL
    AND EXISTS (SELECT 1 FROM sys.columns WHERE object_id = OBJECT_ID('[{mainTableName}]') AND name = 'Sybefen_MapPriceAmt')
 BEGIN
-    UPDATE main
+    EXEC(N'" + ($@"UPDATE main
     SET Sybefen_MapPriceAmt = map.MapPriceAmt,
         Sybefen_ImapPriceAmt = map.ImapPriceAmt,
         Sybefen_MapLastUpdate = map.LastUpdate
     FROM [{mainTableName}] main
     LEFT JOIN [SybefenMappPricingRecords] map ON map.[SybefenStockNum] = main.SKU
-    WHERE 1 = 1{additionalWhere}
+    WHERE 1 = 1{additionalWhere}").Replace("'", "''") + @"')
 END";
     }
 }
