@@ -540,6 +540,11 @@ namespace AlveTro.DataImport.Services
 		private async Task<bool> DroppingAndCreatingBcpTable()
 		{
 			var t = GetAssemblyType();
+			if (t is null)
+			{
+				logger.LogError(" No mapping type found for {PosName}; Bcp Table not created", applicationSettingsService.PointOfSaleSystemTypeName);
+				return false;
+			}
 			// The table name comes from the mapping type, so "SpruceWareNet" becomes
 			// "SpruceWareNet_bcp".
 			var typeName = t.Name;                     // e.g. "SpruceWareNet"
