@@ -173,9 +173,9 @@ public class ZonePricingService : IZonePricingService
                 storeMatchUpList.Where(x => x.Key == store && x.Value == null).ToList();
 
             // This deletes the null-value rows for a store only when there are some, and only when
-            // their count is below the total match-up count. A store handled this way skips the
+            // their count is below that store's match-up count. A store handled this way skips the
             // duplicate removal below in this iteration.
-            if (nullValueStoreMatchUps.Count < storeMatchUpStores.Count && nullValueStoreMatchUps.Count > 0)
+            if (nullValueStoreMatchUps.Count < storeMatchUpList.Count(x => x.Key == store) && nullValueStoreMatchUps.Count > 0)
             {
                 foreach (var nullStoreMatchUp in nullValueStoreMatchUps)
                 {
