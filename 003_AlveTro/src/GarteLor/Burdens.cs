@@ -122,12 +122,12 @@ namespace GarteLor
         }
 
         /// <summary>
-        /// Store comes first and Sku second, joined with no separator.
+        /// Store comes first and Sku second, preceded by the length of Store.
         /// </summary>
         public string DuplicateCheckValue()
         {
             // returns the value to be checked for duplicates
-            return (Store + Sku);
+            return ((Store ?? string.Empty).Length.ToString(CultureInfo.InvariantCulture) + ":" + Store + Sku);
         }
 
         /// <summary>
