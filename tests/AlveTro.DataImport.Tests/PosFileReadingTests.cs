@@ -67,6 +67,17 @@ public class PosFileReadingTests
     }
 
     [Fact]
+    public void DimensionRowWithEmptySalesAndOnHandLoads()
+    {
+        using var files = new TempFiles();
+        var units = string.Join(",", Enumerable.Range(1, 13));
+        var path = files.Write("dim.csv", "CATALOG,DESCRIPTION,DEPARTMENT,LIST,COST,SALES,ON HAND," + units, $"D1,Claw hammer,HW,9.99,2.50,,,{units}");
+
+        var row = (GarteLor.Dimension)Assert.Single(Read(typeof(GarteLor.Dimension), path));
+        Assert.Equal(("D1", 0m, 0m, 13m), (row.Sku, row.Sales, row.OnHand, row.Units13));
+    }
+
+    [Fact]
     public void StoreLimitLeavesOtherStoresRowsOut()
     {
         using var files = new TempFiles();

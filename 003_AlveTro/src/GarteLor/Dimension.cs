@@ -30,14 +30,16 @@ namespace GarteLor
         public decimal Cost { get; set; }
 
         /// <summary>
-        /// Sales and OnHand have no null value, unlike the other decimals.
+        /// Sales and OnHand fall back to 0 when empty, like the other decimals.
         /// </summary>
         [FieldCaption("SALES")]
         [FieldConverter(ConverterKind.Decimal)]        
+        [FieldNullValue(typeof(decimal), "0")]
         public decimal Sales { get; set; }
 
         [FieldCaption("ON HAND")]
         [FieldConverter(ConverterKind.Decimal)]        
+        [FieldNullValue(typeof(decimal), "0")]
         public decimal OnHand { get; set; }
 
         [FieldCaption("UNITS 1")]
