@@ -156,9 +156,9 @@ namespace GarteLor
 
         public static string StoreFieldName(string fieldName)
         {
-            // Every field gets the "NA-" prefix, so none of these columns are mapped onto the
+            // Every field keeps its origin name, so these columns are mapped onto the
             // store import table.
-            return "NA-" + fieldName;
+            return fieldName;
         }
 
         public string DuplicateCheckValue()
