@@ -78,6 +78,17 @@ public class PosFileReadingTests
     }
 
     [Fact]
+    public void PaladinRowWithBlankPriceAndOnHandLoads()
+    {
+        using var files = new TempFiles();
+        var path = files.Write("paladin.txt", "header",
+            string.Join("\t", ["100", "A-100", "12", "HW", "NAILS", "Box nails", "", "B4", "", "", "V1", "V2", "PG1", "1", "EA", .. Enumerable.Repeat("", 13), "2.10", "", "", "", "", "", "", "", "A", "0"]));
+
+        var row = (GarteLor.Paladin)Assert.Single(Read(typeof(GarteLor.Paladin), path));
+        Assert.Equal(("100", 0m, 0m, 2.10m), (row.Sku, row.CurrentPrice, row.OnHand, row.COST));
+    }
+
+    [Fact]
     public void StoreLimitLeavesOtherStoresRowsOut()
     {
         using var files = new TempFiles();

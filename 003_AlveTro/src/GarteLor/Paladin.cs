@@ -24,7 +24,9 @@ namespace GarteLor
 
         public string Location { get; set; }
 
+        [FieldNullValue(typeof(decimal), "0")]
         public decimal CurrentPrice { get; set; }
+        [FieldNullValue(typeof(decimal), "0")]
         public decimal OnHand { get; set; }
 
         public string PrimeVendor { get; set; }
@@ -90,8 +92,8 @@ namespace GarteLor
         public decimal H12 { get; set; }
 
         /// <summary>
-        /// Only these cost and comp columns default to 0 when blank; CurrentPrice and OnHand have
-        /// no null value, so a blank there is handled by FileHelpers' default decimal conversion.
+        /// These cost and comp columns default to 0 when blank, as CurrentPrice and OnHand also
+        /// do through their own null value.
         /// </summary>
         [FieldNullValue(typeof(decimal), "0")]
         public decimal COST { get; set; }

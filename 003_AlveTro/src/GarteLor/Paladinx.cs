@@ -18,7 +18,7 @@ namespace GarteLor
         public string Class { get; set; }
 
         /// <summary>
-        /// Blank comp and cost cells default to 0; CurrentPrice, OnHand and Last52 have no default.
+        /// Blank comp, cost, CurrentPrice and OnHand cells default to 0; Last52 has no default.
         /// </summary>
         [FieldNullValue(typeof(decimal), "0")]
         public decimal Comp1 { get; set; }
@@ -41,6 +41,7 @@ namespace GarteLor
 
         [FieldNullValue(typeof(decimal), "0")]
         public decimal COST { get; set; }
+        [FieldNullValue(typeof(decimal), "0")]
         public decimal CurrentPrice { get; set; }
         public string Dept { get; set; }
         public string Desc2 { get; set; }
@@ -110,6 +111,7 @@ namespace GarteLor
 
         public string Location { get; set; }
         public string OM { get; set; }
+        [FieldNullValue(typeof(decimal), "0")]
         public decimal OnHand { get; set; }
         public string PG { get; set; }
         public string PrimeVendor { get; set; }
