@@ -89,6 +89,16 @@ public class PosFileReadingTests
     }
 
     [Fact]
+    public void SytaviaRecordWritesItsHistory()
+    {
+        var engine = new FileHelpers.FileHelperEngine<GarteLor.Sytavia>();
+
+        var text = engine.WriteString([new GarteLor.Sytavia { Sku = "100", Store = "12", H0 = 5 }]);
+        Assert.StartsWith("100,,12,", text);
+        Assert.Contains(",5,", text);
+    }
+
+    [Fact]
     public void StoreLimitLeavesOtherStoresRowsOut()
     {
         using var files = new TempFiles();

@@ -270,7 +270,7 @@ namespace GarteLor
 
             public override string FieldToString(object fieldValue)
             {
-                return ((decimal)fieldValue).ToString("#.##").Replace(".", "");
+                return Convert.ToDecimal(fieldValue).ToString("#.##").Replace(".", "");
             }
         }
 
