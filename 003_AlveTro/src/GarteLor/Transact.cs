@@ -259,7 +259,7 @@ namespace GarteLor
         {
             // The order is Store then Sku here. Versys uses Sku then Store, so the two maps do not
             // produce the same value for the same pair.
-            return Store + Sku;
+            return Store + "|" + Sku;
         }
 
         /// <summary>
