@@ -160,6 +160,7 @@ public sealed class TrainingPlayerViewModel : INotifyPropertyChanged, IDisposabl
     private readonly LessonEditor? _editor;
     private string? _previewMp3;
     private string? _previewedSay;
+    private int _editIndex = -1;
 
     /// <summary>May this teacher's steps be edited here? Only when a preview service is wired in.</summary>
     public bool IsEditable => _editor is not null && _entry is not null;
@@ -216,6 +217,7 @@ public sealed class TrainingPlayerViewModel : INotifyPropertyChanged, IDisposabl
         // words.
         _previewMp3 = null;
         _previewedSay = null;
+        _editIndex = _index;
         IsEditing = true;
     }
 
@@ -264,7 +266,9 @@ public sealed class TrainingPlayerViewModel : INotifyPropertyChanged, IDisposabl
     private async Task ApproveEditAsync()
     {
         // Approve does nothing without a rendered preview.
-        if (_editor is null || _entry is null || Current is not { } step || _previewMp3 is null) return;
+        if (_editor is null || _entry is null || _editIndex < 0 || _editIndex >= _lesson.Steps.Count || _previewMp3 is null) return;
+        var editIndex = _editIndex;
+        var step = _lesson.Steps[editIndex];
         IsSaving = true;
         EditError = string.Empty;
         EditStatus = "Saving and publishing…";
@@ -274,13 +278,13 @@ public sealed class TrainingPlayerViewModel : INotifyPropertyChanged, IDisposabl
             var preview = _previewMp3;
             // The untrimmed text goes to the editor while the in-memory step below gets the
             // trimmed text, and CanApprove compared against the trimmed form.
-            var url = await _editor.ApproveAsync(_entry.File, _index, EditTitle, EditSay, preview, CancellationToken.None);
+            var url = await _editor.ApproveAsync(_entry.File, editIndex, EditTitle, EditSay, preview, CancellationToken.None);
             // Here and now too: overwrite the step, so it says what was heard.
             step.Title = EditTitle.Trim();
             step.Say = EditSay.Trim();
             // Play the very bytes that were approved — never the web copy, which may still be coming.
             step.Audio = File.Exists(preview) ? preview : url;
-            TrainingSignals.Trace?.Invoke($"lesson {_lesson.Id}: step {_index + 1} re-worded, rendered and published");
+            TrainingSignals.Trace?.Invoke($"lesson {_lesson.Id}: step {editIndex + 1} re-worded, rendered and published");
             IsEditing = false;
             RaiseAll();
             await SpeakCurrentAsync();
