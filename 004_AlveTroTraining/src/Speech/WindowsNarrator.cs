@@ -13,6 +13,7 @@ public sealed class WindowsNarrator : INarrator, IDisposable
     /// call is current.
     /// </summary>
     private TaskCompletionSource? _pending;
+    private Prompt? _prompt;
 
     public WindowsNarrator()
     {
@@ -33,7 +34,13 @@ public sealed class WindowsNarrator : INarrator, IDisposable
             _synth.SelectVoice(voice.VoiceInfo.Name);
         }
 
-        _synth.SpeakCompleted += (_, _) => _pending?.TrySetResult();
+        _synth.SpeakCompleted += (_, e) =>
+        {
+            if (e.Prompt == _prompt)
+            {
+                _pending?.TrySetResult();
+            }
+        };
         _player.MediaEnded += (_, _) => _pending?.TrySetResult();
         _player.MediaFailed += (_, _) => _pending?.TrySetResult();
     }
@@ -44,27 +51,34 @@ public sealed class WindowsNarrator : INarrator, IDisposable
     {
         // Ends any earlier call first, so its awaiter returns normally.
         Stop();
+        if (cancellationToken.IsCancellationRequested)
+        {
+            return;
+        }
 
         // Keeps continuations from running inline inside the event handlers or Stop.
         var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         _pending = tcs;
 
         // Cancellation stops playback, and the method then returns without throwing.
-        using var reg = cancellationToken.Register(() =>
+        using var reg = cancellationToken.Register(() => _player.Dispatcher.InvokeAsync(() =>
         {
-            Stop();
+            if (_pending == tcs)
+            {
+                Stop();
+            }
             tcs.TrySetCanceled();
-        });
+        }));
 
         // A recorded clip takes precedence; a path to a missing file falls back to speech.
         if (!string.IsNullOrWhiteSpace(audioPath) && File.Exists(audioPath))
         {
-            _player.Open(new Uri(audioPath));
+            _player.Open(new Uri(Path.GetFullPath(audioPath)));
             _player.Play();
         }
         else if (!string.IsNullOrWhiteSpace(text))
         {
-            _synth.SpeakAsync(text);
+            _prompt = _synth.SpeakAsync(text);
         }
         else
         {
@@ -91,6 +105,7 @@ public sealed class WindowsNarrator : INarrator, IDisposable
         _player.Close();
         _pending?.TrySetResult();
         _pending = null;
+        _prompt = null;
     }
 
     public void Dispose()
