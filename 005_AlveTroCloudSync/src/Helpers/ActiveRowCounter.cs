@@ -49,9 +49,9 @@ internal static class ActiveRowCounter
         string connectionString, string table, string deleteDateColumn,
         string filterWhere, SyncFilter filter, int commandTimeoutSeconds, CancellationToken cancellationToken)
     {
-        // Clean strips dbo. and brackets before the name is re-bracketed, so the table is always
-        // resolved in the connection's default schema.
-        var sql = $"SELECT COUNT(*) FROM [{Clean(table)}] WHERE [{deleteDateColumn?.Replace("]", "]]")}] IS NULL{filterWhere}";
+        // Clean strips dbo. and brackets before each name part is re-bracketed, so a dbo table is
+        // resolved in the connection's default schema and any other schema is kept.
+        var sql = $"SELECT COUNT(*) FROM [{Clean(table).Replace(".", "].[")}] WHERE [{deleteDateColumn?.Replace("]", "]]")}] IS NULL{filterWhere}";
         await using var conn = new SqlConnection(connectionString);
         await conn.OpenAsync(cancellationToken).ConfigureAwait(false);
         await using var cmd = new SqlCommand(sql, conn) { CommandTimeout = commandTimeoutSeconds };
