@@ -134,7 +134,7 @@ WHERE NOT EXISTS (SELECT 1 FROM {TempTable} AS K WHERE {joinPredicate}){filterCl
 
         await using var reader = await select.ExecuteReaderAsync(cfg.CancellationToken).ConfigureAwait(false);
 
-        using var bulk = new SqlBulkCopy(target)
+        using var bulk = new SqlBulkCopy(target, SqlBulkCopyOptions.KeepIdentity, null)
         {
             DestinationTableName = TempTable,
             BulkCopyTimeout = cfg.CommandTimeoutSeconds,
@@ -176,7 +176,7 @@ WHERE NOT EXISTS (SELECT 1 FROM {TempTable} AS K WHERE {joinPredicate}){filterCl
             // return the same batch again, so paging stops.
             if (maxVersion == null) break;
 
-            using var bulk = new SqlBulkCopy(target)
+            using var bulk = new SqlBulkCopy(target, SqlBulkCopyOptions.KeepIdentity, null)
             {
                 DestinationTableName = TempTable,
                 BulkCopyTimeout = cfg.CommandTimeoutSeconds,
