@@ -170,14 +170,14 @@ END
                     // run on an empty table copies everything.
                     var localMaxRowVersionSQL = $"""
                         IF EXISTS(SELECT * FROM sys.columns WHERE Name = N'ROWVERSION' AND OBJECT_ID = OBJECT_ID(N'MMVendorData'))
-                        SELECT 'MMVendorData' as TableName, MAX(ROWVERSION) as MaxRowVersion, MIN(ROWVERSION) as MinRowVersion, COUNT(*) as RecordCount  FROM MMVendorData
+                        SELECT 'MMVendorData' as TableName, MAX(ROWVERSION) as MaxRowVersion, MIN(ROWVERSION) as MinRowVersion, COUNT(*) as RecordCount  FROM MMVendorData WHERE Vendor = @VendorId AND RSC IN @RSCs
                            ELSE
                         SELECT 'MMVendorData' as TableName, 0 as MaxRowVersion, 0 as MinRowVersion
                         """;
                     // Use local connection for MaxROWVERSION check
                     using var localConn = new SqlConnection(localConnectionString);
                     await localConn.OpenAsync();
-                    TableRowVersionDetail localDetailRowversion = await localConn.QueryFirstAsync<TableRowVersionDetail>(localMaxRowVersionSQL);
+                    TableRowVersionDetail localDetailRowversion = await localConn.QueryFirstAsync<TableRowVersionDetail>(localMaxRowVersionSQL, parameters);
                     parameters.MaxRowVersion = localDetailRowversion.MaxRowVersion;
                 }
 
@@ -225,8 +225,8 @@ END
                         var records = await GetMMVendorDataRecordsChunkAsync(cloudConnectionString, parameters, offset, currentBatch);
                         var recordCount = records?.Count() ?? 0;
                         
-                        // The chunk readers swallow their errors and return an empty array, so a
-                        // failed read ends the loop here with no exception and no failure mark.
+                        // The chunk readers pass their errors on, so a failed read reaches the
+                        // catch below and marks the result as failed.
                         if (records == null || recordCount == 0) break;
 
                         // Bulk merge to local database
@@ -339,15 +339,15 @@ END
                     // Use local connection for MaxROWVERSION check
                     var localMaxRowVersionSQL = $"""
                         IF EXISTS(SELECT * FROM sys.columns WHERE Name = N'ROWVERSION' AND OBJECT_ID = OBJECT_ID(N'VendorGTIN'))
-                        SELECT 'VendorGTIN' as TableName, MAX(ROWVERSION) as MaxRowVersion, MIN(ROWVERSION) as MinRowVersion, COUNT(*) as RecordCount  FROM VendorGTIN
+                        SELECT 'VendorGTIN' as TableName, MAX(ROWVERSION) as MaxRowVersion, MIN(ROWVERSION) as MinRowVersion, COUNT(*) as RecordCount  FROM VendorGTIN WHERE Vendor = @VendorId
                            ELSE
                         SELECT 'VendorGTIN' as TableName, 0 as MaxRowVersion, 0 as MinRowVersion
                         """;
 
                     using var localConn = new SqlConnection(localConnectionString);
                     await localConn.OpenAsync();
-                    TableRowVersionDetail localDetailRowversion = await localConn.QueryFirstAsync<TableRowVersionDetail>(localMaxRowVersionSQL);
-                    // This reads the local MAX(ROWVERSION) of the whole table, not per vendor. The
+                    TableRowVersionDetail localDetailRowversion = await localConn.QueryFirstAsync<TableRowVersionDetail>(localMaxRowVersionSQL, parameters);
+                    // This reads the local MAX(ROWVERSION) of this vendor's rows only. The
                     // cloud query then asks for rows newer than that value.
                     parameters.MaxRowVersion = localDetailRowversion.MaxRowVersion;
                 }
@@ -593,15 +593,13 @@ END
                 }
                 catch
                 {
-                    // The rollback only ends the read transaction. The rethrow is caught by the
-                    // outer catch, which returns an empty array instead.
+                    // The rollback only ends the read transaction. The rethrow passes through
+                    // the outer catch to the caller.
                     transaction.Rollback();
                     throw;
                 }
             }
-            catch { }
-            // Reached only on error. The caller treats an empty array as the end of the data.
-            return Array.Empty<MMVendorData>();
+            catch { throw; }
         }
 
         /// <summary>
@@ -635,9 +633,7 @@ END
                     throw;
                 }
             }
-            catch { }
-            // Reached only on error. The caller stops its loop when it gets an empty result.
-            return Array.Empty<VendorGTIN>();
+            catch { throw; }
         }
 
         /// <summary>
@@ -668,9 +664,9 @@ END
                     bulk.DisableTemporaryTableClusteredIndex = true; // Optimize for staging table
                     bulk.Transaction = transaction;
                     bulk.DestinationTableName = "MMVendorData";
-                    // The merge matches existing rows on RSC and SKU only. Vendor is not part of
-                    // this key, although it is part of the table's primary key.
-                    bulk.AutoMapKeyExpression = c => new { c.RSC, c.SKU };
+                    // The merge matches existing rows on Vendor, RSC and SKU, the table's
+                    // primary key.
+                    bulk.AutoMapKeyExpression = c => new { c.Vendor, c.RSC, c.SKU };
                     
                     // The merge runs inside the transaction, so a batch is either fully applied or
                     // rolled back as a whole.
