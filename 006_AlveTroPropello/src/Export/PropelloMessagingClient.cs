@@ -110,8 +110,12 @@ internal sealed class PropelloMessagingClient : IPropelloMessaging
                 if (stream is "channel_control"
                     && envelope["raw_payload"]?.GetValue<string>() == "Ping!")
                 {
-                    // The pong goes out with message_number 0, and the ping is never acked because
-                    // of the continue that follows.
+                    // The ping is acked first, then the pong goes out with message_number 0.
+                    if (serverMessage is > 0)
+                    {
+                        await SendAsync(socket, Ack(serverMessage.Value), ct);
+                    }
+
                     await SendAsync(socket, Envelope("channel_control", 0,
                         JsonValue.Create("Ping!")), ct);
                     continue;
