@@ -291,7 +291,7 @@ public sealed class PropelloPriceChangeService
 
 				var addSecs = (_clock.GetUtcNow() - submittedAt).TotalSeconds;
 				// A failed add task fails the whole chunk and skips its save; carried updates stay
-				// in carry for the next chunk's save, or are never saved if this was the last
+				// in carry for the next chunk's save, or are saved on their own after the last
 				// chunk.
 				if (addTask.State == TaskState.Failed)
 				{
@@ -345,6 +345,15 @@ public sealed class PropelloPriceChangeService
 				added += Math.Min(savedHere, landed.Count);
 				updated += Math.Max(0, savedHere - landed.Count);
 				timings.Add(new ChunkTiming(storeNumber, chunkIndex, chunk.Length, addSecs, saveSecs));
+			}
+
+			// Every add chunk failed, so the carried updates never rode along with a save.
+			if (chunks.Count > 0 && carry.Count > 0)
+			{
+				var (carriedApplied, carriedSecs) = await SaveAsync(session, identity, branchId, storeNumber, carry, pending,
+					today, options, progress, failures, ct).ConfigureAwait(false);
+				updated += carriedApplied;
+				timings.Add(new ChunkTiming(storeNumber, ++chunkIndex, carry.Count, 0, carriedSecs));
 			}
 		}
 
