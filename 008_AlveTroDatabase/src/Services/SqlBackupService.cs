@@ -142,7 +142,7 @@ public class SqlBackupService : ISqlBackupService
                 };
 
                 // With this set, user errors come through InfoMessage instead of always throwing,
-                // so the file-existence checks below are what decide failure.
+                // so the collected errors and file-existence checks below are what decide failure.
                 conn.FireInfoMessageEventOnUserErrors = true;
 
                 try
@@ -170,7 +170,7 @@ public class SqlBackupService : ISqlBackupService
                 }
 
                 // Verify backup file was created
-                if (sqlErrors.Count > 0 && !File.Exists(backupFilePath))
+                if (sqlErrors.Count > 0)
                 {
                     var errorDetails = string.Join(Environment.NewLine, sqlErrors);
                     return new BackupResult(false, string.Empty, new BackupFailedException(AugmentPathAccessError($"Database backup failed:{Environment.NewLine}{errorDetails}")));
