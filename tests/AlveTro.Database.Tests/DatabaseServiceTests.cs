@@ -37,6 +37,29 @@ public class DatabaseServiceTests
         Assert.Contains("dp.sid <> sp.sid", sql);
     }
 
+    [Fact]
+    public async Task Restore_ExtractsAZipWhoseBackupLiesInASubfolder()
+    {
+        var folder = Guid.NewGuid().ToString("N");
+        var zipPath = Path.Combine(Path.GetTempPath(), folder + ".zip");
+        using (var zip = System.IO.Compression.ZipFile.Open(zipPath, System.IO.Compression.ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry(folder + "/Sales.bak").Open()))
+            writer.Write("bak");
+        try
+        {
+            // The restore goes on to the connection, which is malformed here, once the file is out.
+            var result = await new SqlRestoreService().RestoreFromSourceAsync(zipPath, false, "not a connection string", "", new RestoreOptions());
+
+            Assert.False(result.Success);
+            Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), folder, "Sales.bak")));
+        }
+        finally
+        {
+            File.Delete(zipPath);
+            if (Directory.Exists(Path.Combine(Path.GetTempPath(), folder))) Directory.Delete(Path.Combine(Path.GetTempPath(), folder), true);
+        }
+    }
+
     [Theory]
     [InlineData("")]
     [InlineData("Server=.;Integrated Security=true")]

@@ -44,6 +44,7 @@ namespace AlveTro.Database.Services
             CancellationToken cancellationToken = default)
         {
             string localFile = sourcePath;
+            string? singleUserDb = null;
             try
             {
                 if (sourceIsBlob)
@@ -66,8 +67,8 @@ namespace AlveTro.Database.Services
                 {
                     using (var archive = ZipFile.OpenRead(localFile))
                     {
-                        // Only the first entry is restored; any other entries are ignored.
-                        var entry = archive.Entries.FirstOrDefault();
+                        // Only the first file entry is restored; any other entries are ignored.
+                        var entry = archive.Entries.FirstOrDefault(e => e.Name.Length > 0);
                         if (entry == null)
                         {
                             return new RestoreResult(false, string.Empty, new Exception("Zip contains no entries"));
@@ -86,6 +87,7 @@ namespace AlveTro.Database.Services
                         {
                             return new RestoreResult(false, string.Empty, new InvalidDataException("Zip entry path is outside the extraction folder"));
                         }
+                        Directory.CreateDirectory(Path.GetDirectoryName(tempExtract)!);
                         entry.ExtractToFile(tempExtract, overwrite: true);
                         localFile = tempExtract;
                     }
@@ -116,6 +118,7 @@ namespace AlveTro.Database.Services
                         // get exclusive use. A timeout of 0 means no limit.
                         using var killCmd = new SqlCommand($"ALTER DATABASE [{quotedDbName}] SET SINGLE_USER WITH ROLLBACK IMMEDIATE", conn);
                         killCmd.CommandTimeout = 0;
+                        singleUserDb = quotedDbName;
                         await killCmd.ExecuteNonQueryAsync(cancellationToken);
                     }
                 }
@@ -201,6 +204,18 @@ namespace AlveTro.Database.Services
             }
             catch (Exception ex)
             {
+                if (singleUserDb != null)
+                {
+                    try
+                    {
+                        using var resetConn = new SqlConnection(connectionMasterString);
+                        await resetConn.OpenAsync();
+                        using var resetCmd = new SqlCommand($"ALTER DATABASE [{singleUserDb}] SET MULTI_USER", resetConn);
+                        resetCmd.CommandTimeout = 60;
+                        await resetCmd.ExecuteNonQueryAsync();
+                    }
+                    catch { /* database may be gone or already multi-user */ }
+                }
                 return new RestoreResult(false, string.Empty, ex);
             }
         }
