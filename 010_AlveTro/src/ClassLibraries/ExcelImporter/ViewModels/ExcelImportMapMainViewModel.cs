@@ -249,11 +249,16 @@ namespace AlveTro.ClassLibraries.ExcelImporter.ViewModels
         public void CopyLogText()
         {
             StringBuilder stringBuilder = new StringBuilder();
-            stringBuilder.AppendLine($"IF EXISTS (SELECT * FROM sys.Tables WHERE name = '{SqlTableName}')");
-            stringBuilder.AppendLine($"\tDROP TABLE [{SqlTableName}]\n");
-            stringBuilder.AppendLine(CreateTableSql);
+            foreach (LogItem logItem in LogItems)
+            {
+                stringBuilder.AppendLine(logItem.HeaderText);
+                foreach (LogItemDetail logItemDetail in logItem.LogItemDetails)
+                {
+                    stringBuilder.AppendLine($"\t{logItemDetail.Time}\t{logItemDetail.Message}");
+                }
+            }
             bool copied = AlveTro.Services.ClipboardHelper.TrySetText(stringBuilder.ToString(), null);
-            MessageBoxService.ShowMessage(copied ? "Script Copied to Clipboard" : "Could not copy — the clipboard is in use by another application.");
+            MessageBoxService.ShowMessage(copied ? "Log Copied to Clipboard" : "Could not copy — the clipboard is in use by another application.");
         }
 
         public void EditMapOptions()
@@ -1015,7 +1020,7 @@ namespace AlveTro.ClassLibraries.ExcelImporter.ViewModels
             RaisePropertiesChanged("ExcelDataTable", "ColumnCount", "ColumnHeaders", "SelectedColumnIndex", "ExcelToSqlMappingViewModelSelected", "SqlTableName", "CustomScripts", "SelectedCustomScript");
             StatusMessage = "File Opened Successfully";
             MapName = spreadsheetStatistics.SqlTableName;
-            ActiveMapFile = new FileInfo(spreadsheetStatistics.SqlTableName);
+            ActiveMapFile = null;
             BuildCreateTableSql();
             return true;
         }
