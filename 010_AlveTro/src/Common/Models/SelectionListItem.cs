@@ -174,9 +174,9 @@ namespace AlveTro.Common.Models
             {
                 _specificValueNumber = value;
                 // This writes the backing field directly so the text is not parsed back. It is
-                // formatted with the invariant culture and at most four decimals, so 12.5 becomes
-                // "12.5", while ParseNumber reads with the current culture.
-                _SpecificValue = value?.ToString("0.####", CultureInfo.InvariantCulture) ?? string.Empty;
+                // formatted with the current culture and at most four decimals, matching the
+                // culture ParseNumber reads with.
+                _SpecificValue = value?.ToString("0.####", CultureInfo.CurrentCulture) ?? string.Empty;
                 FirePropertyChanged("SpecificValueNumber");
                 FirePropertyChanged("SpecificValue");
             }
