@@ -5,8 +5,8 @@ namespace AlveTro.Common.SQLResourceFiles;
 
 public static class SQLResource
 {
-    private static Assembly assembly => Assembly.GetEntryAssembly();
-    private static string rootNameSpace => assembly.EntryPoint?.DeclaringType?.Namespace;
+    private static Assembly assembly => typeof(SQLResource).Assembly;
+    private static string rootNameSpace => assembly.GetName().Name;
 
     private static string assemblyName => assembly.GetName().Name;
 
