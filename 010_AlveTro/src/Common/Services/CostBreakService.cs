@@ -775,13 +775,14 @@ public class CostBreakService : ICostBreakService
                                 logger.LogInformation("🔄 Updating CostBreak name from '{OldKey}' to '{NewName}'", config.Key, model.Name);
 
                                 // Rewrites every STRATEGIES row whose text contains the model's
-                                // stored name, replacing it with the row key. REPLACE is a plain
-                                // substring swap, so a short name can also change longer names or
-                                // any other text that happens to contain it.
+                                // stored name as its cost break level token, replacing it with
+                                // the row key. Only the whole token ACTIONLEVEL~COSTBREAK<name>|
+                                // is swapped, so longer names or other text that merely contains
+                                // the name are left alone.
                                 string updateStrategiesSql = @"UPDATE GlobalFileConfig 
-                              SET Value = REPLACE(Value, @OldName, @NewName) 
+                              SET Value = REPLACE(Value, 'ACTIONLEVEL~COSTBREAK' + @OldName + '|', 'ACTIONLEVEL~COSTBREAK' + @NewName + '|') 
                               WHERE Section = 'STRATEGIES' 
-                                AND Value LIKE '%' + @OldName + '%'";
+                                AND Value LIKE '%ACTIONLEVEL~COSTBREAK' + @OldName + '|%'";
 
                                 // The old name is model.Name and the new name is config.Key. The
                                 // key wins and the JSON is brought back into line with it, so
