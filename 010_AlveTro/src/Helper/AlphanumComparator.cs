@@ -1,3 +1,4 @@
+using System.Numerics;
 using System.Text;
 
 namespace AlveTro.Helper;
@@ -40,8 +41,8 @@ public class AlphanumComparator : IComparer<object>
             return 0;
         }
 
-        int thisMarker = 0, thisNumericChunk = 0;
-        int thatMarker = 0, thatNumericChunk = 0;
+        int thisMarker = 0;
+        int thatMarker = 0;
 
         while (thisMarker < s1.Length || thatMarker < s2.Length)
         {
@@ -88,17 +89,17 @@ public class AlphanumComparator : IComparer<object>
             // If both chunks contain numeric characters, sort them numerically
             if (char.IsDigit(thisChunk[0]) && char.IsDigit(thatChunk[0]))
             {
-                // Convert.ToInt32 throws on digit runs beyond int range. Leading zeros are
+                // Digit runs of any length are compared by value. Leading zeros are
                 // ignored, so "a007" equals "a7".
-                thisNumericChunk = Convert.ToInt32(thisChunk.ToString());
-                thatNumericChunk = Convert.ToInt32(thatChunk.ToString());
+                BigInteger thisNumericValue = BigInteger.Parse(thisChunk.ToString());
+                BigInteger thatNumericValue = BigInteger.Parse(thatChunk.ToString());
 
-                if (thisNumericChunk < thatNumericChunk)
+                if (thisNumericValue < thatNumericValue)
                 {
                     result = -1;
                 }
 
-                if (thisNumericChunk > thatNumericChunk)
+                if (thisNumericValue > thatNumericValue)
                 {
                     result = 1;
                 }
