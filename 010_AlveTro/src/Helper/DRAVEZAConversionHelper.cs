@@ -134,7 +134,7 @@ namespace AlveTro.Helper
             foreach (var conversion in conversions)
             {
                 // This catch covers only the loop body. An exception in a full batch is logged and
-                // the loop goes on, with that batch left uncleared.
+                // the loop goes on, with that batch discarded.
                 try
                 {
                     batch.Add(new
@@ -171,6 +171,7 @@ namespace AlveTro.Helper
                 catch (Exception ex)
                 {
                     logger.LogError(ex, ex.Message);
+                    batch = new List<object>();
                 }
             }
 
