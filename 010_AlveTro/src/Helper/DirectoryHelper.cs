@@ -146,7 +146,8 @@ class DirectoryHelper
                     // If a nested call fails, its exception is swallowed in the nested call, and
                     // then this Delete throws on the non-empty folder, which sends the whole call
                     // to the outer catch.
-                    Directory.Delete(subDir);
+                    if (Directory.Exists(subDir))
+                        Directory.Delete(subDir);
                 }
 
                 //delete parent
@@ -188,7 +189,7 @@ class DirectoryHelper
             foreach (string file in files)
             {
                 // Calculate the corresponding path in the target directory
-                string relativePath = file.Replace(fromPath, toPath);
+                string relativePath = System.IO.Path.Combine(toPath, System.IO.Path.GetRelativePath(fromPath, file));
 
                 // Create the necessary subdirectories in the target
                 Directory.CreateDirectory(System.IO.Path.GetDirectoryName(relativePath));
@@ -206,7 +207,7 @@ class DirectoryHelper
             {
                 // Recreates source subfolders that held no files, so the target keeps the same
                 // tree shape.
-                Directory.CreateDirectory(directory.Replace(fromPath, toPath));
+                Directory.CreateDirectory(System.IO.Path.Combine(toPath, System.IO.Path.GetRelativePath(fromPath, directory)));
             }
 
             if (deleteEmptySource)
