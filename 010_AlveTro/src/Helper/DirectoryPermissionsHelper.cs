@@ -265,7 +265,7 @@ namespace AlveTro.Helper
 
                     accessControl.AddAccessRule(
                         new FileSystemAccessRule(
-                            new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                            WindowsIdentity.GetCurrent().User,
                               FileSystemRights.FullControl,
                               InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                               PropagationFlags.NoPropagateInherit,
