@@ -6,6 +6,7 @@ using System.Data;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 
@@ -135,6 +136,7 @@ namespace AlveTro.Helper
             }
             catch (Exception)
             {
+                throw;
             }
             return fields;
         }
@@ -149,7 +151,7 @@ namespace AlveTro.Helper
                     await connection.OpenAsync();
 
                     var cmd = connection.CreateCommand();
-                    cmd.CommandText = query.Replace("SELECT ", "SELECT TOP 0 ");
+                    cmd.CommandText = Regex.Replace(query, @"^\s*SELECT\s+(DISTINCT\s+)?", "SELECT $1TOP 0 ", RegexOptions.IgnoreCase);
                     using (var reader = await cmd.ExecuteReaderAsync(CommandBehavior.SchemaOnly | CommandBehavior.KeyInfo))
                     {
                         // Loop through the column schema:
@@ -165,6 +167,7 @@ namespace AlveTro.Helper
             }
             catch (Exception)
             {
+                throw;
             }
             return fields;
         }
