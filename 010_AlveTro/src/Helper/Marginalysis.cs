@@ -91,8 +91,8 @@ namespace AlveTro.Helper
             bld.AppendLine($"	SUM((ISNULL([OnHand],0) * ISNULL([{costFieldName}],0))) as InventoryOnHand ");
 
             // Bands come from consecutive breaks. For breaks 5, 20, 50: level 1 is cost < 5, level
-            // 2 is 5 to under 20, level 3 is cost >= 50. The last break is taken as a lower bound
-            // only.
+            // 2 is 5 to under 20, level 3 is cost >= 20. The last band starts at the previous break
+            // and has no upper bound.
             foreach (var item in costBreaks)
             {
                 var index = costBreaks.IndexOf(item);
@@ -103,7 +103,7 @@ namespace AlveTro.Helper
                 }
                 else if (index == costBreaks.Count - 1)
                 {
-                    bld.Append(GetMarginalysisLevelSql(costFieldName, item, 0M, index + 1));
+                    bld.Append(GetMarginalysisLevelSql(costFieldName, costBreaks[index - 1], 0M, index + 1));
                 }
                 else
                 {
