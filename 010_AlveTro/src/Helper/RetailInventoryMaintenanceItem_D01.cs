@@ -72,10 +72,10 @@ namespace AlveTro.Helper
 
         /// <summary>
         /// The price is written in thousandths with the fraction cut off, e.g. 2.49 becomes
-        /// 00002490. ToString uses the current culture, so the Split('.') relies on '.' being the
+        /// 00002490. ToString uses the invariant culture, so the Split('.') always sees '.' as the
         /// decimal separator.
         /// </summary>
-        public string RetailSellingPrice => (_retailSellingPrince * 1000).ToString().Split('.')[0].PadLeft(8, '0');
+        public string RetailSellingPrice => (_retailSellingPrince * 1000).ToString(CultureInfo.InvariantCulture).Split('.')[0].PadLeft(8, '0');
 
         public string SellingUOM => "XX";
 
