@@ -122,7 +122,7 @@ There is no validation of this connection string and credentials (if used) are n
             AddToLog("Begin Executing UDL file");
             // Opening the .udl path relies on the shell file association to show the dialog;
             // WaitForExit blocks until the user closes it.
-            using (Process? process = Process.Start(new ProcessStartInfo(temporaryUDLfilename)))
+            using (Process? process = Process.Start(new ProcessStartInfo(temporaryUDLfilename) { UseShellExecute = true }))
             {
                 process?.WaitForExit();
             }
