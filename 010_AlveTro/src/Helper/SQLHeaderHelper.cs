@@ -315,7 +315,7 @@ public class SQLHeaderHelper : INotifyPropertyChanged
                 else
                 {
                     // return the filename, trimmed of any file extensions
-                    return FileName;
+                    return Path.GetFileNameWithoutExtension(FileName);
                 }
             }
 
