@@ -259,6 +259,7 @@ namespace AlveTro.Helper.StrategySelections
                     {
                         storeSelection.ConditionCollection.Add(ConditionDetail.Create("StoreNumber", storeNumber, true));
                     }
+                    storeSelection.RebuildConditionCollectionDisplay();
                 }
             }
         }
@@ -864,6 +865,10 @@ namespace AlveTro.Helper.StrategySelections
                                 condition.IsAndCondition = true;
                             }
                             condition.CanDelete(false);
+                            if (handledConditions.Where(x => x.ConditionName == condition.ConditionName).FirstOrDefault() == null)
+                            {
+                                handledConditions.Add(condition);
+                            }
                             this.StrategyConditions.Add(condition);
                         }
                         else if (actionParts.Length == 4)
