@@ -14,7 +14,7 @@ namespace AlveTro.Helper
         {
             // Null or text that does not parse leaves basevalue at 0, which gives an empty string.
             decimal.TryParse(value?.ToString(), out var basevalue);
-            return basevalue > 0 ? "+" : (basevalue < 0 ? "0" : string.Empty);
+            return basevalue > 0 ? "+" : (basevalue < 0 ? "-" : string.Empty);
         }
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
