@@ -341,9 +341,12 @@ public class ViewManagerViewModel : ViewModelBase
 
                 try
                 {
-                    // A failed save is logged and swallowed. The active name below still switches
-                    // to this view.
-                    globalFileConfigService.SetJsonValue("VIEWMANAGER", "SELECTIONBOXVIEW", value.ViewName, value);
+                    // Only custom views are saved. A failed save is logged and swallowed. The
+                    // active name below still switches to this view.
+                    if (!value.IsDefault)
+                    {
+                        globalFileConfigService.SetJsonValue("VIEWMANAGER", "SELECTIONBOXVIEW", value.ViewName, value);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -463,14 +466,17 @@ public class ViewManagerViewModel : ViewModelBase
         {
             var firstView = ColumnViews.First();
             // The CurrentColumnView setter already sets ActiveColumnViewName and re-saves this
-            // view. The first view therefore becomes active whether or not the deleted view was
-            // active, and the branch below assigns the same name again.
-            CurrentColumnView = firstView;
-
+            // view, and the branch below assigns the same name again.
             if (isActiveView)
             {
+                CurrentColumnView = firstView;
                 ActiveColumnViewName = firstView.ViewName;
                 logger.LogInformation("Active column view was deleted. New active view: '{NewViewName}'", firstView.ViewName);
+            }
+            else
+            {
+                currentColumnView = null;
+                RaisePropertyChanged(nameof(CurrentColumnView));
             }
         }
     }
@@ -494,12 +500,16 @@ public class ViewManagerViewModel : ViewModelBase
             var firstView = SelectionBoxViews.First();
             // As with column views, the CurrentSelectionBoxView setter already switches the active
             // name to the first view.
-            CurrentSelectionBoxView = firstView;
-
             if (isActiveView)
             {
+                CurrentSelectionBoxView = firstView;
                 ActiveSelectionBoxViewName = firstView.ViewName;
                 logger.LogInformation("Active selection box view was deleted. New active view: '{NewViewName}'", firstView.ViewName);
+            }
+            else
+            {
+                currentSelectionBoxView = null;
+                RaisePropertyChanged(nameof(CurrentSelectionBoxView));
             }
         }
         else
@@ -1001,8 +1011,8 @@ public class ViewManagerViewModel : ViewModelBase
                 var matchingView = selectionBoxViews.FirstOrDefault(v => v.ViewName.Equals(viewNameToFind, StringComparison.OrdinalIgnoreCase));
                 if (matchingView != null)
                 {
-                    // The setter also saves this view under the new database's configuration and
-                    // persists the name.
+                    // The setter also saves a custom view under the new database's configuration
+                    // and persists the name.
                     CurrentSelectionBoxView = matchingView;
                     logger.LogInformation("Refreshed active selection box view: {ViewName}", matchingView.ViewName);
                 }
