@@ -163,7 +163,7 @@ namespace LorraBex.DalrevoLabelPrinter
 
                 // Copy the temp datatable, for soft edits
                 LabelPrintingDataSet.ReportOCLineItemDataTable tempTable
-                    = (LabelPrintingDataSet.ReportOCLineItemDataTable)inTable.Copy();
+                    = (LabelPrintingDataSet.ReportOCLineItemDataTable)(inTable ?? mainDataSet.ReportOCLineItem).Copy();
 
                 // Create some dummy elements on the front of the print list (for formatting purposes)
 
