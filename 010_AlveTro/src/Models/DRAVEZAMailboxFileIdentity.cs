@@ -60,12 +60,13 @@ public class DRAVEZAMailboxFileIdentity
                 Directory.CreateDirectory(Path.GetDirectoryName(filedPath)!);
 
                 // Move the file instead of copying then deleting
-                DRAVEZAMailboxItem.LocalFileName.TryMove(filedPath, true);
+                if (!DRAVEZAMailboxItem.LocalFileName.TryMove(filedPath, true))
+                    return false;
 
                 // Track new local file name
                 DRAVEZAMailboxItem.LocalFileName = filedPath;
 
-                // Success is reported even when TryMove fails, because its result is not checked.
+                // Success is reported only when TryMove succeeded.
                 return true;
             }
         }
