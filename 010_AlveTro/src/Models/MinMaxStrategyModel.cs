@@ -40,10 +40,10 @@ public class MinMaxStrategyModel
 
         return PlusMinusUnitTypeIndex switch
         {
-            0 => isPlus ? $" * {1 + increments / 100}" : $" * {1 - increments / 100}", // Percent
+            0 => isPlus ? FormattableString.Invariant($" * {1 + increments / 100}") : FormattableString.Invariant($" * {1 - increments / 100}"), // Percent
             1 => string.Empty, // Rounding Points
-            2 => isPlus ? $" + {increments / 100}" : $" - {increments / 100}", // Cents
-            3 => isPlus ? $" + {increments}" : $" - {increments}", // Dollars
+            2 => isPlus ? FormattableString.Invariant($" + {increments / 100}") : FormattableString.Invariant($" - {increments / 100}"), // Cents
+            3 => isPlus ? FormattableString.Invariant($" + {increments}") : FormattableString.Invariant($" - {increments}"), // Dollars
             _ => string.Empty
         };
     }
