@@ -42,10 +42,16 @@ public class DevExpressExcelBcpImporter(ILogger<DevExpressExcelBcpImporter> logg
         for (int c = 0; c < colCount; c++)
         {
             // Header cells without text, such as blanks or numbers, fall back to "Column" plus the
-            // zero-based index, e.g. the third column becomes "Column2". Duplicate header names
-            // are passed to Columns.Add unchanged.
+            // zero-based index, e.g. the third column becomes "Column2". A header name already
+            // taken by an earlier column gets a numeric suffix, e.g. "Name_1".
             var colName = ws.Cells[usedRange.TopRowIndex, usedRange.LeftColumnIndex + c].Value.TextValue?.Trim()
                 ?? $"Column{c}";
+            var baseName = colName;
+            int suffix = 1;
+            while (dataTable.Columns.Cast<DataColumn>().Any(dc => dc.ColumnName == colName))
+            {
+                colName = $"{baseName}_{suffix++}";
+            }
             // Every column is typed as string so the table can be bulk loaded without inferring
             // types per cell.
             dataTable.Columns.Add(colName, typeof(string));
