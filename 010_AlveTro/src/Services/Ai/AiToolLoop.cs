@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
@@ -174,9 +175,14 @@ public sealed class AiToolLoop
             );
 
             // Any stop reason other than tool_use ends the turn, including max_tokens or a missing
-            // stop_reason, and returns whatever text was collected.
+            // stop_reason, and returns whatever text was collected. A response cut off while it
+            // still holds a tool_use block fails the turn, since that call would never get a result.
             if (stopReason != "tool_use")
             {
+                if (content.Any(p => p?["type"]?.ToString() == "tool_use"))
+                {
+                    return AiTurnResult.Fail("The AI response was cut off before it finished. Please try again.");
+                }
                 return AiTurnResult.Ok(finalText, toolNames);
             }
 
