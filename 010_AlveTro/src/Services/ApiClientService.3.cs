@@ -181,9 +181,14 @@ namespace AlveTro.Services
                 logger.LogWarning(ex, "API call failed for {CacheKey}, attempting cache fallback", cacheKey);
             }
 
-            // Reached on any miss, including an authoritative NotFound, so an expired cached store
-            // is still served as Found even when the server says the store is gone. The returned
-            // outcome is NotFound or Unreachable only when the cache is empty too.
+            // An authoritative NotFound is returned as is; only a transient miss may fall back to
+            // an expired cached store. The returned outcome is Unreachable only when the cache is
+            // empty too.
+            if (outcome == StoreLookupOutcome.NotFound)
+            {
+                return new StoreLookupResult(null, outcome);
+            }
+
             var cachedStore = await gca.GetExpiredAsync<RSStore>(cacheKey);
 
             if (cachedStore != null)
@@ -484,15 +489,15 @@ namespace AlveTro.Services
 
         /// <summary>
         /// Retrieves contacts for a specific store from the API. Uses a 7-day cache
-        /// with stale fallback; the cache key depends on whether support employees are included.
+        /// with stale fallback; the cache key depends on whether support employees and deleted contacts are included.
         /// fetchAll fetches every contact, the support employees included.
         /// </summary>
         public async Task<StoreContactsResponse> GetStoreContactsAsync(string storeNumber, int vendorId, bool includeSupportEmployees = false, bool showDeleted = false, bool fetchAll = false)
         {
             includeSupportEmployees |= fetchAll;
-            // showDeleted is not part of the cache key, so a call with showDeleted=true can share
-            // a cache entry with one made without it, and the reverse.
-            return await WithCacheAsync(ApiCacheKeys.StoreContacts(storeNumber, vendorId, includeSupportEmployees), ApiCacheTtl.Days7, async () =>
+            // showDeleted is part of the cache key, so calls with and without it keep separate
+            // cache entries.
+            return await WithCacheAsync(ApiCacheKeys.StoreContacts(storeNumber, vendorId, includeSupportEmployees, showDeleted), ApiCacheTtl.Days7, async () =>
             {
                 try
                 {
@@ -575,7 +580,7 @@ namespace AlveTro.Services
                 {
                     if (response.IsSuccessStatusCode)
                     {
-                        // Invalidate both filter variants of this store's contacts list
+                        // Invalidate all filter variants of this store's contacts list
                         InvalidateStoreContactsCache(storeNumber, vendorId);
                         return new DeleteContactResponse { IsSuccess = true };
                     }
@@ -603,13 +608,15 @@ namespace AlveTro.Services
         }
 
         /// <summary>
-        /// Clears both cached contact-list variants (with and without support employees) so a
-        /// mutation is never masked by stale data.
+        /// Clears all cached contact-list variants (with and without support employees or deleted
+        /// contacts) so a mutation is never masked by stale data.
         /// </summary>
         public void InvalidateStoreContactsCache(string storeNumber, int vendorId)
         {
             gca.Remove(ApiCacheKeys.StoreContacts(storeNumber, vendorId, false));
             gca.Remove(ApiCacheKeys.StoreContacts(storeNumber, vendorId, true));
+            gca.Remove(ApiCacheKeys.StoreContacts(storeNumber, vendorId, false, true));
+            gca.Remove(ApiCacheKeys.StoreContacts(storeNumber, vendorId, true, true));
         }
 
         /// <summary>

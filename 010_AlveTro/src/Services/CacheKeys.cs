@@ -26,13 +26,13 @@ public static class ApiCacheKeys
     public static string AllZones => "sybefen-zones-all.json";
 
     /// <summary>
-    /// The support variant uses its own file name, so lists with and without support employees are
-    /// never cached under the same key.
+    /// The support and deleted variants use their own file names, so lists with and without support
+    /// employees or deleted contacts are never cached under the same key.
     /// </summary>
-    public static string StoreContacts(string storeNumber, int vendorId, bool includeSupportEmployees = false)
+    public static string StoreContacts(string storeNumber, int vendorId, bool includeSupportEmployees = false, bool showDeleted = false)
         => includeSupportEmployees
-            ? $"store-contacts-{Sanitize(storeNumber)}-{vendorId}-support.enc"
-            : $"store-contacts-{Sanitize(storeNumber)}-{vendorId}.enc";
+            ? $"store-contacts-{Sanitize(storeNumber)}-{vendorId}-support{(showDeleted ? "-deleted" : "")}.enc"
+            : $"store-contacts-{Sanitize(storeNumber)}-{vendorId}{(showDeleted ? "-deleted" : "")}.enc";
 
     public static string StoreDetail(string storeNumber, int vendorId) => $"store-{Sanitize(storeNumber)}-{vendorId}.enc";
 
