@@ -413,8 +413,8 @@ public class ApiCloudSyncProxy : ICloudSyncProxy
                             JsonValueKind.True => true,
                             JsonValueKind.False => false,
                             JsonValueKind.Number => je2.TryGetInt64(out var l) ? (object)l
-                                                  : je2.TryGetDouble(out var d) ? (object)d
-                                                  : je2.GetDecimal(),
+                                                  : je2.TryGetDecimal(out var d) ? (object)d
+                                                  : je2.GetDouble(),
                             _ => (object?)je2.GetString() ?? DBNull.Value
                         };
                     }
