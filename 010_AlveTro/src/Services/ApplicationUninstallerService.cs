@@ -248,9 +248,12 @@ namespace AlveTro.Services
                 }
                 else
                 {
-                    // An unquoted path containing spaces is split at its first space, so
-                    // "C:\Program Files\x.exe /S" yields the file name "C:\Program".
-                    var parts = uninstallString.Split(' ', 2);
+                    // An unquoted path is cut just after its ".exe", so "C:\Program Files\x.exe /S"
+                    // keeps its spaces; without ".exe" it is split at its first space.
+                    var exeEnd = uninstallString.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+                    var parts = exeEnd > 0
+                        ? new[] { uninstallString.Substring(0, exeEnd + 4), uninstallString.Substring(exeEnd + 4).Trim() }
+                        : uninstallString.Split(' ', 2);
                     var fileName = parts[0];
                     var args = parts.Length > 1 ? parts[1] : "";
 
