@@ -229,6 +229,8 @@ namespace AlveTro.Services.AutoUpdate
 					_debugTargetVersion));
 			}
 
+			try
+			{
 			// ── Source of truth: Manager API ───────────────────────────────────────────
 			var managerResult = await CheckForUpdateViaManagerAsync();
 
@@ -314,6 +316,12 @@ namespace AlveTro.Services.AutoUpdate
 				true,
 				velopackMsg,
 				_updateInfo.TargetFullRelease.Version.ToString()));
+			}
+			catch (Exception ex)
+			{
+				logger.LogError(ex, "Failed to check for updates");
+				return Result<CheckForUpdatesResult>.Failure(ex);
+			}
 		}
 
 		/// <summary>
