@@ -23,7 +23,8 @@ internal class SpecificVersionSource : IUpdateSource
     }
 
     /// <summary>
-    /// Returns at most one asset, the first whose version string equals the target. An empty feed
+    /// Returns at most one asset whose version string equals the target, preferring a full package
+    /// over a delta. An empty feed
     /// comes back when the base feed is empty or lacks the target, so the updater finds nothing to
     /// install rather than a newer release.
     /// </summary>
@@ -57,8 +58,10 @@ internal class SpecificVersionSource : IUpdateSource
                 fullFeed.Assets.Length, _targetVersion);
 
             // Filter to only the specific version
-            var specificVersion = fullFeed.Assets.FirstOrDefault(a =>
-                a.Version != null && a.Version.ToString() == _targetVersion);
+            var specificVersion = fullFeed.Assets
+                .Where(a => a.Version != null && a.Version.ToString() == _targetVersion)
+                .OrderBy(a => a.Type == VelopackAssetType.Full ? 0 : 1)
+                .FirstOrDefault();
 
             // Matching is ordinal string equality on Version.ToString(), so the target must be
             // written exactly as the feed's versions print.
