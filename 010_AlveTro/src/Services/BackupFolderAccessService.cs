@@ -209,6 +209,8 @@ ELSE
                     // Quotes are removed so the path and account cannot break out of their quoted
                     // icacls arguments.
                     var safeFolder = folder.Replace("\"", string.Empty);
+                    // Trailing backslashes are doubled so they do not escape the closing quote.
+                    safeFolder += new string('\\', safeFolder.Length - safeFolder.TrimEnd('\\').Length);
                     var safeAccount = account.Replace("\"", string.Empty);
                     // (OI)(CI)RX grants read and execute that files and subfolders inherit, which
                     // is what reading backup files needs.
