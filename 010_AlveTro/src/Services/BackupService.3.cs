@@ -110,13 +110,13 @@ namespace AlveTro.Services
                     else
                     {
                         // This fallback keeps the stored Sequence and IsActive values as they are,
-                        // and skips soft-deleted steps. It does not filter on the strategy's own
-                        // DeleteDate.
+                        // and skips soft-deleted steps. It also skips steps of a soft-deleted
+                        // strategy.
                         var stepRows = await databaseService.QueryAsync<dynamic>(
                             @"SELECT pss.Name AS StepName, pss.RuleText AS StepValue, pss.Sequence, pss.IsActive
                           FROM PricingStrategySteps pss
                           INNER JOIN PricingStrategies ps ON ps.PricingStrategyId = pss.PricingStrategyId
-                          WHERE ps.Name = @StrategyName AND pss.DeleteDate IS NULL
+                          WHERE ps.Name = @StrategyName AND ps.DeleteDate IS NULL AND pss.DeleteDate IS NULL
                           ORDER BY pss.Sequence",
                             new { StrategyName = strategyName }) ?? new List<dynamic>();
                         foreach (var row in stepRows)
