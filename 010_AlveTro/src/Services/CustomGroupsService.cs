@@ -126,6 +126,7 @@ namespace AlveTro.Services
                 if (settings.GroupID == 0)
                 {
                     await databaseService.InsertAsync(customGroup);
+                    settings.GroupID = customGroup.GroupID;
                 }
                 else
                 {
