@@ -288,7 +288,7 @@ namespace AlveTro.Services
 					await DRAVEZABatchFinalized(batch.ID);
 					// Only clears FuturePrice where the new CurrentPrice took effect. A row whose
 					// future price changed since the batch was built keeps its pending value.
-					var sql2 = "UPDATE m\r\nSET \r\n    m.FuturePrice  = 0\r\nFROM [mainTable] m\r\nINNER JOIN (\r\n    SELECT \r\n        RIGHT('00000' + eb.MemberNumber, 5) AS MemberNumber,\r\n        ebd.ItemNumber,\r\n        ebd.FuturePrice\r\n    FROM DRAVEZAMailBox_ExportBatchDetails ebd\r\n    INNER JOIN DRAVEZAMailBox_ExportBatch eb ON ebd.DRAVEZAMailBox_ExportBatch_ID = eb.ID\r\n    WHERE eb.ID = @BatchId\r\n) b ON RIGHT('00000' + m.StoreNumber, 5) = b.MemberNumber\r\n    AND m.SKU = b.ItemNumber and m.FuturePrice = m.CurrentPrice";
+					var sql2 = "UPDATE m\r\nSET \r\n    m.FuturePrice  = 0\r\nFROM [" + mainTableName?.Replace("]", "]]") + "] m\r\nINNER JOIN (\r\n    SELECT \r\n        RIGHT('00000' + eb.MemberNumber, 5) AS MemberNumber,\r\n        ebd.ItemNumber,\r\n        ebd.FuturePrice\r\n    FROM DRAVEZAMailBox_ExportBatchDetails ebd\r\n    INNER JOIN DRAVEZAMailBox_ExportBatch eb ON ebd.DRAVEZAMailBox_ExportBatch_ID = eb.ID\r\n    WHERE eb.ID = @BatchId\r\n) b ON RIGHT('00000' + m.StoreNumber, 5) = b.MemberNumber\r\n    AND m.SKU = b.ItemNumber and m.FuturePrice = m.CurrentPrice";
 					await databaseService.ExecuteAsync(sql2, new { BatchId }, commandTimeout: 300);
 					logger.LogInformation($"   Batch '{batch.Description}' with {exportBatchCount} Items was SUCCESSFULLY Uploaded and Processed");
 					// Records the finalize date as a short date string in the current culture.
