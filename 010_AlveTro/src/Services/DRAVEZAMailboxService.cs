@@ -433,9 +433,9 @@ namespace AlveTro.Services
         /// <summary>
         /// Files are moved from the type-named folders under the mailbox root into member/type
         /// folders, taking the member number from the second underscore-separated part of the name.
-        /// A move happens only when the third part parses as yyyyMMdd-hhmmss, where hh is the
-        /// 12-hour clock, so 13 through 23 fail to parse. The source folder is then deleted whether
-        /// or not each file moved, so files that were not moved are removed along with it.
+        /// A move happens only when the third part parses as yyyyMMdd-HHmmss, on the 24-hour
+        /// clock. The source folder is then deleted only when no files remain in it, so files
+        /// that were not moved stay where they were.
         /// </summary>
         private void MigrateOldMailboxFiles()
         {
@@ -462,7 +462,7 @@ namespace AlveTro.Services
                                 var memberNumberPath = Path.Combine(this.MailboxFilePath, DRAVEZA.PaddedMemberNumber(memberNumber));
 
                                 DateTime myDate;
-                                if(DateTime.TryParseExact(parts[2].Trim(), "yyyyMMdd-hhmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out myDate))
+                                if(DateTime.TryParseExact(parts[2].Trim(), "yyyyMMdd-HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out myDate))
                                 {
                                     var destination = Path.Combine(memberNumberPath, dravezaMailboxItemType.ToString());
                                     Directory.CreateDirectory(destination);
@@ -480,7 +480,8 @@ namespace AlveTro.Services
                         }
                     }
 
-                    DirectoryHelper.DeleteAllFilesAndFolders(dravezaMailboxItemTypeFolderPath, true);
+                    if (!Directory.EnumerateFiles(dravezaMailboxItemTypeFolderPath, "*", SearchOption.AllDirectories).Any())
+                        DirectoryHelper.DeleteAllFilesAndFolders(dravezaMailboxItemTypeFolderPath, true);
                 }
             }
         }
@@ -916,7 +917,7 @@ namespace AlveTro.Services
                     // The insert copies MMVendorData rows for item numbers on this order that have
                     // no mainTable row with the same SKU under any store number. Cost is written
                     // into Cost, StoreCost and Cost2. StoreNumber comes from the @StoreNumber
-                    // parameter, which is the padded member number of the file.
+                    // parameter, which is the file's member number with leading zeros removed.
                     string createSQL = @"INSERT INTO [mainTable]  
 (
        [StoreNumber]
@@ -1015,16 +1016,15 @@ SELECT
       ,[LastPriceChange]
 FROM MMVendorData v
 INNER JOIN (
-	SELECT oc.ItemNumber
+	SELECT DISTINCT oc.ItemNumber
 	FROM DRAVEZAMailBox_ORDCNFM_Detail oc
 	LEFT OUTER JOIN [mainTable] m on m.SKU = oc.ItemNumber
 	WHERE oc.OrderID = @OrderID AND m.SKU IS NULL" + alsoUnderObriToNumber + @"
 	) missing on missing.ItemNumber = v.SKU;";
 
-                    // The StoreNumber passed here is padded. The history update below joins on the
-                    // unpadded form it derives in SQL, so rows inserted here with a padded number
-                    // will only match the history join if the two forms coincide.
-                    var createSQLResult = await databaseService.ExecuteAsync(createSQL, new { StoreNumber = DRAVEZA.PaddedMemberNumber(importResult.DRAVEZAMailboxFileLoadResult.MemberNumber), OrderID = order.OrderID });
+                    // The StoreNumber passed here has its leading zeros removed, the same form the
+                    // history update below derives in SQL, so rows inserted here match its join.
+                    var createSQLResult = await databaseService.ExecuteAsync(createSQL, new { StoreNumber = DRAVEZA.PaddedMemberNumber(importResult.DRAVEZAMailboxFileLoadResult.MemberNumber).TrimStart('0'), OrderID = order.OrderID });
 
                     orderUpdate.RecordsAdded = createSQLResult;
                     var message = $"Added {createSQLResult} New Skus From ORDCNFM";
@@ -1037,9 +1037,9 @@ INNER JOIN (
                     // The history CTE buckets QuantityShipped by calendar month relative to
                     // GETDATE(). H0 is the current month, H1 the previous month, and so on through
                     // H12. It matches on both month and year, so if today is in March 2025, H1
-                    // covers February 2025 and H12 covers March 2024. Only rows of this one
-                    // OrderID are summed, so each order's update overwrites History0 to History12
-                    // with that order's quantities alone. Last12 sums H1 through H12 and excludes
+                    // covers February 2025 and H12 covers March 2024. Rows of every order are
+                    // summed for the item numbers on this OrderID, so History0 to History12 hold
+                    // the full shipped quantities of those SKUs. Last12 sums H1 through H12 and excludes
                     // the current month. StoreNumber is the member number with leading zeros
                     // removed by PATINDEX, and the '.' guard makes an all-zero value yield an
                     // empty string. That number is compared with mainTable.StoreNumber.
@@ -1064,7 +1064,7 @@ INNER JOIN (
     FROM
         [dbo].[DRAVEZAMailBox_ORDCNFM_Detail]
     WHERE
-        OrderID = @OrderID
+        ItemNumber IN (SELECT ItemNumber FROM [dbo].[DRAVEZAMailBox_ORDCNFM_Detail] WHERE OrderID = @OrderID)
     GROUP BY
         SUBSTRING(MemberNumber, PATINDEX('%[^0]%', MemberNumber+'.'), LEN(MemberNumber)), ItemNumber
 )
