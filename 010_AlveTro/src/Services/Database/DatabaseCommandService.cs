@@ -16,13 +16,12 @@ namespace AlveTro.Services.Database
     /// </summary>
     public class DatabaseCommandService : IDisposable
     {
-        private readonly Lock _sqlBlockLock = new();
+        private static readonly Lock _sqlBlockLock = new();
         private readonly IConnectionStringProvider connectionStringProvider;
         private readonly ILogger<DatabaseCommandService> logger;
         /// <summary>
         /// This field is static, so one block is shared by every instance and every thread.
-        /// _sqlBlockLock belongs to each instance, which means it only serializes callers that use
-        /// the same instance.
+        /// _sqlBlockLock is static as well, so it serializes callers across all instances.
         /// </summary>
         private static StringBuilder sqlBlock;
         private bool _disposed;
@@ -45,7 +44,13 @@ namespace AlveTro.Services.Database
         {
             try
             {
-                // Each call builds a fresh connection from the current connection string. Dapper
+                // A given transaction runs on the connection that owns it, which the caller keeps.
+                if (transaction != null)
+                {
+                    return transaction.Connection.Execute(sql, param, transaction, commandTimeout, commandType);
+                }
+
+                // Otherwise each call builds a fresh connection from the current connection string. Dapper
                 // opens the closed connection for the command and closes it afterwards, and the
                 // using disposes it.
                 using (var connection = new SqlConnection(connectionStringProvider.ActiveConnectionString))
@@ -372,6 +377,8 @@ namespace AlveTro.Services.Database
         ///          <c>-1</c> if the execution fails or there are no commands to execute.</returns>
         public int ExecuteBlock()
         {
+            using var blockScope = _sqlBlockLock.EnterScope();
+
             // An empty or never-created block returns -1, the same value as a failed execution.
             if (sqlBlock == null || sqlBlock.Length == 0)
             {
