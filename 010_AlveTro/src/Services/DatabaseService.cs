@@ -3734,12 +3734,13 @@ END;";
 
         var builder = new SqlConnectionStringBuilder(connectionString) { ConnectTimeout = 5 };
         var newDatabaseName = builder.InitialCatalog;
+        builder.InitialCatalog = "master"; // Switch context to 'master' for database creation
 
         try
         {
             await progressUpdater.RunWithSplashAsync(async () =>
             {
-                using IDbConnection masterConnection = new SqlConnection(connectionStringProvider.MasterConnectionString);
+                using IDbConnection masterConnection = new SqlConnection(builder.ConnectionString);
                 var createDatabaseSql = MeltaNex.CreateNewDatabaseSQL(newDatabaseName, "");
                 await masterConnection.ExecuteAsync(createDatabaseSql).ConfigureAwait(false);
                 // The new database becomes active only after CREATE succeeds. On failure the

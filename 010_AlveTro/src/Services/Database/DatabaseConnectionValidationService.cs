@@ -285,22 +285,22 @@ public class DatabaseConnectionValidationService
             return false;
         }
 
-        SqlConnectionStringBuilder builder = new(connectionString)
-        {
-            ConnectTimeout = 5
-        };
-
-        string newDatabaseName = builder.InitialCatalog;
-        builder.InitialCatalog = "master"; // Switch context to 'master' for database creation
-
         try
         {
+            SqlConnectionStringBuilder builder = new(connectionString)
+            {
+                ConnectTimeout = 5
+            };
+
+            string newDatabaseName = builder.InitialCatalog;
+            builder.InitialCatalog = "master"; // Switch context to 'master' for database creation
+
             // The active connection string is switched only after the CREATE succeeds; if it
             // throws, the previous database stays active.
             await progressUpdater.RunWithSplashAsync(async () =>
             {
                 // Create the database
-                using var masterConnection = new SqlConnection(connectionStringProvider.MasterConnectionString);
+                using var masterConnection = new SqlConnection(builder.ConnectionString);
 
                 string sql = MeltaNex.CreateNewDatabaseSQL(newDatabaseName, "");
 
