@@ -1834,12 +1834,18 @@ END;";
                     return -1;
                 }
 
-                // General errors: increase timeout and retry
+                // Timeouts: increase timeout and retry; other errors are not retried
                 if (retryCount >= MaxRetryCount)
                 {
                     logger.LogError(lastException,
                         "❌ Max retries reached. Execute failed after {RetryCount} attempts. SQL: {SqlPreview}",
                         MaxRetryCount, sql.Length > 100 ? sql.Substring(0, 100) + "..." : sql);
+                    return -1;
+                }
+
+                if (sqlEx.Number != -2)
+                {
+                    logger.LogError(sqlEx, "SQL Exception: {SqlQuery}, Params: {Parameters}", sql, param);
                     return -1;
                 }
 
@@ -2080,6 +2086,12 @@ END;";
                     return new List<TEntity>();
                 }
 
+                if (sqlEx.Number != -2)
+                {
+                    logger.LogError(sqlEx, "SQL Exception: {SqlQuery}, Params: {Parameters}", sql, param);
+                    return new List<TEntity>();
+                }
+
                 // Increase timeout by 2x each retry, max 3600 seconds (1 hour)
                 timeouts.TimeoutCount++;
                 // Timeout growth: a 30 s fallback becomes 60, 120, 240. The stored 600 s becomes
@@ -2213,6 +2225,12 @@ END;";
                         MaxRetryCount);
 
                     // return empty list instead of Exception
+                    return new List<TEntity>();
+                }
+
+                if (sqlEx.Number != -2)
+                {
+                    logger.LogError(sqlEx, "SQL Exception: {SqlQuery}, Params: {Parameters}", sql, param);
                     return new List<TEntity>();
                 }
 

@@ -302,6 +302,12 @@ public class SqlTimeoutManagementService : IDisposable
                     return [];
                 }
 
+                if (sqlEx.Number != -2)
+                {
+                    logger.LogError(sqlEx, "Exception: {SqlQuery}, Params: {Parameters}", sql, param);
+                    return [];
+                }
+
                 timeouts.TimeoutCount++;
                 // Doubling is capped at 3600 seconds. For example, 30 becomes 60, then 120, then
                 // 240, while 2400 becomes 3600.
@@ -386,6 +392,12 @@ public class SqlTimeoutManagementService : IDisposable
                 if (retryCount >= MaxRetryCount)
                 {
                     logger.LogError(sqlEx, "Max retries reached. Query failed after {RetryCount} attempts", MaxRetryCount);
+                    return [];
+                }
+
+                if (sqlEx.Number != -2)
+                {
+                    logger.LogError(sqlEx, "Exception: {SqlQuery}, Params: {Parameters}", sql, param);
                     return [];
                 }
 
