@@ -292,13 +292,18 @@ namespace AlveTro.Services.Database
                         }
                     }
 
-                    // Once three ordinary retries are used up, the error is logged and an empty
-                    // list is returned. Callers cannot tell a failed query from one that found no
-                    // rows.
+                    // Once three ordinary retries are used up, the error is logged and passed on
+                    // to the caller.
                     if (retryCount >= MaxRetryCount)
                     {
                         logger.LogError(sqlEx, "Max retries reached. Query failed after {RetryCount} attempts", MaxRetryCount);
-                        return new List<TEntity>();
+                        throw;
+                    }
+
+                    if (sqlEx.Number != -2)
+                    {
+                        logger.LogError(sqlEx, "Exception: {SqlQuery}, Params: {Parameters}", sql, param);
+                        throw;
                     }
 
                     // Update timeout and retry with exponential backoff
@@ -321,7 +326,7 @@ namespace AlveTro.Services.Database
                 catch (Exception ex)
                 {
                     logger.LogError(ex, "Exception: {SqlQuery}, Params: {Parameters}", sql, param);
-                    return new List<TEntity>();
+                    throw;
                 }
             }
         }
@@ -402,7 +407,13 @@ namespace AlveTro.Services.Database
                     if (retryCount >= MaxRetryCount)
                     {
                         logger.LogError(sqlEx, "Max retries reached. Query failed after {RetryCount} attempts", MaxRetryCount);
-                        return new List<TEntity>();
+                        throw;
+                    }
+
+                    if (sqlEx.Number != -2)
+                    {
+                        logger.LogError(sqlEx, "Exception: {SqlQuery}, Params: {Parameters}", sql, param);
+                        throw;
                     }
 
                     // Update timeout and retry with exponential backoff
@@ -418,7 +429,7 @@ namespace AlveTro.Services.Database
                 catch (Exception ex)
                 {
                     logger.LogError(ex, "Exception: {SqlQuery}, Params: {Parameters}", sql, param);
-                    return new List<TEntity>();
+                    throw;
                 }
             }
         }
