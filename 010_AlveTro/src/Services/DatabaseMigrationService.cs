@@ -253,7 +253,7 @@ namespace AlveTro.Services
             {
                 cmd.Transaction = tx;
                 cmd.CommandText = @"
-                    SELECT i.name
+                    SELECT i.name, i.is_unique_constraint
                     FROM sys.indexes i
                     JOIN sys.index_columns ic ON i.object_id = ic.object_id AND i.index_id = ic.index_id
                     JOIN sys.columns c ON ic.object_id = c.object_id AND ic.column_id = c.column_id
@@ -265,7 +265,9 @@ namespace AlveTro.Services
                 await using DbDataReader reader = await cmd.ExecuteReaderAsync();
                 while (await reader.ReadAsync())
                 {
-                    drops.Add($"DROP INDEX [{reader.GetString(0)}] ON [{table}];");
+                    drops.Add(reader.GetBoolean(1)
+                        ? $"ALTER TABLE [{table}] DROP CONSTRAINT [{reader.GetString(0)}];"
+                        : $"DROP INDEX [{reader.GetString(0)}] ON [{table}];");
                 }
             }
 
@@ -326,7 +328,12 @@ namespace AlveTro.Services
                     JOIN sys.index_columns ic ON i.object_id = ic.object_id AND i.index_id = ic.index_id
                     JOIN sys.columns c ON ic.object_id = c.object_id AND ic.column_id = c.column_id
                     JOIN sys.tables t ON t.object_id = i.object_id
-                    WHERE t.name = @Table AND c.name = @Column AND i.is_primary_key = 0
+                    WHERE t.name = @Table AND i.is_primary_key = 0 AND ic.is_included_column = 0
+                      AND EXISTS (
+                          SELECT 1
+                          FROM sys.index_columns ic2
+                          JOIN sys.columns c2 ON ic2.object_id = c2.object_id AND ic2.column_id = c2.column_id
+                          WHERE ic2.object_id = i.object_id AND ic2.index_id = i.index_id AND c2.name = @Column)
                     ORDER BY i.name, ic.key_ordinal";
                 cmd.Parameters.Add(new SqlParameter("@Table", table));
                 cmd.Parameters.Add(new SqlParameter("@Column", column));
