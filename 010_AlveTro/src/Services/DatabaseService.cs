@@ -668,9 +668,9 @@ SELECT
         {
             if (value == null)
             {
-                // A null list stores an empty setting but leaves the cached _importExclude in
-                // place.
+                // A null list stores an empty setting and clears the cached _importExclude.
                 applicationSettingsService.SetValue(ApplicationSettingKey.ImportExclude, string.Empty);
+                _importExclude = string.Empty;
                 return;
             }
 
@@ -678,10 +678,8 @@ SELECT
             var importExcludeFormattedValue = value.Select(x => x.Trim().Replace(" ", string.Empty)).ToList();
             
             const string delimiter = "|";
-            // The setter does not refresh the _importExclude cache, so ImportExclude returns the
-            // old value until it is set directly or the caches are reset.
-            applicationSettingsService.SetValue(ApplicationSettingKey.ImportExclude,
-                string.Join(delimiter, importExcludeFormattedValue));
+            // Stored through ImportExclude, which also refreshes the _importExclude cache.
+            ImportExclude = string.Join(delimiter, importExcludeFormattedValue);
         }
     }
 
@@ -1074,17 +1072,21 @@ SELECT
 
     public int ExecuteBlock()
     {
-        // -1 also means "nothing queued", the same value Execute returns on failure.
-        if (sqlBlock == null || sqlBlock.Length == 0)
+        string sql;
+        using (_sqlBlockLock.EnterScope())
         {
-            return -1;
-        }
+            // -1 also means "nothing queued", the same value Execute returns on failure.
+            if (sqlBlock == null || sqlBlock.Length == 0)
+            {
+                return -1;
+            }
 
-        var sql = sqlBlock.ToString();
-        // This sync path reads and resets sqlBlock outside _sqlBlockLock. Lines added while
-        // Execute runs are discarded by the reset.
+            // The block is taken and cleared under the lock, so lines added while Execute runs
+            // queue into a fresh batch.
+            sql = sqlBlock.ToString();
+            sqlBlock = new StringBuilder();
+        }
         var result = Execute(sql, commandTimeout: 300);
-        sqlBlock = new StringBuilder();
         return result;
     }
 
@@ -3842,7 +3844,8 @@ public async Task EnsureScriptsExecutedForVersionAsync(
             try
             {
                 // Pass the stored parameters dictionary directly
-                await ExecuteNonQueryAsync(sql, parameters).ConfigureAwait(false);
+                await using var connection = new SqlConnection(ActiveConnectionString);
+                await connection.ExecuteAsync(sql, parameters).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -3923,7 +3926,8 @@ public async Task EnsureScriptExecutedForVersionAsync(
         }
 
         // Execute the script
-        await ExecuteNonQueryAsync(sqlScript, parameters).ConfigureAwait(false);
+        await using var connection = new SqlConnection(ActiveConnectionString);
+        await connection.ExecuteAsync(sqlScript, parameters).ConfigureAwait(false);
 
         // Record execution
         await applicationSettingsService
