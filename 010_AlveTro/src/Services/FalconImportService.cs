@@ -350,13 +350,16 @@ public class FalconImportService : IFalconImportService
         onStatus($"Importing {dt.Rows.Count:N0} rows to database...");
         onProgress(0, dt.Rows.Count);
 
-        // The table is emptied before the copy starts. If the copy then fails, [Store] stays empty
-        // or partly filled, because the two steps do not share a transaction.
-        await _databaseService.ExecuteAsync("TRUNCATE TABLE [Store]", commandTimeout: 300);
-
+        // The table is emptied before the copy starts. Both steps share one transaction, so if the
+        // copy fails the earlier contents of [Store] are restored.
         using var conn = new SqlConnection(_connectionStringProvider.ActiveConnectionString);
         await conn.OpenAsync();
-        using var bulkCopy = new SqlBulkCopy(conn)
+        using var tx = conn.BeginTransaction();
+        using (var truncate = new SqlCommand("TRUNCATE TABLE [Store]", conn, tx) { CommandTimeout = 300 })
+        {
+            await truncate.ExecuteNonQueryAsync();
+        }
+        using var bulkCopy = new SqlBulkCopy(conn, SqlBulkCopyOptions.Default, tx)
         {
             DestinationTableName = "Store",
             BatchSize = 10000,
@@ -372,5 +375,6 @@ public class FalconImportService : IFalconImportService
         foreach (DataColumn col in dt.Columns)
             bulkCopy.ColumnMappings.Add(col.ColumnName, col.ColumnName);
         await bulkCopy.WriteToServerAsync(dt);
+        tx.Commit();
     }
 }
