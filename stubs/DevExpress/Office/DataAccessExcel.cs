@@ -4,7 +4,7 @@ using System.ComponentModel;
 
 namespace DevExpress.DataAccess.Excel
 {
-    public enum ExcelDocumentFormat { Xlsx, Csv }
+    public enum ExcelDocumentFormat { Xlsx, Xls, Xlsm, Csv }
 
     public abstract class ExcelSettingsBase { }
 

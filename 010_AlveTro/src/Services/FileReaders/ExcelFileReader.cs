@@ -73,14 +73,14 @@ public class ExcelFileReader : DataImport.Abstractions.IFileReader
             await excelDataSource.FillAsync();
 
             ExcelDataSource source = excelDataSource;
-            // The schema is always requested as Xlsx, whatever the file's extension.
+            // The schema is requested in the format indicated by the file's extension.
             IExcelSchemaProvider? schemaService = source.GetService(typeof(IExcelSchemaProvider)) as IExcelSchemaProvider;
 
             // If the provider service is missing, this throws NullReferenceException.
             FieldInfo[] fields = schemaService!.GetSchema(
                         source.FileName,
                         null,
-                        ExcelDocumentFormat.Xlsx,
+                        GetDocumentFormat(source.FileName),
                         source.SourceOptions,
                         CancellationToken.None);
 
@@ -94,6 +94,17 @@ public class ExcelFileReader : DataImport.Abstractions.IFileReader
         {
             excelDataSource.Dispose();
         }
+    }
+
+    private static ExcelDocumentFormat GetDocumentFormat(string fileName)
+    {
+        return Path.GetExtension(fileName).ToLowerInvariant() switch
+        {
+            ".xls" => ExcelDocumentFormat.Xls,
+            ".xlsm" => ExcelDocumentFormat.Xlsm,
+            ".csv" => ExcelDocumentFormat.Csv,
+            _ => ExcelDocumentFormat.Xlsx
+        };
     }
 
     /// <summary>
@@ -147,6 +158,10 @@ public class ExcelFileReader : DataImport.Abstractions.IFileReader
         exporter.Export();
 
         // set original column names into datatable
+        for (var i = 0; i < dataTable.Columns.Count; i++)
+        {
+            dataTable.Columns[i].ColumnName = Guid.NewGuid().ToString("N");
+        }
         for (var i = 0; i < dataTable.Columns.Count && i < columnNames.Count; i++)
         {
             // Renaming stops at the shorter of the two counts.
