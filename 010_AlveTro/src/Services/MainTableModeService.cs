@@ -124,6 +124,9 @@ public class MainTableModeService : IMainTableModeService
 
         // The drop list is taken before the build, so tables the builder creates are never in it.
         var superseded = await GetTablesThatWouldBeDroppedAsync(targetSingleTable);
+        var modeApplied = false;
+        long rowsBuilt = 0;
+        var dropped = new List<string>();
 
         try
         {
@@ -159,7 +162,7 @@ public class MainTableModeService : IMainTableModeService
                     $"The rebuild failed, so the processing mode was NOT changed and your existing main tables were left in place.\n\n{build.ErrorMessage}");
             }
 
-            var rowsBuilt = build.Value?.RowsBuilt ?? 0;
+            rowsBuilt = build.Value?.RowsBuilt ?? 0;
 
             // PHASE 2 — APPLY THE MODE to the runtime so nothing downstream
             // selects the soon-dropped old tables.
@@ -169,6 +172,7 @@ public class MainTableModeService : IMainTableModeService
             // The flag and caches change before the old tables are dropped, so no later query
             // selects a table that is about to be removed.
             _databaseService.UseSingleMainTable = targetSingleTable;
+            modeApplied = true;
             _databaseService.ResetCachesForDatabaseChange();
 
             // Stray store-fitting lists would mislead every per-store reader
@@ -178,12 +182,10 @@ public class MainTableModeService : IMainTableModeService
             onProgress?.Invoke(2, totalPhases);
             onStatus?.Invoke($"Removing {superseded.Count} superseded main table(s)...");
 
-            var dropped = new List<string>();
             foreach (var table in superseded)
             {
-                // Tables are dropped one at a time. If a drop throws, the catch below reports that
-                // the mode was not changed, even though the flag is already set and earlier tables
-                // are already gone.
+                // Tables are dropped one at a time. If a drop throws, the catch below keeps the
+                // newly built tables and reports that the mode was changed.
                 await _databaseService.ExecuteAsync(MeltaNex.DropTableIfExistsSQL(table));
                 dropped.Add(table);
                 _logger.LogInformation("Main-table mode switch: dropped superseded [{Table}]", table);
@@ -201,8 +203,13 @@ public class MainTableModeService : IMainTableModeService
         }
         catch (Exception ex)
         {
-            // This also catches failures after the mode flag was set, so the setting may already
-            // be changed at this point.
+            // A failure after the mode flag was set keeps the new mode and its built tables.
+            if (modeApplied)
+            {
+                _logger.LogError(ex, "Main-table mode switch to {Target}: mode applied, but cleanup of superseded tables did not finish.", targetName);
+                return new MainTableModeSwitchResult(true, dropped, rowsBuilt,
+                    $"Switched to {targetName} processing. {rowsBuilt:N0} rows built, but removing the superseded main tables did not finish.\n\n{ex.Message}");
+            }
             _logger.LogError(ex, "Main-table mode switch to {Target} FAILED. Setting and existing tables left unchanged.", targetName);
             // Best-effort cleanup of any target-shape table a late-stage
             // failure may have left behind
@@ -238,8 +245,8 @@ public class MainTableModeService : IMainTableModeService
         // OBJECT_ID is checked first so that a missing table gives 0 rather than an error from
         // EXISTS.
         var hasGrain = await _databaseService.ExecuteScalarAsync<int>(
-            $"SELECT CASE WHEN OBJECT_ID(N'[dbo].[{table}]', N'U') IS NOT NULL " +
-            $"AND EXISTS(SELECT 1 FROM [dbo].[{table}] WHERE {grainFilter}) THEN 1 ELSE 0 END");
+            $"IF OBJECT_ID(N'[dbo].[{table}]', N'U') IS NULL SELECT 0 " +
+            $"ELSE SELECT CASE WHEN EXISTS(SELECT 1 FROM [dbo].[{table}] WHERE {grainFilter}) THEN 1 ELSE 0 END");
         if (hasGrain == 1)
             return null; // already built — normal fast-path startup
 
