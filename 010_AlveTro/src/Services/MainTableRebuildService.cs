@@ -378,7 +378,7 @@ public class MainTableRebuildService : IMainTableRebuildService
 
                 // This must run after the conversion so that rows just marked 'Y' keep their flag.
                 // Other vendor-owned rows get 'N'.
-                var markVendorSql = $"UPDATE [{storeMainTableName}] SET UserE1 = 'N' WHERE VendorOwned = 'VEND' AND UserE1 <> 'Y'";
+                var markVendorSql = $"UPDATE [{storeMainTableName}] SET UserE1 = 'N' WHERE VendorOwned = 'VEND' AND (UserE1 IS NULL OR UserE1 <> 'Y')";
                 await _databaseService.ExecuteAsync(markVendorSql, null, null, 300);
             }
 

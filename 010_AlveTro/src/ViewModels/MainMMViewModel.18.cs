@@ -193,7 +193,7 @@ END");
                         await databaseService.ExecuteAsync(sqlString);
                         // Vendor-owned rows not marked 'Y' by the strip step are marked 'N', so
                         // UserE1 is set on every vendor-owned row in scope.
-                        sqlString = "UPDATE [" + mainTableName + "] SET UserE1 = 'N' WHERE VendorOwned = 'VEND' AND UserE1 <> 'Y'" + scope.Where("");
+                        sqlString = "UPDATE [" + mainTableName + "] SET UserE1 = 'N' WHERE VendorOwned = 'VEND' AND (UserE1 IS NULL OR UserE1 <> 'Y')" + scope.Where("");
                         await databaseService.ExecuteAsync(sqlString);
                     }
 

@@ -109,9 +109,8 @@ SET PrimeVendor = CASE WHEN ISNULL(LTRIM(RTRIM(PrimeVendor)), '') = '' THEN LTRI
                         await databaseService.ExecuteAsync(sqlRemoveDSku12Digit);
 
                         // This runs after the conversion so that rows just flagged 'Y' keep that
-                        // value. Because UserE1 <> 'Y' is false for NULL, rows with a NULL UserE1
-                        // are not set to 'N'.
-                        string sqlSetUserE1 = $"UPDATE [{storemainTableName}] SET UserE1 = 'N' WHERE VendorOwned = 'VEND' AND UserE1 <> 'Y'";
+                        // value. Rows with a NULL UserE1 are set to 'N' too.
+                        string sqlSetUserE1 = $"UPDATE [{storemainTableName}] SET UserE1 = 'N' WHERE VendorOwned = 'VEND' AND (UserE1 IS NULL OR UserE1 <> 'Y')";
                         await databaseService.ExecuteAsync(sqlSetUserE1);
 
                     }

@@ -316,7 +316,7 @@ END";
 WHERE (AltSKU LIKE '_____D' OR AltSKU LIKE '_______D') AND (ISNUMERIC(SUBSTRING(AltSKU, 1, 5)) = 1 OR ISNUMERIC(SUBSTRING(AltSKU, 1, 7)) = 1) AND {where};
 UPDATE [{table}] SET SKU = CASE WHEN LEN(SKU) = 6 THEN SUBSTRING(SKU,1,5) WHEN LEN(SKU) = 8 THEN SUBSTRING(SKU,1,7) END, AltSku = Sku, UserE1 = 'Y'
 WHERE (SKU LIKE '_____D' OR SKU LIKE '_______D') AND (ISNUMERIC(SUBSTRING(SKU, 1, 5)) = 1 OR ISNUMERIC(SUBSTRING(SKU, 1, 7)) = 1) AND {where};
-UPDATE [{table}] SET UserE1 = 'N' WHERE VendorOwned = 'VEND' AND UserE1 <> 'Y' AND {where};";
+UPDATE [{table}] SET UserE1 = 'N' WHERE VendorOwned = 'VEND' AND (UserE1 IS NULL OR UserE1 <> 'Y') AND {where};";
         }
 
         /// <summary>
