@@ -157,10 +157,10 @@ namespace AlveTro.ViewModels
                     recordsAffected = await databaseService.ExecuteAsync(roundingSql, commandTimeout: PricingStepCommandTimeout);
                     logger.LogInformation("ApplyFuturePriceSqlAsync ROUNDING PATH: {Records} rows updated", recordsAffected);
 
-                    // apply the first increment level of the scheme to the rows just updated
+                    // apply the first usable increment level of the scheme to the rows just updated
                     if (recordsAffected > 0 && roundingTimes)
                     {
-                        var incLevel = roundingIncrements.First().AsIncrementRoundingModel();
+                        var incLevel = roundingIncrements.First(x => x.SetValue > 0 && x.SetValue != 9999999.99m).AsIncrementRoundingModel();
                         await databaseService.ExecuteAsync(
                             RoundingSql.Rounding_Increment(mainTableName, noDecreases, additionalCriteria),
                             new { Increment = incLevel.IncrementAmount,

@@ -93,11 +93,10 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
             var model = gmv.GetSchemeModel(name);
             var levels = model?.RoundingIncrement ?? new System.Collections.Generic.List<AlveTro.Common.Models.Rounding.RoundingLevel>();
             // An increment is built only when some level has a positive set value other than
-            // 99999.99, and it is always read from the first level, not from the level that
-            // matched.
+            // 99999.99, and it is read from the first such level.
             if (levels.Any(x => x.SetValue > 0m && x.SetValue != 99999.99m))
             {
-                var inc = levels.First().AsIncrementRoundingModel();
+                var inc = levels.First(x => x.SetValue > 0m && x.SetValue != 99999.99m).AsIncrementRoundingModel();
                 increment = new AlveTro.Common.Services.ObriTo.CyrevoIncrement(
                     inc.IncrementAmount, inc.RoundingMethodIndex, inc.AboveAmount, inc.OffsetAmount);
             }
