@@ -121,7 +121,7 @@ public class PricingEquationAnalysisEngine
 
         if (dataRows.Count == 0) return result;
 
-        result.SegmentField = dataRows[0].SegmentValue;
+        result.SegmentValue = dataRows[0].SegmentValue;
 
         // Compute current margin from actuals
         var totalCost = 0m;
