@@ -264,7 +264,7 @@ namespace AlveTro.Services
             if (File.Exists(sqlFilePath))
             {
                 sql = await File.ReadAllTextAsync(sqlFilePath);
-                sql = sql.Replace("{mainTableName}", mainTableName);
+                sql = sql.Replace("{mainTableName}", EscapeIdentifier(mainTableName));
                 sql = sql.Replace("{segmentColumn}", segmentColumn);
                 sql = sql.Replace("{anchorColumn}", anchorColumn);
                 sql = sql.Replace("{selectionWhereClause}", additionalWhere);
