@@ -845,6 +845,9 @@ namespace AlveTro.Services
 
                     if (nextStrategy != null)
                     {
+                        // The deleted strategy's steps are dropped so the switch has nothing to save under its name.
+                        _currentStepModels.Clear();
+                        _hasStructuralChange = false;
                         await SetActiveStrategyAsync(nextStrategy);
                     }
                     else
