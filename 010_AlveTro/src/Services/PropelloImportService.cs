@@ -375,7 +375,6 @@ SELECT
     ,0 as {"[FuturePrice]"}
     ,0 as {"[FMargin]"}
     ,(
-    ISNULL(TRY_CONVERT(decimal(18, 2), H0), 0) +
     ISNULL(TRY_CONVERT(decimal(18, 2), H1), 0) +
     ISNULL(TRY_CONVERT(decimal(18, 2), H2), 0) +
     ISNULL(TRY_CONVERT(decimal(18, 2), H3), 0) +
@@ -739,7 +738,6 @@ SELECT
     ,0 as {"[FuturePrice]"}
     ,0 as {"[FMargin]"}
     ,(
-    ISNULL(TRY_CONVERT(decimal(18, 2), H0), 0) +
     ISNULL(TRY_CONVERT(decimal(18, 2), H1), 0) +
     ISNULL(TRY_CONVERT(decimal(18, 2), H2), 0) +
     ISNULL(TRY_CONVERT(decimal(18, 2), H3), 0) +
