@@ -30,9 +30,8 @@ public class RSCDatabaseService
             .Select(dto => (dto.VendorID ?? 0, dto.Code!))
             .ToHashSet();
 
-        // This list keeps null, while stored rows use 0, so null-vendor rows with VendorId 0 are
-        // not loaded and may be inserted again on each call.
-        var vendorIds = rscs.Select(r => r.VendorID).Distinct().ToList();
+        // A null VendorID maps to 0 here too, so rows stored with VendorId 0 are loaded.
+        var vendorIds = rscs.Select(r => r.VendorID ?? 0).Distinct().ToList();
 
         // Load existing rows for those vendors (any delete state — needed for soft-undelete below).
         var existing = await dbContext.Rscs
@@ -44,7 +43,7 @@ public class RSCDatabaseService
             // Matches on vendor and code exactly; a duplicate code in the incoming list adds two
             // new rows in one save.
             var entity = existing.FirstOrDefault(e =>
-                e.VendorId == dto.VendorID &&  e.Code == dto.Code);
+                e.VendorId == (dto.VendorID ?? 0) &&  e.Code == dto.Code);
 
             if (entity == null)
             {
