@@ -158,14 +158,14 @@ namespace AlveTro.Services
 
         public async Task<string?> GetStoredChecksumAsync(string schemeName)
         {
-            // Reads the same section and key as RoundingSchemeChecksumService but expects a bare
-            // hash string, not its JSON form.
-            return await globalFileConfigService.GetValueAsync<string>("ROUNDING_CHECKSUMS", schemeName, "CHECKSUM");
+            // Reads its own key in the section shared with RoundingSchemeChecksumService and
+            // expects a bare hash string.
+            return await globalFileConfigService.GetValueAsync<string>("ROUNDING_CHECKSUMS", schemeName, "VALIDATION_CHECKSUM");
         }
 
         public async Task<bool> StoreValidationChecksumAsync(string schemeName, string checksum)
         {
-            return await globalFileConfigService.SetValueAsync("ROUNDING_CHECKSUMS", schemeName, "CHECKSUM", checksum);
+            return await globalFileConfigService.SetValueAsync("ROUNDING_CHECKSUMS", schemeName, "VALIDATION_CHECKSUM", checksum);
         }
 
         /// <summary>
