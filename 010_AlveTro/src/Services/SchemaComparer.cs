@@ -87,6 +87,7 @@ public class SchemaComparer : ISchemaComparer
 
                 columns.Add((column, dataType, isNullable, characterMaximumLength, numericPrecision, numericScale));
             }
+            await reader.CloseAsync();
 
             // Now get identity info
             using (DbCommand identityCommand = connection.CreateCommand())
@@ -777,7 +778,7 @@ ORDER BY fk.name, fkc.constraint_column_id;";
                     string? preAlterScrub = SchemaColumnSql.NullScrubStatement(
                         diff.TableName!, diff.ColumnName!, diff.DatabaseType, diff.ModelIsNullable, diff.DatabaseIsNullable);
 
-                    // Only widening of varchar or nvarchar, or any decimal change, counts as safe.
+                    // Only widening of varchar, nvarchar or decimal counts as safe.
                     // Every other change goes to the breaking script.
                     bool isSafeTypeChange = IsSafeTypeChange(diff.ModelType, diff.DatabaseType);
                     var targetBucket = isSafeTypeChange ? safeSql : breakingSql;
@@ -956,10 +957,15 @@ ORDER BY fk.name, fkc.constraint_column_id;";
             return modelSize >= dbSize;
         }
 
-        // Any decimal-to-decimal change is treated as safe, even when precision or scale shrinks.
+        // A decimal change is safe only when neither the scale nor the integer digits shrink.
         if (modelType.StartsWith("decimal") && dbType.StartsWith("decimal"))
         {
-            return true;
+            (int Precision, int Scale)? modelDec = ExtractPrecisionScale(modelTypeWithSize);
+            (int Precision, int Scale)? dbDec = ExtractPrecisionScale(dbTypeWithSize);
+
+            return modelDec is not null && dbDec is not null
+                && modelDec.Value.Scale >= dbDec.Value.Scale
+                && modelDec.Value.Precision - modelDec.Value.Scale >= dbDec.Value.Precision - dbDec.Value.Scale;
         }
 
         return false;
@@ -982,6 +988,18 @@ ORDER BY fk.name, fkc.constraint_column_id;";
         }
 
         return int.Parse(match.Groups[1].Value);
+    }
+
+    // Reads precision and scale from a type such as "decimal(18,2)"; null when not present.
+    private static (int Precision, int Scale)? ExtractPrecisionScale(string type)
+    {
+        Match match = Regex.Match(type, @"\((\d+)\s*,\s*(\d+)\)");
+        if (!match.Success)
+        {
+            return null;
+        }
+
+        return (int.Parse(match.Groups[1].Value), int.Parse(match.Groups[2].Value));
     }
 
     /// <summary>
@@ -1045,7 +1063,7 @@ ORDER BY fk.name, fkc.constraint_column_id;";
         dataType = dataType.ToLower();
 
         // A character type with a null length falls through and is returned bare, without a size.
-        if (dataType is "nvarchar" or "varchar" or "nchar" or "char")
+        if (dataType is "nvarchar" or "varchar" or "nchar" or "char" or "varbinary" or "binary")
         {
             // INFORMATION_SCHEMA reports a (max) length as -1. For example, nvarchar with length
             // -1 becomes "nvarchar(max)", and nvarchar with length 50 becomes "nvarchar(50)".
