@@ -267,9 +267,9 @@ FROM (
                             {
                                 return Result<string>.Failure(new FormatException($"Action '{futurePriceAction}' has an empty or invalid price value: '{actionParts[1]}'"));
                             }
-                            // The decimal is interpolated with the current culture. A culture that
-                            // writes a comma decimal separator would put "12,50" into the SQL.
-                            actionExpression = $"({sp}{plusMinusSQL})";
+                            // The decimal is written with the invariant culture, so the SQL always
+                            // uses a period decimal separator.
+                            actionExpression = $"({sp.ToString(CultureInfo.InvariantCulture)}{plusMinusSQL})";
                             break;
                         case "ACTIONSETMARGIN":
                             if (!decimal.TryParse(actionParts[1], NumberStyles.Any, CultureInfo.InvariantCulture, out decimal marginParsed))
@@ -277,7 +277,7 @@ FROM (
                                 return Result<string>.Failure(new FormatException($"Action '{futurePriceAction}' has an empty or invalid margin value: '{actionParts[1]}'"));
                             }
                             // "Cost" is the strategy's resolved cost basis (marginCostSql), not a hardcoded alias.
-                            actionExpression = $"(CAST(({marginCostSql} / (1 - ({marginParsed} * .01))) * (ISNULL(TaxRate,1)) as decimal(18,2)){plusMinusSQL}) ";
+                            actionExpression = $"(CAST(({marginCostSql} / (1 - ({marginParsed.ToString(CultureInfo.InvariantCulture)} * .01))) * (ISNULL(TaxRate,1)) as decimal(18,2)){plusMinusSQL}) ";
                             break;
                         case "ACTIONLEVEL":
                             switch (actionParts[1].ToUpper(CultureInfo.InvariantCulture))
@@ -566,7 +566,7 @@ FROM (
                                                 filterKey == "C3FPVar" ||
                                                 filterKey == "C4CPVar" ||
                                                 filterKey == "C4FPVar" ||
-                                                filterKey == "C5CPFar" ||
+                                                filterKey == "C5CPVar" ||
                                                 filterKey == "C5FPVar");
                     // CPFPDif is a signed difference: a bound applies to both sides of zero.
                     var signedPercentField = filterKey == "CPFPDif";
@@ -824,15 +824,14 @@ FROM (
                             break;
                         case "GREATERLESS":
                             // GREATERLESS is an exclusive range (low, high). Its exclusion is
-                            // written as <= low AND >= high, which only matches when high is not
-                            // above low.
+                            // written as <= low OR >= high.
                             if (filterParts.Length > 1 && decimal.TryParse(filterParts[1], out originalDecimalValue) && decimal.TryParse(filterParts[2], out setDecimalValue))
                             {
                                 var originalValueSql = isCurrencyValue ? $"ROUND({originalDecimalValue},2)" : $"{originalDecimalValue}";
                                 var setValueSql = isCurrencyValue ? $"ROUND({setDecimalValue},2)" : $"{setDecimalValue}";
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"{fieldSql} <= {originalValueSql} AND {fieldSql} >= {setValueSql}");
+                                    sb.Append($"({fieldSql} <= {originalValueSql} OR {fieldSql} >= {setValueSql})");
                                 }
                                 else
                                 {
@@ -844,7 +843,7 @@ FROM (
                                 var originalValueSql = isCurrencyValue ? $"ROUND({originalDecimalValue},2)" : $"{originalDecimalValue}";
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"{fieldSql} <= {originalValueSql} AND {fieldSql} >= {setValueSource} AND {setValueSource} <> 0");
+                                    sb.Append($"({fieldSql} <= {originalValueSql} OR {fieldSql} >= {setValueSource}) AND {setValueSource} <> 0");
                                 }
                                 else
                                 {
@@ -856,18 +855,18 @@ FROM (
                                 var setValueSql = isCurrencyValue ? $"ROUND({setDecimalValue},2)" : $"{setDecimalValue}";
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"{fieldSql} <= {originalValueSource} AND {fieldSql} >= {setValueSql} AND ISNULL({originalValueSource},0) <> 0");
+                                    sb.Append($"({fieldSql} <= {originalValueSource} OR {fieldSql} >= {setValueSql}) AND ISNULL({originalValueSource},0) <> 0");
                                 }
                                 else
                                 {
-                                    sb.Append($"{fieldSql} <= {originalValueSource} AND {fieldSql} >= {setValueSql} AND ISNULL({originalValueSource},0) <> 0");
+                                    sb.Append($"{fieldSql} > {originalValueSource} AND {fieldSql} < {setValueSql} AND ISNULL({originalValueSource},0) <> 0");
                                 }
                             }
                             else // we don't have any information
                             {
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"({fieldSql} <= {originalValueSource}) AND ({fieldSql} >= {setValueSource}) AND (ISNULL({originalValueSource},0) <> 0) AND ({setValueSource} <> 0)");
+                                    sb.Append($"(({fieldSql} <= {originalValueSource}) OR ({fieldSql} >= {setValueSource})) AND (ISNULL({originalValueSource},0) <> 0) AND ({setValueSource} <> 0)");
                                 }
                                 else
                                 {
@@ -914,7 +913,7 @@ FROM (
                                 }
                                 else
                                 {
-                                    sb.Append($"{filterKey} < {originalValueSql} AND {filterKey} > {setValueSource} AND {setValueSource} <> 0");
+                                    sb.Append($"{filterKey} >= {originalValueSql} AND {filterKey} <= {setValueSource} AND {setValueSource} <> 0");
                                 }
                             }
                             else if (filterParts.Length > 1 && !decimal.TryParse(filterParts[1], out originalDecimalValue) && decimal.TryParse(filterParts[2], out setDecimalValue))
@@ -955,13 +954,13 @@ FROM (
                             {
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    // Dates are re-rendered with the current culture's short date
-                                    // pattern and passed to CONVERT as text.
-                                    sb.Append($"{filterKey} <> CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToShortDateString()}')");
+                                    // Dates are re-rendered in the unseparated yyyyMMdd form and
+                                    // passed to CONVERT as text.
+                                    sb.Append($"{filterKey} <> CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
                                 }
                                 else
                                 {
-                                    sb.Append($"{filterKey} = CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToShortDateString()}')");
+                                    sb.Append($"{filterKey} = CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
                                 }
                             }
                             break;
@@ -970,11 +969,11 @@ FROM (
                             {
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"{filterKey} <= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToShortDateString()}')");
+                                    sb.Append($"{filterKey} <= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
                                 }
                                 else
                                 {
-                                    sb.Append($"{filterKey} > CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToShortDateString()}')");
+                                    sb.Append($"{filterKey} > CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
                                 }
                             }
                             break;
@@ -983,11 +982,11 @@ FROM (
                             {
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"{filterKey} < CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToShortDateString()}')");
+                                    sb.Append($"{filterKey} < CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
                                 }
                                 else
                                 {
-                                    sb.Append($"{filterKey} >= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToShortDateString()}')");
+                                    sb.Append($"{filterKey} >= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
                                 }
                             }
                             break;
@@ -996,11 +995,11 @@ FROM (
                             {
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"{filterKey} >= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToShortDateString()}')");
+                                    sb.Append($"{filterKey} >= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
                                 }
                                 else
                                 {
-                                    sb.Append($"{filterKey} < CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToShortDateString()}')");
+                                    sb.Append($"{filterKey} < CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
                                 }
                             }
                             break;
@@ -1009,11 +1008,11 @@ FROM (
                             {
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"{filterKey} > CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToShortDateString()}')");
+                                    sb.Append($"{filterKey} > CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
                                 }
                                 else
                                 {
-                                    sb.Append($"{filterKey} <= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToShortDateString()}')");
+                                    sb.Append($"{filterKey} <= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
                                 }
                             }
                             break;
@@ -1024,11 +1023,11 @@ FROM (
                             {
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"{filterKey} <= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToShortDateString()}') AND {filterKey} >= CONVERT(datetime, '{DateTime.Parse(filterParts[2]).ToShortDateString()}')");
+                                    sb.Append($"{filterKey} <= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}') AND {filterKey} >= CONVERT(datetime, '{DateTime.Parse(filterParts[2]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
                                 }
                                 else
                                 {
-                                    sb.Append($"{filterKey} > CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToShortDateString()}') AND {filterKey} < CONVERT(datetime, '{DateTime.Parse(filterParts[2]).ToShortDateString()}')");
+                                    sb.Append($"{filterKey} > CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}') AND {filterKey} < CONVERT(datetime, '{DateTime.Parse(filterParts[2]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
                                 }
                             }
                             break;
@@ -1037,11 +1036,11 @@ FROM (
                             {
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"{filterKey} < CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToShortDateString()}') AND {filterKey} > CONVERT(datetime, '{DateTime.Parse(filterParts[2]).ToShortDateString()}')");
+                                    sb.Append($"{filterKey} < CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}') AND {filterKey} > CONVERT(datetime, '{DateTime.Parse(filterParts[2]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
                                 }
                                 else
                                 {
-                                    sb.Append($"{filterKey} >= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToShortDateString()}') AND {filterKey} <= CONVERT(datetime, '{DateTime.Parse(filterParts[2]).ToShortDateString()}')");
+                                    sb.Append($"{filterKey} >= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}') AND {filterKey} <= CONVERT(datetime, '{DateTime.Parse(filterParts[2]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
                                 }
                             }
                             break;
@@ -1334,7 +1333,7 @@ FROM (
                         }
                         if (addPerc > 0 || addPerc < 0)
                         {
-                            return $" * ({1 + addPerc})";
+                            return $" * ({(1 + addPerc).ToString(CultureInfo.InvariantCulture)})";
                         }
                         return string.Empty;
                     case "SUBPERC":
@@ -1346,23 +1345,23 @@ FROM (
                         if (subPerc > 0 || subPerc < 0)
                         {
                             // Example: SUBPERC 25 gives " * (0.75)".
-                            return $" * ({1 - subPerc})";
+                            return $" * ({(1 - subPerc).ToString(CultureInfo.InvariantCulture)})";
                         }
                         return string.Empty;
                     case "ADDDOLL":
                         _ = decimal.TryParse(stActionFromTheItem, out decimal addDoll);
                         if (addDoll > 0 || addDoll < 0)
                         {
-                            // Dollar amounts are added as is, in the current culture's number
-                            // format. Example: 2 gives " + 2".
-                            return $" + {addDoll}";
+                            // Dollar amounts are added as is, in the invariant number format.
+                            // Example: 2 gives " + 2".
+                            return $" + {addDoll.ToString(CultureInfo.InvariantCulture)}";
                         }
                         return string.Empty;
                     case "SUBDOLL":
                         _ = decimal.TryParse(stActionFromTheItem, out decimal subDoll);
                         if (subDoll > 0 || subDoll < 0)
                         {
-                            return $" - {subDoll}";
+                            return $" - {subDoll.ToString(CultureInfo.InvariantCulture)}";
                         }
                         return string.Empty;
                     case "ADDCENT":
@@ -1370,14 +1369,14 @@ FROM (
                         if (addCent > 0 || addCent < 0)
                         {
                             // Cents are turned into dollars. Example: 25 gives " + 0.25".
-                            return $" + {addCent / 100}";
+                            return $" + {(addCent / 100).ToString(CultureInfo.InvariantCulture)}";
                         }
                         return string.Empty;
                     case "SUBCENT":
                         _ = decimal.TryParse(stActionFromTheItem, out decimal subCent);
                         if (subCent > 0 || subCent < 0)
                         {
-                            return $" - {subCent / 100}";
+                            return $" - {(subCent / 100).ToString(CultureInfo.InvariantCulture)}";
                         }
                         return string.Empty;
                     default:
