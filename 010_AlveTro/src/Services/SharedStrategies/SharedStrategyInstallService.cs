@@ -222,8 +222,8 @@ public class SharedStrategyInstallService : ISharedStrategyInstallService
     }
 
     /// <summary>
-    /// Remove then reinstall under the same local name; if the install fails, the old version is
-    /// already gone.
+    /// Check the new steps, then remove and reinstall under the same local name; if the install
+    /// fails after the removal, the old version is already gone.
     /// </summary>
     public async Task<Result<SharedStrategyInstallResult>> UpdateAsync(SharedStrategyDefinition definition, string localStrategyName)
     {
@@ -233,6 +233,13 @@ public class SharedStrategyInstallService : ISharedStrategyInstallService
         if (await GetOriginAsync(localStrategyName) is null)
         {
             return Result<SharedStrategyInstallResult>.Failure($"'{localStrategyName}' is not an installed shared strategy.");
+        }
+
+        // The new version's steps are checked before anything is removed.
+        var invalid = ValidateSteps(definition);
+        if (invalid != null)
+        {
+            return Result<SharedStrategyInstallResult>.Failure(invalid);
         }
 
         // Removal also refuses the active strategy, so an active shared strategy cannot be
@@ -276,6 +283,27 @@ public class SharedStrategyInstallService : ISharedStrategyInstallService
             _logger.LogError(ex, "Failed removing shared strategy '{Local}'", localStrategyName);
             return Result<bool>.Failure(ex);
         }
+    }
+
+    private string? ValidateSteps(SharedStrategyDefinition definition)
+    {
+        if (definition.Steps.Count == 0) return "The shared strategy has no steps.";
+        foreach (var step in definition.Steps.OrderBy(s => s.Order))
+        {
+            try
+            {
+                var roundTrip = _instructionSetFactory(step.RuleText).GetRuleText();
+                if (!string.Equals(roundTrip, step.RuleText, StringComparison.Ordinal))
+                {
+                    return $"Step '{step.Name}' did not survive a rule round trip — the shared strategy may need republishing from a current build.";
+                }
+            }
+            catch (Exception ex)
+            {
+                return $"Step '{step.Name}' could not be parsed: {ex.Message}";
+            }
+        }
+        return null;
     }
 
     private async Task WriteOriginAsync(string localName, SharedStrategyDefinition definition)
