@@ -238,7 +238,10 @@ namespace AlveTro.Services
             // same prefix are deleted first, so only the latest date remains per table.
             string backupFileNamePrefix = $"{applicationSettingsService.PrimaryVendorNameShort}_{applicationSettingsService.StoreNumber}_{tableName}";
             //first, delete any prior backup files in the TableBackupFileFolder directory
-            Directory.GetFiles(tableBackupFileFolder, backupFileNamePrefix + "*.bak").ToList().ForEach(x => File.Delete(x));
+            Directory.GetFiles(tableBackupFileFolder, backupFileNamePrefix + "_*.bak")
+              .Where(x => Path.GetFileNameWithoutExtension(x).Length == backupFileNamePrefix.Length + 9
+                && Path.GetFileNameWithoutExtension(x)[(backupFileNamePrefix.Length + 1)..].All(char.IsDigit))
+              .ToList().ForEach(x => File.Delete(x));
             //now set the backup file to the requested file name
             string backupFileName = $"{backupFileNamePrefix}_{DateTime.Now:yyyyMMdd}.bak";
             string backupFileNameFull = Path.Combine(tableBackupFileFolder, backupFileName);
