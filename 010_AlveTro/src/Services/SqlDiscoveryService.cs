@@ -43,9 +43,11 @@ namespace AlveTro.Services
             if (!forceRefresh)
             {
                 var cachedData = LoadCachedServers();
-                // A cache younger than one day is returned as is, even if the requested scan flags
-                // or range differ from those that produced it.
-                if (cachedData != null && cachedData.Timestamp > DateTime.Now.AddDays(-1))
+                // A cache younger than one day is returned as is when the same scan flags and
+                // range produced it.
+                if (cachedData != null && cachedData.Timestamp > DateTime.Now.AddDays(-1) &&
+                    cachedData.LocalScan == localScan && cachedData.NetworkScan == networkScan &&
+                    (cachedData.NetworkRange ?? string.Empty) == (networkRange ?? string.Empty))
                 {
                     return cachedData.Servers;
                 }
@@ -81,6 +83,9 @@ namespace AlveTro.Services
                 SaveCachedServers(new CachedSqlServers
                 {
                     Timestamp = DateTime.Now,
+                    LocalScan = localScan,
+                    NetworkScan = networkScan,
+                    NetworkRange = networkRange,
                     Servers = instances
                 });
 
@@ -644,6 +649,9 @@ namespace AlveTro.Services
         private class CachedSqlServers
         {
             public DateTime Timestamp { get; set; }
+            public bool LocalScan { get; set; }
+            public bool NetworkScan { get; set; }
+            public string? NetworkRange { get; set; }
             public List<SqlServerSettings> Servers { get; set; } = new();
         }
 
