@@ -39,7 +39,7 @@ namespace AlveTro.Services
                     IsClustered = isClustered,
                     Version = version,
                     IsLocal = isLocal,
-                    Name = (isLocal ? "." : machineName) + "\\" + instanceName
+                    Name = (isLocal ? "." : machineName) + (string.IsNullOrEmpty(instanceName) ? string.Empty : "\\" + instanceName)
                 };
                 result.Add(instance);
             }
@@ -253,11 +253,11 @@ namespace AlveTro.Services
                             {
                                 using (SqlDataReader dr = await cmd.ExecuteReaderAsync())
                                 {
-                                    while (await dr.ReadAsync())
+                                    if (await dr.ReadAsync())
                                     {
-                                        // Each database name found becomes its own entry, passed
-                                        // where other callers pass a data source.
-                                        servers.Add(new SqlServerDiscoveryModel(dr[0].ToString() ?? string.Empty));
+                                        // An instance holding at least one user database is added
+                                        // once, under its data source.
+                                        servers.Add(new SqlServerDiscoveryModel(item));
                                     }
                                 }
                             }
