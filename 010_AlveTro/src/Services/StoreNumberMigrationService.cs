@@ -256,11 +256,11 @@ public sealed class StoreNumberMigrationService(
             int rows = await CountAsync(
                 $"SELECT COUNT(*) FROM [{table}] WHERE LTRIM(RTRIM(ISNULL([{column}], ''))) = @Old",
                 oldNumber);
-            targets.Add(new StoreNumberMigrationTarget($"{table}.{column}", rows));
+            targets.Add(new StoreNumberMigrationTarget($"{table}.{column}", Math.Max(rows, 0), rows < 0));
 
             // A column with no old-number rows adds no statements to the batch. If no column has
             // any, the batch is never sent, even outside a dry run.
-            if (rows == 0)
+            if (rows <= 0)
             {
                 continue;
             }
@@ -305,7 +305,7 @@ public sealed class StoreNumberMigrationService(
             int rows = await CountAsync(
                 "SELECT COUNT(*) FROM GlobalFileConfig WHERE Section='SETTINGS' AND Name='" + name + "' AND [Key] = @Old",
                 oldNumber);
-            targets.Add(new StoreNumberMigrationTarget($"GlobalFileConfig/{name}", rows));
+            targets.Add(new StoreNumberMigrationTarget($"GlobalFileConfig/{name}", Math.Max(rows, 0), rows < 0));
             if (rows > 0 && !dryRun)
             {
                 // The [Key] column shadows the Key keyword — bracket every use.
@@ -321,7 +321,7 @@ public sealed class StoreNumberMigrationService(
         int zoneRows = await CountAsync(
             "SELECT COUNT(*) FROM GlobalFileConfig\r\n WHERE Section='ZONES' AND Name='ZONE_OVERRIDE'\r\n   AND ([Key] = @Old OR [Key] LIKE @Old + '\\_%' ESCAPE '\\')",
             oldNumber);
-        targets.Add(new StoreNumberMigrationTarget("GlobalFileConfig/ZONE_OVERRIDE", zoneRows));
+        targets.Add(new StoreNumberMigrationTarget("GlobalFileConfig/ZONE_OVERRIDE", Math.Max(zoneRows, 0), zoneRows < 0));
         if (zoneRows > 0 && !dryRun)
         {
             // Drop colliding targets first (delete-then-update). The rename
@@ -335,7 +335,7 @@ public sealed class StoreNumberMigrationService(
         int numberRows = await CountAsync(
             "SELECT COUNT(*) FROM GlobalFileConfig WHERE Section='SETTINGS' AND Name='STOREINFORMATION' AND [Key]='STORENUMBER' AND LTRIM(RTRIM(ISNULL([Value],''))) = @Old",
             oldNumber);
-        targets.Add(new StoreNumberMigrationTarget("GlobalFileConfig/STOREINFORMATION", numberRows));
+        targets.Add(new StoreNumberMigrationTarget("GlobalFileConfig/STOREINFORMATION", Math.Max(numberRows, 0), numberRows < 0));
         // Only the STORENUMBER value is rewritten here. Its key is fixed, so there is no collision
         // to clear.
         if (numberRows > 0 && !dryRun)
@@ -372,7 +372,7 @@ public sealed class StoreNumberMigrationService(
 
         return new List<StoreNumberMigrationTarget>
         {
-            new("About.StoreNumber", rows)
+            new("About.StoreNumber", Math.Max(rows, 0), rows < 0)
         };
     }
 
@@ -402,7 +402,7 @@ public sealed class StoreNumberMigrationService(
 
         return new List<StoreNumberMigrationTarget>
         {
-            new($"{posTable} (POS data)", rows)
+            new($"{posTable} (POS data)", Math.Max(rows, 0), rows < 0)
         };
     }
 
@@ -414,10 +414,10 @@ public sealed class StoreNumberMigrationService(
         }
         catch (Exception ex)
         {
-            // A failed count reads as zero rather than failing the whole
-            // migration.
-            logger.LogWarning(ex, "Store-number migration: count failed, treating as zero. SQL: {Sql}", sql);
-            return 0;
+            // A failed count reads as -1, so its target is marked failed
+            // rather than failing the whole migration.
+            logger.LogWarning(ex, "Store-number migration: count failed, marking target failed. SQL: {Sql}", sql);
+            return -1;
         }
     }
 
