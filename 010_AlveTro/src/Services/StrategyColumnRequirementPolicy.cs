@@ -55,15 +55,13 @@ public static class StrategyColumnRequirementPolicy
                 required.Add(field);
         }
 
-        foreach (var basis in (costBasesUsed ?? Array.Empty<MarginCostBasis>()).Distinct())
+        var basesUsed = (costBasesUsed ?? Array.Empty<MarginCostBasis>()).ToHashSet();
+        foreach (var (cb, field) in CostBasisFields)
         {
-            foreach (var (cb, field) in CostBasisFields)
-            {
-                // Skips a price column already in the effective view or already required.
-                if (cb != basis || fieldsInColumnView.Contains(field) || required.Contains(field))
-                    continue;
-                required.Add(field);
-            }
+            // Skips a price column already in the effective view or already required.
+            if (!basesUsed.Contains(cb) || fieldsInColumnView.Contains(field) || required.Contains(field))
+                continue;
+            required.Add(field);
         }
         return required;
     }
