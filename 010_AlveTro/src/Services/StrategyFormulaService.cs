@@ -681,18 +681,17 @@ namespace AlveTro.Services
 
                 if (inUI.applyMinMarg)
                 {
-                    // The UI's SET... rule names are written as ACTIONAPPLY... keys. The parser
-                    // maps those keys to APPLY... rule names, not back to SET..., and an unmatched
-                    // rule writes nothing.
-                    if (inUI.marginRule == "SETMINIMUMMARGINS")
+                    // The UI's SET... rule names, and the APPLY... names the parser stores, are
+                    // written as ACTIONAPPLY... keys. An unmatched rule writes nothing.
+                    if (inUI.marginRule == "SETMINIMUMMARGINS" || inUI.marginRule == "APPLYMINIMUMMARGINS")
                     {
                         s += "ACTIONAPPLYMINIMUMMARGINS~NONE|";
                     }
-                    else if (inUI.marginRule == "SETFIXEDMARGINS")
+                    else if (inUI.marginRule == "SETFIXEDMARGINS" || inUI.marginRule == "APPLYFIXEDMARGINS")
                     {
                         s += "ACTIONAPPLYFIXEDMARGINS~NONE|";
                     }
-                    else if (inUI.marginRule == "SETMAXIMUMMARGINS")
+                    else if (inUI.marginRule == "SETMAXIMUMMARGINS" || inUI.marginRule == "APPLYMAXIMUMMARGINS")
                     {
                         s += "ACTIONAPPLYMAXIMUMMARGINS~NONE|";
                     }                    
@@ -1053,9 +1052,7 @@ namespace AlveTro.Services
 								break;
 							case "ACTIONAPPLYMINIMUMMARGINS":
                                 s.applyMinMarg = true;
-                                // The spelling "MIMIMUM" is what this key stores. Code comparing
-                                // marginRule must match it as written.
-                                s.marginRule = "APPLYMIMIMUMMARGINS";
+                                s.marginRule = "APPLYMINIMUMMARGINS";
                                 break;
 							case "ACTIONAPPLYMAXIMUMMARGINS":
                                 s.applyMinMarg = true;
@@ -1238,15 +1235,16 @@ namespace AlveTro.Services
 		private void FixMultiples(string fieldName, List<string> ruleParts)
 		{
 			// This is a prefix match, ignoring case, so any part whose key starts with the field
-			// name, including ACTION-less variants, is caught. A part with a leading '-' is not
-			// caught.
-			var multiples = ruleParts.Where(x => x.StartsWith(fieldName, StringComparison.OrdinalIgnoreCase)).ToList();
+			// name and whose value is a number, including ACTION-less variants, is caught. A part
+			// with a leading '-' is not caught.
+			var multiples = ruleParts.Where(x => x.StartsWith(fieldName, StringComparison.OrdinalIgnoreCase)
+				&& x.Contains('~')
+				&& decimal.TryParse(x.Split('~')[1].Replace("$", string.Empty), out _)).ToList();
 			if (multiples.Count > 1)
 			{
 				multiples.ForEach(x => ruleParts.Remove(x));
-				// The value after the first '~' must be a number. Anything else, such as an
-				// operator word, parses as 0, so an already-written range collapses into a range
-				// starting or ending at 0.
+				// The value after the first '~' is a number here. Parts with anything else, such
+				// as an operator word, are left in the list as they are.
 				decimal.TryParse(multiples.First().Split('~')[1].Replace("$", string.Empty), out var firstNumber);
                 decimal.TryParse(multiples.Skip(1).First().Split('~')[1].Replace("$", string.Empty), out var secondNumber);
 				
