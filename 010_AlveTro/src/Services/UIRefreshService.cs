@@ -218,7 +218,7 @@ public class UIRefreshService : IUIRefreshService
             if (viewManager != null)
             {
                 // The tab refresh is started on the UI thread because it touches view state.
-                await _dispatcher.InvokeAsync(async () =>
+                await await _dispatcher.InvokeAsync(async () =>
                 {
                     await viewManager.RefreshSelectionTabsAsync();
                 });
@@ -243,7 +243,7 @@ public class UIRefreshService : IUIRefreshService
             // valid. A new panel is built only when none exists.
             if (mainViewModel.FuturePricePanel != null)
             {
-                await _dispatcher.InvokeAsync(async () =>
+                await await _dispatcher.InvokeAsync(async () =>
                 {
                     // Reinitialize the panel
                     await mainViewModel.FuturePricePanel.InitializeFuturePricePanelFullAsync();
@@ -303,7 +303,7 @@ public class UIRefreshService : IUIRefreshService
             
             if (futurePricePanelFactory != null)
             {
-                await _dispatcher.InvokeAsync(async () =>
+                await await _dispatcher.InvokeAsync(async () =>
                 {
                     mainViewModel.FuturePricePanel = await futurePricePanelFactory();
                     await mainViewModel.FuturePricePanel.InitializeFuturePricePanelFullAsync();
@@ -338,7 +338,7 @@ public class UIRefreshService : IUIRefreshService
             var fieldSettingsService = _serviceProvider.GetService<IFieldSettingsService>();
             var connectionStringProvider = _serviceProvider.GetService<IConnectionStringProvider>();
             
-            await _dispatcher.InvokeAsync(async () =>
+            await await _dispatcher.InvokeAsync(async () =>
             {
                 // Clear store change summaries
                 mainViewModel.StoreChangeSummaries?.Clear();
