@@ -257,7 +257,7 @@ ORDER BY LEFT(LTRIM(RTRIM(u.ItemText)), 50);
 			catch (Exception ex)
 			{
 				_logger.LogError(ex, ex.Message);
-				return new List<SelectionList>();
+				throw;
 			}
 		}
 
