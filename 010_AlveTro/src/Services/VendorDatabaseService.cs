@@ -31,11 +31,9 @@ public class VendorDatabaseService
             .ToHashSet();
 
         // Load existing rows (any delete state — needed for soft-undelete below).
-        var vendorIds = vendors.Where(v => v.VendorID.HasValue).Select(v => v.VendorID!.Value).Distinct().ToList();
-        // Loads only vendors named in the list, so a stored vendor not sent is never soft-deleted;
-        // the missing-row pass only ever affects vendors that were loaded.
+        // Loads every stored vendor, so a stored vendor not sent is soft-deleted by the
+        // missing-row pass below.
         var existing = await dbContext.Vendors
-            .Where(v => vendorIds.Contains(v.VendorId))
             .ToListAsync();
 
         foreach (var dto in vendors)
@@ -80,7 +78,7 @@ public class VendorDatabaseService
 
         foreach (var entity in existing)
         {
-            if (!incomingKeys.Contains(entity.VendorId))
+            if (entity.DeleteDate == null && !incomingKeys.Contains(entity.VendorId))
             {
                 entity.DeleteDate = DateTime.UtcNow;
                 entity.LastUpdate = DateTime.UtcNow;
