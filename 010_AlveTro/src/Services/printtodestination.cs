@@ -37,6 +37,7 @@ using Microsoft.Extensions.Logging;
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
 using System.Linq.Expressions;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using Dapper;
 using AlveTro.Common.Models.DapperModels;
@@ -61,7 +62,7 @@ namespace AlveTro.Services
       //add a column to table for each public property on T
       foreach (var propInfo in elementType.GetProperties())
       {
-        Type ColType = propInfo.PropertyType;
+        Type ColType = Nullable.GetUnderlyingType(propInfo.PropertyType) ?? propInfo.PropertyType;
 
 
         t.Columns.Add(propInfo.Name, ColType);
@@ -76,7 +77,7 @@ namespace AlveTro.Services
         // list, so each name is already present.
         foreach (var propInfo in elementType.GetProperties())
         {
-          row[propInfo.Name] = propInfo.GetValue(item, null);
+          row[propInfo.Name] = propInfo.GetValue(item, null) ?? DBNull.Value;
         }
         t.Rows.Add(row);
       }
@@ -169,7 +170,7 @@ namespace AlveTro.Services
           // picks the store for the whole file.
           var posNumberToUse = "20";
           if (inRecords.Count > 0)
-            posNumberToUse = inRecords[0].StoreNumber;
+            posNumberToUse = inRecords[0].StoreNumber.Trim();
           List<KeyValuePair<String, String>> posStoreList = globalFileConfigService.GetKeyValuePairList("SETTINGS", "STOREMATCHUP", 0);
 
           string posName = string.Empty;
@@ -211,9 +212,8 @@ namespace AlveTro.Services
           else // pad left up to 6 if not all #'s
             PaddedPOSNumber = PaddedPOSNumber.PadLeft(6, '0');
 
-          // Only the record StoreNumber is trimmed before the compare. A posNumberToUse taken with
-          // surrounding spaces would match no records, and the file would hold just the header and
-          // trailer.
+          // Both the record StoreNumber and posNumberToUse are trimmed, so padded store numbers
+          // still match.
           var Records = inRecords.Where(temp2 => temp2.StoreNumber.Trim() == posNumberToUse);
 
           Header += PaddedPOSNumber;
@@ -276,15 +276,15 @@ namespace AlveTro.Services
             // example, 12.34 becomes 1234 and is padded to 7 as "0001234", or to 6 when the POS
             // type is NONE. A null price writes zeros.
             if (PointOfsaleSystemType.Equals("NONE", StringComparison.CurrentCultureIgnoreCase)) // No POS system
-              Line += ((dr.CurrentPrice ?? 0) * 100).ToString().Split('.')[0].PadLeft(6, '0'); // PLU Price Number of Characters
+              Line += ((dr.CurrentPrice ?? 0) * 100).ToString(CultureInfo.InvariantCulture).Split('.')[0].PadLeft(6, '0'); // PLU Price Number of Characters
             else
             {
               // When a POS system is set, a non-zero future price takes priority over the current
               // price.
               if (dr.FuturePrice != null && dr.FuturePrice != 0 && !string.IsNullOrEmpty(dr.FuturePrice.ToString())) // Has Futuer Date
-                Line += ((dr.FuturePrice ?? 0) * 100).ToString().Split('.')[0].PadLeft(7, '0'); // PLU Price Number of Characters
+                Line += ((dr.FuturePrice ?? 0) * 100).ToString(CultureInfo.InvariantCulture).Split('.')[0].PadLeft(7, '0'); // PLU Price Number of Characters
               else
-                Line += ((dr.CurrentPrice ?? 0) * 100).ToString().Split('.')[0].PadLeft(7, '0'); // PLU Price Number of Characters
+                Line += ((dr.CurrentPrice ?? 0) * 100).ToString(CultureInfo.InvariantCulture).Split('.')[0].PadLeft(7, '0'); // PLU Price Number of Characters
             }
 
             Line += "+";
