@@ -325,7 +325,10 @@ public class DatabaseConnectionService : IDatabaseConnectionService
 
                 setupViewModel.HostWindow = setupWindow;
 
-                if (setupWindow.ShowDialog() == true && setupViewModel.SelectedAction != DatabaseSetupAction.Cancel)
+                var dialogResult = setupWindow.ShowDialog();
+
+                // Check DialogResult on ViewModel - the view's ShowDialog return may be null
+                if ((dialogResult == true || setupViewModel.DialogResult) && setupViewModel.SelectedAction != DatabaseSetupAction.Cancel)
                 {
                     var setupResult = await HandleSetupResult(setupViewModel);
 
