@@ -258,10 +258,10 @@ public class RuntimeRepairService : IRuntimeRepairService
             await progress.RunScriptAsync(scriptPath, new[] { "-NonInteractive" });
 
             // Re-check rather than trust the exit code.
-            if (this.Recheck().Count == 0)
+            if (!FrameworkIntegrity.CheckCurrentRuntime().SelectMany(c => c.MissingFiles).Any())
             {
                 // The loader-reported names are dropped only after the scan comes back clean; the
-                // second recheck then raises StateChanged with an empty list.
+                // recheck then raises StateChanged with an empty list.
                 this._reported.Clear();
                 this.Recheck();
 
