@@ -39,10 +39,12 @@ public class SetupScriptResolver : ISetupScriptResolver
 
 				Directory.CreateDirectory(CacheFolder);
 
-				await using (var stream = new FileStream(localPath, FileMode.Create, FileAccess.Write))
+				var tempPath = localPath + ".tmp";
+				await using (var stream = new FileStream(tempPath, FileMode.Create, FileAccess.Write))
 				{
 					await blobClient.DownloadToAsync(stream);
 				}
+				File.Move(tempPath, localPath, true);
 
 				_logger.LogInformation("Downloaded setup script from blob: {BlobPath} -> {LocalPath}", blobPath, localPath);
 				return await EnsureCapabilitiesAsync(localPath, scriptName, resourceSubPath, requiredParameters);
