@@ -651,11 +651,11 @@ namespace AlveTro.Startup.Services
                     string runningVersion = AlveTroVersionSettings.ProgramVersionSemVer;
                     _logger.LogWarning("VERSION GATE: Running version {Running} is older than database version {Stored}", runningVersion, storedDbVersion);
 
-                    // On a true result a shutdown is already in progress. The step is returned
-                    // uncounted, and no prompt is shown.
+                    // On a true result a shutdown is already in progress. Startup unwinds
+                    // without counting the step, and no prompt is shown.
                     if (await TryAutoUpdateBeforeVersionGateAsync(progressCallback, completedSteps))
                     {
-                        return completedSteps;
+                        throw new OperationCanceledException("Restarting to apply a AlveTro update.");
                     }
 
                     if (LaunchContext.IsHeadless)
