@@ -418,6 +418,7 @@ public class CreateNewDatabaseViewModel : INotifyPropertyChanged
                                  (SelectedVendor.VendorId == 1 || SelectedVendor.VendorId == 3);
 
     private bool _isValidating;
+    private int _storeValidationVersion;
     
     /// <summary>
     /// Indicates if store validation is in progress
@@ -620,6 +621,7 @@ public class CreateNewDatabaseViewModel : INotifyPropertyChanged
     /// </summary>
     private async void ValidateStoreAsync()
     {
+        var version = ++_storeValidationVersion;
         // Only validate if we have required fields
         if (string.IsNullOrWhiteSpace(StoreNumber) || SelectedVendor == null)
         {
@@ -646,7 +648,9 @@ public class CreateNewDatabaseViewModel : INotifyPropertyChanged
             }
 
             // Check if Internet is available
-            if (!await _storeValidationService.IsInternetAvailableAsync())
+            var internetAvailable = await _storeValidationService.IsInternetAvailableAsync();
+            if (version != _storeValidationVersion) return;
+            if (!internetAvailable)
             {
                 // Offline: allow store with a generic name
                 StoreIsValid = true;
@@ -660,6 +664,7 @@ public class CreateNewDatabaseViewModel : INotifyPropertyChanged
             // Look up the store against the API for the selected vendor, so we can
             // tell "not found" apart from "API unreachable" and handle each differently
             var lookup = await _storeValidationService.LookupStoreAsync(StoreNumber, SelectedVendor.VendorId);
+            if (version != _storeValidationVersion) return;
 
             // A returned store wins regardless of Outcome. A null Name falls back to the same
             // "Store {number}" placeholder used offline.
@@ -694,6 +699,7 @@ public class CreateNewDatabaseViewModel : INotifyPropertyChanged
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error validating store {StoreNumber}", StoreNumber);
+            if (version != _storeValidationVersion) return;
             // On error, still allow with store number but warn user
             StoreIsValid = true;
             StoreName = $"Store {StoreNumber}";

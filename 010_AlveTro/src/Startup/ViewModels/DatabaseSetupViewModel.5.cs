@@ -14,6 +14,7 @@ namespace AlveTro.Startup.ViewModels
     public partial class DatabaseSetupViewModel : INotifyPropertyChanged
     {
         private static readonly TimeSpan SentinelWriteTimeout = TimeSpan.FromSeconds(5);
+        private int _storeValidationVersion;
 
         private void ApplyVendor(Dictionary<string, string> credentials)
         {
@@ -247,6 +248,7 @@ namespace AlveTro.Startup.ViewModels
         /// </summary>
         private async void ValidateStoreAsync()
         {
+            var version = ++_storeValidationVersion;
             if (string.IsNullOrWhiteSpace(StoreNumber) || SelectedVendor is null)
             {
                 StoreIsValid = false;
@@ -285,7 +287,9 @@ namespace AlveTro.Startup.ViewModels
 
                 // When offline, the store number is accepted as valid without a lookup, and the
                 // name falls back to "Store " plus the number.
-                if (!await _storeValidationService.IsInternetAvailableAsync())
+                var internetAvailable = await _storeValidationService.IsInternetAvailableAsync();
+                if (version != _storeValidationVersion) return;
+                if (!internetAvailable)
                 {
                     StoreIsValid = true;
                     StoreName = "Store " + StoreNumber;
@@ -296,6 +300,7 @@ namespace AlveTro.Startup.ViewModels
                 }
 
                 StoreLookupResult lookup = await _storeValidationService.LookupStoreAsync(StoreNumber, SelectedVendor.VendorId);
+                if (version != _storeValidationVersion) return;
                 RSStore? store = lookup.Store;
                 if (store is not null)
                 {
@@ -330,6 +335,7 @@ namespace AlveTro.Startup.ViewModels
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error validating store {StoreNumber}", StoreNumber);
+                if (version != _storeValidationVersion) return;
                 StoreIsValid = true;
                 StoreName = "Store " + StoreNumber;
                 StoreInfoStatusMessage = "Validation error - using store number: " + ex.Message;

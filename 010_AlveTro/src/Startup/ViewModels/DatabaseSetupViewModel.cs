@@ -577,7 +577,7 @@ public partial class DatabaseSetupViewModel : INotifyPropertyChanged
             _storeNumber = value;
             // Any edit invalidates the last validation at once, before the new one, started
             // without waiting, completes. Repeated keystrokes can leave several validations in
-            // flight, and their completion order decides the final state.
+            // flight; only the latest one applies its result.
             _storeIsValid = false;
             OnPropertyChanged(nameof(StoreNumber));
             OnPropertyChanged(nameof(CanProceed));
