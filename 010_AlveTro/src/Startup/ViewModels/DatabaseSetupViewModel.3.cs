@@ -84,9 +84,8 @@ public partial class DatabaseSetupViewModel : INotifyPropertyChanged
         Dictionary<string, string> aboutCredentials,
         Dictionary<string, string> globalFileConfigCredentials)
     {
-        // Any failure here is logged and swallowed, so About or ApplicationSettings may be left
-        // partly written when one statement fails midway; callers carry on with the in-memory
-        // values.
+        // Any failure here is logged and rethrown to the save, though About or ApplicationSettings
+        // may be left partly written when one statement fails midway.
         try
         {
             // A stamped identity CONTRADICTING the database is exactly the corruption this routine
@@ -232,9 +231,9 @@ public partial class DatabaseSetupViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            // Don't fail the entire operation, just log it
             _logger.LogWarning(ex,
-                "Error synchronizing credentials between tables - continuing with loaded values");
+                "Error synchronizing credentials between tables");
+            throw;
         }
     }
 
