@@ -1314,6 +1314,10 @@ public class CreateNewDatabaseViewModel : INotifyPropertyChanged
             // license or regenerate the name.
             SelectedRsc = RscList[0];
         }
+        else
+        {
+            SelectedRsc = null;
+        }
         
         // The collection instance never changes. This extra notification only prompts bindings
         // that listen for the property itself.

@@ -402,7 +402,7 @@ public partial class DatabaseSetupViewModel : INotifyPropertyChanged
             .OrderBy(r => r.Code)
             .ToList();
 
-        // When the vendor has no RSCs, SelectedRsc is not reset and keeps its previous value.
+        // When the vendor has no RSCs, SelectedRsc is cleared.
         if (filteredRscList.Any())
         {
             foreach (var rsc in filteredRscList)
@@ -416,6 +416,7 @@ public partial class DatabaseSetupViewModel : INotifyPropertyChanged
         }
         else
         {
+            SelectedRsc = null;
             _logger.LogInformation("No RSCs found for vendor {VendorId} ({VendorName})", SelectedVendor.VendorId, SelectedVendor.Name);
         }
 

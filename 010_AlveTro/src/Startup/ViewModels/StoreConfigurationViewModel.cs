@@ -606,7 +606,8 @@ namespace AlveTro.Startup.ViewModels
         {
             RscList.Clear();
             // The list is always cleared first, so switching to a vendor without RSCs leaves it
-            // empty. SelectedRsc is not reset here.
+            // empty, and SelectedRsc is cleared with it.
+            SelectedRsc = null;
             if (SelectedVendor == null || !ShowRscDropdown) return;
 
             foreach (var rsc in _allRscs.Where(r => r.VendorId == SelectedVendor.VendorId).OrderBy(r => r.DisplayName))
