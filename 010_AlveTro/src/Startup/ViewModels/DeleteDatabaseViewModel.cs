@@ -29,6 +29,7 @@ public class DeleteDatabaseViewModel : INotifyPropertyChanged
 	private bool _isFinished;
 	private bool _resultIsSuccess;
 	private double _percent;
+	private int _loadGeneration;
 
 	public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -197,6 +198,7 @@ public class DeleteDatabaseViewModel : INotifyPropertyChanged
 	/// </summary>
 	private async Task LoadDatabasesAsync()
 	{
+		var generation = ++_loadGeneration;
 		Databases.Clear();
 		SelectedDatabase = null;
 		if (SelectedInstance == null) return;
@@ -206,6 +208,7 @@ public class DeleteDatabaseViewModel : INotifyPropertyChanged
 		try
 		{
 			var names = await _migrationService.GetAlveTroDatabasesAsync(SelectedInstance.ConnectTo);
+			if (generation != _loadGeneration || SelectedInstance == null) return;
 			foreach (var n in names)
 				Databases.Add(n);
 			StatusMessage = names.Count == 0
@@ -214,6 +217,7 @@ public class DeleteDatabaseViewModel : INotifyPropertyChanged
 		}
 		catch (Exception ex)
 		{
+			if (generation != _loadGeneration || SelectedInstance == null) return;
 			_logger.LogWarning(ex, "Could not list databases on {Server}", SelectedInstance.ConnectTo);
 			StatusMessage = $"Could not read databases on {SelectedInstance.ConnectTo}: {ex.Message}";
 		}
