@@ -252,6 +252,8 @@ public class StartupStoreIdentityViewModel : INotifyPropertyChanged
         // changed; this also gives the compiler a non-null SelectedVendor below.
         if (!CanVerify || SelectedVendor == null) return;
 
+        StoreIdentityVendor vendor = SelectedVendor;
+        string enteredStore = StoreNumber;
         IsVerifying = true;
         IsStatusError = false;
         StatusMessage = "Checking with LorraBex...";
@@ -272,19 +274,21 @@ public class StartupStoreIdentityViewModel : INotifyPropertyChanged
                 bool connected = await _storeValidationService.IsInternetAvailableAsync();
                 IsStatusError = true;
                 StatusMessage = connected
-                    ? SelectedVendor.Name + " store " + store + " was not recognised. Check the store number and vendor."
+                    ? vendor.Name + " store " + store + " was not recognised. Check the store number and vendor."
                     : "No internet connection. An issue can only be submitted while this computer is online.";
                 return;
             }
 
             // The store record only supplies a display name; a null record still counts as
             // verified, and the status line then omits the name.
-            var store_record = await _storeValidationService.ValidateStoreAsync(store, SelectedVendor.VendorId);
+            var store_record = await _storeValidationService.ValidateStoreAsync(store, vendor.VendorId);
+            // The entry changed while the check ran, so this result no longer applies.
+            if (!ReferenceEquals(vendor, SelectedVendor) || StoreNumber != enteredStore) return;
             _verifiedStoreName = store_record?.Name;
             IsVerified = true;
             StatusMessage = string.IsNullOrWhiteSpace(_verifiedStoreName)
-                ? $"Confirmed: {SelectedVendor.Name} store {store}."
-                : $"Confirmed: {SelectedVendor.Name} store {store} — {_verifiedStoreName}.";
+                ? $"Confirmed: {vendor.Name} store {store}."
+                : $"Confirmed: {vendor.Name} store {store} — {_verifiedStoreName}.";
         }
         catch (Exception ex)
         {
