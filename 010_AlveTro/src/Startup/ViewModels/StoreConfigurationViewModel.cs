@@ -1127,7 +1127,7 @@ namespace AlveTro.Startup.ViewModels
 
                 _logger.LogInformation("Auto-validation succeeded - auto-saving and closing");
                 await ExecuteSaveAsync(null);
-                return true;
+                return DialogResult;
             }
             catch (Exception ex)
             {
