@@ -478,9 +478,8 @@ namespace AlveTro.ValreTra.UserControls
         {
             string selectedItem = selectionBoxChangedEventArgs.SelectedText;
 
-            // Matching uses upper-case text, so any casing of the comparison labels works. The
-            // non-null operator assumes SelectedText is never null.
-            switch (selectedItem.ToUpper()!)
+            // Matching uses upper-case text, so any casing of the comparison labels works.
+            switch ((selectedItem ?? string.Empty).ToUpper())
             {
                 // A single-bound comparison shows only the From box and hides the To box.
                 case "IS = TO":
@@ -526,7 +525,7 @@ namespace AlveTro.ValreTra.UserControls
         {
             string selectedItem = selectionBoxChangedEventArgs.SelectedText;
 
-            switch (selectedItem.ToUpper()!)
+            switch ((selectedItem ?? string.Empty).ToUpper())
             {
                 case "IS = TO":
                 case "IS > THAN":

@@ -144,10 +144,12 @@ namespace AlveTro.ValreTra.UserControls
 
         private static void SetRangeValue(DevExpress.Xpf.Editors.TextEditBase editor, string value)
         {
-            // Parsing uses the current culture after stripping symbols, so "$1,234.50" in an en-US
+            // Plain invariant text such as "12.5" is read first. Otherwise parsing uses the current
+            // culture after stripping symbols, so "$1,234.50" in an en-US
             // culture stores 1234.50 as a decimal. If parsing fails, the raw text is kept rather
             // than dropped, and null becomes an empty string.
-            if (decimal.TryParse(PlainNumber(value), NumberStyles.Any, CultureInfo.CurrentCulture, out var number))
+            if (decimal.TryParse(value, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var number)
+                || decimal.TryParse(PlainNumber(value), NumberStyles.Any, CultureInfo.CurrentCulture, out number))
             {
                 editor.EditValue = number;
                 return;
@@ -229,7 +231,7 @@ namespace AlveTro.ValreTra.UserControls
         public void SetToFromSelectionText(string inSelection, string inFrom, string inTo, bool deselectDefault)
         {
             // Matching ignores case, but the original text is what is shown and selected.
-            switch (inSelection.ToUpper() ?? string.Empty)
+            switch ((inSelection ?? string.Empty).ToUpper())
             {
                 case "IS = TO":
                 case "IS > THAN":
@@ -505,7 +507,7 @@ namespace AlveTro.ValreTra.UserControls
             SelectionBoxChangedEventArgs selectionBoxChangedEventArgs)
         {
             string selectedText = selectionBoxChangedEventArgs.SelectedText;
-            switch (selectedText.ToUpper() ?? string.Empty)
+            switch ((selectedText ?? string.Empty).ToUpper())
             {
                 case "IS = TO":
                 case "IS > THAN":

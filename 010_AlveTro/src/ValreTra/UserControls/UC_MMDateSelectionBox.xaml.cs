@@ -361,10 +361,9 @@ public partial class UC_MMDateSelectionBox : UserControl
     public void UC_MMSelectionBox1_SelectionChanged(object source, SelectionBoxChangedEventArgs selectionBoxChangedEventArgs)
     {
         string SelectedText = selectionBoxChangedEventArgs.SelectedText;
-        // Matching is case-insensitive because the text is upper-cased first. ToUpper never
-        // returns null, so the ?? fallback never applies, and a null SelectedText throws before
-        // reaching it.
-        switch (SelectedText.ToUpper() ?? string.Empty)
+        // Matching is case-insensitive because the text is upper-cased first. A null
+        // SelectedText is matched as empty.
+        switch ((SelectedText ?? string.Empty).ToUpper())
         {
             // Single-value comparisons show only the "from" label and picker and hide the whole
             // "to" row. Any stale second date stays in dtePick2 and is still returned by

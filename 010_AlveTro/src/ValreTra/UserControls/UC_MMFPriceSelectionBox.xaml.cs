@@ -388,7 +388,7 @@ namespace AlveTro.ValreTra.UserControls
         {
             var selCat = selectionBoxChangedEventArgs.SelectedText;
             // Matching here works the same as for the first tab but acts on boxes 4 to 6.
-            switch (selCat.ToUpper()??string.Empty)
+            switch ((selCat ?? string.Empty).ToUpper())
             {
                 case "IS = TO":
                 case "IS > THAN":
@@ -424,7 +424,7 @@ namespace AlveTro.ValreTra.UserControls
         {
             var selCat = selectionBoxChangedEventArgs.SelectedText;
             // The comparison is matched in upper case, so "is = to" and "IS = TO" behave the same.
-            switch (selCat.ToUpper()??string.Empty)
+            switch ((selCat ?? string.Empty).ToUpper())
             {
                 // Single-value comparisons show only the lower bound box and hide the upper one.
                 case "IS = TO":

@@ -208,8 +208,8 @@ namespace AlveTro.ValreTra.UserControls;
         {
 
             // The match ignores case through ToUpper, but the label keeps inSelection as it was
-            // passed in. ToUpper throws if inSelection is null.
-            switch (inSelection.ToUpper())
+            // passed in.
+            switch ((inSelection ?? string.Empty).ToUpper())
             {
                 case "IS = TO":
                 case "IS > THAN":
@@ -428,7 +428,7 @@ namespace AlveTro.ValreTra.UserControls;
         {
             var selectedText = selectionBoxChangedEventArgs.SelectedText;
 
-            switch (selectedText.ToUpper())
+            switch ((selectedText ?? string.Empty).ToUpper())
             {
                 case "IS = TO":
                 case "IS > THAN":
