@@ -184,10 +184,8 @@ namespace AlveTro.ValreTra.UserControls
                     UC_MMSelectionBox2.ListBoxDetail.SetSingleSelectedItem("Manual");
 
                     // The seven characters skipped are the six of "Manual" plus one separator, so
-                    // "Manual 12.50" passes "12.50" as the amount. The text must be at least seven
-                    // characters long, because Substring throws when the start index is past the
-                    // end of the string.
-                    this.UC_MMSelectionBox2.SetAmount(inFrom.Substring(7));
+                    // "Manual 12.50" passes "12.50" as the amount, and a bare "Manual" an empty one.
+                    this.UC_MMSelectionBox2.SetAmount(inFrom.Substring(Math.Min(7, inFrom.Length)));
                 }
                 else
                 {
@@ -212,7 +210,7 @@ namespace AlveTro.ValreTra.UserControls
 
                     // The same seven-character rule as the From bound applies here: "Manual 99"
                     // passes "99" as the amount.
-                    this.UC_MMSelectionBox3.SetAmount(inTo.Substring(7));
+                    this.UC_MMSelectionBox3.SetAmount(inTo.Substring(Math.Min(7, inTo.Length)));
                 }               
                 else
                 {

@@ -173,7 +173,7 @@ namespace AlveTro.ValreTra.UserControls
                     UC_MMSelectionBox2.ListBoxDetail.SetSingleSelectedItem("Manual", MMListSelectionType.Single);
                     // "Manual" is six characters, so Substring(7) also skips the one separator
                     // after it. For example, "Manual 12.50" passes "12.50" as the amount.
-                    UC_MMSelectionBox2.SetAmount(inFrom.Substring(7));
+                    UC_MMSelectionBox2.SetAmount(inFrom.Substring(Math.Min(7, inFrom.Length)));
                 }
                 else
                 {
@@ -201,7 +201,7 @@ namespace AlveTro.ValreTra.UserControls
                     UC_MMSelectionBox3.ListBoxDetail.SetSingleSelectedItem("Manual", MMListSelectionType.Single);
                     // The upper bound uses the same "Manual" prefix and one-character separator as
                     // the lower bound, so "Manual 99" sets an amount of "99".
-                    UC_MMSelectionBox3.SetAmount(inTo.Substring(7));
+                    UC_MMSelectionBox3.SetAmount(inTo.Substring(Math.Min(7, inTo.Length)));
                 }
                 else
                 {
