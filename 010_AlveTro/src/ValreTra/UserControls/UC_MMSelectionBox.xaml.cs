@@ -348,7 +348,7 @@ namespace AlveTro.ValreTra.UserControls
                         {
                             // Both ends are matched by ItemText, case-insensitive. Items that
                             // share text with an end can open or close the range early.
-                            if (item.ItemText.Equals(FirstSelectionListItemClickedText, System.StringComparison.OrdinalIgnoreCase) || item.ItemText.Equals(itemText, System.StringComparison.OrdinalIgnoreCase))
+                            if (FirstSelectionListItemClickedText != null && (item.ItemText.Equals(FirstSelectionListItemClickedText, System.StringComparison.OrdinalIgnoreCase) || item.ItemText.Equals(itemText, System.StringComparison.OrdinalIgnoreCase)))
                             {
                                 if (!started)
                                     started = true;
@@ -527,7 +527,7 @@ namespace AlveTro.ValreTra.UserControls
                     // wildcard and manual decision sees the final states before listeners are
                     // told.
                     ApplyValueEntryState();
-                    OnMMSelectionBoxChanged?.Invoke(this, new SelectionBoxChangedEventArgs(_ListBoxDetail.SelectedItemValue, Name));
+                    OnMMSelectionBoxChanged?.Invoke(this, new SelectionBoxChangedEventArgs(ListBoxDetail.SelectedItemValue, Name));
                 }
             }
         }
