@@ -138,35 +138,35 @@ namespace AlveTro.ViewModels
                             LevelName = "$4.99 and Less",
                             Sales = RawData.Sum(x=>x.LessThan5),
                             COGS = RawData.Sum(x=>x.LessThan5COGS),
-                            GrossTotal = RawData.Sum(x=>x.GrossProfitCP)
+                            GrossTotal = RawData.Sum(x=>x.LessThan5 - x.LessThan5COGS)
                         },
                         new ProfitAnalyzedViewData
                         {
                             LevelName = "Between $5.00 and $9.99",
                             Sales = RawData.Sum(x=>x.FiveToTen),
                             COGS = RawData.Sum(x=>x.FiveToTenCOGS),
-                            GrossTotal = RawData.Sum(x=>x.GrossProfitCP)
+                            GrossTotal = RawData.Sum(x=>x.FiveToTen - x.FiveToTenCOGS)
                         },
                         new ProfitAnalyzedViewData
                         {
                             LevelName = "Between $10.00 and $14.99",
                             Sales = RawData.Sum(x=>x.TenToFifteen),
                             COGS = RawData.Sum(x=>x.TenToFifteenCOGS),
-                            GrossTotal = RawData.Sum(x=>x.GrossProfitCP)
+                            GrossTotal = RawData.Sum(x=>x.TenToFifteen - x.TenToFifteenCOGS)
                         },
                         new ProfitAnalyzedViewData
                         {
                             LevelName = "Between $15.00 and $19.99",
                             Sales = RawData.Sum(x=>x.FifteenToTwenty),
                             COGS = RawData.Sum(x=>x.FifteenToTwentyCOGS),
-                            GrossTotal = RawData.Sum(x=>x.GrossProfitCP)
+                            GrossTotal = RawData.Sum(x=>x.FifteenToTwenty - x.FifteenToTwentyCOGS)
                         },
                         new ProfitAnalyzedViewData
                         {
                             LevelName = "$20.00 and above",
                             Sales = RawData.Sum(x=>x.GreaterThanTwenty),
                             COGS = RawData.Sum(x=>x.GreaterThanTwentyCOGS),
-                            GrossTotal = RawData.Sum(x=>x.GrossProfitCP)
+                            GrossTotal = RawData.Sum(x=>x.GreaterThanTwenty - x.GreaterThanTwentyCOGS)
                         },
                     ];
                 // by Vendor
