@@ -408,6 +408,8 @@ ORDER BY x.TVItemNum", new { sku });
                 else
                 {
                     CloudZonePricing = [];
+                    DravezaLevel1 = null;
+                    DravezaLevel2 = null;
                 }
 
                 CloudStatusText = $"Cloud data loaded (updated {detail.LastUpdated?.ToString("MM/dd/yyyy") ?? "N/A"})";
