@@ -113,7 +113,8 @@ internal static class CatalogSkuFileReader
             string? storeCode = null;
             if (storeAbsoluteColumn >= 0)
             {
-                storeCode = sheet[row, storeAbsoluteColumn].Value.TextValue?.Trim();
+                var storeValue = sheet[row, storeAbsoluteColumn].Value;
+                storeCode = storeValue.TextValue?.Trim() ?? storeValue.ToString()?.Trim();
                 // Blank store cells become null so each entry either has a real code or none.
                 if (string.IsNullOrWhiteSpace(storeCode))
                 {
