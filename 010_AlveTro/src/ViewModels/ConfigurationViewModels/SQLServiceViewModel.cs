@@ -338,6 +338,7 @@ public class SQLServiceViewModel : ViewModelBase, IDocumentContent
         {
 
             logger.LogInformation("SQL Server Service Found: '" + service.DisplayName + "'");
+            SQLServices.Add(service);
 
             // Check to see if any SQL Services exist
             if (service.ServiceName.Equals("MSSQLSERVER", StringComparison.OrdinalIgnoreCase)
