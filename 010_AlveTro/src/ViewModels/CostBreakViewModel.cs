@@ -1221,13 +1221,13 @@ namespace AlveTro.ViewModels
                     else //insert above not first model
                     {
                         // For a later level, the band above is halved and the new band takes the
-                        // upper part up to the current level's FromAmount.
+                        // upper part up to one cent below the current level's FromAmount.
                         aboveModel.ToAmount = MidPoint(aboveModel.FromAmount, aboveModel.ToAmount);
                         CostBreakFromToModel newModel = new CostBreakFromToModel()
                         {
                             Level = 0,
                             FromAmount = aboveModel.ToAmount + 0.01m,
-                            ToAmount = currentModel.FromAmount,
+                            ToAmount = currentModel.FromAmount - 0.01m,
                             TargetMargin = currentModel.TargetMargin,
                             UseFixedPrice = currentModel.UseFixedPrice,
                             FixedPrice = currentModel.FixedPrice
@@ -1396,14 +1396,14 @@ namespace AlveTro.ViewModels
 
                                 var whereSelections = _selectionService.WhereMainTableSQL(SelectionFiltersDictionary);
                                 if (whereSelections.Length > 0)
-                                    sql.AppendLine($"WHERE ({whereSelections}) AND (CurrentPrice > 0 AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow})");
+                                    sql.AppendLine($"WHERE ({whereSelections}) AND (CurrentPrice > 0 AND {CostField} >= ROUND(@FromAmount,2) AND {CostField} <= ROUND(@ToAmount,2) AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow})");
                                 else
-                                    sql.AppendLine($"WHERE (CurrentPrice > 0 AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow})");
+                                    sql.AppendLine($"WHERE (CurrentPrice > 0 AND {CostField} >= ROUND(@FromAmount,2) AND {CostField} <= ROUND(@ToAmount,2) AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow})");
                                 string filterSQL = sql.ToString();
                                 try
                                 {
 
-                                    var storeTotal = await _databaseService.QueryFirstOrDefaultAsync<CostBreakSqlResult>(filterSQL, null, 600);
+                                    var storeTotal = await _databaseService.QueryFirstOrDefaultAsync<CostBreakSqlResult>(filterSQL, new { costBreakModel.FromAmount, costBreakModel.ToAmount }, 600);
                                     if (storeTotal != null)
                                         storeTotals.Add(storeTotal);
                                     else
@@ -1740,7 +1740,7 @@ namespace AlveTro.ViewModels
                                 sql.AppendLine($"FROM [dbo].[{mainTableName.Replace("]", "]]")}]  ");
 
                                 var whereSelections = _selectionService.WhereMainTableSQL(SelectionFiltersDictionary);
-                                // Unlike the build queries, this one filters on cost between the
+                                // Like the level build queries, this one filters on cost between the
                                 // band edges inclusive. Because edges differ by one cent and costs
                                 // are rounded to cents, each cost falls into exactly one band.
                                 if (whereSelections.Length > 0)
