@@ -1278,7 +1278,7 @@ namespace AlveTro.ViewModels
             else
                 storeOrStoreGroup = "StoreNumber";
 
-            var strategyCondition = InstructionSet.StrategyConditions
+            var strategyCondition = InstructionSet?.StrategyConditions
                 .Where(x => x.ConditionName == storeOrStoreGroup)
                 .FirstOrDefault();
 
@@ -1437,6 +1437,8 @@ namespace AlveTro.ViewModels
             var load = IsLoaded;
             IsLoaded = false;
 
+            _model.SelectedStores = new();
+            _model.SelectedGroups = new();
             GroupInstructions = originalInstructions;
 
             // Restore Skus collection from originalGroupSkus
