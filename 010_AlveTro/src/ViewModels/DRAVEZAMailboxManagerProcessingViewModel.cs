@@ -108,6 +108,13 @@ namespace AlveTro.ViewModels
                     success = await UpdateDRAVEZAMailboxItem(processMailboxFileResult);
                 }
             }
+            else
+            {
+                Exception failure = result.Exceptions?.FirstOrDefault();
+                logger.LogError(failure, "Failed to process mailbox file {FileName}.", fileName);
+                string detail = string.IsNullOrWhiteSpace(failure?.Message) ? string.Empty : "\n\n" + failure.Message;
+                MessageBoxService.ShowMessage("Couldn't process file " + fileName + "." + detail, "DRAVEZA Mailbox Manager", MessageButton.OK, MessageIcon.Warning);
+            }
             return success;
         }
         /// <summary>
