@@ -953,6 +953,7 @@ WHERE DeleteDate IS NULL
             knownListService = DI.Get<ILorraBexKnownListService>()!;
             databaseService = DbService;
             logger = CreateLogger<DataAgingViewModel>();
+            showDataAgingViewAtStartup = applicationSettingsService.GetValue<bool>(ApplicationSettingKey.ViewDataAgingAtStartup);
 
             // Use the infra framework tool to get the ApiClientService instance
             apiClientService = DI.Get<IApiClientService>();
