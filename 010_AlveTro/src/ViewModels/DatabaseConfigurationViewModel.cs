@@ -289,7 +289,7 @@ namespace AlveTro.ViewModels
 
         /// <summary>
         /// This is async void, so callers cannot await it. Exceptions are caught here and logged,
-        /// and IsBusy stays true on failure because the reset is inside the try.
+        /// and IsBusy is also reset on failure.
         /// </summary>
         public async void GetSQLServerStatusAsync()
         {
@@ -304,6 +304,7 @@ namespace AlveTro.ViewModels
             catch (Exception ex)
             {
                 logger.LogError(ex, "Error in GetSQLServerStatusAsync");
+                IsBusy = false;
             }
         }
 
