@@ -100,8 +100,8 @@ DEALLOCATE db_cursor
 ";
 
     /// <summary>
-    /// The body is the same text as RebuildIndexes, so it rebuilds or reorganises indexes with the
-    /// same thresholds.
+    /// Walks the same per-database index cursor as RebuildIndexes, without the fragmentation floor,
+    /// and runs UPDATE STATISTICS for each index.
     /// </summary>
     public static string UpdateStatistics(string? specificDatabaseName = null) => @"
 DECLARE @DatabaseName NVARCHAR(255)
@@ -130,7 +130,7 @@ BEGIN
         ips.avg_fragmentation_in_percent
     FROM sys.dm_db_index_physical_stats(DB_ID(), NULL, NULL, NULL, ''LIMITED'') ips
     JOIN sys.indexes i ON ips.object_id = i.object_id AND ips.index_id = i.index_id
-    WHERE ips.index_id > 0 AND ips.avg_fragmentation_in_percent > 10
+    WHERE ips.index_id > 0
 
     OPEN index_cursor
     FETCH NEXT FROM index_cursor INTO @TableSchema, @TableName, @IndexName, @Fragmentation
@@ -140,10 +140,7 @@ BEGIN
         PRINT ''Begin Table: ['' + @TableSchema + ''].['' + @TableName + ''], Index: ['' + @IndexName + ''], Fragmentation: '' + CAST(@Fragmentation AS NVARCHAR(10))
 
         DECLARE @IndexSQL NVARCHAR(MAX)
-        IF @Fragmentation > 30
-            SET @IndexSQL = ''ALTER INDEX ['' + @IndexName + ''] ON ['' + @TableSchema + ''].['' + @TableName + ''] REBUILD''
-        ELSE
-            SET @IndexSQL = ''ALTER INDEX ['' + @IndexName + ''] ON ['' + @TableSchema + ''].['' + @TableName + ''] REORGANIZE''
+        SET @IndexSQL = ''UPDATE STATISTICS ['' + @TableSchema + ''].['' + @TableName + ''] ['' + @IndexName + '']''
 
         EXEC sp_executesql @IndexSQL
 
@@ -283,8 +280,8 @@ CLOSE db_cursor;
 DEALLOCATE db_cursor;
 ";
     /// <summary>
-    /// Two indexes on the same table count as duplicates when their column lists, ordered by
-    /// column_id, match as strings. The one with the lower index_id is reported as DuplicateIndex,
+    /// Two indexes on the same table count as duplicates when their key columns in key order and
+    /// their included columns match as strings. The one with the higher index_id is reported as DuplicateIndex,
     /// and DROP text is produced without being run.
     /// </summary>
     public static string RemoveDuplicateIndexes(string? specificDatabaseName = null) => @"
@@ -305,7 +302,7 @@ BEGIN
     WITH IndexData AS (
         SELECT 
             i.object_id, i.index_id, i.name AS IndexName, i.type_desc AS IndexType,
-            STRING_AGG(CAST(c.name AS NVARCHAR(MAX)), '', '') WITHIN GROUP (ORDER BY ic.column_id) AS ColumnList
+            STRING_AGG(CAST(c.name AS NVARCHAR(MAX)) + CASE WHEN ic.is_included_column = 1 THEN '' (included)'' ELSE '''' END, '', '') WITHIN GROUP (ORDER BY ic.is_included_column, ic.key_ordinal, ic.column_id) AS ColumnList
         FROM sys.index_columns ic
         JOIN sys.columns c ON ic.object_id = c.object_id AND ic.column_id = c.column_id
         JOIN sys.indexes i ON ic.object_id = i.object_id AND ic.index_id = i.index_id
@@ -315,7 +312,7 @@ BEGIN
         t.name AS TableName, i1.IndexName AS DuplicateIndex, i2.IndexName AS ExistingIndex,
         ''DROP INDEX '' + QUOTENAME(i1.IndexName) + '' ON '' + QUOTENAME(SCHEMA_NAME(t.schema_id)) + ''.'' + QUOTENAME(t.name) AS DropIndexSQL
     FROM IndexData i1
-    JOIN IndexData i2 ON i1.object_id = i2.object_id AND i1.index_id < i2.index_id AND i1.ColumnList = i2.ColumnList
+    JOIN IndexData i2 ON i1.object_id = i2.object_id AND i1.index_id > i2.index_id AND i1.ColumnList = i2.ColumnList
     JOIN sys.tables t ON i1.object_id = t.object_id
     ORDER BY t.name;';
 
@@ -358,7 +355,7 @@ BEGIN
         migs.user_seeks, 
         migs.user_scans, 
         migs.avg_total_user_cost,
-        ''CREATE INDEX IX_Suggested ON '' + mid.statement + '' ('' + ISNULL(mid.equality_columns, '''') + ISNULL('','' + mid.inequality_columns, '''') + '') INCLUDE ('' + ISNULL(mid.included_columns, '''') + '')'' AS SuggestedIndexSQL
+        ''CREATE INDEX IX_Suggested ON '' + mid.statement + '' ('' + ISNULL(mid.equality_columns, '''') + CASE WHEN mid.equality_columns IS NOT NULL AND mid.inequality_columns IS NOT NULL THEN '','' ELSE '''' END + ISNULL(mid.inequality_columns, '''') + '')'' + ISNULL('' INCLUDE ('' + mid.included_columns + '')'', '''') AS SuggestedIndexSQL
     FROM sys.dm_db_missing_index_group_stats migs
     JOIN sys.dm_db_missing_index_groups mig ON migs.group_handle = mig.index_group_handle
     JOIN sys.dm_db_missing_index_details mid ON mig.index_handle = mid.index_handle
@@ -424,8 +421,8 @@ BEGIN
         -- Extract schema and table name properly
         IF CHARINDEX(''.'', @TableName) > 0
         BEGIN
-            SET @SchemaName = LEFT(@TableName, CHARINDEX(''.'', @TableName) - 1);
-            SET @TableName = RIGHT(@TableName, LEN(@TableName) - CHARINDEX(''.'', @TableName));
+            SET @SchemaName = PARSENAME(@TableName, 2);
+            SET @TableName = PARSENAME(@TableName, 1);
         END
         ELSE
         BEGIN
