@@ -213,6 +213,7 @@ public class DatabaseMenuItemViewModel : ViewModelBase, IDisposable
             }
             else if (!IsMoreItem)
             {
+                StopUpdateTimer();
                 StartUpdateTimer();
             }
             if (OnIsCheckedChanged != null && isChecked)
