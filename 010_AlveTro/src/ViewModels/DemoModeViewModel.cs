@@ -790,10 +790,10 @@ $"Exit Demo Mode",
             // Single connection: optional SINGLE_USER (same session as RESTORE per SQL Server rules), RESTORE,
             // then multi-user + readiness poll on the same connection.
             using var conn = new SqlConnection(masterConnStr);
-            // With this flag set, SqlClient reports errors of severity 16 or lower as InfoMessage
-            // events instead of throwing. Some RESTORE errors may therefore not raise an exception
-            // here, and the readiness poll further down is what confirms the database is usable.
-            conn.FireInfoMessageEventOnUserErrors = true;
+            // With this flag cleared, SqlClient throws on RESTORE errors instead of reporting them
+            // as InfoMessage events. The readiness poll further down then confirms the database is
+            // usable.
+            conn.FireInfoMessageEventOnUserErrors = false;
             await conn.OpenAsync();
 
             if (dbExists)
