@@ -437,9 +437,9 @@ namespace AlveTro.ViewModels
 				viewData.RemoveAt(CurrentRowIndex);
 				viewData.Insert(CurrentRowIndex - 1, itemAtIndex);
 
-				// Moves the selection back two places, not one, from the new position of the moved
+				// Update CurrentRowIndex to track the moved
 				// row.
-				CurrentRowIndex = CurrentRowIndex - 2;
+				CurrentRowIndex = CurrentRowIndex - 1;
 
 				ChangesMade = true;
 			}
