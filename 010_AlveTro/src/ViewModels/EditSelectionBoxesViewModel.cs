@@ -314,6 +314,7 @@ namespace AlveTro.ViewModels
 
             // The tab is added to the view's own Tabs, and the cached list is cleared so it is
             // rebuilt including the new tab. The new tab is then selected.
+            this.CurrentSelectionBoxView.Tabs = this.SelectionBoxViewTabList.ToList();
             this.CurrentSelectionBoxView.Tabs.Add(newTab);
             this.selectionBoxViewTabList = null;
             this.RaisePropertyChanged(nameof(SelectionBoxViewTabList));
@@ -447,6 +448,7 @@ namespace AlveTro.ViewModels
                     MessageBoxService.ShowMessage("Unable to Remove Tab until ALL Fields are removed!", "Delete Tab", MessageButton.OK, MessageIcon.Warning);
                     return;
                 }
+                this.CurrentSelectionBoxView.Tabs = this.SelectionBoxViewTabList.ToList();
                 this.CurrentSelectionBoxView.Tabs.Remove(this.CurrentTab);
                 this.CurrentTab = null;
                 this.selectionBoxViewTabList = null;
@@ -574,7 +576,7 @@ namespace AlveTro.ViewModels
                 {
                     var currentTabPosition = SelectionBoxViewTabList.IndexOf(CurrentTab);
                     // Only the local tab list is reordered here. The view's Tabs keep their old
-                    // order until SaveCurrentView renumbers from this list.
+                    // order until a tab is added or deleted, or SaveCurrentView renumbers from this list.
                     SelectionBoxViewTabList.Move(currentTabPosition, currentTabPosition + 1);
                     this.ChangesMade = true;
                 }
