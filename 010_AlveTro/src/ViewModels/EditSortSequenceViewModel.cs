@@ -386,7 +386,7 @@ namespace AlveTro.ViewModels
                 }
                 // A sort field that is hidden in the grid view can only be shown when All Columns
                 // is listed, so Visible Columns (0) is overridden to All Columns (1) in that case.
-                if (!CanEditFieldsToShow && FieldsToShowSelectedItem.Value == 0)
+                if (!CanEditFieldsToShow && sortSequence.FieldsToShowSelectedIndex == 0)
                 {
                     FieldsToShowSelectedItem = FieldsToShowList[1];
                 }
