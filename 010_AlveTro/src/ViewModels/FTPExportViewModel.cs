@@ -20,7 +20,7 @@ public class FTPExportViewModel : ViewModelBase
 {
     protected IOpenFileDialogService OpenFileDialogService => GetService<IOpenFileDialogService>();
     private readonly FTPHelperSync ftpHelper;
-    private readonly bool importedFile;
+    private bool importedFile;
     private readonly Microsoft.Extensions.Logging.ILogger<FTPExportViewModel> logger;
     private readonly IGlobalFileConfigService globalFileConfigService;
     private readonly IApplicationSettingsService applicationSettingsService;
@@ -96,8 +96,8 @@ public class FTPExportViewModel : ViewModelBase
     {
         try
         {
-            // importedFile is only ever set to false, so this branch never runs and Cancelled
-            // stays true.
+            // importedFile is set once a file has been uploaded, so confirming after an upload
+            // clears Cancelled.
             if (importedFile)
             {
                 Cancelled = false;
@@ -157,6 +157,7 @@ public class FTPExportViewModel : ViewModelBase
             // if no error found upload
             if (ftpHelper.UploadFileFTP(newString, finalString, ServerPath))
             {
+                importedFile = true;
                 System.Windows.MessageBox.Show("File was uploaded successfully!");
             }
             else
