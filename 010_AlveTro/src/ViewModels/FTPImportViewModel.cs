@@ -21,7 +21,7 @@ namespace AlveTro.ViewModels;
 public class FTPImportViewModel : ViewModelBase
 {
     private readonly DataTable dataTable;
-    private readonly bool importedFile;
+    private bool importedFile;
     private readonly Microsoft.Extensions.Logging.ILogger<FTPImportViewModel> logger;
     private readonly IGlobalFileConfigService globalFileConfigService;
     private readonly IApplicationSettingsService applicationSettingsService;
@@ -193,7 +193,10 @@ public class FTPImportViewModel : ViewModelBase
             var fromPath = $"//{CurrentGroup["FileName"]}";
 
             // ServerPath has its "//" prefix here only if FTPFiles ran first.
-            ftpHelperSync.DownloadFileFTP(fromPath, applicationSettingsService.GetDefaultImportPath(), ServerPath);
+            if (ftpHelperSync.DownloadFileFTP(fromPath, applicationSettingsService.GetDefaultImportPath(), ServerPath))
+            {
+                importedFile = true;
+            }
         }
         catch (Exception exception)
         {
