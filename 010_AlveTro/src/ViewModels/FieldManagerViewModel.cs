@@ -18,7 +18,7 @@ using Microsoft.Extensions.Logging;
 public class FieldManagerViewModel : ViewModelBase, IDocumentContent
 {
     /// <summary>
-    /// This counter is raised and lowered by each row's IsDirty notification; IsDirty reads it as a
+    /// This counter is recounted from the rows on each row's IsDirty notification; IsDirty reads it as a
     /// count above zero.
     /// </summary>
     private int dirtycount;
@@ -166,10 +166,10 @@ public class FieldManagerViewModel : ViewModelBase, IDocumentContent
             this.ChangesMade = false;
             var result = this.SaveChanges();
 
-            // Yes only marks changes here; nothing is saved in this method.
+            // Yes saves the changes here before the document closes.
             if (result == MessageResult.Yes)
             {
-                this.ChangesMade = true;
+                this.SaveMappings();
                 return;
             }
             else if (result == MessageResult.Cancel)
@@ -192,10 +192,20 @@ public class FieldManagerViewModel : ViewModelBase, IDocumentContent
     /// </summary>
     public void Save()
     {
+        this.SaveMappings();
+        this.dirtycount = 0;
+        this.DocumentOwner.Close(this, true);
+    }
+
+    /// <summary>
+    /// Writes the field's user text and short user text to the JSON configuration file.
+    /// </summary>
+    private void SaveMappings()
+    {
         var original = this.globalFileConfigService.GetValue<string>("VIEWMANAGER", "NAMEMAPPINGS", "USER");
 
         // Only consider fields that have changes or user text
-        var listToSave = this.FieldViewItems
+        var listToSave = this.fieldViewItems
             .Where(x => x.IsDirty || !string.IsNullOrEmpty(x.UserText))
             .ToList();
 
@@ -227,7 +237,7 @@ public class FieldManagerViewModel : ViewModelBase, IDocumentContent
 
         if (fieldNamesToSave.Count > 0)
         {
-            // The whole user mapping list is replaced; rows not written here lose any saved label.
+            // The whole user mapping list is replaced, so every row, hidden or shown, is read above.
             this.globalFileConfigService.SetJsonValue("VIEWMANAGER", "NAMEMAPPINGS", "USER", fieldNamesToSave);
         }
         else
@@ -241,7 +251,7 @@ public class FieldManagerViewModel : ViewModelBase, IDocumentContent
         var saved = this.globalFileConfigService.GetValue<string>("VIEWMANAGER", "NAMEMAPPINGS", "USER");
 
         // Set ChangesMade flag based on whether any actual changes were persisted
-        if (original.Equals(saved))
+        if (string.Equals(original, saved))
         {
             this.ChangesMade = false;
         }
@@ -250,22 +260,13 @@ public class FieldManagerViewModel : ViewModelBase, IDocumentContent
             this.ChangesMade = true;
         }
 
-        this.dirtycount = 0;
-        this.DocumentOwner.Close(this, true);
     }
 
     private void Field_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         if (sender is FieldItemViewModel fieldItemViewModel && e.PropertyName == "IsDirty")
         {
-            if (fieldItemViewModel.IsDirty)
-            {
-                this.dirtycount++;
-            }
-            else
-            {
-                this.dirtycount--;
-            }
+            this.dirtycount = this.fieldViewItems.Count(x => x.IsDirty);
         }
 
         // Every row property name is raised again on this view model, not only IsDirty.
