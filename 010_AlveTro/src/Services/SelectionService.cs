@@ -1323,7 +1323,7 @@ FROM (
                     case "SUBPOIN":
                         return string.Empty;
                     case "ADDPERC":
-                        _ = decimal.TryParse(stActionFromTheItem, out decimal addPerc);
+                        _ = decimal.TryParse(stActionFromTheItem, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal addPerc);
                         // Magnitudes of 1 or more are whole percents, and smaller ones are
                         // fractions. Example: 10 gives " * (1.10)", and 0.5 gives " * (1.5)". An
                         // unparseable amount is 0 and adds nothing.
@@ -1337,7 +1337,7 @@ FROM (
                         }
                         return string.Empty;
                     case "SUBPERC":
-                        _ = decimal.TryParse(stActionFromTheItem, out decimal subPerc);
+                        _ = decimal.TryParse(stActionFromTheItem, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal subPerc);
                         if (subPerc >= 1 || subPerc <= -1)
                         {
                             subPerc = subPerc / 100;
@@ -1349,7 +1349,7 @@ FROM (
                         }
                         return string.Empty;
                     case "ADDDOLL":
-                        _ = decimal.TryParse(stActionFromTheItem, out decimal addDoll);
+                        _ = decimal.TryParse(stActionFromTheItem, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal addDoll);
                         if (addDoll > 0 || addDoll < 0)
                         {
                             // Dollar amounts are added as is, in the invariant number format.
@@ -1358,14 +1358,14 @@ FROM (
                         }
                         return string.Empty;
                     case "SUBDOLL":
-                        _ = decimal.TryParse(stActionFromTheItem, out decimal subDoll);
+                        _ = decimal.TryParse(stActionFromTheItem, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal subDoll);
                         if (subDoll > 0 || subDoll < 0)
                         {
                             return $" - {subDoll.ToString(CultureInfo.InvariantCulture)}";
                         }
                         return string.Empty;
                     case "ADDCENT":
-                        _ = decimal.TryParse(stActionFromTheItem, out decimal addCent);
+                        _ = decimal.TryParse(stActionFromTheItem, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal addCent);
                         if (addCent > 0 || addCent < 0)
                         {
                             // Cents are turned into dollars. Example: 25 gives " + 0.25".
@@ -1373,7 +1373,7 @@ FROM (
                         }
                         return string.Empty;
                     case "SUBCENT":
-                        _ = decimal.TryParse(stActionFromTheItem, out decimal subCent);
+                        _ = decimal.TryParse(stActionFromTheItem, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal subCent);
                         if (subCent > 0 || subCent < 0)
                         {
                             return $" - {(subCent / 100).ToString(CultureInfo.InvariantCulture)}";

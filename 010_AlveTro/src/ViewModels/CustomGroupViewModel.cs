@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -555,8 +556,8 @@ namespace AlveTro.ViewModels
 
         /// <summary>
         /// The text after the first known prefix that both appears and parses is used. Parsing uses
-        /// decimal.TryParse with the current culture. No number, an empty tail or a tail that does
-        /// not parse gives 0, for example "ADDCENT" alone gives 0.
+        /// decimal.TryParse with the invariant culture, as the panel writes the amount. No number,
+        /// an empty tail or a tail that does not parse gives 0, for example "ADDCENT" alone gives 0.
         /// </summary>
         private decimal ExtractNumericValue(string actionPart)
         {
@@ -569,7 +570,7 @@ namespace AlveTro.ViewModels
                     var startIndex = actionPart.IndexOf(prefix) + prefix.Length;
                     if (startIndex < actionPart.Length)
                     {
-                        if (decimal.TryParse(actionPart.Substring(startIndex), out var result))
+                        if (decimal.TryParse(actionPart.Substring(startIndex), NumberStyles.Any, CultureInfo.InvariantCulture, out var result))
                             return result;
                     }
                 }

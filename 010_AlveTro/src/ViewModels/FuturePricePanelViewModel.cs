@@ -1203,19 +1203,19 @@ namespace AlveTro.ViewModels
                             // Percentages are stored as fractions of one. For example, 15 in the
                             // Amount field is written as 0.15, giving
                             // "ACTIONADDSUBTRACT~ADDPERC0.15".
-                            actions.Add(action + (PlusMinusUnits / 100).ToString());
+                            actions.Add(action + (PlusMinusUnits / 100).ToString(CultureInfo.InvariantCulture));
                             break;
                         case 1:
                             action += "POIN";
-                            actions.Add(action + PlusMinusUnits.ToString());
+                            actions.Add(action + PlusMinusUnits.ToString(CultureInfo.InvariantCulture));
                             break;
                         case 2:
                             action += "CENT";
-                            actions.Add(action + PlusMinusUnits.ToString());
+                            actions.Add(action + PlusMinusUnits.ToString(CultureInfo.InvariantCulture));
                             break;
                         case 3:
                             action += "DOLL";
-                            actions.Add(action + PlusMinusUnits.ToString());
+                            actions.Add(action + PlusMinusUnits.ToString(CultureInfo.InvariantCulture));
                             break;
                     }
                 }
@@ -1756,7 +1756,7 @@ namespace AlveTro.ViewModels
                 _model.SpecificCostBreakValue = string.Empty;
                 _model.SpecificSkuValue = string.Empty;
                 _model.SpecificFixedRetailValue = string.Empty;
-                _model.UseRounding = false;
+                _model.UseRounding = FullRounding && roundingSchemeService.ApplyRoundingScheme;
                 _model.SelectedRoundingScheme = string.Empty;
                 _model.ApplyMarginAdjustment = false;
                 _model.MarginAdjustmentType = MarginAdjustmentType.Minimum;
