@@ -133,7 +133,15 @@ namespace AlveTro.ViewModels
 
 				worksheet.Rows[0].Font.Bold = true;
 
-				await workbook.SaveDocumentAsync(fileName, DocumentFormat.OpenXml);
+				try
+				{
+					await workbook.SaveDocumentAsync(fileName, DocumentFormat.OpenXml);
+				}
+				catch
+				{
+					Busy = false;
+					throw;
+				}
 			}
 
             string message = $"Group Sku Store Details \nfor SKU: {Sku} were exported to file:\n{fileName}\n\nWould you like to open this file in Excel?";
@@ -174,11 +182,13 @@ namespace AlveTro.ViewModels
 
 				CanExcel = GroupSkuDetailList is not null && GroupSkuDetailList.Count > 0;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show($"The search for SKU {Sku} failed:\n{ex.Message}", "Group Sku Detail Search",
+                                MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
-            // Reached after both success and a swallowed exception, so the busy state always
+            // Reached after both success and a reported exception, so the busy state always
             // clears.
             Busy = false;
         }
