@@ -17,6 +17,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -1093,9 +1094,9 @@ namespace AlveTro.ViewModels
                             // prices are filtered out, and the margin bounds apply with or without
                             // selection filters.
                             if(whereSelections.Length > 0)
-                                sql.AppendLine($"WHERE ({whereSelections}) AND (CurrentPrice > 0 AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow})");
+                                sql.AppendLine($"WHERE ({whereSelections}) AND (CurrentPrice > 0 AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove.ToString(CultureInfo.InvariantCulture)} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow.ToString(CultureInfo.InvariantCulture)})");
                             else
-                                sql.AppendLine($"WHERE (CurrentPrice > 0 AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow})");
+                                sql.AppendLine($"WHERE (CurrentPrice > 0 AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove.ToString(CultureInfo.InvariantCulture)} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow.ToString(CultureInfo.InvariantCulture)})");
 
                             string filterSQL = sql.ToString();
                             try
@@ -1376,8 +1377,8 @@ namespace AlveTro.ViewModels
                                 // Level, FromAmount and ToAmount are written as literals so
                                 // results can be grouped by level after all store rows come back.
                                 sql.AppendLine($"		,{costBreakModel.Level} as Level ");
-                                sql.AppendLine($"		,{costBreakModel.FromAmount} as FromAmount ");
-                                sql.AppendLine($"		,{costBreakModel.ToAmount} as ToAmount ");
+                                sql.AppendLine($"		,{costBreakModel.FromAmount.ToString(CultureInfo.InvariantCulture)} as FromAmount ");
+                                sql.AppendLine($"		,{costBreakModel.ToAmount.ToString(CultureInfo.InvariantCulture)} as ToAmount ");
                                 sql.AppendLine($"		,COUNT(*) as TotalSkuCount ");
                                 sql.AppendLine($"		,SUM(CASE WHEN (History1+History2+History3+History4+History5+History6+History7+History8+History9+History10+History11+History12) = 0 THEN ");
                                 sql.AppendLine($"			0 ");
@@ -1396,9 +1397,9 @@ namespace AlveTro.ViewModels
 
                                 var whereSelections = _selectionService.WhereMainTableSQL(SelectionFiltersDictionary);
                                 if (whereSelections.Length > 0)
-                                    sql.AppendLine($"WHERE ({whereSelections}) AND (CurrentPrice > 0 AND {CostField} >= ROUND(@FromAmount,2) AND {CostField} <= ROUND(@ToAmount,2) AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow})");
+                                    sql.AppendLine($"WHERE ({whereSelections}) AND (CurrentPrice > 0 AND {CostField} >= ROUND(@FromAmount,2) AND {CostField} <= ROUND(@ToAmount,2) AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove.ToString(CultureInfo.InvariantCulture)} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow.ToString(CultureInfo.InvariantCulture)})");
                                 else
-                                    sql.AppendLine($"WHERE (CurrentPrice > 0 AND {CostField} >= ROUND(@FromAmount,2) AND {CostField} <= ROUND(@ToAmount,2) AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow})");
+                                    sql.AppendLine($"WHERE (CurrentPrice > 0 AND {CostField} >= ROUND(@FromAmount,2) AND {CostField} <= ROUND(@ToAmount,2) AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove.ToString(CultureInfo.InvariantCulture)} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow.ToString(CultureInfo.InvariantCulture)})");
                                 string filterSQL = sql.ToString();
                                 try
                                 {
@@ -1721,8 +1722,8 @@ namespace AlveTro.ViewModels
                                 sql.AppendLine($"SELECT ");
                                 sql.AppendLine($"		'{storeNumber.Replace("'", "''")}' as StoreNumber ");
                                 sql.AppendLine($"		,{costBreakModel.Level} as Level ");
-                                sql.AppendLine($"		,{costBreakModel.FromAmount} as FromAmount ");
-                                sql.AppendLine($"		,{costBreakModel.ToAmount} as ToAmount ");
+                                sql.AppendLine($"		,{costBreakModel.FromAmount.ToString(CultureInfo.InvariantCulture)} as FromAmount ");
+                                sql.AppendLine($"		,{costBreakModel.ToAmount.ToString(CultureInfo.InvariantCulture)} as ToAmount ");
                                 sql.AppendLine($"		,COUNT(*) as TotalSkuCount ");
                                 sql.AppendLine($"		,SUM(CASE WHEN (History1+History2+History3+History4+History5+History6+History7+History8+History9+History10+History11+History12) = 0 THEN ");
                                 sql.AppendLine($"			0 ");
@@ -1744,9 +1745,9 @@ namespace AlveTro.ViewModels
                                 // band edges inclusive. Because edges differ by one cent and costs
                                 // are rounded to cents, each cost falls into exactly one band.
                                 if (whereSelections.Length > 0)
-                                    sql.AppendLine($"WHERE ({whereSelections}) AND (CurrentPrice <> 0 AND {CostField} >= ROUND({costBreakModel.FromAmount},2) AND {CostField} <= ROUND({costBreakModel.ToAmount},2) AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow})");
+                                    sql.AppendLine($"WHERE ({whereSelections}) AND (CurrentPrice <> 0 AND {CostField} >= ROUND({costBreakModel.FromAmount.ToString(CultureInfo.InvariantCulture)},2) AND {CostField} <= ROUND({costBreakModel.ToAmount.ToString(CultureInfo.InvariantCulture)},2) AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove.ToString(CultureInfo.InvariantCulture)} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow.ToString(CultureInfo.InvariantCulture)})");
                                 else
-                                    sql.AppendLine($"WHERE (CurrentPrice <> 0 AND {CostField} >= ROUND({costBreakModel.FromAmount},2) AND {CostField} <= ROUND({costBreakModel.ToAmount},2) AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow})");
+                                    sql.AppendLine($"WHERE (CurrentPrice <> 0 AND {CostField} >= ROUND({costBreakModel.FromAmount.ToString(CultureInfo.InvariantCulture)},2) AND {CostField} <= ROUND({costBreakModel.ToAmount.ToString(CultureInfo.InvariantCulture)},2) AND (CurrentPrice - {CostField}) / CurrentPrice <= {ExcludeMarginsAbove.ToString(CultureInfo.InvariantCulture)} AND (CurrentPrice - {CostField}) / CurrentPrice >= {ExcludeMarginsBelow.ToString(CultureInfo.InvariantCulture)})");
                                 string filterSQL = sql.ToString();
                                 try
                                 {

@@ -17,6 +17,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Data;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -283,9 +284,9 @@ namespace AlveTro.ViewModels
                         // CurrentPrice > 0 is checked before the margin division to keep a zero
                         // price out of the ratio.
                         if (whereSQL.Length > 0)
-                            filterSqlBuilder.AppendLine($"WHERE ({whereSQL}) AND (CurrentPrice > 0 AND (CurrentPrice - Cost) / CurrentPrice <= {ExcludeMarginsAbove} AND (CurrentPrice - Cost) / CurrentPrice >= {ExcludeMarginsBelow})");
+                            filterSqlBuilder.AppendLine($"WHERE ({whereSQL}) AND (CurrentPrice > 0 AND (CurrentPrice - Cost) / CurrentPrice <= {ExcludeMarginsAbove.ToString(CultureInfo.InvariantCulture)} AND (CurrentPrice - Cost) / CurrentPrice >= {ExcludeMarginsBelow.ToString(CultureInfo.InvariantCulture)})");
                         else
-                            filterSqlBuilder.AppendLine($"WHERE (CurrentPrice > 0 AND (CurrentPrice - Cost) / CurrentPrice <= {ExcludeMarginsAbove} AND (CurrentPrice - Cost) / CurrentPrice >= {ExcludeMarginsBelow})");
+                            filterSqlBuilder.AppendLine($"WHERE (CurrentPrice > 0 AND (CurrentPrice - Cost) / CurrentPrice <= {ExcludeMarginsAbove.ToString(CultureInfo.InvariantCulture)} AND (CurrentPrice - Cost) / CurrentPrice >= {ExcludeMarginsBelow.ToString(CultureInfo.InvariantCulture)})");
 
                         filterSqlBuilder.AppendLine("   GROUP BY  ");
                         filterSqlBuilder.AppendLine($"\t\tCASE WHEN LEN(ISNULL([StoreNumber], '')) = 0 THEN '{storeorGroupNumber}' ELSE [StoreNumber] END,  ");
