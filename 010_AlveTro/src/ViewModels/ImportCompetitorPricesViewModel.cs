@@ -179,6 +179,7 @@ public class ImportCompetitorPricesViewModel : ViewModelBase
         catch (Exception ex)
         {
             logger.LogError(ex, "Could not read competitor price file {Path}", path);
+            parsedFile = null;
             SetStatus($"The file could not be read: {ex.Message}", isError: true);
         }
         finally
