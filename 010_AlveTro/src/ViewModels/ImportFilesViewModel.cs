@@ -658,6 +658,7 @@ public partial class ImportFilesViewModel : ViewModelBase, IDocumentContent
         try
         {
             ProgressMessage = $"Importing {file.MatchName} File  [{importFileIndex} of {importFileCount}]";
+            ImportedFile = false;
 
             // Setup Processing Tracking
             ImportFileProcessingDetail = ImportProcessingResults.ImportFileProcessingDetail(file.FullName);
@@ -676,7 +677,7 @@ public partial class ImportFilesViewModel : ViewModelBase, IDocumentContent
                 if (_rsImportFileHelperService.Exception is null && _rsImportFileHelperService.DLLisValid())
                 {
                     // A file is imported only if it is Excel or passes ImportFileIsValid.
-                    // Otherwise nothing happens and ImportedFile keeps its earlier value.
+                    // Otherwise nothing happens and ImportedFile stays false.
                     if (isExcel || (_rsImportFileHelperService.ImportFileIsValid(file.FullName)))
                     {
                         try
@@ -1090,8 +1091,8 @@ public partial class ImportFilesViewModel : ViewModelBase, IDocumentContent
                         {
                             await ImportFileHelperFileAsync(file, filesToImport.IndexOf(file) + 1, filesToImport.Count);
                         }
-                        // ImportedFile keeps its value between iterations, so a file that was
-                        // never imported can still count as successful when an earlier one set it.
+                        // ImportFileHelperFileAsync clears ImportedFile first, so only this
+                        // file's own result counts here.
                         if (ImportedFile)
                         {
                             importedFiles = true;
