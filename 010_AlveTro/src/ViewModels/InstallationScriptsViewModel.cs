@@ -101,8 +101,12 @@ public class InstallationScriptsViewModel : ViewModelBase
                     if (shouldDownload)
                     {
                         StatusMessage = $"Downloading {script.Title}...";
-                        await using var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write);
-                        await blobClient.DownloadToAsync(fileStream);
+                        var downloadPath = localPath + ".download";
+                        await using (var fileStream = new FileStream(downloadPath, FileMode.Create, FileAccess.Write))
+                        {
+                            await blobClient.DownloadToAsync(fileStream);
+                        }
+                        File.Move(downloadPath, localPath, overwrite: true);
                         downloaded++;
                         logger.LogInformation("Preloaded script: {BlobPath} → {LocalPath}", script.BlobPath, localPath);
                     }
@@ -382,8 +386,12 @@ public class InstallationScriptsViewModel : ViewModelBase
             var blob = container.GetBlobClient(script.BlobPath);
 
             Directory.CreateDirectory(ScriptCacheFolder);
-            await using var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write);
-            await blob.DownloadToAsync(fileStream);
+            var downloadPath = localPath + ".download";
+            await using (var fileStream = new FileStream(downloadPath, FileMode.Create, FileAccess.Write))
+            {
+                await blob.DownloadToAsync(fileStream);
+            }
+            File.Move(downloadPath, localPath, overwrite: true);
 
             logger.LogInformation("Downloaded script from blob: {BlobPath} → {LocalPath}", script.BlobPath, localPath);
             return localPath;
