@@ -86,6 +86,8 @@ public class IssueContactEditorViewModel : ViewModelBase
             }
         }
 
+        this.RaisePropertyChanged(nameof(this.HasSelectedContacts));
+
         // Build available contacts list
         this.BuildAvailableContactsList(allStoreContacts);
 
