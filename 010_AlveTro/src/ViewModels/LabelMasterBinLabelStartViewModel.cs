@@ -112,9 +112,9 @@ public class LabelMasterBinLabelStartViewModel : ViewModelBase, IDocumentContent
             TableViewHitInfo hit = tableView.CalcHitInfo(e.OriginalSource as DependencyObject);
             if (hit.InRowCell)
             {
-                // The row is read from the grid selection rather than from hit.RowHandle, so a
-                // right click on a row that is not selected reads the selected row's cells.
-                if (tableView.DataControl.SelectedItem is not LabelButtonRow row) return;
+                // The row is read from the clicked row handle, so a right click on a row that is
+                // not selected reads that row's cells.
+                if (tableView.DataControl.GetRow(hit.RowHandle) is not LabelButtonRow row) return;
                 int columnIndex = hit.Column.VisibleIndex;
                 int cellValue = 0;
                 // StartColumn is 0-based, from the visible column index.
