@@ -82,7 +82,7 @@ public class LabelMasterPriceLabelStartViewModel : ViewModelBase, IDocumentConte
             TableViewHitInfo hit = tableView.CalcHitInfo(e.OriginalSource as DependencyObject);
             if (hit.InRowCell)
             {
-                if (tableView.DataControl.SelectedItem is not PriceLabelButtonRow row) return;
+                if (tableView.DataControl.GetRow(hit.RowHandle) is not PriceLabelButtonRow row) return;
                 int columnIndex = hit.Column.VisibleIndex;
                 int cellValue = 0;
                 // StartColumn is always 1 here, whichever column is clicked.
