@@ -1072,41 +1072,40 @@ SELECT
 
     public int ExecuteBlock()
     {
-        string sql;
-        using (_sqlBlockLock.EnterScope())
-        {
-            // -1 also means "nothing queued", the same value Execute returns on failure.
-            if (sqlBlock == null || sqlBlock.Length == 0)
-            {
-                return -1;
-            }
-
-            // The block is taken and cleared under the lock, so lines added while Execute runs
-            // queue into a fresh batch.
-            sql = sqlBlock.ToString();
-            sqlBlock = new StringBuilder();
-        }
-        var result = Execute(sql, commandTimeout: 300);
-        return result;
+        // -1 also means "nothing queued", the same value Execute returns on failure.
+        var sql = TakeBlock();
+        return sql == null ? -1 : Execute(sql, commandTimeout: 300);
     }
 
     public async Task<int> ExecuteBlockAsync()
     {
-        string sql;
-        using (_sqlBlockLock.EnterScope())
+        var sql = TakeBlock();
+        if (sql == null)
         {
-            if (sqlBlock == null || sqlBlock.Length == 0)
-            {
-                return -1;
-            }
-            // The block is taken and cleared under the lock before the slow execute, so new lines
-            // queue into a fresh batch.
-            sql = sqlBlock.ToString();
-            sqlBlock = new StringBuilder();
+            return -1;
         }
 
         // Use async version to avoid blocking the UI thread
         return await ExecuteAsync(sql, commandTimeout: 300).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Takes the queued block and clears it under the lock, before the slow execute, so lines
+    /// added meanwhile queue into a fresh batch. Null when nothing is queued.
+    /// </summary>
+    private string? TakeBlock()
+    {
+        using (_sqlBlockLock.EnterScope())
+        {
+            if (sqlBlock == null || sqlBlock.Length == 0)
+            {
+                return null;
+            }
+
+            var sql = sqlBlock.ToString();
+            sqlBlock = new StringBuilder();
+            return sql;
+        }
     }
 
     public async Task<bool> ExecuteDatabaseScriptAsync(string sql)
