@@ -123,25 +123,10 @@ public class SharedStrategyInstallService : ISharedStrategyInstallService
 
             // Every step must survive a round trip through the parser before
             // anything is written.
-            foreach (var step in definition.Steps.OrderBy(s => s.Order))
+            var invalid = ValidateSteps(definition);
+            if (invalid != null)
             {
-                try
-                {
-                    // Parsing all steps before any write means a bad step fails the install with
-                    // nothing stored.
-                    var instructionSet = _instructionSetFactory(step.RuleText);
-                    var roundTrip = instructionSet.GetRuleText();
-                    // Ordinal compare: even a whitespace or case difference in the regenerated
-                    // text rejects the step.
-                    if (!string.Equals(roundTrip, step.RuleText, StringComparison.Ordinal))
-                    {
-                        return Result<SharedStrategyInstallResult>.Failure($"Step '{step.Name}' did not survive a rule round trip — the shared strategy may need republishing from a current build.");
-                    }
-                }
-                catch (Exception ex)
-                {
-                    return Result<SharedStrategyInstallResult>.Failure($"Step '{step.Name}' could not be parsed: {ex.Message}");
-                }
+                return Result<SharedStrategyInstallResult>.Failure(invalid);
             }
 
             // Only adds warnings; a missing view column never blocks the install.
@@ -285,6 +270,11 @@ public class SharedStrategyInstallService : ISharedStrategyInstallService
         }
     }
 
+    /// <summary>
+    /// Null when the definition has steps and each one parses and regenerates its rule text
+    /// exactly (ordinal compare: even a whitespace or case difference rejects the step); else
+    /// the reason for refusing it.
+    /// </summary>
     private string? ValidateSteps(SharedStrategyDefinition definition)
     {
         if (definition.Steps.Count == 0) return "The shared strategy has no steps.";
