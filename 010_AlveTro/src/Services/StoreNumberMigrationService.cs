@@ -12,7 +12,11 @@ namespace AlveTro.Services;
 
 /// <summary>One store-number column/table, how many rows carry the old number,
 /// and whether the pass failed.</summary>
-public sealed record StoreNumberMigrationTarget(string Name, int Rows, bool Failed = false);
+public sealed record StoreNumberMigrationTarget(string Name, int Rows, bool Failed = false)
+{
+    /// <summary>A target from a count, where CountAsync's -1 marks the pass failed with no rows.</summary>
+    public static StoreNumberMigrationTarget FromCount(string name, int rows) => new(name, Math.Max(rows, 0), rows < 0);
+}
 
 /// <summary>The result of a migration — what changed, or what would change on
 /// a dry run — for the operator-facing summary.</summary>
@@ -256,7 +260,7 @@ public sealed class StoreNumberMigrationService(
             int rows = await CountAsync(
                 $"SELECT COUNT(*) FROM [{table}] WHERE LTRIM(RTRIM(ISNULL([{column}], ''))) = @Old",
                 oldNumber);
-            targets.Add(new StoreNumberMigrationTarget($"{table}.{column}", Math.Max(rows, 0), rows < 0));
+            targets.Add(StoreNumberMigrationTarget.FromCount($"{table}.{column}", rows));
 
             // A column with no old-number rows adds no statements to the batch. If no column has
             // any, the batch is never sent, even outside a dry run.
@@ -305,7 +309,7 @@ public sealed class StoreNumberMigrationService(
             int rows = await CountAsync(
                 "SELECT COUNT(*) FROM GlobalFileConfig WHERE Section='SETTINGS' AND Name='" + name + "' AND [Key] = @Old",
                 oldNumber);
-            targets.Add(new StoreNumberMigrationTarget($"GlobalFileConfig/{name}", Math.Max(rows, 0), rows < 0));
+            targets.Add(StoreNumberMigrationTarget.FromCount($"GlobalFileConfig/{name}", rows));
             if (rows > 0 && !dryRun)
             {
                 // The [Key] column shadows the Key keyword — bracket every use.
@@ -321,7 +325,7 @@ public sealed class StoreNumberMigrationService(
         int zoneRows = await CountAsync(
             "SELECT COUNT(*) FROM GlobalFileConfig\r\n WHERE Section='ZONES' AND Name='ZONE_OVERRIDE'\r\n   AND ([Key] = @Old OR [Key] LIKE @Old + '\\_%' ESCAPE '\\')",
             oldNumber);
-        targets.Add(new StoreNumberMigrationTarget("GlobalFileConfig/ZONE_OVERRIDE", Math.Max(zoneRows, 0), zoneRows < 0));
+        targets.Add(StoreNumberMigrationTarget.FromCount("GlobalFileConfig/ZONE_OVERRIDE", zoneRows));
         if (zoneRows > 0 && !dryRun)
         {
             // Drop colliding targets first (delete-then-update). The rename
@@ -335,7 +339,7 @@ public sealed class StoreNumberMigrationService(
         int numberRows = await CountAsync(
             "SELECT COUNT(*) FROM GlobalFileConfig WHERE Section='SETTINGS' AND Name='STOREINFORMATION' AND [Key]='STORENUMBER' AND LTRIM(RTRIM(ISNULL([Value],''))) = @Old",
             oldNumber);
-        targets.Add(new StoreNumberMigrationTarget("GlobalFileConfig/STOREINFORMATION", Math.Max(numberRows, 0), numberRows < 0));
+        targets.Add(StoreNumberMigrationTarget.FromCount("GlobalFileConfig/STOREINFORMATION", numberRows));
         // Only the STORENUMBER value is rewritten here. Its key is fixed, so there is no collision
         // to clear.
         if (numberRows > 0 && !dryRun)
@@ -372,7 +376,7 @@ public sealed class StoreNumberMigrationService(
 
         return new List<StoreNumberMigrationTarget>
         {
-            new("About.StoreNumber", Math.Max(rows, 0), rows < 0)
+            StoreNumberMigrationTarget.FromCount("About.StoreNumber", rows)
         };
     }
 
@@ -402,7 +406,7 @@ public sealed class StoreNumberMigrationService(
 
         return new List<StoreNumberMigrationTarget>
         {
-            new($"{posTable} (POS data)", Math.Max(rows, 0), rows < 0)
+            StoreNumberMigrationTarget.FromCount($"{posTable} (POS data)", rows)
         };
     }
 
