@@ -101,12 +101,7 @@ public class InstallationScriptsViewModel : ViewModelBase
                     if (shouldDownload)
                     {
                         StatusMessage = $"Downloading {script.Title}...";
-                        var downloadPath = localPath + ".download";
-                        await using (var fileStream = new FileStream(downloadPath, FileMode.Create, FileAccess.Write))
-                        {
-                            await blobClient.DownloadToAsync(fileStream);
-                        }
-                        File.Move(downloadPath, localPath, overwrite: true);
+                        await DownloadToCacheAsync(blobClient, localPath);
                         downloaded++;
                         logger.LogInformation("Preloaded script: {BlobPath} → {LocalPath}", script.BlobPath, localPath);
                     }
@@ -376,6 +371,20 @@ public class InstallationScriptsViewModel : ViewModelBase
         }
     }
 
+    /// <summary>
+    /// Downloads beside the cached copy, then moves it into place, so a failed download leaves
+    /// the cached copy whole.
+    /// </summary>
+    private static async Task DownloadToCacheAsync(BlobClient blob, string localPath)
+    {
+        var downloadPath = localPath + ".download";
+        await using (var fileStream = new FileStream(downloadPath, FileMode.Create, FileAccess.Write))
+        {
+            await blob.DownloadToAsync(fileStream);
+        }
+        File.Move(downloadPath, localPath, overwrite: true);
+    }
+
     private async Task<string> ResolveScriptAsync(InstallationScript script)
     {
         var localPath = Path.Combine(ScriptCacheFolder, script.ScriptFileName);
@@ -386,12 +395,7 @@ public class InstallationScriptsViewModel : ViewModelBase
             var blob = container.GetBlobClient(script.BlobPath);
 
             Directory.CreateDirectory(ScriptCacheFolder);
-            var downloadPath = localPath + ".download";
-            await using (var fileStream = new FileStream(downloadPath, FileMode.Create, FileAccess.Write))
-            {
-                await blob.DownloadToAsync(fileStream);
-            }
-            File.Move(downloadPath, localPath, overwrite: true);
+            await DownloadToCacheAsync(blob, localPath);
 
             logger.LogInformation("Downloaded script from blob: {BlobPath} → {LocalPath}", script.BlobPath, localPath);
             return localPath;
