@@ -271,17 +271,8 @@ WHERE {where} AND (m.[CreateDate] IS NULL OR m.[CreateDate] <> d.AddedDate);";
         }
 
         // Overlay: MAP/IMAP prices from SybefenMappPricingRecords by SKU (no-op if the table lacks Sybefen_MapPriceAmt).
-        public static string UpdateSybefenMapPricingStoreRows(string table, IEnumerable<string>? storeKeys = null) => $@"IF OBJECT_ID('[{table}]', 'U') IS NOT NULL
-   AND EXISTS (SELECT 1 FROM sys.columns WHERE object_id = OBJECT_ID('[{table}]') AND name = 'Sybefen_MapPriceAmt')
-BEGIN
-    EXEC(N'" + ($@"UPDATE main
-    SET Sybefen_MapPriceAmt = map.MapPriceAmt,
-        Sybefen_ImapPriceAmt = map.ImapPriceAmt,
-        Sybefen_MapLastUpdate = map.LastUpdate
-    FROM [{table}] main
-    LEFT JOIN [SybefenMappPricingRecords] map ON map.[SybefenStockNum] = main.SKU
-    WHERE {SingleMainTablePolicy.GrainScopeSql(false, "main.")}{BatchScope(false, storeKeys, "main.")}").Replace("'", "''") + @"')
-END";
+        public static string UpdateSybefenMapPricingStoreRows(string table, IEnumerable<string>? storeKeys = null) =>
+            AlveTro.DataImport.Helpers.MeltaNex.UpdateSybefenMapPricing(table, $" AND {SingleMainTablePolicy.GrainScopeSql(false, "main.")}{BatchScope(false, storeKeys, "main.")}");
 
         // Zone per store key: ZoneNumberOverride, else ZoneNumberAssigned, else 99999.
         public static string StoreZonesSql =>
