@@ -194,6 +194,7 @@ namespace AlveTro.ViewModels
 		public static ReportOCLineItemDataTable ItemsAsReportOCDataTable(ObservableCollection<PrintItem>? Items)
 		{
 			ReportOCLineItemDataTable dataTable = new();
+			List<string> failedItems = new();
 			if (Items != null)
 			{
 				foreach (PrintItem item in Items)
@@ -219,10 +220,14 @@ namespace AlveTro.ViewModels
 						newRow["MMMargin"] = item.MMMargin;
 						dataTable.Rows.Add(newRow);
 					}
-					catch (Exception)
+					catch (Exception ex)
 					{
-
+						failedItems.Add($"{item.Sku}: {ex.Message}");
 					}
+				}
+				if (failedItems.Count > 0)
+				{
+					MessageBox.Show($"{failedItems.Count} item(s) could not be added to the label report:\n{string.Join("\n", failedItems)}", "Label Master", MessageBoxButton.OK, MessageBoxImage.Warning);
 				}
 			}
 			return dataTable;
