@@ -233,7 +233,7 @@ namespace AlveTro.ViewModels
             {
                 // allItemExists holds the row whose text is "BLANK" and blankItem holds the row
                 // whose text is "ALL". The BLANK row is inserted only when an ALL row exists and
-                // more than one row is present. Otherwise the whole list is emptied.
+                // more than one row is present. Otherwise the list is left as it is.
                 var allItemExists = detailList.FirstOrDefault(x => x.ItemText.Equals("BLANK", StringComparison.OrdinalIgnoreCase));
                 var blankItem = detailList.FirstOrDefault(x => x.ItemText.Equals("ALL", StringComparison.OrdinalIgnoreCase));
                 if (allItemExists is null)
@@ -247,10 +247,6 @@ namespace AlveTro.ViewModels
                     if (blankItem is not null && detailList.Count > 1)
                     {
                         detailList.Insert(0, newItem);
-                    }
-                    else
-                    {
-                        detailList.Clear();
                     }
                 }
             }
