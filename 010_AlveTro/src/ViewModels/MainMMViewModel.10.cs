@@ -515,6 +515,7 @@ namespace AlveTro.ViewModels
         private async Task LoadBatchSkus(int BatchId, DateTime batchCreateDate)
         {
             bool alteredPrices = false;
+            bool loadFailed = false;
 
             try
             {
@@ -640,13 +641,20 @@ namespace AlveTro.ViewModels
                 // Reset The Store Summary Change Statistics
                 StoreChangeSummaries = new ObservableCollection<StoreChangeSummary>();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                logger?.LogError(ex, "Loading SKUs for batch {BatchId} failed.", BatchId);
+                loadFailed = true;
             }
 
             // Hidden outside the try, so the splash closes even when loading fails and the
-            // exception is swallowed.
+            // exception is caught.
             HideSplashScreen();
+
+            if (loadFailed)
+            {
+                MessageBoxService.ShowMessage("The items for this Batch could not be loaded.", "Batch Load Failed", DevExpress.Mvvm.MessageButton.OK, MessageIcon.Error);
+            }
 
             if (alteredPrices)
             {
