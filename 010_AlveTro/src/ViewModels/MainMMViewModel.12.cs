@@ -214,13 +214,13 @@ namespace AlveTro.ViewModels
 
                     string whereSql = selectionService.WhereMainTableSQL(selectionFiltersDictionary, tableAlias);
                     // Strips the duplicated alias that WhereMainTableSQL produces when given "mm",
-                    // e.g. "[mm].[mm.Cost]" becomes "mm.Cost]".
-                    whereSql = whereSql.Replace($"[{tableAlias}].[{tableAlias}.", $"{tableAlias}.");
+                    // e.g. "[mm].[mm.Cost]" becomes "[mm].[Cost]".
+                    whereSql = whereSql.Replace($"[{tableAlias}].[{tableAlias}.", $"[{tableAlias}].[");
 
                     bool filterByGroupName = Common.Constants.SingleMainTablePolicy.IsSingleMainTable(currentMainTableName) && databaseService.UseStoreGrouping;
-                    // storeLevelGrain is true only for a single main table without grouping;
-                    // per-store tables use the group path of the generated SQL.
-                    bool storeLevelGrain = Common.Constants.SingleMainTablePolicy.IsSingleMainTable(currentMainTableName) && !filterByGroupName;
+                    // storeLevelGrain is true for a single main table without grouping and whenever
+                    // grouping is off; per-store tables under grouping use the group path of the generated SQL.
+                    bool storeLevelGrain = (Common.Constants.SingleMainTablePolicy.IsSingleMainTable(currentMainTableName) && !filterByGroupName) || !databaseService.UseStoreGrouping;
 
                     if (filterByGroupName)
                     {
