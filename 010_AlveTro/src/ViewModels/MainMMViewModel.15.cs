@@ -667,7 +667,7 @@ public partial class MainMMViewModel : ViewModelBase, System.IDisposable, IWhats
             await dispatcher.InvokeAsync(async () =>
             {
                 await actionAsync().ConfigureAwait(false);
-            }, DispatcherPriority.ApplicationIdle).Task.ConfigureAwait(false);
+            }, DispatcherPriority.ApplicationIdle).Task.Unwrap().ConfigureAwait(false);
         }
         catch (Exception ex)
         {
