@@ -353,7 +353,13 @@ namespace AlveTro.ViewModels
             catch (Exception ex)
             {
                 logger?.LogWarning(ex, "Interactive pipeline lock unavailable; proceeding without it");
+                var heldHandle = interactiveLockHandle;
                 interactiveLockHandle = null;
+                if (heldHandle != null)
+                {
+                    try { await heldHandle.DisposeAsync(); }
+                    catch (Exception disposeEx) { logger?.LogDebug(disposeEx, "Interactive pipeline lock release failed"); }
+                }
                 return true;
             }
         }
