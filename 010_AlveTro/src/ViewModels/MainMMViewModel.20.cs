@@ -470,14 +470,19 @@ public partial class MainMMViewModel
 
                         if (noDecreases)
                         {
-                            // This applies only when there is a WHERE clause. It keeps rows with
-                            // no future price or a future price above the current one.
+                            // This keeps rows with no future price or a future price above the
+                            // current one.
                             sql.Append(" AND (FuturePrice = 0 OR (FuturePrice > 0 AND CurrentPrice < FuturePrice)) ");
                         }
                     }
                     else
                     {
                         lessThanZero.AppendLine(" WHERE FuturePrice IS NULL OR FuturePrice < 0");
+
+                        if (noDecreases)
+                        {
+                            sql.Append(" WHERE (FuturePrice = 0 OR (FuturePrice > 0 AND CurrentPrice < FuturePrice)) ");
+                        }
                     }
 
                     // This runs before the select, so the loaded rows already show the zeroed
