@@ -843,8 +843,10 @@ WHERE {_whereSQL}";
                 {
                     // The SET copies from the column named by the clicked field, so each table's
                     // stored value for that source column becomes the new future price; the row is
-                    // matched by SKU alone across every table for the store.
-                    _ = await databaseService.ExecuteAsync($"UPDATE {tableName} SET FuturePrice = {info.Column.FieldName} WHERE SKU = '{skuEscaped}';");
+                    // matched by SKU across every table for the store, and also by store number in
+                    // the single main table, which holds the rows of every store.
+                    _ = await databaseService.ExecuteAsync($"UPDATE {tableName} SET FuturePrice = {info.Column.FieldName} WHERE SKU = '{skuEscaped}'{(databaseService.UseSingleMainTable ? " AND StoreNumber = @StoreNumber" : string.Empty)};",
+                        new { StoreNumber = CurrentMainTableItem.StoreNumber });
                 }
 
                 RaisePropertiesChanged(nameof(FocusedRow), nameof(MainTableViewModel.FuturePrice));
