@@ -393,8 +393,9 @@ LEFT JOIN
             string descriptor = DescribeMainTable(mainTableName).storeLabel;
             SetSplashScreenState($"Deleting Skus from {descriptor}.  [{i} of {count}]");
             SetSplashScreenProgress(i, count);
-            // Mailbox queuing runs before the confirmation prompt, so skus are queued even when
-            // the user later answers No for this table.
+            // The mailbox filter is built here, but skus are queued only after the user answers
+            // Yes for this table.
+            string? dravezaWhere = null;
             if (SubmitsBatchesToDRAVEZAMailbox)
             {
                 StringBuilder dravezaSql = new();
@@ -424,7 +425,7 @@ LEFT JOIN
                         dravezaSql.Append(" AND (VendorOwned = 'VEND') ");
                     }
                 }
-                await AddSkusToDRAVEZAMailboxDeleted(mainTableName, dravezaSql.ToString());
+                dravezaWhere = dravezaSql.ToString();
             }
             StringBuilder deleteSql = new();
             deleteSql.Append($"DELETE FROM [{mainTableName}] ");
@@ -449,6 +450,10 @@ LEFT JOIN
                 {
                     SetSplashScreenState($"Deleting Skus from {descriptor}.  [{i} of {count}]");
                     SetSplashScreenProgress(i, count);
+                    if (dravezaWhere != null)
+                    {
+                        await AddSkusToDRAVEZAMailboxDeleted(mainTableName, dravezaWhere);
+                    }
                     await databaseService.ExecuteAsync(deleteSql.ToString(), commandTimeout: 300);
                     result += skuCount;
                 }
@@ -466,8 +471,8 @@ LEFT JOIN
         int result = 0;
         if (MainTableList != null && MainTableList.Count > 0)
         {
-            // Only No returns early. Cancel, or closing the box, still goes ahead with the delete.
-            if (MessageBoxService.ShowMessage($"Are you sure you want to DELETE {MainTableList.Count} Skus?", "Delete Confirmation", MessageButton.YesNoCancel, MessageIcon.Question) == MessageResult.No)
+            // Only Yes goes ahead with the delete. No, Cancel, or closing the box returns early.
+            if (MessageBoxService.ShowMessage($"Are you sure you want to DELETE {MainTableList.Count} Skus?", "Delete Confirmation", MessageButton.YesNoCancel, MessageIcon.Question) != MessageResult.Yes)
             {
                 return 0;
             }
