@@ -464,9 +464,9 @@ namespace AlveTro.ViewModels
 
                 sb.Append($"UPDATE [{mainTableName}] SET FuturePrice = 0 ");
                 // AND binds tighter than OR, so this reads "FuturePrice IS NULL OR (equal AND
-                // non-zero)". The filter added after it joins only the second branch. Rows with a
-                // null FuturePrice are therefore set to 0 even outside the displayed selection.
-                sb.Append($"WHERE FuturePrice IS NULL OR (ROUND(ISNULL(FuturePrice,0), 2) = ROUND(ISNULL(CurrentPrice,0), 2)) AND (ISNULL(FuturePrice,0) <> 0) ");
+                // non-zero)". The whole condition is wrapped, so the filter added after it joins
+                // both branches and only rows in the displayed selection are set to 0.
+                sb.Append($"WHERE (FuturePrice IS NULL OR (ROUND(ISNULL(FuturePrice,0), 2) = ROUND(ISNULL(CurrentPrice,0), 2)) AND (ISNULL(FuturePrice,0) <> 0)) ");
                 if (!string.IsNullOrEmpty(sqlFilter)) sb.Append($"AND {sqlFilter}");
 
                 var tResult = await databaseService.ExecuteAsync(sb.ToString());
