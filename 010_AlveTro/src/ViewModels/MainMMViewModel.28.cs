@@ -235,18 +235,19 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                 // History files older than 30 days are removed on every export, so the folder
                 // keeps about a month of exports.
                 PathHelper.DeleteFilesOlderThan(exportHistoryDirectory, "*.xlsx", SearchOption.AllDirectories, TimeSpan.FromDays(30));
-                var exportHistoryFileName = Path.Combine(exportHistoryDirectory, $"NewRetailsExport_{DateTime.Now:yyyy-MM-dd hh:mm:ss t}.xlsx");
+                var exportHistoryFileName = Path.Combine(exportHistoryDirectory, $"NewRetailsExport_{DateTime.Now:yyyy-MM-dd hh-mm-ss t}.xlsx");
                 // -----------------------------------------------
                 var storeGroupList = ((await databaseService.QueryAsync<StoreGroup>("SELECT * FROM StoreGroups;")) ?? []).ToList();
                 var storeGroupDetail = ((await databaseService.QueryAsync<StoreGroupDetail>("SELECT * FROM StoreGroupDetail;")) ?? []).ToList();
 
                 if (GetFiltersDictionary().TryGetValue(nameof(StoreGroup), out var selectedGroupNames) && selectedGroupNames?.Count > 0)
                 {
-                    // Each selected name maps to the first group whose name contains it. Names
-                    // that match nothing are dropped. Duplicates that resolve to the same group
-                    // are collapsed, keeping the order of the selection.
+                    // Each selected name maps to the group with exactly that name, or else to the
+                    // first group whose name contains it. Names that match nothing are dropped.
+                    // Duplicates that resolve to the same group are collapsed, keeping the order
+                    // of the selection.
                     storeGroupList = selectedGroupNames
-                        .Select(group => storeGroupList.FirstOrDefault(x => x.GroupName.Contains(group)))
+                        .Select(group => storeGroupList.FirstOrDefault(x => x.GroupName == group) ?? storeGroupList.FirstOrDefault(x => x.GroupName.Contains(group)))
                         .Where(foundGroup => foundGroup != null)
                         .Select(foundGroup => foundGroup!)
                         .GroupBy(foundGroup => foundGroup.GroupName)
@@ -292,19 +293,21 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                     SetSplashScreenProgress(new SetSplashScreenProgressEventArgs(0, groupExportDetails.TotalRecordsToExportCount));
                     SetSplashScreenState($"Initializing Export for {groupExportDetails.TotalRecordsToExportCount:N0} records in {groupExportDetails.StoreGroups.Count} Store Group{(groupExportDetails.StoreGroups.Count == 1 ? String.Empty : "s")}");
 
+                    // One workbook holds every store group. Each group's rows follow the
+                    // previous group's rows on the same sheet, and each save to exportFileName
+                    // includes all groups exported so far.
+                    using var workbook = new Workbook();
+                    var worksheet = workbook.Worksheets[0];
+                    bool headersWritten = false;
+                    int currentRow = 0;
+                    bool anyGroupSaved = false;
+
                     foreach (var storeGroupExportDetail in groupExportDetails.StoreGroupExportDetails)
                     {
                         try
                         {
                             int currentOffset = 0;
                             bool hasMoreRecords = true;
-                            // A new workbook is created for each store group and saved to the same
-                            // exportFileName. Each group therefore overwrites the file written by
-                            // the previous one.
-                            using var workbook = new Workbook();
-                            var worksheet = workbook.Worksheets[0];
-                            bool headersWritten = false;
-                            int currentRow = 0;
 
                             // Build a Sql statement to get the Records to Print
                             string sql = GetSyrelinRecordsToPrintSql(storeGroupExportDetail);
@@ -395,6 +398,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                                 worksheet.GetUsedRange().AutoFitColumns();
                                 worksheet.FreezeRows(1); // Freeze header row if needed
                                 await workbook.SaveDocumentAsync(exportFileName);
+                                anyGroupSaved = true;
                                 SetSplashScreenProgress(new SetSplashScreenProgressEventArgs(100, 100));
                                 SetSplashScreenState($"Exported Completed for {groupExportDetails.TotalRecordsToExportCount} Records");
                                 await Task.Delay(1000);
@@ -413,7 +417,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                     FileExtension.TryCopy(exportFileName, exportHistoryFileName, true);
 
                     grandTotalRecordsProcessed = groupExportDetails.TotalGroupRecordsExported;
-                    anySuccess = true;
+                    anySuccess = anyGroupSaved;
                 }
             }
             catch (Exception ex)
