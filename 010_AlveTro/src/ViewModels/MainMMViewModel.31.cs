@@ -109,6 +109,7 @@ namespace AlveTro.ViewModels
                             }
                         });
 
+                        int failedUploads = 0;
                         foreach (DevExpress.Mvvm.IFileInfo file in filesSelected)
                         {
                             string fileName = file.GetFullName();
@@ -118,12 +119,23 @@ namespace AlveTro.ViewModels
                             // empty. Files with the same name overwrite each other within one
                             // store's folder.
                             string destinationBlobName = $"{applicationSettingsService?.PrimaryVendor?.NameShort}/{applicationSettingsService?.PrimaryStore?.StoreNumber}/{Path.GetFileName(fileName)}";
-                            // Uploads run one after another. An exception here leaves the splash
-                            // screen shown, because HideSplashScreen is only reached after the
-                            // loop.
-                            await blobStorageService.UploadFileAsync(destinationBlobName, fileName, progressHandler);
+                            // Uploads run one after another. A failed upload is logged and the
+                            // remaining files are still attempted.
+                            try
+                            {
+                                await blobStorageService.UploadFileAsync(destinationBlobName, fileName, progressHandler);
+                            }
+                            catch (Exception exception)
+                            {
+                                failedUploads++;
+                                logger.LogError(exception, "{ErrorMessage}", exception.Message);
+                            }
                         }
                         HideSplashScreen();
+                        if (failedUploads > 0)
+                        {
+                            MessageBoxService.ShowMessage($"{failedUploads} of {filesSelected.Count()} {(filesSelected.Count() == 1 ? "File" : "Files")} could not be uploaded. Check the internet connection and try again.", "Upload to Support", MessageButton.OK, MessageIcon.Warning);
+                        }
                     }
                 }
             }
@@ -183,6 +195,8 @@ namespace AlveTro.ViewModels
             catch (Exception exception)
             {
                 logger.LogError(exception,"{ErrorMessage}",exception.Message);
+                HideSplashScreen();
+                MessageBoxService?.ShowMessage("Error loading Store Manager: " + exception.Message, "Store Manager Error", MessageButton.OK, MessageIcon.Error);
             }
         }
         /// <summary>
