@@ -515,8 +515,13 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 			DialogService_ImplementationPlanView.ShowDialog(null, "Implementation Plan Analyzer", "Dialog", viewModel);
 			BringWindowToFront();
 		}
+		catch (Exception exception)
+		{
+			logger.LogError(exception, exception.Message);
+		}
 		finally
 		{
+			HideSplashScreen();
 			BringWindowToFront();
 		}
 	}
