@@ -719,10 +719,10 @@ WHERE (ISNULL(m.FuturePrice,0) = 0 OR m.CurrentPrice = m.FuturePrice) AND c.Aver
                 }
             }
 
-            // A loaded mailbox batch is stamped as printed even when the print dialog was
+            // A loaded mailbox batch is stamped as printed only when the print dialog was not
             // cancelled. The status only ever moves up to 1, never down. The ID is cleared
             // afterwards, so a second print does not stamp the batch again.
-            if (DRAVEZAMailboxBatchIdLoaded > 0)
+            if (!model.Cancelled && DRAVEZAMailboxBatchIdLoaded > 0)
             {
                 _ = await databaseService.ExecuteAsync("UPDATE DRAVEZAMailBox_ExportBatch SET PrintDate = @PrintDate WHERE ID = @ID", new
                 {
