@@ -775,7 +775,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                             StringBuilder sb = new StringBuilder();
                             // The C2 format follows the current culture, so currency symbols and
                             // group separators can appear inside the CSV field.
-                            converted.Where(x=>x.StoreNumber == store).ToList().ForEach(x => { sb.AppendLine($"{x.SKU},{x.FuturePrice:C2}"); });
+                            converted.Where(x=>x.StoreNumber == store).ToList().ForEach(x => { sb.AppendLine($"{x.SKU},\"{x.FuturePrice:C2}\""); });
 
                             var fileName =
                                 Path.Combine(
@@ -881,8 +881,10 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
             applySpecialFiltersType = ApplySpecialFiltersListType.MultiStore;
             await RefreshDataAsync();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            logger.LogError(ex, "Multi-store export failed");
+            ShowNotification("Multi-Store Export Failed", "Multi-store export did not complete!", ex.Message);
         }
         finally
         {
