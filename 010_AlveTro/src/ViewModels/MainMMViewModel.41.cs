@@ -449,11 +449,13 @@ WHERE {RoundingSql.UnpricedPredicate(effectiveCost)};";
                 catch (TaskCanceledException)
                 {
                     // Cancellation was requested by the operator.
+                    continueProcessing = false;
                     HandleStrategyExecutionCancellation();
                 }
                 catch (Exception ex)
                 {
                     logger.LogError(ex, "❌ Strategy execution failed with exception: {Message}", ex.Message);
+                    continueProcessing = false;
                     // The error dialog has its own try, so a failure to show it cannot replace the
                     // original exception or skip the finally block.
                     try
@@ -479,8 +481,8 @@ WHERE {RoundingSql.UnpricedPredicate(effectiveCost)};";
 
                 // Determine termination reason if not successful
                 string terminationReason = null;
-                // A termination reason is only built when a phase asked to stop; a thrown
-                // exception leaves continueProcessing true and the reason null.
+                // A termination reason is built when a phase asked to stop, threw or was
+                // cancelled, all of which leave continueProcessing false.
                 if (!continueProcessing)
                 {
                     var lastFailedStep = strategyProcessingStepResults.LastOrDefault(r => r.Exception != null);
