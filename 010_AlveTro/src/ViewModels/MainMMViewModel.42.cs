@@ -232,7 +232,7 @@ public partial class MainMMViewModel : ViewModelBase,IDisposable,IWhatsNewUi
                         return string.Empty;
                     }
 
-                    return $" * ({1 + addPerc})";
+                    return $" * ({(1 + addPerc).ToString(CultureInfo.InvariantCulture)})";
                 }
                 break;
 
@@ -251,7 +251,7 @@ public partial class MainMMViewModel : ViewModelBase,IDisposable,IWhatsNewUi
                         return string.Empty;
                     }
 
-                    return $" * ({1 - subPerc})";
+                    return $" * ({(1 - subPerc).ToString(CultureInfo.InvariantCulture)})";
                 }
                 break;
 
@@ -265,7 +265,7 @@ public partial class MainMMViewModel : ViewModelBase,IDisposable,IWhatsNewUi
                         return string.Empty;
                     }
 
-                    return $" + {addDollar}";
+                    return $" + {addDollar.ToString(CultureInfo.InvariantCulture)}";
                 }
                 break;
 
@@ -277,7 +277,7 @@ public partial class MainMMViewModel : ViewModelBase,IDisposable,IWhatsNewUi
                         return string.Empty;
                     }
 
-                    return $" - {subDollar}";
+                    return $" - {subDollar.ToString(CultureInfo.InvariantCulture)}";
                 }
                 break;
 
@@ -291,7 +291,7 @@ public partial class MainMMViewModel : ViewModelBase,IDisposable,IWhatsNewUi
                         return string.Empty;
                     }
 
-                    return $" + {addCent / SKU_BATCH_SIZE}";
+                    return $" + {(addCent / SKU_BATCH_SIZE).ToString(CultureInfo.InvariantCulture)}";
                 }
                 break;
 
@@ -303,7 +303,7 @@ public partial class MainMMViewModel : ViewModelBase,IDisposable,IWhatsNewUi
                         return string.Empty;
                     }
 
-                    return $" - {subCent / SKU_BATCH_SIZE}";
+                    return $" - {(subCent / SKU_BATCH_SIZE).ToString(CultureInfo.InvariantCulture)}";
                 }
                 break;
         }
