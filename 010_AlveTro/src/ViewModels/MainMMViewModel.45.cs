@@ -359,9 +359,8 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, AlveTro.Servi
                                 BringWindowToFront();
                                 if (messageResult == MessageResult.No)
                                 {
-                                    // Returning here leaves the splash screen showing. The catch
-                                    // handler is the only other place in this method that hides
-                                    // it.
+                                    // The splash screen is hidden before returning here.
+                                    this.HideSplashScreen();
                                     return;
                                 }
                             }
