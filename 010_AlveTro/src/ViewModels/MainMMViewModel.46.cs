@@ -569,6 +569,7 @@ namespace AlveTro.ViewModels
             var files = Directory.GetFiles(applicationFolder, "mbr*.csv", SearchOption.TopDirectoryOnly);
             if (files.Length == 0)
             {
+                HideSplashScreen();
                 MessageBoxService.ShowMessage("No DRAVEZA Price File (mbrxxxx.csv) Found in Import Directory" +
                                         "\n\nPlease Place the DRAVEZA Member Retail Price File in the Import Directory",
                                         "No Files Found", MessageButton.OK, MessageIcon.Warning);
@@ -578,6 +579,7 @@ namespace AlveTro.ViewModels
 
             if (files.Length > 1)
             {
+                HideSplashScreen();
                 MessageBoxService.ShowMessage("Multiple DRAVEZA Price File Files Found in the Import Directory" +
                                         "\n\nPlease Import One at a Time",
                                         "Multiple Files Found", MessageButton.OK, MessageIcon.Warning);
