@@ -67,7 +67,7 @@ namespace AlveTro.ViewModels
             // then dropped by the empty check below.
             foreach (object sn in await uniqueListService.CreateUniqueStoreNumberListStoreTableAsync())
             {
-                var s = sn.ToString() ?? string.Empty;
+                var s = sn?.ToString() ?? string.Empty;
                 if (!SkipProcessingThisEpicorStoreNumber(s) && !string.IsNullOrEmpty(s))
                     storeList.Add(s);
             }
@@ -232,7 +232,7 @@ namespace AlveTro.ViewModels
                         {
                             // Tables handled here are removed from mainTableNames so the pass
                             // after the loop only sees tables no store in storeList claimed.
-                            mainTableNames.Remove(storeMainTableName);
+                            mainTableNames.RemoveAll(x => string.Equals(x, storeMainTableName, StringComparison.OrdinalIgnoreCase));
                             logger.LogInformation("    mainTable Name " + storeMainTableName + " found.");
                         }
                         else
@@ -408,18 +408,19 @@ namespace AlveTro.ViewModels
                     }
                     catch (Exception e)
                     {
-                        // Any failure stops the loop for all remaining stores; only the log
-                        // records it and the method goes on to the orphan-table pass.
+                        // A failure is logged and marks the run as failed; the loop goes on with
+                        // the remaining stores and the orphan-table pass is skipped.
                         logger.LogError(e, e.Message);
-                        break;
+                        hasError = true;
+                        continue;
                     }
                 }
             }
 
 
 
-            // hasError is never set to true in this method, so this pass runs whenever unclaimed
-            // tables remain.
+            // hasError is set when a store fails, so this pass only runs after a clean store loop
+            // with unclaimed tables left.
             if (!hasError && mainTableNames.Count > 0)
             {
                 foreach (var mainTableName in mainTableNames)
