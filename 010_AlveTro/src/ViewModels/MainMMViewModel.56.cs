@@ -121,6 +121,7 @@ namespace AlveTro.ViewModels {
 
                     // track repeated failures on a single block instead of bailing on the first error
                     int blockAttempts = 0;
+                    bool blockInserted = false;
 
                     // now Loop through sku list
                     while (itemList.Count > 0) {
@@ -153,8 +154,10 @@ namespace AlveTro.ViewModels {
                         }
 
                         try {
+                            if (!blockInserted) {
                             SetSplashScreenState( $"Updating Inventory Items for Store {storeNumber} [Block {block + 1} of {blocks}]" );
                             await mySqlCompassLocalDataService.BulkInsertMySqlINDataAsync( itemList, dropIfTableExists, storeTableName );
+                            blockInserted = true;
                             // Only the first successful insert may drop the table. Later blocks
                             // add to what the first block created.
                             dropIfTableExists = false;          // it's been cleared out for first block, dnim dont drop the table for the rest of the items
@@ -164,6 +167,7 @@ namespace AlveTro.ViewModels {
 
                             // increment block and read next block of inventory for the store
                             block++;
+                            }
                             // The offset grows by one block per pass. With blockSize 10,000, block
                             // 2 reads LIMIT 20000,10000, starting at row 20,000.
                             skuSql =
@@ -176,6 +180,7 @@ namespace AlveTro.ViewModels {
                             logger.LogInformation( "Pull next block of Skus for " + storeNumber );
                             result = await compassConnection.QueryAsync<IN_Model_mySql>( skuSql, param: epicorStoreNumberParams, commandTimeout: timeout );
                             itemList = result.ToList();
+                            blockInserted = false;
                         }
                         catch (Exception ex) {
                             blockAttempts++;
@@ -187,8 +192,8 @@ namespace AlveTro.ViewModels {
                             bool connectionRecovered = await TryRecoverCompassConnectionAsync( compassConnection );
 
                             // Giving up needs either a failed reconnect or the third failure in a
-                            // row. Until then the loop runs again with the same itemList, and that
-                            // block's rows are inserted again.
+                            // row. Until then the loop runs again: an insert that failed is retried,
+                            // and after a good insert only the next block's fetch is retried.
                             if (!connectionRecovered || blockAttempts >= 3) {
                                 string reason = connectionRecovered
                                     ? $"Importing inventory for store {storeNumber} failed 3 times on the same block of items."
@@ -207,9 +212,10 @@ namespace AlveTro.ViewModels {
                     await Task.Delay( 200 );    // make sure display is up to date, or too busy to process?
                 }
             } catch (Exception ex) {
-                // Failures outside the block loop are only logged and never reach the caller. The
+                // Failures outside the block loop are logged and reported, and never reach the caller. The
                 // store is then left partly imported.
                 logger.LogError( ex, "Error 1000 from ");
+                NotifyImportError( $"Importing inventory for store {storeNumber} failed.\n\n" + ex.Message + "\n\nNo further items were imported for this store.", "Epicor Import", ex );
             }
         }
     }
