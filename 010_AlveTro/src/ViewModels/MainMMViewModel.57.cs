@@ -274,6 +274,9 @@ public partial class MainMMViewModel : DevExpress.Mvvm.ViewModelBase, IDisposabl
                 // Cap the retries and give up on the store instead.
                 const int MaxBlockAttempts = 3;
                 var blockAttempts = 0;
+                // Set once the current block is inserted, so a failed fetch of the next block
+                // retries only the fetch.
+                var blockInserted = false;
 
                 while (blockitems.Count > 0)
                 {
@@ -285,15 +288,19 @@ public partial class MainMMViewModel : DevExpress.Mvvm.ViewModelBase, IDisposabl
                         SetSplashScreenState($"Updating Inventory for Store {mySqlStoreManagerInfoViewModel.VendorStoreNumber} - {pct:P0} {progress}");
                         SetSplashScreenProgress(storeIndex + pct, totalStores);
 
-                        await mySqlCompassLocalDataService.BulkInsertMySqlINDataAsync(blockitems, dropIfTableExists, storeTableName);
-                        dropIfTableExists = false;
-                        // The counter resets only after a successful insert, so MaxBlockAttempts
-                        // counts consecutive failures on one block.
-                        blockAttempts = 0;
+                        if (!blockInserted)
+                        {
+                            await mySqlCompassLocalDataService.BulkInsertMySqlINDataAsync(blockitems, dropIfTableExists, storeTableName);
+                            dropIfTableExists = false;
+                            // The counter resets only after a successful insert, so MaxBlockAttempts
+                            // counts consecutive failures on one block.
+                            blockAttempts = 0;
 
-                        // block advances only after the insert succeeds. A failure before this
-                        // line retries the same offset on the next pass.
-                        block++;
+                            // block advances only after the insert succeeds. A failure before this
+                            // line retries the same offset on the next pass.
+                            block++;
+                            blockInserted = true;
+                        }
                         sql = $"SELECT * FROM `IN` " +
                               $"WHERE ORD(in_store) = @EpicorStoreCharOrdinal AND {dateClause} {whereSql} " +
                               $"ORDER BY in_db_update_datetime " +
@@ -306,6 +313,7 @@ public partial class MainMMViewModel : DevExpress.Mvvm.ViewModelBase, IDisposabl
                             sql, epicorStoreNumberParams,
                             commandTimeout: timeout);
                         blockitems = mysql_user.ToList();
+                        blockInserted = false;
                     }
                     catch (Exception ex1)
                     {
