@@ -82,11 +82,15 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
             }
 
             var blockAttempts = 0;
+            var blockInserted = false;
             // The loop ends when a block comes back empty. Paging relies on the ORDER BY
             // inx_item_number staying stable between queries.
             while (itemList.Count > 0)
             {
-                processed += itemList.Count;
+                if (!blockInserted)
+                {
+                    processed += itemList.Count;
+                }
                 logger.LogInformation($"\tFound {itemList.Count} Skus for Store {mySqlStoreManagerInfoViewModel.VendorStoreNumber} in MySql ");
 
                 try
@@ -94,13 +98,17 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                     var complete = (block + 1.0) / blocks;
                     SetSplashScreenState($"Updating Deleted Items Store {mySqlStoreManagerInfoViewModel.VendorStoreNumber} - {complete:P0} {progress}");
 
-                    await mySqlCompassLocalDataService.BulkInsertMySqlINXDataAsync(itemList, storeINXTableName);
+                    if (!blockInserted)
+                    {
+                        await mySqlCompassLocalDataService.BulkInsertMySqlINXDataAsync(itemList, storeINXTableName);
+                        blockInserted = true;
 
-                    // The attempt counter is reset only after a successful insert. On an
-                    // exception, block is not advanced, so the same offset is retried.
-                    blockAttempts = 0;
-                    // Here we get the next block
-                    block++;
+                        // The attempt counter is reset only after a successful insert. On an
+                        // exception, the step that failed is retried for the same block.
+                        blockAttempts = 0;
+                        // Here we get the next block
+                        block++;
+                    }
 
                     sql = $@"SELECT inx_store, inx_item_number, inx_store_closeout_flag 
                                         FROM INX 
@@ -109,6 +117,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 
                     logger.LogInformation("Pull next block of INX Skus for " + mySqlStoreManagerInfoViewModel.VendorStoreNumber);
                     itemList = (await compassConnection.QueryAsync<INX_Model_mySql>(sql, epicorStoreNumberParams, null, timeout)).ToList();
+                    blockInserted = false;
                 }
                 catch (Exception e)
                 {
@@ -179,6 +188,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
             }
 
             var blockAttempts = 0;
+            var blockInserted = false;
             while (itemList.Count > 0)
             {
                 // Only the first non-empty block is written out, as a sample. The file is
@@ -190,18 +200,25 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                     File.WriteAllText(writePath, Newtonsoft.Json.JsonConvert.SerializeObject(itemList, Formatting.Indented));
                     sampleDataWriten = true;
                 }
-                processed += itemList.Count;
+                if (!blockInserted)
+                {
+                    processed += itemList.Count;
+                }
                 logger.LogInformation($"\tFound {itemList.Count} Skus for Store {storeNumber} in MySql ");
 
                 try
                 {
                     SetSplashScreenState($"Updating Deleted Items for Store {storeNumber} [Block {block + 1} of {blocks}]");
 
-                    await mySqlCompassLocalDataService.BulkInsertMySqlINXDataAsync(itemList, storeINXTableName);
+                    if (!blockInserted)
+                    {
+                        await mySqlCompassLocalDataService.BulkInsertMySqlINXDataAsync(itemList, storeINXTableName);
+                        blockInserted = true;
 
-                    blockAttempts = 0;
-                    // Here we get the next block
-                    block++;
+                        blockAttempts = 0;
+                        // Here we get the next block
+                        block++;
+                    }
 
                     sql = $@"SELECT inx_store, inx_item_number, inx_store_closeout_flag
                                         FROM INX
@@ -210,6 +227,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 
                     logger.LogInformation("Pull next block of INX Skus for " + storeNumber);
                     itemList = (await compassConnection.QueryAsync<INX_Model_mySql>(sql, epicorStoreNumberParams, null, timeout)).ToList();
+                    blockInserted = false;
                 }
                 catch (Exception e)
                 {
