@@ -38,7 +38,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
         var compassTableName = "Compass_IN";
 
         var updateUserE1Sql = "UPDATE [" + storemainTableName + "] ";
-        var joinClause = ($"FROM [{compassTableName}] c INNER JOIN [{storemainTableName}] m on m.[SKU] = c.[in_item_number] AND ASCII(c.in_store) = @EpicorStoreCharOrdinal ");
+        var joinClause = ($"FROM [{compassTableName}] c INNER JOIN [{storemainTableName}] m on m.[SKU] = c.[in_item_number] AND ASCII(c.in_store) = @PosStoreCharOrdinal ");
         // The CASE yields 'Y' or NULL while the right side is ISNULL'd to '', so NULL <> '' is
         // unknown and non-'D' rows are never rewritten by this statement; the trailing NULL-to-'N'
         // update fills them instead.
@@ -89,7 +89,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
             var updateUserE4Sql = $@"UPDATE [{storemainTableName}]
                          SET UserE4 = CASE WHEN inx.inx_item_number IS NULL THEN 'N' ELSE 'Y' END
 	                     FROM [{storemainTableName}] m 
-	                     LEFT OUTER JOIN [{compassINXTableName}] inx on TRIM(inx.inx_item_number) = m.SKU AND ASCII(inx.inx_store) = @EpicorStoreCharOrdinal ; ";
+	                     LEFT OUTER JOIN [{compassINXTableName}] inx on TRIM(inx.inx_item_number) = m.SKU AND ASCII(inx.inx_store) = @PosStoreCharOrdinal ; ";
             var userE4Null = "UPDATE [" + storemainTableName + "] SET [UserE4] = 'N' WHERE [UserE4] IS NULL;";
             await databaseService.ExecuteAsync(updateUserE4Sql + userE4Null, new { mySqlStoreManagerInfoViewModel.PosStoreCharOrdinal }, commandTimeout: 300);
         }
