@@ -400,7 +400,16 @@ public partial class MainMMViewModel : ViewModelBase, System.IDisposable, IWhats
 
         // Subscribe to connection string changes to reinitialize when user switches databases
         connectionStringProvider.ConnectionStringChanged += async (sender, newConn) =>
-            await ConnectionStringProvider_ConnectionStringChanged(sender, newConn);
+        {
+            try
+            {
+                await ConnectionStringProvider_ConnectionStringChanged(sender, newConn);
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, "ConnectionStringChanged: Reinitialization after external connection change failed");
+            }
+        };
     }
     /// <summary>
     /// Handles connection string changes to reinitialize views when user switches databases externally
