@@ -144,9 +144,13 @@ namespace AlveTro.ViewModels
                             totalFilesProcessed++;
                             continue;
                         }
-                        // The spreadsheet's yard is used as written, not the trimmed form used in
-                        // the check above.
-                        effectiveStore = spreadsheetYard;
+                        // At a multi-yard store the matched entry of the yard list is used;
+                        // a single-yard store uses the spreadsheet's yard as written.
+                        effectiveStore = isMultiYard
+                            ? yards.First(y => string.Equals(y,
+                                AlveTro.Helper.StoreNumberHelper.SafeTrimLeadingZero(spreadsheetYard),
+                                StringComparison.OrdinalIgnoreCase))
+                            : spreadsheetYard;
                     }
                     else if (isMultiYard)
                     {
