@@ -206,16 +206,16 @@ namespace AlveTro.ViewModels
             }
 
             // Grid rows are dropped before the affected zones reload, so the refresh does not
-            // leave stale rows beside new ones. Every zone present in the grid is collected, so in
-            // effect the whole grid is cleared.
+            // leave stale rows beside new ones. Only zones with inserted SKUs are cleared, and
+            // those same zones are reloaded.
             if (skuResults.Count > 0) {
-                var zones = SybefenGridList.Select(x => x.Zone).Distinct().ToList();
-                var itemsToRemove = SybefenGridList.Where(x => zones.Contains(x.Zone)).ToList();
+                var zones = skuResults.Select(x => Convert.ToInt32(x.ZoneDeptId)).Distinct().ToList();
+                var itemsToRemove = SybefenGridList.Where(x => zones.Contains(Convert.ToInt32(x.Zone))).ToList();
                 itemsToRemove.ForEach(x => SybefenGridList.Remove(x));
                 // Each refresh is started and not awaited, so this method can return and show its
                 // message before the grids finish reloading. Convert.ToInt32 throws if a
                 // ZoneDeptId is not numeric.
-                skuResults.Select(x => x.ZoneDeptId).Distinct().ForEach(zone => _ = RefreshStoreData(Convert.ToInt32(zone), false));
+                zones.ForEach(zone => _ = RefreshStoreData(zone, false));
             }
 
             importTask?.Dispose();
