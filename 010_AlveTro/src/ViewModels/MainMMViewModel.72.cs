@@ -160,10 +160,20 @@ namespace AlveTro.ViewModels
                 }
                 else if (importFilesViewModel.Exception is not null)
                 {
-                    // A non-SQL general exception is not reported here.
+                    // A non-SQL general exception is logged, shown and ends the import.
                     if (importFilesViewModel.Exception is SqlException sqlException)
                     {
                         HandleSqlException(sqlException);
+                    }
+                    else
+                    {
+                        logger.LogError(importFilesViewModel.Exception, "Import failed: {Message}", importFilesViewModel.Exception.Message);
+                        if (!IsHeadless)
+                        {
+                            MessageBoxService.ShowMessage($"Import failed:\n\n{importFilesViewModel.Exception.Message}", "Import POS Data", MessageButton.OK, MessageIcon.Error);
+                        }
+                        HideSplashScreen();
+                        return false;
                     }
                 }
 
