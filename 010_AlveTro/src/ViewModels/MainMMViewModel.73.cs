@@ -447,7 +447,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                 }
             }
 
-            result.SelectionsLoadedCount = model.selectionTabsList.Count;
+            result.SelectionsLoadedCount = model.selectionTabsList.Count - unableToLoadSelectionBoxNames.Count(x => !string.IsNullOrEmpty(x.Value));
 
             // Return a success or failure based on our results
             if (result.SelectionsLoadedCount == model.selectionTabsList.Count)
