@@ -307,9 +307,12 @@ public partial class MainMMViewModel
                     }
                     catch (Exception ex)
                     {
-                        // A failure here is only logged, with no message to the user, and
-                        // execution continues to the mailbox batch step.
+                        // A failure here is logged and reported to the user, and the mailbox
+                        // batch step is skipped.
                         logger.LogError(ex, ex.Message);
+                        HideSplashScreenImmediate();
+                        MessageBoxService.ShowMessage("Custom Text File export FAILED!\n" + ex.Message, "Export ERROR", MessageButton.OK, MessageIcon.Warning);
+                        return;
 
                     }
                 }
@@ -329,9 +332,11 @@ public partial class MainMMViewModel
         }
         catch (Exception ex)
         {
-            // Any failure, including from the mailbox batch, is logged without telling the user.
+            // Any failure, including from the mailbox batch, is logged and reported to the user.
             // The finally block then resets the state.
             logger.LogError(ex, ex.Message);
+            HideSplashScreenImmediate();
+            MessageBoxService.ShowMessage("Price export FAILED!\n" + ex.Message, "Export ERROR", MessageButton.OK, MessageIcon.Warning);
 
         }
         finally
