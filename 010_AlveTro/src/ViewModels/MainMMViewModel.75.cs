@@ -380,11 +380,12 @@ public partial class MainMMViewModel
             if (snoozeInterval == "OnShutdown")
             {
                 // OnShutdown defers the install to the application's Exit event instead of showing
-                // a dialog. The handler starts the install on a background task without awaiting
-                // it, with no observer UI, and restarts the app when it finishes.
+                // a dialog. The handler runs the install on a background task and waits for it,
+                // with no observer UI, and restarts the app when it finishes. The dispatcher keeps
+                // running while it waits, since the install calls back to the UI thread.
                 Application.Current.Exit += (s, e) =>
                 {
-                    _ = Task.Run(async () =>
+                    var install = Task.Run(async () =>
                     {
                         await ProcessAutoUpdateInstallationAsync(
                             showSplash: false,
@@ -393,6 +394,9 @@ public partial class MainMMViewModel
                             autoUpdateService: autoUpdateService,
                             checkForUpdateResult: checkForUpdateResult).ConfigureAwait(false);
                     });
+                    var frame = new System.Windows.Threading.DispatcherFrame();
+                    install.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+                    System.Windows.Threading.Dispatcher.PushFrame(frame);
                 };
 
                 ShowNotification(
