@@ -78,8 +78,8 @@ namespace AlveTro.ViewModels
         }
 
         /// <summary>
-        /// The async void handler swallows every exception, so a failure in any button action ends
-        /// silently here. Unknown button names do nothing.
+        /// The async void handler logs and shows every exception, so a failure in any button
+        /// action ends here. Unknown button names do nothing.
         /// </summary>
         private async void FuturePricePanelViewModelButtonClicked(object sender, string buttonName)
         {
@@ -110,8 +110,11 @@ namespace AlveTro.ViewModels
                         break;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                logger.LogError(ex, "Future price panel action '{ButtonName}' failed", buttonName);
+                HideSplashScreen();
+                MessageBoxService.ShowMessage($"The {buttonName} action failed: {ex.Message}", "Future Price", MessageButton.OK, MessageIcon.Error);
             }
         }
 
@@ -430,7 +433,7 @@ namespace AlveTro.ViewModels
             // Records the latest intent before anything is queued, so the UI-side show and hide
             // handlers can drop a request that a later call has overtaken. A show queued behind
             // the dispatcher sees false here and bails.
-            _pendingBusy = busy;
+            if (busy || initialLoadCompleted) _pendingBusy = busy;
 
             if (busy)
             {
