@@ -91,6 +91,10 @@ ORDER BY
                 .GroupBy(x => new { x.StoreGroupId, x.GroupName })
                 .Select(x => new StoreGroup { ID = x.Key.StoreGroupId, GroupName = x.Key.GroupName })
                 .ToList();
+            // Groups with no eligible stores are still visited so their old table is dropped.
+            var allStoreGroups = ((await databaseService.QueryAsync<StoreGroup>("SELECT ID, GroupName FROM StoreGroups ORDER BY GroupName", null, 600, false))
+                ?? new List<StoreGroup>()).Where(g => !storeGroups.Any(s => s.ID == g.ID)).ToList();
+            storeGroups.AddRange(allStoreGroups);
 
             int storeGroupCount = storeGroups.Count;
             foreach (var storeGroup in storeGroups)
@@ -234,7 +238,7 @@ SELECT
     MIN([in_item_weight]) as 'ItemWeight',
     MIN([in_weight_unit]) as 'WeightUnit',
     MIN([in_average_cost]) as 'AverageCost',
-    MIN(ISNULL([in_average_cost], 0) * ISNULL([in_quantity_on_hand], 0)) as 'AverageCostInventoryValue',
+    SUM(ISNULL([in_average_cost], 0) * ISNULL([in_quantity_on_hand], 0)) as 'AverageCostInventoryValue',
     MIN(CASE WHEN [in_item_number] LIKE '%D' THEN [in_item_number] ELSE NULL END) as 'AltSku',
     MIN(CASE WHEN [in_item_number] LIKE '%D' THEN 'Y' ELSE NULL END) as 'UserE1',
     MIN(ISNULL([SOURCE].[in_disc_item], 'N')) as 'UserE2',
