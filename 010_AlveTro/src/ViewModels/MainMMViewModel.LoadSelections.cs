@@ -308,6 +308,12 @@ ORDER BY ID";
                                         logger.LogInformation("Step '{StepName}' skipped — its filter values exist nowhere in the current data, so it would have updated 0 SKUs. {Detail}",
                                         saveSelectionName, string.Join("; ", missingVariables.Select(f => $"{f.Key}={string.Join(",", f.Value)}")));
 
+                                        if (!executingStrategy)
+                                        {
+                                            HideSplashScreen();
+                                            DevExpress.Mvvm.MessageBoxServiceExtensions.ShowMessage(MessageBoxService, errorMessage.ToString(), "Error Loading Saved Selection", MessageButton.OK, MessageIcon.Warning);
+                                        }
+
                                         return successfulStepLoad;
                                     }
 
@@ -318,6 +324,11 @@ ORDER BY ID";
                                     // exclusion of absent values excludes nothing. The step
                                     // therefore runs as saved, and no dialog or audit entry is
                                     // written.
+                                    if (!executingStrategy)
+                                    {
+                                        HideSplashScreen();
+                                    }
+
                                     successfulStepLoad.Success = true;
                                     return successfulStepLoad;
                                 }
