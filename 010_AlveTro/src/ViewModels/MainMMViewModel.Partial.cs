@@ -55,11 +55,12 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                 var filtersDict = GetFiltersDictionary();
                 if (filtersDict.TryGetValue("StoreGroup", out List<string>? value) && value?.Count > 0)
                 {
-                    // Maps each filter value to the first group whose name contains it, so a
-                    // partial match such as "GROUP1" also matches "GROUP10". Duplicates that
+                    // Maps each filter value to the group with that exact name, or else to the
+                    // first group whose name contains it, so a partial match such as "GROUP1"
+                    // also matches "GROUP10" when no group is named "GROUP1". Duplicates that
                     // resolve to the same group name are collapsed to one entry, and filter values
                     // with no match are dropped.
-                    storeGroupList = value.Select(group => storeGroupList.FirstOrDefault(x => x.GroupName.Contains(group))).Where(foundGroup => foundGroup is not null).Select(foundGroup => foundGroup).GroupBy(foundGroup => foundGroup.GroupName).Select(group => group.First()).ToList()!;
+                    storeGroupList = value.Select(group => storeGroupList.FirstOrDefault(x => x.GroupName == group) ?? storeGroupList.FirstOrDefault(x => x.GroupName.Contains(group))).Where(foundGroup => foundGroup is not null).Select(foundGroup => foundGroup).GroupBy(foundGroup => foundGroup.GroupName).Select(group => group.First()).ToList()!;
                 }
                 string masterDataTableName = "SyrelinJDAImportData";
                 var storeGroupExportSummary = await GetStoreGroupExportSummaryAsync(storeGroupList, storeGroupDetailList, masterDataTableName);
@@ -262,7 +263,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
     }
 
     /// <summary>
-    /// async void: any exception is swallowed by the catch below, and the caller cannot await the
+    /// async void: any exception is logged and shown by the catch below, and the caller cannot await the
     /// result. On first use, this method only writes a sample mapping file and returns without
     /// updating the database.
     /// </summary>
@@ -513,8 +514,11 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                 await databaseService.ExecuteAsync(str, new { groupName = stg.GroupName });
             }
         }
-        catch (Exception)
+        catch (Exception exc)
         {
+            HideSplashScreen();
+            MessageBoxService.Show(exc.Message);
+            logger.LogError(exc, exc.Message, []);
             return;
         }
         finally
