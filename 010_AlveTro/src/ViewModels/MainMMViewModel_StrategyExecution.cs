@@ -389,11 +389,10 @@ namespace AlveTro.ViewModels
                 }
                 else
                 {
-                    // A batch failure is logged but its SKUs still count as processed, and
-                    // result.Exception stays null. The group can therefore be reported as executed
-                    // while only some batches were applied.
+                    // A batch failure is logged and rethrown, so the caller records it in
+                    // result.Exception and the group is reported as failed.
                     logger.LogError(outcome.Exception, $"Error applying custom group batch at offset {processedSkus} for group '{customGroup.GroupName}'");
-                    // Continue with next batch instead of failing entire group
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(outcome.Exception).Throw();
                 }
             }
 
