@@ -167,8 +167,8 @@ namespace AlveTro.ViewModels {
         }
         /// <summary>
         /// Read-only and derived, so it has no setter and no change notification of its own. The
-        /// FuturePrice setter raises it by name instead, and that name string must stay in step
-        /// with this property's name.
+        /// FuturePrice and CurrentPrice setters raise it by name instead, and that name string must
+        /// stay in step with this property's name.
         /// </summary>
         public string FuturePriceChangeDirection {
             get {
@@ -194,7 +194,7 @@ namespace AlveTro.ViewModels {
         /// </summary>
         public virtual decimal? CurrentPrice {
             get { return AsmainTable.CurrentPrice; }
-            set { AsmainTable.CurrentPrice = value; RaisePropertyChanged("CurrentPrice"); }
+            set { AsmainTable.CurrentPrice = value; RaisePropertiesChanged(new string[] { "CurrentPrice", "FuturePriceChangeDirection" }); }
         }
         public virtual decimal? CMargin {
             get { return AsmainTable.CMargin; }
