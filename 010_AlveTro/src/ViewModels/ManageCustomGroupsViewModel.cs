@@ -498,6 +498,10 @@ public class ManageCustomGroupsViewModel : ViewModelBase, IDocumentContent, IDis
             {
                 SelectedGroup = CustomGroupList.FirstOrDefault();
             }
+            else
+            {
+                SelectedGroup = null;
+            }
 
             // Flags are computed after the list is built and renumbered, and this also refreshes
             // the Resolve Unassigned count for the new list.
@@ -822,6 +826,12 @@ public class ManageCustomGroupsViewModel : ViewModelBase, IDocumentContent, IDis
             if (dialogResult == MessageResult.Yes)
             {
                 SaveGroup();
+
+                // A save that was backed out of leaves the document open with its edits.
+                if (IsDirty)
+                {
+                    return;
+                }
             }
         }
 
@@ -1298,6 +1308,7 @@ public class ManageCustomGroupsViewModel : ViewModelBase, IDocumentContent, IDis
     public void Dispose()
     {
         progressService.OnProgressEvent -= OnProgressServiceEventHandler;
+        pricingStrategyService.ActiveStrategyChanged -= OnActiveStrategyChanged;
 
         // Detach every group view-model's event handlers. These subscriptions otherwise keep
         // the manage window and all its group rules reachable through services that outlive it.
@@ -1460,12 +1471,25 @@ public class ManageCustomGroupsViewModel : ViewModelBase, IDocumentContent, IDis
             if (dialogResult == MessageResult.Yes)
             {
                 SaveGroup();
+
+                // A save that was backed out of keeps the window open with the edits intact.
+                if (IsDirty)
+                {
+                    e.Cancel = true;
+                    return;
+                }
+
                 SendStrategyToCloudInBackground();
+            }
+
+            // Edits the user chose to discard must not be written by a repair save below.
+            if (dialogResult == MessageResult.No)
+            {
+                return;
             }
         }
 
-        // Runs even after "No" to saving, so a repair the user accepts is saved on its own. A save
-        // with "Yes" also saves the unsaved edits the user just declined.
+        // Runs when no unsaved edits remain, so a repair the user accepts is saved on its own.
         if (OfferToFixGroupsThatCannotPrice())
         {
             SaveGroup();
@@ -2161,8 +2185,10 @@ public class ManageCustomGroupsViewModel : ViewModelBase, IDocumentContent, IDis
                     customGroupSkuList.AddRange(results);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                logger.LogError(ex, "Error loading Skus for custom group {GroupID}", GroupID);
+                throw;
             }
             finally
             {
@@ -2252,8 +2278,10 @@ public class ManageCustomGroupsViewModel : ViewModelBase, IDocumentContent, IDis
                 customGroupSkus.Add(customGroupSku);
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            logger.LogError(ex, "Error looking up Sku descriptions");
+            throw;
         }
 
         return customGroupSkus;
@@ -2522,9 +2550,11 @@ public class ManageCustomGroupsViewModel : ViewModelBase, IDocumentContent, IDis
 
         // Honour an explicit SKU column when the sheet has one; otherwise take the first.
         var headerColumn = dataTable.Columns.Cast<DataColumn>()
-            .FirstOrDefault(c => LooksLikeSkuHeader(c.ColumnName));
-        // The first column whose header mentions sku, item or product wins. With none, the first
-        // column is used.
+                .FirstOrDefault(c => c.ColumnName?.Contains("sku", StringComparison.OrdinalIgnoreCase) == true)
+            ?? dataTable.Columns.Cast<DataColumn>()
+                .FirstOrDefault(c => LooksLikeSkuHeader(c.ColumnName));
+        // The first column whose header mentions sku wins, then one mentioning item or product.
+        // With none, the first column is used.
         var skuColumn = headerColumn ?? dataTable.Columns[0];
 
         var tokens = new List<string>();
