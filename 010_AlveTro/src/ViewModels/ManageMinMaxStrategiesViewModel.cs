@@ -886,7 +886,7 @@ namespace AlveTro.ViewModels
                 if (deleteResult == System.Windows.MessageBoxResult.No)
                     return;
 
-                var strategyName = MinMaxStrategyViewModelSelected.Name;
+                var strategyName = !string.IsNullOrEmpty(MinMaxStrategyViewModelSelected.OriginalName) ? MinMaxStrategyViewModelSelected.OriginalName : MinMaxStrategyViewModelSelected.Name;
                 
                 // Only delete from config if it's not a new unsaved item
                 if (!MinMaxStrategyViewModelSelected.IsNew)
