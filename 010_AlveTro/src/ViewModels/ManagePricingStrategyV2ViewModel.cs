@@ -1727,8 +1727,8 @@ namespace AlveTro.ViewModels
             };
 
             var result = DialogService_RoundingSelectView.ShowDialog([selectCommand, cancelCommand], "Choose Rounding Scheme", viewModel);
-            // A non-null result means a dialog button was pressed.
-            if (result != null)
+            // Only the Select button applies the chosen scheme.
+            if (result == selectCommand)
             {
                 string selectedScheme = viewModel.SchemeNameSelected!;
                 pricingStrategyService.SetRoundingForActiveSteps(selectedScheme);
@@ -2374,6 +2374,8 @@ namespace AlveTro.ViewModels
             catch (Exception ex)
             {
                 logger.LogError(ex, "Error saving strategy during window close");
+                _isClosing = false;
+                _savingInProgress = false;
                 MessageBoxService.ShowMessage("Error saving changes: " + ex.Message, "Save Error", MessageButton.OK, MessageIcon.Error);
             }
             finally
