@@ -25,6 +25,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
@@ -1983,7 +1984,7 @@ namespace AlveTro.ViewModels
                         {
                             Condition = condition.ConditionName,
                             ConditionText = condition.ConditionEquals,
-                            Value = string.Join(", ", condition.Values).Replace("and", " and ").Replace("or", " or ")
+                            Value = Regex.Replace(string.Join(", ", condition.Values), @"\b(and|or)\b", " $1 ")
                         });
                     }
                 }
@@ -2067,7 +2068,7 @@ namespace AlveTro.ViewModels
                                 {
                                     Condition = condition.ConditionName ?? string.Empty,
                                     ConditionText = condition.IncludeExclude.ToString(),
-                                    Value = string.Join(", ", condition.ConditionDetails?.Select(d => d.Text) ?? []).Replace("and", " and ").Replace("or", " or ")
+                                    Value = Regex.Replace(string.Join(", ", condition.ConditionDetails?.Select(d => d.Text) ?? []), @"\b(and|or)\b", " $1 ")
                                 });
                             }
                             catch (Exception ex)

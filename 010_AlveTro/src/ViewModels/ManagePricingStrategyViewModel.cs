@@ -31,6 +31,7 @@ using System.Windows.Threading;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using System.Text;
+using System.Text.RegularExpressions;
 
 
 
@@ -1285,7 +1286,7 @@ namespace AlveTro.ViewModels
                 },
                 "Choose Rounding Scheme", viewModel
             );
-            if (commandResult != null)
+            if (commandResult == commandSelect)
             {
                 var schemeName = viewModel.SchemeNameSelected;
                 // The chosen scheme is applied only to steps that are currently active.
@@ -1573,9 +1574,8 @@ namespace AlveTro.ViewModels
                                     {
                                         Condition = condition.ConditionName ?? string.Empty,
                                         ConditionText = condition.IncludeExclude.ToString(),
-                                        Value = string.Join(", ", condition.ConditionDetails?.Select(d => d.Text) ?? Array.Empty<string>())
-                                            .Replace("and", " and ")
-                                            .Replace("or", " or ")
+                                        Value = Regex.Replace(string.Join(", ", condition.ConditionDetails?.Select(d => d.Text) ?? Array.Empty<string>()),
+                                            @"\b(and|or)\b", " $1 ")
                                     });
                                 }
                                 catch (Exception ex)
@@ -1851,9 +1851,8 @@ namespace AlveTro.ViewModels
                         {
                             Condition = condition.ConditionName,
                             ConditionText = condition.ConditionEquals,
-                            Value = string.Join(", ", condition.Values)
-                            .Replace("and", " and ")
-                            .Replace("or", " or "),
+                            Value = Regex.Replace(string.Join(", ", condition.Values),
+                            @"\b(and|or)\b", " $1 "),
                         });
                     }
                 }
