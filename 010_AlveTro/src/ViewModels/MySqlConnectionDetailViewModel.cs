@@ -1,5 +1,7 @@
 using System.Collections.ObjectModel;
+using System.Data.Common;
 using System.Diagnostics;
+using System.Text;
 using System.Windows;
 using DevExpress.Mvvm.DataAnnotations;
 using AlveTro.Common;
@@ -108,6 +110,17 @@ public class MySqlConnectionDetailViewModel : ViewModelBase, IMySqlConnectionDet
     /// </summary>
     private static string? Coalesce(params string?[] values) => Array.Find(values, v => !string.IsNullOrWhiteSpace(v));
 
+    /// <summary>
+    /// Formats one connection string key/value pair, quoting the value when it holds characters
+    /// that the connection string syntax treats specially.
+    /// </summary>
+    private static string Kv(string key, string? value)
+    {
+        var sb = new StringBuilder();
+        DbConnectionStringBuilder.AppendKeyValuePair(sb, key, value ?? string.Empty);
+        return sb.ToString();
+    }
+
     public virtual bool ShowPassword { get; set; }
 
     [Command]
@@ -144,7 +157,7 @@ public class MySqlConnectionDetailViewModel : ViewModelBase, IMySqlConnectionDet
             }
 
             var baseConnString =
-                $"Server={Server};Port={Port};Database={Database};Uid={Uid};Pwd={Pwd};Convert Zero Datetime=true;Connect Timeout=300;Default Command Timeout={commandTimeout}";
+                $"{Kv("Server", Server)};{Kv("Port", Port)};{Kv("Database", Database)};{Kv("Uid", Uid)};{Kv("Pwd", Pwd)};Convert Zero Datetime=true;Connect Timeout=300;Default Command Timeout={commandTimeout}";
 
             // Only the exact values "SslNone" and "PublicKeyRetrieval" add options. "Auto" and any
             // other value leave the base string unchanged.

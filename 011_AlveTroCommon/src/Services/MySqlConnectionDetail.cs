@@ -76,8 +76,15 @@ namespace AlveTro.Common.Services
 				}
 				// Example: server "db1", port "3306", database "mm", timeout 600 gives
 				// "...;Connect Timeout=10;Default Command Timeout=600".
-				return $"Server={Server};Port={Port};Database={Database};Uid={Uid};Pwd={Pwd};Convert Zero Datetime=true;Connect Timeout=10;Default Command Timeout={commandTimeoutSeconds}";
+				return $"{Kv("Server", Server)};{Kv("Port", Port)};{Kv("Database", Database)};{Kv("Uid", Uid)};{Kv("Pwd", Pwd)};Convert Zero Datetime=true;Connect Timeout=10;Default Command Timeout={commandTimeoutSeconds}";
 			}
+		}
+		// Quotes a value holding characters the connection string syntax treats specially.
+		private static string Kv(string key, string? value)
+		{
+			var sb = new System.Text.StringBuilder();
+			System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(sb, key, value ?? string.Empty);
+			return sb.ToString();
 		}
 		public string Port { get; set; }
 		public string Pwd { get; set; }
