@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Data.Common;
 using System.Diagnostics;
 using System.Text;
+using System.Text.RegularExpressions;
 using Dapper;
 using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
@@ -217,11 +218,9 @@ public class MySqlScriptsManagerViewModel : ViewModelBase, IDocumentContent
                 // statement is sent.
                 var sqlText = this.Sql.Replace(";", string.Empty);
 
-                // Everything from the first "LIMIT" on is dropped so the selected limit replaces
-                // any typed one. The match is case-sensitive and also hits identifiers containing
-                // LIMIT; "limit" in lowercase is kept and a second clause is appended.
-                if (sqlText.Contains("LIMIT"))
-                    sqlText = sqlText[..sqlText.IndexOf("LIMIT")].Trim();
+                // A trailing LIMIT clause in any case is dropped so the selected limit replaces
+                // any typed one; identifiers or strings containing LIMIT are left alone.
+                sqlText = Regex.Replace(sqlText, @"\s+LIMIT\s+\d+(\s*,\s*\d+|\s+OFFSET\s+\d+)?\s*$", string.Empty, RegexOptions.IgnoreCase).Trim();
 
                 switch (SelectedLimitIndex)
                 {
