@@ -250,7 +250,7 @@ public class PropelloTabViewModel : OptionsTabViewModelBase, IOptionsTabSettings
 
         // The report windows are shown after IsTesting is cleared, so the form is usable again
         // behind them.
-        if (passed is not null)
+        if (passed is not null && failed is null)
         {
             ConnectionReportWindow.ShowReport("Propello Connection", $"OK  {passed.Headline}",
                 $"{passed.Detail}\n\nSettings saved. Data > Get POS Data will now download directly from Propello.", false);
