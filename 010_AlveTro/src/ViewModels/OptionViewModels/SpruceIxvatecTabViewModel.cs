@@ -257,6 +257,16 @@ public class SpruceIxvatecTabViewModel : OptionsTabViewModelBase, IOptionsTabSet
 
         UnsubscribeFromConnection(conn);
         Connections.Remove(conn);
+        for (int i = 0; i < Connections.Count; i++)
+        {
+            var existing = Connections[i];
+            if (existing.ConnectionNumber == i + 1)
+                continue;
+            var renumbered = SpruceIxvatecConnectionViewModel.Create(existing.asJSON(), i + 1);
+            UnsubscribeFromConnection(existing);
+            SubscribeToConnection(renumbered);
+            Connections[i] = renumbered;
+        }
         IsDirty = true;
     }
 
