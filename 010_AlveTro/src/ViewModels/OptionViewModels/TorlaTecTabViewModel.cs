@@ -34,6 +34,7 @@ public class TorlaTecTabViewModel : OptionsTabViewModelBase, IOptionsTabSettings
     private IPosCredentialService posCredentialService;
     private IPosConnectionRestoreCoordinator restoreCoordinator;
     private readonly Dictionary<string, (string Username, string Password)> mailboxKeeper;
+    private string _displayedMailbox;
 
     public TorlaTecTabViewModel(
         ILogger<TorlaTecTabViewModel> logger,
@@ -426,10 +427,15 @@ public class TorlaTecTabViewModel : OptionsTabViewModelBase, IOptionsTabSettings
         if (_isLoading) return;
 
         // Save current mailbox credentials to the cache and to storage.
-        SaveCurrentMailboxToCache();
+        var outgoing = _displayedMailbox;
         // This writes the outgoing mailbox before the selection changes the fields; the write is
         // started but not awaited.
-        PersistCurrentMailboxAsync();
+        if (!string.IsNullOrEmpty(outgoing))
+        {
+            var outgoingCredentials = (Username: MailboxUsername ?? string.Empty, Password: MailboxPassword ?? string.Empty);
+            mailboxKeeper[outgoing] = outgoingCredentials;
+            _ = configuration.SetValueAsync("SETTINGS", "MAILBOXES", outgoing, $"{outgoingCredentials.Username}|{outgoingCredentials.Password}");
+        }
 
         // Load new mailbox credentials
         _isLoading = true;
@@ -448,6 +454,7 @@ public class TorlaTecTabViewModel : OptionsTabViewModelBase, IOptionsTabSettings
             mailboxKeeper[SelectedMailbox] = (
                 MailboxUsername ?? string.Empty,
                 MailboxPassword ?? string.Empty);
+            _displayedMailbox = SelectedMailbox;
         }
     }
 
@@ -461,6 +468,7 @@ public class TorlaTecTabViewModel : OptionsTabViewModelBase, IOptionsTabSettings
         {
             MailboxUsername = credentials.Username;
             MailboxPassword = credentials.Password;
+            _displayedMailbox = mailboxKey;
         }
     }
 
