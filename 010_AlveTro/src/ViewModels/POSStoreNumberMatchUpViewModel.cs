@@ -216,7 +216,7 @@ public class POSStoreNumberMatchUpViewModel : ViewModelBase, IDocumentContent
 
             // Clear any per-department zone overrides for this store
             databaseService.Execute(@"DELETE FROM GlobalFileConfig WHERE Section = 'ZONES' AND Name = 'ZONE_OVERRIDE' AND [Key] LIKE @Pattern",
-                new { Pattern = this.POSStoreVendorStoreMappingsSelected.VendorStoreNumber + "_%" });
+                new { Pattern = this.POSStoreVendorStoreMappingsSelected.VendorStoreNumber + "[_]%" });
 
             this.POSStoreVendorStoreMappings.Remove(this.POSStoreVendorStoreMappingsSelected);
         }
