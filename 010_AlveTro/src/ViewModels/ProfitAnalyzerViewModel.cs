@@ -357,10 +357,10 @@ namespace AlveTro.ViewModels
                             combinedData.Add(new ProfitAnalyzerSqlResult
                             {
                                 StoreNumber = "TOTAL", // Dummy store number for summary tab
-                                VendorOwned = data.VendorOwned,
-                                VelocityCode = data.VelocityCode,
-                                Dept = data.Dept,
-                                Class = data.Class,
+                                VendorOwned = data.VendorOwned ?? string.Empty,
+                                VelocityCode = data.VelocityCode ?? string.Empty,
+                                Dept = data.Dept ?? string.Empty,
+                                Class = data.Class ?? string.Empty,
                                 LessThan5 = data.LessThan5,
                                 FiveToTen = data.FiveToTen,
                                 TenToFifteen = data.TenToFifteen,
