@@ -538,9 +538,10 @@ public class RestoreDatabaseViewModel : ViewModelBase, IDocumentContent
 
             Application.Current.Dispatcher.Invoke(() =>
             {
-                // AllBackups is rebuilt from local files only, so any cloud items scanned earlier
-                // are dropped. ScanCloudBackups adds them back the next time it runs.
-                AllBackups = new ObservableCollection<BackupListItem>(unified);
+                // AllBackups is rebuilt from local files, and any cloud items scanned earlier
+                // are carried over. ScanCloudBackups replaces them the next time it runs.
+                var previousCloud = AllBackups?.Where(x => x.Source == BackupSource.CloudZip).ToList() ?? new List<BackupListItem>();
+                AllBackups = new ObservableCollection<BackupListItem>(unified.Concat(previousCloud).OrderByDescending(x => x.BackupDate));
                 HasMetadataFiles = AllBackups.Any(x => x.HasMetadata);
                 RaisePropertyChanged(nameof(FileCountText));
                 RaisePropertyChanged(nameof(HasMetadataFiles));
