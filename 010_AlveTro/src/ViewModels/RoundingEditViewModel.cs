@@ -1029,7 +1029,7 @@ public class RoundingEditViewModel : ViewModelBase, IDocumentContent, IDisposabl
                 // last row's points, so a freshly loaded scheme can differ from the stored one.
                 VerifyUpperLimitRight();
 
-                if (IsStaticScheme)
+                if (schemeToLoad.StaticScheme)
                 {
                     LoadStaticSchemeDetail(schemeToLoad);
                 }
@@ -1117,6 +1117,14 @@ public class RoundingEditViewModel : ViewModelBase, IDocumentContent, IDisposabl
         private void LoadIncrement(
             List<RoundingLevel>? increment)
         {
+            // Start from the editor defaults so a scheme without increment data does not keep the
+            // values shown for the previous scheme.
+            IncrementRounding_IsChecked = false;
+            IncrementRoundingAmountSelected = "$0.05";
+            IncrementAboveText = "$0.00";
+            IncrementRounding_SelectedIndex = 0;
+            IncrementRoundingOffsetText = "$0.00";
+
             // The increment list can hold both the data row and rows holding settings. Only the
             // first row whose SetValue differs from 99999.99 is used.
             if (increment?.Count > 0)
@@ -2097,7 +2105,7 @@ public class RoundingEditViewModel : ViewModelBase, IDocumentContent, IDisposabl
                 switch (visibleColIndex)
                 {
                     case 0:
-                        if (fromValue > toValue)
+                        if (newRoundingIncrement > toValue)
                         {
                             cell.IsValid = false;
                             row.IsValid = false;
@@ -2106,7 +2114,7 @@ public class RoundingEditViewModel : ViewModelBase, IDocumentContent, IDisposabl
                         break;
 
                     case 1:
-                        if (toValue <= fromValue)
+                        if (newRoundingIncrement <= fromValue)
                         {
                             cell.IsValid = false;
                             row.IsValid = false;
@@ -2201,7 +2209,7 @@ public class RoundingEditViewModel : ViewModelBase, IDocumentContent, IDisposabl
                 {
                     case 0:
                         // A To of 0 counts as not yet entered, so From can be typed first.
-                        if (fromValue > toValue && toValue != 0.0M)
+                        if (newRoundingIncrement > toValue && toValue != 0.0M)
                         {
                             cell.IsValid = false;
                             cell.ErrorContent = $"From value must be less than {toValue:C2}";
@@ -2970,10 +2978,16 @@ public class RoundingEditViewModel : ViewModelBase, IDocumentContent, IDisposabl
                     };
 
                     // Use the service layer instead of direct database calls
-                    await roundingSchemeService.SaveSchemeModelAsync(schemeToSave);
+                    bool saved = await roundingSchemeService.SaveSchemeModelAsync(schemeToSave);
 
-                    // Runs inside the splash, so the refresh and the notification happen whether
-                    // the service reported success or not.
+                    if (!saved)
+                    {
+                        this.logger.LogWarning("Static scheme save failed: {SchemeName}", schemeToSave.SchemeName);
+                        await dispatcher.InvokeAsync(() => MessageBoxService.ShowMessage("Failed to save rounding scheme!", "Save Error", MessageButton.OK, MessageIcon.Error));
+                        return;
+                    }
+
+                    // Runs inside the splash, after the service reported success.
                     this.RaisePropertiesChanged();
 
                     this.OnNotification?.Invoke(this,
@@ -3000,6 +3014,8 @@ public class RoundingEditViewModel : ViewModelBase, IDocumentContent, IDisposabl
 
         public async Task WindowClosingAsync(CancelEventArgs e)
         {
+            bool closeAfterSave = false;
+
             if (this.IsDirty)
             {
                 // Closing asks to save. Cancel, or a failed save, keeps the window open. "No"
@@ -3013,6 +3029,9 @@ public class RoundingEditViewModel : ViewModelBase, IDocumentContent, IDisposabl
 
                     case MessageResult.Yes:
                         {
+                            // The close is held until the save completes, because the closing
+                            // event has returned by the time the save finishes.
+                            e.Cancel = true;
                             await this.SaveAsync();
 
                             // Verify the save succeeded before allowing close
@@ -3026,6 +3045,7 @@ public class RoundingEditViewModel : ViewModelBase, IDocumentContent, IDisposabl
                             }
                         }
 
+                        closeAfterSave = true;
                         break; // Only break if IsDirty is now false
 
                     default:
@@ -3038,6 +3058,11 @@ public class RoundingEditViewModel : ViewModelBase, IDocumentContent, IDisposabl
             if (this.RoundingSchemeSelected != null)
             {
                 await this.roundingSchemeService.SetActiveSchemeNameAsync(this.RoundingSchemeSelected.SchemeName, false);
+            }
+
+            if (closeAfterSave)
+            {
+                this.Close();
             }
         }
 
@@ -3385,19 +3410,18 @@ public class RoundingEditViewModel : ViewModelBase, IDocumentContent, IDisposabl
         {
             try
             {
-                decimal from = 0.01M;
+                decimal from = 0.0M;
 
                 foreach (var item in RoundRightItems)
                 {
                     // Verify from value - don't set this, user will have to correct it.
-                    if (Convert.ToDecimal(item.FromValue) != from)
+                    if (Convert.ToDecimal(item.FromValue) != from + 0.01M)
                     {
                         item.IsValid = false;
                     }
 
-                    // From now holds this row's To. The next row is compared with it directly, so
-                    // rows that are one cent apart, such as a To of 4.99 and a next From of 5.00,
-                    // are flagged unless equal.
+                    // From now holds this row's To. The next row must start one cent above it,
+                    // such as a To of 4.99 and a next From of 5.00.
                     from = Convert.ToDecimal(item.ToValue);
 
                     // Get the decimal from the read property; in xaml these are individual columns
