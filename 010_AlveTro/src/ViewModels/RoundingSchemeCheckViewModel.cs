@@ -178,8 +178,8 @@ namespace AlveTro.ViewModels
         }
 
         /// <summary>
-        /// The setter raises no change itself; the POCO proxy wraps it so that
-        /// LimitIndexChangedAsync runs and points reload for the new limit.
+        /// The setter raises no change itself; it calls LimitIndexChangedAsync so that
+        /// points reload for the new limit.
         /// </summary>
         public virtual int LimitIndex
         {
@@ -189,6 +189,7 @@ namespace AlveTro.ViewModels
                 if (limitIndex != value)
                 {
                     limitIndex = value;
+                    _ = LimitIndexChangedAsync();
                 }
             }
         }
@@ -250,7 +251,7 @@ namespace AlveTro.ViewModels
                 StringBuilder csvBuilder = new StringBuilder();
                 csvBuilder.AppendLine("FROM, TO, SET-TO");
                 // RoundingPoints stays null until the first load has finished.
-                foreach (var roundingPoint in RoundingPoints)
+                foreach (var roundingPoint in RoundingPoints ?? new ObservableCollection<RoundingPoint>())
                 {
                     csvBuilder.AppendLine($"{roundingPoint.FromAmount}, {roundingPoint.ToAmount}, {roundingPoint.SetTo} ");
                 }
