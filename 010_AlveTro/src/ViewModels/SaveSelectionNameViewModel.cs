@@ -188,7 +188,7 @@ namespace AlveTro.ViewModels
                 {
                     SaveUpdateButtonText = "Save";
                 }
-                RaisePropertiesChanged("UpdateNewSelectedIndex", "AllowEditSelectionName", "SaveUpdateButtonText");
+                RaisePropertiesChanged("UpdateNewSelectedIndex", "AllowEditSelectionName", "SaveUpdateButtonText", "SelectionNameIsValid");
             }
         }
 
