@@ -26,6 +26,7 @@ public class SettingsTransferViewModel
     private readonly IConnectionStringProvider connectionStringProvider;
     private readonly ApplicationSettingsService applicationSettingsService;
     private readonly DatabaseService databaseService;
+    private int settingsLoadVersion;
 
     public SettingsTransferViewModel(
         ILogger<SettingsTransferViewModel> logger,
@@ -112,6 +113,7 @@ public class SettingsTransferViewModel
     /// </summary>
     protected void OnSelectedDatabaseChanged()
     {
+        settingsLoadVersion++;
         IsSourceValid = false;
         SourceModel = null;
         OptionsViewModel = null;
@@ -182,6 +184,7 @@ public class SettingsTransferViewModel
     private async Task LoadSettingsFromDatabaseAsync(string serverName, string databaseName)
     {
         // Cleared in finally on every path, including the early return for an invalid source.
+        var version = settingsLoadVersion;
         IsLoading = true;
         StatusMessage = $"Validating {databaseName}...";
 
@@ -191,6 +194,8 @@ public class SettingsTransferViewModel
                 serverName, databaseName, 0, null, null);
 
             var (isValid, error) = await readerService.ValidateSourceDatabaseAsync(connStr);
+            if (version != settingsLoadVersion)
+                return;
             if (!isValid)
             {
                 StatusMessage = "Not a valid AlveTro database: " + error;
@@ -200,6 +205,8 @@ public class SettingsTransferViewModel
 
             StatusMessage = $"Reading settings from {databaseName}...";
             var model = await readerService.ReadSettingsFromDatabaseAsync(connStr);
+            if (version != settingsLoadVersion)
+                return;
             // Kept so the chosen options can be applied to this model later.
             SourceModel = model;
 
@@ -237,6 +244,8 @@ public class SettingsTransferViewModel
         catch (Exception ex)
         {
             logger.LogError(ex, "Error reading settings from {Server}/{Database}", serverName, databaseName);
+            if (version != settingsLoadVersion)
+                return;
             StatusMessage = "Error reading database: " + ex.Message;
             // Every derived field is reset, so a partly read source is never offered.
             IsSourceValid = false;
@@ -245,7 +254,8 @@ public class SettingsTransferViewModel
         }
         finally
         {
-            IsLoading = false;
+            if (version == settingsLoadVersion)
+                IsLoading = false;
         }
     }
 }
