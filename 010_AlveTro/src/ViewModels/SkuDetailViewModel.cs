@@ -268,7 +268,7 @@ ORDER BY cg.GroupName;";
                     selectedCustomGroupIndex = value;
                     RaisePropertyChanged(nameof(SelectedCustomGroupIndex));
                 }
-                if (SelectedCustomGroupsAvailableIndex >= 0)
+                if (value >= 0 && SelectedCustomGroupsAvailableIndex >= 0)
                 {
                     SelectedCustomGroupsAvailableIndex = -1;
                 }
@@ -285,7 +285,7 @@ ORDER BY cg.GroupName;";
                     selectedCustomGroupsAvailableIndex = value;
                     RaisePropertyChanged(nameof(SelectedCustomGroupsAvailableIndex));
                 }
-                if (SelectedCustomGroupIndex >= 0)
+                if (value >= 0 && SelectedCustomGroupIndex >= 0)
                 {
                     SelectedCustomGroupIndex = -1;
                 }
@@ -633,9 +633,8 @@ ORDER BY cg.GroupName;";
             }
             StrategyRule = strategyRuleBuilder.ToString();
 
-            // The history lines reuse the step list left over from the rule pass, which is the
-            // last rule's steps, and those steps are already disposed. With no rules that list is
-            // empty, so no history lines are produced.
+            // The history lines load the steps of each history rule and dispose them once the
+            // lines are built.
             List<string> ruleHistoryList = SkuViewModels
                 .Where(x => !string.IsNullOrEmpty(x.PSRuleHistory))
                 .Select(x => x.PSRuleHistory)
@@ -650,6 +649,7 @@ ORDER BY cg.GroupName;";
                     break;
                 case 1:
                     var singleRuleHistory = ruleHistoryList.First();
+                    strategySteps = await SkuExceptionsViewModel.LoadStrategySteps(new List<string> { singleRuleHistory });
                     if (strategySteps != null)
                     {
                         foreach (var step in strategySteps)
@@ -672,11 +672,13 @@ ORDER BY cg.GroupName;";
                             line.Append($" => {singleRuleHistory}");
                             historyResults.Add(line.ToString());
                         }
+                        strategySteps.ForEach(x => x.Dispose());
                     }
                     break;
                 default:
                     foreach (var history in ruleHistoryList)
                     {
+                        strategySteps = await SkuExceptionsViewModel.LoadStrategySteps(new List<string> { history });
                         if (strategySteps != null)
                         {
                             foreach (var step in strategySteps)
@@ -699,6 +701,7 @@ ORDER BY cg.GroupName;";
                                 line.Append($" => {history}");
                                 historyResults.Add(line.ToString());
                             }
+                            strategySteps.ForEach(x => x.Dispose());
                         }
                     }
                     break;
@@ -1264,12 +1267,11 @@ ORDER BY cg.GroupName;";
 
                             if (SkuExceptionsViewModel.SelectedSkuLevelException.FuturePricePanel.NoDecreasesChecked)
                             {
-                                // With no decreases checked, the current preview price acts as a
-                                // floor. That floor is the row's FuturePrice, which a previous
-                                // preview may already have changed.
-                                if (parsedFuturePriceRetail < skuViewModel.FuturePrice)
+                                // With no decreases checked, the stored future price acts as a
+                                // floor.
+                                if (parsedFuturePriceRetail < NullableValue(skuViewModel.MainTableData.FuturePrice))
                                 {
-                                    parsedFuturePriceRetail = skuViewModel.FuturePrice;
+                                    parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.FuturePrice);
                                 }
                             }
                         }
@@ -1495,9 +1497,9 @@ ORDER BY cg.GroupName;";
 
                             if (SkuExceptionsViewModel.SelectedSkuLevelException.FuturePricePanel.NoDecreasesChecked)
                             {
-                                if (parsedFuturePriceRetail < skuViewModel.FuturePrice)
+                                if (parsedFuturePriceRetail < NullableValue(skuViewModel.MainTableData.FuturePrice))
                                 {
-                                    parsedFuturePriceRetail = skuViewModel.FuturePrice;
+                                    parsedFuturePriceRetail = NullableValue(skuViewModel.MainTableData.FuturePrice);
                                 }
                             }
                         }
