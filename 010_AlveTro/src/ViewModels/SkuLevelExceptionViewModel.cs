@@ -64,6 +64,7 @@ public class SkuLevelExceptionViewModel : DevExpress.Mvvm.ViewModelBase, IDispos
 
     public void RefreshRoundingSchemeDisplay()
     {
+        roundingSchemes = null;
         RaisePropertiesChanged(nameof(RoundingSchemes), nameof(RoundingSchemeNameSelected));
         futurePricePanelViewModel?.RefreshRoundingSchemeDisplay();
     }
@@ -593,8 +594,8 @@ public class SkuLevelExceptionViewModel : DevExpress.Mvvm.ViewModelBase, IDispos
     {
         get
         {
-            // The collection is built once from the service. RefreshRoundingSchemeDisplay only
-            // re-raises the notification and does not rebuild it.
+            // The collection is built from the service and cached. RefreshRoundingSchemeDisplay
+            // drops the cache so that it is rebuilt on the next read.
             roundingSchemes ??= new ObservableCollection<RoundingSchemeModel>(roundingSchemeService.RoundingSchemes);
             return roundingSchemes;
         }
@@ -1286,9 +1287,10 @@ public class SkuLevelExceptionViewModel : DevExpress.Mvvm.ViewModelBase, IDispos
     
     public void ResetOriginalValues()
     {
-        // Re-parsing the baseline adds its stores and groups to the current selection but does not
-        // remove stores that were added since. The GroupInstructions setter then marks the model
-        // dirty against the baseline.
+        // The selections are cleared first so that re-parsing the baseline restores exactly its
+        // stores and groups. The GroupInstructions setter then checks the model against the baseline.
+        _model.SelectedStores = new List<string>();
+        _model.SelectedStoreGroups = new List<string>();
         GroupInstructions = originalInstructions;
         SetDirty();
 
