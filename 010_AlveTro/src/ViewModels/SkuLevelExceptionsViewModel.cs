@@ -523,16 +523,16 @@ namespace AlveTro.ViewModels
         public bool CanCreateNew()
         {
             // With no rules a new one can always be created; otherwise creation is only allowed
-            // while some store in storeNumberList is not yet used by a shown rule.
+            // while some store (or group, with store grouping) is not yet used by a shown rule.
             if (SkuLevelExceptionList == null || SkuLevelExceptionList.Count == 0)
             {
                 return true;
             }
 
-            var unusedStoreNumbers = storeNumberList.ToList();
+            var unusedStoreNumbers = (UseStoreGrouping ? groupList : storeNumberList).ToList();
             foreach (var skuException in (FilteredSkuLevelExceptionList ?? new ObservableCollection<SkuLevelExceptionViewModel>()).Where(x => x.SelectedStores != null))
             {
-                foreach (var store in skuException.SelectedStores)
+                foreach (var store in UseStoreGrouping ? skuException.SelectedStoreGroups : skuException.SelectedStores)
                 {
                     var storeString = store.ToString() ?? string.Empty;
                     if (unusedStoreNumbers.Contains(storeString))
@@ -547,6 +547,7 @@ namespace AlveTro.ViewModels
 
         public bool CanSaveChanges()
         {
+            if (DeletedSkuLevelExceptionList != null && DeletedSkuLevelExceptionList.Count > 0) { return true; }
             if (SkuLevelExceptionList != null)
             {
                 if (SkuLevelExceptionList.Where(x => x.IsDirty).Count() > 0)
@@ -594,7 +595,7 @@ namespace AlveTro.ViewModels
             {
                 // Later rules start out covering every store, one "StoreNumber~" or "StoreGroup~"
                 // entry per store, joined with '|'.
-                var storeNumberListForCreation = storeNumberList.ToList();
+                var storeNumberListForCreation = (UseStoreGrouping ? groupList : storeNumberList).ToList();
                 if (storeNumberListForCreation.Count == 1)
                 {
                     if (UseStoreGrouping)
@@ -737,10 +738,10 @@ namespace AlveTro.ViewModels
                             var filteredList = FilteredSkuLevelExceptionList;
                             var selectedIndex = -1;
 
-                            if (filteredList != null && SelectedSkuLevelException != null)
+                            if (filteredList != null)
                             {
-                                selectedIndex = filteredList.IndexOf(SelectedSkuLevelException);
-                                filteredList.Remove(SelectedSkuLevelException);
+                                selectedIndex = filteredList.IndexOf(skuToRemove);
+                                filteredList.Remove(skuToRemove);
                             }
 
                             if (filteredList != null && selectedIndex > 0 && selectedIndex < filteredList.Count && filteredList.Count > 0)
@@ -1481,7 +1482,7 @@ namespace AlveTro.ViewModels
 
             var result = DialogService_RoundingSelectView.ShowDialog([selectCommand, cancelCommand], "Choose Rounding Scheme", viewModel);
 
-            if (result != null)
+            if (result == selectCommand)
             {
                 await roundingSchemeService.SetActiveSchemeNameAsync(viewModel.SchemeNameSelected);
                 // Only active rows whose own scheme differs from the new active scheme are marked
@@ -1781,6 +1782,7 @@ namespace AlveTro.ViewModels
                             }
 
                             skuExceptionVM.OnIsDirty += SkuLevelExceptionViewModel_OnIsDirty;
+                            skuExceptionVM.OnRoundingEditClick += SkuLevelExceptionViewModel_OnRoundingEditClick;
                             skuExceptionVM.OnButtonClicked += SkuLevelExceptionViewModel_OnButtonClicked;
                             skuExceptionVM.OnLoadingError += SkuLevelExceptionViewModel_OnLoadingError;
                             skuLevelExceptions.Add(skuExceptionVM);
@@ -1832,6 +1834,7 @@ namespace AlveTro.ViewModels
 
                                 skuExceptionVM.Initialize(skuException.ID, skuException.Sku, skuException.Description, skuException.RuleText, groupList, priceLevelList, cachedStoreNumberList, cachedStoreGroupList);
                                 skuExceptionVM.OnIsDirty += SkuLevelExceptionViewModel_OnIsDirty;
+                                skuExceptionVM.OnRoundingEditClick += SkuLevelExceptionViewModel_OnRoundingEditClick;
                                 skuExceptionVM.OnButtonClicked += SkuLevelExceptionViewModel_OnButtonClicked;
                                 skuExceptionVM.OnLoadingError += SkuLevelExceptionViewModel_OnLoadingError;
 
@@ -1839,7 +1842,7 @@ namespace AlveTro.ViewModels
                                 if (matches.Count > 0)
                                 {
                                     // STORE REPRESENTED BY MULTIPLE EXCEPTIONS
-                                    foreach (var match in matches)
+                                    foreach (var match in matches.OrderBy(m => m.GetFuturePriceActionInstructions() == skuExceptionVM.GetFuturePriceActionInstructions() ? 0 : 1))
                                     {
                                         var matchInstructions = match.GetFuturePriceActionInstructions();
                                         // Two rules count as the same only when their
@@ -1944,6 +1947,7 @@ namespace AlveTro.ViewModels
                                                 File.AppendAllLines(logPath, actionLog);
                                             }
                                         }
+                                        break;
                                     }
                                 }
                                 else
