@@ -155,9 +155,9 @@ namespace AlveTro.ViewModels
                     CurrentPrice = skuViewModels.Average(x => x.CurrentPrice);
                     // Stores without a planned price (zero) are left out of the average so they do
                     // not drag it down; e.g. 5.00 and 0 gives 5.00, not 2.50.
-                    if (skuViewModels.Any(x => x.FuturePrice != 0))
+                    if (skuViewModels.Any(x => x.FuturePrice > 0))
                     {
-                        FuturePrice = skuViewModels.Where(x => x.FuturePrice != 0).Average(x => x.FuturePrice);
+                        FuturePrice = skuViewModels.Where(x => x.FuturePrice > 0).Average(x => x.FuturePrice);
                     }
                     else
                     {
@@ -235,7 +235,11 @@ namespace AlveTro.ViewModels
                 // 0.75 = 4.00.
                 futureMargin = value / 100m;
                 // Zero cost cannot yield a price from a margin, so the future price is cleared.
-                if (StoreCost != 0)
+                if (futureMargin >= 1)
+                {
+                    FuturePrice = -99.97m;
+                }
+                else if (StoreCost != 0)
                 {
                     FuturePrice = StoreCost / (1 - futureMargin);
                 }
