@@ -219,8 +219,9 @@ namespace AlveTro.ViewModels
                 // succeeds.
                 SelectedSqlScriptViewModel.Saved(modelToSave);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBoxService.ShowMessage("Error saving Script: " + SelectedSqlScriptViewModel.Name + "\n\n" + ex.Message, "Save Error", MessageButton.OK, MessageIcon.Error);
             }
         }
 
