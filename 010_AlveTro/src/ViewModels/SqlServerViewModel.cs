@@ -29,6 +29,7 @@ namespace AlveTro.ViewModels
         {
             ServerName = sqlServer.ServerName;
             FriendlyName = sqlServer.FriendlyName;
+            LastConnected = sqlServer.LastConnected;
             // If the source has no database list, the collection stays empty and never null.
             if (sqlServer.SqlServerDatabases is not null)
             {
