@@ -38,11 +38,15 @@ public class StoreGroupsViewModel : ViewModelBase
     /// <summary>Initialize the view model from store groups provided by the host.</summary>
     public void Initialize(List<StoreGroup> storeGroups) => this.storeGroups = storeGroups ?? [];
 
-    public virtual bool ShowInActive { get; set; }
+    public virtual bool ShowInActive
+    {
+        get => GetValue<bool>();
+        set => SetValue(value, () => RaisePropertyChanged(nameof(StoreGroups)));
+    }
 
     /// <summary>
-    /// Built fresh on each read, so toggling ShowInActive or calling Initialize needs the view to
-    /// re-read this property to see new contents.
+    /// Built fresh on each read; toggling ShowInActive raises a change notification for it, and
+    /// calling Initialize needs the view to re-read this property to see new contents.
     /// </summary>
     public virtual ObservableCollection<StoreGroup> StoreGroups
         => ShowInActive
