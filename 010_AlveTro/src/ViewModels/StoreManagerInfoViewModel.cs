@@ -224,10 +224,9 @@ public class StoreManagerInfoViewModel : ViewModelBase
                     PosStoreNumber = StoreManagerInfo.PosStoreNumber
                 });
                 if (storeGroupDetail == null) {
-                    // Zero still inserts a membership row with group 0 when none exists, while an
-                    // existing row with 0 is deleted. This asymmetry follows from the >= 0 and <=
-                    // 0 tests.
-                    if (value >= 0) {
+                    // Zero inserts nothing when no membership row exists, and an existing row
+                    // with 0 is deleted below.
+                    if (value > 0) {
                         storeGroupDetail = new StoreGroupDetail()
                         {
                             POSStoreNumber = StoreManagerInfo.PosStoreNumber ?? string.Empty,
