@@ -106,14 +106,16 @@ namespace AlveTro.ViewModels
                     // inserted only when the ordinal is free.
                     if (!existingByOrdinal.ContainsKey(ordinal))
                     {
-                        await hjm.InsertAsync(new StoreManagerInfo
+                        var placeholder = new StoreManagerInfo
                         {
                             PosStoreNumber = PosStoreCharHelper.OrdinalToStoreNumber(ordinal),
                             PosStoreCharOrdinal = ordinal,
                             StoreName = posChar,
                             CreateDate = DateTime.Now,
                             LastUpdate = DateTime.Now
-                        });
+                        };
+                        await hjm.InsertAsync(placeholder);
+                        existingByOrdinal[ordinal] = placeholder;
                         count++;
                     }
                     continue;
@@ -141,6 +143,7 @@ namespace AlveTro.ViewModels
                     existing.LastUpdate = DateTime.Now;
                     // Update is synchronous here while the inserts are awaited.
                     hjm.Update(existing);
+                    existingVendorNums.Add(vendorNum);
                 }
                 else
                 {
@@ -149,7 +152,7 @@ namespace AlveTro.ViewModels
                     // counted.
                     if (existingByOrdinal.ContainsKey(ordinal)) continue;
 
-                    await hjm.InsertAsync(new StoreManagerInfo
+                    var newRow = new StoreManagerInfo
                     {
                         PosStoreNumber = posChar,
                         PosStoreCharOrdinal = ordinal,
@@ -160,7 +163,10 @@ namespace AlveTro.ViewModels
                         Excluded = shouldExclude,
                         CreateDate = DateTime.Now,
                         LastUpdate = DateTime.Now
-                    });
+                    };
+                    await hjm.InsertAsync(newRow);
+                    existingByOrdinal[ordinal] = newRow;
+                    existingVendorNums.Add(vendorNum);
                 }
                 count++;
             }
@@ -352,7 +358,10 @@ namespace AlveTro.ViewModels
                     seen.Add(storeNumber);
                     // Linear search per discovered store; with n stores this is n × rows
                     // comparisons, which stays small for store-sized lists.
-                    var existing = existingRows.FirstOrDefault(x => string.Equals(x.PosStoreNumber, storeNumber, StringComparison.OrdinalIgnoreCase));
+                    var existing = existingRows
+                        .Where(x => string.Equals(x.PosStoreNumber, storeNumber, StringComparison.OrdinalIgnoreCase))
+                        .OrderBy(x => x.DeleteDate.HasValue)
+                        .FirstOrDefault();
                     if (existing == null)
                     {
                         toAdd.Add((storeNumber, skuCount));
