@@ -291,8 +291,17 @@ namespace AlveTro.ViewModels
             try
             {
                 // On a query failure this returns an empty list and marks the connection
-                // unavailable, which would then offer every active store for removal.
+                // unavailable, so the refresh stops here before planning any change.
                 var storeCounts = await GetStoreSkuCountsFromMySqlAsync();
+                if (!hjq.IsAvailable)
+                {
+                    MessageBoxService.ShowMessage(
+                        "Unable to refresh store data — the MySQL query failed.\nPlease ensure the MySQL Compass connection is available and try again.",
+                        "No MySQL Connection",
+                        MessageButton.OK,
+                        MessageIcon.Warning);
+                    return;
+                }
                 var existingList = await hjm.QueryAsync<StoreManagerInfo>(
                     "SELECT * FROM StoreManagerInfo WHERE PosStoreCharOrdinal IS NOT NULL", null, 600) ?? new List<StoreManagerInfo>();
                 var existing = existingList.ToList();
