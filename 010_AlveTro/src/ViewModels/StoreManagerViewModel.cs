@@ -81,9 +81,14 @@ namespace AlveTro.ViewModels
                         _saveOnCloseAttempted = true;
                         // The flag is set before the await, so a close that comes in during the
                         // save also falls through. SaveAsync returns early on a missing org or a
-                        // failed cloud save and leaves IsDirty set, but the window still closes
-                        // and those changes are not retried here.
+                        // failed cloud save and leaves IsDirty set; the window then stays open
+                        // so those changes can be saved again.
                         await SaveAsync();
+                        if (IsDirty)
+                        {
+                            _saveOnCloseAttempted = false;
+                            return;
+                        }
                         DocumentOwner?.Close(this, true);
                     }
                 }
