@@ -95,14 +95,18 @@ public class StrategyGroupPickerViewModel : ViewModelBase
         Groups = new ObservableCollection<GroupItem>();
         SelectedGroup = null;
 
-        if (SelectedStrategy == null)
+        var strategy = SelectedStrategy;
+        if (strategy == null)
             return;
 
         IsLoading = true;
 
         try
         {
-            var groups = await customGroupsService.GetGroupsWithSkuCountsAsync(SelectedStrategy.Name);
+            var groups = await customGroupsService.GetGroupsWithSkuCountsAsync(strategy.Name);
+
+            if (!ReferenceEquals(SelectedStrategy, strategy))
+                return;
 
             Groups = new ObservableCollection<GroupItem>(groups.Select(g => new GroupItem
             {
@@ -114,12 +118,12 @@ public class StrategyGroupPickerViewModel : ViewModelBase
             }));
 
             StatusMessage = Groups.Count == 0
-                ? $"'{SelectedStrategy.Name}' has no custom groups."
+                ? $"'{strategy.Name}' has no custom groups."
                 : "Select the group to copy.";
         }
         catch (Exception ex)
         {
-            logger.LogError(ex, "Error loading custom groups for strategy {Strategy}", SelectedStrategy.Name);
+            logger.LogError(ex, "Error loading custom groups for strategy {Strategy}", strategy.Name);
             StatusMessage = "Error loading custom groups.";
         }
         finally
