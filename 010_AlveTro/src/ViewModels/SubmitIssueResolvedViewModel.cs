@@ -413,8 +413,8 @@ namespace AlveTro.ViewModels
 
                 var response = await _apiClientService.ResolveIssueFromDevAsync(IssueDbId, request);
 
-                // A server error does not stop the flow. The active issue is still cleared and the
-                // window still closes, so the warning in the log is the only trace of the error.
+                // A server error stops the flow. The active issue is kept and the window stays
+                // open, so the resolution can be submitted again.
                 if (!response.IsSuccess)
                 {
                     AppendLog($"Warning: Server returned error: {response.ErrorCode} — {response.ErrorMessage}");
@@ -426,6 +426,9 @@ namespace AlveTro.ViewModels
                     {
                         AppendLog("The issue status may not have been updated on the server.");
                     }
+
+                    StatusMessage = $"Failed to update issue on server: {response.ErrorMessage}";
+                    return;
                 }
                 else
                 {
