@@ -55,9 +55,10 @@ public class SubmitMailboxDataViewModel : ViewModelBase, IDocumentContent
         set
         {
             optionsSelectedIndex = value;
-            // Only SubmitButtonText is notified here because its text is worked out from this
-            // index on every read.
+            // SubmitButtonText and SubmitButtonEnabled are notified here because both are worked
+            // out from this index on every read.
             RaisePropertyChanged(nameof(SubmitButtonText));
+            RaisePropertyChanged(nameof(SubmitButtonEnabled));
         }
     }
 
