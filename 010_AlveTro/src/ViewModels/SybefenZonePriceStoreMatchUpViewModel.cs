@@ -143,7 +143,7 @@ namespace AlveTro.ViewModels
                                 CreateDate = DateTime.Now,
                                 MMStoreNumber = "G",
                                 Department = dept.ToString(),
-                                Override = "99999",
+                                Override = string.Empty,
                                 Zone = "-NA-"
                             };
                             SybefenStoreDeptZoneDetails.Add(detail);
