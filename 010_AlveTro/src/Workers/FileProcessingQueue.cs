@@ -50,8 +50,8 @@ namespace AlveTro.Workers
 
     private void OnStart()
     {
-      // The loop stops once LoadingComplete is set or the queue is empty, whichever comes first.
-      while (!this.LoadingComplete && this.importFileDetailQueue.Count > 0)
+      // The loop stops once LoadingComplete is set; while the queue is empty it keeps polling.
+      while (!this.LoadingComplete)
       {
         ImportFileDetail result;
         if (this.importFileDetailQueue.TryDequeue(out result))
