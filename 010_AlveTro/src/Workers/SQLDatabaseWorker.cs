@@ -383,6 +383,8 @@ public class SQLDatabaseWorker
             var instanceName = row["InstanceName"].ToString() ?? string.Empty;
             var fullServerName = string.IsNullOrEmpty(instanceName) ? serverName : $"{serverName}\\{instanceName}";
 
+            try
+            {
             using (var connection = new SqlConnection($"Server={fullServerName};Integrated Security=True;"))
             {
                 connection.Open();
@@ -404,6 +406,11 @@ public class SQLDatabaseWorker
                         serverNames.Add(serverentry);
                     }
                 }
+            }
+            }
+            catch (Exception)
+            {
+                //ignore connection errors
             }
         }
 
