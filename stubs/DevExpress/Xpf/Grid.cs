@@ -179,6 +179,8 @@ namespace DevExpress.Xpf.Grid
             DependencyProperty.Register(nameof(ShowGroupPanel), typeof(bool), typeof(GridViewBase), new PropertyMetadata(true));
         public bool ShowGroupPanel { get => (bool)GetValue(ShowGroupPanelProperty); set => SetValue(ShowGroupPanelProperty, value); }
 
+        public IList<GridColumn> VisibleColumns { get; protected set; } = new List<GridColumn>();
+
         public event CellValueChangedEventHandler CellValueChanged { add { } remove { } }
         public event CellValueChangedEventHandler CellValueChanging { add { } remove { } }
     }

@@ -41,18 +41,20 @@ namespace AlveTro.Xaml.Behaviors
       // single selection change rather than one per cell.
       AssociatedObject.BeginSelection();
       AssociatedObject.UnselectAll();
-      // The column is looked up in Columns by the current column's visible index, so this assumes
-      // visible order matches collection order.
-      GridColumn gridColumn = AssociatedObject.Columns[AssociatedObject.CurrentColumn.VisibleIndex];
+      // The current column itself is selected.
+      GridColumn gridColumn = AssociatedObject.CurrentColumn;
       ((DevExpress.Xpf.Grid.TableView)AssociatedObject.View).SelectCells(0, gridColumn, AssociatedObject.VisibleRowCount - 1, gridColumn);
       AssociatedObject.EndSelection();
     }
 
     private void AssociatedObject_PreviewKeyDown(object sender, KeyEventArgs e)
     {
+      if (AssociatedObject.CurrentColumn == null)
+        return;
+      var visibleColumns = ((DevExpress.Xpf.Grid.TableView)AssociatedObject.View).VisibleColumns;
       // Right on the last column is swallowed, which keeps the index used below from running past
-      // the end of Columns.
-      if (e.Key == Key.Right && AssociatedObject.CurrentColumn.VisibleIndex >= AssociatedObject.Columns.Count - 1)
+      // the end of the visible columns.
+      if (e.Key == Key.Right && AssociatedObject.CurrentColumn.VisibleIndex >= visibleColumns.Count - 1)
       {
         e.Handled = true;
       }
@@ -74,7 +76,7 @@ namespace AlveTro.Xaml.Behaviors
           AssociatedObject.BeginSelection();
           AssociatedObject.UnselectAll();
           int num = e.Key == System.Windows.Input.Key.Right ? 1 : -1;
-          GridColumn gridColumn = AssociatedObject.Columns[AssociatedObject.CurrentColumn.VisibleIndex + num];
+          GridColumn gridColumn = visibleColumns[AssociatedObject.CurrentColumn.VisibleIndex + num];
           // Setting CurrentColumn also raises CurrentColumnChanged, which selects the same column
           // again.
           AssociatedObject.CurrentColumn = gridColumn;
@@ -95,8 +97,10 @@ namespace AlveTro.Xaml.Behaviors
         return;
       TableViewHitTest hitTest = viewHitInfo.HitTest;
       // Hits with these two HitTest values pass through untouched, so the grid handles them
-      // itself; any other hit selects the clicked column.
+      // itself, as do hits on no column; any other hit selects the clicked column.
       if ((int)hitTest == 15 || (int)hitTest == 14)
+        return;
+      if (viewHitInfo.Column == null)
         return;
       AssociatedObject.BeginSelection();
       AssociatedObject.UnselectAll();
