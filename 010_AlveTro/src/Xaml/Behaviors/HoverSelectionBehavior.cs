@@ -36,9 +36,12 @@ namespace AlveTro.Xaml.Behaviors
     {
       ListBoxEdit hitTestTarget = (ListBoxEdit) sender;
       Point position = e.GetPosition((IInputElement) hitTestTarget);
-      // Only a hit whose visual is itself a ListBoxEditItem counts; a hit on an element nested
-      // inside the item template gives no selection.
-      if (!(VisualTreeHelper.HitTest((Visual) hitTestTarget, position)?.VisualHit is ListBoxEditItem visualHit))
+      // A hit on an element nested inside the item template counts for the ListBoxEditItem that
+      // contains it.
+      DependencyObject hit = VisualTreeHelper.HitTest((Visual) hitTestTarget, position)?.VisualHit;
+      while (hit != null && !(hit is ListBoxEditItem))
+        hit = VisualTreeHelper.GetParent(hit);
+      if (!(hit is ListBoxEditItem visualHit))
         return;
       // Uses the item's data object when it has one, so the selection matches an ItemsSource-bound
       // list, and falls back to the container otherwise.
