@@ -32,12 +32,12 @@ namespace AlveTro.Xaml.Behaviors
         {
           // The final true argument makes these handlers run even after the CheckBox has marked
           // the mouse event handled.
-          checkBox.AddHandler(UIElement.MouseLeftButtonDownEvent, (Delegate) new MouseButtonEventHandler(ThreeStateClickBehavior.CheckBox_MouseLeftButtonDown), true);
+          checkBox.AddHandler(UIElement.PreviewMouseLeftButtonDownEvent, (Delegate) new MouseButtonEventHandler(ThreeStateClickBehavior.CheckBox_MouseLeftButtonDown), true);
           checkBox.AddHandler(UIElement.MouseRightButtonDownEvent, (Delegate) new MouseButtonEventHandler(ThreeStateClickBehavior.CheckBox_MouseRightButtonDown), true);
         }
         else
         {
-          ((UIElement) checkBox).RemoveHandler(UIElement.MouseLeftButtonDownEvent, (Delegate) new MouseButtonEventHandler(ThreeStateClickBehavior.CheckBox_MouseLeftButtonDown));
+          ((UIElement) checkBox).RemoveHandler(UIElement.PreviewMouseLeftButtonDownEvent, (Delegate) new MouseButtonEventHandler(ThreeStateClickBehavior.CheckBox_MouseLeftButtonDown));
           ((UIElement) checkBox).RemoveHandler(UIElement.MouseRightButtonDownEvent, (Delegate) new MouseButtonEventHandler(ThreeStateClickBehavior.CheckBox_MouseRightButtonDown));
         }
       }
