@@ -86,7 +86,7 @@ public static class NumericEdit
 
         // The runtime swap changes Text.get's feed (view DisplayText instead of EditText), so the
         // Spin handler may already be attached from a caret-aware pass - re-hook explicitly.
-        if (edit is SpinEdit spin && mask != null) Hook(spin);
+        if (edit is SpinEdit spin && mask != null && GetCaretAware(spin)) Hook(spin);
     }
 
     internal static string MaskFor(MMNumericFormat mode) => mode switch
@@ -158,7 +158,7 @@ public static class NumericEdit
         if (IsPredefinedMask(mask))
         {
             // Single-char predefined characters: 'c' (culture currency symbol), 'n', 'p'.
-            return mask[0] == 'p' ? 100m : 1m;
+            return char.ToLowerInvariant(mask[0]) == 'p' ? 100m : 1m;
         }
 
         // Numeric trailing '%' is the percent multiplier; escaped and doubled ones are literal.
