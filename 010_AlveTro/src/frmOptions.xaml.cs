@@ -1428,9 +1428,10 @@ namespace AlveTro
             // Stores are sorted by numeric value, so "10" comes after "9".
             var xx = this.StoresAvailableCollection.ToList().SortByPropertyAsNumber("StoreNumber", true);
 
-            // The grid is bound to a new copy. Items moved by the add and remove buttons go
-            // through StoresAvailableCollection, which this grid does not show.
-            this.StoresAvailable.ItemsSource = new ObservableCollection<StoreGroupDetail>(xx);
+            // The grid is bound to the sorted StoresAvailableCollection, so items moved by the
+            // add and remove buttons show in it.
+            this.StoresAvailableCollection = new ObservableCollection<StoreGroupDetail>(xx);
+            this.StoresAvailable.ItemsSource = this.StoresAvailableCollection;
         }
         private void LoadStoreInformationTab()
         {
@@ -2083,10 +2084,8 @@ namespace AlveTro
 
                     this.globalFileConfigService.SetValue("SETTINGS", "SPRUCEIXVATEC", connectionKey, cloudConnection);
 
-                    // Handlers are unhooked here because the dialog is about to close. If this
-                    // method runs from the Test button instead, the connections stay on screen
-                    // without handlers, so further Test and Delete clicks on them reach no handler
-                    // in this form.
+                    // Handlers are unhooked here because the dialog is about to close. When this
+                    // method runs from the Test button, that handler hooks them up again.
                     spruceIxvaTecConnectionViewModel.OnTestButtonClicked -= this.SpruceIxvaTecModel_OnTestButtonClicked;
                     spruceIxvaTecConnectionViewModel.OnDeleteButtonClicked -= this.SpruceIxvaTecModel_OnDeleteButtonClicked;
 
@@ -2198,10 +2197,9 @@ namespace AlveTro
 
         private void SpruceIxvaTecModel_OnDeleteButtonClicked(object sender, SpruceIxvatecConnectionViewModel e)
         {
-            // ConnectionNumber is 1-based and was set from the item count when the view model was
-            // created. The index is only right while numbers still match tab positions. Removing
-            // an earlier tab shifts the later ones without renumbering them.
-            var itemIndex = e.ConnectionNumber - 1;
+            // The tab is found by its current position, since removing an earlier tab shifts the
+            // later ones without renumbering them.
+            var itemIndex = this.SpruceIxvaTecConnections.Items.IndexOf(e);
             var item = this.SpruceIxvaTecConnections.Items[itemIndex];
 
             this.SpruceIxvaTecConnections.Items.Remove(item);
@@ -2326,6 +2324,13 @@ namespace AlveTro
                     // After a successful test every connection is saved, not just the one tested.
                     // This also renumbers the keys and removes stale ones, the same way Done does.
                     SaveSpruceNetIxvatecMax();
+                    foreach (SpruceIxvatecConnectionViewModel connectionViewModel in this.SpruceIxvaTecConnections.Items)
+                    {
+                        connectionViewModel.OnTestButtonClicked -= this.SpruceIxvaTecModel_OnTestButtonClicked;
+                        connectionViewModel.OnDeleteButtonClicked -= this.SpruceIxvaTecModel_OnDeleteButtonClicked;
+                        connectionViewModel.OnTestButtonClicked += this.SpruceIxvaTecModel_OnTestButtonClicked;
+                        connectionViewModel.OnDeleteButtonClicked += this.SpruceIxvaTecModel_OnDeleteButtonClicked;
+                    }
                 }
                 else
                 {
@@ -2433,7 +2438,10 @@ namespace AlveTro
         {
             // Selecting in one list clears the other, so at most one of the add and remove buttons
             // is enabled.
-            this.StoresInGroup.SelectedItem = null;
+            if (e.NewItem != null)
+            {
+                this.StoresInGroup.SelectedItem = null;
+            }
 
             // Adding needs at least one group to exist. With none, both buttons stay disabled
             // whatever is selected.
@@ -2458,7 +2466,10 @@ namespace AlveTro
 
         private void StoresInGroup_SelectedItemChanged(object sender, SelectedItemChangedEventArgs e)
         {
-            this.StoresAvailable.SelectedItem = null;
+            if (e.NewItem != null)
+            {
+                this.StoresAvailable.SelectedItem = null;
+            }
             if (e.NewItem is StoreGroupDetail)
             {
                 this.btnAddToGroup.IsEnabled = false;
