@@ -82,12 +82,13 @@ namespace AlveTro.Helper
         /// <summary>Starts rotation, immediately showing the first message and then advancing on each tick of the interval.</summary>
         public void Start()
         {
-            // Elapsed is subscribed on each Start, so calling Start twice without Dispose adds a
-            // second handler and doubles the ticks.
+            // Elapsed is removed before it is subscribed, so repeated Start calls keep a single
+            // handler.
             if (timer != null && Messages != null && Messages.Length > 0)
             {
                 ShowMessage();
                 timer.AutoReset = true;
+                timer.Elapsed -= Timer_Elapsed;
                 timer.Elapsed += Timer_Elapsed;
                 startTime = DateTime.Now;
                 timer.Start();
