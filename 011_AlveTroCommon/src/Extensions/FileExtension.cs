@@ -24,7 +24,7 @@ namespace AlveTro.Common.Extensions
 
                 if (File.Exists(newFileName))
                 {
-                    if (overwrite)
+                    if (overwrite && File.Exists(oldFileName))
                     {
                         // When overwriting, the target is deleted before the move, so a failing
                         // move leaves neither the old target nor a moved file.
@@ -72,7 +72,7 @@ namespace AlveTro.Common.Extensions
 
                 if (File.Exists(newFileName))
                 {
-                    if (overwrite)
+                    if (overwrite && File.Exists(oldFileName))
                     {
                         // As in TryMove, the existing target is deleted first, so a failed copy
                         // loses it.
