@@ -58,6 +58,7 @@ namespace AlveTro.Common.Helper
             if (_suppressCounter >= _forceEvery)
             {
                 _suppressCounter = 0;
+                _cts?.Cancel();
                 action.Invoke(args);
                 return true; // Force execution
             }
