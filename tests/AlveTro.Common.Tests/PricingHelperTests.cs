@@ -37,6 +37,16 @@ public class PricingHelperTests
     }
 
     [Fact]
+    public void RoundingSql_plus_minus_matches_the_whole_level_range_and_keeps_the_scope()
+    {
+        const string scope = "SKU IN (SELECT SKU FROM Promo WHERE Active = 1)";
+        var sql = RoundingSql.Rounding_PlusMinus_RoundingPoints("mainTable_1", "FuturePrice", "Std", scope, 1m, false);
+
+        Assert.Contains("<= OriginalRounding.ToAmount", sql);
+        Assert.Contains("WHERE " + scope + " AND ", sql);
+    }
+
+    [Fact]
     public void SchemeHasher_ignores_record_order_and_matches_levels_to_details()
     {
         var a = new GlobalFileConfig { Key = "A", Value = "1" };

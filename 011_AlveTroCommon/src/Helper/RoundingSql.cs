@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace AlveTro.Common.Helper;
 
@@ -138,8 +140,8 @@ WHERE NOT ({ZeroPriceGuard(setFuturePriceSql)}){scopeClause}";
         // Construct the rounding function call
         var roundingCall = $@"ISNULL(dbo.GetIncrementRoundedValue(
        ROUND({setFuturePriceSql}{adjustment},2), 
-       {incrementAmount:N2}, 
-       {incrementRoundingMethodIndex:N0}, 
+       {incrementAmount.ToString(CultureInfo.InvariantCulture)}, 
+       {incrementRoundingMethodIndex.ToString(CultureInfo.InvariantCulture)}, 
        0,
        0),0)";
 
@@ -157,9 +159,7 @@ WHERE NOT ({ZeroPriceGuard(setFuturePriceSql)}){scopeClause}";
             // where ...".
             if (whereSQL.Contains("WHERE"))
             {
-                // Every "WHERE" is removed, including any inside a nested subquery, not just the
-                // leading keyword.
-                whereSQL = whereSQL.Replace("WHERE", string.Empty);
+                whereSQL = Regex.Replace(whereSQL, @"^\s*WHERE\b", string.Empty);
             }
 
             sql.AppendLine($" WHERE {whereSQL.Trim()} ");
@@ -170,9 +170,8 @@ WHERE NOT ({ZeroPriceGuard(setFuturePriceSql)}){scopeClause}";
     }
 
     /// <summary>
-    /// The final two arguments to GetIncrementRoundedValue are always 0. The :N2 format rounds the
-    /// increment to two decimals, so 0.125 is emitted as 0.13. N formats also use the current
-    /// culture's group separator, so 1000 becomes "1,000.00".
+    /// The final two arguments to GetIncrementRoundedValue are always 0. The increment and method
+    /// index are written with the invariant culture, without group separators or rounding.
     /// </summary>
     public static string Rounding_Increment(
         string mainTableName,
@@ -189,8 +188,8 @@ WHERE NOT ({ZeroPriceGuard(setFuturePriceSql)}){scopeClause}";
         // Construct the rounding function call
         var roundingCall = $@"ISNULL(dbo.GetIncrementRoundedValue(
            ROUND({setFuturePriceSql}{adjustment},2), 
-           {incrementAmount:N2}, 
-           {incrementRoundingMethodIndex:N0}, 
+           {incrementAmount.ToString(CultureInfo.InvariantCulture)}, 
+           {incrementRoundingMethodIndex.ToString(CultureInfo.InvariantCulture)}, 
            0,
            0),0)";
 
@@ -201,7 +200,7 @@ WHERE NOT ({ZeroPriceGuard(setFuturePriceSql)}){scopeClause}";
             // This check ignores case, unlike the older overload, so "where" is stripped too.
             if (whereSQL.Contains("WHERE", StringComparison.OrdinalIgnoreCase))
             {
-                whereSQL = whereSQL.Replace("WHERE", string.Empty, StringComparison.OrdinalIgnoreCase);
+                whereSQL = Regex.Replace(whereSQL, @"^\s*WHERE\b", string.Empty, RegexOptions.IgnoreCase);
             }
 
             whereClause = "WHERE " + whereSQL.Trim();
@@ -222,8 +221,8 @@ WHERE NOT ({ZeroPriceGuard(setFuturePriceSql)}){scopeClause}";
         string whereSQL = "",
         bool noDecreases = false)
     {
-        // Outside the no-decreases path, the variance columns always use this expression. They can
-        // therefore differ from the FuturePrice actually written when CurrentPrice wins.
+        // Outside the no-decreases path, the variance columns always use this expression, the same
+        // one written to FuturePrice.
         var setExprUpperLimit =
             "CASE WHEN @upperLimit > 0 AND ISNULL(OriginalRounding.SetAmount, 0) >= @upperLimit " +
             "THEN ROUND(" + setFuturePriceSql + ", 2) " +
@@ -246,7 +245,7 @@ END";
         // here.
         if (whereSQL.Contains("WHERE", StringComparison.OrdinalIgnoreCase))
         {
-            whereSQL = whereSQL.Replace("WHERE", string.Empty, StringComparison.OrdinalIgnoreCase);
+            whereSQL = Regex.Replace(whereSQL, @"^\s*WHERE\b", string.Empty, RegexOptions.IgnoreCase);
         }
 
         // The guard keeps rows whose source price rounds to 0 or below untouched.
@@ -267,7 +266,7 @@ WHERE LTRIM(RTRIM(SchemeName)) = LTRIM(RTRIM('{roundingSchemeName.Replace("'", "
 
 UPDATE [{mainTableName}]
 SET   FuturePrice = {roundingCall},
-{SetFuturePriceVariancesSQL(setExprUpperLimit, mainTableName)}
+{SetFuturePriceVariancesSQL(roundingCall, mainTableName)}
 FROM  [{mainTableName}]
 LEFT OUTER JOIN (
     SELECT LevelIndex, FromAmount, ToAmount, SetAmount
@@ -383,7 +382,7 @@ LEFT OUTER JOIN (
 
         // Strip leading WHERE so it can be appended after AND
         if (!string.IsNullOrEmpty(whereSQL) && whereSQL.Contains("WHERE", StringComparison.OrdinalIgnoreCase))
-            whereSQL = whereSQL.Replace("WHERE", string.Empty, StringComparison.OrdinalIgnoreCase);
+            whereSQL = Regex.Replace(whereSQL, @"^\s*WHERE\b", string.Empty, RegexOptions.IgnoreCase);
 
         // Rows with no matching level survive the RIGHT OUTER JOIN with a NULL NewRounding, so
         // they get FuturePrice 0 unless noDecreases lifts them to CurrentPrice.
@@ -401,7 +400,7 @@ END"
             : "ISNULL(NewRounding.SetAmount,0)";
 
         // @plusMinus is an int, so fractional units are truncated when the SET converts them. Here
-        // the price is matched against FromAmount..SetAmount, not ToAmount.
+        // the price is matched against FromAmount..ToAmount.
         return $@"DECLARE @plusMinus int;
 DECLARE @roundingSchemeID int;
 DECLARE @maxIndex int;
@@ -422,7 +421,7 @@ WHERE RoundingScheme_ID = @roundingSchemeID;
 
 UPDATE [{mainTableName}]
 SET FuturePrice = {setExpr},
-{SetFuturePriceVariancesSQL("NewRounding.SetAmount", mainTableName)}
+{SetFuturePriceVariancesSQL(setExpr, mainTableName)}
 FROM (
     SELECT LevelIndex as OriginalIndex, FromAmount, ToAmount, SetAmount
     FROM RoundingSchemeDetail AS RoundingSchemeDetail_1
@@ -441,7 +440,7 @@ INNER JOIN (
         END
 RIGHT OUTER JOIN [{mainTableName}]
     ON ROUND({setFuturePriceSql},2) >= OriginalRounding.FromAmount 
-   AND ROUND({setFuturePriceSql},2) <= OriginalRounding.SetAmount
+   AND ROUND({setFuturePriceSql},2) <= OriginalRounding.ToAmount
 {whereClause}";
     }
 
@@ -537,7 +536,7 @@ $@" FMargin = {InlineFuturePriceMargin(cur, setExpr, $"[{table}].Cost", $"[{tabl
         if (!string.IsNullOrEmpty(whereSQL) &&
             whereSQL.Contains("WHERE", StringComparison.OrdinalIgnoreCase))
         {
-            whereSQL = whereSQL.Replace("WHERE", string.Empty, StringComparison.OrdinalIgnoreCase)
+            whereSQL = Regex.Replace(whereSQL, @"^\s*WHERE\b", string.Empty, RegexOptions.IgnoreCase)
                                .Trim();
         }
 
@@ -612,7 +611,7 @@ WHERE @Increment > 0
         if (!string.IsNullOrEmpty(whereSQL) &&
             whereSQL.Contains("WHERE", StringComparison.OrdinalIgnoreCase))
         {
-            whereSQL = whereSQL.Replace("WHERE", string.Empty, StringComparison.OrdinalIgnoreCase)
+            whereSQL = Regex.Replace(whereSQL, @"^\s*WHERE\b", string.Empty, RegexOptions.IgnoreCase)
                                .Trim();
         }
 
