@@ -144,11 +144,20 @@ public static partial class SqlIdentifierHelper
         // Nine characters are kept for "_" plus eight hex digits, so the result stays within
         // maxLength.
         var baseResult = SanitizeForSql( input, maxLength - 9 ); // Reserve space for hash
-        // string.GetHashCode is randomized per process on .NET, so the suffix differs between runs
-        // for the same input.
-        var hash = input?.GetHashCode() ?? 0;
-        // Math.Abs throws OverflowException when the hash is int.MinValue.
+        // A stable hash keeps the suffix the same between runs for the same input.
+        var hash = input is null ? 0 : StableHash( input );
         var hashSuffix = $"_{Math.Abs( hash ):X8}";
         return baseResult + hashSuffix;
+    }
+
+    private static int StableHash( string value )
+    {
+        unchecked
+        {
+            uint h = 2166136261;
+            foreach( var c in value )
+                h = ( h ^ c ) * 16777619;
+            return (int)( h & 0x7FFFFFFF );
+        }
     }
 }
