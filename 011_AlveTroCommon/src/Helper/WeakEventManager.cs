@@ -37,7 +37,7 @@ namespace AlveTro.Common.Helper
             // Sweep dead entries first so the dispatch loop only invokes live handlers and the list doesn't grow without bound across a long session.
             handlers.RemoveAll(wr => !wr.TryGetTarget(out _));
 
-            foreach (var weakHandler in handlers)
+            foreach (var weakHandler in handlers.ToArray())
             {
                 if (weakHandler.TryGetTarget(out var handler))
                 {
