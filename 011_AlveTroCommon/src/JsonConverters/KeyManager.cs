@@ -73,8 +73,8 @@ namespace AlveTro.Common.JsonConverters
                                         Environment.ProcessorCount.ToString() +
                                         Environment.OSVersion.ToString();
 
-                // Derive the key and IV from the device identifier and a random salt, then store
-                // them in DPAPI-protected (machine-scoped) files.
+                // Derive the key from the device identifier and a random salt, generate a random IV,
+                // then store them in DPAPI-protected (machine-scoped) files.
                 byte[] salt = new byte[16];
                 using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
                 {
@@ -82,7 +82,7 @@ namespace AlveTro.Common.JsonConverters
                 }
 
                 key = Rfc2898DeriveBytes.Pbkdf2(deviceIdentifier, salt, 10000, HashAlgorithmName.SHA256, 32);
-                iv = Rfc2898DeriveBytes.Pbkdf2(deviceIdentifier, salt, 10000, HashAlgorithmName.SHA256, 16);
+                iv = RandomNumberGenerator.GetBytes(16);
 
                 // Store machine-protected (DPAPI) keys.
                 File.WriteAllBytes(machineKeyFilePath, ProtectKey(key));
