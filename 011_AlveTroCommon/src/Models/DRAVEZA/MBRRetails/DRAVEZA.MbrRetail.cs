@@ -73,11 +73,11 @@ namespace AlveTro.Common.Models.DRAVEZA.MBRRetails
                             };
 
                             // Try to parse the Margin, MemberRetail, and SuggestedRetail
-                            if (decimal.TryParse(values[3], out var margin)) { retailItem.Margin = margin; }
+                            if (decimal.TryParse(values[3], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var margin)) { retailItem.Margin = margin; }
                             // A value that fails to parse leaves the price at 0 and the row is
                             // still kept.
-                            if (decimal.TryParse(values[4], out var memberRetail)) { retailItem.MemberRetail = memberRetail; }
-                            if (decimal.TryParse(values[5], out var suggestedRetail)) { retailItem.SuggestedRetail = suggestedRetail; }
+                            if (decimal.TryParse(values[4], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var memberRetail)) { retailItem.MemberRetail = memberRetail; }
+                            if (decimal.TryParse(values[5], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var suggestedRetail)) { retailItem.SuggestedRetail = suggestedRetail; }
 
                             // Columns beyond the eighth are ignored.
                             retailItem.Auxiliary = values[6].Trim();

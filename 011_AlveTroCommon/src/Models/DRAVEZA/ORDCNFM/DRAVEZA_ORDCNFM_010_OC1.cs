@@ -69,7 +69,7 @@ namespace AlveTro.Common.Models.DRAVEZA.ORDCNFM
                     string wholePart = fieldValue.Substring(0, fieldValue.Length - decimalPlaces);
                     string decimalPart = fieldValue.Substring(fieldValue.Length - decimalPlaces, decimalPlaces);
 
-                    if (decimal.TryParse(wholePart + "." + decimalPart, out decimal result))
+                    if (decimal.TryParse(wholePart + "." + decimalPart, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal result))
                     {
                         return result;
                     }
