@@ -193,9 +193,9 @@ public class DRAVEZA_POSLoad_010_Detail
                     string wholePart = fieldValue.Substring(0, fieldValue.Length - decimalPlaces);
                     string decimalPart = fieldValue.Substring(fieldValue.Length - decimalPlaces, decimalPlaces);
 
-                    // TryParse uses the current culture, so the inserted "." is read as a decimal
-                    // point only where that culture uses one.
-                    if (decimal.TryParse(wholePart + "." + decimalPart, out decimal result))
+                    // TryParse uses the invariant culture, so the inserted "." is always read as a
+                    // decimal point.
+                    if (decimal.TryParse(wholePart + "." + decimalPart, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal result))
                     {
                         return result;
                     }
