@@ -34,9 +34,8 @@ namespace AlveTro.Common.Models.DRAVEZA.POSLoad
 
             string timeString = line.Substring(24, 6);
             Time = AlveTro.Helper.DRAVEZA.CreateTimeSpanFromSixDigits(timeString);
-            // Starts at 31 and skips offset 30, unlike the order confirmation header, which reads
-            // the version from 30.
-            VersionNumber = line.Substring(31, 4);
+            // Reads the version from 30, like the order confirmation header.
+            VersionNumber = line.Substring(30, 4);
         }
         public string RecordType { get; set; }
         public string FileType { get; set; }
