@@ -354,6 +354,7 @@ public class DatabaseConnections : INotifyPropertyChanged {
     [JsonIgnore]
     public SqlServer? ActiveMM3SqlServer => SqlServers.FirstOrDefault(x => x.ActiveMM3);
 
+    [JsonIgnore]
     public string CommandLineDatabaseName {
         get => _commandLineDatabaseName;
         set {
@@ -448,6 +449,10 @@ public class DatabaseConnections : INotifyPropertyChanged {
 
                 try {
                     var builder = new SqlConnectionStringBuilder(db.ConnectionString);
+                    // Any option beyond server, database and credentials keeps the stored string.
+                    var extra = new SqlConnectionStringBuilder(db.ConnectionString);
+                    foreach (var key in new[] { "Data Source", "Initial Catalog", "Integrated Security", "User ID", "Password" })
+                        extra.Remove(key);
 
                     // For SQL authentication the user name compares case-insensitively but the
                     // password must match exactly.
@@ -455,7 +460,8 @@ public class DatabaseConnections : INotifyPropertyChanged {
                         string.Equals(builder.DataSource, server.ServerName, StringComparison.OrdinalIgnoreCase) &&
                         string.Equals(builder.InitialCatalog, db.DatabaseName, StringComparison.OrdinalIgnoreCase) &&
                         builder.IntegratedSecurity == (db.AuthenticationMode == SqlAuthenticationMode.WindowsAuthentication) &&
-                        (builder.IntegratedSecurity || (string.Equals(builder.UserID, db.UserName, StringComparison.OrdinalIgnoreCase) && builder.Password == db.Password));
+                        (builder.IntegratedSecurity || (string.Equals(builder.UserID, db.UserName, StringComparison.OrdinalIgnoreCase) && builder.Password == db.Password)) &&
+                        extra.Count == 0;
 
                     if (isRedundant)
                         db.ConnectionString = string.Empty;
