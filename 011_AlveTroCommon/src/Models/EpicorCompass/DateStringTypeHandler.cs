@@ -24,14 +24,17 @@ namespace AlveTro.Common.Models.EpicorCompass
         }
 
         /// <summary>
-        /// Reads the value through its text form. Only the two exact invariant-culture patterns
-        /// below are accepted, and anything else yields null, so a bad date becomes null and never
-        /// throws.
+        /// A DateTime value is used as it is; any other value is read through its text form. Only
+        /// the two exact invariant-culture patterns below are accepted for text, and anything else
+        /// yields null, so a bad date becomes null and never throws.
         /// </summary>
         public override NullableDateTime Parse(object value)
         {
             if (value == null || value is DBNull)
                 return null;
+
+            if (value is DateTime dateValue)
+                return new NullableDateTime { Value = dateValue };
 
             // The TryParseExact calls report failure without throwing. This catch stands behind
             // the ToString calls.
