@@ -27,6 +27,10 @@ public class NullableDateTypeHandler : SqlMapper.TypeHandler<DateTime?>
         }
         try
         {
+            if (value is DateTime date)
+            {
+                return date;
+            }
             // Tries the full 12-hour timestamp first, for example "3/7/2024 01:05:00 PM", then the
             // date alone. Any other layout returns null.
             if (DateTime.TryParseExact(value.ToString(), "M/d/yyyy hh:mm:ss tt", CultureInfo.InvariantCulture, DateTimeStyles.None, out var result))
