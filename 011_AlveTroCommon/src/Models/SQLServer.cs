@@ -319,7 +319,7 @@ namespace AlveTro.Common.Models
             {
                 foreach (var s in SQLServers)
                 {
-                    foreach (var d in s.SQLServerDatabases)
+                    foreach (var d in s.SQLServerDatabases ?? new List<SQLServerDatabase>())
                     {
                         if (d.Default)
                         {
@@ -357,10 +357,10 @@ namespace AlveTro.Common.Models
                     case SQLAuthenticationTypeEnum.SQLServerAuthentication:
                         return new SqlConnectionStringBuilder
                         {
-                            DataSource = ServerName,
+                            DataSource = ServerName ?? string.Empty,
                             InitialCatalog = DatabaseName,
-                            UserID = UserName,
-                            Password = Password,
+                            UserID = UserName ?? string.Empty,
+                            Password = Password ?? string.Empty,
                             TrustServerCertificate = true
                         }.ConnectionString;
                     default:
