@@ -25,7 +25,7 @@ namespace AlveTro.Common.Models
             {
                 // Codes match in any case. Any other code, including empty, reads as "Sku
                 // Exception".
-                switch (exceptionType.ToUpper())
+                switch (exceptionType?.ToUpper())
                 {
                     case "R":
                         return "Plugged Retail";
