@@ -297,7 +297,7 @@ namespace AlveTro.Common.Models
                 LoadedSuccessfully = this.SavedSelectionLoadResult?.Success ?? true,
                 LoadFailureReason = this.SavedSelectionLoadResult?.FailureReason,
                 UserChoseToContinue = this.UserChoseToContinue,
-                SqlGenerated = this.SqlQueriesExecuted.Any() ? string.Join("\n\n", this.SqlQueriesExecuted) : null,
+                SqlGenerated = this.SqlQueriesExecuted?.Any() == true ? string.Join("\n\n", this.SqlQueriesExecuted) : null,
                 SqlExecutedSuccessfully = this.SqlExecutedSuccessfully,
                 SkusAffected = this.SkusAffected,
                 RecordsWithFPChange = this.RecordWithFPChangeFromCP,
@@ -309,8 +309,8 @@ namespace AlveTro.Common.Models
                 RoundingApplied = this.RoundingApplied,
                 NoDecreasesEnabled = this.NoDecreasesEnabled,
                 FuturePriceAction = this.FuturePriceAction,
-                AppliedFilters = this.AppliedFilters.SelectMany(kvp =>
-                    kvp.Value.Select(v => $"{kvp.Key}={v}")).ToList(),
+                AppliedFilters = this.AppliedFilters?.SelectMany(kvp =>
+                    kvp.Value.Select(v => $"{kvp.Key}={v}")).ToList() ?? new List<string>(),
                 MinMaxApplied = this.MinMaxApplied,
                 MinMaxStrategyName = this.MinMaxStrategyName,
                 MinMaxType = this.MinMaxType?.ToString(),
