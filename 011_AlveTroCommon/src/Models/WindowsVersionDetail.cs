@@ -97,8 +97,16 @@ namespace AlveTro.Common.Models
                     {
                         releaseId = Registry.GetValue(
                             @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion",
-                            "ReleaseId",
-                            string.Empty)?.ToString() ?? string.Empty;
+                            "DisplayVersion",
+                            string.Empty)?.ToString();
+
+                        if (string.IsNullOrEmpty(releaseId))
+                        {
+                            releaseId = Registry.GetValue(
+                                @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion",
+                                "ReleaseId",
+                                string.Empty)?.ToString() ?? string.Empty;
+                        }
 
                         return releaseId;
                     }
