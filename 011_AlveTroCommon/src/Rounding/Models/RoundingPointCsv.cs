@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -25,9 +26,9 @@ namespace AlveTro.Common.Rounding.Models
                 // yields more than three parts and the row is dropped.
                 var parts = line.Split(',');
                 if (parts.Length == 3 &&
-                    decimal.TryParse(parts[0], out var from) &&
-                    decimal.TryParse(parts[1], out var to) &&
-                    decimal.TryParse(parts[2], out var setTo))
+                    decimal.TryParse(parts[0], NumberStyles.Number, CultureInfo.InvariantCulture, out var from) &&
+                    decimal.TryParse(parts[1], NumberStyles.Number, CultureInfo.InvariantCulture, out var to) &&
+                    decimal.TryParse(parts[2], NumberStyles.Number, CultureInfo.InvariantCulture, out var setTo))
                 {
                     list.Add(new RoundingPointCsv { From = from, To = to, SetTo = setTo });
                 }
