@@ -92,6 +92,21 @@ public class RoundingSchemeTests
     }
 
     [Fact]
+    public void Left_step_leaves_a_price_past_every_ending_even_when_zero_is_allowed()
+    {
+        var scheme = new RoundingScheme();
+        scheme.LeftRules.Add(new RoundingLeftRule
+        {
+            FromValue = 10m, ToValue = 99.99m,
+            AllowedEndings = { new RoundingLeftValue { AllowedEnding = 0 }, new RoundingLeftValue { AllowedEnding = 5 } },
+        });
+
+        // Last whole digit 7 is past 0 and 5, so 17.30 must not drop to 10.30.
+        Assert.Equal(17.30m, new LeftRoundingStep().Apply(17.30m, scheme, out var next));
+        Assert.Equal(17.31m, next);
+    }
+
+    [Fact]
     public void Ignore_whole_dollar_step_keeps_a_whole_dollar_price()
     {
         var scheme = new RoundingScheme();

@@ -40,14 +40,14 @@ namespace AlveTro.Common.Rounding.Services
             int endingDigits = wholePortion % modulus;
 
             int? nextEnding = rule.AllowedEndings
-                .Select(e => e.AllowedEnding)
+                .Select(e => (int?)e.AllowedEnding)
                 .Where(e => e >= endingDigits)
                 .OrderBy(e => e)
                 .FirstOrDefault();
 
-            // FirstOrDefault yields 0 when no ending is large enough, so 0 only counts as a match
-            // when it is itself an allowed ending.
-            if (nextEnding == 0 && !rule.AllowedEndings.Any(e => e.AllowedEnding == 0))
+            // FirstOrDefault yields null when no ending is large enough, so an allowed 0 still
+            // counts as a match.
+            if (nextEnding == null)
                 return retail;
 
             // Example: 123.45 with endings {5, 9} keeps 120, adds 5 and the cents, giving 125.45.
