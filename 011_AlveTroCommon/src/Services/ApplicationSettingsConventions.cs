@@ -64,7 +64,7 @@ public static class ApplicationSettingsConventions
 			if (type == typeof(int)) return int.TryParse(stringValue, out var i) ? (T)(object)i : defaultValue;
 			if (type == typeof(double)) return double.TryParse(stringValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? (T)(object)d : defaultValue;
 			if (type == typeof(decimal)) return decimal.TryParse(stringValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var dec) ? (T)(object)dec : defaultValue;
-			if (type == typeof(DateTime)) return DateTime.TryParse(stringValue, out var dt) ? (T)(object)dt : defaultValue;
+			if (type == typeof(DateTime)) return DateTime.TryParse(stringValue, CultureInfo.CurrentCulture, DateTimeStyles.RoundtripKind, out var dt) ? (T)(object)dt : defaultValue;
 			// Enum parsing ignores case; a numeric string such as "7" also parses, even when it
 			// names no defined member.
 			if (type.IsEnum) return Enum.TryParse(type, stringValue, true, out var e) && e != null ? (T)e : defaultValue;
