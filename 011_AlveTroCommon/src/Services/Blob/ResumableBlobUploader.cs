@@ -348,6 +348,8 @@ namespace AlveTro.Common.Services.Blob
 
 					await state.EnsureCredentialIsFreshAsync(ct).ConfigureAwait(false);
 
+					var sentWith = state.Client;
+
 					try
 					{
 						// A new stream on every attempt, because a failed attempt may have moved
@@ -355,7 +357,7 @@ namespace AlveTro.Common.Services.Blob
 						// read only once per block.
 						using var content = new MemoryStream(buffer, 0, block.Length, writable: false);
 
-						await state.Client.StageBlockAsync(block.BlockId, content, stageOptions, ct).ConfigureAwait(false);
+						await sentWith.StageBlockAsync(block.BlockId, content, stageOptions, ct).ConfigureAwait(false);
 
 						state.AddBytes(block.Length);
 						state.AddBlocks(1);
@@ -368,11 +370,11 @@ namespace AlveTro.Common.Services.Blob
 						// A RenewSas outcome returns at once with no backoff, but the attempt
 						// counter below still advances. Renewals therefore count toward
 						// MaxAttempts.
-						await HandleBlockFailureAsync(state, block, exception.Status, exception.ErrorCode, exception.Message, attempt, ct).ConfigureAwait(false);
+						await HandleBlockFailureAsync(state, block, sentWith, exception.Status, exception.ErrorCode, exception.Message, attempt, ct).ConfigureAwait(false);
 					}
 					catch (Exception exception) when (exception is IOException or TimeoutException || exception is OperationCanceledException && !ct.IsCancellationRequested)
 					{
-						await HandleBlockFailureAsync(state, block, 0, null, exception.Message, attempt, ct).ConfigureAwait(false);
+						await HandleBlockFailureAsync(state, block, sentWith, 0, null, exception.Message, attempt, ct).ConfigureAwait(false);
 					}
 
 					attempt++;
@@ -391,6 +393,7 @@ namespace AlveTro.Common.Services.Blob
 		private async Task HandleBlockFailureAsync(
 			UploadState state,
 			PlannedBlock block,
+			BlockBlobClient sentWith,
 			int status,
 			string? errorCode,
 			string message,
@@ -414,7 +417,7 @@ namespace AlveTro.Common.Services.Blob
 
 			if (action == BlobRetryAction.RenewSas)
 			{
-				if (!await state.RenewCredentialAsync(status, ct).ConfigureAwait(false))
+				if (!await state.RenewCredentialAsync(status, sentWith, ct).ConfigureAwait(false))
 				{
 					throw new BlockUploadFailedException(BlobUploadFailureKind.SasDenied, status, errorCode, message);
 				}
@@ -575,14 +578,14 @@ namespace AlveTro.Common.Services.Blob
 					return;
 				}
 
-				await RenewCredentialAsync(null, ct).ConfigureAwait(false);
+				await RenewCredentialAsync(null, null, ct).ConfigureAwait(false);
 			}
 
 			/// <summary>
 			/// Swaps in a new token and a client built with it. <paramref name="refusedStatus"/> is set when Azure
 			/// refused the current token. Returns false when no usable token can be had.
 			/// </summary>
-			public async Task<bool> RenewCredentialAsync(int? refusedStatus, CancellationToken ct)
+			public async Task<bool> RenewCredentialAsync(int? refusedStatus, BlockBlobClient? sentWith, CancellationToken ct)
 			{
 				if (Request.RenewSasAsync is null)
 				{
@@ -595,8 +598,20 @@ namespace AlveTro.Common.Services.Blob
 
 				try
 				{
+					// Another worker may have renewed while this one waited on the gate.
+					if (!refusedStatus.HasValue && expiresAtUtc is { } current && DateTime.UtcNow + skew + RenewAhead < current)
+					{
+						return true;
+					}
+
 					if (refusedStatus.HasValue)
 					{
+						//	Another worker renewed after this request was sent; retry with its client.
+						if (!ReferenceEquals(sentWith, client))
+						{
+							return true;
+						}
+
 						// A refusal within FreshSasWindow of the last issue counts toward the
 						// two-in-a-row limit. A refusal of an older token resets the count, since
 						// plain expiry is the likely cause.
