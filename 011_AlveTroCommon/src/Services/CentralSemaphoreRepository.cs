@@ -535,7 +535,7 @@ public class CentralSemaphoreRepository : IDisposable
             // Timeout - remove from active waits
             Interlocked.Increment(ref _totalTimeouts);
             _activeWaits.TryRemove(waitKey, out _);
-            _completedWaits.Add(waitInfo);
+            AddCompletedWait(waitInfo);
 
             return new SemaphoreWaitResult(false, null);
         }
@@ -592,7 +592,7 @@ public class CentralSemaphoreRepository : IDisposable
         {
             Interlocked.Increment(ref _totalTimeouts);
             _activeWaits.TryRemove(waitKey, out _);
-            _completedWaits.Add(waitInfo);
+            AddCompletedWait(waitInfo);
 
             return new SemaphoreWaitResult(false, null);
         }
@@ -662,7 +662,7 @@ public class CentralSemaphoreRepository : IDisposable
             // Remove this specific wait entry
             _activeWaits.TryRemove(waitKey, out _);
 
-            _completedWaits.Add(waitInfo);
+            AddCompletedWait(waitInfo);
         }
         catch (SemaphoreFullException ex)
         {
@@ -770,6 +770,19 @@ public class CentralSemaphoreRepository : IDisposable
             {
                 _logger.LogInformation("  {Type}: {Stats}", kvp.Key, kvp.Value);
             }
+        }
+    }
+
+    /// <summary>
+    /// Adds a finished wait to the history, starting a new history once it holds more than
+    /// MaxRecentSamples entries per operation type
+    /// </summary>
+    private void AddCompletedWait(SemaphoreWaitInfo waitInfo)
+    {
+        _completedWaits.Add(waitInfo);
+        if (_completedWaits.Count > MaxRecentSamples * Enum.GetValues<SqlOperationType>().Length)
+        {
+            _completedWaits.Clear();
         }
     }
 
