@@ -355,12 +355,16 @@ WHEN NOT MATCHED THEN
 
         public bool DeleteOption(string optionName)
         {
-            return DeleteKey("NONE", "NONE", optionName);
+            var deleted = DeleteKey("NONE", "NONE", optionName);
+            OptionValuesDictionary.TryRemove(optionName, out _);
+            return deleted;
         }
 
-        public Task<bool> DeleteOptionAsync(string optionName)
+        public async Task<bool> DeleteOptionAsync(string optionName)
         {
-            return DeleteKeyAsync("NONE", "NONE", optionName);
+            var deleted = await DeleteKeyAsync("NONE", "NONE", optionName);
+            OptionValuesDictionary.TryRemove(optionName, out _);
+            return deleted;
         }
 
         public void DeleteOptions(string[] str)
