@@ -169,7 +169,7 @@ public sealed class ObriToAssessmentAccumulator
             for (int t = 0; t < context.Schemes.Count && t < cell.RoundedLevers.Count; t++)
             {
                 var scheme = context.Schemes[t];
-                var roundedDirect = cp;
+                var roundedDirect = candidate;
                 var roundedNeverLower = Math.Max(candidate, cp);
                 // Only a real lever price is rounded. A null or non-positive scheme result falls
                 // back to the current price.
