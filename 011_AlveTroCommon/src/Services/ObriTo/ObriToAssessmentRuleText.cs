@@ -235,11 +235,14 @@ namespace AlveTro.Common.Services.ObriTo
                 for (int d = 1; d <= p.Taxonomy.Count; d++)
                 {
                     var code = key.Code(d);
+                    // Where codes may repeat under different parents, a node is told apart by its
+                    // whole code path rather than its own code.
+                    var id = p.TaxonomyCodesUnique ? code : string.Join("\u001F", Enumerable.Range(1, d).Select(i => key.Code(i)));
                     // The first key that reaches a node fixes its description path; later keys for
-                    // the same depth and code are skipped.
-                    if (code.Length > 0 && !paths.ContainsKey((d, code)))
+                    // the same node are skipped.
+                    if (code.Length > 0 && !paths.ContainsKey((d, id)))
                     {
-                        paths[(d, code)] = Enumerable.Range(1, d)
+                        paths[(d, id)] = Enumerable.Range(1, d)
                             .Select(i => Describe(names, i, key.Code(i))).ToArray();
                     }
                 }
@@ -269,7 +272,8 @@ namespace AlveTro.Common.Services.ObriTo
 
             return node =>
             {
-                if (node.Depth == 0 || !paths.TryGetValue((node.Depth, node.Code), out var descs))
+                var id = p.TaxonomyCodesUnique ? node.Code : string.Join("\u001F", node.Path.Take(node.Depth - 1).Append(node.Code));
+                if (node.Depth == 0 || !paths.TryGetValue((node.Depth, id), out var descs))
                 {
                     return ByCode(node, p);
                 }
