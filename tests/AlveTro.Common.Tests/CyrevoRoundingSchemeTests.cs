@@ -11,4 +11,12 @@ public class CyrevoRoundingSchemeTests
 
         Assert.Equal(600m, scheme.Apply(600, 700, noDecreases: true));
     }
+
+    [Fact]
+    public void APriceNoBandCoversStaysUnpricedWithNoDecreases()
+    {
+        var scheme = new CyrevoRoundingScheme("Low", new[] { new CyrevoRoundingBand(0, 10, 9.99m) });
+
+        Assert.Equal(0m, scheme.Apply(20, 15, noDecreases: true));
+    }
 }

@@ -66,7 +66,7 @@ public sealed record CyrevoRoundingScheme(string Name,
             // prices the raw basePrice instead, overriding both the band set
             // and the no-decrease clamp.
             value = UpperLimit > 0 && set >= UpperLimit ? p
-                : noDecreases && set < currentPrice ? currentPrice : set;
+                : noDecreases && set > 0 && set < currentPrice ? currentPrice : set;
         }
         // Increments apply only above AboveAmount and never to a 0 value, so an unpriceable price
         // stays 0.
