@@ -159,7 +159,7 @@ public static class CyrevoLevers
             CyrevoAwarenessGroup.Sensitive => (0, baseIdx),
             CyrevoAwarenessGroup.High => (Math.Max(0, baseIdx - 1), Math.Min(topIdx, baseIdx + 1)),
             CyrevoAwarenessGroup.Moderate => (Math.Max(0, baseIdx - 1), Math.Max(baseIdx, topIdx)),
-            CyrevoAwarenessGroup.Blind => (baseIdx, Math.Max(baseIdx, lowPrice ? plus10 : plus3)),
+            CyrevoAwarenessGroup.Blind => (Math.Max(0, baseIdx), Math.Max(baseIdx, lowPrice ? plus10 : plus3)),
             _ => (baseIdx, baseIdx),
         };
 
