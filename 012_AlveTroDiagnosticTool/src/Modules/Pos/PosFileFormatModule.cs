@@ -69,7 +69,7 @@ public class PosFileFormatModule : IDiagnosticModule
                 : "Select POS Export File";
 
             var filter = formatHints != null
-                ? $"{formatHints.FilterLabel}|{formatHints.FilterPattern}|All Files (*.*)|*.*"
+                ? $"{formatHints.FilterLabel}|All Files (*.*)|*.*"
                 : "All Files (*.*)|*.*|CSV Files (*.csv)|*.csv|Text Files (*.txt)|*.txt|TSV Files (*.tsv)|*.tsv";
 
             var dialog = new OpenFileDialog
@@ -160,6 +160,7 @@ public class PosFileFormatModule : IDiagnosticModule
         {
             result.Issues.Add(new DiagnosticIssue(
                 $"Failed to read file: {ex.Message}", IssueSeverity.Error));
+            result.Success = false;
             return result;
         }
 
@@ -169,6 +170,7 @@ public class PosFileFormatModule : IDiagnosticModule
         {
             result.Issues.Add(new DiagnosticIssue(
                 "The selected file is empty.", IssueSeverity.Error));
+            result.Success = false;
             return result;
         }
 
@@ -177,10 +179,9 @@ public class PosFileFormatModule : IDiagnosticModule
         // 7. Check header row(s)
         AnalyzeFileStructure(schemaInfo, lines, result, progress);
 
-        // Success is only ever set to true, never to false, so an Error issue does not flip it.
+        // Success is false when analysis raised any Error issue.
         // Callers should look at issue severities rather than Success alone.
-        if (result.Issues.All(i => i.Severity < IssueSeverity.Error))
-            result.Success = true;
+        result.Success = result.Issues.All(i => i.Severity < IssueSeverity.Error);
 
         return result;
     }
