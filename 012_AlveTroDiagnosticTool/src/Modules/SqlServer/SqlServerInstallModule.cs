@@ -134,10 +134,7 @@ public class SqlServerInstallModule : IDiagnosticModule
 
         // No Critical or Error issues means the check passed.
         // Warnings (e.g. version upgrade suggestions) do not fail the check.
-        if (!result.Issues.Any(i => (int)i.Severity >= (int)IssueSeverity.Error))
-        {
-            result.Success = true;
-        }
+        result.Success = !result.Issues.Any(i => (int)i.Severity >= (int)IssueSeverity.Error);
 
         return result;
     }
@@ -177,7 +174,7 @@ public class SqlServerInstallModule : IDiagnosticModule
 $dest = '{Path.Combine(Path.GetTempPath(), "SQL2022Express").Replace("'", "''")}'
 New-Item -ItemType Directory -Force -Path $dest | Out-Null
 $url = 'https://download.microsoft.com/download/5/1/4/5148F373-1678-44E4-A354-A4E33E3FD4B6/SQL2022-SSEI-Expr.exe'
-Invoke-WebRequest -Uri $url -OutFile (Join-Path $dest 'SQL2022Express-Setup.exe') -UseBasicParsing
+Invoke-WebRequest -Uri $url -OutFile (Join-Path $dest 'SQLEXPR_x64_ENU.exe') -UseBasicParsing
 Write-Host 'Download complete.'
 ";
             await _ps.RunAsync(downloadScript, progress, ct, false);
