@@ -95,6 +95,8 @@ public class SsmsInstallModule : IDiagnosticModule
     {
         progress.Report("Preparing SSMS installer download...");
         var ssmsExe = Path.Combine(Path.GetTempPath(), "SSMS-Setup-ENU.exe");
+        if (File.Exists(ssmsExe))
+            File.Delete(ssmsExe);
         if (!File.Exists(ssmsExe))
         {
             progress.Report("Downloading SSMS installer (this may take a few minutes)...");
