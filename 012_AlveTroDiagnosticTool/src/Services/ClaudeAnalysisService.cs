@@ -135,7 +135,8 @@ public class ClaudeAnalysisService : IClaudeAnalysisService
                     JsonConvert.SerializeObject(requestBody),
                     Encoding.UTF8,
                     "application/json");
-                response = await client.PostAsync(AnalyzeEndpoint, content, ct);
+                var request = new HttpRequestMessage(HttpMethod.Post, AnalyzeEndpoint) { Content = content };
+                response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
 
                 // HTTP 429 is read as the daily quota being used up. It ends the whole analysis,
                 // not just this turn.
@@ -253,7 +254,7 @@ public class ClaudeAnalysisService : IClaudeAnalysisService
     private HttpClient CreateClient()
     {
         var client = _httpClientFactory.CreateClient("DiagnosticApi");
-        // The timeout applies to each request, which can include a long streamed reply.
+        // The timeout applies to each request until its response headers arrive.
         client.Timeout = TimeSpan.FromMinutes(5);
         return client;
     }
