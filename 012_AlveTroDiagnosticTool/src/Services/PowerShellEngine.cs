@@ -53,11 +53,18 @@ public class PowerShellEngine
     public async Task<(int ExitCode, string Output)> RunCapturedAsync(string command, CancellationToken ct = default)
     {
         var sb = new StringBuilder();
-        // Progress<string> posts to the captured synchronization context, so on a UI thread some
-        // lines may be appended after RunAsync returns and be missing from the returned text.
-        var progress = new Progress<string>(line => sb.AppendLine(line));
+        // Lines are appended synchronously under a lock as they arrive, so all output is present
+        // in the returned text once RunAsync returns.
+        var progress = new SyncProgress(line => { lock (sb) sb.AppendLine(line); });
         var code = await RunAsync(command, progress, ct, elevated: false);
         return (code, sb.ToString());
+    }
+
+    private sealed class SyncProgress : IProgress<string>
+    {
+        private readonly Action<string> _handler;
+        public SyncProgress(Action<string> handler) => _handler = handler;
+        public void Report(string value) => _handler(value);
     }
 
     private static string ResolvePowerShellExe()
