@@ -223,7 +223,7 @@ namespace AlveTro.Ftp
                     sftp.SSHPassword = FromFtpPass;
                     sftp.Overwrite = true;
                     sftp.LocalFile = Path.Combine(downloadFolder, fileName);
-                    sftp.RemoteFile = EagleInFileRemotePath;
+                    sftp.RemoteFile = remoteFolderPrefix + fileName;
                     if (FromFtpPort == "NONE")
                     {
                         sftp.SSHLogon(FromFtpIP, 22);
@@ -763,7 +763,8 @@ namespace AlveTro.Ftp
             {
                 if (string.IsNullOrEmpty(fileName) && e.DirEntry != null && e.DirEntry.Contains("MIGRATION.TXT"))
                 {
-                    FTPList.Add("MIGRATION.TXT");
+                    fileName = "MIGRATION.TXT";
+                    FTPList.Add(fileName);
                     addFile = true;
                 }
                 else

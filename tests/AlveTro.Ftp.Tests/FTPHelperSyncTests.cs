@@ -85,4 +85,15 @@ public class FTPHelperSyncTests
         Assert.Equal(9000, helper.LastErrorCode);
         Assert.Equal(error.Message, helper.ErrorMessage);
     }
+
+    [Fact]
+    public async Task SftpDownloadAsksForTheRequestedFileUnderThePrefix()
+    {
+        var helper = CreateHelper();
+
+        await helper.DownloadFileSSHAsync("SALES.CSV", Path.GetTempPath(), "/out/");
+
+        var sftp = (SFTPClient)typeof(FTPHelperSync).GetField("sftp", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(helper)!;
+        Assert.Equal("/out/SALES.CSV", sftp.RemoteFile);
+    }
 }
