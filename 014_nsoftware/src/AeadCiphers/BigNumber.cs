@@ -332,9 +332,8 @@ namespace AeadCiphers
 			}
 			int words = bits >> 5;
 			int bitShift = bits & 0x1F;
-			// Shifting out more words than the value holds gives zero. When words equals Length,
-			// the code falls through to the general path.
-			if (words > value.Length)
+			// Shifting out as many words as the value holds, or more, gives zero.
+			if (words >= value.Length)
 			{
 				value.Length = 1;
 				value.Digits[0] = 0u;

@@ -283,9 +283,8 @@ internal class LargeInteger {
 	  int wordShift = bits >> 5;
 	  int bitShift = bits & 31;
 
-	  // Shifting past every digit yields zero. When wordShift equals DigitCount the code below
-	  // runs instead.
-	  if (wordShift > number.DigitCount) {
+	  // Shifting out every digit, or more, yields zero.
+	  if (wordShift >= number.DigitCount) {
 		number.DigitCount = 1;
 		number.Digits[0] = 0;
 		return;
