@@ -24,6 +24,7 @@ growThreshold = 33048;
 public void ResetPositions () {
 readPosition = 0;
 writePosition = 0;
+bitAccumulator = 0;
 bitCount = 0;
 }
 public void Grow () {
