@@ -492,11 +492,16 @@ namespace AeadCiphers {
 					}
 				}
 			}
-			// Moving entries from the highest recorded index downward keeps the lower indexes
-			// valid. Each paired entry is moved to the front, so paired entries come before the
-			// rest.
+			// Each recorded index is shifted by the entries with a higher index that were already
+			// moved in front of it. Each paired entry is moved to the front, so paired entries
+			// come before the rest.
 			for (int k = paired._a3E() - 1; k >= 0; k--) {
 				int index = paired._y1E(k);
+				for (int m = k + 1; m < paired._a3E(); m++) {
+					if (paired._y1E(m) > paired._y1E(k)) {
+						index++;
+					}
+				}
 				StoreEntry entry = GetEntry(index);
 				entries.RemoveAt(index);
 				entries._0Qd(entry, 0);
