@@ -127,7 +127,7 @@ namespace AeadCiphers
 							// The markers are removed, leaving the base-64 body. This relies on
 							// the exporter using CRLF line ends.
 							str = str.Replace("-----BEGIN PUBLIC KEY-----\r\n", "").Replace("-----END PUBLIC KEY-----\r\n", "");
-							this.PublicKeyBytes = BufferHelper.StringToBytes(str);
+							this.PublicKeyBytes = Convert.FromBase64String(str);
 						}
 					}
 				}
