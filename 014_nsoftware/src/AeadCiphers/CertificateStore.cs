@@ -74,13 +74,13 @@ namespace AeadCiphers
 			// is empty.
 			RawData = BufferHelper._7kB(data, offset, length);
 
-			if (data == null || data.Length == 0)
+			if (data == null || length == 0)
 			{
 				Reset();
 				return;
 			}
 			
-			SendPacket(SourceType, data, Password);
+			SendPacket(SourceType, RawData, Password);
 			
 		}
 

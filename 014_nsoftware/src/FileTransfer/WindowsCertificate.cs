@@ -71,13 +71,13 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
     // A null or empty array closes the current store and returns early. SetChannelInfo is not
     // called.
-    if (o == null || o.Length == 0)
+    if (o == null || oct == 0)
     {
       ResetChannel(); //if the user sets cert_store = null (or an empty array), they want to close the store, not erase it
       return;
     }
 
-    SetChannelInfo(store_type,o,_gfA);
+    SetChannelInfo(store_type,_riD,_gfA);
   }
 
   public override byte[] GetCertificateData()
