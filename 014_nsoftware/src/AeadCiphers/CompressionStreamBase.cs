@@ -70,7 +70,7 @@ public void MarkEnded () {
 phase = 3;
 }
 internal int ReadInputByte () {
-if (! IsInputExhausted() )
+if (inputPosition < inputEnd )
 {
 // Masked so that byte values 0 to 255 stay apart from the -1 end marker.
 return inputBuffer [ inputPosition ++ ] & 255 ;
