@@ -39,9 +39,9 @@ namespace AeadCiphers
             ThreadWaiter.Put(fieldFormats, "env:variablevalue", "%s,s");
             ThreadWaiter.Put(fieldFormats, "exec:command", "%s");
             ThreadWaiter.Put(fieldFormats, "exit-status:status", "%i");
-            ThreadWaiter.Put(fieldFormats, "exit-signal:signalName", "%s");
-            ThreadWaiter.Put(fieldFormats, "exit-signal:coreDumped", "%s,f");
-            ThreadWaiter.Put(fieldFormats, "exit-signal:errorMessage", "%s,f,s");
+            ThreadWaiter.Put(fieldFormats, "exit-signal:signalname", "%s");
+            ThreadWaiter.Put(fieldFormats, "exit-signal:coredumped", "%s,f");
+            ThreadWaiter.Put(fieldFormats, "exit-signal:errormessage", "%s,f,s");
             ThreadWaiter.Put(fieldFormats, "exit-signal:language", "%s,f,s,s");
             ThreadWaiter.Put(fieldFormats, "subsystem:subsystem", "%s");
             ThreadWaiter.Put(fieldFormats, "xon-xoff:clientcando", "%f");
@@ -86,8 +86,7 @@ namespace AeadCiphers
                 if (!paramName.StartsWith("%", StringComparison.Ordinal))
                 {
                     // Lowercased with the invariant culture so lookups ignore case the same way
-                    // under any locale. For this reason, mixed-case keys in the table such as
-                    // "signalName" can never match.
+                    // under any locale. For this reason, every key in the table is lowercase.
                     string key = (requestType + ":" + paramName).ToLower(CultureInfo.InvariantCulture);
                     if (!fieldFormats.ContainsKey(key))
                     {
@@ -125,8 +124,9 @@ namespace AeadCiphers
                 {
                     if (BufferHelper.EqualsIgnoreCase(field, "f"))
                     {
-                        // A boolean returns at once, so any field types after "f" are never read.
-                        return BufferHelper.StringToBytes(reader.ReadBoolean().ToString());
+                        // A boolean is read like any other field, and later field types follow it.
+                        result = BufferHelper.StringToBytes(reader.ReadBoolean().ToString());
+                        continue;
                     }
                     throw new EngineException(CryptoHelper.ParameterErrorCode, "Cannot read parameter: field type unknown.");
                 }

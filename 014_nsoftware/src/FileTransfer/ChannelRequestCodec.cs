@@ -40,9 +40,9 @@ namespace FileTransfer
             CollectionHelper.Put(FieldFormats, "env:variablevalue", "%s,s");
             CollectionHelper.Put(FieldFormats, "exec:command", "%s");
             CollectionHelper.Put(FieldFormats, "exit-status:status", "%i");
-            CollectionHelper.Put(FieldFormats, "exit-signal:signalName", "%s");
-            CollectionHelper.Put(FieldFormats, "exit-signal:coreDumped", "%s,f");
-            CollectionHelper.Put(FieldFormats, "exit-signal:errorMessage", "%s,f,s");
+            CollectionHelper.Put(FieldFormats, "exit-signal:signalname", "%s");
+            CollectionHelper.Put(FieldFormats, "exit-signal:coredumped", "%s,f");
+            CollectionHelper.Put(FieldFormats, "exit-signal:errormessage", "%s,f,s");
             CollectionHelper.Put(FieldFormats, "exit-signal:language", "%s,f,s,s");
             CollectionHelper.Put(FieldFormats, "subsystem:subsystem", "%s");
             CollectionHelper.Put(FieldFormats, "xon-xoff:clientcando", "%f");
