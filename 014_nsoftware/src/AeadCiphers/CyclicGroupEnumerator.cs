@@ -69,7 +69,8 @@ namespace AeadCiphers
         public Asn1Integer Next()
         {
             /* Find the value x < step, where gcd(current + x * step, predivisor) = 1 */
-            for (int index = sieveIndex; index < sieve.Length; index++)
+            int index;
+            for (index = sieveIndex; index < sieve.Length; index++)
             {
                 if (!sieve[index])
                 {
@@ -77,6 +78,7 @@ namespace AeadCiphers
                     break;
                 }
             }
+            sieveIndex = index;
             // No unmarked slot left: move current past the window and rebuild the sieve.
             if (sieveIndex == sieve.Length)
             {

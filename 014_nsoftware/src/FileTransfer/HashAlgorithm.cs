@@ -442,7 +442,8 @@ namespace FileTransfer
 		/// </summary>
 		public BigNumber NextCandidate()
 		{
-			for (int i = sieveIndex; i < sieve.Length; i++)
+			int i;
+			for (i = sieveIndex; i < sieve.Length; i++)
 			{
 				if (!sieve[i])
 				{
@@ -450,6 +451,7 @@ namespace FileTransfer
 					break;
 				}
 			}
+			sieveIndex = i;
 			if (sieveIndex == sieve.Length)
 			{
 				current=current._OU(step._p1A(BigNumber._0gB(sieve.Length)));
