@@ -294,7 +294,7 @@ internal partial class DerValue {
 			{
 				return false;
 			}
-			return (((data[offset] & 255) == 0) && ((data[offset + 1] & 255) == 0));
+			return !(((data[offset] & 255) == 0) && ((data[offset + 1] & 255) == 0));
 		}
 		return offset < ((this.startOffset + this.headerLength) + this.contentLength);
 	}
