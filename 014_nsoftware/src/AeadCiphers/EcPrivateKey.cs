@@ -44,13 +44,15 @@ namespace AeadCiphers
 			keyInfo._wBb = new EcdsaKey();
 			keyInfo._wBb._B9d(_curveOid);
 
-			// PointA is the private value; PointB and PointC are the coordinates and must not be
+			// PointA is the private value; PointB and PointC are the optional coordinates and may be
 			// null here.
 			keyInfo._wBb._1hb = EcdsaKey._Drd(PointA._Y7D(), keyInfo._wBb._Tcc());
 
-			keyInfo._wBb._YhF = EcdsaKey._Drd(PointB._Y7D(), keyInfo._wBb._Tcc());
+			if (PointB != null)
+				keyInfo._wBb._YhF = EcdsaKey._Drd(PointB._Y7D(), keyInfo._wBb._Tcc());
 
-			keyInfo._wBb._jef = EcdsaKey._Drd(PointC._Y7D(), keyInfo._wBb._Tcc());
+			if (PointC != null)
+				keyInfo._wBb._jef = EcdsaKey._Drd(PointC._Y7D(), keyInfo._wBb._Tcc());
 			return keyInfo._EiB();
 		}
 
