@@ -469,7 +469,7 @@ internal class EccAsymmetricAlgorithm : AsymmetricAlgorithm {
 		BigNumber.FromBytesRange( hash, 0, hash.Length, message );
 		BigNumber.FromBytesRange( components.R, 0, components.R.Length, r );
 		BigNumber.FromBytesRange( components.S, 0, components.S.Length, s );
-		if (!encoded && _reduceHashModOrder) {
+		if (encoded && _reduceHashModOrder) {
 			if (BigNumber.IsGreater( message, n )) {
 				BigNumber.Modulo( message, n, ref temp );
 				BigNumber.CopyFrom( ref message, temp );
@@ -643,7 +643,7 @@ internal class EccAsymmetricAlgorithm : AsymmetricAlgorithm {
 		if (applyCofactor && curve.Cofactor>1) {
 			BigNumber original = new BigNumber();
 			BigNumber.CopyFrom( ref original, k );
-			for (int i = 2; i < curve.Cofactor; i++) {
+			for (int i = 1; i < curve.Cofactor; i++) {
 				BigNumber.Add( k, original, k );
 			}
 		}
@@ -1311,7 +1311,7 @@ internal class EccAsymmetricAlgorithm : AsymmetricAlgorithm {
 			digest.Update( sharedInfo, true );
 			byte[] block = digest.GetHash();
 			if (counter==last) {
-				System.Array.Copy( block, 0, output, position, length-hashLength*(counter-1) );
+				System.Array.Copy( block, 0, output, position, length-position );
 			} else {
 				System.Array.Copy( block, 0, output, position, hashLength );
 			}

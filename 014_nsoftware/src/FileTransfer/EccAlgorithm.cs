@@ -523,7 +523,7 @@ namespace FileTransfer
 			LargeInteger.FromByteRange(values._Pn, 0, values._Pn.Length, r);
 			LargeInteger.FromByteRange(values._z2B, 0, values._z2B.Length, s);
 			// Truncate hash value to curve order length
-			if (isEncoded == false && _reduceHashModOrder)
+			if (isEncoded && _reduceHashModOrder)
 			{
 				if (LargeInteger.IsGreater(digest, order) == true)
 				{
@@ -727,7 +727,7 @@ namespace FileTransfer
 				LargeInteger original = new LargeInteger();
 				LargeInteger.Assign(ref original, secret);
 				int index;
-				for (index = 2; index < domain._jrC; index++)
+				for (index = 1; index < domain._jrC; index++)
 				{
 					LargeInteger.Add(secret, original, secret);
 				}
