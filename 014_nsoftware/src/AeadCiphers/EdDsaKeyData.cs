@@ -45,13 +45,13 @@ namespace AeadCiphers
 
 			try
 			{
-				// As written, the public key is built from PrivateKeyBytes and the private key
-				// from PublicKeyBytes plus PrivateKeyBytes.
-				if (PrivateKeyBytes != null)
-					PublicKey = new EdDsaPublicKey(PrivateKeyBytes, curve);
-
+				// The public key is built from PublicKeyBytes and the private key
+				// from PrivateKeyBytes plus PublicKeyBytes.
 				if (PublicKeyBytes != null)
-					PrivateKey = new EdDsaPrivateKey(PublicKeyBytes, PrivateKeyBytes, CurveName, curve);
+					PublicKey = new EdDsaPublicKey(PublicKeyBytes, curve);
+
+				if (PrivateKeyBytes != null)
+					PrivateKey = new EdDsaPrivateKey(PrivateKeyBytes, PublicKeyBytes, CurveName, curve);
 			}
 			catch (System.Exception)
 			{
