@@ -190,9 +190,9 @@ namespace AeadCiphers {
 
 			//if we are using no padding, we don't want to try and process it, we just want to do the entire amount as will be most efficient.
 			var status = 0; int remainder;
-			// CFB with a one-byte segment and no padding accepts any length, so no remainder is
-			// held back.
-			if ( _paddingMode == PaddingMode.None && _blockSize == 1 ) { remainder = 0; } else { remainder = length % BlockLength; }
+			// With no padding the remainder is taken against the segment size, so CFB with a
+			// one-byte segment accepts any length.
+			if ( _paddingMode == PaddingMode.None ) { remainder = length % _blockSize; } else { remainder = length % BlockLength; }
 
 			if ( final ) {
 				if ( remainder > 0 && _paddingMode == PaddingMode.None && !counter ) { throw new EngineException( 1002, "Length is not a multiple of InputBlockSize and Padding is set to None." ); }

@@ -223,9 +223,9 @@ return ProcessCounter(input, inputOffset, inputCount, output, outputOffset);
 }
 int status = 0;
 int remainder;
-// With no padding and a 1-byte CFB block any length is whole, so no remainder is held back.
-if ((paddingMode == PaddingMode.None) && (blockSize == 1)) {
-remainder = 0;
+// With no padding the remainder is taken against the segment size, so a 1-byte CFB block takes any length.
+if (paddingMode == PaddingMode.None) {
+remainder = inputCount % blockSize;
 } else {
 remainder = inputCount % AesBlockSize;
 }
