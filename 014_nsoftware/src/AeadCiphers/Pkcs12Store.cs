@@ -433,7 +433,7 @@ namespace AeadCiphers
 			}
 			try
 			{
-				byte[] keyInfo = ExportPrivateKeyInfo(key.PlainKey.GetEncoding());
+				byte[] keyInfo = key.PlainKey != null ? ExportPrivateKeyInfo(key.PlainKey.GetEncoding()) : ExportDecryptedKeyInfo(key.ShroudedKey.GetEncoding());
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1") || keyAlgorithmOid.Equals("1.2.840.10040.4.1") || keyAlgorithmOid.Equals("1.2.840.10045.2.1") || keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113"))
 				{
 					return BufferHelper.ToText(BufferHelper.EncodePem(keyInfo, "PRIVATE KEY"));
@@ -457,6 +457,11 @@ namespace AeadCiphers
 			{
 				decrypted = DecryptKey(encryptedKey);
 			}
+			return ExportDecryptedKeyInfo(decrypted);
+		}
+
+		private byte[] ExportDecryptedKeyInfo(byte[] decrypted)
+		{
 			PrivateKeyInfo2 keyInfo = new PrivateKeyInfo2();
 			keyInfo.DecodeExact(decrypted);
 			keyAlgorithmOid = keyInfo.AlgorithmId.Algorithm.Identifier;
@@ -544,8 +549,9 @@ namespace AeadCiphers
 		{
 			if (keys.Count > 0)
 			{
-				EncryptedBundle firstKey = ((KeyBag)keys[0]).PlainKey;
-				byte[] decrypted = DecryptKey(firstKey.GetEncoding());
+				KeyBag firstBag = (KeyBag)keys[0];
+				EncryptedBundle firstKey = firstBag.PlainKey;
+				byte[] decrypted = firstKey != null ? DecryptKey(firstKey.GetEncoding()) : firstBag.ShroudedKey.GetEncoding();
 				PrivateKeyInfo2 keyInfo = new PrivateKeyInfo2();
 				keyInfo.DecodeExact(decrypted);
 				keyAlgorithmOid = keyInfo.AlgorithmId.Algorithm.Identifier;
@@ -591,6 +597,7 @@ namespace AeadCiphers
 				else if (key.ShroudedKey != null)
 				{
 					keyInfo = key.ShroudedKey;
+					decrypted = keyInfo.GetEncoding();
 				}
 				if (keyInfo == null)
 				{

@@ -332,9 +332,7 @@ internal class Pkcs12Store : CertificateBase {
 		if (key == null)
 			throw new SshException(289, "Unable to parse private key");
 		try {
-			// Only encrypted key bags are handled here; an entry with just a plain key fails and
-			// surfaces as error 289.
-			byte[] keyInfoBytes = GetPrivateKeyInfoBytes(key.EncryptedKey.Encode());
+			byte[] keyInfoBytes = key.EncryptedKey != null ? GetPrivateKeyInfoBytes(key.EncryptedKey.Encode()) : GetDecryptedKeyInfoBytes(key.PlainKey.Encode());
 			if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1") || // RSA
 			    keyAlgorithmOid.Equals("1.2.840.10040.4.1") || // DSA
 			    keyAlgorithmOid.Equals("1.2.840.10045.2.1") || // EC
@@ -360,6 +358,10 @@ internal class Pkcs12Store : CertificateBase {
 		if (data != null) {
 			decrypted = DecryptPrivateKeyInfo(data);
 		}
+		return GetDecryptedKeyInfoBytes(decrypted);
+	}
+
+	private byte[] GetDecryptedKeyInfoBytes(byte[] decrypted) {
 		PrivateKeyInfo py = new PrivateKeyInfo();
 		py.Decode(decrypted);
 		keyAlgorithmOid = py.PrivateKeyAlgorithm.Algorithm.Id;
@@ -452,10 +454,9 @@ internal class Pkcs12Store : CertificateBase {
 	/// </summary>
 	public override int GetChannelCount(){
 		if (keyEntries.Count > 0) {
-			// Assumes the first entry is an encrypted key bag; a store holding only plain keys
-			// would fail here.
-			KeyBag keyBag = ((Pkcs12Entry)keyEntries[0]).EncryptedKey;
-			byte[] keyInfoBytes = DecryptPrivateKeyInfo(keyBag.Encode());
+			Pkcs12Entry firstEntry = (Pkcs12Entry)keyEntries[0];
+			KeyBag keyBag = firstEntry.EncryptedKey;
+			byte[] keyInfoBytes = keyBag != null ? DecryptPrivateKeyInfo(keyBag.Encode()) : firstEntry.PlainKey.Encode();
 			PrivateKeyInfo keyInfo = new PrivateKeyInfo();
 			keyInfo.Decode(keyInfoBytes);
 			keyAlgorithmOid = keyInfo.PrivateKeyAlgorithm.Algorithm.Id;
@@ -494,6 +495,7 @@ internal class Pkcs12Store : CertificateBase {
 			}
 			else if (entry.PlainKey != null) {
 				keyInfo = entry.PlainKey;
+				keyInfoBytes = keyInfo.Encode();
 			}
 			if(keyInfo == null){
 				keyInfo = new PrivateKeyInfo();
@@ -524,8 +526,6 @@ internal class Pkcs12Store : CertificateBase {
 				else
 					if (keyAlgorithmOid.Equals("1.2.840.10045.2.1")) { // EC
 						KeyHandle keyHandle = new KeyHandle();
-						// EC and EdDSA loading read the decrypted bytes, so these branches depend
-						// on the key having been encrypted.
 						CertificateBuilder.LoadKey(keyHandle, (byte)3, keyInfoBytes);
 						return CertificateBuilder.CreateKey(keyHandle, Filter).ToPrivateKey();
 					}
