@@ -167,9 +167,9 @@ namespace AeadCiphers
                 sorted.InsertAt(current, 0);
 			}
 
-            // The downward walk starts from the top of the chain and appends certificates whose
-            // issuer is the current subject.
-            current = (CertificateEntry)sorted[0];
+            // The downward walk starts from the last certificate placed so far and appends
+            // certificates whose issuer is the current subject.
+            current = (CertificateEntry)sorted[sorted.Count - 1];
 			while (true)
 			{
                 CertificateEntry issued = FindLinked(current, list, false);
@@ -357,8 +357,8 @@ namespace AeadCiphers
 		}
 
 		/// <summary>
-		/// This returns the first certificate whose issuer is in the store and which issues none of
-		/// the others. It returns null for an empty store, for a single certificate, when none
+		/// This returns the first certificate whose issuer is not among the others and which issues
+		/// at least one of them. It returns null for an empty store, for a single certificate, when none
 		/// qualifies, or on any exception.
 		/// </summary>
 		public byte[] GetRootCertificate()
@@ -401,7 +401,7 @@ namespace AeadCiphers
 						}
 					}
 
-					if (issuerPresent && !issuesOthers)
+					if (!issuerPresent && issuesOthers)
 					{
 						return GetRawCertificate(((CertificateEntry)Certificates[candidate]).Certificate);
 					}

@@ -244,7 +244,7 @@ namespace FileTransfer {
        }
        /// <summary>
        /// Builds one chain from the first certificate: issuers found in the pool are put in front
-       /// of it, then certificates issued by the new front record are appended. A certificate
+       /// of it, then certificates issued by the last record are appended. A certificate
        /// linked to none of these is not copied back into the list.
        /// </summary>
        private void SortChain(AlgorithmList chain) {
@@ -264,7 +264,7 @@ namespace FileTransfer {
    current= issuer;
            ordered._iIf(current, 0);
          }
-   current = (CertificateRecord) ordered[0];
+   current = (CertificateRecord) ordered[ordered.Count - 1];
          while (true) {
            CertificateRecord subject= this.FindLink(current, chain, false);
            if (subject== null) { 
@@ -390,8 +390,8 @@ namespace FileTransfer {
          signedData._C1._m8c(entry); 
        }
        /// <summary>
-       /// Returns the certificate whose issuer is the subject of another entry and which issues
-       /// none of the others, i.e. the end of the chain. A single or self-signed certificate never
+       /// Returns the certificate whose issuer is not the subject of another entry and which issues
+       /// at least one of the others, i.e. the top of the chain. A single certificate never
        /// qualifies, because an entry is not compared with itself. Any failure while reading names
        /// yields null.
        /// </summary>
@@ -407,7 +407,7 @@ namespace FileTransfer {
                    parentDNs[i] = GetIssuerName(((CertificateRecord) this.Certificates[i]).Certificate);
                    dns[i] = GetSubjectName(((CertificateRecord) this.Certificates[i]).Certificate);
                }
-               // find item that is not signer for any other cert
+               // find item that has no issuer among the others and signs at least one of them
                for (int i = 0; i < this.Certificates.Count; i++) {
                    bool isSigner = false;
                    bool hasParent = false;
@@ -421,7 +421,7 @@ namespace FileTransfer {
                            }
                        }
                    }
-                   if (isSigner && !hasParent) {
+                   if (!isSigner && hasParent) {
                        return GetRawCertificate(((CertificateRecord) this.Certificates[i]).Certificate);
                    }
                }
