@@ -447,7 +447,7 @@ namespace AeadCiphers {
         public static bool VerifySignedCertificate(CertificateWrapper certificate, NativeCertificate issuer) {
             SignatureInfo signatureInfo = new SignatureInfo();
 
-            signatureInfo.AlgorithmOid = certificate.SignatureAlgorithm.Algorithm.Oid;
+            signatureInfo.Decode(new DerReader(certificate.SignatureAlgorithm.GetEncoding()));
 
             byte[] signature = BufferHelper.Copy(certificate.SignatureValue.Value, 1, certificate.SignatureValue.Value.Length - 1);
 
@@ -459,17 +459,19 @@ namespace AeadCiphers {
                 string hashName = "SHA1";
 
                 if (certificate.GetKeyType() == 1) {
-                    hashName = GetHashNameFromRsaOid(signatureInfo.AlgorithmOid);
                     if (signatureInfo.AlgorithmOid.Equals("1.2.840.113549.1.1.10")) {
                         CryptoEngine engine = new CryptoEngine();
 
                         engine.ImportRsaParameters(GetRsaParameters(certificate));
-                        byte[] hash = CryptoEngine.ComputeHash(hashName, data);
 
                         PssParameters pssParams = (PssParameters) signatureInfo.Parameters;
 
+                        hashName = GetHashNameFromRsaOid(pssParams.HashAlgorithm.AlgorithmOid);
+                        byte[] hash = CryptoEngine.ComputeHash(hashName, data);
+
                         return engine.VerifySignature(signature, hash, hashName, true, pssParams.MaskHash.AlgorithmOid, pssParams.SaltLength, true);
                     }
+                    hashName = GetHashNameFromRsaOid(signatureInfo.AlgorithmOid);
                 } else if (certificate.GetKeyType() == 3) {
                     hashName = GetHashNameFromEcdsaOid(signatureInfo.AlgorithmOid);
                 }
