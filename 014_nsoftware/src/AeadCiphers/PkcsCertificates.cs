@@ -468,7 +468,7 @@ namespace AeadCiphers {
           // A symbolic link is followed one level, and its target path is used both for the
           // existence check and as the cache key.
           if (!BufferHelper._02A(fileInfo.LinkTarget)) {
-            path = fileInfo.LinkTarget;
+            path = Path.Combine(fileInfo.DirectoryName ?? "", fileInfo.LinkTarget);
           }
 
           LocalFileInfo localFile = new LocalFileInfo(path);
