@@ -975,14 +975,14 @@ namespace AeadCiphers
 				queue.Add(bp);
 				return;
 			}
-			if (((DataEventArgs)CollectionHelper.Last(queue)).GetByte(1) < type)
+			if (((DataEventArgs)CollectionHelper.Last(queue)).GetByte(1) <= type)
 			{
 				queue.Add(bp);
 				return;
 			}
 			for (int i = queue.Count - 2; i >= 0; i--)
 			{
-				if (((DataEventArgs)queue[i]).GetByte(1) < type)
+				if (((DataEventArgs)queue[i]).GetByte(1) <= type)
 				{
 					queue.Insert(bp, i + 1);
 					return;
@@ -1176,9 +1176,11 @@ namespace AeadCiphers
 			byte[] transData = null;
 			if (unClosedType == OP_MODE_ASCII && HasDifferentBytes(transText, nlDef))
 			{
-				transData = NormalizeNewlinesToBytes(buffer, transText, nlDef, len, readExtChar);
+				byte[] srcData = new byte[len];
+				ArrayHelper.Copy(buffer, start, srcData, 0, len);
+				transData = NormalizeNewlinesToBytes(srcData, transText, nlDef, len, readExtChar);
 				len = transData.Length;
-				bp.WriteData(transData, start, len);
+				bp.WriteData(transData, 0, len);
 			}
 			else
 			{

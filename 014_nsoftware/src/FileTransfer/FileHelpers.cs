@@ -811,9 +811,11 @@ namespace FileTransfer
       on.WriteLong(o);
       byte[] @or = null;
       if (@do == 1 && IsDifferentBytes(@if, @in)) {
-        @or = ConvertLineEndings(@as, @if, @in, ce, @is);
+        @or = new byte[ce];
+        Array.Copy(@as, by, @or, 0, ce);
+        @or = ConvertLineEndings(@or, @if, @in, ce, @is);
         ce = @or.Length;
-        on.WriteData(@or, by, ce);
+        on.WriteData(@or, 0, ce);
       } else {
         on.WriteData(@as, by, ce);
         @or = new byte[ce];
