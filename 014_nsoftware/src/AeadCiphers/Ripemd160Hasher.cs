@@ -90,7 +90,7 @@ namespace AeadCiphers
             block[14] = (uint)(countLow << 3);
             // This holds the high bits of the bit length: countLow's bits above 29, combined with
             // countHigh scaled by 8.
-            block[15] = (uint)(((int)countLow >> 29) | (countHigh << 3));
+            block[15] = (uint)((countLow >> 29) | ((long)countHigh << 3));
             Compress(block);
 
             // Marshals into bytes
