@@ -1061,6 +1061,7 @@ namespace AeadCiphers
 										if (HandleError(pendingError, currentLocalFile, currentFileName, currentRemotePath, multipleFiles))
 										{
 											// Error was handled.
+											pendingError = null;
 											break;
 										}
 									}
@@ -1115,6 +1116,8 @@ namespace AeadCiphers
 								{
 									throw pendingError;
 								}
+								HandleError(pendingError, currentLocalFile, currentFileName,
+										currentRemotePath, multipleFiles);
 							}
 						}
 					}

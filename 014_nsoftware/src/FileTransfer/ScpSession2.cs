@@ -991,6 +991,7 @@ namespace FileTransfer
                 CheckInterrupted();
                 if(await ReportErrorAsync(_tRF, currentLocalPath, currentFileName, currentRemoteDirectory, multiple).ConfigureAwait(false))
                 {
+                  _tRF = null;
                   break;
                 }
               }
@@ -1033,12 +1034,11 @@ namespace FileTransfer
           }
           
           await SyncFileTimeAsync(currentLocalPath, false).ConfigureAwait(false);
-          // Only a local write failure (code 201 here) ends the download; other per-file errors
-          // were already reported.
           if((_tRF != null) && (_tRF._Suc() == 201))
           {
             throw _tRF;
           }
+          await ReportErrorAsync(_tRF, currentLocalPath, currentFileName, currentRemoteDirectory, multiple).ConfigureAwait(false);
         }
         
         if((downloadStream != null) && _yIe)
