@@ -963,11 +963,11 @@ namespace AeadCiphers
 								int read = 0;
 								try
 								{
-									// Reads in 1 KB chunks. A failed read is ignored and counts as
-									// zero bytes.
+									// Reads in 1 KB chunks. A failed read ends the entry with an
+									// error.
 									read = entry.Input.Read(buffer, 0, buffer.Length);
 								}
-								catch (Exception) { }
+								catch (Exception) { throw; }
 								if (read >= 0)
 								{
 									SendBytes(buffer, 0, read);
@@ -995,7 +995,7 @@ namespace AeadCiphers
 									// After the whole body, a zero byte ends the file, and the
 									// server's acknowledgement is read before moving to the next
 									// entry.
-									if (bytesTransferred >= fileSize)
+									if (Step == 4 && bytesTransferred >= fileSize)
 									{
 										Session.NotifyAuthResult(
 											RequestId, 0, entry.Prefix, entry.Suffix, entry.Label);

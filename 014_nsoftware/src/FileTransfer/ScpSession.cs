@@ -825,9 +825,8 @@ namespace FileTransfer {
 				try {
 					read = await item.Channel._HkD(buffer, 0, buffer.Length).ConfigureAwait(false);
 				} catch (Exception) {
+					throw;
 				}
-				// A failed read leaves read at 0, so the loop sends nothing and tries again on the
-				// next call.
 				if (read < 0) {
 					return;
 				}						//error reading file?
