@@ -908,9 +908,10 @@ namespace AeadCiphers
                     Process();
                 }
             }
-            catch (EngineException)
+            catch (EngineException ex)
             {
                 RemoveRequest(request);
+                throw ex;
             }
             finally
             {
@@ -2469,6 +2470,7 @@ namespace AeadCiphers
                                     _freeSpace = unusedBytesOnDevice > 0L ? unusedBytesOnDevice : unusedBytesAvailableToUser;
                                     _availableSpace = unusedBytesAvailableToUser > 0L ? unusedBytesAvailableToUser : _freeSpace;
                                     _totalSpace = bytesOnDevice > 0L ? bytesOnDevice : bytesAvailableToUser;
+                                    request.Error = null;
                                 }
                                 catch (EngineException spaceError)
                                 {
@@ -2717,7 +2719,7 @@ namespace AeadCiphers
                                         catch (IOException writeError)
                                         {
                                             string text4 = "Cannot write LocalFile: " + EngineException.Describe(writeError);
-                                            _serverEvents.NotifyAuthPrompt(request.Id, 304, text4, request.LocalFile, request.RemoteFile);
+                                            throw new EngineException(304, text4);
                                         }
                                     }
                                     int percent = request.TotalSize != 0L ? (int)((double)request.BytesTransferred / (double)request.TotalSize * 100.0) : -1;
@@ -3013,7 +3015,7 @@ namespace AeadCiphers
                                     catch (IOException readError)
                                     {
                                         string text3 = "Cannot read LocalFile: " + EngineException.Describe(readError);
-                                        _serverEvents.NotifyAuthPrompt(request.Id, 305, text3, request.LocalFile, request.RemoteFile);
+                                        throw new EngineException(305, text3);
                                     }
                                     break;
                                 }
@@ -3077,6 +3079,7 @@ namespace AeadCiphers
                                 CheckResponse(response, 101, 0, requestId, "Close file handle");
                                 request.RemoveRequestId();
                                 request.RemoveResponse();
+                                request.Handle = null;
                                 if (GetPacketType(response) != 101)
                                 {
                                     running = false;
@@ -3466,8 +3469,9 @@ namespace AeadCiphers
                                 request.BytesWritten += (long)count;
                                 request.AddRequestId(requestId);
                             }
-                            catch (IOException)
+                            catch (IOException ioError)
                             {
+                                throw new EngineException(ioError);
                             }
                         }
                         request.State = ((request.Length == 0) ? DoneState : 4);
@@ -3743,7 +3747,7 @@ namespace AeadCiphers
             DataEventArgs packet = null;
             try
             {
-                if (_protocolVersion >= 4)
+                if (_protocolVersion >= 4 && request.Handle != null)
                 {
                     packet = ProtocolHelpers.CreateMessage(CodeTen);
                     packet.WriteBinaryString(request.Handle);

@@ -183,9 +183,7 @@ namespace FileTransfer {
 							transfer.BytesTransferred += count;
 						}
 						catch(IOException e) {
-							// A read error is reported and the loop keeps reading. It does not end
-							// the transfer.
-							await encodingSettings.FireErrorAsync(transfer.ConnectionId, 305, "Cannot read LocalFile: " + SshException.Describe(e), transfer.LocalFile, transfer.RemoteFile, GetContext()).ConfigureAwait(false);
+							throw new SshException(305, "Cannot read LocalFile: " + SshException.Describe(e));
 						}
 					}
 					if(transfer.Step == 5) {
@@ -242,6 +240,7 @@ namespace FileTransfer {
 				await SendWithLabelAsync(handle, 101, 0, closeReplyId, "Close file handle").ConfigureAwait(false);
 				transfer.RemoveReply();
 				transfer.ResetReplyState();
+				transfer.Handle = null;
 				// Stops without finishing unless the close reply's first byte is 101.
 				if(ReadFirstByte(handle) != 101) {
 					return;

@@ -118,8 +118,9 @@ namespace FileTransfer
 								session.Position += chunkSize;
 								session.AddAck(requestId);
 							}
-							catch (IOException)
+							catch (IOException ioError)
 							{
+								throw new SshException(ioError);
 							}
 						}
 

@@ -20,9 +20,9 @@ namespace FileTransfer
             Packet request = null;
             try
             {
-                // When status is 4 or more, the times are set through the open handle. Below that,
-                // the request names the remote path instead.
-                if (status >= 4)
+                // When status is 4 or more and the handle is still open, the times are set through
+                // it. Otherwise the request names the remote path instead.
+                if (status >= 4 && transfer.Handle != null)
                 {
                     request = FileHelpers.CreateRequest(TypeTen);
                     request._pgE(transfer.Handle);

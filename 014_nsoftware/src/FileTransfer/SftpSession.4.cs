@@ -233,11 +233,12 @@ namespace FileTransfer {
                         await FinalizeAsync().ConfigureAwait(false);
                     }
                 }
-                catch (SshException)
+                catch (SshException ex)
                 {
                     // Only SSH failures remove the task here; a cancellation propagates to the
                     // caller after the cache reference is released.
                     RemoveTask(request);
+                    throw ex;
                 }
             }
             finally

@@ -200,7 +200,7 @@ namespace FileTransfer {
                                         }
                                     } catch (System.IO.IOException writeError) {
                                         String writeMessage = "Cannot write LocalFile: " + SshException._NSE(writeError);
-                                        await this.encodingSettings._JpD(context.FileName, 304, writeMessage, context.LocalPath, context.RemotePath, this._qLd()).ConfigureAwait(false);
+                                        throw new SshException(304, writeMessage);
                                     }
                                 }
                                 // Percent is -1 when the remote size is unknown (TotalBytes 0), so

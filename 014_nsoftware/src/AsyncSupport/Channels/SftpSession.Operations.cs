@@ -545,6 +545,7 @@ namespace FileTransfer
 									_bytesReceived = unusedBytesOnDevice > 0L ? unusedBytesOnDevice : unusedBytesAvailableToUser;
 									_bytesSent = unusedBytesAvailableToUser > 0L ? unusedBytesAvailableToUser : _bytesReceived;
 									_bytesTransferred = bytesOnDevice > 0L ? bytesOnDevice : bytesAvailableToUser;
+									state.PendingError = null;
 								}
 								catch (SshException spaceError)
 								{
