@@ -614,7 +614,7 @@ namespace AeadCiphers
 				NotifyAttributesSet(handleId, entryName, entryAttributes[i], status);
 				names[i] = entryName[0];
 				longNames[i] = currentEntryName;
-				if (status[0] == 1)
+				if (status[0] != 0)
 				{
 					count = i;
 					break;
@@ -1595,6 +1595,8 @@ namespace AeadCiphers
         {
           string message = "Can't read from file \"" + handle.GetPath() + "\": " + EngineException.Describe(ex);
           OnError(FileReadErrorCode, message);
+          status[0] = 4;
+          SetStatusMessage(message);
         }
       }
 
@@ -1667,15 +1669,16 @@ namespace AeadCiphers
       return; 
     }
 
+    NotifyRenameFile(GetConnectionId(), GetLastRequestedPath(), oldPath, newPath, flags, true, status);
+    if (status[0] != 0) 
+      return;
+
     if (HasWorkingRoot()) 
     {
       try 
       {
         string localOld = ResolveFullPath(oldPath);
         string localNew = ResolveFullPath(newPath);
-        NotifyRenameFile(GetConnectionId(), GetLastRequestedPath(), localOld, localNew, flags, true, status);
-        if (status[0] != 0) 
-          return;
 
         LocalFileInfo file = new LocalFileInfo(localOld);
         if (!file.RenameTo(new LocalFileInfo(localNew))) 

@@ -147,6 +147,8 @@ catch (System.IO.IOException ex) {
 string message;
 message = "Can't read from file \"" + handle.GetPath() + "\": " + SshException.Describe(ex);
 await ReportErrorAsync(305, message, token).ConfigureAwait(false);
+status[0] = 4;
+SetTag(message);
 }
 }
 byte[] previous;

@@ -28,19 +28,18 @@ namespace FileTransfer
                 await PrepareDirectoryAsync(originalTarget, status).ConfigureAwait(false);
                 return;
             }
-            // When a local store directory exists, the rename is applied there as well, bracketed
-            // by a pre-call (true) and the final call below (false).
+            // The rename is bracketed by a pre-call (true) and the final call below (false); a
+            // non-zero status from the pre-call cancels it and skips the final call too. When a
+            // local store directory exists, the rename is applied there as well.
+            await ExportEntryAsync(GetConnectionId(), GetOwner(), sourcePath, targetPath, overwrite, true, status).ConfigureAwait(false);
+            if (status[0] != 0)
+                return;
             if (HasDirectory())
             {
                 try
                 {
                     string nativeSourcePath = ResolveStorePath(sourcePath);
                     string nativeTargetPath = ResolveStorePath(targetPath);
-                    await ExportEntryAsync(GetConnectionId(), GetOwner(), nativeSourcePath, nativeTargetPath, overwrite, true, status).ConfigureAwait(false);
-                    // A non-zero status from the pre-call cancels the local rename; the final
-                    // notification on line 54 is then skipped too.
-                    if (status[0] != 0)
-                        return;
                     if (!(new FilePath(nativeSourcePath).RenameTo(new FilePath(nativeTargetPath))))
                     {
                         status[0] = 4;

@@ -90,9 +90,9 @@ internal partial class CacheService : SshSession2, ISftpOperations
             labels[index] = names[0];
             // Each entry records the host name as its source, whatever the callee returned for it.
             sources[index] = hostName;
-            if (status[0] == 1)
+            if (status[0] != 0)
             {
-                // A status of 1 ends the batch; the entry filled in this pass is not sent, so
+                // A non-zero status ends the batch; the entry filled in this pass is not sent, so
                 // count equals the number of entries read before it.
                 count = index;
                 break;
