@@ -213,9 +213,9 @@ namespace AeadCiphers
 			secondResponse = ((ShellChannel)other).secondResponse;
 			failurePattern = ((ShellChannel)other).failurePattern;
 			promptRegex = ((ShellChannel)other).promptRegex;
-			// The match buffer and the filter are shared with the other channel rather than
-			// copied.
-			matcher = ((ShellChannel)other).matcher;
+			// The filter is shared with the other channel rather than copied; the match buffer
+			// is a new, empty one.
+			matcher = new ByteQueue2();
 			transformer = ((ShellChannel)other).transformer;
 			base.CopyFrom(other);
 		}
@@ -247,6 +247,7 @@ namespace AeadCiphers
 						// looping, so a command must be set before RunShell is called directly.
 						if (!BufferHelper._02A(GetCommand()))
 						{
+							LastError = null;
 							if (Active)
 							{
 								RequestId = Session.GetServerBanner();

@@ -81,8 +81,8 @@ namespace FileTransfer
         }
 
         /// <summary>
-        /// The attached session must be a TerminalSession or the casts throw; the buffer and filter
-        /// are shared with it by reference, not copied.
+        /// The attached session must be a TerminalSession or the casts throw; the filter is shared
+        /// with it by reference, not copied, and the buffer is a new, empty one.
         /// </summary>
         public override void OnChildAttached(UploadSession e)
         {
@@ -92,7 +92,7 @@ namespace FileTransfer
             _secondaryReply = ((TerminalSession)e)._secondaryReply;
             _fallbackMatch = ((TerminalSession)e)._fallbackMatch;
             _fallbackRegex = ((TerminalSession)e)._fallbackRegex;
-            _inputBuffer = ((TerminalSession)e)._inputBuffer;
+            _inputBuffer = new ByteAccumulator();
             _cipherFilter = ((TerminalSession)e)._cipherFilter;
             base.OnChildAttached(e);
         }
@@ -123,6 +123,7 @@ namespace FileTransfer
                             // nothing is reported.
                             if (StringHelper._7BE(GetCommand2()) == false)
                             {
+                                Status = null;
                                 if (Completed)
                                     SessionLabel = Uploader.GetCurrentPath();
                                 byte[] data = StringHelper._w9f(GetCommand2());
