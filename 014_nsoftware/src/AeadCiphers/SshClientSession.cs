@@ -1463,7 +1463,7 @@ namespace AeadCiphers
 
         string validationMessage = "";
         // For X.509 host keys the chain result replaces every earlier decision: a failed or
-        // throwing validation leaves status at 0 only if no exception set it otherwise, and any
+        // throwing validation leaves status nonzero, and any
         // nonzero status rejects even a pinned or fingerprint-matched key before the event runs.
         if (SshSession.IsCertificateAlgorithm(ServerHostKeyName))
         {
@@ -1476,6 +1476,7 @@ namespace AeadCiphers
           }
           catch (Exception)
           {
+            status = uint.MaxValue;
           }
           accept[0] = status == 0;  // success
           if (!BufferHelper.IsNullOrEmpty(chainErrors[0]))
@@ -1921,17 +1922,18 @@ namespace AeadCiphers
           reader.Rewind();
           byte[] signedData = reader.ReadRaw(signedLength);  // signed part
           DataEventArgs signatureReader = new DataEventArgs(reader.ReadBlob());
-          signatureReader.ReadString();  // ssh-rsa type
+          string signatureType = signatureReader.ReadString();  // ssh-rsa type
           byte[] signature = signatureReader.ReadBlob();    // signature
-          // The authority signature is checked with SHA-1 over the signed part.
-          byte[] hash = CryptoEngine.Hash("SHA1", signedData);
+          // The authority signature is checked with the hash named by its type over the signed part.
+          string hashName = BufferHelper.EqualsIgnoreCase(signatureType, "rsa-sha2-512") ? "SHA512" : (BufferHelper.EqualsIgnoreCase(signatureType, "rsa-sha2-256") ? "SHA256" : "SHA1");
+          byte[] hash = CryptoEngine.Hash(hashName, signedData);
           RSAParameters rsap;
           rsap = new RSAParameters();
           rsap.Exponent = caExponent;
           rsap.Modulus = caModulus;
           CryptoEngine verifier = new CryptoEngine();
           verifier.ImportParameters(rsap);
-          if (!verifier.VerifyHash(signature, hash, "SHA1"))
+          if (!verifier.VerifyHash(signature, hash, hashName))
           {
             LogInfo("Failed to verify signed host key.");
             ThreadWaiter.Put(result, "Result", "False");
@@ -2015,12 +2017,9 @@ namespace AeadCiphers
               SetHostKey(new Asn1Integer(1, packet.ReadBlob()));
             }
             packet.ReadString();
-            // If the server's completion message carries no final token, the exchange stops here
-            // without deriving keys.
-            if (!packet.ReadBool())
-              break;
-
-            KerberosServerToken = packet.ReadBlob();
+            // The server's completion message may carry a final token.
+            if (packet.ReadBool())
+              KerberosServerToken = packet.ReadBlob();
 
             KexState = AuthModeKeyboard;
             DeriveKeys();

@@ -129,11 +129,11 @@ namespace FileTransfer {
 					}
 					catch (Exception)
 					{
+						verifyResult = uint.MaxValue;
 					}
 					// When the X.509 host key algorithm is in use, this result replaces every
 					// earlier decision (pinned key, fingerprint list, CA match). If
-					// VerifyHostKeyAsync throws, verifyResult stays 0, so the key counts as
-					// accepted.
+					// VerifyHostKeyAsync throws, the key is rejected.
 					accepted[0] = verifyResult == 0;
 					if (!StringHelper.IsNullOrEmpty(certificateErrors[0]))
 					{

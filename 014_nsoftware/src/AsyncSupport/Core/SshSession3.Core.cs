@@ -472,9 +472,8 @@ namespace FileTransfer
 							SetReceiveCipher(new BigNumber(1, packet.ReadBytes()));
 						}
 						packet.ReadString();
-						if (!packet.ReadBoolean())
-							break;
-						ServerKexPayload = packet.ReadBytes();
+						if (packet.ReadBoolean())
+							ServerKexPayload = packet.ReadBytes();
 						State = 3;
 						await DeriveKeysAsync().ConfigureAwait(false);
 						if (IsRekeying)
@@ -580,15 +579,16 @@ namespace FileTransfer
 					reader.Rewind();
 					byte[] signedData = reader.ReadRaw(signedLength);
 					Packet signatureReader = new Packet(reader.ReadBytes());
-					signatureReader.ReadString();
+					string signatureType = signatureReader.ReadString();
 					byte[] signature = signatureReader.ReadBytes();
+					HashAlgorithmName hashName = StringHelper.EqualsIgnoreCase(signatureType, "rsa-sha2-512") ? HashAlgorithmName.SHA512 : (StringHelper.EqualsIgnoreCase(signatureType, "rsa-sha2-256") ? HashAlgorithmName.SHA256 : HashAlgorithmName.SHA1);
 					using (RSA rsa = RSA.Create())
 					{
 						RSAParameters parameters = new RSAParameters();
 						parameters.Exponent = caExponent;
 						parameters.Modulus = caModulus;
 						rsa.ImportParameters(parameters);
-						if (!rsa.VerifyData(signedData, signature, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1))
+						if (!rsa.VerifyData(signedData, signature, hashName, RSASignaturePadding.Pkcs1))
 						{
 							await SendMessageAsync("Failed to verify signed host key.").ConfigureAwait(false);
 							result["Result"] = "False";
