@@ -1527,6 +1527,9 @@ if (algorithm.Length > 0 && !algorithm.Equals(found)) {
 string message = "Cannot verify signature: found public key algorithm \"" + found + "\" while parsing signature blob; expected \"" + algorithm + "\".";
 throw new EngineException(ErrorSignatureMismatch, message);
 }
+if (algorithm.Length == 0) {
+algorithm = found;
+}
 rawSignature = reader.ReadBytes();
 }
 // Defaults to SHA-1 and switches to SHA-256 or SHA-512 only for the rsa-sha2 names. Key type 3
@@ -3973,9 +3976,6 @@ byte type = reader.ReadByte();
 if (type == 50) {
 reader.ReadString();
 reader.ReadString();
-if (reader.ReadByteValue() == 0) {
-return data;
-}
 if (!reader.ReadString().Equals("password")) {
 return data;
 }

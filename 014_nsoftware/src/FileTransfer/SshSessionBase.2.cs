@@ -26,6 +26,9 @@ using System.Security.Cryptography;
             "\".";
         throw new SshException(ErrorHostKey, message);
       }
+      if (algorithm.Length == 0) {
+        algorithm = foundAlgorithm;
+      }
       signature = reader._n0A();
     }
     // SHA1 stays the default for "ssh-rsa", DSA and any name not listed here.
