@@ -401,6 +401,9 @@ public partial class MainMMViewModel
                 //estimate the count of blocks needed for logging
                 var blocks = (updateCount / blockSize) + 1;
                 var blockAttempts = 0;
+                // Set once the current block is inserted, so a failed fetch of the next block
+                // retries only the fetch.
+                var blockInserted = false;
                 // The loop ends only when a block query returns no rows. The block count above is
                 // used only for the splash text. For example, 25000 rows with blockSize 10000
                 // gives blocks = 3. An exact 20000 also shows 3, although the data fits in two
@@ -465,14 +468,18 @@ public partial class MainMMViewModel
                         // Only the first block may drop and recreate the table. The flag is
                         // cleared right after, so later blocks append rather than wipe earlier
                         // ones.
-                        await mySqlCompassLocalDataService.BulkInsertMySqlDWItemDataAsync(itemList, dropIfTableExists, storeTableName);
-                        blockAttempts = 0;
+                        if (!blockInserted)
+                        {
+                            await mySqlCompassLocalDataService.BulkInsertMySqlDWItemDataAsync(itemList, dropIfTableExists, storeTableName);
+                            blockAttempts = 0;
 
-                        //Last time the tables are recreated
-                        dropIfTableExists = false;
+                            //Last time the tables are recreated
+                            dropIfTableExists = false;
 
-                        //move up resultset block definition, using limit and offset 
-                        block += 1;
+                            //move up resultset block definition, using limit and offset 
+                            block += 1;
+                            blockInserted = true;
+                        }
                         //sql query with effective date, must be mySql syntax for new datetime functions
                         itemListSql = $"SELECT MAX(TRIM(`dw_item`.`dwin_store`)) as 'store', MAX(TRIM(`dw_item`.`dwin_display_item_number`)) as 'item_number', MAX(`dw_item`.`dwin_db_update_datetime`) as 'db_update_datetime' FROM dw_item\r\n" +
                                       $"                                        WHERE ORD(`dw_item`.`dwin_store`) = @EpicorStoreCharOrdinal and TRIM(`dw_item`.`dwin_display_item_number`) is not null AND `dw_item`.`dwin_db_update_datetime` is not null AND (dwin_db_update_datetime >= '{last_sql_db_update_datetime.Value:yyyy-MM-dd HH:mm:ss}' OR dwin_db_update_datetime IS NULL) {whereSql}\r\n                                        GROUP BY TRIM(`dw_item`.`dwin_store`), TRIM(`dw_item`.`dwin_display_item_number`)\r\n                                        ORDER BY `dw_item`.`dwin_db_update_datetime` LIMIT {block * blockSize},{blockSize};";
@@ -483,6 +490,7 @@ public partial class MainMMViewModel
                         itemsTask = await compassConnection.QueryAsync<DW_Item_Model_mySql>(itemListSql, epicorStoreNumberParams, commandTimeout: timeout);
 
                         itemList = itemsTask.ToList();
+                        blockInserted = false;
                     }
                     catch (Exception p)
                     {
