@@ -115,6 +115,9 @@ namespace AlveTro.ViewModels
                     // 3, so the last shown figure can stay below 100%.
                     var blocks = (updateCount / blockSize) + 1;
                     var blockAttempts = 0;
+                    // Set once the current block is inserted, so a failed fetch of the next block
+                    // retries only the fetch.
+                    var blockInserted = false;
                     // The loop ends only when a block query returns no rows, not when blocks is
                     // reached, so a short final block is followed by one more query that comes
                     // back empty.
@@ -157,9 +160,13 @@ namespace AlveTro.ViewModels
                             var pct = ((block + 1) / (double)blocks);
                             SetSplashScreenState($"Updating Deleted Items for Store {mySqlStoreManagerInfoViewModel.VendorStoreNumber} - {pct:P0} {progress}");
                             
-                            await mySqlCompassLocalDataService.BulkInsertMySqlDWItemDataAsync(itemList, dropIfTableExists, storeTableName);
-                            blockAttempts = 0;
-                            block += 1;
+                            if (!blockInserted)
+                            {
+                                await mySqlCompassLocalDataService.BulkInsertMySqlDWItemDataAsync(itemList, dropIfTableExists, storeTableName);
+                                blockAttempts = 0;
+                                block += 1;
+                                blockInserted = true;
+                            }
 
                             // The OFFSET is rebuilt from the incremented block, so block n reads
                             // rows n*blockSize onward; if the bulk insert throws, block is not
@@ -173,6 +180,7 @@ namespace AlveTro.ViewModels
 
                             logger.LogInformation("Pull next block of Deleted Skus for " + mySqlStoreManagerInfoViewModel.VendorStoreNumber);
                             itemList = (await compassConnection.QueryAsync<DW_Item_Model_mySql>(sqlCmd, epicorStoreNumberParams, commandTimeout: timeout)).ToList();
+                            blockInserted = false;
                         }
                         catch (Exception ex)
                         {
@@ -392,8 +400,9 @@ INNER JOIN MMVendorData ON MMVendorData.SKU = m.SKU
                     await Task.Delay(TimeSpan.FromMilliseconds(5000).Subtract(sw.Elapsed));
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                NotifyImportError("Rebuilding the main table failed.\n\n" + ex.Message, "Rebuild Main Table", ex);
             }
         }
 
