@@ -212,9 +212,7 @@ namespace FileTransfer
 			}
 			catch (Exception ex)
 			{
-				state.PendingError = ex is SshException ? (SshException)ex : new SshException(ex);
-				await encodingSettings.SendOpenRequest(state.FileName, state.PendingError.GetCode(), state.PendingError.GetMessage(), state.LocalPath, state.RemotePath, GetCancellationToken()).ConfigureAwait(false);
-				state.Phase = TypeEleven;
+				await ReportRequestErrorAsync(state, ex).ConfigureAwait(false);
 			}
 			if (state.Phase == TypeEleven)
 			{
