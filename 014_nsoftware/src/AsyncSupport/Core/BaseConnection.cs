@@ -798,7 +798,7 @@ namespace FileTransfer
 					whole = true;
 					return true;
 				}
-				int end = IndexOf(buffered, lineTerminator);
+				int end = ByteAccumulator.IndexOf(buffered, lineTerminator);
 				if (end < 0)
 				{
 					if (maxLineLength <= 0 || length < maxLineLength) return false;
@@ -813,17 +813,6 @@ namespace FileTransfer
 				whole = true;
 				return true;
 			}
-		}
-
-		private static int IndexOf(byte[] data, byte[] pattern)
-		{
-			for (int i = 0; i + pattern.Length <= data.Length; i++)
-			{
-				int j = 0;
-				while (j < pattern.Length && data[i + j] == pattern[j]) j++;
-				if (j == pattern.Length) return i;
-			}
-			return -1;
 		}
 
 		public Task _xGe(byte[] data) { return WriteBytesAsync(data); }
