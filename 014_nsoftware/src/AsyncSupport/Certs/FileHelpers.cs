@@ -1,3 +1,5 @@
+using System;
+using System.Threading.Tasks;
 using AeadCiphers;
 using CertificateModel;
 
@@ -32,6 +34,49 @@ namespace FileTransfer
 		internal static bool GetFileInfo(FilePath file, FileInfoRecord record, int version, bool followLinks)
 		{
 			return TryReadMetadataCore(file, record, version, followLinks);
+		}
+
+		/// <summary>
+		/// Sets the times of a downloaded local file (milliseconds; 0 leaves a time as it is); a
+		/// failure is reported through reportError as error 1100 and the next time is still tried.
+		/// (Twin: SetLocalFileTimes of the sync SftpSession and SftpClient.)
+		/// </summary>
+		internal static async Task SetLocalFileTimesAsync(string path, long modifiedTime, long accessedTime, long creationTime, Func<int, string, Task> reportError)
+		{
+			ScpIO.LocalFileInfo info = new ScpIO.LocalFileInfo(path);
+			if (modifiedTime > 0L)
+			{
+				try
+				{
+					info.SetLastWriteTime(modifiedTime);
+				}
+				catch (Exception)
+				{
+					await reportError(1100, "Failed to set last modified time. (file: " + path + ")").ConfigureAwait(false);
+				}
+			}
+			if (accessedTime > 0L)
+			{
+				try
+				{
+					info.SetLastAccessTime(accessedTime);
+				}
+				catch (Exception)
+				{
+					await reportError(1100, "Failed to set last accessed time. (file: " + path + ")").ConfigureAwait(false);
+				}
+			}
+			if (creationTime > 0L)
+			{
+				try
+				{
+					info.SetCreationTime(creationTime);
+				}
+				catch (Exception)
+				{
+					await reportError(1100, "Failed to set creation time. (file: " + path + ")").ConfigureAwait(false);
+				}
+			}
 		}
 	}
 }

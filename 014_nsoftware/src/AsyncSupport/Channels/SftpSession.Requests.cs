@@ -355,42 +355,9 @@ namespace FileTransfer
 		/// Sets the times of a downloaded local file (milliseconds; 0 leaves a time as it is); a
 		/// failure is reported as error 1100 and the next time is still tried. (Twin: SetLocalFileTimes.)
 		/// </summary>
-		private async Task WriteChunkAsync(string path, long modifiedTime, long accessedTime, long creationTime)
+		private Task WriteChunkAsync(string path, long modifiedTime, long accessedTime, long creationTime)
 		{
-			ScpIO.LocalFileInfo info = new ScpIO.LocalFileInfo(path);
-			if (modifiedTime > 0L)
-			{
-				try
-				{
-					info.SetLastWriteTime(modifiedTime);
-				}
-				catch (Exception)
-				{
-					await encodingSettings.ReportErrorAsync(1100, "Failed to set last modified time. (file: " + path + ")", GetCancellationToken()).ConfigureAwait(false);
-				}
-			}
-			if (accessedTime > 0L)
-			{
-				try
-				{
-					info.SetLastAccessTime(accessedTime);
-				}
-				catch (Exception)
-				{
-					await encodingSettings.ReportErrorAsync(1100, "Failed to set last accessed time. (file: " + path + ")", GetCancellationToken()).ConfigureAwait(false);
-				}
-			}
-			if (creationTime > 0L)
-			{
-				try
-				{
-					info.SetCreationTime(creationTime);
-				}
-				catch (Exception)
-				{
-					await encodingSettings.ReportErrorAsync(1100, "Failed to set creation time. (file: " + path + ")", GetCancellationToken()).ConfigureAwait(false);
-				}
-			}
+			return FileHelpers.SetLocalFileTimesAsync(path, modifiedTime, accessedTime, creationTime, (code, message) => encodingSettings.ReportErrorAsync(code, message, GetCancellationToken()));
 		}
 	}
 }

@@ -105,42 +105,9 @@ namespace FileTransfer
 		/// SetLocalFileTimes: the times of a downloaded local file (0 leaves a time as it is); a
 		/// failure is reported as error 1100 and the next time is still tried.
 		/// </summary>
-		private async Task CopyRangeAsync(string path, long modifiedTime, long accessedTime, long creationTime)
+		private Task CopyRangeAsync(string path, long modifiedTime, long accessedTime, long creationTime)
 		{
-			ScpIO.LocalFileInfo info = new ScpIO.LocalFileInfo(path);
-			if (modifiedTime > 0)
-			{
-				try
-				{
-					info.SetLastWriteTime(modifiedTime);
-				}
-				catch (Exception)
-				{
-					await OnErrorWithTokenAsync(1100, "Failed to set last modified time. (file: " + path + ")", GetCancellationToken()).ConfigureAwait(false);
-				}
-			}
-			if (accessedTime > 0)
-			{
-				try
-				{
-					info.SetLastAccessTime(accessedTime);
-				}
-				catch (Exception)
-				{
-					await OnErrorWithTokenAsync(1100, "Failed to set last accessed time. (file: " + path + ")", GetCancellationToken()).ConfigureAwait(false);
-				}
-			}
-			if (creationTime > 0)
-			{
-				try
-				{
-					info.SetCreationTime(creationTime);
-				}
-				catch (Exception)
-				{
-					await OnErrorWithTokenAsync(1100, "Failed to set creation time. (file: " + path + ")", GetCancellationToken()).ConfigureAwait(false);
-				}
-			}
+			return FileHelpers.SetLocalFileTimesAsync(path, modifiedTime, accessedTime, creationTime, (code, message) => OnErrorWithTokenAsync(code, message, GetCancellationToken()));
 		}
 
 		/// <summary>
