@@ -37,17 +37,12 @@ namespace FileTransfer
 		// ---------- buffers and hashes ----------
 
 		public static void Append(this ByteAccumulator buffer, byte value) { buffer.Add(value); }
-		public static void _RUA(this ByteAccumulator buffer, int value) { buffer._VFf(value); }
 		public static int ReadByteAt(this Packet packet, int index) { return packet.GetByte(index); }
 		public static void Finish(this CipherTransform digest, byte[] data, bool final) { digest.UpdateFinal(data, final); }
 		public static byte[] GetHash(this CipherTransform digest) { return digest.GetDigest(); }
 
 		/// <summary>The count of an untyped list (its Count).</summary>
 		public static int Count(this AlgorithmList list) { return list.Count; }
-
-		// ---------- errors ----------
-
-		public static string GetMessage(this SshException error) { return SshException.GetMessage(error); }
 
 		// ---------- option entries and dates ----------
 
