@@ -15,8 +15,6 @@ namespace AeadCiphers
 
 		public static string ToHexString(byte[] data, int offset, int length) { return ToHexString(data, offset, length, false); }
 
-		/// <summary>Splits on any of the delimiter characters (see Tokenize).</summary>
-
 		/// <summary>Whether the first byte is zero.</summary>
 		public static bool StartsWithZero(byte[] data) { return data != null && data.Length > 0 && data[0] == 0; }
 
