@@ -257,9 +257,9 @@ namespace FileTransfer
 		public byte[] MasterSecret { get { return _YVC; } set { _YVC = value; } }
 
 		/// <summary>client_random + server_random, the seed of the master secret.</summary>
-		public byte[] _GbA { get { return Concat(_UOC, _tFd); } }
+		public byte[] _GbA { get { return AeadCiphers.BufferHelper.Concat(_UOC, _tFd); } }
 		/// <summary>server_random + client_random, the seed of the key block.</summary>
-		public byte[] _pte { get { return Concat(_tFd, _UOC); } }
+		public byte[] _pte { get { return AeadCiphers.BufferHelper.Concat(_tFd, _UOC); } }
 		/// <summary>The master secret the key block is expanded from.</summary>
 		public byte[] _TtF { get { return _YVC; } }
 
@@ -288,7 +288,7 @@ namespace FileTransfer
 		{
 			if (_RCE < 771)
 			{
-				return Concat(MD5.HashData(transcript), SHA1.HashData(transcript));
+				return AeadCiphers.BufferHelper.Concat(MD5.HashData(transcript), SHA1.HashData(transcript));
 			}
 			return AeadCiphers.CryptoEngine.ComputeHash(Suite().GetHashName(), transcript);
 		}
@@ -451,14 +451,6 @@ namespace FileTransfer
 			keyBlock = other.keyBlock;
 			extendedMasterSecret = other.extendedMasterSecret;
 			sessionHash = other.sessionHash;
-		}
-
-		private static byte[] Concat(byte[] first, byte[] second)
-		{
-			byte[] result = new byte[first.Length + second.Length];
-			Buffer.BlockCopy(first, 0, result, 0, first.Length);
-			Buffer.BlockCopy(second, 0, result, first.Length, second.Length);
-			return result;
 		}
 	}
 }

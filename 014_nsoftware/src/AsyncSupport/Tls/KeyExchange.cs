@@ -306,7 +306,7 @@ namespace FileTransfer
 			byte[] ciphertext = new byte[encapsulator.EncapsulationLength];
 			kemSecret = new byte[encapsulator.SecretLength];
 			encapsulator.Encapsulate(ciphertext, 0, ciphertext.Length, kemSecret, 0, kemSecret.Length);
-			publicKey = group == 4588 ? Concat(ciphertext, x25519.GeneratePublicKey().GetEncoded()) : ciphertext;
+			publicKey = group == 4588 ? AeadCiphers.BufferHelper.Concat(ciphertext, x25519.GeneratePublicKey().GetEncoded()) : ciphertext;
 		}
 
 		public override void ComputeSharedSecret()
@@ -318,15 +318,7 @@ namespace FileTransfer
 			}
 			byte[] classical = new byte[32];
 			x25519.GenerateSecret(new X25519PublicKeyParameters(peerKey, peerKey.Length - 32), classical, 0);
-			sharedSecret = Concat(kemSecret, classical);
-		}
-
-		private static byte[] Concat(byte[] first, byte[] second)
-		{
-			byte[] result = new byte[first.Length + second.Length];
-			Buffer.BlockCopy(first, 0, result, 0, first.Length);
-			Buffer.BlockCopy(second, 0, result, first.Length, second.Length);
-			return result;
+			sharedSecret = AeadCiphers.BufferHelper.Concat(kemSecret, classical);
 		}
 	}
 

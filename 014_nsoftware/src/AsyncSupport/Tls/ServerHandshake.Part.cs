@@ -539,10 +539,7 @@ namespace FileTransfer
 		{
 			byte[] md5 = Ssl3Hash(MD5.HashData, 48, sender, masterSecret, handshakeMessages);
 			byte[] sha1 = Ssl3Hash(SHA1.HashData, 40, sender, masterSecret, handshakeMessages);
-			byte[] result = new byte[md5.Length + sha1.Length];
-			Buffer.BlockCopy(md5, 0, result, 0, md5.Length);
-			Buffer.BlockCopy(sha1, 0, result, md5.Length, sha1.Length);
-			return result;
+			return AeadCiphers.BufferHelper.Concat(md5, sha1);
 		}
 
 		private static byte[] Ssl3Hash(Func<byte[], byte[]> hash, int padLength, byte[] sender, byte[] masterSecret, byte[] handshakeMessages)

@@ -361,9 +361,7 @@ namespace FileTransfer
 	{
 		public static byte[] Compute(byte[] secret, byte[] label, byte[] seed, string hashName, int length)
 		{
-			byte[] labelSeed = new byte[label.Length + seed.Length];
-			Buffer.BlockCopy(label, 0, labelSeed, 0, label.Length);
-			Buffer.BlockCopy(seed, 0, labelSeed, label.Length, seed.Length);
+			byte[] labelSeed = AeadCiphers.BufferHelper.Concat(label, seed);
 			if (hashName != "MD5SHA1")
 			{
 				return Expand(HashAlgorithmFor(hashName), secret, labelSeed, length);
@@ -402,10 +400,7 @@ namespace FileTransfer
 			while (filled < length)
 			{
 				a = CryptographicOperations.HmacData(hash, secret, a);
-				byte[] input = new byte[a.Length + labelSeed.Length];
-				Buffer.BlockCopy(a, 0, input, 0, a.Length);
-				Buffer.BlockCopy(labelSeed, 0, input, a.Length, labelSeed.Length);
-				byte[] block = CryptographicOperations.HmacData(hash, secret, input);
+				byte[] block = CryptographicOperations.HmacData(hash, secret, AeadCiphers.BufferHelper.Concat(a, labelSeed));
 				int count = Math.Min(block.Length, length - filled);
 				Buffer.BlockCopy(block, 0, output, filled, count);
 				filled += count;
