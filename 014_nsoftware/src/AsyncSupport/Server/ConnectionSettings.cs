@@ -33,7 +33,7 @@ namespace FileTransfer
 			Socket s = socket;
 			System.Net.IPEndPoint ep = s == null ? null : s.LocalEndPoint as System.Net.IPEndPoint;
 			if (ep == null) return GetLocalHost();
-			return (ep.Address.IsIPv4MappedToIPv6 ? ep.Address.MapToIPv4() : ep.Address).ToString();
+			return Unmap(ep.Address).ToString();
 		}
 
 		/// <summary>An error an event handler threw: reported as the connection's error (the component's Error event).</summary>
