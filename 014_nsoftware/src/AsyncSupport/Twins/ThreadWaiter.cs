@@ -33,7 +33,7 @@ namespace AeadCiphers
 			V removed;
 			if (key != null) map.TryRemove(key, out removed);
 		}
-		public static IEnumerator _fGc<K, V>(System.Collections.Concurrent.ConcurrentDictionary<K, V> map) { return new ArrayList((ICollection)map.Keys).GetEnumerator(); }
+		public static IEnumerator _fGc<K, V>(System.Collections.Concurrent.ConcurrentDictionary<K, V> map) { return Enumerate((ICollection)map.Keys); }
 		public static IEnumerator _geB(ICollection items) { return AeadCiphers.ThreadWaiter._MSc(items); }
 		/// <summary>The addresses a host name resolves to; none when it does not resolve.</summary>
 		public static System.Net.IPAddress[] _FiD(string host)
