@@ -106,10 +106,7 @@ namespace FileTransfer {
 		}
 
 		internal async Task WriteDataAsync(byte []data, bool flush) {
-			if (connectionState != 2) {
-				throw new SshException(_uXA, "Action impossible while not connected.");
-			}
-			await _Lib(data, 0, data.Length, flush ? 1 : 0, 0x10000).ConfigureAwait(false);
+			await WriteSegmentAsync(data, 0, data.Length, flush).ConfigureAwait(false);
 		}
 
 		protected internal virtual async Task ReceiveDataAsync(byte []data) {
