@@ -1176,9 +1176,7 @@ namespace AeadCiphers
 			byte[] transData = null;
 			if (unClosedType == OP_MODE_ASCII && HasDifferentBytes(transText, nlDef))
 			{
-				byte[] srcData = new byte[len];
-				ArrayHelper.Copy(buffer, start, srcData, 0, len);
-				transData = NormalizeNewlinesToBytes(srcData, transText, nlDef, len, readExtChar);
+				transData = NormalizeNewlinesToBytes(BufferHelper.Copy(buffer, start, len), transText, nlDef, len, readExtChar);
 				len = transData.Length;
 				bp.WriteData(transData, 0, len);
 			}
