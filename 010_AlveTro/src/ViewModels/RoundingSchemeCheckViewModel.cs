@@ -178,8 +178,8 @@ namespace AlveTro.ViewModels
         }
 
         /// <summary>
-        /// The setter raises no change itself; it calls LimitIndexChangedAsync so that
-        /// points reload for the new limit.
+        /// The setter raises no change itself; the view's SelectionChanged event runs
+        /// LimitIndexChangedCommand, so points reload for the new limit.
         /// </summary>
         public virtual int LimitIndex
         {
@@ -189,7 +189,6 @@ namespace AlveTro.ViewModels
                 if (limitIndex != value)
                 {
                     limitIndex = value;
-                    _ = LimitIndexChangedAsync();
                 }
             }
         }
