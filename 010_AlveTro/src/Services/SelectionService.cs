@@ -954,13 +954,13 @@ FROM (
                             {
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    // Dates are re-rendered in the unseparated yyyyMMdd form and
-                                    // passed to CONVERT as text.
-                                    sb.Append($"{filterKey} <> CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
+                                    // Dates are re-rendered by SqlDateText and passed to CONVERT as
+                                    // text.
+                                    sb.Append($"{filterKey} <> CONVERT(datetime, '{SqlDateText(filterParts[1])}')");
                                 }
                                 else
                                 {
-                                    sb.Append($"{filterKey} = CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
+                                    sb.Append($"{filterKey} = CONVERT(datetime, '{SqlDateText(filterParts[1])}')");
                                 }
                             }
                             break;
@@ -969,11 +969,11 @@ FROM (
                             {
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"{filterKey} <= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
+                                    sb.Append($"{filterKey} <= CONVERT(datetime, '{SqlDateText(filterParts[1])}')");
                                 }
                                 else
                                 {
-                                    sb.Append($"{filterKey} > CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
+                                    sb.Append($"{filterKey} > CONVERT(datetime, '{SqlDateText(filterParts[1])}')");
                                 }
                             }
                             break;
@@ -982,11 +982,11 @@ FROM (
                             {
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"{filterKey} < CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
+                                    sb.Append($"{filterKey} < CONVERT(datetime, '{SqlDateText(filterParts[1])}')");
                                 }
                                 else
                                 {
-                                    sb.Append($"{filterKey} >= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
+                                    sb.Append($"{filterKey} >= CONVERT(datetime, '{SqlDateText(filterParts[1])}')");
                                 }
                             }
                             break;
@@ -995,11 +995,11 @@ FROM (
                             {
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"{filterKey} >= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
+                                    sb.Append($"{filterKey} >= CONVERT(datetime, '{SqlDateText(filterParts[1])}')");
                                 }
                                 else
                                 {
-                                    sb.Append($"{filterKey} < CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
+                                    sb.Append($"{filterKey} < CONVERT(datetime, '{SqlDateText(filterParts[1])}')");
                                 }
                             }
                             break;
@@ -1008,11 +1008,11 @@ FROM (
                             {
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"{filterKey} > CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
+                                    sb.Append($"{filterKey} > CONVERT(datetime, '{SqlDateText(filterParts[1])}')");
                                 }
                                 else
                                 {
-                                    sb.Append($"{filterKey} <= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
+                                    sb.Append($"{filterKey} <= CONVERT(datetime, '{SqlDateText(filterParts[1])}')");
                                 }
                             }
                             break;
@@ -1023,11 +1023,11 @@ FROM (
                             {
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"{filterKey} <= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}') AND {filterKey} >= CONVERT(datetime, '{DateTime.Parse(filterParts[2]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
+                                    sb.Append($"{filterKey} <= CONVERT(datetime, '{SqlDateText(filterParts[1])}') AND {filterKey} >= CONVERT(datetime, '{SqlDateText(filterParts[2])}')");
                                 }
                                 else
                                 {
-                                    sb.Append($"{filterKey} > CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}') AND {filterKey} < CONVERT(datetime, '{DateTime.Parse(filterParts[2]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
+                                    sb.Append($"{filterKey} > CONVERT(datetime, '{SqlDateText(filterParts[1])}') AND {filterKey} < CONVERT(datetime, '{SqlDateText(filterParts[2])}')");
                                 }
                             }
                             break;
@@ -1036,11 +1036,11 @@ FROM (
                             {
                                 if (mmListSelectionType == MMListSelectionType.EXCLUDE)
                                 {
-                                    sb.Append($"{filterKey} < CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}') AND {filterKey} > CONVERT(datetime, '{DateTime.Parse(filterParts[2]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
+                                    sb.Append($"{filterKey} < CONVERT(datetime, '{SqlDateText(filterParts[1])}') AND {filterKey} > CONVERT(datetime, '{SqlDateText(filterParts[2])}')");
                                 }
                                 else
                                 {
-                                    sb.Append($"{filterKey} >= CONVERT(datetime, '{DateTime.Parse(filterParts[1]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}') AND {filterKey} <= CONVERT(datetime, '{DateTime.Parse(filterParts[2]).ToString("yyyyMMdd", CultureInfo.InvariantCulture)}')");
+                                    sb.Append($"{filterKey} >= CONVERT(datetime, '{SqlDateText(filterParts[1])}') AND {filterKey} <= CONVERT(datetime, '{SqlDateText(filterParts[2])}')");
                                 }
                             }
                             break;
@@ -1231,6 +1231,13 @@ FROM (
             }
             return fixedQuery;
         }
+
+        /// <summary>
+        /// A filter date re-rendered in the unseparated yyyyMMdd form, which CONVERT reads the
+        /// same whatever the server's language.
+        /// </summary>
+        private static string SqlDateText(string filterDate) =>
+            DateTime.Parse(filterDate).ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 
         public string UpdateTableSQL(string tableName)
         {
