@@ -44,6 +44,17 @@ namespace AlveTro.Services
         private string? tempFilePath;
         private List<DRAVEZAMailboxConnection>? dravezaMailboxConnections;
 
+        /// <summary>
+        /// The file types that have a folder of their own in the mailbox, in enum order. The
+        /// enum's other names (Unknown and the second spellings) have none.
+        /// </summary>
+        private static readonly DRAVEZAMailboxFileType[] MailboxFolderFileTypes =
+        {
+            DRAVEZAMailboxFileType.POSLOAD,
+            DRAVEZAMailboxFileType.ORDCNFM,
+            DRAVEZAMailboxFileType.RTL_INV,
+        };
+
         public DRAVEZAMailboxService(ILogger<DRAVEZAMailboxService> logger, IGlobalFileConfigService globalFileConfigService, DatabaseService databaseService, IConnectionStringProvider connectionStringProvider, FTPHelperSync2FactoryDelegate fTPHelperSync2Factory, ApplicationSettingsService applicationSettingsService, MainDbDataContextFactory mainDbFactory, ICloudConnectionService cloudConnectionService, IPosCredentialService posCredentialService)
         {
             this.applicationSettingsService = applicationSettingsService;
@@ -420,7 +431,7 @@ namespace AlveTro.Services
 
         private async Task AddDRAVEZAMailboxItemsFromDownloadTempFilesAsync(List<DRAVEZAMailboxItemViewModel> dravezaMailboxItems, Action<string> setSplashScreenState)
         {
-            var dravezaMailboxItemFileTypeList = Enum.GetValues<DRAVEZAMailboxFileType>().Cast<DRAVEZAMailboxFileType>().Where(t => t is DRAVEZAMailboxFileType.POSLOAD or DRAVEZAMailboxFileType.ORDCNFM or DRAVEZAMailboxFileType.RTL_INV);
+            var dravezaMailboxItemFileTypeList = MailboxFolderFileTypes;
 
             string mailboxFolderPath = Path.Combine(this.TempFilePath);
             Directory.CreateDirectory(mailboxFolderPath);
@@ -439,7 +450,7 @@ namespace AlveTro.Services
         /// </summary>
         private void MigrateOldMailboxFiles()
         {
-            var dravezaMailboxItemFileTypeList = Enum.GetValues<DRAVEZAMailboxFileType>().Cast<DRAVEZAMailboxFileType>().Where(dravezaMailboxConnection => dravezaMailboxConnection is DRAVEZAMailboxFileType.POSLOAD or DRAVEZAMailboxFileType.ORDCNFM or DRAVEZAMailboxFileType.RTL_INV);
+            var dravezaMailboxItemFileTypeList = MailboxFolderFileTypes;
 
             foreach (var dravezaMailboxItemType in dravezaMailboxItemFileTypeList)
             {
@@ -516,7 +527,7 @@ namespace AlveTro.Services
                             DirectoryHelper.MoveFolderToFolder(memberNumberOldNoPaddingPath, memberNumberPath, true);
                         }
 
-                        var dravezaMailboxItemFileTypeList = Enum.GetValues<DRAVEZAMailboxFileType>().Cast<DRAVEZAMailboxFileType>().Where(t => t is DRAVEZAMailboxFileType.POSLOAD or DRAVEZAMailboxFileType.ORDCNFM or DRAVEZAMailboxFileType.RTL_INV);
+                        var dravezaMailboxItemFileTypeList = MailboxFolderFileTypes;
 
                         foreach (var dravezaMailboxItemType in dravezaMailboxItemFileTypeList)
                         {
