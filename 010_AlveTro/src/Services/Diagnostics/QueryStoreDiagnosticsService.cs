@@ -485,7 +485,7 @@ WHERE mi.TableName = @TableName AND mi.IsEnabled = 1",
                     // When the table's data has changed, an index already on disk is rebuilt
                     // rather than left as it is.
                     var sql = dataOnChange && existingOnDisk.Contains(index.IndexName)
-                        ? $"ALTER INDEX [{index.IndexName.Replace("]", "]]")}] ON [{tableName.Replace("]", "]]")}] REBUILD" + (online ? " WITH (ONLINE = ON)" : "")
+                        ? $"ALTER INDEX {QuoteSqlIdentifier(index.IndexName)} ON {QuoteSqlIdentifier(tableName)} REBUILD" + (online ? " WITH (ONLINE = ON)" : "")
                         : online ? WithOnlineOption(index.CreateStatement) : index.CreateStatement;
                     await connection.ExecuteAsync(sql, commandTimeout: IndexMaintenanceCommandTimeoutSeconds);
                     await connection.ExecuteAsync(@"
