@@ -21,6 +21,13 @@ public class RoundingSql
         => $"ROUND({setFuturePriceSql}, 2) > 0";
 
     /// <summary>
+    /// The caller's filter without a leading WHERE keyword (in any case), so it can follow the
+    /// statement's own WHERE or AND. A WHERE later in the text, as in a subquery, is kept.
+    /// </summary>
+    private static string WithoutLeadingWhere(string whereSQL)
+        => Regex.Replace(whereSQL, @"^\s*WHERE\b", string.Empty, RegexOptions.IgnoreCase);
+
+    /// <summary>
     /// Escapes Like wildcard characters (%, _, [) so an arbitrary string is compared literally.
     /// The backslash escape character itself is escaped first so it cannot accidentally escape
     /// the wildcards added afterwards. Callers must emit "ESCAPE '\'" alongside these patterns.
@@ -200,7 +207,7 @@ WHERE NOT ({ZeroPriceGuard(setFuturePriceSql)}){scopeClause}";
             // This check ignores case, unlike the older overload, so "where" is stripped too.
             if (whereSQL.Contains("WHERE", StringComparison.OrdinalIgnoreCase))
             {
-                whereSQL = Regex.Replace(whereSQL, @"^\s*WHERE\b", string.Empty, RegexOptions.IgnoreCase);
+                whereSQL = WithoutLeadingWhere(whereSQL);
             }
 
             whereClause = "WHERE " + whereSQL.Trim();
@@ -245,7 +252,7 @@ END";
         // here.
         if (whereSQL.Contains("WHERE", StringComparison.OrdinalIgnoreCase))
         {
-            whereSQL = Regex.Replace(whereSQL, @"^\s*WHERE\b", string.Empty, RegexOptions.IgnoreCase);
+            whereSQL = WithoutLeadingWhere(whereSQL);
         }
 
         // The guard keeps rows whose source price rounds to 0 or below untouched.
@@ -382,7 +389,7 @@ LEFT OUTER JOIN (
 
         // Strip leading WHERE so it can be appended after AND
         if (!string.IsNullOrEmpty(whereSQL) && whereSQL.Contains("WHERE", StringComparison.OrdinalIgnoreCase))
-            whereSQL = Regex.Replace(whereSQL, @"^\s*WHERE\b", string.Empty, RegexOptions.IgnoreCase);
+            whereSQL = WithoutLeadingWhere(whereSQL);
 
         // Rows with no matching level survive the RIGHT OUTER JOIN with a NULL NewRounding, so
         // they get FuturePrice 0 unless noDecreases lifts them to CurrentPrice.
@@ -536,7 +543,7 @@ $@" FMargin = {InlineFuturePriceMargin(cur, setExpr, $"[{table}].Cost", $"[{tabl
         if (!string.IsNullOrEmpty(whereSQL) &&
             whereSQL.Contains("WHERE", StringComparison.OrdinalIgnoreCase))
         {
-            whereSQL = Regex.Replace(whereSQL, @"^\s*WHERE\b", string.Empty, RegexOptions.IgnoreCase)
+            whereSQL = WithoutLeadingWhere(whereSQL)
                                .Trim();
         }
 
@@ -611,7 +618,7 @@ WHERE @Increment > 0
         if (!string.IsNullOrEmpty(whereSQL) &&
             whereSQL.Contains("WHERE", StringComparison.OrdinalIgnoreCase))
         {
-            whereSQL = Regex.Replace(whereSQL, @"^\s*WHERE\b", string.Empty, RegexOptions.IgnoreCase)
+            whereSQL = WithoutLeadingWhere(whereSQL)
                                .Trim();
         }
 
