@@ -774,13 +774,18 @@ public class CentralSemaphoreRepository : IDisposable
     }
 
     /// <summary>
+    /// The most finished waits the history holds: MaxRecentSamples per operation type.
+    /// </summary>
+    private static readonly int MaxCompletedWaits = MaxRecentSamples * Enum.GetValues<SqlOperationType>().Length;
+
+    /// <summary>
     /// Adds a finished wait to the history, starting a new history once it holds more than
     /// MaxRecentSamples entries per operation type
     /// </summary>
     private void AddCompletedWait(SemaphoreWaitInfo waitInfo)
     {
         _completedWaits.Add(waitInfo);
-        if (_completedWaits.Count > MaxRecentSamples * Enum.GetValues<SqlOperationType>().Length)
+        if (_completedWaits.Count > MaxCompletedWaits)
         {
             _completedWaits.Clear();
         }
