@@ -455,9 +455,16 @@ namespace AeadCiphers {
 			if (0 < GetAutoReconnect()) {
 				// The live mappings are copied before being cleared below, and only when
 				// auto-reconnect is on. Without auto-reconnect the tunnels are not restored.
-				backupLocalHostsByPort = (System.Collections.Hashtable) localHostsByPort.Clone();
-				backupLocalPortsByPort = (System.Collections.Hashtable) localPortsByPort.Clone();
-				backupRemoteHostsByPort = (System.Collections.Hashtable) remoteHostsByPort.Clone();
+				// While tunnels are still being re-established, the saved ports not yet restored
+				// are kept; otherwise the backups start over from the live mappings.
+				if (!reestablishPending) {
+					backupLocalHostsByPort.Clear();
+					backupLocalPortsByPort.Clear();
+					backupRemoteHostsByPort.Clear();
+				}
+				foreach (System.Collections.DictionaryEntry entry in localHostsByPort) backupLocalHostsByPort[entry.Key] = entry.Value;
+				foreach (System.Collections.DictionaryEntry entry in localPortsByPort) backupLocalPortsByPort[entry.Key] = entry.Value;
+				foreach (System.Collections.DictionaryEntry entry in remoteHostsByPort) backupRemoteHostsByPort[entry.Key] = entry.Value;
 			}
 			tunnelStates = new System.Collections.Hashtable();
 			localHostsByPort.Clear();
@@ -492,9 +499,15 @@ namespace AeadCiphers {
 					forwardingChannel.SetOpenState(true);
 				} catch (EngineException error) {
 					OnError(error._2kd(), ("Error when creating forwarding connection: " + EngineException._u0A(error)));
-					// If the local connection fails, only the error is reported. The SSH channel
-					// stays open without a relay.
-					forwardingChannel = null;
+					// If the local connection fails, the error is reported and the relay is closed,
+					// so the SSH channel is closed when the forwarding channels are processed.
+					if (forwardingChannel != null) {
+						try {
+							forwardingChannel.SetOpenState(false);
+							forwardingChannel._yvc();
+						} catch (System.Exception) {
+						}
+					}
 				}
 				if (forwardingChannel != null) {
 					AddForwardingChannel(forwardingChannel);
