@@ -185,7 +185,16 @@ namespace AeadCiphers
 
 		private int ReadInt(StreamAdapter stream)
 		{
-			stream.Read(intBuffer, 0, 4);
+			int total = 0;
+			while (total < 4)
+			{
+				int read = stream.Read(intBuffer, total, 4 - total);
+				if (read <= 0)
+				{
+					throw new IOException("Unexpected end of file");
+				}
+				total += read;
+			}
 			return BufferHelper.ToInt32(intBuffer, 0, 4);
 		}
 	}
