@@ -97,7 +97,7 @@ namespace AeadCiphers
 
 		/// <summary>
 		/// Null and empty strings are both written as length 0 and read back as "". The prefix is
-		/// the character count, not the byte count.
+		/// the byte count, not the character count.
 		/// </summary>
 		private void WriteString(StreamAdapter stream, string text)
 		{
@@ -106,8 +106,8 @@ namespace AeadCiphers
 				WriteInt(stream, 0);
 				return;
 			}
-			WriteInt(stream, text.Length);
 			byte[] array = BufferHelper.GetBytes(text);
+			WriteInt(stream, array.Length);
 			stream.Write(array, 0, array.Length);
 		}
 
