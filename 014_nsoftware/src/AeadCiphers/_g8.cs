@@ -46,23 +46,28 @@ namespace AeadCiphers {
 			if (this.BagTypeId.oid.Equals(OidRegistry.ShroudedKeyBagId))
 			{  // PKCS8ShroudedKey bag
 				pos = this.BagValue._Pte(inputBuff, pos, new EncryptedBundle());
-				if (!this.BagTypeId.isComplete) {
+				if (!this.BagValue.isComplete) {
 					return pos;
 				}
 			} else if (BagTypeId.oid.Equals(OidRegistry.CertBagId))
 			{  // Certificate bag
 				pos = this.BagValue._Pte(inputBuff, pos, new CertBagInfo());
-				if (!this.BagTypeId.isComplete) {
+				if (!this.BagValue.isComplete) {
 					return pos;
 				}
 			} else if (BagTypeId.oid.Equals(OidRegistry.KeyBagId))
 			{  // Key bag
 				pos = this.BagValue._Pte(inputBuff, pos, new KeyBag2());
-				if (!this.BagTypeId.isComplete) {
+				if (!this.BagValue.isComplete) {
 					return pos;
 				}
 			} else {
-				new EngineException(224, "Unrecognized Content-Type object identifier " + this.BagTypeId.oid);
+				// Other bag types (CRL, secret, nested contents) are not decoded; their value is
+				// still read past so the next bag starts at the right position, and callers skip them.
+				pos = this.BagValue.ParseAt(inputBuff, pos);
+				if (!this.BagValue.isComplete) {
+					return pos;
+				}
 			}
 			// Attributes are looked for only when bytes remain after the value.
 			if (pos < inputBuff.Length) {
