@@ -170,9 +170,9 @@ namespace AeadCiphers
             public override byte[] TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount)
             {
                 buffer.Append(inputBuffer, inputOffset, inputCount);
-                // Only inputCount bytes of the buffer are processed here, not the full buffered
-                // length.
-                CcmHelper.ProcessCcm(parameters, buffer.GetBuffer(), 0, inputCount, false);
+                // The full buffered length is processed here, not only the inputCount bytes of the
+                // final call.
+                CcmHelper.ProcessCcm(parameters, buffer.GetBuffer(), 0, buffer.GetLength(), false);
                 return buffer.ToArray();
             }
         }
@@ -614,6 +614,7 @@ namespace AeadCiphers
 
             public override void Reinitialize(byte[] iv, byte[] aad, byte[] mac, int tagsize)
             {
+                context.Tag = mac;
                 GcmManagedCore.Initialize(context, false, key, iv, aad, tagsize);
             }
 
