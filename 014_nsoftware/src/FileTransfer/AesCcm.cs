@@ -147,9 +147,9 @@ namespace FileTransfer
 			public override byte[] TransformFinalBlock(byte[] input, int inputOffset, int inputCount)
 			{
                 accumulator._XuE(input, inputOffset, inputCount);
-                // Only inputCount is passed as the length, not the accumulated total, so data
-                // buffered by earlier ProcessBlock calls is not counted in the length.
-                CcmProcessor.ProcessCcm(parameters, accumulator._OyB(), 0, inputCount, false);
+                // The accumulated total is passed as the length, so data buffered by earlier
+                // ProcessBlock calls is counted in the length.
+                CcmProcessor.ProcessCcm(parameters, accumulator._OyB(), 0, accumulator._OUb(), false);
                 return accumulator._4JC();
 			}
 		}
