@@ -146,6 +146,7 @@ namespace FileTransfer
 
             public override void Reinitialize(byte[] IV, byte[] AAD, byte[] tag, int tl)
             {
+                state.tag = tag;
                 OcbProcessor._fod(state, false, key, IV, AAD, tl);
             }
 
@@ -183,12 +184,14 @@ namespace FileTransfer
                 // received tag; encDec holds plaintext even when this throws.
                 OcbProcessor._p6C(state, encDec, block);
 
+                int diff = 0;
                 for (int i = 0; i < state.tagSize; i++)
                 {
-                    if (block[i] != state.tag[i])
-                    {
-                        throw new SshException(2001, message);
-                    }
+                    diff |= block[i] ^ state.tag[i];
+                }
+                if (diff != 0)
+                {
+                    throw new SshException(2001, message);
                 }
 
                 return encDec;
