@@ -325,10 +325,16 @@ namespace FileTransfer
             // Holding the send lock during start keeps SendQueuedAsync from sending until the
             // start finishes.
             await sendLock.WaitAsync();
-            SetActive(true);
+            try
+                {
+                SetActive(true);
 
-            await base.StartAsync().ConfigureAwait(false);
-            sendLock.Release();
+                await base.StartAsync().ConfigureAwait(false);
+                }
+            finally
+                {
+                sendLock.Release();
+                }
         }
 
         internal override async Task WaitForDataAsync(int timeout)
