@@ -300,11 +300,17 @@ namespace AeadCiphers
 			}
 			finally
 			{
-				NotifyEntry(packet, true);
-				lock (SyncRoot)
+				try
 				{
-					sending = false;
-					ThreadWaiter.PulseAll(SyncRoot);
+					NotifyEntry(packet, true);
+				}
+				finally
+				{
+					lock (SyncRoot)
+					{
+						sending = false;
+						ThreadWaiter.PulseAll(SyncRoot);
+					}
 				}
 			}
 		}

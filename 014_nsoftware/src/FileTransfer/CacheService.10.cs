@@ -24,7 +24,7 @@ namespace FileTransfer
 				CacheService owner = this.Owner;
 				try
 				{
-					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter configuredTaskAwaiter;
+					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter configuredTaskAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 					// States 0 and 1 both resume from a WaitForIdleAsync await, so the stored
 					// awaiter is finished here before either loop is re-entered.
 					if (num == 0 || num == 1)
@@ -40,6 +40,7 @@ namespace FileTransfer
 						// After resuming in state 1 the idle wait has already passed, so only the
 						// key exchange loop is re-entered.
 						bool waitForIdle = resumedState != 1;
+						ClaimRetry:
 						if (waitForIdle)
 						{
 							// Only one receive may run at a time. The receiving flag is re-checked
@@ -78,7 +79,15 @@ namespace FileTransfer
 						}
 						// The flag is claimed only after both waits, and the error and result
 						// slots are reset so nothing from an earlier run leaks in.
-						owner.receiving = true;
+						lock (owner.receiveLock)
+						{
+							if (owner.receiving)
+							{
+								waitForIdle = true;
+								goto ClaimRetry;
+							}
+							owner.receiving = true;
+						}
 						this.PendingError = null;
 						this.ResultSlot = 0;
 					}
@@ -131,7 +140,17 @@ namespace FileTransfer
 						num = -1;
 						this.State = num;
 					}
-					configuredTaskAwaiter.GetResult();
+					if (this.PendingError == null)
+					{
+						try
+						{
+							configuredTaskAwaiter.GetResult();
+						}
+						catch (Exception ex3)
+						{
+							this.PendingError = ex3;
+						}
+					}
 					// Waiters are woken under the same lock so each of them sees the cleared flag.
 					// This happens before any held error is rethrown; otherwise later receives
 					// would wait forever.
