@@ -55,11 +55,11 @@ namespace AeadCiphers
 		public static byte[] BuildChain(NativeCertificate certificate)
 		{
 			ChainBuilder builder = new ChainBuilder();
-			NativeCertificate[] candidates = certificate._oiA();
+			List<NativeCertificate> candidates = new List<NativeCertificate>(certificate._oiA());
 			ScpIO.ObjectList chain = new ScpIO.ObjectList();
 			chain.Add(certificate);
 			NativeCertificate current = certificate;
-			for (int i = 0; i < candidates.Length; i++)
+			for (int i = 0; i < candidates.Count; i++)
 			{
 				NativeCertificate candidate = candidates[i];
 				if (!BufferHelper._rwb(current._ACf(), candidate._ACf()))
@@ -69,6 +69,7 @@ namespace AeadCiphers
 						if (VerifyCertificateSignature(current._ACf(), candidate._ACf()))
 						{
 							chain._0Qd(candidate, 0);
+							candidates.RemoveAt(i);
 							current = candidate;
 							i = -1;
 						}

@@ -16,11 +16,11 @@ namespace FileTransfer
 		public static byte[] EncodeChain(CertificateHandle certificate)
 		{
 			ChainEncoder encoder = new ChainEncoder();
-			CertificateHandle[] candidates = certificate._A5e();
+			List<CertificateHandle> candidates = new List<CertificateHandle>(certificate._A5e());
 			AlgorithmList chain = new AlgorithmList();
 			chain.Add(certificate);
 			CertificateHandle current = certificate;
-			for (int i = 0; i < candidates.Length; i++)
+			for (int i = 0; i < candidates.Count; i++)
 			{
 				CertificateHandle candidate = candidates[i];
 				// Candidates equal to the current link by this comparison are skipped, so a
@@ -41,6 +41,7 @@ namespace FileTransfer
 						break;
 					}
 					chain._iIf(candidate, 0);
+					candidates.RemoveAt(i);
 					current = candidate;
 					// Setting -1 makes the loop's increment restart the scan at 0 for the next
 					// link.
