@@ -423,9 +423,7 @@ namespace AeadCiphers {
     }
 
     public static List<NativeCertificate> GetWindowsIntermediateCas(bool includeMachineStore) {
-      // The store contents are cached under a fixed key after the first call. Later calls return
-      // the cached list even if includeMachineStore differs.
-      List<NativeCertificate> list = CertificateCache._z3f("WINDOWS_INTERMEDIATE_CAS");
+      List<NativeCertificate> list = CertificateCache._z3f(includeMachineStore ? "WINDOWS_INTERMEDIATE_CAS_MACHINE" : "WINDOWS_INTERMEDIATE_CAS");
       if (list != null) {
         return list;
       }
@@ -436,12 +434,12 @@ namespace AeadCiphers {
           list.AddRange(LoadCertificatesFromStore("CA", StoreLocation.LocalMachine));
         }
       }
-      CertificateCache._k9("WINDOWS_INTERMEDIATE_CAS", list);
+      CertificateCache._k9(includeMachineStore ? "WINDOWS_INTERMEDIATE_CAS_MACHINE" : "WINDOWS_INTERMEDIATE_CAS", list);
       return list;
     }
 
     public static List<NativeCertificate> GetWindowsTrustedRootCas(bool includeMachineStore) {
-      List<NativeCertificate> list = CertificateCache._z3f("WINDOWS_TRUSTED_ROOT_CAS");
+      List<NativeCertificate> list = CertificateCache._z3f(includeMachineStore ? "WINDOWS_TRUSTED_ROOT_CAS_MACHINE" : "WINDOWS_TRUSTED_ROOT_CAS");
       if (list != null) {
         return list;
       }
@@ -452,7 +450,7 @@ namespace AeadCiphers {
           list.AddRange(LoadCertificatesFromStore("Root", StoreLocation.LocalMachine));
         }
       }
-      CertificateCache._k9("WINDOWS_TRUSTED_ROOT_CAS", list);
+      CertificateCache._k9(includeMachineStore ? "WINDOWS_TRUSTED_ROOT_CAS_MACHINE" : "WINDOWS_TRUSTED_ROOT_CAS", list);
       return list;
     }
 
