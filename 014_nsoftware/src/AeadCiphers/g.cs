@@ -47,7 +47,7 @@ namespace AeadCiphers
 		{
 			get 
 			{
-				return 128;
+				return 16;
 			}
 		}
 
@@ -55,7 +55,7 @@ namespace AeadCiphers
 		{
 			get 
 			{
-				return 128;
+				return 16;
 			}
 		}
 

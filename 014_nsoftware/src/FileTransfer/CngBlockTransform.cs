@@ -12,14 +12,13 @@ namespace FileTransfer
 				//AES blocksize is always 16, so just return this value
 				public int InputBlockSize
 				{
-						// Sizes are reported in bits, 16 bytes << 3 = 128, and not in bytes as
-						// ICryptoTransform usually expects.
-						get { return 16 << 3; }
+						// Sizes are reported in bytes, as ICryptoTransform expects.
+						get { return 16; }
 				}
 
 				public int OutputBlockSize
 				{
-						get { return 16 << 3; }
+						get { return 16; }
 				}
 
 				public bool CanTransformMultipleBlocks
