@@ -105,6 +105,10 @@ namespace AeadCiphers
 				prime2Length = (int) BufferHelper.ReadLittleEndian(blob, offset, 4);
 				offset += 4;
 			}
+			else
+			{
+				offset += 8;
+			}
 
 			// Blob order is exponent, modulus, P, Q, DP, DQ, InverseQ, D. DP and InverseQ are
 			// prime1Length long, DQ is prime2Length long, and D is modulusLength long.

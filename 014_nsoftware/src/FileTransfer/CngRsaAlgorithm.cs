@@ -40,8 +40,7 @@ namespace FileTransfer
 				/// <param name="parameters">The public/private key data to associate.</param>
 				public void ImportKey(RSAParameters parameters)
 				{
-						// Importing replaces the native key handle; keyParameters is refreshed
-						// only by a later export.
+						// Importing replaces the native key handle and keyParameters.
 						ImportNativeKey(parameters);
 				}
 
@@ -145,7 +144,7 @@ namespace FileTransfer
 						// The header is six little-endian 32-bit fields: magic, bit length,
 						// exponent length, modulus length, prime1 length, prime2 length. The prime
 						// lengths are also present in public blobs and are skipped by the offset
-						// arithmetic only for private kinds.
+						// arithmetic for every kind.
 						offset += 4;
 
 						//key bit length, not needed
@@ -161,14 +160,18 @@ namespace FileTransfer
 						offset += 4;
 						int prime1Length = 0;
 						int prime2Length = 0;
-						// For a public blob the two prime-length fields are not read, so the
-						// exponent is read from offset 16.
+						// For a public blob the two prime-length fields are not read, but they
+						// are skipped, so the exponent is read from offset 24.
 						if (kind == ChecksumTypes.FullPrivateBlobType || kind == ChecksumTypes.PrivateBlobType)
 						{
 								prime1Length = (int)StringHelper.ToUInt32(blob, offset, 4); //prime1
 								offset += 4;
 								prime2Length = (int)StringHelper.ToUInt32(blob, offset, 4); //prime2
 								offset += 4;
+						}
+						else
+						{
+								offset += 8;
 						}
 
 						// Data follows the header in the order exponent, modulus, P, Q, DP, DQ,
