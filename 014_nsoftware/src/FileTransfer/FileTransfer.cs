@@ -245,7 +245,7 @@ namespace FileTransfer {
        /// <summary>
        /// Builds one chain from the first certificate: issuers found in the pool are put in front
        /// of it, then certificates issued by the last record are appended. A certificate
-       /// linked to none of these is not copied back into the list.
+       /// linked to none of these is kept after the chain, in its original order.
        /// </summary>
        private void SortChain(AlgorithmList chain) {
          AlgorithmList ordered;
@@ -273,6 +273,7 @@ namespace FileTransfer {
    current= subject;
            ordered.Add(current);
          }
+         for (int index = 0; index < chain.Count; index++) { ordered.Add(chain[index]); }
          chain.Clear();   
          for (int index = 0; index < ordered.Count; index++) {               chain.Add(ordered[index]); }
        }
