@@ -1680,7 +1680,7 @@ namespace AeadCiphers
 			{
 				string key = (string)enumerator.Current;
 				Channel channel = (Channel)ThreadWaiter.Get(channels, key);
-				if (error != null)
+				if (error != null && channel != null)
 				{
 					channel.SetError(error.GetCode(), error.GetDescription());
 				}

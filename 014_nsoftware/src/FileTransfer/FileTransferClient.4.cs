@@ -51,7 +51,7 @@ while(enumerator.MoveNext())
 {
 string key = (string)enumerator.Current;
 UploadSession item = (UploadSession)CollectionHelper.GetValue(items, key);
-if(failure != null)
+if(failure != null && item != null)
 item.SetStatus(failure.GetErrorCode(), failure.GetErrorMessage());
 if(item is CommandSession)
 {
