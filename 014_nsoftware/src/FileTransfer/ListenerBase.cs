@@ -222,11 +222,11 @@ namespace FileTransfer {
                 try {
                     // The ExclusiveAddressUse option is not set when running on Mono.
                     if ((System.Type.GetType("Mono.Runtime", false) == null)) {
-                        listenSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ExclusiveAddressUse, allowAddressSharing ? 1 : 0);
+                        listenSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ExclusiveAddressUse, allowAddressSharing ? 0 : 1);
                     }
                 } catch (System.TypeLoadException) { }
-                if (!((int)listenSocket.GetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress) == 1) != allowAddressSharing) {
-                    listenSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress, allowAddressSharing ? 0 : 1);
+                if (((int)listenSocket.GetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress) == 1) != allowAddressSharing) {
+                    listenSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress, allowAddressSharing ? 1 : 0);
                 }
             } catch (Exception ex) {
                 listenSocket = null;
