@@ -209,6 +209,12 @@ namespace FileTransfer
 					await this.FinalizeAsync().ConfigureAwait(false);
 				}
 			}
+			catch (TaskCanceledException)
+			{
+				// A cancellation removes the task as well.
+				RemoveTask(session);
+				throw;
+			}
 			catch (SshException)
 			{
 				// The task is removed before the error is rethrown so a failed transfer does not

@@ -233,10 +233,15 @@ namespace FileTransfer {
                         await FinalizeAsync().ConfigureAwait(false);
                     }
                 }
+                catch (TaskCanceledException)
+                {
+                    // A cancellation removes the task as well.
+                    RemoveTask(request);
+                    throw;
+                }
                 catch (SshException ex)
                 {
-                    // Only SSH failures remove the task here; a cancellation propagates to the
-                    // caller after the cache reference is released.
+                    // SSH failures remove the task here.
                     RemoveTask(request);
                     throw ex;
                 }

@@ -50,8 +50,12 @@ namespace FileTransfer {
 
 					await FinalizeAsync().ConfigureAwait(false);
 				}
+			} catch (TaskCanceledException) {
+				// A cancellation drops the queued request as well.
+				RemoveTask(state);
+				throw;
 			} catch (SshException ex) {
-				// Only SSH failures drop the queued request; a cancellation leaves it queued.
+				// SSH failures drop the queued request.
 				RemoveTask(state);
 				throw ex;
 			} finally {
