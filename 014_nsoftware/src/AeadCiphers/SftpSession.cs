@@ -3277,7 +3277,7 @@ namespace AeadCiphers
             string oldPath = packet.ReadString("UTF-8");
             string newPath = packet.ReadString("UTF-8");
             int flags = 0;
-            if (_serverVersion > 3)
+            if (_serverVersion > 4)
             {
                 flags = packet.ReadInt32();
             }

@@ -696,7 +696,7 @@ namespace AeadCiphers
 			string oldPath = packet.ReadString("UTF-8");
 			string newPath = packet.ReadString("UTF-8");
 			int flags = 0;
-			if (negotiatedVersion > 3)
+			if (negotiatedVersion > 4)
 			{
 				flags = packet.ReadInt32();
 			}

@@ -55,9 +55,9 @@ namespace FileTransfer {
 			string oldPath = packet._SFB("UTF-8");
 			string newPath = packet._SFB("UTF-8");
 			int flags = 0;
-			// The rename flags field is read only when the agreed version is above 3, because
+			// The rename flags field is read only when the agreed version is above 4, because
 			// earlier versions send no flags after the two paths.
-			if (this.headerVersion > 3) {
+			if (this.headerVersion > 4) {
 				flags = packet._6H();
 			}
 			int[] results = new int[1];
