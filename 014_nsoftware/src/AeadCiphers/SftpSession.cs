@@ -122,6 +122,7 @@ namespace AeadCiphers
             SetMaxPayloadSize(32768);
             _isClient = true;
             _remoteWorkingDirectory = ".";
+            _syncRoot = new object();
         }
 
         internal SftpSession(SshSession session, string channelType, string channelId) : base(session, channelType, channelId)
@@ -622,9 +623,11 @@ namespace AeadCiphers
                 return null;
             }
             long grace = 0L;
+            bool anyFree;
             ObjectList expired = new ObjectList();
             do
             {
+                anyFree = false;
                 IEnumerator keys = ThreadWaiter.GetKeys(_handleCache);
                 while (keys.MoveNext())
                 {
@@ -635,10 +638,14 @@ namespace AeadCiphers
                         _handleCache.Remove(key);
                         expired.Add(entry.Handle);
                     }
+                    else if (entry.RefCount == 0)
+                    {
+                        anyFree = true;
+                    }
                 }
                 grace += (long)500;
             }
-            while (_handleCache.Count > CacheCountLimit);
+            while (_handleCache.Count > CacheCountLimit && anyFree);
             _cacheSweepTime = ArrayHelper.CurrentTimeMillis() + (long)_retryDelayMs;
             return expired;
         }

@@ -99,6 +99,7 @@ internal SftpSession(string name): base(name)  {
   ResizeWindow(32768);
   _standalone = true;
   _basePath = ".";
+  _syncRoot = new object();
 }
 internal SftpSession(SshSessionBase session, string channelType, string channelName): base(session, channelType, channelName)  {
   _transfers.Clear();
@@ -107,8 +108,7 @@ internal SftpSession(SshSessionBase session, string channelType, string channelN
   Ready = true;
   _lengthBytes = new byte[4];
   // Shares the parent session's lock, so queue changes here are serialised with the session. The
-  // name-only constructor leaves _syncRoot null, and any of the locked queue methods would then
-  // throw.
+  // name-only constructor uses a lock object of its own.
   _syncRoot = session.SyncRoot;
   // Standalone only when the parent session does not provide the SFTP operations itself.
   _standalone = !(session is ISftpOperations);
@@ -431,12 +431,13 @@ private CertificateModel.AlgorithmList PurgeCache() {
     return null;
   }
   long age = 0;
+  bool anyFree;
   CertificateModel.AlgorithmList removed = new CertificateModel.AlgorithmList();
   // Each pass widens the expiry window by MaxCacheEntries milliseconds of clock time, so entries
   // not yet expired are dropped early until the count fits. Only entries with a zero reference
-  // count are ever removed, so if more than MaxCacheEntries entries stay referenced this loop does
-  // not end.
+  // count are ever removed, and the loop stops once none of those remain.
   do {
+    anyFree = false;
     System.Collections.IEnumerator keys = CollectionHelper.GetKeys(_cache);
     while(keys.MoveNext()) {
       string key = (string) keys.Current;
@@ -448,10 +449,12 @@ private CertificateModel.AlgorithmList PurgeCache() {
         // a snapshot; a live Hashtable enumerator would throw here.
         _cache.Remove(key);
         removed.Add(entry.Data);
+      } else if(entry.Length == 0) {
+        anyFree = true;
       }
     }
     age += MaxCacheEntries;
-  } while(_cache.Count > MaxCacheEntries);
+  } while(_cache.Count > MaxCacheEntries && anyFree);
   // The next cleanup is scheduled from the retry delay, not from the cache lifetime.
   _nextCacheCleanup = CertificateModel.Clock.Now() + _retryDelay;
   return removed;
