@@ -65,7 +65,9 @@ namespace FileTransfer
 				}
 				throw new SshException(1109, "Hashes do not match. The remote file is different from the localfile.");
 			} finally {
-				await AppendAsync(transfer.GetBuffer()).ConfigureAwait(false);
+				if (transfer != null) {
+					await AppendAsync(transfer.GetBuffer()).ConfigureAwait(false);
+				}
 			}
 		}
 
