@@ -449,7 +449,7 @@ namespace AeadCiphers {
         }
       } else if (e._CO("AltSSHCertCount")) {
         if (e._L6c()) {
-          return serverIdentities.Count.ToString();
+          return Math.Max(serverIdentities.Count - 1, 0).ToString();
         } else {
           // The value given is one below the wanted list size; for example, 2 gives a list of 3
           // entries, with the primary at index 0. The loop only ever grows the list, and the other

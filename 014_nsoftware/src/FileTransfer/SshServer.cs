@@ -425,7 +425,7 @@ if (request._FJe("AltSSHCertCount"))
 {
 if (request._Qdd())
 {
-return altCertificates.Count.ToString();
+return System.Math.Max(altCertificates.Count - 1, 0).ToString();
 }
 // The stored list has one more entry than the count given, so slot 0 is kept apart from the
 // alternates. For example, AltSSHCertCount=2 gives a list of 3. Growing adds empty handles. Any
