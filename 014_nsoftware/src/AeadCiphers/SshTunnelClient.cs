@@ -316,7 +316,7 @@ if (IsUnconfigured ( ) )
 {
 SocksHandshake by = ( SocksHandshake )( ThreadWaiter . Get ( pendingHandshakes , e ) );
 // The handshake still owns the incoming bytes. They are not forwarded to the channel.
-if (by . GetState ( ) != 0 )
+if (by != null && by . GetState ( ) != 0 )
 {
 by . ProcessInput ( o );
 // The channel opens only after a request names both a host and a nonzero port.

@@ -448,7 +448,7 @@ namespace FileTransfer
 		if (this.IsIdle())
 		{
 			PendingForward pending = (PendingForward)CollectionHelper._c3B(this._pendingForwards, channelId);
-			if (pending._kkF() != 0)
+			if (pending != null && pending._kkF() != 0)
 			{
 				await pending._hcF(data).ConfigureAwait(false);
 				// A forward is opened only once the pending data has supplied both a non-empty
