@@ -425,7 +425,7 @@ namespace FileTransfer
                 {
                     break;
                 } 
-				else if (e.Equals("ssh-dss") || (!key.IsPlainKey() && e.Equals("x509v3-sign-dss")))
+				else if (key.GetKeyType() != 1 && key.GetKeyType() != 3 && key.GetKeyType() != 4 && (e.Equals("ssh-dss") || (!key.IsPlainKey() && e.Equals("x509v3-sign-dss"))))
 				{
 					break;
 				}
