@@ -3929,7 +3929,7 @@ ThreadWaiter.NotifyAll(SyncRoot);
 // They are held back until EnableCompression creates the inflater.
 if (PacketQueue.Count > 0 && ServerCompressionName.Equals("zlib@openssh.com") && GetMessageType(packet) == 52) {
 if (remaining > 0) {
-PendingInput.AppendSegment(data, offset, data.Length);
+PendingInput.AppendSegment(data, offset, remaining);
 }
 SetReceiving(false);
 return;

@@ -468,7 +468,7 @@ namespace FileTransfer
 						// append remaining bytes
 						if (remaining > 0)
 						{
-							IncomingQueue.Append(buffer, offset, buffer.Length);
+							IncomingQueue.Append(buffer, offset, remaining);
 						}
 
 						await ProcessQueuedAsync(false).ConfigureAwait(false);
