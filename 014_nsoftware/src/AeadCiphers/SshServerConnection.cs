@@ -734,7 +734,7 @@ namespace AeadCiphers
       }
       else {  // Allow channel
         SshChannel channel = CreateChannelObject (this, channelType, channelId);
-        channel._sRD(NextChannelIndex, GetMaxWindowSize(), GetMaxPacketSize());
+        channel._sRD(index, GetMaxWindowSize(), GetMaxPacketSize());
         channel._7yD(senderChannel, windowSize, maxPacketSize);
         channel._Nte (IsForwardingAllowed());
         ThreadWaiter._1rf(ChannelTable, key, channel);

@@ -3133,7 +3133,7 @@ packet.WriteString("");
 }
 else {
 SshChannel channel = CreateChannelObject(this, channelType, index.ToString() ?? "");
-channel.Initialize(NextChannelIndex, GetMaxWindowSize(), GetMaxPacketSize());
+channel.Initialize(index, GetMaxWindowSize(), GetMaxPacketSize());
 channel.SetRemoteInfo(remoteId, remoteWindow, remoteMaxPacket);
 ThreadWaiter.Put(ChannelTable, index.ToString() ?? "", channel);
 packet = NewPacket(91);

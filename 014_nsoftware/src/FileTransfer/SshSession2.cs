@@ -594,7 +594,7 @@ namespace FileTransfer {
 			}
 			if (accepted[0]) {
 				SshChannel2 channel = this.CreateChannel(this, channelType, channelId);
-				channel.SetLocalWindow(this.ReadTimeout, this.GetMaxSendBuffer(), this.GetMaxReceiveBuffer());
+				channel.SetLocalWindow(num, this.GetMaxSendBuffer(), this.GetMaxReceiveBuffer());
 				channel.SetRemoteWindow(senderChannel, windowSize, packetSize);
 				channel.SetReadBlocking(this.GetChannelFlag());
 				CollectionHelper.Put(this.Properties, channelKey, channel);

@@ -937,9 +937,9 @@ namespace FileTransfer
                             else
                             {
                                 SshChannel2 channel = session.CreateChannel(session, ChannelKind, ChannelId.ToString() ?? "");
-                                // The local window is keyed by ReadTimeout, which equals ChannelId
-                                // after the search above.
-                                channel.SetLocalWindow(session.ReadTimeout, session.GetMaxSendBuffer(), session.GetMaxReceiveBuffer());
+                                // The local window is keyed by ChannelId, the number found by
+                                // the search above.
+                                channel.SetLocalWindow(ChannelId, session.GetMaxSendBuffer(), session.GetMaxReceiveBuffer());
                                 channel.SetRemoteWindow(RemoteId, InitialWindow, MaxPacket);
                                 CollectionHelper.SetValue(session.Properties, ChannelId.ToString() ?? "", channel);
                                 PacketBuffer = SshSessionBase.ToPacket(91);
