@@ -691,6 +691,10 @@ namespace AeadCiphers
 
         private long counter;
 
+        private long startCounter;
+
+        private int unitOffset;
+
         public int RefreshInterval = 512;
 
         private bool encrypting;
@@ -757,6 +761,10 @@ namespace AeadCiphers
 
             Transform(inputBuffer, inputOffset, inputCount, output, 0, doFinal: true);
 
+            counter = startCounter;
+            unitOffset = 0;
+            tweak = null;
+
             return output;
         }
 
@@ -780,6 +788,8 @@ namespace AeadCiphers
         public void SetCounter(long vlen)
         {
             counter = vlen;
+            startCounter = vlen;
+            unitOffset = 0;
 
             tweak = new byte[BlockSize];
 
@@ -878,7 +888,7 @@ namespace AeadCiphers
 
                 // Every RefreshInterval bytes (e.g. 512 gives every 32 blocks) the counter moves
                 // to the next data unit and the tweak is recomputed from it, not doubled further.
-                if (blockIndex % (RefreshInterval / BlockSize) == 0 && blockIndex != 0)
+                if ((unitOffset + blockIndex) % (RefreshInterval / BlockSize) == 0 && unitOffset + blockIndex != 0)
                 {
                     counter++;
                     ComputeTweak();
@@ -905,11 +915,12 @@ namespace AeadCiphers
 
             // Repeats the boundary check after the loop, so the stolen final pair starts with the
             // tweak of a fresh unit when the loop ended exactly on a boundary.
-            if (blockIndex % (RefreshInterval / BlockSize) == 0 && blockIndex != 0)
+            if ((unitOffset + blockIndex) % (RefreshInterval / BlockSize) == 0 && unitOffset + blockIndex != 0)
             {
                 counter++;
                 ComputeTweak();
             }
+            unitOffset = (unitOffset + blockIndex) % (RefreshInterval / BlockSize);
 
             if (remainder > 0)
             {

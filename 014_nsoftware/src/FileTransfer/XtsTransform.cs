@@ -17,6 +17,8 @@ namespace FileTransfer
 		private byte[] tweak;
 		private int rounds = 10;
 		private long sectorNumber;
+		private long startSector;
+		private int unitOffset;
 		private bool isEncrypt;
 		protected byte[] buffer;
         public int DataUnitSize = 512;
@@ -73,6 +75,9 @@ namespace FileTransfer
         {
             byte[] outputBuffer = new byte[inputCount];
             Process(inputBuffer, inputOffset, inputCount, outputBuffer, 0, true);
+            sectorNumber = startSector;
+            unitOffset = 0;
+            tweak = null;
             return outputBuffer;
         }
 
@@ -97,6 +102,8 @@ namespace FileTransfer
 		public void SetSectorNumber(long sector)
 		{
 			sectorNumber = sector;
+			startSector = sector;
+			unitOffset = 0;
 			tweak = new byte[BlockSize];
 			ComputeTweak();
 		}
@@ -184,7 +191,7 @@ namespace FileTransfer
 
                 // Every DataUnitSize / 16 blocks (32 for 512 bytes) the sector advances and the
                 // tweak is re-derived, so one call can span several consecutive data units.
-                if (((block % (DataUnitSize / BlockSize) == 0) && (block != 0)) )
+                if ((((unitOffset + block) % (DataUnitSize / BlockSize) == 0) && (unitOffset + block != 0)) )
                 {
                     sectorNumber++;
                     ComputeTweak();
@@ -206,11 +213,12 @@ namespace FileTransfer
 
             // The same boundary check after the loop moves to the next unit's tweak before the
             // stolen-tail blocks.
-            if (((block % (DataUnitSize / BlockSize) == 0) && (block != 0)))
+            if ((((unitOffset + block) % (DataUnitSize / BlockSize) == 0) && (unitOffset + block != 0)))
             {
                 sectorNumber++;
                 ComputeTweak();
             }
+            unitOffset = (unitOffset + block) % (DataUnitSize / BlockSize);
 
             if (partialLength > 0)
             {
