@@ -149,7 +149,7 @@ namespace AeadCiphers
 			if (Stream == null) { return; }
 			// Writing past the end first extends the file, so the gap is filled rather than
 			// failing the seek.
-			if (offset > Stream.Length) { Stream.SetLength(offset); }
+			if (!_append && offset > Stream.Length) { Stream.SetLength(offset); }
 			// In append mode the given offset is ignored and every write goes to the current end.
 			if (_append) { offset = Stream.Length; }
 			Stream.Seek(offset);
@@ -202,7 +202,7 @@ namespace AeadCiphers
 			}
 			if ((openFlags & 8) == 0 && !file.Exists()) { return 2; }
 			// The truncate bit deletes the existing file before it is reopened.
-			if ((openFlags & 16) != 0 && file.Exists()) { file.Delete(); }
+			if ((openFlags & 16) != 0 && (openFlags & 32) == 0 && file.Exists()) { file.Delete(); }
 			if ((openFlags & 32) != 0 && file.Exists()) { return 11; }
 			if ((openFlags & 4) != 0)
 			{

@@ -916,7 +916,7 @@ namespace FileTransfer
 				return;
 			}
 			// A write past the end first extends the file up to the offset.
-			if (offset > this.Stream.Length)
+			if (!this.appendMode && offset > this.Stream.Length)
 			{
 				this.Stream.SetLength(offset);
 			}
@@ -991,7 +991,7 @@ namespace FileTransfer
 			{
 				return 2;
 			}
-			if ((flags & 16) != 0 && path.Exists())
+			if ((flags & 16) != 0 && (flags & 32) == 0 && path.Exists())
 			{
 				// Truncation deletes the file so that the open below starts it empty.
 				path.Delete();
