@@ -46,11 +46,11 @@ namespace ScpIO {
                 return 0;
             }
 
-            // At end of source this returns -1, not the 0 that Stream.Read normally gives at end.
+            // At end of source this returns 0, as Stream.Read normally gives at end.
             int x = this.ReadSourceByte();
 
             if (x == -1) {
-                return -1;
+                return 0;
             }
 
             buffer[offset] = (byte)x;
