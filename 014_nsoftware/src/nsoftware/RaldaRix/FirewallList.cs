@@ -139,8 +139,8 @@ namespace nsoftware.RaldaRix {
         /// </summary>
         private static Object Wrap(Object o) { return (o is Firewall) ? o : new Firewall((NativeFirewall)o); }
         /// <summary>
-        /// Accepts either form, which lets a list built from Firewall objects, as Clone builds,
-        /// work the same as one built from native objects.
+        /// Accepts either form, which lets a list built from Firewall objects work the same as
+        /// one built from native objects.
         /// </summary>
         private static Object Unwrap(Object o) { return (o is NativeFirewall) ? o : ((Firewall)o).Unwrap(); }
         /// <summary>
@@ -220,7 +220,7 @@ namespace nsoftware.RaldaRix {
             // changes to either list do not reach the other.
             ObjectList newList = new ObjectList();
             for (int i = 0; i < this.Count; ++i)  {
-                newList.Add((Firewall)this[i].Clone());
+                newList.Add(UnwrapHelper((Firewall)this[i].Clone()));
             }
 
             return new FirewallList(newList, readOnly);

@@ -751,7 +751,7 @@ public sealed class SFTPFileAttributesList : ICloneable, IList<SFTPFileAttribute
 	public object Clone() {
 		ArrayList vec = new ArrayList();
 		for (int i = 0; i < Count; i++) {
-			vec.Add(this[i].Clone());
+			vec.Add(UnwrapHelper(this[i].Clone()));
 		}
 		return new SFTPFileAttributesList(vec, this.readOnly);
 	}

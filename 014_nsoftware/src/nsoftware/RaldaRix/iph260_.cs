@@ -733,7 +733,7 @@ namespace nsoftware.RaldaRix {
 		public object Clone() {
 			ScpIO.ObjectList copy = new ScpIO.ObjectList();
 			for(int i = 0; i < this.Count; i++) {
-				copy.Add(((SSHPrompt)this[i]).Clone());
+				copy.Add(UnwrapHelper(((SSHPrompt)this[i]).Clone()));
 			}
 			return new SSHPromptList(copy, readOnly);
 		}

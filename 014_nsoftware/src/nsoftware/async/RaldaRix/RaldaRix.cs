@@ -198,7 +198,7 @@ namespace nsoftware.async.RaldaRix {
       // its own Clone.
       AlgorithmList clone = new AlgorithmList();
       for (int i = 0; i < this.Count; i++) {
-        clone.Add(this[i].Clone());
+        clone.Add(UnwrapHelper(this[i].Clone()));
       }
       return new SFTPFileAttributesList(clone, readOnly);
     }

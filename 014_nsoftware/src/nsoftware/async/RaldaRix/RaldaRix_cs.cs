@@ -264,7 +264,7 @@ public sealed class FirewallList : ICloneable, IList<Firewall>, IList
   public Object Clone() {
       AlgorithmList tmp = new AlgorithmList();
       for (int i = 0; i < Count; i++)
-          tmp.Add(this[i].Clone());
+          tmp.Add(this[i].Unwrap().Clone());
       return new FirewallList(tmp, readOnly);
   }
 

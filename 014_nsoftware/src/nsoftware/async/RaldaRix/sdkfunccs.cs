@@ -444,7 +444,7 @@ public sealed class SSHPromptList : ICloneable, IList<SSHPrompt>, IList {
   public object Clone() {
     CertificateModel.AlgorithmList list = new CertificateModel.AlgorithmList();
     for(int i = 0; i < Count; ++i)
-      list.Add(((ICloneable)this[i]).Clone());
+      list.Add(UnwrapHelper(((ICloneable)this[i]).Clone()));
     return new SSHPromptList(list, readOnly);
   }
 }
