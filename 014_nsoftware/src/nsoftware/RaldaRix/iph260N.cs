@@ -369,7 +369,7 @@ public sealed class SSHConnectionList : ICollection<SSHConnection> {
 	public bool Remove(SSHConnection value) {
 		if (readOnly)
 			throw new NotSupportedException("Operation prohibited: list is read-only.");
-		bool result = m_List.Contains(value);
+		bool result = m_List.Contains(UnwrapHelper(value));
 		m_List.Remove(UnwrapHelper(value));
 		return result;
 	}
@@ -512,7 +512,7 @@ public sealed class SFTPFileAttributesList : ICloneable, IList<SFTPFileAttribute
 	public bool Remove(SFTPFileAttributes value) {
 		if (readOnly)
 			throw new NotSupportedException("Operation prohibited: list is read-only.");
-		bool result = m_List.Contains(value);
+		bool result = m_List.Contains(UnwrapHelper(value));
 		m_List.Remove(UnwrapHelper(value));
 		return result;
 	}
@@ -1324,7 +1324,7 @@ public sealed class SSHChannelList : System.Collections.Generic.ICollection<SSHC
 	public bool Remove(SSHChannel value) {
 		if (readOnly)
 			throw new NotSupportedException("Operation prohibited: list is read-only.");
-		bool result = m_List.Contains(value);
+		bool result = m_List.Contains(UnwrapHelper(value));
 		m_List.Remove(UnwrapHelper(value));
 		return result;
 	}
