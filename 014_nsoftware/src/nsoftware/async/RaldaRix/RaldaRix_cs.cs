@@ -52,7 +52,7 @@ public sealed class FirewallList : ICloneable, IList<Firewall>, IList
     if (readOnly) {
       throw new NotSupportedException("Operation prohibited: list is read-only.");
     }
-    bool result = m_List.Contains(value);
+    bool result = m_List.Contains(UnwrapHelper(value));
     m_List.Remove(UnwrapHelper(value));
     return result;
   }
@@ -742,7 +742,7 @@ public sealed class SFTPConnectionList : ICollection<SFTPConnection>
     }
     // The result is computed before removal, and the underlying Remove does nothing when there is
     // no match.
-    bool result = m_List.Contains(value);
+    bool result = m_List.Contains(UnwrapHelper(value));
     m_List.Remove(UnwrapHelper(value));
     return result;
   }
