@@ -189,6 +189,9 @@ internal class EccAsymmetricAlgorithm : AsymmetricAlgorithm {
 
 	public bool VerifyDataWithHash( byte[] data, byte[] signature, HashAlgorithm hasher )
 	{
+		if( _key.IsEdwards() ) {
+			return VerifyEddsa( data, signature, false, _empty );
+		}
 		return VerifyHash(hasher.ComputeHash(data), signature);
 	}
 

@@ -215,7 +215,11 @@ namespace FileTransfer
 
 		public bool VerifyDataWithHash(byte[] data, byte[] signature, System.Security.Cryptography.HashAlgorithm hasher)
 		{
-			// There is no Edwards branch here, unlike VerifyDataSha256.
+			// Edwards keys are verified over the raw data, as in VerifyDataSha256.
+			if (_key._LME() != false)
+			{
+				return EdDsaVerify(data, signature, false, EmptyBytes);
+			}
 			return VerifyHash(hasher.ComputeHash(data), signature);
 		}
 
