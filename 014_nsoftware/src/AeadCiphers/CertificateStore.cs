@@ -61,7 +61,7 @@ namespace AeadCiphers
 
 		public void SetCertificateData(byte[] data)
 		{
-			this.SetCertificateSegment(data, 0, data.Length);
+			this.SetCertificateSegment(data, 0, data == null ? 0 : data.Length);
 		}
 
 		/// <summary>
@@ -72,7 +72,7 @@ namespace AeadCiphers
 		{
 			// The copy is taken before the empty check, so RawData reflects the input even when it
 			// is empty.
-			RawData = BufferHelper._7kB(data, offset, length);
+			RawData = (data == null) ? null : BufferHelper._7kB(data, offset, length);
 
 			if (data == null || length == 0)
 			{

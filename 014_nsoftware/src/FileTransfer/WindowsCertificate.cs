@@ -61,12 +61,12 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
   public void SetCertificateBytes(byte[] cert_store)
   {
-    SetCertificateSegment(cert_store, 0, cert_store.Length);
+    SetCertificateSegment(cert_store, 0, cert_store == null ? 0 : cert_store.Length);
   }
 
   public void SetCertificateSegment(byte[] o,int os,int oct)
   {
-    _riD = StringHelper._G9E(o, os, oct);
+    _riD = (o == null) ? null : StringHelper._G9E(o, os, oct);
     int store_type = _xZd;
 
     // A null or empty array closes the current store and returns early. SetChannelInfo is not
