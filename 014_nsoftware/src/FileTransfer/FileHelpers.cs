@@ -647,13 +647,13 @@ namespace FileTransfer
         return;
       }
 
-      if (((Packet)ListHelpers.Last(o)).ReadByteAt(1) < @as) {
+      if (((Packet)ListHelpers.Last(o)).ReadByteAt(1) <= @as) {
         o.Add(e);
         return;
       }
 
       for (var by = o.Count - 2; by >= 0; by--) {
-        if (((Packet)o[by]).ReadByteAt(1) < @as) {
+        if (((Packet)o[by]).ReadByteAt(1) <= @as) {
           o.InsertAt(e, by + 1);
           return;
         }
