@@ -275,7 +275,7 @@ namespace FileTransfer {
                 await this.encodingSettings._w4A(context.FileName, 1, context.LocalPath, context.RemotePath, context.Host, this._qLd()).ConfigureAwait(false);
                 // When ReadOnly is set, the remote change, modified and access times are applied
                 // to the local file after it has been closed.
-                if (context.ReadOnly) {
+                if (context.ReadOnly && context.Options != null) {
                     await this.WriteChunkAsync(context.LocalPath,
                                  context.Options.ChangeTime,
                                  context.Options.ModifiedTime,
