@@ -223,7 +223,8 @@ namespace AeadCiphers
 		public void SetMaxChannels(int port) { remotePort = port; }
 		public int GetDefaultWindow() { return remotePort; }
 		public void SetDefaultPort(int port) { defaultPort = port; }
-		public void _DI(string host, int port) { SetVersionCore(host); SetMaxChannels(port); }
+		/// <summary>Connects to host:port (SshTunnelSession opens its forwarding and zombie-cleanup connections with it).</summary>
+		public void _DI(string host, int port) { SetVersionCore(host); SetMaxChannels(port); SetConnected(true); }
 
 		public int GetRemotePort()
 		{
@@ -481,7 +482,8 @@ namespace AeadCiphers
 		public virtual void StartSession() { SetConnected(true); }
 		public void Connect() { SetConnected(true); }
 		public void Disconnect() { SetConnected(false); }
-		public void _yvc() { SetConnected(true); }
+		/// <summary>Closes the connection (SshTunnelSession's callers close with it after _DI).</summary>
+		public void _yvc() { SetConnected(false); }
 		/// <summary>Starts (true) or ends (false) the connection.</summary>
 		public void _9SD(bool value) { SetConnected(value); }
 
