@@ -31,20 +31,15 @@ namespace FileTransfer
 	internal partial class SshConnectionBase
 	{
 		#region constants
-		/// <summary>The firewall error code of the negotiation (the sync half's ErrorFirewall).</summary>
-		protected internal const int FirewallErrorCode = 118;
+		// BaseConnection's error codes, under the names the engine's classes use.
+		/// <summary>The firewall error code of the negotiation.</summary>
+		protected internal const int FirewallErrorCode = ErrorFirewall;
 		/// <summary>Action impossible while not connected.</summary>
-		protected internal const int _uXA = 107;
+		protected internal const int _uXA = ErrorNotConnected;
 		/// <summary>Functionality not available on this platform.</summary>
-		protected internal const int _3Kb = 700;
+		protected internal const int _3Kb = ErrorUnsupported;
 		/// <summary>The SOCKS 4 "request granted" status.</summary>
 		private const byte ReplySuccess = 90;
-
-		private const int FirewallNone = 0;
-		private const int FirewallTunnel = 1;
-		private const int FirewallSocks4 = 2;
-		private const int FirewallSocks5 = 3;
-		private const int FirewallSocks4A = 10;
 		#endregion
 
 		#region state
@@ -179,7 +174,7 @@ namespace FileTransfer
 		{
 			errorSink.Clear();
 			nextPhase = 0;
-			firewallKind = FirewallNone;
+			firewallKind = FirewallSettings.TypeNone;
 			receiveBuffer.Clear();
 			challengeBuffer.Clear();
 		}
@@ -280,7 +275,7 @@ namespace FileTransfer
 			int port = GetRemotePort();
 			switch (firewallKind)
 			{
-				case FirewallTunnel:
+				case FirewallSettings.TypeTunnel:
 				{
 					Transport.SetLineMode(true);
 					Transport.SetLineTerminator(LicenseChecker.CrLf);
@@ -294,15 +289,15 @@ namespace FileTransfer
 					await SendRequestAsync(request + GetExtraHeaders() + "\r\n").ConfigureAwait(false);
 					break;
 				}
-				case FirewallSocks4:
-				case FirewallSocks4A:
+				case FirewallSettings.TypeSocks4:
+				case FirewallSettings.TypeSocks4A:
 				{
 					Packet request = new Packet();
 					request.WriteByte(4);
 					request.WriteByte(1);
 					request.WriteUInt16(port);
 					IPAddress address = null;
-					if (firewallKind == FirewallSocks4)
+					if (firewallKind == FirewallSettings.TypeSocks4)
 					{
 						if (!IPAddress.TryParse(host, out address))
 						{
@@ -323,7 +318,7 @@ namespace FileTransfer
 					}
 					request.WriteRaw(Encoding.ASCII.GetBytes(proxySettings.User ?? ""));
 					request.WriteByte(0);
-					if (firewallKind == FirewallSocks4A)
+					if (firewallKind == FirewallSettings.TypeSocks4A)
 					{
 						request.WriteRaw(Encoding.ASCII.GetBytes(host));
 						request.WriteByte(0);
@@ -336,7 +331,7 @@ namespace FileTransfer
 					await SendAsync(request.ToArray()).ConfigureAwait(false);
 					break;
 				}
-				case FirewallSocks5:
+				case FirewallSettings.TypeSocks5:
 				{
 					bool withPassword = !string.IsNullOrEmpty(proxySettings.User);
 					// The greeting offers "no authentication" and, with a user, user/password.
@@ -361,16 +356,16 @@ namespace FileTransfer
 			{
 				switch (firewallKind)
 				{
-					case FirewallTunnel:
+					case FirewallSettings.TypeTunnel:
 						if (StringHelper.EqualsIgnoreCase(authScheme, "Digest")) await DigestAuthAsync(data, isFinal).ConfigureAwait(false);
 						else if (!StringHelper.EqualsIgnoreCase(authScheme, "Basic")) await NtlmAuthAsync(data, isFinal).ConfigureAwait(false);
 						else await TunnelReplyAsync(data, isFinal).ConfigureAwait(false);
 						break;
-					case FirewallSocks4:
-					case FirewallSocks4A:
+					case FirewallSettings.TypeSocks4:
+					case FirewallSettings.TypeSocks4A:
 						await CheckStatusCodeAsync(data).ConfigureAwait(false);
 						break;
-					case FirewallSocks5:
+					case FirewallSettings.TypeSocks5:
 						await Socks5ReplyAsync(data).ConfigureAwait(false);
 						break;
 				}
