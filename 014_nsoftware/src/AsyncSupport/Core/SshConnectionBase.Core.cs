@@ -674,7 +674,7 @@ namespace FileTransfer
 			string response;
 			string cnonce = "";
 			string nc = "";
-			bool withQop = qop.Split(',').Length > 0 && Array.Exists(qop.Split(','), q => q.Trim() == "auth");
+			bool withQop = Array.Exists(qop.Split(','), q => q.Trim() == "auth");
 			if (withQop)
 			{
 				nonceCount++;
