@@ -694,11 +694,9 @@ namespace FileTransfer
 					}
 					return null;
 				default:
-					throw new SshException(ErrorCipherInitClient, "The authentication mode " + authMode + " is not supported.");
+					throw new SshException(BaseConnection.ErrorUnsupported, "The authentication mode " + authMode + " is not supported.");
 			}
 		}
-
-		private const int ErrorCipherInitClient = 700;
 
 		private Packet NewUserAuth(string service, string method)
 		{
