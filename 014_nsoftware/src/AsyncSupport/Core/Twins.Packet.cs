@@ -13,22 +13,15 @@ namespace FileTransfer
 		public void WriteEncodedString(string value, string charset) { _Laf(value, charset); }
 		public void WriteMpint(byte[] value) { WriteBlob(value); }
 		public void WriteRange(byte[] value, int offset, int count) { WriteBytesRange(value, offset, count); }
-		public bool _0jD() { return _WiB(); }
 		public void _1bD(byte[] target, int offset, int count) { ReadBytes(target, offset, count); }
 		public byte[] _1bD() { return ReadBytes(); }
-		public void _5lC(byte value) { WriteByte(value); }
 		public void _5lC(int value) { WriteByte(value); }
-		public string _9ae() { return ReadString(); }
 		public string _9ae(string charset) { return ReadString(charset); }
 		public long _F3E(int count) { return ReadUnsigned(count); }
-		public void _P9B() { _zRA(); }
 		public byte[] _W9() { return GetBuffer(); }
 		public void _bpD(long value) { WriteInt(value); }
-		public void _bpD(int value) { WriteInt(value); }
-		public void _cCD(string value) { WriteString(value); }
 		public void _cCD(string value, string charset) { WriteString(value, charset); }
 		public void _cuC(byte[] value) { WriteBytes(value); }
-		public void _pgE(byte[] value) { WriteBlob(value); }
 		public void _zPD(byte[] value, int offset, int count) { WriteBlobRange(value, offset, count); }
 			public long ReadNumber(int count) { return ReadUnsigned(count); }
 		public void SetOffset(int value) { SetPosition(value); }
