@@ -74,6 +74,8 @@ namespace FileTransfer
 		protected internal bool _yIe;
 		private int sendBufferSize = 65536;
 		private readonly ByteAccumulator input = new ByteAccumulator();
+		/// <summary>The pump's socket read buffer, reused while pumpLock is held (its bytes are copied into input).</summary>
+		private byte[] readBuffer;
 		private readonly SemaphoreSlim pumpLock = new SemaphoreSlim(1, 1);
 		private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
 		private CancellationTokenSource cancellation = new CancellationTokenSource();
@@ -726,7 +728,8 @@ namespace FileTransfer
 					await Task.Delay(Math.Min(waitMillis, 20)).ConfigureAwait(false);
 					return;
 				}
-				byte[] buffer = new byte[receiveBufferSize];
+				byte[] buffer = readBuffer;
+				if (buffer == null || buffer.Length != receiveBufferSize) readBuffer = buffer = new byte[receiveBufferSize];
 				int read;
 				using (CancellationTokenSource wait = CancellationTokenSource.CreateLinkedTokenSource(token))
 				{
