@@ -88,12 +88,13 @@ namespace FileTransfer
 		public Task CloseConnectionAsync() { return SetBlockingAsync(false); }
 
 		// The components' packet helpers (EncodePacket, DecodePacket, GetSSHParam, GetSSHParamBytes,
-		// SetSSHParam), done as the sync twin does them.
+		// SetSSHParam), done as the sync twin does them; the GetSSHParam three are the base's
+		// GetSshParam helpers (SessionComponentNames) under the names SFTPClient and SShell use.
 		public Task<string> EncodePacketAsync(byte[] packet) { return Task.FromResult(AeadCiphers.CryptoHelper.PacketToString(packet)); }
 		public Task<byte[]> DecodePacketAsync(string packet) { return Task.FromResult(AeadCiphers.CryptoHelper.StringToPacket(packet)); }
-		public Task<string> GetSSHParamAsync(byte[] payload, string field) { return Task.FromResult(AeadCiphers.CryptoHelper.GetParameterString(payload, field)); }
-		public Task<byte[]> GetSSHParamBytesAsync(byte[] payload, string field) { return Task.FromResult(AeadCiphers.CryptoHelper.GetParameter(payload, field)); }
-		public Task<byte[]> SetSSHParamAsync(byte[] payload, string fieldType, string fieldValue) { return Task.FromResult(AeadCiphers.CryptoHelper.AppendParameter(payload, fieldType, fieldValue)); }
+		public Task<string> GetSSHParamAsync(byte[] payload, string field) { return GetSshParamAsync(payload, field); }
+		public Task<byte[]> GetSSHParamBytesAsync(byte[] payload, string field) { return GetSshParamBytesAsync(payload, field); }
+		public Task<byte[]> SetSSHParamAsync(byte[] payload, string fieldType, string fieldValue) { return SetSshParamAsync(payload, fieldType, fieldValue); }
 
 		/// <summary>StartChannelService: a "subsystem", "exec" or "shell" request on the channel.</summary>
 		internal Task SendChannelRequestAsync(SshChannel2 channel, string service, string parameter) { return StartServiceAsync(service, parameter, channel); }
