@@ -348,26 +348,9 @@ namespace FileTransfer
 				throwErrors = true;
 				long[] size = new long[1];
 				LocalFileStream stream = null;
-				try
+				if (dataStream == null)
 				{
-					if (dataStream == null)
-					{
-						stream = TransferRequest.OpenForUpload(currentFileName, size, bytesDone);
-					}
-				}
-				catch (SshException ex)
-				{
-					if (stream != null)
-					{
-						try
-						{
-							stream.Close();
-						}
-						catch (IOException)
-						{
-						}
-					}
-					throw ex;
+					stream = TransferRequest.OpenForUpload(currentFileName, size, bytesDone);
 				}
 
 				TransferRequest primary = null;
