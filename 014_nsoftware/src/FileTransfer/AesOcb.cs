@@ -184,12 +184,7 @@ namespace FileTransfer
                 // received tag; encDec holds plaintext even when this throws.
                 OcbProcessor._p6C(state, encDec, block);
 
-                int diff = 0;
-                for (int i = 0; i < state.tagSize; i++)
-                {
-                    diff |= block[i] ^ state.tag[i];
-                }
-                if (diff != 0)
+                if (!CryptographicOperations.FixedTimeEquals(block, state.tag))
                 {
                     throw new SshException(2001, message);
                 }
