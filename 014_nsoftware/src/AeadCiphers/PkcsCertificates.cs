@@ -423,7 +423,8 @@ namespace AeadCiphers {
     }
 
     public static List<NativeCertificate> GetWindowsIntermediateCas(bool includeMachineStore) {
-      List<NativeCertificate> list = CertificateCache._z3f(includeMachineStore ? "WINDOWS_INTERMEDIATE_CAS_MACHINE" : "WINDOWS_INTERMEDIATE_CAS");
+      string cacheKey = includeMachineStore ? "WINDOWS_INTERMEDIATE_CAS_MACHINE" : "WINDOWS_INTERMEDIATE_CAS";
+      List<NativeCertificate> list = CertificateCache._z3f(cacheKey);
       if (list != null) {
         return list;
       }
@@ -434,12 +435,13 @@ namespace AeadCiphers {
           list.AddRange(LoadCertificatesFromStore("CA", StoreLocation.LocalMachine));
         }
       }
-      CertificateCache._k9(includeMachineStore ? "WINDOWS_INTERMEDIATE_CAS_MACHINE" : "WINDOWS_INTERMEDIATE_CAS", list);
+      CertificateCache._k9(cacheKey, list);
       return list;
     }
 
     public static List<NativeCertificate> GetWindowsTrustedRootCas(bool includeMachineStore) {
-      List<NativeCertificate> list = CertificateCache._z3f(includeMachineStore ? "WINDOWS_TRUSTED_ROOT_CAS_MACHINE" : "WINDOWS_TRUSTED_ROOT_CAS");
+      string cacheKey = includeMachineStore ? "WINDOWS_TRUSTED_ROOT_CAS_MACHINE" : "WINDOWS_TRUSTED_ROOT_CAS";
+      List<NativeCertificate> list = CertificateCache._z3f(cacheKey);
       if (list != null) {
         return list;
       }
@@ -450,7 +452,7 @@ namespace AeadCiphers {
           list.AddRange(LoadCertificatesFromStore("Root", StoreLocation.LocalMachine));
         }
       }
-      CertificateCache._k9(includeMachineStore ? "WINDOWS_TRUSTED_ROOT_CAS_MACHINE" : "WINDOWS_TRUSTED_ROOT_CAS", list);
+      CertificateCache._k9(cacheKey, list);
       return list;
     }
 

@@ -423,7 +423,8 @@ internal partial class CertificateBuilder
 	}
 	public static System.Collections.Generic.List<CertificateHandle> GetWindowsIntermediateCas(bool includeMachine)
 	{
-		System.Collections.Generic.List<CertificateHandle> certificates = certificateCache.Get(includeMachine ? "WINDOWS_INTERMEDIATE_CAS_MACHINE" : "WINDOWS_INTERMEDIATE_CAS");
+		string cacheKey = includeMachine ? "WINDOWS_INTERMEDIATE_CAS_MACHINE" : "WINDOWS_INTERMEDIATE_CAS";
+		System.Collections.Generic.List<CertificateHandle> certificates = certificateCache.Get(cacheKey);
 		if (certificates != null)
 		{
 			return certificates;
@@ -437,12 +438,13 @@ internal partial class CertificateBuilder
 				certificates.AddRange(LoadCertificatesFromStore("CA", StoreLocation.LocalMachine));
 			}
 		}
-		certificateCache.Put(includeMachine ? "WINDOWS_INTERMEDIATE_CAS_MACHINE" : "WINDOWS_INTERMEDIATE_CAS", certificates);		
+		certificateCache.Put(cacheKey, certificates);		
 		return certificates;
 	}
 	public static System.Collections.Generic.List<CertificateHandle> GetWindowsTrustedRootCas(bool includeMachine)
 	{
-		System.Collections.Generic.List<CertificateHandle> certificates = certificateCache.Get(includeMachine ? "WINDOWS_TRUSTED_ROOT_CAS_MACHINE" : "WINDOWS_TRUSTED_ROOT_CAS");
+		string cacheKey = includeMachine ? "WINDOWS_TRUSTED_ROOT_CAS_MACHINE" : "WINDOWS_TRUSTED_ROOT_CAS";
+		System.Collections.Generic.List<CertificateHandle> certificates = certificateCache.Get(cacheKey);
 		if (certificates != null)
 		{
 			return certificates;
@@ -456,7 +458,7 @@ internal partial class CertificateBuilder
 				certificates.AddRange(LoadCertificatesFromStore("Root", StoreLocation.LocalMachine));
 			}
 		}
-		certificateCache.Put(includeMachine ? "WINDOWS_TRUSTED_ROOT_CAS_MACHINE" : "WINDOWS_TRUSTED_ROOT_CAS", certificates);
+		certificateCache.Put(cacheKey, certificates);
 		return certificates;
 	}
 	public static System.Collections.Generic.List<CertificateHandle> LoadCertificatesFromFiles(string paths)
