@@ -181,7 +181,8 @@ namespace AeadCiphers
       uint status = ChainStatus._Zkf;
       try {
         int[] flags = new int[1];
-        List<NativeCertificate> roots = (GetRootCertificates() != null) ? new List<NativeCertificate>(GetRootCertificates()) : new List<NativeCertificate>();
+        List<NativeCertificate> configuredRoots = GetRootCertificates();
+        List<NativeCertificate> roots = (configuredRoots != null) ? new List<NativeCertificate>(configuredRoots) : new List<NativeCertificate>();
         List<NativeCertificate> chain = BuildChainFrom(certificate, roots);
         status = EvaluateChain(chain, flags, statusText, null);
         while (((flags[0] == 32) || (flags[0] == 65536)) && (roots.Count > 0) && (chain.Count > 1) && roots.Contains(chain[chain.Count - 1])) {

@@ -312,7 +312,8 @@ namespace FileTransfer
       uint result = TlsKeyConstants._mRd;
       try
       {
-        List<CertificateHandle> candidates = (this.GetCrlCertificates() != null) ? new List<CertificateHandle>(this.GetCrlCertificates()) : new List<CertificateHandle>();
+        List<CertificateHandle> configuredCandidates = this.GetCrlCertificates();
+        List<CertificateHandle> candidates = (configuredCandidates != null) ? new List<CertificateHandle>(configuredCandidates) : new List<CertificateHandle>();
         List<CertificateHandle> chain = this.BuildChainFrom(certificate, candidates);
         int[] flags = new int[1];
         Task<uint> task2 = this.ValidateChainAsync(chain, flags, messages, null);
