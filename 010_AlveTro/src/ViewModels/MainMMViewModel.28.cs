@@ -247,7 +247,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                     // Duplicates that resolve to the same group are collapsed, keeping the order
                     // of the selection.
                     storeGroupList = selectedGroupNames
-                        .Select(group => storeGroupList.FirstOrDefault(x => x.GroupName == group) ?? storeGroupList.FirstOrDefault(x => x.GroupName.Contains(group)))
+                        .Select(group => FindSelectedStoreGroup(storeGroupList, group))
                         .Where(foundGroup => foundGroup != null)
                         .Select(foundGroup => foundGroup!)
                         .GroupBy(foundGroup => foundGroup.GroupName)

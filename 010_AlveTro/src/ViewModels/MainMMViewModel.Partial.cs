@@ -60,7 +60,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
                     // also matches "GROUP10" when no group is named "GROUP1". Duplicates that
                     // resolve to the same group name are collapsed to one entry, and filter values
                     // with no match are dropped.
-                    storeGroupList = value.Select(group => storeGroupList.FirstOrDefault(x => x.GroupName == group) ?? storeGroupList.FirstOrDefault(x => x.GroupName.Contains(group))).Where(foundGroup => foundGroup is not null).Select(foundGroup => foundGroup).GroupBy(foundGroup => foundGroup.GroupName).Select(group => group.First()).ToList()!;
+                    storeGroupList = value.Select(group => FindSelectedStoreGroup(storeGroupList, group)).Where(foundGroup => foundGroup is not null).Select(foundGroup => foundGroup).GroupBy(foundGroup => foundGroup.GroupName).Select(group => group.First()).ToList()!;
                 }
                 string masterDataTableName = "SyrelinJDAImportData";
                 var storeGroupExportSummary = await GetStoreGroupExportSummaryAsync(storeGroupList, storeGroupDetailList, masterDataTableName);
@@ -203,6 +203,13 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 
     private static string GetSyrelinRecordsToPrintSql(StoreGroupExportDetail storeGroupExportDetail) => $"SELECT \r\n\tw.Store AS StoreNumber, \r\n\tw.SKU as SKU, \r\n    COALESCE(NULLIF(g.FuturePrice, 0), g.CurrentPrice) AS FuturePrice,\r\n\tw.CurrentPrice as CurrentPrice, \r\n    CAST((w.H1 + w.H2 + w.H3 + w.H4 + w.H5 + w.H6 + w.H7 + w.H8 + w.H9 + w.H10 + w.H11 + w.H12) * (COALESCE(NULLIF(g.FuturePrice, 0), g.CurrentPrice) - w.CurrentPrice) as money) As Impact, \r\n\tCAST(COALESCE(( COALESCE(NULLIF(g.FuturePrice, 0), g.CurrentPrice) - w.CurrentPrice) / NULLIF( w.CurrentPrice,0) * 100, 0) as Decimal(10,2)) as CPFPVar, \r\n\tw.Dept AS Department, \r\n\tw.Class, \r\n\tw.Description, \r\n\tg.Retail AS SybefenRetail, \r\n\tg.Level1 AS Level1, \r\n\tg.Level2 AS Level2, \r\n\tw.COST, \r\n\t(w.H1 + w.H2 + w.H3 + w.H4 + w.H5 + w.H6 + w.H7 + w.H8 + w.H9 + w.H10 + w.H11 + w.H12) As Last12, \r\n\tw.OnHand, \r\n\tg.PricingStrategy, \r\n    ISNULL(g.PSRule, 'na') as PSRule, \r\n    g.User1 AS RedLabel \r\nFROM \r\n    [SyrelinJDAImportData] w\r\nINNER JOIN \r\n    [{storeGroupExportDetail.GroupTableName}] g \r\nON \r\n    g.SKU = w.Sku AND w.Store IN ({storeGroupExportDetail.StoreFilterSql})\r\n{(string.IsNullOrEmpty(storeGroupExportDetail.WhereSql) ? string.Empty : "\nWHERE " + storeGroupExportDetail.WhereSql + " ")}" +
 "\r\nORDER BY w.Store, w.Sku\r\nOFFSET @Offset ROWS FETCH NEXT @Limit ROWS ONLY;";
+
+    /// <summary>
+    /// The store group a StoreGroup filter value selects: the group with exactly that name, or
+    /// else the first group whose name contains it; null when none does.
+    /// </summary>
+    private static StoreGroup? FindSelectedStoreGroup(List<StoreGroup> storeGroups, string name) =>
+        storeGroups.FirstOrDefault(x => x.GroupName == name) ?? storeGroups.FirstOrDefault(x => x.GroupName.Contains(name));
 
     /// <summary>
     /// Builds one export detail per store group, with its filter SQL and its row count. The count
