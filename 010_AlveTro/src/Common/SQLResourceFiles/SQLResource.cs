@@ -6,7 +6,7 @@ namespace AlveTro.Common.SQLResourceFiles;
 public static class SQLResource
 {
     private static Assembly assembly => typeof(SQLResource).Assembly;
-    private static string rootNameSpace => assembly.GetName().Name;
+    private static string rootNameSpace => assemblyName;
 
     private static string assemblyName => assembly.GetName().Name;
 
