@@ -6,7 +6,7 @@ namespace CertificateModel
 	/// <summary>The names the async channel classes use for members of LocalFileStream.</summary>
 	partial class LocalFileStream
 	{
-		public static LocalFileStream _Y6E(Stream stream) { return stream as LocalFileStream ?? new LocalFileStream(stream); }
+		public static LocalFileStream _Y6E(Stream stream) { return Wrap(stream); }
 		public static LocalFileStream _JoD(Stream relay) { return new LocalFileStream(relay); }
 		public Task<int> _HkD(byte[] buffer, int offset, int count) { return ReadAsync(buffer, offset, count); }
 		public Task _2yE(byte[] buffer, int offset, int count) { return WriteAsync(buffer, offset, count); }
