@@ -139,8 +139,8 @@ namespace AeadCiphers
 
         /// <summary>
         /// This orders the list from the top issuer down to the last issued certificate, starting
-        /// from whatever entry comes first. Entries that are not linked into that one chain are not
-        /// written back to the list. Lists with 0 or 1 entries are left unchanged.
+        /// from whatever entry comes first. Entries that are not linked into that one chain are kept
+        /// after it, in their original order. Lists with 0 or 1 entries are left unchanged.
         /// </summary>
         private void SortChain(ScpIO.ObjectList list)
 		{
@@ -179,6 +179,11 @@ namespace AeadCiphers
 				}
 				current = issued;
 				sorted.Add(current);
+			}
+
+			for (int i = 0; i < list.Count; i++)
+			{
+				sorted.Add(list[i]);
 			}
 
 			// The caller's list object is refilled in place, because Certificates is a shared
