@@ -23,48 +23,48 @@ namespace AeadCiphers
 
 			_password = password;
 			DerEncoder der = new DerEncoder(data);
-			der._OCC();
+			der.ParseChildren();
 
 			// The outer sequence must hold at least the content block and the MAC block.
-			if (der._YgC() < 2)
+			if (der.GetChildCount() < 2)
 				throw new EngineException(447, "No more data.");
 
-			der._Jqf(0)._OCC();
-			if (der._Jqf(0)._YgC() != 2)
+			der.GetChild(0).ParseChildren();
+			if (der.GetChild(0).GetChildCount() != 2)
 				throw new EngineException(447, "No more data.");
 
 			AlgorithmIdentifier2 protection = new AlgorithmIdentifier2();
-			protection._5k(der._Jqf(0)._Jqf(0)._eKc());
+			protection._5k(der.GetChild(0).GetChild(0).GetEncoded());
 
 			// Only PBES2 protection is accepted for the store content; any other scheme stops
 			// loading here.
 			if (!protection._NaD._qCC.Equals("1.2.840.113549.1.5.13"))
 				throw new EngineException("BCFKS KeyStore cannot recognize protection algorithm.");
 
-			der._Jqf(0)._Jqf(1)._OCC();
-			byte[] encryptedContent = der._Jqf(0)._Jqf(1)._iuF();
+			der.GetChild(0).GetChild(1).ParseChildren();
+			byte[] encryptedContent = der.GetChild(0).GetChild(1).ReadValue();
 
-			der._Jqf(1)._OCC();
+			der.GetChild(1).ParseChildren();
 			// The MAC block must have exactly three parts: MAC algorithm, key derivation and
 			// stored MAC value.
-			if (der._Jqf(1)._YgC() != 3)
+			if (der.GetChild(1).GetChildCount() != 3)
 				throw new EngineException(447, "No more data.");
 
 			AlgorithmIdentifier2 macAlgorithm = new AlgorithmIdentifier2();
-			macAlgorithm._5k(der._Jqf(1)._Jqf(0)._eKc());
+			macAlgorithm._5k(der.GetChild(1).GetChild(0).GetEncoded());
 			string macOid = macAlgorithm._NaD._qCC;
 
 			// The variable is reused: from here it holds the key derivation identifier, while the
 			// MAC algorithm survives only as macOid.
 			macAlgorithm = new AlgorithmIdentifier2();
-			macAlgorithm._5k(der._Jqf(1)._Jqf(1)._eKc());
+			macAlgorithm._5k(der.GetChild(1).GetChild(1).GetEncoded());
 
-			der._Jqf(1)._Jqf(2)._OCC();
-			byte[] storedMac = der._Jqf(1)._Jqf(2)._iuF();
+			der.GetChild(1).GetChild(2).ParseChildren();
+			byte[] storedMac = der.GetChild(1).GetChild(2).ReadValue();
 
 			// The MAC covers the encoded content block, so it is checked before decryption and a
 			// wrong password fails here rather than inside AES-CCM.
-			byte[] calculatedMac = CalculateMac(der._Jqf(0)._eNe, macOid, macAlgorithm);
+			byte[] calculatedMac = CalculateMac(der.GetChild(0)._eNe, macOid, macAlgorithm);
 
 			if (!BufferHelper._rwb(storedMac, calculatedMac))
 				throw new EngineException("BCFKS KeyStore corrupted: MAC calculation failed.");
@@ -77,18 +77,18 @@ namespace AeadCiphers
 				throw new EngineException("Decrypted failed.");
 
 			der = new DerEncoder(decrypted);
-			der._OCC();
-			der._Jqf(0)._F7b();
-			BufferHelper._tRE(der._Jqf(2)._iuF());
-			BufferHelper._tRE(der._Jqf(3)._iuF());
+			der.ParseChildren();
+			der.GetChild(0).ReadInteger();
+			BufferHelper._tRE(der.GetChild(2).ReadValue());
+			BufferHelper._tRE(der.GetChild(3).ReadValue());
 
-			der._Jqf(4)._OCC();
+			der.GetChild(4).ParseChildren();
 			// Each entry adds to CertificateChain or PrivateKeys, so the lists grow across entries
 			// in store order.
-			for (int index = 0; index < der._Jqf(4)._YgC(); ++index)
+			for (int index = 0; index < der.GetChild(4).GetChildCount(); ++index)
 			{
-				der._Jqf(4)._Jqf(index)._OCC();
-				ReadEntry(der._Jqf(4)._Jqf(index));
+				der.GetChild(4).GetChild(index).ParseChildren();
+				ReadEntry(der.GetChild(4).GetChild(index));
 			}
 
 			SourceBytes = data;
@@ -106,16 +106,16 @@ namespace AeadCiphers
 
 		private void ReadEntry(DerEncoder entry)
 		{
-			int entryType = entry._Jqf(0)._F7b();
-			BufferHelper._1fB(entry._Jqf(1)._iuF());
-			BufferHelper._tRE(entry._Jqf(2)._iuF());
-			BufferHelper._tRE(entry._Jqf(3)._iuF());
-			byte[] entryData = entry._Jqf(4)._iuF();
+			int entryType = entry.GetChild(0).ReadInteger();
+			BufferHelper._1fB(entry.GetChild(1).ReadValue());
+			BufferHelper._tRE(entry.GetChild(2).ReadValue());
+			BufferHelper._tRE(entry.GetChild(3).ReadValue());
+			byte[] entryData = entry.GetChild(4).ReadValue();
 
 			// A sixth element is read but its value is discarded.
-			if (entry._YgC() == 6)
+			if (entry.GetChildCount() == 6)
 			{
-				BufferHelper._1fB(entry._Jqf(5)._iuF());
+				BufferHelper._1fB(entry.GetChild(5).ReadValue());
 			}
 
 			// Types 1 and 3 hold a private key and its chain; types 2 and 4 hold a secret key; any
@@ -123,24 +123,24 @@ namespace AeadCiphers
 			if (entryType == 1 || entryType == 3)
 			{
 				DerEncoder der = new DerEncoder(entryData);
-				der._OCC();
-				der._Jqf(0)._OCC();
+				der.ParseChildren();
+				der.GetChild(0).ParseChildren();
 
-				ReadPrivateKey(der._Jqf(0));
+				ReadPrivateKey(der.GetChild(0));
 
-				der._Jqf(1)._OCC();
+				der.GetChild(1).ParseChildren();
 
-				for (int index = 0; index < der._Jqf(1)._YgC(); ++index)
+				for (int index = 0; index < der.GetChild(1).GetChildCount(); ++index)
 				{
 					CertificateParser parser = new CertificateParser();
-					parser._5k(der._Jqf(1)._Jqf(index)._eKc());
+					parser._5k(der.GetChild(1).GetChild(index).GetEncoded());
 					CertificateChain.Add(parser);
 				}
 			}
 			else if (entryType == 2 || entryType == 4)
 			{
 				DerEncoder der = new DerEncoder(entryData);
-				der._OCC();
+				der.ParseChildren();
 
 				ReadSecretKey(der);
 			}
@@ -153,29 +153,29 @@ namespace AeadCiphers
 		private void ReadSecretKey(DerEncoder entry)
 		{
 			AlgorithmIdentifier2 protection = new AlgorithmIdentifier2();
-			protection._5k(entry._Jqf(0)._eKc());
+			protection._5k(entry.GetChild(0).GetEncoded());
 
 			if (!protection._NaD._qCC.Equals("1.2.840.113549.1.5.13"))
 				throw new EngineException("BCFKS KeyStore cannot recognize protection algorithm.");
 
-			byte[] bytes = entry._Jqf(1)._iuF();
+			byte[] bytes = entry.GetChild(1).ReadValue();
 
 			// The secret key is decrypted and parsed only to check its structure; nothing is kept.
 			DerEncoder der = new DerEncoder(Decrypt(bytes, "SECRET_KEY_ENCRYPTION", protection._3aF));
 			der._Ayb();
-			der._Jqf(0)._xob();
-			der._Jqf(1)._iuF();
+			der.GetChild(0)._xob();
+			der.GetChild(1).ReadValue();
 		}
 
 		private void ReadPrivateKey(DerEncoder entry)
 		{
 			AlgorithmIdentifier2 protection = new AlgorithmIdentifier2();
-			protection._5k(entry._Jqf(0)._eKc());
+			protection._5k(entry.GetChild(0).GetEncoded());
 
 			if (!protection._NaD._qCC.Equals("1.2.840.113549.1.5.13"))
 				throw new EngineException("BCFKS KeyStore cannot recognize protection algorithm.");
 
-			byte[] bytes = entry._Jqf(1)._iuF();
+			byte[] bytes = entry.GetChild(1).ReadValue();
 
 			byte[] decrypted = Decrypt(bytes, "PRIVATE_KEY_ENCRYPTION", protection._3aF);
 
@@ -203,19 +203,19 @@ namespace AeadCiphers
 
 			DerEncoder der = new DerEncoder(keyDerivation._3aF.GetEncoding());
 			der._Ayb();
-			salt = der._Jqf(0)._iuF();
-			iterations = der._Jqf(1)._F7b();
+			salt = der.GetChild(0).ReadValue();
+			iterations = der.GetChild(1).ReadInteger();
 
 			// Three parameters mean salt, iterations and PRF; four add an explicit key length
 			// between iterations and PRF.
-			if (der._YgC() == 3)
+			if (der.GetChildCount() == 3)
 			{
-				prf._5k(der._Jqf(2)._eKc());
+				prf._5k(der.GetChild(2).GetEncoded());
 			}
-			else if (der._YgC() == 4)
+			else if (der.GetChildCount() == 4)
 			{
-				keyLength = der._Jqf(2)._F7b();
-				prf._5k(der._Jqf(3)._eKc());
+				keyLength = der.GetChild(2).ReadInteger();
+				prf._5k(der.GetChild(3).GetEncoded());
 			}
 
 			try
@@ -249,28 +249,28 @@ namespace AeadCiphers
 			DerEncoder der = new DerEncoder(parameters.GetEncoding());
 			der._Ayb();
 
-			if(der._Jqf(0)._Jqf(0)._xob().Equals("1.2.840.113549.1.5.12"))
+			if(der.GetChild(0).GetChild(0)._xob().Equals("1.2.840.113549.1.5.12"))
 			{
-				salt = der._Jqf(0)._Jqf(1)._Jqf(0)._iuF();
-				iterations = der._Jqf(0)._Jqf(1)._Jqf(1)._F7b();
+				salt = der.GetChild(0).GetChild(1).GetChild(0).ReadValue();
+				iterations = der.GetChild(0).GetChild(1).GetChild(1).ReadInteger();
 
-				if (der._Jqf(0)._Jqf(1)._YgC() == 3)
+				if (der.GetChild(0).GetChild(1).GetChildCount() == 3)
 				{
-					prf._5k(der._Jqf(0)._Jqf(1)._Jqf(2)._eKc());
+					prf._5k(der.GetChild(0).GetChild(1).GetChild(2).GetEncoded());
 				}
-				else if (der._Jqf(0)._Jqf(1)._YgC() == 4)
+				else if (der.GetChild(0).GetChild(1).GetChildCount() == 4)
 				{
-					keyLength = der._Jqf(0)._Jqf(1)._Jqf(2)._F7b();
-					prf._5k(der._Jqf(0)._Jqf(1)._Jqf(3)._eKc());
+					keyLength = der.GetChild(0).GetChild(1).GetChild(2).ReadInteger();
+					prf._5k(der.GetChild(0).GetChild(1).GetChild(3).GetEncoded());
 				}
 			}
 
 			// Nonce and tag length are read only for AES-256-CCM; with any other cipher the nonce
 			// stays null.
-			if(der._Jqf(1)._Jqf(0)._xob().Equals("2.16.840.1.101.3.4.1.47"))
+			if(der.GetChild(1).GetChild(0)._xob().Equals("2.16.840.1.101.3.4.1.47"))
 			{
-				nonce = der._Jqf(1)._Jqf(1)._Jqf(0)._iuF();
-				icvLength = der._Jqf(1)._Jqf(1)._Jqf(1)._F7b();
+				nonce = der.GetChild(1).GetChild(1).GetChild(0).ReadValue();
+				icvLength = der.GetChild(1).GetChild(1).GetChild(1).ReadInteger();
 			}
 			byte[] key = DeriveKey(purpose, salt, iterations, keyLength, prf._NaD._qCC);
 

@@ -15,71 +15,71 @@ namespace AeadCiphers
 		public void Parse(byte[] data)
 		{
 			DerEncoder root = new DerEncoder(data);
-			root._OCC();
+			root.ParseChildren();
 
-			DerEncoder body = root._Jqf(0);
-			body._OCC();
+			DerEncoder body = root.GetChild(0);
+			body.ParseChildren();
 			// Holds the whole encoded body, not a key identifier.
-			KeyIdentifier = body._eKc();
+			KeyIdentifier = body.GetEncoded();
 
 			int position = 0;
 			// Tag 2 is INTEGER; the version is optional, so position moves only when it is
 			// present.
-			if (body._Jqf(position)._2ED() == 2)
-				Version = body._Jqf(position++)._VRd(0);
+			if (body.GetChild(position).GetTag() == 2)
+				Version = body.GetChild(position++).GetInteger(0);
 
-			Attributes._77d(new DerReader(body._Jqf(position++)._eKc()));
+			Attributes._77d(new DerReader(body.GetChild(position++).GetEncoded()));
 
 			DistinguishedNameSequence issuer = new DistinguishedNameSequence();
-			issuer._5k(body._Jqf(position++)._eKc());
+			issuer._5k(body.GetChild(position++).GetEncoded());
 			// Stores the normalized issuer name despite the field name.
 			AlgorithmName = PkcsCertificates.NormalizeDistinguishedName(PkcsCertificates.ToBase64Text(issuer));
 
 			ValidityPeriod thisUpdate = new ValidityPeriod();
-			thisUpdate._5k(body._Jqf(position++)._eKc());
+			thisUpdate._5k(body.GetChild(position++).GetEncoded());
 			// Stores the thisUpdate time.
 			SubjectName = thisUpdate.GetFullDateString();
 
 			// Tag 23 is UTCTime, marking the optional nextUpdate.
-			if (position < body._YgC() && body._Jqf(position)._2ED() == 23)
+			if (position < body.GetChildCount() && body.GetChild(position).GetTag() == 23)
 			{
 				ValidityPeriod nextUpdate = new ValidityPeriod();
-				nextUpdate._5k(body._Jqf(position++)._eKc());
+				nextUpdate._5k(body.GetChild(position++).GetEncoded());
 				FriendlyName = nextUpdate.GetFullDateString();
 			}
 
 			// Tag 48 is SEQUENCE, the optional revoked list; each item gives a serial number and a
 			// date.
-			if (position < body._YgC() && body._Jqf(position)._2ED() == 48)
+			if (position < body.GetChildCount() && body.GetChild(position).GetTag() == 48)
 			{
-				DerEncoder revoked = body._Jqf(position++);
-				revoked._OCC();
+				DerEncoder revoked = body.GetChild(position++);
+				revoked.ParseChildren();
 
-				for (int index = 0; index < revoked._YgC(); ++index)
+				for (int index = 0; index < revoked.GetChildCount(); ++index)
 				{
-					DerEncoder item = revoked._Jqf(index);
-					item._OCC();
+					DerEncoder item = revoked.GetChild(index);
+					item.ParseChildren();
 
 					// Serial numbers and dates go into two lists at the same index.
-					byte[] serialNumber = item._Jqf(0)._GzE(0);
+					byte[] serialNumber = item.GetChild(0).GetContent(0);
 					CertificateList.Add(serialNumber);
 
-					ValidityPeriod revocationDate = new ValidityPeriod(BufferHelper._tRE(item._Jqf(1)._GzE(0)));
+					ValidityPeriod revocationDate = new ValidityPeriod(BufferHelper._tRE(item.GetChild(1).GetContent(0)));
 					CertificateNames.Add(revocationDate.GetFullDateString());
 
 					// Entry extensions are read and dropped.
-					if (item._YgC() > 2)
-						item._Jqf(2)._GzE(0);
+					if (item.GetChildCount() > 2)
+						item.GetChild(2).GetContent(0);
 				}
 			}
 
 			// Tag 160 is the context [0] extensions block, read and dropped.
-			if (position < body._YgC() && body._Jqf(position)._2ED() == 160)
-				body._Jqf(position++)._GzE(0);
+			if (position < body.GetChildCount() && body.GetChild(position).GetTag() == 160)
+				body.GetChild(position++).GetContent(0);
 
-			root._Jqf(1)._GzE(0);
+			root.GetChild(1).GetContent(0);
 			// The third root element is the signature value.
-			Mac = root._Jqf(2)._G5E();
+			Mac = root.GetChild(2).ReadBitString();
 		}
 
 		public SignatureInfo Attributes = new SignatureInfo();

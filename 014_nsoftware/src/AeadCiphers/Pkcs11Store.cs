@@ -49,30 +49,30 @@ namespace AeadCiphers
 
 				// At least 14 fields are needed; the fifteenth, the certificate subject, is
 				// optional.
-				if(der._YgC() < 14)
+				if(der.GetChildCount() < 14)
 					throw new EngineException(202, "Invalid PKCS#11 certificate store");
 
 				ThreadWaiter._1rf(Attributes, DllPathKey, dllPath);
-				ThreadWaiter._1rf(Attributes, SlotIdKey, der._Jqf(0)._F7b());
-				ThreadWaiter._1rf(Attributes, SlotDescriptionKey, der._Jqf(1)._iuF());
-				ThreadWaiter._1rf(Attributes, ManufacturerIdKey, der._Jqf(2)._iuF());
-				ThreadWaiter._1rf(Attributes, HardwareVersionKey, der._Jqf(3)._iuF());
-				ThreadWaiter._1rf(Attributes, FirmwareVersionKey, der._Jqf(4)._iuF());
-				ThreadWaiter._1rf(Attributes, TokenLabelKey, der._Jqf(5)._iuF());
-				ThreadWaiter._1rf(Attributes, TokenManufacturerIdKey, der._Jqf(6)._iuF());
-				ThreadWaiter._1rf(Attributes, TokenModelKey, der._Jqf(7)._iuF());
-				ThreadWaiter._1rf(Attributes, SerialNumberKey, der._Jqf(8)._iuF());
+				ThreadWaiter._1rf(Attributes, SlotIdKey, der.GetChild(0).ReadInteger());
+				ThreadWaiter._1rf(Attributes, SlotDescriptionKey, der.GetChild(1).ReadValue());
+				ThreadWaiter._1rf(Attributes, ManufacturerIdKey, der.GetChild(2).ReadValue());
+				ThreadWaiter._1rf(Attributes, HardwareVersionKey, der.GetChild(3).ReadValue());
+				ThreadWaiter._1rf(Attributes, FirmwareVersionKey, der.GetChild(4).ReadValue());
+				ThreadWaiter._1rf(Attributes, TokenLabelKey, der.GetChild(5).ReadValue());
+				ThreadWaiter._1rf(Attributes, TokenManufacturerIdKey, der.GetChild(6).ReadValue());
+				ThreadWaiter._1rf(Attributes, TokenModelKey, der.GetChild(7).ReadValue());
+				ThreadWaiter._1rf(Attributes, SerialNumberKey, der.GetChild(8).ReadValue());
 
-				string publicKeyPem = BufferHelper._5Ib(der._Jqf(9)._iuF());
+				string publicKeyPem = BufferHelper._5Ib(der.GetChild(9).ReadValue());
 				ThreadWaiter._1rf(Attributes, PublicKeyPemKey, publicKeyPem);
-				ThreadWaiter._1rf(Attributes, KeyIdKey, der._Jqf(10)._iuF());
-				ThreadWaiter._1rf(Attributes, CertNameKey, BufferHelper._1fB(der._Jqf(11)._iuF()));
+				ThreadWaiter._1rf(Attributes, KeyIdKey, der.GetChild(10).ReadValue());
+				ThreadWaiter._1rf(Attributes, CertNameKey, BufferHelper._1fB(der.GetChild(11).ReadValue()));
 				// Object handles are stored as decimal text and read back as ulong.
-				ThreadWaiter._1rf(Attributes, PrivateKeyHandleKey, (ulong) BufferHelper._mEB(BufferHelper._5Ib(der._Jqf(12)._iuF())));
-				ThreadWaiter._1rf(Attributes, PublicKeyHandleKey, (ulong) BufferHelper._mEB(BufferHelper._5Ib(der._Jqf(13)._iuF())));
+				ThreadWaiter._1rf(Attributes, PrivateKeyHandleKey, (ulong) BufferHelper._mEB(BufferHelper._5Ib(der.GetChild(12).ReadValue())));
+				ThreadWaiter._1rf(Attributes, PublicKeyHandleKey, (ulong) BufferHelper._mEB(BufferHelper._5Ib(der.GetChild(13).ReadValue())));
 
-				if (der._YgC() > 14)
-					ThreadWaiter._1rf(Attributes, CertSubjectKey, der._Jqf(14)._iuF());
+				if (der.GetChildCount() > 14)
+					ThreadWaiter._1rf(Attributes, CertSubjectKey, der.GetChild(14).ReadValue());
 
 				// The PEM field holds either a certificate or a bare public key.
 				if (publicKeyPem.StartsWith("-----BEGIN CERTIFICATE-----", StringComparison.Ordinal))

@@ -212,7 +212,7 @@ namespace AeadCiphers {
 				string hashName = parameters._DWE._d9e._KNE;
 				string cipherName = parameters._Q2b._KNE;
 				DerEncoder ivEncoder = new DerEncoder(parameters._Q2b._XoA);
-				byte[] iv = ivEncoder._iuF();
+				byte[] iv = ivEncoder.ReadValue();
 				// Only HMAC-SHA256 is accepted as the PBES2 PRF; any other PRF OID is rejected.
 				if (hashName.Equals("1.2.840.113549.2.9")) {
 					hashName = "hmacsha256";
@@ -368,7 +368,7 @@ namespace AeadCiphers {
 					EcdsaKey edKey = new EcdsaKey();
 					edKey._B9d(keyInfo._I2D._NaD._qCC);
 					DerEncoder privateEncoder = new DerEncoder(keyData);
-					edKey._HxE = privateEncoder._iuF();
+					edKey._HxE = privateEncoder.ReadValue();
 					edKey._Rie();
 					DerEncoder publicEncoder = new DerEncoder();
 					publicEncoder._UJF(edKey._AMb, 129);
@@ -387,7 +387,7 @@ namespace AeadCiphers {
 					EcdsaKey edKey = new EcdsaKey();
 					edKey._B9d(keyInfo._I2D._NaD._qCC);
 					DerEncoder privateEncoder = new DerEncoder(keyData);
-					edKey._HxE = privateEncoder._iuF();
+					edKey._HxE = privateEncoder.ReadValue();
 					edKey._Rie();
 					DerEncoder publicEncoder = new DerEncoder();
 					publicEncoder._UJF(edKey._AMb, 129);

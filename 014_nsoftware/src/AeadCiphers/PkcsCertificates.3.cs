@@ -229,20 +229,20 @@ namespace AeadCiphers
 		public static KeyPairInfo DecodeEcKeyParams(byte[] data)
 		{
 			DerEncoder reader = new DerEncoder(data);
-			reader._F7b();
-			DerEncoder fieldReader = new DerEncoder(reader._iuF());
-			fieldReader._g8e();
-			EcCurve curve = new EcCurve(new Asn1Integer(1, fieldReader._iuF()));
-			DerEncoder curveReader = new DerEncoder(reader._iuF());
-			Asn1Integer a = new Asn1Integer(1, curveReader._iuF());
-			Asn1Integer b = new Asn1Integer(1, curveReader._iuF());
+			reader.ReadInteger();
+			DerEncoder fieldReader = new DerEncoder(reader.ReadValue());
+			fieldReader.ReadObjectIdentifier();
+			EcCurve curve = new EcCurve(new Asn1Integer(1, fieldReader.ReadValue()));
+			DerEncoder curveReader = new DerEncoder(reader.ReadValue());
+			Asn1Integer a = new Asn1Integer(1, curveReader.ReadValue());
+			Asn1Integer b = new Asn1Integer(1, curveReader.ReadValue());
 			byte[] seed = null;
-			if (!curveReader._xFE())
+			if (!curveReader.IsAtEnd())
 			{
-				seed = curveReader._G5E();
+				seed = curveReader.ReadBitString();
 			}
 			EcCurveField field = new EcCurveField(curve, a, b, seed);
-			byte[] point = reader._iuF();
+			byte[] point = reader.ReadValue();
 			int coordinateLength = (point.Length - 1) / 2;
 			byte[] x = new byte[coordinateLength];
 			byte[] y = new byte[coordinateLength];
@@ -256,11 +256,11 @@ namespace AeadCiphers
 				throw new EngineException("Unsupported ECPoint format.");
 			}
 			SessionState generator = new SessionState(new Asn1Integer(1, x), new Asn1Integer(1, y));
-			Asn1Integer order = new Asn1Integer(1, reader._iuF());
+			Asn1Integer order = new Asn1Integer(1, reader.ReadValue());
 			int cofactor = 1;
-			if (!reader._xFE())
+			if (!reader.IsAtEnd())
 			{
-				cofactor = reader._F7b();
+				cofactor = reader.ReadInteger();
 			}
 			return new KeyPairInfo(field, generator, order, cofactor);
 		}

@@ -25,7 +25,7 @@ namespace AeadCiphers {
 			DerEncoder list = new DerEncoder();
 			this.AttributeType.Encode(list);
 			this.AttributeValue.Encode(list);
-			list._h6e();
+			list.WrapInSequence();
 			output._Pf(list._Bpf());
 		}
 

@@ -21,7 +21,7 @@ namespace AeadCiphers {
 				this.OptionalEncryptedContent.Encode(list);
 			}
 
-			list._uvB(this.expectedTag);
+			list.WrapInElement(this.expectedTag);
 			encoder._Pf(list._Bpf());
 		}
 
@@ -87,7 +87,7 @@ namespace AeadCiphers {
 				this.TaggedContent.Encode(list);
 			}
 
-			list._uvB(this.expectedTag);
+			list.WrapInElement(this.expectedTag);
 			encoder._Pf(list._Bpf());
 		}
 

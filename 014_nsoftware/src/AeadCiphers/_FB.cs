@@ -17,7 +17,7 @@ namespace AeadCiphers {
 				}
 				((DerValue)this.children[j]).Encode(list);
 			}
-			list._uvB(this.expectedTag);
+			list.WrapInElement(this.expectedTag);
 			encoder._Pf(list._Bpf());
 		}
 
@@ -46,7 +46,7 @@ namespace AeadCiphers {
 			DerEncoder list = new DerEncoder();
 			this.AttributeOid.Encode(list);
 			this.AttributeValues.Encode(list);
-			list._h6e();
+			list.WrapInSequence();
 			encoder._Pf(list._Bpf());
 		}
 
@@ -101,7 +101,7 @@ namespace AeadCiphers {
 				}
 				((Attribute)this.children[j]).Encode(list);
 			}
-			list._uvB(this.expectedTag);
+			list.WrapInElement(this.expectedTag);
 			encoder._Pf(list._Bpf());
 		}
 
@@ -133,7 +133,7 @@ namespace AeadCiphers {
 				}
 				((AttributeTypeAndValue)this.children[j]).Encode(list);
 			}
-			list._uvB(this.expectedTag);
+			list.WrapInElement(this.expectedTag);
 			encoder._Pf(list._Bpf());
 		}
 
@@ -159,7 +159,7 @@ namespace AeadCiphers {
 				}
 				((AttributeTypeAndValueSet)this.children[j]).Encode(list);
 			}
-			list._uvB(this.expectedTag);
+			list.WrapInElement(this.expectedTag);
 			encoder._Pf(list._Bpf());
 		}
 
@@ -185,7 +185,7 @@ namespace AeadCiphers {
 				}
 				((AlgorithmIdentifier2)this.children[j]).Encode(list);
 			}
-			list._uvB(this.expectedTag);
+			list.WrapInElement(this.expectedTag);
 			encoder._Pf(list._Bpf());
 		}
 

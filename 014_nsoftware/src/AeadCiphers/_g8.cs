@@ -34,7 +34,7 @@ namespace AeadCiphers {
 				this.BagAttributes.SetExpectedTag(49); // change type to SET
 				this.BagAttributes.Encode(list);
 			}
-			list._uvB(this.expectedTag);
+			list.WrapInElement(this.expectedTag);
 			encoder._Pf(list._Bpf());
 		}
 
@@ -120,7 +120,7 @@ namespace AeadCiphers {
 				}
 				((Asn1Attribute)this.children[j]).Encode(list);
 			}
-			list._uvB(this.expectedTag);
+			list.WrapInElement(this.expectedTag);
 			encoder._Pf(list._Bpf());
 		}
 
@@ -151,7 +151,7 @@ namespace AeadCiphers {
 			DerEncoder list = new DerEncoder();
 			this.KeyAlgorithm.Encode(list);
 			this.EncryptedKeyData.Encode(list);
-			list._uvB(this.expectedTag);
+			list.WrapInElement(this.expectedTag);
 			encoder._Pf(list._Bpf());
 		}
 
@@ -192,7 +192,7 @@ namespace AeadCiphers {
 			DerEncoder list = new DerEncoder();
 			this.CertBagId.Encode(list);
 			this.CertValue.Encode(list);
-			list._uvB(this.expectedTag);
+			list.WrapInElement(this.expectedTag);
 			encoder._Pf(list._Bpf());
 		}
 

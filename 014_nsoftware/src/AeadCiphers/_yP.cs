@@ -20,7 +20,7 @@ namespace AeadCiphers {
 				}
 				((ContentInfo)this.children[j]).Encode(list);
 			}
-			list._uvB(this.expectedTag);
+			list.WrapInElement(this.expectedTag);
 			encoder._Pf(list._Bpf());
 		}
 
@@ -46,7 +46,7 @@ namespace AeadCiphers {
 				}
 				((SafeBag)this.children[j]).Encode(list);
 			}
-			list._uvB(this.expectedTag);
+			list.WrapInElement(this.expectedTag);
 			encoder._Pf(list._Bpf());
 		}
 

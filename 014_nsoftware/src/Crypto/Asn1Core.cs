@@ -426,10 +426,10 @@ namespace AeadCiphers
 		public void _aFf() { EndConstructed(); }
 
 		/// <summary>Wraps everything written so far in a SEQUENCE.</summary>
-		public void _h6e() { _uvB(0x30); }
+		public void WrapInSequence() { WrapInElement(0x30); }
 
 		/// <summary>Wraps everything written so far in an element with the given tag.</summary>
-		public void _uvB(int tagValue)
+		public void WrapInElement(int tagValue)
 		{
 			byte[] all = DerTlv.Encode(tagValue, output.ToArray());
 			output = new MemoryStream();
@@ -478,25 +478,25 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Parses the children of a constructed element.</summary>
-		public void _OCC()
+		public void ParseChildren()
 		{
 			if (Items == null) throw new EngineException(446, "Error decoding.");
 		}
 
-		public void _Ayb() { _OCC(); }
+		public void _Ayb() { ParseChildren(); }
 
-		public DerEncoder _Jqf(int index)
+		public DerEncoder GetChild(int index)
 		{
 			if (index < 0 || index >= Items.Count) throw new EngineException(447, "No more data.");
 			return Items[index];
 		}
 
-		public int _YgC() { return Items.Count; }
-		public int _2ED() { return tag; }
-		public byte[] _eKc() { return encoded; }
+		public int GetChildCount() { return Items.Count; }
+		public int GetTag() { return tag; }
+		public byte[] GetEncoded() { return encoded; }
 		public byte[] _eNe { get { return encoded; } }
-		public byte[] _GzE(int unused) { return contentBytes; }
-		public int _VRd(int unused) { return (int)new BigInteger(contentBytes, false, true); }
+		public byte[] GetContent(int unused) { return contentBytes; }
+		public int GetInteger(int unused) { return (int)new BigInteger(contentBytes, false, true); }
 
 		private DerEncoder Next()
 		{
@@ -505,12 +505,12 @@ namespace AeadCiphers
 		}
 
 		/// <summary>True when every element has been read.</summary>
-		public bool _xFE() { return cursor >= Items.Count; }
+		public bool IsAtEnd() { return cursor >= Items.Count; }
 
-		public int _F7b() { return (int)new BigInteger(Next().contentBytes, false, true); }
+		public int ReadInteger() { return (int)new BigInteger(Next().contentBytes, false, true); }
 
 		/// <summary>Next element: content of a primitive, whole encoding of a constructed one.</summary>
-		public byte[] _iuF()
+		public byte[] ReadValue()
 		{
 			DerEncoder item = Next();
 			return (item.tag & 0x20) != 0 ? item.encoded : item.contentBytes;
@@ -518,20 +518,20 @@ namespace AeadCiphers
 
 		public byte[] GetOctets() { return Next().contentBytes; }
 
-		public byte[] _G5E()
+		public byte[] ReadBitString()
 		{
 			byte[] content = Next().contentBytes;
 			return content.Length == 0 ? content : DerTlv.Slice(content, 1, content.Length - 1);
 		}
 
 		/// <summary>Reads the next element as an object identifier.</summary>
-		public string _g8e()
+		public string ReadObjectIdentifier()
 		{
 			DerEncoder item = Next();
 			return DerTlv.DecodeOidContent(item.contentBytes, 0, item.contentBytes.Length);
 		}
 
-		public string _xob() { return _g8e(); }
+		public string _xob() { return ReadObjectIdentifier(); }
 
 		public static bool IsValidDer(byte[] data)
 		{
