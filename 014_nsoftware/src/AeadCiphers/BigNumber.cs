@@ -91,8 +91,8 @@ namespace AeadCiphers
 			}
 			return new Asn1Integer(new byte[1])
 			{
-				_xxf = words,
-				_8U = (value.Positive ? 1 : 0)
+				MagnitudeWords = words,
+				Sign = (value.Positive ? 1 : 0)
 			};
 		}
 
@@ -102,13 +102,13 @@ namespace AeadCiphers
 		/// </summary>
 		public static void FromSignedParts(Asn1Integer source, BigNumber target)
 		{
-			int count = source._xxf.Length;
+			int count = source.MagnitudeWords.Length;
 			target.Length = count;
 			for (int i = 0; i < count; i++)
 			{
-				target.Digits[count - 1 - i] = (uint)source._xxf[i];
+				target.Digits[count - 1 - i] = (uint)source.MagnitudeWords[i];
 			}
-			target.Positive = source._8U >= 0;
+			target.Positive = source.Sign >= 0;
 		}
 
 		public static void FromBytes(byte[] data, BigNumber result)

@@ -183,7 +183,7 @@ namespace AeadCiphers
 		public static Asn1Integer ValueOf(long value) { return _5pc(value); }
 
 		/// <summary>Magnitude as big-endian 32-bit words.</summary>
-		public int[] _xxf
+		public int[] MagnitudeWords
 		{
 			get
 			{
@@ -218,7 +218,7 @@ namespace AeadCiphers
 		/// Sign of the value. Setting a value of zero or less on a non-zero magnitude makes it
 		/// negative (BigNumber.ToSignedParts writes 0 for a negative number).
 		/// </summary>
-		public int _8U
+		public int Sign
 		{
 			get { return Value.Sign; }
 			set

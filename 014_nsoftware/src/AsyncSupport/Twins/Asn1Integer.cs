@@ -19,10 +19,10 @@ namespace AeadCiphers
 		public static Asn1Integer _Irb { get { return _Tx; } }
 		public Asn1Integer _OU(Asn1Integer other) { return _MW(other); }
 		public int _WgB(Asn1Integer other) { return _UEE(other); }
-		public int _czD { get { return _8U; } set { _8U = value; } }
+		public int _czD { get { return Sign; } set { Sign = value; } }
 		public Asn1Integer _p1A(Asn1Integer other) { return _GgF(other); }
 		public Asn1Integer _yPD(Asn1Integer modulus) { return _L3B(modulus); }
-		public int[] _z0c { get { return _xxf; } set { _xxf = value; } }
+		public int[] _z0c { get { return MagnitudeWords; } set { MagnitudeWords = value; } }
 		public Asn1Integer _uyF(Asn1Integer other) { return _9Mf(other); }
 	}
 }
