@@ -381,7 +381,7 @@ namespace AeadCiphers
 			{
 				if (certificates[i] != null)
 				{
-					string name = ToBase64Text(((CertificateParser)certificates[i])._JxE._auF._AnB._L6C);
+					string name = ToBase64Text(((CertificateParser)certificates[i])._JxE._auF._AnB.RdnSequence);
 					if (subject == null || subject.Length == 0 || subject.Equals("*"))
 					{
 						return i;

@@ -45,19 +45,19 @@ namespace AeadCiphers {
 			}
 			if (this.BagTypeId.oid.Equals(OidRegistry.ShroudedKeyBagId))
 			{  // PKCS8ShroudedKey bag
-				pos = this.BagValue._Pte(inputBuff, pos, new EncryptedBundle());
+				pos = this.BagValue.ParseInto(inputBuff, pos, new EncryptedBundle());
 				if (!this.BagValue.isComplete) {
 					return pos;
 				}
 			} else if (BagTypeId.oid.Equals(OidRegistry.CertBagId))
 			{  // Certificate bag
-				pos = this.BagValue._Pte(inputBuff, pos, new CertBagInfo());
+				pos = this.BagValue.ParseInto(inputBuff, pos, new CertBagInfo());
 				if (!this.BagValue.isComplete) {
 					return pos;
 				}
 			} else if (BagTypeId.oid.Equals(OidRegistry.KeyBagId))
 			{  // Key bag
-				pos = this.BagValue._Pte(inputBuff, pos, new KeyBag2());
+				pos = this.BagValue.ParseInto(inputBuff, pos, new KeyBag2());
 				if (!this.BagValue.isComplete) {
 					return pos;
 				}
@@ -203,7 +203,7 @@ namespace AeadCiphers {
 			}
 			if (this.CertBagId.oid.Equals(OidRegistry.X509CertificateBagId)) //certId = x509Certificate (Oid = 1.2.840.113549.1.9.22.1)
 			{
-				pos = this.CertValue._Pte(inputBuff, pos, new CertificateBag());
+				pos = this.CertValue.ParseInto(inputBuff, pos, new CertificateBag());
 				if (!this.CertValue.isComplete) {
 					return pos;
 				}

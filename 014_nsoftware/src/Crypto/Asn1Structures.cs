@@ -172,7 +172,7 @@ namespace AeadCiphers
 		public new DerValue Value { get { return Inner; } set { Inner = value; encoded = true; } }
 
 		/// <summary>Parses the tagged element at pos into holder.</summary>
-		public int _Pte(byte[] data, int pos, DerValue holder)
+		public int ParseInto(byte[] data, int pos, DerValue holder)
 		{
 			if (isComplete) return pos;
 			int tag, start, length;
@@ -191,7 +191,7 @@ namespace AeadCiphers
 
 		public override int ParseAt(byte[] data, int offset)
 		{
-			return _Pte(data, offset, new DerValue { verifyTag = false });
+			return ParseInto(data, offset, new DerValue { verifyTag = false });
 		}
 
 		public override void Encode(DerEncoder encoder)
@@ -557,7 +557,7 @@ namespace AeadCiphers
 		public string Name { get { return Rdns.Name; } }
 
 		/// <summary>The name as the engine's RDN sequence.</summary>
-		public DistinguishedNameSequence _L6C
+		public DistinguishedNameSequence RdnSequence
 		{
 			get
 			{
@@ -571,17 +571,17 @@ namespace AeadCiphers
 		protected override void Write(AsnWriter writer) { writer.WriteEncodedValue(Rdns.RawData); }
 	}
 
-	/// <summary>SubjectPublicKeyInfo kept as its encoding (_9Lc).</summary>
+	/// <summary>SubjectPublicKeyInfo kept as its encoding (EncodedSpki).</summary>
 	internal class PublicKeyInfoValue : Asn1Record
 	{
-		public byte[] _9Lc = new byte[0];
+		public byte[] EncodedSpki = new byte[0];
 
 		public PublicKeyInfoValue() : base(0x30) { }
 
-		public PublicKeyInfoValue(byte[] spki) : base(0x30) { _9Lc = spki; }
+		public PublicKeyInfoValue(byte[] spki) : base(0x30) { EncodedSpki = spki; }
 
-		protected override void Read(byte[] element) { _9Lc = element; }
-		protected override void Write(AsnWriter writer) { writer.WriteEncodedValue(_9Lc); }
+		protected override void Read(byte[] element) { EncodedSpki = element; }
+		protected override void Write(AsnWriter writer) { writer.WriteEncodedValue(EncodedSpki); }
 	}
 
 	/// <summary>Validity: NotBefore and NotAfter.</summary>
@@ -677,7 +677,7 @@ namespace AeadCiphers
 			writer.WriteEncodedValue(DerTlv.Encode(Validity.NotAfter.TimeType == 24 ? 24 : 23, Encoding.ASCII.GetBytes(Validity.NotAfter.Time)));
 			writer.PopSequence();
 			WriteRaw(writer, Subject);
-			writer.WriteEncodedValue(SubjectPublicKeyInfo._9Lc);
+			writer.WriteEncodedValue(SubjectPublicKeyInfo.EncodedSpki);
 			if (Extensions.IsEncoded() && Extensions.Value.Length > 0)
 			{
 				writer.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 3));
@@ -789,7 +789,7 @@ namespace AeadCiphers
 			writer.PushSequence();
 			writer.WriteInteger(Version.Number);
 			WriteRaw(writer, Subject);
-			writer.WriteEncodedValue(PublicKeyInfo._9Lc);
+			writer.WriteEncodedValue(PublicKeyInfo.EncodedSpki);
 			writer.PushSetOf(new Asn1Tag(TagClass.ContextSpecific, 0));
 			if (Attributes.Present)
 			{

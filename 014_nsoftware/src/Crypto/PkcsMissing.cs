@@ -529,7 +529,7 @@ namespace AeadCiphers
 
 		private static KeyHandle KeyOf(PublicKeyInfoValue info)
 		{
-			return info == null || info._9Lc == null || info._9Lc.Length == 0 ? null : KeyCodec.FromSpki(info._9Lc);
+			return info == null || info.EncodedSpki == null || info.EncodedSpki.Length == 0 ? null : KeyCodec.FromSpki(info.EncodedSpki);
 		}
 
 		public static string KeyAlgorithmName(PublicKeyInfoValue info)
@@ -548,10 +548,10 @@ namespace AeadCiphers
 		/// <summary>Hex of the algorithm parameters of a SubjectPublicKeyInfo ("" when absent).</summary>
 		public static string KeyParameters(PublicKeyInfoValue info)
 		{
-			if (info == null || info._9Lc == null || info._9Lc.Length == 0) return "";
+			if (info == null || info.EncodedSpki == null || info.EncodedSpki.Length == 0) return "";
 			try
 			{
-				AsnReader alg = new AsnReader(info._9Lc, AsnEncodingRules.BER).ReadSequence().ReadSequence();
+				AsnReader alg = new AsnReader(info.EncodedSpki, AsnEncodingRules.BER).ReadSequence().ReadSequence();
 				alg.ReadObjectIdentifier();
 				return alg.HasData ? BufferHelper._OiC(alg.ReadEncodedValue().ToArray()) : "";
 			}

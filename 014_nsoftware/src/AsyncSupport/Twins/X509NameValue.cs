@@ -11,6 +11,6 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of X509NameValue.</summary>
 	partial class X509NameValue
 	{
-		public DistinguishedNameSequence _qVE { get { return _L6C; } }
+		public DistinguishedNameSequence _qVE { get { return RdnSequence; } }
 	}
 }
