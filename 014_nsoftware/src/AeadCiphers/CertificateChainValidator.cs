@@ -436,12 +436,12 @@ namespace AeadCiphers
         throw new EngineException(280, "Failed to find the issuer of the certificate: " + certificate._3pc());
       }
       OcspRequest request = new OcspRequest();
-      request._0ff(issuer._ACf());
-      request._05d(certificate._ACf());
+      request.SetIssuer(issuer._ACf());
+      request.SetCertificate(certificate._ACf());
       if (!BufferHelper._02A(proxyAddress)) {
-        request._vdd(proxyAddress);
+        request.SetProxy(proxyAddress);
       }
-      byte[] requestData = request._EEA();
+      byte[] requestData = request.EncodeRequest();
       List<string> headers = new List<string>
         {
           "Content-Type",
@@ -451,26 +451,26 @@ namespace AeadCiphers
       if ((responseData == null) || (responseData.Length == 0)) {
         throw new EngineException(280, "Failed to get a valid response from the OCSP endpoint: " + url);
       }
-      request._qAB(responseData);
-      List<OcspSingleResponse> responses = request._TGc();
+      request.ParseResponse(responseData);
+      List<OcspSingleResponse> responses = request.GetResponses();
       if (responses.Count != 1) {
         throw new EngineException(280, "OCSP response doesn't match request");
       }
       OcspSingleResponse single = responses[0];
-      if (single._ECe == RevocationNone) {
+      if (single.CertStatus == RevocationNone) {
         return;
       }
-      if (single._ECe == RevocationCrl) {
+      if (single.CertStatus == RevocationCrl) {
         if (!BufferHelper._02A(date)) {
           DateTime validationTime = DateFormatter._9Vc(date);
-          DateTime revocationTime = DateFormatter._I2E(single._hTc._HIA, new string[] { "yyyyMMddHHmmss" }, true);
+          DateTime revocationTime = DateFormatter._I2E(single.Revocation.RevocationTime, new string[] { "yyyyMMddHHmmss" }, true);
           if (revocationTime.CompareTo(validationTime) > 0) {
             return;
           }
         }
-        throw new EngineException(RevokedErrorCode, "The certificate was revoked. The revocation date is: " + single._hTc._HIA + ". Reason: " + (single._hTc._QUA).ToString());
+        throw new EngineException(RevokedErrorCode, "The certificate was revoked. The revocation date is: " + single.Revocation.RevocationTime + ". Reason: " + (single.Revocation.RevocationReason).ToString());
       }
-      if (single._ECe == RevocationOcsp) {
+      if (single.CertStatus == RevocationOcsp) {
         throw new EngineException(280, "Unknown certificate");
       }
     }

@@ -1287,19 +1287,19 @@ namespace AeadCiphers
 		public void Encode(Asn1Writer writer) { writer.WriteRaw(Name); }
 	}
 
-	/// <summary>RevokedInfo: revocation time (_HIA) and reason (_QUA).</summary>
+	/// <summary>RevokedInfo: revocation time (RevocationTime) and reason (RevocationReason).</summary>
 	internal partial class RevokedInfo
 	{
-		public string _HIA = "";
-		public int _QUA;
+		public string RevocationTime = "";
+		public int RevocationReason;
 	}
 
-	/// <summary>OCSP SingleResponse: CertId, status (_ECe: 0 good, 1 revoked, 2 unknown), revocation info (_hTc), thisUpdate, nextUpdate.</summary>
+	/// <summary>OCSP SingleResponse: CertId, status (CertStatus: 0 good, 1 revoked, 2 unknown), revocation info (Revocation), thisUpdate, nextUpdate.</summary>
 	internal partial class OcspSingleResponse
 	{
 		public CertificateId CertId = new CertificateId();
-		public int _ECe;
-		public RevokedInfo _hTc = new RevokedInfo();
+		public int CertStatus;
+		public RevokedInfo Revocation = new RevokedInfo();
 		public string ThisUpdate = "";
 		public string NextUpdate = "";
 		public byte[] RawEncoding = new byte[0];
@@ -1312,25 +1312,25 @@ namespace AeadCiphers
 			int tag = reader.PeekTag();
 			if (tag == 0x80)
 			{
-				_ECe = 0;
+				CertStatus = 0;
 				reader.ReadElement();
 			}
 			else if (tag == 0xA1)
 			{
-				_ECe = 1;
+				CertStatus = 1;
 				reader.EnterTagged(tag);
-				_hTc._HIA = reader.ReadGeneralizedTime();
+				Revocation.RevocationTime = reader.ReadGeneralizedTime();
 				if (reader.HasMoreElements())
 				{
 					reader.EnterTagged(0xA0);
-					_hTc._QUA = reader.ReadEnumerated();
+					Revocation.RevocationReason = reader.ReadEnumerated();
 					reader.ExitTagged();
 				}
 				reader.ExitTagged();
 			}
 			else
 			{
-				_ECe = 2;
+				CertStatus = 2;
 				reader.ReadElement();
 			}
 			ThisUpdate = reader.ReadGeneralizedTime();
@@ -1359,8 +1359,8 @@ namespace AeadCiphers
 	}
 
 	/// <summary>
-	/// An OCSP request for one certificate (_0ff issuer, _05d certificate, _vdd proxy) and its
-	/// response (_qAB parses, _TGc returns the single responses).
+	/// An OCSP request for one certificate (SetIssuer issuer, SetCertificate certificate, SetProxy proxy) and its
+	/// response (ParseResponse parses, GetResponses returns the single responses).
 	/// </summary>
 	internal partial class OcspRequest
 	{
@@ -1369,13 +1369,13 @@ namespace AeadCiphers
 		private string proxy = "";
 		private List<OcspSingleResponse> responses = new List<OcspSingleResponse>();
 
-		public void _0ff(byte[] issuerDer) { issuer = issuerDer; }
-		public void _05d(byte[] certificateDer) { certificate = certificateDer; }
-		public void _vdd(string proxyAddress) { proxy = proxyAddress ?? ""; }
+		public void SetIssuer(byte[] issuerDer) { issuer = issuerDer; }
+		public void SetCertificate(byte[] certificateDer) { certificate = certificateDer; }
+		public void SetProxy(string proxyAddress) { proxy = proxyAddress ?? ""; }
 		public string GetProxy() { return proxy; }
 
 		/// <summary>DER OCSPRequest with a SHA-1 CertID.</summary>
-		public byte[] _EEA()
+		public byte[] EncodeRequest()
 		{
 			X509Certificate2 issuerCert = X509CertificateLoader.LoadCertificate(issuer);
 			X509Certificate2 cert = X509CertificateLoader.LoadCertificate(certificate);
@@ -1396,7 +1396,7 @@ namespace AeadCiphers
 			return writer.ToArray();
 		}
 
-		public void _qAB(byte[] responseData)
+		public void ParseResponse(byte[] responseData)
 		{
 			OcspResponse response = new OcspResponse();
 			response.Decode(new DerReader(responseData));
@@ -1407,7 +1407,7 @@ namespace AeadCiphers
 			responses = response.ResponseBytes.BasicResponse.ResponseData.Responses;
 		}
 
-		public List<OcspSingleResponse> _TGc() { return responses; }
+		public List<OcspSingleResponse> GetResponses() { return responses; }
 	}
 
 	/// <summary>A certificate chain as DER: SEQUENCE OF Certificate (_Oee holds CertificateWrapper entries).</summary>

@@ -11,11 +11,11 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of OcspRequest.</summary>
 	partial class OcspRequest
 	{
-		public void _6pc(string proxyAddress) { _vdd(proxyAddress); }
-		public void _ET(byte[] certificateDer) { _05d(certificateDer); }
-		public byte[] _G6E() { return _EEA(); }
-		public List<OcspSingleResponse> _e1b() { return _TGc(); }
-		public void _see(byte[] responseData) { _qAB(responseData); }
-		public void _vnb(byte[] issuerDer) { _0ff(issuerDer); }
+		public void _6pc(string proxyAddress) { SetProxy(proxyAddress); }
+		public void _ET(byte[] certificateDer) { SetCertificate(certificateDer); }
+		public byte[] _G6E() { return EncodeRequest(); }
+		public List<OcspSingleResponse> _e1b() { return GetResponses(); }
+		public void _see(byte[] responseData) { ParseResponse(responseData); }
+		public void _vnb(byte[] issuerDer) { SetIssuer(issuerDer); }
 	}
 }

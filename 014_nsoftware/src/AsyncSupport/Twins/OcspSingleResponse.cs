@@ -11,7 +11,7 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of OcspSingleResponse.</summary>
 	partial class OcspSingleResponse
 	{
-		public RevokedInfo _W4d { get { return _hTc; } set { _hTc = value; } }
-		public int _sjE { get { return _ECe; } set { _ECe = value; } }
+		public RevokedInfo _W4d { get { return Revocation; } set { Revocation = value; } }
+		public int _sjE { get { return CertStatus; } set { CertStatus = value; } }
 	}
 }

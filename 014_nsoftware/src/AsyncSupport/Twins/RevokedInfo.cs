@@ -11,7 +11,7 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of RevokedInfo.</summary>
 	partial class RevokedInfo
 	{
-		public string _EHD { get { return _HIA; } set { _HIA = value; } }
-		public int _Ktc { get { return _QUA; } set { _QUA = value; } }
+		public string _EHD { get { return RevocationTime; } set { RevocationTime = value; } }
+		public int _Ktc { get { return RevocationReason; } set { RevocationReason = value; } }
 	}
 }
