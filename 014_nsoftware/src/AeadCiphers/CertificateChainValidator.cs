@@ -178,7 +178,7 @@ namespace AeadCiphers
       return stopAtRoot;
     }
     public uint ValidateChain(NativeCertificate certificate, string[] error, string[] statusText) {
-      uint status = ChainStatus._Zkf;
+      uint status = ChainStatus.ChainValid;
       try {
         int[] flags = new int[1];
         List<NativeCertificate> configuredRoots = GetRootCertificates();
@@ -229,7 +229,7 @@ namespace AeadCiphers
       return chain;
     }
     public uint EvaluateChain(List<NativeCertificate> chain, int[] flags, string[] statusText, int[] certFlags) {
-      uint status = ChainStatus._Zkf;
+      uint status = ChainStatus.ChainValid;
       if (!stopAtRoot) {
         List<NativeCertificate> trimmed = new List<NativeCertificate>();
         for (int i = 0; i < chain.Count; i++) {
@@ -328,16 +328,16 @@ namespace AeadCiphers
         statusText[0] = "A required certificate is not within its validity period.";
       } else if ((flags[0] & ExceptionErrorFlag) == 0) {
         if (flags[0] != 0) {
-          status = ChainStatus._QjE;
+          status = ChainStatus.ChainNotTrusted;
           statusText[0] = "A certification chain processed correctly but terminated in a root certificate not trusted by the trust provider.";
         } else if ((flags[0] & 1024) != 0) {
-          status = ChainStatus._QjE;
+          status = ChainStatus.ChainNotTrusted;
           statusText[0] = "The certificate or one of the certificates in the certificate chain has a policy constraints extension, and one of the issued certificates has a disallowed policy mapping extension or does not have a required issuance policies extension.";
         } else if ((flags[0] & 16) != 0) {
-          status = ChainStatus._QjE;
+          status = ChainStatus.ChainNotTrusted;
           statusText[0] = "The certificate or certificate chain is not valid for its proposed usage.";
         } else {
-          status = ChainStatus._Zkf;
+          status = ChainStatus.ChainValid;
           statusText[0] = "OK";
         }
       }

@@ -42,8 +42,8 @@ namespace AeadCiphers
 		{
 			System.Text.StringBuilder result = new System.Text.StringBuilder();
 			ChainBuilder chain = new ChainBuilder();
-			chain._5k(data);
-			ScpIO.ObjectList entries = chain._Oee;
+			chain.Decode(data);
+			ScpIO.ObjectList entries = chain.Certificates;
 			for (int i = entries.Count - 1; i >= 0; i--)
 			{
 				NativeCertificate certificate = new NativeCertificate(((CertificateWrapper)entries[i])._EiB());
@@ -85,9 +85,9 @@ namespace AeadCiphers
 				NativeCertificate item = (NativeCertificate)chain[j];
 				CertificateWrapper wrapper = new CertificateWrapper();
 				wrapper._5k(item._ACf());
-				builder._Oee.Add(wrapper);
+				builder.Certificates.Add(wrapper);
 			}
-			return builder._EiB();
+			return builder.GetEncoding();
 		}
 
 		public static void ExtendChain(NativeCertificate start, List<NativeCertificate> candidates, ScpIO.ObjectList chain)

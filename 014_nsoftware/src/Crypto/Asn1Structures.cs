@@ -1410,29 +1410,29 @@ namespace AeadCiphers
 		public List<OcspSingleResponse> GetResponses() { return responses; }
 	}
 
-	/// <summary>A certificate chain as DER: SEQUENCE OF Certificate (_Oee holds CertificateWrapper entries).</summary>
+	/// <summary>A certificate chain as DER: SEQUENCE OF Certificate (Certificates holds CertificateWrapper entries).</summary>
 	internal partial class ChainBuilder
 	{
-		public ScpIO.ObjectList _Oee = new ScpIO.ObjectList();
+		public ScpIO.ObjectList Certificates = new ScpIO.ObjectList();
 
-		public void _5k(byte[] data)
+		public void Decode(byte[] data)
 		{
-			_Oee.Clear();
+			Certificates.Clear();
 			AsnReader reader = new AsnReader(data, AsnEncodingRules.BER);
 			AsnReader seq = reader.ReadSequence();
 			while (seq.HasData)
 			{
 				CertificateWrapper wrapper = new CertificateWrapper();
 				wrapper.DecodeExact(seq.ReadEncodedValue().ToArray());
-				_Oee.Add(wrapper);
+				Certificates.Add(wrapper);
 			}
 		}
 
-		public byte[] _EiB()
+		public byte[] GetEncoding()
 		{
 			AsnWriter writer = new AsnWriter(AsnEncodingRules.DER);
 			writer.PushSequence();
-			foreach (object item in _Oee) writer.WriteEncodedValue(((CertificateWrapper)item).GetEncoding());
+			foreach (object item in Certificates) writer.WriteEncodedValue(((CertificateWrapper)item).GetEncoding());
 			writer.PopSequence();
 			return writer.Encode();
 		}
@@ -1442,9 +1442,9 @@ namespace AeadCiphers
 	internal static partial class ChainStatus
 	{
 		/// <summary>The chain is valid.</summary>
-		public const uint _Zkf = 0;
+		public const uint ChainValid = 0;
 		/// <summary>The chain could not be built to a trusted root.</summary>
-		public const uint _QjE = 0x800B010A;
+		public const uint ChainNotTrusted = 0x800B010A;
 		/// <summary>A certificate of the chain is revoked.</summary>
 		public const uint _Zvb = 0x80092010;
 	}

@@ -11,7 +11,7 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of ChainBuilder.</summary>
 	partial class ChainBuilder
 	{
-		public ScpIO.ObjectList _ahC { get { return _Oee; } set { _Oee = value; } }
-		public byte[] _tqc() { return _EiB(); }
+		public ScpIO.ObjectList _ahC { get { return Certificates; } set { Certificates = value; } }
+		public byte[] _tqc() { return GetEncoding(); }
 	}
 }

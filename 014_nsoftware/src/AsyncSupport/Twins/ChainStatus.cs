@@ -12,7 +12,7 @@ namespace AeadCiphers
 	static partial class ChainStatus
 	{
 		public static uint _3Sf { get { return _Zvb; } }
-		public static uint _6jf { get { return _QjE; } }
-		public static uint _mRd { get { return _Zkf; } }
+		public static uint _6jf { get { return ChainNotTrusted; } }
+		public static uint _mRd { get { return ChainValid; } }
 	}
 }
