@@ -80,7 +80,7 @@ namespace AeadCiphers {
 
     public static DistinguishedNameSequence DecodeBase64Buffer(string text) {
       DistinguishedNameSequence sequence = new DistinguishedNameSequence();
-      sequence.DecodeExact(Base64Codec2._GpB(text));
+      sequence.DecodeExact(Base64Codec2.EncodeName(text));
       return sequence;
     }
 
@@ -89,15 +89,15 @@ namespace AeadCiphers {
     }
 
     public static string ToEncodedText(DistinguishedNameSequence sequence, bool option) {
-      return Base64Codec2._Iqb(sequence.GetEncoding(), false, option);
+      return Base64Codec2.DecodeName(sequence.GetEncoding(), false, option);
     }
 
     public static string BytesToText(byte[] data, bool option) {
-      return Base64Codec2._Iqb(data, option, false);
+      return Base64Codec2.DecodeName(data, option, false);
     }
 
     public static string BufferToText(DistinguishedNameSequence sequence, bool option) {
-      return Base64Codec2._Iqb(sequence.GetEncoding(), option, false);
+      return Base64Codec2.DecodeName(sequence.GetEncoding(), option, false);
     }
 
     private static string ReadStringValue(DerValue value) {
@@ -460,7 +460,7 @@ namespace AeadCiphers {
       lock (CertificateCache) {
         List<NativeCertificate> list = new List<NativeCertificate>();
         string[] paths = BufferHelper._PFC(fileList, ";", true, false);
-        CertificateCache._kSC(paths);
+        CertificateCache.Remove(paths);
         for (int i = 0; i < paths.Length; i++) {
           string path = paths[i];
 

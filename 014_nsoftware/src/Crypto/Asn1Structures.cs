@@ -1469,7 +1469,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Drops the cached lists of these names.</summary>
-		public static void _kSC(string[] names)
+		public static void Remove(string[] names)
 		{
 			lock (cache)
 			{
@@ -1484,7 +1484,7 @@ namespace AeadCiphers
 	internal static class Base64Codec2
 	{
 		/// <summary>DER encoding of a distinguished name given as text ("CN=a, O=b").</summary>
-		public static byte[] _GpB(string text)
+		public static byte[] EncodeName(string text)
 		{
 			return PkcsCertificates.ParseDistinguishedName(text).RawData;
 		}
@@ -1494,7 +1494,7 @@ namespace AeadCiphers
 		/// general first) instead of the usual most-specific-first order; semicolons separates
 		/// them with ";" instead of ", ".
 		/// </summary>
-		public static string _Iqb(byte[] data, bool forward, bool semicolons)
+		public static string DecodeName(byte[] data, bool forward, bool semicolons)
 		{
 			if (data == null || data.Length == 0) return "";
 			X500DistinguishedName name = new X500DistinguishedName(data);

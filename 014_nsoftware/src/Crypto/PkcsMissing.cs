@@ -476,7 +476,7 @@ namespace AeadCiphers
 
 		public static string FormatDistinguishedName(X500DistinguishedName name)
 		{
-			return name == null ? "" : Base64Codec2._Iqb(name.RawData, false, false);
+			return name == null ? "" : Base64Codec2.DecodeName(name.RawData, false, false);
 		}
 
 		public static string NameToString(string name) { return name ?? ""; }
