@@ -27,14 +27,14 @@ internal partial class SecureServer : ListenerBase{
 	public const int ErrorCode108 = 108;
 
 	protected internal bool IsActive;
-	protected internal IFileOperations _Xfc;
+	protected internal IFileOperations FileOperations;
 	private bool keepAlive;
 	private int idleTimeout;
 	private int connectionTimeout;
 	private int defaultIdleTimeout;
 	private IRemoteFileOps remoteFileOps;
 	protected internal int MaxConnections = 100000;
-	protected internal SecurityOptions _swB = new SecurityOptions();
+	protected internal SecurityOptions SessionCache = new SecurityOptions();
 	private int preferredDHGroupBits = 2048;
 	public ConcurrentDictionary<object,object> connections = new ConcurrentDictionary<object,object>();
 	public ConcurrentBag<object> pendingRemovals = new ConcurrentBag<object>();
@@ -56,7 +56,7 @@ internal partial class SecureServer : ListenerBase{
 	
 		IFileOperations cbs = callback as IFileOperations;
 		if (cbs != null) {
-			_Xfc = cbs;
+			FileOperations = cbs;
 			_3gD(false);
 			try {
 				_yXD(3);
@@ -78,7 +78,7 @@ internal partial class SecureServer : ListenerBase{
 		MaxConnections = 100000;
 		isShuttingDown = false;
 		IsActive = false;
-		_swB = new SecurityOptions();
+		SessionCache = new SecurityOptions();
 		_nPb(false);
 		_JKc(3072);
 		preferredDHGroupBits = 2048;
@@ -599,7 +599,7 @@ internal partial class SecureServer : ListenerBase{
 
 	protected internal virtual SshConnectionBase CreateConnection(Socket socket, string connectionId) {
 		ClientConnection client = new ClientConnection(this, socket, _3dD, connectionId);
-		client._KYB(_swB);
+		client._KYB(SessionCache);
 		return (SshConnectionBase)client;
 	}
 	/// <summary>
@@ -718,16 +718,16 @@ internal partial class SecureServer : ListenerBase{
 	}
 
 	public virtual async Task SetAsync(object connectionId, string text) {
-		if (_Xfc == null) return;
-		await _Xfc.RemoveFileEntry((string)connectionId, text, _wkc()).ConfigureAwait(false);
+		if (FileOperations == null) return;
+		await FileOperations.RemoveFileEntry((string)connectionId, text, _wkc()).ConfigureAwait(false);
 	}
 	public virtual async Task CreateClientAsync(object connectionId, byte[] data, string path, string user, string mode, bool[] accept) {
-		if (_Xfc == null) return;
-		await _Xfc.UploadFileData((string)connectionId, data, path, user, mode, accept, _wkc()).ConfigureAwait(false);
+		if (FileOperations == null) return;
+		await FileOperations.UploadFileData((string)connectionId, data, path, user, mode, accept, _wkc()).ConfigureAwait(false);
 	}
 	public virtual async Task SetupAsync(object connectionId, string name, string value, int[] flags, string[] names, string[] values, string[] extra) {
-		if (_Xfc == null) return;
-		await _Xfc.SetFileAttributesAsync((string)connectionId, name, value, flags, names, values, extra, _wkc()).ConfigureAwait(false);
+		if (FileOperations == null) return;
+		await FileOperations.SetFileAttributesAsync((string)connectionId, name, value, flags, names, values, extra, _wkc()).ConfigureAwait(false);
 	}
 
 	/// <summary>
