@@ -599,7 +599,7 @@ internal partial class SecureServer : ListenerBase{
 
 	protected internal virtual SshConnectionBase CreateConnection(Socket socket, string connectionId) {
 		ClientConnection client = new ClientConnection(this, socket, _3dD, connectionId);
-		client._KYB(SessionCache);
+		client.SetSecurityOptions(SessionCache);
 		return (SshConnectionBase)client;
 	}
 	/// <summary>
@@ -621,7 +621,7 @@ internal partial class SecureServer : ListenerBase{
 
 
 
-        client._vyB();
+        client.ResetState();
 
 
         // Exceptions from the session loop are swallowed so that one failing session does not

@@ -24,9 +24,9 @@ namespace FileTransfer
 		public string GetConnectionId() { return connectionId; }
 
 		/// <summary>The server's TLS session cache (kept; no TLS is started).</summary>
-		public void _KYB(SecurityOptions options) { securityOptions = options; }
+		public void SetSecurityOptions(SecurityOptions options) { securityOptions = options; }
 		/// <summary>The state a connection starts serving with (the sync ResetState): no TLS handshake to watch.</summary>
-		public void _vyB() { }
+		public void ResetState() { }
 		/// <summary>This connection's SSLEnabledCipherSuites.</summary>
 		public void _XHF(string value) { _oED(value); }
 		public string _Vlb() { return _8Rc(); }
