@@ -61,7 +61,7 @@ namespace FileTransfer
 				this.host = (ServerEngine) server;
 			}
 			// Runs once per session, right after host is set.
-			this._mwb(100, 1);
+			this.InitializeLimits(100, 1);
 		}
 
 		public int GetTransferType()
@@ -440,7 +440,7 @@ namespace FileTransfer
 			{
 				if (info.GetRevision() == FileTypeDirectory)
 				{
-					info.SetMode(info.GetMode() | _Fub);
+					info.SetMode(info.GetMode() | DefaultSocketBufferSize);
 				}
                 
 				if (info.GetRevision() == FileTypeRegular)

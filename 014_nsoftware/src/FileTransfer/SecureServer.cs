@@ -57,7 +57,7 @@ internal partial class SecureServer : ListenerBase{
 		IFileOperations cbs = callback as IFileOperations;
 		if (cbs != null) {
 			FileOperations = cbs;
-			_3gD(false);
+			SetSslClientMode(false);
 			try {
 				_yXD(3);
 			}
@@ -79,8 +79,8 @@ internal partial class SecureServer : ListenerBase{
 		isShuttingDown = false;
 		IsActive = false;
 		SessionCache = new SecurityOptions();
-		_nPb(false);
-		_JKc(3072);
+		SetUseTransportLayer(false);
+		SetSslEnabledProtocols(3072);
 		preferredDHGroupBits = 2048;
 		connections = new ConcurrentDictionary<object,object>();
 		pendingRemovals = new ConcurrentBag<object>();
@@ -92,7 +92,7 @@ internal partial class SecureServer : ListenerBase{
 		_T3c(0);
 		if (RuntimeInfo._aDc() >= 6) {
 			_hzb(65536);
-			_2Re(_Fub);
+			_2Re(DefaultSocketBufferSize);
 		}
 		UseDefaultHost = false;
 		UseLoopbackFallback = true;
@@ -111,7 +111,7 @@ internal partial class SecureServer : ListenerBase{
 	}
 
 	public virtual async Task SendAsync(object connectionId, string text) {
-		await GetConnection(connectionId)._d3(text).ConfigureAwait(false);
+		await GetConnection(connectionId).WriteEncodedTextAsync(text).ConfigureAwait(false);
 	}
 	public async Task SendStreamAsync(object connectionId, LocalFileStream stream) {
 		await GetConnection(connectionId)._g2(stream).ConfigureAwait(false);
@@ -132,27 +132,27 @@ internal partial class SecureServer : ListenerBase{
 	}
 
 	public async Task ActivateAsync(object connectionId, LocalFileStream stream) {
-		await GetConnection(connectionId)._XkC(stream).ConfigureAwait(false);
+		await GetConnection(connectionId).WriteStreamAsync(stream).ConfigureAwait(false);
 	}
 	public async Task WriteLineAsync(object connectionId, string line) {
 		// "\r\n" is appended so the peer receives a complete line.
-		await GetConnection(connectionId)._xGe(_jU._nyb(line+"\r\n")).ConfigureAwait(false);
+		await GetConnection(connectionId)._xGe(LineTextEncoder.GetBytes(line+"\r\n")).ConfigureAwait(false);
 	}
 
 	public async Task ApplyAsync(object connectionId, LocalFileStream stream) {
-		await GetConnection(connectionId)._XkC(stream).ConfigureAwait(false);
+		await GetConnection(connectionId).WriteStreamAsync(stream).ConfigureAwait(false);
 	}
 
 	public async Task SetTimeoutAsync(object connectionId, int timeout) {
-		await GetConnection(connectionId)._dhb(timeout).ConfigureAwait(false);
+		await GetConnection(connectionId).WriteByteAsync(timeout).ConfigureAwait(false);
 	}
 
 	public async Task ClearAsync(object connectionId) {
-		await GetConnection(connectionId)._08E().ConfigureAwait(false);
+		await GetConnection(connectionId).FlushWritesAsync().ConfigureAwait(false);
 	}
 
    	public async Task ProcessConnectionAsync(object connectionId) {
-		await GetConnection(connectionId)._De().ConfigureAwait(false);
+		await GetConnection(connectionId).ShutdownSendAsync().ConfigureAwait(false);
 	}
 
 	public virtual async Task CloseAsync(object connectionId) {
@@ -160,7 +160,7 @@ internal partial class SecureServer : ListenerBase{
     }
 
    	public async Task DeleteAsync(string connectionId) {
-		await GetConnection(connectionId)._3dd().ConfigureAwait(false);
+		await GetConnection(connectionId).AbortAsync().ConfigureAwait(false);
 	}
 
 	public async Task ResetAsync() {
@@ -218,11 +218,11 @@ internal partial class SecureServer : ListenerBase{
 
 	public async Task DisconnectAsync(object connectionId) {
 		SshConnectionBase connection = GetConnection(connectionId);
-		await connection._pfF(connection._9Kf()).ConfigureAwait(false);
+		await connection.ApplyTimeoutAsync(connection._9Kf()).ConfigureAwait(false);
 	}
 
 	public async Task RemoveAsync(object connectionId) {
-		await GetConnection(connectionId)._FIC().ConfigureAwait(false);
+		await GetConnection(connectionId).RestartIdleTimerAsync().ConfigureAwait(false);
 	}
 
 
@@ -261,23 +261,23 @@ internal partial class SecureServer : ListenerBase{
         }
         else if (request._FJe("SSLProvider")) {
             if (!request._Qdd()) {
-        		this._j2e(request._ZGB());
+        		this.SetSslProvider(request._ZGB());
             }
             else {
-            	result = this._4DE() ?? "";
+            	result = this.GetSslProvider() ?? "";
             }
         }
         else if (request._FJe("SSLCipherStrength")) {
             if (!request._Qdd()) {
-        		this._NID(request._HBC());
+        		this.SetSslCipherStrength(request._HBC());
             }
             else {
-            	result = this._H4B().ToString();
+            	result = this.GetSslCipherStrength().ToString();
             }
         }
         else if (request._FJe("SSLEnabledProtocols")) {
             if (!request._Qdd()) {
-        		this._JKc(request._HBC());
+        		this.SetSslEnabledProtocols(request._HBC());
             }
             else {
             	result = this._3XC().ToString();
@@ -309,19 +309,19 @@ internal partial class SecureServer : ListenerBase{
 
         else if (request._FJe("SSLSecurityFlags")) {
             if (!request._Qdd()) {
-        		this._WTb(request._HBC());
+        		this.SetSslSecurityFlags(request._HBC());
             }
             else {
-            	result = this._WfE().ToString();
+            	result = this.GetSslSecurityFlags().ToString();
             }
         }
 
         else if (request._FJe("SSLClientMode")) {
             if (!request._Qdd()) {
-        		_3gD(request._0hA());
+        		SetSslClientMode(request._0hA());
             }
             else {
-            	result = this._hhB().ToString();
+            	result = this.GetSslClientMode().ToString();
             }
         }
 
@@ -413,7 +413,7 @@ internal partial class SecureServer : ListenerBase{
 	public void SetBlockedClients(string value) { lock(_3dD){ blockedClients = value; }}
 
 	public int GetIdleTimeout() { return idleTimeout; }
-	public virtual void SetIdleTimeout( int value ) { idleTimeout = value; ThrottleHelper._Ukb( value > 0 ); }
+	public virtual void SetIdleTimeout( int value ) { idleTimeout = value; ThrottleHelper.SetTickEnabled( value > 0 ); }
 	public int GetConnectionTimeout() { return connectionTimeout; }
 	public void SetConnectionTimeout( int value ) { connectionTimeout = value; }
 	public virtual int GetDefaultIdleTimeout() { return defaultIdleTimeout; }
@@ -433,12 +433,12 @@ internal partial class SecureServer : ListenerBase{
 	public ConcurrentDictionary<object,object> GetConnections() { return connections; }
 
 	/// <summary>
-	/// Activation checks happen only when activating and _7Ef() holds. A certificate is required,
+	/// Activation checks happen only when activating and IsSslEnabled() holds. A certificate is required,
 	/// and TLS 1.3 can be refused when the 12288 mask bits are both set in the enabled protocols
 	/// and _wmE() fails.
 	/// </summary>
 	public override async Task StartAsync(bool activate) {
-		if (activate && _7Ef()) {
+		if (activate && IsSslEnabled()) {
 			if (_4Nd() == null) {
 				throw new SshException(282, "A valid certificate is required before the server can be activated.");
 			}
@@ -537,7 +537,7 @@ internal partial class SecureServer : ListenerBase{
 			state.Connection._T3c(GetIdleTimeout());
 			state.Connection._2pe(GetConnectionTimeout());
 			state.Connection._kiE(GetCertificate());
-			await state.Connection._Ded(GetKeepAlive()).ConfigureAwait(false);
+			await state.Connection.SetPersistentAsync(GetKeepAlive()).ConfigureAwait(false);
 			state.Connection._T0C(MaxLineLength2());
 			state.Connection._x0b(_d6B());
 			state.Connection._lhE(_RvF());
@@ -546,36 +546,36 @@ internal partial class SecureServer : ListenerBase{
 			state.Connection._2Re(_gDb());
 			state.Connection._hzb(_CoC());
 			state.Connection._waA(_gND());
-			state.Connection._cGd(_eeD());
+			state.Connection.SetTransferLimit(GetTransferLimit());
 			state.Connection._rG(_n4C());
 			state.Connection._iqb(_3HB());
-			state.Connection._5qe(_LWe());
-			state.Connection._AhF(_sgE());
+			state.Connection.SetCulture(GetCulture());
+			state.Connection.SetUICulture(GetUICulture());
 			state.Connection._NJE(_Jhb());
 			state.Connection._EUC(_XSd());
 			state.Connection._dWd(_ml);
 			state.Connection._2jf(_bMF());
-			state.Connection._NID(_H4B());
+			state.Connection.SetSslCipherStrength(GetSslCipherStrength());
 			state.Connection._oED(_8Rc());
-			state.Connection._JKc(_3XC());
+			state.Connection.SetSslEnabledProtocols(_3XC());
 			state.Connection._Djc(_RIF());
 			state.Connection._fP(_0sE());
 			state.Connection._LIf(_S8A());
 			state.Connection._vOC(_eV());
-			state.Connection._WTb(_WfE());
+			state.Connection.SetSslSecurityFlags(GetSslSecurityFlags());
 			state.Connection._UrD(_x5C());
 			state.Connection._yXD(_uQB());
 			state.Connection._2jf(_bMF());
 			// Each session is forced out of SSL client mode, whatever the server-level SSL client
 			// mode setting holds.
-			state.Connection._3gD(false);
+			state.Connection.SetSslClientMode(false);
 			state.Connection._wwE(_4Nd());
 			state.Connection._ezD(_PM());
 			state.Connection._QLe(_22());
 			state.Connection._zIB(GetIsActive());
-			state.Connection._ul(this);
-			state.Connection._nPb(_N3E());
-			state.Connection._YLD = preferredDHGroupBits;
+			state.Connection.SetServer(this);
+			state.Connection.SetUseTransportLayer(GetUseTransportLayer());
+			state.Connection.PreferredDHGroupBits = preferredDHGroupBits;
 			state.Connection._JpA(GetDefaultIdleTimeout());
 			state.Connection._PMF(_pQb());
 			state.Connection._4pF(_Dmc());
@@ -610,11 +610,11 @@ internal partial class SecureServer : ListenerBase{
 		ClientConnection client = (ClientConnection)connection;
 
         try {
-                if (!StringHelper._7BE(_sgE())) {
-				System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(_sgE());
+                if (!StringHelper._7BE(GetUICulture())) {
+				System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(GetUICulture());
                 }
-                if (!StringHelper._7BE(_LWe())) {
-					System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(_LWe());
+                if (!StringHelper._7BE(GetCulture())) {
+					System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(GetCulture());
                 }
         }
         catch {}

@@ -1112,11 +1112,11 @@ session.SetProtocolMajor(useStrictKeyExchange);
 session.SetChannelFlag(increaseBufFast);
 session.SetStrictKex(maskPublicKeys);
 
-// When _Kre() is not empty, its value joined with "_" and the connection id goes to _jsC. For
+// When GetServerName() is not empty, its value joined with "_" and the connection id goes to SetConnectionName. For
 // example, "x" and "7" give "x_7".
-if (_Kre().Length > 0)
+if (GetServerName().Length > 0)
 {
-session._jsC(_Kre() + "_" + connectionId);
+session.SetConnectionName(GetServerName() + "_" + connectionId);
 }
 
 return session;

@@ -625,7 +625,7 @@ namespace FileTransfer
 			SshConnectionBase connection = GetConnection(connectionId);
 			try
 			{
-				await connection._Iyf(data, 1).ConfigureAwait(false);
+				await connection.WriteQueuedAsync(data, 1).ConfigureAwait(false);
 			}
 			catch (Exception exception)
 			{

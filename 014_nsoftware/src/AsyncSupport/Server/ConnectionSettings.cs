@@ -58,9 +58,9 @@ namespace FileTransfer
 	{
 		private readonly Hashtable settings = new Hashtable();
 		/// <summary>The largest receive and send buffers a server gives its connections.</summary>
-		protected internal const int _Fub = 65536;
+		protected internal const int DefaultSocketBufferSize = 65536;
 		/// <summary>The preferred Diffie-Hellman group size of a server session (PreferredDHGroupBits).</summary>
-		public int _YLD = 2048;
+		public int PreferredDHGroupBits = 2048;
 
 		private object Setting(string name) { lock (settings) return settings[name]; }
 		private T Setting<T>(string name, T fallback)
@@ -71,9 +71,9 @@ namespace FileTransfer
 		private void SetSetting(string name, object value) { lock (settings) settings[name] = value; }
 
 		/// <summary>The text encoder of the line a server sends to a connection.</summary>
-		protected internal static class _jU
+		protected internal static class LineTextEncoder
 		{
-			public static byte[] _nyb(string text) { return AeadCiphers.TextEncoder._iOC(text); }
+			public static byte[] GetBytes(string text) { return AeadCiphers.TextEncoder._iOC(text); }
 		}
 
 		/// <summary>The listener's own settings: the address family it binds and its timer tick.</summary>
@@ -84,7 +84,7 @@ namespace FileTransfer
 		/// A positive default timeout turns on the server's one-second tick, which gives every
 		/// connection its idle check (ProcessAsync); zero turns it off.
 		/// </summary>
-		public void _Ukb(bool enabled)
+		public void SetTickEnabled(bool enabled)
 		{
 			System.Threading.Timer timer;
 			lock (settings)
@@ -110,34 +110,34 @@ namespace FileTransfer
 
 		#region what a server sends to one connection (the sync ConnectionBase's send calls)
 		/// <summary>Text in the connection's charset.</summary>
-		public Task _d3(string text) { return WriteBytesAsync(StringHelper._mGB(text, GetCharset())); }
+		public Task WriteEncodedTextAsync(string text) { return WriteBytesAsync(StringHelper._mGB(text, GetCharset())); }
 		public Task _71d(byte[] data) { return WriteBytesAsync(data); }
 		public Task _vwc(byte[] data, int offset, int count) { return WriteBytesAsync(data, offset, count); }
 		/// <summary>One byte.</summary>
-		public Task _dhb(int value) { return WriteBytesAsync(new byte[] { (byte)value }); }
+		public Task WriteByteAsync(int value) { return WriteBytesAsync(new byte[] { (byte)value }); }
 		/// <summary>The rest of a stream.</summary>
-		public async Task _XkC(LocalFileStream stream)
+		public async Task WriteStreamAsync(LocalFileStream stream)
 		{
-			byte[] buffer = new byte[GetSendBufferSize() > 0 ? GetSendBufferSize() : _Fub];
+			byte[] buffer = new byte[GetSendBufferSize() > 0 ? GetSendBufferSize() : DefaultSocketBufferSize];
 			int read;
 			while ((read = await stream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0)
 			{
 				await WriteBytesAsync(buffer, 0, read).ConfigureAwait(false);
 			}
 		}
-		public Task _g2(LocalFileStream stream) { return _XkC(stream); }
+		public Task _g2(LocalFileStream stream) { return WriteStreamAsync(stream); }
 		/// <summary>Flush: writes are not buffered, nothing waits.</summary>
-		public Task _08E() { return Task.CompletedTask; }
+		public Task FlushWritesAsync() { return Task.CompletedTask; }
 		/// <summary>Ends sending: the write side of the socket is shut down.</summary>
-		public Task _De() { ShutdownSend(); return Task.CompletedTask; }
+		public Task ShutdownSendAsync() { ShutdownSend(); return Task.CompletedTask; }
 		/// <summary>Connects (true) or disconnects (false) the connection.</summary>
 		public Task _ZHb(bool connect) { return SetBlockingAsync(connect); }
 		/// <summary>Drops the connection without a graceful shutdown.</summary>
-		public Task _3dd() { return CloseAsync(false, true); }
+		public Task AbortAsync() { return CloseAsync(false, true); }
 		/// <summary>Sets the timeout (the sync twin's _Z7c).</summary>
-		public Task _pfF(int seconds) { SetTimeout(seconds); return Task.CompletedTask; }
+		public Task ApplyTimeoutAsync(int seconds) { SetTimeout(seconds); return Task.CompletedTask; }
 		/// <summary>Restarts the idle timer (the sync twin's _RED).</summary>
-		public Task _FIC() { _BRF(GetIdleTimeout()); return Task.CompletedTask; }
+		public Task RestartIdleTimerAsync() { _BRF(GetIdleTimeout()); return Task.CompletedTask; }
 		/// <summary>An SSLNegotiated* value of the connection, by configuration name.</summary>
 		public Task<string> _ouB(string name) { return ConfigAsync(name); }
 		#endregion
@@ -151,7 +151,7 @@ namespace FileTransfer
 		public void _kiE(byte[] value) { SetLineTerminator(value); }
 		protected internal byte[] _CGD() { return GetLineTerminator(); }
 		/// <summary>Sends the bytes (the sync ConnectionBase's Send with a mode).</summary>
-		public Task _Iyf(byte[] data, int mode) { return WriteBytesAsync(data); }
+		public Task WriteQueuedAsync(byte[] data, int mode) { return WriteBytesAsync(data); }
 		public string _LC() { return GetRemoteAddress(); }
 		public int _CqE() { return GetRemotePort(); }
 		/// <summary>Line mode (a server's connections start without it).</summary>
@@ -167,35 +167,35 @@ namespace FileTransfer
 		public void _hzb(int value) { SetSendBufferSize(value); }
 		public int _CoC() { return GetSendBufferSize(); }
 		/// <summary>The culture of the connection's thread (Culture).</summary>
-		public void _5qe(string value) { SetSetting("Culture", value ?? ""); }
-		public string _LWe() { return Setting("Culture", ""); }
+		public void SetCulture(string value) { SetSetting("Culture", value ?? ""); }
+		public string GetCulture() { return Setting("Culture", ""); }
 		/// <summary>The UI culture of the connection's thread (UICulture).</summary>
-		public void _AhF(string value) { SetSetting("UICulture", value ?? ""); }
-		public string _sgE() { return Setting("UICulture", ""); }
+		public void SetUICulture(string value) { SetSetting("UICulture", value ?? ""); }
+		public string GetUICulture() { return Setting("UICulture", ""); }
 		public void _dWd(int value) { _ml = value; }
 		public void _zIB(bool value) { SetIsActive(value); }
 		/// <summary>The server that accepted the connection.</summary>
-		public void _ul(object server) { SetSetting("Host", server); }
+		public void SetServer(object server) { SetSetting("Host", server); }
 		/// <summary>The idle timeout of one connection (IdleTimeout).</summary>
 		public void _JpA(int seconds) { SetIdleTimeout(seconds); }
 		public int _F9D() { return GetIdleTimeout(); }
 		#endregion
 
 		#region TLS settings, kept for the configuration (the SSH servers start no TLS)
-		public void _j2e(string value) { SetSetting("SSLProvider", value ?? ""); }
-		public string _4DE() { return Setting("SSLProvider", ""); }
-		public void _NID(int value) { SetSetting("SSLCipherStrength", value); }
-		public int _H4B() { return Setting("SSLCipherStrength", 0); }
-		public void _JKc(int value) { EnabledProtocols = value; }
-		public void _WTb(int value) { SetSetting("SSLSecurityFlags", value); }
-		public int _WfE() { return Setting("SSLSecurityFlags", 0); }
-		public void _3gD(bool value) { SetSetting("SSLClientMode", value); }
-		public bool _hhB() { return Setting("SSLClientMode", false); }
+		public void SetSslProvider(string value) { SetSetting("SSLProvider", value ?? ""); }
+		public string GetSslProvider() { return Setting("SSLProvider", ""); }
+		public void SetSslCipherStrength(int value) { SetSetting("SSLCipherStrength", value); }
+		public int GetSslCipherStrength() { return Setting("SSLCipherStrength", 0); }
+		public void SetSslEnabledProtocols(int value) { EnabledProtocols = value; }
+		public void SetSslSecurityFlags(int value) { SetSetting("SSLSecurityFlags", value); }
+		public int GetSslSecurityFlags() { return Setting("SSLSecurityFlags", 0); }
+		public void SetSslClientMode(bool value) { SetSetting("SSLClientMode", value); }
+		public bool GetSslClientMode() { return Setting("SSLClientMode", false); }
 		/// <summary>UseTransportLayer.</summary>
-		public void _nPb(bool value) { SetSetting("UseTransportLayer", value); }
-		public bool _N3E() { return Setting("UseTransportLayer", false); }
+		public void SetUseTransportLayer(bool value) { SetSetting("UseTransportLayer", value); }
+		public bool GetUseTransportLayer() { return Setting("UseTransportLayer", false); }
 		/// <summary>Whether the connection starts TLS (SSLStartMode other than none).</summary>
-		protected internal bool _7Ef() { return _uQB() != 3; }
+		protected internal bool IsSslEnabled() { return _uQB() != 3; }
 		/// <summary>The platform's TLS 1.3 support.</summary>
 		protected internal bool _wmE() { return GetCachedTls13Support(); }
 		protected internal int _10c { get { return SslProvider; } }
@@ -203,20 +203,20 @@ namespace FileTransfer
 
 		#region settings kept by name and copied only (as the sync ConnectionBase keeps them)
 		/// <summary>The server's name (ServerName); a session is named after it and its connection id.</summary>
-		public string _Kre() { return Setting("ServerName", ""); }
-		public void _jsC(string value) { SetSetting("ConnectionName", value ?? ""); }
+		public string GetServerName() { return Setting("ServerName", ""); }
+		public void SetConnectionName(string value) { SetSetting("ConnectionName", value ?? ""); }
 		/// <summary>The line limit and least chunk of a session (the sync twin's InitializeLimits).</summary>
-		public void _mwb(int maxLines, int minChunk) { SetSetting("LineLimit", maxLines); SetSetting("MinChunk", minChunk); }
+		public void InitializeLimits(int maxLines, int minChunk) { SetSetting("LineLimit", maxLines); SetSetting("MinChunk", minChunk); }
 		public void _2pe(int value) { SetSetting("ConnectionTimeout", value); }
-		public Task _Ded(bool value) { SetSetting("Persistent", value); return Task.CompletedTask; }
+		public Task SetPersistentAsync(bool value) { SetSetting("Persistent", value); return Task.CompletedTask; }
 		public void _lhE(object value) { SetSetting("_lhE", value); }
 		public object _RvF() { return Setting("_lhE"); }
 		public void _AqA(object value) { SetSetting("_AqA", value); }
 		public object _qoF() { return Setting("_AqA"); }
 		public void _waA(object value) { SetSetting("_waA", value); }
 		public object _gND() { return Setting("_waA"); }
-		public void _cGd(object value) { SetSetting("TransferLimit", value); }
-		public object _eeD() { return Setting("TransferLimit"); }
+		public void SetTransferLimit(object value) { SetSetting("TransferLimit", value); }
+		public object GetTransferLimit() { return Setting("TransferLimit"); }
 		public void _rG(object value) { SetSetting("_rG", value); }
 		public object _n4C() { return Setting("_rG"); }
 		public void _NJE(object value) { SetSetting("_NJE", value); }
