@@ -448,22 +448,22 @@ namespace FileTransfer
 		if (this.IsIdle())
 		{
 			PendingForward pending = (PendingForward)CollectionHelper._c3B(this._pendingForwards, channelId);
-			if (pending != null && pending._kkF() != 0)
+			if (pending != null && pending.GetState() != 0)
 			{
-				await pending._hcF(data).ConfigureAwait(false);
+				await pending.ProcessInputAsync(data).ConfigureAwait(false);
 				// A forward is opened only once the pending data has supplied both a non-empty
 				// host and a positive port; until then the bytes are only held by the pending
 				// entry.
-				if (pending._x7f().Length > 0 && pending._YIA() > 0)
+				if (pending.GetDestinationHost().Length > 0 && pending.GetDestinationPort() > 0)
 				{
 					try
 					{
-						await _client._WaC(pending._2hd(), pending._x7f(), pending._YIA(), pending._gZc(), pending._Fae()).ConfigureAwait(false);
+						await _client._WaC(pending.GetChannel(), pending.GetDestinationHost(), pending.GetDestinationPort(), pending.GetOriginHost(), pending.GetOriginPort()).ConfigureAwait(false);
 					}
 					catch (Exception exception)
 					{
 						await SendLine(ChannelForwardErrorCode, "Error forwarding connection: " + SshException._NSE(exception), _wkc()).ConfigureAwait(false);
-						await pending._ftc()._EKA(false, false).ConfigureAwait(false);
+						await pending.GetConnection()._EKA(false, false).ConfigureAwait(false);
 					}
 				}
 				// Data consumed by the pending forward is not also relayed or raised as DataIn.

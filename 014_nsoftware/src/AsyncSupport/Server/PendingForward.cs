@@ -32,17 +32,17 @@ namespace FileTransfer
 			state = StateGreeting;
 		}
 
-		public int _kkF() { return state; }
+		public int GetState() { return state; }
 		/// <summary>The destination host the request names ("" until then).</summary>
-		public string _x7f() { return destinationHost; }
-		public int _YIA() { return destinationPort; }
-		public string _gZc() { return originHost; }
-		public int _Fae() { return originPort; }
-		public SshChannel2 _2hd() { return channel; }
-		public SshConnectionBase _ftc() { return connection; }
+		public string GetDestinationHost() { return destinationHost; }
+		public int GetDestinationPort() { return destinationPort; }
+		public string GetOriginHost() { return originHost; }
+		public int GetOriginPort() { return originPort; }
+		public SshChannel2 GetChannel() { return channel; }
+		public SshConnectionBase GetConnection() { return connection; }
 
 		/// <summary>One handshake message from the local connection; the reply goes back on it.</summary>
-		public async Task _hcF(byte[] data)
+		public async Task ProcessInputAsync(byte[] data)
 		{
 			DataEventArgs message = new DataEventArgs(data);
 			if (state == StateGreeting)
