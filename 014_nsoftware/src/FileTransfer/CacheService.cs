@@ -280,7 +280,7 @@ namespace FileTransfer
 
 		public override bool IsSessionConnected()
 		{
-			return this.host._Ftf();
+			return this.host.IsTransportReady();
 		}
 		
 		/// <summary>

@@ -29,7 +29,7 @@ namespace FileTransfer
 		/// <summary>The entries a DirList handler supplies for the listing being built (SetFileList).</summary>
 		public Task SetFileListAsync(string connectionId, string[] list) { return SetExtensionsAsync(connectionId, list); }
 		/// <summary>Whether the server is active (the sync twin's IsTransportReady).</summary>
-		public bool _Ftf() { return GetIsActive() || IsListening(); }
+		public bool IsTransportReady() { return GetIsActive() || IsListening(); }
 		/// <summary>Whether old listing dates show the year (UnixStyleDateFormat).</summary>
 		public bool _lld() { return GetUnixStyleDateFormat(); }
 		/// <summary>The server's line ending, for the "newline" extension.</summary>
