@@ -419,7 +419,7 @@ namespace FileTransfer
 			}
 			else if (this.HasSocketPath())
 			{
-				await _client._Jkd(channel, this._socketPath, "", 0).ConfigureAwait(false);
+				await _client.OpenStreamLocalChannelAsync(channel, this._socketPath, "", 0).ConfigureAwait(false);
 			}
 			else
 			{

@@ -46,7 +46,7 @@ namespace FileTransfer
 		/// <summary>A direct-tcpip channel (CreateDirectTcpChannel).</summary>
 		public Task<SshChannel2> _4lb() { return OpenDirectTcpipAsync(); }
 		/// <summary>Opens a direct-streamlocal channel to the socket path (FillChannelArgs).</summary>
-		public Task _Jkd(SshChannel2 channel, string socketPath, string originHost, int originPort) { return SendChannelMessageAsync(channel, new object[] { socketPath, originHost, originPort }); }
+		public Task OpenStreamLocalChannelAsync(SshChannel2 channel, string socketPath, string originHost, int originPort) { return SendChannelMessageAsync(channel, new object[] { socketPath, originHost, originPort }); }
 		/// <summary>Opens a direct-tcpip channel to host:port for the origin (FillOpenChannelArgs).</summary>
 		public Task _WaC(SshChannel2 channel, string host, int port, string originHost, int originPort) { return SendChannelDataAsync(channel, host, port, originHost, originPort); }
 		/// <summary>A channel by id (GetChannel).</summary>
