@@ -156,7 +156,7 @@ namespace AeadCiphers {
 				}
 				// Reading on the connection resumes once the incoming queue drops below the window
 				// size.
-				if ((incomingQueue._6aD() < windowSize) && (_0k() && !_Whe())) {
+				if ((incomingQueue._6aD() < windowSize) && (_0k() && !IsReceiving())) {
 					_QuE(true);
 				}
 			}
@@ -177,7 +177,7 @@ namespace AeadCiphers {
 		public void WriteData(byte[] data) {
 			// Data is also queued while the connection is still being set up, so bytes that arrive
 			// before the local connect finishes are not lost.
-			if (_0k() || _HMC()) {
+			if (_0k() || IsConnecting()) {
 				EnqueueSend(data);
 				NotifyWindowChanged((outgoingQueue._6aD() < windowSize));
 			}
@@ -194,7 +194,7 @@ namespace AeadCiphers {
 			EnqueueReceive(data);
 			// Reading is paused when the incoming queue goes over the window size. It resumes in
 			// DeliverPending when the queue drops below it again.
-			if ((incomingQueue._6aD() > windowSize) && (_0k() && _Whe())) {
+			if ((incomingQueue._6aD() > windowSize) && (_0k() && IsReceiving())) {
 				_QuE(false);
 			}
 			base.OnDataReceived(data, endOfData);

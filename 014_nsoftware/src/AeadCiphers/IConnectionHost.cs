@@ -108,7 +108,7 @@ namespace AeadCiphers
 
 		public virtual void SendString(object connectionId, string text)
 		{
-			GetConnection(connectionId)._C3E(text);
+			GetConnection(connectionId).WriteEncodedText(text);
 		}
 
 		public void SendMessage(object connectionId, StreamAdapter stream)
@@ -138,7 +138,7 @@ namespace AeadCiphers
 
 		public void SendResponse(object connectionId, StreamAdapter stream)
 		{
-			GetConnection(connectionId)._ciF(stream);
+			GetConnection(connectionId).WriteStream(stream);
 		}
 
 		public void SendLine(object connectionId, string line)
@@ -148,22 +148,22 @@ namespace AeadCiphers
 
 		public void SendReply(object connectionId, StreamAdapter stream)
 		{
-			GetConnection(connectionId)._ciF(stream);
+			GetConnection(connectionId).WriteStream(stream);
 		}
 
 		public void SendByte(object connectionId, int value)
 		{
-			GetConnection(connectionId)._8R(value);
+			GetConnection(connectionId).WriteByte(value);
 		}
 
 		public void FlushConnection(object connectionId)
 		{
-			GetConnection(connectionId)._h2E();
+			GetConnection(connectionId).FlushWrites();
 		}
 
 		public void Finish(object connectionId)
 		{
-			GetConnection(connectionId)._UOb();
+			GetConnection(connectionId).ShutdownSend();
 		}
 
 		public virtual void DisconnectClient(object connectionId)
@@ -173,7 +173,7 @@ namespace AeadCiphers
 
 		public void DropClient(string connectionId)
 		{
-			GetConnection(connectionId)._0md();
+			GetConnection(connectionId).Abort();
 		}
 
 		public void StopServer()
@@ -259,7 +259,7 @@ namespace AeadCiphers
 
 		public void Kick(object connectionId)
 		{
-			GetConnection(connectionId)._RED();
+			GetConnection(connectionId).RestartIdleTimer();
 		}
 
 		public override void SetEnabled(bool enabled)
@@ -417,9 +417,9 @@ namespace AeadCiphers
 					ConnectionBase connection = GetConnection(args._apF());
 					if(args._L6c())
 					{
-						return connection._Ywf() + "";
+						return connection.GetIdleTimeout() + "";
 					}
-					connection._dXD(args._pT());
+					connection.SetIdleTimeout(args._pT());
 				}
 			}
 			else if
@@ -588,7 +588,7 @@ namespace AeadCiphers
 				}
 				// The server's cipher-suite setting is checked against its settings before the
 				// listener opens.
-				ConnectionBase._NG(_yZ(), _oAf());
+				ConnectionBase.SetServerDefaults(_yZ(), _oAf());
 			}
 			base.ApplyActivation(activate);
 		}
@@ -619,48 +619,48 @@ namespace AeadCiphers
 				connection._MtF(GetRetryCount());
 				connection._ZqB(GetConnectionTimeout());
 				connection._jrA(GetCertificate());
-				connection._nEB(IsPersistent());
-				connection._JuB(GetMaxLineLength());
-				connection._KjB(_Gub());
+				connection.SetPersistent(IsPersistent());
+				connection.SetMaxLineLength(GetMaxLineLength());
+				connection.SetLinger(_Gub());
 				connection._Bne(_4dB());
 				connection._83d(_n6B());
 				connection._3XF(_cUd());
-				connection._a2f(_79E());
-				connection._oEE(_h0D());
+				connection.SetReceiveBufferSize(_79E());
+				connection.SetSendBufferSize(_h0D());
 				connection._KBd(_4dc());
-				connection._D2f(_0c());
+				connection.SetTransferLimit(_0c());
 				connection._HcF(_zMb());
 				connection._sTB(_KVC());
-				connection._uJb(_UyF());
-				connection._JXA(_VYF());
+				connection.SetCulture(_UyF());
+				connection.SetUICulture(_VYF());
 				connection._b0b(_B3d());
 				connection._Nxb(_aoc());
 				connection._hGd(_C1e);
 				connection._jlF(_96C());
-				connection._QYe(_Ksb());
-				connection._sTE(_oAf());
-				connection._cMC(_Gw());
+				connection.SetSslCipherStrength(_Ksb());
+				connection.SetSslEnabledCipherSuites(_oAf());
+				connection.SetSslEnabledProtocols(_Gw());
 				connection._LIF(_qTF());
 				connection._rGE(_ZuE());
 				connection._JLB(_joB());
 				connection._bZE(_mac());
-				connection._QQC(_RTf());
+				connection.SetSslSecurityFlags(_RTf());
 				connection._Q9D(_98E());
-				connection._hnc(_Qzf());
+				connection.SetSslStartMode(_Qzf());
 				connection._jlF(_96C());
 				// Accepted connections always run in server mode, whatever the server's own
 				// client-mode setting says.
-				connection._xTe(false);
-				connection._iEb(_iqf());
+				connection.SetSslClientMode(false);
+				connection.SetCertificateStore(_iqf());
 				connection._AWF(_Pgb());
 				connection._lad(_Efc());
-				connection._jP(IsEnabled());
-				connection._QMd(this);
-				connection._x6(_qyF());
+				connection.SetEnabled(IsEnabled());
+				connection.SetServer(this);
+				connection.SetUseTransportLayer(_qyF());
 				// The DH group size is set per connection when it is accepted; changing the
 				// setting later affects only connections accepted after that.
-				connection._4NE = preferredDHGroupBits;
-				connection._dXD(GetIdleTimeout());
+				connection.PreferredDHGroupBits = preferredDHGroupBits;
+				connection.SetIdleTimeout(GetIdleTimeout());
 				connection._o5D(_lEC());
 				connection._r8d(_IbF());
 				connection._vHA(_1Db());
@@ -713,7 +713,7 @@ namespace AeadCiphers
 		protected internal virtual ConnectionBase CreateConnection(Socket socket, string connectionId)
 		{
 			TlsConnection connection = new TlsConnection(this, socket, _Hc, connectionId);
-			connection._9fD(ConnectionDefaults);
+			connection.ApplyDefaults(ConnectionDefaults);
 			return connection;
 		}
 
@@ -991,9 +991,9 @@ namespace AeadCiphers
 			{
 				object key = keys.Current;
 				ConnectionBase connection = (ConnectionBase) ThreadWaiter._0NC(snapshot, key);
-				if(connection != null && connection._Ywf() > 0)
+				if(connection != null && connection.GetIdleTimeout() > 0)
 				{
-					connection._BtE(interval);
+					connection.CheckIdleTimeout(interval);
 				}
 			}
 

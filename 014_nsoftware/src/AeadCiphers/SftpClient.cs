@@ -218,7 +218,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     _pVE(true);
     SetMaxFileDataSize(32768);
     _sTB("UTF-8");
-    _a2f(_COf);
+    SetReceiveBufferSize(DefaultReceiveBufferSize);
   }
 
   public override void AttachEvents( object e) {
@@ -1409,7 +1409,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         if (autoReconnect) {
           RequestAction(1);
         } else {
-          throw new EngineException(_HEf, "Connection disconnected.");
+          throw new EngineException(ErrorConnectionClosed, "Connection disconnected.");
         }
       }
 
@@ -2663,7 +2663,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       while (transferQueue.Count >= 2 && e.Count < simultaneousTransferLimit) {
         if (! _0k()) {
           string message = "Connection closed unexpectedly.";
-          throw new EngineException(_HEf, message);
+          throw new EngineException(ErrorConnectionClosed, message);
         }
         string remoteName = (string) transferQueue[0];
         string localName = (string) transferQueue[1];
@@ -2769,7 +2769,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
         try {
           if (downloadStream != null) {
-            primary.AttachOutput( downloadStream, _X8d);
+            primary.AttachOutput( downloadStream, OwnsTransferStreams);
           } else {
             primary.PrepareDownload( localFile, resumeEnabled);
           }
@@ -2794,7 +2794,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     if (! _0k()) {
-      throw new EngineException(_HEf, "Connection closed unexpectedly.");
+      throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
     }
 
     lock (_Hc) {
@@ -2809,7 +2809,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
             while (! interrupted && transferQueue.Count >= 2 && tasks.Count < simultaneousTransferLimit) {
               if (! _0k()) {
-                throw new EngineException(_HEf, "Connection closed unexpectedly.");
+                throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
               }
               string remoteName = (string) transferQueue[0];
               string localName = (string) transferQueue[1];
@@ -2847,7 +2847,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
           for (int t = 0; t < tasks.Count; t++) {
             if (! _0k()) {
-              throw new EngineException(_HEf, "Connection closed unexpectedly.");
+              throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
             }
             TransferTask task = (TransferTask) tasks[t];
 
@@ -3223,7 +3223,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
         try {
           if (downloadStream != null) {
-            primary.AttachOutput( downloadStream, _X8d);
+            primary.AttachOutput( downloadStream, OwnsTransferStreams);
           } else {
             primary.PrepareDownload( localFile, resumeEnabled);
           }
@@ -3247,7 +3247,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     if (! _0k()) {
-      throw new EngineException(_HEf, "Connection closed unexpectedly.");
+      throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
     }
 
     lock (_Hc) {
@@ -3257,7 +3257,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
           for (int t = 0; t < tasks.Count; t++) {
             if (! _0k()) {
-              throw new EngineException(_HEf, "Connection closed unexpectedly.");
+              throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
             }
 
             CheckInterrupted();
@@ -3476,7 +3476,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                "' bytes for upload stream.");
             }
 
-            primary.AttachSource( "", uploadStream, _X8d);
+            primary.AttachSource( "", uploadStream, OwnsTransferStreams);
             try {
               // For a plain upload from a stream, the total includes the skipped startByte, so
               // percent counts from the file start. A stream whose length cannot be read leaves
@@ -3514,7 +3514,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     if (! _0k()) {
-      throw new EngineException(_HEf, "Connection closed unexpectedly.");
+      throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
     }
 
     buffer = new byte[maxFileData];
@@ -3532,7 +3532,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
              tasks.Count < simultaneousTransferLimit) {
 
               if (! _0k()) {
-                throw new EngineException(_HEf, "Connection closed unexpectedly.");
+                throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
               }
               string remoteName = (string) transferQueue[0];
               string localName = (string) transferQueue[1];
@@ -3587,7 +3587,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
           for (int t = 0; t < tasks.Count; t++) {
             if (! _0k()) {
-              throw new EngineException(_HEf, "Connection closed unexpectedly.");
+              throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
             }
             TransferTask task = (TransferTask) tasks[t];
 
@@ -4023,7 +4023,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             }
           }
 
-          if (uploadStream != null && _X8d) {
+          if (uploadStream != null && OwnsTransferStreams) {
             try {
               uploadStream._ZwE();
             }
@@ -4046,7 +4046,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                "' bytes for upload stream.");
             }
 
-            primary.AttachSource( "", uploadStream, _X8d);
+            primary.AttachSource( "", uploadStream, OwnsTransferStreams);
             try {
               primary.SetBytesDone( uploadStream._FUb() + ((currentAction == 4) ? startByte : 0));
             }
@@ -4081,7 +4081,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     if (! _0k()) {
-      throw new EngineException(_HEf, "Connection closed unexpectedly.");
+      throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
     }
 
     lock (_Hc) {
@@ -4093,7 +4093,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
           for (int t = 0; t < tasks.Count; t++) {
             if (! _0k()) {
-              throw new EngineException(_HEf, "Connection closed unexpectedly.");
+              throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
             }
 
             CheckInterrupted();

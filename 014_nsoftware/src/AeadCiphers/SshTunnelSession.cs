@@ -140,9 +140,9 @@ namespace AeadCiphers {
 				ForwardingChannel forwardingChannel = FindForwardingChannel(GetChannel(channelId));
 				if (forwardingChannel != null) {
 					if (args._L6c()) {
-						return forwardingChannel._0c().ToString() ?? "";
+						return forwardingChannel.GetTransferLimit().ToString() ?? "";
 					}
-					forwardingChannel._D2f(args._7V());
+					forwardingChannel.SetTransferLimit(args._7V());
 				}
 			} else {
 				return base.GetOrSetConfig(args);
@@ -328,7 +328,7 @@ namespace AeadCiphers {
 				// because cleanup is best effort.
 				ConnectionBase connection = new ConnectionBase(null, new object());
 				connection._MtF(5);
-				connection._DI(GetLocalHostName(), port);
+				connection.ConnectToEndpoint(GetLocalHostName(), port);
 				connection._yvc();
 			} catch (System.Exception) {
 			}
@@ -495,7 +495,7 @@ namespace AeadCiphers {
 					if (!BufferHelper._02A(forwardingLocalHost)) {
 						forwardingChannel._noF(forwardingLocalHost);
 					}
-					forwardingChannel._DI(tunnelChannel.GetLocalHost(), tunnelChannel.GetLocalPort());
+					forwardingChannel.ConnectToEndpoint(tunnelChannel.GetLocalHost(), tunnelChannel.GetLocalPort());
 					forwardingChannel.SetOpenState(true);
 				} catch (EngineException error) {
 					OnError(error._2kd(), ("Error when creating forwarding connection: " + EngineException._u0A(error)));
@@ -620,14 +620,14 @@ namespace AeadCiphers {
 		private ForwardingChannel CreateForwardingChannel(SshChannel channel) {
 			ForwardingChannel forwardingChannel = new ForwardingChannel(component, _Hc, channel, this);
 			forwardingChannel.SetTimeout(connectionTimeout);
-			forwardingChannel._nEB(false);
+			forwardingChannel.SetPersistent(false);
 			// This value is set here and then overwritten by the session value at the end of the
 			// method.
-			forwardingChannel._JuB(65536);
-			forwardingChannel._a2f(131072);
-			forwardingChannel._oEE(131072);
+			forwardingChannel.SetMaxLineLength(65536);
+			forwardingChannel.SetReceiveBufferSize(131072);
+			forwardingChannel.SetSendBufferSize(131072);
 			forwardingChannel.SetWindowSize(channelBufferSize);
-			forwardingChannel._JuB(_M7d());
+			forwardingChannel.SetMaxLineLength(GetMaxLineLength());
 			return forwardingChannel;
 		}
 		/// Moves queued data through every forwarding channel and closes or removes the finished ones.
@@ -649,7 +649,7 @@ namespace AeadCiphers {
 						} catch (System.Exception) {
 						}
 					} finally {
-						if (!forwardingChannel._HMC()) {
+						if (!forwardingChannel.IsConnecting()) {
 							// The local side is closed once the relay is marked closed or the SSH
 							// channel reports closed, but only after all queued outgoing data has
 							// been written.

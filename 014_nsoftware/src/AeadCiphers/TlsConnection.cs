@@ -23,14 +23,14 @@ namespace AeadCiphers
       remoteName = name;
     }
     public void SetIdentity(string identity) {     
-      if (_xld._6pA() != null) {
-        _xld._6pA()._hJC(identity);
+      if (tlsIdentity.GetLabel() != null) {
+        tlsIdentity.GetLabel().SetIdentity(identity);
       }
     }
 
     public string GetIdentity() {
-      if (_xld._6pA() != null) {
-        return ((IConnectionLabel)_xld._6pA())._zKe();
+      if (tlsIdentity.GetLabel() != null) {
+        return ((IConnectionLabel)tlsIdentity.GetLabel()).GetIdentity();
       }
       return "*";
     }
@@ -44,7 +44,7 @@ namespace AeadCiphers
     }
 
     public virtual void HandleMessage(StreamAdapter message) {
-      _ciF(message);
+      WriteStream(message);
     }
 
     public string GetRemoteName() {

@@ -53,7 +53,7 @@ namespace AeadCiphers
 		public const int WarningCode = 1100;
 		public const int _7Ub = ErrorInterrupted;
 		public const int _D8A = ErrorUnexpectedMessage;
-		public const int _HEf = 1001;
+		public const int ErrorConnectionClosed = 1001;
 		public const int _LcC = FileWriteErrorCode;
 		public const int _P0D = FileReadErrorCode;
 		public const int _NGb = ErrorUnsupported;
@@ -71,10 +71,10 @@ namespace AeadCiphers
 		public const int MaxPreAuthPacketLength = 262144;
 		/// <summary>Directory flag of the SFTP server's file attributes.</summary>
 		public const int DirectoryFlag = 0x4000;
-		/// <summary>The default receive buffer size (_a2f).</summary>
-		public const int _COf = 65536;
+		/// <summary>The default receive buffer size (SetReceiveBufferSize).</summary>
+		public const int DefaultReceiveBufferSize = 65536;
 		/// <summary>Transfer streams given by the caller stay open (AttachOutput's ownsStream).</summary>
-		public const bool _X8d = false;
+		public const bool OwnsTransferStreams = false;
 		#endregion
 
 		#region state
@@ -92,7 +92,7 @@ namespace AeadCiphers
 		private bool keepAliveEnabled;
 		private bool secure;
 		private int bufferSize = 65536;
-		private int receiveBufferSize = _COf;
+		private int receiveBufferSize = DefaultReceiveBufferSize;
 		private int sendBufferSize = 65536;
 		private byte[] receiveBufferTemplate = EmptyBytes.Empty;
 		private readonly ByteQueue2 input = new ByteQueue2();
@@ -129,9 +129,9 @@ namespace AeadCiphers
 		/// <summary>Server settings copied onto this connection when it is accepted.</summary>
 		private readonly Dictionary<string, object> settings = new Dictionary<string, object>();
 		/// <summary>The preferred DH group size of an accepted connection.</summary>
-		public int _4NE = 2048;
+		public int PreferredDHGroupBits = 2048;
 		/// <summary>The TLS identity of an accepted connection.</summary>
-		protected internal readonly TlsIdentity _xld = new TlsIdentity();
+		protected internal readonly TlsIdentity tlsIdentity = new TlsIdentity();
 		#endregion
 
 		public ConnectionBase(object owner, object syncRoot) : this(owner, null, syncRoot) { }
@@ -216,15 +216,15 @@ namespace AeadCiphers
 		public void _Z7c(int seconds) { SetTimeout(seconds); }
 		public void _ZqB(int seconds) { SetTimeout(seconds); }
 
-		/// <summary>The remote host (set by SetRemoteVersion2/_DI).</summary>
+		/// <summary>The remote host (set by SetRemoteVersion2/ConnectToEndpoint).</summary>
 		public void SetVersionCore(string host) { remoteHost = host ?? ""; }
 		public string GetRemoteHost() { return remoteHost; }
-		/// <summary>The remote port (set by SetMaxChannelCountInternal/_DI); 0 means the default port.</summary>
+		/// <summary>The remote port (set by SetMaxChannelCountInternal/ConnectToEndpoint); 0 means the default port.</summary>
 		public void SetMaxChannels(int port) { remotePort = port; }
 		public int GetDefaultWindow() { return remotePort; }
 		public void SetDefaultPort(int port) { defaultPort = port; }
 		/// <summary>Connects to host:port (SshTunnelSession opens its forwarding and zombie-cleanup connections with it).</summary>
-		public void _DI(string host, int port) { SetVersionCore(host); SetMaxChannels(port); SetConnected(true); }
+		public void ConnectToEndpoint(string host, int port) { SetVersionCore(host); SetMaxChannels(port); SetConnected(true); }
 
 		public int GetRemotePort()
 		{
@@ -267,11 +267,11 @@ namespace AeadCiphers
 		public void SetOptions(NativeFirewall value) { firewall = value; }
 
 		/// <summary>Takes the host's defaults for an accepted connection.</summary>
-		public void _9fD(ConnectionOptions defaults)
+		public void ApplyDefaults(ConnectionOptions defaults)
 		{
 			if (defaults == null) return;
 			SetTimeout(defaults.Timeout);
-			_dXD(defaults.IdleTimeout);
+			SetIdleTimeout(defaults.IdleTimeout);
 			SetKeepAliveEnabled(defaults.KeepAlive);
 		}
 
@@ -302,14 +302,14 @@ namespace AeadCiphers
 		}
 
 		public void SetBufferSize(int value) { bufferSize = Math.Max(1024, value); }
-		public void _a2f(int value) { receiveBufferSize = value; if (socket != null) socket.ReceiveBufferSize = value; }
-		public void _oEE(int value) { sendBufferSize = value; if (socket != null) socket.SendBufferSize = value; }
+		public void SetReceiveBufferSize(int value) { receiveBufferSize = value; if (socket != null) socket.ReceiveBufferSize = value; }
+		public void SetSendBufferSize(int value) { sendBufferSize = value; if (socket != null) socket.SendBufferSize = value; }
 		public void SetReceiveBuffer(byte[] template) { receiveBufferTemplate = template ?? EmptyBytes.Empty; }
 		public void InitializeLimits(int maxLines, int minChunk) { SetSetting("LineLimit", maxLines); SetSetting("MinChunk", minChunk); }
 
 		/// <summary>The idle timeout in seconds (0: none); the idle timer restarts on every read or write.</summary>
-		public int _Ywf() { return idleTimeout; }
-		public void _dXD(int seconds) { idleTimeout = seconds; ResetIdleTimer(seconds); }
+		public int GetIdleTimeout() { return idleTimeout; }
+		public void SetIdleTimeout(int seconds) { idleTimeout = seconds; ResetIdleTimer(seconds); }
 		public void SetIdleTime(int seconds) { ResetIdleTimer(seconds); }
 
 		public void ResetIdleTimer(int seconds)
@@ -317,10 +317,10 @@ namespace AeadCiphers
 			idleDeadline = seconds > 0 ? NowMillis() + seconds * 1000L : 0;
 		}
 
-		public void _RED() { ResetIdleTimer(idleTimeout); }
+		public void RestartIdleTimer() { ResetIdleTimer(idleTimeout); }
 
 		/// <summary>Idle check from the server's timer: an idle connection past its deadline is closed.</summary>
-		public void _BtE(int interval)
+		public void CheckIdleTimeout(int interval)
 		{
 			OnPumpTick(interval);
 			if (idleDeadline > 0 && NowMillis() > idleDeadline)
@@ -357,25 +357,25 @@ namespace AeadCiphers
 		// Server-wide settings copied onto an accepted connection (see IConnectionHost.AcceptSocket).
 		public void _MtF(int value) { SetSetting("RetryCount", value); }
 		public void _jrA(byte[] value) { SetSetting("Certificate", value); }
-		public void _nEB(bool value) { SetSetting("Persistent", value); }
-		public void _JuB(int value) { SetSetting("MaxLineLength", value); }
+		public void SetPersistent(bool value) { SetSetting("Persistent", value); }
+		public void SetMaxLineLength(int value) { SetSetting("MaxLineLength", value); }
 		/// <summary>The maximum line length handed to forwarded connections.</summary>
-		public int _M7d() { object v = GetSetting("MaxLineLength"); return v == null ? 65536 : (int)v; }
-		public void _KjB(bool value) { SetSetting("Linger", value); if (socket != null) socket.LingerState = new LingerOption(value, 0); }
+		public int GetMaxLineLength() { object v = GetSetting("MaxLineLength"); return v == null ? 65536 : (int)v; }
+		public void SetLinger(bool value) { SetSetting("Linger", value); if (socket != null) socket.LingerState = new LingerOption(value, 0); }
 		public void _3XF(bool value) { SetKeepAliveEnabled(value); }
-		public void _QYe(int value) { SetSetting("SSLCipherStrength", value); }
-		public void _sTE(string value) { SetSetting("SSLEnabledCipherSuites", value); }
-		public void _cMC(int value) { SetSetting("SSLEnabledProtocols", value); }
-		public void _QQC(int value) { SetSetting("SSLSecurityFlags", value); }
-		public void _xTe(bool value) { SetSetting("SSLClientMode", value); }
-		public void _jP(bool value) { SetSetting("Enabled", value); }
-		public void _x6(bool value) { SetSetting("UseTransportLayer", value); }
-		public void _hnc(int value) { SetSetting("TransportMode", value); }
-		public void _uJb(string value) { SetSetting("Culture", value); }
-		public void _JXA(string value) { SetSetting("UICulture", value); }
-		public void _QMd(ServerBase host) { SetSetting("Host", host); }
-		public void _D2f(long value) { SetSetting("TransferLimit", value); }
-		public long _0c() { object v = GetSetting("TransferLimit"); return v == null ? 0L : (long)v; }
+		public void SetSslCipherStrength(int value) { SetSetting("SSLCipherStrength", value); }
+		public void SetSslEnabledCipherSuites(string value) { SetSetting("SSLEnabledCipherSuites", value); }
+		public void SetSslEnabledProtocols(int value) { SetSetting("SSLEnabledProtocols", value); }
+		public void SetSslSecurityFlags(int value) { SetSetting("SSLSecurityFlags", value); }
+		public void SetSslClientMode(bool value) { SetSetting("SSLClientMode", value); }
+		public void SetEnabled(bool value) { SetSetting("Enabled", value); }
+		public void SetUseTransportLayer(bool value) { SetSetting("UseTransportLayer", value); }
+		public void SetSslStartMode(int value) { SetSetting("TransportMode", value); }
+		public void SetCulture(string value) { SetSetting("Culture", value); }
+		public void SetUICulture(string value) { SetSetting("UICulture", value); }
+		public void SetServer(ServerBase host) { SetSetting("Host", host); }
+		public void SetTransferLimit(long value) { SetSetting("TransferLimit", value); }
+		public long GetTransferLimit() { object v = GetSetting("TransferLimit"); return v == null ? 0L : (long)v; }
 		public void _Bne(object value) { SetSetting("_Bne", value); }
 		public void _83d(object value) { SetSetting("_83d", value); }
 		public void _KBd(object value) { SetSetting("_KBd", value); }
@@ -389,7 +389,7 @@ namespace AeadCiphers
 		public void _JLB(object value) { SetSetting("_JLB", value); }
 		public void _bZE(object value) { SetSetting("_bZE", value); }
 		public void _Q9D(object value) { SetSetting("_Q9D", value); }
-		public void _iEb(object value) { SetSetting("_iEb", value); }
+		public void SetCertificateStore(object value) { SetSetting("_iEb", value); }
 		public void _AWF(object value) { SetSetting("_AWF", value); }
 		public void _lad(object value) { SetSetting("_lad", value); }
 		public void _o5D(object value) { SetSetting("_o5D", value); }
@@ -400,7 +400,7 @@ namespace AeadCiphers
 		public void _MYd(object value) { SetSetting("_MYd", value); }
 
 		/// <summary>Process-wide TLS defaults (server certificate store and cipher suites).</summary>
-		public static void _NG(object defaults, string cipherSuites)
+		public static void SetServerDefaults(object defaults, string cipherSuites)
 		{
 			ServerDefaults = defaults;
 			ServerCipherSuites = cipherSuites;
@@ -440,12 +440,12 @@ namespace AeadCiphers
 			else if (args.Is("InBufferSize"))
 			{
 				if (args.IsGet()) return receiveBufferSize.ToString();
-				_a2f(args.GetInt());
+				SetReceiveBufferSize(args.GetInt());
 			}
 			else if (args.Is("OutBufferSize"))
 			{
 				if (args.IsGet()) return sendBufferSize.ToString();
-				_oEE(args.GetInt());
+				SetSendBufferSize(args.GetInt());
 			}
 			else if (args.Is("LogLevel"))
 			{
@@ -466,7 +466,7 @@ namespace AeadCiphers
 		public bool IsAlive() { return IsConnected(); }
 
 		/// <summary>True while a connect is under way.</summary>
-		public bool _HMC() { return connecting; }
+		public bool IsConnecting() { return connecting; }
 		private bool connecting;
 
 		/// <summary>
@@ -482,7 +482,7 @@ namespace AeadCiphers
 		public virtual void StartSession() { SetConnected(true); }
 		public void Connect() { SetConnected(true); }
 		public void Disconnect() { SetConnected(false); }
-		/// <summary>Closes the connection (SshTunnelSession's callers close with it after _DI).</summary>
+		/// <summary>Closes the connection (SshTunnelSession's callers close with it after ConnectToEndpoint).</summary>
 		public void _yvc() { SetConnected(false); }
 		/// <summary>Starts (true) or ends (false) the connection.</summary>
 		public void _9SD(bool value) { SetConnected(value); }
@@ -623,7 +623,7 @@ namespace AeadCiphers
 		}
 
 		public void _QKF(bool serve, bool abort) { Close(serve, abort); }
-		public void _0md() { Close(false, true); }
+		public void Abort() { Close(false, true); }
 
 		/// <summary>Runs an accepted connection: announces it, then pumps events until it closes.</summary>
 		private void ServeAccepted()
@@ -717,25 +717,25 @@ namespace AeadCiphers
 		public void _feE(byte[] data) { Write(data); }
 		public void _6gD(byte[] data) { Write(data); }
 		public void _gZ(byte[] data, int offset, int length) { WriteData(data, offset, length, 0); }
-		public void _8R(int value) { Write(new byte[] { (byte)value }); }
-		public void _C3E(string text) { Write(BufferHelper.GetBytes(text, charset)); }
+		public void WriteByte(int value) { Write(new byte[] { (byte)value }); }
+		public void WriteEncodedText(string text) { Write(BufferHelper.GetBytes(text, charset)); }
 		public int GetBytesWritten() { return bytesWritten; }
 		public int _pRf() { return bytesWritten; }
 
 		/// <summary>Sends the rest of a stream.</summary>
-		public void _ciF(StreamAdapter stream)
+		public void WriteStream(StreamAdapter stream)
 		{
 			byte[] buffer = new byte[bufferSize];
 			int read;
 			while ((read = stream.Read(buffer, 0, buffer.Length)) > 0) WriteData(buffer, 0, read, 0);
 		}
 
-		public void _eGD(StreamAdapter stream) { _ciF(stream); }
+		public void _eGD(StreamAdapter stream) { WriteStream(stream); }
 
-		public void _h2E() { }
+		public void FlushWrites() { }
 
 		/// <summary>Ends sending: the write side of the socket is shut down.</summary>
-		public void _UOb()
+		public void ShutdownSend()
 		{
 			Socket s = socket;
 			if (s != null)
@@ -768,7 +768,7 @@ namespace AeadCiphers
 			if (value) SignalStateChanged();
 		}
 
-		public bool _Whe() { return receiving; }
+		public bool IsReceiving() { return receiving; }
 		public void _QuE(bool value) { SetReceiving(value); }
 
 		/// <summary>
@@ -791,7 +791,7 @@ namespace AeadCiphers
 						if (len > 0 && buffered[len - 1] == 13) len--;
 						return BufferHelper.GetString(buffered, 0, len);
 					}
-					if (!IsConnected()) throw new EngineException(_HEf, "Connection closed while reading a line.");
+					if (!IsConnected()) throw new EngineException(ErrorConnectionClosed, "Connection closed while reading a line.");
 					Pump(100, false);
 				}
 			}
@@ -1008,7 +1008,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>
-	/// The identity of a secure connection (the "_xld" of TlsConnection): its label, and whether
+	/// The identity of a secure connection (the "tlsIdentity" of TlsConnection): its label, and whether
 	/// client authentication is asked for.
 	/// </summary>
 	internal class TlsIdentity
@@ -1016,7 +1016,7 @@ namespace AeadCiphers
 		private IConnectionLabel label;
 		private bool requestClientCertificate;
 
-		public IConnectionLabel _6pA() { return label ?? (label = new ConnectionLabel()); }
+		public IConnectionLabel GetLabel() { return label ?? (label = new ConnectionLabel()); }
 		public void _q7f(bool value) { requestClientCertificate = value; }
 		public bool RequestsClientCertificate() { return requestClientCertificate; }
 	}
@@ -1024,15 +1024,15 @@ namespace AeadCiphers
 	/// <summary>The label (identity text) of a secure connection.</summary>
 	internal interface IConnectionLabel
 	{
-		void _hJC(string identity);
-		string _zKe();
+		void SetIdentity(string identity);
+		string GetIdentity();
 	}
 
 	internal class ConnectionLabel : IConnectionLabel
 	{
 		private string identity = "*";
 
-		public void _hJC(string value) { identity = string.IsNullOrEmpty(value) ? "*" : value; }
-		public string _zKe() { return identity; }
+		public void SetIdentity(string value) { identity = string.IsNullOrEmpty(value) ? "*" : value; }
+		public string GetIdentity() { return identity; }
 	}
 }

@@ -484,7 +484,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>
-	/// The defaults a host copies onto each accepted connection (IConnectionHost._9fD).
+	/// The defaults a host copies onto each accepted connection (IConnectionHost.ApplyDefaults).
 	/// </summary>
 	internal class ConnectionOptions
 	{
