@@ -49,11 +49,11 @@ namespace AeadCiphers
 				RemoteHost = (IFileTransferEvents) owner;
 				// An owner that receives transfer events forces server mode before any settings
 				// are applied.
-				_xTe(false);
+				SetSslClientMode(false);
 				try
 				{
 					// A failure from this call is ignored so that construction still completes.
-					_hnc(3);
+					SetSslStartMode(3);
 				}
 				catch(EngineException)
 				{
@@ -73,8 +73,8 @@ namespace AeadCiphers
 			Enabled = false;
 			ConnectionDefaults = new ConnectionOptions();
 			// initialize transport params
-			_x6(false);
-			_cMC(0xC00);
+			SetUseTransportLayer(false);
+			SetSslEnabledProtocols(0xC00);
 			preferredDHGroupBits = 2048;
 			// initialize the client list
 			Connections = new Hashtable();
@@ -88,8 +88,8 @@ namespace AeadCiphers
 			// Larger buffer defaults are applied only when the protocol level is 6 or higher.
 			if(ProtocolConstants._gac() >= 6)
 			{
-				_oEE(65536);
-				_a2f(_R7);
+				SetSendBufferSize(65536);
+				SetReceiveBufferSize(DefaultReceiveBufferSize);
 			}
 			_WPe = false;
 			_5Pc = true;
@@ -302,25 +302,25 @@ namespace AeadCiphers
 			{
 				if(args._L6c())
 				{
-					return _6OD() ?? "";
+					return GetSslProvider() ?? "";
 				}
-				_sWd(args._KWC());
+				SetSslProvider(args._KWC());
 			}
 			else if(args._CO("SSLCipherStrength"))
 			{
 				if(args._L6c())
 				{
-					return _Ksb() + "";
+					return GetSslCipherStrength() + "";
 				}
-				_QYe(args._pT());
+				SetSslCipherStrength(args._pT());
 			}
 			else if(args._CO("SSLEnabledProtocols"))
 			{
 				if(args._L6c())
 				{
-					return _Gw() + "";
+					return GetSslEnabledProtocols() + "";
 				}
-				_cMC(args._pT());
+				SetSslEnabledProtocols(args._pT());
 			}
 			else if(args._CO("SSLEnabledCipherSuites") || args._CO("DefaultSSLEnabledCipherSuites"))
 			{
@@ -339,42 +339,42 @@ namespace AeadCiphers
 				{
 					if(args._L6c())
 					{
-						return _oAf();
+						return GetSslEnabledCipherSuites();
 					}
-					_sTE(args._5lc());
+					SetSslEnabledCipherSuites(args._5lc());
 				}
 			}
 			else if(args._CO("SSLSecurityFlags"))
 			{
 				if(args._L6c())
 				{
-					return _RTf() + "";
+					return GetSslSecurityFlags() + "";
 				}
-				_QQC(args._pT());
+				SetSslSecurityFlags(args._pT());
 			}
 			else if(args._CO("SSLClientMode"))
 			{
 				if(args._L6c())
 				{
-					return _aNB() + "";
+					return GetSslClientMode() + "";
 				}
-				_xTe(args._IUF());
+				SetSslClientMode(args._IUF());
 			}
 			else if(args._CO("KeepAlive"))
 			{
 				if(args._L6c())
 				{
-					return _cUd() + "";
+					return GetKeepAliveEnabled() + "";
 				}
-				_3XF(args._IUF());
+				SetKeepAliveEnabled(args._IUF());
 			}
 			else if(args._CO("Linger"))
 			{
 				if(args._L6c())
 				{
-					return _Gub() + "";
+					return GetLinger() + "";
 				}
-				_KjB(args._IUF());
+				SetLinger(args._IUF());
 			}
 			else if(args._CO("DefaultConnectionTimeout"))
 			{
@@ -516,7 +516,7 @@ namespace AeadCiphers
 		{
 			retryCount = value;
 			// Retry is switched on only for counts above 0; zero or a negative count turns it off.
-			_xld._q7f((value > 0));
+			tlsIdentity._q7f((value > 0));
 		}
 
 		/// <summary>
@@ -571,24 +571,24 @@ namespace AeadCiphers
 		/// </summary>
 		public override void ApplyActivation(bool activate)
 		{
-			if(activate && _aUe())
+			if(activate && IsSslEnabled())
 			{
 				// An activation that needs a certificate fails here if none is set, so no listener
 				// is opened without one.
-				if(_iqf() == null)
+				if(GetCertificateStore() == null)
 				{
 					string message = "A valid certificate is required before the server can be activated.";
-					throw new EngineException(_Bxc, message);
+					throw new EngineException(ErrorNoCertificate, message);
 				}
 				// The TLS 1.3 bits 0x3000 are rejected only when the first condition holds and the
 				// platform check fails, before anything is activated.
-				if((_asc == 1) && ((_Gw() & 0x3000) == 0x3000) && !_S5b())
+				if((SslProvider == 1) && ((GetSslEnabledProtocols() & 0x3000) == 0x3000) && !_S5b())
 				{
 					throw new EngineException(202, "TLS1.3 is not supported on the current version of Windows.");
 				}
 				// The server's cipher-suite setting is checked against its settings before the
 				// listener opens.
-				ConnectionBase.SetServerDefaults(_yZ(), _oAf());
+				ConnectionBase.SetServerDefaults(GetTlsDefaults(), GetSslEnabledCipherSuites());
 			}
 			base.ApplyActivation(activate);
 		}
@@ -621,42 +621,42 @@ namespace AeadCiphers
 				connection._jrA(GetCertificate());
 				connection.SetPersistent(IsPersistent());
 				connection.SetMaxLineLength(GetMaxLineLength());
-				connection.SetLinger(_Gub());
+				connection.SetLinger(GetLinger());
 				connection._Bne(_4dB());
 				connection._83d(_n6B());
-				connection._3XF(_cUd());
-				connection.SetReceiveBufferSize(_79E());
-				connection.SetSendBufferSize(_h0D());
+				connection._3XF(GetKeepAliveEnabled());
+				connection.SetReceiveBufferSize(GetReceiveBufferSize());
+				connection.SetSendBufferSize(GetSendBufferSize());
 				connection._KBd(_4dc());
-				connection.SetTransferLimit(_0c());
+				connection.SetTransferLimit(GetTransferLimit());
 				connection._HcF(_zMb());
 				connection._sTB(_KVC());
-				connection.SetCulture(_UyF());
-				connection.SetUICulture(_VYF());
+				connection.SetCulture(GetCulture());
+				connection.SetUICulture(GetUICulture());
 				connection._b0b(_B3d());
 				connection._Nxb(_aoc());
-				connection._hGd(_C1e);
+				connection._hGd(DefaultSendBufferSize);
 				connection._jlF(_96C());
-				connection.SetSslCipherStrength(_Ksb());
-				connection.SetSslEnabledCipherSuites(_oAf());
-				connection.SetSslEnabledProtocols(_Gw());
+				connection.SetSslCipherStrength(GetSslCipherStrength());
+				connection.SetSslEnabledCipherSuites(GetSslEnabledCipherSuites());
+				connection.SetSslEnabledProtocols(GetSslEnabledProtocols());
 				connection._LIF(_qTF());
 				connection._rGE(_ZuE());
 				connection._JLB(_joB());
 				connection._bZE(_mac());
-				connection.SetSslSecurityFlags(_RTf());
+				connection.SetSslSecurityFlags(GetSslSecurityFlags());
 				connection._Q9D(_98E());
-				connection.SetSslStartMode(_Qzf());
+				connection.SetSslStartMode(GetSslStartMode());
 				connection._jlF(_96C());
 				// Accepted connections always run in server mode, whatever the server's own
 				// client-mode setting says.
 				connection.SetSslClientMode(false);
-				connection.SetCertificateStore(_iqf());
+				connection.SetCertificateStore(GetCertificateStore());
 				connection._AWF(_Pgb());
 				connection._lad(_Efc());
 				connection.SetEnabled(IsEnabled());
 				connection.SetServer(this);
-				connection.SetUseTransportLayer(_qyF());
+				connection.SetUseTransportLayer(GetUseTransportLayer());
 				// The DH group size is set per connection when it is accepted; changing the
 				// setting later affects only connections accepted after that.
 				connection.PreferredDHGroupBits = preferredDHGroupBits;
@@ -688,12 +688,12 @@ namespace AeadCiphers
 				// Culture names come from server settings and are applied to this connection's
 				// thread only; an invalid name is ignored and the thread keeps its current
 				// culture.
-				if (!BufferHelper._02A(_VYF())) {
-					Thread.CurrentThread.CurrentUICulture = new CultureInfo(_VYF());
+				if (!BufferHelper._02A(GetUICulture())) {
+					Thread.CurrentThread.CurrentUICulture = new CultureInfo(GetUICulture());
 				}
 
-				if (!BufferHelper._02A(_UyF())) {
-					Thread.CurrentThread.CurrentCulture = new CultureInfo(_UyF());
+				if (!BufferHelper._02A(GetCulture())) {
+					Thread.CurrentThread.CurrentCulture = new CultureInfo(GetCulture());
 				}
 			}
 			catch (Exception) {

@@ -50,7 +50,7 @@ namespace AeadCiphers {
       // The version pattern is not reset here, so this default must still match whatever
       // SSHVersionPattern is set to, or the reset throws.
       SetServerSshVersion("SSH-2.0-RaldaRix Daemon 2026");
-      _USF(true);
+      SetUtf8Names(true);
       _hGE(EmptyBytes._10A);
       # endregion
 
@@ -270,7 +270,7 @@ namespace AeadCiphers {
           SetServerSshVersion(e._KWC());
         }
       } else if ((e._CO("ClientSSHVersion") || e._CO("ClientSSHVersionString")) && e._L6c()) {
-        SshServerConnection conn = (SshServerConnection) _kcF(e._apF());
+        SshServerConnection conn = (SshServerConnection) FindConnection(e._apF());
         if (conn != null) {
           return conn.GetLocalVersion();
         }
@@ -382,7 +382,7 @@ namespace AeadCiphers {
           maxAuthAttempts = e._pT();
         }
       } else if (e._CO("UserAuthBanner")) {
-        SshServerConnection conn = (SshServerConnection) _kcF(e._apF());
+        SshServerConnection conn = (SshServerConnection) FindConnection(e._apF());
         if (conn != null) {
           if (e._L6c()) {
             return conn.GetAuthMessage();
@@ -391,7 +391,7 @@ namespace AeadCiphers {
           }
         }
       } else if (e._CO("KeyboardInteractivePrompts")) {
-        SshServerConnection conn = (SshServerConnection) _kcF(e._apF());
+        SshServerConnection conn = (SshServerConnection) FindConnection(e._apF());
         if (conn != null) {
           if (e._L6c()) {
             return conn.SerializePrompts();
@@ -530,7 +530,7 @@ namespace AeadCiphers {
           increaseBufFast = e._IUF();
         }
       } else if (e._CO("NegotiatedStrictKex") && e._L6c()) {
-        SshServerConnection conn = (SshServerConnection) _kcF(e._apF());
+        SshServerConnection conn = (SshServerConnection) FindConnection(e._apF());
         if (conn != null) {
           return conn.GetStrictKexNegotiated().ToString();
         }
@@ -692,7 +692,7 @@ namespace AeadCiphers {
     /// as soon as the caller has it.
     /// </summary>
     public string OpenForwardedChannel(string connectionId, string remoteHost, int remotePort, string originatorHost, int originatorPort) {
-      SshServerConnection conn = (SshServerConnection) _kcF(connectionId);
+      SshServerConnection conn = (SshServerConnection) FindConnection(connectionId);
       if (conn != null) {
         SshChannel channel = conn.CreateChannel("forwarded-tcpip");
         conn.FillOpenChannelArgs(channel, remoteHost, remotePort, originatorHost, originatorPort);
@@ -757,7 +757,7 @@ namespace AeadCiphers {
     public void SendChannelPacket(string strSSHChannelId, int messageId, byte[] baData) {
       DataEventArgs sp = SshSession.NewPacket((byte) messageId);
       if (strSSHChannelId.IndexOf(".") == -1) {
-        SshServerConnection conn = (SshServerConnection) _kcF(strSSHChannelId);
+        SshServerConnection conn = (SshServerConnection) FindConnection(strSSHChannelId);
         sp._H2E(baData);
         conn.SendPacketInternal(sp, false, this._1CC() == 0);
       } else {
@@ -771,14 +771,14 @@ namespace AeadCiphers {
     }
 
     public void DisconnectConnection(string id) {
-      SshServerConnection conn = (SshServerConnection) _kcF(id);
+      SshServerConnection conn = (SshServerConnection) FindConnection(id);
       if (conn != null) {
         conn.RenegotiateKeys();
       }
     }
 
     public string OpenChannel(string strConnectionId, string strType) {
-      SshServerConnection conn = (SshServerConnection) _kcF(strConnectionId);
+      SshServerConnection conn = (SshServerConnection) FindConnection(strConnectionId);
       if (conn != null) {
         SshChannel channel = conn.CreateChannel(strType);
         conn.OpenChannelRequest(channel, null);
@@ -842,7 +842,7 @@ namespace AeadCiphers {
     internal override void SendKeepAliveToConnections(int iSecs) {
       base.SendKeepAliveToConnections(iSecs);
       if (keepAliveInterval > 0) {
-        System.Collections.Hashtable clone = (System.Collections.Hashtable) _AtC.Clone();
+        System.Collections.Hashtable clone = (System.Collections.Hashtable) ConnectionTable.Clone();
         System.Collections.IEnumerator en = ThreadWaiter._PoB(clone);
         while (en.MoveNext()) {
           object obj = en.Current;
@@ -860,7 +860,7 @@ namespace AeadCiphers {
     /// </summary>
     public int CountActiveConnections() {
       int count = 0;
-      System.Collections.Hashtable clone = (System.Collections.Hashtable) _AtC.Clone();
+      System.Collections.Hashtable clone = (System.Collections.Hashtable) ConnectionTable.Clone();
       System.Collections.IEnumerator en = ThreadWaiter._PoB(clone);
       while (en.MoveNext()) {
         object obj = en.Current;
@@ -1063,7 +1063,7 @@ namespace AeadCiphers {
 
       if (!BufferHelper._02A(errMsgOut[0])) {
         NativeCertificate unsafeCert = new NativeCertificate(errOut[0], errMsgOut[0], localIpOut[0], localPortOut[0]);
-        SshServerConnection conn = (SshServerConnection) _kcF(cid);
+        SshServerConnection conn = (SshServerConnection) FindConnection(cid);
         conn.SetHostKey(unsafeCert);
         conn._Zvc(sshTypesFromCert(unsafeCert));
       }
@@ -1074,7 +1074,7 @@ namespace AeadCiphers {
     /// disconnect.
     /// </summary>
     protected internal override void OnDisconnected(string cid, int afi, string wsaInfo) {
-      System.Collections.IEnumerator en = ThreadWaiter._MSc(((SshServerConnection) _kcF(cid)).GetChannels().Values);
+      System.Collections.IEnumerator en = ThreadWaiter._MSc(((SshServerConnection) FindConnection(cid)).GetChannels().Values);
       while (en.MoveNext()) {
         SshChannel chan = (SshChannel) en.Current;
         if (chan != null) {

@@ -1376,7 +1376,7 @@ namespace AeadCiphers
             if (channel._KvF() >= MaxWindowSize)
             {
               string message = "Pending data has been reached the maximum window, disconnect the connection.";
-              this.server._Pyc(this.ConnectionId, 11, message);
+              this.server.RelayDisconnected(this.ConnectionId, 11, message);
               this.SendDisconnect (1, message, InfoCategory);
               this._QKF(false, false);
             }
@@ -1399,14 +1399,14 @@ namespace AeadCiphers
 
     public override void OnCloseReceived (int code, string message)
     {
-      server._F4c(ConnectionId, code, message);
+      server.RelayError(ConnectionId, code, message);
     }
 
     public override void OnDisconnectReceived (int code, string message)
     {
       AuthenticationComplete = false;
       if (this.server != null) {
-        server._BBe(this.ConnectionId, code, message);
+        server.RelayConnected(this.ConnectionId, code, message);
       }
     }
 

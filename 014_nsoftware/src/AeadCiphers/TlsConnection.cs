@@ -70,11 +70,11 @@ namespace AeadCiphers
     }
 
     public override void ReportError(int code, string description) {
-      host._F4c(remoteName, code, description);
+      host.RelayError(remoteName, code, description);
     }
 
     public override void ReportClosed() {
-      host._saf(remoteName);
+      host.RelayClosed(remoteName);
     }
 
     public override void ReceiveData(byte[] data, bool isFinal) {
@@ -87,38 +87,38 @@ namespace AeadCiphers
         return; 
       }
       finishedCheck = 0;
-      host._Gid(remoteName, data, isFinal);
+      host.RelayDataIn(remoteName, data, isFinal);
     }
 
     public override void ReportHandshake(int code, string description) {
-      host._BBe(remoteName, code, description);
+      host.RelayConnected(remoteName, code, description);
     }
 
     public override void ReportProgress(int code, string description) {
-      host._9BD(remoteName, code, description);
+      host.RelayProgress(remoteName, code, description);
     }
 
     public override void SendPacket(byte[] data, string value1,
       string value2, string value3, bool[] result) {
-      host._Yec(remoteName, data, value1, value2, value3, result);
+      host.RelayPacket(remoteName, data, value1, value2, value3, result);
     }
 
     public override void ReportMessage(string message) {
-      host._zec(remoteName, message);
+      host.RelayMessage(remoteName, message);
     }
 
     public void NotifyTransferChunk(string name, byte[] data, string value1, string value2,
       string value3, bool[] result) {
-      host._Yec(remoteName, data, value1, value2, value3, result);
+      host.RelayPacket(remoteName, data, value1, value2, value3, result);
     }
 
     public void NotifyRename(string oldName, string newName) {
-      host._zec(remoteName, newName);
+      host.RelayMessage(remoteName, newName);
     }
 
     public void NotifyAttributes(string name, string path, string value, int[] numbers,
       string[] values1, string[] values2, string[] values3) {
-      host._v5B(remoteName, path, value, numbers, values1, values2, values3);
+      host.RelayAttributes(remoteName, path, value, numbers, values1, values2, values3);
     }
 
     public virtual object Clone() {

@@ -23,11 +23,11 @@ namespace AeadCiphers
 		public const int ErrorNotListening = 100;
 		public const int ErrorListen = 107;
 		/// <summary>An error code used when the server has no certificate to offer.</summary>
-		public const int _Bxc = 270;
+		public const int ErrorNoCertificate = 270;
 		/// <summary>The default receive buffer size of accepted connections.</summary>
-		public const int _R7 = 65536;
+		public const int DefaultReceiveBufferSize = 65536;
 		/// <summary>The default send buffer size of accepted connections.</summary>
-		public const int _C1e = 65536;
+		public const int DefaultSendBufferSize = 65536;
 		/// <summary>The end of line of server text.</summary>
 		public const string _lQC = "\r\n";
 		public const string DefaultServerEol = "\r\n";
@@ -63,9 +63,9 @@ namespace AeadCiphers
 		/// <summary>The server is listening.</summary>
 		protected internal bool _iaF { get { return listener != null; } }
 		/// <summary>The TLS negotiation mode of the server (1 = implicit).</summary>
-		protected internal int _asc;
+		protected internal int SslProvider;
 		/// <summary>The TLS identity of the server.</summary>
-		protected internal readonly TlsIdentity _xld = new TlsIdentity();
+		protected internal readonly TlsIdentity tlsIdentity = new TlsIdentity();
 
 		public ServerBase(object owner, object syncRoot)
 		{
@@ -83,25 +83,25 @@ namespace AeadCiphers
 		public void _NEB(object value) { SetSyncRoot(value); }
 
 		/// <summary>The connection table of the host (IConnectionHost.Connections).</summary>
-		protected internal Hashtable _AtC
+		protected internal Hashtable ConnectionTable
 		{
 			get { return this is IConnectionHost host ? host.Connections : new Hashtable(); }
 		}
 
 		/// <summary>The connection with the given id, or null.</summary>
-		protected internal ConnectionBase _kcF(string connectionId)
+		protected internal ConnectionBase FindConnection(string connectionId)
 		{
-			return connectionId == null ? null : (ConnectionBase)_AtC[connectionId];
+			return connectionId == null ? null : (ConnectionBase)ConnectionTable[connectionId];
 		}
 
 		/// <summary>The connection table, for the Connections map of the component.</summary>
-		public IDictionary _SZb() { return _AtC; }
+		public IDictionary GetConnectionMap() { return ConnectionTable; }
 		#endregion
 
 		#region settings
 		public string GetLocalHost() { return localHost; }
 		public void SetLocalHost(string value) { localHost = value ?? ""; }
-		public string _BwA() { return listener != null && listener.LocalEndPoint is IPEndPoint ep ? ep.Address.ToString() : localHost; }
+		public string GetLocalAddress() { return listener != null && listener.LocalEndPoint is IPEndPoint ep ? ep.Address.ToString() : localHost; }
 		public void _noF(string value) { SetLocalHost(value); }
 
 		public int GetLocalPort() { return listener != null && listener.LocalEndPoint is IPEndPoint ep ? ep.Port : localPort; }
@@ -119,8 +119,8 @@ namespace AeadCiphers
 		public int _2pB() { return GetDefaultTimeout(); }
 		public int _1CC() { return GetDefaultTimeout(); }
 
-		public int _WjD() { return defaultIdleTimeout; }
-		public void _1Df(int value) { defaultIdleTimeout = value; }
+		public int GetDefaultIdleTimeout() { return defaultIdleTimeout; }
+		public void SetDefaultIdleTimeout(int value) { defaultIdleTimeout = value; }
 
 		public virtual int GetLogLevel() { return logLevel; }
 		public virtual void SetLogLevel(int value) { logLevel = value; }
@@ -151,13 +151,13 @@ namespace AeadCiphers
 		/// <summary>Accepted connections are ready for data once the server is active.</summary>
 		public bool IsTransportReady() { return active || listener != null; }
 		/// <summary>Accepted connections start with TLS (implicit SSL).</summary>
-		public bool _aUe() { return Setting("SSLEnabled", false); }
+		public bool IsSslEnabled() { return Setting("SSLEnabled", false); }
 		public bool _i7C() { return IsTransportReady(); }
 
 		/// <summary>The server's own name, used to label connection ids.</summary>
 		public string _fpD() { return (string)GetSetting("ServerName") ?? ""; }
 		/// <summary>Whether user names are taken as UTF-8.</summary>
-		public void _USF(bool value) { SetSetting("UTF8Names", value); }
+		public void SetUtf8Names(bool value) { SetSetting("UTF8Names", value); }
 
 		protected internal object GetSetting(string key) { lock (settings) return settings.TryGetValue(key, out object v) ? v : null; }
 		protected internal void SetSetting(string key, object value) { lock (settings) settings[key] = value; }
@@ -165,40 +165,40 @@ namespace AeadCiphers
 
 		// Settings copied onto accepted connections (IConnectionHost.AcceptSocket).
 		public void _MtF(int value) { SetSetting("RetryCount", value); }
-		public void _xTe(bool value) { SetSetting("SSLClientMode", value); }
-		public bool _aNB() { return Setting("SSLClientMode", false); }
-		public void _3XF(bool value) { SetSetting("KeepAlive", value); }
-		public bool _cUd() { return Setting("KeepAlive", false); }
-		public void _KjB(bool value) { SetSetting("Linger", value); }
-		public bool _Gub() { return Setting("Linger", true); }
-		public void _QYe(int value) { SetSetting("SSLCipherStrength", value); }
-		public int _Ksb() { return Setting("SSLCipherStrength", 0); }
-		public void _cMC(int value) { SetSetting("SSLEnabledProtocols", value); }
-		public int _Gw() { return Setting("SSLEnabledProtocols", 0xC00); }
-		public void _QQC(int value) { SetSetting("SSLSecurityFlags", value); }
-		public int _RTf() { return Setting("SSLSecurityFlags", 0); }
-		public void _sTE(string value) { SetSetting("SSLEnabledCipherSuites", value); }
-		public string _oAf() { return Setting("SSLEnabledCipherSuites", "*"); }
-		public void _sWd(string value) { SetSetting("SSLProvider", value); }
-		public string _6OD() { return Setting<string>("SSLProvider", null); }
-		public void _x6(bool value) { SetSetting("UseTransportLayer", value); }
-		public bool _qyF() { return Setting("UseTransportLayer", false); }
-		public void _hnc(int value) { SetSetting("TransportMode", value); }
-		public int _Qzf() { return Setting("TransportMode", 0); }
-		public void _a2f(int value) { SetSetting("InBufferSize", value); }
-		public int _79E() { return Setting("InBufferSize", _R7); }
-		public void _oEE(int value) { SetSetting("OutBufferSize", value); }
-		public int _h0D() { return Setting("OutBufferSize", _C1e); }
-		public string _UyF() { return Setting("Culture", ""); }
-		public string _VYF() { return Setting("UICulture", ""); }
+		public void SetSslClientMode(bool value) { SetSetting("SSLClientMode", value); }
+		public bool GetSslClientMode() { return Setting("SSLClientMode", false); }
+		public void SetKeepAliveEnabled(bool value) { SetSetting("KeepAlive", value); }
+		public bool GetKeepAliveEnabled() { return Setting("KeepAlive", false); }
+		public void SetLinger(bool value) { SetSetting("Linger", value); }
+		public bool GetLinger() { return Setting("Linger", true); }
+		public void SetSslCipherStrength(int value) { SetSetting("SSLCipherStrength", value); }
+		public int GetSslCipherStrength() { return Setting("SSLCipherStrength", 0); }
+		public void SetSslEnabledProtocols(int value) { SetSetting("SSLEnabledProtocols", value); }
+		public int GetSslEnabledProtocols() { return Setting("SSLEnabledProtocols", 0xC00); }
+		public void SetSslSecurityFlags(int value) { SetSetting("SSLSecurityFlags", value); }
+		public int GetSslSecurityFlags() { return Setting("SSLSecurityFlags", 0); }
+		public void SetSslEnabledCipherSuites(string value) { SetSetting("SSLEnabledCipherSuites", value); }
+		public string GetSslEnabledCipherSuites() { return Setting("SSLEnabledCipherSuites", "*"); }
+		public void SetSslProvider(string value) { SetSetting("SSLProvider", value); }
+		public string GetSslProvider() { return Setting<string>("SSLProvider", null); }
+		public void SetUseTransportLayer(bool value) { SetSetting("UseTransportLayer", value); }
+		public bool GetUseTransportLayer() { return Setting("UseTransportLayer", false); }
+		public void SetSslStartMode(int value) { SetSetting("TransportMode", value); }
+		public int GetSslStartMode() { return Setting("TransportMode", 0); }
+		public void SetReceiveBufferSize(int value) { SetSetting("InBufferSize", value); }
+		public int GetReceiveBufferSize() { return Setting("InBufferSize", DefaultReceiveBufferSize); }
+		public void SetSendBufferSize(int value) { SetSetting("OutBufferSize", value); }
+		public int GetSendBufferSize() { return Setting("OutBufferSize", DefaultSendBufferSize); }
+		public string GetCulture() { return Setting("Culture", ""); }
+		public string GetUICulture() { return Setting("UICulture", ""); }
 		/// <summary>The transfer limit handed to accepted connections.</summary>
-		public long _0c() { return Setting("TransferLimit", 0L); }
+		public long GetTransferLimit() { return Setting("TransferLimit", 0L); }
 		/// <summary>True when the server certificate has a usable private key.</summary>
 		public bool _S5b() { return Setting("CertificateHasKey", false); }
 		/// <summary>The server certificate store (null when none is set).</summary>
-		public object _iqf() { return GetSetting("CertificateStore"); }
+		public object GetCertificateStore() { return GetSetting("CertificateStore"); }
 		/// <summary>The server-wide TLS defaults.</summary>
-		public object _yZ() { return GetSetting("TLSDefaults"); }
+		public object GetTlsDefaults() { return GetSetting("TLSDefaults"); }
 		public object _4dB() { return GetSetting("_4dB"); }
 		public object _n6B() { return GetSetting("_n6B"); }
 		public object _4dc() { return GetSetting("_4dc"); }
@@ -295,9 +295,9 @@ namespace AeadCiphers
 		public void Shutdown()
 		{
 			SetActive(false);
-			foreach (object key in new ArrayList(_AtC.Keys))
+			foreach (object key in new ArrayList(ConnectionTable.Keys))
 			{
-				ConnectionBase c = _kcF(key as string);
+				ConnectionBase c = FindConnection(key as string);
 				if (c != null) c.Close(false, false);
 			}
 		}
@@ -373,7 +373,7 @@ namespace AeadCiphers
 		/// <summary>Closes the connection with the given id.</summary>
 		public void Disconnect(string connectionId)
 		{
-			ConnectionBase c = _kcF(connectionId);
+			ConnectionBase c = FindConnection(connectionId);
 			if (c != null)
 			{
 				DisposeConnection(c);
@@ -387,9 +387,9 @@ namespace AeadCiphers
 		/// <summary>Closes the connections queued for removal (all of them when closeAll).</summary>
 		public void CheckConnections(bool closeAll, bool abort)
 		{
-			foreach (object key in new ArrayList(_AtC.Keys))
+			foreach (object key in new ArrayList(ConnectionTable.Keys))
 			{
-				ConnectionBase c = _kcF(key as string);
+				ConnectionBase c = FindConnection(key as string);
 				if (c != null && (closeAll || !c.IsConnected())) c.Close(false, abort);
 			}
 		}
@@ -399,14 +399,14 @@ namespace AeadCiphers
 		private IConnectionHost Host { get { return this as IConnectionHost; } }
 
 		/// <summary>A connection is established.</summary>
-		public void _BBe(string connectionId, int code, string description)
+		public void RelayConnected(string connectionId, int code, string description)
 		{
 			OnConnectedSetupKeys(connectionId, code, description);
 			HandleConnected(connectionId, code, description);
 		}
 
 		/// <summary>A connection is closed with a code.</summary>
-		public void _Pyc(string connectionId, int code, string description)
+		public void RelayDisconnected(string connectionId, int code, string description)
 		{
 			OnDisconnected(connectionId, code, description);
 			HandleDisconnected(connectionId, code, description);
@@ -414,7 +414,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>A connection reports an error.</summary>
-		public void _F4c(string connectionId, int code, string description)
+		public void RelayError(string connectionId, int code, string description)
 		{
 			OnError(connectionId, code, description);
 			HandleError(connectionId, code, description);
@@ -422,37 +422,37 @@ namespace AeadCiphers
 		}
 
 		/// <summary>A connection is gone.</summary>
-		public void _saf(string connectionId)
+		public void RelayClosed(string connectionId)
 		{
-			_Pyc(connectionId, 0, "Connection closed.");
+			RelayDisconnected(connectionId, 0, "Connection closed.");
 			if (Host != null) Host.HandleRemoved(connectionId);
 		}
 
 		/// <summary>Data arrived on a connection.</summary>
-		public void _Gid(string connectionId, byte[] data, bool complete)
+		public void RelayDataIn(string connectionId, byte[] data, bool complete)
 		{
 			HandleDataIn(connectionId, data, complete);
 			if (Host != null) Host.HandleData(connectionId, data, complete);
 		}
 
 		/// <summary>A connection's status changed.</summary>
-		public void _9BD(string connectionId, int code, string description)
+		public void RelayProgress(string connectionId, int code, string description)
 		{
 			HandleLog(code, description, connectionId);
 			if (Host != null) Host.HandleLog(connectionId, 2, description);
 		}
 
-		public void _zec(string connectionId, string message)
+		public void RelayMessage(string connectionId, string message)
 		{
 			if (Host != null) Host.ForwardMessage(connectionId, message);
 		}
 
-		public void _Yec(string connectionId, byte[] data, string first, string second, string third, bool[] flags)
+		public void RelayPacket(string connectionId, byte[] data, string first, string second, string third, bool[] flags)
 		{
 			if (Host != null) Host.ForwardData(connectionId, data, first, second, third, flags);
 		}
 
-		public void _v5B(string connectionId, string first, string second, int[] numbers, string[] names, string[] values, string[] extras)
+		public void RelayAttributes(string connectionId, string first, string second, int[] numbers, string[] names, string[] values, string[] extras)
 		{
 			if (Host != null) Host.ForwardMultiple(connectionId, first, second, numbers, names, values, extras);
 		}

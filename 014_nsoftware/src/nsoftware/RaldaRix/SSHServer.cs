@@ -673,7 +673,7 @@ namespace nsoftware.RaldaRix {
 				obj._qDE("9786");
 
 				obj.SetAuthMethods("password,publickey");
-				obj._1Df(0);
+				obj.SetDefaultIdleTimeout(0);
 				obj.SetDefaultTimeout(60);
 				obj.SetServerName("");
 				obj._Ws(22);
@@ -855,7 +855,7 @@ namespace nsoftware.RaldaRix {
 			// Each get builds a new map wrapper. Do not rely on reference equality between reads.
 			get {
 				try {
-					return new SSHConnectionMap(obj._SZb());
+					return new SSHConnectionMap(obj.GetConnectionMap());
 				}
 				catch (EngineException err) {
 					throw new RaldaRixException(err, "SSHServer");
@@ -897,7 +897,7 @@ namespace nsoftware.RaldaRix {
 		public int DefaultIdleTimeout {
 			get {
 				try {
-					return obj._WjD();
+					return obj.GetDefaultIdleTimeout();
 				}
 				catch (EngineException err) {
 					throw new RaldaRixException(err, "SSHServer");
@@ -905,7 +905,7 @@ namespace nsoftware.RaldaRix {
 			}
 			set {
 				try {
-					obj._1Df(value);
+					obj.SetDefaultIdleTimeout(value);
 				}
 				catch (EngineException err) {
 					throw new RaldaRixException(err, "SSHServer");
@@ -1008,7 +1008,7 @@ namespace nsoftware.RaldaRix {
 		public string LocalHost {
 			get {
 				try {
-					return obj._BwA();
+					return obj.GetLocalAddress();
 				}
 				catch (EngineException err) {
 					throw new RaldaRixException(err, "SSHServer");
