@@ -4,7 +4,7 @@ namespace FileTransfer
     {
         /// <summary>
         /// Fills four static tables in place: two encode alphabets and two reverse tables. The
-        /// arrays must already be allocated at least as long as the writes below: 64 for _OXd and
+        /// arrays must already be allocated at least as long as the writes below: 64 for Base64Alphabet and
         /// _Def, 123 for _KNC and 256 for _rpb. Otherwise the running index throws
         /// IndexOutOfRangeException partway through, leaving the tables half filled. Each table is
         /// written in strict index order through i, so inserting or dropping one line shifts every
@@ -15,73 +15,73 @@ namespace FileTransfer
             // One counter is reused for every table and is reset to 0 before each new table
             // starts.
             int i = 0;
-            // _OXd is the 64-character Base64 alphabet: 'A'..'Z' are 0..25, 'a'..'z' are 26..51,
+            // Base64Alphabet is the 64-character Base64 alphabet: 'A'..'Z' are 0..25, 'a'..'z' are 26..51,
             // '0'..'9' are 52..61, then '+' is 62 and '/' is 63. For example, the 6-bit value 27
             // encodes as 'b'.
-            _OXd[i++] = 'A';
-            _OXd[i++] = 'B';
-            _OXd[i++] = 'C';
-            _OXd[i++] = 'D';
-            _OXd[i++] = 'E';
-            _OXd[i++] = 'F';
-            _OXd[i++] = 'G';
-            _OXd[i++] = 'H';
-            _OXd[i++] = 'I';
-            _OXd[i++] = 'J';
-            _OXd[i++] = 'K';
-            _OXd[i++] = 'L';
-            _OXd[i++] = 'M';
-            _OXd[i++] = 'N';
-            _OXd[i++] = 'O';
-            _OXd[i++] = 'P';
-            _OXd[i++] = 'Q';
-            _OXd[i++] = 'R';
-            _OXd[i++] = 'S';
-            _OXd[i++] = 'T';
-            _OXd[i++] = 'U';
-            _OXd[i++] = 'V';
-            _OXd[i++] = 'W';
-            _OXd[i++] = 'X';
-            _OXd[i++] = 'Y';
-            _OXd[i++] = 'Z';
-            _OXd[i++] = 'a';
-            _OXd[i++] = 'b';
-            _OXd[i++] = 'c';
-            _OXd[i++] = 'd';
-            _OXd[i++] = 'e';
-            _OXd[i++] = 'f';
-            _OXd[i++] = 'g';
-            _OXd[i++] = 'h';
-            _OXd[i++] = 'i';
-            _OXd[i++] = 'j';
-            _OXd[i++] = 'k';
-            _OXd[i++] = 'l';
-            _OXd[i++] = 'm';
-            _OXd[i++] = 'n';
-            _OXd[i++] = 'o';
-            _OXd[i++] = 'p';
-            _OXd[i++] = 'q';
-            _OXd[i++] = 'r';
-            _OXd[i++] = 's';
-            _OXd[i++] = 't';
-            _OXd[i++] = 'u';
-            _OXd[i++] = 'v';
-            _OXd[i++] = 'w';
-            _OXd[i++] = 'x';
-            _OXd[i++] = 'y';
-            _OXd[i++] = 'z';
-            _OXd[i++] = '0';
-            _OXd[i++] = '1';
-            _OXd[i++] = '2';
-            _OXd[i++] = '3';
-            _OXd[i++] = '4';
-            _OXd[i++] = '5';
-            _OXd[i++] = '6';
-            _OXd[i++] = '7';
-            _OXd[i++] = '8';
-            _OXd[i++] = '9';
-            _OXd[i++] = '+';
-            _OXd[i++] = '/';
+            Base64Alphabet[i++] = 'A';
+            Base64Alphabet[i++] = 'B';
+            Base64Alphabet[i++] = 'C';
+            Base64Alphabet[i++] = 'D';
+            Base64Alphabet[i++] = 'E';
+            Base64Alphabet[i++] = 'F';
+            Base64Alphabet[i++] = 'G';
+            Base64Alphabet[i++] = 'H';
+            Base64Alphabet[i++] = 'I';
+            Base64Alphabet[i++] = 'J';
+            Base64Alphabet[i++] = 'K';
+            Base64Alphabet[i++] = 'L';
+            Base64Alphabet[i++] = 'M';
+            Base64Alphabet[i++] = 'N';
+            Base64Alphabet[i++] = 'O';
+            Base64Alphabet[i++] = 'P';
+            Base64Alphabet[i++] = 'Q';
+            Base64Alphabet[i++] = 'R';
+            Base64Alphabet[i++] = 'S';
+            Base64Alphabet[i++] = 'T';
+            Base64Alphabet[i++] = 'U';
+            Base64Alphabet[i++] = 'V';
+            Base64Alphabet[i++] = 'W';
+            Base64Alphabet[i++] = 'X';
+            Base64Alphabet[i++] = 'Y';
+            Base64Alphabet[i++] = 'Z';
+            Base64Alphabet[i++] = 'a';
+            Base64Alphabet[i++] = 'b';
+            Base64Alphabet[i++] = 'c';
+            Base64Alphabet[i++] = 'd';
+            Base64Alphabet[i++] = 'e';
+            Base64Alphabet[i++] = 'f';
+            Base64Alphabet[i++] = 'g';
+            Base64Alphabet[i++] = 'h';
+            Base64Alphabet[i++] = 'i';
+            Base64Alphabet[i++] = 'j';
+            Base64Alphabet[i++] = 'k';
+            Base64Alphabet[i++] = 'l';
+            Base64Alphabet[i++] = 'm';
+            Base64Alphabet[i++] = 'n';
+            Base64Alphabet[i++] = 'o';
+            Base64Alphabet[i++] = 'p';
+            Base64Alphabet[i++] = 'q';
+            Base64Alphabet[i++] = 'r';
+            Base64Alphabet[i++] = 's';
+            Base64Alphabet[i++] = 't';
+            Base64Alphabet[i++] = 'u';
+            Base64Alphabet[i++] = 'v';
+            Base64Alphabet[i++] = 'w';
+            Base64Alphabet[i++] = 'x';
+            Base64Alphabet[i++] = 'y';
+            Base64Alphabet[i++] = 'z';
+            Base64Alphabet[i++] = '0';
+            Base64Alphabet[i++] = '1';
+            Base64Alphabet[i++] = '2';
+            Base64Alphabet[i++] = '3';
+            Base64Alphabet[i++] = '4';
+            Base64Alphabet[i++] = '5';
+            Base64Alphabet[i++] = '6';
+            Base64Alphabet[i++] = '7';
+            Base64Alphabet[i++] = '8';
+            Base64Alphabet[i++] = '9';
+            Base64Alphabet[i++] = '+';
+            Base64Alphabet[i++] = '/';
             // _KNC is the Base64 reverse table, indexed by character code. A valid character maps
             // to its 6-bit value, -1 marks an invalid character, and 99 marks '=' padding. Only
             // codes 0..122 (through 'z') are written, so a lookup for a higher code must be
@@ -132,12 +132,12 @@ namespace FileTransfer
             _KNC[i++] = -1;
             _KNC[i++] = -1;
             _KNC[i++] = -1;
-            // Code 43 is '+', which decodes to 62. It must agree with _OXd[62].
+            // Code 43 is '+', which decodes to 62. It must agree with Base64Alphabet[62].
             _KNC[i++] = 62;
             _KNC[i++] = -1;
             _KNC[i++] = -1;
             _KNC[i++] = -1;
-            // Code 47 is '/', which decodes to 63. It must agree with _OXd[63].
+            // Code 47 is '/', which decodes to 63. It must agree with Base64Alphabet[63].
             _KNC[i++] = 63;
             // Codes 48..57 are '0'..'9', which decode to 52..61.
             _KNC[i++] = 52;

@@ -28,7 +28,7 @@ namespace FileTransfer
 		protected const int PadChar = '=';
 
 		/// <summary>The Base64 alphabet.</summary>
-		protected static readonly char[] _OXd = new char[64];
+		protected static readonly char[] Base64Alphabet = new char[64];
 		/// <summary>Base64 reverse table by character code; -1 invalid, 99 padding.</summary>
 		protected static readonly sbyte[] _KNC = new sbyte[Base64TableSize];
 		/// <summary>The Base32 alphabet, then the Base32-hex alphabet.</summary>
@@ -180,7 +180,7 @@ namespace FileTransfer
 				int characters = pad ? 4 : count + 1;
 				for (int i = 0; i < characters; i++)
 				{
-					char c = i <= count ? _OXd[values[i]] : (char)PadChar;
+					char c = i <= count ? Base64Alphabet[values[i]] : (char)PadChar;
 					if (urlSafe && c == '+')
 					{
 						c = (char)PlusChar;
