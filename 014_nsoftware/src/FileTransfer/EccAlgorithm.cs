@@ -183,7 +183,7 @@ namespace FileTransfer
 			}
 			else
 			{
-				return SignHash(HashContext._00(hashAlgorithm, data));
+				return SignHash(HashContext.Compute(hashAlgorithm, data));
 			}
 		}
 
@@ -647,17 +647,17 @@ namespace FileTransfer
 		private static byte[] ConcatKdf(byte[] secret, string hashAlgorithm, byte[] otherInfo)
 		{
 			HashContext hasher = new HashContext();
-			hasher._kHA(hashAlgorithm);
+			hasher.SetAlgorithm(hashAlgorithm);
 			if (otherInfo == null)
 			{
 				otherInfo = EmptyBytes;
 			}
 			// A single block with counter 1 is hashed, so the output is one hash length long.
 			byte[] counter = StringHelper._ahE(1, 4);
-			hasher._9md(counter, false);
-			hasher._9md(secret, false);
-			hasher._9md(otherInfo, true);
-			return hasher._o7C();
+			hasher.Update(counter, false);
+			hasher.Update(secret, false);
+			hasher.Update(otherInfo, true);
+			return hasher.GetHash();
 		}
 
 		private static byte[] TlsPrf(byte[] secret, byte[] label, byte[] seed, int length)
@@ -1643,17 +1643,17 @@ namespace FileTransfer
 			byte[] output = new byte[length];
 			int position = 0;
 			HashContext hasher = new HashContext();
-			hasher._kHA(hashName);
+			hasher.SetAlgorithm(hashName);
 			while (counter <= lastCounter)
 			{
 				// The counter is hashed as 4 bytes between the secret and the shared info. Every
 				// block is hashed from a reset context, so blocks do not depend on each other.
 				byte[] counterBytes = StringHelper._ahE(counter, 4);
-				hasher._DSd();
-				hasher._9md(secret, false);
-				hasher._9md(counterBytes, false);
-				hasher._9md(sharedInfo, true);
-				byte[] digest = hasher._o7C();
+				hasher.Reset();
+				hasher.Update(secret, false);
+				hasher.Update(counterBytes, false);
+				hasher.Update(sharedInfo, true);
+				byte[] digest = hasher.GetHash();
 				if (counter == lastCounter)
 				{
 					// The last block copies only the bytes still needed. In the 48-byte example
@@ -1691,15 +1691,15 @@ namespace FileTransfer
 			byte[] output = new byte[length];
 			int position = 0;
 			HashContext hasher = new HashContext();
-			hasher._kHA(hashName);
+			hasher.SetAlgorithm(hashName);
 			while (counter <= lastCounter)
 			{
 				byte[] counterBytes = StringHelper._ahE(counter, 4);
-				hasher._DSd();
-				hasher._9md(secret, false);
-				hasher._9md(counterBytes, false);
-				hasher._9md(sharedInfo, true);
-				byte[] digest = hasher._o7C();
+				hasher.Reset();
+				hasher.Update(secret, false);
+				hasher.Update(counterBytes, false);
+				hasher.Update(sharedInfo, true);
+				byte[] digest = hasher.GetHash();
 				if (counter == lastCounter)
 				{
 					// The last block's size comes from length % hashLength, not from the bytes
@@ -1736,11 +1736,11 @@ namespace FileTransfer
 			}
 			HashContext hasher = new HashContext();
 			string hashName = EcCurveKey._ZTC(kdf);
-			hasher._kHA(hashName);
-			hasher._woF(prefix, 0, prefix.Length, false);
-			hasher._woF(secret, 0, secret.Length, false);
-			hasher._woF(suffix, 0, suffix.Length, true);
-			return hasher._o7C();
+			hasher.SetAlgorithm(hashName);
+			hasher.Update(prefix, 0, prefix.Length, false);
+			hasher.Update(secret, 0, secret.Length, false);
+			hasher.Update(suffix, 0, suffix.Length, true);
+			return hasher.GetHash();
 		}
 
 		private static void Ed25519Sign(byte[] message, int offset, int length, byte[] publicKey, byte[] privateKey, byte[] signature)
@@ -1755,26 +1755,26 @@ namespace FileTransfer
 			}
 			ExpandedSecret noncePoint = new ExpandedSecret();
 			HashContext hasher = new HashContext();
-			hasher._kHA("SHA512");
-			byte[] expanded = hasher._acd(privateKey);
+			hasher.SetAlgorithm("SHA512");
+			byte[] expanded = hasher.ComputeHash(privateKey);
 			// The clamp clears the low 3 bits and the top bit, and sets bit 254, so the scalar is
 			// a multiple of 8 in a fixed bit range.
 			expanded[0] = (byte)(expanded[0] & 248);
 			expanded[31] = (byte)((expanded[31] & 63) | 64);
-			hasher._DSd();
+			hasher.Reset();
 			// The nonce hash uses the second half of the expanded secret. The first half is the
 			// signing scalar.
-			hasher._woF(expanded, 32, 32, false);
-			hasher._woF(message, offset, length, true);
-			byte[] nonce = hasher._o7C();
+			hasher.Update(expanded, 32, 32, false);
+			hasher.Update(message, offset, length, true);
+			byte[] nonce = hasher.GetHash();
 			EdwardsMath._8Zc(nonce);
 			EdwardsMath._5kf(ref noncePoint, nonce);
 			EdwardsMath._Nzf(signature, noncePoint);
-			hasher._DSd();
-			hasher._woF(signature, 0, 32, false);
-			hasher._woF(publicKey, 0, 32, false);
-			hasher._woF(message, offset, length, true);
-			byte[] challenge = hasher._o7C();
+			hasher.Reset();
+			hasher.Update(signature, 0, 32, false);
+			hasher.Update(publicKey, 0, 32, false);
+			hasher.Update(message, offset, length, true);
+			byte[] challenge = hasher.GetHash();
 			EdwardsMath._8Zc(challenge);
 			EdwardsMath._DVb(signature, 32, challenge, expanded, nonce);
 		}
@@ -1797,30 +1797,30 @@ namespace FileTransfer
 			}
 			ExpandedSecret noncePoint = new ExpandedSecret();
 			HashContext hasher = new HashContext();
-			hasher._kHA("SHA512");
-			byte[] expanded = hasher._acd(privateKey);
+			hasher.SetAlgorithm("SHA512");
+			byte[] expanded = hasher.ComputeHash(privateKey);
 			expanded[0] = (byte)(expanded[0] & 248);
 			expanded[31] = (byte)((expanded[31] & 63) | 64);
-			hasher._DSd();
-			hasher._woF(Ed25519ContextPrefix, 0, Ed25519ContextPrefix.Length, false);
+			hasher.Reset();
+			hasher.Update(Ed25519ContextPrefix, 0, Ed25519ContextPrefix.Length, false);
 			byte[] nonce;
 			byte[] domain = StringHelper._RpF(context.Length);
-			hasher._woF(domain, 0, domain.Length, false);
-			hasher._woF(context, 0, context.Length, false);
-			hasher._woF(expanded, 32, 32, false);
-			hasher._woF(message, offset, length, true);
-			nonce = hasher._o7C();
+			hasher.Update(domain, 0, domain.Length, false);
+			hasher.Update(context, 0, context.Length, false);
+			hasher.Update(expanded, 32, 32, false);
+			hasher.Update(message, offset, length, true);
+			nonce = hasher.GetHash();
 			EdwardsMath._8Zc(nonce);
 			EdwardsMath._5kf(ref noncePoint, nonce);
 			EdwardsMath._Nzf(signature, noncePoint);
-			hasher._DSd();
-			hasher._woF(Ed25519ContextPrefix, 0, Ed25519ContextPrefix.Length, false);
-			hasher._woF(domain, 0, domain.Length, false);
-			hasher._woF(context, 0, context.Length, false);
-			hasher._woF(signature, 0, 32, false);
-			hasher._woF(publicKey, 0, 32, false);
-			hasher._woF(message, offset, length, true);
-			byte[] challenge = hasher._o7C();
+			hasher.Reset();
+			hasher.Update(Ed25519ContextPrefix, 0, Ed25519ContextPrefix.Length, false);
+			hasher.Update(domain, 0, domain.Length, false);
+			hasher.Update(context, 0, context.Length, false);
+			hasher.Update(signature, 0, 32, false);
+			hasher.Update(publicKey, 0, 32, false);
+			hasher.Update(message, offset, length, true);
+			byte[] challenge = hasher.GetHash();
 			EdwardsMath._8Zc(challenge);
 			EdwardsMath._DVb(signature, 32, challenge, expanded, nonce);
 		}
@@ -1842,7 +1842,7 @@ namespace FileTransfer
 			}
 			ExpandedSecret noncePoint = new ExpandedSecret();
 			HashContext hasher = new HashContext();
-			hasher._kHA("SHA512");
+			hasher.SetAlgorithm("SHA512");
 			byte[] expanded, nonce, domain, digest, challenge;
 			if (prehashed == true)
 			{
@@ -1856,34 +1856,34 @@ namespace FileTransfer
 			}
 			else
 			{
-				hasher._woF(message, offset, length, true);
-				digest = hasher._o7C();
+				hasher.Update(message, offset, length, true);
+				digest = hasher.GetHash();
 				// When the message is hashed here, the context is reset so the key expansion that
 				// follows starts fresh.
-				hasher._DSd();
+				hasher.Reset();
 			}
-			expanded = hasher._acd(privateKey);
+			expanded = hasher.ComputeHash(privateKey);
 			expanded[0] = (byte)(expanded[0] & 248);
 			expanded[31] = (byte)((expanded[31] & 63) | 64);
-			hasher._DSd();
-			hasher._woF(Ed25519PhPrefix, 0, Ed25519PhPrefix.Length, false);
+			hasher.Reset();
+			hasher.Update(Ed25519PhPrefix, 0, Ed25519PhPrefix.Length, false);
 			domain = StringHelper._RpF(context.Length);
-			hasher._woF(domain, 0, domain.Length, false);
-			hasher._woF(context, 0, context.Length, false);
-			hasher._woF(expanded, 32, 32, false);
-			hasher._woF(digest, 0, digest.Length, true);
-			nonce = hasher._o7C();
+			hasher.Update(domain, 0, domain.Length, false);
+			hasher.Update(context, 0, context.Length, false);
+			hasher.Update(expanded, 32, 32, false);
+			hasher.Update(digest, 0, digest.Length, true);
+			nonce = hasher.GetHash();
 			EdwardsMath._8Zc(nonce);
 			EdwardsMath._5kf(ref noncePoint, nonce);
 			EdwardsMath._Nzf(signature, noncePoint);
-			hasher._DSd();
-			hasher._woF(Ed25519PhPrefix, 0, Ed25519PhPrefix.Length, false);
-			hasher._woF(domain, 0, domain.Length, false);
-			hasher._woF(context, 0, context.Length, false);
-			hasher._woF(signature, 0, 32, false);
-			hasher._woF(publicKey, 0, 32, false);
-			hasher._woF(digest, 0, digest.Length, true);
-			challenge = hasher._o7C();
+			hasher.Reset();
+			hasher.Update(Ed25519PhPrefix, 0, Ed25519PhPrefix.Length, false);
+			hasher.Update(domain, 0, domain.Length, false);
+			hasher.Update(context, 0, context.Length, false);
+			hasher.Update(signature, 0, 32, false);
+			hasher.Update(publicKey, 0, 32, false);
+			hasher.Update(digest, 0, digest.Length, true);
+			challenge = hasher.GetHash();
 			EdwardsMath._8Zc(challenge);
 			EdwardsMath._DVb(signature, 32, challenge, expanded, nonce);
 		}
@@ -1903,7 +1903,7 @@ namespace FileTransfer
 			byte[] response, encoded;
 			byte[] challenge;
 			HashContext hasher = new HashContext();
-			hasher._kHA("SHA512");
+			hasher.SetAlgorithm("SHA512");
 			// Signatures with any of the top three bits of S set are refused before the hash is
 			// computed.
 			if ((signature[63] & 224) != 0 || EdwardsMath._6OF(ref publicPoint, publicKey) == false)
@@ -1912,10 +1912,10 @@ namespace FileTransfer
 			}
 			response = new byte[32];
 			System.Array.Copy(signature, 32, response, 0, 32);
-			hasher._woF(signature, 0, 32, false);
-			hasher._woF(publicKey, 0, 32, false);
-			hasher._woF(message, offset, length, true);
-			challenge = hasher._o7C();
+			hasher.Update(signature, 0, 32, false);
+			hasher.Update(publicKey, 0, 32, false);
+			hasher.Update(message, offset, length, true);
+			challenge = hasher.GetHash();
 			EdwardsMath._8Zc(challenge);
 			EdwardsMath._5VC(ref result, challenge, publicPoint, response);
 			encoded = new byte[32];
@@ -1949,7 +1949,7 @@ namespace FileTransfer
 			byte[] response, encoded;
 			byte[] challenge;
 			HashContext hasher = new HashContext();
-			hasher._kHA("SHA512");
+			hasher.SetAlgorithm("SHA512");
 			if ((signature[63] & 224) != 0 || EdwardsMath._6OF(ref publicPoint, publicKey) == false)
 			{
 				return false;
@@ -1957,13 +1957,13 @@ namespace FileTransfer
 			response = new byte[32];
 			System.Array.Copy(signature, 32, response, 0, 32);
 			byte[] domain = StringHelper._RpF(context.Length);
-			hasher._woF(Ed25519ContextPrefix, 0, Ed25519ContextPrefix.Length, false);
-			hasher._woF(domain, 0, domain.Length, false);
-			hasher._woF(context, 0, context.Length, false);
-			hasher._woF(signature, 0, 32, false);
-			hasher._woF(publicKey, 0, 32, false);
-			hasher._woF(message, offset, length, true);
-			challenge = hasher._o7C();
+			hasher.Update(Ed25519ContextPrefix, 0, Ed25519ContextPrefix.Length, false);
+			hasher.Update(domain, 0, domain.Length, false);
+			hasher.Update(context, 0, context.Length, false);
+			hasher.Update(signature, 0, 32, false);
+			hasher.Update(publicKey, 0, 32, false);
+			hasher.Update(message, offset, length, true);
+			challenge = hasher.GetHash();
 			EdwardsMath._8Zc(challenge);
 			EdwardsMath._5VC(ref result, challenge, publicPoint, response);
 			encoded = new byte[32];
@@ -2000,7 +2000,7 @@ namespace FileTransfer
 			}
 			byte[] response, encoded, challenge, digest;
 			HashContext hasher = new HashContext();
-			hasher._kHA("SHA512");
+			hasher.SetAlgorithm("SHA512");
 			if (prehashed == true)
 			{
 				if (length != Ed25519SignatureLength)
@@ -2012,20 +2012,20 @@ namespace FileTransfer
 			}
 			else
 			{
-				hasher._woF(message, offset, length, true);
-				digest = hasher._o7C();
-				hasher._DSd();
+				hasher.Update(message, offset, length, true);
+				digest = hasher.GetHash();
+				hasher.Reset();
 			}
 			response = new byte[32];
 			System.Array.Copy(signature, 32, response, 0, 32);
 			byte[] domain = StringHelper._RpF(context.Length);
-			hasher._woF(Ed25519PhPrefix, 0, Ed25519PhPrefix.Length, false);
-			hasher._woF(domain, 0, domain.Length, false);
-			hasher._woF(context, 0, context.Length, false);
-			hasher._woF(signature, 0, 32, false);
-			hasher._woF(publicKey, 0, 32, false);
-			hasher._woF(digest, 0, digest.Length, true);
-			challenge = hasher._o7C();
+			hasher.Update(Ed25519PhPrefix, 0, Ed25519PhPrefix.Length, false);
+			hasher.Update(domain, 0, domain.Length, false);
+			hasher.Update(context, 0, context.Length, false);
+			hasher.Update(signature, 0, 32, false);
+			hasher.Update(publicKey, 0, 32, false);
+			hasher.Update(digest, 0, digest.Length, true);
+			challenge = hasher.GetHash();
 			EdwardsMath._8Zc(challenge);
 			EdwardsMath._5VC(ref result, challenge, publicPoint, response);
 			encoded = new byte[32];
@@ -2314,10 +2314,10 @@ namespace FileTransfer
 			// 112..143.
 			System.Array.Copy(seed, 0, secretKey, SchnorrSeedOffset, 32);
 			HashContext hasher = new HashContext();
-			hasher._kHA("SHA512");
-			hasher._woF(DerivePublicKeyLabel, 0, DerivePublicKeyLabel.Length, false);
-			hasher._woF(seed, 0, seed.Length, true);
-			digest = hasher._o7C();
+			hasher.SetAlgorithm("SHA512");
+			hasher.Update(DerivePublicKeyLabel, 0, DerivePublicKeyLabel.Length, false);
+			hasher.Update(seed, 0, seed.Length, true);
+			digest = hasher.GetHash();
 			uint[] secretScalar = new uint[14];
 			EdwardsMath._mub(ref secretScalar, digest, digest.Length);
 			EdwardsMath._ovb(ref secretKey, secretScalar, 56);
@@ -2356,7 +2356,7 @@ namespace FileTransfer
 			BigScalar nonce = new BigScalar();
 			ScalarInteger noncePoint = new ScalarInteger();
 			HashContext hasher = new HashContext();
-			hasher._kHA("SHA512");
+			hasher.SetAlgorithm("SHA512");
 			uint carry;
 			uint[] secretScalar = new uint[14];
 			uint[] nonceScalar = new uint[14];
@@ -2365,25 +2365,25 @@ namespace FileTransfer
 			{
 				throw new System.Security.Cryptography.CryptographicException("Invalid secret key");
 			}
-			hasher._woF(SignNonceLabel, 0, SignNonceLabel.Length, false);
+			hasher.Update(SignNonceLabel, 0, SignNonceLabel.Length, false);
 			// The seed is hashed on both sides of the message, between the label and the end.
-			hasher._woF(secretKey, SchnorrSeedOffset, 32, false);
-			hasher._woF(message, offset, length, false);
-			hasher._woF(secretKey, SchnorrSeedOffset, 32, true);
-			digest = hasher._o7C();
+			hasher.Update(secretKey, SchnorrSeedOffset, 32, false);
+			hasher.Update(message, offset, length, false);
+			hasher.Update(secretKey, SchnorrSeedOffset, 32, true);
+			digest = hasher.GetHash();
 			EdwardsMath._mub(ref nonceScalar, digest, digest.Length);
 			EdwardsMath._MA(ref nonce, nonceScalar, 448);
 			EdwardsMath._qpF(nonce);
 			EdwardsMath._a1f(ref noncePoint, nonce);
 			byte[] encoded = new byte[56];
 			EdwardsMath._YVD(encoded, noncePoint);
-			hasher._DSd();
+			hasher.Reset();
 			// The challenge hash covers the public key taken from the secret key, then the nonce
 			// point, then the message.
-			hasher._woF(secretKey, 56, 56, false);
-			hasher._woF(encoded, 0, encoded.Length, false);
-			hasher._woF(message, offset, length, true);
-			digest = hasher._o7C();
+			hasher.Update(secretKey, 56, 56, false);
+			hasher.Update(encoded, 0, encoded.Length, false);
+			hasher.Update(message, offset, length, true);
+			digest = hasher.GetHash();
 			EdwardsMath._mub(ref challenge, digest, digest.Length);
 			EdwardsMath._prd(ref challenge, 14);
 			EdwardsMath._QGc(ref nonceScalar, 14, challenge, 14, secretScalar, 14, -1);
@@ -2409,7 +2409,7 @@ namespace FileTransfer
 			byte[] digest;
 			BigScalar combined = new BigScalar();
 			HashContext hasher = new HashContext();
-			hasher._kHA("SHA512");
+			hasher.SetAlgorithm("SHA512");
 			if (EdwardsMath._tEc(ref publicPoint, publicKey) == false)
 			{
 				return false;
@@ -2424,10 +2424,10 @@ namespace FileTransfer
 			}
 			// The verifier hashes in the same order as SchnorrSign: public key, nonce point,
 			// message.
-			hasher._woF(publicKey, 0, publicKey.Length, false);
-			hasher._woF(signature, 0, 56, false);
-			hasher._woF(message, offset, length, true);
-			digest = hasher._o7C();
+			hasher.Update(publicKey, 0, publicKey.Length, false);
+			hasher.Update(signature, 0, 56, false);
+			hasher.Update(message, offset, length, true);
+			digest = hasher.GetHash();
 			EdwardsMath._mub(ref challenge, digest, digest.Length);
 			if (EdwardsMath._tEc(ref noncePoint, signature) == false)
 			{
