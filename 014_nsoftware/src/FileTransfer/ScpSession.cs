@@ -308,7 +308,7 @@ namespace FileTransfer {
 		public async override System.Threading.Tasks.Task StartAsync(FileTransferClient e)
 		{
 			await base.StartAsync(e).ConfigureAwait(false);
-			await Uploader.CloseAsync("SCP command: " + GetCommand3(), _qLd()).ConfigureAwait(false);
+			await Uploader.CloseAsync("SCP command: " + GetCommand3(), GetSessionCancellationToken()).ConfigureAwait(false);
 			await e.SendChannelRequestAsync(this, "exec", GetCommand3()).ConfigureAwait(false);
 		}
 	
@@ -420,7 +420,7 @@ namespace FileTransfer {
 				if (completed) {
 					int code = error != null ? error._Suc() : 0;
 					string text = error != null ? error._zoA() : "";
-					await Uploader.SendRenameRequest(SessionLabel, code, text, localPath, remoteName, remoteDirectory, _qLd()).ConfigureAwait(false);
+					await Uploader.SendRenameRequest(SessionLabel, code, text, localPath, remoteName, remoteDirectory, GetSessionCancellationToken()).ConfigureAwait(false);
 				}				//fire status event
 				Reset();
 			}
@@ -510,7 +510,7 @@ namespace FileTransfer {
 				if (response.StartsWith("E", StringComparison.Ordinal)) {
 					currentRemotePath = BuildPath(GetDirectoryPart(remote), directoryStack, '/');
 					currentLocalPath = BuildPath(localPath, directoryStack, LocalSeparator);
-					await Uploader.SendReadRequest(SessionLabel, 1, currentLocalPath, "", currentRemotePath, _qLd()).ConfigureAwait(false);
+					await Uploader.SendReadRequest(SessionLabel, 1, currentLocalPath, "", currentRemotePath, GetSessionCancellationToken()).ConfigureAwait(false);
 					// E closes the innermost folder, so it is popped only after its paths are
 					// reported.
 					directoryStack.RemoveAt(directoryStack.Count - 1);
@@ -539,7 +539,7 @@ namespace FileTransfer {
 					dirMode = mode;
 					await Uploader.SendBatchRequest(SessionLabel, 1, currentLocalPath, "", currentRemotePath, new string[1] {
 						mode
-					}, _qLd()).ConfigureAwait(false);
+					}, GetSessionCancellationToken()).ConfigureAwait(false);
 					new CertificateModel.FilePath(currentLocalPath)._fOA();
 					await WriteAllAsync(AckByte).ConfigureAwait(false);
 					ResetReceiveState();
@@ -562,7 +562,7 @@ namespace FileTransfer {
 					}
 					await Uploader.SendBatchRequest(SessionLabel, 1, currentLocalPath, currentFileName, currentRemotePath, new string[1] {
 						mode
-					}, _qLd()).ConfigureAwait(false);
+					}, GetSessionCancellationToken()).ConfigureAwait(false);
 					fileLength = length;
 					fileMode = mode;
 				} else {
@@ -628,7 +628,7 @@ namespace FileTransfer {
 					return;
 				}
 				await WriteAllAsync(AckByte).ConfigureAwait(false);
-				await Uploader.SendReadRequest(SessionLabel, 1, currentLocalPath, currentFileName, currentRemotePath, _qLd()).ConfigureAwait(false);
+				await Uploader.SendReadRequest(SessionLabel, 1, currentLocalPath, currentFileName, currentRemotePath, GetSessionCancellationToken()).ConfigureAwait(false);
 				Attempts = 5;
 			}
 		}
@@ -734,7 +734,7 @@ namespace FileTransfer {
 				if (completed) {
 					int code = error != null ? error._Suc() : 0;
 					string text = error != null ? error._zoA() : "";
-					await Uploader.SendSymlinkRequest(SessionLabel, code, text, localPath, remoteName, remoteDirectory, _qLd()).ConfigureAwait(false);
+					await Uploader.SendSymlinkRequest(SessionLabel, code, text, localPath, remoteName, remoteDirectory, GetSessionCancellationToken()).ConfigureAwait(false);
 				}				//fire status event
 				Reset();
 			}
@@ -764,7 +764,7 @@ namespace FileTransfer {
 						string[] modes = new string[] {
 							dirMode
 						};
-						await Uploader.SendBatchRequest(SessionLabel, 0, item.Host, "", item.Shell, modes, _qLd()).ConfigureAwait(false);
+						await Uploader.SendBatchRequest(SessionLabel, 0, item.Host, "", item.Shell, modes, GetSessionCancellationToken()).ConfigureAwait(false);
 						// D headers always declare length 0; the matching E entry is queued after
 						// the folder's contents.
 						line = "D" + modes[0] + " 0 " + QuoteIfNeeded(item.WorkingDirectory) + RuntimeInfo._z2E;
@@ -772,7 +772,7 @@ namespace FileTransfer {
 					} else {							//end of directory
 						line = "E" + RuntimeInfo._z2E;
 						await WriteAllAsync(StringHelper._6oE(line)).ConfigureAwait(false);
-						await Uploader.SendReadRequest(SessionLabel, 0, item.Host, "", item.Shell, _qLd()).ConfigureAwait(false);
+						await Uploader.SendReadRequest(SessionLabel, 0, item.Host, "", item.Shell, GetSessionCancellationToken()).ConfigureAwait(false);
 					}
 					Attempts = 5;
 					return;
@@ -781,7 +781,7 @@ namespace FileTransfer {
 				string[] fileModes = new string[] {
 					fileMode
 				};
-				await Uploader.SendBatchRequest(SessionLabel, 0, item.Host, item.Shell, item.Command, fileModes, _qLd()).ConfigureAwait(false);
+				await Uploader.SendBatchRequest(SessionLabel, 0, item.Host, item.Shell, item.Command, fileModes, GetSessionCancellationToken()).ConfigureAwait(false);
 				if (preserveTimes) {
 					// Times are sent in "T<mtime> 0 <atime> 0" form and must be acknowledged
 					// before the C header.
@@ -846,7 +846,7 @@ namespace FileTransfer {
 				if (bytesTransferred < fileLength) {
 					return;
 				}
-				await Uploader.SendReadRequest(SessionLabel, 0, item.Host, item.Shell, item.Command, _qLd()).ConfigureAwait(false);
+				await Uploader.SendReadRequest(SessionLabel, 0, item.Host, item.Shell, item.Command, GetSessionCancellationToken()).ConfigureAwait(false);
 				await WriteAllAsync(AckByte).ConfigureAwait(false);
 				await ReadResponseAsync(false).ConfigureAwait(false);
 				Attempts = 5;

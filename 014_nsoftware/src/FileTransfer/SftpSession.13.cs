@@ -161,7 +161,7 @@ namespace FileTransfer
 						{
 							totalBytes = session.FileSize;
 							lastError = session.Host;
-							await encodingSettings.SendWriteRequest(session.FileName, 0, session.LocalPath, session.RemotePath, session.Host, session.Position, errorCode, session.Buffer, cancel, _qLd()).ConfigureAwait(false);
+							await encodingSettings.SendWriteRequest(session.FileName, 0, session.LocalPath, session.RemotePath, session.Host, session.Position, errorCode, session.Buffer, cancel, GetSessionCancellationToken()).ConfigureAwait(false);
 						}
 						finally
 						{
@@ -203,7 +203,7 @@ namespace FileTransfer
 				{
 					// Cancellation, channel disposal and connection loss are checked before each
 					// step so the loop cannot spin on a dead session.
-					if (_qLd().IsCancellationRequested) throw new TaskCanceledException("Task canceled.");
+					if (GetSessionCancellationToken().IsCancellationRequested) throw new TaskCanceledException("Task canceled.");
 					if (this.IsDisposed()) throw new SshException("Channel is closed.");
 					if (!GetSession()._7ee()) throw new SshException("Connection disconnected.");
 					await this.FinalizeAsync().ConfigureAwait(false);

@@ -64,7 +64,7 @@ namespace FileTransfer
                     // dropped.
                     if (session != null)
                     {
-                        await session.SendPacketAsync(this, packet, _qLd()).ConfigureAwait(false);
+                        await session.SendPacketAsync(this, packet, GetSessionCancellationToken()).ConfigureAwait(false);
                     }
                 }
             }
@@ -127,7 +127,7 @@ namespace FileTransfer
                 packet._P9B();
                 if (session != null)
                 {
-                    await session.SendPacketAsync(this, packet, _qLd()).ConfigureAwait(false);
+                    await session.SendPacketAsync(this, packet, GetSessionCancellationToken()).ConfigureAwait(false);
                 }
             }
         }

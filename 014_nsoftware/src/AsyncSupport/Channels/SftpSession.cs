@@ -57,9 +57,9 @@ namespace FileTransfer
 		/// <summary>Incoming channel data is handed to HandleMessageAsync rather than queued.</summary>
 		private bool Ready { get { return IsEnabled; } set { IsEnabled = value; } }
 
-		private CancellationToken GetCancellationToken() { return _qLd(); }
-		private CancellationToken GetContext() { return _qLd(); }
-		private CancellationToken GetEventContext() { return _qLd(); }
+		private CancellationToken GetCancellationToken() { return GetSessionCancellationToken(); }
+		private CancellationToken GetContext() { return GetSessionCancellationToken(); }
+		private CancellationToken GetEventContext() { return GetSessionCancellationToken(); }
 
 		/// <summary>The charset file names travel in: the session's.</summary>
 		private string GetFileNameEncoding() { return GetSession() == null ? "UTF-8" : GetSession().GetEncoding(); }

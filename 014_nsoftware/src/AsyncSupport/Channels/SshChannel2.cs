@@ -8,7 +8,7 @@ namespace FileTransfer
 	partial class SshChannel2
 	{
 		/// <summary>The cancellation token of the owning session; none while the channel has no session.</summary>
-		internal CancellationToken _qLd()
+		internal CancellationToken GetSessionCancellationToken()
 		{
 			return session != null ? session.GetCancellationToken() : CancellationToken.None;
 		}
