@@ -89,7 +89,7 @@ namespace FileTransfer
 			}
 			AlgorithmList extensionList = new AlgorithmList();
 			AlgorithmList extensionData = new AlgorithmList();
-			int extensionsLength = reader._0WE();
+			int extensionsLength = reader.ReadOptionalLength();
 			// A mismatch between the declared extensions length and the bytes parsed sends an
 			// alert but does not stop processing here.
 			if (extensionsLength > 0 && _0QB(reader, 2, 2, 2, extensionList, extensionData) != extensionsLength)

@@ -126,7 +126,7 @@ namespace FileTransfer
 				cipherSuites[i] = reader._ncB();
 			}
 			compressionMethods = reader._1bD(reader._V2D());
-			int extensionsLength = reader._0WE();
+			int extensionsLength = reader.ReadOptionalLength();
 			int end = reader.GetPosition() + extensionsLength;
 			while (reader.GetPosition() + 4 <= end)
 			{

@@ -24,6 +24,6 @@ namespace AeadCiphers
 		public byte[] _1bD(int count) { return ReadRaw(count); }
 
 		/// <summary>A 16-bit length, or 0 when the data ends before it (a message without that optional block).</summary>
-		public int _0WE() { return GetRemaining() >= 2 ? ReadUInt16() : 0; }
+		public int ReadOptionalLength() { return GetRemaining() >= 2 ? ReadUInt16() : 0; }
 	}
 }
