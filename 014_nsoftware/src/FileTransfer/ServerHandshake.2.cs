@@ -46,16 +46,16 @@ namespace FileTransfer
 
             // Three verify-data paths are chosen by connection state; the first returns without
             // logging a hash, the second uses an HMAC keyed per side via isServer.
-            if (context._2ue())
+            if (context.IsSsl3())
             {
                 return _h3c(payload, masterSecret, handshakeData);
             }
 
-            if (context._ctE())
+            if (context.IsTls13())
             {
                 byte[] handshakeHash = context._nIE(handshakeData);
                 await _DXD("hash", handshakeHash).ConfigureAwait(false);
-                TlsKeyDerivation hmacCipher = context._Uh(isServer);
+                TlsKeyDerivation hmacCipher = context.FinishedMacSuite(isServer);
                 await _DXD("cipher hmac base key", hmacCipher._uVc()).ConfigureAwait(false);
                 return hmacCipher._jjE(handshakeHash);
             }

@@ -30,7 +30,7 @@ namespace FileTransfer
 			short selectedCipherSuite = await _AvA(clientHello, true).ConfigureAwait(continueOnCapturedContext: false);
 			byte[] downgradeMarker;
 			// The marker is chosen from the suite value returned by _AvA, so it must run after
-			// that call and before _tFd is used in the reply.
+			// that call and before ServerRandom is used in the reply.
 			if (_Aj())
 			{
 				downgradeMarker = null;
@@ -44,9 +44,9 @@ namespace FileTransfer
 				}
 				if (downgradeMarker != null)
 				{
-					// Overwrites the trailing bytes of _tFd with the marker, so _tFd must be at
+					// Overwrites the trailing bytes of ServerRandom with the marker, so ServerRandom must be at
 					// least as long as the marker; earlier bytes are left as they are.
-					Array.Copy(downgradeMarker, 0, torrent._tFd, torrent._tFd.Length - downgradeMarker.Length, downgradeMarker.Length);
+					Array.Copy(downgradeMarker, 0, torrent.ServerRandom, torrent.ServerRandom.Length - downgradeMarker.Length, downgradeMarker.Length);
 				}
 			}
 			_4wc = false;
@@ -274,9 +274,9 @@ namespace FileTransfer
 			// Both _ope and _wif get the same suite and compression, and _76d runs only after both
 			// are set.
 			torrent._ope._EAD(cipherSuite);
-			torrent._ope._kEd(compressionMethod);
+			torrent._ope.SetCompression(compressionMethod);
 			torrent._wif._EAD(cipherSuite);
-			torrent._wif._kEd(compressionMethod);
+			torrent._wif.SetCompression(compressionMethod);
 			torrent._76d();
 			await SendIdentityAsync(cachedSession).ConfigureAwait(continueOnCapturedContext: false);
 		}

@@ -39,9 +39,9 @@ namespace FileTransfer
 			// serverParams is signed as written, so reordering them changes what the signature
 			// covers.
 			keyExchange._5Hc(this.torrent._ope._HzB._uBA(), this._QPd, false);
-			byte[] prime = ConnectionState._qxC(keyExchange._gPf());
+			byte[] prime = ConnectionState.TrimLeadingZeros(keyExchange._gPf());
 			byte[] generator = keyExchange._CMe();
-			byte[] publicValue = ConnectionState._qxC(keyExchange._GYc());
+			byte[] publicValue = ConnectionState.TrimLeadingZeros(keyExchange._GYc());
 			// Each of the three values carries a 2-byte length prefix, hence the extra 6 bytes of
 			// capacity.
 			Packet parameters = new Packet(prime.Length + generator.Length + publicValue.Length + 6);
@@ -58,21 +58,21 @@ namespace FileTransfer
 			{
 				bool isRsa = this.torrent._ope._HzB._OIE();
 				string hashName = isRsa ? "MD5SHA1" : "SHA1";
-				if (this.torrent._b1A())
+				if (this.torrent.IsTls12OrLater())
 				{
 					string hashAlgorithm = "sha1";
 					// Only RSA keys move up to SHA-256 or SHA-384; DSA always stays on SHA-1.
-					if (isRsa && this.torrent._wHc == 1)
+					if (isRsa && this.torrent.ServerKeyExchangeHash == 1)
 					{
 						hashAlgorithm = "sha256";
 						hashName = "SHA256";
 					}
-					if (isRsa && this.torrent._wHc == 2)
+					if (isRsa && this.torrent.ServerKeyExchangeHash == 2)
 					{
 						hashAlgorithm = "sha384";
 						hashName = "SHA384";
 					}
-					// The algorithm label is written only when _b1A() holds; otherwise the
+					// The algorithm label is written only when IsTls12OrLater() holds; otherwise the
 					// signature follows the parameters directly.
 					message._cuC(_wcd(hashAlgorithm + (isRsa ? "-rsa" : "-dsa")));
 				}
@@ -105,19 +105,19 @@ namespace FileTransfer
 			message._cuC(serverParams);
 			if (!this.torrent._ope._HzB._8JC())
 			{
-				// MD5SHA1 is kept only when _b1A() is false; otherwise the wHc value selects the
+				// MD5SHA1 is kept only when IsTls12OrLater() is false; otherwise the wHc value selects the
 				// hash, with SHA-1 as the default.
 				string hashName = "MD5SHA1";
-				if (this.torrent._b1A())
+				if (this.torrent.IsTls12OrLater())
 				{
 					int hashAlgorithm;
 					int signatureAlgorithm;
-					if (this.torrent._wHc == 1)
+					if (this.torrent.ServerKeyExchangeHash == 1)
 					{
 						hashAlgorithm = 4;
 						hashName = "sha256";
 					}
-					else if (this.torrent._wHc == 2)
+					else if (this.torrent.ServerKeyExchangeHash == 2)
 					{
 						hashAlgorithm = 5;
 						hashName = "sha384";
@@ -169,9 +169,9 @@ namespace FileTransfer
 			premasterSecret[0] = (byte)(this.torrent._h2c >> 8);
 			premasterSecret[1] = (byte)(this.torrent._h2c & 255);
 			Packet message = this._CuB(16);
-			byte[] encrypted = this.torrent._fke(premasterSecret);
-			// The 2-byte length prefix on the encrypted secret is written only when _BAb() holds.
-			if (this.torrent._BAb())
+			byte[] encrypted = this.torrent.EncryptPreMasterSecret(premasterSecret);
+			// The 2-byte length prefix on the encrypted secret is written only when IsTls10OrLater() holds.
+			if (this.torrent.IsTls10OrLater())
 			{
 				message._dwd(encrypted.Length);
 			}
@@ -186,7 +186,7 @@ namespace FileTransfer
 
 		private async Task SendFinishedAsync(ConnectionState session)
 		{
-			byte[] handshakeHash = session._oUA(true);
+			byte[] handshakeHash = session.FinishedLabel(true);
 			Packet writer = this._CuB(_mhC);
 			if (this._gbc())
 			{
@@ -218,7 +218,7 @@ namespace FileTransfer
 			message._YuF(session._ePB.Length);
 			message._cuC(session._ePB);
 			message._dwd(cipherSuite);
-			message._YuF(session._ope._Y1A());
+			message._YuF(session._ope.GetCompression());
 			Packet extensions = new Packet();
 			extensions._dwd(51);
 			extensions._dwd(2);

@@ -229,9 +229,9 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     private void ApplyConfig(ConnectionState state) {
     state._ope._IKC(state._ope._HzB._Bgc());
     state._wif._IKC(state._wif._HzB._Bgc());
-    state._k0C(state._2gF, state._GbA);
-    state._iBE(state._TtF, state._pte);
-    state._0Xb(state._GbA, state._pte);
+    state.ComputeMasterSecret(state.PreMasterSecret, state.ClientServerRandom);
+    state.ComputeKeyBlock(state._TtF, state.ServerClientRandom);
+    state.AssignKeyBlock(state.ClientServerRandom, state.ServerClientRandom);
     state._ope._Obc();
     state._wif._Obc();
     }

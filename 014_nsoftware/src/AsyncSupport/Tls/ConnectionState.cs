@@ -26,8 +26,8 @@ namespace FileTransfer
 		public void SetCipherSuite(TlsKeyDerivation value) { suite = value; }
 		public void _EAD(TlsKeyDerivation value) { suite = value; }
 		public void _IKC(TlsKeyDerivation value) { suite = value; }
-		public void _kEd(int method) { compression = method; }
-		public int _Y1A() { return compression; }
+		public void SetCompression(int method) { compression = method; }
+		public int GetCompression() { return compression; }
 		public bool IsActive() { return active; }
 
 		/// <summary>Starts sealing records with the keys set, from sequence number 0.</summary>
@@ -215,7 +215,7 @@ namespace FileTransfer
 		public short _RCE;
 		public byte[] _UOC = LicenseChecker.DefaultValue;
 		/// <summary>The server random; a new state gets a fresh one.</summary>
-		public byte[] _tFd = RandomNumberGenerator.GetBytes(32);
+		public byte[] ServerRandom = RandomNumberGenerator.GetBytes(32);
 		public byte[] _ePB = LicenseChecker.DefaultValue;
 		public CertificateHandle _ige;
 		public ExtensionSet _45;
@@ -224,9 +224,9 @@ namespace FileTransfer
 		public bool _wqe;
 		public byte[] _YVC = LicenseChecker.DefaultValue;
 		/// <summary>The TLS 1.2 pre-master secret.</summary>
-		public byte[] _2gF = LicenseChecker.DefaultValue;
+		public byte[] PreMasterSecret = LicenseChecker.DefaultValue;
 		/// <summary>Hash of the TLS 1.2 ServerKeyExchange signature: 0 SHA-1, 1 SHA-256, 2 SHA-384.</summary>
-		public int _wHc = 1;
+		public int ServerKeyExchangeHash = 1;
 		public int peerSignatureScheme;
 		public int ourSignatureScheme;
 		public byte[] PreSharedKey;
@@ -257,9 +257,9 @@ namespace FileTransfer
 		public byte[] MasterSecret { get { return _YVC; } set { _YVC = value; } }
 
 		/// <summary>client_random + server_random, the seed of the master secret.</summary>
-		public byte[] _GbA { get { return AeadCiphers.BufferHelper.Concat(_UOC, _tFd); } }
+		public byte[] ClientServerRandom { get { return AeadCiphers.BufferHelper.Concat(_UOC, ServerRandom); } }
 		/// <summary>server_random + client_random, the seed of the key block.</summary>
-		public byte[] _pte { get { return AeadCiphers.BufferHelper.Concat(_tFd, _UOC); } }
+		public byte[] ServerClientRandom { get { return AeadCiphers.BufferHelper.Concat(ServerRandom, _UOC); } }
 		/// <summary>The master secret the key block is expanded from.</summary>
 		public byte[] _TtF { get { return _YVC; } }
 
@@ -267,19 +267,19 @@ namespace FileTransfer
 		public static bool IsSupportedVersion(short version) { return version >= 772; }
 
 		/// <summary>An unsigned big-endian integer without leading zero bytes.</summary>
-		public static byte[] _qxC(byte[] value)
+		public static byte[] TrimLeadingZeros(byte[] value)
 		{
 			int start = 0;
 			while (start < value.Length - 1 && value[start] == 0) start++;
 			return value.AsSpan(start).ToArray();
 		}
 
-		public bool _2ue() { return _RCE == 768; }
-		public bool _ctE() { return _RCE == 772; }
+		public bool IsSsl3() { return _RCE == 768; }
+		public bool IsTls13() { return _RCE == 772; }
 		/// <summary>TLS 1.2: the ServerKeyExchange names its signature's hash and algorithm.</summary>
-		public bool _b1A() { return _RCE >= 771; }
+		public bool IsTls12OrLater() { return _RCE >= 771; }
 		/// <summary>From TLS 1.0 the encrypted pre-master secret carries a 2-byte length.</summary>
-		public bool _BAb() { return _RCE > 768; }
+		public bool IsTls10OrLater() { return _RCE > 768; }
 
 		private TlsKeyDerivation Suite() { return _wif._HzB ?? _ope._HzB; }
 
@@ -297,9 +297,9 @@ namespace FileTransfer
 		public byte[] HashTranscript(byte[] transcript) { return _nIE(transcript); }
 
 		/// <summary>The Finished label of a side: "SRVR"/"CLNT" in SSL 3.0, "server finished"/"client finished" after.</summary>
-		public byte[] _oUA(bool server)
+		public byte[] FinishedLabel(bool server)
 		{
-			if (_2ue())
+			if (IsSsl3())
 			{
 				return Encoding.ASCII.GetBytes(server ? "SRVR" : "CLNT");
 			}
@@ -307,7 +307,7 @@ namespace FileTransfer
 		}
 
 		/// <summary>The suite keyed with a side's TLS 1.3 finished key, for its Finished HMAC.</summary>
-		public TlsKeyDerivation _Uh(bool server)
+		public TlsKeyDerivation FinishedMacSuite(bool server)
 		{
 			return Suite().WithMacKey(server ? serverFinishedKey : ClientFinishedKey);
 		}
@@ -334,7 +334,7 @@ namespace FileTransfer
 		/// The TLS 1.2 master secret from the pre-master secret and client + server random, or, when
 		/// extended, from the session hash in place of the randoms.
 		/// </summary>
-		public void _k0C(byte[] preMasterSecret, byte[] seed)
+		public void ComputeMasterSecret(byte[] preMasterSecret, byte[] seed)
 		{
 			if (extendedMasterSecret)
 			{
@@ -345,7 +345,7 @@ namespace FileTransfer
 		}
 
 		/// <summary>The TLS 1.2 key block from the master secret and server + client random.</summary>
-		public void _iBE(byte[] masterSecret, byte[] seed)
+		public void ComputeKeyBlock(byte[] masterSecret, byte[] seed)
 		{
 			TlsKeyDerivation suite = Suite();
 			int length = 2 * (suite.MacLength() + suite.KeyLength() + suite.IvLength());
@@ -356,7 +356,7 @@ namespace FileTransfer
 		/// Hands the key block out: client MAC key, server MAC key, client key, server key, client
 		/// IV, server IV. The randoms are folded in only by export suites, of which none is offered.
 		/// </summary>
-		public void _0Xb(byte[] clientServerRandom, byte[] serverClientRandom)
+		public void AssignKeyBlock(byte[] clientServerRandom, byte[] serverClientRandom)
 		{
 			TlsKeyDerivation suite = Suite();
 			int macLength = suite.MacLength();
@@ -413,9 +413,9 @@ namespace FileTransfer
 		}
 
 		/// <summary>The pre-master secret encrypted to the server certificate's RSA key (PKCS #1 v1.5).</summary>
-		public byte[] _fke(byte[] preMasterSecret)
+		public byte[] EncryptPreMasterSecret(byte[] preMasterSecret)
 		{
-			_2gF = preMasterSecret;
+			PreMasterSecret = preMasterSecret;
 			using (RSA rsa = _ige.GetX509().GetRSAPublicKey())
 			{
 				return rsa.Encrypt(preMasterSecret, RSAEncryptionPadding.Pkcs1);
@@ -429,7 +429,7 @@ namespace FileTransfer
 			_h2c = other._h2c;
 			_RCE = other._RCE;
 			_UOC = other._UOC;
-			_tFd = other._tFd;
+			ServerRandom = other.ServerRandom;
 			_ePB = other._ePB;
 			_ige = other._ige;
 			_45 = other._45;
@@ -437,8 +437,8 @@ namespace FileTransfer
 			_wif.CopyFrom(other._wif);
 			_wqe = other._wqe;
 			_YVC = other._YVC;
-			_2gF = other._2gF;
-			_wHc = other._wHc;
+			PreMasterSecret = other.PreMasterSecret;
+			ServerKeyExchangeHash = other.ServerKeyExchangeHash;
 			peerSignatureScheme = other.peerSignatureScheme;
 			ourSignatureScheme = other.ourSignatureScheme;
 			PreSharedKey = other.PreSharedKey;

@@ -524,7 +524,7 @@ namespace FileTransfer
 		/// </summary>
 		private Task _gUf(byte[] preMasterSecret)
 		{
-			torrent._2gF = preMasterSecret;
+			torrent.PreMasterSecret = preMasterSecret;
 			torrent.extendedMasterSecret = encryptionRequested;
 			torrent.sessionHash = torrent._nIE(packetBuffer._r6D());
 			ApplyConfig(torrent);
@@ -722,11 +722,11 @@ namespace FileTransfer
 					extensions._cuC(new byte[] { 0, 11, 0, 2, 1, 0 });
 				}
 			}
-			hello._cuC(torrent._tFd);
+			hello._cuC(torrent.ServerRandom);
 			hello._YuF(torrent._ePB.Length);
 			hello._cuC(torrent._ePB);
 			hello._dwd(suite.GetId());
-			hello._YuF(torrent._wif._Y1A());
+			hello._YuF(torrent._wif.GetCompression());
 			if (extensions._bPB() > 0)
 			{
 				hello._dwd(extensions._bPB());
@@ -754,8 +754,8 @@ namespace FileTransfer
 			if (cachedSession != null)
 			{
 				torrent._YVC = cachedSession.GetEncodedData();
-				torrent._iBE(torrent._TtF, torrent._pte);
-				torrent._0Xb(torrent._GbA, torrent._pte);
+				torrent.ComputeKeyBlock(torrent._TtF, torrent.ServerClientRandom);
+				torrent.AssignKeyBlock(torrent.ClientServerRandom, torrent.ServerClientRandom);
 				await SendChangeCipherSpecAsync().ConfigureAwait(false);
 				torrent._wif._Obc();
 				await SendFinishedAsync(torrent).ConfigureAwait(false);

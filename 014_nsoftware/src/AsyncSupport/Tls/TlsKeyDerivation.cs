@@ -10,7 +10,7 @@ namespace FileTransfer
 	/// A TLS cipher suite (its number, name, key exchange, bulk cipher and hash) and the TLS 1.3 key
 	/// schedule over its hash: HKDF-Extract, HKDF-Expand-Label and Derive-Secret (RFC 8446 section
 	/// 7.1). The suite a connection agrees is a copy of the table's; a copy keyed with a finished key
-	/// (ConnectionState._Uh) computes that side's Finished HMAC.
+	/// (ConnectionState.FinishedMacSuite) computes that side's Finished HMAC.
 	/// </summary>
 	internal class TlsKeyDerivation
 	{
