@@ -48,7 +48,7 @@ namespace FileTransfer
             // logging a hash, the second uses an HMAC keyed per side via isServer.
             if (context.IsSsl3())
             {
-                return _h3c(payload, masterSecret, handshakeData);
+                return Ssl3FinishedHash(payload, masterSecret, handshakeData);
             }
 
             if (context.IsTls13())
@@ -68,44 +68,44 @@ namespace FileTransfer
             {
                 suite = context._ope._HzB;
             }
-            return _yge._mFA(masterSecret, payload, hash, suite._Kwe());
+            return prf._mFA(masterSecret, payload, hash, suite._Kwe());
         }
 
         private async Task<short> SelectVersionAsync(short clientVersion)
         {
-            if (clientVersion < _Zib)
+            if (clientVersion < Ssl3Version)
             {
                 throw new SshException(_EZe, "SSL 2.0 not supported");
             }
             // Versions are tried highest first, so the result is the highest enabled version not
             // above the client's offer; 771, 770 and 769 are the wire codes 0x0303, 0x0302 and
             // 0x0301.
-            if ((_NQf() || _Aj()) && clientVersion >= 771)
+            if ((IsTls12Enabled() || IsTls13Enabled()) && clientVersion >= 771)
             {
                 return 771;
             }
-            if (_7de() && clientVersion >= 770)
+            if (IsTls11Enabled() && clientVersion >= 770)
             {
                 return 770;
             }
-            if (_jne() && clientVersion >= 769)
+            if (IsTls10Enabled() && clientVersion >= 769)
             {
                 return 769;
             }
-            if (_WRF() && clientVersion >= _Zib)
+            if (IsSsl3Enabled() && clientVersion >= Ssl3Version)
             {
-                return _Zib;
+                return Ssl3Version;
             }
 
             // The peer is alerted before the exception is thrown so it learns why the handshake
             // ended.
             await ProcessCodeAsync(2, 40).ConfigureAwait(false);
-            throw new SshException(_red, string.Concat("Client wants ", _QgF(clientVersion), " protocol, but the lowest enabled protocol is ", _QgF(_6QE())));
+            throw new SshException(ProtocolVersionErrorCode, string.Concat("Client wants ", VersionName(clientVersion), " protocol, but the lowest enabled protocol is ", VersionName(LowestEnabledVersion())));
         }
 
         private async Task<short> NegotiateVersionAsync(ClientHelloMessage clientHello, bool excludeTls13)
         {
-            if (clientHello._dLE < _Zib)
+            if (clientHello._dLE < Ssl3Version)
             {
                 throw new SshException(_EZe, "SSL 2.0 not supported");
             }
@@ -118,7 +118,7 @@ namespace FileTransfer
             for (int i = 0; i < versions.Length; i++)
             {
                 int version = versions[i];
-                if (!excludeTls13 && version == 772 && _Aj() || (version == 771 && _NQf() || (version == 770 && _7de() || (version == 769 && _jne() || version == _Zib && _WRF()))))
+                if (!excludeTls13 && version == 772 && IsTls13Enabled() || (version == 771 && IsTls12Enabled() || (version == 770 && IsTls11Enabled() || (version == 769 && IsTls10Enabled() || version == Ssl3Version && IsSsl3Enabled()))))
                 {
                     return (short)version;
                 }
@@ -128,11 +128,11 @@ namespace FileTransfer
                 {
                     versionList += ",";
                 }
-                versionList += _QgF((short)version);
+                versionList += VersionName((short)version);
             }
 
             await ProcessCodeAsync(2, 40).ConfigureAwait(false);
-            throw new SshException(_red, string.Concat("Negotiate SSL version failed: client wants ", versionList));
+            throw new SshException(ProtocolVersionErrorCode, string.Concat("Negotiate SSL version failed: client wants ", versionList));
         }
 
         private async Task SendRecordAsync(byte[] buffer, int offset, int count)
@@ -146,20 +146,20 @@ namespace FileTransfer
             Packet packet = null;
             // The prefix is copied under the lock so a concurrent change cannot leave the packet
             // length and the copied prefix out of step.
-            lock (_glD)
+            lock (prefixLock)
             {
-                int prefixLength = _23C != null ? _23C.Length : 0;
+                int prefixLength = recordPrefix != null ? recordPrefix.Length : 0;
                 packet = new Packet(prefixLength + count);
                 if (prefixLength > 0)
                 {
-                    packet._cuC(_23C);
+                    packet._cuC(recordPrefix);
                 }
                 packet._eUA(buffer, offset, count);
             }
 
             try
             {
-                await _9hf(packet).ConfigureAwait(false);
+                await WriteToTransportAsync(packet).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -170,7 +170,7 @@ namespace FileTransfer
             // exception is wrapped so callers see one exception type.
             if (error != null)
             {
-                await _gXA(error).ConfigureAwait(false);
+                await ReportFailureAsync(error).ConfigureAwait(false);
                 if (error is SshException)
                 {
                     throw (SshException)error;
@@ -178,9 +178,9 @@ namespace FileTransfer
                 throw new SshException(error);
             }
 
-            if (_w8C == _mhC && _qDb != null)
+            if (_w8C == _mhC && handoff != null)
             {
-                _qDb._JNA(true);
+                handoff._JNA(true);
             }
         }
 
@@ -188,25 +188,25 @@ namespace FileTransfer
         {
             // In this mode the write is handed off and this method does none of the busy waiting
             // or error wrapping below.
-            if (_w8C == _mhC && _qDb != null)
+            if (_w8C == _mhC && handoff != null)
             {
-                await _qDb._4nB(buffer, offset, count, options, count).ConfigureAwait(false);
+                await handoff._4nB(buffer, offset, count, options, count).ConfigureAwait(false);
                 return;
             }
 
             // Writes wait while the connection is busy, unless the flag stops the wait early.
-            while (_zqb() && !_g)
+            while (IsHandshaking() && !renegotiationStarted)
             {
-                await _rRE().ConfigureAwait(false);
+                await WaitForHandshakeAsync().ConfigureAwait(false);
             }
 
             try
             {
-                await _Ez(buffer, offset, count, options).ConfigureAwait(false);
+                await SendApplicationDataAsync(buffer, offset, count, options).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
-                await _gXA(ex).ConfigureAwait(false);
+                await ReportFailureAsync(ex).ConfigureAwait(false);
                 if (ex is SshException)
                 {
                     throw;

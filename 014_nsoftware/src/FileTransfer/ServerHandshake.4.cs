@@ -31,7 +31,7 @@ namespace FileTransfer
 			byte[] downgradeMarker;
 			// The marker is chosen from the suite value returned by _AvA, so it must run after
 			// that call and before ServerRandom is used in the reply.
-			if (_Aj())
+			if (IsTls13Enabled())
 			{
 				downgradeMarker = null;
 				if (selectedCipherSuite == 771)
@@ -49,9 +49,9 @@ namespace FileTransfer
 					Array.Copy(downgradeMarker, 0, torrent.ServerRandom, torrent.ServerRandom.Length - downgradeMarker.Length, downgradeMarker.Length);
 				}
 			}
-			_4wc = false;
+			keepClientSessionId = false;
 			torrent._RCE = selectedCipherSuite;
-			torrent._UOC = reader._1bD(_YND);
+			torrent._UOC = reader._1bD(RandomLength);
 			int sessionIdLength = reader._V2D();
 			byte[] sessionId = reader._1bD(sessionIdLength);
 			CachedSession cachedSession = _eUd(sessionId);
@@ -92,7 +92,7 @@ namespace FileTransfer
 			int extensionsLength = reader.ReadOptionalLength();
 			// A mismatch between the declared extensions length and the bytes parsed sends an
 			// alert but does not stop processing here.
-			if (extensionsLength > 0 && _0QB(reader, 2, 2, 2, extensionList, extensionData) != extensionsLength)
+			if (extensionsLength > 0 && ReadEntries(reader, 2, 2, 2, extensionList, extensionData) != extensionsLength)
 			{
 				await _CfE(50, "Invalid Extensions.").ConfigureAwait(continueOnCapturedContext: false);
 			}
@@ -109,7 +109,7 @@ namespace FileTransfer
 				case 10:
 				{
 					AlgorithmList supportedGroupList = new AlgorithmList();
-					if (_TmB(new Packet(data), 2, 2, supportedGroupList) != data.Length)
+					if (ReadList(new Packet(data), 2, 2, supportedGroupList) != data.Length)
 					{
 						await _CfE(50, "Invalid EXT_SUPPORTED_GROUPS").ConfigureAwait(continueOnCapturedContext: false);
 					}
@@ -149,23 +149,23 @@ namespace FileTransfer
 						if (!StringHelper._aHe(renegotiationInfo._1bD(infoLength), priorityBlock))
 						{
 							await ProcessCodeAsync(2, 47).ConfigureAwait(continueOnCapturedContext: false);
-							throw new SshException(_3od, "Invalid EXT_RENEGOTIATION_INFO");
+							throw new SshException(RenegotiationErrorCode, "Invalid EXT_RENEGOTIATION_INFO");
 						}
 						if (_w8C == ExtendedOptionId)
 						{
-							_g = true;
+							renegotiationStarted = true;
 							await _mzf("Rehandshake start").ConfigureAwait(continueOnCapturedContext: false);
 						}
 						usePriority = true;
 						break;
 					default:
 						await ProcessCodeAsync(2, 47).ConfigureAwait(continueOnCapturedContext: false);
-						throw new SshException(_3od, "Invalid EXT_RENEGOTIATION_INFO");
+						throw new SshException(RenegotiationErrorCode, "Invalid EXT_RENEGOTIATION_INFO");
 					}
 					break;
 				}
 				case 13:
-					if (_TmB(new Packet(data), 2, 2, signatureAlgorithms) != data.Length)
+					if (ReadList(new Packet(data), 2, 2, signatureAlgorithms) != data.Length)
 					{
 						await _CfE(50, "Invalid EXT_SIG_ALG").ConfigureAwait(continueOnCapturedContext: false);
 					}
@@ -264,11 +264,11 @@ namespace FileTransfer
 				((HandshakeTranscript)(object)keyShare)._nvc(groupId, false);
 				torrent._45 = keyShare;
 			}
-			// A new session id is issued unless a cached session was found or _4wc is set; on
+			// A new session id is issued unless a cached session was found or keepClientSessionId is set; on
 			// resumption the client's id is echoed back.
-			if (!_4wc && cachedSession == null)
+			if (!keepClientSessionId && cachedSession == null)
 			{
-				sessionId = _5Le();
+				sessionId = NewSessionId();
 			}
 			torrent._ePB = sessionId;
 			// Both _ope and _wif get the same suite and compression, and _76d runs only after both

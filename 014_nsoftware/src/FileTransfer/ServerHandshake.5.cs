@@ -13,7 +13,7 @@ namespace FileTransfer
 			// A fast-path check outside the semaphore avoids waiting when the step is already
 			// done; the check is repeated inside because another caller may have finished it while
 			// this one waited.
-			await this._YeA.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+			await this.closeLock.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
 			try
 			{
 				if (this._w8C != _mhC)
@@ -28,7 +28,7 @@ namespace FileTransfer
 			{
 				// Released in finally so a failing step never leaves later callers blocked on the
 				// semaphore.
-				this._YeA.Release();
+				this.closeLock.Release();
 			}
 		}
 
@@ -38,7 +38,7 @@ namespace FileTransfer
 			// The three parameter fields follow the order prime, generator, public value;
 			// serverParams is signed as written, so reordering them changes what the signature
 			// covers.
-			keyExchange._5Hc(this.torrent._ope._HzB._uBA(), this._QPd, false);
+			keyExchange._5Hc(this.torrent._ope._HzB._uBA(), this.dhGroupBits, false);
 			byte[] prime = ConnectionState.TrimLeadingZeros(keyExchange._gPf());
 			byte[] generator = keyExchange._CMe();
 			byte[] publicValue = ConnectionState.TrimLeadingZeros(keyExchange._GYc());
@@ -52,7 +52,7 @@ namespace FileTransfer
 			parameters._dwd(publicValue.Length);
 			parameters._cuC(publicValue);
 			byte[] serverParams = parameters._r6D();
-			Packet message = this._CuB(_oiB);
+			Packet message = this.NewHandshakeMessage(ServerKeyExchangeType);
 			message._cuC(serverParams);
 			if (!this.torrent._ope._HzB._8JC())
 			{
@@ -74,12 +74,12 @@ namespace FileTransfer
 					}
 					// The algorithm label is written only when IsTls12OrLater() holds; otherwise the
 					// signature follows the parameters directly.
-					message._cuC(_wcd(hashAlgorithm + (isRsa ? "-rsa" : "-dsa")));
+					message._cuC(EncodeSignatureAlgorithms(hashAlgorithm + (isRsa ? "-rsa" : "-dsa")));
 				}
-				byte[] signature = this._pmf(serverParams, hashName);
+				byte[] signature = this.SignKeyExchange(serverParams, hashName);
 				message._dwd(signature.Length);
 				message._cuC(signature);
-				this._H6f = this._E0B(this.torrent._ige, hashName, false);
+				this.keyExchangeSignatureAlgorithm = this.SignatureAlgorithmName(this.torrent._ige, hashName, false);
 			}
 			// Stores the key-exchange object on torrent; SendEcdhServerKeyExchangeAsync reads it
 			// back from the same field.
@@ -101,7 +101,7 @@ namespace FileTransfer
 			parameters._YuF(publicKey.Length);
 			parameters._cuC(publicKey);
 			byte[] serverParams = parameters._r6D();
-			Packet message = this._CuB(_oiB);
+			Packet message = this.NewHandshakeMessage(ServerKeyExchangeType);
 			message._cuC(serverParams);
 			if (!this.torrent._ope._HzB._8JC())
 			{
@@ -139,10 +139,10 @@ namespace FileTransfer
 					message._YuF(hashAlgorithm);
 					message._YuF(signatureAlgorithm);
 				}
-				byte[] signature = this._pmf(serverParams, hashName);
+				byte[] signature = this.SignKeyExchange(serverParams, hashName);
 				message._dwd(signature.Length);
 				message._cuC(signature);
-				this._H6f = this._E0B(this.torrent._ige, hashName, false);
+				this.keyExchangeSignatureAlgorithm = this.SignatureAlgorithmName(this.torrent._ige, hashName, false);
 			}
 			await this._P1(message).ConfigureAwait(continueOnCapturedContext: false);
 			await this._mzf("ServerKeyExchange message with Elliptic Curve Diffie-Hellman keys sent").ConfigureAwait(continueOnCapturedContext: false);
@@ -150,7 +150,7 @@ namespace FileTransfer
 
 		private async Task SendEncryptedExtensionsAsync()
 		{
-			Packet message = this._CuB(8);
+			Packet message = this.NewHandshakeMessage(8);
 			ExtensionList extensions = new ExtensionList();
 			if (this._cvE)
 			{
@@ -163,12 +163,12 @@ namespace FileTransfer
 
 		private async Task SendClientKeyExchangeAsync()
 		{
-			byte[] premasterSecret = CipherTransform._Wye(_sNf);
+			byte[] premasterSecret = CipherTransform._Wye(PreMasterSecretLength);
 			// The first two bytes of the secret are overwritten with _h2c, high byte first; for
 			// 0x0303 they become 3 and 3.
 			premasterSecret[0] = (byte)(this.torrent._h2c >> 8);
 			premasterSecret[1] = (byte)(this.torrent._h2c & 255);
-			Packet message = this._CuB(16);
+			Packet message = this.NewHandshakeMessage(16);
 			byte[] encrypted = this.torrent.EncryptPreMasterSecret(premasterSecret);
 			// The 2-byte length prefix on the encrypted secret is written only when IsTls10OrLater() holds.
 			if (this.torrent.IsTls10OrLater())
@@ -178,17 +178,17 @@ namespace FileTransfer
 			message._cuC(encrypted);
 			await this._P1(message).ConfigureAwait(continueOnCapturedContext: false);
 			await this._mzf("ClientKeyExchange message with encrypted pre-master-secret sent").ConfigureAwait(continueOnCapturedContext: false);
-			await this._gUf(premasterSecret).ConfigureAwait(continueOnCapturedContext: false);
-			// _sub runs only after the secret has been sent and passed to _gUf, since both still
+			await this.ApplyPreMasterSecretAsync(premasterSecret).ConfigureAwait(continueOnCapturedContext: false);
+			// WipeSecret runs only after the secret has been sent and passed to ApplyPreMasterSecretAsync, since both still
 			// need its bytes.
-			this._sub(premasterSecret);
+			this.WipeSecret(premasterSecret);
 		}
 
 		private async Task SendFinishedAsync(ConnectionState session)
 		{
 			byte[] handshakeHash = session.FinishedLabel(true);
-			Packet writer = this._CuB(_mhC);
-			if (this._gbc())
+			Packet writer = this.NewHandshakeMessage(_mhC);
+			if (this.IsClient())
 			{
 				this.priorityBlock = await this._Wtd(session, handshakeHash, true).ConfigureAwait(continueOnCapturedContext: false);
 				writer._cuC(this.priorityBlock);
@@ -204,15 +204,15 @@ namespace FileTransfer
 
 		private async Task SendHandshakeRecordAsync(Packet message)
 		{
-			this._dT(message);
+			this.SetMessageLength(message);
 			// The message bytes are appended to packetBuffer before the record is sent.
 			this.packetBuffer._cuC(message._W9());
-			await this._KFC(22, this.torrent._RCE, message).ConfigureAwait(continueOnCapturedContext: false);
+			await this.SendSealedRecordAsync(22, this.torrent._RCE, message).ConfigureAwait(continueOnCapturedContext: false);
 		}
 
 		private async Task SendHelloRetryRequestAsync(ConnectionState session, int cipherSuite, int namedGroup)
 		{
-			Packet message = this._CuB(2);
+			Packet message = this.NewHandshakeMessage(2);
 			message._dwd(771);
 			message._cuC(TlsKeyConstants._Dvd);
 			message._YuF(session._ePB.Length);

@@ -102,7 +102,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     }
 
     private Packet BuildRequest() {
-    Packet packet = _CuB(1);
+    Packet packet = NewHandshakeMessage(1);
     packet._2Lf(torrent._h2c);
     packet._cuC(torrent._UOC);
     if (torrent._ePB != null) {
@@ -147,7 +147,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
 
     private Packet BuildOptions() {
     Packet options = new Packet();
-    if (_rwD(hashHex)) {
+    if (IsSendableServerName(hashHex)) {
     byte[] hostBytes = StringHelper._Uvc(hashHex);
     options._dwd(0);
     // The outer length is host + 5 and the list length is host + 3. For a 9-byte host these are 14
@@ -171,8 +171,8 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     }
     WriteOption(options, 11, list._r6D(), 1);
     }
-    if (_NQf() && !StringHelper._7BE(clientVersion)) {
-    byte[] versionBytes = _wcd(clientVersion);
+    if (IsTls12Enabled() && !StringHelper._7BE(clientVersion)) {
+    byte[] versionBytes = EncodeSignatureAlgorithms(clientVersion);
     if (versionBytes.Length != 0) {
     options._dwd(13);
     options._dwd(versionBytes.Length + 2);
@@ -215,7 +215,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     }
     // Either the stored ticket is sent, or an empty type-35 entry asks for a new one. The entry is
     // always present either way.
-    if (_XyC() && peerIdentity._KTD().Length != 0 && !peerIdentity._QZA()) {
+    if (TicketsEnabled() && peerIdentity._KTD().Length != 0 && !peerIdentity._QZA()) {
     options._dwd(35);
     options._dwd(peerIdentity._KTD().Length);
     options._cuC(peerIdentity._KTD());

@@ -26,16 +26,16 @@ namespace FileTransfer
 		private const int _mhC = 20;
 		private const int WaitingForHelloPhase = 2;
 		/// <summary>Handshake type of ServerKeyExchange.</summary>
-		private const int _oiB = 12;
-		private const short _Zib = 768;
-		private const int _YND = 32;
+		private const int ServerKeyExchangeType = 12;
+		private const short Ssl3Version = 768;
+		private const int RandomLength = 32;
 		/// <summary>Length of a TLS 1.2 pre-master secret.</summary>
-		private const int _sNf = 48;
+		private const int PreMasterSecretLength = 48;
 		private const int Tls13OnlyMode = 1;
 		private const int _EZe = HandshakeAlerts.ErrorHandshake;
 		private const int HandshakeErrorCode = HandshakeAlerts.ErrorHandshake;
-		private const int _red = HandshakeAlerts.ErrorProtocolVersion;
-		private const int _3od = HandshakeAlerts.ErrorRenegotiation;
+		private const int ProtocolVersionErrorCode = HandshakeAlerts.ErrorProtocolVersion;
+		private const int RenegotiationErrorCode = HandshakeAlerts.ErrorRenegotiation;
 		/// <summary>Bits of EnabledProtocols: SSL 3.0, TLS 1.0, 1.1, 1.2, 1.3.</summary>
 		private const int Ssl3Bits = 0x30, Tls10Bits = 0xC0, Tls11Bits = 0x300, Tls12Bits = 0xC00, Tls13Bits = 0x3000;
 		/// <summary>The ec_point_formats a client offers: uncompressed only.</summary>
@@ -94,7 +94,7 @@ namespace FileTransfer
 		/// <summary>Whether only FIPS-approved suites are agreed.</summary>
 		private bool cipherSuiteFilter = LicenseChecker.IsLimited;
 		/// <summary>Bits of the finite-field DH group of a TLS 1.2 DHE exchange.</summary>
-		private int _QPd = 2048;
+		private int dhGroupBits = 2048;
 		private bool isTls13;
 		private int pskIndex = -1;
 		private SessionTicket resumedTicket;
@@ -109,22 +109,22 @@ namespace FileTransfer
 		private byte[] clientHandshakeTrafficSecret;
 		private byte[] serverHandshakeTrafficSecret;
 		/// <summary>Keeps the client's session id in the ServerHello instead of a new one.</summary>
-		private bool _4wc;
+		private bool keepClientSessionId;
 		/// <summary>Set when a renegotiation handshake has started; writes then do not wait for it.</summary>
-		private bool _g;
+		private bool renegotiationStarted;
 		/// <summary>The signature algorithm of this server's TLS 1.2 key exchange ("sha256-rsa").</summary>
-		private string _H6f = "";
+		private string keyExchangeSignatureAlgorithm = "";
 		/// <summary>Where secrets are written in the NSS key log format; empty for none.</summary>
 		private string keyLogFile = "";
 		private bool verboseLogging;
-		private readonly TlsPrfFunction _yge = new TlsPrfFunction();
-		private readonly SemaphoreSlim _YeA = new SemaphoreSlim(1, 1);
-		private readonly object _glD = new object();
+		private readonly TlsPrfFunction prf = new TlsPrfFunction();
+		private readonly SemaphoreSlim closeLock = new SemaphoreSlim(1, 1);
+		private readonly object prefixLock = new object();
 		/// <summary>Bytes sent in front of the next record (set by the transport; none by default).</summary>
-		private byte[] _23C;
+		private byte[] recordPrefix;
 		private IAsyncStreamWriter stream;
 		/// <summary>The transport the records go over; once closed (_mhC), writes go to it in the clear.</summary>
-		private StreamHandoff _qDb;
+		private StreamHandoff handoff;
 		private readonly AeadCiphers.DataEventArgs receivedData = new AeadCiphers.DataEventArgs();
 		private int timeout;
 		private object context;
@@ -170,23 +170,23 @@ namespace FileTransfer
 
 		// ---- protocol versions ----
 
-		private bool _WRF() { return (enabledProtocols & Ssl3Bits) != 0; }
-		private bool _jne() { return (enabledProtocols & Tls10Bits) != 0; }
-		private bool _7de() { return (enabledProtocols & Tls11Bits) != 0; }
-		private bool _NQf() { return (enabledProtocols & Tls12Bits) != 0; }
-		private bool _Aj() { return (enabledProtocols & Tls13Bits) != 0; }
+		private bool IsSsl3Enabled() { return (enabledProtocols & Ssl3Bits) != 0; }
+		private bool IsTls10Enabled() { return (enabledProtocols & Tls10Bits) != 0; }
+		private bool IsTls11Enabled() { return (enabledProtocols & Tls11Bits) != 0; }
+		private bool IsTls12Enabled() { return (enabledProtocols & Tls12Bits) != 0; }
+		private bool IsTls13Enabled() { return (enabledProtocols & Tls13Bits) != 0; }
 
 		/// <summary>The lowest version enabled.</summary>
-		private short _6QE()
+		private short LowestEnabledVersion()
 		{
-			if (_WRF()) return 768;
-			if (_jne()) return 769;
-			if (_7de()) return 770;
-			if (_NQf()) return 771;
+			if (IsSsl3Enabled()) return 768;
+			if (IsTls10Enabled()) return 769;
+			if (IsTls11Enabled()) return 770;
+			if (IsTls12Enabled()) return 771;
 			return 772;
 		}
 
-		private static string _QgF(short version)
+		private static string VersionName(short version)
 		{
 			switch (version)
 			{
@@ -199,18 +199,18 @@ namespace FileTransfer
 			}
 		}
 
-		private string _7DF(short version) { return "Negotiated protocol: " + _QgF(version); }
+		private string _7DF(short version) { return "Negotiated protocol: " + VersionName(version); }
 		private string DescribeVersion(short version) { return _7DF(version); }
 		private bool _gNE() { return renegotiationEnabled; }
 		private bool RenegotiationEnabled() { return _gNE(); }
-		private bool _XyC() { return ticketsEnabled; }
+		private bool TicketsEnabled() { return ticketsEnabled; }
 		/// <summary>Whether the handshake is still under way (neither connected nor closed).</summary>
-		private bool _zqb() { return _w8C != ExtendedOptionId && _w8C != _mhC; }
+		private bool IsHandshaking() { return _w8C != ExtendedOptionId && _w8C != _mhC; }
 		/// <summary>This end sends the ClientHello.</summary>
-		private bool _gbc() { return torrent != null && !torrent.isServer; }
+		private bool IsClient() { return torrent != null && !torrent.isServer; }
 
 		/// <summary>A name to send as server_name: not empty and not an IP address.</summary>
-		private static bool _rwD(string hostName)
+		private static bool IsSendableServerName(string hostName)
 		{
 			IPAddress address;
 			return !string.IsNullOrEmpty(hostName) && !IPAddress.TryParse(hostName, out address);
@@ -221,7 +221,7 @@ namespace FileTransfer
 		private static bool IsPqGroup(int group) { return (group >= 512 && group <= 514) || group == 4588; }
 
 		/// <summary>"hash-signature" names ("sha256-rsa") as TLS 1.2 SignatureAndHashAlgorithm pairs; unknown names are left out.</summary>
-		private static byte[] _wcd(string names)
+		private static byte[] EncodeSignatureAlgorithms(string names)
 		{
 			string[] hashes = { "md5", "sha1", "sha224", "sha256", "sha384", "sha512" };
 			string[] signatures = { "rsa", "dsa", "ecdsa" };
@@ -294,8 +294,8 @@ namespace FileTransfer
 
 		// ---- messages and records ----
 
-		/// <summary>A handshake message of the type with its 4-byte header; the length is filled in by _dT.</summary>
-		private Packet _CuB(int type)
+		/// <summary>A handshake message of the type with its 4-byte header; the length is filled in by SetMessageLength.</summary>
+		private Packet NewHandshakeMessage(int type)
 		{
 			Packet message = new Packet();
 			message._YuF(type);
@@ -304,8 +304,8 @@ namespace FileTransfer
 			return message;
 		}
 
-		/// <summary>Fills in the 3-byte length of a message made by _CuB.</summary>
-		private void _dT(Packet message)
+		/// <summary>Fills in the 3-byte length of a message made by NewHandshakeMessage.</summary>
+		private void SetMessageLength(Packet message)
 		{
 			int length = message._bPB() - 4;
 			byte[] buffer = message.GetBuffer();
@@ -317,7 +317,7 @@ namespace FileTransfer
 		private Task _P1(Packet message) { return SendHandshakeRecordAsync(message); }
 
 		/// <summary>Seals the message as one record of the content type through the write state and sends it.</summary>
-		private async Task _KFC(int contentType, short version, Packet message)
+		private async Task SendSealedRecordAsync(int contentType, short version, Packet message)
 		{
 			byte[] data = message._r6D();
 			RecordState state = torrent != null ? torrent._wif : new RecordState();
@@ -326,14 +326,14 @@ namespace FileTransfer
 		}
 
 		/// <summary>Sends the bytes of the packet to the transport.</summary>
-		private async Task _9hf(Packet packet)
+		private async Task WriteToTransportAsync(Packet packet)
 		{
 			byte[] data = packet._r6D();
 			await stream.WriteChunkAsync(data, 0, data.Length, timeout, 0).ConfigureAwait(false);
 		}
 
 		/// <summary>Application data as records of at most 16 KB through the write state.</summary>
-		private async Task _Ez(byte[] buffer, int offset, int count, int options)
+		private async Task SendApplicationDataAsync(byte[] buffer, int offset, int count, int options)
 		{
 			while (count > 0)
 			{
@@ -346,10 +346,10 @@ namespace FileTransfer
 		}
 
 		/// <summary>Waits a little for the handshake under way.</summary>
-		private Task _rRE() { return Task.Delay(10); }
+		private Task WaitForHandshakeAsync() { return Task.Delay(10); }
 
 		/// <summary>Passes the failure to the transport stream as its status.</summary>
-		private async Task _gXA(Exception error)
+		private async Task ReportFailureAsync(Exception error)
 		{
 			if (stream != null)
 			{
@@ -363,7 +363,7 @@ namespace FileTransfer
 			Packet alert = new Packet();
 			alert._YuF(level);
 			alert._YuF(description);
-			await _KFC(21, torrent != null ? torrent._RCE : (short)0x0303, alert).ConfigureAwait(false);
+			await SendSealedRecordAsync(21, torrent != null ? torrent._RCE : (short)0x0303, alert).ConfigureAwait(false);
 		}
 
 		/// <summary>Sends a fatal alert of the description and fails the handshake.</summary>
@@ -401,7 +401,7 @@ namespace FileTransfer
 		/// Reads a list behind a lengthSize-byte length of itemSize-byte values into values. The bytes
 		/// read, the length field's included, should equal what the list takes.
 		/// </summary>
-		private static int _TmB(Packet reader, int lengthSize, int itemSize, AlgorithmList values)
+		private static int ReadList(Packet reader, int lengthSize, int itemSize, AlgorithmList values)
 		{
 			int length = lengthSize == 1 ? reader._V2D() : reader._ncB();
 			int read = 0;
@@ -418,7 +418,7 @@ namespace FileTransfer
 		/// the reader into types and bodies: the bytes read. blockLengthSize is the size of the block
 		/// length in front of them, which the caller has read.
 		/// </summary>
-		private static int _0QB(Packet reader, int typeSize, int lengthSize, int blockLengthSize, AlgorithmList types, AlgorithmList bodies)
+		private static int ReadEntries(Packet reader, int typeSize, int lengthSize, int blockLengthSize, AlgorithmList types, AlgorithmList bodies)
 		{
 			int read = 0;
 			while (reader.GetRemaining() >= typeSize + lengthSize)
@@ -445,7 +445,7 @@ namespace FileTransfer
 		private Task<ConnectionState> CreateConnectionStateAsync() { return _ygc(); }
 
 		/// <summary>A fresh 32-byte session id.</summary>
-		private static byte[] _5Le() { return RandomNumberGenerator.GetBytes(32); }
+		private static byte[] NewSessionId() { return RandomNumberGenerator.GetBytes(32); }
 
 		/// <summary>The cached session of this id that can be resumed, or null.</summary>
 		private CachedSession _eUd(byte[] sessionId)
@@ -522,7 +522,7 @@ namespace FileTransfer
 		/// Takes the TLS 1.2 pre-master secret and makes the master secret and record keys from it;
 		/// with the extended master secret agreed, over the transcript so far (RFC 7627).
 		/// </summary>
-		private Task _gUf(byte[] preMasterSecret)
+		private Task ApplyPreMasterSecretAsync(byte[] preMasterSecret)
 		{
 			torrent.PreMasterSecret = preMasterSecret;
 			torrent.extendedMasterSecret = encryptionRequested;
@@ -532,10 +532,10 @@ namespace FileTransfer
 		}
 
 		/// <summary>Wipes a secret that is no longer needed.</summary>
-		private void _sub(byte[] secret) { CryptographicOperations.ZeroMemory(secret); }
+		private void WipeSecret(byte[] secret) { CryptographicOperations.ZeroMemory(secret); }
 
 		/// <summary>The SSL 3.0 Finished hashes: MD5 and SHA-1 of master + pad2 + inner hash of handshake + sender + master + pad1.</summary>
-		private static byte[] _h3c(byte[] sender, byte[] masterSecret, byte[] handshakeMessages)
+		private static byte[] Ssl3FinishedHash(byte[] sender, byte[] masterSecret, byte[] handshakeMessages)
 		{
 			byte[] md5 = Ssl3Hash(MD5.HashData, 48, sender, masterSecret, handshakeMessages);
 			byte[] sha1 = Ssl3Hash(SHA1.HashData, 40, sender, masterSecret, handshakeMessages);
@@ -568,7 +568,7 @@ namespace FileTransfer
 		/// v1.5 for RSA ("MD5SHA1" signs the joined MD5 and SHA-1 hashes without DigestInfo), DER for
 		/// DSA and ECDSA.
 		/// </summary>
-		private byte[] _pmf(byte[] data, string hashName)
+		private byte[] SignKeyExchange(byte[] data, string hashName)
 		{
 			if (hashName != "MD5SHA1")
 			{
@@ -583,7 +583,7 @@ namespace FileTransfer
 		}
 
 		/// <summary>The "hash-signature" name of the certificate key's signature with the hash.</summary>
-		private string _E0B(CertificateHandle signer, string hashName, bool isClient)
+		private string SignatureAlgorithmName(CertificateHandle signer, string hashName, bool isClient)
 		{
 			string signature = signer._FCc() == 3 ? "ecdsa" : signer._FCc() == 2 ? "dsa" : "rsa";
 			return hashName.ToLowerInvariant() + "-" + signature;
@@ -624,7 +624,7 @@ namespace FileTransfer
 
 		private async Task SendCertificateAsync(bool tls13)
 		{
-			Packet message = _CuB(11);
+			Packet message = NewHandshakeMessage(11);
 			if (tls13)
 			{
 				message._YuF(0);
@@ -657,7 +657,7 @@ namespace FileTransfer
 			Buffer.BlockCopy(context, 0, content, 64, context.Length);
 			Buffer.BlockCopy(hash, 0, content, 65 + context.Length, hash.Length);
 			byte[] signature = SignWithScheme(torrent.ourSignatureScheme, content);
-			Packet message = _CuB(15);
+			Packet message = NewHandshakeMessage(15);
 			message._dwd(torrent.ourSignatureScheme);
 			message._dwd(signature.Length);
 			message._cuC(signature);
@@ -669,7 +669,7 @@ namespace FileTransfer
 		{
 			Packet message = new Packet();
 			message._YuF(1);
-			await _KFC(20, torrent._RCE, message).ConfigureAwait(false);
+			await SendSealedRecordAsync(20, torrent._RCE, message).ConfigureAwait(false);
 		}
 
 		/// <summary>
@@ -682,7 +682,7 @@ namespace FileTransfer
 		private async Task SendIdentityAsync(CachedSession cachedSession)
 		{
 			TlsKeyDerivation suite = torrent._wif._HzB;
-			Packet hello = _CuB(2);
+			Packet hello = NewHandshakeMessage(2);
 			Packet extensions = new Packet();
 			if (isTls13)
 			{
@@ -774,7 +774,7 @@ namespace FileTransfer
 			{
 				await SendEcdhServerKeyExchangeAsync().ConfigureAwait(false);
 			}
-			await _P1(_CuB(14)).ConfigureAwait(false);
+			await _P1(NewHandshakeMessage(14)).ConfigureAwait(false);
 			await _mzf("ServerHelloDone message sent").ConfigureAwait(false);
 		}
 
@@ -817,7 +817,7 @@ namespace FileTransfer
 			Hashtable properties = new Hashtable();
 			if (torrent != null)
 			{
-				properties["Protocol"] = _QgF(torrent._RCE);
+				properties["Protocol"] = VersionName(torrent._RCE);
 				properties["CipherSuite"] = torrent._wif._HzB != null ? torrent._wif._HzB.ToString() : "";
 			}
 			properties["ApplicationProtocol"] = parsedExtensions;
@@ -829,7 +829,7 @@ namespace FileTransfer
 		public Task AttachStreamAsync(IAsyncStreamWriter context)
 		{
 			stream = context;
-			_qDb = new StreamHandoff(context);
+			handoff = new StreamHandoff(context);
 			_w8C = WaitingForHelloPhase;
 			return Task.CompletedTask;
 		}
