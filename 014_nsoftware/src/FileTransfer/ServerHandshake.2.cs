@@ -180,7 +180,7 @@ namespace FileTransfer
 
             if (_w8C == _mhC && handoff != null)
             {
-                handoff._JNA(true);
+                handoff.SetBlocking(true);
             }
         }
 
@@ -190,7 +190,7 @@ namespace FileTransfer
             // or error wrapping below.
             if (_w8C == _mhC && handoff != null)
             {
-                await handoff._4nB(buffer, offset, count, options, count).ConfigureAwait(false);
+                await handoff.WriteChunkAsync(buffer, offset, count, options, count).ConfigureAwait(false);
                 return;
             }
 

@@ -163,9 +163,9 @@ namespace FileTransfer
 
 			public StreamHandoff(IAsyncStreamWriter target) { this.target = target; }
 
-			public Task _4nB(byte[] buffer, int offset, int count, int timeout, int flags) { return target.WriteChunkAsync(buffer, offset, count, timeout, flags); }
+			public Task WriteChunkAsync(byte[] buffer, int offset, int count, int timeout, int flags) { return target.WriteChunkAsync(buffer, offset, count, timeout, flags); }
 
-			public void _JNA(bool blocking) { target.SetBlocking(blocking); }
+			public void SetBlocking(bool blocking) { target.SetBlocking(blocking); }
 		}
 
 		// ---- protocol versions ----
