@@ -56,8 +56,8 @@ namespace FileTransfer
                 byte[] handshakeHash = context._nIE(handshakeData);
                 await _DXD("hash", handshakeHash).ConfigureAwait(false);
                 TlsKeyDerivation hmacCipher = context.FinishedMacSuite(isServer);
-                await _DXD("cipher hmac base key", hmacCipher._uVc()).ConfigureAwait(false);
-                return hmacCipher._jjE(handshakeHash);
+                await _DXD("cipher hmac base key", hmacCipher.GetMacKey()).ConfigureAwait(false);
+                return hmacCipher.ComputeHmac(handshakeHash);
             }
 
             byte[] hash = context._nIE(handshakeData);
@@ -68,7 +68,7 @@ namespace FileTransfer
             {
                 suite = context._ope._HzB;
             }
-            return prf._mFA(masterSecret, payload, hash, suite._Kwe());
+            return prf.ComputeVerifyData(masterSecret, payload, hash, suite.GetPrfHashName());
         }
 
         private async Task<short> SelectVersionAsync(short clientVersion)

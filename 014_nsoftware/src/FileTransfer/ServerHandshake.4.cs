@@ -241,12 +241,12 @@ namespace FileTransfer
 			}
 			await _mzf(_7DF(selectedCipherSuite)).ConfigureAwait(continueOnCapturedContext: false);
 			await _mzf("Selected Cipher Suite: " + cipherSuite).ConfigureAwait(continueOnCapturedContext: false);
-			if (cipherSuite._PlB())
+			if (cipherSuite.IsEcdhKeyExchange())
 			{
 				int groupId;
 				// When this branch is taken, the group comes from the certificate's EC curve and
 				// not from the client's list, so an empty supportedGroups is no error here.
-				if (cipherSuite._AQE())
+				if (cipherSuite.IsStaticEcdh())
 				{
 					groupId = HandshakeTranscript._lOA(((EcCurveKey)CertificateBuilder.GetEcParameters(_EnF))._LCb);
 				}

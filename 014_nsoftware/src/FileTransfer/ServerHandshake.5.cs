@@ -38,7 +38,7 @@ namespace FileTransfer
 			// The three parameter fields follow the order prime, generator, public value;
 			// serverParams is signed as written, so reordering them changes what the signature
 			// covers.
-			keyExchange._5Hc(this.torrent._ope._HzB._uBA(), this.dhGroupBits, false);
+			keyExchange._5Hc(this.torrent._ope._HzB.MinDhBits(), this.dhGroupBits, false);
 			byte[] prime = ConnectionState.TrimLeadingZeros(keyExchange._gPf());
 			byte[] generator = keyExchange._CMe();
 			byte[] publicValue = ConnectionState.TrimLeadingZeros(keyExchange._GYc());
@@ -54,9 +54,9 @@ namespace FileTransfer
 			byte[] serverParams = parameters._r6D();
 			Packet message = this.NewHandshakeMessage(ServerKeyExchangeType);
 			message._cuC(serverParams);
-			if (!this.torrent._ope._HzB._8JC())
+			if (!this.torrent._ope._HzB.IsAnonymous())
 			{
-				bool isRsa = this.torrent._ope._HzB._OIE();
+				bool isRsa = this.torrent._ope._HzB.IsRsaAuthenticated();
 				string hashName = isRsa ? "MD5SHA1" : "SHA1";
 				if (this.torrent.IsTls12OrLater())
 				{
@@ -103,7 +103,7 @@ namespace FileTransfer
 			byte[] serverParams = parameters._r6D();
 			Packet message = this.NewHandshakeMessage(ServerKeyExchangeType);
 			message._cuC(serverParams);
-			if (!this.torrent._ope._HzB._8JC())
+			if (!this.torrent._ope._HzB.IsAnonymous())
 			{
 				// MD5SHA1 is kept only when IsTls12OrLater() is false; otherwise the wHc value selects the
 				// hash, with SHA-1 as the default.
@@ -128,7 +128,7 @@ namespace FileTransfer
 						hashName = "sha1";
 					}
 					// A key type of 11 selects signature algorithm 3; every other key type uses 1.
-					if (this.torrent._ope._HzB._Jvf() == 11)
+					if (this.torrent._ope._HzB.GetKeyExchange() == 11)
 					{
 						signatureAlgorithm = 3;
 					}

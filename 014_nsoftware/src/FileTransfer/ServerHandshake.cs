@@ -158,7 +158,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     options._dwd(hostBytes.Length);
     options._cuC(hostBytes);
     }
-    if (TlsKeyDerivation._N5(portCodes)) {
+    if (TlsKeyDerivation.AnyUsesNamedGroup(portCodes)) {
     Packet list = new Packet();
     foreach (string name in StringHelper._ryd(peerIds, ",", true, false)) {
     int code = TlsKeyConstants._RMD(name);

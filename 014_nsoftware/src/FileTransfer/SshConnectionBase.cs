@@ -236,7 +236,7 @@ namespace FileTransfer {
 				if (useInternal) {
 					// With the internal implementation, a suite is valid when its lookup returns a
 					// positive id.
-					valid = TlsKeyDerivation._KdF(names[i], LicenseChecker._Kqf) > 0;
+					valid = TlsKeyDerivation.IdFromName(names[i], LicenseChecker._Kqf) > 0;
 
 				} else {
 					// The system provider path is only available on supported platforms and throws

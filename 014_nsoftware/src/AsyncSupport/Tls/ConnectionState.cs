@@ -338,10 +338,10 @@ namespace FileTransfer
 		{
 			if (extendedMasterSecret)
 			{
-				_YVC = TlsPrfFunction.Compute(preMasterSecret, ExtendedMasterSecretLabel, sessionHash, Suite()._Kwe(), 48);
+				_YVC = TlsPrfFunction.Compute(preMasterSecret, ExtendedMasterSecretLabel, sessionHash, Suite().GetPrfHashName(), 48);
 				return;
 			}
-			_YVC = TlsPrfFunction.Compute(preMasterSecret, MasterSecretLabel, seed, Suite()._Kwe(), 48);
+			_YVC = TlsPrfFunction.Compute(preMasterSecret, MasterSecretLabel, seed, Suite().GetPrfHashName(), 48);
 		}
 
 		/// <summary>The TLS 1.2 key block from the master secret and server + client random.</summary>
@@ -349,7 +349,7 @@ namespace FileTransfer
 		{
 			TlsKeyDerivation suite = Suite();
 			int length = 2 * (suite.MacLength() + suite.KeyLength() + suite.IvLength());
-			keyBlock = TlsPrfFunction.Compute(masterSecret, KeyExpansionLabel, seed, suite._Kwe(), length);
+			keyBlock = TlsPrfFunction.Compute(masterSecret, KeyExpansionLabel, seed, suite.GetPrfHashName(), length);
 		}
 
 		/// <summary>

@@ -717,7 +717,7 @@ namespace FileTransfer
 				{
 					extensions._cuC(new byte[] { 0, 23, 0, 0 });
 				}
-				if (suite._PlB())
+				if (suite.IsEcdhKeyExchange())
 				{
 					extensions._cuC(new byte[] { 0, 11, 0, 2, 1, 0 });
 				}
@@ -762,15 +762,15 @@ namespace FileTransfer
 				return;
 			}
 
-			if (!suite._8JC())
+			if (!suite.IsAnonymous())
 			{
 				await SendCertificateAsync(false).ConfigureAwait(false);
 			}
-			if (suite._Jvf() == TlsKeyDerivation.KeyExchangeDheRsa || suite._Jvf() == TlsKeyDerivation.KeyExchangeDheDss || suite._Jvf() == TlsKeyDerivation.KeyExchangeDhAnon)
+			if (suite.GetKeyExchange() == TlsKeyDerivation.KeyExchangeDheRsa || suite.GetKeyExchange() == TlsKeyDerivation.KeyExchangeDheDss || suite.GetKeyExchange() == TlsKeyDerivation.KeyExchangeDhAnon)
 			{
 				await SendDhServerKeyExchangeAsync().ConfigureAwait(false);
 			}
-			else if (suite._PlB() && !suite._AQE())
+			else if (suite.IsEcdhKeyExchange() && !suite.IsStaticEcdh())
 			{
 				await SendEcdhServerKeyExchangeAsync().ConfigureAwait(false);
 			}

@@ -95,7 +95,7 @@ namespace FileTransfer
 			return copy;
 		}
 
-		/// <summary>A copy of this suite whose HMAC (_jjE) is keyed with key.</summary>
+		/// <summary>A copy of this suite whose HMAC (ComputeHmac) is keyed with key.</summary>
 		internal TlsKeyDerivation WithMacKey(byte[] key)
 		{
 			TlsKeyDerivation copy = Copy();
@@ -138,33 +138,33 @@ namespace FileTransfer
 		public int MacLength() { return macHashId == 0 ? 0 : HashLength(macHashId); }
 
 		/// <summary>The hash of the TLS 1.0 to 1.2 pseudo-random function.</summary>
-		public string _Kwe() { return prfHashName; }
+		public string GetPrfHashName() { return prfHashName; }
 
 		/// <summary>Key exchange by (EC)DH over a curve: ECDHE, or ECDH with the certificate's key.</summary>
-		public bool _PlB()
+		public bool IsEcdhKeyExchange()
 		{
 			return keyExchange == KeyExchangeEcdheRsa || keyExchange == KeyExchangeEcdheEcdsa || keyExchange == KeyExchangeEcdhEcdsa || keyExchange == KeyExchangeEcdhRsa;
 		}
 
 		/// <summary>Static ECDH: the server's share is the certificate's EC key.</summary>
-		public bool _AQE() { return keyExchange == KeyExchangeEcdhEcdsa || keyExchange == KeyExchangeEcdhRsa; }
+		public bool IsStaticEcdh() { return keyExchange == KeyExchangeEcdhEcdsa || keyExchange == KeyExchangeEcdhRsa; }
 
 		/// <summary>Anonymous: the server sends no certificate and signs nothing.</summary>
-		public bool _8JC() { return keyExchange == KeyExchangeDhAnon; }
+		public bool IsAnonymous() { return keyExchange == KeyExchangeDhAnon; }
 
 		/// <summary>The server authenticates with an RSA key.</summary>
-		public bool _OIE() { return keyExchange == KeyExchangeRsa || keyExchange == KeyExchangeDheRsa || keyExchange == KeyExchangeEcdheRsa || keyExchange == KeyExchangeEcdhRsa; }
+		public bool IsRsaAuthenticated() { return keyExchange == KeyExchangeRsa || keyExchange == KeyExchangeDheRsa || keyExchange == KeyExchangeEcdheRsa || keyExchange == KeyExchangeEcdhRsa; }
 
-		public int _Jvf() { return keyExchange; }
+		public int GetKeyExchange() { return keyExchange; }
 
 		/// <summary>The smallest finite-field DH modulus in bits the suite's key exchange takes.</summary>
-		public int _uBA() { return 2048; }
+		public int MinDhBits() { return 2048; }
 
 		/// <summary>The key this copy's HMAC uses.</summary>
-		public byte[] _uVc() { return macKey; }
+		public byte[] GetMacKey() { return macKey; }
 
 		/// <summary>HMAC of data under this copy's key with the suite's hash.</summary>
-		public byte[] _jjE(byte[] data)
+		public byte[] ComputeHmac(byte[] data)
 		{
 			return CryptographicOperations.HmacData(ToHashAlgorithm(hashId), macKey, data);
 		}
@@ -264,12 +264,12 @@ namespace FileTransfer
 		public static string _mff(int id) { return CipherSuiteName(id); }
 
 		/// <summary>Whether any of the suites agrees its key over a named group (ECDHE, ECDH or TLS 1.3).</summary>
-		public static bool _N5(int[] ids)
+		public static bool AnyUsesNamedGroup(int[] ids)
 		{
 			foreach (int id in ids)
 			{
 				TlsKeyDerivation suite = Find(id);
-				if (suite != null && (suite._PlB() || suite.version == 772)) return true;
+				if (suite != null && (suite.IsEcdhKeyExchange() || suite.version == 772)) return true;
 			}
 			return false;
 		}
@@ -278,7 +278,7 @@ namespace FileTransfer
 		private bool IsFipsApproved() { return cipher != CipherChaCha20Poly1305; }
 
 		/// <summary>A suite's number by name, or 0 when unknown or (with fipsOnly) not FIPS-approved.</summary>
-		public static int _KdF(string name, bool fipsOnly)
+		public static int IdFromName(string name, bool fipsOnly)
 		{
 			foreach (TlsKeyDerivation suite in suites)
 			{
@@ -309,7 +309,7 @@ namespace FileTransfer
 			{
 				foreach (string suiteName in StringHelper._ryd(list, ",", true, true))
 				{
-					int id = _KdF(suiteName, false);
+					int id = IdFromName(suiteName, false);
 					if (id != 0) enabled.Add(Find(id));
 				}
 			}
@@ -377,7 +377,7 @@ namespace FileTransfer
 		}
 
 		/// <summary>The 12-byte verify_data of a Finished message.</summary>
-		public byte[] _mFA(byte[] masterSecret, byte[] label, byte[] handshakeHash, string hashName)
+		public byte[] ComputeVerifyData(byte[] masterSecret, byte[] label, byte[] handshakeHash, string hashName)
 		{
 			return Compute(masterSecret, label, handshakeHash, hashName, 12);
 		}
