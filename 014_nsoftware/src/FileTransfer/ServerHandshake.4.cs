@@ -248,7 +248,7 @@ namespace FileTransfer
 				// not from the client's list, so an empty supportedGroups is no error here.
 				if (cipherSuite.IsStaticEcdh())
 				{
-					groupId = HandshakeTranscript._lOA(((EcCurveKey)CertificateBuilder.GetEcParameters(_EnF))._LCb);
+					groupId = HandshakeTranscript.GroupForCurveIndex(((EcCurveKey)CertificateBuilder.GetEcParameters(_EnF))._LCb);
 				}
 				else
 				{

@@ -38,10 +38,10 @@ namespace FileTransfer
 			// The three parameter fields follow the order prime, generator, public value;
 			// serverParams is signed as written, so reordering them changes what the signature
 			// covers.
-			keyExchange._5Hc(this.torrent._ope._HzB.MinDhBits(), this.dhGroupBits, false);
-			byte[] prime = ConnectionState.TrimLeadingZeros(keyExchange._gPf());
-			byte[] generator = keyExchange._CMe();
-			byte[] publicValue = ConnectionState.TrimLeadingZeros(keyExchange._GYc());
+			keyExchange.InitializeDhGroup(this.torrent._ope._HzB.MinDhBits(), this.dhGroupBits, false);
+			byte[] prime = ConnectionState.TrimLeadingZeros(keyExchange.GetPrime());
+			byte[] generator = keyExchange.GetGenerator();
+			byte[] publicValue = ConnectionState.TrimLeadingZeros(keyExchange.GetPublicKey());
 			// Each of the three values carries a 2-byte length prefix, hence the extra 6 bytes of
 			// capacity.
 			Packet parameters = new Packet(prime.Length + generator.Length + publicValue.Length + 6);
@@ -92,7 +92,7 @@ namespace FileTransfer
 		{
 			HandshakeTranscript keyExchange = (HandshakeTranscript)(object)this.torrent._45;
 			keyExchange._skC();
-			byte[] publicKey = keyExchange._GYc();
+			byte[] publicKey = keyExchange.GetPublicKey();
 			Packet parameters = new Packet();
 			// The leading byte 3 comes before a 2-byte value and a public key with a 1-byte length
 			// prefix, so that key must stay under 256 bytes.

@@ -47,7 +47,7 @@ namespace FileTransfer
 		}
 
 		/// <summary>For a TLS 1.2 ServerKeyExchange: the ffdhe group of at least minimumBits and bits, and a key pair.</summary>
-		public void _5Hc(int minimumBits, int bits, bool isClient)
+		public void InitializeDhGroup(int minimumBits, int bits, bool isClient)
 		{
 			int size = Math.Max(minimumBits, bits);
 			group = size <= 2048 ? 256 : size <= 3072 ? 257 : size <= 4096 ? 258 : size <= 6144 ? 259 : 260;
@@ -82,13 +82,13 @@ namespace FileTransfer
 		}
 
 		/// <summary>The prime, as a signed big-endian integer.</summary>
-		public byte[] _gPf() { return parameters.P.ToByteArray(); }
+		public byte[] GetPrime() { return parameters.P.ToByteArray(); }
 
 		/// <summary>The generator, unsigned.</summary>
-		public byte[] _CMe() { return parameters.G.ToByteArrayUnsigned(); }
+		public byte[] GetGenerator() { return parameters.G.ToByteArrayUnsigned(); }
 
 		/// <summary>This side's public value.</summary>
-		public byte[] _GYc() { return publicKey; }
+		public byte[] GetPublicKey() { return publicKey; }
 
 		public virtual void SetPeerKey(byte[] key)
 		{
@@ -126,7 +126,7 @@ namespace FileTransfer
 		private EcdhKeyShare montgomery;
 
 		/// <summary>The group of a certificate's curve index (0 P-256, 1 P-384, 2 P-521).</summary>
-		public static int _lOA(int curveIndex)
+		public static int GroupForCurveIndex(int curveIndex)
 		{
 			switch (curveIndex)
 			{
@@ -168,7 +168,7 @@ namespace FileTransfer
 			{
 				montgomery = new EcdhKeyShare();
 				montgomery.SetGroup(group);
-				publicKey = montgomery._GYc();
+				publicKey = montgomery.GetPublicKey();
 				return;
 			}
 			key = ECDiffieHellman.Create(Curve(group));

@@ -687,7 +687,7 @@ namespace FileTransfer
 			if (isTls13)
 			{
 				hello._dwd(771);
-				byte[] share = torrent._45._GYc();
+				byte[] share = torrent._45.GetPublicKey();
 				extensions._dwd(43);
 				extensions._dwd(2);
 				extensions._dwd(772);
