@@ -110,7 +110,7 @@ namespace FileTransfer
                 throw new SshException(_EZe, "SSL 2.0 not supported");
             }
 
-            int[] versions = clientHello._uo();
+            int[] versions = clientHello.GetSupportedVersions();
             string versionList = "";
             // The client's list order decides: the first entry the server has enabled wins, even
             // if a higher enabled one comes later; 772 is accepted only when excludeTls13 is

@@ -156,7 +156,7 @@ namespace FileTransfer
 			{
 				extensions._9sD(new TlsExtension(42, LicenseChecker._gtC));
 			}
-			message._cuC(extensions._krC());
+			message._cuC(extensions.Encode());
 			await this._P1(message).ConfigureAwait(continueOnCapturedContext: false);
 			await this._mzf("Encrypted Extensions message sent").ConfigureAwait(continueOnCapturedContext: false);
 		}

@@ -215,10 +215,10 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     }
     // Either the stored ticket is sent, or an empty type-35 entry asks for a new one. The entry is
     // always present either way.
-    if (TicketsEnabled() && peerIdentity._KTD().Length != 0 && !peerIdentity._QZA()) {
+    if (TicketsEnabled() && peerIdentity.GetIdentity().Length != 0 && !peerIdentity.IsExpired()) {
     options._dwd(35);
-    options._dwd(peerIdentity._KTD().Length);
-    options._cuC(peerIdentity._KTD());
+    options._dwd(peerIdentity.GetIdentity().Length);
+    options._cuC(peerIdentity.GetIdentity());
     }
     else {
     options._cuC(new byte[]{0, 35, 0, 0});

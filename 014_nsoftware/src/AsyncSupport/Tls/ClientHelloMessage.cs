@@ -81,7 +81,7 @@ namespace FileTransfer
 		}
 
 		/// <summary>The wire form: a 2-byte length, then each type, 2-byte length and body.</summary>
-		public byte[] _krC()
+		public byte[] Encode()
 		{
 			Packet body = new Packet();
 			foreach (TlsExtension extension in items)
@@ -139,7 +139,7 @@ namespace FileTransfer
 		public void _uPc(byte[] data, int[] offset) { Parse(data, offset); }
 
 		/// <summary>The versions of the supported_versions extension, or the legacy version alone without it.</summary>
-		public int[] _uo()
+		public int[] GetSupportedVersions()
 		{
 			TlsExtension supported = extensions.Get(43);
 			if (supported == null)
@@ -172,9 +172,9 @@ namespace FileTransfer
 		public long LifetimeSeconds;
 
 		/// <summary>The ticket identity, empty when there is none.</summary>
-		public byte[] _KTD() { return Identity ?? LicenseChecker.DefaultValue; }
+		public byte[] GetIdentity() { return Identity ?? LicenseChecker.DefaultValue; }
 
 		/// <summary>Whether the ticket's lifetime has run out.</summary>
-		public bool _QZA() { return LifetimeSeconds > 0 && Clock.Now() > IssuedAt + LifetimeSeconds * 1000; }
+		public bool IsExpired() { return LifetimeSeconds > 0 && Clock.Now() > IssuedAt + LifetimeSeconds * 1000; }
 	}
 }
