@@ -36,11 +36,11 @@ namespace FileTransfer
 				downgradeMarker = null;
 				if (selectedCipherSuite == 771)
 				{
-					downgradeMarker = TlsKeyConstants._Ekc;
+					downgradeMarker = TlsKeyConstants.Tls12DowngradeMarker;
 				}
 				else if (selectedCipherSuite == 770)
 				{
-					downgradeMarker = TlsKeyConstants._kOB;
+					downgradeMarker = TlsKeyConstants.Tls11DowngradeMarker;
 				}
 				if (downgradeMarker != null)
 				{

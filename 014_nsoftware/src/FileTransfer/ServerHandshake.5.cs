@@ -214,7 +214,7 @@ namespace FileTransfer
 		{
 			Packet message = this.NewHandshakeMessage(2);
 			message._dwd(771);
-			message._cuC(TlsKeyConstants._Dvd);
+			message._cuC(TlsKeyConstants.HelloRetryRequestRandom);
 			message._YuF(session._ePB.Length);
 			message._cuC(session._ePB);
 			message._dwd(cipherSuite);

@@ -11,7 +11,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     CertificateModel.AlgorithmList result;
     int keyType;
     for (int i = 0; i < names.Length; i++) {
-    codes[i] = TlsKeyConstants._nNC(names[i]);
+    codes[i] = TlsKeyConstants.GetSignatureSchemeId(names[i]);
     }
     result = new CertificateModel.AlgorithmList();
     keyType = 0;

@@ -26,11 +26,11 @@ namespace AeadCiphers
 		public static byte[] _z8e { get { return ResumptionLabel; } }
 
 		/// <summary>The last 8 bytes of a TLS 1.3 server's random when it agrees to TLS 1.2.</summary>
-		public static readonly byte[] _Ekc = { 0x44, 0x4F, 0x57, 0x4E, 0x47, 0x52, 0x44, 0x01 };
+		public static readonly byte[] Tls12DowngradeMarker = { 0x44, 0x4F, 0x57, 0x4E, 0x47, 0x52, 0x44, 0x01 };
 		/// <summary>The last 8 bytes of a TLS 1.3 server's random when it agrees to TLS 1.1 or below.</summary>
-		public static readonly byte[] _kOB = { 0x44, 0x4F, 0x57, 0x4E, 0x47, 0x52, 0x44, 0x00 };
+		public static readonly byte[] Tls11DowngradeMarker = { 0x44, 0x4F, 0x57, 0x4E, 0x47, 0x52, 0x44, 0x00 };
 		/// <summary>The random of a HelloRetryRequest: SHA-256 of "HelloRetryRequest".</summary>
-		public static readonly byte[] _Dvd =
+		public static readonly byte[] HelloRetryRequestRandom =
 		{
 			0xCF, 0x21, 0xAD, 0x74, 0xE5, 0x9A, 0x61, 0x11, 0xBE, 0x1D, 0x8C, 0x02, 0x1E, 0x65, 0xB8, 0x91,
 			0xC2, 0xA2, 0x11, 0x16, 0x7A, 0xBB, 0x8C, 0x5E, 0x07, 0x9E, 0x09, 0xE2, 0xC8, 0xA8, 0x33, 0x9C
@@ -75,7 +75,7 @@ namespace AeadCiphers
 		public static string _mcd(int id) { return GroupName(id); }
 
 		/// <summary>A signature scheme's number by its name (any case), or 0.</summary>
-		public static int _nNC(string name)
+		public static int GetSignatureSchemeId(string name)
 		{
 			int id;
 			return name != null && schemes.TryGetValue(name.Trim().ToLowerInvariant(), out id) ? id : 0;
