@@ -63,7 +63,7 @@ namespace FileTransfer {
          return this.created<other.created;   
        }
        public static string ComputeKey(byte[] data) {
-         return StringHelper._Kpf(ArticleCodec._zLe(data, true));
+         return StringHelper._Kpf(ArticleCodec.EncodeBase64(data, true));
        }
        public bool MatchesCertificate(byte[] data) {
          if (data.Length!=this.certificateData.Length) { return false;

@@ -148,7 +148,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     private Packet BuildOptions() {
     Packet options = new Packet();
     if (IsSendableServerName(hashHex)) {
-    byte[] hostBytes = StringHelper._Uvc(hashHex);
+    byte[] hostBytes = StringHelper.GetServerNameBytes(hashHex);
     options._dwd(0);
     // The outer length is host + 5 and the list length is host + 3. For a 9-byte host these are 14
     // and 12.

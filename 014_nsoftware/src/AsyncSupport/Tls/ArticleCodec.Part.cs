@@ -11,7 +11,7 @@ namespace FileTransfer
 		}
 
 		/// <summary>Base64 of data as ASCII bytes; pad fills the last group up to four characters with '='.</summary>
-		internal static byte[] _zLe(byte[] data, bool pad)
+		internal static byte[] EncodeBase64(byte[] data, bool pad)
 		{
 			string text = System.Convert.ToBase64String(data, 0, data.Length);
 			return System.Text.Encoding.ASCII.GetBytes(pad ? text : text.TrimEnd((char)PadChar));
