@@ -299,7 +299,7 @@ namespace FileTransfer
 					return AttachSender(channelResult.GetResult(), false);
 				case 9:
 					controlChannel = owner.sftpChannel;
-					awaiter = controlChannel._VdD((string)awaitedObject).ConfigureAwait(false).GetAwaiter();
+					awaiter = controlChannel.ChangeRemoteDirectoryAsync((string)awaitedObject).ConfigureAwait(false).GetAwaiter();
 					if (!awaiter.IsCompleted)
 					{
 						return Suspend(22, awaiter);
@@ -322,11 +322,11 @@ namespace FileTransfer
 				case 14:
 				case 15:
 					controlChannel = owner.sftpChannel;
-					return AwaitControlResult(controlChannel._hmC((string)awaitedObject, resumePoint == 15).ConfigureAwait(false), 25);
+					return AwaitControlResult(controlChannel.BeginRenameFileAsync((string)awaitedObject, resumePoint == 15).ConfigureAwait(false), 25);
 				case 16:
 				{
 					controlChannel = owner.sftpChannel;
-					ConfiguredTaskAwaitable<bool>.ConfiguredTaskAwaiter flag = controlChannel._oab(false).ConfigureAwait(false).GetAwaiter();
+					ConfiguredTaskAwaitable<bool>.ConfiguredTaskAwaiter flag = controlChannel.CheckFileExistsAsync(false).ConfigureAwait(false).GetAwaiter();
 					if (!flag.IsCompleted)
 					{
 						return Suspend(26, flag);
@@ -339,12 +339,12 @@ namespace FileTransfer
 				case 17:
 				{
 					controlChannel = owner.sftpChannel;
-					ConfiguredTaskAwaitable<FileInfoRecord>.ConfiguredTaskAwaiter record = controlChannel._MLF(false).ConfigureAwait(false).GetAwaiter();
+					ConfiguredTaskAwaitable<FileInfoRecord>.ConfiguredTaskAwaiter record = controlChannel.GetFileAttributesAsync(false).ConfigureAwait(false).GetAwaiter();
 					if (!record.IsCompleted)
 					{
 						return Suspend(27, record);
 					}
-					// The stored record is what operations 18 and 19 later pass to _ZSc, so 17 has
+					// The stored record is what operations 18 and 19 later pass to BeginSetAttributesAsync, so 17 has
 					// to run before them.
 					owner.handler = record.GetResult();
 					return false;
@@ -352,22 +352,22 @@ namespace FileTransfer
 				case 18:
 				case 19:
 					controlChannel = owner.sftpChannel;
-					return AwaitControlResult(controlChannel._ZSc(owner.handler, resumePoint == 19).ConfigureAwait(false), 28);
+					return AwaitControlResult(controlChannel.BeginSetAttributesAsync(owner.handler, resumePoint == 19).ConfigureAwait(false), 28);
 				case 20:
 				case 21:
 					controlChannel = owner.sftpChannel;
-					return AwaitControlResult(controlChannel._z8((string)awaitedObject, resumePoint == 21).ConfigureAwait(false), 29);
+					return AwaitControlResult(controlChannel.BeginCreateDirectoriesAsync((string)awaitedObject, resumePoint == 21).ConfigureAwait(false), 29);
 				case 22:
 				case 23:
 					controlChannel = owner.sftpChannel;
-					return AwaitControlResult(controlChannel._Yf((string)awaitedObject, resumePoint == 23).ConfigureAwait(false), 30);
+					return AwaitControlResult(controlChannel.BeginRemoveDirectoryAsync((string)awaitedObject, resumePoint == 23).ConfigureAwait(false), 30);
 				case 24:
 				case 25:
 					controlChannel = owner.sftpChannel;
 					// Session info is cleared before the call is issued, whereas operation 9
 					// clears it only after its call completes.
 					owner.sessionInfo.Clear();
-					return AwaitControlResult(controlChannel._cqF(resumePoint == 25).ConfigureAwait(false), 31);
+					return AwaitControlResult(controlChannel.BeginListDirectoryAsync(resumePoint == 25).ConfigureAwait(false), 31);
 				case 26:
 				case 27:
 					controlChannel = owner.sftpChannel;

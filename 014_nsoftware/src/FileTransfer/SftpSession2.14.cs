@@ -12,7 +12,7 @@ namespace FileTransfer {
                 await WaitForReplyAsync().ConfigureAwait(false);
                 // entry is set to null just above, so this relies on WaitForReplyAsync having
                 // assigned it again; otherwise this call throws.
-                await entry._VdD("").ConfigureAwait(false);
+                await entry.ChangeRemoteDirectoryAsync("").ConfigureAwait(false);
                 return;
             }
             try

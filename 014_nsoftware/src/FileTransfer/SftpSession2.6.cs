@@ -177,7 +177,7 @@ namespace FileTransfer {
             // request 16 and does not touch those fields here.
             if (option._FJe("GetSpaceInfo") && option._Qdd()) {
                 if (isRemoteMode) {
-                    await entry._msd(false).ConfigureAwait(false);
+                    await entry.BeginQueryFileSystemAsync(false).ConfigureAwait(false);
                     length = entry._B0f();
                     writeOffset = entry._YfA();
                     lastOffset = entry._xFb();

@@ -11,7 +11,7 @@ namespace FileTransfer {
         private async Task OpenDirectoryAsync(string path) {
             // In remote mode the work is passed to entry and no packet is built.
             if (isRemoteMode) {
-                await entry._9sF(path).ConfigureAwait(false);
+                await entry.BeginOpenDirectoryAsync(path).ConfigureAwait(false);
                 return;
             }
             Packet request=FileHelpers.CreateRequest(11);
@@ -23,7 +23,7 @@ namespace FileTransfer {
 
         private async Task<byte[]> OpenFileAsync(string directoryPath,string fileName,bool isText) {
             if (isRemoteMode) {
-                return await entry._uEA(directoryPath,fileName,isText).ConfigureAwait(false);
+                return await entry.OpenFileHandleAsync(directoryPath,fileName,isText).ConfigureAwait(false);
             }
             // Text mode opens with 4 and binary with 3. The offset is always zero here.
             Packet request=FileHelpers.CreateOpenRequest(directoryPath,fileName,isText ? 4 : 3,0L,RequestCounter,transferMode,isTracing,isWriteEnabled,LicenseChecker._5hC,_3HB());

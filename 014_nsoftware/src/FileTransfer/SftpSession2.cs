@@ -412,7 +412,7 @@ namespace FileTransfer
 		public async Task ChangeDirectoryAsync(string path)
 		{
 			if (isRemoteMode) {
-				await entry._VdD(path).ConfigureAwait(false);
+				await entry.ChangeRemoteDirectoryAsync(path).ConfigureAwait(false);
 				return;
 			}
 			remoteDirectory = path;
@@ -569,7 +569,7 @@ namespace FileTransfer
 		public async Task ReadVersionAsync()
 		{
 			if (isRemoteMode) {
-				await entry._cqF(false).ConfigureAwait(false);
+				await entry.BeginListDirectoryAsync(false).ConfigureAwait(false);
 				return;
 			}
 			await ReadStatusAsync(8).ConfigureAwait(false);
@@ -589,7 +589,7 @@ namespace FileTransfer
 		public async Task ReadLinkAsync(string key)
 		{
 			if (isRemoteMode) {
-				await entry._z8(key, false).ConfigureAwait(false);
+				await entry.BeginCreateDirectoriesAsync(key, false).ConfigureAwait(false);
 				return;
 			}
 			remoteDirectory = key;
@@ -599,7 +599,7 @@ namespace FileTransfer
 		public async Task RealPathAsync(string key)
 		{
 			if (isRemoteMode) {
-				await entry._Yf(key, false).ConfigureAwait(false);
+				await entry.BeginRemoveDirectoryAsync(key, false).ConfigureAwait(false);
 				return;
 			}
 			remoteDirectory = key;
@@ -609,7 +609,7 @@ namespace FileTransfer
 		public async Task StatPathAsync(string key)
 		{
 			if (isRemoteMode) {
-				await entry._hmC(key, false).ConfigureAwait(false);
+				await entry.BeginRenameFileAsync(key, false).ConfigureAwait(false);
 				return;
 			}
 			remoteDirectory = key;
@@ -644,7 +644,7 @@ namespace FileTransfer
 		public async Task NegotiateAsync()
 		{
 			if (isRemoteMode) {
-				await entry._ZSc(cachedInfo, false).ConfigureAwait(false);
+				await entry.BeginSetAttributesAsync(cachedInfo, false).ConfigureAwait(false);
 				return;
 			}
 			await ReadChunkAsync(12).ConfigureAwait(false);

@@ -40,7 +40,7 @@ namespace FileTransfer
 		/// Changes the remote working directory: relative to the current one, and canonicalized by
 		/// the server when connected and allowed. (Twin: ChangeRemoteDirectory.)
 		/// </summary>
-		internal async Task _VdD(string path)
+		internal async Task ChangeRemoteDirectoryAsync(string path)
 		{
 			if (path == null || path.Length == 0)
 			{
@@ -57,7 +57,7 @@ namespace FileTransfer
 			SetBasePath(path);
 		}
 
-		internal async Task<string> _hmC(string newName, bool async)
+		internal async Task<string> BeginRenameFileAsync(string newName, bool async)
 		{
 			TransferState state = CreateState(7);
 			state.Fingerprint = newName;
@@ -69,7 +69,7 @@ namespace FileTransfer
 			return "";
 		}
 
-		internal async Task<bool> _oab(bool async)
+		internal async Task<bool> CheckFileExistsAsync(bool async)
 		{
 			TransferState state = CreateState(20);
 			if (async)
@@ -80,7 +80,7 @@ namespace FileTransfer
 			return state.KeepAlive;
 		}
 
-		internal async Task<FileInfoRecord> _MLF(bool async)
+		internal async Task<FileInfoRecord> GetFileAttributesAsync(bool async)
 		{
 			if (_cachedItem != null)
 			{
@@ -95,7 +95,7 @@ namespace FileTransfer
 			return state.Options;
 		}
 
-		internal async Task<string> _ZSc(FileInfoRecord attributes, bool async)
+		internal async Task<string> BeginSetAttributesAsync(FileInfoRecord attributes, bool async)
 		{
 			TransferState state = CreateState(12);
 			state.Options = attributes;
@@ -107,7 +107,7 @@ namespace FileTransfer
 			return "";
 		}
 
-		internal async Task<string> _z8(string path, bool async)
+		internal async Task<string> BeginCreateDirectoriesAsync(string path, bool async)
 		{
 			TransferState state = CreateState(9);
 			state.Label = path;
@@ -119,7 +119,7 @@ namespace FileTransfer
 			return "";
 		}
 
-		internal async Task<string> _Yf(string path, bool async)
+		internal async Task<string> BeginRemoveDirectoryAsync(string path, bool async)
 		{
 			TransferState state = CreateState(TypeTen);
 			state.Label = path;
@@ -131,7 +131,7 @@ namespace FileTransfer
 			return "";
 		}
 
-		internal async Task<string> _cqF(bool async)
+		internal async Task<string> BeginListDirectoryAsync(bool async)
 		{
 			TransferState state = CreateState(8);
 			if (async)
@@ -142,7 +142,7 @@ namespace FileTransfer
 			return "";
 		}
 
-		internal async Task<string> _msd(bool async)
+		internal async Task<string> BeginQueryFileSystemAsync(bool async)
 		{
 			TransferState state = CreateState(16);
 			state.Host = basePath;
@@ -154,14 +154,14 @@ namespace FileTransfer
 			return "";
 		}
 
-		internal async Task _9sF(string path)
+		internal async Task BeginOpenDirectoryAsync(string path)
 		{
 			TransferState state = CreateState(23);
 			state.Host = path;
 			await StartSessionAsync(state).ConfigureAwait(false);
 		}
 
-		internal async Task<byte[]> _uEA(string directory, string file, bool forWrite)
+		internal async Task<byte[]> OpenFileHandleAsync(string directory, string file, bool forWrite)
 		{
 			TransferState state = CreateState(24);
 			state.Host = directory;
