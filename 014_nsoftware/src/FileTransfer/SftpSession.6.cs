@@ -284,7 +284,7 @@ namespace FileTransfer {
                 if (!StringHelper._7BE(context.FileName)) {
                     int errorCode = (context.PendingError == null) ? 0 : context.PendingError._Suc();
                     String errorMessage = (context.PendingError == null) ? "" : context.PendingError._zoA();
-                    await this.encodingSettings._Mrb(context.FileName, errorCode, errorMessage, context.LocalPath, context.RemotePath, context.Host, this.GetSessionCancellationToken()).ConfigureAwait(false);
+                    await this.encodingSettings.FireDownloadCompleteAsync(context.FileName, errorCode, errorMessage, context.LocalPath, context.RemotePath, context.Host, this.GetSessionCancellationToken()).ConfigureAwait(false);
                 }
                 // The context is marked finished and removed from the task list, so it is not
                 // resumed again.

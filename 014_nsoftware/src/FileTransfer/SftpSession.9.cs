@@ -35,7 +35,7 @@ namespace FileTransfer {
 			// sent back so every request gets a reply.
 			int[] results = new int[1];
 			if (this.fileItem != null) {
-				await this.fileItem._zGB(path, results, this.GetSessionCancellationToken()).ConfigureAwait(false);
+				await this.fileItem.RemoveFileAsync(path, results, this.GetSessionCancellationToken()).ConfigureAwait(false);
 			}
 			await this.WaitForResponseAsync(requestId, results[0]).ConfigureAwait(false);
 		}
@@ -45,7 +45,7 @@ namespace FileTransfer {
 			string path = packet._SFB("UTF-8");
 			int[] results = new int[1];
 			if (this.fileItem != null) {
-				await this.fileItem._rGF(path, results, this.GetSessionCancellationToken()).ConfigureAwait(false);
+				await this.fileItem.RemoveDirectoryAsync(path, results, this.GetSessionCancellationToken()).ConfigureAwait(false);
 			}
 			await this.WaitForResponseAsync(requestId, results[0]).ConfigureAwait(false);
 		}
@@ -62,7 +62,7 @@ namespace FileTransfer {
 			}
 			int[] results = new int[1];
 			if (this.fileItem != null) {
-				await this.fileItem._lTe(oldPath, newPath, flags, results, this.GetSessionCancellationToken()).ConfigureAwait(false);
+				await this.fileItem.RenameAsync(oldPath, newPath, flags, results, this.GetSessionCancellationToken()).ConfigureAwait(false);
 			}
 			await this.WaitForResponseAsync(requestId, results[0]).ConfigureAwait(false);
 		}
@@ -76,7 +76,7 @@ namespace FileTransfer {
 			FileInfoRecord attributes = new FileInfoRecord(packet, this.headerVersion);
 			int[] results = new int[1];
 			if (this.fileItem != null) {
-				await this.fileItem._eG(path, isTypeTen, attributes, results, this.GetSessionCancellationToken()).ConfigureAwait(false);
+				await this.fileItem.SetStatAsync(path, isTypeTen, attributes, results, this.GetSessionCancellationToken()).ConfigureAwait(false);
 			}
 			await this.WaitForResponseAsync(requestId, results[0]).ConfigureAwait(false);
 		}
