@@ -14,7 +14,7 @@ namespace CertificateModel
 		public AlgorithmList(ICollection items) : base(items) { }
 
 		/// <summary>Trims the list to count entries (a count at or past the end leaves it as it is).</summary>
-		public void _YX(int count)
+		public void Truncate(int count)
 		{
 			if (count >= 0 && count < Count) RemoveRange(count, Count - count);
 		}
@@ -76,7 +76,7 @@ namespace CertificateModel
 		public static long GetTicks() { return Now(); }
 		public static long NowMilliseconds() { return Now(); }
 
-		public static void _b9e(Array source, int sourceIndex, Array target, int targetIndex, int length)
+		public static void Copy(Array source, int sourceIndex, Array target, int targetIndex, int length)
 		{
 			ScpIO.ArrayHelper.Copy(source, sourceIndex, target, targetIndex, length);
 		}
@@ -125,6 +125,6 @@ namespace CertificateModel
 	internal static class NetworkDefaults
 	{
 		/// <summary>The IPv4 any-address a listener falls back to when the dual-stack socket fails.</summary>
-		public static IPAddress _YEC() { return IPAddress.Any; }
+		public static IPAddress Ipv4AnyAddress() { return IPAddress.Any; }
 	}
 }

@@ -197,7 +197,7 @@ namespace FileTransfer {
                     // that cannot be used always fails.
                     if (host == null || host.Length == 0) {
                         if (UseLoopbackFallback) {
-                            address = CertificateModel.NetworkDefaults._YEC();
+                            address = CertificateModel.NetworkDefaults.Ipv4AnyAddress();
                             listenSocket = new System.Net.Sockets.Socket(address.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
                         }
                     }

@@ -429,7 +429,7 @@ return System.Math.Max(altCertificates.Count - 1, 0).ToString();
 }
 // The stored list has one more entry than the count given, so slot 0 is kept apart from the
 // alternates. For example, AltSSHCertCount=2 gives a list of 3. Growing adds empty handles. Any
-// other case passes the same count to _YX.
+// other case passes the same count to Truncate.
 int count = request._HBC() + 1;
 if (count > 0 && altCertificates.Count < count)
 {
@@ -440,7 +440,7 @@ altCertificates.Add((object)new CertificateHandle());
 }
 else
 {
-altCertificates._YX(count);
+altCertificates.Truncate(count);
 }
 return "";
 }

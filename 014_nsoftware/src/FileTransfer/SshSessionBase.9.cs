@@ -47,7 +47,7 @@ namespace FileTransfer
 				}
 				// A digest longer than the requested length is truncated to it.
 				int copied = Math.Min(digest.Length, length);
-				CertificateModel.Clock._b9e(digest, 0, result, 0, copied);
+				CertificateModel.Clock.Copy(digest, 0, result, 0, copied);
 				// Extends the key when one digest is shorter than length: each round hashes the
 				// shared data followed by all key bytes produced so far. A 20-byte digest asked
 				// for 48 bytes takes three rounds: 20, 40, then 8 of the last 20.
@@ -69,7 +69,7 @@ namespace FileTransfer
 					}
 					// Copies at most the bytes still needed, so the last digest may be cut short;
 					// copied can then pass length, which only ends the loop.
-					CertificateModel.Clock._b9e(digest, 0, result, copied, Math.Min(length - copied, digest.Length));
+					CertificateModel.Clock.Copy(digest, 0, result, copied, Math.Min(length - copied, digest.Length));
 					copied += digest.Length;
 				}
 				return result;
