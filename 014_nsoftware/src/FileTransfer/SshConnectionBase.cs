@@ -242,7 +242,7 @@ namespace FileTransfer {
 					// The system provider path is only available on supported platforms and throws
 					// on any other runtime. It is checked per name, so an empty list never throws.
 					if (!LicenseChecker._gLc()) {
-						throw new SshException(_3Kb, "Functionality not available on " + RuntimeInfo._nnC() + ".");
+						throw new SshException(_3Kb, "Functionality not available on " + RuntimeInfo.GetOsDescription() + ".");
 					}
 
 					UInt32 id = 0;

@@ -180,7 +180,7 @@ namespace FileTransfer {
         try {
           // The writer flag is true when overwrite is off or startByte > 0, which covers the
           // resume case so existing data is kept there.
-          this.localStream = LocalFileStream._JoD(new BufferedStreamWriter(LocalFileStream._Y6E(new LocalFileWriter(localFile, overwrite == false || this.startByte > 0))));
+          this.localStream = LocalFileStream.Create(new BufferedStreamWriter(LocalFileStream._Y6E(new LocalFileWriter(localFile, overwrite == false || this.startByte > 0))));
         } catch (IOException ex) {
           string message = "Cannot create file: " + SshException._NSE(ex);
           throw new SshException(306, message);

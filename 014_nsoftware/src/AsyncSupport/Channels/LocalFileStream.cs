@@ -7,7 +7,7 @@ namespace CertificateModel
 	partial class LocalFileStream
 	{
 		public static LocalFileStream _Y6E(Stream stream) { return Wrap(stream); }
-		public static LocalFileStream _JoD(Stream relay) { return new LocalFileStream(relay); }
+		public static LocalFileStream Create(Stream relay) { return new LocalFileStream(relay); }
 		public Task<int> _HkD(byte[] buffer, int offset, int count) { return ReadAsync(buffer, offset, count); }
 		public Task _2yE(byte[] buffer, int offset, int count) { return WriteAsync(buffer, offset, count); }
 		public void _xQC(byte[] buffer) { Write(buffer); }

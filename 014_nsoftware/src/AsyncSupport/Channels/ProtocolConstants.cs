@@ -8,6 +8,6 @@ namespace AeadCiphers
 		public static string _z2E { get { return Newline; } }
 		public static int _aDc() { return _gac(); }
 		/// <summary>The name of the operating system, for messages about what it lacks.</summary>
-		public static string _nnC() { return System.Runtime.InteropServices.RuntimeInformation.OSDescription; }
+		public static string GetOsDescription() { return System.Runtime.InteropServices.RuntimeInformation.OSDescription; }
 	}
 }
