@@ -155,7 +155,7 @@ namespace FileTransfer
 		public AsnWriter(byte[] data) : base(data) { source = data; }
 
 		/// <summary>The mechanism OID of the GSS-API token the reader was made over.</summary>
-		public string _zOc() { return new GssApiToken(source).GetMechanismOid(); }
+		public string GetMechanismOid() { return new GssApiToken(source).GetMechanismOid(); }
 	}
 }
 

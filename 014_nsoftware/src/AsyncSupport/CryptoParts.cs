@@ -80,16 +80,16 @@ namespace FileTransfer
 	internal partial class TripleDesCipher
 	{
 		/// <summary>Drops the current key and key object before a new key is imported.</summary>
-		private void _EgA()
+		private void ReleaseKey()
 		{
 			if (_keyHandle != IntPtr.Zero) { BCryptNative.DestroyKey(_keyHandle); _keyHandle = IntPtr.Zero; }
 			if (_keyObject != IntPtr.Zero) { Marshal.FreeHGlobal(_keyObject); _keyObject = IntPtr.Zero; }
 		}
 
 		/// <summary>Releases the key and the algorithm provider.</summary>
-		private void _3SB(bool disposing)
+		private void Dispose(bool disposing)
 		{
-			_EgA();
+			ReleaseKey();
 			if (_algorithmHandle != IntPtr.Zero) { BCryptNative.CloseAlgorithmProvider(_algorithmHandle, 0); _algorithmHandle = IntPtr.Zero; }
 		}
 	}

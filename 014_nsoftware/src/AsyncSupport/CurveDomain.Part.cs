@@ -7,7 +7,7 @@ namespace AeadCiphers
 		/// <summary>
 		/// LoadElement for the async half's big integer (LargeInteger): the value reduced modulo p.
 		/// </summary>
-		public static void _XNc(byte[] value, FileTransfer.LargeInteger p, ref FileTransfer.LargeInteger result)
+		public static void LoadElement(byte[] value, FileTransfer.LargeInteger p, ref FileTransfer.LargeInteger result)
 		{
 			if (result == null) result = new FileTransfer.LargeInteger();
 			BigInteger v = new BigInteger(value ?? new byte[0], true, true);

@@ -362,11 +362,11 @@ namespace FileTransfer
 			LargeInteger.FromByteRange(primeData, 0, primeData.Length, prime);
 			LargeInteger.FromByteRange(orderData, 0, orderData.Length, order);
 			// load curve coefficients
-			CurveDomain2._XNc(coefAData, prime, ref coefA);
-			CurveDomain2._XNc(coefBData, prime, ref coefB);
+			CurveDomain2.LoadElement(coefAData, prime, ref coefA);
+			CurveDomain2.LoadElement(coefBData, prime, ref coefB);
 			// load base point coords
-			CurveDomain2._XNc(baseXData, prime, ref baseX);
-			CurveDomain2._XNc(baseYData, prime, ref baseY);
+			CurveDomain2.LoadElement(baseXData, prime, ref baseX);
+			CurveDomain2.LoadElement(baseYData, prime, ref baseY);
 			// Truncate message hash to group order bit length
 			// Section 4.1.3 Step 5 of SEC1 v2
 			int orderLength = (LargeInteger.BitLength(order) + 7) / 8;
@@ -510,10 +510,10 @@ namespace FileTransfer
 			LargeInteger temp = new LargeInteger();
 			LargeInteger.FromByteRange(primeData, 0, primeData.Length, prime);
 			LargeInteger.FromByteRange(orderData, 0, orderData.Length, order);
-			CurveDomain2._XNc(coefAData, prime, ref coefA);
-			CurveDomain2._XNc(coefBData, prime, ref coefB);
-			CurveDomain2._XNc(baseXData, prime, ref baseX);
-			CurveDomain2._XNc(baseYData, prime, ref baseY);
+			CurveDomain2.LoadElement(coefAData, prime, ref coefA);
+			CurveDomain2.LoadElement(coefBData, prime, ref coefB);
+			CurveDomain2.LoadElement(baseXData, prime, ref baseX);
+			CurveDomain2.LoadElement(baseYData, prime, ref baseY);
 			int fieldLength = (LargeInteger.BitLength(prime) + 7) / 8;
 			// Public coordinates longer than the field byte length are rejected before they are
 			// loaded.
@@ -521,8 +521,8 @@ namespace FileTransfer
 			{
 				return false;
 			}
-			CurveDomain2._XNc(publicXData, prime, ref publicX);
-			CurveDomain2._XNc(publicYData, prime, ref publicY);
+			CurveDomain2.LoadElement(publicXData, prime, ref publicX);
+			CurveDomain2.LoadElement(publicYData, prime, ref publicY);
 			LargeInteger.FromByteRange(hash, 0, hash.Length, digest);
 			LargeInteger.FromByteRange(values._Pn, 0, values._Pn.Length, r);
 			LargeInteger.FromByteRange(values._z2B, 0, values._z2B.Length, s);

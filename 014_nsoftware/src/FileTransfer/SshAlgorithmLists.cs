@@ -577,7 +577,7 @@ namespace FileTransfer
         public static string ParseGssapiMechanism(byte[] elementValue)
         {
             AsnWriter reader = new AsnWriter(elementValue);
-            string oid = reader._zOc();
+            string oid = reader.GetMechanismOid();
             if (KerberosOid.Equals(oid))
             {
                 return "Kerberos";
@@ -606,7 +606,7 @@ namespace FileTransfer
             for (int i = 0; i < count; i++)
             {
                 AsnWriter reader = new AsnWriter(ids._n0A());
-                string oid = reader._zOc();
+                string oid = reader.GetMechanismOid();
                 if ((AuthList & 1) != 0 && oid.Equals(KerberosOid))
                 {
                     return "Kerberos";

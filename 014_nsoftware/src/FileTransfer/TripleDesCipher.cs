@@ -31,7 +31,7 @@ namespace FileTransfer
 		/// </summary>
 		~TripleDesCipher()
 		{
-			_3SB(false);
+			Dispose(false);
 		}
 
 		#endregion
@@ -128,7 +128,7 @@ namespace FileTransfer
 			{
 				_blockSize = DefaultBlockSize;
 			}
-			_EgA();
+			ReleaseKey();
 
 			int keyObjectLength = BitConverter.ToInt32(ChecksumTypes._rqe(_algorithmHandle, ChecksumTypes._wzC), 0);
 			// The native key object memory must outlive the key handle, so it is kept in a field
@@ -337,7 +337,7 @@ namespace FileTransfer
 
 		public void Dispose()
 		{
-			_3SB(true);
+			Dispose(true);
 			GC.SuppressFinalize(this);
 		}
 
