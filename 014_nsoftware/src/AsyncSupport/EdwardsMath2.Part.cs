@@ -11,14 +11,14 @@ namespace AeadCiphers
 	internal static partial class EdwardsMath2
 	{
 		/// <summary>The affine point of a computed one.</summary>
-		public static void _a1f(ref EdwardsPointState target, FieldNumber source)
+		public static void StorePoint(ref EdwardsPointState target, FieldNumber source)
 		{
 			if (target == null) target = new EdwardsPointState();
 			target.Set(source);
 		}
 
 		/// <summary>The 56-byte encoding of a point.</summary>
-		public static void _YVD(byte[] output, EdwardsPointState point)
+		public static void EncodePoint56(byte[] output, EdwardsPointState point)
 		{
 			byte[] full = new byte[C448.Bytes];
 			Encode(C448, point, full, 0);
@@ -26,7 +26,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Decodes a 56-byte point encoding.</summary>
-		public static bool _tEc(ref EdwardsPointState point, byte[] data)
+		public static bool DecodePoint56(ref EdwardsPointState point, byte[] data)
 		{
 			byte[] full = new byte[C448.Bytes];
 			System.Array.Copy(data, 0, full, 0, 56);
@@ -35,23 +35,23 @@ namespace AeadCiphers
 		}
 
 		/// <summary>1 when two points have the same 56-byte encoding, else 0.</summary>
-		public static int _A9E(EdwardsPointState a, EdwardsPointState b)
+		public static int PointEncodingsEqual(EdwardsPointState a, EdwardsPointState b)
 		{
 			byte[] x = new byte[56], y = new byte[56];
-			_YVD(x, a);
-			_YVD(y, b);
+			EncodePoint56(x, a);
+			EncodePoint56(y, b);
 			return System.Linq.Enumerable.SequenceEqual(x, y) ? 1 : 0;
 		}
 
 		/// <summary>Loads a decoded point for computing; 1 on success.</summary>
-		public static int _eFe(ref FieldNumber target, EdwardsPointState point)
+		public static int TryLoadPoint(ref FieldNumber target, EdwardsPointState point)
 		{
 			LoadPoint(ref target, point);
 			return 1;
 		}
 
 		/// <summary>target = s * B - k * target, the Schnorr check of a response s and challenge k.</summary>
-		public static void _23E(FieldNumber target, uint[] k, int kBits, uint[] s, int sBits)
+		public static void SchnorrCheck(FieldNumber target, uint[] k, int kBits, uint[] s, int sBits)
 		{
 			EdPoint sb = Multiply(C448, C448.B, Words(s));
 			EdPoint kt = Multiply(C448, target, Words(k));
@@ -59,7 +59,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Reduces a scalar modulo L.</summary>
-		public static void _prd(ref uint[] s, int length)
+		public static void ReduceScalar448(ref uint[] s, int length)
 		{
 			s = ToWords(Words(s) % C448.L, length);
 		}
@@ -68,14 +68,14 @@ namespace AeadCiphers
 		/// The subtraction step of a scalar's final reduction: result = a mod L; the borrow
 		/// returned is 0 as the value is already reduced.
 		/// </summary>
-		public static int _ATb(ref uint[] result, uint[] a, int aLength, uint[] b, int bOffset, int bLength, int mode)
+		public static int FinalReduce448(ref uint[] result, uint[] a, int aLength, uint[] b, int bOffset, int bLength, int mode)
 		{
 			result = ToWords(Words(a) % C448.L, aLength);
 			return 0;
 		}
 
 		/// <summary>Adds L back after a borrow.</summary>
-		public static void _tU(ref uint[] s, int length, uint carry)
+		public static void AddOrderOnBorrow448(ref uint[] s, int length, uint carry)
 		{
 			if (carry != 0) s = ToWords((Words(s) + C448.L) % C448.L, length);
 		}

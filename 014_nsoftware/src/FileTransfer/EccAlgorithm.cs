@@ -2322,9 +2322,9 @@ namespace FileTransfer
 			EdwardsMath._mub(ref secretScalar, digest, digest.Length);
 			EdwardsMath._ovb(ref secretKey, secretScalar, 56);
 			EdwardsMath._MA(ref secretPoint, secretScalar, 448);
-			EdwardsMath._a1f(ref publicPoint, secretPoint);
+			EdwardsMath.StorePoint(ref publicPoint, secretPoint);
 			byte[] encoded = new byte[56];
-			EdwardsMath._YVD(encoded, publicPoint);
+			EdwardsMath.EncodePoint56(encoded, publicPoint);
 			System.Array.Copy(encoded, 0, secretKey, 56, 56);
 		}
 
@@ -2374,9 +2374,9 @@ namespace FileTransfer
 			EdwardsMath._mub(ref nonceScalar, digest, digest.Length);
 			EdwardsMath._MA(ref nonce, nonceScalar, 448);
 			EdwardsMath._qpF(nonce);
-			EdwardsMath._a1f(ref noncePoint, nonce);
+			EdwardsMath.StorePoint(ref noncePoint, nonce);
 			byte[] encoded = new byte[56];
-			EdwardsMath._YVD(encoded, noncePoint);
+			EdwardsMath.EncodePoint56(encoded, noncePoint);
 			hasher.Reset();
 			// The challenge hash covers the public key taken from the secret key, then the nonce
 			// point, then the message.
@@ -2385,10 +2385,10 @@ namespace FileTransfer
 			hasher.Update(message, offset, length, true);
 			digest = hasher.GetHash();
 			EdwardsMath._mub(ref challenge, digest, digest.Length);
-			EdwardsMath._prd(ref challenge, 14);
+			EdwardsMath.ReduceScalar448(ref challenge, 14);
 			EdwardsMath._QGc(ref nonceScalar, 14, challenge, 14, secretScalar, 14, -1);
-			carry = (uint)EdwardsMath._ATb(ref nonceScalar, nonceScalar, 14, nonceScalar, 0, 14, -1);
-			EdwardsMath._tU(ref nonceScalar, 14, carry);
+			carry = (uint)EdwardsMath.FinalReduce448(ref nonceScalar, nonceScalar, 14, nonceScalar, 0, 14, -1);
+			EdwardsMath.AddOrderOnBorrow448(ref nonceScalar, 14, carry);
 			System.Array.Copy(encoded, 0, signature, 0, 56);
 			EdwardsMath._ovb(ref encoded, nonceScalar, 56);
 			System.Array.Copy(encoded, 0, signature, 56, 56);
@@ -2410,7 +2410,7 @@ namespace FileTransfer
 			BigScalar combined = new BigScalar();
 			HashContext hasher = new HashContext();
 			hasher.SetAlgorithm("SHA512");
-			if (EdwardsMath._tEc(ref publicPoint, publicKey) == false)
+			if (EdwardsMath.DecodePoint56(ref publicPoint, publicKey) == false)
 			{
 				return false;
 			}
@@ -2429,17 +2429,17 @@ namespace FileTransfer
 			hasher.Update(message, offset, length, true);
 			digest = hasher.GetHash();
 			EdwardsMath._mub(ref challenge, digest, digest.Length);
-			if (EdwardsMath._tEc(ref noncePoint, signature) == false)
+			if (EdwardsMath.DecodePoint56(ref noncePoint, signature) == false)
 			{
 				return false;
 			}
-			if (EdwardsMath._eFe(ref combined, publicPoint) == 0)
+			if (EdwardsMath.TryLoadPoint(ref combined, publicPoint) == 0)
 			{
 				return false;
 			}
-			EdwardsMath._23E(combined, challenge, 446, responseScalar, 446);
-			EdwardsMath._a1f(ref publicPoint, combined);
-			return EdwardsMath._A9E(noncePoint, publicPoint) != 0;
+			EdwardsMath.SchnorrCheck(combined, challenge, 446, responseScalar, 446);
+			EdwardsMath.StorePoint(ref publicPoint, combined);
+			return EdwardsMath.PointEncodingsEqual(noncePoint, publicPoint) != 0;
 		}
 
 		// ---------------------------------------
