@@ -4,8 +4,8 @@ using System.Security.Cryptography;
 namespace FileTransfer
 {
 	/// <summary>
-	/// AES-OCB (RFC 7253) over the state AesOcb's transforms keep: _fod starts a message (key,
-	/// nonce, associated data, tag bits), _sud transforms whole blocks, and _p6C transforms the
+	/// AES-OCB (RFC 7253) over the state AesOcb's transforms keep: Initialize starts a message (key,
+	/// nonce, associated data, tag bits), ProcessBlocks transforms whole blocks, and ProcessFinal transforms the
 	/// last part in place and writes the tag (the computed one; AesOcb's decryptor compares it).
 	/// </summary>
 	internal static class OcbProcessor
@@ -24,7 +24,7 @@ namespace FileTransfer
 		private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<AesOcb.OcbState, Keys> keys =
 			new System.Runtime.CompilerServices.ConditionalWeakTable<AesOcb.OcbState, Keys>();
 
-		public static void _fod(AesOcb.OcbState state, bool encrypt, byte[] key, byte[] nonce, byte[] aad, int tagBits)
+		public static void Initialize(AesOcb.OcbState state, bool encrypt, byte[] key, byte[] nonce, byte[] aad, int tagBits)
 		{
 			Aes aes = Aes.Create();
 			aes.Key = key;
@@ -44,7 +44,7 @@ namespace FileTransfer
 			keys.AddOrUpdate(state, k);
 		}
 
-		public static void _sud(AesOcb.OcbState state, byte[] input, int inputOffset, int count, byte[] output, int outputOffset)
+		public static void ProcessBlocks(AesOcb.OcbState state, byte[] input, int inputOffset, int count, byte[] output, int outputOffset)
 		{
 			if (count % BlockSize != 0) throw new CryptographicException("OCB input before the final block must be whole blocks.");
 			Keys k = Get(state);
@@ -54,7 +54,7 @@ namespace FileTransfer
 			}
 		}
 
-		public static void _p6C(AesOcb.OcbState state, byte[] data, byte[] tag)
+		public static void ProcessFinal(AesOcb.OcbState state, byte[] data, byte[] tag)
 		{
 			Keys k = Get(state);
 			int full = data.Length / BlockSize * BlockSize;

@@ -85,12 +85,12 @@ namespace FileTransfer
                 // The key, nonce, associated data and tag length are all set up once here;
                 // Reinitialize repeats this with a new nonce and associated data under the same
                 // key.
-                OcbProcessor._fod(state, true, key, IV, AAD, tagBits);
+                OcbProcessor.Initialize(state, true, key, IV, AAD, tagBits);
             }
 
             public override void Reinitialize(byte[] IV, byte[] AAD, int tagBits)
             {
-                OcbProcessor._fod(state, true, key, IV, AAD, tagBits);
+                OcbProcessor.Initialize(state, true, key, IV, AAD, tagBits);
             }
 
             protected override void ResetState()
@@ -99,7 +99,7 @@ namespace FileTransfer
 
             protected override void ProcessBlock(byte[] ibuf, int ioff, int ilen, byte[] obuf, int ooff)
             {
-                OcbProcessor._sud(state, ibuf, ioff, ilen, obuf, ooff);
+                OcbProcessor.ProcessBlocks(state, ibuf, ioff, ilen, obuf, ooff);
             }
 
             /// <summary>
@@ -113,7 +113,7 @@ namespace FileTransfer
 
                 Array.Copy(ibuf, ioff, encDec, 0, ilen);
 
-                OcbProcessor._p6C(state, encDec, state.tag);
+                OcbProcessor.ProcessFinal(state, encDec, state.tag);
                 return encDec;
             }
 
@@ -141,13 +141,13 @@ namespace FileTransfer
                 this.key = key;
                 state.tag = tag;
 
-                OcbProcessor._fod(state, false, key, IV, AAD, tagBits);
+                OcbProcessor.Initialize(state, false, key, IV, AAD, tagBits);
             }
 
             public override void Reinitialize(byte[] IV, byte[] AAD, byte[] tag, int tl)
             {
                 state.tag = tag;
-                OcbProcessor._fod(state, false, key, IV, AAD, tl);
+                OcbProcessor.Initialize(state, false, key, IV, AAD, tl);
             }
 
             protected override void ResetState()
@@ -156,7 +156,7 @@ namespace FileTransfer
 
             protected override void ProcessBlock(byte[] ibuf, int ioff, int ilen, byte[] obuf, int ooff)
             {
-                OcbProcessor._sud(state, ibuf, ioff, ilen, obuf, ooff);
+                OcbProcessor.ProcessBlocks(state, ibuf, ioff, ilen, obuf, ooff);
             }
 
             public override byte[] TransformFinalBlock(byte[] ibuf, int ioff, int ilen)
@@ -182,7 +182,7 @@ namespace FileTransfer
 
                 // The expected tag is computed into a separate buffer and compared with the
                 // received tag; encDec holds plaintext even when this throws.
-                OcbProcessor._p6C(state, encDec, block);
+                OcbProcessor.ProcessFinal(state, encDec, block);
 
                 if (!CryptographicOperations.FixedTimeEquals(block, state.tag))
                 {
