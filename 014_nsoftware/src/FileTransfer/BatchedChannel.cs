@@ -89,7 +89,7 @@ namespace FileTransfer
 
         public void SetWritable(bool value)
         {
-            lock (_3dD) {writable = value;}
+            lock (stateLock) {writable = value;}
         }
 
         public bool IsActive()
@@ -263,7 +263,7 @@ namespace FileTransfer
                 // limit. DeliverAsync uses the matching pause when the queue grows past it.
                 if (incoming._OUb() < bufferLimit && _7ee() && !_jX())
                     {
-                    await _Tvd(true).ConfigureAwait(false);
+                    await SetReceivingAsync(true).ConfigureAwait(false);
                     }
                 }
         }
@@ -312,7 +312,7 @@ namespace FileTransfer
             // ProcessIncomingAsync resumes it later.
             if (incoming._OUb() > bufferLimit && _7ee() && _jX())
                 {
-                await _Tvd(false).ConfigureAwait(false);
+                await SetReceivingAsync(false).ConfigureAwait(false);
                 }
 
             // Data is queued before the base class is told about it, so the flow-control check

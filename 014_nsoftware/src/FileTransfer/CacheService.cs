@@ -217,7 +217,7 @@ namespace FileTransfer
 		/// </summary>
 		private string NextId()
 		{
-			lock (_3dD)
+			lock (stateLock)
 			{
                 ++this.idCounter;
 				return this.idCounter.ToString();
@@ -591,7 +591,7 @@ namespace FileTransfer
 		/// </summary>
 		private void RegisterTransfer(FileHandle handle)
 		{
-			lock (_3dD)
+			lock (stateLock)
 			{
 				handle.SetName(this.NextId());
 				CollectionHelper._04(this.activeTransfers, handle.GetName(), handle);
@@ -604,7 +604,7 @@ namespace FileTransfer
 		/// </summary>
 		private void RegisterTransferWithId(FileHandle handle, string id)
 		{
-			lock (_3dD)
+			lock (stateLock)
 			{
 				handle.SetName(id);
 				CollectionHelper._04(this.activeTransfers, handle.GetName(), handle);
@@ -650,7 +650,7 @@ namespace FileTransfer
 
 		private void CloseAllTransfers()
 		{
-			lock (_3dD)
+			lock (stateLock)
 			{
 				System.Collections.IEnumerator keys = CollectionHelper._fGc(this.activeTransfers);
 				try

@@ -17,7 +17,7 @@ namespace FileTransfer {
         /// The channel close must not drop the connection, so several commands can run on one
         /// login; LoginAsync sets this again after the base login.
         /// </summary>
-        public CommandSession2(object e, object o) : base(e, o) { if (e is IShellOutputEvents) { events = (IShellOutputEvents)e; } _BZE(true); _zAB(true); DisconnectOnChannelClose = false; UseTerminal = false; }
+        public CommandSession2(object e, object o) : base(e, o) { if (e is IShellOutputEvents) { events = (IShellOutputEvents)e; } _BZE(true); SetSingleChannel(true); DisconnectOnChannelClose = false; UseTerminal = false; }
 
         public async override Task LoginAsync() { await BaseLoginAsync().ConfigureAwait(false); DisconnectOnChannelClose = false; }
 
@@ -76,7 +76,7 @@ namespace FileTransfer {
                 finally {
                     if (restoreState) { await SetBlockingAsync(false).ConfigureAwait(false); }
                     if (_sGE > 0) { _ZDb(); }
-                    _2QF();
+                    SignalStateChanged();
                 }
             }
         }

@@ -38,7 +38,7 @@ namespace FileTransfer {
 
         public override void SetLocalPort(int port) {
             // Port and host are fixed while listening. Change them only after stopping.
-            lock (_3dD) {
+            lock (stateLock) {
                 if (Listening) {
                     throw new SshException(106, "Cannot change LocalPort when Listening is true.");
                 }
@@ -47,7 +47,7 @@ namespace FileTransfer {
         }
 
         public override void SetLocalHost(string host) {
-            lock (_3dD) {
+            lock (stateLock) {
                 if (Listening) {
                     throw new SshException(107, "Cannot change LocalHost when Listening is true.");
                 }
@@ -57,7 +57,7 @@ namespace FileTransfer {
         }
 
         public override int GetLocalPort() {
-            lock (_3dD) {
+            lock (stateLock) {
                 // While listening, this returns the port actually bound, which can differ from the
                 // configured one when a port range is used.
                 return Listening ? CollectionHelper._Ohc(listenSocket) : base.GetLocalPort();
@@ -69,7 +69,7 @@ namespace FileTransfer {
         /// the default host if enabled, else an empty string meaning any address.
         /// </summary>
         public override string GetLocalHost() {
-            lock (_3dD) {
+            lock (stateLock) {
                 if (Listening) {
                     return CollectionHelper._JVB(listenSocket);
                 }
@@ -274,7 +274,7 @@ namespace FileTransfer {
                 // Listening is set by AcceptConnectionsAsync itself, so StartAsync returns only
                 // after the accept loop is running.
                 while (!Listening) {
-                    await _gAf(1).ConfigureAwait(false);
+                    await CheckIdleTimeoutAsync(1).ConfigureAwait(false);
                 }
             } catch (SshException qx) {
                 await StopAsync().ConfigureAwait(false);
@@ -340,12 +340,12 @@ namespace FileTransfer {
                 }
                 catch (System.IO.IOException) { }
             }
-            CollectionHelper._ND(_3dD);
+            CollectionHelper._ND(stateLock);
             // With wait, this returns only after the accept loop has released the socket and
             // cleared ListenThread.
             if (wait == true) { // wait
                 while (ListenThread != null) { // note that ListenThread will be set to null in AcceptConnectionsAsync after cleaning up.
-                    await CollectionHelper._pBD(_3dD, 20).ConfigureAwait(false);
+                    await CollectionHelper._pBD(stateLock, 20).ConfigureAwait(false);
                 }
                 while ((object)listenSocket != null) {
                     await _GFe();
@@ -356,7 +356,7 @@ namespace FileTransfer {
         protected internal virtual async System.Threading.Tasks.Task AcceptConnectionsAsync() {
             Listening = true;
             while (Listening) { // server loop
-                lock (_3dD) {
+                lock (stateLock) {
                     if (!Listening) {
                         break;
                     }
@@ -399,7 +399,7 @@ namespace FileTransfer {
                         if (!Listening) {
                             listenSocket = null;
                             ListenThread = null;
-                            CollectionHelper._ND(_3dD);
+                            CollectionHelper._ND(stateLock);
                             return;
                         }
                     }
@@ -422,9 +422,9 @@ namespace FileTransfer {
                     await _Hlb(0, SshException._NSE(ex), _wkc()).ConfigureAwait(false);
                 }
             }
-            lock (_3dD) {
+            lock (stateLock) {
                 listenSocket = null; // close the listener.
-                CollectionHelper._ND(_3dD);
+                CollectionHelper._ND(stateLock);
             }
             ListenThread = null;
         }

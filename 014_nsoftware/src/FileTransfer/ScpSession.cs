@@ -803,7 +803,7 @@ namespace FileTransfer {
 				for (int i = 0; i < batchSize / 20; i++) {		//pause
 					await Uploader._GFe().ConfigureAwait(false);
 				}
-				Uploader._BRF(0);
+				Uploader.ResetIdleTimer(0);
 				bytesTransferred = 0;						//reset file trans bytes
 				Attempts = 4;
 			}
@@ -831,7 +831,7 @@ namespace FileTransfer {
 					return;
 				}						//error reading file?
 				await WriteAsync(buffer, 0, read).ConfigureAwait(false);
-				Uploader._BRF(0);
+				Uploader.ResetIdleTimer(0);
 				bytesTransferred += read;			//tally bytes
 				// Every 256 KiB that lands exactly on a boundary, FinalizeAsync is called to let
 				// pending work run.

@@ -121,7 +121,7 @@ namespace FileTransfer
       }
       
       _BZE(true);
-      _zAB(true);
+      SetSingleChannel(true);
       _iqb("UTF-8");
       return;
     }
@@ -302,7 +302,7 @@ namespace FileTransfer
     /// </summary>
     internal override async Task WaitForIdleAsync()
     {
-      lock(_3dD) 
+      lock(stateLock) 
       {
         if(interrupted == true)
         {
@@ -315,7 +315,7 @@ namespace FileTransfer
           return;
         }
         
-        CollectionHelper._ND(_3dD);
+        CollectionHelper._ND(stateLock);
       }
       while(IsBusy())
       {
@@ -325,14 +325,14 @@ namespace FileTransfer
     }
     private bool IsBusy()
     {
-      lock(_3dD)
+      lock(stateLock)
       {
         return ((currentAction == ActionDownload) || (currentAction == ActionUpload));
       }
     }
     private void CheckInterrupted()
     {
-      lock(_3dD)
+      lock(stateLock)
       {
         if(interrupted == true)
         {
@@ -381,14 +381,14 @@ namespace FileTransfer
       
       currentAction = action;
       interrupted = false;
-      _Xf();
+      BeginOperation();
       try
       {
         if(action == ActionClose)
         {
           await CloseChannelAsync().ConfigureAwait(false);
           await base.CloseAsync().ConfigureAwait(false);
-          _Xf();
+          BeginOperation();
         }
         else if(action == ActionDownload)
         {
@@ -406,12 +406,12 @@ namespace FileTransfer
       finally
       {
         _ZDb();
-        lock(_3dD)
+        lock(stateLock)
         {
           // The previous action is restored, which is ActionNone after a normal call because a
           // busy session throws above.
           currentAction = previous;
-          _2QF();
+          SignalStateChanged();
         }
       }
 
@@ -592,7 +592,7 @@ namespace FileTransfer
       {
         long sent = 0;
         await WaitForServerWindowAsync().ConfigureAwait(false);
-        _BRF(0);
+        ResetIdleTimer(0);
         while(sent < size)
         {
           if(_7ee() == false)
@@ -603,7 +603,7 @@ namespace FileTransfer
           
           CheckPendingError();
           CheckInterrupted();
-          _2QF();
+          SignalStateChanged();
           byte[] buffer = new byte[1024];
           int count = await stream._HkD(buffer, 0, buffer.Length).ConfigureAwait(false);
           // Any non-negative count, including 0, is sent; only a negative count ends the loop
@@ -614,7 +614,7 @@ namespace FileTransfer
           }
           
           await _z5b(channel, buffer, 0, count).ConfigureAwait(false);
-          _BRF(0);
+          ResetIdleTimer(0);
           sent += count;
           // Every 256 KiB (262144 bytes) the loop yields to let incoming packets, such as server
           // errors, be processed.
@@ -694,7 +694,7 @@ namespace FileTransfer
           }
           finally
           {
-            if(_yIe == true)
+            if(closeStreams == true)
             {
               try
               {
@@ -1041,7 +1041,7 @@ namespace FileTransfer
           await ReportErrorAsync(_tRF, currentLocalPath, currentFileName, currentRemoteDirectory, multiple).ConfigureAwait(false);
         }
         
-        if((downloadStream != null) && _yIe)
+        if((downloadStream != null) && closeStreams)
         {
           try
           {

@@ -92,7 +92,7 @@ internal partial class SecureServer : ListenerBase{
 		_T3c(0);
 		if (RuntimeInfo._aDc() >= 6) {
 			_hzb(65536);
-			_2Re(DefaultSocketBufferSize);
+			SetReceiveBufferSize(DefaultSocketBufferSize);
 		}
 		UseDefaultHost = false;
 		UseLoopbackFallback = true;
@@ -409,8 +409,8 @@ internal partial class SecureServer : ListenerBase{
 
 	public string GetAllowedClients() { return allowedClients; }
 	public void SetAllowedClients(string value) { allowedClients = value; }
-	public string GetBlockedClients() { lock(_3dD) { return blockedClients; }}
-	public void SetBlockedClients(string value) { lock(_3dD){ blockedClients = value; }}
+	public string GetBlockedClients() { lock(stateLock) { return blockedClients; }}
+	public void SetBlockedClients(string value) { lock(stateLock){ blockedClients = value; }}
 
 	public int GetIdleTimeout() { return idleTimeout; }
 	public virtual void SetIdleTimeout( int value ) { idleTimeout = value; ThrottleHelper.SetTickEnabled( value > 0 ); }
@@ -421,8 +421,8 @@ internal partial class SecureServer : ListenerBase{
 	public int MaxLineLength2() { return maxLineLength; }
 	public void SetMaxLineLength( int value ) { maxLineLength = value; }
 
-	public void SetMaxConnections(int value) { lock(_3dD){ MaxConnections = value; }}
-	public int GetMaxConnections() { lock(_3dD){ return MaxConnections; }}
+	public void SetMaxConnections(int value) { lock(stateLock){ MaxConnections = value; }}
+	public int GetMaxConnections() { lock(stateLock){ return MaxConnections; }}
 
 	/// <summary>
 	/// The check is not locked, so a burst of concurrent accepts can briefly go past
@@ -453,7 +453,7 @@ internal partial class SecureServer : ListenerBase{
 	// helper functions
 	protected internal SshConnectionBase GetConnection(object connectionId)	{
 		object entry = null;
-		lock(_3dD) {
+		lock(stateLock) {
 			entry = CollectionHelper._PPF<object,object>(connections, connectionId);
 		}
 		if (entry==null) throw new SshException(ErrorInvalidConnection, "Invalid connectionID.");
@@ -543,7 +543,7 @@ internal partial class SecureServer : ListenerBase{
 			state.Connection._lhE(_RvF());
 			state.Connection._AqA(_qoF());
 			state.Connection._eqe(_Cld());
-			state.Connection._2Re(_gDb());
+			state.Connection.SetReceiveBufferSize(_gDb());
 			state.Connection._hzb(_CoC());
 			state.Connection._waA(_gND());
 			state.Connection.SetTransferLimit(GetTransferLimit());
@@ -598,7 +598,7 @@ internal partial class SecureServer : ListenerBase{
 	}
 
 	protected internal virtual SshConnectionBase CreateConnection(Socket socket, string connectionId) {
-		ClientConnection client = new ClientConnection(this, socket, _3dD, connectionId);
+		ClientConnection client = new ClientConnection(this, socket, stateLock, connectionId);
 		client.SetSecurityOptions(SessionCache);
 		return (SshConnectionBase)client;
 	}
@@ -644,7 +644,7 @@ internal partial class SecureServer : ListenerBase{
 	public async Task RemoveClientAsync(object connectionId, int code, string description) {
 		if (!connections.ContainsKey(connectionId)) return;
 		if (code == 0) {
-			lock(_3dD) {
+			lock(stateLock) {
 				pendingRemovals.Add(connectionId);
 			}
 		}
@@ -676,7 +676,7 @@ internal partial class SecureServer : ListenerBase{
 	public async Task RemoveSocketAsync(object connectionId, int code, string description) {
 		if (!connections.ContainsKey(connectionId)) return;
 		await ExecuteCommandAsync((string)connectionId, code, description).ConfigureAwait(false);
-		lock(_3dD) {
+		lock(stateLock) {
 			object removed;
 			connections.TryRemove(connectionId, out removed);
 			object taken;
@@ -741,7 +741,7 @@ internal partial class SecureServer : ListenerBase{
 		while (keys.MoveNext()) {
 			SshConnectionBase connection = (SshConnectionBase)CollectionHelper._PPF<object,object>(snapshot, keys.Current);
 			if (connection == null || connection._F9D() <= 0) continue;
-			await connection._gAf(value).ConfigureAwait(false);
+			await connection.CheckIdleTimeoutAsync(value).ConfigureAwait(false);
 		}
 	}
 

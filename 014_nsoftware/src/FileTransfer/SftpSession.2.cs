@@ -38,7 +38,7 @@ namespace FileTransfer {
 			encodingSettings = client;
 			// The session and encoding state must be in place before negotiation, which reads
 			// them.
-			syncRoot = client._3dD;
+			syncRoot = client.stateLock;
 			client._iqb("UTF-8");
 			pendingTasks.Clear();
 			messageQueue.Clear();

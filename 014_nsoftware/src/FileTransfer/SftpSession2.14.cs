@@ -7,7 +7,7 @@ namespace FileTransfer {
             if (isRemoteMode)
             {
                 await ConnectBaseAsync().ConfigureAwait(false);
-                _Xf();
+                BeginOperation();
                 entry = null;
                 await WaitForReplyAsync().ConfigureAwait(false);
                 // entry is set to null just above, so this relies on WaitForReplyAsync having
@@ -24,7 +24,7 @@ namespace FileTransfer {
                 // Rethrown after cleanup, so callers still see the original failure.
                 if (isPaused)
                 {
-                    _2QF();
+                    SignalStateChanged();
                 }
                 throw;
             }

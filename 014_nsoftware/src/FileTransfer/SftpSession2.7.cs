@@ -597,7 +597,7 @@ namespace FileTransfer
                                 // returning the loop to prefix collection for the next packet.
                                 obj.readCursor = 0;
                                 obj.retryCount = 0;
-                                CollectionHelper._ND(obj._3dD);
+                                CollectionHelper._ND(obj.stateLock);
                             }
                         }
                     }

@@ -218,13 +218,13 @@ namespace FileTransfer
 			// Holds one 4-byte length field.
 			this.lengthBuffer = new byte[4];
 			_BZE(true);
-			_zAB(true);
+			SetSingleChannel(true);
 			// Goes through SetBufferSize so the packet size is clamped and sendBuffer is sized to
 			// match, rather than setting the fields separately.
 			SetBufferSize((int) (32768));
 			_iqb("UTF-8");
 			
-			_2Re(_n5E);
+			SetReceiveBufferSize(DefaultReceiveBufferSize);
 		}
 
 		private async Task InitializeAsync()
@@ -450,7 +450,7 @@ namespace FileTransfer
 				return this.entry.GetBasePath();
 			}
 
-			lock (this._3dD) {
+			lock (this.stateLock) {
 				return this.directorySeparator;
 			}
 		}
@@ -658,7 +658,7 @@ namespace FileTransfer
 		{
 			// The remote name goes in first, then the local one: consumers read index 0 as the remote
 			// name and index 1 as the local name.
-			lock (_3dD) {
+			lock (stateLock) {
 				scratchPacket.Add(newName);
 				scratchPacket.Add(oldName);
 			}
@@ -667,7 +667,7 @@ namespace FileTransfer
 
 		public Task ReloadAsync()
 		{
-			lock (_3dD) {
+			lock (stateLock) {
 				scratchPacket.Clear();
 			}
 			return Task.CompletedTask;
@@ -914,17 +914,17 @@ namespace FileTransfer
 		}
 
 		/// <summary>
-		/// Each state query here reads under the shared _3dD lock so it sees a value consistent
+		/// Each state query here reads under the shared stateLock lock so it sees a value consistent
 		/// with writers that hold the same lock.
 		/// </summary>
 		private bool IsClosingOrAborted()
-		{			lock (this._3dD) {
+		{			lock (this.stateLock) {
 				return (this.isAborted || this.isClosing);
 			}
 		}
 
 		private bool IsTerminal()
-		{			lock (this._3dD) {
+		{			lock (this.stateLock) {
 				// States 3, 4 and 8 are Opening, Transferring and Reconnecting. This returns true
 				// while a file operation is in progress, not only at an end state.
 				return ((this.connectionState == 3) || (this.connectionState == 4) || (this.connectionState == 8));
@@ -932,7 +932,7 @@ namespace FileTransfer
 		}
 
 		private bool IsDisconnected()
-		{			lock (this._3dD) {
+		{			lock (this.stateLock) {
 				return (this.connectionState == 0);
 			}
 		}

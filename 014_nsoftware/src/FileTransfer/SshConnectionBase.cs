@@ -89,7 +89,7 @@ namespace FileTransfer {
 		internal async Task HandleErrorAsync(SshException error) {
 			// ReportError: an error that does not end the current call goes to the Error event,
 			// unless the transport is already being torn down.
-			if (error != null && Transport._yDB()) {
+			if (error != null && Transport.IsConnectionClosing()) {
 				return;
 			}
 			await NotifyErrorAsync(error).ConfigureAwait(false);
@@ -98,7 +98,7 @@ namespace FileTransfer {
 		public override void ReportException(Exception e)  {
 			// When the transport reports true for a non-null exception, the exception is swallowed
 			// and the base report is skipped. Null exceptions are always passed to the base class.
-			if (e != null && Transport != null && Transport._yDB()) {
+			if (e != null && Transport != null && Transport.IsConnectionClosing()) {
 				return;
 			}
 
@@ -143,7 +143,7 @@ namespace FileTransfer {
 			// Waits up to timeout milliseconds for data to arrive.
 			long deadline = Clock.Now() + timeout;
 			while (IsConnected()) {
-				if (Transport._f3C() > 0) {
+				if (Transport.GetBufferedInputLength() > 0) {
 					return true;
 				}
 				if (Clock.Now() >= deadline) {
@@ -151,7 +151,7 @@ namespace FileTransfer {
 				}
 				await Transport.WaitForDataAsync().ConfigureAwait(false);
 			}
-			return Transport._f3C() > 0;
+			return Transport.GetBufferedInputLength() > 0;
 		}
 
 		private async Task NegotiateAsync() {
@@ -533,12 +533,12 @@ namespace FileTransfer {
 
 		[System.Diagnostics.DebuggerHiddenAttribute()]
 		private Task WaitForStatusAsync(int status) {
-			return base._gAf(status);
+			return base.CheckIdleTimeoutAsync(status);
 		}
 
 		[System.Diagnostics.DebuggerHiddenAttribute()]
 		private Task<string> GetReplyTextAsync(OptionReader reader) {
-			return base._UUD(reader);
+			return base.GetOrSetConfigAsync(reader);
 		}
 
 		[StructLayout(LayoutKind.Auto)]
@@ -742,7 +742,7 @@ namespace FileTransfer {
 							// The chunk length is stored in a field so that the offset and
 							// remaining count can still be advanced after resuming from an await.
 							ChunkLength = num2;
-							awaiter = @this.Transport._Xnc(Buffer, Offset, ChunkLength, Flags).ConfigureAwait(false).GetAwaiter();
+							awaiter = @this.Transport.WriteBytesAsync(Buffer, Offset, ChunkLength, Flags).ConfigureAwait(false).GetAwaiter();
 
 							if (!awaiter.IsCompleted) {
 								num = (State = 0);

@@ -56,7 +56,7 @@ namespace FileTransfer
 		_closingChannel = false;
 		// Init also runs again from StartAsync, so each start gets a fresh client and empty maps;
 		// the old client is not disposed here.
-		_client = new ServiceProxy(this, _3dD);
+		_client = new ServiceProxy(this, stateLock);
 		_client.SetAuthState(1);
 
 		_kiE(LicenseChecker._gtC);

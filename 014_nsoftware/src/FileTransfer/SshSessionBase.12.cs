@@ -139,7 +139,7 @@ namespace FileTransfer
             IsAgentForwarded = false;
             // All state must be cleared before the key exchange runs, and KEXINIT is read only
             // after it.
-            _Xf();
+            BeginOperation();
             await RunKeyExchangeAsync().ConfigureAwait(false);
             await ReadKexInitAsync().ConfigureAwait(false);
         }
@@ -177,7 +177,7 @@ namespace FileTransfer
             finally
             {
                 IsHandshakeDone = false;
-                CollectionHelper._ND(_3dD);
+                CollectionHelper._ND(stateLock);
             }
             return packet;
         }

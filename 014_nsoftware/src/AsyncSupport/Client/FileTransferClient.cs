@@ -93,7 +93,7 @@ namespace FileTransfer
 		private CancellationToken GetConnectionId() { return _wkc(); }
 		private bool CanClose() { return IsConnected(); }
 		/// <summary>CompleteWait.</summary>
-		private void ReleaseStdIn() { _2QF(); }
+		private void ReleaseStdIn() { SignalStateChanged(); }
 		#endregion
 
 		#region operations

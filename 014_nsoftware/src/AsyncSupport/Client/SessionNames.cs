@@ -11,7 +11,7 @@ namespace FileTransfer
 		/// <summary>LogInfo.</summary>
 		internal Task _SdB(string message) { return SendMessageAsync(message); }
 		internal Task LogAsync(string message) { return SendMessageAsync(message); }
-		internal object SyncRoot { get { return _3dD; } }
+		internal object SyncRoot { get { return stateLock; } }
 		/// <summary>
 		/// DoEvents: a channel waiting for its reply pumps the session's events. A shell or command
 		/// session overrides it as its end of input (HandleEof).
@@ -72,7 +72,7 @@ namespace FileTransfer
 					disconnecting = true;
 				}
 				_ZDb();
-				_2QF();
+				SignalStateChanged();
 			}
 		}
 

@@ -15,16 +15,16 @@ namespace FileTransfer
 		/// <summary>Whether this session has been closed (its connection may still be open).</summary>
 		private bool isClosed;
 		/// <summary>Whether the component's download and upload streams are closed when a transfer ends.</summary>
-		private bool ownsLocalStream { get { return _yIe; } }
-		private bool closeDataStream { get { return _yIe; } }
+		private bool ownsLocalStream { get { return closeStreams; } }
+		private bool closeDataStream { get { return closeStreams; } }
 		/// <summary>The object the client's wait for its turn is made on.</summary>
-		private object channel { get { return _3dD; } }
+		private object channel { get { return stateLock; } }
 
 		private void SetFirstOption(bool value) { _BZE(value); }
-		private void SetSecondOption(bool value) { _zAB(value); }
-		private void SetMaxQueueSize(int value) { _2Re(value); }
+		private void SetSecondOption(bool value) { SetSingleChannel(value); }
+		private void SetMaxQueueSize(int value) { SetReceiveBufferSize(value); }
 		/// <summary>BeginOperation.</summary>
-		private void PrepareTransfer() { _Xf(); }
+		private void PrepareTransfer() { BeginOperation(); }
 		/// <summary>DoEvents: the client waits for a packet by pumping the session's events.</summary>
 		private Task WaitForPacketAsync() { return _GFe(); }
 		/// <summary>FinishTransfers.</summary>
@@ -97,7 +97,7 @@ namespace FileTransfer
 			{
 				await ProcessPacketAsync(packet, true).ConfigureAwait(false);
 				isAborted = false;
-				_2QF();
+				SignalStateChanged();
 			}
 		}
 
@@ -175,7 +175,7 @@ namespace FileTransfer
 							throw new SshException(32000, "Connection closed unexpectedly.");
 						}
 						await ShutdownAsync().ConfigureAwait(false);
-						_2QF();
+						SignalStateChanged();
 
 						TransferRequest task = (TransferRequest)tasks[t];
 						if (task.IsDone())
@@ -454,7 +454,7 @@ namespace FileTransfer
 							throw new SshException(32000, "Connection closed unexpectedly.");
 						}
 						await ShutdownAsync().ConfigureAwait(false);
-						_2QF();
+						SignalStateChanged();
 
 						TransferRequest task = (TransferRequest)tasks[t];
 						if (task.IsDone())

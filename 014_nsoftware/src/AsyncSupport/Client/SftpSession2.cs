@@ -242,16 +242,16 @@ namespace FileTransfer
 		#region names of the client's own steps (the sync twin's, as the .N parts call them)
 		/// <summary>Whether a logoff is running (a closed channel then does not shut the session down).</summary>
 		private bool debugEnabled { get { return loggingOff; } }
-		private object syncRoot { get { return _3dD; } }
-		private object actionLock { get { return _3dD; } }
+		private object syncRoot { get { return stateLock; } }
+		private object actionLock { get { return stateLock; } }
 		private string GetPathEncoding() { return GetCharset(); }
 		private string GetFilenameEncoding() { return GetCharset(); }
 		/// <summary>BeginOperation.</summary>
-		private void ClearState() { _Xf(); }
+		private void ClearState() { BeginOperation(); }
 		/// <summary>EndOperation.</summary>
 		private void EndAction() { _ZDb(); }
 		/// <summary>SignalStateChanged.</summary>
-		private void FireStateChanged() { _2QF(); }
+		private void FireStateChanged() { SignalStateChanged(); }
 		private bool IsConnectionReady() { return IsConnected(); }
 		/// <summary>The context of the operation the client is running.</summary>
 		private object GetOwnerContext() { return _Yde(); }

@@ -12,7 +12,7 @@ namespace FileTransfer
 		/// <summary>The error that stops sending StdInFile (the sync twin's CancelException).</summary>
 		protected internal SshException TransferError;
 		/// <summary>The object readers waiting for the channel's output wait on.</summary>
-		protected internal object DataSignal { get { return _3dD; } }
+		protected internal object DataSignal { get { return stateLock; } }
 		/// <summary>GetOpenSshCompatible: keep-alive requests are then answered with failure.</summary>
 		protected internal bool HandlesKeepAlive() { return _Gke(); }
 		/// <summary>HandleEof's InterruptSession.</summary>

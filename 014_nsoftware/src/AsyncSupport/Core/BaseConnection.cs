@@ -46,7 +46,7 @@ namespace FileTransfer
 		/// <summary>The component this connection raises its events on.</summary>
 		protected internal object Owner;
 		/// <summary>The object the connection's state is locked on (the component's lock when it gives one).</summary>
-		protected internal object _3dD;
+		protected internal object stateLock;
 		protected internal Socket socket;
 		private readonly bool accepted;
 		private bool connected;
@@ -63,15 +63,15 @@ namespace FileTransfer
 		private bool linger;
 		private bool keepAliveEnabled;
 		private bool exclusiveAddressUse;
-		private int receiveBufferSize = _n5E;
+		private int receiveBufferSize = DefaultReceiveBufferSize;
 		/// <summary>The default size of the socket's receive buffer.</summary>
-		public const int _n5E = 65536;
+		public const int DefaultReceiveBufferSize = 65536;
 		private bool singleChannel;
 		private string productName = "";
 		private string buildNumber = "";
 		private object ownerContext;
 		/// <summary>Whether the engine closes the component's streams when a transfer ends.</summary>
-		protected internal bool _yIe;
+		protected internal bool closeStreams;
 		private int sendBufferSize = 65536;
 		private readonly ByteAccumulator input = new ByteAccumulator();
 		/// <summary>The pump's socket read buffer, reused while pumpLock is held (its bytes are copied into input).</summary>
@@ -110,7 +110,7 @@ namespace FileTransfer
 		public BaseConnection(object owner, Socket socket, object context)
 		{
 			Owner = owner;
-			_3dD = context ?? new object();
+			stateLock = context ?? new object();
 			this.socket = socket;
 			accepted = socket != null;
 			connected = accepted;
@@ -118,7 +118,7 @@ namespace FileTransfer
 		}
 
 		#region ownership, cancellation and waiting
-		public object GetSyncRoot() { return _3dD; }
+		public object GetSyncRoot() { return stateLock; }
 
 		/// <summary>
 		/// The token of the running operation: the caller's token (set by the component for each
@@ -185,7 +185,7 @@ namespace FileTransfer
 		public CancellationToken _wkc() { return GetCancellationToken(); }
 
 		/// <summary>BeginOperation: a new operation starts; an interrupt of the previous one no longer applies.</summary>
-		public void _Xf()
+		public void BeginOperation()
 		{
 			ownerContext = AeadCiphers.ThreadWaiter.GetCurrentContext();
 			if (cancellation.IsCancellationRequested)
@@ -202,9 +202,9 @@ namespace FileTransfer
 		public object _Yde() { return ownerContext; }
 
 		/// <summary>SignalStateChanged: code waiting for the state to change looks again.</summary>
-		public void _2QF() { AeadCiphers.ThreadWaiter.NotifyAll(_3dD); }
+		public void SignalStateChanged() { AeadCiphers.ThreadWaiter.NotifyAll(stateLock); }
 
-		/// <summary>Asks the running operation to stop; its waits throw "Interrupted" until the next operation begins (_Xf).</summary>
+		/// <summary>Asks the running operation to stop; its waits throw "Interrupted" until the next operation begins (BeginOperation).</summary>
 		public virtual void Interrupt()
 		{
 			cancellation.Cancel();
@@ -274,13 +274,13 @@ namespace FileTransfer
 		public void SetBuildNumber(string value) { buildNumber = value ?? ""; }
 		public string GetBuildNumber() { return buildNumber; }
 		/// <summary>The object the connection's state is locked on (the component's gate).</summary>
-		public void SetSyncRoot(object value) { if (value != null) _3dD = value; }
+		public void SetSyncRoot(object value) { if (value != null) stateLock = value; }
 		/// <summary>An error of an event handler: reported on the connection's Error event.</summary>
 		public void ReportError(SshException error) { ReportException(error); }
-		public void _zAB(bool value) { singleChannel = value; }
+		public void SetSingleChannel(bool value) { singleChannel = value; }
 		public void _iqb(string value) { SetCharset(value); }
 		/// <summary>The size of the socket's receive buffer.</summary>
-		public void _2Re(int value)
+		public void SetReceiveBufferSize(int value)
 		{
 			receiveBufferSize = value;
 			if (socket != null) socket.ReceiveBufferSize = value;
@@ -326,7 +326,7 @@ namespace FileTransfer
 		public void SetIdleTimeout(int seconds) { idleTimeout = seconds; ResetIdleTimer(); }
 		private void ResetIdleTimer() { idleDeadline = idleTimeout > 0 ? Clock.Now() + idleTimeout * 1000L : 0; }
 		/// <summary>Restarts the idle timer with the given seconds (0: no idle deadline).</summary>
-		public void _BRF(int seconds) { idleDeadline = seconds > 0 ? Clock.Now() + seconds * 1000L : 0; }
+		public void ResetIdleTimer(int seconds) { idleDeadline = seconds > 0 ? Clock.Now() + seconds * 1000L : 0; }
 
 		public bool IsSingleLineMode() { return singleLineMode; }
 		public void SetSingleLineMode(bool value) { singleLineMode = value; }
@@ -345,7 +345,7 @@ namespace FileTransfer
 		public bool IsClient() { return !accepted; }
 
 		/// <summary>Named settings common to every connection; unknown names return "".</summary>
-		protected internal virtual Task<string> _UUD(OptionReader args)
+		protected internal virtual Task<string> GetOrSetConfigAsync(OptionReader args)
 		{
 			string result = "";
 			if (args.Is("ConnectionTimeout") || args.Is("Timeout"))
@@ -443,7 +443,7 @@ namespace FileTransfer
 				if (keepAliveEnabled) s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
 				if (linger) s.LingerState = new LingerOption(true, 0);
 				s.NoDelay = noDelay;
-				lock (_3dD)
+				lock (stateLock)
 				{
 					socket = s;
 					connected = true;
@@ -515,7 +515,7 @@ namespace FileTransfer
 				return;
 			}
 			Socket s;
-			lock (_3dD)
+			lock (stateLock)
 			{
 				s = socket;
 				if (s == null && !connected) return;
@@ -545,7 +545,7 @@ namespace FileTransfer
 		}
 
 		/// <summary>True while the connection is being closed (errors of the closing are not reported).</summary>
-		public bool _yDB() { return closing; }
+		public bool IsConnectionClosing() { return closing; }
 
 		public Task _EKA(bool serve, bool abort) { return CloseAsync(serve, abort); }
 
@@ -582,7 +582,7 @@ namespace FileTransfer
 		public void ResetConnection()
 		{
 			Socket s;
-			lock (_3dD)
+			lock (stateLock)
 			{
 				s = socket;
 				socket = null;
@@ -640,7 +640,7 @@ namespace FileTransfer
 
 		public Task WriteBytesAsync(byte[] data) { return WriteBytesAsync(data, 0, data.Length); }
 		/// <summary>Writes a piece of a buffer (the flags of the writers above are kept for callers).</summary>
-		public Task _Xnc(byte[] data, int offset, int length, int flags) { return WriteBytesAsync(data, offset, length); }
+		public Task WriteBytesAsync(byte[] data, int offset, int length, int flags) { return WriteBytesAsync(data, offset, length); }
 		public int GetBytesWritten() { return bytesWritten; }
 
 		/// <summary>Writes a line of text followed by CR LF.</summary>
@@ -820,7 +820,7 @@ namespace FileTransfer
 
 		public Task _xGe(byte[] data) { return WriteBytesAsync(data); }
 		public bool _jX() { return IsReceiving(); }
-		public Task _Tvd(bool receiving) { SetReceiving(receiving); return Task.CompletedTask; }
+		public Task SetReceivingAsync(bool receiving) { SetReceiving(receiving); return Task.CompletedTask; }
 		public bool _yOA() { return IsConnecting(); }
 		/// <summary>The sync twin's _0k (IsConnected), the name a forwarding channel uses.</summary>
 		public bool IsClosed() { return IsConnected(); }
@@ -832,7 +832,7 @@ namespace FileTransfer
 		public Task _GFe() { return WaitForDataAsync(); }
 
 		/// <summary>The number of received bytes not yet read or delivered.</summary>
-		public int _f3C() { lock (input) return input.GetLength(); }
+		public int GetBufferedInputLength() { lock (input) return input.GetLength(); }
 
 		private async Task LostConnectionAsync(int code, string description)
 		{
@@ -852,7 +852,7 @@ namespace FileTransfer
 		//   disconnected:    OnErrorAsync(int, string) -> ReportErrorAsync -> OnDisconnectedAsync
 		//   error:           OnErrorWithTokenAsync -> SendLine -> ConnectAsync(int, string, token) -> ConnectRequestAsync (and OnError for the sync callers)
 		//   status:          ConnectAsync(string, int, string, string, token) -> OnConnectionStatusAsync
-		//   configuration:   ReadHostIdentityAsync -> RequestPromptAsync -> HandleRequestAsync -> _UUD
+		//   configuration:   ReadHostIdentityAsync -> RequestPromptAsync -> HandleRequestAsync -> GetOrSetConfigAsync
 		//   log level:       GetLogLevel -> GetProtocolMinor (and the setters)
 		//   timeout:         SetOperationTimeout -> SetTimeoutSeconds -> SetTimeout (GetTimeoutSeconds -> GetTimeout)
 		//   target name:     GetKerberosSpn -> GetServerIdentification -> GetTargetName (and the setters)
@@ -919,7 +919,7 @@ namespace FileTransfer
 		public virtual bool GetIsActive() { return active; }
 		public virtual void SetIsActive(bool value) { active = value; }
 		/// <summary>A connection's timer tick from its server: the idle check.</summary>
-		public virtual async Task _gAf(int ticks)
+		public virtual async Task CheckIdleTimeoutAsync(int ticks)
 		{
 			await WaitForDataAsync(ticks).ConfigureAwait(false);
 			if (idleDeadline > 0 && Clock.Now() > idleDeadline)
@@ -944,7 +944,7 @@ namespace FileTransfer
 
 		protected internal virtual Task<string> ReadHostIdentityAsync(OptionReader args) { return RequestPromptAsync(args); }
 		protected internal virtual Task<string> RequestPromptAsync(OptionReader args) { return HandleRequestAsync(args); }
-		protected internal virtual Task<string> HandleRequestAsync(OptionReader args) { return _UUD(args); }
+		protected internal virtual Task<string> HandleRequestAsync(OptionReader args) { return GetOrSetConfigAsync(args); }
 
 		public virtual int GetLogLevel() { return GetProtocolMinor(); }
 		public virtual void SetLogLevel(int value) { SetProtocolMinor(value); }

@@ -249,7 +249,7 @@ namespace FileTransfer
 		/// <summary>ValidateProtocols.</summary>
 		protected internal void _jTe() { ValidateProtocols(); }
 		/// <summary>A new start: an error kept from before no longer applies.</summary>
-		protected internal void _Tf() { errorSink.Clear(); _Xf(); }
+		protected internal void _Tf() { errorSink.Clear(); BeginOperation(); }
 		#endregion
 
 		#region firewall negotiation

@@ -267,7 +267,7 @@ namespace FileTransfer
 		private bool HasBaseFlags() { return IsConnected(); }
 		private Task SetBaseFlagsAsync(bool resolve, bool wait) { return OpenConnectionAsync(); }
 		private Task ResetBaseAsync() { return base.NegotiateAsync(); }
-		private void MarkReady() { AeadCiphers.ThreadWaiter.NotifyAll(_3dD); }
+		private void MarkReady() { AeadCiphers.ThreadWaiter.NotifyAll(stateLock); }
 
 		/// <summary>Logoff (the components' SSHLogoff).</summary>
 		public override async Task ResetAsync()

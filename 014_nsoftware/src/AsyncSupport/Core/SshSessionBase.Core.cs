@@ -73,7 +73,7 @@ namespace FileTransfer
 		protected internal Task BeginKeyExchangeAsync(bool connect) { return SetBlockingAsync(connect); }
 		protected internal Task CloseConnectionAsync(bool serve, bool abort) { return CloseAsync(serve, abort); }
 		/// <summary>EndOperation: waiters on the session are woken.</summary>
-		protected internal void CompleteHandshake() { AeadCiphers.ThreadWaiter.NotifyAll(_3dD); }
+		protected internal void CompleteHandshake() { AeadCiphers.ThreadWaiter.NotifyAll(stateLock); }
 		/// <summary>The exchange hash of the first key exchange (the session id).</summary>
 		protected internal Task<byte[]> ReadAllAsync() { return GetExchangeHashAsync(); }
 		/// <summary>AuthenticateKerberos (isServer, mutual, user, password, realm, service principal).</summary>
@@ -465,7 +465,7 @@ namespace FileTransfer
 		#endregion
 
 		#region the names the session's bodies use for members of the connection
-		private object PendingItems { get { return _3dD; } }
+		private object PendingItems { get { return stateLock; } }
 		private const int TimeoutScale = 1000;
 		private const int _H6A = 1000;
 

@@ -137,7 +137,7 @@ namespace FileTransfer
 		/// <summary>Sets the timeout (the sync twin's _Z7c).</summary>
 		public Task ApplyTimeoutAsync(int seconds) { SetTimeout(seconds); return Task.CompletedTask; }
 		/// <summary>Restarts the idle timer (the sync twin's RestartIdleTimer).</summary>
-		public Task RestartIdleTimerAsync() { _BRF(GetIdleTimeout()); return Task.CompletedTask; }
+		public Task RestartIdleTimerAsync() { ResetIdleTimer(GetIdleTimeout()); return Task.CompletedTask; }
 		/// <summary>An SSLNegotiated* value of the connection, by configuration name.</summary>
 		public Task<string> _ouB(string name) { return ConfigAsync(name); }
 		#endregion
