@@ -51,7 +51,7 @@ namespace FileTransfer {
                 if (Listening) {
                     throw new SshException(107, "Cannot change LocalHost when Listening is true.");
                 }
-                _2C = host;
+                configuredLocalHost = host;
                 ThrottleHelper._LjC(StringHelper._SyE(host));
             }
         }
@@ -73,8 +73,8 @@ namespace FileTransfer {
                 if (Listening) {
                     return CollectionHelper._JVB(listenSocket);
                 }
-                if (_2C != null && _2C.Length > 0) {
-                    return _2C;
+                if (configuredLocalHost != null && configuredLocalHost.Length > 0) {
+                    return configuredLocalHost;
                 }
                 if (UseDefaultHost) {
                     return GetDefaultHost();
@@ -154,15 +154,15 @@ namespace FileTransfer {
                 await StopAsync().ConfigureAwait(false);
             }
             _Tf();
-            // For these _uQB() values a certificate must be present before any socket is created,
+            // For these GetSslStartMode() values a certificate must be present before any socket is created,
             // otherwise error 282 is raised.
-            if (_uQB() == 1 || _uQB() == 0) {
-                if (_4Nd() == null) {
+            if (GetSslStartMode() == 1 || GetSslStartMode() == 0) {
+                if (GetSslCertificate() == null) {
                     string message = "A valid certificate is required before the server can be activated.";
                     throw new SshException(282, message);
                 }
                 _jTe();
-                _Xwb(_Yhe(), _8Rc());
+                _Xwb(_Yhe(), GetSslCipherSuites());
             }
 
             System.Net.IPAddress address = null;
@@ -170,7 +170,7 @@ namespace FileTransfer {
             int port = GetLocalPort();
             Exception error = null;
             try {
-                address = _BOC() ? System.Net.IPAddress.IPv6Any : System.Net.IPAddress.Any;
+                address = GetUseIPv6() ? System.Net.IPAddress.IPv6Any : System.Net.IPAddress.Any;
                 if (host.Length > 0) {
                     // A literal address is used as parsed. Otherwise DNS is asked, and an entry of
                     // the preferred address family is chosen when there is one, else the first
@@ -179,7 +179,7 @@ namespace FileTransfer {
                     if (hostEntry != null && hostEntry.AddressList.Length != 0) {
                         address = hostEntry.AddressList[0];
                         for (int i = 0; i < hostEntry.AddressList.Length; i++) {
-                            if ((int)hostEntry.AddressList[i].AddressFamily == (_BOC() ? (int)System.Net.Sockets.AddressFamily.InterNetworkV6 : (int)System.Net.Sockets.AddressFamily.InterNetwork)) {
+                            if ((int)hostEntry.AddressList[i].AddressFamily == (GetUseIPv6() ? (int)System.Net.Sockets.AddressFamily.InterNetworkV6 : (int)System.Net.Sockets.AddressFamily.InterNetwork)) {
                                 address = hostEntry.AddressList[i];
                                 break;
                             }
@@ -213,9 +213,9 @@ namespace FileTransfer {
             }
             try {
                 try {
-                    // When _Xd() is 2, the IPv6 socket is switched out of IPv6-only mode so it can
+                    // When GetDualStackMode() is 2, the IPv6 socket is switched out of IPv6-only mode so it can
                     // also accept IPv4 clients. Failure here is ignored.
-                    if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 && _Xd() == 2) {
+                    if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 && GetDualStackMode() == 2) {
                         listenSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.IPv6, System.Net.Sockets.SocketOptionName.IPv6Only, false);
                     }
                 } catch (Exception) { }

@@ -772,7 +772,7 @@ namespace FileTransfer
       string flags = ("-f" + (preserveFileTime ? "p" : "") + (recursive ? "r " : " "));
       bool multiple = (recursive || ContainsWildcard(source));
       await StartScpSessionAsync(flags + QuotePath(source)).ConfigureAwait(false);
-      await ReportErrorAsync(_tRF, "", "", "", false).ConfigureAwait(false);
+      await ReportErrorAsync(pendingError, "", "", "", false).ConfigureAwait(false);
       // An initial 0 byte tells the remote source it may start sending.
       await _NZd(channel, AckByte).ConfigureAwait(false);
       try
@@ -786,7 +786,7 @@ namespace FileTransfer
           expectedSize = -1;
           receivingData = false;
           bytesReceived = 0;
-          _tRF = null;
+          pendingError = null;
           string line = "";
           // Empty lines are plain acknowledgements; keep reading until a header line arrives or
           // the channel closes.
@@ -828,7 +828,7 @@ namespace FileTransfer
             break;
           }
           
-          await ReportErrorAsync(_tRF, "", "", "", false).ConfigureAwait(false);
+          await ReportErrorAsync(pendingError, "", "", "", false).ConfigureAwait(false);
           if(line.StartsWith("T", StringComparison.Ordinal))
           {
             // Time header "T<mtime> 0 <atime> 0": the zero fields are skipped because a field that
@@ -979,7 +979,7 @@ namespace FileTransfer
               await _NZd(channel, AckByte).ConfigureAwait(false);
               // Data is written by InvokeWithResultAsync; this loop only waits until the announced
               // size has arrived or a write error is recorded.
-              while(receivingData && (_tRF == null))
+              while(receivingData && (pendingError == null))
               {
                 await _GFe().ConfigureAwait(false);
                 if(!_7ee())
@@ -989,9 +989,9 @@ namespace FileTransfer
                 }
                 
                 CheckInterrupted();
-                if(await ReportErrorAsync(_tRF, currentLocalPath, currentFileName, currentRemoteDirectory, multiple).ConfigureAwait(false))
+                if(await ReportErrorAsync(pendingError, currentLocalPath, currentFileName, currentRemoteDirectory, multiple).ConfigureAwait(false))
                 {
-                  _tRF = null;
+                  pendingError = null;
                   break;
                 }
               }
@@ -1002,7 +1002,7 @@ namespace FileTransfer
             }
             catch(SshException ex)
             {
-              _tRF = ex;
+              pendingError = ex;
             }
           }
           finally
@@ -1034,11 +1034,11 @@ namespace FileTransfer
           }
           
           await SyncFileTimeAsync(currentLocalPath, false).ConfigureAwait(false);
-          if((_tRF != null) && (_tRF._Suc() == 201))
+          if((pendingError != null) && (pendingError._Suc() == 201))
           {
-            throw _tRF;
+            throw pendingError;
           }
-          await ReportErrorAsync(_tRF, currentLocalPath, currentFileName, currentRemoteDirectory, multiple).ConfigureAwait(false);
+          await ReportErrorAsync(pendingError, currentLocalPath, currentFileName, currentRemoteDirectory, multiple).ConfigureAwait(false);
         }
         
         if((downloadStream != null) && closeStreams)
@@ -1306,8 +1306,8 @@ namespace FileTransfer
         {
           string message = ("Cannot write LocalFile: " + SshException._NSE(ex));
           // A write failure is stored rather than thrown because this runs in the packet handler;
-          // the download loop picks it up through _tRF and reports it against the current file.
-          _tRF = new SshException(304, message);
+          // the download loop picks it up through pendingError and reports it against the current file.
+          pendingError = new SshException(304, message);
           receivingData = false;
         }
       }

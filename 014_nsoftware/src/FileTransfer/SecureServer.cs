@@ -59,7 +59,7 @@ internal partial class SecureServer : ListenerBase{
 			FileOperations = cbs;
 			SetSslClientMode(false);
 			try {
-				_yXD(3);
+				SetSslStartMode(3);
 			}
 			catch (SshException ) {}
 		}
@@ -280,7 +280,7 @@ internal partial class SecureServer : ListenerBase{
         		this.SetSslEnabledProtocols(request._HBC());
             }
             else {
-            	result = this._3XC().ToString();
+            	result = this.GetEnabledProtocols().ToString();
             }
         }
 
@@ -299,10 +299,10 @@ internal partial class SecureServer : ListenerBase{
         	}
             else {
 	            if (!request._Qdd()) {
-	        		_oED(request._qJF());
+	        		SetSslCipherSuites(request._qJF());
 	            }
 	            else {
-	            	result = _8Rc();
+	            	result = GetSslCipherSuites();
 	            }
 			}
         }
@@ -439,13 +439,13 @@ internal partial class SecureServer : ListenerBase{
 	/// </summary>
 	public override async Task StartAsync(bool activate) {
 		if (activate && IsSslEnabled()) {
-			if (_4Nd() == null) {
+			if (GetSslCertificate() == null) {
 				throw new SshException(282, "A valid certificate is required before the server can be activated.");
 			}
-			if (_10c == 1 && (_3XC() & 12288) == 12288 && !_wmE()) {
+			if (_10c == 1 && (GetEnabledProtocols() & 12288) == 12288 && !_wmE()) {
 				throw new SshException(202, "TLS1.3 is not supported on the current version of Windows.");
 			}
-			SshConnectionBase._Xwb(_Yhe(), _8Rc());
+			SshConnectionBase._Xwb(_Yhe(), GetSslCipherSuites());
 		}
 		await base.StartAsync(activate).ConfigureAwait(false);
 	}
@@ -556,20 +556,20 @@ internal partial class SecureServer : ListenerBase{
 			state.Connection._dWd(_ml);
 			state.Connection._2jf(_bMF());
 			state.Connection.SetSslCipherStrength(GetSslCipherStrength());
-			state.Connection._oED(_8Rc());
-			state.Connection.SetSslEnabledProtocols(_3XC());
+			state.Connection.SetSslCipherSuites(GetSslCipherSuites());
+			state.Connection.SetSslEnabledProtocols(GetEnabledProtocols());
 			state.Connection._Djc(_RIF());
 			state.Connection._fP(_0sE());
 			state.Connection._LIf(_S8A());
 			state.Connection._vOC(_eV());
 			state.Connection.SetSslSecurityFlags(GetSslSecurityFlags());
 			state.Connection._UrD(_x5C());
-			state.Connection._yXD(_uQB());
+			state.Connection.SetSslStartMode(GetSslStartMode());
 			state.Connection._2jf(_bMF());
 			// Each session is forced out of SSL client mode, whatever the server-level SSL client
 			// mode setting holds.
 			state.Connection.SetSslClientMode(false);
-			state.Connection._wwE(_4Nd());
+			state.Connection.SetSslCertificate(GetSslCertificate());
 			state.Connection._ezD(_PM());
 			state.Connection._QLe(_22());
 			state.Connection._zIB(GetIsActive());

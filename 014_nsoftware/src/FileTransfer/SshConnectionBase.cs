@@ -165,7 +165,7 @@ namespace FileTransfer {
 
 			// The value 12288 is a two-bit mask and both bits must be set. This check only runs
 			// for SSLProvider 1.
-			if (SslProvider == 1 && (this._3XC() & 12288) == 12288 && (_ml & 2) == 2) {
+			if (SslProvider == 1 && (this.GetEnabledProtocols() & 12288) == 12288 && (_ml & 2) == 2) {
 				string message = "TLS1.3 is not supported on the current version of Windows.";
 
 				// When allowTls13 is set, the unsupported TLS 1.3 combination is tolerated and no
@@ -248,7 +248,7 @@ namespace FileTransfer {
 					UInt32 id = 0;
 					// Names are upper-cased before lookup, so the system path matches suite names
 					// without regard to case.
-					valid = _vEb(names[i].ToUpper(), ref id);
+					valid = TryGetCipherSuiteId(names[i].ToUpper(), ref id);
 				}
 
 				if (!valid) {
@@ -288,7 +288,7 @@ namespace FileTransfer {
 			if (connectionState != 2) {
 				throw new SshException(_uXA, "Action impossible while not connected.");
 			}
-			await _Lib(buffer, offset, count, flush ? 1 : 0, 0x10000).ConfigureAwait(false);
+			await WriteChunkedAsync(buffer, offset, count, flush ? 1 : 0, 0x10000).ConfigureAwait(false);
 		}
 
 		public override async Task ReadNextRecordAsync() {
@@ -347,11 +347,11 @@ namespace FileTransfer {
 		}
 
 		public virtual void HandleConnectionCompleted(SshException error) {
-			// When _2He is set and differs from the value now returned by CollectionHelper._pcC(),
+			// When operationContext is set and differs from the value now returned by CollectionHelper._pcC(),
 			// completion is not handled here. The error is recorded and alerts are sent instead,
 			// and the state is left unchanged.
-			if (_2He != null && CollectionHelper._pcC() != _2He) {
-				errorSink._F8A(error);
+			if (operationContext != null && CollectionHelper._pcC() != operationContext) {
+				errorSink.SetError(error);
 				TaskHelper._F2(SendAlertsAsync());
 				return;
 			}
@@ -363,10 +363,10 @@ namespace FileTransfer {
 
 			try {
 				if (error == null) {
-					TaskHelper._F2(LogEventAsync("SSL handshake complete.", _tRF));
+					TaskHelper._F2(LogEventAsync("SSL handshake complete.", pendingError));
 
-					if (Transport._nqc() != null) {
-						object context = Transport._nqc()._KJD();
+					if (Transport.GetTlsSession() != null) {
+						object context = Transport.GetTlsSession().GetContext();
 
 						// A new context replaces the active one only when it differs from the last
 						// one seen, and the old one is disposed if it is disposable. Seeing the
@@ -384,7 +384,7 @@ namespace FileTransfer {
 
 				} else {
 					ReportException(error);
-					TaskHelper._F2(LogEventAsync("SSL connection broken.", _tRF));
+					TaskHelper._F2(LogEventAsync("SSL connection broken.", pendingError));
 
 					try {
 						// Failures while tearing down after a broken connection are ignored, so
@@ -459,7 +459,7 @@ namespace FileTransfer {
 		public async Task HandleFailureAsync(SshException error) {
 			// A failure while connecting: the connection is dropped with the error, which the
 			// waiting operation then throws.
-			errorSink._F8A(error);
+			errorSink.SetError(error);
 			await ShutdownWithErrorAsync(error).ConfigureAwait(false);
 		}
 
@@ -560,7 +560,7 @@ namespace FileTransfer {
 					if (num != 0) {
 						// The whole buffer is sent, with a fixed 64 KiB (0x10000) as the last
 						// argument.
-						awaiter = @this._Lib(Buffer, 0, Buffer.Length, Flags, 0x10000).ConfigureAwait(false).GetAwaiter();
+						awaiter = @this.WriteChunkedAsync(Buffer, 0, Buffer.Length, Flags, 0x10000).ConfigureAwait(false).GetAwaiter();
 
 						if (!awaiter.IsCompleted) {
 							num = (State = 0);
@@ -611,7 +611,7 @@ namespace FileTransfer {
 					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
 
 					if (num != 0) {
-						awaiter = @this._Lib(Buffer, Offset, Count, Flags, 0x10000).ConfigureAwait(false).GetAwaiter();
+						awaiter = @this.WriteChunkedAsync(Buffer, Offset, Count, Flags, 0x10000).ConfigureAwait(false).GetAwaiter();
 
 						if (!awaiter.IsCompleted) {
 							num = (State = 0);
@@ -663,7 +663,7 @@ namespace FileTransfer {
 					if (num != 0) {
 						// Unlike the other senders, this one passes Offset and Flags as the fourth
 						// and fifth arguments.
-						awaiter = @this._Lib(Buffer, 0, Buffer.Length, Offset, Flags).ConfigureAwait(false).GetAwaiter();
+						awaiter = @this.WriteChunkedAsync(Buffer, 0, Buffer.Length, Offset, Flags).ConfigureAwait(false).GetAwaiter();
 
 						if (!awaiter.IsCompleted) {
 							num = (State = 0);

@@ -58,7 +58,7 @@ namespace FileTransfer
 		protected internal int _ml;
 		protected internal bool allowTls13;
 		/// <summary>The task that runs the current operation, when completions must come back to it.</summary>
-		protected internal object _2He;
+		protected internal object operationContext;
 		/// <summary>An error that arrived on another task, kept for the running operation.</summary>
 		private readonly PendingError errorSink = new PendingError();
 		private int reentrancyCount;
@@ -66,7 +66,7 @@ namespace FileTransfer
 		private object lastContext;
 		private bool traceEnabled;
 		/// <summary>SSLStatus text that reports a handshake result (no error of its own).</summary>
-		protected internal SshException _tRF;
+		protected internal SshException pendingError;
 
 		// Firewall negotiation.
 		private int firewallKind;
@@ -100,7 +100,7 @@ namespace FileTransfer
 			logger = owner as IChannelRequests;
 			sslEvents = owner as IKeyOperations;
 			if (socket != null) connectionState = 2;
-			_2He = null;
+			operationContext = null;
 		}
 
 		/// <summary>The transport the connection runs on: its own socket.</summary>
@@ -108,13 +108,13 @@ namespace FileTransfer
 
 		/// <summary>The TLS session on the transport, if one is layered on it (none here).</summary>
 		private TlsSessionState tlsSession;
-		protected internal TlsSessionState _nqc() { return tlsSession; }
+		protected internal TlsSessionState GetTlsSession() { return tlsSession; }
 
 		/// <summary>The state of a TLS session: its security context.</summary>
 		protected internal sealed class TlsSessionState
 		{
 			private object context;
-			public object _KJD() { return context; }
+			public object GetContext() { return context; }
 			public void SetContext(object value) { context = value; }
 		}
 
@@ -186,8 +186,8 @@ namespace FileTransfer
 		}
 
 		protected internal bool _Yhe() { return SslProvider == 1 && LicenseChecker._gLc(); }
-		protected internal int _3XC() { return EnabledProtocols; }
-		private static bool _vEb(string name, ref uint id)
+		protected internal int GetEnabledProtocols() { return EnabledProtocols; }
+		private static bool TryGetCipherSuiteId(string name, ref uint id)
 		{
 			TlsCipherSuite suite;
 			if (Enum.TryParse(name, true, out suite)) { id = (uint)suite; return true; }
@@ -224,7 +224,7 @@ namespace FileTransfer
 
 		#region TLS settings of a listener and its connections (SSLStartMode, SSLCert, SSLEnabledCipherSuites)
 		/// <summary>The configured local host of a listener.</summary>
-		protected internal string _2C;
+		protected internal string configuredLocalHost;
 		/// <summary>0 automatic, 1 implicit, 2 explicit, 3 none (the SSH servers use none).</summary>
 		private int sslStartMode = 3;
 		private CertificateHandle sslCertificate;
@@ -232,17 +232,17 @@ namespace FileTransfer
 		private bool useIPv6;
 		private int dualStackMode;
 
-		public int _uQB() { return sslStartMode; }
-		public void _yXD(int value) { sslStartMode = value; }
-		public CertificateHandle _4Nd() { return sslCertificate; }
-		public void _wwE(CertificateHandle value) { sslCertificate = value; }
-		public string _8Rc() { return sslCipherSuites; }
-		public void _oED(string value) { sslCipherSuites = value ?? "*"; }
+		public int GetSslStartMode() { return sslStartMode; }
+		public void SetSslStartMode(int value) { sslStartMode = value; }
+		public CertificateHandle GetSslCertificate() { return sslCertificate; }
+		public void SetSslCertificate(CertificateHandle value) { sslCertificate = value; }
+		public string GetSslCipherSuites() { return sslCipherSuites; }
+		public void SetSslCipherSuites(string value) { sslCipherSuites = value ?? "*"; }
 		/// <summary>Whether a listener binds IPv6 (with no local host set).</summary>
-		public bool _BOC() { return useIPv6; }
+		public bool GetUseIPv6() { return useIPv6; }
 		public void SetUseIPv6(bool value) { useIPv6 = value; }
 		/// <summary>2: an IPv6 listener also accepts IPv4 clients.</summary>
-		public int _Xd() { return dualStackMode; }
+		public int GetDualStackMode() { return dualStackMode; }
 		public void SetDualStackMode(int value) { dualStackMode = value; }
 		/// <summary>ValidateCipherSuites.</summary>
 		public static void _Xwb(bool useInternal, string suites) { ValidateCipherSuites(useInternal, suites); }
@@ -558,7 +558,7 @@ namespace FileTransfer
 		/// Writes count bytes of buffer from offset in pieces of at most chunkSize bytes, checking
 		/// before each piece that the connection is still up (the hand-written ChunkedWriteState).
 		/// </summary>
-		private Task _Lib(byte[] buffer, int offset, int count, int flags, int chunkSize)
+		private Task WriteChunkedAsync(byte[] buffer, int offset, int count, int flags, int chunkSize)
 		{
 			ChunkedWriteState stateMachine_ = default;
 			stateMachine_.Builder = AsyncTaskMethodBuilder.Create();
@@ -579,7 +579,7 @@ namespace FileTransfer
 			private SshException error;
 			private TaskCompletionSource<bool> signal = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-			public void _F8A(SshException value) { error = value; }
+			public void SetError(SshException value) { error = value; }
 			public SshException Take() { SshException value = error; error = null; return value; }
 			public void Clear() { error = null; }
 			public void Signal() { Interlocked.Exchange(ref signal, new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously)).TrySetResult(true); }

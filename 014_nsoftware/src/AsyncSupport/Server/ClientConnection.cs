@@ -28,8 +28,8 @@ namespace FileTransfer
 		/// <summary>The state a connection starts serving with (the sync ResetState): no TLS handshake to watch.</summary>
 		public void ResetState() { }
 		/// <summary>This connection's SSLEnabledCipherSuites.</summary>
-		public void _XHF(string value) { _oED(value); }
-		public string _Vlb() { return _8Rc(); }
+		public void _XHF(string value) { SetSslCipherSuites(value); }
+		public string _Vlb() { return GetSslCipherSuites(); }
 
 		public override Task OnConnectedAsync(int code, string description) { return host.RemoveClientAsync(connectionId, code, description); }
 		public override Task DeliverAsync(byte[] data, bool isFinal) { return host.SendBytesToClientAsync(connectionId, data, isFinal); }

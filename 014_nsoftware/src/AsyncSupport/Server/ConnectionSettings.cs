@@ -195,7 +195,7 @@ namespace FileTransfer
 		public void SetUseTransportLayer(bool value) { SetSetting("UseTransportLayer", value); }
 		public bool GetUseTransportLayer() { return Setting("UseTransportLayer", false); }
 		/// <summary>Whether the connection starts TLS (SSLStartMode other than none).</summary>
-		protected internal bool IsSslEnabled() { return _uQB() != 3; }
+		protected internal bool IsSslEnabled() { return GetSslStartMode() != 3; }
 		/// <summary>The platform's TLS 1.3 support.</summary>
 		protected internal bool _wmE() { return GetCachedTls13Support(); }
 		protected internal int _10c { get { return SslProvider; } }
