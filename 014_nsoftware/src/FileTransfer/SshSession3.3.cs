@@ -63,7 +63,7 @@ namespace FileTransfer
             string realm = pendingPassword;
             bool hasIdentity = GetPassword() != null && GetPassword().Length > 0;
 
-            if (useDefaultRealm && (realm == null || realm.Length == 0) && ((_SNe() == null || _SNe().Length == 0) || hasIdentity))
+            if (useDefaultRealm && (realm == null || realm.Length == 0) && ((GetServicePrincipal() == null || GetServicePrincipal().Length == 0) || hasIdentity))
             {
                 await SendMessageAsync("Looking up default Kerberos Realm.");
                 realm = ExchangeState._E9B(null);
@@ -79,7 +79,7 @@ namespace FileTransfer
                 ExchangeState._xve(GetUsername() + ((!useDefaultRealm) ? "" : ("@" + realm)), (string)null, GetPassword());
             }
 
-            string servicePrincipal = _SNe();
+            string servicePrincipal = GetServicePrincipal();
             // A principal built here takes the form "host/<service name>@<realm>". An explicitly
             // set principal is kept as it is.
             if (useDefaultRealm)

@@ -80,7 +80,7 @@ namespace FileTransfer
 			data = packet._W9();
 			// User-auth request and info-response packets (50, 61) are masked before logging when
 			// IsTransportReady() is set.
-			if (_Ftf()) {
+			if (ShouldMaskPasswords()) {
 				if (data[offset] == 50 || data[offset] == 61) {
 					data = MaskSensitiveFields(data, offset);
 				}
@@ -404,15 +404,15 @@ namespace FileTransfer
 		}
 		public async Task ProcessInputAsync(string name)
 		{
-			await _gnC(name).ConfigureAwait(false);
+			await LogInfoMessageAsync(name).ConfigureAwait(false);
 		}
 		public async Task ExchangeKeysAsync(string name, string data)
 		{
-			await _GrG(name, data).ConfigureAwait(false);
+			await LogTraceAsync(name, data).ConfigureAwait(false);
 		}
 		public async Task AuthenticateAsync(string name, string data)
 		{
-			await _O3G(name, data).ConfigureAwait(false);
+			await LogDebugMessageAsync(name, data).ConfigureAwait(false);
 		}
 		public void LogIfEnabled(int level, string message, string category)
 		{

@@ -144,9 +144,9 @@ namespace FileTransfer
 		/// <summary>The server's version string (ServerSSHVersion).</summary>
 		public string GetServerIdentity() { return GetServiceName(); }
 		/// <summary>The Kerberos service principal; empty means "host/&lt;remote host&gt;@realm".</summary>
-		public string _SNe() { return servicePrincipal; }
+		public string GetServicePrincipal() { return servicePrincipal; }
 		public void SetServicePrincipal(string value) { servicePrincipal = value ?? ""; }
-		protected internal override string GetConfiguredPrincipal() { return _SNe(); }
+		protected internal override string GetConfiguredPrincipal() { return GetServicePrincipal(); }
 		private static int CompareNoCase(string a, string b) { return string.Compare(a, b, StringComparison.OrdinalIgnoreCase); }
 		#endregion
 
@@ -379,7 +379,7 @@ namespace FileTransfer
 					InitializeGroup();
 					publicValue = SendMacKey.ToByteArray();
 				}
-				await AuthenticateAsync(pendingPassword, GetUsername(), GetPassword(), _SNe(), false, verifyHostKey).ConfigureAwait(false);
+				await AuthenticateAsync(pendingPassword, GetUsername(), GetPassword(), GetServicePrincipal(), false, verifyHostKey).ConfigureAwait(false);
 				packet = ToPacket(30);
 				packet.WriteBlob(ClientKexPayload);
 				packet.WriteBlob(publicValue);
@@ -454,7 +454,7 @@ namespace FileTransfer
 				{
 					case 31:
 						ServerKexPayload = packet.ReadBytes();
-						await AuthenticateAsync(pendingPassword, GetUsername(), GetPassword(), _SNe(), false, verifyHostKey).ConfigureAwait(false);
+						await AuthenticateAsync(pendingPassword, GetUsername(), GetPassword(), GetServicePrincipal(), false, verifyHostKey).ConfigureAwait(false);
 						packet = ToPacket(31);
 						packet.WriteBlob(ClientKexPayload);
 						await ReadPacketInternalAsync(packet, true).ConfigureAwait(false);

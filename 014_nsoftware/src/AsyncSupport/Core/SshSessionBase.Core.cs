@@ -485,7 +485,7 @@ namespace FileTransfer
 		private bool IsChannelPollingEnabled() { return IsConnected(); }
 		private bool IsStrictKeyExchange() { return IsClient(); }
 		/// <summary>Passwords in logged packets are masked unless the log level asks for raw data.</summary>
-		private bool _Ftf() { return GetProtocolMinor() < 4; }
+		private bool ShouldMaskPasswords() { return GetProtocolMinor() < 4; }
 
 		private Task StartKeyExchangeAsync(bool lineMode) { SetLineMode(lineMode); return Task.CompletedTask; }
 		private void ProcessInput(byte[] terminator) { SetLineTerminator(terminator); }
@@ -512,9 +512,9 @@ namespace FileTransfer
 		private Task<SshChannel2> ReceiveChannelAsync() { return OpenDirectTcpipAsync(); }
 
 		// The log levels of the session's messages: LogInfoMessage, LogTrace, LogDebugMessage.
-		private Task _gnC(string message) { LogIfEnabled(1, message, InfoCategory); return Task.CompletedTask; }
-		private Task _GrG(string message, string category) { LogIfEnabled(3, message, category); return Task.CompletedTask; }
-		private Task _O3G(string message, string category) { LogIfEnabled(2, message, category); return Task.CompletedTask; }
+		private Task LogInfoMessageAsync(string message) { LogIfEnabled(1, message, InfoCategory); return Task.CompletedTask; }
+		private Task LogTraceAsync(string message, string category) { LogIfEnabled(3, message, category); return Task.CompletedTask; }
+		private Task LogDebugMessageAsync(string message, string category) { LogIfEnabled(2, message, category); return Task.CompletedTask; }
 		private void _JhC(int level, string message, string category) { OnLog(level, message, category); }
 		private Task WriteLogAsync(int level, string message, string category, CancellationToken cancellationToken) { return LogAsync(level, message, category, cancellationToken); }
 		#endregion
