@@ -270,7 +270,7 @@ namespace FileTransfer {
                 }
             }
             try {
-                ThreadPoolRunner._HIc(async () => await AcceptConnectionsAsync());
+                ThreadPoolRunner.Run(async () => await AcceptConnectionsAsync());
                 // Listening is set by AcceptConnectionsAsync itself, so StartAsync returns only
                 // after the accept loop is running.
                 while (!Listening) {

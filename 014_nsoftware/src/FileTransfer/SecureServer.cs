@@ -591,7 +591,7 @@ internal partial class SecureServer : ListenerBase{
 			// Each session gets its own thread. Run marks it as a background thread so open
 			// sessions do not keep the process alive.
 			Thread worker = new Thread(new ThreadStart(state.Run));
-			ThreadPoolRunner._cTD(worker);
+			ThreadPoolRunner.StartThread(worker);
 		}
 		return accept[0];
 		

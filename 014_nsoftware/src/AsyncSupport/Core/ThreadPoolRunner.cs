@@ -6,8 +6,8 @@ namespace FileTransfer
 	/// <summary>Runs work on the thread pool (a listener's accept loop).</summary>
 	internal static class ThreadPoolRunner
 	{
-		public static Task _HIc(Func<Task> work) { return Task.Run(work); }
+		public static Task Run(Func<Task> work) { return Task.Run(work); }
 		/// <summary>Starts a connection's own worker thread.</summary>
-		public static void _cTD(System.Threading.Thread worker) { worker.Start(); }
+		public static void StartThread(System.Threading.Thread worker) { worker.Start(); }
 	}
 }
