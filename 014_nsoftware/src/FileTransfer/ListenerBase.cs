@@ -366,7 +366,7 @@ namespace FileTransfer {
                     // A null AcceptSocket makes each accept create a new socket instead of reusing
                     // the previous client's.
                     acceptEventArgs.AcceptSocket = null; // force the SocketAsyncEventArgs object to not reuse the socket.
-                    await SocketAcceptor._sbb(listenSocket, acceptAwaitable);
+                    await SocketAcceptor.AcceptAsync(listenSocket, acceptAwaitable);
                     acceptedSocket = acceptEventArgs.AcceptSocket;
                     // Slots are checked before authorization. A client arriving when the server is
                     // full is reported and closed without being authorized.

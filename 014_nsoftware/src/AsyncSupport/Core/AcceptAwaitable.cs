@@ -7,7 +7,7 @@ namespace FileTransfer
 {
 	/// <summary>
 	/// An awaitable accept on a listening socket over one reused SocketAsyncEventArgs: the
-	/// listener awaits SocketAcceptor._sbb, then takes the accepted socket from the event args.
+	/// listener awaits SocketAcceptor.AcceptAsync, then takes the accepted socket from the event args.
 	/// </summary>
 	internal sealed class AcceptAwaitable : INotifyCompletion
 	{
@@ -55,7 +55,7 @@ namespace FileTransfer
 	internal static class SocketAcceptor
 	{
 		/// <summary>Starts an accept on the socket; awaiting the result waits for the client.</summary>
-		public static AcceptAwaitable _sbb(Socket socket, AcceptAwaitable awaitable)
+		public static AcceptAwaitable AcceptAsync(Socket socket, AcceptAwaitable awaitable)
 		{
 			awaitable.Reset();
 			if (!socket.AcceptAsync(awaitable.EventArgs)) awaitable.IsCompleted = true;
