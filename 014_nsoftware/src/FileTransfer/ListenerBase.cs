@@ -52,7 +52,7 @@ namespace FileTransfer {
                     throw new SshException(107, "Cannot change LocalHost when Listening is true.");
                 }
                 configuredLocalHost = host;
-                ThrottleHelper._LjC(StringHelper._SyE(host));
+                ThrottleHelper._LjC(StringHelper.IsIPv6Address(host));
             }
         }
 
@@ -60,7 +60,7 @@ namespace FileTransfer {
             lock (stateLock) {
                 // While listening, this returns the port actually bound, which can differ from the
                 // configured one when a port range is used.
-                return Listening ? CollectionHelper._Ohc(listenSocket) : base.GetLocalPort();
+                return Listening ? CollectionHelper.GetLocalPort(listenSocket) : base.GetLocalPort();
             }
         }
 
@@ -71,7 +71,7 @@ namespace FileTransfer {
         public override string GetLocalHost() {
             lock (stateLock) {
                 if (Listening) {
-                    return CollectionHelper._JVB(listenSocket);
+                    return CollectionHelper.GetLocalAddress(listenSocket);
                 }
                 if (configuredLocalHost != null && configuredLocalHost.Length > 0) {
                     return configuredLocalHost;
@@ -84,7 +84,7 @@ namespace FileTransfer {
         }
 
         protected internal virtual string GetDefaultHost() {
-            return CollectionHelper._FGc();
+            return CollectionHelper.GetHostName();
         }
 
         public void SetBacklog(int backlog) {

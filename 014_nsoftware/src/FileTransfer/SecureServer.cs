@@ -454,7 +454,7 @@ internal partial class SecureServer : ListenerBase{
 	protected internal SshConnectionBase GetConnection(object connectionId)	{
 		object entry = null;
 		lock(stateLock) {
-			entry = CollectionHelper._PPF<object,object>(connections, connectionId);
+			entry = CollectionHelper.Get<object,object>(connections, connectionId);
 		}
 		if (entry==null) throw new SshException(ErrorInvalidConnection, "Invalid connectionID.");
 		return (SshConnectionBase)entry;
@@ -482,7 +482,7 @@ internal partial class SecureServer : ListenerBase{
 			if (IsHostName(pattern)) {
 				// A DNS lookup is done for each host-name pattern on every check, so each accept
 				// pays for that resolution.
-				IPAddress[] resolved = CollectionHelper._FiD(pattern);
+				IPAddress[] resolved = CollectionHelper.GetHostAddresses(pattern);
 				for (int j=0; j < resolved.Length; j++) {
 					if (resolved[j].ToString().Equals(address)) return true;
 				}
@@ -502,7 +502,7 @@ internal partial class SecureServer : ListenerBase{
 			string pattern = patterns[i].Trim();
 			if (MaskMatcher._gsb(address,pattern)) return true;
 			if (IsHostName(pattern)) {
-				IPAddress[] resolved = CollectionHelper._FiD(pattern);
+				IPAddress[] resolved = CollectionHelper.GetHostAddresses(pattern);
 				for (int j=0; j < resolved.Length; j++) {
 					if (resolved[j].ToString().Equals(address)) return true;
 				}
@@ -586,7 +586,7 @@ internal partial class SecureServer : ListenerBase{
 
 			// The connection is added to the map before its worker starts, so GetConnection and
 			// the callbacks can find it as soon as it begins running.
-			CollectionHelper._wb(connections,connectionId,state.Connection);
+			CollectionHelper.Put(connections,connectionId,state.Connection);
 			
 			// Each session gets its own thread. Run marks it as a background thread so open
 			// sessions do not keep the process alive.
@@ -737,9 +737,9 @@ internal partial class SecureServer : ListenerBase{
 	internal override async Task ProcessAsync(int value) {
 		await base.ProcessAsync(value).ConfigureAwait(false);
 		ConcurrentDictionary<object,object> snapshot = connections;
-		IEnumerator keys = CollectionHelper._fGc(snapshot);
+		IEnumerator keys = CollectionHelper.Keys(snapshot);
 		while (keys.MoveNext()) {
-			SshConnectionBase connection = (SshConnectionBase)CollectionHelper._PPF<object,object>(snapshot, keys.Current);
+			SshConnectionBase connection = (SshConnectionBase)CollectionHelper.Get<object,object>(snapshot, keys.Current);
 			if (connection == null || connection._F9D() <= 0) continue;
 			await connection.CheckIdleTimeoutAsync(value).ConfigureAwait(false);
 		}

@@ -192,8 +192,8 @@ namespace FileTransfer {
 				return false;
 			}
 
-			bool isServer = KeyProvider._aQb();
-			int []version = KeyProvider._zwF();
+			bool isServer = KeyProvider.IsWindowsServer();
+			int []version = KeyProvider.GetOSVersion();
 			// TLS 1.3 needs major version 10 or later, and the build threshold depends on whether
 			// this is a server edition: build 20348 or later for servers and 22000 or later for
 			// clients.

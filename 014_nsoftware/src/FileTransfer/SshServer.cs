@@ -49,13 +49,13 @@ return true;
 
 System.Collections.Concurrent.ConcurrentDictionary<object, object> current = connections;
 
-System.Collections.IEnumerator keys = CollectionHelper._fGc(current);
+System.Collections.IEnumerator keys = CollectionHelper.Keys(current);
 
 while (keys.MoveNext())
 {
 object key = keys.Current;
 
-SshSession2 session = (SshSession2)CollectionHelper._PPF<object, object>(current, key);
+SshSession2 session = (SshSession2)CollectionHelper.Get<object, object>(current, key);
 
 if (session != null && session.GetKeepAliveInterval() > 0)
 {
@@ -952,7 +952,7 @@ if (!channels.ContainsKey(channelId))
 {
 throw new SshException(1021, "Invalid channel id.");
 }
-return (SshChannel2)CollectionHelper._PPF<string, SshChannel2>(channels, channelId);
+return (SshChannel2)CollectionHelper.Get<string, SshChannel2>(channels, channelId);
         }
         /// <summary>
         /// EOF is sent before close so the peer sees the end of data first.
@@ -972,7 +972,7 @@ throw new SshException(1021, "Invalid connection id.");
 }
 SshChannel2 channel = await session.RequestServiceAsync("forwarded-tcpip").ConfigureAwait(false);
 await session.SendChannelDataAsync(channel, host, port, originator, originatorPort).ConfigureAwait(false);
-CollectionHelper._wb<string, SshChannel2>(channels, channel.GetLabel(), channel);
+CollectionHelper.Put<string, SshChannel2>(channels, channel.GetLabel(), channel);
 return channel.GetLabel();
         }
         /// <summary>
@@ -1068,7 +1068,7 @@ throw new SshException(1021, "Invalid connection id.");
 }
 SshChannel2 channel = await session.RequestServiceAsync(channelType).ConfigureAwait(false);
 await session.SendChannelMessageAsync(channel, null).ConfigureAwait(false);
-CollectionHelper._wb<string, SshChannel2>(channels, channel.GetLabel(), channel);
+CollectionHelper.Put<string, SshChannel2>(channels, channel.GetLabel(), channel);
 return channel.GetLabel();
         }
         /// <summary>
@@ -1133,11 +1133,11 @@ if (keepAliveInterval <= 0)
 return;
 }
 System.Collections.Concurrent.ConcurrentDictionary<object, object> current = connections;
-System.Collections.IEnumerator keys = CollectionHelper._fGc(current);
+System.Collections.IEnumerator keys = CollectionHelper.Keys(current);
 while (keys.MoveNext())
 {
 object key = keys.Current;
-SshSession2 session = (SshSession2)CollectionHelper._PPF<object, object>(current, key);
+SshSession2 session = (SshSession2)CollectionHelper.Get<object, object>(current, key);
 if (session != null && session.GetKeepAliveInterval() > 0)
 {
 await session.ReadAsync(timeout).ConfigureAwait(false);
@@ -1152,11 +1152,11 @@ await session.ReadAsync(timeout).ConfigureAwait(false);
         {
 int count = 0;
 System.Collections.Concurrent.ConcurrentDictionary<object, object> current = connections;
-System.Collections.IEnumerator keys = CollectionHelper._fGc(current);
+System.Collections.IEnumerator keys = CollectionHelper.Keys(current);
 while (keys.MoveNext())
 {
 object key = keys.Current;
-SshSession2 session = (SshSession2)CollectionHelper._PPF<object, object>(current, key);
+SshSession2 session = (SshSession2)CollectionHelper.Get<object, object>(current, key);
 if (session != null && !session.GetIsTracing())
 {
 count++;
@@ -1355,7 +1355,7 @@ await component.FireLog(connectionId, level, message, logType, _wkc()).Configure
         /// </summary>
         public virtual async System.Threading.Tasks.Task OnChannelClosedAsync(string connectionId, SshChannel2 channel)
         {
-CollectionHelper._aQd<string, SshChannel2>(channels, channel.GetLabel());
+CollectionHelper.Remove<string, SshChannel2>(channels, channel.GetLabel());
 if (component != null)
 {
 await component.FireSSHChannelClosed(connectionId, channel.GetLabel(), _wkc()).ConfigureAwait(false);
@@ -1367,7 +1367,7 @@ await component.FireSSHChannelClosed(connectionId, channel.GetLabel(), _wkc()).C
         /// </summary>
         public virtual async System.Threading.Tasks.Task OnChannelOpenedAsync(string connectionId, SshChannel2 channel)
         {
-CollectionHelper._wb<string, SshChannel2>(channels, channel.GetLabel(), channel);
+CollectionHelper.Put<string, SshChannel2>(channels, channel.GetLabel(), channel);
 if (component != null)
 {
 await component.FireSSHChannelOpened(connectionId, channel.GetLabel(), _wkc()).ConfigureAwait(false);
@@ -1415,7 +1415,7 @@ while (entries.MoveNext())
 SshChannel2 channel = (SshChannel2)entries.Current;
 if (channel != null)
 {
-CollectionHelper._aQd<string, SshChannel2>(channels, channel.GetLabel());
+CollectionHelper.Remove<string, SshChannel2>(channels, channel.GetLabel());
 }
 }
 if (component != null)

@@ -31,7 +31,7 @@ namespace AeadCiphers
 		/// <summary>The items joined with the separator (_JWb).</summary>
 		public static string _CZc(string separator, string[] items) { return _JWb(separator, items); }
 		/// <summary>Whether a listener's local host is an IPv6 address (it then binds IPv6).</summary>
-		public static bool _SyE(string host)
+		public static bool IsIPv6Address(string host)
 		{
 			System.Net.IPAddress address;
 			return !string.IsNullOrEmpty(host) && System.Net.IPAddress.TryParse(host, out address) && address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6;

@@ -40,11 +40,11 @@ namespace AeadCiphers
 		public static System.Threading.Tasks.Task ProcessEventsAsync(object syncRoot, int milliseconds) { return _pBD(syncRoot, milliseconds); }
 		public static System.Collections.IEnumerator GetEnumerator(System.Collections.ICollection items) { return Enumerate(items); }
 		/// <summary>The local port of a bound socket.</summary>
-		public static int _Ohc(Socket socket) { return socket.LocalEndPoint is IPEndPoint ep ? ep.Port : 0; }
+		public static int GetLocalPort(Socket socket) { return socket.LocalEndPoint is IPEndPoint ep ? ep.Port : 0; }
 		/// <summary>The local address of a bound socket.</summary>
-		public static string _JVB(Socket socket) { return socket.LocalEndPoint is IPEndPoint ep ? (ep.Address.IsIPv4MappedToIPv6 ? ep.Address.MapToIPv4() : ep.Address).ToString() : ""; }
+		public static string GetLocalAddress(Socket socket) { return socket.LocalEndPoint is IPEndPoint ep ? (ep.Address.IsIPv4MappedToIPv6 ? ep.Address.MapToIPv4() : ep.Address).ToString() : ""; }
 		/// <summary>The default host of a listener: the machine's name.</summary>
-		public static string _FGc() { return Dns.GetHostName(); }
+		public static string GetHostName() { return Dns.GetHostName(); }
 		/// <summary>Waits the given milliseconds for the state guarded by syncRoot to change.</summary>
 		public static System.Threading.Tasks.Task _pBD(object syncRoot, int milliseconds) { return System.Threading.Tasks.Task.Delay(milliseconds); }
 }

@@ -11,10 +11,10 @@ namespace FileTransfer
 		/// </summary>
 		public async Task CheckStateAsync(bool closeAll, bool abort)
 		{
-			IEnumerator keys = CollectionHelper._fGc(connections);
+			IEnumerator keys = CollectionHelper.Keys(connections);
 			while (keys.MoveNext())
 			{
-				SshConnectionBase connection = CollectionHelper._PPF<object, object>(connections, keys.Current) as SshConnectionBase;
+				SshConnectionBase connection = CollectionHelper.Get<object, object>(connections, keys.Current) as SshConnectionBase;
 				if (connection != null && (closeAll || !connection._7ee())) await connection.CloseAsync(false, abort).ConfigureAwait(false);
 			}
 		}
