@@ -305,15 +305,15 @@ namespace FileTransfer
         }
 
         /// <summary>
-        /// The list depends on feature checks in CipherTransform. When _sWA holds, the list leaves
-        /// out the curve25519, group18 and ML-KEM methods, and SHA-1 methods are added only if _6sb
-        /// also holds. When _8ZC holds instead, the list has no GSS methods at all. Otherwise every
+        /// The list depends on feature checks in CipherTransform. When IsFipsMode holds, the list leaves
+        /// out the curve25519, group18 and ML-KEM methods, and SHA-1 methods are added only if IsSha1Allowed
+        /// also holds. When IsRestrictedMode holds instead, the list has no GSS methods at all. Otherwise every
         /// method is offered. FilterKexAlgorithms rejects any name this list leaves out.
         /// </summary>
         public static string[] SupportedKexAlgorithms()
         {
             AlgorithmList algorithms = new AlgorithmList();
-            if (CipherTransform._sWA())
+            if (CipherTransform.IsFipsMode())
             {
                 algorithms.Add(DhGroup14Sha256Kex);
                 algorithms.Add(DhGroupExchangeSha256Kex);
@@ -329,14 +329,14 @@ namespace FileTransfer
                 algorithms.Add(GssNistp256Sha256Kex);
                 // The SHA-1 methods are added last so they come after the stronger methods in this
                 // branch.
-                if (CipherTransform._6sb())
+                if (CipherTransform.IsSha1Allowed())
                 {
                     algorithms.Add(DhGroup14Sha1Kex);
                     algorithms.Add(DhGroup1Sha1Kex);
                     algorithms.Add(DhGroupExchangeSha1Kex);
                 }
             }
-            else if (CipherTransform._8ZC())
+            else if (CipherTransform.IsRestrictedMode())
             {
                 algorithms.Add(DhGroup14Sha1Kex);
                 algorithms.Add(DhGroup14Sha256Kex);
@@ -442,26 +442,26 @@ namespace FileTransfer
             algorithms.Add(Aes256GcmName);
             algorithms.Add(AeadAes128GcmName);
             algorithms.Add(AeadAes256GcmName);
-            if (CipherTransform._nQC())
+            if (CipherTransform.IsTripleDesSupported())
             {
                 algorithms.Add(TripleDesCtrName);
                 algorithms.Add(TripleDesCbcName);
             }
-            if (CipherTransform._dYd())
+            if (CipherTransform.IsCast128Supported())
             {
                 algorithms.Add(Cast128CbcName);
             }
-            if (CipherTransform._bmd())
+            if (CipherTransform.IsBlowfishSupported())
             {
                 algorithms.Add(BlowfishCbcName);
             }
-            if (CipherTransform._ntb())
+            if (CipherTransform.IsArcfourSupported())
             {
                 algorithms.Add(ArcfourName);
                 algorithms.Add(Arcfour128Name);
                 algorithms.Add(Arcfour256Name);
             }
-            if (CipherTransform._Fdb())
+            if (CipherTransform.IsChaCha20Supported())
             {
                 algorithms.Add(ChaCha20Poly1305Name);
             }
@@ -470,14 +470,14 @@ namespace FileTransfer
 
         /// <summary>
         /// The RSA SHA-2 signatures and ECDSA are always present. Plain ssh-rsa, its certificate
-        /// form, DSS and the x509v3 names depend on _6sb. Ed25519 and Ed448 depend on _zX.
+        /// form, DSS and the x509v3 names depend on IsSha1Allowed. Ed25519 and Ed448 depend on IsEdDsaSupported.
         /// </summary>
         public static string[] SupportedHostKeys()
         {
             AlgorithmList algorithms = new AlgorithmList();
             algorithms.Add(RsaSha256SigName);
             algorithms.Add(RsaSha512SigName);
-            if (CipherTransform._6sb())
+            if (CipherTransform.IsSha1Allowed())
             {
                 algorithms.Add(SshRsaKeyName);
                 algorithms.Add(SshRsaCertName);
@@ -488,7 +488,7 @@ namespace FileTransfer
             algorithms.Add(EcdsaNistp256KeyName);
             algorithms.Add(EcdsaNistp384KeyName);
             algorithms.Add(EcdsaNistp521KeyName);
-            if (CipherTransform._zX())
+            if (CipherTransform.IsEdDsaSupported())
             {
                 algorithms.Add(Ed25519KeyName);
                 algorithms.Add(Ed448KeyName);
@@ -510,7 +510,7 @@ namespace FileTransfer
         }
 
         /// <summary>
-        /// MD5 depends on _OCe, RIPEMD-160 on _OSD and UMAC on _IBE. The SHA-1 and SHA-2 integrity
+        /// MD5 depends on IsMd5Supported, RIPEMD-160 on IsRipemd160Supported and UMAC on IsUmacSupported. The SHA-1 and SHA-2 integrity
         /// checks are always offered.
         /// </summary>
         public static string[] SupportedMacs()
@@ -518,7 +518,7 @@ namespace FileTransfer
             AlgorithmList algorithms = new AlgorithmList();
             algorithms.Add(HmacSha196Name);
             algorithms.Add(HmacSha1Name);
-            if (CipherTransform._OCe())
+            if (CipherTransform.IsMd5Supported())
             {
                 algorithms.Add(HmacMd5Name);
                 algorithms.Add(HmacMd596Name);
@@ -531,12 +531,12 @@ namespace FileTransfer
             algorithms.Add(HmacSha51296Name);
             algorithms.Add(HmacSha512EtmName);
             algorithms.Add(HmacSha51296EtmName);
-            if (CipherTransform._OSD())
+            if (CipherTransform.IsRipemd160Supported())
             {
                 algorithms.Add(HmacRipemd160Name);
                 algorithms.Add(HmacRipemd16096Name);
             }
-            if (CipherTransform._IBE())
+            if (CipherTransform.IsUmacSupported())
             {
                 algorithms.Add(Umac64Name);
                 algorithms.Add(Umac64EtmName);
@@ -699,7 +699,7 @@ namespace FileTransfer
         }
 
         /// <summary>
-        /// Both _6sb checks gate the same condition, so plain ssh-rsa, x509v3-sign-rsa and the DSS
+        /// Both IsSha1Allowed checks gate the same condition, so plain ssh-rsa, x509v3-sign-rsa and the DSS
         /// names are either all present or all absent. Unlike SupportedHostKeys, this list has no
         /// Ed448 and no RSA certificate name.
         /// </summary>
@@ -708,12 +708,12 @@ namespace FileTransfer
             AlgorithmList algorithms = new AlgorithmList();
             algorithms.Add(RsaSha256SigName);
             algorithms.Add(RsaSha512SigName);
-            if (CipherTransform._6sb())
+            if (CipherTransform.IsSha1Allowed())
             {
                 algorithms.Add(SshRsaKeyName);
                 algorithms.Add(X509RsaSigName);
             }
-            if (CipherTransform._6sb())
+            if (CipherTransform.IsSha1Allowed())
             {
                 algorithms.Add(SshDssKeyName);
                 algorithms.Add(X509DssSigName);
@@ -721,7 +721,7 @@ namespace FileTransfer
             algorithms.Add(EcdsaNistp256KeyName);
             algorithms.Add(EcdsaNistp384KeyName);
             algorithms.Add(EcdsaNistp521KeyName);
-            if (CipherTransform._zX())
+            if (CipherTransform.IsEdDsaSupported())
             {
                 algorithms.Add(Ed25519KeyName);
             }
