@@ -251,7 +251,7 @@ namespace FileTransfer
 			{
 				inputChunk = new byte[DefaultBlockSize];
 				Array.Copy(input, inputOffset, inputChunk, 0, remainder);
-				PaddingHelper._kt(inputChunk, remainder, DefaultBlockSize - remainder, _paddingMode);
+				PaddingHelper.PadBlock(inputChunk, remainder, DefaultBlockSize - remainder, _paddingMode);
 
 				status = ChecksumTypes._NHB(_keyHandle, inputChunk, inputChunk.Length, IntPtr.Zero, _iv, _ivLength, inputChunk, inputChunk.Length, out written, 0);
 				if (status != 0)
@@ -327,7 +327,7 @@ namespace FileTransfer
 			{
 				// Padding is removed only on the final call, and the result replaces the decrypted
 				// bytes from the output offset; the returned count becomes the unpadded length.
-				outputChunk = PaddingHelper._tKb(output, outputOffset, totalWritten, _paddingMode);
+				outputChunk = PaddingHelper.UnpadBlock(output, outputOffset, totalWritten, _paddingMode);
 				Array.Copy(outputChunk, 0, output, outputOffset, outputChunk.Length);
 				totalWritten = outputChunk.Length;
 			}

@@ -8,7 +8,7 @@ namespace FileTransfer
 	/// <summary>The names the async half uses for members of PaddingHelper.</summary>
 	partial class PaddingHelper
 	{
-		public static void _kt(byte[] buffer, int offset, int count, PaddingMode padding) { AeadCiphers.PaddingHelper.PadBlock(buffer, offset, count, padding); }
-		public static byte[] _tKb(byte[] buffer, int offset, int count, PaddingMode padding) { return AeadCiphers.PaddingHelper.UnpadBlock(buffer, offset, count, padding); }
+		public static void PadBlock(byte[] buffer, int offset, int count, PaddingMode padding) { AeadCiphers.PaddingHelper.PadBlock(buffer, offset, count, padding); }
+		public static byte[] UnpadBlock(byte[] buffer, int offset, int count, PaddingMode padding) { return AeadCiphers.PaddingHelper.UnpadBlock(buffer, offset, count, padding); }
 	}
 }
