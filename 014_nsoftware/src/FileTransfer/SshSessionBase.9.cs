@@ -107,7 +107,7 @@ namespace FileTransfer
 				await SendIgnoreAsync(true).ConfigureAwait(false);
 			} catch (SshException ex) {
 				// Errors with code 135 or MsgDisconnect are ignored here; any other is passed to
-				// _K6E and closing continues.
+				// SetPendingEventError and closing continues.
 				if (ex._Suc() != 135 && ex._Suc() != MsgDisconnect) {
 					_K6E(ex);
 				}

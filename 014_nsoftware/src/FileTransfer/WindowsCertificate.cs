@@ -160,7 +160,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
           if (import_to_curuser)
             flags |= 0x8000;
 
-          flags |= _Fub;
+          flags |= OpenExistingFlag;
 
           StoreHandle = NativeCertStore._91(flags, StringHelper._rKD(o));
           break;
@@ -228,11 +228,11 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
   protected internal override CertificateInfo FindCertificate(string issuer_dn, string serial_number, string thumbprint, byte[] skid, string subject)
   {
     _kbf = thumbprint;
-    _vPB = StringHelper._O1B(skid);
+    SubjectKeyId = StringHelper._O1B(skid);
 
     if (_xZd >= 6)
     {//These store types are not implemented in our crypto library
-      return base.FindCertificate(issuer_dn, serial_number, _kbf, _vPB, subject);
+      return base.FindCertificate(issuer_dn, serial_number, _kbf, SubjectKeyId, subject);
     }
 
     // A non-empty subject takes priority over every other criterion. Otherwise the issuer and
@@ -242,7 +242,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
       _certContext = CertLib.FindCertThumbprint(StoreHandle, subject_bytes);
       return BuildCertificateInfo(_certContext);
     }
-    _certContext = FindCertificateHandle(issuer_dn, serial_number, _kbf, _vPB);
+    _certContext = FindCertificateHandle(issuer_dn, serial_number, _kbf, SubjectKeyId);
     return BuildCertificateInfo(_certContext);
   }//end FindCertificate
 
@@ -357,7 +357,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     // Starts from the default value, so a certificate without exportable key material returns that
     // default rather than null.
     byte[] private_key = LicenseChecker._gtC;
-    KeyMaterial ekey = _zfd(cert_context);
+    KeyMaterial ekey = GetPublicKey(cert_context);
     if (ekey != null)
       private_key = ekey._gLe();
     return private_key;
@@ -365,7 +365,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
   public KeyMaterial GetCurrentCertificateKey()
   {
-    return _zfd(_certContext);
+    return GetPublicKey(_certContext);
   }
 
   private static AlgorithmList ReadExtensions(IntPtr cert_context)
@@ -510,13 +510,13 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
       await base.SendRequestAsync(callback, token);
       return;
     }
-    _K6E(null);
+    SetPendingEventError(null);
     int encoding_type = 65537;
     IntPtr cert_accessor = IntPtr.Zero;
     IntPtr previous_cert_accessor = IntPtr.Zero;
     while (true)
     {
-      _2QF();
+      ThrowPendingEventError();
       // Starts with a zero previous handle, so the first pass begins at the start of the store.
       // The loop ends when the search returns zero.
       cert_accessor = FindCertificateInStore(encoding_type, 0, previous_cert_accessor);
@@ -526,7 +526,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
       if (cert_accessor == IntPtr.Zero)
         break;
 
-      _2QF();
+      ThrowPendingEventError();
       string subjectDN = CertLib.GetSubject(cert_accessor);
       string issuerDN = CertLib.GetIssuer(cert_accessor);
       string serialNumber = CertLib.GetSerialNumber(cert_accessor);
@@ -543,7 +543,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
   public override byte[] GetChannelData(string hashAlgorithm)
   {
-    return _igF(hashAlgorithm, false);
+    return ExportCertificate(hashAlgorithm, false);
   }
 
   public byte[] CreateSignedRequest(string hashAlgorithm)
@@ -602,7 +602,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
   public override void OpenChannel(string subject, int serial_number, int not_before, int valid_days, CertificateHandle issuer, CertificateInfo issuer_info, AlgorithmList extensions, string hash_algorithm, int key_length, string key_algorithm, string option1, string option2, string option3)
   {
-    _uye(subject, serial_number, not_before, valid_days, hash_algorithm, key_length, true, key_algorithm);
+    CreateCertificate(subject, serial_number, not_before, valid_days, hash_algorithm, key_length, true, key_algorithm);
   }
 
   public override void ConfigureChannel(string subject, int serial_number, int not_before, int valid_days, CertificateHandle issuer, CertificateInfo issuer_info, AlgorithmList extensions, string hash_algorithm, int key_length, string key_algorithm, string option1, string option2)
@@ -610,9 +610,9 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     // The issuer's thumbprint and key id are stored here because SignCertificate later looks up
     // the issuer certificate with them.
     _kbf = issuer._osA();
-    _vPB = issuer._XQf();
+    SubjectKeyId = issuer._XQf();
     _certificateManager = issuer;
-    _uye(subject, serial_number, not_before, valid_days, hash_algorithm, key_length, false, key_algorithm);
+    CreateCertificate(subject, serial_number, not_before, valid_days, hash_algorithm, key_length, false, key_algorithm);
   }
 
   private CERT_INFO CreateDefaultCertInfo(CRYPT_BLOB cert_blob, int serial_number, int not_before, int not_after)
@@ -748,7 +748,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     WindowsCertificate issuer_store = (_certificateManager != null ? _certificateManager._F6d() as WindowsCertificate : this);
     IntPtr issuer_context = IntPtr.Zero;
     if (issuer_store != null) 
-      issuer_context = issuer_store.FindCertificateHandle("", "", this._kbf, this._vPB);
+      issuer_context = issuer_store.FindCertificateHandle("", "", this._kbf, this.SubjectKeyId);
 
     // Signing needs both an issuer context and its certificate info. Missing either ends in error
     // 144 before any key is touched.
@@ -806,7 +806,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     {//These store types are not implemented in WinSSL provider for CAPI 
       return base.CreateChannelHandle(secret_key_password, encryption_key);
     }
-    return _zfd(_certContext);
+    return GetPublicKey(_certContext);
   }
 
   #endregion store manipulating functions
@@ -860,7 +860,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
         if (match != null)
         {
           this._certContext = CreateCertificateContext(this._An(match._qRe));
-          this.SetNativeHandle(this._4rA(CertificateBase._eUF(match._qRe)));
+          this.SetNativeHandle(this.FindHandleBySubject(CertificateBase._eUF(match._qRe)));
         }
     }
 

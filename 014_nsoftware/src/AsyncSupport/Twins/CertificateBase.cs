@@ -22,7 +22,7 @@ namespace FileTransfer
 		public string _kbf { get { return Alias; } set { Alias = value; } }
 		public static int _tZ { get { return ErrorOpenFile; } }
 		protected internal byte[] _riD = AeadCiphers.EmptyBytes.Empty;
-		protected internal byte[] _vPB = AeadCiphers.EmptyBytes.Empty;
+		protected internal byte[] SubjectKeyId = AeadCiphers.EmptyBytes.Empty;
 		protected internal int _xZd;
 	}
 }

@@ -22,15 +22,15 @@ namespace FileTransfer
 		public CertificateModel.AlgorithmList _RKC { get { return Certificates; } set { Certificates = value; } }
 
 		/// <summary>Open-existing flag of the system store open call.</summary>
-		private const int _Fub = 0x4000;
+		private const int OpenExistingFlag = 0x4000;
 
 		private SshException pendingEventError;
 
 		/// <summary>Records (or, with null, clears) an error raised by an event handler during an enumeration.</summary>
-		private void _K6E(SshException error) { pendingEventError = error; }
+		private void SetPendingEventError(SshException error) { pendingEventError = error; }
 
-		/// <summary>Throws the error recorded by _K6E, if any.</summary>
-		private void _2QF()
+		/// <summary>Throws the error recorded by SetPendingEventError, if any.</summary>
+		private void ThrowPendingEventError()
 		{
 			SshException error = pendingEventError;
 			pendingEventError = null;
@@ -38,14 +38,14 @@ namespace FileTransfer
 		}
 
 		/// <summary>Public key of a certificate handle.</summary>
-		private KeyMaterial _zfd(IntPtr handle)
+		private KeyMaterial GetPublicKey(IntPtr handle)
 		{
 			if (handle == IntPtr.Zero) return null;
 			return new CertificateHandle(CertLib.GetDEREncoded(handle)).GetPublicKey();
 		}
 
 		/// <summary>The certificate of the store that matches name: DER, or PKCS#12 with its key when includePrivateKey is set.</summary>
-		private byte[] _igF(string name, bool includePrivateKey)
+		private byte[] ExportCertificate(string name, bool includePrivateKey)
 		{
 			IntPtr handle = CertLib.FindCert(StoreHandle, name, null, false);
 			if (handle == IntPtr.Zero) throw new SshException(272, "No matching certificate found in the certificate store.");
@@ -55,7 +55,7 @@ namespace FileTransfer
 		}
 
 		/// <summary>The handle of the store certificate whose subject matches, IntPtr.Zero when none.</summary>
-		private IntPtr _4rA(string subject)
+		private IntPtr FindHandleBySubject(string subject)
 		{
 			if (StoreHandle == IntPtr.Zero) return IntPtr.Zero;
 			return CertLib.FindCert(StoreHandle, subject, null, false);
@@ -71,7 +71,7 @@ namespace FileTransfer
 		/// self-signed, or issued by the issuer certificate ConfigureChannel set (which must carry
 		/// its private key).
 		/// </summary>
-		private void _uye(string subject, int serialNumber, int startDays, int validityDays, string hashAlgorithm, int keySize, bool selfSigned, string keyAlgorithm)
+		private void CreateCertificate(string subject, int serialNumber, int startDays, int validityDays, string hashAlgorithm, int keySize, bool selfSigned, string keyAlgorithm)
 		{
 			KeyHandle key = CertificateBuilder.CreateKeyHandle(string.IsNullOrEmpty(keyAlgorithm) ? "RSA" : keyAlgorithm, keySize);
 			CertificateHandle issuer = selfSigned ? null : _certificateManager;
