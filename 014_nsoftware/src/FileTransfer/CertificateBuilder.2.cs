@@ -763,7 +763,7 @@ namespace FileTransfer
 
 		public static void StoreCertificate(CertificateFileReader reader, byte[] data, string password)
 		{
-			_hVF(reader, data, false, password, null, null, null);
+			LoadCertificateData(reader, data, false, password, null, null, null);
 		}
 	}
 }

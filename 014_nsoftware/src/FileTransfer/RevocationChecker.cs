@@ -189,7 +189,7 @@ namespace FileTransfer
       bool flag = this.extraCertificates == null;
       if (flag)
       {
-        this.extraCertificates = CertificateBuilder._nEb(this.extraSource, this.extraIncluded);
+        this.extraCertificates = CertificateBuilder.GetStoreCertificates(this.extraSource, this.extraIncluded);
         this.RemoveExcluded(this.extraCertificates, this.excludedSubjects);
       }
       return this.extraCertificates;
@@ -493,7 +493,7 @@ namespace FileTransfer
           {
             int status = 0;
             int info = 0;
-            CertificateBuilder._DJF(chain[chain.Count - 1]._rPC(), ref status, ref info);
+            CertificateBuilder.CheckPlatformChain(chain[chain.Count - 1]._rPC(), ref status, ref info);
             flags[0] = status;
           }
           else
@@ -727,7 +727,7 @@ namespace FileTransfer
           {
             throw new SshException(280, "Failed to decode the issuer certificate");
           }
-          AlgorithmList list = reader._vY();
+          AlgorithmList list = reader.ListAllCertificates();
           for (int i = 0; i < list.Count; i++)
           {
             CertificateHandle candidate = new CertificateHandle(((CertificateHolder)list[i]).GetEncoded());

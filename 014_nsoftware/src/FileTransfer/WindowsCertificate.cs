@@ -162,7 +162,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
           flags |= OpenExistingFlag;
 
-          StoreHandle = NativeCertStore._91(flags, StringHelper._rKD(o));
+          StoreHandle = NativeCertStore.OpenSystemStore(flags, StringHelper._rKD(o));
           break;
         case 0x02:
         case 0x03:
@@ -556,16 +556,16 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     byte[] private_key_blob = LicenseChecker._gtC;
     try
     {
-      CertificateBuilder._ooC(GetKeyAlgorithm());
+      CertificateBuilder.GetKeyAlgorithmName(GetKeyAlgorithm());
       // If the key cannot be exported, the request is still packaged, with a null key pair in
       // place of the exported one.
-      private_key_blob = KeyProvider._Zwd(private_key_container, "Microsoft Software Key Storage Provider", CertificateBuilder._ooC(GetKeyAlgorithm()), "");
+      private_key_blob = KeyProvider._Zwd(private_key_container, "Microsoft Software Key Storage Provider", CertificateBuilder.GetKeyAlgorithmName(GetKeyAlgorithm()), "");
     }
     catch (Exception)
     {
       return CertificateBuilder.ExportPfx(request, hashAlgorithm, null, null, "2.16.840.1.101.3.4.1.42", "2.16.840.1.101.3.4.1.42");
     }
-    KeyHandle key_pair = CertificateBuilder._Tn(private_key_blob);
+    KeyHandle key_pair = CertificateBuilder.FromPkcs8(private_key_blob);
     return CertificateBuilder.ExportPfx(request, hashAlgorithm, key_pair, null, "2.16.840.1.101.3.4.1.42", "2.16.840.1.101.3.4.1.42");
   }
 
@@ -573,7 +573,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
   {
     string curKeyStorageProv = "Microsoft Platform Crypto Provider";
     /* convert to csp format */
-    byte[] key_blob = CertificateBuilder._8UC(kp);
+    byte[] key_blob = CertificateBuilder.ToPkcs8(kp);
     // Flag 32 is set only when the current store type is 1.
     uint flags = (this._xZd == 1) ? 32u : 0u;
     int keyUsage = kp._EwF() ? 2 : 1;
@@ -586,14 +586,14 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     // The key storage provider property is set on the certificate context before the key is
     // imported and the certificate is added to the store.
     CertMgrLib.CertSetCertificateContextProperty(props._ueD(), curKeyStorageProv, 0, 0, certContext);
-    KeyProvider._8UD(props._ueD(), key_blob, flags, keyUsage, curKeyStorageProv, CertificateBuilder._ooC(kp._zuC), certStorePassword);
+    KeyProvider._8UD(props._ueD(), key_blob, flags, keyUsage, curKeyStorageProv, CertificateBuilder.GetKeyAlgorithmName(kp._zuC), certStorePassword);
     AddCertificateToStore(certContext, storeType);
   }
 
   public CertificateFileReader CreateRequestResult(CertificateRequest request, string hashAlgorithm, string keyAlgorithm, string keyPassword, string encryptionAlgorithm, string macAlgorithm)
   {
     string curKeyStorageProv = "Microsoft Platform Crypto Provider";
-    KeyHandle key_pair = CertificateBuilder._Tn(KeyProvider._Zwd(GetChannelName(""), curKeyStorageProv, keyAlgorithm, keyPassword));
+    KeyHandle key_pair = CertificateBuilder.FromPkcs8(KeyProvider._Zwd(GetChannelName(""), curKeyStorageProv, keyAlgorithm, keyPassword));
     byte[] pfx = CertificateBuilder.ExportPfx(request, hashAlgorithm, key_pair, null, encryptionAlgorithm, macAlgorithm);
     CertificateFileReader result = new CertificateFileReader();
     CertificateBuilder.StoreCertificate(result, pfx, hashAlgorithm);

@@ -41,6 +41,6 @@ namespace FileTransfer
 		public static void SortCertificates(AlgorithmList certificates) { PkcsCertificates.SortCertificates(certificates); }
 
 		/// <summary>Loads store data (PFX, PEM, DER, ...) into reader.</summary>
-		private static void _hVF(CertificateFileReader reader, byte[] data, bool isFile, string password, PlatformKeyContainer storeInfo, bool[] isPem, int[] status) { PkcsCertificates._GWE(reader, data, isFile, password, storeInfo, isPem, status); }
+		private static void LoadCertificateData(CertificateFileReader reader, byte[] data, bool isFile, string password, PlatformKeyContainer storeInfo, bool[] isPem, int[] status) { PkcsCertificates._GWE(reader, data, isFile, password, storeInfo, isPem, status); }
 	}
 }
