@@ -104,7 +104,7 @@ namespace FileTransfer
 				string msg = "FileAttributes must be set to a valid value before attempting to update remote file properties.";
 				throw new SshException(1100, msg);
 			}
-			return await this.WaitForOperationAsync(_uGb, null).ConfigureAwait(false);
+			return await this.WaitForOperationAsync(UpdateAttributesQueryOp, null).ConfigureAwait(false);
 		}
 
 		internal async Task ValidateAttributesAsync()
@@ -115,7 +115,7 @@ namespace FileTransfer
 				string msg = "FileAttributes must be set to a valid value before attempting to update remote file properties.";
 				throw new SshException(1100, msg);
 			}
-			await this.WaitForOperationAsync(_pTb, null).ConfigureAwait(false);
+			await this.WaitForOperationAsync(UpdateAttributesOp, null).ConfigureAwait(false);
 		}
 
 		internal async Task<string> ValidateTransferAsync()
@@ -151,7 +151,7 @@ namespace FileTransfer
 					string msg = "You must set RemoteFile before attempting a download or upload.";
 					throw new SshException(1107, msg);
 				}
-				return await this.WaitForOperationAsync(_tvE, null).ConfigureAwait(false);
+				return await this.WaitForOperationAsync(UploadQueryOp, null).ConfigureAwait(false);
 			}
 			// Reached only when the channel type is neither 2 nor 3.
 			return "";
@@ -184,7 +184,7 @@ namespace FileTransfer
 					string msg = "You must set RemoteFile before attempting a download or upload.";
 					throw new SshException(1107, msg);
 				}
-				await this.WaitForOperationAsync(_uBD, null).ConfigureAwait(false);
+				await this.WaitForOperationAsync(UploadOp, null).ConfigureAwait(false);
 			}
 		}
 	}

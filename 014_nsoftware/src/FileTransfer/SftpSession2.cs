@@ -138,7 +138,7 @@ namespace FileTransfer
 	
 			ResetState();
 			InitializePathSeparator();
-			_EED(false);
+			SetLogSshPackets(false);
 		}
 
 		/// <summary>

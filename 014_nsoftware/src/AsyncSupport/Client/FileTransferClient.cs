@@ -23,8 +23,8 @@ namespace FileTransfer
 		private const int SendStringWithNameOp = 15;
 		private const int CheckRunningOperation = 16;   // check file exists
 		private const int RunVoidOp = 17;               // get attributes
-		private const int _pTb = 18;                    // update attributes
-		private const int _uGb = 19;
+		private const int UpdateAttributesOp = 18;                    // update attributes
+		private const int UpdateAttributesQueryOp = 19;
 		private const int SendVoidOp = 20;              // make directory
 		private const int SendStringOp = 21;
 		private const int SendVoidWithPathOp = 22;      // remove directory
@@ -33,8 +33,8 @@ namespace FileTransfer
 		private const int ListDirectoryOp = 25;
 		private const int SftpDownloadOp = 26;
 		private const int SftpDownloadQueryOp = 27;
-		private const int _uBD = 28;                    // upload
-		private const int _tvE = 29;
+		private const int UploadOp = 28;                    // upload
+		private const int UploadQueryOp = 29;
 		private const int SendOperationCode = 30;       // append
 		/// <summary>The status of an operation ended by a cancel.</summary>
 		public const int OperationCanceledCode = 1040;

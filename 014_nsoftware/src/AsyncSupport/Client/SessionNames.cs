@@ -34,7 +34,7 @@ namespace FileTransfer
 		/// <summary>CloseChannelInternal.</summary>
 		internal Task _2te(SshChannel2 channel) { return RemoveChannelAsync(channel); }
 		/// <summary>SetLogSshPackets: the packet logging of LogSSHPackets.</summary>
-		internal void _EED(bool value)
+		internal void SetLogSshPackets(bool value)
 		{
 			if (value)
 			{
