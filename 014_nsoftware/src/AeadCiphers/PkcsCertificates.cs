@@ -429,7 +429,7 @@ namespace AeadCiphers {
         return list;
       }
       list = new List<NativeCertificate>();
-      if (!EmptyBytes._bKE()) {
+      if (!EmptyBytes.IsMacOS()) {
         list.AddRange(LoadCertificatesFromStore("CA", StoreLocation.CurrentUser));
         if (includeMachineStore) {
           list.AddRange(LoadCertificatesFromStore("CA", StoreLocation.LocalMachine));
@@ -446,7 +446,7 @@ namespace AeadCiphers {
         return list;
       }
       list = new List<NativeCertificate>();
-      if (!EmptyBytes._bKE()) {
+      if (!EmptyBytes.IsMacOS()) {
         list.AddRange(LoadCertificatesFromStore("Root", StoreLocation.CurrentUser));
         if (includeMachineStore) {
           list.AddRange(LoadCertificatesFromStore("Root", StoreLocation.LocalMachine));
@@ -543,7 +543,7 @@ namespace AeadCiphers {
           List<NativeCertificate> roots = GetWindowsTrustedRootCas(includeMachineStore);
           CheckTrustAnchor(chain[chain.Length - 1]._ACf(), roots, status);
         }
-      } else if (EmptyBytes._bKE()) {
+      } else if (EmptyBytes.IsMacOS()) {
         if (IsCfAvailable()) {
           byte[][] encoded = new byte[chain.Length][];
           int result;

@@ -93,8 +93,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
   private bool asyncTransfer = true;
   private int maxOutstandingPackets = 32;
-  private byte[] serverEol = EmptyBytes._10A;
-  private byte[] localEol = EmptyBytes._XrA;
+  private byte[] serverEol = EmptyBytes.DefaultServerEol;
+  private byte[] localEol = EmptyBytes.LocalEol;
   private bool checkInterrupt = true;
   private int realTimeUploadAgeLimit = 1;
   private ScpIO.ObjectList transferQueue = new ScpIO.ObjectList();
@@ -184,8 +184,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
     asyncTransfer = true;
     preserveFileTime = false;
     maxOutstandingPackets = 32;
-    serverEol = EmptyBytes._10A;
-    localEol = EmptyBytes._XrA;
+    serverEol = EmptyBytes.DefaultServerEol;
+    localEol = EmptyBytes.LocalEol;
     realTimeUpload = false;
     checkInterrupt = true;
     realTimeUploadAgeLimit = 1;
@@ -1527,7 +1527,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
           // Names that start with the root separator are used as given. Any other name is joined
           // onto remotePath.
-          if (requestTarget.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+          if (requestTarget.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes.RemotePathSeparator),
            System.StringComparison.Ordinal)) {
             filePath = requestTarget;
           }
@@ -1554,7 +1554,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         case 6: {
           string filePath = "";
 
-          if (requestTarget.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+          if (requestTarget.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes.RemotePathSeparator),
            System.StringComparison.Ordinal)) {
             filePath = requestTarget;
           }
@@ -1572,7 +1572,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         case 7: {
           string newPath = requestTarget;
 
-          if (!requestTarget.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+          if (!requestTarget.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes.RemotePathSeparator),
            System.StringComparison.Ordinal)) {
             newPath = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, newPath);
           }
@@ -1829,7 +1829,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
   // Returns the file's attributes.
   private SftpAttributes QueryAttributes(string e, bool o) {
-    if (! e.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+    if (! e.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes.RemotePathSeparator),
      System.StringComparison.Ordinal)) {
       e = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, e);
     }
@@ -2039,14 +2039,14 @@ internal class SftpClient : SshClientSession, IServerEvents {
   public void CopyRemoteFile() {
     string source = remoteFile;
 
-    if (! source.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+    if (! source.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes.RemotePathSeparator),
      System.StringComparison.Ordinal)) {
       source = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, remoteFile);
     }
 
     string target = copyTargetPath;
 
-    if (! target.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+    if (! target.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes.RemotePathSeparator),
      System.StringComparison.Ordinal)) {
       target = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, copyTargetPath);
     }
@@ -2070,7 +2070,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     try {
       string sourcePath = remoteFile;
 
-      if (! sourcePath.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+      if (! sourcePath.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes.RemotePathSeparator),
        System.StringComparison.Ordinal)) {
         sourcePath = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, remoteFile);
       }
@@ -2088,7 +2088,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
       string targetPath = copyTargetPath;
 
-      if (! targetPath.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+      if (! targetPath.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes.RemotePathSeparator),
        System.StringComparison.Ordinal)) {
         targetPath = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, copyTargetPath);
       }
@@ -2605,7 +2605,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     DataEventArgs request = ProtocolHelpers.CreateOpenRequest(directory, fileName, ((append) ? 4 : 3), 0, NegotiatedProtocolVersion, transferMode, resumeEnabled, allowBackslash,
-     EmptyBytes._0j, _KVC());
+     EmptyBytes.RemotePathSeparator, _KVC());
 
     return SendAndReceive( request, 102, 0, "Open remote file")._W9e();
   }
@@ -2626,7 +2626,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     DataEventArgs request = ProtocolHelpers.CreateOpenRequest(remotePath, e, currentAction, o, NegotiatedProtocolVersion, transferMode, resumeEnabled, allowBackslash,
-     EmptyBytes._0j, _KVC());
+     EmptyBytes.RemotePathSeparator, _KVC());
     DataEventArgs reply = SendAndReceive( request, 102, 0, "Open remote file");
     TransferTask task = new TransferTask( e, reply._W9e());
 
@@ -2881,7 +2881,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               }
 
               string statPath = task.GetFileName();
-              if (! statPath.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+              if (! statPath.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes.RemotePathSeparator),
                System.StringComparison.Ordinal)) {
                 statPath = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, task.GetFileName());
               }
@@ -2899,7 +2899,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             else if (task.PendingQueue._CGd() == 3 && (! task.PendingQueue._f4B())) {
               /* Open remote file */
               DataEventArgs open = ProtocolHelpers.CreateOpenRequest(remotePath, task.GetFileName(), currentAction, startByte, NegotiatedProtocolVersion,
-               transferMode, resumeEnabled, allowBackslash, EmptyBytes._0j, _KVC());
+               transferMode, resumeEnabled, allowBackslash, EmptyBytes.RemotePathSeparator, _KVC());
 
               SendPacket( open);
               task.PendingQueue._Bdd( requestId);
@@ -3622,7 +3622,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
                 string statPath = task.GetFileName();
 
-                if (! statPath.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+                if (! statPath.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes.RemotePathSeparator),
                  System.StringComparison.Ordinal)) {
                   statPath = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, task.GetFileName());
                 }
@@ -3649,7 +3649,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               }
 
               DataEventArgs open = ProtocolHelpers.CreateOpenRequest(remotePath, task.GetFileName(), currentAction, startByte, NegotiatedProtocolVersion,
-               transferMode, resumeEnabled, allowBackslash, EmptyBytes._0j, _KVC());
+               transferMode, resumeEnabled, allowBackslash, EmptyBytes.RemotePathSeparator, _KVC());
 
               SendPacket( open);
               task.PendingQueue._Bdd( requestId);
@@ -4422,7 +4422,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     if (! _0k()) {
       return false;
     }
-    if (! e.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes._0j),
+    if (! e.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes.RemotePathSeparator),
      System.StringComparison.Ordinal)) {
       e = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, e);
     }

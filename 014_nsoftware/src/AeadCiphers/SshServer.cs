@@ -51,7 +51,7 @@ namespace AeadCiphers {
       // SSHVersionPattern is set to, or the reset throws.
       SetServerSshVersion("SSH-2.0-RaldaRix Daemon 2026");
       SetUtf8Names(true);
-      _hGE(EmptyBytes._10A);
+      _hGE(EmptyBytes.DefaultServerEol);
       # endregion
 
     }

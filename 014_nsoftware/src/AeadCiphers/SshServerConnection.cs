@@ -1016,7 +1016,7 @@ namespace AeadCiphers
               }
             } while (promptIndex < GetPrompts().Count);
           }
-          else if (EmptyBytes._5rC && BufferHelper._IuF(method, "gssapi-with-mic") && EmptyBytes._pNE()) {
+          else if (EmptyBytes.GssapiWithMicAvailable && BufferHelper._IuF(method, "gssapi-with-mic") && EmptyBytes._pNE()) {
             AuthenticateGssApiWithMic(user, service, request, success, partial, methods);
           }
         }

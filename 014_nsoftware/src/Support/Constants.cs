@@ -18,13 +18,13 @@ namespace AeadCiphers
 		public static readonly byte[] DefaultEncoding = Empty;
 		public static readonly byte[] DefaultNewline = Encoding.ASCII.GetBytes("\r\n");
 		/// <summary>The server end-of-line assumed for text transfers until the server names one.</summary>
-		public static readonly byte[] _10A = Encoding.ASCII.GetBytes("\r\n");
+		public static readonly byte[] DefaultServerEol = Encoding.ASCII.GetBytes("\r\n");
 		/// <summary>The end-of-line of the local platform.</summary>
-		public static readonly byte[] _XrA = Encoding.ASCII.GetBytes(Environment.NewLine);
+		public static readonly byte[] LocalEol = Encoding.ASCII.GetBytes(Environment.NewLine);
 		/// <summary>SCP control lines end with a line feed.</summary>
 		public static readonly byte[] Newline = Encoding.ASCII.GetBytes("\n");
 		/// <summary>The remote path separator.</summary>
-		public static readonly string _0j = "/";
+		public static readonly string RemotePathSeparator = "/";
 
 		/// <summary>FIPS-compliant mode; off unless enabled through the licensed setting.</summary>
 		public static bool FipsMode;
@@ -34,11 +34,11 @@ namespace AeadCiphers
 		public static bool LimitDhGroupSize;
 		public static bool SkipMac;
 		/// <summary>GSSAPI with MIC is offered only where the platform has it.</summary>
-		public static readonly bool _5rC = OperatingSystem.IsWindows();
+		public static readonly bool GssapiWithMicAvailable = OperatingSystem.IsWindows();
 
 		public static bool IsWindows() { return OperatingSystem.IsWindows(); }
 		public static bool _pNE() { return OperatingSystem.IsWindows(); }
-		public static bool _bKE() { return OperatingSystem.IsMacOS(); }
+		public static bool IsMacOS() { return OperatingSystem.IsMacOS(); }
 
 		/// <summary>The lock object of a certificate provider.</summary>
 		protected internal object SyncRoot;

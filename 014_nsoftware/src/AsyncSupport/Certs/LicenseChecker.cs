@@ -28,13 +28,13 @@ namespace FileTransfer
 		public static byte[] DefaultOutputHeader { get { return DefaultNewline; } }
 
 		/// <summary>CR LF.</summary>
-		public static byte[] CrLf { get { return _10A; } }
-		public static byte[] DefaultRemoteEncodedPath { get { return _10A; } }
-		public static byte[] _SUA { get { return _10A; } }
+		public static byte[] CrLf { get { return DefaultServerEol; } }
+		public static byte[] DefaultRemoteEncodedPath { get { return DefaultServerEol; } }
+		public static byte[] _SUA { get { return DefaultServerEol; } }
 
 		/// <summary>This machine's line end.</summary>
-		public static byte[] DefaultLocalEncodedPath { get { return _XrA; } }
-		public static byte[] _coc { get { return _XrA; } }
+		public static byte[] DefaultLocalEncodedPath { get { return LocalEol; } }
+		public static byte[] _coc { get { return LocalEol; } }
 
 		/// <summary>LF.</summary>
 		public static byte[] _RsB { get { return Newline; } }
@@ -42,11 +42,11 @@ namespace FileTransfer
 		// ---------- paths ----------
 
 		/// <summary>The remote root and path separator, "/".</summary>
-		public static string PathRoot { get { return _0j; } }
-		public static string PathSeparator { get { return _0j; } }
-		public static string RootPath { get { return _0j; } }
-		public static string Slash { get { return _0j; } }
-		public static string _5hC { get { return _0j; } }
+		public static string PathRoot { get { return RemotePathSeparator; } }
+		public static string PathSeparator { get { return RemotePathSeparator; } }
+		public static string RootPath { get { return RemotePathSeparator; } }
+		public static string Slash { get { return RemotePathSeparator; } }
+		public static string _5hC { get { return RemotePathSeparator; } }
 
 		// ---------- platform and FIPS settings ----------
 
@@ -56,11 +56,11 @@ namespace FileTransfer
 		public static bool LimitDhKeySize { get { return LimitDhGroupSize; } }
 
 		/// <summary>Whether GSSAPI (Kerberos) authentication is offered: on Windows.</summary>
-		public static bool GssapiSupported { get { return _5rC; } }
+		public static bool GssapiSupported { get { return GssapiWithMicAvailable; } }
 		public static bool IsGssapiAvailable() { return _pNE(); }
 
 		/// <summary>Whether the platform security API, the TLS provider SSLProvider 1 selects, is available: on Windows.</summary>
-		public static bool _46c { get { return _5rC; } }
+		public static bool _46c { get { return GssapiWithMicAvailable; } }
 
 		/// <summary>Whether this Windows version supports TLS 1.3 in the platform provider: -1 until checked, then 0 or 1.</summary>
 		public static int _6jE = -1;

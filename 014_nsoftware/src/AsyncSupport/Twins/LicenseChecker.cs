@@ -11,7 +11,7 @@ namespace FileTransfer
 		public static bool _Kqf { get { return FipsMode; } set { FipsMode = value; } }
 		public static bool _SDF { get { return LegacyKeySizes; } set { LegacyKeySizes = value; } }
 		public static int CertificateStoreErrorCode { get { return ErrorNotPfx; } }
-		public static bool IsApplePlatform() { return _bKE(); }
+		public static bool IsApplePlatform() { return IsMacOS(); }
 		public static int NotSupportedErrorCode { get { return ErrorStoreType; } }
 		public static bool _gLc() { return _pNE(); }
 		public static byte[] _gtC { get { return _jxF; } }
