@@ -86,7 +86,7 @@ namespace AeadCiphers
 			maxLineLength = 2048;
 			_MtF(0);
 			// Larger buffer defaults are applied only when the protocol level is 6 or higher.
-			if(ProtocolConstants._gac() >= 6)
+			if(ProtocolConstants.GetOsMajorVersion() >= 6)
 			{
 				SetSendBufferSize(65536);
 				SetReceiveBufferSize(DefaultReceiveBufferSize);

@@ -40,7 +40,7 @@ namespace AeadCiphers
 
 		private string command = "";
 
-		private string lineEnding = ProtocolConstants._3Ye;
+		private string lineEnding = ProtocolConstants.TerminalLineEnding;
 
 		private string exitSignal = "";
 
@@ -66,7 +66,7 @@ namespace AeadCiphers
 			BytesSent = 0L;
 			Step = 0;
 			command = "";
-			lineEnding = ProtocolConstants._3Ye;
+			lineEnding = ProtocolConstants.TerminalLineEnding;
 			StdinFile = "";
 			StdinSource = null;
 		}

@@ -79,9 +79,9 @@ namespace AeadCiphers
 		public const string Newline = "\n";
 		public static readonly byte[] NewlineBytes = Encoding.ASCII.GetBytes(Newline);
 		/// <summary>The line ending sent after terminal input.</summary>
-		public const string _3Ye = "\r\n";
+		public const string TerminalLineEnding = "\r\n";
 
 		/// <summary>The major version of the operating system.</summary>
-		public static int _gac() { return Environment.OSVersion.Version.Major; }
+		public static int GetOsMajorVersion() { return Environment.OSVersion.Version.Major; }
 	}
 }
