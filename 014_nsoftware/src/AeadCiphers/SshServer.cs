@@ -466,7 +466,7 @@ namespace AeadCiphers {
       } else if (e._CO("AltSSHCertStoreType")) {
         // Alternate certificates are indexed from 1, so alternate 0 is list entry 1. An
         // out-of-range index reads and writes as a no-op returning an empty string.
-        int intCount = e._GMD() + 1;
+        int intCount = e.GetIndexNumber() + 1;
         if (intCount >= serverIdentities.Count) {
           return "";
         }
@@ -476,7 +476,7 @@ namespace AeadCiphers {
           ((NativeCertificate) serverIdentities[intCount])._KWb(e._pT());
         }
       } else if (e._CO("AltSSHCertStore")) {
-        int intCount = e._GMD() + 1;
+        int intCount = e.GetIndexNumber() + 1;
         if (intCount >= serverIdentities.Count) {
           return "";
         }
@@ -486,7 +486,7 @@ namespace AeadCiphers {
           ((NativeCertificate) serverIdentities[intCount])._nhc(BufferHelper._rlA(e._5lc()));
         }
       } else if (e._CO("AltSSHCertStorePassword")) {
-        int intCount = e._GMD() + 1;
+        int intCount = e.GetIndexNumber() + 1;
         if (intCount >= serverIdentities.Count) {
           return "";
         }
@@ -496,7 +496,7 @@ namespace AeadCiphers {
           ((NativeCertificate) serverIdentities[intCount])._aZC(e._5lc());
         }
       } else if (e._CO("AltSSHCertSubject")) {
-        int intCount = e._GMD() + 1;
+        int intCount = e.GetIndexNumber() + 1;
         if (intCount >= serverIdentities.Count) {
           return "";
         }

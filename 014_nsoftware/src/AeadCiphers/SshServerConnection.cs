@@ -1058,8 +1058,8 @@ namespace AeadCiphers
       // Supported mechanism
       string oid = client.IsKerberos() ? "1.2.840.113554.1.2.2" : "1.3.6.1.4.1.311.2.2.10";
       GssApiToken token = new GssApiToken();
-      token._2H(oid);
-      response._Kpc(token._lXd());
+      token.SetMechanismOid(oid);
+      response._Kpc(token.EncodeMechanismOid());
 
       // The target name is used as the SPN only when the mechanism is Kerberos.
       string spn = client.IsKerberos() ? this.GetTargetName() : "";

@@ -62,7 +62,7 @@ namespace AeadCiphers
 		public string _apF() { return index; }
 
 		/// <summary>The bracket index as a number, -1 when there is none.</summary>
-		public int _GMD()
+		public int GetIndexNumber()
 		{
 			return int.TryParse(index, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : -1;
 		}
@@ -252,10 +252,10 @@ namespace AeadCiphers
 		}
 
 		public string GetMechanismOid() { return oid; }
-		public void _2H(string value) { oid = value ?? ""; }
+		public void SetMechanismOid(string value) { oid = value ?? ""; }
 
 		/// <summary>The DER encoding of the mechanism OID.</summary>
-		public byte[] _lXd()
+		public byte[] EncodeMechanismOid()
 		{
 			AsnWriter writer = new AsnWriter(AsnEncodingRules.DER);
 			writer.WriteObjectIdentifier(oid);

@@ -24,7 +24,7 @@ namespace AeadCiphers
 		/// <summary>The configuration name (the SSLNegotiated* settings are asked of the connection by it).</summary>
 		public string _p0b() { return GetName(); }
 		/// <summary>The bracket index as a number (-1: none).</summary>
-		public int _QrD() { return _GMD(); }
+		public int _QrD() { return GetIndexNumber(); }
 		/// <summary>The bracket index: the connection id of a per-connection setting.</summary>
 		public string GetConnectionId() { return GetIndex(); }
 		public bool IsGetter() { return IsQuery(); }
