@@ -1177,7 +1177,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
     switch (e._lRA(offset)) {
       case FxpRead: {
-        reader._SjF();
+        reader.SkipByte();
         reader._5Ad();
         handle = reader._W9e();
         fileOffset = reader._udb();
@@ -1187,7 +1187,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       }
 
       case FxpWrite: {
-        reader._SjF();
+        reader.SkipByte();
         reader._5Ad();
         handle = reader._W9e();
         fileOffset = reader._udb();
@@ -1202,21 +1202,21 @@ internal class SftpClient : SshClientSession, IServerEvents {
       }
 
       case FxpStat: {
-        reader._SjF();
+        reader.SkipByte();
         reader._5Ad();
         builder._ruc(" (Path=" + reader._lDF( "UTF-8") + ")");
         break;
       }
 
       case FxpLstat: {
-        reader._SjF();
+        reader.SkipByte();
         reader._5Ad();
         builder._ruc(" (Path=" + reader._lDF( "UTF-8") + ")");
         break;
       }
 
       case FxpData: {
-        reader._SjF();
+        reader.SkipByte();
         reader._5Ad();
         builder._ruc(" (Len=" + reader._5Ad() + ")");
         if(!includeFileData) {
@@ -1226,7 +1226,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       }
 
       case FxpHandle: {
-        reader._SjF();
+        reader.SkipByte();
         reader._5Ad();
         handle = reader._W9e();
         builder._ruc(" (Handle=" + BufferHelper._OiC(handle) + ")");
@@ -1234,14 +1234,14 @@ internal class SftpClient : SshClientSession, IServerEvents {
       }
 
       case FxpOpen: {
-        reader._SjF();
+        reader.SkipByte();
         reader._5Ad();
         builder._ruc(" (Path=" + reader._lDF( "UTF-8") + ")");
         break;
       }
 
       case FxpClose: {
-        reader._SjF();
+        reader.SkipByte();
         reader._5Ad();
         handle = reader._W9e();
         builder._ruc(" (Handle=" + BufferHelper._OiC(handle) + ")");
@@ -4577,7 +4577,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
           // Builds the packet over packetBuffer. Resetting readPhase and lengthBytesRead below
           // lets the next prefix start cleanly, even when it arrives in the same call.
           DataEventArgs packet = new DataEventArgs( packetBuffer, 0, packetLength);
-          packet._SjF(); /* to the packet type */
+          packet.SkipByte(); /* to the packet type */
 
           // Incoming packets are kept in sorted order rather than arrival order. ReceivePacket and
           // the pipelined loops always take element 0 and compare its request id with the lowest

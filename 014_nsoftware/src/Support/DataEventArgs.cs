@@ -43,7 +43,7 @@ namespace AeadCiphers
 		public void Rewind() { position = 0; }
 		public void _zRA() { position = 0; }
 		public void Skip(int count) { position += count; }
-		public void _SjF() { position++; }
+		public void SkipByte() { position++; }
 		public void SkipString() { position += 4 + ReadIntAt(position); }
 
 		/// <summary>Empties the buffer.</summary>
