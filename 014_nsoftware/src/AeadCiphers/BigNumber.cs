@@ -70,7 +70,7 @@ namespace AeadCiphers
 			for (int i = 0; i < count; i++)
 			{
 				RandomGenerator._HvD(buffer, 0, 4);
-				value.Digits[i] = (uint)BufferHelper._7Bc(buffer);
+				value.Digits[i] = (uint)BufferHelper.ReadUInt32(buffer);
 			}
 			value.Length = count;
 			value.Positive = true;

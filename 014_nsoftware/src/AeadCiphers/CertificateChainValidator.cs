@@ -269,7 +269,7 @@ namespace AeadCiphers
         string[] required = BufferHelper._FXe(allowedUsages, ",");
         string[] present = BufferHelper._FXe(chain[0]._ZWB(), ",");
         for (int i = 0; i < required.Length; i++) {
-          if (!BufferHelper._z0C(present, required[i])) {
+          if (!BufferHelper.ContainsIgnoreCase(present, required[i])) {
             flags[0] |= 16;
             if (certFlags != null) {
               certFlags[i] |= 8;

@@ -737,11 +737,11 @@ namespace AeadCiphers
 	    // armor is the fallback.
 	    try
 	    {
-	      requestDer = BufferHelper._Jub(request, "NEW CERTIFICATE REQUEST");
+	      requestDer = BufferHelper.Dearmor(request, "NEW CERTIFICATE REQUEST");
 	    }
 	    catch
 	    {
-	      requestDer = BufferHelper._Jub(request, "CERTIFICATE REQUEST");
+	      requestDer = BufferHelper.Dearmor(request, "CERTIFICATE REQUEST");
 	    }
 
 	    // The decoded request must fit into 2048 bytes, or the decode fails and throws.

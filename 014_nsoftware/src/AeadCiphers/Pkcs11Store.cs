@@ -68,8 +68,8 @@ namespace AeadCiphers
 				ThreadWaiter._1rf(Attributes, KeyIdKey, der.GetChild(10).ReadValue());
 				ThreadWaiter._1rf(Attributes, CertNameKey, BufferHelper._1fB(der.GetChild(11).ReadValue()));
 				// Object handles are stored as decimal text and read back as ulong.
-				ThreadWaiter._1rf(Attributes, PrivateKeyHandleKey, (ulong) BufferHelper._mEB(BufferHelper._5Ib(der.GetChild(12).ReadValue())));
-				ThreadWaiter._1rf(Attributes, PublicKeyHandleKey, (ulong) BufferHelper._mEB(BufferHelper._5Ib(der.GetChild(13).ReadValue())));
+				ThreadWaiter._1rf(Attributes, PrivateKeyHandleKey, (ulong) BufferHelper.ParseULong(BufferHelper._5Ib(der.GetChild(12).ReadValue())));
+				ThreadWaiter._1rf(Attributes, PublicKeyHandleKey, (ulong) BufferHelper.ParseULong(BufferHelper._5Ib(der.GetChild(13).ReadValue())));
 
 				if (der.GetChildCount() > 14)
 					ThreadWaiter._1rf(Attributes, CertSubjectKey, der.GetChild(14).ReadValue());
@@ -77,7 +77,7 @@ namespace AeadCiphers
 				// The PEM field holds either a certificate or a bare public key.
 				if (publicKeyPem.StartsWith("-----BEGIN CERTIFICATE-----", StringComparison.Ordinal))
 				{
-					Entry = new CertificateEntry2(BufferHelper._Jub(BufferHelper._rlA(publicKeyPem), "CERTIFICATE"));
+					Entry = new CertificateEntry2(BufferHelper.Dearmor(BufferHelper._rlA(publicKeyPem), "CERTIFICATE"));
 					LoadedCertificate = Entry.Certificate;
 				}
 				else

@@ -644,7 +644,7 @@ namespace AeadCiphers {
       }
       // If the digest call throws, the empty default digest is kept and an empty string results. A
       // null digest also returns an empty string.
-      return BufferHelper._tRE(BufferHelper._9MD(8, digest, TagNone, digest.Length));
+      return BufferHelper._tRE(BufferHelper.Encode(8, digest, TagNone, digest.Length));
     }
 
     protected internal static byte[] UnwrapEnvelope(byte[] data) {
@@ -796,8 +796,8 @@ namespace AeadCiphers {
       // written in hex into the DEK-Info header so the same key and IV can be rebuilt on read.
       byte[] salt = CryptoEngine._DxF(8);
       byte[] encrypted = EncryptWith3Des(data, password, salt, false);
-      string headers = "Proc-Type: 4,ENCRYPTED\r\nDEK-Info: DES-EDE3-CBC," + BufferHelper._5Ib(BufferHelper._IlB(8, salt, true)) + "\r\n\r\n";
-      return BufferHelper._tWA(encrypted, label, 5, 64, headers);
+      string headers = "Proc-Type: 4,ENCRYPTED\r\nDEK-Info: DES-EDE3-CBC," + BufferHelper._5Ib(BufferHelper.Encode(8, salt, true)) + "\r\n\r\n";
+      return BufferHelper.Armor(encrypted, label, 5, 64, headers);
     }
 
     private static PrivateKeyInfo2 RsaToAsnKeyInfo(RSAParameters parameters) {

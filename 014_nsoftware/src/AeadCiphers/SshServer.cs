@@ -120,7 +120,7 @@ namespace AeadCiphers {
       }
 
       try {
-        return SshAlgorithms.FilterAlgorithms(publicKeyAlgorithms, "public key", BufferHelper._0hF(certTypes));
+        return SshAlgorithms.FilterAlgorithms(publicKeyAlgorithms, "public key", BufferHelper.ToStringArray(certTypes));
       } catch (EngineException) {
         return new string[0];
       }

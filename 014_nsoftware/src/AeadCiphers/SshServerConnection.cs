@@ -822,7 +822,7 @@ namespace AeadCiphers
           string[] allowedMethods = BufferHelper._FXe(methods[0], ",");
           bool hasSignature = false;
 
-          bool supported = BufferHelper._z0C((object[]) allowedMethods, method);
+          bool supported = BufferHelper.ContainsIgnoreCase((object[]) allowedMethods, method);
 
           // Client was using an authentication method that isn't supported
           if (!supported) {
@@ -847,7 +847,7 @@ namespace AeadCiphers
 
             // Check that the client's public key algorithm is enabled.
             if (enabledAlgorithms.Length > 0) {
-              supported = BufferHelper._z0C((object[]) enabledAlgorithms, algorithm);
+              supported = BufferHelper.ContainsIgnoreCase((object[]) enabledAlgorithms, algorithm);
               if (!supported) {
                 LogInfo("Cannot perform public key authentication: Client used a public key signature algorithm that is not enabled (client: " + algorithm + " server: " + BufferHelper._JWb(",", enabledAlgorithms) + ")");
                 algorithmEnabled = false;
@@ -857,10 +857,10 @@ namespace AeadCiphers
             byte[] keyBlob = request._W9e();
             string b64key;
             if (IsCertificateAlgorithm(algorithm)) {
-              b64key = BufferHelper._tRE(BufferHelper._8tA(keyBlob, "CERTIFICATE", 4));
+              b64key = BufferHelper._tRE(BufferHelper.Armor(keyBlob, "CERTIFICATE", 4));
             }
             else {
-              b64key = BufferHelper._tRE(BufferHelper._8tA(keyBlob, "SSH2 PUBLIC KEY", 4));
+              b64key = BufferHelper._tRE(BufferHelper.Armor(keyBlob, "SSH2 PUBLIC KEY", 4));
             }
 
             if (algorithmEnabled) {

@@ -88,8 +88,8 @@ namespace AeadCiphers
 			return Encoding.ASCII.GetBytes(text);
 		}
 
-		public static byte[] _9MD(int codec, byte[] data, int offset, int length) { return Encode(codec, data, offset, length, false); }
-		public static byte[] _IlB(int codec, byte[] data, bool upper) { return Encode(codec, data, 0, data == null ? 0 : data.Length, upper); }
+		public static byte[] Encode(int codec, byte[] data, int offset, int length) { return Encode(codec, data, offset, length, false); }
+		public static byte[] Encode(int codec, byte[] data, bool upper) { return Encode(codec, data, 0, data == null ? 0 : data.Length, upper); }
 
 		/// <summary>Base64 of the bytes, as ASCII bytes; with lineBreaks the text wraps at 76.</summary>
 		public static byte[] _WDE(byte[] data, bool lineBreaks)
@@ -190,7 +190,7 @@ namespace AeadCiphers
 		/// <paramref name="lineLength"/> and an END line. Four dashes give the RFC 4716 style
 		/// ("---- BEGIN X ----"), five the PEM style.
 		/// </summary>
-		public static byte[] _tWA(byte[] data, string label, int dashes, int lineLength, string headers)
+		public static byte[] Armor(byte[] data, string label, int dashes, int lineLength, string headers)
 		{
 			string d = new string('-', dashes);
 			string sp = dashes == 4 ? " " : "";
@@ -206,8 +206,8 @@ namespace AeadCiphers
 			return Encoding.ASCII.GetBytes(sb.ToString());
 		}
 
-		public static byte[] _8tA(byte[] data, string label, int dashes) { return _tWA(data, label, dashes, 64, null); }
-		public static byte[] ToPem(byte[] data, string label) { return _tWA(data, label, 5, 64, null); }
+		public static byte[] Armor(byte[] data, string label, int dashes) { return Armor(data, label, dashes, 64, null); }
+		public static byte[] ToPem(byte[] data, string label) { return Armor(data, label, 5, 64, null); }
 		public static byte[] EncodePem(byte[] data, string label) { return ToPem(data, label); }
 		public static byte[] _ttD(byte[] data, string label) { return ToPem(data, label); }
 
@@ -215,7 +215,7 @@ namespace AeadCiphers
 		/// The body of the first armored block with the given label, decoded; data without such a
 		/// block is returned as it is.
 		/// </summary>
-		public static byte[] _Jub(byte[] data, string label)
+		public static byte[] Dearmor(byte[] data, string label)
 		{
 			if (data == null) return EmptyBytes.Empty;
 			string text = Encoding.ASCII.GetString(data);
@@ -286,7 +286,7 @@ namespace AeadCiphers
 		public static long _70A(byte[] data, int offset, int length) { return ReadBigEndian(data, offset, length); }
 		public static int ReadInt32(byte[] data, int offset) { return (int)ReadBigEndian(data, offset, 4); }
 		public static int _ZGd(byte[] data, int offset) { return ReadInt32(data, offset); }
-		public static uint _7Bc(byte[] data) { return (uint)ReadBigEndian(data, 0, 4); }
+		public static uint ReadUInt32(byte[] data) { return (uint)ReadBigEndian(data, 0, 4); }
 
 		public static long ReadLittleEndian(byte[] data, int offset, int length)
 		{
@@ -360,7 +360,7 @@ namespace AeadCiphers
 
 		public static long ParseLong(string s) { return ParseLong(s, 10); }
 		public static long ParseLong(string s, int radix) { return Convert.ToInt64(s.Trim(), radix); }
-		public static ulong _mEB(string s) { return ulong.Parse(s.Trim(), CultureInfo.InvariantCulture); }
+		public static ulong ParseULong(string s) { return ulong.Parse(s.Trim(), CultureInfo.InvariantCulture); }
 
 		/// <summary>A fresh identifier for generated names.</summary>
 		public static string NewId() { return Guid.NewGuid().ToString("N"); }
@@ -434,7 +434,7 @@ namespace AeadCiphers
 		public static bool Contains(string[] items, string item) { return ContainsItem(items, item); }
 
 		/// <summary>Case-insensitive membership test.</summary>
-		public static bool _z0C(object[] items, string item)
+		public static bool ContainsIgnoreCase(object[] items, string item)
 		{
 			if (items == null) return false;
 			foreach (object o in items)
@@ -445,7 +445,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>The string items of a list as an array.</summary>
-		public static string[] _0hF(ObjectList list)
+		public static string[] ToStringArray(ObjectList list)
 		{
 			string[] result = new string[list.Count];
 			for (int i = 0; i < result.Length; i++) result[i] = (string)list[i];
@@ -462,6 +462,6 @@ namespace AeadCiphers
 		public static bool EqualsIgnoreCase(string a, string b) { return BufferHelper.EqualsIgnoreCase(a, b); }
 		public static string[] Split(string s, string delimiter, bool trim) { return BufferHelper.SplitList(s, delimiter, trim, false); }
 		public static string Join(string[] items, string separator) { return BufferHelper.JoinArray(items, separator); }
-		public static string[] ToStringArray(ObjectList list) { return BufferHelper._0hF(list); }
+		public static string[] ToStringArray(ObjectList list) { return BufferHelper.ToStringArray(list); }
 	}
 }

@@ -26,7 +26,7 @@ namespace AeadCiphers
 		public static string Join(string separator, string[] items, int start, int count) { return JoinRange(separator, items, start, count); }
 		public static int ReadInt32(byte[] data, int offset, int length) { return ReadIntBytes(data, offset, length); }
 		public static bool Matches(string a, string b) { return AlgorithmEquals(a, b); }
-		public static byte[] EncodePem(byte[] data, string label, int dashes) { return _8tA(data, label, dashes); }
+		public static byte[] EncodePem(byte[] data, string label, int dashes) { return Armor(data, label, dashes); }
 		public static string ToHex(byte[] data) { return ToHexString(data, 0, data.Length, false); }
 		/// <summary>The items joined with the separator (_JWb).</summary>
 		public static string _CZc(string separator, string[] items) { return _JWb(separator, items); }

@@ -21,12 +21,12 @@ namespace AeadCiphers
 		public static byte[] _JSE(long value) { return LongToBytes(value); }
 		public static byte[] _JSE(long value, int length) { return LongToBytes(value, length); }
 		public static byte[] _NPA(byte[] a, byte[] b) { return Concat(a, b); }
-		public static string[] _QLf(ObjectList list) { return _0hF(list); }
+		public static string[] _QLf(ObjectList list) { return ToStringArray(list); }
 		public static byte[] _RpF(int length) { return EncodeLength(length); }
 		public static byte[] _ahE(int value) { return IntToBytes(value); }
 		public static byte[] _ahE(int value, int length) { return IntToBytes(value, length); }
 		public static bool _i4e(string a, string b) { return EqualsIgnoreCase(a, b); }
-		public static uint _uOD(byte[] data) { return _7Bc(data); }
+		public static uint _uOD(byte[] data) { return ReadUInt32(data); }
 		public static long ToInt64(byte[] data, int offset, int length) { return ReadBigEndian(data, offset, length); }
 		public static string ToHexString(byte[] data) { return _OiC(data); }
 		public static string AsciiToString(byte[] b) { return AeadCiphers.BufferHelper._5Ib(b); }
@@ -34,13 +34,13 @@ namespace AeadCiphers
 		public static byte[] DecodeData(int codec, byte[] data) { return AeadCiphers.BufferHelper.DecodeText(codec, data); }
 		public static string DecodeUtf8(byte[] b) { return AeadCiphers.BufferHelper._1fB(b); }
 		public static string EncodeBase64(byte[] data) { return AeadCiphers.BufferHelper.ToBase64(data); }
-		public static byte[] EncodeHex(int codec, byte[] data, bool upper) { return AeadCiphers.BufferHelper._IlB(codec, data, upper); }
+		public static byte[] EncodeHex(int codec, byte[] data, bool upper) { return AeadCiphers.BufferHelper.Encode(codec, data, upper); }
 		public static void EnsureNotEmpty(byte[] data) { AeadCiphers.BufferHelper.Discard(data); }
 		public static string FormatPem(byte[] b) { return AeadCiphers.BufferHelper.AsText(b); }
 		public static bool IsDerEncoded(byte[] data) { return AeadCiphers.BufferHelper.IsBinary(data); }
 		public static string NewUniqueId() { return AeadCiphers.BufferHelper.NewId(); }
 		public static string TrimValue(string s) { return AeadCiphers.BufferHelper.TrimText(s); }
-		public static byte[] WrapPem(byte[] data, string label, int dashes, int lineLength, string headers) { return AeadCiphers.BufferHelper._tWA(data, label, dashes, lineLength, headers); }
+		public static byte[] WrapPem(byte[] data, string label, int dashes, int lineLength, string headers) { return AeadCiphers.BufferHelper.Armor(data, label, dashes, lineLength, headers); }
 		public static bool _0S(byte[] data) { return AeadCiphers.BufferHelper.IsBase64(data); }
 		public static byte[] _6oE(string s) { return AeadCiphers.BufferHelper.ToBytes(s); }
 		public static byte[] _6oE(int value) { return AeadCiphers.BufferHelper.ToBytes(value); }
@@ -50,7 +50,7 @@ namespace AeadCiphers
 		public static string _Iq(string s, int start, int end) { return AeadCiphers.BufferHelper.SubstringRange(s, start, end); }
 		public static string _Kpf(byte[] b) { return AeadCiphers.BufferHelper._5Ib(b); }
 		public static string[] _LCD(string s, string delimiter) { return AeadCiphers.BufferHelper._FXe(s, delimiter); }
-		public static byte[] _MZD(byte[] data, string label) { return AeadCiphers.BufferHelper._Jub(data, label); }
+		public static byte[] _MZD(byte[] data, string label) { return AeadCiphers.BufferHelper.Dearmor(data, label); }
 		public static byte[] _O1B(byte[] data) { return AeadCiphers.BufferHelper._uqc(data); }
 		public static bool _SFf(byte[] data) { return AeadCiphers.BufferHelper._xQd(data); }
 		public static byte[] _VGb(byte[] data, string label) { return AeadCiphers.BufferHelper._ttD(data, label); }
