@@ -487,7 +487,7 @@ namespace AeadCiphers {
 							pair.Certificate = GetEntry(j).Certificate;
 							GetEntry(j).Pair = pair;
 							GetEntry(j).Certificate = null;
-							paired._a0(j);
+							paired.Add(j);
 						}
 					}
 				}
@@ -495,10 +495,10 @@ namespace AeadCiphers {
 			// Each recorded index is shifted by the entries with a higher index that were already
 			// moved in front of it. Each paired entry is moved to the front, so paired entries
 			// come before the rest.
-			for (int k = paired._a3E() - 1; k >= 0; k--) {
-				int index = paired._y1E(k);
-				for (int m = k + 1; m < paired._a3E(); m++) {
-					if (paired._y1E(m) > paired._y1E(k)) {
+			for (int k = paired.GetCount() - 1; k >= 0; k--) {
+				int index = paired.GetAt(k);
+				for (int m = k + 1; m < paired.GetCount(); m++) {
+					if (paired.GetAt(m) > paired.GetAt(k)) {
 						index++;
 					}
 				}
@@ -506,7 +506,7 @@ namespace AeadCiphers {
 				entries.RemoveAt(index);
 				entries._0Qd(entry, 0);
 			}
-			return paired._a3E() > 0;
+			return paired.GetCount() > 0;
 		}
 
 		ScpIO.ObjectList entries = new ScpIO.ObjectList();

@@ -896,7 +896,7 @@ namespace AeadCiphers
 				var count = this.Certificates.Count;
 				for (int index = 0; index < count; index++)
 				{
-					CertificateEntry entry = (CertificateEntry)Certificates._oRf(index);
+					CertificateEntry entry = (CertificateEntry)Certificates.GetAt(index);
 					if (GetSubjectName(entry.Certificate).Equals(Alias))
 					{
 						found = entry;

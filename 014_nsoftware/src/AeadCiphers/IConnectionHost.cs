@@ -143,7 +143,7 @@ namespace AeadCiphers
 
 		public void SendLine(object connectionId, string line)
 		{
-			GetConnection(connectionId)._feE(TextEncoder._iOC(line + _lQC));
+			GetConnection(connectionId)._feE(TextEncoder.GetBytes(line + _lQC));
 		}
 
 		public void SendReply(object connectionId, StreamAdapter stream)
@@ -603,15 +603,15 @@ namespace AeadCiphers
 			bool[] accept = new bool[]{Connections.Count < MaxConnections};
 			// A client must be absent from the block list and present in the allow list; blocking
 			// wins when an address matches both.
-			accept[0] = !IsClientBlocked(ThreadWaiter._LFB(socket)) && IsClientAllowed(ThreadWaiter._LFB(socket));
+			accept[0] = !IsClientBlocked(ThreadWaiter.GetRemoteAddress(socket)) && IsClientAllowed(ThreadWaiter.GetRemoteAddress(socket));
 			// The array lets the listener change the decision, and accept[0] after this call is
 			// the final answer.
-			CheckClient(ThreadWaiter._LFB(socket), ThreadWaiter._77D(socket), accept);
+			CheckClient(ThreadWaiter.GetRemoteAddress(socket), ThreadWaiter.GetRemotePort(socket), accept);
 			if(accept[0])
 			{
 				// The ID joins the socket hash code with a helper suffix, so two sockets that
 				// share a hash code can still get different keys.
-				string connectionId = ((object) socket).GetHashCode().ToString() + ScpIO.ArrayHelper._zKf();
+				string connectionId = ((object) socket).GetHashCode().ToString() + ScpIO.ArrayHelper.NextId();
 				ConnectionBase connection = CreateConnection(socket, connectionId);
 				// Every server-wide setting is copied onto the connection before it goes into the
 				// table, so a connection is never reachable with half its settings applied.
@@ -796,7 +796,7 @@ namespace AeadCiphers
 				}
 				if(IsHostName(pattern))
 				{
-					foreach(string resolved in ThreadWaiter._3Xc(pattern))
+					foreach(string resolved in ThreadWaiter.ResolveHostAddresses(pattern))
 					{
 						if(resolved.Equals(address))
 						{
@@ -825,7 +825,7 @@ namespace AeadCiphers
 				}
 				if(IsHostName(pattern))
 				{
-					foreach(string resolved in ThreadWaiter._3Xc(pattern))
+					foreach(string resolved in ThreadWaiter.ResolveHostAddresses(pattern))
 					{
 						if(resolved.Equals(address))
 						{

@@ -493,7 +493,7 @@ namespace AeadCiphers {
               ObjectList entries = bundle.GetAllCertificates();
               for (int j = 0; j < entries._zPf(); j++)
               {
-                CertificateParser certificate = ((CertificateEntry2)entries._oRf(j)).Structure;
+                CertificateParser certificate = ((CertificateEntry2)entries.GetAt(j)).Structure;
                 cached.Add(new NativeCertificate(certificate._AIf()));
               }
               CertificateCache._k9(path, cached);

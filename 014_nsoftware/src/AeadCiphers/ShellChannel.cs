@@ -414,7 +414,7 @@ namespace AeadCiphers
 			{
 				return false;
 			}
-			bool matched = ByteQueue2._UFd(output, pattern);
+			bool matched = ByteQueue2.Contains(output, pattern);
 			if (!matched)
 			{
 				int length;
@@ -428,7 +428,7 @@ namespace AeadCiphers
 				{
 					byte[] trimmed = new byte[length];
 					ArrayHelper._KtC(output, 0, trimmed, 0, length);
-					matched = ByteQueue2._UFd(trimmed, pattern);
+					matched = ByteQueue2.Contains(trimmed, pattern);
 				}
 			}
 			return matched;

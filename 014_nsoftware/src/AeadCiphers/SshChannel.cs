@@ -544,7 +544,7 @@ namespace AeadCiphers
 		}
 		public void SetReceiveBlocked(bool blocked)
 		{
-			receiveBuffer._MAd(blocked);
+			receiveBuffer.SetBlocked(blocked);
 		}
 		
 		protected internal virtual void OnPacket(DataEventArgs packet)

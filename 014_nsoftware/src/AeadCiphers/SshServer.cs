@@ -1027,7 +1027,7 @@ namespace AeadCiphers {
     /// more.
     /// </summary>
     public virtual void OnChannelClosed(string cid, SshChannel chan) {
-      ThreadWaiter._9Tb(channels, chan._W3f());
+      ThreadWaiter.Remove(channels, chan._W3f());
       if (enclosingControl != null) {
         enclosingControl.FireSSHChannelClosed(cid, chan._W3f());
       }
@@ -1078,7 +1078,7 @@ namespace AeadCiphers {
       while (en.MoveNext()) {
         SshChannel chan = (SshChannel) en.Current;
         if (chan != null) {
-          ThreadWaiter._9Tb(channels, chan._W3f());
+          ThreadWaiter.Remove(channels, chan._W3f());
         }
       }
       if (enclosingControl != null) {

@@ -26,7 +26,7 @@ namespace ScpIO
 		public void RemoveItem(object item) { Remove(item); }
 		public void _BuC(object item) { Add(item); }
 		public void _07b(int index) { RemoveAt(index); }
-		public object _oRf(int index) { return this[index]; }
+		public object GetAt(int index) { return this[index]; }
 		public int _zPf() { return Count; }
 	}
 
@@ -52,7 +52,7 @@ namespace ScpIO
 		public static long NowMillis() { return CurrentTimeMillis(); }
 
 		/// <summary>A process-wide counter, as text, to keep generated ids unique.</summary>
-		public static string _zKf() { return Interlocked.Increment(ref idCounter).ToString(); }
+		public static string NextId() { return Interlocked.Increment(ref idCounter).ToString(); }
 	}
 
 	/// <summary>
@@ -125,7 +125,7 @@ namespace AeadCiphers
 		public static object Get(Hashtable table, object key) { return key == null ? null : table[key]; }
 		public static object GetValue(Hashtable table, object key) { return Get(table, key); }
 		public static object _0NC(Hashtable table, object key) { return Get(table, key); }
-		public static void _9Tb(Hashtable table, object key) { lock (table.SyncRoot) table.Remove(key); }
+		public static void Remove(Hashtable table, object key) { lock (table.SyncRoot) table.Remove(key); }
 		public static bool ContainsKey(Hashtable table, object key) { return key != null && table.ContainsKey(key); }
 		public static int Count(Hashtable table) { return table.Count; }
 		public static int _PZC(Hashtable table) { return table.Count; }
@@ -159,7 +159,7 @@ namespace AeadCiphers
 		public static bool _SNC(Hashtable table, object key) { return ContainsKey(table, key); }
 
 		/// <summary>The addresses a host name resolves to; nothing when it does not resolve.</summary>
-		public static string[] _3Xc(string host)
+		public static string[] ResolveHostAddresses(string host)
 		{
 			try
 			{
@@ -175,14 +175,14 @@ namespace AeadCiphers
 		}
 
 		/// <summary>The remote address of a connected socket.</summary>
-		public static string _LFB(Socket socket)
+		public static string GetRemoteAddress(Socket socket)
 		{
 			IPEndPoint ep = socket.RemoteEndPoint as IPEndPoint;
 			return ep == null ? "" : (ep.Address.IsIPv4MappedToIPv6 ? ep.Address.MapToIPv4() : ep.Address).ToString();
 		}
 
 		/// <summary>The remote port of a connected socket.</summary>
-		public static int _77D(Socket socket)
+		public static int GetRemotePort(Socket socket)
 		{
 			IPEndPoint ep = socket.RemoteEndPoint as IPEndPoint;
 			return ep == null ? 0 : ep.Port;
@@ -298,7 +298,7 @@ namespace AeadCiphers
 			return IndexOf(ToArray(), pattern);
 		}
 
-		public void _MAd(bool value) { blocked = value; }
+		public void SetBlocked(bool value) { blocked = value; }
 		public bool IsBlocked() { return blocked; }
 
 		public static bool BytesEqual(byte[] a, byte[] b) { return BufferHelper.BytesEqual(a, b); }
@@ -327,7 +327,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>True when the pattern occurs anywhere in the data.</summary>
-		public static bool _UFd(byte[] data, byte[] pattern) { return IndexOf(data, pattern) >= 0; }
+		public static bool Contains(byte[] data, byte[] pattern) { return IndexOf(data, pattern) >= 0; }
 	}
 
 	/// <summary>
@@ -380,7 +380,7 @@ namespace AeadCiphers
 
 	internal static class TextEncoder
 	{
-		public static byte[] _iOC(string text) { return BufferHelper.GetBytes(text); }
+		public static byte[] GetBytes(string text) { return BufferHelper.GetBytes(text); }
 	}
 
 	/// <summary>
@@ -390,9 +390,9 @@ namespace AeadCiphers
 	{
 		private readonly List<int> items = new List<int>();
 
-		public void _a0(int value) { items.Add(value); }
-		public int _a3E() { return items.Count; }
-		public int _y1E(int index) { return items[index]; }
+		public void Add(int value) { items.Add(value); }
+		public int GetCount() { return items.Count; }
+		public int GetAt(int index) { return items[index]; }
 	}
 
 	/// <summary>

@@ -329,8 +329,8 @@ namespace AeadCiphers
 					Socket accepted;
 					try { accepted = l.Accept(); }
 					catch (SocketException) { break; }
-					string address = ThreadWaiter._LFB(accepted);
-					int port = ThreadWaiter._77D(accepted);
+					string address = ThreadWaiter.GetRemoteAddress(accepted);
+					int port = ThreadWaiter.GetRemotePort(accepted);
 					bool[] accept = new bool[] { CanAcceptConnection() };
 					OnConnectionRequest(address, port, accept);
 					HandleConnectionRequest(address, port, accept);

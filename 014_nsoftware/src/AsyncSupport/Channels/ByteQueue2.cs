@@ -12,7 +12,7 @@ namespace AeadCiphers
 		public ByteQueue2 _aAC(int start, int end) { return Remove(start, end); }
 		public void _jhA() { Clear(); }
 		public int _klf(byte[] pattern) { return IndexOf(pattern); }
-		public void _ngd(bool value) { _MAd(value); }
-		public static bool _TGd(byte[] data, byte[] pattern) { return _UFd(data, pattern); }
+		public void _ngd(bool value) { SetBlocked(value); }
+		public static bool _TGd(byte[] data, byte[] pattern) { return Contains(data, pattern); }
 	}
 }

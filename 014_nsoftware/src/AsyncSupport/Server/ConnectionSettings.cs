@@ -73,7 +73,7 @@ namespace FileTransfer
 		/// <summary>The text encoder of the line a server sends to a connection.</summary>
 		protected internal static class LineTextEncoder
 		{
-			public static byte[] GetBytes(string text) { return AeadCiphers.TextEncoder._iOC(text); }
+			public static byte[] GetBytes(string text) { return AeadCiphers.TextEncoder.GetBytes(text); }
 		}
 
 		/// <summary>The listener's own settings: the address family it binds and its timer tick.</summary>

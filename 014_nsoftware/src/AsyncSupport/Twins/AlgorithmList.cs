@@ -11,8 +11,8 @@ namespace CertificateModel
 	/// <summary>The names the async half uses for members of AlgorithmList.</summary>
 	partial class AlgorithmList
 	{
-		public object Get(int index) { return _oRf(index); }
+		public object Get(int index) { return GetAt(index); }
 		public void _iIf(object item, int index) { InsertAt(item, index); }
-		public object _TvB(int index) { return _oRf(index); }
+		public object _TvB(int index) { return GetAt(index); }
 	}
 }

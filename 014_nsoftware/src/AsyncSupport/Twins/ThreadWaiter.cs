@@ -43,8 +43,8 @@ namespace AeadCiphers
 			catch (ArgumentException) { return new System.Net.IPAddress[0]; }
 		}
 		/// <summary>The remote address of an accepted socket.</summary>
-		public static string _8X(System.Net.Sockets.Socket socket) { return AeadCiphers.ThreadWaiter._LFB(socket); }
+		public static string _8X(System.Net.Sockets.Socket socket) { return AeadCiphers.ThreadWaiter.GetRemoteAddress(socket); }
 		/// <summary>The remote port of an accepted socket.</summary>
-		public static int _bEF(System.Net.Sockets.Socket socket) { return AeadCiphers.ThreadWaiter._77D(socket); }
+		public static int _bEF(System.Net.Sockets.Socket socket) { return AeadCiphers.ThreadWaiter.GetRemotePort(socket); }
 	}
 }
