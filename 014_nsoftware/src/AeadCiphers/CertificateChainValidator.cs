@@ -462,8 +462,8 @@ namespace AeadCiphers
       }
       if (single.CertStatus == RevocationCrl) {
         if (!BufferHelper._02A(date)) {
-          DateTime validationTime = DateFormatter._9Vc(date);
-          DateTime revocationTime = DateFormatter._I2E(single.Revocation.RevocationTime, new string[] { "yyyyMMddHHmmss" }, true);
+          DateTime validationTime = DateFormatter.Parse(date);
+          DateTime revocationTime = DateFormatter.ParseExact(single.Revocation.RevocationTime, new string[] { "yyyyMMddHHmmss" }, true);
           if (revocationTime.CompareTo(validationTime) > 0) {
             return;
           }
@@ -526,8 +526,8 @@ namespace AeadCiphers
           for (int j = 0; j < crl._2rc.Count; j++) {
             if (PkcsCertificates._ZAB((byte[])crl._2rc[j], serial)) {
               if (!BufferHelper._02A(date)) {
-                DateTime validationTime = DateFormatter._9Vc(date);
-                DateTime revocationTime = DateFormatter._I2E((string)crl._o3D[j], new string[] { "yyyyMMddHHmmss" }, true);
+                DateTime validationTime = DateFormatter.Parse(date);
+                DateTime revocationTime = DateFormatter.ParseExact((string)crl._o3D[j], new string[] { "yyyyMMddHHmmss" }, true);
                 if (revocationTime.CompareTo(validationTime) > 0) {
                   break;
                 }

@@ -790,7 +790,7 @@ namespace AeadCiphers
 			foreach(string entry in BufferHelper._FXe(allowedClients, ","))
 			{
 				string pattern = entry.Trim();
-				if(FileMaskMatcher._P7C(address, pattern))
+				if(FileMaskMatcher.MatchesIgnoreCase(address, pattern))
 				{
 					return true;
 				}
@@ -819,7 +819,7 @@ namespace AeadCiphers
 			foreach(string entry in BufferHelper._FXe(blocked, ","))
 			{
 				string pattern = entry.Trim();
-				if(FileMaskMatcher._P7C(address, pattern))
+				if(FileMaskMatcher.MatchesIgnoreCase(address, pattern))
 				{
 					return true;
 				}

@@ -75,7 +75,7 @@ namespace AeadCiphers {
     }
 
     public static DateFormatter CreateEncodedString(int tag, string value) {
-      return DateFormatter._fRe(value, tag == Sha384KeyTypeId)._kdB();
+      return DateFormatter.ParseAsn1Time(value, tag == Sha384KeyTypeId)._kdB();
     }
 
     public static DistinguishedNameSequence DecodeBase64Buffer(string text) {

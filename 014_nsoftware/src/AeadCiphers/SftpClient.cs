@@ -2494,8 +2494,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
             currentEntryAttributes = attributes;
             DirectoryEntry entry = new DirectoryEntry( longName, fileName, attributes.IsDirectory, attributes.IsSymlink, attributes.Size, FormatTime( attributes.CreateTime));
 
-            entry._l2f( FormatTime( attributes.AccessTime));
-            entry._OgA( attributes.GetPermissions());
+            entry.SetAccessTime( FormatTime( attributes.AccessTime));
+            entry.SetPermissions( attributes.GetPermissions());
 
             // Owner and group are numeric only when they parse as integers. Other values are left
             // off the entry.
@@ -3057,7 +3057,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                           ProtocolHelpers.NormalizeNewlines( output, chunk, serverEol, localEol, state);
                           task.SetStatusCode( state[0]);
                         } else {
-                          output._MaB( chunk);
+                          output.WriteBytes( chunk);
                         }
                       }
 
@@ -3311,7 +3311,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                       task.SetStatusCode( state[0]);
                     }
                     else {
-                      output._MaB( chunk);
+                      output.WriteBytes( chunk);
                     }
                   }
 
@@ -3481,7 +3481,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               // For a plain upload from a stream, the total includes the skipped startByte, so
               // percent counts from the file start. A stream whose length cannot be read leaves
               // the total unset.
-              primary.SetBytesDone( uploadStream._FUb() + ((currentAction == 4) ? startByte : 0));
+              primary.SetBytesDone( uploadStream.GetPosition() + ((currentAction == 4) ? startByte : 0));
             }
             catch (System.Exception) {
             }
@@ -3666,7 +3666,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 int read = task.GetSourceStream().
                   _Lcd(buffer, 0, buffer.Length);
                 if (read <= 0) {
-                  if (realTimeUpload && task.GetProgressHandler()._rHE(
+                  if (realTimeUpload && task.GetProgressHandler().GetRemainingDelayAsInt(
                     DateFormatter._Upc()) > 0) {
                     continue; /* wait for more data */
                   }
@@ -4048,7 +4048,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
             primary.AttachSource( "", uploadStream, OwnsTransferStreams);
             try {
-              primary.SetBytesDone( uploadStream._FUb() + ((currentAction == 4) ? startByte : 0));
+              primary.SetBytesDone( uploadStream.GetPosition() + ((currentAction == 4) ? startByte : 0));
             }
             catch (System.IO.IOException) {
             }
@@ -4117,7 +4117,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 int read = task.GetSourceStream()._Lcd(
                  buffer, 0, buffer.Length);
                 if (read <= 0) {
-                  if (realTimeUpload && task.GetProgressHandler()._rHE(DateFormatter._Upc())
+                  if (realTimeUpload && task.GetProgressHandler().GetRemainingDelayAsInt(DateFormatter._Upc())
                         > 0) {
                     continue; /* wait for more data */
                   }

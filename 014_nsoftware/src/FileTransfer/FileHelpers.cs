@@ -537,7 +537,7 @@ namespace FileTransfer
         // The held CR plus a leading LF in this chunk form one CRLF: the replacement is written
         // and the LF is skipped.
         if (@if && ce[0] == 13 && o.Length > 0 && o[0] == 10) {
-          e.WriteBytes(by);
+                    CertificateCallNames.WriteBytes(e, by);
           @do = 1;
         } else {
           e.WriteByte(ce[0]);
@@ -561,7 +561,7 @@ namespace FileTransfer
         }
 
         if (@in) {
-          e.WriteBytes(by);
+                    CertificateCallNames.WriteBytes(e, by);
           @do = @do + @as.Length;
         } else if (@if && o[@do] == 13 && @do + 1 == o.Length) {
           ce[0] = 13;

@@ -10,8 +10,8 @@ namespace ScpIO
 {
 	/// <summary>
 	/// A stream over an inner .NET stream, with the extra calls the transfer code uses
-	/// (Available, Seek to an offset, write-all, and the obfuscated aliases _Lcd read, _MaB
-	/// write-all, _Pub seek, _FUb position, _ZwE close). Subclasses set InnerStream.
+	/// (Available, Seek to an offset, write-all, and the obfuscated aliases _Lcd read, WriteBytes
+	/// write-all, _Pub seek, GetPosition position, _ZwE close). Subclasses set InnerStream.
 	/// </summary>
 	internal class StreamAdapter : Stream
 	{
@@ -87,9 +87,9 @@ namespace ScpIO
 		}
 
 		public int _Lcd(byte[] buffer, int offset, int count) { return Read(buffer, offset, count); }
-		public void _MaB(byte[] buffer) { Write(buffer, 0, buffer.Length); }
+		public void WriteBytes(byte[] buffer) { Write(buffer, 0, buffer.Length); }
 		public void _Pub(long offset) { Seek(offset); }
-		public long _FUb() { return CanSeek ? Position : 0L; }
+		public long GetPosition() { return CanSeek ? Position : 0L; }
 		public void _ZwE() { Close(); }
 		public long GetLength() { return CanSeek ? Length : 0L; }
 
@@ -301,7 +301,7 @@ namespace AeadCiphers
 
 	/// <summary>
 	/// A point in time (milliseconds since 1970-01-01 UTC, like java.util.Date) with .NET-style
-	/// formatting. Start and _nTE make deadlines; GetRemainingDelay and _rHE tell how long is
+	/// formatting. Start and _nTE make deadlines; GetRemainingDelay and GetRemainingDelayAsInt tell how long is
 	/// left until one.
 	/// </summary>
 	internal partial class DateFormatter
@@ -348,16 +348,16 @@ namespace AeadCiphers
 
 		/// <summary>Milliseconds from <paramref name="now"/> until this deadline (negative when past).</summary>
 		public long GetRemainingDelay(DateFormatter now) { return millis - now.millis; }
-		public int _rHE(DateFormatter now) { return (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, GetRemainingDelay(now))); }
+		public int GetRemainingDelayAsInt(DateFormatter now) { return (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, GetRemainingDelay(now))); }
 
 		/// <summary>Parses a date and time given in invariant-culture text.</summary>
-		public static DateTime _9Vc(string text)
+		public static DateTime Parse(string text)
 		{
 			return DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
 		}
 
 		/// <summary>Parses with the given exact formats; with utc the text is taken as UTC.</summary>
-		public static DateTime _I2E(string text, string[] formats, bool utc)
+		public static DateTime ParseExact(string text, string[] formats, bool utc)
 		{
 			DateTimeStyles style = utc ? DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal : DateTimeStyles.AssumeLocal;
 			return DateTime.ParseExact(text.TrimEnd('Z'), formats, CultureInfo.InvariantCulture, style);
@@ -367,9 +367,9 @@ namespace AeadCiphers
 		/// An ASN.1 time text: UTCTime ("yyMMddHHmmssZ") when <paramref name="utcTime"/>, else
 		/// GeneralizedTime ("yyyyMMddHHmmssZ").
 		/// </summary>
-		public static DateFormatter _fRe(string text, bool utcTime)
+		public static DateFormatter ParseAsn1Time(string text, bool utcTime)
 		{
-			DateTime value = _I2E(text, new[] { utcTime ? "yyMMddHHmmss" : "yyyyMMddHHmmss" }, true);
+			DateTime value = ParseExact(text, new[] { utcTime ? "yyMMddHHmmss" : "yyyyMMddHHmmss" }, true);
 			return new DateFormatter(new DateTimeOffset(value, TimeSpan.Zero).ToUnixTimeMilliseconds());
 		}
 	}
@@ -399,7 +399,7 @@ namespace AeadCiphers
 
 		public static bool IsMatch(string name, string mask) { return Matches(name, mask, false); }
 		public static bool _OMB(string name, string mask, bool ignoreCase) { return Matches(name, mask, ignoreCase); }
-		public static bool _P7C(string name, string mask) { return Matches(name, mask, true); }
+		public static bool MatchesIgnoreCase(string name, string mask) { return Matches(name, mask, true); }
 
 		private static bool Match(string s, int si, string p, int pi)
 		{
@@ -505,8 +505,8 @@ namespace AeadCiphers
 		public long _NzD() { return fileSize; }
 		public string _ze() { return modifiedTime; }
 		public bool _zmb() { return isSymlink; }
-		public void _l2f(string value) { accessTime = value ?? ""; }
-		public void _OgA(int value) { permissions = value; }
+		public void SetAccessTime(string value) { accessTime = value ?? ""; }
+		public void SetPermissions(int value) { permissions = value; }
 		public void _sTD(int value) { ownerId = value; }
 		public void _V3A(int value) { groupId = value; }
 	}

@@ -30,7 +30,7 @@ namespace AeadCiphers
 	internal partial class DateFormatter
 	{
 		/// <summary>An ASN.1 time (UTCTime when utcTime, else GeneralizedTime) as a date.</summary>
-		public static DateFormatter Create(string text, bool utcTime) { return _fRe(text, utcTime); }
+		public static DateFormatter Create(string text, bool utcTime) { return ParseAsn1Time(text, utcTime); }
 	}
 
 	internal partial class ByteQueue2

@@ -31,7 +31,7 @@ namespace AeadCiphers
 	partial class DateFormatter
 	{
 		public static DateFormatter EmptyBuffer() { return _Upc(); }
-		public int Flush(DateFormatter now) { return _rHE(now); }
+		public int Flush(DateFormatter now) { return GetRemainingDelayAsInt(now); }
 		public DateFormatter Init(int seconds) { return _nTE(seconds); }
 	}
 
@@ -44,8 +44,8 @@ namespace AeadCiphers
 		public long GetSize() { return GetFileSize(); }
 		public string GetTime() { return GetModifiedTime(); }
 		public void SetGroupId(int value) { _V3A(value); }
-		public void SetMode(int value) { _OgA(value); }
-		public void SetModifiedTime(string value) { _l2f(value); }
+		public void SetMode(int value) { SetPermissions(value); }
+		public void SetModifiedTime(string value) { SetAccessTime(value); }
 		public void SetOwnerId(int value) { _sTD(value); }
 	}
 

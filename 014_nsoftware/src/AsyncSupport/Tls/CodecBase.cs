@@ -71,7 +71,7 @@ namespace FileTransfer
 		protected internal async Task CheckProgressAsync()
 		{
 			long length = Source.GetLength();
-			int percent = length <= 0 ? 0 : (int)(Source._FUb() * 100 / length);
+			int percent = length <= 0 ? 0 : (int)(Source.GetPosition() * 100 / length);
 			if (percent == lastPercent)
 			{
 				return;

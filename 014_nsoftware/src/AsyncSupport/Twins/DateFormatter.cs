@@ -11,7 +11,7 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of DateFormatter.</summary>
 	partial class DateFormatter
 	{
-		public static DateTime _N7d(string text) { return _9Vc(text); }
-		public static DateTime _Vbd(string text, string[] formats, bool utc) { return _I2E(text, formats, utc); }
+		public static DateTime _N7d(string text) { return Parse(text); }
+		public static DateTime _Vbd(string text, string[] formats, bool utc) { return ParseExact(text, formats, utc); }
 	}
 }
