@@ -206,9 +206,9 @@ namespace AeadCiphers
 				}
 				if (Step == 3)
 				{
-					// Waiting for completion is done only when _jJA() reports a positive count.
+					// Waiting for completion is done only when GetConnection() reports a positive count.
 					_wUb();
-					if (_jJA() != null && _jJA()._1CC() > 0)
+					if (GetConnection() != null && GetConnection()._1CC() > 0)
 					{
 						WaitForCompletion();
 					}

@@ -2913,7 +2913,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               if ((task.GetBytesDone() == 0 || readOffset > task.GetBytesDone()) &&
                task.PendingQueue._uSf() == 0 ||
                readOffset <= task.GetBytesDone() && remainder <
-               sftpChannel._cub()) {
+               sftpChannel.GetLocalWindowSize()) {
 
                 DataEventArgs read = ProtocolHelpers.CreateMessage( 5);
                 read._Kpc( task.GetData());
@@ -2921,10 +2921,10 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
                 // For example, with a channel value of 65,536, remainder 40,000 and maxFileData
                 // 32,768, the read asks for 25,536 bytes instead of 32,768.
-                if (sftpChannel._cub() < remainder + maxFileData &&
-                 remainder < sftpChannel._cub()) {
-                  read._0bb( sftpChannel._cub() - remainder);
-                  task.SetBytesTotal( readOffset + sftpChannel._cub() - remainder);
+                if (sftpChannel.GetLocalWindowSize() < remainder + maxFileData &&
+                 remainder < sftpChannel.GetLocalWindowSize()) {
+                  read._0bb( sftpChannel.GetLocalWindowSize() - remainder);
+                  task.SetBytesTotal( readOffset + sftpChannel.GetLocalWindowSize() - remainder);
                 }
                 else {
                   read._PB( maxFileData);
@@ -3276,8 +3276,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 read._5xD( task.GetStartByte());
                 // A READ never asks for more than the channel value or maxFileData, whichever is
                 // smaller.
-                if (sftpChannel._cub() < maxFileData) {
-                  read._PB( sftpChannel._cub());
+                if (sftpChannel.GetLocalWindowSize() < maxFileData) {
+                  read._PB( sftpChannel.GetLocalWindowSize());
                 } else {
                   read._PB( maxFileData);
                 }

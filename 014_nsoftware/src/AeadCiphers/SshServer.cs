@@ -729,7 +729,7 @@ namespace AeadCiphers {
 
     public void AdjustChannelWindow(string strSSHChannelId, int iChars) {
       SshChannel channel = FindChannel(strSSHChannelId);
-      channel._wpc(iChars);
+      channel.SendWindowAdjust(iChars);
     }
 
     public byte[] TransformBytes(byte[] abKey, string strHashAlg) {
@@ -829,7 +829,7 @@ namespace AeadCiphers {
       // A non-empty value from _fpD is combined with the connection id, for example "x" and "7"
       // give "x_7".
       if (_fpD().Length > 0) {
-        conn._ajF(_fpD() + "_" + o);
+        conn.SetConnectionName(_fpD() + "_" + o);
       }
       return conn;
     }

@@ -192,9 +192,9 @@ namespace AeadCiphers
           secret = CryptoEngine._2lE(HostKeyAlgorithm, new EcdsaKey(HostKeyAlgorithm._XDd, _HPf));
         }
         catch (Exception ex) {
-          _Axc(1038, EngineException._u0A(ex));
+          FailKeyExchange(1038, EngineException._u0A(ex));
         }
-        // If _Axc returns instead of throwing, secret is still null at this point.
+        // If FailKeyExchange returns instead of throwing, secret is still null at this point.
         SessionId = new Asn1Integer(1, secret);
       }
       else if (SshAlgorithms.IsMlKemAlgorithm(KexAlgorithmName)) {  // Hybrid
@@ -203,14 +203,14 @@ namespace AeadCiphers
           secret = CryptoEngine._2lE(HostKeyAlgorithm, new EcdsaKey(HostKeyAlgorithm._XDd, _HPf));
         }
         catch (Exception ex) {
-          _Axc(1038, EngineException._u0A(ex));
+          FailKeyExchange(1038, EngineException._u0A(ex));
         }
 
         // We should have the shared secret computed here.
         CryptoEngine hasher = new CryptoEngine();
         try {
           hasher._gm("SHA256");
-          hasher._dh(_DHe, false);
+          hasher._dh(ServerMlKemSharedSecret, false);
           hasher._dh(secret, true);
         }
         catch (Exception ex) {
@@ -223,7 +223,7 @@ namespace AeadCiphers
           SessionId = CryptoEngine._J4B(ClientDhPublic, DhPrivateValue, DhPrime, DhGenerator);
         }
         catch (Exception ex) {
-          _Axc(ErrorDhGroup, EngineException._u0A(ex));
+          FailKeyExchange(ErrorDhGroup, EngineException._u0A(ex));
         }
       }
     }
@@ -558,7 +558,7 @@ namespace AeadCiphers
         try {
           byte[][] pair  = CryptoEngine._cdC(mlKemKey);
           byte[] cipher = pair[0];
-          this._DHe = pair[1];
+          this.ServerMlKemSharedSecret = pair[1];
           // The hybrid reply is the ML-KEM ciphertext followed by the server's X25519 public key
           // (_J0A), in the same layout the client sent.
           this._ixf = new byte[cipher.Length + this._J0A.Length];
@@ -567,7 +567,7 @@ namespace AeadCiphers
           ArrayHelper._KtC(_J0A, 0, this._ixf, cipher.Length, _J0A.Length);
         }
         catch (Exception ex) {
-          _Axc(1038, EngineException._u0A(ex));
+          FailKeyExchange(1038, EngineException._u0A(ex));
         }
       }
       else {  // Diffie-Hellman
@@ -674,7 +674,7 @@ namespace AeadCiphers
 
       SshChannel channel = CreateChannelObject (this, channelType, channelId);
       channel._sRD(NextChannelIndex, GetMaxWindowSize(), GetMaxPacketSize());
-      channel._Nte (IsForwardingAllowed());
+      channel.SetForwarded (IsForwardingAllowed());
 
       ThreadWaiter._1rf(ChannelTable, key, channel);
 
@@ -736,13 +736,13 @@ namespace AeadCiphers
         SshChannel channel = CreateChannelObject (this, channelType, channelId);
         channel._sRD(index, GetMaxWindowSize(), GetMaxPacketSize());
         channel._7yD(senderChannel, windowSize, maxPacketSize);
-        channel._Nte (IsForwardingAllowed());
+        channel.SetForwarded (IsForwardingAllowed());
         ThreadWaiter._1rf(ChannelTable, key, channel);
 
         packet = SshSession.NewPacket(91);  // SSH_MSG_CHANNEL_OPEN_CONFIRMATION
         packet._PB(channel._Gsb());
         packet._PB(channel._0y());
-        packet._PB(channel._cub());
+        packet._PB(channel.GetLocalWindowSize());
         packet._PB(channel._fPC());
         NotifyChannelOpened(channel);
       }

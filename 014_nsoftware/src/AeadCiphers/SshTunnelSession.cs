@@ -292,7 +292,7 @@ namespace AeadCiphers {
 					packet = SshSession.NewPacket(91);
 					packet._PB(channel._Gsb());
 					packet._PB(channel._0y());
-					packet._PB(channel._cub());
+					packet._PB(channel.GetLocalWindowSize());
 					packet._PB(channel._fPC());
 					NotifyChannelOpened(channel);
 				} else {

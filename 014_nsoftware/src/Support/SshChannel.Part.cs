@@ -26,7 +26,7 @@ namespace AeadCiphers
 		/// <summary>The channel is a forwarded (tunnel) channel.</summary>
 		public bool IsForwarded;
 
-		public void _Nte(bool value) { IsForwarded = value; }
+		public void SetForwarded(bool value) { IsForwarded = value; }
 
 		#region ids and setup
 		/// <summary>This end's channel number.</summary>
@@ -75,7 +75,7 @@ namespace AeadCiphers
 
 		/// <summary>The session the channel belongs to.</summary>
 		protected internal SshSession GetSession() { return GetHost(); }
-		public ConnectionBase _jJA() { return GetHost(); }
+		public ConnectionBase GetConnection() { return GetHost(); }
 
 		public string GetChannelCharset()
 		{
@@ -86,7 +86,7 @@ namespace AeadCiphers
 
 		#region windows and sending
 		/// <summary>The window this end grants, sent in the open confirmation.</summary>
-		public int _cub() { return (int)Math.Min(int.MaxValue, localWindow); }
+		public int GetLocalWindowSize() { return (int)Math.Min(int.MaxValue, localWindow); }
 		public int GetLocalMaxPacket() { return localPacketLimit; }
 		public int _fPC() { return localPacketLimit; }
 		/// <summary>The peer's window: how much may still be sent.</summary>
@@ -130,7 +130,7 @@ namespace AeadCiphers
 		public void _kLb() { Close(); }
 
 		/// <summary>Grants the peer more window (a WINDOW_ADJUST of <paramref name="count"/> bytes).</summary>
-		public void _wpc(int count)
+		public void SendWindowAdjust(int count)
 		{
 			SshSession s = GetHost();
 			if (s == null || count <= 0) return;

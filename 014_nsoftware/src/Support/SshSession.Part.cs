@@ -18,7 +18,7 @@ namespace AeadCiphers
 		protected internal byte[] MlKemPublicKey = EmptyBytes.Empty;
 		protected internal byte[] MlKemSharedSecret = EmptyBytes.Empty;
 		/// <summary>The ML-KEM secret on the server side.</summary>
-		protected internal byte[] _DHe = EmptyBytes.Empty;
+		protected internal byte[] ServerMlKemSharedSecret = EmptyBytes.Empty;
 
 		protected internal byte[] ClientEphemeralKey { get { return ClientEcdhPublic; } set { ClientEcdhPublic = value; } }
 		protected internal byte[] ServerEphemeralKey { get { return ServerEcdhPublic; } set { ServerEcdhPublic = value; } }
@@ -41,7 +41,7 @@ namespace AeadCiphers
 		protected internal virtual string GetSshUser() { return ""; }
 
 		/// <summary>Reports a key-exchange failure: it ends the exchange with the given code.</summary>
-		protected internal void _Axc(int code, string message)
+		protected internal void FailKeyExchange(int code, string message)
 		{
 			throw new EngineException(code, message);
 		}
@@ -60,7 +60,7 @@ namespace AeadCiphers
 		public void _Zvc(string[] list) { SetPublicKeyList(list); }
 
 		/// <summary>A name for the connection (server name and connection id).</summary>
-		public void _ajF(string value) { connectionName = value ?? ""; }
+		public void SetConnectionName(string value) { connectionName = value ?? ""; }
 		public string GetConnectionName() { return connectionName; }
 
 		/// <summary>The remote address and port of the connection.</summary>

@@ -22,7 +22,7 @@ namespace FileTransfer
 		/// <summary>The window the peer still grants (the sync twin's _ZLe).</summary>
 		public long GetAvailable() { return GetRemoteWindow(); }
 
-		/// <summary>The window this end grants, as an int (the sync twin's _cub).</summary>
+		/// <summary>The window this end grants, as an int (the sync twin's GetLocalWindowSize).</summary>
 		public int GetLimit() { return (int)Math.Min(int.MaxValue, GetRemoteWindowBytes()); }
 
 		public Task WriteAsync(byte[] data) { return WriteAllAsync(data); }
