@@ -34,10 +34,10 @@ namespace AeadCiphers
 			// A null or empty provider uses the default factory.
 			if (provider != null && provider.Length > 0)
 			{
-				return KeyFactory._3vF(algorithm, provider);
+				return KeyFactory.GetInstance(algorithm, provider);
 			}
 
-			return KeyFactory._vxe(algorithm);
+			return KeyFactory.GetInstance(algorithm);
 		}
 
 		protected static byte[] ReverseBytes(byte[] data)

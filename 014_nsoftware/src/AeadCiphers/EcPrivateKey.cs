@@ -41,19 +41,19 @@ namespace AeadCiphers
 		public byte[] GetPayload()
 		{
 			EcPublicKeyInfo keyInfo = new EcPublicKeyInfo();
-			keyInfo._wBb = new EcdsaKey();
-			keyInfo._wBb._B9d(_curveOid);
+			keyInfo.Key = new EcdsaKey();
+			keyInfo.Key._B9d(_curveOid);
 
 			// PointA is the private value; PointB and PointC are the optional coordinates and may be
 			// null here.
-			keyInfo._wBb._1hb = EcdsaKey._Drd(PointA._Y7D(), keyInfo._wBb._Tcc());
+			keyInfo.Key._1hb = EcdsaKey._Drd(PointA._Y7D(), keyInfo.Key._Tcc());
 
 			if (PointB != null)
-				keyInfo._wBb._YhF = EcdsaKey._Drd(PointB._Y7D(), keyInfo._wBb._Tcc());
+				keyInfo.Key._YhF = EcdsaKey._Drd(PointB._Y7D(), keyInfo.Key._Tcc());
 
 			if (PointC != null)
-				keyInfo._wBb._jef = EcdsaKey._Drd(PointC._Y7D(), keyInfo._wBb._Tcc());
-			return keyInfo._EiB();
+				keyInfo.Key._jef = EcdsaKey._Drd(PointC._Y7D(), keyInfo.Key._Tcc());
+			return keyInfo.GetEncoding();
 		}
 
 		public KeyPairInfo GetKeyInfo()

@@ -46,7 +46,7 @@ namespace AeadCiphers
 			// The point is encoded with false passed to the encoder.
 			byte[] bytes = key._K7D(false);
 
-			return new EdKeyInfo() { _zrd = _curveOid, _yRC = bytes }._EiB();
+			return new EdKeyInfo() { CurveOid = _curveOid, Point = bytes }.GetEncoding();
 		}
 
 		public KeyPairInfo GetKeyInfo()

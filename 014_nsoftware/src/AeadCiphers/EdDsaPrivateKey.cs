@@ -31,7 +31,7 @@ namespace AeadCiphers
 		{
 			// Both byte arrays go into the encoding as stored; the OID is empty for curves 5 and
 			// 6.
-			return new EdPrivateKeyInfo() { _LD = EdDsaKeyData.GetCurveOid(_curve.GetCurveId()), _fEb = _privateBytes, _Fod = _publicBytes }._EiB();
+			return new EdPrivateKeyInfo() { CurveOid = EdDsaKeyData.GetCurveOid(_curve.GetCurveId()), PrivateKey = _privateBytes, PublicKey = _publicBytes }.GetEncoding();
 		}
 
 		public byte[] GetPrivateBytes()

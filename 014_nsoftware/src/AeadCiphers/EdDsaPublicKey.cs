@@ -26,7 +26,7 @@ namespace AeadCiphers
 		public byte[] GetPayload()
 		{
 			// Curves 5 and 6 get an empty OID here.
-			return new EdPublicKeyInfo() { _y4e = EdDsaKeyData.GetCurveOid(_curve.GetCurveId()), _OtA = _keyBytes }._EiB();
+			return new EdPublicKeyInfo() { CurveOid = EdDsaKeyData.GetCurveOid(_curve.GetCurveId()), PublicKey = _keyBytes }.GetEncoding();
 		}
 
 		public EdDsaCurve GetCurve()

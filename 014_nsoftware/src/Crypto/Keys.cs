@@ -102,8 +102,8 @@ namespace AeadCiphers
 
 		private KeyFactory(string name) { algorithm = name; }
 
-		public static KeyFactory _vxe(string name) { return new KeyFactory(name); }
-		public static KeyFactory _3vF(string name, string provider) { return new KeyFactory(name); }
+		public static KeyFactory GetInstance(string name) { return new KeyFactory(name); }
+		public static KeyFactory GetInstance(string name, string provider) { return new KeyFactory(name); }
 
 		public CertificateKeyInfo _xJe(EdDsaKeyBase spec)
 		{
@@ -348,23 +348,23 @@ namespace AeadCiphers
 	}
 
 	/// <summary>
-	/// Encoder of an EC key (_wBb): PKCS#8 with an ECPrivateKey when the private value is set,
+	/// Encoder of an EC key (Key): PKCS#8 with an ECPrivateKey when the private value is set,
 	/// otherwise SubjectPublicKeyInfo.
 	/// </summary>
 	internal class EcPublicKeyInfo
 	{
-		public EcdsaKey _wBb;
+		public EcdsaKey Key;
 
-		public byte[] _EiB()
+		public byte[] GetEncoding()
 		{
-			string curveOid = _wBb._Nfd();
+			string curveOid = Key._Nfd();
 			Action<AsnWriter> parameters = w => w.WriteObjectIdentifier(curveOid);
-			byte[] point = _wBb.X != null ? _wBb.EncodePoint(false) : null;
-			if (!_wBb.HasPrivateKey()) return KeyEncoding.SubjectPublicKeyInfo(KeyEncoding.EcOid, parameters, point);
+			byte[] point = Key.X != null ? Key.EncodePoint(false) : null;
+			if (!Key.HasPrivateKey()) return KeyEncoding.SubjectPublicKeyInfo(KeyEncoding.EcOid, parameters, point);
 			AsnWriter ec = new AsnWriter(AsnEncodingRules.DER);
 			ec.PushSequence();
 			ec.WriteInteger(1);
-			ec.WriteOctetString(EcdsaKey.PadTo(_wBb.PrivateKey, _wBb._Tcc()));
+			ec.WriteOctetString(EcdsaKey.PadTo(Key.PrivateKey, Key._Tcc()));
 			if (point != null)
 			{
 				ec.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 1));
@@ -376,40 +376,40 @@ namespace AeadCiphers
 		}
 	}
 
-	/// <summary>SubjectPublicKeyInfo of an EC point (_yRC) on curve _zrd.</summary>
+	/// <summary>SubjectPublicKeyInfo of an EC point (Point) on curve CurveOid.</summary>
 	internal class EdKeyInfo
 	{
-		public string _zrd;
-		public byte[] _yRC;
+		public string CurveOid;
+		public byte[] Point;
 
-		public byte[] _EiB()
+		public byte[] GetEncoding()
 		{
-			string curveOid = _zrd;
-			return KeyEncoding.SubjectPublicKeyInfo(KeyEncoding.EcOid, w => w.WriteObjectIdentifier(curveOid), _yRC);
+			string curveOid = CurveOid;
+			return KeyEncoding.SubjectPublicKeyInfo(KeyEncoding.EcOid, w => w.WriteObjectIdentifier(curveOid), Point);
 		}
 	}
 
-	/// <summary>SubjectPublicKeyInfo of an EdDSA key (_OtA) under OID _y4e.</summary>
+	/// <summary>SubjectPublicKeyInfo of an EdDSA key (PublicKey) under OID CurveOid.</summary>
 	internal class EdPublicKeyInfo
 	{
-		public string _y4e;
-		public byte[] _OtA;
+		public string CurveOid;
+		public byte[] PublicKey;
 
-		public byte[] _EiB() { return KeyEncoding.SubjectPublicKeyInfo(_y4e, null, _OtA); }
+		public byte[] GetEncoding() { return KeyEncoding.SubjectPublicKeyInfo(CurveOid, null, PublicKey); }
 	}
 
-	/// <summary>PKCS#8 of an EdDSA key: private bytes _fEb, public bytes _Fod, OID _LD.</summary>
+	/// <summary>PKCS#8 of an EdDSA key: private bytes PrivateKey, public bytes PublicKey, OID CurveOid.</summary>
 	internal class EdPrivateKeyInfo
 	{
-		public string _LD;
-		public byte[] _fEb;
-		public byte[] _Fod;
+		public string CurveOid;
+		public byte[] PrivateKey;
+		public byte[] PublicKey;
 
-		public byte[] _EiB()
+		public byte[] GetEncoding()
 		{
 			AsnWriter inner = new AsnWriter(AsnEncodingRules.DER);
-			inner.WriteOctetString(_fEb ?? new byte[0]);
-			return KeyEncoding.Pkcs8(_LD, null, inner.Encode(), _Fod);
+			inner.WriteOctetString(PrivateKey ?? new byte[0]);
+			return KeyEncoding.Pkcs8(CurveOid, null, inner.Encode(), PublicKey);
 		}
 	}
 

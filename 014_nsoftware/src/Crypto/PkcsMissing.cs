@@ -714,7 +714,7 @@ namespace AeadCiphers
 			key.CopyFrom(loaded);
 		}
 
-		public static KeyFactory GetKeyFactory(string algorithm) { return KeyFactory._vxe(algorithm); }
+		public static KeyFactory GetKeyFactory(string algorithm) { return KeyFactory.GetInstance(algorithm); }
 
 		public static KeyPair CreateKeyPair(KeyHandle key, string subjectFilter)
 		{
