@@ -269,7 +269,7 @@ namespace AeadCiphers {
 			if (!HasRsaKey()) {
 				throw new EngineException(288, "Cannot export RSA key.");
 			}
-			return GetSelectedKey()._jaD();
+			return GetSelectedKey().GetRsaPublicParameters();
 		}
 
 		public RSAParameters GetRsaPrivateParameters() {
@@ -283,7 +283,7 @@ namespace AeadCiphers {
 			if (!HasDsaKey()) {
 				throw new EngineException(288, "Cannot export DSA key.");
 			}
-			return GetSelectedKey()._gRE();
+			return GetSelectedKey().GetDsaPublicParameters();
 		}
 
 		public DSAParameters GetDsaPrivateParameters() {
@@ -297,7 +297,7 @@ namespace AeadCiphers {
 			if (!HasEcdsaKey()) {
 				throw new EngineException(288, "Cannot export ECDSA key.");
 			}
-			return GetSelectedKey()._Q3c();
+			return GetSelectedKey().GetEcPublicKey();
 		}
 
 		public EcdsaKey GetEcdsaPrivateKey() {
@@ -311,7 +311,7 @@ namespace AeadCiphers {
 			if (!HasEdDsaKey()) {
 				throw new EngineException(288, "Cannot export EdDSA key.");
 			}
-			return GetSelectedKey()._lNc();
+			return GetSelectedKey().GetEdwardsPublicKey();
 		}
 
 		public EcdsaKey GetEdDsaPrivateKey() {
@@ -401,7 +401,7 @@ namespace AeadCiphers {
 		public void RemoveKey(string keyId) {
 			for (int i = 0; i < entries.Count; i++) {
 				StoreEntry entry = (StoreEntry) (entries[i]);
-				if (entry.Key != null && entry.Key._9wb().Equals(keyId)) {
+				if (entry.Key != null && entry.Key.GetKeyId().Equals(keyId)) {
 					entries.RemoveAt(i);
 					break;
 				}
@@ -411,7 +411,7 @@ namespace AeadCiphers {
 		public KeyHandle FindKey(string keyId) {
 			for (int i = 0; i < entries.Count; i++) {
 				StoreEntry entry = (StoreEntry) (entries[i]);
-				if (entry.Key != null && entry.Key._9wb().Equals(keyId)) {
+				if (entry.Key != null && entry.Key.GetKeyId().Equals(keyId)) {
 					return entry.Key;
 				}
 			}
@@ -479,9 +479,9 @@ namespace AeadCiphers {
 			IndexList paired = new IndexList();
 			for (int i = 0; i < entries.Count; i++) {
 				if (GetEntry(i).Key != null && GetEntry(i).Key._wDb()) {
-					KeyHandle publicKey = GetEntry(i).Key._hDE();
+					KeyHandle publicKey = GetEntry(i).Key.GetPublicCopy();
 					for (int j = 0; j < entries.Count; j++) {
-						if (GetEntry(j).Certificate != null && GetEntry(j).Certificate.Certificate._KmA(publicKey)) {
+						if (GetEntry(j).Certificate != null && GetEntry(j).Certificate.Certificate.HasSamePublicKey(publicKey)) {
 							KeyCertificatePair pair = new KeyCertificatePair();
 							pair.Key = GetEntry(i).Key;
 							pair.Certificate = GetEntry(j).Certificate;

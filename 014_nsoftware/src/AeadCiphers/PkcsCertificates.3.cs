@@ -299,27 +299,27 @@ namespace AeadCiphers
 							StoreNode child = node._Rge(i);
 							if (child._i4E("Modulus"))
 							{
-								rsaKey._Vd.Modulus = BufferHelper._7Eb(child._f3d());
+								rsaKey.RsaParameters.Modulus = BufferHelper._7Eb(child._f3d());
 							}
 							else if (child._i4E("Exponent"))
 							{
-								rsaKey._Vd.Exponent = BufferHelper._7Eb(child._f3d());
+								rsaKey.RsaParameters.Exponent = BufferHelper._7Eb(child._f3d());
 							}
 							else if (child._i4E("D"))
 							{
-								rsaKey._Vd.D = BufferHelper._7Eb(child._f3d());
+								rsaKey.RsaParameters.D = BufferHelper._7Eb(child._f3d());
 							}
 							else if (child._i4E("P"))
 							{
-								rsaKey._Vd.P = BufferHelper._7Eb(child._f3d());
+								rsaKey.RsaParameters.P = BufferHelper._7Eb(child._f3d());
 							}
 							else if (child._i4E("Q"))
 							{
-								rsaKey._Vd.Q = BufferHelper._7Eb(child._f3d());
+								rsaKey.RsaParameters.Q = BufferHelper._7Eb(child._f3d());
 							}
 							else if (child._i4E("InverseQ"))
 							{
-								rsaKey._Vd.InverseQ = BufferHelper._7Eb(child._f3d());
+								rsaKey.RsaParameters.InverseQ = BufferHelper._7Eb(child._f3d());
 							}
 						}
 						keys.Add(rsaKey);
@@ -334,23 +334,23 @@ namespace AeadCiphers
 							StoreNode child = node._Rge(j);
 							if (child._i4E("P"))
 							{
-								dsaKey._szA.P = BufferHelper._7Eb(child._f3d());
+								dsaKey.DsaParameters.P = BufferHelper._7Eb(child._f3d());
 							}
 							else if (child._i4E("Q"))
 							{
-								dsaKey._szA.Q = BufferHelper._7Eb(child._f3d());
+								dsaKey.DsaParameters.Q = BufferHelper._7Eb(child._f3d());
 							}
 							else if (child._i4E("G"))
 							{
-								dsaKey._szA.G = BufferHelper._7Eb(child._f3d());
+								dsaKey.DsaParameters.G = BufferHelper._7Eb(child._f3d());
 							}
 							else if (child._i4E("Y"))
 							{
-								dsaKey._szA.Y = BufferHelper._7Eb(child._f3d());
+								dsaKey.DsaParameters.Y = BufferHelper._7Eb(child._f3d());
 							}
 							else if (child._i4E("X"))
 							{
-								dsaKey._szA.X = BufferHelper._7Eb(child._f3d());
+								dsaKey.DsaParameters.X = BufferHelper._7Eb(child._f3d());
 							}
 						}
 						keys.Add(dsaKey);

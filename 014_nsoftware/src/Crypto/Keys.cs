@@ -414,15 +414,15 @@ namespace AeadCiphers
 	}
 
 	/// <summary>
-	/// A key of any type with its public and private parts: RSA (_Vd), DSA (_szA), ECDSA
+	/// A key of any type with its public and private parts: RSA (RsaParameters), DSA (DsaParameters), ECDSA
 	/// (EcParameters) or EdDSA (EdwardsParameters); _oS is the type 1-4. The obfuscated getters
 	/// are the names CertificateBundle uses.
 	/// </summary>
 	internal partial class KeyHandle
 	{
 		public int _oS;
-		public RSAParameters _Vd;
-		public DSAParameters _szA;
+		public RSAParameters RsaParameters;
+		public DSAParameters DsaParameters;
 		public EcdsaKey EcParameters;
 		public EcdsaKey EdwardsParameters;
 		public Hashtable _XqD = new Hashtable();
@@ -439,12 +439,12 @@ namespace AeadCiphers
 		public byte[] GetPublicKeyBytes() { return PublicKeyBytes ?? new byte[0]; }
 
 		/// <summary>True when both handles hold the same public key.</summary>
-		public bool _KmA(KeyHandle other)
+		public bool HasSamePublicKey(KeyHandle other)
 		{
 			if (other == null || other._oS != _oS || _oS == 0) return false;
 			try
 			{
-				return ByteQueue2.BytesEqual(_hDE().ToSshPublicKeyBlob(), other._hDE().ToSshPublicKeyBlob());
+				return ByteQueue2.BytesEqual(GetPublicCopy().ToSshPublicKeyBlob(), other.GetPublicCopy().ToSshPublicKeyBlob());
 			}
 			catch (Exception)
 			{
@@ -456,8 +456,8 @@ namespace AeadCiphers
 		public void CopyFrom(KeyHandle other)
 		{
 			_oS = other._oS;
-			_Vd = other._Vd;
-			_szA = other._szA;
+			RsaParameters = other.RsaParameters;
+			DsaParameters = other.DsaParameters;
 			EcParameters = other.EcParameters;
 			EdwardsParameters = other.EdwardsParameters;
 			FromCertificate = other.FromCertificate;
@@ -475,16 +475,16 @@ namespace AeadCiphers
 		{
 			switch (_oS)
 			{
-				case 1: return _Vd.D != null && _Vd.D.Length > 0;
-				case 2: return _szA.X != null && _szA.X.Length > 0;
+				case 1: return RsaParameters.D != null && RsaParameters.D.Length > 0;
+				case 2: return DsaParameters.X != null && DsaParameters.X.Length > 0;
 				case 3: return EcParameters != null && EcParameters.HasPrivateKey();
 				case 4: return EdwardsParameters != null && EdwardsParameters.HasPrivateKey();
 				default: return false;
 			}
 		}
 
-		public RSAParameters GetRsaKey() { return _Vd; }
-		public DSAParameters GetDsaKey() { return _szA; }
+		public RSAParameters GetRsaKey() { return RsaParameters; }
+		public DSAParameters GetDsaKey() { return DsaParameters; }
 		public EcdsaKey GetEcKey() { return EcParameters; }
 		public EcdsaKey GetEdwardsKey() { return EdwardsParameters; }
 
@@ -493,15 +493,15 @@ namespace AeadCiphers
 		public bool _6Sd() { return IsEc(); }
 		public bool _kbC() { return IsEdwards(); }
 		public bool _wDb() { return HasPrivateKey(); }
-		public string _9wb() { return KeyId; }
+		public string GetKeyId() { return KeyId; }
 
-		public RSAParameters _jaD() { return new RSAParameters { Modulus = _Vd.Modulus, Exponent = _Vd.Exponent }; }
-		public RSAParameters _mnD() { return _Vd; }
-		public DSAParameters _gRE() { return new DSAParameters { P = _szA.P, Q = _szA.Q, G = _szA.G, Y = _szA.Y }; }
-		public DSAParameters _6ke() { return _szA; }
-		public EcdsaKey _Q3c() { return PublicOnly(EcParameters); }
+		public RSAParameters GetRsaPublicParameters() { return new RSAParameters { Modulus = RsaParameters.Modulus, Exponent = RsaParameters.Exponent }; }
+		public RSAParameters _mnD() { return RsaParameters; }
+		public DSAParameters GetDsaPublicParameters() { return new DSAParameters { P = DsaParameters.P, Q = DsaParameters.Q, G = DsaParameters.G, Y = DsaParameters.Y }; }
+		public DSAParameters _6ke() { return DsaParameters; }
+		public EcdsaKey GetEcPublicKey() { return PublicOnly(EcParameters); }
 		public EcdsaKey _bUC() { return EcParameters; }
-		public EcdsaKey _lNc() { return PublicOnly(EdwardsParameters); }
+		public EcdsaKey GetEdwardsPublicKey() { return PublicOnly(EdwardsParameters); }
 		public EcdsaKey _aRb() { return EdwardsParameters; }
 
 		private static EcdsaKey PublicOnly(EcdsaKey key)
@@ -513,9 +513,9 @@ namespace AeadCiphers
 		}
 
 		/// <summary>A copy without the private values.</summary>
-		public KeyHandle _hDE()
+		public KeyHandle GetPublicCopy()
 		{
-			KeyHandle copy = new KeyHandle { _oS = _oS, KeyId = KeyId, _Vd = _jaD(), _szA = _gRE(), EcParameters = PublicOnly(EcParameters), EdwardsParameters = PublicOnly(EdwardsParameters) };
+			KeyHandle copy = new KeyHandle { _oS = _oS, KeyId = KeyId, RsaParameters = GetRsaPublicParameters(), DsaParameters = GetDsaPublicParameters(), EcParameters = PublicOnly(EcParameters), EdwardsParameters = PublicOnly(EdwardsParameters) };
 			return copy;
 		}
 
@@ -526,10 +526,10 @@ namespace AeadCiphers
 			switch (_oS)
 			{
 				case 1:
-					w.String("ssh-rsa"); w.Mpint(_Vd.Exponent); w.Mpint(_Vd.Modulus);
+					w.String("ssh-rsa"); w.Mpint(RsaParameters.Exponent); w.Mpint(RsaParameters.Modulus);
 					break;
 				case 2:
-					w.String("ssh-dss"); w.Mpint(_szA.P); w.Mpint(_szA.Q); w.Mpint(_szA.G); w.Mpint(_szA.Y);
+					w.String("ssh-dss"); w.Mpint(DsaParameters.P); w.Mpint(DsaParameters.Q); w.Mpint(DsaParameters.G); w.Mpint(DsaParameters.Y);
 					break;
 				case 3:
 					{
@@ -607,15 +607,15 @@ namespace AeadCiphers
 			{
 				case "ssh-rsa":
 					key._oS = 1;
-					key._Vd.Exponent = r.Mpint();
-					key._Vd.Modulus = r.Mpint();
+					key.RsaParameters.Exponent = r.Mpint();
+					key.RsaParameters.Modulus = r.Mpint();
 					break;
 				case "ssh-dss":
 					key._oS = 2;
-					key._szA.P = r.Mpint();
-					key._szA.Q = r.Mpint();
-					key._szA.G = r.Mpint();
-					key._szA.Y = r.Mpint();
+					key.DsaParameters.P = r.Mpint();
+					key.DsaParameters.Q = r.Mpint();
+					key.DsaParameters.G = r.Mpint();
+					key.DsaParameters.Y = r.Mpint();
 					break;
 				case "ssh-ed25519":
 				case "ssh-ed448":

@@ -321,14 +321,14 @@ namespace AeadCiphers
 			if (rsa != null)
 			{
 				k._oS = 1;
-				k._Vd = rsa.ExportParameters(includePrivate);
+				k.RsaParameters = rsa.ExportParameters(includePrivate);
 				return k;
 			}
 			DSA dsa = algorithm as DSA;
 			if (dsa != null)
 			{
 				k._oS = 2;
-				k._szA = dsa.ExportParameters(includePrivate);
+				k.DsaParameters = dsa.ExportParameters(includePrivate);
 				return k;
 			}
 			ECDsa ec = algorithm as ECDsa;
@@ -619,13 +619,13 @@ namespace AeadCiphers
 		public CertificateKeyInfo GetKeyInfo()
 		{
 			if (key == null) return null;
-			return new EncodedPublicKeyInfo(_ywf(), key._hDE().ToSshPublicKeyBlob());
+			return new EncodedPublicKeyInfo(_ywf(), key.GetPublicCopy().ToSshPublicKeyBlob());
 		}
 
 		public bool _KmA(KeyHandle other)
 		{
 			if (key == null || other == null) return false;
-			return ByteQueue2.BytesEqual(key._hDE().ToSshPublicKeyBlob(), other._hDE().ToSshPublicKeyBlob());
+			return ByteQueue2.BytesEqual(key.GetPublicCopy().ToSshPublicKeyBlob(), other.GetPublicCopy().ToSshPublicKeyBlob());
 		}
 
 		private static Asn1Integer Int(byte[] unsignedValue)
@@ -642,9 +642,9 @@ namespace AeadCiphers
 			switch (key._oS)
 			{
 				case 1:
-					return new RsaPublicKeyImpl(Int(key._Vd.Modulus), Int(key._Vd.Exponent));
+					return new RsaPublicKeyImpl(Int(key.RsaParameters.Modulus), Int(key.RsaParameters.Exponent));
 				case 2:
-					return new DsaPublicKeyImpl(Int(key._szA.Y), new DsaDomain(Int(key._szA.P), Int(key._szA.Q), Int(key._szA.G)));
+					return new DsaPublicKeyImpl(Int(key.DsaParameters.Y), new DsaDomain(Int(key.DsaParameters.P), Int(key.DsaParameters.Q), Int(key.DsaParameters.G)));
 				case 3:
 					{
 						EcdsaKey ec = key.EcParameters;
@@ -674,11 +674,11 @@ namespace AeadCiphers
 			{
 				case 1:
 					{
-						RSAParameters p = key._Vd;
+						RSAParameters p = key.RsaParameters;
 						return new RsaPrivateCrtKeyImpl(new RsaKeyParameters2(Int(p.Modulus), Int(p.Exponent), Int(p.D), Int(p.P), Int(p.Q), Int(p.DP), Int(p.DQ), Int(p.InverseQ)));
 					}
 				case 2:
-					return new DsaPrivateKeyImpl(Int(key._szA.X), new DsaDomain(Int(key._szA.P), Int(key._szA.Q), Int(key._szA.G)));
+					return new DsaPrivateKeyImpl(Int(key.DsaParameters.X), new DsaDomain(Int(key.DsaParameters.P), Int(key.DsaParameters.Q), Int(key.DsaParameters.G)));
 				case 3:
 					{
 						EcdsaKey ec = key.EcParameters;
@@ -778,7 +778,7 @@ namespace AeadCiphers
 			if (rsa != null)
 			{
 				k._oS = 1;
-				k._Vd = Org.BouncyCastle.Security.DotNetUtilities.ToRSAParameters(rsa);
+				k.RsaParameters = Org.BouncyCastle.Security.DotNetUtilities.ToRSAParameters(rsa);
 				return k;
 			}
 			Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters ec = parameters as Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters;
@@ -805,7 +805,7 @@ namespace AeadCiphers
 			if (dsa != null)
 			{
 				k._oS = 2;
-				k._szA = new DSAParameters
+				k.DsaParameters = new DSAParameters
 				{
 					P = dsa.Parameters.P.ToByteArrayUnsigned(),
 					Q = dsa.Parameters.Q.ToByteArrayUnsigned(),
@@ -841,13 +841,13 @@ namespace AeadCiphers
 				case 1:
 					using (RSA rsa = RSA.Create())
 					{
-						rsa.ImportParameters(new RSAParameters { Modulus = key._Vd.Modulus, Exponent = key._Vd.Exponent });
+						rsa.ImportParameters(new RSAParameters { Modulus = key.RsaParameters.Modulus, Exponent = key.RsaParameters.Exponent });
 						return rsa.VerifyData(data, signature, hash, pss ? RSASignaturePadding.Pss : RSASignaturePadding.Pkcs1);
 					}
 				case 2:
 					using (DSA dsa = DSA.Create())
 					{
-						dsa.ImportParameters(new DSAParameters { P = key._szA.P, Q = key._szA.Q, G = key._szA.G, Y = key._szA.Y });
+						dsa.ImportParameters(new DSAParameters { P = key.DsaParameters.P, Q = key.DsaParameters.Q, G = key.DsaParameters.G, Y = key.DsaParameters.Y });
 						// r||s (SSH) or the DER SEQUENCE of X.509/CMS signatures.
 						if (dsa.VerifyData(data, signature, hash, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) return true;
 						return signature.Length > 0 && signature[0] == 0x30 && dsa.VerifyData(data, signature, hash, DSASignatureFormat.Rfc3279DerSequence);
@@ -901,13 +901,13 @@ namespace AeadCiphers
 				case 1:
 					using (RSA rsa = RSA.Create())
 					{
-						rsa.ImportParameters(key._Vd);
+						rsa.ImportParameters(key.RsaParameters);
 						return rsa.SignData(data, hash, pss ? RSASignaturePadding.Pss : RSASignaturePadding.Pkcs1);
 					}
 				case 2:
 					using (DSA dsa = DSA.Create())
 					{
-						dsa.ImportParameters(key._szA);
+						dsa.ImportParameters(key.DsaParameters);
 						return dsa.SignData(data, HashAlgorithmName.SHA1, format);
 					}
 				case 3:

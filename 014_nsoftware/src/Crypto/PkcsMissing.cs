@@ -106,12 +106,12 @@ namespace AeadCiphers
 			{
 				case 1:
 					{
-						RSAParameters p = includePrivate ? key._Vd : key._jaD();
+						RSAParameters p = includePrivate ? key.RsaParameters : key.GetRsaPublicParameters();
 						return RSA.Create(p);
 					}
 				case 2:
 					{
-						DSAParameters p = includePrivate ? key._szA : key._gRE();
+						DSAParameters p = includePrivate ? key.DsaParameters : key.GetDsaPublicParameters();
 						DSA dsa = DSA.Create();
 						dsa.ImportParameters(p);
 						return dsa;
@@ -578,8 +578,8 @@ namespace AeadCiphers
 		{
 			switch (key._oS)
 			{
-				case 1: return CurveDomain.BitLength(key._Vd.Modulus);
-				case 2: return CurveDomain.BitLength(key._szA.P);
+				case 1: return CurveDomain.BitLength(key.RsaParameters.Modulus);
+				case 2: return CurveDomain.BitLength(key.DsaParameters.P);
 				case 3:
 					{
 						CurveNames.Info info = CurveNames.Get(key.EcParameters.CurveId);

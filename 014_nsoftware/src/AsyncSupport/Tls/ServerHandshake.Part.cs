@@ -578,7 +578,7 @@ namespace FileTransfer
 			Buffer.BlockCopy(MD5.HashData(data), 0, hash, 0, 16);
 			Buffer.BlockCopy(SHA1.HashData(data), 0, hash, 16, 20);
 			Org.BouncyCastle.Crypto.Encodings.Pkcs1Encoding encoding = new Org.BouncyCastle.Crypto.Encodings.Pkcs1Encoding(new Org.BouncyCastle.Crypto.Engines.RsaBlindedEngine());
-			encoding.Init(true, Org.BouncyCastle.Security.DotNetUtilities.GetRsaKeyPair(torrent._ige.GetKeyHandle()._Vd).Private);
+			encoding.Init(true, Org.BouncyCastle.Security.DotNetUtilities.GetRsaKeyPair(torrent._ige.GetKeyHandle().RsaParameters).Private);
 			return encoding.ProcessBlock(hash, 0, hash.Length);
 		}
 

@@ -10,8 +10,8 @@ namespace AeadCiphers
 	{
 		public bool HasCertificate() { return IsCertificate(); }
 		public bool _EwF() { return _6Sd(); }
-		public ref RSAParameters _TZD { get { return ref _Vd; } }
-		public ref DSAParameters _grd { get { return ref _szA; } }
+		public ref RSAParameters _TZD { get { return ref RsaParameters; } }
+		public ref DSAParameters _grd { get { return ref DsaParameters; } }
 		public int _zuC { get { return _oS; } set { _oS = value; } }
 	}
 }
