@@ -210,7 +210,7 @@ namespace AeadCiphers
       }
     private List<NativeCertificate> BuildChainFrom(NativeCertificate certificate, List<NativeCertificate> roots) {
       List<NativeCertificate> chain = new List<NativeCertificate>();
-      NativeCertificate[] embedded = certificate._oiA();
+      NativeCertificate[] embedded = certificate.GetChainWithSelf();
       for (int i = 0; i < embedded.Length; i++) {
         chain.Add(new NativeCertificate(embedded[i]._ACf()));
       }
@@ -241,7 +241,7 @@ namespace AeadCiphers
         chain = trimmed;
         }
       for (int i = 0; i < chain.Count; i++) {
-        if (chain[i]._ARd(validationDate) != 0) {
+        if (chain[i].CheckValidity(validationDate) != 0) {
           flags[0] |= 1;
           if (certFlags != null) {
             certFlags[i] |= 2;
@@ -251,13 +251,13 @@ namespace AeadCiphers
       if (checkPolicy) {
         for (int i = 1; i < chain.Count; i++) {
           NativeCertificate issuer = chain[i];
-          if (!issuer._dYB()._qzE) {
+          if (!issuer.GetBasicConstraints().IsCertificateAuthority) {
             flags[0] |= 1024;
             if (certFlags != null) {
               certFlags[i] |= 8;
             }
           }
-          if (!issuer._xaf().Contains("Certificate Signing")) {
+          if (!issuer.GetKeyUsage().Contains("Certificate Signing")) {
             flags[0] |= 16;
             if (certFlags != null) {
               certFlags[i] |= 8;
@@ -267,7 +267,7 @@ namespace AeadCiphers
       }
       if (!BufferHelper._02A(allowedUsages)) {
         string[] required = BufferHelper._FXe(allowedUsages, ",");
-        string[] present = BufferHelper._FXe(chain[0]._ZWB(), ",");
+        string[] present = BufferHelper._FXe(chain[0].GetExtendedKeyUsage(), ",");
         for (int i = 0; i < required.Length; i++) {
           if (!BufferHelper.ContainsIgnoreCase(present, required[i])) {
             flags[0] |= 16;
@@ -308,7 +308,7 @@ namespace AeadCiphers
           }
         }
       }
-      if (((validationOptions & 16) != 0) && chain[chain.Count - 1]._7of()) {
+      if (((validationOptions & 16) != 0) && chain[chain.Count - 1].IsSelfIssued()) {
         flags[0] &= ~SkipRevocationFlag;
         if (certFlags != null) {
           for (int i = 0; i < certFlags.Length; i++) {
@@ -353,7 +353,7 @@ namespace AeadCiphers
       string[] subjects = BufferHelper._PFC(excluded, ",", true, false);
       for (int i = certificates.Count - 1; i >= 0; i--) {
         for (int j = 0; j < subjects.Length; j++) {
-          if (BufferHelper._IuF(subjects[j], certificates[i]._3Ib())) {
+          if (BufferHelper._IuF(subjects[j], certificates[i].GetSubjectAndAltNames())) {
             certificates.RemoveAt(i);
             break;
           }
@@ -386,7 +386,7 @@ namespace AeadCiphers
       if (certificate._ypf()) {
         return false;
       }
-      if (certificate._cAe().Length == 0) {
+      if (certificate.GetOcspUrl().Length == 0) {
         if (required) {
           throw new EngineException(280, "OCSP check failed: OCSP is not supported by the certificate.");
         }
@@ -405,12 +405,12 @@ namespace AeadCiphers
       if (certificate._ypf()) {
         return;
       }
-      string url = certificate._cAe();
+      string url = certificate.GetOcspUrl();
       if (url.Length == 0) {
         throw new EngineException(280, "OCSP check failed: OCSP is not supported by the certificate.");
           }
       string issuerName = PkcsCertificates.NormalizeDistinguishedName(certificate._Bvb());
-      string issuerUrl = certificate._QNC();
+      string issuerUrl = certificate.GetCaIssuersUrl();
       if ((issuer == null) && (issuerUrl.Length > 0)) {
         byte[] issuerData = Fetch(certificate, issuer, OcspIssuerKeyword, issuerUrl, null, null);
         if ((issuerData == null) || (issuerData.Length == 0)) {
@@ -476,13 +476,13 @@ namespace AeadCiphers
     }
     public void CheckCrl(List<NativeCertificate> chain, bool required, string date) {
       int count = chain.Count;
-      if ((count > 1) && chain[count - 1]._7of()) {
+      if ((count > 1) && chain[count - 1].IsSelfIssued()) {
         count--;
       }
       for (int i = 0; i < count; i++) {
         NativeCertificate current = chain[i];
         NativeCertificate issuer = ((i + 1) < chain.Count) ? chain[i + 1] : null;
-        if (current._j4B().Count == 0) {
+        if (current.GetCrlDistributionPoints().Count == 0) {
           if (required) {
             throw new EngineException(280, "CRL check failed: CRL is not supported by the certificate.");
           }
@@ -496,7 +496,7 @@ namespace AeadCiphers
       }
     }
     private void QueryCrl(NativeCertificate certificate, NativeCertificate issuer, string date, int mode) {
-      List<string> urls = certificate._j4B();
+      List<string> urls = certificate.GetCrlDistributionPoints();
       byte[] crlData = null;
       string triedUrls = "";
       int checkedCount = 0;
@@ -567,7 +567,7 @@ namespace AeadCiphers
       // root CA is always revocation free
       int count = chain.Count;
       NativeCertificate last = chain[count - 1];
-      if ((((count > 1) && last._7of())) || IsTrusted(last)) {
+      if ((((count > 1) && last.IsSelfIssued())) || IsTrusted(last)) {
         count--;
       }
 
@@ -577,8 +577,8 @@ namespace AeadCiphers
         try {
           NativeCertificate current = chain[i];
           NativeCertificate issuer = ((i + 1) < chain.Count) ? chain[i + 1] : null;
-          bool hasOcsp = !BufferHelper._02A(current._cAe());
-          bool hasCrl = current._j4B().Count > 0;
+          bool hasOcsp = !BufferHelper._02A(current.GetOcspUrl());
+          bool hasCrl = current.GetCrlDistributionPoints().Count > 0;
           if (revocationMode == RevocationCrl) {
             if (!hasCrl) {
               continue;

@@ -667,7 +667,7 @@ namespace AeadCiphers
 		{
 			Alias = issuer._3pc();
 
-			ExportedKey = issuer._D1f();
+			ExportedKey = issuer.ToPem();
 			issuerCertificate = issuer;
 			
 			_odA(subject, serialNumber, startDays, validityDays, algorithm, keySize, false, option);	
@@ -805,7 +805,7 @@ namespace AeadCiphers
 			// searched and the certificate is signed with the key found by Alias and ExportedKey.
 			if (this.issuerCertificate !=null)
 			{
-				issuerStore = this.issuerCertificate._IXC() as CertificateStore;
+				issuerStore = this.issuerCertificate.GetCertificateStore() as CertificateStore;
 			}
 			else
 			{

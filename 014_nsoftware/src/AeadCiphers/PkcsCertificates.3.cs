@@ -47,7 +47,7 @@ namespace AeadCiphers
 			for (int i = entries.Count - 1; i >= 0; i--)
 			{
 				NativeCertificate certificate = new NativeCertificate(((CertificateWrapper)entries[i])._EiB());
-				result.Append(BufferHelper._tRE(certificate._D1f()) + "\r\n");
+				result.Append(BufferHelper._tRE(certificate.ToPem()) + "\r\n");
 			}
 			return result.ToString();
 		}
@@ -55,7 +55,7 @@ namespace AeadCiphers
 		public static byte[] BuildChain(NativeCertificate certificate)
 		{
 			ChainBuilder builder = new ChainBuilder();
-			List<NativeCertificate> candidates = new List<NativeCertificate>(certificate._oiA());
+			List<NativeCertificate> candidates = new List<NativeCertificate>(certificate.GetChainWithSelf());
 			ScpIO.ObjectList chain = new ScpIO.ObjectList();
 			chain.Add(certificate);
 			NativeCertificate current = certificate;
@@ -103,7 +103,7 @@ namespace AeadCiphers
 			NativeCertificate current = start;
 			while (true)
 			{
-				if (current._7of())
+				if (current.IsSelfIssued())
 				{
 					break;
 				}
@@ -136,7 +136,7 @@ namespace AeadCiphers
 		public static bool TryExtendChain(List<NativeCertificate> chain, List<NativeCertificate> candidates)
 		{
 			NativeCertificate last = chain[chain.Count - 1];
-			if (candidates == null || candidates.Count == 0 || last._7of())
+			if (candidates == null || candidates.Count == 0 || last.IsSelfIssued())
 			{
 				return false;
 			}
@@ -176,7 +176,7 @@ namespace AeadCiphers
 				for (int j = 0; j < candidates.Count; j++)
 				{
 					NativeCertificate candidate = candidates[j];
-					if (EqualsDistinguishedName(member._3pc(), candidate._3pc()) && EqualsDistinguishedName(member._Bvb(), candidate._Bvb()) && member._cS().Equals(candidate._cS()))
+					if (EqualsDistinguishedName(member._3pc(), candidate._3pc()) && EqualsDistinguishedName(member._Bvb(), candidate._Bvb()) && member.GetSerialNumber().Equals(candidate.GetSerialNumber()))
 					{
 						for (int k = chain.Count - 1; k > position; k--)
 						{
@@ -191,7 +191,7 @@ namespace AeadCiphers
 
 		public static bool IsSameIdentity(NativeCertificate first, NativeCertificate second)
 		{
-			return first._cS().Equals(second._cS()) && EqualsDistinguishedName(first._3pc(), second._3pc()) && EqualsDistinguishedName(first._Bvb(), second._Bvb());
+			return first.GetSerialNumber().Equals(second.GetSerialNumber()) && EqualsDistinguishedName(first._3pc(), second._3pc()) && EqualsDistinguishedName(first._Bvb(), second._Bvb());
 		}
 
 		public static bool AreEqualHexIntegers(string first, string second)

@@ -135,7 +135,7 @@ namespace AeadCiphers {
 
       // An empty encoded public key disables the public half. A certificate without a private key
       // disables the private half. If both are missing, the builder returns null.
-      if (certificate._kFe().Length <= 0) {
+      if (certificate.GetSubjectPublicKeyInfo().Length <= 0) {
         publicKey = null;
       }
 
@@ -180,7 +180,7 @@ namespace AeadCiphers {
       IKeyProvider pri = (IKeyProvider)certificate._oFe();
       IKeyMaterialProvider pub = (IKeyMaterialProvider)certificate._Wr();
 
-      if (certificate._kFe().Length <= 0) {
+      if (certificate.GetSubjectPublicKeyInfo().Length <= 0) {
         pub = null;
       }
 
@@ -226,7 +226,7 @@ namespace AeadCiphers {
       IKeyPairProvider privateKey = (publicOnly) ? null : (IKeyPairProvider)certificate._oFe();
       ISshSession publicKey = (ISshSession)certificate._Wr();
 
-      if (certificate._kFe().Length <= 0) {
+      if (certificate.GetSubjectPublicKeyInfo().Length <= 0) {
         publicKey = null;
       }
 
@@ -276,7 +276,7 @@ namespace AeadCiphers {
       EdDsaPrivateKey pri = (EdDsaPrivateKey)certificate._oFe();
       EdDsaPublicKey pub = (EdDsaPublicKey)certificate._Wr();
 
-      if (certificate._kFe().Length <= 0) {
+      if (certificate.GetSubjectPublicKeyInfo().Length <= 0) {
         pub = null;
       }
 

@@ -473,7 +473,7 @@ namespace AeadCiphers {
         if (e._L6c()) {
           return ((NativeCertificate) serverIdentities[intCount])._9QC().ToString();
         } else {
-          ((NativeCertificate) serverIdentities[intCount])._KWb(e._pT());
+          ((NativeCertificate) serverIdentities[intCount]).SetStoreType(e._pT());
         }
       } else if (e._CO("AltSSHCertStore")) {
         int intCount = e.GetIndexNumber() + 1;
@@ -481,9 +481,9 @@ namespace AeadCiphers {
           return "";
         }
         if (e._L6c()) {
-          return (BufferHelper._5Ib(((NativeCertificate) serverIdentities[intCount])._m5e()));
+          return (BufferHelper._5Ib(((NativeCertificate) serverIdentities[intCount]).GetStoreData()));
         } else {
-          ((NativeCertificate) serverIdentities[intCount])._nhc(BufferHelper._rlA(e._5lc()));
+          ((NativeCertificate) serverIdentities[intCount]).SetStoreData(BufferHelper._rlA(e._5lc()));
         }
       } else if (e._CO("AltSSHCertStorePassword")) {
         int intCount = e.GetIndexNumber() + 1;
@@ -493,7 +493,7 @@ namespace AeadCiphers {
         if (e._L6c()) {
           return ((NativeCertificate) serverIdentities[intCount])._OEc();
         } else {
-          ((NativeCertificate) serverIdentities[intCount])._aZC(e._5lc());
+          ((NativeCertificate) serverIdentities[intCount]).SetStorePassword(e._5lc());
         }
       } else if (e._CO("AltSSHCertSubject")) {
         int intCount = e.GetIndexNumber() + 1;
@@ -503,7 +503,7 @@ namespace AeadCiphers {
         if (e._L6c()) {
           return ((NativeCertificate) serverIdentities[intCount])._3pc();
         } else {
-          ((NativeCertificate) serverIdentities[intCount])._RAB(e._5lc());
+          ((NativeCertificate) serverIdentities[intCount]).SetStoreSubject(e._5lc());
         }
       } else if (e._CO("MaxPacketSize")) {
         if (e._L6c()) {

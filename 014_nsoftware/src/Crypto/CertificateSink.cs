@@ -855,7 +855,7 @@ namespace AeadCiphers
 
 		public void CheckCRL()
 		{
-			if (cert != null && cert.GetX509() != null && cert._j4B().Count == 0)
+			if (cert != null && cert.GetX509() != null && cert.GetCrlDistributionPoints().Count == 0)
 			{
 				throw new EngineException(298, "The certificate has no CRL distribution point.");
 			}
@@ -864,7 +864,7 @@ namespace AeadCiphers
 
 		public void CheckOCSP()
 		{
-			if (cert != null && cert.GetX509() != null && string.IsNullOrEmpty(cert._cAe()))
+			if (cert != null && cert.GetX509() != null && string.IsNullOrEmpty(cert.GetOcspUrl()))
 			{
 				throw new EngineException(298, "The certificate has no OCSP responder address.");
 			}

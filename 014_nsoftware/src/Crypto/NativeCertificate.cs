@@ -9,10 +9,10 @@ using System.Globalization;
 
 namespace AeadCiphers
 {
-	/// <summary>Basic-constraints result of a certificate (_qzE: the subject is a CA).</summary>
+	/// <summary>Basic-constraints result of a certificate (IsCertificateAuthority: the subject is a CA).</summary>
 	internal partial class BasicConstraintsInfo
 	{
-		public bool _qzE;
+		public bool IsCertificateAuthority;
 		public int PathLength = -1;
 	}
 
@@ -359,14 +359,14 @@ namespace AeadCiphers
 		// ---------- store settings (SSH server identities) ----------
 
 		public int _9QC() { return storeType; }
-		public void _KWb(int type) { storeType = type; }
-		public byte[] _m5e() { return storeData; }
-		public void _nhc(byte[] data) { storeData = data ?? new byte[0]; }
+		public void SetStoreType(int type) { storeType = type; }
+		public byte[] GetStoreData() { return storeData; }
+		public void SetStoreData(byte[] data) { storeData = data ?? new byte[0]; }
 		public string _OEc() { return storePassword; }
-		public void _aZC(string password) { storePassword = password ?? ""; }
+		public void SetStorePassword(string password) { storePassword = password ?? ""; }
 
 		/// <summary>Sets the subject and loads the certificate from the configured store.</summary>
-		public void _RAB(string subject)
+		public void SetStoreSubject(string subject)
 		{
 			storeSubject = subject ?? "";
 			x509 = null;
@@ -378,7 +378,7 @@ namespace AeadCiphers
 			}
 		}
 
-		public ISshEngine _IXC() { return store; }
+		public ISshEngine GetCertificateStore() { return store; }
 		internal void SetStore(ISshEngine value) { store = value; }
 
 		// ---------- identity ----------
@@ -405,22 +405,22 @@ namespace AeadCiphers
 		public byte[] _udD() { return GetEncoded(); }
 
 		/// <summary>PEM form of the certificate (or the SSH key blob in Base64) as bytes.</summary>
-		public byte[] _D1f()
+		public byte[] ToPem()
 		{
 			if (x509 == null) return Encoding.ASCII.GetBytes(Convert.ToBase64String(GetEncoded()));
 			return Encoding.ASCII.GetBytes(new string(PemEncoding.Write("CERTIFICATE", x509.RawData)));
 		}
 
-		public string _cS() { return x509 == null ? "" : x509.SerialNumber; }
-		public string _Fsc() { return _cS(); }
+		public string GetSerialNumber() { return x509 == null ? "" : x509.SerialNumber; }
+		public string _Fsc() { return GetSerialNumber(); }
 
-		public bool _7of()
+		public bool IsSelfIssued()
 		{
 			return x509 != null && x509.SubjectName.RawData.AsSpan().SequenceEqual(x509.IssuerName.RawData);
 		}
 
 		/// <summary>0 when valid at date (now when empty), 1 when expired, -1 when not yet valid.</summary>
-		public int _ARd(string date)
+		public int CheckValidity(string date)
 		{
 			if (x509 == null) return 0;
 			DateTime when = DateTime.UtcNow;
@@ -432,7 +432,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Subject common name and DNS/IP alternative names, comma-separated.</summary>
-		public string _3Ib()
+		public string GetSubjectAndAltNames()
 		{
 			if (x509 == null) return "";
 			List<string> names = new List<string>();
@@ -448,7 +448,7 @@ namespace AeadCiphers
 			return string.Join(",", names);
 		}
 
-		public BasicConstraintsInfo _dYB()
+		public BasicConstraintsInfo GetBasicConstraints()
 		{
 			BasicConstraintsInfo info = new BasicConstraintsInfo();
 			if (x509 == null) return info;
@@ -457,7 +457,7 @@ namespace AeadCiphers
 				X509BasicConstraintsExtension bc = extension as X509BasicConstraintsExtension;
 				if (bc != null)
 				{
-					info._qzE = bc.CertificateAuthority;
+					info.IsCertificateAuthority = bc.CertificateAuthority;
 					info.PathLength = bc.HasPathLengthConstraint ? bc.PathLengthConstraint : -1;
 				}
 			}
@@ -465,7 +465,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Key usage names, comma-separated ("Digital Signature", "Certificate Signing" ...).</summary>
-		public string _xaf()
+		public string GetKeyUsage()
 		{
 			if (x509 == null) return "";
 			foreach (System.Security.Cryptography.X509Certificates.X509Extension extension in x509.Extensions)
@@ -489,7 +489,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Extended key usage OIDs, comma-separated.</summary>
-		public string _ZWB()
+		public string GetExtendedKeyUsage()
 		{
 			if (x509 == null) return "";
 			foreach (System.Security.Cryptography.X509Certificates.X509Extension extension in x509.Extensions)
@@ -504,7 +504,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>CRL distribution point URLs.</summary>
-		public List<string> _j4B()
+		public List<string> GetCrlDistributionPoints()
 		{
 			List<string> urls = new List<string>();
 			if (x509 == null) return urls;
@@ -560,13 +560,13 @@ namespace AeadCiphers
 		}
 
 		/// <summary>OCSP responder URL.</summary>
-		public string _cAe() { return AuthorityInfoAccess("1.3.6.1.5.5.7.48.1"); }
+		public string GetOcspUrl() { return AuthorityInfoAccess("1.3.6.1.5.5.7.48.1"); }
 
 		/// <summary>CA issuers URL.</summary>
-		public string _QNC() { return AuthorityInfoAccess("1.3.6.1.5.5.7.48.2"); }
+		public string GetCaIssuersUrl() { return AuthorityInfoAccess("1.3.6.1.5.5.7.48.2"); }
 
 		/// <summary>The certificate followed by the certificates that came with it (the chain as loaded).</summary>
-		public NativeCertificate[] _oiA()
+		public NativeCertificate[] GetChainWithSelf()
 		{
 			if (x509 == null) return chain;
 			NativeCertificate[] all = new NativeCertificate[chain.Length + 1];
@@ -602,7 +602,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>The public key as SubjectPublicKeyInfo, empty when there is none.</summary>
-		public byte[] _kFe()
+		public byte[] GetSubjectPublicKeyInfo()
 		{
 			CertificateKeyInfo info = GetPublicKey();
 			return info == null ? new byte[0] : info.GetEncoded();
@@ -622,7 +622,7 @@ namespace AeadCiphers
 			return new EncodedPublicKeyInfo(_ywf(), key.GetPublicCopy().ToSshPublicKeyBlob());
 		}
 
-		public bool _KmA(KeyHandle other)
+		public bool HasSamePublicKey(KeyHandle other)
 		{
 			if (key == null || other == null) return false;
 			return ByteQueue2.BytesEqual(key.GetPublicCopy().ToSshPublicKeyBlob(), other.GetPublicCopy().ToSshPublicKeyBlob());
@@ -982,9 +982,9 @@ namespace nsoftware.RaldaRix
 
 		public string Subject { get { return native.GetSubject(); } }
 		public string Issuer { get { return native.GetIssuer(); } }
-		public string SerialNumber { get { return native._cS(); } }
+		public string SerialNumber { get { return native.GetSerialNumber(); } }
 		public byte[] EncodedB { get { return native.GetEncoded(); } }
-		public string Encoded { get { return Encoding.ASCII.GetString(native._D1f()); } }
+		public string Encoded { get { return Encoding.ASCII.GetString(native.ToPem()); } }
 		public bool PrivateKeyAvailable { get { return native.HasPrivateKey(); } }
 		public string KeyAlgorithm { get { return native._ywf(); } }
 		public string ThumbprintMD5 { get { return native.GetFingerprint("MD5"); } }
@@ -994,7 +994,7 @@ namespace nsoftware.RaldaRix
 		public string ExpirationDate { get { X509Certificate2 x = native.GetX509(); return x == null ? "" : x.NotAfter.ToUniversalTime().ToString("dd-MMM-yyyy HH:mm:ss", CultureInfo.InvariantCulture); } }
 		public CertStoreTypes StoreType { get { return (CertStoreTypes)native._9QC(); } }
 		public string StorePassword { get { return native._OEc(); } }
-		public string Store { get { return Encoding.UTF8.GetString(native._m5e()); } }
+		public string Store { get { return Encoding.UTF8.GetString(native.GetStoreData()); } }
 
 		public override string ToString() { return Subject; }
 

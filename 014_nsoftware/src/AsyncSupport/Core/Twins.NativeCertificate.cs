@@ -21,11 +21,11 @@ namespace AeadCiphers
 			/// <summary>Whether the certificate holds a key this end can sign with.</summary>
 		public bool IsValid() { return HasPrivateKey(); }
 		// The store settings of a server's alternate identities (AltSSHCert*), as the sync SshServer sets them.
-		public void _dvb(int type) { _KWb(type); }
-		public void _3SF(byte[] data) { _nhc(data); }
-		public void _rSC(string password) { _aZC(password); }
+		public void _dvb(int type) { SetStoreType(type); }
+		public void _3SF(byte[] data) { SetStoreData(data); }
+		public void _rSC(string password) { SetStorePassword(password); }
 		/// <summary>Sets the subject and loads the certificate from the store.</summary>
-		public void _BSD(string subject) { _RAB(subject); }
+		public void _BSD(string subject) { SetStoreSubject(subject); }
 		public bool _DDD() { return _NZc(); }
 		/// <summary>A bare key, no X.509 certificate (no x509v3 algorithm names).</summary>
 		public bool _FF() { return _laF(); }

@@ -7,8 +7,8 @@ namespace AeadCiphers
 		public int _FCc() { return GetKeyType(); }
 		public int GetStoreType() { return _9QC(); }
 		public int _5UF() { return _9QC(); }
-		public byte[] GetStore() { return _m5e(); }
-		public byte[] _KZD() { return _m5e(); }
+		public byte[] GetStore() { return GetStoreData(); }
+		public byte[] _KZD() { return GetStoreData(); }
 		public string GetStorePassword() { return _OEc(); }
 		public string _PLb() { return _OEc(); }
 	}

@@ -12,6 +12,6 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of BasicConstraintsInfo.</summary>
 	partial class BasicConstraintsInfo
 	{
-		public bool _VkF { get { return _qzE; } set { _qzE = value; } }
+		public bool _VkF { get { return IsCertificateAuthority; } set { IsCertificateAuthority = value; } }
 	}
 }
