@@ -630,8 +630,8 @@ namespace AeadCiphers
 			// Sixteen random bytes give each import its own key container name, so repeated
 			// imports do not overwrite one another.
 			byte[] randomBytes = CryptoEngine._DxF(16);
-			containerName._erA(randomBytes);
-			containerName._5pE();
+			containerName.AppendHex(randomBytes);
+			containerName.MakeUpperCase();
 
 			// The container property is set on the context before the key is imported and the
 			// certificate is added. This way the stored certificate refers to the new container.

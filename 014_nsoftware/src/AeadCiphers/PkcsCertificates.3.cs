@@ -270,7 +270,7 @@ namespace AeadCiphers
 			if (xml.IndexOf("DSAKeyValue", StringComparison.Ordinal) >= 0 || xml.IndexOf("RSAKeyValue", StringComparison.Ordinal) >= 0 || xml.IndexOf("X509Data", StringComparison.Ordinal) >= 0)
 			{
 				StoreContext document = new StoreContext(null, new object());
-				document._GjF(true);
+				document.SetIgnoreWhitespace(true);
 				document._63d(xml);
 				ScpIO.ObjectList pending = new ScpIO.ObjectList();
 				if (document._HId != null)

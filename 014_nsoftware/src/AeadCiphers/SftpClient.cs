@@ -1253,7 +1253,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       DnReader dump = new DnReader();
 
       dump._0PC(_lQC);
-      dump._KAE(e._gMC(offset, e._K3e() - offset));
+      dump.AppendHexDump(e._gMC(offset, e._K3e() - offset));
       builder._ruc(dump._8md());
     }
 

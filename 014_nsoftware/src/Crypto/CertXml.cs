@@ -95,17 +95,17 @@ namespace AeadCiphers
 			if (length > 0) text.Append("\r\n");
 		}
 
-		public void _KAE(byte[] data) { AppendHexDump(data, 0, data == null ? 0 : data.Length); }
+		public void AppendHexDump(byte[] data) { AppendHexDump(data, 0, data == null ? 0 : data.Length); }
 
 		/// <summary>Appends the bytes as hex digits.</summary>
-		public void _erA(byte[] data)
+		public void AppendHex(byte[] data)
 		{
 			if (data == null) return;
 			foreach (byte b in data) text.Append(b.ToString("x2", CultureInfo.InvariantCulture));
 		}
 
 		/// <summary>Upper-cases the content.</summary>
-		public void _5pE()
+		public void MakeUpperCase()
 		{
 			string value = text.ToString().ToUpperInvariant();
 			SetText(value);
@@ -300,7 +300,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Whitespace-only text is dropped when set.</summary>
-		public void _GjF(bool value) { ignoreWhitespace = value; }
+		public void SetIgnoreWhitespace(bool value) { ignoreWhitespace = value; }
 
 		/// <summary>Parses the XML text into the node tree.</summary>
 		public void Parse(string xml)

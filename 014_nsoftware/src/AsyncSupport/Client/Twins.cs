@@ -52,7 +52,7 @@ namespace AeadCiphers
 	partial class DnReader
 	{
 		/// <summary>A hex dump of the bytes.</summary>
-		public void _NBb(byte[] data) { _KAE(data); }
+		public void _NBb(byte[] data) { AppendHexDump(data); }
 	}
 
 	partial class TransformFilter

@@ -16,8 +16,8 @@ namespace AeadCiphers
 		public void _h9A(string value) { _sEc(value); }
 		public bool _iyd(string value) { return _I8c(value); }
 		public string _ueD() { return _8md(); }
-		public void _yBA() { _5pE(); }
-		public void _ylB(byte[] data) { _erA(data); }
+		public void _yBA() { MakeUpperCase(); }
+		public void _ylB(byte[] data) { AppendHex(data); }
 		public void _zvC(string value) { _0PC(value); }
 	}
 }

@@ -11,7 +11,7 @@ namespace AeadCiphers
 	partial class StoreContext
 	{
 		public StoreNode _EOb { get { return _HId; } set { _HId = value; } }
-		public void _bA(bool value) { _GjF(value); }
+		public void _bA(bool value) { SetIgnoreWhitespace(value); }
 		public void _v3A(string xml) { _63d(xml); }
 	}
 }
