@@ -27,7 +27,7 @@ namespace AeadCiphers
 
 			try
 			{
-				string curveOID = EcdsaKey._gnc(CurveId);
+				string curveOID = EcdsaKey.GetCurveOid(CurveId);
 
 				KeyPairInfo parameters = GetCurveParameters(CurveId);
 
@@ -48,7 +48,7 @@ namespace AeadCiphers
 		{
 			if (CurveId != -1)
 			{
-				return EcdsaKey._o7B(CurveId);
+				return EcdsaKey.GetKeyBits(CurveId);
 			}
 
 			return 0;
@@ -68,7 +68,7 @@ namespace AeadCiphers
 
 		public static KeyPairInfo BuildCurveParameters(int curveId)
 		{
-			CurveDomain curve = CurveDomain._Uw(EcdsaKey._qff(curveId));
+			CurveDomain curve = CurveDomain.GetNamedCurve(EcdsaKey._qff(curveId));
 			if (curve == null)
 			{
 				throw new System.Security.Cryptography.CryptographicException("Error decoding key: Unsupported EC curve.");
@@ -99,7 +99,7 @@ namespace AeadCiphers
 				case 2:
 					return "nistp521";
 				default:
-					return EcdsaKey._o2D(curveId);
+					return EcdsaKey.GetCurveName(curveId);
 			}
 		}
 
@@ -110,8 +110,8 @@ namespace AeadCiphers
 			{
 				return -1;
 			}
-			CurveDomain curve = new CurveDomain(GetBytesOrNull(((EcCurve)parameters._SyC()._3OF())._P2A()), GetBytesOrNull(parameters._SyC()._PMe()), GetBytesOrNull(parameters._SyC()._l2e()), GetBytesOrNull(parameters._Y4A()._3uF()), GetBytesOrNull(parameters._Y4A()._bVe()), GetBytesOrNull(parameters._vde()), parameters._SyC()._FoA());
-			return EcdsaKey._d7b(curve._HsD());
+			CurveDomain curve = new CurveDomain(GetBytesOrNull(((EcCurve)parameters.GetCurve().GetField()).GetPrime()), GetBytesOrNull(parameters.GetCurve().GetA()), GetBytesOrNull(parameters.GetCurve().GetB()), GetBytesOrNull(parameters.GetGenerator()._3uF()), GetBytesOrNull(parameters.GetGenerator()._bVe()), GetBytesOrNull(parameters.GetOrder()), parameters.GetCurve().GetSeed());
+			return EcdsaKey.FindCurveId(curve.GetNamedCurveOid());
 		}
 
 		// PointBytes

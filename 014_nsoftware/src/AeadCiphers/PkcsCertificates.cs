@@ -867,7 +867,7 @@ namespace AeadCiphers {
         encoder._FPA(key._HxE);
         keyInfo._w4f._vVc = encoder._lXd();
 
-        keyInfo._I2D._NaD._qCC = key._Nfd();
+        keyInfo._I2D._NaD._qCC = key.GetCurveOid();
         keyInfo._I2D._3aF._Xc = false;
         keyInfo._plf._Xc = false;
 
@@ -884,7 +884,7 @@ namespace AeadCiphers {
         DerEncoder encoder = new DerEncoder();
         encoder._Q7C();
         encoder._nMF(LevelOne);
-        byte[] privateValue = EcdsaKey._Drd(key._1hb, EcdsaKey._bLb(key._Z6d()));
+        byte[] privateValue = EcdsaKey._Drd(key._1hb, EcdsaKey._bLb(key.GetCurveId()));
         encoder._UJF(privateValue, LevelFour);
         byte[] publicValue = key._K7D(false);
         encoder._TSf(161);
@@ -893,7 +893,7 @@ namespace AeadCiphers {
         encoder._aFf();
         keyInfo._w4f._vVc = encoder._lXd();
         Asn1ObjectIdentifier curveOid = new Asn1ObjectIdentifier();
-        curveOid.oid = key._Nfd();
+        curveOid.oid = key.GetCurveOid();
         keyInfo._I2D._NaD._qCC = "1.2.840.10045.2.1";
         keyInfo._I2D._3aF = curveOid;
         keyInfo._plf._Xc = true;

@@ -148,9 +148,9 @@ namespace AeadCiphers
 		public bool _SJe() { return HasPublicKey(); }
 
 		public byte[] GetPrivateKey() { return PrivateKey; }
-		public int _Z6d() { return CurveId; }
+		public int GetCurveId() { return CurveId; }
 		public int _Tcc() { return _bLb(CurveId); }
-		public string _Nfd() { CurveNames.Info i = CurveNames.Get(CurveId); return i == null ? "" : i.Oid; }
+		public string GetCurveOid() { CurveNames.Info i = CurveNames.Get(CurveId); return i == null ? "" : i.Oid; }
 
 		/// <summary>Coordinate (or raw key) length in bytes.</summary>
 		public int GetKeySize() { return _bLb(CurveId); }
@@ -161,7 +161,7 @@ namespace AeadCiphers
 			return IsWeierstrass() ? 2 * n + 1 : n;
 		}
 
-		public CurveDomain GetCurve() { return CurveDomain._Uw(_qff(CurveId)); }
+		public CurveDomain GetCurve() { return CurveDomain.GetNamedCurve(_qff(CurveId)); }
 
 		public void SetCurve(string nameOrOid)
 		{
@@ -367,29 +367,29 @@ namespace AeadCiphers
 			return i == null ? 0 : i.FieldBytes;
 		}
 
-		public static int _d7b(string nameOrOid)
+		public static int FindCurveId(string nameOrOid)
 		{
 			CurveNames.Info i = CurveNames.Find(nameOrOid);
 			return i == null ? -1 : i.Id;
 		}
 
-		public static int _TM(string name) { return _d7b(name); }
+		public static int _TM(string name) { return FindCurveId(name); }
 
-		public static string _gnc(int curveId)
+		public static string GetCurveOid(int curveId)
 		{
 			CurveNames.Info i = CurveNames.Get(curveId);
 			return i == null ? "" : i.Oid;
 		}
 
-		public static int _o7B(int curveId)
+		public static int GetKeyBits(int curveId)
 		{
 			CurveNames.Info i = CurveNames.Get(curveId);
 			return i == null ? 0 : i.KeyBits;
 		}
 
-		public static string _o2D(int curveId) { return CurveNames.GetName(curveId); }
+		public static string GetCurveName(int curveId) { return CurveNames.GetName(curveId); }
 
-		public static string _qff(int curveId) { return _gnc(curveId); }
+		public static string _qff(int curveId) { return GetCurveOid(curveId); }
 
 		/// <summary>OtherInfo of the single-step KDF (NIST SP 800-56A): the fields concatenated.</summary>
 		public static byte[] BuildOtherInfo(byte[] algorithmId, byte[] partyUInfo, byte[] partyVInfo, byte[] suppPubInfo, byte[] suppPrivInfo)
@@ -428,7 +428,7 @@ namespace AeadCiphers
 	{
 		private readonly Asn1Integer prime;
 		public EcCurve(Asn1Integer p) { prime = p; }
-		public Asn1Integer _P2A() { return prime; }
+		public Asn1Integer GetPrime() { return prime; }
 		public int GetFieldSize() { return prime.BitLength(); }
 	}
 
@@ -447,10 +447,10 @@ namespace AeadCiphers
 			seed = seedValue;
 		}
 
-		public object _3OF() { return field; }
-		public Asn1Integer _PMe() { return a; }
-		public Asn1Integer _l2e() { return b; }
-		public byte[] _FoA() { return seed; }
+		public object GetField() { return field; }
+		public Asn1Integer GetA() { return a; }
+		public Asn1Integer GetB() { return b; }
+		public byte[] GetSeed() { return seed; }
 	}
 
 	/// <summary>Affine curve point (ECPoint).</summary>
@@ -478,9 +478,9 @@ namespace AeadCiphers
 			cofactor = cofactorValue;
 		}
 
-		public EcCurveField _SyC() { return curve; }
-		public SessionState _Y4A() { return generator; }
-		public Asn1Integer _vde() { return order; }
+		public EcCurveField GetCurve() { return curve; }
+		public SessionState GetGenerator() { return generator; }
+		public Asn1Integer GetOrder() { return order; }
 		public int GetCofactor() { return cofactor; }
 	}
 
@@ -529,13 +529,13 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Curve OID of these parameters, or "" when they match no named curve.</summary>
-		public string _HsD()
+		public string GetNamedCurveOid()
 		{
 			if (name != null) return name;
 			foreach (CurveNames.Info i in CurveNames.Curves)
 			{
 				if (i.BcName == null) continue;
-				CurveDomain d = _Uw(i.Oid);
+				CurveDomain d = GetNamedCurve(i.Oid);
 				if (d != null && Same(d._Z3C, _Z3C) && Same(d._OqF, _OqF) && Same(d._GnB, _GnB) && Same(d._Fz, _Fz)) return i.Oid;
 			}
 			return "";
@@ -547,7 +547,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Named curve by OID or name; null when unknown or not a Weierstrass curve.</summary>
-		public static CurveDomain _Uw(string nameOrOid)
+		public static CurveDomain GetNamedCurve(string nameOrOid)
 		{
 			CurveNames.Info i = CurveNames.Find(nameOrOid);
 			if (i == null || i.BcName == null) return null;

@@ -357,7 +357,7 @@ namespace AeadCiphers
 
 		public byte[] GetEncoding()
 		{
-			string curveOid = Key._Nfd();
+			string curveOid = Key.GetCurveOid();
 			Action<AsnWriter> parameters = w => w.WriteObjectIdentifier(curveOid);
 			byte[] point = Key.X != null ? Key.EncodePoint(false) : null;
 			if (!Key.HasPrivateKey()) return KeyEncoding.SubjectPublicKeyInfo(KeyEncoding.EcOid, parameters, point);

@@ -649,7 +649,7 @@ namespace AeadCiphers
 					{
 						EcdsaKey ec = key.EcParameters;
 						if (ec.X == null) ec.ComputePublicKey();
-						return new EcPublicKey(Int(ec.X), Int(ec.Y), EcKeyData.GetCurveParameters(ec.CurveId), ec._Nfd());
+						return new EcPublicKey(Int(ec.X), Int(ec.Y), EcKeyData.GetCurveParameters(ec.CurveId), ec.GetCurveOid());
 					}
 				case 4:
 					{
@@ -683,7 +683,7 @@ namespace AeadCiphers
 					{
 						EcdsaKey ec = key.EcParameters;
 						if (ec.X == null) ec.ComputePublicKey();
-						return new EcPrivateKey(Int(ec.PrivateKey), Int(ec.X), Int(ec.Y), EcKeyData.GetCurveParameters(ec.CurveId), ec._Nfd());
+						return new EcPrivateKey(Int(ec.PrivateKey), Int(ec.X), Int(ec.Y), EcKeyData.GetCurveParameters(ec.CurveId), ec.GetCurveOid());
 					}
 				case 4:
 					{

@@ -877,7 +877,7 @@ internal partial class CertificateBuilder
 				AsnWriter writer = new AsnWriter();
 				writer.WriteOctetString(key.EdPrivateBytes);
 				keyInfo.PrivateKey.Value = writer.ToArray();
-				keyInfo.Algorithm.Identifier.Oid = key.GetCurveOid();
+				keyInfo.Algorithm.Identifier.Oid = CertificateCallNames.GetCurveOid(key);
 				keyInfo.Algorithm.Parameters.IsPresent = false;
 				keyInfo.Attributes.IsPresent = false;
 				if (key.HasPublicKey())
@@ -902,7 +902,7 @@ internal partial class CertificateBuilder
 				writer.EndSequence();
 				keyInfo.PrivateKey.Value = writer.ToArray();
 				AsnPrimitive curveOid = new AsnPrimitive();
-				curveOid.Oid = key.GetCurveOid();
+				curveOid.Oid = CertificateCallNames.GetCurveOid(key);
 				keyInfo.Algorithm.Identifier.Oid = "1.2.840.10045.2.1";
 				keyInfo.Algorithm.Parameters = curveOid;
 				keyInfo.Attributes.IsPresent = true;

@@ -20,7 +20,7 @@ namespace FileTransfer
 		public static EdDsaCurve GetCurveInfo(this EdwardsPrivateKey key) { return key.GetCurve(); }
 		public static EdDsaCurve GetCurveInfo(this EdwardsPublicKey key) { return key.GetCurve(); }
 		public static byte[] GetPublicBytes(this EdwardsPublicKey key) { return key.GetKeyBytes(); }
-		public static string GetCurveOid(this EcdsaKey key) { return key._Nfd(); }
+		public static string GetCurveOid(this EcdsaKey key) { return key.GetCurveOid(); }
 		public static byte[] GetPublicPoint(this EcdsaKey key, bool compressed) { return key._K7D(compressed); }
 		public static string ToString(this Asn1Integer number, int radix) { return number.ToRadixString(radix); }
 
