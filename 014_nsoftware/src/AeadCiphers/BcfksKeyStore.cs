@@ -278,7 +278,7 @@ namespace AeadCiphers
 			{
 				CryptoEngine cipher = new CryptoEngine();
 				cipher._kVf("aes-ccm", key, nonce, true, CipherMode.ECB, PaddingMode.None);
-				cipher._bWE(nonce, icvLength, new byte[0]);
+				cipher.SetAeadNonce(nonce, icvLength, new byte[0]);
 				return cipher._gPb(data, 0, data.Length, true);
 			}
 			catch (Exception)

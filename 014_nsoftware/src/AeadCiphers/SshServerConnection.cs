@@ -556,7 +556,7 @@ namespace AeadCiphers
         SetPeerPublicValue(x25519Key);
         // apply mlkem
         try {
-          byte[][] pair  = CryptoEngine._cdC(mlKemKey);
+          byte[][] pair  = CryptoEngine.MlKemEncapsulate(mlKemKey);
           byte[] cipher = pair[0];
           this.ServerMlKemSharedSecret = pair[1];
           // The hybrid reply is the ML-KEM ciphertext followed by the server's X25519 public key

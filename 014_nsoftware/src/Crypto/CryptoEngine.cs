@@ -297,7 +297,7 @@ namespace AeadCiphers
 			aeadData = associatedData ?? new byte[0];
 		}
 
-		public void _bWE(byte[] nonce, int tagLength, byte[] associatedData) { SetAeadNonce(nonce, tagLength, associatedData, true); }
+		public void SetAeadNonce(byte[] nonce, int tagLength, byte[] associatedData) { SetAeadNonce(nonce, tagLength, associatedData, true); }
 
 		/// <summary>Returns ciphertext followed by the tag.</summary>
 		public byte[] EncryptAead(byte[] data, int offset, int count, bool final)
@@ -564,7 +564,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Encapsulates to an ML-KEM-768 public key: [ciphertext, shared secret].</summary>
-		public static byte[][] _cdC(byte[] publicKey)
+		public static byte[][] MlKemEncapsulate(byte[] publicKey)
 		{
 			Org.BouncyCastle.Crypto.Parameters.MLKemPublicKeyParameters key = Org.BouncyCastle.Crypto.Parameters.MLKemPublicKeyParameters.FromEncoding(Org.BouncyCastle.Crypto.Parameters.MLKemParameters.ml_kem_768, publicKey);
 			Org.BouncyCastle.Crypto.Kems.MLKemEncapsulator encapsulator = new Org.BouncyCastle.Crypto.Kems.MLKemEncapsulator(Org.BouncyCastle.Crypto.Parameters.MLKemParameters.ml_kem_768);

@@ -36,7 +36,7 @@ namespace AeadCiphers
 		public static Asn1Integer _91f(Asn1Integer peerPublic, Asn1Integer privateValue, Asn1Integer prime, Asn1Integer generator) { return ComputeDhSecret(peerPublic, privateValue, prime, generator); }
 		public static byte[] ComputeSharedSecret(EcdsaKey own, EcdsaKey peer) { return _2lE(own, peer); }
 		public static EcdsaKey CreateCurve(int curveId) { return _JJc(curveId); }
-		public static byte[][] Encapsulate(byte[] publicKey) { return _cdC(publicKey); }
+		public static byte[][] Encapsulate(byte[] publicKey) { return MlKemEncapsulate(publicKey); }
 		public static Asn1Integer[] GenerateKeyPair(Asn1Integer generator, Asn1Integer prime, int bits) { return GenerateDhKeyPair(generator, prime, bits); }
 }
 }
