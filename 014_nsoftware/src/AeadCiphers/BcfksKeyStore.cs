@@ -101,7 +101,7 @@ namespace AeadCiphers
 
 			LoadedCertificate = new KeyHandle();
 			// PrivateKeys[0] is the first private key entry read, as PEM text.
-			PkcsCertificates._EBd(LoadedCertificate, (string) PrivateKeys[0]);
+			PkcsCertificates.LoadPemKey(LoadedCertificate, (string) PrivateKeys[0]);
 		} // ParseBCFKS
 
 		private void ReadEntry(DerEncoder entry)

@@ -74,7 +74,7 @@ namespace AeadCiphers {
 						// The private key is reloaded only when the matched certificate has a
 						// local key id. Otherwise the key loaded earlier stays attached.
 						if (!BufferHelper._02A((string) (archive.localKeyIds[index]))) {
-							PkcsCertificates._EBd(archive.Key, archive.GetPrivateKeyForSubject((string) (archive.localKeyIds[index])));
+							PkcsCertificates.LoadPemKey(archive.Key, archive.GetPrivateKeyForSubject((string) (archive.localKeyIds[index])));
 						}
 					}
 					else {
@@ -98,7 +98,7 @@ namespace AeadCiphers {
 					int index = PkcsCertificates.FindCertificateIndex(keyStore.CertificateChain, subject);
 					if (index >= 0) {
 						keyStore.Certificate = new CertificateEntry2((CertificateParser) (keyStore.CertificateChain[index]));
-						PkcsCertificates._EBd(keyStore.LoadedCertificate, (string) (keyStore.PrivateKeys[index]));
+						PkcsCertificates.LoadPemKey(keyStore.LoadedCertificate, (string) (keyStore.PrivateKeys[index]));
 					}
 				}
 				return;
@@ -373,7 +373,7 @@ namespace AeadCiphers {
 		public void LoadFromBytes(byte[] data, bool flag, string password) {
 			int[] status = new int[1];
 			bool[] isPem = new bool[1];
-			PkcsCertificates._GWE(this, data, flag, password, storeInfo, isPem, status);
+			PkcsCertificates.LoadStoreData(this, data, flag, password, storeInfo, isPem, status);
 			loadStatus = status[0];
 			if (isPem[0]) {
 				pemText = BufferHelper._1fB(data);

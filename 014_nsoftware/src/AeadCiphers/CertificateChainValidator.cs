@@ -76,7 +76,7 @@ namespace AeadCiphers
     private List<NativeCertificate> GetRootCertificates() {
       if ((rootCertificates == null) && (!BufferHelper._02A(rootFile))) {
         rootCertificates = PkcsCertificates._WPE(rootFile);
-        rootCertificates.AddRange(PkcsCertificates._2LF(useStore));
+        rootCertificates.AddRange(PkcsCertificates.GetTrustedRootCaList(useStore));
         RemoveExcluded(rootCertificates, excludedSubjects);
       }
       return rootCertificates;
@@ -104,7 +104,7 @@ namespace AeadCiphers
     }
     public List<NativeCertificate> GetStoreCertificates() {
       if (storeCertificates == null) {
-        storeCertificates = PkcsCertificates._Ctf(storeName, useStore);
+        storeCertificates = PkcsCertificates.GetSystemStoreCertificates(storeName, useStore);
         RemoveExcluded(storeCertificates, excludedSubjects);
       }
       return storeCertificates;
@@ -218,13 +218,13 @@ namespace AeadCiphers
       bool completed = false;
       //Building the certificate chain from local storage
       if ((roots != null) && (roots.Count > 0)) {
-        PkcsCertificates._UHF(chain, roots);
+        PkcsCertificates.CompleteChain(chain, roots);
         }  
       if (!BufferHelper._02A(intermediateFile)) {
-        completed = PkcsCertificates._UHF(chain, GetIntermediateCertificates());
+        completed = PkcsCertificates.CompleteChain(chain, GetIntermediateCertificates());
       }
       if (includeStore && !completed) {
-        PkcsCertificates._UHF(chain, GetStoreCertificates());
+        PkcsCertificates.CompleteChain(chain, GetStoreCertificates());
       }
       return chain;
     }
@@ -289,7 +289,7 @@ namespace AeadCiphers
         if (EmptyBytes._pNE() && nativeVerify) {
           int nativeFlags = 0;
           int nativeStatus = 0;
-          PkcsCertificates._WAf(chain[chain.Count - 1]._udD(), ref nativeFlags, ref nativeStatus);
+          PkcsCertificates.CheckPlatformChain(chain[chain.Count - 1]._udD(), ref nativeFlags, ref nativeStatus);
           flags[0] = nativeFlags;
         } else if (!EmptyBytes._pNE() && PkcsCertificates._5Ac()) {
           byte[][] encoded = new byte[chain.Count][];
@@ -364,7 +364,7 @@ namespace AeadCiphers
       List<NativeCertificate> candidates = GetIntermediateCertificates();
       if (candidates != null) {
         for (int i = 0; i < candidates.Count; i++) {
-          if (PkcsCertificates._vdE(certificate, candidates[i])) {
+          if (PkcsCertificates.IsSameCertificate(certificate, candidates[i])) {
             return true;
           }
         }
@@ -373,7 +373,7 @@ namespace AeadCiphers
         candidates = GetStoreCertificates();
         if (candidates != null) {
           for (int i = 0; i < candidates.Count; i++) {
-            if (PkcsCertificates._vdE(certificate, candidates[i])) {
+            if (PkcsCertificates.IsSameCertificate(certificate, candidates[i])) {
               return true;
             }
           }
@@ -418,7 +418,7 @@ namespace AeadCiphers
         }
         CertificateBundle bundle = new CertificateBundle();
         try {
-          PkcsCertificates._XxC(bundle, issuerData, "");
+          PkcsCertificates.LoadBundle(bundle, issuerData, "");
       } catch (Exception) {
           throw new EngineException(280, "Failed to decode the issuer certificate");
         }

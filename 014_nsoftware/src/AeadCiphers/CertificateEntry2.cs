@@ -12,7 +12,7 @@ namespace AeadCiphers
 		{
 			Structure = parser;
 			Certificate = new KeyHandle();
-			PkcsCertificates._VoF(Certificate, Structure._JxE._auF._9Lc);
+			PkcsCertificates.LoadCertificateKey(Certificate, Structure._JxE._auF._9Lc);
 		}
 
 		public CertificateEntry2(byte[] data)
@@ -20,7 +20,7 @@ namespace AeadCiphers
 			Structure = new CertificateParser();
 			Certificate = new KeyHandle();
 			Structure._5k(data);
-			PkcsCertificates._VoF(Certificate, Structure._JxE._auF._9Lc);
+			PkcsCertificates.LoadCertificateKey(Certificate, Structure._JxE._auF._9Lc);
 		}
 
 		public byte[] GetEncoded()

@@ -195,7 +195,7 @@ namespace AeadCiphers
 							// used as raw PFX bytes.
 							if (storeType == 2)
 							{
-								pfxData = PkcsCertificates._O5C(BufferHelper._1fB(data));
+								pfxData = PkcsCertificates.ReadBinaryData(BufferHelper._1fB(data));
 							}
 															
 							if (!BufferHelper._xQd(pfxData))
@@ -601,15 +601,15 @@ namespace AeadCiphers
 			// with the certificate only and no key.
 			try
 			{
-				PkcsCertificates._Dub(GetKeyAlgorithmCode());
-				keyBlob = KeyProviderHelper._hGC(container, "Microsoft Software Key Storage Provider", PkcsCertificates._Dub(GetKeyAlgorithmCode()), "");
+				PkcsCertificates.GetKeyTypeName(GetKeyAlgorithmCode());
+				keyBlob = KeyProviderHelper._hGC(container, "Microsoft Software Key Storage Provider", PkcsCertificates.GetKeyTypeName(GetKeyAlgorithmCode()), "");
 			}
 			catch (Exception)
 			{
 				return PkcsCertificates.CreatePkcs12(wrapper, password, null, null, "2.16.840.1.101.3.4.1.42", "2.16.840.1.101.3.4.1.42");
 			}
 
-			KeyHandle key = PkcsCertificates._F6f(keyBlob);
+			KeyHandle key = PkcsCertificates.KeyFromPkcs8(keyBlob);
 
 			return PkcsCertificates.CreatePkcs12(wrapper, password, key, null, "2.16.840.1.101.3.4.1.42", "2.16.840.1.101.3.4.1.42");
 		}
@@ -617,7 +617,7 @@ namespace AeadCiphers
 		public void ImportToPlatformStore(KeyHandle key, byte[] certData, int disposition, string password)
 		{
 			string provider = "Microsoft Platform Crypto Provider";
-			byte[] keyBlob = PkcsCertificates._PUC(key);
+			byte[] keyBlob = PkcsCertificates.KeyToPkcs8(key);
 
 			// The key flag value 32 is used only for store type 1, the local-machine store. All
 			// other types pass 0.
@@ -638,7 +638,7 @@ namespace AeadCiphers
 			nsoftware.Sys.Internal.Public.CertMgrLib.CertSetCertificateContextProperty(
 				containerName._8md(), provider, 0u, 0, cert);
 
-			KeyProviderHelper._EIF(containerName._8md(), keyBlob, keyFlags, keySpec, provider, PkcsCertificates._Dub(key._oS), password);
+			KeyProviderHelper._EIF(containerName._8md(), keyBlob, keyFlags, keySpec, provider, PkcsCertificates.GetKeyTypeName(key._oS), password);
 
 			AddCertToStore(cert, disposition);
 		}
@@ -647,13 +647,13 @@ namespace AeadCiphers
 		{
 			string provider = "Microsoft Platform Crypto Provider";
 
-			KeyHandle key = PkcsCertificates._F6f(KeyProviderHelper._hGC(GetChannelName(""),
+			KeyHandle key = PkcsCertificates.KeyFromPkcs8(KeyProviderHelper._hGC(GetChannelName(""),
 				provider, algorithm, option));
 
 			byte[] pfx = PkcsCertificates.CreatePkcs12(wrapper, password, key, null, certEncryptionOid, keyEncryptionOid);
 
 			CertificateBundle bundle = new CertificateBundle();
-			PkcsCertificates._XxC(bundle, pfx, password);
+			PkcsCertificates.LoadBundle(bundle, pfx, password);
 
 			return bundle;
 		}
@@ -861,7 +861,7 @@ namespace AeadCiphers
 
 		protected internal static IntPtr DecodeCertificate(string certificate)
 		{
-			return CreateCertContext(PkcsCertificates._O5C(certificate));
+			return CreateCertContext(PkcsCertificates.ReadBinaryData(certificate));
 		}
 
 		protected internal static IntPtr CreateCertContext(byte[] encoded)

@@ -83,7 +83,7 @@ namespace AeadCiphers
 				else
 				{
 					LoadedCertificate = new KeyHandle();
-					PkcsCertificates._EBd(LoadedCertificate, publicKeyPem);
+					PkcsCertificates.LoadPemKey(LoadedCertificate, publicKeyPem);
 				}
 
 				// Whichever branch ran, the handle keeps the attribute table.

@@ -74,7 +74,7 @@ namespace AeadCiphers {
 				for (int j = 0; j < localKeyIds.Count; j++) {
 					if (!BufferHelper._02A(GetPrivateKeyForSubject((string) (localKeyIds[j])))) {
 						Key = new KeyHandle();
-						PkcsCertificates._EBd(Key, GetPrivateKeyForSubject((string) (localKeyIds[j])));
+						PkcsCertificates.LoadPemKey(Key, GetPrivateKeyForSubject((string) (localKeyIds[j])));
 						break;
 					}
 				}
@@ -84,7 +84,7 @@ namespace AeadCiphers {
 		public void CreateMissingKey() {
 			if (Key == null && privateKeys.Count > 0) {
 				Key = new KeyHandle();
-				PkcsCertificates._EBd(Key, (string) (privateKeys[0]));
+				PkcsCertificates.LoadPemKey(Key, (string) (privateKeys[0]));
 			}
 		}
 

@@ -707,7 +707,7 @@ namespace AeadCiphers
 
 		public static void AddCertificate(CertificateBundle bundle, byte[] data, string name)
 		{
-			_GWE(bundle, data, false, name, null, null, null);
+			LoadStoreData(bundle, data, false, name, null, null, null);
 		}
 	}
 }

@@ -538,7 +538,7 @@ namespace AeadCiphers {
 
           // The native path only checks the leaf certificate, chain[0]. Status is reset to 0
           // beforehand, so the result depends on what the native call writes back.
-          _WAf(chain[0]._udD(), ref status[0], ref nativeStatus[0]);
+          CheckPlatformChain(chain[0]._udD(), ref status[0], ref nativeStatus[0]);
         } else {
           List<NativeCertificate> roots = GetWindowsTrustedRootCas(includeMachineStore);
           CheckTrustAnchor(chain[chain.Length - 1]._ACf(), roots, status);
@@ -923,7 +923,7 @@ namespace AeadCiphers {
       } else if (BufferHelper._IuF(keyAlgorithm, "X957_DSA")) {
         keyAlgorithm = "DSA";
       }
-      KeyHandle keyHandle = _02d(keyAlgorithm, keySize);
+      KeyHandle keyHandle = GenerateKey(keyAlgorithm, keySize);
       return CreatePkcs12(CreateCertificate(keyHandle, subject, serialNumber, validFrom, validTo, issuer, extensions, signatureAlgorithm), password, keyHandle, issuer, certType, algo);
     }
   }

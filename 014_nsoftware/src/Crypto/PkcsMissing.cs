@@ -381,7 +381,7 @@ namespace AeadCiphers
 		public static byte[] _LKd(byte[] data) { return ToDer(data); }
 
 		/// <summary>Data given as a file name, PEM text or base-64 text, as binary.</summary>
-		public static byte[] _O5C(string value)
+		public static byte[] ReadBinaryData(string value)
 		{
 			if (string.IsNullOrEmpty(value)) return new byte[0];
 			if (value.IndexOf('\n') < 0 && value.Length < 1024 && File.Exists(value)) return ReadAllBytes(value);
@@ -515,7 +515,7 @@ namespace AeadCiphers
 			}
 		}
 
-		public static string _Dub(int keyType)
+		public static string GetKeyTypeName(int keyType)
 		{
 			switch (keyType)
 			{
@@ -675,7 +675,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Fills the key handle of a certificate entry from its SubjectPublicKeyInfo.</summary>
-		public static void _VoF(KeyHandle key, PublicKeyInfoValue info)
+		public static void LoadCertificateKey(KeyHandle key, PublicKeyInfoValue info)
 		{
 			try
 			{
@@ -694,7 +694,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Fills key from a PEM key (or certificate) text.</summary>
-		public static void _EBd(KeyHandle key, string pem)
+		public static void LoadPemKey(KeyHandle key, string pem)
 		{
 			if (key == null || string.IsNullOrEmpty(pem)) return;
 			KeyHandle loaded = KeyCodec.FromPem(pem, "");
@@ -702,10 +702,10 @@ namespace AeadCiphers
 		}
 
 		/// <summary>A key handle from a PKCS#8 PrivateKeyInfo.</summary>
-		public static KeyHandle _F6f(byte[] pkcs8) { return KeyCodec.FromPkcs8(pkcs8); }
+		public static KeyHandle KeyFromPkcs8(byte[] pkcs8) { return KeyCodec.FromPkcs8(pkcs8); }
 
 		/// <summary>PKCS#8 PrivateKeyInfo of a key handle.</summary>
-		public static byte[] _PUC(KeyHandle key) { return KeyCodec.ToPkcs8(key); }
+		public static byte[] KeyToPkcs8(KeyHandle key) { return KeyCodec.ToPkcs8(key); }
 
 		/// <summary>Fills key from PKCS#8 data; type is the expected key type (3 EC, 4 EdDSA/XDH).</summary>
 		public static void ImportKey(KeyHandle key, int type, byte[] pkcs8)
@@ -799,7 +799,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>A new key: "RSA", "DSA", "ECDSA_P256"/"ECDSA_P384"/"ECDSA_P521", "Ed25519" or "Ed448".</summary>
-		public static KeyHandle _02d(string keyAlgorithm, int keySize)
+		public static KeyHandle GenerateKey(string keyAlgorithm, int keySize)
 		{
 			string name = (keyAlgorithm ?? "RSA").ToUpperInvariant().Replace("-", "").Replace("_", "");
 			if (name.StartsWith("ED25519", StringComparison.Ordinal) || name == "EDDSA")
@@ -901,7 +901,7 @@ namespace AeadCiphers
 
 		public static void _UFB(ObjectList certificates) { SortCertificates(certificates); }
 
-		public static bool _UHF(List<NativeCertificate> chain, List<NativeCertificate> candidates)
+		public static bool CompleteChain(List<NativeCertificate> chain, List<NativeCertificate> candidates)
 		{
 			if (candidates == null || chain.Count == 0) return false;
 			return TryCompleteChain(chain, candidates);
@@ -909,13 +909,13 @@ namespace AeadCiphers
 
 		public static List<NativeCertificate> _WPE(string files) { return LoadCertificatesFromFiles(files); }
 
-		public static List<NativeCertificate> _2LF(bool includeMachineStore)
+		public static List<NativeCertificate> GetTrustedRootCaList(bool includeMachineStore)
 		{
 			return new List<NativeCertificate>(GetWindowsTrustedRootCas(includeMachineStore));
 		}
 
 		/// <summary>Certificates of a named system store (current user, and the local machine when asked).</summary>
-		public static List<NativeCertificate> _Ctf(string storeName, bool includeMachineStore)
+		public static List<NativeCertificate> GetSystemStoreCertificates(string storeName, bool includeMachineStore)
 		{
 			List<NativeCertificate> list = new List<NativeCertificate>();
 			if (string.IsNullOrEmpty(storeName)) return list;
@@ -933,7 +933,7 @@ namespace AeadCiphers
 		/// bits (32 untrusted root, 1 validity, 16 usage, 65536 incomplete), status the platform
 		/// status bits.
 		/// </summary>
-		public static void _WAf(byte[] certificate, ref int flags, ref int status)
+		public static void CheckPlatformChain(byte[] certificate, ref int flags, ref int status)
 		{
 			try
 			{
@@ -966,7 +966,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>True when candidate is the same certificate as certificate.</summary>
-		public static bool _vdE(NativeCertificate certificate, NativeCertificate candidate)
+		public static bool IsSameCertificate(NativeCertificate certificate, NativeCertificate candidate)
 		{
 			if (certificate == null || candidate == null) return false;
 			return ByteQueue2.BytesEqual(certificate._ACf(), candidate._ACf());
@@ -989,7 +989,7 @@ namespace AeadCiphers
 
 		// ---------- bundles ----------
 
-		public static void _XxC(CertificateBundle bundle, byte[] data, string password)
+		public static void LoadBundle(CertificateBundle bundle, byte[] data, string password)
 		{
 			bundle.LoadFromBytes(data, false, password);
 		}
@@ -1112,7 +1112,7 @@ namespace AeadCiphers
 		/// BCFKS, SSH key blob). isPem and status (may be null) report the form and the result
 		/// (0 = loaded).
 		/// </summary>
-		public static void _GWE(CertificateBundle bundle, byte[] data, bool isFile, string password, DnReader storeInfo, bool[] isPem, int[] status)
+		public static void LoadStoreData(CertificateBundle bundle, byte[] data, bool isFile, string password, DnReader storeInfo, bool[] isPem, int[] status)
 		{
 			if (status != null) status[0] = -1;
 			if (isPem != null) isPem[0] = false;
@@ -1346,7 +1346,7 @@ namespace AeadCiphers
 		/// </summary>
 		private void _odA(string subject, int serialNumber, int startDays, int validityDays, string algorithm, int keySize, bool selfSigned, string option)
 		{
-			KeyHandle key = PkcsCertificates._02d(string.IsNullOrEmpty(algorithm) ? "RSA" : algorithm, keySize);
+			KeyHandle key = PkcsCertificates.GenerateKey(string.IsNullOrEmpty(algorithm) ? "RSA" : algorithm, keySize);
 			NativeCertificate issuer = selfSigned ? null : issuerCertificate;
 			CertificateWrapper wrapper = PkcsCertificates.CreateCertificate(key, subject, serialNumber, startDays, validityDays <= 0 ? 365 : validityDays, issuer, null, CryptoEngine.UseSha1Signatures() ? "SHA1" : "SHA256");
 			byte[] pfx = PkcsCertificates.CreatePkcs12(wrapper, "", key, null, "2.16.840.1.101.3.4.1.42", "2.16.840.1.101.3.4.1.42");

@@ -27,7 +27,7 @@ namespace FileTransfer
 		/// <summary>Whether certificate (DER or PEM) is signed by the key of issuerCertificate.</summary>
 		public static bool VerifyPfxPassword(byte[] certificate, byte[] issuerCertificate) { return PkcsCertificates.VerifyCertificateSignature(certificate, issuerCertificate); }
 		public static bool VerifySignedCertificate(CertificateRequest certificate, CertificateHandle issuer) { return PkcsCertificates.VerifySignedCertificate(certificate, issuer); }
-		private static void VerifyWindowsChain(byte[] certificate, ref int status, ref int detail) { PkcsCertificates._WAf(certificate, ref status, ref detail); }
+		private static void VerifyWindowsChain(byte[] certificate, ref int status, ref int detail) { PkcsCertificates.CheckPlatformChain(certificate, ref status, ref detail); }
 
 		private static byte[] PadWithLeadingZero(byte[] value) { return PkcsCertificates.PadPositiveInteger(value); }
 		public static string ExportPublicKeyPem(KeyHandle key) { return PkcsCertificates.ExportPublicKeyPem(key); }
@@ -35,12 +35,12 @@ namespace FileTransfer
 		public static KeyFactory GetKeyFactory(string algorithm) { return PkcsCertificates.GetKeyFactory(algorithm); }
 		public static void LoadKey(KeyHandle key, byte keyType, byte[] pkcs8) { PkcsCertificates.ImportKey(key, keyType, pkcs8); }
 		public static KeyParametersBase CreateKey(KeyHandle key, string subjectFilter) { return PkcsCertificates.LoadKey(key, subjectFilter); }
-		public static KeyHandle CreateKeyHandle(string keyAlgorithm, int keySize) { return PkcsCertificates._02d(keyAlgorithm, keySize); }
+		public static KeyHandle CreateKeyHandle(string keyAlgorithm, int keySize) { return PkcsCertificates.GenerateKey(keyAlgorithm, keySize); }
 
 		/// <summary>Orders the records so that every issuer comes before the certificates it issued.</summary>
 		public static void SortCertificates(AlgorithmList certificates) { PkcsCertificates.SortCertificates(certificates); }
 
 		/// <summary>Loads store data (PFX, PEM, DER, ...) into reader.</summary>
-		private static void LoadCertificateData(CertificateFileReader reader, byte[] data, bool isFile, string password, PlatformKeyContainer storeInfo, bool[] isPem, int[] status) { PkcsCertificates._GWE(reader, data, isFile, password, storeInfo, isPem, status); }
+		private static void LoadCertificateData(CertificateFileReader reader, byte[] data, bool isFile, string password, PlatformKeyContainer storeInfo, bool[] isPem, int[] status) { PkcsCertificates.LoadStoreData(reader, data, isFile, password, storeInfo, isPem, status); }
 	}
 }
