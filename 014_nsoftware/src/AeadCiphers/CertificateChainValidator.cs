@@ -510,7 +510,7 @@ namespace AeadCiphers
               "Failed to get a valid response from the CRL endpoint: " + url);
           }
           CertificateRevocationList crl = new CertificateRevocationList();
-          crl._8ye(crlData);
+          crl.Load(crlData);
           if (issuer != null) {
             bool validSignature = false;
             try {

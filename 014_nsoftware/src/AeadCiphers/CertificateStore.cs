@@ -172,7 +172,7 @@ namespace AeadCiphers
 								flags |= ReadOnlyStoreFlag;
 							}
 							
-							flags |= _R7;
+							flags |= OpenExistingFlag;
 							StoreHandle = StoreNative._n1A(flags, BufferHelper._1fB(data));
 						
 							break;
@@ -388,7 +388,7 @@ namespace AeadCiphers
 		{
 			byte[] result = EmptyBytes._jxF;
 
-			CertificateKeyInfo keyInfo = _QAe(handle);
+			CertificateKeyInfo keyInfo = GetPublicKeyOf(handle);
 			
 			if (keyInfo != null)
 			{
@@ -400,7 +400,7 @@ namespace AeadCiphers
 
 		public CertificateKeyInfo GetKeyInfo()
 		{
-			return _QAe(certHandle);
+			return GetPublicKeyOf(certHandle);
 		}
 
 		private static ObjectList GetExtensions(IntPtr handle)
@@ -548,7 +548,7 @@ namespace AeadCiphers
 		    base.AddForward(sink);
 		    return;
 		  }
-		  _8VE(null);
+		  SetPendingEventError(null);
 
 		  int encoding = CertEncodingType;
 		  IntPtr cert = IntPtr.Zero;
@@ -556,7 +556,7 @@ namespace AeadCiphers
 
 		  while (true)
 		  {
-		    _GVD();
+		    ThrowPendingEventError();
 
 		    // The previous pointer is fed back each time so the enumeration moves forward. A zero
 		    // result means there are no more certificates.
@@ -566,7 +566,7 @@ namespace AeadCiphers
 
 		    if (cert == IntPtr.Zero) break;
 
-		    _GVD();
+		    ThrowPendingEventError();
 
 		    String subject = nsoftware.Sys.Internal.Public.CertLib.GetSubject(cert);
 		    String issuer = nsoftware.Sys.Internal.Public.CertLib.GetIssuer(cert);
@@ -585,7 +585,7 @@ namespace AeadCiphers
 
 		public override byte[] GetChannelBytes(string name)
 		{
-			return _rMB(name, false);
+			return ExportStoreCertificate(name, false);
 		}
 
 		public byte[] SignWithKeyStorage(string password)
@@ -660,7 +660,7 @@ namespace AeadCiphers
 
 		public override void Connect(string subject, int serialNumber, int startDays, int validityDays, NativeCertificate issuer, CertificateInfo template, ObjectList extensions, string algorithm, int keySize, string option, string extra1, string extra2, string extra3)
 		{
-		  _odA(subject, serialNumber, startDays, validityDays, algorithm, keySize, true, option);
+		  CreateStoreCertificate(subject, serialNumber, startDays, validityDays, algorithm, keySize, true, option);
 		}
 
 		public override void ConnectWithOptions(string subject, int serialNumber, int startDays, int validityDays, NativeCertificate issuer, CertificateInfo template, ObjectList extensions, string algorithm, int keySize, string option, string extra1, string extra2)
@@ -670,7 +670,7 @@ namespace AeadCiphers
 			ExportedKey = issuer.ToPem();
 			issuerCertificate = issuer;
 			
-			_odA(subject, serialNumber, startDays, validityDays, algorithm, keySize, false, option);	
+			CreateStoreCertificate(subject, serialNumber, startDays, validityDays, algorithm, keySize, false, option);	
 			
 		}
 
@@ -856,7 +856,7 @@ namespace AeadCiphers
 				return base.OpenSubChannel(name, data);
 			}
 
-			return _QAe(certHandle);
+			return GetPublicKeyOf(certHandle);
 		}
 
 		protected internal static IntPtr DecodeCertificate(string certificate)
@@ -908,7 +908,7 @@ namespace AeadCiphers
 				{
 					certHandle = CreateCertContext(GetRawCertificate(found.Certificate));
 
-					ReleaseNative(_mEE(GetSubjectName(found.Certificate)));
+					ReleaseNative(FindCertificateHandle(GetSubjectName(found.Certificate)));
 				}
 			}
 

@@ -1275,7 +1275,7 @@ namespace AeadCiphers
 
 	internal partial class CertificateRevocationList
 	{
-		public void _8ye(byte[] data) { Parse(PkcsCertificates.ToDer(data)); }
+		public void Load(byte[] data) { Parse(PkcsCertificates.ToDer(data)); }
 
 		/// <summary>Signature value.</summary>
 		public byte[] _gXD { get { return Mac; } }
@@ -1296,15 +1296,15 @@ namespace AeadCiphers
 	internal partial class CertificateStore
 	{
 		/// <summary>Open-existing flag of the system store open call.</summary>
-		private const int _R7 = 0x4000;
+		private const int OpenExistingFlag = 0x4000;
 
 		private EngineException pendingEventError;
 
 		/// <summary>Records (or, with null, clears) an error raised by an event handler during an enumeration.</summary>
-		private void _8VE(EngineException error) { pendingEventError = error; }
+		private void SetPendingEventError(EngineException error) { pendingEventError = error; }
 
-		/// <summary>Throws the error recorded by _8VE, if any.</summary>
-		private void _GVD()
+		/// <summary>Throws the error recorded by SetPendingEventError, if any.</summary>
+		private void ThrowPendingEventError()
 		{
 			EngineException error = pendingEventError;
 			pendingEventError = null;
@@ -1312,14 +1312,14 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Public key of a certificate handle.</summary>
-		private CertificateKeyInfo _QAe(IntPtr handle)
+		private CertificateKeyInfo GetPublicKeyOf(IntPtr handle)
 		{
 			if (handle == IntPtr.Zero) return null;
 			return new NativeCertificate(nsoftware.Sys.Internal.Public.CertLib.GetDEREncoded(handle)).GetPublicKey();
 		}
 
 		/// <summary>The certificate of the store that matches name: DER, or PKCS#12 with its key when includePrivateKey is set.</summary>
-		private byte[] _rMB(string name, bool includePrivateKey)
+		private byte[] ExportStoreCertificate(string name, bool includePrivateKey)
 		{
 			IntPtr handle = nsoftware.Sys.Internal.Public.CertLib.FindCert(StoreHandle, name, null, false);
 			if (handle == IntPtr.Zero) throw new EngineException(272, "No matching certificate found in the certificate store.");
@@ -1329,7 +1329,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>The handle of the store certificate whose subject matches, IntPtr.Zero when none.</summary>
-		private IntPtr _mEE(string subject)
+		private IntPtr FindCertificateHandle(string subject)
 		{
 			if (StoreHandle == IntPtr.Zero) return IntPtr.Zero;
 			return nsoftware.Sys.Internal.Public.CertLib.FindCert(StoreHandle, subject, null, false);
@@ -1344,7 +1344,7 @@ namespace AeadCiphers
 		/// Creates a certificate with a new key and adds it to the store: self-signed, or issued
 		/// by issuerCertificate (which must carry its private key).
 		/// </summary>
-		private void _odA(string subject, int serialNumber, int startDays, int validityDays, string algorithm, int keySize, bool selfSigned, string option)
+		private void CreateStoreCertificate(string subject, int serialNumber, int startDays, int validityDays, string algorithm, int keySize, bool selfSigned, string option)
 		{
 			KeyHandle key = PkcsCertificates.GenerateKey(string.IsNullOrEmpty(algorithm) ? "RSA" : algorithm, keySize);
 			NativeCertificate issuer = selfSigned ? null : issuerCertificate;
