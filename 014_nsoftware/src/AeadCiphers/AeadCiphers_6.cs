@@ -47,15 +47,15 @@ namespace AeadCiphers
         /// <param name="key">Service Provider Key</param>
         public override void SetKey(byte[] key)
         {
-            // Base stores the key; each 8-byte DES key is then passed to _fkd.
+            // Base stores the key; each 8-byte DES key is then passed to SetOddParity.
             base.SetKey(key); ;
-            _fkd(KeyValue, 0);
-            _fkd(KeyValue, 8);
+            SetOddParity(KeyValue, 0);
+            SetOddParity(KeyValue, 8);
 
             // Only a 24-byte key has a third DES key.
             if (KeyValue.Length == 24)
             {
-                _fkd(KeyValue, 16);
+                SetOddParity(KeyValue, 16);
             }
         }
     }
@@ -71,13 +71,13 @@ namespace AeadCiphers
         internal TripleDesEncryptor(byte[] key, byte[] iv, CipherMode cipherMode, PaddingMode paddingMode, int feedbackSize) : base(iv, 8, 8, cipherMode, paddingMode, feedbackSize)
         {
             // Key 1 and key 2 schedules come from bytes 0..7 and 8..15.
-            DesCore._BXb(key, 0, key1Schedule);
-            DesCore._BXb(key, 8, key2Schedule);
+            DesCore.ExpandKey(key, 0, key1Schedule);
+            DesCore.ExpandKey(key, 8, key2Schedule);
 
             if (key.Length == 24)
             {
                 key3Schedule = new uint[32];
-                DesCore._BXb(key, 16, key3Schedule);
+                DesCore.ExpandKey(key, 16, key3Schedule);
             }
             else
             {
@@ -108,13 +108,13 @@ namespace AeadCiphers
 
         internal TripleDesDecryptor(byte[] key, byte[] iv, CipherMode cipherMode, PaddingMode paddingMode, int feedbackSize) : base(iv, 8, 8, cipherMode, paddingMode, feedbackSize)
         {
-            DesCore._BXb(key, 0, key1Schedule);
-            DesCore._BXb(key, 8, key2Schedule);
+            DesCore.ExpandKey(key, 0, key1Schedule);
+            DesCore.ExpandKey(key, 8, key2Schedule);
 
             if (key.Length == 24)
             {
                 key3Schedule = new uint[32];
-                DesCore._BXb(key, 16, key3Schedule);
+                DesCore.ExpandKey(key, 16, key3Schedule);
             }
             else
             {
@@ -160,9 +160,9 @@ namespace AeadCiphers
             }
 
             // EDE order: operation with key 1, inverse operation with key 2, operation with key 3.
-            DesCore._tJB(halves, key1Schedule);
-            DesCore._6jD(halves, key2Schedule);
-            DesCore._tJB(halves, key3Schedule);
+            DesCore.EncryptBlock(halves, key1Schedule);
+            DesCore.DecryptBlock(halves, key2Schedule);
+            DesCore.EncryptBlock(halves, key3Schedule);
             // The halves are written back in the same little-endian layout.
             halfIndex = byteIndex = 0;
 
@@ -188,9 +188,9 @@ namespace AeadCiphers
             }
 
             // Exact inverse of EncryptTriple: key order 3, 2, 1 with each step reversed.
-            DesCore._6jD(halves, key3Schedule);
-            DesCore._tJB(halves, key2Schedule);
-            DesCore._6jD(halves, key1Schedule);
+            DesCore.DecryptBlock(halves, key3Schedule);
+            DesCore.EncryptBlock(halves, key2Schedule);
+            DesCore.DecryptBlock(halves, key1Schedule);
 
             halfIndex = byteIndex = 0;
 

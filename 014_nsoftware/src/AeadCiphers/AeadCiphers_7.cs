@@ -80,14 +80,14 @@ namespace AeadCiphers
     {
 
         /// <summary>
-        /// 40 subkey words and a 1024-word table, both filled by _1YF from the key.
+        /// 40 subkey words and a 1024-word table, both filled by ExpandKey from the key.
         /// </summary>
         private uint[] subkeys = new uint[40];
         private uint[] sBoxes = new uint[1024];
 
         internal BlockCipher128Encryptor(byte[] key, byte[] iv, CipherMode cipherMode, PaddingMode paddingMode, int feedbackSize) : base(iv, 16, 16, cipherMode, paddingMode, feedbackSize)
         {
-            BlockCipher128Core._1YF(key, subkeys, sBoxes);
+            BlockCipher128Core.ExpandKey(key, subkeys, sBoxes);
             // Key tables are fixed after construction, so the transform may be reused.
             canReuseTransform = true;
             canTransformMultipleBlocks = true;
@@ -98,7 +98,7 @@ namespace AeadCiphers
         /// </summary>
         protected override void ComputeKeystream()
         {
-            BlockCipher128Core._emB(chainBlock, subkeys, sBoxes);
+            BlockCipher128Core.EncryptBlock(chainBlock, subkeys, sBoxes);
         }
     }
 
@@ -112,7 +112,7 @@ namespace AeadCiphers
 
         internal BlockCipher128Decryptor(byte[] key, byte[] iv, CipherMode cipherMode, PaddingMode paddingMode, int feedbackSize) : base(iv, 16, 16, cipherMode, paddingMode, feedbackSize)
         {
-            BlockCipher128Core._1YF(key, subkeys, sBoxes);
+            BlockCipher128Core.ExpandKey(key, subkeys, sBoxes);
             canReuseTransform = true;
             canTransformMultipleBlocks = true;
         }
@@ -125,10 +125,10 @@ namespace AeadCiphers
             // CFB and OFB use only the forward block function even for decryption.
             if (mode == CipherMode.CFB || mode == CipherMode.OFB)
             {
-                BlockCipher128Core._emB(chainBlock, subkeys, sBoxes);
+                BlockCipher128Core.EncryptBlock(chainBlock, subkeys, sBoxes);
                 return;
             }
-            BlockCipher128Core._uvc(chainBlock, subkeys, sBoxes);
+            BlockCipher128Core.DecryptBlock(chainBlock, subkeys, sBoxes);
         }
     }
 }

@@ -9,7 +9,7 @@ namespace AeadCiphers
         {
             // Output length in bits; HashFinal emits HashSizeValue / 8 bytes.
             this.HashSizeValue = 256;
-            this._dqB = 168;
+            this.RateBytes = 168;
             this.securityBits = 128;
         }
     }

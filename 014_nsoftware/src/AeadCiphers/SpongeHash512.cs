@@ -9,7 +9,7 @@ namespace AeadCiphers
         {
             // Same values as the SpongeHashBase defaults, with securityBits set to 256.
             this.HashSizeValue = 512;
-            this._dqB = 136;
+            this.RateBytes = 136;
             this.securityBits = 256;
         }
     }

@@ -3,7 +3,7 @@ using System;
 namespace AeadCiphers
 {
     /// <summary>
-    /// Sponge hash built on SpongeAlgorithm; _dqB is the rate in bytes and sets how many lanes are
+    /// Sponge hash built on SpongeAlgorithm; RateBytes is the rate in bytes and sets how many lanes are
     /// absorbed and squeezed per block.
     /// </summary>
     internal class SpongeHashBase : SpongeAlgorithm
@@ -13,7 +13,7 @@ namespace AeadCiphers
         public SpongeHashBase()
         {
             this.HashSizeValue = 512;
-            this._dqB = 136;
+            this.RateBytes = 136;
         }
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace AeadCiphers
         protected override byte[] HashFinal()
         {
             // Pads the bytes still held by the base before the final absorb.
-            byte[] block = Pad(_dOf, _vBd);
+            byte[] block = Pad(PendingInput, PendingLength);
             HashValue = new byte[this.HashSizeValue / 8];
 
             int outputIndex = 0;
@@ -42,16 +42,16 @@ namespace AeadCiphers
             {
                 // Absorbs the current block; on later passes it is all zeros, so the squeeze keeps
                 // permuting the state.
-                this._8tb(block, this._dqB);
+                this.AbsorbBlock(block, this.RateBytes);
                 for (int y = 0; y < 5; y++)
                 {
                     for (int x = 0; x < 5; x++)
                     {
                         // Only the first rate/8 lanes are output; with rate 168 that is 21 of the
                         // 25 lanes.
-                        if (x + 5 * y < this._dqB / 8)
+                        if (x + 5 * y < this.RateBytes / 8)
                         {
-                            UInt64 lane = this._96b[x][y];
+                            UInt64 lane = this.Lanes[x][y];
 
                             for (int byteIndex = 0; byteIndex < 8 && outputIndex < HashSizeValue / 8; byteIndex++)
                             {
@@ -63,7 +63,7 @@ namespace AeadCiphers
                         }
                     }
                 }
-                block = new byte[this._dqB];
+                block = new byte[this.RateBytes];
             }
             return HashValue;
         }
@@ -72,12 +72,12 @@ namespace AeadCiphers
         {
             // Rounds up to a whole number of rate blocks; a length that is an exact multiple still
             // gets a full extra block.
-            byte[] padded = new byte[length + _dqB - length % _dqB];
+            byte[] padded = new byte[length + RateBytes - length % RateBytes];
             Array.Copy(data, 0, padded, 0, length);
             // Domain byte 0x1F after the data; the last rate byte gets 0x80 ORed in by the XOR
             // below, and both go into one byte when they coincide.
             padded[length] = 0x1F;
-            padded[_dqB - 1] ^= 0x80;
+            padded[RateBytes - 1] ^= 0x80;
             return padded;
         }
     }

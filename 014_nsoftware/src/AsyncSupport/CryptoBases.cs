@@ -130,11 +130,11 @@ namespace FileTransfer
 	/// </summary>
 	internal abstract class SpongeHashAlgorithm : SpongeAlgorithm
 	{
-		protected int _nnd { get { return _dqB; } set { _dqB = value; } }
-		protected byte[] _WzE { get { return _dOf; } set { _dOf = value; } }
-		protected int _OSE { get { return _vBd; } set { _vBd = value; } }
-		protected ulong[][] _l9e { get { return _96b; } set { _96b = value; } }
-		protected void _NCc(byte[] block, int length) { _8tb(block, length); }
+		protected int _nnd { get { return RateBytes; } set { RateBytes = value; } }
+		protected byte[] _WzE { get { return PendingInput; } set { PendingInput = value; } }
+		protected int _OSE { get { return PendingLength; } set { PendingLength = value; } }
+		protected ulong[][] _l9e { get { return Lanes; } set { Lanes = value; } }
+		protected void _NCc(byte[] block, int length) { AbsorbBlock(block, length); }
 
 		protected override byte[] HashFinal() { return SqueezeOutput(); }
 		protected abstract byte[] SqueezeOutput();

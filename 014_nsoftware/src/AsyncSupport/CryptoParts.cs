@@ -70,7 +70,7 @@ namespace AeadCiphers
 	internal abstract partial class DesAlgorithmBase
 	{
 		/// <summary>Sets odd parity on the eight DES key bytes at offset.</summary>
-		protected void _ysc(byte[] key, int offset) { _fkd(key, offset); }
+		protected void _ysc(byte[] key, int offset) { SetOddParity(key, offset); }
 	}
 }
 

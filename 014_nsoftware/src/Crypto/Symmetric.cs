@@ -103,7 +103,7 @@ namespace AeadCiphers
 		/// Sets odd parity on the eight DES key bytes at offset (the parity bits are not used by
 		/// the cipher).
 		/// </summary>
-		protected void _fkd(byte[] key, int offset)
+		protected void SetOddParity(byte[] key, int offset)
 		{
 			for (int i = offset; i < offset + 8 && i < key.Length; i++)
 			{
@@ -1085,7 +1085,7 @@ namespace AeadCiphers
 	internal static partial class DesCore
 	{
 		/// <summary>Prepares the schedule for the eight key bytes at offset.</summary>
-		public static void _BXb(byte[] key, int offset, uint[] schedule)
+		public static void ExpandKey(byte[] key, int offset, uint[] schedule)
 		{
 			KeyedEngines.Set(schedule, () => new DesEngine(), DerTlv.Slice(key, offset, 8));
 		}
@@ -1108,22 +1108,22 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Encrypts the two 32-bit halves of one block.</summary>
-		public static void _tJB(uint[] halves, uint[] schedule) { Run(halves, schedule, true); }
+		public static void EncryptBlock(uint[] halves, uint[] schedule) { Run(halves, schedule, true); }
 
 		/// <summary>Decrypts the two 32-bit halves of one block.</summary>
-		public static void _6jD(uint[] halves, uint[] schedule) { Run(halves, schedule, false); }
+		public static void DecryptBlock(uint[] halves, uint[] schedule) { Run(halves, schedule, false); }
 	}
 
 	/// <summary>Twofish block functions (BouncyCastle Twofish engine).</summary>
 	internal static partial class BlockCipher128Core
 	{
-		public static void _1YF(byte[] key, uint[] subkeys, uint[] sBoxes)
+		public static void ExpandKey(byte[] key, uint[] subkeys, uint[] sBoxes)
 		{
 			KeyedEngines.Set(subkeys, () => new TwofishEngine(), key);
 		}
 
-		public static void _emB(byte[] block, uint[] subkeys, uint[] sBoxes) { KeyedEngines.Process(subkeys, true, block, 0); }
-		public static void _uvc(byte[] block, uint[] subkeys, uint[] sBoxes) { KeyedEngines.Process(subkeys, false, block, 0); }
+		public static void EncryptBlock(byte[] block, uint[] subkeys, uint[] sBoxes) { KeyedEngines.Process(subkeys, true, block, 0); }
+		public static void DecryptBlock(byte[] block, uint[] subkeys, uint[] sBoxes) { KeyedEngines.Process(subkeys, false, block, 0); }
 	}
 
 	/// <summary>CAST-128 block functions (BouncyCastle CAST5 engine).</summary>
@@ -1179,15 +1179,15 @@ namespace AeadCiphers
 	}
 
 	/// <summary>
-	/// Keccak sponge on HashAlgorithm: _dqB is the rate in bytes, _dOf/_vBd the pending input,
-	/// _96b the 5x5 lane state and _8tb absorbs one block and permutes.
+	/// Keccak sponge on HashAlgorithm: RateBytes is the rate in bytes, PendingInput/PendingLength the pending input,
+	/// Lanes the 5x5 lane state and AbsorbBlock absorbs one block and permutes.
 	/// </summary>
 	internal abstract class SpongeAlgorithm : HashAlgorithm
 	{
-		protected int _dqB = 136;
-		protected byte[] _dOf = new byte[200];
-		protected int _vBd;
-		protected ulong[][] _96b = NewState();
+		protected int RateBytes = 136;
+		protected byte[] PendingInput = new byte[200];
+		protected int PendingLength;
+		protected ulong[][] Lanes = NewState();
 
 		private static ulong[][] NewState()
 		{
@@ -1198,39 +1198,39 @@ namespace AeadCiphers
 
 		public override void Initialize()
 		{
-			_96b = NewState();
-			_dOf = new byte[_dqB];
-			_vBd = 0;
+			Lanes = NewState();
+			PendingInput = new byte[RateBytes];
+			PendingLength = 0;
 		}
 
 		protected override void HashCore(byte[] array, int ibStart, int cbSize)
 		{
-			if (_dOf.Length != _dqB)
+			if (PendingInput.Length != RateBytes)
 			{
-				byte[] resized = new byte[_dqB];
-				Array.Copy(_dOf, resized, Math.Min(_vBd, _dqB));
-				_dOf = resized;
+				byte[] resized = new byte[RateBytes];
+				Array.Copy(PendingInput, resized, Math.Min(PendingLength, RateBytes));
+				PendingInput = resized;
 			}
 			for (int i = 0; i < cbSize; i++)
 			{
-				_dOf[_vBd++] = array[ibStart + i];
-				if (_vBd == _dqB)
+				PendingInput[PendingLength++] = array[ibStart + i];
+				if (PendingLength == RateBytes)
 				{
-					_8tb(_dOf, _dqB);
-					_vBd = 0;
+					AbsorbBlock(PendingInput, RateBytes);
+					PendingLength = 0;
 				}
 			}
 		}
 
-		protected void _8tb(byte[] block, int length)
+		protected void AbsorbBlock(byte[] block, int length)
 		{
 			for (int lane = 0; lane < length / 8; lane++)
 			{
 				ulong v = 0;
 				for (int b = 7; b >= 0; b--) v = (v << 8) | block[lane * 8 + b];
-				_96b[lane % 5][lane / 5] ^= v;
+				Lanes[lane % 5][lane / 5] ^= v;
 			}
-			KeccakF(_96b);
+			KeccakF(Lanes);
 		}
 
 		private static readonly ulong[] RoundConstants =

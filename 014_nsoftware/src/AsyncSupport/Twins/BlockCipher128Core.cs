@@ -10,8 +10,8 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of BlockCipher128Core.</summary>
 	static partial class BlockCipher128Core
 	{
-		public static void _JEb(byte[] key, uint[] subkeys, uint[] sBoxes) { _1YF(key, subkeys, sBoxes); }
-		public static void _afc(byte[] block, uint[] subkeys, uint[] sBoxes) { _emB(block, subkeys, sBoxes); }
-		public static void _tde(byte[] block, uint[] subkeys, uint[] sBoxes) { _uvc(block, subkeys, sBoxes); }
+		public static void _JEb(byte[] key, uint[] subkeys, uint[] sBoxes) { ExpandKey(key, subkeys, sBoxes); }
+		public static void _afc(byte[] block, uint[] subkeys, uint[] sBoxes) { EncryptBlock(block, subkeys, sBoxes); }
+		public static void _tde(byte[] block, uint[] subkeys, uint[] sBoxes) { DecryptBlock(block, subkeys, sBoxes); }
 	}
 }

@@ -10,8 +10,8 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of DesCore.</summary>
 	static partial class DesCore
 	{
-		public static void _LFe(uint[] halves, uint[] schedule) { _6jD(halves, schedule); }
-		public static void _hsc(uint[] halves, uint[] schedule) { _tJB(halves, schedule); }
-		public static void _gAB(byte[] key, int offset, uint[] schedule) { _BXb(key, offset, schedule); }
+		public static void _LFe(uint[] halves, uint[] schedule) { DecryptBlock(halves, schedule); }
+		public static void _hsc(uint[] halves, uint[] schedule) { EncryptBlock(halves, schedule); }
+		public static void _gAB(byte[] key, int offset, uint[] schedule) { ExpandKey(key, offset, schedule); }
 	}
 }
