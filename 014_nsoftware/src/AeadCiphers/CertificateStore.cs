@@ -173,7 +173,7 @@ namespace AeadCiphers
 							}
 							
 							flags |= OpenExistingFlag;
-							StoreHandle = StoreNative._n1A(flags, BufferHelper._1fB(data));
+							StoreHandle = StoreNative.OpenSystemStore(flags, BufferHelper._1fB(data));
 						
 							break;
 						}
@@ -602,7 +602,7 @@ namespace AeadCiphers
 			try
 			{
 				PkcsCertificates.GetKeyTypeName(GetKeyAlgorithmCode());
-				keyBlob = KeyProviderHelper._hGC(container, "Microsoft Software Key Storage Provider", PkcsCertificates.GetKeyTypeName(GetKeyAlgorithmCode()), "");
+				keyBlob = KeyProviderHelper.ExportKey(container, "Microsoft Software Key Storage Provider", PkcsCertificates.GetKeyTypeName(GetKeyAlgorithmCode()), "");
 			}
 			catch (Exception)
 			{
@@ -638,7 +638,7 @@ namespace AeadCiphers
 			nsoftware.Sys.Internal.Public.CertMgrLib.CertSetCertificateContextProperty(
 				containerName._8md(), provider, 0u, 0, cert);
 
-			KeyProviderHelper._EIF(containerName._8md(), keyBlob, keyFlags, keySpec, provider, PkcsCertificates.GetKeyTypeName(key._oS), password);
+			KeyProviderHelper.StoreKey(containerName._8md(), keyBlob, keyFlags, keySpec, provider, PkcsCertificates.GetKeyTypeName(key._oS), password);
 
 			AddCertToStore(cert, disposition);
 		}
@@ -647,7 +647,7 @@ namespace AeadCiphers
 		{
 			string provider = "Microsoft Platform Crypto Provider";
 
-			KeyHandle key = PkcsCertificates.KeyFromPkcs8(KeyProviderHelper._hGC(GetChannelName(""),
+			KeyHandle key = PkcsCertificates.KeyFromPkcs8(KeyProviderHelper.ExportKey(GetChannelName(""),
 				provider, algorithm, option));
 
 			byte[] pfx = PkcsCertificates.CreatePkcs12(wrapper, password, key, null, certEncryptionOid, keyEncryptionOid);

@@ -406,7 +406,7 @@ namespace AeadCiphers
 
 		private static AsymmetricAlgorithm KeyFromContainer(string keyName)
 		{
-			byte[] pkcs8 = KeyProviderHelper._hGC(keyName, "", "", "");
+			byte[] pkcs8 = KeyProviderHelper.ExportKey(keyName, "", "", "");
 			try
 			{
 				RSA rsa = RSA.Create();
@@ -430,7 +430,7 @@ namespace AeadCiphers
 			AsymmetricAlgorithm key = NewKey();
 			if (!string.IsNullOrEmpty(keyName))
 			{
-				KeyProviderHelper._EIF(keyName, key.ExportPkcs8PrivateKey(), 0u, 1, "", keyAlgorithm, "");
+				KeyProviderHelper.StoreKey(keyName, key.ExportPkcs8PrivateKey(), 0u, 1, "", keyAlgorithm, "");
 			}
 			return key;
 		}
@@ -513,7 +513,7 @@ namespace AeadCiphers
 		{
 			if (string.IsNullOrEmpty(keyName)) throw new EngineException(286, "A key name is required.");
 			AsymmetricAlgorithm key = NewKey();
-			KeyProviderHelper._EIF(keyName, key.ExportPkcs8PrivateKey(), 0u, 1, "", keyAlgorithm, "");
+			KeyProviderHelper.StoreKey(keyName, key.ExportPkcs8PrivateKey(), 0u, 1, "", keyAlgorithm, "");
 		}
 
 		public void DeleteKey(string keyName)

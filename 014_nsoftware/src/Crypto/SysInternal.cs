@@ -658,7 +658,7 @@ namespace AeadCiphers
 	/// <summary>System certificate stores by name (flags 65536 current user, 131072 local machine, 32768 read-only).</summary>
 	internal static class StoreNative
 	{
-		public static IntPtr _n1A(int flags, string storeName)
+		public static IntPtr OpenSystemStore(int flags, string storeName)
 		{
 			StoreLocation location = (flags & 131072) != 0 ? StoreLocation.LocalMachine : StoreLocation.CurrentUser;
 			return nsoftware.Sys.Internal.Public.CertLib.OpenSystemStore(storeName, location, (flags & 32768) != 0);
@@ -674,7 +674,7 @@ namespace AeadCiphers
 		private static readonly Dictionary<string, byte[]> containers = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
 
 		/// <summary>Exports the key of a container.</summary>
-		public static byte[] _hGC(string container, string provider, string algorithm, string option)
+		public static byte[] ExportKey(string container, string provider, string algorithm, string option)
 		{
 			lock (containers)
 			{
@@ -709,7 +709,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Stores a key blob under a container name.</summary>
-		public static void _EIF(string container, byte[] keyBlob, uint keyFlags, int keySpec, string provider, string algorithm, string password)
+		public static void StoreKey(string container, byte[] keyBlob, uint keyFlags, int keySpec, string provider, string algorithm, string password)
 		{
 			lock (containers)
 			{

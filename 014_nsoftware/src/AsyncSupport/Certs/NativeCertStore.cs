@@ -7,6 +7,6 @@ namespace FileTransfer
 	internal static class NativeCertStore
 	{
 		/// <summary>Opens a system store (flags 65536 current user, 131072 local machine, 32768 read-only).</summary>
-		public static IntPtr OpenSystemStore(int flags, string storeName) { return StoreNative._n1A(flags, storeName); }
+		public static IntPtr OpenSystemStore(int flags, string storeName) { return StoreNative.OpenSystemStore(flags, storeName); }
 	}
 }
