@@ -79,7 +79,7 @@ namespace FileTransfer
 			byte[] data;
 			data = packet._W9();
 			// User-auth request and info-response packets (50, 61) are masked before logging when
-			// IsTransportReady() is set.
+			// ShouldMaskPasswords() is set.
 			if (ShouldMaskPasswords()) {
 				if (data[offset] == 50 || data[offset] == 61) {
 					data = MaskSensitiveFields(data, offset);
