@@ -32,13 +32,13 @@ namespace FileTransfer
 
         public override void GenerateKey()
 		{
-			_DRd(RandomBytes._NTF(KeySizeValue / 8));
+			_DRd(RandomBytes.GetBytes(KeySizeValue / 8));
 		}
 
 		public override void GenerateIV()
         {
 			// The 11-byte nonce leaves a 4-byte CCM length field.
-			_nYC(RandomBytes._NTF(11));
+			_nYC(RandomBytes.GetBytes(11));
 		}
 
 		/// <summary>
@@ -102,8 +102,8 @@ namespace FileTransfer
 				// A fresh tag array is needed because ProcessCcm requires tag.Length to equal
 				// tagSize.
 				parameters.tag = new byte[parameters.tagSize];
-				CcmProcessor.ProcessCcm(parameters, accumulator._OyB(), 0, accumulator._OUb(), true);
-				return accumulator._4JC();
+				CcmProcessor.ProcessCcm(parameters, accumulator.GetBuffer(), 0, accumulator._6aD(), true);
+				return accumulator._u0();
 			}
 		}
 
@@ -149,8 +149,8 @@ namespace FileTransfer
                 accumulator._XuE(input, inputOffset, inputCount);
                 // The accumulated total is passed as the length, so data buffered by earlier
                 // ProcessBlock calls is counted in the length.
-                CcmProcessor.ProcessCcm(parameters, accumulator._OyB(), 0, accumulator._OUb(), false);
-                return accumulator._4JC();
+                CcmProcessor.ProcessCcm(parameters, accumulator.GetBuffer(), 0, accumulator._6aD(), false);
+                return accumulator._u0();
 			}
 		}
     }

@@ -24,13 +24,13 @@ namespace FileTransfer
 
         public override void GenerateKey()
         {
-            _DRd(RandomBytes._NTF(KeySizeValue / 8));
+            _DRd(RandomBytes.GetBytes(KeySizeValue / 8));
         }
 
         public override void GenerateIV()
         {
             // The 12-byte nonce is the GCM size that uses the nonce directly as the counter base.
-            _nYC(RandomBytes._NTF(12));
+            _nYC(RandomBytes.GetBytes(12));
         }
 
         public override IEncryptionTransform CreateEncryptor(byte[] key, byte[] iv, byte[] aad)
@@ -56,14 +56,14 @@ namespace FileTransfer
                 _nbc = true;
                 _5Ud = true;
                 _QUF = true;
-                state._p4d = new uint[64];
+                state.RoundKeys = new uint[64];
                 this.iv = iv;
                 associatedData = aad;
                 this.tagBits = tagBits;
                 // The AES key schedule is expanded once per key; Reinitialize only swaps the
                 // nonce, associated data and tag length, so the key cannot change without a new
                 // instance.
-                state._l4D = AesBlockCipher._65c(key, 0, key.Length, state._p4d, new uint[64]);
+                state.Rounds = AesBlockCipher.ExpandKey(key, 0, key.Length, state.RoundKeys, new uint[64]);
             }
 
             public override void Reinitialize(byte[] iv, byte[] aad, int tagBits)
@@ -83,17 +83,17 @@ namespace FileTransfer
                 // GCM state is reset, seeded with the IV and fed the associated data only when it
                 // is not in state 2, so several calls within one message continue the same
                 // keystream.
-                if (state._BNe != 2)
+                if (state.Stage != 2)
                 {
-                    GcmProcessor._Lrd(state);
-                    GcmProcessor._bZc(state, iv);
-                    GcmProcessor._HBD(state, associatedData);
+                    GcmProcessor.Reset(state);
+                    GcmProcessor.SetIV(state, iv);
+                    GcmProcessor.ProcessAad(state, associatedData);
                 }
 
                 byte[] output = new byte[input.Length];
                 // The encryptor passes input then output while the decryptor passes them swapped,
                 // along with the direction flag; the argument order must match the direction.
-                GcmProcessor._vPE(state, input, output, true);
+                GcmProcessor.Process(state, input, output, true);
                 return output;
             }
 
@@ -115,8 +115,8 @@ namespace FileTransfer
                 byte[] tag = new byte[tagBits / 8];
                 // The tag is taken after the final data is processed and kept for GetOutputBlock;
                 // its length comes from tagBits / 8, for example 96 bits gives 12 bytes.
-                GcmProcessor._i7E(state, tag);
-                state._T8d = tag;
+                GcmProcessor.ComputeTag(state, tag);
+                state.Tag = tag;
                 return result;
             }
 
@@ -127,7 +127,7 @@ namespace FileTransfer
 
             public byte[] GetOutputBlock()
             {
-                return state._T8d;
+                return state.Tag;
             }
 
             public void SetInputBlock(byte[] block)
@@ -149,12 +149,12 @@ namespace FileTransfer
                 _nbc = true;
                 _5Ud = true;
                 _QUF = true;
-                state._p4d = new uint[64];
+                state.RoundKeys = new uint[64];
                 this.iv = iv;
                 associatedData = aad;
                 this.tag = tag;
                 this.tagBits = tagBits;
-                state._l4D = AesBlockCipher._65c(key, 0, key.Length, state._p4d, new uint[64]);
+                state.Rounds = AesBlockCipher.ExpandKey(key, 0, key.Length, state.RoundKeys, new uint[64]);
             }
 
             public override void Reinitialize(byte[] iv, byte[] aad, byte[] tag, int tagBits)
@@ -172,15 +172,15 @@ namespace FileTransfer
 
             protected byte[] ProcessKeystream(byte[] input)
             {
-                if (state._BNe != 2)
+                if (state.Stage != 2)
                 {
-                    GcmProcessor._Lrd(state);
-                    GcmProcessor._bZc(state, iv);
-                    GcmProcessor._HBD(state, associatedData);
+                    GcmProcessor.Reset(state);
+                    GcmProcessor.SetIV(state, iv);
+                    GcmProcessor.ProcessAad(state, associatedData);
                 }
 
                 byte[] output = new byte[input.Length];
-                GcmProcessor._vPE(state, output, input, false);
+                GcmProcessor.Process(state, output, input, false);
                 return output;
             }
 
@@ -209,7 +209,7 @@ namespace FileTransfer
                 byte[] result = ProcessKeystream(data);
 
                 byte[] computedTag = new byte[tag.Length];
-                GcmProcessor._i7E(state, computedTag);
+                GcmProcessor.ComputeTag(state, computedTag);
                 // Returns on the first mismatching byte; the decrypted result is discarded by the
                 // throw.
                 for (int i = 0; i < tag.Length; i++)

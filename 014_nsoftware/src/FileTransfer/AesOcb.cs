@@ -33,12 +33,12 @@ namespace FileTransfer
 
         public override void GenerateKey()
         {
-            _DRd(RandomBytes._NTF(KeySizeValue / 8));
+            _DRd(RandomBytes.GetBytes(KeySizeValue / 8));
         }
 
         public override void GenerateIV()
         {
-            _nYC(RandomBytes._NTF(11));
+            _nYC(RandomBytes.GetBytes(11));
         }
 
         /// <summary>

@@ -147,7 +147,7 @@ namespace FileTransfer
                     {
                     lock (outgoing)
 			            {
-                        data = outgoing._4JC();
+                        data = outgoing._u0();
                         }
                     }
 
@@ -192,7 +192,7 @@ namespace FileTransfer
 			            {
                         // Trim only what was taken for this batch; bytes queued by SendAsync while
                         // the send was awaited stay queued.
-                        if (sent == outgoing._OUb())
+                        if (sent == outgoing._6aD())
                             {
                             outgoing._jhA();
                             }
@@ -205,7 +205,7 @@ namespace FileTransfer
 
                 // Reports whether the outgoing queue is below the buffer limit after trimming, so
                 // callers can resume or hold off adding data.
-                await WriteStateAsync(outgoing._OUb() < bufferLimit).ConfigureAwait(false);
+                await WriteStateAsync(outgoing._6aD() < bufferLimit).ConfigureAwait(false);
                 }
         }
 
@@ -222,7 +222,7 @@ namespace FileTransfer
                         {
                         lock (incoming)
 			                {
-                            chunk = incoming._4JC();
+                            chunk = incoming._u0();
                             count = chunk.Length;
                             }
                         }
@@ -261,7 +261,7 @@ namespace FileTransfer
 
                 // Flow control: resume the peer once the incoming queue drops back below the
                 // limit. DeliverAsync uses the matching pause when the queue grows past it.
-                if (incoming._OUb() < bufferLimit && _7ee() && !_jX())
+                if (incoming._6aD() < bufferLimit && _7ee() && !_jX())
                     {
                     await SetReceivingAsync(true).ConfigureAwait(false);
                     }
@@ -271,7 +271,7 @@ namespace FileTransfer
         public async Task PumpAsync()
         {
             // Drains whichever queue holds more bytes first.
-            if (outgoing._OUb() > incoming._OUb())
+            if (outgoing._6aD() > incoming._6aD())
                 {
                 await SendQueuedAsync().ConfigureAwait(false);
                 await ProcessIncomingAsync().ConfigureAwait(false);
@@ -290,18 +290,18 @@ namespace FileTransfer
                 {
                 EnqueueOutgoing(data);
 
-                await WriteStateAsync(outgoing._OUb() < bufferLimit).ConfigureAwait(false);
+                await WriteStateAsync(outgoing._6aD() < bufferLimit).ConfigureAwait(false);
                 }
         }
 
         public bool IsOutgoingEmpty()
         {
-            return (outgoing._OUb() == 0);
+            return (outgoing._6aD() == 0);
         }
 
         public bool IsIncomingEmpty()
         {
-            return (incoming._OUb() == 0);
+            return (incoming._6aD() == 0);
         }
 
         public override async Task DeliverAsync(byte[] data, bool isFinal)
@@ -310,7 +310,7 @@ namespace FileTransfer
 
             // Flow control: ask the peer to pause once the incoming queue grows past the limit.
             // ProcessIncomingAsync resumes it later.
-            if (incoming._OUb() > bufferLimit && _7ee() && _jX())
+            if (incoming._6aD() > bufferLimit && _7ee() && _jX())
                 {
                 await SetReceivingAsync(false).ConfigureAwait(false);
                 }

@@ -29,7 +29,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
 
     public async System.Threading.Tasks.Task HandleAttributesRequestAsync(Packet packet)
     {
-        int handle = packet._6H();
+        int handle = packet._5Ad();
         string path = packet._SFB("UTF-8");
         FileInfoRecord attributes = new FileInfoRecord(packet, listStyle);
         int[] results = new int[1];
@@ -47,7 +47,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
 
     public async System.Threading.Tasks.Task HandleOpenRequestAsync(Packet packet)
     {
-        int handle = packet._6H();
+        int handle = packet._5Ad();
         string path = packet._SFB("UTF-8");
         string[] keys = new string[]
         { "" };
@@ -71,7 +71,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
 
     public async System.Threading.Tasks.Task HandleListRequestAsync(Packet packet)
     {
-        int session = packet._6H();
+        int session = packet._5Ad();
         string table = packet._9ae();
         int[] status = new int[1];
         string[] names = new string[]
@@ -116,7 +116,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
 
     public async System.Threading.Tasks.Task HandleHandleRequestAsync(Packet packet)
     {
-        int session = packet._6H();
+        int session = packet._5Ad();
         string handleText = packet._9ae();
         int[] status = new int[1];
         await SizeAsync(handleText, status, _wkc())

@@ -130,7 +130,7 @@ namespace FileTransfer
 				return ;
 			}
 			
-			this.payload = StringHelper._G9E(value,index, count);
+			this.payload = StringHelper.SubArray(value,index, count);
 		}
 
 		public string[] GetExtensions()

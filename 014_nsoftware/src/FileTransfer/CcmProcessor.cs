@@ -35,14 +35,14 @@ namespace FileTransfer
             counter[0] = (byte)((lengthSize - 1) & 7);
             System.Array.Copy(parameters.nonce, 0, counter, 1, parameters.nonce.Length);
             AesBlockCipher cipher=new AesBlockCipher();
-            cipher._DRd(parameters.key);
-            cipher._nYC(counter);
+            cipher.SetKey(parameters.key);
+            cipher.SetIV(counter);
             cipher.Mode=CounterMode;
 			cipher.Padding=System.Security.Cryptography.PaddingMode.None;
             CbcMac mac = new CbcMac(new AesBlockCipher(), parameters.key);
             mac.Initialize();
 			int position=offset;
-			int blockSize=cipher._LQF()/8;
+			int blockSize=cipher.GetBlockSize()/8;
             if (encrypt)
             {
                 System.Security.Cryptography.ICryptoTransform encryptor = cipher.CreateEncryptor();

@@ -16,7 +16,7 @@ namespace FileTransfer
 		public static byte[] EncodeChain(CertificateHandle certificate)
 		{
 			ChainEncoder encoder = new ChainEncoder();
-			List<CertificateHandle> candidates = new List<CertificateHandle>(certificate._A5e());
+			List<CertificateHandle> candidates = new List<CertificateHandle>(certificate.GetChainWithSelf());
 			AlgorithmList chain = new AlgorithmList();
 			chain.Add(certificate);
 			CertificateHandle current = certificate;
@@ -25,11 +25,11 @@ namespace FileTransfer
 				CertificateHandle candidate = candidates[i];
 				// Candidates equal to the current link by this comparison are skipped, so a
 				// self-signed certificate does not match itself.
-				if (!StringHelper._aHe(current._JJF(), candidate._JJF()))
+				if (!StringHelper._aHe(current._ACf(), candidate._ACf()))
 				{
 					try
 					{
-						if (!VerifyPfxPassword(current._JJF(), candidate._JJF()))
+						if (!VerifyPfxPassword(current._ACf(), candidate._ACf()))
 						{
 							continue;
 						}
@@ -40,7 +40,7 @@ namespace FileTransfer
 						// candidate, and the chain so far is still encoded.
 						break;
 					}
-					chain._iIf(candidate, 0);
+					chain.InsertAt(candidate, 0);
 					candidates.RemoveAt(i);
 					current = candidate;
 					// Setting -1 makes the loop's increment restart the scan at 0 for the next
@@ -52,10 +52,10 @@ namespace FileTransfer
 			{
 				CertificateHandle item = (CertificateHandle)chain[j];
 				CertificateRequest element = new CertificateRequest();
-				element._F8C(item._JJF());
-				encoder._ahC.Add(element);
+				element.Decode(item._ACf());
+				encoder.Certificates.Add(element);
 			}
-			return encoder._tqc();
+			return encoder.GetEncoding();
 		}
 
 		/// <summary>
@@ -79,7 +79,7 @@ namespace FileTransfer
 			{
 				// When this check holds for the current link, the walk stops before searching for
 				// an issuer.
-				if (current._tKF())
+				if (current.IsSelfIssued())
 				{
 					break;
 				}
@@ -88,7 +88,7 @@ namespace FileTransfer
 					CertificateHandle candidate = list[i];
 					try
 					{
-						if (EqualsDistinguishedName(candidate._osA(), current._SQF()) && VerifyPfxPassword(current._JJF(), candidate._JJF()))
+						if (EqualsDistinguishedName(candidate._3pc(), current._Bvb()) && VerifyPfxPassword(current._ACf(), candidate._ACf()))
 						{
 							current = candidate;
 							chain.Add(candidate);
@@ -118,7 +118,7 @@ namespace FileTransfer
 		public static bool TryExtendChain(List<CertificateHandle> chain, List<CertificateHandle> candidates)
 		{
 			CertificateHandle last = chain[chain.Count - 1];
-			if (candidates == null || candidates.Count == 0 || last._tKF())
+			if (candidates == null || candidates.Count == 0 || last.IsSelfIssued())
 			{
 				return false;
 			}
@@ -164,7 +164,7 @@ namespace FileTransfer
 				for (int j = 0; j < candidates.Count; j++)
 				{
 					CertificateHandle candidate = candidates[j];
-					if (EqualsDistinguishedName(member._osA(), candidate._osA()) && EqualsDistinguishedName(member._SQF(), candidate._SQF()) && member._qiA().Equals(candidate._qiA()))
+					if (EqualsDistinguishedName(member._3pc(), candidate._3pc()) && EqualsDistinguishedName(member._Bvb(), candidate._Bvb()) && member.GetSerialNumber().Equals(candidate.GetSerialNumber()))
 					{
 						// Only members after the match are removed; the matching member stays.
 						for (int removeIndex = chain.Count - 1; removeIndex > index; removeIndex--)
@@ -180,7 +180,7 @@ namespace FileTransfer
 
 		public static bool IsSameNode(CertificateHandle first, CertificateHandle second)
 		{
-			return first._qiA().Equals(second._qiA()) && EqualsDistinguishedName(first._osA(), second._osA()) && EqualsDistinguishedName(first._SQF(), second._SQF());
+			return first.GetSerialNumber().Equals(second.GetSerialNumber()) && EqualsDistinguishedName(first._3pc(), second._3pc()) && EqualsDistinguishedName(first._Bvb(), second._Bvb());
 		}
 
 		/// <summary>
@@ -230,21 +230,21 @@ namespace FileTransfer
 		public static AuthKeyMaterial DecodeEcPublicKey(byte[] encoded)
 		{
 			AsnWriter reader = new AsnWriter(encoded);
-			reader._eYB();
-			AsnWriter fieldReader = new AsnWriter(reader._PRD());
-			fieldReader._zYc();
-			FieldElement curve = new FieldElement(new BigNumber(1, fieldReader._PRD()));
-			AsnWriter curveReader = new AsnWriter(reader._PRD());
-			BigNumber g = new BigNumber(1, curveReader._PRD());
-			BigNumber n = new BigNumber(1, curveReader._PRD());
+			reader.ReadInteger();
+			AsnWriter fieldReader = new AsnWriter(reader.ReadValue());
+			fieldReader.ReadObjectIdentifier();
+			FieldElement curve = new FieldElement(new BigNumber(1, fieldReader.ReadValue()));
+			AsnWriter curveReader = new AsnWriter(reader.ReadValue());
+			BigNumber g = new BigNumber(1, curveReader.ReadValue());
+			BigNumber n = new BigNumber(1, curveReader.ReadValue());
 			byte[] curveSeed = null;
 			// The curve seed is optional and stays null when the sequence ends here.
-			if (!curveReader._hOb())
+			if (!curveReader.IsAtEnd())
 			{
-				curveSeed = curveReader._glc();
+				curveSeed = curveReader.ReadBitString();
 			}
 			EcCurveParams parameters = new EcCurveParams(curve, g, n, curveSeed);
-			byte[] point = reader._PRD();
+			byte[] point = reader.ReadValue();
 			// Only the uncompressed form, with leading byte 4, is accepted. For a 65-byte point,
 			// size is (65 - 1) / 2 = 32 bytes per coordinate.
 			int size = (point.Length - 1) / 2;
@@ -260,12 +260,12 @@ namespace FileTransfer
 				throw new SshException("Unsupported ECPoint format.");
 			}
 			EcPoint q = new EcPoint(new BigNumber(1, x), new BigNumber(1, y));
-			BigNumber seed = new BigNumber(1, reader._PRD());
+			BigNumber seed = new BigNumber(1, reader.ReadValue());
 			// The cofactor is optional and defaults to 1.
 			int cofactor = 1;
-			if (!reader._hOb())
+			if (!reader.IsAtEnd())
 			{
-				cofactor = reader._eYB();
+				cofactor = reader.ReadInteger();
 			}
 			return new AuthKeyMaterial(parameters, q, seed, cofactor);
 		}
@@ -280,96 +280,96 @@ namespace FileTransfer
 			if (xml.IndexOf("DSAKeyValue", StringComparison.Ordinal) >= 0 || xml.IndexOf("RSAKeyValue", StringComparison.Ordinal) >= 0 || xml.IndexOf("X509Data", StringComparison.Ordinal) >= 0)
 			{
 				XmlKeyParser parser = new XmlKeyParser(null, new object());
-				parser._bA(true);
-				parser._v3A(xml);
+				parser.SetIgnoreWhitespace(true);
+				parser._63d(xml);
 				AlgorithmList pending = new AlgorithmList();
-				if (parser._EOb != null)
+				if (parser._HId != null)
 				{
-					pending.Add(parser._EOb);
+					pending.Add(parser._HId);
 				}
 				while (pending.Count > 0)
 				{
 					XmlKeyNode node = (XmlKeyNode)pending[pending.Count - 1];
 					pending.RemoveAt(pending.Count - 1);
-					if (node._W3E("X509Data"))
+					if (node._i4E("X509Data"))
 					{
-						XmlKeyNode certificateNode = node._tJF("X509Certificate");
+						XmlKeyNode certificateNode = node._YOd("X509Certificate");
 						if (certificateNode != null)
 						{
-							certificates.Add(new CertificateHolder(StringHelper._G9e(certificateNode._PdC())));
+							certificates.Add(new CertificateHolder(StringHelper._G9e(certificateNode._f3d())));
 						}
 					}
 					else
 					{
-						if (node._W3E("RSAKeyValue"))
+						if (node._i4E("RSAKeyValue"))
 						{
 							KeyHandle rsaKey = new KeyHandle();
-							rsaKey._zuC = 1;
-							for (int i = 0; i < node._h4d(); i++)
+							rsaKey._oS = 1;
+							for (int i = 0; i < node._hh(); i++)
 							{
-								XmlKeyNode child = node._ljA(i);
-								if (child._W3E("Modulus"))
+								XmlKeyNode child = node._Rge(i);
+								if (child._i4E("Modulus"))
 								{
-									rsaKey._TZD.Modulus = StringHelper._G9e(child._PdC());
+									rsaKey._TZD.Modulus = StringHelper._G9e(child._f3d());
 								}
-								else if (child._W3E("Exponent"))
+								else if (child._i4E("Exponent"))
 								{
-									rsaKey._TZD.Exponent = StringHelper._G9e(child._PdC());
+									rsaKey._TZD.Exponent = StringHelper._G9e(child._f3d());
 								}
-								else if (child._W3E("D"))
+								else if (child._i4E("D"))
 								{
-									rsaKey._TZD.D = StringHelper._G9e(child._PdC());
+									rsaKey._TZD.D = StringHelper._G9e(child._f3d());
 								}
-								else if (child._W3E("P"))
+								else if (child._i4E("P"))
 								{
-									rsaKey._TZD.P = StringHelper._G9e(child._PdC());
+									rsaKey._TZD.P = StringHelper._G9e(child._f3d());
 								}
-								else if (child._W3E("Q"))
+								else if (child._i4E("Q"))
 								{
-									rsaKey._TZD.Q = StringHelper._G9e(child._PdC());
+									rsaKey._TZD.Q = StringHelper._G9e(child._f3d());
 								}
-								else if (child._W3E("InverseQ"))
+								else if (child._i4E("InverseQ"))
 								{
-									rsaKey._TZD.InverseQ = StringHelper._G9e(child._PdC());
+									rsaKey._TZD.InverseQ = StringHelper._G9e(child._f3d());
 								}
 							}
 							keys.Add(rsaKey);
 						}
-						else if (node._W3E("DSAKeyValue"))
+						else if (node._i4E("DSAKeyValue"))
 						{
 							KeyHandle dsaKey = new KeyHandle();
-							dsaKey._zuC = 2;
-							for (int j = 0; j < node._h4d(); j++)
+							dsaKey._oS = 2;
+							for (int j = 0; j < node._hh(); j++)
 							{
-								XmlKeyNode child = node._ljA(j);
-								if (child._W3E("P"))
+								XmlKeyNode child = node._Rge(j);
+								if (child._i4E("P"))
 								{
-									dsaKey._grd.P = StringHelper._G9e(child._PdC());
+									dsaKey._grd.P = StringHelper._G9e(child._f3d());
 								}
-								else if (child._W3E("Q"))
+								else if (child._i4E("Q"))
 								{
-									dsaKey._grd.Q = StringHelper._G9e(child._PdC());
+									dsaKey._grd.Q = StringHelper._G9e(child._f3d());
 								}
-								else if (child._W3E("G"))
+								else if (child._i4E("G"))
 								{
-									dsaKey._grd.G = StringHelper._G9e(child._PdC());
+									dsaKey._grd.G = StringHelper._G9e(child._f3d());
 								}
-								else if (child._W3E("Y"))
+								else if (child._i4E("Y"))
 								{
-									dsaKey._grd.Y = StringHelper._G9e(child._PdC());
+									dsaKey._grd.Y = StringHelper._G9e(child._f3d());
 								}
-								else if (child._W3E("X"))
+								else if (child._i4E("X"))
 								{
-									dsaKey._grd.X = StringHelper._G9e(child._PdC());
+									dsaKey._grd.X = StringHelper._G9e(child._f3d());
 								}
 							}
 							keys.Add(dsaKey);
 						}
 						else
 						{
-							for (int k = 0; k < node._h4d(); k++)
+							for (int k = 0; k < node._hh(); k++)
 							{
-								pending.Add(node._ljA(k));
+								pending.Add(node._Rge(k));
 							}
 						}
 					}
@@ -401,7 +401,7 @@ namespace FileTransfer
 				{
 					continue;
 				}
-				string subject = EncodeBlockText(((CertificateBagItem)items[i])._OhF._x0c._wVB._qVE);
+				string subject = EncodeBlockText(((CertificateBagItem)items[i]).Structure._auF._AnB.RdnSequence);
 				if (pattern == null || pattern.Length == 0 || pattern.Equals("*"))
 				{
 					return i;
@@ -555,13 +555,13 @@ namespace FileTransfer
 			{
 				headerEnd++;
 			}
-			builder._quA(StringHelper._Iq(text, 0, headerEnd))._quA("\r\n");
+			builder._ruc(StringHelper._Iq(text, 0, headerEnd))._ruc("\r\n");
 			int footerStart = text.IndexOf("----", headerEnd, StringComparison.Ordinal);
 			if (footerStart < 0)
 			{
 				return "";
 			}
-			builder._quA(StringHelper._Iq(text, headerEnd, footerStart))._quA("\r\n");
+			builder._ruc(StringHelper._Iq(text, headerEnd, footerStart))._ruc("\r\n");
 			string footer = StringHelper._EZc(text, footerStart);
 			if (!footer.EndsWith("----", StringComparison.Ordinal))
 			{
@@ -571,8 +571,8 @@ namespace FileTransfer
 			{
 				return "";
 			}
-			builder._quA(footer);
-			return builder._SCc();
+			builder._ruc(footer);
+			return builder._SHC();
 		}
 
 		/// <summary>
@@ -667,24 +667,24 @@ namespace FileTransfer
 					{
 						// A base64 line ends the headers, unless the previous header ended with a
 						// continuation backslash.
-						if (!accumulator._iyd("\\") && IsBase64Line(line[0]))
+						if (!accumulator._I8c("\\") && IsBase64Line(line[0]))
 						{
-							headers = ParseHeaders(accumulator._ueD());
-							accumulator._h9A(line[0]);
+							headers = ParseHeaders(accumulator._8md());
+							accumulator._sEc(line[0]);
 							state = 4;
 						}
 						else
 						{
-							if (accumulator._DUc() > 0)
+							if (accumulator._qGD() > 0)
 							{
-								accumulator._zvC("\r\n");
+								accumulator._0PC("\r\n");
 							}
-							accumulator._zvC(line[0]);
+							accumulator._0PC(line[0]);
 						}
 					}
 					else
 					{
-						headers = ParseHeaders(accumulator._ueD());
+						headers = ParseHeaders(accumulator._8md());
 						accumulator._YNF();
 						state = 4;
 					}
@@ -694,7 +694,7 @@ namespace FileTransfer
 					line[0] = line[0].Trim();
 					if (IsBase64Line(line[0]))
 					{
-						accumulator._zvC(line[0]);
+						accumulator._0PC(line[0]);
 					}
 					else
 					{

@@ -118,12 +118,12 @@ namespace FileTransfer
 
 		public void SetCurve(int curve)
 		{
-			_key._LCb = curve;
+			_key.CurveId = curve;
 		}
 
 		public int GetCurve()
 		{
-			return _key._LCb;
+			return _key.CurveId;
 		}
 
 		// Common ALG methods
@@ -154,12 +154,12 @@ namespace FileTransfer
 		{
 			// If the stored key fails the check, a new key on the current curve replaces it before
 			// export.
-			if (_key._5ME() == false)
+			if (_key.HasPublicKey() == false)
 			{
-				_key = EcCurveKey._Kzd(_key._LCb);
+				_key = EcCurveKey.Generate(_key.CurveId);
 			}
 			EcCurveKey result = new EcCurveKey();
-			result._QRF(_key, includePrivate);
+			result.CopyFrom(_key, includePrivate);
 			return result;
 		}
 
@@ -167,17 +167,17 @@ namespace FileTransfer
 		{
 			// Parameters are checked first, using the private-key validation setting, and rejected
 			// before anything is copied.
-			if (parameters._ZOE(_validatePrivate) == false)
+			if (parameters.IsValid(_validatePrivate) == false)
 			{
 				throw new System.Security.Cryptography.CryptographicException("Specified ECC parameters are invalid.");
 			}
-			_key._QRF(parameters, true);
+			_key.CopyFrom(parameters, true);
 		}
 
 		public byte[] SignDataWithHash(byte[] data, string hashAlgorithm)
 		{
 			// Edwards keys are signed over the raw data, and the hash name is ignored.
-			if (_key._LME() != false)
+			if (_key.IsEdwards() != false)
 			{
 				return EdDsaSign(data, false, EmptyBytes);
 			}
@@ -189,7 +189,7 @@ namespace FileTransfer
 
 		public byte[] SignDataSha256(byte[] data)
 		{
-			if (_key._LME() != false)
+			if (_key.IsEdwards() != false)
 			{
 				return EdDsaSign(data, false, EmptyBytes);
 			}
@@ -202,7 +202,7 @@ namespace FileTransfer
 
 		public bool VerifyDataSha256(byte[] data, byte[] signature)
 		{
-			if (_key._LME() != false)
+			if (_key.IsEdwards() != false)
 			{
 				return EdDsaVerify(data, signature, false, EmptyBytes);
 			}
@@ -216,7 +216,7 @@ namespace FileTransfer
 		public bool VerifyDataWithHash(byte[] data, byte[] signature, System.Security.Cryptography.HashAlgorithm hasher)
 		{
 			// Edwards keys are verified over the raw data, as in VerifyDataSha256.
-			if (_key._LME() != false)
+			if (_key.IsEdwards() != false)
 			{
 				return EdDsaVerify(data, signature, false, EmptyBytes);
 			}
@@ -225,7 +225,7 @@ namespace FileTransfer
 
 		public byte[] SignHash(byte[] hash)
 		{
-			if (_key._LME() != false)
+			if (_key.IsEdwards() != false)
 			{
 				return EdDsaSign(hash, true, EmptyBytes);
 			}
@@ -235,11 +235,11 @@ namespace FileTransfer
 			}
 			// Both public coordinates must be present even to sign, because ValidateKey checks the
 			// whole key.
-			if (_key._qzb == null || _key._lcf == null)
+			if (_key.X == null || _key.Y == null)
 			{
 				throw new System.Security.Cryptography.CryptographicException("Specified ECC parameters are invalid.");
 			}
-			if (_key._6mE == null)
+			if (_key.D == null)
 			{
 				throw new System.Security.Cryptography.CryptographicException("Cannot sign without a private key.");
 			}
@@ -248,7 +248,7 @@ namespace FileTransfer
 
 		public bool VerifyHash(byte[] hash, byte[] signature)
 		{
-			if (_key._LME() != false)
+			if (_key.IsEdwards() != false)
 			{
 				return EdDsaVerify(hash, signature, true, EmptyBytes);
 			}
@@ -260,7 +260,7 @@ namespace FileTransfer
 			{
 				throw new System.ArgumentNullException("rgbSignature");
 			}
-			if (_key._qzb == null || _key._lcf == null)
+			if (_key.X == null || _key.Y == null)
 			{
 				throw new System.Security.Cryptography.CryptographicException("Specified ECC parameters are invalid.");
 			}
@@ -314,11 +314,11 @@ namespace FileTransfer
 
 		private void ValidateKey()
 		{
-			if (_key._JvF() == null || _key._JvF()._vWB() == false)
+			if (_key.GetCurve() == null || _key.GetCurve().IsValid() == false)
 			{
 				throw new System.Security.Cryptography.CryptographicException("Invalid curve parameters");
 			}
-			if (_key._ZOE(_validatePrivate) == false)
+			if (_key.IsValid(_validatePrivate) == false)
 			{
 				throw new System.Security.Cryptography.CryptographicException("The key is invalid");
 			}
@@ -328,16 +328,16 @@ namespace FileTransfer
 		//
 		private byte[] SignEcdsa(byte[] hash)
 		{
-			CurveDomain2 domain = _key._JvF();
-			byte[] orderData = domain._mkb;
-			byte[] primeData = domain._ZZb;
-			byte[] secretData = _key._6mE;
-			byte[] baseXData = domain._9Jd;
-			byte[] baseYData = domain._ZDF;
-			byte[] coefAData = domain._wLA;
-			byte[] coefBData = domain._wyf;
-			int curveParam = domain._2sc;
-			int fieldType = domain._PT;
+			CurveDomain2 domain = _key.GetCurve();
+			byte[] orderData = domain.Order;
+			byte[] primeData = domain.Prime;
+			byte[] secretData = _key.D;
+			byte[] baseXData = domain.A;
+			byte[] baseYData = domain.B;
+			byte[] coefAData = domain.Gx;
+			byte[] coefBData = domain.Gy;
+			int curveParam = domain.Degree;
+			int fieldType = domain.FieldType;
 			if (orderData == null || orderData.Length == 0 || primeData == null || primeData.Length == 0 || secretData == null || secretData.Length == 0 || baseXData == null || baseXData.Length == 0 || baseYData == null || baseYData.Length == 0 || coefAData == null || coefAData.Length == 0 || coefBData == null || coefBData.Length == 0)
 			{
 				throw new System.Security.Cryptography.CryptographicException("Bad key material.");
@@ -447,20 +447,20 @@ namespace FileTransfer
 			else
 			{
 				// ASN.1 format
-				signature = KeyNormalizer._NKE(rBytes, sBytes);
+				signature = KeyNormalizer.Encode(rBytes, sBytes);
 			}
 			return signature;
 		}
 
 		private bool VerifyEcdsa(byte[] hash, byte[] signature)
 		{
-			CurveDomain2 domain = _key._JvF();
+			CurveDomain2 domain = _key.GetCurve();
 			ValidateKey();
 			// convert signature format to 2 BigInt values
 			SignatureValues values = new SignatureValues();
 			// An ASN.1-encoded signature is parsed first. Anything else is taken as raw r || s.
 			// For an odd length, s gets the extra byte.
-			bool isEncoded = KeyNormalizer._DKB(signature, values);
+			bool isEncoded = KeyNormalizer.TryDecode(signature, values);
 			if (isEncoded == false)
 			{
 				int half = signature.Length / 2;
@@ -469,21 +469,21 @@ namespace FileTransfer
 				{
 					return false;
 				}
-				values._Pn = new byte[half];
-				values._z2B = new byte[rest];
-				System.Array.Copy(signature, 0, values._Pn, 0, half);
-				System.Array.Copy(signature, half, values._z2B, 0, rest);
+				values.R = new byte[half];
+				values.S = new byte[rest];
+				System.Array.Copy(signature, 0, values.R, 0, half);
+				System.Array.Copy(signature, half, values.S, 0, rest);
 			}
-			byte[] orderData = domain._mkb;
-			byte[] primeData = domain._ZZb;
-			byte[] baseXData = domain._9Jd;
-			byte[] baseYData = domain._ZDF;
-			byte[] coefAData = domain._wLA;
-			byte[] coefBData = domain._wyf;
-			byte[] publicXData = _key._qzb;
-			byte[] publicYData = _key._lcf;
-			int curveParam = domain._2sc;
-			int fieldType = domain._PT;
+			byte[] orderData = domain.Order;
+			byte[] primeData = domain.Prime;
+			byte[] baseXData = domain.A;
+			byte[] baseYData = domain.B;
+			byte[] coefAData = domain.Gx;
+			byte[] coefBData = domain.Gy;
+			byte[] publicXData = _key.X;
+			byte[] publicYData = _key.Y;
+			int curveParam = domain.Degree;
+			int fieldType = domain.FieldType;
 			// validate key material
 			if (orderData == null || orderData.Length == 0 || primeData == null || primeData.Length == 0 || baseXData == null || baseXData.Length == 0 || baseYData == null || baseYData.Length == 0 || coefAData == null || coefAData.Length == 0 || coefBData == null || coefBData.Length == 0 || publicXData == null || publicXData.Length == 0 || publicYData == null || publicYData.Length == 0)
 			{
@@ -524,8 +524,8 @@ namespace FileTransfer
 			CurveDomain2.LoadElement(publicXData, prime, ref publicX);
 			CurveDomain2.LoadElement(publicYData, prime, ref publicY);
 			LargeInteger.FromByteRange(hash, 0, hash.Length, digest);
-			LargeInteger.FromByteRange(values._Pn, 0, values._Pn.Length, r);
-			LargeInteger.FromByteRange(values._z2B, 0, values._z2B.Length, s);
+			LargeInteger.FromByteRange(values.R, 0, values.R.Length, r);
+			LargeInteger.FromByteRange(values.S, 0, values.S.Length, s);
 			// Truncate hash value to curve order length
 			if (isEncoded && _reduceHashModOrder)
 			{
@@ -603,8 +603,8 @@ namespace FileTransfer
 				}
 			}
 			ValidateKey();
-			_key._DJE(publicKey);
-			byte[] secret = DeriveSharedSecret(_key._q(), publicKey, false);
+			_key.CheckPeerKey(publicKey);
+			byte[] secret = DeriveSharedSecret(_key.GetPrivateKey(), publicKey, false);
 			byte[] result;
 			if (kdf == KdfTls12)
 			{
@@ -626,7 +626,7 @@ namespace FileTransfer
 		private byte[] DeriveKeyConcatInternal(EcCurveKey publicKey, string hashAlgorithm, byte[] algorithmId, byte[] partyUInfo, byte[] partyVInfo, byte[] suppPubInfo, byte[] suppPrivInfo)
 		{
 			ValidateKey();
-			_key._DJE(publicKey);
+			_key.CheckPeerKey(publicKey);
 			if (algorithmId == null)
 			{
 				throw new System.Security.Cryptography.CryptographicException("AlgorithmID must be specified.");
@@ -639,8 +639,8 @@ namespace FileTransfer
 			{
 				throw new System.Security.Cryptography.CryptographicException("PartyVInfo  must be specified.");
 			}
-			byte[] secret = DeriveSharedSecret(_key._q(), publicKey, false);
-			byte[] otherInfo = EcCurveKey._NWc(algorithmId, partyUInfo, partyVInfo, suppPubInfo, suppPrivInfo);
+			byte[] secret = DeriveSharedSecret(_key.GetPrivateKey(), publicKey, false);
+			byte[] otherInfo = EcCurveKey.BuildOtherInfo(algorithmId, partyUInfo, partyVInfo, suppPubInfo, suppPrivInfo);
 			return ConcatKdf(secret, hashAlgorithm, otherInfo);
 		}
 
@@ -670,23 +670,23 @@ namespace FileTransfer
 				System.Array.Copy(label, 0, labelSeed, 0, label.Length);
 				System.Array.Copy(seed, 0, labelSeed, label.Length, seed.Length);
 			}
-			return HkdfDerive._6N(secret, labelSeed, length);
+			return HkdfDerive.Compute(secret, labelSeed, length);
 		}
 
 		public static byte[] DeriveSharedSecret(byte[] privateKey, EcCurveKey publicKey, bool useCofactor)
 		{
 			// X25519 and X448 keys skip the Weierstrass path. They produce a fixed 32-byte or
 			// 56-byte secret from the raw _raB public bytes.
-			if (publicKey._fjA())
+			if (publicKey.IsX25519())
 			{
 				byte[] secret25519 = new byte[32];
-				EdwardsMath._h7E(privateKey, publicKey._raB, secret25519);
+				EdwardsMath.X25519(privateKey, publicKey.PublicKey, secret25519);
 				return secret25519;
 			}
-			else if (publicKey._MSA())
+			else if (publicKey.IsX448())
 			{
 				byte[] secret448 = new byte[56];
-				EdwardsMath._tzb(privateKey, publicKey._raB, secret448);
+				EdwardsMath.X448(privateKey, publicKey.PublicKey, secret448);
 				return secret448;
 			}
 			else
@@ -697,16 +697,16 @@ namespace FileTransfer
 
 		public static byte[][] DeriveSharedSecretPair(byte[] privateKey, EcCurveKey publicKey, bool useCofactor)
 		{
-			CurveDomain2 domain = publicKey._JvF();
-			byte[] publicXData = publicKey._qzb;
-			byte[] publicYData = publicKey._lcf;
+			CurveDomain2 domain = publicKey.GetCurve();
+			byte[] publicXData = publicKey.X;
+			byte[] publicYData = publicKey.Y;
 			byte[] secretData = privateKey;
-			byte[] orderData = domain._mkb;
-			byte[] primeData = domain._ZZb;
-			byte[] baseXData = domain._9Jd;
-			byte[] baseYData = domain._ZDF;
-			int curveParam = domain._2sc;
-			int fieldType = domain._PT;
+			byte[] orderData = domain.Order;
+			byte[] primeData = domain.Prime;
+			byte[] baseXData = domain.A;
+			byte[] baseYData = domain.B;
+			int curveParam = domain.Degree;
+			int fieldType = domain.FieldType;
 			LargeInteger publicX = new LargeInteger();
 			LargeInteger publicY = new LargeInteger();
 			LargeInteger baseX = new LargeInteger();
@@ -726,12 +726,12 @@ namespace FileTransfer
 			// Multiplying by the cofactor is done by repeated addition. A cofactor of 4 adds the
 			// original scalar 3 more times, giving 4 * d. Cofactors of 1 or less leave the scalar
 			// as it is.
-			if (useCofactor && domain._jrC > 1)
+			if (useCofactor && domain.Cofactor > 1)
 			{
 				LargeInteger original = new LargeInteger();
 				LargeInteger.Assign(ref original, secret);
 				int index;
-				for (index = 1; index < domain._jrC; index++)
+				for (index = 1; index < domain.Cofactor; index++)
 				{
 					LargeInteger.Add(secret, original, secret);
 				}
@@ -753,7 +753,7 @@ namespace FileTransfer
 			// = 66 bytes.
 			int rawLength = pointX.DigitCount * 4;
 			byte[] rawX = BinaryFieldOps.ToFixedLengthBytes(pointX, rawLength);
-			int fieldLength = domain._ChC();
+			int fieldLength = domain.GetFieldBits();
 			fieldLength = (fieldLength + 7) / 8;
 			byte[][] result = new byte[1 + 1][];
 			if (rawX.Length > fieldLength)
@@ -776,16 +776,16 @@ namespace FileTransfer
 		public void InitializeEcies(byte[] iv, int keySize, int macKeySize, int encryptionAlgorithm, int kdfHashAlgorithm, int hmacAlgorithm, byte[] macSharedInfo, int kdfCounterStart, byte[] kdfSharedInfo, bool useCofactor, bool encrypting, bool useAlternateKdf, bool skipMacKey)
 		{
 			// Some key types are refused for ECIES before any setting is stored.
-			if (_key._gY() || _key._8vE())
+			if (_key.IsCurve25519Family() || _key.IsCurve448Family())
 			{
 				throw new SshException("ECIES is not supported for this algorithm.");
 			}
 			// Encrypting and decrypting each require a different key state to be present.
-			if (encrypting && !_key._5ME())
+			if (encrypting && !_key.HasPublicKey())
 			{
 				throw new SshException("ECC key not set.");
 			}
-			else if (!encrypting && !_key._LVB())
+			else if (!encrypting && !_key.HasPrivateKey())
 			{
 				throw new SshException("ECC key not set.");
 			}
@@ -848,25 +848,25 @@ namespace FileTransfer
 				{
 					// A new ephemeral key pair is made on every initialisation for encryption. Its
 					// public point is kept as the header to send.
-					EcCurveKey ephemeral = EcCurveKey._Kzd(_key._LCb);
-					_ephemeralKey = ephemeral._XMF(false);
-					SetupEciesKeys(ephemeral._6mE, _key, _ephemeralKey, true, 0);
+					EcCurveKey ephemeral = EcCurveKey.Generate(_key.CurveId);
+					_ephemeralKey = ephemeral.EncodePublicKey(false);
+					SetupEciesKeys(ephemeral.D, _key, _ephemeralKey, true, 0);
 				}
 			}
 			else
 			{
-				CurveDomain2 domain = _key._JvF();
-				if (domain._PT == FieldTypePrime)
+				CurveDomain2 domain = _key.GetCurve();
+				if (domain.FieldType == FieldTypePrime)
 				{
 					// The expected header length is 1 + 2 * field bytes, the size of an
 					// uncompressed point. For a 256-bit prime: (256 + 7) / 8 = 32, so 32 * 2 + 1 =
 					// 65. The binary-field branch rounds with +6 instead, so a 233-bit field gives
 					// (233 + 6) / 8 = 29, and 29 * 2 + 1 = 59.
-					_ephemeralKeyLength = ((CurveDomain2._aJA(domain._ZZb) + 7) / 8 * 2) + 1;
+					_ephemeralKeyLength = ((CurveDomain2.BitLength(domain.Prime) + 7) / 8 * 2) + 1;
 				}
 				else
 				{
-					_ephemeralKeyLength = (((CurveDomain2._aJA(domain._ZZb) + 7 - 1) / 8) * 2) + 1;
+					_ephemeralKeyLength = (((CurveDomain2.BitLength(domain.Prime) + 7 - 1) / 8) * 2) + 1;
 				}
 			}
 		}
@@ -881,7 +881,7 @@ namespace FileTransfer
 			// MAC.
 			byte[] body = EncryptBlocks(data, 0, data.Length);
 			byte[] tail = FinishEncryption();
-			return StringHelper._NPA(body, tail);
+			return StringHelper.Concat(body, tail);
 		}
 
 		public byte[] DecryptData(byte[] data)
@@ -898,7 +898,7 @@ namespace FileTransfer
 			{
 				return body;
 			}
-			return StringHelper._NPA(body, tail);
+			return StringHelper.Concat(body, tail);
 		}
 
 		public byte[] EncryptBlocks(byte[] data, int offset, int count)
@@ -917,7 +917,7 @@ namespace FileTransfer
 				return EmptyBytes;
 			}
 			bool isGcm = (_encryptionAlgorithm == EncryptionAesGcm);
-			int blockSize = (CipherTransform._GLe(_cipherName) / 8);
+			int blockSize = (CipherTransform.GetBlockSize(_cipherName) / 8);
 			int pendingLength = (_pending == null) ? (0) : (_pending.Length);
 			int outputLength;
 			if (hasHeader != false)
@@ -966,11 +966,11 @@ namespace FileTransfer
 					byte[] encrypted;
 					if (isGcm == true)
 					{
-						encrypted = _cipher._MsC(input, inputOffset, (remaining / blockSize) * blockSize, false);
+						encrypted = _cipher.EncryptAead(input, inputOffset, (remaining / blockSize) * blockSize, false);
 					}
 					else
 					{
-						encrypted = _cipher._4Jd(input, inputOffset, (remaining / blockSize) * blockSize, false);
+						encrypted = _cipher.Encrypt(input, inputOffset, (remaining / blockSize) * blockSize, false);
 					}
 					System.Array.Copy(encrypted, 0, output, position, encrypted.Length);
 					processed = encrypted.Length;
@@ -1001,7 +1001,7 @@ namespace FileTransfer
 			// If EncryptBlocks was never called, the header is still set and is written here, in
 			// front of the final block.
 			bool hasHeader = (_ephemeralKey != null);
-			int blockSize = (CipherTransform._GLe(_cipherName) / 8);
+			int blockSize = (CipherTransform.GetBlockSize(_cipherName) / 8);
 			int pendingLength = (_pending == null) ? (0) : (_pending.Length);
 			bool isGcm = (_encryptionAlgorithm == EncryptionAesGcm);
 			int outputLength;
@@ -1013,7 +1013,7 @@ namespace FileTransfer
 			{
 				// The CBC output is sized for one padded block plus the HMAC length. GCM sizes it
 				// as the pending bytes plus the 16-byte tag.
-				outputLength = blockSize + CipherTransform._YwD(_hmacName);
+				outputLength = blockSize + CipherTransform.GetMacSize(_hmacName);
 			}
 			if (hasHeader != false)
 			{
@@ -1035,11 +1035,11 @@ namespace FileTransfer
 			{
 				if (isGcm != false)
 				{
-					lastBlock = _cipher._MsC(_pending, 0, pendingLength, true);
+					lastBlock = _cipher.EncryptAead(_pending, 0, pendingLength, true);
 				}
 				else
 				{
-					lastBlock = _cipher._4Jd(_pending, 0, pendingLength, true);
+					lastBlock = _cipher.Encrypt(_pending, 0, pendingLength, true);
 				}
 			}
 			catch (System.Exception ex)
@@ -1105,9 +1105,9 @@ namespace FileTransfer
 						throw new SshException("Stream mode is not supported for XOR.");
 					}
 					EcCurveKey senderKey = new EcCurveKey();
-					senderKey._LCb = _key._LCb;
-					senderKey._oFC(_ephemeralKey);
-					SetupEciesKeys(_key._6mE, senderKey, _ephemeralKey, false, 0);
+					senderKey.CurveId = _key.CurveId;
+					senderKey.DecodePublicKey(_ephemeralKey);
+					SetupEciesKeys(_key.D, senderKey, _ephemeralKey, false, 0);
 				}
 				// This is what is left of this call's data after the header bytes are taken out.
 				// If nothing is left, the call returns empty output.
@@ -1144,12 +1144,12 @@ namespace FileTransfer
 				}
 			}
 			bool isGcm = (_encryptionAlgorithm == EncryptionAesGcm);
-			int tagLength = (isGcm != false) ? (GcmTagLength) : (CipherTransform._YwD(_hmacName));
+			int tagLength = (isGcm != false) ? (GcmTagLength) : (CipherTransform.GetMacSize(_hmacName));
 			byte[] output = EmptyBytes;
 			if (available > tagLength)
 			{
 				int remaining = available - tagLength;
-				int blockSize = (CipherTransform._GLe(_cipherName) / 8);
+				int blockSize = (CipherTransform.GetBlockSize(_cipherName) / 8);
 				// Keep one whole block plus the tag back, so the last block and the MAC stay
 				// pending until FinishDecryption. With a 16-byte block, a 32-byte tag and 100
 				// bytes available: remaining is 68, blocks is 68/16 - 1 = 3, 48 bytes are
@@ -1172,11 +1172,11 @@ namespace FileTransfer
 							byte[] plain;
 							if (isGcm == true)
 							{
-								plain = _cipher._Scb(buffer, position, output.Length, false);
+								plain = _cipher.DecryptAead(buffer, position, output.Length, false);
 							}
 							else
 							{
-								plain = _cipher._vPA(buffer, position, output.Length, false);
+								plain = _cipher.Decrypt(buffer, position, output.Length, false);
 							}
 							System.Array.Copy(plain, 0, output, written, plain.Length);
 							used = plain.Length;
@@ -1207,7 +1207,7 @@ namespace FileTransfer
 			{
 				throw new System.Security.Cryptography.CryptographicException("Invalid cipher.");
 			}
-			int tagLength = (isGcm != false) ? (GcmTagLength) : (CipherTransform._YwD(_hmacName));
+			int tagLength = (isGcm != false) ? (GcmTagLength) : (CipherTransform.GetMacSize(_hmacName));
 			// The pending data must at least hold the tag. Shorter input, including input with no
 			// body at all, is rejected.
 			if (_pending == null || _pending.Length < tagLength)
@@ -1220,7 +1220,7 @@ namespace FileTransfer
 			{
 				try
 				{
-					result = _cipher._Scb(_pending, 0, _pending.Length, true);
+					result = _cipher.DecryptAead(_pending, 0, _pending.Length, true);
 				}
 				catch (System.Exception ex)
 				{
@@ -1234,7 +1234,7 @@ namespace FileTransfer
 				{
 					try
 					{
-						plain = _cipher._vPA(_pending, 0, bodyLength, true);
+						plain = _cipher.Decrypt(_pending, 0, bodyLength, true);
 					}
 					catch (System.Exception ex)
 					{
@@ -1327,7 +1327,7 @@ namespace FileTransfer
 			}
 			else
 			{
-				macKeyLength = CipherTransform._YwD(_hmacName);
+				macKeyLength = CipherTransform.GetMacSize(_hmacName);
 			}
 			byte[] derived;
 			// The cofactor setting from InitializeEcies reaches the shared-secret step only here.
@@ -1391,19 +1391,19 @@ namespace FileTransfer
 			{
 				// For GCM the second derived part is passed where the CBC path passes the IV, and
 				// it also goes to _phb along with the 16-byte tag length.
-				_cipher._ue(_cipherName, encryptionKey, macKey, !encrypting, System.Security.Cryptography.CipherMode.CBC, System.Security.Cryptography.PaddingMode.None, "");
-				_cipher._phb(macKey, GcmTagLength, new byte[0], false);
+				_cipher.Initialize(_cipherName, encryptionKey, macKey, !encrypting, System.Security.Cryptography.CipherMode.CBC, System.Security.Cryptography.PaddingMode.None, "");
+				_cipher.SetAeadParameters(macKey, GcmTagLength, new byte[0], false);
 			}
 			else if (_encryptionAlgorithm == EncryptionXor)
 			{
-				_hmac._4v(_hmacName, macKey);
+				_hmac.Initialize(_hmacName, macKey);
 				// Only the XOR path returns a value: the derived key stream, as long as the data.
 				// All other paths configure _cipher and return null.
 				return encryptionKey;
 			}
 			else
 			{
-				_hmac._4v(_hmacName, macKey);
+				_hmac.Initialize(_hmacName, macKey);
 				byte[] iv;
 				if (_iv != null && _iv.Length > 0)
 				{
@@ -1413,9 +1413,9 @@ namespace FileTransfer
 				{
 					// With no IV configured, an all-zero IV of one cipher block is used. Sender
 					// and receiver then match only if both leave it unset.
-					iv = new byte[CipherTransform._GLe(_cipherName) / 8];
+					iv = new byte[CipherTransform.GetBlockSize(_cipherName) / 8];
 				}
-				_cipher._ue(_cipherName, encryptionKey, iv, !encrypting, System.Security.Cryptography.CipherMode.CBC, _padding, "");
+				_cipher.Initialize(_cipherName, encryptionKey, iv, !encrypting, System.Security.Cryptography.CipherMode.CBC, _padding, "");
 			}
 			return null;
 		}
@@ -1423,13 +1423,13 @@ namespace FileTransfer
 		private byte[] EncryptXor(byte[] data)
 		{
 			int length = data.Length;
-			EcCurveKey ephemeral = EcCurveKey._Kzd(_key._LCb);
-			_ephemeralKey = ephemeral._XMF(false);
+			EcCurveKey ephemeral = EcCurveKey.Generate(_key.CurveId);
+			_ephemeralKey = ephemeral.EncodePublicKey(false);
 			// The whole XOR message is done in one call. Its layout is ephemeral key, then XORed
 			// data, then MAC.
 			_ephemeralKeyLength = _ephemeralKey.Length;
-			byte[] keyStream = SetupEciesKeys(ephemeral._6mE, _key, _ephemeralKey, true, length);
-			int macLength = CipherTransform._YwD(_hmacName);
+			byte[] keyStream = SetupEciesKeys(ephemeral.D, _key, _ephemeralKey, true, length);
+			int macLength = CipherTransform.GetMacSize(_hmacName);
 			byte[] output = new byte[(_ephemeralKeyLength + length + macLength)];
 			int position = 0;
 			System.Array.Copy(_ephemeralKey, 0, output, position, _ephemeralKeyLength);
@@ -1444,7 +1444,7 @@ namespace FileTransfer
 			System.Array.Copy(mac, 0, output, position, mac.Length);
 			// The ephemeral key object and all ECIES state are released once the single XOR
 			// message is built.
-			ephemeral._Nue();
+			ephemeral.Clear();
 			_ephemeralKey = null;
 			_cipher = null;
 			_cipherName = null;
@@ -1455,18 +1455,18 @@ namespace FileTransfer
 
 		private byte[] DecryptXor(byte[] data)
 		{
-			int macLength = CipherTransform._YwD(_hmacName);
+			int macLength = CipherTransform.GetMacSize(_hmacName);
 			// The message must hold at least the header and the MAC. An empty body is allowed.
 			int length = data.Length - _ephemeralKeyLength - macLength;
 			if (length < 0)
 			{
 				throw new SshException("Invalid cipher.");
 			}
-			_ephemeralKey = StringHelper._G9E(data, 0, _ephemeralKeyLength);
+			_ephemeralKey = StringHelper.SubArray(data, 0, _ephemeralKeyLength);
 			EcCurveKey senderKey = new EcCurveKey();
-			senderKey._LCb = _key._LCb;
-			senderKey._oFC(_ephemeralKey);
-			byte[] keyStream = SetupEciesKeys(_key._6mE, senderKey, _ephemeralKey, false, length);
+			senderKey.CurveId = _key.CurveId;
+			senderKey.DecodePublicKey(_ephemeralKey);
+			byte[] keyStream = SetupEciesKeys(_key.D, senderKey, _ephemeralKey, false, length);
 			byte[] output = new byte[length];
 			for (int index = 0; index < length; index++)
 			{
@@ -1483,40 +1483,40 @@ namespace FileTransfer
 
 		public byte[] EdDsaSign(byte[] data, bool prehashed, byte[] context)
 		{
-			if (_key._0ge == null || _key._raB == null || _key._0ge.Length != _key._raB.Length)
+			if (_key.PrivateKey == null || _key.PublicKey == null || _key.PrivateKey.Length != _key.PublicKey.Length)
 			{
 				throw new System.Security.Cryptography.CryptographicException("Bad key material.");
 			}
 			byte[] signature;
-			if (_key._QSb())
+			if (_key.IsEd25519())
 			{
 				signature = new byte[Ed25519SignatureLength];
 				if (prehashed)
 				{
-					Ed25519phSign(data, 0, data.Length, true, context, _key._raB, _key._0ge, signature);
+					Ed25519phSign(data, 0, data.Length, true, context, _key.PublicKey, _key.PrivateKey, signature);
 				}
 				else
 				{
 					if (context == null || context.Length == 0)
 					{
-						Ed25519Sign(data, 0, data.Length, _key._raB, _key._0ge, signature);
+						Ed25519Sign(data, 0, data.Length, _key.PublicKey, _key.PrivateKey, signature);
 					}
 					else
 					{
-						Ed25519ctxSign(data, 0, data.Length, context, _key._raB, _key._0ge, signature);
+						Ed25519ctxSign(data, 0, data.Length, context, _key.PublicKey, _key.PrivateKey, signature);
 					}
 				}
 			}
-			else if (_key._FwA())
+			else if (_key.IsEd448())
 			{
 				signature = new byte[Ed448SignatureLength];
 				if (prehashed)
 				{
-					Ed448phSign(data, 0, data.Length, true, context, _key._raB, _key._0ge, signature);
+					Ed448phSign(data, 0, data.Length, true, context, _key.PublicKey, _key.PrivateKey, signature);
 				}
 				else
 				{
-					Ed448Sign(data, 0, data.Length, context, _key._raB, _key._0ge, signature);
+					Ed448Sign(data, 0, data.Length, context, _key.PublicKey, _key.PrivateKey, signature);
 				}
 			}
 			else
@@ -1528,11 +1528,11 @@ namespace FileTransfer
 
 		public bool EdDsaVerify(byte[] data, byte[] signature, bool prehashed, byte[] context)
 		{
-			if (_key._raB == null || _key._raB.Length != _key._PxC())
+			if (_key.PublicKey == null || _key.PublicKey.Length != _key.GetKeySize())
 			{
 				return false;
 			}
-			if (_key._QSb())
+			if (_key.IsEd25519())
 			{
 				if (signature.Length != Ed25519SignatureLength)
 				{
@@ -1540,21 +1540,21 @@ namespace FileTransfer
 				}
 				if (prehashed)
 				{
-					return Ed25519phVerify(data, 0, data.Length, true, context, _key._raB, signature);
+					return Ed25519phVerify(data, 0, data.Length, true, context, _key.PublicKey, signature);
 				}
 				else
 				{
 					if (context == null || context.Length == 0)
 					{
-						return Ed25519Verify(data, 0, data.Length, _key._raB, signature);
+						return Ed25519Verify(data, 0, data.Length, _key.PublicKey, signature);
 					}
 					else
 					{
-						return Ed25519ctxVerify(data, 0, data.Length, context, _key._raB, signature);
+						return Ed25519ctxVerify(data, 0, data.Length, context, _key.PublicKey, signature);
 					}
 				}
 			}
-			else if (_key._FwA())
+			else if (_key.IsEd448())
 			{
 				if (signature.Length != Ed448SignatureLength)
 				{
@@ -1562,11 +1562,11 @@ namespace FileTransfer
 				}
 				if (prehashed)
 				{
-					return Ed448phVerify(data, 0, data.Length, true, context, _key._raB, signature);
+					return Ed448phVerify(data, 0, data.Length, true, context, _key.PublicKey, signature);
 				}
 				else
 				{
-					return Ed448Verify(data, 0, data.Length, context, _key._raB, signature);
+					return Ed448Verify(data, 0, data.Length, context, _key.PublicKey, signature);
 				}
 			}
 			return false;
@@ -1599,7 +1599,7 @@ namespace FileTransfer
 				hmac._AX(lengthBytes, false);
 			}
 			hmac._AX(EmptyBytes, true);
-			return hmac._fbb();
+			return hmac.GetMac();
 		}
 
 		// Compares a MAC in time independent of the position of any difference
@@ -1621,7 +1621,7 @@ namespace FileTransfer
 		//
 		private static byte[] Kdf2(byte[] secret, byte[] sharedInfo, string hashName, int length, int counterStart)
 		{
-			int hashLength = CipherTransform._zce(hashName);
+			int hashLength = CipherTransform.GetHashSize(hashName);
 			// This is the number of hash blocks needed, counted from 1. With a length of 48 and
 			// SHA-256 (32 bytes), lastCounter is 47 / 32 + 1 = 2. A counterStart of 0 moves the
 			// range to 0..1; any other value uses 1..2. Either way two blocks are produced.
@@ -1672,7 +1672,7 @@ namespace FileTransfer
 
 		private static byte[] Kdf2Modulo(byte[] secret, byte[] sharedInfo, string hashName, int length, int counterStart)
 		{
-			int hashLength = CipherTransform._zce(hashName);
+			int hashLength = CipherTransform.GetHashSize(hashName);
 			int lastCounter = ((length - 1) / hashLength) + 1;
 			int counter;
 			if (counterStart == 0)
@@ -1727,15 +1727,15 @@ namespace FileTransfer
 			if (kdf >= 7 && kdf <= 11)
 			{
 				HmacHasher hmac = new HmacHasher();
-				hmacName = EcCurveKey._ZTC(kdf);
-				hmac._4v(hmacName, hmacKey);
+				hmacName = EcCurveKey.GetHashName(kdf);
+				hmac.Initialize(hmacName, hmacKey);
 				hmac._UMc(prefix, 0, prefix.Length, false);
 				hmac._UMc(secret, 0, secret.Length, false);
 				hmac._UMc(suffix, 0, suffix.Length, true);
-				return hmac._fbb();
+				return hmac.GetMac();
 			}
 			HashContext hasher = new HashContext();
-			string hashName = EcCurveKey._ZTC(kdf);
+			string hashName = EcCurveKey.GetHashName(kdf);
 			hasher.SetAlgorithm(hashName);
 			hasher.Update(prefix, 0, prefix.Length, false);
 			hasher.Update(secret, 0, secret.Length, false);
@@ -1767,16 +1767,16 @@ namespace FileTransfer
 			hasher.Update(expanded, 32, 32, false);
 			hasher.Update(message, offset, length, true);
 			byte[] nonce = hasher.GetHash();
-			EdwardsMath._8Zc(nonce);
-			EdwardsMath._5kf(ref noncePoint, nonce);
-			EdwardsMath._Nzf(signature, noncePoint);
+			EdwardsMath.ReduceScalar(nonce);
+			EdwardsMath.ScalarMultBase(ref noncePoint, nonce);
+			EdwardsMath.EncodePoint(signature, noncePoint);
 			hasher.Reset();
 			hasher.Update(signature, 0, 32, false);
 			hasher.Update(publicKey, 0, 32, false);
 			hasher.Update(message, offset, length, true);
 			byte[] challenge = hasher.GetHash();
-			EdwardsMath._8Zc(challenge);
-			EdwardsMath._DVb(signature, 32, challenge, expanded, nonce);
+			EdwardsMath.ReduceScalar(challenge);
+			EdwardsMath.ComputeSignatureScalar(signature, 32, challenge, expanded, nonce);
 		}
 
 		private static void Ed25519ctxSign(byte[] message, int offset, int length, byte[] context, byte[] publicKey, byte[] privateKey, byte[] signature)
@@ -1804,15 +1804,15 @@ namespace FileTransfer
 			hasher.Reset();
 			hasher.Update(Ed25519ContextPrefix, 0, Ed25519ContextPrefix.Length, false);
 			byte[] nonce;
-			byte[] domain = StringHelper._RpF(context.Length);
+			byte[] domain = StringHelper.EncodeLength(context.Length);
 			hasher.Update(domain, 0, domain.Length, false);
 			hasher.Update(context, 0, context.Length, false);
 			hasher.Update(expanded, 32, 32, false);
 			hasher.Update(message, offset, length, true);
 			nonce = hasher.GetHash();
-			EdwardsMath._8Zc(nonce);
-			EdwardsMath._5kf(ref noncePoint, nonce);
-			EdwardsMath._Nzf(signature, noncePoint);
+			EdwardsMath.ReduceScalar(nonce);
+			EdwardsMath.ScalarMultBase(ref noncePoint, nonce);
+			EdwardsMath.EncodePoint(signature, noncePoint);
 			hasher.Reset();
 			hasher.Update(Ed25519ContextPrefix, 0, Ed25519ContextPrefix.Length, false);
 			hasher.Update(domain, 0, domain.Length, false);
@@ -1821,8 +1821,8 @@ namespace FileTransfer
 			hasher.Update(publicKey, 0, 32, false);
 			hasher.Update(message, offset, length, true);
 			byte[] challenge = hasher.GetHash();
-			EdwardsMath._8Zc(challenge);
-			EdwardsMath._DVb(signature, 32, challenge, expanded, nonce);
+			EdwardsMath.ReduceScalar(challenge);
+			EdwardsMath.ComputeSignatureScalar(signature, 32, challenge, expanded, nonce);
 		}
 
 		private static void Ed25519phSign(byte[] message, int offset, int length, bool prehashed, byte[] context, byte[] publicKey, byte[] privateKey, byte[] signature)
@@ -1867,15 +1867,15 @@ namespace FileTransfer
 			expanded[31] = (byte)((expanded[31] & 63) | 64);
 			hasher.Reset();
 			hasher.Update(Ed25519PhPrefix, 0, Ed25519PhPrefix.Length, false);
-			domain = StringHelper._RpF(context.Length);
+			domain = StringHelper.EncodeLength(context.Length);
 			hasher.Update(domain, 0, domain.Length, false);
 			hasher.Update(context, 0, context.Length, false);
 			hasher.Update(expanded, 32, 32, false);
 			hasher.Update(digest, 0, digest.Length, true);
 			nonce = hasher.GetHash();
-			EdwardsMath._8Zc(nonce);
-			EdwardsMath._5kf(ref noncePoint, nonce);
-			EdwardsMath._Nzf(signature, noncePoint);
+			EdwardsMath.ReduceScalar(nonce);
+			EdwardsMath.ScalarMultBase(ref noncePoint, nonce);
+			EdwardsMath.EncodePoint(signature, noncePoint);
 			hasher.Reset();
 			hasher.Update(Ed25519PhPrefix, 0, Ed25519PhPrefix.Length, false);
 			hasher.Update(domain, 0, domain.Length, false);
@@ -1884,8 +1884,8 @@ namespace FileTransfer
 			hasher.Update(publicKey, 0, 32, false);
 			hasher.Update(digest, 0, digest.Length, true);
 			challenge = hasher.GetHash();
-			EdwardsMath._8Zc(challenge);
-			EdwardsMath._DVb(signature, 32, challenge, expanded, nonce);
+			EdwardsMath.ReduceScalar(challenge);
+			EdwardsMath.ComputeSignatureScalar(signature, 32, challenge, expanded, nonce);
 		}
 
 		private static bool Ed25519Verify(byte[] message, int offset, int length, byte[] publicKey, byte[] signature)
@@ -1906,7 +1906,7 @@ namespace FileTransfer
 			hasher.SetAlgorithm("SHA512");
 			// Signatures with any of the top three bits of S set are refused before the hash is
 			// computed.
-			if ((signature[63] & 224) != 0 || EdwardsMath._6OF(ref publicPoint, publicKey) == false)
+			if ((signature[63] & 224) != 0 || EdwardsMath.DecodePoint(ref publicPoint, publicKey) == false)
 			{
 				return false;
 			}
@@ -1916,10 +1916,10 @@ namespace FileTransfer
 			hasher.Update(publicKey, 0, 32, false);
 			hasher.Update(message, offset, length, true);
 			challenge = hasher.GetHash();
-			EdwardsMath._8Zc(challenge);
-			EdwardsMath._5VC(ref result, challenge, publicPoint, response);
+			EdwardsMath.ReduceScalar(challenge);
+			EdwardsMath.DoubleScalarMult(ref result, challenge, publicPoint, response);
 			encoded = new byte[32];
-			EdwardsMath._gJB(encoded, result);
+			EdwardsMath.EncodeScalarValue(encoded, result);
 			for (int index = 0; index < 32; index++)
 			{
 				if (encoded[index] != signature[index])
@@ -1950,13 +1950,13 @@ namespace FileTransfer
 			byte[] challenge;
 			HashContext hasher = new HashContext();
 			hasher.SetAlgorithm("SHA512");
-			if ((signature[63] & 224) != 0 || EdwardsMath._6OF(ref publicPoint, publicKey) == false)
+			if ((signature[63] & 224) != 0 || EdwardsMath.DecodePoint(ref publicPoint, publicKey) == false)
 			{
 				return false;
 			}
 			response = new byte[32];
 			System.Array.Copy(signature, 32, response, 0, 32);
-			byte[] domain = StringHelper._RpF(context.Length);
+			byte[] domain = StringHelper.EncodeLength(context.Length);
 			hasher.Update(Ed25519ContextPrefix, 0, Ed25519ContextPrefix.Length, false);
 			hasher.Update(domain, 0, domain.Length, false);
 			hasher.Update(context, 0, context.Length, false);
@@ -1964,10 +1964,10 @@ namespace FileTransfer
 			hasher.Update(publicKey, 0, 32, false);
 			hasher.Update(message, offset, length, true);
 			challenge = hasher.GetHash();
-			EdwardsMath._8Zc(challenge);
-			EdwardsMath._5VC(ref result, challenge, publicPoint, response);
+			EdwardsMath.ReduceScalar(challenge);
+			EdwardsMath.DoubleScalarMult(ref result, challenge, publicPoint, response);
 			encoded = new byte[32];
-			EdwardsMath._gJB(encoded, result);
+			EdwardsMath.EncodeScalarValue(encoded, result);
 			for (int index = 0; index < 32; index++)
 			{
 				if (encoded[index] != signature[index])
@@ -1994,7 +1994,7 @@ namespace FileTransfer
 			}
 			ExpandedSecret publicPoint = new ExpandedSecret();
 			SignatureScalar result = new SignatureScalar();
-			if ((signature[63] & 224) != 0 || EdwardsMath._6OF(ref publicPoint, publicKey) == false)
+			if ((signature[63] & 224) != 0 || EdwardsMath.DecodePoint(ref publicPoint, publicKey) == false)
 			{
 				return false;
 			}
@@ -2018,7 +2018,7 @@ namespace FileTransfer
 			}
 			response = new byte[32];
 			System.Array.Copy(signature, 32, response, 0, 32);
-			byte[] domain = StringHelper._RpF(context.Length);
+			byte[] domain = StringHelper.EncodeLength(context.Length);
 			hasher.Update(Ed25519PhPrefix, 0, Ed25519PhPrefix.Length, false);
 			hasher.Update(domain, 0, domain.Length, false);
 			hasher.Update(context, 0, context.Length, false);
@@ -2026,10 +2026,10 @@ namespace FileTransfer
 			hasher.Update(publicKey, 0, 32, false);
 			hasher.Update(digest, 0, digest.Length, true);
 			challenge = hasher.GetHash();
-			EdwardsMath._8Zc(challenge);
-			EdwardsMath._5VC(ref result, challenge, publicPoint, response);
+			EdwardsMath.ReduceScalar(challenge);
+			EdwardsMath.DoubleScalarMult(ref result, challenge, publicPoint, response);
 			encoded = new byte[32];
-			EdwardsMath._gJB(encoded, result);
+			EdwardsMath.EncodeScalarValue(encoded, result);
 			for (int index = 0; index < 32; index++)
 			{
 				if (encoded[index] != signature[index])
@@ -2057,30 +2057,30 @@ namespace FileTransfer
 			uint[] secretScalar, challengeScalar, nonceScalar;
 			EdwardsPoint noncePoint = new EdwardsPoint();
 			ShakeHash shake = new ShakeHash();
-			shake._yze(912);
+			shake.SetOutputBits(912);
 			byte[] expanded = shake.ComputeHash(privateKey, 0, 57);
 			// The Ed448 clamp clears the low 2 bits and sets the top bit of byte 55. The 912-bit
 			// output gives 114 bytes: 57 for the scalar and 57 for the nonce seed.
 			expanded[0] = (byte)(expanded[0] & 252);
 			expanded[55] = (byte)(expanded[55] | 128);
 			secretScalar = new uint[14];
-			EdwardsMath._ATA(ref secretScalar, expanded);
+			EdwardsMath.DecodeScalar448(ref secretScalar, expanded);
 			shake.Initialize();
-			shake._yze(912);
+			shake.SetOutputBits(912);
 			shake.TransformBlock(Ed448ContextPrefix, 0, Ed448ContextPrefix.Length, null, 0);
 			byte[] nonceHash;
-			byte[] domain = StringHelper._RpF(context.Length);
+			byte[] domain = StringHelper.EncodeLength(context.Length);
 			shake.TransformBlock(domain, 0, domain.Length, domain, 0);
 			shake.TransformBlock(context, 0, context.Length, context, 0);
 			shake.TransformBlock(expanded, 57, 57, expanded, 57);
 			shake.TransformFinalBlock(message, offset, length);
 			nonceHash = shake.Hash;
 			nonceScalar = new uint[14];
-			EdwardsMath._mub(ref nonceScalar, nonceHash, nonceHash.Length);
-			EdwardsMath._rjC(noncePoint, nonceScalar);
-			EdwardsMath._kn(signature, noncePoint);
+			EdwardsMath.ReduceWide448(ref nonceScalar, nonceHash, nonceHash.Length);
+			EdwardsMath.ScalarMultBase448(noncePoint, nonceScalar);
+			EdwardsMath.EncodePoint448(signature, noncePoint);
 			shake.Initialize();
-			shake._yze(912);
+			shake.SetOutputBits(912);
 			shake.TransformBlock(Ed448ContextPrefix, 0, Ed448ContextPrefix.Length, null, 0);
 			shake.TransformBlock(domain, 0, domain.Length, domain, 0);
 			shake.TransformBlock(context, 0, context.Length, context, 0);
@@ -2089,10 +2089,10 @@ namespace FileTransfer
 			shake.TransformFinalBlock(message, offset, length);
 			byte[] challengeHash = shake.Hash;
 			challengeScalar = new uint[14];
-			EdwardsMath._mub(ref challengeScalar, challengeHash, challengeHash.Length);
-			EdwardsMath._QGc(ref nonceScalar, 14, challengeScalar, 14, secretScalar, 14, -1);
+			EdwardsMath.ReduceWide448(ref challengeScalar, challengeHash, challengeHash.Length);
+			EdwardsMath.MultiplyAdd448(ref nonceScalar, 14, challengeScalar, 14, secretScalar, 14, -1);
 			byte[] encoded = new byte[56];
-			EdwardsMath._ovb(ref encoded, nonceScalar, 56);
+			EdwardsMath.EncodeScalar448(ref encoded, nonceScalar, 56);
 			System.Array.Copy(encoded, 0, signature, 57, 56);
 			// The final signature byte is always zero. Verification rejects any signature where it
 			// is not.
@@ -2128,31 +2128,31 @@ namespace FileTransfer
 			}
 			else
 			{
-				shake._yze(512);
+				shake.SetOutputBits(512);
 				digest = shake.ComputeHash(message, offset, length);
 			}
 			shake.Initialize();
-			shake._yze(912);
+			shake.SetOutputBits(912);
 			expanded = shake.ComputeHash(privateKey, 0, 57);
 			expanded[0] = (byte)(expanded[0] & 252);
 			expanded[55] = (byte)(expanded[55] | 128);
 			secretScalar = new uint[14];
-			EdwardsMath._ATA(ref secretScalar, expanded);
+			EdwardsMath.DecodeScalar448(ref secretScalar, expanded);
 			shake.Initialize();
-			shake._yze(912);
+			shake.SetOutputBits(912);
 			shake.TransformBlock(Ed448PhPrefix, 0, Ed448PhPrefix.Length, null, 0);
-			domain = StringHelper._RpF(context.Length);
+			domain = StringHelper.EncodeLength(context.Length);
 			shake.TransformBlock(domain, 0, domain.Length, domain, 0);
 			shake.TransformBlock(context, 0, context.Length, context, 0);
 			shake.TransformBlock(expanded, 57, 57, expanded, 57);
 			shake.TransformFinalBlock(digest, 0, digest.Length);
 			nonceHash = shake.Hash;
 			nonceScalar = new uint[14];
-			EdwardsMath._mub(ref nonceScalar, nonceHash, nonceHash.Length);
-			EdwardsMath._rjC(noncePoint, nonceScalar);
-			EdwardsMath._kn(signature, noncePoint);
+			EdwardsMath.ReduceWide448(ref nonceScalar, nonceHash, nonceHash.Length);
+			EdwardsMath.ScalarMultBase448(noncePoint, nonceScalar);
+			EdwardsMath.EncodePoint448(signature, noncePoint);
 			shake.Initialize();
-			shake._yze(912);
+			shake.SetOutputBits(912);
 			shake.TransformBlock(Ed448PhPrefix, 0, Ed448PhPrefix.Length, null, 0);
 			shake.TransformBlock(domain, 0, domain.Length, domain, 0);
 			shake.TransformBlock(context, 0, context.Length, context, 0);
@@ -2161,10 +2161,10 @@ namespace FileTransfer
 			shake.TransformFinalBlock(digest, 0, digest.Length);
 			challengeHash = shake.Hash;
 			challengeScalar = new uint[14];
-			EdwardsMath._mub(ref challengeScalar, challengeHash, challengeHash.Length);
-			EdwardsMath._QGc(ref nonceScalar, 14, challengeScalar, 14, secretScalar, 14, -1);
+			EdwardsMath.ReduceWide448(ref challengeScalar, challengeHash, challengeHash.Length);
+			EdwardsMath.MultiplyAdd448(ref nonceScalar, 14, challengeScalar, 14, secretScalar, 14, -1);
 			encoded = new byte[56];
-			EdwardsMath._ovb(ref encoded, nonceScalar, 56);
+			EdwardsMath.EncodeScalar448(ref encoded, nonceScalar, 56);
 			System.Array.Copy(encoded, 0, signature, 57, 56);
 			signature[113] = 0;
 		}
@@ -2189,7 +2189,7 @@ namespace FileTransfer
 			ProjectivePoint nonceCached = new ProjectivePoint();
 			EdwardsPoint publicPoint = new EdwardsPoint();
 			EdwardsPoint noncePoint = new EdwardsPoint();
-			if (signature[113] != 0 || EdwardsMath._uTD(ref publicPoint, publicKey) == false || EdwardsMath._uTD(ref noncePoint, signature) == false)
+			if (signature[113] != 0 || EdwardsMath.DecodePoint448(ref publicPoint, publicKey) == false || EdwardsMath.DecodePoint448(ref noncePoint, signature) == false)
 			{
 				return false;
 			}
@@ -2198,15 +2198,15 @@ namespace FileTransfer
 			responseScalar = new uint[14];
 			System.Array.Copy(signature, 57, response, 0, 57);
 			// A response value that the scalar parser rejects fails verification.
-			if (EdwardsMath._ATA(ref responseScalar, response) == 0)
+			if (EdwardsMath.DecodeScalar448(ref responseScalar, response) == 0)
 			{
 				return false;
 			}
 			ShakeHash shake = new ShakeHash();
-			shake._yze(912);
+			shake.SetOutputBits(912);
 			shake.TransformBlock(Ed448ContextPrefix, 0, Ed448ContextPrefix.Length, null, 0);
 			byte[] challengeHash;
-			byte[] domain = StringHelper._RpF(context.Length);
+			byte[] domain = StringHelper.EncodeLength(context.Length);
 			shake.TransformBlock(domain, 0, domain.Length, domain, 0);
 			shake.TransformBlock(context, 0, context.Length, context, 0);
 			shake.TransformBlock(signature, 0, 57, signature, 0);
@@ -2214,18 +2214,18 @@ namespace FileTransfer
 			shake.TransformFinalBlock(message, offset, length);
 			challengeHash = shake.Hash;
 			challengeScalar = new uint[14];
-			EdwardsMath._mub(ref challengeScalar, challengeHash, challengeHash.Length);
+			EdwardsMath.ReduceWide448(ref challengeScalar, challengeHash, challengeHash.Length);
 			nonceScalar = new uint[14];
-			EdwardsMath._ATA(ref nonceScalar, signature);
-			EdwardsMath._MA(ref responseBase, responseScalar, 448);
-			EdwardsMath._stA(ref combined, publicPoint);
-			EdwardsMath._OOd(ref combined, challengeScalar);
-			EdwardsMath._stA(ref nonceProjective, noncePoint);
-			EdwardsMath._gub(ref nonceCached, nonceProjective);
-			EdwardsMath._eGB(ref combined, nonceCached);
-			EdwardsMath._qpF(responseBase);
-			EdwardsMath._qpF(combined);
-			return EdwardsMath._4Vc(combined, responseBase);
+			EdwardsMath.DecodeScalar448(ref nonceScalar, signature);
+			EdwardsMath.ScalarToField(ref responseBase, responseScalar, 448);
+			EdwardsMath.LoadPoint(ref combined, publicPoint);
+			EdwardsMath.MultiplyPoint(ref combined, challengeScalar);
+			EdwardsMath.LoadPoint(ref nonceProjective, noncePoint);
+			EdwardsMath.ToContext(ref nonceCached, nonceProjective);
+			EdwardsMath.AddPoint(ref combined, nonceCached);
+			EdwardsMath.Normalize(responseBase);
+			EdwardsMath.Normalize(combined);
+			return EdwardsMath.PointsEqual(combined, responseBase);
 		}
 
 		private static bool Ed448phVerify(byte[] message, int offset, int length, bool prehashed, byte[] context, byte[] publicKey, byte[] signature)
@@ -2248,7 +2248,7 @@ namespace FileTransfer
 			ProjectivePoint nonceCached = new ProjectivePoint();
 			EdwardsPoint publicPoint = new EdwardsPoint();
 			EdwardsPoint noncePoint = new EdwardsPoint();
-			if (signature[113] != 0 || EdwardsMath._uTD(ref publicPoint, publicKey) == false || EdwardsMath._uTD(ref noncePoint, signature) == false)
+			if (signature[113] != 0 || EdwardsMath.DecodePoint448(ref publicPoint, publicKey) == false || EdwardsMath.DecodePoint448(ref noncePoint, signature) == false)
 			{
 				return false;
 			}
@@ -2256,7 +2256,7 @@ namespace FileTransfer
 			byte[] response = new byte[57];
 			responseScalar = new uint[14];
 			System.Array.Copy(signature, 57, response, 0, 57);
-			if (EdwardsMath._ATA(ref responseScalar, response) == 0)
+			if (EdwardsMath.DecodeScalar448(ref responseScalar, response) == 0)
 			{
 				return false;
 			}
@@ -2273,13 +2273,13 @@ namespace FileTransfer
 			}
 			else
 			{
-				shake._yze(512);
+				shake.SetOutputBits(512);
 				digest = shake.ComputeHash(message, offset, length);
 			}
 			shake.Initialize();
-			shake._yze(912);
+			shake.SetOutputBits(912);
 			shake.TransformBlock(Ed448PhPrefix, 0, Ed448PhPrefix.Length, null, 0);
-			domain = StringHelper._RpF(context.Length);
+			domain = StringHelper.EncodeLength(context.Length);
 			shake.TransformBlock(domain, 0, domain.Length, domain, 0);
 			shake.TransformBlock(context, 0, context.Length, context, 0);
 			shake.TransformBlock(signature, 0, 57, signature, 0);
@@ -2288,17 +2288,17 @@ namespace FileTransfer
 			challengeHash = shake.Hash;
 			challengeScalar = new uint[14];
 			nonceScalar = new uint[14];
-			EdwardsMath._mub(ref challengeScalar, challengeHash, challengeHash.Length);
-			EdwardsMath._ATA(ref nonceScalar, signature);
-			EdwardsMath._MA(ref responseBase, responseScalar, 448);
-			EdwardsMath._stA(ref combined, publicPoint);
-			EdwardsMath._OOd(ref combined, challengeScalar);
-			EdwardsMath._stA(ref nonceProjective, noncePoint);
-			EdwardsMath._gub(ref nonceCached, nonceProjective);
-			EdwardsMath._eGB(ref combined, nonceCached);
-			EdwardsMath._qpF(responseBase);
-			EdwardsMath._qpF(combined);
-			return EdwardsMath._4Vc(combined, responseBase);
+			EdwardsMath.ReduceWide448(ref challengeScalar, challengeHash, challengeHash.Length);
+			EdwardsMath.DecodeScalar448(ref nonceScalar, signature);
+			EdwardsMath.ScalarToField(ref responseBase, responseScalar, 448);
+			EdwardsMath.LoadPoint(ref combined, publicPoint);
+			EdwardsMath.MultiplyPoint(ref combined, challengeScalar);
+			EdwardsMath.LoadPoint(ref nonceProjective, noncePoint);
+			EdwardsMath.ToContext(ref nonceCached, nonceProjective);
+			EdwardsMath.AddPoint(ref combined, nonceCached);
+			EdwardsMath.Normalize(responseBase);
+			EdwardsMath.Normalize(combined);
+			return EdwardsMath.PointsEqual(combined, responseBase);
 		}
 
 		private static void DeriveSchnorrSecretKey(byte[] seed, byte[] secretKey)
@@ -2319,9 +2319,9 @@ namespace FileTransfer
 			hasher.Update(seed, 0, seed.Length, true);
 			digest = hasher.GetHash();
 			uint[] secretScalar = new uint[14];
-			EdwardsMath._mub(ref secretScalar, digest, digest.Length);
-			EdwardsMath._ovb(ref secretKey, secretScalar, 56);
-			EdwardsMath._MA(ref secretPoint, secretScalar, 448);
+			EdwardsMath.ReduceWide448(ref secretScalar, digest, digest.Length);
+			EdwardsMath.EncodeScalar448(ref secretKey, secretScalar, 56);
+			EdwardsMath.ScalarToField(ref secretPoint, secretScalar, 448);
 			EdwardsMath.StorePoint(ref publicPoint, secretPoint);
 			byte[] encoded = new byte[56];
 			EdwardsMath.EncodePoint56(encoded, publicPoint);
@@ -2361,7 +2361,7 @@ namespace FileTransfer
 			uint[] secretScalar = new uint[14];
 			uint[] nonceScalar = new uint[14];
 			uint[] challenge = new uint[14];
-			if (EdwardsMath._ATA(ref secretScalar, secretKey) == 0)
+			if (EdwardsMath.DecodeScalar448(ref secretScalar, secretKey) == 0)
 			{
 				throw new System.Security.Cryptography.CryptographicException("Invalid secret key");
 			}
@@ -2371,9 +2371,9 @@ namespace FileTransfer
 			hasher.Update(message, offset, length, false);
 			hasher.Update(secretKey, SchnorrSeedOffset, 32, true);
 			digest = hasher.GetHash();
-			EdwardsMath._mub(ref nonceScalar, digest, digest.Length);
-			EdwardsMath._MA(ref nonce, nonceScalar, 448);
-			EdwardsMath._qpF(nonce);
+			EdwardsMath.ReduceWide448(ref nonceScalar, digest, digest.Length);
+			EdwardsMath.ScalarToField(ref nonce, nonceScalar, 448);
+			EdwardsMath.Normalize(nonce);
 			EdwardsMath.StorePoint(ref noncePoint, nonce);
 			byte[] encoded = new byte[56];
 			EdwardsMath.EncodePoint56(encoded, noncePoint);
@@ -2384,13 +2384,13 @@ namespace FileTransfer
 			hasher.Update(encoded, 0, encoded.Length, false);
 			hasher.Update(message, offset, length, true);
 			digest = hasher.GetHash();
-			EdwardsMath._mub(ref challenge, digest, digest.Length);
+			EdwardsMath.ReduceWide448(ref challenge, digest, digest.Length);
 			EdwardsMath.ReduceScalar448(ref challenge, 14);
-			EdwardsMath._QGc(ref nonceScalar, 14, challenge, 14, secretScalar, 14, -1);
+			EdwardsMath.MultiplyAdd448(ref nonceScalar, 14, challenge, 14, secretScalar, 14, -1);
 			carry = (uint)EdwardsMath.FinalReduce448(ref nonceScalar, nonceScalar, 14, nonceScalar, 0, 14, -1);
 			EdwardsMath.AddOrderOnBorrow448(ref nonceScalar, 14, carry);
 			System.Array.Copy(encoded, 0, signature, 0, 56);
-			EdwardsMath._ovb(ref encoded, nonceScalar, 56);
+			EdwardsMath.EncodeScalar448(ref encoded, nonceScalar, 56);
 			System.Array.Copy(encoded, 0, signature, 56, 56);
 		}
 
@@ -2418,7 +2418,7 @@ namespace FileTransfer
 			uint[] challenge = new uint[14];
 			byte[] response = new byte[56];
 			System.Array.Copy(signature, 56, response, 0, 56);
-			if (EdwardsMath._ATA(ref responseScalar, response) == 0)
+			if (EdwardsMath.DecodeScalar448(ref responseScalar, response) == 0)
 			{
 				return false;
 			}
@@ -2428,7 +2428,7 @@ namespace FileTransfer
 			hasher.Update(signature, 0, 56, false);
 			hasher.Update(message, offset, length, true);
 			digest = hasher.GetHash();
-			EdwardsMath._mub(ref challenge, digest, digest.Length);
+			EdwardsMath.ReduceWide448(ref challenge, digest, digest.Length);
 			if (EdwardsMath.DecodePoint56(ref noncePoint, signature) == false)
 			{
 				return false;

@@ -155,12 +155,12 @@ namespace FileTransfer {
            string path = StringHelper._rKD(data);
            FilePath file = new FilePath(path);
            if (!CollectionHelper._9nE(path)) {
-             throw new SshException(_tZ, "Could not open file (" + file._Lf() + ").");
+             throw new SshException(ErrorOpenFile, "Could not open file (" + file.GetName() + ").");
            }
            try {
              data = CertificateBuilder._XwF(path);
            }catch (System.Exception) {
-             throw new SshException(_clA, "Could not read file (" + file._Lf() + ").");
+             throw new SshException(ErrorReadFile, "Could not read file (" + file.GetName() + ").");
            }
          }
          beginMarker = StringHelper._6oE("-----BEGIN PKCS7-----");
@@ -187,7 +187,7 @@ namespace FileTransfer {
            while (end >= 0 && (data[end] == 13 || data[end] == 10)) {
              end--;
            }
-           data = StringHelper._Ypb(StringHelper._G9E(data, start, end - start + 1));
+           data = StringHelper._Ypb(StringHelper.SubArray(data, start, end - start + 1));
          }else {
  if (StringHelper._0S(data)) {
              string text = StringHelper._rKD(data);
@@ -223,17 +223,17 @@ namespace FileTransfer {
          CertificateInfo2 certificate;     
          CertificateRecord record;
    info = new ContentInfo();
-   info._F8C(blob);
+   info.Decode(blob);
          // Only a signed-data content carries the certificate set, so anything else is rejected
          // with code 271.
-         if (!(info._asF.Inner is SignedData)) {
+         if (!(info.Content.Inner is SignedData)) {
            throw new SshException(271, "Blob is not a correct PKCS7 structure.");
          }
-         signedData = (SignedData) info._asF.Inner;
+         signedData = (SignedData) info.Content.Inner;
          index = 0;
-         while (index < signedData._C1._JTA()) {
+         while (index < signedData.Certificates.GetCount()) {
            record = new CertificateRecord();
-   certificate = (CertificateInfo2) signedData._C1._OzA(index);
+   certificate = (CertificateInfo2) signedData.Certificates.GetAt(index);
            record.Certificate = certificate;
            record.Subject = GetSubjectName(record.Certificate);
            this.Certificates.Add(record);   
@@ -262,7 +262,7 @@ namespace FileTransfer {
            if ( issuer== null) {        break;
            }
    current= issuer;
-           ordered._iIf(current, 0);
+           ordered.InsertAt(current, 0);
          }
    current = (CertificateRecord) ordered[ordered.Count - 1];
          while (true) {
@@ -318,7 +318,7 @@ namespace FileTransfer {
            string subject=GetSubjectName(record.Certificate);
            if (name.Equals("*")) {
              match= record;
-           }else if (StringHelper._i4e(subject, name ) || StringHelper._i4e(CertificateBuilder.NormalizeDistinguishedName( subject), CertificateBuilder.NormalizeDistinguishedName(name))) {
+           }else if (StringHelper.EqualsIgnoreCase(subject, name ) || StringHelper.EqualsIgnoreCase(CertificateBuilder.NormalizeDistinguishedName( subject), CertificateBuilder.NormalizeDistinguishedName(name))) {
              match=record;
            } else if (match==null) {    		   
              if (subject.ToLower(CultureInfo.InvariantCulture).IndexOf(name.ToLower(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase) > -1 || CertificateBuilder.NormalizeDistinguishedName(subject).ToLower(CultureInfo.InvariantCulture).IndexOf(CertificateBuilder.NormalizeDistinguishedName(name.ToLower(CultureInfo.InvariantCulture)), StringComparison.OrdinalIgnoreCase) > -1) {
@@ -333,62 +333,62 @@ namespace FileTransfer {
          if (match != null) {
            Alias=GetSubjectName(match.Certificate);
            byte[] raw= GetRawCertificate(match.Certificate);       
-           result._n0b(raw);
-           result._zNd(GetNotBeforeText(match.Certificate));
-           result._qPc(GetNotAfterText(match.Certificate));
-           result._2WC(GetKeyUsages(match.Certificate));
-           result._6fC(GetIssuerName(match.Certificate));
-           result._H9C(GetIssuerDisplayName(match.Certificate));
-   result._dPF(match.Subject);
-           result._DLA(GetPublicKeyAlgorithm(match.Certificate));
-           result._ln(GetPublicKeySize(match.Certificate));
-           result._djF(GetSerialNumber(match.Certificate));
-           result._NDD(GetSignatureAlgorithm(match.Certificate));
-           result._C4B(Alias);   
-           result._1RD(GetSubjectDisplayName( match.Certificate));
+           result.SetEncoded(raw);
+           result.SetEffectiveDate(GetNotBeforeText(match.Certificate));
+           result.SetExpirationDate(GetNotAfterText(match.Certificate));
+           result.SetExtensions(GetKeyUsages(match.Certificate));
+           result.SetIssuer(GetIssuerName(match.Certificate));
+           result.SetIssuerX500(GetIssuerDisplayName(match.Certificate));
+   result.SetSubject(match.Subject);
+           result.SetKeyAlgorithm(GetPublicKeyAlgorithm(match.Certificate));
+           result.SetKeySize(GetPublicKeySize(match.Certificate));
+           result.SetSerialNumber(GetSerialNumber(match.Certificate));
+           result.SetSignatureAlgorithm(GetSignatureAlgorithm(match.Certificate));
+           result.SetAlias(Alias);   
+           result.SetSubjectX500(GetSubjectDisplayName( match.Certificate));
            // Fingerprints are computed over the raw certificate bytes.
-           result._f3e(CertificateBuilder.ComputeSignatureText("MD5", raw));
-           result._Ype(CertificateBuilder.ComputeSignatureText("SHA1", raw));
-           result._Cef(CertificateBuilder.ComputeSignatureText("SHA256", raw));
+           result.SetMd5Thumbprint(CertificateBuilder.ComputeSignatureText("MD5", raw));
+           result.SetSha1Thumbprint(CertificateBuilder.ComputeSignatureText("SHA1", raw));
+           result.SetSha256Thumbprint(CertificateBuilder.ComputeSignatureText("SHA256", raw));
            result._VAF(GetVersion(match.Certificate));
-           result._Ovd(match.Provider);
+           result.SetSource(match.Provider);
          }else{    throw new SshException( 272, "Cannot find specified certificate.");
-         }   this.ResultBytes =result._CJd();
+         }   this.ResultBytes =result.ExportKey();
          return result;
        }
        public static ContentInfo CreateSignedData() {
              ContentInfo info=new ContentInfo();
-   info._asF = new TaggedElement();
+   info.Content = new TaggedElement();
          SignedData signedData = new SignedData();
-         info._asF.Inner = signedData;
+         info.Content.Inner = signedData;
          // Inner content type is PKCS #7 data and the outer type is signedData; both are marked as
          // absent content so only certificates are carried.
-         signedData._gDe._OTe._hZE = "1.2.840.113549.1.7.1";
-         signedData._gDe._OTe._3GA(false);
-         signedData._gDe._asF._3GA(false);
-         info._OTe._hZE="1.2.840.113549.1.7.2";   return info;
+         signedData.EncapsulatedContent.ContentType.Oid = "1.2.840.113549.1.7.1";
+         signedData.EncapsulatedContent.ContentType.SetPresent(false);
+         signedData.EncapsulatedContent.Content.SetPresent(false);
+         info.ContentType.Oid="1.2.840.113549.1.7.2";   return info;
        }
        public static void AddCertificate(ContentInfo info, byte[] certificate) {
          CertificateInfo2 entry;
          CertificateRequest request;
          // Works on an empty ContentInfo as well as one from CreateSignedData, creating the
          // signed-data body with the same settings when it is missing.
-         if (info._asF == null) {
-           info._asF = new TaggedElement();
+         if (info.Content == null) {
+           info.Content = new TaggedElement();
          } 
-         SignedData signedData=(SignedData) info._asF.Inner;
+         SignedData signedData=(SignedData) info.Content.Inner;
          if (signedData== null) {
            signedData= new SignedData();
-           info._asF.Inner= signedData;
-           signedData._gDe._OTe._hZE = "1.2.840.113549.1.7.1";
-           signedData._gDe._OTe._3GA(false);
-           signedData._gDe._asF._3GA(false);   
+           info.Content.Inner= signedData;
+           signedData.EncapsulatedContent.ContentType.Oid = "1.2.840.113549.1.7.1";
+           signedData.EncapsulatedContent.ContentType.SetPresent(false);
+           signedData.EncapsulatedContent.Content.SetPresent(false);   
          }
    entry = new CertificateInfo2();
    request = new CertificateRequest();
-         request._F8C(certificate);
-         entry._OhF=request;
-         signedData._C1._m8c(entry); 
+         request.Decode(certificate);
+         entry.Structure=request;
+         signedData.Certificates.Append(entry); 
        }
        /// <summary>
        /// Returns the certificate whose issuer is not the subject of another entry and which issues

@@ -454,8 +454,8 @@ namespace FileTransfer
 			sieveIndex = i;
 			if (sieveIndex == sieve.Length)
 			{
-				current=current._OU(step._p1A(BigNumber._0gB(sieve.Length)));
-				if (current._WgB(upperBound) > 0)
+				current=current._MW(step._GgF(BigNumber._5pc(sieve.Length)));
+				if (current._UEE(upperBound) > 0)
 					return null;
                 sieveIndex = 0;
 				BuildSieve();
@@ -463,16 +463,16 @@ namespace FileTransfer
 			}
 			// Moves past the returned slot so the next call resumes after it.
 			sieveIndex++;
-			return current._OU(step._p1A(BigNumber._0gB(sieveIndex - 1)));
+			return current._MW(step._GgF(BigNumber._5pc(sieveIndex - 1)));
 		}
 		
 		private void BuildSieve()
 		{
-			if (step.Equals(BigNumber._Dh))
+			if (step.Equals(BigNumber._EKC))
 			{
 				throw new System.Security.Cryptography.CryptographicException("m_Step should not be ZERO.");
 			}
-			int size = upperBound._2pD(current)._uyF(step)._OU(BigNumber._Irb)._CLE();
+			int size = upperBound._mSd(current)._9Mf(step)._MW(BigNumber._Tx)._IVc();
 			// Caps the window at MaxSieveSize entries. Longer ranges are handled window by window
 			// in NextCandidate.
 			size = size < MaxSieveSize ? size : MaxSieveSize;
@@ -481,8 +481,8 @@ namespace FileTransfer
 			BigNumber inverse;
 			for (int i = 0; i < SmallPrimeCount; i++)
 			{
-				inverse=step._yPD(BigNumber._0gB(smallPrimes[i]));
-				MarkMultiples(sieve, smallPrimes[i], current, step, inverse._CLE());
+				inverse=step._L3B(BigNumber._5pc(smallPrimes[i]));
+				MarkMultiples(sieve, smallPrimes[i], current, step, inverse._IVc());
 			}
 		}
 		
@@ -495,11 +495,11 @@ namespace FileTransfer
 		{
 			if (inverse > 0)
 			{
-				BigNumber remainder = start._26b(BigNumber._0gB(prime));
-				int index = ((prime - remainder._CLE()) * inverse) % prime;
+				BigNumber remainder = start._SAb(BigNumber._5pc(prime));
+				int index = ((prime - remainder._IVc()) * inverse) % prime;
 				// Skips a position whose value equals the prime itself, so a small prime inside
 				// the range is not struck out.
-				if ((start._4hD() + 31)/32 <= 1 && start._OU(stepValue._p1A(BigNumber._0gB(index)))._CLE() == prime)
+				if ((start.BitLength() + 31)/32 <= 1 && start._MW(stepValue._GgF(BigNumber._5pc(index)))._IVc() == prime)
 					index += prime;
 				while (index < sieve.Length)
 				{

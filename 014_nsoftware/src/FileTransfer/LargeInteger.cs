@@ -54,8 +54,8 @@ internal class LargeInteger {
 	  byte[] buffer = new byte[4];
 
 	  for (i = 0; i < count; i++) {
-            RandomBytes._KMD(buffer, 0, 4);
-		  number.Digits[i] = (uint)StringHelper._uOD(buffer);
+            RandomBytes._HvD(buffer, 0, 4);
+		  number.Digits[i] = (uint)StringHelper.ReadUInt32(buffer);
 	  }
 
 	  number.DigitCount = count;
@@ -77,8 +77,8 @@ internal class LargeInteger {
 		words[i] = (int)number.Digits[count - 1 - i];
 
       BigNumber bi = new BigNumber(new byte[1]){
-        _z0c = words,
-        _czD = number.IsPositive ? 1 : 0
+        MagnitudeWords = words,
+        Sign = number.IsPositive ? 1 : 0
       };
 
       return bi;
@@ -89,14 +89,14 @@ internal class LargeInteger {
 	/// Inverse of ToSignedInts; any nonnegative sign value is read as positive.
 	/// </summary>
 	public static void FromSignedInts(BigNumber biVal, LargeInteger result) {
-	  int count = biVal._z0c.Length;
+	  int count = biVal.MagnitudeWords.Length;
 
 	  result.DigitCount = count;
 
 	  for (int i = 0; i < count; i++)
-		result.Digits[count - 1 - i] = (uint)biVal._z0c[i];
+		result.Digits[count - 1 - i] = (uint)biVal.MagnitudeWords[i];
 
-	  result.IsPositive = biVal._czD >= 0 ? true : false;
+	  result.IsPositive = biVal.Sign >= 0 ? true : false;
 	}
 
 	public static void FromBytes(byte[] data, LargeInteger result) {

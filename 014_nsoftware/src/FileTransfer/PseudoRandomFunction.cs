@@ -91,9 +91,9 @@ namespace FileTransfer
 			// Each round hashes the label, secret and seed with SHA-1, then secret and that digest
 			// with MD5. Labels run "A", "BB", "CCC" and so on.
 			CipherTransform md5 = new CipherTransform();
-			md5._qJc("MD5");
+			md5.SetHashAlgorithm("MD5");
 			CipherTransform sha1 = new CipherTransform();
-			sha1._qJc("SHA1");
+			sha1.SetHashAlgorithm("SHA1");
 
 			byte label = 65;
 			byte[] output = new byte[length];
@@ -110,15 +110,15 @@ namespace FileTransfer
 				{
 					labelBytes[i] = label;
 				}
-				sha1._yqB();
-				sha1._2CD(labelBytes, 0, labelLength, false);
-				sha1._4Df(secret, false);
-				sha1._4Df(seed, true);
-				byte[] innerDigest = sha1._YSf();
-				md5._yqB();
-				md5._4Df(secret, false);
-				md5._4Df(innerDigest, true);
-				byte[] outerDigest = md5._YSf();
+				sha1._qKA();
+				sha1._zmF(labelBytes, 0, labelLength, false);
+				sha1._dh(secret, false);
+				sha1._dh(seed, true);
+				byte[] innerDigest = sha1._c9c();
+				md5._qKA();
+				md5._dh(secret, false);
+				md5._dh(innerDigest, true);
+				byte[] outerDigest = md5._c9c();
 				int copyLength = Math.Min(outerDigest.Length, remaining);
 				Array.Copy(outerDigest, 0, output, outputOffset, copyLength);
 				remaining -= copyLength;
@@ -140,12 +140,12 @@ namespace FileTransfer
 			// HMAC(A(i) || seed). Example: with SHA-256 and length 48, two rounds run and the
 			// second block is cut to 16 bytes. Length 0 returns an empty array.
 			CipherTransform hmac = new CipherTransform();
-			hmac._gyf(algorithm, key);
+			hmac._kmd(algorithm, key);
 			
 			byte[] output = new byte[length];
 			byte[] chain = seed;
 			
-			int hashSize = hmac._39e();
+			int hashSize = hmac._Mof();
 			// The first hashSize bytes are rewritten with A(i) each round. The seed after them
 			// stays fixed.
 			byte[] input = new byte[hashSize + seed.Length];
@@ -155,15 +155,15 @@ namespace FileTransfer
 			int outputOffset = 0;
 			while (remaining>0)
 			{
-				hmac._yqB();
-				hmac._Ivc(chain, true);
-				var nextChain = (byte[]) hmac._dJA().Clone();
+				hmac._qKA();
+				hmac._ZGA(chain, true);
+				var nextChain = (byte[]) hmac._rkd().Clone();
 				
 				Array.Copy(nextChain, 0, input, 0, nextChain.Length);
 				
-				hmac._yqB();
-				hmac._Ivc(input, true);
-				var block = (byte[]) hmac._dJA().Clone();
+				hmac._qKA();
+				hmac._ZGA(input, true);
+				var block = (byte[]) hmac._rkd().Clone();
 				
 				int count = Math.Min(block.Length, remaining);
 				Array.Copy(block, 0, output, outputOffset, count);

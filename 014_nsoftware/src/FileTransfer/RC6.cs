@@ -49,7 +49,7 @@ namespace FileTransfer
 		/// </summary>
 		public override void GenerateKey()
 		{
-			SetKey(RandomBytes._NTF(KeySizeValue/8));
+			SetKey(RandomBytes.GetBytes(KeySizeValue/8));
 		}
 		
 		/// <summary>
@@ -58,7 +58,7 @@ namespace FileTransfer
 		public override void GenerateIV()
 		{
 			// One 16-byte block.
-			_nYC(RandomBytes._NTF(BlockSizeValue/8));
+			SetIV(RandomBytes.GetBytes(BlockSizeValue/8));
 		}
 		
 		public override void SetKey(byte[] key)
@@ -81,13 +81,13 @@ namespace FileTransfer
 		
 		internal Block128Encryptor(byte[] key, byte[] iv, CipherMode  mode, PaddingMode padding, int feedbackSize) : base(iv, 16, 16, mode, padding, feedbackSize)
 		{
-			Block128Core._JEb(key, subkeys, sboxes);
+			Block128Core.ExpandKey(key, subkeys, sboxes);
 			_nbc = true; _5Ud = true;
 		}
 
 		protected override void EncryptBlock()
 		{
-			Block128Core._afc(_Z0f, subkeys, sboxes);
+			Block128Core.EncryptBlock(_Z0f, subkeys, sboxes);
 		}
 	}
 
@@ -102,7 +102,7 @@ namespace FileTransfer
 		
 		internal Block128Decryptor(byte[] key, byte[] iv, CipherMode  mode, PaddingMode padding, int feedbackSize) : base(iv, 16, 16, mode, padding, feedbackSize)
 		{
-			Block128Core._JEb(key, subkeys, sboxes);
+			Block128Core.ExpandKey(key, subkeys, sboxes);
 			_nbc = true; _5Ud = true;
 		}
 
@@ -110,9 +110,9 @@ namespace FileTransfer
 		{
 			// In CFB and OFB the keystream comes from the forward transform in both directions.
 			if (_FZd == CipherMode.CFB || _FZd == CipherMode.OFB)
-				Block128Core._afc(_Z0f, subkeys, sboxes);
+				Block128Core.EncryptBlock(_Z0f, subkeys, sboxes);
 			else
-				Block128Core._tde(_Z0f, subkeys, sboxes);
+				Block128Core.DecryptBlock(_Z0f, subkeys, sboxes);
 		}
 	}
 }

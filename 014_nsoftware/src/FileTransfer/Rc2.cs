@@ -65,13 +65,13 @@ namespace FileTransfer
 		
 		internal Block64Encryptor(byte[] key, byte[] iv, CipherMode  mode, PaddingMode padding, int feedbackSize) : base(iv, 8, 8, mode, padding, feedbackSize)
 		{
-			Block64Rounds._gAB(key, 0, firstKey);
-			Block64Rounds._gAB(key, 8, secondKey);
+			Block64Rounds.ExpandKey(key, 0, firstKey);
+			Block64Rounds.ExpandKey(key, 8, secondKey);
 			// With a 16-byte key the third schedule is the first one, giving key order K1, K2, K1.
 			if (key.Length == 24)
 			{
 				thirdKey = new uint[32];
-				Block64Rounds._gAB(key, 16, thirdKey);
+				Block64Rounds.ExpandKey(key, 16, thirdKey);
 			}
 			else
 				thirdKey = firstKey;
@@ -97,12 +97,12 @@ namespace FileTransfer
 		
 		internal Block64Decryptor(byte[] key, byte[] iv, CipherMode  mode, PaddingMode padding, int feedbackSize) : base(iv, 8, 8, mode, padding, feedbackSize)
 		{
-			Block64Rounds._gAB(key, 0, firstKey);
-			Block64Rounds._gAB(key, 8, secondKey);
+			Block64Rounds.ExpandKey(key, 0, firstKey);
+			Block64Rounds.ExpandKey(key, 8, secondKey);
 			if (key.Length == 24)
 			{
 				thirdKey = new uint[32];
-				Block64Rounds._gAB(key, 16, thirdKey);
+				Block64Rounds.ExpandKey(key, 16, thirdKey);
 			}
 			else
 				thirdKey = firstKey;
@@ -142,11 +142,11 @@ namespace FileTransfer
 					| (uint)block[pos++]<<24 & 0xFF000000;
 			}
 			// Encrypt with the first key
-			Block64Rounds._hsc(words, firstKey);
+			Block64Rounds.EncryptBlock(words, firstKey);
 			// Decrypt with the second key
-			Block64Rounds._LFe(words, secondKey);
+			Block64Rounds.DecryptBlock(words, secondKey);
 			// Encrypt with the third key
-			Block64Rounds._hsc(words, thirdKey);
+			Block64Rounds.EncryptBlock(words, thirdKey);
 			// Copy ciphertext to output
 			for (i = pos = 0; i < 2; i++)
 			{
@@ -171,11 +171,11 @@ namespace FileTransfer
 					| (uint)block[pos++] << 24 & 0xFF000000;
 			}
 			// Decrypt with the third key
-			Block64Rounds._LFe(words, thirdKey);
+			Block64Rounds.DecryptBlock(words, thirdKey);
 			// Encrypt with the second key
-			Block64Rounds._hsc(words, secondKey);
+			Block64Rounds.EncryptBlock(words, secondKey);
 			// Decrypt with the first key
-			Block64Rounds._LFe(words, firstKey);
+			Block64Rounds.DecryptBlock(words, firstKey);
 			// Copy plaintext to output
 			for (i = pos = 0; i < 2; i++)
 			{

@@ -32,11 +32,11 @@ namespace FileTransfer
       }
 
       public override void GenerateKey() {
-        SetKey(RandomBytes._NTF((int)(KeySizeValue / 8)));
+        SetKey(RandomBytes.GetBytes((int)(KeySizeValue / 8)));
       }
 
       public override void GenerateIV() {
-        _nYC(RandomBytes._NTF((int)(BlockSizeValue / 8)));
+        SetIV(RandomBytes.GetBytes((int)(BlockSizeValue / 8)));
       }
 
       public override void SetKey(byte[] e) {
@@ -55,7 +55,7 @@ namespace FileTransfer
       internal Rc2Decryptor(byte[] e, byte[] o, CipherMode @as, PaddingMode by, int ce)
         : base(o, 8, 8, @as, by, ce)
       {
-        _keyLength = Rc2Core._u0C(e, _keyTable, _keyBytes);
+        _keyLength = Rc2Core.ExpandKey(e, _keyTable, _keyBytes);
         _nbc = true;
         _5Ud = true;
       }
@@ -63,7 +63,7 @@ namespace FileTransfer
       //-- methods ----------------
 
       protected override void DecryptBlock() {
-        Rc2Core._G1d(_Z0f, _keyTable, _keyBytes, _keyLength);
+        Rc2Core.EncryptBlock(_Z0f, _keyTable, _keyBytes, _keyLength);
       }
     }
 
@@ -78,7 +78,7 @@ namespace FileTransfer
       internal Rc2Encryptor(byte[] e, byte[] o, CipherMode @as, PaddingMode by, int ce)
         : base(o, 8, 8, @as, by, ce)
       {
-        _keyLength = Rc2Core._u0C(e, _keyTable, _keyBytes);
+        _keyLength = Rc2Core.ExpandKey(e, _keyTable, _keyBytes);
         _nbc = true;
         _5Ud = true;
       }
@@ -87,9 +87,9 @@ namespace FileTransfer
 
       protected override void EncryptBlock() {
         if ((_FZd == CipherMode.CFB) || (_FZd == CipherMode.OFB))
-          Rc2Core._G1d(_Z0f, _keyTable, _keyBytes, _keyLength);
+          Rc2Core.EncryptBlock(_Z0f, _keyTable, _keyBytes, _keyLength);
         else
-          Rc2Core._hC(_Z0f, _keyTable, _keyBytes, _keyLength);
+          Rc2Core.DecryptBlock(_Z0f, _keyTable, _keyBytes, _keyLength);
       }
     }
 }

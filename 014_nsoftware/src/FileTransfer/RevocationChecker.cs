@@ -309,7 +309,7 @@ namespace FileTransfer
 
     public async Task<uint> VerifyChainAsync(CertificateHandle certificate, string[] errors, string[] messages)
     {
-      uint result = TlsKeyConstants._mRd;
+      uint result = TlsKeyConstants.ChainValid;
       try
       {
         List<CertificateHandle> configuredCandidates = this.GetCrlCertificates();
@@ -368,10 +368,10 @@ namespace FileTransfer
     private List<CertificateHandle> BuildChainFrom(CertificateHandle certificate, List<CertificateHandle> candidates)
     {
       List<CertificateHandle> chain = new List<CertificateHandle>();
-      CertificateHandle[] included = certificate._A5e();
+      CertificateHandle[] included = certificate.GetChainWithSelf();
       for (int j = 0; j < included.Length; j++)
       {
-        chain.Add(new CertificateHandle(included[j]._JJF()));
+        chain.Add(new CertificateHandle(included[j]._ACf()));
       }
       this.RemoveExcluded(chain, this.excludedSubjects);
       bool extended = false;
@@ -395,7 +395,7 @@ namespace FileTransfer
 
     public async Task<uint> ValidateChainAsync(List<CertificateHandle> chain, int[] flags, string[] messages, int[] itemFlags)
     {
-      uint result = TlsKeyConstants._mRd;
+      uint result = TlsKeyConstants.ChainValid;
       bool flag = !this.skipFilter;
       if (flag)
       {
@@ -413,7 +413,7 @@ namespace FileTransfer
       }
       for (int index = 0; index < chain.Count; index++)
       {
-        bool flag3 = chain[index]._PE(this.revocationTimeText) != 0;
+        bool flag3 = chain[index].CheckValidity(this.revocationTimeText) != 0;
         if (flag3)
         {
           flags[0] |= NotTimeValidFlag;
@@ -430,7 +430,7 @@ namespace FileTransfer
         for (int position = 1; position < chain.Count; position++)
         {
           CertificateHandle current = chain[position];
-          bool flag6 = !current._owC()._VkF;
+          bool flag6 = !current.GetBasicConstraints().IsCertificateAuthority;
           if (flag6)
           {
             flags[0] |= PolicyConstraintFlag;
@@ -440,7 +440,7 @@ namespace FileTransfer
               itemFlags[position] |= ItemUsageBit;
             }
           }
-          bool flag8 = !current._X3b().Contains("Certificate Signing");
+          bool flag8 = !current.GetKeyUsage().Contains("Certificate Signing");
           if (flag8)
           {
             flags[0] |= NotValidForUsageFlag;
@@ -456,7 +456,7 @@ namespace FileTransfer
       if (flag10)
       {
         string[] required = StringHelper._LCD(this.allowedUsages, ",");
-        string[] present = StringHelper._LCD(chain[0]._EXb(), ",");
+        string[] present = StringHelper._LCD(chain[0].GetExtendedKeyUsage(), ",");
         for (int usage = 0; usage < required.Length; usage++)
         {
           bool flag11 = !StringHelper._Xyf(present, required[usage]);
@@ -493,7 +493,7 @@ namespace FileTransfer
           {
             int status = 0;
             int info = 0;
-            CertificateBuilder.CheckPlatformChain(chain[chain.Count - 1]._rPC(), ref status, ref info);
+            CertificateBuilder.CheckPlatformChain(chain[chain.Count - 1]._udD(), ref status, ref info);
             flags[0] = status;
           }
           else
@@ -504,7 +504,7 @@ namespace FileTransfer
               byte[][] encoded = new byte[chain.Count][];
               for (int item = 0; item < chain.Count; item++)
               {
-                encoded[item] = chain[item]._JJF();
+                encoded[item] = chain[item]._ACf();
               }
               int trust = CertificateBuilder.EvaluateClientTrust(encoded);
               flags[0] = ((trust == 1 || trust == 4) ? 0 : trust);
@@ -525,7 +525,7 @@ namespace FileTransfer
           }
         }
       }
-      bool flag21 = (this.chainFlags & ReportDetailFlag) != 0 && chain[chain.Count - 1]._tKF();
+      bool flag21 = (this.chainFlags & ReportDetailFlag) != 0 && chain[chain.Count - 1].IsSelfIssued();
       if (flag21)
       {
         flags[0] = (flags[0] & ~NoRevocationDataFlag);
@@ -556,7 +556,7 @@ namespace FileTransfer
       bool flag24 = (flags[0] & NotTimeValidFlag) != 0;
       if (flag24)
       {
-        result = TlsKeyConstants._3Sf;
+        result = TlsKeyConstants._Zvb;
         messages[0] = "A required certificate is not within its validity period.";
       }
       else
@@ -567,7 +567,7 @@ namespace FileTransfer
           bool flag27 = (flags[0] & PolicyConstraintFlag) != 0;
           if (flag27)
           {
-            result = TlsKeyConstants._6jf;
+            result = TlsKeyConstants.ChainNotTrusted;
             messages[0] = "The certificate or one of the certificates in the certificate chain has a policy constraints extension, and one of the issued certificates has a disallowed policy mapping extension or does not have a required issuance policies extension.";
           }
           else
@@ -575,7 +575,7 @@ namespace FileTransfer
             bool flag28 = (flags[0] & NotValidForUsageFlag) != 0;
             if (flag28)
             {
-              result = TlsKeyConstants._6jf;
+              result = TlsKeyConstants.ChainNotTrusted;
               messages[0] = "The certificate or certificate chain is not valid for its proposed usage.";
             }
             else
@@ -583,12 +583,12 @@ namespace FileTransfer
               bool flag26 = flags[0] != 0;
               if (flag26)
               {
-                result = TlsKeyConstants._6jf;
+                result = TlsKeyConstants.ChainNotTrusted;
                 messages[0] = "A certification chain processed correctly but terminated in a root certificate not trusted by the trust provider.";
               }
               else
               {
-                result = TlsKeyConstants._mRd;
+                result = TlsKeyConstants.ChainValid;
                 messages[0] = "OK";
               }
             }
@@ -611,7 +611,7 @@ namespace FileTransfer
           {
             for (int j = 0; j < array.Length; j++)
             {
-              bool flag3 = StringHelper._i4e(array[j], certificates[i]._TaC());
+              bool flag3 = StringHelper.EqualsIgnoreCase(array[j], certificates[i].GetSubjectAndAltNames());
               if (flag3)
               {
                 certificates.RemoveAt(i);
@@ -660,12 +660,12 @@ namespace FileTransfer
     public async Task<bool> CheckOcspChainAsync(List<CertificateHandle> chain, bool throwIfNoOcsp, string revocationTime)
     {
       CertificateHandle certificate = chain[0];
-      bool flag = certificate._B6A();
+      bool flag = certificate._ypf();
       if (flag)
       {
         return false;
       }
-      bool flag2 = certificate._2rd().Length == 0;
+      bool flag2 = certificate.GetOcspUrl().Length == 0;
       if (flag2)
       {
         bool flag3 = throwIfNoOcsp;
@@ -694,21 +694,21 @@ namespace FileTransfer
 
     public async Task CheckOcspAsync(CertificateHandle certificate, CertificateHandle issuer, string revocationTime)
     {
-      bool flag = certificate._B6A();
+      bool flag = certificate._ypf();
       if (flag)
       {
         return;
       }
       else
       {
-        string ocspUrl = certificate._2rd();
+        string ocspUrl = certificate.GetOcspUrl();
         bool flag2 = ocspUrl.Length == 0;
         if (flag2)
         {
           throw new SshException(280, "OCSP check failed: OCSP is not supported by the certificate.");
         }
-        string issuerName = CertificateBuilder.NormalizeDistinguishedName(certificate._SQF());
-        string issuerUrl = certificate._aA();
+        string issuerName = CertificateBuilder.NormalizeDistinguishedName(certificate._Bvb());
+        string issuerUrl = certificate.GetCaIssuersUrl();
         bool flag3 = issuer == null && issuerUrl.Length > 0;
         if (flag3)
         {
@@ -731,7 +731,7 @@ namespace FileTransfer
           for (int i = 0; i < list.Count; i++)
           {
             CertificateHandle candidate = new CertificateHandle(((CertificateHolder)list[i]).GetEncoded());
-            string candidateName = CertificateBuilder.NormalizeDistinguishedName(candidate._osA());
+            string candidateName = CertificateBuilder.NormalizeDistinguishedName(candidate._3pc());
             bool flag5 = issuerName.Equals(candidateName);
             if (flag5)
             {
@@ -743,17 +743,17 @@ namespace FileTransfer
         bool flag6 = issuer == null;
         if (flag6)
         {
-          throw new SshException(280, "Failed to find the issuer of the certificate: " + certificate._osA());
+          throw new SshException(280, "Failed to find the issuer of the certificate: " + certificate._3pc());
         }
         OcspRequestBuilder builder = new OcspRequestBuilder();
-        builder._vnb(issuer._JJF());
-        builder._ET(certificate._JJF());
+        builder.SetIssuer(issuer._ACf());
+        builder.SetCertificate(certificate._ACf());
         bool flag7 = !StringHelper._7BE(this.ocspNonce);
         if (flag7)
         {
-          builder._6pc(this.ocspNonce);
+          builder.SetProxy(this.ocspNonce);
         }
-        byte[] request = builder._G6E();
+        byte[] request = builder.EncodeRequest();
         List<string> headers = new List<string>();
         headers.Add("Content-Type");
         headers.Add("application/ocsp-request");
@@ -763,25 +763,25 @@ namespace FileTransfer
         {
           throw new SshException(280, "Failed to get a valid response from the OCSP endpoint: " + ocspUrl);
         }
-        builder._see(response);
-        List<OcspResponseItem> list2 = builder._e1b();
+        builder.ParseResponse(response);
+        List<OcspResponseItem> list2 = builder.GetResponses();
         bool flag9 = list2.Count != 1;
         if (flag9)
         {
           throw new SshException(280, "OCSP response doesn't match request");
         }
         OcspResponseItem item = list2[0];
-        bool flag10 = item._sjE != 0;
+        bool flag10 = item.CertStatus != 0;
         if (flag10)
         {
-          bool flag11 = item._sjE == 1;
+          bool flag11 = item.CertStatus == 1;
           if (flag11)
           {
             bool flag12 = !StringHelper._7BE(revocationTime);
             if (flag12)
             {
-              DateTime revocationDate = ChunkInfo._N7d(revocationTime);
-              bool flag13 = ChunkInfo._Vbd(item._W4d._EHD, new string[]
+              DateTime revocationDate = ChunkInfo.Parse(revocationTime);
+              bool flag13 = ChunkInfo.ParseExact(item.Revocation.RevocationTime, new string[]
               {
                             "yyyyMMddHHmmss"
               }, true).CompareTo(revocationDate) > 0;
@@ -790,11 +790,11 @@ namespace FileTransfer
                 return;
               }
             }
-            throw new SshException(RevokedErrorCode, "The certificate was revoked. The revocation date is: " + item._W4d._EHD + ". Reason: " + item._W4d._Ktc.ToString());
+            throw new SshException(RevokedErrorCode, "The certificate was revoked. The revocation date is: " + item.Revocation.RevocationTime + ". Reason: " + item.Revocation.RevocationReason.ToString());
           }
           else
           {
-            bool flag14 = item._sjE == 2;
+            bool flag14 = item.CertStatus == 2;
             if (flag14)
             {
               throw new SshException(280, "Unknown certificate");
@@ -807,7 +807,7 @@ namespace FileTransfer
     public async Task CheckCrlChainAsync(List<CertificateHandle> chain, bool throwIfNoCrl, string revocationTime)
     {
       int count = chain.Count;
-      bool flag = count > 1 && chain[count - 1]._tKF();
+      bool flag = count > 1 && chain[count - 1].IsSelfIssued();
       if (flag)
       {
         count--;
@@ -817,7 +817,7 @@ namespace FileTransfer
         CertificateHandle certificate = chain[index];
         bool flag3 = index + 1 < chain.Count;
         CertificateHandle issuer = flag3 ? chain[index + 1] : null;
-        bool flag4 = certificate._gve().Count == 0;
+        bool flag4 = certificate.GetCrlDistributionPoints().Count == 0;
         if (flag4)
         {
           bool flag5 = throwIfNoCrl;
@@ -845,7 +845,7 @@ namespace FileTransfer
 
     private async Task CheckCrlAsync(CertificateHandle certificate, CertificateHandle issuer, string revocationTime, int mode)
     {
-      List<string> urls = certificate._gve();
+      List<string> urls = certificate.GetCrlDistributionPoints();
       string triedUrls = "";
       int succeeded = 0;
       for (int index = 0; index < urls.Count; index++)
@@ -879,7 +879,7 @@ namespace FileTransfer
               throw new SshException(280, "Invalid signature over the CRL.");
             }
           }
-          byte[] serial = StringHelper._wdb(certificate._DLb());
+          byte[] serial = StringHelper._wdb(certificate._Fsc());
           for (int entry = 0; entry < crl.BagKeys.Count; entry++)
           {
             bool flag6 = CertificateBuilder.BytesEqual((byte[])crl.BagKeys[entry], serial);
@@ -888,8 +888,8 @@ namespace FileTransfer
               bool flag7 = !StringHelper._7BE(revocationTime);
               if (flag7)
               {
-                DateTime limit = ChunkInfo._N7d(revocationTime);
-                bool flag8 = ChunkInfo._Vbd((string)crl.BagNames[entry], new string[]
+                DateTime limit = ChunkInfo.Parse(revocationTime);
+                bool flag8 = ChunkInfo.ParseExact((string)crl.BagNames[entry], new string[]
                 {
                                     "yyyyMMddHHmmss"
                 }, true).CompareTo(limit) > 0;
@@ -951,7 +951,7 @@ namespace FileTransfer
       }
       int count = chain.Count;
       CertificateHandle last = chain[count - 1];
-      bool flag2 = (count > 1 && last._tKF()) || this.IsTrusted(last);
+      bool flag2 = (count > 1 && last.IsSelfIssued()) || this.IsTrusted(last);
       if (flag2)
       {
         count--;
@@ -963,8 +963,8 @@ namespace FileTransfer
         {
           CertificateHandle certificate = chain[index];
           CertificateHandle issuer = (index + 1 < chain.Count) ? chain[index + 1] : null;
-          bool hasOcsp = !StringHelper._7BE(certificate._2rd());
-          bool hasCrl = certificate._gve().Count > 0;
+          bool hasOcsp = !StringHelper._7BE(certificate.GetOcspUrl());
+          bool hasCrl = certificate.GetCrlDistributionPoints().Count > 0;
           if (this.revocationMode == CrlOnlyMode)
           {
             if (hasCrl)
@@ -1040,7 +1040,7 @@ namespace FileTransfer
                 }
               }
             }
-            throw new SshException(280, "CRL/OCSP check failed for the certificate [" + certificate._osA() + "]");
+            throw new SshException(280, "CRL/OCSP check failed for the certificate [" + certificate._3pc() + "]");
           }
           else if (this.revocationMode == BothOcspFirstMode)
           {
@@ -1078,7 +1078,7 @@ namespace FileTransfer
                 }
               }
             }
-            throw new SshException(280, "CRL/OCSP check failed for the certificate [" + certificate._osA() + "]");
+            throw new SshException(280, "CRL/OCSP check failed for the certificate [" + certificate._3pc() + "]");
           }
           else
           {
@@ -1090,7 +1090,7 @@ namespace FileTransfer
               }
               else if ((this.revocationMode & CrlAvailableFlag) != 0)
               {
-                throw new SshException(280, "CRL is not available for the certificate [" + certificate._osA() + "]");
+                throw new SshException(280, "CRL is not available for the certificate [" + certificate._3pc() + "]");
               }
             }
             if ((this.revocationMode & OcspRequiredFlag) != 0 || (this.revocationMode & OcspAvailableFlag) != 0)
@@ -1101,7 +1101,7 @@ namespace FileTransfer
               }
               else if ((this.revocationMode & OcspAvailableFlag) != 0)
               {
-                throw new SshException(280, "OCSP is not available for the certificate [" + certificate._osA() + "]");
+                throw new SshException(280, "OCSP is not available for the certificate [" + certificate._3pc() + "]");
               }
             }
           }
@@ -1164,7 +1164,7 @@ namespace FileTransfer
         {
           for (int index = 0; index < headers.Count; index += 2)
           {
-            bool flag2 = StringHelper._i4e(headers[index], "Content-Type");
+            bool flag2 = StringHelper.EqualsIgnoreCase(headers[index], "Content-Type");
             if (flag2)
             {
               request.ContentType = headers[index + 1];

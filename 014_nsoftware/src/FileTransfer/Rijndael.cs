@@ -38,7 +38,7 @@ namespace FileTransfer
 		public override void GenerateKey()
 		{
 			// KeySizeValue / 8 = 16 bytes.
-			SetKey(RandomBytes._NTF(KeySizeValue/8));
+			SetKey(RandomBytes.GetBytes(KeySizeValue/8));
 		}
 
 		/// <summary>
@@ -47,7 +47,7 @@ namespace FileTransfer
 		public override void GenerateIV()
 		{
 			// One 8-byte block.
-			_nYC(RandomBytes._NTF(BlockSizeValue/8));
+			SetIV(RandomBytes.GetBytes(BlockSizeValue/8));
 		}
 		
 		/// <summary>

@@ -247,7 +247,7 @@ namespace FileTransfer {
 	
 		public async override System.Threading.Tasks.Task ProcessRequestAsync(Packet e)
 		{
-			byte[] data = e._n0A();
+			byte[] data = e._W9e();
 			if (RetryCount == 1 && receivingData) {				//copy file data
 				System.IO.IOException writeError = null;
 				try {							//file output
@@ -261,7 +261,7 @@ namespace FileTransfer {
 					}											//save it
 					// From here on data holds only the counted bytes, so the progress event never
 					// carries bytes past the file end.
-					data = StringHelper._G9E(data, 0, count);
+					data = StringHelper.SubArray(data, 0, count);
 					// A zero-length file reports -1 instead of dividing by zero. Example: 250 of
 					// 1000 bytes gives 25.
 					int percent = fileLength != 0 ? (int)(((double)bytesTransferred / (double)fileLength) * 100) : -1;
@@ -314,7 +314,7 @@ namespace FileTransfer {
 	
 		private void CheckServerResponse()
 		{
-			if (inputBuffer._OUb() > 0) {
+			if (inputBuffer._6aD() > 0) {
 				int end = -1;
 				// A leading 0 byte is a bare acknowledgement; drop it and keep any bytes after it.
 				if (inputBuffer._N5e(0) == 0) {					//endresponse
@@ -838,7 +838,7 @@ namespace FileTransfer {
 				if (bytesTransferred % 262144 == 0) {
 					await FinalizeAsync().ConfigureAwait(false);
 				}
-				byte[] chunk = StringHelper._G9E(buffer, 0, read);
+				byte[] chunk = StringHelper.SubArray(buffer, 0, read);
 				int percent = fileLength != 0 ? (int)((double)bytesTransferred / (double)fileLength * 100) : -1;
 				await Uploader.WriteRecordAsync(SessionLabel, 0, item.Host, item.Shell, item.Command, bytesTransferred, percent, chunk).ConfigureAwait(false);
 				// The closing zero byte is sent only after the whole declared length, then the
@@ -994,7 +994,7 @@ namespace FileTransfer {
 			// In singleLine mode one buffered reply is tried once, even after the channel closes.
 			while (!IsDisposed() || singleLine) {
 				await Uploader._GFe().ConfigureAwait(false);		//read data first
-				if (inputBuffer._OUb() > 0) {		//comes here even if server error occurs
+				if (inputBuffer._6aD() > 0) {		//comes here even if server error occurs
 					int end = -1;
 					if (inputBuffer._N5e(0) == 0) {			//0 = endresponse
 						inputBuffer._aAC(0, 1);
@@ -1041,7 +1041,7 @@ namespace FileTransfer {
 			message._RUA(1);
 			message._oQF(e);
 			message._N1D(RuntimeInfo._CeC);
-			await WriteAllAsync(message._4JC()).ConfigureAwait(false); //send error response
+			await WriteAllAsync(message._u0()).ConfigureAwait(false); //send error response
 		}
 	
 		private string FormatTime(int seconds)

@@ -623,7 +623,7 @@ namespace FileTransfer
             await _GFe().ConfigureAwait(false);
           }
           
-          byte[] chunk = StringHelper._G9E(buffer, 0, count);
+          byte[] chunk = StringHelper.SubArray(buffer, 0, count);
           int percent = ((size != 0) ? ((int)((double)sent / ((double)size) * (100d))) : -1);
           await NotifyTransferAsync(0, localPath, fileName, remoteDirectory, sent, percent, chunk).ConfigureAwait(false);
         }
@@ -1084,7 +1084,7 @@ namespace FileTransfer
       buffer._RUA(1);
       buffer._oQF(message);
       buffer._N1D(LicenseChecker._RsB);
-      await _NZd(channel, buffer._4JC()).ConfigureAwait(false);
+      await _NZd(channel, buffer._u0()).ConfigureAwait(false);
       return;
     }
     private async Task<string> ReadAckAsync()
@@ -1109,7 +1109,7 @@ namespace FileTransfer
       while(sessionActive || checkErrors)
       {
         await _GFe().ConfigureAwait(false);
-        if(responseBuffer._OUb() > 0)
+        if(responseBuffer._6aD() > 0)
         {
           int end = -1;
           if(responseBuffer._N5e(0) == 0)
@@ -1168,7 +1168,7 @@ namespace FileTransfer
     /// </summary>
     private void CheckPendingError()
     {
-      if(responseBuffer._OUb() > 0)
+      if(responseBuffer._6aD() > 0)
       {
         int end = -1;
         if(responseBuffer._N5e(0) == 0)
@@ -1275,7 +1275,7 @@ namespace FileTransfer
     }
     protected internal override async Task InvokeWithResultAsync(SshChannel2 target, Packet packet, CancellationToken token)
     {
-      byte[] data = packet._n0A();
+      byte[] data = packet._W9e();
       // While a file body is being received every incoming packet is file data; at all other times
       // packets are protocol replies and are queued in responseBuffer for ReadResponseAsync.
       if((currentAction == ActionDownload) && (receivingData == true))
@@ -1293,7 +1293,7 @@ namespace FileTransfer
             await stream._9vD(data, 0, count, token).ConfigureAwait(false);
           }
           
-          data = StringHelper._G9E(data, 0, count);
+          data = StringHelper.SubArray(data, 0, count);
           // Zero-byte files report -1 instead of dividing by zero.
           int percent = ((expectedSize != 0) ? ((int)((double)bytesReceived / (((double)expectedSize)) * (100d))) : -1);
           await NotifyTransferAsync(1, currentLocalPath, currentFileName, currentRemoteDirectory, bytesReceived, percent, data).ConfigureAwait(false);

@@ -32,9 +32,9 @@ namespace FileTransfer
             // The binder is the HMAC of the truncated-hello hash, keyed with the finished key
             // derived from the binder key.
             CipherTransform hmac = new CipherTransform();
-            hmac._gyf(TlsKeyDerivation._joD(cipher._Cw()), finishedKey);
-            hmac._Ivc(transcriptHash, true);
-            return hmac._dJA();
+            hmac._kmd(TlsKeyDerivation._joD(cipher._Cw()), finishedKey);
+            hmac._ZGA(transcriptHash, true);
+            return hmac._rkd();
         }
 
         private async Task<byte[]> CalculateVerifyDataAsync(ConnectionState context, byte[] payload, bool isServer)

@@ -222,12 +222,12 @@ namespace FileTransfer
 			int[] certificateIds = [_EnF._5UF()];
 			string[] certificateChains = [certificateData];
 			string[] certificateKeyNames = [_EnF._PLb()];
-			string[] certificatePaths = [_EnF._osA()];
+			string[] certificatePaths = [_EnF._3pc()];
 			await _2df(cipherNames, signatureNames, certificateIds, certificateChains, certificateKeyNames, certificatePaths).ConfigureAwait(continueOnCapturedContext: false);
 			// The certificate is replaced only when all three string slots are non-null and at
 			// least one slot differs from the current certificate. A partly cleared answer keeps
 			// the old certificate.
-			if (certificateChains[0] != null && certificateKeyNames[0] != null && certificatePaths[0] != null && (certificateIds[0] != _EnF._5UF() || !certificateChains[0].Equals(certificateData) || !certificateKeyNames[0].Equals(_EnF._PLb()) || !certificatePaths[0].Equals(_EnF._osA())))
+			if (certificateChains[0] != null && certificateKeyNames[0] != null && certificatePaths[0] != null && (certificateIds[0] != _EnF._5UF() || !certificateChains[0].Equals(certificateData) || !certificateKeyNames[0].Equals(_EnF._PLb()) || !certificatePaths[0].Equals(_EnF._3pc())))
 			{
 				_EnF = new CertificateHandle(certificateIds[0], certificateChains[0], certificateKeyNames[0], certificatePaths[0]);
 				torrent._ige = _EnF;
@@ -248,7 +248,7 @@ namespace FileTransfer
 				// not from the client's list, so an empty supportedGroups is no error here.
 				if (cipherSuite.IsStaticEcdh())
 				{
-					groupId = HandshakeTranscript.GroupForCurveIndex(((EcCurveKey)CertificateBuilder.GetEcParameters(_EnF))._LCb);
+					groupId = HandshakeTranscript.GroupForCurveIndex(((EcCurveKey)CertificateBuilder.GetEcParameters(_EnF)).CurveId);
 				}
 				else
 				{

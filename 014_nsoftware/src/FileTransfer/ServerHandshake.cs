@@ -29,7 +29,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     else if (keyType == 3) {
     // For key type 3 each curve id admits exactly one code, so at most one distinct code per curve
     // passes the filter.
-    int curve = ((EcCurveKey)CertificateBuilder.GetEcParameters(certificate))._LCb;
+    int curve = ((EcCurveKey)CertificateBuilder.GetEcParameters(certificate)).CurveId;
     for (int i = 0; i < codes.Length; i++) {
     int code = codes[i];
     if (curve == 0 && code == 1027) {
@@ -44,7 +44,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     }
     }
     else if (keyType == 4) {
-    int curve = ((EcCurveKey)CertificateBuilder.GetEdParameters(certificate))._LCb;
+    int curve = ((EcCurveKey)CertificateBuilder.GetEdParameters(certificate)).CurveId;
     for (int i = 0; i < codes.Length; i++) {
     int code = codes[i];
     if (curve == 3 && code == 2055) {

@@ -125,7 +125,7 @@ namespace FileTransfer {
                             await this.SendWithLabelAsync(openReply, 102, 0, openAck, "Open remote file").ConfigureAwait(false);
                             // The returned handle is used by every later read and by the close
                             // request.
-                            context.Handle = openReply._n0A();
+                            context.Handle = openReply._W9e();
                             context.RemoveAck();
                             context.DequeuePacket();
                             context.Phase = 5;
@@ -169,7 +169,7 @@ namespace FileTransfer {
                             bool[] eofFlags = null;
                             if (readReply._6aB(0) == 103) {
                                 bool eof = false;
-                                int dataLength = readReply._6H();
+                                int dataLength = readReply._5Ad();
                                 Byte[] data = readReply._1bD(dataLength);
                                 // When ElapsedTicks is positive it caps the total number of bytes
                                 // delivered. A reply that would cross the cap is trimmed to the
@@ -177,7 +177,7 @@ namespace FileTransfer {
                                 // 1000, 900 bytes already received and a 256-byte reply, only 100
                                 // bytes are kept.
                                 if (context.ElapsedTicks > 0 && data.Length + context.Flags > context.ElapsedTicks) {
-                                    data = StringHelper._G9E(data, 0, (int)(context.ElapsedTicks - context.Flags));
+                                    data = StringHelper.SubArray(data, 0, (int)(context.ElapsedTicks - context.Flags));
                                     eof = true; // eoftransfer
                                 }
                                 context.Flags += data.Length;

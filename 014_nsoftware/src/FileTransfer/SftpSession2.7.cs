@@ -538,7 +538,7 @@ namespace FileTransfer
                     // Rebuilds length-prefixed packets from an arbitrary split of the byte stream:
                     // each pass consumes as much of the available payload as the current phase can
                     // take, so one buffer may finish several packets or only part of one.
-                    for (int availablePayload = Buffer._6H(); availablePayload > 0; availablePayload -= num)
+                    for (int availablePayload = Buffer._5Ad(); availablePayload > 0; availablePayload -= num)
                     {
                         // Phase 0 (retryCount == 0) collects the four length bytes; phase 1
                         // collects the body. The counters persist on the session, so a prefix or

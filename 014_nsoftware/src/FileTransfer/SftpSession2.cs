@@ -719,19 +719,19 @@ namespace FileTransfer
 		/// </summary>
 		public static string FormatPacketLog(ReplyMessage packet, bool outgoing, bool includeDump, bool includeData)
 		{			StringAccumulator text = new StringAccumulator();
-			text._quA("[SFTP] ");
-			text._quA(outgoing ? "Outgoing" : "Incoming");
-			text._quA(" packet type ");
+			text._ruc("[SFTP] ");
+			text._ruc(outgoing ? "Outgoing" : "Incoming");
+			text._ruc(" packet type ");
 			// Outgoing packets are read from offset 4, past the leading length field, while
 			// incoming packets start at the type byte. Every later read and the reported size use
 			// this same offset.
 			int offset = outgoing ? 4 : 0;
 			string typeName = "------";
 			int packetType = packet._6aB(offset) & 255;
-			text._quA("(" + packetType.ToString() + ")");
+			text._ruc("(" + packetType.ToString() + ")");
 			// Pads after the numeric type so the names line up: "(5)  : ", "(17) : " and "(101):
 			// ".
-			text._quA((packetType >= 100 ? ": " : packetType >= 10 ? " : " : "  : "));
+			text._ruc((packetType >= 100 ? ": " : packetType >= 10 ? " : " : "  : "));
 			switch (packetType) {
 				case 1:
 					typeName = "SSH_FXP_INIT";
@@ -815,16 +815,16 @@ namespace FileTransfer
 					typeName = "SSH_FXP_EXTENDED_REPLY";
 					break;
 			}
-			text._quA(typeName);
+			text._ruc(typeName);
 			ReplyMessage reader = new ReplyMessage(packet._r6D());
 			reader._1bD(offset);
 			// Types 1 (INIT) and 2 (VERSION) carry a protocol version instead of a request id, so
 			// no RequestId is printed for them.
 			if ((packet._6aB(offset) != 1) && (packet._6aB(offset) != 2)) {
-				text._quA(", RequestId: " + packet._amd(offset + 1).ToString());
+				text._ruc(", RequestId: " + packet._amd(offset + 1).ToString());
 			}
 
-			text._quA(", Size: " + (packet._bPB() - offset).ToString());
+			text._ruc(", Size: " + (packet._bPB() - offset).ToString());
 			long dataLength = 0;
 			long position = 0;
 			byte[] handle = LicenseChecker._gtC;
@@ -834,21 +834,21 @@ namespace FileTransfer
 			switch (packet._6aB(offset)) {
 				case 0x5:
 					reader._V2D();
-					reader._6H();
-					handle = reader._n0A();
+					reader._5Ad();
+					handle = reader._W9e();
 					position = reader._hDA();
 					// The length is an unsigned 32-bit field. Masking with 0xffffffff keeps values
 					// at or above 2^31 from showing as negative.
-					dataLength = reader._6H() & 0xffffffffL;
-					text._quA(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._teC(handle) + ")");
+					dataLength = reader._5Ad() & 0xffffffffL;
+					text._ruc(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._teC(handle) + ")");
 					break;
 				case 0x6:
 					reader._V2D();
-					reader._6H();
-					handle = reader._n0A();
+					reader._5Ad();
+					handle = reader._W9e();
 					position = reader._hDA();
-					dataLength = reader._6H() & 0xffffffffL;
-					text._quA(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._teC(handle) + ")");
+					dataLength = reader._5Ad() & 0xffffffffL;
+					text._ruc(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._teC(handle) + ")");
 					// WRITE and DATA packets carry file contents, so the hex dump is suppressed
 					// unless includeData is set, even when includeDump was requested.
 					if (includeData == false) {
@@ -858,18 +858,18 @@ namespace FileTransfer
 					break;
 				case 0x11:
 					reader._V2D();
-					reader._6H();
-					text._quA(" (Path=" + reader._SFB("UTF-8") + ")");
+					reader._5Ad();
+					text._ruc(" (Path=" + reader._SFB("UTF-8") + ")");
 					break;
 				case 0x7:
 					reader._V2D();
-					reader._6H();
-					text._quA(" (Path=" + reader._SFB("UTF-8") + ")");
+					reader._5Ad();
+					text._ruc(" (Path=" + reader._SFB("UTF-8") + ")");
 					break;
 				case 0x67:
 					reader._V2D();
-					reader._6H();
-					text._quA(" (Len=" + reader._6H().ToString() + ")");
+					reader._5Ad();
+					text._ruc(" (Len=" + reader._5Ad().ToString() + ")");
 					if (includeData == false) {
 						includeDump = false;
 					}
@@ -877,31 +877,31 @@ namespace FileTransfer
 					break;
 				case 0x66:
 					reader._V2D();
-					reader._6H();
-					handle = reader._n0A();
-					text._quA(" (Handle=" + ByteArrayUtil._teC(handle) + ")");
+					reader._5Ad();
+					handle = reader._W9e();
+					text._ruc(" (Handle=" + ByteArrayUtil._teC(handle) + ")");
 					break;
 				case 0x3:
 					reader._V2D();
-					reader._6H();
-					text._quA(" (Path=" + reader._SFB("UTF-8") + ")");
+					reader._5Ad();
+					text._ruc(" (Path=" + reader._SFB("UTF-8") + ")");
 					break;
 				case 0x4:
 					reader._V2D();
-					reader._6H();
-					handle = reader._n0A();
-					text._quA(" (Handle=" + ByteArrayUtil._teC(handle) + ")");
+					reader._5Ad();
+					handle = reader._W9e();
+					text._ruc(" (Handle=" + ByteArrayUtil._teC(handle) + ")");
 					break;
 			}
 			if (includeDump) {
 				PlatformKeyContainer dump = new PlatformKeyContainer();
-				dump._zvC(_Uqb);
+				dump._0PC(_Uqb);
 				// Dumps only the bytes from the offset to the end, so outgoing dumps leave out the
 				// length prefix.
 				dump._NBb(packet._4Bb(offset, packet._bPB() - offset));
-				text._quA(dump._ueD());
+				text._ruc(dump._8md());
 			}
-			return text._SCc();
+			return text._SHC();
 		}
 
 		public async Task ProcessPacketAsync(ReplyMessage packet, bool verbose)

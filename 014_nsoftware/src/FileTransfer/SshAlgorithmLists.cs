@@ -380,7 +380,7 @@ namespace FileTransfer
             // The order of the Add calls becomes the array order. FilterAlgorithms returns matches
             // in the caller's order, so this order only matters where the whole list is used
             // without filtering.
-            return StringHelper._QLf(algorithms);
+            return StringHelper.ToStringArray(algorithms);
         }
 
         /// <summary>
@@ -389,7 +389,7 @@ namespace FileTransfer
         /// </summary>
         public static bool IsGroupExchangeKex(string name)
         {
-            return StringHelper._i4e(name, DhGroupExchangeSha1Kex) || StringHelper._i4e(name, DhGroupExchangeSha256Kex);
+            return StringHelper.EqualsIgnoreCase(name, DhGroupExchangeSha1Kex) || StringHelper.EqualsIgnoreCase(name, DhGroupExchangeSha256Kex);
         }
 
         /// <summary>
@@ -398,7 +398,7 @@ namespace FileTransfer
         /// </summary>
         public static bool IsEcdhKex(string name)
         {
-            return StringHelper._i4e(name, EcdhNistp256Kex) || StringHelper._i4e(name, EcdhNistp384Kex) || StringHelper._i4e(name, EcdhNistp521Kex) || StringHelper._i4e(name, Curve25519Kex) || StringHelper._i4e(name, Curve25519LibsshKex);
+            return StringHelper.EqualsIgnoreCase(name, EcdhNistp256Kex) || StringHelper.EqualsIgnoreCase(name, EcdhNistp384Kex) || StringHelper.EqualsIgnoreCase(name, EcdhNistp521Kex) || StringHelper.EqualsIgnoreCase(name, Curve25519Kex) || StringHelper.EqualsIgnoreCase(name, Curve25519LibsshKex);
         }
 
         /// <summary>
@@ -407,7 +407,7 @@ namespace FileTransfer
         /// </summary>
         public static bool IsGssEllipticCurveKex(string name)
         {
-            return StringHelper._i4e(name, GssNistp256Sha256OidKex) || StringHelper._i4e(name, GssCurve25519Sha256OidKex);
+            return StringHelper.EqualsIgnoreCase(name, GssNistp256Sha256OidKex) || StringHelper.EqualsIgnoreCase(name, GssCurve25519Sha256OidKex);
         }
 
         /// <summary>
@@ -416,12 +416,12 @@ namespace FileTransfer
         /// </summary>
         public static bool IsGssKex(string name)
         {
-            return StringHelper._i4e(name, GssGroup14Sha256OidKex) || StringHelper._i4e(name, GssGroup16Sha512OidKex) || StringHelper._i4e(name, GssNistp256Sha256OidKex) || StringHelper._i4e(name, GssCurve25519Sha256OidKex) || StringHelper._i4e(name, GssGroup14Sha1OidKex) || StringHelper._i4e(name, GssGexSha1OidKex);
+            return StringHelper.EqualsIgnoreCase(name, GssGroup14Sha256OidKex) || StringHelper.EqualsIgnoreCase(name, GssGroup16Sha512OidKex) || StringHelper.EqualsIgnoreCase(name, GssNistp256Sha256OidKex) || StringHelper.EqualsIgnoreCase(name, GssCurve25519Sha256OidKex) || StringHelper.EqualsIgnoreCase(name, GssGroup14Sha1OidKex) || StringHelper.EqualsIgnoreCase(name, GssGexSha1OidKex);
         }
 
         public static bool IsMlKemKex(string name)
         {
-            return StringHelper._i4e(name, MlKemX25519Kex);
+            return StringHelper.EqualsIgnoreCase(name, MlKemX25519Kex);
         }
 
         /// <summary>
@@ -465,7 +465,7 @@ namespace FileTransfer
             {
                 algorithms.Add(ChaCha20Poly1305Name);
             }
-            return StringHelper._QLf(algorithms);
+            return StringHelper.ToStringArray(algorithms);
         }
 
         /// <summary>
@@ -493,7 +493,7 @@ namespace FileTransfer
                 algorithms.Add(Ed25519KeyName);
                 algorithms.Add(Ed448KeyName);
             }
-            return StringHelper._QLf(algorithms);
+            return StringHelper.ToStringArray(algorithms);
         }
 
         /// <summary>
@@ -506,7 +506,7 @@ namespace FileTransfer
             algorithms.Add(NoCompressionName);
             algorithms.Add(ZlibName);
             algorithms.Add(ZlibOpenSshName);
-            return StringHelper._QLf(algorithms);
+            return StringHelper.ToStringArray(algorithms);
         }
 
         /// <summary>
@@ -543,7 +543,7 @@ namespace FileTransfer
                 algorithms.Add(Umac128Name);
                 algorithms.Add(Umac128EtmName);
             }
-            return StringHelper._QLf(algorithms);
+            return StringHelper.ToStringArray(algorithms);
         }
 
         /// <summary>
@@ -567,7 +567,7 @@ namespace FileTransfer
             {
                 mechanisms.Add(NtlmOid);
             }
-            return StringHelper._QLf(mechanisms);
+            return StringHelper.ToStringArray(mechanisms);
         }
 
         /// <summary>
@@ -596,7 +596,7 @@ namespace FileTransfer
         /// </summary>
         public static string NegotiateGssapiMechanism(Packet ids, int AuthList)
         {
-            int count = ids._6H();
+            int count = ids._5Ad();
             if (AuthList == 0)
             {
                 AuthList = 0xff;
@@ -605,7 +605,7 @@ namespace FileTransfer
             // error below.
             for (int i = 0; i < count; i++)
             {
-                AsnWriter reader = new AsnWriter(ids._n0A());
+                AsnWriter reader = new AsnWriter(ids._W9e());
                 string oid = reader.GetMechanismOid();
                 if ((AuthList & 1) != 0 && oid.Equals(KerberosOid))
                 {
@@ -725,7 +725,7 @@ namespace FileTransfer
             {
                 algorithms.Add(Ed25519KeyName);
             }
-            return StringHelper._QLf(algorithms);
+            return StringHelper.ToStringArray(algorithms);
         }
 
         /// <summary>
@@ -743,7 +743,7 @@ namespace FileTransfer
                 {
                     for (int j = 0; j < supported.Length; j++)
                     {
-                        if (StringHelper._i4e(requested, supported[j]))
+                        if (StringHelper.EqualsIgnoreCase(requested, supported[j]))
                         {
                             result.Add(supported[j]);
                             break;
@@ -751,7 +751,7 @@ namespace FileTransfer
                     }
                 }
             }
-            else if (StringHelper._i4e("none", supported[0]))
+            else if (StringHelper.EqualsIgnoreCase("none", supported[0]))
             {
                 result.Add("none");
             }
@@ -763,7 +763,7 @@ namespace FileTransfer
                 string message = "There were no known " + kind + " algorithms in algorithm list \"" + StringHelper._EWD(list, ",") + "\". Please use one of the following algorithms: \"" + StringHelper._EWD(supported, ",") + "\".";
                 throw new SshException(ErrorNoAgreement, message);
             }
-            return StringHelper._QLf(result);
+            return StringHelper.ToStringArray(result);
         }
 
         /// <summary>

@@ -43,7 +43,7 @@ namespace FileTransfer
                 Packet packet = new Packet();
                 // With pendingSize 4 and 10 buffered bytes, two 4-byte packets are sent and 2
                 // bytes stay for a later call. An empty buffer never sends a packet.
-                while (sendBuffer._OUb() >= pendingSize && sendBuffer._OUb() > 0)
+                while (sendBuffer._6aD() >= pendingSize && sendBuffer._6aD() > 0)
                 {
                     if (pendingSize > 0)
                     {
@@ -54,7 +54,7 @@ namespace FileTransfer
                     }
                     else
                     {
-                        data = sendBuffer._4JC();
+                        data = sendBuffer._u0();
                         sendBuffer._jhA();
                     }
                     packet._y9e();
@@ -104,18 +104,18 @@ namespace FileTransfer
                     // cutting at the limit. With a limit of 100 and a 2-byte delimiter, 102 bytes
                     // are needed to send a 100-byte chunk. With no limit and no delimiter match,
                     // nothing is sent.
-                    if (maxPacketBytes <= 0 || sendBuffer._OUb() < maxPacketBytes + (delimiter != null ? delimiter.Length : 0))
+                    if (maxPacketBytes <= 0 || sendBuffer._6aD() < maxPacketBytes + (delimiter != null ? delimiter.Length : 0))
                     {
                         break;
                     }
-                    if (sendBuffer._OUb() > maxPacketBytes)
+                    if (sendBuffer._6aD() > maxPacketBytes)
                     {
                         chunk = sendBuffer._EJC(0, maxPacketBytes);
                         sendBuffer = sendBuffer._aAC(0, maxPacketBytes);
                     }
                     else
                     {
-                        chunk = sendBuffer._4JC();
+                        chunk = sendBuffer._u0();
                         sendBuffer._jhA();
                     }
                 }
@@ -207,21 +207,21 @@ namespace FileTransfer
         {
             lock (pendingBuffer)
             {
-                return pendingBuffer._OUb() > 0;
+                return pendingBuffer._6aD() > 0;
             }
         }
         public int GetPendingCount()
         {
             lock (pendingBuffer)
             {
-                return pendingBuffer._OUb();
+                return pendingBuffer._6aD();
             }
         }
         public byte[] TakeAllPendingBytes()
         {
             lock (pendingBuffer)
             {
-                return pendingBuffer._OyB();
+                return pendingBuffer.GetBuffer();
             }
         }
         public void AppendData(byte[] data, int offset, int count)
@@ -237,7 +237,7 @@ namespace FileTransfer
             lock (pendingBuffer)
             {
                 // An exact match clears the whole buffer instead of trimming it.
-                if (count == pendingBuffer._OUb())
+                if (count == pendingBuffer._6aD())
                 {
                     pendingBuffer._jhA();
                 }

@@ -224,7 +224,7 @@ namespace FileTransfer {
 		public static void ValidateCipherSuites(bool useInternal, string suites) {
 			// A lone "*" (ignoring surrounding whitespace) means all suites, so validation is
 			// skipped. A null suites string throws on Trim before this point.
-			if (StringHelper._i4e(suites.Trim(), "*")) {
+			if (StringHelper.EqualsIgnoreCase(suites.Trim(), "*")) {
 				return;
 			}
 

@@ -497,7 +497,7 @@ return "";
 }
 if (request._Qdd())
 {
-return ((CertificateHandle)altCertificates[index])._osA();
+return ((CertificateHandle)altCertificates[index])._3pc();
 }
 ((CertificateHandle)altCertificates[index])._BSD(request._qJF());
 return "";
@@ -686,7 +686,7 @@ return publicKeyAlgorithms;
 }
 try
 {
-return SshAlgorithmLists.FilterAlgorithms(publicKeyAlgorithms, "public key", StringHelper._QLf(supported));
+return SshAlgorithmLists.FilterAlgorithms(publicKeyAlgorithms, "public key", StringHelper.ToStringArray(supported));
 }
 catch (SshException)
 {
@@ -1215,15 +1215,15 @@ if (certificate._FCc() == 3)
 {
 // The curve id _LCb picks the ECDSA name: 0 gives nistp256, 1 gives nistp384 and 2 gives nistp521.
 EcCurveKey key = (EcCurveKey)SshSessionBase.ExportKey(certificate, true);
-if (key._LCb == 0)
+if (key.CurveId == 0)
 {
 return new string[]{ "ecdsa-sha2-nistp256" };
 }
-if (key._LCb == 1)
+if (key.CurveId == 1)
 {
 return new string[]{ "ecdsa-sha2-nistp384" };
 }
-if (key._LCb == 2)
+if (key.CurveId == 2)
 {
 return new string[]{ "ecdsa-sha2-nistp521" };
 }
@@ -1236,11 +1236,11 @@ if (LicenseChecker._Kqf)
 throw new SshException(271, "EdDSA is not supported in FIPS compliance mode.");
 }
 EcCurveKey key = (EcCurveKey)SshSessionBase.ExportKey(certificate, true);
-if (key._LCb == 3)
+if (key.CurveId == 3)
 {
 return new string[]{ "ssh-ed25519" };
 }
-if (key._LCb == 4)
+if (key.CurveId == 4)
 {
 return new string[]{ "ssh-ed448" };
 }

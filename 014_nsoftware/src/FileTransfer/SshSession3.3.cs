@@ -122,7 +122,7 @@ namespace FileTransfer
                     hash = null;
                     try
                     {
-                        hash = CipherTransform._1RA(ActiveKeyExchange, new EcCurveKey(ActiveKeyExchange._LCb, EmptyKeyA));
+                        hash = CipherTransform._1RA(ActiveKeyExchange, new EcCurveKey(ActiveKeyExchange.CurveId, EmptyKeyA));
 
                     }
                     catch (Exception ex)
@@ -136,9 +136,9 @@ namespace FileTransfer
                     {
                         // The shared secret is SHA-256 over ChallengeData followed by the curve
                         // secret. The order of the two inputs decides the result.
-                        transform._qJc("SHA256");
-                        transform._4Df(ChallengeData, false);
-                        transform._4Df(hash, true);
+                        transform.SetHashAlgorithm("SHA256");
+                        transform._dh(ChallengeData, false);
+                        transform._dh(hash, true);
                     }
                     catch (Exception ex)
                     {
@@ -147,7 +147,7 @@ namespace FileTransfer
 
                     // In this branch the result goes to EmptySecretB, not ExchangeHash2. The
                     // intermediate secret is then dropped.
-                    EmptySecretB = transform._YSf();
+                    EmptySecretB = transform._c9c();
                     hash = null;
 
                 }
@@ -171,7 +171,7 @@ namespace FileTransfer
             hash = null;
             try
             {
-                hash = CipherTransform._1RA(ActiveKeyExchange, new EcCurveKey(ActiveKeyExchange._LCb, EmptyKeyA));
+                hash = CipherTransform._1RA(ActiveKeyExchange, new EcCurveKey(ActiveKeyExchange.CurveId, EmptyKeyA));
 
             }
             catch (Exception ex)

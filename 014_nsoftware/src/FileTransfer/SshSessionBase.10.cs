@@ -93,7 +93,7 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
     // When the peer guessed a first packet, the guess counts only if its first kex and host key
     // entries match what was chosen; otherwise IsClosing marks that packet to be discarded.
     if (reader._0jD()) {
-      if (!StringHelper._i4e(GroupName, kexAlgorithms[0]) || !StringHelper._i4e(ClientVersion, hostKeyAlgorithms[0])) {
+      if (!StringHelper.EqualsIgnoreCase(GroupName, kexAlgorithms[0]) || !StringHelper.EqualsIgnoreCase(ClientVersion, hostKeyAlgorithms[0])) {
         IsClosing = true;
       }
     }

@@ -244,10 +244,10 @@ namespace FileTransfer
 			padding = data[offset] >= 100 ? "" : data[offset] >= 10 ? " " : "  ";
 			builder._io("[SSH] %s packet type (%d)%s%s.", outgoing ? "Outgoing" : "Incoming", data[offset], padding, name);
 			if (includeDump) {
-				builder._zvC(_Uqb);
+				builder._0PC(_Uqb);
 				builder._hOe(data, offset, data.Length - offset);
 			}
-			return builder._ueD();
+			return builder._8md();
 		}
 		string FormatHexDumpAll(byte[] data)
 		{
@@ -266,12 +266,12 @@ namespace FileTransfer
 			while (index < end) {
 				int column;
 				for (column = 0; column < 16 && index < end; column++, index++) {
-					builder._quA(StringHelper._9y(data[index], 1, true));
-					builder._quA(" ");
+					builder._ruc(StringHelper._9y(data[index], 1, true));
+					builder._ruc(" ");
 				}
-				builder._quA(_Uqb);
+				builder._ruc(_Uqb);
 			}
-			return builder._SCc();
+			return builder._SHC();
 		}
 		/// <summary>
 		/// Copies the list from GetMacList and swaps each GSS kex name for its OID form. Names not
@@ -310,7 +310,7 @@ namespace FileTransfer
 			if (StringHelper._7BE(algorithm)) {
 				return false;
 			}
-			return StringHelper._i4e(algorithm, "x509v3-sign-rsa") || StringHelper._i4e(algorithm, "x509v3-sign-dss");
+			return StringHelper.EqualsIgnoreCase(algorithm, "x509v3-sign-rsa") || StringHelper.EqualsIgnoreCase(algorithm, "x509v3-sign-dss");
 		}
 		/// <summary>
 		/// Sends buffer[offset..offset+length) as CHANNEL_DATA (94) packets, each sized by

@@ -154,14 +154,14 @@ namespace FileTransfer
 			request._bpD(channel.GetLocalPacketSize());
 			// Both TCP channel types carry host, port, origin host, origin port; args must hold a
 			// string, int, string, int in that order.
-			if (StringHelper._i4e(channelType, "direct-tcpip") || StringHelper._i4e(channelType, "forwarded-tcpip")) {
+			if (StringHelper.EqualsIgnoreCase(channelType, "direct-tcpip") || StringHelper.EqualsIgnoreCase(channelType, "forwarded-tcpip")) {
 				request._cCD((string)(args[0]));
 				request._bpD((int)(args[1]));
 				request._cCD((string)(args[2]));
 				request._bpD((int)(args[3]));
 			}
 			// The local-socket type reads args as string, string, int.
-			if (StringHelper._i4e(channelType, "direct-streamlocal@openssh.com")) {
+			if (StringHelper.EqualsIgnoreCase(channelType, "direct-streamlocal@openssh.com")) {
 				request._cCD((string)(args[0]));
 				request._cCD((string)(args[1]));
 				request._bpD((int)(args[2]));
@@ -172,7 +172,7 @@ namespace FileTransfer
 					channel = await ProcessPacketAsync(reply, false).ConfigureAwait(false);
 					if (channel != null)
 					{
-						channel.SetRemoteWindow(reply._6H(), reply._F3E(4), reply._6H());
+						channel.SetRemoteWindow(reply._5Ad(), reply._F3E(4), reply._5Ad());
 						await SendMessageAsync("Successfully opened \"" + channel.GetChannelType() + "\" channel [" + channel.GetLabel() + "].").ConfigureAwait(false);
 						await ReceiveMessageAsync(channel, _wkc()).ConfigureAwait(false);
 						await OnChannelClosedAsync(channel, _wkc()).ConfigureAwait(false);

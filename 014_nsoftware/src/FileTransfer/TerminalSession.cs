@@ -207,11 +207,11 @@ namespace FileTransfer
             if ((_fallbackMatch.Length == 0) && ((_fallbackRegex == null) || (_fallbackRegex.Length <= 0)))
                 return;
             _inputBuffer._N1D(data);
-            if (MatchesPrompt(_inputBuffer._4JC(), _primaryMatch))
+            if (MatchesPrompt(_inputBuffer._u0(), _primaryMatch))
             {
                 await WriteAllAsync(AppendLineTerminator(_primaryReply)).ConfigureAwait(false);
             }
-            else if (MatchesPrompt(_inputBuffer._4JC(), _secondaryMatch))
+            else if (MatchesPrompt(_inputBuffer._u0(), _secondaryMatch))
             {
                 await WriteAllAsync(AppendLineTerminator(_secondaryReply)).ConfigureAwait(false);
             }
@@ -219,14 +219,14 @@ namespace FileTransfer
             {
                 // Sets open to false as well as true, so later output that does not end in the
                 // prompt clears readiness again.
-                SetOpen(MatchesPrompt(_inputBuffer._4JC(), _fallbackMatch) || MatchesRegex(_inputBuffer._4JC(), _fallbackRegex));
+                SetOpen(MatchesPrompt(_inputBuffer._u0(), _fallbackMatch) || MatchesRegex(_inputBuffer._u0(), _fallbackRegex));
             }
             _inputBuffer._64B(data);
         }
 
         public override async Task ProcessRequestAsync(Packet e)
         {
-            byte[] data = e._n0A();
+            byte[] data = e._W9e();
             if (_cipherFilter != null)
                 data = _cipherFilter._ecd(data);
             await SendPayloadAsync(data).ConfigureAwait(false);
@@ -234,12 +234,12 @@ namespace FileTransfer
 
         public override async Task RecoverAsync(Packet e)
         {
-            int dataType = e._6H();
+            int dataType = e._5Ad();
             // Only extended data type 1 is passed on as output; any other type is reported as
             // error 304.
             if (dataType == 1)
             {
-                byte[] data = e._n0A();
+                byte[] data = e._W9e();
                 if (_cipherFilter != null)
                     data = _cipherFilter._ecd(data);
                 await SendDataAsync(data).ConfigureAwait(false);

@@ -67,7 +67,7 @@ namespace FileTransfer
 				// copy.
 				_iv = new byte[8];
 				_ivLength = 8;
-				CollectionHelper._QmE(iv, 0, _iv, 0, iv.Length);
+				CollectionHelper.BlockCopy(iv, 0, _iv, 0, iv.Length);
 			}
 
 			status = ChecksumTypes._JfE(out _algorithmHandle, "3DES", (char[])null, 0);
@@ -81,26 +81,26 @@ namespace FileTransfer
 
 			if (mode == CipherMode.CBC)
 			{
-				chainingMode = Encoding.Unicode.GetBytes(ChecksumTypes._OKB);
+				chainingMode = Encoding.Unicode.GetBytes(ChecksumTypes.ChainModeCbc);
 			}
 			else if (mode == CipherMode.ECB)
 			{
-				chainingMode = Encoding.Unicode.GetBytes(ChecksumTypes._q4D);
+				chainingMode = Encoding.Unicode.GetBytes(ChecksumTypes.ChainModeEcb);
 			}
 			else if (mode == CipherMode.CFB)
 			{
-				chainingMode = Encoding.Unicode.GetBytes(ChecksumTypes._98d);
+				chainingMode = Encoding.Unicode.GetBytes(ChecksumTypes.ChainModeCfb);
 			}
 			else if (mode == (CipherMode)6)
 			{
-				chainingMode = Encoding.Unicode.GetBytes(ChecksumTypes._q4D);
+				chainingMode = Encoding.Unicode.GetBytes(ChecksumTypes.ChainModeEcb);
 			}
 			else
 			{
 				throw new SshException(1001, "Invalid cipher mode.");
 			}
 
-			ChecksumTypes._tvF(_algorithmHandle, ChecksumTypes._odF, chainingMode);
+			ChecksumTypes.SetProperty(_algorithmHandle, ChecksumTypes.ChainingModeProperty, chainingMode);
 
 			if (mode == CipherMode.CFB)
 			{
@@ -109,7 +109,7 @@ namespace FileTransfer
 				_blockSize = feedbackSize / 8;
 				byte[] blockLengthBytes = BitConverter.GetBytes(_blockSize);
 
-				status = ChecksumTypes._OUc(_algorithmHandle, ChecksumTypes._vzE, blockLengthBytes, 0);
+				status = ChecksumTypes.SetPropertyValue(_algorithmHandle, ChecksumTypes.MessageBlockLengthProperty, blockLengthBytes, 0);
 				// When the provider rejects the message block length, only a full 8-byte block
 				// throws; other sizes carry on with the provider's default.
 				if (status == -1073741637)
@@ -130,25 +130,25 @@ namespace FileTransfer
 			}
 			ReleaseKey();
 
-			int keyObjectLength = BitConverter.ToInt32(ChecksumTypes._rqe(_algorithmHandle, ChecksumTypes._wzC), 0);
+			int keyObjectLength = BitConverter.ToInt32(ChecksumTypes.GetProperty(_algorithmHandle, ChecksumTypes.ObjectLengthProperty), 0);
 			// The native key object memory must outlive the key handle, so it is kept in a field
 			// and not freed here.
 			_keyObject = Marshal.AllocHGlobal(keyObjectLength);
 
 			// Blob layout: header bytes, a 4-byte field whose first byte is 1, a 4-byte key
 			// length, then the key. A 24-byte key with an 8-byte header gives 8+4+4+24 = 40 bytes.
-			byte[] keyBlob = new byte[ChecksumTypes._gB.Length + 4 + 4 + key.Length];
+			byte[] keyBlob = new byte[ChecksumTypes.KeyDataBlobHeader.Length + 4 + 4 + key.Length];
 
 			int offset = 0;
-			CollectionHelper._QmE(ChecksumTypes._gB, 0, keyBlob, offset, ChecksumTypes._gB.Length);
-			offset += ChecksumTypes._gB.Length;
+			CollectionHelper.BlockCopy(ChecksumTypes.KeyDataBlobHeader, 0, keyBlob, offset, ChecksumTypes.KeyDataBlobHeader.Length);
+			offset += ChecksumTypes.KeyDataBlobHeader.Length;
 			keyBlob[offset] = 1;
 			offset += 4;
-			CollectionHelper._QmE(BitConverter.GetBytes((int)key.Length), 0, keyBlob, offset, 4);
+			CollectionHelper.BlockCopy(BitConverter.GetBytes((int)key.Length), 0, keyBlob, offset, 4);
 			offset += 4;
-			CollectionHelper._QmE(key, 0, keyBlob, offset, key.Length);
+			CollectionHelper.BlockCopy(key, 0, keyBlob, offset, key.Length);
 
-			status = (int)ChecksumTypes._z0d(_algorithmHandle, IntPtr.Zero, ChecksumTypes._Zpc, out _keyHandle, _keyObject, keyObjectLength, keyBlob, keyBlob.Length, 0);
+			status = (int)ChecksumTypes.ImportKey(_algorithmHandle, IntPtr.Zero, ChecksumTypes.KeyDataBlobType, out _keyHandle, _keyObject, keyObjectLength, keyBlob, keyBlob.Length, 0);
 			if (status != 0)
 			{
 				throw new SshException(1004, "Cannot import key. Error code: " + status.ToString());
@@ -229,7 +229,7 @@ namespace FileTransfer
 					outputChunk = new byte[chunkLength];
 				}
 
-				status = ChecksumTypes._NHB(_keyHandle, inputChunk, chunkLength, IntPtr.Zero, _iv, _ivLength, outputChunk, outputChunk.Length, out written, 0);
+				status = ChecksumTypes.BCryptEncrypt(_keyHandle, inputChunk, chunkLength, IntPtr.Zero, _iv, _ivLength, outputChunk, outputChunk.Length, out written, 0);
 				if (status != 0)
 				{
 					throw new SshException(1005, "Encrypt Error: " + status.ToString());
@@ -253,7 +253,7 @@ namespace FileTransfer
 				Array.Copy(input, inputOffset, inputChunk, 0, remainder);
 				PaddingHelper.PadBlock(inputChunk, remainder, DefaultBlockSize - remainder, _paddingMode);
 
-				status = ChecksumTypes._NHB(_keyHandle, inputChunk, inputChunk.Length, IntPtr.Zero, _iv, _ivLength, inputChunk, inputChunk.Length, out written, 0);
+				status = ChecksumTypes.BCryptEncrypt(_keyHandle, inputChunk, inputChunk.Length, IntPtr.Zero, _iv, _ivLength, inputChunk, inputChunk.Length, out written, 0);
 				if (status != 0)
 				{
 					throw new SshException(1005, "Encrypt Error: " + status.ToString());
@@ -308,7 +308,7 @@ namespace FileTransfer
 					outputChunk = new byte[chunkLength];
 				}
 
-				status = ChecksumTypes._pqE(_keyHandle, inputChunk, chunkLength, IntPtr.Zero, _iv, _ivLength, outputChunk, outputChunk.Length, out written, 0);
+				status = ChecksumTypes.BCryptDecrypt(_keyHandle, inputChunk, chunkLength, IntPtr.Zero, _iv, _ivLength, outputChunk, outputChunk.Length, out written, 0);
 				if (status != 0)
 				{
 					throw new SshException(1005, "Decrypt Error: " + status.ToString());

@@ -66,7 +66,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
   public void SetCertificateSegment(byte[] o,int os,int oct)
   {
-    _riD = (o == null) ? null : StringHelper._G9E(o, os, oct);
+    _riD = (o == null) ? null : StringHelper.SubArray(o, os, oct);
     int store_type = _xZd;
 
     // A null or empty array closes the current store and returns early. SetChannelInfo is not
@@ -77,7 +77,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
       return;
     }
 
-    SetChannelInfo(store_type,_riD,_gfA);
+    SetChannelInfo(store_type,_riD,Password);
   }
 
   public override byte[] GetCertificateData()
@@ -87,18 +87,18 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
   public void SetAlias(string cert_store_password)
   {
-    _gfA = cert_store_password;
+    Password = cert_store_password;
   }
 
   public string GetAlias()
   {
     // A null password reads back as an empty string.
-    if (_gfA == null)
+    if (Password == null)
     {
       return "";
     }
 
-    return _gfA;
+    return Password;
   }
 
   public void SetOpenFlags(uint flags)
@@ -140,7 +140,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     if (store_type == 0x04 || store_type == 0x05) {
       //MemoryStore and UserDirStore not on Win
       string message = "Functionality not available: cannot open certificate store type \"" + store_type + "\" in Windows.";
-      throw new SshException(_3Kb, message);
+      throw new SshException(_NGb, message);
     }
 
     // A null o skips opening, which leaves StoreHandle at zero from the reset above.
@@ -170,7 +170,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
           if (os_version.Platform == PlatformID.WinCE && os_version.Version.Major < 5)
           {
             string exMessage = "Functionality not available: PFX stores are not supported on Windows CE before version 5.0.";
-            throw new SshException(_3Kb, exMessage);
+            throw new SshException(_NGb, exMessage);
           }
 
           byte[] bpfx = o;
@@ -204,7 +204,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     // lookups see the requested type.
     _xZd = store_type;
     _riD = o;
-    _gfA = store_password;
+    Password = store_password;
   }//end OpenStoreCore
 
   public override CertificateInfo GetChannelDescriptor(string subject)
@@ -227,12 +227,12 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
   protected internal override CertificateInfo FindCertificate(string issuer_dn, string serial_number, string thumbprint, byte[] skid, string subject)
   {
-    _kbf = thumbprint;
+    Alias = thumbprint;
     SubjectKeyId = StringHelper._O1B(skid);
 
     if (_xZd >= 6)
     {//These store types are not implemented in our crypto library
-      return base.FindCertificate(issuer_dn, serial_number, _kbf, SubjectKeyId, subject);
+      return base.FindCertificate(issuer_dn, serial_number, Alias, SubjectKeyId, subject);
     }
 
     // A non-empty subject takes priority over every other criterion. Otherwise the issuer and
@@ -242,7 +242,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
       _certContext = CertLib.FindCertThumbprint(StoreHandle, subject_bytes);
       return BuildCertificateInfo(_certContext);
     }
-    _certContext = FindCertificateHandle(issuer_dn, serial_number, _kbf, SubjectKeyId);
+    _certContext = FindCertificateHandle(issuer_dn, serial_number, Alias, SubjectKeyId);
     return BuildCertificateInfo(_certContext);
   }//end FindCertificate
 
@@ -287,23 +287,23 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
     byte[] cert_data = CertLib.GetDEREncoded(cert);
 
-    temp_certificate._n0b(cert_data);
-    temp_certificate._zNd(CertLib.GetEffectiveDate(cert));
-    temp_certificate._qPc(CertLib.GetExpirationDate(cert));
-    temp_certificate._2WC(ReadExtensions(cert));
-    temp_certificate._6fC(CertLib.GetIssuer(cert));
-    temp_certificate._H9C(CertificateBuilder.EncodeBytes(CertLib.GetIssuerAsn(cert), true));
-    temp_certificate._DLA(CertLib.GetPublicKeyAlgorithm(cert));
-    temp_certificate._ln(CertLib.GetPublicKeyLength(cert));
-    temp_certificate._djF(CertLib.GetSerialNumber(cert));
-    temp_certificate._NDD(CertLib.GetSignatureAlgorithm(cert));
-    temp_certificate._C4B(CertLib.GetSubject(cert));
-    temp_certificate._1RD(CertificateBuilder.EncodeBytes(CertLib.GetSubjectAsn(cert), true));
-    temp_certificate._f3e(CertificateBuilder.ComputeSignatureText("MD5", cert_data));
-    temp_certificate._Ype(CertificateBuilder.ComputeSignatureText("SHA1", cert_data));
-    temp_certificate._Cef(CertificateBuilder.ComputeSignatureText("SHA256", cert_data));
+    temp_certificate.SetEncoded(cert_data);
+    temp_certificate.SetEffectiveDate(CertLib.GetEffectiveDate(cert));
+    temp_certificate.SetExpirationDate(CertLib.GetExpirationDate(cert));
+    temp_certificate.SetExtensions(ReadExtensions(cert));
+    temp_certificate.SetIssuer(CertLib.GetIssuer(cert));
+    temp_certificate.SetIssuerX500(CertificateBuilder.EncodeBytes(CertLib.GetIssuerAsn(cert), true));
+    temp_certificate.SetKeyAlgorithm(CertLib.GetPublicKeyAlgorithm(cert));
+    temp_certificate.SetKeySize(CertLib.GetPublicKeyLength(cert));
+    temp_certificate.SetSerialNumber(CertLib.GetSerialNumber(cert));
+    temp_certificate.SetSignatureAlgorithm(CertLib.GetSignatureAlgorithm(cert));
+    temp_certificate.SetAlias(CertLib.GetSubject(cert));
+    temp_certificate.SetSubjectX500(CertificateBuilder.EncodeBytes(CertLib.GetSubjectAsn(cert), true));
+    temp_certificate.SetMd5Thumbprint(CertificateBuilder.ComputeSignatureText("MD5", cert_data));
+    temp_certificate.SetSha1Thumbprint(CertificateBuilder.ComputeSignatureText("SHA1", cert_data));
+    temp_certificate.SetSha256Thumbprint(CertificateBuilder.ComputeSignatureText("SHA256", cert_data));
     temp_certificate._VAF(CertLib.GetVersion(cert));
-    temp_certificate._Ovd(CertLib.GetFriendlyName(cert));
+    temp_certificate.SetSource(CertLib.GetFriendlyName(cert));
 
     return temp_certificate;
   }
@@ -405,7 +405,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
   private byte[] ReverseSegment(byte[] pByte, int idx, int length)
   {
-    byte[] ret = StringHelper._G9E(pByte, idx, length);
+    byte[] ret = StringHelper.SubArray(pByte, idx, length);
     // The reversed copy leaves pByte itself unchanged.
     Array.Reverse(ret);
     return ret;
@@ -537,7 +537,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
       byte[] pem_cert = CertLib.GetDEREncoded(cert_accessor);
       pem_cert = StringHelper._VGb(pem_cert, "CERTIFICATE");
-      await callback._8hc(pem_cert, subjectDN, issuerDN, serialNumber, matchedPrivateKey > 0, token);
+      await callback.AddCertificateAsync(pem_cert, subjectDN, issuerDN, serialNumber, matchedPrivateKey > 0, token);
     }
   }//end SendRequestAsync
 
@@ -551,7 +551,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     //get the cert in DER format (this SDK's required format as input)
     CertificateRequest request = new CertificateRequest();
     byte[] der_cert = CertLib.GetDEREncoded(GetNativeHandle());
-    request._F8C(der_cert);
+    request.Decode(der_cert);
     string private_key_container = GetChannelName("");
     byte[] private_key_blob = LicenseChecker._gtC;
     try
@@ -559,7 +559,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
       CertificateBuilder.GetKeyAlgorithmName(GetKeyAlgorithm());
       // If the key cannot be exported, the request is still packaged, with a null key pair in
       // place of the exported one.
-      private_key_blob = KeyProvider._Zwd(private_key_container, "Microsoft Software Key Storage Provider", CertificateBuilder.GetKeyAlgorithmName(GetKeyAlgorithm()), "");
+      private_key_blob = KeyProvider.ExportKey(private_key_container, "Microsoft Software Key Storage Provider", CertificateBuilder.GetKeyAlgorithmName(GetKeyAlgorithm()), "");
     }
     catch (Exception)
     {
@@ -576,24 +576,24 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     byte[] key_blob = CertificateBuilder.ToPkcs8(kp);
     // Flag 32 is set only when the current store type is 1.
     uint flags = (this._xZd == 1) ? 32u : 0u;
-    int keyUsage = kp._EwF() ? 2 : 1;
+    int keyUsage = kp._6Sd() ? 2 : 1;
     IntPtr certContext = WinSSL.CertCreateCertificateContext(65537, certBytes, certBytes.Length);
     PlatformKeyContainer props = new PlatformKeyContainer();
     // Sixteen bytes from CipherTransform give the key container its name.
     byte[] keyName = CipherTransform._Wye(16);
-    props._ylB(keyName);
-    props._yBA();
+    props.AppendHex(keyName);
+    props.MakeUpperCase();
     // The key storage provider property is set on the certificate context before the key is
     // imported and the certificate is added to the store.
-    CertMgrLib.CertSetCertificateContextProperty(props._ueD(), curKeyStorageProv, 0, 0, certContext);
-    KeyProvider._8UD(props._ueD(), key_blob, flags, keyUsage, curKeyStorageProv, CertificateBuilder.GetKeyAlgorithmName(kp._zuC), certStorePassword);
+    CertMgrLib.CertSetCertificateContextProperty(props._8md(), curKeyStorageProv, 0, 0, certContext);
+    KeyProvider.StoreKey(props._8md(), key_blob, flags, keyUsage, curKeyStorageProv, CertificateBuilder.GetKeyAlgorithmName(kp._oS), certStorePassword);
     AddCertificateToStore(certContext, storeType);
   }
 
   public CertificateFileReader CreateRequestResult(CertificateRequest request, string hashAlgorithm, string keyAlgorithm, string keyPassword, string encryptionAlgorithm, string macAlgorithm)
   {
     string curKeyStorageProv = "Microsoft Platform Crypto Provider";
-    KeyHandle key_pair = CertificateBuilder.FromPkcs8(KeyProvider._Zwd(GetChannelName(""), curKeyStorageProv, keyAlgorithm, keyPassword));
+    KeyHandle key_pair = CertificateBuilder.FromPkcs8(KeyProvider.ExportKey(GetChannelName(""), curKeyStorageProv, keyAlgorithm, keyPassword));
     byte[] pfx = CertificateBuilder.ExportPfx(request, hashAlgorithm, key_pair, null, encryptionAlgorithm, macAlgorithm);
     CertificateFileReader result = new CertificateFileReader();
     CertificateBuilder.StoreCertificate(result, pfx, hashAlgorithm);
@@ -609,8 +609,8 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
   {
     // The issuer's thumbprint and key id are stored here because SignCertificate later looks up
     // the issuer certificate with them.
-    _kbf = issuer._osA();
-    SubjectKeyId = issuer._XQf();
+    Alias = issuer._3pc();
+    SubjectKeyId = issuer.ToPem();
     _certificateManager = issuer;
     CreateCertificate(subject, serial_number, not_before, valid_days, hash_algorithm, key_length, false, key_algorithm);
   }
@@ -745,10 +745,10 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
     //Find the issuer certificate based on the thumbprint or SKID
 
-    WindowsCertificate issuer_store = (_certificateManager != null ? _certificateManager._F6d() as WindowsCertificate : this);
+    WindowsCertificate issuer_store = (_certificateManager != null ? _certificateManager.GetCertificateStore() as WindowsCertificate : this);
     IntPtr issuer_context = IntPtr.Zero;
     if (issuer_store != null) 
-      issuer_context = issuer_store.FindCertificateHandle("", "", this._kbf, this.SubjectKeyId);
+      issuer_context = issuer_store.FindCertificateHandle("", "", this.Alias, this.SubjectKeyId);
 
     // Signing needs both an issuer context and its certificate info. Missing either ends in error
     // 144 before any key is touched.
@@ -846,11 +846,11 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     if (this._certContext == IntPtr.Zero && this._xZd >= 6)
     { //These store types are not implemented in our crypto lib
         CertificateRecord match = null;
-        for (int i = 0; i < this._RKC.Count; i++) 
+        for (int i = 0; i < this.Certificates.Count; i++) 
         {
-            CertificateRecord record = (CertificateRecord)this._RKC._TvB(i);
-            string thumbprint = CertificateBase._eUF(record._qRe);
-            if (thumbprint.Equals(this._kbf))
+            CertificateRecord record = (CertificateRecord)this.Certificates.GetAt(i);
+            string thumbprint = CertificateBase.GetSubjectName(record.Certificate);
+            if (thumbprint.Equals(this.Alias))
             {
                 match = record;
                 break;
@@ -859,8 +859,8 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
         if (match != null)
         {
-          this._certContext = CreateCertificateContext(this._An(match._qRe));
-          this.SetNativeHandle(this.FindHandleBySubject(CertificateBase._eUF(match._qRe)));
+          this._certContext = CreateCertificateContext(this.GetRawCertificate(match.Certificate));
+          this.SetNativeHandle(this.FindHandleBySubject(CertificateBase.GetSubjectName(match.Certificate)));
         }
     }
 

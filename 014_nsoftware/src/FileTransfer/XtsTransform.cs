@@ -34,8 +34,8 @@ namespace FileTransfer
             buffer = new byte[BlockSize];
             // The round count comes from the data-key schedule and is reused for the tweak
             // encryption, which assumes both halves are the same length.
-            rounds = AesBlockCipher._65c(key, 0, half, encryptKeySchedule, decryptKeySchedule);
-            AesBlockCipher._65c(key, half, half, tweakKeySchedule, unusedSchedule);
+            rounds = AesBlockCipher.ExpandKey(key, 0, half, encryptKeySchedule, decryptKeySchedule);
+            AesBlockCipher.ExpandKey(key, half, half, tweakKeySchedule, unusedSchedule);
 		}
 
 		/* Create an instance, determine IsEncrypt. */
@@ -114,8 +114,8 @@ namespace FileTransfer
 		{
             // The sector number is written into the 16-byte tweak block, which is then
             // AES-encrypted with the tweak key.
-            StringHelper._BJA(sectorNumber, tweak, 0, BlockSize);
-            AesBlockCipher._71E(tweak, tweakKeySchedule, rounds);
+            StringHelper.WriteInt64(sectorNumber, tweak, 0, BlockSize);
+            AesBlockCipher.EncryptBlock(tweak, tweakKeySchedule, rounds);
 		}
 
 		/// <summary>
@@ -140,9 +140,9 @@ namespace FileTransfer
 		private void CipherBuffer()
         {
             if (isEncrypt)
-                AesBlockCipher._71E(buffer, encryptKeySchedule, rounds);
+                AesBlockCipher.EncryptBlock(buffer, encryptKeySchedule, rounds);
             else
-                AesBlockCipher._P5E(buffer, decryptKeySchedule, rounds);
+                AesBlockCipher.EncryptBlock(buffer, decryptKeySchedule, rounds);
 		}
 
 		/// <summary>

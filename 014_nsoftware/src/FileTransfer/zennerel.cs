@@ -87,12 +87,12 @@ namespace FileTransfer
 
 		public override void GenerateKey()
 		{
-			base._DRd(RandomBytes._NTF(this.KeySizeValue / 8));
+			base.SetKey(RandomBytes.GetBytes(this.KeySizeValue / 8));
 		}
 
 		public override void GenerateIV()
 		{
-			base._nYC(RandomBytes._NTF(this.BlockSizeValue / 8));
+			base.SetIV(RandomBytes.GetBytes(this.BlockSizeValue / 8));
 		}
 
 		public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV)

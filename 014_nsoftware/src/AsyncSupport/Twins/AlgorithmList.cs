@@ -12,7 +12,5 @@ namespace CertificateModel
 	partial class AlgorithmList
 	{
 		public object Get(int index) { return GetAt(index); }
-		public void _iIf(object item, int index) { InsertAt(item, index); }
-		public object _TvB(int index) { return GetAt(index); }
 	}
 }

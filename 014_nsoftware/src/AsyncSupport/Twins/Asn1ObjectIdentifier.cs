@@ -6,7 +6,5 @@ namespace AeadCiphers
 	partial class Asn1ObjectIdentifier
 	{
 		public string Id { get { return Identifier; } set { Identifier = value; } }
-		public string _hZE { get { return Oid; } set { Oid = value; } }
-		public void _3GA(bool value) { SetPresent(value); }
 	}
 }

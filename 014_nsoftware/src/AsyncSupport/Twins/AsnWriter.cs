@@ -10,10 +10,5 @@ namespace FileTransfer
 	{
 		public static bool IsValidSequence(byte[] data) { return _pxD(data); }
 		public byte[] ReadOctetString() { return GetOctets(); }
-		public byte[] _PRD() { return ReadValue(); }
-		public int _eYB() { return ReadInteger(); }
-		public byte[] _glc() { return ReadBitString(); }
-		public bool _hOb() { return IsAtEnd(); }
-		public string _zYc() { return ReadObjectIdentifier(); }
 	}
 }

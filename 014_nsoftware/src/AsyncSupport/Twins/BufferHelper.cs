@@ -14,19 +14,12 @@ namespace AeadCiphers
 		public static void WriteLong(long value, byte[] buffer, int offset, int length) { WriteInteger(value, buffer, offset, length); }
 		public static string[] _25c(string s, string delimiter) { return Split(s, delimiter); }
 		public static string[] _25c(string s, string delimiter, bool trim) { return Split(s, delimiter, trim); }
-		public static void _BJA(long value, byte[] buffer, int offset, int length) { WriteInt64(value, buffer, offset, length); }
 		public static string _EWD(string separator, string[] items) { return Join(separator, items); }
 		public static string _EWD(string[] items, string separator) { return Join(items, separator); }
-		public static byte[] _G9E(byte[] data, int offset, int length) { return SubArray(data, offset, length); }
 		public static byte[] _JSE(long value) { return LongToBytes(value); }
 		public static byte[] _JSE(long value, int length) { return LongToBytes(value, length); }
-		public static byte[] _NPA(byte[] a, byte[] b) { return Concat(a, b); }
-		public static string[] _QLf(ObjectList list) { return ToStringArray(list); }
-		public static byte[] _RpF(int length) { return EncodeLength(length); }
 		public static byte[] _ahE(int value) { return IntToBytes(value); }
 		public static byte[] _ahE(int value, int length) { return IntToBytes(value, length); }
-		public static bool _i4e(string a, string b) { return EqualsIgnoreCase(a, b); }
-		public static uint _uOD(byte[] data) { return ReadUInt32(data); }
 		public static long ToInt64(byte[] data, int offset, int length) { return ReadBigEndian(data, offset, length); }
 		public static string ToHexString(byte[] data) { return _OiC(data); }
 		public static string AsciiToString(byte[] b) { return AeadCiphers.BufferHelper._5Ib(b); }

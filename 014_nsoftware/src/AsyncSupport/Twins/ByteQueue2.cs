@@ -14,9 +14,6 @@ namespace AeadCiphers
 	partial class ByteQueue2
 	{
 		public static bool AreEqual(byte[] a, int aOffset, byte[] b, int bOffset, int length) { return RangeEquals(a, aOffset, b, bOffset, length); }
-		public byte[] _4JC() { return _u0(); }
-		public int _OUb() { return _6aD(); }
-		public byte[] _OyB() { return GetBuffer(); }
 		public void _XuE(byte[] source) { Append(source); }
 		public void _XuE(byte[] source, int offset, int length) { Append(source, offset, length); }
 		public static int _0QE(byte[] data, byte[] pattern) { return AeadCiphers.ByteQueue2.IndexOf(data, pattern); }

@@ -7,6 +7,5 @@ namespace AeadCiphers
 	partial class CertificateSink
 	{
 		public Task WriteCertificateAsync(byte[] encoded, string subject, string issuer, string serialNumber, bool hasPrivateKey, CancellationToken cancellationToken) { return AddCertificateAsync(encoded, subject, issuer, serialNumber, hasPrivateKey, cancellationToken); }
-		public Task _8hc(byte[] encoded, string subject, string issuer, string serialNumber, bool hasPrivateKey, CancellationToken cancellationToken) { return AddCertificateAsync(encoded, subject, issuer, serialNumber, hasPrivateKey, cancellationToken); }
 	}
 }

@@ -8,6 +8,5 @@ namespace AeadCiphers
 		public byte[] Data { get { return content; } set { content = value; } }
 		public int Tag { get { return expectedTag; } set { expectedTag = value; } }
 		public byte[] Bytes { get { return RawValue; } }
-		public void _3GA(bool value) { SetPresent(value); }
 	}
 }

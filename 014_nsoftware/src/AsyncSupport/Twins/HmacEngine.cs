@@ -10,11 +10,9 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of HmacEngine.</summary>
 	partial class HmacEngine
 	{
-		public void _4v(string name, byte[] key) { Initialize(name, key); }
 		public void _AX(byte[] data, bool final) { Update(data, final); }
 		public void _AX(byte[] data, int offset, int count, bool final) { Update(data, offset, count, final); }
 		public void _UMc(byte[] data, bool final) { Update(data, final); }
 		public void _UMc(byte[] data, int offset, int count, bool final) { Update(data, offset, count, final); }
-		public byte[] _fbb() { return GetMac(); }
 	}
 }

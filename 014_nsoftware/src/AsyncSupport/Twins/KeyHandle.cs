@@ -9,9 +9,7 @@ namespace AeadCiphers
 	partial class KeyHandle
 	{
 		public bool HasCertificate() { return IsCertificate(); }
-		public bool _EwF() { return _6Sd(); }
 		public ref RSAParameters _TZD { get { return ref RsaParameters; } }
 		public ref DSAParameters _grd { get { return ref DsaParameters; } }
-		public int _zuC { get { return _oS; } set { _oS = value; } }
 	}
 }

@@ -11,7 +11,5 @@ namespace AeadCiphers
 	static partial class RandomGenerator
 	{
 		public static byte[] Generate(int count) { return GetBytes(count); }
-		public static void _KMD(byte[] buffer, int offset, int count) { _HvD(buffer, offset, count); }
-		public static byte[] _NTF(int count) { return GetBytes(count); }
 	}
 }

@@ -10,8 +10,6 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of SignatureCodec.</summary>
 	static partial class SignatureCodec
 	{
-		public static bool _DKB(byte[] signature, SignatureComponents components) { return TryDecode(signature, components); }
-		public static byte[] _NKE(byte[] r, byte[] s) { return Encode(r, s); }
 		public static void NormalizeDsa(ref DSAParameters p) { AeadCiphers.SignatureCodec._IHB(ref p); }
 		public static void NormalizeRsa(ref RSAParameters p) { AeadCiphers.SignatureCodec._AWD(ref p); }
 	}

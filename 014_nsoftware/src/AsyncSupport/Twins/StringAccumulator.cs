@@ -12,7 +12,5 @@ namespace CertificateModel
 	partial class StringAccumulator
 	{
 		public string GetString() { return _SHC(); }
-		public string _SCc() { return _SHC(); }
-		public HexDumpBuilder _quA(string text) { return _ruc(text); }
 	}
 }

@@ -12,6 +12,5 @@ namespace AeadCiphers
 	partial class TbsCertificateValue
 	{
 		public DerValue KeyUsage { get { return Extensions; } set { Extensions = value; } }
-		public X509NameValue _wVB { get { return _AnB; } }
 	}
 }

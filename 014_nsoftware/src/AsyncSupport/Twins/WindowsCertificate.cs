@@ -18,8 +18,6 @@ namespace FileTransfer
 	/// </summary>
 	partial class WindowsCertificate
 	{
-		public byte[] _An(CertificateInfo2 certificate) { return GetRawCertificate(certificate); }
-		public CertificateModel.AlgorithmList _RKC { get { return Certificates; } set { Certificates = value; } }
 
 		/// <summary>Open-existing flag of the system store open call.</summary>
 		private const int OpenExistingFlag = 0x4000;
@@ -50,7 +48,7 @@ namespace FileTransfer
 			IntPtr handle = CertLib.FindCert(StoreHandle, name, null, false);
 			if (handle == IntPtr.Zero) throw new SshException(272, "No matching certificate found in the certificate store.");
 			X509Certificate2 x509 = CertLib.Cert(handle).Certificate;
-			if (includePrivateKey && x509.HasPrivateKey) return x509.Export(X509ContentType.Pkcs12, _gfA ?? "");
+			if (includePrivateKey && x509.HasPrivateKey) return x509.Export(X509ContentType.Pkcs12, Password ?? "");
 			return x509.RawData;
 		}
 
