@@ -60,7 +60,7 @@ public class CertMgrCertChainEventArgs : AsyncEventArgs  {
 	public string CertEncoded {
 		// Decoded on every read rather than cached, so each access of CertEncoded converts
 		// CertEncodedB again using the Charset held by this instance.
-		get { return CertificateModel.TextConverter._kHF(CertEncodedB, Charset); }
+		get { return CertificateModel.TextConverter.BytesToString(CertEncodedB, Charset); }
 	}
 
 	/// <summary>
@@ -137,7 +137,7 @@ public class CertMgrCertListEventArgs : AsyncEventArgs  {
 	public string CertEncoded {
 		// Decoded on every read from CertEncodedB with this instance's Charset, so the text and
 		// the bytes always describe the same certificate.
-		get { return CertificateModel.TextConverter._kHF(CertEncodedB, Charset); }
+		get { return CertificateModel.TextConverter.BytesToString(CertEncodedB, Charset); }
 	}
 
 	/// <summary>

@@ -72,7 +72,6 @@ namespace CertificateModel
 	{
 		/// <summary>Milliseconds since 1970-01-01 UTC.</summary>
 		public static long Now() { return ScpIO.ArrayHelper.CurrentTimeMillis(); }
-		public static long _xSb() { return Now(); }
 		public static long GetTicks() { return Now(); }
 		public static long NowMilliseconds() { return Now(); }
 
@@ -89,7 +88,6 @@ namespace CertificateModel
 		public static string DecodeString(byte[] data, string charset) { return BytesToString(data, charset); }
 		public static string GetString(byte[] data, string charset) { return BytesToString(data, charset); }
 		public static string Decode(byte[] data, string charset) { return BytesToString(data, charset); }
-		public static string _kHF(byte[] data, string charset) { return BytesToString(data, charset); }
 		public static byte[] StringToBytes(string text, string charset) { return ScpIO.ByteTextConverter.StringToBytes(text, charset); }
 		public static byte[] Encode(string text, string charset) { return StringToBytes(text, charset); }
 	}
@@ -118,7 +116,6 @@ namespace CertificateModel
 			task.ContinueWith(t => { _ = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
 		}
 
-		public static void _F2(Task task) { Forget(task); }
 	}
 
 	/// <summary>Network defaults of the listeners.</summary>

@@ -13,12 +13,7 @@ namespace FileTransfer
 	/// </summary>
 	internal abstract partial class AeadCipherBase : AeadAlgorithmBase
 	{
-		protected KeySizes[] _YCc { get { return LegalTagSizesValue; } set { LegalTagSizesValue = value; } }
 
-		public void _n6D(int bits) { SetTagSize(bits); }
-		public int _fpA() { return GetTagSize(); }
-		public void _DRd(byte[] key) { SetKey(key); }
-		public void _nYC(byte[] iv) { SetIV(iv); }
 
 		public new virtual IEncryptionTransform CreateEncryptor(byte[] key, byte[] iv, byte[] aad) { return CreateEncryptorWithAad(key, iv, aad); }
 		public new virtual IEncryptionTransform CreateDecryptor(byte[] key, byte[] iv, byte[] aad, byte[] tag) { return CreateDecryptorWithTag(key, iv, aad, tag); }
@@ -43,11 +38,6 @@ namespace FileTransfer
 		{
 		}
 
-		protected byte[] _Z0f { get { return chainBlock; } set { chainBlock = value; } }
-		protected bool _nbc { get { return canReuseTransform; } set { canReuseTransform = value; } }
-		protected bool _5Ud { get { return canTransformMultipleBlocks; } set { canTransformMultipleBlocks = value; } }
-		protected bool _QUF { get { return processesDirectly; } set { processesDirectly = value; } }
-		protected CipherMode _FZd { get { return mode; } set { mode = value; } }
 
 		protected override void ComputeKeystream() { EncryptBlock(); }
 		protected virtual void EncryptBlock() { DecryptBlock(); }
@@ -83,11 +73,6 @@ namespace FileTransfer
 		{
 		}
 
-		protected byte[] _Z0f { get { return chainBlock; } set { chainBlock = value; } }
-		protected bool _nbc { get { return canReuseTransform; } set { canReuseTransform = value; } }
-		protected bool _5Ud { get { return canTransformMultipleBlocks; } set { canTransformMultipleBlocks = value; } }
-		protected bool _QUF { get { return processesDirectly; } set { processesDirectly = value; } }
-		protected CipherMode _FZd { get { return mode; } set { mode = value; } }
 
 		protected override void DecryptBlock() { EncryptBlock(); }
 		protected virtual void EncryptBlock() { ProcessDecryptBlock(); }
@@ -130,11 +115,6 @@ namespace FileTransfer
 	/// </summary>
 	internal abstract class SpongeHashAlgorithm : SpongeAlgorithm
 	{
-		protected int _nnd { get { return RateBytes; } set { RateBytes = value; } }
-		protected byte[] _WzE { get { return PendingInput; } set { PendingInput = value; } }
-		protected int _OSE { get { return PendingLength; } set { PendingLength = value; } }
-		protected ulong[][] _l9e { get { return Lanes; } set { Lanes = value; } }
-		protected void _NCc(byte[] block, int length) { AbsorbBlock(block, length); }
 
 		protected override byte[] HashFinal() { return SqueezeOutput(); }
 		protected abstract byte[] SqueezeOutput();

@@ -69,8 +69,6 @@ namespace AeadCiphers
 
 	internal abstract partial class DesAlgorithmBase
 	{
-		/// <summary>Sets odd parity on the eight DES key bytes at offset.</summary>
-		protected void _ysc(byte[] key, int offset) { SetOddParity(key, offset); }
 	}
 }
 

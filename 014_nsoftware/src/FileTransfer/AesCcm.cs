@@ -13,32 +13,32 @@ namespace FileTransfer
             LegalKeySizesValue = new System.Security.Cryptography.KeySizes[] {new System.Security.Cryptography.KeySizes(128, 256, 64)};
             // Allowed tag sizes run from 8 to 128 bits in 8-bit steps, and the default set just
             // below is 128 bits.
-            _YCc = new System.Security.Cryptography.KeySizes[] {new System.Security.Cryptography.KeySizes(8, 128, 8)};
+            LegalTagSizesValue = new System.Security.Cryptography.KeySizes[] {new System.Security.Cryptography.KeySizes(8, 128, 8)};
 			KeySizeValue = 256;
 			BlockSizeValue = 128;
 			FeedbackSizeValue = 128;
-            _n6D(128);
+            SetTagSize(128);
 		}
 
         public override IEncryptionTransform CreateEncryptor(byte[] key, byte[] iv, byte[] aad)
         {
-            return new CcmEncryptor(key, iv, aad, _fpA(), FeedbackSizeValue);
+            return new CcmEncryptor(key, iv, aad, GetTagSize(), FeedbackSizeValue);
         }
 
         public override IEncryptionTransform CreateDecryptor(byte[] key, byte[] iv, byte[] aad, byte[] tag)
         {
-            return new CcmDecryptor(key, iv, aad, tag, _fpA(), FeedbackSizeValue);
+            return new CcmDecryptor(key, iv, aad, tag, GetTagSize(), FeedbackSizeValue);
         }
 
         public override void GenerateKey()
 		{
-			_DRd(RandomBytes.GetBytes(KeySizeValue / 8));
+			SetKey(RandomBytes.GetBytes(KeySizeValue / 8));
 		}
 
 		public override void GenerateIV()
         {
 			// The 11-byte nonce leaves a 4-byte CCM length field.
-			_nYC(RandomBytes.GetBytes(11));
+			SetIV(RandomBytes.GetBytes(11));
 		}
 
 		/// <summary>
@@ -68,9 +68,9 @@ namespace FileTransfer
 			internal CcmEncryptor(byte[] key, byte[] iv, byte[] aad, int tagBits, int feedbackBits) : base(iv, 16, 16,
                 System.Security.Cryptography.CipherMode.CBC, System.Security.Cryptography.PaddingMode.None, feedbackBits)
 			{
-                _nbc = true;
-                _5Ud = true;
-                _QUF = true;
+                canReuseTransform = true;
+                canTransformMultipleBlocks = true;
+                processesDirectly = true;
 				parameters.nonce = iv;
 				parameters.key = key;
 				parameters.associatedData = aad;
@@ -115,9 +115,9 @@ namespace FileTransfer
 			internal CcmDecryptor(byte[] key, byte[] iv, byte[] aad, byte[] tag, int tagBits, int feedbackBits) : base(iv, 16, 16,
                 System.Security.Cryptography.CipherMode.CBC, System.Security.Cryptography.PaddingMode.None, feedbackBits)
 			{
-                _nbc = true;
-                _5Ud = true;
-                _QUF = true;
+                canReuseTransform = true;
+                canTransformMultipleBlocks = true;
+                processesDirectly = true;
                 parameters.nonce = iv;
                 parameters.key = key;
                 parameters.associatedData = aad;

@@ -15,32 +15,32 @@ namespace FileTransfer
             // 64-bit steps of CCM and OCB.
             LegalKeySizesValue = new System.Security.Cryptography.KeySizes[] { new System.Security.Cryptography.KeySizes(128, 256, 8) };
             // GCM tags are limited to 96 to 128 bits.
-            _YCc = new System.Security.Cryptography.KeySizes[] { new System.Security.Cryptography.KeySizes(96, 128, 8) };
+            LegalTagSizesValue = new System.Security.Cryptography.KeySizes[] { new System.Security.Cryptography.KeySizes(96, 128, 8) };
             KeySizeValue = 256;
             BlockSizeValue = 128;
             FeedbackSizeValue = 128;
-            _n6D(96);
+            SetTagSize(96);
         }
 
         public override void GenerateKey()
         {
-            _DRd(RandomBytes.GetBytes(KeySizeValue / 8));
+            SetKey(RandomBytes.GetBytes(KeySizeValue / 8));
         }
 
         public override void GenerateIV()
         {
             // The 12-byte nonce is the GCM size that uses the nonce directly as the counter base.
-            _nYC(RandomBytes.GetBytes(12));
+            SetIV(RandomBytes.GetBytes(12));
         }
 
         public override IEncryptionTransform CreateEncryptor(byte[] key, byte[] iv, byte[] aad)
         {
-            return new GcmEncryptor(key, iv, aad, _fpA(), FeedbackSizeValue);
+            return new GcmEncryptor(key, iv, aad, GetTagSize(), FeedbackSizeValue);
         }
 
         public override IEncryptionTransform CreateDecryptor(byte[] key, byte[] iv, byte[] aad, byte[] tag)
         {
-            return new GcmDecryptor(key, iv, aad, tag, _fpA(), FeedbackSizeValue);
+            return new GcmDecryptor(key, iv, aad, tag, GetTagSize(), FeedbackSizeValue);
         }
 
         internal class GcmEncryptor : CipherEncryptorBase, IEncryptionTransform
@@ -53,9 +53,9 @@ namespace FileTransfer
             internal GcmEncryptor(byte[] key, byte[] iv, byte[] aad, int tagBits, int feedbackBits)
                 : base(iv, 16, 16, System.Security.Cryptography.CipherMode.CBC, System.Security.Cryptography.PaddingMode.None, feedbackBits)
             {
-                _nbc = true;
-                _5Ud = true;
-                _QUF = true;
+                canReuseTransform = true;
+                canTransformMultipleBlocks = true;
+                processesDirectly = true;
                 state.RoundKeys = new uint[64];
                 this.iv = iv;
                 associatedData = aad;
@@ -75,7 +75,7 @@ namespace FileTransfer
 
             protected override void ResetState()
             {
-                _Z0f = ProcessKeystream(_Z0f);
+                chainBlock = ProcessKeystream(chainBlock);
             }
 
             protected byte[] ProcessKeystream(byte[] input)
@@ -146,9 +146,9 @@ namespace FileTransfer
             internal GcmDecryptor(byte[] key, byte[] iv, byte[] aad, byte[] tag, int tagBits, int feedbackBits)
                 : base(iv, 16, 16, System.Security.Cryptography.CipherMode.CBC, System.Security.Cryptography.PaddingMode.None, feedbackBits)
             {
-                _nbc = true;
-                _5Ud = true;
-                _QUF = true;
+                canReuseTransform = true;
+                canTransformMultipleBlocks = true;
+                processesDirectly = true;
                 state.RoundKeys = new uint[64];
                 this.iv = iv;
                 associatedData = aad;
@@ -167,7 +167,7 @@ namespace FileTransfer
 
             protected override void ResetState()
             {
-                _Z0f = ProcessKeystream(_Z0f);
+                chainBlock = ProcessKeystream(chainBlock);
             }
 
             protected byte[] ProcessKeystream(byte[] input)

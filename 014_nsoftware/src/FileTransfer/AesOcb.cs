@@ -14,31 +14,31 @@ namespace FileTransfer
         {
             LegalBlockSizesValue = new System.Security.Cryptography.KeySizes[] { new System.Security.Cryptography.KeySizes(128, 128, 0) };
             LegalKeySizesValue = new System.Security.Cryptography.KeySizes[] { new System.Security.Cryptography.KeySizes(128, 256, 64) };
-            _YCc = new System.Security.Cryptography.KeySizes[] { new System.Security.Cryptography.KeySizes(8, 128, 8) };
+            LegalTagSizesValue = new System.Security.Cryptography.KeySizes[] { new System.Security.Cryptography.KeySizes(8, 128, 8) };
             KeySizeValue = 256;
             BlockSizeValue = 128;
             FeedbackSizeValue = 128;
-            _n6D(96);
+            SetTagSize(96);
         }
 
         public override IEncryptionTransform CreateEncryptor(byte[] key, byte[] iv, byte[] aad)
         {
-            return new OcbEncryptor(key, iv, aad, _fpA(), FeedbackSizeValue);
+            return new OcbEncryptor(key, iv, aad, GetTagSize(), FeedbackSizeValue);
         }
 
         public override IEncryptionTransform CreateDecryptor(byte[] key, byte[] iv, byte[] aad, byte[] tag)
         {
-            return new OcbDecryptor(key, iv, aad, tag, _fpA(), FeedbackSizeValue);
+            return new OcbDecryptor(key, iv, aad, tag, GetTagSize(), FeedbackSizeValue);
         }
 
         public override void GenerateKey()
         {
-            _DRd(RandomBytes.GetBytes(KeySizeValue / 8));
+            SetKey(RandomBytes.GetBytes(KeySizeValue / 8));
         }
 
         public override void GenerateIV()
         {
-            _nYC(RandomBytes.GetBytes(11));
+            SetIV(RandomBytes.GetBytes(11));
         }
 
         /// <summary>
@@ -77,9 +77,9 @@ namespace FileTransfer
             internal OcbEncryptor(byte[] key, byte[] IV, byte[] AAD, int tagBits, int feedbackBits)
                 : base(IV, 16, 16, System.Security.Cryptography.CipherMode.CBC, System.Security.Cryptography.PaddingMode.None, feedbackBits)
             {
-                _nbc = true;
-                _5Ud = true;
-                _QUF = true;
+                canReuseTransform = true;
+                canTransformMultipleBlocks = true;
+                processesDirectly = true;
                 this.key = key;
 
                 // The key, nonce, associated data and tag length are all set up once here;
@@ -135,9 +135,9 @@ namespace FileTransfer
             internal OcbDecryptor(byte[] key, byte[] IV, byte[] AAD, byte[] tag, int tagBits, int feedbackBits)
                 : base(IV, 16, 16, System.Security.Cryptography.CipherMode.CBC, System.Security.Cryptography.PaddingMode.None, feedbackBits)
             {
-                _nbc = true;
-                _5Ud = true;
-                _QUF = true;
+                canReuseTransform = true;
+                canTransformMultipleBlocks = true;
+                processesDirectly = true;
                 this.key = key;
                 state.tag = tag;
 

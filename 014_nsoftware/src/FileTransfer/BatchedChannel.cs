@@ -163,7 +163,7 @@ namespace FileTransfer
 
                     if (data != null && data.Length > 0)
                         {
-                        await _xGe(data).ConfigureAwait(false);
+                        await WriteBytesAsync(data).ConfigureAwait(false);
                         }
                     }
                 catch (SshException ex)
@@ -173,7 +173,7 @@ namespace FileTransfer
                     if (ex._Suc() == 135)
                         {
                         active = false;
-                        sent = _Ec();
+                        sent = GetBytesWritten();
                         }
                     else
                         {
@@ -194,11 +194,11 @@ namespace FileTransfer
                         // the send was awaited stay queued.
                         if (sent == outgoing._6aD())
                             {
-                            outgoing._jhA();
+                            outgoing.Clear();
                             }
                         else
                             {
-                            outgoing._aAC(0, sent);
+                            outgoing.Remove(0, sent);
                             }
                         }
                     }
@@ -255,13 +255,13 @@ namespace FileTransfer
 			            {
                         // Removes only the bytes just written, keeping anything DeliverAsync
                         // appended during the write.
-                        incoming._aAC(0, count);
+                        incoming.Remove(0, count);
                         }
                     }
 
                 // Flow control: resume the peer once the incoming queue drops back below the
                 // limit. DeliverAsync uses the matching pause when the queue grows past it.
-                if (incoming._6aD() < bufferLimit && _7ee() && !_jX())
+                if (incoming._6aD() < bufferLimit && _7ee() && !IsReceiving())
                     {
                     await SetReceivingAsync(true).ConfigureAwait(false);
                     }
@@ -286,7 +286,7 @@ namespace FileTransfer
         public async Task SendAsync(byte[] data)
         {
             // Data offered when neither condition holds is dropped without error.
-            if ((_7ee() || _yOA()))
+            if ((_7ee() || IsConnecting()))
                 {
                 EnqueueOutgoing(data);
 
@@ -310,7 +310,7 @@ namespace FileTransfer
 
             // Flow control: ask the peer to pause once the incoming queue grows past the limit.
             // ProcessIncomingAsync resumes it later.
-            if (incoming._6aD() > bufferLimit && _7ee() && _jX())
+            if (incoming._6aD() > bufferLimit && _7ee() && IsReceiving())
                 {
                 await SetReceivingAsync(false).ConfigureAwait(false);
                 }

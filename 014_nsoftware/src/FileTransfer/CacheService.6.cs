@@ -6,7 +6,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
     {
         // With no attached host the request is dropped silently.
         if (host != null)
-            await host._Npc(key, location, label, options, overwrite, counts)
+            await host.FireDirCreateAsync(key, location, label, options, overwrite, counts)
                 .ConfigureAwait(false);
     }
 
@@ -23,14 +23,14 @@ internal partial class CacheService : SshSession2, ISftpOperations
                     GetProtocolMinor() > 2,
                     GetIsPasswordAuth()),
                 "Info",
-                _wkc())
+                GetCancellationToken())
                 .ConfigureAwait(false);
     }
 
     public async System.Threading.Tasks.Task HandleAttributesRequestAsync(Packet packet)
     {
         int handle = packet._5Ad();
-        string path = packet._SFB("UTF-8");
+        string path = packet.ReadString("UTF-8");
         FileInfoRecord attributes = new FileInfoRecord(packet, listStyle);
         int[] results = new int[1];
         // The callee reports its result through results[0], which is read only after the await
@@ -39,7 +39,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
             path,
             attributes,
             results,
-            _wkc())
+            GetCancellationToken())
             .ConfigureAwait(false);
         await ProcessRangeAsync(handle, results[0])
             .ConfigureAwait(false);
@@ -48,11 +48,11 @@ internal partial class CacheService : SshSession2, ISftpOperations
     public async System.Threading.Tasks.Task HandleOpenRequestAsync(Packet packet)
     {
         int handle = packet._5Ad();
-        string path = packet._SFB("UTF-8");
+        string path = packet.ReadString("UTF-8");
         string[] keys = new string[]
         { "" };
         int[] counts = new int[1];
-        await DeleteAsync(path, keys, counts, _wkc())
+        await DeleteAsync(path, keys, counts, GetCancellationToken())
             .ConfigureAwait(false);
         // A zero count means success, so the returned key goes back as the handle reply; any other
         // value is answered as a status.
@@ -60,7 +60,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
         {
             Packet reply = CreateBuffer(102);
             reply._bpD(handle);
-            reply._cCD(keys[0]);
+            reply.WriteString(keys[0]);
             await SendBufferAsync(reply)
                 .ConfigureAwait(false);
         }
@@ -72,7 +72,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
     public async System.Threading.Tasks.Task HandleListRequestAsync(Packet packet)
     {
         int session = packet._5Ad();
-        string table = packet._9ae();
+        string table = packet.ReadString();
         int[] status = new int[1];
         string[] names = new string[]
         { "" };
@@ -85,7 +85,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
         for (int index = 0; index < readTimeout; index ++ )
         {
             records[index] = new FileInfoRecord();
-            await ChmodAsync(table, names, records[index], status, _wkc())
+            await ChmodAsync(table, names, records[index], status, GetCancellationToken())
                 .ConfigureAwait(false);
             labels[index] = names[0];
             // Each entry records the host name as its source, whatever the callee returned for it.
@@ -117,9 +117,9 @@ internal partial class CacheService : SshSession2, ISftpOperations
     public async System.Threading.Tasks.Task HandleHandleRequestAsync(Packet packet)
     {
         int session = packet._5Ad();
-        string handleText = packet._9ae();
+        string handleText = packet.ReadString();
         int[] status = new int[1];
-        await SizeAsync(handleText, status, _wkc())
+        await SizeAsync(handleText, status, GetCancellationToken())
             .ConfigureAwait(false);
         await ProcessRangeAsync(session, status[0])
             .ConfigureAwait(false);

@@ -156,7 +156,7 @@ namespace FileTransfer
 				FilePath dirInfo = new FilePath(value);
 				try
 				{
-					value = dirInfo._RnD();
+					value = dirInfo.GetCanonicalPath();
 					// Trailing separators are dropped so later joins do not produce doubled
 					// separators.
 					if (value.EndsWith("\\", System.StringComparison.Ordinal) || value.EndsWith("/", System.StringComparison.Ordinal))
@@ -305,12 +305,12 @@ namespace FileTransfer
 			{
 				return null;
 			}
-			return this.host._DbF(this.username);
+			return this.host.GetChannel(this.username);
 		}
         
 		protected internal byte ReadByte(Packet aex)
 		{
-			return aex._6aB(0);
+			return aex.GetByteAt(0);
 		}
         
 		private Packet CreateBuffer(byte p)
@@ -329,13 +329,13 @@ namespace FileTransfer
 			// to the end of the packet without consuming anything. For example, "ab" then "c" take
 			// 4+2 + 4+1 = 11 bytes and give a count of 2.
 			int iNumNames = 0;
-			int iIndex = p._3wC();
+			int iIndex = p.GetPosition();
 			string[] extensions;
             
 			// Get the number of strings
-			while (iIndex < p._bPB())
+			while (iIndex < p.GetLength())
 			{
-				int u = p._amd(iIndex);
+				int u = p.GetInt32At(iIndex);
 				// Each entry takes its 4-byte length prefix plus its byte count.
 				iIndex += 4 + u;
 				++iNumNames;
@@ -349,7 +349,7 @@ namespace FileTransfer
 			// pass counted.
 			for (int i = 0; i < iNumNames; i++)
 			{
-				extensions[i] = p._SFB("UTF-8");
+				extensions[i] = p.ReadString("UTF-8");
 			}
             
 			return extensions;
@@ -370,7 +370,7 @@ namespace FileTransfer
 		private void WriteListingLine(Packet packet, FileInfoRecord info, string longName, string shortName)
 		{
 			// write short name of file
-			packet._atB(shortName, "UTF-8");
+			packet.WriteString(shortName, "UTF-8");
             
 			// write long name
 			// v3 protocol transfers a long name for display purposes
@@ -381,7 +381,7 @@ namespace FileTransfer
 				// fallback.
 				if (longName.Length > 0)
 				{
-					packet._atB(longName, "UTF-8");
+					packet.WriteString(longName, "UTF-8");
 				}
 				else
 				{
@@ -398,11 +398,11 @@ namespace FileTransfer
 						line = line + " " + ((info.GetGroupName().Length > 0)?info.GetGroupName():"0");
 						line = line + " " + info.GetFileSize().ToString();
                     
-						System.DateTime modified = new System.DateTime(DateTimeUtil._gre(info.GetChangeTime()));
+						System.DateTime modified = new System.DateTime(DateTimeUtil.ToTicks(info.GetChangeTime()));
 						// Age of the change time in milliseconds; ticks are 100 ns, so dividing by
 						// 10000 gives ms. A time in the future gives a negative age.
 						long age = (System.DateTime.Now.Ticks - modified.Ticks) / 10000L; // msecs
-						if (this.host != null && this.host._lld())
+						if (this.host != null && this.host.GetUnixStyleDateFormat())
 						{
 							// 15552000000 ms is 180 days (180 × 86400000). Entries older than
 							// that, or dated in the future, show the year instead of the time.
@@ -414,9 +414,9 @@ namespace FileTransfer
 							}
 						}
                     
-						line = line + " " + ChunkInfo._FLe(new System.DateTime(DateTimeUtil._gre(info.GetChangeTime())), dateFormat) + " " + shortName;
+						line = line + " " + ChunkInfo.Format(new System.DateTime(DateTimeUtil.ToTicks(info.GetChangeTime())), dateFormat) + " " + shortName;
 					}
-					packet._atB(line, "UTF-8");
+					packet.WriteString(line, "UTF-8");
 				}
 			}
 
@@ -549,7 +549,7 @@ namespace FileTransfer
 			// The window starts at the chunk size, 4096 bytes, matching fileBuffer.
 			channel.ResizeWindow(ChunkSize);
 			channel.SetLevel(this.transferType);
-			channel.SetOutputHeader(StringHelper._6oE(this.host._Std()));
+			channel.SetOutputHeader(StringHelper._6oE(this.host.GetServerEol()));
 			return channel;
 		}
 

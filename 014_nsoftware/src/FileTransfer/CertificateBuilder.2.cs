@@ -685,7 +685,7 @@ namespace FileTransfer
 					else
 					{
 						headers = ParseHeaders(accumulator._8md());
-						accumulator._YNF();
+						accumulator._eFC();
 						state = 4;
 					}
 					break;

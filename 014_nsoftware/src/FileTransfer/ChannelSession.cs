@@ -39,11 +39,11 @@ namespace FileTransfer {
 
         private int terminalHeight = 24;
 
-        private byte[] terminalModes = RuntimeInfo._HJA;
+        private byte[] terminalModes = RuntimeInfo._X2E;
 
         private string command = "";
 
-        private string lineTerminator = RuntimeInfo._z2E;
+        private string lineTerminator = RuntimeInfo.Newline;
 
         private string exitSignal = "";
 
@@ -63,7 +63,7 @@ namespace FileTransfer {
             this.byteCount = 0;
             this.Attempts = 0;
             this.command = "";
-            this.lineTerminator = RuntimeInfo._z2E;
+            this.lineTerminator = RuntimeInfo.Newline;
             this.inputText = "";
             this.inputBuffer = null;
         }
@@ -196,20 +196,20 @@ namespace FileTransfer {
         public virtual async Task SendDataAsync(byte[] data) {
             // Without an uploader, received data is dropped silently.
             if (this.Uploader != null) {
-                await this.Uploader._zBd(this.SessionLabel, this, data).ConfigureAwait(false);
+                await this.Uploader.SendBytesAsync(this.SessionLabel, this, data).ConfigureAwait(false);
             }
         }
         
         public virtual async Task SendPayloadAsync(byte[] payload) {
             if (this.Uploader != null) {
-                await this.Uploader._FuC(this.SessionLabel, this, payload).ConfigureAwait(false);
+                await this.Uploader.SendPayloadAsync(this.SessionLabel, this, payload).ConfigureAwait(false);
             }
         }
         
         public override async Task CloseAsync() {
             // The open flag is set to true here, the same value SetOpen(true) gives.
             this.open = true;
-            CollectionHelper._ND(this.UploadKey);
+            CollectionHelper._bfE(this.UploadKey);
             this.Reset();
         }
         
@@ -227,7 +227,7 @@ namespace FileTransfer {
                 await this.SendDataAsync(data).ConfigureAwait(false);
             }
             else {
-                await this.Uploader._Ekd(this.SessionLabel, 304, ("Unexpected channel extended data type: " 
+                await this.Uploader.OpenSessionAsync(this.SessionLabel, 304, ("Unexpected channel extended data type: " 
                                 + (dataType + "."))).ConfigureAwait(false);
             }
         }
@@ -244,10 +244,10 @@ namespace FileTransfer {
             else if (requestType.Equals("exit-signal")) {
                 // Reads the exit-signal fields in order, since each read advances the packet. Only
                 // the UTF-8 string read third is kept as the exit signal.
-                packet._9ae();
-                packet._0jD();
-                this.exitSignal = packet._SFB("UTF-8");
-                packet._9ae();
+                packet.ReadString();
+                packet.ReadBoolean();
+                this.exitSignal = packet.ReadString("UTF-8");
+                packet.ReadString();
             }
             else if (Uploader._Gke() 
                         && requestType.Equals("keepalive@openssh.com")) {

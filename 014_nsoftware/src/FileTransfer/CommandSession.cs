@@ -66,7 +66,7 @@ namespace FileTransfer {
                   try{
                     byte[] buffer = new byte[16*1024];
                     int count = 0;
-                    if((count = await inputBuffer._HkD(buffer,0,buffer.Length).ConfigureAwait(false)) > 0){
+                    if((count = await inputBuffer.ReadAsync(buffer,0,buffer.Length).ConfigureAwait(false)) > 0){
                       await WriteAsync(buffer,0,count).ConfigureAwait(false);
                       // The break leaves the switch with Attempts still 1, so the next pass reads
                       // another 16 KB chunk from the buffer before the file is opened.
@@ -80,7 +80,7 @@ namespace FileTransfer {
                 if(!StringHelper._7BE(GetInputText())){
                   try{
                     stdInFile = new LocalFileReader(GetInputText());
-                    await Uploader._SdB("[StdInFile] Start sending \"" + inputText + "\"." ).ConfigureAwait(false);
+                    await Uploader.SendMessageAsync("[StdInFile] Start sending \"" + inputText + "\"." ).ConfigureAwait(false);
                     // Progress counter for the file, reset each time a new file is opened. The
                     // first full chunk logs 16384 bytes.
                     byteCount = 0L;
@@ -96,21 +96,21 @@ namespace FileTransfer {
                 try{
                   int count = 0;
                   byte[] buffer = new byte[16 * 1024];
-                  if((count = await stdInFile._HkD(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0){
+                  if((count = await stdInFile.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0){
                     await WriteAsync(buffer, 0, count).ConfigureAwait(false);
                     byteCount += (long)count;
-                    await Uploader._SdB("[StdInFile] " + byteCount.ToString() + " bytes sent for \"" + inputText + "\"." ).ConfigureAwait(false);
+                    await Uploader.SendMessageAsync("[StdInFile] " + byteCount.ToString() + " bytes sent for \"" + inputText + "\"." ).ConfigureAwait(false);
                     // One chunk is sent per pass, so when Completed is false the loop keeps going.
                     // When Completed is true, the caller gets control back between chunks.
                     break;
                   }
-                  await Uploader._SdB("[StdInFile] Finish sending \"" + inputText + "\"." ).ConfigureAwait(false);
+                  await Uploader.SendMessageAsync("[StdInFile] Finish sending \"" + inputText + "\"." ).ConfigureAwait(false);
                   buffer = null;
                 }catch(IOException ex){
                   throw new SshException(305,"An I/O exception has occurred: " + SshException._NSE(ex));
                 }
                 // A failure to close the reader is ignored so the end-of-input step still runs.
-                try{stdInFile._l2D();}catch(Exception){}
+                try{stdInFile._ZwE();}catch(Exception){}
                 stdInFile = null;
               }
               inputText = "";
@@ -120,7 +120,7 @@ namespace FileTransfer {
           }
         }catch(Exception ex){
           // The reader may be null here, and the resulting exception is swallowed.
-          try{stdInFile._l2D();}catch(Exception){}
+          try{stdInFile._ZwE();}catch(Exception){}
           stdInFile = null;
           if(ex is SshException){Status = (SshException)ex;}else{Status = new SshException(ex);}
           await Uploader.OpenSessionAsync(SessionLabel, Status._Suc(), Status._zoA()).ConfigureAwait(false);
@@ -131,7 +131,7 @@ namespace FileTransfer {
         if(Attempts == 3){
           await SendEofAsync().ConfigureAwait(false);
           // The wait for exit happens only when the session reports a positive value from _9Kf.
-          if(GetSession() != null && GetSession()._9Kf() > 0){
+          if(GetSession() != null && GetSession().GetTimeout() > 0){
             await WaitForExitAsync().ConfigureAwait(false);
           }
           Attempts = 0;
@@ -150,7 +150,7 @@ namespace FileTransfer {
       // IsOpen is set to true by CloseAsync and to false by StartAsync, so the loop spins until
       // the remote side closes the channel.
       while(IsOpen() == false){
-        await Uploader._GFe().ConfigureAwait(false);
+        await Uploader.WaitForDataAsync().ConfigureAwait(false);
         if(IsOpen() == false){
           if(!Uploader._7ee()){
             throw new SshException(1001,"Command execution failed: server disconnected before the process exited.");
@@ -172,7 +172,7 @@ namespace FileTransfer {
         string message = (Status != null ? Status._zoA() : "");
         await Uploader.ResolveAddressAsync(SessionLabel,code,message,GetExitStatus2()).ConfigureAwait(false);
       }
-      CollectionHelper._ND(UploadKey);
+      CollectionHelper._bfE(UploadKey);
       Reset();
     }
 }

@@ -32,8 +32,8 @@ namespace FileTransfer {
         /// "CloseStdIn" blocks until the command exits and then returns an empty string.
         /// </summary>
         protected internal override async Task<string> ReadHostIdentityAsync(OptionReader e) {
-            if (e._FJe("CommandHasExited")) { return EofReceived.ToString(); }
-            if (e._FJe("CloseStdIn")) {
+            if (e._CO("CommandHasExited")) { return EofReceived.ToString(); }
+            if (e._CO("CloseStdIn")) {
                 try { await WaitForExitAsync().ConfigureAwait(false); }
                 finally { _ZDb(); }
                 return "";
@@ -54,9 +54,9 @@ namespace FileTransfer {
                     Output = e;
                     if (!(_7ee())) { await SetBlockingAsync(true).ConfigureAwait(false); }
                     // Keeps pumping until _7ee() reports true before a channel is opened.
-                    while (!(_7ee())) { await _GFe().ConfigureAwait(false); }
+                    while (!(_7ee())) { await WaitForDataAsync().ConfigureAwait(false); }
                     if (_sGE == 0) { _ZDb(); }
-                    Channel = await _gwe("session").ConfigureAwait(false);
+                    Channel = await OpenChannelAsync("session").ConfigureAwait(false);
                     if (UseTerminal) { await SendChannelDataAsync(Channel, TerminalType, TerminalWidth, TerminalHeight, TerminalUsePixel, StringHelper._YFc(EncodedTerminalModes)).ConfigureAwait(false); }
                     await SendChannelRequestAsync(Channel, "exec", Output).ConfigureAwait(false);
                     await PumpStdinAsync().ConfigureAwait(false);
@@ -84,12 +84,12 @@ namespace FileTransfer {
         private async Task WaitForExitAsync() {
             // If the connection drops before end of input arrives, the channel is cleared and
             // error 1001 is thrown instead of waiting forever.
-            while (EofReceived == false) { await _GFe().ConfigureAwait(false); if ((EofReceived == false) && (!(_7ee()))) { Channel = null; string message = ("Command execution failed: server disconnected before the process exited."); throw new SshException(1001, message); } }
+            while (EofReceived == false) { await WaitForDataAsync().ConfigureAwait(false); if ((EofReceived == false) && (!(_7ee()))) { Channel = null; string message = ("Command execution failed: server disconnected before the process exited."); throw new SshException(1001, message); } }
             try {
                 try {
                     if (Channel != null) { await Channel.SendCloseAsync().ConfigureAwait(false); }
                 }
-                catch (SshException ex) { await OnErrorWithTokenAsync(ex._Suc(), ex._zoA(), _wkc()).ConfigureAwait(false); }
+                catch (SshException ex) { await OnErrorWithTokenAsync(ex._Suc(), ex._zoA(), GetCancellationToken()).ConfigureAwait(false); }
             }
             finally { Channel = null; }
         }
@@ -99,19 +99,19 @@ namespace FileTransfer {
         [DebuggerHidden]
         private async Task<string> BaseReadHostIdentityAsync(OptionReader e) { return await base.ReadHostIdentityAsync(e).ConfigureAwait(false); }
 
-        public override void OnError(int e, string o) { if (events != null) { TaskHelper._F2(events.FireError(e, o, _wkc())); } }
+        public override void OnError(int e, string o) { if (events != null) { TaskHelper.Forget(events.FireError(e, o, GetCancellationToken())); } }
 
-        public async override Task WriteStderrAsync(byte[] e) { if (events != null) { await events.FireStderr(e, _wkc()).ConfigureAwait(false); } }
+        public async override Task WriteStderrAsync(byte[] e) { if (events != null) { await events.FireStderr(e, GetCancellationToken()).ConfigureAwait(false); } }
 
-        public async override Task WriteStdoutAsync(byte[] e) { if (events != null) { await events.FireStdout(e, _wkc()).ConfigureAwait(false); } }
+        public async override Task WriteStdoutAsync(byte[] e) { if (events != null) { await events.FireStdout(e, GetCancellationToken()).ConfigureAwait(false); } }
 
         /// <summary>
         /// SendDisconnectAsync raises FireConnected and OnErrorAsync raises FireDisconnected, as
         /// written; listeners depend on this mapping.
         /// </summary>
-        public async override Task SendDisconnectAsync(int e, string o) { if (events != null) { await events.FireConnected(e, o, _wkc()).ConfigureAwait(false); } }
+        public async override Task SendDisconnectAsync(int e, string o) { if (events != null) { await events.FireConnected(e, o, GetCancellationToken()).ConfigureAwait(false); } }
 
-        public async override Task OnErrorAsync(int e, string o) { if (events != null) { await events.FireDisconnected(e, o, _wkc()).ConfigureAwait(false); } }
+        public async override Task OnErrorAsync(int e, string o) { if (events != null) { await events.FireDisconnected(e, o, GetCancellationToken()).ConfigureAwait(false); } }
 
         public async override Task OnErrorWithTokenAsync(int e, string o, CancellationToken cancellationToken) { if (events != null) { await events.FireError(e, o, cancellationToken).ConfigureAwait(false); } }
     }

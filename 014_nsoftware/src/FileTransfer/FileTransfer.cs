@@ -4,13 +4,13 @@ namespace FileTransfer {
        public const long DefaultLifetime = 36000000L; private byte[] certificateData; private byte[] encodedData;
        long created; string alias; long lifetime; long elapsedOffset; int kind; byte[] sessionKey = LicenseChecker._gtC; byte[] ticket = LicenseChecker._gtC;
        public CertificateCacheEntry(byte[] certificateData, byte[] encodedData) {
-         this.certificateData=certificateData;this.encodedData=encodedData; this.created=CertificateModel.Clock._xSb();
+         this.certificateData=certificateData;this.encodedData=encodedData; this.created=CertificateModel.Clock.Now();
        }
        public void UpdateBasic(byte[] certificateData, byte[] encodedData, byte[] ticket, long lifetime, string alias) {
          this.Update(certificateData, encodedData, ticket, lifetime, 0, LicenseChecker._gtC, alias, 0);
        }
        public void Update(byte[] certificateData, byte[] encodedData, byte[] ticket, long lifetime, long elapsedOffset, byte[] sessionKey, string alias, int kind) {
-         this.certificateData=certificateData;this.encodedData=encodedData; this.created=CertificateModel.Clock._xSb(); this.alias=alias;this.lifetime=lifetime;this.elapsedOffset=elapsedOffset;this.sessionKey=sessionKey;this.ticket=ticket;this.kind=kind;
+         this.certificateData=certificateData;this.encodedData=encodedData; this.created=CertificateModel.Clock.Now(); this.alias=alias;this.lifetime=lifetime;this.elapsedOffset=elapsedOffset;this.sessionKey=sessionKey;this.ticket=ticket;this.kind=kind;
        }
        public byte[] GetCertificateData() {    return this.certificateData;
        }
@@ -29,7 +29,7 @@ namespace FileTransfer {
        /// <summary>
        /// Time since the last Update or construction, plus the offset carried over from earlier.
        /// </summary>
-       public long GetElapsedTicks() {    return CertificateModel.Clock._xSb() - this.created + this.elapsedOffset;
+       public long GetElapsedTicks() {    return CertificateModel.Clock.Now() - this.created + this.elapsedOffset;
        }
        public int GetKind() {    return kind; }
        public void SetAlias(string alias) {    this.alias=alias;
@@ -46,14 +46,14 @@ namespace FileTransfer {
        /// is present.
        /// </summary>
        public bool IsFresh() {
-         if (this.ticket.Length>0) { return CertificateModel.Clock._xSb() < this.created + this.lifetime * 1000;
+         if (this.ticket.Length>0) { return CertificateModel.Clock.Now() < this.created + this.lifetime * 1000;
          } else {  
            // An entry with no ticket and no certificate data is never fresh, so Lookup drops it at
            // once.
            if (this.certificateData==null || this.certificateData.Length==0) { 
              return false;
            }
-         return CertificateModel.Clock._xSb() < this.created + DefaultLifetime;}        
+         return CertificateModel.Clock.Now() < this.created + DefaultLifetime;}        
        }
        public bool IsOlderThan(CertificateCacheEntry other) { 
         // A null comparand counts as newer, so the first entry seen in EvictEntries becomes the

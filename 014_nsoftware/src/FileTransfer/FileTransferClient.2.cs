@@ -310,14 +310,14 @@ namespace FileTransfer
 				case 10:
 				case 11:
 					controlChannel = owner.sftpChannel;
-					controlChannel._YEE((string)awaitedObject);
+					controlChannel.SetTargetName((string)awaitedObject);
 					// Each paired code shares one call and passes whether the higher code of the
 					// pair was chosen, e.g. 11 passes true and 10 passes false.
 					return AwaitControlResult(controlChannel._BgB(resumePoint == 11).ConfigureAwait(false), 23);
 				case 12:
 				case 13:
 					controlChannel = owner.sftpChannel;
-					controlChannel._YEE((string)awaitedObject);
+					controlChannel.SetTargetName((string)awaitedObject);
 					return AwaitControlResult(controlChannel._1mB(resumePoint == 13).ConfigureAwait(false), 24);
 				case 14:
 				case 15:
@@ -379,7 +379,7 @@ namespace FileTransfer
 					controlChannel = owner.sftpChannel;
 					// The four codes map onto two flags: the first is set for 28 and 29, the
 					// second for 29 and 31, e.g. 30 passes false, false.
-					return AwaitControlResult(controlChannel._v4e(resumePoint == 28 || resumePoint == 29, resumePoint == 31 || resumePoint == 29).ConfigureAwait(false), 33);
+					return AwaitControlResult(controlChannel.OpenSessionAsync(resumePoint == 28 || resumePoint == 29, resumePoint == 31 || resumePoint == 29).ConfigureAwait(false), 33);
 				default:
 					return false;
 				}

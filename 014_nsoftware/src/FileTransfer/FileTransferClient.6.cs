@@ -32,7 +32,7 @@ namespace FileTransfer
 
 		internal async Task WriteTextAsync(string text)
 		{
-			await WriteBytesAsync(StringHelper._mGB(text, this._3HB())).ConfigureAwait(false);
+			await WriteBytesAsync(StringHelper.GetBytes(text, this.GetCharset())).ConfigureAwait(false);
 		}
 
 		/// <summary>
@@ -43,7 +43,7 @@ namespace FileTransfer
 		{
 			if (channelType == 2)
 			{
-				scpChannel._gYA(args);
+				scpChannel.SetFileStream(args);
 			}
 			else if (channelType == 3)
 			{
@@ -55,7 +55,7 @@ namespace FileTransfer
 		{
 			if (channelType == 2)
 			{
-				scpChannel._ve(args);
+				scpChannel.SetMemoryStream(args);
 			}
 			else if (channelType == 3)
 			{
@@ -128,18 +128,18 @@ namespace FileTransfer
 			{
 				// Fails only when both the remote file and the remote path are empty; either one
 				// alone is enough.
-				if (StringHelper._7BE(scpChannel._4Cb()) && StringHelper._7BE(scpChannel._cod()))
+				if (StringHelper._7BE(scpChannel.GetRemoteName()) && StringHelper._7BE(scpChannel.GetRemoteDirectory()))
 				{
-					await OnErrorWithTokenAsync(1101, "You must set RemoteFile or RemotePath before attempting a download or upload.", this._wkc()).ConfigureAwait(false);
+					await OnErrorWithTokenAsync(1101, "You must set RemoteFile or RemotePath before attempting a download or upload.", this.GetCancellationToken()).ConfigureAwait(false);
 					return "";
 				}
 			}
 			if (channelType == 2)
 			{
 				// A download needs either a stream or a non-empty local file name.
-				if (scpChannel._orA() == null && StringHelper._7BE(scpChannel._9TA()))
+				if (scpChannel.GetMemoryStream() == null && StringHelper._7BE(scpChannel.GetLocalPath()))
 				{
-					await OnErrorWithTokenAsync(1101, "You must set LocalFile or DownloadStream before attempting to download.", this._wkc()).ConfigureAwait(false);
+					await OnErrorWithTokenAsync(1101, "You must set LocalFile or DownloadStream before attempting to download.", this.GetCancellationToken()).ConfigureAwait(false);
 					return "";
 				}
 				return await this.WaitForOperationAsync(8, null).ConfigureAwait(false);
@@ -162,17 +162,17 @@ namespace FileTransfer
 			ValidateChannelTypes(2, 3);
 			if (channelType == 2)
 			{
-				if (StringHelper._7BE(scpChannel._4Cb()) && StringHelper._7BE(scpChannel._cod()))
+				if (StringHelper._7BE(scpChannel.GetRemoteName()) && StringHelper._7BE(scpChannel.GetRemoteDirectory()))
 				{
-					await OnErrorWithTokenAsync(1101, "You must set RemoteFile or RemotePath before attempting a download or upload.", this._wkc()).ConfigureAwait(false);
+					await OnErrorWithTokenAsync(1101, "You must set RemoteFile or RemotePath before attempting a download or upload.", this.GetCancellationToken()).ConfigureAwait(false);
 					return;
 				}
 			}
 			if (channelType == 2)
 			{
-				if (scpChannel._orA() == null && StringHelper._7BE(scpChannel._9TA()))
+				if (scpChannel.GetMemoryStream() == null && StringHelper._7BE(scpChannel.GetLocalPath()))
 				{
-					await OnErrorWithTokenAsync(1101, "You must set LocalFile or DownloadStream before attempting to download.", this._wkc()).ConfigureAwait(false);
+					await OnErrorWithTokenAsync(1101, "You must set LocalFile or DownloadStream before attempting to download.", this.GetCancellationToken()).ConfigureAwait(false);
 					return;
 				}
 				await this.WaitForOperationAsync(7, null).ConfigureAwait(false);

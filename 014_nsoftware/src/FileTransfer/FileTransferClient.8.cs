@@ -37,13 +37,13 @@ namespace FileTransfer {
         /// <summary>
         /// Without a caller token, output events pass the token from _wkc().
         /// </summary>
-        public virtual async Task RaiseStderrAsync(string text, byte[] data) { if (errorReporter != null) await errorReporter.FireStderr(text, data, _wkc()).ConfigureAwait(false); }
-        public virtual async Task RaiseStdoutAsync(string text, byte[] data) { if (errorReporter != null) await errorReporter.FireStdout(text, data, _wkc()).ConfigureAwait(false); }
+        public virtual async Task RaiseStderrAsync(string text, byte[] data) { if (errorReporter != null) await errorReporter.FireStderr(text, data, GetCancellationToken()).ConfigureAwait(false); }
+        public virtual async Task RaiseStdoutAsync(string text, byte[] data) { if (errorReporter != null) await errorReporter.FireStdout(text, data, GetCancellationToken()).ConfigureAwait(false); }
         /// <summary>
         /// This overload gives the listener a fresh one-element results array and discards whatever
         /// it sets there.
         /// </summary>
-        public virtual async Task RaiseTransferAsync(string path, int id, string fileName, string destination, string checksum, long offset, int length, byte[] data) { if (errorReporter != null) { bool[] results = new bool[1]; await errorReporter.FireTransfer(path, id, fileName, destination, checksum, offset, length, data, results, _wkc()).ConfigureAwait(false); } }
+        public virtual async Task RaiseTransferAsync(string path, int id, string fileName, string destination, string checksum, long offset, int length, byte[] data) { if (errorReporter != null) { bool[] results = new bool[1]; await errorReporter.FireTransfer(path, id, fileName, destination, checksum, offset, length, data, results, GetCancellationToken()).ConfigureAwait(false); } }
         public virtual async Task RaiseTransferAsync(string path, int id, string fileName, string destination, string checksum, long offset, int length, byte[] data, bool[] results, CancellationToken cancelToken) { if (errorReporter != null) await errorReporter.FireTransfer(path, id, fileName, destination, checksum, offset, length, data, results, cancelToken).ConfigureAwait(false); }
         public virtual async Task RaiseUpdateFileAttributesCompleteAsync(string path, int attributes, string modifiedTime, string createdTime, string accessedTime, CancellationToken cancelToken) { operations.Remove((object)path); if (errorReporter != null) await errorReporter.FireUpdateFileAttributesComplete(path, attributes, modifiedTime, createdTime, accessedTime, cancelToken).ConfigureAwait(false); }
     }

@@ -292,7 +292,7 @@ namespace FileTransfer
 		public Keccak256Hash()
 		{
 			HashSizeValue = 256;
-			_nnd = 168;
+			RateBytes = 168;
 			capacityBits = 128;
 		}
 	}
@@ -308,7 +308,7 @@ namespace FileTransfer
 		public KeccakBase()
 		{
 			HashSizeValue = 512;
-			_nnd = 136;
+			RateBytes = 136;
 		}
 		
 		/// <summary>
@@ -328,17 +328,17 @@ namespace FileTransfer
 		/// </summary>
 		protected override byte[] SqueezeOutput()
 		{
-			byte[] block = PadMessage(_WzE, _OSE);
+			byte[] block = PadMessage(PendingInput, PendingLength);
 			HashValue = new byte[HashSizeValue/8];
 			int outputOffset = 0;
 			while (outputOffset < HashSizeValue/8)
 			{
-				_NCc(block, _nnd);
+				AbsorbBlock(block, RateBytes);
 				for (int row = 0; row < 5; row++)
 					for (int column = 0; column < 5; column++)
-						if (column + 5 * row < _nnd/8)
+						if (column + 5 * row < RateBytes/8)
 						{
-							var lane = _l9e[column][row];
+							var lane = Lanes[column][row];
 							for (int i = 0; i < 8 && outputOffset < HashSizeValue/8; i++)
 							{
 								HashValue[outputOffset] = (byte) lane;
@@ -346,7 +346,7 @@ namespace FileTransfer
 								lane >>= 8;
 							}
 						}
-				block = new byte[_nnd];
+				block = new byte[RateBytes];
 			}
 			return HashValue;
 		}
@@ -355,12 +355,12 @@ namespace FileTransfer
 		{
 			// Always rounds up by at least one byte. With _nnd = 136, length 0 gives 136 and
 			// length 136 gives 272.
-			byte[] padded = new byte[length + _nnd - (length % _nnd)];
+			byte[] padded = new byte[length + RateBytes - (length % RateBytes)];
 			Array.Copy(data, 0, padded, 0, length);
 			padded[length] = 0x1F;
 			// XOR rather than assignment, so when the marker sits at byte _nnd - 1 the two combine
 			// into 0x9F.
-			padded[_nnd-1] ^= 0x80;
+			padded[RateBytes-1] ^= 0x80;
 			return padded;
 		}
 	}
@@ -373,7 +373,7 @@ namespace FileTransfer
 		public Keccak512Hash()
 		{
 			HashSizeValue = 512;
-			_nnd = 136;
+			RateBytes = 136;
 			capacityBits = 256;
 		}
 	}

@@ -52,7 +52,7 @@ namespace FileTransfer {
                     throw new SshException(107, "Cannot change LocalHost when Listening is true.");
                 }
                 configuredLocalHost = host;
-                ThrottleHelper._LjC(StringHelper.IsIPv6Address(host));
+                ThrottleHelper.SetUseIPv6(StringHelper.IsIPv6Address(host));
             }
         }
 
@@ -161,8 +161,8 @@ namespace FileTransfer {
                     string message = "A valid certificate is required before the server can be activated.";
                     throw new SshException(282, message);
                 }
-                _jTe();
-                _Xwb(_Yhe(), GetSslCipherSuites());
+                ValidateProtocols();
+                ValidateCipherSuites(_Yhe(), GetSslCipherSuites());
             }
 
             System.Net.IPAddress address = null;
@@ -266,7 +266,7 @@ namespace FileTransfer {
                         throw new SshException(code, message);
                     }
                     port = selectedPort;
-                    await _Hlb(code, message, _wkc()).ConfigureAwait(false);
+                    await OnErrorWithTokenAsync(code, message, GetCancellationToken()).ConfigureAwait(false);
                 }
             }
             try {
@@ -340,7 +340,7 @@ namespace FileTransfer {
                 }
                 catch (System.IO.IOException) { }
             }
-            CollectionHelper._ND(stateLock);
+            CollectionHelper._bfE(stateLock);
             // With wait, this returns only after the accept loop has released the socket and
             // cleared ListenThread.
             if (wait == true) { // wait
@@ -348,7 +348,7 @@ namespace FileTransfer {
                     await CollectionHelper._pBD(stateLock, 20).ConfigureAwait(false);
                 }
                 while ((object)listenSocket != null) {
-                    await _GFe();
+                    await WaitForDataAsync();
                 }
             }
         }
@@ -371,7 +371,7 @@ namespace FileTransfer {
                     // Slots are checked before authorization. A client arriving when the server is
                     // full is reported and closed without being authorized.
                     if (!HasFreeSlot()) {
-                        await _Hlb(0, "Out of connection slots.", _wkc()).ConfigureAwait(false);
+                        await OnErrorWithTokenAsync(0, "Out of connection slots.", GetCancellationToken()).ConfigureAwait(false);
                         try {
                             acceptedSocket.Shutdown(System.Net.Sockets.SocketShutdown.Both);
                         }
@@ -399,7 +399,7 @@ namespace FileTransfer {
                         if (!Listening) {
                             listenSocket = null;
                             ListenThread = null;
-                            CollectionHelper._ND(stateLock);
+                            CollectionHelper._bfE(stateLock);
                             return;
                         }
                     }
@@ -412,19 +412,19 @@ namespace FileTransfer {
                             acceptedSocket.Close();
                         }
                         catch (System.Exception) { }
-                        await _Hlb(0, "Listening error: " + SshException._NSE(ex), _wkc()).ConfigureAwait(false);
+                        await OnErrorWithTokenAsync(0, "Listening error: " + SshException._NSE(ex), GetCancellationToken()).ConfigureAwait(false);
                         _K6E(ex);
                     }
                 }
                 catch (System.Net.Sockets.SocketException) { }
                 catch (System.IO.IOException) { }
                 catch (Exception ex) {
-                    await _Hlb(0, SshException._NSE(ex), _wkc()).ConfigureAwait(false);
+                    await OnErrorWithTokenAsync(0, SshException._NSE(ex), GetCancellationToken()).ConfigureAwait(false);
                 }
             }
             lock (stateLock) {
                 listenSocket = null; // close the listener.
-                CollectionHelper._ND(stateLock);
+                CollectionHelper._bfE(stateLock);
             }
             ListenThread = null;
         }

@@ -82,12 +82,12 @@ namespace FileTransfer
 		internal Block128Encryptor(byte[] key, byte[] iv, CipherMode  mode, PaddingMode padding, int feedbackSize) : base(iv, 16, 16, mode, padding, feedbackSize)
 		{
 			Block128Core.ExpandKey(key, subkeys, sboxes);
-			_nbc = true; _5Ud = true;
+			canReuseTransform = true; canTransformMultipleBlocks = true;
 		}
 
 		protected override void EncryptBlock()
 		{
-			Block128Core.EncryptBlock(_Z0f, subkeys, sboxes);
+			Block128Core.EncryptBlock(chainBlock, subkeys, sboxes);
 		}
 	}
 
@@ -103,16 +103,16 @@ namespace FileTransfer
 		internal Block128Decryptor(byte[] key, byte[] iv, CipherMode  mode, PaddingMode padding, int feedbackSize) : base(iv, 16, 16, mode, padding, feedbackSize)
 		{
 			Block128Core.ExpandKey(key, subkeys, sboxes);
-			_nbc = true; _5Ud = true;
+			canReuseTransform = true; canTransformMultipleBlocks = true;
 		}
 
 		protected override void DecryptBlock()
 		{
 			// In CFB and OFB the keystream comes from the forward transform in both directions.
-			if (_FZd == CipherMode.CFB || _FZd == CipherMode.OFB)
-				Block128Core.EncryptBlock(_Z0f, subkeys, sboxes);
+			if (mode == CipherMode.CFB || mode == CipherMode.OFB)
+				Block128Core.EncryptBlock(chainBlock, subkeys, sboxes);
 			else
-				Block128Core.DecryptBlock(_Z0f, subkeys, sboxes);
+				Block128Core.DecryptBlock(chainBlock, subkeys, sboxes);
 		}
 	}
 }

@@ -43,12 +43,12 @@ namespace FileTransfer
 		public override void SetKey(byte[] key)
 		{
 			base.SetKey(key);
-			_ysc(KeyValue, 0);
-			_ysc(KeyValue, 8);
+			SetOddParity(KeyValue, 0);
+			SetOddParity(KeyValue, 8);
 			// The third key part exists only for 24-byte keys.
 			if (KeyValue.Length == 24)
 			{
-				_ysc(KeyValue, 16);
+				SetOddParity(KeyValue, 16);
 			}
 		}
 	}
@@ -75,13 +75,13 @@ namespace FileTransfer
 			}
 			else
 				thirdKey = firstKey;
-			_nbc = true;
-			_5Ud = true;
+			canReuseTransform = true;
+			canTransformMultipleBlocks = true;
 		}
 
 		protected override void EncryptBlock()
 		{
-			Block64Core.EncryptTriple(_Z0f, firstKey, secondKey, thirdKey);
+			Block64Core.EncryptTriple(chainBlock, firstKey, secondKey, thirdKey);
 		}
 	}
 	
@@ -106,19 +106,19 @@ namespace FileTransfer
 			}
 			else
 				thirdKey = firstKey;
-			_nbc = true; _5Ud = true;
+			canReuseTransform = true; canTransformMultipleBlocks = true;
 		}
 
 		protected override void DecryptBlock()
 		{
 			// In CFB and OFB the keystream comes from the forward transform in both directions.
-			if (_FZd == CipherMode.CFB || _FZd == CipherMode.OFB)
+			if (mode == CipherMode.CFB || mode == CipherMode.OFB)
 			{
-				Block64Core.EncryptTriple(_Z0f, firstKey, secondKey, thirdKey);
+				Block64Core.EncryptTriple(chainBlock, firstKey, secondKey, thirdKey);
 			}
 			else
 			{
-				Block64Core.DecryptTriple(_Z0f, firstKey, secondKey, thirdKey);
+				Block64Core.DecryptTriple(chainBlock, firstKey, secondKey, thirdKey);
 			}
 		}
 	}

@@ -56,14 +56,14 @@ namespace FileTransfer
         : base(o, 8, 8, @as, by, ce)
       {
         _keyLength = Rc2Core.ExpandKey(e, _keyTable, _keyBytes);
-        _nbc = true;
-        _5Ud = true;
+        canReuseTransform = true;
+        canTransformMultipleBlocks = true;
       }
 
       //-- methods ----------------
 
       protected override void DecryptBlock() {
-        Rc2Core.EncryptBlock(_Z0f, _keyTable, _keyBytes, _keyLength);
+        Rc2Core.EncryptBlock(chainBlock, _keyTable, _keyBytes, _keyLength);
       }
     }
 
@@ -79,17 +79,17 @@ namespace FileTransfer
         : base(o, 8, 8, @as, by, ce)
       {
         _keyLength = Rc2Core.ExpandKey(e, _keyTable, _keyBytes);
-        _nbc = true;
-        _5Ud = true;
+        canReuseTransform = true;
+        canTransformMultipleBlocks = true;
       }
 
       //-- methods ----------------
 
       protected override void EncryptBlock() {
-        if ((_FZd == CipherMode.CFB) || (_FZd == CipherMode.OFB))
-          Rc2Core.EncryptBlock(_Z0f, _keyTable, _keyBytes, _keyLength);
+        if ((mode == CipherMode.CFB) || (mode == CipherMode.OFB))
+          Rc2Core.EncryptBlock(chainBlock, _keyTable, _keyBytes, _keyLength);
         else
-          Rc2Core.DecryptBlock(_Z0f, _keyTable, _keyBytes, _keyLength);
+          Rc2Core.DecryptBlock(chainBlock, _keyTable, _keyBytes, _keyLength);
       }
     }
 }

@@ -97,13 +97,13 @@ namespace FileTransfer
 		{
 			TeaCore2.LoadKeyWords(key, keyWords);
 			rounds = roundCount;
-			_nbc = true;
-			_5Ud = true;
+			canReuseTransform = true;
+			canTransformMultipleBlocks = true;
 		}
 
 		protected override void EncryptBlock()
 		{
-			TeaCore2.EncryptRounds(_Z0f, keyWords, rounds);
+			TeaCore2.EncryptRounds(chainBlock, keyWords, rounds);
 		}
 	}
 
@@ -120,8 +120,8 @@ namespace FileTransfer
 		{
 			TeaCore2.LoadKeyWords(key, keyWords);
 			rounds = roundCount;
-			_nbc = true;
-			_5Ud = true;
+			canReuseTransform = true;
+			canTransformMultipleBlocks = true;
 		}
 
 		/// <summary>
@@ -129,12 +129,12 @@ namespace FileTransfer
 		/// </summary>
 		protected override void DecryptBlock()
 		{
-			if (_FZd == CipherMode.CFB || _FZd == CipherMode.OFB)
+			if (mode == CipherMode.CFB || mode == CipherMode.OFB)
 			{
-				TeaCore2.EncryptRounds(_Z0f, keyWords, rounds);
+				TeaCore2.EncryptRounds(chainBlock, keyWords, rounds);
 				return;
 			}
-			TeaCore2.DecryptRounds(_Z0f, keyWords, rounds);
+			TeaCore2.DecryptRounds(chainBlock, keyWords, rounds);
 		}
 	}
 

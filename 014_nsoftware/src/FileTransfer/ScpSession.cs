@@ -208,7 +208,7 @@ namespace FileTransfer {
 			if (!fromRemote && memoryStream == null) {
 				// Uploading several files or a folder needs a directory target, so the remote name
 				// is cut back to its folder and ends with '/'.
-				if (HasWildcard(localPath) || new CertificateModel.FilePath(localPath)._9Fd()) {
+				if (HasWildcard(localPath) || new CertificateModel.FilePath(localPath).IsDirectory()) {
 					remote = AppendSeparator(GetDirectoryPart(remote), '/');
 				}								//remote target is a directory
 			}
@@ -257,7 +257,7 @@ namespace FileTransfer {
 					int count = (int)Math.Min(fileLength - bytesTransferred, data.Length);
 					bytesTransferred += count;
 					if (outputStream != null) {
-						await outputStream._2yE(data, 0, count).ConfigureAwait(false);
+						await outputStream.WriteAsync(data, 0, count).ConfigureAwait(false);
 					}											//save it
 					// From here on data holds only the counted bytes, so the progress event never
 					// carries bytes past the file end.
@@ -317,24 +317,24 @@ namespace FileTransfer {
 			if (inputBuffer._6aD() > 0) {
 				int end = -1;
 				// A leading 0 byte is a bare acknowledgement; drop it and keep any bytes after it.
-				if (inputBuffer._N5e(0) == 0) {					//endresponse
-					inputBuffer._aAC(0, 1);
+				if (inputBuffer.ByteAt(0) == 0) {					//endresponse
+					inputBuffer.Remove(0, 1);
 					return;
-				} else if (inputBuffer._N5e(0) == 1 || inputBuffer._N5e(0) == 2) {		//error response
-					end = inputBuffer._klf(RuntimeInfo._CeC);
+				} else if (inputBuffer.ByteAt(0) == 1 || inputBuffer.ByteAt(0) == 2) {		//error response
+					end = inputBuffer._klf(RuntimeInfo.NewlineBytes);
 					// With no line end yet the partial message stays buffered and nothing is
 					// thrown until more data arrives.
 					if (end > 0) {
-						string message = StringHelper._Kpf(inputBuffer._EJC(1, end));
-						int code = inputBuffer._N5e(0) == 1 ? 1104 : 1103;
-						inputBuffer._aAC(0, end + 1);
+						string message = StringHelper._Kpf(inputBuffer.Slice(1, end));
+						int code = inputBuffer.ByteAt(0) == 1 ? 1104 : 1103;
+						inputBuffer.Remove(0, end + 1);
 						throw new SshException(code, message);
 					}
 				} else {
 					// Any other line is dropped unread so it cannot block later replies.
-					end = inputBuffer._klf(RuntimeInfo._CeC);
+					end = inputBuffer._klf(RuntimeInfo.NewlineBytes);
 					if (end > 0) {
-						inputBuffer._aAC(0, end + 1);
+						inputBuffer.Remove(0, end + 1);
 					}
 				}
 			}
@@ -365,7 +365,7 @@ namespace FileTransfer {
 				if (Status != null) {						//report error
 					await SendEofAsync().ConfigureAwait(false);
 					while (!IsDisposed()) {
-						await Uploader._GFe().ConfigureAwait(false);
+						await Uploader.WaitForDataAsync().ConfigureAwait(false);
 					}
 					break;
 				}
@@ -388,14 +388,14 @@ namespace FileTransfer {
 				if (Attempts == 5) {				//cleanup
 					if (outputStream != null) {
 						try {
-							await outputStream._4qb().ConfigureAwait(false);
+							await outputStream.FlushAsync().ConfigureAwait(false);
 						} catch (System.IO.IOException) {
 						}
 						// Only a file this session created is closed and released here; a
 						// caller-supplied stream is left for the caller.
 						if (createdOutput) {
 							try {
-								outputStream._l2D();
+								outputStream._ZwE();
 							} catch (System.IO.IOException) {
 							}
 						}
@@ -412,7 +412,7 @@ namespace FileTransfer {
 			if (IsDisposed()) {					//cleanup
 				if (fileStream != null && Uploader != null && Uploader.IsReady()) {
 					try {
-						fileStream._l2D();
+						fileStream._ZwE();
 					} catch (System.IO.IOException) {
 					}
 				}
@@ -487,8 +487,8 @@ namespace FileTransfer {
 					// The first two non-empty numbers are taken as modified and access times; any
 					// further tokens are ignored and bad numbers are skipped.
 					modifiedTime = accessTime = 0;
-					while (tokens._hof()) {
-						string token = tokens._3n();
+					while (tokens.HasMoreTokens()) {
+						string token = tokens.NextToken();
 						if (token.Trim().Length == 0) {
 							continue;
 						}
@@ -525,7 +525,7 @@ namespace FileTransfer {
 				string mode = StringHelper._Iq(line, 1, space);
 				line = StringHelper._EZc(line, space + 1);
 				space = line.IndexOf(' ');
-				long length = StringHelper._l0b(StringHelper._Iq(line, 0, space), 10);
+				long length = StringHelper.ParseLong(StringHelper._Iq(line, 0, space), 10);
 				string name = StringHelper._EZc(line, space + 1);
 				if (response.StartsWith("D", StringComparison.Ordinal)) {
 					// Names holding separators, "." or ".." are refused so a remote header cannot
@@ -540,7 +540,7 @@ namespace FileTransfer {
 					await Uploader.SendBatchRequest(SessionLabel, 1, currentLocalPath, "", currentRemotePath, new string[1] {
 						mode
 					}, GetSessionCancellationToken()).ConfigureAwait(false);
-					new CertificateModel.FilePath(currentLocalPath)._fOA();
+					new CertificateModel.FilePath(currentLocalPath).MakeDirectories();
 					await WriteAllAsync(AckByte).ConfigureAwait(false);
 					ResetReceiveState();
 					return;
@@ -552,7 +552,7 @@ namespace FileTransfer {
 					// existing folder, in which case the remote name is appended.
 					if (!multiple) {
 						currentLocalPath = localPath;
-						isDirectory = new CertificateModel.FilePath(currentLocalPath)._9Fd();
+						isDirectory = new CertificateModel.FilePath(currentLocalPath).IsDirectory();
 					}						//local target is a directory?
 					if (multiple | isDirectory) {
 						if (!IsPlainEntryName(currentFileName)) {
@@ -581,7 +581,7 @@ namespace FileTransfer {
 					CertificateModel.FilePath target = new CertificateModel.FilePath(currentLocalPath);
 					// When skipping, a status-1 reply is sent so the remote source moves on to its
 					// next file instead of waiting for an acknowledgement.
-					if (!overwrite && target._NHe()) {		//if exists but overwrite=false
+					if (!overwrite && target.Exists()) {		//if exists but overwrite=false
 						string message = "Cannot download file: LocalFile exists and Overwrite is set to false.";
 						if (multiple) {
 							await Uploader.OpenSessionAsync(SessionLabel, 1102, message).ConfigureAwait(false);
@@ -618,7 +618,7 @@ namespace FileTransfer {
 				Attempts = 4;
 			}
 			if (Attempts == 4) {		//read file, then acknowledge
-				await Uploader._GFe().ConfigureAwait(false);
+				await Uploader.WaitForDataAsync().ConfigureAwait(false);
 				if (!Uploader._7ee()) {
 					throw new SshException(1001, "Encountered error while waiting for packet: server disconnected.");
 				}
@@ -661,7 +661,7 @@ namespace FileTransfer {
 					RunOptions item = new RunOptions();
 					item.Channel = memoryStream;
 					try {
-						item.BytesSent = memoryStream._TfF();
+						item.BytesSent = memoryStream.GetLength();
 					} catch (System.IO.IOException) {
 					}
 					await SetFileTimeAsync("", true).ConfigureAwait(false);
@@ -677,7 +677,7 @@ namespace FileTransfer {
 						isWildCard = true;
 						directory = GetDirectoryPart(localPath);
 						mask = GetFileNamePart(localPath);
-					} else if (new CertificateModel.FilePath(localPath)._9Fd()) {
+					} else if (new CertificateModel.FilePath(localPath).IsDirectory()) {
 						isWildCard = true;
 						directory = localPath;
 					}						//path is a directory?
@@ -712,7 +712,7 @@ namespace FileTransfer {
 				if (Attempts == 5) {					//cleanup
 					if (current.IsEnabled) {
 						try {
-							current.Channel._l2D();
+							current.Channel._ZwE();
 						} catch (System.IO.IOException) {
 						}
 					}
@@ -720,7 +720,7 @@ namespace FileTransfer {
 					if (uploadQueue.Count == 0) {
 						await SendEofAsync().ConfigureAwait(false);
 						while (!IsDisposed()) {
-							await Uploader._GFe().ConfigureAwait(false);
+							await Uploader.WaitForDataAsync().ConfigureAwait(false);
 						}
 					}
 					Attempts = 0;
@@ -767,10 +767,10 @@ namespace FileTransfer {
 						await Uploader.SendBatchRequest(SessionLabel, 0, item.Host, "", item.Shell, modes, GetSessionCancellationToken()).ConfigureAwait(false);
 						// D headers always declare length 0; the matching E entry is queued after
 						// the folder's contents.
-						line = "D" + modes[0] + " 0 " + QuoteIfNeeded(item.WorkingDirectory) + RuntimeInfo._z2E;
+						line = "D" + modes[0] + " 0 " + QuoteIfNeeded(item.WorkingDirectory) + RuntimeInfo.Newline;
 						await WriteAllAsync(StringHelper._6oE(line)).ConfigureAwait(false);
 					} else {							//end of directory
-						line = "E" + RuntimeInfo._z2E;
+						line = "E" + RuntimeInfo.Newline;
 						await WriteAllAsync(StringHelper._6oE(line)).ConfigureAwait(false);
 						await Uploader.SendReadRequest(SessionLabel, 0, item.Host, "", item.Shell, GetSessionCancellationToken()).ConfigureAwait(false);
 					}
@@ -792,7 +792,7 @@ namespace FileTransfer {
 						throw new SshException(1103, "SCP protocol error. " + timesReply + ".");
 					}
 				}						//do we preserve file times?
-				string header = "C" + fileModes[0] + " " + item.BytesSent + " " + QuoteIfNeeded(item.Shell) + RuntimeInfo._z2E;
+				string header = "C" + fileModes[0] + " " + item.BytesSent + " " + QuoteIfNeeded(item.Shell) + RuntimeInfo.Newline;
 				await WriteAllAsync(StringHelper._6oE(header)).ConfigureAwait(false);
 				string headerReply = await ReadResponseAsync(false).ConfigureAwait(false);
 				if (!StringHelper._7BE(headerReply)) {
@@ -801,7 +801,7 @@ namespace FileTransfer {
 				// Waits once per 20 units of batch size, so the default of 20 waits one time
 				// before the body is sent.
 				for (int i = 0; i < batchSize / 20; i++) {		//pause
-					await Uploader._GFe().ConfigureAwait(false);
+					await Uploader.WaitForDataAsync().ConfigureAwait(false);
 				}
 				Uploader.ResetIdleTimer(0);
 				bytesTransferred = 0;						//reset file trans bytes
@@ -823,7 +823,7 @@ namespace FileTransfer {
 				byte[] buffer = new byte[1024];
 				int read = 0;
 				try {
-					read = await item.Channel._HkD(buffer, 0, buffer.Length).ConfigureAwait(false);
+					read = await item.Channel.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false);
 				} catch (Exception) {
 					throw;
 				}
@@ -869,14 +869,14 @@ namespace FileTransfer {
 			if (readTimes) {
 				accessTime = modifiedTime = 0;
 				if (preserveTimes) {
-					if (new CertificateModel.FilePath(path)._NHe()) {
+					if (new CertificateModel.FilePath(path).Exists()) {
 						CertificateModel.FilePath file = new CertificateModel.FilePath(path);
-						modifiedTime = (int)(file._6Cf() / 1000);
+						modifiedTime = (int)(file.LastModified() / 1000);
 						accessTime = modifiedTime;
 					} else {
 						// A missing file gets the current time so the T header still carries a
 						// valid value.
-						modifiedTime = (int)(new ChunkInfo()._0hd() / 1000);
+						modifiedTime = (int)(new ChunkInfo().GetTime() / 1000);
 						accessTime = modifiedTime;
 					}			//set to current
 				}
@@ -888,7 +888,7 @@ namespace FileTransfer {
 					// Multiplied as long so seconds past the int millisecond range do not
 					// overflow.
 					long time = modifiedTime * (long)1000;
-					new CertificateModel.FilePath(path)._scb(time);
+					new CertificateModel.FilePath(path).SetLastModified(time);
 				}						//set file time
 			} catch (Exception) {
 				failed = true;
@@ -916,7 +916,7 @@ namespace FileTransfer {
 				await Uploader.OpenSessionAsync(SessionLabel, 303, message).ConfigureAwait(false);
 				return;
 			}
-			string[] names = directory._AvD();
+			string[] names = directory.List();
 			if (names != null) {
 				for (int k = 0; k < names.Length; k++) {
 					string name = names[k];							//filename (no path)
@@ -924,7 +924,7 @@ namespace FileTransfer {
 					string remote = AppendSeparator(remoteDir, '/') + name;				//remotepath
 					SshException itemError = null;
 					try {
-						if (new CertificateModel.FilePath(local)._9Fd()) {
+						if (new CertificateModel.FilePath(local).IsDirectory()) {
 							if (recurse) {
 								RunOptions entry = new RunOptions();
 								entry.Host = local;
@@ -940,7 +940,7 @@ namespace FileTransfer {
 								entry.ShowOutput = false;
 								uploadQueue.Add(entry);
 							}
-						} else if (MaskMatcher._8D(name, mask, '/' != LocalSeparator)) {
+						} else if (MaskMatcher.Matches(name, mask, '/' != LocalSeparator)) {
 							await QueueLocalFileAsync(local, remote).ConfigureAwait(false);
 						}
 					} catch (SshException ex) {
@@ -962,7 +962,7 @@ namespace FileTransfer {
 		private async System.Threading.Tasks.Task QueueLocalFileAsync(string localFile, string remoteTarget)
 		{
 			CertificateModel.FilePath file = new CertificateModel.FilePath(localFile);
-			if (!file._NHe()) {							//not found
+			if (!file.Exists()) {							//not found
 				await Uploader.OpenSessionAsync(SessionLabel, 305, "Could not open file \"" + localFile + "\".").ConfigureAwait(false);
 				return;								//notify the user but keep going
 			}
@@ -983,7 +983,7 @@ namespace FileTransfer {
 			item.Host = localFile;							//full localpath too
 			item.Shell = GetFileNamePart(remoteTarget);					//eg. index.html
 			item.Command = GetDirectoryPart(remoteTarget);					//eg. remotepath
-			item.BytesSent = file._B3c;				//file length
+			item.BytesSent = file.Length;				//file length
 			item.IsEnabled = true;						//close when done
 			uploadQueue.Add(item);						//keep in the list
 		}
@@ -993,25 +993,25 @@ namespace FileTransfer {
 			string line = "";
 			// In singleLine mode one buffered reply is tried once, even after the channel closes.
 			while (!IsDisposed() || singleLine) {
-				await Uploader._GFe().ConfigureAwait(false);		//read data first
+				await Uploader.WaitForDataAsync().ConfigureAwait(false);		//read data first
 				if (inputBuffer._6aD() > 0) {		//comes here even if server error occurs
 					int end = -1;
-					if (inputBuffer._N5e(0) == 0) {			//0 = endresponse
-						inputBuffer._aAC(0, 1);
+					if (inputBuffer.ByteAt(0) == 0) {			//0 = endresponse
+						inputBuffer.Remove(0, 1);
 						return line;
-					} else if (inputBuffer._N5e(0) == 1 || inputBuffer._N5e(0) == 2) {	//1|2 = errorresponse
-						end = inputBuffer._klf(RuntimeInfo._CeC);
+					} else if (inputBuffer.ByteAt(0) == 1 || inputBuffer.ByteAt(0) == 2) {	//1|2 = errorresponse
+						end = inputBuffer._klf(RuntimeInfo.NewlineBytes);
 						if (end > 0) {
-							string message = StringHelper._Kpf(inputBuffer._EJC(1, end));
-							int code = inputBuffer._N5e(0) == 1 ? 1104 : 1103;
-							inputBuffer._aAC(0, end + 1);
+							string message = StringHelper._Kpf(inputBuffer.Slice(1, end));
+							int code = inputBuffer.ByteAt(0) == 1 ? 1104 : 1103;
+							inputBuffer.Remove(0, end + 1);
 							throw new SshException(code, message);
 						}
 					} else {
-						end = inputBuffer._klf(RuntimeInfo._CeC);
+						end = inputBuffer._klf(RuntimeInfo.NewlineBytes);
 						if (end > 0) {
-							line = StringHelper._Kpf(inputBuffer._EJC(0, end));
-							inputBuffer._aAC(0, end + 1);
+							line = StringHelper._Kpf(inputBuffer.Slice(0, end));
+							inputBuffer.Remove(0, end + 1);
 							return line;
 						}
 					}
@@ -1038,15 +1038,15 @@ namespace FileTransfer {
 		async System.Threading.Tasks.Task SendErrorAsync(string e)
 		{
 			ByteAccumulator message = new ByteAccumulator();
-			message._RUA(1);
-			message._oQF(e);
-			message._N1D(RuntimeInfo._CeC);
+			message.AppendByte(1);
+			message.AppendString(e);
+			message._N1D(RuntimeInfo.NewlineBytes);
 			await WriteAllAsync(message._u0()).ConfigureAwait(false); //send error response
 		}
 	
 		private string FormatTime(int seconds)
 		{
-			return new ChunkInfo(seconds * (long)1000)._keA("MM/dd/yyyy HH:mm:ss");
+			return new ChunkInfo(seconds * (long)1000).Format("MM/dd/yyyy HH:mm:ss");
 		}
 	
 		private static string AppendSeparator(string e, char b)

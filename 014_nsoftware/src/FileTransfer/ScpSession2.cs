@@ -88,7 +88,7 @@ namespace FileTransfer
       {
         try
         {
-          downloadStream._l2D();
+          downloadStream._ZwE();
         }
         catch(IOException)
         {
@@ -100,7 +100,7 @@ namespace FileTransfer
       {
         try
         {
-          targetStream._l2D();
+          targetStream._ZwE();
         }
         catch(IOException)
         {
@@ -112,7 +112,7 @@ namespace FileTransfer
       {
         try
         {
-          uploadStream._l2D();
+          uploadStream._ZwE();
         }
         catch(IOException)
         {
@@ -122,7 +122,7 @@ namespace FileTransfer
       
       _BZE(true);
       SetSingleChannel(true);
-      _iqb("UTF-8");
+      SetCharset("UTF-8");
       return;
     }
     public override void AttachContext(object context)
@@ -236,62 +236,62 @@ namespace FileTransfer
     }
     protected internal override async Task<string> ReadHostIdentityAsync(OptionReader option)
     {
-      if(option._FJe("RecursiveMode") == true)
+      if(option._CO("RecursiveMode") == true)
       {
-        if(option._Qdd() == true)
+        if(option._L6c() == true)
         {
           return recursive.ToString();
         }
         
-        recursive = option._0hA();
+        recursive = option._IUF();
         return "";
       }
-      else if(option._FJe("DirectoryPermissions") == true)
+      else if(option._CO("DirectoryPermissions") == true)
       {
-        if(option._Qdd() == true)
+        if(option._L6c() == true)
         {
           return directoryPermissions;
         }
         
-        directoryPermissions = option._ZGB();
+        directoryPermissions = option._KWC();
         return "";
       }
-      else if(option._FJe("IgnoreWarning") == true)
+      else if(option._CO("IgnoreWarning") == true)
       {
-        if(option._Qdd() == true)
+        if(option._L6c() == true)
         {
           return ignoreWarning.ToString();
         }
         
-        ignoreWarning = option._0hA();
+        ignoreWarning = option._IUF();
         return "";
       }
-      else if(option._FJe("ServerResponseWindow") == true)
+      else if(option._CO("ServerResponseWindow") == true)
       {
-        if(option._Qdd() == true)
+        if(option._L6c() == true)
         {
           return serverResponseWindow.ToString();
         }
         
-        serverResponseWindow = option._HBC();
+        serverResponseWindow = option._pT();
         return "";
       }
-      else if((option._FJe("LastModifiedTime") == true) && (option._Qdd() == true))
+      else if((option._CO("LastModifiedTime") == true) && (option._L6c() == true))
       {
         return FormatTime(lastModifiedTime);
       }
-      else if((option._FJe("LastAccessedTime") == true) && (option._Qdd() == true))
+      else if((option._CO("LastAccessedTime") == true) && (option._L6c() == true))
       {
         return FormatTime(lastAccessedTime);
       }
-      else if(option._FJe("PreserveFileTime") == true)
+      else if(option._CO("PreserveFileTime") == true)
       {
-        if(option._Qdd() == true)
+        if(option._L6c() == true)
         {
           return preserveFileTime.ToString();
         }
         
-        preserveFileTime = option._0hA();
+        preserveFileTime = option._IUF();
         return "";
       }
       return await base.ReadHostIdentityAsync(option).ConfigureAwait(false)
@@ -310,16 +310,16 @@ namespace FileTransfer
         }
         
         interrupted = true;
-        if(_Yde() == CollectionHelper._pcC())
+        if(_Yde() == CollectionHelper.GetCurrentContext())
         {
           return;
         }
         
-        CollectionHelper._ND(stateLock);
+        CollectionHelper._bfE(stateLock);
       }
       while(IsBusy())
       {
-        await _GFe().ConfigureAwait(false);
+        await WaitForDataAsync().ConfigureAwait(false);
       }
       return;
     }
@@ -349,7 +349,7 @@ namespace FileTransfer
       // and 100 waits five times.
       for(int i = 0; i < (serverResponseWindow / 20); i++)
       {
-        await _GFe().ConfigureAwait(false);
+        await WaitForDataAsync().ConfigureAwait(false);
       }
       return;
     }
@@ -420,9 +420,9 @@ namespace FileTransfer
     private async Task StartScpSessionAsync(string arguments)
     {
       await CloseChannelAsync().ConfigureAwait(false);
-      channel = await _gwe("session").ConfigureAwait(false);
+      channel = await OpenChannelAsync("session").ConfigureAwait(false);
       string command = ("scp " + arguments);
-      await _SdB("SCP command: " + command).ConfigureAwait(false);
+      await SendMessageAsync("SCP command: " + command).ConfigureAwait(false);
       await SendChannelRequestAsync(channel, "exec", command).ConfigureAwait(false);
       sessionActive = true;
       return;
@@ -459,7 +459,7 @@ namespace FileTransfer
         return ;
       }
 
-      entries = directory._AvD();
+      entries = directory.List();
       if(entries == null)
       {
         return ;
@@ -474,7 +474,7 @@ namespace FileTransfer
         SshException failure = null;
         try
         {
-          if(new FilePath(localPath)._9Fd() == true)
+          if(new FilePath(localPath).IsDirectory() == true)
           {
             if(recursive == true)
             {
@@ -486,14 +486,14 @@ namespace FileTransfer
               // A directory is sent as "D<perms> 0 <name>", its entries, then "E"; the recursion
               // must sit between the two lines.
               string line = ("D" + permissions[0] + " 0 " + QuotePath(entry) + "\n");
-              await _NZd(channel, StringHelper._6oE(line)).ConfigureAwait(false);
+              await WriteAllAsync(channel, StringHelper._6oE(line)).ConfigureAwait(false);
               await UploadDirectoryAsync(pattern, localPath, remoteTarget).ConfigureAwait(false);
               line = "E\n";
-              await _NZd(channel, StringHelper._6oE(line)).ConfigureAwait(false);
+              await WriteAllAsync(channel, StringHelper._6oE(line)).ConfigureAwait(false);
               await NotifyEndTransferAsync(0, localPath, "", remoteTarget).ConfigureAwait(false);
             }
           }
-          else if(MaskMatcher._8D(entry, pattern, !('/' == LocalSeparator)) == true)
+          else if(MaskMatcher.Matches(entry, pattern, !('/' == LocalSeparator)) == true)
           {
             await UploadFileAsync(localPath, remoteTarget).ConfigureAwait(false);
           }
@@ -522,7 +522,7 @@ namespace FileTransfer
     private async Task UploadFileAsync(string localPath, string remoteTarget)
     {
       FilePath file = new FilePath(localPath);
-      if(file._NHe() == false)
+      if(file.Exists() == false)
       {
         throw new SshException(305, "Could not open file \"" + localPath + "\".");
       }
@@ -542,13 +542,13 @@ namespace FileTransfer
       try
       {
         await SyncFileTimeAsync(localPath, true).ConfigureAwait(false);
-        await SendFileContentAsync(stream, localPath, GetFileName(remoteTarget), GetDirectory(remoteTarget), file._B3c).ConfigureAwait(false);
+        await SendFileContentAsync(stream, localPath, GetFileName(remoteTarget), GetDirectory(remoteTarget), file.Length).ConfigureAwait(false);
       }
       finally
       {
         try
         {
-          stream._l2D();
+          stream._ZwE();
         }
         catch(IOException)
         {
@@ -569,7 +569,7 @@ namespace FileTransfer
         // Time header sent ahead of the C line; the zeros are the sub-second fields, e.g.
         // "T1700000000 0 1700000000 0".
         string times = ("T" + lastModifiedTime.ToString() + " 0 " + lastAccessedTime.ToString() + " 0\n");
-        await _NZd(channel, StringHelper._6oE(times)).ConfigureAwait(false);
+        await WriteAllAsync(channel, StringHelper._6oE(times)).ConfigureAwait(false);
         string timesReply = await ReadAckAsync().ConfigureAwait(false);
         if(!IsEmpty(timesReply))
         {
@@ -580,7 +580,7 @@ namespace FileTransfer
       // Size is sent up front, so the stream must really provide that many bytes or the server
       // waits for the rest.
       string header = ("C" + permissions[0] + " " + size.ToString() + " " + QuotePath(fileName) + "\n");
-      await _NZd(channel, StringHelper._6oE(header)).ConfigureAwait(false);
+      await WriteAllAsync(channel, StringHelper._6oE(header)).ConfigureAwait(false);
       string headerReply = await ReadAckAsync().ConfigureAwait(false);
       if(!IsEmpty(headerReply))
       {
@@ -605,7 +605,7 @@ namespace FileTransfer
           CheckInterrupted();
           SignalStateChanged();
           byte[] buffer = new byte[1024];
-          int count = await stream._HkD(buffer, 0, buffer.Length).ConfigureAwait(false);
+          int count = await stream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false);
           // Any non-negative count, including 0, is sent; only a negative count ends the loop
           // early.
           if(count < 0)
@@ -613,14 +613,14 @@ namespace FileTransfer
             break;
           }
           
-          await _z5b(channel, buffer, 0, count).ConfigureAwait(false);
+          await ReadBufferAsync(channel, buffer, 0, count).ConfigureAwait(false);
           ResetIdleTimer(0);
           sent += count;
           // Every 256 KiB (262144 bytes) the loop yields to let incoming packets, such as server
           // errors, be processed.
           if(sent % 262144L == 0L)
           {
-            await _GFe().ConfigureAwait(false);
+            await WaitForDataAsync().ConfigureAwait(false);
           }
           
           byte[] chunk = StringHelper.SubArray(buffer, 0, count);
@@ -631,7 +631,7 @@ namespace FileTransfer
         await NotifyEndTransferAsync(0, localPath, fileName, remoteDirectory).ConfigureAwait(false);
         // A single 0 byte marks the end of the file body; the server then answers with its own
         // acknowledgement.
-        await _NZd(channel, AckByte).ConfigureAwait(false);
+        await WriteAllAsync(channel, AckByte).ConfigureAwait(false);
         await ReadAckAsync().ConfigureAwait(false);
       }
       catch(IOException ex)
@@ -684,7 +684,7 @@ namespace FileTransfer
             long size = 0;
             try
             {
-              size = uploadStream._TfF();
+              size = uploadStream.GetLength();
             }
             catch(IOException)
             {
@@ -698,7 +698,7 @@ namespace FileTransfer
             {
               try
               {
-                uploadStream._l2D();
+                uploadStream._ZwE();
               }
               catch(IOException)
               {
@@ -716,7 +716,7 @@ namespace FileTransfer
             localDirectory = GetDirectory(localFile);
             pattern = GetFileName(localFile);
           }
-          else if(new FilePath(localFile)._9Fd() == true)
+          else if(new FilePath(localFile).IsDirectory() == true)
           {
             isDirectory = true;
             localDirectory = localFile;
@@ -774,7 +774,7 @@ namespace FileTransfer
       await StartScpSessionAsync(flags + QuotePath(source)).ConfigureAwait(false);
       await ReportErrorAsync(pendingError, "", "", "", false).ConfigureAwait(false);
       // An initial 0 byte tells the remote source it may start sending.
-      await _NZd(channel, AckByte).ConfigureAwait(false);
+      await WriteAllAsync(channel, AckByte).ConfigureAwait(false);
       try
       {
         AlgorithmList directories = new AlgorithmList();
@@ -836,9 +836,9 @@ namespace FileTransfer
             StringTokenizer tokens = new StringTokenizer(StringHelper._EZc(line, 1), " ", false);
             lastModifiedTime = 0;
             lastAccessedTime = 0;
-            while(tokens._hof())
+            while(tokens.HasMoreTokens())
             {
-              string token = tokens._3n();
+              string token = tokens.NextToken();
               if(token.Trim().Length != 0)
               {
                 try
@@ -861,7 +861,7 @@ namespace FileTransfer
                 }
               }
             }
-            await _NZd(channel, AckByte).ConfigureAwait(false);
+            await WriteAllAsync(channel, AckByte).ConfigureAwait(false);
             continue;
           }
           
@@ -873,7 +873,7 @@ namespace FileTransfer
             currentLocalPath = JoinPath(localFile, directories, LocalSeparator);
             await NotifyEndTransferAsync(1, currentLocalPath, "", currentRemoteDirectory).ConfigureAwait(false);
             directories.RemoveAt(directories.Count - 1);
-            await _NZd(channel, AckByte).ConfigureAwait(false);
+            await WriteAllAsync(channel, AckByte).ConfigureAwait(false);
             continue;
           }
           
@@ -884,7 +884,7 @@ namespace FileTransfer
           string permissions = StringHelper._Iq(header, 1, space);
           header = StringHelper._EZc(header, space + 1);
           space = header.IndexOf(' ');
-          long size = StringHelper._l0b(StringHelper._Iq(header, 0, space), 10);
+          long size = StringHelper.ParseLong(StringHelper._Iq(header, 0, space), 10);
           string name = StringHelper._EZc(header, space + 1);
           // The name is checked before being joined to the local path so a server cannot send ".."
           // or a separator and write outside the target directory.
@@ -901,8 +901,8 @@ namespace FileTransfer
             currentLocalPath = JoinPath(localFile, directories, LocalSeparator);
             directoryPermissions = permissions;
             await NotifyStartTransferAsync(1, currentLocalPath, "", currentRemoteDirectory, new string[] { permissions }).ConfigureAwait(false);
-            new FilePath(currentLocalPath)._fOA();
-            await _NZd(channel, AckByte).ConfigureAwait(false);
+            new FilePath(currentLocalPath).MakeDirectories();
+            await WriteAllAsync(channel, AckByte).ConfigureAwait(false);
             continue;
           }
           
@@ -921,7 +921,7 @@ namespace FileTransfer
           if(!multiple)
           {
             currentLocalPath = localFile;
-            targetIsDirectory = new FilePath(currentLocalPath)._9Fd();
+            targetIsDirectory = new FilePath(currentLocalPath).IsDirectory();
           }
           
           if(multiple | targetIsDirectory)
@@ -942,7 +942,7 @@ namespace FileTransfer
             FilePath target = new FilePath(currentLocalPath);
             // Existing files are skipped with a warning to the server rather than ending the whole
             // transfer, so later files still download.
-            if(!overwrite && target._NHe())
+            if(!overwrite && target.Exists())
             {
               string message = "Cannot download file: LocalFile exists and Overwrite is set to false.";
               await ReportErrorAsync(new SshException(ErrorFileExists, message), currentLocalPath, currentFileName, currentRemoteDirectory, multiple).ConfigureAwait(false);
@@ -976,12 +976,12 @@ namespace FileTransfer
             try
             {
               receivingData = true;
-              await _NZd(channel, AckByte).ConfigureAwait(false);
+              await WriteAllAsync(channel, AckByte).ConfigureAwait(false);
               // Data is written by InvokeWithResultAsync; this loop only waits until the announced
               // size has arrived or a write error is recorded.
               while(receivingData && (pendingError == null))
               {
-                await _GFe().ConfigureAwait(false);
+                await WaitForDataAsync().ConfigureAwait(false);
                 if(!_7ee())
                 {
                   string message = "Encountered error while waiting for packet: server disconnected.";
@@ -997,7 +997,7 @@ namespace FileTransfer
               }
               
               // Acknowledges the file body, after which the server sends its next header.
-              await _NZd(channel, AckByte).ConfigureAwait(false);
+              await WriteAllAsync(channel, AckByte).ConfigureAwait(false);
               await NotifyEndTransferAsync(1, currentLocalPath, currentFileName, currentRemoteDirectory).ConfigureAwait(false);
             }
             catch(SshException ex)
@@ -1012,7 +1012,7 @@ namespace FileTransfer
             {
               try
               {
-                await targetStream._4qb().ConfigureAwait(false);
+                await targetStream.FlushAsync().ConfigureAwait(false);
               }
               catch(IOException)
               {
@@ -1022,7 +1022,7 @@ namespace FileTransfer
               {
                 try
                 {
-                  targetStream._l2D();
+                  targetStream._ZwE();
                 }
                 catch(IOException)
                 {
@@ -1045,7 +1045,7 @@ namespace FileTransfer
         {
           try
           {
-            downloadStream._l2D();
+            downloadStream._ZwE();
           }
           catch(IOException)
           {
@@ -1065,7 +1065,7 @@ namespace FileTransfer
       {
         if(channel != null)
         {
-          await _2te(channel).ConfigureAwait(false);
+          await RemoveChannelAsync(channel).ConfigureAwait(false);
         }
       }
       catch(Exception)
@@ -1081,10 +1081,10 @@ namespace FileTransfer
     private async Task SendWarningAsync(string message)
     {
       ByteAccumulator buffer = new ByteAccumulator();
-      buffer._RUA(1);
-      buffer._oQF(message);
+      buffer.AppendByte(1);
+      buffer.AppendString(message);
       buffer._N1D(LicenseChecker._RsB);
-      await _NZd(channel, buffer._u0()).ConfigureAwait(false);
+      await WriteAllAsync(channel, buffer._u0()).ConfigureAwait(false);
       return;
     }
     private async Task<string> ReadAckAsync()
@@ -1108,27 +1108,27 @@ namespace FileTransfer
       // what is already buffered and returns an empty line if nothing complete is there.
       while(sessionActive || checkErrors)
       {
-        await _GFe().ConfigureAwait(false);
+        await WaitForDataAsync().ConfigureAwait(false);
         if(responseBuffer._6aD() > 0)
         {
           int end = -1;
-          if(responseBuffer._N5e(0) == 0)
+          if(responseBuffer.ByteAt(0) == 0)
           {
-            responseBuffer._aAC(0, 1);
+            responseBuffer.Remove(0, 1);
             return line;
           }
-          else if(((responseBuffer._N5e(0) == 1) || (responseBuffer._N5e(0) == 2)))
+          else if(((responseBuffer.ByteAt(0) == 1) || (responseBuffer.ByteAt(0) == 2)))
           {
             end = responseBuffer._klf(LicenseChecker._RsB);
             // An error whose terminator has not arrived yet is left in the buffer and the loop
             // waits for more data.
             if(end > 0)
             {
-              string message = StringHelper._Kpf(responseBuffer._EJC(1, end));
+              string message = StringHelper._Kpf(responseBuffer.Slice(1, end));
               // Warnings (1) map to ErrorServer so the download loop can skip them when
               // IgnoreWarning is set; fatal errors (2) map to ErrorProtocol2.
-              int code = ((responseBuffer._N5e(0) == 1) ? ErrorServer : ErrorProtocol2);
-              responseBuffer._aAC(0, end + 1);
+              int code = ((responseBuffer.ByteAt(0) == 1) ? ErrorServer : ErrorProtocol2);
+              responseBuffer.Remove(0, end + 1);
               throw new SshException(code, message);
             }
           }
@@ -1137,8 +1137,8 @@ namespace FileTransfer
             end = responseBuffer._klf(LicenseChecker._RsB);
             if(end > 0)
             {
-              line = StringHelper._Kpf(responseBuffer._EJC(0, end));
-              responseBuffer._aAC(0, end + 1);
+              line = StringHelper._Kpf(responseBuffer.Slice(0, end));
+              responseBuffer.Remove(0, end + 1);
               return line
               ;
             }
@@ -1171,19 +1171,19 @@ namespace FileTransfer
       if(responseBuffer._6aD() > 0)
       {
         int end = -1;
-        if(responseBuffer._N5e(0) == 0)
+        if(responseBuffer.ByteAt(0) == 0)
         {
-          responseBuffer._aAC(0, 1);
+          responseBuffer.Remove(0, 1);
           return ;
         }
-        else if((responseBuffer._N5e(0) == 1) || (responseBuffer._N5e(0) == 2))
+        else if((responseBuffer.ByteAt(0) == 1) || (responseBuffer.ByteAt(0) == 2))
         {
           end = responseBuffer._klf(LicenseChecker._RsB);
           if(end > 0)
           {
-            string message = StringHelper._Kpf(responseBuffer._EJC(1, end));
-            int code = ((responseBuffer._N5e(0) == 1) ? ErrorServer : ErrorProtocol2);
-            responseBuffer._aAC(0, end + 1);
+            string message = StringHelper._Kpf(responseBuffer.Slice(1, end));
+            int code = ((responseBuffer.ByteAt(0) == 1) ? ErrorServer : ErrorProtocol2);
+            responseBuffer.Remove(0, end + 1);
             throw new SshException(code, message)
             ;
           }
@@ -1195,7 +1195,7 @@ namespace FileTransfer
           {
             // Stray text lines are discarded here since nothing is waiting for them during an
             // upload.
-            responseBuffer._aAC(0, end + 1);
+            responseBuffer.Remove(0, end + 1);
           }
         }
       }
@@ -1223,7 +1223,7 @@ namespace FileTransfer
     {
       // The value is in seconds, while the time type takes milliseconds.
       ChunkInfo time = new ChunkInfo(seconds * 1000L);
-      return time._keA("MM/dd/yyyy HH:mm:ss");
+      return time.Format("MM/dd/yyyy HH:mm:ss");
     }
     private async Task SyncFileTimeAsync(string filePath, bool readFromFile)
     {
@@ -1232,17 +1232,17 @@ namespace FileTransfer
         lastModifiedTime = lastAccessedTime = 0;
         if(preserveFileTime == true)
         {
-          if(new FilePath(filePath)._NHe() == true)
+          if(new FilePath(filePath).Exists() == true)
           {
             FilePath file = new FilePath(filePath);
             // Times are kept as whole seconds since that is what the SCP T header carries.
-            lastModifiedTime = (int)(file._6Cf() / 1000L);
+            lastModifiedTime = (int)(file.LastModified() / 1000L);
             lastAccessedTime = lastModifiedTime;
           }
           else
           {
             // Stream uploads have no file, so the current time is sent.
-            lastModifiedTime = (int)(new ChunkInfo()._0hd() / 1000L);
+            lastModifiedTime = (int)(new ChunkInfo().GetTime() / 1000L);
             lastAccessedTime = lastModifiedTime;
           }
         }
@@ -1257,7 +1257,7 @@ namespace FileTransfer
         if((preserveFileTime == true) && (downloadStream == null))
         {
           long time = lastModifiedTime * 1000L;
-          new FilePath(filePath)._scb(time);
+          new FilePath(filePath).SetLastModified(time);
         }
       }
       catch(Exception)
@@ -1267,7 +1267,7 @@ namespace FileTransfer
 
       if(failed == true)
       {
-        await OnErrorWithTokenAsync(ErrorSetFileTime, "Failed to set the file time." + "(file:" + filePath + ")", _wkc())
+        await OnErrorWithTokenAsync(ErrorSetFileTime, "Failed to set the file time." + "(file:" + filePath + ")", GetCancellationToken())
         .ConfigureAwait(false);
       }
 
@@ -1290,7 +1290,7 @@ namespace FileTransfer
           bytesReceived += count;
           if(stream != null)
           {
-            await stream._9vD(data, 0, count, token).ConfigureAwait(false);
+            await stream.WriteAsync(data, 0, count, token).ConfigureAwait(false);
           }
           
           data = StringHelper.SubArray(data, 0, count);
@@ -1458,7 +1458,7 @@ namespace FileTransfer
     {
       if(component != null)
       {
-        await component.FireConnected(code, message, _wkc()).ConfigureAwait(false);
+        await component.FireConnected(code, message, GetCancellationToken()).ConfigureAwait(false);
       }
       
       return ;
@@ -1476,21 +1476,21 @@ namespace FileTransfer
     {
       if(component != null)
       {
-        await component.FireDisconnected(code, message, _wkc()).ConfigureAwait(false);
+        await component.FireDisconnected(code, message, GetCancellationToken()).ConfigureAwait(false);
       }
       
       return ;
     }
     public override void OnError(int code, string message)
     {
-      TaskHelper._F2(RaiseErrorAsync(code, message, "", "", ""));
+      TaskHelper.Forget(RaiseErrorAsync(code, message, "", "", ""));
       return ;
     }
     public async Task RaiseErrorAsync(int code, string message, string localPath, string fileName, string detail)
     {
       if(component != null)
       {
-        await component.FireError(code, message, localPath, fileName, detail, _wkc()).ConfigureAwait(false)
+        await component.FireError(code, message, localPath, fileName, detail, GetCancellationToken()).ConfigureAwait(false)
         ;
       }
 
@@ -1500,7 +1500,7 @@ namespace FileTransfer
     {
       if(component != null)
       {
-        await component.FireEndTransfer(direction, localPath, fileName, remoteDirectory, _wkc()).ConfigureAwait(false)
+        await component.FireEndTransfer(direction, localPath, fileName, remoteDirectory, GetCancellationToken()).ConfigureAwait(false)
         ;
       }
 
@@ -1510,7 +1510,7 @@ namespace FileTransfer
     {
       if(component != null)
       {
-        await component.FireStartTransfer(direction, localPath, fileName, remoteDirectory, permissions, _wkc()).ConfigureAwait(false)
+        await component.FireStartTransfer(direction, localPath, fileName, remoteDirectory, permissions, GetCancellationToken()).ConfigureAwait(false)
         ;
       }
 
@@ -1520,7 +1520,7 @@ namespace FileTransfer
     {
       if(component != null)
       {
-        await component.FireTransfer(direction, localPath, fileName, remoteDirectory, bytesTransferred, percent, data, _wkc()).ConfigureAwait(false)
+        await component.FireTransfer(direction, localPath, fileName, remoteDirectory, bytesTransferred, percent, data, GetCancellationToken()).ConfigureAwait(false)
         ;
       }
 

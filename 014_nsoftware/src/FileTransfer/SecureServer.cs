@@ -89,9 +89,9 @@ internal partial class SecureServer : ListenerBase{
 		idleTimeout = 0;
 		connectionTimeout = 0;
 		maxLineLength = 2048;
-		_T3c(0);
-		if (RuntimeInfo._aDc() >= 6) {
-			_hzb(65536);
+		SetTimeout(0);
+		if (RuntimeInfo.GetOsMajorVersion() >= 6) {
+			SetSendBufferSize(65536);
 			SetReceiveBufferSize(DefaultSocketBufferSize);
 		}
 		UseDefaultHost = false;
@@ -106,7 +106,7 @@ internal partial class SecureServer : ListenerBase{
 	/// closing.
 	/// </summary>
 	public override void Dispose(bool disposing) {
-		if (disposing && !_Hj) TaskHelper._F2(ShutdownAsync());
+		if (disposing && !_Hj) TaskHelper.Forget(ShutdownAsync());
 		base.Dispose(disposing);
 	}
 
@@ -114,21 +114,21 @@ internal partial class SecureServer : ListenerBase{
 		await GetConnection(connectionId).WriteEncodedTextAsync(text).ConfigureAwait(false);
 	}
 	public async Task SendStreamAsync(object connectionId, LocalFileStream stream) {
-		await GetConnection(connectionId)._g2(stream).ConfigureAwait(false);
+		await GetConnection(connectionId).WriteStreamAsync(stream).ConfigureAwait(false);
 	}
 
 	public async Task SendDataAsync(object connectionId, byte[] data) {
-		await GetConnection(connectionId)._xGe(data).ConfigureAwait(false);
+		await GetConnection(connectionId).WriteBytesAsync(data).ConfigureAwait(false);
 	}
 	public async Task SendBytesToAsync(object connectionId, byte[] data) {
-		await GetConnection(connectionId)._71d(data).ConfigureAwait(false);
+		await GetConnection(connectionId).WriteBytesAsync(data).ConfigureAwait(false);
 	}
 	public async Task SendBytesRangeAsync(object connectionId, byte[] data, int offset, int count) {
-		await GetConnection(connectionId)._vwc(data, offset, count).ConfigureAwait(false);
+		await GetConnection(connectionId).WriteBytesAsync(data, offset, count).ConfigureAwait(false);
 	}
 
 	public virtual async Task SetValueAsync(object connectionId, string text) {
-		await SendBytesToAsync(connectionId, StringHelper._mGB(text, _3HB())).ConfigureAwait(false);
+		await SendBytesToAsync(connectionId, StringHelper.GetBytes(text, GetCharset())).ConfigureAwait(false);
 	}
 
 	public async Task ActivateAsync(object connectionId, LocalFileStream stream) {
@@ -136,7 +136,7 @@ internal partial class SecureServer : ListenerBase{
 	}
 	public async Task WriteLineAsync(object connectionId, string line) {
 		// "\r\n" is appended so the peer receives a complete line.
-		await GetConnection(connectionId)._xGe(LineTextEncoder.GetBytes(line+"\r\n")).ConfigureAwait(false);
+		await GetConnection(connectionId).WriteBytesAsync(LineTextEncoder.GetBytes(line+"\r\n")).ConfigureAwait(false);
 	}
 
 	public async Task ApplyAsync(object connectionId, LocalFileStream stream) {
@@ -156,7 +156,7 @@ internal partial class SecureServer : ListenerBase{
 	}
 
 	public virtual async Task CloseAsync(object connectionId) {
-		await GetConnection(connectionId)._ZHb(false).ConfigureAwait(false);
+		await GetConnection(connectionId).SetBlockingAsync(false).ConfigureAwait(false);
     }
 
    	public async Task DeleteAsync(string connectionId) {
@@ -194,7 +194,7 @@ internal partial class SecureServer : ListenerBase{
             // This waits until every open connection has queued a removal, that is, each one has
             // reported a zero-code disconnect through RemoveClientAsync.
             while (pendingRemovals.Count < connections.Count) {
-            	await _GFe().ConfigureAwait(false);
+            	await WaitForDataAsync().ConfigureAwait(false);
             }
             // The same dictionary object is iterated. ConcurrentDictionary enumeration tolerates
             // removals made during the loop, and the TryGetValue and null check skip entries that
@@ -204,11 +204,11 @@ internal partial class SecureServer : ListenerBase{
 				object entry = null;
 				connections.TryGetValue(key,out entry);
 				if (entry == null) continue;
-				await ((SshConnectionBase)entry)._EKA(false, false);
+				await ((SshConnectionBase)entry).CloseAsync(false, false);
             }
 			// The loop finishes only after RemoveSocketAsync has taken every entry out of the map.
 			while (connections.Count > 0) {
-	            await _GFe().ConfigureAwait(false);
+	            await WaitForDataAsync().ConfigureAwait(false);
 			}
         	pendingRemovals.Clear();
         } finally {
@@ -218,7 +218,7 @@ internal partial class SecureServer : ListenerBase{
 
 	public async Task DisconnectAsync(object connectionId) {
 		SshConnectionBase connection = GetConnection(connectionId);
-		await connection.ApplyTimeoutAsync(connection._9Kf()).ConfigureAwait(false);
+		await connection.ApplyTimeoutAsync(connection.GetTimeout()).ConfigureAwait(false);
 	}
 
 	public async Task RemoveAsync(object connectionId) {
@@ -235,71 +235,71 @@ internal partial class SecureServer : ListenerBase{
 	/// </summary>
 	protected internal override async Task<string> HandleRequestAsync(OptionReader request) {
 		string result = "";
-        if (request._FJe("MaxConnections")) {
-            if (!request._Qdd()) {
-        		this.SetMaxConnections(request._HBC());
+        if (request._CO("MaxConnections")) {
+            if (!request._L6c()) {
+        		this.SetMaxConnections(request._pT());
             }
             else {
             	result = this.GetMaxConnections().ToString();
             }
         }
-        else if (request._FJe("MaxLineLength") || request._FJe("DefaultMaxLineLength")) {
-            if (!request._Qdd()) {
-        		this.SetMaxLineLength(request._HBC());
+        else if (request._CO("MaxLineLength") || request._CO("DefaultMaxLineLength")) {
+            if (!request._L6c()) {
+        		this.SetMaxLineLength(request._pT());
             }
             else {
             	result = this.MaxLineLength2().ToString();
             }
         }
-        else if (request._FJe("PreferredDHGroupBits")) {
-            if (!request._Qdd()) {
-        		this.preferredDHGroupBits = request._HBC();
+        else if (request._CO("PreferredDHGroupBits")) {
+            if (!request._L6c()) {
+        		this.preferredDHGroupBits = request._pT();
             }
             else {
             	result = this.preferredDHGroupBits.ToString();
             }
         }
-        else if (request._FJe("SSLProvider")) {
-            if (!request._Qdd()) {
-        		this.SetSslProvider(request._ZGB());
+        else if (request._CO("SSLProvider")) {
+            if (!request._L6c()) {
+        		this.SetSslProvider(request._KWC());
             }
             else {
             	result = this.GetSslProvider() ?? "";
             }
         }
-        else if (request._FJe("SSLCipherStrength")) {
-            if (!request._Qdd()) {
-        		this.SetSslCipherStrength(request._HBC());
+        else if (request._CO("SSLCipherStrength")) {
+            if (!request._L6c()) {
+        		this.SetSslCipherStrength(request._pT());
             }
             else {
             	result = this.GetSslCipherStrength().ToString();
             }
         }
-        else if (request._FJe("SSLEnabledProtocols")) {
-            if (!request._Qdd()) {
-        		this.SetSslEnabledProtocols(request._HBC());
+        else if (request._CO("SSLEnabledProtocols")) {
+            if (!request._L6c()) {
+        		this.SetSslEnabledProtocols(request._pT());
             }
             else {
             	result = this.GetEnabledProtocols().ToString();
             }
         }
 
-        else if (request._FJe("SSLEnabledCipherSuites") || request._FJe("DefaultSSLEnabledCipherSuites")) {
+        else if (request._CO("SSLEnabledCipherSuites") || request._CO("DefaultSSLEnabledCipherSuites")) {
         	// When a connection id is given, the cipher-suite setting applies to that one
         	// connection. Without an id, it becomes the server default that is copied to new
         	// connections.
-        	if (!StringHelper._7BE(request._ZcC())) {
-        		ClientConnection client = (ClientConnection)this.GetConnection(request._ZcC());
-	            if (!request._Qdd()) {
-	            	client._XHF(request._ZGB());
+        	if (!StringHelper._7BE(request.GetIndex())) {
+        		ClientConnection client = (ClientConnection)this.GetConnection(request.GetIndex());
+	            if (!request._L6c()) {
+	            	client.SetSslCipherSuites(request._KWC());
 	            }
 	            else {
-	            	result = client._Vlb();
+	            	result = client.GetSslCipherSuites();
 	            }
         	}
             else {
-	            if (!request._Qdd()) {
-	        		SetSslCipherSuites(request._qJF());
+	            if (!request._L6c()) {
+	        		SetSslCipherSuites(request._5lc());
 	            }
 	            else {
 	            	result = GetSslCipherSuites();
@@ -307,92 +307,92 @@ internal partial class SecureServer : ListenerBase{
 			}
         }
 
-        else if (request._FJe("SSLSecurityFlags")) {
-            if (!request._Qdd()) {
-        		this.SetSslSecurityFlags(request._HBC());
+        else if (request._CO("SSLSecurityFlags")) {
+            if (!request._L6c()) {
+        		this.SetSslSecurityFlags(request._pT());
             }
             else {
             	result = this.GetSslSecurityFlags().ToString();
             }
         }
 
-        else if (request._FJe("SSLClientMode")) {
-            if (!request._Qdd()) {
-        		SetSslClientMode(request._0hA());
+        else if (request._CO("SSLClientMode")) {
+            if (!request._L6c()) {
+        		SetSslClientMode(request._IUF());
             }
             else {
             	result = this.GetSslClientMode().ToString();
             }
         }
 
-        else if (request._FJe("KeepAlive")) {
-            if (!request._Qdd()) {
-        		this._eqe(request._0hA());
+        else if (request._CO("KeepAlive")) {
+            if (!request._L6c()) {
+        		this.SetKeepAliveEnabled(request._IUF());
             }
             else {
-            	result = this._Cld().ToString();
+            	result = this.GetKeepAliveEnabled().ToString();
             }
         }
 
-        else if (request._FJe("Linger")) {
-            if (!request._Qdd()) {
-        		this._x0b(request._0hA());
+        else if (request._CO("Linger")) {
+            if (!request._L6c()) {
+        		this.SetLinger(request._IUF());
             }
             else {
-            	result = this._d6B().ToString();
+            	result = this.GetLinger().ToString();
             }
         }
 
-        else if (request._FJe("DefaultConnectionTimeout")) {
-            if (!request._Qdd()) {
-        		this.SetConnectionTimeout(request._HBC());
+        else if (request._CO("DefaultConnectionTimeout")) {
+            if (!request._L6c()) {
+        		this.SetConnectionTimeout(request._pT());
             }
             else {
             	result = this.GetConnectionTimeout().ToString();
             }
         }
 
-        else if (request._FJe("AllowedClients")) {
-            if (!request._Qdd()) {
-        		this.SetAllowedClients(request._ZGB());
+        else if (request._CO("AllowedClients")) {
+            if (!request._L6c()) {
+        		this.SetAllowedClients(request._KWC());
             }
             else {
             	result = this.GetAllowedClients();
             }
         }
-        else if (request._FJe("BlockedClients")) {
-            if (!request._Qdd()) {
-        		this.SetBlockedClients(request._ZGB());
+        else if (request._CO("BlockedClients")) {
+            if (!request._L6c()) {
+        		this.SetBlockedClients(request._KWC());
             }
             else {
             	result = this.GetBlockedClients();
             }
         }
-        else if (request._FJe("DefaultIdleTimeout")) {
-            if (!request._Qdd()) {
-        		this.SetDefaultIdleTimeout(request._HBC());
+        else if (request._CO("DefaultIdleTimeout")) {
+            if (!request._L6c()) {
+        		this.SetDefaultIdleTimeout(request._pT());
             }
             else {
             	result = this.GetDefaultIdleTimeout().ToString();
             }
         }
-        else if (request._FJe("IdleTimeout")) {
+        else if (request._CO("IdleTimeout")) {
         	// IdleTimeout applies only to a single connection. Without a connection id the request
         	// is ignored and the result stays an empty string.
-        	if (!StringHelper._7BE(request._ZcC())) {
-	        	SshConnectionBase connection = this.GetConnection(request._ZcC());
-	            if (!request._Qdd()) {
-	        		connection._JpA(request._HBC());
+        	if (!StringHelper._7BE(request.GetIndex())) {
+	        	SshConnectionBase connection = this.GetConnection(request.GetIndex());
+	            if (!request._L6c()) {
+	        		connection.SetIdleTimeout(request._pT());
 	            }
 	            else {
-	            	result = connection._F9D().ToString();
+	            	result = connection.GetIdleTimeout().ToString();
 	            }
         	}
         }
-        else if ((request._FJe("SSLNegotiatedVersion") || request._FJe("SSLNegotiatedCipherEncAlg") || request._FJe("SSLNegotiatedCipher") || request._FJe("SSLNegotiatedCipherSuite") || request._FJe("SSLNegotiatedKeySize") || request._FJe("SSLNegotiatedKeyExchange") || request._FJe("SSLNegotiatedKeyExchangeSize")) && request._Qdd()) {
-        	if (!StringHelper._7BE(request._ZcC())) {
-	        	SshConnectionBase connection = this.GetConnection(request._ZcC());
-            	result = await connection._ouB(request._p0b()).ConfigureAwait(false);
+        else if ((request._CO("SSLNegotiatedVersion") || request._CO("SSLNegotiatedCipherEncAlg") || request._CO("SSLNegotiatedCipher") || request._CO("SSLNegotiatedCipherSuite") || request._CO("SSLNegotiatedKeySize") || request._CO("SSLNegotiatedKeyExchange") || request._CO("SSLNegotiatedKeyExchangeSize")) && request._L6c()) {
+        	if (!StringHelper._7BE(request.GetIndex())) {
+	        	SshConnectionBase connection = this.GetConnection(request.GetIndex());
+            	result = await connection.ConfigAsync(request.GetName()).ConfigureAwait(false);
         	}
     	}
     	else {
@@ -442,10 +442,10 @@ internal partial class SecureServer : ListenerBase{
 			if (GetSslCertificate() == null) {
 				throw new SshException(282, "A valid certificate is required before the server can be activated.");
 			}
-			if (_10c == 1 && (GetEnabledProtocols() & 12288) == 12288 && !_wmE()) {
+			if (SslProvider == 1 && (GetEnabledProtocols() & 12288) == 12288 && !_wmE()) {
 				throw new SshException(202, "TLS1.3 is not supported on the current version of Windows.");
 			}
-			SshConnectionBase._Xwb(_Yhe(), GetSslCipherSuites());
+			SshConnectionBase.ValidateCipherSuites(_Yhe(), GetSslCipherSuites());
 		}
 		await base.StartAsync(activate).ConfigureAwait(false);
 	}
@@ -478,7 +478,7 @@ internal partial class SecureServer : ListenerBase{
 		string[] patterns = StringHelper._LCD(allowedClients,",");
 		for (int i = 0; i < patterns.Length; i++) {
 			string pattern = patterns[i].Trim();
-			if (MaskMatcher._gsb(address,pattern)) return true;
+			if (MaskMatcher.MatchesIgnoreCase(address,pattern)) return true;
 			if (IsHostName(pattern)) {
 				// A DNS lookup is done for each host-name pattern on every check, so each accept
 				// pays for that resolution.
@@ -500,7 +500,7 @@ internal partial class SecureServer : ListenerBase{
 		string[] patterns = StringHelper._LCD(blocked,",");
 		for (int i = 0; i < patterns.Length; i++) {
 			string pattern = patterns[i].Trim();
-			if (MaskMatcher._gsb(address,pattern)) return true;
+			if (MaskMatcher.MatchesIgnoreCase(address,pattern)) return true;
 			if (IsHostName(pattern)) {
 				IPAddress[] resolved = CollectionHelper.GetHostAddresses(pattern);
 				for (int j=0; j < resolved.Length; j++) {
@@ -528,27 +528,27 @@ internal partial class SecureServer : ListenerBase{
 			// The id joins the socket's hash code with a clock reading, because hash codes alone
 			// can repeat across sockets over the life of the server.
 			string connectionId = socket.GetHashCode().ToString();
-			connectionId = connectionId + Clock._xSb().ToString();
+			connectionId = connectionId + Clock.Now().ToString();
 			// Every listener-level setting is copied onto the new connection before it is
 			// registered. Later changes to the server therefore do not reach connections that are
 			// already open.
 			state.Connection = CreateConnection(socket, connectionId);
-			state.Connection._m7f(false);
-			state.Connection._T3c(GetIdleTimeout());
+			state.Connection.SetLineMode(false);
+			state.Connection.SetTimeout(GetIdleTimeout());
 			state.Connection._2pe(GetConnectionTimeout());
-			state.Connection._kiE(GetCertificate());
+			state.Connection.SetLineTerminator(GetCertificate());
 			await state.Connection.SetPersistentAsync(GetKeepAlive()).ConfigureAwait(false);
-			state.Connection._T0C(MaxLineLength2());
-			state.Connection._x0b(_d6B());
+			state.Connection.SetMaxLineLength(MaxLineLength2());
+			state.Connection.SetLinger(GetLinger());
 			state.Connection._lhE(_RvF());
 			state.Connection._AqA(_qoF());
-			state.Connection._eqe(_Cld());
-			state.Connection.SetReceiveBufferSize(_gDb());
-			state.Connection._hzb(_CoC());
+			state.Connection.SetKeepAliveEnabled(GetKeepAliveEnabled());
+			state.Connection.SetReceiveBufferSize(GetReceiveBufferSize());
+			state.Connection.SetSendBufferSize(GetSendBufferSize());
 			state.Connection._waA(_gND());
 			state.Connection.SetTransferLimit(GetTransferLimit());
 			state.Connection._rG(_n4C());
-			state.Connection._iqb(_3HB());
+			state.Connection.SetCharset(GetCharset());
 			state.Connection.SetCulture(GetCulture());
 			state.Connection.SetUICulture(GetUICulture());
 			state.Connection._NJE(_Jhb());
@@ -572,11 +572,11 @@ internal partial class SecureServer : ListenerBase{
 			state.Connection.SetSslCertificate(GetSslCertificate());
 			state.Connection._ezD(_PM());
 			state.Connection._QLe(_22());
-			state.Connection._zIB(GetIsActive());
+			state.Connection.SetIsActive(GetIsActive());
 			state.Connection.SetServer(this);
 			state.Connection.SetUseTransportLayer(GetUseTransportLayer());
 			state.Connection.PreferredDHGroupBits = preferredDHGroupBits;
-			state.Connection._JpA(GetDefaultIdleTimeout());
+			state.Connection.SetIdleTimeout(GetDefaultIdleTimeout());
 			state.Connection._PMF(_pQb());
 			state.Connection._4pF(_Dmc());
 			state.Connection._l5d(_tad());
@@ -627,14 +627,14 @@ internal partial class SecureServer : ListenerBase{
         // Exceptions from the session loop are swallowed so that one failing session does not
         // bring down its thread.
         try {
-			await client._EKA(true, false).ConfigureAwait(false);
+			await client.CloseAsync(true, false).ConfigureAwait(false);
         }
         catch {}
 	}
 
 	protected internal virtual async Task CheckConnectionAsync(string address, int port, bool[] accept) {
 		if (remoteFileOps == null) return;
-		await remoteFileOps.ReadFileAsync(address, port, accept, _wkc()).ConfigureAwait(false);
+		await remoteFileOps.ReadFileAsync(address, port, accept, GetCancellationToken()).ConfigureAwait(false);
 	}
 
 	/// <summary>
@@ -657,7 +657,7 @@ internal partial class SecureServer : ListenerBase{
 
 	protected internal virtual async Task SendAsyncLine(string connectionId, int code, string description) {
 		if (remoteFileOps == null) return;
-		await remoteFileOps.OpenFileAsync(connectionId, code, description, _wkc()).ConfigureAwait(false);
+		await remoteFileOps.OpenFileAsync(connectionId, code, description, GetCancellationToken()).ConfigureAwait(false);
 	}
 
 	public async Task SendBytesToClientAsync(object connectionId, byte[] data, bool flag) {
@@ -666,7 +666,7 @@ internal partial class SecureServer : ListenerBase{
 
 	protected internal virtual async Task SendBytesAsync(string connectionId, byte[] data, bool flag) {
 		if (remoteFileOps == null) return;
-		await remoteFileOps.WriteFileAsync(connectionId, data, flag, _wkc()).ConfigureAwait(false);
+		await remoteFileOps.WriteFileAsync(connectionId, data, flag, GetCancellationToken()).ConfigureAwait(false);
 	}
 
 	/// <summary>
@@ -686,7 +686,7 @@ internal partial class SecureServer : ListenerBase{
 
 	protected internal virtual async Task ExecuteCommandAsync(string connectionId, int code, string description) {
 		if (remoteFileOps == null) return;
-		await remoteFileOps.CloseFileAsync(connectionId, code, description, _wkc()).ConfigureAwait(false);
+		await remoteFileOps.CloseFileAsync(connectionId, code, description, GetCancellationToken()).ConfigureAwait(false);
 	}
 
 	public async Task ClientLoopAsync(object connectionId) {
@@ -695,7 +695,7 @@ internal partial class SecureServer : ListenerBase{
 
 	public virtual async Task ClientAsync(string connectionId) {
 		if (remoteFileOps == null) return;
-		await remoteFileOps.UnlockFileAsync(connectionId, _wkc()).ConfigureAwait(false);
+		await remoteFileOps.UnlockFileAsync(connectionId, GetCancellationToken()).ConfigureAwait(false);
 	}
 
 	public async Task SendLineToClientAsync(object connectionId, int code, string text) {
@@ -706,7 +706,7 @@ internal partial class SecureServer : ListenerBase{
 		if (remoteFileOps == null) return;
 		// The connection id is prefixed to the text so the handler can tell which session the line
 		// belongs to. Server-level lines use the id "0".
-		await remoteFileOps.LockFileAsync(connectionId, code, connectionId + ": " + text, _wkc()).ConfigureAwait(false);
+		await remoteFileOps.LockFileAsync(connectionId, code, connectionId + ": " + text, GetCancellationToken()).ConfigureAwait(false);
 	}
 
 	public override async Task SendLine(int code, string text, System.Threading.CancellationToken cancellationToken) {
@@ -714,20 +714,20 @@ internal partial class SecureServer : ListenerBase{
 	}
 
 	public override void SendError(int code, string text) {
-		TaskHelper._F2(SendLineAsync("0", code, text));
+		TaskHelper.Forget(SendLineAsync("0", code, text));
 	}
 
 	public virtual async Task SetAsync(object connectionId, string text) {
 		if (FileOperations == null) return;
-		await FileOperations.RemoveFileEntry((string)connectionId, text, _wkc()).ConfigureAwait(false);
+		await FileOperations.RemoveFileEntry((string)connectionId, text, GetCancellationToken()).ConfigureAwait(false);
 	}
 	public virtual async Task CreateClientAsync(object connectionId, byte[] data, string path, string user, string mode, bool[] accept) {
 		if (FileOperations == null) return;
-		await FileOperations.UploadFileData((string)connectionId, data, path, user, mode, accept, _wkc()).ConfigureAwait(false);
+		await FileOperations.UploadFileData((string)connectionId, data, path, user, mode, accept, GetCancellationToken()).ConfigureAwait(false);
 	}
 	public virtual async Task SetupAsync(object connectionId, string name, string value, int[] flags, string[] names, string[] values, string[] extra) {
 		if (FileOperations == null) return;
-		await FileOperations.SetFileAttributesAsync((string)connectionId, name, value, flags, names, values, extra, _wkc()).ConfigureAwait(false);
+		await FileOperations.SetFileAttributesAsync((string)connectionId, name, value, flags, names, values, extra, GetCancellationToken()).ConfigureAwait(false);
 	}
 
 	/// <summary>
@@ -740,7 +740,7 @@ internal partial class SecureServer : ListenerBase{
 		IEnumerator keys = CollectionHelper.Keys(snapshot);
 		while (keys.MoveNext()) {
 			SshConnectionBase connection = (SshConnectionBase)CollectionHelper.Get<object,object>(snapshot, keys.Current);
-			if (connection == null || connection._F9D() <= 0) continue;
+			if (connection == null || connection.GetIdleTimeout() <= 0) continue;
 			await connection.CheckIdleTimeoutAsync(value).ConfigureAwait(false);
 		}
 	}

@@ -10,29 +10,29 @@ namespace FileTransfer
     {
         private async Task<byte[]> CalculatePskBinderAsync(byte[] clientHello, TlsKeyDerivation cipher, byte[] resumptionSecret, byte[] nonce)
         {
-            await _DXD("CalcPSKBinder ClientHello", clientHello).ConfigureAwait(false);
-            await _DXD("CalcPSKBinder Cipher", StringHelper._6oE(cipher._I8B())).ConfigureAwait(false);
-            await _DXD("CalcPSKBinder ResumptionSecret", resumptionSecret).ConfigureAwait(false);
-            await _DXD("CalcPSKBinder Nonce", nonce).ConfigureAwait(false);
+            await LogBytesAsync("CalcPSKBinder ClientHello", clientHello).ConfigureAwait(false);
+            await LogBytesAsync("CalcPSKBinder Cipher", StringHelper._6oE(cipher._I8B())).ConfigureAwait(false);
+            await LogBytesAsync("CalcPSKBinder ResumptionSecret", resumptionSecret).ConfigureAwait(false);
+            await LogBytesAsync("CalcPSKBinder Nonce", nonce).ConfigureAwait(false);
 
             // The binder covers the ClientHello only up to the binders list, so the trailing 3
             // bytes (list length plus entry length) and one hash-sized binder are cut off; with a
             // 32-byte hash, 35 bytes are dropped.
-            Packet truncatedHello = new Packet(clientHello, 0, clientHello.Length - (3 + cipher._Zed()));
-            byte[] psk = TlsKeyDerivation._2Ve(cipher._Cw(), resumptionSecret, TlsKeyConstants._z8e, nonce, cipher._Zed(), TlsKeyConstants._lyB);
+            Packet truncatedHello = new Packet(clientHello, 0, clientHello.Length - (3 + cipher.HashLength()));
+            byte[] psk = TlsKeyDerivation.ExpandLabel(cipher._Cw(), resumptionSecret, TlsKeyConstants.ResumptionLabel, nonce, cipher.HashLength(), TlsKeyConstants.Tls13Mode);
             // The early secret is extracted with an all-zero salt whose length equals the hash
             // size.
-            byte[] earlySecret = TlsKeyDerivation._rEc(cipher._Cw(), new byte[cipher._Zed()], psk);
+            byte[] earlySecret = TlsKeyDerivation.Extract(cipher._Cw(), new byte[cipher.HashLength()], psk);
             // The binder key is derived over the hash of an empty-transcript value, not the
             // ClientHello; the ClientHello hash enters only in the final HMAC.
-            byte[] binderKey = TlsKeyDerivation._b8e(cipher._Cw(), earlySecret, TlsKeyConstants._FPb, CipherTransform._7pd(cipher._JLC(), LicenseChecker._gtC), TlsKeyConstants._lyB);
-            byte[] transcriptHash = CipherTransform._7pd(cipher._JLC(), truncatedHello._r6D());
-            byte[] finishedKey = TlsKeyDerivation._2Ve(cipher._Cw(), binderKey, TlsKeyConstants._weC, LicenseChecker._gtC, cipher._Zed(), TlsKeyConstants._lyB);
+            byte[] binderKey = TlsKeyDerivation.DeriveSecret(cipher._Cw(), earlySecret, TlsKeyConstants.ResumptionBinderLabel, CipherTransform.ComputeHash(cipher.GetHashName(), LicenseChecker._gtC), TlsKeyConstants.Tls13Mode);
+            byte[] transcriptHash = CipherTransform.ComputeHash(cipher.GetHashName(), truncatedHello.ToArray());
+            byte[] finishedKey = TlsKeyDerivation.ExpandLabel(cipher._Cw(), binderKey, TlsKeyConstants.FinishedLabel, LicenseChecker._gtC, cipher.HashLength(), TlsKeyConstants.Tls13Mode);
 
             // The binder is the HMAC of the truncated-hello hash, keyed with the finished key
             // derived from the binder key.
             CipherTransform hmac = new CipherTransform();
-            hmac._kmd(TlsKeyDerivation._joD(cipher._Cw()), finishedKey);
+            hmac._kmd(TlsKeyDerivation.HashName(cipher._Cw()), finishedKey);
             hmac._ZGA(transcriptHash, true);
             return hmac._rkd();
         }
@@ -41,8 +41,8 @@ namespace FileTransfer
         {
             byte[] masterSecret = context._YVC;
             byte[] handshakeData = GetPayloadBytes();
-            await _DXD("masterSecret", masterSecret).ConfigureAwait(false);
-            await _DXD("data for hsMessages", handshakeData).ConfigureAwait(false);
+            await LogBytesAsync("masterSecret", masterSecret).ConfigureAwait(false);
+            await LogBytesAsync("data for hsMessages", handshakeData).ConfigureAwait(false);
 
             // Three verify-data paths are chosen by connection state; the first returns without
             // logging a hash, the second uses an HMAC keyed per side via isServer.
@@ -54,9 +54,9 @@ namespace FileTransfer
             if (context.IsTls13())
             {
                 byte[] handshakeHash = context._nIE(handshakeData);
-                await _DXD("hash", handshakeHash).ConfigureAwait(false);
+                await LogBytesAsync("hash", handshakeHash).ConfigureAwait(false);
                 TlsKeyDerivation hmacCipher = context.FinishedMacSuite(isServer);
-                await _DXD("cipher hmac base key", hmacCipher.GetMacKey()).ConfigureAwait(false);
+                await LogBytesAsync("cipher hmac base key", hmacCipher.GetMacKey()).ConfigureAwait(false);
                 return hmacCipher.ComputeHmac(handshakeHash);
             }
 
@@ -105,7 +105,7 @@ namespace FileTransfer
 
         private async Task<short> NegotiateVersionAsync(ClientHelloMessage clientHello, bool excludeTls13)
         {
-            if (clientHello._dLE < Ssl3Version)
+            if (clientHello.clientVersion < Ssl3Version)
             {
                 throw new SshException(_EZe, "SSL 2.0 not supported");
             }
@@ -152,9 +152,9 @@ namespace FileTransfer
                 packet = new Packet(prefixLength + count);
                 if (prefixLength > 0)
                 {
-                    packet._cuC(recordPrefix);
+                    packet.WriteBytes(recordPrefix);
                 }
-                packet._eUA(buffer, offset, count);
+                packet.WriteRaw(buffer, offset, count);
             }
 
             try
@@ -217,9 +217,9 @@ namespace FileTransfer
 
         private async Task LogSeparatorAsync(string suffix)
         {
-            if (_JMd)
+            if (verboseLogging)
             {
-                await _mzf("==" + suffix).ConfigureAwait(false);
+                await LogAsync("==" + suffix).ConfigureAwait(false);
             }
         }
     }

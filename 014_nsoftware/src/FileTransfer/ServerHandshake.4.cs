@@ -12,7 +12,7 @@ namespace FileTransfer
 			// otherwise ignored.
 			if (_w8C == ExtendedOptionId && !_gNE())
 			{
-				await _mzf("Renegotiate is disabled. Send NO_RENEGOTIATION alert message.").ConfigureAwait(continueOnCapturedContext: false);
+				await LogAsync("Renegotiate is disabled. Send NO_RENEGOTIATION alert message.").ConfigureAwait(continueOnCapturedContext: false);
 				await ProcessCodeAsync(1, 100).ConfigureAwait(continueOnCapturedContext: false);
 				return;
 			}
@@ -20,14 +20,14 @@ namespace FileTransfer
 			{
 				await LookupAsync("ClientHello").ConfigureAwait(continueOnCapturedContext: false);
 			}
-			await _mzf(_16E()).ConfigureAwait(continueOnCapturedContext: false);
+			await LogAsync(_16E()).ConfigureAwait(continueOnCapturedContext: false);
 			ConnectionState connectionState = await _ygc().ConfigureAwait(continueOnCapturedContext: false);
 			torrent = connectionState;
 			ClientHelloMessage clientHello = new ClientHelloMessage();
-			clientHello._uPc(reader._W9(), new int[1] { reader._3wC() });
-			reader._ncB();
-			torrent._h2c = (short)clientHello._dLE;
-			short selectedCipherSuite = await _AvA(clientHello, true).ConfigureAwait(continueOnCapturedContext: false);
+			clientHello.Parse(reader.GetBuffer(), new int[1] { reader.GetPosition() });
+			reader.ReadUInt16();
+			torrent._h2c = (short)clientHello.clientVersion;
+			short selectedCipherSuite = await NegotiateVersionAsync(clientHello, true).ConfigureAwait(continueOnCapturedContext: false);
 			byte[] downgradeMarker;
 			// The marker is chosen from the suite value returned by _AvA, so it must run after
 			// that call and before ServerRandom is used in the reply.
@@ -51,26 +51,26 @@ namespace FileTransfer
 			}
 			keepClientSessionId = false;
 			torrent._RCE = selectedCipherSuite;
-			torrent._UOC = reader._1bD(RandomLength);
+			torrent._UOC = reader.ReadRaw(RandomLength);
 			int sessionIdLength = reader._V2D();
-			byte[] sessionId = reader._1bD(sessionIdLength);
+			byte[] sessionId = reader.ReadRaw(sessionIdLength);
 			CachedSession cachedSession = _eUd(sessionId);
 			if (cachedSession != null)
 			{
-				await _mzf("Resuming previous SSL session.").ConfigureAwait(continueOnCapturedContext: false);
+				await LogAsync("Resuming previous SSL session.").ConfigureAwait(continueOnCapturedContext: false);
 			}
 			// The list length is in bytes and each entry takes two, so an odd length leaves its
 			// last byte unread by this loop.
-			int cipherCount = reader._ncB() / 2;
+			int cipherCount = reader.ReadUInt16() / 2;
 			int[] cipherSuites = new int[cipherCount];
 			for (int i = 0; i < cipherCount; i++)
 			{
 				// Masking keeps the value in the 0 to 65535 range even if the read returns a
 				// negative short.
-				cipherSuites[i] = reader._ncB() & 0xFFFF;
+				cipherSuites[i] = reader.ReadUInt16() & 0xFFFF;
 			}
-			await _mzf(_wKC(cipherSuites)).ConfigureAwait(continueOnCapturedContext: false);
-			byte[] compressionMethods = reader._1bD(reader._V2D());
+			await LogAsync(_wKC(cipherSuites)).ConfigureAwait(continueOnCapturedContext: false);
+			byte[] compressionMethods = reader.ReadRaw(reader._V2D());
 			// Stays -1 unless the client offers method 0; any other offered method is ignored, and
 			// the handshake fails with an alert below.
 			int compressionMethod = -1;
@@ -122,7 +122,7 @@ namespace FileTransfer
 						int group = (int)supportedGroupList[j];
 						for (groupIndex = 0; groupIndex < configuredGroups.Length; groupIndex++)
 						{
-							if (TlsKeyConstants._RMD(configuredGroups[groupIndex]) == group)
+							if (TlsKeyConstants.GetGroupId(configuredGroups[groupIndex]) == group)
 							{
 								supportedGroups.Add(group);
 								break;
@@ -146,7 +146,7 @@ namespace FileTransfer
 						break;
 					case 12:
 					case 36:
-						if (!StringHelper._aHe(renegotiationInfo._1bD(infoLength), priorityBlock))
+						if (!StringHelper._aHe(renegotiationInfo.ReadRaw(infoLength), priorityBlock))
 						{
 							await ProcessCodeAsync(2, 47).ConfigureAwait(continueOnCapturedContext: false);
 							throw new SshException(RenegotiationErrorCode, "Invalid EXT_RENEGOTIATION_INFO");
@@ -154,7 +154,7 @@ namespace FileTransfer
 						if (_w8C == ExtendedOptionId)
 						{
 							renegotiationStarted = true;
-							await _mzf("Rehandshake start").ConfigureAwait(continueOnCapturedContext: false);
+							await LogAsync("Rehandshake start").ConfigureAwait(continueOnCapturedContext: false);
 						}
 						usePriority = true;
 						break;
@@ -188,7 +188,7 @@ namespace FileTransfer
 					usePriority = true;
 					_vEf = (priorityBlock = LicenseChecker._gtC);
 				}
-				string cipherName = TlsKeyDerivation._mff(cipherSuites[j]);
+				string cipherName = TlsKeyDerivation.CipherSuiteName(cipherSuites[j]);
 				// Suites and algorithms without a known name are left out of the lists passed to
 				// the application.
 				if (!cipherName.StartsWith("Unknown", StringComparison.Ordinal))
@@ -203,7 +203,7 @@ namespace FileTransfer
 			string signatureNames = "";
 			for (int j = 0; j < signatureAlgorithms.Count; j++)
 			{
-				string algorithmName = TlsKeyConstants._nOA((int)signatureAlgorithms[j]);
+				string algorithmName = TlsKeyConstants.SignatureSchemeName((int)signatureAlgorithms[j]);
 				string displayName = algorithmName;
 				// A name that is only the numeric value marks an unnamed algorithm, which is left
 				// out of the list.
@@ -217,30 +217,30 @@ namespace FileTransfer
 					signatureNames += algorithmName;
 				}
 			}
-			string certificateData = StringHelper._YFc(_EnF._KZD());
+			string certificateData = StringHelper._YFc(_EnF.GetStoreData());
 			// One-element arrays let _2df return a replacement certificate through the same slots.
-			int[] certificateIds = [_EnF._5UF()];
+			int[] certificateIds = [_EnF._9QC()];
 			string[] certificateChains = [certificateData];
-			string[] certificateKeyNames = [_EnF._PLb()];
+			string[] certificateKeyNames = [_EnF._OEc()];
 			string[] certificatePaths = [_EnF._3pc()];
 			await _2df(cipherNames, signatureNames, certificateIds, certificateChains, certificateKeyNames, certificatePaths).ConfigureAwait(continueOnCapturedContext: false);
 			// The certificate is replaced only when all three string slots are non-null and at
 			// least one slot differs from the current certificate. A partly cleared answer keeps
 			// the old certificate.
-			if (certificateChains[0] != null && certificateKeyNames[0] != null && certificatePaths[0] != null && (certificateIds[0] != _EnF._5UF() || !certificateChains[0].Equals(certificateData) || !certificateKeyNames[0].Equals(_EnF._PLb()) || !certificatePaths[0].Equals(_EnF._3pc())))
+			if (certificateChains[0] != null && certificateKeyNames[0] != null && certificatePaths[0] != null && (certificateIds[0] != _EnF._9QC() || !certificateChains[0].Equals(certificateData) || !certificateKeyNames[0].Equals(_EnF._OEc()) || !certificatePaths[0].Equals(_EnF._3pc())))
 			{
 				_EnF = new CertificateHandle(certificateIds[0], certificateChains[0], certificateKeyNames[0], certificatePaths[0]);
 				torrent._ige = _EnF;
-				await _mzf("The certificate is changed in the event SSLConnectionRequest.").ConfigureAwait(continueOnCapturedContext: false);
+				await LogAsync("The certificate is changed in the event SSLConnectionRequest.").ConfigureAwait(continueOnCapturedContext: false);
 			}
-			TlsKeyDerivation cipherSuite = TlsKeyDerivation._Ifb(cipherSuites, _EnF, supportedGroups, _s3c, _LWB, _0ND, false, selectedCipherSuite);
+			TlsKeyDerivation cipherSuite = TlsKeyDerivation.SelectCipherSuite(cipherSuites, _EnF, supportedGroups, cipherSuiteOptions, cipherSuiteFlags, cipherSuiteFilter, false, selectedCipherSuite);
 			if (cipherSuite == null)
 			{
 				await ProcessCodeAsync(2, 40).ConfigureAwait(continueOnCapturedContext: false);
 				throw new SshException(_EZe, "Could not agree on a cipher suite");
 			}
-			await _mzf(_7DF(selectedCipherSuite)).ConfigureAwait(continueOnCapturedContext: false);
-			await _mzf("Selected Cipher Suite: " + cipherSuite).ConfigureAwait(continueOnCapturedContext: false);
+			await LogAsync(_7DF(selectedCipherSuite)).ConfigureAwait(continueOnCapturedContext: false);
+			await LogAsync("Selected Cipher Suite: " + cipherSuite).ConfigureAwait(continueOnCapturedContext: false);
 			if (cipherSuite.IsEcdhKeyExchange())
 			{
 				int groupId;
@@ -259,9 +259,9 @@ namespace FileTransfer
 					}
 					groupId = (int)supportedGroups[0];
 				}
-				await _mzf("Selected Group: " + TlsKeyConstants._mcd(groupId)).ConfigureAwait(continueOnCapturedContext: false);
-				ExtensionSet keyShare = ExtensionSet._4yc();
-				((HandshakeTranscript)(object)keyShare)._nvc(groupId, false);
+				await LogAsync("Selected Group: " + TlsKeyConstants.GroupName(groupId)).ConfigureAwait(continueOnCapturedContext: false);
+				ExtensionSet keyShare = ExtensionSet.CreateNamedCurve();
+				((HandshakeTranscript)(object)keyShare).SetCurve(groupId, false);
 				torrent._45 = keyShare;
 			}
 			// A new session id is issued unless a cached session was found or keepClientSessionId is set; on

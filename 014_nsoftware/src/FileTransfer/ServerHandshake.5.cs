@@ -34,7 +34,7 @@ namespace FileTransfer
 
 		private async Task SendDhServerKeyExchangeAsync()
 		{
-			ExtensionSet keyExchange = ExtensionSet._aaF();
+			ExtensionSet keyExchange = ExtensionSet.CreateFiniteField();
 			// The three parameter fields follow the order prime, generator, public value;
 			// serverParams is signed as written, so reordering them changes what the signature
 			// covers.
@@ -45,15 +45,15 @@ namespace FileTransfer
 			// Each of the three values carries a 2-byte length prefix, hence the extra 6 bytes of
 			// capacity.
 			Packet parameters = new Packet(prime.Length + generator.Length + publicValue.Length + 6);
-			parameters._dwd(prime.Length);
-			parameters._cuC(prime);
-			parameters._dwd(generator.Length);
-			parameters._cuC(generator);
-			parameters._dwd(publicValue.Length);
-			parameters._cuC(publicValue);
-			byte[] serverParams = parameters._r6D();
+			parameters.WriteUInt16(prime.Length);
+			parameters.WriteBytes(prime);
+			parameters.WriteUInt16(generator.Length);
+			parameters.WriteBytes(generator);
+			parameters.WriteUInt16(publicValue.Length);
+			parameters.WriteBytes(publicValue);
+			byte[] serverParams = parameters.ToArray();
 			Packet message = this.NewHandshakeMessage(ServerKeyExchangeType);
-			message._cuC(serverParams);
+			message.WriteBytes(serverParams);
 			if (!this.torrent._ope._HzB.IsAnonymous())
 			{
 				bool isRsa = this.torrent._ope._HzB.IsRsaAuthenticated();
@@ -74,35 +74,35 @@ namespace FileTransfer
 					}
 					// The algorithm label is written only when IsTls12OrLater() holds; otherwise the
 					// signature follows the parameters directly.
-					message._cuC(EncodeSignatureAlgorithms(hashAlgorithm + (isRsa ? "-rsa" : "-dsa")));
+					message.WriteBytes(EncodeSignatureAlgorithms(hashAlgorithm + (isRsa ? "-rsa" : "-dsa")));
 				}
 				byte[] signature = this.SignKeyExchange(serverParams, hashName);
-				message._dwd(signature.Length);
-				message._cuC(signature);
+				message.WriteUInt16(signature.Length);
+				message.WriteBytes(signature);
 				this.keyExchangeSignatureAlgorithm = this.SignatureAlgorithmName(this.torrent._ige, hashName, false);
 			}
 			// Stores the key-exchange object on torrent; SendEcdhServerKeyExchangeAsync reads it
 			// back from the same field.
 			this.torrent._45 = keyExchange;
-			await this._P1(message).ConfigureAwait(continueOnCapturedContext: false);
-			await this._mzf("ServerKeyExchange message with Diffie-Hellman keys sent").ConfigureAwait(continueOnCapturedContext: false);
+			await this.SendHandshakeRecordAsync(message).ConfigureAwait(continueOnCapturedContext: false);
+			await this.LogAsync("ServerKeyExchange message with Diffie-Hellman keys sent").ConfigureAwait(continueOnCapturedContext: false);
 		}
 
 		private async Task SendEcdhServerKeyExchangeAsync()
 		{
 			HandshakeTranscript keyExchange = (HandshakeTranscript)(object)this.torrent._45;
-			keyExchange._skC();
+			keyExchange.GenerateKeyPair();
 			byte[] publicKey = keyExchange.GetPublicKey();
 			Packet parameters = new Packet();
 			// The leading byte 3 comes before a 2-byte value and a public key with a 1-byte length
 			// prefix, so that key must stay under 256 bytes.
 			parameters._YuF(3);
-			parameters._dwd(keyExchange._ut());
+			parameters.WriteUInt16(keyExchange._ut());
 			parameters._YuF(publicKey.Length);
-			parameters._cuC(publicKey);
-			byte[] serverParams = parameters._r6D();
+			parameters.WriteBytes(publicKey);
+			byte[] serverParams = parameters.ToArray();
 			Packet message = this.NewHandshakeMessage(ServerKeyExchangeType);
-			message._cuC(serverParams);
+			message.WriteBytes(serverParams);
 			if (!this.torrent._ope._HzB.IsAnonymous())
 			{
 				// MD5SHA1 is kept only when IsTls12OrLater() is false; otherwise the wHc value selects the
@@ -140,25 +140,25 @@ namespace FileTransfer
 					message._YuF(signatureAlgorithm);
 				}
 				byte[] signature = this.SignKeyExchange(serverParams, hashName);
-				message._dwd(signature.Length);
-				message._cuC(signature);
+				message.WriteUInt16(signature.Length);
+				message.WriteBytes(signature);
 				this.keyExchangeSignatureAlgorithm = this.SignatureAlgorithmName(this.torrent._ige, hashName, false);
 			}
-			await this._P1(message).ConfigureAwait(continueOnCapturedContext: false);
-			await this._mzf("ServerKeyExchange message with Elliptic Curve Diffie-Hellman keys sent").ConfigureAwait(continueOnCapturedContext: false);
+			await this.SendHandshakeRecordAsync(message).ConfigureAwait(continueOnCapturedContext: false);
+			await this.LogAsync("ServerKeyExchange message with Elliptic Curve Diffie-Hellman keys sent").ConfigureAwait(continueOnCapturedContext: false);
 		}
 
 		private async Task SendEncryptedExtensionsAsync()
 		{
 			Packet message = this.NewHandshakeMessage(8);
 			ExtensionList extensions = new ExtensionList();
-			if (this._cvE)
+			if (this.earlyDataAccepted)
 			{
-				extensions._9sD(new TlsExtension(42, LicenseChecker._gtC));
+				extensions.Add(new TlsExtension(42, LicenseChecker._gtC));
 			}
-			message._cuC(extensions.Encode());
-			await this._P1(message).ConfigureAwait(continueOnCapturedContext: false);
-			await this._mzf("Encrypted Extensions message sent").ConfigureAwait(continueOnCapturedContext: false);
+			message.WriteBytes(extensions.Encode());
+			await this.SendHandshakeRecordAsync(message).ConfigureAwait(continueOnCapturedContext: false);
+			await this.LogAsync("Encrypted Extensions message sent").ConfigureAwait(continueOnCapturedContext: false);
 		}
 
 		private async Task SendClientKeyExchangeAsync()
@@ -173,11 +173,11 @@ namespace FileTransfer
 			// The 2-byte length prefix on the encrypted secret is written only when IsTls10OrLater() holds.
 			if (this.torrent.IsTls10OrLater())
 			{
-				message._dwd(encrypted.Length);
+				message.WriteUInt16(encrypted.Length);
 			}
-			message._cuC(encrypted);
-			await this._P1(message).ConfigureAwait(continueOnCapturedContext: false);
-			await this._mzf("ClientKeyExchange message with encrypted pre-master-secret sent").ConfigureAwait(continueOnCapturedContext: false);
+			message.WriteBytes(encrypted);
+			await this.SendHandshakeRecordAsync(message).ConfigureAwait(continueOnCapturedContext: false);
+			await this.LogAsync("ClientKeyExchange message with encrypted pre-master-secret sent").ConfigureAwait(continueOnCapturedContext: false);
 			await this.ApplyPreMasterSecretAsync(premasterSecret).ConfigureAwait(continueOnCapturedContext: false);
 			// WipeSecret runs only after the secret has been sent and passed to ApplyPreMasterSecretAsync, since both still
 			// need its bytes.
@@ -190,46 +190,46 @@ namespace FileTransfer
 			Packet writer = this.NewHandshakeMessage(_mhC);
 			if (this.IsClient())
 			{
-				this.priorityBlock = await this._Wtd(session, handshakeHash, true).ConfigureAwait(continueOnCapturedContext: false);
-				writer._cuC(this.priorityBlock);
+				this.priorityBlock = await this.CalculateVerifyDataAsync(session, handshakeHash, true).ConfigureAwait(continueOnCapturedContext: false);
+				writer.WriteBytes(this.priorityBlock);
 			}
 			else
 			{
-				this._vEf = await this._Wtd(session, handshakeHash, true).ConfigureAwait(continueOnCapturedContext: false);
-				writer._cuC(this._vEf);
+				this._vEf = await this.CalculateVerifyDataAsync(session, handshakeHash, true).ConfigureAwait(continueOnCapturedContext: false);
+				writer.WriteBytes(this._vEf);
 			}
-			await this._P1(writer).ConfigureAwait(continueOnCapturedContext: false);
-			await this._mzf("Finished message sent").ConfigureAwait(continueOnCapturedContext: false);
+			await this.SendHandshakeRecordAsync(writer).ConfigureAwait(continueOnCapturedContext: false);
+			await this.LogAsync("Finished message sent").ConfigureAwait(continueOnCapturedContext: false);
 		}
 
 		private async Task SendHandshakeRecordAsync(Packet message)
 		{
 			this.SetMessageLength(message);
 			// The message bytes are appended to packetBuffer before the record is sent.
-			this.packetBuffer._cuC(message._W9());
+			this.packetBuffer.WriteRaw(message.GetBuffer());
 			await this.SendSealedRecordAsync(22, this.torrent._RCE, message).ConfigureAwait(continueOnCapturedContext: false);
 		}
 
 		private async Task SendHelloRetryRequestAsync(ConnectionState session, int cipherSuite, int namedGroup)
 		{
 			Packet message = this.NewHandshakeMessage(2);
-			message._dwd(771);
-			message._cuC(TlsKeyConstants.HelloRetryRequestRandom);
+			message.WriteUInt16(771);
+			message.WriteBytes(TlsKeyConstants.HelloRetryRequestRandom);
 			message._YuF(session._ePB.Length);
-			message._cuC(session._ePB);
-			message._dwd(cipherSuite);
+			message.WriteBytes(session._ePB);
+			message.WriteUInt16(cipherSuite);
 			message._YuF(session._ope.GetCompression());
 			Packet extensions = new Packet();
-			extensions._dwd(51);
-			extensions._dwd(2);
-			extensions._dwd(namedGroup);
-			extensions._dwd(43);
-			extensions._dwd(2);
+			extensions.WriteUInt16(51);
+			extensions.WriteUInt16(2);
+			extensions.WriteUInt16(namedGroup);
+			extensions.WriteUInt16(43);
+			extensions.WriteUInt16(2);
 			extensions._2Lf(session._RCE);
-			message._dwd(extensions._bPB());
-			message._cuC(extensions._r6D());
-			await this._P1(message).ConfigureAwait(continueOnCapturedContext: false);
-			await this._mzf("HelloRetryRequest message sent").ConfigureAwait(continueOnCapturedContext: false);
+			message.WriteUInt16(extensions.GetLength());
+			message.WriteBytes(extensions.ToArray());
+			await this.SendHandshakeRecordAsync(message).ConfigureAwait(continueOnCapturedContext: false);
+			await this.LogAsync("HelloRetryRequest message sent").ConfigureAwait(continueOnCapturedContext: false);
 			// The flag is set only after the message has been sent, so it stays false if sending
 			// fails.
 			session._wqe = true;

@@ -16,7 +16,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     result = new CertificateModel.AlgorithmList();
     keyType = 0;
     if (certificate != null) {
-    keyType = certificate._FCc();
+    keyType = certificate.GetKeyType();
     }
     if (keyType == 1) {
     for (int i = 0; i < codes.Length; i++) {
@@ -66,20 +66,20 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     int type;
     int length;
     while (remaining > 0) {
-    type = packet._ncB();
-    length = packet._ncB();
+    type = packet.ReadUInt16();
+    length = packet.ReadUInt16();
 
     switch (type) {
     case 16:
     // Type 16 is a list of names, each with a 1-byte length prefix. They are appended
     // comma-separated, so two entries "a" and "b" give "a,b".
-    int listLength = packet._ncB();
+    int listLength = packet.ReadUInt16();
     while (listLength > 0) {
     int nameLength = packet._V2D();
     if (parsedExtensions.Length > 0) {
     parsedExtensions += ",";
     }
-    parsedExtensions += StringHelper._Kpf(packet._1bD(nameLength));
+    parsedExtensions += StringHelper._Kpf(packet.ReadRaw(nameLength));
     // The extra 1 counts that entry's length byte. For example, a 3-byte name uses 4 bytes of the
     // list.
     listLength -= nameLength + 1;
@@ -93,7 +93,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     }
     break;
     default:
-    packet._1bD(length);
+    packet.ReadRaw(length);
     break;
     }
 
@@ -104,27 +104,27 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     private Packet BuildRequest() {
     Packet packet = NewHandshakeMessage(1);
     packet._2Lf(torrent._h2c);
-    packet._cuC(torrent._UOC);
+    packet.WriteBytes(torrent._UOC);
     if (torrent._ePB != null) {
     packet._YuF(torrent._ePB.Length);
-    packet._cuC(torrent._ePB);
+    packet.WriteBytes(torrent._ePB);
     }
     else {
     packet._YuF(0);
     }
-    packet._dwd(portCodes.Length * 2);
+    packet.WriteUInt16(portCodes.Length * 2);
     Packet options;
     for (int i = 0; i < portCodes.Length; i++) {
-    packet._dwd(portCodes[i]);
+    packet.WriteUInt16(portCodes[i]);
     }
     // One compression method, value 0.
     packet._YuF(1);
     packet._YuF(0);
     options = BuildOptions();
     // The 2-byte block length is written even when it is 0, and the body only when non-empty.
-    packet._dwd(options._bPB());
-    if (options._bPB() > 0) {
-    packet._cuC(options._r6D());
+    packet.WriteUInt16(options.GetLength());
+    if (options.GetLength() > 0) {
+    packet.WriteBytes(options.ToArray());
     }
     return packet;
     }
@@ -134,50 +134,50 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     /// prefix give an outer length of 8.
     /// </summary>
     private void WriteOption(Packet packet, int type, byte[] data, int lengthSize) {
-    packet._dwd(type);
-    packet._dwd(data.Length + lengthSize);
+    packet.WriteUInt16(type);
+    packet.WriteUInt16(data.Length + lengthSize);
     if (lengthSize == 1) {
     packet._YuF(data.Length);
     }
     else {
-    packet._dwd(data.Length);
+    packet.WriteUInt16(data.Length);
     }
-    packet._cuC(data);
+    packet.WriteBytes(data);
     }
 
     private Packet BuildOptions() {
     Packet options = new Packet();
     if (IsSendableServerName(hashHex)) {
     byte[] hostBytes = StringHelper.GetServerNameBytes(hashHex);
-    options._dwd(0);
+    options.WriteUInt16(0);
     // The outer length is host + 5 and the list length is host + 3. For a 9-byte host these are 14
     // and 12.
-    options._dwd(hostBytes.Length + 1 + 2 + 2);
-    options._dwd(hostBytes.Length + 1 + 2);
+    options.WriteUInt16(hostBytes.Length + 1 + 2 + 2);
+    options.WriteUInt16(hostBytes.Length + 1 + 2);
     options._YuF(0);
-    options._dwd(hostBytes.Length);
-    options._cuC(hostBytes);
+    options.WriteUInt16(hostBytes.Length);
+    options.WriteBytes(hostBytes);
     }
     if (TlsKeyDerivation.AnyUsesNamedGroup(portCodes)) {
     Packet list = new Packet();
     foreach (string name in StringHelper._ryd(peerIds, ",", true, false)) {
-    int code = TlsKeyConstants._RMD(name);
-    list._dwd(code);
+    int code = TlsKeyConstants.GetGroupId(name);
+    list.WriteUInt16(code);
     }
-    WriteOption(options, ExtendedOptionId, list._r6D(), 2);
-    list._y9e();
+    WriteOption(options, ExtendedOptionId, list.ToArray(), 2);
+    list._NaE();
     for (int i = 0; i < KnownCodes.Length; i++) {
     list._YuF(KnownCodes[i]);
     }
-    WriteOption(options, 11, list._r6D(), 1);
+    WriteOption(options, 11, list.ToArray(), 1);
     }
     if (IsTls12Enabled() && !StringHelper._7BE(clientVersion)) {
     byte[] versionBytes = EncodeSignatureAlgorithms(clientVersion);
     if (versionBytes.Length != 0) {
-    options._dwd(13);
-    options._dwd(versionBytes.Length + 2);
-    options._dwd(versionBytes.Length);
-    options._cuC(versionBytes);
+    options.WriteUInt16(13);
+    options.WriteUInt16(versionBytes.Length + 2);
+    options.WriteUInt16(versionBytes.Length);
+    options.WriteBytes(versionBytes);
     }
     }
     if (!StringHelper._7BE(supportedExtensions)) {
@@ -189,39 +189,39 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     if (protocols[i].Length <= 255) {
     // Names longer than 255 are skipped because their length must fit in one byte.
     protocolList._5lC((byte)(protocols[i].Length & 255));
-    protocolList._cuC(StringHelper._6oE(protocols[i]));
+    protocolList.WriteBytes(StringHelper._6oE(protocols[i]));
     }
     }
-    protocolBytes = protocolList._r6D();
-    options._dwd(16);
-    options._dwd(protocolBytes.Length + 2);
-    options._dwd(protocolBytes.Length);
-    options._cuC(protocolBytes);
+    protocolBytes = protocolList.ToArray();
+    options.WriteUInt16(16);
+    options.WriteUInt16(protocolBytes.Length + 2);
+    options.WriteUInt16(protocolBytes.Length);
+    options.WriteBytes(protocolBytes);
     }
     }
     if (features._zfC) {
-    options._cuC(new byte[]{0, 23, 0, 0});
+    options.WriteBytes(new byte[]{0, 23, 0, 0});
     }
     if (usePriority) {
     WriteOption(options, 65281, priorityBlock, 1);
     }
     if (hasExtraPayload && extraPayload != null) {
-    options._dwd(57);
-    options._dwd(extraPayload.Length);
-    options._cuC(extraPayload);
+    options.WriteUInt16(57);
+    options.WriteUInt16(extraPayload.Length);
+    options.WriteBytes(extraPayload);
     }
     if (extraData != null && extraData.Length != 0) {
-    options._cuC(extraData);
+    options.WriteBytes(extraData);
     }
     // Either the stored ticket is sent, or an empty type-35 entry asks for a new one. The entry is
     // always present either way.
     if (TicketsEnabled() && peerIdentity.GetIdentity().Length != 0 && !peerIdentity.IsExpired()) {
-    options._dwd(35);
-    options._dwd(peerIdentity.GetIdentity().Length);
-    options._cuC(peerIdentity.GetIdentity());
+    options.WriteUInt16(35);
+    options.WriteUInt16(peerIdentity.GetIdentity().Length);
+    options.WriteBytes(peerIdentity.GetIdentity());
     }
     else {
-    options._cuC(new byte[]{0, 35, 0, 0});
+    options.WriteBytes(new byte[]{0, 35, 0, 0});
     }
     return options;
     }
@@ -230,14 +230,14 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     state._ope._IKC(state._ope._HzB._Bgc());
     state._wif._IKC(state._wif._HzB._Bgc());
     state.ComputeMasterSecret(state.PreMasterSecret, state.ClientServerRandom);
-    state.ComputeKeyBlock(state._TtF, state.ServerClientRandom);
+    state.ComputeKeyBlock(state._YVC, state.ServerClientRandom);
     state.AssignKeyBlock(state.ClientServerRandom, state.ServerClientRandom);
-    state._ope._Obc();
-    state._wif._Obc();
+    state._ope.Activate();
+    state._wif.Activate();
     }
 
     private byte[] GetPayloadBytes() {
-    return packetBuffer._r6D();
+    return packetBuffer.ToArray();
     }
 }
 

@@ -29,7 +29,7 @@ namespace FileTransfer
 			{
 				case 1:
 					{
-						Packet request = FileHelpers.BuildOpenRequest(session.Host, session.RemotePath, session.Port, session.Offset, status, maxPacketSize, 2, isWriteBufferEnabled, "\\", GetSession()._3HB());
+						Packet request = FileHelpers.BuildOpenRequest(session.Host, session.RemotePath, session.Port, session.Offset, status, maxPacketSize, 2, isWriteBufferEnabled, "\\", GetSession().GetCharset());
 						int requestId = await this.SendRequestIdAsync(request).ConfigureAwait(false);
 						session.AddAck(requestId);
 						session.Phase = 2;
@@ -141,7 +141,7 @@ namespace FileTransfer
 
 						// A reply whose id is older than the oldest outstanding request is not
 						// matched here; this phase returns false and tries again later.
-						if (evt < session.PeekPacket()._amd(1))
+						if (evt < session.PeekPacket().GetInt32At(1))
 						{
 							result = false;
 							break;

@@ -6,7 +6,7 @@ namespace FileTransfer {
 
 		protected internal byte ReadFirstByte(Packet c)
 		{
-			return c._6aB(0);
+			return c.GetByteAt(0);
 		}
 
 		private void OnPacketSent(Packet i)
@@ -39,7 +39,7 @@ namespace FileTransfer {
 			// The session and encoding state must be in place before negotiation, which reads
 			// them.
 			syncRoot = client.stateLock;
-			client._iqb("UTF-8");
+			client.SetCharset("UTF-8");
 			pendingTasks.Clear();
 			messageQueue.Clear();
 			entryCache.Clear();
@@ -101,7 +101,7 @@ namespace FileTransfer {
 
 		protected internal async Task NegotiateProtocolAsync(SshSession3 session)
 		{
-			await session._ArE(this, null).ConfigureAwait(false);
+			await session.SendChannelMessageAsync(this, null).ConfigureAwait(false);
 			try
 			{
 				await session.SendChannelRequestAsync(this, "subsystem", "sftp").ConfigureAwait(false);
@@ -112,10 +112,10 @@ namespace FileTransfer {
 				// logging.
 				if (StringHelper._7BE(userName))
 				{
-					await session._SdB("Request for sftp subsystem failed, fallback command is empty.").ConfigureAwait(false);
+					await session.SendMessageAsync("Request for sftp subsystem failed, fallback command is empty.").ConfigureAwait(false);
 					throw qx;
 				}
-				await session._SdB("Request for sftp subsystem failed, attempting fallback.").ConfigureAwait(false);
+				await session.SendMessageAsync("Request for sftp subsystem failed, attempting fallback.").ConfigureAwait(false);
 				await session.SendChannelRequestAsync(this, "exec", userName).ConfigureAwait(false);
 			}
 
@@ -125,7 +125,7 @@ namespace FileTransfer {
 			// Blocks, pumping the session, until the server's version reply has been queued.
 			while (GetMessageCount() == 0)
 			{
-				await session._GFe().ConfigureAwait(false);
+				await session.WaitForDataAsync().ConfigureAwait(false);
 			}
 			Packet reply = PeekMessage();
 			DequeueMessage();
@@ -138,10 +138,10 @@ namespace FileTransfer {
 			// pairs until the packet is exhausted and stops at the first newline entry.
 			if (status > 3)
 			{
-				while (reply._3wC() < reply._bPB())
+				while (reply.GetPosition() < reply.GetLength())
 				{
-					string name = reply._9ae();
-					string value = reply._9ae();
+					string name = reply.ReadString();
+					string value = reply.ReadString();
 					if (name.Equals("newline"))
 					{
 						newLineBytes = StringHelper._w9f(value);
@@ -149,7 +149,7 @@ namespace FileTransfer {
 					}
 				}
 			}
-			await session._SdB("Negotiated SFTP protocol draft version: " + status.ToString()).ConfigureAwait(false);
+			await session.SendMessageAsync("Negotiated SFTP protocol draft version: " + status.ToString()).ConfigureAwait(false);
 			Started = true;
 		}
 	}

@@ -25,21 +25,21 @@ namespace FileTransfer
                 if (status >= 4 && transfer.Handle != null)
                 {
                     request = FileHelpers.CreateRequest(TypeTen);
-                    request._pgE(transfer.Handle);
+                    request.WriteBinaryString(transfer.Handle);
                 }
                 else
                 {
                     string path = FileHelpers.JoinPathForHost(isWriteBufferEnabled, basePath, transfer.RemotePath);
                     request = FileHelpers.CreateRequest(9);
-                    request._atB(path, GetSession()._3HB());
+                    request.WriteString(path, GetSession().GetCharset());
                 }
 
                 FileInfoRecord info = new FileInfoRecord();
                 CertificateModel.FilePath localFile = new CertificateModel.FilePath(transfer.LocalPath);
                 info.SetFields(56);
-                info.SetChangeTime(localFile._6Cf());
-                info.SetModifiedTime(localFile._Crf());
-                info.SetAccessTime(localFile._IrA());
+                info.SetChangeTime(localFile.LastModified());
+                info.SetModifiedTime(localFile.GetLastAccessTime());
+                info.SetAccessTime(localFile.GetLastWriteTime());
                 // The attributes are written using the same status value that chose the request
                 // form above.
                 info.Write(request, status);
@@ -64,7 +64,7 @@ namespace FileTransfer
                 if (transfer.Phase == 0)
                 {
                     Packet closeRequest = FileHelpers.CreateRequest(4);
-                    closeRequest._pgE(transfer.Iv);
+                    closeRequest.WriteBinaryString(transfer.Iv);
                     // The request id is queued as the expected ack, so the reply in phase 2 is
                     // matched against it.
                     int requestId = await SendRequestIdAsync(closeRequest).ConfigureAwait(false);
@@ -78,7 +78,7 @@ namespace FileTransfer
                     // 2, so a later call picks up from here.
                     if (transfer.PacketCount() == 0)
                     {
-                        await GetSession()._GFe().ConfigureAwait(false);
+                        await GetSession().WaitForDataAsync().ConfigureAwait(false);
                     }
                     else
                     {
@@ -151,7 +151,7 @@ namespace FileTransfer
                     if (!transfer.RemotePath.StartsWith(FileHelpers.ConvertBackslashRoot(transfer.Append, "\\"), StringComparison.Ordinal))
                         remotePath = FileHelpers.JoinPathForHost(transfer.Append, transfer.Host, transfer.RemotePath);
 
-                    Packet openRequest = FileHelpers.CreateOpenRequest(transfer.Host, remotePath, transfer.Port, 0L, status, transfer.Window, transfer.Verbose, transfer.Append, @"\", GetSession()._3HB());
+                    Packet openRequest = FileHelpers.CreateOpenRequest(transfer.Host, remotePath, transfer.Port, 0L, status, transfer.Window, transfer.Verbose, transfer.Append, @"\", GetSession().GetCharset());
                     int openId = await SendRequestIdAsync(openRequest).ConfigureAwait(false);
                     transfer.AddAck(openId);
                     transfer.Phase = 2;
@@ -161,7 +161,7 @@ namespace FileTransfer
                 {
                     if (transfer.PacketCount() == 0)
                     {
-                        await GetSession()._GFe().ConfigureAwait(false);
+                        await GetSession().WaitForDataAsync().ConfigureAwait(false);
                     }
                     else
                     {
@@ -180,7 +180,7 @@ namespace FileTransfer
                 if (transfer.Phase == 7)
                 {
                     Packet closeRequest = FileHelpers.CreateRequest(4);
-                    closeRequest._pgE(transfer.Handle);
+                    closeRequest.WriteBinaryString(transfer.Handle);
                     int closeId = await SendRequestIdAsync(closeRequest).ConfigureAwait(false);
                     transfer.AddAck(closeId);
                     transfer.Phase = 8;
@@ -190,7 +190,7 @@ namespace FileTransfer
                 {
                     if (transfer.PacketCount() == 0)
                     {
-                        await GetSession()._GFe().ConfigureAwait(false);
+                        await GetSession().WaitForDataAsync().ConfigureAwait(false);
                     }
                     else
                     {

@@ -28,10 +28,10 @@ namespace FileTransfer {
                                 // An existing local file is refused only for a fresh download
                                 // (start byte 0) with Verbose off. A resume (start byte > 0)
                                 // instead requires the file to already exist.
-                                if (!context.Verbose && localFile._NHe() && (context.LastActivity == 0)) {
+                                if (!context.Verbose && localFile.Exists() && (context.LastActivity == 0)) {
                                     String existsMessage = "Cannot download file: LocalFile exists and Overwrite is set to false.";
                                     throw new SshException(1108, existsMessage);
-                                } else if (context.LastActivity > 0 && !localFile._NHe()) {
+                                } else if (context.LastActivity > 0 && !localFile.Exists()) {
                                     String missingMessage = "Cannot download file: LocalFile does not exist and StartByte > 0";
                                     throw new SshException(1107, missingMessage);
                                 }
@@ -69,7 +69,7 @@ namespace FileTransfer {
                         }
                         // The request type depends on Overwrite: 7 or 17.
                         Packet statRequest = FileHelpers.CreateRequest(context.Overwrite ? (Byte)7 : (Byte)17);
-                        statRequest._atB(remotePath, this.GetSession()._3HB());
+                        statRequest.WriteString(remotePath, this.GetSession().GetCharset());
                         // From protocol status 4 upward, the stat request also carries the
                         // attribute mask 65535.
                         if (this.status >= 4) {
@@ -99,7 +99,7 @@ namespace FileTransfer {
                             context.Phase = 3;
                             goto case 3;
                         }
-                        await this.GetSession()._GFe().ConfigureAwait(false);
+                        await this.GetSession().WaitForDataAsync().ConfigureAwait(false);
                         break;
                     }
                     case 3: {
@@ -112,7 +112,7 @@ namespace FileTransfer {
                                           context.Verbose,
                                           context.Append,
                                           "\\",
-                                          this.GetSession()._3HB());
+                                          this.GetSession().GetCharset());
                         int openId = await this.SendRequestIdAsync(openRequest).ConfigureAwait(false);
                         context.AddAck(openId);
                         context.Phase = 4;
@@ -130,7 +130,7 @@ namespace FileTransfer {
                             context.DequeuePacket();
                             context.Phase = 5;
                         } else {
-                            await this.GetSession()._GFe().ConfigureAwait(false);
+                            await this.GetSession().WaitForDataAsync().ConfigureAwait(false);
                             break;
                         }
                         goto case 5;
@@ -167,10 +167,10 @@ namespace FileTransfer {
                             context.RemoveAck();
                             context.DequeuePacket();
                             bool[] eofFlags = null;
-                            if (readReply._6aB(0) == 103) {
+                            if (readReply.GetByteAt(0) == 103) {
                                 bool eof = false;
                                 int dataLength = readReply._5Ad();
-                                Byte[] data = readReply._1bD(dataLength);
+                                Byte[] data = readReply.ReadRaw(dataLength);
                                 // When ElapsedTicks is positive it caps the total number of bytes
                                 // delivered. A reply that would cross the cap is trimmed to the
                                 // remainder and marks end of transfer. For example, with a cap of
@@ -196,7 +196,7 @@ namespace FileTransfer {
                                             context.LastAckId = lastAck[0];
                                             lastAck = null;
                                         } else { // binary write, raw
-                                            targetFile._xQC(data);
+                                            targetFile.Write(data);
                                         }
                                     } catch (System.IO.IOException writeError) {
                                         String writeMessage = "Cannot write LocalFile: " + SshException._NSE(writeError);
@@ -209,7 +209,7 @@ namespace FileTransfer {
                                 int percentDone = context.TotalBytes != 0 ? (int)(context.Flags / (double)context.TotalBytes * 100) : -1;
                                 eofFlags = new bool[] { eof };
                                 await this.encodingSettings._zl(context.FileName, 1, context.LocalPath, context.RemotePath, context.Host, context.Flags, percentDone, data, eofFlags, this.GetSessionCancellationToken()).ConfigureAwait(false);
-                            } else if (this.ReadFirstByte(readReply) == 101 && readReply._amd(5) == 1) {
+                            } else if (this.ReadFirstByte(readReply) == 101 && readReply.GetInt32At(5) == 1) {
                                 context.Phase = 7;
                                 goto case 7;
                             }
@@ -228,12 +228,12 @@ namespace FileTransfer {
                             context.Phase = 5;
                             goto case 5;
                         }
-                        await this.GetSession()._GFe().ConfigureAwait(false);
+                        await this.GetSession().WaitForDataAsync().ConfigureAwait(false);
                         break;
                     }
                     case 7: {
                         Packet closeRequest = FileHelpers.CreateRequest(4);
-                        closeRequest._pgE(context.Handle);
+                        closeRequest.WriteBinaryString(context.Handle);
                         int closeId = await this.SendRequestIdAsync(closeRequest).ConfigureAwait(false);
                         context.AddAck(closeId);
                         context.Phase = 8;
@@ -248,7 +248,7 @@ namespace FileTransfer {
                             context.DequeuePacket();
                             context.Phase = TypeEleven; // body done
                         } else {
-                            await this.GetSession()._GFe().ConfigureAwait(false);
+                            await this.GetSession().WaitForDataAsync().ConfigureAwait(false);
                         }
                         break;
                 }
@@ -270,7 +270,7 @@ namespace FileTransfer {
                 // For error code 1103 the local file is passed to a further FilePath call once the
                 // context has been closed.
                 if (context.PendingError != null && context.PendingError._Suc() == 1103) {
-                    new FilePath(context.LocalPath)._N9();
+                    new FilePath(context.LocalPath).Delete();
                 }
                 await this.encodingSettings._w4A(context.FileName, 1, context.LocalPath, context.RemotePath, context.Host, this.GetSessionCancellationToken()).ConfigureAwait(false);
                 // When ReadOnly is set, the remote change, modified and access times are applied

@@ -16,21 +16,21 @@ namespace FileTransfer {
 			// The agreed version is the lower of the client's and this side's level, so a client
 			// that asks for more than is supported gets this side's level instead.
 			this.headerVersion = Math.Min(clientVersion, this.level);
-			await this.GetSession()._SdB("Negotiated SFTP protocol draft version: " + this.headerVersion.ToString()).ConfigureAwait(false);
+			await this.GetSession().SendMessageAsync("Negotiated SFTP protocol draft version: " + this.headerVersion.ToString()).ConfigureAwait(false);
 			packet = FileHelpers.CreateRequest(2);
 			packet._bpD(this.headerVersion);
 			// The newline extension is only sent once the agreed version is above 3; older peers
 			// get the version number alone.
 			if (this.headerVersion > 3) {
-				packet._cCD("newline");
-				packet._cCD(StringHelper._Kpf(this.newLineBytes));
+				packet.WriteString("newline");
+				packet.WriteString(StringHelper._Kpf(this.newLineBytes));
 			}
 			await this.SendRequestIdAsync(packet).ConfigureAwait(false);
 		}
 
 		private async Task ProcessPathRequestAsync(Packet packet) {
 			int requestId = packet._5Ad();
-			string path = packet._SFB("UTF-8");
+			string path = packet.ReadString("UTF-8");
 			// Holds the handler's status; it stays 0 when there is no handler, and that 0 is still
 			// sent back so every request gets a reply.
 			int[] results = new int[1];
@@ -42,7 +42,7 @@ namespace FileTransfer {
 
 		private async Task ProcessDirectoryPathRequestAsync(Packet packet) {
 			int requestId = packet._5Ad();
-			string path = packet._SFB("UTF-8");
+			string path = packet.ReadString("UTF-8");
 			int[] results = new int[1];
 			if (this.fileItem != null) {
 				await this.fileItem.RemoveDirectoryAsync(path, results, this.GetSessionCancellationToken()).ConfigureAwait(false);
@@ -52,8 +52,8 @@ namespace FileTransfer {
 
 		private async Task ProcessRenameRequestAsync(Packet packet) {
 			int requestId = packet._5Ad();
-			string oldPath = packet._SFB("UTF-8");
-			string newPath = packet._SFB("UTF-8");
+			string oldPath = packet.ReadString("UTF-8");
+			string newPath = packet.ReadString("UTF-8");
 			int flags = 0;
 			// The rename flags field is read only when the agreed version is above 4, because
 			// earlier versions send no flags after the two paths.
@@ -69,7 +69,7 @@ namespace FileTransfer {
 
 		private async Task ProcessAttributesRequestAsync(Packet packet) {
 			int requestId = packet._5Ad();
-			string path = packet._SFB("UTF-8");
+			string path = packet.ReadString("UTF-8");
 			// The first byte must be read before the attribute record is built, since the record
 			// parses the rest of the same packet.
 			bool isTypeTen = this.ReadFirstByte(packet) == TypeTen;
@@ -85,7 +85,7 @@ namespace FileTransfer {
 			try {
 				if (transfer.Phase == 0) {
 					Packet request = FileHelpers.CreateRequest(TypeEleven);
-					request._atB(transfer.Host, this._Nhe());
+					request.WriteString(transfer.Host, this.GetFileNameEncoding());
 					int requestId = await this.SendRequestIdAsync(request).ConfigureAwait(false);
 					transfer.AddAck(requestId);
 					transfer.Phase = 2;
@@ -94,7 +94,7 @@ namespace FileTransfer {
 					// No reply has been queued yet, so the session is serviced and the transfer
 					// stays in phase 2 to be checked again on the next call.
 					if (transfer.PacketCount() == 0) {
-						await this.GetSession()._GFe().ConfigureAwait(false);
+						await this.GetSession().WaitForDataAsync().ConfigureAwait(false);
 					}
 					else {
 						int ackId = transfer.PeekAck();
@@ -130,14 +130,14 @@ namespace FileTransfer {
 		private async Task OpenRemoteFileAsync(TransferState transfer) {
 			try {
 				if (transfer.Phase == 0) {
-					Packet request = FileHelpers.CreateOpenRequest(transfer.Host, transfer.RemotePath, transfer.Resume ? 4 : 3, 0L, this.status, transfer.Window, transfer.Verbose, transfer.Append, "\\", this.GetSession()._3HB());
+					Packet request = FileHelpers.CreateOpenRequest(transfer.Host, transfer.RemotePath, transfer.Resume ? 4 : 3, 0L, this.status, transfer.Window, transfer.Verbose, transfer.Append, "\\", this.GetSession().GetCharset());
 					int requestId = await this.SendRequestIdAsync(request).ConfigureAwait(false);
 					transfer.AddAck(requestId);
 					transfer.Phase = 2;
 				}
 				if (transfer.Phase == 2) {
 					if (transfer.PacketCount() == 0) {
-						await this.GetSession()._GFe().ConfigureAwait(false);
+						await this.GetSession().WaitForDataAsync().ConfigureAwait(false);
 					}
 					else {
 						int ackId = transfer.PeekAck();

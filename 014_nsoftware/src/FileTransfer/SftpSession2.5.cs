@@ -11,7 +11,7 @@ namespace FileTransfer
     public async Task AddChannelAsync()
     {
       while (isCanceled)
-        await _GFe().ConfigureAwait(false);
+        await WaitForDataAsync().ConfigureAwait(false);
 
       if (entry != null)
         return;

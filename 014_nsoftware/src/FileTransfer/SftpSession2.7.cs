@@ -338,7 +338,7 @@ namespace FileTransfer
                             return;
                         }
 
-                        awaiter = obj.channelHost.FireError(ErrorCode, Source, Detail, Context, obj._wkc()).ConfigureAwait(false).GetAwaiter();
+                        awaiter = obj.channelHost.FireError(ErrorCode, Source, Detail, Context, obj.GetCancellationToken()).ConfigureAwait(false).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             num = (State = 0);
@@ -488,7 +488,7 @@ namespace FileTransfer
                         // The follow-up call is skipped when debugEnabled is set.
                         if (!obj.debugEnabled)
                         {
-                            awaiter = obj._EKA(false, false).ConfigureAwait(false).GetAwaiter();
+                            awaiter = obj.CloseAsync(false, false).ConfigureAwait(false).GetAwaiter();
                             if (!awaiter.IsCompleted)
                             {
                                 num = (State = 1);
@@ -549,13 +549,13 @@ namespace FileTransfer
                             // with readCursor at 3 and 100 bytes available, just 1 byte is copied
                             // here and the remaining 99 go to the body on the next pass.
                             num = Math.Min(availablePayload, 4 - obj.readCursor);
-                            Buffer._yve(obj.lengthBuffer, obj.readCursor, num);
+                            Buffer._ObE(obj.lengthBuffer, obj.readCursor, num);
                             obj.readCursor += num;
                             if (obj.readCursor >= 4)
                             {
                                 // The length is decoded only once all four prefix bytes are
                                 // present, since a partial prefix would give a wrong size.
-                                obj.bufferEnd = StringHelper._OyF(obj.lengthBuffer, 0);
+                                obj.bufferEnd = StringHelper._ZGd(obj.lengthBuffer, 0);
                                 // Zero, negative and anything above 10485760 bytes (10 MiB) are
                                 // rejected before any allocation, so a corrupt or hostile prefix
                                 // cannot force a huge buffer; the exception fails the whole
@@ -577,7 +577,7 @@ namespace FileTransfer
                             // Copies at most the bytes still owed to this packet, so bytes of the
                             // next packet's prefix in the same buffer are left for the next pass.
                             num = Math.Min(availablePayload, obj.bufferEnd - obj.pendingBytes);
-                            Buffer._yve(obj.sendBuffer, obj.pendingBytes, num);
+                            Buffer._ObE(obj.sendBuffer, obj.pendingBytes, num);
                             obj.pendingBytes += num;
                             if (obj.pendingBytes == obj.bufferEnd)
                             {
@@ -597,7 +597,7 @@ namespace FileTransfer
                                 // returning the loop to prefix collection for the next packet.
                                 obj.readCursor = 0;
                                 obj.retryCount = 0;
-                                CollectionHelper._ND(obj.stateLock);
+                                CollectionHelper._bfE(obj.stateLock);
                             }
                         }
                     }
@@ -654,7 +654,7 @@ namespace FileTransfer
                             return;
                         }
 
-                        awaiter = obj.channelHost.FireStartTransfer(Id, RemotePath, LocalPath, obj._wkc()).ConfigureAwait(false).GetAwaiter();
+                        awaiter = obj.channelHost.FireStartTransfer(Id, RemotePath, LocalPath, obj.GetCancellationToken()).ConfigureAwait(false).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             num = (State = 0);
@@ -796,7 +796,7 @@ namespace FileTransfer
                             return;
                         }
 
-                        awaiter = obj.channelHost.FireTransfer(ChannelId, RemotePath, LocalPath, Length, Count, Data, Flags, obj._wkc()).ConfigureAwait(false).GetAwaiter();
+                        awaiter = obj.channelHost.FireTransfer(ChannelId, RemotePath, LocalPath, Length, Count, Data, Flags, obj.GetCancellationToken()).ConfigureAwait(false).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             num = (State = 0);
@@ -864,7 +864,7 @@ namespace FileTransfer
                             return;
                         }
 
-                        awaiter = obj.channelHost.FireDisconnected(ChannelId, Reason, obj._wkc()).ConfigureAwait(false).GetAwaiter();
+                        awaiter = obj.channelHost.FireDisconnected(ChannelId, Reason, obj.GetCancellationToken()).ConfigureAwait(false).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             num = (State = 0);
@@ -934,7 +934,7 @@ namespace FileTransfer
                             return;
                         }
 
-                        awaiter = obj.channelHost.FireEndTransfer(ChannelId, RemotePath, LocalPath, obj._wkc()).ConfigureAwait(false).GetAwaiter();
+                        awaiter = obj.channelHost.FireEndTransfer(ChannelId, RemotePath, LocalPath, obj.GetCancellationToken()).ConfigureAwait(false).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             num = (State = 0);

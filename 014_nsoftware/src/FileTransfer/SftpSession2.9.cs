@@ -15,7 +15,7 @@ namespace FileTransfer {
                 return;
             }
             Packet request=FileHelpers.CreateRequest(11);
-            request._atB(path,_3HB());
+            request.WriteString(path,GetCharset());
             Packet reply=await ReadBlockAsync(request,102,0,"Open remote directory").ConfigureAwait(false);
             // The value read from the reply is stored in emptyBytes.
             emptyBytes=reply._W9e();
@@ -26,7 +26,7 @@ namespace FileTransfer {
                 return await entry.OpenFileHandleAsync(directoryPath,fileName,isText).ConfigureAwait(false);
             }
             // Text mode opens with 4 and binary with 3. The offset is always zero here.
-            Packet request=FileHelpers.CreateOpenRequest(directoryPath,fileName,isText ? 4 : 3,0L,RequestCounter,transferMode,isTracing,isWriteEnabled,LicenseChecker._5hC,_3HB());
+            Packet request=FileHelpers.CreateOpenRequest(directoryPath,fileName,isText ? 4 : 3,0L,RequestCounter,transferMode,isTracing,isWriteEnabled,LicenseChecker._5hC,GetCharset());
             Packet reply=await ReadBlockAsync(request,102,0,"Open remote file").ConfigureAwait(false);
             return reply._W9e();
         }
@@ -50,7 +50,7 @@ namespace FileTransfer {
             if (hasAttributes) {
                 attributes=await GetItemAsync(remoteFileName,false).ConfigureAwait(false);
             }
-            Packet request=FileHelpers.CreateOpenRequest(directorySeparator,remoteFileName,connectionState,offset,RequestCounter,transferMode,isTracing,isWriteEnabled,LicenseChecker._5hC,_3HB());
+            Packet request=FileHelpers.CreateOpenRequest(directorySeparator,remoteFileName,connectionState,offset,RequestCounter,transferMode,isTracing,isWriteEnabled,LicenseChecker._5hC,GetCharset());
             Packet reply=await ReadBlockAsync(request,102,0,"Open remote file").ConfigureAwait(false);
             TransferRequest transfer=new TransferRequest(remoteFileName,reply._W9e());
             // In state 5, when the remote file already exists, the transfer starts at its current
@@ -101,7 +101,7 @@ namespace FileTransfer {
                             // so the original SshException is the one rethrown.
                             if (!(localStream==null)) {
                                 try {
-                                    localStream._l2D();
+                                    localStream._ZwE();
                                 }
                                 catch ( IOException) {
                                 }
@@ -128,7 +128,7 @@ namespace FileTransfer {
             if (RequestCounter<3)  throw new SshException(1103,"Not supported for SFTP version " + (RequestCounter).ToString()); else {
                 request=FileHelpers.CreateRequest(19);
             }
-            request._atB(linkPath,_3HB());
+            request.WriteString(linkPath,GetCharset());
             Packet reply=await ReadBlockAsync(request,104,5,"Read link.").ConfigureAwait(false);
             // When pendingRequests is 5 after the read, the link target is treated as missing.
             if (pendingRequests==5) {
@@ -136,7 +136,7 @@ namespace FileTransfer {
                 throw new SshException(1106,message);
             }
             reply._5Ad();
-            linkPath=reply._SFB(_3HB());
+            linkPath=reply.ReadString(GetCharset());
             return linkPath;
         }
     }

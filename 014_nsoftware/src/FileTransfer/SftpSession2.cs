@@ -205,13 +205,13 @@ namespace FileTransfer
 			// behind.
 			if (controlStream != null) {
 				try {
-					controlStream._l2D();
+					controlStream._ZwE();
 				} catch (System.IO.IOException) { }
 				controlStream = null;
 			}
 			if (dataStream != null) {
 				try {
-					dataStream._l2D();
+					dataStream._ZwE();
 				} catch (System.IO.IOException) { }
 				dataStream = null;
 			}
@@ -222,7 +222,7 @@ namespace FileTransfer
 			// Goes through SetBufferSize so the packet size is clamped and sendBuffer is sized to
 			// match, rather than setting the fields separately.
 			SetBufferSize((int) (32768));
-			_iqb("UTF-8");
+			SetCharset("UTF-8");
 			
 			SetReceiveBufferSize(DefaultReceiveBufferSize);
 		}
@@ -530,7 +530,7 @@ namespace FileTransfer
 				await entry.ConnectAsync((isRemoteMode ? entry.GetBasePath() : GetPathSeparator()) + key).ConfigureAwait(false);
 			}
 			if (isRemoteMode) {
-				entry._YEE(key);
+				entry.SetTargetName(key);
 				await entry._1mB(false).ConfigureAwait(false);
 				return;
 			}
@@ -727,7 +727,7 @@ namespace FileTransfer
 			// this same offset.
 			int offset = outgoing ? 4 : 0;
 			string typeName = "------";
-			int packetType = packet._6aB(offset) & 255;
+			int packetType = packet.GetByteAt(offset) & 255;
 			text._ruc("(" + packetType.ToString() + ")");
 			// Pads after the numeric type so the names line up: "(5)  : ", "(17) : " and "(101):
 			// ".
@@ -816,39 +816,39 @@ namespace FileTransfer
 					break;
 			}
 			text._ruc(typeName);
-			ReplyMessage reader = new ReplyMessage(packet._r6D());
-			reader._1bD(offset);
+			ReplyMessage reader = new ReplyMessage(packet.ToArray());
+			reader.ReadRaw(offset);
 			// Types 1 (INIT) and 2 (VERSION) carry a protocol version instead of a request id, so
 			// no RequestId is printed for them.
-			if ((packet._6aB(offset) != 1) && (packet._6aB(offset) != 2)) {
-				text._ruc(", RequestId: " + packet._amd(offset + 1).ToString());
+			if ((packet.GetByteAt(offset) != 1) && (packet.GetByteAt(offset) != 2)) {
+				text._ruc(", RequestId: " + packet.GetInt32At(offset + 1).ToString());
 			}
 
-			text._ruc(", Size: " + (packet._bPB() - offset).ToString());
+			text._ruc(", Size: " + (packet.GetLength() - offset).ToString());
 			long dataLength = 0;
 			long position = 0;
 			byte[] handle = LicenseChecker._gtC;
 			// Switches on the raw type byte, not the masked packetType, so only values matching
 			// these cases get per-type details. Every detailed case first skips the type byte and
 			// the request id.
-			switch (packet._6aB(offset)) {
+			switch (packet.GetByteAt(offset)) {
 				case 0x5:
 					reader._V2D();
 					reader._5Ad();
 					handle = reader._W9e();
-					position = reader._hDA();
+					position = reader._udb();
 					// The length is an unsigned 32-bit field. Masking with 0xffffffff keeps values
 					// at or above 2^31 from showing as negative.
 					dataLength = reader._5Ad() & 0xffffffffL;
-					text._ruc(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._teC(handle) + ")");
+					text._ruc(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._OiC(handle) + ")");
 					break;
 				case 0x6:
 					reader._V2D();
 					reader._5Ad();
 					handle = reader._W9e();
-					position = reader._hDA();
+					position = reader._udb();
 					dataLength = reader._5Ad() & 0xffffffffL;
-					text._ruc(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._teC(handle) + ")");
+					text._ruc(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._OiC(handle) + ")");
 					// WRITE and DATA packets carry file contents, so the hex dump is suppressed
 					// unless includeData is set, even when includeDump was requested.
 					if (includeData == false) {
@@ -859,12 +859,12 @@ namespace FileTransfer
 				case 0x11:
 					reader._V2D();
 					reader._5Ad();
-					text._ruc(" (Path=" + reader._SFB("UTF-8") + ")");
+					text._ruc(" (Path=" + reader.ReadString("UTF-8") + ")");
 					break;
 				case 0x7:
 					reader._V2D();
 					reader._5Ad();
-					text._ruc(" (Path=" + reader._SFB("UTF-8") + ")");
+					text._ruc(" (Path=" + reader.ReadString("UTF-8") + ")");
 					break;
 				case 0x67:
 					reader._V2D();
@@ -879,18 +879,18 @@ namespace FileTransfer
 					reader._V2D();
 					reader._5Ad();
 					handle = reader._W9e();
-					text._ruc(" (Handle=" + ByteArrayUtil._teC(handle) + ")");
+					text._ruc(" (Handle=" + ByteArrayUtil._OiC(handle) + ")");
 					break;
 				case 0x3:
 					reader._V2D();
 					reader._5Ad();
-					text._ruc(" (Path=" + reader._SFB("UTF-8") + ")");
+					text._ruc(" (Path=" + reader.ReadString("UTF-8") + ")");
 					break;
 				case 0x4:
 					reader._V2D();
 					reader._5Ad();
 					handle = reader._W9e();
-					text._ruc(" (Handle=" + ByteArrayUtil._teC(handle) + ")");
+					text._ruc(" (Handle=" + ByteArrayUtil._OiC(handle) + ")");
 					break;
 			}
 			if (includeDump) {
@@ -898,7 +898,7 @@ namespace FileTransfer
 				dump._0PC(_Uqb);
 				// Dumps only the bytes from the offset to the end, so outgoing dumps leave out the
 				// length prefix.
-				dump._NBb(packet._4Bb(offset, packet._bPB() - offset));
+				dump.AppendHexDump(packet._gMC(offset, packet.GetLength() - offset));
 				text._ruc(dump._8md());
 			}
 			return text._SHC();

@@ -47,19 +47,19 @@ namespace FileTransfer
                 {
                     if (pendingSize > 0)
                     {
-                        data = sendBuffer._EJC(0, pendingSize);
+                        data = sendBuffer.Slice(0, pendingSize);
                         // The trimmed buffer is reassigned, so the result of _aAC is the remaining
                         // data.
-                        sendBuffer = sendBuffer._aAC(0, pendingSize);
+                        sendBuffer = sendBuffer.Remove(0, pendingSize);
                     }
                     else
                     {
                         data = sendBuffer._u0();
-                        sendBuffer._jhA();
+                        sendBuffer.Clear();
                     }
-                    packet._y9e();
-                    packet._pgE(data);
-                    packet._P9B();
+                    packet._NaE();
+                    packet.WriteBinaryString(data);
+                    packet._zRA();
                     // Without a session the chunk is still removed from the buffer, so it is
                     // dropped.
                     if (session != null)
@@ -94,9 +94,9 @@ namespace FileTransfer
                 byte[] chunk;
                 if (found)
                 {
-                    chunk = sendBuffer._EJC(0, index);
+                    chunk = sendBuffer.Slice(0, index);
                     // The delimiter itself is removed but not included in the chunk.
-                    sendBuffer = sendBuffer._aAC(0, index + delimiter.Length);
+                    sendBuffer = sendBuffer.Remove(0, index + delimiter.Length);
                 }
                 else
                 {
@@ -110,21 +110,21 @@ namespace FileTransfer
                     }
                     if (sendBuffer._6aD() > maxPacketBytes)
                     {
-                        chunk = sendBuffer._EJC(0, maxPacketBytes);
-                        sendBuffer = sendBuffer._aAC(0, maxPacketBytes);
+                        chunk = sendBuffer.Slice(0, maxPacketBytes);
+                        sendBuffer = sendBuffer.Remove(0, maxPacketBytes);
                     }
                     else
                     {
                         chunk = sendBuffer._u0();
-                        sendBuffer._jhA();
+                        sendBuffer.Clear();
                     }
                 }
                 // True only when the chunk ended at a delimiter. A chunk cut at the size limit
                 // leaves it false.
                 lastChunk = found;
-                packet._y9e();
-                packet._pgE(chunk);
-                packet._P9B();
+                packet._NaE();
+                packet.WriteBinaryString(chunk);
+                packet._zRA();
                 if (session != null)
                 {
                     await session.SendPacketAsync(this, packet, GetSessionCancellationToken()).ConfigureAwait(false);
@@ -188,7 +188,7 @@ namespace FileTransfer
             this.label = label;
             if (session != null)
             {
-                _IcA(session);
+                SetSession(session);
             }
         }
         public void SetLocalWindow(int localWindow, int remoteWindow, int localPacketSize)
@@ -239,11 +239,11 @@ namespace FileTransfer
                 // An exact match clears the whole buffer instead of trimming it.
                 if (count == pendingBuffer._6aD())
                 {
-                    pendingBuffer._jhA();
+                    pendingBuffer.Clear();
                 }
                 else
                 {
-                    pendingBuffer._aAC(0, count);
+                    pendingBuffer.Remove(0, count);
                 }
             }
         }
@@ -367,7 +367,7 @@ namespace FileTransfer
             {
                 return;
             }
-            if (session._9Kf() > 0)
+            if (session.GetTimeout() > 0)
             {
                 await session.ReadBufferAsync(this, data, offset, count).ConfigureAwait(false);
             }
@@ -518,7 +518,7 @@ namespace FileTransfer
         }
         public void SetReadBlocking(bool value)
         {
-            pendingBuffer._ngd(value);
+            pendingBuffer.SetBlocked(value);
         }
         protected internal virtual Task HandleMessageAsync(Packet message)
         {

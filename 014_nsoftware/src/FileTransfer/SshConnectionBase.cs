@@ -38,7 +38,7 @@ namespace FileTransfer {
 					break;
 
 				case 4: //ipv6
-					part = StringHelper._3BB(firstByte) + ":";
+					part = StringHelper.ToHex(firstByte) + ":";
 					// The 16-byte IPv6 address has one byte already consumed, which leaves 15
 					// address bytes plus the 2-byte port, so 17 more bytes are needed.
 					remaining = 17;
@@ -57,7 +57,7 @@ namespace FileTransfer {
 			// The phase is advanced before the read is requested, so that the bytes which arrive
 			// are parsed as the rest of the address.
 			nextPhase = 4;
-			Transport._sBD(remaining);
+			Transport.SetMaxLineLength(remaining);
 		}
 
 		private async Task SendAsync(byte []data) {
@@ -78,9 +78,9 @@ namespace FileTransfer {
 		}
 
 		private void SendInitialPayload() {
-			Transport._gwf(initialPayload);
-			Transport._sBD(initialLength);
-			Transport._3Vd(deferFlush);
+			Transport.SetLineTerminator(initialPayload);
+			Transport.SetMaxLineLength(initialLength);
+			Transport.SetLineMode(deferFlush);
 		}
 
 		protected internal virtual void OnSessionChanged(object session) {
@@ -350,9 +350,9 @@ namespace FileTransfer {
 			// When operationContext is set and differs from the value now returned by CollectionHelper._pcC(),
 			// completion is not handled here. The error is recorded and alerts are sent instead,
 			// and the state is left unchanged.
-			if (operationContext != null && CollectionHelper._pcC() != operationContext) {
+			if (operationContext != null && CollectionHelper.GetCurrentContext() != operationContext) {
 				errorSink.SetError(error);
-				TaskHelper._F2(SendAlertsAsync());
+				TaskHelper.Forget(SendAlertsAsync());
 				return;
 			}
 
@@ -363,7 +363,7 @@ namespace FileTransfer {
 
 			try {
 				if (error == null) {
-					TaskHelper._F2(LogEventAsync("SSL handshake complete.", pendingError));
+					TaskHelper.Forget(LogEventAsync("SSL handshake complete.", pendingError));
 
 					if (Transport.GetTlsSession() != null) {
 						object context = Transport.GetTlsSession().GetContext();
@@ -384,12 +384,12 @@ namespace FileTransfer {
 
 				} else {
 					ReportException(error);
-					TaskHelper._F2(LogEventAsync("SSL connection broken.", pendingError));
+					TaskHelper.Forget(LogEventAsync("SSL connection broken.", pendingError));
 
 					try {
 						// Failures while tearing down after a broken connection are ignored, so
 						// that the error report and state update below still run.
-						TaskHelper._F2(_EKA(false, false));
+						TaskHelper.Forget(CloseAsync(false, false));
 					} catch (SshException) {
 					}
 				}
@@ -397,7 +397,7 @@ namespace FileTransfer {
 				// An error is always forwarded. On success, a message is sent only when the
 				// connection is in state 2.
 				if (connectionState == 2 || error != null) {
-					TaskHelper._F2(SendErrorAsync(error));
+					TaskHelper.Forget(SendErrorAsync(error));
 				}
 
 				// The handshake is marked finished whether it succeeded or failed.
@@ -496,7 +496,7 @@ namespace FileTransfer {
 
 		public override void LogProtocolMessage(int level, string message) {
 			if (logger != null) {
-				TaskHelper._F2(logger.RequestSubsystemAsync(level, message, _wkc()));
+				TaskHelper.Forget(logger.RequestSubsystemAsync(level, message, GetCancellationToken()));
 			}
 		}
 

@@ -91,7 +91,7 @@ System.Threading.Interlocked.CompareExchange<System.Threading.Tasks.TaskCompleti
 // cancel for this round.
 signal.SetResult(1);
 
-await _GFe();
+await WaitForDataAsync();
 
 // The interval is checked again because the keep-alive pass can take time and the need for
 // keep-alive may end during it.
@@ -141,141 +141,141 @@ Reset();
 // Each setting name either returns the current value as text (when _Qdd is true) or stores the new
 // value and returns "". Names joined by || are aliases for the same setting. Names not matched
 // here go to the base class.
-if (request._FJe("ServerSSHVersion") || request._FJe("ServerSSHVersionString"))
+if (request._CO("ServerSSHVersion") || request._CO("ServerSSHVersionString"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return GetServerSSHVersion();
 }
-SetServerSSHVersion(request._ZGB());
+SetServerSSHVersion(request._KWC());
 return "";
 }
 // Read-only setting. A write falls through to the base handler.
-if ((request._FJe("ClientSSHVersion") || request._FJe("ClientSSHVersionString")) && request._Qdd())
+if ((request._CO("ClientSSHVersion") || request._CO("ClientSSHVersionString")) && request._L6c())
 {
-SshSession2 session = (SshSession2)(object)GetConnection(request._ZcC());
+SshSession2 session = (SshSession2)(object)GetConnection(request.GetIndex());
 if (session == null)
 {
 return "";
 }
 return session.GetServiceName();
 }
-if (request._FJe("ShutdownChannelOutputOnEOF") || request._FJe("ShutdownChannelOnEOF"))
+if (request._CO("ShutdownChannelOutputOnEOF") || request._CO("ShutdownChannelOnEOF"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return shutdownChannelOnEof.ToString();
 }
-shutdownChannelOnEof = request._0hA();
+shutdownChannelOnEof = request._IUF();
 return "";
 }
-if (request._FJe("SSHEncryptionAlgorithms"))
+if (request._CO("SSHEncryptionAlgorithms"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return GetEncryptionAlgorithmsString();
 }
-SetEncryptionAlgorithmsText(request._ZGB());
+SetEncryptionAlgorithmsText(request._KWC());
 return "";
 }
-if (request._FJe("SSHMacAlgorithms"))
+if (request._CO("SSHMacAlgorithms"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return GetMacAlgorithmsString();
 }
-SetMacAlgorithmsText(request._ZGB());
+SetMacAlgorithmsText(request._KWC());
 return "";
 }
-if (request._FJe("SSHCompressionAlgorithms"))
+if (request._CO("SSHCompressionAlgorithms"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return GetCompressionAlgorithmsString();
 }
-SetCompressionAlgorithmsText(request._ZGB());
+SetCompressionAlgorithmsText(request._KWC());
 return "";
 }
-if (request._FJe("SSHKeyExchangeAlgorithms"))
+if (request._CO("SSHKeyExchangeAlgorithms"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return GetKeyExchangeAlgorithmsString();
 }
-SetKeyExchangeAlgorithmsText(request._ZGB());
+SetKeyExchangeAlgorithmsText(request._KWC());
 return "";
 }
-if (request._FJe("SSHPublicKeyAlgorithms"))
+if (request._CO("SSHPublicKeyAlgorithms"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return GetPublicKeyAlgorithmsString();
 }
-SetPublicKeyAlgorithmsText(request._ZGB());
+SetPublicKeyAlgorithmsText(request._KWC());
 return "";
 }
-if (request._FJe("GSSAPIMechanisms"))
+if (request._CO("GSSAPIMechanisms"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return GetGSSAPIMechanisms().ToString();
 }
-SetGSSAPIMechanisms(request._HBC());
+SetGSSAPIMechanisms(request._pT());
 return "";
 }
-if (request._FJe("KerberosSPN"))
+if (request._CO("KerberosSPN"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return GetKerberosSpn();
 }
-SetKerberosSpn(request._ZGB());
+SetKerberosSpn(request._KWC());
 return "";
 }
-if (request._FJe("KerberosRealm"))
+if (request._CO("KerberosRealm"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return kerberosRealm;
 }
-kerberosRealm = request._qJF();
+kerberosRealm = request._5lc();
 return "";
 }
-if (request._FJe("KerberosUser"))
+if (request._CO("KerberosUser"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return kerberosUser;
 }
-kerberosUser = request._qJF();
+kerberosUser = request._5lc();
 return "";
 }
-if (request._FJe("KerberosPassword"))
+if (request._CO("KerberosPassword"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return kerberosPassword;
 }
-kerberosPassword = request._qJF();
+kerberosPassword = request._5lc();
 return "";
 }
-if (request._FJe("LogDebug"))
+if (request._CO("LogDebug"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return logDebug.ToString();
 }
-logDebug = request._0hA();
+logDebug = request._IUF();
 return "";
 }
-if (request._FJe("LogSSHPackets"))
+if (request._CO("LogSSHPackets"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 // Packet logging counts as on whenever the log level is above 1.
 return (logLevel > 1).ToString();
 }
-if (request._0hA())
+if (request._IUF())
 {
 logLevel = 3;
 return "";
@@ -285,13 +285,13 @@ return "";
 logLevel = logLevel < 1 ? logLevel : 1;
 return "";
 }
-if (request._FJe("LogSSHPacketsBytes"))
+if (request._CO("LogSSHPacketsBytes"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return (logLevel > 2).ToString();
 }
-if (request._0hA())
+if (request._IUF())
 {
 logLevel = 3;
 return "";
@@ -301,136 +301,136 @@ return "";
 logLevel = logLevel < 2 ? logLevel : 2;
 return "";
 }
-if (request._FJe("KeyRenegotiationThreshold"))
+if (request._CO("KeyRenegotiationThreshold"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return GetKeyRenegotiationThreshold().ToString();
 }
-SetKeyRenegotiationThreshold(request._CtB());
+SetKeyRenegotiationThreshold(request._7V());
 return "";
 }
-if (request._FJe("MaxAuthAttempts"))
+if (request._CO("MaxAuthAttempts"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return maxAuthAttempts.ToString();
 }
-maxAuthAttempts = request._HBC();
+maxAuthAttempts = request._pT();
 return "";
 }
-if (request._FJe("UserAuthBanner"))
+if (request._CO("UserAuthBanner"))
 {
-SshSession2 session = (SshSession2)(object)GetConnection(request._ZcC());
+SshSession2 session = (SshSession2)(object)GetConnection(request.GetIndex());
 if (session == null)
 {
 return "";
 }
-if (request._Qdd())
+if (request._L6c())
 {
 return session.GetInstructionText();
 }
-session.SetInstructionText(request._ZGB());
+session.SetInstructionText(request._KWC());
 return "";
 }
-if (request._FJe("KeyboardInteractivePrompts"))
+if (request._CO("KeyboardInteractivePrompts"))
 {
-SshSession2 session = (SshSession2)(object)GetConnection(request._ZcC());
+SshSession2 session = (SshSession2)(object)GetConnection(request.GetIndex());
 if (session == null)
 {
 return "";
 }
-if (request._Qdd())
+if (request._L6c())
 {
 return session.SerializePrompts();
 }
-session.ParsePrompts(request._ZGB());
+session.ParsePrompts(request._KWC());
 return "";
 }
 // AcceptData is handled here only when a channel id is given. GetChannel throws error 1021 for an
 // unknown id.
-if (request._FJe("AcceptData") && !StringHelper._7BE(request._ZcC()))
+if (request._CO("AcceptData") && !StringHelper._7BE(request.GetIndex()))
 {
-if (request._Qdd())
+if (request._L6c())
 {
-return GetChannel(request._ZcC()).IsActive().ToString();
+return GetChannel(request.GetIndex()).IsActive().ToString();
 }
-await GetChannel(request._ZcC()).SetActiveStateAsync(request._0hA()).ConfigureAwait(false);
+await GetChannel(request.GetIndex()).SetActiveStateAsync(request._IUF()).ConfigureAwait(false);
 return "";
 }
-if (request._FJe("Utf8Auth"))
+if (request._CO("Utf8Auth"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return utf8Auth.ToString();
 }
-utf8Auth = request._0hA();
+utf8Auth = request._IUF();
 return "";
 }
-if (request._FJe("SSHKeepAliveInterval"))
+if (request._CO("SSHKeepAliveInterval"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return keepAliveInterval.ToString();
 }
-SetSSHKeepAliveInterval(request._HBC());
+SetSSHKeepAliveInterval(request._pT());
 return "";
 }
-if (request._FJe("SSHKeepAliveCountMax"))
+if (request._CO("SSHKeepAliveCountMax"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return keepAliveCountMax.ToString();
 }
-keepAliveCountMax = request._HBC();
+keepAliveCountMax = request._pT();
 return "";
 }
-if (request._FJe("LogLevel"))
+if (request._CO("LogLevel"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return logLevel.ToString();
 }
-logLevel = request._HBC();
+logLevel = request._pT();
 return "";
 }
-if (request._FJe("SSHVersionPattern"))
+if (request._CO("SSHVersionPattern"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return sshVersionPattern;
 }
-sshVersionPattern = request._qJF();
+sshVersionPattern = request._5lc();
 return "";
 }
-if (request._FJe("SSHPubKeyAuthSigAlgorithms"))
+if (request._CO("SSHPubKeyAuthSigAlgorithms"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return GetPubKeyAuthSigAlgorithmsString();
 }
-SetPubKeyAuthSigAlgorithmsText(request._ZGB());
+SetPubKeyAuthSigAlgorithmsText(request._KWC());
 return "";
 }
-if (request._FJe("SendExtInfoCReply"))
+if (request._CO("SendExtInfoCReply"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return sendExtInfoCReply.ToString();
 }
-sendExtInfoCReply = request._0hA();
+sendExtInfoCReply = request._IUF();
 return "";
 }
-if (request._FJe("AltSSHCertCount"))
+if (request._CO("AltSSHCertCount"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return System.Math.Max(altCertificates.Count - 1, 0).ToString();
 }
 // The stored list has one more entry than the count given, so slot 0 is kept apart from the
 // alternates. For example, AltSSHCertCount=2 gives a list of 3. Growing adds empty handles. Any
 // other case passes the same count to Truncate.
-int count = request._HBC() + 1;
+int count = request._pT() + 1;
 if (count > 0 && altCertificates.Count < count)
 {
 while (altCertificates.Count < count)
@@ -444,125 +444,125 @@ altCertificates.Truncate(count);
 }
 return "";
 }
-if (request._FJe("AltSSHCertStoreType"))
+if (request._CO("AltSSHCertStoreType"))
 {
 // Alternate index 0 maps to list slot 1. An index past the end returns "" on read and ignores a
 // write.
-int index = request._QrD() + 1;
+int index = request.GetIndexNumber() + 1;
 if (index >= altCertificates.Count)
 {
 return "";
 }
-if (request._Qdd())
+if (request._L6c())
 {
-return ((CertificateHandle)altCertificates[index])._5UF().ToString();
+return ((CertificateHandle)altCertificates[index])._9QC().ToString();
 }
-((CertificateHandle)altCertificates[index])._dvb(request._HBC());
+((CertificateHandle)altCertificates[index]).SetStoreType(request._pT());
 return "";
 }
-if (request._FJe("AltSSHCertStore"))
+if (request._CO("AltSSHCertStore"))
 {
-int index = request._QrD() + 1;
+int index = request.GetIndexNumber() + 1;
 if (index >= altCertificates.Count)
 {
 return "";
 }
-if (request._Qdd())
+if (request._L6c())
 {
-return StringHelper._Kpf(((CertificateHandle)altCertificates[index])._KZD());
+return StringHelper._Kpf(((CertificateHandle)altCertificates[index]).GetStoreData());
 }
-((CertificateHandle)altCertificates[index])._3SF(StringHelper._6oE(request._qJF()));
+((CertificateHandle)altCertificates[index]).SetStoreData(StringHelper._6oE(request._5lc()));
 return "";
 }
-if (request._FJe("AltSSHCertStorePassword"))
+if (request._CO("AltSSHCertStorePassword"))
 {
-int index = request._QrD() + 1;
+int index = request.GetIndexNumber() + 1;
 if (index >= altCertificates.Count)
 {
 return "";
 }
-if (request._Qdd())
+if (request._L6c())
 {
-return ((CertificateHandle)altCertificates[index])._PLb();
+return ((CertificateHandle)altCertificates[index])._OEc();
 }
-((CertificateHandle)altCertificates[index])._rSC(request._qJF());
+((CertificateHandle)altCertificates[index]).SetStorePassword(request._5lc());
 return "";
 }
-if (request._FJe("AltSSHCertSubject"))
+if (request._CO("AltSSHCertSubject"))
 {
-int index = request._QrD() + 1;
+int index = request.GetIndexNumber() + 1;
 if (index >= altCertificates.Count)
 {
 return "";
 }
-if (request._Qdd())
+if (request._L6c())
 {
 return ((CertificateHandle)altCertificates[index])._3pc();
 }
-((CertificateHandle)altCertificates[index])._BSD(request._qJF());
+((CertificateHandle)altCertificates[index]).SetStoreSubject(request._5lc());
 return "";
 }
-if (request._FJe("MaxPacketSize"))
+if (request._CO("MaxPacketSize"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return maxPacketSize.ToString();
 }
-maxPacketSize = request._HBC();
+maxPacketSize = request._pT();
 return "";
 }
-if (request._FJe("FireAuthRequestAfterSig"))
+if (request._CO("FireAuthRequestAfterSig"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return fireAuthRequestAfterSig.ToString();
 }
-fireAuthRequestAfterSig = request._0hA();
+fireAuthRequestAfterSig = request._IUF();
 return "";
 }
-if (request._FJe("UseStrictKeyExchange"))
+if (request._CO("UseStrictKeyExchange"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return useStrictKeyExchange.ToString();
 }
-useStrictKeyExchange = request._HBC();
+useStrictKeyExchange = request._pT();
 return "";
 }
-if (request._FJe("IncreaseBufFast"))
+if (request._CO("IncreaseBufFast"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return increaseBufFast ? "True" : "False";
 }
-increaseBufFast = request._0hA();
+increaseBufFast = request._IUF();
 return "";
 }
-if (request._FJe("NegotiatedStrictKex") && request._Qdd())
+if (request._CO("NegotiatedStrictKex") && request._L6c())
 {
-SshSession2 session = (SshSession2)(object)GetConnection(request._ZcC());
+SshSession2 session = (SshSession2)(object)GetConnection(request.GetIndex());
 if (session == null)
 {
 return "";
 }
 return session.GetIsX11Forwarded().ToString();
 }
-if (request._FJe("MaskPublicKeys"))
+if (request._CO("MaskPublicKeys"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return maskPublicKeys ? "True" : "False";
 }
-maskPublicKeys = request._0hA();
+maskPublicKeys = request._IUF();
 return "";
 }
-if (request._FJe("MaxStartupsConnections"))
+if (request._CO("MaxStartupsConnections"))
 {
-if (request._Qdd())
+if (request._L6c())
 {
 return GetMaxStartupsConnections().ToString();
 }
-maxStartupsConnections = request._HBC();
+maxStartupsConnections = request._pT();
 return "";
 }
 
@@ -695,27 +695,27 @@ return new string[0];
         }
         public string GetCompressionAlgorithmsString()
         {
-return StringHelper._CZc(",", GetCompressionAlgorithms());
+return StringHelper._JWb(",", GetCompressionAlgorithms());
         }
         public string GetEncryptionAlgorithmsString()
         {
-return StringHelper._CZc(",", GetEncryptionAlgorithms());
+return StringHelper._JWb(",", GetEncryptionAlgorithms());
         }
         public string GetKeyExchangeAlgorithmsString()
         {
-return StringHelper._CZc(",", GetKeyExchangeAlgorithms());
+return StringHelper._JWb(",", GetKeyExchangeAlgorithms());
         }
         public string GetMacAlgorithmsString()
         {
-return StringHelper._CZc(",", GetMacAlgorithms());
+return StringHelper._JWb(",", GetMacAlgorithms());
         }
         public string GetPublicKeyAlgorithmsString()
         {
-return StringHelper._CZc(",", GetPublicKeyAlgorithms());
+return StringHelper._JWb(",", GetPublicKeyAlgorithms());
         }
         public string GetPubKeyAuthSigAlgorithmsString()
         {
-return StringHelper._CZc(",", GetPubKeyAuthSigAlgorithms());
+return StringHelper._JWb(",", GetPubKeyAuthSigAlgorithms());
         }
         public bool GetSendExtInfoCReply()
         {
@@ -934,7 +934,7 @@ return;
 }
 if (active)
 {
-if (altCertificates.Count == 0 || !((CertificateHandle)altCertificates[0])._DDD())
+if (altCertificates.Count == 0 || !((CertificateHandle)altCertificates[0])._NZc())
 {
 throw new SshException(ErrorNoServerCertificate, "No server certificate specified or no private key found.");
 }
@@ -998,7 +998,7 @@ await GetChannel(channelId).WriteAsync(data, offset, count).ConfigureAwait(false
         }
         public async System.Threading.Tasks.Task SendStringDataAsync(string channelId, string text)
         {
-await WriteChannelAsync(channelId, StringHelper._mGB(text, _3HB())).ConfigureAwait(false);
+await WriteChannelAsync(channelId, StringHelper.GetBytes(text, GetCharset())).ConfigureAwait(false);
         }
         public async System.Threading.Tasks.Task SetChannelSizeAsync(string channelId, int size)
         {
@@ -1042,14 +1042,14 @@ Packet packet = SshSessionBase.ToPacket((byte)messageType);
 if (id.IndexOf('.') == -1)
 {
 SshSession2 session = (SshSession2)(object)GetConnection(id);
-packet._cuC(payload);
-await session.ProcessKeyExchangeAsync(packet, false, _9Kf() == 0).ConfigureAwait(false);
+packet.WriteBytes(payload);
+await session.ProcessKeyExchangeAsync(packet, false, GetTimeout() == 0).ConfigureAwait(false);
 return;
 }
 SshChannel2 channel = GetChannel(id);
 packet._bpD(channel.GetRecipientChannel());
-packet._cuC(payload);
-await channel.SendMessageWithFlagsAsync(packet, false, _9Kf() == 0).ConfigureAwait(false);
+packet.WriteBytes(payload);
+await channel.SendMessageWithFlagsAsync(packet, false, GetTimeout() == 0).ConfigureAwait(false);
         }
         public async System.Threading.Tasks.Task DisconnectConnectionAsync2(string connectionId)
         {
@@ -1203,15 +1203,15 @@ if (certificate == null)
 {
 return null;
 }
-if (certificate._FCc() == 1)
+if (certificate.GetKeyType() == 1)
 {
-if (certificate._FF())
+if (certificate._laF())
 {
 return new string[]{ "rsa-sha2-256", "rsa-sha2-512", "ssh-rsa" };
 }
 return new string[]{ "rsa-sha2-256", "rsa-sha2-512", "ssh-rsa", "x509v3-sign-rsa" };
 }
-if (certificate._FCc() == 3)
+if (certificate.GetKeyType() == 3)
 {
 // The curve id _LCb picks the ECDSA name: 0 gives nistp256, 1 gives nistp384 and 2 gives nistp521.
 EcCurveKey key = (EcCurveKey)SshSessionBase.ExportKey(certificate, true);
@@ -1228,7 +1228,7 @@ if (key.CurveId == 2)
 return new string[]{ "ecdsa-sha2-nistp521" };
 }
 }
-else if (certificate._FCc() == 4)
+else if (certificate.GetKeyType() == 4)
 {
 // EdDSA certificates throw error 271 while _Kqf is set.
 if (LicenseChecker._Kqf)
@@ -1245,9 +1245,9 @@ if (key.CurveId == 4)
 return new string[]{ "ssh-ed448" };
 }
 }
-else if (certificate._FCc() == 2)
+else if (certificate.GetKeyType() == 2)
 {
-if (certificate._FF())
+if (certificate._laF())
 {
 return new string[]{ "ssh-dss" };
 }
@@ -1268,7 +1268,7 @@ accept[0] = false;
 }
 if (component != null)
 {
-await component.FireConnectionRequest(host, port, accept, _wkc()).ConfigureAwait(false);
+await component.FireConnectionRequest(host, port, accept, GetCancellationToken()).ConfigureAwait(false);
 }
         }
         /// <summary>
@@ -1283,70 +1283,70 @@ await CloseChannelAsync(channelId).ConfigureAwait(false);
 }
 if (component != null)
 {
-await component.FireSSHChannelEOF(connectionId, channelId, _wkc()).ConfigureAwait(false);
+await component.FireSSHChannelEOF(connectionId, channelId, GetCancellationToken()).ConfigureAwait(false);
 }
         }
         public virtual async System.Threading.Tasks.Task OnUserAuthRequestAsync(string connectionId, string user, string service, string authMethod, string authParam, bool[] accept, bool[] partialSuccess, string[] availableMethods, string keyAlgorithm)
         {
 if (component != null)
 {
-await component.FireSSHUserAuthRequest(connectionId, user, service, authMethod, authParam, accept, partialSuccess, availableMethods, keyAlgorithm, _wkc()).ConfigureAwait(false);
+await component.FireSSHUserAuthRequest(connectionId, user, service, authMethod, authParam, accept, partialSuccess, availableMethods, keyAlgorithm, GetCancellationToken()).ConfigureAwait(false);
 }
         }
         public virtual async System.Threading.Tasks.Task OnChannelOpenRequestAsync(string connectionId, string channelId, string service, byte[] parameters, bool[] accept)
         {
 if (component != null)
 {
-await component.FireSSHChannelOpenRequest(connectionId, channelId, service, parameters, accept, _wkc()).ConfigureAwait(false);
+await component.FireSSHChannelOpenRequest(connectionId, channelId, service, parameters, accept, GetCancellationToken()).ConfigureAwait(false);
 }
         }
         public virtual async System.Threading.Tasks.Task OnChannelDataInAsync(string connectionId, string channelId, byte[] data)
         {
 if (component != null)
 {
-await component.FireSSHChannelDataIn(connectionId, channelId, data, _wkc()).ConfigureAwait(false);
+await component.FireSSHChannelDataIn(connectionId, channelId, data, GetCancellationToken()).ConfigureAwait(false);
 }
         }
         public virtual async System.Threading.Tasks.Task OnChannelRequestAsync(string connectionId, string channelId, string requestType, byte[] packet, bool[] success)
         {
 if (component != null)
 {
-await component.FireSSHChannelRequest(connectionId, channelId, requestType, packet, success, _wkc()).ConfigureAwait(false);
+await component.FireSSHChannelRequest(connectionId, channelId, requestType, packet, success, GetCancellationToken()).ConfigureAwait(false);
 }
         }
         public virtual async System.Threading.Tasks.Task OnChannelRequestedAsync(string connectionId, string channelId, string requestType, byte[] packet)
         {
 if (component != null)
 {
-await component.FireSSHChannelRequested(connectionId, channelId, requestType, packet, _wkc()).ConfigureAwait(false);
+await component.FireSSHChannelRequested(connectionId, channelId, requestType, packet, GetCancellationToken()).ConfigureAwait(false);
 }
         }
         public virtual async System.Threading.Tasks.Task OnServiceRequestAsync(string connectionId, string service, bool[] accept)
         {
 if (component != null)
 {
-await component.FireSSHServiceRequest(connectionId, service, accept, _wkc()).ConfigureAwait(false);
+await component.FireSSHServiceRequest(connectionId, service, accept, GetCancellationToken()).ConfigureAwait(false);
 }
         }
         public virtual async System.Threading.Tasks.Task OnChannelReadyToSendAsync(string connectionId, string channelId)
         {
 if (component != null)
 {
-await component.FireSSHChannelReadyToSend(connectionId, channelId, _wkc()).ConfigureAwait(false);
+await component.FireSSHChannelReadyToSend(connectionId, channelId, GetCancellationToken()).ConfigureAwait(false);
 }
         }
         public virtual async System.Threading.Tasks.Task OnStatusAsync(string connectionId, string message)
         {
 if (component != null)
 {
-await component.FireSSHStatus(connectionId, message, _wkc()).ConfigureAwait(false);
+await component.FireSSHStatus(connectionId, message, GetCancellationToken()).ConfigureAwait(false);
 }
         }
         public virtual async System.Threading.Tasks.Task OnLogAsync(string connectionId, int level, string message, string logType)
         {
 if (component != null)
 {
-await component.FireLog(connectionId, level, message, logType, _wkc()).ConfigureAwait(false);
+await component.FireLog(connectionId, level, message, logType, GetCancellationToken()).ConfigureAwait(false);
 }
         }
         /// <summary>
@@ -1358,7 +1358,7 @@ await component.FireLog(connectionId, level, message, logType, _wkc()).Configure
 CollectionHelper.Remove<string, SshChannel2>(channels, channel.GetLabel());
 if (component != null)
 {
-await component.FireSSHChannelClosed(connectionId, channel.GetLabel(), _wkc()).ConfigureAwait(false);
+await component.FireSSHChannelClosed(connectionId, channel.GetLabel(), GetCancellationToken()).ConfigureAwait(false);
 }
         }
         /// <summary>
@@ -1370,14 +1370,14 @@ await component.FireSSHChannelClosed(connectionId, channel.GetLabel(), _wkc()).C
 CollectionHelper.Put<string, SshChannel2>(channels, channel.GetLabel(), channel);
 if (component != null)
 {
-await component.FireSSHChannelOpened(connectionId, channel.GetLabel(), _wkc()).ConfigureAwait(false);
+await component.FireSSHChannelOpened(connectionId, channel.GetLabel(), GetCancellationToken()).ConfigureAwait(false);
 }
         }
         public virtual async System.Threading.Tasks.Task OnConnectedAsync(string connectionId, int statusCode, string description, int[] certStoreType, string[] certStore, string[] certPassword, string[] certSubject)
         {
 if (component != null)
 {
-await component.FireConnected(connectionId, statusCode, description, certStoreType, certStore, certPassword, certSubject, _wkc()).ConfigureAwait(false);
+await component.FireConnected(connectionId, statusCode, description, certStoreType, certStore, certPassword, certSubject, GetCancellationToken()).ConfigureAwait(false);
 }
         }
         /// <summary>
@@ -1420,21 +1420,21 @@ CollectionHelper.Remove<string, SshChannel2>(channels, channel.GetLabel());
 }
 if (component != null)
 {
-await component.FireDisconnected(connectionId, statusCode, description, _wkc()).ConfigureAwait(false);
+await component.FireDisconnected(connectionId, statusCode, description, GetCancellationToken()).ConfigureAwait(false);
 }
         }
         public virtual async System.Threading.Tasks.Task OnTunnelRequestedAsync(string connectionId, int direction, string address, int[] port, bool[] accept)
         {
 if (component != null)
 {
-await component.FireSSHTunnelRequested(connectionId, direction, address, port, accept, _wkc()).ConfigureAwait(false);
+await component.FireSSHTunnelRequested(connectionId, direction, address, port, accept, GetCancellationToken()).ConfigureAwait(false);
 }
         }
         public virtual async System.Threading.Tasks.Task OnTunnelClosedAsync(string connectionId, string address, int port)
         {
 if (component != null)
 {
-await component.FireSSHTunnelClosed(connectionId, address, port, _wkc()).ConfigureAwait(false);
+await component.FireSSHTunnelClosed(connectionId, address, port, GetCancellationToken()).ConfigureAwait(false);
 }
         }
     }

@@ -59,7 +59,7 @@ namespace FileTransfer
 		_client = new ServiceProxy(this, stateLock);
 		_client.SetAuthState(1);
 
-		_kiE(LicenseChecker._gtC);
+		SetLineTerminator(LicenseChecker._gtC);
 	}
 
 	internal override async Task ProcessAsync(int backlog)
@@ -85,28 +85,28 @@ namespace FileTransfer
 		// the base server and the SSH client.
 		while (_closingChannel)
 		{
-			await _GFe();
+			await WaitForDataAsync();
 		}
 		await base.ShutdownAsync().ConfigureAwait(false);
-		await _client._EKA(false, false).ConfigureAwait(false);
+		await _client.CloseAsync(false, false).ConfigureAwait(false);
 	}
 
 	public void SetHostName(System.String text)
 	{
-		_client._rXb(text);
+		_client.SetHost(text);
 	}
 
 	public System.String GetHostName()
 	{
-		return _client._G7();
+		return _client.GetHost();
 	}
 	public void SetPort(int value)
 	{
-		_client._RpD(value);
+		_client.SetPort(value);
 	}
 	public int GetPort()
 	{
-		return _client._tHb();
+		return _client.GetPort();
 	}
 
 	public void SetRemoteHost(System.String givenValue)
@@ -147,56 +147,56 @@ namespace FileTransfer
 
 	public void SetCredentials(CertificateHandle value)
 	{
-		_client._cNE(value);
+		_client.SetClientCertificate(value);
 	}
 	public CertificateHandle GetCredentials()
 	{
-		return _client._bCb();
+		return _client.GetClientCertificate();
 	}
 
 	public void SetUserName(System.String value)
 	{
-		_client._dfB(value);
+		_client.SetCompressionAlgorithms(value);
 	}
 	public System.String GetUserName()
 	{
-		return _client._9AD();
+		return _client.GetCompressionAlgorithms();
 	}
 
 	public void SetPassword(System.String value)
 	{
-		_client._aRd(value);
+		_client.SetEncryptionAlgorithms(value);
 	}
 	public System.String GetPassword()
 	{
-		return _client._WqD();
+		return _client.GetEncryptionAlgorithms();
 	}
 
 	public void SetPrivateKey(System.String value)
 	{
-		_client._jRA(value);
+		_client.SetKeyExchangeAlgorithms(value);
 	}
 	public System.String GetPrivateKey()
 	{
-		return _client._2vC();
+		return _client.GetKeyExchangeAlgorithms();
 	}
 
 	public void SetPassphrase(System.String value)
 	{
-		_client._4hB(value);
+		_client.SetMacAlgorithms(value);
 	}
 	public System.String GetPassphrase()
 	{
-		return _client._8bB();
+		return _client.GetMacAlgorithms();
 	}
 
 	public void SetKeyPath(System.String value)
 	{
-		_client._eLd(value);
+		_client.SetPublicKeyAlgorithms(value);
 	}
 	public System.String GetKeyPath()
 	{
-		return _client._hKB();
+		return _client.GetPublicKeyAlgorithms();
 	}
 
 	public void SetAuthMethod(System.String value)
@@ -235,11 +235,11 @@ namespace FileTransfer
 
 	public override FirewallSettings GetChannelState()
 	{
-		return _client._oiF();
+		return _client.GetFirewall();
 	}
 	public override void SetChannelState(FirewallSettings value)
 	{
-		_client._3B(value);
+		_client.SetFirewall(value);
 	}
 
 	public override async Task StartAsync(bool active)
@@ -265,13 +265,13 @@ namespace FileTransfer
 
 	public override async Task StopAsync3()
 	{
-		await _client._xfD().ConfigureAwait(false);
+		await _client.DoEventsAsync().ConfigureAwait(false);
 	}
 
 	public override async Task ReconnectAsync()
 	{
-		_client._rXb(this.GetHostName());
-		_client._RpD(this.GetPort());
+		_client.SetHost(this.GetHostName());
+		_client.SetPort(this.GetPort());
 		await _client.ReceiveLoopAsync().ConfigureAwait(false);
 	}
 
@@ -290,45 +290,45 @@ namespace FileTransfer
 	{
 		// These SSH options are handed on to the SSH client; anything unmatched falls to the base
 		// handler.
-		if (e._FJe("AuthModeList") || e._FJe("DisableKeyboardInteractive")
-			|| e._FJe("AcceptAnyServerCert") || e._FJe("SSHAcceptAnyServerHostKey")
-			|| e._FJe("SSHAcceptServerHostKeyFingerPrint") || e._FJe("KerberosRealm")
-			|| e._FJe("KerberosDelegation") || e._FJe("KerberosSPN") ||
-			e._FJe("KeyRenegotiationThreshold") || e._FJe("SSHKeyExchangeAlgorithms") ||
-			e._FJe("LogSSHPackets") || e._FJe("ClientSSHVersionString")  ||
-			e._FJe("SignedSSHCert") || e._FJe("SSHAcceptServerCAKey")
-			|| e._FJe("SSHMacAlgorithms") || e._FJe("SSHKeepAliveCountMax")
-			|| e._FJe("SSHKeepAliveInterval") ||
-			e._FJe("SSHKeyRenegotiate") || e._FJe("MaxPacketSize") ||
-			e._FJe("MaxWindowSize") || e._FJe("PreferredDHGroupBits") || e._FJe("LogDebug")
-			|| e._FJe("ConnectionTimeout")|| e._FJe("SSHPubKeyAuthSigAlgorithms")
-			|| e._FJe("SSHPublicKeyAlgorithms") || e._FJe("AutoReconnect")
-			|| e._FJe("MaxRetryCount") || e._FJe("Interrupt") || e._FJe("RetryInterval"))
+		if (e._CO("AuthModeList") || e._CO("DisableKeyboardInteractive")
+			|| e._CO("AcceptAnyServerCert") || e._CO("SSHAcceptAnyServerHostKey")
+			|| e._CO("SSHAcceptServerHostKeyFingerPrint") || e._CO("KerberosRealm")
+			|| e._CO("KerberosDelegation") || e._CO("KerberosSPN") ||
+			e._CO("KeyRenegotiationThreshold") || e._CO("SSHKeyExchangeAlgorithms") ||
+			e._CO("LogSSHPackets") || e._CO("ClientSSHVersionString")  ||
+			e._CO("SignedSSHCert") || e._CO("SSHAcceptServerCAKey")
+			|| e._CO("SSHMacAlgorithms") || e._CO("SSHKeepAliveCountMax")
+			|| e._CO("SSHKeepAliveInterval") ||
+			e._CO("SSHKeyRenegotiate") || e._CO("MaxPacketSize") ||
+			e._CO("MaxWindowSize") || e._CO("PreferredDHGroupBits") || e._CO("LogDebug")
+			|| e._CO("ConnectionTimeout")|| e._CO("SSHPubKeyAuthSigAlgorithms")
+			|| e._CO("SSHPublicKeyAlgorithms") || e._CO("AutoReconnect")
+			|| e._CO("MaxRetryCount") || e._CO("Interrupt") || e._CO("RetryInterval"))
 		{
 			return await this._client.ReadHostIdentityAsync(e).ConfigureAwait(false);
 		}
-		else if (e._FJe("ShutdownChannelOutputOnEOF") || e._FJe("ShutdownChannelOnEOF"))
+		else if (e._CO("ShutdownChannelOutputOnEOF") || e._CO("ShutdownChannelOnEOF"))
 		{
 			// A read returns the current value; a write falls through and returns an empty string.
-			if (e._Qdd())
+			if (e._L6c())
 			{
 				return (this._shutdownOnEof).ToString() ?? "";
 			}
-			this._shutdownOnEof = e._0hA();
+			this._shutdownOnEof = e._IUF();
 		}
-		else if (e._FJe("SSHForwardSocketPath"))
+		else if (e._CO("SSHForwardSocketPath"))
 		{
-			if (e._Qdd())
+			if (e._L6c())
 			{
 				return this._socketPath;
 			}
-			this._socketPath = e._qJF();
+			this._socketPath = e._5lc();
 		}
 		else
 		{
 			// LogLevel is applied to both the SSH client and the base server, and the base result
 			// is returned.
-			if (e._FJe("LogLevel"))
+			if (e._CO("LogLevel"))
 			{
 				await this._client.ReadHostIdentityAsync(e).ConfigureAwait(false);
 			}
@@ -339,34 +339,34 @@ namespace FileTransfer
 
 	public async Task<byte[]> DecodeAsync(byte[] data, String channelId)
 	{
-		return await _client._VXE(data, channelId).ConfigureAwait(false);
+		return await _client.GetSshParamBytesAsync(data, channelId).ConfigureAwait(false);
 	}
 
 	public async Task<string> EncodeAsync(byte[] encryptedPacket, string debug)
 	{
-		return await _client._jSD(encryptedPacket, debug).ConfigureAwait(false);
+		return await _client.GetSshParamAsync(encryptedPacket, debug).ConfigureAwait(false);
 	}
 
 	public async Task<byte[]> EncryptAsync(byte[] encryptedPacket, string debug, string additionalData)
 	{
-		return await _client._16(encryptedPacket, debug, additionalData).ConfigureAwait(false);
+		return await _client.SetSshParamAsync(encryptedPacket, debug, additionalData).ConfigureAwait(false);
 	}
 
 	public async Task<string> ComputeDigestAsync(byte[] encryptedPacket)
 	{
-		return await _client._Zic(encryptedPacket).ConfigureAwait(false);
+		return await _client.EncodePacketAsync(encryptedPacket).ConfigureAwait(false);
 	}
 
 	public async Task<byte[]> LoadFileAsync(string path)
 	{
-		return await _client._eSd(path).ConfigureAwait(false);
+		return await _client.DecodePacketAsync(path).ConfigureAwait(false);
 	}
 
 	protected internal override async Task SendAsyncLine(string host, int port, string label)
 	{
 		if (_eventSink != null)
 		{
-			await _eventSink.FireConnected(host, port, label, _wkc()).ConfigureAwait(false);
+			await _eventSink.FireConnected(host, port, label, GetCancellationToken()).ConfigureAwait(false);
 		}
 		// Only a port of zero goes on to open a channel; any other port returns right after the
 		// Connected event.
@@ -388,7 +388,7 @@ namespace FileTransfer
 			// local connection closed, so no half-open pair is left.
 			await this.SendLineAsync("", connectError._Suc(), "Error connecting to SSH server: " + SshException._NSE(connectError)).ConfigureAwait(false);
 			await _client.SetBlockingAsync(false).ConfigureAwait(false);
-			await connection._EKA(false, false).ConfigureAwait(false);
+			await connection.CloseAsync(false, false).ConfigureAwait(false);
 			return;
 		}
 		try
@@ -423,13 +423,13 @@ namespace FileTransfer
 			}
 			else
 			{
-				await _client._WaC(channel, this._remoteHost, this._remotePort, connection._LC(), connection._CqE()).ConfigureAwait(false);
+				await _client.SendChannelDataAsync(channel, this._remoteHost, this._remotePort, connection.GetRemoteAddress(), connection.GetRemotePort()).ConfigureAwait(false);
 			}
 		}
 		catch (Exception exception)
 		{
-			await SendLine(ChannelForwardErrorCode, "Error forwarding connection: " + SshException._NSE(exception), _wkc()).ConfigureAwait(false);
-			await connection._EKA(false, false).ConfigureAwait(false);
+			await SendLine(ChannelForwardErrorCode, "Error forwarding connection: " + SshException._NSE(exception), GetCancellationToken()).ConfigureAwait(false);
+			await connection.CloseAsync(false, false).ConfigureAwait(false);
 		}
 	}
 
@@ -437,7 +437,7 @@ namespace FileTransfer
 	{
 		if (_eventSink != null)
 		{
-			await _eventSink.FireConnectionRequest(host, port, options, _wkc()).ConfigureAwait(false);
+			await _eventSink.FireConnectionRequest(host, port, options, GetCancellationToken()).ConfigureAwait(false);
 		}
 	}
 
@@ -458,12 +458,12 @@ namespace FileTransfer
 				{
 					try
 					{
-						await _client._WaC(pending.GetChannel(), pending.GetDestinationHost(), pending.GetDestinationPort(), pending.GetOriginHost(), pending.GetOriginPort()).ConfigureAwait(false);
+						await _client.SendChannelDataAsync(pending.GetChannel(), pending.GetDestinationHost(), pending.GetDestinationPort(), pending.GetOriginHost(), pending.GetOriginPort()).ConfigureAwait(false);
 					}
 					catch (Exception exception)
 					{
-						await SendLine(ChannelForwardErrorCode, "Error forwarding connection: " + SshException._NSE(exception), _wkc()).ConfigureAwait(false);
-						await pending.GetConnection()._EKA(false, false).ConfigureAwait(false);
+						await SendLine(ChannelForwardErrorCode, "Error forwarding connection: " + SshException._NSE(exception), GetCancellationToken()).ConfigureAwait(false);
+						await pending.GetConnection().CloseAsync(false, false).ConfigureAwait(false);
 					}
 				}
 				// Data consumed by the pending forward is not also relayed or raised as DataIn.
@@ -472,23 +472,23 @@ namespace FileTransfer
 		}
 		if (_eventSink != null)
 		{
-			await _eventSink.FireDataIn(channelId, data, isLast, _wkc()).ConfigureAwait(false);
+			await _eventSink.FireDataIn(channelId, data, isLast, GetCancellationToken()).ConfigureAwait(false);
 		}
 		if (this._channelsByConnection.ContainsKey(channelId))
 		{
 			String label = (String)CollectionHelper._c3B(this._channelsByConnection, channelId);
 			// The channel is looked up three times; writing is skipped once close has been sent or
 			// it is disposed, so late local data after a close is dropped.
-			if (_client._E8d(label) != null && !_client._E8d(label).IsCloseSent() && !_client._E8d(label).IsDisposed())
+			if (_client.GetChannelById(label) != null && !_client.GetChannelById(label).IsCloseSent() && !_client.GetChannelById(label).IsDisposed())
 			{
 				try
 				{
-					await _client._UkE(label, data).ConfigureAwait(false);
+					await _client.SendChannelDataAsync(label, data).ConfigureAwait(false);
 					// After the last chunk, a second write of _CGD() follows so the remote side
 					// sees the end of the stream.
 					if (isLast)
 					{
-						await _client._UkE(label, _CGD()).ConfigureAwait(false);
+						await _client.SendChannelDataAsync(label, GetLineTerminator()).ConfigureAwait(false);
 					}
 				}
 				catch (Exception exception)
@@ -508,7 +508,7 @@ namespace FileTransfer
 			this._channelsByConnection.Remove(channelId);
 			try
 			{
-				await _client._DPe(authenticationDescriptorId).ConfigureAwait(false);
+				await _client.CloseChannelAsync(authenticationDescriptorId).ConfigureAwait(false);
 				// While set, ShutdownAsync keeps yielding, so shutdown does not race an in-flight
 				// channel close.
 				this._closingChannel = true;
@@ -516,12 +516,12 @@ namespace FileTransfer
 				// this connection's disconnect event is raised.
 				while (this._connectionsByChannel.ContainsKey(authenticationDescriptorId))
 				{
-					await this._GFe().ConfigureAwait(false);
+					await this.WaitForDataAsync().ConfigureAwait(false);
 				}
 			}
 			catch (Exception exception)
 			{
-				await SendLine(ChannelCloseErrorCode, "Error closing channel: " + SshException._NSE(exception), _wkc()).ConfigureAwait(false);
+				await SendLine(ChannelCloseErrorCode, "Error closing channel: " + SshException._NSE(exception), GetCancellationToken()).ConfigureAwait(false);
 			}
 			// Cleared after both success and failure, otherwise ShutdownAsync would spin forever.
 			this._closingChannel = false;
@@ -531,19 +531,19 @@ namespace FileTransfer
 		{
 			this._pendingForwards.Remove(channelId);
 		}
-		if (_eventSink != null) await _eventSink.FireDisconnected(channelId,status,description,_wkc()).ConfigureAwait(false);
+		if (_eventSink != null) await _eventSink.FireDisconnected(channelId,status,description,GetCancellationToken()).ConfigureAwait(false);
 	}
 
 	protected internal override async Task SendLineAsync (String source,int code,String message)
 	{
-		if (_eventSink != null) await _eventSink.FireError(source,code,message,_wkc()).ConfigureAwait(false);
+		if (_eventSink != null) await _eventSink.FireError(source,code,message,GetCancellationToken()).ConfigureAwait(false);
 	}
 
 	public async Task NotifyStatusAsync(string status)
 	{
 		if (_eventSink != null)
 		{
-			await _eventSink.FireSSHStatus(status, _wkc()).ConfigureAwait(false);
+			await _eventSink.FireSSHStatus(status, GetCancellationToken()).ConfigureAwait(false);
 		}
 	}
 
@@ -559,7 +559,7 @@ namespace FileTransfer
 	{
 		if (_eventSink != null)
 		{
-			CertificateModel.TaskHelper._F2(this._eventSink.FireLog(level, log, logType, this._wkc()));
+			CertificateModel.TaskHelper.Forget(this._eventSink.FireLog(level, log, logType, this.GetCancellationToken()));
 		}
 	}
 
@@ -568,7 +568,7 @@ namespace FileTransfer
 		// "-1" is passed as the connection id, so the disconnect event reports it for the whole
 		// session.
 		await ExecuteCommandAsync("-1",code,message).ConfigureAwait(false);
-		await LogAsync(1, "Connection to SSH server closed. All clients will be disconnected.", "Info", _wkc()).ConfigureAwait(false);
+		await LogAsync(1, "Connection to SSH server closed. All clients will be disconnected.", "Info", GetCancellationToken()).ConfigureAwait(false);
 		// Snapshot the channel keys before the loop, because each pass removes an entry from
 		// _connectionsByChannel while iterating.
 		System.Collections.IEnumerator channelIds = CollectionHelper._fGc(_connectionsByChannel);
@@ -580,11 +580,11 @@ namespace FileTransfer
 			// Closing the local connection here leads to its close callback, which drops the entry
 			// from _channelsByConnection; the loop below waits on that before moving to the next
 			// channel.
-			await GetConnection(connectionId)._EKA(false, true).ConfigureAwait(false);
+			await GetConnection(connectionId).CloseAsync(false, true).ConfigureAwait(false);
 
 			while (_channelsByConnection.ContainsKey(connectionId))
 			{
-				await this._GFe().ConfigureAwait(false);
+				await this.WaitForDataAsync().ConfigureAwait(false);
 			}
 		}
 	}
@@ -593,7 +593,7 @@ namespace FileTransfer
 	{
 		if (_eventSink != null)
 		{
-			await _eventSink.FireSSHServerAuthentication(hostKey, host, keyType, fingerprint, algorithm, detail, flags, _wkc()).ConfigureAwait(false);
+			await _eventSink.FireSSHServerAuthentication(hostKey, host, keyType, fingerprint, algorithm, detail, flags, GetCancellationToken()).ConfigureAwait(false);
 		}
 	}
 
@@ -601,7 +601,7 @@ namespace FileTransfer
 	{
 		if (_eventSink != null)
 		{
-			await _eventSink.FireSSHKeyboardInteractive(name, instruction, prompt, responses, echo, _wkc()).ConfigureAwait(false);
+			await _eventSink.FireSSHKeyboardInteractive(name, instruction, prompt, responses, echo, GetCancellationToken()).ConfigureAwait(false);
 		}
 	}
 
@@ -609,7 +609,7 @@ namespace FileTransfer
 	{
 		if (_eventSink != null)
 		{
-			await _eventSink.FireSSHCustomAuth(methods, _wkc()).ConfigureAwait(false);
+			await _eventSink.FireSSHCustomAuth(methods, GetCancellationToken()).ConfigureAwait(false);
 		}
 	}
 
@@ -620,7 +620,7 @@ namespace FileTransfer
 			String connectionId = (String)CollectionHelper._c3B(_connectionsByChannel, channelId);
 			if (_eventSink != null)
 			{
-				await _eventSink.FireDataIn(connectionId, data, false, _wkc()).ConfigureAwait(false);
+				await _eventSink.FireDataIn(connectionId, data, false, GetCancellationToken()).ConfigureAwait(false);
 			}
 			SshConnectionBase connection = GetConnection(connectionId);
 			try
@@ -629,10 +629,10 @@ namespace FileTransfer
 			}
 			catch (Exception exception)
 			{
-				await SendLine(ChannelDataErrorCode, "Error forwarding SSH channel data: " + SshException._NSE(exception), _wkc()).ConfigureAwait(false);
+				await SendLine(ChannelDataErrorCode, "Error forwarding SSH channel data: " + SshException._NSE(exception), GetCancellationToken()).ConfigureAwait(false);
 				// A failed write to the local side closes that connection, which in turn releases
 				// its channel.
-				await connection._EKA(false, false).ConfigureAwait(false);
+				await connection.CloseAsync(false, false).ConfigureAwait(false);
 			}
 		}
 	}
@@ -644,12 +644,12 @@ namespace FileTransfer
 			String connectionId = (String)CollectionHelper._c3B(_connectionsByChannel, channelId);
 			// Removed before closing, so a second call for the same channel does nothing.
 			_connectionsByChannel.Remove(channelId);
-			await GetConnection(connectionId)._EKA(false, true).ConfigureAwait(false);
+			await GetConnection(connectionId).CloseAsync(false, true).ConfigureAwait(false);
 			// Waits for the close callback to remove the forward mapping, as in
 			// HandleDisconnectAsync.
 			while (_channelsByConnection.ContainsKey(connectionId))
 			{
-				await this._GFe().ConfigureAwait(false);
+				await this.WaitForDataAsync().ConfigureAwait(false);
 			}
 		}
 	}
@@ -660,7 +660,7 @@ namespace FileTransfer
 		// still mapped.
 		if (_connectionsByChannel.ContainsKey(channelId) && _shutdownOnEof)
 		{
-			await _client._2te(_client._E8d(channelId)).ConfigureAwait(false);
+			await _client.RemoveChannelAsync(_client.GetChannelById(channelId)).ConfigureAwait(false);
 		}
 	}
 
@@ -668,7 +668,7 @@ namespace FileTransfer
 	{
 		if (_eventSink != null)
 		{
-			await _eventSink.FireReconnectAttempt(host, port, attempt, delay, ceiling, window, growth, budget, options, _wkc()).ConfigureAwait(false);
+			await _eventSink.FireReconnectAttempt(host, port, attempt, delay, ceiling, window, growth, budget, options, GetCancellationToken()).ConfigureAwait(false);
 		}
 	}
 }

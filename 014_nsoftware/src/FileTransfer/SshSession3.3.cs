@@ -27,7 +27,7 @@ namespace FileTransfer
 		{
 			if (errorSink != null)
 			{
-				await errorSink.FireSSHChannelRequest(channel.GetLabel(), requestName, requestData._r6D(), wantReplyFlags, token).ConfigureAwait(false);
+				await errorSink.FireSSHChannelRequest(channel.GetLabel(), requestName, requestData.ToArray(), wantReplyFlags, token).ConfigureAwait(false);
 			}
 		}
 
@@ -35,7 +35,7 @@ namespace FileTransfer
 		{
 			if (errorSink != null)
 			{
-				await errorSink.FireSSHChannelRequested(channel.GetLabel(), requestName, requestData._r6D(), token).ConfigureAwait(false);
+				await errorSink.FireSSHChannelRequested(channel.GetLabel(), requestName, requestData.ToArray(), token).ConfigureAwait(false);
 			}
 		}
 
@@ -43,7 +43,7 @@ namespace FileTransfer
 		{
 			if (logSink != null)
 			{
-				await logSink.FireSSHCustomAuth(responses, _wkc()).ConfigureAwait(false);
+				await logSink.FireSSHCustomAuth(responses, GetCancellationToken()).ConfigureAwait(false);
 			}
 		}
 
@@ -51,7 +51,7 @@ namespace FileTransfer
 		{
 			if (logSink != null)
 			{
-				await logSink.FireSSHKeyboardInteractive(name, instruction, language, prompts, echoPrompts, _wkc()).ConfigureAwait(false);
+				await logSink.FireSSHKeyboardInteractive(name, instruction, language, prompts, echoPrompts, GetCancellationToken()).ConfigureAwait(false);
 			}
 		}
 
@@ -59,14 +59,14 @@ namespace FileTransfer
 		{
             // A realm is looked up only when the default-realm mode is on, no realm was given, and
             // either no service principal is set or a password identity will be used.
-            bool useDefaultRealm = ExchangeState._y7C();
+            bool useDefaultRealm = ExchangeState.IsKerberos();
             string realm = pendingPassword;
             bool hasIdentity = GetPassword() != null && GetPassword().Length > 0;
 
             if (useDefaultRealm && (realm == null || realm.Length == 0) && ((GetServicePrincipal() == null || GetServicePrincipal().Length == 0) || hasIdentity))
             {
                 await SendMessageAsync("Looking up default Kerberos Realm.");
-                realm = ExchangeState._E9B(null);
+                realm = ExchangeState.GetDefaultRealm(null);
             }
 
             if (realm != null && realm.Length > 0)
@@ -76,7 +76,7 @@ namespace FileTransfer
 
             if (hasIdentity)
             {
-                ExchangeState._xve(GetUsername() + ((!useDefaultRealm) ? "" : ("@" + realm)), (string)null, GetPassword());
+                ExchangeState.SetCredentials(GetUsername() + ((!useDefaultRealm) ? "" : ("@" + realm)), (string)null, GetPassword());
             }
 
             string servicePrincipal = GetServicePrincipal();
@@ -97,15 +97,15 @@ namespace FileTransfer
 
             // This must run before InitializeSecurityContext, which uses the same service
             // principal.
-            ExchangeState._68f(servicePrincipal, false);
+            ExchangeState.AcquireCredentials(servicePrincipal, false);
             await SendMessageAsync("Calling InitializeSecurityContext." + ((ServerKexPayload != null) ? (" Server Token has " + ServerKexPayload.Length + " bytes.") : ""));
             // This fills ClientKexPayload, which is the token sent back to the server.
-            ExchangeState._0yA(servicePrincipal, verifyHostKey, false, ServerKexPayload, out ClientKexPayload);
-            await SendMessageAsync("Authenticating with username '" + ExchangeState._7fc() + "'.");
+            ExchangeState.Authenticate(servicePrincipal, verifyHostKey, false, ServerKexPayload, out ClientKexPayload);
+            await SendMessageAsync("Authenticating with username '" + ExchangeState.GetUserName() + "'.");
             await SendMessageAsync("Signing GSSAPI MIC packet.");
             // The MIC is signed only after the context exists, so the order of the steps above
             // must stay the same.
-            return ExchangeState._QuA(input);
+            return ExchangeState.SignData(input);
         }
 
         private async Task ComputeExchangeHashAsync(CancellationToken token)
@@ -122,7 +122,7 @@ namespace FileTransfer
                     hash = null;
                     try
                     {
-                        hash = CipherTransform._1RA(ActiveKeyExchange, new EcCurveKey(ActiveKeyExchange.CurveId, EmptyKeyA));
+                        hash = CipherTransform.ComputeEcdhSecret(ActiveKeyExchange, new EcCurveKey(ActiveKeyExchange.CurveId, EmptyKeyA));
 
                     }
                     catch (Exception ex)
@@ -157,7 +157,7 @@ namespace FileTransfer
                     {
                         // The classic group secret is derived from the peer value, prime and
                         // generator.
-                        ExchangeHash2 = CipherTransform._91f(ReceiveMacKey, PublicValue, Prime, Generator);
+                        ExchangeHash2 = CipherTransform.ComputeDhSecret(ReceiveMacKey, PublicValue, Prime, Generator);
                     }
                     catch (Exception ex)
                     {
@@ -171,7 +171,7 @@ namespace FileTransfer
             hash = null;
             try
             {
-                hash = CipherTransform._1RA(ActiveKeyExchange, new EcCurveKey(ActiveKeyExchange.CurveId, EmptyKeyA));
+                hash = CipherTransform.ComputeEcdhSecret(ActiveKeyExchange, new EcCurveKey(ActiveKeyExchange.CurveId, EmptyKeyA));
 
             }
             catch (Exception ex)
@@ -196,7 +196,7 @@ namespace FileTransfer
 		{
 			if (logSink != null)
 			{
-				await logSink.FireSSHServerAuthentication(hostKey, algorithm, fingerprint, host, username, comment, flags, _wkc()).ConfigureAwait(false);
+				await logSink.FireSSHServerAuthentication(hostKey, algorithm, fingerprint, host, username, comment, flags, GetCancellationToken()).ConfigureAwait(false);
 			}
 		}
 	}

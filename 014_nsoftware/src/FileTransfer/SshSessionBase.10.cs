@@ -23,17 +23,17 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
     string[] serverCompressionAlgorithms;
     await SendMessageAsync("Reading remote enabled algorithm list.").ConfigureAwait(false);
     // The raw packet is captured for the exchange hash before the reader advances past it.
-    SetExchangeHash(reader._r6D());
+    SetExchangeHash(reader.ToArray());
     // Skips the 16-byte cookie that precedes the name-lists.
-    reader._1bD(16);
-    kexAlgorithms = StringHelper._LCD(reader._9ae(), ",");
-    hostKeyAlgorithms = StringHelper._LCD(reader._9ae(), ",");
-    clientEncryptionAlgorithms = StringHelper._LCD(reader._9ae(), ",");
-    serverEncryptionAlgorithms = StringHelper._LCD(reader._9ae(), ",");
-    clientMacAlgorithms = StringHelper._LCD(reader._9ae(), ",");
-    serverMacAlgorithms = StringHelper._LCD(reader._9ae(), ",");
-    clientCompressionAlgorithms = StringHelper._LCD(reader._9ae(), ",");
-    serverCompressionAlgorithms = StringHelper._LCD(reader._9ae(), ",");
+    reader.ReadRaw(16);
+    kexAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
+    hostKeyAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
+    clientEncryptionAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
+    serverEncryptionAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
+    clientMacAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
+    serverMacAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
+    clientCompressionAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
+    serverCompressionAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
     // Our own KEXINIT goes out before any choice is made, so it is sent even when negotiation
     // later throws.
     await SendKexInitAsync(false, kexAlgorithms, hostKeyAlgorithms, clientEncryptionAlgorithms, clientMacAlgorithms, clientCompressionAlgorithms).ConfigureAwait(false);
@@ -63,7 +63,7 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
     if (ConnectAttempts == 0 && ProtocolMajor != 0) {
       // Looks for the marker matching the peer role: the server-side marker when _t0b() is true,
       // otherwise the client-side one.
-      IsX11Forwarded = StringHelper._Xyf(kexAlgorithms, (_t0b() ? "kex-strict-s-v00@openssh.com" : "kex-strict-c-v00@openssh.com"));
+      IsX11Forwarded = StringHelper._Xyf(kexAlgorithms, (IsClient() ? "kex-strict-s-v00@openssh.com" : "kex-strict-c-v00@openssh.com"));
       if (IsX11Forwarded) {
         await SendMessageAsync("Remote host supports strict kex.").ConfigureAwait(false);
       }
@@ -72,8 +72,8 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
         // At level 2 a peer without strict kex is still accepted unless the outgoing cipher or MAC
         // is chacha20-poly1305 or one of the listed encrypt-then-MAC MACs.
         if (ProtocolMajor == 2) {
-          string encryption = _t0b() ? ServiceName : LocalIdentity;
-          string mac = _t0b() ? Password : UserName;
+          string encryption = IsClient() ? ServiceName : LocalIdentity;
+          string mac = IsClient() ? Password : UserName;
           if (encryption.Equals("chacha20-poly1305@openssh.com")) {
             throw new SshException(ErrorKeyExchange, "Remote host does not support strict kex and the selected encryption algorithm '" + encryption + "' is not allowed by the current UseStrictKeyExchange setting.");
           }
@@ -87,12 +87,12 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
       }
     }
     // The two language name-lists are read only to advance the reader; their contents are ignored.
-    reader._9ae();
-    reader._9ae();
+    reader.ReadString();
+    reader.ReadString();
     IsClosing = false;
     // When the peer guessed a first packet, the guess counts only if its first kex and host key
     // entries match what was chosen; otherwise IsClosing marks that packet to be discarded.
-    if (reader._0jD()) {
+    if (reader.ReadBoolean()) {
       if (!StringHelper.EqualsIgnoreCase(GroupName, kexAlgorithms[0]) || !StringHelper.EqualsIgnoreCase(ClientVersion, hostKeyAlgorithms[0])) {
         IsClosing = true;
       }
@@ -109,7 +109,7 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
     }
     // EOF is sent before the window check, so it goes out even when the method then returns early.
     await SendChannelEofAsync(channel).ConfigureAwait(false);
-    if (channel.GetRemoteWindowBytes() <= 0 || _9Kf() != 0) {
+    if (channel.GetRemoteWindowBytes() <= 0 || GetTimeout() != 0) {
       return;
     }
     // Clears bit 1 of the close state once the remote window is positive again.
@@ -117,7 +117,7 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
     await channel.writeLock.WaitAsync();
     try {
       if (channel.IsFullyClosed()) {
-        await OnChannelClosedAsync(channel, _wkc()).ConfigureAwait(false);
+        await OnChannelClosedAsync(channel, GetCancellationToken()).ConfigureAwait(false);
       }
     }
     finally {

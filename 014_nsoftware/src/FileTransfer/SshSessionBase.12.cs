@@ -45,12 +45,12 @@ namespace FileTransfer
         {
             // IsCancelled blocks a second keep-alive while one is running. Nothing is sent before
             // the MaxBytes deadline.
-            if (IsCancelled || CertificateModel.Clock._xSb() <= MaxBytes)
+            if (IsCancelled || CertificateModel.Clock.Now() <= MaxBytes)
             {
                 return;
             }
             // The next deadline is the current clock value plus interval times ErrorProtocol.
-            MaxBytes = CertificateModel.Clock._xSb() + (GetKeepAliveInterval() * ErrorProtocol);
+            MaxBytes = CertificateModel.Clock.Now() + (GetKeepAliveInterval() * ErrorProtocol);
             IsCancelled = true;
             // Counts one more keep-alive before the limit check. With a count max of 3, the fourth
             // attempt hits the limit. A max of 0 or less means there is no limit.
@@ -61,8 +61,8 @@ namespace FileTransfer
                 {
                     if (GetKeepAliveCountMax() > 0 && MaxPacketSize > GetKeepAliveCountMax())
                     {
-                        await _Hlb(1039, "SSH keep alive limit reached.", _wkc()).ConfigureAwait(false);
-                        await _EKA(false, false).ConfigureAwait(false);
+                        await OnErrorWithTokenAsync(1039, "SSH keep alive limit reached.", GetCancellationToken()).ConfigureAwait(false);
+                        await CloseAsync(false, false).ConfigureAwait(false);
                     }
                     else
                     {
@@ -73,7 +73,7 @@ namespace FileTransfer
                 catch (Exception ex)
                 {
                     // Failures are reported here and not rethrown to the timer's caller.
-                    await _Hlb(SshException._syE(ex), SshException._NSE(ex), _wkc()).ConfigureAwait(false);
+                    await OnErrorWithTokenAsync(SshException._syE(ex), SshException._NSE(ex), GetCancellationToken()).ConfigureAwait(false);
                 }
             }
             finally
@@ -177,7 +177,7 @@ namespace FileTransfer
             finally
             {
                 IsHandshakeDone = false;
-                CollectionHelper._ND(stateLock);
+                CollectionHelper._bfE(stateLock);
             }
             return packet;
         }

@@ -17,7 +17,7 @@ using System.Security.Cryptography;
       signature = signatureBlob;
     }
     else {
-      string foundAlgorithm = reader._9ae();
+      string foundAlgorithm = reader.ReadString();
       // An empty expected algorithm accepts whatever name the blob carries. Any other mismatch
       // fails before the hash is chosen.
       if (algorithm.Length > 0 && !algorithm.Equals(foundAlgorithm)) {
@@ -44,7 +44,7 @@ using System.Security.Cryptography;
     // name above. The signature arrives as two SSH integers. Each is read in turn, resized with
     // the curve's length value and appended, so the verifier gets the two halves back to back
     // rather than as length-prefixed fields.
-    if (certificate._FCc() == 3) {
+    if (certificate.GetKeyType() == 3) {
       EcCurveKey curve = (EcCurveKey) CertificateBuilder.GetEcParameters(certificate);
       if (curve.CurveId == 0) {
         hashAlgorithm = "SHA256";
@@ -57,12 +57,12 @@ using System.Security.Cryptography;
       }
       Packet signatureReader = new Packet(signature);
       ByteAccumulator accumulator = new ByteAccumulator();
-      accumulator._N1D(EcCurveKey._vyE(signatureReader._W9e(), curve.GetKeySize()));
-      accumulator._N1D(EcCurveKey._vyE(signatureReader._W9e(), curve.GetKeySize()));
+      accumulator._N1D(EcCurveKey.PadTo(signatureReader._W9e(), curve.GetKeySize()));
+      accumulator._N1D(EcCurveKey.PadTo(signatureReader._W9e(), curve.GetKeySize()));
       signature = accumulator._u0();
     }
 
-    return SignatureProvider._Tif(certificate, signature, data, hashAlgorithm);
+    return SignatureProvider.Verify(certificate, signature, data, hashAlgorithm);
   }
 
   /// <summary>
@@ -73,7 +73,7 @@ using System.Security.Cryptography;
     if (number == null) {
       return null;
     }
-    byte[] bytes = number._6cA();
+    byte[] bytes = number.ToByteArray();
     if (bytes[0] == 0) {
       bytes = StringHelper.SubArray(bytes, 1, bytes.Length - 1);
     }
@@ -91,7 +91,7 @@ using System.Security.Cryptography;
       padded[0] = 0;
       value = padded;
     }
-    packet._pgE(value);
+    packet.WriteBinaryString(value);
   }
 
   /// <summary>
@@ -100,11 +100,11 @@ using System.Security.Cryptography;
   /// from reading it is swallowed. A key with neither part also gives null.
   /// </summary>
   public static object ExportKey(CertificateHandle certificate, bool publicOnly) {
-    if (certificate._FCc() == 1) {
+    if (certificate.GetKeyType() == 1) {
       IConnectionHandle privateKey = null;
       if (!publicOnly) {
         try {
-          privateKey = (IConnectionHandle) certificate._qBB();
+          privateKey = (IConnectionHandle) certificate.GetPrivateKey();
         }
         catch (Exception) {
         }
@@ -112,7 +112,7 @@ using System.Security.Cryptography;
           return null;
         }
       }
-      IDirectoryProvider publicKey = (IDirectoryProvider) certificate._0uF();
+      IDirectoryProvider publicKey = (IDirectoryProvider) certificate.GetPublicKey();
       if (privateKey == null && publicKey == null) {
         return null;
       }
@@ -142,11 +142,11 @@ using System.Security.Cryptography;
       }
       return rsaParameters;
     }
-    else if (certificate._FCc() == 3) {
+    else if (certificate.GetKeyType() == 3) {
       IAsyncSession ecPrivateKey = null;
       if (!publicOnly) {
         try {
-          ecPrivateKey = (IAsyncSession) certificate._qBB();
+          ecPrivateKey = (IAsyncSession) certificate.GetPrivateKey();
         }
         catch (Exception) {
         }
@@ -154,18 +154,18 @@ using System.Security.Cryptography;
           return null;
         }
       }
-      IConnectionStateProvider ecPublicKey = (IConnectionStateProvider) certificate._0uF();
+      IConnectionStateProvider ecPublicKey = (IConnectionStateProvider) certificate.GetPublicKey();
       if (ecPrivateKey == null && ecPublicKey == null) {
         return null;
       }
 
       return CertificateBuilder.BuildEcKeyBlob(ecPrivateKey, ecPublicKey);
     }
-    else if (certificate._FCc() == 4) {
+    else if (certificate.GetKeyType() == 4) {
       EdPrivateKey edPrivateKey = null;
       if (!publicOnly) {
         try {
-          edPrivateKey = (EdPrivateKey) certificate._qBB();
+          edPrivateKey = (EdPrivateKey) certificate.GetPrivateKey();
         }
         catch (Exception) {
         }
@@ -173,7 +173,7 @@ using System.Security.Cryptography;
           return null;
         }
       }
-      EdPublicKey edPublicKey = (EdPublicKey) certificate._0uF();
+      EdPublicKey edPublicKey = (EdPublicKey) certificate.GetPublicKey();
       if (edPrivateKey == null && edPublicKey == null) {
         return null;
       }
@@ -184,7 +184,7 @@ using System.Security.Cryptography;
     IRequestProvider dsaPrivateKey = null;
     if (!publicOnly) {
       try {
-        dsaPrivateKey = (IRequestProvider) certificate._qBB();
+        dsaPrivateKey = (IRequestProvider) certificate.GetPrivateKey();
       }
       catch (Exception) {
       }
@@ -192,7 +192,7 @@ using System.Security.Cryptography;
         return null;
       }
     }
-    IActiveChannelProvider dsaPublicKey = (IActiveChannelProvider) certificate._0uF();
+    IActiveChannelProvider dsaPublicKey = (IActiveChannelProvider) certificate.GetPublicKey();
     if (dsaPrivateKey == null && dsaPublicKey == null) {
       return null;
     }
@@ -241,7 +241,7 @@ using System.Security.Cryptography;
       }
 
       string keyAlgorithm = "";
-      if (HostCertificate._FCc() == 1) {
+      if (HostCertificate.GetKeyType() == 1) {
         // An empty algorithm name falls back to the classic key name for the key type.
         if (!StringHelper._7BE(algorithm)) {
           keyAlgorithm = algorithm;
@@ -250,10 +250,10 @@ using System.Security.Cryptography;
           keyAlgorithm = "ssh-rsa";
         }
       }
-      else if (HostCertificate._FCc() == 3 ||
-          HostCertificate._FCc() == 4) {
+      else if (HostCertificate.GetKeyType() == 3 ||
+          HostCertificate.GetKeyType() == 4) {
         EcCurveKey curve;
-        if (HostCertificate._FCc() == 3) {
+        if (HostCertificate.GetKeyType() == 3) {
           curve = (EcCurveKey) CertificateBuilder.GetEcParameters(HostCertificate);
         }
         else {
@@ -287,24 +287,24 @@ using System.Security.Cryptography;
         keyAlgorithm = "ssh-dss";
       }
 
-      signature = SignatureProvider._wDe(HostCertificate, data, hashAlgorithm);
+      signature = SignatureProvider.Sign(HostCertificate, data, hashAlgorithm);
 
       // This is the reverse of the ECDSA handling in VerifySignature. The signer returns two equal
       // halves back to back. Each half has its leading zeros stripped and is written as its own
       // length-prefixed field, so an odd signature length would drop the last byte.
-      if (HostCertificate._FCc() == 3) {
+      if (HostCertificate.GetKeyType() == 3) {
         Packet blob = new Packet();
         int half = signature.Length / 2;
-        blob._pgE(StripLeadingZeros(StringHelper.SubArray(signature, 0, half)));
-        blob._pgE(StripLeadingZeros(StringHelper.SubArray(signature, half, half)));
-        signature = blob._r6D();
+        blob.WriteBinaryString(StripLeadingZeros(StringHelper.SubArray(signature, 0, half)));
+        blob.WriteBinaryString(StripLeadingZeros(StringHelper.SubArray(signature, half, half)));
+        signature = blob.ToArray();
       }
 
       // The declared length counts the name and the signature plus two 4-byte length prefixes. For
       // example "ssh-rsa" (7) with a 256-byte signature gives 7 + 256 + 8 = 271.
       packet._bpD(keyAlgorithm.Length + signature.Length + 8);
-      packet._cCD(keyAlgorithm);
-      packet._pgE(signature);
+      packet.WriteString(keyAlgorithm);
+      packet.WriteBinaryString(signature);
     }
     catch (Exception ex) {
       string message = "Cannot sign data: " + SshException._NSE(ex);
@@ -350,7 +350,7 @@ using System.Security.Cryptography;
     if (PublicValue == null) {
       return "";
     }
-    return PublicValue._T1b(16);
+    return PublicValue.ToRadixString(16);
   }
 
   public void InitializeGroup() {
@@ -434,7 +434,7 @@ using System.Security.Cryptography;
       }
       // Element 0 becomes the public value and element 1 is handed to SetPrivateValue. A group
       // name matching no branch leaves Prime and Generator as they were.
-      keyPair = CipherTransform._nA(Generator, Prime, keySize);
+      keyPair = CipherTransform.GenerateDhKeyPair(Generator, Prime, keySize);
       PublicValue = keyPair[0];
       SetPrivateValue(keyPair[1]);
     }
@@ -446,7 +446,7 @@ using System.Security.Cryptography;
 
   public void ComputeSharedSecret(BigNumber value) {
     PublicValue = value;
-    SetPrivateValue(Generator._h0B(PublicValue, Prime));
+    SetPrivateValue(Generator.ModPow(PublicValue, Prime));
   }
 
   public void SetStrictKex2(bool value) {
@@ -481,16 +481,16 @@ using System.Security.Cryptography;
   /// treat as a valid hash name.
   /// </summary>
   private string GetHashName(CipherTransform cipher) {
-    if (cipher._PGE() == 23) {
+    if (cipher.GetAlgorithmId() == 23) {
       return "SHA1";
     }
-    if (cipher._PGE() == 25) {
+    if (cipher.GetAlgorithmId() == 25) {
       return "SHA256";
     }
-    if (cipher._PGE() == 30) {
+    if (cipher.GetAlgorithmId() == 30) {
       return "SHA384";
     }
-    if (cipher._PGE() == 27) {
+    if (cipher.GetAlgorithmId() == 27) {
       return "SHA512";
     }
     return "UNKNOWN";

@@ -18,7 +18,7 @@ namespace FileTransfer
 			if (!message.EndsWith("\r\n", StringComparison.Ordinal)) {
 				message = message + "\r\n";
 			}
-			await SendBannerAsync("[Debug] " + message, _wkc()).ConfigureAwait(false);
+			await SendBannerAsync("[Debug] " + message, GetCancellationToken()).ConfigureAwait(false);
 		}
 		/// <summary>
 		/// Writes raw bytes while holding ReceiveLock. The lock is released in the outer finally,
@@ -29,7 +29,7 @@ namespace FileTransfer
 			try {
 				try {
 					await ReceiveLock.WaitAsync();
-					await _A0(buffer, 0, length).ConfigureAwait(false);
+					await WriteBytesAsync(buffer, 0, length).ConfigureAwait(false);
 				}
 				catch (SshException error) {
 					// On a code-135 (would block) failure, every channel gets close-state bit 4
@@ -41,7 +41,7 @@ namespace FileTransfer
 							SshChannel2 channel = (SshChannel2) CollectionHelper._c3B(Properties, channels.Current);
 							channel.SetCloseState(channel.GetCloseState() | 4);
 						}
-						OutgoingQueue._Mc(buffer, _Ec(), length - _Ec());
+						OutgoingQueue.AppendSegment(buffer, GetBytesWritten(), length - GetBytesWritten());
 					}
 					throw;
 				}
@@ -77,7 +77,7 @@ namespace FileTransfer
 			// read at index 5. For incoming data it is at index 0.
 			offset = outgoing ? 5 : 0;
 			byte[] data;
-			data = packet._W9();
+			data = packet.GetBuffer();
 			// User-auth request and info-response packets (50, 61) are masked before logging when
 			// ShouldMaskPasswords() is set.
 			if (ShouldMaskPasswords()) {
@@ -245,7 +245,7 @@ namespace FileTransfer
 			builder._io("[SSH] %s packet type (%d)%s%s.", outgoing ? "Outgoing" : "Incoming", data[offset], padding, name);
 			if (includeDump) {
 				builder._0PC(_Uqb);
-				builder._hOe(data, offset, data.Length - offset);
+				builder.AppendHexDump(data, offset, data.Length - offset);
 			}
 			return builder._8md();
 		}
@@ -346,7 +346,7 @@ namespace FileTransfer
 					int chunkSize = channel.CalculateSendSize(length - channel.GetWindowLimit(), MaxReceiveBuffer);
 					Packet packet = ToPacket(94);
 					packet._bpD(channel.GetRecipientChannel());
-					packet._zPD(buffer, offset + channel.GetWindowLimit(), chunkSize);
+					packet.WriteBlobRange(buffer, offset + channel.GetWindowLimit(), chunkSize);
 					try {
 						await ProcessKeyExchangeAsync(packet, false, true).ConfigureAwait(false);
 					}
@@ -389,7 +389,7 @@ namespace FileTransfer
 		public async Task SendMessageAsync(string version)
 		{
 			LogIfEnabled(1, version, InfoCategory);
-			await SendBannerAsync(version, _wkc()).ConfigureAwait(false);
+			await SendBannerAsync(version, GetCancellationToken()).ConfigureAwait(false);
 		}
 		public void WriteInfo(string message)
 		{
@@ -400,7 +400,7 @@ namespace FileTransfer
 			LogIfEnabled(level, message, InfoCategory);
 			// Besides the local log, each message is also sent to the peer. The task is handed to
 			// TaskHelper._F2 and is not awaited here.
-			TaskHelper._F2(SendBannerAsync(message, _wkc()));
+			TaskHelper.Forget(SendBannerAsync(message, GetCancellationToken()));
 		}
 		public async Task ProcessInputAsync(string name)
 		{
@@ -421,7 +421,7 @@ namespace FileTransfer
 			if (level > LogLevelThreshold) {
 				return;
 			}
-			_JhC(level, message, category);
+			OnLog(level, message, category);
 		}
 		public override async Task ReportErrorAsync(int code, string message)
 		{
@@ -433,7 +433,7 @@ namespace FileTransfer
 		}
 		public override async Task CloseAsync()
 		{
-			await _BIG().ConfigureAwait(false);
+			await WaitForReplyAsync().ConfigureAwait(false);
 		}
 		/// <summary>
 		/// Empty hooks that derived sessions override to react to channel open, channel packets and

@@ -8,53 +8,53 @@ namespace FileTransfer
 	{
 		private async Task<String> ConfigPropertyAsync(OptionReader request)
 		{
-			if (request._FJe("X")) {
-				if (request._Qdd()) { return GetPublicValueHex(); }
-				SetPeerPublicHex(request._ZGB());
-			} else if (request._FJe("SendLocalKeysAfterRemoteKeys")) {
-				if (request._Qdd()) { return GetStrictKex().ToString() ?? ""; }
-				SetStrictKex2(request._0hA());
-			} else if (request._FJe("FailOnBadSSHVersion")) {
-				if (request._Qdd()) { return IsServerMode.ToString() ?? ""; }
-				IsServerMode = request._0hA();
-			} else if (request._FJe("SSHVersion")) {
-				if (request._Qdd()) { return GetRemoteVersion(); }
-				SetRemoteVersion(request._ZGB());
-			} else if (request._FJe("KeyRenegotiationThreshold")) {
-				if (request._Qdd()) { return GetSequenceNumber().ToString() ?? ""; }
-				SetSequenceNumber(request._CtB());
-			} else if (request._FJe("MaxWindowSize")) {
-				if (request._Qdd()) { return MaxSendBuffer.ToString() ?? ""; }
-				MaxSendBuffer = request._HBC();
-			} else if (request._FJe("MaxPacketSize")) {
-				if (request._Qdd()) { return MaxReceiveBuffer.ToString() ?? ""; }
-				MaxReceiveBuffer = request._HBC();
-			} else if (request._FJe("SSHKeyRenegotiate") && request._Qdd()) {
+			if (request._CO("X")) {
+				if (request._L6c()) { return GetPublicValueHex(); }
+				SetPeerPublicHex(request._KWC());
+			} else if (request._CO("SendLocalKeysAfterRemoteKeys")) {
+				if (request._L6c()) { return GetStrictKex().ToString() ?? ""; }
+				SetStrictKex2(request._IUF());
+			} else if (request._CO("FailOnBadSSHVersion")) {
+				if (request._L6c()) { return IsServerMode.ToString() ?? ""; }
+				IsServerMode = request._IUF();
+			} else if (request._CO("SSHVersion")) {
+				if (request._L6c()) { return GetRemoteVersion(); }
+				SetRemoteVersion(request._KWC());
+			} else if (request._CO("KeyRenegotiationThreshold")) {
+				if (request._L6c()) { return GetSequenceNumber().ToString() ?? ""; }
+				SetSequenceNumber(request._7V());
+			} else if (request._CO("MaxWindowSize")) {
+				if (request._L6c()) { return MaxSendBuffer.ToString() ?? ""; }
+				MaxSendBuffer = request._pT();
+			} else if (request._CO("MaxPacketSize")) {
+				if (request._L6c()) { return MaxReceiveBuffer.ToString() ?? ""; }
+				MaxReceiveBuffer = request._pT();
+			} else if (request._CO("SSHKeyRenegotiate") && request._L6c()) {
 				await ReadKexInitAsync().ConfigureAwait(false);
-			} else if (request._FJe("SSHEncryptionAlgorithms")) {
-				if (request._Qdd()) { return GetAlgorithmsCipher(); }
-				SetCipherList(request._ZGB());
-			} else if (request._FJe("SSHMacAlgorithms")) {
-				if (request._Qdd()) { return GetAlgorithmsHostKey(); }
-				SetHostKeyList(request._ZGB());
-			} else if (request._FJe("SSHCompressionAlgorithms")) {
-				if (request._Qdd()) { return GetAlgorithmsKex(); }
-				SetKexList(request._ZGB());
-			} else if (request._FJe("SSHKeyExchangeAlgorithms")) {
-				if (request._Qdd()) { return GetAlgorithmsMac(); }
-				SetMacList(request._ZGB());
-			} else if (request._FJe("SSHPublicKeyAlgorithms")) {
-				if (request._Qdd()) { return GetAlgorithmsCompression(); }
-				SetCompressionList(request._ZGB());
-			} else if (request._FJe("PuttyCompatible")) {
-				if (request._Qdd()) { return UseCompression.ToString() ?? ""; }
-				UseCompression = request._0hA();
-			} else if (request._FJe("OpenSSHCompatible")) {
-				if (request._Qdd()) { return AllowRekey.ToString() ?? ""; }
-				AllowRekey = request._0hA();
-			} else if (request._FJe("LogSSHPackets")) {
-				if (request._Qdd()) { return (LogLevelThreshold > 1).ToString() ?? ""; }
-				if (request._0hA()) { 
+			} else if (request._CO("SSHEncryptionAlgorithms")) {
+				if (request._L6c()) { return GetAlgorithmsCipher(); }
+				SetCipherList(request._KWC());
+			} else if (request._CO("SSHMacAlgorithms")) {
+				if (request._L6c()) { return GetAlgorithmsHostKey(); }
+				SetHostKeyList(request._KWC());
+			} else if (request._CO("SSHCompressionAlgorithms")) {
+				if (request._L6c()) { return GetAlgorithmsKex(); }
+				SetKexList(request._KWC());
+			} else if (request._CO("SSHKeyExchangeAlgorithms")) {
+				if (request._L6c()) { return GetAlgorithmsMac(); }
+				SetMacList(request._KWC());
+			} else if (request._CO("SSHPublicKeyAlgorithms")) {
+				if (request._L6c()) { return GetAlgorithmsCompression(); }
+				SetCompressionList(request._KWC());
+			} else if (request._CO("PuttyCompatible")) {
+				if (request._L6c()) { return UseCompression.ToString() ?? ""; }
+				UseCompression = request._IUF();
+			} else if (request._CO("OpenSSHCompatible")) {
+				if (request._L6c()) { return AllowRekey.ToString() ?? ""; }
+				AllowRekey = request._IUF();
+			} else if (request._CO("LogSSHPackets")) {
+				if (request._L6c()) { return (LogLevelThreshold > 1).ToString() ?? ""; }
+				if (request._IUF()) { 
 					// All three packet logging flags share LogLevelThreshold, so turning one on
 					// also turns on the others that read from it.
 					LogLevelThreshold = 3; 
@@ -63,80 +63,80 @@ namespace FileTransfer
 					// stays 0.
 					LogLevelThreshold = LogLevelThreshold < (Int32) 1 ? LogLevelThreshold : (Int32) 1;
 				}
-			} else if (request._FJe("LogSSHPacketsBytes")) {
-				if (request._Qdd()) { return (LogLevelThreshold > 2).ToString() ?? ""; }
-				if (request._0hA()) { 
+			} else if (request._CO("LogSSHPacketsBytes")) {
+				if (request._L6c()) { return (LogLevelThreshold > 2).ToString() ?? ""; }
+				if (request._IUF()) { 
 					LogLevelThreshold = 3; 
 				} else {
 					// Turning this off caps the level at 2, so LogSSHPackets still reads True
 					// afterwards because 2 > 1. Turning it on sets 3, which enables both flags.
 					LogLevelThreshold = LogLevelThreshold < (Int32) 2 ? LogLevelThreshold : (Int32) 2;
 				}
-			} else if (request._FJe("LogSFTPPackets")) {
-				if (request._Qdd()) { return (LogLevelThreshold > 1).ToString() ?? ""; }
-				if (request._0hA()) { 
+			} else if (request._CO("LogSFTPPackets")) {
+				if (request._L6c()) { return (LogLevelThreshold > 1).ToString() ?? ""; }
+				if (request._IUF()) { 
 					LogLevelThreshold = 3; 
 				} else {
 					LogLevelThreshold = LogLevelThreshold < (Int32) 1 ? LogLevelThreshold : (Int32) 1;
 				}
-			} else if (request._FJe("LogSFTPFileData")) {
-				if (request._Qdd()) { return IsPasswordAuth.ToString() ?? ""; }
-				IsPasswordAuth = request._0hA();
-			} else if (request._FJe("LogDebug")) {
-				if (request._Qdd()) { return GetIsStrictMode().ToString() ?? ""; }
-				SetIsStrictMode(request._0hA());
-			} else if (request._FJe("ExpectRawSignature")) {
-				if (request._Qdd()) { return IsCompressed.ToString() ?? ""; }
-				IsCompressed = request._0hA();
-			} else if (request._FJe("UseBugCompatibleHMAC")) {
-				if (request._Qdd()) { return IsEncryptionReady.ToString() ?? ""; }
-				IsEncryptionReady = request._0hA();
-			} else if (request._FJe("SSHHostIP") && request._Qdd()) {
-				return _MaD();
-			} else if (request._FJe("SendEOFBeforeCloseChannel")) {
-				if (request._Qdd()) { return IsFirstKex.ToString() ?? ""; }
-				IsFirstKex = request._0hA();
-			} else if (request._FJe("IgnoreInvalidPackets")) {
-				if (request._Qdd()) { return IsKeepAlive.ToString() ?? ""; }
-				IsKeepAlive = request._0hA();
-			} else if (request._FJe("SSHKeepAliveInterval")) {
-				if (request._Qdd()) { return KeepAliveInterval.ToString() ?? ""; }
-				KeepAliveInterval = request._HBC();
-			} else if (request._FJe("SSHKeepAliveCountMax")) {
-				if (request._Qdd()) { return KeepAliveCountMax.ToString() ?? ""; }
-				KeepAliveCountMax = request._HBC();
-			} else if (request._FJe("MaxChannelCount")) {
-				if (request._Qdd()) { return ChannelBufferSize.ToString() ?? ""; }
-				ChannelBufferSize = request._HBC();
-			} else if (request._FJe("DefaultChannelIdleTimeout")) {
-				if (request._Qdd()) { return ConnectTimeout.ToString() ?? ""; }
-				ConnectTimeout = request._HBC();
-			} else if (request._FJe("LogLevel")) {
-				if (request._Qdd()) { return LogLevelThreshold.ToString() ?? ""; }
-				LogLevelThreshold = request._HBC();
-			} else if (request._FJe("AcceptData") && !StringHelper._7BE(request._ZcC())) {
-				if (request._Qdd()) { return GetChannelById(request._ZcC()).IsActive().ToString() ?? ""; }
-				await GetChannelById(request._ZcC()).SetActiveStateAsync(request._0hA()).ConfigureAwait(false);
-			} else if (request._FJe("SSHVersionPattern")) {
-				if (request._Qdd()) { return VersionPattern; }
-				VersionPattern = request._qJF();
-			} else if (request._FJe("MaxChannelDataLength") && !StringHelper._7BE(request._ZcC())) {
-				if (request._Qdd()) { return GetChannelById(request._ZcC()).GetMaxPacketBytes().ToString() ?? ""; }
-				GetChannelById(request._ZcC()).SetMaxPacketBytes((Int32) request._HBC());
-			} else if (request._FJe("ChannelDataEOL") && !StringHelper._7BE(request._ZcC())) {
-				if (request._Qdd()) { return GetChannelById(request._ZcC()).GetCommand(); }
-				GetChannelById(request._ZcC()).SetCommand(request._ZGB());
-			} else if (request._FJe("ChannelDataEOLFound") && !StringHelper._7BE(request._ZcC()) && request._Qdd()) {
-				return GetChannelById(request._ZcC()).IsLastChunk().ToString() ?? "";
-			} else if (request._FJe("UseStrictKeyExchange")) {
-				if (request._Qdd()) { return ProtocolMajor.ToString() ?? ""; }
-				ProtocolMajor = request._HBC();
-			} else if (request._FJe("NegotiatedStrictKex") && request._Qdd()) {
+			} else if (request._CO("LogSFTPFileData")) {
+				if (request._L6c()) { return IsPasswordAuth.ToString() ?? ""; }
+				IsPasswordAuth = request._IUF();
+			} else if (request._CO("LogDebug")) {
+				if (request._L6c()) { return GetIsStrictMode().ToString() ?? ""; }
+				SetIsStrictMode(request._IUF());
+			} else if (request._CO("ExpectRawSignature")) {
+				if (request._L6c()) { return IsCompressed.ToString() ?? ""; }
+				IsCompressed = request._IUF();
+			} else if (request._CO("UseBugCompatibleHMAC")) {
+				if (request._L6c()) { return IsEncryptionReady.ToString() ?? ""; }
+				IsEncryptionReady = request._IUF();
+			} else if (request._CO("SSHHostIP") && request._L6c()) {
+				return GetRemoteAddress();
+			} else if (request._CO("SendEOFBeforeCloseChannel")) {
+				if (request._L6c()) { return IsFirstKex.ToString() ?? ""; }
+				IsFirstKex = request._IUF();
+			} else if (request._CO("IgnoreInvalidPackets")) {
+				if (request._L6c()) { return IsKeepAlive.ToString() ?? ""; }
+				IsKeepAlive = request._IUF();
+			} else if (request._CO("SSHKeepAliveInterval")) {
+				if (request._L6c()) { return KeepAliveInterval.ToString() ?? ""; }
+				KeepAliveInterval = request._pT();
+			} else if (request._CO("SSHKeepAliveCountMax")) {
+				if (request._L6c()) { return KeepAliveCountMax.ToString() ?? ""; }
+				KeepAliveCountMax = request._pT();
+			} else if (request._CO("MaxChannelCount")) {
+				if (request._L6c()) { return ChannelBufferSize.ToString() ?? ""; }
+				ChannelBufferSize = request._pT();
+			} else if (request._CO("DefaultChannelIdleTimeout")) {
+				if (request._L6c()) { return ConnectTimeout.ToString() ?? ""; }
+				ConnectTimeout = request._pT();
+			} else if (request._CO("LogLevel")) {
+				if (request._L6c()) { return LogLevelThreshold.ToString() ?? ""; }
+				LogLevelThreshold = request._pT();
+			} else if (request._CO("AcceptData") && !StringHelper._7BE(request.GetIndex())) {
+				if (request._L6c()) { return GetChannelById(request.GetIndex()).IsActive().ToString() ?? ""; }
+				await GetChannelById(request.GetIndex()).SetActiveStateAsync(request._IUF()).ConfigureAwait(false);
+			} else if (request._CO("SSHVersionPattern")) {
+				if (request._L6c()) { return VersionPattern; }
+				VersionPattern = request._5lc();
+			} else if (request._CO("MaxChannelDataLength") && !StringHelper._7BE(request.GetIndex())) {
+				if (request._L6c()) { return GetChannelById(request.GetIndex()).GetMaxPacketBytes().ToString() ?? ""; }
+				GetChannelById(request.GetIndex()).SetMaxPacketBytes((Int32) request._pT());
+			} else if (request._CO("ChannelDataEOL") && !StringHelper._7BE(request.GetIndex())) {
+				if (request._L6c()) { return GetChannelById(request.GetIndex()).GetCommand(); }
+				GetChannelById(request.GetIndex()).SetCommand(request._KWC());
+			} else if (request._CO("ChannelDataEOLFound") && !StringHelper._7BE(request.GetIndex()) && request._L6c()) {
+				return GetChannelById(request.GetIndex()).IsLastChunk().ToString() ?? "";
+			} else if (request._CO("UseStrictKeyExchange")) {
+				if (request._L6c()) { return ProtocolMajor.ToString() ?? ""; }
+				ProtocolMajor = request._pT();
+			} else if (request._CO("NegotiatedStrictKex") && request._L6c()) {
 				return GetIsX11Forwarded().ToString() ?? "";
-			} else if (request._FJe("MaskPublicKeys")) {
-				if (request._Qdd()) { return IsStrictKex ? "True" : "False"; }
-				IsStrictKex = request._0hA();
-			} else if (request._FJe("Interrupt") && request._Qdd()) {
+			} else if (request._CO("MaskPublicKeys")) {
+				if (request._L6c()) { return IsStrictKex ? "True" : "False"; }
+				IsStrictKex = request._IUF();
+			} else if (request._CO("Interrupt") && request._L6c()) {
 				await ReceiveLoopAsync().ConfigureAwait(false);
 			} else {
 				// Names not matched above are passed to the base handler, and its result is
@@ -163,7 +163,7 @@ namespace FileTransfer
 		{
 			// The disconnect is awaited before _EKA runs, so it is sent before the flush.
 			await DisconnectWithReasonAsync(index, name).ConfigureAwait(false);
-			await _EKA(false, false).ConfigureAwait(false);
+			await CloseAsync(false, false).ConfigureAwait(false);
 		}
 
 		private protected async Task SetChannelPacketSizeAsync(string channelType, int mode)
@@ -187,7 +187,7 @@ namespace FileTransfer
 			// before the payload to match that message layout.
 			Packet packet = ToPacket(94);
 			packet._bpD(destination.GetRecipientChannel());
-			packet._zPD(data, offset, length);
+			packet.WriteBlobRange(data, offset, length);
 			await SendPacketInternalAsync(packet).ConfigureAwait(false);
 			// The remote window is charged only after the send returns, so a send that throws
 			// leaves the window untouched.
@@ -196,7 +196,7 @@ namespace FileTransfer
 			// zero or negative leaves it unchanged. For example, status 30 with _H6A at 1000 gives
 			// now + 30000.
 			if (destination.GetExitStatus() > 0) {
-				destination.SetPosition(Clock._xSb() + destination.GetExitStatus() * _H6A);
+				destination.SetPosition(Clock.Now() + destination.GetExitStatus() * _H6A);
 			}
 		}
 	}

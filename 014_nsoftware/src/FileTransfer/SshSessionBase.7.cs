@@ -185,7 +185,7 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
 			// A secret whose byte length is 7 mod 8 is rejected. The server fails with an error,
 			// while the client regenerates its group until the length differs. Example: a 31-byte
 			// secret (31 % 8 = 7) is refused, and a 32-byte one is accepted.
-			if (this._t0b())
+			if (this.IsClient())
 			{
 				BigNumber secret = this.ReceiveMacKey.ModPow(this.PublicValue, this.Prime);
 				this.RetryDelay = secret.ToByteArray().Length;
@@ -263,7 +263,7 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
 			// The hash engine is used directly only when a preauth key exists or the method is
 			// elliptic. Otherwise ComputeExchangeHash derives it from the group values, and the
 			// server passes the two keys in swapped order.
-			if ((isLegacyCipher | hasPreauthKey) || !this._t0b())
+			if ((isLegacyCipher | hasPreauthKey) || !this.IsClient())
 				this.SessionId = !(isLegacyCipher | hasPreauthKey) ? CryptoAlgorithm.ComputeExchangeHash(this.SendMacKey, this.ReceiveMacKey, this.PublicValue, this.Prime, this.Generator, ChecksumTypes.Default, this.GetHashName(this.DhEngine), packet.ToArray(), null) : this.DhEngine.ComputeHash(packet.ToArray());
 			else
 				this.SessionId = CryptoAlgorithm.ComputeExchangeHash(this.ReceiveMacKey, this.SendMacKey, this.PublicValue, this.Prime, this.Generator, ChecksumTypes.Default, this.GetHashName(this.DhEngine), packet.ToArray(), null);

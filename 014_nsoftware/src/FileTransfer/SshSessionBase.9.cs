@@ -19,8 +19,8 @@ namespace FileTransfer
 				byte[] data = await ReadDataAsync();
 				Packet hashInput = new Packet();
 				if (useEngine) {
-					prefix = ExchangeHash2._6cA();
-					hashInput._pgE(prefix);
+					prefix = ExchangeHash2.ToByteArray();
+					hashInput.WriteBinaryString(prefix);
 				}
 				else {
 					keyPacket._bpD(RetryDelay);
@@ -30,20 +30,20 @@ namespace FileTransfer
 						keyPacket._YuF(0);
 					}
 				}
-				hashInput._cuC(data);
+				hashInput.WriteBytes(data);
 				// The kind character separates otherwise identical inputs, so each key kind comes
 				// out different.
 				hashInput._5lC((byte)kind);
-				hashInput._cuC(ExchangeHash);
+				hashInput.WriteBytes(ExchangeHash);
 				byte[] digest = null;
 				if (useEngine) {
-					digest = DhEngine._GEe(hashInput._r6D());
+					digest = DhEngine._GEe(hashInput.ToArray());
 				}
-				else if (_t0b()) {
-					digest = CryptoAlgorithm._RSA(ReceiveMacKey, SendMacKey, PublicValue, Prime, Generator, ChecksumTypes._MkA, GetHashName(DhEngine), keyPacket._r6D(), hashInput._r6D());
+				else if (IsClient()) {
+					digest = CryptoAlgorithm.DeriveHash(ReceiveMacKey, SendMacKey, PublicValue, Prime, Generator, ChecksumTypes.DhAlgorithmId, GetHashName(DhEngine), keyPacket.ToArray(), hashInput.ToArray());
 				}
 				else {
-					digest = CryptoAlgorithm._RSA(SendMacKey, ReceiveMacKey, PublicValue, Prime, Generator, ChecksumTypes._MkA, GetHashName(DhEngine), keyPacket._r6D(), hashInput._r6D());
+					digest = CryptoAlgorithm.DeriveHash(SendMacKey, ReceiveMacKey, PublicValue, Prime, Generator, ChecksumTypes.DhAlgorithmId, GetHashName(DhEngine), keyPacket.ToArray(), hashInput.ToArray());
 				}
 				// A digest longer than the requested length is truncated to it.
 				int copied = Math.Min(digest.Length, length);
@@ -54,18 +54,18 @@ namespace FileTransfer
 				while (copied < result.Length) {
 					hashInput = new Packet();
 					if (useEngine) {
-						hashInput._pgE(prefix);
+						hashInput.WriteBinaryString(prefix);
 					}
-					hashInput._cuC(data);
-					hashInput._eUA(result, 0, copied);
+					hashInput.WriteBytes(data);
+					hashInput.WriteRaw(result, 0, copied);
 					if (useEngine) {
-						digest = DhEngine._GEe(hashInput._r6D());
+						digest = DhEngine._GEe(hashInput.ToArray());
 					}
-					else if (_t0b()) {
-						digest = CryptoAlgorithm._RSA(ReceiveMacKey, SendMacKey, PublicValue, Prime, Generator, ChecksumTypes._MkA, GetHashName(DhEngine), keyPacket._r6D(), hashInput._r6D());
+					else if (IsClient()) {
+						digest = CryptoAlgorithm.DeriveHash(ReceiveMacKey, SendMacKey, PublicValue, Prime, Generator, ChecksumTypes.DhAlgorithmId, GetHashName(DhEngine), keyPacket.ToArray(), hashInput.ToArray());
 					}
 					else {
-						digest = CryptoAlgorithm._RSA(SendMacKey, ReceiveMacKey, PublicValue, Prime, Generator, ChecksumTypes._MkA, GetHashName(DhEngine), keyPacket._r6D(), hashInput._r6D());
+						digest = CryptoAlgorithm.DeriveHash(SendMacKey, ReceiveMacKey, PublicValue, Prime, Generator, ChecksumTypes.DhAlgorithmId, GetHashName(DhEngine), keyPacket.ToArray(), hashInput.ToArray());
 					}
 					// Copies at most the bytes still needed, so the last digest may be cut short;
 					// copied can then pass length, which only ends the loop.
@@ -118,7 +118,7 @@ namespace FileTransfer
 					// Checked again under the channel's write lock because the state can change
 					// after ReceiveLock was released.
 					if (channel.IsFullyClosed()) {
-						await OnChannelClosedAsync(channel, _wkc()).ConfigureAwait(false);
+						await OnChannelClosedAsync(channel, GetCancellationToken()).ConfigureAwait(false);
 					}
 				} finally {
 					channel.writeLock.Release();
@@ -148,22 +148,22 @@ namespace FileTransfer
 			}
 			string channelType = channel.GetChannelType();
 			Packet request = ToPacket(90);
-			request._cCD(channelType);
+			request.WriteString(channelType);
 			request._bpD(channel.GetLocalWindow());
 			request._bpD(channel.GetRemoteWindow());
 			request._bpD(channel.GetLocalPacketSize());
 			// Both TCP channel types carry host, port, origin host, origin port; args must hold a
 			// string, int, string, int in that order.
 			if (StringHelper.EqualsIgnoreCase(channelType, "direct-tcpip") || StringHelper.EqualsIgnoreCase(channelType, "forwarded-tcpip")) {
-				request._cCD((string)(args[0]));
+				request.WriteString((string)(args[0]));
 				request._bpD((int)(args[1]));
-				request._cCD((string)(args[2]));
+				request.WriteString((string)(args[2]));
 				request._bpD((int)(args[3]));
 			}
 			// The local-socket type reads args as string, string, int.
 			if (StringHelper.EqualsIgnoreCase(channelType, "direct-streamlocal@openssh.com")) {
-				request._cCD((string)(args[0]));
-				request._cCD((string)(args[1]));
+				request.WriteString((string)(args[0]));
+				request.WriteString((string)(args[1]));
 				request._bpD((int)(args[2]));
 			}
 			Packet reply = await ReadPayloadAsync(request, new byte[] { 91, 92 }).ConfigureAwait(false);
@@ -172,10 +172,10 @@ namespace FileTransfer
 					channel = await ProcessPacketAsync(reply, false).ConfigureAwait(false);
 					if (channel != null)
 					{
-						channel.SetRemoteWindow(reply._5Ad(), reply._F3E(4), reply._5Ad());
+						channel.SetRemoteWindow(reply._5Ad(), reply.ReadUnsigned(4), reply._5Ad());
 						await SendMessageAsync("Successfully opened \"" + channel.GetChannelType() + "\" channel [" + channel.GetLabel() + "].").ConfigureAwait(false);
-						await ReceiveMessageAsync(channel, _wkc()).ConfigureAwait(false);
-						await OnChannelClosedAsync(channel, _wkc()).ConfigureAwait(false);
+						await ReceiveMessageAsync(channel, GetCancellationToken()).ConfigureAwait(false);
+						await OnChannelClosedAsync(channel, GetCancellationToken()).ConfigureAwait(false);
 					}
 					break;
 				case 92:

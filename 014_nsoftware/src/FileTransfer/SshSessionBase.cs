@@ -862,7 +862,7 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
         if (!name.Equals("")) {
             packet.WriteUInt32(GetChannelById(name).GetRecipientChannel());
         }
-        packet._cuC(payload);
+        packet.WriteBytes(payload);
         await SendPacketInternalAsync(packet).ConfigureAwait(false);
     }
 

@@ -7,11 +7,11 @@ namespace FileTransfer
     internal partial class TerminalSession : ChannelSession
     {
         private AnsiStripFilter _cipherFilter = null;
-        private byte[] _primaryMatch = RuntimeInfo._HJA;
-        private byte[] _primaryReply = RuntimeInfo._HJA;
-        private byte[] _secondaryMatch = RuntimeInfo._HJA;
-        private byte[] _secondaryReply = RuntimeInfo._HJA;
-        private byte[] _fallbackMatch = RuntimeInfo._HJA;
+        private byte[] _primaryMatch = RuntimeInfo._X2E;
+        private byte[] _primaryReply = RuntimeInfo._X2E;
+        private byte[] _secondaryMatch = RuntimeInfo._X2E;
+        private byte[] _secondaryReply = RuntimeInfo._X2E;
+        private byte[] _fallbackMatch = RuntimeInfo._X2E;
         private String _fallbackRegex = "";
         private ByteAccumulator _inputBuffer = new ByteAccumulator();
 
@@ -42,14 +42,14 @@ namespace FileTransfer
             SetTerminalWidth(80);
             SetTerminalHeight(24);
             SetUseTerminalModes(false);
-            SetTerminalModes(RuntimeInfo._HJA);
-            _primaryMatch = RuntimeInfo._HJA;
-            _primaryReply = RuntimeInfo._HJA;
-            _secondaryMatch = RuntimeInfo._HJA;
-            _secondaryReply = RuntimeInfo._HJA;
-            _fallbackMatch = RuntimeInfo._HJA;
+            SetTerminalModes(RuntimeInfo._X2E);
+            _primaryMatch = RuntimeInfo._X2E;
+            _primaryReply = RuntimeInfo._X2E;
+            _secondaryMatch = RuntimeInfo._X2E;
+            _secondaryReply = RuntimeInfo._X2E;
+            _fallbackMatch = RuntimeInfo._X2E;
             _fallbackRegex = "";
-            _inputBuffer._jhA();
+            _inputBuffer.Clear();
             base.OnInitialize();
         }
 
@@ -71,12 +71,12 @@ namespace FileTransfer
             if ((_fallbackMatch.Length > 0) || (String.IsNullOrEmpty(_fallbackRegex) == false))
             {
                 while (IsOpen() == false)
-                    await Uploader._GFe().ConfigureAwait(false);
+                    await Uploader.WaitForDataAsync().ConfigureAwait(false);
             }
             // Clears the open flag and the buffered output so the ready wait in RequestSecretAsync
             // needs a fresh prompt after the command is sent.
             SetOpen(false);
-            GetInputBuffer()._jhA();
+            GetInputBuffer().Clear();
             Attempts = 0;
         }
 
@@ -140,7 +140,7 @@ namespace FileTransfer
                                 break;
                             }
                             do
-                                await Uploader._GFe().ConfigureAwait(false);
+                                await Uploader.WaitForDataAsync().ConfigureAwait(false);
                             while ((Completed == false) && (IsOpen() == false));
                             // The wait may end because Completed became true without a prompt;
                             // then Attempts stays at 2 and the outer loop waits again.
@@ -221,14 +221,14 @@ namespace FileTransfer
                 // prompt clears readiness again.
                 SetOpen(MatchesPrompt(_inputBuffer._u0(), _fallbackMatch) || MatchesRegex(_inputBuffer._u0(), _fallbackRegex));
             }
-            _inputBuffer._64B(data);
+            _inputBuffer._Yfd(data);
         }
 
         public override async Task ProcessRequestAsync(Packet e)
         {
             byte[] data = e._W9e();
             if (_cipherFilter != null)
-                data = _cipherFilter._ecd(data);
+                data = _cipherFilter._nW(data);
             await SendPayloadAsync(data).ConfigureAwait(false);
         }
 
@@ -241,7 +241,7 @@ namespace FileTransfer
             {
                 byte[] data = e._W9e();
                 if (_cipherFilter != null)
-                    data = _cipherFilter._ecd(data);
+                    data = _cipherFilter._nW(data);
                 await SendDataAsync(data).ConfigureAwait(false);
             }
             else
@@ -273,7 +273,7 @@ namespace FileTransfer
             {
                 return false;
             }
-            bool matched = ByteAccumulator._TGd(buffer, prompt);
+            bool matched = ByteAccumulator.Contains(buffer, prompt);
             if (matched == false)
             {
                 // Retries after stripping trailing spaces (byte 32), since shells often print a
@@ -287,7 +287,7 @@ namespace FileTransfer
                 {
                     byte[] trimmed = new byte[length];
                     Array.Copy(buffer, 0, trimmed, 0, length);
-                    matched = ByteAccumulator._TGd(trimmed, prompt);
+                    matched = ByteAccumulator.Contains(trimmed, prompt);
                 }
             }
             return matched;
@@ -300,7 +300,7 @@ namespace FileTransfer
                 // The matcher is built anew on every call, so pattern changes apply to the next
                 // chunk of output.
                 PatternMatcher2 matcher = new PatternMatcher2(pattern, 2);
-                return matcher._O9C(StringHelper._YFc(buffer));
+                return matcher.IsMatch(StringHelper._YFc(buffer));
             }
             return false;
         }

@@ -134,14 +134,14 @@ namespace FileTransfer {
     public async Task CloseAsync() {
       if (this.localStream != null) {
         try {
-          await this.localStream._4qb().ConfigureAwait(false);
+          await this.localStream.FlushAsync().ConfigureAwait(false);
         } catch (IOException) {
         }
         // When closeStreams is false the caller keeps ownership of the stream, and only the
         // reference is dropped here.
         if (this.closeStreams) {
           try {
-            this.localStream._l2D();
+            this.localStream._ZwE();
           } catch (IOException) {
           }
         }
@@ -150,7 +150,7 @@ namespace FileTransfer {
       if (this.uploadStream != null) {
         if (this.closeStreams) {
           try {
-            this.uploadStream._l2D();
+            this.uploadStream._ZwE();
           } catch (IOException) {
           }
         }
@@ -167,20 +167,20 @@ namespace FileTransfer {
         FilePath localPath = new FilePath(localFile);
         // A nonzero startByte is a resume, so an existing file is allowed then even without
         // overwrite.
-        if (!overwrite && localPath._NHe() && this.startByte == 0) {
+        if (!overwrite && localPath.Exists() && this.startByte == 0) {
           string message = "Cannot download file: LocalFile exists and Overwrite is set to false.";
           throw new SshException(1108, message);
         }
         // Resuming needs the partial file already on disk. Error 1107 is shared with the upload
         // precondition errors.
-        if (this.startByte > 0 && !localPath._NHe()) {
+        if (this.startByte > 0 && !localPath.Exists()) {
           string message = "Cannot download file: LocalFile does not exist and StartByte > 0";
           throw new SshException(1107, message);
         }
         try {
           // The writer flag is true when overwrite is off or startByte > 0, which covers the
           // resume case so existing data is kept there.
-          this.localStream = LocalFileStream.Create(new BufferedStreamWriter(LocalFileStream._Y6E(new LocalFileWriter(localFile, overwrite == false || this.startByte > 0))));
+          this.localStream = LocalFileStream.Create(new BufferedStreamWriter(LocalFileStream.Wrap(new LocalFileWriter(localFile, overwrite == false || this.startByte > 0))));
         } catch (IOException ex) {
           string message = "Cannot create file: " + SshException._NSE(ex);
           throw new SshException(306, message);
@@ -201,11 +201,11 @@ namespace FileTransfer {
         throw new SshException(1107, message);
       }
       FilePath localPath = new FilePath(localFile);
-      if (!localPath._NHe()) {
+      if (!localPath.Exists()) {
         string message = "Cannot upload file: LocalFile does not exist.";
         throw new SshException(1107, message);
       }
-      fileSize[0] = localPath._B3c;
+      fileSize[0] = localPath.Length;
       try {
         stream = new LocalFileReader(localFile);
       } catch (IOException ex) {
@@ -215,7 +215,7 @@ namespace FileTransfer {
       // Positions the reader at startByte so a resumed upload skips bytes already sent.
       if (startByte > 0) {
         try {
-          stream._CUc(startByte);
+          stream.Seek(startByte);
         } catch (IOException ex) {
           string message = "Cannot seek into LocalFile: " + SshException._NSE(ex);
           throw new SshException(303, message);

@@ -128,7 +128,7 @@ namespace FileTransfer
 				{
 					// The control stream is handled by _4qb before it is closed; IO errors from
 					// either call are ignored so cleanup still reaches the data stream.
-					await ControlChannel._4qb().ConfigureAwait(false);
+					await ControlChannel.FlushAsync().ConfigureAwait(false);
 				}
 				catch (System.IO.IOException)
 				{
@@ -141,7 +141,7 @@ namespace FileTransfer
 				{
 					try
 					{
-						ControlChannel._l2D();
+						ControlChannel._ZwE();
 					}
 					catch (System.IO.IOException)
 					{
@@ -156,7 +156,7 @@ namespace FileTransfer
 				{
 					try
 					{
-						DataChannel._l2D();
+						DataChannel._ZwE();
 					}
 					catch (System.IO.IOException)
 					{

@@ -882,7 +882,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     os._XuE(b, index, wLen);
     for (int i = 0; i < togo; i++)
     {
-      os._RUA(0);
+      os.AppendByte(0);
     }
   }//end WritePadded
 

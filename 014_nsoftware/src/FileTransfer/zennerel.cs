@@ -110,13 +110,13 @@ namespace FileTransfer
 		internal TeaEncryptor(byte[] rgbKey, byte[] rgbIV, CipherMode mode, PaddingMode padding, int _paddingBlockSize, int feedbackSize) : base(rgbIV, _paddingBlockSize, _paddingBlockSize, mode, padding, feedbackSize)
 		{
 			TeaBlockCipher.LoadKey(rgbKey, this._keyWords);
-			base._nbc = true;
-			base._5Ud = true;
+			base.canReuseTransform = true;
+			base.canTransformMultipleBlocks = true;
 		}
 
 		protected override void ProcessEncryptBlock()
 		{
-			TeaBlockCipher.EncryptWords(this._Z0f, this._keyWords);
+			TeaBlockCipher.EncryptWords(this.chainBlock, this._keyWords);
 		}
 
 		private uint[] _keyWords = new uint[4];
@@ -126,18 +126,18 @@ namespace FileTransfer
 		internal TeaDecryptor(byte[] rgbKey, byte[] rgbIV, CipherMode mode, PaddingMode padding, int _paddingBlockSize, int feedbackSize) : base(rgbIV, _paddingBlockSize, _paddingBlockSize, mode, padding, feedbackSize)
 		{
 			TeaBlockCipher.LoadKey(rgbKey, this._keyWords);
-			base._nbc = true;
-			base._5Ud = true;
+			base.canReuseTransform = true;
+			base.canTransformMultipleBlocks = true;
 		}
 
 		protected override void ProcessDecryptBlock()
 		{
-			if (base._FZd == CipherMode.CFB || base._FZd == CipherMode.OFB)
+			if (base.mode == CipherMode.CFB || base.mode == CipherMode.OFB)
 			{
-				TeaBlockCipher.EncryptWords(this._Z0f, this._keyWords);
+				TeaBlockCipher.EncryptWords(this.chainBlock, this._keyWords);
 				return;
 			}
-			TeaBlockCipher.DecryptWords(this._Z0f, this._keyWords);
+			TeaBlockCipher.DecryptWords(this.chainBlock, this._keyWords);
 		}
 
 		private uint[] _keyWords = new uint[4];

@@ -51,6 +51,5 @@ namespace AeadCiphers
 	/// <summary>The names the async CertificateBuilder's PEM parser uses for its line accumulator.</summary>
 	internal partial class DnReader
 	{
-		public void _YNF() { _eFC(); }
 	}
 }

@@ -5,7 +5,6 @@ namespace AeadCiphers
 	{
 		public static bool IsBlank(string s) { return IsNullOrEmpty(s); }
 		public static string[] SplitPath(string s, string delimiter) { return Split(s, delimiter); }
-		public static long _l0b(string s, int radix) { return ParseLong(s, radix); }
 		/// <summary>Text of the codec (8: hex) back to bytes, as the sync CryptoHelper's "sb" field and StringToPacket do.</summary>
 		public static byte[] EncodeBytes(int codec, byte[] data) { return Decode(codec, data); }
 		/// <summary>Bytes to the codec's text (8: hex), as the sync CryptoHelper.PacketToString does.</summary>

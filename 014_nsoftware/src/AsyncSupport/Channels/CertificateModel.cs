@@ -5,8 +5,6 @@ namespace CertificateModel
 	/// <summary>The names the async channel classes use for members of StringTokenizer.</summary>
 	partial class StringTokenizer
 	{
-		public bool _hof() { return HasMoreTokens(); }
-		public string _3n() { return NextToken(); }
 	}
 
 	/// <summary>The name the async session proxy uses to run a task from synchronous code.</summary>

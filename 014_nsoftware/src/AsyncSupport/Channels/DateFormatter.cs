@@ -4,8 +4,6 @@ namespace AeadCiphers
 	partial class DateFormatter
 	{
 		public static DateFormatter Empty() { return Now(); }
-		public long _0hd() { return GetTime(); }
-		public string _keA(string format) { return Format(format); }
 		public DateFormatter Create(int seconds) { return Start(seconds); }
 		public long Append(DateFormatter now) { return GetRemainingDelay(now); }
 	}

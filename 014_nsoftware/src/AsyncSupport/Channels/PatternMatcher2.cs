@@ -5,6 +5,5 @@ namespace FileTransfer
 	{
 		public PatternMatcher2(string pattern, int flags) : base(pattern, flags) { }
 
-		public bool _O9C(string text) { return IsMatch(text); }
 	}
 }

@@ -11,17 +11,9 @@ namespace FileTransfer
 	/// </summary>
 	partial class SftpSession
 	{
-		internal void _YEE(string value) { SetTargetName(value); }
-		internal string _CyB() { return GetBasePath(); }
-		internal string _toe() { return GetTargetName(); }
-		internal long _B0f() { return GetBytesSent(); }
-		internal long _YfA() { return GetBytesReceived(); }
-		internal long _xFb() { return GetBytesTransferred(); }
 		internal Task<string> _BgB(bool async) { return ReadPathAsync(async); }
 		internal Task<string> _1mB(bool async) { return ReadNameAsync(async); }
 		internal Task<string> _g4f(bool async) { return ReadHeaderAsync(async); }
-		internal Task<string> _v4e(bool upload, bool async) { return OpenSessionAsync(upload, async); }
-		internal Task _R5f(string directory, string file, long offset, int length, byte[] buffer) { return BeginWriteAsync(directory, file, offset, length, buffer); }
 		internal Task SetPathsAsync(string directory, string file) { return SendFileAsync(directory, file); }
 		internal Task CompleteAsync() { return FinalizeAsync(); }
 		/// <summary>CloseCachedHandle: the cached handles of the file are closed.</summary>

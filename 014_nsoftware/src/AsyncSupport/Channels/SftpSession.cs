@@ -63,7 +63,6 @@ namespace FileTransfer
 
 		/// <summary>The charset file names travel in: the session's.</summary>
 		private string GetFileNameEncoding() { return GetSession() == null ? "UTF-8" : GetSession().GetEncoding(); }
-		private string _Nhe() { return GetFileNameEncoding(); }
 
 		private void AddTask(TransferState task) { PushTransfer(task); }
 		private void RemoveTask(TransferState task) { RemoveTransfer(task); }

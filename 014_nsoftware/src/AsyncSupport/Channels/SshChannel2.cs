@@ -13,11 +13,6 @@ namespace FileTransfer
 			return session != null ? session.GetCancellationToken() : CancellationToken.None;
 		}
 
-		/// <summary>Binds the channel to its session (the constructor's call).</summary>
-		private void _IcA(SshSessionBase owner)
-		{
-			SetSession(owner);
-		}
 
 		/// <summary>The window the peer still grants (the sync twin's _ZLe).</summary>
 		public long GetAvailable() { return GetRemoteWindow(); }

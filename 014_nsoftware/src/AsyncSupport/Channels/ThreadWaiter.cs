@@ -8,6 +8,5 @@ namespace AeadCiphers
 		/// <summary>Waits, off the caller's thread, until the lock object is signalled or the time is up.</summary>
 		public static Task DelayAsync(object syncRoot, int milliseconds) { return Task.Run(() => Wait(syncRoot, milliseconds)); }
 		public static void Signal(object syncRoot) { NotifyAll(syncRoot); }
-		public static void _ND(object syncRoot) { _bfE(syncRoot); }
 	}
 }

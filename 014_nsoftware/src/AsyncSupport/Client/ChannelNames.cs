@@ -47,14 +47,6 @@ namespace FileTransfer
 		public void SetRemotePath(string value) { SetRemoteDirectory(value); }
 		public string GetLastModifiedTime() { return FormatModifiedTime(); }
 		public string GetLastAccessedTime() { return FormatAccessTime(); }
-		public string _4Cb() { return GetRemoteName(); }
-		public string _cod() { return GetRemoteDirectory(); }
-		public string _9TA() { return GetLocalPath(); }
-		/// <summary>The download stream (SetOutputStream).</summary>
-		public void _gYA(LocalFileStream value) { SetFileStream(value); }
-		/// <summary>The upload stream (SetInputStream, GetInputStream).</summary>
-		public void _ve(LocalFileStream value) { SetMemoryStream(value); }
-		public LocalFileStream _orA() { return GetMemoryStream(); }
 	}
 
 	partial class SftpSession

@@ -89,8 +89,8 @@ namespace FileTransfer
 		private int nextChannelIndex { get { return ReadTimeout; } set { ReadTimeout = value; } }
 		private int GetWindowSize() { return GetMaxSendBuffer(); }
 		private int GetMaxPacketSize() { return GetMaxReceiveBuffer(); }
-		private CancellationToken CurrentCancellationToken() { return _wkc(); }
-		private CancellationToken GetConnectionId() { return _wkc(); }
+		private CancellationToken CurrentCancellationToken() { return GetCancellationToken(); }
+		private CancellationToken GetConnectionId() { return GetCancellationToken(); }
 		private bool CanClose() { return IsConnected(); }
 		/// <summary>CompleteWait.</summary>
 		private void ReleaseStdIn() { SignalStateChanged(); }

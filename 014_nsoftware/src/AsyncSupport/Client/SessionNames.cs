@@ -8,15 +8,13 @@ namespace FileTransfer
 	/// </summary>
 	partial class SshSessionBase
 	{
-		/// <summary>LogInfo.</summary>
-		internal Task _SdB(string message) { return SendMessageAsync(message); }
 		internal Task LogAsync(string message) { return SendMessageAsync(message); }
 		internal object SyncRoot { get { return stateLock; } }
 		/// <summary>
 		/// DoEvents: a channel waiting for its reply pumps the session's events. A shell or command
 		/// session overrides it as its end of input (HandleEof).
 		/// </summary>
-		public virtual Task FlushAsync() { return _GFe(); }
+		public virtual Task FlushAsync() { return WaitForDataAsync(); }
 
 		/// <summary>OnLog: a log line of the level and category.</summary>
 		public virtual Task ReportStatusAsync(int level, string message, string category, System.Threading.CancellationToken cancellationToken) { return LogAsync(level, message, category, cancellationToken); }
@@ -25,14 +23,6 @@ namespace FileTransfer
 		/// <summary>GetOpenSshCompatible (OpenSSHCompatible).</summary>
 		internal bool _Gke() { return AllowRekey; }
 
-		/// <summary>CreateChannelByName: a new channel of the type, opened.</summary>
-		internal Task<SshChannel2> _gwe(string channelType) { return OpenChannelAsync(channelType); }
-		/// <summary>SendChannelDataAll.</summary>
-		internal Task _NZd(SshChannel2 channel, byte[] data) { return WriteAllAsync(channel, data); }
-		/// <summary>SendChannelDataWindow.</summary>
-		internal Task _z5b(SshChannel2 channel, byte[] data, int offset, int length) { return ReadBufferAsync(channel, data, offset, length); }
-		/// <summary>CloseChannelInternal.</summary>
-		internal Task _2te(SshChannel2 channel) { return RemoveChannelAsync(channel); }
 		/// <summary>SetLogSshPackets: the packet logging of LogSSHPackets.</summary>
 		internal void SetLogSshPackets(bool value)
 		{

@@ -26,7 +26,7 @@ namespace FileTransfer
 		/// <summary>BeginOperation.</summary>
 		private void PrepareTransfer() { BeginOperation(); }
 		/// <summary>DoEvents: the client waits for a packet by pumping the session's events.</summary>
-		private Task WaitForPacketAsync() { return _GFe(); }
+		private Task WaitForPacketAsync() { return WaitForDataAsync(); }
 		/// <summary>FinishTransfers.</summary>
 		private Task DeleteAsync(AlgorithmList transfers) { return CloseTransfersAsync(transfers); }
 		/// <summary>BuildSetTimesPacket.</summary>
@@ -77,11 +77,11 @@ namespace FileTransfer
 		{
 			while (isAborted)
 			{
-				await _GFe().ConfigureAwait(false);
+				await WaitForDataAsync().ConfigureAwait(false);
 			}
 			while (!IsKeyExchangeComplete())
 			{
-				await _GFe().ConfigureAwait(false);
+				await WaitForDataAsync().ConfigureAwait(false);
 			}
 			isAborted = true;
 			try

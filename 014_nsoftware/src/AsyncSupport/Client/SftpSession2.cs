@@ -93,7 +93,7 @@ namespace FileTransfer
 			responsePacket.Add(entry);
 			if (channelHost != null)
 			{
-				await channelHost.FireDirList(entry.GetRawText(), entry.GetName(), entry.GetIsDir(), entry.GetSize(), entry.GetTime(), entry.GetIsLink(), _wkc()).ConfigureAwait(false);
+				await channelHost.FireDirList(entry.GetRawText(), entry.GetName(), entry.GetIsDir(), entry.GetSize(), entry.GetTime(), entry.GetIsLink(), GetCancellationToken()).ConfigureAwait(false);
 			}
 		}
 		#endregion
@@ -225,7 +225,7 @@ namespace FileTransfer
 		{
 			if (channelHost != null)
 			{
-				await channelHost.FireConnected(code, description, _wkc()).ConfigureAwait(false);
+				await channelHost.FireConnected(code, description, GetCancellationToken()).ConfigureAwait(false);
 			}
 		}
 
@@ -256,12 +256,11 @@ namespace FileTransfer
 		/// <summary>The context of the operation the client is running.</summary>
 		private object GetOwnerContext() { return _Yde(); }
 		/// <summary>Waits for the action's state to change (the operation pumps the session's events).</summary>
-		private Task WaitForStateChangeAsync() { return _GFe(); }
+		private Task WaitForStateChangeAsync() { return WaitForDataAsync(); }
 		/// <summary>The session's InterruptSession.</summary>
 		private Task ReadBaseAsync() { return base.ProcessQueueAsync(); }
 		/// <summary>Close.</summary>
 		private Task CompleteReadAsync(bool serve, bool abort) { return CloseAsync(serve, abort); }
-		private Task _EKA(bool serve, bool abort) { return CloseAsync(serve, abort); }
 		/// <summary>The session's ResetKeyState (a new connection, key exchange and authentication).</summary>
 		private Task ConnectBaseAsync() { return base.CloseAsync(); }
 		/// <summary>The session's Logoff.</summary>

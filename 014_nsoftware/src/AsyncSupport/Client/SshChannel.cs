@@ -23,6 +23,6 @@ namespace FileTransfer
 		protected internal int GetPort() { return GetRemotePort(); }
 		protected internal void EndOperation() { _ZDb(); }
 		/// <summary>ProcessIncoming: the session's events are pumped once.</summary>
-		protected internal Task ReadOutputAsync() { return _GFe(); }
+		protected internal Task ReadOutputAsync() { return WaitForDataAsync(); }
 	}
 }

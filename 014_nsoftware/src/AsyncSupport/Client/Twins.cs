@@ -13,14 +13,9 @@ namespace AeadCiphers
 		public static byte[] GetRawBytes(string s) { return StringToBytes(s); }
 		public static string GetRawString(byte[] b) { return BytesToString(b); }
 		public static byte[] ToBytes(string s, string charset) { return GetBytes(s, charset); }
-		public static byte[] _mGB(string s, string charset) { return GetBytes(s, charset); }
 		public static string[] SplitToList(string s, string delimiter, bool trim, bool skipEmpty) { return SplitList(s, delimiter, trim, skipEmpty); }
 		/// <summary>The escaped line end of the "newline" extension.</summary>
 		public static byte[] Unescape(string s) { return _sMf(s); }
-		/// <summary>A big-endian 32-bit value at the offset.</summary>
-		public static int _OyF(byte[] data, int offset) { return _ZGd(data, offset); }
-		/// <summary>Hex text of the bytes.</summary>
-		public static string _teC(byte[] data) { return _OiC(data); }
 	}
 
 	partial class ByteQueue2
@@ -51,8 +46,6 @@ namespace AeadCiphers
 
 	partial class DnReader
 	{
-		/// <summary>A hex dump of the bytes.</summary>
-		public void _NBb(byte[] data) { AppendHexDump(data); }
 	}
 
 	partial class TransformFilter
@@ -71,7 +64,6 @@ namespace CertificateModel
 
 	partial class LocalFileStream
 	{
-		public Task _9vD(byte[] buffer, int offset, int count, CancellationToken cancellationToken) { return WriteAsync(buffer, offset, count, cancellationToken); }
 	}
 }
 
@@ -103,9 +95,6 @@ namespace FileTransfer
 		public void WriteUInt8(int value) { _LXF(value); }
 		/// <summary>The closing zero byte of a terminal mode list.</summary>
 		public void WriteEnd(int value) { _LXF(value); }
-		public byte[] _4Bb(int offset, int count) { return _gMC(offset, count); }
-		public long _hDA() { return _udb(); }
-		public void _yve(byte[] target, int offset, int count) { _ObE(target, offset, count); }
 	}
 
 	partial class SshException
@@ -118,16 +107,6 @@ namespace FileTransfer
 
 	partial class FileInfoRecord
 	{
-		// The attribute fields under the names of the client's attribute queries (AttrAccessTime,
-		// AttrCreationTime, AttrFileType, AttrGroupId, AttrLinkCount, AttrOwnerId, AttrPermission),
-		// each the field the sync twin's query reads.
-		internal long _SDB { get { return AccessTime; } }
-		internal long _xqD { get { return ChangeTime; } }
-		internal int _eAe { get { return Revision; } }
-		internal string _3zd { get { return GroupName; } }
-		internal int _c6 { get { return ExtraFlags; } }
-		internal string _Ayd { get { return OwnerName; } }
-		internal int _HuA { get { return Mode; } }
 		// The same fields under the names of the multiplexing client's attribute queries.
 		internal long CreationTime { get { return ChangeTime; } }
 		internal int FileType { get { return Revision; } }

@@ -182,7 +182,6 @@ namespace FileTransfer
 			if (IsConnected()) await CloseAsync(false, true).ConfigureAwait(false);
 			await ConnectAsync().ConfigureAwait(false);
 		}
-		public CancellationToken _wkc() { return GetCancellationToken(); }
 
 		/// <summary>BeginOperation: a new operation starts; an interrupt of the previous one no longer applies.</summary>
 		public void BeginOperation()
@@ -278,7 +277,6 @@ namespace FileTransfer
 		/// <summary>An error of an event handler: reported on the connection's Error event.</summary>
 		public void ReportError(SshException error) { ReportException(error); }
 		public void SetSingleChannel(bool value) { singleChannel = value; }
-		public void _iqb(string value) { SetCharset(value); }
 		/// <summary>The size of the socket's receive buffer.</summary>
 		public void SetReceiveBufferSize(int value)
 		{
@@ -334,12 +332,9 @@ namespace FileTransfer
 		public void SetLineMode(bool value) { lineMode = value; }
 		public byte[] GetLineTerminator() { return lineTerminator; }
 		public void SetLineTerminator(byte[] value) { lineTerminator = value ?? LicenseChecker.EmptyBytes; }
-		public void _gwf(byte[] value) { SetLineTerminator(value); }
-		public void _3Vd(bool value) { SetLineMode(value); }
 		/// <summary>In line mode: the longest piece delivered at once; with no terminator, the exact size of each piece (0: no limit).</summary>
 		public int GetMaxLineLength() { return maxLineLength; }
 		public void SetMaxLineLength(int value) { maxLineLength = Math.Max(0, value); }
-		public void _sBD(int value) { SetMaxLineLength(value); }
 
 		/// <summary>True when this end opened the connection (it was not accepted by a listener).</summary>
 		public bool IsClient() { return !accepted; }
@@ -412,12 +407,7 @@ namespace FileTransfer
 		protected internal virtual bool IsConnected() { return connected && socket != null; }
 		public bool IsConnecting() { return connecting; }
 		public bool _7ee() { return IsConnected(); }
-		/// <summary>True on the client end of the connection.</summary>
-		public bool _t0b() { return IsClient(); }
-		public int _Ec() { return GetBytesWritten(); }
 		public void _K6E(Exception e) { ReportException(e); }
-		/// <summary>The Error notification, awaited.</summary>
-		public Task _Hlb(int code, string description, CancellationToken cancellationToken) { return OnErrorWithTokenAsync(code, description, cancellationToken); }
 
 		/// <summary>
 		/// Opens the TCP connection to the remote host and port (or the default port), binding
@@ -547,7 +537,6 @@ namespace FileTransfer
 		/// <summary>True while the connection is being closed (errors of the closing are not reported).</summary>
 		public bool IsConnectionClosing() { return closing; }
 
-		public Task _EKA(bool serve, bool abort) { return CloseAsync(serve, abort); }
 
 		/// <summary>Runs an accepted connection: announces it, then pumps events until it closes.</summary>
 		private async Task ServeAcceptedAsync()
@@ -818,18 +807,13 @@ namespace FileTransfer
 			}
 		}
 
-		public Task _xGe(byte[] data) { return WriteBytesAsync(data); }
-		public bool _jX() { return IsReceiving(); }
 		public Task SetReceivingAsync(bool receiving) { SetReceiving(receiving); return Task.CompletedTask; }
-		public bool _yOA() { return IsConnecting(); }
 		/// <summary>The sync twin's _0k (IsConnected), the name a forwarding channel uses.</summary>
 		public bool IsClosed() { return IsConnected(); }
 		/// <summary>The state number of a forwarding channel (its twin's _MtF).</summary>
 		public void SetState(int value) { state = value; }
 		public int GetState() { return state; }
 
-		/// <summary>DoEvents.</summary>
-		public Task _GFe() { return WaitForDataAsync(); }
 
 		/// <summary>The number of received bytes not yet read or delivered.</summary>
 		public int GetBufferedInputLength() { lock (input) return input.GetLength(); }

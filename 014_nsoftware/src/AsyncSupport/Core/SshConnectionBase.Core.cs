@@ -182,7 +182,7 @@ namespace FileTransfer
 		private void _PHc()
 		{
 			// The last completion handler out wakes the operation that waits for the handshake.
-			if (Volatile.Read(ref reentrancyCount) == 0) TaskHelper._F2(SendAlertsAsync());
+			if (Volatile.Read(ref reentrancyCount) == 0) TaskHelper.Forget(SendAlertsAsync());
 		}
 
 		protected internal bool _Yhe() { return SslProvider == 1 && LicenseChecker._gLc(); }
@@ -244,10 +244,6 @@ namespace FileTransfer
 		/// <summary>2: an IPv6 listener also accepts IPv4 clients.</summary>
 		public int GetDualStackMode() { return dualStackMode; }
 		public void SetDualStackMode(int value) { dualStackMode = value; }
-		/// <summary>ValidateCipherSuites.</summary>
-		public static void _Xwb(bool useInternal, string suites) { ValidateCipherSuites(useInternal, suites); }
-		/// <summary>ValidateProtocols.</summary>
-		protected internal void _jTe() { ValidateProtocols(); }
 		/// <summary>A new start: an error kept from before no longer applies.</summary>
 		protected internal void _Tf() { errorSink.Clear(); BeginOperation(); }
 		#endregion
@@ -326,7 +322,7 @@ namespace FileTransfer
 					// The reply is 8 bytes: version, status, port and address.
 					Transport.SetLineMode(true);
 					Transport.SetLineTerminator(LicenseChecker.EmptyData);
-					Transport._sBD(8);
+					Transport.SetMaxLineLength(8);
 					nextPhase = 1;
 					await SendAsync(request.ToArray()).ConfigureAwait(false);
 					break;
@@ -338,7 +334,7 @@ namespace FileTransfer
 					byte[] greeting = withPassword ? new byte[] { 5, 2, 0, 2 } : new byte[] { 5, 1, 0 };
 					Transport.SetLineMode(true);
 					Transport.SetLineTerminator(LicenseChecker.EmptyData);
-					Transport._sBD(2);
+					Transport.SetMaxLineLength(2);
 					nextPhase = 1;
 					await SendAsync(greeting).ConfigureAwait(false);
 					break;
@@ -487,7 +483,7 @@ namespace FileTransfer
 						auth.WriteByte((byte)password.Length);
 						auth.WriteRaw(password);
 						nextPhase = 2;
-						Transport._sBD(2);
+						Transport.SetMaxLineLength(2);
 						await SendAsync(auth.ToArray()).ConfigureAwait(false);
 						return;
 					}
@@ -543,7 +539,7 @@ namespace FileTransfer
 			request.WriteUInt16(GetRemotePort());
 			// The head of the reply: version, status, reserved, address type and one address byte.
 			nextPhase = 3;
-			Transport._sBD(5);
+			Transport.SetMaxLineLength(5);
 			await SendAsync(request.ToArray()).ConfigureAwait(false);
 		}
 		#endregion

@@ -27,10 +27,8 @@ namespace FileTransfer
 		public void SetOutBufferSize(int value) { outBufferSize = value; }
 		public int GetOutBufferSize() { return outBufferSize; }
 
-		/// <summary>A channel of the server by id (the sync twin's FindChannel).</summary>
-		public SshChannel2 _DbF(string channelId) { return GetChannel(channelId); }
 
 		/// <summary>The token the server's events are raised with: the current call's.</summary>
-		protected internal System.Threading.CancellationToken GetEventOwner() { return _wkc(); }
+		protected internal System.Threading.CancellationToken GetEventOwner() { return GetCancellationToken(); }
 	}
 }

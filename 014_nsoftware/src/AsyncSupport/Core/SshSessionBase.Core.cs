@@ -380,10 +380,10 @@ namespace FileTransfer
 			ResetKeyState();
 			// The extension-negotiation and strict-kex pseudo-algorithms are appended to the
 			// advertised list; strict kex only in the first exchange.
-			string kexList = ReplaceAlgorithmNames() + (_t0b() && IsUserAuthEnabled ? ",ext-info-c" : "");
+			string kexList = ReplaceAlgorithmNames() + (IsClient() && IsUserAuthEnabled ? ",ext-info-c" : "");
 			if (ConnectAttempts == 0 && ProtocolMajor != 0)
 			{
-				kexList += _t0b() ? ",kex-strict-c-v00@openssh.com" : ",kex-strict-s-v00@openssh.com";
+				kexList += IsClient() ? ",kex-strict-c-v00@openssh.com" : ",kex-strict-s-v00@openssh.com";
 			}
 			string hostKeyList = GetAlgorithmsHostKey();
 			string cipherList = GetAlgorithmsCipher();
@@ -472,14 +472,12 @@ namespace FileTransfer
 		private Task<string> CallBaseRequestAsync(OptionReader request) { return base.RequestPromptAsync(request); }
 		private Task CallBaseStartAsync(int ticks) { return base.ReadAsync(ticks); }
 		private Task CallBaseWaitAsync() { return base.ReceiveLoopAsync(); }
-		private Task _BIG() { return WaitForReplyAsync(); }
 
 		/// <summary>The remote host and port (the client's SSHHost and SSHPort).</summary>
 		private string GetServiceText() { return GetRemoteHost(); }
 		private void SetServiceText(string host) { SetRemoteHost(host); }
 		private int CountChannels() { return GetRemotePort(); }
 		private void SetReconnectDelay(int port) { SetRemotePort(port); }
-		private string _MaD() { return GetRemoteAddress(); }
 
 		public bool IsReady() { return IsConnected(); }
 		private bool IsChannelPollingEnabled() { return IsConnected(); }
@@ -493,7 +491,6 @@ namespace FileTransfer
 		private Task ProcessNextAsync() { return WaitForDataAsync(); }
 		private Task ProcessDataAsync(byte[] data, int mode) { return WriteBytesAsync(data); }
 		private Task ReadPacketDataAsync(byte[] data, int length) { return WriteRawAsync(data, length); }
-		private Task _A0(byte[] data, int offset, int length) { return WriteBytesAsync(data, offset, length); }
 		private Task DisconnectAsync(bool serve, bool abort) { return CloseAsync(serve, abort); }
 
 		private Task RunKeyExchangeAsync() { return NegotiateVersionAsync(); }
@@ -515,7 +512,6 @@ namespace FileTransfer
 		private Task LogInfoMessageAsync(string message) { LogIfEnabled(1, message, InfoCategory); return Task.CompletedTask; }
 		private Task LogTraceAsync(string message, string category) { LogIfEnabled(3, message, category); return Task.CompletedTask; }
 		private Task LogDebugMessageAsync(string message, string category) { LogIfEnabled(2, message, category); return Task.CompletedTask; }
-		private void _JhC(int level, string message, string category) { OnLog(level, message, category); }
 		private Task WriteLogAsync(int level, string message, string category, CancellationToken cancellationToken) { return LogAsync(level, message, category, cancellationToken); }
 		#endregion
 	}

@@ -8,6 +8,5 @@ namespace AeadCiphers
 	static partial class BCryptNative
 	{
 		public static string Default { get { return DhAlgorithmId; } }
-		public static string _MkA { get { return DhAlgorithmId; } }
 	}
 }

@@ -20,7 +20,6 @@ namespace AeadCiphers
 		public static long ParseNumber(string s, int radix) { return ParseLong(s, radix); }
 		public static string _9y(byte value) { return ToHex(value); }
 		public static string _9y(long value, int bytes, bool upper) { return ToHex(value, bytes, upper); }
-			public static string _3BB(byte value) { return ToHex(value); }
 		public static string _FTA(byte[] data) { return ToHexString(data, 0, data.Length, false); }
 		public static byte[] ToBytes(long value) { return LongToBytes(value); }
 		public static string Join(string separator, string[] items, int start, int count) { return JoinRange(separator, items, start, count); }
@@ -28,8 +27,6 @@ namespace AeadCiphers
 		public static bool Matches(string a, string b) { return AlgorithmEquals(a, b); }
 		public static byte[] EncodePem(byte[] data, string label, int dashes) { return Armor(data, label, dashes); }
 		public static string ToHex(byte[] data) { return ToHexString(data, 0, data.Length, false); }
-		/// <summary>The items joined with the separator (_JWb).</summary>
-		public static string _CZc(string separator, string[] items) { return _JWb(separator, items); }
 		/// <summary>Whether a listener's local host is an IPv6 address (it then binds IPv6).</summary>
 		public static bool IsIPv6Address(string host)
 		{

@@ -15,6 +15,5 @@ namespace AeadCiphers
 	{
 		public void _N1D(byte[] source, int offset, int length) { Append(source, offset, length); }
 		public static int _klf(byte[] data, byte[] pattern) { return IndexOf(data, pattern); }
-			public void _Mc(byte[] data, int offset, int length) { AppendSegment(data, offset, length); }
 }
 }

@@ -27,13 +27,9 @@ namespace AeadCiphers
 		public byte[] TransformAead(byte[] data, int offset, int count, bool final) { return DecryptAead(data, offset, count, final); }
 		public byte[] _GEe(byte[] data) { return ComputeHash(data); }
 		public static byte[] _GEe(string name, byte[] data) { return ComputeHash(name, data); }
-		public int _PGE() { return GetAlgorithmId(); }
-		public static Asn1Integer[] _nA(Asn1Integer generator, Asn1Integer prime, int bits) { return GenerateDhKeyPair(generator, prime, bits); }
 			public void Update(byte[] data, int offset, int count) { UmacUpdate(data, offset, count); }
 		public void SetNonce(byte[] nonce) { UmacFinish(nonce); }
 		public int GetBlockSize() { return GetAlgorithmId(); }
-		public static byte[] _1RA(EcdsaKey ownKey, EcdsaKey peerKey) { return ComputeEcdhSecret(ownKey, peerKey); }
-		public static Asn1Integer _91f(Asn1Integer peerPublic, Asn1Integer privateValue, Asn1Integer prime, Asn1Integer generator) { return ComputeDhSecret(peerPublic, privateValue, prime, generator); }
 		public static byte[] ComputeSharedSecret(EcdsaKey own, EcdsaKey peer) { return _2lE(own, peer); }
 		public static EcdsaKey CreateCurve(int curveId) { return _JJc(curveId); }
 		public static byte[][] Encapsulate(byte[] publicKey) { return MlKemEncapsulate(publicKey); }

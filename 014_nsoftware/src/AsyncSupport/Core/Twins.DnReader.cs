@@ -9,7 +9,6 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of DnReader.</summary>
 	partial class DnReader
 	{
-		public void _hOe(byte[] data, int offset, int length) { AppendHexDump(data, offset, length); }
 		public void _io(string format, params object[] args) { AppendFormat(format, args); }
 			public void AppendText(string text) { _0PC(text); }
 		public string GetText() { return _8md(); }

@@ -10,7 +10,6 @@ namespace AeadCiphers
 	partial class EcdsaKey
 	{
 		public byte[] GetPublicKey(bool compressed) { return EncodePublicPoint(compressed); }
-		public static byte[] _vyE(byte[] value, int length) { return PadTo(value, length); }
 			public byte[] PublicKeyBytes { get { return _AMb; } set { _AMb = value; } }
 }
 }

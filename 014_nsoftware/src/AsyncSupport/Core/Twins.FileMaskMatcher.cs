@@ -8,7 +8,5 @@ namespace AeadCiphers
 	static partial class FileMaskMatcher
 	{
 		public static bool Matches(string name, string mask) { return IsMatch(name, mask); }
-		/// <summary>A client address against an allowed or blocked pattern (the sync IConnectionHost's MatchesIgnoreCase).</summary>
-		public static bool _gsb(string name, string mask) { return MatchesIgnoreCase(name, mask); }
 	}
 }

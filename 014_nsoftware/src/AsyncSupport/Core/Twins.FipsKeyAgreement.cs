@@ -14,6 +14,5 @@ namespace AeadCiphers
 	static partial class FipsKeyAgreement
 	{
 		public static byte[] ComputeExchangeHash(Asn1Integer peerPublic, Asn1Integer ownPublic, Asn1Integer privateValue, Asn1Integer prime, Asn1Integer generator, string algorithmId, string hashName, byte[] input, byte[] extra) { return DeriveHash(peerPublic, ownPublic, privateValue, prime, generator, algorithmId, hashName, input, extra); }
-		public static byte[] _RSA(Asn1Integer peerPublic, Asn1Integer ownPublic, Asn1Integer privateValue, Asn1Integer prime, Asn1Integer generator, string algorithmId, string hashName, byte[] input, byte[] extra) { return DeriveHash(peerPublic, ownPublic, privateValue, prime, generator, algorithmId, hashName, input, extra); }
 	}
 }

@@ -16,13 +16,7 @@ namespace FileTransfer
 		public void _1bD(byte[] target, int offset, int count) { ReadBytes(target, offset, count); }
 		public byte[] _1bD() { return ReadBytes(); }
 		public void _5lC(int value) { WriteByte(value); }
-		public string _9ae(string charset) { return ReadString(charset); }
-		public long _F3E(int count) { return ReadUnsigned(count); }
-		public byte[] _W9() { return GetBuffer(); }
 		public void _bpD(long value) { WriteInt(value); }
-		public void _cCD(string value, string charset) { WriteString(value, charset); }
-		public void _cuC(byte[] value) { WriteBytes(value); }
-		public void _zPD(byte[] value, int offset, int count) { WriteBlobRange(value, offset, count); }
 			public long ReadNumber(int count) { return ReadUnsigned(count); }
 		public void SetOffset(int value) { SetPosition(value); }
 }

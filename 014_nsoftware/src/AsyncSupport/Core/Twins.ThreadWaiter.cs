@@ -32,7 +32,6 @@ namespace AeadCiphers
 			}
 			return context;
 		}
-		public static object _pcC() { return GetCurrentContext(); }
 		public static void Add(Hashtable table, object key, object value) { Put(table, key, value); }
 		public static void Pulse(object syncRoot) { PulseAll(syncRoot); }
 		/// <summary>Wakes the code waiting on the object (Notify).</summary>

@@ -27,9 +27,6 @@ namespace FileTransfer
 		public void SetSecurityOptions(SecurityOptions options) { securityOptions = options; }
 		/// <summary>The state a connection starts serving with (the sync ResetState): no TLS handshake to watch.</summary>
 		public void ResetState() { }
-		/// <summary>This connection's SSLEnabledCipherSuites.</summary>
-		public void _XHF(string value) { SetSslCipherSuites(value); }
-		public string _Vlb() { return GetSslCipherSuites(); }
 
 		public override Task OnConnectedAsync(int code, string description) { return host.RemoveClientAsync(connectionId, code, description); }
 		public override Task DeliverAsync(byte[] data, bool isFinal) { return host.SendBytesToClientAsync(connectionId, data, isFinal); }

@@ -39,10 +39,6 @@ namespace FileTransfer
 		/// <summary>An error an event handler threw: reported as the connection's error (the component's Error event).</summary>
 		public void SetEventError(SshException error) { ReportError(error); }
 
-		/// <summary>The timeout in seconds (the sync twin's _1CC).</summary>
-		public int _9Kf() { return GetTimeout(); }
-		/// <summary>The charset of text the connection sends (GetCharset).</summary>
-		public string _3HB() { return GetCharset(); }
 	}
 
 	/// <summary>
@@ -78,8 +74,6 @@ namespace FileTransfer
 
 		/// <summary>The listener's own settings: the address family it binds and its timer tick.</summary>
 		protected internal SshConnectionBase ThrottleHelper { get { return this; } }
-		/// <summary>An IPv6 local host makes the listener bind IPv6.</summary>
-		public void _LjC(bool ipv6) { SetUseIPv6(ipv6); }
 		/// <summary>
 		/// A positive default timeout turns on the server's one-second tick, which gives every
 		/// connection its idle check (ProcessAsync); zero turns it off.
@@ -110,9 +104,7 @@ namespace FileTransfer
 
 		#region what a server sends to one connection (the sync ConnectionBase's send calls)
 		/// <summary>Text in the connection's charset.</summary>
-		public Task WriteEncodedTextAsync(string text) { return WriteBytesAsync(StringHelper._mGB(text, GetCharset())); }
-		public Task _71d(byte[] data) { return WriteBytesAsync(data); }
-		public Task _vwc(byte[] data, int offset, int count) { return WriteBytesAsync(data, offset, count); }
+		public Task WriteEncodedTextAsync(string text) { return WriteBytesAsync(StringHelper.GetBytes(text, GetCharset())); }
 		/// <summary>One byte.</summary>
 		public Task WriteByteAsync(int value) { return WriteBytesAsync(new byte[] { (byte)value }); }
 		/// <summary>The rest of a stream.</summary>
@@ -125,47 +117,21 @@ namespace FileTransfer
 				await WriteBytesAsync(buffer, 0, read).ConfigureAwait(false);
 			}
 		}
-		public Task _g2(LocalFileStream stream) { return WriteStreamAsync(stream); }
 		/// <summary>Flush: writes are not buffered, nothing waits.</summary>
 		public Task FlushWritesAsync() { return Task.CompletedTask; }
 		/// <summary>Ends sending: the write side of the socket is shut down.</summary>
 		public Task ShutdownSendAsync() { ShutdownSend(); return Task.CompletedTask; }
-		/// <summary>Connects (true) or disconnects (false) the connection.</summary>
-		public Task _ZHb(bool connect) { return SetBlockingAsync(connect); }
 		/// <summary>Drops the connection without a graceful shutdown.</summary>
 		public Task AbortAsync() { return CloseAsync(false, true); }
 		/// <summary>Sets the timeout (the sync twin's _Z7c).</summary>
 		public Task ApplyTimeoutAsync(int seconds) { SetTimeout(seconds); return Task.CompletedTask; }
 		/// <summary>Restarts the idle timer (the sync twin's RestartIdleTimer).</summary>
 		public Task RestartIdleTimerAsync() { ResetIdleTimer(GetIdleTimeout()); return Task.CompletedTask; }
-		/// <summary>An SSLNegotiated* value of the connection, by configuration name.</summary>
-		public Task<string> _ouB(string name) { return ConfigAsync(name); }
 		#endregion
 
 		#region settings with a meaning
-		/// <summary>
-		/// The connection's end-of-line bytes (EOL; a server's DefaultEOL, which SecureServer keeps
-		/// as its "certificate" bytes): they break incoming data into lines in line mode and end the
-		/// data a tunnel forwards.
-		/// </summary>
-		public void _kiE(byte[] value) { SetLineTerminator(value); }
-		protected internal byte[] _CGD() { return GetLineTerminator(); }
 		/// <summary>Sends the bytes (the sync ConnectionBase's Send with a mode).</summary>
 		public Task WriteQueuedAsync(byte[] data, int mode) { return WriteBytesAsync(data); }
-		public string _LC() { return GetRemoteAddress(); }
-		public int _CqE() { return GetRemotePort(); }
-		/// <summary>Line mode (a server's connections start without it).</summary>
-		public void _m7f(bool value) { SetLineMode(value); }
-		/// <summary>The timeout a server gives new connections (DefaultTimeout).</summary>
-		public void _T3c(int seconds) { SetTimeout(seconds); }
-		public void _T0C(int value) { SetMaxLineLength(value); }
-		public void _x0b(bool value) { SetLinger(value); }
-		public bool _d6B() { return GetLinger(); }
-		public void _eqe(bool value) { SetKeepAliveEnabled(value); }
-		public bool _Cld() { return GetKeepAliveEnabled(); }
-		public int _gDb() { return GetReceiveBufferSize(); }
-		public void _hzb(int value) { SetSendBufferSize(value); }
-		public int _CoC() { return GetSendBufferSize(); }
 		/// <summary>The culture of the connection's thread (Culture).</summary>
 		public void SetCulture(string value) { SetSetting("Culture", value ?? ""); }
 		public string GetCulture() { return Setting("Culture", ""); }
@@ -173,12 +139,8 @@ namespace FileTransfer
 		public void SetUICulture(string value) { SetSetting("UICulture", value ?? ""); }
 		public string GetUICulture() { return Setting("UICulture", ""); }
 		public void _dWd(int value) { _ml = value; }
-		public void _zIB(bool value) { SetIsActive(value); }
 		/// <summary>The server that accepted the connection.</summary>
 		public void SetServer(object server) { SetSetting("Host", server); }
-		/// <summary>The idle timeout of one connection (IdleTimeout).</summary>
-		public void _JpA(int seconds) { SetIdleTimeout(seconds); }
-		public int _F9D() { return GetIdleTimeout(); }
 		#endregion
 
 		#region TLS settings, kept for the configuration (the SSH servers start no TLS)
@@ -198,7 +160,6 @@ namespace FileTransfer
 		protected internal bool IsSslEnabled() { return GetSslStartMode() != 3; }
 		/// <summary>The platform's TLS 1.3 support.</summary>
 		protected internal bool _wmE() { return GetCachedTls13Support(); }
-		protected internal int _10c { get { return SslProvider; } }
 		#endregion
 
 		#region settings kept by name and copied only (as the sync ConnectionBase keeps them)

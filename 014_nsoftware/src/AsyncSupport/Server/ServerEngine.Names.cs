@@ -11,7 +11,6 @@ namespace FileTransfer
 	partial class ServerEngine
 	{
 		public Task ListEntriesAsync(string connectionId, string user, string path, FileInfoRecord attributes, bool beforeExec, int[] status) { return FireSetAttributesAsync(connectionId, user, path, attributes, beforeExec, status); }
-		public Task _Npc(string connectionId, string user, string path, FileInfoRecord attributes, bool beforeExec, int[] status) { return FireDirCreateAsync(connectionId, user, path, attributes, beforeExec, status); }
 		public Task ApplyFilterAsync(string connectionId, string user, string path, bool beforeExec, int[] status) { return FireDirRemoveAsync(connectionId, user, path, beforeExec, status); }
 		public Task FilterEntriesAsync(string connectionId, string user, string path, bool beforeExec, int[] status) { return FireDirListAsync(connectionId, user, path, beforeExec, status); }
 		public Task ForwardCallSevenAsync(string connectionId, string user, string path, bool beforeExec, int[] status) { return FireFileRemoveAsync(connectionId, user, path, beforeExec, status); }
@@ -30,10 +29,6 @@ namespace FileTransfer
 		public Task SetFileListAsync(string connectionId, string[] list) { return SetExtensionsAsync(connectionId, list); }
 		/// <summary>Whether the server is active (the sync twin's IsTransportReady).</summary>
 		public bool IsTransportReady() { return GetIsActive() || IsListening(); }
-		/// <summary>Whether old listing dates show the year (UnixStyleDateFormat).</summary>
-		public bool _lld() { return GetUnixStyleDateFormat(); }
-		/// <summary>The server's line ending, for the "newline" extension.</summary>
-		public string _Std() { return GetServerEol(); }
 		public new string GetLineTerminator() { return GetServerEol(); }
 	}
 }

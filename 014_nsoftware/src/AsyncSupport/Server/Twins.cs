@@ -19,13 +19,10 @@ namespace AeadCiphers
 
 	partial class DateFormatter
 	{
-		public static string _FLe(System.DateTime value, string format) { return Format(value, format); }
 	}
 
 	static partial class FileTimeConverter
 	{
-		/// <summary>DateTime ticks for milliseconds since 1970.</summary>
-		public static long _gre(long millis) { return ToTicks(millis); }
 	}
 }
 
@@ -33,7 +30,6 @@ namespace CertificateModel
 {
 	partial class FilePath
 	{
-		public string _RnD() { return GetCanonicalPath(); }
 	}
 }
 

@@ -35,10 +35,10 @@ namespace FileTransfer
 		{
 			AlgorithmList values = new AlgorithmList();
 			Packet reader = new Packet(Data);
-			int length = reader._ncB();
+			int length = reader.ReadUInt16();
 			for (int i = 0; i + 1 < length; i += 2)
 			{
-				values.Add(reader._ncB());
+				values.Add(reader.ReadUInt16());
 			}
 			return values;
 		}
@@ -51,11 +51,11 @@ namespace FileTransfer
 		{
 			List<KeyShareEntry> shares = new List<KeyShareEntry>();
 			Packet reader = new Packet(Data);
-			int end = reader._ncB() + 2;
+			int end = reader.ReadUInt16() + 2;
 			while (reader.GetPosition() + 4 <= end)
 			{
-				int group = reader._ncB();
-				shares.Add(new KeyShareEntry(group, reader._1bD(reader._ncB())));
+				int group = reader.ReadUInt16();
+				shares.Add(new KeyShareEntry(group, reader.ReadRaw(reader.ReadUInt16())));
 			}
 			return shares;
 		}
@@ -67,7 +67,6 @@ namespace FileTransfer
 		private readonly List<TlsExtension> items = new List<TlsExtension>();
 
 		public void Add(TlsExtension extension) { items.Add(extension); }
-		public void _9sD(TlsExtension extension) { Add(extension); }
 
 		public bool Contains(int type) { return Get(type) != null; }
 
@@ -86,14 +85,14 @@ namespace FileTransfer
 			Packet body = new Packet();
 			foreach (TlsExtension extension in items)
 			{
-				body._dwd(extension.Type);
-				body._dwd(extension.Data.Length);
-				body._cuC(extension.Data);
+				body.WriteUInt16(extension.Type);
+				body.WriteUInt16(extension.Data.Length);
+				body.WriteBytes(extension.Data);
 			}
 			Packet result = new Packet();
-			result._dwd(body._bPB());
-			result._cuC(body._r6D());
-			return result._r6D();
+			result.WriteUInt16(body.GetLength());
+			result.WriteBytes(body.ToArray());
+			return result.ToArray();
 		}
 	}
 
@@ -110,33 +109,31 @@ namespace FileTransfer
 		public ExtensionList extensions = new ExtensionList();
 
 		public byte[] RawBytes { get { return rawData; } }
-		public int _dLE { get { return clientVersion; } }
 
 		/// <summary>Reads the body from data at offset[0] and leaves offset[0] just past it.</summary>
 		public void Parse(byte[] data, int[] offset)
 		{
 			Packet reader = new Packet(data);
 			reader.SetPosition(offset[0]);
-			clientVersion = reader._ncB();
-			random = reader._1bD(32);
-			sessionId = reader._1bD(reader._V2D());
-			cipherSuites = new int[reader._ncB() / 2];
+			clientVersion = reader.ReadUInt16();
+			random = reader.ReadRaw(32);
+			sessionId = reader.ReadRaw(reader._V2D());
+			cipherSuites = new int[reader.ReadUInt16() / 2];
 			for (int i = 0; i < cipherSuites.Length; i++)
 			{
-				cipherSuites[i] = reader._ncB();
+				cipherSuites[i] = reader.ReadUInt16();
 			}
-			compressionMethods = reader._1bD(reader._V2D());
+			compressionMethods = reader.ReadRaw(reader._V2D());
 			int extensionsLength = reader.ReadOptionalLength();
 			int end = reader.GetPosition() + extensionsLength;
 			while (reader.GetPosition() + 4 <= end)
 			{
-				int type = reader._ncB();
-				extensions.Add(new TlsExtension(type, reader._1bD(reader._ncB())));
+				int type = reader.ReadUInt16();
+				extensions.Add(new TlsExtension(type, reader.ReadRaw(reader.ReadUInt16())));
 			}
 			offset[0] = reader.GetPosition();
 		}
 
-		public void _uPc(byte[] data, int[] offset) { Parse(data, offset); }
 
 		/// <summary>The versions of the supported_versions extension, or the legacy version alone without it.</summary>
 		public int[] GetSupportedVersions()

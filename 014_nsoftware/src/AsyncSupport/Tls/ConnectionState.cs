@@ -37,7 +37,6 @@ namespace FileTransfer
 			sequence = 0;
 		}
 
-		public void _Obc() { Activate(); }
 
 		/// <summary>
 		/// A whole record (5-byte header and fragment) of the content. Sealed, a TLS 1.3 record hides
@@ -260,8 +259,6 @@ namespace FileTransfer
 		public byte[] ClientServerRandom { get { return AeadCiphers.BufferHelper.Concat(_UOC, ServerRandom); } }
 		/// <summary>server_random + client_random, the seed of the key block.</summary>
 		public byte[] ServerClientRandom { get { return AeadCiphers.BufferHelper.Concat(ServerRandom, _UOC); } }
-		/// <summary>The master secret the key block is expanded from.</summary>
-		public byte[] _TtF { get { return _YVC; } }
 
 		/// <summary>Whether the TLS 1.3 handshake applies to the version.</summary>
 		public static bool IsSupportedVersion(short version) { return version >= 772; }

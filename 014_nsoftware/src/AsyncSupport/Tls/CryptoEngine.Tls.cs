@@ -3,8 +3,6 @@ namespace AeadCiphers
 	/// <summary>The TLS handshake's names for members of CryptoEngine and BufferHelper.</summary>
 	partial class CryptoEngine
 	{
-		/// <summary>The hash (by name, "SHA256") of data.</summary>
-		public static byte[] _7pd(string hashName, byte[] data) { return ComputeHash(hashName, data); }
 	}
 
 	static partial class BufferHelper

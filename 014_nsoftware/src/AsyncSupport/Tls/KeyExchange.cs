@@ -26,9 +26,7 @@ namespace FileTransfer
 		private bool padSecret;
 
 		public static ExtensionSet CreateFiniteField() { return new ExtensionSet(); }
-		public static ExtensionSet _aaF() { return CreateFiniteField(); }
 		public static ExtensionSet CreateNamedCurve() { return new HandshakeTranscript(); }
-		public static ExtensionSet _4yc() { return CreateNamedCurve(); }
 		public static ExtensionSet CreateEcdh() { return new EcdhKeyShare(); }
 		public static ExtensionSet CreatePq() { return new PqKeyShare(); }
 
@@ -157,7 +155,6 @@ namespace FileTransfer
 			this.group = group;
 		}
 
-		public void _nvc(int group, bool isTls13) { SetCurve(group, isTls13); }
 
 		/// <summary>The group (named curve number).</summary>
 		public int _ut() { return group; }
@@ -179,7 +176,6 @@ namespace FileTransfer
 			Buffer.BlockCopy(parameters.Q.Y, 0, publicKey, 1 + parameters.Q.X.Length, parameters.Q.Y.Length);
 		}
 
-		public void _skC() { GenerateKeyPair(); }
 
 		public override void Initialize(bool isClient, int group, bool generate)
 		{

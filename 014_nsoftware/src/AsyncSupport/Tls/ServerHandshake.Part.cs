@@ -142,11 +142,6 @@ namespace FileTransfer
 		private string supportedGroups { get { return peerIds; } }
 		private byte[] clientVerifyData { get { return _vEf; } set { _vEf = value; } }
 		private ClientHelloMessage clientHelloMessage { get { return currentClientHello; } }
-		private bool _cvE { get { return earlyDataAccepted; } }
-		private bool _JMd { get { return verboseLogging; } }
-		private string _s3c { get { return cipherSuiteOptions; } }
-		private bool _LWB { get { return cipherSuiteFlags; } }
-		private bool _0ND { get { return cipherSuiteFilter; } }
 
 		/// <summary>The settings a TLS connection has on or off.</summary>
 		internal class TlsFeatures
@@ -237,7 +232,7 @@ namespace FileTransfer
 					result._YuF(signature + 1);
 				}
 			}
-			return result._r6D();
+			return result.ToArray();
 		}
 
 		// ---- logging ----
@@ -250,7 +245,6 @@ namespace FileTransfer
 			}
 		}
 
-		private Task _mzf(string message) { return LogAsync(message); }
 
 		private async Task DebugLogAsync(string message)
 		{
@@ -268,7 +262,6 @@ namespace FileTransfer
 			}
 		}
 
-		private Task _DXD(string label, byte[] data) { return LogBytesAsync(label, data); }
 		private Task DumpAsync(string label, byte[] data) { return LogBytesAsync(label, data); }
 
 		/// <summary>Appends a secret to the key log file as "LABEL client_random secret" in hex.</summary>
@@ -300,26 +293,25 @@ namespace FileTransfer
 			Packet message = new Packet();
 			message._YuF(type);
 			message._YuF(0);
-			message._dwd(0);
+			message.WriteUInt16(0);
 			return message;
 		}
 
 		/// <summary>Fills in the 3-byte length of a message made by NewHandshakeMessage.</summary>
 		private void SetMessageLength(Packet message)
 		{
-			int length = message._bPB() - 4;
+			int length = message.GetLength() - 4;
 			byte[] buffer = message.GetBuffer();
 			buffer[1] = (byte)(length >> 16);
 			buffer[2] = (byte)(length >> 8);
 			buffer[3] = (byte)length;
 		}
 
-		private Task _P1(Packet message) { return SendHandshakeRecordAsync(message); }
 
 		/// <summary>Seals the message as one record of the content type through the write state and sends it.</summary>
 		private async Task SendSealedRecordAsync(int contentType, short version, Packet message)
 		{
-			byte[] data = message._r6D();
+			byte[] data = message.ToArray();
 			RecordState state = torrent != null ? torrent._wif : new RecordState();
 			byte[] record = state.SealRecord(contentType, version == 0 ? (short)0x0301 : version, data, 0, data.Length);
 			await SendRecordAsync(record, 0, record.Length).ConfigureAwait(false);
@@ -328,7 +320,7 @@ namespace FileTransfer
 		/// <summary>Sends the bytes of the packet to the transport.</summary>
 		private async Task WriteToTransportAsync(Packet packet)
 		{
-			byte[] data = packet._r6D();
+			byte[] data = packet.ToArray();
 			await stream.WriteChunkAsync(data, 0, data.Length, timeout, 0).ConfigureAwait(false);
 		}
 
@@ -381,9 +373,7 @@ namespace FileTransfer
 			return _CfE(10, "Unexpected " + messageName + " message.");
 		}
 
-		private Task<short> _AvA(ClientHelloMessage clientHello, bool excludeTls13) { return NegotiateVersionAsync(clientHello, excludeTls13); }
 		private Task<short> ReadClientHelloAsync(ClientHelloMessage clientHello, bool excludeTls13) { return NegotiateVersionAsync(clientHello, excludeTls13); }
-		private Task<byte[]> _Wtd(ConnectionState context, byte[] payload, bool isServer) { return CalculateVerifyDataAsync(context, payload, isServer); }
 		private Task SendHandshakeAsync(ConnectionState session, int cipherSuite, int namedGroup) { return SendHelloRetryRequestAsync(session, cipherSuite, namedGroup); }
 
 		/// <summary>The message of a record (its 5-byte and 4-byte headers read) on the path before TLS 1.3: a ClientHello is answered, any other type is unexpected here.</summary>
@@ -403,11 +393,11 @@ namespace FileTransfer
 		/// </summary>
 		private static int ReadList(Packet reader, int lengthSize, int itemSize, AlgorithmList values)
 		{
-			int length = lengthSize == 1 ? reader._V2D() : reader._ncB();
+			int length = lengthSize == 1 ? reader._V2D() : reader.ReadUInt16();
 			int read = 0;
 			while (read + itemSize <= length)
 			{
-				values.Add(itemSize == 1 ? reader._V2D() : reader._ncB());
+				values.Add(itemSize == 1 ? reader._V2D() : reader.ReadUInt16());
 				read += itemSize;
 			}
 			return lengthSize + read;
@@ -423,10 +413,10 @@ namespace FileTransfer
 			int read = 0;
 			while (reader.GetRemaining() >= typeSize + lengthSize)
 			{
-				int type = typeSize == 1 ? reader._V2D() : reader._ncB();
-				int length = lengthSize == 1 ? reader._V2D() : reader._ncB();
+				int type = typeSize == 1 ? reader._V2D() : reader.ReadUInt16();
+				int length = lengthSize == 1 ? reader._V2D() : reader.ReadUInt16();
 				types.Add(type);
-				bodies.Add(reader._1bD(length));
+				bodies.Add(reader.ReadRaw(length));
 				read += typeSize + lengthSize + length;
 			}
 			return read;
@@ -469,17 +459,17 @@ namespace FileTransfer
 		{
 			indexOut[0] = -1;
 			Packet reader = new Packet(pskData);
-			int identitiesEnd = reader._ncB() + 2;
+			int identitiesEnd = reader.ReadUInt16() + 2;
 			List<byte[]> identities = new List<byte[]>();
 			while (reader.GetPosition() + 2 <= identitiesEnd)
 			{
-				identities.Add(reader._1bD(reader._ncB()));
-				reader._1bD(4);
+				identities.Add(reader.ReadRaw(reader.ReadUInt16()));
+				reader.ReadRaw(4);
 			}
-			reader._ncB();
+			reader.ReadUInt16();
 			for (int i = 0; i < identities.Count; i++)
 			{
-				byte[] binder = reader._1bD(reader._V2D());
+				byte[] binder = reader.ReadRaw(reader._V2D());
 				SessionTicket ticket;
 				if (!tickets.TryGetValue(Convert.ToHexString(identities[i]), out ticket))
 				{
@@ -526,7 +516,7 @@ namespace FileTransfer
 		{
 			torrent.PreMasterSecret = preMasterSecret;
 			torrent.extendedMasterSecret = encryptionRequested;
-			torrent.sessionHash = torrent._nIE(packetBuffer._r6D());
+			torrent.sessionHash = torrent._nIE(packetBuffer.ToArray());
 			ApplyConfig(torrent);
 			return Task.CompletedTask;
 		}
@@ -585,7 +575,7 @@ namespace FileTransfer
 		/// <summary>The "hash-signature" name of the certificate key's signature with the hash.</summary>
 		private string SignatureAlgorithmName(CertificateHandle signer, string hashName, bool isClient)
 		{
-			string signature = signer._FCc() == 3 ? "ecdsa" : signer._FCc() == 2 ? "dsa" : "rsa";
+			string signature = signer.GetKeyType() == 3 ? "ecdsa" : signer.GetKeyType() == 2 ? "dsa" : "rsa";
 			return hashName.ToLowerInvariant() + "-" + signature;
 		}
 
@@ -633,36 +623,36 @@ namespace FileTransfer
 			foreach (byte[] der in CertificateChain())
 			{
 				list._YuF(der.Length >> 16);
-				list._dwd(der.Length & 0xFFFF);
-				list._cuC(der);
+				list.WriteUInt16(der.Length & 0xFFFF);
+				list.WriteBytes(der);
 				if (tls13)
 				{
-					list._dwd(0);
+					list.WriteUInt16(0);
 				}
 			}
-			message._YuF(list._bPB() >> 16);
-			message._dwd(list._bPB() & 0xFFFF);
-			message._cuC(list._r6D());
-			await _P1(message).ConfigureAwait(false);
-			await _mzf("Certificate message sent").ConfigureAwait(false);
+			message._YuF(list.GetLength() >> 16);
+			message.WriteUInt16(list.GetLength() & 0xFFFF);
+			message.WriteBytes(list.ToArray());
+			await SendHandshakeRecordAsync(message).ConfigureAwait(false);
+			await LogAsync("Certificate message sent").ConfigureAwait(false);
 		}
 
 		/// <summary>TLS 1.3 CertificateVerify: the agreed scheme's signature over the transcript hash (RFC 8446 section 4.4.3).</summary>
 		private async Task SendCertificateVerifyAsync()
 		{
 			byte[] context = Encoding.ASCII.GetBytes("TLS 1.3, server CertificateVerify");
-			byte[] hash = torrent._nIE(packetBuffer._r6D());
+			byte[] hash = torrent._nIE(packetBuffer.ToArray());
 			byte[] content = new byte[64 + context.Length + 1 + hash.Length];
 			Array.Fill(content, (byte)0x20, 0, 64);
 			Buffer.BlockCopy(context, 0, content, 64, context.Length);
 			Buffer.BlockCopy(hash, 0, content, 65 + context.Length, hash.Length);
 			byte[] signature = SignWithScheme(torrent.ourSignatureScheme, content);
 			Packet message = NewHandshakeMessage(15);
-			message._dwd(torrent.ourSignatureScheme);
-			message._dwd(signature.Length);
-			message._cuC(signature);
-			await _P1(message).ConfigureAwait(false);
-			await _mzf("CertificateVerify message sent").ConfigureAwait(false);
+			message.WriteUInt16(torrent.ourSignatureScheme);
+			message.WriteUInt16(signature.Length);
+			message.WriteBytes(signature);
+			await SendHandshakeRecordAsync(message).ConfigureAwait(false);
+			await LogAsync("CertificateVerify message sent").ConfigureAwait(false);
 		}
 
 		private async Task SendChangeCipherSpecAsync()
@@ -686,21 +676,21 @@ namespace FileTransfer
 			Packet extensions = new Packet();
 			if (isTls13)
 			{
-				hello._dwd(771);
+				hello.WriteUInt16(771);
 				byte[] share = torrent._45.GetPublicKey();
-				extensions._dwd(43);
-				extensions._dwd(2);
-				extensions._dwd(772);
-				extensions._dwd(51);
-				extensions._dwd(share.Length + 4);
-				extensions._dwd(torrent._45.GetGroup());
-				extensions._dwd(share.Length);
-				extensions._cuC(share);
+				extensions.WriteUInt16(43);
+				extensions.WriteUInt16(2);
+				extensions.WriteUInt16(772);
+				extensions.WriteUInt16(51);
+				extensions.WriteUInt16(share.Length + 4);
+				extensions.WriteUInt16(torrent._45.GetGroup());
+				extensions.WriteUInt16(share.Length);
+				extensions.WriteBytes(share);
 				if (pskAccepted)
 				{
-					extensions._dwd(41);
-					extensions._dwd(2);
-					extensions._dwd(pskIndex);
+					extensions.WriteUInt16(41);
+					extensions.WriteUInt16(2);
+					extensions.WriteUInt16(pskIndex);
 				}
 			}
 			else
@@ -708,32 +698,32 @@ namespace FileTransfer
 				hello._2Lf(torrent._RCE);
 				if (usePriority)
 				{
-					extensions._dwd(65281);
-					extensions._dwd(priorityBlock.Length + 1);
+					extensions.WriteUInt16(65281);
+					extensions.WriteUInt16(priorityBlock.Length + 1);
 					extensions._YuF(priorityBlock.Length);
-					extensions._cuC(priorityBlock);
+					extensions.WriteBytes(priorityBlock);
 				}
 				if (encryptionRequested)
 				{
-					extensions._cuC(new byte[] { 0, 23, 0, 0 });
+					extensions.WriteBytes(new byte[] { 0, 23, 0, 0 });
 				}
 				if (suite.IsEcdhKeyExchange())
 				{
-					extensions._cuC(new byte[] { 0, 11, 0, 2, 1, 0 });
+					extensions.WriteBytes(new byte[] { 0, 11, 0, 2, 1, 0 });
 				}
 			}
-			hello._cuC(torrent.ServerRandom);
+			hello.WriteBytes(torrent.ServerRandom);
 			hello._YuF(torrent._ePB.Length);
-			hello._cuC(torrent._ePB);
-			hello._dwd(suite.GetId());
+			hello.WriteBytes(torrent._ePB);
+			hello.WriteUInt16(suite.GetId());
 			hello._YuF(torrent._wif.GetCompression());
-			if (extensions._bPB() > 0)
+			if (extensions.GetLength() > 0)
 			{
-				hello._dwd(extensions._bPB());
-				hello._cuC(extensions._r6D());
+				hello.WriteUInt16(extensions.GetLength());
+				hello.WriteBytes(extensions.ToArray());
 			}
-			await _P1(hello).ConfigureAwait(false);
-			await _mzf("ServerHello message sent").ConfigureAwait(false);
+			await SendHandshakeRecordAsync(hello).ConfigureAwait(false);
+			await LogAsync("ServerHello message sent").ConfigureAwait(false);
 
 			if (isTls13)
 			{
@@ -754,10 +744,10 @@ namespace FileTransfer
 			if (cachedSession != null)
 			{
 				torrent._YVC = cachedSession.GetEncodedData();
-				torrent.ComputeKeyBlock(torrent._TtF, torrent.ServerClientRandom);
+				torrent.ComputeKeyBlock(torrent._YVC, torrent.ServerClientRandom);
 				torrent.AssignKeyBlock(torrent.ClientServerRandom, torrent.ServerClientRandom);
 				await SendChangeCipherSpecAsync().ConfigureAwait(false);
-				torrent._wif._Obc();
+				torrent._wif.Activate();
 				await SendFinishedAsync(torrent).ConfigureAwait(false);
 				return;
 			}
@@ -774,8 +764,8 @@ namespace FileTransfer
 			{
 				await SendEcdhServerKeyExchangeAsync().ConfigureAwait(false);
 			}
-			await _P1(NewHandshakeMessage(14)).ConfigureAwait(false);
-			await _mzf("ServerHelloDone message sent").ConfigureAwait(false);
+			await SendHandshakeRecordAsync(NewHandshakeMessage(14)).ConfigureAwait(false);
+			await LogAsync("ServerHelloDone message sent").ConfigureAwait(false);
 		}
 
 		// ---- ICancellationProvider and ISshSession ----

@@ -12,18 +12,14 @@ namespace AeadCiphers
 	{
 		/// <summary>HKDF-Expand-Label with the "tls13 " label prefix.</summary>
 		public const int Tls13Mode = 1;
-		public static int _lyB { get { return Tls13Mode; } }
 
 		public static readonly byte[] DerivedLabel = Encoding.ASCII.GetBytes("derived");
 		public static readonly byte[] ClientEarlyTrafficLabel = Encoding.ASCII.GetBytes("c e traffic");
 		public static readonly byte[] ClientHandshakeTrafficLabel = Encoding.ASCII.GetBytes("c hs traffic");
 		public static readonly byte[] ServerHandshakeTrafficLabel = Encoding.ASCII.GetBytes("s hs traffic");
 		public static readonly byte[] FinishedLabel = Encoding.ASCII.GetBytes("finished");
-		public static byte[] _weC { get { return FinishedLabel; } }
 		public static readonly byte[] ResumptionBinderLabel = Encoding.ASCII.GetBytes("res binder");
-		public static byte[] _FPb { get { return ResumptionBinderLabel; } }
 		public static readonly byte[] ResumptionLabel = Encoding.ASCII.GetBytes("resumption");
-		public static byte[] _z8e { get { return ResumptionLabel; } }
 
 		/// <summary>The last 8 bytes of a TLS 1.3 server's random when it agrees to TLS 1.2.</summary>
 		public static readonly byte[] Tls12DowngradeMarker = { 0x44, 0x4F, 0x57, 0x4E, 0x47, 0x52, 0x44, 0x01 };
@@ -60,7 +56,6 @@ namespace AeadCiphers
 			return name != null && groups.TryGetValue(name.Trim().ToLowerInvariant(), out id) ? id : 0;
 		}
 
-		public static int _RMD(string name) { return GetGroupId(name); }
 
 		/// <summary>A named group's name, or its number as text.</summary>
 		public static string GroupName(int id)
@@ -72,7 +67,6 @@ namespace AeadCiphers
 			return id.ToString();
 		}
 
-		public static string _mcd(int id) { return GroupName(id); }
 
 		/// <summary>A signature scheme's number by its name (any case), or 0.</summary>
 		public static int GetSignatureSchemeId(string name)
@@ -91,6 +85,5 @@ namespace AeadCiphers
 			return id.ToString();
 		}
 
-		public static string _nOA(int id) { return SignatureSchemeName(id); }
 	}
 }

@@ -117,9 +117,7 @@ namespace FileTransfer
 		public int GetHashId() { return hashId; }
 		public int _Cw() { return hashId; }
 		public string GetHashName() { return HashName(hashId); }
-		public string _JLC() { return GetHashName(); }
 		public int HashLength() { return HashLength(hashId); }
-		public int _Zed() { return HashLength(); }
 
 		public int GetCipher() { return cipher; }
 		public int KeyLength() { return keyLength; }
@@ -180,7 +178,6 @@ namespace FileTransfer
 			}
 		}
 
-		public static string _joD(int hashId) { return HashName(hashId); }
 
 		public static int HashLength(int hashId)
 		{
@@ -208,7 +205,6 @@ namespace FileTransfer
 			return HKDF.Extract(ToHashAlgorithm(hashId), inputKey, salt);
 		}
 
-		public static byte[] _rEc(int hashId, byte[] salt, byte[] inputKey) { return Extract(hashId, salt, inputKey); }
 
 		/// <summary>
 		/// HKDF-Expand-Label: expands secret to length bytes over the HkdfLabel structure (length,
@@ -218,16 +214,15 @@ namespace FileTransfer
 		{
 			byte[] prefix = Encoding.ASCII.GetBytes(mode == TlsKeyConstants.Tls13Mode ? "tls13 " : "");
 			Packet info = new Packet();
-			info._dwd(length);
+			info.WriteUInt16(length);
 			info._YuF(prefix.Length + label.Length);
-			info._cuC(prefix);
-			info._cuC(label);
+			info.WriteBytes(prefix);
+			info.WriteBytes(label);
 			info._YuF(context.Length);
-			info._cuC(context);
-			return HKDF.Expand(ToHashAlgorithm(hashId), secret, length, info._r6D());
+			info.WriteBytes(context);
+			return HKDF.Expand(ToHashAlgorithm(hashId), secret, length, info.ToArray());
 		}
 
-		public static byte[] _2Ve(int hashId, byte[] secret, byte[] label, byte[] context, int length, int mode) { return ExpandLabel(hashId, secret, label, context, length, mode); }
 
 		/// <summary>Derive-Secret: ExpandLabel to the hash's length over a transcript hash.</summary>
 		public static byte[] DeriveSecret(int hashId, byte[] secret, byte[] label, byte[] transcriptHash, int mode)
@@ -235,7 +230,6 @@ namespace FileTransfer
 			return ExpandLabel(hashId, secret, label, transcriptHash, HashLength(hashId), mode);
 		}
 
-		public static byte[] _b8e(int hashId, byte[] secret, byte[] label, byte[] transcriptHash, int mode) { return DeriveSecret(hashId, secret, label, transcriptHash, mode); }
 
 		/// <summary>The numbers of every suite this library offers, TLS 1.3 first.</summary>
 		public static int[] AllSuiteIds()
@@ -261,7 +255,6 @@ namespace FileTransfer
 			return suite != null ? suite.name : "Unknown(0x" + id.ToString("X4") + ")";
 		}
 
-		public static string _mff(int id) { return CipherSuiteName(id); }
 
 		/// <summary>Whether any of the suites agrees its key over a named group (ECDHE, ECDH or TLS 1.3).</summary>
 		public static bool AnyUsesNamedGroup(int[] ids)
@@ -313,7 +306,7 @@ namespace FileTransfer
 					if (id != 0) enabled.Add(Find(id));
 				}
 			}
-			int keyType = certificate != null ? certificate._FCc() : 0;
+			int keyType = certificate != null ? certificate.GetKeyType() : 0;
 			List<int> offeredIds = new List<int>(offered);
 			IEnumerable<int> order = offered;
 			if (preferServerOrder)
@@ -336,10 +329,6 @@ namespace FileTransfer
 			return null;
 		}
 
-		public static TlsKeyDerivation _Ifb(int[] offered, CertificateHandle certificate, AlgorithmList groups, string enabledSuites, bool preferServerOrder, bool fipsOnly, bool tls13, short version)
-		{
-			return SelectCipherSuite(offered, certificate, groups, enabledSuites, preferServerOrder, fipsOnly, tls13, version);
-		}
 
 		/// <summary>Key types of CertificateHandle._FCc: 1 RSA, 2 DSA, 3 EC.</summary>
 		private bool SuitsKey(int keyType)

@@ -35,7 +35,7 @@ namespace nsoftware.async.RaldaRix{
     /// </summary>
     public string HostKey {
       get {
-        return TextConverter._kHF(HostKeyB, Charset);
+        return TextConverter.BytesToString(HostKeyB, Charset);
       }
     }
     public string Fingerprint {

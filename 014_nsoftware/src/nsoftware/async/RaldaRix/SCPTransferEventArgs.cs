@@ -66,7 +66,7 @@ namespace nsoftware.async.RaldaRix{
     /// </summary>
     public string Text {
       get {
-        return TextConverter._kHF(TextB, Charset);
+        return TextConverter.BytesToString(TextB, Charset);
       }
     }
   }
