@@ -50,7 +50,7 @@ namespace AeadCiphers
         /// </summary>
         public override void GenerateKey()
         {
-            SetKey(RandomGenerator._fUE(KeySizeValue / 8));
+            SetKey(RandomGenerator.GetBytes(KeySizeValue / 8));
         }
 
 
@@ -59,7 +59,7 @@ namespace AeadCiphers
         /// </summary>
         public override void GenerateIV()
         {
-            _MoE(RandomGenerator._fUE(BlockSizeValue / 8));
+            SetIV(RandomGenerator.GetBytes(BlockSizeValue / 8));
         }
 
         /// <summary>

@@ -34,11 +34,11 @@ namespace AeadCiphers
 				throw new EngineException(447, "No more data.");
 
 			AlgorithmIdentifier2 protection = new AlgorithmIdentifier2();
-			protection._5k(der.GetChild(0).GetChild(0).GetEncoded());
+			protection.DecodeExact(der.GetChild(0).GetChild(0).GetEncoded());
 
 			// Only PBES2 protection is accepted for the store content; any other scheme stops
 			// loading here.
-			if (!protection._NaD._qCC.Equals("1.2.840.113549.1.5.13"))
+			if (!protection.Algorithm._qCC.Equals("1.2.840.113549.1.5.13"))
 				throw new EngineException("BCFKS KeyStore cannot recognize protection algorithm.");
 
 			der.GetChild(0).GetChild(1).ParseChildren();
@@ -51,13 +51,13 @@ namespace AeadCiphers
 				throw new EngineException(447, "No more data.");
 
 			AlgorithmIdentifier2 macAlgorithm = new AlgorithmIdentifier2();
-			macAlgorithm._5k(der.GetChild(1).GetChild(0).GetEncoded());
-			string macOid = macAlgorithm._NaD._qCC;
+			macAlgorithm.DecodeExact(der.GetChild(1).GetChild(0).GetEncoded());
+			string macOid = macAlgorithm.Algorithm._qCC;
 
 			// The variable is reused: from here it holds the key derivation identifier, while the
 			// MAC algorithm survives only as macOid.
 			macAlgorithm = new AlgorithmIdentifier2();
-			macAlgorithm._5k(der.GetChild(1).GetChild(1).GetEncoded());
+			macAlgorithm.DecodeExact(der.GetChild(1).GetChild(1).GetEncoded());
 
 			der.GetChild(1).GetChild(2).ParseChildren();
 			byte[] storedMac = der.GetChild(1).GetChild(2).ReadValue();
@@ -71,7 +71,7 @@ namespace AeadCiphers
 
 			// The purpose label is mixed into the derived key, so each label yields a different
 			// key from the same password.
-			byte[] decrypted = Decrypt(encryptedContent, "STORE_ENCRYPTION", protection._3aF);
+			byte[] decrypted = Decrypt(encryptedContent, "STORE_ENCRYPTION", protection.Parameters);
 
 			if (decrypted == null)
 				throw new EngineException("Decrypted failed.");
@@ -133,7 +133,7 @@ namespace AeadCiphers
 				for (int index = 0; index < der.GetChild(1).GetChildCount(); ++index)
 				{
 					CertificateParser parser = new CertificateParser();
-					parser._5k(der.GetChild(1).GetChild(index).GetEncoded());
+					parser.DecodeExact(der.GetChild(1).GetChild(index).GetEncoded());
 					CertificateChain.Add(parser);
 				}
 			}
@@ -153,38 +153,38 @@ namespace AeadCiphers
 		private void ReadSecretKey(DerEncoder entry)
 		{
 			AlgorithmIdentifier2 protection = new AlgorithmIdentifier2();
-			protection._5k(entry.GetChild(0).GetEncoded());
+			protection.DecodeExact(entry.GetChild(0).GetEncoded());
 
-			if (!protection._NaD._qCC.Equals("1.2.840.113549.1.5.13"))
+			if (!protection.Algorithm._qCC.Equals("1.2.840.113549.1.5.13"))
 				throw new EngineException("BCFKS KeyStore cannot recognize protection algorithm.");
 
 			byte[] bytes = entry.GetChild(1).ReadValue();
 
 			// The secret key is decrypted and parsed only to check its structure; nothing is kept.
-			DerEncoder der = new DerEncoder(Decrypt(bytes, "SECRET_KEY_ENCRYPTION", protection._3aF));
-			der._Ayb();
-			der.GetChild(0)._xob();
+			DerEncoder der = new DerEncoder(Decrypt(bytes, "SECRET_KEY_ENCRYPTION", protection.Parameters));
+			der.ParseChildren();
+			der.GetChild(0).ReadObjectIdentifier();
 			der.GetChild(1).ReadValue();
 		}
 
 		private void ReadPrivateKey(DerEncoder entry)
 		{
 			AlgorithmIdentifier2 protection = new AlgorithmIdentifier2();
-			protection._5k(entry.GetChild(0).GetEncoded());
+			protection.DecodeExact(entry.GetChild(0).GetEncoded());
 
-			if (!protection._NaD._qCC.Equals("1.2.840.113549.1.5.13"))
+			if (!protection.Algorithm._qCC.Equals("1.2.840.113549.1.5.13"))
 				throw new EngineException("BCFKS KeyStore cannot recognize protection algorithm.");
 
 			byte[] bytes = entry.GetChild(1).ReadValue();
 
-			byte[] decrypted = Decrypt(bytes, "PRIVATE_KEY_ENCRYPTION", protection._3aF);
+			byte[] decrypted = Decrypt(bytes, "PRIVATE_KEY_ENCRYPTION", protection.Parameters);
 
 			PrivateKeyInfo2 keyInfo = new PrivateKeyInfo2();
-			keyInfo._5k(decrypted);
+			keyInfo.DecodeExact(decrypted);
 
-			_keyAlgorithmName = keyInfo._I2D._NaD._qCC;
+			_keyAlgorithmName = keyInfo.AlgorithmId.Algorithm._qCC;
 			// The key is stored as PEM text with the "PRIVATE KEY" label, not as raw DER.
-			PrivateKeys.Add(BufferHelper._5Ib(BufferHelper._ttD(keyInfo._EiB(), "PRIVATE KEY")));
+			PrivateKeys.Add(BufferHelper._5Ib(BufferHelper._ttD(keyInfo.GetEncoding(), "PRIVATE KEY")));
 		}
 
 		// CalculateMac
@@ -196,13 +196,13 @@ namespace AeadCiphers
 			AlgorithmIdentifier2 prf = new AlgorithmIdentifier2();
 
 			// Only a PBKDF2 derivation is accepted for the MAC key.
-			if (!keyDerivation._NaD._qCC.Equals("1.2.840.113549.1.5.12"))
+			if (!keyDerivation.Algorithm._qCC.Equals("1.2.840.113549.1.5.12"))
 			{
 				throw new EngineException("BCFKS KeyStore: unrecognized MAC PBKD.");
 			}
 
-			DerEncoder der = new DerEncoder(keyDerivation._3aF.GetEncoding());
-			der._Ayb();
+			DerEncoder der = new DerEncoder(keyDerivation.Parameters.GetEncoding());
+			der.ParseChildren();
 			salt = der.GetChild(0).ReadValue();
 			iterations = der.GetChild(1).ReadInteger();
 
@@ -210,12 +210,12 @@ namespace AeadCiphers
 			// between iterations and PRF.
 			if (der.GetChildCount() == 3)
 			{
-				prf._5k(der.GetChild(2).GetEncoded());
+				prf.DecodeExact(der.GetChild(2).GetEncoded());
 			}
 			else if (der.GetChildCount() == 4)
 			{
 				keyLength = der.GetChild(2).ReadInteger();
-				prf._5k(der.GetChild(3).GetEncoded());
+				prf.DecodeExact(der.GetChild(3).GetEncoded());
 			}
 
 			try
@@ -226,7 +226,7 @@ namespace AeadCiphers
 					throw new EngineException("HMAC algorithm \"" + macOid + "\" is not supported.");
 				}
 
-				return CryptoEngine._oZC("HMACSHA512", DeriveKey("INTEGRITY_CHECK", salt, iterations, keyLength, prf._NaD._qCC), data);
+				return CryptoEngine.ComputeHmac("HMACSHA512", DeriveKey("INTEGRITY_CHECK", salt, iterations, keyLength, prf.Algorithm._qCC), data);
 			}
 			catch (Exception)
 			{
@@ -247,39 +247,39 @@ namespace AeadCiphers
 			int icvLength = 12;
 
 			DerEncoder der = new DerEncoder(parameters.GetEncoding());
-			der._Ayb();
+			der.ParseChildren();
 
-			if(der.GetChild(0).GetChild(0)._xob().Equals("1.2.840.113549.1.5.12"))
+			if(der.GetChild(0).GetChild(0).ReadObjectIdentifier().Equals("1.2.840.113549.1.5.12"))
 			{
 				salt = der.GetChild(0).GetChild(1).GetChild(0).ReadValue();
 				iterations = der.GetChild(0).GetChild(1).GetChild(1).ReadInteger();
 
 				if (der.GetChild(0).GetChild(1).GetChildCount() == 3)
 				{
-					prf._5k(der.GetChild(0).GetChild(1).GetChild(2).GetEncoded());
+					prf.DecodeExact(der.GetChild(0).GetChild(1).GetChild(2).GetEncoded());
 				}
 				else if (der.GetChild(0).GetChild(1).GetChildCount() == 4)
 				{
 					keyLength = der.GetChild(0).GetChild(1).GetChild(2).ReadInteger();
-					prf._5k(der.GetChild(0).GetChild(1).GetChild(3).GetEncoded());
+					prf.DecodeExact(der.GetChild(0).GetChild(1).GetChild(3).GetEncoded());
 				}
 			}
 
 			// Nonce and tag length are read only for AES-256-CCM; with any other cipher the nonce
 			// stays null.
-			if(der.GetChild(1).GetChild(0)._xob().Equals("2.16.840.1.101.3.4.1.47"))
+			if(der.GetChild(1).GetChild(0).ReadObjectIdentifier().Equals("2.16.840.1.101.3.4.1.47"))
 			{
 				nonce = der.GetChild(1).GetChild(1).GetChild(0).ReadValue();
 				icvLength = der.GetChild(1).GetChild(1).GetChild(1).ReadInteger();
 			}
-			byte[] key = DeriveKey(purpose, salt, iterations, keyLength, prf._NaD._qCC);
+			byte[] key = DeriveKey(purpose, salt, iterations, keyLength, prf.Algorithm._qCC);
 
 			try 
 			{
 				CryptoEngine cipher = new CryptoEngine();
-				cipher._kVf("aes-ccm", key, nonce, true, CipherMode.ECB, PaddingMode.None);
+				cipher.InitCipher("aes-ccm", key, nonce, true, CipherMode.ECB, PaddingMode.None);
 				cipher.SetAeadNonce(nonce, icvLength, new byte[0]);
-				return cipher._gPb(data, 0, data.Length, true);
+				return cipher.Transform(data, 0, data.Length, true);
 			}
 			catch (Exception)
 			{
@@ -303,7 +303,7 @@ namespace AeadCiphers
 			{
 				try
 				{
-					return CryptoEngine._MNF("HMACSHA512", destinationArray, salt, iterations, keyLength);
+					return CryptoEngine.DeriveKeyPbkdf2("HMACSHA512", destinationArray, salt, iterations, keyLength);
 				}
 				catch (Exception)
 				{
@@ -314,7 +314,7 @@ namespace AeadCiphers
 			{
 				try
 				{
-					return CryptoEngine._MNF("HMACSHA3_512", destinationArray, salt, iterations, keyLength);
+					return CryptoEngine.DeriveKeyPbkdf2("HMACSHA3_512", destinationArray, salt, iterations, keyLength);
 				}
 				catch (Exception)
 				{

@@ -69,7 +69,7 @@ namespace AeadCiphers
 			byte[] buffer = new byte[4];
 			for (int i = 0; i < count; i++)
 			{
-				RandomGenerator._HvD(buffer, 0, 4);
+				RandomGenerator.FillRandom(buffer, 0, 4);
 				value.Digits[i] = (uint)BufferHelper.ReadUInt32(buffer);
 			}
 			value.Length = count;

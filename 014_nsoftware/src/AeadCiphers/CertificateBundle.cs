@@ -232,35 +232,35 @@ namespace AeadCiphers {
 		/// </summary>
 		public bool HasRsaKey() {
 			if (GetSelectedKey() != null) {
-				return GetSelectedKey()._KaE();
+				return GetSelectedKey().IsRsa();
 			}
 			return false;
 		}
 
 		public bool HasDsaKey() {
 			if (GetSelectedKey() != null) {
-				return GetSelectedKey()._eGF();
+				return GetSelectedKey().IsDsa();
 			}
 			return false;
 		}
 
 		public bool HasEcdsaKey() {
 			if (GetSelectedKey() != null) {
-				return GetSelectedKey()._6Sd();
+				return GetSelectedKey().IsEc();
 			}
 			return false;
 		}
 
 		public bool HasEdDsaKey() {
 			if (GetSelectedKey() != null) {
-				return GetSelectedKey()._kbC();
+				return GetSelectedKey().IsEdwards();
 			}
 			return false;
 		}
 
 		public bool HasPrivateKey() {
 			if (GetSelectedKey() != null) {
-				return GetSelectedKey()._wDb();
+				return GetSelectedKey().HasPrivateKey();
 			}
 			return false;
 		}
@@ -358,7 +358,7 @@ namespace AeadCiphers {
 			selectedSubject = "";
 			rawData = EmptyBytes._jxF;
 			pemText = "";
-			storeInfo._eFC();
+			storeInfo.Clear();
 			selectedIndex = -1;
 		}
 
@@ -377,7 +377,7 @@ namespace AeadCiphers {
 			loadStatus = status[0];
 			if (isPem[0]) {
 				pemText = BufferHelper._1fB(data);
-				rawData = PkcsCertificates._ISF(pemText);
+				rawData = PkcsCertificates.DecodePem(pemText);
 			}
 			else {
 				rawData = data;
@@ -478,7 +478,7 @@ namespace AeadCiphers {
 		public bool PairKeysWithCertificates() {
 			IndexList paired = new IndexList();
 			for (int i = 0; i < entries.Count; i++) {
-				if (GetEntry(i).Key != null && GetEntry(i).Key._wDb()) {
+				if (GetEntry(i).Key != null && GetEntry(i).Key.HasPrivateKey()) {
 					KeyHandle publicKey = GetEntry(i).Key.GetPublicCopy();
 					for (int j = 0; j < entries.Count; j++) {
 						if (GetEntry(j).Certificate != null && GetEntry(j).Certificate.Certificate.HasSamePublicKey(publicKey)) {

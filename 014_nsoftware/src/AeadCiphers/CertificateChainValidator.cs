@@ -75,7 +75,7 @@ namespace AeadCiphers
     }
     private List<NativeCertificate> GetRootCertificates() {
       if ((rootCertificates == null) && (!BufferHelper._02A(rootFile))) {
-        rootCertificates = PkcsCertificates._WPE(rootFile);
+        rootCertificates = PkcsCertificates.LoadCertificatesFromFiles(rootFile);
         rootCertificates.AddRange(PkcsCertificates.GetTrustedRootCaList(useStore));
         RemoveExcluded(rootCertificates, excludedSubjects);
       }
@@ -87,7 +87,7 @@ namespace AeadCiphers
     }
     private List<NativeCertificate> GetIntermediateCertificates() {
       if ((intermediateCertificates == null) && (!BufferHelper._02A(intermediateFile))) {
-        intermediateCertificates = PkcsCertificates._WPE(intermediateFile);
+        intermediateCertificates = PkcsCertificates.LoadCertificatesFromFiles(intermediateFile);
         RemoveExcluded(intermediateCertificates, excludedSubjects);
       }
       return intermediateCertificates;
@@ -212,7 +212,7 @@ namespace AeadCiphers
       List<NativeCertificate> chain = new List<NativeCertificate>();
       NativeCertificate[] embedded = certificate.GetChainWithSelf();
       for (int i = 0; i < embedded.Length; i++) {
-        chain.Add(new NativeCertificate(embedded[i]._ACf()));
+        chain.Add(new NativeCertificate(embedded[i].GetEncoded()));
       }
       RemoveExcluded(chain, excludedSubjects);
       bool completed = false;
@@ -289,14 +289,14 @@ namespace AeadCiphers
         if (EmptyBytes._pNE() && nativeVerify) {
           int nativeFlags = 0;
           int nativeStatus = 0;
-          PkcsCertificates.CheckPlatformChain(chain[chain.Count - 1]._udD(), ref nativeFlags, ref nativeStatus);
+          PkcsCertificates.CheckPlatformChain(chain[chain.Count - 1].GetEncoded(), ref nativeFlags, ref nativeStatus);
           flags[0] = nativeFlags;
-        } else if (!EmptyBytes._pNE() && PkcsCertificates._5Ac()) {
+        } else if (!EmptyBytes._pNE() && PkcsCertificates.IsCfAvailable()) {
           byte[][] encoded = new byte[chain.Count][];
           for (int i = 0; i < chain.Count; i++) {
-            encoded[i] = chain[i]._ACf();
+            encoded[i] = chain[i].GetEncoded();
           }
-          int result = PkcsCertificates._3EE(encoded);
+          int result = PkcsCertificates.EvaluateClientTrust(encoded);
           flags[0] = ((result == 1) || (result == 4)) ? 0 : result;
         }
       }
@@ -383,7 +383,7 @@ namespace AeadCiphers
     }
     public bool CheckOcsp(List<NativeCertificate> chain, bool required, string date) {
       NativeCertificate certificate = chain[0];
-      if (certificate._ypf()) {
+      if (certificate.IsKeyOnly()) {
         return false;
       }
       if (certificate.GetOcspUrl().Length == 0) {
@@ -402,14 +402,14 @@ namespace AeadCiphers
     }
     //This method checks an OCSP responder.
     public void QueryOcsp(NativeCertificate certificate, NativeCertificate issuer, string date) {
-      if (certificate._ypf()) {
+      if (certificate.IsKeyOnly()) {
         return;
       }
       string url = certificate.GetOcspUrl();
       if (url.Length == 0) {
         throw new EngineException(280, "OCSP check failed: OCSP is not supported by the certificate.");
           }
-      string issuerName = PkcsCertificates.NormalizeDistinguishedName(certificate._Bvb());
+      string issuerName = PkcsCertificates.NormalizeDistinguishedName(certificate.GetIssuer());
       string issuerUrl = certificate.GetCaIssuersUrl();
       if ((issuer == null) && (issuerUrl.Length > 0)) {
         byte[] issuerData = Fetch(certificate, issuer, OcspIssuerKeyword, issuerUrl, null, null);
@@ -422,10 +422,10 @@ namespace AeadCiphers
       } catch (Exception) {
           throw new EngineException(280, "Failed to decode the issuer certificate");
         }
-        ObjectList entries = bundle._ojB();
+        ObjectList entries = bundle.GetAllCertificates();
         for (int i = 0; i < entries.Count; i++) {
-          NativeCertificate candidate = new NativeCertificate(((CertificateEntry2)entries[i])._4qf());
-          string subjectName = PkcsCertificates.NormalizeDistinguishedName(candidate._3pc());
+          NativeCertificate candidate = new NativeCertificate(((CertificateEntry2)entries[i]).GetEncoded());
+          string subjectName = PkcsCertificates.NormalizeDistinguishedName(candidate.GetSubject());
           if (issuerName.Equals(subjectName)) {
             issuer = candidate;
             break;
@@ -433,11 +433,11 @@ namespace AeadCiphers
         }
       }
       if (issuer == null) {
-        throw new EngineException(280, "Failed to find the issuer of the certificate: " + certificate._3pc());
+        throw new EngineException(280, "Failed to find the issuer of the certificate: " + certificate.GetSubject());
       }
       OcspRequest request = new OcspRequest();
-      request.SetIssuer(issuer._ACf());
-      request.SetCertificate(certificate._ACf());
+      request.SetIssuer(issuer.GetEncoded());
+      request.SetCertificate(certificate.GetEncoded());
       if (!BufferHelper._02A(proxyAddress)) {
         request.SetProxy(proxyAddress);
       }
@@ -514,7 +514,7 @@ namespace AeadCiphers
           if (issuer != null) {
             bool validSignature = false;
             try {
-              validSignature = PkcsCertificates.VerifyHashSignature(issuer, crl._gXD, crl._JoF, crl._U3e);
+              validSignature = PkcsCertificates.VerifyHashSignature(issuer, crl.Mac, crl.KeyIdentifier, crl.Attributes);
             } catch (Exception) {
             }
             if (!validSignature) {
@@ -522,17 +522,17 @@ namespace AeadCiphers
                 "Invalid signature over the CRL.");
             }
           }
-          byte[] serial = BufferHelper._p4C(certificate._Fsc());
-          for (int j = 0; j < crl._2rc.Count; j++) {
-            if (PkcsCertificates._ZAB((byte[])crl._2rc[j], serial)) {
+          byte[] serial = BufferHelper._p4C(certificate.GetSerialNumber());
+          for (int j = 0; j < crl.CertificateList.Count; j++) {
+            if (PkcsCertificates.AreEqualIntegers((byte[])crl.CertificateList[j], serial)) {
               if (!BufferHelper._02A(date)) {
                 DateTime validationTime = DateFormatter.Parse(date);
-                DateTime revocationTime = DateFormatter.ParseExact((string)crl._o3D[j], new string[] { "yyyyMMddHHmmss" }, true);
+                DateTime revocationTime = DateFormatter.ParseExact((string)crl.CertificateNames[j], new string[] { "yyyyMMddHHmmss" }, true);
                 if (revocationTime.CompareTo(validationTime) > 0) {
                   break;
                 }
               }
-              throw new EngineException(RevokedErrorCode, "The certificate was revoked. The revocation date is: " + crl._o3D[j]?.ToString());
+              throw new EngineException(RevokedErrorCode, "The certificate was revoked. The revocation date is: " + crl.CertificateNames[j]?.ToString());
             }
           }
           checkedCount++;
@@ -635,7 +635,7 @@ namespace AeadCiphers
               }
             }
             throw new EngineException(280,
-              "CRL/OCSP check failed for the certificate [" + current._3pc() + "]");
+              "CRL/OCSP check failed for the certificate [" + current.GetSubject() + "]");
           } else if (revocationMode == RevocationOcspThenCrl) {
             if (!hasCrl && !hasOcsp) {
               continue;
@@ -667,13 +667,13 @@ namespace AeadCiphers
               }
             }
             throw new EngineException(280,
-              "CRL/OCSP check failed for the certificate [" + current._3pc() + "]");
+              "CRL/OCSP check failed for the certificate [" + current.GetSubject() + "]");
           } else if (((revocationMode & 256) != 0) || 
             ((revocationMode & 512) != 0)) {
             if (!hasCrl) {
               if ((revocationMode & 512) != 0) {
                 throw new EngineException(280, 
-                  "CRL is not available for the certificate [" + current._3pc() + "]");
+                  "CRL is not available for the certificate [" + current.GetSubject() + "]");
               }
             } else {
               QueryCrl(current, issuer, validationDate, RevocationCrl);
@@ -684,7 +684,7 @@ namespace AeadCiphers
             if (!hasOcsp) {
               if ((revocationMode & 2048) != 0) {
                 throw new EngineException(280,
-                  "OCSP is not available for the certificate [" + current._3pc() + "]");
+                  "OCSP is not available for the certificate [" + current.GetSubject() + "]");
               }
             } else {
               QueryOcsp(current, issuer, validationDate);

@@ -12,21 +12,21 @@ namespace AeadCiphers
 		{
 			Structure = parser;
 			Certificate = new KeyHandle();
-			PkcsCertificates.LoadCertificateKey(Certificate, Structure._JxE._auF._9Lc);
+			PkcsCertificates.LoadCertificateKey(Certificate, Structure.Structure.TbsCertificate.SubjectPublicKeyInfo);
 		}
 
 		public CertificateEntry2(byte[] data)
 		{
 			Structure = new CertificateParser();
 			Certificate = new KeyHandle();
-			Structure._5k(data);
-			PkcsCertificates.LoadCertificateKey(Certificate, Structure._JxE._auF._9Lc);
+			Structure.DecodeExact(data);
+			PkcsCertificates.LoadCertificateKey(Certificate, Structure.Structure.TbsCertificate.SubjectPublicKeyInfo);
 		}
 
 		public byte[] GetEncoded()
 		{
 			if (Structure != null)
-				return Structure._AIf();
+				return Structure.GetEncoded();
 
 			// An entry without a structure encodes as an empty array.
 			return EmptyBytes._jxF;

@@ -28,15 +28,15 @@ namespace AeadCiphers
 			if (body.GetChild(position).GetTag() == 2)
 				Version = body.GetChild(position++).GetInteger(0);
 
-			Attributes._77d(new DerReader(body.GetChild(position++).GetEncoded()));
+			Attributes.Decode(new DerReader(body.GetChild(position++).GetEncoded()));
 
 			DistinguishedNameSequence issuer = new DistinguishedNameSequence();
-			issuer._5k(body.GetChild(position++).GetEncoded());
+			issuer.DecodeExact(body.GetChild(position++).GetEncoded());
 			// Stores the normalized issuer name despite the field name.
 			AlgorithmName = PkcsCertificates.NormalizeDistinguishedName(PkcsCertificates.ToBase64Text(issuer));
 
 			ValidityPeriod thisUpdate = new ValidityPeriod();
-			thisUpdate._5k(body.GetChild(position++).GetEncoded());
+			thisUpdate.DecodeExact(body.GetChild(position++).GetEncoded());
 			// Stores the thisUpdate time.
 			SubjectName = thisUpdate.GetFullDateString();
 
@@ -44,7 +44,7 @@ namespace AeadCiphers
 			if (position < body.GetChildCount() && body.GetChild(position).GetTag() == 23)
 			{
 				ValidityPeriod nextUpdate = new ValidityPeriod();
-				nextUpdate._5k(body.GetChild(position++).GetEncoded());
+				nextUpdate.DecodeExact(body.GetChild(position++).GetEncoded());
 				FriendlyName = nextUpdate.GetFullDateString();
 			}
 

@@ -289,7 +289,7 @@ namespace AeadCiphers
 				{
 					if(keyData != null && keyData.Length > 0)
 					{
-					   keyData = PkcsCertificates._LKd(keyData); 
+					   keyData = PkcsCertificates.ToDer(keyData); 
 					}
 					
 					// The final argument is true only for the PFX store types 2 and 3.
@@ -315,25 +315,25 @@ namespace AeadCiphers
 
 			byte[] encoded = nsoftware.Sys.Internal.Public.CertLib.GetDEREncoded(handle);
 
-			info._7Bb(encoded);
-			info._djc(nsoftware.Sys.Internal.Public.CertLib.GetEffectiveDate(handle));
-			info._ENB(nsoftware.Sys.Internal.Public.CertLib.GetExpirationDate(handle));
-			info._HXF(GetExtensions(handle));
-			info._cnC(nsoftware.Sys.Internal.Public.CertLib.GetIssuer(handle));
-			info._ESB(PkcsCertificates._IWC(nsoftware.Sys.Internal.Public.CertLib.GetIssuerAsn(handle), true));
-			info._Zx(nsoftware.Sys.Internal.Public.CertLib.GetPublicKeyAlgorithm(handle));
-			info._KmC(nsoftware.Sys.Internal.Public.CertLib.GetPublicKeyLength(handle));
-			info._dOB(nsoftware.Sys.Internal.Public.CertLib.GetSerialNumber(handle));
-			info._rhb(nsoftware.Sys.Internal.Public.CertLib.GetSignatureAlgorithm(handle));
-			info._SlB(nsoftware.Sys.Internal.Public.CertLib.GetSubject(handle));
-			info._cce(PkcsCertificates._IWC(nsoftware.Sys.Internal.Public.CertLib.GetSubjectAsn(handle), true));
+			info.SetEncoded(encoded);
+			info.SetEffectiveDate(nsoftware.Sys.Internal.Public.CertLib.GetEffectiveDate(handle));
+			info.SetExpirationDate(nsoftware.Sys.Internal.Public.CertLib.GetExpirationDate(handle));
+			info.SetExtensions(GetExtensions(handle));
+			info.SetIssuer(nsoftware.Sys.Internal.Public.CertLib.GetIssuer(handle));
+			info.SetIssuerX500(PkcsCertificates.BytesToText(nsoftware.Sys.Internal.Public.CertLib.GetIssuerAsn(handle), true));
+			info.SetKeyAlgorithm(nsoftware.Sys.Internal.Public.CertLib.GetPublicKeyAlgorithm(handle));
+			info.SetKeySize(nsoftware.Sys.Internal.Public.CertLib.GetPublicKeyLength(handle));
+			info.SetSerialNumber(nsoftware.Sys.Internal.Public.CertLib.GetSerialNumber(handle));
+			info.SetSignatureAlgorithm(nsoftware.Sys.Internal.Public.CertLib.GetSignatureAlgorithm(handle));
+			info.SetSubject(nsoftware.Sys.Internal.Public.CertLib.GetSubject(handle));
+			info.SetSubjectX500(PkcsCertificates.BytesToText(nsoftware.Sys.Internal.Public.CertLib.GetSubjectAsn(handle), true));
 			// The MD5, SHA-1 and SHA-256 fingerprints are all computed over the same DER bytes
 			// read above.
-			info._0Rb(PkcsCertificates._cgf("MD5", encoded));
-			info._QWb(PkcsCertificates._cgf("SHA1", encoded));
-			info._fUf(PkcsCertificates._cgf("SHA256", encoded));
-			info._VDF(nsoftware.Sys.Internal.Public.CertLib.GetVersion(handle));
-			info._H3B(nsoftware.Sys.Internal.Public.CertLib.GetFriendlyName(handle));
+			info.SetMd5Thumbprint(PkcsCertificates.HashHex("MD5", encoded));
+			info.SetSha1Thumbprint(PkcsCertificates.HashHex("SHA1", encoded));
+			info.SetSha256Thumbprint(PkcsCertificates.HashHex("SHA256", encoded));
+			info.SetVersion(nsoftware.Sys.Internal.Public.CertLib.GetVersion(handle));
+			info.SetFriendlyName(nsoftware.Sys.Internal.Public.CertLib.GetFriendlyName(handle));
 
 			return info;
 
@@ -579,7 +579,7 @@ namespace AeadCiphers
 		    encoded = BufferHelper._ttD(encoded, "CERTIFICATE");
 		    // The final flag reports whether the certificate has a key-spec property, using the
 		    // same size test as HasChannel.
-		    sink._fNb(encoded, subject, issuer, serialNumber, size > 0);
+		    sink.AddCertificate(encoded, subject, issuer, serialNumber, size > 0);
 		  }
 		}
 
@@ -593,7 +593,7 @@ namespace AeadCiphers
 			byte[] encoded = nsoftware.Sys.Internal.Public.CertLib.GetDEREncoded(GetNativeHandle());
 
 			CertificateWrapper wrapper = new CertificateWrapper();
-			wrapper._5k(encoded);
+			wrapper.DecodeExact(encoded);
 
 			String container = GetChannelName("");
 			byte[] keyBlob = EmptyBytes._jxF;
@@ -622,7 +622,7 @@ namespace AeadCiphers
 			// The key flag value 32 is used only for store type 1, the local-machine store. All
 			// other types pass 0.
 			uint keyFlags = (uint)(SourceType == 1 ? 32 : 0);
-			int keySpec = key._6Sd() ? 2 : 1;
+			int keySpec = key.IsEc() ? 2 : 1;
 
 			IntPtr cert = nsoftware.Sys.Internal.Public.WinSSL.CertCreateCertificateContext(CertEncodingType, certData, certData.Length);
 
@@ -665,7 +665,7 @@ namespace AeadCiphers
 
 		public override void ConnectWithOptions(string subject, int serialNumber, int startDays, int validityDays, NativeCertificate issuer, CertificateInfo template, ObjectList extensions, string algorithm, int keySize, string option, string extra1, string extra2)
 		{
-			Alias = issuer._3pc();
+			Alias = issuer.GetSubject();
 
 			ExportedKey = issuer.ToPem();
 			issuerCertificate = issuer;
@@ -873,7 +873,7 @@ namespace AeadCiphers
 				throw new EngineException(280, emptyMessage);
 			}
 			
-			encoded = PkcsCertificates._LKd(encoded);
+			encoded = PkcsCertificates.ToDer(encoded);
 			
 			IntPtr context = nsoftware.Sys.Internal.Public.WinSSL.CertCreateCertificateContext(CertEncodingType, encoded, encoded.Length);
 			if (context == IntPtr.Zero)

@@ -83,9 +83,9 @@ namespace AeadCiphers
             if (sieveIndex == sieve.Length)
             {
                 // Advances by sieve.Length steps; returns null once current exceeds upperBound.
-                current = current._MW(step._GgF(Asn1Integer._5pc(sieve.Length)));
+                current = current.Add(step.Multiply(Asn1Integer._5pc(sieve.Length)));
 
-                if (current._UEE(upperBound) > 0)
+                if (current.CompareTo(upperBound) > 0)
                 {
                     return null;
                 }
@@ -101,7 +101,7 @@ namespace AeadCiphers
             sieveIndex++;
 
             // Candidate = current + (slot index) * step.
-            return current._MW(step._GgF(Asn1Integer._5pc(sieveIndex - 1)));
+            return current.Add(step.Multiply(Asn1Integer._5pc(sieveIndex - 1)));
 
         }
 
@@ -115,7 +115,7 @@ namespace AeadCiphers
             }
 
             // Window covers (upperBound - current) / step + 1 candidates, capped below.
-            int sieveSize = upperBound._mSd(current)._9Mf(step)._MW(Asn1Integer._Tx)._IVc();
+            int sieveSize = upperBound.Subtract(current).Divide(step).Add(Asn1Integer._Tx)._IVc();
             sieveSize = sieveSize < MaxSieveSize ? sieveSize : MaxSieveSize;
             sieve = new bool[sieveSize];
 
@@ -124,7 +124,7 @@ namespace AeadCiphers
             /* Fill the table of multiples of divisors */
             for (int index = 0; index < PrimeCount; index++)
             {
-                stepInverse = step._L3B(Asn1Integer._5pc(smallPrimes[index]));
+                stepInverse = step.ModInverse(Asn1Integer._5pc(smallPrimes[index]));
                 // MarkMultiples does nothing when the returned inverse is not positive.
                 MarkMultiples(sieve, smallPrimes[index], current, step, stepInverse._IVc());
             }
@@ -136,13 +136,13 @@ namespace AeadCiphers
             if (inverse > 0)
             {
                 /* Now mark every divisor`th element starting from this point */
-                Asn1Integer remainder = start._SAb(Asn1Integer._5pc(divisor));
+                Asn1Integer remainder = start.Mod(Asn1Integer._5pc(divisor));
 
                 /* Find x such that current + x * step = 0 (mod predivisor) */
                 int position = (divisor - remainder._IVc()) * inverse % divisor;
 
                 /* Perform optimization only for values < 2^31 */
-                if ((start._qbb() + 31) / 32 <= 1 && start._MW(stepValue._GgF(Asn1Integer._5pc(position)))._IVc() == divisor)
+                if ((start.BitLength() + 31) / 32 <= 1 && start.Add(stepValue.Multiply(Asn1Integer._5pc(position)))._IVc() == divisor)
                 {
                     /* Do not strike out the divisor itself */
                     position += divisor;

@@ -27,7 +27,7 @@ namespace AeadCiphers
 			}
 
 			if(PublicValue == null)
-				PublicValue = Generator._d3E(PrivateValue, Prime);
+				PublicValue = Generator.ModPow(PrivateValue, Prime);
 
 			try
 			{
@@ -53,7 +53,7 @@ namespace AeadCiphers
 			if (Prime == null)
 				return 0;
 			else
-				return Prime._qbb();
+				return Prime.BitLength();
 		}
 	} // DSAKeyData
 }

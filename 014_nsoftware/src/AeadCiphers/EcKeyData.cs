@@ -68,7 +68,7 @@ namespace AeadCiphers
 
 		public static KeyPairInfo BuildCurveParameters(int curveId)
 		{
-			CurveDomain curve = CurveDomain.GetNamedCurve(EcdsaKey._qff(curveId));
+			CurveDomain curve = CurveDomain.GetNamedCurve(EcdsaKey.GetCurveOid(curveId));
 			if (curve == null)
 			{
 				throw new System.Security.Cryptography.CryptographicException("Error decoding key: Unsupported EC curve.");
@@ -79,7 +79,7 @@ namespace AeadCiphers
 
 		public static int LookupCurveId(string name)
 		{
-			return EcdsaKey._TM(name);
+			return EcdsaKey.FindCurveId(name);
 		}
 
 		public static string GetCurveName(int curveId)
@@ -121,7 +121,7 @@ namespace AeadCiphers
 			{
 				return null;
 			}
-			return value._Y7D();
+			return value.ToByteArray();
 		}
 	} // ECKeyData
 }

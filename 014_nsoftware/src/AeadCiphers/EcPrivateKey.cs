@@ -42,17 +42,17 @@ namespace AeadCiphers
 		{
 			EcPublicKeyInfo keyInfo = new EcPublicKeyInfo();
 			keyInfo.Key = new EcdsaKey();
-			keyInfo.Key._B9d(_curveOid);
+			keyInfo.Key.SetCurve(_curveOid);
 
 			// PointA is the private value; PointB and PointC are the optional coordinates and may be
 			// null here.
-			keyInfo.Key._1hb = EcdsaKey._Drd(PointA._Y7D(), keyInfo.Key._Tcc());
+			keyInfo.Key.PrivateKey = EcdsaKey.PadTo(PointA.ToByteArray(), keyInfo.Key._Tcc());
 
 			if (PointB != null)
-				keyInfo.Key._YhF = EcdsaKey._Drd(PointB._Y7D(), keyInfo.Key._Tcc());
+				keyInfo.Key.X = EcdsaKey.PadTo(PointB.ToByteArray(), keyInfo.Key._Tcc());
 
 			if (PointC != null)
-				keyInfo.Key._jef = EcdsaKey._Drd(PointC._Y7D(), keyInfo.Key._Tcc());
+				keyInfo.Key.Y = EcdsaKey.PadTo(PointC.ToByteArray(), keyInfo.Key._Tcc());
 			return keyInfo.GetEncoding();
 		}
 

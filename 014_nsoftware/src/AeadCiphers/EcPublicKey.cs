@@ -36,15 +36,15 @@ namespace AeadCiphers
 		public byte[] GetPayload()
 		{
 			EcdsaKey key = new EcdsaKey();
-			key._B9d(_curveOid);
+			key.SetCurve(_curveOid);
 
 			// Each coordinate is padded or trimmed to the curve field length before encoding.
-			key._YhF = EcdsaKey._Drd(_point._3uF()._Y7D(), key._Tcc());
+			key.X = EcdsaKey.PadTo(_point._3uF().ToByteArray(), key._Tcc());
 
-			key._jef = EcdsaKey._Drd(_point._bVe()._Y7D(), key._Tcc());
+			key.Y = EcdsaKey.PadTo(_point._bVe().ToByteArray(), key._Tcc());
 
 			// The point is encoded with false passed to the encoder.
-			byte[] bytes = key._K7D(false);
+			byte[] bytes = key.EncodePoint(false);
 
 			return new EdKeyInfo() { CurveOid = _curveOid, Point = bytes }.GetEncoding();
 		}

@@ -56,9 +56,9 @@ namespace AeadCiphers
         public static byte[] DeriveKeyPkcs12(byte[] secret, byte[] seed, int length)
         {
             CryptoEngine md5 = new CryptoEngine();
-            md5._gm("MD5");
+            md5.SetAlgorithm("MD5");
             CryptoEngine sha1 = new CryptoEngine();
-            sha1._gm("SHA1");
+            sha1.SetAlgorithm("SHA1");
 
             byte label = 0x41;
             byte[] output = new byte[length];
@@ -76,16 +76,16 @@ namespace AeadCiphers
                     labelBuffer[i] = label;
                 }
 
-                sha1._qKA();
-                sha1._zmF(labelBuffer, 0, labelLength, false);
-                sha1._dh(secret, false);
-                sha1._dh(seed, true);
-                byte[] sha1Hash = sha1._c9c();
+                sha1.ResetHash();
+                sha1.HashUpdateRange(labelBuffer, 0, labelLength, false);
+                sha1.HashUpdate(secret, false);
+                sha1.HashUpdate(seed, true);
+                byte[] sha1Hash = sha1.Finish();
 
-                md5._qKA();
-                md5._dh(secret, false);
-                md5._dh(sha1Hash, true);
-                byte[] md5Hash = md5._c9c();
+                md5.ResetHash();
+                md5.HashUpdate(secret, false);
+                md5.HashUpdate(sha1Hash, true);
+                byte[] md5Hash = md5.Finish();
 
                 // The last block is cut to the bytes still needed.
                 int count = Math.Min(md5Hash.Length, remaining);
@@ -101,13 +101,13 @@ namespace AeadCiphers
         private static byte[] ComputePHash(string algorithm, byte[] secret, byte[] seed, int length)
         {
             CryptoEngine hmac = new CryptoEngine();
-            hmac._kmd(algorithm, secret);
+            hmac.InitHmac(algorithm, secret);
 
             byte[] output = new byte[length];
             // A(0) is the seed; each loop sets A(i) = HMAC(A(i-1)).
             byte[] chain = seed;
 
-            int hashSize = hmac._Mof();
+            int hashSize = hmac.GetHashLength();
 
             // Input is laid out as A(i) followed by the seed, so only the front is rewritten each
             // loop.
@@ -119,16 +119,16 @@ namespace AeadCiphers
 
             while (remaining > 0)
             {
-                hmac._qKA();
-                hmac._ZGA(chain, true);
+                hmac.ResetHash();
+                hmac.HashUpdate(chain, true);
                 // Copied so the next HMAC call cannot change the chain value.
-                byte[] nextChain = (byte[])hmac._rkd().Clone();
+                byte[] nextChain = (byte[])hmac.GetHashValue().Clone();
 
                 Array.Copy(nextChain, 0, input, 0, nextChain.Length);
 
-                hmac._qKA();
-                hmac._ZGA(input, true);
-                byte[] block = (byte[])hmac._rkd().Clone();
+                hmac.ResetHash();
+                hmac.HashUpdate(input, true);
+                byte[] block = (byte[])hmac.GetHashValue().Clone();
 
                 int count = Math.Min(block.Length, remaining);
 

@@ -45,7 +45,7 @@ namespace AeadCiphers
 
 				string dllPath = BufferHelper._pcF(encoded, 0, lineEnd);
 				DerEncoder der = new DerEncoder(PkcsCertificates.ExtractPemBlock(BufferHelper._pcF(encoded, lineEnd + 1, encoded.Length), "SECURITY KEY"));
-				der._Ayb();
+				der.ParseChildren();
 
 				// At least 14 fields are needed; the fifteenth, the certificate subject, is
 				// optional.
@@ -121,10 +121,10 @@ namespace AeadCiphers
 			// This field is always written, so a table without a subject fails the cast or writes
 			// null.
 			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, CertSubjectKey));
-			der._aFf();
+			der.EndConstructed();
 
 			// The library path, a newline, then the PEM block, as Load expects.
-			return encodedValue + "\n-----BEGIN SECURITY KEY-----\n" + BufferHelper._5cB(der._lXd()) + "\n-----END SECURITY KEY-----";
+			return encodedValue + "\n-----BEGIN SECURITY KEY-----\n" + BufferHelper._5cB(der.ToArray()) + "\n-----END SECURITY KEY-----";
 		}
 
 		public System.Collections.Hashtable Attributes = new System.Collections.Hashtable();

@@ -44,21 +44,21 @@ namespace AeadCiphers {
 				Pkcs7Envelope envelope = new Pkcs7Envelope();
 				envelope.DecodeExact(data);
 				SafeBagCollection bags = new SafeBagCollection();
-				if (envelope.EnvelopedContentInfo._RYA._VlB is Asn1Wrapper) {
-					DerReader reader = new DerReader(((Asn1Wrapper) (envelope.EnvelopedContentInfo._RYA._VlB)).content);
-					bags._dRC(reader);
+				if (envelope.EnvelopedContentInfo.Content.Inner is Asn1Wrapper) {
+					DerReader reader = new DerReader(((Asn1Wrapper) (envelope.EnvelopedContentInfo.Content.Inner)).content);
+					bags.Read(reader);
 				}
-				for (int i = 0; i < bags._E8B.Count; i++) {
-					SafeBag2 bag = bags._E8B[i];
-					if (bag._yxE != null) {
-						ParseSafeContents(bag._yxE);
+				for (int i = 0; i < bags.Bags.Count; i++) {
+					SafeBag2 bag = bags.Bags[i];
+					if (bag.Data != null) {
+						ParseSafeContents(bag.Data);
 					}
-					else if (bag._e5C != null) {
-						EncryptedBag2 encryptedBag = bag._e5C;
-						if (Pbes2Oid.Equals(encryptedBag._F0B._dhD._KNE)) {
+					else if (bag.EncryptedData != null) {
+						EncryptedBag2 encryptedBag = bag.EncryptedData;
+						if (Pbes2Oid.Equals(encryptedBag.ContentInfo.EncryptionAlgorithm.AlgorithmOid)) {
 							pbes2Encrypted = true;
 						}
-						byte[] contents = Decrypt(encryptedBag._F0B._zdE._u0(), encryptedBag._F0B._dhD);
+						byte[] contents = Decrypt(encryptedBag.ContentInfo.EncryptedContent._u0(), encryptedBag.ContentInfo.EncryptionAlgorithm);
 						ParseSafeContents(contents);
 					}
 				}
@@ -105,24 +105,24 @@ namespace AeadCiphers {
 				SafeBag bag = (SafeBag) (sequence.GetChild(i));
 				// Only X.509 certificate bags (9.22.1) are kept. An attribute that is absent is
 				// stored as "", so the parallel lists stay aligned.
-				if (bag.BagValue._VlB is CertBagInfo) {
-					CertBagInfo certBag = (CertBagInfo) (bag.BagValue._VlB);
+				if (bag.BagValue.Inner is CertBagInfo) {
+					CertBagInfo certBag = (CertBagInfo) (bag.BagValue.Inner);
 					if (certBag.CertBagId._qCC.Equals("1.2.840.113549.1.9.22.1")) {
 						CertificateParser parser = new CertificateParser();
-						parser.DecodeExact(((CertificateBag) (certBag.CertValue._VlB)).content);
+						parser.DecodeExact(((CertificateBag) (certBag.CertValue.Inner)).content);
 						localKeyIds.Add(GetAttributeValue(bag.BagAttributes.children, "1.2.840.113549.1.9.21"));
 						friendlyNames.Add(GetAttributeValue(bag.BagAttributes.children, "1.2.840.113549.1.9.20"));
 						certificates.Add(parser);
 					}
 				}
-				else if (bag.BagValue._VlB is EncryptedBundle) {
-					EncryptedBundle encryptedKey = (EncryptedBundle) (bag.BagValue._VlB);
-					if (Pbes2Oid.Equals(encryptedKey._0zE._NaD._qCC)) {
+				else if (bag.BagValue.Inner is EncryptedBundle) {
+					EncryptedBundle encryptedKey = (EncryptedBundle) (bag.BagValue.Inner);
+					if (Pbes2Oid.Equals(encryptedKey.EncryptionAlgorithm.Algorithm._qCC)) {
 						pbes2Encrypted = true;
 					}
 					keyLocalIds.Add(GetAttributeValue(bag.BagAttributes.children, "1.2.840.113549.1.9.21"));
 					keyFriendlyNames.Add(GetAttributeValue(bag.BagAttributes.children, "1.2.840.113549.1.9.20"));
-					privateKeys.Add(BufferHelper._5Ib(BufferHelper._ttD(DecryptPrivateKey(bag.BagValue._VlB.GetEncoding()), "PRIVATE KEY")));
+					privateKeys.Add(BufferHelper._5Ib(BufferHelper._ttD(DecryptPrivateKey(bag.BagValue.Inner.GetEncoding()), "PRIVATE KEY")));
 				}
 			}
 		}
@@ -178,12 +178,12 @@ namespace AeadCiphers {
 			}
 			// The retry also runs when the first attempt did not throw but produced output failing
 			// this check, which likely means the wrong form of empty password was used.
-			if ((currentPassword.Equals("") || currentPassword.Equals("\0")) && (result == null || !DerEncoder._pxD(result))) {
+			if ((currentPassword.Equals("") || currentPassword.Equals("\0")) && (result == null || !DerEncoder.IsValidDer(result))) {
 				string savedPassword = currentPassword;
 				try {
 					currentPassword = (currentPassword.Equals("") ? "\0" : "");
 					byte[] retry = DecryptCore(data, algorithm);
-					if (DerEncoder._pxD(retry)) {
+					if (DerEncoder.IsValidDer(retry)) {
 						result = retry;
 					}
 				}
@@ -204,14 +204,14 @@ namespace AeadCiphers {
 		}
 
 		private byte[] DecryptCore(byte[] data, SignatureInfo algorithm) {
-			string oid = algorithm._KNE;
+			string oid = algorithm.AlgorithmOid;
 			if (oid.Equals(Pbes2Oid)) {
-				Pbes2Parameters parameters = (Pbes2Parameters) (algorithm._lDD);
-				byte[] salt = parameters._DWE._Ccb;
-				int iterations = parameters._DWE._yLB;
-				string hashName = parameters._DWE._d9e._KNE;
-				string cipherName = parameters._Q2b._KNE;
-				DerEncoder ivEncoder = new DerEncoder(parameters._Q2b._XoA);
+				Pbes2Parameters parameters = (Pbes2Parameters) (algorithm.Parameters);
+				byte[] salt = parameters.KeyDerivationParams.Salt;
+				int iterations = parameters.KeyDerivationParams.IterationCount;
+				string hashName = parameters.KeyDerivationParams.Prf.AlgorithmOid;
+				string cipherName = parameters.EncryptionScheme.AlgorithmOid;
+				DerEncoder ivEncoder = new DerEncoder(parameters.EncryptionScheme.ParameterBytes);
 				byte[] iv = ivEncoder.ReadValue();
 				// Only HMAC-SHA256 is accepted as the PBES2 PRF; any other PRF OID is rejected.
 				if (hashName.Equals("1.2.840.113549.2.9")) {
@@ -258,16 +258,16 @@ namespace AeadCiphers {
 			else if (oid.Equals("1.2.840.113549.1.12.1.6")) {
 				keyBits = 40;
 			}
-			PbeParameters2 pbeParameters = (PbeParameters2) (algorithm._lDD);
+			PbeParameters2 pbeParameters = (PbeParameters2) (algorithm.Parameters);
 			Pkcs12KeyDerivation keyDerivation = new Pkcs12KeyDerivation();
-			keyDerivation._adA(pbeParameters._jG);
-			keyDerivation._Bke("SHA1");
-			keyDerivation._wOE(currentPassword);
+			keyDerivation.SetSalt(pbeParameters.Salt);
+			keyDerivation.SetHash("SHA1");
+			keyDerivation.SetPassword(currentPassword);
 			try {
 				// The IV is always 8 bytes. RC4 is still given one, since the cipher call requires
 				// it.
-				byte[] key = keyDerivation._PhF(pbeParameters._aOc, keyBits / 8);
-				byte[] iv = keyDerivation._ZHc(pbeParameters._aOc, 8);
+				byte[] key = keyDerivation.DeriveKey(pbeParameters.Iterations, keyBits / 8);
+				byte[] iv = keyDerivation.DeriveIv(pbeParameters.Iterations, 8);
 				CryptoEngine cipher = new CryptoEngine();
 				string cipherName = "";
 				if (oid.Equals("1.2.840.113549.1.12.1.1") || oid.Equals("1.2.840.113549.1.12.1.2")) {
@@ -282,8 +282,8 @@ namespace AeadCiphers {
 					}
 					cipherName = "rc2";
 				}
-				cipher._kVf(cipherName, key, iv, true, System.Security.Cryptography.CipherMode.CBC, System.Security.Cryptography.PaddingMode.PKCS7);
-				return cipher._lPD(data, 0, data.Length, true);
+				cipher.InitCipher(cipherName, key, iv, true, System.Security.Cryptography.CipherMode.CBC, System.Security.Cryptography.PaddingMode.PKCS7);
+				return cipher.Transform(data, 0, data.Length, true);
 			}
 			catch (Exception ex) {
 				if (ex is EngineException && ((EngineException) ex)._2kd() == 9999) {
@@ -319,8 +319,8 @@ namespace AeadCiphers {
 			if (data != null) {
 				EncryptedPrivateKeyInfo3 encryptedInfo = new EncryptedPrivateKeyInfo3();
 				DerReader reader = new DerReader(data);
-				encryptedInfo._GOC(reader);
-				decrypted = Decrypt(encryptedInfo._aBB, encryptedInfo._FwB);
+				encryptedInfo.Read(reader);
+				decrypted = Decrypt(encryptedInfo.EncryptedData, encryptedInfo.Algorithm);
 			}
 			PrivateKeyInfo2 keyInfo = new PrivateKeyInfo2();
 			try {
@@ -329,69 +329,69 @@ namespace AeadCiphers {
 			catch (Exception) {
 				throw new EngineException(500, "Private key could not be parsed.");
 			}
-			keyAlgorithmOid = keyInfo._I2D._NaD._qCC;
+			keyAlgorithmOid = keyInfo.AlgorithmId.Algorithm._qCC;
 			if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")) {
-				byte[] keyData = BufferHelper._uqc(keyInfo._w4f.content);
+				byte[] keyData = BufferHelper._uqc(keyInfo.PrivateKey.content);
 				PrivateKeyInfo2 rebuilt = new PrivateKeyInfo2();
 				// RSA resets the algorithm identifier to the bare OID and drops any parameters.
 				// DSA and EC keep the original identifier, so curve and domain parameters survive.
-				rebuilt._0XC._3mb = 0;
-				rebuilt._I2D._NaD._qCC = keyAlgorithmOid;
-				rebuilt._w4f.content = keyData;
+				rebuilt.Version._3mb = 0;
+				rebuilt.AlgorithmId.Algorithm._qCC = keyAlgorithmOid;
+				rebuilt.PrivateKey.content = keyData;
 				return BufferHelper._uqc(rebuilt.GetEncoding());
 			}
 			if (keyAlgorithmOid.Equals("1.2.840.10040.4.1")) {
-				byte[] keyData = BufferHelper._uqc(keyInfo._w4f.content);
+				byte[] keyData = BufferHelper._uqc(keyInfo.PrivateKey.content);
 				PrivateKeyInfo2 rebuilt = new PrivateKeyInfo2();
-				rebuilt._0XC._3mb = 0;
-				rebuilt._I2D = keyInfo._I2D;
-				rebuilt._w4f.content = keyData;
+				rebuilt.Version._3mb = 0;
+				rebuilt.AlgorithmId = keyInfo.AlgorithmId;
+				rebuilt.PrivateKey.content = keyData;
 				return BufferHelper._uqc(rebuilt.GetEncoding());
 			}
 			if (keyAlgorithmOid.Equals("1.2.840.10045.2.1")) {
-				byte[] keyData = BufferHelper._uqc(keyInfo._w4f.content);
+				byte[] keyData = BufferHelper._uqc(keyInfo.PrivateKey.content);
 				PrivateKeyInfo2 rebuilt = new PrivateKeyInfo2();
-				rebuilt._0XC._3mb = 0;
-				rebuilt._I2D = keyInfo._I2D;
-				rebuilt._w4f.content = keyData;
+				rebuilt.Version._3mb = 0;
+				rebuilt.AlgorithmId = keyInfo.AlgorithmId;
+				rebuilt.PrivateKey.content = keyData;
 				return BufferHelper._uqc(rebuilt.GetEncoding());
 			}
 			if (keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113")) {
-				byte[] keyData = BufferHelper._uqc(keyInfo._w4f.content);
+				byte[] keyData = BufferHelper._uqc(keyInfo.PrivateKey.content);
 				PrivateKeyInfo2 rebuilt = new PrivateKeyInfo2();
 				// Version 1 carries the public key. When it is missing, the public key is derived
 				// from the private scalar and encoded with tag 129 ([1] IMPLICIT).
-				rebuilt._0XC._3mb = 1;
-				rebuilt._I2D = keyInfo._I2D;
-				rebuilt._w4f.content = keyData;
+				rebuilt.Version._3mb = 1;
+				rebuilt.AlgorithmId = keyInfo.AlgorithmId;
+				rebuilt.PrivateKey.content = keyData;
 				if (keyInfo._V2C == null || keyInfo._V2C.Length == 0) {
 					EcdsaKey edKey = new EcdsaKey();
-					edKey._B9d(keyInfo._I2D._NaD._qCC);
+					edKey.SetCurve(keyInfo.AlgorithmId.Algorithm._qCC);
 					DerEncoder privateEncoder = new DerEncoder(keyData);
-					edKey._HxE = privateEncoder.ReadValue();
-					edKey._Rie();
+					edKey.PrivateKey = privateEncoder.ReadValue();
+					edKey.ComputePublicKey();
 					DerEncoder publicEncoder = new DerEncoder();
-					publicEncoder._UJF(edKey._AMb, 129);
-					keyInfo._V2C = publicEncoder._lXd();
+					publicEncoder.WritePrimitive(edKey.PublicKey, 129);
+					keyInfo._V2C = publicEncoder.ToArray();
 				}
 				rebuilt._V2C = keyInfo._V2C;
 				return BufferHelper._uqc(rebuilt.GetEncoding());
 			}
 			if (keyAlgorithmOid.Equals("1.3.101.110") || keyAlgorithmOid.Equals("1.3.101.111")) {
-				byte[] keyData = BufferHelper._uqc(keyInfo._w4f.content);
+				byte[] keyData = BufferHelper._uqc(keyInfo.PrivateKey.content);
 				PrivateKeyInfo2 rebuilt = new PrivateKeyInfo2();
-				rebuilt._0XC._3mb = 1;
-				rebuilt._I2D = keyInfo._I2D;
-				rebuilt._w4f.content = keyData;
+				rebuilt.Version._3mb = 1;
+				rebuilt.AlgorithmId = keyInfo.AlgorithmId;
+				rebuilt.PrivateKey.content = keyData;
 				if (keyInfo._V2C == null || keyInfo._V2C.Length == 0) {
 					EcdsaKey edKey = new EcdsaKey();
-					edKey._B9d(keyInfo._I2D._NaD._qCC);
+					edKey.SetCurve(keyInfo.AlgorithmId.Algorithm._qCC);
 					DerEncoder privateEncoder = new DerEncoder(keyData);
-					edKey._HxE = privateEncoder.ReadValue();
-					edKey._Rie();
+					edKey.PrivateKey = privateEncoder.ReadValue();
+					edKey.ComputePublicKey();
 					DerEncoder publicEncoder = new DerEncoder();
-					publicEncoder._UJF(edKey._AMb, 129);
-					keyInfo._V2C = publicEncoder._lXd();
+					publicEncoder.WritePrimitive(edKey.PublicKey, 129);
+					keyInfo._V2C = publicEncoder.ToArray();
 				}
 				rebuilt._V2C = keyInfo._V2C;
 				return BufferHelper._uqc(rebuilt.GetEncoding());

@@ -11,19 +11,19 @@ namespace AeadCiphers
 		public void Load(byte[] data)
 		{
 			ContentInfo contentInfo = new ContentInfo();
-			contentInfo._5k(data);
-			if (!(contentInfo._RYA._VlB is SignedDataStructure))
+			contentInfo.DecodeExact(data);
+			if (!(contentInfo.Content.Inner is SignedDataStructure))
 				throw new EngineException(271, "Blob is not a correct PKCS7 structure.");
 
-			SignedDataStructure signedData = (SignedDataStructure) contentInfo._RYA._VlB;
+			SignedDataStructure signedData = (SignedDataStructure) contentInfo.Content.Inner;
 
-			for (int index = 0; index < signedData._Hyf.GetChildCount(); ++index)
+			for (int index = 0; index < signedData.Certificates.GetChildCount(); ++index)
 			{
-				Certificates.Add(signedData._Hyf.GetChild(index));
+				Certificates.Add(signedData.Certificates.GetChild(index));
 			}
 
 			// The list is passed on after filling, so it must be complete first.
-			PkcsCertificates._UFB(Certificates);
+			PkcsCertificates.SortCertificates(Certificates);
 			content = data;
 
 			// The last certificate in the list becomes the store certificate; an empty list leaves

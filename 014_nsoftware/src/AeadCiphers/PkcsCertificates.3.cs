@@ -46,7 +46,7 @@ namespace AeadCiphers
 			ScpIO.ObjectList entries = chain.Certificates;
 			for (int i = entries.Count - 1; i >= 0; i--)
 			{
-				NativeCertificate certificate = new NativeCertificate(((CertificateWrapper)entries[i])._EiB());
+				NativeCertificate certificate = new NativeCertificate(((CertificateWrapper)entries[i]).GetEncoding());
 				result.Append(BufferHelper._tRE(certificate.ToPem()) + "\r\n");
 			}
 			return result.ToString();
@@ -62,11 +62,11 @@ namespace AeadCiphers
 			for (int i = 0; i < candidates.Count; i++)
 			{
 				NativeCertificate candidate = candidates[i];
-				if (!BufferHelper._rwb(current._ACf(), candidate._ACf()))
+				if (!BufferHelper._rwb(current.GetEncoded(), candidate.GetEncoded()))
 				{
 					try
 					{
-						if (VerifyCertificateSignature(current._ACf(), candidate._ACf()))
+						if (VerifyCertificateSignature(current.GetEncoded(), candidate.GetEncoded()))
 						{
 							chain._0Qd(candidate, 0);
 							candidates.RemoveAt(i);
@@ -84,7 +84,7 @@ namespace AeadCiphers
 			{
 				NativeCertificate item = (NativeCertificate)chain[j];
 				CertificateWrapper wrapper = new CertificateWrapper();
-				wrapper._5k(item._ACf());
+				wrapper.DecodeExact(item.GetEncoded());
 				builder.Certificates.Add(wrapper);
 			}
 			return builder.GetEncoding();
@@ -113,7 +113,7 @@ namespace AeadCiphers
 					NativeCertificate candidate = remaining[index];
 					try
 					{
-						if (EqualsDistinguishedName(candidate._3pc(), current._Bvb()) && VerifyCertificateSignature(current._ACf(), candidate._ACf()))
+						if (EqualsDistinguishedName(candidate.GetSubject(), current.GetIssuer()) && VerifyCertificateSignature(current.GetEncoded(), candidate.GetEncoded()))
 						{
 							current = candidate;
 							chain.Add(candidate);
@@ -176,7 +176,7 @@ namespace AeadCiphers
 				for (int j = 0; j < candidates.Count; j++)
 				{
 					NativeCertificate candidate = candidates[j];
-					if (EqualsDistinguishedName(member._3pc(), candidate._3pc()) && EqualsDistinguishedName(member._Bvb(), candidate._Bvb()) && member.GetSerialNumber().Equals(candidate.GetSerialNumber()))
+					if (EqualsDistinguishedName(member.GetSubject(), candidate.GetSubject()) && EqualsDistinguishedName(member.GetIssuer(), candidate.GetIssuer()) && member.GetSerialNumber().Equals(candidate.GetSerialNumber()))
 					{
 						for (int k = chain.Count - 1; k > position; k--)
 						{
@@ -191,7 +191,7 @@ namespace AeadCiphers
 
 		public static bool IsSameIdentity(NativeCertificate first, NativeCertificate second)
 		{
-			return first.GetSerialNumber().Equals(second.GetSerialNumber()) && EqualsDistinguishedName(first._3pc(), second._3pc()) && EqualsDistinguishedName(first._Bvb(), second._Bvb());
+			return first.GetSerialNumber().Equals(second.GetSerialNumber()) && EqualsDistinguishedName(first.GetSubject(), second.GetSubject()) && EqualsDistinguishedName(first.GetIssuer(), second.GetIssuer());
 		}
 
 		public static bool AreEqualHexIntegers(string first, string second)
@@ -271,7 +271,7 @@ namespace AeadCiphers
 			{
 				StoreContext document = new StoreContext(null, new object());
 				document.SetIgnoreWhitespace(true);
-				document._63d(xml);
+				document.Parse(xml);
 				ScpIO.ObjectList pending = new ScpIO.ObjectList();
 				if (document._HId != null)
 				{
@@ -281,43 +281,43 @@ namespace AeadCiphers
 				{
 					StoreNode node = (StoreNode)pending[pending.Count - 1];
 					pending.RemoveAt(pending.Count - 1);
-					if (node._i4E("X509Data"))
+					if (node.IsNamed("X509Data"))
 					{
-						StoreNode certificateNode = node._YOd("X509Certificate");
+						StoreNode certificateNode = node.FindChild("X509Certificate");
 						if (certificateNode != null)
 						{
 							certificates.Add(new CertificateEntry2(BufferHelper._7Eb(certificateNode._f3d())));
 						}
 						continue;
 					}
-					if (node._i4E("RSAKeyValue"))
+					if (node.IsNamed("RSAKeyValue"))
 					{
 						KeyHandle rsaKey = new KeyHandle();
 						rsaKey._oS = 1;
 						for (int i = 0; i < node._hh(); i++)
 						{
 							StoreNode child = node._Rge(i);
-							if (child._i4E("Modulus"))
+							if (child.IsNamed("Modulus"))
 							{
 								rsaKey.RsaParameters.Modulus = BufferHelper._7Eb(child._f3d());
 							}
-							else if (child._i4E("Exponent"))
+							else if (child.IsNamed("Exponent"))
 							{
 								rsaKey.RsaParameters.Exponent = BufferHelper._7Eb(child._f3d());
 							}
-							else if (child._i4E("D"))
+							else if (child.IsNamed("D"))
 							{
 								rsaKey.RsaParameters.D = BufferHelper._7Eb(child._f3d());
 							}
-							else if (child._i4E("P"))
+							else if (child.IsNamed("P"))
 							{
 								rsaKey.RsaParameters.P = BufferHelper._7Eb(child._f3d());
 							}
-							else if (child._i4E("Q"))
+							else if (child.IsNamed("Q"))
 							{
 								rsaKey.RsaParameters.Q = BufferHelper._7Eb(child._f3d());
 							}
-							else if (child._i4E("InverseQ"))
+							else if (child.IsNamed("InverseQ"))
 							{
 								rsaKey.RsaParameters.InverseQ = BufferHelper._7Eb(child._f3d());
 							}
@@ -325,30 +325,30 @@ namespace AeadCiphers
 						keys.Add(rsaKey);
 						continue;
 					}
-					if (node._i4E("DSAKeyValue"))
+					if (node.IsNamed("DSAKeyValue"))
 					{
 						KeyHandle dsaKey = new KeyHandle();
 						dsaKey._oS = 2;
 						for (int j = 0; j < node._hh(); j++)
 						{
 							StoreNode child = node._Rge(j);
-							if (child._i4E("P"))
+							if (child.IsNamed("P"))
 							{
 								dsaKey.DsaParameters.P = BufferHelper._7Eb(child._f3d());
 							}
-							else if (child._i4E("Q"))
+							else if (child.IsNamed("Q"))
 							{
 								dsaKey.DsaParameters.Q = BufferHelper._7Eb(child._f3d());
 							}
-							else if (child._i4E("G"))
+							else if (child.IsNamed("G"))
 							{
 								dsaKey.DsaParameters.G = BufferHelper._7Eb(child._f3d());
 							}
-							else if (child._i4E("Y"))
+							else if (child.IsNamed("Y"))
 							{
 								dsaKey.DsaParameters.Y = BufferHelper._7Eb(child._f3d());
 							}
-							else if (child._i4E("X"))
+							else if (child.IsNamed("X"))
 							{
 								dsaKey.DsaParameters.X = BufferHelper._7Eb(child._f3d());
 							}
@@ -381,7 +381,7 @@ namespace AeadCiphers
 			{
 				if (certificates[i] != null)
 				{
-					string name = ToBase64Text(((CertificateParser)certificates[i])._JxE._auF._AnB.RdnSequence);
+					string name = ToBase64Text(((CertificateParser)certificates[i]).Structure.TbsCertificate.Subject.RdnSequence);
 					if (subject == null || subject.Length == 0 || subject.Equals("*"))
 					{
 						return i;
@@ -619,22 +619,22 @@ namespace AeadCiphers
 					if (line[0].Length <= 0)
 					{
 						headers = ParsePemHeaders(buffer._8md());
-						buffer._eFC();
+						buffer.Clear();
 						state = 4;
 					}
-					else if (!buffer._I8c("\\") && IsBase64Line(line[0]))
+					else if (!buffer.EndsWith("\\") && IsBase64Line(line[0]))
 					{
 						headers = ParsePemHeaders(buffer._8md());
-						buffer._sEc(line[0]);
+						buffer.SetText(line[0]);
 						state = 4;
 					}
 					else
 					{
 						if (buffer._qGD() > 0)
 						{
-							buffer._0PC("\r\n");
+							buffer.Append("\r\n");
 						}
-						buffer._0PC(line[0]);
+						buffer.Append(line[0]);
 					}
 				}
 				else if (state == 4)
@@ -643,7 +643,7 @@ namespace AeadCiphers
 					line[0] = line[0].Trim();
 					if (IsBase64Line(line[0]))
 					{
-						buffer._0PC(line[0]);
+						buffer.Append(line[0]);
 					}
 					else
 					{

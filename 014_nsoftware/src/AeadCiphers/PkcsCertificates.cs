@@ -130,8 +130,8 @@ namespace AeadCiphers {
     }
 
     public static object GetRsaKeyParametersCore(NativeCertificate certificate, bool publicOnly) {
-      IChannelBinding privateKey = (publicOnly) ? null : (IChannelBinding)certificate._oFe();
-      IHostKeyProvider publicKey = (IHostKeyProvider)certificate._Wr();
+      IChannelBinding privateKey = (publicOnly) ? null : (IChannelBinding)certificate.GetPrivateKey();
+      IHostKeyProvider publicKey = (IHostKeyProvider)certificate.GetPublicKey();
 
       // An empty encoded public key disables the public half. A certificate without a private key
       // disables the private half. If both are missing, the builder returns null.
@@ -139,7 +139,7 @@ namespace AeadCiphers {
         publicKey = null;
       }
 
-      if (!certificate._NZc()) {
+      if (!certificate.HasPrivateKey()) {
         privateKey = null;
       }
 
@@ -177,14 +177,14 @@ namespace AeadCiphers {
     }
 
     public static object GetDsaKeyObject(NativeCertificate certificate) {
-      IKeyProvider pri = (IKeyProvider)certificate._oFe();
-      IKeyMaterialProvider pub = (IKeyMaterialProvider)certificate._Wr();
+      IKeyProvider pri = (IKeyProvider)certificate.GetPrivateKey();
+      IKeyMaterialProvider pub = (IKeyMaterialProvider)certificate.GetPublicKey();
 
       if (certificate.GetSubjectPublicKeyInfo().Length <= 0) {
         pub = null;
       }
 
-      if (!certificate._NZc()) {
+      if (!certificate.HasPrivateKey()) {
         pri = null;
       }
 
@@ -223,14 +223,14 @@ namespace AeadCiphers {
     }
 
     public static object GetEcKeyObjectCore(NativeCertificate certificate, bool publicOnly) {
-      IKeyPairProvider privateKey = (publicOnly) ? null : (IKeyPairProvider)certificate._oFe();
-      ISshSession publicKey = (ISshSession)certificate._Wr();
+      IKeyPairProvider privateKey = (publicOnly) ? null : (IKeyPairProvider)certificate.GetPrivateKey();
+      ISshSession publicKey = (ISshSession)certificate.GetPublicKey();
 
       if (certificate.GetSubjectPublicKeyInfo().Length <= 0) {
         publicKey = null;
       }
 
-      if (!certificate._NZc()) {
+      if (!certificate.HasPrivateKey()) {
         privateKey = null;
       }
 
@@ -249,7 +249,7 @@ namespace AeadCiphers {
       if (privateKey != null) {
         keyPairInfo = privateKey._eid();
         eCAlgorithm = EcKeyData.GetCurveIdFromParameters(keyPairInfo);
-        oSKeyProp._1hb = EcdsaKey._Drd(ToByteArray(privateKey.GetKeyPair()), EcdsaKey._bLb(eCAlgorithm));
+        oSKeyProp.PrivateKey = EcdsaKey.PadTo(ToByteArray(privateKey.GetKeyPair()), EcdsaKey._bLb(eCAlgorithm));
       }
 
       if (publicKey != null) {
@@ -260,27 +260,27 @@ namespace AeadCiphers {
           eCAlgorithm = EcKeyData.GetCurveIdFromParameters(keyPairInfo);
         }
 
-        oSKeyProp._YhF = EcdsaKey._Drd(ToByteArray(publicKey.GetSessionState()._3uF()), EcdsaKey._bLb(eCAlgorithm));
-        oSKeyProp._jef = EcdsaKey._Drd(ToByteArray(publicKey.GetSessionState()._bVe()), EcdsaKey._bLb(eCAlgorithm));
+        oSKeyProp.X = EcdsaKey.PadTo(ToByteArray(publicKey.GetSessionState()._3uF()), EcdsaKey._bLb(eCAlgorithm));
+        oSKeyProp.Y = EcdsaKey.PadTo(ToByteArray(publicKey.GetSessionState()._bVe()), EcdsaKey._bLb(eCAlgorithm));
       }
       if (keyPairInfo != null) {
         if (eCAlgorithm == -1) {
           throw new EngineException(280, "Error decoding key: Unsupported EC algorithm.");
         }
-        oSKeyProp._XDd = eCAlgorithm;
+        oSKeyProp.CurveId = eCAlgorithm;
       }
       return oSKeyProp;
     }
 
     public static object GetEdKeyObject(NativeCertificate certificate) {
-      EdDsaPrivateKey pri = (EdDsaPrivateKey)certificate._oFe();
-      EdDsaPublicKey pub = (EdDsaPublicKey)certificate._Wr();
+      EdDsaPrivateKey pri = (EdDsaPrivateKey)certificate.GetPrivateKey();
+      EdDsaPublicKey pub = (EdDsaPublicKey)certificate.GetPublicKey();
 
       if (certificate.GetSubjectPublicKeyInfo().Length <= 0) {
         pub = null;
       }
 
-      if (!certificate._NZc()) {
+      if (!certificate.HasPrivateKey()) {
         pri = null;
       }
 
@@ -299,7 +299,7 @@ namespace AeadCiphers {
       if (privateKey != null) {
         algorithm = privateKey.GetCurve();
         eCAlgorithm = algorithm.GetCurveId();
-        oSKeyProp._HxE = privateKey.GetPrivateBytes();
+        oSKeyProp.PrivateKey = privateKey.GetPrivateBytes();
       }
 
       if (publicKey != null) {
@@ -307,7 +307,7 @@ namespace AeadCiphers {
         if(eCAlgorithm == -1) {
           eCAlgorithm = algorithm.GetCurveId();
         }        
-        oSKeyProp._AMb = publicKey.GetKeyBytes();
+        oSKeyProp.PublicKey = publicKey.GetKeyBytes();
       }
 
       // Unlike the EC path, this check runs even when no curve object was read, so any unresolved
@@ -315,7 +315,7 @@ namespace AeadCiphers {
       if (eCAlgorithm == -1) {
         throw new EngineException(280, "Error decoding key: Unsupported EdDSA algorithm.");
       }
-      oSKeyProp._XDd = eCAlgorithm;
+      oSKeyProp.CurveId = eCAlgorithm;
 
       return oSKeyProp;
     }
@@ -326,7 +326,7 @@ namespace AeadCiphers {
       }
       // Type 1 is exported as RSA and type 2 as DSA. Any other key type, or a certificate whose
       // key parts are both absent, yields an empty string.
-      if (certificate._qYb() == 1) {
+      if (certificate.GetKeyType() == 1) {
         object rSAParameters = GetRsaKeyParameters(certificate);
         if (rSAParameters == null) {
           return "";
@@ -334,7 +334,7 @@ namespace AeadCiphers {
           return RsaToXmlString((RSAParameters)rSAParameters, includePrivate);
         }
       }
-      if (certificate._qYb() == 2) {
+      if (certificate.GetKeyType() == 2) {
         object dSAParameters = GetDsaKeyObject(certificate);
         if (dSAParameters == null) {
           return "";
@@ -392,7 +392,7 @@ namespace AeadCiphers {
       if (value == null) {
         return null;
       }
-      return value._Y7D();
+      return value.ToByteArray();
     }
 
     /// <summary>
@@ -494,7 +494,7 @@ namespace AeadCiphers {
               for (int j = 0; j < entries._zPf(); j++)
               {
                 CertificateParser certificate = ((CertificateEntry2)entries.GetAt(j)).Structure;
-                cached.Add(new NativeCertificate(certificate._AIf()));
+                cached.Add(new NativeCertificate(certificate.GetEncoded()));
               }
               CertificateCache._k9(path, cached);
               list.AddRange(cached);
@@ -538,17 +538,17 @@ namespace AeadCiphers {
 
           // The native path only checks the leaf certificate, chain[0]. Status is reset to 0
           // beforehand, so the result depends on what the native call writes back.
-          CheckPlatformChain(chain[0]._udD(), ref status[0], ref nativeStatus[0]);
+          CheckPlatformChain(chain[0].GetEncoded(), ref status[0], ref nativeStatus[0]);
         } else {
           List<NativeCertificate> roots = GetWindowsTrustedRootCas(includeMachineStore);
-          CheckTrustAnchor(chain[chain.Length - 1]._ACf(), roots, status);
+          CheckTrustAnchor(chain[chain.Length - 1].GetEncoded(), roots, status);
         }
       } else if (EmptyBytes.IsMacOS()) {
         if (IsCfAvailable()) {
           byte[][] encoded = new byte[chain.Length][];
           int result;
           for (result = TagNone; result < chain.Length; result++) {
-            encoded[result] = chain[result]._ACf();
+            encoded[result] = chain[result].GetEncoded();
           }
           result = EvaluateClientTrust(encoded);
           // CFLib result codes 1 and 4 both count as trusted and map to success; any other code is
@@ -557,7 +557,7 @@ namespace AeadCiphers {
         }
       } else if (System.Environment.OSVersion.Platform == PlatformID.Unix && !BufferHelper._02A(caFiles)) {
         List<NativeCertificate> anchors = LoadCertificatesFromFiles(caFiles);
-        CheckTrustAnchor(chain[chain.Length - 1]._ACf(), anchors, status);
+        CheckTrustAnchor(chain[chain.Length - 1].GetEncoded(), anchors, status);
       }
       return status[TagNone] == TagNone;
     }
@@ -570,7 +570,7 @@ namespace AeadCiphers {
     /// </summary>
     public static void CheckTrustAnchor(byte[] certificateData, List<NativeCertificate> anchors, int[] status) {
       for (int i = 0; i < anchors.Count; i++) {
-        byte[] value = anchors[i]._ACf();
+        byte[] value = anchors[i].GetEncoded();
         if (ByteQueue2._I1A(certificateData, value)) {
           // Clearing bit 32 (mask -33) marks the chain as trusted while keeping any other status
           // bits already set.
@@ -580,10 +580,10 @@ namespace AeadCiphers {
       }
       NativeCertificate certificate = new NativeCertificate(certificateData);
       for (int j = 0; j < anchors.Count; j++) {
-        if (certificate._Bvb().Equals(anchors[j]._3pc())) {
+        if (certificate.GetIssuer().Equals(anchors[j].GetSubject())) {
           bool verified = false;
           try {
-            verified = VerifyCertificateSignature(certificateData, anchors[j]._ACf());
+            verified = VerifyCertificateSignature(certificateData, anchors[j].GetEncoded());
           } catch (Exception) {
           }
           if (verified) {
@@ -636,7 +636,7 @@ namespace AeadCiphers {
       }
       byte[] digest = EmptyBytes._jxF;
       try {
-        digest = CryptoEngine._IgA(algorithm, data);
+        digest = CryptoEngine.Hash(algorithm, data);
         if (digest == null) {
           return "";
         }
@@ -716,7 +716,7 @@ namespace AeadCiphers {
           // iteration count. Every other name goes through the older derivation, which FIPS mode
           // rejects.
           if (!BufferHelper._02A(kdfName) && kdfName.Contains("hmac")) {
-            key = CryptoEngine._MNF(kdfName, BufferHelper._sMf(password), saltBytes, iterations, key.Length);
+            key = CryptoEngine.DeriveKeyPbkdf2(kdfName, BufferHelper._sMf(password), saltBytes, iterations, key.Length);
           } else {
             if (EmptyBytes._1QA) {
               throw new EngineException(9999, "PBKDF1 is not supported in FIPS mode");
@@ -751,8 +751,8 @@ namespace AeadCiphers {
           // Cipher setup and the transform run under CipherLock, so engine use is serialized
           // across threads.
           lock (CipherLock) {            
-            engine._kVf(cipherName, key, ivBytes, true, algorithm.EndsWith("CFB", StringComparison.OrdinalIgnoreCase) ? CipherMode.CFB : CipherMode.CBC, padding);
-            data = engine._lPD(data, TagNone, data.Length, true);
+            engine.InitCipher(cipherName, key, ivBytes, true, algorithm.EndsWith("CFB", StringComparison.OrdinalIgnoreCase) ? CipherMode.CFB : CipherMode.CBC, padding);
+            data = engine.Transform(data, TagNone, data.Length, true);
           }
         } catch (Exception ex) {
           // Error 9999 (FIPS rejection) is rethrown as is, so callers can tell it apart. Every
@@ -782,8 +782,8 @@ namespace AeadCiphers {
         // the count from the caller.
         deriver._mqA(TagNone, key, null, zeroIv);
         byte[] iv = zeroIv ? new byte[8] : salt;
-        engine._kVf("3des", key, iv, false, CipherMode.CBC, PaddingMode.PKCS7);
-        data = engine._OXC(data, TagNone, data.Length, true);
+        engine.InitCipher("3des", key, iv, false, CipherMode.CBC, PaddingMode.PKCS7);
+        data = engine.Transform(data, TagNone, data.Length, true);
       } catch (Exception ex) {
         string message = "Could not encrypt data (" + EngineException._u0A(ex) + ").";
         throw new EngineException(271, message);
@@ -803,79 +803,79 @@ namespace AeadCiphers {
     private static PrivateKeyInfo2 RsaToAsnKeyInfo(RSAParameters parameters) {
       PrivateKeyInfoBuilder builder = new PrivateKeyInfoBuilder();
       builder._66C._3mb = TagNone;
-      builder._HSA._vVc = PadPositiveInteger(parameters.Modulus);
-      builder._6S._vVc = PadPositiveInteger(parameters.Exponent);
-      builder._NzB._vVc = PadPositiveInteger(parameters.D);
-      builder._l8d._vVc = PadPositiveInteger(parameters.P);
-      builder._7kb._vVc = PadPositiveInteger(parameters.Q);
-      builder._9eF._vVc = PadPositiveInteger(parameters.DP);
-      builder._ImD._vVc = PadPositiveInteger(parameters.DQ);
-      builder._wG._vVc = PadPositiveInteger(parameters.InverseQ);
-      builder._y6E._Xc = false;
+      builder.Modulus.Value = PadPositiveInteger(parameters.Modulus);
+      builder.PublicExponent.Value = PadPositiveInteger(parameters.Exponent);
+      builder.PrivateExponent.Value = PadPositiveInteger(parameters.D);
+      builder.Prime1.Value = PadPositiveInteger(parameters.P);
+      builder.Prime2.Value = PadPositiveInteger(parameters.Q);
+      builder.Exponent1.Value = PadPositiveInteger(parameters.DP);
+      builder.Exponent2.Value = PadPositiveInteger(parameters.DQ);
+      builder.Coefficient.Value = PadPositiveInteger(parameters.InverseQ);
+      builder._y6E.encoded = false;
       return new PrivateKeyInfo2 {
-        _0XC = {
+        Version = {
           _3mb = TagNone
         },
-        _I2D = {
-          _NaD = {
+        AlgorithmId = {
+          Algorithm = {
             _qCC = "1.2.840.113549.1.1.1"
           }
         },
-        _w4f = {
-          _vVc = builder._EiB()
+        PrivateKey = {
+          Value = builder.GetEncoding()
         },
-        _plf = {
-          _Xc = true
+        Attributes = {
+          encoded = true
         }
       };
     }
 
     private static PrivateKeyInfo2 DsaToAsnKeyInfo(DSAParameters parameters) {
       DsaParameterBuilder domain = new DsaParameterBuilder();
-      domain._oqd._vVc = PadPositiveInteger(parameters.G);
-      domain._09A._vVc = PadPositiveInteger(parameters.P);
-      domain._wPF._vVc = PadPositiveInteger(parameters.Q);
+      domain.G.Value = PadPositiveInteger(parameters.G);
+      domain.P.Value = PadPositiveInteger(parameters.P);
+      domain.Q.Value = PadPositiveInteger(parameters.Q);
       DsaPrivateValue2 privateValue = new DsaPrivateValue2();
-      privateValue._vVc = PadPositiveInteger(parameters.X);
+      privateValue.Value = PadPositiveInteger(parameters.X);
       return new PrivateKeyInfo2 {
-        _0XC = {
+        Version = {
           _3mb = TagNone
         },
-        _I2D = {
-          _NaD = {
+        AlgorithmId = {
+          Algorithm = {
             _qCC = "1.2.840.10040.4.1"
           },
-          _3aF = domain
+          Parameters = domain
         },
-        _w4f = {
-          _vVc = privateValue._EiB()
+        PrivateKey = {
+          Value = privateValue.GetEncoding()
         },
-        _plf = {
-          _Xc = true
+        Attributes = {
+          encoded = true
         }
       };
     }
 
     private static PrivateKeyInfo2 EcToAsnKeyInfo(EcdsaKey key) {
       PrivateKeyInfo2 keyInfo = new PrivateKeyInfo2();
-      keyInfo._0XC._3mb = TagNone;
+      keyInfo.Version._3mb = TagNone;
       // For these key types the raw private bytes go in an OCTET STRING under the curve's own OID,
       // with no parameters. The public key is added as context tag 1 with version 1 only when
       // present.
-      if (key._XQF() || key._Hfc() || key._DQF()) {
+      if (key.IsEdwards() || key.IsX25519() || key.IsX448()) {
         DerEncoder encoder = new DerEncoder();
-        encoder._FPA(key._HxE);
-        keyInfo._w4f._vVc = encoder._lXd();
+        encoder._FPA(key.PrivateKey);
+        keyInfo.PrivateKey.Value = encoder.ToArray();
 
-        keyInfo._I2D._NaD._qCC = key.GetCurveOid();
-        keyInfo._I2D._3aF._Xc = false;
-        keyInfo._plf._Xc = false;
+        keyInfo.AlgorithmId.Algorithm._qCC = key.GetCurveOid();
+        keyInfo.AlgorithmId.Parameters.encoded = false;
+        keyInfo.Attributes.encoded = false;
 
-        if (key._SJe()) {
-          keyInfo._0XC._3mb = LevelOne;
+        if (key.HasPublicKey()) {
+          keyInfo.Version._3mb = LevelOne;
           DerEncoder publicEncoder = new DerEncoder();
-          publicEncoder._UJF(key._AMb, 129);
-          keyInfo._V2C = publicEncoder._lXd();
+          publicEncoder.WritePrimitive(key.PublicKey, 129);
+          keyInfo._V2C = publicEncoder.ToArray();
         }
       } else {
         // A classic EC key is encoded as an ECPrivateKey SEQUENCE: version 1, the private scalar
@@ -884,19 +884,19 @@ namespace AeadCiphers {
         DerEncoder encoder = new DerEncoder();
         encoder._Q7C();
         encoder._nMF(LevelOne);
-        byte[] privateValue = EcdsaKey._Drd(key._1hb, EcdsaKey._bLb(key.GetCurveId()));
-        encoder._UJF(privateValue, LevelFour);
-        byte[] publicValue = key._K7D(false);
-        encoder._TSf(161);
+        byte[] privateValue = EcdsaKey.PadTo(key.PrivateKey, EcdsaKey._bLb(key.GetCurveId()));
+        encoder.WritePrimitive(privateValue, LevelFour);
+        byte[] publicValue = key.EncodePoint(false);
+        encoder.BeginConstructed(161);
         encoder._PNF(publicValue, 3);
-        encoder._xTf();
-        encoder._aFf();
-        keyInfo._w4f._vVc = encoder._lXd();
+        encoder.EndConstructed();
+        encoder.EndConstructed();
+        keyInfo.PrivateKey.Value = encoder.ToArray();
         Asn1ObjectIdentifier curveOid = new Asn1ObjectIdentifier();
         curveOid.oid = key.GetCurveOid();
-        keyInfo._I2D._NaD._qCC = "1.2.840.10045.2.1";
-        keyInfo._I2D._3aF = curveOid;
-        keyInfo._plf._Xc = true;
+        keyInfo.AlgorithmId.Algorithm._qCC = "1.2.840.10045.2.1";
+        keyInfo.AlgorithmId.Parameters = curveOid;
+        keyInfo.Attributes.encoded = true;
       }
       return keyInfo;
     }

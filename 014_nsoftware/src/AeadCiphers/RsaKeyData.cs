@@ -41,13 +41,13 @@ namespace AeadCiphers
 						// Missing CRT values are derived: d mod (p-1), d mod (q-1), and the
 						// inverse of q mod p.
 						if (Exponent1 == null)
-							Exponent1 = PrivateExponent._SAb(Prime1._mSd(Asn1Integer._Tx));
+							Exponent1 = PrivateExponent.Mod(Prime1.Subtract(Asn1Integer._Tx));
 
 						if (Exponent2 == null)
-							Exponent2 = PrivateExponent._SAb(Prime2._mSd(Asn1Integer._Tx));
+							Exponent2 = PrivateExponent.Mod(Prime2.Subtract(Asn1Integer._Tx));
 
 						if (Coefficient == null)
-							Coefficient = Prime2._L3B(Prime1);
+							Coefficient = Prime2.ModInverse(Prime1);
 
 						PrivateKey = factory._P0C(new RsaKeyParameters2(Modulus, PublicExponent, PrivateExponent, Prime1, Prime2, Exponent1, Exponent2, Coefficient));
 					}
@@ -69,7 +69,7 @@ namespace AeadCiphers
 			if (Modulus == null)
 				return 0;
 			else
-				return Modulus._qbb();
+				return Modulus.BitLength();
 		}
 	} // RSAKeyData
 }

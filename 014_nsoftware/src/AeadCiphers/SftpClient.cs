@@ -1252,7 +1252,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     if (dumpData) {
       DnReader dump = new DnReader();
 
-      dump._0PC(_lQC);
+      dump.Append(_lQC);
       dump.AppendHexDump(e._gMC(offset, e._K3e() - offset));
       builder._ruc(dump._8md());
     }

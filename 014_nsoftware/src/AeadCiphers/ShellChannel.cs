@@ -369,7 +369,7 @@ namespace AeadCiphers
 			byte[] data = args._W9e();
 			if (transformer != null)
 			{
-				data = transformer._nW(data);
+				data = transformer.Apply(data);
 			}
 			OnStdout(data);
 		}
@@ -385,7 +385,7 @@ namespace AeadCiphers
 				byte[] data = args._W9e();
 				if (transformer != null)
 				{
-					data = transformer._nW(data);
+					data = transformer.Apply(data);
 				}
 				OnStderr(data);
 			}

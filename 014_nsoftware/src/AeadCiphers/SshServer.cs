@@ -501,7 +501,7 @@ namespace AeadCiphers {
           return "";
         }
         if (e._L6c()) {
-          return ((NativeCertificate) serverIdentities[intCount])._3pc();
+          return ((NativeCertificate) serverIdentities[intCount]).GetSubject();
         } else {
           ((NativeCertificate) serverIdentities[intCount]).SetStoreSubject(e._5lc());
         }
@@ -661,7 +661,7 @@ namespace AeadCiphers {
         return;
       }
       if (newVal) {
-        if (serverIdentities.Count == 0 || !((NativeCertificate) serverIdentities[0])._NZc()) {
+        if (serverIdentities.Count == 0 || !((NativeCertificate) serverIdentities[0]).HasPrivateKey()) {
           throw new EngineException(SshServer.ErrorNoServerCertificate, "No server certificate specified or no private key found.");
         }
       }
@@ -733,15 +733,15 @@ namespace AeadCiphers {
     }
 
     public byte[] TransformBytes(byte[] abKey, string strHashAlg) {
-      return CryptoHelper._aPE(abKey, strHashAlg);
+      return CryptoHelper.GetParameter(abKey, strHashAlg);
     }
 
     public string TransformString(byte[] data, string charset) {
-      return CryptoHelper._nAf(data, charset);
+      return CryptoHelper.GetParameterString(data, charset);
     }
 
     public byte[] TransformBytesWithAlgorithm(byte[] data, string hostCharset, string outputCharset) {
-      return CryptoHelper._cLD(data, hostCharset, outputCharset);
+      return CryptoHelper.AppendParameter(data, hostCharset, outputCharset);
     }
 
     public void SendRawToChannel(string strSSHChannelId, byte[] baData) {
@@ -905,36 +905,36 @@ namespace AeadCiphers {
       if (cert == null) {
         return null;
       }
-      if (cert._qYb() == 1) {
+      if (cert.GetKeyType() == 1) {
         // RSA cert supports RSA and X509 signature algorithms.
-        if (cert._laF()) {
+        if (cert.IsKeyOnly()) {
           return new String[]{"rsa-sha2-256", "rsa-sha2-512", "ssh-rsa"};
         }
         return new String[]{"rsa-sha2-256", "rsa-sha2-512", "ssh-rsa", "x509v3-sign-rsa"};
-      } else if (cert._qYb() == 3) {
+      } else if (cert.GetKeyType() == 3) {
         // ECDSA curve determines signature algorithim.
         EcdsaKey ecParams = (EcdsaKey) SshSession.ToAsymmetricParameters(cert, true);
-        if (ecParams._XDd == 0) {
+        if (ecParams.CurveId == 0) {
           return new String[]{"ecdsa-sha2-nistp256"};
-        } else if (ecParams._XDd == 1) {
+        } else if (ecParams.CurveId == 1) {
           return new String[]{"ecdsa-sha2-nistp384"};
-        } else if (ecParams._XDd == 2) {
+        } else if (ecParams.CurveId == 2) {
           return new String[]{"ecdsa-sha2-nistp521"};
         }
-      } else if (cert._qYb() == 4) {
+      } else if (cert.GetKeyType() == 4) {
         // EdDSA curve determines signature algorithim.
         if (EmptyBytes._1QA) {
           throw new EngineException(271, "EdDSA is not supported in FIPS compliance mode.");
         }
         EcdsaKey ecParams = (EcdsaKey) SshSession.ToAsymmetricParameters(cert, true);
-        if (ecParams._XDd == 3) {
+        if (ecParams.CurveId == 3) {
           return new String[]{"ssh-ed25519"};
-        } else if (ecParams._XDd == 4) {
+        } else if (ecParams.CurveId == 4) {
           return new String[]{"ssh-ed448"};
         }
-      } else if (cert._qYb() == 2) {
+      } else if (cert.GetKeyType() == 2) {
         // DSA cert supports DSA and X509 signature algs.
-        if (cert._laF()) {
+        if (cert.IsKeyOnly()) {
           return new String[]{"ssh-dss"};
         }
         return new String[]{"ssh-dss", "x509v3-sign-dss"};

@@ -189,7 +189,7 @@ namespace AeadCiphers
       if (SshAlgorithms.IsEcdhAlgorithm(KexAlgorithmName) || SshAlgorithms.IsGssNistOrCurveAlgorithm(KexAlgorithmName)) {
         byte[] secret = null;
         try {
-          secret = CryptoEngine._2lE(HostKeyAlgorithm, new EcdsaKey(HostKeyAlgorithm._XDd, _HPf));
+          secret = CryptoEngine.ComputeEcdhSecret(HostKeyAlgorithm, new EcdsaKey(HostKeyAlgorithm.CurveId, _HPf));
         }
         catch (Exception ex) {
           FailKeyExchange(1038, EngineException._u0A(ex));
@@ -200,7 +200,7 @@ namespace AeadCiphers
       else if (SshAlgorithms.IsMlKemAlgorithm(KexAlgorithmName)) {  // Hybrid
         byte[] secret = null;
         try {
-          secret = CryptoEngine._2lE(HostKeyAlgorithm, new EcdsaKey(HostKeyAlgorithm._XDd, _HPf));
+          secret = CryptoEngine.ComputeEcdhSecret(HostKeyAlgorithm, new EcdsaKey(HostKeyAlgorithm.CurveId, _HPf));
         }
         catch (Exception ex) {
           FailKeyExchange(1038, EngineException._u0A(ex));
@@ -209,18 +209,18 @@ namespace AeadCiphers
         // We should have the shared secret computed here.
         CryptoEngine hasher = new CryptoEngine();
         try {
-          hasher._gm("SHA256");
-          hasher._dh(ServerMlKemSharedSecret, false);
-          hasher._dh(secret, true);
+          hasher.SetAlgorithm("SHA256");
+          hasher.HashUpdate(ServerMlKemSharedSecret, false);
+          hasher.HashUpdate(secret, true);
         }
         catch (Exception ex) {
           throw new EngineException(ex);
         }
-        _ak = hasher._c9c();
+        _ak = hasher.Finish();
       }
       else {  // Diffie-Hellman
         try {
-          SessionId = CryptoEngine._J4B(ClientDhPublic, DhPrivateValue, DhPrime, DhGenerator);
+          SessionId = CryptoEngine.ComputeDhSecret(ClientDhPublic, DhPrivateValue, DhPrime, DhGenerator);
         }
         catch (Exception ex) {
           FailKeyExchange(ErrorDhGroup, EngineException._u0A(ex));
@@ -282,7 +282,7 @@ namespace AeadCiphers
       DnReader builder = new DnReader();
       for (int index = 0; index < this.prompts.Count; ++index) {
         if (index > 0) {
-          builder._RwF(';');
+          builder.Append(';');
         }
 
         FileEntry entry = (FileEntry) this.prompts[index];
@@ -290,11 +290,11 @@ namespace AeadCiphers
         for (int i = 0; i < text.Length; ++i) {
           char c = text[i];
           if (c == '\\' || c == ',' || c == ';') {
-            builder._RwF('\\');
+            builder.Append('\\');
           }
-          builder._RwF(c);
+          builder.Append(c);
         }
-        builder._0PC(",echo=" + (entry.GetIsDirectory() ? "true" : "false"));
+        builder.Append(",echo=" + (entry.GetIsDirectory() ? "true" : "false"));
       }
 
       return builder._8md();
@@ -330,7 +330,7 @@ namespace AeadCiphers
             // A trailing backslash at the very end of the input is kept as a literal character.
             if (c == '\\' && i < (value.Length - 1)) {
               char escaped = value[++i];
-              prompt._RwF(escaped);
+              prompt.Append(escaped);
               continue;
             }
             else if (c == ',') {
@@ -338,50 +338,50 @@ namespace AeadCiphers
               continue;
             }
             else {
-              prompt._RwF(c);
+              prompt.Append(c);
               continue;
             }
 
           case StateKey:
             if (c == '=') {
-              token._KEE();
-              token._H6C();
-              if (!token._ygC("echo")) {
+              token.TrimEnd();
+              token.SkipWhitespace();
+              if (!token.EqualsIgnoreCase("echo")) {
                 return;
               }
 
-              token._eFC();
+              token.Clear();
               state = StateValue;
               continue;
             }
             else {
-              token._RwF(c);
+              token.Append(c);
               continue;
             }
         }
 
         // state == StateValue
         if (c != ';') {
-          token._RwF(c);
+          token.Append(c);
           continue;
         }
         else {
-          token._KEE();
-          token._H6C();
-          if (!token._ygC("true") && !token._ygC("false")) {
+          token.TrimEnd();
+          token.SkipWhitespace();
+          if (!token.EqualsIgnoreCase("true") && !token.EqualsIgnoreCase("false")) {
             return;
           }
-          this.prompts.Add(new FileEntry(prompt._8md(), token._ygC("true")));
-          prompt._eFC();
-          token._eFC();
+          this.prompts.Add(new FileEntry(prompt._8md(), token.EqualsIgnoreCase("true")));
+          prompt.Clear();
+          token.Clear();
           state = StatePrompt;
         }
       }
 
       // Adds the last entry when the input ends without a ';'.
-      if (token._ygC("true") || token._ygC("false")) {
+      if (token.EqualsIgnoreCase("true") || token.EqualsIgnoreCase("false")) {
         if (state == StateValue) {
-          this.prompts.Add(new FileEntry(prompt._8md(), token._ygC("true")));
+          this.prompts.Add(new FileEntry(prompt._8md(), token.EqualsIgnoreCase("true")));
         }
       }
     }
@@ -404,20 +404,20 @@ namespace AeadCiphers
       if (SshAlgorithms.IsEcdhAlgorithm(KexAlgorithmName) || SshAlgorithms.IsMlKemAlgorithm(KexAlgorithmName) || SshAlgorithms.IsGssNistOrCurveAlgorithm(KexAlgorithmName)) {
         try {
           if (KexAlgorithmName.Equals("ecdh-sha2-nistp256") || KexAlgorithmName.Equals(SshAlgorithms.GssNistp256Sha256WithOid)) {
-            this.HostKeyAlgorithm = CryptoEngine._JJc(0);
-            this.ExchangeHasher._gm("SHA256");
+            this.HostKeyAlgorithm = CryptoEngine.CreateEcKey(0);
+            this.ExchangeHasher.SetAlgorithm("SHA256");
           }
           else if (KexAlgorithmName.Equals("ecdh-sha2-nistp384")) {
-            this.HostKeyAlgorithm = CryptoEngine._JJc(1);
-            this.ExchangeHasher._gm("SHA384");
+            this.HostKeyAlgorithm = CryptoEngine.CreateEcKey(1);
+            this.ExchangeHasher.SetAlgorithm("SHA384");
           }
           else if (KexAlgorithmName.Equals("ecdh-sha2-nistp521")) {
-            this.HostKeyAlgorithm = CryptoEngine._JJc(2);
-            this.ExchangeHasher._gm("SHA512");
+            this.HostKeyAlgorithm = CryptoEngine.CreateEcKey(2);
+            this.ExchangeHasher.SetAlgorithm("SHA512");
           }
           else if (KexAlgorithmName.Equals("curve25519-sha256") || KexAlgorithmName.Equals("curve25519-sha256@libssh.org") || KexAlgorithmName.Equals(SshAlgorithms.GssCurve25519Sha256WithOid) || KexAlgorithmName.Equals("mlkem768x25519-sha256")) {
-            this.HostKeyAlgorithm = CryptoEngine._JJc(5);
-            this.ExchangeHasher._gm("SHA256");
+            this.HostKeyAlgorithm = CryptoEngine.CreateEcKey(5);
+            this.ExchangeHasher.SetAlgorithm("SHA256");
           }
 
           byte[] publicKey = EmptyBytes._jxF;
@@ -425,10 +425,10 @@ namespace AeadCiphers
           // Curve25519, which the hybrid ML-KEM kex also uses, sends the raw public value. The
           // NIST curves use _K7D(false) instead.
           if (KexAlgorithmName.Equals("curve25519-sha256") || KexAlgorithmName.Equals("curve25519-sha256@libssh.org") || KexAlgorithmName.Equals(SshAlgorithms.GssCurve25519Sha256WithOid) || KexAlgorithmName.Equals("mlkem768x25519-sha256")) {
-            publicKey = this.HostKeyAlgorithm._AMb;  // x25519 for "curve25519-sha256"
+            publicKey = this.HostKeyAlgorithm.PublicKey;  // x25519 for "curve25519-sha256"
           }
           else {
-            publicKey = this.HostKeyAlgorithm._K7D(false);
+            publicKey = this.HostKeyAlgorithm.EncodePoint(false);
           }
 
           SetServerPublicKey(publicKey);
@@ -487,15 +487,15 @@ namespace AeadCiphers
       this.DhPrime = new Asn1Integer(SshAlgorithms.DhPrimeHexList[index], 16);
       // The generator is fixed at 2 for every group.
       this.DhGenerator = new  Asn1Integer("2", 10);
-      int bits = this.DhPrime._qbb();
-      this.SetDhGroup(this.DhPrime._qbb());
+      int bits = this.DhPrime.BitLength();
+      this.SetDhGroup(this.DhPrime.BitLength());
 
       LogInfo("Sending Diffie-Hellman group exchange init message. Server selected safe prime with order of " + bits + " bits.");
 
       // Reply message 31 is SSH_MSG_KEX_DH_GEX_GROUP, which carries p and then g.
       packet = SshSession.NewPacket(31);
-      packet._Kpc(this.DhPrime._Y7D());
-      packet._Kpc(this.DhGenerator._Y7D());
+      packet._Kpc(this.DhPrime.ToByteArray());
+      packet._Kpc(this.DhGenerator.ToByteArray());
       SendPacketEx(packet, true);
     }
 
@@ -507,13 +507,13 @@ namespace AeadCiphers
     {
       try {
         if (KexAlgorithmName.Equals(SshAlgorithms.GexSha256Kex)) {
-          this.ExchangeHasher._gm("SHA256");
+          this.ExchangeHasher.SetAlgorithm("SHA256");
         }
         else {
-          this.ExchangeHasher._gm("SHA1");
+          this.ExchangeHasher.SetAlgorithm("SHA1");
         }
 
-        Asn1Integer[] keyPair = CryptoEngine._vlc(this.DhGenerator, this.DhPrime, bits);
+        Asn1Integer[] keyPair = CryptoEngine.GenerateDhKeyPair(this.DhGenerator, this.DhPrime, bits);
         this.DhPrivateValue = keyPair[0];
         // The public value is stored in ServerDhPublic through SetSharedKey, despite that method's
         // name.
@@ -592,7 +592,7 @@ namespace AeadCiphers
           reply._Kpc(_ixf);
         }
         else {
-          reply._Kpc(GetDhServerPublic()._Y7D());
+          reply._Kpc(GetDhServerPublic().ToByteArray());
         }
 
         SignData(reply, GetExchangeHash(), ServerHostKeyName);
@@ -1236,7 +1236,7 @@ namespace AeadCiphers
               packet._Kpc(this._J0A);
             }
             else {
-              packet._Kpc(GetDhServerPublic()._Y7D());
+              packet._Kpc(GetDhServerPublic().ToByteArray());
             }
 
             packet._Kpc(mic);

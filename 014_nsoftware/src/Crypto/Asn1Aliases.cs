@@ -15,10 +15,8 @@ namespace AeadCiphers
 			set { content = value ?? new byte[0]; encoded = true; }
 		}
 
-		public byte[] _vVc { get { return Value; } set { Value = value; } }
 		public byte[] RawValue { get { return content; } }
 
-		public bool _Xc { get { return encoded; } set { encoded = value; } }
 		public bool Present { get { return encoded; } set { encoded = value; } }
 		public bool IsPresent { get { return encoded; } set { encoded = value; } }
 		public void SetPresent(bool value) { encoded = value; }
@@ -45,7 +43,6 @@ namespace AeadCiphers
 
 		public static string GetOidName(string oid) { return LookupOidName(oid); }
 
-		public void _5k(byte[] data) { DecodeExact(data); }
 
 		public byte[] Encode() { return GetEncoding(); }
 		public byte[] GetBytes() { return content; }
@@ -137,9 +134,6 @@ namespace AeadCiphers
 		public static byte[] Hash(byte[] packet, string type, string value) { return AppendParameter(packet, type, value); }
 		public static string ToHex(byte[] packet) { return PacketToString(packet); }
 		public static byte[] FromHex(string text) { return StringToPacket(text); }
-		public static byte[] _aPE(byte[] packet, string name) { return GetParameter(packet, name); }
-		public static string _nAf(byte[] packet, string name) { return GetParameterString(packet, name); }
-		public static byte[] _cLD(byte[] packet, string type, string value) { return AppendParameter(packet, type, value); }
 		public static DataEventArgs _fME(int code) { return CreatePacket((byte)code); }
 	}
 
@@ -201,22 +195,5 @@ namespace AeadCiphers
 		/// <summary>The encoded certificate (or key blob) this info describes.</summary>
 		public byte[] ExportKey() { return encodedValue; }
 
-		public void _7Bb(byte[] value) { SetEncoded(value); }
-		public void _djc(string value) { SetEffectiveDate(value); }
-		public void _ENB(string value) { SetExpirationDate(value); }
-		public void _HXF(ScpIO.ObjectList value) { SetExtensions(value); }
-		public void _cnC(string value) { SetIssuer(value); }
-		public void _ESB(string value) { SetIssuerX500(value); }
-		public void _Zx(string value) { SetKeyAlgorithm(value); }
-		public void _KmC(int value) { SetKeySize(value); }
-		public void _dOB(string value) { SetSerialNumber(value); }
-		public void _rhb(string value) { SetSignatureAlgorithm(value); }
-		public void _SlB(string value) { SetSubject(value); }
-		public void _cce(string value) { SetSubjectX500(value); }
-		public void _0Rb(string value) { SetMd5Thumbprint(value); }
-		public void _QWb(string value) { SetSha1Thumbprint(value); }
-		public void _fUf(string value) { SetSha256Thumbprint(value); }
-		public void _VDF(int value) { SetVersion(value); }
-		public void _H3B(string value) { SetFriendlyName(value); }
 	}
 }

@@ -231,13 +231,11 @@ namespace AeadCiphers
 		public int Signum() { return Value.Sign; }
 
 		public byte[] ToByteArray() { return Value.ToByteArray(false, true); }
-		public byte[] _Y7D() { return ToByteArray(); }
 
 		/// <summary>Unsigned big-endian magnitude without a sign byte.</summary>
 		public byte[] ToUnsignedByteArray() { return BigInteger.Abs(Value).ToByteArray(true, true); }
 
 		public int BitLength() { return (int)Value.GetBitLength(); }
-		public int _qbb() { return BitLength(); }
 
 		public Asn1Integer ModPow(Asn1Integer exponent, Asn1Integer modulus)
 		{
@@ -245,16 +243,11 @@ namespace AeadCiphers
 			if (r.Sign < 0) r += modulus.Value;
 			return new Asn1Integer(r);
 		}
-		public Asn1Integer _d3E(Asn1Integer exponent, Asn1Integer modulus) { return ModPow(exponent, modulus); }
 
 		public Asn1Integer Add(Asn1Integer other) { return new Asn1Integer(Value + other.Value); }
-		public Asn1Integer _MW(Asn1Integer other) { return Add(other); }
 		public Asn1Integer Subtract(Asn1Integer other) { return new Asn1Integer(Value - other.Value); }
-		public Asn1Integer _mSd(Asn1Integer other) { return Subtract(other); }
 		public Asn1Integer Multiply(Asn1Integer other) { return new Asn1Integer(Value * other.Value); }
-		public Asn1Integer _GgF(Asn1Integer other) { return Multiply(other); }
 		public Asn1Integer Divide(Asn1Integer other) { return new Asn1Integer(BigInteger.Divide(Value, other.Value)); }
-		public Asn1Integer _9Mf(Asn1Integer other) { return Divide(other); }
 
 		/// <summary>Non-negative remainder.</summary>
 		public Asn1Integer Mod(Asn1Integer modulus)
@@ -263,7 +256,6 @@ namespace AeadCiphers
 			if (r.Sign < 0) r += BigInteger.Abs(modulus.Value);
 			return new Asn1Integer(r);
 		}
-		public Asn1Integer _SAb(Asn1Integer modulus) { return Mod(modulus); }
 
 		public Asn1Integer ModInverse(Asn1Integer modulus)
 		{
@@ -281,14 +273,12 @@ namespace AeadCiphers
 			if (t.Sign < 0) t += m;
 			return new Asn1Integer(t);
 		}
-		public Asn1Integer _L3B(Asn1Integer modulus) { return ModInverse(modulus); }
 
 		/// <summary>The low 32 bits as an int.</summary>
 		public int IntValue() { return _IVc(); }
 		public int _IVc() { return (int)(long)(Value & 0xFFFFFFFF); }
 
 		public int CompareTo(Asn1Integer other) { return Value.CompareTo(other.Value); }
-		public int _UEE(Asn1Integer other) { return CompareTo(other); }
 		int IComparable.CompareTo(object obj) { return CompareTo((Asn1Integer)obj); }
 
 		public override bool Equals(object obj)
@@ -394,7 +384,6 @@ namespace AeadCiphers
 		public void WriteNull(int tagValue) { WritePrimitive(new byte[0], tagValue); }
 		public void WriteObjectIdentifier(string oid, int tagValue) { WritePrimitive(DerTlv.EncodeOidContent(oid), tagValue); }
 		public void WriteTagged(byte[] content, int tagValue) { WritePrimitive(content, tagValue); }
-		public void _UJF(byte[] content, int tagValue) { WritePrimitive(content, tagValue); }
 		public void _FPA(byte[] content) { WritePrimitive(content, 4); }
 
 		/// <summary>Bit string with no unused bits.</summary>
@@ -412,7 +401,6 @@ namespace AeadCiphers
 		}
 
 		public void _Q7C() { BeginConstructed(0x30); }
-		public void _TSf(int tagValue) { BeginConstructed(tagValue); }
 
 		public void EndConstructed()
 		{
@@ -422,8 +410,6 @@ namespace AeadCiphers
 			WritePrimitive(inner, top.Key);
 		}
 
-		public void _xTf() { EndConstructed(); }
-		public void _aFf() { EndConstructed(); }
 
 		/// <summary>Wraps everything written so far in a SEQUENCE.</summary>
 		public void WrapInSequence() { WrapInElement(0x30); }
@@ -437,8 +423,6 @@ namespace AeadCiphers
 		}
 
 		public byte[] ToArray() { return output.ToArray(); }
-		public byte[] _Bpf() { return ToArray(); }
-		public byte[] _lXd() { return ToArray(); }
 		public Asn1Encoding GetEncoding() { return new Asn1Encoding(ToArray()); }
 
 		// ---- reading ----
@@ -483,7 +467,6 @@ namespace AeadCiphers
 			if (Items == null) throw new EngineException(446, "Error decoding.");
 		}
 
-		public void _Ayb() { ParseChildren(); }
 
 		public DerEncoder GetChild(int index)
 		{
@@ -531,7 +514,6 @@ namespace AeadCiphers
 			return DerTlv.DecodeOidContent(item.contentBytes, 0, item.contentBytes.Length);
 		}
 
-		public string _xob() { return ReadObjectIdentifier(); }
 
 		public static bool IsValidDer(byte[] data)
 		{
@@ -539,7 +521,6 @@ namespace AeadCiphers
 			return data != null && DerTlv.TryRead(data, 0, data.Length, out t, out start, out length) && start + length == data.Length;
 		}
 
-		public static bool _pxD(byte[] data) { return IsValidDer(data); }
 	}
 
 	/// <summary>

@@ -56,7 +56,6 @@ namespace AeadCiphers
 
 		public new void Decode(byte[] data) { DecodeExact(data); }
 
-		public byte[] _EiB() { return GetEncoding(); }
 
 		internal static void WriteRaw(AsnWriter writer, DerValue value)
 		{
@@ -84,8 +83,6 @@ namespace AeadCiphers
 
 		public AlgorithmIdentifier2() : base(0x30) { }
 
-		public Asn1ObjectIdentifier _NaD { get { return Algorithm; } set { Algorithm = value; } }
-		public DerValue _3aF { get { return Parameters; } set { Parameters = value; } }
 
 		protected override void Read(byte[] element)
 		{
@@ -168,7 +165,6 @@ namespace AeadCiphers
 
 		public ContextSpecificContent() : this(0xA0) { }
 
-		public DerValue _VlB { get { return Inner; } set { Inner = value; } }
 		public new DerValue Value { get { return Inner; } set { Inner = value; encoded = true; } }
 
 		/// <summary>Parses the tagged element at pos into holder.</summary>
@@ -216,7 +212,6 @@ namespace AeadCiphers
 
 		public ContentInfo() : base(0x30) { }
 
-		public ContentBody _RYA { get { return Content; } set { Content = value; } }
 
 		protected override void Read(byte[] element)
 		{
@@ -286,7 +281,6 @@ namespace AeadCiphers
 
 		public SignedData() : base(0x30) { }
 
-		public CertificateSet _Hyf { get { return Certificates; } }
 
 		protected override void Read(byte[] element)
 		{
@@ -410,10 +404,6 @@ namespace AeadCiphers
 			Attributes.SetPresent(false);
 		}
 
-		public CertVersion _0XC { get { return Version; } }
-		public AlgorithmIdentifier2 _I2D { get { return AlgorithmId; } set { AlgorithmId = value; } }
-		public Asn1OctetString _w4f { get { return PrivateKey; } }
-		public DerValue _plf { get { return Attributes; } }
 		public byte[] _V2C { get { return PublicKey; } set { PublicKey = value ?? new byte[0]; } }
 
 		protected override void Read(byte[] element)
@@ -459,14 +449,6 @@ namespace AeadCiphers
 
 		public PrivateKeyInfoBuilder() : base(0x30) { _y6E.SetPresent(false); }
 
-		public IntegerValue _HSA { get { return Modulus; } }
-		public IntegerValue _6S { get { return PublicExponent; } }
-		public IntegerValue _NzB { get { return PrivateExponent; } }
-		public IntegerValue _l8d { get { return Prime1; } }
-		public IntegerValue _7kb { get { return Prime2; } }
-		public IntegerValue _9eF { get { return Exponent1; } }
-		public IntegerValue _ImD { get { return Exponent2; } }
-		public IntegerValue _wG { get { return Coefficient; } }
 
 		private IntegerValue[] Values() { return new[] { Modulus, PublicExponent, PrivateExponent, Prime1, Prime2, Exponent1, Exponent2, Coefficient }; }
 
@@ -489,7 +471,6 @@ namespace AeadCiphers
 	/// <summary>DSA private value x (an INTEGER).</summary>
 	internal class DsaPrivateValue2 : IntegerValue
 	{
-		public byte[] _EiB() { return GetEncoding(); }
 	}
 
 	/// <summary>Dss-Parms: P (_09A), Q (_wPF), G (_oqd).</summary>
@@ -499,9 +480,6 @@ namespace AeadCiphers
 
 		public DsaParameterBuilder() : base(0x30) { }
 
-		public IntegerValue _09A { get { return P; } }
-		public IntegerValue _wPF { get { return Q; } }
-		public IntegerValue _oqd { get { return G; } }
 
 		protected override void Read(byte[] element)
 		{
@@ -529,7 +507,6 @@ namespace AeadCiphers
 
 		public EncryptedPrivateKeyInfo2() : base(0x30) { }
 
-		public AlgorithmIdentifier2 _0zE { get { return EncryptionAlgorithm; } set { EncryptionAlgorithm = value; } }
 
 		protected override void Read(byte[] element)
 		{
@@ -611,8 +588,6 @@ namespace AeadCiphers
 
 		public ContextSpecificContent Version { get { return VersionTag; } }
 		public PublicKeyInfoValue PublicKeyInfo { get { return SubjectPublicKeyInfo; } set { SubjectPublicKeyInfo = value; } }
-		public PublicKeyInfoValue _9Lc { get { return SubjectPublicKeyInfo; } }
-		public X509NameValue _AnB { get { return Subject; } }
 
 		private static ValidityPeriod ReadTime(AsnReader reader)
 		{
@@ -697,8 +672,6 @@ namespace AeadCiphers
 
 		public CertificateWrapper() : base(0x30) { SignatureValue.SetTag(3); }
 
-		public TbsCertificateValue _JxE { get { return TbsCertificate; } }
-		public TbsCertificateValue _auF { get { return TbsCertificate; } }
 		public AlgorithmIdentifier2 SignatureInfo { get { return SignatureAlgorithm; } }
 
 		protected override void Read(byte[] element)
@@ -732,7 +705,6 @@ namespace AeadCiphers
 		public CertificateParser() { expectedTag = 0x30; }
 
 		public CertificateWrapper Certificate { get { return Structure; } set { Structure = value; } }
-		public CertificateWrapper _JxE { get { return Structure; } }
 
 		public override int ParseAt(byte[] data, int offset)
 		{
@@ -748,7 +720,6 @@ namespace AeadCiphers
 		public override void Encode(DerEncoder encoder) { Structure.Encode(encoder); }
 		public new void Decode(byte[] data) { DecodeExact(data); }
 		public byte[] GetEncoded() { return Structure.GetEncoding(); }
-		public byte[] _AIf() { return GetEncoded(); }
 	}
 
 	/// <summary>Attributes of a certification request ([0] IMPLICIT SET OF Attribute).</summary>
@@ -910,9 +881,6 @@ namespace AeadCiphers
 		public byte[] ParameterBytes = new byte[0];
 		public object Parameters;
 
-		public string _KNE { get { return AlgorithmOid; } set { AlgorithmOid = value; } }
-		public byte[] _XoA { get { return ParameterBytes; } set { ParameterBytes = value; } }
-		public object _lDD { get { return Parameters; } set { Parameters = value; } }
 
 		public void Decode(DerReader reader)
 		{
@@ -944,7 +912,6 @@ namespace AeadCiphers
 			}
 		}
 
-		public void _77d(DerReader reader) { Decode(reader); }
 
 		public void Encode(Asn1Writer writer)
 		{
@@ -964,9 +931,6 @@ namespace AeadCiphers
 		public int KeyLength;
 		public SignatureInfo Prf = new SignatureInfo { AlgorithmOid = "1.2.840.113549.2.7" };
 
-		public byte[] _Ccb { get { return Salt; } }
-		public int _yLB { get { return IterationCount; } }
-		public SignatureInfo _d9e { get { return Prf; } }
 
 		public void Read(DerReader reader)
 		{
@@ -997,8 +961,6 @@ namespace AeadCiphers
 		public SignatureInfo EncryptionScheme = new SignatureInfo();
 
 		public Pbes2Derivation KeyDerivation { get { return KeyDerivationParams; } set { KeyDerivationParams = value; } }
-		public Pbes2Derivation _DWE { get { return KeyDerivationParams; } }
-		public SignatureInfo _Q2b { get { return EncryptionScheme; } }
 
 		public void Read(DerReader reader)
 		{
@@ -1029,8 +991,6 @@ namespace AeadCiphers
 		public byte[] Salt = new byte[0];
 		public int Iterations;
 
-		public byte[] _jG { get { return Salt; } }
-		public int _aOc { get { return Iterations; } }
 
 		public void Read(DerReader reader)
 		{
@@ -1087,8 +1047,6 @@ namespace AeadCiphers
 		public SignatureInfo Algorithm = new SignatureInfo();
 		public byte[] EncryptedData = new byte[0];
 
-		public SignatureInfo _FwB { get { return Algorithm; } }
-		public byte[] _aBB { get { return EncryptedData; } }
 
 		public void Read(DerReader reader)
 		{
@@ -1098,7 +1056,6 @@ namespace AeadCiphers
 			reader.ExitSequence();
 		}
 
-		public void _GOC(DerReader reader) { Read(reader); }
 	}
 
 	/// <summary>EncryptedContentInfo read with DerReader: EncryptionAlgorithm (_dhD), EncryptedContent (_zdE).</summary>
@@ -1108,8 +1065,6 @@ namespace AeadCiphers
 		public SignatureInfo EncryptionAlgorithm = new SignatureInfo();
 		public DerValue EncryptedContent = new DerValue();
 
-		public SignatureInfo _dhD { get { return EncryptionAlgorithm; } }
-		public DerValue _zdE { get { return EncryptedContent; } }
 	}
 
 	/// <summary>PKCS#7 EncryptedData inside an authenticated safe (ContentInfo, also _F0B).</summary>
@@ -1118,7 +1073,6 @@ namespace AeadCiphers
 		public int Version;
 		public EncryptedContentInfo3 ContentInfo = new EncryptedContentInfo3();
 
-		public EncryptedContentInfo3 _F0B { get { return ContentInfo; } }
 
 		public void Read(DerReader reader)
 		{
@@ -1160,8 +1114,6 @@ namespace AeadCiphers
 		public byte[] Data;
 		public EncryptedBag2 EncryptedData;
 
-		public byte[] _yxE { get { return Data; } }
-		public EncryptedBag2 _e5C { get { return EncryptedData; } }
 	}
 
 	/// <summary>AuthenticatedSafe: SEQUENCE OF ContentInfo (Bags, also _E8B).</summary>
@@ -1169,7 +1121,6 @@ namespace AeadCiphers
 	{
 		public List<SafeBag2> Bags = new List<SafeBag2>();
 
-		public List<SafeBag2> _E8B { get { return Bags; } }
 
 		public void Read(DerReader reader)
 		{
@@ -1203,7 +1154,6 @@ namespace AeadCiphers
 			reader.ExitSequence();
 		}
 
-		public void _dRC(DerReader reader) { Read(reader); }
 	}
 
 	/// <summary>X.509 extension in the OCSP structures (raw encoding kept).</summary>
@@ -1561,15 +1511,10 @@ namespace AeadCiphers
 			Encoding.BigEndianUnicode.GetBytes(text, 0, text.Length, password, 0);
 		}
 
-		public void _adA(byte[] value) { SetSalt(value); }
-		public void _Bke(string name) { SetHash(name); }
-		public void _wOE(string value) { SetPassword(value); }
 
 		public byte[] DeriveKey(int iterations, int length) { return Derive(1, iterations, length); }
 		public byte[] DeriveIv(int iterations, int length) { return Derive(2, iterations, length); }
 		public byte[] DeriveMacKey(int iterations, int length) { return Derive(3, iterations, length); }
-		public byte[] _PhF(int iterations, int length) { return DeriveKey(iterations, length); }
-		public byte[] _ZHc(int iterations, int length) { return DeriveIv(iterations, length); }
 
 		private byte[] Derive(byte id, int iterations, int length)
 		{

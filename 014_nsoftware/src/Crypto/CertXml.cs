@@ -20,17 +20,13 @@ namespace AeadCiphers
 
 		// Building.
 		public void Append(string value) { text.Append(value); }
-		public void _0PC(string value) { Append(value); }
 		public void Append(char value) { text.Append(value); }
-		public void _RwF(char value) { Append(value); }
 
 		/// <summary>Replaces the content.</summary>
 		public void SetText(string value) { text.Clear(); if (value != null) text.Append(value); }
 		public void SetValue(string value) { SetText(value); }
-		public void _sEc(string value) { SetText(value); }
 
 		public void Clear() { text.Clear(); }
-		public void _eFC() { Clear(); }
 
 		/// <summary>printf-style formatting: %s, %d, %x and %% are understood.</summary>
 		public void AppendFormat(string format, object[] args)
@@ -118,7 +114,6 @@ namespace AeadCiphers
 			text.Length = end;
 		}
 
-		public void _KEE() { TrimEnd(); }
 
 		public void SkipWhitespace()
 		{
@@ -127,7 +122,6 @@ namespace AeadCiphers
 			if (start > 0) text.Remove(0, start);
 		}
 
-		public void _H6C() { SkipWhitespace(); }
 
 		// Reading.
 		public int Length() { return text.Length; }
@@ -149,14 +143,12 @@ namespace AeadCiphers
 			return string.Equals(text.ToString(), value, StringComparison.OrdinalIgnoreCase);
 		}
 
-		public bool _ygC(string value) { return EqualsIgnoreCase(value); }
 
 		public bool EndsWith(string value)
 		{
 			return value != null && text.ToString().EndsWith(value, StringComparison.Ordinal);
 		}
 
-		public bool _I8c(string value) { return EndsWith(value); }
 
 		public int ToInt()
 		{
@@ -251,7 +243,6 @@ namespace AeadCiphers
 			return value != null && (value.Equals(name.QualifiedName) || value.Equals(name.LocalName));
 		}
 
-		public bool _i4E(string value) { return IsNamed(value); }
 
 		/// <summary>The first child element with the given name, or null.</summary>
 		public StoreNode FindChild(string value)
@@ -263,7 +254,6 @@ namespace AeadCiphers
 			return null;
 		}
 
-		public StoreNode _YOd(string value) { return FindChild(value); }
 	}
 
 	/// <summary>
@@ -328,7 +318,6 @@ namespace AeadCiphers
 			loaded = true;
 		}
 
-		public void _63d(string xml) { Parse(xml); }
 
 		private StoreNode Convert(XmlElement element, StoreNode parent, ObjectList namespaces)
 		{

@@ -724,10 +724,6 @@ namespace AeadCiphers
 			owner.FireCertList(encoded, subject, issuer, serialNumber, hasPrivateKey);
 		}
 
-		public void _fNb(byte[] encoded, string subject, string issuer, string serialNumber, bool hasPrivateKey)
-		{
-			AddCertificate(encoded, subject, issuer, serialNumber, hasPrivateKey);
-		}
 
 		private static readonly string[] StandardStores = { "MY", "Root", "CA", "Trust", "Disallowed", "AddressBook", "TrustedPeople", "TrustedPublisher", "AuthRoot" };
 

@@ -74,7 +74,6 @@ namespace AeadCiphers
 		}
 
 		public void SetHashAlgorithm(string name) { SetAlgorithm(name); }
-		public void _gm(string name) { SetAlgorithm(name); }
 
 		public void InitHmac(string name, byte[] key)
 		{
@@ -83,7 +82,6 @@ namespace AeadCiphers
 			algorithmId = HashId(hash.Name);
 		}
 
-		public void _kmd(string name, byte[] key) { InitHmac(name, key); }
 
 		public void HashUpdateRange(byte[] data, int offset, int count, bool final)
 		{
@@ -95,9 +93,6 @@ namespace AeadCiphers
 		public void Update(byte[] data, bool final) { HashUpdate(data, final); }
 		public void Update(byte[] data, int offset, int count, bool final) { HashUpdateRange(data, offset, count, final); }
 		public void UpdateFinal(byte[] data, bool final) { HashUpdate(data, final); }
-		public void _dh(byte[] data, bool final) { HashUpdate(data, final); }
-		public void _ZGA(byte[] data, bool final) { HashUpdate(data, final); }
-		public void _zmF(byte[] data, int offset, int count, bool final) { HashUpdateRange(data, offset, count, final); }
 
 		/// <summary>The value of the last finished message (finishing the running one if needed).</summary>
 		public byte[] GetHashValue()
@@ -108,8 +103,6 @@ namespace AeadCiphers
 
 		public byte[] Finish() { byte[] v = GetHashValue(); hashValue = null; return v; }
 		public byte[] GetDigest() { return Finish(); }
-		public byte[] _c9c() { return Finish(); }
-		public byte[] _rkd() { return GetHashValue(); }
 
 		public void ResetHash()
 		{
@@ -117,7 +110,6 @@ namespace AeadCiphers
 			hashValue = null;
 		}
 
-		public void _qKA() { ResetHash(); }
 
 		public byte[] ComputeHash(byte[] data)
 		{
@@ -127,7 +119,6 @@ namespace AeadCiphers
 		}
 
 		public int GetHashLength() { return hash.Length; }
-		public int _Mof() { return GetHashLength(); }
 
 		public int GetAlgorithmId() { return algorithmId; }
 
@@ -225,7 +216,6 @@ namespace AeadCiphers
 			bcCipher.Init(!decrypt, parameters);
 		}
 
-		public void _kVf(string name, byte[] key, byte[] iv, bool decrypt, CipherMode mode, PaddingMode padding) { InitCipher(name, key, iv, decrypt, mode, padding); }
 		public void Init(string name, byte[] key, byte[] iv, bool decrypt, CipherMode mode, PaddingMode padding) { InitCipher(name, key, iv, decrypt, mode, padding); }
 
 		private static byte[] PadIv(byte[] iv, int length)
@@ -285,9 +275,6 @@ namespace AeadCiphers
 		public byte[] Encrypt(byte[] data, int offset, int count, bool final) { return Transform(data, offset, count, final); }
 		public byte[] Decrypt(byte[] data, int offset, int count, bool final) { return Transform(data, offset, count, final); }
 		public byte[] Process(byte[] data, int offset, int count, bool final) { return Transform(data, offset, count, final); }
-		public byte[] _lPD(byte[] data, int offset, int count, bool final) { return Transform(data, offset, count, final); }
-		public byte[] _OXC(byte[] data, int offset, int count, bool final) { return Transform(data, offset, count, final); }
-		public byte[] _gPb(byte[] data, int offset, int count, bool final) { return Transform(data, offset, count, final); }
 
 		/// <summary>Nonce, tag length and associated data of the next AEAD message.</summary>
 		public void SetAeadNonce(byte[] nonce, int tagLength, byte[] associatedData, bool reset)
@@ -453,7 +440,6 @@ namespace AeadCiphers
 
 		public static byte[] Hash(string name, byte[] data) { return HashCalculator.Compute(name, data); }
 		public static byte[] ComputeHash(string name, byte[] data) { return Hash(name, data); }
-		public static byte[] _IgA(string name, byte[] data) { return Hash(name, data); }
 
 		public static byte[] ComputeHmac(string name, byte[] key, byte[] data)
 		{
@@ -462,7 +448,6 @@ namespace AeadCiphers
 			return h.Finish();
 		}
 
-		public static byte[] _oZC(string name, byte[] key, byte[] data) { return ComputeHmac(name, key, data); }
 
 		/// <summary>PBKDF2 (RFC 8018) with HMAC over the named hash ("hmacsha256", "HMACSHA3_512" ...).</summary>
 		public static byte[] DeriveKeyPbkdf2(string prfName, byte[] password, byte[] salt, int iterations, int length)
@@ -492,7 +477,6 @@ namespace AeadCiphers
 			}
 		}
 
-		public static byte[] _MNF(string prfName, byte[] password, byte[] salt, int iterations, int length) { return DeriveKeyPbkdf2(prfName, password, salt, iterations, length); }
 
 		/// <summary>Random private x (bits - 1 bits, at least 2) and public g^x mod p.</summary>
 		public static Asn1Integer[] GenerateDhKeyPair(Asn1Integer generator, Asn1Integer prime, int bits)
@@ -511,7 +495,6 @@ namespace AeadCiphers
 			return new Asn1Integer[] { privateValue, generator.ModPow(privateValue, prime) };
 		}
 
-		public static Asn1Integer[] _vlc(Asn1Integer generator, Asn1Integer prime, int bits) { return GenerateDhKeyPair(generator, prime, bits); }
 
 		/// <summary>peerPublic^privateValue mod prime, after checking 1 &lt; peerPublic &lt; prime - 1.</summary>
 		public static Asn1Integer ComputeDhSecret(Asn1Integer peerPublic, Asn1Integer privateValue, Asn1Integer prime, Asn1Integer generator)
@@ -523,13 +506,10 @@ namespace AeadCiphers
 			return peerPublic.ModPow(privateValue, prime);
 		}
 
-		public static Asn1Integer _J4B(Asn1Integer peerPublic, Asn1Integer privateValue, Asn1Integer prime, Asn1Integer generator) { return ComputeDhSecret(peerPublic, privateValue, prime, generator); }
 
 		public static EcdsaKey CreateEcKey(int curveId) { return EcdsaKey.Generate(curveId); }
-		public static EcdsaKey _JJc(int curveId) { return CreateEcKey(curveId); }
 
 		public static byte[] ComputeEcdhSecret(EcdsaKey own, EcdsaKey peer) { return own.Agree(peer); }
-		public static byte[] _2lE(EcdsaKey own, EcdsaKey peer) { return ComputeEcdhSecret(own, peer); }
 
 		/// <summary>ML-KEM key pair (FIPS 203, BouncyCastle): [decapsulation key, encapsulation key].</summary>
 		public static byte[][] GenerateMlKemKeyPair(int size)

@@ -103,13 +103,7 @@ namespace AeadCiphers
 		}
 
 		public int Curve { get { return CurveId; } set { CurveId = value; } }
-		public int _XDd { get { return CurveId; } set { CurveId = value; } }
 		public byte[] D { get { return PrivateKey; } set { PrivateKey = value; } }
-		public byte[] _1hb { get { return PrivateKey; } set { PrivateKey = value; } }
-		public byte[] _HxE { get { return PrivateKey; } set { PrivateKey = value; } }
-		public byte[] _YhF { get { return X; } set { X = value; } }
-		public byte[] _jef { get { return Y; } set { Y = value; } }
-		public byte[] _AMb { get { return PublicKey; } set { PublicKey = value; } }
 
 		/// <summary>Raw key bytes, or the uncompressed point 04||X||Y on a Weierstrass curve.</summary>
 		public byte[] PublicKey
@@ -139,13 +133,9 @@ namespace AeadCiphers
 		public bool IsX448() { return CurveId == 6; }
 		public bool IsCurve25519Family() { return CurveId == 3 || CurveId == 5; }
 		public bool IsCurve448Family() { return CurveId == 4 || CurveId == 6; }
-		public bool _XQF() { return IsEdwards(); }
-		public bool _Hfc() { return IsX25519(); }
-		public bool _DQF() { return IsX448(); }
 
 		public bool HasPrivateKey() { return PrivateKey != null && PrivateKey.Length > 0; }
 		public bool HasPublicKey() { byte[] p = PublicKey; return p != null && p.Length > 0; }
-		public bool _SJe() { return HasPublicKey(); }
 
 		public byte[] GetPrivateKey() { return PrivateKey; }
 		public int GetCurveId() { return CurveId; }
@@ -161,7 +151,7 @@ namespace AeadCiphers
 			return IsWeierstrass() ? 2 * n + 1 : n;
 		}
 
-		public CurveDomain GetCurve() { return CurveDomain.GetNamedCurve(_qff(CurveId)); }
+		public CurveDomain GetCurve() { return CurveDomain.GetNamedCurve(GetCurveOid(CurveId)); }
 
 		public void SetCurve(string nameOrOid)
 		{
@@ -170,7 +160,6 @@ namespace AeadCiphers
 			CurveId = i.Id;
 		}
 
-		public void _B9d(string nameOrOid) { SetCurve(nameOrOid); }
 
 		public bool IsValid(bool compressedPoints)
 		{
@@ -224,7 +213,6 @@ namespace AeadCiphers
 
 		public byte[] EncodePublicKey(bool compressed) { return EncodePoint(compressed); }
 		public byte[] EncodePublicPoint(bool compressed) { return EncodePoint(compressed); }
-		public byte[] _K7D(bool compressed) { return EncodePoint(compressed); }
 
 		public void DecodePublicKey(byte[] data) { PublicKey = data; }
 
@@ -274,7 +262,6 @@ namespace AeadCiphers
 			}
 		}
 
-		public void _Rie() { ComputePublicKey(); }
 
 		public static EcdsaKey Generate(int curveId)
 		{
@@ -359,7 +346,6 @@ namespace AeadCiphers
 			return result;
 		}
 
-		public static byte[] _Drd(byte[] value, int length) { return PadTo(value, length); }
 
 		public static int _bLb(int curveId)
 		{
@@ -373,7 +359,6 @@ namespace AeadCiphers
 			return i == null ? -1 : i.Id;
 		}
 
-		public static int _TM(string name) { return FindCurveId(name); }
 
 		public static string GetCurveOid(int curveId)
 		{
@@ -389,7 +374,6 @@ namespace AeadCiphers
 
 		public static string GetCurveName(int curveId) { return CurveNames.GetName(curveId); }
 
-		public static string _qff(int curveId) { return GetCurveOid(curveId); }
 
 		/// <summary>OtherInfo of the single-step KDF (NIST SP 800-56A): the fields concatenated.</summary>
 		public static byte[] BuildOtherInfo(byte[] algorithmId, byte[] partyUInfo, byte[] partyVInfo, byte[] suppPubInfo, byte[] suppPrivInfo)

@@ -488,11 +488,6 @@ namespace AeadCiphers
 		public EcdsaKey GetEcKey() { return EcParameters; }
 		public EcdsaKey GetEdwardsKey() { return EdwardsParameters; }
 
-		public bool _KaE() { return IsRsa(); }
-		public bool _eGF() { return IsDsa(); }
-		public bool _6Sd() { return IsEc(); }
-		public bool _kbC() { return IsEdwards(); }
-		public bool _wDb() { return HasPrivateKey(); }
 		public string GetKeyId() { return KeyId; }
 
 		public RSAParameters GetRsaPublicParameters() { return new RSAParameters { Modulus = RsaParameters.Modulus, Exponent = RsaParameters.Exponent }; }

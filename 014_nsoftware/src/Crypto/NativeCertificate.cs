@@ -385,14 +385,10 @@ namespace AeadCiphers
 
 		public bool IsX509() { return x509 != null; }
 		public bool IsKeyOnly() { return x509 == null; }
-		public bool _laF() { return IsKeyOnly(); }
-		public bool _ypf() { return IsKeyOnly(); }
 		public X509Certificate2 GetX509() { return x509; }
 
 		public string GetSubject() { return x509 == null ? storeSubject : x509.Subject; }
-		public string _3pc() { return GetSubject(); }
 		public string GetIssuer() { return x509 == null ? "" : x509.Issuer; }
-		public string _Bvb() { return GetIssuer(); }
 
 		public byte[] GetEncoded()
 		{
@@ -401,8 +397,6 @@ namespace AeadCiphers
 			return key == null ? new byte[0] : key.ToSshPublicKeyBlob();
 		}
 
-		public byte[] _ACf() { return GetEncoded(); }
-		public byte[] _udD() { return GetEncoded(); }
 
 		/// <summary>PEM form of the certificate (or the SSH key blob in Base64) as bytes.</summary>
 		public byte[] ToPem()
@@ -412,7 +406,6 @@ namespace AeadCiphers
 		}
 
 		public string GetSerialNumber() { return x509 == null ? "" : x509.SerialNumber; }
-		public string _Fsc() { return GetSerialNumber(); }
 
 		public bool IsSelfIssued()
 		{
@@ -583,10 +576,8 @@ namespace AeadCiphers
 		// ---------- keys ----------
 
 		public int GetKeyType() { return key == null ? 0 : key._oS; }
-		public int _qYb() { return GetKeyType(); }
 
 		public bool HasPrivateKey() { return key != null && key.HasPrivateKey(); }
-		public bool _NZc() { return HasPrivateKey(); }
 
 		/// <summary>Public key algorithm name in the engine's naming.</summary>
 		public string _ywf()
@@ -662,7 +653,6 @@ namespace AeadCiphers
 			}
 		}
 
-		public CertificateKeyInfo _Wr() { return GetPublicKey(); }
 
 		public PrivateKeyInfo GetPrivateKey() { return PrivateKeyOf(key); }
 
@@ -696,7 +686,6 @@ namespace AeadCiphers
 			}
 		}
 
-		public PrivateKeyInfo _oFe() { return GetPrivateKey(); }
 
 		/// <summary>Hex fingerprint ("aa:bb:...") of the encoding (the SSH key blob for keys) with the named hash.</summary>
 		public string GetFingerprint(string hashName)

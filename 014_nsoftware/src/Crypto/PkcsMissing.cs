@@ -343,7 +343,6 @@ namespace AeadCiphers
 			return null;
 		}
 
-		public static byte[] _ISF(string pem) { return DecodePem(pem); }
 
 		private static bool LooksLikeText(byte[] data)
 		{
@@ -378,7 +377,6 @@ namespace AeadCiphers
 			return TryBase64(text) ?? data;
 		}
 
-		public static byte[] _LKd(byte[] data) { return ToDer(data); }
 
 		/// <summary>Data given as a file name, PEM text or base-64 text, as binary.</summary>
 		public static byte[] ReadBinaryData(string value)
@@ -413,7 +411,6 @@ namespace AeadCiphers
 			return sb.ToString();
 		}
 
-		public static string _cgf(string hashName, byte[] data) { return HashHex(hashName, data); }
 
 		public static bool IsOid(string value)
 		{
@@ -496,7 +493,6 @@ namespace AeadCiphers
 			}
 		}
 
-		public static string _IWC(byte[] nameDer, bool forward) { return BytesToText(nameDer, forward); }
 
 		// ---------- algorithm names ----------
 
@@ -750,17 +746,17 @@ namespace AeadCiphers
 
 		public static PrivateKeyInfo EncodeRsaKey(RSAParameters parameters)
 		{
-			return new EncodedPrivateKeyInfo("RSA", RsaToAsnKeyInfo(parameters)._EiB());
+			return new EncodedPrivateKeyInfo("RSA", RsaToAsnKeyInfo(parameters).GetEncoding());
 		}
 
 		public static PrivateKeyInfo EncodeDsaKey(DSAParameters parameters)
 		{
-			return new EncodedPrivateKeyInfo("DSA", DsaToAsnKeyInfo(parameters)._EiB());
+			return new EncodedPrivateKeyInfo("DSA", DsaToAsnKeyInfo(parameters).GetEncoding());
 		}
 
 		public static PrivateKeyInfo EncodeEcKey(EcdsaKey key)
 		{
-			return new EncodedPrivateKeyInfo(key.CurveId >= 3 && key.CurveId <= 6 ? "EdDSA" : "EC", EcToAsnKeyInfo(key)._EiB());
+			return new EncodedPrivateKeyInfo(key.CurveId >= 3 && key.CurveId <= 6 ? "EdDSA" : "EC", EcToAsnKeyInfo(key).GetEncoding());
 		}
 
 		public static RSAParameters GetRsaParameters(NativeCertificate certificate)
@@ -899,7 +895,6 @@ namespace AeadCiphers
 			foreach (object item in sorted) certificates.Add(item);
 		}
 
-		public static void _UFB(ObjectList certificates) { SortCertificates(certificates); }
 
 		public static bool CompleteChain(List<NativeCertificate> chain, List<NativeCertificate> candidates)
 		{
@@ -907,7 +902,6 @@ namespace AeadCiphers
 			return TryCompleteChain(chain, candidates);
 		}
 
-		public static List<NativeCertificate> _WPE(string files) { return LoadCertificatesFromFiles(files); }
 
 		public static List<NativeCertificate> GetTrustedRootCaList(bool includeMachineStore)
 		{
@@ -924,9 +918,7 @@ namespace AeadCiphers
 			return list;
 		}
 
-		public static int _3EE(byte[][] chain) { return EvaluateClientTrust(chain); }
 
-		public static bool _5Ac() { return IsCfAvailable(); }
 
 		/// <summary>
 		/// Platform chain check of a certificate (X509Chain): flags get the engine's chain error
@@ -969,10 +961,9 @@ namespace AeadCiphers
 		public static bool IsSameCertificate(NativeCertificate certificate, NativeCertificate candidate)
 		{
 			if (certificate == null || candidate == null) return false;
-			return ByteQueue2.BytesEqual(certificate._ACf(), candidate._ACf());
+			return ByteQueue2.BytesEqual(certificate.GetEncoded(), candidate.GetEncoded());
 		}
 
-		public static bool _ZAB(byte[] first, byte[] second) { return AreEqualIntegers(first, second); }
 
 		/// <summary>Validates the chain of a certificate; chainInfo gets the status text and errors the error text.</summary>
 		public static uint ValidateChain(NativeCertificate certificate, string rootFile, string intermediateFile, string excludedSubjects, int options, string[] chainInfo, string[] errors)
@@ -1260,7 +1251,6 @@ namespace AeadCiphers
 
 		public ScpIO.ObjectList GetEntries() { return GetAllCertificates(); }
 
-		public ScpIO.ObjectList _ojB() { return GetAllCertificates(); }
 
 		public void SelectAlias(string alias) { SelectBySubject(alias); }
 
@@ -1270,27 +1260,16 @@ namespace AeadCiphers
 
 	internal partial class CertificateEntry2
 	{
-		public byte[] _4qf() { return GetEncoded(); }
 	}
 
 	internal partial class CertificateRevocationList
 	{
 		public void Load(byte[] data) { Parse(PkcsCertificates.ToDer(data)); }
 
-		/// <summary>Signature value.</summary>
-		public byte[] _gXD { get { return Mac; } }
 
-		/// <summary>The signed TBSCertList encoding.</summary>
-		public byte[] _JoF { get { return KeyIdentifier; } }
 
-		/// <summary>Signature algorithm.</summary>
-		public SignatureInfo _U3e { get { return Attributes; } }
 
-		/// <summary>Serial numbers of the revoked certificates.</summary>
-		public ScpIO.ObjectList _2rc { get { return CertificateList; } }
 
-		/// <summary>Revocation dates, parallel to _2rc.</summary>
-		public ScpIO.ObjectList _o3D { get { return CertificateNames; } }
 	}
 
 	internal partial class CertificateStore

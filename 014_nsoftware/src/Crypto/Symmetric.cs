@@ -19,14 +19,12 @@ namespace AeadCiphers
 			return result;
 		}
 
-		public static byte[] _fUE(int count) { return GetBytes(count); }
 
 		public static void FillRandom(byte[] buffer, int offset, int count)
 		{
 			if (count > 0) RandomNumberGenerator.Fill(new Span<byte>(buffer, offset, count));
 		}
 
-		public static void _HvD(byte[] buffer, int offset, int count) { FillRandom(buffer, offset, count); }
 	}
 
 	/// <summary>
@@ -93,7 +91,6 @@ namespace AeadCiphers
 			return true;
 		}
 
-		public void _MoE(byte[] iv) { SetIV(iv); }
 		public void SetKeyBytes(byte[] key) { SetKey(key); }
 		public void SetIVBytes(byte[] iv) { SetIV(iv); }
 
@@ -1309,6 +1306,5 @@ namespace AeadCiphers
 			return output.ToArray();
 		}
 
-		public byte[] _nW(byte[] data) { return Apply(data); }
 	}
 }

@@ -25,11 +25,11 @@ namespace FileTransfer
 				CertificateHandle candidate = candidates[i];
 				// Candidates equal to the current link by this comparison are skipped, so a
 				// self-signed certificate does not match itself.
-				if (!StringHelper._aHe(current._ACf(), candidate._ACf()))
+				if (!StringHelper._aHe(current.GetEncoded(), candidate.GetEncoded()))
 				{
 					try
 					{
-						if (!VerifyPfxPassword(current._ACf(), candidate._ACf()))
+						if (!VerifyPfxPassword(current.GetEncoded(), candidate.GetEncoded()))
 						{
 							continue;
 						}
@@ -52,7 +52,7 @@ namespace FileTransfer
 			{
 				CertificateHandle item = (CertificateHandle)chain[j];
 				CertificateRequest element = new CertificateRequest();
-				element.Decode(item._ACf());
+				element.Decode(item.GetEncoded());
 				encoder.Certificates.Add(element);
 			}
 			return encoder.GetEncoding();
@@ -88,7 +88,7 @@ namespace FileTransfer
 					CertificateHandle candidate = list[i];
 					try
 					{
-						if (EqualsDistinguishedName(candidate._3pc(), current._Bvb()) && VerifyPfxPassword(current._ACf(), candidate._ACf()))
+						if (EqualsDistinguishedName(candidate.GetSubject(), current.GetIssuer()) && VerifyPfxPassword(current.GetEncoded(), candidate.GetEncoded()))
 						{
 							current = candidate;
 							chain.Add(candidate);
@@ -164,7 +164,7 @@ namespace FileTransfer
 				for (int j = 0; j < candidates.Count; j++)
 				{
 					CertificateHandle candidate = candidates[j];
-					if (EqualsDistinguishedName(member._3pc(), candidate._3pc()) && EqualsDistinguishedName(member._Bvb(), candidate._Bvb()) && member.GetSerialNumber().Equals(candidate.GetSerialNumber()))
+					if (EqualsDistinguishedName(member.GetSubject(), candidate.GetSubject()) && EqualsDistinguishedName(member.GetIssuer(), candidate.GetIssuer()) && member.GetSerialNumber().Equals(candidate.GetSerialNumber()))
 					{
 						// Only members after the match are removed; the matching member stays.
 						for (int removeIndex = chain.Count - 1; removeIndex > index; removeIndex--)
@@ -180,7 +180,7 @@ namespace FileTransfer
 
 		public static bool IsSameNode(CertificateHandle first, CertificateHandle second)
 		{
-			return first.GetSerialNumber().Equals(second.GetSerialNumber()) && EqualsDistinguishedName(first._3pc(), second._3pc()) && EqualsDistinguishedName(first._Bvb(), second._Bvb());
+			return first.GetSerialNumber().Equals(second.GetSerialNumber()) && EqualsDistinguishedName(first.GetSubject(), second.GetSubject()) && EqualsDistinguishedName(first.GetIssuer(), second.GetIssuer());
 		}
 
 		/// <summary>
@@ -281,7 +281,7 @@ namespace FileTransfer
 			{
 				XmlKeyParser parser = new XmlKeyParser(null, new object());
 				parser.SetIgnoreWhitespace(true);
-				parser._63d(xml);
+				parser.Parse(xml);
 				AlgorithmList pending = new AlgorithmList();
 				if (parser._HId != null)
 				{
@@ -291,9 +291,9 @@ namespace FileTransfer
 				{
 					XmlKeyNode node = (XmlKeyNode)pending[pending.Count - 1];
 					pending.RemoveAt(pending.Count - 1);
-					if (node._i4E("X509Data"))
+					if (node.IsNamed("X509Data"))
 					{
-						XmlKeyNode certificateNode = node._YOd("X509Certificate");
+						XmlKeyNode certificateNode = node.FindChild("X509Certificate");
 						if (certificateNode != null)
 						{
 							certificates.Add(new CertificateHolder(StringHelper._G9e(certificateNode._f3d())));
@@ -301,64 +301,64 @@ namespace FileTransfer
 					}
 					else
 					{
-						if (node._i4E("RSAKeyValue"))
+						if (node.IsNamed("RSAKeyValue"))
 						{
 							KeyHandle rsaKey = new KeyHandle();
 							rsaKey._oS = 1;
 							for (int i = 0; i < node._hh(); i++)
 							{
 								XmlKeyNode child = node._Rge(i);
-								if (child._i4E("Modulus"))
+								if (child.IsNamed("Modulus"))
 								{
 									rsaKey._TZD.Modulus = StringHelper._G9e(child._f3d());
 								}
-								else if (child._i4E("Exponent"))
+								else if (child.IsNamed("Exponent"))
 								{
 									rsaKey._TZD.Exponent = StringHelper._G9e(child._f3d());
 								}
-								else if (child._i4E("D"))
+								else if (child.IsNamed("D"))
 								{
 									rsaKey._TZD.D = StringHelper._G9e(child._f3d());
 								}
-								else if (child._i4E("P"))
+								else if (child.IsNamed("P"))
 								{
 									rsaKey._TZD.P = StringHelper._G9e(child._f3d());
 								}
-								else if (child._i4E("Q"))
+								else if (child.IsNamed("Q"))
 								{
 									rsaKey._TZD.Q = StringHelper._G9e(child._f3d());
 								}
-								else if (child._i4E("InverseQ"))
+								else if (child.IsNamed("InverseQ"))
 								{
 									rsaKey._TZD.InverseQ = StringHelper._G9e(child._f3d());
 								}
 							}
 							keys.Add(rsaKey);
 						}
-						else if (node._i4E("DSAKeyValue"))
+						else if (node.IsNamed("DSAKeyValue"))
 						{
 							KeyHandle dsaKey = new KeyHandle();
 							dsaKey._oS = 2;
 							for (int j = 0; j < node._hh(); j++)
 							{
 								XmlKeyNode child = node._Rge(j);
-								if (child._i4E("P"))
+								if (child.IsNamed("P"))
 								{
 									dsaKey._grd.P = StringHelper._G9e(child._f3d());
 								}
-								else if (child._i4E("Q"))
+								else if (child.IsNamed("Q"))
 								{
 									dsaKey._grd.Q = StringHelper._G9e(child._f3d());
 								}
-								else if (child._i4E("G"))
+								else if (child.IsNamed("G"))
 								{
 									dsaKey._grd.G = StringHelper._G9e(child._f3d());
 								}
-								else if (child._i4E("Y"))
+								else if (child.IsNamed("Y"))
 								{
 									dsaKey._grd.Y = StringHelper._G9e(child._f3d());
 								}
-								else if (child._i4E("X"))
+								else if (child.IsNamed("X"))
 								{
 									dsaKey._grd.X = StringHelper._G9e(child._f3d());
 								}
@@ -401,7 +401,7 @@ namespace FileTransfer
 				{
 					continue;
 				}
-				string subject = EncodeBlockText(((CertificateBagItem)items[i]).Structure._auF._AnB.RdnSequence);
+				string subject = EncodeBlockText(((CertificateBagItem)items[i]).Structure.TbsCertificate.Subject.RdnSequence);
 				if (pattern == null || pattern.Length == 0 || pattern.Equals("*"))
 				{
 					return i;
@@ -667,25 +667,25 @@ namespace FileTransfer
 					{
 						// A base64 line ends the headers, unless the previous header ended with a
 						// continuation backslash.
-						if (!accumulator._I8c("\\") && IsBase64Line(line[0]))
+						if (!accumulator.EndsWith("\\") && IsBase64Line(line[0]))
 						{
 							headers = ParseHeaders(accumulator._8md());
-							accumulator._sEc(line[0]);
+							accumulator.SetText(line[0]);
 							state = 4;
 						}
 						else
 						{
 							if (accumulator._qGD() > 0)
 							{
-								accumulator._0PC("\r\n");
+								accumulator.Append("\r\n");
 							}
-							accumulator._0PC(line[0]);
+							accumulator.Append(line[0]);
 						}
 					}
 					else
 					{
 						headers = ParseHeaders(accumulator._8md());
-						accumulator._eFC();
+						accumulator.Clear();
 						state = 4;
 					}
 					break;
@@ -694,7 +694,7 @@ namespace FileTransfer
 					line[0] = line[0].Trim();
 					if (IsBase64Line(line[0]))
 					{
-						accumulator._0PC(line[0]);
+						accumulator.Append(line[0]);
 					}
 					else
 					{

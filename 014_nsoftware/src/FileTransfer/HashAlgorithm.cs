@@ -454,8 +454,8 @@ namespace FileTransfer
 			sieveIndex = i;
 			if (sieveIndex == sieve.Length)
 			{
-				current=current._MW(step._GgF(BigNumber._5pc(sieve.Length)));
-				if (current._UEE(upperBound) > 0)
+				current=current.Add(step.Multiply(BigNumber._5pc(sieve.Length)));
+				if (current.CompareTo(upperBound) > 0)
 					return null;
                 sieveIndex = 0;
 				BuildSieve();
@@ -463,7 +463,7 @@ namespace FileTransfer
 			}
 			// Moves past the returned slot so the next call resumes after it.
 			sieveIndex++;
-			return current._MW(step._GgF(BigNumber._5pc(sieveIndex - 1)));
+			return current.Add(step.Multiply(BigNumber._5pc(sieveIndex - 1)));
 		}
 		
 		private void BuildSieve()
@@ -472,7 +472,7 @@ namespace FileTransfer
 			{
 				throw new System.Security.Cryptography.CryptographicException("m_Step should not be ZERO.");
 			}
-			int size = upperBound._mSd(current)._9Mf(step)._MW(BigNumber._Tx)._IVc();
+			int size = upperBound.Subtract(current).Divide(step).Add(BigNumber._Tx)._IVc();
 			// Caps the window at MaxSieveSize entries. Longer ranges are handled window by window
 			// in NextCandidate.
 			size = size < MaxSieveSize ? size : MaxSieveSize;
@@ -481,7 +481,7 @@ namespace FileTransfer
 			BigNumber inverse;
 			for (int i = 0; i < SmallPrimeCount; i++)
 			{
-				inverse=step._L3B(BigNumber._5pc(smallPrimes[i]));
+				inverse=step.ModInverse(BigNumber._5pc(smallPrimes[i]));
 				MarkMultiples(sieve, smallPrimes[i], current, step, inverse._IVc());
 			}
 		}
@@ -495,11 +495,11 @@ namespace FileTransfer
 		{
 			if (inverse > 0)
 			{
-				BigNumber remainder = start._SAb(BigNumber._5pc(prime));
+				BigNumber remainder = start.Mod(BigNumber._5pc(prime));
 				int index = ((prime - remainder._IVc()) * inverse) % prime;
 				// Skips a position whose value equals the prime itself, so a small prime inside
 				// the range is not struck out.
-				if ((start.BitLength() + 31)/32 <= 1 && start._MW(stepValue._GgF(BigNumber._5pc(index)))._IVc() == prime)
+				if ((start.BitLength() + 31)/32 <= 1 && start.Add(stepValue.Multiply(BigNumber._5pc(index)))._IVc() == prime)
 					index += prime;
 				while (index < sieve.Length)
 				{

@@ -54,7 +54,7 @@ internal class LargeInteger {
 	  byte[] buffer = new byte[4];
 
 	  for (i = 0; i < count; i++) {
-            RandomBytes._HvD(buffer, 0, 4);
+            RandomBytes.FillRandom(buffer, 0, 4);
 		  number.Digits[i] = (uint)StringHelper.ReadUInt32(buffer);
 	  }
 

@@ -110,15 +110,15 @@ namespace FileTransfer
 				{
 					labelBytes[i] = label;
 				}
-				sha1._qKA();
-				sha1._zmF(labelBytes, 0, labelLength, false);
-				sha1._dh(secret, false);
-				sha1._dh(seed, true);
-				byte[] innerDigest = sha1._c9c();
-				md5._qKA();
-				md5._dh(secret, false);
-				md5._dh(innerDigest, true);
-				byte[] outerDigest = md5._c9c();
+				sha1.ResetHash();
+				sha1.HashUpdateRange(labelBytes, 0, labelLength, false);
+				sha1.HashUpdate(secret, false);
+				sha1.HashUpdate(seed, true);
+				byte[] innerDigest = sha1.Finish();
+				md5.ResetHash();
+				md5.HashUpdate(secret, false);
+				md5.HashUpdate(innerDigest, true);
+				byte[] outerDigest = md5.Finish();
 				int copyLength = Math.Min(outerDigest.Length, remaining);
 				Array.Copy(outerDigest, 0, output, outputOffset, copyLength);
 				remaining -= copyLength;
@@ -140,12 +140,12 @@ namespace FileTransfer
 			// HMAC(A(i) || seed). Example: with SHA-256 and length 48, two rounds run and the
 			// second block is cut to 16 bytes. Length 0 returns an empty array.
 			CipherTransform hmac = new CipherTransform();
-			hmac._kmd(algorithm, key);
+			hmac.InitHmac(algorithm, key);
 			
 			byte[] output = new byte[length];
 			byte[] chain = seed;
 			
-			int hashSize = hmac._Mof();
+			int hashSize = hmac.GetHashLength();
 			// The first hashSize bytes are rewritten with A(i) each round. The seed after them
 			// stays fixed.
 			byte[] input = new byte[hashSize + seed.Length];
@@ -155,15 +155,15 @@ namespace FileTransfer
 			int outputOffset = 0;
 			while (remaining>0)
 			{
-				hmac._qKA();
-				hmac._ZGA(chain, true);
-				var nextChain = (byte[]) hmac._rkd().Clone();
+				hmac.ResetHash();
+				hmac.HashUpdate(chain, true);
+				var nextChain = (byte[]) hmac.GetHashValue().Clone();
 				
 				Array.Copy(nextChain, 0, input, 0, nextChain.Length);
 				
-				hmac._qKA();
-				hmac._ZGA(input, true);
-				var block = (byte[]) hmac._rkd().Clone();
+				hmac.ResetHash();
+				hmac.HashUpdate(input, true);
+				var block = (byte[]) hmac.GetHashValue().Clone();
 				
 				int count = Math.Min(block.Length, remaining);
 				Array.Copy(block, 0, output, outputOffset, count);

@@ -371,7 +371,7 @@ namespace FileTransfer
       CertificateHandle[] included = certificate.GetChainWithSelf();
       for (int j = 0; j < included.Length; j++)
       {
-        chain.Add(new CertificateHandle(included[j]._ACf()));
+        chain.Add(new CertificateHandle(included[j].GetEncoded()));
       }
       this.RemoveExcluded(chain, this.excludedSubjects);
       bool extended = false;
@@ -493,7 +493,7 @@ namespace FileTransfer
           {
             int status = 0;
             int info = 0;
-            CertificateBuilder.CheckPlatformChain(chain[chain.Count - 1]._udD(), ref status, ref info);
+            CertificateBuilder.CheckPlatformChain(chain[chain.Count - 1].GetEncoded(), ref status, ref info);
             flags[0] = status;
           }
           else
@@ -504,7 +504,7 @@ namespace FileTransfer
               byte[][] encoded = new byte[chain.Count][];
               for (int item = 0; item < chain.Count; item++)
               {
-                encoded[item] = chain[item]._ACf();
+                encoded[item] = chain[item].GetEncoded();
               }
               int trust = CertificateBuilder.EvaluateClientTrust(encoded);
               flags[0] = ((trust == 1 || trust == 4) ? 0 : trust);
@@ -660,7 +660,7 @@ namespace FileTransfer
     public async Task<bool> CheckOcspChainAsync(List<CertificateHandle> chain, bool throwIfNoOcsp, string revocationTime)
     {
       CertificateHandle certificate = chain[0];
-      bool flag = certificate._ypf();
+      bool flag = certificate.IsKeyOnly();
       if (flag)
       {
         return false;
@@ -694,7 +694,7 @@ namespace FileTransfer
 
     public async Task CheckOcspAsync(CertificateHandle certificate, CertificateHandle issuer, string revocationTime)
     {
-      bool flag = certificate._ypf();
+      bool flag = certificate.IsKeyOnly();
       if (flag)
       {
         return;
@@ -707,7 +707,7 @@ namespace FileTransfer
         {
           throw new SshException(280, "OCSP check failed: OCSP is not supported by the certificate.");
         }
-        string issuerName = CertificateBuilder.NormalizeDistinguishedName(certificate._Bvb());
+        string issuerName = CertificateBuilder.NormalizeDistinguishedName(certificate.GetIssuer());
         string issuerUrl = certificate.GetCaIssuersUrl();
         bool flag3 = issuer == null && issuerUrl.Length > 0;
         if (flag3)
@@ -731,7 +731,7 @@ namespace FileTransfer
           for (int i = 0; i < list.Count; i++)
           {
             CertificateHandle candidate = new CertificateHandle(((CertificateHolder)list[i]).GetEncoded());
-            string candidateName = CertificateBuilder.NormalizeDistinguishedName(candidate._3pc());
+            string candidateName = CertificateBuilder.NormalizeDistinguishedName(candidate.GetSubject());
             bool flag5 = issuerName.Equals(candidateName);
             if (flag5)
             {
@@ -743,11 +743,11 @@ namespace FileTransfer
         bool flag6 = issuer == null;
         if (flag6)
         {
-          throw new SshException(280, "Failed to find the issuer of the certificate: " + certificate._3pc());
+          throw new SshException(280, "Failed to find the issuer of the certificate: " + certificate.GetSubject());
         }
         OcspRequestBuilder builder = new OcspRequestBuilder();
-        builder.SetIssuer(issuer._ACf());
-        builder.SetCertificate(certificate._ACf());
+        builder.SetIssuer(issuer.GetEncoded());
+        builder.SetCertificate(certificate.GetEncoded());
         bool flag7 = !StringHelper._7BE(this.ocspNonce);
         if (flag7)
         {
@@ -879,7 +879,7 @@ namespace FileTransfer
               throw new SshException(280, "Invalid signature over the CRL.");
             }
           }
-          byte[] serial = StringHelper._wdb(certificate._Fsc());
+          byte[] serial = StringHelper._wdb(certificate.GetSerialNumber());
           for (int entry = 0; entry < crl.BagKeys.Count; entry++)
           {
             bool flag6 = CertificateBuilder.BytesEqual((byte[])crl.BagKeys[entry], serial);
@@ -1040,7 +1040,7 @@ namespace FileTransfer
                 }
               }
             }
-            throw new SshException(280, "CRL/OCSP check failed for the certificate [" + certificate._3pc() + "]");
+            throw new SshException(280, "CRL/OCSP check failed for the certificate [" + certificate.GetSubject() + "]");
           }
           else if (this.revocationMode == BothOcspFirstMode)
           {
@@ -1078,7 +1078,7 @@ namespace FileTransfer
                 }
               }
             }
-            throw new SshException(280, "CRL/OCSP check failed for the certificate [" + certificate._3pc() + "]");
+            throw new SshException(280, "CRL/OCSP check failed for the certificate [" + certificate.GetSubject() + "]");
           }
           else
           {
@@ -1090,7 +1090,7 @@ namespace FileTransfer
               }
               else if ((this.revocationMode & CrlAvailableFlag) != 0)
               {
-                throw new SshException(280, "CRL is not available for the certificate [" + certificate._3pc() + "]");
+                throw new SshException(280, "CRL is not available for the certificate [" + certificate.GetSubject() + "]");
               }
             }
             if ((this.revocationMode & OcspRequiredFlag) != 0 || (this.revocationMode & OcspAvailableFlag) != 0)
@@ -1101,7 +1101,7 @@ namespace FileTransfer
               }
               else if ((this.revocationMode & OcspAvailableFlag) != 0)
               {
-                throw new SshException(280, "OCSP is not available for the certificate [" + certificate._3pc() + "]");
+                throw new SshException(280, "OCSP is not available for the certificate [" + certificate.GetSubject() + "]");
               }
             }
           }

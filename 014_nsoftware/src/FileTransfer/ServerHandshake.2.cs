@@ -32,9 +32,9 @@ namespace FileTransfer
             // The binder is the HMAC of the truncated-hello hash, keyed with the finished key
             // derived from the binder key.
             CipherTransform hmac = new CipherTransform();
-            hmac._kmd(TlsKeyDerivation.HashName(cipher._Cw()), finishedKey);
-            hmac._ZGA(transcriptHash, true);
-            return hmac._rkd();
+            hmac.InitHmac(TlsKeyDerivation.HashName(cipher._Cw()), finishedKey);
+            hmac.HashUpdate(transcriptHash, true);
+            return hmac.GetHashValue();
         }
 
         private async Task<byte[]> CalculateVerifyDataAsync(ConnectionState context, byte[] payload, bool isServer)

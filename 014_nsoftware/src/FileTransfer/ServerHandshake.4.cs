@@ -222,12 +222,12 @@ namespace FileTransfer
 			int[] certificateIds = [_EnF._9QC()];
 			string[] certificateChains = [certificateData];
 			string[] certificateKeyNames = [_EnF._OEc()];
-			string[] certificatePaths = [_EnF._3pc()];
+			string[] certificatePaths = [_EnF.GetSubject()];
 			await _2df(cipherNames, signatureNames, certificateIds, certificateChains, certificateKeyNames, certificatePaths).ConfigureAwait(continueOnCapturedContext: false);
 			// The certificate is replaced only when all three string slots are non-null and at
 			// least one slot differs from the current certificate. A partly cleared answer keeps
 			// the old certificate.
-			if (certificateChains[0] != null && certificateKeyNames[0] != null && certificatePaths[0] != null && (certificateIds[0] != _EnF._9QC() || !certificateChains[0].Equals(certificateData) || !certificateKeyNames[0].Equals(_EnF._OEc()) || !certificatePaths[0].Equals(_EnF._3pc())))
+			if (certificateChains[0] != null && certificateKeyNames[0] != null && certificatePaths[0] != null && (certificateIds[0] != _EnF._9QC() || !certificateChains[0].Equals(certificateData) || !certificateKeyNames[0].Equals(_EnF._OEc()) || !certificatePaths[0].Equals(_EnF.GetSubject())))
 			{
 				_EnF = new CertificateHandle(certificateIds[0], certificateChains[0], certificateKeyNames[0], certificatePaths[0]);
 				torrent._ige = _EnF;

@@ -895,7 +895,7 @@ namespace FileTransfer
 			}
 			if (includeDump) {
 				PlatformKeyContainer dump = new PlatformKeyContainer();
-				dump._0PC(_Uqb);
+				dump.Append(_Uqb);
 				// Dumps only the bytes from the offset to the end, so outgoing dumps leave out the
 				// length prefix.
 				dump.AppendHexDump(packet._gMC(offset, packet.GetLength() - offset));

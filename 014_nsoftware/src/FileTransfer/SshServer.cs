@@ -497,7 +497,7 @@ return "";
 }
 if (request._L6c())
 {
-return ((CertificateHandle)altCertificates[index])._3pc();
+return ((CertificateHandle)altCertificates[index]).GetSubject();
 }
 ((CertificateHandle)altCertificates[index]).SetStoreSubject(request._5lc());
 return "";
@@ -934,7 +934,7 @@ return;
 }
 if (active)
 {
-if (altCertificates.Count == 0 || !((CertificateHandle)altCertificates[0])._NZc())
+if (altCertificates.Count == 0 || !((CertificateHandle)altCertificates[0]).HasPrivateKey())
 {
 throw new SshException(ErrorNoServerCertificate, "No server certificate specified or no private key found.");
 }
@@ -1205,7 +1205,7 @@ return null;
 }
 if (certificate.GetKeyType() == 1)
 {
-if (certificate._laF())
+if (certificate.IsKeyOnly())
 {
 return new string[]{ "rsa-sha2-256", "rsa-sha2-512", "ssh-rsa" };
 }
@@ -1247,7 +1247,7 @@ return new string[]{ "ssh-ed448" };
 }
 else if (certificate.GetKeyType() == 2)
 {
-if (certificate._laF())
+if (certificate.IsKeyOnly())
 {
 return new string[]{ "ssh-dss" };
 }

@@ -137,8 +137,8 @@ namespace FileTransfer
                         // The shared secret is SHA-256 over ChallengeData followed by the curve
                         // secret. The order of the two inputs decides the result.
                         transform.SetHashAlgorithm("SHA256");
-                        transform._dh(ChallengeData, false);
-                        transform._dh(hash, true);
+                        transform.HashUpdate(ChallengeData, false);
+                        transform.HashUpdate(hash, true);
                     }
                     catch (Exception ex)
                     {
@@ -147,7 +147,7 @@ namespace FileTransfer
 
                     // In this branch the result goes to EmptySecretB, not ExchangeHash2. The
                     // intermediate secret is then dropped.
-                    EmptySecretB = transform._c9c();
+                    EmptySecretB = transform.Finish();
                     hash = null;
 
                 }

@@ -244,7 +244,7 @@ namespace FileTransfer
 			padding = data[offset] >= 100 ? "" : data[offset] >= 10 ? " " : "  ";
 			builder._io("[SSH] %s packet type (%d)%s%s.", outgoing ? "Outgoing" : "Incoming", data[offset], padding, name);
 			if (includeDump) {
-				builder._0PC(_Uqb);
+				builder.Append(_Uqb);
 				builder.AppendHexDump(data, offset, data.Length - offset);
 			}
 			return builder._8md();

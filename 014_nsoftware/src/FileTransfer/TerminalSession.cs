@@ -228,7 +228,7 @@ namespace FileTransfer
         {
             byte[] data = e._W9e();
             if (_cipherFilter != null)
-                data = _cipherFilter._nW(data);
+                data = _cipherFilter.Apply(data);
             await SendPayloadAsync(data).ConfigureAwait(false);
         }
 
@@ -241,7 +241,7 @@ namespace FileTransfer
             {
                 byte[] data = e._W9e();
                 if (_cipherFilter != null)
-                    data = _cipherFilter._nW(data);
+                    data = _cipherFilter.Apply(data);
                 await SendDataAsync(data).ConfigureAwait(false);
             }
             else

@@ -576,7 +576,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     byte[] key_blob = CertificateBuilder.ToPkcs8(kp);
     // Flag 32 is set only when the current store type is 1.
     uint flags = (this._xZd == 1) ? 32u : 0u;
-    int keyUsage = kp._6Sd() ? 2 : 1;
+    int keyUsage = kp.IsEc() ? 2 : 1;
     IntPtr certContext = WinSSL.CertCreateCertificateContext(65537, certBytes, certBytes.Length);
     PlatformKeyContainer props = new PlatformKeyContainer();
     // Sixteen bytes from CipherTransform give the key container its name.
@@ -609,7 +609,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
   {
     // The issuer's thumbprint and key id are stored here because SignCertificate later looks up
     // the issuer certificate with them.
-    Alias = issuer._3pc();
+    Alias = issuer.GetSubject();
     SubjectKeyId = issuer.ToPem();
     _certificateManager = issuer;
     CreateCertificate(subject, serial_number, not_before, valid_days, hash_algorithm, key_length, false, key_algorithm);

@@ -21,7 +21,7 @@ namespace FileTransfer
 		public static EdDsaCurve GetCurveInfo(this EdwardsPublicKey key) { return key.GetCurve(); }
 		public static byte[] GetPublicBytes(this EdwardsPublicKey key) { return key.GetKeyBytes(); }
 		public static string GetCurveOid(this EcdsaKey key) { return key.GetCurveOid(); }
-		public static byte[] GetPublicPoint(this EcdsaKey key, bool compressed) { return key._K7D(compressed); }
+		public static byte[] GetPublicPoint(this EcdsaKey key, bool compressed) { return key.EncodePoint(compressed); }
 		public static string ToString(this Asn1Integer number, int radix) { return number.ToRadixString(radix); }
 
 		// ---------- DER writer ----------
@@ -30,9 +30,9 @@ namespace FileTransfer
 		public static void WriteInteger(this AsnWriter writer, int value) { writer._nMF(value); }
 		public static void WriteBits(this AsnWriter writer, byte[] bits, int tagValue) { writer._PNF(bits, tagValue); }
 		public static void BeginSequence(this AsnWriter writer) { writer._Q7C(); }
-		public static void EndSequence(this AsnWriter writer) { writer._aFf(); }
-		public static void BeginTag(this AsnWriter writer, int tagValue) { writer._TSf(tagValue); }
-		public static void EndTag(this AsnWriter writer) { writer._xTf(); }
+		public static void EndSequence(this AsnWriter writer) { writer.EndConstructed(); }
+		public static void BeginTag(this AsnWriter writer, int tagValue) { writer.BeginConstructed(tagValue); }
+		public static void EndTag(this AsnWriter writer) { writer.EndConstructed(); }
 
 		// ---------- buffers and hashes ----------
 

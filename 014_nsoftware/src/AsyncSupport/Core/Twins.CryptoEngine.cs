@@ -30,8 +30,8 @@ namespace AeadCiphers
 			public void Update(byte[] data, int offset, int count) { UmacUpdate(data, offset, count); }
 		public void SetNonce(byte[] nonce) { UmacFinish(nonce); }
 		public int GetBlockSize() { return GetAlgorithmId(); }
-		public static byte[] ComputeSharedSecret(EcdsaKey own, EcdsaKey peer) { return _2lE(own, peer); }
-		public static EcdsaKey CreateCurve(int curveId) { return _JJc(curveId); }
+		public static byte[] ComputeSharedSecret(EcdsaKey own, EcdsaKey peer) { return ComputeEcdhSecret(own, peer); }
+		public static EcdsaKey CreateCurve(int curveId) { return CreateEcKey(curveId); }
 		public static byte[][] Encapsulate(byte[] publicKey) { return MlKemEncapsulate(publicKey); }
 		public static Asn1Integer[] GenerateKeyPair(Asn1Integer generator, Asn1Integer prime, int bits) { return GenerateDhKeyPair(generator, prime, bits); }
 }

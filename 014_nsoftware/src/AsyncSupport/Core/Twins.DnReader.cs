@@ -10,9 +10,9 @@ namespace AeadCiphers
 	partial class DnReader
 	{
 		public void _io(string format, params object[] args) { AppendFormat(format, args); }
-			public void AppendText(string text) { _0PC(text); }
+			public void AppendText(string text) { Append(text); }
 		public string GetText() { return _8md(); }
-		public bool Matches(string text) { return _ygC(text); }
-		public void TrimStart() { _H6C(); }
+		public bool Matches(string text) { return EqualsIgnoreCase(text); }
+		public void TrimStart() { SkipWhitespace(); }
 }
 }

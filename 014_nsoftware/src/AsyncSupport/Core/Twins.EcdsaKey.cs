@@ -10,6 +10,6 @@ namespace AeadCiphers
 	partial class EcdsaKey
 	{
 		public byte[] GetPublicKey(bool compressed) { return EncodePublicPoint(compressed); }
-			public byte[] PublicKeyBytes { get { return _AMb; } set { _AMb = value; } }
+			public byte[] PublicKeyBytes { get { return PublicKey; } set { PublicKey = value; } }
 }
 }

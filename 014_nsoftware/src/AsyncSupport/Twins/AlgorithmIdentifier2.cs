@@ -11,6 +11,6 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of AlgorithmIdentifier2.</summary>
 	partial class AlgorithmIdentifier2
 	{
-		public Asn1ObjectIdentifier Identifier { get { return _NaD; } }
+		public Asn1ObjectIdentifier Identifier { get { return Algorithm; } }
 	}
 }

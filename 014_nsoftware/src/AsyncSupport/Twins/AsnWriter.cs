@@ -8,7 +8,7 @@ namespace FileTransfer
 	/// <summary>The names the async half uses for members of AsnWriter.</summary>
 	partial class AsnWriter
 	{
-		public static bool IsValidSequence(byte[] data) { return _pxD(data); }
+		public static bool IsValidSequence(byte[] data) { return IsValidDer(data); }
 		public byte[] ReadOctetString() { return GetOctets(); }
 	}
 }

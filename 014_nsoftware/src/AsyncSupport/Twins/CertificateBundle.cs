@@ -8,6 +8,6 @@ namespace AeadCiphers
 	{
 		public CertificateModel.AlgorithmList GetCertificates() { return new CertificateModel.AlgorithmList(GetEntries()); }
 		public bool HasPublicKey() { return ImportKeyAsCertificate(); }
-		public CertificateModel.AlgorithmList ListAllCertificates() { return new CertificateModel.AlgorithmList(_ojB()); }
+		public CertificateModel.AlgorithmList ListAllCertificates() { return new CertificateModel.AlgorithmList(GetAllCertificates()); }
 	}
 }

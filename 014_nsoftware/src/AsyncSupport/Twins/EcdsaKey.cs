@@ -10,11 +10,11 @@ namespace AeadCiphers
 	partial class EcdsaKey
 	{
 		public static int GetFieldSize(int curveId) { return AeadCiphers.EcdsaKey._bLb(curveId); }
-		public static byte[] PadToLength(byte[] value, int length) { return AeadCiphers.EcdsaKey._Drd(value, length); }
-		public byte[] EdPrivateBytes { get { return _HxE; } set { _HxE = value; } }
-		public byte[] EdPublicBytes { get { return _AMb; } set { _AMb = value; } }
-		public byte[] PrivateValue { get { return _1hb; } set { _1hb = value; } }
-		public byte[] PublicX { get { return _YhF; } set { _YhF = value; } }
-		public byte[] PublicY { get { return _jef; } set { _jef = value; } }
+		public static byte[] PadToLength(byte[] value, int length) { return AeadCiphers.EcdsaKey.PadTo(value, length); }
+		public byte[] EdPrivateBytes { get { return PrivateKey; } set { PrivateKey = value; } }
+		public byte[] EdPublicBytes { get { return PublicKey; } set { PublicKey = value; } }
+		public byte[] PrivateValue { get { return PrivateKey; } set { PrivateKey = value; } }
+		public byte[] PublicX { get { return X; } set { X = value; } }
+		public byte[] PublicY { get { return Y; } set { Y = value; } }
 	}
 }

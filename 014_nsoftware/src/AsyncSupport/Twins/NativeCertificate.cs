@@ -12,8 +12,8 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of NativeCertificate.</summary>
 	partial class NativeCertificate
 	{
-		public int GetKeyAlgorithm() { return _qYb(); }
-		public byte[] GetNativeHandle() { return _udD(); }
+		public int GetKeyAlgorithm() { return GetKeyType(); }
+		public byte[] GetNativeHandle() { return GetEncoded(); }
 		public string GetPublicKeyAlgorithmName() { return _ywf(); }
 	}
 }

@@ -11,7 +11,7 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of PrivateKeyInfo2.</summary>
 	partial class PrivateKeyInfo2
 	{
-		public AlgorithmIdentifier2 Algorithm { get { return _I2D; } }
+		public AlgorithmIdentifier2 Algorithm { get { return AlgorithmId; } }
 		public AlgorithmIdentifier2 PrivateKeyAlgorithm { get { return AlgorithmId; } set { AlgorithmId = value; } }
 	}
 }
