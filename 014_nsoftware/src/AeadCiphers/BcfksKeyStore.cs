@@ -66,7 +66,7 @@ namespace AeadCiphers
 			// wrong password fails here rather than inside AES-CCM.
 			byte[] calculatedMac = CalculateMac(der.GetChild(0)._eNe, macOid, macAlgorithm);
 
-			if (!BufferHelper._rwb(storedMac, calculatedMac))
+			if (!BufferHelper.BytesEqual(storedMac, calculatedMac))
 				throw new EngineException("BCFKS KeyStore corrupted: MAC calculation failed.");
 
 			// The purpose label is mixed into the derived key, so each label yields a different
@@ -79,8 +79,8 @@ namespace AeadCiphers
 			der = new DerEncoder(decrypted);
 			der.ParseChildren();
 			der.GetChild(0).ReadInteger();
-			BufferHelper._tRE(der.GetChild(2).ReadValue());
-			BufferHelper._tRE(der.GetChild(3).ReadValue());
+			BufferHelper.GetString(der.GetChild(2).ReadValue());
+			BufferHelper.GetString(der.GetChild(3).ReadValue());
 
 			der.GetChild(4).ParseChildren();
 			// Each entry adds to CertificateChain or PrivateKeys, so the lists grow across entries
@@ -107,15 +107,15 @@ namespace AeadCiphers
 		private void ReadEntry(DerEncoder entry)
 		{
 			int entryType = entry.GetChild(0).ReadInteger();
-			BufferHelper._1fB(entry.GetChild(1).ReadValue());
-			BufferHelper._tRE(entry.GetChild(2).ReadValue());
-			BufferHelper._tRE(entry.GetChild(3).ReadValue());
+			BufferHelper.GetString(entry.GetChild(1).ReadValue());
+			BufferHelper.GetString(entry.GetChild(2).ReadValue());
+			BufferHelper.GetString(entry.GetChild(3).ReadValue());
 			byte[] entryData = entry.GetChild(4).ReadValue();
 
 			// A sixth element is read but its value is discarded.
 			if (entry.GetChildCount() == 6)
 			{
-				BufferHelper._1fB(entry.GetChild(5).ReadValue());
+				BufferHelper.GetString(entry.GetChild(5).ReadValue());
 			}
 
 			// Types 1 and 3 hold a private key and its chain; types 2 and 4 hold a secret key; any
@@ -184,7 +184,7 @@ namespace AeadCiphers
 
 			_keyAlgorithmName = keyInfo.AlgorithmId.Algorithm._qCC;
 			// The key is stored as PEM text with the "PRIVATE KEY" label, not as raw DER.
-			PrivateKeys.Add(BufferHelper._5Ib(BufferHelper._ttD(keyInfo.GetEncoding(), "PRIVATE KEY")));
+			PrivateKeys.Add(BufferHelper.GetString(BufferHelper.ToPem(keyInfo.GetEncoding(), "PRIVATE KEY")));
 		}
 
 		// CalculateMac

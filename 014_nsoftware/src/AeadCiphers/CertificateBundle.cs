@@ -363,7 +363,7 @@ namespace AeadCiphers {
 		}
 
 		public void LoadFromBase64(string data) {
-			LoadFromBytes(BufferHelper._h0C(data), true, "");
+			LoadFromBytes(BufferHelper.GetBytes(data), true, "");
 		}
 
 		/// <summary>
@@ -376,7 +376,7 @@ namespace AeadCiphers {
 			PkcsCertificates.LoadStoreData(this, data, flag, password, storeInfo, isPem, status);
 			loadStatus = status[0];
 			if (isPem[0]) {
-				pemText = BufferHelper._1fB(data);
+				pemText = BufferHelper.GetString(data);
 				rawData = PkcsCertificates.DecodePem(pemText);
 			}
 			else {
@@ -450,8 +450,8 @@ namespace AeadCiphers {
 						result.Add(new CertificateEntry2((CertificateParser) (entry.CertSet.CertificateChain[k2])));
 					}
 				}
-				else if (entry.Key != null && ThreadWaiter._SNC(entry.Key._XqD, "JWK-CertChain")) {
-					string[] chain = (string[]) (ThreadWaiter._0NC(entry.Key._XqD, "JWK-CertChain"));
+				else if (entry.Key != null && ThreadWaiter.ContainsKey(entry.Key._XqD, "JWK-CertChain")) {
+					string[] chain = (string[]) (ThreadWaiter.Get(entry.Key._XqD, "JWK-CertChain"));
 					for (int l = 0; l < chain.Length; l++) {
 						result.Add(new CertificateEntry2(PkcsCertificates.ExtractPemBlock(chain[l], "CERTIFICATE")));
 					}

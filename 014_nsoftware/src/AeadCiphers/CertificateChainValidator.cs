@@ -199,7 +199,7 @@ namespace AeadCiphers
           }
         }
       } catch (Exception ex) {
-        error[0] = "Error verifying certificate chain: " + EngineException._u0A(ex);
+        error[0] = "Error verifying certificate chain: " + EngineException.MessageOf(ex);
         status = 275u;
       }
       return status;
@@ -350,10 +350,10 @@ namespace AeadCiphers
       if (certificates == null) {
         return;
       }
-      string[] subjects = BufferHelper._PFC(excluded, ",", true, false);
+      string[] subjects = BufferHelper.SplitList(excluded, ",", true, false);
       for (int i = certificates.Count - 1; i >= 0; i--) {
         for (int j = 0; j < subjects.Length; j++) {
-          if (BufferHelper._IuF(subjects[j], certificates[i].GetSubjectAndAltNames())) {
+          if (BufferHelper.EqualsIgnoreCase(subjects[j], certificates[i].GetSubjectAndAltNames())) {
             certificates.RemoveAt(i);
             break;
           }
@@ -522,7 +522,7 @@ namespace AeadCiphers
                 "Invalid signature over the CRL.");
             }
           }
-          byte[] serial = BufferHelper._p4C(certificate.GetSerialNumber());
+          byte[] serial = BufferHelper.FromHex(certificate.GetSerialNumber());
           for (int j = 0; j < crl.CertificateList.Count; j++) {
             if (PkcsCertificates.AreEqualIntegers((byte[])crl.CertificateList[j], serial)) {
               if (!BufferHelper._02A(date)) {
@@ -551,7 +551,7 @@ namespace AeadCiphers
           }
         } catch (Exception ex) {
           if (mode == RevocationCrlAndOcsp) {
-            throw new EngineException(280, EngineException._u0A(ex));
+            throw new EngineException(280, EngineException.MessageOf(ex));
           }
         }
       }
@@ -730,7 +730,7 @@ namespace AeadCiphers
         request.AllowAutoRedirect = true;     
         if (headers != null) {                            
           for (int i = 0; i < headers.Count; i += 2) {
-            if (BufferHelper._IuF(headers[i], "Content-Type")) {
+            if (BufferHelper.EqualsIgnoreCase(headers[i], "Content-Type")) {
               request.ContentType = headers[i + 1];
             } else {
               request.Headers.Add(headers[i], headers[i + 1]);

@@ -59,7 +59,7 @@ namespace AeadCiphers {
 
 		public void SetSalt(byte[] value) {
 			// Stores whatever BufferHelper._uqc returns for the given array.
-			this.salt = BufferHelper._uqc(value);
+			this.salt = BufferHelper.Copy(value);
 		}
 
 		public String GetAlias() {

@@ -64,7 +64,7 @@ namespace AeadCiphers
 					byte[] serialNumber = item.GetChild(0).GetContent(0);
 					CertificateList.Add(serialNumber);
 
-					ValidityPeriod revocationDate = new ValidityPeriod(BufferHelper._tRE(item.GetChild(1).GetContent(0)));
+					ValidityPeriod revocationDate = new ValidityPeriod(BufferHelper.GetString(item.GetChild(1).GetContent(0)));
 					CertificateNames.Add(revocationDate.GetFullDateString());
 
 					// Entry extensions are read and dropped.

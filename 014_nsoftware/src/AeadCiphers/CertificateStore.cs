@@ -72,7 +72,7 @@ namespace AeadCiphers
 		{
 			// The copy is taken before the empty check, so RawData reflects the input even when it
 			// is empty.
-			RawData = (data == null) ? null : BufferHelper._7kB(data, offset, length);
+			RawData = (data == null) ? null : BufferHelper.Copy(data, offset, length);
 
 			if (data == null || length == 0)
 			{
@@ -173,7 +173,7 @@ namespace AeadCiphers
 							}
 							
 							flags |= OpenExistingFlag;
-							StoreHandle = StoreNative.OpenSystemStore(flags, BufferHelper._1fB(data));
+							StoreHandle = StoreNative.OpenSystemStore(flags, BufferHelper.GetString(data));
 						
 							break;
 						}
@@ -195,12 +195,12 @@ namespace AeadCiphers
 							// used as raw PFX bytes.
 							if (storeType == 2)
 							{
-								pfxData = PkcsCertificates.ReadBinaryData(BufferHelper._1fB(data));
+								pfxData = PkcsCertificates.ReadBinaryData(BufferHelper.GetString(data));
 							}
 															
-							if (!BufferHelper._xQd(pfxData))
+							if (!BufferHelper.IsBinary(pfxData))
 							{
-								pfxData = BufferHelper._OOe(0x01, pfxData);
+								pfxData = BufferHelper.Decode(0x01, pfxData);
 							}
 							
 							try
@@ -253,7 +253,7 @@ namespace AeadCiphers
 		protected internal override CertificateInfo FindCertificateCore(string issuer, string serialNumber, String alias, byte[] keyData, String thumbprint)
 		{
 			Alias = alias;
-			ExportedKey = BufferHelper._uqc(keyData);
+			ExportedKey = BufferHelper.Copy(keyData);
 
 			if (SourceType >= 6)
 			{
@@ -264,7 +264,7 @@ namespace AeadCiphers
 			// ignored.
 			if (thumbprint != null && thumbprint.Length > 0)
 			{
-				var hash = BufferHelper._p4C(thumbprint);
+				var hash = BufferHelper.FromHex(thumbprint);
 				certHandle = nsoftware.Sys.Internal.Public.CertLib.FindCertThumbprint(StoreHandle, hash);
 				return ToCertificateInfo(certHandle);
 			}
@@ -441,12 +441,12 @@ namespace AeadCiphers
 				keyBytes = keyInfo._pUD();
 			}
 
-			return BufferHelper._tRE(BufferHelper._ttD(keyBytes, "PRIVATE KEY"));
+			return BufferHelper.GetString(BufferHelper.ToPem(keyBytes, "PRIVATE KEY"));
 		}
 
 		private byte[] CopyReversed(byte[] data, int offset, int length)
 		{
-			byte[] copy = BufferHelper._7kB(data, offset, length);
+			byte[] copy = BufferHelper.Copy(data, offset, length);
 			Array.Reverse(copy);
 			return copy;
 		}
@@ -576,7 +576,7 @@ namespace AeadCiphers
 		    nsoftware.Sys.Internal.Public.WinSSL.CertGetCertificateContextProperty(cert, KeySpecPropertyId, IntPtr.Zero, ref size);
 
 		    byte[] encoded = nsoftware.Sys.Internal.Public.CertLib.GetDEREncoded(cert);
-		    encoded = BufferHelper._ttD(encoded, "CERTIFICATE");
+		    encoded = BufferHelper.ToPem(encoded, "CERTIFICATE");
 		    // The final flag reports whether the certificate has a key-spec property, using the
 		    // same size test as HasChannel.
 		    sink.AddCertificate(encoded, subject, issuer, serialNumber, size > 0);
@@ -698,7 +698,7 @@ namespace AeadCiphers
 			System.Runtime.InteropServices.Marshal.Copy(serialBytes, 0, info.SerialNumber.pbData, serialBytes.Length);
 			info.SerialNumber.cbData = serialBytes.Length;
 			// The OID is null-terminated before being handed to the native call.
-			nsoftware.Sys.Internal.Public.CertMgrLib.SetCertInfoSignatureAlg(BufferHelper._sMf(signatureOid+"\0"), ref info);
+			nsoftware.Sys.Internal.Public.CertMgrLib.SetCertInfoSignatureAlg(BufferHelper.GetBytes(signatureOid+"\0"), ref info);
 
 			// Times are UTC. For example, startDays -1 and validityDays 365 give a validity from
 			// one day ago to 364 days ahead.
@@ -790,7 +790,7 @@ namespace AeadCiphers
 	    // filled in by SignCertificate.
 	    certInfo.SubjectPublicKeyInfo = requestInfo.SubjectPublicKeyInfo;
 
-	    return BufferHelper._tRE(BufferHelper._ttD(SignCertificate(certInfo), "CERTIFICATE"));
+	    return BufferHelper.GetString(BufferHelper.ToPem(SignCertificate(certInfo), "CERTIFICATE"));
 	  }
 
 		private byte[] SignCertificate(nsoftware.Sys.Internal.Public.CERT_INFO info)
@@ -927,7 +927,7 @@ namespace AeadCiphers
 				padding = length - (data.Length - offset);
 				length = length - padding;
 			}
-			queue._27A(data, offset, length);
+			queue.Write(data, offset, length);
 			for (int i = 0; i < padding; i++)
 			{
 				queue._VFf(0x00);

@@ -109,10 +109,10 @@ namespace AeadCiphers
 			// Handle is taken from the client at open time; Reset clears it, and OnClose in
 			// derived classes passes it on before that Reset.
 			Handle = Session._Hc;
-			_eMD(client);
-			_sH(false);
-			_wgb(false);
-			ThreadWaiter._1rf(client.GetChannels(), _W3f() ?? "", this);
+			SetHost(client);
+			SetEofSent(false);
+			SetCloseSent(false);
+			ThreadWaiter.Put(client.GetChannels(), GetId() ?? "", this);
 			// SFTP sessions are excluded from the open request here, so only other channel types
 			// send it from this method.
 			if (!(this is SftpSession))
@@ -135,7 +135,7 @@ namespace AeadCiphers
 			Session = null;
 			Handle = null;
 			LastError = null;
-			_eMD(null);
+			SetHost(null);
 		}
 
 		/// <summary>

@@ -38,7 +38,7 @@ namespace AeadCiphers
 			base.Open(client);
 			if (IsPtyRequested())
 			{
-				client.OpenTerminalChannel(this, GetTermType(), GetTermColumns(), GetTermRows(), GetTerminalFlag(), BufferHelper._tRE(GetTerminalModes()));
+				client.OpenTerminalChannel(this, GetTermType(), GetTermColumns(), GetTermRows(), GetTerminalFlag(), BufferHelper.GetString(GetTerminalModes()));
 			}
 			// The command goes out in the exec request itself, so it must be set before Open is
 			// called.
@@ -107,15 +107,15 @@ namespace AeadCiphers
 								{
 									int count = 0;
 									byte[] buffer = new byte[16384];
-									if ((count = StdinSource._Lcd(buffer, 0, buffer.Length)) > 0)
+									if ((count = StdinSource.Read(buffer, 0, buffer.Length)) > 0)
 									{
-										_X2D(buffer, 0, count);
+										SendDataRange(buffer, 0, count);
 										sending = true;
 									}
 								}
 								catch (IOException ex)
 								{
-									throw new EngineException(305, "Could not send std in to executing command: " + EngineException._u0A(ex));
+									throw new EngineException(305, "Could not send std in to executing command: " + EngineException.MessageOf(ex));
 								}
 							}
 							if (!sending)
@@ -130,7 +130,7 @@ namespace AeadCiphers
 									}
 									catch (Exception ex)
 									{
-										throw new EngineException(305, "An I/O exception has occurred: " + EngineException._u0A(ex));
+										throw new EngineException(305, "An I/O exception has occurred: " + EngineException.MessageOf(ex));
 									}
 								}
 								Step = 2;
@@ -144,9 +144,9 @@ namespace AeadCiphers
 							{
 								int count = 0;
 								byte[] buffer = new byte[16384];
-								if ((count = stdinStream._Lcd(buffer, 0, buffer.Length)) > 0)
+								if ((count = stdinStream.Read(buffer, 0, buffer.Length)) > 0)
 								{
-									_X2D(buffer, 0, count);
+									SendDataRange(buffer, 0, count);
 									BytesSent += count;
 									Session.LogInfo("[StdInFile] " + BytesSent.ToString() + " bytes sent for \"" + StdinFile + "\".");
 									sending = true;
@@ -158,13 +158,13 @@ namespace AeadCiphers
 							}
 							catch (IOException ex)
 							{
-								throw new EngineException(305, "An I/O exception has occurred: " + EngineException._u0A(ex));
+								throw new EngineException(305, "An I/O exception has occurred: " + EngineException.MessageOf(ex));
 							}
 							if (!sending)
 							{
 								try
 								{
-									stdinStream._ZwE();
+									stdinStream.Close();
 								}
 								catch (Exception)
 								{
@@ -187,7 +187,7 @@ namespace AeadCiphers
 				{
 					try
 					{
-						stdinStream._ZwE();
+						stdinStream.Close();
 					}
 					catch (Exception)
 					{
@@ -207,8 +207,8 @@ namespace AeadCiphers
 				if (Step == 3)
 				{
 					// Waiting for completion is done only when GetConnection() reports a positive count.
-					_wUb();
-					if (GetConnection() != null && GetConnection()._1CC() > 0)
+					SendEof();
+					if (GetConnection() != null && GetConnection().GetTimeout() > 0)
 					{
 						WaitForCompletion();
 					}
@@ -231,21 +231,21 @@ namespace AeadCiphers
 		{
 			while (!IsClosed())
 			{
-				Session._06();
+				Session.DoEvents();
 				if (IsClosed())
 				{
 					break;
 				}
 				// Polling stops with error 1001 if the server drops before the channel closes,
 				// instead of looping forever.
-				if (!Session._0k())
+				if (!Session.IsConnected())
 				{
 					throw new EngineException(1001, "Command execution failed: server disconnected before the process exited.");
 				}
 			}
 			try
 			{
-				_kLb();
+				Close();
 			}
 			catch (EngineException ex)
 			{
@@ -267,7 +267,7 @@ namespace AeadCiphers
 				string message = ((LastError != null) ? LastError._VVD() : "");
 				Session.RaiseExecuteComplete(RequestId, code, message, GetExitStatus());
 			}
-			ThreadWaiter._bfE(Handle);
+			ThreadWaiter.PulseAll(Handle);
 			Reset();
 		}
 	}

@@ -69,13 +69,13 @@ namespace AeadCiphers {
 		/// Writes data from the SSH channel to the outgoing queue.
 		private void EnqueueSend(byte[] data) {
 			lock (outgoingQueue) {
-				outgoingQueue._Nwe(data);
+				outgoingQueue.Append(data);
 			}
 		}
 		// Writes data received on the connection to the incoming queue.
 		private void EnqueueReceive(byte[] data) {
 			lock (incomingQueue) {
-				incomingQueue._Nwe(data);
+				incomingQueue.Append(data);
 			}
 		}
 		/// Returns how much data the SSH channel can still take.
@@ -88,12 +88,12 @@ namespace AeadCiphers {
 			if (sending) {
 				return;
 			}
-			if (_0k() && sendEnabled) {
+			if (IsConnected() && sendEnabled) {
 				sending = true;
 				byte[] data = null;
 				int sent;
 				lock (outgoingQueue) {
-					data = outgoingQueue._u0();
+					data = outgoingQueue.ToArray();
 				}
 				// The whole queue is taken at once and sent assumes full success. On error 135
 				// only the number of bytes actually accepted is trimmed, and sending stops until
@@ -101,7 +101,7 @@ namespace AeadCiphers {
 				sent = data.Length;
 				try {
 					if ((null != data) && (0 != data.Length)) {
-						_feE(data);
+						Write(data);
 					}
 				} catch (EngineException error) {
 					if (135 == error._2kd()) {
@@ -120,7 +120,7 @@ namespace AeadCiphers {
 					if (sent == outgoingQueue._6aD()) {
 						outgoingQueue._c3A();
 					} else {
-						outgoingQueue._IKc(0, sent);
+						outgoingQueue.Remove(0, sent);
 					}
 				}
 				// The SSH channel is asked to accept more data only while the outgoing queue is
@@ -135,7 +135,7 @@ namespace AeadCiphers {
 				int delivered = -1;
 				try {
 					lock (incomingQueue) {
-						data = incomingQueue._u0();
+						data = incomingQueue.ToArray();
 						delivered = data.Length;
 					}
 					if ((null != data) && (0 != data.Length)) {
@@ -152,12 +152,12 @@ namespace AeadCiphers {
 					}
 				}
 				lock (incomingQueue) {
-					incomingQueue._IKc(0, delivered);
+					incomingQueue.Remove(0, delivered);
 				}
 				// Reading on the connection resumes once the incoming queue drops below the window
 				// size.
-				if ((incomingQueue._6aD() < windowSize) && (_0k() && !IsReceiving())) {
-					_QuE(true);
+				if ((incomingQueue._6aD() < windowSize) && (IsConnected() && !IsReceiving())) {
+					SetReceiving(true);
 				}
 			}
 		}
@@ -177,7 +177,7 @@ namespace AeadCiphers {
 		public void WriteData(byte[] data) {
 			// Data is also queued while the connection is still being set up, so bytes that arrive
 			// before the local connect finishes are not lost.
-			if (_0k() || IsConnecting()) {
+			if (IsConnected() || IsConnecting()) {
 				EnqueueSend(data);
 				NotifyWindowChanged((outgoingQueue._6aD() < windowSize));
 			}
@@ -194,8 +194,8 @@ namespace AeadCiphers {
 			EnqueueReceive(data);
 			// Reading is paused when the incoming queue goes over the window size. It resumes in
 			// DeliverPending when the queue drops below it again.
-			if ((incomingQueue._6aD() > windowSize) && (_0k() && IsReceiving())) {
-				_QuE(false);
+			if ((incomingQueue._6aD() > windowSize) && (IsConnected() && IsReceiving())) {
+				SetReceiving(false);
 			}
 			base.OnDataReceived(data, endOfData);
 		}
@@ -237,9 +237,9 @@ namespace AeadCiphers {
 		}
 
 		protected internal override void NotifyWindowChanged(bool canAccept) {
-			if ((channel != null) && !channel._RIe()) {
+			if ((channel != null) && !channel.IsClosed()) {
 				if (channel._khF() != canAccept) {
-					channel._VnB(canAccept);
+					channel.SetAcceptData(canAccept);
 				}
 			}
 		}
@@ -250,21 +250,21 @@ namespace AeadCiphers {
 			if ((session != null) && session.GetKeyExchangeInProgress()) {
 				return;
 			}
-			if ((channel == null) || channel._RIe() || !IsSessionReady()) {
+			if ((channel == null) || channel.IsClosed() || !IsSessionReady()) {
 				return;
 			}
 			base.DeliverPending();
 		}
 		protected internal override void SendData(byte[] data) {
-			if ((channel == null) || channel._RIe()) {
+			if ((channel == null) || channel.IsClosed()) {
 				return;
 			}
-			channel._B7c(data);
+			channel.SendData(data);
 		}
 		public override void OnStatusChanged(int code, string description) {
 			base.OnStatusChanged(code, description);
 			// Only failures while not connected reach the session's error event.
-			if ((0 != code) && !_0k()) {
+			if ((0 != code) && !IsConnected()) {
 				session.OnError(code, description);
 			}
 		}

@@ -24,7 +24,7 @@ namespace AeadCiphers
         /// </summary>
         public static byte[] ComputeMd5Sha1Prf(byte[] secret, byte[] seed, int length)
         {
-            if (EmptyBytes._1QA)
+            if (EmptyBytes.FipsMode)
             {
                 throw new CryptographicException("Not supported in FIPS compliance mode.");
             }

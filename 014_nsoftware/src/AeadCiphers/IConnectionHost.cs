@@ -113,17 +113,17 @@ namespace AeadCiphers
 
 		public void SendMessage(object connectionId, StreamAdapter stream)
 		{
-			GetConnection(connectionId)._eGD(stream);
+			GetConnection(connectionId).WriteStream(stream);
 		}
 
 		public void SendBytes(object connectionId, byte[] data)
 		{
-			GetConnection(connectionId)._feE(data);
+			GetConnection(connectionId).Write(data);
 		}
 
 		public void SendBuffer(object connectionId, byte[] data)
 		{
-			GetConnection(connectionId)._6gD(data);
+			GetConnection(connectionId).Write(data);
 		}
 		
 		public void SendSegment(object connectionId, byte[] data, int offset, int length)
@@ -133,7 +133,7 @@ namespace AeadCiphers
 
 		public virtual void SendEncoded(object connectionId, string text)
 		{
-			SendBuffer(connectionId, BufferHelper._kaD(text, _KVC()));
+			SendBuffer(connectionId, BufferHelper.GetBytes(text, _KVC()));
 		}
 
 		public void SendResponse(object connectionId, StreamAdapter stream)
@@ -143,7 +143,7 @@ namespace AeadCiphers
 
 		public void SendLine(object connectionId, string line)
 		{
-			GetConnection(connectionId)._feE(TextEncoder.GetBytes(line + _lQC));
+			GetConnection(connectionId).Write(TextEncoder.GetBytes(line + _lQC));
 		}
 
 		public void SendReply(object connectionId, StreamAdapter stream)
@@ -168,7 +168,7 @@ namespace AeadCiphers
 
 		public virtual void DisconnectClient(object connectionId)
 		{
-			GetConnection(connectionId)._9SD(false);
+			GetConnection(connectionId).SetConnected(false);
 		}
 
 		public void DropClient(string connectionId)
@@ -196,7 +196,7 @@ namespace AeadCiphers
 		/// </summary>
 		public virtual void CloseAllConnections()
 		{
-			lock(_Hc)
+			lock(syncRoot)
 			{
 				// A second call made while a shutdown is already running returns at once instead
 				// of closing the same connections twice.
@@ -219,28 +219,28 @@ namespace AeadCiphers
 				// close or been removed.
 				while(PendingRemovals.Count < ThreadWaiter._PZC(Connections))
 				{
-					_06();
+					DoEvents();
 				}
 				// The keys come from a clone because close callbacks remove entries from
 				// Connections while this loop runs.
-				IEnumerator keys = ThreadWaiter._PoB((Hashtable) Connections.Clone());
+				IEnumerator keys = ThreadWaiter.Keys((Hashtable) Connections.Clone());
 				while(keys.MoveNext())
 				{
 					object key = keys.Current;
 					object connection = null;
-					lock(_Hc)
+					lock(syncRoot)
 					{
-						connection = ThreadWaiter._0NC(Connections, key);
+						connection = ThreadWaiter.Get(Connections, key);
 					}
 					if(connection != null && connection is ConnectionBase)
 					{
-						((ConnectionBase) connection)._QKF(false, false);
+						((ConnectionBase) connection).Close(false, false);
 					}
 				}
 				// This blocks until error or close callbacks have emptied the table.
 				while(ThreadWaiter._PZC(Connections) > 0)
 				{
-					_06();
+					DoEvents();
 				}
 				PendingRemovals.Clear();
 			}
@@ -254,7 +254,7 @@ namespace AeadCiphers
 		public void RefreshIdle(object connectionId)
 		{
 			ConnectionBase connection = GetConnection(connectionId);
-			connection._Z7c(connection._1CC());
+			connection.SetTimeout(connection.GetTimeout());
 		}
 
 		public void Kick(object connectionId)
@@ -274,55 +274,55 @@ namespace AeadCiphers
 
 		protected internal override string GetSetting(ConfigArgs args)
 		{
-			if(args._CO("MaxConnections"))
+			if(args.Is("MaxConnections"))
 			{
 				if(args._L6c())
 				{
 					return GetMaxConnections() + "";
 				}
-				SetMaxConnections(args._pT());
+				SetMaxConnections(args.GetInt());
 			}
-			else if(args._CO("MaxLineLength") || args._CO("DefaultMaxLineLength"))
+			else if(args.Is("MaxLineLength") || args.Is("DefaultMaxLineLength"))
 			{
 				if(args._L6c())
 				{
 					return GetMaxLineLength() + "";
 				}
-				SetMaxLineLength(args._pT());
+				SetMaxLineLength(args.GetInt());
 			}
-			else if(args._CO("PreferredDHGroupBits"))
+			else if(args.Is("PreferredDHGroupBits"))
 			{
 				if(args._L6c())
 				{
 					return preferredDHGroupBits + "";
 				}
-				preferredDHGroupBits = args._pT();
+				preferredDHGroupBits = args.GetInt();
 			}
-			else if(args._CO("SSLProvider"))
+			else if(args.Is("SSLProvider"))
 			{
 				if(args._L6c())
 				{
 					return GetSslProvider() ?? "";
 				}
-				SetSslProvider(args._KWC());
+				SetSslProvider(args.GetValue());
 			}
-			else if(args._CO("SSLCipherStrength"))
+			else if(args.Is("SSLCipherStrength"))
 			{
 				if(args._L6c())
 				{
 					return GetSslCipherStrength() + "";
 				}
-				SetSslCipherStrength(args._pT());
+				SetSslCipherStrength(args.GetInt());
 			}
-			else if(args._CO("SSLEnabledProtocols"))
+			else if(args.Is("SSLEnabledProtocols"))
 			{
 				if(args._L6c())
 				{
 					return GetSslEnabledProtocols() + "";
 				}
-				SetSslEnabledProtocols(args._pT());
+				SetSslEnabledProtocols(args.GetInt());
 			}
-			else if(args._CO("SSLEnabledCipherSuites") || args._CO("DefaultSSLEnabledCipherSuites"))
+			else if(args.Is("SSLEnabledCipherSuites") || args.Is("DefaultSSLEnabledCipherSuites"))
 			{
 				// With a connection ID, the get or set applies to that connection only; without
 				// one, it changes the server default copied onto later connections.
@@ -333,7 +333,7 @@ namespace AeadCiphers
 					{
 						return connection.GetIdentity();
 					}
-					connection.SetIdentity(args._KWC());
+					connection.SetIdentity(args.GetValue());
 				}
 				else
 				{
@@ -341,74 +341,74 @@ namespace AeadCiphers
 					{
 						return GetSslEnabledCipherSuites();
 					}
-					SetSslEnabledCipherSuites(args._5lc());
+					SetSslEnabledCipherSuites(args.GetValue());
 				}
 			}
-			else if(args._CO("SSLSecurityFlags"))
+			else if(args.Is("SSLSecurityFlags"))
 			{
 				if(args._L6c())
 				{
 					return GetSslSecurityFlags() + "";
 				}
-				SetSslSecurityFlags(args._pT());
+				SetSslSecurityFlags(args.GetInt());
 			}
-			else if(args._CO("SSLClientMode"))
+			else if(args.Is("SSLClientMode"))
 			{
 				if(args._L6c())
 				{
 					return GetSslClientMode() + "";
 				}
-				SetSslClientMode(args._IUF());
+				SetSslClientMode(args.GetBool());
 			}
-			else if(args._CO("KeepAlive"))
+			else if(args.Is("KeepAlive"))
 			{
 				if(args._L6c())
 				{
 					return GetKeepAliveEnabled() + "";
 				}
-				SetKeepAliveEnabled(args._IUF());
+				SetKeepAliveEnabled(args.GetBool());
 			}
-			else if(args._CO("Linger"))
+			else if(args.Is("Linger"))
 			{
 				if(args._L6c())
 				{
 					return GetLinger() + "";
 				}
-				SetLinger(args._IUF());
+				SetLinger(args.GetBool());
 			}
-			else if(args._CO("DefaultConnectionTimeout"))
+			else if(args.Is("DefaultConnectionTimeout"))
 			{
 				if(args._L6c())
 				{
 					return GetConnectionTimeout() + "";
 				}
-				SetConnectionTimeout(args._pT());
+				SetConnectionTimeout(args.GetInt());
 			}
-			else if(args._CO("AllowedClients"))
+			else if(args.Is("AllowedClients"))
 			{
 				if(args._L6c())
 				{
 					return GetAllowedClients();
 				}
-				SetAllowedClients(args._KWC());
+				SetAllowedClients(args.GetValue());
 			}
-			else if(args._CO("BlockedClients"))
+			else if(args.Is("BlockedClients"))
 			{
 				if(args._L6c())
 				{
 					return GetBlockedClients();
 				}
-				SetBlockedClients(args._KWC());
+				SetBlockedClients(args.GetValue());
 			}
-			else if(args._CO("DefaultIdleTimeout"))
+			else if(args.Is("DefaultIdleTimeout"))
 			{
 				if(args._L6c())
 				{
 					return GetIdleTimeout() + "";
 				}
-				SetIdleTimeout(args._pT());
+				SetIdleTimeout(args.GetInt());
 			}
-			else if(args._CO("IdleTimeout"))
+			else if(args.Is("IdleTimeout"))
 			{
 				// IdleTimeout needs a connection ID; without one the call does nothing and returns
 				// an empty string.
@@ -419,18 +419,18 @@ namespace AeadCiphers
 					{
 						return connection.GetIdleTimeout() + "";
 					}
-					connection.SetIdleTimeout(args._pT());
+					connection.SetIdleTimeout(args.GetInt());
 				}
 			}
 			else if
 			(
-				args._CO("SSLNegotiatedVersion") ||
-				args._CO("SSLNegotiatedCipherEncAlg") ||
-				args._CO("SSLNegotiatedCipher") ||
-				args._CO("SSLNegotiatedCipherSuite") ||
-				args._CO("SSLNegotiatedKeySize") ||
-				args._CO("SSLNegotiatedKeyExchange") ||
-				args._CO("SSLNegotiatedKeyExchangeSize")
+				args.Is("SSLNegotiatedVersion") ||
+				args.Is("SSLNegotiatedCipherEncAlg") ||
+				args.Is("SSLNegotiatedCipher") ||
+				args.Is("SSLNegotiatedCipherSuite") ||
+				args.Is("SSLNegotiatedKeySize") ||
+				args.Is("SSLNegotiatedKeyExchange") ||
+				args.Is("SSLNegotiatedKeyExchangeSize")
 			)
 			{
 				// Negotiated values are read per connection; a read with no ID returns an empty
@@ -439,7 +439,7 @@ namespace AeadCiphers
 				{
 					if(!BufferHelper._02A(args._apF()))
 					{
-						return GetConnection(args._apF())._rED(args._XSf());
+						return GetConnection(args._apF()).Config(args._XSf());
 					}
 				}
 				else
@@ -493,7 +493,7 @@ namespace AeadCiphers
 		/// </summary>
 		public string GetBlockedClients()
 		{
-			lock(_Hc)
+			lock(syncRoot)
 			{
 				return blockedClients;
 			}
@@ -501,7 +501,7 @@ namespace AeadCiphers
 
 		public void SetBlockedClients(string value)
 		{
-			lock(_Hc)
+			lock(syncRoot)
 			{
 				blockedClients = value;
 			}
@@ -617,20 +617,20 @@ namespace AeadCiphers
 				// table, so a connection is never reachable with half its settings applied.
 				connection._hxe(false);
 				connection._MtF(GetRetryCount());
-				connection._ZqB(GetConnectionTimeout());
+				connection.SetTimeout(GetConnectionTimeout());
 				connection._jrA(GetCertificate());
 				connection.SetPersistent(IsPersistent());
 				connection.SetMaxLineLength(GetMaxLineLength());
 				connection.SetLinger(GetLinger());
 				connection._Bne(_4dB());
 				connection._83d(_n6B());
-				connection._3XF(GetKeepAliveEnabled());
+				connection.SetKeepAliveEnabled(GetKeepAliveEnabled());
 				connection.SetReceiveBufferSize(GetReceiveBufferSize());
 				connection.SetSendBufferSize(GetSendBufferSize());
 				connection._KBd(_4dc());
 				connection.SetTransferLimit(GetTransferLimit());
 				connection._HcF(_zMb());
-				connection._sTB(_KVC());
+				connection.SetCharset(_KVC());
 				connection.SetCulture(GetCulture());
 				connection.SetUICulture(GetUICulture());
 				connection._b0b(_B3d());
@@ -669,7 +669,7 @@ namespace AeadCiphers
 				connection._MYd(_FXc());
 				// The connection is added to the table before its thread starts, so events raised
 				// on that thread can find it by ID.
-				ThreadWaiter._1rf(Connections, connectionId, connection);
+				ThreadWaiter.Put(Connections, connectionId, connection);
 				new Thread(delegate()
 				{
 					// Background threads do not keep the process alive after the foreground
@@ -703,7 +703,7 @@ namespace AeadCiphers
 			// connection wait until startup finishes.
 			lock(tlsConnection._H2())
 			{
-				tlsConnection._QKF(true, false);
+				tlsConnection.Close(true, false);
 			}
 		}
 
@@ -712,14 +712,14 @@ namespace AeadCiphers
 		/// </summary>
 		protected internal virtual ConnectionBase CreateConnection(Socket socket, string connectionId)
 		{
-			TlsConnection connection = new TlsConnection(this, socket, _Hc, connectionId);
+			TlsConnection connection = new TlsConnection(this, socket, syncRoot, connectionId);
 			connection.ApplyDefaults(ConnectionDefaults);
 			return connection;
 		}
 
 		public void SetMaxConnections(int value)
 		{
-			lock(_Hc)
+			lock(syncRoot)
 			{
 				MaxConnections = value;
 			}
@@ -727,7 +727,7 @@ namespace AeadCiphers
 
 		public int GetMaxConnections()
 		{
-			lock(_Hc)
+			lock(syncRoot)
 			{
 				return MaxConnections;
 			}
@@ -747,9 +747,9 @@ namespace AeadCiphers
 		protected internal ConnectionBase GetConnection(object connectionId)
 		{
 			object connection = null;
-			lock(_Hc)
+			lock(syncRoot)
 			{
-				connection = ThreadWaiter._0NC(Connections, connectionId);
+				connection = ThreadWaiter.Get(Connections, connectionId);
 			}
 			if(connection == null)
 			{
@@ -854,7 +854,7 @@ namespace AeadCiphers
 				// other code removes the entry after listeners are told.
 				if(code == 0)
 				{
-					lock(_Hc)
+					lock(syncRoot)
 					{
 						PendingRemovals.Add(connectionId);
 					}
@@ -894,7 +894,7 @@ namespace AeadCiphers
 			if(Connections.ContainsKey(connectionId))
 			{
 				NotifyError((string) connectionId, code, description);
-				lock(_Hc)
+				lock(syncRoot)
 				{
 					// A connection that fails after a normal close is taken out of both lists, so
 					// the counts compared in CloseAllConnections stay consistent.
@@ -986,11 +986,11 @@ namespace AeadCiphers
 			// Timeouts are advanced on a snapshot because connections can leave the table during
 			// the pass; only connections with an idle timeout above 0 are advanced.
 			Hashtable snapshot = (Hashtable) Connections.Clone();
-			IEnumerator keys = ThreadWaiter._PoB(snapshot);
+			IEnumerator keys = ThreadWaiter.Keys(snapshot);
 			while(keys.MoveNext())
 			{
 				object key = keys.Current;
-				ConnectionBase connection = (ConnectionBase) ThreadWaiter._0NC(snapshot, key);
+				ConnectionBase connection = (ConnectionBase) ThreadWaiter.Get(snapshot, key);
 				if(connection != null && connection.GetIdleTimeout() > 0)
 				{
 					connection.CheckIdleTimeout(interval);

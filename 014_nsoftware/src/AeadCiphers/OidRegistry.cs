@@ -166,17 +166,17 @@ namespace AeadCiphers {
 		/// the bare digest OID. Any other name throws error 508.
 		/// </summary>
 		public static String GetHashOid(String alg) {
-			if (BufferHelper._IuF(alg, "md5")) {
+			if (BufferHelper.EqualsIgnoreCase(alg, "md5")) {
 				return Md5Oid;
-			} else if (BufferHelper._IuF(alg, "sha1") || BufferHelper._IuF(alg, "sha-1")) {
+			} else if (BufferHelper.EqualsIgnoreCase(alg, "sha1") || BufferHelper.EqualsIgnoreCase(alg, "sha-1")) {
 				return Sha1Oid;
-			} else if (BufferHelper._IuF(alg, "sha256") || BufferHelper._IuF(alg, "sha-256")) {
+			} else if (BufferHelper.EqualsIgnoreCase(alg, "sha256") || BufferHelper.EqualsIgnoreCase(alg, "sha-256")) {
 				return Sha256Oid;
-			} else if (BufferHelper._IuF(alg, "sha384") || BufferHelper._IuF(alg, "sha-384")) {
+			} else if (BufferHelper.EqualsIgnoreCase(alg, "sha384") || BufferHelper.EqualsIgnoreCase(alg, "sha-384")) {
 				return Sha384Oid;
-			} else if (BufferHelper._IuF(alg, "sha512") || BufferHelper._IuF(alg, "sha-512")) {
+			} else if (BufferHelper.EqualsIgnoreCase(alg, "sha512") || BufferHelper.EqualsIgnoreCase(alg, "sha-512")) {
 				return Sha512Oid;
-			} else if (BufferHelper._IuF(alg, "sha224") || BufferHelper._IuF(alg, "sha-224")) {
+			} else if (BufferHelper.EqualsIgnoreCase(alg, "sha224") || BufferHelper.EqualsIgnoreCase(alg, "sha-224")) {
 				return Sha224Oid;
 			} else {
 				throw new EngineException(508, "Unknown hash oid:" + alg);

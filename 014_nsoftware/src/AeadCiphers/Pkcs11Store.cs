@@ -52,32 +52,32 @@ namespace AeadCiphers
 				if(der.GetChildCount() < 14)
 					throw new EngineException(202, "Invalid PKCS#11 certificate store");
 
-				ThreadWaiter._1rf(Attributes, DllPathKey, dllPath);
-				ThreadWaiter._1rf(Attributes, SlotIdKey, der.GetChild(0).ReadInteger());
-				ThreadWaiter._1rf(Attributes, SlotDescriptionKey, der.GetChild(1).ReadValue());
-				ThreadWaiter._1rf(Attributes, ManufacturerIdKey, der.GetChild(2).ReadValue());
-				ThreadWaiter._1rf(Attributes, HardwareVersionKey, der.GetChild(3).ReadValue());
-				ThreadWaiter._1rf(Attributes, FirmwareVersionKey, der.GetChild(4).ReadValue());
-				ThreadWaiter._1rf(Attributes, TokenLabelKey, der.GetChild(5).ReadValue());
-				ThreadWaiter._1rf(Attributes, TokenManufacturerIdKey, der.GetChild(6).ReadValue());
-				ThreadWaiter._1rf(Attributes, TokenModelKey, der.GetChild(7).ReadValue());
-				ThreadWaiter._1rf(Attributes, SerialNumberKey, der.GetChild(8).ReadValue());
+				ThreadWaiter.Put(Attributes, DllPathKey, dllPath);
+				ThreadWaiter.Put(Attributes, SlotIdKey, der.GetChild(0).ReadInteger());
+				ThreadWaiter.Put(Attributes, SlotDescriptionKey, der.GetChild(1).ReadValue());
+				ThreadWaiter.Put(Attributes, ManufacturerIdKey, der.GetChild(2).ReadValue());
+				ThreadWaiter.Put(Attributes, HardwareVersionKey, der.GetChild(3).ReadValue());
+				ThreadWaiter.Put(Attributes, FirmwareVersionKey, der.GetChild(4).ReadValue());
+				ThreadWaiter.Put(Attributes, TokenLabelKey, der.GetChild(5).ReadValue());
+				ThreadWaiter.Put(Attributes, TokenManufacturerIdKey, der.GetChild(6).ReadValue());
+				ThreadWaiter.Put(Attributes, TokenModelKey, der.GetChild(7).ReadValue());
+				ThreadWaiter.Put(Attributes, SerialNumberKey, der.GetChild(8).ReadValue());
 
-				string publicKeyPem = BufferHelper._5Ib(der.GetChild(9).ReadValue());
-				ThreadWaiter._1rf(Attributes, PublicKeyPemKey, publicKeyPem);
-				ThreadWaiter._1rf(Attributes, KeyIdKey, der.GetChild(10).ReadValue());
-				ThreadWaiter._1rf(Attributes, CertNameKey, BufferHelper._1fB(der.GetChild(11).ReadValue()));
+				string publicKeyPem = BufferHelper.GetString(der.GetChild(9).ReadValue());
+				ThreadWaiter.Put(Attributes, PublicKeyPemKey, publicKeyPem);
+				ThreadWaiter.Put(Attributes, KeyIdKey, der.GetChild(10).ReadValue());
+				ThreadWaiter.Put(Attributes, CertNameKey, BufferHelper.GetString(der.GetChild(11).ReadValue()));
 				// Object handles are stored as decimal text and read back as ulong.
-				ThreadWaiter._1rf(Attributes, PrivateKeyHandleKey, (ulong) BufferHelper.ParseULong(BufferHelper._5Ib(der.GetChild(12).ReadValue())));
-				ThreadWaiter._1rf(Attributes, PublicKeyHandleKey, (ulong) BufferHelper.ParseULong(BufferHelper._5Ib(der.GetChild(13).ReadValue())));
+				ThreadWaiter.Put(Attributes, PrivateKeyHandleKey, (ulong) BufferHelper.ParseULong(BufferHelper.GetString(der.GetChild(12).ReadValue())));
+				ThreadWaiter.Put(Attributes, PublicKeyHandleKey, (ulong) BufferHelper.ParseULong(BufferHelper.GetString(der.GetChild(13).ReadValue())));
 
 				if (der.GetChildCount() > 14)
-					ThreadWaiter._1rf(Attributes, CertSubjectKey, der.GetChild(14).ReadValue());
+					ThreadWaiter.Put(Attributes, CertSubjectKey, der.GetChild(14).ReadValue());
 
 				// The PEM field holds either a certificate or a bare public key.
 				if (publicKeyPem.StartsWith("-----BEGIN CERTIFICATE-----", StringComparison.Ordinal))
 				{
-					Entry = new CertificateEntry2(BufferHelper.Dearmor(BufferHelper._rlA(publicKeyPem), "CERTIFICATE"));
+					Entry = new CertificateEntry2(BufferHelper.Dearmor(BufferHelper.GetBytes(publicKeyPem), "CERTIFICATE"));
 					LoadedCertificate = Entry.Certificate;
 				}
 				else
@@ -92,39 +92,39 @@ namespace AeadCiphers
 			catch (System.Exception ex)
 			{
 				// Every failure, including missing fields, comes out as error 202.
-				throw new EngineException(202, "Failed to parse PKCS11 certificate: " + EngineException._u0A(ex));
+				throw new EngineException(202, "Failed to parse PKCS11 certificate: " + EngineException.MessageOf(ex));
 			}
 		}
 
 		// ProduceEncodedValue
 		public string Export(string pin)
 		{
-			string encodedValue = (string) ThreadWaiter._0NC(Attributes, DllPathKey);
+			string encodedValue = (string) ThreadWaiter.Get(Attributes, DllPathKey);
 
 			DerEncoder der = new DerEncoder();
 			der._Q7C();
 			// The unboxing casts throw if a key is missing or was stored with another type.
-			der._nMF((int) ThreadWaiter._0NC(Attributes, SlotIdKey));
-			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, SlotDescriptionKey));
-			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, ManufacturerIdKey));
-			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, HardwareVersionKey));
-			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, FirmwareVersionKey));
-			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, TokenLabelKey));
-			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, TokenManufacturerIdKey));
-			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, TokenModelKey));
-			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, SerialNumberKey));
-			der._FPA(BufferHelper._h0C((string) ThreadWaiter._0NC(Attributes, PublicKeyPemKey)));
-			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, KeyIdKey));
-			der._FPA(BufferHelper._h0C((string) ThreadWaiter._0NC(Attributes, CertNameKey)));
-			der._FPA(BufferHelper._h0C(((ulong) ThreadWaiter._0NC(Attributes, PrivateKeyHandleKey)).ToString()));
-			der._FPA(BufferHelper._h0C(((ulong) ThreadWaiter._0NC(Attributes, PublicKeyHandleKey)).ToString()));
+			der._nMF((int) ThreadWaiter.Get(Attributes, SlotIdKey));
+			der._FPA((byte[]) ThreadWaiter.Get(Attributes, SlotDescriptionKey));
+			der._FPA((byte[]) ThreadWaiter.Get(Attributes, ManufacturerIdKey));
+			der._FPA((byte[]) ThreadWaiter.Get(Attributes, HardwareVersionKey));
+			der._FPA((byte[]) ThreadWaiter.Get(Attributes, FirmwareVersionKey));
+			der._FPA((byte[]) ThreadWaiter.Get(Attributes, TokenLabelKey));
+			der._FPA((byte[]) ThreadWaiter.Get(Attributes, TokenManufacturerIdKey));
+			der._FPA((byte[]) ThreadWaiter.Get(Attributes, TokenModelKey));
+			der._FPA((byte[]) ThreadWaiter.Get(Attributes, SerialNumberKey));
+			der._FPA(BufferHelper.GetBytes((string) ThreadWaiter.Get(Attributes, PublicKeyPemKey)));
+			der._FPA((byte[]) ThreadWaiter.Get(Attributes, KeyIdKey));
+			der._FPA(BufferHelper.GetBytes((string) ThreadWaiter.Get(Attributes, CertNameKey)));
+			der._FPA(BufferHelper.GetBytes(((ulong) ThreadWaiter.Get(Attributes, PrivateKeyHandleKey)).ToString()));
+			der._FPA(BufferHelper.GetBytes(((ulong) ThreadWaiter.Get(Attributes, PublicKeyHandleKey)).ToString()));
 			// This field is always written, so a table without a subject fails the cast or writes
 			// null.
-			der._FPA((byte[]) ThreadWaiter._0NC(Attributes, CertSubjectKey));
+			der._FPA((byte[]) ThreadWaiter.Get(Attributes, CertSubjectKey));
 			der.EndConstructed();
 
 			// The library path, a newline, then the PEM block, as Load expects.
-			return encodedValue + "\n-----BEGIN SECURITY KEY-----\n" + BufferHelper._5cB(der.ToArray()) + "\n-----END SECURITY KEY-----";
+			return encodedValue + "\n-----BEGIN SECURITY KEY-----\n" + BufferHelper.ToBase64(der.ToArray()) + "\n-----END SECURITY KEY-----";
 		}
 
 		public System.Collections.Hashtable Attributes = new System.Collections.Hashtable();

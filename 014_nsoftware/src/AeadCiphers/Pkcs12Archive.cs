@@ -37,8 +37,8 @@ namespace AeadCiphers {
 			if (data != null && data.Length != 0) {
 				// Input that fails this check is passed through a conversion first, before DER
 				// decoding.
-				if (!BufferHelper._xQd(data)) {
-					data = BufferHelper._OOe(1, data);
+				if (!BufferHelper.IsBinary(data)) {
+					data = BufferHelper.Decode(1, data);
 				}
 				currentPassword = password;
 				Pkcs7Envelope envelope = new Pkcs7Envelope();
@@ -122,7 +122,7 @@ namespace AeadCiphers {
 					}
 					keyLocalIds.Add(GetAttributeValue(bag.BagAttributes.children, "1.2.840.113549.1.9.21"));
 					keyFriendlyNames.Add(GetAttributeValue(bag.BagAttributes.children, "1.2.840.113549.1.9.20"));
-					privateKeys.Add(BufferHelper._5Ib(BufferHelper._ttD(DecryptPrivateKey(bag.BagValue.Inner.GetEncoding()), "PRIVATE KEY")));
+					privateKeys.Add(BufferHelper.GetString(BufferHelper.ToPem(DecryptPrivateKey(bag.BagValue.Inner.GetEncoding()), "PRIVATE KEY")));
 				}
 			}
 		}
@@ -144,10 +144,10 @@ namespace AeadCiphers {
 					// from a BMPString (tag 30). Any other tag falls through and the search
 					// continues.
 					if ("1.2.840.113549.1.9.21".Equals(oid) && value.expectedTag == 4) {
-						return BufferHelper._70A(bytes, 0, bytes.Length).ToString() ?? "";
+						return BufferHelper.ReadBigEndian(bytes, 0, bytes.Length).ToString() ?? "";
 					}
 					if ("1.2.840.113549.1.9.20".Equals(oid) && value.expectedTag == 30) {
-						string name = BufferHelper._7Qc(bytes, "UTF-16BE");
+						string name = BufferHelper.GetString(bytes, "UTF-16BE");
 						// Trailing NUL characters from the UTF-16BE encoding are trimmed one at a
 						// time.
 						for (; name.Length > 0 && name[name.Length - 1] == '\0'; name = BufferHelper._pcF(name, 0, name.Length - 1)) {
@@ -234,7 +234,7 @@ namespace AeadCiphers {
 				}
 				return PkcsCertificates.EncryptPrivateKeyCore(data, currentPassword, cipherName, salt, false, hashName, iterations, iv);
 			}
-			if (EmptyBytes._1QA) {
+			if (EmptyBytes.FipsMode) {
 				throw new EngineException(9999, "PBES1 algorithm " + oid + " is not supported in FIPS mode.");
 			}
 			// The key size is chosen from the PBES1 OID. For example, OID .3 gives 192 bits, which
@@ -331,33 +331,33 @@ namespace AeadCiphers {
 			}
 			keyAlgorithmOid = keyInfo.AlgorithmId.Algorithm._qCC;
 			if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")) {
-				byte[] keyData = BufferHelper._uqc(keyInfo.PrivateKey.content);
+				byte[] keyData = BufferHelper.Copy(keyInfo.PrivateKey.content);
 				PrivateKeyInfo2 rebuilt = new PrivateKeyInfo2();
 				// RSA resets the algorithm identifier to the bare OID and drops any parameters.
 				// DSA and EC keep the original identifier, so curve and domain parameters survive.
 				rebuilt.Version._3mb = 0;
 				rebuilt.AlgorithmId.Algorithm._qCC = keyAlgorithmOid;
 				rebuilt.PrivateKey.content = keyData;
-				return BufferHelper._uqc(rebuilt.GetEncoding());
+				return BufferHelper.Copy(rebuilt.GetEncoding());
 			}
 			if (keyAlgorithmOid.Equals("1.2.840.10040.4.1")) {
-				byte[] keyData = BufferHelper._uqc(keyInfo.PrivateKey.content);
+				byte[] keyData = BufferHelper.Copy(keyInfo.PrivateKey.content);
 				PrivateKeyInfo2 rebuilt = new PrivateKeyInfo2();
 				rebuilt.Version._3mb = 0;
 				rebuilt.AlgorithmId = keyInfo.AlgorithmId;
 				rebuilt.PrivateKey.content = keyData;
-				return BufferHelper._uqc(rebuilt.GetEncoding());
+				return BufferHelper.Copy(rebuilt.GetEncoding());
 			}
 			if (keyAlgorithmOid.Equals("1.2.840.10045.2.1")) {
-				byte[] keyData = BufferHelper._uqc(keyInfo.PrivateKey.content);
+				byte[] keyData = BufferHelper.Copy(keyInfo.PrivateKey.content);
 				PrivateKeyInfo2 rebuilt = new PrivateKeyInfo2();
 				rebuilt.Version._3mb = 0;
 				rebuilt.AlgorithmId = keyInfo.AlgorithmId;
 				rebuilt.PrivateKey.content = keyData;
-				return BufferHelper._uqc(rebuilt.GetEncoding());
+				return BufferHelper.Copy(rebuilt.GetEncoding());
 			}
 			if (keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113")) {
-				byte[] keyData = BufferHelper._uqc(keyInfo.PrivateKey.content);
+				byte[] keyData = BufferHelper.Copy(keyInfo.PrivateKey.content);
 				PrivateKeyInfo2 rebuilt = new PrivateKeyInfo2();
 				// Version 1 carries the public key. When it is missing, the public key is derived
 				// from the private scalar and encoded with tag 129 ([1] IMPLICIT).
@@ -375,10 +375,10 @@ namespace AeadCiphers {
 					keyInfo._V2C = publicEncoder.ToArray();
 				}
 				rebuilt._V2C = keyInfo._V2C;
-				return BufferHelper._uqc(rebuilt.GetEncoding());
+				return BufferHelper.Copy(rebuilt.GetEncoding());
 			}
 			if (keyAlgorithmOid.Equals("1.3.101.110") || keyAlgorithmOid.Equals("1.3.101.111")) {
-				byte[] keyData = BufferHelper._uqc(keyInfo.PrivateKey.content);
+				byte[] keyData = BufferHelper.Copy(keyInfo.PrivateKey.content);
 				PrivateKeyInfo2 rebuilt = new PrivateKeyInfo2();
 				rebuilt.Version._3mb = 1;
 				rebuilt.AlgorithmId = keyInfo.AlgorithmId;
@@ -394,7 +394,7 @@ namespace AeadCiphers {
 					keyInfo._V2C = publicEncoder.ToArray();
 				}
 				rebuilt._V2C = keyInfo._V2C;
-				return BufferHelper._uqc(rebuilt.GetEncoding());
+				return BufferHelper.Copy(rebuilt.GetEncoding());
 			}
 			return null;
 		}

@@ -47,7 +47,7 @@ namespace AeadCiphers
 			for (int i = entries.Count - 1; i >= 0; i--)
 			{
 				NativeCertificate certificate = new NativeCertificate(((CertificateWrapper)entries[i]).GetEncoding());
-				result.Append(BufferHelper._tRE(certificate.ToPem()) + "\r\n");
+				result.Append(BufferHelper.GetString(certificate.ToPem()) + "\r\n");
 			}
 			return result.ToString();
 		}
@@ -62,7 +62,7 @@ namespace AeadCiphers
 			for (int i = 0; i < candidates.Count; i++)
 			{
 				NativeCertificate candidate = candidates[i];
-				if (!BufferHelper._rwb(current.GetEncoded(), candidate.GetEncoded()))
+				if (!BufferHelper.BytesEqual(current.GetEncoded(), candidate.GetEncoded()))
 				{
 					try
 					{
@@ -208,7 +208,7 @@ namespace AeadCiphers
 			{
 				return true;
 			}
-			return AreEqualIntegers(BufferHelper._p4C(first), BufferHelper._p4C(second));
+			return AreEqualIntegers(BufferHelper.FromHex(first), BufferHelper.FromHex(second));
 		}
 
 		public static bool AreEqualIntegers(byte[] first, byte[] second)
@@ -286,7 +286,7 @@ namespace AeadCiphers
 						StoreNode certificateNode = node.FindChild("X509Certificate");
 						if (certificateNode != null)
 						{
-							certificates.Add(new CertificateEntry2(BufferHelper._7Eb(certificateNode._f3d())));
+							certificates.Add(new CertificateEntry2(BufferHelper.FromBase64(certificateNode._f3d())));
 						}
 						continue;
 					}
@@ -299,27 +299,27 @@ namespace AeadCiphers
 							StoreNode child = node._Rge(i);
 							if (child.IsNamed("Modulus"))
 							{
-								rsaKey.RsaParameters.Modulus = BufferHelper._7Eb(child._f3d());
+								rsaKey.RsaParameters.Modulus = BufferHelper.FromBase64(child._f3d());
 							}
 							else if (child.IsNamed("Exponent"))
 							{
-								rsaKey.RsaParameters.Exponent = BufferHelper._7Eb(child._f3d());
+								rsaKey.RsaParameters.Exponent = BufferHelper.FromBase64(child._f3d());
 							}
 							else if (child.IsNamed("D"))
 							{
-								rsaKey.RsaParameters.D = BufferHelper._7Eb(child._f3d());
+								rsaKey.RsaParameters.D = BufferHelper.FromBase64(child._f3d());
 							}
 							else if (child.IsNamed("P"))
 							{
-								rsaKey.RsaParameters.P = BufferHelper._7Eb(child._f3d());
+								rsaKey.RsaParameters.P = BufferHelper.FromBase64(child._f3d());
 							}
 							else if (child.IsNamed("Q"))
 							{
-								rsaKey.RsaParameters.Q = BufferHelper._7Eb(child._f3d());
+								rsaKey.RsaParameters.Q = BufferHelper.FromBase64(child._f3d());
 							}
 							else if (child.IsNamed("InverseQ"))
 							{
-								rsaKey.RsaParameters.InverseQ = BufferHelper._7Eb(child._f3d());
+								rsaKey.RsaParameters.InverseQ = BufferHelper.FromBase64(child._f3d());
 							}
 						}
 						keys.Add(rsaKey);
@@ -334,23 +334,23 @@ namespace AeadCiphers
 							StoreNode child = node._Rge(j);
 							if (child.IsNamed("P"))
 							{
-								dsaKey.DsaParameters.P = BufferHelper._7Eb(child._f3d());
+								dsaKey.DsaParameters.P = BufferHelper.FromBase64(child._f3d());
 							}
 							else if (child.IsNamed("Q"))
 							{
-								dsaKey.DsaParameters.Q = BufferHelper._7Eb(child._f3d());
+								dsaKey.DsaParameters.Q = BufferHelper.FromBase64(child._f3d());
 							}
 							else if (child.IsNamed("G"))
 							{
-								dsaKey.DsaParameters.G = BufferHelper._7Eb(child._f3d());
+								dsaKey.DsaParameters.G = BufferHelper.FromBase64(child._f3d());
 							}
 							else if (child.IsNamed("Y"))
 							{
-								dsaKey.DsaParameters.Y = BufferHelper._7Eb(child._f3d());
+								dsaKey.DsaParameters.Y = BufferHelper.FromBase64(child._f3d());
 							}
 							else if (child.IsNamed("X"))
 							{
-								dsaKey.DsaParameters.X = BufferHelper._7Eb(child._f3d());
+								dsaKey.DsaParameters.X = BufferHelper.FromBase64(child._f3d());
 							}
 						}
 						keys.Add(dsaKey);
@@ -489,7 +489,7 @@ namespace AeadCiphers
 					position += 2;
 					key = key.Trim();
 					value = value.Trim();
-					ThreadWaiter._1rf(result, key, value);
+					ThreadWaiter.Put(result, key, value);
 				}
 			}
 			if (result.Count <= 0)
@@ -647,7 +647,7 @@ namespace AeadCiphers
 					}
 					else
 					{
-						content = BufferHelper._7Eb(buffer.ToString());
+						content = BufferHelper.FromBase64(buffer.ToString());
 						state = 5;
 					}
 				}

@@ -75,7 +75,7 @@ namespace AeadCiphers {
     }
 
     public static DateFormatter CreateEncodedString(int tag, string value) {
-      return DateFormatter.ParseAsn1Time(value, tag == Sha384KeyTypeId)._kdB();
+      return DateFormatter.ParseAsn1Time(value, tag == Sha384KeyTypeId).AsUtc();
     }
 
     public static DistinguishedNameSequence DecodeBase64Buffer(string text) {
@@ -102,11 +102,11 @@ namespace AeadCiphers {
 
     private static string ReadStringValue(DerValue value) {
       if (value.expectedTag == 30) {
-        return BufferHelper._7Qc(value.content, "UTF-16BE");
+        return BufferHelper.GetString(value.content, "UTF-16BE");
       } else if (value.expectedTag == ShortKeyTypeId) {
-        return BufferHelper._1fB(value.content);
+        return BufferHelper.GetString(value.content);
       } else {
-        return BufferHelper._tRE(value.content);
+        return BufferHelper.GetString(value.content);
       }
     }
 
@@ -384,7 +384,7 @@ namespace AeadCiphers {
       // elements.
       if (value != null && value.Length != 0) {
         builder._ruc("<" + name + ">");
-        builder._ruc(BufferHelper._5Ib(BufferHelper._WDE(value, false)));
+        builder._ruc(BufferHelper.GetString(BufferHelper._WDE(value, false)));
         builder._ruc("</" + name + ">");
       }
     }
@@ -459,7 +459,7 @@ namespace AeadCiphers {
     public static List<NativeCertificate> LoadCertificatesFromFiles(string fileList) {
       lock (CertificateCache) {
         List<NativeCertificate> list = new List<NativeCertificate>();
-        string[] paths = BufferHelper._PFC(fileList, ";", true, false);
+        string[] paths = BufferHelper.SplitList(fileList, ";", true, false);
         CertificateCache.Remove(paths);
         for (int i = 0; i < paths.Length; i++) {
           string path = paths[i];
@@ -472,7 +472,7 @@ namespace AeadCiphers {
           }
 
           LocalFileInfo localFile = new LocalFileInfo(path);
-          if (!localFile._4bA()) {
+          if (!localFile.Exists()) {
             continue;
           }
           // Each bundle file is parsed once and then served from the cache under its path. A file
@@ -605,13 +605,13 @@ namespace AeadCiphers {
       LocalFileInfo fileInfo = new LocalFileInfo(path);
       // The buffer is sized from the file length, cast to int. Files of 2 GB or more cannot be
       // represented here.
-      byte[] buffer = new byte[(int)fileInfo._WnA];
+      byte[] buffer = new byte[(int)fileInfo.Length];
       int read = TagNone;
       int offset = TagNone;
       try {
         // The loop stops on end of stream or once the buffer is full. A file that shrank after its
         // length was read leaves offset short, and that is reported as unexpected EOF below.
-        while ((read = stream._Lcd(buffer, offset, buffer.Length - offset)) > 0 && offset < buffer.Length) {
+        while ((read = stream.Read(buffer, offset, buffer.Length - offset)) > 0 && offset < buffer.Length) {
           offset += read;
         }
       } catch (IOException) {
@@ -619,7 +619,7 @@ namespace AeadCiphers {
       }
       finally {
         try {
-          stream._ZwE();
+          stream.Close();
         } catch (IOException) {
         }
       }
@@ -644,7 +644,7 @@ namespace AeadCiphers {
       }
       // If the digest call throws, the empty default digest is kept and an empty string results. A
       // null digest also returns an empty string.
-      return BufferHelper._tRE(BufferHelper.Encode(8, digest, TagNone, digest.Length));
+      return BufferHelper.GetString(BufferHelper.Encode(8, digest, TagNone, digest.Length));
     }
 
     protected internal static byte[] UnwrapEnvelope(byte[] data) {
@@ -653,7 +653,7 @@ namespace AeadCiphers {
       ObjectList blocks = new ObjectList();
       // If PEM blocks are found, only the first block's payload is returned. Otherwise the input
       // is assumed to be raw DER and is returned unchanged.
-      if (ParsePemBlocks(BufferHelper._5Ib(data), headers, labels, blocks)) {
+      if (ParsePemBlocks(BufferHelper.GetString(data), headers, labels, blocks)) {
         return (byte[])blocks[0];
       }
       return data;
@@ -662,8 +662,8 @@ namespace AeadCiphers {
     public static byte[] EnsureSignedInteger(byte[] value) {
       // A leading byte is prepended when the value would otherwise read as negative, keeping it a
       // positive ASN.1 INTEGER.
-      if (!BufferHelper._xQd(value)) {
-        value = BufferHelper._OOe(LevelOne, value);
+      if (!BufferHelper.IsBinary(value)) {
+        value = BufferHelper.Decode(LevelOne, value);
       }
       return value;
     }
@@ -673,7 +673,7 @@ namespace AeadCiphers {
     }
 
     public static byte[] EncryptPrivateKeyCore(byte[] data, string password, string algorithm, byte[] salt, bool zeroIv, string kdfName, int iterations, byte[] iv) {
-      if (algorithm != null && !BufferHelper._IuF(algorithm, "none")) {
+      if (algorithm != null && !BufferHelper.EqualsIgnoreCase(algorithm, "none")) {
         CryptoEngine engine = new CryptoEngine();
         byte[] key = null;
         byte[] zeroIvBytes = null;
@@ -689,16 +689,16 @@ namespace AeadCiphers {
           if (algorithm.Equals("DES-EDE3-CBC")) {
             padding = PaddingMode.PKCS7;
           }
-        } else if (BufferHelper._IuF(algorithm, "AES-128-CBC")) {
+        } else if (BufferHelper.EqualsIgnoreCase(algorithm, "AES-128-CBC")) {
           cipherName = "aes";
           keyLength = AesBlockSize;
           padding = PaddingMode.PKCS7;
-        } else if (BufferHelper._IuF(algorithm, "AES-256-CBC")) {
+        } else if (BufferHelper.EqualsIgnoreCase(algorithm, "AES-256-CBC")) {
           cipherName = "aes";
           keyLength = 32;
           padding = PaddingMode.PKCS7;
-        } else if (BufferHelper._IuF(algorithm, "DES-CBC") || BufferHelper._IuF(algorithm, "RC2-CBC")) {
-          cipherName = (BufferHelper._IuF(algorithm, "DES-CBC") ? "des" : "rc2");
+        } else if (BufferHelper.EqualsIgnoreCase(algorithm, "DES-CBC") || BufferHelper.EqualsIgnoreCase(algorithm, "RC2-CBC")) {
+          cipherName = (BufferHelper.EqualsIgnoreCase(algorithm, "DES-CBC") ? "des" : "rc2");
           keyLength = AesBlockSize;
           padding = PaddingMode.PKCS7;
           splitKey = true;
@@ -716,9 +716,9 @@ namespace AeadCiphers {
           // iteration count. Every other name goes through the older derivation, which FIPS mode
           // rejects.
           if (!BufferHelper._02A(kdfName) && kdfName.Contains("hmac")) {
-            key = CryptoEngine.DeriveKeyPbkdf2(kdfName, BufferHelper._sMf(password), saltBytes, iterations, key.Length);
+            key = CryptoEngine.DeriveKeyPbkdf2(kdfName, BufferHelper.GetBytes(password), saltBytes, iterations, key.Length);
           } else {
-            if (EmptyBytes._1QA) {
+            if (EmptyBytes.FipsMode) {
               throw new EngineException(9999, "PBKDF1 is not supported in FIPS mode");
             }
 
@@ -726,7 +726,7 @@ namespace AeadCiphers {
             // cut to its first 8 bytes for key derivation, but the full salt is still used as the
             // IV below.
             if (salt != null && salt.Length > 8) {
-              saltBytes = BufferHelper._7kB(salt, TagNone, 8);
+              saltBytes = BufferHelper.Copy(salt, TagNone, 8);
             }
             PbkdfDeriver deriver = new PbkdfDeriver();
             if (kdfName != null) {
@@ -745,8 +745,8 @@ namespace AeadCiphers {
           // For DES and RC2 a 16-byte block is derived and then split: bytes 8 to 15 become the IV
           // and bytes 0 to 7 the key. This overrides any IV chosen above.
           if (splitKey) {
-            ivBytes = BufferHelper._7kB(key, 8, 8);
-            key = BufferHelper._7kB(key, TagNone, 8);
+            ivBytes = BufferHelper.Copy(key, 8, 8);
+            key = BufferHelper.Copy(key, TagNone, 8);
           }
           // Cipher setup and the transform run under CipherLock, so engine use is serialized
           // across threads.
@@ -760,7 +760,7 @@ namespace AeadCiphers {
           if (ex is EngineException && ((EngineException)ex)._2kd() == 9999) {
             throw (EngineException)ex;
           }
-          string message = "Cannot open certificate store: Could not decrypt data (" + EngineException._u0A(ex) + ").";
+          string message = "Cannot open certificate store: Could not decrypt data (" + EngineException.MessageOf(ex) + ").";
           throw new EngineException(ex, 271, message);
         }
       }
@@ -774,7 +774,7 @@ namespace AeadCiphers {
         PbkdfDeriver deriver = new PbkdfDeriver();
         deriver._Ms(password);
         if (salt != null && salt.Length > 8) {
-          deriver._ypE(BufferHelper._7kB(salt, TagNone, 8));
+          deriver._ypE(BufferHelper.Copy(salt, TagNone, 8));
         } else {
           deriver._ypE(salt);
         }
@@ -785,7 +785,7 @@ namespace AeadCiphers {
         engine.InitCipher("3des", key, iv, false, CipherMode.CBC, PaddingMode.PKCS7);
         data = engine.Transform(data, TagNone, data.Length, true);
       } catch (Exception ex) {
-        string message = "Could not encrypt data (" + EngineException._u0A(ex) + ").";
+        string message = "Could not encrypt data (" + EngineException.MessageOf(ex) + ").";
         throw new EngineException(271, message);
       }
       return data;
@@ -796,7 +796,7 @@ namespace AeadCiphers {
       // written in hex into the DEK-Info header so the same key and IV can be rebuilt on read.
       byte[] salt = CryptoEngine._DxF(8);
       byte[] encrypted = EncryptWith3Des(data, password, salt, false);
-      string headers = "Proc-Type: 4,ENCRYPTED\r\nDEK-Info: DES-EDE3-CBC," + BufferHelper._5Ib(BufferHelper.Encode(8, salt, true)) + "\r\n\r\n";
+      string headers = "Proc-Type: 4,ENCRYPTED\r\nDEK-Info: DES-EDE3-CBC," + BufferHelper.GetString(BufferHelper.Encode(8, salt, true)) + "\r\n\r\n";
       return BufferHelper.Armor(encrypted, label, 5, 64, headers);
     }
 
@@ -920,7 +920,7 @@ namespace AeadCiphers {
         } else if (issuerInfo != null && issuerInfo.GetDescription().Equals("EdDSA")) {
           keyAlgorithm = "Ed25519";
         }
-      } else if (BufferHelper._IuF(keyAlgorithm, "X957_DSA")) {
+      } else if (BufferHelper.EqualsIgnoreCase(keyAlgorithm, "X957_DSA")) {
         keyAlgorithm = "DSA";
       }
       KeyHandle keyHandle = GenerateKey(keyAlgorithm, keySize);

@@ -85,8 +85,8 @@ namespace AeadCiphers {
 				return this.QualifiedName.Equals(path) || this.LocalName.Equals(path)
 					|| path.Equals(this.BuildUri());
 			}
-			return BufferHelper._IuF(this.QualifiedName, path) || BufferHelper._IuF(this.LocalName, path)
-				|| BufferHelper._IuF(path, this.BuildUri());
+			return BufferHelper.EqualsIgnoreCase(this.QualifiedName, path) || BufferHelper.EqualsIgnoreCase(this.LocalName, path)
+				|| BufferHelper.EqualsIgnoreCase(path, this.BuildUri());
 		}
 	}
 }

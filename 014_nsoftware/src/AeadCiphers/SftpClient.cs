@@ -197,7 +197,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
     if (downloadStream != null) {
       try {
-        downloadStream._ZwE();
+        downloadStream.Close();
       }
       catch (System.IO.IOException) {
       }
@@ -206,7 +206,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
     if (uploadStream != null) {
       try {
-        uploadStream._ZwE();
+        uploadStream.Close();
       }
       catch (System.IO.IOException) {
       }
@@ -217,7 +217,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     _b6c(true);
     _pVE(true);
     SetMaxFileDataSize(32768);
-    _sTB("UTF-8");
+    SetCharset("UTF-8");
     SetReceiveBufferSize(DefaultReceiveBufferSize);
   }
 
@@ -252,19 +252,19 @@ internal class SftpClient : SshClientSession, IServerEvents {
   }
 
   private string GetLocalEol() {
-    return BufferHelper._tRE(localEol);
+    return BufferHelper.GetString(localEol);
   }
 
   private void SetLocalEol(string e) {
-    localEol = BufferHelper._sMf(e);
+    localEol = BufferHelper.GetBytes(e);
   }
 
   private string GetServerEol() {
-    return BufferHelper._tRE(serverEol);
+    return BufferHelper.GetString(serverEol);
   }
 
   private void SetServerEol(string e) {
-    serverEol = BufferHelper._sMf(e);
+    serverEol = BufferHelper.GetBytes(e);
   }
 
   public void SetTransferMode(int e) {
@@ -554,7 +554,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
   protected internal override void ResetKeyState() {
     if (useSftpChannel) {
       base.ResetKeyState();
-      _rse();
+      BeginOperation();
       sftpSession = null;
       // Instead of a full reconnect, the auxiliary session is dropped and opened again, then its
       // directory is reset.
@@ -655,25 +655,25 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
   // Indicates if the server supports "copy-data".
   public bool SupportsCopyData() {
-    string e = (string)ThreadWaiter._0NC(serverExtensions, "copy-data");
+    string e = (string)ThreadWaiter.Get(serverExtensions, "copy-data");
     return (e != null && e.Equals("1"));
   }
 
   // Indicates if the server supports "copy-file".
   public bool SupportsCopyFile() {
-    string e = (string)ThreadWaiter._0NC(serverExtensions, "copy-file");
+    string e = (string)ThreadWaiter.Get(serverExtensions, "copy-file");
     return (e != null && e.Equals("1"));
   }
 
   // Indicates if the server supports "statvfs@openssh.com".
   public bool SupportsStatVfs() {
-    string e = (string)ThreadWaiter._0NC(serverExtensions, "statvfs@openssh.com");
+    string e = (string)ThreadWaiter.Get(serverExtensions, "statvfs@openssh.com");
     return (e != null && e.Equals("2"));
   }
 
   // Indicates if the server supports "check-file".
   public bool SupportsCheckFile() {
-    string e = (string)ThreadWaiter._0NC(serverExtensions, "check-file");
+    string e = (string)ThreadWaiter.Get(serverExtensions, "check-file");
     return (e != null && e.Equals("1"));
   }
 
@@ -738,158 +738,158 @@ internal class SftpClient : SshClientSession, IServerEvents {
   }
 
   protected internal override string GetOrSetConfig(ConfigArgs e) {
-    if (e._CO("FileTimeFormat")) {
+    if (e.Is("FileTimeFormat")) {
       if (e._L6c()) {
         return fileTimeFormat;
       }
-      fileTimeFormat = e._KWC();
+      fileTimeFormat = e.GetValue();
       return "";
-    } else if (e._CO("TransferMode")) {
+    } else if (e.Is("TransferMode")) {
       if (e._L6c()) {
         return GetTransferMode().ToString();
       }
-      SetTransferMode(e._pT());
+      SetTransferMode(e.GetInt());
       return "";
-    } else if (e._CO("DisableRealPath")) {
+    } else if (e.Is("DisableRealPath")) {
       if (e._L6c()) {
         return (!GetResolveRealPath()).ToString();
       }
-      SetResolveRealPath(!e._IUF());
+      SetResolveRealPath(!e.GetBool());
       return "";
-    } else if (e._CO("MaxFileData")) {
+    } else if (e.Is("MaxFileData")) {
       if (e._L6c()) {
         return GetMaxFileDataSize().ToString();
       }
-      SetMaxFileDataSize(e._pT());
+      SetMaxFileDataSize(e.GetInt());
       return "";
-    } else if (e._CO("ProtocolVersion")) {
+    } else if (e.Is("ProtocolVersion")) {
       if (e._L6c()) {
         return protocolVersion.ToString();
       }
-      protocolVersion = e._pT();
+      protocolVersion = e.GetInt();
       return "";
-    } else if (e._CO("IgnoreFileMaskCasing")) {
+    } else if (e.Is("IgnoreFileMaskCasing")) {
       if (e._L6c()) {
         return GetIgnoreFileMaskCasing().ToString();
       }
-      SetIgnoreFileMaskCasing(e._IUF());
+      SetIgnoreFileMaskCasing(e.GetBool());
       return "";
-    } else if (e._CO("StartByte")) {
+    } else if (e.Is("StartByte")) {
       if (e._L6c()) {
         return GetStartByte().ToString();
       }
-      SetStartByte(e._7V());
+      SetStartByte(e.GetLong());
       return "";
-    } else if (e._CO("TransferredDataLimit")) {
+    } else if (e.Is("TransferredDataLimit")) {
       if (e._L6c()) {
         return GetTransferredDataLimit().ToString();
       }
-      SetTransferredDataLimit(e._7V());
+      SetTransferredDataLimit(e.GetLong());
       return "";
-    } else if (e._CO("ResetRemotePath")) {
+    } else if (e.Is("ResetRemotePath")) {
       if (e._L6c()) {
         return remotePath;
       }
-      SetRemotePathDirect(e._KWC());
+      SetRemotePathDirect(e.GetValue());
       return "";
-    } else if (e._CO("LocalEOL")) {
+    } else if (e.Is("LocalEOL")) {
       if (e._L6c()) {
         return GetLocalEol();
       }
-      SetLocalEol(e._KWC());
+      SetLocalEol(e.GetValue());
       return "";
-    } else if (e._CO("ServerEOL")) {
+    } else if (e.Is("ServerEOL")) {
       if (e._L6c()) {
         return GetServerEol();
       }
-      SetServerEol(e._KWC());
+      SetServerEol(e.GetValue());
       return "";
-    } else if (e._CO("RealTimeUpload")) {
+    } else if (e.Is("RealTimeUpload")) {
       if (e._L6c()) {
         return realTimeUpload.ToString();
       }
-      realTimeUpload = e._IUF();
+      realTimeUpload = e.GetBool();
       return "";
-    } else if (e._CO("CheckInterrupt")) {
+    } else if (e.Is("CheckInterrupt")) {
       if (e._L6c()) {
         return checkInterrupt.ToString();
       }
-      checkInterrupt = e._IUF();
+      checkInterrupt = e.GetBool();
       return "";
-    } else if (e._CO("RealTimeUploadAgeLimit")) {
+    } else if (e.Is("RealTimeUploadAgeLimit")) {
       if (e._L6c()) {
         return realTimeUploadAgeLimit.ToString();
       }
-      realTimeUploadAgeLimit = e._pT();
+      realTimeUploadAgeLimit = e.GetInt();
       return "";
-    } else if (e._CO("IgnoreEntries")) {
+    } else if (e.Is("IgnoreEntries")) {
       if (e._L6c()) {
-        return BufferHelper._WaA(ignoreEntries, ",");
+        return BufferHelper.JoinArray(ignoreEntries, ",");
       }
-      ignoreEntries = BufferHelper._PFC(e._KWC(), ",", true, false);
+      ignoreEntries = BufferHelper.SplitList(e.GetValue(), ",", true, false);
       return "";
-    } else if (e._CO("SimultaneousTransferLimit")) {
+    } else if (e.Is("SimultaneousTransferLimit")) {
       if (e._L6c()) {
         return simultaneousTransferLimit.ToString();
       }
-      simultaneousTransferLimit = e._pT();
+      simultaneousTransferLimit = e.GetInt();
       return "";
-    } else if (e._CO("NegotiatedProtocolVersion") && e._L6c()) {
+    } else if (e.Is("NegotiatedProtocolVersion") && e._L6c()) {
       return NegotiatedProtocolVersion.ToString();
-    } else if (e._CO("RealPathControlFlag")) {
+    } else if (e.Is("RealPathControlFlag")) {
       if (e._L6c()) {
         return realPathControlFlag.ToString();
       }
-      realPathControlFlag = e._pT();
+      realPathControlFlag = e.GetInt();
       return "";
-    } else if (e._CO("AllowBackslashInName")) {
+    } else if (e.Is("AllowBackslashInName")) {
       if (e._L6c()) {
         return allowBackslash.ToString();
       }
-      allowBackslash = e._IUF();
+      allowBackslash = e.GetBool();
       return "";
-    } else if (e._CO("ReadLink") && !e._L6c()) {
-      return ReadLink(e._KWC());
-    } else if (e._CO("SendSFTPPacket") && !e._L6c()) {
-      return SendRawPacket(e._KWC());
-    } else if (e._CO("AsyncTransfer")) {
+    } else if (e.Is("ReadLink") && !e._L6c()) {
+      return ReadLink(e.GetValue());
+    } else if (e.Is("SendSFTPPacket") && !e._L6c()) {
+      return SendRawPacket(e.GetValue());
+    } else if (e.Is("AsyncTransfer")) {
       if (e._L6c()) {
         return asyncTransfer.ToString();
       }
-      asyncTransfer = e._IUF();
+      asyncTransfer = e.GetBool();
       return "";
-    } else if (e._CO("PreserveFileTime")) {
+    } else if (e.Is("PreserveFileTime")) {
       if (e._L6c()) {
         return preserveFileTime.ToString();
       }
-      preserveFileTime = e._IUF();
+      preserveFileTime = e.GetBool();
       return "";
-    } else if (e._CO("MaxOutstandingPackets")) {
+    } else if (e.Is("MaxOutstandingPackets")) {
       if (e._L6c()) {
         return maxOutstandingPackets.ToString();
       }
-      maxOutstandingPackets = e._pT();
+      maxOutstandingPackets = e.GetInt();
       return "";
-    } else if (e._CO("FileMaskDelimiter")) {
+    } else if (e.Is("FileMaskDelimiter")) {
       if (e._L6c()) {
         return fileMaskDelimiter;
       }
-      fileMaskDelimiter = e._5lc();
+      fileMaskDelimiter = e.GetValue();
       return "";
-    } else if (e._CO("ExcludeFileMask")) {
+    } else if (e.Is("ExcludeFileMask")) {
       if (e._L6c()) {
         return excludeFileMask;
       }
-      excludeFileMask = e._5lc();
+      excludeFileMask = e.GetValue();
       return "";
-    } else if (e._CO("CheckFileHash") && e._L6c()) {
+    } else if (e.Is("CheckFileHash") && e._L6c()) {
       RunAction(15);
       return true.ToString();
-    } else if (e._CO("FreeSpace") && e._L6c()) {
+    } else if (e.Is("FreeSpace") && e._L6c()) {
       return freeSpace.ToString();
-    } else if (e._CO("TotalSpace") && e._L6c()) {
+    } else if (e.Is("TotalSpace") && e._L6c()) {
       return totalSpace.ToString();
-    } else if (e._CO("GetSpaceInfo") && e._L6c()) {
+    } else if (e.Is("GetSpaceInfo") && e._L6c()) {
       if (useSftpChannel) {
         sftpSession.BeginQueryFileSystem( false);
         availableSpace = sftpSession.GetAvailableSpace();
@@ -899,99 +899,99 @@ internal class SftpClient : SshClientSession, IServerEvents {
         RunAction(16);
       }
       return "";
-    } else if (e._CO("GetSymLinkAttrs")) {
+    } else if (e.Is("GetSymLinkAttrs")) {
       if (e._L6c()) {
         return symlinkAttrs.ToString();
       }
       // Cached attributes are dropped only when the LSTAT/STAT choice actually changes.
-      if (symlinkAttrs != e._IUF()) {
-        symlinkAttrs = e._IUF();
+      if (symlinkAttrs != e.GetBool()) {
+        symlinkAttrs = e.GetBool();
         fileAttributes = null;
       }
       return "";
-    } else if (e._CO("NormalizeRemotePath")) {
+    } else if (e.Is("NormalizeRemotePath")) {
       if (e._L6c()) {
         return normalizeRemotePath.ToString();
       }
-      normalizeRemotePath = e._IUF();
+      normalizeRemotePath = e.GetBool();
       return "";
-    } else if (e._CO("AttrAccessTime") && e._L6c()) {
+    } else if (e.Is("AttrAccessTime") && e._L6c()) {
       if (currentEntryAttributes != null) {
         return FormatTime(currentEntryAttributes.AccessTime);
       }
       return "";
-    } else if (e._CO("AttrCreationTime") && e._L6c()) {
+    } else if (e.Is("AttrCreationTime") && e._L6c()) {
       if (currentEntryAttributes != null) {
         return FormatTime(currentEntryAttributes.ModifyTime);
       }
       return "";
-    } else if (e._CO("AttrFileType") && e._L6c()) {
+    } else if (e.Is("AttrFileType") && e._L6c()) {
       if (currentEntryAttributes != null) {
         return "" + currentEntryAttributes.Version;
       }
       return "-1";
-    } else if (e._CO("AttrGroupId") && e._L6c()) {
+    } else if (e.Is("AttrGroupId") && e._L6c()) {
       if (currentEntryAttributes != null) {
         return currentEntryAttributes.GroupName;
       }
       return "";
-    } else if (e._CO("AttrLinkCount") && e._L6c()) {
+    } else if (e.Is("AttrLinkCount") && e._L6c()) {
       if (currentEntryAttributes != null) {
         return "" + currentEntryAttributes.LinkCount;
       }
       return "-1";
-    } else if (e._CO("AttrOwnerId") && e._L6c()) {
+    } else if (e.Is("AttrOwnerId") && e._L6c()) {
       if (currentEntryAttributes != null) {
         return currentEntryAttributes.OwnerName;
       }
       return "";
-    } else if (e._CO("AttrPermission") && e._L6c()) {
+    } else if (e.Is("AttrPermission") && e._L6c()) {
       if (currentEntryAttributes != null) {
         return "" + currentEntryAttributes.Permissions;
       }
       return "-1";
-    } else if (e._CO("SftpServerExec") || e._CO("ExecFallbackCommand")) {
+    } else if (e.Is("SftpServerExec") || e.Is("ExecFallbackCommand")) {
       if (e._L6c()) {
         return fallbackCommand;
       }
-      fallbackCommand = e._KWC();
+      fallbackCommand = e.GetValue();
       return "";
-    } else if (e._CO("UseFxpStat")) {
+    } else if (e.Is("UseFxpStat")) {
       if (e._L6c()) {
         return useFxpStat.ToString();
       }
-      useFxpStat = e._IUF();
+      useFxpStat = e.GetBool();
       return "";
-    } else if (e._CO("UseServerFileTime")) {
+    } else if (e.Is("UseServerFileTime")) {
       if (e._L6c()) {
         return useServerFileTime.ToString();
       }
-      useServerFileTime = e._IUF();
+      useServerFileTime = e.GetBool();
       return "";
-    } else if (e._CO("OpenFile") && e._L6c()) {
+    } else if (e.Is("OpenFile") && e._L6c()) {
       return BufferHelper._OiC(OpenRemoteFile(sftpSession.GetRemoteWorkingDirectory(), sftpSession.GetRemoteFileName(), true));
-    } else if (e._CO("CloseFile") && !e._L6c()) {
-      CloseFileHandle(BufferHelper._p4C(e._5lc()));
-    } else if (e._CO("SendFileData") && !e._L6c()) {
-      byte[] data = BufferHelper._p4C(e._5lc());
+    } else if (e.Is("CloseFile") && !e._L6c()) {
+      CloseFileHandle(BufferHelper.FromHex(e.GetValue()));
+    } else if (e.Is("SendFileData") && !e._L6c()) {
+      byte[] data = BufferHelper.FromHex(e.GetValue());
       sftpSession.WriteRangeAndWait( sftpSession.GetRemoteWorkingDirectory(), sftpSession.GetRemoteFileName(), startByte, data.Length, data);
-    } else if (e._CO("UseSFTPChannel") || e._CO("EnableDirectUpload")) {
+    } else if (e.Is("UseSFTPChannel") || e.Is("EnableDirectUpload")) {
       if (e._L6c()) {
         return useSftpChannel.ToString();
       }
-      useSftpChannel = e._IUF();
+      useSftpChannel = e.GetBool();
       return "";
-    } else if (e._CO("IgnoreMkdirPathErrors")) {
+    } else if (e.Is("IgnoreMkdirPathErrors")) {
       if (e._L6c()) {
         return ignoreMkdirErrors.ToString();
       }
-      ignoreMkdirErrors = e._IUF();
+      ignoreMkdirErrors = e.GetBool();
       return "";
-    } else if (e._CO("ForceMakeDirectory")) {
+    } else if (e.Is("ForceMakeDirectory")) {
       if (e._L6c()) {
         return forceMakeDirectory.ToString();
       }
-      forceMakeDirectory = e._IUF();
+      forceMakeDirectory = e.GetBool();
       return "";
     } else {
       return base.GetOrSetConfig(e);
@@ -1160,9 +1160,9 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     builder._ruc(typeName);
-    DataEventArgs reader = new DataEventArgs(e._gOc());
+    DataEventArgs reader = new DataEventArgs(e.ToArray());
 
-    reader._bwb(offset);
+    reader.ReadRaw(offset);
 
     // INIT and VERSION carry a version instead of a request id.
     if (e._lRA(offset) != FxpInit && e._lRA(offset) != FxpVersion) {
@@ -1178,20 +1178,20 @@ internal class SftpClient : SshClientSession, IServerEvents {
     switch (e._lRA(offset)) {
       case FxpRead: {
         reader.SkipByte();
-        reader._5Ad();
-        handle = reader._W9e();
-        fileOffset = reader._udb();
-        length = reader._5Ad() & 0xFFFFFFFFL;
+        reader.ReadInt32();
+        handle = reader.ReadBlob();
+        fileOffset = reader.ReadInt64();
+        length = reader.ReadInt32() & 0xFFFFFFFFL;
         builder._ruc(" (Offset=" + fileOffset + " Len=" + length + " Handle=" + BufferHelper._OiC(handle) + ")");
         break;
       }
 
       case FxpWrite: {
         reader.SkipByte();
-        reader._5Ad();
-        handle = reader._W9e();
-        fileOffset = reader._udb();
-        length = reader._5Ad() & 0xFFFFFFFFL;
+        reader.ReadInt32();
+        handle = reader.ReadBlob();
+        fileOffset = reader.ReadInt64();
+        length = reader.ReadInt32() & 0xFFFFFFFFL;
         builder._ruc(" (Offset=" + fileOffset + " Len=" + length + " Handle=" + BufferHelper._OiC(handle) + ")");
         // File data is hex-dumped only when includeFileData is set. The header line is always
         // logged.
@@ -1203,22 +1203,22 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
       case FxpStat: {
         reader.SkipByte();
-        reader._5Ad();
-        builder._ruc(" (Path=" + reader._lDF( "UTF-8") + ")");
+        reader.ReadInt32();
+        builder._ruc(" (Path=" + reader.ReadString( "UTF-8") + ")");
         break;
       }
 
       case FxpLstat: {
         reader.SkipByte();
-        reader._5Ad();
-        builder._ruc(" (Path=" + reader._lDF( "UTF-8") + ")");
+        reader.ReadInt32();
+        builder._ruc(" (Path=" + reader.ReadString( "UTF-8") + ")");
         break;
       }
 
       case FxpData: {
         reader.SkipByte();
-        reader._5Ad();
-        builder._ruc(" (Len=" + reader._5Ad() + ")");
+        reader.ReadInt32();
+        builder._ruc(" (Len=" + reader.ReadInt32() + ")");
         if(!includeFileData) {
           dumpData = false;
         }
@@ -1227,23 +1227,23 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
       case FxpHandle: {
         reader.SkipByte();
-        reader._5Ad();
-        handle = reader._W9e();
+        reader.ReadInt32();
+        handle = reader.ReadBlob();
         builder._ruc(" (Handle=" + BufferHelper._OiC(handle) + ")");
         break;
       }
 
       case FxpOpen: {
         reader.SkipByte();
-        reader._5Ad();
-        builder._ruc(" (Path=" + reader._lDF( "UTF-8") + ")");
+        reader.ReadInt32();
+        builder._ruc(" (Path=" + reader.ReadString( "UTF-8") + ")");
         break;
       }
 
       case FxpClose: {
         reader.SkipByte();
-        reader._5Ad();
-        handle = reader._W9e();
+        reader.ReadInt32();
+        handle = reader.ReadBlob();
         builder._ruc(" (Handle=" + BufferHelper._OiC(handle) + ")");
         break;
       }
@@ -1253,7 +1253,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       DnReader dump = new DnReader();
 
       dump.Append(_lQC);
-      dump.AppendHexDump(e._gMC(offset, e._K3e() - offset));
+      dump.AppendHexDump(e.GetRange(offset, e._K3e() - offset));
       builder._ruc(dump._8md());
     }
 
@@ -1296,7 +1296,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
   /// close handles properly. A caller on another thread then waits until the action changes.
   /// </summary>
   internal override void InterruptSession() {
-    if (! _0k()) {
+    if (! IsConnected()) {
       return;
     }
     bool notTransferring = (! IsTransferring());
@@ -1308,19 +1308,19 @@ internal class SftpClient : SshClientSession, IServerEvents {
       }
 
       interrupted = true;
-      ThreadWaiter._bfE(_Hc);
+      ThreadWaiter.PulseAll(_Hc);
     }
 
     if (notTransferring) {
       base.InterruptSession();
-      _QKF(false, false);
+      Close(false, false);
     }
     else if (ThreadWaiter._PdE() != _wgf()) {
 
       int action = currentAction;
 
       while (currentAction == action) {
-        _06();
+        DoEvents();
       }
     }
   }
@@ -1333,7 +1333,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
   private void EnsureSession() {
     lock (_Hc) {
       while (openingSession) {
-        _06();
+        DoEvents();
       }
 
       if (sftpSession != null) {
@@ -1350,7 +1350,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         // Searches for a free channel slot from NextChannelIndex, wrapping at the maximum count. A
         // full circle means every slot is taken.
         int index = NextChannelIndex;
-        while (ThreadWaiter._0NC(ChannelTable, index + "") != null) {
+        while (ThreadWaiter.Get(ChannelTable, index + "") != null) {
           index = (index + 1) % GetMaxChannelCount();
           if (index == NextChannelIndex) {
             throw new EngineException(ErrorChannelOpen, "No channels available.");
@@ -1361,8 +1361,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
         LogInfo("Attempting to open \"session\" channel [" + index + "].");
 
         sftpSession = new SftpSession(this, "session", "" + index);
-        sftpSession._sRD( index, GetMaxWindowSize(), GetMaxPacketSize());
-        ThreadWaiter._1rf(ChannelTable, "" + index, sftpSession);
+        sftpSession.Initialize( index, GetMaxWindowSize(), GetMaxPacketSize());
+        ThreadWaiter.Put(ChannelTable, "" + index, sftpSession);
         sftpSession.SetOverwrite( resumeEnabled);
         sftpSession.SetTransferFlags( transferMode);
         sftpSession.SetWindowsPaths( allowBackslash);
@@ -1405,7 +1405,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       // Reconnect (1), channel close (2), change directory (11) and logoff (26) are allowed while
       // disconnected. Any other action either reconnects first when autoReconnect is set, or
       // fails.
-      if (e != 1 && e != 2 && e != 11 && e != 26 && !_0k()) {
+      if (e != 1 && e != 2 && e != 11 && e != 26 && !IsConnected()) {
         if (autoReconnect) {
           RequestAction(1);
         } else {
@@ -1419,7 +1419,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       interrupted = false;
     }
 
-    _rse();
+    BeginOperation();
     lastError = null;
 
     try {
@@ -1434,7 +1434,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
           discardRange.Clear();
 
           base.ResetKeyState();
-          _rse();
+          BeginOperation();
           sftpSession = null;
           sftpChannel = CreateChannelByName( "session");
           int serverVersion;
@@ -1457,21 +1457,21 @@ internal class SftpClient : SshClientSession, IServerEvents {
           request._PB( protocolVersion);
 
           reply = SendAndReceive( request, 2, 0, "FXP initialization");
-          serverVersion = reply._5Ad();
+          serverVersion = reply.ReadInt32();
           NegotiatedProtocolVersion = Math.Min( protocolVersion, serverVersion);
 
           serverExtensions.Clear();
           // The rest of the VERSION packet is pairs of extension name and data. They are stored in
           // serverExtensions, and the Supports* checks read them from there.
           while (reply._pLA() < reply._K3e()) {
-            string extensionName = reply._ePb();
-            string extensionData = reply._ePb();
-            ThreadWaiter._1rf(serverExtensions, extensionName, extensionData);
+            string extensionName = reply.ReadString();
+            string extensionData = reply.ReadString();
+            ThreadWaiter.Put(serverExtensions, extensionName, extensionData);
 
             // The "newline" extension replaces the server line ending only above version 3, which
             // matches when the extension was introduced.
             if ((NegotiatedProtocolVersion > 3) && (extensionName.Equals("newline"))) {
-              serverEol = BufferHelper._sMf(extensionData);
+              serverEol = BufferHelper.GetBytes(extensionData);
             }
           }
 
@@ -1563,7 +1563,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
           }
 
           request = ProtocolHelpers.CreateMessage( 13);
-          request._Laf( filePath, _KVC());
+          request.WriteString( filePath, _KVC());
           SendAndReceive( request, 101, 0, "File delete");
 
           break;
@@ -1589,8 +1589,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
           // requestTarget, made absolute above.
           path = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, remoteFile);
           request = ProtocolHelpers.CreateMessage( 18);
-          request._Laf( path, _KVC());
-          request._Laf( newPath, _KVC());
+          request.WriteString( path, _KVC());
+          request.WriteString( newPath, _KVC());
           SendAndReceive( request, 101, 0, "File rename");
 
           break;
@@ -1622,7 +1622,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             for (int i = 0; i < parts.Length - 1; i++) {
               dirPath = ProtocolHelpers.CombineUrl(allowBackslash, dirPath, parts[i]);
               request = ProtocolHelpers.CreateMessage(14);
-              request._Laf( dirPath, _KVC());
+              request.WriteString( dirPath, _KVC());
               request._PB( 0x00000000);
               // From version 4 the attribute block starts with a valid-attribute bits field, and
               // permissions are flagged here. Earlier versions send only the zero flags.
@@ -1638,7 +1638,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
             dirPath = ProtocolHelpers.CombineUrl(allowBackslash, dirPath, parts[parts.Length - 1]);
             request = ProtocolHelpers.CreateMessage(14);
-            request._Laf( dirPath, _KVC());
+            request.WriteString( dirPath, _KVC());
             request._PB( 0x00000000);
             if (NegotiatedProtocolVersion >= 4) {
               request._iJA( (1 << 1)); /* SSH_FILEXFER_ATTR_PERMISSIONS */
@@ -1658,7 +1658,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               }
 
               request = ProtocolHelpers.CreateMessage(14);
-              request._Laf( dirPath, _KVC());
+              request.WriteString( dirPath, _KVC());
               request._PB( 0x00000000);
               if (NegotiatedProtocolVersion >= 4) {
                 request._iJA( (1 << 1)); /* SSH_FILEXFER_ATTR_PERMISSIONS */
@@ -1681,7 +1681,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
           }
 
           request = ProtocolHelpers.CreateMessage( 15);
-          request._Laf( dirPath, _KVC());
+          request.WriteString( dirPath, _KVC());
           SendAndReceive( request, 101, 0, "Remove directory");
           break;
         }
@@ -1703,7 +1703,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
           // Canonicalisation needs a live connection. When disconnected, the joined path is stored
           // as it is.
-          if (_0k() && resolveRealPath) {
+          if (IsConnected() && resolveRealPath) {
             path = ResolvePath(AppendSlash(path));
           }
 
@@ -1741,12 +1741,12 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
             if (handleTask != null) {
               request = ProtocolHelpers.CreateMessage( 10);
-              request._Kpc( handleTask.GetData());
+              request.WriteBlob( handleTask.GetData());
             }
             else {
               path = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, remoteFile);
               request = ProtocolHelpers.CreateMessage( 9);
-              request._Laf( path, _KVC());
+              request.WriteString( path, _KVC());
             }
 
             fileAttributes.WriteTo( request, NegotiatedProtocolVersion);
@@ -1755,7 +1755,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
           finally {
             // The handle opened for FSETSTAT is closed only while still connected.
             if (NegotiatedProtocolVersion >= 4) {
-              if (_0k() && handleTask != null) {
+              if (IsConnected() && handleTask != null) {
                 CloseFileHandle( handleTask.GetData());
               }
             }
@@ -1805,7 +1805,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       // The cleanup runs for every outcome. requestTarget is kept only for reconnect (1). The
       // throw happens under the lock after currentAction is restored, so the client is idle again
       // before the caller sees the error.
-      _yaF();
+      EndOperation();
 
       lock (_Hc) {
         if (currentAction != 1) {
@@ -1817,7 +1817,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
           throw lastError;
         }
 
-        _GVD();
+        SignalStateChanged();
       }
 
       // Lets the session process whatever arrived during the action.
@@ -1836,7 +1836,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
     if (useFxpStat) {
       DataEventArgs request = ProtocolHelpers.CreateMessage((byte)((o) ? 7 : 17));
-      request._Laf( e, _KVC());
+      request.WriteString( e, _KVC());
       if (NegotiatedProtocolVersion >= 4) {
         // From version 4 the request carries a mask of wanted attributes. All low 16 bits are
         // asked for.
@@ -1857,18 +1857,18 @@ internal class SftpClient : SshClientSession, IServerEvents {
         CheckInterrupted();
 
         readRequest = ProtocolHelpers.CreateMessage(12);
-        readRequest._Kpc( directoryHandle);
+        readRequest.WriteBlob( directoryHandle);
 
         DataEventArgs reply = SendAndReceive( readRequest, 104, 1, "Read remote directory");
 
         if (SshSession.GetMessageType( reply) == 104) {
-          for (int count = reply._5Ad(), i = 0; i < count; i++) {
-            string name = reply._lDF( _KVC());
+          for (int count = reply.ReadInt32(), i = 0; i < count; i++) {
+            string name = reply.ReadString( _KVC());
 
             // Up to version 3 each entry carries a long name after the file name, which must be
             // skipped to reach the attributes.
             if (NegotiatedProtocolVersion <= 3) {
-              reply._lDF(_KVC());
+              reply.ReadString(_KVC());
             }
 
             SftpAttributes attributes = new SftpAttributes( reply, NegotiatedProtocolVersion);
@@ -1904,25 +1904,25 @@ internal class SftpClient : SshClientSession, IServerEvents {
       task = OpenTransferFile( remoteFile, startByte);
 
       DataEventArgs request = ProtocolHelpers.CreateMessage( 200);
-      request._OkD( "check-file-handle");
-      request._Kpc( task.GetData());
+      request.WriteString( "check-file-handle");
+      request.WriteBlob( task.GetData());
       // Offset 0, length 0 and block size 0 ask for one hash over the whole file.
-      request._OkD(EmptyBytes._1QA ? BasicHashAlgorithms : FullHashAlgorithms);
-      request._5xD( 0L); /* offset */
-      request._5xD( 0L); /* length */
+      request.WriteString(EmptyBytes.FipsMode ? BasicHashAlgorithms : FullHashAlgorithms);
+      request.WriteInt64( 0L); /* offset */
+      request.WriteInt64( 0L); /* length */
       request._PB( 0); /* block size */
 
       DataEventArgs reply = SendAndReceive( request, 201, 0, "Check file hash");
 
-      string algorithm = reply._ePb();
+      string algorithm = reply.ReadString();
       // The reply holds the chosen algorithm name, then the hash bytes. The local hash must use
       // the same algorithm.
-      byte[] remoteHash = reply._bwb( reply._B8D());
+      byte[] remoteHash = reply.ReadRaw( reply._B8D());
 
       ByteQueue2 localHash = new ByteQueue2();
       try {
-        long length = new ScpIO.LocalFileInfo( localFile)._WnA;
-        localHash._Nwe( ProtocolHelpers.ComputeHash(localFile, 0L, length, algorithm));
+        long length = new ScpIO.LocalFileInfo( localFile).Length;
+        localHash.Append( ProtocolHelpers.ComputeHash(localFile, 0L, length, algorithm));
       }
       catch (System.Exception) {
       }
@@ -1960,8 +1960,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
   // Queries the file system's available, free and total space.
   private void QuerySpaceInfo() {
     DataEventArgs request = ProtocolHelpers.CreateMessage( 200);
-    request._OkD( "statvfs@openssh.com");
-    request._OkD( remotePath);
+    request.WriteString( "statvfs@openssh.com");
+    request.WriteString( remotePath);
     DataEventArgs reply = new DataEventArgs();
 
     try {
@@ -1974,17 +1974,17 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
       // The reply is a fixed sequence of 64-bit fields. All of them are read in order, even the
       // unused ones.
-      blockSize = reply._udb(); /* file system block size */
-      reply._udb(); /* fundamental block size */
-      blocks = reply._udb(); /* total blocks */
-      freeBlocks = reply._udb(); /* free blocks */
-      availableBlocks = reply._udb(); /* free blocks for non-privileged users */
-      reply._udb(); /* total file nodes */
-      reply._udb(); /* free file nodes */
-      reply._udb(); /* free file nodes for non-privileged users */
-      reply._udb(); /* file system id */
-      reply._udb(); /* file system flags */
-      reply._udb(); /* maximum file name length */
+      blockSize = reply.ReadInt64(); /* file system block size */
+      reply.ReadInt64(); /* fundamental block size */
+      blocks = reply.ReadInt64(); /* total blocks */
+      freeBlocks = reply.ReadInt64(); /* free blocks */
+      availableBlocks = reply.ReadInt64(); /* free blocks for non-privileged users */
+      reply.ReadInt64(); /* total file nodes */
+      reply.ReadInt64(); /* free file nodes */
+      reply.ReadInt64(); /* free file nodes for non-privileged users */
+      reply.ReadInt64(); /* file system id */
+      reply.ReadInt64(); /* file system flags */
+      reply.ReadInt64(); /* maximum file name length */
       availableSpace = availableBlocks * blockSize;
       freeSpace = freeBlocks * blockSize;
       totalSpace = blocks * blockSize;
@@ -1992,11 +1992,11 @@ internal class SftpClient : SshClientSession, IServerEvents {
     catch (System.Exception ex) {
       freeSpace = totalSpace = 0;
 
-      OnError( ex.GetHashCode(), EngineException._u0A( ex));
+      OnError( ex.GetHashCode(), EngineException.MessageOf( ex));
       /* Fall back to the "space-available" extension. */
       request = ProtocolHelpers.CreateMessage( 200);
-      request._OkD( "space-available");
-      request._OkD( remotePath);
+      request.WriteString( "space-available");
+      request.WriteString( remotePath);
       reply = new DataEventArgs();
 
       try {
@@ -2005,7 +2005,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       catch (System.Exception inner) {
         freeSpace = totalSpace = 0;
 
-        OnError( inner.GetHashCode(), EngineException._u0A( inner));
+        OnError( inner.GetHashCode(), EngineException.MessageOf( inner));
         return;
       }
 
@@ -2015,11 +2015,11 @@ internal class SftpClient : SshClientSession, IServerEvents {
         long bytesAvailableToUser = 0;
         long unusedBytesAvailableToUser = 0;
 
-        bytesOnDevice = reply._udb();
-        unusedBytesOnDevice = reply._udb();
-        bytesAvailableToUser = reply._udb();
-        unusedBytesAvailableToUser = reply._udb();
-        reply._5Ad(); /* bytes per allocation unit */
+        bytesOnDevice = reply.ReadInt64();
+        unusedBytesOnDevice = reply.ReadInt64();
+        bytesAvailableToUser = reply.ReadInt64();
+        unusedBytesAvailableToUser = reply.ReadInt64();
+        reply.ReadInt32(); /* bytes per allocation unit */
 
         // A zero field from "space-available" falls back to the per-user or whole-device
         // counterpart. For example, unusedBytesOnDevice 0 with unusedBytesAvailableToUser 500
@@ -2052,12 +2052,12 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     DataEventArgs request = ProtocolHelpers.CreateMessage( 200);
-    request._OkD( "copy-file");
-    request._OkD( source);
-    request._OkD( target);
+    request.WriteString( "copy-file");
+    request.WriteString( source);
+    request.WriteString( target);
     // The trailing boolean is resumeEnabled, sent as the overwrite flag of the "copy-file"
     // request.
-    request._yNF( resumeEnabled);
+    request.WriteBoolean( resumeEnabled);
 
     SendAndReceive( request, 101, 0, "Copy remote file");
   }
@@ -2102,14 +2102,14 @@ internal class SftpClient : SshClientSession, IServerEvents {
       }
 
       DataEventArgs request = ProtocolHelpers.CreateMessage( 200);
-      request._OkD( "copy-data");
-      request._Kpc( source.GetData()); /* source handle */
+      request.WriteString( "copy-data");
+      request.WriteBlob( source.GetData()); /* source handle */
       // The source offset is startByte and the destination offset copyDestOffset. CopyFile sets
       // the length to 0, which asks for the whole file.
-      request._5xD( startByte); /* source offset */
-      request._5xD( copyLength); /* length */
-      request._Kpc( target.GetData()); /* destination handle */
-      request._5xD( copyDestOffset); /* destination offset */
+      request.WriteInt64( startByte); /* source offset */
+      request.WriteInt64( copyLength); /* length */
+      request.WriteBlob( target.GetData()); /* destination handle */
+      request.WriteInt64( copyDestOffset); /* destination offset */
       SendAndReceive( request, 101, 0, "Copy remote data");
     }
     finally {
@@ -2180,7 +2180,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     finally {
       lock (_Hc) {
         receiving = false;
-        ThreadWaiter._bfE(_Hc);
+        ThreadWaiter.PulseAll(_Hc);
       }
     }
   }
@@ -2190,11 +2190,11 @@ internal class SftpClient : SshClientSession, IServerEvents {
     DataEventArgs request = new DataEventArgs();
 
     request._PB(0);
-    request._H2E( data);
+    request.WriteRaw( data);
 
     DataEventArgs reply = SendAndReceive( request, 0x00, -1, "");
 
-    return ToHexString( reply._gOc());
+    return ToHexString( reply.ToArray());
   }
 
   protected internal override bool IsKexComplete() {
@@ -2208,12 +2208,12 @@ internal class SftpClient : SshClientSession, IServerEvents {
   private void SendPacket( DataEventArgs e) {
     lock (_Hc) {
       while (sending) {
-        _06();
+        DoEvents();
       }
 
       if (! sending) {
         while (! IsKexComplete()) {
-          _06();
+          DoEvents();
         }
       }
 
@@ -2222,16 +2222,16 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
     try {
       /* Set the packet length, excluding the 4 bytes of the length itself. */
-      e._igb(0, e._K3e() - 4);
+      e.SetInt32At(0, e._K3e() - 4);
 
       // Every message except INIT (type 1) gets a fresh request id at offset 5, just after the
       // length and type. requestId therefore always holds the id of the last sent request, and
       // callers read it right after SendPacket.
       if (e._lRA(4) != 0x01) {
-        e._igb(5, ++requestId);
+        e.SetInt32At(5, ++requestId);
       }
 
-      sftpChannel._Kd(e._fcb(), 0, e._K3e());
+      sftpChannel.SendDataRange(e._fcb(), 0, e._K3e());
     }
     finally {
       // The packet is logged even if the write failed, so the log shows what was attempted.
@@ -2239,7 +2239,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
       lock (_Hc) {
         sending = false;
-        ThreadWaiter._bfE(_Hc);
+        ThreadWaiter.PulseAll(_Hc);
       }
     }
   }
@@ -2262,8 +2262,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
           // The wait loop rechecks the connection after every wake-up, so a server disconnect ends
           // the wait with an error instead of blocking forever.
           while (incomingPackets.Count == 0) {
-            _06();
-            if (! _0k()) {
+            DoEvents();
+            if (! IsConnected()) {
               string message = "Encountered error while waiting for packet: server disconnected.";
               throw new EngineException(ErrorDisconnected, message);
             }
@@ -2271,7 +2271,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         }
         finally {
           receiving = false;
-          ThreadWaiter._bfE(_Hc);
+          ThreadWaiter.PulseAll(_Hc);
         }
       }
 
@@ -2303,7 +2303,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       // Only non-VERSION packets have a request id to compare. A mismatch means the reply belongs
       // to some other request and is treated as a protocol error.
       if (type != 2) {
-        lastResponseId = packet._5Ad();
+        lastResponseId = packet.ReadInt32();
 
         if (lastResponseId != expectedId) {
           string message = "" + operation + " failed: received invalid response from server (expected response id " + expectedId + "; received "
@@ -2314,14 +2314,14 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
       if (acceptedStatus != -1) {
         if (type == 101) {
-          lastStatusCode = packet._5Ad();
+          lastStatusCode = packet.ReadInt32();
           if (!(lastStatusCode == 0x00000000 || lastStatusCode == acceptedStatus)) {
             string statusText = null;
 
             // From version 3 on, STATUS carries a server message. Version 2 and below get a
             // locally built text for the code.
             if (NegotiatedProtocolVersion > 2) {
-              statusText = packet._lDF( _KVC());
+              statusText = packet.ReadString( _KVC());
             }
             else {
               statusText = ProtocolHelpers.GetStatusMessage( lastStatusCode);
@@ -2350,7 +2350,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       // Waits until the channel reports a positive value before returning. Callers that size
       // requests from that value therefore never see zero or less.
       while (sftpChannel._ZLe() <= 0L) {
-        _06();
+        DoEvents();
       }
     }
     finally {
@@ -2361,13 +2361,13 @@ internal class SftpClient : SshClientSession, IServerEvents {
   }
 
   private void CloseHandle(byte[] e) {
-    if (! _0k()) {
+    if (! IsConnected()) {
       return;
     }
 
     if (! ByteQueue2._I1A( e, EmptyBytes._jxF)) {
       DataEventArgs request = ProtocolHelpers.CreateMessage( 4);
-      request._Kpc( e);
+      request.WriteBlob( e);
 
       SendAndReceive( request, 101, 0, "Close file handle(" + BufferHelper._OiC(e) + ")");
     }
@@ -2383,8 +2383,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
       // Only tasks with outstanding requests take part. The lowest id wins, and requestId is the
       // starting upper bound.
-      if (task.PendingQueue._uSf() > 0 && task.PendingQueue._biD() <= lowestId) {
-        lowestId = task.PendingQueue._biD();
+      if (task.PendingQueue.GetCount() > 0 && task.PendingQueue.Peek() <= lowestId) {
+        lowestId = task.PendingQueue.Peek();
         hasPending = true;
       }
     }
@@ -2408,10 +2408,10 @@ internal class SftpClient : SshClientSession, IServerEvents {
         }
 
         if (task.GetData() != null && task.GetData().Length != 0) {
-          if (_0k()) {
+          if (IsConnected()) {
             // Handles are closed only for tasks whose state is below 7. At 7 or above, a CLOSE was
             // already sent or the task is finished.
-            if (task.PendingQueue._CGd() < 7) {
+            if (task.PendingQueue.GetTag() < 7) {
               CloseFileHandle( task.GetData());
             }
           }
@@ -2433,9 +2433,9 @@ internal class SftpClient : SshClientSession, IServerEvents {
       return;
     }
     DataEventArgs request = ProtocolHelpers.CreateMessage( 11);
-    request._Laf( e, _KVC());
+    request.WriteString( e, _KVC());
     DataEventArgs reply = SendAndReceive( request, 102, 0, "Open remote directory");
-    directoryHandle = reply._W9e();
+    directoryHandle = reply.ReadBlob();
   }
 
   public void CloseRemoteDirectory() {
@@ -2467,11 +2467,11 @@ internal class SftpClient : SshClientSession, IServerEvents {
         CheckInterrupted();
 
         request = ProtocolHelpers.CreateMessage( 12);
-        request._Kpc( directoryHandle);
+        request.WriteBlob( directoryHandle);
 
         DataEventArgs reply = SendAndReceive( request, 104, 1, "Read remote directory");
         if (SshSession.GetMessageType( reply) == 104) {
-          int count = reply._5Ad();
+          int count = reply.ReadInt32();
 
           // A NAME reply with zero entries is treated as the end, which avoids looping on such
           // servers.
@@ -2483,11 +2483,11 @@ internal class SftpClient : SshClientSession, IServerEvents {
           }
 
           for (int i = 0; i < count; i++) {
-            string fileName = reply._lDF( _KVC());
+            string fileName = reply.ReadString( _KVC());
             string longName = fileName;
 
             if (NegotiatedProtocolVersion <= 3) {
-              longName = reply._lDF( _KVC());
+              longName = reply.ReadString( _KVC());
             }
 
             SftpAttributes attributes = new SftpAttributes( reply, NegotiatedProtocolVersion);
@@ -2522,7 +2522,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 if(!BufferHelper._02A(remoteFile)) {
                   string[] masks = BufferHelper._9LC(remoteFile, fileMaskDelimiter, true);
                   for(int m = 0; (m < masks.Length) && (!include); m++) {
-                    include = FileMaskMatcher._OMB(fileName, masks[m], ignoreMaskCase);
+                    include = FileMaskMatcher.Matches(fileName, masks[m], ignoreMaskCase);
                   }
                 }
                 else {
@@ -2532,7 +2532,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                     string[] excludes = BufferHelper._9LC(excludeFileMask, fileMaskDelimiter, true);
                     bool excluded = false;
                     for(int x = 0; (x < excludes.Length) && (!excluded); x++) {
-                        excluded = FileMaskMatcher._OMB(fileName, excludes[x], ignoreMaskCase);
+                        excluded = FileMaskMatcher.Matches(fileName, excludes[x], ignoreMaskCase);
                     }
                     if(excluded) {
                         include = false;
@@ -2541,13 +2541,13 @@ internal class SftpClient : SshClientSession, IServerEvents {
               }
               else {
                 if(!BufferHelper._02A(remoteFile)) {
-                  include = FileMaskMatcher._OMB(fileName, remoteFile, ignoreMaskCase);
+                  include = FileMaskMatcher.Matches(fileName, remoteFile, ignoreMaskCase);
                 }
                 else {
                   include = true;
                 }
                 if((!BufferHelper._02A(excludeFileMask))
-                 && FileMaskMatcher._OMB(fileName, excludeFileMask, ignoreMaskCase)) {
+                 && FileMaskMatcher.Matches(fileName, excludeFileMask, ignoreMaskCase)) {
                   include = false;
                 }
               }
@@ -2607,7 +2607,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     DataEventArgs request = ProtocolHelpers.CreateOpenRequest(directory, fileName, ((append) ? 4 : 3), 0, NegotiatedProtocolVersion, transferMode, resumeEnabled, allowBackslash,
      EmptyBytes.RemotePathSeparator, _KVC());
 
-    return SendAndReceive( request, 102, 0, "Open remote file")._W9e();
+    return SendAndReceive( request, 102, 0, "Open remote file").ReadBlob();
   }
 
   /*
@@ -2628,7 +2628,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     DataEventArgs request = ProtocolHelpers.CreateOpenRequest(remotePath, e, currentAction, o, NegotiatedProtocolVersion, transferMode, resumeEnabled, allowBackslash,
      EmptyBytes.RemotePathSeparator, _KVC());
     DataEventArgs reply = SendAndReceive( request, 102, 0, "Open remote file");
-    TransferTask task = new TransferTask( e, reply._W9e());
+    TransferTask task = new TransferTask( e, reply.ReadBlob());
 
     if (currentAction == 5 && attributes != null) {
       task.SetStartByte( attributes.Size);
@@ -2661,7 +2661,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
   private void StartQueuedTransfers(ScpIO.ObjectList e) {
     lock (_Hc) {
       while (transferQueue.Count >= 2 && e.Count < simultaneousTransferLimit) {
-        if (! _0k()) {
+        if (! IsConnected()) {
           string message = "Connection closed unexpectedly.";
           throw new EngineException(ErrorConnectionClosed, message);
         }
@@ -2697,7 +2697,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             catch (EngineException ex) {
               if (stream != null) {
                 try {
-                  stream._ZwE();
+                  stream.Close();
                 }
                 catch (System.IO.IOException) {
                 }
@@ -2726,7 +2726,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     DataEventArgs request = ProtocolHelpers.CreateMessage( 19);
-    request._Laf( e, _KVC());
+    request.WriteString( e, _KVC());
 
     // Status 2 ("no such file") is accepted as an answer and turned into a clear error about a
     // missing link target.
@@ -2737,8 +2737,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
       throw new EngineException(1106, message);
     }
 
-    reply._5Ad();
-    e = reply._lDF( _KVC());
+    reply.ReadInt32();
+    e = reply.ReadString( _KVC());
 
     return e;
   }
@@ -2758,13 +2758,13 @@ internal class SftpClient : SshClientSession, IServerEvents {
         primary.SetBytesTotal( startByte);
         primary.SetFilePath( localFile);
         primary.SetFileName( remoteFile);
-        primary.PendingQueue._11c( maxOutstandingPackets);
+        primary.PendingQueue.SetCapacity( maxOutstandingPackets);
 
         // With useFxpStat off, the STAT step is skipped and the task starts at the OPEN step.
         if (useFxpStat) {
-          primary.PendingQueue._w3A(0);
+          primary.PendingQueue.SetTag(0);
         } else {
-          primary.PendingQueue._w3A(3);
+          primary.PendingQueue.SetTag(3);
         }
 
         try {
@@ -2793,7 +2793,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       }
     }
 
-    if (! _0k()) {
+    if (! IsConnected()) {
       throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
     }
 
@@ -2808,7 +2808,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             }
 
             while (! interrupted && transferQueue.Count >= 2 && tasks.Count < simultaneousTransferLimit) {
-              if (! _0k()) {
+              if (! IsConnected()) {
                 throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
               }
               string remoteName = (string) transferQueue[0];
@@ -2822,11 +2822,11 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
                 queued.SetFilePath( localName);
                 queued.SetFileName( remoteName);
-                queued.PendingQueue._11c( maxOutstandingPackets);
+                queued.PendingQueue.SetCapacity( maxOutstandingPackets);
                 if (useFxpStat) {
-                  queued.PendingQueue._w3A(0);
+                  queued.PendingQueue.SetTag(0);
                 } else {
-                  queued.PendingQueue._w3A(3);
+                  queued.PendingQueue.SetTag(3);
                 }
 
                 queued.PrepareDownload( localName, resumeEnabled);
@@ -2846,36 +2846,36 @@ internal class SftpClient : SshClientSession, IServerEvents {
           }
 
           for (int t = 0; t < tasks.Count; t++) {
-            if (! _0k()) {
+            if (! IsConnected()) {
               throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
             }
             TransferTask task = (TransferTask) tasks[t];
 
             if (task.IsClosed()) {
               /* done with this file */
-              task.PendingQueue._w3A(1);
+              task.PendingQueue.SetTag(1);
               continue;
             }
 
-            if (interrupted || task.PendingQueue._PCD != null) {
+            if (interrupted || task.PendingQueue.LastError != null) {
               /* Abort all, or just the current, transfer */
-              if (! task.PendingQueue._f4B()) {
-                if (3 < task.PendingQueue._CGd() &&
-                 task.PendingQueue._CGd() < 6) {
+              if (! task.PendingQueue.IsFull()) {
+                if (3 < task.PendingQueue.GetTag() &&
+                 task.PendingQueue.GetTag() < 6) {
                   /* File already opened - close it */
                   if (task.GetData() != null) {
-                    task.PendingQueue._w3A(6);
+                    task.PendingQueue.SetTag(6);
                   }
                 }
-                else if (task.PendingQueue._CGd() <= 3) {
+                else if (task.PendingQueue.GetTag() <= 3) {
                   /* File not opened yet - finish */
-                  task.PendingQueue._w3A(10);
+                  task.PendingQueue.SetTag(10);
                 }
               }
             }
 
             /* Send the next request for the file */
-            if (task.PendingQueue._CGd() == 0 && (! task.PendingQueue._f4B())) {
+            if (task.PendingQueue.GetTag() == 0 && (! task.PendingQueue.IsFull())) {
               if (task.GetFileName().Length == 0) {
                 throw new EngineException(1107, "You must set RemoteFile before attempting a download or upload.");
               }
@@ -2887,43 +2887,43 @@ internal class SftpClient : SshClientSession, IServerEvents {
               }
 
               DataEventArgs stat = ProtocolHelpers.CreateMessage( 17);
-              stat._Laf( statPath, _KVC());
+              stat.WriteString( statPath, _KVC());
               if (NegotiatedProtocolVersion >= 4) {
                 stat._PB( 0xFFFF);
               }
 
               SendPacket( stat);
-              task.PendingQueue._Bdd( requestId);
-              task.PendingQueue._w3A(2);
+              task.PendingQueue.Enqueue( requestId);
+              task.PendingQueue.SetTag(2);
             }
-            else if (task.PendingQueue._CGd() == 3 && (! task.PendingQueue._f4B())) {
+            else if (task.PendingQueue.GetTag() == 3 && (! task.PendingQueue.IsFull())) {
               /* Open remote file */
               DataEventArgs open = ProtocolHelpers.CreateOpenRequest(remotePath, task.GetFileName(), currentAction, startByte, NegotiatedProtocolVersion,
                transferMode, resumeEnabled, allowBackslash, EmptyBytes.RemotePathSeparator, _KVC());
 
               SendPacket( open);
-              task.PendingQueue._Bdd( requestId);
-              task.PendingQueue._w3A(4);
+              task.PendingQueue.Enqueue( requestId);
+              task.PendingQueue.SetTag(4);
             }
-            else if (task.PendingQueue._CGd() == 5 && (! task.PendingQueue._f4B())) {
+            else if (task.PendingQueue.GetTag() == 5 && (! task.PendingQueue.IsFull())) {
               /* Request the next block of data */
               long remainder = task.GetBytesTotal() - task.GetStartByte();
               long readOffset = task.GetBytesTotal();
 
               if ((task.GetBytesDone() == 0 || readOffset > task.GetBytesDone()) &&
-               task.PendingQueue._uSf() == 0 ||
+               task.PendingQueue.GetCount() == 0 ||
                readOffset <= task.GetBytesDone() && remainder <
                sftpChannel.GetLocalWindowSize()) {
 
                 DataEventArgs read = ProtocolHelpers.CreateMessage( 5);
-                read._Kpc( task.GetData());
-                read._5xD( readOffset);
+                read.WriteBlob( task.GetData());
+                read.WriteInt64( readOffset);
 
                 // For example, with a channel value of 65,536, remainder 40,000 and maxFileData
                 // 32,768, the read asks for 25,536 bytes instead of 32,768.
                 if (sftpChannel.GetLocalWindowSize() < remainder + maxFileData &&
                  remainder < sftpChannel.GetLocalWindowSize()) {
-                  read._0bb( sftpChannel.GetLocalWindowSize() - remainder);
+                  read.WriteInt( sftpChannel.GetLocalWindowSize() - remainder);
                   task.SetBytesTotal( readOffset + sftpChannel.GetLocalWindowSize() - remainder);
                 }
                 else {
@@ -2932,16 +2932,16 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 }
 
                 SendPacket( read);
-                task.PendingQueue._Bdd( requestId);
+                task.PendingQueue.Enqueue( requestId);
               }
             }
-            else if (task.PendingQueue._CGd() == 6 && (! task.PendingQueue._f4B())) {
+            else if (task.PendingQueue.GetTag() == 6 && (! task.PendingQueue.IsFull())) {
               DataEventArgs close = ProtocolHelpers.CreateMessage( 4);
-              close._Kpc( task.GetData());
+              close.WriteBlob( task.GetData());
 
               SendPacket( close);
-              task.PendingQueue._Bdd( requestId);
-              task.PendingQueue._w3A(7);
+              task.PendingQueue.Enqueue( requestId);
+              task.PendingQueue.SetTag(7);
             }
 
             /* Receive the replies */
@@ -2960,9 +2960,9 @@ internal class SftpClient : SshClientSession, IServerEvents {
                   for (int p = 0; p < tasks.Count; p++) {
                     TransferTask candidate = (TransferTask)tasks[p];
 
-                    if (candidate.PendingQueue._uSf() > 0 && candidate.PendingQueue._biD() <= pendingId) {
+                    if (candidate.PendingQueue.GetCount() > 0 && candidate.PendingQueue.Peek() <= pendingId) {
                       task = candidate;
-                      pendingId = candidate.PendingQueue._biD();
+                      pendingId = candidate.PendingQueue.Peek();
                     }
                   }
 
@@ -2972,32 +2972,32 @@ internal class SftpClient : SshClientSession, IServerEvents {
                     break;
                   }
 
-                  if (task.PendingQueue._CGd() == 2) {
+                  if (task.PendingQueue.GetTag() == 2) {
                     /* FXP_ATTRS */
                     DataEventArgs attrs = ReceivePacket(
                      105, 0, pendingId, "Get file properties");
-                    task.PendingQueue._K6B = new SftpAttributes( attrs, NegotiatedProtocolVersion);
+                    task.PendingQueue.Options = new SftpAttributes( attrs, NegotiatedProtocolVersion);
 
-                    task.PendingQueue._HCC( pendingId);
-                    task.PendingQueue._w3A(3);
+                    task.PendingQueue.RemoveIfAtFront( pendingId);
+                    task.PendingQueue.SetTag(3);
                   }
-                  else if (task.PendingQueue._CGd() == 4) {
+                  else if (task.PendingQueue.GetTag() == 4) {
                     /* FXP_HANDLE */
                     DataEventArgs handle = ReceivePacket(
                      102, 0, pendingId, "Open remote file");
-                    task.SetData( handle._W9e());
+                    task.SetData( handle.ReadBlob());
 
-                    if (task.PendingQueue._K6B != null) {
-                      task.SetBytesDone( task.PendingQueue._K6B.Size);
-                      task.SetMaxBytes( task.PendingQueue._K6B.CreateTime);
-                      task.SetChunkSize( task.PendingQueue._K6B.AccessTime);
-                      task.SetTimeout( task.PendingQueue._K6B.ModifyTime);
+                    if (task.PendingQueue.Options != null) {
+                      task.SetBytesDone( task.PendingQueue.Options.Size);
+                      task.SetMaxBytes( task.PendingQueue.Options.CreateTime);
+                      task.SetChunkSize( task.PendingQueue.Options.AccessTime);
+                      task.SetTimeout( task.PendingQueue.Options.ModifyTime);
                     }
 
-                    task.PendingQueue._HCC( pendingId);
-                    task.PendingQueue._w3A(5);
+                    task.PendingQueue.RemoveIfAtFront( pendingId);
+                    task.PendingQueue.SetTag(5);
                   }
-                  else if (task.PendingQueue._CGd() == 5) {
+                  else if (task.PendingQueue.GetTag() == 5) {
                     /* FXP_DATA */
                     DataEventArgs data = null;
 
@@ -3019,11 +3019,11 @@ internal class SftpClient : SshClientSession, IServerEvents {
                       }
                     }
 
-                    task.PendingQueue._HCC( pendingId);
+                    task.PendingQueue.RemoveIfAtFront( pendingId);
 
                     if (SshSession.GetMessageType( data) == 103) {
                       bool limitReached = false;
-                      byte[] chunk = data._W9e();
+                      byte[] chunk = data.ReadBlob();
 
                       // The last chunk is cut so the bytes written never exceed TotalLength.
                       // limitReached presets the cancel flag, which ends the transfer after this
@@ -3031,7 +3031,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                       if (task.TotalLength > 0 &&
                        chunk.Length + task.GetBytesWritten() > task.TotalLength) {
                         /* Truncate to the transfer limit */
-                        chunk = BufferHelper._7kB( chunk, 0, (int)
+                        chunk = BufferHelper.Copy( chunk, 0, (int)
                          (task.TotalLength - task.GetBytesWritten()));
                         limitReached = true;
                       }
@@ -3074,17 +3074,17 @@ internal class SftpClient : SshClientSession, IServerEvents {
                        task.GetFileName(), task.GetStartByte(), percent, chunk, cancel);
 
                       if (cancel[0]) {
-                        task.PendingQueue._w3A(6);
+                        task.PendingQueue.SetTag(6);
                       }
                     }
                     else if (SshSession.GetMessageType( data) == 101) {
                       if (lastStatusCode == 1 ||
                        (lastStatusCode == 23 && task.GetBytesTotal() > task.GetBytesDone())) {
-                        task.PendingQueue._w3A(6);
+                        task.PendingQueue.SetTag(6);
                       }
                     }
                   }
-                  else if (task.PendingQueue._CGd() == 7) {
+                  else if (task.PendingQueue.GetTag() == 7) {
                     /* FXP_STATUS for close */
                     DataEventArgs status = null;
 
@@ -3095,47 +3095,47 @@ internal class SftpClient : SshClientSession, IServerEvents {
                        ")");
                     }
                     catch (EngineException ex) {
-                      OnError( ex._2kd(), EngineException._u0A(ex));
+                      OnError( ex._2kd(), EngineException.MessageOf(ex));
                       status = new DataEventArgs();
                       status._LXF( 101); /* placeholder status packet */
                     }
 
-                    task.PendingQueue._HCC( pendingId);
+                    task.PendingQueue.RemoveIfAtFront( pendingId);
 
                     if (SshSession.GetMessageType( status) == 101 &&
-                     task.PendingQueue._uSf() == 0) {
-                      task.PendingQueue._w3A( 10);
+                     task.PendingQueue.GetCount() == 0) {
+                      task.PendingQueue.SetTag( 10);
                     }
                   }
-                  else if (task.PendingQueue._CGd() == 6) {
+                  else if (task.PendingQueue.GetTag() == 6) {
                     /* remaining replies before close */
                     ReceivePacket(
                      103, 0x00000001, pendingId, "Read remote file");
 
-                    task.PendingQueue._HCC( pendingId);
+                    task.PendingQueue.RemoveIfAtFront( pendingId);
                   }
-                  else if (task.PendingQueue._CGd() == 10) {
+                  else if (task.PendingQueue.GetTag() == 10) {
                     break;
                   }
                 }
               }
               catch (EngineException ex) {
-                task.PendingQueue._PCD = ex;
-                task.PendingQueue._HCC( pendingId);
+                task.PendingQueue.LastError = ex;
+                task.PendingQueue.RemoveIfAtFront( pendingId);
               }
               catch (System.IO.IOException ex) {
-                string message = "Cannot write LocalFile: " + EngineException._u0A( ex);
-                task.PendingQueue._PCD = new EngineException(_LcC, message);
-                task.PendingQueue._HCC( pendingId);
+                string message = "Cannot write LocalFile: " + EngineException.MessageOf( ex);
+                task.PendingQueue.LastError = new EngineException(_LcC, message);
+                task.PendingQueue.RemoveIfAtFront( pendingId);
               }
 
-              if (task.PendingQueue._PCD == null || task.PendingQueue._uSf() <= 0) {
+              if (task.PendingQueue.LastError == null || task.PendingQueue.GetCount() <= 0) {
                 bool completed = false;
-                if (task.PendingQueue._CGd() == 10 || task.PendingQueue._PCD != null) {
+                if (task.PendingQueue.GetTag() == 10 || task.PendingQueue.LastError != null) {
                   task.Close();
                   // An error with code 1103 also deletes the partial local file.
-                  if (task.PendingQueue._PCD != null
-                   && task.PendingQueue._PCD._2kd() == 1103) {
+                  if (task.PendingQueue.LastError != null
+                   && task.PendingQueue.LastError._2kd() == 1103) {
                     /* Delete the partial local file */
                     ScpIO.LocalFileInfo partial = new ScpIO.LocalFileInfo( task.GetFilePath());
                     partial._jwc();
@@ -3144,13 +3144,13 @@ internal class SftpClient : SshClientSession, IServerEvents {
                   completed = true;
                 }
 
-                if (task.PendingQueue._PCD != null) {
+                if (task.PendingQueue.LastError != null) {
                   // A single-file download throws the error to the caller. A queued batch reports
                   // it per file through the error event and continues.
                   if (singleFile) {
-                    throw task.PendingQueue._PCD;
+                    throw task.PendingQueue.LastError;
                   } else {
-                    RaiseError(task.PendingQueue._PCD._2kd(), task.PendingQueue._PCD._VVD(),
+                    RaiseError(task.PendingQueue.LastError._2kd(), task.PendingQueue.LastError._VVD(),
                      task.GetFilePath(), task.GetFileName());
                   }
                 }
@@ -3175,8 +3175,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
               // Removes tasks that are closed or in state 10 or 1. One that is done but still open
               // is closed here first, which raises its end event.
-              if (! (!entry.IsClosed() && entry.PendingQueue._CGd() != 10 &&
-               entry.PendingQueue._CGd() != 1)) {
+              if (! (!entry.IsClosed() && entry.PendingQueue.GetTag() != 10 &&
+               entry.PendingQueue.GetTag() != 1)) {
                 if (! entry.IsClosed()) {
                   entry.Close();
                   RaiseEndTransfer( 0x01, entry.GetFilePath(),
@@ -3246,7 +3246,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       }
     }
 
-    if (! _0k()) {
+    if (! IsConnected()) {
       throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
     }
 
@@ -3256,12 +3256,12 @@ internal class SftpClient : SshClientSession, IServerEvents {
           bool anyFinished = false;
 
           for (int t = 0; t < tasks.Count; t++) {
-            if (! _0k()) {
+            if (! IsConnected()) {
               throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
             }
 
             CheckInterrupted();
-            _GVD();
+            SignalStateChanged();
 
             TransferTask task = (TransferTask)tasks[t];
             if (task.IsClosed()) {
@@ -3272,8 +3272,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
               try {
                 DataEventArgs read = ProtocolHelpers.CreateMessage( 5);
-                read._Kpc( task.GetData());
-                read._5xD( task.GetStartByte());
+                read.WriteBlob( task.GetData());
+                read.WriteInt64( task.GetStartByte());
                 // A READ never asks for more than the channel value or maxFileData, whichever is
                 // smaller.
                 if (sftpChannel.GetLocalWindowSize() < maxFileData) {
@@ -3286,12 +3286,12 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
                 if (SshSession.GetMessageType( reply) == 103) {
                   bool limitReached = false;
-                  byte[] chunk = reply._W9e();
+                  byte[] chunk = reply.ReadBlob();
 
                   if (task.TotalLength > 0 &&
                    chunk.Length + task.GetBytesWritten() > task.TotalLength) {
                     /* Truncate to the transfer limit */
-                    chunk = BufferHelper._7kB( chunk, 0, (int)
+                    chunk = BufferHelper.Copy( chunk, 0, (int)
                      (task.TotalLength - task.GetBytesWritten()));
                     limitReached = true;
                   }
@@ -3336,7 +3336,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 error = ex;
               }
               catch (System.IO.IOException ex) {
-                string message = "Cannot write LocalFile: " + EngineException._u0A( ex);
+                string message = "Cannot write LocalFile: " + EngineException.MessageOf( ex);
                 error = new EngineException(_LcC, message);
               }
 
@@ -3423,7 +3423,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     byte[] buffer, lastChunk;
 
     lock (_Hc) {
-      _rse();
+      BeginOperation();
 
       if (transferQueue.Count <= 0) {
         throwErrors = true;
@@ -3439,7 +3439,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         catch (EngineException ex) {
           if (stream != null) {
             try {
-              stream._ZwE();
+              stream.Close();
             }
             catch (System.IO.IOException) {
             }
@@ -3454,12 +3454,12 @@ internal class SftpClient : SshClientSession, IServerEvents {
         primary.SetStartByte( startByte);
         primary.SetFilePath( localFile);
         primary.SetFileName( remoteFile);
-        primary.PendingQueue._11c( maxOutstandingPackets);
+        primary.PendingQueue.SetCapacity( maxOutstandingPackets);
 
         if (currentAction == 4) {
-          primary.PendingQueue._w3A(3);
+          primary.PendingQueue.SetTag(3);
         } else if(currentAction == 5) {
-          primary.PendingQueue._w3A(0);
+          primary.PendingQueue.SetTag(0);
         }
 
         try {
@@ -3468,7 +3468,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               // A caller-supplied stream is skipped forward to startByte. A failed skip is
               // reported but the upload continues.
               if (startByte > 0) {
-                uploadStream._Pub( startByte);
+                uploadStream.Seek( startByte);
               }
             }
             catch (System.IO.IOException) {
@@ -3513,7 +3513,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       }
     }
 
-    if (! _0k()) {
+    if (! IsConnected()) {
       throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
     }
 
@@ -3531,7 +3531,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             while (! interrupted && transferQueue.Count >= 2 &&
              tasks.Count < simultaneousTransferLimit) {
 
-              if (! _0k()) {
+              if (! IsConnected()) {
                 throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
               }
               string remoteName = (string) transferQueue[0];
@@ -3545,11 +3545,11 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
                 queued.SetFilePath( localName);
                 queued.SetFileName( remoteName);
-                queued.PendingQueue._11c( maxOutstandingPackets);
+                queued.PendingQueue.SetCapacity( maxOutstandingPackets);
                 if (currentAction == 4) {
-                  queued.PendingQueue._w3A(3);
+                  queued.PendingQueue.SetTag(3);
                 } else if(currentAction == 5) {
-                  queued.PendingQueue._w3A(0);
+                  queued.PendingQueue.SetTag(0);
                 }
 
                 long[] queuedSize = new long[1];
@@ -3566,7 +3566,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 catch (EngineException ex) {
                   if (queuedStream != null) {
                     try {
-                      queuedStream._ZwE();
+                      queuedStream.Close();
                     }
                     catch (System.IO.IOException) {
                     }
@@ -3586,35 +3586,35 @@ internal class SftpClient : SshClientSession, IServerEvents {
           }
 
           for (int t = 0; t < tasks.Count; t++) {
-            if (! _0k()) {
+            if (! IsConnected()) {
               throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
             }
             TransferTask task = (TransferTask) tasks[t];
 
             if (task.IsClosed()) {
-              task.PendingQueue._w3A(1);
+              task.PendingQueue.SetTag(1);
               continue;
             }
 
-            if (interrupted || task.PendingQueue._PCD != null) {
+            if (interrupted || task.PendingQueue.LastError != null) {
               /* Abort all, or just the current, transfer */
-              if (! task.PendingQueue._f4B()) {
-                if (3 < task.PendingQueue._CGd() &&
-                 task.PendingQueue._CGd() < 6) {
+              if (! task.PendingQueue.IsFull()) {
+                if (3 < task.PendingQueue.GetTag() &&
+                 task.PendingQueue.GetTag() < 6) {
                   /* File already opened - close it */
                   if (task.GetData() != null) {
-                    task.PendingQueue._w3A(6);
+                    task.PendingQueue.SetTag(6);
                   }
                 }
-                else if (task.PendingQueue._CGd() <= 3) {
+                else if (task.PendingQueue.GetTag() <= 3) {
                   /* File not opened yet - finish */
-                  task.PendingQueue._w3A(10);
+                  task.PendingQueue.SetTag(10);
                 }
               }
             }
 
             /* Send the next request for the file */
-            if (task.PendingQueue._CGd() == 0 && (! task.PendingQueue._f4B())) {
+            if (task.PendingQueue.GetTag() == 0 && (! task.PendingQueue.IsFull())) {
               if (currentAction == 5) {
                 if (task.GetFileName().Length == 0) {
                   throw new EngineException(1107, "You must set RemoteFile before attempting a download or upload.");
@@ -3628,21 +3628,21 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 }
 
                 DataEventArgs stat = ProtocolHelpers.CreateMessage( 17);
-                stat._Laf( statPath, _KVC());
+                stat.WriteString( statPath, _KVC());
                 if (NegotiatedProtocolVersion >= 4) {
                   stat._PB( 0xFFFF);
                 }
 
                 SendPacket( stat);
-                task.PendingQueue._Bdd( requestId);
-                task.PendingQueue._w3A(2);
+                task.PendingQueue.Enqueue( requestId);
+                task.PendingQueue.SetTag(2);
               }
               else {
-                task.PendingQueue._w3A(3);
+                task.PendingQueue.SetTag(3);
                 continue;
               }
             }
-            else if (task.PendingQueue._CGd() == 3 && (! task.PendingQueue._f4B())) {
+            else if (task.PendingQueue.GetTag() == 3 && (! task.PendingQueue.IsFull())) {
               /* Open remote file */
               if (task.GetFileName().Length == 0) {
                 throw new EngineException(1107, "You must set RemoteFile before attempting a download or upload.");
@@ -3652,32 +3652,32 @@ internal class SftpClient : SshClientSession, IServerEvents {
                transferMode, resumeEnabled, allowBackslash, EmptyBytes.RemotePathSeparator, _KVC());
 
               SendPacket( open);
-              task.PendingQueue._Bdd( requestId);
-              task.PendingQueue._w3A(4);
+              task.PendingQueue.Enqueue( requestId);
+              task.PendingQueue.SetTag(4);
             }
-            else if (task.PendingQueue._CGd() == 5 && (! task.PendingQueue._f4B())) {
+            else if (task.PendingQueue.GetTag() == 5 && (! task.PendingQueue.IsFull())) {
               /* Read local data and write it to the remote file */
               if (realTimeUpload && task.GetProgressHandler() == null) {
                 task.SetProgressHandler(
-                  new DateFormatter()._nTE(realTimeUploadAgeLimit));
+                  new DateFormatter().Start(realTimeUploadAgeLimit));
               }
 
               try {
                 int read = task.GetSourceStream().
-                  _Lcd(buffer, 0, buffer.Length);
+                  Read(buffer, 0, buffer.Length);
                 if (read <= 0) {
                   if (realTimeUpload && task.GetProgressHandler().GetRemainingDelayAsInt(
                     DateFormatter._Upc()) > 0) {
                     continue; /* wait for more data */
                   }
-                  if (task.PendingQueue._uSf() == 0) {
-                    task.PendingQueue._w3A(6);
+                  if (task.PendingQueue.GetCount() == 0) {
+                    task.PendingQueue.SetTag(6);
                   }
                 }
                 else {
                   DataEventArgs write = ProtocolHelpers.CreateMessage( 6);
-                  write._Kpc( task.GetData());
-                  write._5xD( task.GetStartByte());
+                  write.WriteBlob( task.GetData());
+                  write.WriteInt64( task.GetStartByte());
 
                   if (transferMode == 1 &&
                    ProtocolHelpers.HasDifferentBytes(localEol, serverEol)) {
@@ -3695,7 +3695,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
                     task.SetStatusCode( state[0]);
                     read = lastChunk.Length;
-                    write._Zjd( lastChunk, 0, read);
+                    write.WriteBlobRange( lastChunk, 0, read);
 
                     if (! realTimeUpload) {
                       /* Adjust the total for the converted line endings. */
@@ -3704,13 +3704,13 @@ internal class SftpClient : SshClientSession, IServerEvents {
                     }
                   }
                   else {
-                    write._Zjd( buffer, 0, read);
+                    write.WriteBlobRange( buffer, 0, read);
                     lastChunk = new byte[read];
                     ScpIO.ArrayHelper._KtC( buffer, 0, lastChunk, 0, read);
                   }
 
                   SendPacket( write);
-                  task.PendingQueue._Bdd( requestId);
+                  task.PendingQueue.Enqueue( requestId);
 
                   task.SetStartByte(
                     task.GetStartByte() + read);
@@ -3718,31 +3718,31 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 }
               }
               catch (EngineException ex) {
-                task.PendingQueue._PCD = ex;
+                task.PendingQueue.LastError = ex;
               }
               catch (System.IO.IOException ex) {
-                string message = "Cannot read LocalFile: " + EngineException._u0A( ex);
-                task.PendingQueue._PCD = new EngineException(_P0D, message);
+                string message = "Cannot read LocalFile: " + EngineException.MessageOf( ex);
+                task.PendingQueue.LastError = new EngineException(_P0D, message);
               }
 
-              if (task.PendingQueue._PCD != null) {
+              if (task.PendingQueue.LastError != null) {
                 continue;
               }
             }
-            else if (task.PendingQueue._CGd() == 6 && (! task.PendingQueue._f4B())) {
+            else if (task.PendingQueue.GetTag() == 6 && (! task.PendingQueue.IsFull())) {
               DataEventArgs close = ProtocolHelpers.CreateMessage( 4);
-              close._Kpc( task.GetData());
+              close.WriteBlob( task.GetData());
 
               SendPacket( close);
-              task.PendingQueue._Bdd( requestId);
-              task.PendingQueue._w3A(7);
+              task.PendingQueue.Enqueue( requestId);
+              task.PendingQueue.SetTag(7);
             }
-            else if (task.PendingQueue._CGd() == 8 && (! task.PendingQueue._f4B())) {
+            else if (task.PendingQueue.GetTag() == 8 && (! task.PendingQueue.IsFull())) {
               DataEventArgs setTimes = BuildSetTimesPacket( task);
 
               SendPacket( setTimes);
-              task.PendingQueue._Bdd( requestId);
-              task.PendingQueue._w3A(9);
+              task.PendingQueue.Enqueue( requestId);
+              task.PendingQueue.SetTag(9);
             }
 
             /* Receive the replies */
@@ -3759,10 +3759,10 @@ internal class SftpClient : SshClientSession, IServerEvents {
                   for (int p = 0; p < tasks.Count; p++) {
                     TransferTask candidate = (TransferTask)tasks[p];
 
-                    if (candidate.PendingQueue._uSf() > 0 &&
-                     candidate.PendingQueue._biD() <= pendingId) {
+                    if (candidate.PendingQueue.GetCount() > 0 &&
+                     candidate.PendingQueue.Peek() <= pendingId) {
                       task = candidate;
-                      pendingId = candidate.PendingQueue._biD();
+                      pendingId = candidate.PendingQueue.Peek();
                     }
                   }
 
@@ -3770,19 +3770,19 @@ internal class SftpClient : SshClientSession, IServerEvents {
                     break;
                   }
 
-                  if (task.PendingQueue._CGd() == 2) {
+                  if (task.PendingQueue.GetTag() == 2) {
                     /* FXP_ATTRS */
                     try {
                       DataEventArgs attrs = ReceivePacket(
                        105, 0, pendingId, "Get file properties");
-                      task.PendingQueue._K6B = new SftpAttributes( attrs, NegotiatedProtocolVersion);
+                      task.PendingQueue.Options = new SftpAttributes( attrs, NegotiatedProtocolVersion);
                     }
                     catch (EngineException) {
                     }
-                    task.PendingQueue._HCC( pendingId);
-                    task.PendingQueue._w3A(3);
+                    task.PendingQueue.RemoveIfAtFront( pendingId);
+                    task.PendingQueue.SetTag(3);
                   }
-                  else if (task.PendingQueue._CGd() == 4) {
+                  else if (task.PendingQueue.GetTag() == 4) {
                     /* FXP_HANDLE */
                     DataEventArgs handle = null;
                     if (primaryOnly) {
@@ -3797,14 +3797,14 @@ internal class SftpClient : SshClientSession, IServerEvents {
                       catch (EngineException ex) {
                         if (task.GetSourceStream() != null) {
                           try {
-                            task.GetSourceStream()._ZwE();
+                            task.GetSourceStream().Close();
                           }
                           catch (System.IO.IOException) {
                           }
                         }
 
-                        task.PendingQueue._HCC( pendingId);
-                        task.PendingQueue._w3A(10);
+                        task.PendingQueue.RemoveIfAtFront( pendingId);
+                        task.PendingQueue.SetTag(10);
 
                         RaiseError( ex._2kd(), ex._VVD(),
                          task.GetFilePath(), task.GetFileName());
@@ -3812,23 +3812,23 @@ internal class SftpClient : SshClientSession, IServerEvents {
                       }
                     }
 
-                    if (task.PendingQueue._PCD == null) {
-                      task.SetData( handle._W9e());
+                    if (task.PendingQueue.LastError == null) {
+                      task.SetData( handle.ReadBlob());
 
                       // Append starts writing at the remote size found by the earlier STAT.
-                      if (currentAction == 5 && task.PendingQueue._K6B != null) {
-                        task.SetStartByte( task.PendingQueue._K6B.Size);
+                      if (currentAction == 5 && task.PendingQueue.Options != null) {
+                        task.SetStartByte( task.PendingQueue.Options.Size);
                       }
 
-                      task.PendingQueue._w3A(5);
+                      task.PendingQueue.SetTag(5);
                     }
 
                     // startByte is used only by the first OPEN and cleared after it.
                     startByte = 0;
 
-                    task.PendingQueue._HCC( pendingId);
+                    task.PendingQueue.RemoveIfAtFront( pendingId);
                   }
-                  else if (task.PendingQueue._CGd() == 5) {
+                  else if (task.PendingQueue.GetTag() == 5) {
                     /* FXP_STATUS for write */
                     try {
                       ReceivePacket(101,
@@ -3837,10 +3837,10 @@ internal class SftpClient : SshClientSession, IServerEvents {
                     catch (EngineException ex) {
                       /* Retry from the confirmed position */
                       if (ex._2kd() == 1103) {
-                        task.PendingQueue._HCC(pendingId);
-                        if (task.PendingQueue._uSf() > 0) {
-                          task.PendingQueue._11c(
-                           task.PendingQueue._uSf());
+                        task.PendingQueue.RemoveIfAtFront(pendingId);
+                        if (task.PendingQueue.GetCount() > 0) {
+                          task.PendingQueue.SetCapacity(
+                           task.PendingQueue.GetCount());
 
                           continue;
                         }
@@ -3849,7 +3849,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                       throw;
                     }
 
-                    task.PendingQueue._HCC( pendingId);
+                    task.PendingQueue.RemoveIfAtFront( pendingId);
                     int percent = (task.GetBytesDone() != 0 && (! realTimeUpload)) ?
                      (int)((double)task.GetBytesReceived() /
                       (task.GetBytesDone()) * 100) : -1;
@@ -3860,76 +3860,76 @@ internal class SftpClient : SshClientSession, IServerEvents {
                      task.GetFileName(), task.GetBytesReceived(), percent, lastChunk, cancel);
 
                     if (cancel[0]) {
-                      task.PendingQueue._w3A(6);
+                      task.PendingQueue.SetTag(6);
                     }
 
                     if (realTimeUpload) {
                       task.SetProgressHandler(
-                        new DateFormatter()._nTE(realTimeUploadAgeLimit));
+                        new DateFormatter().Start(realTimeUploadAgeLimit));
                     }
                   }
-                  else if (task.PendingQueue._CGd() == 7) {
+                  else if (task.PendingQueue.GetTag() == 7) {
                     /* FXP_STATUS for close */
                     DataEventArgs status = ReceivePacket(
                      103, 1, pendingId, "Close file handle(" +
                      BufferHelper._OiC(task.GetData()) +
                      ")");
 
-                    task.PendingQueue._HCC( pendingId);
+                    task.PendingQueue.RemoveIfAtFront( pendingId);
 
                     if (SshSession.GetMessageType( status) == 101 &&
-                     task.PendingQueue._uSf() == 0) {
+                     task.PendingQueue.GetCount() == 0) {
                       // File times are set only after a clean close, and never on a cancelled run.
                       if (preserveFileTime && ! interrupted) {
-                        task.PendingQueue._w3A(8);
+                        task.PendingQueue.SetTag(8);
                       }
                       else {
-                        task.PendingQueue._w3A(10);
+                        task.PendingQueue.SetTag(10);
                       }
                     }
                   }
-                  else if (task.PendingQueue._CGd() == 9) {
+                  else if (task.PendingQueue.GetTag() == 9) {
                     /* FXP_STATUS for set properties */
                     DataEventArgs status = ReceivePacket(
                      101, 0, pendingId, "Set file properties");
 
-                    task.PendingQueue._HCC( pendingId);
+                    task.PendingQueue.RemoveIfAtFront( pendingId);
 
                     if (SshSession.GetMessageType( status) == 101 &&
-                     task.PendingQueue._uSf() == 0) {
-                      task.PendingQueue._w3A(10);
+                     task.PendingQueue.GetCount() == 0) {
+                      task.PendingQueue.SetTag(10);
                     }
                   }
-                  else if (task.PendingQueue._CGd() == 6) {
+                  else if (task.PendingQueue.GetTag() == 6) {
                     /* remaining write replies before close */
                     ReceivePacket(
                      101, 0, pendingId, "Write remote file");
 
-                    task.PendingQueue._HCC( pendingId);
+                    task.PendingQueue.RemoveIfAtFront( pendingId);
                   }
-                  else if (task.PendingQueue._CGd() == 10) {
+                  else if (task.PendingQueue.GetTag() == 10) {
                     break;
                   }
                 }
               }
               catch (EngineException ex) {
-                task.PendingQueue._PCD = ex;
-                task.PendingQueue._HCC( pendingId);
+                task.PendingQueue.LastError = ex;
+                task.PendingQueue.RemoveIfAtFront( pendingId);
               }
 
-              if (task.PendingQueue._PCD == null || task.PendingQueue._uSf() <= 0) {
+              if (task.PendingQueue.LastError == null || task.PendingQueue.GetCount() <= 0) {
                 bool completed = false;
-                if (task.PendingQueue._CGd() == 10 || task.PendingQueue._PCD != null) {
+                if (task.PendingQueue.GetTag() == 10 || task.PendingQueue.LastError != null) {
                   task.Close();
 
                   completed = true;
                 }
 
-                if (task.PendingQueue._PCD != null) {
+                if (task.PendingQueue.LastError != null) {
                   if (throwErrors) {
-                    throw task.PendingQueue._PCD;
+                    throw task.PendingQueue.LastError;
                   } else {
-                    RaiseError(task.PendingQueue._PCD._2kd(), task.PendingQueue._PCD._VVD(),
+                    RaiseError(task.PendingQueue.LastError._2kd(), task.PendingQueue.LastError._VVD(),
                      task.GetFilePath(), task.GetFileName());
                   }
                 }
@@ -3947,8 +3947,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
             while (r < tasks.Count) {
               TransferTask entry = (TransferTask)tasks[r];
 
-              if (! (!entry.IsClosed() && entry.PendingQueue._CGd() != 10 &&
-               entry.PendingQueue._CGd() != 1)) {
+              if (! (!entry.IsClosed() && entry.PendingQueue.GetTag() != 10 &&
+               entry.PendingQueue.GetTag() != 1)) {
                 if (! entry.IsClosed()) {
                   entry.Close();
                   RaiseEndTransfer( 0x00, entry.GetFilePath(),
@@ -3978,7 +3978,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     ScpIO.ObjectList pendingWrites = null;
 
     lock (_Hc) {
-      _rse();
+      BeginOperation();
 
       if(transferQueue.Count > 0) {
         StartQueuedTransfers(tasks);
@@ -3998,7 +3998,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         catch (EngineException ex) {
           if (stream != null) {
             try {
-              stream._ZwE();
+              stream.Close();
             }
             catch (System.IO.IOException) {
             }
@@ -4017,7 +4017,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         catch (EngineException ex) {
           if (stream != null) {
             try {
-              stream._ZwE();
+              stream.Close();
             }
             catch (System.IO.IOException) {
             }
@@ -4025,7 +4025,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
           if (uploadStream != null && OwnsTransferStreams) {
             try {
-              uploadStream._ZwE();
+              uploadStream.Close();
             }
             catch (System.IO.IOException) {
             }
@@ -4038,7 +4038,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
           if (uploadStream != null) {
             try {
               if (startByte > 0) {
-                uploadStream._Pub( startByte);
+                uploadStream.Seek( startByte);
               }
             }
             catch (System.IO.IOException) {
@@ -4080,7 +4080,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       }
     }
 
-    if (! _0k()) {
+    if (! IsConnected()) {
       throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
     }
 
@@ -4092,12 +4092,12 @@ internal class SftpClient : SshClientSession, IServerEvents {
           bool anyFinished = false;
 
           for (int t = 0; t < tasks.Count; t++) {
-            if (! _0k()) {
+            if (! IsConnected()) {
               throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
             }
 
             CheckInterrupted();
-            _GVD();
+            SignalStateChanged();
 
             TransferTask task = (TransferTask)tasks[t];
 
@@ -4106,7 +4106,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             } else {
               if (realTimeUpload && task.GetProgressHandler() == null) {
                 task.SetProgressHandler(
-                  new DateFormatter()._nTE(realTimeUploadAgeLimit));
+                  new DateFormatter().Start(realTimeUploadAgeLimit));
               }
 
               EngineException error = null;
@@ -4114,7 +4114,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
               byte[] chunk = null;
               try {
-                int read = task.GetSourceStream()._Lcd(
+                int read = task.GetSourceStream().Read(
                  buffer, 0, buffer.Length);
                 if (read <= 0) {
                   if (realTimeUpload && task.GetProgressHandler().GetRemainingDelayAsInt(DateFormatter._Upc())
@@ -4127,8 +4127,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
                 if (! finished) {
                   DataEventArgs write = ProtocolHelpers.CreateMessage( 6);
-                  write._Kpc( task.GetData());
-                  write._5xD( task.GetStartByte());
+                  write.WriteBlob( task.GetData());
+                  write.WriteInt64( task.GetStartByte());
 
                   if (transferMode == 1 &&
                    ProtocolHelpers.HasDifferentBytes(localEol, serverEol)) {
@@ -4140,7 +4140,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
                     task.SetStatusCode( state[0]);
                     read = chunk.Length;
-                    write._Zjd( chunk, 0, read);
+                    write.WriteBlobRange( chunk, 0, read);
 
                     if (! realTimeUpload) {
                       /* Adjust the total for the converted line endings. */
@@ -4149,7 +4149,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                     }
                   }
                   else {
-                    write._Zjd( buffer, 0, read);
+                    write.WriteBlobRange( buffer, 0, read);
                     chunk = new byte[read];
                     ScpIO.ArrayHelper._KtC( buffer, 0, chunk, 0, read);
                   }
@@ -4200,7 +4200,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
                   if (realTimeUpload) {
                     task.SetProgressHandler(
-                      new DateFormatter()._nTE(realTimeUploadAgeLimit));
+                      new DateFormatter().Start(realTimeUploadAgeLimit));
                   }
                 }
               }
@@ -4208,7 +4208,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 error = ex;
               }
               catch (System.IO.IOException ex) {
-                string message = "Cannot read LocalFile: " + EngineException._u0A( ex);
+                string message = "Cannot read LocalFile: " + EngineException.MessageOf( ex);
                 error = new EngineException(_P0D, message);
               }
 
@@ -4267,7 +4267,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                   }
                   catch (System.Exception ex) {
                     OnError( 1100, "Failed to set remote file times. (" +
-                     EngineException._u0A( ex) + ")");
+                     EngineException.MessageOf( ex) + ")");
                   }
                 }
 
@@ -4322,7 +4322,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       string path = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, e.GetFileName());
 
       request = ProtocolHelpers.CreateMessage( 9);
-      request._Laf( path, _KVC());
+      request.WriteString( path, _KVC());
 
       SftpAttributes attributes = new SftpAttributes();
 
@@ -4330,14 +4330,14 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
       // 0x38 marks the three time fields as present in the attribute block.
       attributes.SetFlags( 0x38);
-      attributes.SetCreateTime( info._UgC());
-      attributes.SetAccessTime( info._Dfd());
-      attributes.SetModifyTime( info._5RE());
+      attributes.SetCreateTime( info.GetCreationTime());
+      attributes.SetAccessTime( info.GetLastAccessTime());
+      attributes.SetModifyTime( info.GetLastWriteTime());
 
       attributes.WriteTo( request, NegotiatedProtocolVersion);
     }
     catch (System.Exception ex) {
-      OnError( 1100, "Failed to set remote file times. (" + EngineException._u0A( ex) + ")");
+      OnError( 1100, "Failed to set remote file times. (" + EngineException.MessageOf( ex) + ")");
     }
 
     return request;
@@ -4350,7 +4350,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
   private void CheckInterrupted() {
     if (checkInterrupt) {
       lock (_Hc) {
-        ThreadWaiter._9vB( _Hc, 0);
+        ThreadWaiter.Wait( _Hc, 0);
 
         if (interrupted) {
           throw new EngineException(_7Ub, "Interrupted.");
@@ -4380,7 +4380,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
   private string ResolvePath(string e) {
     DataEventArgs request = ProtocolHelpers.CreateMessage( 16);
 
-    request._Laf( e, _KVC());
+    request.WriteString( e, _KVC());
     if (realPathControlFlag == 2 ||
      realPathControlFlag == 3) {
       request._LXF((byte)realPathControlFlag);
@@ -4393,8 +4393,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
       throw new EngineException(1106, message);
     }
 
-    reply._5Ad();
-    e = reply._lDF( _KVC());
+    reply.ReadInt32();
+    e = reply.ReadString( _KVC());
     if (!e.EndsWith(SshAlgorithms.PathSeparator, System.StringComparison.Ordinal)) {
       e += SshAlgorithms.PathSeparator;
     }
@@ -4419,7 +4419,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
   /// file has the name.
   /// </summary>
   public bool CheckRemoteEntry(string e, bool o) {
-    if (! _0k()) {
+    if (! IsConnected()) {
       return false;
     }
     if (! e.StartsWith(ProtocolHelpers.ConvertSeparator(allowBackslash, EmptyBytes.RemotePathSeparator),
@@ -4428,7 +4428,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     DataEventArgs request = ProtocolHelpers.CreateMessage( 17);
-    request._Laf( e, _KVC());
+    request.WriteString( e, _KVC());
     if (NegotiatedProtocolVersion >= 4) {
       request._PB( 0); /* flags */
     }
@@ -4491,7 +4491,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
     if (o > 0) {
       try {
-        info._dUe( o);
+        info.SetLastWriteTime( o);
       }
       catch (System.Exception) {
         OnError( 1100, "Failed to set last modified time. (file: " + e + ")");
@@ -4500,7 +4500,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
     if (@as > 0) {
       try {
-        info._5Ce( @as);
+        info.SetLastAccessTime( @as);
       }
       catch (System.Exception) {
         OnError( 1100, "Failed to set last accessed time. (file: " + e + ")");
@@ -4509,7 +4509,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
     if (by > 0) {
       try {
-        info._NmE( by);
+        info.SetCreationTime( by);
       }
       catch (System.Exception) {
         OnError( 1100, "Failed to set creation time. (file: " + e + ")");
@@ -4532,7 +4532,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
   protected internal override void NotifyChannelRequest( SshChannel e, DataEventArgs o) {
     const int HeaderLength = 4;
 
-    int remaining = o._5Ad();
+    int remaining = o.ReadInt32();
     int count = 0;
 
     while (remaining > 0) {
@@ -4541,12 +4541,12 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
         count = Math.Min( remaining, HeaderLength - lengthBytesRead);
 
-        o._ObE( lengthBuffer, lengthBytesRead, count);
+        o.ReadBytes( lengthBuffer, lengthBytesRead, count);
         lengthBytesRead += count;
         remaining -= count;
 
         if (lengthBytesRead >= HeaderLength) {
-          packetLength = BufferHelper._ZGd( lengthBuffer, 0);
+          packetLength = BufferHelper.ReadInt32( lengthBuffer, 0);
 
           // A length of zero or less, or above 0xA00000 (10 MiB), is rejected before any buffer is
           // sized from it. A corrupt prefix therefore cannot force a huge allocation.
@@ -4569,7 +4569,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
         count = Math.Min (remaining, packetLength - packetBytesRead);
 
-        o._ObE( packetBuffer, packetBytesRead, count);
+        o.ReadBytes( packetBuffer, packetBytesRead, count);
         packetBytesRead += count;
         remaining -= count;
 
@@ -4589,7 +4589,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
           // Wakes any thread blocked in ReceivePacket waiting for incomingPackets to become
           // non-empty.
-          ThreadWaiter._bfE( _Hc);
+          ThreadWaiter.PulseAll( _Hc);
         }
       }
     }
@@ -4606,7 +4606,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
     // A channel closed by the server, outside a logoff, shuts the session down.
     if (! loggingOff) {
-      _QKF(false, false);
+      Close(false, false);
     }
   }
 

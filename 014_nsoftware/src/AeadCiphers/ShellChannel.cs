@@ -183,7 +183,7 @@ namespace AeadCiphers
 			base.Open(client);
 			if (IsPtyRequested())
 			{
-				client.OpenTerminalChannel(this, GetTermType(), GetTermColumns(), GetTermRows(), GetTerminalFlag(), BufferHelper._tRE(GetTerminalModes()));
+				client.OpenTerminalChannel(this, GetTermType(), GetTermColumns(), GetTermRows(), GetTerminalFlag(), BufferHelper.GetString(GetTerminalModes()));
 			}
 			client.StartChannelService(this, "shell", null);
 			// When a failure pattern or prompt regex is set, Open blocks until the output matches
@@ -192,7 +192,7 @@ namespace AeadCiphers
 			{
 				while (!IsClosed())
 				{
-					Session._06();
+					Session.DoEvents();
 				}
 			}
 			// The close flag and match buffer are cleared after that wait, so the banner match
@@ -252,8 +252,8 @@ namespace AeadCiphers
 							{
 								RequestId = Session.GetServerBanner();
 							}
-							byte[] data = BufferHelper._sMf(GetCommand());
-							_X2D(data, 0, data.Length);
+							byte[] data = BufferHelper.GetBytes(GetCommand());
+							SendDataRange(data, 0, data.Length);
 							Step = 2;
 						}
 						break;
@@ -267,7 +267,7 @@ namespace AeadCiphers
 							// channel closes.
 							do
 							{
-								Session._06();
+								Session.DoEvents();
 							}
 							while (!Active && !IsClosed());
 							if (IsClosed())
@@ -339,25 +339,25 @@ namespace AeadCiphers
 			base.OnStdout(data);
 			if (failurePattern.Length != 0 || (promptRegex != null && promptRegex.Length > 0))
 			{
-				matcher._Nwe(data);
+				matcher.Append(data);
 				// The responses are checked in order: first pattern, then second. Only when
 				// neither matches is the close check run, so a response prompt never ends the
 				// wait.
-				if (MatchesPattern(matcher._u0(), firstPattern))
+				if (MatchesPattern(matcher.ToArray(), firstPattern))
 				{
-					_B7c(AppendLineEnding(firstResponse));
+					SendData(AppendLineEnding(firstResponse));
 				}
-				else if (MatchesPattern(matcher._u0(), secondPattern))
+				else if (MatchesPattern(matcher.ToArray(), secondPattern))
 				{
-					_B7c(AppendLineEnding(secondResponse));
+					SendData(AppendLineEnding(secondResponse));
 				}
 				else
 				{
-					SetClosed(MatchesPattern(matcher._u0(), failurePattern) || MatchesRegex(matcher._u0(), promptRegex));
+					SetClosed(MatchesPattern(matcher.ToArray(), failurePattern) || MatchesRegex(matcher.ToArray(), promptRegex));
 				}
 				// The data is handed to the buffer again after the check, so the next chunk is
 				// matched together with it.
-				matcher._Yfd(data);
+				matcher.Append(data);
 			}
 		}
 
@@ -366,7 +366,7 @@ namespace AeadCiphers
 		/// </summary>
 		public override void OnData(DataEventArgs args)
 		{
-			byte[] data = args._W9e();
+			byte[] data = args.ReadBlob();
 			if (transformer != null)
 			{
 				data = transformer.Apply(data);
@@ -379,10 +379,10 @@ namespace AeadCiphers
 		/// </summary>
 		public override void OnExtendedData(DataEventArgs args)
 		{
-			int dataType = args._5Ad();
+			int dataType = args.ReadInt32();
 			if (dataType == 1)
 			{
-				byte[] data = args._W9e();
+				byte[] data = args.ReadBlob();
 				if (transformer != null)
 				{
 					data = transformer.Apply(data);
@@ -399,12 +399,12 @@ namespace AeadCiphers
 		{
 			// The response goes through a string round trip so the line ending can be appended;
 			// "yes" becomes "yes\n" when the ending is "\n".
-			string text = BufferHelper._tRE(value);
+			string text = BufferHelper.GetString(value);
 			if (!text.EndsWith(GetLineEnding(), StringComparison.Ordinal))
 			{
 				text += GetLineEnding();
 			}
-			return BufferHelper._sMf(text);
+			return BufferHelper.GetBytes(text);
 		}
 
 		private bool MatchesPattern(byte[] output, byte[] pattern)
@@ -439,7 +439,7 @@ namespace AeadCiphers
 			if (pattern != null && pattern.Length > 0)
 			{
 				RegexMatcher regex = new RegexMatcher(pattern, 2);
-				return regex._2rC(BufferHelper._tRE(output));
+				return regex.IsMatch(BufferHelper.GetString(output));
 			}
 			return false;
 		}

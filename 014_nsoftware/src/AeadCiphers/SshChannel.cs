@@ -99,7 +99,7 @@ namespace AeadCiphers
 				{
 					if (data.Length != 0)
 					{
-						incomingBuffer._Nwe(data);
+						incomingBuffer.Append(data);
 					}
 				}
 				DataEventArgs args = new DataEventArgs();
@@ -119,16 +119,16 @@ namespace AeadCiphers
 					}
 					if (readChunkSize > 0)
 					{
-						data = incomingBuffer._Wtb(0, readChunkSize);
-						incomingBuffer = incomingBuffer._IKc(0, readChunkSize);
+						data = incomingBuffer.Slice(0, readChunkSize);
+						incomingBuffer = incomingBuffer.Remove(0, readChunkSize);
 					}
 					else
 					{
-						data = incomingBuffer._u0();
+						data = incomingBuffer.ToArray();
 						incomingBuffer._c3A();
 					}
 					args._NaE();
-					args._Kpc(data);
+					args.WriteBlob(data);
 					args._zRA();
 					if (session != null)
 					{
@@ -147,10 +147,10 @@ namespace AeadCiphers
 			{
 				if (data.Length != 0)
 				{
-					incomingBuffer._Nwe(data);
+					incomingBuffer.Append(data);
 				}
 			}
-			byte[] array = ((delimiter.Length > 0) ? BufferHelper._rlA(delimiter) : null);
+			byte[] array = ((delimiter.Length > 0) ? BufferHelper.GetBytes(delimiter) : null);
 			DataEventArgs args = new DataEventArgs();
 			bool flag;
 			// Each pass emits one record. A delimiter match wins when it lies within readLimit (or
@@ -172,8 +172,8 @@ namespace AeadCiphers
 				flag = num2 >= 0 && (readLimit <= 0 || num2 <= readLimit);
 				if (flag)
 				{
-					data = incomingBuffer._Wtb(0, num2);
-					incomingBuffer = incomingBuffer._IKc(0, num2 + array.Length);
+					data = incomingBuffer.Slice(0, num2);
+					incomingBuffer = incomingBuffer.Remove(0, num2 + array.Length);
 				}
 				else
 				{
@@ -193,20 +193,20 @@ namespace AeadCiphers
 					}
 					if (incomingBuffer._6aD() > readLimit)
 					{
-						data = incomingBuffer._Wtb(0, readLimit);
-						incomingBuffer = incomingBuffer._IKc(0, readLimit);
+						data = incomingBuffer.Slice(0, readLimit);
+						incomingBuffer = incomingBuffer.Remove(0, readLimit);
 					}
 					else
 					{
 						// Reached only when the buffer holds exactly readLimit bytes, which needs
 						// an empty delimiter.
-						data = incomingBuffer._u0();
+						data = incomingBuffer.ToArray();
 						incomingBuffer._c3A();
 					}
 				}
 				lastReadMatched = flag;
 				args._NaE();
-				args._Kpc(data);
+				args.WriteBlob(data);
 				args._zRA();
 				if (session != null)
 				{
@@ -273,14 +273,14 @@ namespace AeadCiphers
 		{
 			lock (receiveBuffer)
 			{
-				return receiveBuffer._VZE();
+				return receiveBuffer.ToArray();
 			}
 		}
 		public void AppendReceivedData(byte[] data, int offset, int length)
 		{
 			lock (receiveBuffer)
 			{
-				receiveBuffer._27A(data, offset, offset + length);
+				receiveBuffer.Write(data, offset, offset + length);
 			}
 		}
 		public void DiscardBufferedData(int count)
@@ -289,7 +289,7 @@ namespace AeadCiphers
 			{
 				if (count != receiveBuffer._6aD())
 				{
-					receiveBuffer._IKc(0, count);
+					receiveBuffer.Remove(0, count);
 				}
 				else
 				{
@@ -403,7 +403,7 @@ namespace AeadCiphers
 			{
 				return;
 			}
-			if (session._1CC() > 0)
+			if (session.GetTimeout() > 0)
 			{
 				session.SendChannelDataWindow(this, data, offset, length);
 			}
@@ -471,7 +471,7 @@ namespace AeadCiphers
 			closeSent = true;
 			DataEventArgs packet = CryptoHelper._fME(97);
 			packet._PB(remoteId);
-			if (owner._0k())
+			if (owner.IsConnected())
 			{
 				owner.SendPacket(packet);
 			}
@@ -490,7 +490,7 @@ namespace AeadCiphers
 			{
 				DataEventArgs packet = CryptoHelper._fME(96);
 				packet._PB(remoteId);
-				if (session._0k())
+				if (session.IsConnected())
 				{
 					session.SendPacket(packet);
 				}

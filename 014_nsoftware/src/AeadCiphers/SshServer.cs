@@ -45,13 +45,13 @@ namespace AeadCiphers {
       utf8Auth = true;
       logLevel = 1;
 
-      _Ws(22);
+      SetLocalPort(22);
       SetDefaultTimeout(60);
       // The version pattern is not reset here, so this default must still match whatever
       // SSHVersionPattern is set to, or the reset throws.
       SetServerSshVersion("SSH-2.0-RaldaRix Daemon 2026");
       SetUtf8Names(true);
-      _hGE(EmptyBytes.DefaultServerEol);
+      SetEol(EmptyBytes.DefaultServerEol);
       # endregion
 
     }
@@ -263,207 +263,207 @@ namespace AeadCiphers {
 
     /* Returns the value of the named field */
     protected internal override string ConfigureSetting(ConfigArgs e) {
-      if (e._CO("ServerSSHVersion") || e._CO("ServerSSHVersionString")) {
+      if (e.Is("ServerSSHVersion") || e.Is("ServerSSHVersionString")) {
         if (e._L6c()) {
           return GetServerSshVersion();
         } else {
-          SetServerSshVersion(e._KWC());
+          SetServerSshVersion(e.GetValue());
         }
-      } else if ((e._CO("ClientSSHVersion") || e._CO("ClientSSHVersionString")) && e._L6c()) {
+      } else if ((e.Is("ClientSSHVersion") || e.Is("ClientSSHVersionString")) && e._L6c()) {
         SshServerConnection conn = (SshServerConnection) FindConnection(e._apF());
         if (conn != null) {
           return conn.GetLocalVersion();
         }
-      } else if (e._CO("ShutdownChannelOutputOnEOF") || e._CO("ShutdownChannelOnEOF")) {
+      } else if (e.Is("ShutdownChannelOutputOnEOF") || e.Is("ShutdownChannelOnEOF")) {
         if (e._L6c()) {
           return shutdownChannelOutputOnEof.ToString();
         } else {
-          shutdownChannelOutputOnEof = e._IUF();
+          shutdownChannelOutputOnEof = e.GetBool();
         }
-      } else if (e._CO("SSHEncryptionAlgorithms")) {
+      } else if (e.Is("SSHEncryptionAlgorithms")) {
         if (e._L6c()) {
           return GetEncryptionAlgorithmsString();
         } else {
-          SetEncryptionAlgorithms(e._KWC());
+          SetEncryptionAlgorithms(e.GetValue());
         }
-      } else if (e._CO("SSHMacAlgorithms")) {
+      } else if (e.Is("SSHMacAlgorithms")) {
         if (e._L6c()) {
           return GetMacAlgorithmsString();
         } else {
-          SetMacAlgorithms(e._KWC());
+          SetMacAlgorithms(e.GetValue());
         }
-      } else if (e._CO("SSHCompressionAlgorithms")) {
+      } else if (e.Is("SSHCompressionAlgorithms")) {
         if (e._L6c()) {
           return GetCompressionAlgorithmsString();
         } else {
-          SetCompressionAlgorithms(e._KWC());
+          SetCompressionAlgorithms(e.GetValue());
         }
-      } else if (e._CO("SSHKeyExchangeAlgorithms")) {
+      } else if (e.Is("SSHKeyExchangeAlgorithms")) {
         if (e._L6c()) {
           return GetKeyExchangeAlgorithmsString();
         } else {
-          SetKeyExchangeAlgorithms(e._KWC());
+          SetKeyExchangeAlgorithms(e.GetValue());
         }
-      } else if (e._CO("SSHPublicKeyAlgorithms")) {
+      } else if (e.Is("SSHPublicKeyAlgorithms")) {
         if (e._L6c()) {
           return GetPublicKeyAlgorithmsString();
         } else {
-          SetPublicKeyAlgorithms(e._KWC());
+          SetPublicKeyAlgorithms(e.GetValue());
         }
-      } else if (e._CO("GSSAPIMechanisms")) {
+      } else if (e.Is("GSSAPIMechanisms")) {
         if (e._L6c()) {
           return GetGssapiMechanism().ToString();
         } else {
-          SetGssapiMechanism(e._pT());
+          SetGssapiMechanism(e.GetInt());
         }
-      } else if (e._CO("KerberosSPN")) {
+      } else if (e.Is("KerberosSPN")) {
         if (e._L6c()) {
           return GetKerberosSpn();
         } else {
-          SetKerberosSpn(e._KWC());
+          SetKerberosSpn(e.GetValue());
         }
-      } else if (e._CO("KerberosRealm")) {
+      } else if (e.Is("KerberosRealm")) {
         if (e._L6c()) {
           return kerberosRealm;
         } else {
-          kerberosRealm = e._5lc();
+          kerberosRealm = e.GetValue();
         }
-      } else if (e._CO("KerberosUser")) {
+      } else if (e.Is("KerberosUser")) {
         if (e._L6c()) {
           return kerberosUser;
         } else {
-          kerberosUser = e._5lc();
+          kerberosUser = e.GetValue();
         }
-      } else if (e._CO("KerberosPassword")) {
+      } else if (e.Is("KerberosPassword")) {
         if (e._L6c()) {
           return kerberosPassword;
         } else {
-          kerberosPassword = e._5lc();
+          kerberosPassword = e.GetValue();
         }
-      } else if (e._CO("LogDebug")) {
+      } else if (e.Is("LogDebug")) {
         if (e._L6c()) {
           return logDebug.ToString();
         } else {
-          logDebug = e._IUF();
+          logDebug = e.GetBool();
         }
-      } else if (e._CO("LogSSHPackets")) {
+      } else if (e.Is("LogSSHPackets")) {
         // Turning packet logging on raises logLevel to 3. Turning it off lowers the level to 1,
         // but never raises it, so a level of 0 stays 0.
         if (e._L6c()) {
           return (logLevel > 1).ToString();
         } else {
-          if (e._IUF()) {
+          if (e.GetBool()) {
             logLevel = 3;
           } else {
             logLevel = (logLevel < 1) ? logLevel : 1;
           }
         }
-      } else if (e._CO("LogSSHPacketsBytes")) {
+      } else if (e.Is("LogSSHPacketsBytes")) {
         if (e._L6c()) {
           return (logLevel > 2).ToString();
         } else {
-          if (e._IUF()) {
+          if (e.GetBool()) {
             logLevel = 3;
           } else {
             // Off caps the level at 2, so packet logging stays on and only the byte dumps stop.
             logLevel = (logLevel < 2) ? logLevel : 2;
           }
         }
-      } else if (e._CO("KeyRenegotiationThreshold")) {
+      } else if (e.Is("KeyRenegotiationThreshold")) {
         if (e._L6c()) {
           return GetKeyRenegotiationThreshold().ToString();
         } else {
-          SetKeyRenegotiationThreshold(e._7V());
+          SetKeyRenegotiationThreshold(e.GetLong());
         }
-      } else if (e._CO("MaxAuthAttempts")) {
+      } else if (e.Is("MaxAuthAttempts")) {
         if (e._L6c()) {
           return maxAuthAttempts.ToString();
         } else {
-          maxAuthAttempts = e._pT();
+          maxAuthAttempts = e.GetInt();
         }
-      } else if (e._CO("UserAuthBanner")) {
+      } else if (e.Is("UserAuthBanner")) {
         SshServerConnection conn = (SshServerConnection) FindConnection(e._apF());
         if (conn != null) {
           if (e._L6c()) {
             return conn.GetAuthMessage();
           } else {
-            conn.SetAuthMessage(e._KWC());
+            conn.SetAuthMessage(e.GetValue());
           }
         }
-      } else if (e._CO("KeyboardInteractivePrompts")) {
+      } else if (e.Is("KeyboardInteractivePrompts")) {
         SshServerConnection conn = (SshServerConnection) FindConnection(e._apF());
         if (conn != null) {
           if (e._L6c()) {
             return conn.SerializePrompts();
           } else {
-            conn.ParsePrompts(e._KWC());
+            conn.ParsePrompts(e.GetValue());
           }
         }
-      } else if (e._CO("AcceptData") && !BufferHelper._02A(e._apF())) {
+      } else if (e.Is("AcceptData") && !BufferHelper._02A(e._apF())) {
         if (e._L6c()) {
           return FindChannel(e._apF())._khF().ToString();
         } else {
-          FindChannel(e._apF())._VnB(e._IUF());
+          FindChannel(e._apF()).SetAcceptData(e.GetBool());
         }
-      } else if (e._CO("Utf8Auth")) {
+      } else if (e.Is("Utf8Auth")) {
         if (e._L6c()) {
           return utf8Auth.ToString();
         } else {
-          utf8Auth = e._IUF();
+          utf8Auth = e.GetBool();
         }
-      } else if (e._CO("SSHKeepAliveInterval")) {
+      } else if (e.Is("SSHKeepAliveInterval")) {
         if (e._L6c()) {
           return keepAliveInterval.ToString();
         } else {
-          SetKeepAliveInterval(e._pT());
+          SetKeepAliveInterval(e.GetInt());
         }
-      } else if (e._CO("SSHKeepAliveCountMax")) {
+      } else if (e.Is("SSHKeepAliveCountMax")) {
         if (e._L6c()) {
           return keepAliveCountMax.ToString();
         } else {
-          keepAliveCountMax = e._pT();
+          keepAliveCountMax = e.GetInt();
         }
-      } else if (e._CO("LogLevel")) {
+      } else if (e.Is("LogLevel")) {
         if (e._L6c()) {
           return logLevel.ToString();
         } else {
-          logLevel = e._pT();
+          logLevel = e.GetInt();
         }
-      } else if (e._CO("SSHVersionPattern")) {
+      } else if (e.Is("SSHVersionPattern")) {
         if (e._L6c()) {
           return sshVersionPattern;
         } else {
-          sshVersionPattern = e._5lc();
+          sshVersionPattern = e.GetValue();
         }
-      } else if (e._CO("SSHPubKeyAuthSigAlgorithms")) {
+      } else if (e.Is("SSHPubKeyAuthSigAlgorithms")) {
         if (e._L6c()) {
           return GetPubKeyAuthSigAlgorithmsString();
         } else {
-          SetPubKeyAuthSigAlgorithms(e._KWC());
+          SetPubKeyAuthSigAlgorithms(e.GetValue());
         }
-      } else if (e._CO("SendExtInfoCReply")) {
+      } else if (e.Is("SendExtInfoCReply")) {
         if (e._L6c()) {
           return sendExtInfoCReply.ToString();
         } else {
-          sendExtInfoCReply = e._IUF();
+          sendExtInfoCReply = e.GetBool();
         }
-      } else if (e._CO("AltSSHCertCount")) {
+      } else if (e.Is("AltSSHCertCount")) {
         if (e._L6c()) {
           return Math.Max(serverIdentities.Count - 1, 0).ToString();
         } else {
           // The value given is one below the wanted list size; for example, 2 gives a list of 3
           // entries, with the primary at index 0. The loop only ever grows the list, and the other
           // branch trims it to intCount.
-          int intCount = e._pT() + 1;
+          int intCount = e.GetInt() + 1;
           if (intCount > 0 && serverIdentities.Count < intCount) {
             while (intCount > 0 && serverIdentities.Count < intCount) {
               serverIdentities.Add(new NativeCertificate());
             }
           } else {
-            serverIdentities._07b(intCount);
+            serverIdentities.RemoveAt(intCount);
           }
         }
-      } else if (e._CO("AltSSHCertStoreType")) {
+      } else if (e.Is("AltSSHCertStoreType")) {
         // Alternate certificates are indexed from 1, so alternate 0 is list entry 1. An
         // out-of-range index reads and writes as a no-op returning an empty string.
         int intCount = e.GetIndexNumber() + 1;
@@ -473,19 +473,19 @@ namespace AeadCiphers {
         if (e._L6c()) {
           return ((NativeCertificate) serverIdentities[intCount])._9QC().ToString();
         } else {
-          ((NativeCertificate) serverIdentities[intCount]).SetStoreType(e._pT());
+          ((NativeCertificate) serverIdentities[intCount]).SetStoreType(e.GetInt());
         }
-      } else if (e._CO("AltSSHCertStore")) {
+      } else if (e.Is("AltSSHCertStore")) {
         int intCount = e.GetIndexNumber() + 1;
         if (intCount >= serverIdentities.Count) {
           return "";
         }
         if (e._L6c()) {
-          return (BufferHelper._5Ib(((NativeCertificate) serverIdentities[intCount]).GetStoreData()));
+          return (BufferHelper.GetString(((NativeCertificate) serverIdentities[intCount]).GetStoreData()));
         } else {
-          ((NativeCertificate) serverIdentities[intCount]).SetStoreData(BufferHelper._rlA(e._5lc()));
+          ((NativeCertificate) serverIdentities[intCount]).SetStoreData(BufferHelper.GetBytes(e.GetValue()));
         }
-      } else if (e._CO("AltSSHCertStorePassword")) {
+      } else if (e.Is("AltSSHCertStorePassword")) {
         int intCount = e.GetIndexNumber() + 1;
         if (intCount >= serverIdentities.Count) {
           return "";
@@ -493,9 +493,9 @@ namespace AeadCiphers {
         if (e._L6c()) {
           return ((NativeCertificate) serverIdentities[intCount])._OEc();
         } else {
-          ((NativeCertificate) serverIdentities[intCount]).SetStorePassword(e._5lc());
+          ((NativeCertificate) serverIdentities[intCount]).SetStorePassword(e.GetValue());
         }
-      } else if (e._CO("AltSSHCertSubject")) {
+      } else if (e.Is("AltSSHCertSubject")) {
         int intCount = e.GetIndexNumber() + 1;
         if (intCount >= serverIdentities.Count) {
           return "";
@@ -503,48 +503,48 @@ namespace AeadCiphers {
         if (e._L6c()) {
           return ((NativeCertificate) serverIdentities[intCount]).GetSubject();
         } else {
-          ((NativeCertificate) serverIdentities[intCount]).SetStoreSubject(e._5lc());
+          ((NativeCertificate) serverIdentities[intCount]).SetStoreSubject(e.GetValue());
         }
-      } else if (e._CO("MaxPacketSize")) {
+      } else if (e.Is("MaxPacketSize")) {
         if (e._L6c()) {
           return maxPacketSize.ToString();
         } else {
-          maxPacketSize = e._pT();
+          maxPacketSize = e.GetInt();
         }
-      } else if (e._CO("FireAuthRequestAfterSig")) {
+      } else if (e.Is("FireAuthRequestAfterSig")) {
         if (e._L6c()) {
           return fireAuthRequestAfterSig.ToString();
         } else {
-          fireAuthRequestAfterSig = e._IUF();
+          fireAuthRequestAfterSig = e.GetBool();
         }
-      } else if (e._CO("UseStrictKeyExchange")) {
+      } else if (e.Is("UseStrictKeyExchange")) {
         if (e._L6c()) {
           return useStrictKeyExchange.ToString();
         } else {
-          useStrictKeyExchange = e._pT();
+          useStrictKeyExchange = e.GetInt();
         }
-      } else if (e._CO("IncreaseBufFast")) {
+      } else if (e.Is("IncreaseBufFast")) {
         if (e._L6c()) {
           return increaseBufFast ? "True" : "False";
         } else {
-          increaseBufFast = e._IUF();
+          increaseBufFast = e.GetBool();
         }
-      } else if (e._CO("NegotiatedStrictKex") && e._L6c()) {
+      } else if (e.Is("NegotiatedStrictKex") && e._L6c()) {
         SshServerConnection conn = (SshServerConnection) FindConnection(e._apF());
         if (conn != null) {
           return conn.GetStrictKexNegotiated().ToString();
         }
-      } else if (e._CO("MaskPublicKeys")) {
+      } else if (e.Is("MaskPublicKeys")) {
         if (e._L6c()) {
           return maskPublicKeys ? "True" : "False";
         } else {
-          maskPublicKeys = e._IUF();
+          maskPublicKeys = e.GetBool();
         }
-      } else if (e._CO("MaxStartupsConnections")) {
+      } else if (e.Is("MaxStartupsConnections")) {
         if (e._L6c()) {
           return GetMaxStartupsConnections().ToString();
         } else {
-          maxStartupsConnections = e._pT();
+          maxStartupsConnections = e.GetInt();
         }
       } else {
         return base.ConfigureSetting(e);
@@ -678,13 +678,13 @@ namespace AeadCiphers {
       }
       // The existence check and the fetch are separate steps, so a channel closed in between can
       // still yield null.
-      return (SshChannel) ThreadWaiter._0NC(channels, id);
+      return (SshChannel) ThreadWaiter.Get(channels, id);
     }
 
     public void CloseChannel(string id) {
       SshChannel channel = FindChannel(id);
-      channel._wUb();
-      channel._kLb();
+      channel.SendEof();
+      channel.Close();
     }
 
     /// <summary>
@@ -696,8 +696,8 @@ namespace AeadCiphers {
       if (conn != null) {
         SshChannel channel = conn.CreateChannel("forwarded-tcpip");
         conn.FillOpenChannelArgs(channel, remoteHost, remotePort, originatorHost, originatorPort);
-        ThreadWaiter._1rf(channels, channel._W3f(), channel);
-        return channel._W3f();
+        ThreadWaiter.Put(channels, channel.GetId(), channel);
+        return channel.GetId();
       } else {
         throw new EngineException(1021, "Invalid connection id.");
       }
@@ -715,16 +715,16 @@ namespace AeadCiphers {
 
     public void SendToChannel(string strSSHChannelId, byte[] baData) {
       SshChannel channel = FindChannel(strSSHChannelId);
-      channel._B7c(baData);
+      channel.SendData(baData);
     }
 
     public void SendToChannelRange(string strSSHChannelId, byte[] baData, int iOffset, int iLength) {
       SshChannel channel = FindChannel(strSSHChannelId);
-      channel._X2D(baData, iOffset, iLength);
+      channel.SendDataRange(baData, iOffset, iLength);
     }
 
     public void SendChannelText(string strSSHChannelId, string strText) {
-      SendToChannel(strSSHChannelId, BufferHelper._kaD(strText, this._KVC()));
+      SendToChannel(strSSHChannelId, BufferHelper.GetBytes(strText, this._KVC()));
     }
 
     public void AdjustChannelWindow(string strSSHChannelId, int iChars) {
@@ -746,7 +746,7 @@ namespace AeadCiphers {
 
     public void SendRawToChannel(string strSSHChannelId, byte[] baData) {
       SshChannel channel = FindChannel(strSSHChannelId);
-      channel._B7c(baData);
+      channel.SendData(baData);
     }
 
     /// <summary>
@@ -758,15 +758,15 @@ namespace AeadCiphers {
       DataEventArgs sp = SshSession.NewPacket((byte) messageId);
       if (strSSHChannelId.IndexOf(".") == -1) {
         SshServerConnection conn = (SshServerConnection) FindConnection(strSSHChannelId);
-        sp._H2E(baData);
-        conn.SendPacketInternal(sp, false, this._1CC() == 0);
+        sp.WriteRaw(baData);
+        conn.SendPacketInternal(sp, false, this.GetDefaultTimeout() == 0);
       } else {
         SshChannel channel = this.FindChannel(strSSHChannelId);
 
         sp._PB(channel._Gsb());
-        sp._H2E(baData);
+        sp.WriteRaw(baData);
 
-        channel._5uF(sp, false, this._1CC() == 0);
+        channel.SendPacketWithOptions(sp, false, this.GetDefaultTimeout() == 0);
       }
     }
 
@@ -782,8 +782,8 @@ namespace AeadCiphers {
       if (conn != null) {
         SshChannel channel = conn.CreateChannel(strType);
         conn.OpenChannelRequest(channel, null);
-        ThreadWaiter._1rf(channels, channel._W3f(), channel);
-        return channel._W3f();
+        ThreadWaiter.Put(channels, channel.GetId(), channel);
+        return channel.GetId();
       } else {
         throw new EngineException(1021, "Invalid connection id.");
       }
@@ -800,15 +800,15 @@ namespace AeadCiphers {
     protected internal override ConnectionBase CreateConnection(System.Net.Sockets.Socket connectedSocket, string o) {
       SshServerConnection conn = new SshServerConnection(this, connectedSocket, o);
       conn.SetHostKeyList(serverIdentities);
-      conn._81f(GetCompressionAlgorithms());
-      conn._EKD(GetEncryptionAlgorithms());
-      conn._eTc(GetKeyExchangeAlgorithms());
-      conn._viE(GetMacAlgorithms());
+      conn.SetCompressionList(GetCompressionAlgorithms());
+      conn.SetCipherList(GetEncryptionAlgorithms());
+      conn.SetKexList(GetKeyExchangeAlgorithms());
+      conn.SetMacList(GetMacAlgorithms());
       String[] availType = GetPublicKeyAlgorithms();
       if (availType.Length == 0) {
         throw new EngineException(1005, "The specified certificate does not support any configured SSHPublicKeyAlgorithms.");
       }
-      conn._Zvc(availType);
+      conn.SetPublicKeyList(availType);
       conn.SetSignatureAlgorithms(GetPubKeyAuthSigAlgorithmsString());
       conn.SetValidateHostKeys(GetSendExtInfoCReply());
       conn.SetRemoteVersionString(serverSshVersion);
@@ -843,10 +843,10 @@ namespace AeadCiphers {
       base.SendKeepAliveToConnections(iSecs);
       if (keepAliveInterval > 0) {
         System.Collections.Hashtable clone = (System.Collections.Hashtable) ConnectionTable.Clone();
-        System.Collections.IEnumerator en = ThreadWaiter._PoB(clone);
+        System.Collections.IEnumerator en = ThreadWaiter.Keys(clone);
         while (en.MoveNext()) {
           object obj = en.Current;
-          SshServerConnection conn = (SshServerConnection) ThreadWaiter._0NC(clone, obj);
+          SshServerConnection conn = (SshServerConnection) ThreadWaiter.Get(clone, obj);
           if (conn != null && conn.GetKeepAliveInterval() > 0) {
             conn.OnKeepAliveTick(iSecs);
           }
@@ -861,10 +861,10 @@ namespace AeadCiphers {
     public int CountActiveConnections() {
       int count = 0;
       System.Collections.Hashtable clone = (System.Collections.Hashtable) ConnectionTable.Clone();
-      System.Collections.IEnumerator en = ThreadWaiter._PoB(clone);
+      System.Collections.IEnumerator en = ThreadWaiter.Keys(clone);
       while (en.MoveNext()) {
         object obj = en.Current;
-        SshServerConnection conn = (SshServerConnection) ThreadWaiter._0NC(clone, obj);
+        SshServerConnection conn = (SshServerConnection) ThreadWaiter.Get(clone, obj);
         if (conn != null && conn.GetAuthenticationComplete() == false) {
           count++;
         }
@@ -923,7 +923,7 @@ namespace AeadCiphers {
         }
       } else if (cert.GetKeyType() == 4) {
         // EdDSA curve determines signature algorithim.
-        if (EmptyBytes._1QA) {
+        if (EmptyBytes.FipsMode) {
           throw new EngineException(271, "EdDSA is not supported in FIPS compliance mode.");
         }
         EcdsaKey ecParams = (EcdsaKey) SshSession.ToAsymmetricParameters(cert, true);
@@ -1027,9 +1027,9 @@ namespace AeadCiphers {
     /// more.
     /// </summary>
     public virtual void OnChannelClosed(string cid, SshChannel chan) {
-      ThreadWaiter.Remove(channels, chan._W3f());
+      ThreadWaiter.Remove(channels, chan.GetId());
       if (enclosingControl != null) {
-        enclosingControl.FireSSHChannelClosed(cid, chan._W3f());
+        enclosingControl.FireSSHChannelClosed(cid, chan.GetId());
       }
     }
 
@@ -1037,9 +1037,9 @@ namespace AeadCiphers {
     /// The channel is registered before the event, so handlers can send to it immediately.
     /// </summary>
     public virtual void OnChannelOpened(string cid, SshChannel chan) {
-      ThreadWaiter._1rf(channels, chan._W3f(), chan);
+      ThreadWaiter.Put(channels, chan.GetId(), chan);
       if (enclosingControl != null) {
-        enclosingControl.FireSSHChannelOpened(cid, chan._W3f());
+        enclosingControl.FireSSHChannelOpened(cid, chan.GetId());
       }
     }
 
@@ -1065,7 +1065,7 @@ namespace AeadCiphers {
         NativeCertificate unsafeCert = new NativeCertificate(errOut[0], errMsgOut[0], localIpOut[0], localPortOut[0]);
         SshServerConnection conn = (SshServerConnection) FindConnection(cid);
         conn.SetHostKey(unsafeCert);
-        conn._Zvc(sshTypesFromCert(unsafeCert));
+        conn.SetPublicKeyList(sshTypesFromCert(unsafeCert));
       }
     }
 
@@ -1074,11 +1074,11 @@ namespace AeadCiphers {
     /// disconnect.
     /// </summary>
     protected internal override void OnDisconnected(string cid, int afi, string wsaInfo) {
-      System.Collections.IEnumerator en = ThreadWaiter._MSc(((SshServerConnection) FindConnection(cid)).GetChannels().Values);
+      System.Collections.IEnumerator en = ThreadWaiter.Enumerate(((SshServerConnection) FindConnection(cid)).GetChannels().Values);
       while (en.MoveNext()) {
         SshChannel chan = (SshChannel) en.Current;
         if (chan != null) {
-          ThreadWaiter.Remove(channels, chan._W3f());
+          ThreadWaiter.Remove(channels, chan.GetId());
         }
       }
       if (enclosingControl != null) {

@@ -53,7 +53,7 @@ namespace AeadCiphers
 
     public string GetConnectionLabel()
     {
-      return _BwA();
+      return GetLocalAddress();
     }
 
     public int GetProtocolVersion()
@@ -119,7 +119,7 @@ namespace AeadCiphers
     public override bool IsTransportReady()
     {
       // Readiness is taken from the server, not from this session's own state.
-      return server._i7C();
+      return server.IsTransportReady();
     }
 
     public override void SetTimeout(int timeout)
@@ -139,21 +139,21 @@ namespace AeadCiphers
     protected internal override void ResetKeyState()
     {
       try {
-        _9SD(true);
+        SetConnected(true);
         base.ResetKeyState();
         var syncRoot = _Hc;
         lock (syncRoot)
         {
           AuthenticateClient();
         }
-        _yaF();
+        EndOperation();
       } catch (Exception ex) {
-        string message = "SSH handshake failed: " + EngineException._u0A(ex);
+        string message = "SSH handshake failed: " + EngineException.MessageOf(ex);
         LogInfo(message);
         try {
           // Errors raised while closing are swallowed so that the original failure stays the
           // reported one.
-          _QKF(false, false);
+          Close(false, false);
         }
         catch (EngineException) {}
       }
@@ -171,12 +171,12 @@ namespace AeadCiphers
 
     public override void SetServerPublicKey (byte[] value)
     {
-      this._J0A = value;
+      this.ServerEcdhPublic = value;
     }
 
     public override void SetPeerPublicValue (byte[] value)
     {
-      _HPf = value;
+      ClientEcdhPublic = value;
     }
 
     /// <summary>
@@ -189,10 +189,10 @@ namespace AeadCiphers
       if (SshAlgorithms.IsEcdhAlgorithm(KexAlgorithmName) || SshAlgorithms.IsGssNistOrCurveAlgorithm(KexAlgorithmName)) {
         byte[] secret = null;
         try {
-          secret = CryptoEngine.ComputeEcdhSecret(HostKeyAlgorithm, new EcdsaKey(HostKeyAlgorithm.CurveId, _HPf));
+          secret = CryptoEngine.ComputeEcdhSecret(HostKeyAlgorithm, new EcdsaKey(HostKeyAlgorithm.CurveId, ClientEcdhPublic));
         }
         catch (Exception ex) {
-          FailKeyExchange(1038, EngineException._u0A(ex));
+          FailKeyExchange(1038, EngineException.MessageOf(ex));
         }
         // If FailKeyExchange returns instead of throwing, secret is still null at this point.
         SessionId = new Asn1Integer(1, secret);
@@ -200,10 +200,10 @@ namespace AeadCiphers
       else if (SshAlgorithms.IsMlKemAlgorithm(KexAlgorithmName)) {  // Hybrid
         byte[] secret = null;
         try {
-          secret = CryptoEngine.ComputeEcdhSecret(HostKeyAlgorithm, new EcdsaKey(HostKeyAlgorithm.CurveId, _HPf));
+          secret = CryptoEngine.ComputeEcdhSecret(HostKeyAlgorithm, new EcdsaKey(HostKeyAlgorithm.CurveId, ClientEcdhPublic));
         }
         catch (Exception ex) {
-          FailKeyExchange(1038, EngineException._u0A(ex));
+          FailKeyExchange(1038, EngineException.MessageOf(ex));
         }
 
         // We should have the shared secret computed here.
@@ -216,14 +216,14 @@ namespace AeadCiphers
         catch (Exception ex) {
           throw new EngineException(ex);
         }
-        _ak = hasher.Finish();
+        KemSharedSecret = hasher.Finish();
       }
       else {  // Diffie-Hellman
         try {
           SessionId = CryptoEngine.ComputeDhSecret(ClientDhPublic, DhPrivateValue, DhPrime, DhGenerator);
         }
         catch (Exception ex) {
-          FailKeyExchange(ErrorDhGroup, EngineException._u0A(ex));
+          FailKeyExchange(ErrorDhGroup, EngineException.MessageOf(ex));
         }
       }
     }
@@ -434,8 +434,8 @@ namespace AeadCiphers
           SetServerPublicKey(publicKey);
         }
         catch (Exception ex) {
-          _9SD(false);
-          throw new EngineException(1038, EngineException._u0A(ex));
+          SetConnected(false);
+          throw new EngineException(1038, EngineException.MessageOf(ex));
         }
       }
       else if (!SshAlgorithms.IsGroupExchangeAlgorithm(KexAlgorithmName)) {  // Diffie-Hellman
@@ -452,9 +452,9 @@ namespace AeadCiphers
     {
       this.UseFixedWindow = oldRequest;
 
-      this.MinWindowSize = (oldRequest ? 1024 : packet._5Ad());
-      this.InitialWindowSize = packet._5Ad();
-      this.MaxWindowLimit = (oldRequest ? 8192 : packet._5Ad());
+      this.MinWindowSize = (oldRequest ? 1024 : packet.ReadInt32());
+      this.InitialWindowSize = packet.ReadInt32();
+      this.MaxWindowLimit = (oldRequest ? 8192 : packet.ReadInt32());
 
       int index = -1;
       LogInfo("Received Diffie-Hellman group exchange request (" + this.MinWindowSize + "<" + this.InitialWindowSize + "<" + this.MaxWindowLimit + ").");
@@ -479,7 +479,7 @@ namespace AeadCiphers
       }
 
       // Don't use safe prime that has more than 4096 bits
-      while (EmptyBytes._1QA && SshAlgorithms.DhKeySizes[index] > 4096) {
+      while (EmptyBytes.FipsMode && SshAlgorithms.DhKeySizes[index] > 4096) {
         index--;
       }
 
@@ -494,8 +494,8 @@ namespace AeadCiphers
 
       // Reply message 31 is SSH_MSG_KEX_DH_GEX_GROUP, which carries p and then g.
       packet = SshSession.NewPacket(31);
-      packet._Kpc(this.DhPrime.ToByteArray());
-      packet._Kpc(this.DhGenerator.ToByteArray());
+      packet.WriteBlob(this.DhPrime.ToByteArray());
+      packet.WriteBlob(this.DhGenerator.ToByteArray());
       SendPacketEx(packet, true);
     }
 
@@ -520,7 +520,7 @@ namespace AeadCiphers
         this.SetSharedKey(keyPair[1]);
       }
       catch (System.Security.Cryptography.CryptographicException ex) {
-        string message = "Cannot set diffie-hellman group: " + EngineException._u0A(ex);
+        string message = "Cannot set diffie-hellman group: " + EngineException.MessageOf(ex);
         throw new EngineException(_OHe, message);
       }
     }
@@ -540,18 +540,18 @@ namespace AeadCiphers
       SetSessionIdBytes(hostKey);
 
       if (SshAlgorithms.IsEcdhAlgorithm(KexAlgorithmName)) {
-        SetPeerPublicValue(packet._W9e());
+        SetPeerPublicValue(packet.ReadBlob());
       }
       else if (SshAlgorithms.IsMlKemAlgorithm(KexAlgorithmName)) {
         replyType = 31;
-        this._iSe = packet._W9e();
+        this.KemClientPublic = packet.ReadBlob();
         // The hybrid client value is a 1184-byte ML-KEM public key followed by a 32-byte X25519
         // key, 1216 bytes in total. A shorter value fails in the copy.
         byte[] mlKemKey = new byte[1184];
         byte[] x25519Key = new byte[32];
 
-        ArrayHelper._KtC(_iSe, 0, mlKemKey, 0, 1184);
-        ArrayHelper._KtC(_iSe, 1184, x25519Key, 0, 32);
+        ArrayHelper._KtC(KemClientPublic, 0, mlKemKey, 0, 1184);
+        ArrayHelper._KtC(KemClientPublic, 1184, x25519Key, 0, 32);
 
         SetPeerPublicValue(x25519Key);
         // apply mlkem
@@ -561,17 +561,17 @@ namespace AeadCiphers
           this.ServerMlKemSharedSecret = pair[1];
           // The hybrid reply is the ML-KEM ciphertext followed by the server's X25519 public key
           // (_J0A), in the same layout the client sent.
-          this._ixf = new byte[cipher.Length + this._J0A.Length];
+          this.KemServerPublic = new byte[cipher.Length + this.ServerEcdhPublic.Length];
 
-          ArrayHelper._KtC(cipher, 0, this._ixf, 0, cipher.Length);
-          ArrayHelper._KtC(_J0A, 0, this._ixf, cipher.Length, _J0A.Length);
+          ArrayHelper._KtC(cipher, 0, this.KemServerPublic, 0, cipher.Length);
+          ArrayHelper._KtC(ServerEcdhPublic, 0, this.KemServerPublic, cipher.Length, ServerEcdhPublic.Length);
         }
         catch (Exception ex) {
-          FailKeyExchange(1038, EngineException._u0A(ex));
+          FailKeyExchange(1038, EngineException.MessageOf(ex));
         }
       }
       else {  // Diffie-Hellman
-        SetHostKey(new Asn1Integer(1, packet._W9e()));
+        SetHostKey(new Asn1Integer(1, packet.ReadBlob()));
       }
 
       ComputeExchangeHash();
@@ -583,16 +583,16 @@ namespace AeadCiphers
         }
 
         DataEventArgs reply = SshSession.NewPacket(replyType);  // Server host and key
-        reply._Kpc(hostKey);
+        reply.WriteBlob(hostKey);
 
         if (SshAlgorithms.IsEcdhAlgorithm(KexAlgorithmName)) {
-          reply._Kpc(this._J0A);
+          reply.WriteBlob(this.ServerEcdhPublic);
         }
         else if (SshAlgorithms.IsMlKemAlgorithm(KexAlgorithmName)) {
-          reply._Kpc(_ixf);
+          reply.WriteBlob(KemServerPublic);
         }
         else {
-          reply._Kpc(GetDhServerPublic().ToByteArray());
+          reply.WriteBlob(GetDhServerPublic().ToByteArray());
         }
 
         SignData(reply, GetExchangeHash(), ServerHostKeyName);
@@ -610,7 +610,7 @@ namespace AeadCiphers
         }
       }
       catch (Exception ex) {
-        string message = "Diffie-Hellman key exchange failed: " + EngineException._u0A(ex);
+        string message = "Diffie-Hellman key exchange failed: " + EngineException.MessageOf(ex);
         throw new EngineException(1000, message);
       }
     }
@@ -643,8 +643,8 @@ namespace AeadCiphers
 
         DataEventArgs packet = SshSession.NewPacket(7);
         packet._PB(1);
-        packet._OkD("server-sig-algs");
-        packet._OkD(GetSignatureAlgorithms());
+        packet.WriteString("server-sig-algs");
+        packet.WriteString(GetSignatureAlgorithms());
         SendPacketEx(packet, true);
       }
     }
@@ -658,7 +658,7 @@ namespace AeadCiphers
     {
       int index = NextChannelIndex;
 
-      while (ThreadWaiter._0NC(ChannelTable, index.ToString() ?? "")  != null) {
+      while (ThreadWaiter.Get(ChannelTable, index.ToString() ?? "")  != null) {
         index = (index + 1) % GetMaxChannelCount();
         if (index == NextChannelIndex) {
           throw new EngineException(ErrorChannelOpen, "No channels available.");
@@ -673,10 +673,10 @@ namespace AeadCiphers
       this.LogInfo("Attempting to open \"" + channelType + "\" channel [" + channelId + "].");
 
       SshChannel channel = CreateChannelObject (this, channelType, channelId);
-      channel._sRD(NextChannelIndex, GetMaxWindowSize(), GetMaxPacketSize());
+      channel.Initialize(NextChannelIndex, GetMaxWindowSize(), GetMaxPacketSize());
       channel.SetForwarded (IsForwardingAllowed());
 
-      ThreadWaiter._1rf(ChannelTable, key, channel);
+      ThreadWaiter.Put(ChannelTable, key, channel);
 
       return channel;
     }
@@ -692,7 +692,7 @@ namespace AeadCiphers
 
       bool noChannels = false;
 
-      while (ThreadWaiter._0NC(ChannelTable, index.ToString() ?? "")  != null) {
+      while (ThreadWaiter.Get(ChannelTable, index.ToString() ?? "")  != null) {
         index = (index + 1) % GetMaxChannelCount();
         if (index == this.NextChannelIndex) {
           noChannels = true;
@@ -705,13 +705,13 @@ namespace AeadCiphers
       string key = this.NextChannelIndex.ToString() ?? "";
       string channelId = this.ConnectionId + "." + key;
 
-      string channelType = packet._ePb();
-      int senderChannel = packet._5Ad();
-      long windowSize = packet._5Ad();
-      int maxPacketSize = packet._5Ad();
+      string channelType = packet.ReadString();
+      int senderChannel = packet.ReadInt32();
+      long windowSize = packet.ReadInt32();
+      int maxPacketSize = packet.ReadInt32();
       // The type-specific bytes that remain after the standard fields are passed on to the server
       // unparsed.
-      byte[] extraData = packet._gMC(packet._pLA(), packet._K3e() - packet._pLA());
+      byte[] extraData = packet.GetRange(packet._pLA(), packet._K3e() - packet._pLA());
       bool[] accept = new bool[1];
 
       if (!noChannels) {
@@ -723,21 +723,21 @@ namespace AeadCiphers
         packet._PB(senderChannel);  // Original channel # in client
         if (noChannels) {  // No channels available
           packet._PB(4);
-          packet._OkD("No channels available.");
+          packet.WriteString("No channels available.");
         }
         else {
           packet._PB(2);
-          packet._OkD("Connection denied by software.");
+          packet.WriteString("Connection denied by software.");
         }
         // An empty language tag closes the failure message.
-        packet._OkD("");
+        packet.WriteString("");
       }
       else {  // Allow channel
         SshChannel channel = CreateChannelObject (this, channelType, channelId);
-        channel._sRD(index, GetMaxWindowSize(), GetMaxPacketSize());
-        channel._7yD(senderChannel, windowSize, maxPacketSize);
+        channel.Initialize(index, GetMaxWindowSize(), GetMaxPacketSize());
+        channel.SetRemoteInfo(senderChannel, windowSize, maxPacketSize);
         channel.SetForwarded (IsForwardingAllowed());
-        ThreadWaiter._1rf(ChannelTable, key, channel);
+        ThreadWaiter.Put(ChannelTable, key, channel);
 
         packet = SshSession.NewPacket(91);  // SSH_MSG_CHANNEL_OPEN_CONFIRMATION
         packet._PB(channel._Gsb());
@@ -751,13 +751,13 @@ namespace AeadCiphers
 
     private void HandleServiceRequest (DataEventArgs packet)
     {
-      string serviceName = packet._ePb();
+      string serviceName = packet.ReadString();
       bool[] accept = {false};
       server.OnServiceRequest(ConnectionId, serviceName, accept);
 
       if (accept[0] == true) {
         DataEventArgs reply = SshSession.NewPacket(6);  // SSH_MSG_SERVICE_ACCEPT
-        reply._OkD(serviceName);
+        reply.WriteString(serviceName);
         SendPacket(reply);
       }
       else {
@@ -778,16 +778,16 @@ namespace AeadCiphers
 
         string user = null;
         if (server.GetUtf8Auth()) {
-          user = request._lDF("UTF-8");
+          user = request.ReadString("UTF-8");
         }
         else {
-          user = request._ePb();
+          user = request.ReadString();
         }
 
-        string service = request._ePb();
+        string service = request.ReadString();
         // Method names are compared in lowercase, so "Password" and "password" are treated the
         // same.
-        string method = request._ePb().ToLower(System.Globalization.CultureInfo.InvariantCulture);
+        string method = request.ReadString().ToLower(System.Globalization.CultureInfo.InvariantCulture);
         // This is a one-element array so that the server's OnUserAuthRequest can replace the
         // method list it sends back.
         string[] methods = { GetAuthMethods() };
@@ -801,24 +801,24 @@ namespace AeadCiphers
         // A "none" request is first offered to the server. If that fails, the failure is sent and
         // the client's next request is read in the same iteration, so it does not count as an
         // extra attempt. That second method name is not lowercased.
-        if (BufferHelper._IuF(method, "none")) {
+        if (BufferHelper.EqualsIgnoreCase(method, "none")) {
           CheckAuthRequest(user, service, method, "", success, partial, methods, "");
           if (!success[0]) {  // Authenticate failed, send auth failure message
             SendAuthFailure(methods, false);
 
             request = WaitForByte(50);  // Read client message again.
             if (server.GetUtf8Auth()) {
-              user = request._lDF("UTF-8");
+              user = request.ReadString("UTF-8");
             }
             else {
-              user = request._ePb();
+              user = request.ReadString();
             }
-            service = request._ePb();
-            method = request._ePb();
+            service = request.ReadString();
+            method = request.ReadString();
           }
         }
 
-        if (!BufferHelper._IuF(method, "none")) {
+        if (!BufferHelper.EqualsIgnoreCase(method, "none")) {
           string[] allowedMethods = BufferHelper._FXe(methods[0], ",");
           bool hasSignature = false;
 
@@ -828,21 +828,21 @@ namespace AeadCiphers
           if (!supported) {
             SendAuthFailure(methods, false);
           }
-          else if (BufferHelper._IuF(method, "password")) {
-            hasSignature = request._WiB();
+          else if (BufferHelper.EqualsIgnoreCase(method, "password")) {
+            hasSignature = request.ReadBoolean();
             string password = "";
             if (server.GetUtf8Auth()) {
-              password = request._lDF("UTF-8");
+              password = request.ReadString("UTF-8");
             }
             else {
-              password = request._ePb();
+              password = request.ReadString();
             }
             CheckAuthRequest(user, service, method, password, success, partial, methods, "");
           }
-          else if (BufferHelper._IuF(method, "publickey")) {
+          else if (BufferHelper.EqualsIgnoreCase(method, "publickey")) {
             bool algorithmEnabled = true;
-            hasSignature = request._WiB();
-            string algorithm = request._ePb();
+            hasSignature = request.ReadBoolean();
+            string algorithm = request.ReadString();
             string[] enabledAlgorithms = this.GetPublicKeyList();
 
             // Check that the client's public key algorithm is enabled.
@@ -854,13 +854,13 @@ namespace AeadCiphers
               }
             }
 
-            byte[] keyBlob = request._W9e();
+            byte[] keyBlob = request.ReadBlob();
             string b64key;
             if (IsCertificateAlgorithm(algorithm)) {
-              b64key = BufferHelper._tRE(BufferHelper.Armor(keyBlob, "CERTIFICATE", 4));
+              b64key = BufferHelper.GetString(BufferHelper.Armor(keyBlob, "CERTIFICATE", 4));
             }
             else {
-              b64key = BufferHelper._tRE(BufferHelper.Armor(keyBlob, "SSH2 PUBLIC KEY", 4));
+              b64key = BufferHelper.GetString(BufferHelper.Armor(keyBlob, "SSH2 PUBLIC KEY", 4));
             }
 
             if (algorithmEnabled) {
@@ -880,26 +880,26 @@ namespace AeadCiphers
                 string requestedService = service;
                 string requestedAlgorithm = algorithm;
 
-                keyOk._OkD(algorithm);
-                keyOk._Kpc(keyBlob);
+                keyOk.WriteString(algorithm);
+                keyOk.WriteBlob(keyBlob);
                 request = SendAndWait(keyOk, 50);
 
                 if (server.GetUtf8Auth()) {
-                  user = request._lDF("UTF-8");
+                  user = request.ReadString("UTF-8");
                 }
                 else {
-                  user = request._ePb();
+                  user = request.ReadString();
                 }
-                service = request._ePb();
-                method = request._ePb().ToLower(System.Globalization.CultureInfo.InvariantCulture);
-                hasSignature = request._WiB();
-                algorithm = request._ePb();
-                byte[] signedBlob = request._W9e();  // Blob
+                service = request.ReadString();
+                method = request.ReadString().ToLower(System.Globalization.CultureInfo.InvariantCulture);
+                hasSignature = request.ReadBoolean();
+                algorithm = request.ReadString();
+                byte[] signedBlob = request.ReadBlob();  // Blob
 
                 // The signed request must match the request whose key was accepted.
                 if (!string.Equals(user, requestedUser, StringComparison.Ordinal) ||
                     !string.Equals(service, requestedService, StringComparison.Ordinal) ||
-                    !BufferHelper._IuF(method, "publickey") ||
+                    !BufferHelper.EqualsIgnoreCase(method, "publickey") ||
                     !string.Equals(algorithm, requestedAlgorithm, StringComparison.Ordinal) ||
                     !BlobsEqual(keyBlob, signedBlob)) {
                   hasSignature = false;
@@ -916,13 +916,13 @@ namespace AeadCiphers
                 }
 
                 DataEventArgs signedData = new DataEventArgs();
-                signedData._Kpc(this.GetFirstExchangeHash());
+                signedData.WriteBlob(this.GetFirstExchangeHash());
                 // The signed data is the session's first exchange hash followed by the request
                 // bytes up to the current read position, which is just before the signature.
-                signedData._H2E(request._gMC(0, request._pLA()));
+                signedData.WriteRaw(request.GetRange(0, request._pLA()));
 
-                byte[] data = signedData._gOc();
-                byte[] signature = request._W9e();
+                byte[] data = signedData.ToArray();
+                byte[] signature = request.ReadBlob();
 
                 if (success[0]) {
                   success[0] = VerifySignatureBlob(key, algorithm, signature, data);
@@ -950,16 +950,16 @@ namespace AeadCiphers
               }
             }
           }
-          else if (BufferHelper._IuF(method, "gssapi-keyex")) {
+          else if (BufferHelper.EqualsIgnoreCase(method, "gssapi-keyex")) {
             // The MIC covers the first exchange hash plus the request up to the MIC field. The
             // server's approval counts only if the MIC checks against the kex Kerberos context.
             DataEventArgs signedData = new DataEventArgs();
-            signedData._Kpc(this.GetFirstExchangeHash());
-            signedData._H2E(request._gMC(0, request._pLA()));
+            signedData.WriteBlob(this.GetFirstExchangeHash());
+            signedData.WriteRaw(request.GetRange(0, request._pLA()));
 
-            byte[] data = signedData._gOc();
-            byte[] mic = request._W9e();
-            string micText = BufferHelper._5Ib(mic);
+            byte[] data = signedData.ToArray();
+            byte[] mic = request.ReadBlob();
+            string micText = BufferHelper.GetString(mic);
             CheckAuthRequest(user, service, method, micText, success, partial, methods, "");
             if (success[0]) {
               success[0] = VerifyKerberosSignature(data, mic);
@@ -968,7 +968,7 @@ namespace AeadCiphers
               partial[0] = VerifyKerberosSignature(data, mic);
             }
           }
-          else if (BufferHelper._IuF(method, "keyboard-interactive")) {
+          else if (BufferHelper.EqualsIgnoreCase(method, "keyboard-interactive")) {
             // promptIndex and answerIndex carry across rounds. Each answer is checked as method
             // "keyboard-interactive-N", counted from 1, and the first rejected answer ends the
             // method. Once all prompts have been sent, a final "keyboard-interactive" check is
@@ -978,26 +978,26 @@ namespace AeadCiphers
 
             do {
               DataEventArgs infoRequest = SshSession.NewPacket(60);
-              infoRequest._Laf("", "UTF-8");
-              infoRequest._Laf(GetHostName(), "UTF-8");
-              infoRequest._OkD("");
+              infoRequest.WriteString("", "UTF-8");
+              infoRequest.WriteString(GetHostName(), "UTF-8");
+              infoRequest.WriteString("");
 
               ObjectList promptList = this.GetPrompts();
               infoRequest._PB(promptList.Count - promptIndex);
 
               for (; promptIndex < promptList.Count; promptIndex++) {
                 FileEntry prompt = (FileEntry) promptList[promptIndex];
-                infoRequest._Laf(prompt.GetName(), "UTF-8");
-                infoRequest._yNF(prompt.GetIsDirectory());
+                infoRequest.WriteString(prompt.GetName(), "UTF-8");
+                infoRequest.WriteBoolean(prompt.GetIsDirectory());
               }
 
               request = this.SendAndWait(infoRequest, 61);
 
-              int answerCount = request._5Ad();
+              int answerCount = request.ReadInt32();
 
               int answer = 0;
               while (answer < answerCount) {
-                string response = request._lDF("UTF-8");
+                string response = request.ReadString("UTF-8");
 
                 CheckAuthRequest(user, service, "keyboard-interactive-" + (answerIndex + 1), response, success, partial, methods, "");
                 if (!success[0]) {
@@ -1016,7 +1016,7 @@ namespace AeadCiphers
               }
             } while (promptIndex < GetPrompts().Count);
           }
-          else if (EmptyBytes.GssapiWithMicAvailable && BufferHelper._IuF(method, "gssapi-with-mic") && EmptyBytes._pNE()) {
+          else if (EmptyBytes.GssapiWithMicAvailable && BufferHelper.EqualsIgnoreCase(method, "gssapi-with-mic") && EmptyBytes._pNE()) {
             AuthenticateGssApiWithMic(user, service, request, success, partial, methods);
           }
         }
@@ -1059,7 +1059,7 @@ namespace AeadCiphers
       string oid = client.IsKerberos() ? "1.2.840.113554.1.2.2" : "1.3.6.1.4.1.311.2.2.10";
       GssApiToken token = new GssApiToken();
       token.SetMechanismOid(oid);
-      response._Kpc(token.EncodeMechanismOid());
+      response.WriteBlob(token.EncodeMechanismOid());
 
       // The target name is used as the SPN only when the mechanism is Kerberos.
       string spn = client.IsKerberos() ? this.GetTargetName() : "";
@@ -1067,7 +1067,7 @@ namespace AeadCiphers
       while (continueNeeded) {
         packet = SendAndWait(response, 61);
 
-        byte[] clientToken = packet._W9e();
+        byte[] clientToken = packet.ReadBlob();
         byte[] serverToken = null;
 
         LogInfo("Calling AcceptSecurityContext. Client token has " + clientToken.Length + " bytes.");
@@ -1077,7 +1077,7 @@ namespace AeadCiphers
 
         if (serverToken != null && serverToken.Length > 0) {
           response = SshSession.NewPacket(61);
-          response._Kpc(serverToken);
+          response.WriteBlob(serverToken);
           // No more call
           if (!continueNeeded) {
             SendPacket(response);
@@ -1091,13 +1091,13 @@ namespace AeadCiphers
       // name. VerifySignature is expected to throw when the MIC does not match, which ends the
       // method before the server is asked.
       DataEventArgs micData = new DataEventArgs();
-      micData._Kpc(GetFirstExchangeHash());
+      micData.WriteBlob(GetFirstExchangeHash());
       micData._LXF(50);
-      micData._Laf(user, "UTF-8");
-      micData._Laf(service, "US-ASCII");
-      micData._OkD("gssapi-with-mic");
+      micData.WriteString(user, "UTF-8");
+      micData.WriteString(service, "US-ASCII");
+      micData.WriteString("gssapi-with-mic");
       LogInfo("Processing GSSAPI MIC packet.");
-      client.VerifySignature(micData._gOc(), packet._W9e());
+      client.VerifySignature(micData.ToArray(), packet.ReadBlob());
 
       user = client.GetUserName();
       LogInfo("GSSAPI authentication for user " + user + " was successful.");
@@ -1120,8 +1120,8 @@ namespace AeadCiphers
     private void SendAuthFailure (string[] methods, bool partialSuccess)
     {
       DataEventArgs packet = SshSession.NewPacket(51);  // Userauth failure
-      packet._OkD(methods[0]);
-      packet._yNF(partialSuccess);
+      packet.WriteString(methods[0]);
+      packet.WriteBoolean(partialSuccess);
       this.SendPacket(packet);
     }
 
@@ -1138,8 +1138,8 @@ namespace AeadCiphers
           authMessage += "\n";
 
         DataEventArgs banner = SshSession.NewPacket(53);
-        banner._Kpc(BufferHelper._h0C(authMessage));
-        banner._OkD("us-en");
+        banner.WriteBlob(BufferHelper.GetBytes(authMessage));
+        banner.WriteString("us-en");
         authMessage = "";
         this.SendPacket(banner);
       }
@@ -1219,12 +1219,12 @@ namespace AeadCiphers
           // reply is message 32, which carries the server value, a MIC over the exchange hash and
           // the server GSS token.
           case 30: {   // SSH_MSG_KEXGSS_INIT
-            this.KerberosClientToken = packet._W9e();
+            this.KerberosClientToken = packet.ReadBlob();
             if (SshAlgorithms.IsGssNistOrCurveAlgorithm(KexAlgorithmName)) {  // ECDH
-              this.SetPeerPublicValue(packet._W9e());
+              this.SetPeerPublicValue(packet.ReadBlob());
             }
             else {  // DH
-              this.SetHostKey(new Asn1Integer(1, packet._W9e()));
+              this.SetHostKey(new Asn1Integer(1, packet.ReadBlob()));
             }
             this.AuthenticateKerberos(true, true, server.GetKerberosUser(), server.GetKerberosPassword(), server.GetKerberosRealm(), server.GetKerberosSpn());
 
@@ -1233,15 +1233,15 @@ namespace AeadCiphers
             packet = SshSession.NewPacket(32);
 
             if (SshAlgorithms.IsGssNistOrCurveAlgorithm(KexAlgorithmName)) {
-              packet._Kpc(this._J0A);
+              packet.WriteBlob(this.ServerEcdhPublic);
             }
             else {
-              packet._Kpc(GetDhServerPublic().ToByteArray());
+              packet.WriteBlob(GetDhServerPublic().ToByteArray());
             }
 
-            packet._Kpc(mic);
-            packet._yNF(true);  // Include MIC
-            packet._Kpc(this.KerberosServerToken);
+            packet.WriteBlob(mic);
+            packet.WriteBoolean(true);  // Include MIC
+            packet.WriteBlob(this.KerberosServerToken);
             this.SendPacketEx(packet, true);
 
             KexState = 3;
@@ -1253,10 +1253,10 @@ namespace AeadCiphers
             break;
           }
           case 34: {   // SSH_MSG_KEXGSS_ERROR
-            packet._5Ad();
-            packet._5Ad();
-            string message = packet._ePb();
-            packet._ePb();
+            packet.ReadInt32();
+            packet.ReadInt32();
+            string message = packet.ReadString();
+            packet.ReadString();
 
             throw new EngineException(_cfB, "GSS Key exchange error: " + message);
           }
@@ -1318,13 +1318,13 @@ namespace AeadCiphers
 
     protected internal void HandleGlobalRequest (DataEventArgs packet)
     {
-      string requestName = packet._ePb();
+      string requestName = packet.ReadString();
 
-      bool wantReply = packet._WiB();  // Want reply
+      bool wantReply = packet.ReadBoolean();  // Want reply
 
       if (requestName.Equals("tcpip-forward")) {
-        string address = packet._ePb();
-        int[] port = { packet._5Ad() };
+        string address = packet.ReadString();
+        int[] port = { packet.ReadInt32() };
         bool[] accepted = new bool[1];
         // port is an array so that the server can replace it. The reply returns the port the
         // server settled on, which matters when the client asked for port 0.
@@ -1340,8 +1340,8 @@ namespace AeadCiphers
         }
       }
       else if (requestName.Equals("cancel-tcpip-forward")) {
-        string address = packet._ePb();
-        int port = packet._5Ad();
+        string address = packet.ReadString();
+        int port = packet.ReadInt32();
         this.CancelPortForward(address, port);
         if (wantReply) {
           // Cancellation always reports success, because the server is not asked for a result.
@@ -1368,17 +1368,17 @@ namespace AeadCiphers
 
       while (sent < length)
       {
-        if (channel._ZLe() == 0 || channel._MAb())
+        if (channel._ZLe() == 0 || channel.HasQueuedData())
         {
           SshChannel syncChannel = channel;
           lock (syncChannel) {
-            channel._yac(data, offset + sent, length - sent);
-            if (channel._KvF() >= MaxWindowSize)
+            channel.QueueData(data, offset + sent, length - sent);
+            if (channel.GetPendingLength() >= MaxWindowSize)
             {
               string message = "Pending data has been reached the maximum window, disconnect the connection.";
               this.server.RelayDisconnected(this.ConnectionId, 11, message);
               this.SendDisconnect (1, message, InfoCategory);
-              this._QKF(false, false);
+              this.Close(false, false);
             }
           }
           break;
@@ -1387,7 +1387,7 @@ namespace AeadCiphers
         {
           lock (_Hc)
           {
-            chunk = channel._YEf(length - sent, this.GetMaxPacketSize());
+            chunk = channel.GetSendSize(length - sent, this.GetMaxPacketSize());
             SendChannelDataChunk(channel, data, offset + sent, chunk);
             sent += chunk;
           }
@@ -1430,18 +1430,18 @@ namespace AeadCiphers
 
     protected internal override void NotifyChannelRequest (SshChannel channel, DataEventArgs packet)
     {
-      server.OnChannelDataIn(ConnectionId, channel._W3f(), packet._W9e());
+      server.OnChannelDataIn(ConnectionId, channel.GetId(), packet.ReadBlob());
     }
 
     protected internal override void NotifyChannelEvent (SshChannel channel, string requestType, DataEventArgs packet, bool[] accept)
     {
-      server.OnChannelRequest(ConnectionId, channel._W3f(), requestType, packet._gOc(), accept);
+      server.OnChannelRequest(ConnectionId, channel.GetId(), requestType, packet.ToArray(), accept);
     }
 
 
     protected internal override void NotifyChannelNotice (SshChannel channel, string requestType, DataEventArgs packet)
     {
-      server.OnChannelRequested(ConnectionId, channel._W3f(), requestType, packet._gOc());
+      server.OnChannelRequested(ConnectionId, channel.GetId(), requestType, packet.ToArray());
     }
 
     protected internal override void NotifyServiceRequest (string message)
@@ -1457,7 +1457,7 @@ namespace AeadCiphers
 
     protected internal override void OnChannelEof (SshChannel channel)
     {
-      server.OnChannelEof(ConnectionId, channel._W3f());
+      server.OnChannelEof(ConnectionId, channel.GetId());
     }
 
     protected internal override void CheckChannelOpen (string channelId, string channelType, byte[] data, bool[] accept)

@@ -102,47 +102,47 @@ namespace AeadCiphers {
 			Initialize();
 		}
 		protected internal override string GetOrSetConfig(ConfigArgs args) {
-			if (args._CO("ForwardedPort") && args._L6c()) {
+			if (args.Is("ForwardedPort") && args._L6c()) {
 				return forwardedPort.ToString() ?? "";
 			}
-			if (args._CO("ForwardingHost")) {
+			if (args.Is("ForwardingHost")) {
 				if (args._L6c()) {
 					return GetForwardingHost();
 				}
-				SetForwardingHost(args._5lc());
-			} else if (args._CO("ForwardingPort")) {
+				SetForwardingHost(args.GetValue());
+			} else if (args.Is("ForwardingPort")) {
 				if (args._L6c()) {
 					return GetForwardingPort().ToString() ?? "";
 				}
-				SetForwardingPort(args._pT());
-			} else if (args._CO("ForwardingConnectionTimeout")) {
+				SetForwardingPort(args.GetInt());
+			} else if (args.Is("ForwardingConnectionTimeout")) {
 				if (args._L6c()) {
 					return connectionTimeout.ToString() ?? "";
 				}
-				connectionTimeout = args._pT();
-			} else if (args._CO("ForwardingConnectionBufferSize")) {
+				connectionTimeout = args.GetInt();
+			} else if (args.Is("ForwardingConnectionBufferSize")) {
 				if (args._L6c()) {
 					return GetChannelBufferSize().ToString() ?? "";
 				}
-				SetChannelBufferSize(args._pT());
-			} else if (args._CO("forwardingLocalHost")) {
+				SetChannelBufferSize(args.GetInt());
+			} else if (args.Is("forwardingLocalHost")) {
 				if (args._L6c()) {
 					return forwardingLocalHost ?? "";
 				}
-				forwardingLocalHost = args._5lc();
-			} else if (args._CO("zombieTrigger")) {
+				forwardingLocalHost = args.GetValue();
+			} else if (args.Is("zombieTrigger")) {
 				if (args._L6c()) {
 					return zombieTrigger.ToString() ?? "";
 				}
-				zombieTrigger = args._pT();
-			} else if (args._CO("MaxChannelTransferRate")) {
+				zombieTrigger = args.GetInt();
+			} else if (args.Is("MaxChannelTransferRate")) {
 				string channelId = args._apF();
 				ForwardingChannel forwardingChannel = FindForwardingChannel(GetChannel(channelId));
 				if (forwardingChannel != null) {
 					if (args._L6c()) {
 						return forwardingChannel.GetTransferLimit().ToString() ?? "";
 					}
-					forwardingChannel.SetTransferLimit(args._7V());
+					forwardingChannel.SetTransferLimit(args.GetLong());
 				}
 			} else {
 				return base.GetOrSetConfig(args);
@@ -181,7 +181,7 @@ namespace AeadCiphers {
 		private void RequestForward(string remoteHost, int remotePort, string localHost, int localPort) {
 			// A port that already has a local host mapping is rejected before anything is sent, so
 			// the same remote port cannot be registered twice.
-			object existing = ThreadWaiter._0NC(localHostsByPort, remotePort);
+			object existing = ThreadWaiter.Get(localHostsByPort, remotePort);
 			if (existing != null && existing is string) {
 				throw new EngineException(ErrorInvalidPacketLength, "The forwarding port already exists.");
 			}
@@ -193,9 +193,9 @@ namespace AeadCiphers {
 			// This is a global request (message 80) with want-reply set. Reply 81 means success
 			// and 82 means failure.
 			DataEventArgs request = SshSession.NewPacket(80);
-			request._OkD("tcpip-forward");
-			request._yNF(true);
-			request._OkD(remoteHost);
+			request.WriteString("tcpip-forward");
+			request.WriteBoolean(true);
+			request.WriteString(remoteHost);
 			request._PB(remotePort);
 			byte[] expectedReplies = new byte[] {
 				81,
@@ -207,14 +207,14 @@ namespace AeadCiphers {
 				// in the success reply. The mappings below are keyed by that chosen port, not by
 				// 0.
 				if (0 == remotePort) {
-					forwardedPort = reply._5Ad();
+					forwardedPort = reply.ReadInt32();
 				}
 				// These three tables are keyed by the forwarded port and are the only place
 				// incoming channels find their local destination. They are copied to the backup
 				// tables when an auto-reconnect disconnect happens.
-				ThreadWaiter._1rf(localHostsByPort, forwardedPort, localHost);
-				ThreadWaiter._1rf(localPortsByPort, forwardedPort, localPort);
-				ThreadWaiter._1rf(remoteHostsByPort, forwardedPort, remoteHost);
+				ThreadWaiter.Put(localHostsByPort, forwardedPort, localHost);
+				ThreadWaiter.Put(localPortsByPort, forwardedPort, localPort);
+				ThreadWaiter.Put(remoteHostsByPort, forwardedPort, remoteHost);
 				OnConnectionStatus("TunnelConnected", 0, ("SSH Reverse Tunnel on port " + forwardedPort.ToString()) + " established.", "");
 			} else {
 				throw new EngineException(ErrorInvalidPacketLength, "Peer rejected tcpip-forward request.");
@@ -226,9 +226,9 @@ namespace AeadCiphers {
 		/// </summary>
 		public void CancelForwardPort(string remoteHost, int remotePort) {
 			DataEventArgs request = SshSession.NewPacket(80);
-			request._OkD("cancel-tcpip-forward");
-			request._yNF(true);
-			request._OkD(remoteHost);
+			request.WriteString("cancel-tcpip-forward");
+			request.WriteBoolean(true);
+			request.WriteString(remoteHost);
 			request._PB(remotePort);
 			byte[] expectedReplies = new byte[] {
 				81,
@@ -245,11 +245,11 @@ namespace AeadCiphers {
 		}
 		/// This is called when the SSH server sends an open channel request.
 		protected internal override void HandleChannelOpen(DataEventArgs packet) {
-			string channelType = packet._ePb();
-			int senderChannel = packet._5Ad();
+			string channelType = packet.ReadString();
+			int senderChannel = packet.ReadInt32();
 			// The window is read as a 32-bit value and widened to long.
-			long windowSize = packet._5Ad();
-			int maxPacketSize = packet._5Ad();
+			long windowSize = packet.ReadInt32();
+			int maxPacketSize = packet.ReadInt32();
 			ReverseTunnelChannel channel = null;
 			try {
 				// If creation fails, the error is reported and channel stays null, which leads to
@@ -266,11 +266,11 @@ namespace AeadCiphers {
 				};
 				// Only forwarded-tcpip channels carry origin and connected addresses. Other
 				// channel types skip the event and keep the default accept value.
-				if ((channel != null) && BufferHelper._IuF(channelType, "forwarded-tcpip")) {
-					string originHost = packet._ePb();
-					int originPort = packet._5Ad();
-					string connectedHost = packet._ePb();
-					int connectedPort = packet._5Ad();
+				if ((channel != null) && BufferHelper.EqualsIgnoreCase(channelType, "forwarded-tcpip")) {
+					string originHost = packet.ReadString();
+					int originPort = packet.ReadInt32();
+					string connectedHost = packet.ReadString();
+					int connectedPort = packet.ReadInt32();
 					channel.SetOriginHost(originHost);
 					channel.SetOriginPort(originPort);
 					channel.SetConnectedHost(connectedHost);
@@ -278,15 +278,15 @@ namespace AeadCiphers {
 					// The lookup uses the origin port the server reported. A channel gets a local
 					// destination only when that port has a non-empty mapping, and ShouldForward
 					// later depends on this.
-					object localHost = ThreadWaiter._0NC(localHostsByPort, originPort);
+					object localHost = ThreadWaiter.Get(localHostsByPort, originPort);
 					if ((null != localHost) && (0 < localHost.ToString().Length)) {
 						channel.SetLocalHost(localHost.ToString());
-						channel.SetLocalPort((int) ThreadWaiter._0NC(localPortsByPort, originPort));
+						channel.SetLocalPort((int) ThreadWaiter.Get(localPortsByPort, originPort));
 					}
-					OnSshChannelOpenRequest(channel._W3f(), channelType, originHost, originPort, connectedHost, connectedPort, accept);
+					OnSshChannelOpenRequest(channel.GetId(), channelType, originHost, originPort, connectedHost, connectedPort, accept);
 				}
 				if (accept[0]) {
-					channel._7yD(senderChannel, windowSize, maxPacketSize);
+					channel.SetRemoteInfo(senderChannel, windowSize, maxPacketSize);
 					// Message 91 confirms the open and echoes the peer's channel number along with
 					// this side's channel number, window and packet size.
 					packet = SshSession.NewPacket(91);
@@ -301,8 +301,8 @@ namespace AeadCiphers {
 					packet = SshSession.NewPacket(92);
 					packet._PB(senderChannel);
 					packet._PB(2);
-					packet._OkD("Connection denied by software.");
-					packet._OkD("");
+					packet.WriteString("Connection denied by software.");
+					packet.WriteString("");
 					if (channel != null) {
 						CloseChannelInternal(channel);
 					}
@@ -342,11 +342,11 @@ namespace AeadCiphers {
 				return;
 			}
 			lock (_Hc) {
-				System.Collections.IEnumerator ports = ThreadWaiter._PoB(backupRemoteHostsByPort);
+				System.Collections.IEnumerator ports = ThreadWaiter.Keys(backupRemoteHostsByPort);
 				int handled = 0;
 				while (ports.MoveNext()) {
 					int port = (int) ports.Current;
-					object stateValue = ThreadWaiter._0NC(tunnelStates, port);
+					object stateValue = ThreadWaiter.Get(tunnelStates, port);
 					int state = (null != stateValue) ? ((int) stateValue) : 0;
 					// A non-zero state means the port is finished for this round: restored,
 					// skipped by the owner, or out of retries. It counts as handled and is not
@@ -359,7 +359,7 @@ namespace AeadCiphers {
 					// A maximum retry count of 0 or less means retries are unlimited, so the retry
 					// count is never checked.
 					if (0 < GetMaxRetryCount()) {
-						object retryValue = ThreadWaiter._0NC(retryCounts, port);
+						object retryValue = ThreadWaiter.Get(retryCounts, port);
 						if (null != retryValue) {
 							retries = (int) retryValue;
 						}
@@ -379,26 +379,26 @@ namespace AeadCiphers {
 						// 2), so it is not retried again.
 						if (cancel[0]) {
 							handled++;
-							ThreadWaiter._1rf(tunnelStates, port, 2);
+							ThreadWaiter.Put(tunnelStates, port, 2);
 							continue;
 						}
 						// The port is re-requested with the saved mapping, which adds it back to
 						// the live tables through RequestForward.
-						RequestForward(ThreadWaiter._0NC(backupRemoteHostsByPort, port).ToString(), port, ThreadWaiter._0NC(backupLocalHostsByPort, port).ToString(), (int) ThreadWaiter._0NC(backupLocalPortsByPort, port));
-						ThreadWaiter._1rf(retryCounts, port, 0);
-						ThreadWaiter._1rf(tunnelStates, port, StatusOn);
+						RequestForward(ThreadWaiter.Get(backupRemoteHostsByPort, port).ToString(), port, ThreadWaiter.Get(backupLocalHostsByPort, port).ToString(), (int) ThreadWaiter.Get(backupLocalPortsByPort, port));
+						ThreadWaiter.Put(retryCounts, port, 0);
+						ThreadWaiter.Put(tunnelStates, port, StatusOn);
 						handled++;
 					} catch (System.Exception error) {
 						retries++;
-						ThreadWaiter._1rf(retryCounts, port, retries);
-						ThreadWaiter._1rf(tunnelStates, port, StatusOff);
-						OnError(EngineException._cWf(error), EngineException._u0A(error));
+						ThreadWaiter.Put(retryCounts, port, retries);
+						ThreadWaiter.Put(tunnelStates, port, StatusOff);
+						OnError(EngineException.CodeOf(error), EngineException.MessageOf(error));
 						LogInfo("Re-establishing SSH Reverse Tunnel on port " + port.ToString() + " failed.");
 						// Once the limit is reached the port is marked exceeded (state 3) and
 						// counted as handled, so a permanently failing port cannot block the
 						// backup tables from being cleared.
 						if ((0 < GetMaxRetryCount()) && (retries >= GetMaxRetryCount())) {
-							ThreadWaiter._1rf(tunnelStates, port, 3);
+							ThreadWaiter.Put(tunnelStates, port, 3);
 							handled++;
 							OnError(RetryExceededErrorCode, ("Retry count for port:" + port.ToString()) + " has exceeded.");
 							continue;
@@ -407,7 +407,7 @@ namespace AeadCiphers {
 							CloseZombieSessions(port);
 						}
 					}
-					_06();
+					DoEvents();
 				}
 				// The backups are cleared only when every saved port has been handled in this
 				// pass. Otherwise the ports still in state 0 are tried again on the next idle
@@ -493,12 +493,12 @@ namespace AeadCiphers {
 					forwardingChannel = CreateForwardingChannel(tunnelChannel);
 					// An empty forwardingLocalHost leaves the local bind address at its default.
 					if (!BufferHelper._02A(forwardingLocalHost)) {
-						forwardingChannel._noF(forwardingLocalHost);
+						forwardingChannel.SetLocalHost(forwardingLocalHost);
 					}
 					forwardingChannel.ConnectToEndpoint(tunnelChannel.GetLocalHost(), tunnelChannel.GetLocalPort());
 					forwardingChannel.SetOpenState(true);
 				} catch (EngineException error) {
-					OnError(error._2kd(), ("Error when creating forwarding connection: " + EngineException._u0A(error)));
+					OnError(error._2kd(), ("Error when creating forwarding connection: " + EngineException.MessageOf(error)));
 					// If the local connection fails, the error is reported and the relay is closed,
 					// so the SSH channel is closed when the forwarding channels are processed.
 					if (forwardingChannel != null) {
@@ -542,19 +542,19 @@ namespace AeadCiphers {
 				}
 			}
 			if (component != null) {
-				component.FireSSHChannelReadyToSend(channel._W3f());
+				component.FireSSHChannelReadyToSend(channel.GetId());
 			}
 		}
 		protected internal override void NotifyChannelEvent(SshChannel channel, string requestType, DataEventArgs packet, bool[] accept) {
 			base.NotifyChannelEvent(channel, requestType, packet, accept);
 			if (component != null) {
-				component.FireSSHChannelRequest(channel._W3f(), requestType, packet._gOc(), accept);
+				component.FireSSHChannelRequest(channel.GetId(), requestType, packet.ToArray(), accept);
 			}
 		}
 		protected internal override void NotifyChannelNotice(SshChannel channel, string requestType, DataEventArgs packet) {
 			base.NotifyChannelNotice(channel, requestType, packet);
 			if (component != null) {
-				component.FireSSHChannelRequested(channel._W3f(), requestType, packet._gOc());
+				component.FireSSHChannelRequested(channel.GetId(), requestType, packet.ToArray());
 			}
 		}
 		protected internal override void OnChannelEof(SshChannel channel) {
@@ -569,7 +569,7 @@ namespace AeadCiphers {
 			}
 		}
 		protected internal override void NotifyChannelRequest(SshChannel channel, DataEventArgs packet) {
-			byte[] data = packet._W9e();
+			byte[] data = packet.ReadBlob();
 			if (ShouldForward((ReverseTunnelChannel) channel)) {
 				ForwardingChannel forwardingChannel = FindForwardingChannel(channel);
 				if (forwardingChannel != null) {
@@ -577,7 +577,7 @@ namespace AeadCiphers {
 				}
 			}
 			if (component != null) {
-				component.FireSSHChannelData(channel._W3f(), data, channel._6GC());
+				component.FireSSHChannelData(channel.GetId(), data, channel.WasLastReadMatched());
 			}
 		}
 		/// Specifies the capacity of the read buffer per forwarding channel.
@@ -653,19 +653,19 @@ namespace AeadCiphers {
 							// The local side is closed once the relay is marked closed or the SSH
 							// channel reports closed, but only after all queued outgoing data has
 							// been written.
-							if (!forwardingChannel.IsOpen() || forwardingChannel.GetChannel()._RIe()) {
+							if (!forwardingChannel.IsOpen() || forwardingChannel.GetChannel().IsClosed()) {
 								try {
-									if (forwardingChannel._0k() && forwardingChannel.HasNoPendingSend()) {
+									if (forwardingChannel.IsConnected() && forwardingChannel.HasNoPendingSend()) {
 										forwardingChannel._yvc();
 									}
 								} catch (System.Exception) {
 								}
 							}
-							if (!forwardingChannel._0k()) {
+							if (!forwardingChannel.IsConnected()) {
 								try {
 									// When the local side is closed, the SSH channel is closed
 									// only after all received data has been delivered.
-									if (!forwardingChannel.GetChannel()._RIe() && forwardingChannel.HasNoPendingReceive()) {
+									if (!forwardingChannel.GetChannel().IsClosed() && forwardingChannel.HasNoPendingReceive()) {
 										CloseChannelInternal(forwardingChannel.GetChannel());
 									}
 								} catch (System.Exception) {
@@ -673,7 +673,7 @@ namespace AeadCiphers {
 							}
 							// The entry is dropped only after both sides are closed, so no data
 							// left in a queue is discarded.
-							if (!forwardingChannel._0k() && forwardingChannel.GetChannel()._RIe()) {
+							if (!forwardingChannel.IsConnected() && forwardingChannel.GetChannel().IsClosed()) {
 								RemoveForwardingChannelAt(index);
 							}
 						}

@@ -332,7 +332,7 @@ namespace AeadCiphers
 			// closed is set before Reset, so loops polling IsClosed still see the close after the
 			// session reference is cleared.
 			closed = true;
-			ThreadWaiter._bfE(Handle);
+			ThreadWaiter.PulseAll(Handle);
 			Reset();
 		}
 
@@ -341,7 +341,7 @@ namespace AeadCiphers
 		/// </summary>
 		public override void OnData(DataEventArgs args)
 		{
-			byte[] data = args._W9e();
+			byte[] data = args.ReadBlob();
 			OnStdout(data);
 		}
 
@@ -350,12 +350,12 @@ namespace AeadCiphers
 		/// </summary>
 		public override void OnExtendedData(DataEventArgs args)
 		{
-			int dataType = args._5Ad();
+			int dataType = args.ReadInt32();
 			// Only type 1 is passed on as standard error; any other type raises error 304 and its
 			// data is dropped.
 			if (dataType == 1)
 			{
-				byte[] data = args._W9e();
+				byte[] data = args.ReadBlob();
 				OnStderr(data);
 			}
 			else
@@ -371,16 +371,16 @@ namespace AeadCiphers
 		{
 			if (request.Equals("exit-status"))
 			{
-				exitStatus = args._5Ad();
+				exitStatus = args.ReadInt32();
 			}
 			else if (request.Equals("exit-signal"))
 			{
 				// The first two values of exit-signal are skipped and the third is kept as text,
 				// with one more value read after it.
-				args._ePb();
-				args._WiB();
-				exitSignal = args._lDF("UTF-8");
-				args._ePb();
+				args.ReadString();
+				args.ReadBoolean();
+				exitSignal = args.ReadString("UTF-8");
+				args.ReadString();
 			}
 			else
 			{

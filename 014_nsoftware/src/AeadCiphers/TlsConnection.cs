@@ -60,10 +60,10 @@ namespace AeadCiphers
     }
 
     public void SetPendingSegment(byte[] buffer, int offset, int length) { 
-      SetPendingData(BufferHelper._7kB(buffer, offset, length));
+      SetPendingData(BufferHelper.Copy(buffer, offset, length));
     }
     public string GetEndpointName() {
-      return _BwA();
+      return GetLocalAddress();
     }
     public override void ResetState() {
       finishedCheck = _aUe() ? 16 : 0;

@@ -107,7 +107,7 @@ namespace AeadCiphers {
 
 		protected internal override int ParseContent(byte[] inputBuff, int pos) {
 			// Also stores the raw content bytes before the children are parsed.
-			this.content = BufferHelper._7kB(inputBuff, pos, this.contentLength);
+			this.content = BufferHelper.Copy(inputBuff, pos, this.contentLength);
 			return base.ParseContent(inputBuff, pos);
 		}
 

@@ -103,7 +103,7 @@ namespace FileTransfer
 				// tagSize.
 				parameters.tag = new byte[parameters.tagSize];
 				CcmProcessor.ProcessCcm(parameters, accumulator.GetBuffer(), 0, accumulator._6aD(), true);
-				return accumulator._u0();
+				return accumulator.ToArray();
 			}
 		}
 
@@ -150,7 +150,7 @@ namespace FileTransfer
                 // The accumulated total is passed as the length, so data buffered by earlier
                 // ProcessBlock calls is counted in the length.
                 CcmProcessor.ProcessCcm(parameters, accumulator.GetBuffer(), 0, accumulator._6aD(), false);
-                return accumulator._u0();
+                return accumulator.ToArray();
 			}
 		}
     }

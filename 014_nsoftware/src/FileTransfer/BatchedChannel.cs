@@ -147,7 +147,7 @@ namespace FileTransfer
                     {
                     lock (outgoing)
 			            {
-                        data = outgoing._u0();
+                        data = outgoing.ToArray();
                         }
                     }
 
@@ -222,7 +222,7 @@ namespace FileTransfer
                         {
                         lock (incoming)
 			                {
-                            chunk = incoming._u0();
+                            chunk = incoming.ToArray();
                             count = chunk.Length;
                             }
                         }

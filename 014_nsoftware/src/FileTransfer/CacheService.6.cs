@@ -29,7 +29,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
 
     public async System.Threading.Tasks.Task HandleAttributesRequestAsync(Packet packet)
     {
-        int handle = packet._5Ad();
+        int handle = packet.ReadInt32();
         string path = packet.ReadString("UTF-8");
         FileInfoRecord attributes = new FileInfoRecord(packet, listStyle);
         int[] results = new int[1];
@@ -47,7 +47,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
 
     public async System.Threading.Tasks.Task HandleOpenRequestAsync(Packet packet)
     {
-        int handle = packet._5Ad();
+        int handle = packet.ReadInt32();
         string path = packet.ReadString("UTF-8");
         string[] keys = new string[]
         { "" };
@@ -71,7 +71,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
 
     public async System.Threading.Tasks.Task HandleListRequestAsync(Packet packet)
     {
-        int session = packet._5Ad();
+        int session = packet.ReadInt32();
         string table = packet.ReadString();
         int[] status = new int[1];
         string[] names = new string[]
@@ -116,7 +116,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
 
     public async System.Threading.Tasks.Task HandleHandleRequestAsync(Packet packet)
     {
-        int session = packet._5Ad();
+        int session = packet.ReadInt32();
         string handleText = packet.ReadString();
         int[] status = new int[1];
         await SizeAsync(handleText, status, GetCancellationToken())

@@ -209,21 +209,21 @@ namespace FileTransfer {
         public override async Task CloseAsync() {
             // The open flag is set to true here, the same value SetOpen(true) gives.
             this.open = true;
-            CollectionHelper._bfE(this.UploadKey);
+            CollectionHelper.PulseAll(this.UploadKey);
             this.Reset();
         }
         
         public override async Task ProcessRequestAsync(Packet packet) {
-            byte[] payload = packet._W9e();
+            byte[] payload = packet.ReadBlob();
             await this.SendPayloadAsync(payload).ConfigureAwait(false);
         }
         
         public override async Task RecoverAsync(Packet packet) {
             // Only extended data type 1 is passed on as data. Any other type is reported to the
             // uploader with code 304 and its payload is not read.
-            int dataType = packet._5Ad();
+            int dataType = packet.ReadInt32();
             if ((dataType == 1)) {
-                byte[] data = packet._W9e();
+                byte[] data = packet.ReadBlob();
                 await this.SendDataAsync(data).ConfigureAwait(false);
             }
             else {
@@ -239,7 +239,7 @@ namespace FileTransfer {
         public override void ApplyOptions(string requestType, Packet packet, bool[] handled) {
             // An exit-status request carries a single integer that becomes the exit status.
             if (requestType.Equals("exit-status")) {
-                this.exitStatus = packet._5Ad();
+                this.exitStatus = packet.ReadInt32();
             }
             else if (requestType.Equals("exit-signal")) {
                 // Reads the exit-signal fields in order, since each read advances the packet. Only

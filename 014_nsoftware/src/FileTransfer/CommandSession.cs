@@ -110,7 +110,7 @@ namespace FileTransfer {
                   throw new SshException(305,"An I/O exception has occurred: " + SshException._NSE(ex));
                 }
                 // A failure to close the reader is ignored so the end-of-input step still runs.
-                try{stdInFile._ZwE();}catch(Exception){}
+                try{stdInFile.Close();}catch(Exception){}
                 stdInFile = null;
               }
               inputText = "";
@@ -120,7 +120,7 @@ namespace FileTransfer {
           }
         }catch(Exception ex){
           // The reader may be null here, and the resulting exception is swallowed.
-          try{stdInFile._ZwE();}catch(Exception){}
+          try{stdInFile.Close();}catch(Exception){}
           stdInFile = null;
           if(ex is SshException){Status = (SshException)ex;}else{Status = new SshException(ex);}
           await Uploader.OpenSessionAsync(SessionLabel, Status._Suc(), Status._zoA()).ConfigureAwait(false);
@@ -172,7 +172,7 @@ namespace FileTransfer {
         string message = (Status != null ? Status._zoA() : "");
         await Uploader.ResolveAddressAsync(SessionLabel,code,message,GetExitStatus2()).ConfigureAwait(false);
       }
-      CollectionHelper._bfE(UploadKey);
+      CollectionHelper.PulseAll(UploadKey);
       Reset();
     }
 }

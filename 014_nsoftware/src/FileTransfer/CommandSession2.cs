@@ -32,8 +32,8 @@ namespace FileTransfer {
         /// "CloseStdIn" blocks until the command exits and then returns an empty string.
         /// </summary>
         protected internal override async Task<string> ReadHostIdentityAsync(OptionReader e) {
-            if (e._CO("CommandHasExited")) { return EofReceived.ToString(); }
-            if (e._CO("CloseStdIn")) {
+            if (e.Is("CommandHasExited")) { return EofReceived.ToString(); }
+            if (e.Is("CloseStdIn")) {
                 try { await WaitForExitAsync().ConfigureAwait(false); }
                 finally { _ZDb(); }
                 return "";

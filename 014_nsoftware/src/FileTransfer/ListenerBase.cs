@@ -340,7 +340,7 @@ namespace FileTransfer {
                 }
                 catch (System.IO.IOException) { }
             }
-            CollectionHelper._bfE(stateLock);
+            CollectionHelper.PulseAll(stateLock);
             // With wait, this returns only after the accept loop has released the socket and
             // cleared ListenThread.
             if (wait == true) { // wait
@@ -399,7 +399,7 @@ namespace FileTransfer {
                         if (!Listening) {
                             listenSocket = null;
                             ListenThread = null;
-                            CollectionHelper._bfE(stateLock);
+                            CollectionHelper.PulseAll(stateLock);
                             return;
                         }
                     }
@@ -424,7 +424,7 @@ namespace FileTransfer {
             }
             lock (stateLock) {
                 listenSocket = null; // close the listener.
-                CollectionHelper._bfE(stateLock);
+                CollectionHelper.PulseAll(stateLock);
             }
             ListenThread = null;
         }

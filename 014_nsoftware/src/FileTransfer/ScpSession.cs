@@ -247,7 +247,7 @@ namespace FileTransfer {
 	
 		public async override System.Threading.Tasks.Task ProcessRequestAsync(Packet e)
 		{
-			byte[] data = e._W9e();
+			byte[] data = e.ReadBlob();
 			if (RetryCount == 1 && receivingData) {				//copy file data
 				System.IO.IOException writeError = null;
 				try {							//file output
@@ -395,7 +395,7 @@ namespace FileTransfer {
 						// caller-supplied stream is left for the caller.
 						if (createdOutput) {
 							try {
-								outputStream._ZwE();
+								outputStream.Close();
 							} catch (System.IO.IOException) {
 							}
 						}
@@ -412,7 +412,7 @@ namespace FileTransfer {
 			if (IsDisposed()) {					//cleanup
 				if (fileStream != null && Uploader != null && Uploader.IsReady()) {
 					try {
-						fileStream._ZwE();
+						fileStream.Close();
 					} catch (System.IO.IOException) {
 					}
 				}
@@ -712,7 +712,7 @@ namespace FileTransfer {
 				if (Attempts == 5) {					//cleanup
 					if (current.IsEnabled) {
 						try {
-							current.Channel._ZwE();
+							current.Channel.Close();
 						} catch (System.IO.IOException) {
 						}
 					}
@@ -1041,7 +1041,7 @@ namespace FileTransfer {
 			message.AppendByte(1);
 			message.AppendString(e);
 			message._N1D(RuntimeInfo.NewlineBytes);
-			await WriteAllAsync(message._u0()).ConfigureAwait(false); //send error response
+			await WriteAllAsync(message.ToArray()).ConfigureAwait(false); //send error response
 		}
 	
 		private string FormatTime(int seconds)

@@ -88,7 +88,7 @@ namespace FileTransfer
       {
         try
         {
-          downloadStream._ZwE();
+          downloadStream.Close();
         }
         catch(IOException)
         {
@@ -100,7 +100,7 @@ namespace FileTransfer
       {
         try
         {
-          targetStream._ZwE();
+          targetStream.Close();
         }
         catch(IOException)
         {
@@ -112,7 +112,7 @@ namespace FileTransfer
       {
         try
         {
-          uploadStream._ZwE();
+          uploadStream.Close();
         }
         catch(IOException)
         {
@@ -236,62 +236,62 @@ namespace FileTransfer
     }
     protected internal override async Task<string> ReadHostIdentityAsync(OptionReader option)
     {
-      if(option._CO("RecursiveMode") == true)
+      if(option.Is("RecursiveMode") == true)
       {
         if(option._L6c() == true)
         {
           return recursive.ToString();
         }
         
-        recursive = option._IUF();
+        recursive = option.GetBool();
         return "";
       }
-      else if(option._CO("DirectoryPermissions") == true)
+      else if(option.Is("DirectoryPermissions") == true)
       {
         if(option._L6c() == true)
         {
           return directoryPermissions;
         }
         
-        directoryPermissions = option._KWC();
+        directoryPermissions = option.GetValue();
         return "";
       }
-      else if(option._CO("IgnoreWarning") == true)
+      else if(option.Is("IgnoreWarning") == true)
       {
         if(option._L6c() == true)
         {
           return ignoreWarning.ToString();
         }
         
-        ignoreWarning = option._IUF();
+        ignoreWarning = option.GetBool();
         return "";
       }
-      else if(option._CO("ServerResponseWindow") == true)
+      else if(option.Is("ServerResponseWindow") == true)
       {
         if(option._L6c() == true)
         {
           return serverResponseWindow.ToString();
         }
         
-        serverResponseWindow = option._pT();
+        serverResponseWindow = option.GetInt();
         return "";
       }
-      else if((option._CO("LastModifiedTime") == true) && (option._L6c() == true))
+      else if((option.Is("LastModifiedTime") == true) && (option._L6c() == true))
       {
         return FormatTime(lastModifiedTime);
       }
-      else if((option._CO("LastAccessedTime") == true) && (option._L6c() == true))
+      else if((option.Is("LastAccessedTime") == true) && (option._L6c() == true))
       {
         return FormatTime(lastAccessedTime);
       }
-      else if(option._CO("PreserveFileTime") == true)
+      else if(option.Is("PreserveFileTime") == true)
       {
         if(option._L6c() == true)
         {
           return preserveFileTime.ToString();
         }
         
-        preserveFileTime = option._IUF();
+        preserveFileTime = option.GetBool();
         return "";
       }
       return await base.ReadHostIdentityAsync(option).ConfigureAwait(false)
@@ -315,7 +315,7 @@ namespace FileTransfer
           return;
         }
         
-        CollectionHelper._bfE(stateLock);
+        CollectionHelper.PulseAll(stateLock);
       }
       while(IsBusy())
       {
@@ -548,7 +548,7 @@ namespace FileTransfer
       {
         try
         {
-          stream._ZwE();
+          stream.Close();
         }
         catch(IOException)
         {
@@ -698,7 +698,7 @@ namespace FileTransfer
             {
               try
               {
-                uploadStream._ZwE();
+                uploadStream.Close();
               }
               catch(IOException)
               {
@@ -1022,7 +1022,7 @@ namespace FileTransfer
               {
                 try
                 {
-                  targetStream._ZwE();
+                  targetStream.Close();
                 }
                 catch(IOException)
                 {
@@ -1045,7 +1045,7 @@ namespace FileTransfer
         {
           try
           {
-            downloadStream._ZwE();
+            downloadStream.Close();
           }
           catch(IOException)
           {
@@ -1084,7 +1084,7 @@ namespace FileTransfer
       buffer.AppendByte(1);
       buffer.AppendString(message);
       buffer._N1D(LicenseChecker._RsB);
-      await WriteAllAsync(channel, buffer._u0()).ConfigureAwait(false);
+      await WriteAllAsync(channel, buffer.ToArray()).ConfigureAwait(false);
       return;
     }
     private async Task<string> ReadAckAsync()
@@ -1275,7 +1275,7 @@ namespace FileTransfer
     }
     protected internal override async Task InvokeWithResultAsync(SshChannel2 target, Packet packet, CancellationToken token)
     {
-      byte[] data = packet._W9e();
+      byte[] data = packet.ReadBlob();
       // While a file body is being received every incoming packet is file data; at all other times
       // packets are protocol replies and are queued in responseBuffer for ReadResponseAsync.
       if((currentAction == ActionDownload) && (receivingData == true))

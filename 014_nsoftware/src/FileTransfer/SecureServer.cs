@@ -235,63 +235,63 @@ internal partial class SecureServer : ListenerBase{
 	/// </summary>
 	protected internal override async Task<string> HandleRequestAsync(OptionReader request) {
 		string result = "";
-        if (request._CO("MaxConnections")) {
+        if (request.Is("MaxConnections")) {
             if (!request._L6c()) {
-        		this.SetMaxConnections(request._pT());
+        		this.SetMaxConnections(request.GetInt());
             }
             else {
             	result = this.GetMaxConnections().ToString();
             }
         }
-        else if (request._CO("MaxLineLength") || request._CO("DefaultMaxLineLength")) {
+        else if (request.Is("MaxLineLength") || request.Is("DefaultMaxLineLength")) {
             if (!request._L6c()) {
-        		this.SetMaxLineLength(request._pT());
+        		this.SetMaxLineLength(request.GetInt());
             }
             else {
             	result = this.MaxLineLength2().ToString();
             }
         }
-        else if (request._CO("PreferredDHGroupBits")) {
+        else if (request.Is("PreferredDHGroupBits")) {
             if (!request._L6c()) {
-        		this.preferredDHGroupBits = request._pT();
+        		this.preferredDHGroupBits = request.GetInt();
             }
             else {
             	result = this.preferredDHGroupBits.ToString();
             }
         }
-        else if (request._CO("SSLProvider")) {
+        else if (request.Is("SSLProvider")) {
             if (!request._L6c()) {
-        		this.SetSslProvider(request._KWC());
+        		this.SetSslProvider(request.GetValue());
             }
             else {
             	result = this.GetSslProvider() ?? "";
             }
         }
-        else if (request._CO("SSLCipherStrength")) {
+        else if (request.Is("SSLCipherStrength")) {
             if (!request._L6c()) {
-        		this.SetSslCipherStrength(request._pT());
+        		this.SetSslCipherStrength(request.GetInt());
             }
             else {
             	result = this.GetSslCipherStrength().ToString();
             }
         }
-        else if (request._CO("SSLEnabledProtocols")) {
+        else if (request.Is("SSLEnabledProtocols")) {
             if (!request._L6c()) {
-        		this.SetSslEnabledProtocols(request._pT());
+        		this.SetSslEnabledProtocols(request.GetInt());
             }
             else {
             	result = this.GetEnabledProtocols().ToString();
             }
         }
 
-        else if (request._CO("SSLEnabledCipherSuites") || request._CO("DefaultSSLEnabledCipherSuites")) {
+        else if (request.Is("SSLEnabledCipherSuites") || request.Is("DefaultSSLEnabledCipherSuites")) {
         	// When a connection id is given, the cipher-suite setting applies to that one
         	// connection. Without an id, it becomes the server default that is copied to new
         	// connections.
         	if (!StringHelper._7BE(request.GetIndex())) {
         		ClientConnection client = (ClientConnection)this.GetConnection(request.GetIndex());
 	            if (!request._L6c()) {
-	            	client.SetSslCipherSuites(request._KWC());
+	            	client.SetSslCipherSuites(request.GetValue());
 	            }
 	            else {
 	            	result = client.GetSslCipherSuites();
@@ -299,7 +299,7 @@ internal partial class SecureServer : ListenerBase{
         	}
             else {
 	            if (!request._L6c()) {
-	        		SetSslCipherSuites(request._5lc());
+	        		SetSslCipherSuites(request.GetValue());
 	            }
 	            else {
 	            	result = GetSslCipherSuites();
@@ -307,89 +307,89 @@ internal partial class SecureServer : ListenerBase{
 			}
         }
 
-        else if (request._CO("SSLSecurityFlags")) {
+        else if (request.Is("SSLSecurityFlags")) {
             if (!request._L6c()) {
-        		this.SetSslSecurityFlags(request._pT());
+        		this.SetSslSecurityFlags(request.GetInt());
             }
             else {
             	result = this.GetSslSecurityFlags().ToString();
             }
         }
 
-        else if (request._CO("SSLClientMode")) {
+        else if (request.Is("SSLClientMode")) {
             if (!request._L6c()) {
-        		SetSslClientMode(request._IUF());
+        		SetSslClientMode(request.GetBool());
             }
             else {
             	result = this.GetSslClientMode().ToString();
             }
         }
 
-        else if (request._CO("KeepAlive")) {
+        else if (request.Is("KeepAlive")) {
             if (!request._L6c()) {
-        		this.SetKeepAliveEnabled(request._IUF());
+        		this.SetKeepAliveEnabled(request.GetBool());
             }
             else {
             	result = this.GetKeepAliveEnabled().ToString();
             }
         }
 
-        else if (request._CO("Linger")) {
+        else if (request.Is("Linger")) {
             if (!request._L6c()) {
-        		this.SetLinger(request._IUF());
+        		this.SetLinger(request.GetBool());
             }
             else {
             	result = this.GetLinger().ToString();
             }
         }
 
-        else if (request._CO("DefaultConnectionTimeout")) {
+        else if (request.Is("DefaultConnectionTimeout")) {
             if (!request._L6c()) {
-        		this.SetConnectionTimeout(request._pT());
+        		this.SetConnectionTimeout(request.GetInt());
             }
             else {
             	result = this.GetConnectionTimeout().ToString();
             }
         }
 
-        else if (request._CO("AllowedClients")) {
+        else if (request.Is("AllowedClients")) {
             if (!request._L6c()) {
-        		this.SetAllowedClients(request._KWC());
+        		this.SetAllowedClients(request.GetValue());
             }
             else {
             	result = this.GetAllowedClients();
             }
         }
-        else if (request._CO("BlockedClients")) {
+        else if (request.Is("BlockedClients")) {
             if (!request._L6c()) {
-        		this.SetBlockedClients(request._KWC());
+        		this.SetBlockedClients(request.GetValue());
             }
             else {
             	result = this.GetBlockedClients();
             }
         }
-        else if (request._CO("DefaultIdleTimeout")) {
+        else if (request.Is("DefaultIdleTimeout")) {
             if (!request._L6c()) {
-        		this.SetDefaultIdleTimeout(request._pT());
+        		this.SetDefaultIdleTimeout(request.GetInt());
             }
             else {
             	result = this.GetDefaultIdleTimeout().ToString();
             }
         }
-        else if (request._CO("IdleTimeout")) {
+        else if (request.Is("IdleTimeout")) {
         	// IdleTimeout applies only to a single connection. Without a connection id the request
         	// is ignored and the result stays an empty string.
         	if (!StringHelper._7BE(request.GetIndex())) {
 	        	SshConnectionBase connection = this.GetConnection(request.GetIndex());
 	            if (!request._L6c()) {
-	        		connection.SetIdleTimeout(request._pT());
+	        		connection.SetIdleTimeout(request.GetInt());
 	            }
 	            else {
 	            	result = connection.GetIdleTimeout().ToString();
 	            }
         	}
         }
-        else if ((request._CO("SSLNegotiatedVersion") || request._CO("SSLNegotiatedCipherEncAlg") || request._CO("SSLNegotiatedCipher") || request._CO("SSLNegotiatedCipherSuite") || request._CO("SSLNegotiatedKeySize") || request._CO("SSLNegotiatedKeyExchange") || request._CO("SSLNegotiatedKeyExchangeSize")) && request._L6c()) {
+        else if ((request.Is("SSLNegotiatedVersion") || request.Is("SSLNegotiatedCipherEncAlg") || request.Is("SSLNegotiatedCipher") || request.Is("SSLNegotiatedCipherSuite") || request.Is("SSLNegotiatedKeySize") || request.Is("SSLNegotiatedKeyExchange") || request.Is("SSLNegotiatedKeyExchangeSize")) && request._L6c()) {
         	if (!StringHelper._7BE(request.GetIndex())) {
 	        	SshConnectionBase connection = this.GetConnection(request.GetIndex());
             	result = await connection.ConfigAsync(request.GetName()).ConfigureAwait(false);

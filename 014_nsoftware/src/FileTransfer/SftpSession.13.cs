@@ -80,7 +80,7 @@ namespace FileTransfer
 							// A successful open resets the retry counter, so the limit of 5
 							// applies only to consecutive failures.
 							session.RetryCount = 0;
-							session.Handle = packet._W9e();
+							session.Handle = packet.ReadBlob();
 						}
 
 						// The ack and the packet are removed in both outcomes so the next reply is

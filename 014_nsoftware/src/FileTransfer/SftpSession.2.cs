@@ -130,7 +130,7 @@ namespace FileTransfer {
 			Packet reply = PeekMessage();
 			DequeueMessage();
 			await SendWithLabelAsync(reply, 2, 0, requestId, "FXP initialization").ConfigureAwait(false);
-			status = reply._5Ad();
+			status = reply.ReadInt32();
 			// The agreed version is the lower of the requested level and the server's reply, so a
 			// server offering more than requested never raises it.
 			status = Math.Min(level, status);

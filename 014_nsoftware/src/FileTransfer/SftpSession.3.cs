@@ -170,7 +170,7 @@ namespace FileTransfer
                         await SendWithLabelAsync(openReply, 102, 0, openAck, "Open remote file").ConfigureAwait(false);
                         // The handle is taken from the open reply before it is dequeued, because
                         // phase 7 closes that handle.
-                        transfer.Handle = openReply._W9e();
+                        transfer.Handle = openReply.ReadBlob();
                         transfer.RemoveAck();
                         transfer.DequeuePacket();
                         transfer.Phase = 7;

@@ -125,7 +125,7 @@ namespace FileTransfer {
                             await this.SendWithLabelAsync(openReply, 102, 0, openAck, "Open remote file").ConfigureAwait(false);
                             // The returned handle is used by every later read and by the close
                             // request.
-                            context.Handle = openReply._W9e();
+                            context.Handle = openReply.ReadBlob();
                             context.RemoveAck();
                             context.DequeuePacket();
                             context.Phase = 5;
@@ -169,7 +169,7 @@ namespace FileTransfer {
                             bool[] eofFlags = null;
                             if (readReply.GetByteAt(0) == 103) {
                                 bool eof = false;
-                                int dataLength = readReply._5Ad();
+                                int dataLength = readReply.ReadInt32();
                                 Byte[] data = readReply.ReadRaw(dataLength);
                                 // When ElapsedTicks is positive it caps the total number of bytes
                                 // delivered. A reply that would cross the cap is trimmed to the

@@ -7,7 +7,7 @@ namespace FileTransfer {
 	internal partial class SftpSession : UploadSession {
 
 		private async Task NegotiateVersionAsync(Packet packet) {
-			int clientVersion = packet._5Ad();
+			int clientVersion = packet.ReadInt32();
 			// A zero or negative version from the client is treated as version 1, so the minimum
 			// below never drops under 1.
 			if (clientVersion <= 0) {
@@ -29,7 +29,7 @@ namespace FileTransfer {
 		}
 
 		private async Task ProcessPathRequestAsync(Packet packet) {
-			int requestId = packet._5Ad();
+			int requestId = packet.ReadInt32();
 			string path = packet.ReadString("UTF-8");
 			// Holds the handler's status; it stays 0 when there is no handler, and that 0 is still
 			// sent back so every request gets a reply.
@@ -41,7 +41,7 @@ namespace FileTransfer {
 		}
 
 		private async Task ProcessDirectoryPathRequestAsync(Packet packet) {
-			int requestId = packet._5Ad();
+			int requestId = packet.ReadInt32();
 			string path = packet.ReadString("UTF-8");
 			int[] results = new int[1];
 			if (this.fileItem != null) {
@@ -51,14 +51,14 @@ namespace FileTransfer {
 		}
 
 		private async Task ProcessRenameRequestAsync(Packet packet) {
-			int requestId = packet._5Ad();
+			int requestId = packet.ReadInt32();
 			string oldPath = packet.ReadString("UTF-8");
 			string newPath = packet.ReadString("UTF-8");
 			int flags = 0;
 			// The rename flags field is read only when the agreed version is above 4, because
 			// earlier versions send no flags after the two paths.
 			if (this.headerVersion > 4) {
-				flags = packet._5Ad();
+				flags = packet.ReadInt32();
 			}
 			int[] results = new int[1];
 			if (this.fileItem != null) {
@@ -68,7 +68,7 @@ namespace FileTransfer {
 		}
 
 		private async Task ProcessAttributesRequestAsync(Packet packet) {
-			int requestId = packet._5Ad();
+			int requestId = packet.ReadInt32();
 			string path = packet.ReadString("UTF-8");
 			// The first byte must be read before the attribute record is built, since the record
 			// parses the rest of the same packet.
@@ -100,7 +100,7 @@ namespace FileTransfer {
 						int ackId = transfer.PeekAck();
 						Packet reply = transfer.PeekPacket();
 						await this.SendWithLabelAsync(reply, 102, 0, ackId, "Open remote directory").ConfigureAwait(false);
-						this.payload = reply._W9e();
+						this.payload = reply.ReadBlob();
 						// The acknowledgement and the reply are removed only after the reply has
 						// been handled, so a failure leaves both in the queue.
 						transfer.RemoveAck();
@@ -143,7 +143,7 @@ namespace FileTransfer {
 						int ackId = transfer.PeekAck();
 						Packet reply = transfer.PeekPacket();
 						await this.SendWithLabelAsync(reply, 102, 0, ackId, "Open remote file").ConfigureAwait(false);
-						transfer.Iv = reply._W9e();
+						transfer.Iv = reply.ReadBlob();
 						transfer.RemoveAck();
 						transfer.DequeuePacket();
 						transfer.Phase = TypeEleven;

@@ -8,174 +8,174 @@ namespace FileTransfer {
         /// matches none of the branches falls through to ResolveBaseAsync.
         /// </summary>
         public async Task<string> ConfigAsync(OptionReader option) {
-            if (option._CO("FileTimeFormat")) {
+            if (option.Is("FileTimeFormat")) {
                 if (option._L6c())
                     return handleText;
-                handleText = option._KWC();
+                handleText = option.GetValue();
                 return "";
             }
-            if (option._CO("TransferMode")) {
+            if (option.Is("TransferMode")) {
                 if (option._L6c())
                     return GetTransferMode().ToString();
-                SetTransferMode(option._pT());
+                SetTransferMode(option.GetInt());
                 return "";
             }
             // The setting is stored inverted. Setting it to true disables notify, and reading it
             // back returns the negation of IsNotifyEnabled, so a value round-trips unchanged.
-            if (option._CO("DisableRealPath")) {
+            if (option.Is("DisableRealPath")) {
                 if (option._L6c())
                     return (!IsNotifyEnabled()).ToString();
-                SetNotifyEnabled(!option._IUF());
+                SetNotifyEnabled(!option.GetBool());
                 return "";
             }
-            if (option._CO("MaxFileData")) {
+            if (option.Is("MaxFileData")) {
                 if (option._L6c())
                     return GetBufferSize().ToString();
-                SetBufferSize(option._pT());
+                SetBufferSize(option.GetInt());
                 return "";
             }
-            if (option._CO("ProtocolVersion")) {
+            if (option.Is("ProtocolVersion")) {
                 if (option._L6c())
                     return protocolVersion.ToString();
-                protocolVersion = option._pT();
+                protocolVersion = option.GetInt();
                 return "";
             }
-            if (option._CO("IgnoreFileMaskCasing")) {
+            if (option.Is("IgnoreFileMaskCasing")) {
                 if (option._L6c())
                     return GetPreserveTimes().ToString();
-                SetPreserveTimes(option._IUF());
+                SetPreserveTimes(option.GetBool());
                 return "";
             }
-            if (option._CO("StartByte")) {
+            if (option.Is("StartByte")) {
                 if (option._L6c())
                     return GetBytesDone().ToString();
-                SetBytesDone(option._7V());
+                SetBytesDone(option.GetLong());
                 return "";
             }
-            if (option._CO("TransferredDataLimit")) {
+            if (option.Is("TransferredDataLimit")) {
                 if (option._L6c())
                     return GetBytesTotal().ToString();
-                SetBytesTotal(option._7V());
+                SetBytesTotal(option.GetLong());
                 return "";
             }
-            if (option._CO("ResetRemotePath")) {
+            if (option.Is("ResetRemotePath")) {
                 if (option._L6c())
                     return directorySeparator;
-                SetDirectorySeparator(option._KWC());
+                SetDirectorySeparator(option.GetValue());
                 return "";
             }
-            if (option._CO("LocalEOL")) {
+            if (option.Is("LocalEOL")) {
                 if (option._L6c())
                     return GetLocalPath() ?? "";
-                SetLocalPath(option._KWC());
+                SetLocalPath(option.GetValue());
                 return "";
             }
-            if (option._CO("ServerEOL")) {
+            if (option.Is("ServerEOL")) {
                 if (option._L6c())
                     return GetRemotePath() ?? "";
-                SetRemotePath(option._KWC());
+                SetRemotePath(option.GetValue());
                 return "";
             }
-            if (option._CO("RealTimeUpload")) {
+            if (option.Is("RealTimeUpload")) {
                 if (option._L6c())
                     return isCompressed.ToString();
-                isCompressed = option._IUF();
+                isCompressed = option.GetBool();
                 return "";
             }
-            if (option._CO("CheckInterrupt")) {
+            if (option.Is("CheckInterrupt")) {
                 if (option._L6c())
                     return isVersionNegotiated.ToString();
-                isVersionNegotiated = option._IUF();
+                isVersionNegotiated = option.GetBool();
                 return "";
             }
-            if (option._CO("RealTimeUploadAgeLimit")) {
+            if (option.Is("RealTimeUploadAgeLimit")) {
                 if (option._L6c())
                     return connectionCount.ToString();
-                connectionCount = option._pT();
+                connectionCount = option.GetInt();
                 return "";
             }
-            if (option._CO("IgnoreEntries")) {
+            if (option.Is("IgnoreEntries")) {
                 // Reading joins the stored list with commas. Writing splits the text on commas, so
                 // setting "a,b" and reading it back gives "a,b".
                 if (option._L6c())
                     return ByteArrayUtil._EWD(supportedExtensions, ",");
-                supportedExtensions = ByteArrayUtil._ryd(option._KWC(), ",", true, false);
+                supportedExtensions = ByteArrayUtil._ryd(option.GetValue(), ",", true, false);
                 return "";
             }
-            if (option._CO("SimultaneousTransferLimit")) {
+            if (option.Is("SimultaneousTransferLimit")) {
                 if (option._L6c())
                     return retryLimit.ToString();
-                retryLimit = option._pT();
+                retryLimit = option.GetInt();
                 return "";
             }
             // This one can only be read. An assignment to this name does not match here and falls
             // through to the later checks.
-            if (option._CO("NegotiatedProtocolVersion") && option._L6c())
+            if (option.Is("NegotiatedProtocolVersion") && option._L6c())
                 return RequestCounter.ToString();
-            if (option._CO("RealPathControlFlag")) {
+            if (option.Is("RealPathControlFlag")) {
                 if (option._L6c())
                     return waitSeconds.ToString();
-                waitSeconds = option._pT();
+                waitSeconds = option.GetInt();
                 return "";
             }
-            if (option._CO("AllowBackslashInName")) {
+            if (option.Is("AllowBackslashInName")) {
                 if (option._L6c())
                     return isWriteEnabled.ToString();
-                isWriteEnabled = option._IUF();
+                isWriteEnabled = option.GetBool();
                 return "";
             }
             // This name is acted on only when assigned. The assigned text is passed to
             // ReadTextAsync, and its result is returned in place of an empty string.
-            if (option._CO("ReadLink") && !option._L6c())
-                return await ReadTextAsync(option._KWC()).ConfigureAwait(false);
-            if (option._CO("SendSFTPPacket") && !option._L6c())
-                return await ResolvePathAsync(option._KWC()).ConfigureAwait(false);
-            if (option._CO("AsyncTransfer")) {
+            if (option.Is("ReadLink") && !option._L6c())
+                return await ReadTextAsync(option.GetValue()).ConfigureAwait(false);
+            if (option.Is("SendSFTPPacket") && !option._L6c())
+                return await ResolvePathAsync(option.GetValue()).ConfigureAwait(false);
+            if (option.Is("AsyncTransfer")) {
                 if (option._L6c())
                     return useUtf8.ToString();
-                useUtf8 = option._IUF();
+                useUtf8 = option.GetBool();
                 return "";
             }
-            if (option._CO("PreserveFileTime")) {
+            if (option.Is("PreserveFileTime")) {
                 if (option._L6c())
                     return isReadingAhead.ToString();
-                isReadingAhead = option._IUF();
+                isReadingAhead = option.GetBool();
                 return "";
             }
-            if (option._CO("MaxOutstandingPackets")) {
+            if (option.Is("MaxOutstandingPackets")) {
                 if (option._L6c())
                     return maxOutstanding.ToString();
-                maxOutstanding = option._pT();
+                maxOutstanding = option.GetInt();
                 return "";
             }
-            if (option._CO("FileMaskDelimiter")) {
+            if (option.Is("FileMaskDelimiter")) {
                 if (option._L6c())
                     return lastCommand;
-                lastCommand = option._5lc();
+                lastCommand = option.GetValue();
                 return "";
             }
-            if (option._CO("ExcludeFileMask")) {
+            if (option.Is("ExcludeFileMask")) {
                 if (option._L6c())
                     return pendingCommand;
-                pendingCommand = option._5lc();
+                pendingCommand = option.GetValue();
                 return "";
             }
             // Reading this name issues status request 15 and always returns "True", whatever that
             // request reports.
-            if (option._CO("CheckFileHash") && option._L6c()) {
+            if (option.Is("CheckFileHash") && option._L6c()) {
                 await ReadStatusAsync(15).ConfigureAwait(false);
                 return "True";
             }
             // These values are filled only by the GetSpaceInfo query. They read as whatever was
             // last stored until that query is made.
-            if (option._CO("FreeSpace") && option._L6c())
+            if (option.Is("FreeSpace") && option._L6c())
                 return writeOffset.ToString();
-            if (option._CO("TotalSpace") && option._L6c())
+            if (option.Is("TotalSpace") && option._L6c())
                 return lastOffset.ToString();
             // The space query takes one of two paths depending on isRemoteMode. The remote path
             // updates length, writeOffset and lastOffset from entry. The other path issues status
             // request 16 and does not touch those fields here.
-            if (option._CO("GetSpaceInfo") && option._L6c()) {
+            if (option.Is("GetSpaceInfo") && option._L6c()) {
                 if (isRemoteMode) {
                     await entry.BeginQueryFileSystemAsync(false).ConfigureAwait(false);
                     length = entry.GetBytesSent();
@@ -186,72 +186,72 @@ namespace FileTransfer {
                 }
                 return "";
             }
-            if (option._CO("GetSymLinkAttrs")) {
+            if (option.Is("GetSymLinkAttrs")) {
                 if (option._L6c())
                     return isDirty.ToString();
                 // If the flag is assigned its current value, the method returns early and
                 // cachedInfo is kept. Only a real change clears the cache.
-                if (isDirty == option._IUF())
+                if (isDirty == option.GetBool())
                     return "";
-                isDirty = option._IUF();
+                isDirty = option.GetBool();
                 cachedInfo = null;
                 return "";
             }
-            if (option._CO("NormalizeRemotePath")) {
+            if (option.Is("NormalizeRemotePath")) {
                 if (option._L6c())
                     return directoryMode.ToString();
-                directoryMode = option._IUF();
+                directoryMode = option.GetBool();
                 return "";
             }
             // Every attribute query reports a placeholder when no attributes are held. Text fields
             // give an empty string and numeric fields give "-1", so callers must treat both as "no
             // data".
-            if (option._CO("AttrAccessTime") && option._L6c())
+            if (option.Is("AttrAccessTime") && option._L6c())
                 return defaultAttributes == null ? "" : FormatTimestamp(defaultAttributes.AccessTime);
-            if (option._CO("AttrCreationTime") && option._L6c())
+            if (option.Is("AttrCreationTime") && option._L6c())
                 return defaultAttributes == null ? "" : FormatTimestamp(defaultAttributes.ChangeTime);
-            if (option._CO("AttrFileType") && option._L6c())
+            if (option.Is("AttrFileType") && option._L6c())
                 return defaultAttributes != null ? defaultAttributes.Revision.ToString() : "-1";
-            if (option._CO("AttrGroupId") && option._L6c())
+            if (option.Is("AttrGroupId") && option._L6c())
                 return defaultAttributes == null ? "" : defaultAttributes.GroupName;
-            if (option._CO("AttrLinkCount") && option._L6c())
+            if (option.Is("AttrLinkCount") && option._L6c())
                 return defaultAttributes != null ? defaultAttributes.ExtraFlags.ToString() : "-1";
-            if (option._CO("AttrOwnerId") && option._L6c())
+            if (option.Is("AttrOwnerId") && option._L6c())
                 return defaultAttributes == null ? "" : defaultAttributes.OwnerName;
-            if (option._CO("AttrPermission") && option._L6c())
+            if (option.Is("AttrPermission") && option._L6c())
                 return defaultAttributes != null ? defaultAttributes.Mode.ToString() : "-1";
             // Two names share the same backing field, so setting either one changes what both
             // return.
-            if (option._CO("SftpServerExec") || option._CO("ExecFallbackCommand")) {
+            if (option.Is("SftpServerExec") || option.Is("ExecFallbackCommand")) {
                 if (option._L6c())
                     return sftpServerLookupScript;
-                sftpServerLookupScript = option._KWC();
+                sftpServerLookupScript = option.GetValue();
                 return "";
             }
-            if (option._CO("UseFxpStat")) {
+            if (option.Is("UseFxpStat")) {
                 if (option._L6c())
                     return isChecksumEnabled.ToString();
-                isChecksumEnabled = option._IUF();
+                isChecksumEnabled = option.GetBool();
                 return "";
             }
-            if (option._CO("UseServerFileTime")) {
+            if (option.Is("UseServerFileTime")) {
                 if (option._L6c())
                     return isRetrying.ToString();
-                isRetrying = option._IUF();
+                isRetrying = option.GetBool();
                 return "";
             }
             // Reading this name downloads using entry's current values and returns the bytes
             // converted by ByteArrayUtil._teC.
-            if (option._CO("OpenFile") && option._L6c())
+            if (option.Is("OpenFile") && option._L6c())
                 return ByteArrayUtil._OiC(await DownloadAsync(entry.GetBasePath(), entry.GetTargetName(), true).ConfigureAwait(false));
-            if (option._CO("CloseFile") && !option._L6c()) {
+            if (option.Is("CloseFile") && !option._L6c()) {
                 // The assigned value is converted to bytes and appended before returning. The name
                 // alone does not describe the data that is sent.
-                await AppendAsync(ByteArrayUtil._wdb(option._5lc())).ConfigureAwait(false);
+                await AppendAsync(ByteArrayUtil._wdb(option.GetValue())).ConfigureAwait(false);
                 return "";
             }
-            if (option._CO("SendFileData") && !option._L6c()) {
-                byte[] data = ByteArrayUtil._wdb(option._5lc());
+            if (option.Is("SendFileData") && !option._L6c()) {
+                byte[] data = ByteArrayUtil._wdb(option.GetValue());
                 // The data is written at offset bytesDone with its full length. bytesDone is not
                 // advanced here, so repeated sends use the same offset until it is changed
                 // elsewhere.
@@ -260,22 +260,22 @@ namespace FileTransfer {
             }
             // Two names map to isRemoteMode. This flag selects the entry-based path in
             // GetSpaceInfo and RemoveDirectoryAsync.
-            if (option._CO("UseSFTPChannel") || option._CO("EnableDirectUpload")) {
+            if (option.Is("UseSFTPChannel") || option.Is("EnableDirectUpload")) {
                 if (option._L6c())
                     return isRemoteMode.ToString();
-                isRemoteMode = option._IUF();
+                isRemoteMode = option.GetBool();
                 return "";
             }
-            if (option._CO("IgnoreMkdirPathErrors")) {
+            if (option.Is("IgnoreMkdirPathErrors")) {
                 if (option._L6c())
                     return isSeekable.ToString();
-                isSeekable = option._IUF();
+                isSeekable = option.GetBool();
                 return "";
             }
-            if (option._CO("ForceMakeDirectory")) {
+            if (option.Is("ForceMakeDirectory")) {
                 if (option._L6c())
                     return isReadable.ToString();
-                isReadable = option._IUF();
+                isReadable = option.GetBool();
                 return "";
             }
             // Names not handled above are passed to the base resolver with the reader left

@@ -538,7 +538,7 @@ namespace FileTransfer
                     // Rebuilds length-prefixed packets from an arbitrary split of the byte stream:
                     // each pass consumes as much of the available payload as the current phase can
                     // take, so one buffer may finish several packets or only part of one.
-                    for (int availablePayload = Buffer._5Ad(); availablePayload > 0; availablePayload -= num)
+                    for (int availablePayload = Buffer.ReadInt32(); availablePayload > 0; availablePayload -= num)
                     {
                         // Phase 0 (retryCount == 0) collects the four length bytes; phase 1
                         // collects the body. The counters persist on the session, so a prefix or
@@ -549,13 +549,13 @@ namespace FileTransfer
                             // with readCursor at 3 and 100 bytes available, just 1 byte is copied
                             // here and the remaining 99 go to the body on the next pass.
                             num = Math.Min(availablePayload, 4 - obj.readCursor);
-                            Buffer._ObE(obj.lengthBuffer, obj.readCursor, num);
+                            Buffer.ReadBytes(obj.lengthBuffer, obj.readCursor, num);
                             obj.readCursor += num;
                             if (obj.readCursor >= 4)
                             {
                                 // The length is decoded only once all four prefix bytes are
                                 // present, since a partial prefix would give a wrong size.
-                                obj.bufferEnd = StringHelper._ZGd(obj.lengthBuffer, 0);
+                                obj.bufferEnd = StringHelper.ReadInt32(obj.lengthBuffer, 0);
                                 // Zero, negative and anything above 10485760 bytes (10 MiB) are
                                 // rejected before any allocation, so a corrupt or hostile prefix
                                 // cannot force a huge buffer; the exception fails the whole
@@ -577,7 +577,7 @@ namespace FileTransfer
                             // Copies at most the bytes still owed to this packet, so bytes of the
                             // next packet's prefix in the same buffer are left for the next pass.
                             num = Math.Min(availablePayload, obj.bufferEnd - obj.pendingBytes);
-                            Buffer._ObE(obj.sendBuffer, obj.pendingBytes, num);
+                            Buffer.ReadBytes(obj.sendBuffer, obj.pendingBytes, num);
                             obj.pendingBytes += num;
                             if (obj.pendingBytes == obj.bufferEnd)
                             {
@@ -597,7 +597,7 @@ namespace FileTransfer
                                 // returning the loop to prefix collection for the next packet.
                                 obj.readCursor = 0;
                                 obj.retryCount = 0;
-                                CollectionHelper._bfE(obj.stateLock);
+                                CollectionHelper.PulseAll(obj.stateLock);
                             }
                         }
                     }

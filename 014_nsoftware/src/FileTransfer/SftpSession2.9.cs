@@ -18,7 +18,7 @@ namespace FileTransfer {
             request.WriteString(path,GetCharset());
             Packet reply=await ReadBlockAsync(request,102,0,"Open remote directory").ConfigureAwait(false);
             // The value read from the reply is stored in emptyBytes.
-            emptyBytes=reply._W9e();
+            emptyBytes=reply.ReadBlob();
         }
 
         private async Task<byte[]> OpenFileAsync(string directoryPath,string fileName,bool isText) {
@@ -28,7 +28,7 @@ namespace FileTransfer {
             // Text mode opens with 4 and binary with 3. The offset is always zero here.
             Packet request=FileHelpers.CreateOpenRequest(directoryPath,fileName,isText ? 4 : 3,0L,RequestCounter,transferMode,isTracing,isWriteEnabled,LicenseChecker._5hC,GetCharset());
             Packet reply=await ReadBlockAsync(request,102,0,"Open remote file").ConfigureAwait(false);
-            return reply._W9e();
+            return reply.ReadBlob();
         }
 
         private async Task<TransferRequest> CreateEntryAsync(string remoteFileName,long offset) {
@@ -52,7 +52,7 @@ namespace FileTransfer {
             }
             Packet request=FileHelpers.CreateOpenRequest(directorySeparator,remoteFileName,connectionState,offset,RequestCounter,transferMode,isTracing,isWriteEnabled,LicenseChecker._5hC,GetCharset());
             Packet reply=await ReadBlockAsync(request,102,0,"Open remote file").ConfigureAwait(false);
-            TransferRequest transfer=new TransferRequest(remoteFileName,reply._W9e());
+            TransferRequest transfer=new TransferRequest(remoteFileName,reply.ReadBlob());
             // In state 5, when the remote file already exists, the transfer starts at its current
             // size. For example, a 4096-byte file starts at byte 4096. Otherwise the caller's
             // offset is used.
@@ -101,7 +101,7 @@ namespace FileTransfer {
                             // so the original SshException is the one rethrown.
                             if (!(localStream==null)) {
                                 try {
-                                    localStream._ZwE();
+                                    localStream.Close();
                                 }
                                 catch ( IOException) {
                                 }
@@ -135,7 +135,7 @@ namespace FileTransfer {
                 string message="Cannot resolve symbol link \"" + linkPath + "\": link target does not exist.";
                 throw new SshException(1106,message);
             }
-            reply._5Ad();
+            reply.ReadInt32();
             linkPath=reply.ReadString(GetCharset());
             return linkPath;
         }

@@ -205,13 +205,13 @@ namespace FileTransfer
 			// behind.
 			if (controlStream != null) {
 				try {
-					controlStream._ZwE();
+					controlStream.Close();
 				} catch (System.IO.IOException) { }
 				controlStream = null;
 			}
 			if (dataStream != null) {
 				try {
-					dataStream._ZwE();
+					dataStream.Close();
 				} catch (System.IO.IOException) { }
 				dataStream = null;
 			}
@@ -834,20 +834,20 @@ namespace FileTransfer
 			switch (packet.GetByteAt(offset)) {
 				case 0x5:
 					reader._V2D();
-					reader._5Ad();
-					handle = reader._W9e();
-					position = reader._udb();
+					reader.ReadInt32();
+					handle = reader.ReadBlob();
+					position = reader.ReadInt64();
 					// The length is an unsigned 32-bit field. Masking with 0xffffffff keeps values
 					// at or above 2^31 from showing as negative.
-					dataLength = reader._5Ad() & 0xffffffffL;
+					dataLength = reader.ReadInt32() & 0xffffffffL;
 					text._ruc(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._OiC(handle) + ")");
 					break;
 				case 0x6:
 					reader._V2D();
-					reader._5Ad();
-					handle = reader._W9e();
-					position = reader._udb();
-					dataLength = reader._5Ad() & 0xffffffffL;
+					reader.ReadInt32();
+					handle = reader.ReadBlob();
+					position = reader.ReadInt64();
+					dataLength = reader.ReadInt32() & 0xffffffffL;
 					text._ruc(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._OiC(handle) + ")");
 					// WRITE and DATA packets carry file contents, so the hex dump is suppressed
 					// unless includeData is set, even when includeDump was requested.
@@ -858,18 +858,18 @@ namespace FileTransfer
 					break;
 				case 0x11:
 					reader._V2D();
-					reader._5Ad();
+					reader.ReadInt32();
 					text._ruc(" (Path=" + reader.ReadString("UTF-8") + ")");
 					break;
 				case 0x7:
 					reader._V2D();
-					reader._5Ad();
+					reader.ReadInt32();
 					text._ruc(" (Path=" + reader.ReadString("UTF-8") + ")");
 					break;
 				case 0x67:
 					reader._V2D();
-					reader._5Ad();
-					text._ruc(" (Len=" + reader._5Ad().ToString() + ")");
+					reader.ReadInt32();
+					text._ruc(" (Len=" + reader.ReadInt32().ToString() + ")");
 					if (includeData == false) {
 						includeDump = false;
 					}
@@ -877,19 +877,19 @@ namespace FileTransfer
 					break;
 				case 0x66:
 					reader._V2D();
-					reader._5Ad();
-					handle = reader._W9e();
+					reader.ReadInt32();
+					handle = reader.ReadBlob();
 					text._ruc(" (Handle=" + ByteArrayUtil._OiC(handle) + ")");
 					break;
 				case 0x3:
 					reader._V2D();
-					reader._5Ad();
+					reader.ReadInt32();
 					text._ruc(" (Path=" + reader.ReadString("UTF-8") + ")");
 					break;
 				case 0x4:
 					reader._V2D();
-					reader._5Ad();
-					handle = reader._W9e();
+					reader.ReadInt32();
+					handle = reader.ReadBlob();
 					text._ruc(" (Handle=" + ByteArrayUtil._OiC(handle) + ")");
 					break;
 			}
@@ -898,7 +898,7 @@ namespace FileTransfer
 				dump.Append(_Uqb);
 				// Dumps only the bytes from the offset to the end, so outgoing dumps leave out the
 				// length prefix.
-				dump.AppendHexDump(packet._gMC(offset, packet.GetLength() - offset));
+				dump.AppendHexDump(packet.GetRange(offset, packet.GetLength() - offset));
 				text._ruc(dump._8md());
 			}
 			return text._SHC();

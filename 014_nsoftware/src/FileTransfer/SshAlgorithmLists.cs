@@ -596,7 +596,7 @@ namespace FileTransfer
         /// </summary>
         public static string NegotiateGssapiMechanism(Packet ids, int AuthList)
         {
-            int count = ids._5Ad();
+            int count = ids.ReadInt32();
             if (AuthList == 0)
             {
                 AuthList = 0xff;
@@ -605,7 +605,7 @@ namespace FileTransfer
             // error below.
             for (int i = 0; i < count; i++)
             {
-                AsnWriter reader = new AsnWriter(ids._W9e());
+                AsnWriter reader = new AsnWriter(ids.ReadBlob());
                 string oid = reader.GetMechanismOid();
                 if ((AuthList & 1) != 0 && oid.Equals(KerberosOid))
                 {

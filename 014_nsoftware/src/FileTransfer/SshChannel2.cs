@@ -54,7 +54,7 @@ namespace FileTransfer
                     }
                     else
                     {
-                        data = sendBuffer._u0();
+                        data = sendBuffer.ToArray();
                         sendBuffer.Clear();
                     }
                     packet._NaE();
@@ -115,7 +115,7 @@ namespace FileTransfer
                     }
                     else
                     {
-                        chunk = sendBuffer._u0();
+                        chunk = sendBuffer.ToArray();
                         sendBuffer.Clear();
                     }
                 }

@@ -141,17 +141,17 @@ Reset();
 // Each setting name either returns the current value as text (when _Qdd is true) or stores the new
 // value and returns "". Names joined by || are aliases for the same setting. Names not matched
 // here go to the base class.
-if (request._CO("ServerSSHVersion") || request._CO("ServerSSHVersionString"))
+if (request.Is("ServerSSHVersion") || request.Is("ServerSSHVersionString"))
 {
 if (request._L6c())
 {
 return GetServerSSHVersion();
 }
-SetServerSSHVersion(request._KWC());
+SetServerSSHVersion(request.GetValue());
 return "";
 }
 // Read-only setting. A write falls through to the base handler.
-if ((request._CO("ClientSSHVersion") || request._CO("ClientSSHVersionString")) && request._L6c())
+if ((request.Is("ClientSSHVersion") || request.Is("ClientSSHVersionString")) && request._L6c())
 {
 SshSession2 session = (SshSession2)(object)GetConnection(request.GetIndex());
 if (session == null)
@@ -160,122 +160,122 @@ return "";
 }
 return session.GetServiceName();
 }
-if (request._CO("ShutdownChannelOutputOnEOF") || request._CO("ShutdownChannelOnEOF"))
+if (request.Is("ShutdownChannelOutputOnEOF") || request.Is("ShutdownChannelOnEOF"))
 {
 if (request._L6c())
 {
 return shutdownChannelOnEof.ToString();
 }
-shutdownChannelOnEof = request._IUF();
+shutdownChannelOnEof = request.GetBool();
 return "";
 }
-if (request._CO("SSHEncryptionAlgorithms"))
+if (request.Is("SSHEncryptionAlgorithms"))
 {
 if (request._L6c())
 {
 return GetEncryptionAlgorithmsString();
 }
-SetEncryptionAlgorithmsText(request._KWC());
+SetEncryptionAlgorithmsText(request.GetValue());
 return "";
 }
-if (request._CO("SSHMacAlgorithms"))
+if (request.Is("SSHMacAlgorithms"))
 {
 if (request._L6c())
 {
 return GetMacAlgorithmsString();
 }
-SetMacAlgorithmsText(request._KWC());
+SetMacAlgorithmsText(request.GetValue());
 return "";
 }
-if (request._CO("SSHCompressionAlgorithms"))
+if (request.Is("SSHCompressionAlgorithms"))
 {
 if (request._L6c())
 {
 return GetCompressionAlgorithmsString();
 }
-SetCompressionAlgorithmsText(request._KWC());
+SetCompressionAlgorithmsText(request.GetValue());
 return "";
 }
-if (request._CO("SSHKeyExchangeAlgorithms"))
+if (request.Is("SSHKeyExchangeAlgorithms"))
 {
 if (request._L6c())
 {
 return GetKeyExchangeAlgorithmsString();
 }
-SetKeyExchangeAlgorithmsText(request._KWC());
+SetKeyExchangeAlgorithmsText(request.GetValue());
 return "";
 }
-if (request._CO("SSHPublicKeyAlgorithms"))
+if (request.Is("SSHPublicKeyAlgorithms"))
 {
 if (request._L6c())
 {
 return GetPublicKeyAlgorithmsString();
 }
-SetPublicKeyAlgorithmsText(request._KWC());
+SetPublicKeyAlgorithmsText(request.GetValue());
 return "";
 }
-if (request._CO("GSSAPIMechanisms"))
+if (request.Is("GSSAPIMechanisms"))
 {
 if (request._L6c())
 {
 return GetGSSAPIMechanisms().ToString();
 }
-SetGSSAPIMechanisms(request._pT());
+SetGSSAPIMechanisms(request.GetInt());
 return "";
 }
-if (request._CO("KerberosSPN"))
+if (request.Is("KerberosSPN"))
 {
 if (request._L6c())
 {
 return GetKerberosSpn();
 }
-SetKerberosSpn(request._KWC());
+SetKerberosSpn(request.GetValue());
 return "";
 }
-if (request._CO("KerberosRealm"))
+if (request.Is("KerberosRealm"))
 {
 if (request._L6c())
 {
 return kerberosRealm;
 }
-kerberosRealm = request._5lc();
+kerberosRealm = request.GetValue();
 return "";
 }
-if (request._CO("KerberosUser"))
+if (request.Is("KerberosUser"))
 {
 if (request._L6c())
 {
 return kerberosUser;
 }
-kerberosUser = request._5lc();
+kerberosUser = request.GetValue();
 return "";
 }
-if (request._CO("KerberosPassword"))
+if (request.Is("KerberosPassword"))
 {
 if (request._L6c())
 {
 return kerberosPassword;
 }
-kerberosPassword = request._5lc();
+kerberosPassword = request.GetValue();
 return "";
 }
-if (request._CO("LogDebug"))
+if (request.Is("LogDebug"))
 {
 if (request._L6c())
 {
 return logDebug.ToString();
 }
-logDebug = request._IUF();
+logDebug = request.GetBool();
 return "";
 }
-if (request._CO("LogSSHPackets"))
+if (request.Is("LogSSHPackets"))
 {
 if (request._L6c())
 {
 // Packet logging counts as on whenever the log level is above 1.
 return (logLevel > 1).ToString();
 }
-if (request._IUF())
+if (request.GetBool())
 {
 logLevel = 3;
 return "";
@@ -285,13 +285,13 @@ return "";
 logLevel = logLevel < 1 ? logLevel : 1;
 return "";
 }
-if (request._CO("LogSSHPacketsBytes"))
+if (request.Is("LogSSHPacketsBytes"))
 {
 if (request._L6c())
 {
 return (logLevel > 2).ToString();
 }
-if (request._IUF())
+if (request.GetBool())
 {
 logLevel = 3;
 return "";
@@ -301,25 +301,25 @@ return "";
 logLevel = logLevel < 2 ? logLevel : 2;
 return "";
 }
-if (request._CO("KeyRenegotiationThreshold"))
+if (request.Is("KeyRenegotiationThreshold"))
 {
 if (request._L6c())
 {
 return GetKeyRenegotiationThreshold().ToString();
 }
-SetKeyRenegotiationThreshold(request._7V());
+SetKeyRenegotiationThreshold(request.GetLong());
 return "";
 }
-if (request._CO("MaxAuthAttempts"))
+if (request.Is("MaxAuthAttempts"))
 {
 if (request._L6c())
 {
 return maxAuthAttempts.ToString();
 }
-maxAuthAttempts = request._pT();
+maxAuthAttempts = request.GetInt();
 return "";
 }
-if (request._CO("UserAuthBanner"))
+if (request.Is("UserAuthBanner"))
 {
 SshSession2 session = (SshSession2)(object)GetConnection(request.GetIndex());
 if (session == null)
@@ -330,10 +330,10 @@ if (request._L6c())
 {
 return session.GetInstructionText();
 }
-session.SetInstructionText(request._KWC());
+session.SetInstructionText(request.GetValue());
 return "";
 }
-if (request._CO("KeyboardInteractivePrompts"))
+if (request.Is("KeyboardInteractivePrompts"))
 {
 SshSession2 session = (SshSession2)(object)GetConnection(request.GetIndex());
 if (session == null)
@@ -344,84 +344,84 @@ if (request._L6c())
 {
 return session.SerializePrompts();
 }
-session.ParsePrompts(request._KWC());
+session.ParsePrompts(request.GetValue());
 return "";
 }
 // AcceptData is handled here only when a channel id is given. GetChannel throws error 1021 for an
 // unknown id.
-if (request._CO("AcceptData") && !StringHelper._7BE(request.GetIndex()))
+if (request.Is("AcceptData") && !StringHelper._7BE(request.GetIndex()))
 {
 if (request._L6c())
 {
 return GetChannel(request.GetIndex()).IsActive().ToString();
 }
-await GetChannel(request.GetIndex()).SetActiveStateAsync(request._IUF()).ConfigureAwait(false);
+await GetChannel(request.GetIndex()).SetActiveStateAsync(request.GetBool()).ConfigureAwait(false);
 return "";
 }
-if (request._CO("Utf8Auth"))
+if (request.Is("Utf8Auth"))
 {
 if (request._L6c())
 {
 return utf8Auth.ToString();
 }
-utf8Auth = request._IUF();
+utf8Auth = request.GetBool();
 return "";
 }
-if (request._CO("SSHKeepAliveInterval"))
+if (request.Is("SSHKeepAliveInterval"))
 {
 if (request._L6c())
 {
 return keepAliveInterval.ToString();
 }
-SetSSHKeepAliveInterval(request._pT());
+SetSSHKeepAliveInterval(request.GetInt());
 return "";
 }
-if (request._CO("SSHKeepAliveCountMax"))
+if (request.Is("SSHKeepAliveCountMax"))
 {
 if (request._L6c())
 {
 return keepAliveCountMax.ToString();
 }
-keepAliveCountMax = request._pT();
+keepAliveCountMax = request.GetInt();
 return "";
 }
-if (request._CO("LogLevel"))
+if (request.Is("LogLevel"))
 {
 if (request._L6c())
 {
 return logLevel.ToString();
 }
-logLevel = request._pT();
+logLevel = request.GetInt();
 return "";
 }
-if (request._CO("SSHVersionPattern"))
+if (request.Is("SSHVersionPattern"))
 {
 if (request._L6c())
 {
 return sshVersionPattern;
 }
-sshVersionPattern = request._5lc();
+sshVersionPattern = request.GetValue();
 return "";
 }
-if (request._CO("SSHPubKeyAuthSigAlgorithms"))
+if (request.Is("SSHPubKeyAuthSigAlgorithms"))
 {
 if (request._L6c())
 {
 return GetPubKeyAuthSigAlgorithmsString();
 }
-SetPubKeyAuthSigAlgorithmsText(request._KWC());
+SetPubKeyAuthSigAlgorithmsText(request.GetValue());
 return "";
 }
-if (request._CO("SendExtInfoCReply"))
+if (request.Is("SendExtInfoCReply"))
 {
 if (request._L6c())
 {
 return sendExtInfoCReply.ToString();
 }
-sendExtInfoCReply = request._IUF();
+sendExtInfoCReply = request.GetBool();
 return "";
 }
-if (request._CO("AltSSHCertCount"))
+if (request.Is("AltSSHCertCount"))
 {
 if (request._L6c())
 {
@@ -430,7 +430,7 @@ return System.Math.Max(altCertificates.Count - 1, 0).ToString();
 // The stored list has one more entry than the count given, so slot 0 is kept apart from the
 // alternates. For example, AltSSHCertCount=2 gives a list of 3. Growing adds empty handles. Any
 // other case passes the same count to Truncate.
-int count = request._pT() + 1;
+int count = request.GetInt() + 1;
 if (count > 0 && altCertificates.Count < count)
 {
 while (altCertificates.Count < count)
@@ -444,7 +444,7 @@ altCertificates.Truncate(count);
 }
 return "";
 }
-if (request._CO("AltSSHCertStoreType"))
+if (request.Is("AltSSHCertStoreType"))
 {
 // Alternate index 0 maps to list slot 1. An index past the end returns "" on read and ignores a
 // write.
@@ -457,10 +457,10 @@ if (request._L6c())
 {
 return ((CertificateHandle)altCertificates[index])._9QC().ToString();
 }
-((CertificateHandle)altCertificates[index]).SetStoreType(request._pT());
+((CertificateHandle)altCertificates[index]).SetStoreType(request.GetInt());
 return "";
 }
-if (request._CO("AltSSHCertStore"))
+if (request.Is("AltSSHCertStore"))
 {
 int index = request.GetIndexNumber() + 1;
 if (index >= altCertificates.Count)
@@ -471,10 +471,10 @@ if (request._L6c())
 {
 return StringHelper._Kpf(((CertificateHandle)altCertificates[index]).GetStoreData());
 }
-((CertificateHandle)altCertificates[index]).SetStoreData(StringHelper._6oE(request._5lc()));
+((CertificateHandle)altCertificates[index]).SetStoreData(StringHelper._6oE(request.GetValue()));
 return "";
 }
-if (request._CO("AltSSHCertStorePassword"))
+if (request.Is("AltSSHCertStorePassword"))
 {
 int index = request.GetIndexNumber() + 1;
 if (index >= altCertificates.Count)
@@ -485,10 +485,10 @@ if (request._L6c())
 {
 return ((CertificateHandle)altCertificates[index])._OEc();
 }
-((CertificateHandle)altCertificates[index]).SetStorePassword(request._5lc());
+((CertificateHandle)altCertificates[index]).SetStorePassword(request.GetValue());
 return "";
 }
-if (request._CO("AltSSHCertSubject"))
+if (request.Is("AltSSHCertSubject"))
 {
 int index = request.GetIndexNumber() + 1;
 if (index >= altCertificates.Count)
@@ -499,46 +499,46 @@ if (request._L6c())
 {
 return ((CertificateHandle)altCertificates[index]).GetSubject();
 }
-((CertificateHandle)altCertificates[index]).SetStoreSubject(request._5lc());
+((CertificateHandle)altCertificates[index]).SetStoreSubject(request.GetValue());
 return "";
 }
-if (request._CO("MaxPacketSize"))
+if (request.Is("MaxPacketSize"))
 {
 if (request._L6c())
 {
 return maxPacketSize.ToString();
 }
-maxPacketSize = request._pT();
+maxPacketSize = request.GetInt();
 return "";
 }
-if (request._CO("FireAuthRequestAfterSig"))
+if (request.Is("FireAuthRequestAfterSig"))
 {
 if (request._L6c())
 {
 return fireAuthRequestAfterSig.ToString();
 }
-fireAuthRequestAfterSig = request._IUF();
+fireAuthRequestAfterSig = request.GetBool();
 return "";
 }
-if (request._CO("UseStrictKeyExchange"))
+if (request.Is("UseStrictKeyExchange"))
 {
 if (request._L6c())
 {
 return useStrictKeyExchange.ToString();
 }
-useStrictKeyExchange = request._pT();
+useStrictKeyExchange = request.GetInt();
 return "";
 }
-if (request._CO("IncreaseBufFast"))
+if (request.Is("IncreaseBufFast"))
 {
 if (request._L6c())
 {
 return increaseBufFast ? "True" : "False";
 }
-increaseBufFast = request._IUF();
+increaseBufFast = request.GetBool();
 return "";
 }
-if (request._CO("NegotiatedStrictKex") && request._L6c())
+if (request.Is("NegotiatedStrictKex") && request._L6c())
 {
 SshSession2 session = (SshSession2)(object)GetConnection(request.GetIndex());
 if (session == null)
@@ -547,22 +547,22 @@ return "";
 }
 return session.GetIsX11Forwarded().ToString();
 }
-if (request._CO("MaskPublicKeys"))
+if (request.Is("MaskPublicKeys"))
 {
 if (request._L6c())
 {
 return maskPublicKeys ? "True" : "False";
 }
-maskPublicKeys = request._IUF();
+maskPublicKeys = request.GetBool();
 return "";
 }
-if (request._CO("MaxStartupsConnections"))
+if (request.Is("MaxStartupsConnections"))
 {
 if (request._L6c())
 {
 return GetMaxStartupsConnections().ToString();
 }
-maxStartupsConnections = request._pT();
+maxStartupsConnections = request.GetInt();
 return "";
 }
 

@@ -290,45 +290,45 @@ namespace FileTransfer
 	{
 		// These SSH options are handed on to the SSH client; anything unmatched falls to the base
 		// handler.
-		if (e._CO("AuthModeList") || e._CO("DisableKeyboardInteractive")
-			|| e._CO("AcceptAnyServerCert") || e._CO("SSHAcceptAnyServerHostKey")
-			|| e._CO("SSHAcceptServerHostKeyFingerPrint") || e._CO("KerberosRealm")
-			|| e._CO("KerberosDelegation") || e._CO("KerberosSPN") ||
-			e._CO("KeyRenegotiationThreshold") || e._CO("SSHKeyExchangeAlgorithms") ||
-			e._CO("LogSSHPackets") || e._CO("ClientSSHVersionString")  ||
-			e._CO("SignedSSHCert") || e._CO("SSHAcceptServerCAKey")
-			|| e._CO("SSHMacAlgorithms") || e._CO("SSHKeepAliveCountMax")
-			|| e._CO("SSHKeepAliveInterval") ||
-			e._CO("SSHKeyRenegotiate") || e._CO("MaxPacketSize") ||
-			e._CO("MaxWindowSize") || e._CO("PreferredDHGroupBits") || e._CO("LogDebug")
-			|| e._CO("ConnectionTimeout")|| e._CO("SSHPubKeyAuthSigAlgorithms")
-			|| e._CO("SSHPublicKeyAlgorithms") || e._CO("AutoReconnect")
-			|| e._CO("MaxRetryCount") || e._CO("Interrupt") || e._CO("RetryInterval"))
+		if (e.Is("AuthModeList") || e.Is("DisableKeyboardInteractive")
+			|| e.Is("AcceptAnyServerCert") || e.Is("SSHAcceptAnyServerHostKey")
+			|| e.Is("SSHAcceptServerHostKeyFingerPrint") || e.Is("KerberosRealm")
+			|| e.Is("KerberosDelegation") || e.Is("KerberosSPN") ||
+			e.Is("KeyRenegotiationThreshold") || e.Is("SSHKeyExchangeAlgorithms") ||
+			e.Is("LogSSHPackets") || e.Is("ClientSSHVersionString")  ||
+			e.Is("SignedSSHCert") || e.Is("SSHAcceptServerCAKey")
+			|| e.Is("SSHMacAlgorithms") || e.Is("SSHKeepAliveCountMax")
+			|| e.Is("SSHKeepAliveInterval") ||
+			e.Is("SSHKeyRenegotiate") || e.Is("MaxPacketSize") ||
+			e.Is("MaxWindowSize") || e.Is("PreferredDHGroupBits") || e.Is("LogDebug")
+			|| e.Is("ConnectionTimeout")|| e.Is("SSHPubKeyAuthSigAlgorithms")
+			|| e.Is("SSHPublicKeyAlgorithms") || e.Is("AutoReconnect")
+			|| e.Is("MaxRetryCount") || e.Is("Interrupt") || e.Is("RetryInterval"))
 		{
 			return await this._client.ReadHostIdentityAsync(e).ConfigureAwait(false);
 		}
-		else if (e._CO("ShutdownChannelOutputOnEOF") || e._CO("ShutdownChannelOnEOF"))
+		else if (e.Is("ShutdownChannelOutputOnEOF") || e.Is("ShutdownChannelOnEOF"))
 		{
 			// A read returns the current value; a write falls through and returns an empty string.
 			if (e._L6c())
 			{
 				return (this._shutdownOnEof).ToString() ?? "";
 			}
-			this._shutdownOnEof = e._IUF();
+			this._shutdownOnEof = e.GetBool();
 		}
-		else if (e._CO("SSHForwardSocketPath"))
+		else if (e.Is("SSHForwardSocketPath"))
 		{
 			if (e._L6c())
 			{
 				return this._socketPath;
 			}
-			this._socketPath = e._5lc();
+			this._socketPath = e.GetValue();
 		}
 		else
 		{
 			// LogLevel is applied to both the SSH client and the base server, and the base result
 			// is returned.
-			if (e._CO("LogLevel"))
+			if (e.Is("LogLevel"))
 			{
 				await this._client.ReadHostIdentityAsync(e).ConfigureAwait(false);
 			}

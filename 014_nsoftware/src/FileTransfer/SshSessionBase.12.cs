@@ -177,7 +177,7 @@ namespace FileTransfer
             finally
             {
                 IsHandshakeDone = false;
-                CollectionHelper._bfE(stateLock);
+                CollectionHelper.PulseAll(stateLock);
             }
             return packet;
         }

@@ -29,7 +29,7 @@ using System.Security.Cryptography;
       if (algorithm.Length == 0) {
         algorithm = foundAlgorithm;
       }
-      signature = reader._W9e();
+      signature = reader.ReadBlob();
     }
     // SHA1 stays the default for "ssh-rsa", DSA and any name not listed here.
     string hashAlgorithm = "SHA1";
@@ -57,9 +57,9 @@ using System.Security.Cryptography;
       }
       Packet signatureReader = new Packet(signature);
       ByteAccumulator accumulator = new ByteAccumulator();
-      accumulator._N1D(EcCurveKey.PadTo(signatureReader._W9e(), curve.GetKeySize()));
-      accumulator._N1D(EcCurveKey.PadTo(signatureReader._W9e(), curve.GetKeySize()));
-      signature = accumulator._u0();
+      accumulator._N1D(EcCurveKey.PadTo(signatureReader.ReadBlob(), curve.GetKeySize()));
+      accumulator._N1D(EcCurveKey.PadTo(signatureReader.ReadBlob(), curve.GetKeySize()));
+      signature = accumulator.ToArray();
     }
 
     return SignatureProvider.Verify(certificate, signature, data, hashAlgorithm);

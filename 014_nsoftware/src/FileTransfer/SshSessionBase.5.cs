@@ -8,53 +8,53 @@ namespace FileTransfer
 	{
 		private async Task<String> ConfigPropertyAsync(OptionReader request)
 		{
-			if (request._CO("X")) {
+			if (request.Is("X")) {
 				if (request._L6c()) { return GetPublicValueHex(); }
-				SetPeerPublicHex(request._KWC());
-			} else if (request._CO("SendLocalKeysAfterRemoteKeys")) {
+				SetPeerPublicHex(request.GetValue());
+			} else if (request.Is("SendLocalKeysAfterRemoteKeys")) {
 				if (request._L6c()) { return GetStrictKex().ToString() ?? ""; }
-				SetStrictKex2(request._IUF());
-			} else if (request._CO("FailOnBadSSHVersion")) {
+				SetStrictKex2(request.GetBool());
+			} else if (request.Is("FailOnBadSSHVersion")) {
 				if (request._L6c()) { return IsServerMode.ToString() ?? ""; }
-				IsServerMode = request._IUF();
-			} else if (request._CO("SSHVersion")) {
+				IsServerMode = request.GetBool();
+			} else if (request.Is("SSHVersion")) {
 				if (request._L6c()) { return GetRemoteVersion(); }
-				SetRemoteVersion(request._KWC());
-			} else if (request._CO("KeyRenegotiationThreshold")) {
+				SetRemoteVersion(request.GetValue());
+			} else if (request.Is("KeyRenegotiationThreshold")) {
 				if (request._L6c()) { return GetSequenceNumber().ToString() ?? ""; }
-				SetSequenceNumber(request._7V());
-			} else if (request._CO("MaxWindowSize")) {
+				SetSequenceNumber(request.GetLong());
+			} else if (request.Is("MaxWindowSize")) {
 				if (request._L6c()) { return MaxSendBuffer.ToString() ?? ""; }
-				MaxSendBuffer = request._pT();
-			} else if (request._CO("MaxPacketSize")) {
+				MaxSendBuffer = request.GetInt();
+			} else if (request.Is("MaxPacketSize")) {
 				if (request._L6c()) { return MaxReceiveBuffer.ToString() ?? ""; }
-				MaxReceiveBuffer = request._pT();
-			} else if (request._CO("SSHKeyRenegotiate") && request._L6c()) {
+				MaxReceiveBuffer = request.GetInt();
+			} else if (request.Is("SSHKeyRenegotiate") && request._L6c()) {
 				await ReadKexInitAsync().ConfigureAwait(false);
-			} else if (request._CO("SSHEncryptionAlgorithms")) {
+			} else if (request.Is("SSHEncryptionAlgorithms")) {
 				if (request._L6c()) { return GetAlgorithmsCipher(); }
-				SetCipherList(request._KWC());
-			} else if (request._CO("SSHMacAlgorithms")) {
+				SetCipherList(request.GetValue());
+			} else if (request.Is("SSHMacAlgorithms")) {
 				if (request._L6c()) { return GetAlgorithmsHostKey(); }
-				SetHostKeyList(request._KWC());
-			} else if (request._CO("SSHCompressionAlgorithms")) {
+				SetHostKeyList(request.GetValue());
+			} else if (request.Is("SSHCompressionAlgorithms")) {
 				if (request._L6c()) { return GetAlgorithmsKex(); }
-				SetKexList(request._KWC());
-			} else if (request._CO("SSHKeyExchangeAlgorithms")) {
+				SetKexList(request.GetValue());
+			} else if (request.Is("SSHKeyExchangeAlgorithms")) {
 				if (request._L6c()) { return GetAlgorithmsMac(); }
-				SetMacList(request._KWC());
-			} else if (request._CO("SSHPublicKeyAlgorithms")) {
+				SetMacList(request.GetValue());
+			} else if (request.Is("SSHPublicKeyAlgorithms")) {
 				if (request._L6c()) { return GetAlgorithmsCompression(); }
-				SetCompressionList(request._KWC());
-			} else if (request._CO("PuttyCompatible")) {
+				SetCompressionList(request.GetValue());
+			} else if (request.Is("PuttyCompatible")) {
 				if (request._L6c()) { return UseCompression.ToString() ?? ""; }
-				UseCompression = request._IUF();
-			} else if (request._CO("OpenSSHCompatible")) {
+				UseCompression = request.GetBool();
+			} else if (request.Is("OpenSSHCompatible")) {
 				if (request._L6c()) { return AllowRekey.ToString() ?? ""; }
-				AllowRekey = request._IUF();
-			} else if (request._CO("LogSSHPackets")) {
+				AllowRekey = request.GetBool();
+			} else if (request.Is("LogSSHPackets")) {
 				if (request._L6c()) { return (LogLevelThreshold > 1).ToString() ?? ""; }
-				if (request._IUF()) { 
+				if (request.GetBool()) { 
 					// All three packet logging flags share LogLevelThreshold, so turning one on
 					// also turns on the others that read from it.
 					LogLevelThreshold = 3; 
@@ -63,80 +63,80 @@ namespace FileTransfer
 					// stays 0.
 					LogLevelThreshold = LogLevelThreshold < (Int32) 1 ? LogLevelThreshold : (Int32) 1;
 				}
-			} else if (request._CO("LogSSHPacketsBytes")) {
+			} else if (request.Is("LogSSHPacketsBytes")) {
 				if (request._L6c()) { return (LogLevelThreshold > 2).ToString() ?? ""; }
-				if (request._IUF()) { 
+				if (request.GetBool()) { 
 					LogLevelThreshold = 3; 
 				} else {
 					// Turning this off caps the level at 2, so LogSSHPackets still reads True
 					// afterwards because 2 > 1. Turning it on sets 3, which enables both flags.
 					LogLevelThreshold = LogLevelThreshold < (Int32) 2 ? LogLevelThreshold : (Int32) 2;
 				}
-			} else if (request._CO("LogSFTPPackets")) {
+			} else if (request.Is("LogSFTPPackets")) {
 				if (request._L6c()) { return (LogLevelThreshold > 1).ToString() ?? ""; }
-				if (request._IUF()) { 
+				if (request.GetBool()) { 
 					LogLevelThreshold = 3; 
 				} else {
 					LogLevelThreshold = LogLevelThreshold < (Int32) 1 ? LogLevelThreshold : (Int32) 1;
 				}
-			} else if (request._CO("LogSFTPFileData")) {
+			} else if (request.Is("LogSFTPFileData")) {
 				if (request._L6c()) { return IsPasswordAuth.ToString() ?? ""; }
-				IsPasswordAuth = request._IUF();
-			} else if (request._CO("LogDebug")) {
+				IsPasswordAuth = request.GetBool();
+			} else if (request.Is("LogDebug")) {
 				if (request._L6c()) { return GetIsStrictMode().ToString() ?? ""; }
-				SetIsStrictMode(request._IUF());
-			} else if (request._CO("ExpectRawSignature")) {
+				SetIsStrictMode(request.GetBool());
+			} else if (request.Is("ExpectRawSignature")) {
 				if (request._L6c()) { return IsCompressed.ToString() ?? ""; }
-				IsCompressed = request._IUF();
-			} else if (request._CO("UseBugCompatibleHMAC")) {
+				IsCompressed = request.GetBool();
+			} else if (request.Is("UseBugCompatibleHMAC")) {
 				if (request._L6c()) { return IsEncryptionReady.ToString() ?? ""; }
-				IsEncryptionReady = request._IUF();
-			} else if (request._CO("SSHHostIP") && request._L6c()) {
+				IsEncryptionReady = request.GetBool();
+			} else if (request.Is("SSHHostIP") && request._L6c()) {
 				return GetRemoteAddress();
-			} else if (request._CO("SendEOFBeforeCloseChannel")) {
+			} else if (request.Is("SendEOFBeforeCloseChannel")) {
 				if (request._L6c()) { return IsFirstKex.ToString() ?? ""; }
-				IsFirstKex = request._IUF();
-			} else if (request._CO("IgnoreInvalidPackets")) {
+				IsFirstKex = request.GetBool();
+			} else if (request.Is("IgnoreInvalidPackets")) {
 				if (request._L6c()) { return IsKeepAlive.ToString() ?? ""; }
-				IsKeepAlive = request._IUF();
-			} else if (request._CO("SSHKeepAliveInterval")) {
+				IsKeepAlive = request.GetBool();
+			} else if (request.Is("SSHKeepAliveInterval")) {
 				if (request._L6c()) { return KeepAliveInterval.ToString() ?? ""; }
-				KeepAliveInterval = request._pT();
-			} else if (request._CO("SSHKeepAliveCountMax")) {
+				KeepAliveInterval = request.GetInt();
+			} else if (request.Is("SSHKeepAliveCountMax")) {
 				if (request._L6c()) { return KeepAliveCountMax.ToString() ?? ""; }
-				KeepAliveCountMax = request._pT();
-			} else if (request._CO("MaxChannelCount")) {
+				KeepAliveCountMax = request.GetInt();
+			} else if (request.Is("MaxChannelCount")) {
 				if (request._L6c()) { return ChannelBufferSize.ToString() ?? ""; }
-				ChannelBufferSize = request._pT();
-			} else if (request._CO("DefaultChannelIdleTimeout")) {
+				ChannelBufferSize = request.GetInt();
+			} else if (request.Is("DefaultChannelIdleTimeout")) {
 				if (request._L6c()) { return ConnectTimeout.ToString() ?? ""; }
-				ConnectTimeout = request._pT();
-			} else if (request._CO("LogLevel")) {
+				ConnectTimeout = request.GetInt();
+			} else if (request.Is("LogLevel")) {
 				if (request._L6c()) { return LogLevelThreshold.ToString() ?? ""; }
-				LogLevelThreshold = request._pT();
-			} else if (request._CO("AcceptData") && !StringHelper._7BE(request.GetIndex())) {
+				LogLevelThreshold = request.GetInt();
+			} else if (request.Is("AcceptData") && !StringHelper._7BE(request.GetIndex())) {
 				if (request._L6c()) { return GetChannelById(request.GetIndex()).IsActive().ToString() ?? ""; }
-				await GetChannelById(request.GetIndex()).SetActiveStateAsync(request._IUF()).ConfigureAwait(false);
-			} else if (request._CO("SSHVersionPattern")) {
+				await GetChannelById(request.GetIndex()).SetActiveStateAsync(request.GetBool()).ConfigureAwait(false);
+			} else if (request.Is("SSHVersionPattern")) {
 				if (request._L6c()) { return VersionPattern; }
-				VersionPattern = request._5lc();
-			} else if (request._CO("MaxChannelDataLength") && !StringHelper._7BE(request.GetIndex())) {
+				VersionPattern = request.GetValue();
+			} else if (request.Is("MaxChannelDataLength") && !StringHelper._7BE(request.GetIndex())) {
 				if (request._L6c()) { return GetChannelById(request.GetIndex()).GetMaxPacketBytes().ToString() ?? ""; }
-				GetChannelById(request.GetIndex()).SetMaxPacketBytes((Int32) request._pT());
-			} else if (request._CO("ChannelDataEOL") && !StringHelper._7BE(request.GetIndex())) {
+				GetChannelById(request.GetIndex()).SetMaxPacketBytes((Int32) request.GetInt());
+			} else if (request.Is("ChannelDataEOL") && !StringHelper._7BE(request.GetIndex())) {
 				if (request._L6c()) { return GetChannelById(request.GetIndex()).GetCommand(); }
-				GetChannelById(request.GetIndex()).SetCommand(request._KWC());
-			} else if (request._CO("ChannelDataEOLFound") && !StringHelper._7BE(request.GetIndex()) && request._L6c()) {
+				GetChannelById(request.GetIndex()).SetCommand(request.GetValue());
+			} else if (request.Is("ChannelDataEOLFound") && !StringHelper._7BE(request.GetIndex()) && request._L6c()) {
 				return GetChannelById(request.GetIndex()).IsLastChunk().ToString() ?? "";
-			} else if (request._CO("UseStrictKeyExchange")) {
+			} else if (request.Is("UseStrictKeyExchange")) {
 				if (request._L6c()) { return ProtocolMajor.ToString() ?? ""; }
-				ProtocolMajor = request._pT();
-			} else if (request._CO("NegotiatedStrictKex") && request._L6c()) {
+				ProtocolMajor = request.GetInt();
+			} else if (request.Is("NegotiatedStrictKex") && request._L6c()) {
 				return GetIsX11Forwarded().ToString() ?? "";
-			} else if (request._CO("MaskPublicKeys")) {
+			} else if (request.Is("MaskPublicKeys")) {
 				if (request._L6c()) { return IsStrictKex ? "True" : "False"; }
-				IsStrictKex = request._IUF();
-			} else if (request._CO("Interrupt") && request._L6c()) {
+				IsStrictKex = request.GetBool();
+			} else if (request.Is("Interrupt") && request._L6c()) {
 				await ReceiveLoopAsync().ConfigureAwait(false);
 			} else {
 				// Names not matched above are passed to the base handler, and its result is

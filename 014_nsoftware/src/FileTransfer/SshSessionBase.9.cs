@@ -172,7 +172,7 @@ namespace FileTransfer
 					channel = await ProcessPacketAsync(reply, false).ConfigureAwait(false);
 					if (channel != null)
 					{
-						channel.SetRemoteWindow(reply._5Ad(), reply.ReadUnsigned(4), reply._5Ad());
+						channel.SetRemoteWindow(reply.ReadInt32(), reply.ReadUnsigned(4), reply.ReadInt32());
 						await SendMessageAsync("Successfully opened \"" + channel.GetChannelType() + "\" channel [" + channel.GetLabel() + "].").ConfigureAwait(false);
 						await ReceiveMessageAsync(channel, GetCancellationToken()).ConfigureAwait(false);
 						await OnChannelClosedAsync(channel, GetCancellationToken()).ConfigureAwait(false);

@@ -207,11 +207,11 @@ namespace FileTransfer
             if ((_fallbackMatch.Length == 0) && ((_fallbackRegex == null) || (_fallbackRegex.Length <= 0)))
                 return;
             _inputBuffer._N1D(data);
-            if (MatchesPrompt(_inputBuffer._u0(), _primaryMatch))
+            if (MatchesPrompt(_inputBuffer.ToArray(), _primaryMatch))
             {
                 await WriteAllAsync(AppendLineTerminator(_primaryReply)).ConfigureAwait(false);
             }
-            else if (MatchesPrompt(_inputBuffer._u0(), _secondaryMatch))
+            else if (MatchesPrompt(_inputBuffer.ToArray(), _secondaryMatch))
             {
                 await WriteAllAsync(AppendLineTerminator(_secondaryReply)).ConfigureAwait(false);
             }
@@ -219,14 +219,14 @@ namespace FileTransfer
             {
                 // Sets open to false as well as true, so later output that does not end in the
                 // prompt clears readiness again.
-                SetOpen(MatchesPrompt(_inputBuffer._u0(), _fallbackMatch) || MatchesRegex(_inputBuffer._u0(), _fallbackRegex));
+                SetOpen(MatchesPrompt(_inputBuffer.ToArray(), _fallbackMatch) || MatchesRegex(_inputBuffer.ToArray(), _fallbackRegex));
             }
-            _inputBuffer._Yfd(data);
+            _inputBuffer.Append(data);
         }
 
         public override async Task ProcessRequestAsync(Packet e)
         {
-            byte[] data = e._W9e();
+            byte[] data = e.ReadBlob();
             if (_cipherFilter != null)
                 data = _cipherFilter.Apply(data);
             await SendPayloadAsync(data).ConfigureAwait(false);
@@ -234,12 +234,12 @@ namespace FileTransfer
 
         public override async Task RecoverAsync(Packet e)
         {
-            int dataType = e._5Ad();
+            int dataType = e.ReadInt32();
             // Only extended data type 1 is passed on as output; any other type is reported as
             // error 304.
             if (dataType == 1)
             {
-                byte[] data = e._W9e();
+                byte[] data = e.ReadBlob();
                 if (_cipherFilter != null)
                     data = _cipherFilter.Apply(data);
                 await SendDataAsync(data).ConfigureAwait(false);

@@ -141,7 +141,7 @@ namespace FileTransfer {
         // reference is dropped here.
         if (this.closeStreams) {
           try {
-            this.localStream._ZwE();
+            this.localStream.Close();
           } catch (IOException) {
           }
         }
@@ -150,7 +150,7 @@ namespace FileTransfer {
       if (this.uploadStream != null) {
         if (this.closeStreams) {
           try {
-            this.uploadStream._ZwE();
+            this.uploadStream.Close();
           } catch (IOException) {
           }
         }

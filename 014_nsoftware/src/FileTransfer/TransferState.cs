@@ -141,7 +141,7 @@ namespace FileTransfer
 				{
 					try
 					{
-						ControlChannel._ZwE();
+						ControlChannel.Close();
 					}
 					catch (System.IO.IOException)
 					{
@@ -156,7 +156,7 @@ namespace FileTransfer
 				{
 					try
 					{
-						DataChannel._ZwE();
+						DataChannel.Close();
 					}
 					catch (System.IO.IOException)
 					{

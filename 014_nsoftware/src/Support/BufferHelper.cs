@@ -53,10 +53,6 @@ namespace AeadCiphers
 		public static byte[] ToBytes(string s) { return GetBytes(s); }
 		public static byte[] FromString(string s) { return GetBytes(s); }
 		public static byte[] DecodeBytes(string s) { return GetBytes(s); }
-		public static byte[] _h0C(string s) { return GetBytes(s); }
-		public static byte[] _rlA(string s) { return GetBytes(s); }
-		public static byte[] _sMf(string s) { return GetBytes(s); }
-		public static byte[] _kaD(string s, string charset) { return GetBytes(s, charset); }
 		public static byte[] EncodeString(string s, string charset) { return GetBytes(s, charset); }
 		public static byte[] AsciiToBytes(string s) { return s == null ? EmptyBytes.Empty : Encoding.ASCII.GetBytes(s); }
 
@@ -65,11 +61,7 @@ namespace AeadCiphers
 		public static string FromBytes(byte[] b) { return GetString(b); }
 		public static string AsText(byte[] b) { return GetString(b); }
 		public static string EncodeBytes(byte[] b) { return GetString(b); }
-		public static string _tRE(byte[] b) { return GetString(b); }
-		public static string _5Ib(byte[] b) { return GetString(b); }
-		public static string _1fB(byte[] b) { return GetString(b); }
 		public static string DecodeString(byte[] b, string charset) { return GetString(b, charset); }
-		public static string _7Qc(byte[] b, string charset) { return GetString(b, charset); }
 		public static string BytesToAscii(byte[] b) { return b == null ? "" : Encoding.ASCII.GetString(b); }
 		public static string ToAsciiString(byte[] b) { return BytesToAscii(b); }
 		#endregion
@@ -107,10 +99,8 @@ namespace AeadCiphers
 		}
 
 		public static byte[] DecodeText(int codec, byte[] data) { return Decode(codec, data); }
-		public static byte[] _OOe(int codec, byte[] data) { return Decode(codec, data); }
 
 		public static string ToBase64(byte[] data) { return data == null ? "" : Convert.ToBase64String(data); }
-		public static string _5cB(byte[] data) { return ToBase64(data); }
 
 		/// <summary>Base64 text to bytes; whitespace and line breaks are ignored.</summary>
 		public static byte[] FromBase64(string text)
@@ -124,7 +114,6 @@ namespace AeadCiphers
 			return Convert.FromBase64String(clean.ToString());
 		}
 
-		public static byte[] _7Eb(string text) { return FromBase64(text); }
 		public static byte[] DecodeBase64(byte[] data) { return data == null ? EmptyBytes.Empty : FromBase64(Encoding.ASCII.GetString(data)); }
 
 		public static bool IsBase64(byte[] data)
@@ -149,7 +138,6 @@ namespace AeadCiphers
 			return false;
 		}
 
-		public static bool _xQd(byte[] data) { return IsBinary(data); }
 
 		public static string ToHexString(byte[] data, int offset, int length, bool upper)
 		{
@@ -181,7 +169,6 @@ namespace AeadCiphers
 			return Convert.FromHexString(clean.ToString());
 		}
 
-		public static byte[] _p4C(string text) { return FromHex(text); }
 		#endregion
 
 		#region PEM
@@ -209,7 +196,6 @@ namespace AeadCiphers
 		public static byte[] Armor(byte[] data, string label, int dashes) { return Armor(data, label, dashes, 64, null); }
 		public static byte[] ToPem(byte[] data, string label) { return Armor(data, label, 5, 64, null); }
 		public static byte[] EncodePem(byte[] data, string label) { return ToPem(data, label); }
-		public static byte[] _ttD(byte[] data, string label) { return ToPem(data, label); }
 
 		/// <summary>
 		/// The body of the first armored block with the given label, decoded; data without such a
@@ -242,7 +228,6 @@ namespace AeadCiphers
 		#region byte arrays
 		public static byte[] Copy(byte[] data) { return data == null ? null : (byte[])data.Clone(); }
 		public static byte[] Clone(byte[] data) { return Copy(data); }
-		public static byte[] _uqc(byte[] data) { return Copy(data); }
 
 		public static byte[] Copy(byte[] data, int offset, int length)
 		{
@@ -255,7 +240,6 @@ namespace AeadCiphers
 		public static byte[] CopyRange(byte[] data, int offset, int length) { return Copy(data, offset, length); }
 		public static byte[] SubArray(byte[] data, int offset, int length) { return Copy(data, offset, length); }
 		public static byte[] Slice(byte[] data, int offset, int length) { return Copy(data, offset, length); }
-		public static byte[] _7kB(byte[] data, int offset, int length) { return Copy(data, offset, length); }
 
 		/// <summary>The value is taken only for its evaluation; nothing is kept.</summary>
 		public static void Discard(byte[] data) { }
@@ -266,7 +250,6 @@ namespace AeadCiphers
 			return a.AsSpan().SequenceEqual(b);
 		}
 
-		public static bool _rwb(byte[] a, byte[] b) { return BytesEqual(a, b); }
 
 		public static int RoundUp(int value, int multiple)
 		{
@@ -283,9 +266,7 @@ namespace AeadCiphers
 
 		public static int ReadIntBytes(byte[] data, int offset, int length) { return (int)ReadBigEndian(data, offset, length); }
 		public static int ToInt32(byte[] data, int offset, int length) { return (int)ReadBigEndian(data, offset, length); }
-		public static long _70A(byte[] data, int offset, int length) { return ReadBigEndian(data, offset, length); }
 		public static int ReadInt32(byte[] data, int offset) { return (int)ReadBigEndian(data, offset, 4); }
-		public static int _ZGd(byte[] data, int offset) { return ReadInt32(data, offset); }
 		public static uint ReadUInt32(byte[] data) { return (uint)ReadBigEndian(data, 0, 4); }
 
 		public static long ReadLittleEndian(byte[] data, int offset, int length)
@@ -342,7 +323,6 @@ namespace AeadCiphers
 
 		public static bool EqualsIgnoreCase(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
 		public static bool SameText(string a, string b) { return EqualsIgnoreCase(a, b); }
-		public static bool _IuF(string a, string b) { return EqualsIgnoreCase(a, b); }
 		public static bool AreEqual(string a, string b) { return string.Equals(a, b, StringComparison.Ordinal); }
 		public static bool AreEqual(string a, object b) { return b != null && string.Equals(a, b.ToString(), StringComparison.Ordinal); }
 
@@ -392,7 +372,6 @@ namespace AeadCiphers
 		public static string[] SplitTokens(string s, string delimiter, bool trim) { return SplitList(s, delimiter, trim, false); }
 		public static string[] _9LC(string s, string delimiter, bool trim) { return SplitList(s, delimiter, trim, false); }
 		public static string[] _FXe(string s, string delimiter) { return SplitList(s, delimiter, false, false); }
-		public static string[] _PFC(string s, string delimiter, bool trim, bool skipEmpty) { return SplitList(s, delimiter, trim, skipEmpty); }
 
 		/// <summary>Splits on any of the delimiter characters.</summary>
 		public static string[] Tokenize(string s, string delimiters, bool trim, bool skipEmpty)
@@ -422,7 +401,6 @@ namespace AeadCiphers
 		public static string TrimEnd(string s, char[] chars) { return s == null ? "" : s.TrimEnd(chars); }
 
 		public static string JoinArray(string[] items, string separator) { return items == null ? "" : string.Join(separator, items); }
-		public static string _WaA(string[] items, string separator) { return JoinArray(items, separator); }
 		public static string _JWb(string separator, string[] items) { return JoinArray(items, separator); }
 
 		public static string JoinRange(string separator, string[] items, int start, int count)

@@ -95,19 +95,5 @@ namespace AeadCiphers
 	/// </summary>
 	internal partial class ByteQueue
 	{
-		public int _Bdd(int requestId) { return Enqueue(requestId); }
-		public int _HCC(int requestId) { return RemoveIfAtFront(requestId); }
-		public int _biD() { return Peek(); }
-		public int _uSf() { return GetCount(); }
-		public bool _f4B() { return IsFull(); }
-		/// <summary>The transfer's state.</summary>
-		public int _CGd() { return GetTag(); }
-		public int _w3A(int state) { return SetTag(state); }
-		/// <summary>The maximum number of outstanding requests.</summary>
-		public int _11c(int capacity) { return SetCapacity(capacity); }
-		/// <summary>The attributes the server returned for the file.</summary>
-		public SftpAttributes _K6B { get { return Options; } set { Options = value; } }
-		/// <summary>The error that ended the transfer.</summary>
-		public EngineException _PCD { get { return LastError; } set { LastError = value; } }
 	}
 }

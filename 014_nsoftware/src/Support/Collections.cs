@@ -25,7 +25,6 @@ namespace ScpIO
 		public void SetAt(object item, int index) { this[index] = item; }
 		public void RemoveItem(object item) { Remove(item); }
 		public void _BuC(object item) { Add(item); }
-		public void _07b(int index) { RemoveAt(index); }
 		public object GetAt(int index) { return this[index]; }
 		public int _zPf() { return Count; }
 	}
@@ -65,7 +64,6 @@ namespace ScpIO
 		public static string Decode(byte[] data, string charset) { return BytesToString(data, charset); }
 		public static string ToText(byte[] data, string charset) { return BytesToString(data, charset); }
 		public static string GetConvertCodepage(byte[] data, string charset) { return BytesToString(data, charset); }
-		public static string _aNF(byte[] data, string charset) { return BytesToString(data, charset); }
 		public static byte[] StringToBytes(string text, string charset) { return AeadCiphers.BufferHelper.GetBytes(text, charset); }
 		public static string GetString(byte[] data, string charset) { return BytesToString(data, charset); }
 		public static byte[] GetBytes(string text, string charset) { return StringToBytes(text, charset); }
@@ -109,22 +107,18 @@ namespace AeadCiphers
 				lock (syncRoot) Monitor.Wait(syncRoot, milliseconds);
 		}
 
-		public static void _9vB(object syncRoot, int milliseconds) { Wait(syncRoot, milliseconds); }
 
 		public static void PulseAll(object syncRoot) { lock (syncRoot) Monitor.PulseAll(syncRoot); }
 		public static void NotifyAll(object syncRoot) { PulseAll(syncRoot); }
 		public static void Notify(object syncRoot) { PulseAll(syncRoot); }
 		public static void WakeAll(object syncRoot) { PulseAll(syncRoot); }
-		public static void _bfE(object syncRoot) { PulseAll(syncRoot); }
 
 		public static Thread CurrentThread() { return Thread.CurrentThread; }
 		public static Thread _PdE() { return Thread.CurrentThread; }
 
 		public static void Put(Hashtable table, object key, object value) { lock (table.SyncRoot) table[key] = value; }
-		public static void _1rf(Hashtable table, object key, object value) { Put(table, key, value); }
 		public static object Get(Hashtable table, object key) { return key == null ? null : table[key]; }
 		public static object GetValue(Hashtable table, object key) { return Get(table, key); }
-		public static object _0NC(Hashtable table, object key) { return Get(table, key); }
 		public static void Remove(Hashtable table, object key) { lock (table.SyncRoot) table.Remove(key); }
 		public static bool ContainsKey(Hashtable table, object key) { return key != null && table.ContainsKey(key); }
 		public static int Count(Hashtable table) { return table.Count; }
@@ -140,9 +134,7 @@ namespace AeadCiphers
 
 		public static IEnumerator GetKeys(Hashtable table) { return Keys(table); }
 		public static IEnumerator GetKeyEnumerator(Hashtable table) { return Keys(table); }
-		public static IEnumerator _PoB(Hashtable table) { return Keys(table); }
 		public static IEnumerator Enumerate(ICollection items) { return new ArrayList(items).GetEnumerator(); }
-		public static IEnumerator _MSc(ICollection items) { return Enumerate(items); }
 
 		public static void BlockCopy(Array source, int sourceIndex, Array target, int targetIndex, int length) { Array.Copy(source, sourceIndex, target, targetIndex, length); }
 		public static void CopyArray(Array source, int sourceIndex, Array target, int targetIndex, int length) { Array.Copy(source, sourceIndex, target, targetIndex, length); }
@@ -156,7 +148,6 @@ namespace AeadCiphers
 			return Path.GetFullPath(Path.Combine(string.IsNullOrEmpty(basePath) ? "." : basePath, path));
 		}
 
-		public static bool _SNC(Hashtable table, object key) { return ContainsKey(table, key); }
 
 		/// <summary>The addresses a host name resolves to; nothing when it does not resolve.</summary>
 		public static string[] ResolveHostAddresses(string host)
@@ -232,8 +223,6 @@ namespace AeadCiphers
 
 		public void Append(byte[] source) { if (source != null) Write(source, 0, source.Length); }
 		public void Append(byte[] source, int offset, int length) { Write(source, offset, length); }
-		public void _Nwe(byte[] source) { Append(source); }
-		public void _27A(byte[] source, int offset, int length) { Write(source, offset, length); }
 		public void AppendSegment(byte[] source, int offset, int length) { Write(source, offset, length); }
 		public void AppendRange(byte[] source, int offset, int length) { Write(source, offset, length); }
 		public void AppendString(string text) { Append(BufferHelper.GetBytes(text)); }
@@ -254,12 +243,9 @@ namespace AeadCiphers
 		public byte[] GetBuffer() { return data; }
 
 		public byte[] ToArray() { return BufferHelper.Copy(data, 0, count); }
-		public byte[] _u0() { return ToArray(); }
-		public byte[] _VZE() { return ToArray(); }
 
 		/// <summary>Bytes from start up to (not including) end.</summary>
 		public byte[] Slice(int start, int end) { return BufferHelper.Copy(data, start, end - start); }
-		public byte[] _Wtb(int start, int end) { return Slice(start, end); }
 
 		public string ToHexString() { return BufferHelper.ToHexString(data, 0, count, false); }
 
@@ -278,7 +264,6 @@ namespace AeadCiphers
 			return this;
 		}
 
-		public ByteQueue2 _IKc(int start, int end) { return Remove(start, end); }
 
 		/// <summary>
 		/// Trims the buffer down to the given latest chunk, so a rolling window of output does
@@ -290,7 +275,6 @@ namespace AeadCiphers
 			Append(source);
 		}
 
-		public void _Yfd(byte[] source) { Append(source); }
 
 		/// <summary>Index of the first occurrence of the pattern, or -1.</summary>
 		public int _SKb(byte[] pattern)
@@ -375,7 +359,6 @@ namespace AeadCiphers
 		}
 
 		public bool IsMatch(string text) { return text != null && regex.IsMatch(text); }
-		public bool _2rC(string text) { return IsMatch(text); }
 	}
 
 	internal static class TextEncoder

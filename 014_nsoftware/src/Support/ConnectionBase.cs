@@ -173,18 +173,15 @@ namespace AeadCiphers
 			}
 		}
 
-		public void _rse() { BeginOperation(); }
 
 		public void EndOperation()
 		{
 			lock (syncRoot) ownerThread = null;
 		}
 
-		public void _yaF() { EndOperation(); }
 
 		/// <summary>Wakes every thread waiting on the sync root.</summary>
 		public void SignalStateChanged() { ThreadWaiter.PulseAll(syncRoot); }
-		public void _GVD() { SignalStateChanged(); }
 		public void CompleteWait() { SignalStateChanged(); }
 		public void BeginWait() { BeginOperation(); }
 		public void EndWait() { EndOperation(); SignalStateChanged(); }
@@ -212,9 +209,6 @@ namespace AeadCiphers
 		#region settings
 		public virtual int GetTimeout() { return timeout; }
 		public virtual void SetTimeout(int seconds) { timeout = Math.Max(0, seconds); }
-		public int _1CC() { return GetTimeout(); }
-		public void _Z7c(int seconds) { SetTimeout(seconds); }
-		public void _ZqB(int seconds) { SetTimeout(seconds); }
 
 		/// <summary>The remote host (set by SetRemoteVersion2/ConnectToEndpoint).</summary>
 		public void SetVersionCore(string host) { remoteHost = host ?? ""; }
@@ -242,8 +236,6 @@ namespace AeadCiphers
 
 		public string GetLocalHost() { return localHost; }
 		public void SetLocalHost(string host) { localHost = host ?? ""; }
-		public string _BwA() { return GetLocalAddress(); }
-		public void _noF(string host) { SetLocalHost(host); }
 
 		/// <summary>The local address in use (or the configured local host before connecting).</summary>
 		public string GetLocalAddress()
@@ -280,7 +272,6 @@ namespace AeadCiphers
 		public string GetEncoding() { return charset; }
 		public void SetEncoding(string value) { SetCharset(value); }
 		public string _KVC() { return charset; }
-		public void _sTB(string value) { SetCharset(value); }
 
 		public virtual int GetLogLevel() { return logLevel; }
 		public virtual void SetLogLevel(int value) { logLevel = value; }
@@ -362,7 +353,6 @@ namespace AeadCiphers
 		/// <summary>The maximum line length handed to forwarded connections.</summary>
 		public int GetMaxLineLength() { object v = GetSetting("MaxLineLength"); return v == null ? 65536 : (int)v; }
 		public void SetLinger(bool value) { SetSetting("Linger", value); if (socket != null) socket.LingerState = new LingerOption(value, 0); }
-		public void _3XF(bool value) { SetKeepAliveEnabled(value); }
 		public void SetSslCipherStrength(int value) { SetSetting("SSLCipherStrength", value); }
 		public void SetSslEnabledCipherSuites(string value) { SetSetting("SSLEnabledCipherSuites", value); }
 		public void SetSslEnabledProtocols(int value) { SetSetting("SSLEnabledProtocols", value); }
@@ -456,12 +446,10 @@ namespace AeadCiphers
 		}
 
 		public string Config(string configuration) { return GetOrSetConfig(new ConfigArgs(configuration)); }
-		public string _rED(string configuration) { return Config(configuration); }
 		#endregion
 
 		#region connection
 		public bool IsConnected() { return connected && socket != null; }
-		public bool _0k() { return IsConnected(); }
 		public bool GetConnected() { return IsConnected(); }
 		public bool IsAlive() { return IsConnected(); }
 
@@ -484,8 +472,6 @@ namespace AeadCiphers
 		public void Disconnect() { SetConnected(false); }
 		/// <summary>Closes the connection (SshTunnelSession's callers close with it after ConnectToEndpoint).</summary>
 		public void _yvc() { SetConnected(false); }
-		/// <summary>Starts (true) or ends (false) the connection.</summary>
-		public void _9SD(bool value) { SetConnected(value); }
 
 		/// <summary>Opens the socket unless it is already open (the flags are kept for callers).</summary>
 		public void OpenConnection(bool resolve, bool wait) { StartConnection(); }
@@ -622,7 +608,6 @@ namespace AeadCiphers
 			SignalStateChanged();
 		}
 
-		public void _QKF(bool serve, bool abort) { Close(serve, abort); }
 		public void Abort() { Close(false, true); }
 
 		/// <summary>Runs an accepted connection: announces it, then pumps events until it closes.</summary>
@@ -714,8 +699,6 @@ namespace AeadCiphers
 		public void WriteQueued(byte[] data, int mode) { WriteData(data, 0, data.Length, mode); }
 		public void Write(byte[] data) { WriteData(data, 0, data.Length, 0); }
 		public void Send(byte[] data, int mode) { WriteData(data, 0, data.Length, mode); }
-		public void _feE(byte[] data) { Write(data); }
-		public void _6gD(byte[] data) { Write(data); }
 		public void _gZ(byte[] data, int offset, int length) { WriteData(data, offset, length, 0); }
 		public void WriteByte(int value) { Write(new byte[] { (byte)value }); }
 		public void WriteEncodedText(string text) { Write(BufferHelper.GetBytes(text, charset)); }
@@ -730,7 +713,6 @@ namespace AeadCiphers
 			while ((read = stream.Read(buffer, 0, buffer.Length)) > 0) WriteData(buffer, 0, read, 0);
 		}
 
-		public void _eGD(StreamAdapter stream) { WriteStream(stream); }
 
 		public void FlushWrites() { }
 
@@ -769,7 +751,6 @@ namespace AeadCiphers
 		}
 
 		public bool IsReceiving() { return receiving; }
-		public void _QuE(bool value) { SetReceiving(value); }
 
 		/// <summary>
 		/// Reads one line (without its CR LF) of at most <paramref name="maxLength"/> bytes,
@@ -804,7 +785,6 @@ namespace AeadCiphers
 		}
 
 		public void WaitForEvent() { DoEvents(); }
-		public void _06() { DoEvents(); }
 		public void WaitForSignal() { DoEvents(); }
 		public void ProcessIncoming() { DoEvents(); }
 

@@ -28,7 +28,6 @@ namespace AeadCiphers
 
 		/// <summary>FIPS-compliant mode; off unless enabled through the licensed setting.</summary>
 		public static bool FipsMode;
-		public static bool _1QA { get { return FipsMode; } }
 		public static bool AllowDeprecatedPadding;
 		public static bool LegacyKeySizes;
 		public static bool LimitDhGroupSize;

@@ -59,10 +59,8 @@ namespace AeadCiphers
 
 		public byte[] ToArray() { return BufferHelper.Copy(data, 0, length); }
 		public byte[] GetData() { return ToArray(); }
-		public byte[] _gOc() { return ToArray(); }
 		public byte[] ToArrayFrom(int offset) { return BufferHelper.Copy(data, offset, length - offset); }
 		public byte[] GetRange(int offset, int count) { return BufferHelper.Copy(data, offset, count); }
-		public byte[] _gMC(int offset, int count) { return GetRange(offset, count); }
 
 		public void CopyTo(int offset, int count, byte[] target, int targetOffset)
 		{
@@ -77,7 +75,6 @@ namespace AeadCiphers
 
 		public void SetInt32At(int index, int value) { BufferHelper.WriteUInt32(value, data, index, 4); }
 		public void PutInt32At(int index, int value) { SetInt32At(index, value); }
-		public void _igb(int index, int value) { SetInt32At(index, value); }
 
 		private int ReadIntAt(int index) { return (int)BufferHelper.ReadBigEndian(data, index, 4); }
 
@@ -112,7 +109,6 @@ namespace AeadCiphers
 
 		public void WriteBoolean(bool value) { WriteByte(value ? 1 : 0); }
 		public void WriteBool(bool value) { WriteBoolean(value); }
-		public void _yNF(bool value) { WriteBoolean(value); }
 
 		public void WriteUInt16(int value)
 		{
@@ -133,7 +129,6 @@ namespace AeadCiphers
 		public void WriteUInt32(int value) { WriteInt((long)value); }
 		public void _PB(int value) { WriteInt((long)value); }
 		public void _iJA(int value) { WriteInt((long)value); }
-		public void _0bb(long value) { WriteInt(value); }
 
 		public void WriteInt64(long value)
 		{
@@ -143,7 +138,6 @@ namespace AeadCiphers
 		}
 
 		public void WriteLong(long value) { WriteInt64(value); }
-		public void _5xD(long value) { WriteInt64(value); }
 
 		/// <summary>Appends bytes with no length prefix.</summary>
 		public void WriteRaw(byte[] value, int offset, int count)
@@ -157,7 +151,6 @@ namespace AeadCiphers
 		public void WriteRaw(byte[] value) { if (value != null) WriteRaw(value, 0, value.Length); }
 		public void WriteBytes(byte[] value) { WriteRaw(value); }
 		public void WriteBinary(byte[] value) { WriteRaw(value); }
-		public void _H2E(byte[] value) { WriteRaw(value); }
 		public void WriteBytesRange(byte[] value, int offset, int count) { WriteRaw(value, offset, count); }
 
 		public void WriteRandomBytes(int count)
@@ -176,18 +169,14 @@ namespace AeadCiphers
 
 		public void WriteBlob(byte[] value) { WriteBlobRange(value ?? EmptyBytes.Empty, 0, value == null ? 0 : value.Length); }
 		public void WriteBinaryString(byte[] value) { WriteBlob(value); }
-		public void _Kpc(byte[] value) { WriteBlob(value); }
 		public void WriteBinaryString(byte[] value, int offset, int count) { WriteBlobRange(value, offset, count); }
 		public void WriteBytes(byte[] value, int offset, int count) { WriteBlobRange(value, offset, count); }
 		public void WriteData(byte[] value, int offset, int count) { WriteBlobRange(value, offset, count); }
-		public void _Zjd(byte[] value, int offset, int count) { WriteBlobRange(value, offset, count); }
 
 		public void WriteString(string value) { WriteBlob(BufferHelper.GetBytes(value)); }
 		public void WriteString(string value, string charset) { WriteBlob(BufferHelper.GetBytes(value, charset)); }
 		public void WriteText(string value) { WriteString(value); }
 		public void WriteText(string value, string charset) { WriteString(value, charset); }
-		public void _OkD(string value) { WriteString(value); }
-		public void _Laf(string value, string charset) { WriteString(value, charset); }
 		#endregion
 
 		#region reading
@@ -200,7 +189,6 @@ namespace AeadCiphers
 		public int ReadByteValue() { return ReadByte(); }
 		public bool ReadBoolean() { return ReadByte() != 0; }
 		public bool ReadBool() { return ReadBoolean(); }
-		public bool _WiB() { return ReadBoolean(); }
 
 		public int ReadUInt16()
 		{
@@ -220,7 +208,6 @@ namespace AeadCiphers
 
 		public int ReadInt() { return ReadInt32(); }
 		public int ReadUInt32() { return ReadInt32(); }
-		public int _5Ad() { return ReadInt32(); }
 
 		/// <summary>An unsigned big-endian value of <paramref name="count"/> bytes.</summary>
 		public long ReadUnsigned(int count)
@@ -234,7 +221,6 @@ namespace AeadCiphers
 		public long ReadInt64() { return ReadUnsigned(8); }
 		public long ReadLong() { return ReadInt64(); }
 		public long ReadUInt64() { return ReadInt64(); }
-		public long _udb() { return ReadInt64(); }
 
 		/// <summary>The next <paramref name="count"/> bytes, with no length prefix.</summary>
 		public byte[] ReadRaw(int count)
@@ -246,7 +232,6 @@ namespace AeadCiphers
 		}
 
 		public byte[] ReadBytes(int count) { return ReadRaw(count); }
-		public byte[] _bwb(int count) { return ReadRaw(count); }
 
 		public void ReadBytes(byte[] target, int offset, int count)
 		{
@@ -255,7 +240,6 @@ namespace AeadCiphers
 			position += count;
 		}
 
-		public void _ObE(byte[] target, int offset, int count) { ReadBytes(target, offset, count); }
 
 		/// <summary>Reads a string: uint32 length, then that many bytes.</summary>
 		public byte[] ReadBlob()
@@ -267,14 +251,11 @@ namespace AeadCiphers
 
 		public byte[] ReadBinaryString() { return ReadBlob(); }
 		public byte[] ReadBytes() { return ReadBlob(); }
-		public byte[] _W9e() { return ReadBlob(); }
 
 		public string ReadString() { return BufferHelper.GetString(ReadBlob()); }
 		public string ReadString(string charset) { return BufferHelper.GetString(ReadBlob(), charset); }
 		public string ReadText() { return ReadString(); }
 		public string ReadText(string charset) { return ReadString(charset); }
-		public string _ePb() { return ReadString(); }
-		public string _lDF(string charset) { return ReadString(charset); }
 		#endregion
 	}
 }

@@ -45,7 +45,6 @@ namespace AeadCiphers
 		}
 
 		public static int GetErrorCode(Exception e) { return CodeOf(e); }
-		public static int _cWf(Exception e) { return CodeOf(e); }
 
 		/// <summary>
 		/// The message of any exception; an empty message falls back to the exception type name.
@@ -64,7 +63,6 @@ namespace AeadCiphers
 		public static string GetMessage(IOException e) { return MessageOf(e); }
 		public static string GetDescription(IOException e) { return MessageOf(e); }
 		public static string GetMessageText(EngineException e) { return MessageOf(e); }
-		public static string _u0A(Exception e) { return MessageOf(e); }
 
 		/// <summary>
 		/// The message followed by the stack trace, for I/O failures that are reported as text.

@@ -86,11 +86,8 @@ namespace ScpIO
 			return (int)Math.Min(int.MaxValue, Math.Max(0L, InnerStream.Length - InnerStream.Position));
 		}
 
-		public int _Lcd(byte[] buffer, int offset, int count) { return Read(buffer, offset, count); }
 		public void WriteBytes(byte[] buffer) { Write(buffer, 0, buffer.Length); }
-		public void _Pub(long offset) { Seek(offset); }
 		public long GetPosition() { return CanSeek ? Position : 0L; }
-		public void _ZwE() { Close(); }
 		public long GetLength() { return CanSeek ? Length : 0L; }
 
 		/// <summary>Skips forward <paramref name="count"/> bytes.</summary>
@@ -134,7 +131,6 @@ namespace ScpIO
 		public string GetName() { return Path.GetFileName(path.TrimEnd('/', '\\')); }
 
 		public bool Exists() { return File.Exists(path) || Directory.Exists(path); }
-		public bool _4bA() { return Exists(); }
 		public bool IsDirectory() { return Directory.Exists(path); }
 
 		/// <summary>True when the path is a symbolic link or other reparse point.</summary>
@@ -144,7 +140,6 @@ namespace ScpIO
 			return info.Exists && info.LinkTarget != null;
 		}
 
-		public long _WnA { get { return Length; } }
 		/// <summary>The size of the file (0 for a directory or a missing file).</summary>
 		public long Length { get { return File.Exists(path) ? new FileInfo(path).Length : 0L; } }
 		public LocalFileInfo GetAbsoluteFile() { return new LocalFileInfo(GetAbsolutePath()); }
@@ -208,17 +203,11 @@ namespace ScpIO
 		public long GetLastAccessTime() { return ToMillis(Info().LastAccessTimeUtc); }
 		public long GetLastWriteTime() { return ToMillis(Info().LastWriteTimeUtc); }
 		public long LastModified() { return Exists() ? GetLastWriteTime() : 0L; }
-		public long _UgC() { return GetCreationTime(); }
-		public long _Dfd() { return GetLastAccessTime(); }
-		public long _5RE() { return GetLastWriteTime(); }
 
 		public void SetCreationTime(long ms) { Info().CreationTimeUtc = FromMillis(ms); }
 		public void SetLastAccessTime(long ms) { Info().LastAccessTimeUtc = FromMillis(ms); }
 		public void SetLastWriteTime(long ms) { Info().LastWriteTimeUtc = FromMillis(ms); }
 		public void SetLastModified(long ms) { SetLastWriteTime(ms); }
-		public void _dUe(long ms) { SetLastWriteTime(ms); }
-		public void _5Ce(long ms) { SetLastAccessTime(ms); }
-		public void _NmE(long ms) { SetCreationTime(ms); }
 
 		public static FileStream OpenFile(string name, FileMode mode, FileAccess access, FileShare share)
 		{
@@ -328,7 +317,6 @@ namespace AeadCiphers
 
 		public long GetTime() { return millis; }
 		public DateFormatter AsUtc() { return new DateFormatter(millis) { utc = true }; }
-		public DateFormatter _kdB() { return AsUtc(); }
 		public DateFormatter ToLocal() { return new DateFormatter(millis) { utc = false }; }
 		public DateFormatter AddSeconds(int seconds) { return new DateFormatter(millis + seconds * 1000L) { utc = utc }; }
 
@@ -344,7 +332,6 @@ namespace AeadCiphers
 
 		/// <summary>A deadline <paramref name="seconds"/> from this time.</summary>
 		public DateFormatter Start(int seconds) { return new DateFormatter(millis + seconds * 1000L); }
-		public DateFormatter _nTE(int seconds) { return Start(seconds); }
 
 		/// <summary>Milliseconds from <paramref name="now"/> until this deadline (negative when past).</summary>
 		public long GetRemainingDelay(DateFormatter now) { return millis - now.millis; }
@@ -398,7 +385,6 @@ namespace AeadCiphers
 		}
 
 		public static bool IsMatch(string name, string mask) { return Matches(name, mask, false); }
-		public static bool _OMB(string name, string mask, bool ignoreCase) { return Matches(name, mask, ignoreCase); }
 		public static bool MatchesIgnoreCase(string name, string mask) { return Matches(name, mask, true); }
 
 		private static bool Match(string s, int si, string p, int pi)

@@ -75,12 +75,10 @@ namespace AeadCiphers
 
 		#region synchronization
 		public object SyncRoot { get { return syncRoot; } }
-		public object _Hc { get { return syncRoot; } }
 		public object Context { get { return syncRoot; } }
 		public object _H2() { return syncRoot; }
 		public object GetSyncRoot() { return syncRoot; }
 		public void SetSyncRoot(object value) { if (value != null) syncRoot = value; }
-		public void _NEB(object value) { SetSyncRoot(value); }
 
 		/// <summary>The connection table of the host (IConnectionHost.Connections).</summary>
 		protected internal Hashtable ConnectionTable
@@ -102,22 +100,16 @@ namespace AeadCiphers
 		public string GetLocalHost() { return localHost; }
 		public void SetLocalHost(string value) { localHost = value ?? ""; }
 		public string GetLocalAddress() { return listener != null && listener.LocalEndPoint is IPEndPoint ep ? ep.Address.ToString() : localHost; }
-		public void _noF(string value) { SetLocalHost(value); }
 
 		public int GetLocalPort() { return listener != null && listener.LocalEndPoint is IPEndPoint ep ? ep.Port : localPort; }
 		public void SetLocalPort(int value) { localPort = value; }
-		public int _CYD() { return GetLocalPort(); }
-		public void _Ws(int value) { SetLocalPort(value); }
 
 		public int GetConnectionBacklog() { return backlog; }
 		public void SetConnectionBacklog(int value) { backlog = Math.Max(1, value); }
 		public int _8IF() { return backlog; }
-		public void _y9b(int value) { SetConnectionBacklog(value); }
 
 		public virtual int GetDefaultTimeout() { return defaultTimeout; }
 		public virtual void SetDefaultTimeout(int value) { defaultTimeout = value; }
-		public int _2pB() { return GetDefaultTimeout(); }
-		public int _1CC() { return GetDefaultTimeout(); }
 
 		public int GetDefaultIdleTimeout() { return defaultIdleTimeout; }
 		public void SetDefaultIdleTimeout(int value) { defaultIdleTimeout = value; }
@@ -132,13 +124,10 @@ namespace AeadCiphers
 		public string _KVC() { return charset; }
 
 		public void SetProductName(string value) { productName = value ?? ""; }
-		public void _J6D(string value) { SetProductName(value); }
 		public void SetBuildNumber(string value) { buildNumber = value ?? ""; }
-		public void _qDE(string value) { SetBuildNumber(value); }
 
 		public byte[] GetEol() { return eol; }
 		public void SetEol(byte[] value) { eol = value ?? EmptyBytes.Empty; }
-		public void _hGE(byte[] value) { SetEol(value); }
 
 		public virtual NativeFirewall GetOptions() { return firewall; }
 		public virtual void SetOptions(NativeFirewall value) { firewall = value; }
@@ -152,7 +141,6 @@ namespace AeadCiphers
 		public bool IsTransportReady() { return active || listener != null; }
 		/// <summary>Accepted connections start with TLS (implicit SSL).</summary>
 		public bool IsSslEnabled() { return Setting("SSLEnabled", false); }
-		public bool _i7C() { return IsTransportReady(); }
 
 		/// <summary>The server's own name, used to label connection ids.</summary>
 		public string _fpD() { return (string)GetSetting("ServerName") ?? ""; }
@@ -222,7 +210,6 @@ namespace AeadCiphers
 
 		/// <summary>Config entries of the server; the chain ends here with "" for unknown names.</summary>
 		public string Config(string configuration) { return ConfigureSetting(new ConfigArgs(configuration)); }
-		public string _rED(string configuration) { return Config(configuration); }
 		protected internal virtual string ConfigureSetting(ConfigArgs args) { return GetSetting(args); }
 		protected internal virtual string GetSetting(ConfigArgs args) { return GetOption(args); }
 
@@ -287,9 +274,7 @@ namespace AeadCiphers
 		}
 
 		public void StartListening() { SetActive(true); }
-		public void _zse() { StartListening(); }
 		public void StopListening() { SetListening(false); }
-		public void _Fjd() { StopListening(); }
 
 		/// <summary>Stops listening and closes every connection.</summary>
 		public void Shutdown()
@@ -302,7 +287,6 @@ namespace AeadCiphers
 			}
 		}
 
-		public void _Rve() { Shutdown(); }
 
 		public virtual void ApplyActivation(bool activate) { }
 		public virtual void SetEnabled(bool value) { enabled = value; }
@@ -351,8 +335,6 @@ namespace AeadCiphers
 
 		private static long ArrayHelperNow() { return ScpIO.ArrayHelper.NowMillis(); }
 
-		public void _06() { DoEvents(); }
-		public void _xrf() { DoEvents(); }
 
 		internal virtual void UpdateConnections(int interval) { }
 		internal virtual void SendKeepAliveToConnections(int seconds) { }
@@ -381,7 +363,6 @@ namespace AeadCiphers
 			}
 		}
 
-		public void _vub(string connectionId) { Disconnect(connectionId); }
 		protected internal virtual void DisposeConnection(object connection) { }
 
 		/// <summary>Closes the connections queued for removal (all of them when closeAll).</summary>
@@ -471,7 +452,6 @@ namespace AeadCiphers
 
 		/// <summary>Keeps an error thrown by an event handler.</summary>
 		public void SetEventError(EngineException error) { pendingError = error; }
-		public void _8VE(EngineException error) { SetEventError(error); }
 
 		/// <summary>Gives the events to a new owner.</summary>
 		public virtual void AssignEvents(object owner) { Owner = owner; }

@@ -34,12 +34,10 @@ namespace AeadCiphers
 		/// <summary>The key of the channel in the session's channel table.</summary>
 		public string GetId() { return localId.ToString(); }
 		public string GetChannelIdString() { return GetId(); }
-		public string _W3f() { return GetId(); }
 		public int _0y() { return localId; }
 		public int GetRemoteChannelId() { return remoteId; }
 		public int _Gsb() { return remoteId; }
 		public void SetRemoteId(int value) { remoteId = value; remoteConfirmed = true; }
-		public string _0Yd() { return GetChannelType(); }
 
 		/// <summary>Sets this end's channel number, receive window and maximum packet size.</summary>
 		public void Initialize(int id, int window, int maxPacket)
@@ -49,7 +47,6 @@ namespace AeadCiphers
 			localPacketLimit = maxPacket;
 		}
 
-		public void _sRD(int id, int window, int maxPacket) { Initialize(id, window, maxPacket); }
 
 		/// <summary>Takes the peer's channel number, window and maximum packet size (open confirmation).</summary>
 		public void SetRemoteInfo(int id, long window, int maxPacket)
@@ -60,7 +57,6 @@ namespace AeadCiphers
 			remoteConfirmed = true;
 		}
 
-		public void _7yD(int id, long window, int maxPacket) { SetRemoteInfo(id, window, maxPacket); }
 
 		/// <summary>The channel is opened but not yet confirmed by the peer.</summary>
 		public bool IsPending() { return !remoteConfirmed && !IsClosed(); }
@@ -68,10 +64,6 @@ namespace AeadCiphers
 		/// <summary>The channel has been closed (or is not attached to a session).</summary>
 		public bool IsClosed() { return IsCloseSent() || GetHost() == null; }
 		public bool IsChannelClosed() { return IsClosed(); }
-		public void _eMD(SshSession owner) { SetHost(owner); }
-		public void _sH(bool value) { SetEofSent(value); }
-		public void _wgb(bool value) { SetCloseSent(value); }
-		public bool _RIe() { return IsClosed(); }
 
 		/// <summary>The session the channel belongs to.</summary>
 		protected internal SshSession GetSession() { return GetHost(); }
@@ -106,13 +98,11 @@ namespace AeadCiphers
 			return Math.Max(0, Math.Min(requested, Math.Min(packet, remoteWindow)));
 		}
 
-		public int _YEf(int requested, int fallbackMaxPacket) { return GetSendSize(requested, fallbackMaxPacket); }
 
 		public int GetBlockFlags() { return blockFlags; }
 		public void SetBlockFlags(int value) { blockFlags = value; }
 		/// <summary>Nothing blocks sending (window, key exchange, socket).</summary>
 		public bool IsWritable() { return blockFlags == 0 && !IsClosed(); }
-		public bool _9Hc() { return IsWritable(); }
 
 		public int GetBytesSent() { return bytesSent; }
 		public void SetBytesSent(int value) { bytesSent = value; }
@@ -121,13 +111,7 @@ namespace AeadCiphers
 		public void SendData(byte[] data, int offset, int length) { SendDataRange(data, offset, length); }
 		public void Send(byte[] data) { SendData(data); }
 		public void SendBytes(byte[] data, int offset, int length) { SendDataRange(data, offset, length); }
-		public void _B7c(byte[] data) { SendData(data); }
-		public void _X2D(byte[] data, int offset, int length) { SendDataRange(data, offset, length); }
-		public void _Kd(byte[] data, int offset, int length) { SendDataRange(data, offset, length); }
-		public void _5uF(DataEventArgs packet, bool duringKex, bool nonBlocking) { SendPacketWithOptions(packet, duringKex, nonBlocking); }
 		public void SendReply(DataEventArgs reply) { SendPacket(reply); }
-		public void _wUb() { SendEof(); }
-		public void _kLb() { Close(); }
 
 		/// <summary>Grants the peer more window (a WINDOW_ADJUST of <paramref name="count"/> bytes).</summary>
 		public void SendWindowAdjust(int count)
@@ -143,12 +127,9 @@ namespace AeadCiphers
 
 		/// <summary>Data held back until the peer's window opens, in order.</summary>
 		public void QueueData(byte[] data, int offset, int length) { lock (pendingOutput) pendingOutput.Write(data, offset, length); }
-		public void _yac(byte[] data, int offset, int length) { QueueData(data, offset, length); }
 		public byte[] GetPendingData() { lock (pendingOutput) return pendingOutput.ToArray(); }
 		public int GetPendingLength() { lock (pendingOutput) return pendingOutput.GetLength(); }
-		public int _KvF() { return GetPendingLength(); }
 		public bool HasQueuedData() { return GetPendingLength() > 0; }
-		public bool _MAb() { return HasQueuedData(); }
 		public void RemovePending(int count) { lock (pendingOutput) pendingOutput.Remove(0, count); }
 		#endregion
 
@@ -166,26 +147,19 @@ namespace AeadCiphers
 		}
 
 		public bool _khF() { return acceptData; }
-		public void _VnB(bool value) { SetAcceptData(value); }
 
 		/// <summary>Fixed-size records (bytes per event); 0 delivers data as it comes.</summary>
 		public int GetRawMode() { return GetReadChunkSize(); }
-		public int _0Uf() { return GetReadChunkSize(); }
 		public void OnRawData(byte[] data) { ProcessIncomingData(data); }
 
 		/// <summary>Records ending with the data EOL, or cut at the maximum data length.</summary>
 		public void OnLineData(byte[] data) { ProcessDelimitedData(data); }
 		public string GetDataEol() { return GetDelimiter(); }
 		public void SetDataEol(string value) { SetDelimiter(value ?? ""); }
-		public string _RLD() { return GetDelimiter(); }
-		public void _4Sd(string value) { SetDataEol(value); }
 		public bool GetDataEolFound() { return WasLastReadMatched(); }
 		public bool GetDataType() { return WasLastReadMatched(); }
-		public bool _6GC() { return WasLastReadMatched(); }
 		public int GetMaxDataLength() { return GetReadLimit(); }
 		public void SetMaxDataLength(int value) { SetReadLimit(value); }
-		public int _QRB() { return GetReadLimit(); }
-		public void _6Yc(int value) { SetReadLimit(value); }
 
 		/// <summary>Data of a forwarded channel goes to the session like any channel data.</summary>
 		public void OnForwardedData(DataEventArgs packet)

@@ -26,11 +26,6 @@ namespace AeadCiphers
 		protected internal byte[] ServerHybridReply { get { return KemServerPublic; } set { KemServerPublic = value; } }
 		protected internal byte[] HybridSharedSecret { get { return KemSharedSecret; } set { KemSharedSecret = value; } }
 
-		protected internal byte[] _HPf { get { return ClientEcdhPublic; } set { ClientEcdhPublic = value; } }
-		protected internal byte[] _J0A { get { return ServerEcdhPublic; } set { ServerEcdhPublic = value; } }
-		protected internal byte[] _iSe { get { return KemClientPublic; } set { KemClientPublic = value; } }
-		protected internal byte[] _ixf { get { return KemServerPublic; } set { KemServerPublic = value; } }
-		protected internal byte[] _ak { get { return KemSharedSecret; } set { KemSharedSecret = value; } }
 
 		/// <summary>The signature algorithms the server announced in its server-sig-algs extension.</summary>
 		protected internal string ServerSigAlgs { get { return ServerSignatureAlgorithms ?? ""; } }
@@ -53,19 +48,11 @@ namespace AeadCiphers
 		public void SetMacAlgorithms(string[] list) { SetMacList(list); }
 		public void SetPublicKeyAlgorithms(string[] list) { SetPublicKeyList(list); }
 		public void SetHostKeyAlgorithms(string[] list) { SetPublicKeyList(list); }
-		public void _81f(string[] list) { SetCompressionList(list); }
-		public void _EKD(string[] list) { SetCipherList(list); }
-		public void _eTc(string[] list) { SetKexList(list); }
-		public void _viE(string[] list) { SetMacList(list); }
-		public void _Zvc(string[] list) { SetPublicKeyList(list); }
 
 		/// <summary>A name for the connection (server name and connection id).</summary>
 		public void SetConnectionName(string value) { connectionName = value ?? ""; }
 		public string GetConnectionName() { return connectionName; }
 
-		/// <summary>The remote address and port of the connection.</summary>
-		public string _sQf() { return GetRemoteAddress(); }
-		public int _BOd() { return GetRemotePort(); }
 
 		/// <summary>Handles events once (the engine's event pump).</summary>
 		public void Process() { DoEvents(); }

@@ -49,7 +49,6 @@ namespace AeadCiphers
 		public bool IsName(string candidate) { return Is(candidate); }
 		public bool IsKey(string candidate) { return Is(candidate); }
 		public bool NameEquals(string candidate) { return Is(candidate); }
-		public bool _CO(string candidate) { return Is(candidate); }
 
 		/// <summary>True for a query (no "=value").</summary>
 		public bool IsGet() { return !isSet; }
@@ -71,8 +70,6 @@ namespace AeadCiphers
 		public string GetValue() { return value.Trim(); }
 		public string GetString() { return GetValue(); }
 		public string GetText() { return GetValue(); }
-		public string _5lc() { return GetValue(); }
-		public string _KWC() { return GetValue(); }
 		public string GetValueOrNull() { string v = GetValue(); return v.Length == 0 ? null : v; }
 
 		/// <summary>"true", "yes", "on" or a non-zero number.</summary>
@@ -85,7 +82,6 @@ namespace AeadCiphers
 		}
 
 		public bool GetBoolValue() { return GetBool(); }
-		public bool _IUF() { return GetBool(); }
 
 		/// <summary>A decimal number, or hexadecimal with a "0x" prefix.</summary>
 		public long GetLong()
@@ -102,10 +98,8 @@ namespace AeadCiphers
 			}
 		}
 
-		public long _7V() { return GetLong(); }
 		public int GetInt() { return (int)GetLong(); }
 		public int GetIntValue() { return GetInt(); }
-		public int _pT() { return GetInt(); }
 	}
 
 	/// <summary>

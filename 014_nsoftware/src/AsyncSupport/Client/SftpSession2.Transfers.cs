@@ -86,10 +86,10 @@ namespace FileTransfer
 			isAborted = true;
 			try
 			{
-				packet._igb(0, packet._K3e() - 4);
+				packet.SetInt32At(0, packet._K3e() - 4);
 				if (packet._lRA(4) != 1)
 				{
-					packet._igb(5, ++requestId);
+					packet.SetInt32At(5, ++requestId);
 				}
 				await currentTransfer.WriteAsync(packet._fcb(), 0, packet._K3e()).ConfigureAwait(false);
 			}

@@ -15,7 +15,7 @@ namespace AeadCiphers
 		public static byte[] ToBytes(string s, string charset) { return GetBytes(s, charset); }
 		public static string[] SplitToList(string s, string delimiter, bool trim, bool skipEmpty) { return SplitList(s, delimiter, trim, skipEmpty); }
 		/// <summary>The escaped line end of the "newline" extension.</summary>
-		public static byte[] Unescape(string s) { return _sMf(s); }
+		public static byte[] Unescape(string s) { return GetBytes(s); }
 	}
 
 	partial class ByteQueue2
@@ -27,7 +27,7 @@ namespace AeadCiphers
 	{
 		public static DateFormatter EmptyBuffer() { return _Upc(); }
 		public int Flush(DateFormatter now) { return GetRemainingDelayAsInt(now); }
-		public DateFormatter Init(int seconds) { return _nTE(seconds); }
+		public DateFormatter Init(int seconds) { return Start(seconds); }
 	}
 
 	partial class DirectoryEntry
@@ -59,7 +59,7 @@ namespace CertificateModel
 {
 	partial class FilePath
 	{
-		public long GetChangeTime() { return _UgC(); }
+		public long GetChangeTime() { return GetCreationTime(); }
 	}
 
 	partial class LocalFileStream
@@ -71,27 +71,27 @@ namespace FileTransfer
 {
 	partial class Packet
 	{
-		public void AddBytes(byte[] value) { _Kpc(value); }
+		public void AddBytes(byte[] value) { WriteBlob(value); }
 		public void AddInt(int value) { _PB(value); }
-		public void AddLong(long value) { _5xD(value); }
-		public void AddPath(string value, string charset) { _Laf(value, charset); }
-		public void AddString(string value) { _OkD(value); }
-		public void AppendBoolean(bool value) { _yNF(value); }
-		public void AppendBytes(byte[] value) { _Kpc(value); }
-		public void AppendInt64(long value) { _5xD(value); }
-		public void AppendString(string value) { _OkD(value); }
+		public void AddLong(long value) { WriteInt64(value); }
+		public void AddPath(string value, string charset) { WriteString(value, charset); }
+		public void AddString(string value) { WriteString(value); }
+		public void AppendBoolean(bool value) { WriteBoolean(value); }
+		public void AppendBytes(byte[] value) { WriteBlob(value); }
+		public void AppendInt64(long value) { WriteInt64(value); }
+		public void AppendString(string value) { WriteString(value); }
 		public int Length() { return _K3e(); }
 		public int Position() { return _pLA(); }
 		/// <summary>The 32-bit value at the index, the read position unchanged.</summary>
 		public int PeekInt(int index) { return _97B(index); }
 		public int ReadIntAt(int index) { return _97B(index); }
 		/// <summary>The whole packet.</summary>
-		public byte[] ReadBinary() { return _gOc(); }
-		public string ReadEncodedString(string charset) { return _lDF(charset); }
+		public byte[] ReadBinary() { return ToArray(); }
+		public string ReadEncodedString(string charset) { return ReadString(charset); }
 		/// <summary>The message type byte.</summary>
 		public void SetType(int value) { _LXF(value); }
 		/// <summary>A read length, as a 32-bit value.</summary>
-		public void WriteLength(long value) { _0bb(value); }
+		public void WriteLength(long value) { WriteInt(value); }
 		public void WriteUInt8(int value) { _LXF(value); }
 		/// <summary>The closing zero byte of a terminal mode list.</summary>
 		public void WriteEnd(int value) { _LXF(value); }

@@ -14,7 +14,7 @@ namespace AeadCiphers
 		public static byte[] GetSequenceBytes(int value) { return IntToBytes(value); }
 		public static byte[] GetSequenceBytes(int value, int length) { return IntToBytes(value, length); }
 		public static byte[] HexToBytes(string text) { return FromHex(text); }
-		public static bool Matches(string name, string mask, bool ignoreCase) { return AeadCiphers.FileMaskMatcher._OMB(name, mask, ignoreCase); }
+		public static bool Matches(string name, string mask, bool ignoreCase) { return AeadCiphers.FileMaskMatcher.Matches(name, mask, ignoreCase); }
 		public static bool MatchesName(string a, string b) { return AlgorithmEquals(a, b); }
 		public static long ParseNumber(string s) { return ParseLong(s); }
 		public static long ParseNumber(string s, int radix) { return ParseLong(s, radix); }

@@ -10,7 +10,7 @@ namespace FileTransfer
 		public int GetOffset() { return GetPosition(); }
 		public byte ParseHeader() { return ReadByte(); }
 		public int Remaining() { return ReadByteValue(); }
-		public void WriteEncodedString(string value, string charset) { _Laf(value, charset); }
+		public void WriteEncodedString(string value, string charset) { WriteString(value, charset); }
 		public void WriteMpint(byte[] value) { WriteBlob(value); }
 		public void WriteRange(byte[] value, int offset, int count) { WriteBytesRange(value, offset, count); }
 		public void _1bD(byte[] target, int offset, int count) { ReadBytes(target, offset, count); }

@@ -22,10 +22,10 @@ namespace AeadCiphers
 		public static byte[] _ahE(int value, int length) { return IntToBytes(value, length); }
 		public static long ToInt64(byte[] data, int offset, int length) { return ReadBigEndian(data, offset, length); }
 		public static string ToHexString(byte[] data) { return _OiC(data); }
-		public static string AsciiToString(byte[] b) { return AeadCiphers.BufferHelper._5Ib(b); }
+		public static string AsciiToString(byte[] b) { return AeadCiphers.BufferHelper.GetString(b); }
 		public static void CopyBytes(Array source, int sourceIndex, Array target, int targetIndex, int length) { AeadCiphers.ThreadWaiter.BlockCopy(source, sourceIndex, target, targetIndex, length); }
 		public static byte[] DecodeData(int codec, byte[] data) { return AeadCiphers.BufferHelper.DecodeText(codec, data); }
-		public static string DecodeUtf8(byte[] b) { return AeadCiphers.BufferHelper._1fB(b); }
+		public static string DecodeUtf8(byte[] b) { return AeadCiphers.BufferHelper.GetString(b); }
 		public static string EncodeBase64(byte[] data) { return AeadCiphers.BufferHelper.ToBase64(data); }
 		public static byte[] EncodeHex(int codec, byte[] data, bool upper) { return AeadCiphers.BufferHelper.Encode(codec, data, upper); }
 		public static void EnsureNotEmpty(byte[] data) { AeadCiphers.BufferHelper.Discard(data); }
@@ -39,23 +39,23 @@ namespace AeadCiphers
 		public static byte[] _6oE(int value) { return AeadCiphers.BufferHelper.ToBytes(value); }
 		public static bool _7BE(string s) { return AeadCiphers.BufferHelper._02A(s); }
 		public static string _EZc(string s, int start) { return AeadCiphers.BufferHelper.SubstringFrom(s, start); }
-		public static byte[] _G9e(string text) { return AeadCiphers.BufferHelper._7Eb(text); }
+		public static byte[] _G9e(string text) { return AeadCiphers.BufferHelper.FromBase64(text); }
 		public static string _Iq(string s, int start, int end) { return AeadCiphers.BufferHelper.SubstringRange(s, start, end); }
-		public static string _Kpf(byte[] b) { return AeadCiphers.BufferHelper._5Ib(b); }
+		public static string _Kpf(byte[] b) { return AeadCiphers.BufferHelper.GetString(b); }
 		public static string[] _LCD(string s, string delimiter) { return AeadCiphers.BufferHelper._FXe(s, delimiter); }
 		public static byte[] _MZD(byte[] data, string label) { return AeadCiphers.BufferHelper.Dearmor(data, label); }
-		public static byte[] _O1B(byte[] data) { return AeadCiphers.BufferHelper._uqc(data); }
-		public static bool _SFf(byte[] data) { return AeadCiphers.BufferHelper._xQd(data); }
-		public static byte[] _VGb(byte[] data, string label) { return AeadCiphers.BufferHelper._ttD(data, label); }
+		public static byte[] _O1B(byte[] data) { return AeadCiphers.BufferHelper.Copy(data); }
+		public static bool _SFf(byte[] data) { return AeadCiphers.BufferHelper.IsBinary(data); }
+		public static byte[] _VGb(byte[] data, string label) { return AeadCiphers.BufferHelper.ToPem(data, label); }
 		public static bool _Xyf(string[] items, string item) { return AeadCiphers.BufferHelper.ContainsItem(items, item); }
-		public static string _YFc(byte[] b) { return AeadCiphers.BufferHelper._tRE(b); }
+		public static string _YFc(byte[] b) { return AeadCiphers.BufferHelper.GetString(b); }
 		public static byte[] _Ypb(byte[] data) { return AeadCiphers.BufferHelper.DecodeBase64(data); }
-		public static bool _aHe(byte[] a, byte[] b) { return AeadCiphers.BufferHelper._rwb(a, b); }
-		public static string _rKD(byte[] b) { return AeadCiphers.BufferHelper._1fB(b); }
-		public static string[] _ryd(string s, string delimiter, bool trim, bool skipEmpty) { return AeadCiphers.BufferHelper._PFC(s, delimiter, trim, skipEmpty); }
-		public static byte[] _vcC(int codec, byte[] data) { return AeadCiphers.BufferHelper._OOe(codec, data); }
-		public static byte[] _w9f(string s) { return AeadCiphers.BufferHelper._sMf(s); }
-		public static byte[] _wdb(string text) { return AeadCiphers.BufferHelper._p4C(text); }
+		public static bool _aHe(byte[] a, byte[] b) { return AeadCiphers.BufferHelper.BytesEqual(a, b); }
+		public static string _rKD(byte[] b) { return AeadCiphers.BufferHelper.GetString(b); }
+		public static string[] _ryd(string s, string delimiter, bool trim, bool skipEmpty) { return AeadCiphers.BufferHelper.SplitList(s, delimiter, trim, skipEmpty); }
+		public static byte[] _vcC(int codec, byte[] data) { return AeadCiphers.BufferHelper.Decode(codec, data); }
+		public static byte[] _w9f(string s) { return AeadCiphers.BufferHelper.GetBytes(s); }
+		public static byte[] _wdb(string text) { return AeadCiphers.BufferHelper.FromHex(text); }
 		public static bool ArraysEqual(byte[] a, byte[] b) { return BytesEqual(a, b); }
 		public static string ToRawString(byte[] b) { return BytesToString(b); }
 	}

@@ -15,8 +15,8 @@ namespace AeadCiphers
 	{
 		public static void _04(Hashtable table, object key, object value) { AeadCiphers.ThreadWaiter.Put(table, key, value); }
 		public static bool _9nE(string path) { return AeadCiphers.ThreadWaiter.FileExists(path); }
-		public static object _c3B(Hashtable table, object key) { return AeadCiphers.ThreadWaiter._0NC(table, key); }
-		public static IEnumerator _fGc(Hashtable table) { return AeadCiphers.ThreadWaiter._PoB(table); }
+		public static object _c3B(Hashtable table, object key) { return AeadCiphers.ThreadWaiter.Get(table, key); }
+		public static IEnumerator _fGc(Hashtable table) { return AeadCiphers.ThreadWaiter.Keys(table); }
 		public static int _srf(Hashtable table) { return AeadCiphers.ThreadWaiter.Count(table); }
 
 		// A server's connection and channel maps (ConcurrentDictionary): get (null when absent),
@@ -33,7 +33,7 @@ namespace AeadCiphers
 			if (key != null) map.TryRemove(key, out removed);
 		}
 		public static IEnumerator Keys<K, V>(System.Collections.Concurrent.ConcurrentDictionary<K, V> map) { return Enumerate((ICollection)map.Keys); }
-		public static IEnumerator _geB(ICollection items) { return AeadCiphers.ThreadWaiter._MSc(items); }
+		public static IEnumerator _geB(ICollection items) { return AeadCiphers.ThreadWaiter.Enumerate(items); }
 		/// <summary>The addresses a host name resolves to; none when it does not resolve.</summary>
 		public static System.Net.IPAddress[] GetHostAddresses(string host)
 		{

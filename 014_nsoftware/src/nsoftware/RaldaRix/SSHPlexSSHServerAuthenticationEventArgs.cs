@@ -49,7 +49,7 @@ public class SSHPlexSSHServerAuthenticationEventArgs : System.EventArgs
 	/// </summary>
 	public String HostKey {
 		get { 
-			return ByteTextConverter._aNF(HostKeyB, Charset); 
+			return ByteTextConverter.BytesToString(HostKeyB, Charset); 
 		}
 	}
 	

@@ -41,7 +41,7 @@ public class SSHPlexStdoutEventArgs : System.EventArgs
 	/// </summary>
 	public String Text {
 		get { 
-			return ByteTextConverter._aNF(TextB, Charset); 
+			return ByteTextConverter.BytesToString(TextB, Charset); 
 		}
 	}
 	

@@ -128,7 +128,7 @@ public class SSHPlexTransferEventArgs : System.EventArgs
 	
 	public String Text {
 		get { 
-			return ByteTextConverter._aNF(TextB, Charset); 
+			return ByteTextConverter.BytesToString(TextB, Charset); 
 		}
 	}
 	

@@ -99,7 +99,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the Connected event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 				// The write-back also runs after a handler throws, so any changes it made before
 				// failing are still returned.
@@ -134,7 +134,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the ConnectionRequest event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 				// Accept goes back to the engine whether or not a handler changed it. With no
 				// handler the engine keeps its own default.
@@ -165,7 +165,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the Disconnected event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 			}
 		}
@@ -194,7 +194,7 @@ namespace nsoftware.RaldaRix {
 					// ReportEventError is not called here. A throwing OnError handler would
 					// otherwise raise OnError again, without end.
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the Error event handler: " + ex.Message);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 			}
 		}
@@ -223,7 +223,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the Log event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 			}
 		}
@@ -250,7 +250,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the SSHChannelClosed event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 			}
 		}
@@ -279,7 +279,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the SSHChannelDataIn event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 			}
 		}
@@ -306,7 +306,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the SSHChannelEOF event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 			}
 		}
@@ -333,7 +333,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the SSHChannelOpened event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 			}
 		}
@@ -364,7 +364,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the SSHChannelOpenRequest event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 				// The handler's decision is the only thing passed back. Service and parameters are
 				// read-only for the engine.
@@ -394,7 +394,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the SSHChannelReadyToSend event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 			}
 		}
@@ -425,7 +425,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the SSHChannelRequest event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 				// Success tells the engine how to answer the client's request. SSHChannelRequested
 				// is described as following a successful request.
@@ -458,7 +458,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the SSHChannelRequested event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 			}
 		}
@@ -487,7 +487,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the SSHServiceRequest event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 				accept[0] = e._Accept;
 			}
@@ -515,7 +515,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the SSHStatus event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 			}
 		}
@@ -543,7 +543,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the SSHTunnelClosed event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 			}
 		}
@@ -574,7 +574,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the SSHTunnelRequested event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 				// The handler may change the port as well as the decision, so both slots are
 				// copied back.
@@ -614,7 +614,7 @@ namespace nsoftware.RaldaRix {
 				} catch(Exception ex){
 					EngineException handlerError = new EngineException(ex, -1, "An unhandled error occurred in the SSHUserAuthRequest event handler: " + ex.Message);
 					ReportEventError(handlerError);
-					obj._8VE(handlerError);
+					obj.SetEventError(handlerError);
 				}
 				// Accept, PartialSuccess and AvailableMethods all go back to the engine. User,
 				// method and key algorithm are inputs only.
@@ -669,14 +669,14 @@ namespace nsoftware.RaldaRix {
 			try {
 				syncObj = new object();
 				obj = new TunnelSessionHandler(this, syncObj);
-				obj._J6D("RaldaRix");
-				obj._qDE("9786");
+				obj.SetProductName("RaldaRix");
+				obj.SetBuildNumber("9786");
 
 				obj.SetAuthMethods("password,publickey");
 				obj.SetDefaultIdleTimeout(0);
 				obj.SetDefaultTimeout(60);
 				obj.SetServerName("");
-				obj._Ws(22);
+				obj.SetLocalPort(22);
 				obj.SetCompressionAlgorithms("none,zlib");
 				obj.SetEncryptionAlgorithms("aes256-ctr,aes192-ctr,aes128-ctr,3des-ctr,aes256-gcm@openssh.com,aes128-gcm@openssh.com,chacha20-poly1305@openssh.com");
 			} catch(EngineException) {
@@ -784,7 +784,7 @@ namespace nsoftware.RaldaRix {
 				// finished is set in a finally block, so the wait ends even when the handler
 				// throws.
 				while(!finished)
-					ThreadWaiter._9vB(syncObj, 10);
+					ThreadWaiter.Wait(syncObj, 10);
 			}
 		}
 
@@ -796,7 +796,7 @@ namespace nsoftware.RaldaRix {
 			// The lock object lives in the engine. The syncObj used by InvokeEvent is a separate
 			// object.
 			get { return obj._H2(); }
-			set { obj._NEB(value); }
+			set { obj.SetSyncRoot(value); }
 		}
 
 		#endregion
@@ -838,7 +838,7 @@ namespace nsoftware.RaldaRix {
 			}
 			set {
 				try {
-					obj._y9b(value);
+					obj.SetConnectionBacklog(value);
 				}
 				catch (EngineException err) {
 					throw new RaldaRixException(err, "SSHServer");
@@ -922,7 +922,7 @@ namespace nsoftware.RaldaRix {
 		public int DefaultTimeout {
 			get {
 				try {
-					return obj._2pB();
+					return obj.GetDefaultTimeout();
 				}
 				catch (EngineException err) {
 					throw new RaldaRixException(err, "SSHServer");
@@ -1016,7 +1016,7 @@ namespace nsoftware.RaldaRix {
 			}
 			set {
 				try {
-					obj._noF(value);
+					obj.SetLocalHost(value);
 				}
 				catch (EngineException err) {
 					throw new RaldaRixException(err, "SSHServer");
@@ -1033,7 +1033,7 @@ namespace nsoftware.RaldaRix {
 		public int LocalPort {
 			get {
 				try {
-					return obj._CYD();
+					return obj.GetLocalPort();
 				}
 				catch (EngineException err) {
 					throw new RaldaRixException(err, "SSHServer");
@@ -1041,7 +1041,7 @@ namespace nsoftware.RaldaRix {
 			}
 			set {
 				try {
-					obj._Ws(value);
+					obj.SetLocalPort(value);
 				}
 				catch (EngineException err) {
 					throw new RaldaRixException(err, "SSHServer");
@@ -1148,25 +1148,25 @@ namespace nsoftware.RaldaRix {
 		/// </summary>
 		public string Config(string configurationString) {
 			if (configurationString == "NodeID")
-				return MachineIdentity._xoA();
+				return MachineIdentity.GetNodeId();
 			if (configurationString == "BuildInfo")
 				return "26.0.9786";
 			if (configurationString == "MajorVersion")
 				return "26";
 			if (configurationString == "LicenseInfo")
-				return RuntimeLicenseHelper._xwD(73, typeof(SSHServer), rtk, "");
+				return RuntimeLicenseHelper.GetLicenseInfo(73, typeof(SSHServer), rtk, "");
 			// Everything after the 18-character prefix "SetEditionAndPlat=" is passed on. For
 			// "SetEditionAndPlat=X" that is "X". This returns "" and never reaches the engine.
 			if (configurationString != null && configurationString.StartsWith("SetEditionAndPlat=", StringComparison.InvariantCulture))
-			{RuntimeLicenseHelper._qIb(configurationString.Substring(18));return "";}
+			{RuntimeLicenseHelper.SetEditionAndPlatform(configurationString.Substring(18));return "";}
 			// Matched case-insensitively after trimming, and only when an '=' appears after the
 			// first character. The license helper runs first, then the string still falls through
 			// to the engine below.
 			if ((configurationString != null) && (configurationString.Trim().StartsWith("UseFIPSCompliantAPI", StringComparison.CurrentCultureIgnoreCase) && (configurationString.IndexOf('=') > 0)))
-				RuntimeLicenseHelper._kG(rtk);
+				RuntimeLicenseHelper.ApplyFipsSetting(rtk);
 			RTKCheck();
 			try {
-			return obj._rED(((string)(configurationString)));
+			return obj.Config(((string)(configurationString)));
 			}
 			catch (EngineException err) {
 				throw new RaldaRixException(err, "SSHServer");
@@ -1176,7 +1176,7 @@ namespace nsoftware.RaldaRix {
 		public void Disconnect(string connectionId) {
 			RTKCheck();
 			try {
-				obj._vub(((string)(connectionId))
+				obj.Disconnect(((string)(connectionId))
 				);
 			}
 			catch (EngineException err) {
@@ -1187,7 +1187,7 @@ namespace nsoftware.RaldaRix {
 		public void DoEvents() {
 			RTKCheck();
 			try {
-				obj._xrf(
+				obj.DoEvents(
 				);
 			}
 			catch (EngineException err) {
@@ -1275,7 +1275,7 @@ namespace nsoftware.RaldaRix {
 			RTKCheck();
 			try {
 				obj.SendToChannel(((string)(channelId))
-          ,((byte[])(BufferHelper._7kB(data, offset, lenData)))
+          ,((byte[])(BufferHelper.Copy(data, offset, lenData)))
 				);
 			}
 			catch (EngineException err) {
@@ -1336,7 +1336,7 @@ namespace nsoftware.RaldaRix {
 		public void Shutdown() {
 			RTKCheck();
 			try {
-				obj._Rve(
+				obj.Shutdown(
 				);
 			}
 			catch (EngineException err) {
@@ -1347,7 +1347,7 @@ namespace nsoftware.RaldaRix {
 		public void StartListening() {
 			RTKCheck();
 			try {
-				obj._zse(
+				obj.StartListening(
 				);
 			}
 			catch (EngineException err) {
@@ -1358,7 +1358,7 @@ namespace nsoftware.RaldaRix {
 		public void StopListening() {
 			RTKCheck();
 			try {
-				obj._Fjd(
+				obj.StopListening(
 				);
 			}
 			catch (EngineException err) {
@@ -1384,7 +1384,7 @@ namespace nsoftware.RaldaRix {
 				if (rtk == null || rtk.Length == 0) {
 					try {
 						int licenseStatus = 0;
-						rtk = AeadCiphers.RuntimeLicenseHelper._rte(73, typeof(SSHServer), ref licenseStatus);   
+						rtk = AeadCiphers.RuntimeLicenseHelper.GetRuntimeLicense(73, typeof(SSHServer), ref licenseStatus);   
 					} catch(Exception) {
 					}
 				}
@@ -1410,7 +1410,7 @@ namespace nsoftware.RaldaRix {
 		/// </summary>
 		private void RTKCheck() {
 			if (!rtk_pass) {
-				RuntimeLicenseHelper._lIB(73, typeof(SSHServer), rtk);
+				RuntimeLicenseHelper.CheckRuntimeLicense(73, typeof(SSHServer), rtk);
 				// Changing RuntimeLicense after a check has passed does not trigger a new check.
 				rtk_pass = true;
 			}

@@ -26,7 +26,7 @@ public class SSHConnection : ICloneable, IDisposable, AeadCiphers.IPropertyDescr
 	public bool Connected {
 		get {
 			try {
-				return obj._0k();
+				return obj.IsConnected();
 			}
 		catch (AeadCiphers.EngineException ex) {
 			throw new RaldaRixException(ex);
@@ -71,7 +71,7 @@ public class SSHConnection : ICloneable, IDisposable, AeadCiphers.IPropertyDescr
 	public string RemoteHost {
 		get {
 			try {
-				return obj._sQf();
+				return obj.GetRemoteAddress();
 			}
 		catch (AeadCiphers.EngineException ex) {
 			throw new RaldaRixException(ex);
@@ -86,7 +86,7 @@ public class SSHConnection : ICloneable, IDisposable, AeadCiphers.IPropertyDescr
 	public int RemotePort {
 		get {
 			try {
-				return obj._BOd();
+				return obj.GetRemotePort();
 			}
 		catch (AeadCiphers.EngineException ex) {
 			throw new RaldaRixException(ex);
@@ -101,7 +101,7 @@ public class SSHConnection : ICloneable, IDisposable, AeadCiphers.IPropertyDescr
 	public int Timeout {
 		get {
 			try {
-				return obj._1CC();
+				return obj.GetTimeout();
 			}
 		catch (AeadCiphers.EngineException ex) {
 			throw new RaldaRixException(ex);
@@ -972,7 +972,7 @@ public class SSHChannel : ICloneable, IDisposable, AeadCiphers.IPropertyDescribe
 	public string ChannelEOL {
 		get {
 			try {
-				return obj._RLD();
+				return obj.GetDelimiter();
 			}
 		catch (AeadCiphers.EngineException ex) {
 			throw new RaldaRixException(ex);
@@ -980,7 +980,7 @@ public class SSHChannel : ICloneable, IDisposable, AeadCiphers.IPropertyDescribe
 		}
 		set {
 			try {
-				obj._4Sd(value);
+				obj.SetDataEol(value);
 			}
 		catch (AeadCiphers.EngineException ex) {
 			throw new RaldaRixException(ex);
@@ -995,7 +995,7 @@ public class SSHChannel : ICloneable, IDisposable, AeadCiphers.IPropertyDescribe
 	public string ChannelId {
 		get {
 			try {
-				return obj._W3f();
+				return obj.GetId();
 			}
 		catch (AeadCiphers.EngineException ex) {
 			throw new RaldaRixException(ex);
@@ -1010,7 +1010,7 @@ public class SSHChannel : ICloneable, IDisposable, AeadCiphers.IPropertyDescribe
 	public int MaxChannelLength {
 		get {
 			try {
-				return obj._QRB();
+				return obj.GetReadLimit();
 			}
 		catch (AeadCiphers.EngineException ex) {
 			throw new RaldaRixException(ex);
@@ -1018,7 +1018,7 @@ public class SSHChannel : ICloneable, IDisposable, AeadCiphers.IPropertyDescribe
 		}
 		set {
 			try {
-				obj._6Yc(value);
+				obj.SetReadLimit(value);
 			}
 		catch (AeadCiphers.EngineException ex) {
 			throw new RaldaRixException(ex);
@@ -1033,7 +1033,7 @@ public class SSHChannel : ICloneable, IDisposable, AeadCiphers.IPropertyDescribe
 	public bool ReadyToSend {
 		get {
 			try {
-				return obj._9Hc();
+				return obj.IsWritable();
 			}
 		catch (AeadCiphers.EngineException ex) {
 			throw new RaldaRixException(ex);
@@ -1048,7 +1048,7 @@ public class SSHChannel : ICloneable, IDisposable, AeadCiphers.IPropertyDescribe
 	public int RecordLength {
 		get {
 			try {
-				return obj._0Uf();
+				return obj.GetReadChunkSize();
 			}
 		catch (AeadCiphers.EngineException ex) {
 			throw new RaldaRixException(ex);
@@ -1063,7 +1063,7 @@ public class SSHChannel : ICloneable, IDisposable, AeadCiphers.IPropertyDescribe
 	public string Service {
 		get {
 			try {
-				return obj._0Yd();
+				return obj.GetChannelType();
 			}
 		catch (AeadCiphers.EngineException ex) {
 			throw new RaldaRixException(ex);
