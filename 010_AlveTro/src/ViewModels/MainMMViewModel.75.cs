@@ -177,7 +177,7 @@ public partial class MainMMViewModel
     // Left out of the build: uncalled; it reads about 80 company-profile members (CompanyName,
     // EdiStore, RsGroup1..5, IsCurrent, DatabaseMenuItemKey, ...) that DatabaseMenuItem,
     // DatabaseMenuItemViewModel and ApplicationSettingsService do not have. SetDatabaseMenuItems
-    // (MainMMViewModel.15) rebuilds the database menu.
+    // (MainMMViewModel.SelectionSortAndDispatcher) rebuilds the database menu.
     private async Task PopulateDatabaseMenuItems()
     {
         await Task.Delay(0);

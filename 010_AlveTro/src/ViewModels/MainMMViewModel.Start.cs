@@ -36,7 +36,7 @@ namespace AlveTro.ViewModels;
 public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 {
 #if ALVETRO_FOREIGN_API
-    // Left out of the build: its first-commit callers in MainMMViewModel.7
+    // Left out of the build: its first-commit callers in MainMMViewModel.AutoUpdateAndFuturePriceActions
     // (ApplyFuturePriceActionsAsync, ApplyFuturePriceSetToSkuAsync) call the overload in
     // MainMMViewModel.69 instead. It is built on FuturePriceParameterService, PriceInfoQueryService
     // and AuditStep members (BeforeMinMax, BeforeNoDecreases) absent from the tree; GetQuery is not
