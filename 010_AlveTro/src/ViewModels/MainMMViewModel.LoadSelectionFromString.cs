@@ -473,7 +473,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
     // loggerFactory, CreateExcelFileAsync, TemplateNameSKUDetailExport, ApplicationVersion,
     // MvvmServices and PrintViewModel members (FileNameWithoutExtension, UserCanType,
     // OpenAfterSave, ShowPriceAttributeSheet, SavedTemplateName, SQLForceTableName) absent from the
-    // tree. Print/Export runs through PrintExport (MainMMViewModel.74).
+    // tree. Print/Export runs through PrintExport (MainMMViewModel.PrintExport).
     public virtual async Task ExecutePrintSelection(PrintViewModel printViewModel)
     {
         FileNameWithoutExtension = printViewModel.FileNameWithoutExtension;

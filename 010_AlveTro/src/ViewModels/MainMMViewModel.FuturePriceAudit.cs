@@ -38,7 +38,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 #if ALVETRO_FOREIGN_API
     // Left out of the build: its first-commit callers in MainMMViewModel.AutoUpdateAndFuturePriceActions
     // (ApplyFuturePriceActionsAsync, ApplyFuturePriceSetToSkuAsync) call the overload in
-    // MainMMViewModel.69 instead. It is built on FuturePriceParameterService, PriceInfoQueryService
+    // MainMMViewModel.ApplyFuturePriceSql instead. It is built on FuturePriceParameterService, PriceInfoQueryService
     // and AuditStep members (BeforeMinMax, BeforeNoDecreases) absent from the tree; GetQuery is not
     // given the step's actions (they reach the SQL only as a list parameter) and CalculateMinMaxSQL
     // is not given the step's min/max strategy.

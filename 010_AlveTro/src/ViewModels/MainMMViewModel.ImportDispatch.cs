@@ -113,7 +113,7 @@ namespace AlveTro.ViewModels
         // RefreshStoreData, WindowFactory, NotificationPopUpWindowViewModel,
         // progressService.CreateProgressLogTask, SplashScreenHelper and CatalogAddItemSkuDetail
         // members (VendorID, ZoneDeptId, RetailSku, RowNumber) absent from the tree. Catalog items
-        // are added by AddCatalogItemsToMainTablesAsync (MainMMViewModel.68).
+        // are added by AddCatalogItemsToMainTablesAsync (MainMMViewModel.AddCatalogItemsToMainTables).
         public async Task<int> ImportBisTrackCatalog(List<CatalogAddItemSkuDetail> addItemList, bool suppressUI = false, string? importLabel = null) {
             // An empty or null list returns 0 before any progress task, lookup or message box is
             // created.
