@@ -26,11 +26,11 @@ public class EagleParser
         if (sku[startByte] == 0x20) return 0;
         for (var j = 0; j < length - 1; j++)
         {
-            i = i * 10 + ((sku[startByte + j] & 0xF0) / (short) 0x10);
+            i = i * 10 + ((sku[startByte + j] & 0xF0) / 0x10);
             i = i * 10 + (sku[startByte + j] & 0xF);
         }
 
-        i = i * 10 + ((sku[startByte + length - 1] & 0xF0) / (short) 0x10);
+        i = i * 10 + ((sku[startByte + length - 1] & 0xF0) / 0x10);
         // A clear 0x02 bit in the last byte makes the value negative.
         if ((sku[startByte + length - 1] & 0x02) == 0) i = -i;
         // The results 20202 and 2020202 are mapped to 0.
@@ -53,8 +53,8 @@ public class EagleParser
         {
             // A blank or zero first byte gives 1970-01-01.
             if (sku[startByte] == 0x20 || sku[startByte] == 0) return new DateTime(1970, 1, 1);
-            var year = ((sku[startByte] & 0xFE) / (short) 0x2) + 1970;
-            var month = ((sku[startByte] & 0x01) * 0x8) + ((sku[startByte + 1] & 0xE0) / (short) 0x20);
+            var year = ((sku[startByte] & 0xFE) / 0x2) + 1970;
+            var month = ((sku[startByte] & 0x01) * 0x8) + ((sku[startByte + 1] & 0xE0) / 0x20);
             var day = sku[startByte + 1] & 0x1F;
             return new DateTime(year, month, day);
         }
@@ -71,12 +71,12 @@ public class EagleParser
     public static DateTime ParseDateTime(byte[] sku, int startByte)
     {
         if (sku[startByte] == 0x20 || sku[startByte] == 0) return new DateTime(2100, 1, 1);
-        var year = ((sku[startByte] & 0xFE) / (short) 0x2) + 1970;
-        var month = ((sku[startByte] & 0x01) * 0x8) + ((sku[startByte + 1] & 0xE0) / (short) 0x20);
+        var year = ((sku[startByte] & 0xFE) / 0x2) + 1970;
+        var month = ((sku[startByte] & 0x01) * 0x8) + ((sku[startByte + 1] & 0xE0) / 0x20);
         var day = sku[startByte + 1] & 0x1F;
-        var hour = (((sku[startByte + 2] & 0xF0) / (short) 0x10) * 10) + (sku[startByte + 2] & 0xF);
-        var minutes = (((sku[startByte + 3] & 0xF0) / (short) 0x10) * 10) + (sku[startByte + 3] & 0xF);
-        var seconds = (((sku[startByte + 4] & 0xF0) / (short) 0x10) * 10) + (sku[startByte + 4] & 0xF);
+        var hour = (((sku[startByte + 2] & 0xF0) / 0x10) * 10) + (sku[startByte + 2] & 0xF);
+        var minutes = (((sku[startByte + 3] & 0xF0) / 0x10) * 10) + (sku[startByte + 3] & 0xF);
+        var seconds = (((sku[startByte + 4] & 0xF0) / 0x10) * 10) + (sku[startByte + 4] & 0xF);
         return new DateTime(year, month, day, hour, minutes, seconds);
     }
 
