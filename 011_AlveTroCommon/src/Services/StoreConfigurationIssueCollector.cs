@@ -150,7 +150,7 @@ public class StoreInformationService : IStoreInformationService
         {
             // Any failure, including a failed connection, is logged and an empty config is
             // returned instead of throwing, so callers always get an object.
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError((Microsoft.Extensions.Logging.ILogger)logger, ex, "Error retrieving store information configuration.");
+            Microsoft.Extensions.Logging.LoggerExtensions.LogError(logger, ex, "Error retrieving store information configuration.");
         }
 
         return new StoreInformationConfig();
