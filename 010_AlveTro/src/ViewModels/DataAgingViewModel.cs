@@ -96,7 +96,7 @@ namespace AlveTro.ViewModels
             CatalogFileStatuses = await apiClientService.GetCatalogSyncInfoAsync(vendorTypeEnum);
 
             // DRAVEZA vendors publish one catalog per RSC. Cross-reference each catalog's RSC against
-            // the configured store RSCs so the list reflects what's relevant to this install (issue #2010).
+            // the configured store RSCs so the list reflects what's relevant to this install.
             if (applicationSettingsService.PrimaryVendorType.UsesDravezaCatalog())
             {
                 // If anything throws, CatalogFileStatuses keeps the full unfiltered list from the
@@ -247,7 +247,7 @@ ORDER BY s.TableName");
 
         // True when the newest local sync-table row trails the vendor's reported "last updated"
         // date by at least a DATE (not a time) — i.e. the newest sync is older than the vendor
-        // data. Issue #2022.
+        // data.
         public virtual bool ShowVendorSyncDivergenceWarning
         {
             get
@@ -365,7 +365,7 @@ ORDER BY s.TableName");
                     return false;
 
                 // Date-only comparison (matches ShowVendorSyncDivergenceWarning), so a
-                // tick-precise comparison doesn't false-fire (issue #2023).
+                // tick-precise comparison doesn't false-fire.
                 return newest.Value.Date < LastPOSDataUpdate.Date;
             }
         }
@@ -769,7 +769,7 @@ WHERE DeleteDate IS NULL
         /// <summary>
         /// Appends the RSC location name to friendly names ("DRAVEZA Catalog RSC 2" becomes
         /// "DRAVEZA Catalog RSC 2 — location") using RSC data from the known list service. Keeps the
-        /// "RSC N" part visible so users can correlate the displayed name with the per-RSC files (issue #2010).
+        /// "RSC N" part visible so users can correlate the displayed name with the per-RSC files.
         /// </summary>
         private void EnrichDravezaCatalogFriendlyNames()
         {
@@ -862,7 +862,7 @@ WHERE DeleteDate IS NULL
             PosDataLoadComplete && !HasImportHistory && !HasPosTableFallback;
 
         // Gates ShowPosStaleWarning and HasNoPosData on data-load completion, so they don't
-        // evaluate against the initial empty import records. Issue #2022.
+        // evaluate against the initial empty import records.
         public virtual bool PosDataLoadComplete { get; set; }
 
         public virtual bool ShowPosStaleWarning =>
