@@ -2188,7 +2188,7 @@ public class RoundingSchemeService : IRoundingSchemeService
 
     #endregion
 
-    #region Refactored Methods for Phase 1
+    #region Scheme Maintenance and Lookup Methods
 
     /// <summary>
     /// Deletes the database rows, config rows, checksum and cache entry.
