@@ -42,7 +42,7 @@ using System.Runtime.InteropServices;
 using Dapper;
 using AlveTro.Common.Models.DapperModels;
 using Dapper.FastCrud;
-using NPOIWorksheet = DevExpress.Spreadsheet.Worksheet;
+using DevExpressWorksheet = DevExpress.Spreadsheet.Worksheet;
 
 namespace AlveTro.Services
 {
