@@ -158,14 +158,14 @@ namespace AlveTro.Services
         /// </summary>
         public bool InternetConnectionIsAvailableForce =>
             Task.Run(async () => await InternetConnectionIsAvailableAsync(null, true)).GetAwaiter().GetResult();
-        private HttpClient CreateHttpClientWithTimeout(int timeoutSeconds = 10)
+        private HttpClient CreateHttpClientWithTimeout(int timeoutSeconds = DefaultTimeoutSeconds)
         {
             var client = httpClientFactory.CreateClient();
             client.Timeout = TimeSpan.FromSeconds(timeoutSeconds);
             return client;
         }
 
-        private HttpClient CreateHttpClientWithCustomHandler(int timeoutSeconds = 10)
+        private HttpClient CreateHttpClientWithCustomHandler(int timeoutSeconds = DefaultTimeoutSeconds)
         {
             // Uses the named "CustomSSL" client registration, so its handler configuration
             // applies; the default client above does not get it.
