@@ -40,7 +40,7 @@ internal static class CompetitorPriceFileReader
     /// <summary>
     /// The competitor columns the import understands, in competitor order: Comp1 to Comp5.
     /// </summary>
-    internal static readonly string[] CompHeaders = Enumerable.Range(1, 5).Select(i => $"Comp{i}").ToArray();
+    internal static readonly string[] CompHeaders = Enumerable.Range(1, CompLevels).Select(i => $"Comp{i}").ToArray();
 
     /// <summary>
     /// Must equal CompHeaders.Length; compIndex, countsPerLevel, MappedColumns and ValueCounts are
