@@ -190,7 +190,7 @@ public sealed class WpfTrainingHost : ITrainingHost
     /// opened is not an error here: the step then degrades to the sentence alone rather than
     /// capturing whatever happens to be frontmost.
     /// </summary>
-    private async Task WaitForAsync(Func<bool> ready, int timeoutMs = 60000)
+    private async Task WaitForAsync(Func<bool> ready, int timeoutMs = SlowTargetTimeoutMs)
     {
         // With no window opened by a lesson step there is nothing to wait for at the long timeout.
         if (_openedWindows.Count == 0 && timeoutMs == SlowTargetTimeoutMs)
