@@ -233,10 +233,10 @@ namespace AlveTro
             {
                 if (lstAvailableFields.SelectedItem is not null)
                 {
-                    var _tem = lstAvailableFields.SelectedItem;
+                    var selectedItem = lstAvailableFields.SelectedItem;
 
-                    lstTabs.Items.Add(_tem);
-                    lstAvailableFields.Items.Remove(_tem);
+                    lstTabs.Items.Add(selectedItem);
+                    lstAvailableFields.Items.Remove(selectedItem);
 
                 }
             }
@@ -252,12 +252,12 @@ namespace AlveTro
             {
                 if (lstTabs.SelectedItem is not null)
                 {
-                    var _tem = lstTabs.SelectedItem;
+                    var selectedItem = lstTabs.SelectedItem;
 
                     // Fields moved back go to the top of the available list, not to their original
                     // place.
-                    lstAvailableFields.Items.Insert(0, _tem);
-                    lstTabs.Items.Remove(_tem);
+                    lstAvailableFields.Items.Insert(0, selectedItem);
+                    lstTabs.Items.Remove(selectedItem);
 
                 }
             }
@@ -390,12 +390,12 @@ namespace AlveTro
                     // removal.
                     if (lstTabs.SelectedIndex != lstTabs.Items.Count - 1)
                     {
-                        var _tem = lstTabs.SelectedItem;
+                        var selectedItem = lstTabs.SelectedItem;
                         var index = lstTabs.SelectedIndex;
 
                         //Remove and Insert
-                        lstTabs.Items.Remove(_tem);
-                        lstTabs.Items.Insert(index + 1, _tem);
+                        lstTabs.Items.Remove(selectedItem);
+                        lstTabs.Items.Insert(index + 1, selectedItem);
                     }
                 }
             }
@@ -413,12 +413,12 @@ namespace AlveTro
                 {
                     if (lstTabs.SelectedIndex != 0)
                     {
-                        var _tem = lstTabs.SelectedItem;
+                        var selectedItem = lstTabs.SelectedItem;
                         var index = lstTabs.SelectedIndex;
 
                         //Remove and Insert
-                        lstTabs.Items.Remove(_tem);
-                        lstTabs.Items.Insert(index - 1, _tem);
+                        lstTabs.Items.Remove(selectedItem);
+                        lstTabs.Items.Insert(index - 1, selectedItem);
                     }
                 }
             }
@@ -2109,15 +2109,15 @@ namespace AlveTro
         {
             try
             {
-                var _attr = this.applicationSettingsService.GetValue(ApplicationSettingKey.ExportFileList, string.Empty);
+                var exportFileList = this.applicationSettingsService.GetValue(ApplicationSettingKey.ExportFileList, string.Empty);
 
-                if (!string.IsNullOrEmpty(_attr))
+                if (!string.IsNullOrEmpty(exportFileList))
                 {
                     // The stored export list is '|'-separated field names in order. Each name is
                     // matched against the reverse mapping of a label's text and moved to the
                     // selected list, so the saved order is restored. Names with no match are
                     // skipped.
-                    var _names = _attr.Split('|');
+                    var _names = exportFileList.Split('|');
 
                     foreach (var name in _names)
                     {
