@@ -174,7 +174,7 @@ WHERE {_whereSQL}";
                             break;
                     }
 
-                    var _result = await databaseService.ExecuteAsync(sql);
+                    await databaseService.ExecuteAsync(sql);
                 }
 
                 RaisePropertiesChanged();
@@ -680,8 +680,7 @@ WHERE {_whereSQL}";
                 // runs only if sysobjects holds a user table of that name, passed as @TableName.
                 sb.AppendLine($"   UPDATE [{_mainTableNameTemplate.Replace("]", "]]")}] SET FuturePrice = @FuturePrice WHERE StoreNumber = @StoreNumber AND SKU = @SKU;");
 
-                var _script = sb.ToString();
-                var _result = await databaseService.ExecuteAsync(_script,
+                await databaseService.ExecuteAsync(sb.ToString(),
                     new { FuturePrice = e.Value, StoreNumber = _storeNumber, SKU = _sku, TableName = _mainTableNameTemplate });
             }
         }
@@ -694,15 +693,14 @@ WHERE {_whereSQL}";
                 {
                     if (obj.OriginalSource is DevExpress.Xpf.Grid.GridControl grid)
                     {
-                        var _grid = grid;
                         if (CenterGridControl == null)
                         {
-                            CenterGridControl = _grid;
+                            CenterGridControl = grid;
                         }
 
                         // Focus returns to the first row after every sort so the focused record is
                         // one that is visible.
-                        _grid.View.FocusedRowHandle = 0;
+                        grid.View.FocusedRowHandle = 0;
                     }
                 }
             }
