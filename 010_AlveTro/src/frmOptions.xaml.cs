@@ -167,31 +167,31 @@ namespace AlveTro
 
             // The group is looked up by name, not by ID. A group that is only in the collection
             // gets a row here, and its ID is copied back so later lookups by ID work.
-            var gfg = databaseService.QueryFirstOrDefault<StoreGroup>("SELECT * FROM StoreGroups WHERE GroupName = @GroupName", new { GroupName = group.GroupName });
+            var storedGroup = databaseService.QueryFirstOrDefault<StoreGroup>("SELECT * FROM StoreGroups WHERE GroupName = @GroupName", new { GroupName = group.GroupName });
 
-            if (gfg == null)
+            if (storedGroup == null)
             {
-                gfg = new StoreGroup() { CreateDate = DateTime.Now, GroupName = group.GroupName };
-                databaseService.Insert(gfg);
-                group.ID = gfg.ID;
+                storedGroup = new StoreGroup() { CreateDate = DateTime.Now, GroupName = group.GroupName };
+                databaseService.Insert(storedGroup);
+                group.ID = storedGroup.ID;
             }
 
             // A store is added to a group at most once. An existing detail row is reused instead
             // of inserting a duplicate.
-            var dgfg = databaseService.QueryFirstOrDefault<StoreGroupDetail>("SELECT * FROM StoreGroupDetail WHERE StoreGroups_ID=@ID AND StoreNumber=@StoreNumber", new { ID = gfg.ID, StoreNumber = storenumber.StoreNumber });
+            var groupDetail = databaseService.QueryFirstOrDefault<StoreGroupDetail>("SELECT * FROM StoreGroupDetail WHERE StoreGroups_ID=@ID AND StoreNumber=@StoreNumber", new { ID = storedGroup.ID, StoreNumber = storenumber.StoreNumber });
 
-            if (dgfg == null)
+            if (groupDetail == null)
             {
-                dgfg = new StoreGroupDetail() { StoreGroups_ID = gfg.ID, StoreNumber = storenumber.StoreNumber, POSStoreNumber = storenumber.StoreNumber };
-                databaseService.Insert(dgfg);
+                groupDetail = new StoreGroupDetail() { StoreGroups_ID = storedGroup.ID, StoreNumber = storenumber.StoreNumber, POSStoreNumber = storenumber.StoreNumber };
+                databaseService.Insert(groupDetail);
             }
 
             // Older detail rows may have no POS store number; it defaults to the store number,
             // which is the same rule LoadStoreGroups applies in bulk for NCR.
-            if (dgfg.POSStoreNumber == null)
+            if (groupDetail.POSStoreNumber == null)
             {
-                dgfg.POSStoreNumber = dgfg.StoreNumber;
-                databaseService.Update(dgfg);
+                groupDetail.POSStoreNumber = groupDetail.StoreNumber;
+                databaseService.Update(groupDetail);
             }
 
             // The store moves between the two on-screen lists only after the database rows exist,
@@ -321,20 +321,20 @@ namespace AlveTro
             var group = (StoreGroup)this.StoreGroups.SelectedItem;
             var storenumber = (StoreGroupDetail)this.StoresInGroup.SelectedItem;
 
-            var dgfg = databaseService.QueryFirstOrDefault<StoreGroupDetail>("SELECT * FROM StoreGroupDetail WHERE StoreGroups_ID=@ID AND StoreNumber=@StoreNumber", new { ID = group.ID, StoreNumber = storenumber.StoreNumber });
+            var groupDetail = databaseService.QueryFirstOrDefault<StoreGroupDetail>("SELECT * FROM StoreGroupDetail WHERE StoreGroups_ID=@ID AND StoreNumber=@StoreNumber", new { ID = group.ID, StoreNumber = storenumber.StoreNumber });
 
-            if (dgfg != null)
+            if (groupDetail != null)
             {
-                databaseService.Delete(dgfg);
+                databaseService.Delete(groupDetail);
             }
 
             // After the delete, the group's remaining members are re-read. An empty group may be
             // deleted, but only if the user confirms.
             var chk = databaseService.Query<StoreGroupDetail>("SELECT * FROM StoreGroupDetail WHERE StoreGroups_ID=@ID", new { ID = group.ID });
 
-            var ll = (chk ?? new List<StoreGroupDetail>()).ToList();
+            var remainingDetails = (chk ?? new List<StoreGroupDetail>()).ToList();
 
-            if (ll.Count == 0)
+            if (remainingDetails.Count == 0)
             {
                 var result = MessageBox.Show("There are no stores left in this group.  Do you want to DELETE the GROUP?", "Delete Group?", MessageBoxButton.YesNo, MessageBoxImage.Question);
 
@@ -342,13 +342,13 @@ namespace AlveTro
                 {
                     // The group row is looked up by name before deletion. If no row exists, the
                     // empty group stays in the list.
-                    var gfg = databaseService.QueryFirstOrDefault<StoreGroup>("SELECT * FROM StoreGroups WHERE GroupName = @GroupName", new { GroupName = group.GroupName });
+                    var storedGroup = databaseService.QueryFirstOrDefault<StoreGroup>("SELECT * FROM StoreGroups WHERE GroupName = @GroupName", new { GroupName = group.GroupName });
 
-                    if (gfg != null)
+                    if (storedGroup != null)
                     {
                         this.StoreGroupsCollection.Remove(group);
 
-                        databaseService.Delete(gfg);
+                        databaseService.Delete(storedGroup);
 
                         this.StoreGroups.ItemsSource = this.StoreGroupsCollection;
                     }
