@@ -177,7 +177,7 @@ namespace AlveTro.Services
                 };
             }
 
-            var uploader = gbz.GetRequiredService<AlveTro.Common.Services.Blob.IResumableBlobUploader>();
+            var uploader = rootServiceProvider.GetRequiredService<AlveTro.Common.Services.Blob.IResumableBlobUploader>();
 
             var request = new AlveTro.Common.Models.DTO.ResumableUploadRequest
             {
@@ -459,7 +459,7 @@ namespace AlveTro.Services
                         // The exact account+container token: the container SAS the server
                         // issues is valid for this container only and never for the
                         // account, so an account-wide token cannot do this upload.
-                        var blobAccess = gbz.GetRequiredService<AlveTro.Common.Services.IBlobAccessService>();
+                        var blobAccess = rootServiceProvider.GetRequiredService<AlveTro.Common.Services.IBlobAccessService>();
                         // Allows one minute per 3 MiB with a floor of five minutes. For example,
                         // 31457280 bytes gives 10 minutes, and 6291456 bytes gives 2, raised to 5.
                         var uploadTimeout = TimeSpan.FromMinutes(Math.Max(5, fileInfo.Length / (3.0 * 1024 * 1024)));
@@ -503,7 +503,7 @@ namespace AlveTro.Services
                         // rather than reusing a known-bad one.
                         if (azEx.Status == 403)
                         {
-                            var staleAccess = gbz.GetRequiredService<AlveTro.Common.Services.IBlobAccessService>();
+                            var staleAccess = rootServiceProvider.GetRequiredService<AlveTro.Common.Services.IBlobAccessService>();
                             staleAccess.InvalidateToken(uploadTarget.AccountName, uploadTarget.ContainerName, "wd");
                         }
 

@@ -24,10 +24,6 @@ namespace AlveTro.Services
             "http://www.microsoft.com",
         };
 
-        // The parts refer to the root service provider and the response cache by these names too.
-        private System.IServiceProvider gbz => rootServiceProvider;
-        private IApiResponseCacheService gca => apiCache;
-
         /// <summary>
         /// Upload slots opened on the server and not yet finished, so a retry of the same file
         /// (same length and last write time) resumes the blocks already staged.

@@ -22,7 +22,7 @@ namespace AlveTro.Services
             {
                 // Removing the entry first makes the cache wrapper below miss and run the fetch,
                 // so forceRefresh replaces the cached list rather than returning it.
-                gca.Remove(ApiCacheKeys.OrgStores(storeNumber, primaryVendorId));
+                apiCache.Remove(ApiCacheKeys.OrgStores(storeNumber, primaryVendorId));
             }
 
             // The whole result, including an empty list from being offline or from any failure, is
@@ -408,7 +408,7 @@ namespace AlveTro.Services
 
                 result.Add(string.Empty);
 
-                var cloudService = gbz.GetRequiredService<ICloudConnectionService>();
+                var cloudService = rootServiceProvider.GetRequiredService<ICloudConnectionService>();
                 var connectionString = await cloudService.GetConnectionStringAsync();
                 var sqlTestResult = await IsSQLServerConnectionAvailableAsync(connectionString);
                 result.Add(sqlTestResult);

@@ -172,7 +172,7 @@ namespace AlveTro.Services
                 {
                     // The cache write is not awaited, so the lookup returns without waiting for it
                     // to finish.
-                    gca.SetAsync(cacheKey, store);
+                    apiCache.SetAsync(cacheKey, store);
                     return new StoreLookupResult(store, StoreLookupOutcome.Found);
                 }
             }
@@ -189,7 +189,7 @@ namespace AlveTro.Services
                 return new StoreLookupResult(null, outcome);
             }
 
-            var cachedStore = await gca.GetExpiredAsync<RSStore>(cacheKey);
+            var cachedStore = await apiCache.GetExpiredAsync<RSStore>(cacheKey);
 
             if (cachedStore != null)
             {
@@ -613,10 +613,10 @@ namespace AlveTro.Services
         /// </summary>
         public void InvalidateStoreContactsCache(string storeNumber, int vendorId)
         {
-            gca.Remove(ApiCacheKeys.StoreContacts(storeNumber, vendorId, false));
-            gca.Remove(ApiCacheKeys.StoreContacts(storeNumber, vendorId, true));
-            gca.Remove(ApiCacheKeys.StoreContacts(storeNumber, vendorId, false, true));
-            gca.Remove(ApiCacheKeys.StoreContacts(storeNumber, vendorId, true, true));
+            apiCache.Remove(ApiCacheKeys.StoreContacts(storeNumber, vendorId, false));
+            apiCache.Remove(ApiCacheKeys.StoreContacts(storeNumber, vendorId, true));
+            apiCache.Remove(ApiCacheKeys.StoreContacts(storeNumber, vendorId, false, true));
+            apiCache.Remove(ApiCacheKeys.StoreContacts(storeNumber, vendorId, true, true));
         }
 
         /// <summary>
