@@ -53,23 +53,6 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
         _connectionFactory = connectionFactory;
     }
 
-    // The other parts refer to the injected services by these names too.
-    private ILogger<StoreManagerViewModel> hjj => _logger;
-    private ILogger<StoreManagerViewModel> logger => _logger;
-    private IMySqlConnectionDetail hjl => _mySqlConnectionDetail;
-    private DatabaseService hjm => _databaseService;
-    private DatabaseService importDatabaseService => _databaseService;
-    private ApplicationSettingsService hjn => _applicationSettings;
-    private ApplicationSettingsService settingService => _applicationSettings;
-    private IEpicorFTPFileExtractorService hjo => _epicorFTPFileExtractorService;
-    private IEpicorFTPFileExtractorService binaryAsciiMappingService => _epicorFTPFileExtractorService;
-    private IMySqlConnectionAvailabilityService hjq => _mySqlConnectionAvailabilityService;
-    private ILorraBexKnownListService hjr => _knownListService;
-    private IStoreConfigurationIssueCollector hjt => _storeConfigurationIssueCollector;
-    private IGlobalFileConfigService hju => _globalFileConfigService;
-    private IMySqlConnectionFactory hjv => _connectionFactory;
-    private IApiClientService sybefenZoneService => _apiClient;
-
     /// <summary>
     /// State of one projection of the store rows into GlobalFileConfig.
     /// </summary>

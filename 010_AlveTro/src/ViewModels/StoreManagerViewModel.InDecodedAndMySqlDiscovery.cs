@@ -36,13 +36,13 @@ namespace AlveTro.ViewModels
         var byStore = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
         // Try the temporary import [Store] table first.
-        var importedStoreTableId = await hjm.ExecuteScalarAsync<int?>("SELECT OBJECT_ID('Store')");
+        var importedStoreTableId = await _databaseService.ExecuteScalarAsync<int?>("SELECT OBJECT_ID('Store')");
 
         if (importedStoreTableId != null)
         {
             // Blank and null store numbers are filtered both in SQL and again below; the timeout
             // argument is 600 seconds for large imports.
-            var rows = await hjm.QueryAsync<(string StoreNumber, int SkuCount)>(
+            var rows = await _databaseService.QueryAsync<(string StoreNumber, int SkuCount)>(
                 "SELECT StoreNumber, COUNT(*) AS SkuCount FROM [Store] " +
                 "WHERE StoreNumber IS NOT NULL AND LEN(LTRIM(RTRIM(StoreNumber))) > 0 " +
                 "GROUP BY StoreNumber", null, 600) ?? new List<(string, int)>();
@@ -60,7 +60,7 @@ namespace AlveTro.ViewModels
         if (byStore.Count == 0)
         {
             // History entries carry no counts, so each store gets a SKU count of 0 here.
-            var historyStoreNumbers = await StoreManagerInfoWriter.ImportHistoryStoreNumbersAsync(hjm, hjn.PointOfSaleSystemTypeName);
+            var historyStoreNumbers = await StoreManagerInfoWriter.ImportHistoryStoreNumbersAsync(_databaseService, _applicationSettings.PointOfSaleSystemTypeName);
             foreach (var storeNumber in historyStoreNumbers)
                 byStore[storeNumber] = 0;
         }
@@ -74,9 +74,9 @@ namespace AlveTro.ViewModels
         /// </summary>
         private async Task DiscoverINDecodedStoresAsync()
         {
-            var existingFilePath = hjo.FindMostRecentINDecodedFilePath();
+            var existingFilePath = _epicorFTPFileExtractorService.FindMostRecentINDecodedFilePath();
             // Check FTP connectivity before offering a download.
-            var ftpAvailable = await hjo.CanConnectToFtpAsync();
+            var ftpAvailable = await _epicorFTPFileExtractorService.CanConnectToFtpAsync();
 
             string filePath;
             if (existingFilePath != null)
@@ -106,7 +106,7 @@ namespace AlveTro.ViewModels
                     // In this dialog "No" means download a fresh copy, not decline.
                     if (choice == MessageResult.No) // No = Download
                     {
-                        filePath = await hjo.DownloadAndDecodeINFileAsync();
+                        filePath = await _epicorFTPFileExtractorService.DownloadAndDecodeINFileAsync();
                         // A null path means the download or decode did not produce a file; the
                         // scan is abandoned.
                         if (filePath == null)
@@ -148,7 +148,7 @@ namespace AlveTro.ViewModels
                         MessageIcon.Warning);
                     return;
                 }
-                filePath = await hjo.DownloadAndDecodeINFileAsync();
+                filePath = await _epicorFTPFileExtractorService.DownloadAndDecodeINFileAsync();
                 if (filePath == null)
                 {
                     MessageBoxService.ShowMessage(
@@ -168,10 +168,10 @@ namespace AlveTro.ViewModels
 
                 // Each entry pairs a character ordinal found in the file with how many rows carry
                 // it.
-                var ordinalCounts = await hjo.ScanStoreCharactersAsync(filePath);
+                var ordinalCounts = await _epicorFTPFileExtractorService.ScanStoreCharactersAsync(filePath);
 
                 // Load existing StoreManagerInfo records
-                var existingList = await hjm.QueryAsync<StoreManagerInfo>(
+                var existingList = await _databaseService.QueryAsync<StoreManagerInfo>(
                     "SELECT * FROM StoreManagerInfo WHERE PosStoreCharOrdinal IS NOT NULL", null, 600) ?? new List<StoreManagerInfo>();
                 // Only rows with an ordinal are loaded, so stores without one are never matched,
                 // updated or soft-deleted by this scan.
@@ -208,7 +208,7 @@ namespace AlveTro.ViewModels
                             CreateDate = DateTime.Now,
                             LastUpdate = DateTime.Now,
                         };
-                        await hjm.InsertAsync(newStore);
+                        await _databaseService.InsertAsync(newStore);
                     }
                     else
                     {
@@ -235,7 +235,7 @@ namespace AlveTro.ViewModels
                         if (changed)
                         {
                             matchedRecord.LastUpdate = DateTime.Now;
-                            hjm.Update(matchedRecord);
+                            _databaseService.Update(matchedRecord);
                         }
                     }
                 }
@@ -248,7 +248,7 @@ namespace AlveTro.ViewModels
                     {
                         existing2.DeleteDate = DateTime.Now;
                         existing2.LastUpdate = DateTime.Now;
-                        hjm.Update(existing2);
+                        _databaseService.Update(existing2);
                     }
                 }
 
@@ -259,7 +259,7 @@ namespace AlveTro.ViewModels
                 // Failures are surfaced through Exception and logged; the list is still reloaded
                 // below.
                 Exception = ex;
-                hjj.LogError(ex, "DiscoverINDecodedStoresAsync failed");
+                _logger.LogError(ex, "DiscoverINDecodedStoresAsync failed");
             }
             finally
             {
@@ -276,7 +276,7 @@ namespace AlveTro.ViewModels
         /// </summary>
         private async Task DiscoverMySqlStoresAsync()
         {
-            if (!hjq.IsAvailable)
+            if (!_mySqlConnectionAvailabilityService.IsAvailable)
             {
                 MessageBoxService.ShowMessage(
                     "Unable to refresh store data — no connection to MySQL.\nPlease ensure the MySQL Compass connection is available and try again.",
@@ -293,7 +293,7 @@ namespace AlveTro.ViewModels
                 // On a query failure this returns an empty list and marks the connection
                 // unavailable, so the refresh stops here before planning any change.
                 var storeCounts = await GetStoreSkuCountsFromMySqlAsync();
-                if (!hjq.IsAvailable)
+                if (!_mySqlConnectionAvailabilityService.IsAvailable)
                 {
                     MessageBoxService.ShowMessage(
                         "Unable to refresh store data — the MySQL query failed.\nPlease ensure the MySQL Compass connection is available and try again.",
@@ -302,7 +302,7 @@ namespace AlveTro.ViewModels
                         MessageIcon.Warning);
                     return;
                 }
-                var existingList = await hjm.QueryAsync<StoreManagerInfo>(
+                var existingList = await _databaseService.QueryAsync<StoreManagerInfo>(
                     "SELECT * FROM StoreManagerInfo WHERE PosStoreCharOrdinal IS NOT NULL", null, 600) ?? new List<StoreManagerInfo>();
                 var existing = existingList.ToList();
                 // Counts all rows returned, including any skipped below for a non-positive
@@ -386,14 +386,14 @@ namespace AlveTro.ViewModels
                             CreateDate = DateTime.Now,
                             LastUpdate = DateTime.Now,
                         };
-                        await hjm.InsertAsync(newStore);
+                        await _databaseService.InsertAsync(newStore);
                         // Counters track successes only; the summary below is built from the
                         // planned lists, so it can list stores whose write failed.
                         added++;
                     }
                     catch (Exception ex)
                     {
-                        hjj.LogError(ex, "DiscoverMySqlStores: failed to insert store ordinal {Ordinal}", ordinal);
+                        _logger.LogError(ex, "DiscoverMySqlStores: failed to insert store ordinal {Ordinal}", ordinal);
                     }
                 }
 
@@ -405,12 +405,12 @@ namespace AlveTro.ViewModels
                         rec.LastCheckSkuCount = sc.SkuCount;
                         rec.LastCheckSkuDate = DateTime.Now;
                         rec.LastUpdate = DateTime.Now;
-                        hjm.Update(rec);
+                        _databaseService.Update(rec);
                         reactivated++;
                     }
                     catch (Exception ex)
                     {
-                        hjj.LogError(ex, "DiscoverMySqlStores: failed to reactivate store ordinal {Ordinal}", rec.PosStoreCharOrdinal);
+                        _logger.LogError(ex, "DiscoverMySqlStores: failed to reactivate store ordinal {Ordinal}", rec.PosStoreCharOrdinal);
                     }
                 }
 
@@ -421,12 +421,12 @@ namespace AlveTro.ViewModels
                         rec.LastCheckSkuCount = sc.SkuCount;
                         rec.LastCheckSkuDate = DateTime.Now;
                         rec.LastUpdate = DateTime.Now;
-                        hjm.Update(rec);
+                        _databaseService.Update(rec);
                         updated++;
                     }
                     catch (Exception ex)
                     {
-                        hjj.LogError(ex, "DiscoverMySqlStores: failed to update store ordinal {Ordinal}", rec.PosStoreCharOrdinal);
+                        _logger.LogError(ex, "DiscoverMySqlStores: failed to update store ordinal {Ordinal}", rec.PosStoreCharOrdinal);
                     }
                 }
 
@@ -438,12 +438,12 @@ namespace AlveTro.ViewModels
                         {
                             rec.DeleteDate = DateTime.Now;
                             rec.LastUpdate = DateTime.Now;
-                            hjm.Update(rec);
+                            _databaseService.Update(rec);
                             removed++;
                         }
                         catch (Exception ex)
                         {
-                            hjj.LogError(ex, "DiscoverMySqlStores: failed to remove store ordinal {Ordinal}", rec.PosStoreCharOrdinal);
+                            _logger.LogError(ex, "DiscoverMySqlStores: failed to remove store ordinal {Ordinal}", rec.PosStoreCharOrdinal);
                         }
                     }
                 }
@@ -451,13 +451,13 @@ namespace AlveTro.ViewModels
                 // Removals are reported only when the user agreed to apply them.
                 var message = BuildRefreshSummary(found, toAdd, toReactivate, toUpdate, applyRemovals ? toRemove : new List<StoreManagerInfo>());
                 // Newlines are flattened so the summary fits on one log line.
-                hjj.LogInformation("DiscoverMySqlStores: {Summary}", message.Replace("\n", " | "));
+                _logger.LogInformation("DiscoverMySqlStores: {Summary}", message.Replace("\n", " | "));
                 MessageBoxService.ShowMessage(message, "Refresh from MySQL", MessageButton.OK, MessageIcon.Information);
             }
             catch (Exception ex)
             {
                 Exception = ex;
-                hjj.LogError(ex, "DiscoverMySqlStoresAsync failed");
+                _logger.LogError(ex, "DiscoverMySqlStoresAsync failed");
             }
             finally
             {
@@ -509,7 +509,7 @@ namespace AlveTro.ViewModels
         {
             try
             {
-                using var conn = hjv.CreateConnection(hjl.MySqlConnectionString);
+                using var conn = _connectionFactory.CreateConnection(_mySqlConnectionDetail.MySqlConnectionString);
                 await conn.OpenAsync();
 
                 // Rows are serialized and deserialized through JSON to map the dynamic columns
@@ -521,10 +521,10 @@ namespace AlveTro.ViewModels
             }
             catch (Exception ex)
             {
-                hjj.LogError(ex, "GetStoreSkuCountsFromMySqlAsync failed");
+                _logger.LogError(ex, "GetStoreSkuCountsFromMySqlAsync failed");
                 // Marking the source unavailable makes later refreshes stop at the connection
                 // check until it is restored.
-                hjq.MarkUnavailable(ex.Message);
+                _mySqlConnectionAvailabilityService.MarkUnavailable(ex.Message);
                 return new List<StoreSkuCount>();
             }
         }
@@ -542,7 +542,7 @@ namespace AlveTro.ViewModels
                 // Delete is a soft delete; the row is kept with a DeleteDate.
                 vm.StoreManagerInfo.DeleteDate = DateTime.Now;
                 vm.StoreManagerInfo.LastUpdate = DateTime.Now;
-                await hjm.UpdateAsync(vm.StoreManagerInfo);
+                await _databaseService.UpdateAsync(vm.StoreManagerInfo);
                 await InitializeAsync(null);
             }
         }
@@ -565,7 +565,7 @@ namespace AlveTro.ViewModels
                     vm.StoreManagerInfo.LastUpdate = DateTime.Now;
                     // Each row is saved separately; a failure partway leaves earlier rows deleted
                     // and skips the reload.
-                    await hjm.UpdateAsync(vm.StoreManagerInfo);
+                    await _databaseService.UpdateAsync(vm.StoreManagerInfo);
                 }
 
                 await InitializeAsync(null);

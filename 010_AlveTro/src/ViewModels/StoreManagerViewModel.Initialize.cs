@@ -80,7 +80,7 @@ ORDER BY ISNULL(PosStoreCharOrdinal, 0), TRY_CONVERT(INT, PosStoreNumber), PosSt
 
             // The merge runs after the repairs, so duplicates created by normalising store numbers
             // are merged too.
-            await StoreManagerDuplicates.MergeAsync(importDatabaseService, settingService.PointOfSaleSystemType);
+            await StoreManagerDuplicates.MergeAsync(_databaseService, _applicationSettings.PointOfSaleSystemType);
             await ProjectMi9BranchesAsync();
             await PrepareSyrelinStoresAsync();
             await RepointSingleStoreToLicensedStoreNumberAsync();
@@ -88,7 +88,7 @@ ORDER BY ISNULL(PosStoreCharOrdinal, 0), TRY_CONVERT(INT, PosStoreNumber), PosSt
 
             if (IsINDecoded)
             {
-                await binaryAsciiMappingService.AutoMapBinaryToAsciiAsync();
+                await _epicorFTPFileExtractorService.AutoMapBinaryToAsciiAsync();
             }
 
             // Zones load only once. A list that is already filled is kept when initialisation runs
@@ -96,7 +96,7 @@ ORDER BY ISNULL(PosStoreCharOrdinal, 0), TRY_CONVERT(INT, PosStoreNumber), PosSt
             if (ZoneColumnVisible && SybefenZoneList.Count == 0)
             {
                 progressCallback?.Invoke(25, "Loading Sybefen zones...");
-                SybefenZoneList = await sybefenZoneService.GetSybefenZonesAsync();
+                SybefenZoneList = await _apiClient.GetSybefenZonesAsync();
             }
 
             progressCallback?.Invoke(35, "Loading RSCs...");
@@ -108,7 +108,7 @@ ORDER BY ISNULL(PosStoreCharOrdinal, 0), TRY_CONVERT(INT, PosStoreNumber), PosSt
             progressCallback?.Invoke(50, "Loading store records...");
             // A null query result becomes an empty list, which builds an empty grid instead of
             // throwing.
-            var rows = (await importDatabaseService.QueryAsync<StoreManagerInfo>(StoreManagerInfoQuery, null, 600, false)
+            var rows = (await _databaseService.QueryAsync<StoreManagerInfo>(StoreManagerInfoQuery, null, 600, false)
                         ?? new List<StoreManagerInfo>()).ToList();
 
             progressCallback?.Invoke(70, "Building view models...");
@@ -198,7 +198,7 @@ ORDER BY ISNULL(PosStoreCharOrdinal, 0), TRY_CONVERT(INT, PosStoreNumber), PosSt
             // The failure is stored in Exception and InitSuccess stays false, so callers see the
             // failure without the exception being rethrown.
             Exception = e;
-            logger.LogError(e, "StoreManagerViewModel.InitializeAsync failed");
+            _logger.LogError(e, "StoreManagerViewModel.InitializeAsync failed");
         }
         finally
         {
@@ -235,14 +235,14 @@ ORDER BY ISNULL(PosStoreCharOrdinal, 0), TRY_CONVERT(INT, PosStoreNumber), PosSt
             try
             {
                 store.OnCreateStoreGroup -= OnCreateStoreGroup;
-                await importDatabaseService.DeleteAsync(store.StoreManagerInfo, null);
+                await _databaseService.DeleteAsync(store.StoreManagerInfo, null);
                 // A store leaves the grid only after its delete succeeds. If the delete fails, the
                 // store stays visible and the loop moves on to the next one.
                 Stores?.Remove(store);
             }
             catch (Exception e)
             {
-                logger.LogError(e, "Failed to remove NotFound StoreManagerInfo {Id}", store.StoreManagerInfoId);
+                _logger.LogError(e, "Failed to remove NotFound StoreManagerInfo {Id}", store.StoreManagerInfoId);
             }
         }
 

@@ -31,14 +31,14 @@ namespace AlveTro.ViewModels
         /// </summary>
         private async Task<int> UpsertMissingStorematchupEntriesAsync()
         {
-            var matchups = ((await hjm.QueryAsync<GlobalFileConfig>(
+            var matchups = ((await _databaseService.QueryAsync<GlobalFileConfig>(
                 "SELECT * FROM GlobalFileConfig WHERE Section='SETTINGS' AND Name='STOREMATCHUP'")) ?? new List<GlobalFileConfig>()).ToList();
             if (matchups.Count == 0)
                 return 0;
 
             // Only active rows count as existing; a soft-deleted row with the same vendor number
             // or ordinal does not block a new insert.
-            var existingRows = ((await hjm.QueryAsync<StoreManagerInfo>(
+            var existingRows = ((await _databaseService.QueryAsync<StoreManagerInfo>(
                 "SELECT * FROM StoreManagerInfo WHERE DeleteDate IS NULL")) ?? new List<StoreManagerInfo>()).ToList();
             var existingVendorNums = new HashSet<string>(existingRows
                 .Where(r => !string.IsNullOrEmpty(r.VendorStoreNumber))
@@ -49,9 +49,9 @@ namespace AlveTro.ViewModels
                 .Where(r => r.PosStoreCharOrdinal.HasValue)
                 .GroupBy(r => r.PosStoreCharOrdinal.Value)
                 .ToDictionary(g => g.Key, g => g.First());
-            var excludeSet = new HashSet<string>(hjm.StoresToExclude);
+            var excludeSet = new HashSet<string>(_databaseService.StoresToExclude);
 
-            var rscRows = (await hjm.QueryAsync<GlobalFileConfig>(
+            var rscRows = (await _databaseService.QueryAsync<GlobalFileConfig>(
                 "SELECT * FROM GlobalFileConfig WHERE Section='SETTINGS' AND Name='STORERSC'")) ?? new List<GlobalFileConfig>();
             var rscMap = rscRows
                 .Where(g => !string.IsNullOrEmpty(g.Key))
@@ -61,7 +61,7 @@ namespace AlveTro.ViewModels
             // Zone override keys look like "<vendor #>_<n>"; the "_1" entry wins,
             // otherwise the first one seen is kept.
             var zoneOverrideMap = new Dictionary<string, int>();
-            var zoneRows = (await hjm.QueryAsync<GlobalFileConfig>(
+            var zoneRows = (await _databaseService.QueryAsync<GlobalFileConfig>(
                 "SELECT * FROM GlobalFileConfig WHERE Section='ZONES' AND Name='ZONE_OVERRIDE'")) ?? new List<GlobalFileConfig>();
             foreach (var zone in zoneRows)
             {
@@ -114,7 +114,7 @@ namespace AlveTro.ViewModels
                             CreateDate = DateTime.Now,
                             LastUpdate = DateTime.Now
                         };
-                        await hjm.InsertAsync(placeholder);
+                        await _databaseService.InsertAsync(placeholder);
                         existingByOrdinal[ordinal] = placeholder;
                         count++;
                     }
@@ -142,7 +142,7 @@ namespace AlveTro.ViewModels
                         existing.Excluded = true;
                     existing.LastUpdate = DateTime.Now;
                     // Update is synchronous here while the inserts are awaited.
-                    hjm.Update(existing);
+                    _databaseService.Update(existing);
                     existingVendorNums.Add(vendorNum);
                 }
                 else
@@ -164,7 +164,7 @@ namespace AlveTro.ViewModels
                         CreateDate = DateTime.Now,
                         LastUpdate = DateTime.Now
                     };
-                    await hjm.InsertAsync(newRow);
+                    await _databaseService.InsertAsync(newRow);
                     existingByOrdinal[ordinal] = newRow;
                     existingVendorNums.Add(vendorNum);
                 }
@@ -230,7 +230,7 @@ namespace AlveTro.ViewModels
                         CreateDate = DateTime.Now,
                         LastUpdate = DateTime.Now
                     };
-                    await hjm.InsertAsync(row);
+                    await _databaseService.InsertAsync(row);
                     // Registering the new row lets a later matchup for the same vendor or POS
                     // number fill it instead of inserting a duplicate.
                     if (!string.IsNullOrEmpty(vendorNum)) byVendor[vendorNum] = row;
@@ -272,7 +272,7 @@ namespace AlveTro.ViewModels
                 if (modified)
                 {
                     existing.LastUpdate = DateTime.Now;
-                    hjm.Update(existing);
+                    _databaseService.Update(existing);
                     // Only rows that actually changed are counted, so an unchanged matchup set
                     // returns 0.
                     count++;
@@ -301,14 +301,14 @@ namespace AlveTro.ViewModels
             {
                 // The IF EXISTS guard makes the drop a no-op when the table is already gone, so
                 // calling it on every launch is harmless.
-                await hjm.ExecuteAsync(
+                await _databaseService.ExecuteAsync(
                     "IF EXISTS (SELECT * FROM sysobjects WHERE name='MySqlStoreManagerInfo' AND xtype='U') " +
                     "DROP TABLE MySqlStoreManagerInfo");
-                hjj.LogInformation("Dropped legacy MySqlStoreManagerInfo table after migration");
+                _logger.LogInformation("Dropped legacy MySqlStoreManagerInfo table after migration");
             }
             catch (Exception ex)
             {
-                hjj.LogWarning(ex, "Could not drop MySqlStoreManagerInfo table — it will be cleaned up on next launch");
+                _logger.LogWarning(ex, "Could not drop MySqlStoreManagerInfo table — it will be cleaned up on next launch");
             }
         }
 
@@ -342,7 +342,7 @@ namespace AlveTro.ViewModels
 
                 // Soft-deleted rows are loaded too, so a store that returns is reactivated rather
                 // than inserted a second time.
-                var existingRows = (await hjm.QueryAsync<StoreManagerInfo>("SELECT * FROM StoreManagerInfo")) ?? new List<StoreManagerInfo>();
+                var existingRows = (await _databaseService.QueryAsync<StoreManagerInfo>("SELECT * FROM StoreManagerInfo")) ?? new List<StoreManagerInfo>();
                 var found = discovered.Count;
 
                 var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -407,7 +407,7 @@ namespace AlveTro.ViewModels
                     // still go through; the summary counts only successes.
                     try
                     {
-                        await hjm.InsertAsync(new StoreManagerInfo
+                        await _databaseService.InsertAsync(new StoreManagerInfo
                         {
                             PosStoreNumber = storeNumber,
                             PosStoreCharOrdinal = null,
@@ -420,7 +420,7 @@ namespace AlveTro.ViewModels
                     }
                     catch (Exception ex)
                     {
-                        hjj.LogError(ex, "DiscoverGenericStores: failed to insert store {StoreNumber}", storeNumber);
+                        _logger.LogError(ex, "DiscoverGenericStores: failed to insert store {StoreNumber}", storeNumber);
                     }
                 }
 
@@ -432,12 +432,12 @@ namespace AlveTro.ViewModels
                         row.LastCheckSkuCount = sku;
                         row.LastCheckSkuDate = DateTime.Now;
                         row.LastUpdate = DateTime.Now;
-                        hjm.Update(row);
+                        _databaseService.Update(row);
                         reactivated++;
                     }
                     catch (Exception ex)
                     {
-                        hjj.LogError(ex, "DiscoverGenericStores: failed to reactivate store {StoreNumber}", row.PosStoreNumber);
+                        _logger.LogError(ex, "DiscoverGenericStores: failed to reactivate store {StoreNumber}", row.PosStoreNumber);
                     }
                 }
 
@@ -448,12 +448,12 @@ namespace AlveTro.ViewModels
                         row.LastCheckSkuCount = sku;
                         row.LastCheckSkuDate = DateTime.Now;
                         row.LastUpdate = DateTime.Now;
-                        hjm.Update(row);
+                        _databaseService.Update(row);
                         updated++;
                     }
                     catch (Exception ex)
                     {
-                        hjj.LogError(ex, "DiscoverGenericStores: failed to update store {StoreNumber}", row.PosStoreNumber);
+                        _logger.LogError(ex, "DiscoverGenericStores: failed to update store {StoreNumber}", row.PosStoreNumber);
                     }
                 }
 
@@ -467,12 +467,12 @@ namespace AlveTro.ViewModels
                             // reactivated if the store reappears in a later import.
                             row.DeleteDate = DateTime.Now;
                             row.LastUpdate = DateTime.Now;
-                            hjm.Update(row);
+                            _databaseService.Update(row);
                             removed++;
                         }
                         catch (Exception ex)
                         {
-                            hjj.LogError(ex, "DiscoverGenericStores: failed to remove store {StoreNumber}", row.PosStoreNumber);
+                            _logger.LogError(ex, "DiscoverGenericStores: failed to remove store {StoreNumber}", row.PosStoreNumber);
                         }
                     }
                 }
@@ -481,13 +481,13 @@ namespace AlveTro.ViewModels
                 // it can exceed the sum of the other figures.
                 var summary = $"Found {found} store(s) in imported data.\n" +
                               $"Added: {added}, Reactivated: {reactivated}, Updated: {updated}, Removed: {removed}.";
-                hjj.LogInformation("DiscoverGenericStores: {Summary}", summary.Replace("\n", " | "));
+                _logger.LogInformation("DiscoverGenericStores: {Summary}", summary.Replace("\n", " | "));
                 MessageBoxService.ShowMessage(summary, "Refresh Stores", MessageButton.OK, MessageIcon.Information);
             }
             catch (Exception ex)
             {
                 Exception = ex;
-                hjj.LogError(ex, "DiscoverGenericStoresAsync failed");
+                _logger.LogError(ex, "DiscoverGenericStoresAsync failed");
             }
             finally
             {

@@ -69,16 +69,16 @@ namespace AlveTro.ViewModels
                         // The case-sensitive collation matches the store number exactly, so two
                         // stores whose numbers differ only by letter case never share a group
                         // detail row.
-                        var groupDetail = await hjm.QueryFirstOrDefaultAsync<StoreGroupDetail>(
+                        var groupDetail = await _databaseService.QueryFirstOrDefaultAsync<StoreGroupDetail>(
                             "SELECT * FROM StoreGroupDetail WHERE POSStoreNumber COLLATE Latin1_General_CS_AS = @PosStoreNumber",
                             new { PosStoreNumber = vm.PosStoreNumber }, commandTimeout: 600);
                         if (groupDetail != null)
                         {
-                            await hjm.DeleteAsync(groupDetail);
+                            await _databaseService.DeleteAsync(groupDetail);
                         }
                     }
 
-                    await hjm.DeleteAsync(vm.StoreManagerInfo);
+                    await _databaseService.DeleteAsync(vm.StoreManagerInfo);
                     Stores?.Remove(vm);
                 }
                 catch (Exception ex)
@@ -141,7 +141,7 @@ namespace AlveTro.ViewModels
                 LastUpdate = DateTime.Now,
                 CreateDate = DateTime.Now
             };
-            hjm.Insert(group);
+            _databaseService.Insert(group);
             // Clearing the cached groups makes StoreGroups load again with the new group on its
             // next read.
             storeGroups = null;
@@ -160,8 +160,8 @@ namespace AlveTro.ViewModels
             {
                 // A null RSC list gives an empty list, and so does any exception. Callers never
                 // receive null.
-                return hjr.RSCs?
-                    .Where(x => x.VendorID == (int)hjn.PrimaryVendorType)
+                return _knownListService.RSCs?
+                    .Where(x => x.VendorID == (int)_applicationSettings.PrimaryVendorType)
                     .ToList() ?? [];
             }
             catch { return []; }

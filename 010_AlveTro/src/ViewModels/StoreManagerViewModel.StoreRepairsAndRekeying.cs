@@ -22,10 +22,10 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
     /// </summary>
     private async Task NormalizeRawByteStoreNumbersAsync()
     {
-        if (!hjm.UseStoreManagerInfo)
+        if (!_databaseService.UseStoreManagerInfo)
             return;
 
-        var rows = (await hjm.QueryAsync<StoreManagerInfo>(
+        var rows = (await _databaseService.QueryAsync<StoreManagerInfo>(
             "SELECT * FROM StoreManagerInfo WHERE DeleteDate IS NULL AND PosStoreCharOrdinal < 32")
             ?? new List<StoreManagerInfo>()).ToList();
 
@@ -40,11 +40,11 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
                 // ordinal. Ordinal 5 is written as "5".
                 var normalized = row.PosStoreCharOrdinal.Value.ToString();
 
-                await hjm.ExecuteAsync(
+                await _databaseService.ExecuteAsync(
                     "UPDATE StoreManagerInfo SET PosStoreNumber = @Pos, LastUpdate = @Now WHERE StoreManagerInfoId = @Id",
                     new { Pos = normalized, Now = DateTime.Now, Id = row.StoreManagerInfoId });
 
-                hjj.LogInformation(
+                _logger.LogInformation(
                     "NormalizeRawByteStoreNumbers: set PosStoreNumber='{Value}' for ordinal {Ordinal} (Id={Id})",
                     normalized, row.PosStoreCharOrdinal.Value, row.StoreManagerInfoId);
             }
@@ -63,24 +63,24 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
         // The store list is read before the UPDATE because the same WHERE selects nothing
         // afterwards. Both statements share that filter, so the stores reported are the ones
         // excluded.
-        var unmatched = (await hjm.QueryAsync<string>(
+        var unmatched = (await _databaseService.QueryAsync<string>(
             "SELECT LTRIM(RTRIM(VendorStoreNumber)) FROM StoreManagerInfo WHERE DeleteDate IS NULL AND Excluded = 0 " +
             "  AND LEN(ISNULL(VendorStoreNumber,'')) > 0 " +
             "  AND (PosStoreNumber IS NULL OR LEN(LTRIM(RTRIM(PosStoreNumber))) = 0)")
             ?? new List<string>()).ToList();
 
-        await hjm.ExecuteAsync(
+        await _databaseService.ExecuteAsync(
             "UPDATE StoreManagerInfo SET Excluded = 1, LastUpdate = GETDATE() WHERE DeleteDate IS NULL AND Excluded = 0 " +
             "  AND LEN(ISNULL(VendorStoreNumber,'')) > 0 " +
             "  AND (PosStoreNumber IS NULL OR LEN(LTRIM(RTRIM(PosStoreNumber))) = 0)");
 
         foreach (var store in unmatched)
         {
-            hjj.LogInformation(
+            _logger.LogInformation(
                 "ApplyUnmatchedStoreExclusionAsync: excluded store {Store} — no POS store number is matched to it.",
                 store);
             // Each excluded store is reported once, as a warning.
-            hjt.Report(store, StoreConfigSeverity.Warning,
+            _storeConfigurationIssueCollector.Report(store, StoreConfigSeverity.Warning,
                 "no POS store number is matched to it",
                 "match it to a POS store number in Store Manager");
         }
@@ -92,11 +92,11 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
     private async Task RepairGenericPosOrdinalCorruptionAsync()
     {
         // delegated to StoreManagerInfoWriter so the UI uses the same write path as the loader
-        var repaired = await StoreManagerInfoWriter.RepairGenericPosOrdinalCorruptionAsync(hjm, IsEpicorCharBased);
+        var repaired = await StoreManagerInfoWriter.RepairGenericPosOrdinalCorruptionAsync(_databaseService, IsEpicorCharBased);
 
         // A count of zero means nothing was repaired, and then nothing is logged.
         if (repaired > 0)
-            hjj.LogInformation("Repaired {Count} StoreManagerInfo POS store number(s) corrupted by the legacy char-ordinal migration", repaired);
+            _logger.LogInformation("Repaired {Count} StoreManagerInfo POS store number(s) corrupted by the legacy char-ordinal migration", repaired);
     }
 
     /// <summary>
@@ -107,12 +107,12 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
     {
         // This runs without the UseStoreManagerInfo check. Padding and NULL are handled, so '
         // 99999 ' also matches. The affected row count is zero once the data is clean.
-        var cleared = await hjm.ExecuteAsync(
+        var cleared = await _databaseService.ExecuteAsync(
             "UPDATE StoreManagerInfo SET VendorStoreNumber = NULL, LastUpdate = GETDATE() " +
             "WHERE LTRIM(RTRIM(ISNULL(VendorStoreNumber, ''))) = '99999'");
 
         if (cleared > 0)
-            hjj.LogInformation("Cleared {Count} StoreManagerInfo row(s) that mis-stored the 99999 sentinel as a VendorStoreNumber", cleared);
+            _logger.LogInformation("Cleared {Count} StoreManagerInfo row(s) that mis-stored the 99999 sentinel as a VendorStoreNumber", cleared);
     }
 
     /// <summary>
@@ -122,18 +122,18 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
     /// </summary>
     private async Task RepointSingleStoreToLicensedStoreNumberAsync()
     {
-        if (!hjm.UseStoreManagerInfo) return;
+        if (!_databaseService.UseStoreManagerInfo) return;
 
         try
         {
-            var active = (await hjm.QueryAsync<StoreManagerInfo>(
+            var active = (await _databaseService.QueryAsync<StoreManagerInfo>(
                 "SELECT * FROM StoreManagerInfo WHERE DeleteDate IS NULL")
                 ?? new List<StoreManagerInfo>()).ToList();
 
-            var licensed = hjn.StoreNumber;
+            var licensed = _applicationSettings.StoreNumber;
             var vendor = await ReadAboutPrimaryVendorAsync();
             // With no retailer vendor configured, the POS side counts as NoVendor.
-            var posSystem = hjn.LorraBexVendor?.VendorType
+            var posSystem = _applicationSettings.LorraBexVendor?.VendorType
                             ?? VendorTypeEnum.NoVendor;
 
             // With zero or several active stores, or a vendor outside the POS family, nothing is
@@ -155,7 +155,7 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
                 var oldStoreNumber = row.VendorStoreNumber.Trim();
                 var newStoreNumber = licensed.Trim();
 
-                await hjm.ExecuteAsync(
+                await _databaseService.ExecuteAsync(
                     "UPDATE StoreManagerInfo SET VendorStoreNumber = @New, LastUpdate = GETDATE() " +
                     "WHERE StoreManagerInfoId = @Id",
                     new { New = newStoreNumber, Id = row.StoreManagerInfoId });
@@ -166,7 +166,7 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
 
                 await RekeyStoreIdentityAsync(oldStoreNumber, newStoreNumber);
 
-                hjj.LogInformation(
+                _logger.LogInformation(
                     "Store renumbered: the only store in this database was '{Old}' but the licence is for " +
                     "'{New}'. Re-pointed StoreManagerInfo, GlobalFileConfig and About to the licensed number.",
                     oldStoreNumber, newStoreNumber);
@@ -180,7 +180,7 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
         {
             // The error is logged and not rethrown, so startup carries on. The statements are not
             // wrapped in one transaction, so updates made before a failure stay in place.
-            hjj.LogError(ex, "RepointSingleStoreToLicensedStoreNumberAsync failed");
+            _logger.LogError(ex, "RepointSingleStoreToLicensedStoreNumberAsync failed");
         }
     }
 
@@ -190,20 +190,20 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
     /// </summary>
     private async Task RenameOrphanedMainTableAsync(string? currentStoreNumber)
     {
-        if (!StoreIdentityRepairPolicy.NamesMainTablesByVendorStoreNumber(hjn.PointOfSaleSystemType))
+        if (!StoreIdentityRepairPolicy.NamesMainTablesByVendorStoreNumber(_applicationSettings.PointOfSaleSystemType))
             return;
 
-        var posSystemName = hjn.PointOfSaleSystemTypeName;
+        var posSystemName = _applicationSettings.PointOfSaleSystemTypeName;
 
         var orphan = StoreIdentityRepairPolicy.FindOrphanedMainTableToRename(
-            posSystemName, currentStoreNumber, hjm.MainTableNameList(false));
+            posSystemName, currentStoreNumber, _databaseService.MainTableNameList(false));
         if (orphan is null)
             return;
 
         // With posSystemName "Pos" and a store number of " 12 ", this gives "Pos_12_mainTable".
         var canonical = posSystemName + "_" + currentStoreNumber!.Trim() + "_mainTable";
 
-        await hjm.RenamePerStoreMainTableAsync(orphan, canonical, currentStoreNumber.Trim());
+        await _databaseService.RenamePerStoreMainTableAsync(orphan, canonical, currentStoreNumber.Trim());
     }
 
     /// <summary>
@@ -213,13 +213,13 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
     {
         try
         {
-            var raw = await hjm.QueryFirstOrDefaultAsync<string>(
+            var raw = await _databaseService.QueryFirstOrDefaultAsync<string>(
                 "SELECT TOP 1 [Value] FROM About WHERE [Setting] = 'PrimaryVendorId'");
             return StoreIdentityRepairPolicy.ParseDatabaseVendor(raw);
         }
         catch (Exception exception)
         {
-            hjj.LogWarning(exception, "Could not read About.PrimaryVendorId - treating the database vendor as unknown");
+            _logger.LogWarning(exception, "Could not read About.PrimaryVendorId - treating the database vendor as unknown");
             // A read failure leaves the database vendor unknown and does not stop the repoint
             // step.
             return VendorTypeEnum.NoVendor;
@@ -247,14 +247,14 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
         {
             // A row already keyed on the new store number is removed first so the update does not
             // leave two rows for the same key.
-            await hjm.ExecuteAsync(
+            await _databaseService.ExecuteAsync(
                 $"DELETE FROM GlobalFileConfig WHERE Section='SETTINGS' AND Name='{section}' AND [Key] = @New;" +
                 $"UPDATE GlobalFileConfig SET [Key] = @New WHERE Section='SETTINGS' AND Name='{section}' AND [Key] = @Old;",
                 keys);
         }
 
         // ZONE_OVERRIDE keys begin with the store number, so the prefix follows the store.
-        await hjm.ExecuteAsync(
+        await _databaseService.ExecuteAsync(
             "DELETE FROM GlobalFileConfig\r\n" +
             " WHERE Section='ZONES' AND Name='ZONE_OVERRIDE'\r\n" +
             "   AND ([Key] = @New OR [Key] LIKE @New + '\\_%' ESCAPE '\\');\r\n" +
@@ -265,8 +265,8 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
 
         // About is optional. Only a StoreNumber equal to the old number, after trimming, is
         // changed.
-        if (await hjm.TableExistsAsync("About"))
-            await hjm.ExecuteAsync(
+        if (await _databaseService.TableExistsAsync("About"))
+            await _databaseService.ExecuteAsync(
                 "UPDATE About SET Value = @New WHERE Setting = 'StoreNumber' AND LTRIM(RTRIM(ISNULL(Value,''))) = @Old", keys);
 
         await RekeyEpicorPosDataAsync(oldStoreNumber, newStoreNumber);
@@ -281,24 +281,24 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
         if (!IsEpicorCharBased)
             return;
 
-        var posTable = hjn.PointOfSaleSystemTypeName;
+        var posTable = _applicationSettings.PointOfSaleSystemTypeName;
         // The table name comes from the POS system type name and goes into the SQL in brackets.
         // The existence check keeps the UPDATE from failing when that table is absent.
-        if (string.IsNullOrWhiteSpace(posTable) || !await hjm.TableExistsAsync(posTable))
+        if (string.IsNullOrWhiteSpace(posTable) || !await _databaseService.TableExistsAsync(posTable))
             return;
 
         var keys = new { Old = oldStoreNumber, New = newStoreNumber };
         // The match is on the trimmed column, so padded store numbers move as well.
-        var rowsMoved = await hjm.ExecuteAsync(
+        var rowsMoved = await _databaseService.ExecuteAsync(
             $"UPDATE [{posTable}] SET [StoreNumber] = @New WHERE LTRIM(RTRIM([StoreNumber])) = @Old", keys);
 
         // ImportProcessing is optional, and without it only the POS table is rekeyed.
-        if (await hjm.TableExistsAsync("ImportProcessing"))
-            await hjm.ExecuteAsync(
+        if (await _databaseService.TableExistsAsync("ImportProcessing"))
+            await _databaseService.ExecuteAsync(
                 "UPDATE ImportProcessing SET POSStoreNumber = @New WHERE LTRIM(RTRIM(ISNULL(POSStoreNumber,''))) = @Old", keys);
 
         if (rowsMoved > 0)
-            hjj.LogInformation(
+            _logger.LogInformation(
                 "Store renumber: moved {Rows} row(s) in [{PosTable:l}] from store '{Old}' to '{New}' so the main-table " +
                 "reconcile can rebuild without a re-import.",
                 rowsMoved, posTable, oldStoreNumber, newStoreNumber);
@@ -315,7 +315,7 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
         if (IsGenericPosType)
             return;
 
-        var rows = (await hjm.QueryAsync<GlobalFileConfig>(
+        var rows = (await _databaseService.QueryAsync<GlobalFileConfig>(
             "SELECT * FROM GlobalFileConfig WHERE Section='SETTINGS' AND Name='STOREMATCHUP'"))
             ?.ToList() ?? new List<GlobalFileConfig>();
 
@@ -334,19 +334,19 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
             if (normalized == gfc.Value || normalized == "99999")
                 continue;
 
-            await hjm.ExecuteAsync(
+            await _databaseService.ExecuteAsync(
                 "UPDATE GlobalFileConfig SET [Value] = @Value " +
                 "WHERE Section='SETTINGS' AND Name='STOREMATCHUP' AND [Key] = @Key",
                 new { Value = normalized, gfc.Key });
             repaired++;
 
-            hjj.LogInformation(
+            _logger.LogInformation(
                 "NormalizeLegacyStorematchupOrdinals: repaired STOREMATCHUP '{Key}' raw-char value '{Old}' -> ordinal '{New}'",
                 gfc.Key, gfc.Value, normalized);
         }
 
         if (repaired > 0)
-            hjj.LogInformation("NormalizeLegacyStorematchupOrdinals: normalized {Count} legacy raw-char STOREMATCHUP value(s) to ordinals", repaired);
+            _logger.LogInformation("NormalizeLegacyStorematchupOrdinals: normalized {Count} legacy raw-char STOREMATCHUP value(s) to ordinals", repaired);
     }
 
     /// <summary>
@@ -355,15 +355,15 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
     /// </summary>
     private async Task ProjectMi9BranchesAsync()
     {
-        if (!IsMi9 || !hjm.UseStoreManagerInfo)
+        if (!IsMi9 || !_databaseService.UseStoreManagerInfo)
             return;
 
         try
         {
             var count = await StoreManagerInfoWriter.ConvertMi9GroupingOnceAsync(
-                hjm, hju);
+                _databaseService, _globalFileConfigService);
             if (count > 0)
-                hjj.LogInformation(
+                _logger.LogInformation(
                     "ProjectMi9Branches: {Count} Store Manager row(s) filled, added or grouped from the Mi9 branch list",
                     count);
 
@@ -371,7 +371,7 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
             {
                 // The inner join counts only active rows whose StoreGroupID resolves to an
                 // existing StoreGroups row.
-                var groups = await hjm.ExecuteScalarAsync<int>(
+                var groups = await _databaseService.ExecuteScalarAsync<int>(
                     "SELECT COUNT(*) FROM StoreManagerInfo m\r\n" +
                     "INNER JOIN StoreGroups sg ON sg.ID = m.StoreGroupID\r\n" +
                     "WHERE m.DeleteDate IS NULL");
@@ -379,7 +379,7 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
                 {
                     // Grouping is only ever switched on here, never off.
                     UseStoreGrouping = true;
-                    hjj.LogInformation(
+                    _logger.LogInformation(
                         "ProjectMi9Branches: store grouping switched on — the Mi9 groups now live in Store Manager");
                 }
             }
@@ -388,7 +388,7 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
         {
             // The failure is logged as a warning, and the Store Manager keeps whatever rows are
             // already on file.
-            hjj.LogWarning(exception,
+            _logger.LogWarning(exception,
                 "ProjectMi9Branches failed; the Store Manager shows what is on file");
         }
     }
@@ -399,22 +399,22 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
     /// </summary>
     private async Task PrepareSyrelinStoresAsync()
     {
-        if (hjn.PointOfSaleSystemType != PointOfSaleSystemTypeEnum.SyreLin
-            || !hjm.UseStoreManagerInfo)
+        if (_applicationSettings.PointOfSaleSystemType != PointOfSaleSystemTypeEnum.SyreLin
+            || !_databaseService.UseStoreManagerInfo)
             return;
 
         try
         {
-            var count = await SyrelinStoreSetup.PrepareStoreManagerAsync(hjm, hju);
+            var count = await SyrelinStoreSetup.PrepareStoreManagerAsync(_databaseService, _globalFileConfigService);
             if (count > 0)
-                hjj.LogInformation(
+                _logger.LogInformation(
                     "PrepareSyrelinStores: {Count} Store Manager row(s) repaired or grouped", count);
 
             if (!UseStoreGrouping)
             {
                 // The inner join counts only active rows whose StoreGroupID resolves to an
                 // existing StoreGroups row.
-                var groups = await hjm.ExecuteScalarAsync<int>(
+                var groups = await _databaseService.ExecuteScalarAsync<int>(
                     "SELECT COUNT(*) FROM StoreManagerInfo m\r\n" +
                     "INNER JOIN StoreGroups sg ON sg.ID = m.StoreGroupID\r\n" +
                     "WHERE m.DeleteDate IS NULL");
@@ -422,14 +422,14 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
                 {
                     // Grouping is only ever switched on here, never off.
                     UseStoreGrouping = true;
-                    hjj.LogInformation(
+                    _logger.LogInformation(
                         "PrepareSyrelinStores: store grouping switched on — the SyreLin groups live in Store Manager");
                 }
             }
         }
         catch (Exception exception)
         {
-            hjj.LogWarning(exception,
+            _logger.LogWarning(exception,
                 "PrepareSyrelinStores failed; the Store Manager shows what is on file");
         }
     }
@@ -440,20 +440,20 @@ public partial class StoreManagerViewModel : ViewModelBase, IDocumentContent
     /// </summary>
     private async Task SupplementFromGlobalFileConfigAsync()
     {
-        if (!hjm.UseStoreManagerInfo)
+        if (!_databaseService.UseStoreManagerInfo)
             return;
 
         // Mi9 is skipped because its store rows come from the branch list instead.
         if (IsMi9)
         {
-            hjj.LogInformation(
+            _logger.LogInformation(
                 "SupplementFromGlobalFileConfig: skipped for Mi9 — the Mi9 store manager is the store list.");
             return;
         }
 
         var added = await UpsertMissingStorematchupEntriesAsync();
         if (added > 0)
-            hjj.LogInformation(
+            _logger.LogInformation(
                 "Supplemented {Count} missing STOREMATCHUP entries from GlobalFileConfig → StoreManagerInfo",
                 added);
     }
