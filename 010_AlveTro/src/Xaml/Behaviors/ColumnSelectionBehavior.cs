@@ -121,9 +121,9 @@ namespace AlveTro.Xaml.Behaviors
       // 10 visible rows, 9 selected cells leave its Tag false.
       foreach (string fieldName in ((DevExpress.Xpf.Grid.TableView)AssociatedObject.View)
         .GetSelectedCells()
-        .GroupBy<GridCell, string>((System.Func<GridCell, string>) (x => x.Column.FieldName))
-        .Where<IGrouping<string, GridCell>>((System.Func<IGrouping<string, GridCell>, bool>) (x => x.Count<GridCell>() == AssociatedObject.VisibleRowCount))
-        .Select<IGrouping<string, GridCell>, string>((System.Func<IGrouping<string, GridCell>, string>) (x => x.Key)))
+        .GroupBy<GridCell, string>(x => x.Column.FieldName)
+        .Where<IGrouping<string, GridCell>>(x => x.Count<GridCell>() == AssociatedObject.VisibleRowCount)
+        .Select<IGrouping<string, GridCell>, string>(x => x.Key))
         AssociatedObject.Columns[fieldName].Tag = true;
     }
   }

@@ -18,7 +18,7 @@ namespace AlveTro.Xaml.Behaviors
 
     public static void SetEnableHoverSelection(DependencyObject obj, bool value)
     {
-      obj.SetValue(HoverSelectionBehavior.EnableHoverSelectionProperty, (object) value);
+      obj.SetValue(HoverSelectionBehavior.EnableHoverSelectionProperty, value);
     }
 
     private static void OnEnableHoverSelectionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -35,19 +35,19 @@ namespace AlveTro.Xaml.Behaviors
     private static void ListBox_MouseMove(object sender, MouseEventArgs e)
     {
       ListBoxEdit hitTestTarget = (ListBoxEdit) sender;
-      Point position = e.GetPosition((IInputElement) hitTestTarget);
+      Point position = e.GetPosition(hitTestTarget);
       // A hit on an element nested inside the item template counts for the ListBoxEditItem that
       // contains it.
-      DependencyObject hit = VisualTreeHelper.HitTest((Visual) hitTestTarget, position)?.VisualHit;
+      DependencyObject hit = VisualTreeHelper.HitTest(hitTestTarget, position)?.VisualHit;
       while (hit != null && !(hit is ListBoxEditItem))
         hit = VisualTreeHelper.GetParent(hit);
       if (!(hit is ListBoxEditItem visualHit))
         return;
       // Uses the item's data object when it has one, so the selection matches an ItemsSource-bound
       // list, and falls back to the container otherwise.
-      hitTestTarget.SelectedItem = visualHit.DataContext ?? (object) visualHit;
+      hitTestTarget.SelectedItem = visualHit.DataContext ?? visualHit;
     }
 
-    public static readonly DependencyProperty EnableHoverSelectionProperty = DependencyProperty.RegisterAttached("EnableHoverSelection", typeof (bool), typeof (HoverSelectionBehavior), new PropertyMetadata((object) false, new PropertyChangedCallback(HoverSelectionBehavior.OnEnableHoverSelectionChanged)));
+    public static readonly DependencyProperty EnableHoverSelectionProperty = DependencyProperty.RegisterAttached("EnableHoverSelection", typeof (bool), typeof (HoverSelectionBehavior), new PropertyMetadata(false, new PropertyChangedCallback(HoverSelectionBehavior.OnEnableHoverSelectionChanged)));
   }
 }

@@ -9,7 +9,7 @@ namespace AlveTro.Xaml.Behaviors
   /// </summary>
   public static class ScrollIntoViewBehavior
   {
-    public static readonly DependencyProperty ScrollToSelectedItemProperty = DependencyProperty.RegisterAttached("ScrollToSelectedItem", typeof (object), typeof (ScrollIntoViewBehavior), new PropertyMetadata((object) null, new PropertyChangedCallback(ScrollIntoViewBehavior.OnScrollToSelectedItemChanged)));
+    public static readonly DependencyProperty ScrollToSelectedItemProperty = DependencyProperty.RegisterAttached("ScrollToSelectedItem", typeof (object), typeof (ScrollIntoViewBehavior), new PropertyMetadata(null, new PropertyChangedCallback(ScrollIntoViewBehavior.OnScrollToSelectedItemChanged)));
 
     public static object GetScrollToSelectedItem(DependencyObject obj)
     {

@@ -57,7 +57,7 @@ namespace AlveTro.Xaml.Behaviors
         if (childScrollViewer != null)
           return childScrollViewer;
       }
-      return (ScrollViewer) null;
+      return null;
     }
   }
 }

@@ -11,7 +11,7 @@ namespace AlveTro.Xaml.Behaviors
   /// </summary>
   public static class ThreeStateClickBehavior
   {
-    public static readonly DependencyProperty EnableThreeStateClickProperty = DependencyProperty.RegisterAttached("EnableThreeStateClick", typeof (bool), typeof (ThreeStateClickBehavior), new PropertyMetadata((object) false, new PropertyChangedCallback(ThreeStateClickBehavior.OnEnableThreeStateClickChanged)));
+    public static readonly DependencyProperty EnableThreeStateClickProperty = DependencyProperty.RegisterAttached("EnableThreeStateClick", typeof (bool), typeof (ThreeStateClickBehavior), new PropertyMetadata(false, new PropertyChangedCallback(ThreeStateClickBehavior.OnEnableThreeStateClickChanged)));
 
     public static bool GetEnableThreeStateClick(DependencyObject obj)
     {
@@ -20,7 +20,7 @@ namespace AlveTro.Xaml.Behaviors
 
     public static void SetEnableThreeStateClick(DependencyObject obj, bool value)
     {
-      obj.SetValue(ThreeStateClickBehavior.EnableThreeStateClickProperty, (object) value);
+      obj.SetValue(ThreeStateClickBehavior.EnableThreeStateClickProperty, value);
     }
 
     private static void OnEnableThreeStateClickChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -32,13 +32,13 @@ namespace AlveTro.Xaml.Behaviors
         {
           // The final true argument makes these handlers run even after the CheckBox has marked
           // the mouse event handled.
-          checkBox.AddHandler(UIElement.PreviewMouseLeftButtonDownEvent, (Delegate) new MouseButtonEventHandler(ThreeStateClickBehavior.CheckBox_MouseLeftButtonDown), true);
-          checkBox.AddHandler(UIElement.MouseRightButtonDownEvent, (Delegate) new MouseButtonEventHandler(ThreeStateClickBehavior.CheckBox_MouseRightButtonDown), true);
+          checkBox.AddHandler(UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(ThreeStateClickBehavior.CheckBox_MouseLeftButtonDown), true);
+          checkBox.AddHandler(UIElement.MouseRightButtonDownEvent, new MouseButtonEventHandler(ThreeStateClickBehavior.CheckBox_MouseRightButtonDown), true);
         }
         else
         {
-          ((UIElement) checkBox).RemoveHandler(UIElement.PreviewMouseLeftButtonDownEvent, (Delegate) new MouseButtonEventHandler(ThreeStateClickBehavior.CheckBox_MouseLeftButtonDown));
-          ((UIElement) checkBox).RemoveHandler(UIElement.MouseRightButtonDownEvent, (Delegate) new MouseButtonEventHandler(ThreeStateClickBehavior.CheckBox_MouseRightButtonDown));
+          checkBox.RemoveHandler(UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(ThreeStateClickBehavior.CheckBox_MouseLeftButtonDown));
+          checkBox.RemoveHandler(UIElement.MouseRightButtonDownEvent, new MouseButtonEventHandler(ThreeStateClickBehavior.CheckBox_MouseRightButtonDown));
         }
       }
       else
@@ -51,9 +51,8 @@ namespace AlveTro.Xaml.Behaviors
         return;
       Console.WriteLine($"Left click detected. Current state: {checkBox.IsChecked}");
       bool? isChecked = checkBox.IsChecked;
-      bool flag = true;
       // Only true turns into false; both false and null turn into true.
-      if (isChecked.GetValueOrDefault() == flag & isChecked.HasValue)
+      if (isChecked.GetValueOrDefault() == true & isChecked.HasValue)
         checkBox.IsChecked = new bool?(false);
       else
         checkBox.IsChecked = new bool?(true);
