@@ -165,9 +165,9 @@ namespace AlveTro.Common.Models
         /// </summary>
         private void AddListBoxFieldItem(bool Checked, string Text, string FieldName)
         {
-            if (SelectionListItems.FirstOrDefault((Func<SelectionListItem, bool>)
-                (x => x.ItemText.Equals(Text, StringComparison.OrdinalIgnoreCase) ||
-                (!string.IsNullOrEmpty(FieldName) && !string.IsNullOrEmpty(x.FieldName) && x.FieldName.Equals(FieldName, StringComparison.OrdinalIgnoreCase)))) == null)
+            if (SelectionListItems.FirstOrDefault(
+                x => x.ItemText.Equals(Text, StringComparison.OrdinalIgnoreCase) ||
+                (!string.IsNullOrEmpty(FieldName) && !string.IsNullOrEmpty(x.FieldName) && x.FieldName.Equals(FieldName, StringComparison.OrdinalIgnoreCase))) == null)
                 SelectionListItems.Add(new SelectionListItem()
                 {
                     ItemChecked = new bool?(Checked),
@@ -183,7 +183,7 @@ namespace AlveTro.Common.Models
         /// </summary>
         private void AddManualItem()
         {
-            if (SelectionListItems.Any((Func<SelectionListItem, bool>)(x => x.ItemText.Equals("Manual", StringComparison.OrdinalIgnoreCase))))
+            if (SelectionListItems.Any(x => x.ItemText.Equals("Manual", StringComparison.OrdinalIgnoreCase)))
                 return;
             SelectionListItems.Add(new SelectionListItem()
             {
@@ -198,7 +198,7 @@ namespace AlveTro.Common.Models
 
         private void AddListBoxItem(bool Checked, string Text)
         {
-            if (SelectionListItems.Where<SelectionListItem>((Func<SelectionListItem, bool>)(x => x.ItemText.Equals(Text, StringComparison.OrdinalIgnoreCase))).FirstOrDefault<SelectionListItem>() == null)
+            if (SelectionListItems.Where<SelectionListItem>(x => x.ItemText.Equals(Text, StringComparison.OrdinalIgnoreCase)).FirstOrDefault<SelectionListItem>() == null)
                 SelectionListItems.Add(new SelectionListItem()
                 {
                     ItemChecked = new bool?(Checked),
@@ -343,22 +343,22 @@ namespace AlveTro.Common.Models
                 if (first != null && (first.ItemText == "ALL" || first.ItemText.StartsWith("Any ")))
                 {
                     first.ItemChecked = new bool?(true);
-                    _SelectionListItems.Skip<SelectionListItem>(1).Where<SelectionListItem>((Func<SelectionListItem, bool>)(x =>
+                    _SelectionListItems.Skip<SelectionListItem>(1).Where<SelectionListItem>(x =>
                     {
                         bool? itemChecked = x.ItemChecked;
                         if (itemChecked.GetValueOrDefault())
                             return true;
                         return !itemChecked.HasValue;
-                    })).ToList<SelectionListItem>().ForEach((Action<SelectionListItem>)(x => x.ItemChecked = new bool?(false)));
+                    }).ToList<SelectionListItem>().ForEach(x => x.ItemChecked = new bool?(false));
                 }
                 else
-                    _SelectionListItems.Where<SelectionListItem>((Func<SelectionListItem, bool>)(x =>
+                    _SelectionListItems.Where<SelectionListItem>(x =>
                     {
                         bool? itemChecked = x.ItemChecked;
                         if (itemChecked.GetValueOrDefault())
                             return true;
                         return !itemChecked.HasValue;
-                    })).ToList<SelectionListItem>().ForEach((Action<SelectionListItem>)(x => x.ItemChecked = new bool?(false)));
+                    }).ToList<SelectionListItem>().ForEach(x => x.ItemChecked = new bool?(false));
             }
         }
 
@@ -387,12 +387,12 @@ namespace AlveTro.Common.Models
                 {
                     // Matching order is FieldName, then ItemText, then ItemValue, all trimmed and
                     // ignoring case.
-                    List<SelectionListItem> selectionListItemList = SelectionListItems.Where<SelectionListItem>((Func<SelectionListItem, bool>)(x => x.FieldName != null)).ToList<SelectionListItem>();
+                    List<SelectionListItem> selectionListItemList = SelectionListItems.Where<SelectionListItem>(x => x.FieldName != null).ToList<SelectionListItem>();
 
                     if (selectionListItemList.Count > 0)
-                        found = selectionListItemList.FirstOrDefault<SelectionListItem>((Func<SelectionListItem, bool>)(x => x.FieldName.Trim().Equals(theText.Trim(), StringComparison.OrdinalIgnoreCase)));
+                        found = selectionListItemList.FirstOrDefault<SelectionListItem>(x => x.FieldName.Trim().Equals(theText.Trim(), StringComparison.OrdinalIgnoreCase));
                     if (found == null)
-                        found = SelectionListItems.FirstOrDefault<SelectionListItem>((Func<SelectionListItem, bool>)(i => i.ItemText.Trim().Equals(theText.Trim(), StringComparison.OrdinalIgnoreCase) || (!string.IsNullOrEmpty(i.ItemValue)) && i.ItemValue.Trim().Equals(theText.Trim(), StringComparison.OrdinalIgnoreCase)));
+                        found = SelectionListItems.FirstOrDefault<SelectionListItem>(i => i.ItemText.Trim().Equals(theText.Trim(), StringComparison.OrdinalIgnoreCase) || (!string.IsNullOrEmpty(i.ItemValue)) && i.ItemValue.Trim().Equals(theText.Trim(), StringComparison.OrdinalIgnoreCase));
 
                     // A BLANK entry that is missing from the list is created on demand, so saved
                     // BLANK filters always load.
@@ -444,17 +444,17 @@ namespace AlveTro.Common.Models
                 found = SelectionListItems.Where(items => items.ItemText.Trim() == theText.Trim() || !string.IsNullOrEmpty(items.ItemValue) && items.ItemValue.Trim() == theText.Trim()).FirstOrDefault();
             if (found == null)
             {
-                SingleSelectedItem = (SelectionListItem)null;
+                SingleSelectedItem = null;
                 return false;
             }
             // Only rows set to true are cleared; excluded (null) rows stay as they are.
-            foreach (SelectionListItem selectionListItem in SelectionListItems.Where<SelectionListItem>((Func<SelectionListItem, bool>)(x =>
+            foreach (SelectionListItem selectionListItem in SelectionListItems.Where<SelectionListItem>(x =>
             {
                 bool? itemChecked = x.ItemChecked;
                 if (!itemChecked.HasValue)
                     return false;
                 return itemChecked.GetValueOrDefault();
-            })))
+            }))
                 selectionListItem.ItemChecked = new bool?(false);
             if (includeExclude == MMListSelectionType.Include)
                 found.ItemChecked = new bool?(true);
@@ -492,7 +492,7 @@ namespace AlveTro.Common.Models
 
         public Visibility AmountVisibility { get; set; }
 
-        public SelectionListItem ManualItem => (_SelectionListItems != null) ? _SelectionListItems.FirstOrDefault((Func<SelectionListItem, bool>)(x => x.SpecialItemType == SpecialItemType.Manual)) : null;
+        public SelectionListItem ManualItem => (_SelectionListItems != null) ? _SelectionListItems.FirstOrDefault(x => x.SpecialItemType == SpecialItemType.Manual) : null;
 
         public List<CompListItem> CompLevelList { get; set; }
 
@@ -600,7 +600,7 @@ namespace AlveTro.Common.Models
                 {
                     // Any excluded row makes the whole selection an exclude list: the lists then
                     // hold only the excluded rows, and the included rows are ignored.
-                    if (SelectionListItems.Where<SelectionListItem>((Func<SelectionListItem, bool>)(x => !x.ItemChecked.HasValue)).Count<SelectionListItem>() > 0)
+                    if (SelectionListItems.Where<SelectionListItem>(x => !x.ItemChecked.HasValue).Count<SelectionListItem>() > 0)
                     {
                         _ItemsCurrentlySelected = SelectionListItems.Where<SelectionListItem>(x => !x.ItemChecked.HasValue).Select<SelectionListItem, string>(x => x.ItemText).ToList<string>();
                         // ItemValue is used when present, else ItemText, so a row with text "Blue"
@@ -610,16 +610,16 @@ namespace AlveTro.Common.Models
                     }
                     else
                     {
-                        _ItemsCurrentlySelected = SelectionListItems.Where<SelectionListItem>((Func<SelectionListItem, bool>)(x =>
+                        _ItemsCurrentlySelected = SelectionListItems.Where<SelectionListItem>(x =>
                         {
                             bool? itemChecked = x.ItemChecked;
                             return itemChecked.GetValueOrDefault() && itemChecked.HasValue;
-                        })).Select<SelectionListItem, string>(x => x.ItemText).ToList<string>();
-                        _ValuesCurrentlySelected = SelectionListItems.Where<SelectionListItem>((Func<SelectionListItem, bool>)(x =>
+                        }).Select<SelectionListItem, string>(x => x.ItemText).ToList<string>();
+                        _ValuesCurrentlySelected = SelectionListItems.Where<SelectionListItem>(x =>
                         {
                             bool? itemChecked = x.ItemChecked;
                             return itemChecked.GetValueOrDefault() && itemChecked.HasValue;
-                        })).Select<SelectionListItem, string>(x => string.IsNullOrEmpty(x.ItemValue) ? x.ItemText : x.ItemValue).ToList<string>();
+                        }).Select<SelectionListItem, string>(x => string.IsNullOrEmpty(x.ItemValue) ? x.ItemText : x.ItemValue).ToList<string>();
                         // A checked default row means include_all even when other rows are also
                         // checked.
                         if (DefaultSelectedItem >= 0 && DefaultSelectedItem < SelectionListItems.Count)
@@ -670,13 +670,12 @@ namespace AlveTro.Common.Models
                 // "Plus". With Percent, -5 gives "Less -5%", because the sign is kept in the text.
                 for (int index = -100; index <= 100; ++index)
                 {
-                    int num = index;
-                    if (num < 0)
-                        this.AddListBoxItem(false, string.Format(text, (object)"Less", (object)index));
-                    else if (num == 0)
+                    if (index < 0)
+                        this.AddListBoxItem(false, string.Format(text, "Less", index));
+                    else if (index == 0)
                         this.AddListBoxItem(true, "+ or -");
-                    else if (num > 0)
-                        this.AddListBoxItem(false, string.Format(text, (object)"Plus", (object)index));
+                    else if (index > 0)
+                        this.AddListBoxItem(false, string.Format(text, "Plus", index));
                 }
             }
         }
@@ -707,7 +706,7 @@ namespace AlveTro.Common.Models
                 return;
             // The wildcard is placed right after ALL and only when an ALL row exists, at most
             // once.
-            int index = this._SelectionListItems.ToList<SelectionListItem>().FindIndex((Predicate<SelectionListItem>)(x => string.Equals(x.ItemText, "ALL", StringComparison.OrdinalIgnoreCase)));
+            int index = this._SelectionListItems.ToList<SelectionListItem>().FindIndex(x => string.Equals(x.ItemText, "ALL", StringComparison.OrdinalIgnoreCase));
             if (index < 0)
                 return;
             SelectionListItem selectionListItem = new SelectionListItem()
@@ -717,7 +716,7 @@ namespace AlveTro.Common.Models
                 ItemText = "*Wildcard*",
                 SpecialItemType = SpecialItemType.WildCard
             };
-            if (this._SelectionListItems.Any<SelectionListItem>((Func<SelectionListItem, bool>)(x => x.ItemText == "*Wildcard*")))
+            if (this._SelectionListItems.Any<SelectionListItem>(x => x.ItemText == "*Wildcard*"))
                 return;
             this._SelectionListItems.Insert(index + 1, selectionListItem);
         }
