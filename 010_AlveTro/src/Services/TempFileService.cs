@@ -13,19 +13,19 @@ public class TempFileService : IDisposable
   /// </summary>
   public TempFileService(string content = "empty")
   {
-    bool flag = false;
-    string? TEMP_FILE = null;
+    bool written = false;
+    string? tempFile = null;
     int maxRetries = 3;
     // The loop stops on the first try that writes the file and finds it present.
-    for (int retryCount = 0; !flag && retryCount < maxRetries; ++retryCount)
+    for (int retryCount = 0; !written && retryCount < maxRetries; ++retryCount)
     {
       try
       {
-        TEMP_FILE = Path.GetTempFileName();
-        File.WriteAllText(TEMP_FILE, content);
-        flag = File.Exists(TEMP_FILE);
-        if (flag)
-          this.TempFilePath = TEMP_FILE;
+        tempFile = Path.GetTempFileName();
+        File.WriteAllText(tempFile, content);
+        written = File.Exists(tempFile);
+        if (written)
+          this.TempFilePath = tempFile;
       }
       catch (IOException)
       {
@@ -42,5 +42,5 @@ public class TempFileService : IDisposable
     File.Delete(this.TempFilePath);
   }
 
-  public void Dispose() => GC.SuppressFinalize((object) this);
+  public void Dispose() => GC.SuppressFinalize(this);
 }

@@ -43,7 +43,7 @@ public class TimerLogService : IDisposable
     // A new list each run drops lines from an earlier run.
     this.eventsLog = new List<string>();
     this.stopwatch.Start();
-    this.eventsLog.Add((string) $"STARTED:\t{title} at {DateTime.Now:t}");
+    this.eventsLog.Add($"STARTED:\t{title} at {DateTime.Now:t}");
   }
 
   /// <summary>
@@ -64,8 +64,8 @@ public class TimerLogService : IDisposable
   public void Dispose()
   {
     this.stopwatch.Stop();
-    this.eventsLog.Add((string) $"ENDED:\t{this.title} at {DateTime.Now:t}");
+    this.eventsLog.Add($"ENDED:\t{this.title} at {DateTime.Now:t}");
     // The total is read after Stop, so it matches the ENDED line.
-    this.eventsLog.Add((string) ("Total Run Time: " + this.stopwatch.Elapsed.ToHumanReadableString()));
+    this.eventsLog.Add("Total Run Time: " + this.stopwatch.Elapsed.ToHumanReadableString());
   }
 }

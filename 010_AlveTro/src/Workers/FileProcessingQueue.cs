@@ -39,7 +39,7 @@ namespace AlveTro.Workers
       this.importFileDetailQueue.Enqueue(importFileDetail);
       EventHandler<ImportFileDetail> addedHandler = this.OnImportFileDetailAdded;
       if (addedHandler != null)
-        addedHandler((object) this, importFileDetail);
+        addedHandler(this, importFileDetail);
       // A Thread can be started only once; once the loop below has exited, a later add is queued
       // but never removed.
       if (this.started)
@@ -58,7 +58,7 @@ namespace AlveTro.Workers
         {
           EventHandler<ImportFileDetail> removedHandler = this.OnImportFileDetailRemoved;
           if (removedHandler != null)
-            removedHandler((object) this, result);
+            removedHandler(this, result);
         }
         // The 500 ms pause paces removals, so a queue of 4 files takes about 2 seconds to drain.
         Thread.Sleep(500);
