@@ -89,7 +89,7 @@ public static class AlveTroVersionSettings
                 // Build is already an integer, so the division truncates; for example, Build 412
                 // gives month 4 and day 12.
                 int month = (int)Math.Floor((double)(SystemVersion.Build / 100));
-                int day = (int)(SystemVersion.Build % 100);
+                int day = SystemVersion.Build % 100;
                 // Revision counts two-second steps; for example, 21600 gives 43200 seconds, which
                 // is 12:00.
                 int seconds = SystemVersion.Revision * 2;

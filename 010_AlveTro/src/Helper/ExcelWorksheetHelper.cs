@@ -28,7 +28,7 @@ namespace AlveTro.Helper
             {
                 mod = (div - 1) % 26;
                 colLetter = Convert.ToChar(65 + mod) + colLetter;
-                div = (int)((div - mod) / 26);
+                div = (div - mod) / 26;
             }
             return colLetter;
         }

@@ -188,7 +188,7 @@ namespace AlveTro.Services
 
                 // The top band always ends at the configured maximum retail value. Changing that
                 // setting moves the ceiling of the last band in every scheme.
-                model.RoundingRight.Add(new RoundingLevel(20.00m, (decimal)applicationSettingsService.MaximumRetailValue, 0m, rv));
+                model.RoundingRight.Add(new RoundingLevel(20.00m, applicationSettingsService.MaximumRetailValue, 0m, rv));
             }
 
             // left to right
@@ -205,7 +205,7 @@ namespace AlveTro.Services
             {
                 List<decimal> rv = new List<decimal> { 9m };
 
-                model.RoundingLeft.Add(new RoundingLevel(200.00m, (decimal)applicationSettingsService.MaximumRetailValue, 0m, rv));
+                model.RoundingLeft.Add(new RoundingLevel(200.00m, applicationSettingsService.MaximumRetailValue, 0m, rv));
             }
 
             return model;
@@ -246,7 +246,7 @@ namespace AlveTro.Services
             {
                 List<decimal> rv = new List<decimal> { 0.99m };
 
-                model.RoundingRight.Add(new RoundingLevel(8.00m, (decimal)applicationSettingsService.MaximumRetailValue, 0m, rv));
+                model.RoundingRight.Add(new RoundingLevel(8.00m, applicationSettingsService.MaximumRetailValue, 0m, rv));
             }
 
             if (true)
@@ -276,7 +276,7 @@ namespace AlveTro.Services
             {
                 List<decimal> rv = new List<decimal> { 9m };
 
-                model.RoundingLeft.Add(new RoundingLevel(80.00m, (decimal)applicationSettingsService.MaximumRetailValue, 0m, rv));
+                model.RoundingLeft.Add(new RoundingLevel(80.00m, applicationSettingsService.MaximumRetailValue, 0m, rv));
             }
 
             return model;
@@ -319,7 +319,7 @@ namespace AlveTro.Services
             {
                 List<decimal> rv = new List<decimal> { 0.99m };
 
-                model.RoundingRight.Add(new RoundingLevel(5.00m, (decimal)applicationSettingsService.MaximumRetailValue, 0m, rv));
+                model.RoundingRight.Add(new RoundingLevel(5.00m, applicationSettingsService.MaximumRetailValue, 0m, rv));
             }
 
             if (true)
@@ -355,7 +355,7 @@ namespace AlveTro.Services
                 // can land on 139 or 149.
                 List<decimal> rv = [19m, 29m, 39m, 49m, 69m, 79m, 99m];
 
-                model.RoundingLeft.Add(new RoundingLevel(100.00m, (decimal)applicationSettingsService.MaximumRetailValue, 0m, rv));
+                model.RoundingLeft.Add(new RoundingLevel(100.00m, applicationSettingsService.MaximumRetailValue, 0m, rv));
             }
 
             return model;
@@ -418,7 +418,7 @@ namespace AlveTro.Services
             {
                 List<decimal> rv = new List<decimal> { 0.99m };
 
-                model.RoundingRight.Add(new RoundingLevel(50.00m, (decimal)applicationSettingsService.MaximumRetailValue, 0m, rv));
+                model.RoundingRight.Add(new RoundingLevel(50.00m, applicationSettingsService.MaximumRetailValue, 0m, rv));
             }
 
             // left to right 
@@ -457,7 +457,7 @@ namespace AlveTro.Services
             {
                 List<decimal> rv = [9m];
 
-                model.RoundingLeft.Add(new RoundingLevel(1000.00m, (decimal)applicationSettingsService.MaximumRetailValue, 0m, rv));
+                model.RoundingLeft.Add(new RoundingLevel(1000.00m, applicationSettingsService.MaximumRetailValue, 0m, rv));
             }
 
             return model;
@@ -497,7 +497,7 @@ namespace AlveTro.Services
             {
                 List<decimal> rv = [.99m];
 
-                model.RoundingRight.Add(new RoundingLevel(20.00m, (decimal)applicationSettingsService.MaximumRetailValue, 0m, rv));
+                model.RoundingRight.Add(new RoundingLevel(20.00m, applicationSettingsService.MaximumRetailValue, 0m, rv));
             }
 
             // left to right 
@@ -553,7 +553,7 @@ namespace AlveTro.Services
                 // 49 or 99.
                 List<decimal> rv = [49m, 99m];
 
-                model.RoundingLeft.Add(new RoundingLevel(1000.00m, (decimal)applicationSettingsService.MaximumRetailValue, 0m, rv));
+                model.RoundingLeft.Add(new RoundingLevel(1000.00m, applicationSettingsService.MaximumRetailValue, 0m, rv));
             }
 
             return model;
@@ -609,7 +609,7 @@ namespace AlveTro.Services
             {
                 List<decimal> rv = new List<decimal> { 0.99m };
 
-                model.RoundingRight.Add(new RoundingLevel(10.00m, (decimal)applicationSettingsService.MaximumRetailValue, 0m, rv));
+                model.RoundingRight.Add(new RoundingLevel(10.00m, applicationSettingsService.MaximumRetailValue, 0m, rv));
             }
 
             // Left to right
@@ -636,7 +636,7 @@ namespace AlveTro.Services
             {
                 List<decimal> rv = new List<decimal> { 9m };
 
-                model.RoundingLeft.Add(new RoundingLevel(80.00m, (decimal)applicationSettingsService.MaximumRetailValue, 0m, rv));
+                model.RoundingLeft.Add(new RoundingLevel(80.00m, applicationSettingsService.MaximumRetailValue, 0m, rv));
             }
 
             return model;

@@ -69,7 +69,7 @@ public class LabelMasterBinLabelStartViewModel : ViewModelBase, IDocumentContent
                 int rowHandle = hit.RowHandle;
                 // Grid row handles are used directly as list indexes, which holds only while the
                 // grid is not sorted, filtered or grouped.
-                LabelButtonRow row = (LabelButtonRow)LabelButtonList[rowHandle];
+                LabelButtonRow row = LabelButtonList[rowHandle];
                 // A column outside 0 to 7 leaves cellValue at 0, which flags nothing.
                 int cellValue = 0;
                 int columnIndex = hit.Column.VisibleIndex;

@@ -167,7 +167,7 @@ namespace AlveTro.ViewModels
                         // This runs before the unmapped stores are registered, so stores excluded
                         // earlier for lacking a Vendor Store Number take part in this import
                         // again.
-                        int unexcludedCount = await StoreManagerInfoWriter.UnexcludeUnmappedStoresOnceAsync((IImportDatabaseService)databaseService, globalFileConfigService);
+                        int unexcludedCount = await StoreManagerInfoWriter.UnexcludeUnmappedStoresOnceAsync(databaseService, globalFileConfigService);
                         if (unexcludedCount > 0)
                         {
                             logger.LogInformation("MySql import: re-enabled {Count} store(s) previously auto-excluded for having no Vendor Store Number.", unexcludedCount);

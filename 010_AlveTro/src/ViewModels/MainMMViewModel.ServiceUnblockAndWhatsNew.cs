@@ -276,7 +276,7 @@ namespace AlveTro.ViewModels
         /// The plan is read again from settings on each access, so the menu follows changes to the
         /// primary vendor without caching.
         /// </summary>
-        private VendorCatalogSyncPlan CurrentVendorCatalogPlan => ((IApplicationSettingsService)applicationSettingsService).GetVendorCatalogSyncPlan(applicationSettingsService.PrimaryVendorType);
+        private VendorCatalogSyncPlan CurrentVendorCatalogPlan => applicationSettingsService.GetVendorCatalogSyncPlan(applicationSettingsService.PrimaryVendorType);
 
         public virtual bool HasAdditionalVendorCatalogs => CurrentVendorCatalogPlan.AdditionalCatalogs.Count > 0;
 

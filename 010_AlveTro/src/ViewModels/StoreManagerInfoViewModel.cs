@@ -134,7 +134,7 @@ public class StoreManagerInfoViewModel : ViewModelBase
                     // refreshed after it.
                     databaseService.Execute(
                         "UPDATE StoreManagerInfo SET ZoneNumberOverride = @ZoneNumber, LastUpdate = GetDate() WHERE StoreGroupID = @StoreGroupID;",
-                        new { ZoneNumber = sg.ZoneNumber, StoreGroupID = (int)sg.ID });
+                        new { ZoneNumber = sg.ZoneNumber, StoreGroupID = sg.ID });
                     StoreManagerInfo.ZoneNumberOverride = sg.ZoneNumber.Value;
                 }
                 return sg.ZoneNumber.Value;

@@ -404,7 +404,7 @@ namespace AlveTro.ViewModels
             stores > 0 && included == 0;
 
         public virtual bool RSCCodeVisible =>
-            PriceLevelModelExtensions.UsesDravezaCatalog((IApplicationSettingsService)_applicationSettings)
+            PriceLevelModelExtensions.UsesDravezaCatalog(_applicationSettings)
             || _applicationSettings.PrimaryVendorType == VendorTypeEnum.Sybefen;
 
         /// <summary>

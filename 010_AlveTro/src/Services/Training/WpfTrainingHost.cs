@@ -105,7 +105,7 @@ public sealed class WpfTrainingHost : ITrainingHost
                 break;
 
             case LessonTargetKind.MainWindowCommand:
-                await ScreenshotRunner.InvokeAsync(((FrameworkElement)MainWindow).DataContext, target.Command!);
+                await ScreenshotRunner.InvokeAsync(MainWindow.DataContext, target.Command!);
                 break;
 
             case LessonTargetKind.OptionsTab:
@@ -234,7 +234,7 @@ public sealed class WpfTrainingHost : ITrainingHost
             before.Add(window);
         }
 
-        var viewModel = ((FrameworkElement)MainWindow).DataContext;
+        var viewModel = MainWindow.DataContext;
         // The command is queued on the dispatcher rather than awaited, so a command that shows a
         // modal dialog cannot block this method; the new window is instead found by polling below.
         _ = MainWindow.Dispatcher.BeginInvoke(async () =>

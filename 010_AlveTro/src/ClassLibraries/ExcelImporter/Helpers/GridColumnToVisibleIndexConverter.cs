@@ -15,7 +15,7 @@ public class GridColumnToVisibleIndexConverter : IValueConverter
         if (parameter is TableView view && value != null && view.Grid.Columns != null)
         {
             // The cast to int throws if the bound value is not boxed as an int.
-            GridColumn? result = view.Grid.Columns.Where(x => ((BaseColumn)x).VisibleIndex ==
+            GridColumn? result = view.Grid.Columns.Where(x => x.VisibleIndex ==
                                                               (int)value).FirstOrDefault();
             return result;
         }
