@@ -12,10 +12,10 @@ namespace AlveTro.Services.ObriTo;
 /// </summary>
 public class ObriToAssessmentDataService : IObriToAssessmentDataService
 {
-    private readonly Microsoft.Extensions.Logging.ILogger<ObriToAssessmentDataService> gms;
-    private readonly DatabaseService gmt;
-    private readonly AlveTro.Common.Services.ApplicationSettingsService gmu;
-    private readonly IRoundingSchemeService gmv;
+    private readonly Microsoft.Extensions.Logging.ILogger<ObriToAssessmentDataService> logger;
+    private readonly DatabaseService databaseService;
+    private readonly AlveTro.Common.Services.ApplicationSettingsService applicationSettingsService;
+    private readonly IRoundingSchemeService roundingSchemeService;
 
     /// <summary>Most rounding schemes offered by the assessment.</summary>
     internal const int MaxSchemes = 6;
@@ -28,10 +28,10 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
         AlveTro.Common.Services.ApplicationSettingsService applicationSettingsService,
         IRoundingSchemeService roundingSchemeService)
     {
-        gms = logger;
-        gmt = databaseService;
-        gmu = applicationSettingsService;
-        gmv = roundingSchemeService;
+        this.logger = logger;
+        this.databaseService = databaseService;
+        this.applicationSettingsService = applicationSettingsService;
+        this.roundingSchemeService = roundingSchemeService;
     }
 
     /// <summary>
@@ -44,14 +44,14 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
     {
         // A null name list is treated as empty. Blank names are dropped, and the rest are trimmed
         // and de-duplicated case-insensitively.
-        var availableNames = (gmv.RoundingSchemeNames ?? new System.Collections.Generic.List<string>())
+        var availableNames = (roundingSchemeService.RoundingSchemeNames ?? new System.Collections.Generic.List<string>())
             .Where(n => !string.IsNullOrWhiteSpace(n))
             .Select(n => n.Trim())
             .Distinct(System.StringComparer.OrdinalIgnoreCase)
             .ToList();
         // A missing or unmatched default leaves defaultName null, and the null is filtered out of
         // the ordering below.
-        var preferredDefault = gmv.DefaultRoundingSchemeName?.Trim();
+        var preferredDefault = roundingSchemeService.DefaultRoundingSchemeName?.Trim();
         var defaultName =
             availableNames.FirstOrDefault(n => string.Equals(n, preferredDefault, System.StringComparison.OrdinalIgnoreCase));
 
@@ -74,23 +74,23 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
         {
             // If several rows share the trimmed name, the highest ID wins. A name with no row is
             // skipped, so fewer than MaxSchemes schemes can come back.
-            var id = await gmt.QueryFirstOrDefaultAsync<int?>(
+            var id = await databaseService.QueryFirstOrDefaultAsync<int?>(
                 "SELECT TOP (1) ID FROM RoundingScheme WHERE LTRIM(RTRIM(SchemeName)) = @Name ORDER BY ID DESC",
                 new { Name = name });
             if (id == null) continue;
 
             // Upper limit of the scheme; a missing value reads as 0.
-            var upperLimit = await gmt.QueryFirstOrDefaultAsync<decimal?>(
+            var upperLimit = await databaseService.QueryFirstOrDefaultAsync<decimal?>(
                 "SELECT ISNULL(UpperLimit, 0) FROM RoundingScheme WHERE ID = @Id",
                 new { Id = id });
             var cap = upperLimit ?? 0m;
 
-            var bands = await gmt.QueryAsync<BandDto>(
+            var bands = await databaseService.QueryAsync<BandDto>(
                 "SELECT CAST(FromAmount AS decimal(18,2)) FromAmount, CAST(ToAmount AS decimal(18,2)) ToAmount, "
                 + "CAST(SetAmount AS decimal(18,2)) SetAmount FROM RoundingSchemeDetail WHERE RoundingScheme_ID = @Id",
                 new { Id = id }, timingEnabled: false) ?? new System.Collections.Generic.List<BandDto>();
             AlveTro.Common.Services.ObriTo.CyrevoIncrement? increment = null;
-            var model = gmv.GetSchemeModel(name);
+            var model = roundingSchemeService.GetSchemeModel(name);
             var levels = model?.RoundingIncrement ?? new System.Collections.Generic.List<AlveTro.Common.Models.Rounding.RoundingLevel>();
             // An increment is built only when some level has a positive set value other than
             // 99999.99, and it is read from the first such level.
@@ -123,9 +123,9 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
     {
         try
         {
-            var vendorType = gmu.PrimaryVendorType;
+            var vendorType = applicationSettingsService.PrimaryVendorType;
             var profile = AlveTro.Common.Services.ObriTo.StoreAssessmentProfile
-                .For(vendorType, gmu.UsesObriToLevels());
+                .For(vendorType, applicationSettingsService.UsesObriToLevels());
             // A vendor type with no assessment profile fails early, before any table is read.
             if (profile == null)
                 return AlveTro.Common.Models.Result<CyrevoGathered>.Failure(
@@ -134,7 +134,7 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
 
             // SKU keying: pre-transition Do it Best stores translate ObriTo item
             // numbers (TVDravezaSkuXref); all other stores read item numbers as they are.
-            var keying = vendorType == AlveTro.Common.Enums.VendorTypeEnum.TorlaTec && !gmu.IsObriToTransitioned()
+            var keying = vendorType == AlveTro.Common.Enums.VendorTypeEnum.TorlaTec && !applicationSettingsService.IsObriToTransitioned()
                 ? AlveTro.Common.Services.ObriTo.CyrevoKeying.ConvertTvtoDraveza
                 : AlveTro.Common.Services.ObriTo.CyrevoKeying.AsIs;
             // Existence is checked before counting, so the count query never runs against a
@@ -143,7 +143,7 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
                 return AlveTro.Common.Models.Result<CyrevoGathered>.Failure(
                     "ObriTo levels have not been calculated yet. Sync vendor data and build the main table, then run the assessment.");
             // An existing but empty levels table fails the same way as a missing one.
-            if (tv && (await gmt.QueryFirstAsync<int>("SELECT COUNT_BIG(*) FROM dbo.ObriToLevels") == 0))
+            if (tv && (await databaseService.QueryFirstAsync<int>("SELECT COUNT_BIG(*) FROM dbo.ObriToLevels") == 0))
                 return AlveTro.Common.Models.Result<CyrevoGathered>.Failure(
                     "ObriTo levels have not been calculated yet. Sync vendor data and build the main table, then run the assessment.");
             // The translation table is only looked up for profiles that use levels. Other profiles
@@ -151,23 +151,23 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
             var translationReady = tv && await TableExistsAsync("TVDravezaSkuXref");
             // Level inputs fingerprint stored on the ObriToLevels table.
             string? inputsFingerprint = tv
-                ? await gmt.QueryFirstOrDefaultAsync<string>(
+                ? await databaseService.QueryFirstOrDefaultAsync<string>(
                     "SELECT CAST(value AS nvarchar(4000)) FROM sys.extended_properties WHERE class = 1 AND minor_id = 0 AND major_id = OBJECT_ID(N'dbo.ObriToLevels', N'U') AND name = N'MM_InputsFingerprint'")
                 : null;
 
             var tables = new System.Collections.Generic.Dictionary<string,
                 System.Collections.Generic.List<string>>();
-            var mainTables = await gmt.GetMainTablesToSearchAsync(tables) ?? new System.Collections.Generic.List<string>();
+            var mainTables = await databaseService.GetMainTablesToSearchAsync(tables) ?? new System.Collections.Generic.List<string>();
             if (mainTables.Count == 0)
                 return AlveTro.Common.Models.Result<CyrevoGathered>.Failure(
                     "No main tables were found. Import POS data and build the main table first.");
             // Routing filters are removed only after the main tables are found, and the same
             // dictionary is used for both steps.
-            gmt.RemoveStoreRoutingFilters(tables, mainTables);
+            databaseService.RemoveStoreRoutingFilters(tables, mainTables);
 
             // Unset settings fall back to a 0.95 margin and a 0.05 variance.
-            var margin = gmu.GetValue(AlveTro.Common.Enums.ApplicationSettingKey.StoreAssessmentTempMargin, 0.95m);
-            var variance = gmu.GetValue(AlveTro.Common.Enums.ApplicationSettingKey.StoreAssessmentVariance, 0.05m);
+            var margin = applicationSettingsService.GetValue(AlveTro.Common.Enums.ApplicationSettingKey.StoreAssessmentTempMargin, 0.95m);
+            var variance = applicationSettingsService.GetValue(AlveTro.Common.Enums.ApplicationSettingKey.StoreAssessmentVariance, 0.05m);
             var (schemes, defaultName) = await LoadSchemesAsync();
             var context = new AlveTro.Common.Services.ObriTo.CyrevoContext(margin, variance)
             {
@@ -191,7 +191,7 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
                 // Keying coverage diagnostic (ObriTo only).
                 KeyingDto? keyingResult = null;
                 if (tv)
-                    keyingResult = await gmt.QueryFirstOrDefaultAsync<KeyingDto>(
+                    keyingResult = await databaseService.QueryFirstOrDefaultAsync<KeyingDto>(
                         AlveTro.Common.Services.ObriTo.ObriToAssessmentSql.BuildKeyingDiagnosticQuery(table, translationReady), commandTimeout: 600);
                 if (keyingResult != null)
                 {
@@ -213,7 +213,7 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
                         store,
                         keying,
                         translationReady,
-                        singleMainTable ? (bool?)gmt.UseStoreGrouping : null);
+                        singleMainTable ? (bool?)databaseService.UseStoreGrouping : null);
                 }
                 else
                 {
@@ -221,9 +221,9 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
                         table,
                         store,
                         profile,
-                        singleMainTable ? (bool?)gmt.UseStoreGrouping : null);
+                        singleMainTable ? (bool?)databaseService.UseStoreGrouping : null);
                 }
-                var rows = await gmt.QueryAsync<RowDto>(query, new { Store = rsc }, commandTimeout: 900, timingEnabled: false);
+                var rows = await databaseService.QueryAsync<RowDto>(query, new { Store = rsc }, commandTimeout: 900, timingEnabled: false);
                 // A table that returns no result set adds a warning, is skipped and is not counted
                 // in tablesRead.
                 if (rows == null)
@@ -251,7 +251,7 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
                 misKeyMessage = keying == AlveTro.Common.Services.ObriTo.CyrevoKeying.AsIs
                     ? "AlveTro is set up as transitioned, but most of this store's POS items still use ObriTo item numbers. On Options › Store Information, set ObriTo store to Pre-transition, rebuild the main table, then open the assessment again."
                     : "AlveTro is set up as pre-transition, but most of this store's POS items use Do it Best SKUs. On Options › Store Information, set ObriTo store to Transitioned, rebuild the main table, then open the assessment again.";
-                gms.LogWarning(
+                logger.LogWarning(
                     "ObriTo assessment: SKU keying looks wrong ({Keying}): configured {Configured:N0}, other {Other:N0}, total {Total:N0} units",
                     keying, keyedUnits, otherUnits, totalStoreUnits);
             }
@@ -259,7 +259,7 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
             // added.
             if (tv && keying == AlveTro.Common.Services.ObriTo.CyrevoKeying.ConvertTvtoDraveza && !translationReady)
                 warnings.Add("Do it Best's ObriTo matching (TVDravezaSkuXref) has not synced, so ObriTo item numbers cannot be matched. Sync vendor data first.");
-            gms.LogInformation(
+            logger.LogInformation(
                 "Store assessment ({Profile}) gathered {Tables} tables, {Cells} cells ({Keying})",
                 profile.Key, tablesRead, accumulator.Cells.Count, keying);
 
@@ -294,7 +294,7 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
         }
         catch (System.Exception ex)
         {
-            gms.LogError(ex, "ObriTo assessment: gathering store data failed");
+            logger.LogError(ex, "ObriTo assessment: gathering store data failed");
             return AlveTro.Common.Models.Result<CyrevoGathered>.Failure(ex);
         }
     }
@@ -304,14 +304,14 @@ public class ObriToAssessmentDataService : IObriToAssessmentDataService
     /// missing.
     /// </summary>
     private async System.Threading.Tasks.Task<bool> TableExistsAsync(string table) =>
-        await gmt.QueryFirstAsync<int>(
+        await databaseService.QueryFirstAsync<int>(
             "SELECT CASE WHEN OBJECT_ID(N'dbo.' + @Table, N'U') IS NULL THEN 0 ELSE 1 END",
             new { Table = table }) == 1;
 
     private async System.Threading.Tasks.Task<string?> StoreRscAsync(string store)
     {
         var rsc = AlveTro.Common.Services.Import.RscGate.Evaluate(
-            await gmt.GetSpecificRSCAsync(store));
+            await databaseService.GetSpecificRSCAsync(store));
         // The RSC filter is used only when the gate allows a build. Otherwise null is returned and
         // the row query runs without a store value.
         return rsc.CanBuild ? rsc.FilterRsc : null;
