@@ -1256,10 +1256,10 @@ namespace AlveTro
                         ConvertSpruceIxvatecConnection();
                     }
 
-                    var yy = this.databaseService.Query<GlobalFileConfig>("SELECT * FROM GlobalFileConfig Where Section='SETTINGS' AND Name='SPRUCEIXVATEC' AND [Key] LIKE 'CLOUDCONNECTION%'")
+                    var connectionRows = this.databaseService.Query<GlobalFileConfig>("SELECT * FROM GlobalFileConfig Where Section='SETTINGS' AND Name='SPRUCEIXVATEC' AND [Key] LIKE 'CLOUDCONNECTION%'")
                         ?? new List<GlobalFileConfig>();
 
-                    var spruceSettings = yy.ToList();
+                    var spruceSettings = connectionRows.ToList();
 
                     this.SpruceIxvaTecConnections.Items.Clear();
 
@@ -1311,11 +1311,11 @@ namespace AlveTro
             }
             else
             {
-                var yy = this.databaseService.Query<StoreGroup>("SELECT * FROM StoreGroups");
+                var storedGroups = this.databaseService.Query<StoreGroup>("SELECT * FROM StoreGroups");
 
-                var zz = yy ?? new List<StoreGroup>();
+                var groupList = storedGroups ?? new List<StoreGroup>();
 
-                this.StoreGroupsCollection = new ObservableCollection<StoreGroup>(zz.ToList());
+                this.StoreGroupsCollection = new ObservableCollection<StoreGroup>(groupList.ToList());
 
                 this.StoreGroups.ItemsSource = this.StoreGroupsCollection;
             }
@@ -1370,11 +1370,11 @@ namespace AlveTro
             }
 
 
-            var il = databaseService.Find<ImportProcessing>();
-            var iip = il.ToList();
-            if (iip != null && iip.Count > 0)
+            var importRows = databaseService.Find<ImportProcessing>();
+            var imports = importRows.ToList();
+            if (imports != null && imports.Count > 0)
             {
-                foreach (var i in iip)
+                foreach (var i in imports)
                 {
                     if (!this.StoreNumbers.Contains(i.POSStoreNumber, StringComparer.Ordinal))
                     {
@@ -1411,9 +1411,9 @@ namespace AlveTro
 
             this.StoresAvailableCollection = new ObservableCollection<StoreGroupDetail>();
 
-            var yy = databaseService.Query<StoreGroupDetail>("SELECT * FROM StoreGroupDetail");
+            var groupDetails = databaseService.Query<StoreGroupDetail>("SELECT * FROM StoreGroupDetail");
 
-            var groups = yy ?? new List<StoreGroupDetail>();
+            var groups = groupDetails ?? new List<StoreGroupDetail>();
 
             // A store is available only if it is in no group at all. Membership of any group hides
             // it, not just membership of the selected group.
@@ -1426,11 +1426,11 @@ namespace AlveTro
             }
 
             // Stores are sorted by numeric value, so "10" comes after "9".
-            var xx = this.StoresAvailableCollection.ToList().SortByPropertyAsNumber("StoreNumber", true);
+            var sortedStores = this.StoresAvailableCollection.ToList().SortByPropertyAsNumber("StoreNumber", true);
 
             // The grid is bound to the sorted StoresAvailableCollection, so items moved by the
             // add and remove buttons show in it.
-            this.StoresAvailableCollection = new ObservableCollection<StoreGroupDetail>(xx);
+            this.StoresAvailableCollection = new ObservableCollection<StoreGroupDetail>(sortedStores);
             this.StoresAvailable.ItemsSource = this.StoresAvailableCollection;
         }
         private void LoadStoreInformationTab()
@@ -2060,9 +2060,9 @@ namespace AlveTro
             if (this.applicationSettingsService?.PointOfSaleSystem?.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.Spruce ||
                     this.applicationSettingsService?.PointOfSaleSystem?.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.SpruceIxvaTec)
             {
-                var yy = this.databaseService.Find<GlobalFileConfig>(x => x.Where($"Section='SETTINGS' AND Name='SPRUCEIXVATEC' AND [Key] LIKE 'CLOUDCONNECTION%'"));
+                var connectionRows = this.databaseService.Find<GlobalFileConfig>(x => x.Where($"Section='SETTINGS' AND Name='SPRUCEIXVATEC' AND [Key] LIKE 'CLOUDCONNECTION%'"));
 
-                var ixvaTecSettings = yy.ToList().Select(x => x.Key).ToList();
+                var ixvaTecSettings = connectionRows.ToList().Select(x => x.Key).ToList();
 
                 foreach (var item in this.SpruceIxvaTecConnections.Items)
                 {
@@ -2381,13 +2381,13 @@ namespace AlveTro
             {
                 try
                 {
-                    var xx = this.databaseService.Query<StoreGroupDetail>("SELECT * FROM StoreGroupDetail");
+                    var queriedDetails = this.databaseService.Query<StoreGroupDetail>("SELECT * FROM StoreGroupDetail");
 
-                    var yy = xx ?? new List<StoreGroupDetail>();
+                    var groupDetails = queriedDetails ?? new List<StoreGroupDetail>();
 
                     var storeGroups = new List<StoreGroupDetail>();
 
-                    foreach (var sg in yy.ToList().Where(x => x.StoreGroups_ID == selected.ID))
+                    foreach (var sg in groupDetails.ToList().Where(x => x.StoreGroups_ID == selected.ID))
                     {
                         var found = this.AllStoresGroupDetail.Where(x => x.StoreNumber == sg.StoreNumber).FirstOrDefault();
                         if (found != null)
