@@ -100,7 +100,6 @@ public static class GridColumnHelper {
         // the original.
         using var stringReader = new StringReader(XamlWriter.Save(original));
         using var xmlReader = XmlReader.Create(stringReader);
-        var clone = (T?)XamlReader.Load(xmlReader);
-        return clone;
+        return (T?)XamlReader.Load(xmlReader);
     }
 }

@@ -628,8 +628,7 @@ public static class ServiceExtension
         // performs.
         services.TryAddTransient<FuturePricePanelViewModelFactoryDelegate>(s => () =>
         {
-            var vm = s.GetRequiredService<FuturePricePanelViewModel>();
-            return vm;
+            return s.GetRequiredService<FuturePricePanelViewModel>();
         });
 
         // Each condition view model is resolved fresh and given its name and include or exclude

@@ -19,8 +19,7 @@ namespace AlveTro.Helper
             {
                 // Returns the root of the drive holding the Windows system folder, for example
                 // "C:\".
-                var rootPath = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
-                return rootPath;
+                return Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
             }
         }
 

@@ -595,8 +595,7 @@ SELECT
                 // file name. The connection created above is not used, because Query opens its
                 // own.
                 var sql = @"SELECT SUBSTRING(physical_name, 1, CHARINDEX(N'master.mdf', LOWER(physical_name)) - 1) FROM master.sys.master_files WHERE database_id = 1 AND file_id = 1";
-                var path = Query<string>(sql)?.FirstOrDefault();
-                return path;
+                return Query<string>(sql)?.FirstOrDefault();
             }
         }
         set
@@ -1512,8 +1511,7 @@ END;";
         {
             using (var connection = new SqlConnection(connectionStringProvider.ActiveConnectionString))
             {
-                var o = connection.QueryFirst<TEntity>(sql, param, commandTimeout: commandTimeout);
-                return o;
+                return connection.QueryFirst<TEntity>(sql, param, commandTimeout: commandTimeout);
             }
         }
         catch (SqlException sqlEx)
@@ -1565,8 +1563,7 @@ END;";
             {
                 // Neither sync QueryFirst nor this retries. Any error yields default(TEntity), the
                 // same as "no row".
-                var o = connection.QueryFirstOrDefault<TEntity>(sql, param, commandTimeout: commandTimeout);
-                return o;
+                return connection.QueryFirstOrDefault<TEntity>(sql, param, commandTimeout: commandTimeout);
             }
         }
         catch (SqlException sqlEx)
@@ -2267,8 +2264,7 @@ END;";
             {
                 // FastCrud is given an already open connection, and the using block closes it.
                 db.Open();
-                var success = db.Delete(entityToDelete, statementOptions);
-                return success;
+                return db.Delete(entityToDelete, statementOptions);
             }
         }
         catch (SqlException sqlEx)
@@ -2290,8 +2286,7 @@ END;";
             await using (var db = new SqlConnection(connectionStringProvider.ActiveConnectionString))
             {
                 db.Open();
-                var success = await db.DeleteAsync(entityToDelete, statementOptions).ConfigureAwait(false);
-                return success;
+                return await db.DeleteAsync(entityToDelete, statementOptions).ConfigureAwait(false);
             }
         }
         catch (SqlException sqlEx)
@@ -3226,8 +3221,7 @@ END;";
 
     private async Task<SQLServiceCheckResult> GetSQLServicesStatusAsync(Func<ProgressEventArgs, Task>? setWaitIndicatorTextAsync = null)
     {
-        var result = new SQLServiceCheckResult(await GetSqlServerInstancesAsync(setWaitIndicatorTextAsync));
-        return result;
+        return new SQLServiceCheckResult(await GetSqlServerInstancesAsync(setWaitIndicatorTextAsync));
     }
 
     private readonly List<Action<SQLServerStatus>> _statusUpdatedHandlers = [];

@@ -1003,8 +1003,7 @@ WHERE StoreNumber = @StoreNumber";
         public async Task<PropelloImportDataResult> LoadPropelloExcel(string fileName,
             Action<string> setSplashScreenState, Action<SetSplashScreenProgressEventArgs> setSplashScreenProgress)
         {
-            var results = await LoadExcelNewEngine(fileName, setSplashScreenState, setSplashScreenProgress);
-            return results;
+            return await LoadExcelNewEngine(fileName, setSplashScreenState, setSplashScreenProgress);
         }
 
         /// <summary>

@@ -340,8 +340,7 @@ namespace AlveTro.ViewModels
         }
         public bool CanMoveCurrentFieldDown()
         {
-            var can = CurrentTabFieldSelected != null && !IsDefaultView && TabFields.IndexOf((FieldNameMapping)CurrentTabFieldSelected) != TabFields.Count - 1;
-            return can;
+            return CurrentTabFieldSelected != null && !IsDefaultView && TabFields.IndexOf((FieldNameMapping)CurrentTabFieldSelected) != TabFields.Count - 1;
 
         }
         public bool CanMoveCurrentFieldLeft()
@@ -357,8 +356,7 @@ namespace AlveTro.ViewModels
 
         public bool CanMoveCurrentFieldUp()
         {
-            var can = CurrentTabFieldSelected != null && !IsDefaultView && TabFields.IndexOf((FieldNameMapping)CurrentTabFieldSelected) != 0;
-            return can;
+            return CurrentTabFieldSelected != null && !IsDefaultView && TabFields.IndexOf((FieldNameMapping)CurrentTabFieldSelected) != 0;
         }
 
         public bool CanMoveCurrentTabDown()
