@@ -123,7 +123,7 @@ public static class NumericEdit
         magnitude /= DisplayScale(edit);
 
         // Belt-and-suspenders floor: no mask steps below the integer unit, exactly like the
-        // DXSE default behavior these replaced. IsFloatValue (#29) waives it, restoring true
+        // DXSE default behavior these replaced. IsFloatValue waives it, restoring true
         // fractional steps for the rare scale-beyond-7 edit they are reserved for.
         if (!edit.IsFloatValue && magnitude < 1m) magnitude = 1m;
 
