@@ -164,7 +164,7 @@ namespace FileTransfer
 						// A lone "/" or "\" is kept, so the root never becomes an empty string.
 						if (value.Length > 1)
 						{
-							value = StringHelper._Iq(value, 0, value.Length - 1);
+							value = StringHelper.SubstringRange(value, 0, value.Length - 1);
 						}
 					}
 				}
@@ -541,7 +541,7 @@ namespace FileTransfer
 		protected internal override SshChannel2 CreateChannel(SshSessionBase session, string type, string id)
 		{
 			// Before sign-in, channel creation is left to the base session.
-			if (StringHelper._7BE(this.username))
+			if (StringHelper.IsEmpty(this.username))
 			{
 				return base.CreateChannel(session, type, id);
 			}
@@ -549,7 +549,7 @@ namespace FileTransfer
 			// The window starts at the chunk size, 4096 bytes, matching fileBuffer.
 			channel.ResizeWindow(ChunkSize);
 			channel.SetLevel(this.transferType);
-			channel.SetOutputHeader(StringHelper._6oE(this.host.GetServerEol()));
+			channel.SetOutputHeader(StringHelper.ToBytes(this.host.GetServerEol()));
 			return channel;
 		}
 

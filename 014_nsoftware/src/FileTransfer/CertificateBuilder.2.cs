@@ -25,7 +25,7 @@ namespace FileTransfer
 				CertificateHandle candidate = candidates[i];
 				// Candidates equal to the current link by this comparison are skipped, so a
 				// self-signed certificate does not match itself.
-				if (!StringHelper._aHe(current.GetEncoded(), candidate.GetEncoded()))
+				if (!StringHelper.BytesEqual(current.GetEncoded(), candidate.GetEncoded()))
 				{
 					try
 					{
@@ -201,7 +201,7 @@ namespace FileTransfer
 			{
 				return true;
 			}
-			return BytesEqual(StringHelper._wdb(first), StringHelper._wdb(second));
+			return BytesEqual(StringHelper.FromHex(first), StringHelper.FromHex(second));
 		}
 
 		/// <summary>
@@ -296,7 +296,7 @@ namespace FileTransfer
 						XmlKeyNode certificateNode = node.FindChild("X509Certificate");
 						if (certificateNode != null)
 						{
-							certificates.Add(new CertificateHolder(StringHelper._G9e(certificateNode._f3d())));
+							certificates.Add(new CertificateHolder(StringHelper.FromBase64(certificateNode._f3d())));
 						}
 					}
 					else
@@ -310,27 +310,27 @@ namespace FileTransfer
 								XmlKeyNode child = node._Rge(i);
 								if (child.IsNamed("Modulus"))
 								{
-									rsaKey._TZD.Modulus = StringHelper._G9e(child._f3d());
+									rsaKey._TZD.Modulus = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("Exponent"))
 								{
-									rsaKey._TZD.Exponent = StringHelper._G9e(child._f3d());
+									rsaKey._TZD.Exponent = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("D"))
 								{
-									rsaKey._TZD.D = StringHelper._G9e(child._f3d());
+									rsaKey._TZD.D = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("P"))
 								{
-									rsaKey._TZD.P = StringHelper._G9e(child._f3d());
+									rsaKey._TZD.P = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("Q"))
 								{
-									rsaKey._TZD.Q = StringHelper._G9e(child._f3d());
+									rsaKey._TZD.Q = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("InverseQ"))
 								{
-									rsaKey._TZD.InverseQ = StringHelper._G9e(child._f3d());
+									rsaKey._TZD.InverseQ = StringHelper.FromBase64(child._f3d());
 								}
 							}
 							keys.Add(rsaKey);
@@ -344,23 +344,23 @@ namespace FileTransfer
 								XmlKeyNode child = node._Rge(j);
 								if (child.IsNamed("P"))
 								{
-									dsaKey._grd.P = StringHelper._G9e(child._f3d());
+									dsaKey._grd.P = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("Q"))
 								{
-									dsaKey._grd.Q = StringHelper._G9e(child._f3d());
+									dsaKey._grd.Q = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("G"))
 								{
-									dsaKey._grd.G = StringHelper._G9e(child._f3d());
+									dsaKey._grd.G = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("Y"))
 								{
-									dsaKey._grd.Y = StringHelper._G9e(child._f3d());
+									dsaKey._grd.Y = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("X"))
 								{
-									dsaKey._grd.X = StringHelper._G9e(child._f3d());
+									dsaKey._grd.X = StringHelper.FromBase64(child._f3d());
 								}
 							}
 							keys.Add(dsaKey);
@@ -434,7 +434,7 @@ namespace FileTransfer
 					break;
 				}
 			}
-			line[0] = StringHelper._Iq(text, start, end);
+			line[0] = StringHelper.SubstringRange(text, start, end);
 			if (end + 1 < text.Length && text[end] == '\r' && text[end + 1] == '\n')
 			{
 				return end + 2;
@@ -549,20 +549,20 @@ namespace FileTransfer
 				return "";
 			}
 			headerEnd += 4;
-			string label = StringHelper._Iq(text, 0, headerEnd).Replace('-', ' ').Replace('\t', ' ').Replace("BEGIN", "")
+			string label = StringHelper.SubstringRange(text, 0, headerEnd).Replace('-', ' ').Replace('\t', ' ').Replace("BEGIN", "")
 				.Trim();
 			if (headerEnd < text.Length && text[headerEnd] == '-')
 			{
 				headerEnd++;
 			}
-			builder._ruc(StringHelper._Iq(text, 0, headerEnd))._ruc("\r\n");
+			builder._ruc(StringHelper.SubstringRange(text, 0, headerEnd))._ruc("\r\n");
 			int footerStart = text.IndexOf("----", headerEnd, StringComparison.Ordinal);
 			if (footerStart < 0)
 			{
 				return "";
 			}
-			builder._ruc(StringHelper._Iq(text, headerEnd, footerStart))._ruc("\r\n");
-			string footer = StringHelper._EZc(text, footerStart);
+			builder._ruc(StringHelper.SubstringRange(text, headerEnd, footerStart))._ruc("\r\n");
+			string footer = StringHelper.SubstringFrom(text, footerStart);
 			if (!footer.EndsWith("----", StringComparison.Ordinal))
 			{
 				return "";
@@ -630,10 +630,10 @@ namespace FileTransfer
 						// count.
 						if ((dashes.Length == 4 || dashes.Length == 5) && begin.EndsWith(dashes, StringComparison.Ordinal))
 						{
-							begin = StringHelper._Iq(begin, dashes.Length, begin.Length - dashes.Length).Trim();
+							begin = StringHelper.SubstringRange(begin, dashes.Length, begin.Length - dashes.Length).Trim();
 							if (begin.StartsWith("BEGIN ", StringComparison.Ordinal))
 							{
-								label = StringHelper._EZc(begin, "BEGIN ".Length).Trim();
+								label = StringHelper.SubstringFrom(begin, "BEGIN ".Length).Trim();
 								state = 2;
 								break;
 							}
@@ -698,7 +698,7 @@ namespace FileTransfer
 					}
 					else
 					{
-						body = StringHelper._G9e(accumulator.ToString());
+						body = StringHelper.FromBase64(accumulator.ToString());
 						state = 5;
 					}
 					break;
@@ -707,7 +707,7 @@ namespace FileTransfer
 						string footer = line[0];
 						if (footer.StartsWith(dashes, StringComparison.Ordinal) && footer.EndsWith(dashes, StringComparison.Ordinal))
 						{
-							footer = StringHelper._Iq(footer, dashes.Length, footer.Length - dashes.Length).Trim();
+							footer = StringHelper.SubstringRange(footer, dashes.Length, footer.Length - dashes.Length).Trim();
 							if (footer.Equals("END " + label))
 							{
 								labels.Add(label);

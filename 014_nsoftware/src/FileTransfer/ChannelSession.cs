@@ -178,7 +178,7 @@ namespace FileTransfer {
             // The command always ends with the current line terminator, so a command set before
             // SetLineTerminator keeps the old ending. An empty or null value, as judged by
             // StringHelper._7BE, is stored unchanged.
-            if (!StringHelper._7BE(value) && !value.EndsWith(this.lineTerminator, StringComparison.Ordinal)) {
+            if (!StringHelper.IsEmpty(value) && !value.EndsWith(this.lineTerminator, StringComparison.Ordinal)) {
                 value = (value + this.lineTerminator);
             }
             this.command = value;

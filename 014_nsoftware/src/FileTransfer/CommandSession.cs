@@ -24,7 +24,7 @@ namespace FileTransfer {
     public override async Task StartAsync(FileTransferClient e) {
       await base.StartAsync(e).ConfigureAwait(false);
       if(GetEchoEnabled()){
-        await e.SendChannelDataAsync(this, GetTerminalType(), GetTerminalWidth(), GetTerminalHeight(), GetUseTerminalModes(), StringHelper._YFc(GetTerminalModes())).ConfigureAwait(false);
+        await e.SendChannelDataAsync(this, GetTerminalType(), GetTerminalWidth(), GetTerminalHeight(), GetUseTerminalModes(), StringHelper.GetString(GetTerminalModes())).ConfigureAwait(false);
       }
       await e.SendChannelRequestAsync(this, "exec", GetCommand2()).ConfigureAwait(false);
       SetOpen(false);
@@ -77,7 +77,7 @@ namespace FileTransfer {
                     throw new SshException(305,"Could not send std in to executing command: " + SshException._NSE(ex));
                   }
                 }
-                if(!StringHelper._7BE(GetInputText())){
+                if(!StringHelper.IsEmpty(GetInputText())){
                   try{
                     stdInFile = new LocalFileReader(GetInputText());
                     await Uploader.SendMessageAsync("[StdInFile] Start sending \"" + inputText + "\"." ).ConfigureAwait(false);

@@ -57,10 +57,10 @@ namespace FileTransfer {
                     while (!(_7ee())) { await WaitForDataAsync().ConfigureAwait(false); }
                     if (_sGE == 0) { _ZDb(); }
                     Channel = await OpenChannelAsync("session").ConfigureAwait(false);
-                    if (UseTerminal) { await SendChannelDataAsync(Channel, TerminalType, TerminalWidth, TerminalHeight, TerminalUsePixel, StringHelper._YFc(EncodedTerminalModes)).ConfigureAwait(false); }
+                    if (UseTerminal) { await SendChannelDataAsync(Channel, TerminalType, TerminalWidth, TerminalHeight, TerminalUsePixel, StringHelper.GetString(EncodedTerminalModes)).ConfigureAwait(false); }
                     await SendChannelRequestAsync(Channel, "exec", Output).ConfigureAwait(false);
                     await PumpStdinAsync().ConfigureAwait(false);
-                    if (!StringHelper._7BE(StdInFile)) { await SendStdInFileAsync(StdInFile).ConfigureAwait(false); }
+                    if (!StringHelper.IsEmpty(StdInFile)) { await SendStdInFileAsync(StdInFile).ConfigureAwait(false); }
                     // Sends end of input even with no stored input, so a command that reads its
                     // input can finish.
                     await Channel.SendEofAsync().ConfigureAwait(false);

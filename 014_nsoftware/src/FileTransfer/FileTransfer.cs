@@ -63,7 +63,7 @@ namespace FileTransfer {
          return this.created<other.created;   
        }
        public static string ComputeKey(byte[] data) {
-         return StringHelper._Kpf(ArticleCodec.EncodeBase64(data, true));
+         return StringHelper.GetString(ArticleCodec.EncodeBase64(data, true));
        }
        public bool MatchesCertificate(byte[] data) {
          if (data.Length!=this.certificateData.Length) { return false;
@@ -152,7 +152,7 @@ namespace FileTransfer {
          byte[] endMarker;   
          // Type 11 means the data holds a file path whose contents replace it.
          if (dataType == 11) {
-           string path = StringHelper._rKD(data);
+           string path = StringHelper.GetString(data);
            FilePath file = new FilePath(path);
            if (!CollectionHelper._9nE(path)) {
              throw new SshException(ErrorOpenFile, "Could not open file (" + file.GetName() + ").");
@@ -163,8 +163,8 @@ namespace FileTransfer {
              throw new SshException(ErrorReadFile, "Could not read file (" + file.GetName() + ").");
            }
          }
-         beginMarker = StringHelper._6oE("-----BEGIN PKCS7-----");
-         endMarker = StringHelper._6oE("-----END PKCS7-----");
+         beginMarker = StringHelper.ToBytes("-----BEGIN PKCS7-----");
+         endMarker = StringHelper.ToBytes("-----END PKCS7-----");
          if (ByteAccumulator._BUb(beginMarker, 0, data, 0, beginMarker.Length)) {
            int start;
            int end;
@@ -187,10 +187,10 @@ namespace FileTransfer {
            while (end >= 0 && (data[end] == 13 || data[end] == 10)) {
              end--;
            }
-           data = StringHelper._Ypb(StringHelper.SubArray(data, start, end - start + 1));
+           data = StringHelper.DecodeBase64(StringHelper.SubArray(data, start, end - start + 1));
          }else {
- if (StringHelper._0S(data)) {
-             string text = StringHelper._rKD(data);
+ if (StringHelper.IsBase64(data)) {
+             string text = StringHelper.GetString(data);
              // This header form is matched case-insensitively, and spaces, tabs and line breaks
              // are removed before decoding.
              int begin= text.IndexOf("-----BEGIN PKCS #7 SIGNED DATA-----", StringComparison.OrdinalIgnoreCase);
@@ -198,12 +198,12 @@ namespace FileTransfer {
                int finish=text.IndexOf("-----END PKCS #7 SIGNED DATA-----", begin, StringComparison.OrdinalIgnoreCase);
                if (finish > begin) {
                  begin+="-----BEGIN PKCS #7 SIGNED DATA-----".Length;
-                 text=StringHelper._Iq(text, begin, finish);
+                 text=StringHelper.SubstringRange(text, begin, finish);
                  text=text.Replace("\r", "").Replace("\n", "").Replace("\t", "").Replace(" ", "");
                  try {
                    // A decode failure is ignored, and the original bytes go to the parser, which
                    // reports a bad structure.
-                   data= StringHelper._G9e(text);
+                   data= StringHelper.FromBase64(text);
                  }catch (System.Exception) {
                  }
                }
@@ -325,7 +325,7 @@ namespace FileTransfer {
                match= record;
              }
            } 
-           if (StringHelper._aHe(CertificateBuilder.UnwrapPemContent(certificate), GetRawCertificate( record.Certificate))) {  
+           if (StringHelper.BytesEqual(CertificateBuilder.UnwrapPemContent(certificate), GetRawCertificate( record.Certificate))) {  
              match = record;  
            }
          }

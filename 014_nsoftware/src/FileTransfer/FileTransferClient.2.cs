@@ -25,7 +25,7 @@ namespace FileTransfer
 					// Only a kept reply sets channel, so an operation whose reply is discarded, or
 					// a kept reply that StringHelper._7BE rejects, records nothing in
 					// owner.operations.
-					if (channel != null && !StringHelper._7BE(requestId))
+					if (channel != null && !StringHelper.IsEmpty(requestId))
 					{
 						Fragment fragment = new Fragment(requestId, channel);
 						CollectionHelper._04(owner.operations, requestId, fragment);

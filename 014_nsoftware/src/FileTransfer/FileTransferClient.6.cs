@@ -128,7 +128,7 @@ namespace FileTransfer
 			{
 				// Fails only when both the remote file and the remote path are empty; either one
 				// alone is enough.
-				if (StringHelper._7BE(scpChannel.GetRemoteName()) && StringHelper._7BE(scpChannel.GetRemoteDirectory()))
+				if (StringHelper.IsEmpty(scpChannel.GetRemoteName()) && StringHelper.IsEmpty(scpChannel.GetRemoteDirectory()))
 				{
 					await OnErrorWithTokenAsync(1101, "You must set RemoteFile or RemotePath before attempting a download or upload.", this.GetCancellationToken()).ConfigureAwait(false);
 					return "";
@@ -137,7 +137,7 @@ namespace FileTransfer
 			if (channelType == 2)
 			{
 				// A download needs either a stream or a non-empty local file name.
-				if (scpChannel.GetMemoryStream() == null && StringHelper._7BE(scpChannel.GetLocalPath()))
+				if (scpChannel.GetMemoryStream() == null && StringHelper.IsEmpty(scpChannel.GetLocalPath()))
 				{
 					await OnErrorWithTokenAsync(1101, "You must set LocalFile or DownloadStream before attempting to download.", this.GetCancellationToken()).ConfigureAwait(false);
 					return "";
@@ -146,7 +146,7 @@ namespace FileTransfer
 			}
 			if (channelType == 3)
 			{
-				if (StringHelper._7BE(sftpChannel.GetTargetName()))
+				if (StringHelper.IsEmpty(sftpChannel.GetTargetName()))
 				{
 					string msg = "You must set RemoteFile before attempting a download or upload.";
 					throw new SshException(1107, msg);
@@ -162,7 +162,7 @@ namespace FileTransfer
 			ValidateChannelTypes(2, 3);
 			if (channelType == 2)
 			{
-				if (StringHelper._7BE(scpChannel.GetRemoteName()) && StringHelper._7BE(scpChannel.GetRemoteDirectory()))
+				if (StringHelper.IsEmpty(scpChannel.GetRemoteName()) && StringHelper.IsEmpty(scpChannel.GetRemoteDirectory()))
 				{
 					await OnErrorWithTokenAsync(1101, "You must set RemoteFile or RemotePath before attempting a download or upload.", this.GetCancellationToken()).ConfigureAwait(false);
 					return;
@@ -170,7 +170,7 @@ namespace FileTransfer
 			}
 			if (channelType == 2)
 			{
-				if (scpChannel.GetMemoryStream() == null && StringHelper._7BE(scpChannel.GetLocalPath()))
+				if (scpChannel.GetMemoryStream() == null && StringHelper.IsEmpty(scpChannel.GetLocalPath()))
 				{
 					await OnErrorWithTokenAsync(1101, "You must set LocalFile or DownloadStream before attempting to download.", this.GetCancellationToken()).ConfigureAwait(false);
 					return;
@@ -179,7 +179,7 @@ namespace FileTransfer
 			}
 			else if (channelType == 3)
 			{
-				if (StringHelper._7BE(sftpChannel.GetTargetName()))
+				if (StringHelper.IsEmpty(sftpChannel.GetTargetName()))
 				{
 					string msg = "You must set RemoteFile before attempting a download or upload.";
 					throw new SshException(1107, msg);

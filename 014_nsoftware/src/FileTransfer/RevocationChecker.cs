@@ -143,7 +143,7 @@ namespace FileTransfer
 
     private List<CertificateHandle> GetCrlCertificates()
     {
-      bool flag = this.crlCertificates == null && !StringHelper._7BE(this.crlSource);
+      bool flag = this.crlCertificates == null && !StringHelper.IsEmpty(this.crlSource);
       if (flag)
       {
         this.crlCertificates = CertificateBuilder._LJb(this.crlSource);
@@ -161,7 +161,7 @@ namespace FileTransfer
 
     private List<CertificateHandle> GetOcspCertificates()
     {
-      bool flag = this.ocspCertificates == null && !StringHelper._7BE(this.ocspSource);
+      bool flag = this.ocspCertificates == null && !StringHelper.IsEmpty(this.ocspSource);
       if (flag)
       {
         this.ocspCertificates = CertificateBuilder._LJb(this.ocspSource);
@@ -380,7 +380,7 @@ namespace FileTransfer
       {
         CertificateBuilder.TryExtendChain(chain, candidates);
       }
-      bool flag2 = !StringHelper._7BE(this.ocspSource);
+      bool flag2 = !StringHelper.IsEmpty(this.ocspSource);
       if (flag2)
       {
         extended = CertificateBuilder.TryExtendChain(chain, this.GetOcspCertificates());
@@ -452,14 +452,14 @@ namespace FileTransfer
           }
         }
       }
-      bool flag10 = !StringHelper._7BE(this.allowedUsages);
+      bool flag10 = !StringHelper.IsEmpty(this.allowedUsages);
       if (flag10)
       {
-        string[] required = StringHelper._LCD(this.allowedUsages, ",");
-        string[] present = StringHelper._LCD(chain[0].GetExtendedKeyUsage(), ",");
+        string[] required = StringHelper.Split(this.allowedUsages, ",");
+        string[] present = StringHelper.Split(chain[0].GetExtendedKeyUsage(), ",");
         for (int usage = 0; usage < required.Length; usage++)
         {
-          bool flag11 = !StringHelper._Xyf(present, required[usage]);
+          bool flag11 = !StringHelper.ContainsItem(present, required[usage]);
           if (flag11)
           {
             flags[0] |= NotValidForUsageFlag;
@@ -485,7 +485,7 @@ namespace FileTransfer
       bool flag15 = this.useExtraCertificates && !lastTrusted;
       if (flag15)
       {
-        bool flag16 = StringHelper._7BE(this.revocationTimeText);
+        bool flag16 = StringHelper.IsEmpty(this.revocationTimeText);
         if (flag16)
         {
           bool flag17 = LicenseChecker._gLc() && this.ocspEnabled;
@@ -600,13 +600,13 @@ namespace FileTransfer
 
     private void RemoveExcluded(List<CertificateHandle> certificates, string excluded)
     {
-      bool flag = StringHelper._7BE(excluded);
+      bool flag = StringHelper.IsEmpty(excluded);
       if (!flag)
       {
         bool flag2 = certificates == null;
         if (!flag2)
         {
-          string[] array = StringHelper._ryd(excluded, ",", true, false);
+          string[] array = StringHelper.SplitList(excluded, ",", true, false);
           for (int i = certificates.Count - 1; i >= 0; i--)
           {
             for (int j = 0; j < array.Length; j++)
@@ -748,7 +748,7 @@ namespace FileTransfer
         OcspRequestBuilder builder = new OcspRequestBuilder();
         builder.SetIssuer(issuer.GetEncoded());
         builder.SetCertificate(certificate.GetEncoded());
-        bool flag7 = !StringHelper._7BE(this.ocspNonce);
+        bool flag7 = !StringHelper.IsEmpty(this.ocspNonce);
         if (flag7)
         {
           builder.SetProxy(this.ocspNonce);
@@ -777,7 +777,7 @@ namespace FileTransfer
           bool flag11 = item.CertStatus == 1;
           if (flag11)
           {
-            bool flag12 = !StringHelper._7BE(revocationTime);
+            bool flag12 = !StringHelper.IsEmpty(revocationTime);
             if (flag12)
             {
               DateTime revocationDate = ChunkInfo.Parse(revocationTime);
@@ -879,13 +879,13 @@ namespace FileTransfer
               throw new SshException(280, "Invalid signature over the CRL.");
             }
           }
-          byte[] serial = StringHelper._wdb(certificate.GetSerialNumber());
+          byte[] serial = StringHelper.FromHex(certificate.GetSerialNumber());
           for (int entry = 0; entry < crl.BagKeys.Count; entry++)
           {
             bool flag6 = CertificateBuilder.BytesEqual((byte[])crl.BagKeys[entry], serial);
             if (flag6)
             {
-              bool flag7 = !StringHelper._7BE(revocationTime);
+              bool flag7 = !StringHelper.IsEmpty(revocationTime);
               if (flag7)
               {
                 DateTime limit = ChunkInfo.Parse(revocationTime);
@@ -963,7 +963,7 @@ namespace FileTransfer
         {
           CertificateHandle certificate = chain[index];
           CertificateHandle issuer = (index + 1 < chain.Count) ? chain[index + 1] : null;
-          bool hasOcsp = !StringHelper._7BE(certificate.GetOcspUrl());
+          bool hasOcsp = !StringHelper.IsEmpty(certificate.GetOcspUrl());
           bool hasCrl = certificate.GetCrlDistributionPoints().Count > 0;
           if (this.revocationMode == CrlOnlyMode)
           {

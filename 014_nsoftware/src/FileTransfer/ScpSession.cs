@@ -325,7 +325,7 @@ namespace FileTransfer {
 					// With no line end yet the partial message stays buffered and nothing is
 					// thrown until more data arrives.
 					if (end > 0) {
-						string message = StringHelper._Kpf(inputBuffer.Slice(1, end));
+						string message = StringHelper.GetString(inputBuffer.Slice(1, end));
 						int code = inputBuffer.ByteAt(0) == 1 ? 1104 : 1103;
 						inputBuffer.Remove(0, end + 1);
 						throw new SshException(code, message);
@@ -460,7 +460,7 @@ namespace FileTransfer {
 				}
 				// An empty line is a bare acknowledgement with no header, so the step is tried
 				// again on the next call.
-				if (StringHelper._7BE(response)) {
+				if (StringHelper.IsEmpty(response)) {
 					return;
 				}
 				if (IsDisposed()) {
@@ -483,7 +483,7 @@ namespace FileTransfer {
 			}
 			if (Attempts == 2) {
 				if (response.StartsWith("T", StringComparison.Ordinal)) {
-					CertificateModel.StringTokenizer tokens = new CertificateModel.StringTokenizer(StringHelper._EZc(response, 1), " ", false);
+					CertificateModel.StringTokenizer tokens = new CertificateModel.StringTokenizer(StringHelper.SubstringFrom(response, 1), " ", false);
 					// The first two non-empty numbers are taken as modified and access times; any
 					// further tokens are ignored and bad numbers are skipped.
 					modifiedTime = accessTime = 0;
@@ -522,11 +522,11 @@ namespace FileTransfer {
 				// the name may hold spaces because it is taken as the rest of the line.
 				string line = response.Trim();
 				int space = line.IndexOf(' ');
-				string mode = StringHelper._Iq(line, 1, space);
-				line = StringHelper._EZc(line, space + 1);
+				string mode = StringHelper.SubstringRange(line, 1, space);
+				line = StringHelper.SubstringFrom(line, space + 1);
 				space = line.IndexOf(' ');
-				long length = StringHelper.ParseLong(StringHelper._Iq(line, 0, space), 10);
-				string name = StringHelper._EZc(line, space + 1);
+				long length = StringHelper.ParseLong(StringHelper.SubstringRange(line, 0, space), 10);
+				string name = StringHelper.SubstringFrom(line, space + 1);
 				if (response.StartsWith("D", StringComparison.Ordinal)) {
 					// Names holding separators, "." or ".." are refused so a remote header cannot
 					// steer writes outside the local target.
@@ -566,7 +566,7 @@ namespace FileTransfer {
 					fileLength = length;
 					fileMode = mode;
 				} else {
-					throw new SshException(1103, "SCP protocol error. " + StringHelper._EZc(response, 1));
+					throw new SshException(1103, "SCP protocol error. " + StringHelper.SubstringFrom(response, 1));
 				}
 				// Stops before opening any output if the uploader was closed by the events just
 				// fired.
@@ -768,10 +768,10 @@ namespace FileTransfer {
 						// D headers always declare length 0; the matching E entry is queued after
 						// the folder's contents.
 						line = "D" + modes[0] + " 0 " + QuoteIfNeeded(item.WorkingDirectory) + RuntimeInfo.Newline;
-						await WriteAllAsync(StringHelper._6oE(line)).ConfigureAwait(false);
+						await WriteAllAsync(StringHelper.ToBytes(line)).ConfigureAwait(false);
 					} else {							//end of directory
 						line = "E" + RuntimeInfo.Newline;
-						await WriteAllAsync(StringHelper._6oE(line)).ConfigureAwait(false);
+						await WriteAllAsync(StringHelper.ToBytes(line)).ConfigureAwait(false);
 						await Uploader.SendReadRequest(SessionLabel, 0, item.Host, "", item.Shell, GetSessionCancellationToken()).ConfigureAwait(false);
 					}
 					Attempts = 5;
@@ -786,16 +786,16 @@ namespace FileTransfer {
 					// Times are sent in "T<mtime> 0 <atime> 0" form and must be acknowledged
 					// before the C header.
 					string times = "T" + modifiedTime + " 0 " + accessTime + " 0\n";
-					await WriteAllAsync(StringHelper._6oE(times)).ConfigureAwait(false);
+					await WriteAllAsync(StringHelper.ToBytes(times)).ConfigureAwait(false);
 					string timesReply = await ReadResponseAsync(false).ConfigureAwait(false);
-					if (!StringHelper._7BE(timesReply)) {
+					if (!StringHelper.IsEmpty(timesReply)) {
 						throw new SshException(1103, "SCP protocol error. " + timesReply + ".");
 					}
 				}						//do we preserve file times?
 				string header = "C" + fileModes[0] + " " + item.BytesSent + " " + QuoteIfNeeded(item.Shell) + RuntimeInfo.Newline;
-				await WriteAllAsync(StringHelper._6oE(header)).ConfigureAwait(false);
+				await WriteAllAsync(StringHelper.ToBytes(header)).ConfigureAwait(false);
 				string headerReply = await ReadResponseAsync(false).ConfigureAwait(false);
-				if (!StringHelper._7BE(headerReply)) {
+				if (!StringHelper.IsEmpty(headerReply)) {
 					throw new SshException(1103, "SCP protocol error. " + headerReply + ".");
 				}
 				// Waits once per 20 units of batch size, so the default of 20 waits one time
@@ -1002,7 +1002,7 @@ namespace FileTransfer {
 					} else if (inputBuffer.ByteAt(0) == 1 || inputBuffer.ByteAt(0) == 2) {	//1|2 = errorresponse
 						end = inputBuffer._klf(RuntimeInfo.NewlineBytes);
 						if (end > 0) {
-							string message = StringHelper._Kpf(inputBuffer.Slice(1, end));
+							string message = StringHelper.GetString(inputBuffer.Slice(1, end));
 							int code = inputBuffer.ByteAt(0) == 1 ? 1104 : 1103;
 							inputBuffer.Remove(0, end + 1);
 							throw new SshException(code, message);
@@ -1010,7 +1010,7 @@ namespace FileTransfer {
 					} else {
 						end = inputBuffer._klf(RuntimeInfo.NewlineBytes);
 						if (end > 0) {
-							line = StringHelper._Kpf(inputBuffer.Slice(0, end));
+							line = StringHelper.GetString(inputBuffer.Slice(0, end));
 							inputBuffer.Remove(0, end + 1);
 							return line;
 						}
@@ -1051,7 +1051,7 @@ namespace FileTransfer {
 	
 		private static string AppendSeparator(string e, char b)
 		{
-			if (StringHelper._7BE(e)) {
+			if (StringHelper.IsEmpty(e)) {
 				return "";
 			}	//length 0?
 			char a = e[e.Length - 1];
@@ -1063,7 +1063,7 @@ namespace FileTransfer {
 	
 		private static string QuoteIfNeeded(string e)
 		{
-			if (StringHelper._7BE(e)) {
+			if (StringHelper.IsEmpty(e)) {
 				return e;
 			}	//length 0?
 			// Already quoted text is left as is so it is not quoted twice.
@@ -1078,7 +1078,7 @@ namespace FileTransfer {
 	
 		private static bool IsPlainEntryName(string e)
 		{
-			if (StringHelper._7BE(e) || e.Equals(".") || e.Equals("..")) {
+			if (StringHelper.IsEmpty(e) || e.Equals(".") || e.Equals("..")) {
 				return false;
 			}
 			return e.IndexOf('/') < 0 && e.IndexOf(LocalSeparator) < 0;
@@ -1112,7 +1112,7 @@ namespace FileTransfer {
 			int b = LastSeparatorIndex(e);
 			// A path whose only separator is at the start keeps that root separator.
 			if (b == 0) {
-				return StringHelper._Iq(e, 0, 1);
+				return StringHelper.SubstringRange(e, 0, 1);
 			}
 			if (b == -1) {
 				return "";
@@ -1120,9 +1120,9 @@ namespace FileTransfer {
 			// A separator right after a drive colon is kept, so "C:\a" yields "C:\" instead of
 			// "C:".
 			if (b > 1 && e[b - 1] == ':') {
-				return StringHelper._Iq(e, 0, b + 1);
+				return StringHelper.SubstringRange(e, 0, b + 1);
 			}
-			return StringHelper._Iq(e, 0, b);
+			return StringHelper.SubstringRange(e, 0, b);
 		}
 		
 		private static string GetFileNamePart(string e)
@@ -1131,7 +1131,7 @@ namespace FileTransfer {
 			if (b == -1) {
 				return e;
 			}							//no path 
-			return StringHelper._EZc(e, b + 1);
+			return StringHelper.SubstringFrom(e, b + 1);
 		}
 	
 		/// <summary>

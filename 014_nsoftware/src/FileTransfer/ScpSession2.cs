@@ -486,10 +486,10 @@ namespace FileTransfer
               // A directory is sent as "D<perms> 0 <name>", its entries, then "E"; the recursion
               // must sit between the two lines.
               string line = ("D" + permissions[0] + " 0 " + QuotePath(entry) + "\n");
-              await WriteAllAsync(channel, StringHelper._6oE(line)).ConfigureAwait(false);
+              await WriteAllAsync(channel, StringHelper.ToBytes(line)).ConfigureAwait(false);
               await UploadDirectoryAsync(pattern, localPath, remoteTarget).ConfigureAwait(false);
               line = "E\n";
-              await WriteAllAsync(channel, StringHelper._6oE(line)).ConfigureAwait(false);
+              await WriteAllAsync(channel, StringHelper.ToBytes(line)).ConfigureAwait(false);
               await NotifyEndTransferAsync(0, localPath, "", remoteTarget).ConfigureAwait(false);
             }
           }
@@ -569,7 +569,7 @@ namespace FileTransfer
         // Time header sent ahead of the C line; the zeros are the sub-second fields, e.g.
         // "T1700000000 0 1700000000 0".
         string times = ("T" + lastModifiedTime.ToString() + " 0 " + lastAccessedTime.ToString() + " 0\n");
-        await WriteAllAsync(channel, StringHelper._6oE(times)).ConfigureAwait(false);
+        await WriteAllAsync(channel, StringHelper.ToBytes(times)).ConfigureAwait(false);
         string timesReply = await ReadAckAsync().ConfigureAwait(false);
         if(!IsEmpty(timesReply))
         {
@@ -580,7 +580,7 @@ namespace FileTransfer
       // Size is sent up front, so the stream must really provide that many bytes or the server
       // waits for the rest.
       string header = ("C" + permissions[0] + " " + size.ToString() + " " + QuotePath(fileName) + "\n");
-      await WriteAllAsync(channel, StringHelper._6oE(header)).ConfigureAwait(false);
+      await WriteAllAsync(channel, StringHelper.ToBytes(header)).ConfigureAwait(false);
       string headerReply = await ReadAckAsync().ConfigureAwait(false);
       if(!IsEmpty(headerReply))
       {
@@ -833,7 +833,7 @@ namespace FileTransfer
           {
             // Time header "T<mtime> 0 <atime> 0": the zero fields are skipped because a field that
             // is still 0 takes the next non-zero token, so only the two second counts are kept.
-            StringTokenizer tokens = new StringTokenizer(StringHelper._EZc(line, 1), " ", false);
+            StringTokenizer tokens = new StringTokenizer(StringHelper.SubstringFrom(line, 1), " ", false);
             lastModifiedTime = 0;
             lastAccessedTime = 0;
             while(tokens.HasMoreTokens())
@@ -881,11 +881,11 @@ namespace FileTransfer
           // permissions "0644", size 1200 and name "a.txt".
           string header = line.Trim();
           int space = header.IndexOf(' ');
-          string permissions = StringHelper._Iq(header, 1, space);
-          header = StringHelper._EZc(header, space + 1);
+          string permissions = StringHelper.SubstringRange(header, 1, space);
+          header = StringHelper.SubstringFrom(header, space + 1);
           space = header.IndexOf(' ');
-          long size = StringHelper.ParseLong(StringHelper._Iq(header, 0, space), 10);
-          string name = StringHelper._EZc(header, space + 1);
+          long size = StringHelper.ParseLong(StringHelper.SubstringRange(header, 0, space), 10);
+          string name = StringHelper.SubstringFrom(header, space + 1);
           // The name is checked before being joined to the local path so a server cannot send ".."
           // or a separator and write outside the target directory.
           if(!IsValidEntryName(name))
@@ -908,7 +908,7 @@ namespace FileTransfer
           
           if(!line.StartsWith("C", StringComparison.Ordinal))
           {
-            string message = ("SCP protocol error. " + StringHelper._EZc(line, 1));
+            string message = ("SCP protocol error. " + StringHelper.SubstringFrom(line, 1));
             await ReportErrorAsync(new SshException(ErrorProtocol2, message), "", "", "", false).ConfigureAwait(false);
             continue;
           }
@@ -1124,7 +1124,7 @@ namespace FileTransfer
             // waits for more data.
             if(end > 0)
             {
-              string message = StringHelper._Kpf(responseBuffer.Slice(1, end));
+              string message = StringHelper.GetString(responseBuffer.Slice(1, end));
               // Warnings (1) map to ErrorServer so the download loop can skip them when
               // IgnoreWarning is set; fatal errors (2) map to ErrorProtocol2.
               int code = ((responseBuffer.ByteAt(0) == 1) ? ErrorServer : ErrorProtocol2);
@@ -1137,7 +1137,7 @@ namespace FileTransfer
             end = responseBuffer._klf(LicenseChecker._RsB);
             if(end > 0)
             {
-              line = StringHelper._Kpf(responseBuffer.Slice(0, end));
+              line = StringHelper.GetString(responseBuffer.Slice(0, end));
               responseBuffer.Remove(0, end + 1);
               return line
               ;
@@ -1181,7 +1181,7 @@ namespace FileTransfer
           end = responseBuffer._klf(LicenseChecker._RsB);
           if(end > 0)
           {
-            string message = StringHelper._Kpf(responseBuffer.Slice(1, end));
+            string message = StringHelper.GetString(responseBuffer.Slice(1, end));
             int code = ((responseBuffer.ByteAt(0) == 1) ? ErrorServer : ErrorProtocol2);
             responseBuffer.Remove(0, end + 1);
             throw new SshException(code, message)
@@ -1415,7 +1415,7 @@ namespace FileTransfer
       int index = LastSeparatorIndex(path);
       if(index == 0)
       {
-        return StringHelper._Iq(path, 0, 1);
+        return StringHelper.SubstringRange(path, 0, 1);
       }
       
       if(index == -1)
@@ -1426,10 +1426,10 @@ namespace FileTransfer
       // Index must exceed 1, so a colon at index 0 is not treated as a drive.
       if((index > 1) && (path[index - 1] == ':'))
       {
-        return StringHelper._Iq(path, 0, index + 1);
+        return StringHelper.SubstringRange(path, 0, index + 1);
       }
       
-      return StringHelper._Iq(path, 0, index);
+      return StringHelper.SubstringRange(path, 0, index);
     }
     private static string GetFileName(string path)
     {
@@ -1439,7 +1439,7 @@ namespace FileTransfer
         return path;
       }
       
-      return StringHelper._EZc(path, index + 1);
+      return StringHelper.SubstringFrom(path, index + 1);
     }
     /// <summary>
     /// The channel end marks the session inactive, which ends the read loops.

@@ -288,7 +288,7 @@ internal partial class SecureServer : ListenerBase{
         	// When a connection id is given, the cipher-suite setting applies to that one
         	// connection. Without an id, it becomes the server default that is copied to new
         	// connections.
-        	if (!StringHelper._7BE(request.GetIndex())) {
+        	if (!StringHelper.IsEmpty(request.GetIndex())) {
         		ClientConnection client = (ClientConnection)this.GetConnection(request.GetIndex());
 	            if (!request._L6c()) {
 	            	client.SetSslCipherSuites(request.GetValue());
@@ -379,7 +379,7 @@ internal partial class SecureServer : ListenerBase{
         else if (request.Is("IdleTimeout")) {
         	// IdleTimeout applies only to a single connection. Without a connection id the request
         	// is ignored and the result stays an empty string.
-        	if (!StringHelper._7BE(request.GetIndex())) {
+        	if (!StringHelper.IsEmpty(request.GetIndex())) {
 	        	SshConnectionBase connection = this.GetConnection(request.GetIndex());
 	            if (!request._L6c()) {
 	        		connection.SetIdleTimeout(request.GetInt());
@@ -390,7 +390,7 @@ internal partial class SecureServer : ListenerBase{
         	}
         }
         else if ((request.Is("SSLNegotiatedVersion") || request.Is("SSLNegotiatedCipherEncAlg") || request.Is("SSLNegotiatedCipher") || request.Is("SSLNegotiatedCipherSuite") || request.Is("SSLNegotiatedKeySize") || request.Is("SSLNegotiatedKeyExchange") || request.Is("SSLNegotiatedKeyExchangeSize")) && request._L6c()) {
-        	if (!StringHelper._7BE(request.GetIndex())) {
+        	if (!StringHelper.IsEmpty(request.GetIndex())) {
 	        	SshConnectionBase connection = this.GetConnection(request.GetIndex());
             	result = await connection.ConfigAsync(request.GetName()).ConfigureAwait(false);
         	}
@@ -475,7 +475,7 @@ internal partial class SecureServer : ListenerBase{
 	/// </summary>
 	public bool IsClientAllowed(string address) {
 		if (allowedClients == null || allowedClients.Equals("*") || allowedClients.Trim().Equals("")) return true;
-		string[] patterns = StringHelper._LCD(allowedClients,",");
+		string[] patterns = StringHelper.Split(allowedClients,",");
 		for (int i = 0; i < patterns.Length; i++) {
 			string pattern = patterns[i].Trim();
 			if (MaskMatcher.MatchesIgnoreCase(address,pattern)) return true;
@@ -496,8 +496,8 @@ internal partial class SecureServer : ListenerBase{
 	/// </summary>
 	public bool IsClientBlocked(string address) {
 		string blocked = GetBlockedClients();
-		if (StringHelper._7BE(blocked)) return false;
-		string[] patterns = StringHelper._LCD(blocked,",");
+		if (StringHelper.IsEmpty(blocked)) return false;
+		string[] patterns = StringHelper.Split(blocked,",");
 		for (int i = 0; i < patterns.Length; i++) {
 			string pattern = patterns[i].Trim();
 			if (MaskMatcher.MatchesIgnoreCase(address,pattern)) return true;
@@ -610,10 +610,10 @@ internal partial class SecureServer : ListenerBase{
 		ClientConnection client = (ClientConnection)connection;
 
         try {
-                if (!StringHelper._7BE(GetUICulture())) {
+                if (!StringHelper.IsEmpty(GetUICulture())) {
 				System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(GetUICulture());
                 }
-                if (!StringHelper._7BE(GetCulture())) {
+                if (!StringHelper.IsEmpty(GetCulture())) {
 					System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(GetCulture());
                 }
         }

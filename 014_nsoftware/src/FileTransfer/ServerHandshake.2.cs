@@ -11,7 +11,7 @@ namespace FileTransfer
         private async Task<byte[]> CalculatePskBinderAsync(byte[] clientHello, TlsKeyDerivation cipher, byte[] resumptionSecret, byte[] nonce)
         {
             await LogBytesAsync("CalcPSKBinder ClientHello", clientHello).ConfigureAwait(false);
-            await LogBytesAsync("CalcPSKBinder Cipher", StringHelper._6oE(cipher._I8B())).ConfigureAwait(false);
+            await LogBytesAsync("CalcPSKBinder Cipher", StringHelper.ToBytes(cipher._I8B())).ConfigureAwait(false);
             await LogBytesAsync("CalcPSKBinder ResumptionSecret", resumptionSecret).ConfigureAwait(false);
             await LogBytesAsync("CalcPSKBinder Nonce", nonce).ConfigureAwait(false);
 

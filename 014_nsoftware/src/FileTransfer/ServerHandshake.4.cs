@@ -116,7 +116,7 @@ namespace FileTransfer
 					// Only groups that the client offers and that also appear in peerIds are kept,
 					// in the client's order, so supportedGroups[0] below is the client's most
 					// preferred group that is also configured.
-					configuredGroups = StringHelper._ryd(peerIds, ",", true, false);
+					configuredGroups = StringHelper.SplitList(peerIds, ",", true, false);
 					for (int j = 0; j < supportedGroupList.Count; j++)
 					{
 						int group = (int)supportedGroupList[j];
@@ -146,7 +146,7 @@ namespace FileTransfer
 						break;
 					case 12:
 					case 36:
-						if (!StringHelper._aHe(renegotiationInfo.ReadRaw(infoLength), priorityBlock))
+						if (!StringHelper.BytesEqual(renegotiationInfo.ReadRaw(infoLength), priorityBlock))
 						{
 							await ProcessCodeAsync(2, 47).ConfigureAwait(continueOnCapturedContext: false);
 							throw new SshException(RenegotiationErrorCode, "Invalid EXT_RENEGOTIATION_INFO");
@@ -217,7 +217,7 @@ namespace FileTransfer
 					signatureNames += algorithmName;
 				}
 			}
-			string certificateData = StringHelper._YFc(_EnF.GetStoreData());
+			string certificateData = StringHelper.GetString(_EnF.GetStoreData());
 			// One-element arrays let _2df return a replacement certificate through the same slots.
 			int[] certificateIds = [_EnF._9QC()];
 			string[] certificateChains = [certificateData];

@@ -6,7 +6,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     /// order given. A null certificate gives key type 0, so the result is empty.
     /// </summary>
     private static CertificateModel.AlgorithmList FilterExtensionCodes(CertificateHandle certificate, string schemeList) {
-    string[] names = StringHelper._ryd(schemeList, ",", true, false);
+    string[] names = StringHelper.SplitList(schemeList, ",", true, false);
     int[] codes = new int[names.Length];
     CertificateModel.AlgorithmList result;
     int keyType;
@@ -79,7 +79,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     if (parsedExtensions.Length > 0) {
     parsedExtensions += ",";
     }
-    parsedExtensions += StringHelper._Kpf(packet.ReadRaw(nameLength));
+    parsedExtensions += StringHelper.GetString(packet.ReadRaw(nameLength));
     // The extra 1 counts that entry's length byte. For example, a 3-byte name uses 4 bytes of the
     // list.
     listLength -= nameLength + 1;
@@ -160,7 +160,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     }
     if (TlsKeyDerivation.AnyUsesNamedGroup(portCodes)) {
     Packet list = new Packet();
-    foreach (string name in StringHelper._ryd(peerIds, ",", true, false)) {
+    foreach (string name in StringHelper.SplitList(peerIds, ",", true, false)) {
     int code = TlsKeyConstants.GetGroupId(name);
     list.WriteUInt16(code);
     }
@@ -171,7 +171,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     }
     WriteOption(options, 11, list.ToArray(), 1);
     }
-    if (IsTls12Enabled() && !StringHelper._7BE(clientVersion)) {
+    if (IsTls12Enabled() && !StringHelper.IsEmpty(clientVersion)) {
     byte[] versionBytes = EncodeSignatureAlgorithms(clientVersion);
     if (versionBytes.Length != 0) {
     options.WriteUInt16(13);
@@ -180,8 +180,8 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     options.WriteBytes(versionBytes);
     }
     }
-    if (!StringHelper._7BE(supportedExtensions)) {
-    string[] protocols = StringHelper._LCD(supportedExtensions, ",");
+    if (!StringHelper.IsEmpty(supportedExtensions)) {
+    string[] protocols = StringHelper.Split(supportedExtensions, ",");
     if (protocols.Length != 0) {
     Packet protocolList = new Packet();
     byte[] protocolBytes;
@@ -189,7 +189,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     if (protocols[i].Length <= 255) {
     // Names longer than 255 are skipped because their length must fit in one byte.
     protocolList._5lC((byte)(protocols[i].Length & 255));
-    protocolList.WriteBytes(StringHelper._6oE(protocols[i]));
+    protocolList.WriteBytes(StringHelper.ToBytes(protocols[i]));
     }
     }
     protocolBytes = protocolList.ToArray();

@@ -25,7 +25,7 @@ namespace FileTransfer {
 		{
 			// Appends a slash only to a non-empty path that lacks one; for example "home" becomes
 			// "home/".
-			if (!StringHelper._7BE(e) && !e.EndsWith("/", StringComparison.Ordinal))
+			if (!StringHelper.IsEmpty(e) && !e.EndsWith("/", StringComparison.Ordinal))
 			{
 				return e + "/";
 			}
@@ -110,7 +110,7 @@ namespace FileTransfer {
 			{
 				// With no fallback command, the original subsystem failure is rethrown after
 				// logging.
-				if (StringHelper._7BE(userName))
+				if (StringHelper.IsEmpty(userName))
 				{
 					await session.SendMessageAsync("Request for sftp subsystem failed, fallback command is empty.").ConfigureAwait(false);
 					throw qx;
@@ -144,7 +144,7 @@ namespace FileTransfer {
 					string value = reply.ReadString();
 					if (name.Equals("newline"))
 					{
-						newLineBytes = StringHelper._w9f(value);
+						newLineBytes = StringHelper.GetBytes(value);
 						break;
 					}
 				}

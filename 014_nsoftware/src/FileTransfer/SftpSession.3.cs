@@ -214,7 +214,7 @@ namespace FileTransfer
             {
                 // The completion report is raised only when FileName passes the _7BE check. It
                 // sends code 0 and an empty description when no error is pending.
-                if (!StringHelper._7BE(transfer.FileName))
+                if (!StringHelper.IsEmpty(transfer.FileName))
                 {
                     int errorCode = transfer.PendingError == null ? 0 : transfer.PendingError._Suc();
                     string description = transfer.PendingError == null ? "" : transfer.PendingError._zoA();

@@ -281,7 +281,7 @@ namespace FileTransfer {
                                  context.Options.ModifiedTime,
                                  context.Options.AccessTime).ConfigureAwait(false);
                 }
-                if (!StringHelper._7BE(context.FileName)) {
+                if (!StringHelper.IsEmpty(context.FileName)) {
                     int errorCode = (context.PendingError == null) ? 0 : context.PendingError._Suc();
                     String errorMessage = (context.PendingError == null) ? "" : context.PendingError._zoA();
                     await this.encodingSettings.FireDownloadCompleteAsync(context.FileName, errorCode, errorMessage, context.LocalPath, context.RemotePath, context.Host, this.GetSessionCancellationToken()).ConfigureAwait(false);

@@ -23,7 +23,7 @@ namespace FileTransfer {
 			// get the version number alone.
 			if (this.headerVersion > 3) {
 				packet.WriteString("newline");
-				packet.WriteString(StringHelper._Kpf(this.newLineBytes));
+				packet.WriteString(StringHelper.GetString(this.newLineBytes));
 			}
 			await this.SendRequestIdAsync(packet).ConfigureAwait(false);
 		}

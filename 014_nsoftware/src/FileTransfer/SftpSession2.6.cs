@@ -99,7 +99,7 @@ namespace FileTransfer {
                 // setting "a,b" and reading it back gives "a,b".
                 if (option._L6c())
                     return ByteArrayUtil._EWD(supportedExtensions, ",");
-                supportedExtensions = ByteArrayUtil._ryd(option.GetValue(), ",", true, false);
+                supportedExtensions = ByteArrayUtil.SplitList(option.GetValue(), ",", true, false);
                 return "";
             }
             if (option.Is("SimultaneousTransferLimit")) {
@@ -247,11 +247,11 @@ namespace FileTransfer {
             if (option.Is("CloseFile") && !option._L6c()) {
                 // The assigned value is converted to bytes and appended before returning. The name
                 // alone does not describe the data that is sent.
-                await AppendAsync(ByteArrayUtil._wdb(option.GetValue())).ConfigureAwait(false);
+                await AppendAsync(ByteArrayUtil.FromHex(option.GetValue())).ConfigureAwait(false);
                 return "";
             }
             if (option.Is("SendFileData") && !option._L6c()) {
-                byte[] data = ByteArrayUtil._wdb(option.GetValue());
+                byte[] data = ByteArrayUtil.FromHex(option.GetValue());
                 // The data is written at offset bytesDone with its full length. bytesDone is not
                 // advanced here, so repeated sends use the same offset until it is changed
                 // elsewhere.

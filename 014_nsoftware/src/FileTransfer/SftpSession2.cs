@@ -296,19 +296,19 @@ namespace FileTransfer
 		}
 
 		private string GetLocalPath()
-		{			return ByteArrayUtil._YFc(this.localEncodedPath);
+		{			return ByteArrayUtil.GetString(this.localEncodedPath);
 		}
 
 		private void SetLocalPath(string value)
-		{			this.localEncodedPath = ByteArrayUtil._w9f(value);
+		{			this.localEncodedPath = ByteArrayUtil.GetBytes(value);
 		}
 
 		private string GetRemotePath()
-		{			return ByteArrayUtil._YFc(this.remoteEncodedPath);
+		{			return ByteArrayUtil.GetString(this.remoteEncodedPath);
 		}
 
 		private void SetRemotePath(string value)
-		{			this.remoteEncodedPath = ByteArrayUtil._w9f(value);
+		{			this.remoteEncodedPath = ByteArrayUtil.GetBytes(value);
 		}
 
 		public void SetTransferMode(int value)

@@ -83,7 +83,7 @@ namespace FileTransfer
             {
                 sendBuffer._N1D(data);
             }
-            byte[] delimiter = command.Length > 0 ? StringHelper._6oE(command) : null;
+            byte[] delimiter = command.Length > 0 ? StringHelper.ToBytes(command) : null;
             Packet packet = new Packet();
             while (true)
             {

@@ -349,7 +349,7 @@ return "";
 }
 // AcceptData is handled here only when a channel id is given. GetChannel throws error 1021 for an
 // unknown id.
-if (request.Is("AcceptData") && !StringHelper._7BE(request.GetIndex()))
+if (request.Is("AcceptData") && !StringHelper.IsEmpty(request.GetIndex()))
 {
 if (request._L6c())
 {
@@ -469,9 +469,9 @@ return "";
 }
 if (request._L6c())
 {
-return StringHelper._Kpf(((CertificateHandle)altCertificates[index]).GetStoreData());
+return StringHelper.GetString(((CertificateHandle)altCertificates[index]).GetStoreData());
 }
-((CertificateHandle)altCertificates[index]).SetStoreData(StringHelper._6oE(request.GetValue()));
+((CertificateHandle)altCertificates[index]).SetStoreData(StringHelper.ToBytes(request.GetValue()));
 return "";
 }
 if (request.Is("AltSSHCertStorePassword"))
@@ -986,7 +986,7 @@ if (!channels.ContainsKey(channelId) || dot == -1)
 {
 throw new SshException(1021, "Invalid channel id.");
 }
-return StringHelper._Iq(channelId, 0, dot);
+return StringHelper.SubstringRange(channelId, 0, dot);
         }
         public async System.Threading.Tasks.Task WriteChannelAsync(string channelId, byte[] data)
         {
@@ -1393,7 +1393,7 @@ string[] certStore = new string[]{ "" };
 string[] certPassword = new string[]{ "" };
 string[] certSubject = new string[]{ "*" };
 await OnConnectedAsync(connectionId, statusCode, description, certStoreType, certStore, certPassword, certSubject).ConfigureAwait(false);
-if (!StringHelper._7BE(certStore[0]))
+if (!StringHelper.IsEmpty(certStore[0]))
 {
 CertificateHandle certificate = new CertificateHandle(certStoreType[0], certStore[0], certPassword[0], certSubject[0]);
 SshSession2 session = (SshSession2)(object)GetConnection(connectionId);

@@ -26,19 +26,19 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
     SetExchangeHash(reader.ToArray());
     // Skips the 16-byte cookie that precedes the name-lists.
     reader.ReadRaw(16);
-    kexAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
-    hostKeyAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
-    clientEncryptionAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
-    serverEncryptionAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
-    clientMacAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
-    serverMacAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
-    clientCompressionAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
-    serverCompressionAlgorithms = StringHelper._LCD(reader.ReadString(), ",");
+    kexAlgorithms = StringHelper.Split(reader.ReadString(), ",");
+    hostKeyAlgorithms = StringHelper.Split(reader.ReadString(), ",");
+    clientEncryptionAlgorithms = StringHelper.Split(reader.ReadString(), ",");
+    serverEncryptionAlgorithms = StringHelper.Split(reader.ReadString(), ",");
+    clientMacAlgorithms = StringHelper.Split(reader.ReadString(), ",");
+    serverMacAlgorithms = StringHelper.Split(reader.ReadString(), ",");
+    clientCompressionAlgorithms = StringHelper.Split(reader.ReadString(), ",");
+    serverCompressionAlgorithms = StringHelper.Split(reader.ReadString(), ",");
     // Our own KEXINIT goes out before any choice is made, so it is sent even when negotiation
     // later throws.
     await SendKexInitAsync(false, kexAlgorithms, hostKeyAlgorithms, clientEncryptionAlgorithms, clientMacAlgorithms, clientCompressionAlgorithms).ConfigureAwait(false);
-    IsAgentForwarded = StringHelper._Xyf(kexAlgorithms, "ext-info-c");
-    GroupName = await NegotiateAlgorithmAsync(StringHelper._LCD(ReplaceAlgorithmNames(), ","), kexAlgorithms, "key exchange").ConfigureAwait(false);
+    IsAgentForwarded = StringHelper.ContainsItem(kexAlgorithms, "ext-info-c");
+    GroupName = await NegotiateAlgorithmAsync(StringHelper.Split(ReplaceAlgorithmNames(), ","), kexAlgorithms, "key exchange").ConfigureAwait(false);
     ClientVersion = await NegotiateAlgorithmAsync(GetCompressionList(), hostKeyAlgorithms, "server host key").ConfigureAwait(false);
     LocalIdentity = await NegotiateAlgorithmAsync(GetCipherList(), clientEncryptionAlgorithms, "client encryption").ConfigureAwait(false);
     ServiceName = await NegotiateAlgorithmAsync(GetCipherList(), serverEncryptionAlgorithms, "server encryption").ConfigureAwait(false);
@@ -63,7 +63,7 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
     if (ConnectAttempts == 0 && ProtocolMajor != 0) {
       // Looks for the marker matching the peer role: the server-side marker when _t0b() is true,
       // otherwise the client-side one.
-      IsX11Forwarded = StringHelper._Xyf(kexAlgorithms, (IsClient() ? "kex-strict-s-v00@openssh.com" : "kex-strict-c-v00@openssh.com"));
+      IsX11Forwarded = StringHelper.ContainsItem(kexAlgorithms, (IsClient() ? "kex-strict-s-v00@openssh.com" : "kex-strict-c-v00@openssh.com"));
       if (IsX11Forwarded) {
         await SendMessageAsync("Remote host supports strict kex.").ConfigureAwait(false);
       }

@@ -243,7 +243,7 @@ using System.Security.Cryptography;
       string keyAlgorithm = "";
       if (HostCertificate.GetKeyType() == 1) {
         // An empty algorithm name falls back to the classic key name for the key type.
-        if (!StringHelper._7BE(algorithm)) {
+        if (!StringHelper.IsEmpty(algorithm)) {
           keyAlgorithm = algorithm;
         }
         else {
@@ -280,7 +280,7 @@ using System.Security.Cryptography;
           keyAlgorithm = "ssh-ed448";
         }
       }
-      else if (!StringHelper._7BE(algorithm)) {
+      else if (!StringHelper.IsEmpty(algorithm)) {
         keyAlgorithm = algorithm;
       }
       else {
@@ -471,7 +471,7 @@ using System.Security.Cryptography;
     // is missing, the line comes back unchanged.
     int index = line.ToUpper(CultureInfo.InvariantCulture).IndexOf("SSH-", StringComparison.Ordinal);
     if (index > 0) {
-      return StringHelper._EZc(line, index);
+      return StringHelper.SubstringFrom(line, index);
     }
     return line;
   }

@@ -307,7 +307,7 @@ namespace FileTransfer
 		protected internal static bool IsX509HostKeyAlgorithm(string algorithm)
 		{
 			// A null or empty algorithm is never treated as an X.509 host key.
-			if (StringHelper._7BE(algorithm)) {
+			if (StringHelper.IsEmpty(algorithm)) {
 				return false;
 			}
 			return StringHelper.EqualsIgnoreCase(algorithm, "x509v3-sign-rsa") || StringHelper.EqualsIgnoreCase(algorithm, "x509v3-sign-dss");

@@ -114,19 +114,19 @@ namespace FileTransfer
 			} else if (request.Is("LogLevel")) {
 				if (request._L6c()) { return LogLevelThreshold.ToString() ?? ""; }
 				LogLevelThreshold = request.GetInt();
-			} else if (request.Is("AcceptData") && !StringHelper._7BE(request.GetIndex())) {
+			} else if (request.Is("AcceptData") && !StringHelper.IsEmpty(request.GetIndex())) {
 				if (request._L6c()) { return GetChannelById(request.GetIndex()).IsActive().ToString() ?? ""; }
 				await GetChannelById(request.GetIndex()).SetActiveStateAsync(request.GetBool()).ConfigureAwait(false);
 			} else if (request.Is("SSHVersionPattern")) {
 				if (request._L6c()) { return VersionPattern; }
 				VersionPattern = request.GetValue();
-			} else if (request.Is("MaxChannelDataLength") && !StringHelper._7BE(request.GetIndex())) {
+			} else if (request.Is("MaxChannelDataLength") && !StringHelper.IsEmpty(request.GetIndex())) {
 				if (request._L6c()) { return GetChannelById(request.GetIndex()).GetMaxPacketBytes().ToString() ?? ""; }
 				GetChannelById(request.GetIndex()).SetMaxPacketBytes((Int32) request.GetInt());
-			} else if (request.Is("ChannelDataEOL") && !StringHelper._7BE(request.GetIndex())) {
+			} else if (request.Is("ChannelDataEOL") && !StringHelper.IsEmpty(request.GetIndex())) {
 				if (request._L6c()) { return GetChannelById(request.GetIndex()).GetCommand(); }
 				GetChannelById(request.GetIndex()).SetCommand(request.GetValue());
-			} else if (request.Is("ChannelDataEOLFound") && !StringHelper._7BE(request.GetIndex()) && request._L6c()) {
+			} else if (request.Is("ChannelDataEOLFound") && !StringHelper.IsEmpty(request.GetIndex()) && request._L6c()) {
 				return GetChannelById(request.GetIndex()).IsLastChunk().ToString() ?? "";
 			} else if (request.Is("UseStrictKeyExchange")) {
 				if (request._L6c()) { return ProtocolMajor.ToString() ?? ""; }

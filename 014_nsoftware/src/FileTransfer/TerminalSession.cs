@@ -63,7 +63,7 @@ namespace FileTransfer
             await base.StartAsync(e).ConfigureAwait(false);
             if (GetEchoEnabled())
             {
-                await e.SendChannelDataAsync(this, GetTerminalType(), GetTerminalWidth(), GetTerminalHeight(), GetUseTerminalModes(), StringHelper._YFc(GetTerminalModes())).ConfigureAwait(false);
+                await e.SendChannelDataAsync(this, GetTerminalType(), GetTerminalWidth(), GetTerminalHeight(), GetUseTerminalModes(), StringHelper.GetString(GetTerminalModes())).ConfigureAwait(false);
             }
             await e.SendChannelRequestAsync(this, "shell", null).ConfigureAwait(false);
             // Without a fallback text or pattern nothing ever calls SetOpen(true), so waiting here
@@ -121,12 +121,12 @@ namespace FileTransfer
                         case 0:
                             // An empty stored command leaves Attempts at 0, so nothing is sent and
                             // nothing is reported.
-                            if (StringHelper._7BE(GetCommand2()) == false)
+                            if (StringHelper.IsEmpty(GetCommand2()) == false)
                             {
                                 Status = null;
                                 if (Completed)
                                     SessionLabel = Uploader.GetCurrentPath();
-                                byte[] data = StringHelper._w9f(GetCommand2());
+                                byte[] data = StringHelper.GetBytes(GetCommand2());
                                 await WriteAsync(data, 0, data.Length).ConfigureAwait(false);
                                 Attempts = 2;
                             }
@@ -256,12 +256,12 @@ namespace FileTransfer
         /// </summary>
         private byte[] AppendLineTerminator(byte[] reply)
         {
-            String text = StringHelper._YFc(reply);
+            String text = StringHelper.GetString(reply);
             if (text.EndsWith(GetLineTerminator(), StringComparison.Ordinal) == false)
             {
                 text += GetLineTerminator();
             }
-            return StringHelper._w9f(text);
+            return StringHelper.GetBytes(text);
         }
 
         /// <summary>
@@ -300,7 +300,7 @@ namespace FileTransfer
                 // The matcher is built anew on every call, so pattern changes apply to the next
                 // chunk of output.
                 PatternMatcher2 matcher = new PatternMatcher2(pattern, 2);
-                return matcher.IsMatch(StringHelper._YFc(buffer));
+                return matcher.IsMatch(StringHelper.GetString(buffer));
             }
             return false;
         }

@@ -162,7 +162,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
           flags |= OpenExistingFlag;
 
-          StoreHandle = NativeCertStore.OpenSystemStore(flags, StringHelper._rKD(o));
+          StoreHandle = NativeCertStore.OpenSystemStore(flags, StringHelper.GetString(o));
           break;
         case 0x02:
         case 0x03:
@@ -177,10 +177,10 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
           // Type 0x02 holds a file path in o, and the PFX bytes are read from that file. Type 0x03
           // already carries the PFX bytes.
           if (store_type == 0x02)
-            bpfx = CertificateBuilder.ReadFileBytes(StringHelper._rKD(o));
+            bpfx = CertificateBuilder.ReadFileBytes(StringHelper.GetString(o));
 
-          if (!StringHelper._SFf(bpfx))
-            bpfx = StringHelper._vcC(1, bpfx);
+          if (!StringHelper.IsBinary(bpfx))
+            bpfx = StringHelper.Decode(1, bpfx);
 
           try
           {
@@ -228,7 +228,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
   protected internal override CertificateInfo FindCertificate(string issuer_dn, string serial_number, string thumbprint, byte[] skid, string subject)
   {
     Alias = thumbprint;
-    SubjectKeyId = StringHelper._O1B(skid);
+    SubjectKeyId = StringHelper.Copy(skid);
 
     if (_xZd >= 6)
     {//These store types are not implemented in our crypto library
@@ -238,7 +238,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     // A non-empty subject takes priority over every other criterion. Otherwise the issuer and
     // serial pair or the thumbprint and key id are used.
     if (subject != null && subject.Length > 0) {
-      byte[] subject_bytes = StringHelper._wdb(subject);
+      byte[] subject_bytes = StringHelper.FromHex(subject);
       _certContext = CertLib.FindCertThumbprint(StoreHandle, subject_bytes);
       return BuildCertificateInfo(_certContext);
     }
@@ -400,7 +400,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     PrivateKeyBlob key = GetChannelProvider(secret_key_password);
     if (key != null)
       private_key = key._gLe();
-    return StringHelper._YFc(StringHelper._VGb(private_key, "PRIVATE KEY"));
+    return StringHelper.GetString(StringHelper.ToPem(private_key, "PRIVATE KEY"));
   }
 
   private byte[] ReverseSegment(byte[] pByte, int idx, int length)
@@ -536,7 +536,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
       WinSSL.CertGetCertificateContextProperty(cert_accessor, 6, IntPtr.Zero, ref matchedPrivateKey);
 
       byte[] pem_cert = CertLib.GetDEREncoded(cert_accessor);
-      pem_cert = StringHelper._VGb(pem_cert, "CERTIFICATE");
+      pem_cert = StringHelper.ToPem(pem_cert, "CERTIFICATE");
       await callback.AddCertificateAsync(pem_cert, subjectDN, issuerDN, serialNumber, matchedPrivateKey > 0, token);
     }
   }//end SendRequestAsync
@@ -636,7 +636,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     Marshal.Copy(sn, 0, ci.SerialNumber.pbData, sn.Length);
     ci.SerialNumber.cbData = sn.Length;
 
-    CertMgrLib.SetCertInfoSignatureAlg(StringHelper._w9f(signature_algorithm_oid+'\0'), ref ci);
+    CertMgrLib.SetCertInfoSignatureAlg(StringHelper.GetBytes(signature_algorithm_oid+'\0'), ref ci);
 
     // from Calendar to NotBefore
     DateTime d = (DateTime.UtcNow).AddDays(not_before);
@@ -681,11 +681,11 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     {
       // PEM data may carry either request label, so the newer label is tried first and the other
       // is used when that fails.
-      csr_bytes = StringHelper._MZD(csr, "NEW CERTIFICATE REQUEST");
+      csr_bytes = StringHelper.Dearmor(csr, "NEW CERTIFICATE REQUEST");
     }
     catch
     {
-      csr_bytes = StringHelper._MZD(csr, "CERTIFICATE REQUEST");
+      csr_bytes = StringHelper.Dearmor(csr, "CERTIFICATE REQUEST");
     }
     // The decoded request must fit in 2048 bytes. A larger one makes the decode fail and throw.
     int refSize = 0x800;
@@ -729,7 +729,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
     // Copy the Public Key info from the cert request to the cert_info structure
     cert_info.SubjectPublicKeyInfo = certificateRequestInfo.SubjectPublicKeyInfo;
-    return StringHelper._YFc(StringHelper._VGb(SignCertificate(cert_info), "CERTIFICATE"));
+    return StringHelper.GetString(StringHelper.ToPem(SignCertificate(cert_info), "CERTIFICATE"));
   }
 
   /// <summary>

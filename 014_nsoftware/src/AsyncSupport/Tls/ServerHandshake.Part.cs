@@ -221,7 +221,7 @@ namespace FileTransfer
 			string[] hashes = { "md5", "sha1", "sha224", "sha256", "sha384", "sha512" };
 			string[] signatures = { "rsa", "dsa", "ecdsa" };
 			Packet result = new Packet();
-			foreach (string name in StringHelper._ryd(names, ",", true, true))
+			foreach (string name in StringHelper.SplitList(names, ",", true, true))
 			{
 				string[] parts = name.ToLowerInvariant().Split('-');
 				int hash = parts.Length == 2 ? Array.IndexOf(hashes, parts[0]) : -1;

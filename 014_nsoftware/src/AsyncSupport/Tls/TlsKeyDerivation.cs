@@ -300,7 +300,7 @@ namespace FileTransfer
 			}
 			else
 			{
-				foreach (string suiteName in StringHelper._ryd(list, ",", true, true))
+				foreach (string suiteName in StringHelper.SplitList(list, ",", true, true))
 				{
 					int id = IdFromName(suiteName, false);
 					if (id != 0) enabled.Add(Find(id));

@@ -34,28 +34,6 @@ namespace AeadCiphers
 		public static string NewUniqueId() { return AeadCiphers.BufferHelper.NewId(); }
 		public static string TrimValue(string s) { return AeadCiphers.BufferHelper.TrimText(s); }
 		public static byte[] WrapPem(byte[] data, string label, int dashes, int lineLength, string headers) { return AeadCiphers.BufferHelper.Armor(data, label, dashes, lineLength, headers); }
-		public static bool _0S(byte[] data) { return AeadCiphers.BufferHelper.IsBase64(data); }
-		public static byte[] _6oE(string s) { return AeadCiphers.BufferHelper.ToBytes(s); }
-		public static byte[] _6oE(int value) { return AeadCiphers.BufferHelper.ToBytes(value); }
-		public static bool _7BE(string s) { return AeadCiphers.BufferHelper._02A(s); }
-		public static string _EZc(string s, int start) { return AeadCiphers.BufferHelper.SubstringFrom(s, start); }
-		public static byte[] _G9e(string text) { return AeadCiphers.BufferHelper.FromBase64(text); }
-		public static string _Iq(string s, int start, int end) { return AeadCiphers.BufferHelper.SubstringRange(s, start, end); }
-		public static string _Kpf(byte[] b) { return AeadCiphers.BufferHelper.GetString(b); }
-		public static string[] _LCD(string s, string delimiter) { return AeadCiphers.BufferHelper._FXe(s, delimiter); }
-		public static byte[] _MZD(byte[] data, string label) { return AeadCiphers.BufferHelper.Dearmor(data, label); }
-		public static byte[] _O1B(byte[] data) { return AeadCiphers.BufferHelper.Copy(data); }
-		public static bool _SFf(byte[] data) { return AeadCiphers.BufferHelper.IsBinary(data); }
-		public static byte[] _VGb(byte[] data, string label) { return AeadCiphers.BufferHelper.ToPem(data, label); }
-		public static bool _Xyf(string[] items, string item) { return AeadCiphers.BufferHelper.ContainsItem(items, item); }
-		public static string _YFc(byte[] b) { return AeadCiphers.BufferHelper.GetString(b); }
-		public static byte[] _Ypb(byte[] data) { return AeadCiphers.BufferHelper.DecodeBase64(data); }
-		public static bool _aHe(byte[] a, byte[] b) { return AeadCiphers.BufferHelper.BytesEqual(a, b); }
-		public static string _rKD(byte[] b) { return AeadCiphers.BufferHelper.GetString(b); }
-		public static string[] _ryd(string s, string delimiter, bool trim, bool skipEmpty) { return AeadCiphers.BufferHelper.SplitList(s, delimiter, trim, skipEmpty); }
-		public static byte[] _vcC(int codec, byte[] data) { return AeadCiphers.BufferHelper.Decode(codec, data); }
-		public static byte[] _w9f(string s) { return AeadCiphers.BufferHelper.GetBytes(s); }
-		public static byte[] _wdb(string text) { return AeadCiphers.BufferHelper.FromHex(text); }
 		public static bool ArraysEqual(byte[] a, byte[] b) { return BytesEqual(a, b); }
 		public static string ToRawString(byte[] b) { return BytesToString(b); }
 	}
