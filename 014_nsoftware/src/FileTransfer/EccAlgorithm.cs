@@ -653,7 +653,7 @@ namespace FileTransfer
 				otherInfo = EmptyBytes;
 			}
 			// A single block with counter 1 is hashed, so the output is one hash length long.
-			byte[] counter = StringHelper._ahE(1, 4);
+			byte[] counter = StringHelper.IntToBytes(1, 4);
 			hasher.Update(counter, false);
 			hasher.Update(secret, false);
 			hasher.Update(otherInfo, true);
@@ -1590,7 +1590,7 @@ namespace FileTransfer
 				byte[] lengthBytes;
 				if (sharedInfo != null && sharedInfo.Length > 0)
 				{
-					lengthBytes = StringHelper._JSE(sharedInfo.Length * (long)8, 8);
+					lengthBytes = StringHelper.LongToBytes(sharedInfo.Length * (long)8, 8);
 				}
 				else
 				{
@@ -1648,7 +1648,7 @@ namespace FileTransfer
 			{
 				// The counter is hashed as 4 bytes between the secret and the shared info. Every
 				// block is hashed from a reset context, so blocks do not depend on each other.
-				byte[] counterBytes = StringHelper._ahE(counter, 4);
+				byte[] counterBytes = StringHelper.IntToBytes(counter, 4);
 				hasher.Reset();
 				hasher.Update(secret, false);
 				hasher.Update(counterBytes, false);
@@ -1694,7 +1694,7 @@ namespace FileTransfer
 			hasher.SetAlgorithm(hashName);
 			while (counter <= lastCounter)
 			{
-				byte[] counterBytes = StringHelper._ahE(counter, 4);
+				byte[] counterBytes = StringHelper.IntToBytes(counter, 4);
 				hasher.Reset();
 				hasher.Update(secret, false);
 				hasher.Update(counterBytes, false);

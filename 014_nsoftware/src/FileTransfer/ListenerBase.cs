@@ -289,14 +289,14 @@ namespace FileTransfer {
         /// unparseable range gives -1.
         /// </summary>
         public static int ResolvePort(string range, int current) {
-            String[] parts = StringHelper._25c(range, ",", true);
+            String[] parts = StringHelper.Split(range, ",", true);
             int firstPort = -1;
             for (int i = 0; i < parts.Length; i++) {
                 if (parts[i].Length != 0) {
                     // An open-ended part such as "7000-" is read as "7000-65535".
                     if (parts[i].Trim().EndsWith("-", StringComparison.Ordinal))
                         parts[i] += "65535";
-                    String[] bounds = StringHelper._25c(parts[i], "-", true);
+                    String[] bounds = StringHelper.Split(parts[i], "-", true);
                     int low = 0, high = 0;
                     try {
                         if (bounds.Length != 0) {

@@ -98,7 +98,7 @@ namespace FileTransfer {
                 // Reading joins the stored list with commas. Writing splits the text on commas, so
                 // setting "a,b" and reading it back gives "a,b".
                 if (option._L6c())
-                    return ByteArrayUtil._EWD(supportedExtensions, ",");
+                    return ByteArrayUtil.Join(supportedExtensions, ",");
                 supportedExtensions = ByteArrayUtil.SplitList(option.GetValue(), ",", true, false);
                 return "";
             }

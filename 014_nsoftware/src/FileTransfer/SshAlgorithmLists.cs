@@ -645,27 +645,27 @@ namespace FileTransfer
         /// </summary>
         public static string[] ParseCompressions(string list)
         {
-            return FilterCompressions(StringHelper._25c(list, ",", true));
+            return FilterCompressions(StringHelper.Split(list, ",", true));
         }
 
         public static string[] ParseCiphers(string list)
         {
-            return FilterCiphers(StringHelper._25c(list, ",", true));
+            return FilterCiphers(StringHelper.Split(list, ",", true));
         }
 
         public static string[] ParseKexAlgorithms(string list)
         {
-            return FilterKexAlgorithms(StringHelper._25c(list, ",", true));
+            return FilterKexAlgorithms(StringHelper.Split(list, ",", true));
         }
 
         public static string[] ParseMacs(string list)
         {
-            return FilterMacs(StringHelper._25c(list, ",", true));
+            return FilterMacs(StringHelper.Split(list, ",", true));
         }
 
         public static string[] ParsePublicKeys(string list)
         {
-            return FilterPublicKeys(StringHelper._25c(list, ",", true));
+            return FilterPublicKeys(StringHelper.Split(list, ",", true));
         }
 
         public static string[] FilterCompressions(string[] list)
@@ -760,7 +760,7 @@ namespace FileTransfer
             // GSSAPI negotiation throws.
             if (result.Count == 0)
             {
-                string message = "There were no known " + kind + " algorithms in algorithm list \"" + StringHelper._EWD(list, ",") + "\". Please use one of the following algorithms: \"" + StringHelper._EWD(supported, ",") + "\".";
+                string message = "There were no known " + kind + " algorithms in algorithm list \"" + StringHelper.Join(list, ",") + "\". Please use one of the following algorithms: \"" + StringHelper.Join(supported, ",") + "\".";
                 throw new SshException(ErrorNoAgreement, message);
             }
             return StringHelper.ToStringArray(result);

@@ -45,7 +45,7 @@ namespace FileTransfer {
 					break;
 
 				default:
-					throw new SshException(FirewallErrorCode, "Firewall error. " + StringHelper._FTA(rawRequest) + ".");
+					throw new SshException(FirewallErrorCode, "Firewall error. " + StringHelper.ToHex(rawRequest) + ".");
 			}
 
 			if (traceEnabled) {
@@ -228,7 +228,7 @@ namespace FileTransfer {
 				return;
 			}
 
-			string []names = StringHelper._25c(suites, ";", true);
+			string []names = StringHelper.Split(suites, ";", true);
 
 			for (int i = 0; i < names.Length; i++) {
 				bool valid = true;

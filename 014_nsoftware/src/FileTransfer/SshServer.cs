@@ -864,27 +864,27 @@ base.SetIdleTimeout(value);
         }
         public void SetCompressionAlgorithmsText(string value)
         {
-SetCompressionAlgorithms(StringHelper._25c(value, ",", true));
+SetCompressionAlgorithms(StringHelper.Split(value, ",", true));
         }
         public void SetEncryptionAlgorithmsText(string value)
         {
-SetEncryptionAlgorithms(StringHelper._25c(value, ",", true));
+SetEncryptionAlgorithms(StringHelper.Split(value, ",", true));
         }
         public void SetKeyExchangeAlgorithmsText(string value)
         {
-SetKeyExchangeAlgorithms(StringHelper._25c(value, ",", true));
+SetKeyExchangeAlgorithms(StringHelper.Split(value, ",", true));
         }
         public void SetMacAlgorithmsText(string value)
         {
-SetMacAlgorithms(StringHelper._25c(value, ",", true));
+SetMacAlgorithms(StringHelper.Split(value, ",", true));
         }
         public void SetPublicKeyAlgorithmsText(string value)
         {
-SetPublicKeyAlgorithms(StringHelper._25c(value, ",", true));
+SetPublicKeyAlgorithms(StringHelper.Split(value, ",", true));
         }
         public void SetPubKeyAuthSigAlgorithmsText(string value)
         {
-SetPubKeyAuthSigAlgorithms(StringHelper._25c(value, ",", true));
+SetPubKeyAuthSigAlgorithms(StringHelper.Split(value, ",", true));
         }
         public void SetCompressionAlgorithms(string[] value)
         {

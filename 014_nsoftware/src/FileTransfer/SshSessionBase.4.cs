@@ -266,7 +266,7 @@ namespace FileTransfer
 			while (index < end) {
 				int column;
 				for (column = 0; column < 16 && index < end; column++, index++) {
-					builder._ruc(StringHelper._9y(data[index], 1, true));
+					builder._ruc(StringHelper.ToHex(data[index], 1, true));
 					builder._ruc(" ");
 				}
 				builder._ruc(_Uqb);
@@ -301,7 +301,7 @@ namespace FileTransfer
 					names[i] = SshAlgorithmLists.GssGexSha1OidKex;
 				}
 			}
-			return StringHelper._EWD(names, ",");
+			return StringHelper.Join(names, ",");
 		}
 		static byte[] ZlibHeader = new byte[] {120, 156};
 		protected internal static bool IsX509HostKeyAlgorithm(string algorithm)

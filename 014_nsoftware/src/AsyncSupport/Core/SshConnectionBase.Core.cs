@@ -507,7 +507,7 @@ namespace FileTransfer
 				case 4:
 					if (traceEnabled)
 					{
-						await LogEventAsync("SOCKS5 server bound " + pendingMessage + StringHelper._FTA(reply) + ".", null).ConfigureAwait(false);
+						await LogEventAsync("SOCKS5 server bound " + pendingMessage + StringHelper.ToHex(reply) + ".", null).ConfigureAwait(false);
 					}
 					Transport.SetLineMode(savedLineMode);
 					SendInitialPayload();

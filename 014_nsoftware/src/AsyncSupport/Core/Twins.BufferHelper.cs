@@ -18,9 +18,6 @@ namespace AeadCiphers
 		public static bool MatchesName(string a, string b) { return AlgorithmEquals(a, b); }
 		public static long ParseNumber(string s) { return ParseLong(s); }
 		public static long ParseNumber(string s, int radix) { return ParseLong(s, radix); }
-		public static string _9y(byte value) { return ToHex(value); }
-		public static string _9y(long value, int bytes, bool upper) { return ToHex(value, bytes, upper); }
-		public static string _FTA(byte[] data) { return ToHexString(data, 0, data.Length, false); }
 		public static byte[] ToBytes(long value) { return LongToBytes(value); }
 		public static string Join(string separator, string[] items, int start, int count) { return JoinRange(separator, items, start, count); }
 		public static int ReadInt32(byte[] data, int offset, int length) { return ReadIntBytes(data, offset, length); }

@@ -12,14 +12,6 @@ namespace AeadCiphers
 		public static byte[] CloneBytes(byte[] data) { return Clone(data); }
 		public static long ToUInt32(byte[] data, int offset, int length) { return ReadLittleEndian(data, offset, length); }
 		public static void WriteLong(long value, byte[] buffer, int offset, int length) { WriteInteger(value, buffer, offset, length); }
-		public static string[] _25c(string s, string delimiter) { return Split(s, delimiter); }
-		public static string[] _25c(string s, string delimiter, bool trim) { return Split(s, delimiter, trim); }
-		public static string _EWD(string separator, string[] items) { return Join(separator, items); }
-		public static string _EWD(string[] items, string separator) { return Join(items, separator); }
-		public static byte[] _JSE(long value) { return LongToBytes(value); }
-		public static byte[] _JSE(long value, int length) { return LongToBytes(value, length); }
-		public static byte[] _ahE(int value) { return IntToBytes(value); }
-		public static byte[] _ahE(int value, int length) { return IntToBytes(value, length); }
 		public static long ToInt64(byte[] data, int offset, int length) { return ReadBigEndian(data, offset, length); }
 		public static string ToHexString(byte[] data) { return _OiC(data); }
 		public static string AsciiToString(byte[] b) { return AeadCiphers.BufferHelper.GetString(b); }
