@@ -17,7 +17,7 @@ namespace FileTransfer {
         /// The channel close must not drop the connection, so several commands can run on one
         /// login; LoginAsync sets this again after the base login.
         /// </summary>
-        public CommandSession2(object e, object o) : base(e, o) { if (e is IShellOutputEvents) { events = (IShellOutputEvents)e; } _BZE(true); SetSingleChannel(true); DisconnectOnChannelClose = false; UseTerminal = false; }
+        public CommandSession2(object e, object o) : base(e, o) { if (e is IShellOutputEvents) { events = (IShellOutputEvents)e; } SetBlocking(true); SetSingleChannel(true); DisconnectOnChannelClose = false; UseTerminal = false; }
 
         public async override Task LoginAsync() { await BaseLoginAsync().ConfigureAwait(false); DisconnectOnChannelClose = false; }
 
@@ -35,15 +35,15 @@ namespace FileTransfer {
             if (e.Is("CommandHasExited")) { return EofReceived.ToString(); }
             if (e.Is("CloseStdIn")) {
                 try { await WaitForExitAsync().ConfigureAwait(false); }
-                finally { _ZDb(); }
+                finally { EndOperation(); }
                 return "";
             } else { return await BaseReadHostIdentityAsync(e).ConfigureAwait(false); }
         }
 
         public async override Task WriteTextAsync(string e) {
             // Blocking mode is switched back off afterwards only when this call had to turn it on
-            // and _sGE is positive.
-            bool restoreState = !_7ee() && _sGE > 0;
+            // and Timeout is positive.
+            bool restoreState = !_7ee() && Timeout > 0;
             // A null or empty command does nothing: no channel is opened and no event is raised.
             if ((e != null) && (e.Length > 0)) {
                 try {
@@ -55,7 +55,7 @@ namespace FileTransfer {
                     if (!(_7ee())) { await SetBlockingAsync(true).ConfigureAwait(false); }
                     // Keeps pumping until _7ee() reports true before a channel is opened.
                     while (!(_7ee())) { await WaitForDataAsync().ConfigureAwait(false); }
-                    if (_sGE == 0) { _ZDb(); }
+                    if (Timeout == 0) { EndOperation(); }
                     Channel = await OpenChannelAsync("session").ConfigureAwait(false);
                     if (UseTerminal) { await SendChannelDataAsync(Channel, TerminalType, TerminalWidth, TerminalHeight, TerminalUsePixel, StringHelper.GetString(EncodedTerminalModes)).ConfigureAwait(false); }
                     await SendChannelRequestAsync(Channel, "exec", Output).ConfigureAwait(false);
@@ -64,7 +64,7 @@ namespace FileTransfer {
                     // Sends end of input even with no stored input, so a command that reads its
                     // input can finish.
                     await Channel.SendEofAsync().ConfigureAwait(false);
-                    if (_sGE > 0) { await WaitForExitAsync().ConfigureAwait(false); }
+                    if (Timeout > 0) { await WaitForExitAsync().ConfigureAwait(false); }
                 }
                 catch (Exception ex) {
                     string message = "Error executing command: " + SshException._NSE(ex);
@@ -75,7 +75,7 @@ namespace FileTransfer {
                 }
                 finally {
                     if (restoreState) { await SetBlockingAsync(false).ConfigureAwait(false); }
-                    if (_sGE > 0) { _ZDb(); }
+                    if (Timeout > 0) { EndOperation(); }
                     SignalStateChanged();
                 }
             }

@@ -120,7 +120,7 @@ namespace FileTransfer
         uploadStream = null;
       }
       
-      _BZE(true);
+      SetBlocking(true);
       SetSingleChannel(true);
       SetCharset("UTF-8");
       return;
@@ -310,7 +310,7 @@ namespace FileTransfer
         }
         
         interrupted = true;
-        if(_Yde() == CollectionHelper.GetCurrentContext())
+        if(GetOwnerContext() == CollectionHelper.GetCurrentContext())
         {
           return;
         }
@@ -336,7 +336,7 @@ namespace FileTransfer
       {
         if(interrupted == true)
         {
-          throw new SshException(_ovE, "Interrupted.")
+          throw new SshException(ErrorInterrupted, "Interrupted.")
           ;
         }
 
@@ -405,7 +405,7 @@ namespace FileTransfer
       }
       finally
       {
-        _ZDb();
+        EndOperation();
         lock(stateLock)
         {
           // The previous action is restored, which is ActionNone after a normal call because a

@@ -217,7 +217,7 @@ namespace FileTransfer
 			}
 			// Holds one 4-byte length field.
 			this.lengthBuffer = new byte[4];
-			_BZE(true);
+			SetBlocking(true);
 			SetSingleChannel(true);
 			// Goes through SetBufferSize so the packet size is clamped and sendBuffer is sized to
 			// match, rather than setting the fields separately.
@@ -895,7 +895,7 @@ namespace FileTransfer
 			}
 			if (includeDump) {
 				PlatformKeyContainer dump = new PlatformKeyContainer();
-				dump.Append(_Uqb);
+				dump.Append(LineEnding);
 				// Dumps only the bytes from the offset to the end, so outgoing dumps leave out the
 				// length prefix.
 				dump.AppendHexDump(packet.GetRange(offset, packet.GetLength() - offset));

@@ -244,7 +244,7 @@ namespace FileTransfer
 			padding = data[offset] >= 100 ? "" : data[offset] >= 10 ? " " : "  ";
 			builder._io("[SSH] %s packet type (%d)%s%s.", outgoing ? "Outgoing" : "Incoming", data[offset], padding, name);
 			if (includeDump) {
-				builder.Append(_Uqb);
+				builder.Append(LineEnding);
 				builder.AppendHexDump(data, offset, data.Length - offset);
 			}
 			return builder._8md();
@@ -269,7 +269,7 @@ namespace FileTransfer
 					builder._ruc(StringHelper.ToHex(data[index], 1, true));
 					builder._ruc(" ");
 				}
-				builder._ruc(_Uqb);
+				builder._ruc(LineEnding);
 			}
 			return builder._SHC();
 		}

@@ -61,7 +61,7 @@ namespace FileTransfer
 				{
 					disconnecting = true;
 				}
-				_ZDb();
+				EndOperation();
 				SignalStateChanged();
 			}
 		}

@@ -20,7 +20,7 @@ namespace FileTransfer
 		/// <summary>The object the client's wait for its turn is made on.</summary>
 		private object channel { get { return stateLock; } }
 
-		private void SetFirstOption(bool value) { _BZE(value); }
+		private void SetFirstOption(bool value) { SetBlocking(value); }
 		private void SetSecondOption(bool value) { SetSingleChannel(value); }
 		private void SetMaxQueueSize(int value) { SetReceiveBufferSize(value); }
 		/// <summary>BeginOperation.</summary>

@@ -249,12 +249,10 @@ namespace FileTransfer
 		/// <summary>BeginOperation.</summary>
 		private void ClearState() { BeginOperation(); }
 		/// <summary>EndOperation.</summary>
-		private void EndAction() { _ZDb(); }
+		private void EndAction() { EndOperation(); }
 		/// <summary>SignalStateChanged.</summary>
 		private void FireStateChanged() { SignalStateChanged(); }
 		private bool IsConnectionReady() { return IsConnected(); }
-		/// <summary>The context of the operation the client is running.</summary>
-		private object GetOwnerContext() { return _Yde(); }
 		/// <summary>Waits for the action's state to change (the operation pumps the session's events).</summary>
 		private Task WaitForStateChangeAsync() { return WaitForDataAsync(); }
 		/// <summary>The session's InterruptSession.</summary>

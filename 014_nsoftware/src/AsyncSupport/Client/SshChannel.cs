@@ -21,7 +21,6 @@ namespace FileTransfer
 		protected internal void ResetBuffers() { TaskHelper.RunSync(WaitForReady()); }
 		protected internal string GetHost() { return GetRemoteHost(); }
 		protected internal int GetPort() { return GetRemotePort(); }
-		protected internal void EndOperation() { _ZDb(); }
 		/// <summary>ProcessIncoming: the session's events are pumped once.</summary>
 		protected internal Task ReadOutputAsync() { return WaitForDataAsync(); }
 	}

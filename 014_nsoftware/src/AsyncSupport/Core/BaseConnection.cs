@@ -40,7 +40,6 @@ namespace FileTransfer
 
 		/// <summary>The end of line of protocol text and logs.</summary>
 		public const string LineEnding = "\r\n";
-		public const string _Uqb = LineEnding;
 
 		#region state
 		/// <summary>The component this connection raises its events on.</summary>
@@ -195,10 +194,10 @@ namespace FileTransfer
 		}
 
 		/// <summary>EndOperation: no operation runs any more.</summary>
-		public void _ZDb() { ownerContext = null; }
+		public void EndOperation() { ownerContext = null; }
 
 		/// <summary>The context of the running operation (the sync twin's owner thread), null when none runs.</summary>
-		public object _Yde() { return ownerContext; }
+		public object GetOwnerContext() { return ownerContext; }
 
 		/// <summary>SignalStateChanged: code waiting for the state to change looks again.</summary>
 		public void SignalStateChanged() { AeadCiphers.ThreadWaiter.NotifyAll(stateLock); }
@@ -266,7 +265,6 @@ namespace FileTransfer
 		public virtual void SetTargetName(string value) { targetName = value ?? ""; }
 
 		public void SetBlocking(bool value) { blocking = value; }
-		public void _BZE(bool value) { blocking = value; }
 		/// <summary>The component's name and build, for BuildInfo.</summary>
 		public void SetProductName(string value) { productName = value ?? ""; }
 		public string GetProductName() { return productName; }
@@ -284,8 +282,7 @@ namespace FileTransfer
 			if (socket != null) socket.ReceiveBufferSize = value;
 		}
 		/// <summary>The timeout in seconds (0: event-driven).</summary>
-		public int _sGE { get { return GetTimeout(); } }
-		public const int _ovE = ErrorInterrupted;
+		public int Timeout { get { return GetTimeout(); } }
 		public void SetBlockingMode(bool value) { blocking = value; }
 		public bool IsBlocking() { return blocking; }
 
