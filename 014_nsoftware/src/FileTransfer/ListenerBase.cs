@@ -153,7 +153,7 @@ namespace FileTransfer {
             if (Listening) {
                 await StopAsync().ConfigureAwait(false);
             }
-            _Tf();
+            ClearErrorAndBeginOperation();
             // For these GetSslStartMode() values a certificate must be present before any socket is created,
             // otherwise error 282 is raised.
             if (GetSslStartMode() == 1 || GetSslStartMode() == 0) {

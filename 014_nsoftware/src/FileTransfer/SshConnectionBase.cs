@@ -242,7 +242,7 @@ namespace FileTransfer {
 					// The system provider path is only available on supported platforms and throws
 					// on any other runtime. It is checked per name, so an empty list never throws.
 					if (!LicenseChecker._gLc()) {
-						throw new SshException(_3Kb, "Functionality not available on " + RuntimeInfo.GetOsDescription() + ".");
+						throw new SshException(ErrorUnsupported, "Functionality not available on " + RuntimeInfo.GetOsDescription() + ".");
 					}
 
 					UInt32 id = 0;
@@ -286,7 +286,7 @@ namespace FileTransfer {
 
 		private async Task WriteSegmentAsync(byte []buffer, int offset, int count, bool flush) {
 			if (connectionState != 2) {
-				throw new SshException(_uXA, "Action impossible while not connected.");
+				throw new SshException(ErrorNotConnected, "Action impossible while not connected.");
 			}
 			await WriteChunkedAsync(buffer, offset, count, flush ? 1 : 0, 0x10000).ConfigureAwait(false);
 		}
@@ -357,7 +357,7 @@ namespace FileTransfer {
 			}
 
 			// The counter is raised for the duration of completion handling and lowered in
-			// finally, so _PHc and other code can tell that handling is in progress even if an
+			// finally, so WakeHandshakeWaiter and other code can tell that handling is in progress even if an
 			// exception escapes.
 			Interlocked.Increment(ref reentrancyCount);
 
@@ -404,7 +404,7 @@ namespace FileTransfer {
 				HandshakeState = 3;
 			} finally {
 				Interlocked.Decrement(ref reentrancyCount);
-				_PHc();
+				WakeHandshakeWaiter();
 			}
 		}
 
@@ -732,7 +732,7 @@ namespace FileTransfer {
 							// partway through stops the write with an error. Chunks already sent
 							// are not rolled back.
 							if (@this.connectionState != 2) {
-								throw new SshException(_uXA, "Action impossible while not connected.");
+								throw new SshException(ErrorNotConnected, "Action impossible while not connected.");
 							}
 
 							// For example, with 100000 bytes and a chunk size of 65536, the first

@@ -34,10 +34,6 @@ namespace FileTransfer
 		// BaseConnection's error codes, under the names the engine's classes use.
 		/// <summary>The firewall error code of the negotiation.</summary>
 		protected internal const int FirewallErrorCode = ErrorFirewall;
-		/// <summary>Action impossible while not connected.</summary>
-		protected internal const int _uXA = ErrorNotConnected;
-		/// <summary>Functionality not available on this platform.</summary>
-		protected internal const int _3Kb = ErrorUnsupported;
 		/// <summary>The SOCKS 4 "request granted" status.</summary>
 		private const byte ReplySuccess = 90;
 		#endregion
@@ -179,7 +175,7 @@ namespace FileTransfer
 			challengeBuffer.Clear();
 		}
 
-		private void _PHc()
+		private void WakeHandshakeWaiter()
 		{
 			// The last completion handler out wakes the operation that waits for the handshake.
 			if (Volatile.Read(ref reentrancyCount) == 0) TaskHelper.Forget(SendAlertsAsync());
@@ -245,7 +241,7 @@ namespace FileTransfer
 		public int GetDualStackMode() { return dualStackMode; }
 		public void SetDualStackMode(int value) { dualStackMode = value; }
 		/// <summary>A new start: an error kept from before no longer applies.</summary>
-		protected internal void _Tf() { errorSink.Clear(); BeginOperation(); }
+		protected internal void ClearErrorAndBeginOperation() { errorSink.Clear(); BeginOperation(); }
 		#endregion
 
 		#region firewall negotiation
