@@ -72,7 +72,7 @@ return false;
         private async System.Threading.Tasks.Task WatchIdleAsync(int seconds)
         {
 System.Threading.Tasks.TaskCompletionSource<int> signal = new System.Threading.Tasks.TaskCompletionSource<int>();
-System.Threading.Interlocked.Exchange<System.Threading.Tasks.TaskCompletionSource<int>>(ref _C8e, signal);
+System.Threading.Interlocked.Exchange<System.Threading.Tasks.TaskCompletionSource<int>>(ref RestartSignal, signal);
 
 System.Threading.Tasks.Task delay = System.Threading.Tasks.Task.Delay(seconds * 1000);
 System.Threading.Tasks.Task completed = await System.Threading.Tasks.Task.WhenAny(delay, (System.Threading.Tasks.Task)signal.Task);
@@ -86,7 +86,7 @@ return;
 
 // Clears the slot only if it still holds this round's signal, so a signal stored by a newer round
 // is left in place.
-System.Threading.Interlocked.CompareExchange<System.Threading.Tasks.TaskCompletionSource<int>>(ref _C8e, (System.Threading.Tasks.TaskCompletionSource<int>)null, signal);
+System.Threading.Interlocked.CompareExchange<System.Threading.Tasks.TaskCompletionSource<int>>(ref RestartSignal, (System.Threading.Tasks.TaskCompletionSource<int>)null, signal);
 // The signal is completed before the keep-alive work, so a later restart finds nothing left to
 // cancel for this round.
 signal.SetResult(1);

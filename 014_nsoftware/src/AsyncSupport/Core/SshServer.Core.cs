@@ -11,8 +11,6 @@ namespace FileTransfer
 		/// <summary>A session is disconnected (the server's Disconnected event).</summary>
 		internal Task OnErrorAsync(string connectionId, int code, string description) { return ExecuteCommandAsync(connectionId, code, description); }
 
-		/// <summary>The idle watch's pending signal (RestartSignal): the watch and its restart take turns on the one slot.</summary>
-		private ref TaskCompletionSource<int> _C8e { get { return ref RestartSignal; } }
 
 		/// <summary>The line ending an SFTP server starts with (the sync ServerBase's DefaultServerEol).</summary>
 		public const string DefaultEol = "\r\n";
