@@ -196,7 +196,7 @@ namespace FileTransfer
 			// zero or negative leaves it unchanged. For example, status 30 with _H6A at 1000 gives
 			// now + 30000.
 			if (destination.GetExitStatus() > 0) {
-				destination.SetPosition(Clock.Now() + destination.GetExitStatus() * _H6A);
+				destination.SetPosition(Clock.Now() + destination.GetExitStatus() * TimeoutScale);
 			}
 		}
 	}

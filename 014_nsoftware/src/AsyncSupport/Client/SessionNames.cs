@@ -20,8 +20,6 @@ namespace FileTransfer
 		public virtual Task ReportStatusAsync(int level, string message, string category, System.Threading.CancellationToken cancellationToken) { return LogAsync(level, message, category, cancellationToken); }
 		/// <summary>NotifyServiceRequest: an SSHStatus message.</summary>
 		protected internal virtual Task CloseAsync(string message, System.Threading.CancellationToken cancellationToken) { return SendBannerAsync(message, cancellationToken); }
-		/// <summary>GetOpenSshCompatible (OpenSSHCompatible).</summary>
-		internal bool _Gke() { return AllowRekey; }
 
 		/// <summary>SetLogSshPackets: the packet logging of LogSSHPackets.</summary>
 		internal void SetLogSshPackets(bool value)

@@ -467,7 +467,6 @@ namespace FileTransfer
 		#region the names the session's bodies use for members of the connection
 		private object PendingItems { get { return stateLock; } }
 		private const int TimeoutScale = 1000;
-		private const int _H6A = 1000;
 
 		private Task<string> CallBaseRequestAsync(OptionReader request) { return base.RequestPromptAsync(request); }
 		private Task CallBaseStartAsync(int ticks) { return base.ReadAsync(ticks); }
