@@ -249,7 +249,7 @@ namespace FileTransfer {
                 this.exitSignal = packet.ReadString("UTF-8");
                 packet.ReadString();
             }
-            else if (Uploader.GetAllowRekey() 
+            else if (Uploader.GetOpenSshCompatible() 
                         && requestType.Equals("keepalive@openssh.com")) {
                 // The keepalive request is left unhandled only when Uploader._Gke() is true; in
                 // every other case the request, known or not, is marked handled.

@@ -50,8 +50,8 @@ namespace FileTransfer
 				if (request._L6c()) { return UseCompression.ToString() ?? ""; }
 				UseCompression = request.GetBool();
 			} else if (request.Is("OpenSSHCompatible")) {
-				if (request._L6c()) { return AllowRekey.ToString() ?? ""; }
-				AllowRekey = request.GetBool();
+				if (request._L6c()) { return OpenSshCompatible.ToString() ?? ""; }
+				OpenSshCompatible = request.GetBool();
 			} else if (request.Is("LogSSHPackets")) {
 				if (request._L6c()) { return (LogLevelThreshold > 1).ToString() ?? ""; }
 				if (request.GetBool()) { 

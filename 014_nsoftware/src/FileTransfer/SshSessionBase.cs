@@ -197,7 +197,7 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
     /// </summary>
     private long MaxSessionBytes = 1073741824L;
     private bool UseCompression = true;
-    private bool AllowRekey = true;
+    private bool OpenSshCompatible = true;
     private string[] KexAlgorithms = SshAlgorithmLists.AllKexAlgorithms;
     private string[] HostKeyAlgorithms = SshAlgorithmLists.HostKeyNames;
     private string[] CipherAlgorithms = SshAlgorithmLists.CipherNames;
@@ -333,7 +333,7 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
         BytesSent = 0L;
         IsStrictMode = false;
         UseCompression = true;
-        AllowRekey = true;
+        OpenSshCompatible = true;
         KexAlgorithms = SshAlgorithmLists.AllKexAlgorithms;
         HostKeyAlgorithms = SshAlgorithmLists.HostKeyNames;
         CipherAlgorithms = SshAlgorithmLists.CipherNames;
@@ -551,8 +551,8 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
         return MaxSendBuffer;
     }
 
-    public bool GetAllowRekey() {
-        return AllowRekey;
+    public bool GetOpenSshCompatible() {
+        return OpenSshCompatible;
     }
 
     public bool GetIsAuthenticated() {

@@ -14,7 +14,7 @@ namespace FileTransfer
 		/// <summary>The object readers waiting for the channel's output wait on.</summary>
 		protected internal object DataSignal { get { return stateLock; } }
 		/// <summary>GetOpenSshCompatible: keep-alive requests are then answered with failure.</summary>
-		protected internal bool HandlesKeepAlive() { return GetAllowRekey(); }
+		protected internal bool HandlesKeepAlive() { return GetOpenSshCompatible(); }
 		/// <summary>HandleEof's InterruptSession.</summary>
 		protected internal Task FlushPendingAsync() { return WaitForIdleAsync(); }
 		/// <summary>ResetChannels.</summary>
