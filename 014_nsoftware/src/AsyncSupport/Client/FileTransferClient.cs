@@ -84,7 +84,6 @@ namespace FileTransfer
 		private Hashtable channels { get { return Properties; } }
 		private Hashtable activeSessions { get { return Properties; } }
 		private Hashtable GetSessionTable() { return Properties; }
-		private Hashtable _kce() { return Properties; }
 		/// <summary>The channel index the next channel search starts at.</summary>
 		private int nextChannelIndex { get { return ReadTimeout; } set { ReadTimeout = value; } }
 		private int GetWindowSize() { return GetMaxSendBuffer(); }
