@@ -93,12 +93,12 @@ namespace FileTransfer
 
 			protected override void ProcessBlock(byte[] input, int inputOffset, int inputCount, byte[] output, int outputOffset)
 			{
-                accumulator._XuE(input, inputOffset, inputCount);
+                accumulator.Append(input, inputOffset, inputCount);
             }
 
 			public override byte[] TransformFinalBlock(byte[] input, int inputOffset, int inputCount)
 			{
-                accumulator._XuE(input, inputOffset, inputCount);
+                accumulator.Append(input, inputOffset, inputCount);
 				// A fresh tag array is needed because ProcessCcm requires tag.Length to equal
 				// tagSize.
 				parameters.tag = new byte[parameters.tagSize];
@@ -141,12 +141,12 @@ namespace FileTransfer
 
 			protected override void ProcessBlock(byte[] input, int inputOffset, int inputCount, byte[] output, int outputOffset)
 			{
-                accumulator._XuE(input, inputOffset, inputCount);
+                accumulator.Append(input, inputOffset, inputCount);
 			}
 
 			public override byte[] TransformFinalBlock(byte[] input, int inputOffset, int inputCount)
 			{
-                accumulator._XuE(input, inputOffset, inputCount);
+                accumulator.Append(input, inputOffset, inputCount);
                 // The accumulated total is passed as the length, so data buffered by earlier
                 // ProcessBlock calls is counted in the length.
                 CcmProcessor.ProcessCcm(parameters, accumulator.GetBuffer(), 0, accumulator._6aD(), false);

@@ -165,7 +165,7 @@ namespace FileTransfer {
          }
          beginMarker = StringHelper.ToBytes("-----BEGIN PKCS7-----");
          endMarker = StringHelper.ToBytes("-----END PKCS7-----");
-         if (ByteAccumulator._BUb(beginMarker, 0, data, 0, beginMarker.Length)) {
+         if (ByteAccumulator.RegionEquals(beginMarker, 0, data, 0, beginMarker.Length)) {
            int start;
            int end;
    start = beginMarker.Length;
@@ -175,7 +175,7 @@ namespace FileTransfer {
            { 
    start++;
            }
-   end = ByteAccumulator._0QE(data, endMarker);
+   end = ByteAccumulator.IndexOf(data, endMarker);
            if (end < 0) {
              // Data that opens with the begin marker but lacks the end marker is rejected rather
              // than parsed.

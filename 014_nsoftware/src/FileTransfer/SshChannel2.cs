@@ -229,7 +229,7 @@ namespace FileTransfer
             lock (pendingBuffer)
             {
                 // The third argument is an end position, offset + count, not a length.
-                pendingBuffer._XuE(data, offset, offset + count);
+                pendingBuffer.Append(data, offset, offset + count);
             }
         }
         public void DiscardPending(int count)

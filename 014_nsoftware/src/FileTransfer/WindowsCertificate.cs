@@ -879,7 +879,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
       wLen -= togo;
     }
 
-    os._XuE(b, index, wLen);
+    os.Append(b, index, wLen);
     for (int i = 0; i < togo; i++)
     {
       os.AppendByte(0);

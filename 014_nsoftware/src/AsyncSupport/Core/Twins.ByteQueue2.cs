@@ -13,7 +13,5 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of ByteQueue2.</summary>
 	partial class ByteQueue2
 	{
-		public void _N1D(byte[] source, int offset, int length) { Append(source, offset, length); }
-		public static int _klf(byte[] data, byte[] pattern) { return IndexOf(data, pattern); }
 }
 }
