@@ -163,7 +163,7 @@ namespace FileTransfer
 
 		private async Task SendClientKeyExchangeAsync()
 		{
-			byte[] premasterSecret = CipherTransform._Wye(PreMasterSecretLength);
+			byte[] premasterSecret = CipherTransform.RandomBytes(PreMasterSecretLength);
 			// The first two bytes of the secret are overwritten with _h2c, high byte first; for
 			// 0x0303 they become 3 and 3.
 			premasterSecret[0] = (byte)(this.torrent._h2c >> 8);

@@ -37,7 +37,7 @@ namespace FileTransfer
 				hashInput.WriteBytes(ExchangeHash);
 				byte[] digest = null;
 				if (useEngine) {
-					digest = DhEngine._GEe(hashInput.ToArray());
+					digest = DhEngine.ComputeHash(hashInput.ToArray());
 				}
 				else if (IsClient()) {
 					digest = CryptoAlgorithm.DeriveHash(ReceiveMacKey, SendMacKey, PublicValue, Prime, Generator, ChecksumTypes.DhAlgorithmId, GetHashName(DhEngine), keyPacket.ToArray(), hashInput.ToArray());
@@ -59,7 +59,7 @@ namespace FileTransfer
 					hashInput.WriteBytes(data);
 					hashInput.WriteRaw(result, 0, copied);
 					if (useEngine) {
-						digest = DhEngine._GEe(hashInput.ToArray());
+						digest = DhEngine.ComputeHash(hashInput.ToArray());
 					}
 					else if (IsClient()) {
 						digest = CryptoAlgorithm.DeriveHash(ReceiveMacKey, SendMacKey, PublicValue, Prime, Generator, ChecksumTypes.DhAlgorithmId, GetHashName(DhEngine), keyPacket.ToArray(), hashInput.ToArray());

@@ -580,7 +580,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     IntPtr certContext = WinSSL.CertCreateCertificateContext(65537, certBytes, certBytes.Length);
     PlatformKeyContainer props = new PlatformKeyContainer();
     // Sixteen bytes from CipherTransform give the key container its name.
-    byte[] keyName = CipherTransform._Wye(16);
+    byte[] keyName = CipherTransform.RandomBytes(16);
     props.AppendHex(keyName);
     props.MakeUpperCase();
     // The key storage provider property is set on the certificate context before the key is

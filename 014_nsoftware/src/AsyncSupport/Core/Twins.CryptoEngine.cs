@@ -25,8 +25,6 @@ namespace AeadCiphers
 		public void Reset() { ResetHash(); }
 		public void SetNonce(byte[] nonce, int tagLength, byte[] associatedData, bool reset) { SetAeadNonce(nonce, tagLength, associatedData, reset); }
 		public byte[] TransformAead(byte[] data, int offset, int count, bool final) { return DecryptAead(data, offset, count, final); }
-		public byte[] _GEe(byte[] data) { return ComputeHash(data); }
-		public static byte[] _GEe(string name, byte[] data) { return ComputeHash(name, data); }
 			public void Update(byte[] data, int offset, int count) { UmacUpdate(data, offset, count); }
 		public void SetNonce(byte[] nonce) { UmacFinish(nonce); }
 		public int GetBlockSize() { return GetAlgorithmId(); }

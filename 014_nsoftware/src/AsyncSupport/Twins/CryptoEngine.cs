@@ -25,6 +25,5 @@ namespace AeadCiphers
 		public static bool IsArcfourSupported() { return AeadCiphers.AlgorithmSizes.IsArcfourSupported(); }
 		public static bool IsFipsMode() { return AeadCiphers.AlgorithmSizes.IsFipsMode(); }
 		public static bool IsEdDsaSupported() { return AeadCiphers.AlgorithmSizes.IsEdDsaSupported(); }
-		public static byte[] _Wye(int count) { return AeadCiphers.CryptoEngine._DxF(count); }
 	}
 }
