@@ -32,11 +32,8 @@ namespace FileTransfer
 		public int Code { get { return code; } }
 
 		public int GetCode() { return code; }
-		public int _Suc() { return code; }
-		public string _zoA() { return Message; }
 
 		/// <summary>The message of any exception; an empty one falls back to the exception type name.</summary>
 		public static string GetMessage(Exception e) { return AeadCiphers.EngineException.MessageOf(e); }
-		public static string _NSE(Exception e) { return AeadCiphers.EngineException.MessageOf(e); }
 	}
 }

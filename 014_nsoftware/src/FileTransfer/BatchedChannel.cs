@@ -170,7 +170,7 @@ namespace FileTransfer
                     {
                     // Error code 135 is the one case that is absorbed: sending stops for good and
                     // the trim count falls back to _Ec() instead of the batch length.
-                    if (ex._Suc() == 135)
+                    if (ex.GetCode() == 135)
                         {
                         active = false;
                         sent = GetBytesWritten();
@@ -236,7 +236,7 @@ namespace FileTransfer
                     {
                     // On error code 135 writing stops; later calls skip the whole body because
                     // writable is now false.
-                    if (ex._Suc() == 135)
+                    if (ex.GetCode() == 135)
                         {
                         writable = false;
                         // With the default fallback of zero, nothing is trimmed from the incoming

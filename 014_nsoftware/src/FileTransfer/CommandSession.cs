@@ -74,7 +74,7 @@ namespace FileTransfer {
                     }
                     buffer = null;
                   }catch(IOException ex){
-                    throw new SshException(305,"Could not send std in to executing command: " + SshException._NSE(ex));
+                    throw new SshException(305,"Could not send std in to executing command: " + SshException.GetMessage(ex));
                   }
                 }
                 if(!StringHelper.IsEmpty(GetInputText())){
@@ -85,7 +85,7 @@ namespace FileTransfer {
                     // first full chunk logs 16384 bytes.
                     byteCount = 0L;
                   }catch(Exception ex){
-                    throw new SshException(305,"An I/O exception has occurred: " + SshException._NSE(ex));
+                    throw new SshException(305,"An I/O exception has occurred: " + SshException.GetMessage(ex));
                   }
                 }
                 // This is set only after both sources are ready, so a failure above leaves the
@@ -107,7 +107,7 @@ namespace FileTransfer {
                   await Uploader.SendMessageAsync("[StdInFile] Finish sending \"" + inputText + "\"." ).ConfigureAwait(false);
                   buffer = null;
                 }catch(IOException ex){
-                  throw new SshException(305,"An I/O exception has occurred: " + SshException._NSE(ex));
+                  throw new SshException(305,"An I/O exception has occurred: " + SshException.GetMessage(ex));
                 }
                 // A failure to close the reader is ignored so the end-of-input step still runs.
                 try{stdInFile.Close();}catch(Exception){}
@@ -123,7 +123,7 @@ namespace FileTransfer {
           try{stdInFile.Close();}catch(Exception){}
           stdInFile = null;
           if(ex is SshException){Status = (SshException)ex;}else{Status = new SshException(ex);}
-          await Uploader.OpenSessionAsync(SessionLabel, Status._Suc(), Status._zoA()).ConfigureAwait(false);
+          await Uploader.OpenSessionAsync(SessionLabel, Status.GetCode(), Status.GetMessage()).ConfigureAwait(false);
           // Even after a failure, EOF is still sent and the channel is waited on, so the remote
           // process is not left waiting for more input.
           Attempts = 3;
@@ -161,15 +161,15 @@ namespace FileTransfer {
       try{
         await SendCloseAsync().ConfigureAwait(false);
       }catch(SshException ex){
-        await Uploader.OpenSessionAsync(SessionLabel,ex._Suc(),ex._zoA()).ConfigureAwait(false);
+        await Uploader.OpenSessionAsync(SessionLabel,ex.GetCode(),ex.GetMessage()).ConfigureAwait(false);
       }
     }
     public override async Task CloseAsync(){
       SetOpen(true);
       if(Completed){
         // Without a recorded error, the code passed on is 0 and the message is empty.
-        int code = (Status != null ? Status._Suc() : 0);
-        string message = (Status != null ? Status._zoA() : "");
+        int code = (Status != null ? Status.GetCode() : 0);
+        string message = (Status != null ? Status.GetMessage() : "");
         await Uploader.ResolveAddressAsync(SessionLabel,code,message,GetExitStatus2()).ConfigureAwait(false);
       }
       CollectionHelper.PulseAll(UploadKey);

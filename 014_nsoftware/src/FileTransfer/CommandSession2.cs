@@ -67,10 +67,10 @@ namespace FileTransfer {
                     if (Timeout > 0) { await WaitForExitAsync().ConfigureAwait(false); }
                 }
                 catch (Exception ex) {
-                    string message = "Error executing command: " + SshException._NSE(ex);
+                    string message = "Error executing command: " + SshException.GetMessage(ex);
                     // Error code 301 keeps its own message without the generic prefix; every
                     // failure is reported as code 1033.
-                    if (ex is SshException && ((SshException)ex)._Suc() == 301) { message = SshException._NSE(ex); }
+                    if (ex is SshException && ((SshException)ex).GetCode() == 301) { message = SshException.GetMessage(ex); }
                     _K6E(new SshException(ex, 1033, message));
                 }
                 finally {
@@ -89,7 +89,7 @@ namespace FileTransfer {
                 try {
                     if (Channel != null) { await Channel.SendCloseAsync().ConfigureAwait(false); }
                 }
-                catch (SshException ex) { await OnErrorWithTokenAsync(ex._Suc(), ex._zoA(), GetCancellationToken()).ConfigureAwait(false); }
+                catch (SshException ex) { await OnErrorWithTokenAsync(ex.GetCode(), ex.GetMessage(), GetCancellationToken()).ConfigureAwait(false); }
             }
             finally { Channel = null; }
         }

@@ -208,8 +208,8 @@ namespace FileTransfer {
             }
             if (listenSocket == null) {
                 string message = "Could not create server socket";
-                message = (error != null) ? message + ": " + SshException._NSE(error) : message + ".";
-                throw new SshException(error is System.Net.Sockets.SocketException ? SshException._syE(error) : 0, message);
+                message = (error != null) ? message + ": " + SshException.GetMessage(error) : message + ".";
+                throw new SshException(error is System.Net.Sockets.SocketException ? SshException.ErrorCodeOf(error) : 0, message);
             }
             try {
                 try {
@@ -230,8 +230,8 @@ namespace FileTransfer {
                 }
             } catch (Exception ex) {
                 listenSocket = null;
-                string message = "Could not configure server socket: " + SshException._NSE(ex);
-                throw new SshException(ex is System.Net.Sockets.SocketException ? SshException._syE(ex) : 0, message);
+                string message = "Could not configure server socket: " + SshException.GetMessage(ex);
+                throw new SshException(ex is System.Net.Sockets.SocketException ? SshException.ErrorCodeOf(ex) : 0, message);
             }
             // A configured port range overrides LocalPort, and the search continues after the port
             // selected last.
@@ -250,8 +250,8 @@ namespace FileTransfer {
                     selectedPort = port;
                     break;
                 } catch (Exception ex) {
-                    int code = SshException._syE(ex);
-                    string message = "Could not bind server socket: " + SshException._NSE(ex);
+                    int code = SshException.ErrorCodeOf(ex);
+                    string message = "Could not bind server socket: " + SshException.GetMessage(ex);
                     if (portRange != null && portRange.Length > 0) {
                         selectedPort = ResolvePort(portRange, selectedPort);
                     }
@@ -412,14 +412,14 @@ namespace FileTransfer {
                             acceptedSocket.Close();
                         }
                         catch (System.Exception) { }
-                        await OnErrorWithTokenAsync(0, "Listening error: " + SshException._NSE(ex), GetCancellationToken()).ConfigureAwait(false);
+                        await OnErrorWithTokenAsync(0, "Listening error: " + SshException.GetMessage(ex), GetCancellationToken()).ConfigureAwait(false);
                         _K6E(ex);
                     }
                 }
                 catch (System.Net.Sockets.SocketException) { }
                 catch (System.IO.IOException) { }
                 catch (Exception ex) {
-                    await OnErrorWithTokenAsync(0, SshException._NSE(ex), GetCancellationToken()).ConfigureAwait(false);
+                    await OnErrorWithTokenAsync(0, SshException.GetMessage(ex), GetCancellationToken()).ConfigureAwait(false);
                 }
             }
             lock (stateLock) {

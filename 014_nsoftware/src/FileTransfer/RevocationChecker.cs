@@ -354,7 +354,7 @@ namespace FileTransfer
       }
       catch (Exception ex)
       {
-        errors[0] = "Error verifying certificate chain: " + SshException._NSE(ex);
+        errors[0] = "Error verifying certificate chain: " + SshException.GetMessage(ex);
         result = 275U;
       }
       return result;
@@ -550,8 +550,8 @@ namespace FileTransfer
       catch (SshException ex)
       {
         flags[0] |= ChainErrorFlag;
-        result = (uint)ex._Suc();
-        messages[0] = ex._zoA();
+        result = (uint)ex.GetCode();
+        messages[0] = ex.GetMessage();
       }
       bool flag24 = (flags[0] & NotTimeValidFlag) != 0;
       if (flag24)
@@ -687,7 +687,7 @@ namespace FileTransfer
       }
       catch (SshException ex)
       {
-        throw new SshException(280, ex._zoA());
+        throw new SshException(280, ex.GetMessage());
       }
       return true;
     }
@@ -838,7 +838,7 @@ namespace FileTransfer
         }
         catch (SshException ex)
         {
-          throw new SshException(280, ex._zoA());
+          throw new SshException(280, ex.GetMessage());
         }
       }
     }
@@ -915,12 +915,12 @@ namespace FileTransfer
           {
             throw ex;
           }
-          bool flag11 = ex._Suc() == RevokedErrorCode;
+          bool flag11 = ex.GetCode() == RevokedErrorCode;
           if (flag11)
           {
             throw ex;
           }
-          bool flag12 = ex._Suc() == 301;
+          bool flag12 = ex.GetCode() == 301;
           if (flag12)
           {
             throw ex;
@@ -931,7 +931,7 @@ namespace FileTransfer
           bool flag13 = mode == CrlThenOcspMode;
           if (flag13)
           {
-            throw new SshException(280, SshException._NSE(ex));
+            throw new SshException(280, SshException.GetMessage(ex));
           }
         }
       }
@@ -1019,7 +1019,7 @@ namespace FileTransfer
               }
               catch (SshException ex)
               {
-                if (ex._Suc() == RevokedErrorCode || ex._Suc() == 301)
+                if (ex.GetCode() == RevokedErrorCode || ex.GetCode() == 301)
                 {
                   throw;
                 }
@@ -1034,7 +1034,7 @@ namespace FileTransfer
               }
               catch (SshException ex)
               {
-                if (ex._Suc() == RevokedErrorCode || ex._Suc() == 301)
+                if (ex.GetCode() == RevokedErrorCode || ex.GetCode() == 301)
                 {
                   throw;
                 }
@@ -1057,7 +1057,7 @@ namespace FileTransfer
               }
               catch (SshException ex)
               {
-                if (ex._Suc() == RevokedErrorCode || ex._Suc() == 301)
+                if (ex.GetCode() == RevokedErrorCode || ex.GetCode() == 301)
                 {
                   throw;
                 }
@@ -1072,7 +1072,7 @@ namespace FileTransfer
               }
               catch (SshException ex)
               {
-                if (ex._Suc() == RevokedErrorCode || ex._Suc() == 301)
+                if (ex.GetCode() == RevokedErrorCode || ex.GetCode() == 301)
                 {
                   throw;
                 }
@@ -1108,8 +1108,8 @@ namespace FileTransfer
         }
         catch (SshException ex)
         {
-          bool revoked = ex._Suc() == RevokedErrorCode;
-          SshException error = revoked ? new SshException(280, ex._zoA()) : ex;
+          bool revoked = ex.GetCode() == RevokedErrorCode;
+          SshException error = revoked ? new SshException(280, ex.GetMessage()) : ex;
           if (results == null)
           {
             throw error;

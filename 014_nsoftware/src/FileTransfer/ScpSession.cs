@@ -275,7 +275,7 @@ namespace FileTransfer {
 					writeError = ex;
 				}
 				if (writeError != null) {
-					string message = "Cannot write LocalFile: " + SshException._NSE(writeError);
+					string message = "Cannot write LocalFile: " + SshException.GetMessage(writeError);
 					await Uploader.OpenSessionAsync(SessionLabel, 304, message).ConfigureAwait(false);
 					Status = new SshException(304, message);
 					receivingData = false;
@@ -381,7 +381,7 @@ namespace FileTransfer {
 					} else {
 						Status = new SshException(failure);
 					}
-					await Uploader.OpenSessionAsync(SessionLabel, Status._Suc(), Status._zoA()).ConfigureAwait(false);
+					await Uploader.OpenSessionAsync(SessionLabel, Status.GetCode(), Status.GetMessage()).ConfigureAwait(false);
 					// Attempts 5 routes the failure through the same cleanup as a finished file.
 					Attempts = 5;
 				}
@@ -418,8 +418,8 @@ namespace FileTransfer {
 				}
 				RetryCount = 0;
 				if (completed) {
-					int code = error != null ? error._Suc() : 0;
-					string text = error != null ? error._zoA() : "";
+					int code = error != null ? error.GetCode() : 0;
+					string text = error != null ? error.GetMessage() : "";
 					await Uploader.SendRenameRequest(SessionLabel, code, text, localPath, remoteName, remoteDirectory, GetSessionCancellationToken()).ConfigureAwait(false);
 				}				//fire status event
 				Reset();
@@ -450,12 +450,12 @@ namespace FileTransfer {
 				if (readError != null) {
 					// A warning is only reported and skipped when several files are expected and
 					// the caller chose to continue; otherwise it ends the transfer.
-					if ((continueOnError & multiple) && readError._Suc() == 1104) {
+					if ((continueOnError & multiple) && readError.GetCode() == 1104) {
 						if (Uploader != null) {
-							await Uploader.OpenSessionAsync(SessionLabel, readError._Suc(), readError._zoA()).ConfigureAwait(false);
+							await Uploader.OpenSessionAsync(SessionLabel, readError.GetCode(), readError.GetMessage()).ConfigureAwait(false);
 						}
 					} else {
-						throw new SshException(readError._Suc(), readError._zoA());
+						throw new SshException(readError.GetCode(), readError.GetMessage());
 					}
 				}
 				// An empty line is a bare acknowledgement with no header, so the step is tried
@@ -471,10 +471,10 @@ namespace FileTransfer {
 						readError = ex;
 					}
 					if (readError != null) {
-						if ((continueOnError & multiple) && readError._Suc() == 1104) {
-							await Uploader.OpenSessionAsync(SessionLabel, readError._Suc(), readError._zoA()).ConfigureAwait(false);
+						if ((continueOnError & multiple) && readError.GetCode() == 1104) {
+							await Uploader.OpenSessionAsync(SessionLabel, readError.GetCode(), readError.GetMessage()).ConfigureAwait(false);
 						} else {
-							throw new SshException(readError._Suc(), readError._zoA());
+							throw new SshException(readError.GetCode(), readError.GetMessage());
 						}
 					}
 					return;
@@ -599,7 +599,7 @@ namespace FileTransfer {
 						createError = ex;
 					}
 					if (createError != null) {
-						string message = "Cannot create file: " + SshException._NSE(createError);
+						string message = "Cannot create file: " + SshException.GetMessage(createError);
 						if (multiple) {
 							await Uploader.OpenSessionAsync(SessionLabel, 306, message).ConfigureAwait(false);
 						} else {
@@ -706,7 +706,7 @@ namespace FileTransfer {
 					} else {
 						Status = new SshException(failure);
 					}
-					await Uploader.OpenSessionAsync(SessionLabel, Status._Suc(), Status._zoA()).ConfigureAwait(false);
+					await Uploader.OpenSessionAsync(SessionLabel, Status.GetCode(), Status.GetMessage()).ConfigureAwait(false);
 					Attempts = 5;
 				}
 				if (Attempts == 5) {					//cleanup
@@ -732,8 +732,8 @@ namespace FileTransfer {
 				RetryCount = 0;
 				uploadQueue = null;
 				if (completed) {
-					int code = error != null ? error._Suc() : 0;
-					string text = error != null ? error._zoA() : "";
+					int code = error != null ? error.GetCode() : 0;
+					string text = error != null ? error.GetMessage() : "";
 					await Uploader.SendSymlinkRequest(SessionLabel, code, text, localPath, remoteName, remoteDirectory, GetSessionCancellationToken()).ConfigureAwait(false);
 				}				//fire status event
 				Reset();
@@ -815,7 +815,7 @@ namespace FileTransfer {
 				try {
 					CheckServerResponse();				//check for I/O
 				} catch (SshException ex) {
-					throw new SshException(ex._Suc(), ex._zoA());
+					throw new SshException(ex.GetCode(), ex.GetMessage());
 				}											//server error related to scp protocol?
 				if (Uploader.IsOpen()) {
 					return;
@@ -912,7 +912,7 @@ namespace FileTransfer {
 				openError = ex;
 			}
 			if (openError != null) {
-				string message = "Cannot open LocalFile: " + SshException._NSE(openError);
+				string message = "Cannot open LocalFile: " + SshException.GetMessage(openError);
 				await Uploader.OpenSessionAsync(SessionLabel, 303, message).ConfigureAwait(false);
 				return;
 			}
@@ -949,10 +949,10 @@ namespace FileTransfer {
 					if (itemError != null) {
 						// Code 1001 means the connection is gone, so it stops the walk; any other
 						// per-entry error is reported and the walk goes on.
-						if (itemError._Suc() == 1001) {							//internal
+						if (itemError.GetCode() == 1001) {							//internal
 							throw itemError;
 						} else {									//notify user and continue
-							await Uploader.OpenSessionAsync(SessionLabel, itemError._Suc(), itemError._zoA()).ConfigureAwait(false);
+							await Uploader.OpenSessionAsync(SessionLabel, itemError.GetCode(), itemError.GetMessage()).ConfigureAwait(false);
 						}
 					}
 				}
@@ -974,7 +974,7 @@ namespace FileTransfer {
 				openError = ex;
 			}
 			if (openError != null) {
-				string message = "Cannot open LocalFile: " + SshException._NSE(openError);
+				string message = "Cannot open LocalFile: " + SshException.GetMessage(openError);
 				await Uploader.OpenSessionAsync(SessionLabel, 303, message).ConfigureAwait(false);
 				return;
 			}

@@ -454,7 +454,7 @@ namespace FileTransfer
 
       if(openError != null)
       {
-        string message = ("Cannot open LocalFile: " + SshException._NSE(openError));
+        string message = ("Cannot open LocalFile: " + SshException.GetMessage(openError));
         await RaiseErrorAsync(303, message, localDirectory, "", remoteDirectory).ConfigureAwait(false);
         return ;
       }
@@ -507,13 +507,13 @@ namespace FileTransfer
         {
           // Code 1001 means the server disconnected, so it ends the whole upload; other per-entry
           // errors are reported and the next entry is tried.
-          if(failure._Suc() == 1001)
+          if(failure.GetCode() == 1001)
           {
             throw failure
             ;
           }
           
-          await RaiseErrorAsync(failure._Suc(), failure._zoA(), localPath, entry, remoteDirectory).ConfigureAwait(false);
+          await RaiseErrorAsync(failure.GetCode(), failure.GetMessage(), localPath, entry, remoteDirectory).ConfigureAwait(false);
         }
       }
 
@@ -534,7 +534,7 @@ namespace FileTransfer
       }
       catch(IOException ex)
       {
-        string message = ("Cannot open LocalFile: " + SshException._NSE(ex));
+        string message = ("Cannot open LocalFile: " + SshException.GetMessage(ex));
         throw new SshException(303, message)
         ;
       }
@@ -636,7 +636,7 @@ namespace FileTransfer
       }
       catch(IOException ex)
       {
-        string message = ("Cannot read file: " + SshException._NSE(ex));
+        string message = ("Cannot read file: " + SshException.GetMessage(ex));
         throw new SshException(305, message);
       }
       catch(SshException ex)
@@ -805,7 +805,7 @@ namespace FileTransfer
             {
               // Server warnings are only skipped for multi-file downloads with IgnoreWarning set;
               // a single-file download treats them as fatal.
-              await ReportErrorAsync(readError, "", "", "", ignoreWarning & multiple && readError._Suc() == ErrorServer).ConfigureAwait(false);
+              await ReportErrorAsync(readError, "", "", "", ignoreWarning & multiple && readError.GetCode() == ErrorServer).ConfigureAwait(false);
             }
           }
           
@@ -823,7 +823,7 @@ namespace FileTransfer
             }
             if(finalError != null)
             {
-              await ReportErrorAsync(finalError, "", "", "", ignoreWarning & multiple && finalError._Suc() == ErrorServer).ConfigureAwait(false);
+              await ReportErrorAsync(finalError, "", "", "", ignoreWarning & multiple && finalError.GetCode() == ErrorServer).ConfigureAwait(false);
             }
             break;
           }
@@ -962,7 +962,7 @@ namespace FileTransfer
             
             if(createError != null)
             {
-              string message = ("Cannot create file: " + SshException._NSE(createError));
+              string message = ("Cannot create file: " + SshException.GetMessage(createError));
               await ReportErrorAsync(new SshException(306, message), "", "", "", multiple).ConfigureAwait(false);
               await SendWarningAsync(message).ConfigureAwait(false);
               continue;
@@ -1034,7 +1034,7 @@ namespace FileTransfer
           }
           
           await SyncFileTimeAsync(currentLocalPath, false).ConfigureAwait(false);
-          if((pendingError != null) && (pendingError._Suc() == 201))
+          if((pendingError != null) && (pendingError.GetCode() == 201))
           {
             throw pendingError;
           }
@@ -1208,7 +1208,7 @@ namespace FileTransfer
       {
         if(retryAllowed == true)
         {
-          await RaiseErrorAsync(error._Suc(), error._zoA(), localPath, fileName, remoteDirectory).ConfigureAwait(false);
+          await RaiseErrorAsync(error.GetCode(), error.GetMessage(), localPath, fileName, remoteDirectory).ConfigureAwait(false);
           return true
           ;
         }
@@ -1304,7 +1304,7 @@ namespace FileTransfer
         }
         catch(IOException ex)
         {
-          string message = ("Cannot write LocalFile: " + SshException._NSE(ex));
+          string message = ("Cannot write LocalFile: " + SshException.GetMessage(ex));
           // A write failure is stored rather than thrown because this runs in the packet handler;
           // the download loop picks it up through pendingError and reports it against the current file.
           pendingError = new SshException(304, message);

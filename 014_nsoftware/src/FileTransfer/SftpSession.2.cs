@@ -54,8 +54,8 @@ namespace FileTransfer {
 				}
 				catch (SshException qx)
 				{
-					string full_message = "Could not resolve initial remote path \"" + basePath + "\": " + qx._zoA();
-					throw new SshException(qx._Suc(), full_message);
+					string full_message = "Could not resolve initial remote path \"" + basePath + "\": " + qx.GetMessage();
+					throw new SshException(qx.GetCode(), full_message);
 				}
 			}
 		}

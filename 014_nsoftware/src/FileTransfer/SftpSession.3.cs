@@ -46,7 +46,7 @@ namespace FileTransfer
             }
             catch (Exception ex)
             {
-                await encodingSettings._bYA(1100, "Failed to set remote file times. (" + SshException._NSE(ex) + ")", GetSessionCancellationToken()).ConfigureAwait(false);
+                await encodingSettings._bYA(1100, "Failed to set remote file times. (" + SshException.GetMessage(ex) + ")", GetSessionCancellationToken()).ConfigureAwait(false);
             }
 
             return request;
@@ -98,7 +98,7 @@ namespace FileTransfer
                 // Non-SSH exceptions are wrapped so that code and description can always be read
                 // from PendingError.
                 transfer.PendingError = ex as SshException ?? new SshException(ex);
-                await encodingSettings._JpD(transfer.FileName, transfer.PendingError._Suc(), transfer.PendingError._zoA(), transfer.LocalPath, transfer.RemotePath, GetSessionCancellationToken()).ConfigureAwait(false);
+                await encodingSettings._JpD(transfer.FileName, transfer.PendingError.GetCode(), transfer.PendingError.GetMessage(), transfer.LocalPath, transfer.RemotePath, GetSessionCancellationToken()).ConfigureAwait(false);
                 transfer.Phase = TypeEleven;
             }
 
@@ -206,7 +206,7 @@ namespace FileTransfer
             catch (Exception ex)
             {
                 transfer.PendingError = ex as SshException ?? new SshException(ex);
-                await encodingSettings._JpD(transfer.FileName, transfer.PendingError._Suc(), transfer.PendingError._zoA(), transfer.LocalPath, transfer.RemotePath, GetSessionCancellationToken()).ConfigureAwait(false);
+                await encodingSettings._JpD(transfer.FileName, transfer.PendingError.GetCode(), transfer.PendingError.GetMessage(), transfer.LocalPath, transfer.RemotePath, GetSessionCancellationToken()).ConfigureAwait(false);
                 transfer.Phase = TypeEleven;
             }
 
@@ -216,8 +216,8 @@ namespace FileTransfer
                 // sends code 0 and an empty description when no error is pending.
                 if (!StringHelper.IsEmpty(transfer.FileName))
                 {
-                    int errorCode = transfer.PendingError == null ? 0 : transfer.PendingError._Suc();
-                    string description = transfer.PendingError == null ? "" : transfer.PendingError._zoA();
+                    int errorCode = transfer.PendingError == null ? 0 : transfer.PendingError.GetCode();
+                    string description = transfer.PendingError == null ? "" : transfer.PendingError.GetMessage();
                     await encodingSettings._dcD(transfer.FileName, errorCode, description, transfer.RemotePath, transfer.Host, GetSessionCancellationToken()).ConfigureAwait(false);
                 }
 

@@ -42,7 +42,7 @@ namespace FileTransfer {
                                     context.ControlChannel = new LocalFileWriter(context.LocalPath, (!context.Verbose || (context.LastActivity > 0))
                                                                      ? true : false);
                                 } catch (System.IO.IOException createError) {
-                                    String createMessage = "Cannot create file: " + SshException._NSE(createError);
+                                    String createMessage = "Cannot create file: " + SshException.GetMessage(createError);
                                     throw new SshException(306, createMessage);
                                 }
                             }
@@ -199,7 +199,7 @@ namespace FileTransfer {
                                             targetFile.Write(data);
                                         }
                                     } catch (System.IO.IOException writeError) {
-                                        String writeMessage = "Cannot write LocalFile: " + SshException._NSE(writeError);
+                                        String writeMessage = "Cannot write LocalFile: " + SshException.GetMessage(writeError);
                                         throw new SshException(304, writeMessage);
                                     }
                                 }
@@ -260,7 +260,7 @@ namespace FileTransfer {
                 } else {
                     context.PendingError = new SshException(error);
                 }
-                await this.encodingSettings._JpD(context.FileName, context.PendingError._Suc(), context.PendingError._zoA(), context.LocalPath, context.RemotePath, this.GetSessionCancellationToken()).ConfigureAwait(false);
+                await this.encodingSettings._JpD(context.FileName, context.PendingError.GetCode(), context.PendingError.GetMessage(), context.LocalPath, context.RemotePath, this.GetSessionCancellationToken()).ConfigureAwait(false);
                 context.Phase = TypeEleven;
             }
             // Cleanup runs only once the terminal phase is reached, whether by success or by
@@ -269,7 +269,7 @@ namespace FileTransfer {
                 await context.CloseAsync().ConfigureAwait(false);
                 // For error code 1103 the local file is passed to a further FilePath call once the
                 // context has been closed.
-                if (context.PendingError != null && context.PendingError._Suc() == 1103) {
+                if (context.PendingError != null && context.PendingError.GetCode() == 1103) {
                     new FilePath(context.LocalPath).Delete();
                 }
                 await this.encodingSettings._w4A(context.FileName, 1, context.LocalPath, context.RemotePath, context.Host, this.GetSessionCancellationToken()).ConfigureAwait(false);
@@ -282,8 +282,8 @@ namespace FileTransfer {
                                  context.Options.AccessTime).ConfigureAwait(false);
                 }
                 if (!StringHelper.IsEmpty(context.FileName)) {
-                    int errorCode = (context.PendingError == null) ? 0 : context.PendingError._Suc();
-                    String errorMessage = (context.PendingError == null) ? "" : context.PendingError._zoA();
+                    int errorCode = (context.PendingError == null) ? 0 : context.PendingError.GetCode();
+                    String errorMessage = (context.PendingError == null) ? "" : context.PendingError.GetMessage();
                     await this.encodingSettings.FireDownloadCompleteAsync(context.FileName, errorCode, errorMessage, context.LocalPath, context.RemotePath, context.Host, this.GetSessionCancellationToken()).ConfigureAwait(false);
                 }
                 // The context is marked finished and removed from the task list, so it is not

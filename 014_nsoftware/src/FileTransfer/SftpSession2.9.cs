@@ -116,7 +116,7 @@ namespace FileTransfer {
                 catch ( SshException caughtError) {
                     // A failure is reported for this one file only, and the loop goes on with the
                     // next pair.
-                    await ExecuteCommandAsync(caughtError._Suc(),caughtError._zoA(),remotePath,localPath).ConfigureAwait(false);
+                    await ExecuteCommandAsync(caughtError.GetCode(),caughtError.GetMessage(),remotePath,localPath).ConfigureAwait(false);
                 }
             }
         }

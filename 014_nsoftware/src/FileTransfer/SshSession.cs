@@ -386,7 +386,7 @@ namespace FileTransfer
 		{
 			// If the SSH connection cannot be made, the client is put back to non-blocking and the
 			// local connection closed, so no half-open pair is left.
-			await this.SendLineAsync("", connectError._Suc(), "Error connecting to SSH server: " + SshException._NSE(connectError)).ConfigureAwait(false);
+			await this.SendLineAsync("", connectError.GetCode(), "Error connecting to SSH server: " + SshException.GetMessage(connectError)).ConfigureAwait(false);
 			await _client.SetBlockingAsync(false).ConfigureAwait(false);
 			await connection.CloseAsync(false, false).ConfigureAwait(false);
 			return;
@@ -428,7 +428,7 @@ namespace FileTransfer
 		}
 		catch (Exception exception)
 		{
-			await SendLine(ChannelForwardErrorCode, "Error forwarding connection: " + SshException._NSE(exception), GetCancellationToken()).ConfigureAwait(false);
+			await SendLine(ChannelForwardErrorCode, "Error forwarding connection: " + SshException.GetMessage(exception), GetCancellationToken()).ConfigureAwait(false);
 			await connection.CloseAsync(false, false).ConfigureAwait(false);
 		}
 	}
@@ -462,7 +462,7 @@ namespace FileTransfer
 					}
 					catch (Exception exception)
 					{
-						await SendLine(ChannelForwardErrorCode, "Error forwarding connection: " + SshException._NSE(exception), GetCancellationToken()).ConfigureAwait(false);
+						await SendLine(ChannelForwardErrorCode, "Error forwarding connection: " + SshException.GetMessage(exception), GetCancellationToken()).ConfigureAwait(false);
 						await pending.GetConnection().CloseAsync(false, false).ConfigureAwait(false);
 					}
 				}
@@ -494,7 +494,7 @@ namespace FileTransfer
 				catch (Exception exception)
 				{
 					SshException error = new SshException(exception);
-					await this.SendLineAsync(label, error._Suc(), "Error forwarding plaintext connection data: " + error._zoA()).ConfigureAwait(false);
+					await this.SendLineAsync(label, error.GetCode(), "Error forwarding plaintext connection data: " + error.GetMessage()).ConfigureAwait(false);
 				}
 			}
 		}
@@ -521,7 +521,7 @@ namespace FileTransfer
 			}
 			catch (Exception exception)
 			{
-				await SendLine(ChannelCloseErrorCode, "Error closing channel: " + SshException._NSE(exception), GetCancellationToken()).ConfigureAwait(false);
+				await SendLine(ChannelCloseErrorCode, "Error closing channel: " + SshException.GetMessage(exception), GetCancellationToken()).ConfigureAwait(false);
 			}
 			// Cleared after both success and failure, otherwise ShutdownAsync would spin forever.
 			this._closingChannel = false;
@@ -629,7 +629,7 @@ namespace FileTransfer
 			}
 			catch (Exception exception)
 			{
-				await SendLine(ChannelDataErrorCode, "Error forwarding SSH channel data: " + SshException._NSE(exception), GetCancellationToken()).ConfigureAwait(false);
+				await SendLine(ChannelDataErrorCode, "Error forwarding SSH channel data: " + SshException.GetMessage(exception), GetCancellationToken()).ConfigureAwait(false);
 				// A failed write to the local side closes that connection, which in turn releases
 				// its channel.
 				await connection.CloseAsync(false, false).ConfigureAwait(false);

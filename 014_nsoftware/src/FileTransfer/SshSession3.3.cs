@@ -127,7 +127,7 @@ namespace FileTransfer
                     }
                     catch (Exception ex)
                     {
-                        await OnErrorWithTokenAsync(ErrorProtocol, SshException._NSE(ex), token).ConfigureAwait(false);
+                        await OnErrorWithTokenAsync(ErrorProtocol, SshException.GetMessage(ex), token).ConfigureAwait(false);
                     }
 
                     transform = new CipherTransform();
@@ -161,7 +161,7 @@ namespace FileTransfer
                     }
                     catch (Exception ex)
                     {
-                        await OnErrorWithTokenAsync(1034, SshException._NSE(ex), token).ConfigureAwait(false);
+                        await OnErrorWithTokenAsync(1034, SshException.GetMessage(ex), token).ConfigureAwait(false);
                     }
                 }
 
@@ -176,7 +176,7 @@ namespace FileTransfer
             }
             catch (Exception ex)
             {
-                await OnErrorWithTokenAsync(ErrorProtocol, SshException._NSE(ex), token).ConfigureAwait(false);
+                await OnErrorWithTokenAsync(ErrorProtocol, SshException.GetMessage(ex), token).ConfigureAwait(false);
             }
 
             // A sign of 1 makes the raw secret bytes read as a non-negative big-endian number.

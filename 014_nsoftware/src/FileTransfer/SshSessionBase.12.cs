@@ -73,7 +73,7 @@ namespace FileTransfer
                 catch (Exception ex)
                 {
                     // Failures are reported here and not rethrown to the timer's caller.
-                    await OnErrorWithTokenAsync(SshException._syE(ex), SshException._NSE(ex), GetCancellationToken()).ConfigureAwait(false);
+                    await OnErrorWithTokenAsync(SshException.ErrorCodeOf(ex), SshException.GetMessage(ex), GetCancellationToken()).ConfigureAwait(false);
                 }
             }
             finally

@@ -307,7 +307,7 @@ using System.Security.Cryptography;
       packet.WriteBinaryString(signature);
     }
     catch (Exception ex) {
-      string message = "Cannot sign data: " + SshException._NSE(ex);
+      string message = "Cannot sign data: " + SshException.GetMessage(ex);
       throw new SshException(ErrorCompression, message);
     }
   }
@@ -428,7 +428,7 @@ using System.Security.Cryptography;
           }
         }
         catch (CryptographicException ex) {
-          string message = "Cannot set diffie-hellman group: " + SshException._NSE(ex);
+          string message = "Cannot set diffie-hellman group: " + SshException.GetMessage(ex);
           throw new SshException(ErrorDhGroup, message);
         }
       }
@@ -439,7 +439,7 @@ using System.Security.Cryptography;
       SetPrivateValue(keyPair[1]);
     }
     catch (CryptographicException ex) {
-      string message = "Cannot generate X: " + SshException._NSE(ex);
+      string message = "Cannot generate X: " + SshException.GetMessage(ex);
       throw new SshException(ErrorGenerateX, message);
     }
   }

@@ -35,7 +35,7 @@ namespace FileTransfer
 					// On a code-135 (would block) failure, every channel gets close-state bit 4
 					// and the bytes after the first _Ec() bytes are queued in OutgoingQueue for a
 					// later send. The error is still rethrown to the caller.
-					if (error._Suc() == 135) {
+					if (error.GetCode() == 135) {
 						IEnumerator channels = CollectionHelper._fGc(Properties);
 						while (channels.MoveNext()) {
 							SshChannel2 channel = (SshChannel2) CollectionHelper._c3B(Properties, channels.Current);
@@ -354,7 +354,7 @@ namespace FileTransfer
 						// Code 135 here means the packet was queued rather than written, so its
 						// bytes still count against the window and the offset before the exception
 						// is rethrown.
-						if (error._Suc() == 135) {
+						if (error.GetCode() == 135) {
 							channel.ConsumeRemoteWindowBytes(chunkSize);
 							channel.SetWindowLimit(channel.GetWindowLimit() + chunkSize);
 						}
@@ -362,11 +362,11 @@ namespace FileTransfer
 							// MsgDebug and MsgDisconnect errors are turned into the code-135
 							// "would block" error, after setting close-state bit 2 or bit 4
 							// respectively.
-							if (error._Suc() == MsgDebug) {
+							if (error.GetCode() == MsgDebug) {
 								channel.SetCloseState(channel.GetCloseState() | 2);
 								throw new SshException(135, "Operation would block");
 							}
-							if (error._Suc() == MsgDisconnect) {
+							if (error.GetCode() == MsgDisconnect) {
 								channel.SetCloseState(channel.GetCloseState() | 4);
 								throw new SshException(135, "Operation would block.");
 							}

@@ -74,7 +74,7 @@ namespace FileTransfer
 				}
 				return result;
 			} catch (CryptographicException ex) {
-				string message = "Failed to calculate key '" + kind.ToString() + "': " + SshException._NSE(ex);
+				string message = "Failed to calculate key '" + kind.ToString() + "': " + SshException.GetMessage(ex);
 				throw new SshException(ErrorMac, message);
 			}
 		}
@@ -108,7 +108,7 @@ namespace FileTransfer
 			} catch (SshException ex) {
 				// Errors with code 135 or MsgDisconnect are ignored here; any other is passed to
 				// SetPendingEventError and closing continues.
-				if (ex._Suc() != 135 && ex._Suc() != MsgDisconnect) {
+				if (ex.GetCode() != 135 && ex.GetCode() != MsgDisconnect) {
 					_K6E(ex);
 				}
 			}

@@ -161,15 +161,15 @@ namespace FileTransfer
                         Status = (SshException)caught;
                     else
                         Status = new SshException(caught);
-                    await Uploader.OpenSessionAsync(SessionLabel, Status._Suc(), Status._zoA()).ConfigureAwait(false);
+                    await Uploader.OpenSessionAsync(SessionLabel, Status.GetCode(), Status.GetMessage()).ConfigureAwait(false);
                     Attempts = 3;
                 }
                 if (Attempts == 3)
                 {
                     if (Completed)
                     {
-                        int code = Status != null ? Status._Suc() : 0;
-                        string message = Status != null ? Status._zoA() : "";
+                        int code = Status != null ? Status.GetCode() : 0;
+                        string message = Status != null ? Status.GetMessage() : "";
                         await Uploader.ResolveAddressAsync(SessionLabel, code, message, GetExitStatus2()).ConfigureAwait(false);
                         // Clearing the command makes the next step-0 pass send nothing.
                         SetCommand2("");

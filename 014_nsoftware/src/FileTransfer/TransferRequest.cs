@@ -182,7 +182,7 @@ namespace FileTransfer {
           // resume case so existing data is kept there.
           this.localStream = LocalFileStream.Create(new BufferedStreamWriter(LocalFileStream.Wrap(new LocalFileWriter(localFile, overwrite == false || this.startByte > 0))));
         } catch (IOException ex) {
-          string message = "Cannot create file: " + SshException._NSE(ex);
+          string message = "Cannot create file: " + SshException.GetMessage(ex);
           throw new SshException(306, message);
         }
       }
@@ -209,7 +209,7 @@ namespace FileTransfer {
       try {
         stream = new LocalFileReader(localFile);
       } catch (IOException ex) {
-        string message = "Cannot open LocalFile: " + SshException._NSE(ex);
+        string message = "Cannot open LocalFile: " + SshException.GetMessage(ex);
         throw new SshException(303, message);
       }
       // Positions the reader at startByte so a resumed upload skips bytes already sent.
@@ -217,7 +217,7 @@ namespace FileTransfer {
         try {
           stream.Seek(startByte);
         } catch (IOException ex) {
-          string message = "Cannot seek into LocalFile: " + SshException._NSE(ex);
+          string message = "Cannot seek into LocalFile: " + SshException.GetMessage(ex);
           throw new SshException(303, message);
         }
       }

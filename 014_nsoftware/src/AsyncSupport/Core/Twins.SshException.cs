@@ -11,7 +11,6 @@ namespace FileTransfer
 		public static int ErrorCodeOf(Exception e) { return AeadCiphers.EngineException.CodeOf(e); }
 		public static string ErrorMessageOf(Exception e) { return AeadCiphers.EngineException.MessageOf(e); }
 		public static string DescribeException(Exception e) { return AeadCiphers.EngineException.MessageOf(e); }
-		public static int _syE(Exception e) { return AeadCiphers.EngineException.CodeOf(e); }
 		public static string CaptureErrors(Exception e) { return AeadCiphers.EngineException.MessageOf(e); }
 }
 }

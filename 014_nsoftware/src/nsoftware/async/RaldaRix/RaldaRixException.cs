@@ -47,15 +47,15 @@ namespace nsoftware.async.RaldaRix {
     /// <summary>
     /// The message and the code both come from the wrapped SshException.
     /// </summary>
-    internal RaldaRixException(FileTransfer.SshException e) : this(e._zoA(), e, "") {}
-    internal RaldaRixException(FileTransfer.SshException e, string ctl) : this(e._zoA(), e, ctl) {}
+    internal RaldaRixException(FileTransfer.SshException e) : this(e.GetMessage(), e, "") {}
+    internal RaldaRixException(FileTransfer.SshException e, string ctl) : this(e.GetMessage(), e, ctl) {}
     public RaldaRixException(string msg, Exception e) : this(msg, e, "") {}
     /// <summary>
     /// The code is read from e itself, while InnerException is set to the unwrapped cause. Source
     /// is set to ctl, which defaults to "".
     /// </summary>
     public RaldaRixException(string msg, Exception e, string ctl) : base(msg, GetOriginalException(e)) {
-      if (e != null && e is FileTransfer.SshException) code = ((FileTransfer.SshException)e)._Suc();
+      if (e != null && e is FileTransfer.SshException) code = ((FileTransfer.SshException)e).GetCode();
 
       this.Source = ctl;
     }
