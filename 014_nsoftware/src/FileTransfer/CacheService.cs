@@ -594,7 +594,7 @@ namespace FileTransfer
 			lock (stateLock)
 			{
 				handle.SetName(this.NextId());
-				CollectionHelper._04(this.activeTransfers, handle.GetName(), handle);
+				CollectionHelper.Put(this.activeTransfers, handle.GetName(), handle);
 			}
 		}
 
@@ -607,13 +607,13 @@ namespace FileTransfer
 			lock (stateLock)
 			{
 				handle.SetName(id);
-				CollectionHelper._04(this.activeTransfers, handle.GetName(), handle);
+				CollectionHelper.Put(this.activeTransfers, handle.GetName(), handle);
 			}
 		}
 
 		protected internal FileHandle FindTransfer(string id)
 		{
-			return (FileHandle) CollectionHelper._c3B(this.activeTransfers, id);
+			return (FileHandle) CollectionHelper.Get(this.activeTransfers, id);
 		}
 
 		/// <summary>
@@ -622,10 +622,10 @@ namespace FileTransfer
 		/// </summary>
 		public bool CancelTransfer(string path)
 		{
-			System.Collections.IEnumerator keys = CollectionHelper._fGc(this.activeTransfers);
+			System.Collections.IEnumerator keys = CollectionHelper.Keys(this.activeTransfers);
 			while (keys.MoveNext())
 			{
-				FileHandle handle = (FileHandle) CollectionHelper._c3B(this.activeTransfers, keys.Current);
+				FileHandle handle = (FileHandle) CollectionHelper.Get(this.activeTransfers, keys.Current);
 				if (handle.GetBasePath().Equals(path))
 				{
 					try
@@ -652,13 +652,13 @@ namespace FileTransfer
 		{
 			lock (stateLock)
 			{
-				System.Collections.IEnumerator keys = CollectionHelper._fGc(this.activeTransfers);
+				System.Collections.IEnumerator keys = CollectionHelper.Keys(this.activeTransfers);
 				try
 				{
 					while (keys.MoveNext())
 					{
 						string key = (string) keys.Current;
-						((FileHandle) CollectionHelper._c3B(this.activeTransfers, key)).Close();
+						((FileHandle) CollectionHelper.Get(this.activeTransfers, key)).Close();
 					}
 				}
 				catch (Exception)

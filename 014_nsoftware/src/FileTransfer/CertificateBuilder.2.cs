@@ -521,7 +521,7 @@ namespace FileTransfer
 					// Skips the CRLF that ended the value; the lines were joined with CRLF when
 					// they were collected.
 					position += 2;
-					CollectionHelper._04(headers, key, value);
+					CollectionHelper.Put(headers, key, value);
 				}
 			}
 			if (headers.Count <= 0)

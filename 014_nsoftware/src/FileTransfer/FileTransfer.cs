@@ -96,8 +96,8 @@ namespace FileTransfer {
        /// </summary>
        public void Store(CertificateCacheEntry entry) {
          lock (syncRoot) { 
-           CollectionHelper._04(this.entries, entry.GetCacheKey(), entry);
-           if (CollectionHelper._srf(this.entries) > this.capacity) {
+           CollectionHelper.Put(this.entries, entry.GetCacheKey(), entry);
+           if (CollectionHelper.Count(this.entries) > this.capacity) {
              this.EvictEntries();
            }
       }
@@ -105,10 +105,10 @@ namespace FileTransfer {
        public CertificateCacheEntry Lookup(byte[] data) {
          lock (syncRoot) {
            string key = CertificateCacheEntry.ComputeKey(data);
-           CertificateCacheEntry entry = (CertificateCacheEntry) CollectionHelper._c3B(this.entries, key);
+           CertificateCacheEntry entry = (CertificateCacheEntry) CollectionHelper.Get(this.entries, key);
            // A stale entry is cleared on read, so callers never get an expired entry.
            if (entry != null && !entry.IsFresh()) {
-             CollectionHelper._04(this.entries, key, null); 
+             CollectionHelper.Put(this.entries, key, null); 
              entry = null;
            }
            return entry; } }
@@ -119,11 +119,11 @@ namespace FileTransfer {
        /// </summary>
        private void EvictEntries() {
          CertificateCacheEntry oldest = null;
-         IEnumerator keys=CollectionHelper._fGc(this.entries);
+         IEnumerator keys=CollectionHelper.Keys(this.entries);
          AlgorithmList expired=new AlgorithmList();
          while (keys.MoveNext()) {
            string key=(string)keys.Current;
-           CertificateCacheEntry entry = (CertificateCacheEntry) CollectionHelper._c3B(this.entries, key);
+           CertificateCacheEntry entry = (CertificateCacheEntry) CollectionHelper.Get(this.entries, key);
            // Cleared slots hold null and are skipped.
            if (entry != null) {   
              if (!entry.IsFresh()) {
@@ -134,9 +134,9 @@ namespace FileTransfer {
              }
            }
          }
-         if (oldest!=null) {             CollectionHelper._04(this.entries, oldest.GetCacheKey(), null);  }
+         if (oldest!=null) {             CollectionHelper.Put(this.entries, oldest.GetCacheKey(), null);  }
          for (int index = 0; index < expired.Count; index++) {   
-           CollectionHelper._04(this.entries, (string) expired[index], null); 
+           CollectionHelper.Put(this.entries, (string) expired[index], null); 
          }  }
  }
 }
@@ -154,7 +154,7 @@ namespace FileTransfer {
          if (dataType == 11) {
            string path = StringHelper.GetString(data);
            FilePath file = new FilePath(path);
-           if (!CollectionHelper._9nE(path)) {
+           if (!CollectionHelper.FileExists(path)) {
              throw new SshException(ErrorOpenFile, "Could not open file (" + file.GetName() + ").");
            }
            try {

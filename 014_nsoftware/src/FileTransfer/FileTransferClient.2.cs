@@ -28,7 +28,7 @@ namespace FileTransfer
 					if (channel != null && !StringHelper.IsEmpty(requestId))
 					{
 						Fragment fragment = new Fragment(requestId, channel);
-						CollectionHelper._04(owner.operations, requestId, fragment);
+						CollectionHelper.Put(owner.operations, requestId, fragment);
 					}
 					result = requestId;
 				}

@@ -71,17 +71,17 @@ namespace FileTransfer
 		internal async Task CancelAllAsync()
 		{
 			// An empty or missing operation table means there is nothing to cancel.
-			if (CollectionHelper._srf(operations) <= 0)
+			if (CollectionHelper.Count(operations) <= 0)
 			{
 				return;
 			}
-			IEnumerator keys = CollectionHelper._fGc(operations);
+			IEnumerator keys = CollectionHelper.Keys(operations);
 			while (keys.MoveNext())
 			{
 				// Keys of the operation table are strings; each maps to a Fragment whose Owner
 				// receives the cancel.
 				string p1 = (string)keys.Current;
-				Fragment obj = (Fragment)CollectionHelper._c3B(operations, p1);
+				Fragment obj = (Fragment)CollectionHelper.Get(operations, p1);
 				if (obj.Owner is SftpSession)
 				{
 					await ((SftpSession)obj.Owner).FlushAsync().ConfigureAwait(false);

@@ -15,7 +15,7 @@ namespace FileTransfer {
         /// is cast to UploadSession, so any other type throws InvalidCastException, after
         /// registration if it is an SCP session.
         /// </summary>
-        public async Task CloseChannelAsync(string key, SshChannel2 request) { if (request is ScpSession) CollectionHelper._04(GetSessionTable(), request.GetLabel(), request); await ((UploadSession)request).CloseAsync().ConfigureAwait(false); }
+        public async Task CloseChannelAsync(string key, SshChannel2 request) { if (request is ScpSession) CollectionHelper.Put(GetSessionTable(), request.GetLabel(), request); await ((UploadSession)request).CloseAsync().ConfigureAwait(false); }
         public static async Task ProcessChannelRequestAsync(string key, SshChannel2 request, Packet arguments) { await ((UploadSession)request).ProcessRequestAsync(arguments).ConfigureAwait(false); }
         public static async Task RecoverChannelAsync(SshChannel2 request, Packet arguments) { await ((UploadSession)request).RecoverAsync(arguments).ConfigureAwait(false); }
         public virtual async Task RaiseMakeDirectoryCompleteAsync(string path, int mode, string description, string label, CancellationToken cancelToken) { operations.Remove((object)path); if (errorReporter != null) await errorReporter.FireMakeDirectoryComplete(path, mode, description, label, cancelToken).ConfigureAwait(false); }

@@ -345,7 +345,7 @@ namespace FileTransfer {
             // cleared ListenThread.
             if (wait == true) { // wait
                 while (ListenThread != null) { // note that ListenThread will be set to null in AcceptConnectionsAsync after cleaning up.
-                    await CollectionHelper._pBD(stateLock, 20).ConfigureAwait(false);
+                    await CollectionHelper.SleepAsync(stateLock, 20).ConfigureAwait(false);
                 }
                 while ((object)listenSocket != null) {
                     await WaitForDataAsync();

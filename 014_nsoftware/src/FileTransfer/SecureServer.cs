@@ -522,8 +522,8 @@ internal partial class SecureServer : ListenerBase{
 		// A one-element array lets the awaited callback write its verdict back into this method,
 		// since async methods cannot take ref parameters.
 		bool[] accept = new bool[1];
-		accept[0] = !IsClientBlocked(CollectionHelper._8X(socket)) && IsClientAllowed(CollectionHelper._8X(socket));
-		await CheckConnectionAsync(CollectionHelper._8X(socket),CollectionHelper._bEF(socket),accept).ConfigureAwait(false);
+		accept[0] = !IsClientBlocked(CollectionHelper.GetRemoteAddress(socket)) && IsClientAllowed(CollectionHelper.GetRemoteAddress(socket));
+		await CheckConnectionAsync(CollectionHelper.GetRemoteAddress(socket),CollectionHelper.GetRemotePort(socket),accept).ConfigureAwait(false);
 		if (accept[0]) {
 			// The id joins the socket's hash code with a clock reading, because hash codes alone
 			// can repeat across sockets over the life of the server.

@@ -31,7 +31,7 @@ namespace FileTransfer
         // Probe upward from the last id used, wrapping modulo the buffer size; if the probe
         // returns to the start id every slot is taken. Example: size 4, start 2, ids 2 and 3
         // taken, gives 0.
-        while (CollectionHelper._c3B(Properties, channelId.ToString()) != null)
+        while (CollectionHelper.Get(Properties, channelId.ToString()) != null)
         {
           channelId = (channelId + 1) % GetChannelBufferSize();
           if (channelId == ReadTimeout)
@@ -43,7 +43,7 @@ namespace FileTransfer
         entry.SetLocalWindow(channelId, GetMaxSendBuffer(), GetMaxReceiveBuffer());
         // The channel is registered before negotiation, so a failed negotiation still leaves its
         // id taken.
-        CollectionHelper._04(Properties, channelId.ToString(), entry);
+        CollectionHelper.Put(Properties, channelId.ToString(), entry);
 
         entry.SetUseFastMode(isTracing);
         entry.SetPriority(transferMode);

@@ -686,24 +686,24 @@ namespace FileTransfer
 		}
 
 		public bool SupportsCopyData()
-		{			string value = (string)CollectionHelper._c3B(this.serverExtensions, "copy-data");
+		{			string value = (string)CollectionHelper.Get(this.serverExtensions, "copy-data");
 			return ((value != null) && (value.Equals("1")));
 		}
 
 		public bool SupportsCopyFile()
-		{			string value = (string)CollectionHelper._c3B(this.serverExtensions, "copy-file");
+		{			string value = (string)CollectionHelper.Get(this.serverExtensions, "copy-file");
 			return ((value != null) && (value.Equals("1")));
 		}
 
 		public bool SupportsStatVfs()
-		{			string value = (string)CollectionHelper._c3B(this.serverExtensions, "statvfs@openssh.com");
+		{			string value = (string)CollectionHelper.Get(this.serverExtensions, "statvfs@openssh.com");
 			// Unlike the other extension checks, statvfs is accepted only when the stored value is
 			// "2".
 			return ((value != null) && (value.Equals("2")));
 		}
 
 		public bool SupportsCheckFile()
-		{			string value = (string)CollectionHelper._c3B(this.serverExtensions, "check-file");
+		{			string value = (string)CollectionHelper.Get(this.serverExtensions, "check-file");
 			return ((value != null) && (value.Equals("1")));
 		}
 

@@ -1409,7 +1409,7 @@ session.ApplyCompressionList(GetKeyAlgorithmsForCertificate(certificate));
         /// </summary>
         protected internal override async System.Threading.Tasks.Task ExecuteCommandAsync(string connectionId, int statusCode, string description)
         {
-System.Collections.IEnumerator entries = CollectionHelper._geB(((SshSession2)(object)GetConnection(connectionId)).GetProperties().Values);
+System.Collections.IEnumerator entries = CollectionHelper.Enumerate(((SshSession2)(object)GetConnection(connectionId)).GetProperties().Values);
 while (entries.MoveNext())
 {
 SshChannel2 channel = (SshChannel2)entries.Current;

@@ -409,13 +409,13 @@ namespace FileTransfer
 			}
 			// Both maps are filled before any forward request, so a failure below still leaves the
 			// pair for ExecuteCommandAsync to clean up.
-			CollectionHelper._04(this._channelsByConnection, host, channel.GetLabel());
-			CollectionHelper._04(this._connectionsByChannel, channel.GetLabel(), host);
+			CollectionHelper.Put(this._channelsByConnection, host, channel.GetLabel());
+			CollectionHelper.Put(this._connectionsByChannel, channel.GetLabel(), host);
 			// Idle mode defers the forward target until data arrives; otherwise a socket path
 			// takes precedence over host and port.
 			if (this.IsIdle())
 			{
-				CollectionHelper._04(this._pendingForwards, host, new PendingForward(connection, channel));
+				CollectionHelper.Put(this._pendingForwards, host, new PendingForward(connection, channel));
 			}
 			else if (this.HasSocketPath())
 			{
@@ -447,7 +447,7 @@ namespace FileTransfer
 		// connection are handed to its PendingForward instead of the channel.
 		if (this.IsIdle())
 		{
-			PendingForward pending = (PendingForward)CollectionHelper._c3B(this._pendingForwards, channelId);
+			PendingForward pending = (PendingForward)CollectionHelper.Get(this._pendingForwards, channelId);
 			if (pending != null && pending.GetState() != 0)
 			{
 				await pending.ProcessInputAsync(data).ConfigureAwait(false);
@@ -476,7 +476,7 @@ namespace FileTransfer
 		}
 		if (this._channelsByConnection.ContainsKey(channelId))
 		{
-			String label = (String)CollectionHelper._c3B(this._channelsByConnection, channelId);
+			String label = (String)CollectionHelper.Get(this._channelsByConnection, channelId);
 			// The channel is looked up three times; writing is skipped once close has been sent or
 			// it is disposed, so late local data after a close is dropped.
 			if (_client.GetChannelById(label) != null && !_client.GetChannelById(label).IsCloseSent() && !_client.GetChannelById(label).IsDisposed())
@@ -504,7 +504,7 @@ namespace FileTransfer
 	{
 		if (_channelsByConnection.ContainsKey(channelId))
 		{
-			String authenticationDescriptorId = (String)CollectionHelper._c3B(this._channelsByConnection, channelId);
+			String authenticationDescriptorId = (String)CollectionHelper.Get(this._channelsByConnection, channelId);
 			this._channelsByConnection.Remove(channelId);
 			try
 			{
@@ -571,11 +571,11 @@ namespace FileTransfer
 		await LogAsync(1, "Connection to SSH server closed. All clients will be disconnected.", "Info", GetCancellationToken()).ConfigureAwait(false);
 		// Snapshot the channel keys before the loop, because each pass removes an entry from
 		// _connectionsByChannel while iterating.
-		System.Collections.IEnumerator channelIds = CollectionHelper._fGc(_connectionsByChannel);
+		System.Collections.IEnumerator channelIds = CollectionHelper.Keys(_connectionsByChannel);
 		while (channelIds.MoveNext())
 		{
 			String channelId = (String)channelIds.Current;
-			String connectionId = (String)CollectionHelper._c3B(_connectionsByChannel,channelId);
+			String connectionId = (String)CollectionHelper.Get(_connectionsByChannel,channelId);
 			_connectionsByChannel.Remove(channelId);
 			// Closing the local connection here leads to its close callback, which drops the entry
 			// from _channelsByConnection; the loop below waits on that before moving to the next
@@ -617,7 +617,7 @@ namespace FileTransfer
 	{
 		if (_connectionsByChannel.ContainsKey(channelId))
 		{
-			String connectionId = (String)CollectionHelper._c3B(_connectionsByChannel, channelId);
+			String connectionId = (String)CollectionHelper.Get(_connectionsByChannel, channelId);
 			if (_eventSink != null)
 			{
 				await _eventSink.FireDataIn(connectionId, data, false, GetCancellationToken()).ConfigureAwait(false);
@@ -641,7 +641,7 @@ namespace FileTransfer
 	{
 		if (_connectionsByChannel.ContainsKey(channelId))
 		{
-			String connectionId = (String)CollectionHelper._c3B(_connectionsByChannel, channelId);
+			String connectionId = (String)CollectionHelper.Get(_connectionsByChannel, channelId);
 			// Removed before closing, so a second call for the same channel does nothing.
 			_connectionsByChannel.Remove(channelId);
 			await GetConnection(connectionId).CloseAsync(false, true).ConfigureAwait(false);

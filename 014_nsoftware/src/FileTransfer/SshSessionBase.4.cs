@@ -36,9 +36,9 @@ namespace FileTransfer
 					// and the bytes after the first _Ec() bytes are queued in OutgoingQueue for a
 					// later send. The error is still rethrown to the caller.
 					if (error.GetCode() == 135) {
-						IEnumerator channels = CollectionHelper._fGc(Properties);
+						IEnumerator channels = CollectionHelper.Keys(Properties);
 						while (channels.MoveNext()) {
-							SshChannel2 channel = (SshChannel2) CollectionHelper._c3B(Properties, channels.Current);
+							SshChannel2 channel = (SshChannel2) CollectionHelper.Get(Properties, channels.Current);
 							channel.SetCloseState(channel.GetCloseState() | 4);
 						}
 						OutgoingQueue.AppendSegment(buffer, GetBytesWritten(), length - GetBytesWritten());

@@ -84,9 +84,9 @@ namespace FileTransfer
 			// awaits below never run while holding it.
 			List<SshChannel2> closing = new List<SshChannel2>();
 			try {
-				IEnumerator keys = CollectionHelper._fGc(Properties);
+				IEnumerator keys = CollectionHelper.Keys(Properties);
 				while (keys.MoveNext()) {
-					SshChannel2 channel = (SshChannel2)CollectionHelper._c3B(Properties, keys.Current);
+					SshChannel2 channel = (SshChannel2)CollectionHelper.Get(Properties, keys.Current);
 					// Mode 1 clears close-state bit 4 and mode 2 clears bit 2; any other mode only
 					// collects channels that are already fully closed.
 					if (mode == 1)

@@ -36,7 +36,7 @@ namespace AeadCiphers
 		public static void Pulse(object syncRoot) { PulseAll(syncRoot); }
 		/// <summary>Wakes the code waiting on the object (Notify).</summary>
 		public static void Set(object signal) { Notify(signal); }
-		public static System.Threading.Tasks.Task ProcessEventsAsync(object syncRoot, int milliseconds) { return _pBD(syncRoot, milliseconds); }
+		public static System.Threading.Tasks.Task ProcessEventsAsync(object syncRoot, int milliseconds) { return SleepAsync(syncRoot, milliseconds); }
 		public static System.Collections.IEnumerator GetEnumerator(System.Collections.ICollection items) { return Enumerate(items); }
 		/// <summary>The local port of a bound socket.</summary>
 		public static int GetLocalPort(Socket socket) { return socket.LocalEndPoint is IPEndPoint ep ? ep.Port : 0; }
@@ -45,6 +45,6 @@ namespace AeadCiphers
 		/// <summary>The default host of a listener: the machine's name.</summary>
 		public static string GetHostName() { return Dns.GetHostName(); }
 		/// <summary>Waits the given milliseconds for the state guarded by syncRoot to change.</summary>
-		public static System.Threading.Tasks.Task _pBD(object syncRoot, int milliseconds) { return System.Threading.Tasks.Task.Delay(milliseconds); }
+		public static System.Threading.Tasks.Task SleepAsync(object syncRoot, int milliseconds) { return System.Threading.Tasks.Task.Delay(milliseconds); }
 }
 }

@@ -13,11 +13,6 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of ThreadWaiter.</summary>
 	static partial class ThreadWaiter
 	{
-		public static void _04(Hashtable table, object key, object value) { AeadCiphers.ThreadWaiter.Put(table, key, value); }
-		public static bool _9nE(string path) { return AeadCiphers.ThreadWaiter.FileExists(path); }
-		public static object _c3B(Hashtable table, object key) { return AeadCiphers.ThreadWaiter.Get(table, key); }
-		public static IEnumerator _fGc(Hashtable table) { return AeadCiphers.ThreadWaiter.Keys(table); }
-		public static int _srf(Hashtable table) { return AeadCiphers.ThreadWaiter.Count(table); }
 
 		// A server's connection and channel maps (ConcurrentDictionary): get (null when absent),
 		// put, remove, and a snapshot of the keys or values to walk while the map changes.
@@ -33,7 +28,6 @@ namespace AeadCiphers
 			if (key != null) map.TryRemove(key, out removed);
 		}
 		public static IEnumerator Keys<K, V>(System.Collections.Concurrent.ConcurrentDictionary<K, V> map) { return Enumerate((ICollection)map.Keys); }
-		public static IEnumerator _geB(ICollection items) { return AeadCiphers.ThreadWaiter.Enumerate(items); }
 		/// <summary>The addresses a host name resolves to; none when it does not resolve.</summary>
 		public static System.Net.IPAddress[] GetHostAddresses(string host)
 		{
@@ -41,9 +35,5 @@ namespace AeadCiphers
 			catch (System.Net.Sockets.SocketException) { return new System.Net.IPAddress[0]; }
 			catch (ArgumentException) { return new System.Net.IPAddress[0]; }
 		}
-		/// <summary>The remote address of an accepted socket.</summary>
-		public static string _8X(System.Net.Sockets.Socket socket) { return AeadCiphers.ThreadWaiter.GetRemoteAddress(socket); }
-		/// <summary>The remote port of an accepted socket.</summary>
-		public static int _bEF(System.Net.Sockets.Socket socket) { return AeadCiphers.ThreadWaiter.GetRemotePort(socket); }
 	}
 }
