@@ -17,7 +17,6 @@ namespace AeadCiphers
 		public static string PublicBlobType { get { return PublicBlob; } }
 		public static byte[] PublicMagic { get { return RsaPublicMagic; } }
 		public static int SetAlgorithmProperty(IntPtr handle, string property, byte[] value, int flags) { return SetPropertyValue(handle, property, value, flags); }
-		public static int _JfE(out IntPtr algorithm, string name, string provider, int flags) { return OpenAlgorithmProvider(out algorithm, name, provider, flags); }
 		public static int _JfE(out IntPtr algorithm, string name, char[] provider, int flags) { return OpenAlgorithmProvider(out algorithm, name, provider == null ? null : new string(provider), flags); }
 	}
 }
