@@ -162,18 +162,18 @@ namespace FileTransfer
                 if(parameters.associatedData.Length < 65280)
                 {
                     headerLength = 2;
-                    mac._IQE((byte)(parameters.associatedData.Length >> 8));
-                    mac._IQE((byte)parameters.associatedData.Length);
+                    mac.Update((byte)(parameters.associatedData.Length >> 8));
+                    mac.Update((byte)parameters.associatedData.Length);
                 }
 				else
 				{
                     headerLength = 6;
-					mac._IQE(255);
-					mac._IQE(254);
-					mac._IQE((byte)(parameters.associatedData.Length >> 24));
-					mac._IQE((byte)(parameters.associatedData.Length >> 16));
-					mac._IQE((byte)(parameters.associatedData.Length >> 8));
-					mac._IQE((byte)parameters.associatedData.Length);
+					mac.Update(255);
+					mac.Update(254);
+					mac.Update((byte)(parameters.associatedData.Length >> 24));
+					mac.Update((byte)(parameters.associatedData.Length >> 16));
+					mac.Update((byte)(parameters.associatedData.Length >> 8));
+					mac.Update((byte)parameters.associatedData.Length);
 				}
                 mac.TransformBlock(parameters.associatedData, 0, parameters.associatedData.Length, null, 0);
                 // Zero padding fills the block that holds the prefix and associated data; for
@@ -181,7 +181,7 @@ namespace FileTransfer
                 headerLength = (headerLength + parameters.associatedData.Length) % 16;
                 if(headerLength != 0)
                     for(int i = headerLength; i != 16; i++)
-						mac._IQE(0);
+						mac.Update(0);
             }
             mac.TransformFinalBlock(data, offset, length);
 			return mac.Hash;

@@ -982,7 +982,7 @@ namespace FileTransfer
 				if (isGcm == false)
 				{
 					// The MAC covers ciphertext only, never the ephemeral header.
-					_hmac._UMc(output, position, processed, false);
+					_hmac.Update(output, position, processed, false);
 				}
 				position += processed;
 				inputOffset += processed;
@@ -1050,7 +1050,7 @@ namespace FileTransfer
 			position += lastBlock.Length;
 			if (isGcm == false)
 			{
-				_hmac._AX(lastBlock, false);
+				_hmac.Update(lastBlock, false);
 				byte[] mac = ComputeMac(_hmac, _macSharedInfo, _standardMode);
 				System.Array.Copy(mac, 0, output, position, mac.Length);
 			}
@@ -1163,7 +1163,7 @@ namespace FileTransfer
 					{
 						// The HMAC is fed the ciphertext before it is decrypted. This matches the
 						// encrypt side, which MACs its output after encrypting.
-						_hmac._UMc(buffer, position, output.Length, false);
+						_hmac.Update(buffer, position, output.Length, false);
 					}
 					while (blocks > 0)
 					{
@@ -1242,7 +1242,7 @@ namespace FileTransfer
 					}
 					// The last ciphertext bytes are added to the MAC only after decrypting them.
 					// The tag bytes themselves are never fed in.
-					_hmac._UMc(_pending, 0, bodyLength, false);
+					_hmac.Update(_pending, 0, bodyLength, false);
 				}
 				byte[] mac = ComputeMac(_hmac, _macSharedInfo, _standardMode);
 				// The tag is compared over its full length, whatever the position of the first
@@ -1439,7 +1439,7 @@ namespace FileTransfer
 				output[position++] = (byte)((int)((data[index] ^ keyStream[index]) & 255));
 			}
 			// The MAC covers only the XORed bytes, not the ephemeral key in front of them.
-			_hmac._UMc(output, _ephemeralKeyLength, length, false);
+			_hmac.Update(output, _ephemeralKeyLength, length, false);
 			byte[] mac = ComputeMac(_hmac, _macSharedInfo, _standardMode);
 			System.Array.Copy(mac, 0, output, position, mac.Length);
 			// The ephemeral key object and all ECIES state are released once the single XOR
@@ -1472,7 +1472,7 @@ namespace FileTransfer
 			{
 				output[index] = (byte)((int)((keyStream[index] ^ data[_ephemeralKeyLength + index]) & 255));
 			}
-			_hmac._UMc(data, _ephemeralKeyLength, length, false);
+			_hmac.Update(data, _ephemeralKeyLength, length, false);
 			byte[] mac = ComputeMac(_hmac, _macSharedInfo, _standardMode);
 			if (MacEquals(mac, data, _ephemeralKeyLength + length, macLength) == false)
 			{
@@ -1583,7 +1583,7 @@ namespace FileTransfer
 			// null info adds 8 zero bytes.
 			if (sharedInfo != null && sharedInfo.Length > 0)
 			{
-				hmac._AX(sharedInfo, false);
+				hmac.Update(sharedInfo, false);
 			}
 			if (appendLength != false)
 			{
@@ -1596,9 +1596,9 @@ namespace FileTransfer
 				{
 					lengthBytes = new byte[8];
 				}
-				hmac._AX(lengthBytes, false);
+				hmac.Update(lengthBytes, false);
 			}
-			hmac._AX(EmptyBytes, true);
+			hmac.Update(EmptyBytes, true);
 			return hmac.GetMac();
 		}
 
@@ -1729,9 +1729,9 @@ namespace FileTransfer
 				HmacHasher hmac = new HmacHasher();
 				hmacName = EcCurveKey.GetHashName(kdf);
 				hmac.Initialize(hmacName, hmacKey);
-				hmac._UMc(prefix, 0, prefix.Length, false);
-				hmac._UMc(secret, 0, secret.Length, false);
-				hmac._UMc(suffix, 0, suffix.Length, true);
+				hmac.Update(prefix, 0, prefix.Length, false);
+				hmac.Update(secret, 0, secret.Length, false);
+				hmac.Update(suffix, 0, suffix.Length, true);
 				return hmac.GetMac();
 			}
 			HashContext hasher = new HashContext();

@@ -10,7 +10,5 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of CbcMac.</summary>
 	partial class CbcMac
 	{
-		public void _IQE(byte value) { Update(value); }
-		public void _IQE(int value) { Update(value); }
 	}
 }

@@ -10,9 +10,5 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of HmacEngine.</summary>
 	partial class HmacEngine
 	{
-		public void _AX(byte[] data, bool final) { Update(data, final); }
-		public void _AX(byte[] data, int offset, int count, bool final) { Update(data, offset, count, final); }
-		public void _UMc(byte[] data, bool final) { Update(data, final); }
-		public void _UMc(byte[] data, int offset, int count, bool final) { Update(data, offset, count, final); }
 	}
 }
