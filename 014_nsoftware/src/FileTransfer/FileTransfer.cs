@@ -350,7 +350,7 @@ namespace FileTransfer {
            result.SetMd5Thumbprint(CertificateBuilder.ComputeSignatureText("MD5", raw));
            result.SetSha1Thumbprint(CertificateBuilder.ComputeSignatureText("SHA1", raw));
            result.SetSha256Thumbprint(CertificateBuilder.ComputeSignatureText("SHA256", raw));
-           result._VAF(GetVersion(match.Certificate));
+           result.SetVersion(GetVersion(match.Certificate));
            result.SetSource(match.Provider);
          }else{    throw new SshException( 272, "Cannot find specified certificate.");
          }   this.ResultBytes =result.ExportKey();

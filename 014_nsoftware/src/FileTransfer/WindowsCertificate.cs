@@ -302,7 +302,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     temp_certificate.SetMd5Thumbprint(CertificateBuilder.ComputeSignatureText("MD5", cert_data));
     temp_certificate.SetSha1Thumbprint(CertificateBuilder.ComputeSignatureText("SHA1", cert_data));
     temp_certificate.SetSha256Thumbprint(CertificateBuilder.ComputeSignatureText("SHA256", cert_data));
-    temp_certificate._VAF(CertLib.GetVersion(cert));
+    temp_certificate.SetVersion(CertLib.GetVersion(cert));
     temp_certificate.SetSource(CertLib.GetFriendlyName(cert));
 
     return temp_certificate;

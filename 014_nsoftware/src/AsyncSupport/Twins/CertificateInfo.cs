@@ -17,7 +17,5 @@ namespace AeadCiphers
 		public void SetThumbprintSha1(string value) { SetSha1Thumbprint(value); }
 		public void SetThumbprintSha256(string value) { SetSha256Thumbprint(value); }
 		public byte[] ToBytes() { return ExportKey(); }
-		public void _VAF(string value) { SetVersion(value); }
-		public void _VAF(int value) { SetVersion(value); }
 	}
 }
