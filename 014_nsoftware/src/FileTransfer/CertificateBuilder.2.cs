@@ -310,27 +310,27 @@ namespace FileTransfer
 								XmlKeyNode child = node._Rge(i);
 								if (child.IsNamed("Modulus"))
 								{
-									rsaKey._TZD.Modulus = StringHelper.FromBase64(child._f3d());
+									rsaKey.RsaParameters.Modulus = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("Exponent"))
 								{
-									rsaKey._TZD.Exponent = StringHelper.FromBase64(child._f3d());
+									rsaKey.RsaParameters.Exponent = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("D"))
 								{
-									rsaKey._TZD.D = StringHelper.FromBase64(child._f3d());
+									rsaKey.RsaParameters.D = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("P"))
 								{
-									rsaKey._TZD.P = StringHelper.FromBase64(child._f3d());
+									rsaKey.RsaParameters.P = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("Q"))
 								{
-									rsaKey._TZD.Q = StringHelper.FromBase64(child._f3d());
+									rsaKey.RsaParameters.Q = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("InverseQ"))
 								{
-									rsaKey._TZD.InverseQ = StringHelper.FromBase64(child._f3d());
+									rsaKey.RsaParameters.InverseQ = StringHelper.FromBase64(child._f3d());
 								}
 							}
 							keys.Add(rsaKey);
@@ -344,23 +344,23 @@ namespace FileTransfer
 								XmlKeyNode child = node._Rge(j);
 								if (child.IsNamed("P"))
 								{
-									dsaKey._grd.P = StringHelper.FromBase64(child._f3d());
+									dsaKey.DsaParameters.P = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("Q"))
 								{
-									dsaKey._grd.Q = StringHelper.FromBase64(child._f3d());
+									dsaKey.DsaParameters.Q = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("G"))
 								{
-									dsaKey._grd.G = StringHelper.FromBase64(child._f3d());
+									dsaKey.DsaParameters.G = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("Y"))
 								{
-									dsaKey._grd.Y = StringHelper.FromBase64(child._f3d());
+									dsaKey.DsaParameters.Y = StringHelper.FromBase64(child._f3d());
 								}
 								else if (child.IsNamed("X"))
 								{
-									dsaKey._grd.X = StringHelper.FromBase64(child._f3d());
+									dsaKey.DsaParameters.X = StringHelper.FromBase64(child._f3d());
 								}
 							}
 							keys.Add(dsaKey);

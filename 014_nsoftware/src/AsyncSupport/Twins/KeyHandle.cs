@@ -9,7 +9,5 @@ namespace AeadCiphers
 	partial class KeyHandle
 	{
 		public bool HasCertificate() { return IsCertificate(); }
-		public ref RSAParameters _TZD { get { return ref RsaParameters; } }
-		public ref DSAParameters _grd { get { return ref DsaParameters; } }
 	}
 }
