@@ -158,7 +158,7 @@ namespace FileTransfer {
              throw new SshException(ErrorOpenFile, "Could not open file (" + file.GetName() + ").");
            }
            try {
-             data = CertificateBuilder._XwF(path);
+             data = CertificateBuilder.LoadStoreData(path);
            }catch (System.Exception) {
              throw new SshException(ErrorReadFile, "Could not read file (" + file.GetName() + ").");
            }

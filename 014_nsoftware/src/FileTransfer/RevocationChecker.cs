@@ -146,7 +146,7 @@ namespace FileTransfer
       bool flag = this.crlCertificates == null && !StringHelper.IsEmpty(this.crlSource);
       if (flag)
       {
-        this.crlCertificates = CertificateBuilder._LJb(this.crlSource);
+        this.crlCertificates = CertificateBuilder.LoadNativeCertificatesFromFiles(this.crlSource);
         this.crlCertificates.AddRange(CertificateBuilder.GetWindowsIntermediateCas(this.extraIncluded));
         this.RemoveExcluded(this.crlCertificates, this.excludedSubjects);
       }
@@ -164,7 +164,7 @@ namespace FileTransfer
       bool flag = this.ocspCertificates == null && !StringHelper.IsEmpty(this.ocspSource);
       if (flag)
       {
-        this.ocspCertificates = CertificateBuilder._LJb(this.ocspSource);
+        this.ocspCertificates = CertificateBuilder.LoadNativeCertificatesFromFiles(this.ocspSource);
         this.RemoveExcluded(this.ocspCertificates, this.excludedSubjects);
       }
       return this.ocspCertificates;

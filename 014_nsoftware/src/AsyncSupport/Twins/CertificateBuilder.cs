@@ -25,9 +25,8 @@ namespace FileTransfer
 		public static bool VerifySignature(NativeCertificate certificate, byte[] signature, byte[] data, SignatureInfo signatureInfo) { return AeadCiphers.PkcsCertificates.VerifyHashSignature(certificate, signature, data, signatureInfo); }
 		public static byte[] ToPkcs8(KeyHandle key) { return AeadCiphers.PkcsCertificates.KeyToPkcs8(key); }
 		public static void CheckPlatformChain(byte[] certificate, ref int flags, ref int status) { AeadCiphers.PkcsCertificates.CheckPlatformChain(certificate, ref flags, ref status); }
-		public static List<NativeCertificate> _LJb(string files) { return AeadCiphers.PkcsCertificates.LoadCertificatesFromFiles(files); }
+		public static List<NativeCertificate> LoadNativeCertificatesFromFiles(string files) { return AeadCiphers.PkcsCertificates.LoadCertificatesFromFiles(files); }
 		public static KeyHandle FromPkcs8(byte[] pkcs8) { return AeadCiphers.PkcsCertificates.KeyFromPkcs8(pkcs8); }
-		public static byte[] _XwF(string path) { return AeadCiphers.PkcsCertificates.ReadFile(path); }
 		public static List<NativeCertificate> GetStoreCertificates(string storeName, bool includeMachineStore) { return AeadCiphers.PkcsCertificates.GetSystemStoreCertificates(storeName, includeMachineStore); }
 		public static string GetKeyAlgorithmName(int keyType) { return AeadCiphers.PkcsCertificates.GetKeyTypeName(keyType); }
 		public const string BadPasswordMessage = "The data is not a valid PFX (PKCS#12) archive.";
