@@ -51,12 +51,12 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     {
       throw new SshException(202,"Invalid cert store type.");
     }
-    _xZd = store_type;
+    WindowsStoreType = store_type;
   }
 
   public int GetStoreType()
   {
-    return _xZd;
+    return WindowsStoreType;
   }
 
   public void SetCertificateBytes(byte[] cert_store)
@@ -66,8 +66,8 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
   public void SetCertificateSegment(byte[] o,int os,int oct)
   {
-    _riD = (o == null) ? null : StringHelper.SubArray(o, os, oct);
-    int store_type = _xZd;
+    WindowsStoreData = (o == null) ? null : StringHelper.SubArray(o, os, oct);
+    int store_type = WindowsStoreType;
 
     // A null or empty array closes the current store and returns early. SetChannelInfo is not
     // called.
@@ -77,12 +77,12 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
       return;
     }
 
-    SetChannelInfo(store_type,_riD,Password);
+    SetChannelInfo(store_type,WindowsStoreData,Password);
   }
 
   public override byte[] GetCertificateData()
   {
-    return _riD;
+    return WindowsStoreData;
   }
 
   public void SetAlias(string cert_store_password)
@@ -202,8 +202,8 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
     // Type, data and password are recorded even when o is null and no store was opened, so later
     // lookups see the requested type.
-    _xZd = store_type;
-    _riD = o;
+    WindowsStoreType = store_type;
+    WindowsStoreData = o;
     Password = store_password;
   }//end OpenStoreCore
 
@@ -230,7 +230,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     Alias = thumbprint;
     SubjectKeyId = StringHelper.Copy(skid);
 
-    if (_xZd >= 6)
+    if (WindowsStoreType >= 6)
     {//These store types are not implemented in our crypto library
       return base.FindCertificate(issuer_dn, serial_number, Alias, SubjectKeyId, subject);
     }
@@ -268,7 +268,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
           skid = CertificateBuilder.UnwrapPemContent(skid);
         }
         return CertLib.FindCert(StoreHandle, thumbprint,
-                  skid, (_xZd == 0x02 || _xZd == 0x03));
+                  skid, (WindowsStoreType == 0x02 || WindowsStoreType == 0x03));
       }
     }
     catch (NSSystemException ex1)
@@ -393,7 +393,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
   public override string ResolveHostName(string secret_key_password)
   {
-    if (_xZd >= 6) {//These store types are not implemented in WinSSL (MSCrypto)
+    if (WindowsStoreType >= 6) {//These store types are not implemented in WinSSL (MSCrypto)
       return base.ResolveHostName(secret_key_password); //defer to super, because this function can handle other store types
     }
     byte[] private_key = LicenseChecker._gtC;
@@ -424,7 +424,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
   /// Check to see if the object has a private key
   public override bool HasChannel(string secret_key_password)
   {
-    if (_xZd >= 6)
+    if (WindowsStoreType >= 6)
     {  // These store types are not supported in WinSSL provider for CAPI 
       return base.HasChannel(secret_key_password); //defer to super, because this function can handle other store types
     }
@@ -441,7 +441,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
   /// Get PrivateKeyContainer
   public override string GetChannelName(string sp)
   {
-    if (_xZd >= 6)
+    if (WindowsStoreType >= 6)
     {//These store types are not implemented in our crypto library
       return base.GetChannelName(sp);
     }
@@ -505,7 +505,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
 
   public async override Task SendRequestAsync(CertificateSink callback, CancellationToken token)
   {
-    if (_xZd >= 6)
+    if (WindowsStoreType >= 6)
     {//Other providers
       await base.SendRequestAsync(callback, token);
       return;
@@ -575,7 +575,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     /* convert to csp format */
     byte[] key_blob = CertificateBuilder.ToPkcs8(kp);
     // Flag 32 is set only when the current store type is 1.
-    uint flags = (this._xZd == 1) ? 32u : 0u;
+    uint flags = (this.WindowsStoreType == 1) ? 32u : 0u;
     int keyUsage = kp.IsEc() ? 2 : 1;
     IntPtr certContext = WinSSL.CertCreateCertificateContext(65537, certBytes, certBytes.Length);
     PlatformKeyContainer props = new PlatformKeyContainer();
@@ -802,7 +802,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
   // overloaded function to export and encrypt the secret key 
   public override KeyMaterial CreateChannelHandle(string secret_key_password, byte[] encryption_key)
   {
-    if (_xZd >= 6)
+    if (WindowsStoreType >= 6)
     {//These store types are not implemented in WinSSL provider for CAPI 
       return base.CreateChannelHandle(secret_key_password, encryption_key);
     }
@@ -843,7 +843,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
   {
     // For types 6 and above with no context yet, a context is built from the stored record whose
     // thumbprint matches the current one. If none matches, zero is returned.
-    if (this._certContext == IntPtr.Zero && this._xZd >= 6)
+    if (this._certContext == IntPtr.Zero && this.WindowsStoreType >= 6)
     { //These store types are not implemented in our crypto lib
         CertificateRecord match = null;
         for (int i = 0; i < this.Certificates.Count; i++) 

@@ -15,8 +15,8 @@ namespace FileTransfer
 	{
 		public static int NotImplementedErrorCode { get { return UnsupportedError; } }
 		public static int UnsupportedErrorCode { get { return FipsError; } }
-		protected internal byte[] _riD = AeadCiphers.EmptyBytes.Empty;
+		protected internal byte[] WindowsStoreData = AeadCiphers.EmptyBytes.Empty;
 		protected internal byte[] SubjectKeyId = AeadCiphers.EmptyBytes.Empty;
-		protected internal int _xZd;
+		protected internal int WindowsStoreType;
 	}
 }
