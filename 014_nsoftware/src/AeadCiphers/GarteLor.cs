@@ -106,7 +106,7 @@ namespace AeadCiphers {
 				} catch (EngineException error) {
 					if (135 == error._2kd()) {
 						sendEnabled = false;
-						sent = _pRf();
+						sent = GetBytesWritten();
 					} else {
 						throw error;
 					}

@@ -128,7 +128,7 @@ namespace AeadCiphers
 		
 		public void SendSegment(object connectionId, byte[] data, int offset, int length)
 		{
-			GetConnection(connectionId)._gZ(data, offset, length);
+			GetConnection(connectionId).Write(data, offset, length);
 		}
 
 		public virtual void SendEncoded(object connectionId, string text)
@@ -615,7 +615,7 @@ namespace AeadCiphers
 				ConnectionBase connection = CreateConnection(socket, connectionId);
 				// Every server-wide setting is copied onto the connection before it goes into the
 				// table, so a connection is never reachable with half its settings applied.
-				connection._hxe(false);
+				connection.SetLineMode(false);
 				connection._MtF(GetRetryCount());
 				connection.SetTimeout(GetConnectionTimeout());
 				connection._jrA(GetCertificate());
@@ -701,7 +701,7 @@ namespace AeadCiphers
 			TlsConnection tlsConnection = (TlsConnection) connection;
 			// The connection is started while holding its own lock, so other calls on that
 			// connection wait until startup finishes.
-			lock(tlsConnection._H2())
+			lock(tlsConnection.GetSyncRoot())
 			{
 				tlsConnection.Close(true, false);
 			}

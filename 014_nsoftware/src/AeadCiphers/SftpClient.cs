@@ -214,8 +214,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     lengthBuffer = new byte[4];
-    _b6c(true);
-    _pVE(true);
+    SetBlocking(true);
+    SetSingleChannel(true);
     SetMaxFileDataSize(32768);
     SetCharset("UTF-8");
     SetReceiveBufferSize(DefaultReceiveBufferSize);
@@ -1252,7 +1252,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     if (dumpData) {
       DnReader dump = new DnReader();
 
-      dump.Append(_lQC);
+      dump.Append(LineEnding);
       dump.AppendHexDump(e.GetRange(offset, e._K3e() - offset));
       builder._ruc(dump._8md());
     }
@@ -1315,7 +1315,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       base.InterruptSession();
       Close(false, false);
     }
-    else if (ThreadWaiter._PdE() != _wgf()) {
+    else if (ThreadWaiter._PdE() != GetOwnerThread()) {
 
       int action = currentAction;
 
@@ -1563,7 +1563,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
           }
 
           request = ProtocolHelpers.CreateMessage( 13);
-          request.WriteString( filePath, _KVC());
+          request.WriteString( filePath, GetCharset());
           SendAndReceive( request, 101, 0, "File delete");
 
           break;
@@ -1589,8 +1589,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
           // requestTarget, made absolute above.
           path = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, remoteFile);
           request = ProtocolHelpers.CreateMessage( 18);
-          request.WriteString( path, _KVC());
-          request.WriteString( newPath, _KVC());
+          request.WriteString( path, GetCharset());
+          request.WriteString( newPath, GetCharset());
           SendAndReceive( request, 101, 0, "File rename");
 
           break;
@@ -1622,7 +1622,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             for (int i = 0; i < parts.Length - 1; i++) {
               dirPath = ProtocolHelpers.CombineUrl(allowBackslash, dirPath, parts[i]);
               request = ProtocolHelpers.CreateMessage(14);
-              request.WriteString( dirPath, _KVC());
+              request.WriteString( dirPath, GetCharset());
               request._PB( 0x00000000);
               // From version 4 the attribute block starts with a valid-attribute bits field, and
               // permissions are flagged here. Earlier versions send only the zero flags.
@@ -1638,7 +1638,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
             dirPath = ProtocolHelpers.CombineUrl(allowBackslash, dirPath, parts[parts.Length - 1]);
             request = ProtocolHelpers.CreateMessage(14);
-            request.WriteString( dirPath, _KVC());
+            request.WriteString( dirPath, GetCharset());
             request._PB( 0x00000000);
             if (NegotiatedProtocolVersion >= 4) {
               request._iJA( (1 << 1)); /* SSH_FILEXFER_ATTR_PERMISSIONS */
@@ -1658,7 +1658,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               }
 
               request = ProtocolHelpers.CreateMessage(14);
-              request.WriteString( dirPath, _KVC());
+              request.WriteString( dirPath, GetCharset());
               request._PB( 0x00000000);
               if (NegotiatedProtocolVersion >= 4) {
                 request._iJA( (1 << 1)); /* SSH_FILEXFER_ATTR_PERMISSIONS */
@@ -1681,7 +1681,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
           }
 
           request = ProtocolHelpers.CreateMessage( 15);
-          request.WriteString( dirPath, _KVC());
+          request.WriteString( dirPath, GetCharset());
           SendAndReceive( request, 101, 0, "Remove directory");
           break;
         }
@@ -1746,7 +1746,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             else {
               path = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, remoteFile);
               request = ProtocolHelpers.CreateMessage( 9);
-              request.WriteString( path, _KVC());
+              request.WriteString( path, GetCharset());
             }
 
             fileAttributes.WriteTo( request, NegotiatedProtocolVersion);
@@ -1836,7 +1836,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
     if (useFxpStat) {
       DataEventArgs request = ProtocolHelpers.CreateMessage((byte)((o) ? 7 : 17));
-      request.WriteString( e, _KVC());
+      request.WriteString( e, GetCharset());
       if (NegotiatedProtocolVersion >= 4) {
         // From version 4 the request carries a mask of wanted attributes. All low 16 bits are
         // asked for.
@@ -1863,12 +1863,12 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
         if (SshSession.GetMessageType( reply) == 104) {
           for (int count = reply.ReadInt32(), i = 0; i < count; i++) {
-            string name = reply.ReadString( _KVC());
+            string name = reply.ReadString( GetCharset());
 
             // Up to version 3 each entry carries a long name after the file name, which must be
             // skipped to reach the attributes.
             if (NegotiatedProtocolVersion <= 3) {
-              reply.ReadString(_KVC());
+              reply.ReadString(GetCharset());
             }
 
             SftpAttributes attributes = new SftpAttributes( reply, NegotiatedProtocolVersion);
@@ -2308,7 +2308,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         if (lastResponseId != expectedId) {
           string message = "" + operation + " failed: received invalid response from server (expected response id " + expectedId + "; received "
             + (lastResponseId) + ").";
-          throw new EngineException(_D8A, message);
+          throw new EngineException(ErrorUnexpectedMessage, message);
         }
       }
 
@@ -2321,7 +2321,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             // From version 3 on, STATUS carries a server message. Version 2 and below get a
             // locally built text for the code.
             if (NegotiatedProtocolVersion > 2) {
-              statusText = packet.ReadString( _KVC());
+              statusText = packet.ReadString( GetCharset());
             }
             else {
               statusText = ProtocolHelpers.GetStatusMessage( lastStatusCode);
@@ -2343,7 +2343,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         else if (type != expectedType) {
           string message = "" + operation + " failed: received invalid response from server (expected response "
             + "type " + expectedType + "; received " + type + ").";
-          throw new EngineException(_D8A, message);
+          throw new EngineException(ErrorUnexpectedMessage, message);
         }
       }
 
@@ -2433,7 +2433,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       return;
     }
     DataEventArgs request = ProtocolHelpers.CreateMessage( 11);
-    request.WriteString( e, _KVC());
+    request.WriteString( e, GetCharset());
     DataEventArgs reply = SendAndReceive( request, 102, 0, "Open remote directory");
     directoryHandle = reply.ReadBlob();
   }
@@ -2483,11 +2483,11 @@ internal class SftpClient : SshClientSession, IServerEvents {
           }
 
           for (int i = 0; i < count; i++) {
-            string fileName = reply.ReadString( _KVC());
+            string fileName = reply.ReadString( GetCharset());
             string longName = fileName;
 
             if (NegotiatedProtocolVersion <= 3) {
-              longName = reply.ReadString( _KVC());
+              longName = reply.ReadString( GetCharset());
             }
 
             SftpAttributes attributes = new SftpAttributes( reply, NegotiatedProtocolVersion);
@@ -2605,7 +2605,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     DataEventArgs request = ProtocolHelpers.CreateOpenRequest(directory, fileName, ((append) ? 4 : 3), 0, NegotiatedProtocolVersion, transferMode, resumeEnabled, allowBackslash,
-     EmptyBytes.RemotePathSeparator, _KVC());
+     EmptyBytes.RemotePathSeparator, GetCharset());
 
     return SendAndReceive( request, 102, 0, "Open remote file").ReadBlob();
   }
@@ -2626,7 +2626,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     DataEventArgs request = ProtocolHelpers.CreateOpenRequest(remotePath, e, currentAction, o, NegotiatedProtocolVersion, transferMode, resumeEnabled, allowBackslash,
-     EmptyBytes.RemotePathSeparator, _KVC());
+     EmptyBytes.RemotePathSeparator, GetCharset());
     DataEventArgs reply = SendAndReceive( request, 102, 0, "Open remote file");
     TransferTask task = new TransferTask( e, reply.ReadBlob());
 
@@ -2726,7 +2726,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     DataEventArgs request = ProtocolHelpers.CreateMessage( 19);
-    request.WriteString( e, _KVC());
+    request.WriteString( e, GetCharset());
 
     // Status 2 ("no such file") is accepted as an answer and turned into a clear error about a
     // missing link target.
@@ -2738,7 +2738,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     reply.ReadInt32();
-    e = reply.ReadString( _KVC());
+    e = reply.ReadString( GetCharset());
 
     return e;
   }
@@ -2887,7 +2887,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               }
 
               DataEventArgs stat = ProtocolHelpers.CreateMessage( 17);
-              stat.WriteString( statPath, _KVC());
+              stat.WriteString( statPath, GetCharset());
               if (NegotiatedProtocolVersion >= 4) {
                 stat._PB( 0xFFFF);
               }
@@ -2899,7 +2899,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             else if (task.PendingQueue.GetTag() == 3 && (! task.PendingQueue.IsFull())) {
               /* Open remote file */
               DataEventArgs open = ProtocolHelpers.CreateOpenRequest(remotePath, task.GetFileName(), currentAction, startByte, NegotiatedProtocolVersion,
-               transferMode, resumeEnabled, allowBackslash, EmptyBytes.RemotePathSeparator, _KVC());
+               transferMode, resumeEnabled, allowBackslash, EmptyBytes.RemotePathSeparator, GetCharset());
 
               SendPacket( open);
               task.PendingQueue.Enqueue( requestId);
@@ -3125,7 +3125,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               }
               catch (System.IO.IOException ex) {
                 string message = "Cannot write LocalFile: " + EngineException.MessageOf( ex);
-                task.PendingQueue.LastError = new EngineException(_LcC, message);
+                task.PendingQueue.LastError = new EngineException(FileWriteErrorCode, message);
                 task.PendingQueue.RemoveIfAtFront( pendingId);
               }
 
@@ -3337,7 +3337,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               }
               catch (System.IO.IOException ex) {
                 string message = "Cannot write LocalFile: " + EngineException.MessageOf( ex);
-                error = new EngineException(_LcC, message);
+                error = new EngineException(FileWriteErrorCode, message);
               }
 
               if (finished || error != null) {
@@ -3472,7 +3472,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               }
             }
             catch (System.IO.IOException) {
-              OnError( _P0D, "Failed to skip '" + startByte +
+              OnError( FileReadErrorCode, "Failed to skip '" + startByte +
                "' bytes for upload stream.");
             }
 
@@ -3628,7 +3628,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 }
 
                 DataEventArgs stat = ProtocolHelpers.CreateMessage( 17);
-                stat.WriteString( statPath, _KVC());
+                stat.WriteString( statPath, GetCharset());
                 if (NegotiatedProtocolVersion >= 4) {
                   stat._PB( 0xFFFF);
                 }
@@ -3649,7 +3649,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               }
 
               DataEventArgs open = ProtocolHelpers.CreateOpenRequest(remotePath, task.GetFileName(), currentAction, startByte, NegotiatedProtocolVersion,
-               transferMode, resumeEnabled, allowBackslash, EmptyBytes.RemotePathSeparator, _KVC());
+               transferMode, resumeEnabled, allowBackslash, EmptyBytes.RemotePathSeparator, GetCharset());
 
               SendPacket( open);
               task.PendingQueue.Enqueue( requestId);
@@ -3722,7 +3722,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               }
               catch (System.IO.IOException ex) {
                 string message = "Cannot read LocalFile: " + EngineException.MessageOf( ex);
-                task.PendingQueue.LastError = new EngineException(_P0D, message);
+                task.PendingQueue.LastError = new EngineException(FileReadErrorCode, message);
               }
 
               if (task.PendingQueue.LastError != null) {
@@ -4042,7 +4042,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               }
             }
             catch (System.IO.IOException) {
-              OnError( _P0D, "Failed to skip '" + startByte +
+              OnError( FileReadErrorCode, "Failed to skip '" + startByte +
                "' bytes for upload stream.");
             }
 
@@ -4209,7 +4209,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               }
               catch (System.IO.IOException ex) {
                 string message = "Cannot read LocalFile: " + EngineException.MessageOf( ex);
-                error = new EngineException(_P0D, message);
+                error = new EngineException(FileReadErrorCode, message);
               }
 
               DataEventArgs setTimes = null;
@@ -4322,7 +4322,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       string path = ProtocolHelpers.CombineUrl(allowBackslash, remotePath, e.GetFileName());
 
       request = ProtocolHelpers.CreateMessage( 9);
-      request.WriteString( path, _KVC());
+      request.WriteString( path, GetCharset());
 
       SftpAttributes attributes = new SftpAttributes();
 
@@ -4353,7 +4353,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         ThreadWaiter.Wait( _Hc, 0);
 
         if (interrupted) {
-          throw new EngineException(_7Ub, "Interrupted.");
+          throw new EngineException(ErrorInterrupted, "Interrupted.");
         }
       }
     }
@@ -4380,7 +4380,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
   private string ResolvePath(string e) {
     DataEventArgs request = ProtocolHelpers.CreateMessage( 16);
 
-    request.WriteString( e, _KVC());
+    request.WriteString( e, GetCharset());
     if (realPathControlFlag == 2 ||
      realPathControlFlag == 3) {
       request._LXF((byte)realPathControlFlag);
@@ -4394,7 +4394,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     reply.ReadInt32();
-    e = reply.ReadString( _KVC());
+    e = reply.ReadString( GetCharset());
     if (!e.EndsWith(SshAlgorithms.PathSeparator, System.StringComparison.Ordinal)) {
       e += SshAlgorithms.PathSeparator;
     }
@@ -4428,7 +4428,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
 
     DataEventArgs request = ProtocolHelpers.CreateMessage( 17);
-    request.WriteString( e, _KVC());
+    request.WriteString( e, GetCharset());
     if (NegotiatedProtocolVersion >= 4) {
       request._PB( 0); /* flags */
     }

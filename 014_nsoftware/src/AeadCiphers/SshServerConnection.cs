@@ -19,7 +19,7 @@ namespace AeadCiphers
       // without a check, and only OnDisconnectReceived tests it.
       if (owner is SshServer) this.server = (SshServer) owner;
       ConnectionId = connectionId;
-      _hxe(false);
+      SetLineMode(false);
     }
 
     public const int ModeNone = 0;
@@ -521,7 +521,7 @@ namespace AeadCiphers
       }
       catch (System.Security.Cryptography.CryptographicException ex) {
         string message = "Cannot set diffie-hellman group: " + EngineException.MessageOf(ex);
-        throw new EngineException(_OHe, message);
+        throw new EngineException(ErrorDhGroup, message);
       }
     }
 
@@ -1186,7 +1186,7 @@ namespace AeadCiphers
           case 30: {   // SSH_MSG_KEX_DH_GEX_REQUEST_OLD
             if (KexState != 1) {
               string message = "Received unexpected message SSH_MSG_KEX_DH_GEX_REQUEST_OLD from client.";
-              throw new EngineException(_cfB, message);
+              throw new EngineException(ErrorUnexpectedMessage, message);
             }
             this.HandleGroupExchangeRequest(packet, true);
             KexState = 2;
@@ -1195,7 +1195,7 @@ namespace AeadCiphers
           case 34: {   // SSH_MSG_KEX_DH_GEX_REQUEST
             if (KexState != 1) {
               string message = "Received unexpected message SSH_MSG_KEX_DH_GEX_REQUEST from client.";
-              throw new EngineException(_cfB, message);
+              throw new EngineException(ErrorUnexpectedMessage, message);
             }
             this.HandleGroupExchangeRequest(packet, false);
             KexState = 2;
@@ -1204,7 +1204,7 @@ namespace AeadCiphers
           case 32: {   // SSH_MSG_KEX_DH_GEX_INIT
             if (KexState != 2) {
               string message = "Received unexpected message SSH_MSG_KEX_DH_GEX_INIT from client.";
-              throw new EngineException(_cfB, message);
+              throw new EngineException(ErrorUnexpectedMessage, message);
             }
             this.HandleDhInit(packet);
             KexState = 3;
@@ -1258,7 +1258,7 @@ namespace AeadCiphers
             string message = packet.ReadString();
             packet.ReadString();
 
-            throw new EngineException(_cfB, "GSS Key exchange error: " + message);
+            throw new EngineException(ErrorUnexpectedMessage, "GSS Key exchange error: " + message);
           }
 
           default:  {
@@ -1271,7 +1271,7 @@ namespace AeadCiphers
           case 30: {
             if (KexState != 1) {
               string message = "Received unexpected message SSH_MSG_KEXDH_INIT from client.";
-              throw new EngineException(_cfB, message);
+              throw new EngineException(ErrorUnexpectedMessage, message);
             }
             LogInfo("Received Diffie-Hellman key exchange initialization request from client.");
             HandleDhInit(packet);
@@ -1484,7 +1484,7 @@ namespace AeadCiphers
 
     public object Clone()
     {
-      throw new EngineException(_NGb, "Clone is not supported by SSHConnection.");
+      throw new EngineException(ErrorUnsupported, "Clone is not supported by SSHConnection.");
     }
   }
 }

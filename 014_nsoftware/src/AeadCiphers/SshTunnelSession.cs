@@ -329,7 +329,7 @@ namespace AeadCiphers {
 				ConnectionBase connection = new ConnectionBase(null, new object());
 				connection._MtF(5);
 				connection.ConnectToEndpoint(GetLocalHostName(), port);
-				connection._yvc();
+				connection.Disconnect();
 			} catch (System.Exception) {
 			}
 		}
@@ -504,7 +504,7 @@ namespace AeadCiphers {
 					if (forwardingChannel != null) {
 						try {
 							forwardingChannel.SetOpenState(false);
-							forwardingChannel._yvc();
+							forwardingChannel.Disconnect();
 						} catch (System.Exception) {
 						}
 					}
@@ -645,7 +645,7 @@ namespace AeadCiphers {
 						} catch (System.Exception) {
 						}
 						try {
-							forwardingChannel._yvc();
+							forwardingChannel.Disconnect();
 						} catch (System.Exception) {
 						}
 					} finally {
@@ -656,7 +656,7 @@ namespace AeadCiphers {
 							if (!forwardingChannel.IsOpen() || forwardingChannel.GetChannel().IsClosed()) {
 								try {
 									if (forwardingChannel.IsConnected() && forwardingChannel.HasNoPendingSend()) {
-										forwardingChannel._yvc();
+										forwardingChannel.Disconnect();
 									}
 								} catch (System.Exception) {
 								}

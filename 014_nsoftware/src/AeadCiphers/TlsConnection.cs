@@ -122,7 +122,7 @@ namespace AeadCiphers
     }
 
     public virtual object Clone() {
-      throw new EngineException(_NGb, 
+      throw new EngineException(ErrorUnsupported, 
         "Clone is not supported by Connection.");
     }
   }

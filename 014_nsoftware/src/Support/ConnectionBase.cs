@@ -51,20 +51,12 @@ namespace AeadCiphers
 		public const int FileWriteErrorCode = 1106;
 		public const int IoErrorCode = 1106;
 		public const int WarningCode = 1100;
-		public const int _7Ub = ErrorInterrupted;
-		public const int _D8A = ErrorUnexpectedMessage;
 		public const int ErrorConnectionClosed = 1001;
-		public const int _LcC = FileWriteErrorCode;
-		public const int _P0D = FileReadErrorCode;
-		public const int _NGb = ErrorUnsupported;
-		public const int _cfB = ErrorUnexpectedMessage;
-		public const int _OHe = 1034;
 		#endregion
 
 		#region constants
 		/// <summary>The end of line of protocol text and logs.</summary>
 		public const string LineEnding = "\r\n";
-		public const string _lQC = LineEnding;
 		public const int MillisPerSecond = 1000;
 		public const int ChannelBufferSize = 32768;
 		/// <summary>Packets longer than this are refused before authentication.</summary>
@@ -154,7 +146,6 @@ namespace AeadCiphers
 		#region synchronization and ownership
 		public object SyncRoot { get { return syncRoot; } }
 		public object _Hc { get { return syncRoot; } }
-		public object _H2() { return syncRoot; }
 		public object GetSyncRoot() { return syncRoot; }
 		public void SetSyncRoot(object value) { if (value != null) syncRoot = value; }
 		public object GetSyncObject() { return syncRoot; }
@@ -187,7 +178,6 @@ namespace AeadCiphers
 		public void EndWait() { EndOperation(); SignalStateChanged(); }
 
 		public Thread GetOwnerThread() { return ownerThread; }
-		public Thread _wgf() { return ownerThread; }
 
 		/// <summary>Event-driven use: no timeout, the caller pumps events itself.</summary>
 		public bool IsEventDriven { get { return GetTimeout() == 0; } }
@@ -271,7 +261,6 @@ namespace AeadCiphers
 		public void SetCharset(string value) { charset = string.IsNullOrEmpty(value) ? "UTF-8" : value; }
 		public string GetEncoding() { return charset; }
 		public void SetEncoding(string value) { SetCharset(value); }
-		public string _KVC() { return charset; }
 
 		public virtual int GetLogLevel() { return logLevel; }
 		public virtual void SetLogLevel(int value) { logLevel = value; }
@@ -283,9 +272,7 @@ namespace AeadCiphers
 
 		public void SetBlocking(bool value) { blocking = value; }
 		public void SetBlockingMode(bool value) { blocking = value; }
-		public void _b6c(bool value) { blocking = value; }
 		public void SetSingleChannel(bool value) { singleChannel = value; }
-		public void _pVE(bool value) { singleChannel = value; }
 		public void SetKeepAliveEnabled(bool value)
 		{
 			keepAliveEnabled = value;
@@ -333,7 +320,6 @@ namespace AeadCiphers
 		public bool IsSingleLineMode() { return singleLineMode; }
 		public void SetSingleLineMode(bool value) { singleLineMode = value; }
 		public void SetLineMode(bool value) { lineMode = value; }
-		public void _hxe(bool value) { lineMode = value; }
 		public void SetLineTerminator(byte[] value) { lineTerminator = value ?? EmptyBytes.Empty; }
 
 		/// <summary>Masking of secrets in logged packets is on unless the log level asks for raw data.</summary>
@@ -470,8 +456,6 @@ namespace AeadCiphers
 		public virtual void StartSession() { SetConnected(true); }
 		public void Connect() { SetConnected(true); }
 		public void Disconnect() { SetConnected(false); }
-		/// <summary>Closes the connection (SshTunnelSession's callers close with it after ConnectToEndpoint).</summary>
-		public void _yvc() { SetConnected(false); }
 
 		/// <summary>Opens the socket unless it is already open (the flags are kept for callers).</summary>
 		public void OpenConnection(bool resolve, bool wait) { StartConnection(); }
@@ -699,11 +683,10 @@ namespace AeadCiphers
 		public void WriteQueued(byte[] data, int mode) { WriteData(data, 0, data.Length, mode); }
 		public void Write(byte[] data) { WriteData(data, 0, data.Length, 0); }
 		public void Send(byte[] data, int mode) { WriteData(data, 0, data.Length, mode); }
-		public void _gZ(byte[] data, int offset, int length) { WriteData(data, offset, length, 0); }
+		public void Write(byte[] data, int offset, int length) { WriteData(data, offset, length, 0); }
 		public void WriteByte(int value) { Write(new byte[] { (byte)value }); }
 		public void WriteEncodedText(string text) { Write(BufferHelper.GetBytes(text, charset)); }
 		public int GetBytesWritten() { return bytesWritten; }
-		public int _pRf() { return bytesWritten; }
 
 		/// <summary>Sends the rest of a stream.</summary>
 		public void WriteStream(StreamAdapter stream)
