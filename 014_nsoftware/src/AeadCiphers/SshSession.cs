@@ -1875,7 +1875,7 @@ channel.SetBytesSent(channel.GetBytesSent() + size);
 
 protected internal void SendRawPacket(byte[] buffer, int length) {
 try {
-WriteNonBlocking(buffer, 0, length);
+Write(buffer, 0, length);
 }
 catch (EngineException ex) {
 if (ex.ErrorCode() == 135) {

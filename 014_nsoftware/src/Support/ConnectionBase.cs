@@ -678,8 +678,6 @@ namespace AeadCiphers
 			ResetIdleTimer(idleTimeout);
 		}
 
-		/// <summary>Writes the bytes; the socket is used in blocking mode, so all bytes go out.</summary>
-		public void WriteNonBlocking(byte[] data, int offset, int length) { WriteData(data, offset, length, 0); }
 		public void WriteQueued(byte[] data, int mode) { WriteData(data, 0, data.Length, mode); }
 		public void Write(byte[] data) { WriteData(data, 0, data.Length, 0); }
 		public void Send(byte[] data, int mode) { WriteData(data, 0, data.Length, mode); }
