@@ -99,7 +99,7 @@ namespace AeadCiphers
 		{
 			// Starting to listen while the guard flag is false first drops any connections left
 			// from before.
-			if(listening && !_iaF)
+			if(listening && !Listening)
 			{
 				CloseAllConnections();
 			}
@@ -133,7 +133,7 @@ namespace AeadCiphers
 
 		public virtual void SendEncoded(object connectionId, string text)
 		{
-			SendBuffer(connectionId, BufferHelper.GetBytes(text, _KVC()));
+			SendBuffer(connectionId, BufferHelper.GetBytes(text, GetCharset()));
 		}
 
 		public void SendResponse(object connectionId, StreamAdapter stream)
@@ -143,7 +143,7 @@ namespace AeadCiphers
 
 		public void SendLine(object connectionId, string line)
 		{
-			GetConnection(connectionId).Write(TextEncoder.GetBytes(line + _lQC));
+			GetConnection(connectionId).Write(TextEncoder.GetBytes(line + DefaultServerEol));
 		}
 
 		public void SendReply(object connectionId, StreamAdapter stream)
@@ -630,7 +630,7 @@ namespace AeadCiphers
 				connection._KBd(_4dc());
 				connection.SetTransferLimit(GetTransferLimit());
 				connection._HcF(_zMb());
-				connection.SetCharset(_KVC());
+				connection.SetCharset(GetCharset());
 				connection.SetCulture(GetCulture());
 				connection.SetUICulture(GetUICulture());
 				connection._b0b(_B3d());

@@ -657,7 +657,7 @@ namespace AeadCiphers {
     /// are not enough. Setting the current state again returns early without rechecking.
     /// </summary>
     public override void SetActive(bool newVal) {
-      if (newVal == _L1E()) {
+      if (newVal == IsListening()) {
         return;
       }
       if (newVal) {
@@ -724,7 +724,7 @@ namespace AeadCiphers {
     }
 
     public void SendChannelText(string strSSHChannelId, string strText) {
-      SendToChannel(strSSHChannelId, BufferHelper.GetBytes(strText, this._KVC()));
+      SendToChannel(strSSHChannelId, BufferHelper.GetBytes(strText, this.GetCharset()));
     }
 
     public void AdjustChannelWindow(string strSSHChannelId, int iChars) {

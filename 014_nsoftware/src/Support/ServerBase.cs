@@ -28,8 +28,6 @@ namespace AeadCiphers
 		public const int DefaultReceiveBufferSize = 65536;
 		/// <summary>The default send buffer size of accepted connections.</summary>
 		public const int DefaultSendBufferSize = 65536;
-		/// <summary>The end of line of server text.</summary>
-		public const string _lQC = "\r\n";
 		public const string DefaultServerEol = "\r\n";
 		public const int DefaultWindowSize = 2097152;
 
@@ -61,7 +59,7 @@ namespace AeadCiphers
 		/// <summary>Accepted connections get their settings from this server.</summary>
 		protected internal bool _5Pc;
 		/// <summary>The server is listening.</summary>
-		protected internal bool _iaF { get { return listener != null; } }
+		protected internal bool Listening { get { return listener != null; } }
 		/// <summary>The TLS negotiation mode of the server (1 = implicit).</summary>
 		protected internal int SslProvider;
 		/// <summary>The TLS identity of the server.</summary>
@@ -76,7 +74,6 @@ namespace AeadCiphers
 		#region synchronization
 		public object SyncRoot { get { return syncRoot; } }
 		public object Context { get { return syncRoot; } }
-		public object _H2() { return syncRoot; }
 		public object GetSyncRoot() { return syncRoot; }
 		public void SetSyncRoot(object value) { if (value != null) syncRoot = value; }
 
@@ -106,7 +103,6 @@ namespace AeadCiphers
 
 		public int GetConnectionBacklog() { return backlog; }
 		public void SetConnectionBacklog(int value) { backlog = Math.Max(1, value); }
-		public int _8IF() { return backlog; }
 
 		public virtual int GetDefaultTimeout() { return defaultTimeout; }
 		public virtual void SetDefaultTimeout(int value) { defaultTimeout = value; }
@@ -121,7 +117,6 @@ namespace AeadCiphers
 
 		public string GetCharset() { return charset; }
 		public void SetCharset(string value) { charset = string.IsNullOrEmpty(value) ? "UTF-8" : value; }
-		public string _KVC() { return charset; }
 
 		public void SetProductName(string value) { productName = value ?? ""; }
 		public void SetBuildNumber(string value) { buildNumber = value ?? ""; }
@@ -236,7 +231,6 @@ namespace AeadCiphers
 
 		#region listening
 		public bool IsListening() { return listener != null; }
-		public bool _L1E() { return listener != null; }
 		public bool GetActive() { return active; }
 
 		/// <summary>Starts (true) or stops (false) listening on LocalHost:LocalPort.</summary>

@@ -80,7 +80,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnConnected != null) {
 				SSHServerConnectedEventArgs e = new SSHServerConnectedEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._StatusCode = statusCode;
 				e._Description = description;
@@ -122,7 +122,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnConnectionRequest != null) {
 				SSHServerConnectionRequestEventArgs e = new SSHServerConnectionRequestEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._Address = address;
 				e._Port = port;
 				e._Accept = accept[0];
@@ -153,7 +153,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnDisconnected != null) {
 				SSHServerDisconnectedEventArgs e = new SSHServerDisconnectedEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._StatusCode = statusCode;
 				e._Description = description;
@@ -181,7 +181,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnError != null) {
 				SSHServerErrorEventArgs e = new SSHServerErrorEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._ErrorCode = errorCode;
 				e._Description = description;
@@ -210,7 +210,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnLog != null) {
 				SSHServerLogEventArgs e = new SSHServerLogEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._LogLevel = logLevel;
 				e._Message = message;
@@ -239,7 +239,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnSSHChannelClosed != null) {
 				SSHServerSSHChannelClosedEventArgs e = new SSHServerSSHChannelClosedEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._ChannelId = channelId;
 				try {
@@ -266,7 +266,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnSSHChannelDataIn != null) {
 				SSHServerSSHChannelDataInEventArgs e = new SSHServerSSHChannelDataInEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._ChannelId = channelId;
 				// The engine's buffer is handed to the handler as it is, with no length or offset.
@@ -295,7 +295,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnSSHChannelEOF != null) {
 				SSHServerSSHChannelEOFEventArgs e = new SSHServerSSHChannelEOFEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._ChannelId = channelId;
 				try {
@@ -322,7 +322,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnSSHChannelOpened != null) {
 				SSHServerSSHChannelOpenedEventArgs e = new SSHServerSSHChannelOpenedEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._ChannelId = channelId;
 				try {
@@ -350,7 +350,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnSSHChannelOpenRequest != null) {
 				SSHServerSSHChannelOpenRequestEventArgs e = new SSHServerSSHChannelOpenRequestEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._ChannelId = channelId;
 				e._Service = service;
@@ -383,7 +383,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnSSHChannelReadyToSend != null) {
 				SSHServerSSHChannelReadyToSendEventArgs e = new SSHServerSSHChannelReadyToSendEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._ChannelId = channelId;
 				try {
@@ -411,7 +411,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnSSHChannelRequest != null) {
 				SSHServerSSHChannelRequestEventArgs e = new SSHServerSSHChannelRequestEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._ChannelId = channelId;
 				e._RequestType = requestType;
@@ -445,7 +445,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnSSHChannelRequested != null) {
 				SSHServerSSHChannelRequestedEventArgs e = new SSHServerSSHChannelRequestedEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._ChannelId = channelId;
 				e._RequestType = requestType;
@@ -475,7 +475,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnSSHServiceRequest != null) {
 				SSHServerSSHServiceRequestEventArgs e = new SSHServerSSHServiceRequestEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._Service = service;
 				e._Accept = accept[0];
@@ -504,7 +504,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnSSHStatus != null) {
 				SSHServerSSHStatusEventArgs e = new SSHServerSSHStatusEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._Message = message;
 				try {
@@ -531,7 +531,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnSSHTunnelClosed != null) {
 				SSHServerSSHTunnelClosedEventArgs e = new SSHServerSSHTunnelClosedEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._Address = address;
 				e._Port = port;
@@ -560,7 +560,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnSSHTunnelRequested != null) {
 				SSHServerSSHTunnelRequestedEventArgs e = new SSHServerSSHTunnelRequestedEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._Direction = direction;
 				e._Address = address;
@@ -596,7 +596,7 @@ namespace nsoftware.RaldaRix {
 		{
 			if(OnSSHUserAuthRequest != null) {
 				SSHServerSSHUserAuthRequestEventArgs e = new SSHServerSSHUserAuthRequestEventArgs();
-				e.Charset = obj._KVC();
+				e.Charset = obj.GetCharset();
 				e._ConnectionId = connectionId;
 				e._User = user;
 				e._Service = service;
@@ -795,7 +795,7 @@ namespace nsoftware.RaldaRix {
 		public object SyncRoot {
 			// The lock object lives in the engine. The syncObj used by InvokeEvent is a separate
 			// object.
-			get { return obj._H2(); }
+			get { return obj.GetSyncRoot(); }
 			set { obj.SetSyncRoot(value); }
 		}
 
@@ -830,7 +830,7 @@ namespace nsoftware.RaldaRix {
 		public int ConnectionBacklog {
 			get {
 				try {
-					return obj._8IF();
+					return obj.GetConnectionBacklog();
 				}
 				catch (EngineException err) {
 					throw new RaldaRixException(err, "SSHServer");
@@ -991,7 +991,7 @@ namespace nsoftware.RaldaRix {
 		public bool Listening {
 			get {
 				try {
-					return obj._L1E();
+					return obj.IsListening();
 				}
 				catch (EngineException err) {
 					throw new RaldaRixException(err, "SSHServer");
