@@ -30,14 +30,11 @@ namespace FileTransfer
 		/// <summary>The Base64 alphabet.</summary>
 		protected static readonly char[] Base64Alphabet = new char[64];
 		/// <summary>Base64 reverse table by character code; -1 invalid, 99 padding.</summary>
-		protected static readonly sbyte[] _KNC = new sbyte[Base64TableSize];
+		protected static readonly sbyte[] Base64DecodeTable = new sbyte[Base64TableSize];
 		/// <summary>The Base32 alphabet, then the Base32-hex alphabet.</summary>
-		protected static readonly char[] _Def = new char[64];
+		protected static readonly char[] Base32Alphabet = new char[64];
 		/// <summary>Base32 reverse table, then the Base32-hex one at HexAlphabetOffset.</summary>
-		protected static readonly sbyte[] _rpb = new sbyte[Base32TableSize];
-		protected static readonly char[] Base32Alphabet = _Def;
-		protected static readonly sbyte[] Base32DecodeTable = _rpb;
-		protected static readonly sbyte[] Base64DecodeTable = _KNC;
+		protected static readonly sbyte[] Base32DecodeTable = new sbyte[Base32TableSize];
 		protected static readonly Encoding TextBytes = new UTF8Encoding(false);
 
 		protected internal LocalFileStream Source;
