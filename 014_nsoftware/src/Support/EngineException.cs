@@ -29,7 +29,6 @@ namespace AeadCiphers
 		public int ErrorCode() { return code; }
 		public int GetErrorCode() { return code; }
 
-		public string GetMessage() { return Message; }
 		public string GetMessageText() { return Message; }
 		public string GetDescription() { return Message; }
 		public string GetErrorText() { return Message; }
