@@ -108,7 +108,7 @@ namespace FileTransfer
                 {
                 lock (outgoing)
 			        {
-                    outgoing._N1D(data);
+                    outgoing.Append(data);
                     }
                 }
         }
@@ -119,7 +119,7 @@ namespace FileTransfer
                 {
                 lock (incoming)
 			        {
-                    incoming._N1D(data);
+                    incoming.Append(data);
                     }
                 }
         }

@@ -283,7 +283,7 @@ namespace FileTransfer {
 			} else if (data.Length > 0) {			//process data
 				// Outside a file body every byte is a reply or header and is buffered until a
 				// newline or status byte can be parsed.
-				inputBuffer._N1D(data);
+				inputBuffer.Append(data);
 			}
 		}
 	
@@ -321,7 +321,7 @@ namespace FileTransfer {
 					inputBuffer.Remove(0, 1);
 					return;
 				} else if (inputBuffer.ByteAt(0) == 1 || inputBuffer.ByteAt(0) == 2) {		//error response
-					end = inputBuffer._klf(RuntimeInfo.NewlineBytes);
+					end = inputBuffer.IndexOf(RuntimeInfo.NewlineBytes);
 					// With no line end yet the partial message stays buffered and nothing is
 					// thrown until more data arrives.
 					if (end > 0) {
@@ -332,7 +332,7 @@ namespace FileTransfer {
 					}
 				} else {
 					// Any other line is dropped unread so it cannot block later replies.
-					end = inputBuffer._klf(RuntimeInfo.NewlineBytes);
+					end = inputBuffer.IndexOf(RuntimeInfo.NewlineBytes);
 					if (end > 0) {
 						inputBuffer.Remove(0, end + 1);
 					}
@@ -907,7 +907,7 @@ namespace FileTransfer {
 			CertificateModel.FilePath directory = null;
 			System.IO.IOException openError = null;
 			try {
-				directory = new CertificateModel.FilePath(localDir)._QHF();
+				directory = new CertificateModel.FilePath(localDir).GetAbsoluteFilePath();
 			} catch (System.IO.IOException ex) {
 				openError = ex;
 			}
@@ -1000,7 +1000,7 @@ namespace FileTransfer {
 						inputBuffer.Remove(0, 1);
 						return line;
 					} else if (inputBuffer.ByteAt(0) == 1 || inputBuffer.ByteAt(0) == 2) {	//1|2 = errorresponse
-						end = inputBuffer._klf(RuntimeInfo.NewlineBytes);
+						end = inputBuffer.IndexOf(RuntimeInfo.NewlineBytes);
 						if (end > 0) {
 							string message = StringHelper.GetString(inputBuffer.Slice(1, end));
 							int code = inputBuffer.ByteAt(0) == 1 ? 1104 : 1103;
@@ -1008,7 +1008,7 @@ namespace FileTransfer {
 							throw new SshException(code, message);
 						}
 					} else {
-						end = inputBuffer._klf(RuntimeInfo.NewlineBytes);
+						end = inputBuffer.IndexOf(RuntimeInfo.NewlineBytes);
 						if (end > 0) {
 							line = StringHelper.GetString(inputBuffer.Slice(0, end));
 							inputBuffer.Remove(0, end + 1);
@@ -1040,7 +1040,7 @@ namespace FileTransfer {
 			ByteAccumulator message = new ByteAccumulator();
 			message.AppendByte(1);
 			message.AppendString(e);
-			message._N1D(RuntimeInfo.NewlineBytes);
+			message.Append(RuntimeInfo.NewlineBytes);
 			await WriteAllAsync(message.ToArray()).ConfigureAwait(false); //send error response
 		}
 	
@@ -1139,7 +1139,7 @@ namespace FileTransfer {
 		/// acknowledgement, so every WriteAllAsync(AckByte) tells the peer to go on.
 		/// </summary>
 		static byte[] AckByte = new byte[1];
-		static char LocalSeparator = CertificateModel.FilePath._Ilb;
+		static char LocalSeparator = CertificateModel.FilePath.Separator;
 	
 	} // class ScpSession
 } // ns

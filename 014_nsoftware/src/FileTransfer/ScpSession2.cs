@@ -445,7 +445,7 @@ namespace FileTransfer
       IOException openError = null;
       try
       {
-        directory = new FilePath(localDirectory)._QHF();
+        directory = new FilePath(localDirectory).GetAbsoluteFilePath();
       }
       catch(IOException ex)
       {
@@ -1083,7 +1083,7 @@ namespace FileTransfer
       ByteAccumulator buffer = new ByteAccumulator();
       buffer.AppendByte(1);
       buffer.AppendString(message);
-      buffer._N1D(LicenseChecker._RsB);
+      buffer.Append(LicenseChecker._RsB);
       await WriteAllAsync(channel, buffer.ToArray()).ConfigureAwait(false);
       return;
     }
@@ -1095,7 +1095,7 @@ namespace FileTransfer
     /// A single zero byte, used as the SCP acknowledgement.
     /// </summary>
     private static byte[] AckByte = new byte[1];
-    private static char LocalSeparator = FilePath._Ilb;
+    private static char LocalSeparator = FilePath.Separator;
     /// <summary>
     /// Reply format: a single 0 byte is success, 1 is a warning and 2 a fatal error, each followed
     /// by text up to the terminator; any other leading byte starts a plain text line such as a T,
@@ -1119,7 +1119,7 @@ namespace FileTransfer
           }
           else if(((responseBuffer.ByteAt(0) == 1) || (responseBuffer.ByteAt(0) == 2)))
           {
-            end = responseBuffer._klf(LicenseChecker._RsB);
+            end = responseBuffer.IndexOf(LicenseChecker._RsB);
             // An error whose terminator has not arrived yet is left in the buffer and the loop
             // waits for more data.
             if(end > 0)
@@ -1134,7 +1134,7 @@ namespace FileTransfer
           }
           else
           {
-            end = responseBuffer._klf(LicenseChecker._RsB);
+            end = responseBuffer.IndexOf(LicenseChecker._RsB);
             if(end > 0)
             {
               line = StringHelper.GetString(responseBuffer.Slice(0, end));
@@ -1178,7 +1178,7 @@ namespace FileTransfer
         }
         else if((responseBuffer.ByteAt(0) == 1) || (responseBuffer.ByteAt(0) == 2))
         {
-          end = responseBuffer._klf(LicenseChecker._RsB);
+          end = responseBuffer.IndexOf(LicenseChecker._RsB);
           if(end > 0)
           {
             string message = StringHelper.GetString(responseBuffer.Slice(1, end));
@@ -1190,7 +1190,7 @@ namespace FileTransfer
         }
         else
         {
-          end = responseBuffer._klf(LicenseChecker._RsB);
+          end = responseBuffer.IndexOf(LicenseChecker._RsB);
           if(end > 0)
           {
             // Stray text lines are discarded here since nothing is waiting for them during an
@@ -1313,7 +1313,7 @@ namespace FileTransfer
       }
       else if(data.Length != 0)
       {
-        responseBuffer._N1D(data);
+        responseBuffer.Append(data);
       }
       
       return ;

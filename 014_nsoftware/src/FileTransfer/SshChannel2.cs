@@ -38,7 +38,7 @@ namespace FileTransfer
             {
                 if (data != null && data.Length != 0)
                 {
-                    sendBuffer._N1D(data);
+                    sendBuffer.Append(data);
                 }
                 Packet packet = new Packet();
                 // With pendingSize 4 and 10 buffered bytes, two 4-byte packets are sent and 2
@@ -81,13 +81,13 @@ namespace FileTransfer
         {
             if (data != null && data.Length != 0)
             {
-                sendBuffer._N1D(data);
+                sendBuffer.Append(data);
             }
             byte[] delimiter = command.Length > 0 ? StringHelper.ToBytes(command) : null;
             Packet packet = new Packet();
             while (true)
             {
-                int index = delimiter != null ? sendBuffer._klf(delimiter) : -1;
+                int index = delimiter != null ? sendBuffer.IndexOf(delimiter) : -1;
                 // A delimiter only counts if the text before it fits in maxPacketBytes. A limit of
                 // zero or below means no limit.
                 bool found = index >= 0 && (maxPacketBytes <= 0 || index <= maxPacketBytes);

@@ -57,8 +57,8 @@ using System.Security.Cryptography;
       }
       Packet signatureReader = new Packet(signature);
       ByteAccumulator accumulator = new ByteAccumulator();
-      accumulator._N1D(EcCurveKey.PadTo(signatureReader.ReadBlob(), curve.GetKeySize()));
-      accumulator._N1D(EcCurveKey.PadTo(signatureReader.ReadBlob(), curve.GetKeySize()));
+      accumulator.Append(EcCurveKey.PadTo(signatureReader.ReadBlob(), curve.GetKeySize()));
+      accumulator.Append(EcCurveKey.PadTo(signatureReader.ReadBlob(), curve.GetKeySize()));
       signature = accumulator.ToArray();
     }
 

@@ -206,7 +206,7 @@ namespace FileTransfer
             // primary or secondary prompts are configured.
             if ((_fallbackMatch.Length == 0) && ((_fallbackRegex == null) || (_fallbackRegex.Length <= 0)))
                 return;
-            _inputBuffer._N1D(data);
+            _inputBuffer.Append(data);
             if (MatchesPrompt(_inputBuffer.ToArray(), _primaryMatch))
             {
                 await WriteAllAsync(AppendLineTerminator(_primaryReply)).ConfigureAwait(false);
