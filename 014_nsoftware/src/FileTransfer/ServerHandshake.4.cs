@@ -52,7 +52,7 @@ namespace FileTransfer
 			keepClientSessionId = false;
 			torrent._RCE = selectedCipherSuite;
 			torrent._UOC = reader.ReadRaw(RandomLength);
-			int sessionIdLength = reader._V2D();
+			int sessionIdLength = reader.ReadByteValue();
 			byte[] sessionId = reader.ReadRaw(sessionIdLength);
 			CachedSession cachedSession = _eUd(sessionId);
 			if (cachedSession != null)
@@ -70,7 +70,7 @@ namespace FileTransfer
 				cipherSuites[i] = reader.ReadUInt16() & 0xFFFF;
 			}
 			await LogAsync(_wKC(cipherSuites)).ConfigureAwait(continueOnCapturedContext: false);
-			byte[] compressionMethods = reader.ReadRaw(reader._V2D());
+			byte[] compressionMethods = reader.ReadRaw(reader.ReadByteValue());
 			// Stays -1 unless the client offers method 0; any other offered method is ignored, and
 			// the handshake fails with an alert below.
 			int compressionMethod = -1;
@@ -134,7 +134,7 @@ namespace FileTransfer
 				case 65281:
 				{
 					Packet renegotiationInfo = new Packet(data);
-					int infoLength = renegotiationInfo._V2D();
+					int infoLength = renegotiationInfo.ReadByteValue();
 					// Only the lengths 0, 12 and 36 are accepted. A length of 0 resets
 					// priorityBlock, and 12 or 36 must match the stored priorityBlock, otherwise
 					// the handshake fails.

@@ -96,9 +96,9 @@ namespace FileTransfer
 			Packet parameters = new Packet();
 			// The leading byte 3 comes before a 2-byte value and a public key with a 1-byte length
 			// prefix, so that key must stay under 256 bytes.
-			parameters._YuF(3);
+			parameters.WriteByte(3);
 			parameters.WriteUInt16(keyExchange._ut());
-			parameters._YuF(publicKey.Length);
+			parameters.WriteByte(publicKey.Length);
 			parameters.WriteBytes(publicKey);
 			byte[] serverParams = parameters.ToArray();
 			Packet message = this.NewHandshakeMessage(ServerKeyExchangeType);
@@ -136,8 +136,8 @@ namespace FileTransfer
 					{
 						signatureAlgorithm = 1;
 					}
-					message._YuF(hashAlgorithm);
-					message._YuF(signatureAlgorithm);
+					message.WriteByte(hashAlgorithm);
+					message.WriteByte(signatureAlgorithm);
 				}
 				byte[] signature = this.SignKeyExchange(serverParams, hashName);
 				message.WriteUInt16(signature.Length);
@@ -215,17 +215,17 @@ namespace FileTransfer
 			Packet message = this.NewHandshakeMessage(2);
 			message.WriteUInt16(771);
 			message.WriteBytes(TlsKeyConstants.HelloRetryRequestRandom);
-			message._YuF(session._ePB.Length);
+			message.WriteByte(session._ePB.Length);
 			message.WriteBytes(session._ePB);
 			message.WriteUInt16(cipherSuite);
-			message._YuF(session._ope.GetCompression());
+			message.WriteByte(session._ope.GetCompression());
 			Packet extensions = new Packet();
 			extensions.WriteUInt16(51);
 			extensions.WriteUInt16(2);
 			extensions.WriteUInt16(namedGroup);
 			extensions.WriteUInt16(43);
 			extensions.WriteUInt16(2);
-			extensions._2Lf(session._RCE);
+			extensions.WriteInt16(session._RCE);
 			message.WriteUInt16(extensions.GetLength());
 			message.WriteBytes(extensions.ToArray());
 			await this.SendHandshakeRecordAsync(message).ConfigureAwait(continueOnCapturedContext: false);

@@ -75,7 +75,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     // comma-separated, so two entries "a" and "b" give "a,b".
     int listLength = packet.ReadUInt16();
     while (listLength > 0) {
-    int nameLength = packet._V2D();
+    int nameLength = packet.ReadByteValue();
     if (parsedExtensions.Length > 0) {
     parsedExtensions += ",";
     }
@@ -103,14 +103,14 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
 
     private Packet BuildRequest() {
     Packet packet = NewHandshakeMessage(1);
-    packet._2Lf(torrent._h2c);
+    packet.WriteInt16(torrent._h2c);
     packet.WriteBytes(torrent._UOC);
     if (torrent._ePB != null) {
-    packet._YuF(torrent._ePB.Length);
+    packet.WriteByte(torrent._ePB.Length);
     packet.WriteBytes(torrent._ePB);
     }
     else {
-    packet._YuF(0);
+    packet.WriteByte(0);
     }
     packet.WriteUInt16(portCodes.Length * 2);
     Packet options;
@@ -118,8 +118,8 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     packet.WriteUInt16(portCodes[i]);
     }
     // One compression method, value 0.
-    packet._YuF(1);
-    packet._YuF(0);
+    packet.WriteByte(1);
+    packet.WriteByte(0);
     options = BuildOptions();
     // The 2-byte block length is written even when it is 0, and the body only when non-empty.
     packet.WriteUInt16(options.GetLength());
@@ -137,7 +137,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     packet.WriteUInt16(type);
     packet.WriteUInt16(data.Length + lengthSize);
     if (lengthSize == 1) {
-    packet._YuF(data.Length);
+    packet.WriteByte(data.Length);
     }
     else {
     packet.WriteUInt16(data.Length);
@@ -154,7 +154,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     // and 12.
     options.WriteUInt16(hostBytes.Length + 1 + 2 + 2);
     options.WriteUInt16(hostBytes.Length + 1 + 2);
-    options._YuF(0);
+    options.WriteByte(0);
     options.WriteUInt16(hostBytes.Length);
     options.WriteBytes(hostBytes);
     }
@@ -167,7 +167,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     WriteOption(options, ExtendedOptionId, list.ToArray(), 2);
     list._NaE();
     for (int i = 0; i < KnownCodes.Length; i++) {
-    list._YuF(KnownCodes[i]);
+    list.WriteByte(KnownCodes[i]);
     }
     WriteOption(options, 11, list.ToArray(), 1);
     }

@@ -585,7 +585,7 @@ namespace FileTransfer
                                 // exact length bufferEnd, ignoring any spare capacity left from
                                 // earlier larger packets.
                                 Packet trackedLength = new Packet(obj.sendBuffer, 0, obj.bufferEnd);
-                                trackedLength._V2D();
+                                trackedLength.ReadByteValue();
                                 // The outgoing queue is shared with other threads, so insertion is
                                 // done under its lock.
                                 lock (obj.outgoingPacket)

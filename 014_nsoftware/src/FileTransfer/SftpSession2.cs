@@ -833,7 +833,7 @@ namespace FileTransfer
 			// the request id.
 			switch (packet.GetByteAt(offset)) {
 				case 0x5:
-					reader._V2D();
+					reader.ReadByteValue();
 					reader.ReadInt32();
 					handle = reader.ReadBlob();
 					position = reader.ReadInt64();
@@ -843,7 +843,7 @@ namespace FileTransfer
 					text._ruc(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._OiC(handle) + ")");
 					break;
 				case 0x6:
-					reader._V2D();
+					reader.ReadByteValue();
 					reader.ReadInt32();
 					handle = reader.ReadBlob();
 					position = reader.ReadInt64();
@@ -857,17 +857,17 @@ namespace FileTransfer
 
 					break;
 				case 0x11:
-					reader._V2D();
+					reader.ReadByteValue();
 					reader.ReadInt32();
 					text._ruc(" (Path=" + reader.ReadString("UTF-8") + ")");
 					break;
 				case 0x7:
-					reader._V2D();
+					reader.ReadByteValue();
 					reader.ReadInt32();
 					text._ruc(" (Path=" + reader.ReadString("UTF-8") + ")");
 					break;
 				case 0x67:
-					reader._V2D();
+					reader.ReadByteValue();
 					reader.ReadInt32();
 					text._ruc(" (Len=" + reader.ReadInt32().ToString() + ")");
 					if (includeData == false) {
@@ -876,18 +876,18 @@ namespace FileTransfer
 
 					break;
 				case 0x66:
-					reader._V2D();
+					reader.ReadByteValue();
 					reader.ReadInt32();
 					handle = reader.ReadBlob();
 					text._ruc(" (Handle=" + ByteArrayUtil._OiC(handle) + ")");
 					break;
 				case 0x3:
-					reader._V2D();
+					reader.ReadByteValue();
 					reader.ReadInt32();
 					text._ruc(" (Path=" + reader.ReadString("UTF-8") + ")");
 					break;
 				case 0x4:
-					reader._V2D();
+					reader.ReadByteValue();
 					reader.ReadInt32();
 					handle = reader.ReadBlob();
 					text._ruc(" (Handle=" + ByteArrayUtil._OiC(handle) + ")");

@@ -27,7 +27,7 @@ namespace FileTransfer
 					// Writes a zero after the value only when RetryDelay leaves remainder 1 modulo
 					// 8.
 					if (RetryDelay % 8 == 1) {
-						keyPacket._YuF(0);
+						keyPacket.WriteByte(0);
 					}
 				}
 				hashInput.WriteBytes(data);

@@ -117,13 +117,13 @@ namespace FileTransfer
 			reader.SetPosition(offset[0]);
 			clientVersion = reader.ReadUInt16();
 			random = reader.ReadRaw(32);
-			sessionId = reader.ReadRaw(reader._V2D());
+			sessionId = reader.ReadRaw(reader.ReadByteValue());
 			cipherSuites = new int[reader.ReadUInt16() / 2];
 			for (int i = 0; i < cipherSuites.Length; i++)
 			{
 				cipherSuites[i] = reader.ReadUInt16();
 			}
-			compressionMethods = reader.ReadRaw(reader._V2D());
+			compressionMethods = reader.ReadRaw(reader.ReadByteValue());
 			int extensionsLength = reader.ReadOptionalLength();
 			int end = reader.GetPosition() + extensionsLength;
 			while (reader.GetPosition() + 4 <= end)

@@ -6,11 +6,9 @@ namespace AeadCiphers
 	/// </summary>
 	internal partial class DataEventArgs
 	{
-		public void _2Lf(short value) { WriteUInt16(value); }
-		public void _YuF(int value) { WriteByte((byte)value); }
+		public void WriteInt16(short value) { WriteUInt16(value); }
 		public byte[] GetBytes() { return ToArray(); }
 		public void Clear() { _NaE(); }
-		public int _V2D() { return ReadByte(); }
 
 		/// <summary>A 16-bit length, or 0 when the data ends before it (a message without that optional block).</summary>
 		public int ReadOptionalLength() { return GetRemaining() >= 2 ? ReadUInt16() : 0; }

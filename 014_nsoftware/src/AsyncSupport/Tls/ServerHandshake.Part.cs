@@ -228,8 +228,8 @@ namespace FileTransfer
 				int signature = parts.Length == 2 ? Array.IndexOf(signatures, parts[1]) : -1;
 				if (hash >= 0 && signature >= 0)
 				{
-					result._YuF(hash + 1);
-					result._YuF(signature + 1);
+					result.WriteByte(hash + 1);
+					result.WriteByte(signature + 1);
 				}
 			}
 			return result.ToArray();
@@ -291,8 +291,8 @@ namespace FileTransfer
 		private Packet NewHandshakeMessage(int type)
 		{
 			Packet message = new Packet();
-			message._YuF(type);
-			message._YuF(0);
+			message.WriteByte(type);
+			message.WriteByte(0);
 			message.WriteUInt16(0);
 			return message;
 		}
@@ -353,8 +353,8 @@ namespace FileTransfer
 		private async Task ProcessCodeAsync(int level, int description)
 		{
 			Packet alert = new Packet();
-			alert._YuF(level);
-			alert._YuF(description);
+			alert.WriteByte(level);
+			alert.WriteByte(description);
 			await SendSealedRecordAsync(21, torrent != null ? torrent._RCE : (short)0x0303, alert).ConfigureAwait(false);
 		}
 
@@ -393,11 +393,11 @@ namespace FileTransfer
 		/// </summary>
 		private static int ReadList(Packet reader, int lengthSize, int itemSize, AlgorithmList values)
 		{
-			int length = lengthSize == 1 ? reader._V2D() : reader.ReadUInt16();
+			int length = lengthSize == 1 ? reader.ReadByteValue() : reader.ReadUInt16();
 			int read = 0;
 			while (read + itemSize <= length)
 			{
-				values.Add(itemSize == 1 ? reader._V2D() : reader.ReadUInt16());
+				values.Add(itemSize == 1 ? reader.ReadByteValue() : reader.ReadUInt16());
 				read += itemSize;
 			}
 			return lengthSize + read;
@@ -413,8 +413,8 @@ namespace FileTransfer
 			int read = 0;
 			while (reader.GetRemaining() >= typeSize + lengthSize)
 			{
-				int type = typeSize == 1 ? reader._V2D() : reader.ReadUInt16();
-				int length = lengthSize == 1 ? reader._V2D() : reader.ReadUInt16();
+				int type = typeSize == 1 ? reader.ReadByteValue() : reader.ReadUInt16();
+				int length = lengthSize == 1 ? reader.ReadByteValue() : reader.ReadUInt16();
 				types.Add(type);
 				bodies.Add(reader.ReadRaw(length));
 				read += typeSize + lengthSize + length;
@@ -469,7 +469,7 @@ namespace FileTransfer
 			reader.ReadUInt16();
 			for (int i = 0; i < identities.Count; i++)
 			{
-				byte[] binder = reader.ReadRaw(reader._V2D());
+				byte[] binder = reader.ReadRaw(reader.ReadByteValue());
 				SessionTicket ticket;
 				if (!tickets.TryGetValue(Convert.ToHexString(identities[i]), out ticket))
 				{
@@ -617,12 +617,12 @@ namespace FileTransfer
 			Packet message = NewHandshakeMessage(11);
 			if (tls13)
 			{
-				message._YuF(0);
+				message.WriteByte(0);
 			}
 			Packet list = new Packet();
 			foreach (byte[] der in CertificateChain())
 			{
-				list._YuF(der.Length >> 16);
+				list.WriteByte(der.Length >> 16);
 				list.WriteUInt16(der.Length & 0xFFFF);
 				list.WriteBytes(der);
 				if (tls13)
@@ -630,7 +630,7 @@ namespace FileTransfer
 					list.WriteUInt16(0);
 				}
 			}
-			message._YuF(list.GetLength() >> 16);
+			message.WriteByte(list.GetLength() >> 16);
 			message.WriteUInt16(list.GetLength() & 0xFFFF);
 			message.WriteBytes(list.ToArray());
 			await SendHandshakeRecordAsync(message).ConfigureAwait(false);
@@ -658,7 +658,7 @@ namespace FileTransfer
 		private async Task SendChangeCipherSpecAsync()
 		{
 			Packet message = new Packet();
-			message._YuF(1);
+			message.WriteByte(1);
 			await SendSealedRecordAsync(20, torrent._RCE, message).ConfigureAwait(false);
 		}
 
@@ -695,12 +695,12 @@ namespace FileTransfer
 			}
 			else
 			{
-				hello._2Lf(torrent._RCE);
+				hello.WriteInt16(torrent._RCE);
 				if (usePriority)
 				{
 					extensions.WriteUInt16(65281);
 					extensions.WriteUInt16(priorityBlock.Length + 1);
-					extensions._YuF(priorityBlock.Length);
+					extensions.WriteByte(priorityBlock.Length);
 					extensions.WriteBytes(priorityBlock);
 				}
 				if (encryptionRequested)
@@ -713,10 +713,10 @@ namespace FileTransfer
 				}
 			}
 			hello.WriteBytes(torrent.ServerRandom);
-			hello._YuF(torrent._ePB.Length);
+			hello.WriteByte(torrent._ePB.Length);
 			hello.WriteBytes(torrent._ePB);
 			hello.WriteUInt16(suite.GetId());
-			hello._YuF(torrent._wif.GetCompression());
+			hello.WriteByte(torrent._wif.GetCompression());
 			if (extensions.GetLength() > 0)
 			{
 				hello.WriteUInt16(extensions.GetLength());

@@ -215,10 +215,10 @@ namespace FileTransfer
 			byte[] prefix = Encoding.ASCII.GetBytes(mode == TlsKeyConstants.Tls13Mode ? "tls13 " : "");
 			Packet info = new Packet();
 			info.WriteUInt16(length);
-			info._YuF(prefix.Length + label.Length);
+			info.WriteByte(prefix.Length + label.Length);
 			info.WriteBytes(prefix);
 			info.WriteBytes(label);
-			info._YuF(context.Length);
+			info.WriteByte(context.Length);
 			info.WriteBytes(context);
 			return HKDF.Expand(ToHashAlgorithm(hashId), secret, length, info.ToArray());
 		}
