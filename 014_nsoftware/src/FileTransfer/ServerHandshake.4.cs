@@ -273,9 +273,9 @@ namespace FileTransfer
 			torrent._ePB = sessionId;
 			// Both _ope and _wif get the same suite and compression, and _76d runs only after both
 			// are set.
-			torrent._ope._EAD(cipherSuite);
+			torrent._ope.SetCipherSuite(cipherSuite);
 			torrent._ope.SetCompression(compressionMethod);
-			torrent._wif._EAD(cipherSuite);
+			torrent._wif.SetCipherSuite(cipherSuite);
 			torrent._wif.SetCompression(compressionMethod);
 			torrent._76d();
 			await SendIdentityAsync(cachedSession).ConfigureAwait(continueOnCapturedContext: false);

@@ -227,8 +227,8 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     }
 
     private void ApplyConfig(ConnectionState state) {
-    state._ope._IKC(state._ope._HzB._Bgc());
-    state._wif._IKC(state._wif._HzB._Bgc());
+    state._ope.SetCipherSuite(state._ope._HzB._Bgc());
+    state._wif.SetCipherSuite(state._wif._HzB._Bgc());
     state.ComputeMasterSecret(state.PreMasterSecret, state.ClientServerRandom);
     state.ComputeKeyBlock(state._YVC, state.ServerClientRandom);
     state.AssignKeyBlock(state.ClientServerRandom, state.ServerClientRandom);

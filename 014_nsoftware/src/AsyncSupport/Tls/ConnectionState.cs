@@ -24,8 +24,6 @@ namespace FileTransfer
 		public TlsKeyDerivation _HzB { get { return suite; } }
 		public TlsKeyDerivation CipherSuite { get { return suite; } }
 		public void SetCipherSuite(TlsKeyDerivation value) { suite = value; }
-		public void _EAD(TlsKeyDerivation value) { suite = value; }
-		public void _IKC(TlsKeyDerivation value) { suite = value; }
 		public void SetCompression(int method) { compression = method; }
 		public int GetCompression() { return compression; }
 		public bool IsActive() { return active; }
