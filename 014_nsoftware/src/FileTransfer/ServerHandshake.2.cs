@@ -39,7 +39,7 @@ namespace FileTransfer
 
         private async Task<byte[]> CalculateVerifyDataAsync(ConnectionState context, byte[] payload, bool isServer)
         {
-            byte[] masterSecret = context._YVC;
+            byte[] masterSecret = context.MasterSecret;
             byte[] handshakeData = GetPayloadBytes();
             await LogBytesAsync("masterSecret", masterSecret).ConfigureAwait(false);
             await LogBytesAsync("data for hsMessages", handshakeData).ConfigureAwait(false);
@@ -53,20 +53,20 @@ namespace FileTransfer
 
             if (context.IsTls13())
             {
-                byte[] handshakeHash = context._nIE(handshakeData);
+                byte[] handshakeHash = context.HashTranscript(handshakeData);
                 await LogBytesAsync("hash", handshakeHash).ConfigureAwait(false);
                 TlsKeyDerivation hmacCipher = context.FinishedMacSuite(isServer);
                 await LogBytesAsync("cipher hmac base key", hmacCipher.GetMacKey()).ConfigureAwait(false);
                 return hmacCipher.ComputeHmac(handshakeHash);
             }
 
-            byte[] hash = context._nIE(handshakeData);
-            TlsKeyDerivation suite = context._wif._HzB;
+            byte[] hash = context.HashTranscript(handshakeData);
+            TlsKeyDerivation suite = context.WriteState._HzB;
             // When the first state holds no suite, the suite comes from the second state; one of
             // the two is expected to be set here.
             if (suite == null)
             {
-                suite = context._ope._HzB;
+                suite = context.ReadState._HzB;
             }
             return prf.ComputeVerifyData(masterSecret, payload, hash, suite.GetPrfHashName());
         }

@@ -26,7 +26,7 @@ namespace FileTransfer
 			ClientHelloMessage clientHello = new ClientHelloMessage();
 			clientHello.Parse(reader.GetBuffer(), new int[1] { reader.GetPosition() });
 			reader.ReadUInt16();
-			torrent._h2c = (short)clientHello.clientVersion;
+			torrent.clientVersion = (short)clientHello.clientVersion;
 			short selectedCipherSuite = await NegotiateVersionAsync(clientHello, true).ConfigureAwait(continueOnCapturedContext: false);
 			byte[] downgradeMarker;
 			// The marker is chosen from the suite value returned by _AvA, so it must run after
@@ -50,8 +50,8 @@ namespace FileTransfer
 				}
 			}
 			keepClientSessionId = false;
-			torrent._RCE = selectedCipherSuite;
-			torrent._UOC = reader.ReadRaw(RandomLength);
+			torrent.negotiatedVersion = selectedCipherSuite;
+			torrent.ClientRandom = reader.ReadRaw(RandomLength);
 			int sessionIdLength = reader.ReadByteValue();
 			byte[] sessionId = reader.ReadRaw(sessionIdLength);
 			CachedSession cachedSession = _eUd(sessionId);
@@ -230,7 +230,7 @@ namespace FileTransfer
 			if (certificateChains[0] != null && certificateKeyNames[0] != null && certificatePaths[0] != null && (certificateIds[0] != _EnF._9QC() || !certificateChains[0].Equals(certificateData) || !certificateKeyNames[0].Equals(_EnF._OEc()) || !certificatePaths[0].Equals(_EnF.GetSubject())))
 			{
 				_EnF = new CertificateHandle(certificateIds[0], certificateChains[0], certificateKeyNames[0], certificatePaths[0]);
-				torrent._ige = _EnF;
+				torrent.certificate = _EnF;
 				await LogAsync("The certificate is changed in the event SSLConnectionRequest.").ConfigureAwait(continueOnCapturedContext: false);
 			}
 			TlsKeyDerivation cipherSuite = TlsKeyDerivation.SelectCipherSuite(cipherSuites, _EnF, supportedGroups, cipherSuiteOptions, cipherSuiteFlags, cipherSuiteFilter, false, selectedCipherSuite);
@@ -262,7 +262,7 @@ namespace FileTransfer
 				await LogAsync("Selected Group: " + TlsKeyConstants.GroupName(groupId)).ConfigureAwait(continueOnCapturedContext: false);
 				ExtensionSet keyShare = ExtensionSet.CreateNamedCurve();
 				((HandshakeTranscript)(object)keyShare).SetCurve(groupId, false);
-				torrent._45 = keyShare;
+				torrent.KeyExchange = keyShare;
 			}
 			// A new session id is issued unless a cached session was found or keepClientSessionId is set; on
 			// resumption the client's id is echoed back.
@@ -270,14 +270,14 @@ namespace FileTransfer
 			{
 				sessionId = NewSessionId();
 			}
-			torrent._ePB = sessionId;
-			// Both _ope and _wif get the same suite and compression, and _76d runs only after both
+			torrent.sessionId = sessionId;
+			// Both ReadState and WriteState get the same suite and compression, and Prepare runs only after both
 			// are set.
-			torrent._ope.SetCipherSuite(cipherSuite);
-			torrent._ope.SetCompression(compressionMethod);
-			torrent._wif.SetCipherSuite(cipherSuite);
-			torrent._wif.SetCompression(compressionMethod);
-			torrent._76d();
+			torrent.ReadState.SetCipherSuite(cipherSuite);
+			torrent.ReadState.SetCompression(compressionMethod);
+			torrent.WriteState.SetCipherSuite(cipherSuite);
+			torrent.WriteState.SetCompression(compressionMethod);
+			torrent.Prepare();
 			await SendIdentityAsync(cachedSession).ConfigureAwait(continueOnCapturedContext: false);
 		}
 	}

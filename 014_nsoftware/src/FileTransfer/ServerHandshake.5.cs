@@ -38,7 +38,7 @@ namespace FileTransfer
 			// The three parameter fields follow the order prime, generator, public value;
 			// serverParams is signed as written, so reordering them changes what the signature
 			// covers.
-			keyExchange.InitializeDhGroup(this.torrent._ope._HzB.MinDhBits(), this.dhGroupBits, false);
+			keyExchange.InitializeDhGroup(this.torrent.ReadState._HzB.MinDhBits(), this.dhGroupBits, false);
 			byte[] prime = ConnectionState.TrimLeadingZeros(keyExchange.GetPrime());
 			byte[] generator = keyExchange.GetGenerator();
 			byte[] publicValue = ConnectionState.TrimLeadingZeros(keyExchange.GetPublicKey());
@@ -54,9 +54,9 @@ namespace FileTransfer
 			byte[] serverParams = parameters.ToArray();
 			Packet message = this.NewHandshakeMessage(ServerKeyExchangeType);
 			message.WriteBytes(serverParams);
-			if (!this.torrent._ope._HzB.IsAnonymous())
+			if (!this.torrent.ReadState._HzB.IsAnonymous())
 			{
-				bool isRsa = this.torrent._ope._HzB.IsRsaAuthenticated();
+				bool isRsa = this.torrent.ReadState._HzB.IsRsaAuthenticated();
 				string hashName = isRsa ? "MD5SHA1" : "SHA1";
 				if (this.torrent.IsTls12OrLater())
 				{
@@ -79,18 +79,18 @@ namespace FileTransfer
 				byte[] signature = this.SignKeyExchange(serverParams, hashName);
 				message.WriteUInt16(signature.Length);
 				message.WriteBytes(signature);
-				this.keyExchangeSignatureAlgorithm = this.SignatureAlgorithmName(this.torrent._ige, hashName, false);
+				this.keyExchangeSignatureAlgorithm = this.SignatureAlgorithmName(this.torrent.certificate, hashName, false);
 			}
 			// Stores the key-exchange object on torrent; SendEcdhServerKeyExchangeAsync reads it
 			// back from the same field.
-			this.torrent._45 = keyExchange;
+			this.torrent.KeyExchange = keyExchange;
 			await this.SendHandshakeRecordAsync(message).ConfigureAwait(continueOnCapturedContext: false);
 			await this.LogAsync("ServerKeyExchange message with Diffie-Hellman keys sent").ConfigureAwait(continueOnCapturedContext: false);
 		}
 
 		private async Task SendEcdhServerKeyExchangeAsync()
 		{
-			HandshakeTranscript keyExchange = (HandshakeTranscript)(object)this.torrent._45;
+			HandshakeTranscript keyExchange = (HandshakeTranscript)(object)this.torrent.KeyExchange;
 			keyExchange.GenerateKeyPair();
 			byte[] publicKey = keyExchange.GetPublicKey();
 			Packet parameters = new Packet();
@@ -103,7 +103,7 @@ namespace FileTransfer
 			byte[] serverParams = parameters.ToArray();
 			Packet message = this.NewHandshakeMessage(ServerKeyExchangeType);
 			message.WriteBytes(serverParams);
-			if (!this.torrent._ope._HzB.IsAnonymous())
+			if (!this.torrent.ReadState._HzB.IsAnonymous())
 			{
 				// MD5SHA1 is kept only when IsTls12OrLater() is false; otherwise the wHc value selects the
 				// hash, with SHA-1 as the default.
@@ -128,7 +128,7 @@ namespace FileTransfer
 						hashName = "sha1";
 					}
 					// A key type of 11 selects signature algorithm 3; every other key type uses 1.
-					if (this.torrent._ope._HzB.GetKeyExchange() == 11)
+					if (this.torrent.ReadState._HzB.GetKeyExchange() == 11)
 					{
 						signatureAlgorithm = 3;
 					}
@@ -142,7 +142,7 @@ namespace FileTransfer
 				byte[] signature = this.SignKeyExchange(serverParams, hashName);
 				message.WriteUInt16(signature.Length);
 				message.WriteBytes(signature);
-				this.keyExchangeSignatureAlgorithm = this.SignatureAlgorithmName(this.torrent._ige, hashName, false);
+				this.keyExchangeSignatureAlgorithm = this.SignatureAlgorithmName(this.torrent.certificate, hashName, false);
 			}
 			await this.SendHandshakeRecordAsync(message).ConfigureAwait(continueOnCapturedContext: false);
 			await this.LogAsync("ServerKeyExchange message with Elliptic Curve Diffie-Hellman keys sent").ConfigureAwait(continueOnCapturedContext: false);
@@ -164,10 +164,10 @@ namespace FileTransfer
 		private async Task SendClientKeyExchangeAsync()
 		{
 			byte[] premasterSecret = CipherTransform.RandomBytes(PreMasterSecretLength);
-			// The first two bytes of the secret are overwritten with _h2c, high byte first; for
+			// The first two bytes of the secret are overwritten with clientVersion, high byte first; for
 			// 0x0303 they become 3 and 3.
-			premasterSecret[0] = (byte)(this.torrent._h2c >> 8);
-			premasterSecret[1] = (byte)(this.torrent._h2c & 255);
+			premasterSecret[0] = (byte)(this.torrent.clientVersion >> 8);
+			premasterSecret[1] = (byte)(this.torrent.clientVersion & 255);
 			Packet message = this.NewHandshakeMessage(16);
 			byte[] encrypted = this.torrent.EncryptPreMasterSecret(premasterSecret);
 			// The 2-byte length prefix on the encrypted secret is written only when IsTls10OrLater() holds.
@@ -207,7 +207,7 @@ namespace FileTransfer
 			this.SetMessageLength(message);
 			// The message bytes are appended to packetBuffer before the record is sent.
 			this.packetBuffer.WriteRaw(message.GetBuffer());
-			await this.SendSealedRecordAsync(22, this.torrent._RCE, message).ConfigureAwait(continueOnCapturedContext: false);
+			await this.SendSealedRecordAsync(22, this.torrent.negotiatedVersion, message).ConfigureAwait(continueOnCapturedContext: false);
 		}
 
 		private async Task SendHelloRetryRequestAsync(ConnectionState session, int cipherSuite, int namedGroup)
@@ -215,24 +215,24 @@ namespace FileTransfer
 			Packet message = this.NewHandshakeMessage(2);
 			message.WriteUInt16(771);
 			message.WriteBytes(TlsKeyConstants.HelloRetryRequestRandom);
-			message.WriteByte(session._ePB.Length);
-			message.WriteBytes(session._ePB);
+			message.WriteByte(session.sessionId.Length);
+			message.WriteBytes(session.sessionId);
 			message.WriteUInt16(cipherSuite);
-			message.WriteByte(session._ope.GetCompression());
+			message.WriteByte(session.ReadState.GetCompression());
 			Packet extensions = new Packet();
 			extensions.WriteUInt16(51);
 			extensions.WriteUInt16(2);
 			extensions.WriteUInt16(namedGroup);
 			extensions.WriteUInt16(43);
 			extensions.WriteUInt16(2);
-			extensions.WriteInt16(session._RCE);
+			extensions.WriteInt16(session.negotiatedVersion);
 			message.WriteUInt16(extensions.GetLength());
 			message.WriteBytes(extensions.ToArray());
 			await this.SendHandshakeRecordAsync(message).ConfigureAwait(continueOnCapturedContext: false);
 			await this.LogAsync("HelloRetryRequest message sent").ConfigureAwait(continueOnCapturedContext: false);
 			// The flag is set only after the message has been sent, so it stays false if sending
 			// fails.
-			session._wqe = true;
+			session.helloRetrySent = true;
 		}
 	}
 }

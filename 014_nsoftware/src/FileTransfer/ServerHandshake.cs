@@ -103,11 +103,11 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
 
     private Packet BuildRequest() {
     Packet packet = NewHandshakeMessage(1);
-    packet.WriteInt16(torrent._h2c);
-    packet.WriteBytes(torrent._UOC);
-    if (torrent._ePB != null) {
-    packet.WriteByte(torrent._ePB.Length);
-    packet.WriteBytes(torrent._ePB);
+    packet.WriteInt16(torrent.clientVersion);
+    packet.WriteBytes(torrent.ClientRandom);
+    if (torrent.sessionId != null) {
+    packet.WriteByte(torrent.sessionId.Length);
+    packet.WriteBytes(torrent.sessionId);
     }
     else {
     packet.WriteByte(0);
@@ -227,13 +227,13 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     }
 
     private void ApplyConfig(ConnectionState state) {
-    state._ope.SetCipherSuite(state._ope._HzB._Bgc());
-    state._wif.SetCipherSuite(state._wif._HzB._Bgc());
+    state.ReadState.SetCipherSuite(state.ReadState._HzB._Bgc());
+    state.WriteState.SetCipherSuite(state.WriteState._HzB._Bgc());
     state.ComputeMasterSecret(state.PreMasterSecret, state.ClientServerRandom);
-    state.ComputeKeyBlock(state._YVC, state.ServerClientRandom);
+    state.ComputeKeyBlock(state.MasterSecret, state.ServerClientRandom);
     state.AssignKeyBlock(state.ClientServerRandom, state.ServerClientRandom);
-    state._ope.Activate();
-    state._wif.Activate();
+    state.ReadState.Activate();
+    state.WriteState.Activate();
     }
 
     private byte[] GetPayloadBytes() {

@@ -207,19 +207,19 @@ namespace FileTransfer
 		/// <summary>Whether this end is the server.</summary>
 		public bool isServer;
 		/// <summary>The version the client offered (legacy_version).</summary>
-		public short _h2c;
+		public short clientVersion;
 		/// <summary>The version agreed.</summary>
-		public short _RCE;
-		public byte[] _UOC = LicenseChecker.DefaultValue;
+		public short negotiatedVersion;
+		public byte[] ClientRandom = LicenseChecker.DefaultValue;
 		/// <summary>The server random; a new state gets a fresh one.</summary>
 		public byte[] ServerRandom = RandomNumberGenerator.GetBytes(32);
-		public byte[] _ePB = LicenseChecker.DefaultValue;
-		public CertificateHandle _ige;
-		public ExtensionSet _45;
-		public RecordState _ope = new RecordState();
-		public RecordState _wif = new RecordState();
-		public bool _wqe;
-		public byte[] _YVC = LicenseChecker.DefaultValue;
+		public byte[] sessionId = LicenseChecker.DefaultValue;
+		public CertificateHandle certificate;
+		public ExtensionSet KeyExchange;
+		public RecordState ReadState = new RecordState();
+		public RecordState WriteState = new RecordState();
+		public bool helloRetrySent;
+		public byte[] MasterSecret = LicenseChecker.DefaultValue;
 		/// <summary>The TLS 1.2 pre-master secret.</summary>
 		public byte[] PreMasterSecret = LicenseChecker.DefaultValue;
 		/// <summary>Hash of the TLS 1.2 ServerKeyExchange signature: 0 SHA-1, 1 SHA-256, 2 SHA-384.</summary>
@@ -238,25 +238,15 @@ namespace FileTransfer
 		public bool extendedMasterSecret;
 		public byte[] sessionHash = LicenseChecker.DefaultValue;
 
-		public short clientVersion { get { return _h2c; } set { _h2c = value; } }
-		public short negotiatedVersion { get { return _RCE; } set { _RCE = value; } }
-		public byte[] clientRandom { get { return _UOC; } set { _UOC = value; } }
-		public byte[] ClientRandom { get { return _UOC; } set { _UOC = value; } }
-		public byte[] sessionId { get { return _ePB; } set { _ePB = value; } }
-		public CertificateHandle certificate { get { return _ige; } set { _ige = value; } }
-		public ExtensionSet keyShare { get { return _45; } set { _45 = value; } }
-		public ExtensionSet KeyExchange { get { return _45; } set { _45 = value; } }
-		public RecordState readState { get { return _ope; } }
-		public RecordState ReadState { get { return _ope; } }
-		public RecordState writeState { get { return _wif; } }
-		public RecordState WriteState { get { return _wif; } }
-		public bool helloRetrySent { get { return _wqe; } set { _wqe = value; } }
-		public byte[] MasterSecret { get { return _YVC; } set { _YVC = value; } }
+		public byte[] clientRandom { get { return ClientRandom; } set { ClientRandom = value; } }
+		public ExtensionSet keyShare { get { return KeyExchange; } set { KeyExchange = value; } }
+		public RecordState readState { get { return ReadState; } }
+		public RecordState writeState { get { return WriteState; } }
 
 		/// <summary>client_random + server_random, the seed of the master secret.</summary>
-		public byte[] ClientServerRandom { get { return AeadCiphers.BufferHelper.Concat(_UOC, ServerRandom); } }
+		public byte[] ClientServerRandom { get { return AeadCiphers.BufferHelper.Concat(ClientRandom, ServerRandom); } }
 		/// <summary>server_random + client_random, the seed of the key block.</summary>
-		public byte[] ServerClientRandom { get { return AeadCiphers.BufferHelper.Concat(ServerRandom, _UOC); } }
+		public byte[] ServerClientRandom { get { return AeadCiphers.BufferHelper.Concat(ServerRandom, ClientRandom); } }
 
 		/// <summary>Whether the TLS 1.3 handshake applies to the version.</summary>
 		public static bool IsSupportedVersion(short version) { return version >= 772; }
@@ -269,27 +259,26 @@ namespace FileTransfer
 			return value.AsSpan(start).ToArray();
 		}
 
-		public bool IsSsl3() { return _RCE == 768; }
-		public bool IsTls13() { return _RCE == 772; }
+		public bool IsSsl3() { return negotiatedVersion == 768; }
+		public bool IsTls13() { return negotiatedVersion == 772; }
 		/// <summary>TLS 1.2: the ServerKeyExchange names its signature's hash and algorithm.</summary>
-		public bool IsTls12OrLater() { return _RCE >= 771; }
+		public bool IsTls12OrLater() { return negotiatedVersion >= 771; }
 		/// <summary>From TLS 1.0 the encrypted pre-master secret carries a 2-byte length.</summary>
-		public bool IsTls10OrLater() { return _RCE > 768; }
+		public bool IsTls10OrLater() { return negotiatedVersion > 768; }
 
-		private TlsKeyDerivation Suite() { return _wif._HzB ?? _ope._HzB; }
+		private TlsKeyDerivation Suite() { return WriteState._HzB ?? ReadState._HzB; }
 
 		/// <summary>Hash of the handshake transcript: the suite's hash from TLS 1.2, MD5 and SHA-1 joined below it.</summary>
-		public byte[] _nIE(byte[] transcript)
+		public byte[] HashTranscript(byte[] transcript)
 		{
-			if (_RCE < 771)
+			if (negotiatedVersion < 771)
 			{
 				return AeadCiphers.BufferHelper.Concat(MD5.HashData(transcript), SHA1.HashData(transcript));
 			}
 			return AeadCiphers.CryptoEngine.ComputeHash(Suite().GetHashName(), transcript);
 		}
 
-		public byte[] ComputeHash(byte[] transcript) { return _nIE(transcript); }
-		public byte[] HashTranscript(byte[] transcript) { return _nIE(transcript); }
+		public byte[] ComputeHash(byte[] transcript) { return HashTranscript(transcript); }
 
 		/// <summary>The Finished label of a side: "SRVR"/"CLNT" in SSL 3.0, "server finished"/"client finished" after.</summary>
 		public byte[] FinishedLabel(bool server)
@@ -308,22 +297,21 @@ namespace FileTransfer
 		}
 
 		/// <summary>Readies both record states for the agreed version once their suites are set.</summary>
-		public void _76d()
+		public void Prepare()
 		{
-			foreach (RecordState state in new RecordState[] { _ope, _wif })
+			foreach (RecordState state in new RecordState[] { ReadState, WriteState })
 			{
-				state.version = _RCE;
-				if (state._HzB != null && _RCE < 771)
+				state.version = negotiatedVersion;
+				if (state._HzB != null && negotiatedVersion < 771)
 				{
 					state._HzB.prfHashName = "MD5SHA1";
 				}
 			}
 		}
 
-		public void Prepare() { _76d(); }
 
 		/// <summary>TLS 1.3 record states use the agreed version's record format from here on.</summary>
-		public void InitializeCiphers() { _76d(); }
+		public void InitializeCiphers() { Prepare(); }
 
 		/// <summary>
 		/// The TLS 1.2 master secret from the pre-master secret and client + server random, or, when
@@ -333,10 +321,10 @@ namespace FileTransfer
 		{
 			if (extendedMasterSecret)
 			{
-				_YVC = TlsPrfFunction.Compute(preMasterSecret, ExtendedMasterSecretLabel, sessionHash, Suite().GetPrfHashName(), 48);
+				MasterSecret = TlsPrfFunction.Compute(preMasterSecret, ExtendedMasterSecretLabel, sessionHash, Suite().GetPrfHashName(), 48);
 				return;
 			}
-			_YVC = TlsPrfFunction.Compute(preMasterSecret, MasterSecretLabel, seed, Suite().GetPrfHashName(), 48);
+			MasterSecret = TlsPrfFunction.Compute(preMasterSecret, MasterSecretLabel, seed, Suite().GetPrfHashName(), 48);
 		}
 
 		/// <summary>The TLS 1.2 key block from the master secret and server + client random.</summary>
@@ -364,8 +352,8 @@ namespace FileTransfer
 			byte[] serverKey = Take(ref position, keyLength);
 			byte[] clientIv = Take(ref position, ivLength);
 			byte[] serverIv = Take(ref position, ivLength);
-			RecordState client = isServer ? _ope : _wif;
-			RecordState server = isServer ? _wif : _ope;
+			RecordState client = isServer ? ReadState : WriteState;
+			RecordState server = isServer ? WriteState : ReadState;
 			client.macKey = clientMac;
 			client.key = clientKey;
 			client.iv = clientIv;
@@ -383,22 +371,22 @@ namespace FileTransfer
 
 		public void SetClientKeys(byte[] key, byte[] iv)
 		{
-			RecordState client = isServer ? _ope : _wif;
+			RecordState client = isServer ? ReadState : WriteState;
 			client.key = key;
 			client.iv = iv;
 		}
 
 		public void SetServerKeys(byte[] key, byte[] iv)
 		{
-			RecordState server = isServer ? _wif : _ope;
+			RecordState server = isServer ? WriteState : ReadState;
 			server.key = key;
 			server.iv = iv;
 		}
 
 		public void SetIvs(byte[] clientIv, byte[] serverIv)
 		{
-			(isServer ? _ope : _wif).iv = clientIv;
-			(isServer ? _wif : _ope).iv = serverIv;
+			(isServer ? ReadState : WriteState).iv = clientIv;
+			(isServer ? WriteState : ReadState).iv = serverIv;
 		}
 
 		public void SetFinishedKeys(byte[] clientKey, byte[] serverKey)
@@ -411,7 +399,7 @@ namespace FileTransfer
 		public byte[] EncryptPreMasterSecret(byte[] preMasterSecret)
 		{
 			PreMasterSecret = preMasterSecret;
-			using (RSA rsa = _ige.GetX509().GetRSAPublicKey())
+			using (RSA rsa = certificate.GetX509().GetRSAPublicKey())
 			{
 				return rsa.Encrypt(preMasterSecret, RSAEncryptionPadding.Pkcs1);
 			}
@@ -421,17 +409,17 @@ namespace FileTransfer
 		public void CopyFrom(ConnectionState other)
 		{
 			isServer = other.isServer;
-			_h2c = other._h2c;
-			_RCE = other._RCE;
-			_UOC = other._UOC;
+			clientVersion = other.clientVersion;
+			negotiatedVersion = other.negotiatedVersion;
+			ClientRandom = other.ClientRandom;
 			ServerRandom = other.ServerRandom;
-			_ePB = other._ePB;
-			_ige = other._ige;
-			_45 = other._45;
-			_ope.CopyFrom(other._ope);
-			_wif.CopyFrom(other._wif);
-			_wqe = other._wqe;
-			_YVC = other._YVC;
+			sessionId = other.sessionId;
+			certificate = other.certificate;
+			KeyExchange = other.KeyExchange;
+			ReadState.CopyFrom(other.ReadState);
+			WriteState.CopyFrom(other.WriteState);
+			helloRetrySent = other.helloRetrySent;
+			MasterSecret = other.MasterSecret;
 			PreMasterSecret = other.PreMasterSecret;
 			ServerKeyExchangeHash = other.ServerKeyExchangeHash;
 			peerSignatureScheme = other.peerSignatureScheme;

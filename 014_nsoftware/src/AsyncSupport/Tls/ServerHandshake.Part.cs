@@ -312,7 +312,7 @@ namespace FileTransfer
 		private async Task SendSealedRecordAsync(int contentType, short version, Packet message)
 		{
 			byte[] data = message.ToArray();
-			RecordState state = torrent != null ? torrent._wif : new RecordState();
+			RecordState state = torrent != null ? torrent.WriteState : new RecordState();
 			byte[] record = state.SealRecord(contentType, version == 0 ? (short)0x0301 : version, data, 0, data.Length);
 			await SendRecordAsync(record, 0, record.Length).ConfigureAwait(false);
 		}
@@ -330,7 +330,7 @@ namespace FileTransfer
 			while (count > 0)
 			{
 				int size = Math.Min(count, 16384);
-				byte[] record = torrent._wif.SealRecord(23, torrent._RCE, buffer, offset, size);
+				byte[] record = torrent.WriteState.SealRecord(23, torrent.negotiatedVersion, buffer, offset, size);
 				await SendRecordAsync(record, 0, record.Length).ConfigureAwait(false);
 				offset += size;
 				count -= size;
@@ -355,7 +355,7 @@ namespace FileTransfer
 			Packet alert = new Packet();
 			alert.WriteByte(level);
 			alert.WriteByte(description);
-			await SendSealedRecordAsync(21, torrent != null ? torrent._RCE : (short)0x0303, alert).ConfigureAwait(false);
+			await SendSealedRecordAsync(21, torrent != null ? torrent.negotiatedVersion : (short)0x0303, alert).ConfigureAwait(false);
 		}
 
 		/// <summary>Sends a fatal alert of the description and fails the handshake.</summary>
@@ -428,7 +428,7 @@ namespace FileTransfer
 		{
 			ConnectionState state = new ConnectionState();
 			state.isServer = true;
-			state._ige = certificate;
+			state.certificate = certificate;
 			return Task.FromResult(state);
 		}
 
@@ -516,7 +516,7 @@ namespace FileTransfer
 		{
 			torrent.PreMasterSecret = preMasterSecret;
 			torrent.extendedMasterSecret = encryptionRequested;
-			torrent.sessionHash = torrent._nIE(packetBuffer.ToArray());
+			torrent.sessionHash = torrent.HashTranscript(packetBuffer.ToArray());
 			ApplyConfig(torrent);
 			return Task.CompletedTask;
 		}
@@ -562,13 +562,13 @@ namespace FileTransfer
 		{
 			if (hashName != "MD5SHA1")
 			{
-				return AeadCiphers.CertSigner.SignWithCertificate(torrent._ige, data, hashName, false, true, 0);
+				return AeadCiphers.CertSigner.SignWithCertificate(torrent.certificate, data, hashName, false, true, 0);
 			}
 			byte[] hash = new byte[36];
 			Buffer.BlockCopy(MD5.HashData(data), 0, hash, 0, 16);
 			Buffer.BlockCopy(SHA1.HashData(data), 0, hash, 16, 20);
 			Org.BouncyCastle.Crypto.Encodings.Pkcs1Encoding encoding = new Org.BouncyCastle.Crypto.Encodings.Pkcs1Encoding(new Org.BouncyCastle.Crypto.Engines.RsaBlindedEngine());
-			encoding.Init(true, Org.BouncyCastle.Security.DotNetUtilities.GetRsaKeyPair(torrent._ige.GetKeyHandle().RsaParameters).Private);
+			encoding.Init(true, Org.BouncyCastle.Security.DotNetUtilities.GetRsaKeyPair(torrent.certificate.GetKeyHandle().RsaParameters).Private);
 			return encoding.ProcessBlock(hash, 0, hash.Length);
 		}
 
@@ -641,7 +641,7 @@ namespace FileTransfer
 		private async Task SendCertificateVerifyAsync()
 		{
 			byte[] context = Encoding.ASCII.GetBytes("TLS 1.3, server CertificateVerify");
-			byte[] hash = torrent._nIE(packetBuffer.ToArray());
+			byte[] hash = torrent.HashTranscript(packetBuffer.ToArray());
 			byte[] content = new byte[64 + context.Length + 1 + hash.Length];
 			Array.Fill(content, (byte)0x20, 0, 64);
 			Buffer.BlockCopy(context, 0, content, 64, context.Length);
@@ -659,7 +659,7 @@ namespace FileTransfer
 		{
 			Packet message = new Packet();
 			message.WriteByte(1);
-			await SendSealedRecordAsync(20, torrent._RCE, message).ConfigureAwait(false);
+			await SendSealedRecordAsync(20, torrent.negotiatedVersion, message).ConfigureAwait(false);
 		}
 
 		/// <summary>
@@ -671,19 +671,19 @@ namespace FileTransfer
 		/// </summary>
 		private async Task SendIdentityAsync(CachedSession cachedSession)
 		{
-			TlsKeyDerivation suite = torrent._wif._HzB;
+			TlsKeyDerivation suite = torrent.WriteState._HzB;
 			Packet hello = NewHandshakeMessage(2);
 			Packet extensions = new Packet();
 			if (isTls13)
 			{
 				hello.WriteUInt16(771);
-				byte[] share = torrent._45.GetPublicKey();
+				byte[] share = torrent.KeyExchange.GetPublicKey();
 				extensions.WriteUInt16(43);
 				extensions.WriteUInt16(2);
 				extensions.WriteUInt16(772);
 				extensions.WriteUInt16(51);
 				extensions.WriteUInt16(share.Length + 4);
-				extensions.WriteUInt16(torrent._45.GetGroup());
+				extensions.WriteUInt16(torrent.KeyExchange.GetGroup());
 				extensions.WriteUInt16(share.Length);
 				extensions.WriteBytes(share);
 				if (pskAccepted)
@@ -695,7 +695,7 @@ namespace FileTransfer
 			}
 			else
 			{
-				hello.WriteInt16(torrent._RCE);
+				hello.WriteInt16(torrent.negotiatedVersion);
 				if (usePriority)
 				{
 					extensions.WriteUInt16(65281);
@@ -713,10 +713,10 @@ namespace FileTransfer
 				}
 			}
 			hello.WriteBytes(torrent.ServerRandom);
-			hello.WriteByte(torrent._ePB.Length);
-			hello.WriteBytes(torrent._ePB);
+			hello.WriteByte(torrent.sessionId.Length);
+			hello.WriteBytes(torrent.sessionId);
 			hello.WriteUInt16(suite.GetId());
-			hello.WriteByte(torrent._wif.GetCompression());
+			hello.WriteByte(torrent.WriteState.GetCompression());
 			if (extensions.GetLength() > 0)
 			{
 				hello.WriteUInt16(extensions.GetLength());
@@ -743,11 +743,11 @@ namespace FileTransfer
 
 			if (cachedSession != null)
 			{
-				torrent._YVC = cachedSession.GetEncodedData();
-				torrent.ComputeKeyBlock(torrent._YVC, torrent.ServerClientRandom);
+				torrent.MasterSecret = cachedSession.GetEncodedData();
+				torrent.ComputeKeyBlock(torrent.MasterSecret, torrent.ServerClientRandom);
 				torrent.AssignKeyBlock(torrent.ClientServerRandom, torrent.ServerClientRandom);
 				await SendChangeCipherSpecAsync().ConfigureAwait(false);
-				torrent._wif.Activate();
+				torrent.WriteState.Activate();
 				await SendFinishedAsync(torrent).ConfigureAwait(false);
 				return;
 			}
@@ -807,8 +807,8 @@ namespace FileTransfer
 			Hashtable properties = new Hashtable();
 			if (torrent != null)
 			{
-				properties["Protocol"] = VersionName(torrent._RCE);
-				properties["CipherSuite"] = torrent._wif._HzB != null ? torrent._wif._HzB.ToString() : "";
+				properties["Protocol"] = VersionName(torrent.negotiatedVersion);
+				properties["CipherSuite"] = torrent.WriteState._HzB != null ? torrent.WriteState._HzB.ToString() : "";
 			}
 			properties["ApplicationProtocol"] = parsedExtensions;
 			properties["UserName"] = userName;
