@@ -75,7 +75,7 @@ namespace FileTransfer
         {
             if (clientVersion < Ssl3Version)
             {
-                throw new SshException(_EZe, "SSL 2.0 not supported");
+                throw new SshException(HandshakeErrorCode, "SSL 2.0 not supported");
             }
             // Versions are tried highest first, so the result is the highest enabled version not
             // above the client's offer; 771, 770 and 769 are the wire codes 0x0303, 0x0302 and
@@ -107,7 +107,7 @@ namespace FileTransfer
         {
             if (clientHello.clientVersion < Ssl3Version)
             {
-                throw new SshException(_EZe, "SSL 2.0 not supported");
+                throw new SshException(HandshakeErrorCode, "SSL 2.0 not supported");
             }
 
             int[] versions = clientHello.GetSupportedVersions();
@@ -178,7 +178,7 @@ namespace FileTransfer
                 throw new SshException(error);
             }
 
-            if (_w8C == _mhC && handoff != null)
+            if (connectionPhase == _mhC && handoff != null)
             {
                 handoff.SetBlocking(true);
             }
@@ -188,7 +188,7 @@ namespace FileTransfer
         {
             // In this mode the write is handed off and this method does none of the busy waiting
             // or error wrapping below.
-            if (_w8C == _mhC && handoff != null)
+            if (connectionPhase == _mhC && handoff != null)
             {
                 await handoff.WriteChunkAsync(buffer, offset, count, options, count).ConfigureAwait(false);
                 return;

@@ -158,7 +158,7 @@ namespace FileTransfer {
         // than a real cipher.
         if (clientHello.cipherSuites[i] == /*Tls13_CipherSuite.SignalRenegotiation*/0x00FF) {
           usePriority = true;
-          clientVerifyData = priorityBlock = LicenseChecker.DefaultValue;
+          serverVerifyData = priorityBlock = LicenseChecker.DefaultValue;
         }
 
         string suiteName = TlsKeyDerivation.CipherSuiteName(clientHello.cipherSuites[i]);

@@ -10,18 +10,18 @@ namespace FileTransfer
 		{
 			// A repeated hello on this state with renegotiation disabled gets an alert and is
 			// otherwise ignored.
-			if (_w8C == ExtendedOptionId && !_gNE())
+			if (connectionPhase == ExtendedOptionId && !RenegotiationEnabled())
 			{
 				await LogAsync("Renegotiate is disabled. Send NO_RENEGOTIATION alert message.").ConfigureAwait(continueOnCapturedContext: false);
 				await ProcessCodeAsync(1, 100).ConfigureAwait(continueOnCapturedContext: false);
 				return;
 			}
-			if (_w8C != ExtendedOptionId && _w8C != 2)
+			if (connectionPhase != ExtendedOptionId && connectionPhase != 2)
 			{
 				await LookupAsync("ClientHello").ConfigureAwait(continueOnCapturedContext: false);
 			}
-			await LogAsync(_16E()).ConfigureAwait(continueOnCapturedContext: false);
-			ConnectionState connectionState = await _ygc().ConfigureAwait(continueOnCapturedContext: false);
+			await LogAsync(DescribeClientHello()).ConfigureAwait(continueOnCapturedContext: false);
+			ConnectionState connectionState = await CreateConnectionStateAsync().ConfigureAwait(continueOnCapturedContext: false);
 			torrent = connectionState;
 			ClientHelloMessage clientHello = new ClientHelloMessage();
 			clientHello.Parse(reader.GetBuffer(), new int[1] { reader.GetPosition() });
@@ -54,7 +54,7 @@ namespace FileTransfer
 			torrent.ClientRandom = reader.ReadRaw(RandomLength);
 			int sessionIdLength = reader.ReadByteValue();
 			byte[] sessionId = reader.ReadRaw(sessionIdLength);
-			CachedSession cachedSession = _eUd(sessionId);
+			CachedSession cachedSession = FindSession(sessionId);
 			if (cachedSession != null)
 			{
 				await LogAsync("Resuming previous SSL session.").ConfigureAwait(continueOnCapturedContext: false);
@@ -69,7 +69,7 @@ namespace FileTransfer
 				// negative short.
 				cipherSuites[i] = reader.ReadUInt16() & 0xFFFF;
 			}
-			await LogAsync(_wKC(cipherSuites)).ConfigureAwait(continueOnCapturedContext: false);
+			await LogAsync(DescribeCipherSuites(cipherSuites)).ConfigureAwait(continueOnCapturedContext: false);
 			byte[] compressionMethods = reader.ReadRaw(reader.ReadByteValue());
 			// Stays -1 unless the client offers method 0; any other offered method is ignored, and
 			// the handshake fails with an alert below.
@@ -85,7 +85,7 @@ namespace FileTransfer
 			if (compressionMethod != 0)
 			{
 				await ProcessCodeAsync(2, 40).ConfigureAwait(continueOnCapturedContext: false);
-				throw new SshException(_EZe, "Could not agree on a compression method");
+				throw new SshException(HandshakeErrorCode, "Could not agree on a compression method");
 			}
 			AlgorithmList extensionList = new AlgorithmList();
 			AlgorithmList extensionData = new AlgorithmList();
@@ -94,7 +94,7 @@ namespace FileTransfer
 			// alert but does not stop processing here.
 			if (extensionsLength > 0 && ReadEntries(reader, 2, 2, 2, extensionList, extensionData) != extensionsLength)
 			{
-				await _CfE(50, "Invalid Extensions.").ConfigureAwait(continueOnCapturedContext: false);
+				await FailAsync(50, "Invalid Extensions.").ConfigureAwait(continueOnCapturedContext: false);
 			}
 			AlgorithmList supportedGroups = new AlgorithmList();
 			AlgorithmList signatureAlgorithms = new AlgorithmList();
@@ -111,7 +111,7 @@ namespace FileTransfer
 					AlgorithmList supportedGroupList = new AlgorithmList();
 					if (ReadList(new Packet(data), 2, 2, supportedGroupList) != data.Length)
 					{
-						await _CfE(50, "Invalid EXT_SUPPORTED_GROUPS").ConfigureAwait(continueOnCapturedContext: false);
+						await FailAsync(50, "Invalid EXT_SUPPORTED_GROUPS").ConfigureAwait(continueOnCapturedContext: false);
 					}
 					// Only groups that the client offers and that also appear in peerIds are kept,
 					// in the client's order, so supportedGroups[0] below is the client's most
@@ -141,7 +141,7 @@ namespace FileTransfer
 					switch (infoLength)
 					{
 					case 0:
-						priorityBlock = (_vEf = LicenseChecker._gtC);
+						priorityBlock = (serverVerifyData = LicenseChecker._gtC);
 						usePriority = true;
 						break;
 					case 12:
@@ -151,7 +151,7 @@ namespace FileTransfer
 							await ProcessCodeAsync(2, 47).ConfigureAwait(continueOnCapturedContext: false);
 							throw new SshException(RenegotiationErrorCode, "Invalid EXT_RENEGOTIATION_INFO");
 						}
-						if (_w8C == ExtendedOptionId)
+						if (connectionPhase == ExtendedOptionId)
 						{
 							renegotiationStarted = true;
 							await LogAsync("Rehandshake start").ConfigureAwait(continueOnCapturedContext: false);
@@ -167,11 +167,11 @@ namespace FileTransfer
 				case 13:
 					if (ReadList(new Packet(data), 2, 2, signatureAlgorithms) != data.Length)
 					{
-						await _CfE(50, "Invalid EXT_SIG_ALG").ConfigureAwait(continueOnCapturedContext: false);
+						await FailAsync(50, "Invalid EXT_SIG_ALG").ConfigureAwait(continueOnCapturedContext: false);
 					}
 					break;
 				case 23:
-					if (features._zfC)
+					if (features.extendedMasterSecret)
 					{
 						encryptionRequested = true;
 					}
@@ -186,7 +186,7 @@ namespace FileTransfer
 				if (cipherSuites[j] == 255)
 				{
 					usePriority = true;
-					_vEf = (priorityBlock = LicenseChecker._gtC);
+					serverVerifyData = (priorityBlock = LicenseChecker._gtC);
 				}
 				string cipherName = TlsKeyDerivation.CipherSuiteName(cipherSuites[j]);
 				// Suites and algorithms without a known name are left out of the lists passed to
@@ -217,29 +217,29 @@ namespace FileTransfer
 					signatureNames += algorithmName;
 				}
 			}
-			string certificateData = StringHelper.GetString(_EnF.GetStoreData());
-			// One-element arrays let _2df return a replacement certificate through the same slots.
-			int[] certificateIds = [_EnF._9QC()];
+			string certificateData = StringHelper.GetString(certificate.GetStoreData());
+			// One-element arrays let FireConnectionRequestAsync return a replacement certificate through the same slots.
+			int[] certificateIds = [certificate._9QC()];
 			string[] certificateChains = [certificateData];
-			string[] certificateKeyNames = [_EnF._OEc()];
-			string[] certificatePaths = [_EnF.GetSubject()];
-			await _2df(cipherNames, signatureNames, certificateIds, certificateChains, certificateKeyNames, certificatePaths).ConfigureAwait(continueOnCapturedContext: false);
+			string[] certificateKeyNames = [certificate._OEc()];
+			string[] certificatePaths = [certificate.GetSubject()];
+			await FireConnectionRequestAsync(cipherNames, signatureNames, certificateIds, certificateChains, certificateKeyNames, certificatePaths).ConfigureAwait(continueOnCapturedContext: false);
 			// The certificate is replaced only when all three string slots are non-null and at
 			// least one slot differs from the current certificate. A partly cleared answer keeps
 			// the old certificate.
-			if (certificateChains[0] != null && certificateKeyNames[0] != null && certificatePaths[0] != null && (certificateIds[0] != _EnF._9QC() || !certificateChains[0].Equals(certificateData) || !certificateKeyNames[0].Equals(_EnF._OEc()) || !certificatePaths[0].Equals(_EnF.GetSubject())))
+			if (certificateChains[0] != null && certificateKeyNames[0] != null && certificatePaths[0] != null && (certificateIds[0] != certificate._9QC() || !certificateChains[0].Equals(certificateData) || !certificateKeyNames[0].Equals(certificate._OEc()) || !certificatePaths[0].Equals(certificate.GetSubject())))
 			{
-				_EnF = new CertificateHandle(certificateIds[0], certificateChains[0], certificateKeyNames[0], certificatePaths[0]);
-				torrent.certificate = _EnF;
+				certificate = new CertificateHandle(certificateIds[0], certificateChains[0], certificateKeyNames[0], certificatePaths[0]);
+				torrent.certificate = certificate;
 				await LogAsync("The certificate is changed in the event SSLConnectionRequest.").ConfigureAwait(continueOnCapturedContext: false);
 			}
-			TlsKeyDerivation cipherSuite = TlsKeyDerivation.SelectCipherSuite(cipherSuites, _EnF, supportedGroups, cipherSuiteOptions, cipherSuiteFlags, cipherSuiteFilter, false, selectedCipherSuite);
+			TlsKeyDerivation cipherSuite = TlsKeyDerivation.SelectCipherSuite(cipherSuites, certificate, supportedGroups, cipherSuiteOptions, cipherSuiteFlags, cipherSuiteFilter, false, selectedCipherSuite);
 			if (cipherSuite == null)
 			{
 				await ProcessCodeAsync(2, 40).ConfigureAwait(continueOnCapturedContext: false);
-				throw new SshException(_EZe, "Could not agree on a cipher suite");
+				throw new SshException(HandshakeErrorCode, "Could not agree on a cipher suite");
 			}
-			await LogAsync(_7DF(selectedCipherSuite)).ConfigureAwait(continueOnCapturedContext: false);
+			await LogAsync(DescribeVersion(selectedCipherSuite)).ConfigureAwait(continueOnCapturedContext: false);
 			await LogAsync("Selected Cipher Suite: " + cipherSuite).ConfigureAwait(continueOnCapturedContext: false);
 			if (cipherSuite.IsEcdhKeyExchange())
 			{
@@ -248,14 +248,14 @@ namespace FileTransfer
 				// not from the client's list, so an empty supportedGroups is no error here.
 				if (cipherSuite.IsStaticEcdh())
 				{
-					groupId = HandshakeTranscript.GroupForCurveIndex(((EcCurveKey)CertificateBuilder.GetEcParameters(_EnF)).CurveId);
+					groupId = HandshakeTranscript.GroupForCurveIndex(((EcCurveKey)CertificateBuilder.GetEcParameters(certificate)).CurveId);
 				}
 				else
 				{
 					if (supportedGroups.Count == 0)
 					{
 						await ProcessCodeAsync(2, 40).ConfigureAwait(continueOnCapturedContext: false);
-						throw new SshException(_EZe, "Could not agree on a group");
+						throw new SshException(HandshakeErrorCode, "Could not agree on a group");
 					}
 					groupId = (int)supportedGroups[0];
 				}

@@ -6,7 +6,7 @@ namespace FileTransfer
 	{
 		private async Task LockedSendAsync()
 		{
-			if (this._w8C == _mhC)
+			if (this.connectionPhase == _mhC)
 			{
 				return;
 			}
@@ -16,12 +16,12 @@ namespace FileTransfer
 			await this.closeLock.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
 			try
 			{
-				if (this._w8C != _mhC)
+				if (this.connectionPhase != _mhC)
 				{
 					await this.ProcessCodeAsync(1, 0).ConfigureAwait(continueOnCapturedContext: false);
 					// The marker is set only after ProcessCodeAsync completes, so if it throws,
 					// the step runs again on the next call.
-					this._w8C = _mhC;
+					this.connectionPhase = _mhC;
 				}
 			}
 			finally
@@ -195,8 +195,8 @@ namespace FileTransfer
 			}
 			else
 			{
-				this._vEf = await this.CalculateVerifyDataAsync(session, handshakeHash, true).ConfigureAwait(continueOnCapturedContext: false);
-				writer.WriteBytes(this._vEf);
+				this.serverVerifyData = await this.CalculateVerifyDataAsync(session, handshakeHash, true).ConfigureAwait(continueOnCapturedContext: false);
+				writer.WriteBytes(this.serverVerifyData);
 			}
 			await this.SendHandshakeRecordAsync(writer).ConfigureAwait(continueOnCapturedContext: false);
 			await this.LogAsync("Finished message sent").ConfigureAwait(continueOnCapturedContext: false);

@@ -88,7 +88,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     case 23:
     // Type 23 only takes effect when the feature was offered; its length is taken as zero, so no
     // body is read.
-    if (features._zfC) {
+    if (features.extendedMasterSecret) {
     encryptionRequested = true;
     }
     break;
@@ -199,7 +199,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     options.WriteBytes(protocolBytes);
     }
     }
-    if (features._zfC) {
+    if (features.extendedMasterSecret) {
     options.WriteBytes(new byte[]{0, 23, 0, 0});
     }
     if (usePriority) {

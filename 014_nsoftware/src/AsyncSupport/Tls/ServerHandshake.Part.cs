@@ -17,7 +17,7 @@ namespace FileTransfer
 	/// What ServerHandshake's parts call and do not declare: its settings and state, the handshake
 	/// message and record writers, logging, the server's reply to a ClientHello (SendIdentityAsync)
 	/// and the ISshSession side. The parts name several members twice (an obfuscated and a plain
-	/// name); the second name forwards to the first. Phases (_w8C): 2 waiting for a ClientHello,
+	/// name); the second name forwards to the first. Phases (connectionPhase): 2 waiting for a ClientHello,
 	/// ExtendedOptionId (10) connected, _mhC (20) closed.
 	/// </summary>
 	internal partial class ServerHandshake
@@ -32,7 +32,6 @@ namespace FileTransfer
 		/// <summary>Length of a TLS 1.2 pre-master secret.</summary>
 		private const int PreMasterSecretLength = 48;
 		private const int Tls13OnlyMode = 1;
-		private const int _EZe = HandshakeAlerts.ErrorHandshake;
 		private const int HandshakeErrorCode = HandshakeAlerts.ErrorHandshake;
 		private const int ProtocolVersionErrorCode = HandshakeAlerts.ErrorProtocolVersion;
 		private const int RenegotiationErrorCode = HandshakeAlerts.ErrorRenegotiation;
@@ -47,10 +46,10 @@ namespace FileTransfer
 		private ConnectionState torrent;
 		/// <summary>The state of the session agreed last.</summary>
 		private ConnectionState sessionState;
-		private CertificateHandle _EnF;
+		private CertificateHandle certificate;
 		/// <summary>The handshake messages so far, as they enter the transcript hash.</summary>
 		private AeadCiphers.DataEventArgs packetBuffer = new AeadCiphers.DataEventArgs();
-		private int _w8C = WaitingForHelloPhase;
+		private int connectionPhase = WaitingForHelloPhase;
 		private int enabledProtocols = Tls12Bits | Tls13Bits;
 		private int protocolMode;
 		private bool renegotiationEnabled = true;
@@ -75,7 +74,7 @@ namespace FileTransfer
 		private bool usePriority;
 		/// <summary>The renegotiation_info value expected from the peer.</summary>
 		private byte[] priorityBlock = LicenseChecker.DefaultValue;
-		private byte[] _vEf = LicenseChecker.DefaultValue;
+		private byte[] serverVerifyData = LicenseChecker.DefaultValue;
 		private bool hasExtraPayload;
 		/// <summary>The body of a quic_transport_parameters extension (57).</summary>
 		private byte[] extraPayload;
@@ -137,18 +136,14 @@ namespace FileTransfer
 		internal Func<string, Task> logHandler;
 		internal Func<string, string, int[], string[], string[], string[], Task> connectionRequestHandler;
 
-		private CertificateHandle certificate { get { return _EnF; } set { _EnF = value; } }
-		private int connectionPhase { get { return _w8C; } set { _w8C = value; } }
 		private string supportedGroups { get { return peerIds; } }
-		private byte[] clientVerifyData { get { return _vEf; } set { _vEf = value; } }
 		private ClientHelloMessage clientHelloMessage { get { return currentClientHello; } }
 
 		/// <summary>The settings a TLS connection has on or off.</summary>
 		internal class TlsFeatures
 		{
 			/// <summary>Whether the extended master secret (RFC 7627) is offered and accepted.</summary>
-			public bool _zfC = true;
-			public bool extendedMasterSecret { get { return _zfC; } set { _zfC = value; } }
+			public bool extendedMasterSecret = true;
 		}
 
 		/// <summary>Writes to the transport stream as they are, for the handoff after the TLS layer is closed.</summary>
@@ -194,13 +189,11 @@ namespace FileTransfer
 			}
 		}
 
-		private string _7DF(short version) { return "Negotiated protocol: " + VersionName(version); }
-		private string DescribeVersion(short version) { return _7DF(version); }
-		private bool _gNE() { return renegotiationEnabled; }
-		private bool RenegotiationEnabled() { return _gNE(); }
+		private string DescribeVersion(short version) { return "Negotiated protocol: " + VersionName(version); }
+		private bool RenegotiationEnabled() { return renegotiationEnabled; }
 		private bool TicketsEnabled() { return ticketsEnabled; }
 		/// <summary>Whether the handshake is still under way (neither connected nor closed).</summary>
-		private bool IsHandshaking() { return _w8C != ExtendedOptionId && _w8C != _mhC; }
+		private bool IsHandshaking() { return connectionPhase != ExtendedOptionId && connectionPhase != _mhC; }
 		/// <summary>This end sends the ClientHello.</summary>
 		private bool IsClient() { return torrent != null && !torrent.isServer; }
 
@@ -270,10 +263,9 @@ namespace FileTransfer
 			File.AppendAllText(keyLogFile, label + " " + Convert.ToHexString(clientRandom).ToLowerInvariant() + " " + Convert.ToHexString(secret).ToLowerInvariant() + "\n");
 		}
 
-		private string _16E() { return "ClientHello received"; }
-		private string DescribeClientHello() { return _16E(); }
+		private string DescribeClientHello() { return "ClientHello received"; }
 
-		private string _wKC(int[] suites)
+		private string DescribeCipherSuites(int[] suites)
 		{
 			StringBuilder text = new StringBuilder("Client cipher suites:");
 			foreach (int suite in suites)
@@ -283,7 +275,6 @@ namespace FileTransfer
 			return text.ToString();
 		}
 
-		private string DescribeCipherSuites(int[] suites) { return _wKC(suites); }
 
 		// ---- messages and records ----
 
@@ -359,18 +350,17 @@ namespace FileTransfer
 		}
 
 		/// <summary>Sends a fatal alert of the description and fails the handshake.</summary>
-		private async Task _CfE(int description, string message)
+		private async Task FailAsync(int description, string message)
 		{
 			await ProcessCodeAsync(2, description).ConfigureAwait(false);
 			throw new SshException(HandshakeErrorCode, message);
 		}
 
-		private Task FailAsync(int description, string message) { return _CfE(description, message); }
 
 		/// <summary>A message that this phase does not expect: unexpected_message, and failure.</summary>
 		private Task LookupAsync(string messageName)
 		{
-			return _CfE(10, "Unexpected " + messageName + " message.");
+			return FailAsync(10, "Unexpected " + messageName + " message.");
 		}
 
 		private Task<short> ReadClientHelloAsync(ClientHelloMessage clientHello, bool excludeTls13) { return NegotiateVersionAsync(clientHello, excludeTls13); }
@@ -424,7 +414,7 @@ namespace FileTransfer
 
 		// ---- sessions ----
 
-		private Task<ConnectionState> _ygc()
+		private Task<ConnectionState> CreateConnectionStateAsync()
 		{
 			ConnectionState state = new ConnectionState();
 			state.isServer = true;
@@ -432,13 +422,12 @@ namespace FileTransfer
 			return Task.FromResult(state);
 		}
 
-		private Task<ConnectionState> CreateConnectionStateAsync() { return _ygc(); }
 
 		/// <summary>A fresh 32-byte session id.</summary>
 		private static byte[] NewSessionId() { return RandomNumberGenerator.GetBytes(32); }
 
 		/// <summary>The cached session of this id that can be resumed, or null.</summary>
-		private CachedSession _eUd(byte[] sessionId)
+		private CachedSession FindSession(byte[] sessionId)
 		{
 			if (sessionCache == null || sessionId == null || sessionId.Length == 0)
 			{
@@ -448,7 +437,6 @@ namespace FileTransfer
 			return session != null && session.CanResume() ? session : null;
 		}
 
-		private CachedSession FindSession(byte[] sessionId) { return _eUd(sessionId); }
 
 		/// <summary>
 		/// The ticket of the first offered identity this server issued whose binder checks, its index
@@ -493,7 +481,7 @@ namespace FileTransfer
 		}
 
 		/// <summary>Tells connectionRequestHandler the offered suites and schemes; it may change the certificate settings in the arrays.</summary>
-		private async Task _2df(string suites, string schemes, int[] storeType, string[] store, string[] storePassword, string[] subject)
+		private async Task FireConnectionRequestAsync(string suites, string schemes, int[] storeType, string[] store, string[] storePassword, string[] subject)
 		{
 			if (connectionRequestHandler != null)
 			{
@@ -501,10 +489,6 @@ namespace FileTransfer
 			}
 		}
 
-		private Task FireConnectionRequestAsync(string suites, string schemes, int[] storeType, string[] store, string[] storePassword, string[] subject)
-		{
-			return _2df(suites, schemes, storeType, store, storePassword, subject);
-		}
 
 		// ---- keys and signatures ----
 
@@ -777,7 +761,7 @@ namespace FileTransfer
 		}
 
 		/// <summary>Whether the handshake has ended in a connection.</summary>
-		public bool IsAuthenticated() { return _w8C == ExtendedOptionId; }
+		public bool IsAuthenticated() { return connectionPhase == ExtendedOptionId; }
 
 		/// <summary>Application data received and not yet read: up to count bytes into data, the count read.</summary>
 		public int ReadBytes(byte[] data, int offset, int count)
@@ -820,7 +804,7 @@ namespace FileTransfer
 		{
 			stream = context;
 			handoff = new StreamHandoff(context);
-			_w8C = WaitingForHelloPhase;
+			connectionPhase = WaitingForHelloPhase;
 			return Task.CompletedTask;
 		}
 
