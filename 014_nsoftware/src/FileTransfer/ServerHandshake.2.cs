@@ -11,7 +11,7 @@ namespace FileTransfer
         private async Task<byte[]> CalculatePskBinderAsync(byte[] clientHello, TlsKeyDerivation cipher, byte[] resumptionSecret, byte[] nonce)
         {
             await LogBytesAsync("CalcPSKBinder ClientHello", clientHello).ConfigureAwait(false);
-            await LogBytesAsync("CalcPSKBinder Cipher", StringHelper.ToBytes(cipher._I8B())).ConfigureAwait(false);
+            await LogBytesAsync("CalcPSKBinder Cipher", StringHelper.ToBytes(cipher.ToString())).ConfigureAwait(false);
             await LogBytesAsync("CalcPSKBinder ResumptionSecret", resumptionSecret).ConfigureAwait(false);
             await LogBytesAsync("CalcPSKBinder Nonce", nonce).ConfigureAwait(false);
 
@@ -19,20 +19,20 @@ namespace FileTransfer
             // bytes (list length plus entry length) and one hash-sized binder are cut off; with a
             // 32-byte hash, 35 bytes are dropped.
             Packet truncatedHello = new Packet(clientHello, 0, clientHello.Length - (3 + cipher.HashLength()));
-            byte[] psk = TlsKeyDerivation.ExpandLabel(cipher._Cw(), resumptionSecret, TlsKeyConstants.ResumptionLabel, nonce, cipher.HashLength(), TlsKeyConstants.Tls13Mode);
+            byte[] psk = TlsKeyDerivation.ExpandLabel(cipher.GetHashId(), resumptionSecret, TlsKeyConstants.ResumptionLabel, nonce, cipher.HashLength(), TlsKeyConstants.Tls13Mode);
             // The early secret is extracted with an all-zero salt whose length equals the hash
             // size.
-            byte[] earlySecret = TlsKeyDerivation.Extract(cipher._Cw(), new byte[cipher.HashLength()], psk);
+            byte[] earlySecret = TlsKeyDerivation.Extract(cipher.GetHashId(), new byte[cipher.HashLength()], psk);
             // The binder key is derived over the hash of an empty-transcript value, not the
             // ClientHello; the ClientHello hash enters only in the final HMAC.
-            byte[] binderKey = TlsKeyDerivation.DeriveSecret(cipher._Cw(), earlySecret, TlsKeyConstants.ResumptionBinderLabel, CipherTransform.ComputeHash(cipher.GetHashName(), LicenseChecker._gtC), TlsKeyConstants.Tls13Mode);
+            byte[] binderKey = TlsKeyDerivation.DeriveSecret(cipher.GetHashId(), earlySecret, TlsKeyConstants.ResumptionBinderLabel, CipherTransform.ComputeHash(cipher.GetHashName(), LicenseChecker._gtC), TlsKeyConstants.Tls13Mode);
             byte[] transcriptHash = CipherTransform.ComputeHash(cipher.GetHashName(), truncatedHello.ToArray());
-            byte[] finishedKey = TlsKeyDerivation.ExpandLabel(cipher._Cw(), binderKey, TlsKeyConstants.FinishedLabel, LicenseChecker._gtC, cipher.HashLength(), TlsKeyConstants.Tls13Mode);
+            byte[] finishedKey = TlsKeyDerivation.ExpandLabel(cipher.GetHashId(), binderKey, TlsKeyConstants.FinishedLabel, LicenseChecker._gtC, cipher.HashLength(), TlsKeyConstants.Tls13Mode);
 
             // The binder is the HMAC of the truncated-hello hash, keyed with the finished key
             // derived from the binder key.
             CipherTransform hmac = new CipherTransform();
-            hmac.InitHmac(TlsKeyDerivation.HashName(cipher._Cw()), finishedKey);
+            hmac.InitHmac(TlsKeyDerivation.HashName(cipher.GetHashId()), finishedKey);
             hmac.HashUpdate(transcriptHash, true);
             return hmac.GetHashValue();
         }

@@ -97,7 +97,7 @@ namespace FileTransfer
 			// The leading byte 3 comes before a 2-byte value and a public key with a 1-byte length
 			// prefix, so that key must stay under 256 bytes.
 			parameters.WriteByte(3);
-			parameters.WriteUInt16(keyExchange._ut());
+			parameters.WriteUInt16(keyExchange.GetGroup());
 			parameters.WriteByte(publicKey.Length);
 			parameters.WriteBytes(publicKey);
 			byte[] serverParams = parameters.ToArray();

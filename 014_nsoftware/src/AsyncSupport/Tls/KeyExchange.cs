@@ -156,8 +156,6 @@ namespace FileTransfer
 		}
 
 
-		/// <summary>The group (named curve number).</summary>
-		public int _ut() { return group; }
 
 		public void GenerateKeyPair()
 		{

@@ -112,10 +112,8 @@ namespace FileTransfer
 		public int GetVersion() { return version; }
 
 		public override string ToString() { return name; }
-		public string _I8B() { return name; }
 
 		public int GetHashId() { return hashId; }
-		public int _Cw() { return hashId; }
 		public string GetHashName() { return HashName(hashId); }
 		public int HashLength() { return HashLength(hashId); }
 
