@@ -46,7 +46,7 @@ namespace FileTransfer
             }
             catch (Exception ex)
             {
-                await encodingSettings._bYA(1100, "Failed to set remote file times. (" + SshException.GetMessage(ex) + ")", GetSessionCancellationToken()).ConfigureAwait(false);
+                await encodingSettings.ReportErrorAsync(1100, "Failed to set remote file times. (" + SshException.GetMessage(ex) + ")", GetSessionCancellationToken()).ConfigureAwait(false);
             }
 
             return request;
@@ -98,7 +98,7 @@ namespace FileTransfer
                 // Non-SSH exceptions are wrapped so that code and description can always be read
                 // from PendingError.
                 transfer.PendingError = ex as SshException ?? new SshException(ex);
-                await encodingSettings._JpD(transfer.FileName, transfer.PendingError.GetCode(), transfer.PendingError.GetMessage(), transfer.LocalPath, transfer.RemotePath, GetSessionCancellationToken()).ConfigureAwait(false);
+                await encodingSettings.FireErrorAsync(transfer.FileName, transfer.PendingError.GetCode(), transfer.PendingError.GetMessage(), transfer.LocalPath, transfer.RemotePath, GetSessionCancellationToken()).ConfigureAwait(false);
                 transfer.Phase = TypeEleven;
             }
 
@@ -206,7 +206,7 @@ namespace FileTransfer
             catch (Exception ex)
             {
                 transfer.PendingError = ex as SshException ?? new SshException(ex);
-                await encodingSettings._JpD(transfer.FileName, transfer.PendingError.GetCode(), transfer.PendingError.GetMessage(), transfer.LocalPath, transfer.RemotePath, GetSessionCancellationToken()).ConfigureAwait(false);
+                await encodingSettings.FireErrorAsync(transfer.FileName, transfer.PendingError.GetCode(), transfer.PendingError.GetMessage(), transfer.LocalPath, transfer.RemotePath, GetSessionCancellationToken()).ConfigureAwait(false);
                 transfer.Phase = TypeEleven;
             }
 
@@ -218,7 +218,7 @@ namespace FileTransfer
                 {
                     int errorCode = transfer.PendingError == null ? 0 : transfer.PendingError.GetCode();
                     string description = transfer.PendingError == null ? "" : transfer.PendingError.GetMessage();
-                    await encodingSettings._dcD(transfer.FileName, errorCode, description, transfer.RemotePath, transfer.Host, GetSessionCancellationToken()).ConfigureAwait(false);
+                    await encodingSettings.FireCreateFileCompleteAsync(transfer.FileName, errorCode, description, transfer.RemotePath, transfer.Host, GetSessionCancellationToken()).ConfigureAwait(false);
                 }
 
                 transfer.Phase = ModeMaximum;

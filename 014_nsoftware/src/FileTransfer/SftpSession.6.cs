@@ -22,7 +22,7 @@ namespace FileTransfer {
                             // data from that offset.
                             context.Offset = context.LastActivity;
                             if (context.ControlChannel != null) {
-                                context.CloseOnDispose = this.encodingSettings._gND();
+                                context.CloseOnDispose = this.encodingSettings.IsReady();
                             } else if (context.LocalPath.Length > 0) {
                                 FilePath localFile = new FilePath(context.LocalPath);
                                 // An existing local file is refused only for a fresh download
@@ -54,7 +54,7 @@ namespace FileTransfer {
                             throw failure;
                         }
                         string[] startArgs = new string[1] { "" };
-                        await this.encodingSettings._OOB(context.FileName, 1, context.LocalPath, context.RemotePath, context.Host, startArgs, this.GetSessionCancellationToken()).ConfigureAwait(false);
+                        await this.encodingSettings.FireStartTransferAsync(context.FileName, 1, context.LocalPath, context.RemotePath, context.Host, startArgs, this.GetSessionCancellationToken()).ConfigureAwait(false);
                         this.connectionTimeoutTicks = 0;
                         context.Phase = 1;
                         goto case 1;
@@ -208,7 +208,7 @@ namespace FileTransfer {
                                 // gives 25.
                                 int percentDone = context.TotalBytes != 0 ? (int)(context.Flags / (double)context.TotalBytes * 100) : -1;
                                 eofFlags = new bool[] { eof };
-                                await this.encodingSettings._zl(context.FileName, 1, context.LocalPath, context.RemotePath, context.Host, context.Flags, percentDone, data, eofFlags, this.GetSessionCancellationToken()).ConfigureAwait(false);
+                                await this.encodingSettings.FireTransferAsync(context.FileName, 1, context.LocalPath, context.RemotePath, context.Host, context.Flags, percentDone, data, eofFlags, this.GetSessionCancellationToken()).ConfigureAwait(false);
                             } else if (this.ReadFirstByte(readReply) == 101 && readReply.GetInt32At(5) == 1) {
                                 context.Phase = 7;
                                 goto case 7;
@@ -260,7 +260,7 @@ namespace FileTransfer {
                 } else {
                     context.PendingError = new SshException(error);
                 }
-                await this.encodingSettings._JpD(context.FileName, context.PendingError.GetCode(), context.PendingError.GetMessage(), context.LocalPath, context.RemotePath, this.GetSessionCancellationToken()).ConfigureAwait(false);
+                await this.encodingSettings.FireErrorAsync(context.FileName, context.PendingError.GetCode(), context.PendingError.GetMessage(), context.LocalPath, context.RemotePath, this.GetSessionCancellationToken()).ConfigureAwait(false);
                 context.Phase = TypeEleven;
             }
             // Cleanup runs only once the terminal phase is reached, whether by success or by
@@ -272,7 +272,7 @@ namespace FileTransfer {
                 if (context.PendingError != null && context.PendingError.GetCode() == 1103) {
                     new FilePath(context.LocalPath).Delete();
                 }
-                await this.encodingSettings._w4A(context.FileName, 1, context.LocalPath, context.RemotePath, context.Host, this.GetSessionCancellationToken()).ConfigureAwait(false);
+                await this.encodingSettings.FireEndTransferAsync(context.FileName, 1, context.LocalPath, context.RemotePath, context.Host, this.GetSessionCancellationToken()).ConfigureAwait(false);
                 // When ReadOnly is set, the remote change, modified and access times are applied
                 // to the local file after it has been closed.
                 if (context.ReadOnly && context.Options != null) {

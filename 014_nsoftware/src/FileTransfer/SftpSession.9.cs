@@ -116,7 +116,7 @@ namespace FileTransfer {
 				else {
 					transfer.PendingError = new SshException(ex);
 				}
-				await this.encodingSettings._JpD(transfer.FileName, transfer.PendingError.GetCode(), transfer.PendingError.GetMessage(), transfer.LocalPath, transfer.RemotePath, this.GetSessionCancellationToken()).ConfigureAwait(false);
+				await this.encodingSettings.FireErrorAsync(transfer.FileName, transfer.PendingError.GetCode(), transfer.PendingError.GetMessage(), transfer.LocalPath, transfer.RemotePath, this.GetSessionCancellationToken()).ConfigureAwait(false);
 				transfer.Phase = TypeEleven;
 			}
 			// Success and failure both end here: the phase becomes ModeMaximum and the transfer is
@@ -157,7 +157,7 @@ namespace FileTransfer {
 				else {
 					transfer.PendingError = new SshException(ex);
 				}
-				await this.encodingSettings._JpD(transfer.FileName, transfer.PendingError.GetCode(), transfer.PendingError.GetMessage(), transfer.LocalPath, transfer.RemotePath, this.GetSessionCancellationToken()).ConfigureAwait(false);
+				await this.encodingSettings.FireErrorAsync(transfer.FileName, transfer.PendingError.GetCode(), transfer.PendingError.GetMessage(), transfer.LocalPath, transfer.RemotePath, this.GetSessionCancellationToken()).ConfigureAwait(false);
 				transfer.Phase = TypeEleven;
 			}
 			if (transfer.Phase == TypeEleven) {
