@@ -6,6 +6,5 @@ namespace AeadCiphers {
     /// </summary>
     internal interface IFingerprintSource {
         Asn1Integer GetFingerprint();
-        Asn1Integer _pCe() { return GetFingerprint(); }
     }
 }

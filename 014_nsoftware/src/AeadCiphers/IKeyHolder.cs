@@ -4,6 +4,5 @@ namespace AeadCiphers {
     /// </summary>
     internal interface IKeyHolder {
         KeyPairInfo GetKeyInfo();
-        KeyPairInfo _eid() { return GetKeyInfo(); }
     }
 }

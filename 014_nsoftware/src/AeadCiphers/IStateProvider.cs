@@ -4,6 +4,5 @@ namespace AeadCiphers {
     /// </summary>
     internal interface IStateProvider {
         IResourceProvider GetState();
-        IResourceProvider _fkC() { return GetState(); }
     }
 }

@@ -157,11 +157,11 @@ namespace AeadCiphers {
       // are present. The exponent comes only from the public key, unless the private key also
       // exposes the full CRT form.
       if (publicKey != null) {
-        rSAParameters.Modulus = ToByteArray(publicKey._pCe());
+        rSAParameters.Modulus = ToByteArray(publicKey.GetFingerprint());
         rSAParameters.Exponent = ToByteArray(publicKey.GetHostKey());
       }
       if (privateKey != null) {
-        rSAParameters.Modulus = ToByteArray(privateKey._pCe());
+        rSAParameters.Modulus = ToByteArray(privateKey.GetFingerprint());
         rSAParameters.D = ToByteArray(privateKey.GetChannelHandle());
         if (privateKey is IPacketChannel) {
           IPacketChannel fullKey = (IPacketChannel)privateKey;
@@ -203,11 +203,11 @@ namespace AeadCiphers {
       // public key. Without either, P, Q and G stay null.
       if (publicKey != null) {
         dSAParameters.Y = ToByteArray(publicKey.GetKeyMaterial());
-        domain = publicKey._fkC();
+        domain = publicKey.GetState();
       }
       if (privateKey != null) {
         dSAParameters.X = ToByteArray(privateKey.GetTransferHandle());
-        domain = privateKey._fkC();
+        domain = privateKey.GetState();
       }
       if (domain != null) {
         dSAParameters.P = ToByteArray(domain.CreateReader());
@@ -247,13 +247,13 @@ namespace AeadCiphers {
       int eCAlgorithm = -1;
 
       if (privateKey != null) {
-        keyPairInfo = privateKey._eid();
+        keyPairInfo = privateKey.GetKeyInfo();
         eCAlgorithm = EcKeyData.GetCurveIdFromParameters(keyPairInfo);
         oSKeyProp.PrivateKey = EcdsaKey.PadTo(ToByteArray(privateKey.GetKeyPair()), EcdsaKey._bLb(eCAlgorithm));
       }
 
       if (publicKey != null) {
-        keyPairInfo = publicKey._eid();
+        keyPairInfo = publicKey.GetKeyInfo();
         // The curve id comes from the private key first. The public key supplies it only when no
         // private key was given. An unknown curve throws only if some key info was found.
         if (eCAlgorithm == -1) {
