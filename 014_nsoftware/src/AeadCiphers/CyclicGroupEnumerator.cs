@@ -83,7 +83,7 @@ namespace AeadCiphers
             if (sieveIndex == sieve.Length)
             {
                 // Advances by sieve.Length steps; returns null once current exceeds upperBound.
-                current = current.Add(step.Multiply(Asn1Integer._5pc(sieve.Length)));
+                current = current.Add(step.Multiply(Asn1Integer.ValueOf(sieve.Length)));
 
                 if (current.CompareTo(upperBound) > 0)
                 {
@@ -101,7 +101,7 @@ namespace AeadCiphers
             sieveIndex++;
 
             // Candidate = current + (slot index) * step.
-            return current.Add(step.Multiply(Asn1Integer._5pc(sieveIndex - 1)));
+            return current.Add(step.Multiply(Asn1Integer.ValueOf(sieveIndex - 1)));
 
         }
 
@@ -109,13 +109,13 @@ namespace AeadCiphers
         {
             // A zero step would give no spread of candidates, so it is rejected before any
             // division by it.
-            if (step.Equals(Asn1Integer._EKC))
+            if (step.Equals(Asn1Integer.Zero))
             {
                 throw new CryptographicException("m_Step should not be ZERO.");
             }
 
             // Window covers (upperBound - current) / step + 1 candidates, capped below.
-            int sieveSize = upperBound.Subtract(current).Divide(step).Add(Asn1Integer._Tx)._IVc();
+            int sieveSize = upperBound.Subtract(current).Divide(step).Add(Asn1Integer.One).IntValue();
             sieveSize = sieveSize < MaxSieveSize ? sieveSize : MaxSieveSize;
             sieve = new bool[sieveSize];
 
@@ -124,9 +124,9 @@ namespace AeadCiphers
             /* Fill the table of multiples of divisors */
             for (int index = 0; index < PrimeCount; index++)
             {
-                stepInverse = step.ModInverse(Asn1Integer._5pc(smallPrimes[index]));
+                stepInverse = step.ModInverse(Asn1Integer.ValueOf(smallPrimes[index]));
                 // MarkMultiples does nothing when the returned inverse is not positive.
-                MarkMultiples(sieve, smallPrimes[index], current, step, stepInverse._IVc());
+                MarkMultiples(sieve, smallPrimes[index], current, step, stepInverse.IntValue());
             }
         }
 
@@ -136,13 +136,13 @@ namespace AeadCiphers
             if (inverse > 0)
             {
                 /* Now mark every divisor`th element starting from this point */
-                Asn1Integer remainder = start.Mod(Asn1Integer._5pc(divisor));
+                Asn1Integer remainder = start.Mod(Asn1Integer.ValueOf(divisor));
 
                 /* Find x such that current + x * step = 0 (mod predivisor) */
-                int position = (divisor - remainder._IVc()) * inverse % divisor;
+                int position = (divisor - remainder.IntValue()) * inverse % divisor;
 
                 /* Perform optimization only for values < 2^31 */
-                if ((start.BitLength() + 31) / 32 <= 1 && start.Add(stepValue.Multiply(Asn1Integer._5pc(position)))._IVc() == divisor)
+                if ((start.BitLength() + 31) / 32 <= 1 && start.Add(stepValue.Multiply(Asn1Integer.ValueOf(position))).IntValue() == divisor)
                 {
                     /* Do not strike out the divisor itself */
                     position += divisor;

@@ -41,10 +41,10 @@ namespace AeadCiphers
 						// Missing CRT values are derived: d mod (p-1), d mod (q-1), and the
 						// inverse of q mod p.
 						if (Exponent1 == null)
-							Exponent1 = PrivateExponent.Mod(Prime1.Subtract(Asn1Integer._Tx));
+							Exponent1 = PrivateExponent.Mod(Prime1.Subtract(Asn1Integer.One));
 
 						if (Exponent2 == null)
-							Exponent2 = PrivateExponent.Mod(Prime2.Subtract(Asn1Integer._Tx));
+							Exponent2 = PrivateExponent.Mod(Prime2.Subtract(Asn1Integer.One));
 
 						if (Coefficient == null)
 							Coefficient = Prime2.ModInverse(Prime1);

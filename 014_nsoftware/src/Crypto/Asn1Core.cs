@@ -132,10 +132,8 @@ namespace AeadCiphers
 	{
 		internal BigInteger Value;
 
-		public static readonly Asn1Integer _EKC = new Asn1Integer(BigInteger.Zero);
-		public static readonly Asn1Integer _Tx = new Asn1Integer(BigInteger.One);
-		public static Asn1Integer Zero { get { return _EKC; } }
-		public static Asn1Integer One { get { return _Tx; } }
+		public static readonly Asn1Integer Zero = new Asn1Integer(BigInteger.Zero);
+		public static readonly Asn1Integer One = new Asn1Integer(BigInteger.One);
 
 		public Asn1Integer(BigInteger value)
 		{
@@ -179,8 +177,7 @@ namespace AeadCiphers
 			return negative ? -result : result;
 		}
 
-		public static Asn1Integer _5pc(long value) { return new Asn1Integer(new BigInteger(value)); }
-		public static Asn1Integer ValueOf(long value) { return _5pc(value); }
+		public static Asn1Integer ValueOf(long value) { return new Asn1Integer(new BigInteger(value)); }
 
 		/// <summary>Magnitude as big-endian 32-bit words.</summary>
 		public int[] MagnitudeWords
@@ -274,9 +271,7 @@ namespace AeadCiphers
 			return new Asn1Integer(t);
 		}
 
-		/// <summary>The low 32 bits as an int.</summary>
-		public int IntValue() { return _IVc(); }
-		public int _IVc() { return (int)(long)(Value & 0xFFFFFFFF); }
+		public int IntValue() { return (int)(long)(Value & 0xFFFFFFFF); }
 
 		public int CompareTo(Asn1Integer other) { return Value.CompareTo(other.Value); }
 		int IComparable.CompareTo(object obj) { return CompareTo((Asn1Integer)obj); }

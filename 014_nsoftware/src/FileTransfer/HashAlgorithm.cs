@@ -454,7 +454,7 @@ namespace FileTransfer
 			sieveIndex = i;
 			if (sieveIndex == sieve.Length)
 			{
-				current=current.Add(step.Multiply(BigNumber._5pc(sieve.Length)));
+				current=current.Add(step.Multiply(BigNumber.ValueOf(sieve.Length)));
 				if (current.CompareTo(upperBound) > 0)
 					return null;
                 sieveIndex = 0;
@@ -463,16 +463,16 @@ namespace FileTransfer
 			}
 			// Moves past the returned slot so the next call resumes after it.
 			sieveIndex++;
-			return current.Add(step.Multiply(BigNumber._5pc(sieveIndex - 1)));
+			return current.Add(step.Multiply(BigNumber.ValueOf(sieveIndex - 1)));
 		}
 		
 		private void BuildSieve()
 		{
-			if (step.Equals(BigNumber._EKC))
+			if (step.Equals(BigNumber.Zero))
 			{
 				throw new System.Security.Cryptography.CryptographicException("m_Step should not be ZERO.");
 			}
-			int size = upperBound.Subtract(current).Divide(step).Add(BigNumber._Tx)._IVc();
+			int size = upperBound.Subtract(current).Divide(step).Add(BigNumber.One).IntValue();
 			// Caps the window at MaxSieveSize entries. Longer ranges are handled window by window
 			// in NextCandidate.
 			size = size < MaxSieveSize ? size : MaxSieveSize;
@@ -481,8 +481,8 @@ namespace FileTransfer
 			BigNumber inverse;
 			for (int i = 0; i < SmallPrimeCount; i++)
 			{
-				inverse=step.ModInverse(BigNumber._5pc(smallPrimes[i]));
-				MarkMultiples(sieve, smallPrimes[i], current, step, inverse._IVc());
+				inverse=step.ModInverse(BigNumber.ValueOf(smallPrimes[i]));
+				MarkMultiples(sieve, smallPrimes[i], current, step, inverse.IntValue());
 			}
 		}
 		
@@ -495,11 +495,11 @@ namespace FileTransfer
 		{
 			if (inverse > 0)
 			{
-				BigNumber remainder = start.Mod(BigNumber._5pc(prime));
-				int index = ((prime - remainder._IVc()) * inverse) % prime;
+				BigNumber remainder = start.Mod(BigNumber.ValueOf(prime));
+				int index = ((prime - remainder.IntValue()) * inverse) % prime;
 				// Skips a position whose value equals the prime itself, so a small prime inside
 				// the range is not struck out.
-				if ((start.BitLength() + 31)/32 <= 1 && start.Add(stepValue.Multiply(BigNumber._5pc(index)))._IVc() == prime)
+				if ((start.BitLength() + 31)/32 <= 1 && start.Add(stepValue.Multiply(BigNumber.ValueOf(index))).IntValue() == prime)
 					index += prime;
 				while (index < sieve.Length)
 				{
