@@ -26,7 +26,7 @@ namespace AeadCiphers {
 			this.AttributeType.Encode(list);
 			this.AttributeValue.Encode(list);
 			list.WrapInSequence();
-			output._Pf(list.ToArray());
+			output.WriteRaw(list.ToArray());
 		}
 
 		protected internal override int ParseContent(byte[] inputBuff, int pos) {

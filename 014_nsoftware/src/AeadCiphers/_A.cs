@@ -22,7 +22,7 @@ namespace AeadCiphers {
 			}
 
 			list.WrapInElement(this.expectedTag);
-			encoder._Pf(list.ToArray());
+			encoder.WriteRaw(list.ToArray());
 		}
 
 		/// <summary>
@@ -88,7 +88,7 @@ namespace AeadCiphers {
 			}
 
 			list.WrapInElement(this.expectedTag);
-			encoder._Pf(list.ToArray());
+			encoder.WriteRaw(list.ToArray());
 		}
 
 		protected internal override int ParseContent(byte[] inputBuff, int pos) {

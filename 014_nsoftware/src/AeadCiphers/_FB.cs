@@ -18,7 +18,7 @@ namespace AeadCiphers {
 				((DerValue)this.children[j]).Encode(list);
 			}
 			list.WrapInElement(this.expectedTag);
-			encoder._Pf(list.ToArray());
+			encoder.WriteRaw(list.ToArray());
 		}
 
 		protected internal override DerValue CreateChild() {
@@ -47,7 +47,7 @@ namespace AeadCiphers {
 			this.AttributeOid.Encode(list);
 			this.AttributeValues.Encode(list);
 			list.WrapInSequence();
-			encoder._Pf(list.ToArray());
+			encoder.WriteRaw(list.ToArray());
 		}
 
 		protected internal override int ParseContent(byte[] inputBuff, int pos) {
@@ -102,7 +102,7 @@ namespace AeadCiphers {
 				((Attribute)this.children[j]).Encode(list);
 			}
 			list.WrapInElement(this.expectedTag);
-			encoder._Pf(list.ToArray());
+			encoder.WriteRaw(list.ToArray());
 		}
 
 		protected internal override int ParseContent(byte[] inputBuff, int pos) {
@@ -134,7 +134,7 @@ namespace AeadCiphers {
 				((AttributeTypeAndValue)this.children[j]).Encode(list);
 			}
 			list.WrapInElement(this.expectedTag);
-			encoder._Pf(list.ToArray());
+			encoder.WriteRaw(list.ToArray());
 		}
 
 		protected internal override DerValue CreateChild() {
@@ -160,7 +160,7 @@ namespace AeadCiphers {
 				((AttributeTypeAndValueSet)this.children[j]).Encode(list);
 			}
 			list.WrapInElement(this.expectedTag);
-			encoder._Pf(list.ToArray());
+			encoder.WriteRaw(list.ToArray());
 		}
 
 		protected internal override DerValue CreateChild() {
@@ -186,7 +186,7 @@ namespace AeadCiphers {
 				((AlgorithmIdentifier2)this.children[j]).Encode(list);
 			}
 			list.WrapInElement(this.expectedTag);
-			encoder._Pf(list.ToArray());
+			encoder.WriteRaw(list.ToArray());
 		}
 
 		protected internal override DerValue CreateChild() {

@@ -35,7 +35,7 @@ namespace AeadCiphers {
 				this.BagAttributes.Encode(list);
 			}
 			list.WrapInElement(this.expectedTag);
-			encoder._Pf(list.ToArray());
+			encoder.WriteRaw(list.ToArray());
 		}
 
 		protected internal override int ParseContent(byte[] inputBuff, int pos) {
@@ -121,7 +121,7 @@ namespace AeadCiphers {
 				((Asn1Attribute)this.children[j]).Encode(list);
 			}
 			list.WrapInElement(this.expectedTag);
-			encoder._Pf(list.ToArray());
+			encoder.WriteRaw(list.ToArray());
 		}
 
 		protected internal override DerValue CreateChild() {
@@ -152,7 +152,7 @@ namespace AeadCiphers {
 			this.KeyAlgorithm.Encode(list);
 			this.EncryptedKeyData.Encode(list);
 			list.WrapInElement(this.expectedTag);
-			encoder._Pf(list.ToArray());
+			encoder.WriteRaw(list.ToArray());
 		}
 
 		protected internal override int ParseContent(byte[] inputBuff, int pos) {
@@ -193,7 +193,7 @@ namespace AeadCiphers {
 			this.CertBagId.Encode(list);
 			this.CertValue.Encode(list);
 			list.WrapInElement(this.expectedTag);
-			encoder._Pf(list.ToArray());
+			encoder.WriteRaw(list.ToArray());
 		}
 
 		protected internal override int ParseContent(byte[] inputBuff, int pos) {

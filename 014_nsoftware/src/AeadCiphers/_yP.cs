@@ -21,7 +21,7 @@ namespace AeadCiphers {
 				((ContentInfo)this.children[j]).Encode(list);
 			}
 			list.WrapInElement(this.expectedTag);
-			encoder._Pf(list.ToArray());
+			encoder.WriteRaw(list.ToArray());
 		}
 
 		protected internal override DerValue CreateChild() {
@@ -47,7 +47,7 @@ namespace AeadCiphers {
 				((SafeBag)this.children[j]).Encode(list);
 			}
 			list.WrapInElement(this.expectedTag);
-			encoder._Pf(list.ToArray());
+			encoder.WriteRaw(list.ToArray());
 		}
 
 		protected internal override DerValue CreateChild() {

@@ -351,15 +351,14 @@ namespace AeadCiphers
 
 		public void WritePrimitive(byte[] content, int tagValue)
 		{
-			_Pf(DerTlv.Encode(tagValue, content));
+			WriteRaw(DerTlv.Encode(tagValue, content));
 		}
 
-		public void _Pf(byte[] raw)
+		public void WriteRaw(byte[] raw)
 		{
 			if (raw != null) output.Write(raw, 0, raw.Length);
 		}
 
-		public void WriteRaw(byte[] raw) { _Pf(raw); }
 
 		public void WriteInteger(int value, int tagValue) { WritePrimitive(DerTlv.IntegerContent(value), tagValue); }
 		public void _nMF(int value) { WriteInteger(value, 2); }

@@ -51,7 +51,7 @@ namespace AeadCiphers
 		{
 			AsnWriter writer = new AsnWriter(AsnEncodingRules.DER);
 			Write(writer);
-			encoder._Pf(writer.Encode());
+			encoder.WriteRaw(writer.Encode());
 		}
 
 		public new void Decode(byte[] data) { DecodeExact(data); }
