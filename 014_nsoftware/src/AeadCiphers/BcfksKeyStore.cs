@@ -38,7 +38,7 @@ namespace AeadCiphers
 
 			// Only PBES2 protection is accepted for the store content; any other scheme stops
 			// loading here.
-			if (!protection.Algorithm._qCC.Equals("1.2.840.113549.1.5.13"))
+			if (!protection.Algorithm.Oid.Equals("1.2.840.113549.1.5.13"))
 				throw new EngineException("BCFKS KeyStore cannot recognize protection algorithm.");
 
 			der.GetChild(0).GetChild(1).ParseChildren();
@@ -52,7 +52,7 @@ namespace AeadCiphers
 
 			AlgorithmIdentifier2 macAlgorithm = new AlgorithmIdentifier2();
 			macAlgorithm.DecodeExact(der.GetChild(1).GetChild(0).GetEncoded());
-			string macOid = macAlgorithm.Algorithm._qCC;
+			string macOid = macAlgorithm.Algorithm.Oid;
 
 			// The variable is reused: from here it holds the key derivation identifier, while the
 			// MAC algorithm survives only as macOid.
@@ -155,7 +155,7 @@ namespace AeadCiphers
 			AlgorithmIdentifier2 protection = new AlgorithmIdentifier2();
 			protection.DecodeExact(entry.GetChild(0).GetEncoded());
 
-			if (!protection.Algorithm._qCC.Equals("1.2.840.113549.1.5.13"))
+			if (!protection.Algorithm.Oid.Equals("1.2.840.113549.1.5.13"))
 				throw new EngineException("BCFKS KeyStore cannot recognize protection algorithm.");
 
 			byte[] bytes = entry.GetChild(1).ReadValue();
@@ -172,7 +172,7 @@ namespace AeadCiphers
 			AlgorithmIdentifier2 protection = new AlgorithmIdentifier2();
 			protection.DecodeExact(entry.GetChild(0).GetEncoded());
 
-			if (!protection.Algorithm._qCC.Equals("1.2.840.113549.1.5.13"))
+			if (!protection.Algorithm.Oid.Equals("1.2.840.113549.1.5.13"))
 				throw new EngineException("BCFKS KeyStore cannot recognize protection algorithm.");
 
 			byte[] bytes = entry.GetChild(1).ReadValue();
@@ -182,7 +182,7 @@ namespace AeadCiphers
 			PrivateKeyInfo2 keyInfo = new PrivateKeyInfo2();
 			keyInfo.DecodeExact(decrypted);
 
-			_keyAlgorithmName = keyInfo.AlgorithmId.Algorithm._qCC;
+			_keyAlgorithmName = keyInfo.AlgorithmId.Algorithm.Oid;
 			// The key is stored as PEM text with the "PRIVATE KEY" label, not as raw DER.
 			PrivateKeys.Add(BufferHelper.GetString(BufferHelper.ToPem(keyInfo.GetEncoding(), "PRIVATE KEY")));
 		}
@@ -196,7 +196,7 @@ namespace AeadCiphers
 			AlgorithmIdentifier2 prf = new AlgorithmIdentifier2();
 
 			// Only a PBKDF2 derivation is accepted for the MAC key.
-			if (!keyDerivation.Algorithm._qCC.Equals("1.2.840.113549.1.5.12"))
+			if (!keyDerivation.Algorithm.Oid.Equals("1.2.840.113549.1.5.12"))
 			{
 				throw new EngineException("BCFKS KeyStore: unrecognized MAC PBKD.");
 			}
@@ -226,7 +226,7 @@ namespace AeadCiphers
 					throw new EngineException("HMAC algorithm \"" + macOid + "\" is not supported.");
 				}
 
-				return CryptoEngine.ComputeHmac("HMACSHA512", DeriveKey("INTEGRITY_CHECK", salt, iterations, keyLength, prf.Algorithm._qCC), data);
+				return CryptoEngine.ComputeHmac("HMACSHA512", DeriveKey("INTEGRITY_CHECK", salt, iterations, keyLength, prf.Algorithm.Oid), data);
 			}
 			catch (Exception)
 			{
@@ -272,7 +272,7 @@ namespace AeadCiphers
 				nonce = der.GetChild(1).GetChild(1).GetChild(0).ReadValue();
 				icvLength = der.GetChild(1).GetChild(1).GetChild(1).ReadInteger();
 			}
-			byte[] key = DeriveKey(purpose, salt, iterations, keyLength, prf.Algorithm._qCC);
+			byte[] key = DeriveKey(purpose, salt, iterations, keyLength, prf.Algorithm.Oid);
 
 			try 
 			{

@@ -58,7 +58,7 @@ namespace AeadCiphers {
 						if (Pbes2Oid.Equals(encryptedBag.ContentInfo.EncryptionAlgorithm.AlgorithmOid)) {
 							pbes2Encrypted = true;
 						}
-						byte[] contents = Decrypt(encryptedBag.ContentInfo.EncryptedContent._u0(), encryptedBag.ContentInfo.EncryptionAlgorithm);
+						byte[] contents = Decrypt(encryptedBag.ContentInfo.EncryptedContent.GetBytes(), encryptedBag.ContentInfo.EncryptionAlgorithm);
 						ParseSafeContents(contents);
 					}
 				}
@@ -107,7 +107,7 @@ namespace AeadCiphers {
 				// stored as "", so the parallel lists stay aligned.
 				if (bag.BagValue.Inner is CertBagInfo) {
 					CertBagInfo certBag = (CertBagInfo) (bag.BagValue.Inner);
-					if (certBag.CertBagId._qCC.Equals("1.2.840.113549.1.9.22.1")) {
+					if (certBag.CertBagId.Oid.Equals("1.2.840.113549.1.9.22.1")) {
 						CertificateParser parser = new CertificateParser();
 						parser.DecodeExact(((CertificateBag) (certBag.CertValue.Inner)).content);
 						localKeyIds.Add(GetAttributeValue(bag.BagAttributes.children, "1.2.840.113549.1.9.21"));
@@ -117,7 +117,7 @@ namespace AeadCiphers {
 				}
 				else if (bag.BagValue.Inner is EncryptedBundle) {
 					EncryptedBundle encryptedKey = (EncryptedBundle) (bag.BagValue.Inner);
-					if (Pbes2Oid.Equals(encryptedKey.EncryptionAlgorithm.Algorithm._qCC)) {
+					if (Pbes2Oid.Equals(encryptedKey.EncryptionAlgorithm.Algorithm.Oid)) {
 						pbes2Encrypted = true;
 					}
 					keyLocalIds.Add(GetAttributeValue(bag.BagAttributes.children, "1.2.840.113549.1.9.21"));
@@ -137,7 +137,7 @@ namespace AeadCiphers {
 		private string GetAttributeValue(ScpIO.ObjectList attributes, string oid) {
 			for (int i = 0; i < attributes.Count; i++) {
 				Asn1Attribute attribute = (Asn1Attribute) (attributes[i]);
-				if (attribute.AttributeOid._qCC.Equals(oid)) {
+				if (attribute.AttributeOid.Oid.Equals(oid)) {
 					DerValue value = attribute.AttributeValues.GetChild(0);
 					byte[] bytes = value.content;
 					// localKeyId is read only from an OCTET STRING (tag 4), and friendlyName only
@@ -329,21 +329,21 @@ namespace AeadCiphers {
 			catch (Exception) {
 				throw new EngineException(500, "Private key could not be parsed.");
 			}
-			keyAlgorithmOid = keyInfo.AlgorithmId.Algorithm._qCC;
+			keyAlgorithmOid = keyInfo.AlgorithmId.Algorithm.Oid;
 			if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")) {
 				byte[] keyData = BufferHelper.Copy(keyInfo.PrivateKey.content);
 				PrivateKeyInfo2 rebuilt = new PrivateKeyInfo2();
 				// RSA resets the algorithm identifier to the bare OID and drops any parameters.
 				// DSA and EC keep the original identifier, so curve and domain parameters survive.
-				rebuilt.Version._3mb = 0;
-				rebuilt.AlgorithmId.Algorithm._qCC = keyAlgorithmOid;
+				rebuilt.Version.Number = 0;
+				rebuilt.AlgorithmId.Algorithm.Oid = keyAlgorithmOid;
 				rebuilt.PrivateKey.content = keyData;
 				return BufferHelper.Copy(rebuilt.GetEncoding());
 			}
 			if (keyAlgorithmOid.Equals("1.2.840.10040.4.1")) {
 				byte[] keyData = BufferHelper.Copy(keyInfo.PrivateKey.content);
 				PrivateKeyInfo2 rebuilt = new PrivateKeyInfo2();
-				rebuilt.Version._3mb = 0;
+				rebuilt.Version.Number = 0;
 				rebuilt.AlgorithmId = keyInfo.AlgorithmId;
 				rebuilt.PrivateKey.content = keyData;
 				return BufferHelper.Copy(rebuilt.GetEncoding());
@@ -351,7 +351,7 @@ namespace AeadCiphers {
 			if (keyAlgorithmOid.Equals("1.2.840.10045.2.1")) {
 				byte[] keyData = BufferHelper.Copy(keyInfo.PrivateKey.content);
 				PrivateKeyInfo2 rebuilt = new PrivateKeyInfo2();
-				rebuilt.Version._3mb = 0;
+				rebuilt.Version.Number = 0;
 				rebuilt.AlgorithmId = keyInfo.AlgorithmId;
 				rebuilt.PrivateKey.content = keyData;
 				return BufferHelper.Copy(rebuilt.GetEncoding());
@@ -361,12 +361,12 @@ namespace AeadCiphers {
 				PrivateKeyInfo2 rebuilt = new PrivateKeyInfo2();
 				// Version 1 carries the public key. When it is missing, the public key is derived
 				// from the private scalar and encoded with tag 129 ([1] IMPLICIT).
-				rebuilt.Version._3mb = 1;
+				rebuilt.Version.Number = 1;
 				rebuilt.AlgorithmId = keyInfo.AlgorithmId;
 				rebuilt.PrivateKey.content = keyData;
 				if (keyInfo._V2C == null || keyInfo._V2C.Length == 0) {
 					EcdsaKey edKey = new EcdsaKey();
-					edKey.SetCurve(keyInfo.AlgorithmId.Algorithm._qCC);
+					edKey.SetCurve(keyInfo.AlgorithmId.Algorithm.Oid);
 					DerEncoder privateEncoder = new DerEncoder(keyData);
 					edKey.PrivateKey = privateEncoder.ReadValue();
 					edKey.ComputePublicKey();
@@ -380,12 +380,12 @@ namespace AeadCiphers {
 			if (keyAlgorithmOid.Equals("1.3.101.110") || keyAlgorithmOid.Equals("1.3.101.111")) {
 				byte[] keyData = BufferHelper.Copy(keyInfo.PrivateKey.content);
 				PrivateKeyInfo2 rebuilt = new PrivateKeyInfo2();
-				rebuilt.Version._3mb = 1;
+				rebuilt.Version.Number = 1;
 				rebuilt.AlgorithmId = keyInfo.AlgorithmId;
 				rebuilt.PrivateKey.content = keyData;
 				if (keyInfo._V2C == null || keyInfo._V2C.Length == 0) {
 					EcdsaKey edKey = new EcdsaKey();
-					edKey.SetCurve(keyInfo.AlgorithmId.Algorithm._qCC);
+					edKey.SetCurve(keyInfo.AlgorithmId.Algorithm.Oid);
 					DerEncoder privateEncoder = new DerEncoder(keyData);
 					edKey.PrivateKey = privateEncoder.ReadValue();
 					edKey.ComputePublicKey();

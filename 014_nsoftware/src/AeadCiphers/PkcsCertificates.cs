@@ -802,7 +802,7 @@ namespace AeadCiphers {
 
     private static PrivateKeyInfo2 RsaToAsnKeyInfo(RSAParameters parameters) {
       PrivateKeyInfoBuilder builder = new PrivateKeyInfoBuilder();
-      builder._66C._3mb = TagNone;
+      builder._66C.Number = TagNone;
       builder.Modulus.Value = PadPositiveInteger(parameters.Modulus);
       builder.PublicExponent.Value = PadPositiveInteger(parameters.Exponent);
       builder.PrivateExponent.Value = PadPositiveInteger(parameters.D);
@@ -814,11 +814,11 @@ namespace AeadCiphers {
       builder._y6E.encoded = false;
       return new PrivateKeyInfo2 {
         Version = {
-          _3mb = TagNone
+          Number = TagNone
         },
         AlgorithmId = {
           Algorithm = {
-            _qCC = "1.2.840.113549.1.1.1"
+            Oid = "1.2.840.113549.1.1.1"
           }
         },
         PrivateKey = {
@@ -839,11 +839,11 @@ namespace AeadCiphers {
       privateValue.Value = PadPositiveInteger(parameters.X);
       return new PrivateKeyInfo2 {
         Version = {
-          _3mb = TagNone
+          Number = TagNone
         },
         AlgorithmId = {
           Algorithm = {
-            _qCC = "1.2.840.10040.4.1"
+            Oid = "1.2.840.10040.4.1"
           },
           Parameters = domain
         },
@@ -858,7 +858,7 @@ namespace AeadCiphers {
 
     private static PrivateKeyInfo2 EcToAsnKeyInfo(EcdsaKey key) {
       PrivateKeyInfo2 keyInfo = new PrivateKeyInfo2();
-      keyInfo.Version._3mb = TagNone;
+      keyInfo.Version.Number = TagNone;
       // For these key types the raw private bytes go in an OCTET STRING under the curve's own OID,
       // with no parameters. The public key is added as context tag 1 with version 1 only when
       // present.
@@ -867,12 +867,12 @@ namespace AeadCiphers {
         encoder._FPA(key.PrivateKey);
         keyInfo.PrivateKey.Value = encoder.ToArray();
 
-        keyInfo.AlgorithmId.Algorithm._qCC = key.GetCurveOid();
+        keyInfo.AlgorithmId.Algorithm.Oid = key.GetCurveOid();
         keyInfo.AlgorithmId.Parameters.encoded = false;
         keyInfo.Attributes.encoded = false;
 
         if (key.HasPublicKey()) {
-          keyInfo.Version._3mb = LevelOne;
+          keyInfo.Version.Number = LevelOne;
           DerEncoder publicEncoder = new DerEncoder();
           publicEncoder.WritePrimitive(key.PublicKey, 129);
           keyInfo._V2C = publicEncoder.ToArray();
@@ -894,7 +894,7 @@ namespace AeadCiphers {
         keyInfo.PrivateKey.Value = encoder.ToArray();
         Asn1ObjectIdentifier curveOid = new Asn1ObjectIdentifier();
         curveOid.oid = key.GetCurveOid();
-        keyInfo.AlgorithmId.Algorithm._qCC = "1.2.840.10045.2.1";
+        keyInfo.AlgorithmId.Algorithm.Oid = "1.2.840.10045.2.1";
         keyInfo.AlgorithmId.Parameters = curveOid;
         keyInfo.Attributes.encoded = true;
       }

@@ -46,20 +46,17 @@ namespace AeadCiphers
 
 		public byte[] Encode() { return GetEncoding(); }
 		public byte[] GetBytes() { return content; }
-		public byte[] _u0() { return content; }
 	}
 
 	internal partial class Asn1ObjectIdentifier
 	{
 		public string Oid { get { return oid; } set { oid = value; encoded = true; } }
 		public string Identifier { get { return oid; } set { Oid = value; } }
-		public string _qCC { get { return oid; } set { Oid = value; } }
 	}
 
 	internal partial class Asn1Integer2
 	{
 		public int Number { get { return value; } set { this.value = value; encoded = true; } }
-		public int _3mb { get { return value; } set { Number = value; } }
 	}
 
 	internal abstract partial class Asn1Constructed
