@@ -469,7 +469,7 @@ namespace AeadCiphers
 			SshSession owner = session;
 			session = null;
 			closeSent = true;
-			DataEventArgs packet = CryptoHelper._fME(97);
+			DataEventArgs packet = CryptoHelper.CreatePacket(97);
 			packet._PB(remoteId);
 			if (owner.IsConnected())
 			{
@@ -488,7 +488,7 @@ namespace AeadCiphers
 		{
 			if (!eofSent && session != null)
 			{
-				DataEventArgs packet = CryptoHelper._fME(96);
+				DataEventArgs packet = CryptoHelper.CreatePacket(96);
 				packet._PB(remoteId);
 				if (session.IsConnected())
 				{

@@ -131,7 +131,7 @@ namespace AeadCiphers
 		public static byte[] Hash(byte[] packet, string type, string value) { return AppendParameter(packet, type, value); }
 		public static string ToHex(byte[] packet) { return PacketToString(packet); }
 		public static byte[] FromHex(string text) { return StringToPacket(text); }
-		public static DataEventArgs _fME(int code) { return CreatePacket((byte)code); }
+		public static DataEventArgs CreatePacket(int code) { return CreatePacket((byte)code); }
 	}
 
 	/// <summary>Certificate details filled in by the stores.</summary>
