@@ -364,7 +364,7 @@ namespace AeadCiphers {
 				rebuilt.Version.Number = 1;
 				rebuilt.AlgorithmId = keyInfo.AlgorithmId;
 				rebuilt.PrivateKey.content = keyData;
-				if (keyInfo._V2C == null || keyInfo._V2C.Length == 0) {
+				if (keyInfo.PublicKey == null || keyInfo.PublicKey.Length == 0) {
 					EcdsaKey edKey = new EcdsaKey();
 					edKey.SetCurve(keyInfo.AlgorithmId.Algorithm.Oid);
 					DerEncoder privateEncoder = new DerEncoder(keyData);
@@ -372,9 +372,9 @@ namespace AeadCiphers {
 					edKey.ComputePublicKey();
 					DerEncoder publicEncoder = new DerEncoder();
 					publicEncoder.WritePrimitive(edKey.PublicKey, 129);
-					keyInfo._V2C = publicEncoder.ToArray();
+					keyInfo.PublicKey = publicEncoder.ToArray();
 				}
-				rebuilt._V2C = keyInfo._V2C;
+				rebuilt.PublicKey = keyInfo.PublicKey;
 				return BufferHelper.Copy(rebuilt.GetEncoding());
 			}
 			if (keyAlgorithmOid.Equals("1.3.101.110") || keyAlgorithmOid.Equals("1.3.101.111")) {
@@ -383,7 +383,7 @@ namespace AeadCiphers {
 				rebuilt.Version.Number = 1;
 				rebuilt.AlgorithmId = keyInfo.AlgorithmId;
 				rebuilt.PrivateKey.content = keyData;
-				if (keyInfo._V2C == null || keyInfo._V2C.Length == 0) {
+				if (keyInfo.PublicKey == null || keyInfo.PublicKey.Length == 0) {
 					EcdsaKey edKey = new EcdsaKey();
 					edKey.SetCurve(keyInfo.AlgorithmId.Algorithm.Oid);
 					DerEncoder privateEncoder = new DerEncoder(keyData);
@@ -391,9 +391,9 @@ namespace AeadCiphers {
 					edKey.ComputePublicKey();
 					DerEncoder publicEncoder = new DerEncoder();
 					publicEncoder.WritePrimitive(edKey.PublicKey, 129);
-					keyInfo._V2C = publicEncoder.ToArray();
+					keyInfo.PublicKey = publicEncoder.ToArray();
 				}
-				rebuilt._V2C = keyInfo._V2C;
+				rebuilt.PublicKey = keyInfo.PublicKey;
 				return BufferHelper.Copy(rebuilt.GetEncoding());
 			}
 			return null;

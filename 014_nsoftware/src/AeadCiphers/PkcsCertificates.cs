@@ -875,7 +875,7 @@ namespace AeadCiphers {
           keyInfo.Version.Number = LevelOne;
           DerEncoder publicEncoder = new DerEncoder();
           publicEncoder.WritePrimitive(key.PublicKey, 129);
-          keyInfo._V2C = publicEncoder.ToArray();
+          keyInfo.PublicKey = publicEncoder.ToArray();
         }
       } else {
         // A classic EC key is encoded as an ECPrivateKey SEQUENCE: version 1, the private scalar

@@ -404,7 +404,6 @@ namespace AeadCiphers
 			Attributes.SetPresent(false);
 		}
 
-		public byte[] _V2C { get { return PublicKey; } set { PublicKey = value ?? new byte[0]; } }
 
 		protected override void Read(byte[] element)
 		{
