@@ -802,7 +802,7 @@ namespace AeadCiphers {
 
     private static PrivateKeyInfo2 RsaToAsnKeyInfo(RSAParameters parameters) {
       PrivateKeyInfoBuilder builder = new PrivateKeyInfoBuilder();
-      builder._66C.Number = TagNone;
+      builder.Version.Number = TagNone;
       builder.Modulus.Value = PadPositiveInteger(parameters.Modulus);
       builder.PublicExponent.Value = PadPositiveInteger(parameters.Exponent);
       builder.PrivateExponent.Value = PadPositiveInteger(parameters.D);
@@ -811,7 +811,7 @@ namespace AeadCiphers {
       builder.Exponent1.Value = PadPositiveInteger(parameters.DP);
       builder.Exponent2.Value = PadPositiveInteger(parameters.DQ);
       builder.Coefficient.Value = PadPositiveInteger(parameters.InverseQ);
-      builder._y6E.encoded = false;
+      builder.OtherPrimeInfos.encoded = false;
       return new PrivateKeyInfo2 {
         Version = {
           Number = TagNone

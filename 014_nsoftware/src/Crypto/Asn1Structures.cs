@@ -441,12 +441,12 @@ namespace AeadCiphers
 	/// <summary>PKCS#1 RSAPrivateKey.</summary>
 	internal partial class PrivateKeyInfoBuilder : Asn1Record
 	{
-		public Asn1Integer2 _66C = new Asn1Integer2();
+		public Asn1Integer2 Version = new Asn1Integer2();
 		public IntegerValue Modulus = new IntegerValue(), PublicExponent = new IntegerValue(), PrivateExponent = new IntegerValue(),
 			Prime1 = new IntegerValue(), Prime2 = new IntegerValue(), Exponent1 = new IntegerValue(), Exponent2 = new IntegerValue(), Coefficient = new IntegerValue();
-		public DerValue _y6E = new DerValue();
+		public DerValue OtherPrimeInfos = new DerValue();
 
-		public PrivateKeyInfoBuilder() : base(0x30) { _y6E.SetPresent(false); }
+		public PrivateKeyInfoBuilder() : base(0x30) { OtherPrimeInfos.SetPresent(false); }
 
 
 		private IntegerValue[] Values() { return new[] { Modulus, PublicExponent, PrivateExponent, Prime1, Prime2, Exponent1, Exponent2, Coefficient }; }
@@ -454,14 +454,14 @@ namespace AeadCiphers
 		protected override void Read(byte[] element)
 		{
 			AsnReader seq = new AsnReader(element, AsnEncodingRules.BER).ReadSequence();
-			_66C.Number = (int)seq.ReadInteger();
+			Version.Number = (int)seq.ReadInteger();
 			foreach (IntegerValue v in Values()) v.Value = seq.ReadIntegerBytes().ToArray();
 		}
 
 		protected override void Write(AsnWriter writer)
 		{
 			writer.PushSequence();
-			writer.WriteInteger(_66C.Number);
+			writer.WriteInteger(Version.Number);
 			foreach (IntegerValue v in Values()) WriteInteger(writer, v.Value);
 			writer.PopSequence();
 		}
