@@ -424,7 +424,7 @@ namespace AeadCiphers {
 
     public static List<NativeCertificate> GetWindowsIntermediateCas(bool includeMachineStore) {
       string cacheKey = includeMachineStore ? "WINDOWS_INTERMEDIATE_CAS_MACHINE" : "WINDOWS_INTERMEDIATE_CAS";
-      List<NativeCertificate> list = CertificateCache._z3f(cacheKey);
+      List<NativeCertificate> list = CertificateCache.Lookup(cacheKey);
       if (list != null) {
         return list;
       }
@@ -435,13 +435,13 @@ namespace AeadCiphers {
           list.AddRange(LoadCertificatesFromStore("CA", StoreLocation.LocalMachine));
         }
       }
-      CertificateCache._k9(cacheKey, list);
+      CertificateCache.Store(cacheKey, list);
       return list;
     }
 
     public static List<NativeCertificate> GetWindowsTrustedRootCas(bool includeMachineStore) {
       string cacheKey = includeMachineStore ? "WINDOWS_TRUSTED_ROOT_CAS_MACHINE" : "WINDOWS_TRUSTED_ROOT_CAS";
-      List<NativeCertificate> list = CertificateCache._z3f(cacheKey);
+      List<NativeCertificate> list = CertificateCache.Lookup(cacheKey);
       if (list != null) {
         return list;
       }
@@ -452,7 +452,7 @@ namespace AeadCiphers {
           list.AddRange(LoadCertificatesFromStore("Root", StoreLocation.LocalMachine));
         }
       }
-      CertificateCache._k9(cacheKey, list);
+      CertificateCache.Store(cacheKey, list);
       return list;
     }
 
@@ -478,7 +478,7 @@ namespace AeadCiphers {
           // Each bundle file is parsed once and then served from the cache under its path. A file
           // that fails to parse is skipped silently and not cached, so it is tried again on the
           // next call.
-          List<NativeCertificate> cached = CertificateCache._z3f(path);
+          List<NativeCertificate> cached = CertificateCache.Lookup(path);
           if (cached != null)
           {
             list.AddRange(cached);
@@ -496,7 +496,7 @@ namespace AeadCiphers {
                 CertificateParser certificate = ((CertificateEntry2)entries.GetAt(j)).Structure;
                 cached.Add(new NativeCertificate(certificate.GetEncoded()));
               }
-              CertificateCache._k9(path, cached);
+              CertificateCache.Store(path, cached);
               list.AddRange(cached);
             }
             catch (Exception)

@@ -1403,7 +1403,7 @@ namespace AeadCiphers
 	{
 		private static readonly Dictionary<string, List<NativeCertificate>> cache = new Dictionary<string, List<NativeCertificate>>();
 
-		public static List<NativeCertificate> _z3f(string name)
+		public static List<NativeCertificate> Lookup(string name)
 		{
 			lock (cache)
 			{
@@ -1412,7 +1412,7 @@ namespace AeadCiphers
 			}
 		}
 
-		public static void _k9(string name, List<NativeCertificate> list)
+		public static void Store(string name, List<NativeCertificate> list)
 		{
 			lock (cache) { cache[name] = list; }
 		}

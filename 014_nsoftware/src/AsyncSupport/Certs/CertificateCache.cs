@@ -5,8 +5,8 @@ namespace AeadCiphers
 	/// <summary>The async CertificateBuilder's calls on the shared certificate list cache.</summary>
 	internal sealed partial class CertificateCache
 	{
-		public List<NativeCertificate> Get(string name) { return _z3f(name); }
-		public void Put(string name, List<NativeCertificate> list) { _k9(name, list); }
+		public List<NativeCertificate> Get(string name) { return Lookup(name); }
+		public void Put(string name, List<NativeCertificate> list) { Store(name, list); }
 
 		/// <summary>Keeps only the lists cached under these names and drops every other one.</summary>
 		public void Retain(string[] names)
