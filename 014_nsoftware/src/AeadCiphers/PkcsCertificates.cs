@@ -730,11 +730,11 @@ namespace AeadCiphers {
             }
             PbkdfDeriver deriver = new PbkdfDeriver();
             if (kdfName != null) {
-              deriver._Y8b(kdfName);
+              deriver.SetHashAlgorithm(kdfName);
             }
-            deriver._Ms(password);
-            deriver._ypE(saltBytes);
-            deriver._mqA(iterations, key, null, zeroIv);
+            deriver.SetPassword(password);
+            deriver.SetSalt(saltBytes);
+            deriver.DeriveKey(iterations, key, null, zeroIv);
           }
           // The IV defaults to the salt, or to 8 zero bytes when zeroIv is set. An explicit
           // non-empty iv overrides both.
@@ -772,15 +772,15 @@ namespace AeadCiphers {
         CryptoEngine engine = new CryptoEngine();
         byte[] key = new byte[TripleDesKeyLength];
         PbkdfDeriver deriver = new PbkdfDeriver();
-        deriver._Ms(password);
+        deriver.SetPassword(password);
         if (salt != null && salt.Length > 8) {
-          deriver._ypE(BufferHelper.Copy(salt, TagNone, 8));
+          deriver.SetSalt(BufferHelper.Copy(salt, TagNone, 8));
         } else {
-          deriver._ypE(salt);
+          deriver.SetSalt(salt);
         }
         // This encrypt path passes 0 as the iteration count, unlike the decrypt path, which takes
         // the count from the caller.
-        deriver._mqA(TagNone, key, null, zeroIv);
+        deriver.DeriveKey(TagNone, key, null, zeroIv);
         byte[] iv = zeroIv ? new byte[8] : salt;
         engine.InitCipher("3des", key, iv, false, CipherMode.CBC, PaddingMode.PKCS7);
         data = engine.Transform(data, TagNone, data.Length, true);

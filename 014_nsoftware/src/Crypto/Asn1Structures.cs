@@ -1460,12 +1460,12 @@ namespace AeadCiphers
 		private byte[] password = new byte[0];
 		private byte[] salt = new byte[0];
 
-		public void _Y8b(string name) { if (!string.IsNullOrEmpty(name)) hashName = name; }
-		public void _Ms(string value) { password = Encoding.UTF8.GetBytes(value ?? ""); }
-		public void _ypE(byte[] value) { salt = value ?? new byte[0]; }
+		public void SetHashAlgorithm(string name) { if (!string.IsNullOrEmpty(name)) hashName = name; }
+		public void SetPassword(string value) { password = Encoding.UTF8.GetBytes(value ?? ""); }
+		public void SetSalt(byte[] value) { salt = value ?? new byte[0]; }
 
 		/// <summary>Fills key (and iv when given); iterations below 1 mean one hash round.</summary>
-		public void _mqA(int iterations, byte[] key, byte[] iv, bool zeroIv)
+		public void DeriveKey(int iterations, byte[] key, byte[] iv, bool zeroIv)
 		{
 			int needed = key.Length + (iv == null ? 0 : iv.Length);
 			byte[] output = new byte[needed];

@@ -11,9 +11,5 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of PbkdfDeriver.</summary>
 	partial class PbkdfDeriver
 	{
-		public void DeriveKey(int iterations, byte[] key, byte[] iv, bool zeroIv) { _mqA(iterations, key, iv, zeroIv); }
-		public void SetHashAlgorithm(string name) { _Y8b(name); }
-		public void SetPassword(string value) { _Ms(value); }
-		public void SetSalt(byte[] value) { _ypE(value); }
 	}
 }
