@@ -461,7 +461,7 @@ namespace AeadCiphers {
 		}
 
 		public string GetStoreName() {
-			return storeInfo._8md();
+			return storeInfo.ToText();
 		}
 
 		public void CreateMissingKey() {

@@ -636,9 +636,9 @@ namespace AeadCiphers
 			// The container property is set on the context before the key is imported and the
 			// certificate is added. This way the stored certificate refers to the new container.
 			nsoftware.Sys.Internal.Public.CertMgrLib.CertSetCertificateContextProperty(
-				containerName._8md(), provider, 0u, 0, cert);
+				containerName.ToText(), provider, 0u, 0, cert);
 
-			KeyProviderHelper.StoreKey(containerName._8md(), keyBlob, keyFlags, keySpec, provider, PkcsCertificates.GetKeyTypeName(key._oS), password);
+			KeyProviderHelper.StoreKey(containerName.ToText(), keyBlob, keyFlags, keySpec, provider, PkcsCertificates.GetKeyTypeName(key._oS), password);
 
 			AddCertToStore(cert, disposition);
 		}

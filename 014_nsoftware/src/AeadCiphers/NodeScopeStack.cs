@@ -96,7 +96,7 @@ namespace AeadCiphers {
 				if (list != null) {
 					for (int j = 0; j < list.Count; j++) {
 						NamedNode entry = list[j];
-						if (name.Equals(entry._rjd())) {
+						if (name.Equals(entry.GetPrefix())) {
 							return entry;  //Found it!
 						}
 					}

@@ -286,7 +286,7 @@ namespace AeadCiphers
 						StoreNode certificateNode = node.FindChild("X509Certificate");
 						if (certificateNode != null)
 						{
-							certificates.Add(new CertificateEntry2(BufferHelper.FromBase64(certificateNode._f3d())));
+							certificates.Add(new CertificateEntry2(BufferHelper.FromBase64(certificateNode.GetText())));
 						}
 						continue;
 					}
@@ -294,32 +294,32 @@ namespace AeadCiphers
 					{
 						KeyHandle rsaKey = new KeyHandle();
 						rsaKey._oS = 1;
-						for (int i = 0; i < node._hh(); i++)
+						for (int i = 0; i < node.GetChildCount(); i++)
 						{
-							StoreNode child = node._Rge(i);
+							StoreNode child = node.GetChild(i);
 							if (child.IsNamed("Modulus"))
 							{
-								rsaKey.RsaParameters.Modulus = BufferHelper.FromBase64(child._f3d());
+								rsaKey.RsaParameters.Modulus = BufferHelper.FromBase64(child.GetText());
 							}
 							else if (child.IsNamed("Exponent"))
 							{
-								rsaKey.RsaParameters.Exponent = BufferHelper.FromBase64(child._f3d());
+								rsaKey.RsaParameters.Exponent = BufferHelper.FromBase64(child.GetText());
 							}
 							else if (child.IsNamed("D"))
 							{
-								rsaKey.RsaParameters.D = BufferHelper.FromBase64(child._f3d());
+								rsaKey.RsaParameters.D = BufferHelper.FromBase64(child.GetText());
 							}
 							else if (child.IsNamed("P"))
 							{
-								rsaKey.RsaParameters.P = BufferHelper.FromBase64(child._f3d());
+								rsaKey.RsaParameters.P = BufferHelper.FromBase64(child.GetText());
 							}
 							else if (child.IsNamed("Q"))
 							{
-								rsaKey.RsaParameters.Q = BufferHelper.FromBase64(child._f3d());
+								rsaKey.RsaParameters.Q = BufferHelper.FromBase64(child.GetText());
 							}
 							else if (child.IsNamed("InverseQ"))
 							{
-								rsaKey.RsaParameters.InverseQ = BufferHelper.FromBase64(child._f3d());
+								rsaKey.RsaParameters.InverseQ = BufferHelper.FromBase64(child.GetText());
 							}
 						}
 						keys.Add(rsaKey);
@@ -329,36 +329,36 @@ namespace AeadCiphers
 					{
 						KeyHandle dsaKey = new KeyHandle();
 						dsaKey._oS = 2;
-						for (int j = 0; j < node._hh(); j++)
+						for (int j = 0; j < node.GetChildCount(); j++)
 						{
-							StoreNode child = node._Rge(j);
+							StoreNode child = node.GetChild(j);
 							if (child.IsNamed("P"))
 							{
-								dsaKey.DsaParameters.P = BufferHelper.FromBase64(child._f3d());
+								dsaKey.DsaParameters.P = BufferHelper.FromBase64(child.GetText());
 							}
 							else if (child.IsNamed("Q"))
 							{
-								dsaKey.DsaParameters.Q = BufferHelper.FromBase64(child._f3d());
+								dsaKey.DsaParameters.Q = BufferHelper.FromBase64(child.GetText());
 							}
 							else if (child.IsNamed("G"))
 							{
-								dsaKey.DsaParameters.G = BufferHelper.FromBase64(child._f3d());
+								dsaKey.DsaParameters.G = BufferHelper.FromBase64(child.GetText());
 							}
 							else if (child.IsNamed("Y"))
 							{
-								dsaKey.DsaParameters.Y = BufferHelper.FromBase64(child._f3d());
+								dsaKey.DsaParameters.Y = BufferHelper.FromBase64(child.GetText());
 							}
 							else if (child.IsNamed("X"))
 							{
-								dsaKey.DsaParameters.X = BufferHelper.FromBase64(child._f3d());
+								dsaKey.DsaParameters.X = BufferHelper.FromBase64(child.GetText());
 							}
 						}
 						keys.Add(dsaKey);
 						continue;
 					}
-					for (int k = 0; k < node._hh(); k++)
+					for (int k = 0; k < node.GetChildCount(); k++)
 					{
-						pending.Add(node._Rge(k));
+						pending.Add(node.GetChild(k));
 					}
 				}
 				if (certificates.Count <= 0 && keys.Count <= 0)
@@ -618,19 +618,19 @@ namespace AeadCiphers
 					line[0] = line[0].Trim();
 					if (line[0].Length <= 0)
 					{
-						headers = ParsePemHeaders(buffer._8md());
+						headers = ParsePemHeaders(buffer.ToText());
 						buffer.Clear();
 						state = 4;
 					}
 					else if (!buffer.EndsWith("\\") && IsBase64Line(line[0]))
 					{
-						headers = ParsePemHeaders(buffer._8md());
+						headers = ParsePemHeaders(buffer.ToText());
 						buffer.SetText(line[0]);
 						state = 4;
 					}
 					else
 					{
-						if (buffer._qGD() > 0)
+						if (buffer.Length() > 0)
 						{
 							buffer.Append("\r\n");
 						}

@@ -1254,7 +1254,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
       dump.Append(LineEnding);
       dump.AppendHexDump(e.GetRange(offset, e._K3e() - offset));
-      builder._ruc(dump._8md());
+      builder._ruc(dump.ToText());
     }
 
     return builder._SHC();

@@ -297,7 +297,7 @@ namespace AeadCiphers
         builder.Append(",echo=" + (entry.GetIsDirectory() ? "true" : "false"));
       }
 
-      return builder._8md();
+      return builder.ToText();
     }
 
     /// <summary>
@@ -371,7 +371,7 @@ namespace AeadCiphers
           if (!token.EqualsIgnoreCase("true") && !token.EqualsIgnoreCase("false")) {
             return;
           }
-          this.prompts.Add(new FileEntry(prompt._8md(), token.EqualsIgnoreCase("true")));
+          this.prompts.Add(new FileEntry(prompt.ToText(), token.EqualsIgnoreCase("true")));
           prompt.Clear();
           token.Clear();
           state = StatePrompt;
@@ -381,7 +381,7 @@ namespace AeadCiphers
       // Adds the last entry when the input ends without a ';'.
       if (token.EqualsIgnoreCase("true") || token.EqualsIgnoreCase("false")) {
         if (state == StateValue) {
-          this.prompts.Add(new FileEntry(prompt._8md(), token.EqualsIgnoreCase("true")));
+          this.prompts.Add(new FileEntry(prompt.ToText(), token.EqualsIgnoreCase("true")));
         }
       }
     }

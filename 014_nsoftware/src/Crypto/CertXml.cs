@@ -125,7 +125,6 @@ namespace AeadCiphers
 
 		// Reading.
 		public int Length() { return text.Length; }
-		public int _qGD() { return text.Length; }
 
 		public char CharAt(int index) { return text[index]; }
 
@@ -163,7 +162,6 @@ namespace AeadCiphers
 		}
 
 		public string ToText() { return text.ToString(); }
-		public string _8md() { return text.ToString(); }
 		public override string ToString() { return text.ToString(); }
 	}
 
@@ -182,8 +180,6 @@ namespace AeadCiphers
 		public string GetNamespaceUri() { return namespaceUri; }
 		public string GetPrefix() { return prefix; }
 
-		/// <summary>The name the binding is looked up by (its prefix).</summary>
-		public string _rjd() { return prefix; }
 	}
 
 	/// <summary>An element of a stored XML document: name, text, attributes and child elements.</summary>
@@ -214,7 +210,6 @@ namespace AeadCiphers
 		public string GetPrefix() { return name.Prefix; }
 
 		public string GetText() { return text; }
-		public string _f3d() { return text; }
 		public void SetText(string value) { text = value ?? ""; }
 
 		public void AddChild(StoreNode child)
@@ -224,10 +219,8 @@ namespace AeadCiphers
 		}
 
 		public int GetChildCount() { return children.Count; }
-		public int _hh() { return children.Count; }
 
 		public StoreNode GetChild(int i) { return children[i]; }
-		public StoreNode _Rge(int i) { return children[i]; }
 
 		public StoreNode GetFirstChild() { return children.Count > 0 ? children[0] : null; }
 

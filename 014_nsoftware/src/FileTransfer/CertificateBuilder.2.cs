@@ -296,7 +296,7 @@ namespace FileTransfer
 						XmlKeyNode certificateNode = node.FindChild("X509Certificate");
 						if (certificateNode != null)
 						{
-							certificates.Add(new CertificateHolder(StringHelper.FromBase64(certificateNode._f3d())));
+							certificates.Add(new CertificateHolder(StringHelper.FromBase64(certificateNode.GetText())));
 						}
 					}
 					else
@@ -305,32 +305,32 @@ namespace FileTransfer
 						{
 							KeyHandle rsaKey = new KeyHandle();
 							rsaKey._oS = 1;
-							for (int i = 0; i < node._hh(); i++)
+							for (int i = 0; i < node.GetChildCount(); i++)
 							{
-								XmlKeyNode child = node._Rge(i);
+								XmlKeyNode child = node.GetChild(i);
 								if (child.IsNamed("Modulus"))
 								{
-									rsaKey.RsaParameters.Modulus = StringHelper.FromBase64(child._f3d());
+									rsaKey.RsaParameters.Modulus = StringHelper.FromBase64(child.GetText());
 								}
 								else if (child.IsNamed("Exponent"))
 								{
-									rsaKey.RsaParameters.Exponent = StringHelper.FromBase64(child._f3d());
+									rsaKey.RsaParameters.Exponent = StringHelper.FromBase64(child.GetText());
 								}
 								else if (child.IsNamed("D"))
 								{
-									rsaKey.RsaParameters.D = StringHelper.FromBase64(child._f3d());
+									rsaKey.RsaParameters.D = StringHelper.FromBase64(child.GetText());
 								}
 								else if (child.IsNamed("P"))
 								{
-									rsaKey.RsaParameters.P = StringHelper.FromBase64(child._f3d());
+									rsaKey.RsaParameters.P = StringHelper.FromBase64(child.GetText());
 								}
 								else if (child.IsNamed("Q"))
 								{
-									rsaKey.RsaParameters.Q = StringHelper.FromBase64(child._f3d());
+									rsaKey.RsaParameters.Q = StringHelper.FromBase64(child.GetText());
 								}
 								else if (child.IsNamed("InverseQ"))
 								{
-									rsaKey.RsaParameters.InverseQ = StringHelper.FromBase64(child._f3d());
+									rsaKey.RsaParameters.InverseQ = StringHelper.FromBase64(child.GetText());
 								}
 							}
 							keys.Add(rsaKey);
@@ -339,37 +339,37 @@ namespace FileTransfer
 						{
 							KeyHandle dsaKey = new KeyHandle();
 							dsaKey._oS = 2;
-							for (int j = 0; j < node._hh(); j++)
+							for (int j = 0; j < node.GetChildCount(); j++)
 							{
-								XmlKeyNode child = node._Rge(j);
+								XmlKeyNode child = node.GetChild(j);
 								if (child.IsNamed("P"))
 								{
-									dsaKey.DsaParameters.P = StringHelper.FromBase64(child._f3d());
+									dsaKey.DsaParameters.P = StringHelper.FromBase64(child.GetText());
 								}
 								else if (child.IsNamed("Q"))
 								{
-									dsaKey.DsaParameters.Q = StringHelper.FromBase64(child._f3d());
+									dsaKey.DsaParameters.Q = StringHelper.FromBase64(child.GetText());
 								}
 								else if (child.IsNamed("G"))
 								{
-									dsaKey.DsaParameters.G = StringHelper.FromBase64(child._f3d());
+									dsaKey.DsaParameters.G = StringHelper.FromBase64(child.GetText());
 								}
 								else if (child.IsNamed("Y"))
 								{
-									dsaKey.DsaParameters.Y = StringHelper.FromBase64(child._f3d());
+									dsaKey.DsaParameters.Y = StringHelper.FromBase64(child.GetText());
 								}
 								else if (child.IsNamed("X"))
 								{
-									dsaKey.DsaParameters.X = StringHelper.FromBase64(child._f3d());
+									dsaKey.DsaParameters.X = StringHelper.FromBase64(child.GetText());
 								}
 							}
 							keys.Add(dsaKey);
 						}
 						else
 						{
-							for (int k = 0; k < node._hh(); k++)
+							for (int k = 0; k < node.GetChildCount(); k++)
 							{
-								pending.Add(node._Rge(k));
+								pending.Add(node.GetChild(k));
 							}
 						}
 					}
@@ -669,13 +669,13 @@ namespace FileTransfer
 						// continuation backslash.
 						if (!accumulator.EndsWith("\\") && IsBase64Line(line[0]))
 						{
-							headers = ParseHeaders(accumulator._8md());
+							headers = ParseHeaders(accumulator.ToText());
 							accumulator.SetText(line[0]);
 							state = 4;
 						}
 						else
 						{
-							if (accumulator._qGD() > 0)
+							if (accumulator.Length() > 0)
 							{
 								accumulator.Append("\r\n");
 							}
@@ -684,7 +684,7 @@ namespace FileTransfer
 					}
 					else
 					{
-						headers = ParseHeaders(accumulator._8md());
+						headers = ParseHeaders(accumulator.ToText());
 						accumulator.Clear();
 						state = 4;
 					}

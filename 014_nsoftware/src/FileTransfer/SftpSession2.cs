@@ -899,7 +899,7 @@ namespace FileTransfer
 				// Dumps only the bytes from the offset to the end, so outgoing dumps leave out the
 				// length prefix.
 				dump.AppendHexDump(packet.GetRange(offset, packet.GetLength() - offset));
-				text._ruc(dump._8md());
+				text._ruc(dump.ToText());
 			}
 			return text._SHC();
 		}

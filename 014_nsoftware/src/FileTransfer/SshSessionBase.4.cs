@@ -247,7 +247,7 @@ namespace FileTransfer
 				builder.Append(LineEnding);
 				builder.AppendHexDump(data, offset, data.Length - offset);
 			}
-			return builder._8md();
+			return builder.ToText();
 		}
 		string FormatHexDumpAll(byte[] data)
 		{

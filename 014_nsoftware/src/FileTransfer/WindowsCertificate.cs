@@ -585,8 +585,8 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     props.MakeUpperCase();
     // The key storage provider property is set on the certificate context before the key is
     // imported and the certificate is added to the store.
-    CertMgrLib.CertSetCertificateContextProperty(props._8md(), curKeyStorageProv, 0, 0, certContext);
-    KeyProvider.StoreKey(props._8md(), key_blob, flags, keyUsage, curKeyStorageProv, CertificateBuilder.GetKeyAlgorithmName(kp._oS), certStorePassword);
+    CertMgrLib.CertSetCertificateContextProperty(props.ToText(), curKeyStorageProv, 0, 0, certContext);
+    KeyProvider.StoreKey(props.ToText(), key_blob, flags, keyUsage, curKeyStorageProv, CertificateBuilder.GetKeyAlgorithmName(kp._oS), certStorePassword);
     AddCertificateToStore(certContext, storeType);
   }
 

@@ -11,7 +11,7 @@ namespace AeadCiphers
 	{
 		public void _io(string format, params object[] args) { AppendFormat(format, args); }
 			public void AppendText(string text) { Append(text); }
-		public string GetText() { return _8md(); }
+		public string GetText() { return ToText(); }
 		public bool Matches(string text) { return EqualsIgnoreCase(text); }
 		public void TrimStart() { SkipWhitespace(); }
 }
