@@ -273,9 +273,9 @@ namespace AeadCiphers
 				document.SetIgnoreWhitespace(true);
 				document.Parse(xml);
 				ScpIO.ObjectList pending = new ScpIO.ObjectList();
-				if (document._HId != null)
+				if (document.Root != null)
 				{
-					pending.Add(document._HId);
+					pending.Add(document.Root);
 				}
 				while (pending.Count > 0)
 				{

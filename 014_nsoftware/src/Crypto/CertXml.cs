@@ -260,7 +260,7 @@ namespace AeadCiphers
 		private bool loaded;
 		private bool ignoreWhitespace;
 
-		public StoreNode _HId;
+		public StoreNode Root;
 
 		public StoreContext(object owner, object syncRoot)
 		{
@@ -268,9 +268,8 @@ namespace AeadCiphers
 			this.syncRoot = syncRoot ?? new object();
 		}
 
-		public StoreNode Root { get { return _HId; } }
 
-		public void SetRoot(StoreNode root) { _HId = root; }
+		public void SetRoot(StoreNode root) { Root = root; }
 
 		public void SetLoaded(bool value) { loaded = value; }
 
@@ -278,7 +277,7 @@ namespace AeadCiphers
 
 		public void Clear()
 		{
-			_HId = null;
+			Root = null;
 			loaded = false;
 		}
 
@@ -306,7 +305,7 @@ namespace AeadCiphers
 			ObjectList namespaces = new ObjectList();
 			if (document.DocumentElement != null)
 			{
-				_HId = Convert(document.DocumentElement, null, namespaces);
+				Root = Convert(document.DocumentElement, null, namespaces);
 			}
 			loaded = true;
 		}

@@ -283,9 +283,9 @@ namespace FileTransfer
 				parser.SetIgnoreWhitespace(true);
 				parser.Parse(xml);
 				AlgorithmList pending = new AlgorithmList();
-				if (parser._HId != null)
+				if (parser.Root != null)
 				{
-					pending.Add(parser._HId);
+					pending.Add(parser.Root);
 				}
 				while (pending.Count > 0)
 				{
