@@ -629,7 +629,7 @@ namespace AeadCiphers
 			DnReader containerName = new DnReader();
 			// Sixteen random bytes give each import its own key container name, so repeated
 			// imports do not overwrite one another.
-			byte[] randomBytes = CryptoEngine._DxF(16);
+			byte[] randomBytes = CryptoEngine.RandomBytes(16);
 			containerName.AppendHex(randomBytes);
 			containerName.MakeUpperCase();
 

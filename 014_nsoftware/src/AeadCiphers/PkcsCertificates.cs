@@ -794,7 +794,7 @@ namespace AeadCiphers {
     public static byte[] WrapPemEncrypted(byte[] data, string label, string password) {
       // A fresh random 8-byte salt serves both as the key-derivation salt and as the CBC IV. It is
       // written in hex into the DEK-Info header so the same key and IV can be rebuilt on read.
-      byte[] salt = CryptoEngine._DxF(8);
+      byte[] salt = CryptoEngine.RandomBytes(8);
       byte[] encrypted = EncryptWith3Des(data, password, salt, false);
       string headers = "Proc-Type: 4,ENCRYPTED\r\nDEK-Info: DES-EDE3-CBC," + BufferHelper.GetString(BufferHelper.Encode(8, salt, true)) + "\r\n\r\n";
       return BufferHelper.Armor(encrypted, label, 5, 64, headers);

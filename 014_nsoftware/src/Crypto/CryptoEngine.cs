@@ -429,7 +429,6 @@ namespace AeadCiphers
 
 		public static void FillRandom(byte[] buffer, int offset, int count) { RandomGenerator.FillRandom(buffer, offset, count); }
 		public static byte[] RandomBytes(int count) { return RandomGenerator.GetBytes(count); }
-		public static byte[] _DxF(int count) { return RandomGenerator.GetBytes(count); }
 
 		/// <summary>Random int from 0 up to, not including, max.</summary>
 		public static int NextRandom(int max) { return RandomNumberGenerator.GetInt32(max); }
