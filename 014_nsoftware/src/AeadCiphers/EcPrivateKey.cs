@@ -46,13 +46,13 @@ namespace AeadCiphers
 
 			// PointA is the private value; PointB and PointC are the optional coordinates and may be
 			// null here.
-			keyInfo.Key.PrivateKey = EcdsaKey.PadTo(PointA.ToByteArray(), keyInfo.Key._Tcc());
+			keyInfo.Key.PrivateKey = EcdsaKey.PadTo(PointA.ToByteArray(), keyInfo.Key.GetKeySize());
 
 			if (PointB != null)
-				keyInfo.Key.X = EcdsaKey.PadTo(PointB.ToByteArray(), keyInfo.Key._Tcc());
+				keyInfo.Key.X = EcdsaKey.PadTo(PointB.ToByteArray(), keyInfo.Key.GetKeySize());
 
 			if (PointC != null)
-				keyInfo.Key.Y = EcdsaKey.PadTo(PointC.ToByteArray(), keyInfo.Key._Tcc());
+				keyInfo.Key.Y = EcdsaKey.PadTo(PointC.ToByteArray(), keyInfo.Key.GetKeySize());
 			return keyInfo.GetEncoding();
 		}
 

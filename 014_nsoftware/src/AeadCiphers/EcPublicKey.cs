@@ -39,9 +39,9 @@ namespace AeadCiphers
 			key.SetCurve(_curveOid);
 
 			// Each coordinate is padded or trimmed to the curve field length before encoding.
-			key.X = EcdsaKey.PadTo(_point._3uF().ToByteArray(), key._Tcc());
+			key.X = EcdsaKey.PadTo(_point._3uF().ToByteArray(), key.GetKeySize());
 
-			key.Y = EcdsaKey.PadTo(_point._bVe().ToByteArray(), key._Tcc());
+			key.Y = EcdsaKey.PadTo(_point._bVe().ToByteArray(), key.GetKeySize());
 
 			// The point is encoded with false passed to the encoder.
 			byte[] bytes = key.EncodePoint(false);

@@ -249,7 +249,7 @@ namespace AeadCiphers {
       if (privateKey != null) {
         keyPairInfo = privateKey.GetKeyInfo();
         eCAlgorithm = EcKeyData.GetCurveIdFromParameters(keyPairInfo);
-        oSKeyProp.PrivateKey = EcdsaKey.PadTo(ToByteArray(privateKey.GetKeyPair()), EcdsaKey._bLb(eCAlgorithm));
+        oSKeyProp.PrivateKey = EcdsaKey.PadTo(ToByteArray(privateKey.GetKeyPair()), EcdsaKey.GetFieldSize(eCAlgorithm));
       }
 
       if (publicKey != null) {
@@ -260,8 +260,8 @@ namespace AeadCiphers {
           eCAlgorithm = EcKeyData.GetCurveIdFromParameters(keyPairInfo);
         }
 
-        oSKeyProp.X = EcdsaKey.PadTo(ToByteArray(publicKey.GetSessionState()._3uF()), EcdsaKey._bLb(eCAlgorithm));
-        oSKeyProp.Y = EcdsaKey.PadTo(ToByteArray(publicKey.GetSessionState()._bVe()), EcdsaKey._bLb(eCAlgorithm));
+        oSKeyProp.X = EcdsaKey.PadTo(ToByteArray(publicKey.GetSessionState()._3uF()), EcdsaKey.GetFieldSize(eCAlgorithm));
+        oSKeyProp.Y = EcdsaKey.PadTo(ToByteArray(publicKey.GetSessionState()._bVe()), EcdsaKey.GetFieldSize(eCAlgorithm));
       }
       if (keyPairInfo != null) {
         if (eCAlgorithm == -1) {
@@ -884,7 +884,7 @@ namespace AeadCiphers {
         DerEncoder encoder = new DerEncoder();
         encoder._Q7C();
         encoder._nMF(LevelOne);
-        byte[] privateValue = EcdsaKey.PadTo(key.PrivateKey, EcdsaKey._bLb(key.GetCurveId()));
+        byte[] privateValue = EcdsaKey.PadTo(key.PrivateKey, EcdsaKey.GetFieldSize(key.GetCurveId()));
         encoder.WritePrimitive(privateValue, LevelFour);
         byte[] publicValue = key.EncodePoint(false);
         encoder.BeginConstructed(161);

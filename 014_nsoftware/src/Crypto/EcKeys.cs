@@ -139,15 +139,14 @@ namespace AeadCiphers
 
 		public byte[] GetPrivateKey() { return PrivateKey; }
 		public int GetCurveId() { return CurveId; }
-		public int _Tcc() { return _bLb(CurveId); }
 		public string GetCurveOid() { CurveNames.Info i = CurveNames.Get(CurveId); return i == null ? "" : i.Oid; }
 
 		/// <summary>Coordinate (or raw key) length in bytes.</summary>
-		public int GetKeySize() { return _bLb(CurveId); }
+		public int GetKeySize() { return GetFieldSize(CurveId); }
 
 		public int GetPublicKeyLength()
 		{
-			int n = _bLb(CurveId);
+			int n = GetFieldSize(CurveId);
 			return IsWeierstrass() ? 2 * n + 1 : n;
 		}
 
@@ -194,7 +193,7 @@ namespace AeadCiphers
 		public byte[] EncodePoint(bool compressed)
 		{
 			if (!IsWeierstrass()) return publicKey;
-			int n = _bLb(CurveId);
+			int n = GetFieldSize(CurveId);
 			byte[] x = PadTo(X, n);
 			byte[] y = PadTo(Y, n);
 			if (compressed)
@@ -254,7 +253,7 @@ namespace AeadCiphers
 					{
 						Org.BouncyCastle.Asn1.X9.X9ECParameters x9 = Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetByName(CurveNames.Get(CurveId).BcName);
 						Org.BouncyCastle.Math.EC.ECPoint q = x9.G.Multiply(new Org.BouncyCastle.Math.BigInteger(1, PrivateKey)).Normalize();
-						int n = _bLb(CurveId);
+						int n = GetFieldSize(CurveId);
 						X = PadTo(q.AffineXCoord.ToBigInteger().ToByteArrayUnsigned(), n);
 						Y = PadTo(q.AffineYCoord.ToBigInteger().ToByteArrayUnsigned(), n);
 						break;
@@ -289,7 +288,7 @@ namespace AeadCiphers
 					using (ECDiffieHellman ecdh = ECDiffieHellman.Create(CurveNames.DotNetCurve(curveId)))
 					{
 						ECParameters p = ecdh.ExportParameters(true);
-						int n = _bLb(curveId);
+						int n = GetFieldSize(curveId);
 						key.PrivateKey = PadTo(p.D, n);
 						key.X = PadTo(p.Q.X, n);
 						key.Y = PadTo(p.Q.Y, n);
@@ -318,7 +317,7 @@ namespace AeadCiphers
 			}
 			if (!IsWeierstrass()) throw new CryptographicException("Key agreement is not defined for this curve.");
 			ECCurve curve = CurveNames.DotNetCurve(CurveId);
-			int n = _bLb(CurveId);
+			int n = GetFieldSize(CurveId);
 			using (ECDiffieHellman mine = ECDiffieHellman.Create())
 			using (ECDiffieHellman other = ECDiffieHellman.Create())
 			{
@@ -347,7 +346,7 @@ namespace AeadCiphers
 		}
 
 
-		public static int _bLb(int curveId)
+		public static int GetFieldSize(int curveId)
 		{
 			CurveNames.Info i = CurveNames.Get(curveId);
 			return i == null ? 0 : i.FieldBytes;

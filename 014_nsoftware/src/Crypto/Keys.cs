@@ -364,7 +364,7 @@ namespace AeadCiphers
 			AsnWriter ec = new AsnWriter(AsnEncodingRules.DER);
 			ec.PushSequence();
 			ec.WriteInteger(1);
-			ec.WriteOctetString(EcdsaKey.PadTo(Key.PrivateKey, Key._Tcc()));
+			ec.WriteOctetString(EcdsaKey.PadTo(Key.PrivateKey, Key.GetKeySize()));
 			if (point != null)
 			{
 				ec.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 1));

@@ -9,7 +9,6 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of EcdsaKey.</summary>
 	partial class EcdsaKey
 	{
-		public static int GetFieldSize(int curveId) { return AeadCiphers.EcdsaKey._bLb(curveId); }
 		public static byte[] PadToLength(byte[] value, int length) { return AeadCiphers.EcdsaKey.PadTo(value, length); }
 		public byte[] EdPrivateBytes { get { return PrivateKey; } set { PrivateKey = value; } }
 		public byte[] EdPublicBytes { get { return PublicKey; } set { PublicKey = value; } }
