@@ -110,7 +110,7 @@ namespace AeadCiphers
 			{
 				return -1;
 			}
-			CurveDomain curve = new CurveDomain(GetBytesOrNull(((EcCurve)parameters.GetCurve().GetField()).GetPrime()), GetBytesOrNull(parameters.GetCurve().GetA()), GetBytesOrNull(parameters.GetCurve().GetB()), GetBytesOrNull(parameters.GetGenerator()._3uF()), GetBytesOrNull(parameters.GetGenerator()._bVe()), GetBytesOrNull(parameters.GetOrder()), parameters.GetCurve().GetSeed());
+			CurveDomain curve = new CurveDomain(GetBytesOrNull(((EcCurve)parameters.GetCurve().GetField()).GetPrime()), GetBytesOrNull(parameters.GetCurve().GetA()), GetBytesOrNull(parameters.GetCurve().GetB()), GetBytesOrNull(parameters.GetGenerator().GetX()), GetBytesOrNull(parameters.GetGenerator().GetY()), GetBytesOrNull(parameters.GetOrder()), parameters.GetCurve().GetSeed());
 			return EcdsaKey.FindCurveId(curve.GetNamedCurveOid());
 		}
 

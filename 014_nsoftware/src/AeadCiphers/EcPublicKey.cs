@@ -39,9 +39,9 @@ namespace AeadCiphers
 			key.SetCurve(_curveOid);
 
 			// Each coordinate is padded or trimmed to the curve field length before encoding.
-			key.X = EcdsaKey.PadTo(_point._3uF().ToByteArray(), key.GetKeySize());
+			key.X = EcdsaKey.PadTo(_point.GetX().ToByteArray(), key.GetKeySize());
 
-			key.Y = EcdsaKey.PadTo(_point._bVe().ToByteArray(), key.GetKeySize());
+			key.Y = EcdsaKey.PadTo(_point.GetY().ToByteArray(), key.GetKeySize());
 
 			// The point is encoded with false passed to the encoder.
 			byte[] bytes = key.EncodePoint(false);
@@ -64,8 +64,8 @@ namespace AeadCiphers
 
 			EcPublicKey objB = (EcPublicKey) other;
 
-			if (_point._3uF().Equals(objB._point._3uF()) &&
-				_point._bVe().Equals(objB._point._bVe()) &&
+			if (_point.GetX().Equals(objB._point.GetX()) &&
+				_point.GetY().Equals(objB._point.GetY()) &&
 				_curveOid.Equals(objB._curveOid))
 			{
 				return true;

@@ -260,8 +260,8 @@ namespace AeadCiphers {
           eCAlgorithm = EcKeyData.GetCurveIdFromParameters(keyPairInfo);
         }
 
-        oSKeyProp.X = EcdsaKey.PadTo(ToByteArray(publicKey.GetSessionState()._3uF()), EcdsaKey.GetFieldSize(eCAlgorithm));
-        oSKeyProp.Y = EcdsaKey.PadTo(ToByteArray(publicKey.GetSessionState()._bVe()), EcdsaKey.GetFieldSize(eCAlgorithm));
+        oSKeyProp.X = EcdsaKey.PadTo(ToByteArray(publicKey.GetSessionState().GetX()), EcdsaKey.GetFieldSize(eCAlgorithm));
+        oSKeyProp.Y = EcdsaKey.PadTo(ToByteArray(publicKey.GetSessionState().GetY()), EcdsaKey.GetFieldSize(eCAlgorithm));
       }
       if (keyPairInfo != null) {
         if (eCAlgorithm == -1) {

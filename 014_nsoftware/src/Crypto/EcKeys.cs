@@ -441,8 +441,8 @@ namespace AeadCiphers
 	{
 		private readonly Asn1Integer x, y;
 		public SessionState(Asn1Integer xValue, Asn1Integer yValue) { x = xValue; y = yValue; }
-		public Asn1Integer _3uF() { return x; }
-		public Asn1Integer _bVe() { return y; }
+		public Asn1Integer GetX() { return x; }
+		public Asn1Integer GetY() { return y; }
 	}
 
 	/// <summary>Curve domain parameters: curve, generator, order and cofactor (ECParameterSpec).</summary>

@@ -9,7 +9,5 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of SessionState.</summary>
 	partial class SessionState
 	{
-		public Asn1Integer GetX() { return _3uF(); }
-		public Asn1Integer GetY() { return _bVe(); }
 	}
 }
