@@ -74,7 +74,7 @@ namespace AeadCiphers
 				throw new System.Security.Cryptography.CryptographicException("Error decoding key: Unsupported EC curve.");
 			}
 			// Positive sign 1 makes every byte array an unsigned integer.
-			return new KeyPairInfo(new EcCurveField(new EcCurve(new Asn1Integer(1, curve._Z3C)), new Asn1Integer(1, curve._OqF), new Asn1Integer(1, curve._GnB), null), new SessionState(new Asn1Integer(1, curve._Fz), new Asn1Integer(1, curve._phF)), new Asn1Integer(1, curve._eNF), curve._60);
+			return new KeyPairInfo(new EcCurveField(new EcCurve(new Asn1Integer(1, curve.Prime)), new Asn1Integer(1, curve.A), new Asn1Integer(1, curve.B), null), new SessionState(new Asn1Integer(1, curve.Gx), new Asn1Integer(1, curve.Gy)), new Asn1Integer(1, curve.Order), curve.Cofactor);
 		}
 
 		public static int LookupCurveId(string name)

@@ -473,42 +473,35 @@ namespace AeadCiphers
 	/// </summary>
 	internal partial class CurveDomain
 	{
-		public byte[] _Z3C, _OqF, _GnB, _Fz, _phF, _eNF;
-		public int _60 = 1;
+		public byte[] Prime, A, B, Gx, Gy, Order;
+		public int Cofactor = 1;
 		public byte[] Seed;
 		private string name;
 
 		public CurveDomain(byte[] prime, byte[] a, byte[] b, byte[] gx, byte[] gy, byte[] order, byte[] seed)
 		{
-			_Z3C = prime; _OqF = a; _GnB = b; _Fz = gx; _phF = gy; _eNF = order; Seed = seed;
+			Prime = prime; A = a; B = b; Gx = gx; Gy = gy; Order = order; Seed = seed;
 		}
 
-		public byte[] Prime { get { return _Z3C; } }
-		public byte[] A { get { return _OqF; } }
-		public byte[] B { get { return _GnB; } }
-		public byte[] Gx { get { return _Fz; } }
-		public byte[] Gy { get { return _phF; } }
-		public byte[] Order { get { return _eNF; } }
-		public int Cofactor { get { return _60; } }
 		/// <summary>24577 marks a prime field.</summary>
 		public int FieldType { get { return 24577; } }
-		public int Degree { get { return BitLength(_Z3C); } }
-		public int GetFieldBits() { return BitLength(_Z3C); }
+		public int Degree { get { return BitLength(Prime); } }
+		public int GetFieldBits() { return BitLength(Prime); }
 
 		/// <summary>True when the field is an odd prime and the generator lies on y^2 = x^3 + ax + b.</summary>
 		public bool IsValid()
 		{
-			BigInteger p = new BigInteger(_Z3C ?? new byte[0], true, true);
+			BigInteger p = new BigInteger(Prime ?? new byte[0], true, true);
 			if (p < 3 || p.IsEven) return false;
-			BigInteger a = new BigInteger(_OqF ?? new byte[0], true, true);
-			BigInteger b = new BigInteger(_GnB ?? new byte[0], true, true);
-			BigInteger x = new BigInteger(_Fz ?? new byte[0], true, true);
-			BigInteger y = new BigInteger(_phF ?? new byte[0], true, true);
+			BigInteger a = new BigInteger(A ?? new byte[0], true, true);
+			BigInteger b = new BigInteger(B ?? new byte[0], true, true);
+			BigInteger x = new BigInteger(Gx ?? new byte[0], true, true);
+			BigInteger y = new BigInteger(Gy ?? new byte[0], true, true);
 			if (x >= p || y >= p) return false;
 			BigInteger left = BigInteger.ModPow(y, 2, p);
 			BigInteger right = (BigInteger.ModPow(x, 3, p) + a * x + b) % p;
 			if (right.Sign < 0) right += p;
-			return left == right && new BigInteger(_eNF ?? new byte[0], true, true) > 1;
+			return left == right && new BigInteger(Order ?? new byte[0], true, true) > 1;
 		}
 
 		/// <summary>Curve OID of these parameters, or "" when they match no named curve.</summary>
@@ -519,7 +512,7 @@ namespace AeadCiphers
 			{
 				if (i.BcName == null) continue;
 				CurveDomain d = GetNamedCurve(i.Oid);
-				if (d != null && Same(d._Z3C, _Z3C) && Same(d._OqF, _OqF) && Same(d._GnB, _GnB) && Same(d._Fz, _Fz)) return i.Oid;
+				if (d != null && Same(d.Prime, Prime) && Same(d.A, A) && Same(d.B, B) && Same(d.Gx, Gx)) return i.Oid;
 			}
 			return "";
 		}
@@ -544,7 +537,7 @@ namespace AeadCiphers
 				g.AffineYCoord.ToBigInteger().ToByteArrayUnsigned(),
 				x9.N.ToByteArrayUnsigned(),
 				x9.GetSeed());
-			d._60 = x9.H.IntValue;
+			d.Cofactor = x9.H.IntValue;
 			d.name = i.Oid;
 			return d;
 		}
