@@ -347,7 +347,7 @@ namespace AeadCiphers {
 
     public static string RsaToXmlString(RSAParameters parameters, bool includePrivate) {
       HexDumpBuilder builder = new HexDumpBuilder();
-      SignatureCodec._AWD(ref parameters);
+      SignatureCodec.NormalizeRsa(ref parameters);
       builder._ruc("<RSAKeyValue>");
       AppendXmlElement(builder, "Modulus", parameters.Modulus);
       AppendXmlElement(builder, "Exponent", parameters.Exponent);
@@ -364,7 +364,7 @@ namespace AeadCiphers {
     }
 
     public static string DsaToXmlString(DSAParameters parameters, bool includePrivate) {
-      SignatureCodec._IHB(ref parameters);
+      SignatureCodec.NormalizeDsa(ref parameters);
       HexDumpBuilder builder = new HexDumpBuilder();
       builder._ruc("<DSAKeyValue>");
       AppendXmlElement(builder, "P", parameters.P);

@@ -326,7 +326,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Drops leading zero bytes of the RSA values.</summary>
-		public static void _AWD(ref RSAParameters p)
+		public static void NormalizeRsa(ref RSAParameters p)
 		{
 			p.Modulus = StripZeros(p.Modulus);
 			p.Exponent = StripZeros(p.Exponent);
@@ -339,7 +339,7 @@ namespace AeadCiphers
 		}
 
 		/// <summary>Drops leading zero bytes of the DSA values.</summary>
-		public static void _IHB(ref DSAParameters p)
+		public static void NormalizeDsa(ref DSAParameters p)
 		{
 			p.P = StripZeros(p.P);
 			p.Q = StripZeros(p.Q);

@@ -10,7 +10,5 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of SignatureCodec.</summary>
 	static partial class SignatureCodec
 	{
-		public static void NormalizeDsa(ref DSAParameters p) { AeadCiphers.SignatureCodec._IHB(ref p); }
-		public static void NormalizeRsa(ref RSAParameters p) { AeadCiphers.SignatureCodec._AWD(ref p); }
 	}
 }
