@@ -392,7 +392,7 @@ namespace AeadCiphers
 			
 			if (keyInfo != null)
 			{
-				result = keyInfo._pUD();
+				result = keyInfo.GetEncoded();
 			}
 			
 			return result;
@@ -438,7 +438,7 @@ namespace AeadCiphers
 
 			if (keyInfo != null)
 			{
-				keyBytes = keyInfo._pUD();
+				keyBytes = keyInfo.GetEncoded();
 			}
 
 			return BufferHelper.GetString(BufferHelper.ToPem(keyBytes, "PRIVATE KEY"));

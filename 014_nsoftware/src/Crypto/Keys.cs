@@ -20,7 +20,6 @@ namespace AeadCiphers
 			return source == null ? new byte[0] : source.GetPayload();
 		}
 
-		byte[] _pUD() { return GetEncoded(); }
 	}
 
 	/// <summary>A private key of the engine's key model; the encoded form is PKCS#8.</summary>
@@ -36,7 +35,6 @@ namespace AeadCiphers
 		}
 
 		byte[] Encode() { return GetEncoded(); }
-		byte[] _pUD() { return GetEncoded(); }
 	}
 
 	/// <summary>EdDSA public key: raw key bytes and curve.</summary>

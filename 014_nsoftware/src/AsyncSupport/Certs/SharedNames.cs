@@ -15,8 +15,8 @@ namespace FileTransfer
 	{
 		// ---------- keys ----------
 
-		public static byte[] _gLe(this CertificateKeyInfo key) { return key._pUD(); }
-		public static byte[] _gLe(this PrivateKeyBlob key) { return key._pUD(); }
+		public static byte[] _gLe(this CertificateKeyInfo key) { return key.GetEncoded(); }
+		public static byte[] _gLe(this PrivateKeyBlob key) { return key.GetEncoded(); }
 		public static EdDsaCurve GetCurveInfo(this EdwardsPrivateKey key) { return key.GetCurve(); }
 		public static EdDsaCurve GetCurveInfo(this EdwardsPublicKey key) { return key.GetCurve(); }
 		public static byte[] GetPublicBytes(this EdwardsPublicKey key) { return key.GetKeyBytes(); }
