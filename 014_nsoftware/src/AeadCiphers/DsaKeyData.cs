@@ -34,11 +34,11 @@ namespace AeadCiphers
 				KeyFactory factory = AsymmetricKeyBase.CreateKeyFactory("DSA", provider);
 
 				if (PublicValue != null)
-					PublicKey = factory._xJe(new DsaPublicKeySpec(PublicValue, Prime, SubPrime, Generator));
+					PublicKey = factory.CreatePublicKey(new DsaPublicKeySpec(PublicValue, Prime, SubPrime, Generator));
 
 				if (PrivateValue != null)
 				{
-					PrivateKey = factory._P0C(new DsaKeyParameters(PrivateValue, Prime, SubPrime, Generator));
+					PrivateKey = factory.CreatePrivateKey(new DsaKeyParameters(PrivateValue, Prime, SubPrime, Generator));
 				}
 			}
 			catch (System.Exception)

@@ -30,7 +30,7 @@ namespace AeadCiphers
 				KeyFactory factory = AsymmetricKeyBase.CreateKeyFactory("RSA", provider);
 
 				if (PublicExponent != null)
-					PublicKey = factory._xJe(new RsaPublicKeySpec(Modulus, PublicExponent));
+					PublicKey = factory.CreatePublicKey(new RsaPublicKeySpec(Modulus, PublicExponent));
 
 				if (PrivateExponent != null)
 				{
@@ -49,11 +49,11 @@ namespace AeadCiphers
 						if (Coefficient == null)
 							Coefficient = Prime2.ModInverse(Prime1);
 
-						PrivateKey = factory._P0C(new RsaKeyParameters2(Modulus, PublicExponent, PrivateExponent, Prime1, Prime2, Exponent1, Exponent2, Coefficient));
+						PrivateKey = factory.CreatePrivateKey(new RsaKeyParameters2(Modulus, PublicExponent, PrivateExponent, Prime1, Prime2, Exponent1, Exponent2, Coefficient));
 					}
 					else
 					{
-						PrivateKey = factory._P0C(new RsaPrivateKeySpec(Modulus, PrivateExponent));
+						PrivateKey = factory.CreatePrivateKey(new RsaPrivateKeySpec(Modulus, PrivateExponent));
 					}
 				}
 			}

@@ -103,7 +103,7 @@ namespace AeadCiphers
 		public static KeyFactory GetInstance(string name) { return new KeyFactory(name); }
 		public static KeyFactory GetInstance(string name, string provider) { return new KeyFactory(name); }
 
-		public CertificateKeyInfo _xJe(EdDsaKeyBase spec)
+		public CertificateKeyInfo CreatePublicKey(EdDsaKeyBase spec)
 		{
 			RsaPublicKeySpec rsa = spec as RsaPublicKeySpec;
 			if (rsa != null) return new RsaPublicKeyImpl(rsa.Modulus, rsa.PublicExponent);
@@ -112,10 +112,8 @@ namespace AeadCiphers
 			throw new CryptographicException("Unsupported key specification for " + algorithm + ".");
 		}
 
-		public CertificateKeyInfo CreatePublicKey(EdDsaKeyBase spec) { return _xJe(spec); }
-		public PrivateKeyInfo CreatePrivateKey(EdDsaKeyBase spec) { return _P0C(spec); }
 
-		public PrivateKeyInfo _P0C(EdDsaKeyBase spec)
+		public PrivateKeyInfo CreatePrivateKey(EdDsaKeyBase spec)
 		{
 			RsaKeyParameters2 crt = spec as RsaKeyParameters2;
 			if (crt != null) return new RsaPrivateCrtKeyImpl(crt);
