@@ -276,7 +276,7 @@ namespace AeadCiphers {
 			if (!HasRsaKey()) {
 				throw new EngineException(288, "Cannot export RSA key.");
 			}
-			return GetSelectedKey()._mnD();
+			return GetSelectedKey().GetRsaKey();
 		}
 
 		public DSAParameters GetDsaPublicParameters() {
@@ -290,7 +290,7 @@ namespace AeadCiphers {
 			if (!HasDsaKey()) {
 				throw new EngineException(288, "Cannot export DSA key.");
 			}
-			return GetSelectedKey()._6ke();
+			return GetSelectedKey().GetDsaKey();
 		}
 
 		public EcdsaKey GetEcdsaPublicKey() {
@@ -304,7 +304,7 @@ namespace AeadCiphers {
 			if (!HasEcdsaKey()) {
 				throw new EngineException(288, "Cannot export ECDSA key.");
 			}
-			return GetSelectedKey()._bUC();
+			return GetSelectedKey().GetEcKey();
 		}
 
 		public EcdsaKey GetEdDsaPublicKey() {
@@ -318,7 +318,7 @@ namespace AeadCiphers {
 			if (!HasEdDsaKey()) {
 				throw new EngineException(288, "Cannot export EdDSA key.");
 			}
-			return GetSelectedKey()._aRb();
+			return GetSelectedKey().GetEdwardsKey();
 		}
 
 		/// <summary>
@@ -450,8 +450,8 @@ namespace AeadCiphers {
 						result.Add(new CertificateEntry2((CertificateParser) (entry.CertSet.CertificateChain[k2])));
 					}
 				}
-				else if (entry.Key != null && ThreadWaiter.ContainsKey(entry.Key._XqD, "JWK-CertChain")) {
-					string[] chain = (string[]) (ThreadWaiter.Get(entry.Key._XqD, "JWK-CertChain"));
+				else if (entry.Key != null && ThreadWaiter.ContainsKey(entry.Key.Attributes, "JWK-CertChain")) {
+					string[] chain = (string[]) (ThreadWaiter.Get(entry.Key.Attributes, "JWK-CertChain"));
 					for (int l = 0; l < chain.Length; l++) {
 						result.Add(new CertificateEntry2(PkcsCertificates.ExtractPemBlock(chain[l], "CERTIFICATE")));
 					}

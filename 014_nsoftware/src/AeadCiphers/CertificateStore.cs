@@ -638,7 +638,7 @@ namespace AeadCiphers
 			nsoftware.Sys.Internal.Public.CertMgrLib.CertSetCertificateContextProperty(
 				containerName.ToText(), provider, 0u, 0, cert);
 
-			KeyProviderHelper.StoreKey(containerName.ToText(), keyBlob, keyFlags, keySpec, provider, PkcsCertificates.GetKeyTypeName(key._oS), password);
+			KeyProviderHelper.StoreKey(containerName.ToText(), keyBlob, keyFlags, keySpec, provider, PkcsCertificates.GetKeyTypeName(key.KeyType), password);
 
 			AddCertToStore(cert, disposition);
 		}

@@ -87,7 +87,7 @@ namespace AeadCiphers
 				}
 
 				// Whichever branch ran, the handle keeps the attribute table.
-				LoadedCertificate._XqD = Attributes;
+				LoadedCertificate.Attributes = Attributes;
 			}
 			catch (System.Exception ex)
 			{

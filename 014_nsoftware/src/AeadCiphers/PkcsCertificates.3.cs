@@ -293,7 +293,7 @@ namespace AeadCiphers
 					if (node.IsNamed("RSAKeyValue"))
 					{
 						KeyHandle rsaKey = new KeyHandle();
-						rsaKey._oS = 1;
+						rsaKey.KeyType = 1;
 						for (int i = 0; i < node.GetChildCount(); i++)
 						{
 							StoreNode child = node.GetChild(i);
@@ -328,7 +328,7 @@ namespace AeadCiphers
 					if (node.IsNamed("DSAKeyValue"))
 					{
 						KeyHandle dsaKey = new KeyHandle();
-						dsaKey._oS = 2;
+						dsaKey.KeyType = 2;
 						for (int j = 0; j < node.GetChildCount(); j++)
 						{
 							StoreNode child = node.GetChild(j);

@@ -411,24 +411,23 @@ namespace AeadCiphers
 
 	/// <summary>
 	/// A key of any type with its public and private parts: RSA (RsaParameters), DSA (DsaParameters), ECDSA
-	/// (EcParameters) or EdDSA (EdwardsParameters); _oS is the type 1-4. The obfuscated getters
+	/// (EcParameters) or EdDSA (EdwardsParameters); KeyType is the type 1-4. The obfuscated getters
 	/// are the names CertificateBundle uses.
 	/// </summary>
 	internal partial class KeyHandle
 	{
-		public int _oS;
+		public int KeyType;
 		public RSAParameters RsaParameters;
 		public DSAParameters DsaParameters;
 		public EcdsaKey EcParameters;
 		public EcdsaKey EdwardsParameters;
-		public Hashtable _XqD = new Hashtable();
+		public Hashtable Attributes = new Hashtable();
 		public string KeyId = "";
 		/// <summary>Set when the key was taken from a certificate's public key.</summary>
 		public bool FromCertificate;
 		/// <summary>Public key bytes that came with the key data (for example a PEM public key body), empty when none.</summary>
 		public byte[] PublicKeyBytes = new byte[0];
 
-		public Hashtable Attributes { get { return _XqD; } set { _XqD = value ?? new Hashtable(); } }
 
 		public bool IsCertificate() { return FromCertificate; }
 
@@ -437,7 +436,7 @@ namespace AeadCiphers
 		/// <summary>True when both handles hold the same public key.</summary>
 		public bool HasSamePublicKey(KeyHandle other)
 		{
-			if (other == null || other._oS != _oS || _oS == 0) return false;
+			if (other == null || other.KeyType != KeyType || KeyType == 0) return false;
 			try
 			{
 				return ByteQueue2.BytesEqual(GetPublicCopy().ToSshPublicKeyBlob(), other.GetPublicCopy().ToSshPublicKeyBlob());
@@ -451,7 +450,7 @@ namespace AeadCiphers
 		/// <summary>Copies every key field of another handle into this one.</summary>
 		public void CopyFrom(KeyHandle other)
 		{
-			_oS = other._oS;
+			KeyType = other.KeyType;
 			RsaParameters = other.RsaParameters;
 			DsaParameters = other.DsaParameters;
 			EcParameters = other.EcParameters;
@@ -460,16 +459,15 @@ namespace AeadCiphers
 			if (other.PublicKeyBytes != null && other.PublicKeyBytes.Length > 0) PublicKeyBytes = other.PublicKeyBytes;
 		}
 
-		public int KeyType { get { return _oS; } set { _oS = value; } }
 
-		public bool IsRsa() { return _oS == 1; }
-		public bool IsDsa() { return _oS == 2; }
-		public bool IsEc() { return _oS == 3; }
-		public bool IsEdwards() { return _oS == 4; }
+		public bool IsRsa() { return KeyType == 1; }
+		public bool IsDsa() { return KeyType == 2; }
+		public bool IsEc() { return KeyType == 3; }
+		public bool IsEdwards() { return KeyType == 4; }
 
 		public bool HasPrivateKey()
 		{
-			switch (_oS)
+			switch (KeyType)
 			{
 				case 1: return RsaParameters.D != null && RsaParameters.D.Length > 0;
 				case 2: return DsaParameters.X != null && DsaParameters.X.Length > 0;
@@ -487,13 +485,9 @@ namespace AeadCiphers
 		public string GetKeyId() { return KeyId; }
 
 		public RSAParameters GetRsaPublicParameters() { return new RSAParameters { Modulus = RsaParameters.Modulus, Exponent = RsaParameters.Exponent }; }
-		public RSAParameters _mnD() { return RsaParameters; }
 		public DSAParameters GetDsaPublicParameters() { return new DSAParameters { P = DsaParameters.P, Q = DsaParameters.Q, G = DsaParameters.G, Y = DsaParameters.Y }; }
-		public DSAParameters _6ke() { return DsaParameters; }
 		public EcdsaKey GetEcPublicKey() { return PublicOnly(EcParameters); }
-		public EcdsaKey _bUC() { return EcParameters; }
 		public EcdsaKey GetEdwardsPublicKey() { return PublicOnly(EdwardsParameters); }
-		public EcdsaKey _aRb() { return EdwardsParameters; }
 
 		private static EcdsaKey PublicOnly(EcdsaKey key)
 		{
@@ -506,7 +500,7 @@ namespace AeadCiphers
 		/// <summary>A copy without the private values.</summary>
 		public KeyHandle GetPublicCopy()
 		{
-			KeyHandle copy = new KeyHandle { _oS = _oS, KeyId = KeyId, RsaParameters = GetRsaPublicParameters(), DsaParameters = GetDsaPublicParameters(), EcParameters = PublicOnly(EcParameters), EdwardsParameters = PublicOnly(EdwardsParameters) };
+			KeyHandle copy = new KeyHandle { KeyType = KeyType, KeyId = KeyId, RsaParameters = GetRsaPublicParameters(), DsaParameters = GetDsaPublicParameters(), EcParameters = PublicOnly(EcParameters), EdwardsParameters = PublicOnly(EdwardsParameters) };
 			return copy;
 		}
 
@@ -514,7 +508,7 @@ namespace AeadCiphers
 		public byte[] ToSshPublicKeyBlob()
 		{
 			SshKeyBlob.Writer w = new SshKeyBlob.Writer();
-			switch (_oS)
+			switch (KeyType)
 			{
 				case 1:
 					w.String("ssh-rsa"); w.Mpint(RsaParameters.Exponent); w.Mpint(RsaParameters.Modulus);
@@ -597,12 +591,12 @@ namespace AeadCiphers
 			switch (type)
 			{
 				case "ssh-rsa":
-					key._oS = 1;
+					key.KeyType = 1;
 					key.RsaParameters.Exponent = r.Mpint();
 					key.RsaParameters.Modulus = r.Mpint();
 					break;
 				case "ssh-dss":
-					key._oS = 2;
+					key.KeyType = 2;
 					key.DsaParameters.P = r.Mpint();
 					key.DsaParameters.Q = r.Mpint();
 					key.DsaParameters.G = r.Mpint();
@@ -610,7 +604,7 @@ namespace AeadCiphers
 					break;
 				case "ssh-ed25519":
 				case "ssh-ed448":
-					key._oS = 4;
+					key.KeyType = 4;
 					key.EdwardsParameters = new EcdsaKey(type == "ssh-ed25519" ? 3 : 4, r.Bytes());
 					break;
 				default:
@@ -619,7 +613,7 @@ namespace AeadCiphers
 						string curve = r.String();
 						CurveNames.Info info = CurveNames.Find(curve);
 						if (info == null) throw new CryptographicException("Unsupported EC curve: " + curve);
-						key._oS = 3;
+						key.KeyType = 3;
 						key.EcParameters = new EcdsaKey(info.Id, r.Bytes());
 						break;
 					}

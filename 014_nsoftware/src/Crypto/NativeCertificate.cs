@@ -296,7 +296,7 @@ namespace AeadCiphers
 				string oid = certificate.PublicKey.Oid.Value;
 				if (oid == "1.3.101.112" || oid == "1.3.101.113")
 				{
-					KeyHandle ed = new KeyHandle { _oS = 4 };
+					KeyHandle ed = new KeyHandle { KeyType = 4 };
 					ed.EdwardsParameters = new EcdsaKey(oid == "1.3.101.112" ? 3 : 4, certificate.PublicKey.EncodedKeyValue.RawData);
 					return ed;
 				}
@@ -320,14 +320,14 @@ namespace AeadCiphers
 			RSA rsa = algorithm as RSA;
 			if (rsa != null)
 			{
-				k._oS = 1;
+				k.KeyType = 1;
 				k.RsaParameters = rsa.ExportParameters(includePrivate);
 				return k;
 			}
 			DSA dsa = algorithm as DSA;
 			if (dsa != null)
 			{
-				k._oS = 2;
+				k.KeyType = 2;
 				k.DsaParameters = dsa.ExportParameters(includePrivate);
 				return k;
 			}
@@ -338,7 +338,7 @@ namespace AeadCiphers
 				p.Curve.Validate();
 				CurveNames.Info info = CurveNames.Find(p.Curve.Oid.Value ?? p.Curve.Oid.FriendlyName) ?? CurveNames.Find(FriendlyCurve(p.Curve.Oid.FriendlyName));
 				if (info == null) throw new CryptographicException("Unsupported EC curve.");
-				k._oS = 3;
+				k.KeyType = 3;
 				k.EcParameters = new EcdsaKey { CurveId = info.Id, X = p.Q.X, Y = p.Q.Y, PrivateKey = p.D };
 				return k;
 			}
@@ -575,7 +575,7 @@ namespace AeadCiphers
 
 		// ---------- keys ----------
 
-		public int GetKeyType() { return key == null ? 0 : key._oS; }
+		public int GetKeyType() { return key == null ? 0 : key.KeyType; }
 
 		public bool HasPrivateKey() { return key != null && key.HasPrivateKey(); }
 
@@ -629,8 +629,8 @@ namespace AeadCiphers
 		/// <summary>The public key object of a key handle (null when there is none).</summary>
 		internal static CertificateKeyInfo PublicKeyOf(KeyHandle key)
 		{
-			if (key == null || key._oS == 0) return null;
-			switch (key._oS)
+			if (key == null || key.KeyType == 0) return null;
+			switch (key.KeyType)
 			{
 				case 1:
 					return new RsaPublicKeyImpl(Int(key.RsaParameters.Modulus), Int(key.RsaParameters.Exponent));
@@ -660,7 +660,7 @@ namespace AeadCiphers
 		internal static PrivateKeyInfo PrivateKeyOf(KeyHandle key)
 		{
 			if (key == null || !key.HasPrivateKey()) return null;
-			switch (key._oS)
+			switch (key.KeyType)
 			{
 				case 1:
 					{
@@ -743,7 +743,7 @@ namespace AeadCiphers
 			Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters ed = parameters as Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters;
 			if (ed != null)
 			{
-				k._oS = 4;
+				k.KeyType = 4;
 				k.EdwardsParameters = new EcdsaKey { CurveId = 3, PrivateKey = ed.GetEncoded() };
 				k.EdwardsParameters.ComputePublicKey();
 				return k;
@@ -751,14 +751,14 @@ namespace AeadCiphers
 			Org.BouncyCastle.Crypto.Parameters.Ed25519PublicKeyParameters edPublic = parameters as Org.BouncyCastle.Crypto.Parameters.Ed25519PublicKeyParameters;
 			if (edPublic != null)
 			{
-				k._oS = 4;
+				k.KeyType = 4;
 				k.EdwardsParameters = new EcdsaKey(3, edPublic.GetEncoded());
 				return k;
 			}
 			Org.BouncyCastle.Crypto.Parameters.Ed448PrivateKeyParameters ed448 = parameters as Org.BouncyCastle.Crypto.Parameters.Ed448PrivateKeyParameters;
 			if (ed448 != null)
 			{
-				k._oS = 4;
+				k.KeyType = 4;
 				k.EdwardsParameters = new EcdsaKey { CurveId = 4, PrivateKey = ed448.GetEncoded() };
 				k.EdwardsParameters.ComputePublicKey();
 				return k;
@@ -766,7 +766,7 @@ namespace AeadCiphers
 			Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters rsa = parameters as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters;
 			if (rsa != null)
 			{
-				k._oS = 1;
+				k.KeyType = 1;
 				k.RsaParameters = Org.BouncyCastle.Security.DotNetUtilities.ToRSAParameters(rsa);
 				return k;
 			}
@@ -780,7 +780,7 @@ namespace AeadCiphers
 					if (i.BcName != null && Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetByName(i.BcName).Curve.Equals(ec.Parameters.Curve)) info = i;
 				}
 				if (info == null) throw new EngineException(280, "Unsupported EC curve.");
-				k._oS = 3;
+				k.KeyType = 3;
 				k.EcParameters = new EcdsaKey
 				{
 					CurveId = info.Id,
@@ -793,7 +793,7 @@ namespace AeadCiphers
 			Org.BouncyCastle.Crypto.Parameters.DsaPrivateKeyParameters dsa = parameters as Org.BouncyCastle.Crypto.Parameters.DsaPrivateKeyParameters;
 			if (dsa != null)
 			{
-				k._oS = 2;
+				k.KeyType = 2;
 				k.DsaParameters = new DSAParameters
 				{
 					P = dsa.Parameters.P.ToByteArrayUnsigned(),
@@ -825,7 +825,7 @@ namespace AeadCiphers
 		public static bool VerifyWithKey(KeyHandle key, byte[] signature, byte[] data, string hashName, bool pss)
 		{
 			HashAlgorithmName hash = CryptoEngine.ToHashAlgorithmName(string.IsNullOrEmpty(hashName) ? "SHA1" : hashName);
-			switch (key._oS)
+			switch (key.KeyType)
 			{
 				case 1:
 					using (RSA rsa = RSA.Create())
@@ -885,7 +885,7 @@ namespace AeadCiphers
 		{
 			HashAlgorithmName hash = CryptoEngine.ToHashAlgorithmName(string.IsNullOrEmpty(hashName) ? "SHA1" : hashName);
 			DSASignatureFormat format = derSignature ? DSASignatureFormat.Rfc3279DerSequence : DSASignatureFormat.IeeeP1363FixedFieldConcatenation;
-			switch (key._oS)
+			switch (key.KeyType)
 			{
 				case 1:
 					using (RSA rsa = RSA.Create())

@@ -52,7 +52,7 @@ namespace AeadCiphers
 				seq.ReadSequence();
 				int unused;
 				byte[] raw = seq.ReadBitString(out unused);
-				return new KeyHandle { _oS = 4, EdwardsParameters = new EcdsaKey(edCurve, raw) };
+				return new KeyHandle { KeyType = 4, EdwardsParameters = new EcdsaKey(edCurve, raw) };
 			}
 			AsymmetricAlgorithm algorithm;
 			switch (oid)
@@ -82,7 +82,7 @@ namespace AeadCiphers
 				byte[] raw = new AsnReader(inner, AsnEncodingRules.BER).ReadOctetString();
 				EcdsaKey key = new EcdsaKey { CurveId = edCurve, PrivateKey = raw };
 				key.ComputePublicKey();
-				return new KeyHandle { _oS = 4, EdwardsParameters = key };
+				return new KeyHandle { KeyType = 4, EdwardsParameters = key };
 			}
 			AsymmetricAlgorithm algorithm;
 			switch (oid)
@@ -102,7 +102,7 @@ namespace AeadCiphers
 		/// <summary>The key as a .NET algorithm object (RSA, DSA or ECDSA), null for EdDSA.</summary>
 		public static AsymmetricAlgorithm ToAlgorithm(KeyHandle key, bool includePrivate)
 		{
-			switch (key._oS)
+			switch (key.KeyType)
 			{
 				case 1:
 					{
@@ -142,7 +142,7 @@ namespace AeadCiphers
 
 		public static byte[] ToSpki(KeyHandle key)
 		{
-			if (key._oS == 4)
+			if (key.KeyType == 4)
 			{
 				EcdsaKey ed = key.EdwardsParameters;
 				if (ed.PublicKey == null) ed.ComputePublicKey();
@@ -165,7 +165,7 @@ namespace AeadCiphers
 		public static byte[] ToPkcs8(KeyHandle key)
 		{
 			if (!key.HasPrivateKey()) throw new EngineException(280, "The key has no private part.");
-			if (key._oS == 4)
+			if (key.KeyType == 4)
 			{
 				EcdsaKey ed = key.EdwardsParameters;
 				AsnWriter inner = new AsnWriter(AsnEncodingRules.DER);
@@ -572,7 +572,7 @@ namespace AeadCiphers
 
 		private static int KeyBits(KeyHandle key)
 		{
-			switch (key._oS)
+			switch (key.KeyType)
 			{
 				case 1: return CurveDomain.BitLength(key.RsaParameters.Modulus);
 				case 2: return CurveDomain.BitLength(key.DsaParameters.P);
@@ -597,7 +597,7 @@ namespace AeadCiphers
 
 			public NativeCertificateKeyName(KeyHandle key)
 			{
-				switch (key._oS)
+				switch (key.KeyType)
 				{
 					case 1: Name = "RSA"; break;
 					case 2: Name = "X957_DSA"; break;
@@ -715,7 +715,7 @@ namespace AeadCiphers
 		public static KeyPair CreateKeyPair(KeyHandle key, string subjectFilter)
 		{
 			if (key == null) return null;
-			return new KeyPair(NativeCertificate.PublicKeyOf(key), NativeCertificate.PrivateKeyOf(key), key._oS, KeyBits(key));
+			return new KeyPair(NativeCertificate.PublicKeyOf(key), NativeCertificate.PrivateKeyOf(key), key.KeyType, KeyBits(key));
 		}
 
 		public static KeyPair LoadKey(KeyHandle key, string subjectFilter) { return CreateKeyPair(key, subjectFilter); }
@@ -800,16 +800,16 @@ namespace AeadCiphers
 			string name = (keyAlgorithm ?? "RSA").ToUpperInvariant().Replace("-", "").Replace("_", "");
 			if (name.StartsWith("ED25519", StringComparison.Ordinal) || name == "EDDSA")
 			{
-				return new KeyHandle { _oS = 4, EdwardsParameters = EcdsaKey.Generate(3) };
+				return new KeyHandle { KeyType = 4, EdwardsParameters = EcdsaKey.Generate(3) };
 			}
 			if (name.StartsWith("ED448", StringComparison.Ordinal))
 			{
-				return new KeyHandle { _oS = 4, EdwardsParameters = EcdsaKey.Generate(4) };
+				return new KeyHandle { KeyType = 4, EdwardsParameters = EcdsaKey.Generate(4) };
 			}
 			if (name.StartsWith("EC", StringComparison.Ordinal))
 			{
 				int curve = name.Contains("384") ? 1 : name.Contains("521") ? 2 : name.Contains("256K1") ? 7 : 0;
-				return new KeyHandle { _oS = 3, EcParameters = EcdsaKey.Generate(curve) };
+				return new KeyHandle { KeyType = 3, EcParameters = EcdsaKey.Generate(curve) };
 			}
 			if (name.StartsWith("DSA", StringComparison.Ordinal) || name == "X957DSA")
 			{

@@ -304,7 +304,7 @@ namespace FileTransfer
 						if (node.IsNamed("RSAKeyValue"))
 						{
 							KeyHandle rsaKey = new KeyHandle();
-							rsaKey._oS = 1;
+							rsaKey.KeyType = 1;
 							for (int i = 0; i < node.GetChildCount(); i++)
 							{
 								XmlKeyNode child = node.GetChild(i);
@@ -338,7 +338,7 @@ namespace FileTransfer
 						else if (node.IsNamed("DSAKeyValue"))
 						{
 							KeyHandle dsaKey = new KeyHandle();
-							dsaKey._oS = 2;
+							dsaKey.KeyType = 2;
 							for (int j = 0; j < node.GetChildCount(); j++)
 							{
 								XmlKeyNode child = node.GetChild(j);

@@ -586,7 +586,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     // The key storage provider property is set on the certificate context before the key is
     // imported and the certificate is added to the store.
     CertMgrLib.CertSetCertificateContextProperty(props.ToText(), curKeyStorageProv, 0, 0, certContext);
-    KeyProvider.StoreKey(props.ToText(), key_blob, flags, keyUsage, curKeyStorageProv, CertificateBuilder.GetKeyAlgorithmName(kp._oS), certStorePassword);
+    KeyProvider.StoreKey(props.ToText(), key_blob, flags, keyUsage, curKeyStorageProv, CertificateBuilder.GetKeyAlgorithmName(kp.KeyType), certStorePassword);
     AddCertificateToStore(certContext, storeType);
   }
 
