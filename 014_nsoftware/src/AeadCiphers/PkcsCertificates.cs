@@ -907,11 +907,11 @@ namespace AeadCiphers {
       // Ed25519.
       if (BufferHelper._02A(keyAlgorithm)) {
         keyAlgorithm = "RSA";
-        if (issuer != null && issuer._ywf().Equals("X957_DSA")) {
+        if (issuer != null && issuer.GetPublicKeyAlgorithmName().Equals("X957_DSA")) {
           keyAlgorithm = "DSA";
-        } else if (issuer != null && issuer._ywf().Equals("IdEcPublicKey")) {
+        } else if (issuer != null && issuer.GetPublicKeyAlgorithmName().Equals("IdEcPublicKey")) {
           keyAlgorithm = "ECDSA_P256";
-        } else if (issuer != null && issuer._ywf().Equals("EdDSA")) {
+        } else if (issuer != null && issuer.GetPublicKeyAlgorithmName().Equals("EdDSA")) {
           keyAlgorithm = "Ed25519";
         } else if (issuerInfo != null && issuerInfo.GetDescription().Equals("X957_DSA")) {
           keyAlgorithm = "DSA";

@@ -471,7 +471,7 @@ namespace AeadCiphers {
           return "";
         }
         if (e._L6c()) {
-          return ((NativeCertificate) serverIdentities[intCount])._9QC().ToString();
+          return ((NativeCertificate) serverIdentities[intCount]).GetStoreType().ToString();
         } else {
           ((NativeCertificate) serverIdentities[intCount]).SetStoreType(e.GetInt());
         }
@@ -491,7 +491,7 @@ namespace AeadCiphers {
           return "";
         }
         if (e._L6c()) {
-          return ((NativeCertificate) serverIdentities[intCount])._OEc();
+          return ((NativeCertificate) serverIdentities[intCount]).GetStorePassword();
         } else {
           ((NativeCertificate) serverIdentities[intCount]).SetStorePassword(e.GetValue());
         }

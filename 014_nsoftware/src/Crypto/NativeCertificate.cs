@@ -358,11 +358,11 @@ namespace AeadCiphers
 
 		// ---------- store settings (SSH server identities) ----------
 
-		public int _9QC() { return storeType; }
+		public int GetStoreType() { return storeType; }
 		public void SetStoreType(int type) { storeType = type; }
 		public byte[] GetStoreData() { return storeData; }
 		public void SetStoreData(byte[] data) { storeData = data ?? new byte[0]; }
-		public string _OEc() { return storePassword; }
+		public string GetStorePassword() { return storePassword; }
 		public void SetStorePassword(string password) { storePassword = password ?? ""; }
 
 		/// <summary>Sets the subject and loads the certificate from the configured store.</summary>
@@ -580,7 +580,7 @@ namespace AeadCiphers
 		public bool HasPrivateKey() { return key != null && key.HasPrivateKey(); }
 
 		/// <summary>Public key algorithm name in the engine's naming.</summary>
-		public string _ywf()
+		public string GetPublicKeyAlgorithmName()
 		{
 			switch (GetKeyType())
 			{
@@ -610,7 +610,7 @@ namespace AeadCiphers
 		public CertificateKeyInfo GetKeyInfo()
 		{
 			if (key == null) return null;
-			return new EncodedPublicKeyInfo(_ywf(), key.GetPublicCopy().ToSshPublicKeyBlob());
+			return new EncodedPublicKeyInfo(GetPublicKeyAlgorithmName(), key.GetPublicCopy().ToSshPublicKeyBlob());
 		}
 
 		public bool HasSamePublicKey(KeyHandle other)
@@ -975,14 +975,14 @@ namespace nsoftware.RaldaRix
 		public byte[] EncodedB { get { return native.GetEncoded(); } }
 		public string Encoded { get { return Encoding.ASCII.GetString(native.ToPem()); } }
 		public bool PrivateKeyAvailable { get { return native.HasPrivateKey(); } }
-		public string KeyAlgorithm { get { return native._ywf(); } }
+		public string KeyAlgorithm { get { return native.GetPublicKeyAlgorithmName(); } }
 		public string ThumbprintMD5 { get { return native.GetFingerprint("MD5"); } }
 		public string ThumbprintSHA1 { get { return native.GetFingerprint("SHA1"); } }
 		public string ThumbprintSHA256 { get { return native.GetFingerprint("SHA256"); } }
 		public string EffectiveDate { get { X509Certificate2 x = native.GetX509(); return x == null ? "" : x.NotBefore.ToUniversalTime().ToString("dd-MMM-yyyy HH:mm:ss", CultureInfo.InvariantCulture); } }
 		public string ExpirationDate { get { X509Certificate2 x = native.GetX509(); return x == null ? "" : x.NotAfter.ToUniversalTime().ToString("dd-MMM-yyyy HH:mm:ss", CultureInfo.InvariantCulture); } }
-		public CertStoreTypes StoreType { get { return (CertStoreTypes)native._9QC(); } }
-		public string StorePassword { get { return native._OEc(); } }
+		public CertStoreTypes StoreType { get { return (CertStoreTypes)native.GetStoreType(); } }
+		public string StorePassword { get { return native.GetStorePassword(); } }
 		public string Store { get { return Encoding.UTF8.GetString(native.GetStoreData()); } }
 
 		public override string ToString() { return Subject; }

@@ -590,7 +590,7 @@ namespace AeadCiphers
 			}
 		}
 
-		/// <summary>The engine's name of a key's algorithm (as NativeCertificate._ywf).</summary>
+		/// <summary>The engine's name of a key's algorithm (as NativeCertificate.GetPublicKeyAlgorithmName).</summary>
 		private sealed class NativeCertificateKeyName
 		{
 			public readonly string Name;

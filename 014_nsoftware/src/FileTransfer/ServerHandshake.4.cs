@@ -219,15 +219,15 @@ namespace FileTransfer
 			}
 			string certificateData = StringHelper.GetString(certificate.GetStoreData());
 			// One-element arrays let FireConnectionRequestAsync return a replacement certificate through the same slots.
-			int[] certificateIds = [certificate._9QC()];
+			int[] certificateIds = [certificate.GetStoreType()];
 			string[] certificateChains = [certificateData];
-			string[] certificateKeyNames = [certificate._OEc()];
+			string[] certificateKeyNames = [certificate.GetStorePassword()];
 			string[] certificatePaths = [certificate.GetSubject()];
 			await FireConnectionRequestAsync(cipherNames, signatureNames, certificateIds, certificateChains, certificateKeyNames, certificatePaths).ConfigureAwait(continueOnCapturedContext: false);
 			// The certificate is replaced only when all three string slots are non-null and at
 			// least one slot differs from the current certificate. A partly cleared answer keeps
 			// the old certificate.
-			if (certificateChains[0] != null && certificateKeyNames[0] != null && certificatePaths[0] != null && (certificateIds[0] != certificate._9QC() || !certificateChains[0].Equals(certificateData) || !certificateKeyNames[0].Equals(certificate._OEc()) || !certificatePaths[0].Equals(certificate.GetSubject())))
+			if (certificateChains[0] != null && certificateKeyNames[0] != null && certificatePaths[0] != null && (certificateIds[0] != certificate.GetStoreType() || !certificateChains[0].Equals(certificateData) || !certificateKeyNames[0].Equals(certificate.GetStorePassword()) || !certificatePaths[0].Equals(certificate.GetSubject())))
 			{
 				certificate = new CertificateHandle(certificateIds[0], certificateChains[0], certificateKeyNames[0], certificatePaths[0]);
 				torrent.certificate = certificate;

@@ -455,7 +455,7 @@ return "";
 }
 if (request._L6c())
 {
-return ((CertificateHandle)altCertificates[index])._9QC().ToString();
+return ((CertificateHandle)altCertificates[index]).GetStoreType().ToString();
 }
 ((CertificateHandle)altCertificates[index]).SetStoreType(request.GetInt());
 return "";
@@ -483,7 +483,7 @@ return "";
 }
 if (request._L6c())
 {
-return ((CertificateHandle)altCertificates[index])._OEc();
+return ((CertificateHandle)altCertificates[index]).GetStorePassword();
 }
 ((CertificateHandle)altCertificates[index]).SetStorePassword(request.GetValue());
 return "";

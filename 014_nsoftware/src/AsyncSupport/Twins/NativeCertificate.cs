@@ -14,6 +14,5 @@ namespace AeadCiphers
 	{
 		public int GetKeyAlgorithm() { return GetKeyType(); }
 		public byte[] GetNativeHandle() { return GetEncoded(); }
-		public string GetPublicKeyAlgorithmName() { return _ywf(); }
 	}
 }
