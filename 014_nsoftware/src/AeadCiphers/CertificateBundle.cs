@@ -504,7 +504,7 @@ namespace AeadCiphers {
 				}
 				StoreEntry entry = GetEntry(index);
 				entries.RemoveAt(index);
-				entries._0Qd(entry, 0);
+				entries.InsertAt(entry, 0);
 			}
 			return paired.GetCount() > 0;
 		}

@@ -900,7 +900,7 @@ namespace AeadCiphers
 					// the counts compared in CloseAllConnections stay consistent.
 					if(PendingRemovals.Contains(connectionId))
 					{
-						PendingRemovals._BuC(connectionId);
+						PendingRemovals.AddItem(connectionId);
 					}
 					Connections.Remove(connectionId);
 				}

@@ -68,7 +68,7 @@ namespace AeadCiphers
 					{
 						if (VerifyCertificateSignature(current.GetEncoded(), candidate.GetEncoded()))
 						{
-							chain._0Qd(candidate, 0);
+							chain.InsertAt(candidate, 0);
 							candidates.RemoveAt(i);
 							current = candidate;
 							i = -1;

@@ -491,7 +491,7 @@ namespace AeadCiphers {
               CertificateBundle bundle = new CertificateBundle();
               bundle.LoadFromBase64(path);
               ObjectList entries = bundle.GetAllCertificates();
-              for (int j = 0; j < entries._zPf(); j++)
+              for (int j = 0; j < entries.GetCount(); j++)
               {
                 CertificateParser certificate = ((CertificateEntry2)entries.GetAt(j)).Structure;
                 cached.Add(new NativeCertificate(certificate.GetEncoded()));

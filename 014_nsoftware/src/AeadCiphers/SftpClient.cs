@@ -4161,7 +4161,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                     pendingWrites.Add(requestId);
 
                     /* Limit the number of unconfirmed writes. */
-                    if (pendingWrites._zPf() > 200) {
+                    if (pendingWrites.GetCount() > 200) {
                       OnKeepAliveTick(0x00);
                     }
 

@@ -21,12 +21,11 @@ namespace ScpIO
 
 		public void Insert(object item, int index) { base.Insert(index, item); }
 		public void InsertAt(object item, int index) { base.Insert(index, item); }
-		public void _0Qd(object item, int index) { base.Insert(index, item); }
 		public void SetAt(object item, int index) { this[index] = item; }
 		public void RemoveItem(object item) { Remove(item); }
-		public void _BuC(object item) { Add(item); }
+		public void AddItem(object item) { Add(item); }
 		public object GetAt(int index) { return this[index]; }
-		public int _zPf() { return Count; }
+		public int GetCount() { return Count; }
 	}
 
 	/// <summary>
