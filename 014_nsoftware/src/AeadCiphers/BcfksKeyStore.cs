@@ -296,8 +296,8 @@ namespace AeadCiphers
 			byte[] b1 = GetPasswordBytes(_password);
 			byte[] b2 = GetPasswordBytes(purpose);
 			byte[] destinationArray = new byte[b1.Length + b2.Length];
-			ScpIO.ArrayHelper._KtC(b1, 0, destinationArray, 0, b1.Length);
-			ScpIO.ArrayHelper._KtC(b2, 0, destinationArray, b1.Length, b2.Length);
+			ScpIO.ArrayHelper.Copy(b1, 0, destinationArray, 0, b1.Length);
+			ScpIO.ArrayHelper.Copy(b2, 0, destinationArray, b1.Length, b2.Length);
 			
 			if (prfOid.Equals("1.2.840.113549.2.11"))
 			{

@@ -217,7 +217,7 @@ namespace AeadCiphers
 			{
 				// This waits until every connection in the table has either reported a normal
 				// close or been removed.
-				while(PendingRemovals.Count < ThreadWaiter._PZC(Connections))
+				while(PendingRemovals.Count < ThreadWaiter.Count(Connections))
 				{
 					DoEvents();
 				}
@@ -238,7 +238,7 @@ namespace AeadCiphers
 					}
 				}
 				// This blocks until error or close callbacks have emptied the table.
-				while(ThreadWaiter._PZC(Connections) > 0)
+				while(ThreadWaiter.Count(Connections) > 0)
 				{
 					DoEvents();
 				}

@@ -248,8 +248,8 @@ namespace AeadCiphers
 			byte[] y = new byte[coordinateLength];
 			if (point[0] == 4)
 			{
-				ScpIO.ArrayHelper._KtC(point, 1, x, 0, coordinateLength);
-				ScpIO.ArrayHelper._KtC(point, 1 + coordinateLength, y, 0, coordinateLength);
+				ScpIO.ArrayHelper.Copy(point, 1, x, 0, coordinateLength);
+				ScpIO.ArrayHelper.Copy(point, 1 + coordinateLength, y, 0, coordinateLength);
 			}
 			else
 			{
@@ -518,13 +518,13 @@ namespace AeadCiphers
 			{
 				position++;
 			}
-			result._ruc(BufferHelper._pcF(text, 0, position))._ruc("\r\n");
+			result.Append(BufferHelper._pcF(text, 0, position)).Append("\r\n");
 			int endStart = text.IndexOf("----", position, StringComparison.Ordinal);
 			if (endStart < 0)
 			{
 				return "";
 			}
-			result._ruc(BufferHelper._pcF(text, position, endStart))._ruc("\r\n");
+			result.Append(BufferHelper._pcF(text, position, endStart)).Append("\r\n");
 			string endLine = BufferHelper._zYe(text, endStart);
 			if (!endLine.EndsWith("----", StringComparison.Ordinal))
 			{
@@ -534,8 +534,8 @@ namespace AeadCiphers
 			{
 				return "";
 			}
-			result._ruc(endLine);
-			return result._SHC();
+			result.Append(endLine);
+			return result.Build();
 		}
 
 		public static bool ParsePemBlocks(string text, ScpIO.ObjectList labels, ScpIO.ObjectList headerList, ScpIO.ObjectList contents)

@@ -348,7 +348,7 @@ namespace AeadCiphers {
     public static string RsaToXmlString(RSAParameters parameters, bool includePrivate) {
       HexDumpBuilder builder = new HexDumpBuilder();
       SignatureCodec.NormalizeRsa(ref parameters);
-      builder._ruc("<RSAKeyValue>");
+      builder.Append("<RSAKeyValue>");
       AppendXmlElement(builder, "Modulus", parameters.Modulus);
       AppendXmlElement(builder, "Exponent", parameters.Exponent);
       if (includePrivate) {
@@ -359,14 +359,14 @@ namespace AeadCiphers {
         AppendXmlElement(builder, "InverseQ", parameters.InverseQ);
         AppendXmlElement(builder, "D", parameters.D);
       }
-      builder._ruc("</RSAKeyValue>");
-      return builder._SHC();
+      builder.Append("</RSAKeyValue>");
+      return builder.Build();
     }
 
     public static string DsaToXmlString(DSAParameters parameters, bool includePrivate) {
       SignatureCodec.NormalizeDsa(ref parameters);
       HexDumpBuilder builder = new HexDumpBuilder();
-      builder._ruc("<DSAKeyValue>");
+      builder.Append("<DSAKeyValue>");
       AppendXmlElement(builder, "P", parameters.P);
       AppendXmlElement(builder, "Q", parameters.Q);
       AppendXmlElement(builder, "G", parameters.G);
@@ -375,17 +375,17 @@ namespace AeadCiphers {
       if (includePrivate) {
         AppendXmlElement(builder, "X", parameters.X);
       }
-      builder._ruc("</DSAKeyValue>");
-      return builder._SHC();
+      builder.Append("</DSAKeyValue>");
+      return builder.Build();
     }
 
     private static void AppendXmlElement(HexDumpBuilder builder, string name, byte[] value) {
       // Null or empty values are left out entirely, so public-only keys produce no private
       // elements.
       if (value != null && value.Length != 0) {
-        builder._ruc("<" + name + ">");
-        builder._ruc(BufferHelper.GetString(BufferHelper._WDE(value, false)));
-        builder._ruc("</" + name + ">");
+        builder.Append("<" + name + ">");
+        builder.Append(BufferHelper.GetString(BufferHelper._WDE(value, false)));
+        builder.Append("</" + name + ">");
       }
     }
     private static byte[] ToByteArray(Asn1Integer value) {

@@ -1032,9 +1032,9 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
     ScpIO.HexDumpBuilder builder = new ScpIO.HexDumpBuilder();
 
-    builder._ruc("[SFTP] ");
-    builder._ruc((outgoing) ? "Outgoing" : "Incoming");
-    builder._ruc(" packet type ");
+    builder.Append("[SFTP] ");
+    builder.Append((outgoing) ? "Outgoing" : "Incoming");
+    builder.Append(" packet type ");
 
     int offset = ((outgoing) ? 4 : 0);
 
@@ -1044,10 +1044,10 @@ internal class SftpClient : SshClientSession, IServerEvents {
     // offset skips the prefix for outgoing packets.
     int type = e._lRA( offset) & 0xFF;
 
-    builder._ruc( "(" + type + ")");
+    builder.Append( "(" + type + ")");
 
     // Pads the type number to line up the names. For example, "(5)  : ", "(12) : " and "(101): ".
-    builder._ruc( (type >= 100) ? ": " : (type >= 10) ? " : " : "  : ");
+    builder.Append( (type >= 100) ? ": " : (type >= 10) ? " : " : "  : ");
 
     switch ((byte)type) {
       case FxpInit:
@@ -1159,17 +1159,17 @@ internal class SftpClient : SshClientSession, IServerEvents {
         break;
     }
 
-    builder._ruc(typeName);
+    builder.Append(typeName);
     DataEventArgs reader = new DataEventArgs(e.ToArray());
 
     reader.ReadRaw(offset);
 
     // INIT and VERSION carry a version instead of a request id.
     if (e._lRA(offset) != FxpInit && e._lRA(offset) != FxpVersion) {
-      builder._ruc(", RequestId: " + e._97B(offset + 1));
+      builder.Append(", RequestId: " + e._97B(offset + 1));
     }
 
-    builder._ruc(", Size: " + (e._K3e() - offset));
+    builder.Append(", Size: " + (e._K3e() - offset));
 
     long length = 0;
     long fileOffset = 0;
@@ -1182,7 +1182,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         handle = reader.ReadBlob();
         fileOffset = reader.ReadInt64();
         length = reader.ReadInt32() & 0xFFFFFFFFL;
-        builder._ruc(" (Offset=" + fileOffset + " Len=" + length + " Handle=" + BufferHelper._OiC(handle) + ")");
+        builder.Append(" (Offset=" + fileOffset + " Len=" + length + " Handle=" + BufferHelper._OiC(handle) + ")");
         break;
       }
 
@@ -1192,7 +1192,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         handle = reader.ReadBlob();
         fileOffset = reader.ReadInt64();
         length = reader.ReadInt32() & 0xFFFFFFFFL;
-        builder._ruc(" (Offset=" + fileOffset + " Len=" + length + " Handle=" + BufferHelper._OiC(handle) + ")");
+        builder.Append(" (Offset=" + fileOffset + " Len=" + length + " Handle=" + BufferHelper._OiC(handle) + ")");
         // File data is hex-dumped only when includeFileData is set. The header line is always
         // logged.
         if(!includeFileData) {
@@ -1204,21 +1204,21 @@ internal class SftpClient : SshClientSession, IServerEvents {
       case FxpStat: {
         reader.SkipByte();
         reader.ReadInt32();
-        builder._ruc(" (Path=" + reader.ReadString( "UTF-8") + ")");
+        builder.Append(" (Path=" + reader.ReadString( "UTF-8") + ")");
         break;
       }
 
       case FxpLstat: {
         reader.SkipByte();
         reader.ReadInt32();
-        builder._ruc(" (Path=" + reader.ReadString( "UTF-8") + ")");
+        builder.Append(" (Path=" + reader.ReadString( "UTF-8") + ")");
         break;
       }
 
       case FxpData: {
         reader.SkipByte();
         reader.ReadInt32();
-        builder._ruc(" (Len=" + reader.ReadInt32() + ")");
+        builder.Append(" (Len=" + reader.ReadInt32() + ")");
         if(!includeFileData) {
           dumpData = false;
         }
@@ -1229,14 +1229,14 @@ internal class SftpClient : SshClientSession, IServerEvents {
         reader.SkipByte();
         reader.ReadInt32();
         handle = reader.ReadBlob();
-        builder._ruc(" (Handle=" + BufferHelper._OiC(handle) + ")");
+        builder.Append(" (Handle=" + BufferHelper._OiC(handle) + ")");
         break;
       }
 
       case FxpOpen: {
         reader.SkipByte();
         reader.ReadInt32();
-        builder._ruc(" (Path=" + reader.ReadString( "UTF-8") + ")");
+        builder.Append(" (Path=" + reader.ReadString( "UTF-8") + ")");
         break;
       }
 
@@ -1244,7 +1244,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         reader.SkipByte();
         reader.ReadInt32();
         handle = reader.ReadBlob();
-        builder._ruc(" (Handle=" + BufferHelper._OiC(handle) + ")");
+        builder.Append(" (Handle=" + BufferHelper._OiC(handle) + ")");
         break;
       }
     }
@@ -1254,10 +1254,10 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
       dump.Append(LineEnding);
       dump.AppendHexDump(e.GetRange(offset, e._K3e() - offset));
-      builder._ruc(dump.ToText());
+      builder.Append(dump.ToText());
     }
 
-    return builder._SHC();
+    return builder.Build();
   }
 
   // Log SFTP packet
@@ -1315,7 +1315,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       base.InterruptSession();
       Close(false, false);
     }
-    else if (ThreadWaiter._PdE() != GetOwnerThread()) {
+    else if (ThreadWaiter.CurrentThread() != GetOwnerThread()) {
 
       int action = currentAction;
 
@@ -3706,7 +3706,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                   else {
                     write.WriteBlobRange( buffer, 0, read);
                     lastChunk = new byte[read];
-                    ScpIO.ArrayHelper._KtC( buffer, 0, lastChunk, 0, read);
+                    ScpIO.ArrayHelper.Copy( buffer, 0, lastChunk, 0, read);
                   }
 
                   SendPacket( write);
@@ -4151,7 +4151,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                   else {
                     write.WriteBlobRange( buffer, 0, read);
                     chunk = new byte[read];
-                    ScpIO.ArrayHelper._KtC( buffer, 0, chunk, 0, read);
+                    ScpIO.ArrayHelper.Copy( buffer, 0, chunk, 0, read);
                   }
 
                   lastStatusCode = 0;

@@ -427,7 +427,7 @@ namespace AeadCiphers
 				if (length > 0 && length < output.Length)
 				{
 					byte[] trimmed = new byte[length];
-					ArrayHelper._KtC(output, 0, trimmed, 0, length);
+					ArrayHelper.Copy(output, 0, trimmed, 0, length);
 					matched = ByteQueue2.Contains(trimmed, pattern);
 				}
 			}

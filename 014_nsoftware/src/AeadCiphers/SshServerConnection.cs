@@ -550,8 +550,8 @@ namespace AeadCiphers
         byte[] mlKemKey = new byte[1184];
         byte[] x25519Key = new byte[32];
 
-        ArrayHelper._KtC(KemClientPublic, 0, mlKemKey, 0, 1184);
-        ArrayHelper._KtC(KemClientPublic, 1184, x25519Key, 0, 32);
+        ArrayHelper.Copy(KemClientPublic, 0, mlKemKey, 0, 1184);
+        ArrayHelper.Copy(KemClientPublic, 1184, x25519Key, 0, 32);
 
         SetPeerPublicValue(x25519Key);
         // apply mlkem
@@ -563,8 +563,8 @@ namespace AeadCiphers
           // (_J0A), in the same layout the client sent.
           this.KemServerPublic = new byte[cipher.Length + this.ServerEcdhPublic.Length];
 
-          ArrayHelper._KtC(cipher, 0, this.KemServerPublic, 0, cipher.Length);
-          ArrayHelper._KtC(ServerEcdhPublic, 0, this.KemServerPublic, cipher.Length, ServerEcdhPublic.Length);
+          ArrayHelper.Copy(cipher, 0, this.KemServerPublic, 0, cipher.Length);
+          ArrayHelper.Copy(ServerEcdhPublic, 0, this.KemServerPublic, cipher.Length, ServerEcdhPublic.Length);
         }
         catch (Exception ex) {
           FailKeyExchange(1038, EngineException.MessageOf(ex));

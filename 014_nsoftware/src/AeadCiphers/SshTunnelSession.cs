@@ -412,7 +412,7 @@ namespace AeadCiphers {
 				// The backups are cleared only when every saved port has been handled in this
 				// pass. Otherwise the ports still in state 0 are tried again on the next idle
 				// call.
-				if (handled == ThreadWaiter._PZC(backupRemoteHostsByPort)) {
+				if (handled == ThreadWaiter.Count(backupRemoteHostsByPort)) {
 					backupLocalHostsByPort.Clear();
 					backupLocalPortsByPort.Clear();
 					backupRemoteHostsByPort.Clear();

@@ -555,13 +555,13 @@ namespace FileTransfer
 			{
 				headerEnd++;
 			}
-			builder._ruc(StringHelper.SubstringRange(text, 0, headerEnd))._ruc("\r\n");
+			builder.Append(StringHelper.SubstringRange(text, 0, headerEnd)).Append("\r\n");
 			int footerStart = text.IndexOf("----", headerEnd, StringComparison.Ordinal);
 			if (footerStart < 0)
 			{
 				return "";
 			}
-			builder._ruc(StringHelper.SubstringRange(text, headerEnd, footerStart))._ruc("\r\n");
+			builder.Append(StringHelper.SubstringRange(text, headerEnd, footerStart)).Append("\r\n");
 			string footer = StringHelper.SubstringFrom(text, footerStart);
 			if (!footer.EndsWith("----", StringComparison.Ordinal))
 			{
@@ -571,8 +571,8 @@ namespace FileTransfer
 			{
 				return "";
 			}
-			builder._ruc(footer);
-			return builder._SHC();
+			builder.Append(footer);
+			return builder.Build();
 		}
 
 		/// <summary>

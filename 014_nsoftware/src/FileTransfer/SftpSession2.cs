@@ -719,19 +719,19 @@ namespace FileTransfer
 		/// </summary>
 		public static string FormatPacketLog(ReplyMessage packet, bool outgoing, bool includeDump, bool includeData)
 		{			StringAccumulator text = new StringAccumulator();
-			text._ruc("[SFTP] ");
-			text._ruc(outgoing ? "Outgoing" : "Incoming");
-			text._ruc(" packet type ");
+			text.Append("[SFTP] ");
+			text.Append(outgoing ? "Outgoing" : "Incoming");
+			text.Append(" packet type ");
 			// Outgoing packets are read from offset 4, past the leading length field, while
 			// incoming packets start at the type byte. Every later read and the reported size use
 			// this same offset.
 			int offset = outgoing ? 4 : 0;
 			string typeName = "------";
 			int packetType = packet.GetByteAt(offset) & 255;
-			text._ruc("(" + packetType.ToString() + ")");
+			text.Append("(" + packetType.ToString() + ")");
 			// Pads after the numeric type so the names line up: "(5)  : ", "(17) : " and "(101):
 			// ".
-			text._ruc((packetType >= 100 ? ": " : packetType >= 10 ? " : " : "  : "));
+			text.Append((packetType >= 100 ? ": " : packetType >= 10 ? " : " : "  : "));
 			switch (packetType) {
 				case 1:
 					typeName = "SSH_FXP_INIT";
@@ -815,16 +815,16 @@ namespace FileTransfer
 					typeName = "SSH_FXP_EXTENDED_REPLY";
 					break;
 			}
-			text._ruc(typeName);
+			text.Append(typeName);
 			ReplyMessage reader = new ReplyMessage(packet.ToArray());
 			reader.ReadRaw(offset);
 			// Types 1 (INIT) and 2 (VERSION) carry a protocol version instead of a request id, so
 			// no RequestId is printed for them.
 			if ((packet.GetByteAt(offset) != 1) && (packet.GetByteAt(offset) != 2)) {
-				text._ruc(", RequestId: " + packet.GetInt32At(offset + 1).ToString());
+				text.Append(", RequestId: " + packet.GetInt32At(offset + 1).ToString());
 			}
 
-			text._ruc(", Size: " + (packet.GetLength() - offset).ToString());
+			text.Append(", Size: " + (packet.GetLength() - offset).ToString());
 			long dataLength = 0;
 			long position = 0;
 			byte[] handle = LicenseChecker._gtC;
@@ -840,7 +840,7 @@ namespace FileTransfer
 					// The length is an unsigned 32-bit field. Masking with 0xffffffff keeps values
 					// at or above 2^31 from showing as negative.
 					dataLength = reader.ReadInt32() & 0xffffffffL;
-					text._ruc(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._OiC(handle) + ")");
+					text.Append(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._OiC(handle) + ")");
 					break;
 				case 0x6:
 					reader.ReadByteValue();
@@ -848,7 +848,7 @@ namespace FileTransfer
 					handle = reader.ReadBlob();
 					position = reader.ReadInt64();
 					dataLength = reader.ReadInt32() & 0xffffffffL;
-					text._ruc(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._OiC(handle) + ")");
+					text.Append(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._OiC(handle) + ")");
 					// WRITE and DATA packets carry file contents, so the hex dump is suppressed
 					// unless includeData is set, even when includeDump was requested.
 					if (includeData == false) {
@@ -859,17 +859,17 @@ namespace FileTransfer
 				case 0x11:
 					reader.ReadByteValue();
 					reader.ReadInt32();
-					text._ruc(" (Path=" + reader.ReadString("UTF-8") + ")");
+					text.Append(" (Path=" + reader.ReadString("UTF-8") + ")");
 					break;
 				case 0x7:
 					reader.ReadByteValue();
 					reader.ReadInt32();
-					text._ruc(" (Path=" + reader.ReadString("UTF-8") + ")");
+					text.Append(" (Path=" + reader.ReadString("UTF-8") + ")");
 					break;
 				case 0x67:
 					reader.ReadByteValue();
 					reader.ReadInt32();
-					text._ruc(" (Len=" + reader.ReadInt32().ToString() + ")");
+					text.Append(" (Len=" + reader.ReadInt32().ToString() + ")");
 					if (includeData == false) {
 						includeDump = false;
 					}
@@ -879,18 +879,18 @@ namespace FileTransfer
 					reader.ReadByteValue();
 					reader.ReadInt32();
 					handle = reader.ReadBlob();
-					text._ruc(" (Handle=" + ByteArrayUtil._OiC(handle) + ")");
+					text.Append(" (Handle=" + ByteArrayUtil._OiC(handle) + ")");
 					break;
 				case 0x3:
 					reader.ReadByteValue();
 					reader.ReadInt32();
-					text._ruc(" (Path=" + reader.ReadString("UTF-8") + ")");
+					text.Append(" (Path=" + reader.ReadString("UTF-8") + ")");
 					break;
 				case 0x4:
 					reader.ReadByteValue();
 					reader.ReadInt32();
 					handle = reader.ReadBlob();
-					text._ruc(" (Handle=" + ByteArrayUtil._OiC(handle) + ")");
+					text.Append(" (Handle=" + ByteArrayUtil._OiC(handle) + ")");
 					break;
 			}
 			if (includeDump) {
@@ -899,9 +899,9 @@ namespace FileTransfer
 				// Dumps only the bytes from the offset to the end, so outgoing dumps leave out the
 				// length prefix.
 				dump.AppendHexDump(packet.GetRange(offset, packet.GetLength() - offset));
-				text._ruc(dump.ToText());
+				text.Append(dump.ToText());
 			}
-			return text._SHC();
+			return text.Build();
 		}
 
 		public async Task ProcessPacketAsync(ReplyMessage packet, bool verbose)

@@ -266,12 +266,12 @@ namespace FileTransfer
 			while (index < end) {
 				int column;
 				for (column = 0; column < 16 && index < end; column++, index++) {
-					builder._ruc(StringHelper.ToHex(data[index], 1, true));
-					builder._ruc(" ");
+					builder.Append(StringHelper.ToHex(data[index], 1, true));
+					builder.Append(" ");
 				}
-				builder._ruc(LineEnding);
+				builder.Append(LineEnding);
 			}
-			return builder._SHC();
+			return builder.Build();
 		}
 		/// <summary>
 		/// Copies the list from GetMacList and swaps each GSS kex name for its OID form. Names not

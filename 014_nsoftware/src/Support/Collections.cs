@@ -40,10 +40,6 @@ namespace ScpIO
 			Array.Copy(source, sourceIndex, target, targetIndex, length);
 		}
 
-		public static void _KtC(Array source, int sourceIndex, Array target, int targetIndex, int length)
-		{
-			Array.Copy(source, sourceIndex, target, targetIndex, length);
-		}
 
 		/// <summary>Milliseconds since 1970-01-01 UTC.</summary>
 		public static long CurrentTimeMillis() { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); }
@@ -77,13 +73,11 @@ namespace ScpIO
 
 		public HexDumpBuilder Append(string text) { sb.Append(text); return this; }
 		public HexDumpBuilder Append(char c) { sb.Append(c); return this; }
-		public HexDumpBuilder _ruc(string text) { sb.Append(text); return this; }
 		public HexDumpBuilder AppendValue(object value) { sb.Append(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)); return this; }
 		public int Length { get { return sb.Length; } }
 		public string Build() { return sb.ToString(); }
 		public string GetText() { return sb.ToString(); }
 		public string ToText() { return sb.ToString(); }
-		public string _SHC() { return sb.ToString(); }
 		public override string ToString() { return sb.ToString(); }
 	}
 }
@@ -113,7 +107,6 @@ namespace AeadCiphers
 		public static void WakeAll(object syncRoot) { PulseAll(syncRoot); }
 
 		public static Thread CurrentThread() { return Thread.CurrentThread; }
-		public static Thread _PdE() { return Thread.CurrentThread; }
 
 		public static void Put(Hashtable table, object key, object value) { lock (table.SyncRoot) table[key] = value; }
 		public static object Get(Hashtable table, object key) { return key == null ? null : table[key]; }
@@ -121,7 +114,6 @@ namespace AeadCiphers
 		public static void Remove(Hashtable table, object key) { lock (table.SyncRoot) table.Remove(key); }
 		public static bool ContainsKey(Hashtable table, object key) { return key != null && table.ContainsKey(key); }
 		public static int Count(Hashtable table) { return table.Count; }
-		public static int _PZC(Hashtable table) { return table.Count; }
 
 		/// <summary>
 		/// Enumerates a snapshot of the keys, so callers may change the table while iterating.

@@ -11,6 +11,6 @@ namespace CertificateModel
 	/// <summary>The names the async half uses for members of StringAccumulator.</summary>
 	partial class StringAccumulator
 	{
-		public string GetString() { return _SHC(); }
+		public string GetString() { return Build(); }
 	}
 }
