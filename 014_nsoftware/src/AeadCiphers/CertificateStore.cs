@@ -930,7 +930,7 @@ namespace AeadCiphers
 			queue.Write(data, offset, length);
 			for (int i = 0; i < padding; i++)
 			{
-				queue._VFf(0x00);
+				queue.AppendByte(0x00);
 			}
 		}
 

@@ -59,7 +59,7 @@ namespace AeadCiphers
 
 			EdDsaPublicKey objB = (EdDsaPublicKey) other;
 
-			return ByteQueue2._I1A(GetKeyBytes(), objB.GetKeyBytes());
+			return ByteQueue2.BytesEqual(GetKeyBytes(), objB.GetKeyBytes());
 		}
 
 		public override int GetHashCode()

@@ -117,15 +117,15 @@ namespace AeadCiphers {
 				lock (outgoingQueue) {
 					// If everything was sent, the queue is cleared. Otherwise only the sent prefix
 					// is removed. Example: with 300 queued and 100 sent, 200 remain.
-					if (sent == outgoingQueue._6aD()) {
-						outgoingQueue._c3A();
+					if (sent == outgoingQueue.GetLength()) {
+						outgoingQueue.Clear();
 					} else {
 						outgoingQueue.Remove(0, sent);
 					}
 				}
 				// The SSH channel is asked to accept more data only while the outgoing queue is
 				// below the window size. This is the back-pressure toward the server.
-				NotifyWindowChanged((outgoingQueue._6aD() < windowSize));
+				NotifyWindowChanged((outgoingQueue.GetLength() < windowSize));
 			}
 		}
 		/// Delivers the data received on the connection to the SSH channel.
@@ -156,7 +156,7 @@ namespace AeadCiphers {
 				}
 				// Reading on the connection resumes once the incoming queue drops below the window
 				// size.
-				if ((incomingQueue._6aD() < windowSize) && (IsConnected() && !IsReceiving())) {
+				if ((incomingQueue.GetLength() < windowSize) && (IsConnected() && !IsReceiving())) {
 					SetReceiving(true);
 				}
 			}
@@ -165,7 +165,7 @@ namespace AeadCiphers {
 		public void Pump() {
 			// The fuller queue is drained first so the larger backlog gets relief before the other
 			// direction adds to it.
-			if (outgoingQueue._6aD() > incomingQueue._6aD()) {
+			if (outgoingQueue.GetLength() > incomingQueue.GetLength()) {
 				SendPending();
 				DeliverPending();
 				return;
@@ -179,22 +179,22 @@ namespace AeadCiphers {
 			// before the local connect finishes are not lost.
 			if (IsConnected() || IsConnecting()) {
 				EnqueueSend(data);
-				NotifyWindowChanged((outgoingQueue._6aD() < windowSize));
+				NotifyWindowChanged((outgoingQueue.GetLength() < windowSize));
 			}
 		}
 		/// Whether the outgoing queue is empty.
 		public bool HasNoPendingSend() {
-			return outgoingQueue._6aD() == 0;
+			return outgoingQueue.GetLength() == 0;
 		}
 		/// Whether the incoming queue is empty.
 		public bool HasNoPendingReceive() {
-			return incomingQueue._6aD() == 0;
+			return incomingQueue.GetLength() == 0;
 		}
 		public override void OnDataReceived(byte[] data, bool endOfData) {
 			EnqueueReceive(data);
 			// Reading is paused when the incoming queue goes over the window size. It resumes in
 			// DeliverPending when the queue drops below it again.
-			if ((incomingQueue._6aD() > windowSize) && (IsConnected() && IsReceiving())) {
+			if ((incomingQueue.GetLength() > windowSize) && (IsConnected() && IsReceiving())) {
 				SetReceiving(false);
 			}
 			base.OnDataReceived(data, endOfData);

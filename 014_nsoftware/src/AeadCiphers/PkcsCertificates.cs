@@ -571,7 +571,7 @@ namespace AeadCiphers {
     public static void CheckTrustAnchor(byte[] certificateData, List<NativeCertificate> anchors, int[] status) {
       for (int i = 0; i < anchors.Count; i++) {
         byte[] value = anchors[i].GetEncoded();
-        if (ByteQueue2._I1A(certificateData, value)) {
+        if (ByteQueue2.BytesEqual(certificateData, value)) {
           // Clearing bit 32 (mask -33) marks the chain as trusted while keeping any other status
           // bits already set.
           status[TagNone] &= -33;

@@ -1927,11 +1927,11 @@ internal class SftpClient : SshClientSession, IServerEvents {
       catch (System.Exception) {
       }
 
-      if (localHash._6aD() == remoteHash.Length) {
+      if (localHash.GetLength() == remoteHash.Length) {
         bool match = true;
 
         for (int i = 0; i < remoteHash.Length; i++) {
-          if (localHash._2Mf( i) != remoteHash[i]) {
+          if (localHash.ByteAt( i) != remoteHash[i]) {
             match = false;
             break;
           }
@@ -2365,7 +2365,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       return;
     }
 
-    if (! ByteQueue2._I1A( e, EmptyBytes._jxF)) {
+    if (! ByteQueue2.BytesEqual( e, EmptyBytes._jxF)) {
       DataEventArgs request = ProtocolHelpers.CreateMessage( 4);
       request.WriteBlob( e);
 

@@ -171,7 +171,7 @@ namespace AeadCiphers
 			promptRegex = "";
 			// The buffer is emptied before base.ResetState runs, so no output from an earlier
 			// session can match a pattern.
-			matcher._c3A();
+			matcher.Clear();
 			base.ResetState();
 		}
 
@@ -198,7 +198,7 @@ namespace AeadCiphers
 			// The close flag and match buffer are cleared after that wait, so the banner match
 			// does not end the first command.
 			SetClosed(false);
-			GetMatcher()._c3A();
+			GetMatcher().Clear();
 			Step = 0;
 		}
 

@@ -109,11 +109,11 @@ namespace AeadCiphers
 				// the loop once the buffer is empty.
 				while (true)
 				{
-					if (incomingBuffer._6aD() < readChunkSize)
+					if (incomingBuffer.GetLength() < readChunkSize)
 					{
 						break;
 					}
-					if (incomingBuffer._6aD() <= 0)
+					if (incomingBuffer.GetLength() <= 0)
 					{
 						break;
 					}
@@ -125,7 +125,7 @@ namespace AeadCiphers
 					else
 					{
 						data = incomingBuffer.ToArray();
-						incomingBuffer._c3A();
+						incomingBuffer.Clear();
 					}
 					args._NaE();
 					args.WriteBlob(data);
@@ -160,7 +160,7 @@ namespace AeadCiphers
 				int num;
 				if (array != null)
 				{
-					num = incomingBuffer._SKb(array);
+					num = incomingBuffer.IndexOf(array);
 				}
 				else
 				{
@@ -187,11 +187,11 @@ namespace AeadCiphers
 					// A forced cut waits for readLimit plus delimiter-length bytes, so a delimiter
 					// that starts just past the limit can still be seen. Example: limit 5 and a
 					// 2-byte delimiter need 7 bytes, then 5 are emitted and 2 kept.
-					if (incomingBuffer._6aD() < readLimit + ((array != null) ? array.Length : 0))
+					if (incomingBuffer.GetLength() < readLimit + ((array != null) ? array.Length : 0))
 					{
 						break;
 					}
-					if (incomingBuffer._6aD() > readLimit)
+					if (incomingBuffer.GetLength() > readLimit)
 					{
 						data = incomingBuffer.Slice(0, readLimit);
 						incomingBuffer = incomingBuffer.Remove(0, readLimit);
@@ -201,7 +201,7 @@ namespace AeadCiphers
 						// Reached only when the buffer holds exactly readLimit bytes, which needs
 						// an empty delimiter.
 						data = incomingBuffer.ToArray();
-						incomingBuffer._c3A();
+						incomingBuffer.Clear();
 					}
 				}
 				lastReadMatched = flag;
@@ -259,14 +259,14 @@ namespace AeadCiphers
 			// threads see a consistent count.
 			lock (receiveBuffer)
 			{
-				return receiveBuffer._6aD() > 0;
+				return receiveBuffer.GetLength() > 0;
 			}
 		}
 		public int GetBufferedCount()
 		{
 			lock (receiveBuffer)
 			{
-				return receiveBuffer._6aD();
+				return receiveBuffer.GetLength();
 			}
 		}
 		public byte[] ReadBufferedBytes()
@@ -287,13 +287,13 @@ namespace AeadCiphers
 		{
 			lock (receiveBuffer)
 			{
-				if (count != receiveBuffer._6aD())
+				if (count != receiveBuffer.GetLength())
 				{
 					receiveBuffer.Remove(0, count);
 				}
 				else
 				{
-					receiveBuffer._c3A();
+					receiveBuffer.Clear();
 				}
 			}
 		}

@@ -102,7 +102,7 @@ namespace FileTransfer
 				// A fresh tag array is needed because ProcessCcm requires tag.Length to equal
 				// tagSize.
 				parameters.tag = new byte[parameters.tagSize];
-				CcmProcessor.ProcessCcm(parameters, accumulator.GetBuffer(), 0, accumulator._6aD(), true);
+				CcmProcessor.ProcessCcm(parameters, accumulator.GetBuffer(), 0, accumulator.GetLength(), true);
 				return accumulator.ToArray();
 			}
 		}
@@ -149,7 +149,7 @@ namespace FileTransfer
                 accumulator.Append(input, inputOffset, inputCount);
                 // The accumulated total is passed as the length, so data buffered by earlier
                 // ProcessBlock calls is counted in the length.
-                CcmProcessor.ProcessCcm(parameters, accumulator.GetBuffer(), 0, accumulator._6aD(), false);
+                CcmProcessor.ProcessCcm(parameters, accumulator.GetBuffer(), 0, accumulator.GetLength(), false);
                 return accumulator.ToArray();
 			}
 		}

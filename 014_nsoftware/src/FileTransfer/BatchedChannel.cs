@@ -192,7 +192,7 @@ namespace FileTransfer
 			            {
                         // Trim only what was taken for this batch; bytes queued by SendAsync while
                         // the send was awaited stay queued.
-                        if (sent == outgoing._6aD())
+                        if (sent == outgoing.GetLength())
                             {
                             outgoing.Clear();
                             }
@@ -205,7 +205,7 @@ namespace FileTransfer
 
                 // Reports whether the outgoing queue is below the buffer limit after trimming, so
                 // callers can resume or hold off adding data.
-                await WriteStateAsync(outgoing._6aD() < bufferLimit).ConfigureAwait(false);
+                await WriteStateAsync(outgoing.GetLength() < bufferLimit).ConfigureAwait(false);
                 }
         }
 
@@ -261,7 +261,7 @@ namespace FileTransfer
 
                 // Flow control: resume the peer once the incoming queue drops back below the
                 // limit. DeliverAsync uses the matching pause when the queue grows past it.
-                if (incoming._6aD() < bufferLimit && _7ee() && !IsReceiving())
+                if (incoming.GetLength() < bufferLimit && _7ee() && !IsReceiving())
                     {
                     await SetReceivingAsync(true).ConfigureAwait(false);
                     }
@@ -271,7 +271,7 @@ namespace FileTransfer
         public async Task PumpAsync()
         {
             // Drains whichever queue holds more bytes first.
-            if (outgoing._6aD() > incoming._6aD())
+            if (outgoing.GetLength() > incoming.GetLength())
                 {
                 await SendQueuedAsync().ConfigureAwait(false);
                 await ProcessIncomingAsync().ConfigureAwait(false);
@@ -290,18 +290,18 @@ namespace FileTransfer
                 {
                 EnqueueOutgoing(data);
 
-                await WriteStateAsync(outgoing._6aD() < bufferLimit).ConfigureAwait(false);
+                await WriteStateAsync(outgoing.GetLength() < bufferLimit).ConfigureAwait(false);
                 }
         }
 
         public bool IsOutgoingEmpty()
         {
-            return (outgoing._6aD() == 0);
+            return (outgoing.GetLength() == 0);
         }
 
         public bool IsIncomingEmpty()
         {
-            return (incoming._6aD() == 0);
+            return (incoming.GetLength() == 0);
         }
 
         public override async Task DeliverAsync(byte[] data, bool isFinal)
@@ -310,7 +310,7 @@ namespace FileTransfer
 
             // Flow control: ask the peer to pause once the incoming queue grows past the limit.
             // ProcessIncomingAsync resumes it later.
-            if (incoming._6aD() > bufferLimit && _7ee() && IsReceiving())
+            if (incoming.GetLength() > bufferLimit && _7ee() && IsReceiving())
                 {
                 await SetReceivingAsync(false).ConfigureAwait(false);
                 }

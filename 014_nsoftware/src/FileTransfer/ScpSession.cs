@@ -314,7 +314,7 @@ namespace FileTransfer {
 	
 		private void CheckServerResponse()
 		{
-			if (inputBuffer._6aD() > 0) {
+			if (inputBuffer.GetLength() > 0) {
 				int end = -1;
 				// A leading 0 byte is a bare acknowledgement; drop it and keep any bytes after it.
 				if (inputBuffer.ByteAt(0) == 0) {					//endresponse
@@ -994,7 +994,7 @@ namespace FileTransfer {
 			// In singleLine mode one buffered reply is tried once, even after the channel closes.
 			while (!IsDisposed() || singleLine) {
 				await Uploader.WaitForDataAsync().ConfigureAwait(false);		//read data first
-				if (inputBuffer._6aD() > 0) {		//comes here even if server error occurs
+				if (inputBuffer.GetLength() > 0) {		//comes here even if server error occurs
 					int end = -1;
 					if (inputBuffer.ByteAt(0) == 0) {			//0 = endresponse
 						inputBuffer.Remove(0, 1);

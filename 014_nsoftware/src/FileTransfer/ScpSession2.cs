@@ -1109,7 +1109,7 @@ namespace FileTransfer
       while(sessionActive || checkErrors)
       {
         await WaitForDataAsync().ConfigureAwait(false);
-        if(responseBuffer._6aD() > 0)
+        if(responseBuffer.GetLength() > 0)
         {
           int end = -1;
           if(responseBuffer.ByteAt(0) == 0)
@@ -1168,7 +1168,7 @@ namespace FileTransfer
     /// </summary>
     private void CheckPendingError()
     {
-      if(responseBuffer._6aD() > 0)
+      if(responseBuffer.GetLength() > 0)
       {
         int end = -1;
         if(responseBuffer.ByteAt(0) == 0)

@@ -43,7 +43,7 @@ namespace FileTransfer
                 Packet packet = new Packet();
                 // With pendingSize 4 and 10 buffered bytes, two 4-byte packets are sent and 2
                 // bytes stay for a later call. An empty buffer never sends a packet.
-                while (sendBuffer._6aD() >= pendingSize && sendBuffer._6aD() > 0)
+                while (sendBuffer.GetLength() >= pendingSize && sendBuffer.GetLength() > 0)
                 {
                     if (pendingSize > 0)
                     {
@@ -104,11 +104,11 @@ namespace FileTransfer
                     // cutting at the limit. With a limit of 100 and a 2-byte delimiter, 102 bytes
                     // are needed to send a 100-byte chunk. With no limit and no delimiter match,
                     // nothing is sent.
-                    if (maxPacketBytes <= 0 || sendBuffer._6aD() < maxPacketBytes + (delimiter != null ? delimiter.Length : 0))
+                    if (maxPacketBytes <= 0 || sendBuffer.GetLength() < maxPacketBytes + (delimiter != null ? delimiter.Length : 0))
                     {
                         break;
                     }
-                    if (sendBuffer._6aD() > maxPacketBytes)
+                    if (sendBuffer.GetLength() > maxPacketBytes)
                     {
                         chunk = sendBuffer.Slice(0, maxPacketBytes);
                         sendBuffer = sendBuffer.Remove(0, maxPacketBytes);
@@ -207,14 +207,14 @@ namespace FileTransfer
         {
             lock (pendingBuffer)
             {
-                return pendingBuffer._6aD() > 0;
+                return pendingBuffer.GetLength() > 0;
             }
         }
         public int GetPendingCount()
         {
             lock (pendingBuffer)
             {
-                return pendingBuffer._6aD();
+                return pendingBuffer.GetLength();
             }
         }
         public byte[] TakeAllPendingBytes()
@@ -237,7 +237,7 @@ namespace FileTransfer
             lock (pendingBuffer)
             {
                 // An exact match clears the whole buffer instead of trimming it.
-                if (count == pendingBuffer._6aD())
+                if (count == pendingBuffer.GetLength())
                 {
                     pendingBuffer.Clear();
                 }

@@ -203,7 +203,6 @@ namespace AeadCiphers
 			count = 0;
 			Append(source);
 		}
-		public int _6aD() { return count; }
 
 		public void Write(byte[] source, int offset, int length)
 		{
@@ -225,10 +224,8 @@ namespace AeadCiphers
 		}
 
 		public void AppendByte(int b) { Add((byte)b); }
-		public void _VFf(int b) { Add((byte)b); }
 
 		public byte ByteAt(int index) { return data[index]; }
-		public byte _2Mf(int index) { return data[index]; }
 
 		/// <summary>The underlying array; only the first GetLength() bytes are data.</summary>
 		public byte[] GetBuffer() { return data; }
@@ -241,7 +238,6 @@ namespace AeadCiphers
 		public string ToHexString() { return BufferHelper.ToHexString(data, 0, count, false); }
 
 		public void Clear() { count = 0; }
-		public void _c3A() { count = 0; }
 
 		/// <summary>Removes the bytes from start up to end and returns this buffer.</summary>
 		public ByteQueue2 Remove(int start, int end)
@@ -267,17 +263,11 @@ namespace AeadCiphers
 		}
 
 
-		/// <summary>Index of the first occurrence of the pattern, or -1.</summary>
-		public int _SKb(byte[] pattern)
-		{
-			return IndexOf(ToArray(), pattern);
-		}
 
 		public void SetBlocked(bool value) { blocked = value; }
 		public bool IsBlocked() { return blocked; }
 
 		public static bool BytesEqual(byte[] a, byte[] b) { return BufferHelper.BytesEqual(a, b); }
-		public static bool _I1A(byte[] a, byte[] b) { return BufferHelper.BytesEqual(a, b); }
 
 		public static bool RangeEquals(byte[] a, int aOffset, byte[] b, int bOffset, int length)
 		{

@@ -35,6 +35,6 @@ namespace AeadCiphers
 
 	internal partial class ByteQueue2
 	{
-		public static bool AreEqual(byte[] a, byte[] b) { return _I1A(a, b); }
+		public static bool AreEqual(byte[] a, byte[] b) { return BytesEqual(a, b); }
 	}
 }
