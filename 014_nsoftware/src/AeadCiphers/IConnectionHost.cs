@@ -618,7 +618,7 @@ namespace AeadCiphers
 				connection.SetLineMode(false);
 				connection._MtF(GetRetryCount());
 				connection.SetTimeout(GetConnectionTimeout());
-				connection._jrA(GetCertificate());
+				connection.SetServerCertificate(GetCertificate());
 				connection.SetPersistent(IsPersistent());
 				connection.SetMaxLineLength(GetMaxLineLength());
 				connection.SetLinger(GetLinger());

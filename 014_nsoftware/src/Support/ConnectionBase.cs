@@ -333,7 +333,7 @@ namespace AeadCiphers
 
 		// Server-wide settings copied onto an accepted connection (see IConnectionHost.AcceptSocket).
 		public void _MtF(int value) { SetSetting("RetryCount", value); }
-		public void _jrA(byte[] value) { SetSetting("Certificate", value); }
+		public void SetServerCertificate(byte[] value) { SetSetting("Certificate", value); }
 		public void SetPersistent(bool value) { SetSetting("Persistent", value); }
 		public void SetMaxLineLength(int value) { SetSetting("MaxLineLength", value); }
 		/// <summary>The maximum line length handed to forwarded connections.</summary>
