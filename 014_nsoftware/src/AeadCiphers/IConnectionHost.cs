@@ -516,7 +516,7 @@ namespace AeadCiphers
 		{
 			retryCount = value;
 			// Retry is switched on only for counts above 0; zero or a negative count turns it off.
-			tlsIdentity._q7f((value > 0));
+			tlsIdentity.SetRequestClientCertificate((value > 0));
 		}
 
 		/// <summary>

@@ -978,7 +978,7 @@ namespace AeadCiphers
 		private bool requestClientCertificate;
 
 		public IConnectionLabel GetLabel() { return label ?? (label = new ConnectionLabel()); }
-		public void _q7f(bool value) { requestClientCertificate = value; }
+		public void SetRequestClientCertificate(bool value) { requestClientCertificate = value; }
 		public bool RequestsClientCertificate() { return requestClientCertificate; }
 	}
 
