@@ -352,7 +352,7 @@ namespace AeadCiphers
 
 		public ScpIO.ObjectList PrivateKeys = new ScpIO.ObjectList();
 
-		public byte[] SourceBytes = EmptyBytes._jxF;
+		public byte[] SourceBytes = EmptyBytes.Empty;
 
 		private string _password = "";
 

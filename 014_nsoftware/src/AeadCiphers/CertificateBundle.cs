@@ -144,14 +144,14 @@ namespace AeadCiphers {
 			if (GetCurrentEntry().Archive != null) {
 				return GetCurrentEntry().Archive.rawArchive;
 			}
-			return EmptyBytes._jxF;
+			return EmptyBytes.Empty;
 		}
 
 		public byte[] GetCertificateBytes() {
 			if (GetSelectedCertificate() != null) {
 				return GetSelectedCertificate().GetEncoded();
 			}
-			return EmptyBytes._jxF;
+			return EmptyBytes.Empty;
 		}
 
 		public byte[] GetRawData() {
@@ -356,7 +356,7 @@ namespace AeadCiphers {
 		public void Reset() {
 			entries.Clear();
 			selectedSubject = "";
-			rawData = EmptyBytes._jxF;
+			rawData = EmptyBytes.Empty;
 			pemText = "";
 			storeInfo.Clear();
 			selectedIndex = -1;
@@ -513,7 +513,7 @@ namespace AeadCiphers {
 
 		string selectedSubject = "";
 
-		byte[] rawData = EmptyBytes._jxF;
+		byte[] rawData = EmptyBytes.Empty;
 
 		string pemText = "";
 

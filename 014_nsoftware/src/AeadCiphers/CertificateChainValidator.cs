@@ -286,12 +286,12 @@ namespace AeadCiphers
       }
       if (includeStore && !trusted && BufferHelper._02A(validationDate)) {
         //Standard trust
-        if (EmptyBytes._pNE() && nativeVerify) {
+        if (EmptyBytes.IsWindows() && nativeVerify) {
           int nativeFlags = 0;
           int nativeStatus = 0;
           PkcsCertificates.CheckPlatformChain(chain[chain.Count - 1].GetEncoded(), ref nativeFlags, ref nativeStatus);
           flags[0] = nativeFlags;
-        } else if (!EmptyBytes._pNE() && PkcsCertificates.IsCfAvailable()) {
+        } else if (!EmptyBytes.IsWindows() && PkcsCertificates.IsCfAvailable()) {
           byte[][] encoded = new byte[chain.Count][];
           for (int i = 0; i < chain.Count; i++) {
             encoded[i] = chain[i].GetEncoded();

@@ -29,7 +29,7 @@ namespace AeadCiphers
 				return Structure.GetEncoded();
 
 			// An entry without a structure encodes as an empty array.
-			return EmptyBytes._jxF;
+			return EmptyBytes.Empty;
 		}
 	}
 }

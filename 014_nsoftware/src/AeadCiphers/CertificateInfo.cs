@@ -14,7 +14,7 @@ namespace AeadCiphers {
 		/// <summary>
 		/// The salt defaults to EmptyBytes._jxF until SetSalt is called.
 		/// </summary>
-		private byte[] salt = EmptyBytes._jxF;
+		private byte[] salt = EmptyBytes.Empty;
 
 		private String alias = "";
 		private String password = "";

@@ -142,7 +142,7 @@ namespace AeadCiphers
 			if (storeType == 4 || storeType == 5)
 			{
 				String message = "Functionality not available: cannot open certificate store type \"" + storeType.ToString() + "\" in Windows.";
-				throw new EngineException(_NGb, message);
+				throw new EngineException(ErrorStoreType, message);
 			}
 
 			// With null data no store is opened, but the type, data and password below are still
@@ -187,7 +187,7 @@ namespace AeadCiphers
 									&& (osVersion.Version.Major < 5))
 							{
 								string notSupported = "Functionality not available: PFX stores are not supported on Windows CE before version 5.0.";
-								throw new EngineException(_NGb, notSupported);
+								throw new EngineException(ErrorStoreType, notSupported);
 							}
 
 							var pfxData = data;
@@ -386,7 +386,7 @@ namespace AeadCiphers
 
 		private byte[] GetPublicKeyBytes(IntPtr handle)
 		{
-			byte[] result = EmptyBytes._jxF;
+			byte[] result = EmptyBytes.Empty;
 
 			CertificateKeyInfo keyInfo = GetPublicKeyOf(handle);
 			
@@ -432,7 +432,7 @@ namespace AeadCiphers
 				return base.ResolveName(name);
 			}
 
-			byte[] keyBytes = EmptyBytes._jxF;
+			byte[] keyBytes = EmptyBytes.Empty;
 
 			PrivateKeyInfo keyInfo = FindReader(name);
 
@@ -596,7 +596,7 @@ namespace AeadCiphers
 			wrapper.DecodeExact(encoded);
 
 			String container = GetChannelName("");
-			byte[] keyBlob = EmptyBytes._jxF;
+			byte[] keyBlob = EmptyBytes.Empty;
 			// If the key cannot be exported from the storage provider, the PFX is still built, but
 			// with the certificate only and no key.
 			try

@@ -32,7 +32,7 @@ namespace AeadCiphers
 		public Hashtable Connections = new Hashtable();
 		public ObjectList PendingRemovals = new ObjectList();
 		private IRemoteFileEvents fileEvents;
-		private byte[] certificate = EmptyBytes._jxF;
+		private byte[] certificate = EmptyBytes.Empty;
 		private int maxLineLength = 2048;
 		private string allowedClients = "*";
 		private string blockedClients = "";
@@ -79,7 +79,7 @@ namespace AeadCiphers
 			// initialize the client list
 			Connections = new Hashtable();
 			PendingRemovals = new ObjectList();
-			certificate = EmptyBytes._jxF;
+			certificate = EmptyBytes.Empty;
 			persistent = false;
 			retryCount = 0;
 			connectionTimeout = 0;

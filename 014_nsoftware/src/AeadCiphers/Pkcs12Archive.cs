@@ -27,7 +27,7 @@ namespace AeadCiphers {
 
 		private bool pbes2Encrypted;
 
-		public byte[] rawArchive = EmptyBytes._jxF;
+		public byte[] rawArchive = EmptyBytes.Empty;
 
 		private string currentPassword = "";
 
@@ -278,7 +278,7 @@ namespace AeadCiphers {
 				}
 				else {
 					if (!oid.Equals("1.2.840.113549.1.12.1.5") && !oid.Equals("1.2.840.113549.1.12.1.6")) {
-						return EmptyBytes._jxF;
+						return EmptyBytes.Empty;
 					}
 					cipherName = "rc2";
 				}

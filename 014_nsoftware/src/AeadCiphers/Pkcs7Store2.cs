@@ -33,6 +33,6 @@ namespace AeadCiphers
 
 		public ScpIO.ObjectList Certificates = new ScpIO.ObjectList();
 
-		public byte[] content = EmptyBytes._jxF;
+		public byte[] content = EmptyBytes.Empty;
 	}
 }

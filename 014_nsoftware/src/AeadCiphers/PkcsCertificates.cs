@@ -529,7 +529,7 @@ namespace AeadCiphers {
       // so any platform branch that does nothing leaves the chain rejected.
       status[0] = 32;
 
-      if (EmptyBytes._pNE()) {
+      if (EmptyBytes.IsWindows()) {
         if (useNativeValidation) {
           if (nativeStatus == null) {
             nativeStatus = new int[1];
@@ -634,7 +634,7 @@ namespace AeadCiphers {
       if (data == null || data.Length == 0) {
         return "";
       }
-      byte[] digest = EmptyBytes._jxF;
+      byte[] digest = EmptyBytes.Empty;
       try {
         digest = CryptoEngine.Hash(algorithm, data);
         if (digest == null) {

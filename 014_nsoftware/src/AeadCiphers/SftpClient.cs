@@ -78,7 +78,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
   private long copyDestOffset;
   private ScpIO.ObjectList incomingPackets = new ScpIO.ObjectList();
   private CircularRange discardRange = new CircularRange();
-  private byte[] directoryHandle = EmptyBytes._jxF;
+  private byte[] directoryHandle = EmptyBytes.Empty;
   private string fileTimeFormat = "";
   private ScpIO.ObjectList directoryListing = new ScpIO.ObjectList();
   private System.Collections.Hashtable serverExtensions = new System.Collections.Hashtable();
@@ -175,7 +175,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     readPhase = 0;
     requestId = 0;
     discardRange.Clear();
-    directoryHandle = EmptyBytes._jxF;
+    directoryHandle = EmptyBytes.Empty;
     fileAttributes = null;
     fileTimeFormat = "";
     directoryListing = new ScpIO.ObjectList();
@@ -1173,7 +1173,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
     long length = 0;
     long fileOffset = 0;
-    byte[] handle = EmptyBytes._jxF;
+    byte[] handle = EmptyBytes.Empty;
 
     switch (e._lRA(offset)) {
       case FxpRead: {
@@ -2365,7 +2365,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       return;
     }
 
-    if (! ByteQueue2.BytesEqual( e, EmptyBytes._jxF)) {
+    if (! ByteQueue2.BytesEqual( e, EmptyBytes.Empty)) {
       DataEventArgs request = ProtocolHelpers.CreateMessage( 4);
       request.WriteBlob( e);
 
@@ -2444,7 +2444,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       return;
     }
     CloseHandle( directoryHandle);
-    directoryHandle = EmptyBytes._jxF;
+    directoryHandle = EmptyBytes.Empty;
   }
 
   // Lists the current remote directory, applying the file masks.

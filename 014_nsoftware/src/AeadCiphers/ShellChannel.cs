@@ -8,15 +8,15 @@ namespace AeadCiphers
 	/// </summary>
 	internal class ShellChannel : TerminalChannel
 	{
-		private byte[] firstPattern = ProtocolConstants._X2E;
+		private byte[] firstPattern = ProtocolConstants.EmptyData;
 
-		private byte[] firstResponse = ProtocolConstants._X2E;
+		private byte[] firstResponse = ProtocolConstants.EmptyData;
 
-		private byte[] secondPattern = ProtocolConstants._X2E;
+		private byte[] secondPattern = ProtocolConstants.EmptyData;
 
-		private byte[] secondResponse = ProtocolConstants._X2E;
+		private byte[] secondResponse = ProtocolConstants.EmptyData;
 
-		private byte[] failurePattern = ProtocolConstants._X2E;
+		private byte[] failurePattern = ProtocolConstants.EmptyData;
 
 		private string promptRegex = "";
 
@@ -162,12 +162,12 @@ namespace AeadCiphers
 			SetTermColumns(80);
 			SetTermRows(24);
 			SetTerminalFlag(false);
-			SetTerminalModes(ProtocolConstants._X2E);
-			firstPattern = ProtocolConstants._X2E;
-			firstResponse = ProtocolConstants._X2E;
-			secondPattern = ProtocolConstants._X2E;
-			secondResponse = ProtocolConstants._X2E;
-			failurePattern = ProtocolConstants._X2E;
+			SetTerminalModes(ProtocolConstants.EmptyData);
+			firstPattern = ProtocolConstants.EmptyData;
+			firstResponse = ProtocolConstants.EmptyData;
+			secondPattern = ProtocolConstants.EmptyData;
+			secondResponse = ProtocolConstants.EmptyData;
+			failurePattern = ProtocolConstants.EmptyData;
 			promptRegex = "";
 			// The buffer is emptied before base.ResetState runs, so no output from an earlier
 			// session can match a pattern.

@@ -420,7 +420,7 @@ namespace AeadCiphers
             this.ExchangeHasher.SetAlgorithm("SHA256");
           }
 
-          byte[] publicKey = EmptyBytes._jxF;
+          byte[] publicKey = EmptyBytes.Empty;
 
           // Curve25519, which the hybrid ML-KEM kex also uses, sends the raw public value. The
           // NIST curves use _K7D(false) instead.
@@ -1016,7 +1016,7 @@ namespace AeadCiphers
               }
             } while (promptIndex < GetPrompts().Count);
           }
-          else if (EmptyBytes.GssapiWithMicAvailable && BufferHelper.EqualsIgnoreCase(method, "gssapi-with-mic") && EmptyBytes._pNE()) {
+          else if (EmptyBytes.GssapiWithMicAvailable && BufferHelper.EqualsIgnoreCase(method, "gssapi-with-mic") && EmptyBytes.IsWindows()) {
             AuthenticateGssApiWithMic(user, service, request, success, partial, methods);
           }
         }

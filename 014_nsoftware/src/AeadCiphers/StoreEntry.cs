@@ -13,7 +13,7 @@ namespace AeadCiphers {
 
 		public Pkcs7Store2 Bundle;
 
-		public byte[] Payload = EmptyBytes._jxF;
+		public byte[] Payload = EmptyBytes.Empty;
 
 		public Pkcs11Store SingleEntry;
 

@@ -36,7 +36,7 @@ namespace AeadCiphers
 
 		private int termRows = 24;
 
-		private byte[] terminalModes = ProtocolConstants._X2E;
+		private byte[] terminalModes = ProtocolConstants.EmptyData;
 
 		private string command = "";
 

@@ -16,7 +16,7 @@ namespace AeadCiphers
 
     protected internal bool isSecure;
     protected internal string remoteName; 
-    private byte[] pendingData = EmptyBytes._jxF;
+    private byte[] pendingData = EmptyBytes.Empty;
     internal TlsConnection(IConnectionHost owner, System.Net.Sockets.Socket socket, object state, string name)
       : base(null, socket, state) {
       host = owner;

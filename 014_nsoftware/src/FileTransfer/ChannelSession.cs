@@ -39,7 +39,7 @@ namespace FileTransfer {
 
         private int terminalHeight = 24;
 
-        private byte[] terminalModes = RuntimeInfo._X2E;
+        private byte[] terminalModes = RuntimeInfo.EmptyData;
 
         private string command = "";
 

@@ -7,11 +7,11 @@ namespace FileTransfer
     internal partial class TerminalSession : ChannelSession
     {
         private AnsiStripFilter _cipherFilter = null;
-        private byte[] _primaryMatch = RuntimeInfo._X2E;
-        private byte[] _primaryReply = RuntimeInfo._X2E;
-        private byte[] _secondaryMatch = RuntimeInfo._X2E;
-        private byte[] _secondaryReply = RuntimeInfo._X2E;
-        private byte[] _fallbackMatch = RuntimeInfo._X2E;
+        private byte[] _primaryMatch = RuntimeInfo.EmptyData;
+        private byte[] _primaryReply = RuntimeInfo.EmptyData;
+        private byte[] _secondaryMatch = RuntimeInfo.EmptyData;
+        private byte[] _secondaryReply = RuntimeInfo.EmptyData;
+        private byte[] _fallbackMatch = RuntimeInfo.EmptyData;
         private String _fallbackRegex = "";
         private ByteAccumulator _inputBuffer = new ByteAccumulator();
 
@@ -42,12 +42,12 @@ namespace FileTransfer
             SetTerminalWidth(80);
             SetTerminalHeight(24);
             SetUseTerminalModes(false);
-            SetTerminalModes(RuntimeInfo._X2E);
-            _primaryMatch = RuntimeInfo._X2E;
-            _primaryReply = RuntimeInfo._X2E;
-            _secondaryMatch = RuntimeInfo._X2E;
-            _secondaryReply = RuntimeInfo._X2E;
-            _fallbackMatch = RuntimeInfo._X2E;
+            SetTerminalModes(RuntimeInfo.EmptyData);
+            _primaryMatch = RuntimeInfo.EmptyData;
+            _primaryReply = RuntimeInfo.EmptyData;
+            _secondaryMatch = RuntimeInfo.EmptyData;
+            _secondaryReply = RuntimeInfo.EmptyData;
+            _fallbackMatch = RuntimeInfo.EmptyData;
             _fallbackRegex = "";
             _inputBuffer.Clear();
             base.OnInitialize();

@@ -140,7 +140,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
     if (store_type == 0x04 || store_type == 0x05) {
       //MemoryStore and UserDirStore not on Win
       string message = "Functionality not available: cannot open certificate store type \"" + store_type + "\" in Windows.";
-      throw new SshException(_NGb, message);
+      throw new SshException(ErrorStoreType, message);
     }
 
     // A null o skips opening, which leaves StoreHandle at zero from the reset above.
@@ -170,7 +170,7 @@ internal partial class WindowsCertificate :CertificateBase, ISshChannelSession, 
           if (os_version.Platform == PlatformID.WinCE && os_version.Version.Major < 5)
           {
             string exMessage = "Functionality not available: PFX stores are not supported on Windows CE before version 5.0.";
-            throw new SshException(_NGb, exMessage);
+            throw new SshException(ErrorStoreType, exMessage);
           }
 
           byte[] bpfx = o;

@@ -12,7 +12,6 @@ namespace AeadCiphers
 	{
 		public static readonly byte[] Empty = new byte[0];
 		public static readonly byte[] Value = Empty;
-		public static readonly byte[] _jxF = Empty;
 		public static readonly byte[] DefaultBuffer = Empty;
 		/// <summary>No text-encoding conversion is applied unless one is configured.</summary>
 		public static readonly byte[] DefaultEncoding = Empty;
@@ -36,7 +35,6 @@ namespace AeadCiphers
 		public static readonly bool GssapiWithMicAvailable = OperatingSystem.IsWindows();
 
 		public static bool IsWindows() { return OperatingSystem.IsWindows(); }
-		public static bool _pNE() { return OperatingSystem.IsWindows(); }
 		public static bool IsMacOS() { return OperatingSystem.IsMacOS(); }
 
 		/// <summary>The lock object of a certificate provider.</summary>
@@ -51,7 +49,6 @@ namespace AeadCiphers
 
 		// Error codes of the certificate providers.
 		public const int ErrorStoreType = 270;
-		public const int _NGb = 270;
 		public const int ErrorNotPfx = 273;
 		public const int ErrorOpenFile = 274;
 		public const int ErrorReadFile = 275;
@@ -73,7 +70,6 @@ namespace AeadCiphers
 	internal partial class ProtocolConstants
 	{
 		public static readonly byte[] EmptyData = AeadCiphers.EmptyBytes.Empty;
-		public static readonly byte[] _X2E = AeadCiphers.EmptyBytes.Empty;
 		/// <summary>SCP control lines end with a line feed.</summary>
 		public const string Newline = "\n";
 		public static readonly byte[] NewlineBytes = Encoding.ASCII.GetBytes(Newline);

@@ -19,9 +19,9 @@ namespace FileTransfer
 
 		public static byte[] EmptyData { get { return Empty; } }
 		public static byte[] EmptyBuffer { get { return Value; } }
-		public static byte[] EmptyValue { get { return _jxF; } }
+		public static byte[] EmptyValue { get { return Empty; } }
 		public static byte[] EmptyHostKey { get { return Empty; } }
-		public static byte[] DefaultValue { get { return _jxF; } }
+		public static byte[] DefaultValue { get { return Empty; } }
 		public static byte[] ZeroIv { get { return Empty; } }
 		public static byte[] InitialState { get { return DefaultBuffer; } }
 		public static byte[] DefaultInputHeader { get { return DefaultEncoding; } }
@@ -57,7 +57,7 @@ namespace FileTransfer
 
 		/// <summary>Whether GSSAPI (Kerberos) authentication is offered: on Windows.</summary>
 		public static bool GssapiSupported { get { return GssapiWithMicAvailable; } }
-		public static bool IsGssapiAvailable() { return _pNE(); }
+		public static bool IsGssapiAvailable() { return IsWindows(); }
 
 		/// <summary>Whether the platform security API, the TLS provider SSLProvider 1 selects, is available: on Windows.</summary>
 		public static bool _46c { get { return GssapiWithMicAvailable; } }

@@ -13,7 +13,7 @@ namespace FileTransfer
 		public static int CertificateStoreErrorCode { get { return ErrorNotPfx; } }
 		public static bool IsApplePlatform() { return IsMacOS(); }
 		public static int NotSupportedErrorCode { get { return ErrorStoreType; } }
-		public static bool _gLc() { return _pNE(); }
-		public static byte[] _gtC { get { return _jxF; } }
+		public static bool _gLc() { return IsWindows(); }
+		public static byte[] _gtC { get { return Empty; } }
 	}
 }
