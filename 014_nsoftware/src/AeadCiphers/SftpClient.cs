@@ -1042,7 +1042,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
     // Outgoing buffers still hold the 4-byte length prefix, and incoming ones start at the type.
     // offset skips the prefix for outgoing packets.
-    int type = e._lRA( offset) & 0xFF;
+    int type = e.GetByte( offset) & 0xFF;
 
     builder.Append( "(" + type + ")");
 
@@ -1165,17 +1165,17 @@ internal class SftpClient : SshClientSession, IServerEvents {
     reader.ReadRaw(offset);
 
     // INIT and VERSION carry a version instead of a request id.
-    if (e._lRA(offset) != FxpInit && e._lRA(offset) != FxpVersion) {
+    if (e.GetByte(offset) != FxpInit && e.GetByte(offset) != FxpVersion) {
       builder.Append(", RequestId: " + e._97B(offset + 1));
     }
 
-    builder.Append(", Size: " + (e._K3e() - offset));
+    builder.Append(", Size: " + (e.GetLength() - offset));
 
     long length = 0;
     long fileOffset = 0;
     byte[] handle = EmptyBytes.Empty;
 
-    switch (e._lRA(offset)) {
+    switch (e.GetByte(offset)) {
       case FxpRead: {
         reader.SkipByte();
         reader.ReadInt32();
@@ -1253,7 +1253,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       DnReader dump = new DnReader();
 
       dump.Append(LineEnding);
-      dump.AppendHexDump(e.GetRange(offset, e._K3e() - offset));
+      dump.AppendHexDump(e.GetRange(offset, e.GetLength() - offset));
       builder.Append(dump.ToText());
     }
 
@@ -1454,7 +1454,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
           request = ProtocolHelpers.CreateMessage( 1);
           // INIT carries the client's highest wanted version. The session then uses the lower of
           // that and the server's answer. For example, client 6 and server 3 give version 3.
-          request._PB( protocolVersion);
+          request.WriteInt32( protocolVersion);
 
           reply = SendAndReceive( request, 2, 0, "FXP initialization");
           serverVersion = reply.ReadInt32();
@@ -1463,7 +1463,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
           serverExtensions.Clear();
           // The rest of the VERSION packet is pairs of extension name and data. They are stored in
           // serverExtensions, and the Supports* checks read them from there.
-          while (reply._pLA() < reply._K3e()) {
+          while (reply.GetPosition() < reply.GetLength()) {
             string extensionName = reply.ReadString();
             string extensionData = reply.ReadString();
             ThreadWaiter.Put(serverExtensions, extensionName, extensionData);
@@ -1623,11 +1623,11 @@ internal class SftpClient : SshClientSession, IServerEvents {
               dirPath = ProtocolHelpers.CombineUrl(allowBackslash, dirPath, parts[i]);
               request = ProtocolHelpers.CreateMessage(14);
               request.WriteString( dirPath, GetCharset());
-              request._PB( 0x00000000);
+              request.WriteInt32( 0x00000000);
               // From version 4 the attribute block starts with a valid-attribute bits field, and
               // permissions are flagged here. Earlier versions send only the zero flags.
               if (NegotiatedProtocolVersion >= 4) {
-                request._iJA( (1 << 1)); /* SSH_FILEXFER_ATTR_PERMISSIONS */
+                request.WriteInt32( (1 << 1)); /* SSH_FILEXFER_ATTR_PERMISSIONS */
               }
               try {
                 SendAndReceive( request, 101, 0, "Make directory");
@@ -1639,9 +1639,9 @@ internal class SftpClient : SshClientSession, IServerEvents {
             dirPath = ProtocolHelpers.CombineUrl(allowBackslash, dirPath, parts[parts.Length - 1]);
             request = ProtocolHelpers.CreateMessage(14);
             request.WriteString( dirPath, GetCharset());
-            request._PB( 0x00000000);
+            request.WriteInt32( 0x00000000);
             if (NegotiatedProtocolVersion >= 4) {
-              request._iJA( (1 << 1)); /* SSH_FILEXFER_ATTR_PERMISSIONS */
+              request.WriteInt32( (1 << 1)); /* SSH_FILEXFER_ATTR_PERMISSIONS */
             }
             SendAndReceive( request, 101, 0, "Make directory");
           }
@@ -1659,9 +1659,9 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
               request = ProtocolHelpers.CreateMessage(14);
               request.WriteString( dirPath, GetCharset());
-              request._PB( 0x00000000);
+              request.WriteInt32( 0x00000000);
               if (NegotiatedProtocolVersion >= 4) {
-                request._iJA( (1 << 1)); /* SSH_FILEXFER_ATTR_PERMISSIONS */
+                request.WriteInt32( (1 << 1)); /* SSH_FILEXFER_ATTR_PERMISSIONS */
               }
               SendAndReceive( request, 101, 0, "Make directory");
             }
@@ -1840,7 +1840,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       if (NegotiatedProtocolVersion >= 4) {
         // From version 4 the request carries a mask of wanted attributes. All low 16 bits are
         // asked for.
-        request._PB( 0x0000FFFF);
+        request.WriteInt32( 0x0000FFFF);
       }
 
       return new SftpAttributes( SendAndReceive( request, 105, 0, "Get file properties"), NegotiatedProtocolVersion);
@@ -1910,14 +1910,14 @@ internal class SftpClient : SshClientSession, IServerEvents {
       request.WriteString(EmptyBytes.FipsMode ? BasicHashAlgorithms : FullHashAlgorithms);
       request.WriteInt64( 0L); /* offset */
       request.WriteInt64( 0L); /* length */
-      request._PB( 0); /* block size */
+      request.WriteInt32( 0); /* block size */
 
       DataEventArgs reply = SendAndReceive( request, 201, 0, "Check file hash");
 
       string algorithm = reply.ReadString();
       // The reply holds the chosen algorithm name, then the hash bytes. The local hash must use
       // the same algorithm.
-      byte[] remoteHash = reply.ReadRaw( reply._B8D());
+      byte[] remoteHash = reply.ReadRaw( reply.GetRemaining());
 
       ByteQueue2 localHash = new ByteQueue2();
       try {
@@ -2189,7 +2189,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     byte[] data = FromHexString( e);
     DataEventArgs request = new DataEventArgs();
 
-    request._PB(0);
+    request.WriteInt32(0);
     request.WriteRaw( data);
 
     DataEventArgs reply = SendAndReceive( request, 0x00, -1, "");
@@ -2222,16 +2222,16 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
     try {
       /* Set the packet length, excluding the 4 bytes of the length itself. */
-      e.SetInt32At(0, e._K3e() - 4);
+      e.SetInt32At(0, e.GetLength() - 4);
 
       // Every message except INIT (type 1) gets a fresh request id at offset 5, just after the
       // length and type. requestId therefore always holds the id of the last sent request, and
       // callers read it right after SendPacket.
-      if (e._lRA(4) != 0x01) {
+      if (e.GetByte(4) != 0x01) {
         e.SetInt32At(5, ++requestId);
       }
 
-      sftpChannel.SendDataRange(e._fcb(), 0, e._K3e());
+      sftpChannel.SendDataRange(e.GetBuffer(), 0, e.GetLength());
     }
     finally {
       // The packet is logged even if the write failed, so the log shows what was attempted.
@@ -2889,7 +2889,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
               DataEventArgs stat = ProtocolHelpers.CreateMessage( 17);
               stat.WriteString( statPath, GetCharset());
               if (NegotiatedProtocolVersion >= 4) {
-                stat._PB( 0xFFFF);
+                stat.WriteInt32( 0xFFFF);
               }
 
               SendPacket( stat);
@@ -2927,7 +2927,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                   task.SetBytesTotal( readOffset + sftpChannel.GetLocalWindowSize() - remainder);
                 }
                 else {
-                  read._PB( maxFileData);
+                  read.WriteInt32( maxFileData);
                   task.SetBytesTotal( readOffset + maxFileData);
                 }
 
@@ -3012,7 +3012,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                       if (lastStatusCode == 23 &&
                        task.GetBytesTotal() > task.GetBytesDone()) {
                         data = new DataEventArgs();
-                        data._LXF( 101); /* placeholder status packet */
+                        data.WriteByteValue( 101); /* placeholder status packet */
                       }
                       else {
                         throw;
@@ -3097,7 +3097,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                     catch (EngineException ex) {
                       OnError( ex._2kd(), EngineException.MessageOf(ex));
                       status = new DataEventArgs();
-                      status._LXF( 101); /* placeholder status packet */
+                      status.WriteByteValue( 101); /* placeholder status packet */
                     }
 
                     task.PendingQueue.RemoveIfAtFront( pendingId);
@@ -3277,9 +3277,9 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 // A READ never asks for more than the channel value or maxFileData, whichever is
                 // smaller.
                 if (sftpChannel.GetLocalWindowSize() < maxFileData) {
-                  read._PB( sftpChannel.GetLocalWindowSize());
+                  read.WriteInt32( sftpChannel.GetLocalWindowSize());
                 } else {
-                  read._PB( maxFileData);
+                  read.WriteInt32( maxFileData);
                 }
 
                 DataEventArgs reply = SendAndReceive( read, 103, 0x00000001, "Read remote file");
@@ -3630,7 +3630,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 DataEventArgs stat = ProtocolHelpers.CreateMessage( 17);
                 stat.WriteString( statPath, GetCharset());
                 if (NegotiatedProtocolVersion >= 4) {
-                  stat._PB( 0xFFFF);
+                  stat.WriteInt32( 0xFFFF);
                 }
 
                 SendPacket( stat);
@@ -4383,7 +4383,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     request.WriteString( e, GetCharset());
     if (realPathControlFlag == 2 ||
      realPathControlFlag == 3) {
-      request._LXF((byte)realPathControlFlag);
+      request.WriteByteValue((byte)realPathControlFlag);
     }
 
     DataEventArgs reply = SendAndReceive( request, 104, 2, "Canonicalize path");
@@ -4430,7 +4430,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     DataEventArgs request = ProtocolHelpers.CreateMessage( 17);
     request.WriteString( e, GetCharset());
     if (NegotiatedProtocolVersion >= 4) {
-      request._PB( 0); /* flags */
+      request.WriteInt32( 0); /* flags */
     }
 
     DataEventArgs reply = SendAndReceive( request, 105, 2, "Get file properties");

@@ -127,9 +127,9 @@ namespace AeadCiphers
 						data = incomingBuffer.ToArray();
 						incomingBuffer.Clear();
 					}
-					args._NaE();
+					args.Clear();
 					args.WriteBlob(data);
-					args._zRA();
+					args.Rewind();
 					if (session != null)
 					{
 						session.NotifyChannelRequest(this, args);
@@ -205,9 +205,9 @@ namespace AeadCiphers
 					}
 				}
 				lastReadMatched = flag;
-				args._NaE();
+				args.Clear();
 				args.WriteBlob(data);
-				args._zRA();
+				args.Rewind();
 				if (session != null)
 				{
 					session.NotifyChannelRequest(this, args);
@@ -470,7 +470,7 @@ namespace AeadCiphers
 			session = null;
 			closeSent = true;
 			DataEventArgs packet = CryptoHelper.CreatePacket(97);
-			packet._PB(remoteId);
+			packet.WriteInt32(remoteId);
 			if (owner.IsConnected())
 			{
 				owner.SendPacket(packet);
@@ -489,7 +489,7 @@ namespace AeadCiphers
 			if (!eofSent && session != null)
 			{
 				DataEventArgs packet = CryptoHelper.CreatePacket(96);
-				packet._PB(remoteId);
+				packet.WriteInt32(remoteId);
 				if (session.IsConnected())
 				{
 					session.SendPacket(packet);

@@ -763,7 +763,7 @@ namespace AeadCiphers {
       } else {
         SshChannel channel = this.FindChannel(strSSHChannelId);
 
-        sp._PB(channel._Gsb());
+        sp.WriteInt32(channel._Gsb());
         sp.WriteRaw(baData);
 
         channel.SendPacketWithOptions(sp, false, this.GetDefaultTimeout() == 0);

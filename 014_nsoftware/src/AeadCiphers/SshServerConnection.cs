@@ -642,7 +642,7 @@ namespace AeadCiphers
         }
 
         DataEventArgs packet = SshSession.NewPacket(7);
-        packet._PB(1);
+        packet.WriteInt32(1);
         packet.WriteString("server-sig-algs");
         packet.WriteString(GetSignatureAlgorithms());
         SendPacketEx(packet, true);
@@ -711,7 +711,7 @@ namespace AeadCiphers
       int maxPacketSize = packet.ReadInt32();
       // The type-specific bytes that remain after the standard fields are passed on to the server
       // unparsed.
-      byte[] extraData = packet.GetRange(packet._pLA(), packet._K3e() - packet._pLA());
+      byte[] extraData = packet.GetRange(packet.GetPosition(), packet.GetLength() - packet.GetPosition());
       bool[] accept = new bool[1];
 
       if (!noChannels) {
@@ -720,13 +720,13 @@ namespace AeadCiphers
 
       if (accept[0] == false) {
         packet = SshSession.NewPacket(92);  // SSH_MSG_CHANNEL_OPEN_FAILURE
-        packet._PB(senderChannel);  // Original channel # in client
+        packet.WriteInt32(senderChannel);  // Original channel # in client
         if (noChannels) {  // No channels available
-          packet._PB(4);
+          packet.WriteInt32(4);
           packet.WriteString("No channels available.");
         }
         else {
-          packet._PB(2);
+          packet.WriteInt32(2);
           packet.WriteString("Connection denied by software.");
         }
         // An empty language tag closes the failure message.
@@ -740,10 +740,10 @@ namespace AeadCiphers
         ThreadWaiter.Put(ChannelTable, key, channel);
 
         packet = SshSession.NewPacket(91);  // SSH_MSG_CHANNEL_OPEN_CONFIRMATION
-        packet._PB(channel._Gsb());
-        packet._PB(channel._0y());
-        packet._PB(channel.GetLocalWindowSize());
-        packet._PB(channel._fPC());
+        packet.WriteInt32(channel._Gsb());
+        packet.WriteInt32(channel._0y());
+        packet.WriteInt32(channel.GetLocalWindowSize());
+        packet.WriteInt32(channel._fPC());
         NotifyChannelOpened(channel);
       }
       SendPacket(packet);
@@ -919,7 +919,7 @@ namespace AeadCiphers
                 signedData.WriteBlob(this.GetFirstExchangeHash());
                 // The signed data is the session's first exchange hash followed by the request
                 // bytes up to the current read position, which is just before the signature.
-                signedData.WriteRaw(request.GetRange(0, request._pLA()));
+                signedData.WriteRaw(request.GetRange(0, request.GetPosition()));
 
                 byte[] data = signedData.ToArray();
                 byte[] signature = request.ReadBlob();
@@ -955,7 +955,7 @@ namespace AeadCiphers
             // server's approval counts only if the MIC checks against the kex Kerberos context.
             DataEventArgs signedData = new DataEventArgs();
             signedData.WriteBlob(this.GetFirstExchangeHash());
-            signedData.WriteRaw(request.GetRange(0, request._pLA()));
+            signedData.WriteRaw(request.GetRange(0, request.GetPosition()));
 
             byte[] data = signedData.ToArray();
             byte[] mic = request.ReadBlob();
@@ -983,7 +983,7 @@ namespace AeadCiphers
               infoRequest.WriteString("");
 
               ObjectList promptList = this.GetPrompts();
-              infoRequest._PB(promptList.Count - promptIndex);
+              infoRequest.WriteInt32(promptList.Count - promptIndex);
 
               for (; promptIndex < promptList.Count; promptIndex++) {
                 FileEntry prompt = (FileEntry) promptList[promptIndex];
@@ -1092,7 +1092,7 @@ namespace AeadCiphers
       // method before the server is asked.
       DataEventArgs micData = new DataEventArgs();
       micData.WriteBlob(GetFirstExchangeHash());
-      micData._LXF(50);
+      micData.WriteByteValue(50);
       micData.WriteString(user, "UTF-8");
       micData.WriteString(service, "US-ASCII");
       micData.WriteString("gssapi-with-mic");
@@ -1333,7 +1333,7 @@ namespace AeadCiphers
         if (accepted[0]) {
           if (wantReply) {
             DataEventArgs reply = SshSession.NewPacket(81);  // SSH_MSG_REQUEST_SUCCESS
-            reply._PB(port[0]);
+            reply.WriteInt32(port[0]);
             this.SendPacket(reply);
           }
           return;

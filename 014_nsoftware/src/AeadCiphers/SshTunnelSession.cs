@@ -196,7 +196,7 @@ namespace AeadCiphers {
 			request.WriteString("tcpip-forward");
 			request.WriteBoolean(true);
 			request.WriteString(remoteHost);
-			request._PB(remotePort);
+			request.WriteInt32(remotePort);
 			byte[] expectedReplies = new byte[] {
 				81,
 				82
@@ -229,7 +229,7 @@ namespace AeadCiphers {
 			request.WriteString("cancel-tcpip-forward");
 			request.WriteBoolean(true);
 			request.WriteString(remoteHost);
-			request._PB(remotePort);
+			request.WriteInt32(remotePort);
 			byte[] expectedReplies = new byte[] {
 				81,
 				82
@@ -290,17 +290,17 @@ namespace AeadCiphers {
 					// Message 91 confirms the open and echoes the peer's channel number along with
 					// this side's channel number, window and packet size.
 					packet = SshSession.NewPacket(91);
-					packet._PB(channel._Gsb());
-					packet._PB(channel._0y());
-					packet._PB(channel.GetLocalWindowSize());
-					packet._PB(channel._fPC());
+					packet.WriteInt32(channel._Gsb());
+					packet.WriteInt32(channel._0y());
+					packet.WriteInt32(channel.GetLocalWindowSize());
+					packet.WriteInt32(channel._fPC());
 					NotifyChannelOpened(channel);
 				} else {
 					// Message 92 refuses the open with reason code 2, then a description and an
 					// empty language tag.
 					packet = SshSession.NewPacket(92);
-					packet._PB(senderChannel);
-					packet._PB(2);
+					packet.WriteInt32(senderChannel);
+					packet.WriteInt32(2);
 					packet.WriteString("Connection denied by software.");
 					packet.WriteString("");
 					if (channel != null) {

@@ -165,7 +165,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     list.WriteUInt16(code);
     }
     WriteOption(options, ExtendedOptionId, list.ToArray(), 2);
-    list._NaE();
+    list.Clear();
     for (int i = 0; i < KnownCodes.Length; i++) {
     list.WriteByte(KnownCodes[i]);
     }

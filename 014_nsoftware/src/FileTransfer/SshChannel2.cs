@@ -57,9 +57,9 @@ namespace FileTransfer
                         data = sendBuffer.ToArray();
                         sendBuffer.Clear();
                     }
-                    packet._NaE();
+                    packet.Clear();
                     packet.WriteBinaryString(data);
-                    packet._zRA();
+                    packet.Rewind();
                     // Without a session the chunk is still removed from the buffer, so it is
                     // dropped.
                     if (session != null)
@@ -122,9 +122,9 @@ namespace FileTransfer
                 // True only when the chunk ended at a delimiter. A chunk cut at the size limit
                 // leaves it false.
                 lastChunk = found;
-                packet._NaE();
+                packet.Clear();
                 packet.WriteBinaryString(chunk);
-                packet._zRA();
+                packet.Rewind();
                 if (session != null)
                 {
                     await session.SendPacketAsync(this, packet, GetSessionCancellationToken()).ConfigureAwait(false);

@@ -34,20 +34,16 @@ namespace AeadCiphers
 
 		#region buffer state
 		public int GetLength() { return length; }
-		public int _K3e() { return length; }
 		public int GetPosition() { return position; }
-		public int _pLA() { return position; }
 		public void SetPosition(int value) { position = value; }
 		public int GetRemaining() { return length - position; }
-		public int _B8D() { return length - position; }
 		public void Rewind() { position = 0; }
-		public void _zRA() { position = 0; }
 		public void Skip(int count) { position += count; }
 		public void SkipByte() { position++; }
 		public void SkipString() { position += 4 + ReadIntAt(position); }
 
 		/// <summary>Empties the buffer.</summary>
-		public void _NaE()
+		public void Clear()
 		{
 			length = 0;
 			position = 0;
@@ -55,7 +51,6 @@ namespace AeadCiphers
 
 		/// <summary>The backing array; only the first GetLength() bytes are data.</summary>
 		public byte[] GetBuffer() { return data; }
-		public byte[] _fcb() { return data; }
 
 		public byte[] ToArray() { return BufferHelper.Copy(data, 0, length); }
 		public byte[] GetData() { return ToArray(); }
@@ -69,7 +64,6 @@ namespace AeadCiphers
 
 		public int GetByte(int index) { return data[index]; }
 		public byte GetByteAt(int index) { return data[index]; }
-		public int _lRA(int index) { return data[index]; }
 		public int GetInt32At(int index) { return ReadIntAt(index); }
 		public int _97B(int index) { return ReadIntAt(index); }
 
@@ -105,7 +99,6 @@ namespace AeadCiphers
 		public void AppendByte(int value) { WriteByte((byte)value); }
 		public void Write(int value) { WriteByte((byte)value); }
 		public void WritePadding(int value) { WriteByte((byte)value); }
-		public void _LXF(int value) { WriteByte((byte)value); }
 
 		public void WriteBoolean(bool value) { WriteByte(value ? 1 : 0); }
 		public void WriteBool(bool value) { WriteBoolean(value); }
@@ -127,8 +120,6 @@ namespace AeadCiphers
 		public void WriteInt(int value) { WriteInt((long)value); }
 		public void WriteInt32(int value) { WriteInt((long)value); }
 		public void WriteUInt32(int value) { WriteInt((long)value); }
-		public void _PB(int value) { WriteInt((long)value); }
-		public void _iJA(int value) { WriteInt((long)value); }
 
 		public void WriteInt64(long value)
 		{

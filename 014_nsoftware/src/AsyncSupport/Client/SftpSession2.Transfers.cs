@@ -86,12 +86,12 @@ namespace FileTransfer
 			isAborted = true;
 			try
 			{
-				packet.SetInt32At(0, packet._K3e() - 4);
-				if (packet._lRA(4) != 1)
+				packet.SetInt32At(0, packet.GetLength() - 4);
+				if (packet.GetByte(4) != 1)
 				{
 					packet.SetInt32At(5, ++requestId);
 				}
-				await currentTransfer.WriteAsync(packet._fcb(), 0, packet._K3e()).ConfigureAwait(false);
+				await currentTransfer.WriteAsync(packet.GetBuffer(), 0, packet.GetLength()).ConfigureAwait(false);
 			}
 			finally
 			{

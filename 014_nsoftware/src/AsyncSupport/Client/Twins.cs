@@ -72,7 +72,7 @@ namespace FileTransfer
 	partial class Packet
 	{
 		public void AddBytes(byte[] value) { WriteBlob(value); }
-		public void AddInt(int value) { _PB(value); }
+		public void AddInt(int value) { WriteInt32(value); }
 		public void AddLong(long value) { WriteInt64(value); }
 		public void AddPath(string value, string charset) { WriteString(value, charset); }
 		public void AddString(string value) { WriteString(value); }
@@ -80,8 +80,8 @@ namespace FileTransfer
 		public void AppendBytes(byte[] value) { WriteBlob(value); }
 		public void AppendInt64(long value) { WriteInt64(value); }
 		public void AppendString(string value) { WriteString(value); }
-		public int Length() { return _K3e(); }
-		public int Position() { return _pLA(); }
+		public int Length() { return GetLength(); }
+		public int Position() { return GetPosition(); }
 		/// <summary>The 32-bit value at the index, the read position unchanged.</summary>
 		public int PeekInt(int index) { return _97B(index); }
 		public int ReadIntAt(int index) { return _97B(index); }
@@ -89,12 +89,12 @@ namespace FileTransfer
 		public byte[] ReadBinary() { return ToArray(); }
 		public string ReadEncodedString(string charset) { return ReadString(charset); }
 		/// <summary>The message type byte.</summary>
-		public void SetType(int value) { _LXF(value); }
+		public void SetType(int value) { WriteByteValue(value); }
 		/// <summary>A read length, as a 32-bit value.</summary>
 		public void WriteLength(long value) { WriteInt(value); }
-		public void WriteUInt8(int value) { _LXF(value); }
+		public void WriteUInt8(int value) { WriteByteValue(value); }
 		/// <summary>The closing zero byte of a terminal mode list.</summary>
-		public void WriteEnd(int value) { _LXF(value); }
+		public void WriteEnd(int value) { WriteByteValue(value); }
 	}
 
 	partial class SshException

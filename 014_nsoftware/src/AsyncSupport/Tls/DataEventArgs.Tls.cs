@@ -8,7 +8,6 @@ namespace AeadCiphers
 	{
 		public void WriteInt16(short value) { WriteUInt16(value); }
 		public byte[] GetBytes() { return ToArray(); }
-		public void Clear() { _NaE(); }
 
 		/// <summary>A 16-bit length, or 0 when the data ends before it (a message without that optional block).</summary>
 		public int ReadOptionalLength() { return GetRemaining() >= 2 ? ReadUInt16() : 0; }
