@@ -320,7 +320,7 @@ namespace AeadCiphers
         CheckRevocation(chain, certFlags);
       } catch (EngineException ex) {
         flags[0] |= ExceptionErrorFlag;
-        status = (uint)ex._2kd();
+        status = (uint)ex.GetErrorCode();
         statusText[0] = ex._VVD();
       }
       if ((flags[0] & 1) != 0) {
@@ -543,10 +543,10 @@ namespace AeadCiphers
           if (mode == RevocationCrlAndOcsp) {
             throw ex;
           }
-          if (ex._2kd() == RevokedErrorCode) {
+          if (ex.GetErrorCode() == RevokedErrorCode) {
             throw ex;
           }
-          if (ex._2kd() == 301) {
+          if (ex.GetErrorCode() == 301) {
             throw ex;
           }
         } catch (Exception ex) {
@@ -613,10 +613,10 @@ namespace AeadCiphers
                 QueryCrl(current, issuer, validationDate,RevocationOcsp);
                 continue;
               } catch (EngineException ex) {
-                if (ex._2kd() == RevokedErrorCode) {
+                if (ex.GetErrorCode() == RevokedErrorCode) {
                   throw ex;
                 }
-                if (ex._2kd() == 301) {
+                if (ex.GetErrorCode() == 301) {
                   throw ex;
                 }
               }
@@ -626,10 +626,10 @@ namespace AeadCiphers
                 QueryOcsp(current, issuer, validationDate);
                 continue;
               } catch (EngineException ex) {
-                if (ex._2kd() == RevokedErrorCode) {
+                if (ex.GetErrorCode() == RevokedErrorCode) {
                   throw ex;
                 }
-                if (ex._2kd() == 301) {
+                if (ex.GetErrorCode() == 301) {
                   throw ex;
                 }
               }
@@ -645,10 +645,10 @@ namespace AeadCiphers
                 QueryOcsp(current, issuer, validationDate);
                 continue;
               } catch (EngineException ex) {
-                if (ex._2kd() == RevokedErrorCode) {
+                if (ex.GetErrorCode() == RevokedErrorCode) {
                   throw ex;
                 }
-                if (ex._2kd() == 301) {
+                if (ex.GetErrorCode() == 301) {
                   throw ex;
                 }
               }
@@ -658,10 +658,10 @@ namespace AeadCiphers
                 QueryCrl(current, issuer, validationDate, RevocationOcsp);
                 continue;
               } catch (EngineException ex) {
-                if (ex._2kd() == RevokedErrorCode) {
+                if (ex.GetErrorCode() == RevokedErrorCode) {
                   throw ex;
                 }
-                if (ex._2kd() == 301) {
+                if (ex.GetErrorCode() == 301) {
                   throw ex;
                 }
               }
@@ -691,7 +691,7 @@ namespace AeadCiphers
             }
           }
         } catch (EngineException ex) {
-          bool revoked = ex._2kd() == RevokedErrorCode;
+          bool revoked = ex.GetErrorCode() == RevokedErrorCode;
           if (revoked) {
             ex = new EngineException(280, ex._VVD());
           }

@@ -201,7 +201,7 @@ namespace AeadCiphers
 					{
 						LastError = new EngineException(ex);
 					}
-					Session.RaiseError(RequestId, LastError._2kd(), LastError._VVD());
+					Session.RaiseError(RequestId, LastError.GetErrorCode(), LastError._VVD());
 					Step = 3;
 				}
 				if (Step == 3)
@@ -249,7 +249,7 @@ namespace AeadCiphers
 			}
 			catch (EngineException ex)
 			{
-				Session.RaiseError(RequestId, ex._2kd(), ex._VVD());
+				Session.RaiseError(RequestId, ex.GetErrorCode(), ex._VVD());
 			}
 		}
 
@@ -263,7 +263,7 @@ namespace AeadCiphers
 			{
 				// Completion is raised here for active channels, with the error code 0 and an
 				// empty message when no error was stored.
-				int code = ((LastError != null) ? LastError._2kd() : 0);
+				int code = ((LastError != null) ? LastError.GetErrorCode() : 0);
 				string message = ((LastError != null) ? LastError._VVD() : "");
 				Session.RaiseExecuteComplete(RequestId, code, message, GetExitStatus());
 			}

@@ -104,7 +104,7 @@ namespace AeadCiphers {
 						Write(data);
 					}
 				} catch (EngineException error) {
-					if (135 == error._2kd()) {
+					if (135 == error.GetErrorCode()) {
 						sendEnabled = false;
 						sent = GetBytesWritten();
 					} else {
@@ -142,7 +142,7 @@ namespace AeadCiphers {
 						SendData(data);
 					}
 				} catch (EngineException error) {
-					if (135 == error._2kd()) {
+					if (135 == error.GetErrorCode()) {
 						receiveEnabled = false;
 						// On error 135, only the remote window's worth counts as delivered, and
 						// delivery stops until OnChannelReady enables it again.

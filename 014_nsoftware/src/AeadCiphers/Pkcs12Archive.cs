@@ -286,7 +286,7 @@ namespace AeadCiphers {
 				return cipher.Transform(data, 0, data.Length, true);
 			}
 			catch (Exception ex) {
-				if (ex is EngineException && ((EngineException) ex)._2kd() == 9999) {
+				if (ex is EngineException && ((EngineException) ex).GetErrorCode() == 9999) {
 					throw (EngineException) ex;
 				}
 				// This exact message text is matched; platform messages with any other wording

@@ -757,7 +757,7 @@ namespace AeadCiphers {
         } catch (Exception ex) {
           // Error 9999 (FIPS rejection) is rethrown as is, so callers can tell it apart. Every
           // other failure is wrapped as error 271.
-          if (ex is EngineException && ((EngineException)ex)._2kd() == 9999) {
+          if (ex is EngineException && ((EngineException)ex).GetErrorCode() == 9999) {
             throw (EngineException)ex;
           }
           string message = "Cannot open certificate store: Could not decrypt data (" + EngineException.MessageOf(ex) + ").";

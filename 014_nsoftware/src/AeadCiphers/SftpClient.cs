@@ -1486,7 +1486,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             catch (EngineException ex) {
               string message = "Could not resolve initial remote path \"" +
                remotePath + "\": " + ex._VVD();
-              throw new EngineException(ex._2kd(), message);
+              throw new EngineException(ex.GetErrorCode(), message);
             }
           }
 
@@ -1798,7 +1798,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       }
     }
     catch (EngineException ex) {
-      OnError( ex._2kd(), ex._VVD());
+      OnError( ex.GetErrorCode(), ex._VVD());
       lastError = ex;
     }
     finally {
@@ -2711,7 +2711,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
           }
         }
         catch (EngineException ex) {
-          RaiseError( ex._2kd(), ex._VVD(), localName,
+          RaiseError( ex.GetErrorCode(), ex._VVD(), localName,
            remoteName);
         }
       }
@@ -2839,7 +2839,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 }
               }
               catch (EngineException ex) {
-                RaiseError( ex._2kd(), ex._VVD(), localName,
+                RaiseError( ex.GetErrorCode(), ex._VVD(), localName,
                  remoteName);
               }
             }
@@ -3095,7 +3095,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                        ")");
                     }
                     catch (EngineException ex) {
-                      OnError( ex._2kd(), EngineException.MessageOf(ex));
+                      OnError( ex.GetErrorCode(), EngineException.MessageOf(ex));
                       status = new DataEventArgs();
                       status.WriteByteValue( 101); /* placeholder status packet */
                     }
@@ -3135,7 +3135,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                   task.Close();
                   // An error with code 1103 also deletes the partial local file.
                   if (task.PendingQueue.LastError != null
-                   && task.PendingQueue.LastError._2kd() == 1103) {
+                   && task.PendingQueue.LastError.GetErrorCode() == 1103) {
                     /* Delete the partial local file */
                     ScpIO.LocalFileInfo partial = new ScpIO.LocalFileInfo( task.GetFilePath());
                     partial._jwc();
@@ -3150,7 +3150,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                   if (singleFile) {
                     throw task.PendingQueue.LastError;
                   } else {
-                    RaiseError(task.PendingQueue.LastError._2kd(), task.PendingQueue.LastError._VVD(),
+                    RaiseError(task.PendingQueue.LastError.GetErrorCode(), task.PendingQueue.LastError._VVD(),
                      task.GetFilePath(), task.GetFileName());
                   }
                 }
@@ -3346,7 +3346,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
                 // Error code 201 skips closing the remote handle. The task then stays in the list
                 // until the closed-task sweep below.
-                if (error == null || error._2kd() != 201) {
+                if (error == null || error.GetErrorCode() != 201) {
                   try {
                     CloseFileHandle( task.GetData());
                     tasks.RemoveAt(t);
@@ -3355,7 +3355,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                     if (error == null) {
                       error = ex;
                     } else {
-                      RaiseError(ex._2kd(), "Failed to close remote file: " + ex._VVD(), task.GetFilePath(),
+                      RaiseError(ex.GetErrorCode(), "Failed to close remote file: " + ex._VVD(), task.GetFilePath(),
                        task.GetFileName());
                     }
                   }
@@ -3366,7 +3366,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 if (throwErrors) {
                   throw error;
                 } else {
-                  RaiseError(error._2kd(), error._VVD(), task.GetFilePath(),
+                  RaiseError(error.GetErrorCode(), error._VVD(), task.GetFilePath(),
                    task.GetFileName());
                 }
               }
@@ -3579,7 +3579,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 }
               }
               catch (EngineException ex) {
-                RaiseError( ex._2kd(), ex._VVD(), localName,
+                RaiseError( ex.GetErrorCode(), ex._VVD(), localName,
                  remoteName);
               }
             }
@@ -3806,7 +3806,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                         task.PendingQueue.RemoveIfAtFront( pendingId);
                         task.PendingQueue.SetTag(10);
 
-                        RaiseError( ex._2kd(), ex._VVD(),
+                        RaiseError( ex.GetErrorCode(), ex._VVD(),
                          task.GetFilePath(), task.GetFileName());
                         continue;
                       }
@@ -3836,7 +3836,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                     }
                     catch (EngineException ex) {
                       /* Retry from the confirmed position */
-                      if (ex._2kd() == 1103) {
+                      if (ex.GetErrorCode() == 1103) {
                         task.PendingQueue.RemoveIfAtFront(pendingId);
                         if (task.PendingQueue.GetCount() > 0) {
                           task.PendingQueue.SetCapacity(
@@ -3929,7 +3929,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                   if (throwErrors) {
                     throw task.PendingQueue.LastError;
                   } else {
-                    RaiseError(task.PendingQueue.LastError._2kd(), task.PendingQueue.LastError._VVD(),
+                    RaiseError(task.PendingQueue.LastError.GetErrorCode(), task.PendingQueue.LastError._VVD(),
                      task.GetFilePath(), task.GetFileName());
                   }
                 }
@@ -4256,7 +4256,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 if (throwErrors) {
                   throw error;
                 } else {
-                  RaiseError(error._2kd(), error._VVD(), task.GetFilePath(),
+                  RaiseError(error.GetErrorCode(), error._VVD(), task.GetFilePath(),
                    task.GetFileName());
                 }
               }

@@ -292,14 +292,14 @@ namespace AeadCiphers
 					{
 						LastError = new EngineException(ex);
 					}
-					Session.RaiseError(RequestId, LastError._2kd(), LastError._VVD());
+					Session.RaiseError(RequestId, LastError.GetErrorCode(), LastError._VVD());
 					Step = 3;
 				}
 				if (Step == 3)
 				{
 					if (Active)
 					{
-						int code = ((LastError != null) ? LastError._2kd() : 0);
+						int code = ((LastError != null) ? LastError.GetErrorCode() : 0);
 						string message = ((LastError != null) ? LastError._VVD() : "");
 						Session.RaiseExecuteComplete(RequestId, code, message, GetExitStatus());
 						// Clearing the command after completion keeps step 0 from sending it again

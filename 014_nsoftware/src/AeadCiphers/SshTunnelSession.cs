@@ -168,7 +168,7 @@ namespace AeadCiphers {
 				} catch (EngineException error) {
 					// Any other error code, or a failure after the single retry, goes to the
 					// caller unchanged.
-					if (!closeZombies || error._2kd() != ErrorInvalidPacketLength) {
+					if (!closeZombies || error.GetErrorCode() != ErrorInvalidPacketLength) {
 						throw error;
 					}
 					CloseZombieSessions(remotePort);
@@ -256,7 +256,7 @@ namespace AeadCiphers {
 				// the request being refused below.
 				channel = (ReverseTunnelChannel) CreateChannel(channelType);
 			} catch (EngineException error) {
-				OnError(error._2kd(), error._VVD());
+				OnError(error.GetErrorCode(), error._VVD());
 			}
 			try {
 				// The accept flag is passed in a one-element array so the owner's event handler
@@ -498,7 +498,7 @@ namespace AeadCiphers {
 					forwardingChannel.ConnectToEndpoint(tunnelChannel.GetLocalHost(), tunnelChannel.GetLocalPort());
 					forwardingChannel.SetOpenState(true);
 				} catch (EngineException error) {
-					OnError(error._2kd(), ("Error when creating forwarding connection: " + EngineException.MessageOf(error)));
+					OnError(error.GetErrorCode(), ("Error when creating forwarding connection: " + EngineException.MessageOf(error)));
 					// If the local connection fails, the error is reported and the relay is closed,
 					// so the SSH channel is closed when the forwarding channels are processed.
 					if (forwardingChannel != null) {

@@ -25,7 +25,6 @@ namespace AeadCiphers
 		/// </summary>
 		public EngineException(Exception inner) : this(inner, CodeOf(inner), MessageOf(inner)) { }
 
-		public int _2kd() { return code; }
 		public int ErrorCode() { return code; }
 		public int GetErrorCode() { return code; }
 

@@ -634,7 +634,7 @@ namespace nsoftware.RaldaRix {
 			// When an exception occurs in an event delegate, report it through OnError if possible.
 			if(OnError != null) {
 				SSHServerErrorEventArgs e = new SSHServerErrorEventArgs();
-				e._ErrorCode = ce._2kd();
+				e._ErrorCode = ce.GetErrorCode();
 				e._Description = ce._VVD();
 				OnError(this, e);
 			}
