@@ -3667,7 +3667,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                   Read(buffer, 0, buffer.Length);
                 if (read <= 0) {
                   if (realTimeUpload && task.GetProgressHandler().GetRemainingDelayAsInt(
-                    DateFormatter._Upc()) > 0) {
+                    DateFormatter.Now()) > 0) {
                     continue; /* wait for more data */
                   }
                   if (task.PendingQueue.GetCount() == 0) {
@@ -4117,7 +4117,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 int read = task.GetSourceStream().Read(
                  buffer, 0, buffer.Length);
                 if (read <= 0) {
-                  if (realTimeUpload && task.GetProgressHandler().GetRemainingDelayAsInt(DateFormatter._Upc())
+                  if (realTimeUpload && task.GetProgressHandler().GetRemainingDelayAsInt(DateFormatter.Now())
                         > 0) {
                     continue; /* wait for more data */
                   }

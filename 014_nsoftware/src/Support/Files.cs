@@ -313,7 +313,6 @@ namespace AeadCiphers
 		}
 
 		public static DateFormatter Now() { return new DateFormatter(); }
-		public static DateFormatter _Upc() { return new DateFormatter(); }
 
 		public long GetTime() { return millis; }
 		public DateFormatter AsUtc() { return new DateFormatter(millis) { utc = true }; }

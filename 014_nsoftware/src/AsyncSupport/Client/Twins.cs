@@ -25,7 +25,7 @@ namespace AeadCiphers
 
 	partial class DateFormatter
 	{
-		public static DateFormatter EmptyBuffer() { return _Upc(); }
+		public static DateFormatter EmptyBuffer() { return Now(); }
 		public int Flush(DateFormatter now) { return GetRemainingDelayAsInt(now); }
 		public DateFormatter Init(int seconds) { return Start(seconds); }
 	}
