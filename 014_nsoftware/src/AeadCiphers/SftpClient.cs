@@ -2501,7 +2501,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             // off the entry.
             if (attributes.GetOwnerName().Length > 0) {
               try {
-                entry._sTD( Int32.Parse(attributes.GetOwnerName()));
+                entry.SetOwnerId( Int32.Parse(attributes.GetOwnerName()));
               }
               catch (System.Exception) {
               }
@@ -2509,7 +2509,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
             if (attributes.GetGroupName().Length > 0) {
               try {
-                entry._V3A( Int32.Parse(attributes.GetGroupName()));
+                entry.SetGroupId( Int32.Parse(attributes.GetGroupName()));
               }
               catch (System.Exception) {
               }
@@ -4616,7 +4616,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
   /// </summary>
   public void AddDirectoryEntry( DirectoryEntry e) {
     for (int o = 0; o < ignoreEntries.Length; o++) {
-      if (e._Z3().Equals(ignoreEntries[o].ToLower(System.Globalization.CultureInfo.InvariantCulture))) {
+      if (e.GetFileName().Equals(ignoreEntries[o].ToLower(System.Globalization.CultureInfo.InvariantCulture))) {
         return;
       }
     }
@@ -4624,7 +4624,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     directoryListing.Add( e);
 
     if (eventHost != null) {
-      eventHost.FireDirList( e._CsF(), e._Z3(), e._m5b(), e._NzD(), e._ze(), e._zmb());
+      eventHost.FireDirList( e.GetEntryText(), e.GetFileName(), e.IsDirectory(), e.GetFileSize(), e.GetModifiedTime(), e.IsSymlink());
     }
   }
 

@@ -484,16 +484,10 @@ namespace AeadCiphers
 		public int GetOwnerId() { return ownerId; }
 		public int GetGroupId() { return groupId; }
 
-		public string _CsF() { return entryText; }
-		public string _Z3() { return fileName; }
-		public bool _m5b() { return isDirectory; }
-		public long _NzD() { return fileSize; }
-		public string _ze() { return modifiedTime; }
-		public bool _zmb() { return isSymlink; }
 		public void SetAccessTime(string value) { accessTime = value ?? ""; }
 		public void SetPermissions(int value) { permissions = value; }
-		public void _sTD(int value) { ownerId = value; }
-		public void _V3A(int value) { groupId = value; }
+		public void SetOwnerId(int value) { ownerId = value; }
+		public void SetGroupId(int value) { groupId = value; }
 	}
 
 	/// <summary>

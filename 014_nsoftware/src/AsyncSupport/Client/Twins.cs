@@ -38,10 +38,8 @@ namespace AeadCiphers
 		public string GetRawText() { return GetEntryText(); }
 		public long GetSize() { return GetFileSize(); }
 		public string GetTime() { return GetModifiedTime(); }
-		public void SetGroupId(int value) { _V3A(value); }
 		public void SetMode(int value) { SetPermissions(value); }
 		public void SetModifiedTime(string value) { SetAccessTime(value); }
-		public void SetOwnerId(int value) { _sTD(value); }
 	}
 
 	partial class DnReader
