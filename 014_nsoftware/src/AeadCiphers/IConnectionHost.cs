@@ -582,7 +582,7 @@ namespace AeadCiphers
 				}
 				// The TLS 1.3 bits 0x3000 are rejected only when the first condition holds and the
 				// platform check fails, before anything is activated.
-				if((SslProvider == 1) && ((GetSslEnabledProtocols() & 0x3000) == 0x3000) && !_S5b())
+				if((SslProvider == 1) && ((GetSslEnabledProtocols() & 0x3000) == 0x3000) && !HasCertificateKey())
 				{
 					throw new EngineException(202, "TLS1.3 is not supported on the current version of Windows.");
 				}

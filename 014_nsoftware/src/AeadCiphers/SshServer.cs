@@ -826,10 +826,10 @@ namespace AeadCiphers {
       conn.SetStrictKexMode(useStrictKeyExchange);
       conn.SetForwardingAllowed(increaseBufFast);
       conn.SetMaskPublicKeys(maskPublicKeys);
-      // A non-empty value from _fpD is combined with the connection id, for example "x" and "7"
+      // A non-empty value from GetServerNameSetting is combined with the connection id, for example "x" and "7"
       // give "x_7".
-      if (_fpD().Length > 0) {
-        conn.SetConnectionName(_fpD() + "_" + o);
+      if (GetServerNameSetting().Length > 0) {
+        conn.SetConnectionName(GetServerNameSetting() + "_" + o);
       }
       return conn;
     }

@@ -138,7 +138,7 @@ namespace AeadCiphers
 		public bool IsSslEnabled() { return Setting("SSLEnabled", false); }
 
 		/// <summary>The server's own name, used to label connection ids.</summary>
-		public string _fpD() { return (string)GetSetting("ServerName") ?? ""; }
+		public string GetServerNameSetting() { return (string)GetSetting("ServerName") ?? ""; }
 		/// <summary>Whether user names are taken as UTF-8.</summary>
 		public void SetUtf8Names(bool value) { SetSetting("UTF8Names", value); }
 
@@ -177,7 +177,7 @@ namespace AeadCiphers
 		/// <summary>The transfer limit handed to accepted connections.</summary>
 		public long GetTransferLimit() { return Setting("TransferLimit", 0L); }
 		/// <summary>True when the server certificate has a usable private key.</summary>
-		public bool _S5b() { return Setting("CertificateHasKey", false); }
+		public bool HasCertificateKey() { return Setting("CertificateHasKey", false); }
 		/// <summary>The server certificate store (null when none is set).</summary>
 		public object GetCertificateStore() { return GetSetting("CertificateStore"); }
 		/// <summary>The server-wide TLS defaults.</summary>
@@ -222,7 +222,7 @@ namespace AeadCiphers
 			}
 			else if (args.Is("ServerName"))
 			{
-				if (args.IsGet()) return _fpD();
+				if (args.IsGet()) return GetServerNameSetting();
 				SetSetting("ServerName", args.GetValue());
 			}
 			return "";
