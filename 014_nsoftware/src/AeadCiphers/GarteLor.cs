@@ -231,14 +231,14 @@ namespace AeadCiphers {
 		}
 		protected internal override int GetRemoteWindowSize() {
 			if (null != channel) {
-				return channel._ALb();
+				return channel.GetBytesSent();
 			}
 			return StateClosed;
 		}
 
 		protected internal override void NotifyWindowChanged(bool canAccept) {
 			if ((channel != null) && !channel.IsClosed()) {
-				if (channel._khF() != canAccept) {
+				if (channel.GetAcceptData() != canAccept) {
 					channel.SetAcceptData(canAccept);
 				}
 			}

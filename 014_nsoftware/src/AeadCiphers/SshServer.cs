@@ -401,7 +401,7 @@ namespace AeadCiphers {
         }
       } else if (e.Is("AcceptData") && !BufferHelper._02A(e._apF())) {
         if (e._L6c()) {
-          return FindChannel(e._apF())._khF().ToString();
+          return FindChannel(e._apF()).GetAcceptData().ToString();
         } else {
           FindChannel(e._apF()).SetAcceptData(e.GetBool());
         }
@@ -763,7 +763,7 @@ namespace AeadCiphers {
       } else {
         SshChannel channel = this.FindChannel(strSSHChannelId);
 
-        sp.WriteInt32(channel._Gsb());
+        sp.WriteInt32(channel.GetRemoteChannelId());
         sp.WriteRaw(baData);
 
         channel.SendPacketWithOptions(sp, false, this.GetDefaultTimeout() == 0);

@@ -740,10 +740,10 @@ namespace AeadCiphers
         ThreadWaiter.Put(ChannelTable, key, channel);
 
         packet = SshSession.NewPacket(91);  // SSH_MSG_CHANNEL_OPEN_CONFIRMATION
-        packet.WriteInt32(channel._Gsb());
+        packet.WriteInt32(channel.GetRemoteChannelId());
         packet.WriteInt32(channel._0y());
         packet.WriteInt32(channel.GetLocalWindowSize());
-        packet.WriteInt32(channel._fPC());
+        packet.WriteInt32(channel.GetLocalMaxPacket());
         NotifyChannelOpened(channel);
       }
       SendPacket(packet);

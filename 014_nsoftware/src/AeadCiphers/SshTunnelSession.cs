@@ -290,10 +290,10 @@ namespace AeadCiphers {
 					// Message 91 confirms the open and echoes the peer's channel number along with
 					// this side's channel number, window and packet size.
 					packet = SshSession.NewPacket(91);
-					packet.WriteInt32(channel._Gsb());
+					packet.WriteInt32(channel.GetRemoteChannelId());
 					packet.WriteInt32(channel._0y());
 					packet.WriteInt32(channel.GetLocalWindowSize());
-					packet.WriteInt32(channel._fPC());
+					packet.WriteInt32(channel.GetLocalMaxPacket());
 					NotifyChannelOpened(channel);
 				} else {
 					// Message 92 refuses the open with reason code 2, then a description and an

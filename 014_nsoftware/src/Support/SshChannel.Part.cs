@@ -36,7 +36,6 @@ namespace AeadCiphers
 		public string GetChannelIdString() { return GetId(); }
 		public int _0y() { return localId; }
 		public int GetRemoteChannelId() { return remoteId; }
-		public int _Gsb() { return remoteId; }
 		public void SetRemoteId(int value) { remoteId = value; remoteConfirmed = true; }
 
 		/// <summary>Sets this end's channel number, receive window and maximum packet size.</summary>
@@ -80,7 +79,6 @@ namespace AeadCiphers
 		/// <summary>The window this end grants, sent in the open confirmation.</summary>
 		public int GetLocalWindowSize() { return (int)Math.Min(int.MaxValue, localWindow); }
 		public int GetLocalMaxPacket() { return localPacketLimit; }
-		public int _fPC() { return localPacketLimit; }
 		/// <summary>The peer's window: how much may still be sent.</summary>
 		public long _ZLe() { return remoteWindow; }
 		public int GetRemoteWindowSize() { return remoteWindow; }
@@ -106,7 +104,6 @@ namespace AeadCiphers
 
 		public int GetBytesSent() { return bytesSent; }
 		public void SetBytesSent(int value) { bytesSent = value; }
-		public int _ALb() { return bytesSent; }
 
 		public void SendData(byte[] data, int offset, int length) { SendDataRange(data, offset, length); }
 		public void Send(byte[] data) { SendData(data); }
@@ -146,7 +143,6 @@ namespace AeadCiphers
 			SetWindowAdjustEnabled(value);
 		}
 
-		public bool _khF() { return acceptData; }
 
 		/// <summary>Fixed-size records (bytes per event); 0 delivers data as it comes.</summary>
 		public int GetRawMode() { return GetReadChunkSize(); }

@@ -957,7 +957,7 @@ public class SSHChannel : ICloneable, IDisposable, AeadCiphers.IPropertyDescribe
 	public int BytesSent {
 		get {
 			try {
-				return obj._ALb();
+				return obj.GetBytesSent();
 			}
 		catch (AeadCiphers.EngineException ex) {
 			throw new RaldaRixException(ex);
