@@ -276,7 +276,7 @@ namespace AeadCiphers
 		{
 			if(args.Is("MaxConnections"))
 			{
-				if(args._L6c())
+				if(args.IsQuery())
 				{
 					return GetMaxConnections() + "";
 				}
@@ -284,7 +284,7 @@ namespace AeadCiphers
 			}
 			else if(args.Is("MaxLineLength") || args.Is("DefaultMaxLineLength"))
 			{
-				if(args._L6c())
+				if(args.IsQuery())
 				{
 					return GetMaxLineLength() + "";
 				}
@@ -292,7 +292,7 @@ namespace AeadCiphers
 			}
 			else if(args.Is("PreferredDHGroupBits"))
 			{
-				if(args._L6c())
+				if(args.IsQuery())
 				{
 					return preferredDHGroupBits + "";
 				}
@@ -300,7 +300,7 @@ namespace AeadCiphers
 			}
 			else if(args.Is("SSLProvider"))
 			{
-				if(args._L6c())
+				if(args.IsQuery())
 				{
 					return GetSslProvider() ?? "";
 				}
@@ -308,7 +308,7 @@ namespace AeadCiphers
 			}
 			else if(args.Is("SSLCipherStrength"))
 			{
-				if(args._L6c())
+				if(args.IsQuery())
 				{
 					return GetSslCipherStrength() + "";
 				}
@@ -316,7 +316,7 @@ namespace AeadCiphers
 			}
 			else if(args.Is("SSLEnabledProtocols"))
 			{
-				if(args._L6c())
+				if(args.IsQuery())
 				{
 					return GetSslEnabledProtocols() + "";
 				}
@@ -326,10 +326,10 @@ namespace AeadCiphers
 			{
 				// With a connection ID, the get or set applies to that connection only; without
 				// one, it changes the server default copied onto later connections.
-				if(!BufferHelper._02A(args._apF()))
+				if(!BufferHelper._02A(args.GetIndex()))
 				{
-					TlsConnection connection = (TlsConnection) GetConnection(args._apF());
-					if(args._L6c())
+					TlsConnection connection = (TlsConnection) GetConnection(args.GetIndex());
+					if(args.IsQuery())
 					{
 						return connection.GetIdentity();
 					}
@@ -337,7 +337,7 @@ namespace AeadCiphers
 				}
 				else
 				{
-					if(args._L6c())
+					if(args.IsQuery())
 					{
 						return GetSslEnabledCipherSuites();
 					}
@@ -346,7 +346,7 @@ namespace AeadCiphers
 			}
 			else if(args.Is("SSLSecurityFlags"))
 			{
-				if(args._L6c())
+				if(args.IsQuery())
 				{
 					return GetSslSecurityFlags() + "";
 				}
@@ -354,7 +354,7 @@ namespace AeadCiphers
 			}
 			else if(args.Is("SSLClientMode"))
 			{
-				if(args._L6c())
+				if(args.IsQuery())
 				{
 					return GetSslClientMode() + "";
 				}
@@ -362,7 +362,7 @@ namespace AeadCiphers
 			}
 			else if(args.Is("KeepAlive"))
 			{
-				if(args._L6c())
+				if(args.IsQuery())
 				{
 					return GetKeepAliveEnabled() + "";
 				}
@@ -370,7 +370,7 @@ namespace AeadCiphers
 			}
 			else if(args.Is("Linger"))
 			{
-				if(args._L6c())
+				if(args.IsQuery())
 				{
 					return GetLinger() + "";
 				}
@@ -378,7 +378,7 @@ namespace AeadCiphers
 			}
 			else if(args.Is("DefaultConnectionTimeout"))
 			{
-				if(args._L6c())
+				if(args.IsQuery())
 				{
 					return GetConnectionTimeout() + "";
 				}
@@ -386,7 +386,7 @@ namespace AeadCiphers
 			}
 			else if(args.Is("AllowedClients"))
 			{
-				if(args._L6c())
+				if(args.IsQuery())
 				{
 					return GetAllowedClients();
 				}
@@ -394,7 +394,7 @@ namespace AeadCiphers
 			}
 			else if(args.Is("BlockedClients"))
 			{
-				if(args._L6c())
+				if(args.IsQuery())
 				{
 					return GetBlockedClients();
 				}
@@ -402,7 +402,7 @@ namespace AeadCiphers
 			}
 			else if(args.Is("DefaultIdleTimeout"))
 			{
-				if(args._L6c())
+				if(args.IsQuery())
 				{
 					return GetIdleTimeout() + "";
 				}
@@ -412,10 +412,10 @@ namespace AeadCiphers
 			{
 				// IdleTimeout needs a connection ID; without one the call does nothing and returns
 				// an empty string.
-				if(!BufferHelper._02A(args._apF()))
+				if(!BufferHelper._02A(args.GetIndex()))
 				{
-					ConnectionBase connection = GetConnection(args._apF());
-					if(args._L6c())
+					ConnectionBase connection = GetConnection(args.GetIndex());
+					if(args.IsQuery())
 					{
 						return connection.GetIdleTimeout() + "";
 					}
@@ -435,11 +435,11 @@ namespace AeadCiphers
 			{
 				// Negotiated values are read per connection; a read with no ID returns an empty
 				// string.
-				if(args._L6c())
+				if(args.IsQuery())
 				{
-					if(!BufferHelper._02A(args._apF()))
+					if(!BufferHelper._02A(args.GetIndex()))
 					{
-						return GetConnection(args._apF()).Config(args._XSf());
+						return GetConnection(args.GetIndex()).Config(args.GetName());
 					}
 				}
 				else

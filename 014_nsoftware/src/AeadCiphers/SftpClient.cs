@@ -739,157 +739,157 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
   protected internal override string GetOrSetConfig(ConfigArgs e) {
     if (e.Is("FileTimeFormat")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return fileTimeFormat;
       }
       fileTimeFormat = e.GetValue();
       return "";
     } else if (e.Is("TransferMode")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return GetTransferMode().ToString();
       }
       SetTransferMode(e.GetInt());
       return "";
     } else if (e.Is("DisableRealPath")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return (!GetResolveRealPath()).ToString();
       }
       SetResolveRealPath(!e.GetBool());
       return "";
     } else if (e.Is("MaxFileData")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return GetMaxFileDataSize().ToString();
       }
       SetMaxFileDataSize(e.GetInt());
       return "";
     } else if (e.Is("ProtocolVersion")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return protocolVersion.ToString();
       }
       protocolVersion = e.GetInt();
       return "";
     } else if (e.Is("IgnoreFileMaskCasing")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return GetIgnoreFileMaskCasing().ToString();
       }
       SetIgnoreFileMaskCasing(e.GetBool());
       return "";
     } else if (e.Is("StartByte")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return GetStartByte().ToString();
       }
       SetStartByte(e.GetLong());
       return "";
     } else if (e.Is("TransferredDataLimit")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return GetTransferredDataLimit().ToString();
       }
       SetTransferredDataLimit(e.GetLong());
       return "";
     } else if (e.Is("ResetRemotePath")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return remotePath;
       }
       SetRemotePathDirect(e.GetValue());
       return "";
     } else if (e.Is("LocalEOL")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return GetLocalEol();
       }
       SetLocalEol(e.GetValue());
       return "";
     } else if (e.Is("ServerEOL")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return GetServerEol();
       }
       SetServerEol(e.GetValue());
       return "";
     } else if (e.Is("RealTimeUpload")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return realTimeUpload.ToString();
       }
       realTimeUpload = e.GetBool();
       return "";
     } else if (e.Is("CheckInterrupt")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return checkInterrupt.ToString();
       }
       checkInterrupt = e.GetBool();
       return "";
     } else if (e.Is("RealTimeUploadAgeLimit")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return realTimeUploadAgeLimit.ToString();
       }
       realTimeUploadAgeLimit = e.GetInt();
       return "";
     } else if (e.Is("IgnoreEntries")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return BufferHelper.JoinArray(ignoreEntries, ",");
       }
       ignoreEntries = BufferHelper.SplitList(e.GetValue(), ",", true, false);
       return "";
     } else if (e.Is("SimultaneousTransferLimit")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return simultaneousTransferLimit.ToString();
       }
       simultaneousTransferLimit = e.GetInt();
       return "";
-    } else if (e.Is("NegotiatedProtocolVersion") && e._L6c()) {
+    } else if (e.Is("NegotiatedProtocolVersion") && e.IsQuery()) {
       return NegotiatedProtocolVersion.ToString();
     } else if (e.Is("RealPathControlFlag")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return realPathControlFlag.ToString();
       }
       realPathControlFlag = e.GetInt();
       return "";
     } else if (e.Is("AllowBackslashInName")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return allowBackslash.ToString();
       }
       allowBackslash = e.GetBool();
       return "";
-    } else if (e.Is("ReadLink") && !e._L6c()) {
+    } else if (e.Is("ReadLink") && !e.IsQuery()) {
       return ReadLink(e.GetValue());
-    } else if (e.Is("SendSFTPPacket") && !e._L6c()) {
+    } else if (e.Is("SendSFTPPacket") && !e.IsQuery()) {
       return SendRawPacket(e.GetValue());
     } else if (e.Is("AsyncTransfer")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return asyncTransfer.ToString();
       }
       asyncTransfer = e.GetBool();
       return "";
     } else if (e.Is("PreserveFileTime")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return preserveFileTime.ToString();
       }
       preserveFileTime = e.GetBool();
       return "";
     } else if (e.Is("MaxOutstandingPackets")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return maxOutstandingPackets.ToString();
       }
       maxOutstandingPackets = e.GetInt();
       return "";
     } else if (e.Is("FileMaskDelimiter")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return fileMaskDelimiter;
       }
       fileMaskDelimiter = e.GetValue();
       return "";
     } else if (e.Is("ExcludeFileMask")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return excludeFileMask;
       }
       excludeFileMask = e.GetValue();
       return "";
-    } else if (e.Is("CheckFileHash") && e._L6c()) {
+    } else if (e.Is("CheckFileHash") && e.IsQuery()) {
       RunAction(15);
       return true.ToString();
-    } else if (e.Is("FreeSpace") && e._L6c()) {
+    } else if (e.Is("FreeSpace") && e.IsQuery()) {
       return freeSpace.ToString();
-    } else if (e.Is("TotalSpace") && e._L6c()) {
+    } else if (e.Is("TotalSpace") && e.IsQuery()) {
       return totalSpace.ToString();
-    } else if (e.Is("GetSpaceInfo") && e._L6c()) {
+    } else if (e.Is("GetSpaceInfo") && e.IsQuery()) {
       if (useSftpChannel) {
         sftpSession.BeginQueryFileSystem( false);
         availableSpace = sftpSession.GetAvailableSpace();
@@ -900,7 +900,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       }
       return "";
     } else if (e.Is("GetSymLinkAttrs")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return symlinkAttrs.ToString();
       }
       // Cached attributes are dropped only when the LSTAT/STAT choice actually changes.
@@ -910,85 +910,85 @@ internal class SftpClient : SshClientSession, IServerEvents {
       }
       return "";
     } else if (e.Is("NormalizeRemotePath")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return normalizeRemotePath.ToString();
       }
       normalizeRemotePath = e.GetBool();
       return "";
-    } else if (e.Is("AttrAccessTime") && e._L6c()) {
+    } else if (e.Is("AttrAccessTime") && e.IsQuery()) {
       if (currentEntryAttributes != null) {
         return FormatTime(currentEntryAttributes.AccessTime);
       }
       return "";
-    } else if (e.Is("AttrCreationTime") && e._L6c()) {
+    } else if (e.Is("AttrCreationTime") && e.IsQuery()) {
       if (currentEntryAttributes != null) {
         return FormatTime(currentEntryAttributes.ModifyTime);
       }
       return "";
-    } else if (e.Is("AttrFileType") && e._L6c()) {
+    } else if (e.Is("AttrFileType") && e.IsQuery()) {
       if (currentEntryAttributes != null) {
         return "" + currentEntryAttributes.Version;
       }
       return "-1";
-    } else if (e.Is("AttrGroupId") && e._L6c()) {
+    } else if (e.Is("AttrGroupId") && e.IsQuery()) {
       if (currentEntryAttributes != null) {
         return currentEntryAttributes.GroupName;
       }
       return "";
-    } else if (e.Is("AttrLinkCount") && e._L6c()) {
+    } else if (e.Is("AttrLinkCount") && e.IsQuery()) {
       if (currentEntryAttributes != null) {
         return "" + currentEntryAttributes.LinkCount;
       }
       return "-1";
-    } else if (e.Is("AttrOwnerId") && e._L6c()) {
+    } else if (e.Is("AttrOwnerId") && e.IsQuery()) {
       if (currentEntryAttributes != null) {
         return currentEntryAttributes.OwnerName;
       }
       return "";
-    } else if (e.Is("AttrPermission") && e._L6c()) {
+    } else if (e.Is("AttrPermission") && e.IsQuery()) {
       if (currentEntryAttributes != null) {
         return "" + currentEntryAttributes.Permissions;
       }
       return "-1";
     } else if (e.Is("SftpServerExec") || e.Is("ExecFallbackCommand")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return fallbackCommand;
       }
       fallbackCommand = e.GetValue();
       return "";
     } else if (e.Is("UseFxpStat")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return useFxpStat.ToString();
       }
       useFxpStat = e.GetBool();
       return "";
     } else if (e.Is("UseServerFileTime")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return useServerFileTime.ToString();
       }
       useServerFileTime = e.GetBool();
       return "";
-    } else if (e.Is("OpenFile") && e._L6c()) {
+    } else if (e.Is("OpenFile") && e.IsQuery()) {
       return BufferHelper._OiC(OpenRemoteFile(sftpSession.GetRemoteWorkingDirectory(), sftpSession.GetRemoteFileName(), true));
-    } else if (e.Is("CloseFile") && !e._L6c()) {
+    } else if (e.Is("CloseFile") && !e.IsQuery()) {
       CloseFileHandle(BufferHelper.FromHex(e.GetValue()));
-    } else if (e.Is("SendFileData") && !e._L6c()) {
+    } else if (e.Is("SendFileData") && !e.IsQuery()) {
       byte[] data = BufferHelper.FromHex(e.GetValue());
       sftpSession.WriteRangeAndWait( sftpSession.GetRemoteWorkingDirectory(), sftpSession.GetRemoteFileName(), startByte, data.Length, data);
     } else if (e.Is("UseSFTPChannel") || e.Is("EnableDirectUpload")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return useSftpChannel.ToString();
       }
       useSftpChannel = e.GetBool();
       return "";
     } else if (e.Is("IgnoreMkdirPathErrors")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return ignoreMkdirErrors.ToString();
       }
       ignoreMkdirErrors = e.GetBool();
       return "";
     } else if (e.Is("ForceMakeDirectory")) {
-      if (e._L6c()) {
+      if (e.IsQuery()) {
         return forceMakeDirectory.ToString();
       }
       forceMakeDirectory = e.GetBool();

@@ -264,84 +264,84 @@ namespace AeadCiphers {
     /* Returns the value of the named field */
     protected internal override string ConfigureSetting(ConfigArgs e) {
       if (e.Is("ServerSSHVersion") || e.Is("ServerSSHVersionString")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return GetServerSshVersion();
         } else {
           SetServerSshVersion(e.GetValue());
         }
-      } else if ((e.Is("ClientSSHVersion") || e.Is("ClientSSHVersionString")) && e._L6c()) {
-        SshServerConnection conn = (SshServerConnection) FindConnection(e._apF());
+      } else if ((e.Is("ClientSSHVersion") || e.Is("ClientSSHVersionString")) && e.IsQuery()) {
+        SshServerConnection conn = (SshServerConnection) FindConnection(e.GetIndex());
         if (conn != null) {
           return conn.GetLocalVersion();
         }
       } else if (e.Is("ShutdownChannelOutputOnEOF") || e.Is("ShutdownChannelOnEOF")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return shutdownChannelOutputOnEof.ToString();
         } else {
           shutdownChannelOutputOnEof = e.GetBool();
         }
       } else if (e.Is("SSHEncryptionAlgorithms")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return GetEncryptionAlgorithmsString();
         } else {
           SetEncryptionAlgorithms(e.GetValue());
         }
       } else if (e.Is("SSHMacAlgorithms")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return GetMacAlgorithmsString();
         } else {
           SetMacAlgorithms(e.GetValue());
         }
       } else if (e.Is("SSHCompressionAlgorithms")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return GetCompressionAlgorithmsString();
         } else {
           SetCompressionAlgorithms(e.GetValue());
         }
       } else if (e.Is("SSHKeyExchangeAlgorithms")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return GetKeyExchangeAlgorithmsString();
         } else {
           SetKeyExchangeAlgorithms(e.GetValue());
         }
       } else if (e.Is("SSHPublicKeyAlgorithms")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return GetPublicKeyAlgorithmsString();
         } else {
           SetPublicKeyAlgorithms(e.GetValue());
         }
       } else if (e.Is("GSSAPIMechanisms")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return GetGssapiMechanism().ToString();
         } else {
           SetGssapiMechanism(e.GetInt());
         }
       } else if (e.Is("KerberosSPN")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return GetKerberosSpn();
         } else {
           SetKerberosSpn(e.GetValue());
         }
       } else if (e.Is("KerberosRealm")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return kerberosRealm;
         } else {
           kerberosRealm = e.GetValue();
         }
       } else if (e.Is("KerberosUser")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return kerberosUser;
         } else {
           kerberosUser = e.GetValue();
         }
       } else if (e.Is("KerberosPassword")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return kerberosPassword;
         } else {
           kerberosPassword = e.GetValue();
         }
       } else if (e.Is("LogDebug")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return logDebug.ToString();
         } else {
           logDebug = e.GetBool();
@@ -349,7 +349,7 @@ namespace AeadCiphers {
       } else if (e.Is("LogSSHPackets")) {
         // Turning packet logging on raises logLevel to 3. Turning it off lowers the level to 1,
         // but never raises it, so a level of 0 stays 0.
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return (logLevel > 1).ToString();
         } else {
           if (e.GetBool()) {
@@ -359,7 +359,7 @@ namespace AeadCiphers {
           }
         }
       } else if (e.Is("LogSSHPacketsBytes")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return (logLevel > 2).ToString();
         } else {
           if (e.GetBool()) {
@@ -370,85 +370,85 @@ namespace AeadCiphers {
           }
         }
       } else if (e.Is("KeyRenegotiationThreshold")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return GetKeyRenegotiationThreshold().ToString();
         } else {
           SetKeyRenegotiationThreshold(e.GetLong());
         }
       } else if (e.Is("MaxAuthAttempts")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return maxAuthAttempts.ToString();
         } else {
           maxAuthAttempts = e.GetInt();
         }
       } else if (e.Is("UserAuthBanner")) {
-        SshServerConnection conn = (SshServerConnection) FindConnection(e._apF());
+        SshServerConnection conn = (SshServerConnection) FindConnection(e.GetIndex());
         if (conn != null) {
-          if (e._L6c()) {
+          if (e.IsQuery()) {
             return conn.GetAuthMessage();
           } else {
             conn.SetAuthMessage(e.GetValue());
           }
         }
       } else if (e.Is("KeyboardInteractivePrompts")) {
-        SshServerConnection conn = (SshServerConnection) FindConnection(e._apF());
+        SshServerConnection conn = (SshServerConnection) FindConnection(e.GetIndex());
         if (conn != null) {
-          if (e._L6c()) {
+          if (e.IsQuery()) {
             return conn.SerializePrompts();
           } else {
             conn.ParsePrompts(e.GetValue());
           }
         }
-      } else if (e.Is("AcceptData") && !BufferHelper._02A(e._apF())) {
-        if (e._L6c()) {
-          return FindChannel(e._apF()).GetAcceptData().ToString();
+      } else if (e.Is("AcceptData") && !BufferHelper._02A(e.GetIndex())) {
+        if (e.IsQuery()) {
+          return FindChannel(e.GetIndex()).GetAcceptData().ToString();
         } else {
-          FindChannel(e._apF()).SetAcceptData(e.GetBool());
+          FindChannel(e.GetIndex()).SetAcceptData(e.GetBool());
         }
       } else if (e.Is("Utf8Auth")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return utf8Auth.ToString();
         } else {
           utf8Auth = e.GetBool();
         }
       } else if (e.Is("SSHKeepAliveInterval")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return keepAliveInterval.ToString();
         } else {
           SetKeepAliveInterval(e.GetInt());
         }
       } else if (e.Is("SSHKeepAliveCountMax")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return keepAliveCountMax.ToString();
         } else {
           keepAliveCountMax = e.GetInt();
         }
       } else if (e.Is("LogLevel")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return logLevel.ToString();
         } else {
           logLevel = e.GetInt();
         }
       } else if (e.Is("SSHVersionPattern")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return sshVersionPattern;
         } else {
           sshVersionPattern = e.GetValue();
         }
       } else if (e.Is("SSHPubKeyAuthSigAlgorithms")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return GetPubKeyAuthSigAlgorithmsString();
         } else {
           SetPubKeyAuthSigAlgorithms(e.GetValue());
         }
       } else if (e.Is("SendExtInfoCReply")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return sendExtInfoCReply.ToString();
         } else {
           sendExtInfoCReply = e.GetBool();
         }
       } else if (e.Is("AltSSHCertCount")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return Math.Max(serverIdentities.Count - 1, 0).ToString();
         } else {
           // The value given is one below the wanted list size; for example, 2 gives a list of 3
@@ -470,7 +470,7 @@ namespace AeadCiphers {
         if (intCount >= serverIdentities.Count) {
           return "";
         }
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return ((NativeCertificate) serverIdentities[intCount]).GetStoreType().ToString();
         } else {
           ((NativeCertificate) serverIdentities[intCount]).SetStoreType(e.GetInt());
@@ -480,7 +480,7 @@ namespace AeadCiphers {
         if (intCount >= serverIdentities.Count) {
           return "";
         }
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return (BufferHelper.GetString(((NativeCertificate) serverIdentities[intCount]).GetStoreData()));
         } else {
           ((NativeCertificate) serverIdentities[intCount]).SetStoreData(BufferHelper.GetBytes(e.GetValue()));
@@ -490,7 +490,7 @@ namespace AeadCiphers {
         if (intCount >= serverIdentities.Count) {
           return "";
         }
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return ((NativeCertificate) serverIdentities[intCount]).GetStorePassword();
         } else {
           ((NativeCertificate) serverIdentities[intCount]).SetStorePassword(e.GetValue());
@@ -500,48 +500,48 @@ namespace AeadCiphers {
         if (intCount >= serverIdentities.Count) {
           return "";
         }
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return ((NativeCertificate) serverIdentities[intCount]).GetSubject();
         } else {
           ((NativeCertificate) serverIdentities[intCount]).SetStoreSubject(e.GetValue());
         }
       } else if (e.Is("MaxPacketSize")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return maxPacketSize.ToString();
         } else {
           maxPacketSize = e.GetInt();
         }
       } else if (e.Is("FireAuthRequestAfterSig")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return fireAuthRequestAfterSig.ToString();
         } else {
           fireAuthRequestAfterSig = e.GetBool();
         }
       } else if (e.Is("UseStrictKeyExchange")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return useStrictKeyExchange.ToString();
         } else {
           useStrictKeyExchange = e.GetInt();
         }
       } else if (e.Is("IncreaseBufFast")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return increaseBufFast ? "True" : "False";
         } else {
           increaseBufFast = e.GetBool();
         }
-      } else if (e.Is("NegotiatedStrictKex") && e._L6c()) {
-        SshServerConnection conn = (SshServerConnection) FindConnection(e._apF());
+      } else if (e.Is("NegotiatedStrictKex") && e.IsQuery()) {
+        SshServerConnection conn = (SshServerConnection) FindConnection(e.GetIndex());
         if (conn != null) {
           return conn.GetStrictKexNegotiated().ToString();
         }
       } else if (e.Is("MaskPublicKeys")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return maskPublicKeys ? "True" : "False";
         } else {
           maskPublicKeys = e.GetBool();
         }
       } else if (e.Is("MaxStartupsConnections")) {
-        if (e._L6c()) {
+        if (e.IsQuery()) {
           return GetMaxStartupsConnections().ToString();
         } else {
           maxStartupsConnections = e.GetInt();

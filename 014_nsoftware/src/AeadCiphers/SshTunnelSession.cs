@@ -102,44 +102,44 @@ namespace AeadCiphers {
 			Initialize();
 		}
 		protected internal override string GetOrSetConfig(ConfigArgs args) {
-			if (args.Is("ForwardedPort") && args._L6c()) {
+			if (args.Is("ForwardedPort") && args.IsQuery()) {
 				return forwardedPort.ToString() ?? "";
 			}
 			if (args.Is("ForwardingHost")) {
-				if (args._L6c()) {
+				if (args.IsQuery()) {
 					return GetForwardingHost();
 				}
 				SetForwardingHost(args.GetValue());
 			} else if (args.Is("ForwardingPort")) {
-				if (args._L6c()) {
+				if (args.IsQuery()) {
 					return GetForwardingPort().ToString() ?? "";
 				}
 				SetForwardingPort(args.GetInt());
 			} else if (args.Is("ForwardingConnectionTimeout")) {
-				if (args._L6c()) {
+				if (args.IsQuery()) {
 					return connectionTimeout.ToString() ?? "";
 				}
 				connectionTimeout = args.GetInt();
 			} else if (args.Is("ForwardingConnectionBufferSize")) {
-				if (args._L6c()) {
+				if (args.IsQuery()) {
 					return GetChannelBufferSize().ToString() ?? "";
 				}
 				SetChannelBufferSize(args.GetInt());
 			} else if (args.Is("forwardingLocalHost")) {
-				if (args._L6c()) {
+				if (args.IsQuery()) {
 					return forwardingLocalHost ?? "";
 				}
 				forwardingLocalHost = args.GetValue();
 			} else if (args.Is("zombieTrigger")) {
-				if (args._L6c()) {
+				if (args.IsQuery()) {
 					return zombieTrigger.ToString() ?? "";
 				}
 				zombieTrigger = args.GetInt();
 			} else if (args.Is("MaxChannelTransferRate")) {
-				string channelId = args._apF();
+				string channelId = args.GetIndex();
 				ForwardingChannel forwardingChannel = FindForwardingChannel(GetChannel(channelId));
 				if (forwardingChannel != null) {
-					if (args._L6c()) {
+					if (args.IsQuery()) {
 						return forwardingChannel.GetTransferLimit().ToString() ?? "";
 					}
 					forwardingChannel.SetTransferLimit(args.GetLong());

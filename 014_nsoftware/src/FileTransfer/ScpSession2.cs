@@ -238,7 +238,7 @@ namespace FileTransfer
     {
       if(option.Is("RecursiveMode") == true)
       {
-        if(option._L6c() == true)
+        if(option.IsQuery() == true)
         {
           return recursive.ToString();
         }
@@ -248,7 +248,7 @@ namespace FileTransfer
       }
       else if(option.Is("DirectoryPermissions") == true)
       {
-        if(option._L6c() == true)
+        if(option.IsQuery() == true)
         {
           return directoryPermissions;
         }
@@ -258,7 +258,7 @@ namespace FileTransfer
       }
       else if(option.Is("IgnoreWarning") == true)
       {
-        if(option._L6c() == true)
+        if(option.IsQuery() == true)
         {
           return ignoreWarning.ToString();
         }
@@ -268,7 +268,7 @@ namespace FileTransfer
       }
       else if(option.Is("ServerResponseWindow") == true)
       {
-        if(option._L6c() == true)
+        if(option.IsQuery() == true)
         {
           return serverResponseWindow.ToString();
         }
@@ -276,17 +276,17 @@ namespace FileTransfer
         serverResponseWindow = option.GetInt();
         return "";
       }
-      else if((option.Is("LastModifiedTime") == true) && (option._L6c() == true))
+      else if((option.Is("LastModifiedTime") == true) && (option.IsQuery() == true))
       {
         return FormatTime(lastModifiedTime);
       }
-      else if((option.Is("LastAccessedTime") == true) && (option._L6c() == true))
+      else if((option.Is("LastAccessedTime") == true) && (option.IsQuery() == true))
       {
         return FormatTime(lastAccessedTime);
       }
       else if(option.Is("PreserveFileTime") == true)
       {
-        if(option._L6c() == true)
+        if(option.IsQuery() == true)
         {
           return preserveFileTime.ToString();
         }

@@ -236,7 +236,7 @@ internal partial class SecureServer : ListenerBase{
 	protected internal override async Task<string> HandleRequestAsync(OptionReader request) {
 		string result = "";
         if (request.Is("MaxConnections")) {
-            if (!request._L6c()) {
+            if (!request.IsQuery()) {
         		this.SetMaxConnections(request.GetInt());
             }
             else {
@@ -244,7 +244,7 @@ internal partial class SecureServer : ListenerBase{
             }
         }
         else if (request.Is("MaxLineLength") || request.Is("DefaultMaxLineLength")) {
-            if (!request._L6c()) {
+            if (!request.IsQuery()) {
         		this.SetMaxLineLength(request.GetInt());
             }
             else {
@@ -252,7 +252,7 @@ internal partial class SecureServer : ListenerBase{
             }
         }
         else if (request.Is("PreferredDHGroupBits")) {
-            if (!request._L6c()) {
+            if (!request.IsQuery()) {
         		this.preferredDHGroupBits = request.GetInt();
             }
             else {
@@ -260,7 +260,7 @@ internal partial class SecureServer : ListenerBase{
             }
         }
         else if (request.Is("SSLProvider")) {
-            if (!request._L6c()) {
+            if (!request.IsQuery()) {
         		this.SetSslProvider(request.GetValue());
             }
             else {
@@ -268,7 +268,7 @@ internal partial class SecureServer : ListenerBase{
             }
         }
         else if (request.Is("SSLCipherStrength")) {
-            if (!request._L6c()) {
+            if (!request.IsQuery()) {
         		this.SetSslCipherStrength(request.GetInt());
             }
             else {
@@ -276,7 +276,7 @@ internal partial class SecureServer : ListenerBase{
             }
         }
         else if (request.Is("SSLEnabledProtocols")) {
-            if (!request._L6c()) {
+            if (!request.IsQuery()) {
         		this.SetSslEnabledProtocols(request.GetInt());
             }
             else {
@@ -290,7 +290,7 @@ internal partial class SecureServer : ListenerBase{
         	// connections.
         	if (!StringHelper.IsEmpty(request.GetIndex())) {
         		ClientConnection client = (ClientConnection)this.GetConnection(request.GetIndex());
-	            if (!request._L6c()) {
+	            if (!request.IsQuery()) {
 	            	client.SetSslCipherSuites(request.GetValue());
 	            }
 	            else {
@@ -298,7 +298,7 @@ internal partial class SecureServer : ListenerBase{
 	            }
         	}
             else {
-	            if (!request._L6c()) {
+	            if (!request.IsQuery()) {
 	        		SetSslCipherSuites(request.GetValue());
 	            }
 	            else {
@@ -308,7 +308,7 @@ internal partial class SecureServer : ListenerBase{
         }
 
         else if (request.Is("SSLSecurityFlags")) {
-            if (!request._L6c()) {
+            if (!request.IsQuery()) {
         		this.SetSslSecurityFlags(request.GetInt());
             }
             else {
@@ -317,7 +317,7 @@ internal partial class SecureServer : ListenerBase{
         }
 
         else if (request.Is("SSLClientMode")) {
-            if (!request._L6c()) {
+            if (!request.IsQuery()) {
         		SetSslClientMode(request.GetBool());
             }
             else {
@@ -326,7 +326,7 @@ internal partial class SecureServer : ListenerBase{
         }
 
         else if (request.Is("KeepAlive")) {
-            if (!request._L6c()) {
+            if (!request.IsQuery()) {
         		this.SetKeepAliveEnabled(request.GetBool());
             }
             else {
@@ -335,7 +335,7 @@ internal partial class SecureServer : ListenerBase{
         }
 
         else if (request.Is("Linger")) {
-            if (!request._L6c()) {
+            if (!request.IsQuery()) {
         		this.SetLinger(request.GetBool());
             }
             else {
@@ -344,7 +344,7 @@ internal partial class SecureServer : ListenerBase{
         }
 
         else if (request.Is("DefaultConnectionTimeout")) {
-            if (!request._L6c()) {
+            if (!request.IsQuery()) {
         		this.SetConnectionTimeout(request.GetInt());
             }
             else {
@@ -353,7 +353,7 @@ internal partial class SecureServer : ListenerBase{
         }
 
         else if (request.Is("AllowedClients")) {
-            if (!request._L6c()) {
+            if (!request.IsQuery()) {
         		this.SetAllowedClients(request.GetValue());
             }
             else {
@@ -361,7 +361,7 @@ internal partial class SecureServer : ListenerBase{
             }
         }
         else if (request.Is("BlockedClients")) {
-            if (!request._L6c()) {
+            if (!request.IsQuery()) {
         		this.SetBlockedClients(request.GetValue());
             }
             else {
@@ -369,7 +369,7 @@ internal partial class SecureServer : ListenerBase{
             }
         }
         else if (request.Is("DefaultIdleTimeout")) {
-            if (!request._L6c()) {
+            if (!request.IsQuery()) {
         		this.SetDefaultIdleTimeout(request.GetInt());
             }
             else {
@@ -381,7 +381,7 @@ internal partial class SecureServer : ListenerBase{
         	// is ignored and the result stays an empty string.
         	if (!StringHelper.IsEmpty(request.GetIndex())) {
 	        	SshConnectionBase connection = this.GetConnection(request.GetIndex());
-	            if (!request._L6c()) {
+	            if (!request.IsQuery()) {
 	        		connection.SetIdleTimeout(request.GetInt());
 	            }
 	            else {
@@ -389,7 +389,7 @@ internal partial class SecureServer : ListenerBase{
 	            }
         	}
         }
-        else if ((request.Is("SSLNegotiatedVersion") || request.Is("SSLNegotiatedCipherEncAlg") || request.Is("SSLNegotiatedCipher") || request.Is("SSLNegotiatedCipherSuite") || request.Is("SSLNegotiatedKeySize") || request.Is("SSLNegotiatedKeyExchange") || request.Is("SSLNegotiatedKeyExchangeSize")) && request._L6c()) {
+        else if ((request.Is("SSLNegotiatedVersion") || request.Is("SSLNegotiatedCipherEncAlg") || request.Is("SSLNegotiatedCipher") || request.Is("SSLNegotiatedCipherSuite") || request.Is("SSLNegotiatedKeySize") || request.Is("SSLNegotiatedKeyExchange") || request.Is("SSLNegotiatedKeyExchangeSize")) && request.IsQuery()) {
         	if (!StringHelper.IsEmpty(request.GetIndex())) {
 	        	SshConnectionBase connection = this.GetConnection(request.GetIndex());
             	result = await connection.ConfigAsync(request.GetName()).ConfigureAwait(false);

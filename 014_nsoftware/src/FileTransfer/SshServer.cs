@@ -143,7 +143,7 @@ Reset();
 // here go to the base class.
 if (request.Is("ServerSSHVersion") || request.Is("ServerSSHVersionString"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return GetServerSSHVersion();
 }
@@ -151,7 +151,7 @@ SetServerSSHVersion(request.GetValue());
 return "";
 }
 // Read-only setting. A write falls through to the base handler.
-if ((request.Is("ClientSSHVersion") || request.Is("ClientSSHVersionString")) && request._L6c())
+if ((request.Is("ClientSSHVersion") || request.Is("ClientSSHVersionString")) && request.IsQuery())
 {
 SshSession2 session = (SshSession2)(object)GetConnection(request.GetIndex());
 if (session == null)
@@ -162,7 +162,7 @@ return session.GetServiceName();
 }
 if (request.Is("ShutdownChannelOutputOnEOF") || request.Is("ShutdownChannelOnEOF"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return shutdownChannelOnEof.ToString();
 }
@@ -171,7 +171,7 @@ return "";
 }
 if (request.Is("SSHEncryptionAlgorithms"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return GetEncryptionAlgorithmsString();
 }
@@ -180,7 +180,7 @@ return "";
 }
 if (request.Is("SSHMacAlgorithms"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return GetMacAlgorithmsString();
 }
@@ -189,7 +189,7 @@ return "";
 }
 if (request.Is("SSHCompressionAlgorithms"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return GetCompressionAlgorithmsString();
 }
@@ -198,7 +198,7 @@ return "";
 }
 if (request.Is("SSHKeyExchangeAlgorithms"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return GetKeyExchangeAlgorithmsString();
 }
@@ -207,7 +207,7 @@ return "";
 }
 if (request.Is("SSHPublicKeyAlgorithms"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return GetPublicKeyAlgorithmsString();
 }
@@ -216,7 +216,7 @@ return "";
 }
 if (request.Is("GSSAPIMechanisms"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return GetGSSAPIMechanisms().ToString();
 }
@@ -225,7 +225,7 @@ return "";
 }
 if (request.Is("KerberosSPN"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return GetKerberosSpn();
 }
@@ -234,7 +234,7 @@ return "";
 }
 if (request.Is("KerberosRealm"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return kerberosRealm;
 }
@@ -243,7 +243,7 @@ return "";
 }
 if (request.Is("KerberosUser"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return kerberosUser;
 }
@@ -252,7 +252,7 @@ return "";
 }
 if (request.Is("KerberosPassword"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return kerberosPassword;
 }
@@ -261,7 +261,7 @@ return "";
 }
 if (request.Is("LogDebug"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return logDebug.ToString();
 }
@@ -270,7 +270,7 @@ return "";
 }
 if (request.Is("LogSSHPackets"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 // Packet logging counts as on whenever the log level is above 1.
 return (logLevel > 1).ToString();
@@ -287,7 +287,7 @@ return "";
 }
 if (request.Is("LogSSHPacketsBytes"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return (logLevel > 2).ToString();
 }
@@ -303,7 +303,7 @@ return "";
 }
 if (request.Is("KeyRenegotiationThreshold"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return GetKeyRenegotiationThreshold().ToString();
 }
@@ -312,7 +312,7 @@ return "";
 }
 if (request.Is("MaxAuthAttempts"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return maxAuthAttempts.ToString();
 }
@@ -326,7 +326,7 @@ if (session == null)
 {
 return "";
 }
-if (request._L6c())
+if (request.IsQuery())
 {
 return session.GetInstructionText();
 }
@@ -340,7 +340,7 @@ if (session == null)
 {
 return "";
 }
-if (request._L6c())
+if (request.IsQuery())
 {
 return session.SerializePrompts();
 }
@@ -351,7 +351,7 @@ return "";
 // unknown id.
 if (request.Is("AcceptData") && !StringHelper.IsEmpty(request.GetIndex()))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return GetChannel(request.GetIndex()).IsActive().ToString();
 }
@@ -360,7 +360,7 @@ return "";
 }
 if (request.Is("Utf8Auth"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return utf8Auth.ToString();
 }
@@ -369,7 +369,7 @@ return "";
 }
 if (request.Is("SSHKeepAliveInterval"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return keepAliveInterval.ToString();
 }
@@ -378,7 +378,7 @@ return "";
 }
 if (request.Is("SSHKeepAliveCountMax"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return keepAliveCountMax.ToString();
 }
@@ -387,7 +387,7 @@ return "";
 }
 if (request.Is("LogLevel"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return logLevel.ToString();
 }
@@ -396,7 +396,7 @@ return "";
 }
 if (request.Is("SSHVersionPattern"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return sshVersionPattern;
 }
@@ -405,7 +405,7 @@ return "";
 }
 if (request.Is("SSHPubKeyAuthSigAlgorithms"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return GetPubKeyAuthSigAlgorithmsString();
 }
@@ -414,7 +414,7 @@ return "";
 }
 if (request.Is("SendExtInfoCReply"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return sendExtInfoCReply.ToString();
 }
@@ -423,7 +423,7 @@ return "";
 }
 if (request.Is("AltSSHCertCount"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return System.Math.Max(altCertificates.Count - 1, 0).ToString();
 }
@@ -453,7 +453,7 @@ if (index >= altCertificates.Count)
 {
 return "";
 }
-if (request._L6c())
+if (request.IsQuery())
 {
 return ((CertificateHandle)altCertificates[index]).GetStoreType().ToString();
 }
@@ -467,7 +467,7 @@ if (index >= altCertificates.Count)
 {
 return "";
 }
-if (request._L6c())
+if (request.IsQuery())
 {
 return StringHelper.GetString(((CertificateHandle)altCertificates[index]).GetStoreData());
 }
@@ -481,7 +481,7 @@ if (index >= altCertificates.Count)
 {
 return "";
 }
-if (request._L6c())
+if (request.IsQuery())
 {
 return ((CertificateHandle)altCertificates[index]).GetStorePassword();
 }
@@ -495,7 +495,7 @@ if (index >= altCertificates.Count)
 {
 return "";
 }
-if (request._L6c())
+if (request.IsQuery())
 {
 return ((CertificateHandle)altCertificates[index]).GetSubject();
 }
@@ -504,7 +504,7 @@ return "";
 }
 if (request.Is("MaxPacketSize"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return maxPacketSize.ToString();
 }
@@ -513,7 +513,7 @@ return "";
 }
 if (request.Is("FireAuthRequestAfterSig"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return fireAuthRequestAfterSig.ToString();
 }
@@ -522,7 +522,7 @@ return "";
 }
 if (request.Is("UseStrictKeyExchange"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return useStrictKeyExchange.ToString();
 }
@@ -531,14 +531,14 @@ return "";
 }
 if (request.Is("IncreaseBufFast"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return increaseBufFast ? "True" : "False";
 }
 increaseBufFast = request.GetBool();
 return "";
 }
-if (request.Is("NegotiatedStrictKex") && request._L6c())
+if (request.Is("NegotiatedStrictKex") && request.IsQuery())
 {
 SshSession2 session = (SshSession2)(object)GetConnection(request.GetIndex());
 if (session == null)
@@ -549,7 +549,7 @@ return session.GetIsX11Forwarded().ToString();
 }
 if (request.Is("MaskPublicKeys"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return maskPublicKeys ? "True" : "False";
 }
@@ -558,7 +558,7 @@ return "";
 }
 if (request.Is("MaxStartupsConnections"))
 {
-if (request._L6c())
+if (request.IsQuery())
 {
 return GetMaxStartupsConnections().ToString();
 }

@@ -310,7 +310,7 @@ namespace FileTransfer
 		else if (e.Is("ShutdownChannelOutputOnEOF") || e.Is("ShutdownChannelOnEOF"))
 		{
 			// A read returns the current value; a write falls through and returns an empty string.
-			if (e._L6c())
+			if (e.IsQuery())
 			{
 				return (this._shutdownOnEof).ToString() ?? "";
 			}
@@ -318,7 +318,7 @@ namespace FileTransfer
 		}
 		else if (e.Is("SSHForwardSocketPath"))
 		{
-			if (e._L6c())
+			if (e.IsQuery())
 			{
 				return this._socketPath;
 			}

@@ -9,51 +9,51 @@ namespace FileTransfer
 		private async Task<String> ConfigPropertyAsync(OptionReader request)
 		{
 			if (request.Is("X")) {
-				if (request._L6c()) { return GetPublicValueHex(); }
+				if (request.IsQuery()) { return GetPublicValueHex(); }
 				SetPeerPublicHex(request.GetValue());
 			} else if (request.Is("SendLocalKeysAfterRemoteKeys")) {
-				if (request._L6c()) { return GetStrictKex().ToString() ?? ""; }
+				if (request.IsQuery()) { return GetStrictKex().ToString() ?? ""; }
 				SetStrictKex2(request.GetBool());
 			} else if (request.Is("FailOnBadSSHVersion")) {
-				if (request._L6c()) { return IsServerMode.ToString() ?? ""; }
+				if (request.IsQuery()) { return IsServerMode.ToString() ?? ""; }
 				IsServerMode = request.GetBool();
 			} else if (request.Is("SSHVersion")) {
-				if (request._L6c()) { return GetRemoteVersion(); }
+				if (request.IsQuery()) { return GetRemoteVersion(); }
 				SetRemoteVersion(request.GetValue());
 			} else if (request.Is("KeyRenegotiationThreshold")) {
-				if (request._L6c()) { return GetSequenceNumber().ToString() ?? ""; }
+				if (request.IsQuery()) { return GetSequenceNumber().ToString() ?? ""; }
 				SetSequenceNumber(request.GetLong());
 			} else if (request.Is("MaxWindowSize")) {
-				if (request._L6c()) { return MaxSendBuffer.ToString() ?? ""; }
+				if (request.IsQuery()) { return MaxSendBuffer.ToString() ?? ""; }
 				MaxSendBuffer = request.GetInt();
 			} else if (request.Is("MaxPacketSize")) {
-				if (request._L6c()) { return MaxReceiveBuffer.ToString() ?? ""; }
+				if (request.IsQuery()) { return MaxReceiveBuffer.ToString() ?? ""; }
 				MaxReceiveBuffer = request.GetInt();
-			} else if (request.Is("SSHKeyRenegotiate") && request._L6c()) {
+			} else if (request.Is("SSHKeyRenegotiate") && request.IsQuery()) {
 				await ReadKexInitAsync().ConfigureAwait(false);
 			} else if (request.Is("SSHEncryptionAlgorithms")) {
-				if (request._L6c()) { return GetAlgorithmsCipher(); }
+				if (request.IsQuery()) { return GetAlgorithmsCipher(); }
 				SetCipherList(request.GetValue());
 			} else if (request.Is("SSHMacAlgorithms")) {
-				if (request._L6c()) { return GetAlgorithmsHostKey(); }
+				if (request.IsQuery()) { return GetAlgorithmsHostKey(); }
 				SetHostKeyList(request.GetValue());
 			} else if (request.Is("SSHCompressionAlgorithms")) {
-				if (request._L6c()) { return GetAlgorithmsKex(); }
+				if (request.IsQuery()) { return GetAlgorithmsKex(); }
 				SetKexList(request.GetValue());
 			} else if (request.Is("SSHKeyExchangeAlgorithms")) {
-				if (request._L6c()) { return GetAlgorithmsMac(); }
+				if (request.IsQuery()) { return GetAlgorithmsMac(); }
 				SetMacList(request.GetValue());
 			} else if (request.Is("SSHPublicKeyAlgorithms")) {
-				if (request._L6c()) { return GetAlgorithmsCompression(); }
+				if (request.IsQuery()) { return GetAlgorithmsCompression(); }
 				SetCompressionList(request.GetValue());
 			} else if (request.Is("PuttyCompatible")) {
-				if (request._L6c()) { return UseCompression.ToString() ?? ""; }
+				if (request.IsQuery()) { return UseCompression.ToString() ?? ""; }
 				UseCompression = request.GetBool();
 			} else if (request.Is("OpenSSHCompatible")) {
-				if (request._L6c()) { return OpenSshCompatible.ToString() ?? ""; }
+				if (request.IsQuery()) { return OpenSshCompatible.ToString() ?? ""; }
 				OpenSshCompatible = request.GetBool();
 			} else if (request.Is("LogSSHPackets")) {
-				if (request._L6c()) { return (LogLevelThreshold > 1).ToString() ?? ""; }
+				if (request.IsQuery()) { return (LogLevelThreshold > 1).ToString() ?? ""; }
 				if (request.GetBool()) { 
 					// All three packet logging flags share LogLevelThreshold, so turning one on
 					// also turns on the others that read from it.
@@ -64,7 +64,7 @@ namespace FileTransfer
 					LogLevelThreshold = LogLevelThreshold < (Int32) 1 ? LogLevelThreshold : (Int32) 1;
 				}
 			} else if (request.Is("LogSSHPacketsBytes")) {
-				if (request._L6c()) { return (LogLevelThreshold > 2).ToString() ?? ""; }
+				if (request.IsQuery()) { return (LogLevelThreshold > 2).ToString() ?? ""; }
 				if (request.GetBool()) { 
 					LogLevelThreshold = 3; 
 				} else {
@@ -73,70 +73,70 @@ namespace FileTransfer
 					LogLevelThreshold = LogLevelThreshold < (Int32) 2 ? LogLevelThreshold : (Int32) 2;
 				}
 			} else if (request.Is("LogSFTPPackets")) {
-				if (request._L6c()) { return (LogLevelThreshold > 1).ToString() ?? ""; }
+				if (request.IsQuery()) { return (LogLevelThreshold > 1).ToString() ?? ""; }
 				if (request.GetBool()) { 
 					LogLevelThreshold = 3; 
 				} else {
 					LogLevelThreshold = LogLevelThreshold < (Int32) 1 ? LogLevelThreshold : (Int32) 1;
 				}
 			} else if (request.Is("LogSFTPFileData")) {
-				if (request._L6c()) { return IsPasswordAuth.ToString() ?? ""; }
+				if (request.IsQuery()) { return IsPasswordAuth.ToString() ?? ""; }
 				IsPasswordAuth = request.GetBool();
 			} else if (request.Is("LogDebug")) {
-				if (request._L6c()) { return GetIsStrictMode().ToString() ?? ""; }
+				if (request.IsQuery()) { return GetIsStrictMode().ToString() ?? ""; }
 				SetIsStrictMode(request.GetBool());
 			} else if (request.Is("ExpectRawSignature")) {
-				if (request._L6c()) { return IsCompressed.ToString() ?? ""; }
+				if (request.IsQuery()) { return IsCompressed.ToString() ?? ""; }
 				IsCompressed = request.GetBool();
 			} else if (request.Is("UseBugCompatibleHMAC")) {
-				if (request._L6c()) { return IsEncryptionReady.ToString() ?? ""; }
+				if (request.IsQuery()) { return IsEncryptionReady.ToString() ?? ""; }
 				IsEncryptionReady = request.GetBool();
-			} else if (request.Is("SSHHostIP") && request._L6c()) {
+			} else if (request.Is("SSHHostIP") && request.IsQuery()) {
 				return GetRemoteAddress();
 			} else if (request.Is("SendEOFBeforeCloseChannel")) {
-				if (request._L6c()) { return IsFirstKex.ToString() ?? ""; }
+				if (request.IsQuery()) { return IsFirstKex.ToString() ?? ""; }
 				IsFirstKex = request.GetBool();
 			} else if (request.Is("IgnoreInvalidPackets")) {
-				if (request._L6c()) { return IsKeepAlive.ToString() ?? ""; }
+				if (request.IsQuery()) { return IsKeepAlive.ToString() ?? ""; }
 				IsKeepAlive = request.GetBool();
 			} else if (request.Is("SSHKeepAliveInterval")) {
-				if (request._L6c()) { return KeepAliveInterval.ToString() ?? ""; }
+				if (request.IsQuery()) { return KeepAliveInterval.ToString() ?? ""; }
 				KeepAliveInterval = request.GetInt();
 			} else if (request.Is("SSHKeepAliveCountMax")) {
-				if (request._L6c()) { return KeepAliveCountMax.ToString() ?? ""; }
+				if (request.IsQuery()) { return KeepAliveCountMax.ToString() ?? ""; }
 				KeepAliveCountMax = request.GetInt();
 			} else if (request.Is("MaxChannelCount")) {
-				if (request._L6c()) { return ChannelBufferSize.ToString() ?? ""; }
+				if (request.IsQuery()) { return ChannelBufferSize.ToString() ?? ""; }
 				ChannelBufferSize = request.GetInt();
 			} else if (request.Is("DefaultChannelIdleTimeout")) {
-				if (request._L6c()) { return ConnectTimeout.ToString() ?? ""; }
+				if (request.IsQuery()) { return ConnectTimeout.ToString() ?? ""; }
 				ConnectTimeout = request.GetInt();
 			} else if (request.Is("LogLevel")) {
-				if (request._L6c()) { return LogLevelThreshold.ToString() ?? ""; }
+				if (request.IsQuery()) { return LogLevelThreshold.ToString() ?? ""; }
 				LogLevelThreshold = request.GetInt();
 			} else if (request.Is("AcceptData") && !StringHelper.IsEmpty(request.GetIndex())) {
-				if (request._L6c()) { return GetChannelById(request.GetIndex()).IsActive().ToString() ?? ""; }
+				if (request.IsQuery()) { return GetChannelById(request.GetIndex()).IsActive().ToString() ?? ""; }
 				await GetChannelById(request.GetIndex()).SetActiveStateAsync(request.GetBool()).ConfigureAwait(false);
 			} else if (request.Is("SSHVersionPattern")) {
-				if (request._L6c()) { return VersionPattern; }
+				if (request.IsQuery()) { return VersionPattern; }
 				VersionPattern = request.GetValue();
 			} else if (request.Is("MaxChannelDataLength") && !StringHelper.IsEmpty(request.GetIndex())) {
-				if (request._L6c()) { return GetChannelById(request.GetIndex()).GetMaxPacketBytes().ToString() ?? ""; }
+				if (request.IsQuery()) { return GetChannelById(request.GetIndex()).GetMaxPacketBytes().ToString() ?? ""; }
 				GetChannelById(request.GetIndex()).SetMaxPacketBytes((Int32) request.GetInt());
 			} else if (request.Is("ChannelDataEOL") && !StringHelper.IsEmpty(request.GetIndex())) {
-				if (request._L6c()) { return GetChannelById(request.GetIndex()).GetCommand(); }
+				if (request.IsQuery()) { return GetChannelById(request.GetIndex()).GetCommand(); }
 				GetChannelById(request.GetIndex()).SetCommand(request.GetValue());
-			} else if (request.Is("ChannelDataEOLFound") && !StringHelper.IsEmpty(request.GetIndex()) && request._L6c()) {
+			} else if (request.Is("ChannelDataEOLFound") && !StringHelper.IsEmpty(request.GetIndex()) && request.IsQuery()) {
 				return GetChannelById(request.GetIndex()).IsLastChunk().ToString() ?? "";
 			} else if (request.Is("UseStrictKeyExchange")) {
-				if (request._L6c()) { return ProtocolMajor.ToString() ?? ""; }
+				if (request.IsQuery()) { return ProtocolMajor.ToString() ?? ""; }
 				ProtocolMajor = request.GetInt();
-			} else if (request.Is("NegotiatedStrictKex") && request._L6c()) {
+			} else if (request.Is("NegotiatedStrictKex") && request.IsQuery()) {
 				return GetIsX11Forwarded().ToString() ?? "";
 			} else if (request.Is("MaskPublicKeys")) {
-				if (request._L6c()) { return IsStrictKex ? "True" : "False"; }
+				if (request.IsQuery()) { return IsStrictKex ? "True" : "False"; }
 				IsStrictKex = request.GetBool();
-			} else if (request.Is("Interrupt") && request._L6c()) {
+			} else if (request.Is("Interrupt") && request.IsQuery()) {
 				await ReceiveLoopAsync().ConfigureAwait(false);
 			} else {
 				// Names not matched above are passed to the base handler, and its result is

@@ -43,7 +43,6 @@ namespace AeadCiphers
 		}
 
 		public string GetName() { return name; }
-		public string _XSf() { return name; }
 
 		public bool Is(string candidate) { return string.Equals(name, candidate, StringComparison.OrdinalIgnoreCase); }
 		public bool IsName(string candidate) { return Is(candidate); }
@@ -53,12 +52,10 @@ namespace AeadCiphers
 		/// <summary>True for a query (no "=value").</summary>
 		public bool IsGet() { return !isSet; }
 		public bool IsQuery() { return !isSet; }
-		public bool _L6c() { return !isSet; }
 
 		/// <summary>The text in brackets after the name ("" when none).</summary>
 		public string GetIndex() { return index; }
 		public string GetTarget() { return index; }
-		public string _apF() { return index; }
 
 		/// <summary>The bracket index as a number, -1 when there is none.</summary>
 		public int GetIndexNumber()
