@@ -73,7 +73,7 @@ namespace AeadCiphers {
 						archive.Certificate = new CertificateEntry2((CertificateParser) (archive.certificates[index]));
 						// The private key is reloaded only when the matched certificate has a
 						// local key id. Otherwise the key loaded earlier stays attached.
-						if (!BufferHelper._02A((string) (archive.localKeyIds[index]))) {
+						if (!BufferHelper.IsEmpty((string) (archive.localKeyIds[index]))) {
 							PkcsCertificates.LoadPemKey(archive.Key, archive.GetPrivateKeyForSubject((string) (archive.localKeyIds[index])));
 						}
 					}

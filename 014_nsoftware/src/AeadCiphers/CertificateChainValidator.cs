@@ -74,7 +74,7 @@ namespace AeadCiphers
       fetcher = value;
     }
     private List<NativeCertificate> GetRootCertificates() {
-      if ((rootCertificates == null) && (!BufferHelper._02A(rootFile))) {
+      if ((rootCertificates == null) && (!BufferHelper.IsEmpty(rootFile))) {
         rootCertificates = PkcsCertificates.LoadCertificatesFromFiles(rootFile);
         rootCertificates.AddRange(PkcsCertificates.GetTrustedRootCaList(useStore));
         RemoveExcluded(rootCertificates, excludedSubjects);
@@ -86,7 +86,7 @@ namespace AeadCiphers
       rootCertificates = null;
     }
     private List<NativeCertificate> GetIntermediateCertificates() {
-      if ((intermediateCertificates == null) && (!BufferHelper._02A(intermediateFile))) {
+      if ((intermediateCertificates == null) && (!BufferHelper.IsEmpty(intermediateFile))) {
         intermediateCertificates = PkcsCertificates.LoadCertificatesFromFiles(intermediateFile);
         RemoveExcluded(intermediateCertificates, excludedSubjects);
       }
@@ -220,7 +220,7 @@ namespace AeadCiphers
       if ((roots != null) && (roots.Count > 0)) {
         PkcsCertificates.CompleteChain(chain, roots);
         }  
-      if (!BufferHelper._02A(intermediateFile)) {
+      if (!BufferHelper.IsEmpty(intermediateFile)) {
         completed = PkcsCertificates.CompleteChain(chain, GetIntermediateCertificates());
       }
       if (includeStore && !completed) {
@@ -265,9 +265,9 @@ namespace AeadCiphers
           }
         }
       }
-      if (!BufferHelper._02A(allowedUsages)) {
-        string[] required = BufferHelper._FXe(allowedUsages, ",");
-        string[] present = BufferHelper._FXe(chain[0].GetExtendedKeyUsage(), ",");
+      if (!BufferHelper.IsEmpty(allowedUsages)) {
+        string[] required = BufferHelper.Split(allowedUsages, ",");
+        string[] present = BufferHelper.Split(chain[0].GetExtendedKeyUsage(), ",");
         for (int i = 0; i < required.Length; i++) {
           if (!BufferHelper.ContainsIgnoreCase(present, required[i])) {
             flags[0] |= 16;
@@ -284,7 +284,7 @@ namespace AeadCiphers
           certFlags[chain.Count - 1] |= 4;
         }
       }
-      if (includeStore && !trusted && BufferHelper._02A(validationDate)) {
+      if (includeStore && !trusted && BufferHelper.IsEmpty(validationDate)) {
         //Standard trust
         if (EmptyBytes.IsWindows() && nativeVerify) {
           int nativeFlags = 0;
@@ -344,7 +344,7 @@ namespace AeadCiphers
       return status;
     }
     private void RemoveExcluded(List<NativeCertificate> certificates, string excluded) {
-      if (BufferHelper._02A(excluded)) {
+      if (BufferHelper.IsEmpty(excluded)) {
         return;
       }
       if (certificates == null) {
@@ -438,7 +438,7 @@ namespace AeadCiphers
       OcspRequest request = new OcspRequest();
       request.SetIssuer(issuer.GetEncoded());
       request.SetCertificate(certificate.GetEncoded());
-      if (!BufferHelper._02A(proxyAddress)) {
+      if (!BufferHelper.IsEmpty(proxyAddress)) {
         request.SetProxy(proxyAddress);
       }
       byte[] requestData = request.EncodeRequest();
@@ -461,7 +461,7 @@ namespace AeadCiphers
         return;
       }
       if (single.CertStatus == RevocationCrl) {
-        if (!BufferHelper._02A(date)) {
+        if (!BufferHelper.IsEmpty(date)) {
           DateTime validationTime = DateFormatter.Parse(date);
           DateTime revocationTime = DateFormatter.ParseExact(single.Revocation.RevocationTime, new string[] { "yyyyMMddHHmmss" }, true);
           if (revocationTime.CompareTo(validationTime) > 0) {
@@ -525,7 +525,7 @@ namespace AeadCiphers
           byte[] serial = BufferHelper.FromHex(certificate.GetSerialNumber());
           for (int j = 0; j < crl.CertificateList.Count; j++) {
             if (PkcsCertificates.AreEqualIntegers((byte[])crl.CertificateList[j], serial)) {
-              if (!BufferHelper._02A(date)) {
+              if (!BufferHelper.IsEmpty(date)) {
                 DateTime validationTime = DateFormatter.Parse(date);
                 DateTime revocationTime = DateFormatter.ParseExact((string)crl.CertificateNames[j], new string[] { "yyyyMMddHHmmss" }, true);
                 if (revocationTime.CompareTo(validationTime) > 0) {
@@ -577,7 +577,7 @@ namespace AeadCiphers
         try {
           NativeCertificate current = chain[i];
           NativeCertificate issuer = ((i + 1) < chain.Count) ? chain[i + 1] : null;
-          bool hasOcsp = !BufferHelper._02A(current.GetOcspUrl());
+          bool hasOcsp = !BufferHelper.IsEmpty(current.GetOcspUrl());
           bool hasCrl = current.GetCrlDistributionPoints().Count > 0;
           if (revocationMode == RevocationCrl) {
             if (!hasCrl) {

@@ -120,7 +120,7 @@ namespace AeadCiphers
 							}
 							if (!sending)
 							{
-								if (!BufferHelper._02A(GetStdinFile()))
+								if (!BufferHelper.IsEmpty(GetStdinFile()))
 								{
 									try
 									{

@@ -326,7 +326,7 @@ namespace AeadCiphers
 			{
 				// With a connection ID, the get or set applies to that connection only; without
 				// one, it changes the server default copied onto later connections.
-				if(!BufferHelper._02A(args.GetIndex()))
+				if(!BufferHelper.IsEmpty(args.GetIndex()))
 				{
 					TlsConnection connection = (TlsConnection) GetConnection(args.GetIndex());
 					if(args.IsQuery())
@@ -412,7 +412,7 @@ namespace AeadCiphers
 			{
 				// IdleTimeout needs a connection ID; without one the call does nothing and returns
 				// an empty string.
-				if(!BufferHelper._02A(args.GetIndex()))
+				if(!BufferHelper.IsEmpty(args.GetIndex()))
 				{
 					ConnectionBase connection = GetConnection(args.GetIndex());
 					if(args.IsQuery())
@@ -437,7 +437,7 @@ namespace AeadCiphers
 				// string.
 				if(args.IsQuery())
 				{
-					if(!BufferHelper._02A(args.GetIndex()))
+					if(!BufferHelper.IsEmpty(args.GetIndex()))
 					{
 						return GetConnection(args.GetIndex()).Config(args.GetName());
 					}
@@ -688,11 +688,11 @@ namespace AeadCiphers
 				// Culture names come from server settings and are applied to this connection's
 				// thread only; an invalid name is ignored and the thread keeps its current
 				// culture.
-				if (!BufferHelper._02A(GetUICulture())) {
+				if (!BufferHelper.IsEmpty(GetUICulture())) {
 					Thread.CurrentThread.CurrentUICulture = new CultureInfo(GetUICulture());
 				}
 
-				if (!BufferHelper._02A(GetCulture())) {
+				if (!BufferHelper.IsEmpty(GetCulture())) {
 					Thread.CurrentThread.CurrentCulture = new CultureInfo(GetCulture());
 				}
 			}
@@ -787,7 +787,7 @@ namespace AeadCiphers
 			// Entries are comma-separated and trimmed; each one is tried as a mask first, and
 			// then, if it looks like a host name, it is resolved and compared with the exact
 			// address.
-			foreach(string entry in BufferHelper._FXe(allowedClients, ","))
+			foreach(string entry in BufferHelper.Split(allowedClients, ","))
 			{
 				string pattern = entry.Trim();
 				if(FileMaskMatcher.MatchesIgnoreCase(address, pattern))
@@ -812,11 +812,11 @@ namespace AeadCiphers
 		{
 			string blocked = GetBlockedClients();
 			// An empty block list blocks no one.
-			if(BufferHelper._02A(blocked))
+			if(BufferHelper.IsEmpty(blocked))
 			{
 				return false;
 			}
-			foreach(string entry in BufferHelper._FXe(blocked, ","))
+			foreach(string entry in BufferHelper.Split(blocked, ","))
 			{
 				string pattern = entry.Trim();
 				if(FileMaskMatcher.MatchesIgnoreCase(address, pattern))

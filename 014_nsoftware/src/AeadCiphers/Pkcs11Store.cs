@@ -43,8 +43,8 @@ namespace AeadCiphers
 				if (lineEnd < 0)
 					throw new EngineException(202, "Invalid PKCS#11 certificate store: PKCS#11 Cryptoki library missed.");
 
-				string dllPath = BufferHelper._pcF(encoded, 0, lineEnd);
-				DerEncoder der = new DerEncoder(PkcsCertificates.ExtractPemBlock(BufferHelper._pcF(encoded, lineEnd + 1, encoded.Length), "SECURITY KEY"));
+				string dllPath = BufferHelper.SubstringRange(encoded, 0, lineEnd);
+				DerEncoder der = new DerEncoder(PkcsCertificates.ExtractPemBlock(BufferHelper.SubstringRange(encoded, lineEnd + 1, encoded.Length), "SECURITY KEY"));
 				der.ParseChildren();
 
 				// At least 14 fields are needed; the fifteenth, the certificate subject, is

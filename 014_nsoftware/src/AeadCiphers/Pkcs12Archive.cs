@@ -72,7 +72,7 @@ namespace AeadCiphers {
 				// The first certificate local key id that has a matching private key supplies Key;
 				// later matches are ignored.
 				for (int j = 0; j < localKeyIds.Count; j++) {
-					if (!BufferHelper._02A(GetPrivateKeyForSubject((string) (localKeyIds[j])))) {
+					if (!BufferHelper.IsEmpty(GetPrivateKeyForSubject((string) (localKeyIds[j])))) {
 						Key = new KeyHandle();
 						PkcsCertificates.LoadPemKey(Key, GetPrivateKeyForSubject((string) (localKeyIds[j])));
 						break;
@@ -150,7 +150,7 @@ namespace AeadCiphers {
 						string name = BufferHelper.GetString(bytes, "UTF-16BE");
 						// Trailing NUL characters from the UTF-16BE encoding are trimmed one at a
 						// time.
-						for (; name.Length > 0 && name[name.Length - 1] == '\0'; name = BufferHelper._pcF(name, 0, name.Length - 1)) {
+						for (; name.Length > 0 && name[name.Length - 1] == '\0'; name = BufferHelper.SubstringRange(name, 0, name.Length - 1)) {
 						}
 						return name;
 					}

@@ -406,7 +406,7 @@ namespace AeadCiphers
 			for (end = start; end < text.Length && (text[end] != '\r' && text[end] != '\n'); end++)
 			{
 			}
-			line[0] = BufferHelper._pcF(text, start, end);
+			line[0] = BufferHelper.SubstringRange(text, start, end);
 			if (end + 1 < text.Length && text[end] == '\r' && text[end + 1] == '\n')
 			{
 				return end + 2;
@@ -513,19 +513,19 @@ namespace AeadCiphers
 				return "";
 			}
 			position += 4;
-			string beginLabel = BufferHelper._pcF(text, 0, position).Replace('-', ' ').Replace('\t', ' ').Replace("BEGIN", "").Trim();
+			string beginLabel = BufferHelper.SubstringRange(text, 0, position).Replace('-', ' ').Replace('\t', ' ').Replace("BEGIN", "").Trim();
 			if (position < text.Length && text[position] == '-')
 			{
 				position++;
 			}
-			result.Append(BufferHelper._pcF(text, 0, position)).Append("\r\n");
+			result.Append(BufferHelper.SubstringRange(text, 0, position)).Append("\r\n");
 			int endStart = text.IndexOf("----", position, StringComparison.Ordinal);
 			if (endStart < 0)
 			{
 				return "";
 			}
-			result.Append(BufferHelper._pcF(text, position, endStart)).Append("\r\n");
-			string endLine = BufferHelper._zYe(text, endStart);
+			result.Append(BufferHelper.SubstringRange(text, position, endStart)).Append("\r\n");
+			string endLine = BufferHelper.SubstringFrom(text, endStart);
 			if (!endLine.EndsWith("----", StringComparison.Ordinal))
 			{
 				return "";
@@ -583,10 +583,10 @@ namespace AeadCiphers
 					}
 					if ((dashes.Length == 4 || dashes.Length == 5) && begin.EndsWith(dashes, StringComparison.Ordinal))
 					{
-						begin = BufferHelper._pcF(begin, dashes.Length, begin.Length - dashes.Length).Trim();
+						begin = BufferHelper.SubstringRange(begin, dashes.Length, begin.Length - dashes.Length).Trim();
 						if (begin.StartsWith("BEGIN ", StringComparison.Ordinal))
 						{
-							label = BufferHelper._zYe(begin, "BEGIN ".Length).Trim();
+							label = BufferHelper.SubstringFrom(begin, "BEGIN ".Length).Trim();
 							state = 2;
 							continue;
 						}
@@ -663,7 +663,7 @@ namespace AeadCiphers
 					string end = line[0];
 					if (end.StartsWith(dashes, StringComparison.Ordinal) && end.EndsWith(dashes, StringComparison.Ordinal))
 					{
-						end = BufferHelper._pcF(end, dashes.Length, end.Length - dashes.Length).Trim();
+						end = BufferHelper.SubstringRange(end, dashes.Length, end.Length - dashes.Length).Trim();
 						if (end.Equals("END " + label))
 						{
 							labels.Add(label);

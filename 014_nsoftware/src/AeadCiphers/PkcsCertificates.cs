@@ -384,7 +384,7 @@ namespace AeadCiphers {
       // elements.
       if (value != null && value.Length != 0) {
         builder.Append("<" + name + ">");
-        builder.Append(BufferHelper.GetString(BufferHelper._WDE(value, false)));
+        builder.Append(BufferHelper.GetString(BufferHelper.EncodeBase64(value, false)));
         builder.Append("</" + name + ">");
       }
     }
@@ -467,7 +467,7 @@ namespace AeadCiphers {
           FileInfo fileInfo = new FileInfo(path);
           // A symbolic link is followed one level, and its target path is used both for the
           // existence check and as the cache key.
-          if (!BufferHelper._02A(fileInfo.LinkTarget)) {
+          if (!BufferHelper.IsEmpty(fileInfo.LinkTarget)) {
             path = Path.Combine(fileInfo.DirectoryName ?? "", fileInfo.LinkTarget);
           }
 
@@ -555,7 +555,7 @@ namespace AeadCiphers {
           // passed through as the failure status.
           status[TagNone] = ((result == LevelOne || result == LevelFour) ? TagNone : result);
         }
-      } else if (System.Environment.OSVersion.Platform == PlatformID.Unix && !BufferHelper._02A(caFiles)) {
+      } else if (System.Environment.OSVersion.Platform == PlatformID.Unix && !BufferHelper.IsEmpty(caFiles)) {
         List<NativeCertificate> anchors = LoadCertificatesFromFiles(caFiles);
         CheckTrustAnchor(chain[chain.Length - 1].GetEncoded(), anchors, status);
       }
@@ -715,7 +715,7 @@ namespace AeadCiphers {
           // A KDF name containing "hmac" selects the PBKDF2-style derivation with the given
           // iteration count. Every other name goes through the older derivation, which FIPS mode
           // rejects.
-          if (!BufferHelper._02A(kdfName) && kdfName.Contains("hmac")) {
+          if (!BufferHelper.IsEmpty(kdfName) && kdfName.Contains("hmac")) {
             key = CryptoEngine.DeriveKeyPbkdf2(kdfName, BufferHelper.GetBytes(password), saltBytes, iterations, key.Length);
           } else {
             if (EmptyBytes.FipsMode) {
@@ -905,7 +905,7 @@ namespace AeadCiphers {
       // When no key algorithm is given, it follows the issuer certificate's key type, then the
       // issuer info's, and defaults to RSA. The ECDSA and EdDSA defaults are always P-256 and
       // Ed25519.
-      if (BufferHelper._02A(keyAlgorithm)) {
+      if (BufferHelper.IsEmpty(keyAlgorithm)) {
         keyAlgorithm = "RSA";
         if (issuer != null && issuer.GetPublicKeyAlgorithmName().Equals("X957_DSA")) {
           keyAlgorithm = "DSA";

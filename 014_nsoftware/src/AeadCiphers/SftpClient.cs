@@ -969,7 +969,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       useServerFileTime = e.GetBool();
       return "";
     } else if (e.Is("OpenFile") && e.IsQuery()) {
-      return BufferHelper._OiC(OpenRemoteFile(sftpSession.GetRemoteWorkingDirectory(), sftpSession.GetRemoteFileName(), true));
+      return BufferHelper.ToHexString(OpenRemoteFile(sftpSession.GetRemoteWorkingDirectory(), sftpSession.GetRemoteFileName(), true));
     } else if (e.Is("CloseFile") && !e.IsQuery()) {
       CloseFileHandle(BufferHelper.FromHex(e.GetValue()));
     } else if (e.Is("SendFileData") && !e.IsQuery()) {
@@ -1182,7 +1182,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         handle = reader.ReadBlob();
         fileOffset = reader.ReadInt64();
         length = reader.ReadInt32() & 0xFFFFFFFFL;
-        builder.Append(" (Offset=" + fileOffset + " Len=" + length + " Handle=" + BufferHelper._OiC(handle) + ")");
+        builder.Append(" (Offset=" + fileOffset + " Len=" + length + " Handle=" + BufferHelper.ToHexString(handle) + ")");
         break;
       }
 
@@ -1192,7 +1192,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         handle = reader.ReadBlob();
         fileOffset = reader.ReadInt64();
         length = reader.ReadInt32() & 0xFFFFFFFFL;
-        builder.Append(" (Offset=" + fileOffset + " Len=" + length + " Handle=" + BufferHelper._OiC(handle) + ")");
+        builder.Append(" (Offset=" + fileOffset + " Len=" + length + " Handle=" + BufferHelper.ToHexString(handle) + ")");
         // File data is hex-dumped only when includeFileData is set. The header line is always
         // logged.
         if(!includeFileData) {
@@ -1229,7 +1229,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         reader.SkipByte();
         reader.ReadInt32();
         handle = reader.ReadBlob();
-        builder.Append(" (Handle=" + BufferHelper._OiC(handle) + ")");
+        builder.Append(" (Handle=" + BufferHelper.ToHexString(handle) + ")");
         break;
       }
 
@@ -1244,7 +1244,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         reader.SkipByte();
         reader.ReadInt32();
         handle = reader.ReadBlob();
-        builder.Append(" (Handle=" + BufferHelper._OiC(handle) + ")");
+        builder.Append(" (Handle=" + BufferHelper.ToHexString(handle) + ")");
         break;
       }
     }
@@ -1443,7 +1443,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             StartChannelService( sftpChannel, "subsystem", "sftp");
           }
           catch (EngineException ex) {
-            if (BufferHelper._02A(fallbackCommand)) {
+            if (BufferHelper.IsEmpty(fallbackCommand)) {
               LogInfo( "Request for sftp subsystem failed, fallback command is empty.");
               throw ex;
             }
@@ -1614,7 +1614,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             dirPath = remotePath;
           }
 
-          string[] parts = BufferHelper._FXe(requestTarget, SshAlgorithms.PathSeparator);
+          string[] parts = BufferHelper.Split(requestTarget, SshAlgorithms.PathSeparator);
 
           // With ignoreMkdirErrors set, every intermediate MKDIR is sent and its failure ignored,
           // so existing parents do no harm. Only the last element's error is reported.
@@ -2369,7 +2369,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       DataEventArgs request = ProtocolHelpers.CreateMessage( 4);
       request.WriteBlob( e);
 
-      SendAndReceive( request, 101, 0, "Close file handle(" + BufferHelper._OiC(e) + ")");
+      SendAndReceive( request, 101, 0, "Close file handle(" + BufferHelper.ToHexString(e) + ")");
     }
   }
 
@@ -2516,11 +2516,11 @@ internal class SftpClient : SshClientSession, IServerEvents {
             }
 
             // With both masks empty, every entry is included without matching.
-            bool include = BufferHelper._02A(remoteFile) && BufferHelper._02A(excludeFileMask);
+            bool include = BufferHelper.IsEmpty(remoteFile) && BufferHelper.IsEmpty(excludeFileMask);
             if (! include) {
-              if(!BufferHelper._02A(fileMaskDelimiter)) {
-                if(!BufferHelper._02A(remoteFile)) {
-                  string[] masks = BufferHelper._9LC(remoteFile, fileMaskDelimiter, true);
+              if(!BufferHelper.IsEmpty(fileMaskDelimiter)) {
+                if(!BufferHelper.IsEmpty(remoteFile)) {
+                  string[] masks = BufferHelper.SplitTokens(remoteFile, fileMaskDelimiter, true);
                   for(int m = 0; (m < masks.Length) && (!include); m++) {
                     include = FileMaskMatcher.Matches(fileName, masks[m], ignoreMaskCase);
                   }
@@ -2528,8 +2528,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 else {
                   include = true;
                 }
-                if(!BufferHelper._02A(excludeFileMask)) {
-                    string[] excludes = BufferHelper._9LC(excludeFileMask, fileMaskDelimiter, true);
+                if(!BufferHelper.IsEmpty(excludeFileMask)) {
+                    string[] excludes = BufferHelper.SplitTokens(excludeFileMask, fileMaskDelimiter, true);
                     bool excluded = false;
                     for(int x = 0; (x < excludes.Length) && (!excluded); x++) {
                         excluded = FileMaskMatcher.Matches(fileName, excludes[x], ignoreMaskCase);
@@ -2540,13 +2540,13 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 }
               }
               else {
-                if(!BufferHelper._02A(remoteFile)) {
+                if(!BufferHelper.IsEmpty(remoteFile)) {
                   include = FileMaskMatcher.Matches(fileName, remoteFile, ignoreMaskCase);
                 }
                 else {
                   include = true;
                 }
-                if((!BufferHelper._02A(excludeFileMask))
+                if((!BufferHelper.IsEmpty(excludeFileMask))
                  && FileMaskMatcher.Matches(fileName, excludeFileMask, ignoreMaskCase)) {
                   include = false;
                 }
@@ -3091,7 +3091,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                     try {
                       status = ReceivePacket(
                        103, 0x00000001, pendingId, "Close file handle(" +
-                       BufferHelper._OiC(task.GetData()) +
+                       BufferHelper.ToHexString(task.GetData()) +
                        ")");
                     }
                     catch (EngineException ex) {
@@ -3872,7 +3872,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                     /* FXP_STATUS for close */
                     DataEventArgs status = ReceivePacket(
                      103, 1, pendingId, "Close file handle(" +
-                     BufferHelper._OiC(task.GetData()) +
+                     BufferHelper.ToHexString(task.GetData()) +
                      ")");
 
                     task.PendingQueue.RemoveIfAtFront( pendingId);
@@ -4364,7 +4364,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
   /// "." or "..". For example, "home" becomes "home/" and "a/.." is unchanged.
   /// </summary>
   private string AppendSlash( string e) {
-    if(!BufferHelper._02A(e) && normalizeRemotePath && !e.EndsWith("/", System.StringComparison.Ordinal)
+    if(!BufferHelper.IsEmpty(e) && normalizeRemotePath && !e.EndsWith("/", System.StringComparison.Ordinal)
      && !e.EndsWith(".", System.StringComparison.Ordinal) &&
      !e.EndsWith("..", System.StringComparison.Ordinal)) {
       return e + "/";

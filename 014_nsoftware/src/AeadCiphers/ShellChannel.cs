@@ -245,7 +245,7 @@ namespace AeadCiphers
 					case 0:
 						// Step 0 waits while the command is empty. An inactive channel would keep
 						// looping, so a command must be set before RunShell is called directly.
-						if (!BufferHelper._02A(GetCommand()))
+						if (!BufferHelper.IsEmpty(GetCommand()))
 						{
 							LastError = null;
 							if (Active)

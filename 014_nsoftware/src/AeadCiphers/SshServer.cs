@@ -127,27 +127,27 @@ namespace AeadCiphers {
     }
 
     public string GetCompressionAlgorithmsString() {
-      return BufferHelper._JWb(",", GetCompressionAlgorithms());
+      return BufferHelper.Join(",", GetCompressionAlgorithms());
     }
 
     public string GetEncryptionAlgorithmsString() {
-      return BufferHelper._JWb(",", GetEncryptionAlgorithms());
+      return BufferHelper.Join(",", GetEncryptionAlgorithms());
     }
 
     public string GetKeyExchangeAlgorithmsString() {
-      return BufferHelper._JWb(",", GetKeyExchangeAlgorithms());
+      return BufferHelper.Join(",", GetKeyExchangeAlgorithms());
     }
 
     public string GetMacAlgorithmsString() {
-      return BufferHelper._JWb(",", GetMacAlgorithms());
+      return BufferHelper.Join(",", GetMacAlgorithms());
     }
 
     public string GetPublicKeyAlgorithmsString() {
-      return BufferHelper._JWb(",", GetPublicKeyAlgorithms());
+      return BufferHelper.Join(",", GetPublicKeyAlgorithms());
     }
 
     public string GetPubKeyAuthSigAlgorithmsString() {
-      return BufferHelper._JWb(",", GetPubKeyAuthSigAlgorithms());
+      return BufferHelper.Join(",", GetPubKeyAuthSigAlgorithms());
     }
 
     public bool GetSendExtInfoCReply() {
@@ -399,7 +399,7 @@ namespace AeadCiphers {
             conn.ParsePrompts(e.GetValue());
           }
         }
-      } else if (e.Is("AcceptData") && !BufferHelper._02A(e.GetIndex())) {
+      } else if (e.Is("AcceptData") && !BufferHelper.IsEmpty(e.GetIndex())) {
         if (e.IsQuery()) {
           return FindChannel(e.GetIndex()).GetAcceptData().ToString();
         } else {
@@ -592,27 +592,27 @@ namespace AeadCiphers {
     }
 
     public void SetCompressionAlgorithms(string strCompressionAlgorithms) {
-      SetCompressionAlgorithmList(BufferHelper._9LC(strCompressionAlgorithms, ",", true));
+      SetCompressionAlgorithmList(BufferHelper.SplitTokens(strCompressionAlgorithms, ",", true));
     }
 
     public void SetEncryptionAlgorithms(string strEncryptionAlgorithms) {
-      SetEncryptionAlgorithmList(BufferHelper._9LC(strEncryptionAlgorithms, ",", true));
+      SetEncryptionAlgorithmList(BufferHelper.SplitTokens(strEncryptionAlgorithms, ",", true));
     }
 
     public void SetKeyExchangeAlgorithms(string strKeyExchangeAlgorithms) {
-      SetKeyExchangeAlgorithmList(BufferHelper._9LC(strKeyExchangeAlgorithms, ",", true));
+      SetKeyExchangeAlgorithmList(BufferHelper.SplitTokens(strKeyExchangeAlgorithms, ",", true));
     }
 
     public void SetMacAlgorithms(string strMacAlgorithms) {
-      SetMacAlgorithmList(BufferHelper._9LC(strMacAlgorithms, ",", true));
+      SetMacAlgorithmList(BufferHelper.SplitTokens(strMacAlgorithms, ",", true));
     }
 
     public void SetPublicKeyAlgorithms(string strPublicKeyAlgorithms) {
-      SetPublicKeyAlgorithmList(BufferHelper._9LC(strPublicKeyAlgorithms, ",", true));
+      SetPublicKeyAlgorithmList(BufferHelper.SplitTokens(strPublicKeyAlgorithms, ",", true));
     }
 
     public void SetPubKeyAuthSigAlgorithms(string strPublicKeyAlgorithms) {
-      SetPubKeyAuthSigAlgorithmList(BufferHelper._9LC(strPublicKeyAlgorithms, ",", true));
+      SetPubKeyAuthSigAlgorithmList(BufferHelper.SplitTokens(strPublicKeyAlgorithms, ",", true));
     }
 
     /// <summary>
@@ -707,7 +707,7 @@ namespace AeadCiphers {
     public string GetChannelBaseId(string strSSHChannelId) {
       int i = strSSHChannelId.IndexOf(".");
       if (channels.ContainsKey(strSSHChannelId) && i != -1) {
-        return BufferHelper._pcF(strSSHChannelId, 0, i);
+        return BufferHelper.SubstringRange(strSSHChannelId, 0, i);
       } else {
         throw new EngineException(1021, "Invalid channel id.");
       }
@@ -1061,7 +1061,7 @@ namespace AeadCiphers {
       string[] localPortOut   = new string[]{"*"};
       OnConnected(cid, afi, wsaInfo, errOut, errMsgOut, localIpOut, localPortOut);
 
-      if (!BufferHelper._02A(errMsgOut[0])) {
+      if (!BufferHelper.IsEmpty(errMsgOut[0])) {
         NativeCertificate unsafeCert = new NativeCertificate(errOut[0], errMsgOut[0], localIpOut[0], localPortOut[0]);
         SshServerConnection conn = (SshServerConnection) FindConnection(cid);
         conn.SetHostKey(unsafeCert);

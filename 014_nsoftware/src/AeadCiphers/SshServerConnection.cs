@@ -310,7 +310,7 @@ namespace AeadCiphers
     {
       this.prompts.Clear();
 
-      if (BufferHelper._02A(value)) return;
+      if (BufferHelper.IsEmpty(value)) return;
 
       value = value.Trim();
       if (value.Length == 0) return;
@@ -819,7 +819,7 @@ namespace AeadCiphers
         }
 
         if (!BufferHelper.EqualsIgnoreCase(method, "none")) {
-          string[] allowedMethods = BufferHelper._FXe(methods[0], ",");
+          string[] allowedMethods = BufferHelper.Split(methods[0], ",");
           bool hasSignature = false;
 
           bool supported = BufferHelper.ContainsIgnoreCase((object[]) allowedMethods, method);
@@ -849,7 +849,7 @@ namespace AeadCiphers
             if (enabledAlgorithms.Length > 0) {
               supported = BufferHelper.ContainsIgnoreCase((object[]) enabledAlgorithms, algorithm);
               if (!supported) {
-                LogInfo("Cannot perform public key authentication: Client used a public key signature algorithm that is not enabled (client: " + algorithm + " server: " + BufferHelper._JWb(",", enabledAlgorithms) + ")");
+                LogInfo("Cannot perform public key authentication: Client used a public key signature algorithm that is not enabled (client: " + algorithm + " server: " + BufferHelper.Join(",", enabledAlgorithms) + ")");
                 algorithmEnabled = false;
               }
             }

@@ -492,7 +492,7 @@ namespace AeadCiphers {
 				try {
 					forwardingChannel = CreateForwardingChannel(tunnelChannel);
 					// An empty forwardingLocalHost leaves the local bind address at its default.
-					if (!BufferHelper._02A(forwardingLocalHost)) {
+					if (!BufferHelper.IsEmpty(forwardingLocalHost)) {
 						forwardingChannel.SetLocalHost(forwardingLocalHost);
 					}
 					forwardingChannel.ConnectToEndpoint(tunnelChannel.GetLocalHost(), tunnelChannel.GetLocalPort());
@@ -614,7 +614,7 @@ namespace AeadCiphers {
 		}
 		// Whether the remote forwarding channel should be forwarded to a local port.
 		private bool ShouldForward(ReverseTunnelChannel channel) {
-			return !BufferHelper._02A(channel.GetLocalHost());
+			return !BufferHelper.IsEmpty(channel.GetLocalHost());
 		}
 		// Creates a new forwarding channel to the local service port.
 		private ForwardingChannel CreateForwardingChannel(SshChannel channel) {

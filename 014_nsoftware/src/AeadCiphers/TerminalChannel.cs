@@ -277,7 +277,7 @@ namespace AeadCiphers
 		{
 			// An empty command stays empty, so no lone line ending is ever stored. "ls" with an
 			// ending of "\n" becomes "ls\n", and "ls\n" is kept unchanged.
-			if (!BufferHelper._02A(value) && !value.EndsWith(lineEnding, StringComparison.Ordinal))
+			if (!BufferHelper.IsEmpty(value) && !value.EndsWith(lineEnding, StringComparison.Ordinal))
 			{
 				value += lineEnding;
 			}

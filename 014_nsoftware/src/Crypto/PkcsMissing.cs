@@ -549,7 +549,7 @@ namespace AeadCiphers
 			{
 				AsnReader alg = new AsnReader(info.EncodedSpki, AsnEncodingRules.BER).ReadSequence().ReadSequence();
 				alg.ReadObjectIdentifier();
-				return alg.HasData ? BufferHelper._OiC(alg.ReadEncodedValue().ToArray()) : "";
+				return alg.HasData ? BufferHelper.ToHexString(alg.ReadEncodedValue().ToArray()) : "";
 			}
 			catch (AsnContentException)
 			{

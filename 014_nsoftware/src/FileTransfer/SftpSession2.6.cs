@@ -243,7 +243,7 @@ namespace FileTransfer {
             // Reading this name downloads using entry's current values and returns the bytes
             // converted by ByteArrayUtil._teC.
             if (option.Is("OpenFile") && option.IsQuery())
-                return ByteArrayUtil._OiC(await DownloadAsync(entry.GetBasePath(), entry.GetTargetName(), true).ConfigureAwait(false));
+                return ByteArrayUtil.ToHexString(await DownloadAsync(entry.GetBasePath(), entry.GetTargetName(), true).ConfigureAwait(false));
             if (option.Is("CloseFile") && !option.IsQuery()) {
                 // The assigned value is converted to bytes and appended before returning. The name
                 // alone does not describe the data that is sent.

@@ -840,7 +840,7 @@ namespace FileTransfer
 					// The length is an unsigned 32-bit field. Masking with 0xffffffff keeps values
 					// at or above 2^31 from showing as negative.
 					dataLength = reader.ReadInt32() & 0xffffffffL;
-					text.Append(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._OiC(handle) + ")");
+					text.Append(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil.ToHexString(handle) + ")");
 					break;
 				case 0x6:
 					reader.ReadByteValue();
@@ -848,7 +848,7 @@ namespace FileTransfer
 					handle = reader.ReadBlob();
 					position = reader.ReadInt64();
 					dataLength = reader.ReadInt32() & 0xffffffffL;
-					text.Append(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil._OiC(handle) + ")");
+					text.Append(" (Offset=" + position.ToString() + " Len=" + dataLength.ToString() + " Handle=" + ByteArrayUtil.ToHexString(handle) + ")");
 					// WRITE and DATA packets carry file contents, so the hex dump is suppressed
 					// unless includeData is set, even when includeDump was requested.
 					if (includeData == false) {
@@ -879,7 +879,7 @@ namespace FileTransfer
 					reader.ReadByteValue();
 					reader.ReadInt32();
 					handle = reader.ReadBlob();
-					text.Append(" (Handle=" + ByteArrayUtil._OiC(handle) + ")");
+					text.Append(" (Handle=" + ByteArrayUtil.ToHexString(handle) + ")");
 					break;
 				case 0x3:
 					reader.ReadByteValue();
@@ -890,7 +890,7 @@ namespace FileTransfer
 					reader.ReadByteValue();
 					reader.ReadInt32();
 					handle = reader.ReadBlob();
-					text.Append(" (Handle=" + ByteArrayUtil._OiC(handle) + ")");
+					text.Append(" (Handle=" + ByteArrayUtil.ToHexString(handle) + ")");
 					break;
 			}
 			if (includeDump) {

@@ -695,27 +695,27 @@ return new string[0];
         }
         public string GetCompressionAlgorithmsString()
         {
-return StringHelper._JWb(",", GetCompressionAlgorithms());
+return StringHelper.Join(",", GetCompressionAlgorithms());
         }
         public string GetEncryptionAlgorithmsString()
         {
-return StringHelper._JWb(",", GetEncryptionAlgorithms());
+return StringHelper.Join(",", GetEncryptionAlgorithms());
         }
         public string GetKeyExchangeAlgorithmsString()
         {
-return StringHelper._JWb(",", GetKeyExchangeAlgorithms());
+return StringHelper.Join(",", GetKeyExchangeAlgorithms());
         }
         public string GetMacAlgorithmsString()
         {
-return StringHelper._JWb(",", GetMacAlgorithms());
+return StringHelper.Join(",", GetMacAlgorithms());
         }
         public string GetPublicKeyAlgorithmsString()
         {
-return StringHelper._JWb(",", GetPublicKeyAlgorithms());
+return StringHelper.Join(",", GetPublicKeyAlgorithms());
         }
         public string GetPubKeyAuthSigAlgorithmsString()
         {
-return StringHelper._JWb(",", GetPubKeyAuthSigAlgorithms());
+return StringHelper.Join(",", GetPubKeyAuthSigAlgorithms());
         }
         public bool GetSendExtInfoCReply()
         {

@@ -84,7 +84,7 @@ namespace AeadCiphers
 		public static byte[] Encode(int codec, byte[] data, bool upper) { return Encode(codec, data, 0, data == null ? 0 : data.Length, upper); }
 
 		/// <summary>Base64 of the bytes, as ASCII bytes; with lineBreaks the text wraps at 76.</summary>
-		public static byte[] _WDE(byte[] data, bool lineBreaks)
+		public static byte[] EncodeBase64(byte[] data, bool lineBreaks)
 		{
 			if (data == null) return EmptyBytes.Empty;
 			return Encoding.ASCII.GetBytes(Convert.ToBase64String(data, lineBreaks ? Base64FormattingOptions.InsertLineBreaks : Base64FormattingOptions.None));
@@ -146,7 +146,7 @@ namespace AeadCiphers
 			return upper ? hex : hex.ToLowerInvariant();
 		}
 
-		public static string _OiC(byte[] data) { return data == null ? "" : ToHexString(data, 0, data.Length, false); }
+		public static string ToHexString(byte[] data) { return data == null ? "" : ToHexString(data, 0, data.Length, false); }
 		public static string ToHex(byte value) { return value.ToString("x2"); }
 
 		/// <summary>The low <paramref name="bytes"/> bytes of the value as hex.</summary>
@@ -319,7 +319,6 @@ namespace AeadCiphers
 		public static bool IsNullOrEmpty(string s) { return string.IsNullOrEmpty(s); }
 		public static bool IsNullOrEmpty(byte[] b) { return b == null || b.Length == 0; }
 		public static bool IsEmpty(string s) { return string.IsNullOrEmpty(s); }
-		public static bool _02A(string s) { return string.IsNullOrEmpty(s); }
 
 		public static bool EqualsIgnoreCase(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
 		public static bool SameText(string a, string b) { return EqualsIgnoreCase(a, b); }
@@ -332,10 +331,8 @@ namespace AeadCiphers
 		public static string Substring(string s, int start) { return s.Substring(start); }
 		public static string Substring(string s, int start, int end) { return s.Substring(start, end - start); }
 		public static string SubstringFrom(string s, int start) { return s.Substring(start); }
-		public static string _zYe(string s, int start) { return s.Substring(start); }
 		public static string SubstringRange(string s, int start, int end) { return s.Substring(start, end - start); }
 		public static string Slice(string s, int start, int end) { return s.Substring(start, end - start); }
-		public static string _pcF(string s, int start, int end) { return s.Substring(start, end - start); }
 		public static string TrimText(string s) { return s == null ? "" : s.Trim(); }
 
 		public static long ParseLong(string s) { return ParseLong(s, 10); }
@@ -370,8 +367,6 @@ namespace AeadCiphers
 		public static string[] Split(string s, string delimiter) { return SplitList(s, delimiter, false, false); }
 		public static string[] Split(string s, string delimiter, bool trim) { return SplitList(s, delimiter, trim, false); }
 		public static string[] SplitTokens(string s, string delimiter, bool trim) { return SplitList(s, delimiter, trim, false); }
-		public static string[] _9LC(string s, string delimiter, bool trim) { return SplitList(s, delimiter, trim, false); }
-		public static string[] _FXe(string s, string delimiter) { return SplitList(s, delimiter, false, false); }
 
 		/// <summary>Splits on any of the delimiter characters.</summary>
 		public static string[] Tokenize(string s, string delimiters, bool trim, bool skipEmpty)
@@ -401,7 +396,6 @@ namespace AeadCiphers
 		public static string TrimEnd(string s, char[] chars) { return s == null ? "" : s.TrimEnd(chars); }
 
 		public static string JoinArray(string[] items, string separator) { return items == null ? "" : string.Join(separator, items); }
-		public static string _JWb(string separator, string[] items) { return JoinArray(items, separator); }
 
 		public static string JoinRange(string separator, string[] items, int start, int count)
 		{

@@ -10,8 +10,6 @@ namespace AeadCiphers
 		/// <summary>The bytes in the given codec (1 Base64, 8 hex) as ASCII bytes.</summary>
 		public static byte[] EncodeFingerprint(int codec, byte[] data, int offset, int length) { return Encode(codec, data, offset, length); }
 
-		/// <summary>Base64 of the bytes as ASCII bytes; with lineBreaks the text wraps at 76.</summary>
-		public static byte[] EncodeBase64(byte[] data, bool lineBreaks) { return _WDE(data, lineBreaks); }
 
 		public static string ToHexString(byte[] data, int offset, int length) { return ToHexString(data, offset, length, false); }
 

@@ -13,7 +13,6 @@ namespace AeadCiphers
 		public static long ToUInt32(byte[] data, int offset, int length) { return ReadLittleEndian(data, offset, length); }
 		public static void WriteLong(long value, byte[] buffer, int offset, int length) { WriteInteger(value, buffer, offset, length); }
 		public static long ToInt64(byte[] data, int offset, int length) { return ReadBigEndian(data, offset, length); }
-		public static string ToHexString(byte[] data) { return _OiC(data); }
 		public static string AsciiToString(byte[] b) { return AeadCiphers.BufferHelper.GetString(b); }
 		public static void CopyBytes(Array source, int sourceIndex, Array target, int targetIndex, int length) { AeadCiphers.ThreadWaiter.BlockCopy(source, sourceIndex, target, targetIndex, length); }
 		public static byte[] DecodeData(int codec, byte[] data) { return AeadCiphers.BufferHelper.DecodeText(codec, data); }
