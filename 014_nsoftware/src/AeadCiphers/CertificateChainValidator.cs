@@ -321,7 +321,7 @@ namespace AeadCiphers
       } catch (EngineException ex) {
         flags[0] |= ExceptionErrorFlag;
         status = (uint)ex.GetErrorCode();
-        statusText[0] = ex._VVD();
+        statusText[0] = ex.GetMessageText();
       }
       if ((flags[0] & 1) != 0) {
         status = ChainStatus._Zvb;
@@ -396,7 +396,7 @@ namespace AeadCiphers
       try {
         QueryOcsp(certificate, issuer, date);
       } catch (EngineException ex) {
-        throw new EngineException(280, ex._VVD());
+        throw new EngineException(280, ex.GetMessageText());
       }
       return true;
     }
@@ -491,7 +491,7 @@ namespace AeadCiphers
         try {
           QueryCrl(current, issuer, date, RevocationCrl);
         } catch (EngineException ex) {
-          throw new EngineException(280, ex._VVD());
+          throw new EngineException(280, ex.GetMessageText());
         }
       }
     }
@@ -693,7 +693,7 @@ namespace AeadCiphers
         } catch (EngineException ex) {
           bool revoked = ex.GetErrorCode() == RevokedErrorCode;
           if (revoked) {
-            ex = new EngineException(280, ex._VVD());
+            ex = new EngineException(280, ex.GetMessageText());
           }
           if (certFlags == null) {
             throw ex;

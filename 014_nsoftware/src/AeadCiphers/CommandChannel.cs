@@ -201,7 +201,7 @@ namespace AeadCiphers
 					{
 						LastError = new EngineException(ex);
 					}
-					Session.RaiseError(RequestId, LastError.GetErrorCode(), LastError._VVD());
+					Session.RaiseError(RequestId, LastError.GetErrorCode(), LastError.GetMessageText());
 					Step = 3;
 				}
 				if (Step == 3)
@@ -249,7 +249,7 @@ namespace AeadCiphers
 			}
 			catch (EngineException ex)
 			{
-				Session.RaiseError(RequestId, ex.GetErrorCode(), ex._VVD());
+				Session.RaiseError(RequestId, ex.GetErrorCode(), ex.GetMessageText());
 			}
 		}
 
@@ -264,7 +264,7 @@ namespace AeadCiphers
 				// Completion is raised here for active channels, with the error code 0 and an
 				// empty message when no error was stored.
 				int code = ((LastError != null) ? LastError.GetErrorCode() : 0);
-				string message = ((LastError != null) ? LastError._VVD() : "");
+				string message = ((LastError != null) ? LastError.GetMessageText() : "");
 				Session.RaiseExecuteComplete(RequestId, code, message, GetExitStatus());
 			}
 			ThreadWaiter.PulseAll(Handle);

@@ -1485,7 +1485,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
             }
             catch (EngineException ex) {
               string message = "Could not resolve initial remote path \"" +
-               remotePath + "\": " + ex._VVD();
+               remotePath + "\": " + ex.GetMessageText();
               throw new EngineException(ex.GetErrorCode(), message);
             }
           }
@@ -1798,7 +1798,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       }
     }
     catch (EngineException ex) {
-      OnError( ex.GetErrorCode(), ex._VVD());
+      OnError( ex.GetErrorCode(), ex.GetMessageText());
       lastError = ex;
     }
     finally {
@@ -2711,7 +2711,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
           }
         }
         catch (EngineException ex) {
-          RaiseError( ex.GetErrorCode(), ex._VVD(), localName,
+          RaiseError( ex.GetErrorCode(), ex.GetMessageText(), localName,
            remoteName);
         }
       }
@@ -2839,7 +2839,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 }
               }
               catch (EngineException ex) {
-                RaiseError( ex.GetErrorCode(), ex._VVD(), localName,
+                RaiseError( ex.GetErrorCode(), ex.GetMessageText(), localName,
                  remoteName);
               }
             }
@@ -3150,7 +3150,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                   if (singleFile) {
                     throw task.PendingQueue.LastError;
                   } else {
-                    RaiseError(task.PendingQueue.LastError.GetErrorCode(), task.PendingQueue.LastError._VVD(),
+                    RaiseError(task.PendingQueue.LastError.GetErrorCode(), task.PendingQueue.LastError.GetMessageText(),
                      task.GetFilePath(), task.GetFileName());
                   }
                 }
@@ -3355,7 +3355,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                     if (error == null) {
                       error = ex;
                     } else {
-                      RaiseError(ex.GetErrorCode(), "Failed to close remote file: " + ex._VVD(), task.GetFilePath(),
+                      RaiseError(ex.GetErrorCode(), "Failed to close remote file: " + ex.GetMessageText(), task.GetFilePath(),
                        task.GetFileName());
                     }
                   }
@@ -3366,7 +3366,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 if (throwErrors) {
                   throw error;
                 } else {
-                  RaiseError(error.GetErrorCode(), error._VVD(), task.GetFilePath(),
+                  RaiseError(error.GetErrorCode(), error.GetMessageText(), task.GetFilePath(),
                    task.GetFileName());
                 }
               }
@@ -3579,7 +3579,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 }
               }
               catch (EngineException ex) {
-                RaiseError( ex.GetErrorCode(), ex._VVD(), localName,
+                RaiseError( ex.GetErrorCode(), ex.GetMessageText(), localName,
                  remoteName);
               }
             }
@@ -3806,7 +3806,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                         task.PendingQueue.RemoveIfAtFront( pendingId);
                         task.PendingQueue.SetTag(10);
 
-                        RaiseError( ex.GetErrorCode(), ex._VVD(),
+                        RaiseError( ex.GetErrorCode(), ex.GetMessageText(),
                          task.GetFilePath(), task.GetFileName());
                         continue;
                       }
@@ -3929,7 +3929,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                   if (throwErrors) {
                     throw task.PendingQueue.LastError;
                   } else {
-                    RaiseError(task.PendingQueue.LastError.GetErrorCode(), task.PendingQueue.LastError._VVD(),
+                    RaiseError(task.PendingQueue.LastError.GetErrorCode(), task.PendingQueue.LastError.GetMessageText(),
                      task.GetFilePath(), task.GetFileName());
                   }
                 }
@@ -4256,7 +4256,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
                 if (throwErrors) {
                   throw error;
                 } else {
-                  RaiseError(error.GetErrorCode(), error._VVD(), task.GetFilePath(),
+                  RaiseError(error.GetErrorCode(), error.GetMessageText(), task.GetFilePath(),
                    task.GetFileName());
                 }
               }

@@ -292,7 +292,7 @@ namespace AeadCiphers
 					{
 						LastError = new EngineException(ex);
 					}
-					Session.RaiseError(RequestId, LastError.GetErrorCode(), LastError._VVD());
+					Session.RaiseError(RequestId, LastError.GetErrorCode(), LastError.GetMessageText());
 					Step = 3;
 				}
 				if (Step == 3)
@@ -300,7 +300,7 @@ namespace AeadCiphers
 					if (Active)
 					{
 						int code = ((LastError != null) ? LastError.GetErrorCode() : 0);
-						string message = ((LastError != null) ? LastError._VVD() : "");
+						string message = ((LastError != null) ? LastError.GetMessageText() : "");
 						Session.RaiseExecuteComplete(RequestId, code, message, GetExitStatus());
 						// Clearing the command after completion keeps step 0 from sending it again
 						// on the next Process call.

@@ -256,7 +256,7 @@ namespace AeadCiphers {
 				// the request being refused below.
 				channel = (ReverseTunnelChannel) CreateChannel(channelType);
 			} catch (EngineException error) {
-				OnError(error.GetErrorCode(), error._VVD());
+				OnError(error.GetErrorCode(), error.GetMessageText());
 			}
 			try {
 				// The accept flag is passed in a one-element array so the owner's event handler

@@ -32,7 +32,6 @@ namespace AeadCiphers
 		public string GetDescription() { return Message; }
 		public string GetErrorText() { return Message; }
 		public string GetErrorMessage() { return Message; }
-		public string _VVD() { return Message; }
 
 		/// <summary>
 		/// The code of an engine error, or -1 for any other exception.

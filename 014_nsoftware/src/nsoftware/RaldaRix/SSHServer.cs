@@ -635,7 +635,7 @@ namespace nsoftware.RaldaRix {
 			if(OnError != null) {
 				SSHServerErrorEventArgs e = new SSHServerErrorEventArgs();
 				e._ErrorCode = ce.GetErrorCode();
-				e._Description = ce._VVD();
+				e._Description = ce.GetMessageText();
 				OnError(this, e);
 			}
 		}
