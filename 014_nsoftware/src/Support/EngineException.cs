@@ -5,8 +5,7 @@ namespace AeadCiphers
 {
 	/// <summary>
 	/// The error every engine class throws: a numeric code and a message. The public components
-	/// turn it into a RaldaRixException carrying the same code. The obfuscated members (_2kd, _VVD,
-	/// _u0A, _cWf) are the names some callers use for GetCode, GetMessage, MessageOf and CodeOf.
+	/// turn it into a RaldaRixException carrying the same code.
 	/// It is the async half's SshException with the sync half's names, so the async engine's
 	/// handlers also catch the errors of the helpers both halves share.
 	/// </summary>
