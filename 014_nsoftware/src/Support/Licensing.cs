@@ -54,6 +54,7 @@ namespace AeadCiphers
 
 		public static void CheckRuntimeKey(int productId, Type type, string rtk) { CheckRuntimeLicense(productId, type, rtk); }
 		public static void ValidateRuntimeLicense(int productId, Type type, string rtk) { CheckRuntimeLicense(productId, type, rtk); }
+		public static void _lIB(int productId, Type type, string rtk) { CheckRuntimeLicense(productId, type, rtk); }
 
 		/// <summary>
 		/// Validates the installed development licence. None is installed, so the code stays 0
@@ -83,6 +84,7 @@ namespace AeadCiphers
 		public static string ReferenceLicense(int productId, Type type, ref int status) { return GetRuntimeLicense(productId, type, ref status); }
 		public static string GetLicenseKey(int productId, Type type, ref int status) { return GetRuntimeLicense(productId, type, ref status); }
 		public static string ReadLicense(int productId, Type type, ref int status) { return GetRuntimeLicense(productId, type, ref status); }
+		public static string _rte(int productId, Type type, ref int status) { return GetRuntimeLicense(productId, type, ref status); }
 		#endregion
 
 		#region information
@@ -101,9 +103,11 @@ namespace AeadCiphers
 			return sb.ToString();
 		}
 
+		public static string _xwD(int productId, Type type, string rtk, string extra) { return GetLicenseInfo(productId, type, rtk, extra); }
 
 		/// <summary>Records the edition/platform tag reported in the licence information.</summary>
 		public static void SetEditionAndPlatform(string value) { editionAndPlatform = value ?? ""; }
+		public static void _qIb(string value) { SetEditionAndPlatform(value); }
 
 		/// <summary>
 		/// Reports a licence message. The engine has no user interface, so the message is written
@@ -130,6 +134,7 @@ namespace AeadCiphers
 		public static void EnableFips(string rtk) { ApplyFipsSetting(rtk); }
 		public static void EnableFipsMode(string rtk) { ApplyFipsSetting(rtk); }
 		public static void CheckFipsLicense(string rtk) { ApplyFipsSetting(rtk); }
+		public static void _kG(string rtk) { ApplyFipsSetting(rtk); }
 		#endregion
 	}
 
@@ -161,6 +166,7 @@ namespace AeadCiphers
 			return nodeId;
 		}
 
+		public static string _xoA() { return GetNodeId(); }
 	}
 
 	/// <summary>

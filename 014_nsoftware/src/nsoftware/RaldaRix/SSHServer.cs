@@ -1148,22 +1148,22 @@ namespace nsoftware.RaldaRix {
 		/// </summary>
 		public string Config(string configurationString) {
 			if (configurationString == "NodeID")
-				return MachineIdentity.GetNodeId();
+				return MachineIdentity._xoA();
 			if (configurationString == "BuildInfo")
 				return "26.0.9786";
 			if (configurationString == "MajorVersion")
 				return "26";
 			if (configurationString == "LicenseInfo")
-				return RuntimeLicenseHelper.GetLicenseInfo(73, typeof(SSHServer), rtk, "");
+				return RuntimeLicenseHelper._xwD(73, typeof(SSHServer), rtk, "");
 			// Everything after the 18-character prefix "SetEditionAndPlat=" is passed on. For
 			// "SetEditionAndPlat=X" that is "X". This returns "" and never reaches the engine.
 			if (configurationString != null && configurationString.StartsWith("SetEditionAndPlat=", StringComparison.InvariantCulture))
-			{RuntimeLicenseHelper.SetEditionAndPlatform(configurationString.Substring(18));return "";}
+			{RuntimeLicenseHelper._qIb(configurationString.Substring(18));return "";}
 			// Matched case-insensitively after trimming, and only when an '=' appears after the
 			// first character. The license helper runs first, then the string still falls through
 			// to the engine below.
 			if ((configurationString != null) && (configurationString.Trim().StartsWith("UseFIPSCompliantAPI", StringComparison.CurrentCultureIgnoreCase) && (configurationString.IndexOf('=') > 0)))
-				RuntimeLicenseHelper.ApplyFipsSetting(rtk);
+				RuntimeLicenseHelper._kG(rtk);
 			RTKCheck();
 			try {
 			return obj.Config(((string)(configurationString)));
@@ -1384,7 +1384,7 @@ namespace nsoftware.RaldaRix {
 				if (rtk == null || rtk.Length == 0) {
 					try {
 						int licenseStatus = 0;
-						rtk = AeadCiphers.RuntimeLicenseHelper.GetRuntimeLicense(73, typeof(SSHServer), ref licenseStatus);   
+						rtk = AeadCiphers.RuntimeLicenseHelper._rte(73, typeof(SSHServer), ref licenseStatus);   
 					} catch(Exception) {
 					}
 				}
@@ -1410,7 +1410,7 @@ namespace nsoftware.RaldaRix {
 		/// </summary>
 		private void RTKCheck() {
 			if (!rtk_pass) {
-				RuntimeLicenseHelper.CheckRuntimeLicense(73, typeof(SSHServer), rtk);
+				RuntimeLicenseHelper._lIB(73, typeof(SSHServer), rtk);
 				// Changing RuntimeLicense after a check has passed does not trigger a new check.
 				rtk_pass = true;
 			}

@@ -43,7 +43,7 @@ namespace nsoftware.RaldaRix{
                 try{
                    // Any exception from the lookup is swallowed and leaves newKey null, so nothing
                    // is saved.
-                   newKey=RuntimeLicenseHelper.GetRuntimeLicense(63,type,ref result);
+                   newKey=RuntimeLicenseHelper._rte(63,type,ref result);
                    
                 }catch(Exception){}
               
