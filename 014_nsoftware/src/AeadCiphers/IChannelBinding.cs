@@ -5,6 +5,6 @@ namespace AeadCiphers {
     /// Channel binding with its own handle.
     /// </summary>
     internal interface IChannelBinding : PrivateKeyInfo, IPayloadSource, IFingerprintSource {
-        Asn1Integer GetChannelHandle();
+        Asn1Integer GetPrivateExponent();
     }
 }

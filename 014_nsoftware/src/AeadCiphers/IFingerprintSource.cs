@@ -5,6 +5,6 @@ namespace AeadCiphers {
     /// Exposes a fingerprint handle.
     /// </summary>
     internal interface IFingerprintSource {
-        Asn1Integer GetFingerprint();
+        Asn1Integer GetModulus();
     }
 }

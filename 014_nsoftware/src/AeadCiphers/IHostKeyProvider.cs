@@ -6,6 +6,6 @@ namespace AeadCiphers {
     /// Provider of a host key with a fingerprint.
     /// </summary>
     internal interface IHostKeyProvider : CertificateKeyInfo, IPayloadSource, IFingerprintSource {
-        Asn1Integer GetHostKey();
+        Asn1Integer GetPublicExponent();
     }
 }

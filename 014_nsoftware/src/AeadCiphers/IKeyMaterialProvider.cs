@@ -5,6 +5,6 @@ namespace AeadCiphers {
     /// Provider of key material with state.
     /// </summary>
     internal interface IKeyMaterialProvider : IStateProvider, CertificateKeyInfo, IPayloadSource {
-        Asn1Integer GetKeyMaterial();
+        Asn1Integer GetY();
     }
 }

@@ -5,6 +5,6 @@ namespace AeadCiphers {
     /// Key provider with a state and a transfer handle.
     /// </summary>
     internal interface IKeyProvider : IStateProvider, PrivateKeyInfo, IPayloadSource {
-        Asn1Integer GetTransferHandle();
+        Asn1Integer GetX();
     }
 }

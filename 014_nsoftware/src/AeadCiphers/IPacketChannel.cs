@@ -6,11 +6,11 @@ namespace AeadCiphers {
     /// Channel that exposes reader, writer, closer, flusher, seeker and info handles.
     /// </summary>
     internal interface IPacketChannel : IChannelBinding, PrivateKeyInfo, IPayloadSource, IFingerprintSource {
-        Asn1Integer GetReader();
-        Asn1Integer GetWriter();
-        Asn1Integer GetCloser();
-        Asn1Integer GetFlusher();
-        Asn1Integer GetSeeker();
-        Asn1Integer GetInfo();
+        Asn1Integer GetPublicExponent();
+        Asn1Integer GetPrimeP();
+        Asn1Integer GetPrimeQ();
+        Asn1Integer GetPrimeExponentP();
+        Asn1Integer GetPrimeExponentQ();
+        Asn1Integer GetCrtCoefficient();
     }
 }

@@ -5,8 +5,8 @@ namespace AeadCiphers {
     /// Factory for reader, writer and closer handles.
     /// </summary>
     internal interface IResourceProvider {
-        Asn1Integer CreateReader();
-        Asn1Integer CreateWriter();
-        Asn1Integer CreateCloser();
+        Asn1Integer GetP();
+        Asn1Integer GetQ();
+        Asn1Integer GetG();
     }
 }

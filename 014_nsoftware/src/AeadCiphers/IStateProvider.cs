@@ -3,6 +3,6 @@ namespace AeadCiphers {
     /// Exposes the resource provider.
     /// </summary>
     internal interface IStateProvider {
-        IResourceProvider GetState();
+        IResourceProvider GetParams();
     }
 }

@@ -157,20 +157,20 @@ namespace AeadCiphers {
       // are present. The exponent comes only from the public key, unless the private key also
       // exposes the full CRT form.
       if (publicKey != null) {
-        rSAParameters.Modulus = ToByteArray(publicKey.GetFingerprint());
-        rSAParameters.Exponent = ToByteArray(publicKey.GetHostKey());
+        rSAParameters.Modulus = ToByteArray(publicKey.GetModulus());
+        rSAParameters.Exponent = ToByteArray(publicKey.GetPublicExponent());
       }
       if (privateKey != null) {
-        rSAParameters.Modulus = ToByteArray(privateKey.GetFingerprint());
-        rSAParameters.D = ToByteArray(privateKey.GetChannelHandle());
+        rSAParameters.Modulus = ToByteArray(privateKey.GetModulus());
+        rSAParameters.D = ToByteArray(privateKey.GetPrivateExponent());
         if (privateKey is IPacketChannel) {
           IPacketChannel fullKey = (IPacketChannel)privateKey;
-          rSAParameters.Exponent = ToByteArray(fullKey.GetReader());
-          rSAParameters.P = ToByteArray(fullKey.GetWriter());
-          rSAParameters.Q = ToByteArray(fullKey.GetCloser());
-          rSAParameters.DP = ToByteArray(fullKey.GetFlusher());
-          rSAParameters.DQ = ToByteArray(fullKey.GetSeeker());
-          rSAParameters.InverseQ = ToByteArray(fullKey.GetInfo());
+          rSAParameters.Exponent = ToByteArray(fullKey.GetPublicExponent());
+          rSAParameters.P = ToByteArray(fullKey.GetPrimeP());
+          rSAParameters.Q = ToByteArray(fullKey.GetPrimeQ());
+          rSAParameters.DP = ToByteArray(fullKey.GetPrimeExponentP());
+          rSAParameters.DQ = ToByteArray(fullKey.GetPrimeExponentQ());
+          rSAParameters.InverseQ = ToByteArray(fullKey.GetCrtCoefficient());
         }
       }
       return rSAParameters;
@@ -202,17 +202,17 @@ namespace AeadCiphers {
       // The domain parameters come from the private key when it is present, otherwise from the
       // public key. Without either, P, Q and G stay null.
       if (publicKey != null) {
-        dSAParameters.Y = ToByteArray(publicKey.GetKeyMaterial());
-        domain = publicKey.GetState();
+        dSAParameters.Y = ToByteArray(publicKey.GetY());
+        domain = publicKey.GetParams();
       }
       if (privateKey != null) {
-        dSAParameters.X = ToByteArray(privateKey.GetTransferHandle());
-        domain = privateKey.GetState();
+        dSAParameters.X = ToByteArray(privateKey.GetX());
+        domain = privateKey.GetParams();
       }
       if (domain != null) {
-        dSAParameters.P = ToByteArray(domain.CreateReader());
-        dSAParameters.G = ToByteArray(domain.CreateCloser());
-        dSAParameters.Q = ToByteArray(domain.CreateWriter());
+        dSAParameters.P = ToByteArray(domain.GetP());
+        dSAParameters.G = ToByteArray(domain.GetG());
+        dSAParameters.Q = ToByteArray(domain.GetQ());
       }
       
       return dSAParameters;

@@ -1611,20 +1611,20 @@ return null;
 }
 RSAParameters parameters = default(RSAParameters);
 if (publicKey != null) {
-parameters.Modulus = ToUnsignedBytes(publicKey.GetFingerprint());
-parameters.Exponent = ToUnsignedBytes(publicKey.GetHostKey());
+parameters.Modulus = ToUnsignedBytes(publicKey.GetModulus());
+parameters.Exponent = ToUnsignedBytes(publicKey.GetPublicExponent());
 }
 if (privateKey != null) {
-parameters.Modulus = ToUnsignedBytes(privateKey.GetFingerprint());
-parameters.D = ToUnsignedBytes(privateKey.GetChannelHandle());
+parameters.Modulus = ToUnsignedBytes(privateKey.GetModulus());
+parameters.D = ToUnsignedBytes(privateKey.GetPrivateExponent());
 if (privateKey is IPacketChannel) {
 IPacketChannel fullKey = (IPacketChannel)privateKey;
-parameters.Exponent = ToUnsignedBytes(fullKey.GetReader());
-parameters.P = ToUnsignedBytes(fullKey.GetWriter());
-parameters.Q = ToUnsignedBytes(fullKey.GetCloser());
-parameters.DP = ToUnsignedBytes(fullKey.GetFlusher());
-parameters.DQ = ToUnsignedBytes(fullKey.GetSeeker());
-parameters.InverseQ = ToUnsignedBytes(fullKey.GetInfo());
+parameters.Exponent = ToUnsignedBytes(fullKey.GetPublicExponent());
+parameters.P = ToUnsignedBytes(fullKey.GetPrimeP());
+parameters.Q = ToUnsignedBytes(fullKey.GetPrimeQ());
+parameters.DP = ToUnsignedBytes(fullKey.GetPrimeExponentP());
+parameters.DQ = ToUnsignedBytes(fullKey.GetPrimeExponentQ());
+parameters.InverseQ = ToUnsignedBytes(fullKey.GetCrtCoefficient());
 }
 }
 return parameters;
@@ -1681,19 +1681,19 @@ DSAParameters dsaParameters;
 dsaParameters = default(DSAParameters);
 IResourceProvider domain = null;
 if (dsaPublic != null) {
-dsaParameters.Y = ToUnsignedBytes(dsaPublic.GetKeyMaterial());
-domain = dsaPublic.GetState();
+dsaParameters.Y = ToUnsignedBytes(dsaPublic.GetY());
+domain = dsaPublic.GetParams();
 }
 if (dsaPrivate != null) {
-dsaParameters.X = ToUnsignedBytes(dsaPrivate.GetTransferHandle());
+dsaParameters.X = ToUnsignedBytes(dsaPrivate.GetX());
 if (dsaPublic == null) {
-domain = dsaPrivate.GetState();
+domain = dsaPrivate.GetParams();
 }
 }
 if (domain != null) {
-dsaParameters.P = ToUnsignedBytes(domain.CreateReader());
-dsaParameters.G = ToUnsignedBytes(domain.CreateCloser());
-dsaParameters.Q = ToUnsignedBytes(domain.CreateWriter());
+dsaParameters.P = ToUnsignedBytes(domain.GetP());
+dsaParameters.G = ToUnsignedBytes(domain.GetG());
+dsaParameters.Q = ToUnsignedBytes(domain.GetQ());
 }
 return dsaParameters;
 }

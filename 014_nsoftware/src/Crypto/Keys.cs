@@ -169,9 +169,9 @@ namespace AeadCiphers
 			return w =>
 			{
 				w.PushSequence();
-				w.WriteIntegerUnsigned(Unsigned(domain.CreateReader()));
-				w.WriteIntegerUnsigned(Unsigned(domain.CreateWriter()));
-				w.WriteIntegerUnsigned(Unsigned(domain.CreateCloser()));
+				w.WriteIntegerUnsigned(Unsigned(domain.GetP()));
+				w.WriteIntegerUnsigned(Unsigned(domain.GetQ()));
+				w.WriteIntegerUnsigned(Unsigned(domain.GetG()));
 				w.PopSequence();
 			};
 		}
@@ -187,25 +187,25 @@ namespace AeadCiphers
 		}
 	}
 
-	/// <summary>DSA domain parameters p, q, g (CreateReader, CreateWriter, CreateCloser).</summary>
+	/// <summary>DSA domain parameters p, q, g (GetP, GetQ, GetG).</summary>
 	internal class DsaDomain : IResourceProvider
 	{
 		private readonly Asn1Integer p, q, g;
 		public DsaDomain(Asn1Integer pValue, Asn1Integer qValue, Asn1Integer gValue) { p = pValue; q = qValue; g = gValue; }
-		public Asn1Integer CreateReader() { return p; }
-		public Asn1Integer CreateWriter() { return q; }
-		public Asn1Integer CreateCloser() { return g; }
+		public Asn1Integer GetP() { return p; }
+		public Asn1Integer GetQ() { return q; }
+		public Asn1Integer GetG() { return g; }
 	}
 
-	/// <summary>RSA public key: modulus (GetFingerprint) and exponent (GetHostKey).</summary>
+	/// <summary>RSA public key: modulus (GetModulus) and exponent (GetPublicExponent).</summary>
 	internal class RsaPublicKeyImpl : IHostKeyProvider
 	{
 		private readonly Asn1Integer modulus, exponent;
 
 		public RsaPublicKeyImpl(Asn1Integer n, Asn1Integer e) { modulus = n; exponent = e; }
 
-		public Asn1Integer GetFingerprint() { return modulus; }
-		public Asn1Integer GetHostKey() { return exponent; }
+		public Asn1Integer GetModulus() { return modulus; }
+		public Asn1Integer GetPublicExponent() { return exponent; }
 		public string GetAlgorithm() { return "RSA"; }
 		public string GetAlgorithmParameterName() { return ""; }
 
@@ -230,8 +230,8 @@ namespace AeadCiphers
 
 		public RsaPrivateKeyImpl(Asn1Integer n, Asn1Integer d) { modulus = n; privateExponent = d; }
 
-		public Asn1Integer GetFingerprint() { return modulus; }
-		public Asn1Integer GetChannelHandle() { return privateExponent; }
+		public Asn1Integer GetModulus() { return modulus; }
+		public Asn1Integer GetPrivateExponent() { return privateExponent; }
 		public string GetAlgorithm() { return "RSA"; }
 		public string GetAlgorithmParameterName() { return ""; }
 
@@ -256,12 +256,12 @@ namespace AeadCiphers
 
 		public RsaPrivateCrtKeyImpl(RsaKeyParameters2 spec) : base(spec.Modulus, spec.PrivateExponent) { parameters = spec; }
 
-		public Asn1Integer GetReader() { return parameters.PublicExponent; }
-		public Asn1Integer GetWriter() { return parameters.Prime1; }
-		public Asn1Integer GetCloser() { return parameters.Prime2; }
-		public Asn1Integer GetFlusher() { return parameters.Exponent1; }
-		public Asn1Integer GetSeeker() { return parameters.Exponent2; }
-		public Asn1Integer GetInfo() { return parameters.Coefficient; }
+		public Asn1Integer GetPublicExponent() { return parameters.PublicExponent; }
+		public Asn1Integer GetPrimeP() { return parameters.Prime1; }
+		public Asn1Integer GetPrimeQ() { return parameters.Prime2; }
+		public Asn1Integer GetPrimeExponentP() { return parameters.Exponent1; }
+		public Asn1Integer GetPrimeExponentQ() { return parameters.Exponent2; }
+		public Asn1Integer GetCrtCoefficient() { return parameters.Coefficient; }
 
 		public override byte[] GetPayload()
 		{
@@ -277,7 +277,7 @@ namespace AeadCiphers
 		}
 	}
 
-	/// <summary>DSA public key: y (GetKeyMaterial) and the domain parameters.</summary>
+	/// <summary>DSA public key: y (GetY) and the domain parameters.</summary>
 	internal class DsaPublicKeyImpl : IKeyMaterialProvider
 	{
 		private readonly Asn1Integer y;
@@ -285,8 +285,8 @@ namespace AeadCiphers
 
 		public DsaPublicKeyImpl(Asn1Integer yValue, DsaDomain domainValue) { y = yValue; domain = domainValue; }
 
-		public Asn1Integer GetKeyMaterial() { return y; }
-		public IResourceProvider GetState() { return domain; }
+		public Asn1Integer GetY() { return y; }
+		public IResourceProvider GetParams() { return domain; }
 		public string GetAlgorithm() { return "DSA"; }
 		public string GetAlgorithmParameterName() { return ""; }
 
@@ -301,7 +301,7 @@ namespace AeadCiphers
 		public override int GetHashCode() { return y.GetHashCode(); }
 	}
 
-	/// <summary>DSA private key: x (GetTransferHandle) and the domain parameters.</summary>
+	/// <summary>DSA private key: x (GetX) and the domain parameters.</summary>
 	internal class DsaPrivateKeyImpl : IKeyProvider
 	{
 		private readonly Asn1Integer x;
@@ -309,8 +309,8 @@ namespace AeadCiphers
 
 		public DsaPrivateKeyImpl(Asn1Integer xValue, DsaDomain domainValue) { x = xValue; domain = domainValue; }
 
-		public Asn1Integer GetTransferHandle() { return x; }
-		public IResourceProvider GetState() { return domain; }
+		public Asn1Integer GetX() { return x; }
+		public IResourceProvider GetParams() { return domain; }
 		public string GetAlgorithm() { return "DSA"; }
 		public string GetAlgorithmParameterName() { return ""; }
 
