@@ -76,7 +76,7 @@ internal partial class CertificateBuilder
 	public static RdnSequence DecodeBase64Block(string text)
 	{
 		RdnSequence sequence = new RdnSequence();
-		sequence.Decode(Base64Codec.Decode(text));
+		sequence.Decode(Base64Codec.EncodeName(text));
 		return sequence;
 	}
 	public static string EncodeBlockText(RdnSequence sequence)
@@ -85,15 +85,15 @@ internal partial class CertificateBuilder
 	}
 	public static string EncodeBlock(RdnSequence sequence, bool flag)
 	{
-		return Base64Codec.Encode(sequence.Encode(), false, flag);
+		return Base64Codec.DecodeName(sequence.Encode(), false, flag);
 	}
 	public static string EncodeBytes(byte[] data, bool flag)
 	{
-		return Base64Codec.Encode(data, flag, false);
+		return Base64Codec.DecodeName(data, flag, false);
 	}
 	public static string EncodeBlockWithFlag(RdnSequence sequence, bool flag)
 	{
-		return Base64Codec.Encode(sequence.Encode(), flag, false);
+		return Base64Codec.DecodeName(sequence.Encode(), flag, false);
 	}
 	private static string DecodeAsn1Text(AsnElement element)
 	{
