@@ -277,7 +277,7 @@ namespace FileTransfer
 									// At end of input, leftover compressed output is drained
 									// first. The file is flushed only once no write replies are
 									// outstanding.
-									if (isCompressed && chunkBuffer.GetHandler().Flush( ChunkInfo.EmptyBuffer() ) > 0)
+									if (isCompressed && chunkBuffer.GetHandler().GetRemainingDelayAsInt( ChunkInfo.EmptyBuffer() ) > 0)
 										continue;
 
 									if (chunkBuffer.PendingParts.PendingCount() == 0)

@@ -474,7 +474,7 @@ namespace FileTransfer
 							int read = await task.GetUploadStream().ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false);
 							if (read <= 0)
 							{
-								if (isCompressed && task.GetHandler().Flush(ChunkInfo.EmptyBuffer()) > 0)
+								if (isCompressed && task.GetHandler().GetRemainingDelayAsInt(ChunkInfo.EmptyBuffer()) > 0)
 								{
 									// Waits for more data.
 									continue;

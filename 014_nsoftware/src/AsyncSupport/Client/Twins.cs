@@ -26,7 +26,6 @@ namespace AeadCiphers
 	partial class DateFormatter
 	{
 		public static DateFormatter EmptyBuffer() { return Now(); }
-		public int Flush(DateFormatter now) { return GetRemainingDelayAsInt(now); }
 		public DateFormatter Init(int seconds) { return Start(seconds); }
 	}
 
