@@ -43,7 +43,7 @@ namespace FileTransfer {
 				{
 					hostKeyInfo = new CertificateHandle(hostKeyBlob);
 					hostKeyName = hostKeyInfo.GetName();
-					hostKeyFormat = hostKeyInfo.GetFormat();
+					hostKeyFormat = hostKeyInfo.GetIssuer();
 				}
 				else
 				{

@@ -357,7 +357,7 @@ namespace FileTransfer
 		protected internal int GetSelectedKeyType()
 		{
 			if(HostCertificate==null) return 0;
-			if(!HostCertificate.IsValid()) return 0;
+			if(!HostCertificate.HasPrivateKey()) return 0;
 			return HostCertificate.GetKeyType();
 		}
 
@@ -413,7 +413,7 @@ namespace FileTransfer
 			while(i<SupportedKeys.Count)
 			{
 				key = (CertificateHandle)SupportedKeys[i];
-				if (key.GetKeyType() == 1 && (e.Equals("ssh-rsa") || e.Equals("rsa-sha2-256") || e.Equals("rsa-sha2-512") || (!key.IsPlainKey() && e.Equals("x509v3-sign-rsa"))))
+				if (key.GetKeyType() == 1 && (e.Equals("ssh-rsa") || e.Equals("rsa-sha2-256") || e.Equals("rsa-sha2-512") || (!key.IsX509() && e.Equals("x509v3-sign-rsa"))))
 				{
 					break;
 				}
@@ -425,7 +425,7 @@ namespace FileTransfer
                 {
                     break;
                 } 
-				else if (key.GetKeyType() != 1 && key.GetKeyType() != 3 && key.GetKeyType() != 4 && (e.Equals("ssh-dss") || (!key.IsPlainKey() && e.Equals("x509v3-sign-dss"))))
+				else if (key.GetKeyType() != 1 && key.GetKeyType() != 3 && key.GetKeyType() != 4 && (e.Equals("ssh-dss") || (!key.IsX509() && e.Equals("x509v3-sign-dss"))))
 				{
 					break;
 				}

@@ -12,11 +12,7 @@ namespace AeadCiphers
 	/// <summary>The names the async half uses for members of NativeCertificate.</summary>
 	partial class NativeCertificate
 	{
-		public string GetFormat() { return GetIssuer(); }
 		public CertificateKeyInfo GetKeyMaterial() { return GetKeyInfo(); }
 		public string GetName() { return GetSubject(); }
-		public bool IsPlainKey() { return IsX509(); }
-			/// <summary>Whether the certificate holds a key this end can sign with.</summary>
-		public bool IsValid() { return HasPrivateKey(); }
 }
 }
