@@ -514,7 +514,7 @@ namespace AeadCiphers
           if (issuer != null) {
             bool validSignature = false;
             try {
-              validSignature = PkcsCertificates.VerifyHashSignature(issuer, crl.Mac, crl.KeyIdentifier, crl.Attributes);
+              validSignature = PkcsCertificates.VerifyHashSignature(issuer, crl.SignatureValue, crl.SignedBody, crl.SignatureAlgorithm);
             } catch (Exception) {
             }
             if (!validSignature) {
@@ -523,16 +523,16 @@ namespace AeadCiphers
             }
           }
           byte[] serial = BufferHelper.FromHex(certificate.GetSerialNumber());
-          for (int j = 0; j < crl.CertificateList.Count; j++) {
-            if (PkcsCertificates.AreEqualIntegers((byte[])crl.CertificateList[j], serial)) {
+          for (int j = 0; j < crl.RevokedSerialNumbers.Count; j++) {
+            if (PkcsCertificates.AreEqualIntegers((byte[])crl.RevokedSerialNumbers[j], serial)) {
               if (!BufferHelper.IsEmpty(date)) {
                 DateTime validationTime = DateFormatter.Parse(date);
-                DateTime revocationTime = DateFormatter.ParseExact((string)crl.CertificateNames[j], new string[] { "yyyyMMddHHmmss" }, true);
+                DateTime revocationTime = DateFormatter.ParseExact((string)crl.RevocationDates[j], new string[] { "yyyyMMddHHmmss" }, true);
                 if (revocationTime.CompareTo(validationTime) > 0) {
                   break;
                 }
               }
-              throw new EngineException(RevokedErrorCode, "The certificate was revoked. The revocation date is: " + crl.CertificateNames[j]?.ToString());
+              throw new EngineException(RevokedErrorCode, "The certificate was revoked. The revocation date is: " + crl.RevocationDates[j]?.ToString());
             }
           }
           checkedCount++;

@@ -6,11 +6,11 @@ namespace AeadCiphers
 	internal partial class CertificateRevocationList
 	{
 		public int Version;
-		public string AlgorithmName;
-		public string SubjectName;
-		public string FriendlyName;
-		public byte[] KeyIdentifier;
-		public byte[] Mac;
+		public string IssuerName;
+		public string ThisUpdate;
+		public string NextUpdate;
+		public byte[] SignedBody;
+		public byte[] SignatureValue;
 
 		public void Parse(byte[] data)
 		{
@@ -20,7 +20,7 @@ namespace AeadCiphers
 			DerEncoder body = root.GetChild(0);
 			body.ParseChildren();
 			// Holds the whole encoded body, not a key identifier.
-			KeyIdentifier = body.GetEncoded();
+			SignedBody = body.GetEncoded();
 
 			int position = 0;
 			// Tag 2 is INTEGER; the version is optional, so position moves only when it is
@@ -28,24 +28,24 @@ namespace AeadCiphers
 			if (body.GetChild(position).GetTag() == 2)
 				Version = body.GetChild(position++).GetInteger(0);
 
-			Attributes.Decode(new DerReader(body.GetChild(position++).GetEncoded()));
+			SignatureAlgorithm.Decode(new DerReader(body.GetChild(position++).GetEncoded()));
 
 			DistinguishedNameSequence issuer = new DistinguishedNameSequence();
 			issuer.DecodeExact(body.GetChild(position++).GetEncoded());
 			// Stores the normalized issuer name despite the field name.
-			AlgorithmName = PkcsCertificates.NormalizeDistinguishedName(PkcsCertificates.ToBase64Text(issuer));
+			IssuerName = PkcsCertificates.NormalizeDistinguishedName(PkcsCertificates.ToBase64Text(issuer));
 
 			ValidityPeriod thisUpdate = new ValidityPeriod();
 			thisUpdate.DecodeExact(body.GetChild(position++).GetEncoded());
 			// Stores the thisUpdate time.
-			SubjectName = thisUpdate.GetFullDateString();
+			ThisUpdate = thisUpdate.GetFullDateString();
 
 			// Tag 23 is UTCTime, marking the optional nextUpdate.
 			if (position < body.GetChildCount() && body.GetChild(position).GetTag() == 23)
 			{
 				ValidityPeriod nextUpdate = new ValidityPeriod();
 				nextUpdate.DecodeExact(body.GetChild(position++).GetEncoded());
-				FriendlyName = nextUpdate.GetFullDateString();
+				NextUpdate = nextUpdate.GetFullDateString();
 			}
 
 			// Tag 48 is SEQUENCE, the optional revoked list; each item gives a serial number and a
@@ -62,10 +62,10 @@ namespace AeadCiphers
 
 					// Serial numbers and dates go into two lists at the same index.
 					byte[] serialNumber = item.GetChild(0).GetContent(0);
-					CertificateList.Add(serialNumber);
+					RevokedSerialNumbers.Add(serialNumber);
 
 					ValidityPeriod revocationDate = new ValidityPeriod(BufferHelper.GetString(item.GetChild(1).GetContent(0)));
-					CertificateNames.Add(revocationDate.GetFullDateString());
+					RevocationDates.Add(revocationDate.GetFullDateString());
 
 					// Entry extensions are read and dropped.
 					if (item.GetChildCount() > 2)
@@ -79,13 +79,13 @@ namespace AeadCiphers
 
 			root.GetChild(1).GetContent(0);
 			// The third root element is the signature value.
-			Mac = root.GetChild(2).ReadBitString();
+			SignatureValue = root.GetChild(2).ReadBitString();
 		}
 
-		public SignatureInfo Attributes = new SignatureInfo();
+		public SignatureInfo SignatureAlgorithm = new SignatureInfo();
 
-		public ScpIO.ObjectList CertificateList = new ScpIO.ObjectList();
+		public ScpIO.ObjectList RevokedSerialNumbers = new ScpIO.ObjectList();
 
-		public ScpIO.ObjectList CertificateNames = new ScpIO.ObjectList();
+		public ScpIO.ObjectList RevocationDates = new ScpIO.ObjectList();
 	}
 }

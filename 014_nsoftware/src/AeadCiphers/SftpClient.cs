@@ -726,7 +726,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         }
       }
 
-      // Attributes are copied only on the fallback paths. The "copy-file" branch leaves them to
+      // SignatureAlgorithm are copied only on the fallback paths. The "copy-file" branch leaves them to
       // the server.
       if (copyAttributes) {
         ChangeDirectory(destDir);

@@ -721,7 +721,7 @@ namespace AeadCiphers
 		public byte[] GetEncoded() { return Structure.GetEncoding(); }
 	}
 
-	/// <summary>Attributes of a certification request ([0] IMPLICIT SET OF Attribute).</summary>
+	/// <summary>SignatureAlgorithm of a certification request ([0] IMPLICIT SET OF Attribute).</summary>
 	internal class RequestAttributes : DerValue
 	{
 		public IList Items = new ScpIO.ObjectList();

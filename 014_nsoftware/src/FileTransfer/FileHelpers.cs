@@ -785,7 +785,7 @@ namespace FileTransfer
         }
       }
 
-      // Attributes with no fields set are still written, because the request layout expects them
+      // SignatureAlgorithm with no fields set are still written, because the request layout expects them
       // after the flags.
       sc.WriteInt(si);
       var ctl = new FileInfoRecord();

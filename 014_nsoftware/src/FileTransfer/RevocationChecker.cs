@@ -868,7 +868,7 @@ namespace FileTransfer
             bool flag3 = false;
             try
             {
-              flag3 = CertificateBuilder.VerifySignature(issuer, crl.Mac, crl.KeyIdentifier, crl.Attributes);
+              flag3 = CertificateBuilder.VerifySignature(issuer, crl.SignatureValue, crl.SignedBody, crl.SignatureAlgorithm);
             }
             catch (Exception)
             {
@@ -880,16 +880,16 @@ namespace FileTransfer
             }
           }
           byte[] serial = StringHelper.FromHex(certificate.GetSerialNumber());
-          for (int entry = 0; entry < crl.CertificateList.Count; entry++)
+          for (int entry = 0; entry < crl.RevokedSerialNumbers.Count; entry++)
           {
-            bool flag6 = CertificateBuilder.BytesEqual((byte[])crl.CertificateList[entry], serial);
+            bool flag6 = CertificateBuilder.BytesEqual((byte[])crl.RevokedSerialNumbers[entry], serial);
             if (flag6)
             {
               bool flag7 = !StringHelper.IsEmpty(revocationTime);
               if (flag7)
               {
                 DateTime limit = ChunkInfo.Parse(revocationTime);
-                bool flag8 = ChunkInfo.ParseExact((string)crl.CertificateNames[entry], new string[]
+                bool flag8 = ChunkInfo.ParseExact((string)crl.RevocationDates[entry], new string[]
                 {
                                     "yyyyMMddHHmmss"
                 }, true).CompareTo(limit) > 0;
@@ -898,7 +898,7 @@ namespace FileTransfer
                   break;
                 }
               }
-              throw new SshException(RevokedErrorCode, "The certificate was revoked. The revocation date is: " + crl.CertificateNames[entry]);
+              throw new SshException(RevokedErrorCode, "The certificate was revoked. The revocation date is: " + crl.RevocationDates[entry]);
             }
           }
           succeeded++;

@@ -484,7 +484,7 @@ lob = LicenseManager.Validate(typeof(SSHServer), this);
 		{
 			get {
 				try {
-					// A new CertificateList is created on every read. The second argument is
+					// A new RevokedSerialNumbers is created on every read. The second argument is
 					// false, as for KeyboardInteractivePrompts.
 					return new CertificateList(obj.GetAltCertificates(), false);
 				}

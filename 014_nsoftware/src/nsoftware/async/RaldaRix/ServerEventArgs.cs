@@ -1643,7 +1643,7 @@ namespace nsoftware.@async.RaldaRix {
         internal string _OtherAttributes;
 		
         /// <summary>
-        ///   <para>Whether the Set Attributes event will happen before or after command execution.</para>
+        ///   <para>Whether the Set SignatureAlgorithm event will happen before or after command execution.</para>
         /// </summary>
         /// <remarks>
         ///   <para>If this parameter is set to False, the attributes from this command have been set before the event fired. If this parameter is set to True, the attributes are yet to be set. If the StatusCode parameter is explicitly set to be a non-zero number during the event, the custom user-defined code will be returned to the client by this error-code, and the custom Description will be returned to the client as the error description that is sent with the status code in the SSH SFTP protocol.</para>
