@@ -143,15 +143,15 @@ internal partial class SecureServer : ListenerBase{
 		await GetConnection(connectionId).WriteStreamAsync(stream).ConfigureAwait(false);
 	}
 
-	public async Task SetTimeoutAsync(object connectionId, int timeout) {
+	public async Task SendByteAsync(object connectionId, int timeout) {
 		await GetConnection(connectionId).WriteByteAsync(timeout).ConfigureAwait(false);
 	}
 
-	public async Task ClearAsync(object connectionId) {
+	public async Task FlushConnectionAsync(object connectionId) {
 		await GetConnection(connectionId).FlushWritesAsync().ConfigureAwait(false);
 	}
 
-   	public async Task ProcessConnectionAsync(object connectionId) {
+   	public async Task ShutdownSendAsync(object connectionId) {
 		await GetConnection(connectionId).ShutdownSendAsync().ConfigureAwait(false);
 	}
 
@@ -159,7 +159,7 @@ internal partial class SecureServer : ListenerBase{
 		await GetConnection(connectionId).SetBlockingAsync(false).ConfigureAwait(false);
     }
 
-   	public async Task DeleteAsync(string connectionId) {
+   	public async Task DropClientAsync(string connectionId) {
 		await GetConnection(connectionId).AbortAsync().ConfigureAwait(false);
 	}
 
@@ -216,12 +216,12 @@ internal partial class SecureServer : ListenerBase{
         }
 	}
 
-	public async Task DisconnectAsync(object connectionId) {
+	public async Task RefreshIdleAsync(object connectionId) {
 		SshConnectionBase connection = GetConnection(connectionId);
 		await connection.ApplyTimeoutAsync(connection.GetTimeout()).ConfigureAwait(false);
 	}
 
-	public async Task RemoveAsync(object connectionId) {
+	public async Task RestartIdleTimerAsync(object connectionId) {
 		await GetConnection(connectionId).RestartIdleTimerAsync().ConfigureAwait(false);
 	}
 
