@@ -161,7 +161,7 @@ namespace AeadCiphers
 			GetConnection(connectionId).FlushWrites();
 		}
 
-		public void Finish(object connectionId)
+		public void ShutdownSend(object connectionId)
 		{
 			GetConnection(connectionId).ShutdownSend();
 		}
@@ -257,7 +257,7 @@ namespace AeadCiphers
 			connection.SetTimeout(connection.GetTimeout());
 		}
 
-		public void Kick(object connectionId)
+		public void RestartIdleTimer(object connectionId)
 		{
 			GetConnection(connectionId).RestartIdleTimer();
 		}

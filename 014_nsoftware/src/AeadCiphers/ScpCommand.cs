@@ -678,7 +678,7 @@ namespace AeadCiphers
 
 							if (!receivingFile || LastError != null)
 							{
-								// Finish the operation.
+								// ShutdownSend the operation.
 								Send(okReply);
 
 								Session.NotifyAuthResult(RequestId, 1,
