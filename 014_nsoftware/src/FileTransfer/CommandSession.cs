@@ -24,7 +24,7 @@ namespace FileTransfer {
     public override async Task StartAsync(FileTransferClient e) {
       await base.StartAsync(e).ConfigureAwait(false);
       if(GetEchoEnabled()){
-        await e.SendChannelDataAsync(this, GetTerminalType(), GetTerminalWidth(), GetTerminalHeight(), GetUseTerminalModes(), StringHelper.GetString(GetTerminalModes())).ConfigureAwait(false);
+        await e.OpenTerminalChannelAsync(this, GetTerminalType(), GetTerminalWidth(), GetTerminalHeight(), GetUseTerminalModes(), StringHelper.GetString(GetTerminalModes())).ConfigureAwait(false);
       }
       await e.SendChannelRequestAsync(this, "exec", GetCommand2()).ConfigureAwait(false);
       SetOpen(false);

@@ -57,7 +57,7 @@ namespace FileTransfer {
                     while (!(_7ee())) { await WaitForDataAsync().ConfigureAwait(false); }
                     if (Timeout == 0) { EndOperation(); }
                     Channel = await OpenChannelAsync("session").ConfigureAwait(false);
-                    if (UseTerminal) { await SendChannelDataAsync(Channel, TerminalType, TerminalWidth, TerminalHeight, TerminalUsePixel, StringHelper.GetString(EncodedTerminalModes)).ConfigureAwait(false); }
+                    if (UseTerminal) { await OpenTerminalChannelAsync(Channel, TerminalType, TerminalWidth, TerminalHeight, TerminalUsePixel, StringHelper.GetString(EncodedTerminalModes)).ConfigureAwait(false); }
                     await SendChannelRequestAsync(Channel, "exec", Output).ConfigureAwait(false);
                     await PumpStdinAsync().ConfigureAwait(false);
                     if (!StringHelper.IsEmpty(StdInFile)) { await SendStdInFileAsync(StdInFile).ConfigureAwait(false); }

@@ -95,12 +95,12 @@ namespace FileTransfer
 				if (!execChannel.GetEchoEnabled()) {
 					return "";
 				}
-				// The channel is started first, so SendChannelOpenAsync always gets a started
+				// The channel is started first, so ResizeTerminalAsync always gets a started
 				// channel with the current width, height and modes flag.
 				if (!execChannel.IsStarted()) {
 					await execChannel.StartAsync(this).ConfigureAwait(false);
 				}
-				await SendChannelOpenAsync(execChannel, execChannel.GetTerminalWidth(), execChannel.GetTerminalHeight(), execChannel.GetUseTerminalModes()).ConfigureAwait(false);
+				await ResizeTerminalAsync(execChannel, execChannel.GetTerminalWidth(), execChannel.GetTerminalHeight(), execChannel.GetUseTerminalModes()).ConfigureAwait(false);
 				return "";
 			}
 			if (context.Is("StripANSI")) {

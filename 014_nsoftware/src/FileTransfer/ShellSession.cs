@@ -112,7 +112,7 @@ namespace FileTransfer {
                 }
             } else if (eventArgs.Is("UpdateTerminalSize") && eventArgs.IsQuery()) {
                 if (this.UseTerminal) {
-                    await this.SendChannelOpenAsync(this.Channel, this.TerminalWidth, this.TerminalHeight, this.TerminalUsePixel).ConfigureAwait(false);
+                    await this.ResizeTerminalAsync(this.Channel, this.TerminalWidth, this.TerminalHeight, this.TerminalUsePixel).ConfigureAwait(false);
                 }
                 text2 = "";
             } else if (eventArgs.Is("StripANSI")) {
@@ -140,7 +140,7 @@ namespace FileTransfer {
                 if (this.UseTerminal) {
                     // The terminal request is sent before the shell request, so the shell starts
                     // with the terminal already set up.
-                    await this.SendChannelDataAsync(this.Channel, this.GetTerminalType(), this.TerminalWidth, this.TerminalHeight, this.TerminalUsePixel, StringHelper.GetString(this.EncodedTerminalModes)).ConfigureAwait(false);
+                    await this.OpenTerminalChannelAsync(this.Channel, this.GetTerminalType(), this.TerminalWidth, this.TerminalHeight, this.TerminalUsePixel, StringHelper.GetString(this.EncodedTerminalModes)).ConfigureAwait(false);
                 }
                 await this.SendChannelRequestAsync(this.Channel, "shell", null).ConfigureAwait(false);
                 // Waits here only when a prompt or expression is set; otherwise the call returns

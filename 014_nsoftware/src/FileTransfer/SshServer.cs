@@ -971,7 +971,7 @@ if (session == null)
 throw new SshException(1021, "Invalid connection id.");
 }
 SshChannel2 channel = await session.RequestServiceAsync("forwarded-tcpip").ConfigureAwait(false);
-await session.SendChannelDataAsync(channel, host, port, originator, originatorPort).ConfigureAwait(false);
+await session.OpenTcpChannelAsync(channel, host, port, originator, originatorPort).ConfigureAwait(false);
 CollectionHelper.Put<string, SshChannel2>(channels, channel.GetLabel(), channel);
 return channel.GetLabel();
         }

@@ -423,7 +423,7 @@ namespace FileTransfer
 			}
 			else
 			{
-				await _client.SendChannelDataAsync(channel, this._remoteHost, this._remotePort, connection.GetRemoteAddress(), connection.GetRemotePort()).ConfigureAwait(false);
+				await _client.OpenTcpChannelAsync(channel, this._remoteHost, this._remotePort, connection.GetRemoteAddress(), connection.GetRemotePort()).ConfigureAwait(false);
 			}
 		}
 		catch (Exception exception)
@@ -458,7 +458,7 @@ namespace FileTransfer
 				{
 					try
 					{
-						await _client.SendChannelDataAsync(pending.GetChannel(), pending.GetDestinationHost(), pending.GetDestinationPort(), pending.GetOriginHost(), pending.GetOriginPort()).ConfigureAwait(false);
+						await _client.OpenTcpChannelAsync(pending.GetChannel(), pending.GetDestinationHost(), pending.GetDestinationPort(), pending.GetOriginHost(), pending.GetOriginPort()).ConfigureAwait(false);
 					}
 					catch (Exception exception)
 					{

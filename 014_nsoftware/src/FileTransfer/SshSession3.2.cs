@@ -168,7 +168,7 @@ namespace FileTransfer
 				{
 					// The last part counts as true only when it equals "true", ignoring case. Any
 					// other text means false.
-					await SendChannelOpenAsync(GetChannelById(parts[0]), (int)StringHelper.ParseNumber(parts[1]), (int)StringHelper.ParseNumber(parts[2]), CompareNoCase(parts[3], "true") == 0).ConfigureAwait(false);
+					await ResizeTerminalAsync(GetChannelById(parts[0]), (int)StringHelper.ParseNumber(parts[1]), (int)StringHelper.ParseNumber(parts[2]), CompareNoCase(parts[3], "true") == 0).ConfigureAwait(false);
 				}
 				return "";
 			}
@@ -341,7 +341,7 @@ namespace FileTransfer
 
 		internal async Task SendDataAsync(string name, string text, int size, int mode, bool flag, string suffix)
 		{
-			await SendChannelDataAsync(GetChannelById(name), text, size, mode, flag, suffix).ConfigureAwait(false);
+			await OpenTerminalChannelAsync(GetChannelById(name), text, size, mode, flag, suffix).ConfigureAwait(false);
 		}
 
 		internal async Task InitializeAsync()

@@ -131,7 +131,7 @@ namespace FileTransfer
 		}
 		private async Task<SshChannel2> OpenDirectChannelAsync(string host, int port, string originHost, int originPort) {
 			SshChannel2 channel = await ReceiveChannelAsync().ConfigureAwait(false);
-			await SendChannelDataAsync(channel, host, port, originHost, originPort).ConfigureAwait(false);
+			await OpenTcpChannelAsync(channel, host, port, originHost, originPort).ConfigureAwait(false);
 			return channel;
 		}
 		protected internal async Task<SshChannel2> SendGlobalRequestAsync(string channelType, object[] args) {
@@ -139,7 +139,7 @@ namespace FileTransfer
 			await SendChannelMessageAsync(channel, args).ConfigureAwait(false);
 			return channel;
 		}
-		internal async Task SendChannelDataAsync(SshChannel2 channel, string host, int port, string originHost, int originPort) {
+		internal async Task OpenTcpChannelAsync(SshChannel2 channel, string host, int port, string originHost, int originPort) {
 			await SendChannelMessageAsync(channel, new object[] { host, port, originHost, originPort }).ConfigureAwait(false);
 		}
 		protected internal async Task SendChannelMessageAsync(SshChannel2 channel, object[] args) {

@@ -63,7 +63,7 @@ namespace FileTransfer
             await base.StartAsync(e).ConfigureAwait(false);
             if (GetEchoEnabled())
             {
-                await e.SendChannelDataAsync(this, GetTerminalType(), GetTerminalWidth(), GetTerminalHeight(), GetUseTerminalModes(), StringHelper.GetString(GetTerminalModes())).ConfigureAwait(false);
+                await e.OpenTerminalChannelAsync(this, GetTerminalType(), GetTerminalWidth(), GetTerminalHeight(), GetUseTerminalModes(), StringHelper.GetString(GetTerminalModes())).ConfigureAwait(false);
             }
             await e.SendChannelRequestAsync(this, "shell", null).ConfigureAwait(false);
             // Without a fallback text or pattern nothing ever calls SetOpen(true), so waiting here

@@ -313,13 +313,13 @@ namespace FileTransfer
 		private Task<string> GetBaseStatusAsync(OptionReader reader) { return base.RequestPromptAsync(reader); }
 
 		/// <summary>ResizeTerminal: "UpdateTerminalSize".</summary>
-		internal Task SendChannelOpenAsync(SshChannel2 channel, int width, int height, bool inPixels)
+		internal Task ResizeTerminalAsync(SshChannel2 channel, int width, int height, bool inPixels)
 		{
 			return UpdateTerminalSizeAsync(channel, inPixels, width, height);
 		}
 
 		/// <summary>OpenTerminalChannel: a pseudo-terminal ("pty-req") on the channel.</summary>
-		internal async Task SendChannelDataAsync(SshChannel2 channel, string terminal, int width, int height, bool inPixels, string modes)
+		internal async Task OpenTerminalChannelAsync(SshChannel2 channel, string terminal, int width, int height, bool inPixels, string modes)
 		{
 			int channelId = channel.GetLocalWindow();
 			await SendMessageAsync("Attempting to open " + terminal + " terminal for channel [" + channelId.ToString() + "].").ConfigureAwait(false);
