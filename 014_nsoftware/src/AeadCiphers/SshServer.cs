@@ -695,7 +695,7 @@ namespace AeadCiphers {
       SshServerConnection conn = (SshServerConnection) FindConnection(connectionId);
       if (conn != null) {
         SshChannel channel = conn.CreateChannel("forwarded-tcpip");
-        conn.FillOpenChannelArgs(channel, remoteHost, remotePort, originatorHost, originatorPort);
+        conn.OpenTcpChannel(channel, remoteHost, remotePort, originatorHost, originatorPort);
         ThreadWaiter.Put(channels, channel.GetId(), channel);
         return channel.GetId();
       } else {

@@ -3009,16 +3009,16 @@ return GetHostKey().GetPublicKeyBytes();
 
 public SshChannel OpenChannel(string host, int port, string originHost, int originPort) {
 SshChannel channel = CreateDirectTcpChannel();
-FillOpenChannelArgs(channel, host, port, originHost, originPort);
+OpenTcpChannel(channel, host, port, originHost, originPort);
 return channel;
 }
 
-public void FillOpenChannelArgs(SshChannel channel, string host, int port, string originHost, int originPort) {
+public void OpenTcpChannel(SshChannel channel, string host, int port, string originHost, int originPort) {
 Object[] args = new Object[]{host, port, originHost, originPort};
 OpenChannelRequest(channel, args);
 }
 
-public void FillChannelArgs(SshChannel channel, string socketPath, string originHost, int originPort) {
+public void OpenStreamLocalChannel(SshChannel channel, string socketPath, string originHost, int originPort) {
 Object[] args = new Object[]{socketPath, originHost, originPort};
 OpenChannelRequest(channel, args);
 }

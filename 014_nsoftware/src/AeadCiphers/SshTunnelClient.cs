@@ -291,12 +291,12 @@ ThreadWaiter . Put ( pendingHandshakes , e , new SocksHandshake ( by , @do ) );
 }
 else if (UsesSocketPath ( ) )
 {
-session . FillChannelArgs ( @do , socketPath , "" , 0 );
+session . OpenStreamLocalChannel ( @do , socketPath , "" , 0 );
 }
 else
 {
 // The local peer address and port are sent as the originator of the channel.
-session . FillOpenChannelArgs ( @do , host , port , by . GetRemoteAddress ( ) , by . GetRemotePort ( ) );
+session . OpenTcpChannel ( @do , host , port , by . GetRemoteAddress ( ) , by . GetRemotePort ( ) );
 }
 }
 catch ( System . Exception @if ) {
@@ -324,7 +324,7 @@ if (by . GetDestinationHost ( ) . Length > 0 && by . GetPort ( ) > 0 )
 {
 try
 {
-session . FillOpenChannelArgs ( by . GetChannel ( ) , by . GetDestinationHost ( ) , by . GetPort ( ) , by . GetOriginHost ( ) , by . GetOriginPort ( ) );
+session . OpenTcpChannel ( by . GetChannel ( ) , by . GetDestinationHost ( ) , by . GetPort ( ) , by . GetOriginHost ( ) , by . GetOriginPort ( ) );
 }
 catch ( System . Exception ce ) {
 OnError ( ForwardError , "Error forwarding connection: " + EngineException . Describe ( ce ) );

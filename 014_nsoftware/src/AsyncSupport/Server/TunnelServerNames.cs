@@ -18,7 +18,7 @@ namespace FileTransfer
 		public Task<SshChannel2> _G7E() { return OpenStreamLocalAsync(); }
 		/// <summary>A direct-tcpip channel (CreateDirectTcpChannel).</summary>
 		public Task<SshChannel2> _4lb() { return OpenDirectTcpipAsync(); }
-		/// <summary>Opens a direct-streamlocal channel to the socket path (FillChannelArgs).</summary>
+		/// <summary>Opens a direct-streamlocal channel to the socket path (OpenStreamLocalChannel).</summary>
 		public Task OpenStreamLocalChannelAsync(SshChannel2 channel, string socketPath, string originHost, int originPort) { return SendChannelMessageAsync(channel, new object[] { socketPath, originHost, originPort }); }
 	}
 
