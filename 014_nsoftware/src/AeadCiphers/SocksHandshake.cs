@@ -31,7 +31,7 @@ return state ;
 public string GetDestinationHost () {
 return destinationHost ;
 }
-public int GetPort () {
+public int GetDestinationPort () {
 return destinationPort ;
 }
 public string GetOriginHost () {
@@ -43,7 +43,7 @@ return originPort ;
 public SshChannel GetChannel () {
 return channel ;
 }
-public ConnectionBase GetSshChannel () {
+public ConnectionBase GetConnection () {
 return connection ;
 }
 public void ProcessInput ( byte [] e ) {

@@ -320,15 +320,15 @@ if (by != null && by . GetState ( ) != 0 )
 {
 by . ProcessInput ( o );
 // The channel opens only after a request names both a host and a nonzero port.
-if (by . GetDestinationHost ( ) . Length > 0 && by . GetPort ( ) > 0 )
+if (by . GetDestinationHost ( ) . Length > 0 && by . GetDestinationPort ( ) > 0 )
 {
 try
 {
-session . OpenTcpChannel ( by . GetChannel ( ) , by . GetDestinationHost ( ) , by . GetPort ( ) , by . GetOriginHost ( ) , by . GetOriginPort ( ) );
+session . OpenTcpChannel ( by . GetChannel ( ) , by . GetDestinationHost ( ) , by . GetDestinationPort ( ) , by . GetOriginHost ( ) , by . GetOriginPort ( ) );
 }
 catch ( System . Exception ce ) {
 OnError ( ForwardError , "Error forwarding connection: " + EngineException . Describe ( ce ) );
-by . GetSshChannel ( ).Close ( false , false );
+by . GetConnection ( ).Close ( false , false );
 }
 }
 // Handshake bytes are never passed on as data.
