@@ -331,9 +331,9 @@ namespace AeadCiphers
 					TlsConnection connection = (TlsConnection) GetConnection(args.GetIndex());
 					if(args.IsQuery())
 					{
-						return connection.GetIdentity();
+						return connection.GetSslEnabledCipherSuites();
 					}
-					connection.SetIdentity(args.GetValue());
+					connection.SetSslEnabledCipherSuites(args.GetValue());
 				}
 				else
 				{

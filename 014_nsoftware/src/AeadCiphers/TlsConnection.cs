@@ -22,13 +22,13 @@ namespace AeadCiphers
       host = owner;
       remoteName = name;
     }
-    public void SetIdentity(string identity) {     
+    public void SetSslEnabledCipherSuites(string identity) {     
       if (tlsIdentity.GetLabel() != null) {
         tlsIdentity.GetLabel().SetIdentity(identity);
       }
     }
 
-    public string GetIdentity() {
+    public string GetSslEnabledCipherSuites() {
       if (tlsIdentity.GetLabel() != null) {
         return ((IConnectionLabel)tlsIdentity.GetLabel()).GetIdentity();
       }

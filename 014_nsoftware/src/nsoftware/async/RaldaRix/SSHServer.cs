@@ -86,7 +86,7 @@ namespace nsoftware.async.RaldaRix{
 				// The idle timeout default is 0. The general timeout default is 60.
 				obj.SetDefaultIdleTimeout(0);
 				obj.SetIdleTimeout(60);
-				// KeyboardInteractiveMessage is stored through SetIdentity and starts empty.
+				// KeyboardInteractiveMessage is stored through SetSslEnabledCipherSuites and starts empty.
 				obj.SetIdentity("");
 				obj.SetLocalPort(22);
 				obj.SetCompressionAlgorithmsText("none,zlib");
