@@ -186,16 +186,16 @@ namespace FileTransfer
 
 		private async Task SendFinishedAsync(ConnectionState session)
 		{
-			byte[] handshakeHash = session.FinishedLabel(true);
+			byte[] finishedLabel = session.FinishedLabel(true);
 			Packet writer = this.NewHandshakeMessage(_mhC);
 			if (this.IsClient())
 			{
-				this.priorityBlock = await this.CalculateVerifyDataAsync(session, handshakeHash, true).ConfigureAwait(continueOnCapturedContext: false);
+				this.priorityBlock = await this.CalculateVerifyDataAsync(session, finishedLabel, true).ConfigureAwait(continueOnCapturedContext: false);
 				writer.WriteBytes(this.priorityBlock);
 			}
 			else
 			{
-				this.serverVerifyData = await this.CalculateVerifyDataAsync(session, handshakeHash, true).ConfigureAwait(continueOnCapturedContext: false);
+				this.serverVerifyData = await this.CalculateVerifyDataAsync(session, finishedLabel, true).ConfigureAwait(continueOnCapturedContext: false);
 				writer.WriteBytes(this.serverVerifyData);
 			}
 			await this.SendHandshakeRecordAsync(writer).ConfigureAwait(continueOnCapturedContext: false);
