@@ -2601,7 +2601,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
   public byte[] OpenRemoteFile(string directory, string fileName, bool append) {
     if (useSftpChannel) {
-      return sftpSession.ReadAllBytes(directory, fileName, append);
+      return sftpSession.OpenFileHandle(directory, fileName, append);
     }
 
     DataEventArgs request = ProtocolHelpers.CreateOpenRequest(directory, fileName, ((append) ? 4 : 3), 0, NegotiatedProtocolVersion, transferMode, resumeEnabled, allowBackslash,

@@ -2219,7 +2219,7 @@ namespace AeadCiphers
             }
         }
 
-        public byte[] ReadAllBytes(string directory, string file, bool forWrite)
+        public byte[] OpenFileHandle(string directory, string file, bool forWrite)
         {
             SftpRequest request = CreateRequest(24);
             request.RemotePath = directory;
