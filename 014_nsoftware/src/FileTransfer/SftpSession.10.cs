@@ -40,49 +40,49 @@ namespace FileTransfer
 						switch(ReadFirstByte(packet))
 						{
 							case 1:
-								await SendPacketAsync(packet).ConfigureAwait(false);
+								await NegotiateVersionAsync(packet).ConfigureAwait(false);
 								break;
 							case 16:
 								OnPacketSent(packet);
 								break;
 							case 11:
-								await ProcessPacketAsync(packet).ConfigureAwait(false);
+								await HandleOpenDirectoryAsync(packet).ConfigureAwait(false);
 								break;
 							case 12:
 								OnPacketReceived(packet);
 								break;
 							case 4:
-								await ReceivePacketAsync(packet).ConfigureAwait(false);
+								await HandleCloseAsync(packet).ConfigureAwait(false);
 								break;
 							case 7:
 							case 8:
 							case 17:
-								await SendRequestAsync(packet).ConfigureAwait(false);
+								await HandleGetAttributesAsync(packet).ConfigureAwait(false);
 								break;
 							case 13:
-								await ReadResponseAsync(packet).ConfigureAwait(false);
+								await ProcessPathRequestAsync(packet).ConfigureAwait(false);
 								break;
 							case 18:
-								await WriteBufferAsync(packet).ConfigureAwait(false);
+								await ProcessRenameRequestAsync(packet).ConfigureAwait(false);
 								break;
 							case 15:
-								await ValidateResponseAsync(packet).ConfigureAwait(false);
+								await ProcessDirectoryPathRequestAsync(packet).ConfigureAwait(false);
 								break;
 							case 14:
-								await ReadVersionAsync(packet).ConfigureAwait(false);
+								await HandleSetAttributesAsync(packet).ConfigureAwait(false);
 								break;
 							case 9:
 							case 10:
-								await ParseExtensionsAsync(packet).ConfigureAwait(false);
+								await ProcessAttributesRequestAsync(packet).ConfigureAwait(false);
 								break;
 							case 3:
-								await CheckStatusAsync(packet).ConfigureAwait(false);
+								await HandleOpenFileAsync(packet).ConfigureAwait(false);
 								break;
 							case 5:
-								await ReadHandleAsync(packet).ConfigureAwait(false);
+								await HandleReadAsync(packet).ConfigureAwait(false);
 								break;
 							case 6:
-								await DisposeHandleAsync(packet).ConfigureAwait(false);
+								await HandleWriteAsync(packet).ConfigureAwait(false);
 								break;
 							case 200:
 								OnPacketDiscarded(packet);

@@ -81,19 +81,6 @@ namespace FileTransfer
 		private Task RemoveFileAsync(TransferState task) { return CloseRemoteHandleAsync(task); }
 		private Task WriteBlockAsync(byte[] handle) { return SendBytesAsync(handle); }
 
-		// The server side's request handlers under the names the dispatcher calls them by.
-		private Task SendPacketAsync(Packet packet) { return NegotiateVersionAsync(packet); }
-		private Task ProcessPacketAsync(Packet packet) { return HandleOpenDirectoryAsync(packet); }
-		private Task ReceivePacketAsync(Packet packet) { return HandleCloseAsync(packet); }
-		private Task SendRequestAsync(Packet packet) { return HandleGetAttributesAsync(packet); }
-		private Task ReadResponseAsync(Packet packet) { return ProcessPathRequestAsync(packet); }
-		private Task WriteBufferAsync(Packet packet) { return ProcessRenameRequestAsync(packet); }
-		private Task ValidateResponseAsync(Packet packet) { return ProcessDirectoryPathRequestAsync(packet); }
-		private Task ReadVersionAsync(Packet packet) { return HandleSetAttributesAsync(packet); }
-		private Task ParseExtensionsAsync(Packet packet) { return ProcessAttributesRequestAsync(packet); }
-		private Task CheckStatusAsync(Packet packet) { return HandleOpenFileAsync(packet); }
-		private Task ReadHandleAsync(Packet packet) { return HandleReadAsync(packet); }
-		private Task DisposeHandleAsync(Packet packet) { return HandleWriteAsync(packet); }
 
 		/// <summary>One pass over the queued replies and requests (the sync twin's Process).</summary>
 		public override Task FinalizeAsync()
