@@ -60,16 +60,16 @@ namespace FileTransfer
 								await HandleGetAttributesAsync(packet).ConfigureAwait(false);
 								break;
 							case 13:
-								await ProcessPathRequestAsync(packet).ConfigureAwait(false);
+								await HandleRemoveAsync(packet).ConfigureAwait(false);
 								break;
 							case 18:
-								await ProcessRenameRequestAsync(packet).ConfigureAwait(false);
+								await HandleRenameAsync(packet).ConfigureAwait(false);
 								break;
 							case 15:
-								await ProcessDirectoryPathRequestAsync(packet).ConfigureAwait(false);
+								await HandleRemoveDirectoryAsync(packet).ConfigureAwait(false);
 								break;
 							case 14:
-								await HandleSetAttributesAsync(packet).ConfigureAwait(false);
+								await HandleMakeDirectoryAsync(packet).ConfigureAwait(false);
 								break;
 							case 9:
 							case 10:

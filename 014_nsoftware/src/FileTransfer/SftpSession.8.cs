@@ -2,7 +2,7 @@ using System.Threading.Tasks;
 
 namespace FileTransfer {
     internal partial class SftpSession : UploadSession {
-        private async Task HandleSetAttributesAsync(Packet packet) {
+        private async Task HandleMakeDirectoryAsync(Packet packet) {
             int requestId = packet.ReadInt32();
             string path = packet.ReadString("UTF-8");
             FileInfoRecord attributes = new FileInfoRecord(packet, this.headerVersion);

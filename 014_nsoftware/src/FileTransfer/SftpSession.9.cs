@@ -28,7 +28,7 @@ namespace FileTransfer {
 			await this.SendRequestIdAsync(packet).ConfigureAwait(false);
 		}
 
-		private async Task ProcessPathRequestAsync(Packet packet) {
+		private async Task HandleRemoveAsync(Packet packet) {
 			int requestId = packet.ReadInt32();
 			string path = packet.ReadString("UTF-8");
 			// Holds the handler's status; it stays 0 when there is no handler, and that 0 is still
@@ -40,7 +40,7 @@ namespace FileTransfer {
 			await this.WaitForResponseAsync(requestId, results[0]).ConfigureAwait(false);
 		}
 
-		private async Task ProcessDirectoryPathRequestAsync(Packet packet) {
+		private async Task HandleRemoveDirectoryAsync(Packet packet) {
 			int requestId = packet.ReadInt32();
 			string path = packet.ReadString("UTF-8");
 			int[] results = new int[1];
@@ -50,7 +50,7 @@ namespace FileTransfer {
 			await this.WaitForResponseAsync(requestId, results[0]).ConfigureAwait(false);
 		}
 
-		private async Task ProcessRenameRequestAsync(Packet packet) {
+		private async Task HandleRenameAsync(Packet packet) {
 			int requestId = packet.ReadInt32();
 			string oldPath = packet.ReadString("UTF-8");
 			string newPath = packet.ReadString("UTF-8");
