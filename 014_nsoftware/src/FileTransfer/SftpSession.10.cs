@@ -73,7 +73,7 @@ namespace FileTransfer
 								break;
 							case 9:
 							case 10:
-								await ProcessAttributesRequestAsync(packet).ConfigureAwait(false);
+								await HandleSetAttributesAsync(packet).ConfigureAwait(false);
 								break;
 							case 3:
 								await HandleOpenFileAsync(packet).ConfigureAwait(false);

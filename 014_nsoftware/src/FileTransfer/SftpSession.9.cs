@@ -67,7 +67,7 @@ namespace FileTransfer {
 			await this.WaitForResponseAsync(requestId, results[0]).ConfigureAwait(false);
 		}
 
-		private async Task ProcessAttributesRequestAsync(Packet packet) {
+		private async Task HandleSetAttributesAsync(Packet packet) {
 			int requestId = packet.ReadInt32();
 			string path = packet.ReadString("UTF-8");
 			// The first byte must be read before the attribute record is built, since the record
