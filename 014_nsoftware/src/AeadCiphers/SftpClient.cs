@@ -1717,7 +1717,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         case 12: {
           TransferTask handleTask;
 
-          // Setting properties needs attributes supplied through SetFileAttributes.
+          // Setting properties needs attributes supplied through SetAttributesAsync.
           if (fileAttributes == null) {
             string message = "FileAttributes must be set to a valid value before " +
               "attempting to update remote file properties.";

@@ -805,12 +805,12 @@ namespace FileTransfer
 			return this.WriteBytesAsync(path, data, offset, status, token);
 		}
 
-		System.Threading.Tasks.Task ISftpOperations.WriteFile(string name, bool isExisting, int timeout, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
+		System.Threading.Tasks.Task ISftpOperations.GetAttributesAsync(string name, bool isExisting, int timeout, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.RetrieveAsync(name, isExisting, timeout, options, status, token);
 		}
 
-		System.Threading.Tasks.Task ISftpOperations.TransferFile(string path, int mode, int flags, FileInfoRecord entry, string[] names, int[] status, System.Threading.CancellationToken token)
+		System.Threading.Tasks.Task ISftpOperations.OpenFileAsync(string path, int mode, int flags, FileInfoRecord entry, string[] names, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.SiteAsync(path, mode, flags, entry, names, status, token);
 		}
@@ -820,12 +820,12 @@ namespace FileTransfer
 			return this.ReadRequestAsync(p, compressed);
 		}
 
-		System.Threading.Tasks.Task ISftpOperations.ReadFile(string key, bool useEntry, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
+		System.Threading.Tasks.Task ISftpOperations.SetStatAsync(string key, bool useEntry, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.AppendAsync(key, useEntry, options, status, token);
 		}
 
-		System.Threading.Tasks.Task ISftpOperations.CreateSymbolicLink(string sourcePath, string targetPath, int overwrite, int[] status, System.Threading.CancellationToken token)
+		System.Threading.Tasks.Task ISftpOperations.RenameAsync(string sourcePath, string targetPath, int overwrite, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.ModifyTimeAsync(sourcePath, targetPath, overwrite, status, token);
 		}
@@ -835,22 +835,22 @@ namespace FileTransfer
 			return this.ChmodAsync(path, names, options, status, token);
 		}
 
-		System.Threading.Tasks.Task ISftpOperations.RenameFile(string path, string[] names, int[] status, System.Threading.CancellationToken token)
+		System.Threading.Tasks.Task ISftpOperations.OpenDirectoryAsync(string path, string[] names, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.DeleteAsync(path, names, status, token);
 		}
 
-		System.Threading.Tasks.Task ISftpOperations.RemoveDirectory(string fileName, int[] status, System.Threading.CancellationToken token)
+		System.Threading.Tasks.Task ISftpOperations.CloseHandleAsync(string fileName, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.SizeAsync(fileName, status, token);
 		}
 
-		System.Threading.Tasks.Task ISftpOperations.DeleteFile(string path, int[] status, System.Threading.CancellationToken token)
+		System.Threading.Tasks.Task ISftpOperations.RemoveDirectoryAsync(string path, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.MakeDirectoryAsync(path, status, token);
 		}
 
-		System.Threading.Tasks.Task ISftpOperations.SetFileAttributes(string path, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
+		System.Threading.Tasks.Task ISftpOperations.SetAttributesAsync(string path, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.RenameAsync(path, options, status, token);
 		}

@@ -61,30 +61,30 @@ namespace FileTransfer
         /// status[0] and the caller reads it after the await.
         /// </summary>
         Task SendDirectoryListing(string path, int count, string[] names, string[] longNames, int[] status, CancellationToken cancellationToken);
-        Task WriteFile(string path, bool append, int flags, FileInfoRecord fileInfo, int[] status, CancellationToken cancellationToken);
-        Task ReadFile(string path, bool followLinks, FileInfoRecord fileInfo, int[] status, CancellationToken cancellationToken);
-        Task SetFileAttributes(string path, FileInfoRecord fileInfo, int[] status, CancellationToken cancellationToken);
-        Task DeleteFile(string path, int[] status, CancellationToken cancellationToken);
+        Task GetAttributesAsync(string path, bool append, int flags, FileInfoRecord fileInfo, int[] status, CancellationToken cancellationToken);
+        Task SetStatAsync(string path, bool followLinks, FileInfoRecord fileInfo, int[] status, CancellationToken cancellationToken);
+        Task SetAttributesAsync(string path, FileInfoRecord fileInfo, int[] status, CancellationToken cancellationToken);
+        Task RemoveDirectoryAsync(string path, int[] status, CancellationToken cancellationToken);
         /// <summary>
         /// newPath and resultPath are string arrays so the implementer can hand back a changed path
         /// in element 0.
         /// </summary>
-        Task RenameFile(string path, string[] newPath, int[] status, CancellationToken cancellationToken);
+        Task OpenDirectoryAsync(string path, string[] newPath, int[] status, CancellationToken cancellationToken);
         Task MakeDirectory(string path, string[] resultPath, FileInfoRecord fileInfo, int[] status, CancellationToken cancellationToken);
         /// <summary>
-        /// handle receives the file handle in element 0, and ReadBytes, WriteBytes and CloseHandle
+        /// handle receives the file handle in element 0, and ReadBytes, WriteBytes and RemoveFileAsync
         /// later take that same handle.
         /// </summary>
-        Task TransferFile(string path, int mode, int flags, FileInfoRecord fileInfo, string[] handle, int[] status, CancellationToken cancellationToken);
-        Task RemoveDirectory(string path, int[] status, CancellationToken cancellationToken);
+        Task OpenFileAsync(string path, int mode, int flags, FileInfoRecord fileInfo, string[] handle, int[] status, CancellationToken cancellationToken);
+        Task CloseHandleAsync(string path, int[] status, CancellationToken cancellationToken);
         /// <summary>
         /// This is the only operation that returns a value: the int result is separate from status,
         /// so a read can succeed and still return fewer than length bytes.
         /// </summary>
         Task<int> ReadBytes(string handle, long offset, int length, byte[] buffer, int[] status, CancellationToken cancellationToken);
         Task WriteBytes(string handle, byte[] data, long offset, int[] status, CancellationToken cancellationToken);
-        Task CreateSymbolicLink(string linkPath, string targetPath, int flags, int[] status, CancellationToken cancellationToken);
-        Task CloseHandle(string handle, int[] status, CancellationToken cancellationToken);
+        Task RenameAsync(string linkPath, string targetPath, int flags, int[] status, CancellationToken cancellationToken);
+        Task RemoveFileAsync(string handle, int[] status, CancellationToken cancellationToken);
         /// <summary>
         /// SendResponse takes no CancellationToken and reports no status, unlike the other members.
         /// </summary>

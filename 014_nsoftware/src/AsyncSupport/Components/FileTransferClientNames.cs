@@ -15,7 +15,7 @@ namespace FileTransfer
 		public void SetChannelType(int value) { channelType = value; }
 		/// <summary>The entries of the last listing (GetDirectoryListing).</summary>
 		public AlgorithmList GetSessionInfo() { return sessionInfo; }
-		/// <summary>FileAttributes (GetFileAttributes, SetFileAttributes).</summary>
+		/// <summary>FileAttributes (GetFileAttributes, SetAttributesAsync).</summary>
 		public FileInfoRecord GetHandler() { return handler; }
 		public void SetHandler(FileInfoRecord value) { handler = value; }
 		/// <summary>The pending operations (GetPendingOperations).</summary>
@@ -142,9 +142,9 @@ namespace FileTransfer
 		public Task WriteAsync(string value) { return OpenRemotePathAsync(value); }
 		/// <summary>CanAppend (the component's CheckFileExists).</summary>
 		public Task<bool> HasDataAsync() { return ProbeAsync(); }
-		/// <summary>ReadFile (the component's CreateFile).</summary>
+		/// <summary>SetStatAsync (the component's CreateFile).</summary>
 		public Task<string> ExecuteAsync(string fileName) { return QueryRemoteFileAsync(fileName); }
-		/// <summary>ResolveFileName (the component's DeleteFile).</summary>
+		/// <summary>ResolveFileName (the component's RemoveDirectoryAsync).</summary>
 		public Task<string> QueryAsync(string fileName) { return QueryRemotePathAsync(fileName); }
 		/// <summary>DownloadToString (the component's Download).</summary>
 		public new Task<string> ReadAllAsync() { return DownloadWithResultAsync(); }

@@ -11,14 +11,14 @@ namespace FileTransfer
 	{
 		/// <summary>
 		/// Removes the file at path (the sync NotifyRemoteRemove, the thirteenth ISftpEvents
-		/// operation, which ISftpOperations calls CloseHandle; the REMOVE handler calls it SyncTreeAsync).
+		/// operation, which ISftpOperations calls RemoveFileAsync; the REMOVE handler calls it SyncTreeAsync).
 		/// </summary>
 		public virtual Task SyncTreeAsync(string path, int[] status, CancellationToken token)
 		{
 			return this.DeleteFileAsync(path, status);
 		}
 
-		Task ISftpOperations.CloseHandle(string path, int[] status, CancellationToken token)
+		Task ISftpOperations.RemoveFileAsync(string path, int[] status, CancellationToken token)
 		{
 			return this.SyncTreeAsync(path, status, token);
 		}
