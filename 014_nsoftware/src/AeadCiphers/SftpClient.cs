@@ -1717,7 +1717,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         case 12: {
           TransferTask handleTask;
 
-          // Setting properties needs attributes supplied through SetAttributesAsync.
+          // Setting properties needs attributes supplied through CreateDirectoryAsync.
           if (fileAttributes == null) {
             string message = "FileAttributes must be set to a valid value before " +
               "attempting to update remote file properties.";

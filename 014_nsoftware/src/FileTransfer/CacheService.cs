@@ -850,7 +850,7 @@ namespace FileTransfer
 			return this.MakeDirectoryAsync(path, status, token);
 		}
 
-		System.Threading.Tasks.Task ISftpOperations.SetAttributesAsync(string path, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
+		System.Threading.Tasks.Task ISftpOperations.CreateDirectoryAsync(string path, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.RenameAsync(path, options, status, token);
 		}

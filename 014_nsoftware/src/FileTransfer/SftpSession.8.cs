@@ -8,7 +8,7 @@ namespace FileTransfer {
             FileInfoRecord attributes = new FileInfoRecord(packet, this.headerVersion);
             int[] resultCodes = new int[1];
             if (this.fileItem != null) {
-                await this.fileItem.SetAttributesAsync(path, attributes, resultCodes, this.GetCancellationToken()).ConfigureAwait(false);
+                await this.fileItem.CreateDirectoryAsync(path, attributes, resultCodes, this.GetCancellationToken()).ConfigureAwait(false);
             }
             await this.WaitForResponseAsync(requestId, resultCodes[0]).ConfigureAwait(false);
         }

@@ -63,7 +63,7 @@ namespace FileTransfer
         Task SendDirectoryListing(string path, int count, string[] names, string[] longNames, int[] status, CancellationToken cancellationToken);
         Task GetAttributesAsync(string path, bool append, int flags, FileInfoRecord fileInfo, int[] status, CancellationToken cancellationToken);
         Task SetStatAsync(string path, bool followLinks, FileInfoRecord fileInfo, int[] status, CancellationToken cancellationToken);
-        Task SetAttributesAsync(string path, FileInfoRecord fileInfo, int[] status, CancellationToken cancellationToken);
+        Task CreateDirectoryAsync(string path, FileInfoRecord fileInfo, int[] status, CancellationToken cancellationToken);
         Task RemoveDirectoryAsync(string path, int[] status, CancellationToken cancellationToken);
         /// <summary>
         /// newPath and resultPath are string arrays so the implementer can hand back a changed path
