@@ -49,7 +49,7 @@ internal partial class FileTransferClient : SshSession3, ISftpRequestSender
         await RaiseErrorAsync(message, code, detail).ConfigureAwait(false);
     }
 
-    public async Task SendOpenRequest(string message, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
+    public async Task FireErrorAsync(string message, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
     {
         await RaiseErrorAsync(message, code, status, remotePath, localPath, cancelToken).ConfigureAwait(false);
     }
@@ -71,17 +71,17 @@ internal partial class FileTransferClient : SshSession3, ISftpRequestSender
         await RaiseStdoutAsync(text, data).ConfigureAwait(false);
     }
 
-    public async Task SendSetStatRequest(string path, FileEntry entry, CancellationToken cancelToken)
+    public async Task FireDirListAsync(string path, FileEntry entry, CancellationToken cancelToken)
     {
         await RaiseDirListAsync(entry, path, cancelToken).ConfigureAwait(false);
     }
 
-    public async Task SendReadRequest(string name, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
+    public async Task FireEndTransferAsync(string name, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
     {
         await RaiseEndTransferAsync(name, code, status, remotePath, localPath, cancelToken).ConfigureAwait(false);
     }
 
-    public async Task SendBatchRequest(string path, int chunkSize, string fileName, string destination, string checksum, string[] options, CancellationToken cancelToken)
+    public async Task FireStartTransferAsync(string path, int chunkSize, string fileName, string destination, string checksum, string[] options, CancellationToken cancelToken)
     {
         await RaiseStartTransferAsync(path, chunkSize, fileName, destination, checksum, options, cancelToken).ConfigureAwait(false);
     }
@@ -99,7 +99,7 @@ internal partial class FileTransferClient : SshSession3, ISftpRequestSender
     /// The results array is handed to the listener, so outcomes written to it are visible to the
     /// caller after the task completes.
     /// </summary>
-    public async Task SendWriteRequest(string path, int id, string fileName, string destination, string checksum, long offset, int length, byte[] data, bool[] results, CancellationToken cancelToken)
+    public async Task FireTransferAsync(string path, int id, string fileName, string destination, string checksum, long offset, int length, byte[] data, bool[] results, CancellationToken cancelToken)
     {
         await RaiseTransferAsync(path, id, fileName, destination, checksum, offset, length, data, results, cancelToken).ConfigureAwait(false);
     }
@@ -109,7 +109,7 @@ internal partial class FileTransferClient : SshSession3, ISftpRequestSender
         await RaiseExecuteCompleteAsync(fileName, code, status, flags).ConfigureAwait(false);
     }
 
-    public async Task SendRenameRequest(string fileName, int code, string status, string remotePath, string localPath, string detail, CancellationToken cancelToken)
+    public async Task FireDownloadCompleteAsync(string fileName, int code, string status, string remotePath, string localPath, string detail, CancellationToken cancelToken)
     {
         await RaiseDownloadCompleteAsync(fileName, code, status, remotePath, localPath, detail, cancelToken).ConfigureAwait(false);
     }
@@ -119,7 +119,7 @@ internal partial class FileTransferClient : SshSession3, ISftpRequestSender
         await OnUploadCompleteAsync(uploadKey, length, fileName, contentType, hash, location, cancelToken).ConfigureAwait(false);
     }
 
-    public async Task SendHardLinkRequest(string fileName, int code, string name, string remotePath, string localPath, string description, CancellationToken cancelToken)
+    public async Task FireAppendResultAsync(string fileName, int code, string name, string remotePath, string localPath, string description, CancellationToken cancelToken)
     {
         await RaiseAppendCompleteAsync(fileName, code, name, remotePath, localPath, description, cancelToken).ConfigureAwait(false);
     }
@@ -134,12 +134,12 @@ internal partial class FileTransferClient : SshSession3, ISftpRequestSender
         await RaiseDeleteFileCompleteAsync(fileName, code, status, remotePath, localPath, cancelToken).ConfigureAwait(false);
     }
 
-    public async Task SendRemoveRequest(string path, int depth, string filter, string sortOrder, CancellationToken cancelToken)
+    public async Task FireDirListCompleteAsync(string path, int depth, string filter, string sortOrder, CancellationToken cancelToken)
     {
         await RaiseListDirectoryCompleteAsync(path, depth, filter, sortOrder, cancelToken).ConfigureAwait(false);
     }
 
-    public async Task SendMkdirRequest(string path, int mode, string description, string label, CancellationToken cancelToken)
+    public async Task FireMakeDirectoryCompleteAsync(string path, int mode, string description, string label, CancellationToken cancelToken)
     {
         await RaiseMakeDirectoryCompleteAsync(path, mode, description, label, cancelToken).ConfigureAwait(false);
     }

@@ -420,7 +420,7 @@ namespace FileTransfer {
 				if (completed) {
 					int code = error != null ? error.GetCode() : 0;
 					string text = error != null ? error.GetMessage() : "";
-					await Uploader.SendRenameRequest(SessionLabel, code, text, localPath, remoteName, remoteDirectory, GetSessionCancellationToken()).ConfigureAwait(false);
+					await Uploader.FireDownloadCompleteAsync(SessionLabel, code, text, localPath, remoteName, remoteDirectory, GetSessionCancellationToken()).ConfigureAwait(false);
 				}				//fire status event
 				Reset();
 			}
@@ -510,7 +510,7 @@ namespace FileTransfer {
 				if (response.StartsWith("E", StringComparison.Ordinal)) {
 					currentRemotePath = BuildPath(GetDirectoryPart(remote), directoryStack, '/');
 					currentLocalPath = BuildPath(localPath, directoryStack, LocalSeparator);
-					await Uploader.SendReadRequest(SessionLabel, 1, currentLocalPath, "", currentRemotePath, GetSessionCancellationToken()).ConfigureAwait(false);
+					await Uploader.FireEndTransferAsync(SessionLabel, 1, currentLocalPath, "", currentRemotePath, GetSessionCancellationToken()).ConfigureAwait(false);
 					// E closes the innermost folder, so it is popped only after its paths are
 					// reported.
 					directoryStack.RemoveAt(directoryStack.Count - 1);
@@ -537,7 +537,7 @@ namespace FileTransfer {
 					currentRemotePath = BuildPath(GetDirectoryPart(remote), directoryStack, '/');
 					currentLocalPath = BuildPath(localPath, directoryStack, LocalSeparator);
 					dirMode = mode;
-					await Uploader.SendBatchRequest(SessionLabel, 1, currentLocalPath, "", currentRemotePath, new string[1] {
+					await Uploader.FireStartTransferAsync(SessionLabel, 1, currentLocalPath, "", currentRemotePath, new string[1] {
 						mode
 					}, GetSessionCancellationToken()).ConfigureAwait(false);
 					new CertificateModel.FilePath(currentLocalPath).MakeDirectories();
@@ -560,7 +560,7 @@ namespace FileTransfer {
 						}
 						currentLocalPath = BuildPath(localPath, directoryStack, LocalSeparator) + currentFileName;
 					}
-					await Uploader.SendBatchRequest(SessionLabel, 1, currentLocalPath, currentFileName, currentRemotePath, new string[1] {
+					await Uploader.FireStartTransferAsync(SessionLabel, 1, currentLocalPath, currentFileName, currentRemotePath, new string[1] {
 						mode
 					}, GetSessionCancellationToken()).ConfigureAwait(false);
 					fileLength = length;
@@ -628,7 +628,7 @@ namespace FileTransfer {
 					return;
 				}
 				await WriteAllAsync(AckByte).ConfigureAwait(false);
-				await Uploader.SendReadRequest(SessionLabel, 1, currentLocalPath, currentFileName, currentRemotePath, GetSessionCancellationToken()).ConfigureAwait(false);
+				await Uploader.FireEndTransferAsync(SessionLabel, 1, currentLocalPath, currentFileName, currentRemotePath, GetSessionCancellationToken()).ConfigureAwait(false);
 				Attempts = 5;
 			}
 		}
@@ -764,7 +764,7 @@ namespace FileTransfer {
 						string[] modes = new string[] {
 							dirMode
 						};
-						await Uploader.SendBatchRequest(SessionLabel, 0, item.Host, "", item.Shell, modes, GetSessionCancellationToken()).ConfigureAwait(false);
+						await Uploader.FireStartTransferAsync(SessionLabel, 0, item.Host, "", item.Shell, modes, GetSessionCancellationToken()).ConfigureAwait(false);
 						// D headers always declare length 0; the matching E entry is queued after
 						// the folder's contents.
 						line = "D" + modes[0] + " 0 " + QuoteIfNeeded(item.WorkingDirectory) + RuntimeInfo.Newline;
@@ -772,7 +772,7 @@ namespace FileTransfer {
 					} else {							//end of directory
 						line = "E" + RuntimeInfo.Newline;
 						await WriteAllAsync(StringHelper.ToBytes(line)).ConfigureAwait(false);
-						await Uploader.SendReadRequest(SessionLabel, 0, item.Host, "", item.Shell, GetSessionCancellationToken()).ConfigureAwait(false);
+						await Uploader.FireEndTransferAsync(SessionLabel, 0, item.Host, "", item.Shell, GetSessionCancellationToken()).ConfigureAwait(false);
 					}
 					Attempts = 5;
 					return;
@@ -781,7 +781,7 @@ namespace FileTransfer {
 				string[] fileModes = new string[] {
 					fileMode
 				};
-				await Uploader.SendBatchRequest(SessionLabel, 0, item.Host, item.Shell, item.Command, fileModes, GetSessionCancellationToken()).ConfigureAwait(false);
+				await Uploader.FireStartTransferAsync(SessionLabel, 0, item.Host, item.Shell, item.Command, fileModes, GetSessionCancellationToken()).ConfigureAwait(false);
 				if (preserveTimes) {
 					// Times are sent in "T<mtime> 0 <atime> 0" form and must be acknowledged
 					// before the C header.
@@ -846,7 +846,7 @@ namespace FileTransfer {
 				if (bytesTransferred < fileLength) {
 					return;
 				}
-				await Uploader.SendReadRequest(SessionLabel, 0, item.Host, item.Shell, item.Command, GetSessionCancellationToken()).ConfigureAwait(false);
+				await Uploader.FireEndTransferAsync(SessionLabel, 0, item.Host, item.Shell, item.Command, GetSessionCancellationToken()).ConfigureAwait(false);
 				await WriteAllAsync(AckByte).ConfigureAwait(false);
 				await ReadResponseAsync(false).ConfigureAwait(false);
 				Attempts = 5;

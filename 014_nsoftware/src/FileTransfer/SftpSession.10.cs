@@ -176,7 +176,7 @@ namespace FileTransfer
 				{
 					r.PendingError = new SshException(ex);
 				}
-				await encodingSettings.SendOpenRequest(r.FileName, r.PendingError.GetCode(), r.PendingError.GetDescription(), r.LocalPath, r.RemotePath, GetCancellationToken()).ConfigureAwait(false);
+				await encodingSettings.FireErrorAsync(r.FileName, r.PendingError.GetCode(), r.PendingError.GetDescription(), r.LocalPath, r.RemotePath, GetCancellationToken()).ConfigureAwait(false);
 				r.Phase = TypeEleven;
 			}
 

@@ -78,7 +78,7 @@ namespace FileTransfer
 					job.PendingError = sshError;
 				else
 					job.PendingError = new SshException(ex);
-				await this.encodingSettings.SendOpenRequest(job.FileName, job.PendingError.GetCode(), job.PendingError.GetMessage(), job.LocalPath, job.RemotePath, this.GetCancellationToken()).ConfigureAwait(false);
+				await this.encodingSettings.FireErrorAsync(job.FileName, job.PendingError.GetCode(), job.PendingError.GetMessage(), job.LocalPath, job.RemotePath, this.GetCancellationToken()).ConfigureAwait(false);
 				job.Phase = TypeEleven;
 			}
 
@@ -150,7 +150,7 @@ namespace FileTransfer
 					job.PendingError = sshError;
 				else
 					job.PendingError = new SshException(ex);
-				await this.encodingSettings.SendOpenRequest(job.FileName, job.PendingError.GetCode(), job.PendingError.GetMessage(), job.LocalPath, job.RemotePath, this.GetCancellationToken()).ConfigureAwait(false);
+				await this.encodingSettings.FireErrorAsync(job.FileName, job.PendingError.GetCode(), job.PendingError.GetMessage(), job.LocalPath, job.RemotePath, this.GetCancellationToken()).ConfigureAwait(false);
 				job.Phase = TypeEleven;
 			}
 

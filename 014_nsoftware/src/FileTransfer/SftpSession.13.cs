@@ -161,7 +161,7 @@ namespace FileTransfer
 						{
 							totalBytes = session.FileSize;
 							lastError = session.Host;
-							await encodingSettings.SendWriteRequest(session.FileName, 0, session.LocalPath, session.RemotePath, session.Host, session.Position, errorCode, session.Buffer, cancel, GetSessionCancellationToken()).ConfigureAwait(false);
+							await encodingSettings.FireTransferAsync(session.FileName, 0, session.LocalPath, session.RemotePath, session.Host, session.Position, errorCode, session.Buffer, cancel, GetSessionCancellationToken()).ConfigureAwait(false);
 						}
 						finally
 						{

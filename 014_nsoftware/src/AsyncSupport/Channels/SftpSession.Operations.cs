@@ -177,7 +177,7 @@ namespace FileTransfer
 		private async Task ReportRequestErrorAsync(TransferState state, Exception ex)
 		{
 			state.PendingError = ex is SshException ? (SshException)ex : new SshException(ex);
-			await encodingSettings.SendOpenRequest(state.FileName, state.PendingError.GetCode(), state.PendingError.GetMessage(), state.LocalPath, state.RemotePath, GetCancellationToken()).ConfigureAwait(false);
+			await encodingSettings.FireErrorAsync(state.FileName, state.PendingError.GetCode(), state.PendingError.GetMessage(), state.LocalPath, state.RemotePath, GetCancellationToken()).ConfigureAwait(false);
 			state.Phase = TypeEleven;
 		}
 

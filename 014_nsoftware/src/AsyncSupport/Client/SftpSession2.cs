@@ -100,7 +100,7 @@ namespace FileTransfer
 
 		#region the SFTP channel's notifications (ISftpRequestSender; the sync IServerEvents)
 		/// <summary>NotifyAuthPrompt: an error of a channel operation.</summary>
-		public Task SendOpenRequest(string connectionId, int code, string message, string localFile, string remoteFile, CancellationToken cancellationToken)
+		public Task FireErrorAsync(string connectionId, int code, string message, string localFile, string remoteFile, CancellationToken cancellationToken)
 		{
 			ExecuteWithPathsState machine = default;
 			machine.Builder = AsyncTaskMethodBuilder.Create();
@@ -115,13 +115,13 @@ namespace FileTransfer
 		}
 
 		/// <summary>NotifyAuthData: transfer progress of a channel operation.</summary>
-		public async Task SendWriteRequest(string connectionId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] data, bool[] cancel, CancellationToken cancellationToken)
+		public async Task FireTransferAsync(string connectionId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] data, bool[] cancel, CancellationToken cancellationToken)
 		{
 			await WriteChunkAsync(direction, localFile, remoteFile, bytesTransferred, percentDone, data, cancel).ConfigureAwait(false);
 		}
 
 		/// <summary>NotifyAuthList: a channel transfer starts.</summary>
-		public Task SendBatchRequest(string connectionId, int direction, string localFile, string remoteFile, string remotePath, string[] permissions, CancellationToken cancellationToken)
+		public Task FireStartTransferAsync(string connectionId, int direction, string localFile, string remoteFile, string remotePath, string[] permissions, CancellationToken cancellationToken)
 		{
 			QueuedRequestState machine = default;
 			machine.Builder = AsyncTaskMethodBuilder.Create();
@@ -135,7 +135,7 @@ namespace FileTransfer
 		}
 
 		/// <summary>NotifyAuthResult: a channel transfer ends.</summary>
-		public Task SendReadRequest(string connectionId, int direction, string localFile, string remoteFile, string remotePath, CancellationToken cancellationToken)
+		public Task FireEndTransferAsync(string connectionId, int direction, string localFile, string remoteFile, string remotePath, CancellationToken cancellationToken)
 		{
 			ForwardRequestState machine = default;
 			machine.Builder = AsyncTaskMethodBuilder.Create();
@@ -149,20 +149,20 @@ namespace FileTransfer
 		}
 
 		/// <summary>NotifyProxy: a directory entry of a channel listing.</summary>
-		public async Task SendSetStatRequest(string connectionId, FileEntry entry, CancellationToken cancellationToken)
+		public async Task FireDirListAsync(string connectionId, FileEntry entry, CancellationToken cancellationToken)
 		{
 			await ApplyOptionsAsync(entry).ConfigureAwait(false);
 		}
 
 		// The completion notifications of the other channel operations raise nothing on the SFTP
 		// client (the sync twin's are empty too).
-		public Task SendRenameRequest(string connectionId, int code, string message, string localFile, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
+		public Task FireDownloadCompleteAsync(string connectionId, int code, string message, string localFile, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
 		public Task SendSymlinkRequest(string connectionId, int code, string message, string localFile, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
-		public Task SendHardLinkRequest(string connectionId, int code, string message, string localFile, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
+		public Task FireAppendResultAsync(string connectionId, int code, string message, string localFile, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
 		public Task SendCloseRequest(string connectionId, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
 		public Task SendStatRequest(string connectionId, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
-		public Task SendRemoveRequest(string connectionId, int code, string message, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
-		public Task SendMkdirRequest(string connectionId, int code, string message, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
+		public Task FireDirListCompleteAsync(string connectionId, int code, string message, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
+		public Task FireMakeDirectoryCompleteAsync(string connectionId, int code, string message, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
 		public Task SendRmdirRequest(string connectionId, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
 		public Task SendOpenDirRequest(string connectionId, int code, string message, string localFile, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
 		public Task SendReadDirRequest(string connectionId, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
