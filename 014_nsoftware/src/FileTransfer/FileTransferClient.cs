@@ -124,12 +124,12 @@ internal partial class FileTransferClient : SshSession3, ISftpRequestSender
         await RaiseAppendCompleteAsync(fileName, code, name, remotePath, localPath, description, cancelToken).ConfigureAwait(false);
     }
 
-    public async Task SendCloseRequest(string fileName, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
+    public async Task FireCreateFileCompleteAsync(string fileName, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
     {
         await RaiseCreateFileCompleteAsync(fileName, code, status, remotePath, localPath, cancelToken).ConfigureAwait(false);
     }
 
-    public async Task SendStatRequest(string fileName, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
+    public async Task FireDeleteFileCompleteAsync(string fileName, int code, string status, string remotePath, string localPath, CancellationToken cancelToken)
     {
         await RaiseDeleteFileCompleteAsync(fileName, code, status, remotePath, localPath, cancelToken).ConfigureAwait(false);
     }
@@ -144,17 +144,17 @@ internal partial class FileTransferClient : SshSession3, ISftpRequestSender
         await RaiseMakeDirectoryCompleteAsync(path, mode, description, label, cancelToken).ConfigureAwait(false);
     }
 
-    public async Task SendRmdirRequest(string path, int depth, string pattern, string option, string context, CancellationToken cancelToken)
+    public async Task FireRemoveDirectoryCompleteAsync(string path, int depth, string pattern, string option, string context, CancellationToken cancelToken)
     {
         await RaiseRemoveDirectoryCompleteAsync(path, depth, pattern, option, context, cancelToken).ConfigureAwait(false);
     }
 
-    public async Task SendOpenDirRequest(string sourcePath, int flags, string sourceName, string targetPath, string targetName, string context, CancellationToken cancelToken)
+    public async Task FireRenameFileCompleteAsync(string sourcePath, int flags, string sourceName, string targetPath, string targetName, string context, CancellationToken cancelToken)
     {
         await RaiseRenameFileCompleteAsync(sourcePath, flags, sourceName, targetPath, targetName, context, cancelToken).ConfigureAwait(false);
     }
 
-    public async Task SendReadDirRequest(string path, int attributes, string modifiedTime, string createdTime, string accessedTime, CancellationToken cancelToken)
+    public async Task FireUpdateFileAttributesCompleteAsync(string path, int attributes, string modifiedTime, string createdTime, string accessedTime, CancellationToken cancelToken)
     {
         await RaiseUpdateFileAttributesCompleteAsync(path, attributes, modifiedTime, createdTime, accessedTime, cancelToken).ConfigureAwait(false);
     }

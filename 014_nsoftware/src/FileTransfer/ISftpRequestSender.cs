@@ -22,12 +22,12 @@ namespace FileTransfer {
 		/// <summary>
 		/// Close names the remote handle to release.
 		/// </summary>
-		Task SendCloseRequest(string host, int port, string path, string username, string handle, CancellationToken cancellationToken);
-		Task SendStatRequest(string host, int port, string path, string username, string password, CancellationToken cancellationToken);
+		Task FireCreateFileCompleteAsync(string host, int port, string path, string username, string handle, CancellationToken cancellationToken);
+		Task FireDeleteFileCompleteAsync(string host, int port, string path, string username, string password, CancellationToken cancellationToken);
 		Task FireDirListCompleteAsync(string host, int port, string path, string username, CancellationToken cancellationToken);
 		Task FireMakeDirectoryCompleteAsync(string host, int port, string path, string username, CancellationToken cancellationToken);
-		Task SendRmdirRequest(string host, int port, string path, string username, string password, CancellationToken cancellationToken);
-		Task SendOpenDirRequest(string host, int port, string path, string username, string password, string certPassword, CancellationToken cancellationToken);
-		Task SendReadDirRequest(string host, int port, string path, string username, string password, CancellationToken cancellationToken);
+		Task FireRemoveDirectoryCompleteAsync(string host, int port, string path, string username, string password, CancellationToken cancellationToken);
+		Task FireRenameFileCompleteAsync(string host, int port, string path, string username, string password, string certPassword, CancellationToken cancellationToken);
+		Task FireUpdateFileAttributesCompleteAsync(string host, int port, string path, string username, string password, CancellationToken cancellationToken);
 	}
 }

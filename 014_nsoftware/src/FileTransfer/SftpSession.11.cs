@@ -92,7 +92,7 @@ namespace FileTransfer
 				// either way.
 				if (!StringHelper.IsNullOrEmpty(job.FileName))
 				{
-					await this.encodingSettings.SendRmdirRequest(job.FileName, code, message, job.Label, job.Host, this.GetCancellationToken()).ConfigureAwait(false);
+					await this.encodingSettings.FireRemoveDirectoryCompleteAsync(job.FileName, code, message, job.Label, job.Host, this.GetCancellationToken()).ConfigureAwait(false);
 				}
 				job.Phase = ModeMaximum;
 				this.RemoveTask(job);
@@ -160,7 +160,7 @@ namespace FileTransfer
 				string message = job.PendingError == null ? "" : job.PendingError.GetMessage();
 				if (!StringHelper.IsNullOrEmpty(job.FileName))
 				{
-					await this.encodingSettings.SendOpenDirRequest(job.FileName, code, message, job.RemotePath, job.Host, job.Fingerprint, this.GetCancellationToken()).ConfigureAwait(false);
+					await this.encodingSettings.FireRenameFileCompleteAsync(job.FileName, code, message, job.RemotePath, job.Host, job.Fingerprint, this.GetCancellationToken()).ConfigureAwait(false);
 				}
 				job.Phase = ModeMaximum;
 				this.RemoveTask(job);

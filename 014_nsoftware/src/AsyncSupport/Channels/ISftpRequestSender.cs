@@ -17,7 +17,6 @@ namespace FileTransfer
 		bool CloseStreamSetting() { return IsReady(); }
 		Task ReportErrorAsync(string id, int code, string message, string localFile, string remoteFile, CancellationToken cancellationToken) { return FireErrorAsync(id, code, message, localFile, remoteFile, cancellationToken); }
 		Task FireResumeResultAsync(string id, int code, string message, string localFile, string remoteFile, string remotePath, CancellationToken cancellationToken) { return SendSymlinkRequest(id, code, message, localFile, remoteFile, remotePath, cancellationToken); }
-		Task FireCreateFileCompleteAsync(string id, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return SendCloseRequest(id, code, message, remoteFile, remotePath, cancellationToken); }
-		Task ReportCompletedAsync(string id, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return SendStatRequest(id, code, message, remoteFile, remotePath, cancellationToken); }
+		Task ReportCompletedAsync(string id, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return FireDeleteFileCompleteAsync(id, code, message, remoteFile, remotePath, cancellationToken); }
 	}
 }

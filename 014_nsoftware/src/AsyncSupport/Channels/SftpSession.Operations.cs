@@ -434,7 +434,7 @@ namespace FileTransfer
 				string message = state.PendingError == null ? "" : state.PendingError.GetMessage();
 				if (!StringHelper.IsNullOrEmpty(state.FileName))
 				{
-					await encodingSettings.SendReadDirRequest(state.FileName, code, message, state.RemotePath, state.Host, GetCancellationToken()).ConfigureAwait(false);
+					await encodingSettings.FireUpdateFileAttributesCompleteAsync(state.FileName, code, message, state.RemotePath, state.Host, GetCancellationToken()).ConfigureAwait(false);
 				}
 				state.Phase = ModeMaximum;
 				RemoveTask(state);

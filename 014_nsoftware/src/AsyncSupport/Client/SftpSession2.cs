@@ -159,13 +159,13 @@ namespace FileTransfer
 		public Task FireDownloadCompleteAsync(string connectionId, int code, string message, string localFile, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
 		public Task SendSymlinkRequest(string connectionId, int code, string message, string localFile, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
 		public Task FireAppendResultAsync(string connectionId, int code, string message, string localFile, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
-		public Task SendCloseRequest(string connectionId, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
-		public Task SendStatRequest(string connectionId, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
+		public Task FireCreateFileCompleteAsync(string connectionId, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
+		public Task FireDeleteFileCompleteAsync(string connectionId, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
 		public Task FireDirListCompleteAsync(string connectionId, int code, string message, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
 		public Task FireMakeDirectoryCompleteAsync(string connectionId, int code, string message, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
-		public Task SendRmdirRequest(string connectionId, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
-		public Task SendOpenDirRequest(string connectionId, int code, string message, string localFile, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
-		public Task SendReadDirRequest(string connectionId, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
+		public Task FireRemoveDirectoryCompleteAsync(string connectionId, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
+		public Task FireRenameFileCompleteAsync(string connectionId, int code, string message, string localFile, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
+		public Task FireUpdateFileAttributesCompleteAsync(string connectionId, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return EmptyAsync(); }
 		#endregion
 
 		#region the session's notifications (the sync SftpClient's overrides)
