@@ -15,7 +15,7 @@ namespace FileTransfer
     private async Task SendAsync()
     {
       RequireChannelType(3);
-      await WaitForOperationAsync(SendOperationCode, null).ConfigureAwait(false);
+      await WaitForOperationAsync(AppendOp, null).ConfigureAwait(false);
     }
 
 #pragma warning disable 1998

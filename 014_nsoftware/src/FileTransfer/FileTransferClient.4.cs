@@ -11,24 +11,24 @@ public async Task<string> QueryRemoteFileAsync(string remoteFile)
 RequireChannelType(3);
 if(remoteFile.Length == 0)
 throw new SshException(1107, "You must set RemoteFile before attempting a download or upload.");
-return (await WaitForOperationAsync(RemoteFileQueryOp, remoteFile).ConfigureAwait(false));
+return (await WaitForOperationAsync(CreateFileQueryOp, remoteFile).ConfigureAwait(false));
 }
 public async Task ProcessRemoteFileAsync(string remoteFile)
 {
 RequireChannelType(3);
 if(remoteFile.Length == 0)
 throw new SshException(1107, "You must set RemoteFile before attempting a download or upload.");
-await WaitForOperationAsync(RemoteFileCommandOp, remoteFile).ConfigureAwait(false);
+await WaitForOperationAsync(CreateFileOp, remoteFile).ConfigureAwait(false);
 }
 public async Task<string> QueryRemotePathAsync(string remotePath)
 {
 RequireChannelType(3);
-return (await WaitForOperationAsync(RemotePathQueryOp, remotePath).ConfigureAwait(false));
+return (await WaitForOperationAsync(DeleteFileQueryOp, remotePath).ConfigureAwait(false));
 }
 public async Task ProcessRemotePathAsync(string remotePath)
 {
 RequireChannelType(3);
-await WaitForOperationAsync(RemotePathCommandOp, remotePath).ConfigureAwait(false);
+await WaitForOperationAsync(DeleteFileOp, remotePath).ConfigureAwait(false);
 }
 public async Task DispatchItemsAsync()
 {

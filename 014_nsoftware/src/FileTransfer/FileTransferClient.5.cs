@@ -61,15 +61,15 @@ namespace FileTransfer {
     }
     internal async Task<string> SendStringAsync(string argument) {
       RequireChannelType(3);
-      return await WaitForOperationAsync(SendStringOp, argument).ConfigureAwait(false);
+      return await WaitForOperationAsync(MakeDirectoryQueryOp, argument).ConfigureAwait(false);
     }
     internal async Task SendVoidAsync(string argument) {
       RequireChannelType(3);
-      await WaitForOperationAsync(SendVoidOp, argument).ConfigureAwait(false);
+      await WaitForOperationAsync(MakeDirectoryOp, argument).ConfigureAwait(false);
     }
     internal async Task RunVoidAsync() {
       RequireChannelType(3);
-      await WaitForOperationAsync(RunVoidOp, null).ConfigureAwait(false);
+      await WaitForOperationAsync(GetAttributesOp, null).ConfigureAwait(false);
     }
     /// <summary>
     /// No channel-type check here, unlike the send and list methods.
@@ -79,19 +79,19 @@ namespace FileTransfer {
     }
     internal async Task<string> SendStringWithNameAsync(string name) {
       RequireChannelType(3);
-      return await WaitForOperationAsync(SendStringWithNameOp, name).ConfigureAwait(false);
+      return await WaitForOperationAsync(RenameFileQueryOp, name).ConfigureAwait(false);
     }
     internal async Task SendVoidWithPathAsync(string path) {
       RequireChannelType(3);
-      await WaitForOperationAsync(SendVoidWithPathOp, path).ConfigureAwait(false);
+      await WaitForOperationAsync(RemoveDirectoryOp, path).ConfigureAwait(false);
     }
     internal async Task<string> SendStringWithPathAsync(string path) {
       RequireChannelType(3);
-      return await WaitForOperationAsync(SendStringWithPathOp, path).ConfigureAwait(false);
+      return await WaitForOperationAsync(RemoveDirectoryQueryOp, path).ConfigureAwait(false);
     }
     internal async Task SendVoidWithNameAsync(string name) {
       RequireChannelType(3);
-      await WaitForOperationAsync(SendVoidWithNameOp, name).ConfigureAwait(false);
+      await WaitForOperationAsync(RenameFileOp, name).ConfigureAwait(false);
     }
   }
 }

@@ -30,7 +30,7 @@ namespace FileTransfer
 			{
 				return false;
 			}
-			await WaitForOperationAsync(CheckRunningOperation, null).ConfigureAwait(false);
+			await WaitForOperationAsync(CheckFileExistsOp, null).ConfigureAwait(false);
 			return isRunning;
 		}
 		

@@ -15,27 +15,27 @@ namespace FileTransfer
 	internal partial class FileTransferClient
 	{
 		#region operation codes (the sync twin's StartOperation numbers)
-		private const int RemoteFileCommandOp = 10;     // create file
-		private const int RemoteFileQueryOp = 11;       // create file, reply kept
-		private const int RemotePathCommandOp = 12;     // delete file
-		private const int RemotePathQueryOp = 13;       // delete file, reply kept
-		private const int SendVoidWithNameOp = 14;      // rename file
-		private const int SendStringWithNameOp = 15;
-		private const int CheckRunningOperation = 16;   // check file exists
-		private const int RunVoidOp = 17;               // get attributes
+		private const int CreateFileOp = 10;     // create file
+		private const int CreateFileQueryOp = 11;       // create file, reply kept
+		private const int DeleteFileOp = 12;     // delete file
+		private const int DeleteFileQueryOp = 13;       // delete file, reply kept
+		private const int RenameFileOp = 14;      // rename file
+		private const int RenameFileQueryOp = 15;
+		private const int CheckFileExistsOp = 16;   // check file exists
+		private const int GetAttributesOp = 17;               // get attributes
 		private const int UpdateAttributesOp = 18;                    // update attributes
 		private const int UpdateAttributesQueryOp = 19;
-		private const int SendVoidOp = 20;              // make directory
-		private const int SendStringOp = 21;
-		private const int SendVoidWithPathOp = 22;      // remove directory
-		private const int SendStringWithPathOp = 23;
+		private const int MakeDirectoryOp = 20;              // make directory
+		private const int MakeDirectoryQueryOp = 21;
+		private const int RemoveDirectoryOp = 22;      // remove directory
+		private const int RemoveDirectoryQueryOp = 23;
 		private const int ListDirectoryVoidOp = 24;
 		private const int ListDirectoryOp = 25;
 		private const int SftpDownloadOp = 26;
 		private const int SftpDownloadQueryOp = 27;
 		private const int UploadOp = 28;                    // upload
 		private const int UploadQueryOp = 29;
-		private const int SendOperationCode = 30;       // append
+		private const int AppendOp = 30;       // append
 		/// <summary>The status of an operation ended by a cancel.</summary>
 		public const int OperationCanceledCode = 1040;
 		#endregion
