@@ -38,7 +38,7 @@ namespace AeadCiphers {
       // the shift is ever widened past 31 bits.
       keyRenegotiationThreshold = (long) 1 << 30;
       sessionList = new ScpIO.ObjectList();
-      serverName = "";
+      keyboardInteractiveMessage = "";
       gssapiMechanism = 0;
       kerberosSpn = "";
       maxAuthAttempts = 3;
@@ -191,12 +191,12 @@ namespace AeadCiphers {
       increaseBufFast = value;
     }
 
-    public string GetServerName() {
-      return serverName;
+    public string GetKeyboardInteractiveMessage() {
+      return keyboardInteractiveMessage;
     }
 
-    public void SetServerName(string value) {
-      serverName = value != null ? value : "";
+    public void SetKeyboardInteractiveMessage(string value) {
+      keyboardInteractiveMessage = value != null ? value : "";
     }
 
     public ScpIO.ObjectList GetSessionList() {
@@ -1135,7 +1135,7 @@ namespace AeadCiphers {
     /// </summary>
     long keyRenegotiationThreshold = (long) 1 << 30;
     ScpIO.ObjectList sessionList = new ScpIO.ObjectList();
-    string serverName = "";
+    string keyboardInteractiveMessage = "";
     string kerberosSpn = "";
     string kerberosRealm = "";
     string kerberosUser = "";

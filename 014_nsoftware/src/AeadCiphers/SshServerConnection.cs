@@ -254,9 +254,9 @@ namespace AeadCiphers
     }
 
     // Get the challenge from engine side for the keyboard-interactive authentication.
-    public string GetHostName()
+    public string GetKeyboardInteractiveMessage()
     {
-      return this.server.GetServerName();
+      return this.server.GetKeyboardInteractiveMessage();
     }
 
     public ObjectList GetPrompts()
@@ -979,7 +979,7 @@ namespace AeadCiphers
             do {
               DataEventArgs infoRequest = SshSession.NewPacket(60);
               infoRequest.WriteString("", "UTF-8");
-              infoRequest.WriteString(GetHostName(), "UTF-8");
+              infoRequest.WriteString(GetKeyboardInteractiveMessage(), "UTF-8");
               infoRequest.WriteString("");
 
               ObjectList promptList = this.GetPrompts();

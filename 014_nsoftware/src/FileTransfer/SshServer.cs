@@ -1112,7 +1112,7 @@ session.SetProtocolMajor(useStrictKeyExchange);
 session.SetChannelFlag(increaseBufFast);
 session.SetStrictKex(maskPublicKeys);
 
-// When GetServerName() is not empty, its value joined with "_" and the connection id goes to SetConnectionName. For
+// When GetKeyboardInteractiveMessage() is not empty, its value joined with "_" and the connection id goes to SetConnectionName. For
 // example, "x" and "7" give "x_7".
 if (GetServerName().Length > 0)
 {

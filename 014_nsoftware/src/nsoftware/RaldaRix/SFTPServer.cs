@@ -50,7 +50,7 @@ namespace nsoftware.RaldaRix {
         obj.SetBuildNumber("9786");
         obj.SetAuthMethods("password,publickey");
         obj.SetDefaultTimeout(60);
-        obj.SetServerName("");
+        obj.SetKeyboardInteractiveMessage("");
         obj.SetLocalPort(22);
         obj.SetRootDirectory("");
         obj.SetCompressionAlgorithms("none,zlib");
@@ -960,7 +960,7 @@ namespace nsoftware.RaldaRix {
     public string KeyboardInteractiveMessage {
       get {
         try {
-          return obj.GetServerName();
+          return obj.GetKeyboardInteractiveMessage();
         }
         catch(AeadCiphers.EngineException e) {
           throw new RaldaRixException(e, "SFTPServer");
@@ -968,7 +968,7 @@ namespace nsoftware.RaldaRix {
       }
       set {
         try {
-          obj.SetServerName(value);
+          obj.SetKeyboardInteractiveMessage(value);
         }
         catch(AeadCiphers.EngineException e) {
           throw new RaldaRixException(e, "SFTPServer");

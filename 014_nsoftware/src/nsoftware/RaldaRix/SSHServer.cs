@@ -675,7 +675,7 @@ namespace nsoftware.RaldaRix {
 				obj.SetAuthMethods("password,publickey");
 				obj.SetDefaultIdleTimeout(0);
 				obj.SetDefaultTimeout(60);
-				obj.SetServerName("");
+				obj.SetKeyboardInteractiveMessage("");
 				obj.SetLocalPort(22);
 				obj.SetCompressionAlgorithms("none,zlib");
 				obj.SetEncryptionAlgorithms("aes256-ctr,aes192-ctr,aes128-ctr,3des-ctr,aes256-gcm@openssh.com,aes128-gcm@openssh.com,chacha20-poly1305@openssh.com");
@@ -947,7 +947,7 @@ namespace nsoftware.RaldaRix {
 		public string KeyboardInteractiveMessage {
 			get {
 				try {
-					return obj.GetServerName();
+					return obj.GetKeyboardInteractiveMessage();
 				}
 				catch (EngineException err) {
 					throw new RaldaRixException(err, "SSHServer");
@@ -955,7 +955,7 @@ namespace nsoftware.RaldaRix {
 			}
 			set {
 				try {
-					obj.SetServerName(value);
+					obj.SetKeyboardInteractiveMessage(value);
 				}
 				catch (EngineException err) {
 					throw new RaldaRixException(err, "SSHServer");
