@@ -381,7 +381,7 @@ namespace AeadCiphers
 		public ISshEngine GetCertificateStore() { return store; }
 		internal void SetStore(ISshEngine value) { store = value; }
 
-		// ---------- identity ----------
+		// ---------- keyboardInteractiveMessage ----------
 
 		public bool IsX509() { return x509 != null; }
 		public bool IsKeyOnly() { return x509 == null; }

@@ -129,7 +129,7 @@ Reset();
         /// </summary>
         private long keyRenegotiationThreshold = 1073741824L;
         private CertificateModel.AlgorithmList trustedKeys = new CertificateModel.AlgorithmList();
-        private string identity = "";
+        private string keyboardInteractiveMessage = "";
         private string kerberosSpn = "";
         private string kerberosRealm = "";
         private string kerberosUser = "";
@@ -607,7 +607,7 @@ authenticationMethods = "password,publickey";
 shutdownChannelOnEof = false;
 keyRenegotiationThreshold = 1073741824L;
 trustedKeys = new CertificateModel.AlgorithmList();
-identity = "";
+keyboardInteractiveMessage = "";
 gssapiMechanisms = 0;
 kerberosSpn = "";
 maxAuthAttempts = 3;
@@ -757,13 +757,13 @@ return maskPublicKeys;
         {
 increaseBufFast = value;
         }
-        public string GetIdentity()
+        public string GetKeyboardInteractiveMessage()
         {
-return identity;
+return keyboardInteractiveMessage;
         }
-        public void SetIdentity(string value)
+        public void SetKeyboardInteractiveMessage(string value)
         {
-identity = value != null ? value : "";
+keyboardInteractiveMessage = value != null ? value : "";
         }
         public CertificateModel.AlgorithmList GetTrustedKeys()
         {

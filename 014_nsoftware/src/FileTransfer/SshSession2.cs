@@ -224,8 +224,8 @@ namespace FileTransfer {
 			ClientKexInit = value;
 		}
 
-		public string GetSessionIdentifier() {
-			return this.server.GetIdentity();
+		public string GetKeyboardInteractiveMessage() {
+			return this.server.GetKeyboardInteractiveMessage();
 		}
 
 		public AlgorithmList GetPrompts() {
@@ -781,7 +781,7 @@ namespace FileTransfer {
 						do {
 							Packet request = SshSessionBase.ToPacket(60);
 							request.WriteString("", "UTF-8");
-							request.WriteString(this.GetSessionIdentifier(), "UTF-8");
+							request.WriteString(this.GetKeyboardInteractiveMessage(), "UTF-8");
 							request.WriteString("");
 							AlgorithmList currentPrompts = this.GetPrompts();
 							// promptIndex carries over between rounds. Each round sends only

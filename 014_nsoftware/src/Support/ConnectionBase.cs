@@ -122,7 +122,7 @@ namespace AeadCiphers
 		private readonly Dictionary<string, object> settings = new Dictionary<string, object>();
 		/// <summary>The preferred DH group size of an accepted connection.</summary>
 		public int PreferredDHGroupBits = 2048;
-		/// <summary>The TLS identity of an accepted connection.</summary>
+		/// <summary>The TLS keyboardInteractiveMessage of an accepted connection.</summary>
 		protected internal readonly TlsIdentity tlsIdentity = new TlsIdentity();
 		#endregion
 
@@ -969,7 +969,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>
-	/// The identity of a secure connection (the "tlsIdentity" of TlsConnection): its label, and whether
+	/// The keyboardInteractiveMessage of a secure connection (the "tlsIdentity" of TlsConnection): its label, and whether
 	/// client authentication is asked for.
 	/// </summary>
 	internal class TlsIdentity
@@ -982,7 +982,7 @@ namespace AeadCiphers
 		public bool RequestsClientCertificate() { return requestClientCertificate; }
 	}
 
-	/// <summary>The label (identity text) of a secure connection.</summary>
+	/// <summary>The label (keyboardInteractiveMessage text) of a secure connection.</summary>
 	internal interface IConnectionLabel
 	{
 		void SetIdentity(string identity);

@@ -83,7 +83,7 @@ namespace FileTransfer
 		/// <summary>The ticket a client resumes with.</summary>
 		private SessionTicket peerIdentity = new SessionTicket();
 		private bool ticketsEnabled = true;
-		/// <summary>Tickets this server issued, by identity in hex.</summary>
+		/// <summary>Tickets this server issued, by keyboardInteractiveMessage in hex.</summary>
 		private readonly Dictionary<string, SessionTicket> tickets = new Dictionary<string, SessionTicket>();
 		private SecurityOptions sessionCache;
 		/// <summary>Enabled cipher suites by name, empty for all.</summary>
@@ -439,7 +439,7 @@ namespace FileTransfer
 
 
 		/// <summary>
-		/// The ticket of the first offered identity this server issued whose binder checks, its index
+		/// The ticket of the first offered keyboardInteractiveMessage this server issued whose binder checks, its index
 		/// in indexOut[0]; null (and -1) when none does. transcript is the ClientHello up to and
 		/// with its binders.
 		/// </summary>

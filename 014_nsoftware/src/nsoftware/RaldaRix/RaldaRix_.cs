@@ -344,7 +344,7 @@ namespace nsoftware.RaldaRix {
 
     /**
      * SFTPClientSSHServerAuthenticationEventArgs carries the parameters of the SSHServerAuthentication event of SFTPClient.
-     * SSHServerAuthentication fires when the SSH key exchange process requires the server's identity to be validated.
+     * SSHServerAuthentication fires when the SSH key exchange process requires the server's keyboardInteractiveMessage to be validated.
      * <remarks>
      * The application should check the host key and then set the Accept parameter to True to continue the key exchange process.
      * </remarks>

@@ -79,7 +79,7 @@ public class SFTPServer : System.ComponentModel.Component
       obj.SetBuildNumber("9786");
       obj.SetAuthenticationMethods("password,publickey");
       obj.SetIdleTimeout(60);
-      obj.SetIdentity("");
+      obj.SetKeyboardInteractiveMessage("");
       obj.SetLocalPort(22);
       obj.SetRootDirectory("");
       obj.SetCompressionAlgorithmsText("none,zlib");
@@ -1660,11 +1660,11 @@ private async Task ReportEventError(SshException ce, CancellationToken cancellat
 	[DesignerSerializationVisibility(DesignerSerializationVisibility.Visible)]
 	public string KeyboardInteractiveMessage {
 		get {
-			try { return obj.GetIdentity(); }
+			try { return obj.GetKeyboardInteractiveMessage(); }
 			catch (SshException _e) { throw new RaldaRixException(_e, "SFTPServer"); }
 		}
 		set {
-			try { obj.SetIdentity(value); }
+			try { obj.SetKeyboardInteractiveMessage(value); }
 			catch (SshException _e) { throw new RaldaRixException(_e, "SFTPServer"); }
 		}
 	}

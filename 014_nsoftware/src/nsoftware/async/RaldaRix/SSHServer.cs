@@ -87,7 +87,7 @@ namespace nsoftware.async.RaldaRix{
 				obj.SetDefaultIdleTimeout(0);
 				obj.SetIdleTimeout(60);
 				// KeyboardInteractiveMessage is stored through SetSslEnabledCipherSuites and starts empty.
-				obj.SetIdentity("");
+				obj.SetKeyboardInteractiveMessage("");
 				obj.SetLocalPort(22);
 				obj.SetCompressionAlgorithmsText("none,zlib");
 				obj.SetEncryptionAlgorithmsText("aes256-ctr,aes192-ctr,aes128-ctr,3des-ctr,aes256-gcm@openssh.com,aes128-gcm@openssh.com,chacha20-poly1305@openssh.com");
@@ -380,13 +380,13 @@ lob = LicenseManager.Validate(typeof(SSHServer), this);
 		{
 			get {
 				try {
-					return obj.GetIdentity();
+					return obj.GetKeyboardInteractiveMessage();
 				}
 				catch(SshException ex) { throw new nsoftware.RaldaRix.RaldaRixException(ex, "SSHServer"); }
 			}
 			set {
 				try {
-					obj.SetIdentity(value);
+					obj.SetKeyboardInteractiveMessage(value);
 				}
 				catch(SshException ex) { throw new nsoftware.RaldaRix.RaldaRixException(ex, "SSHServer"); }
 			}
@@ -2171,7 +2171,7 @@ lob = LicenseManager.Validate(typeof(SSHServer), this);
 			
 			/// <summary>This method raises the OnSSHUserAuthRequest event.</summary>
 			/// <param name="connectionId">The unique numeric key of the connection.</param>
-			/// <param name="user">The user identity the client wishes to authenticate.</param>
+			/// <param name="user">The user keyboardInteractiveMessage the client wishes to authenticate.</param>
 			/// <param name="service">The service requested to be started after authentication is completed.</param>
 			/// <param name="authMethod">The method the client wishes to use to authenticate.</param>
 			/// <param name="authParam">Additional parameter(s) related to the authentication method.</param>
