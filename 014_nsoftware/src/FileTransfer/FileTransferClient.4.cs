@@ -5,7 +5,7 @@ using CertificateModel;
 
 namespace FileTransfer {
 internal partial class FileTransferClient : SshSession3, ISftpRequestSender {
-public async Task<string> QueryRemoteFileAsync(string remoteFile)
+public async Task<string> CreateFileTextAsync(string remoteFile)
 {
 // File and path queries and commands are accepted only on channel type 3.
 RequireChannelType(3);
@@ -13,19 +13,19 @@ if(remoteFile.Length == 0)
 throw new SshException(1107, "You must set RemoteFile before attempting a download or upload.");
 return (await WaitForOperationAsync(CreateFileQueryOp, remoteFile).ConfigureAwait(false));
 }
-public async Task ProcessRemoteFileAsync(string remoteFile)
+public async Task CreateFileAsync(string remoteFile)
 {
 RequireChannelType(3);
 if(remoteFile.Length == 0)
 throw new SshException(1107, "You must set RemoteFile before attempting a download or upload.");
 await WaitForOperationAsync(CreateFileOp, remoteFile).ConfigureAwait(false);
 }
-public async Task<string> QueryRemotePathAsync(string remotePath)
+public async Task<string> DeleteFileTextAsync(string remotePath)
 {
 RequireChannelType(3);
 return (await WaitForOperationAsync(DeleteFileQueryOp, remotePath).ConfigureAwait(false));
 }
-public async Task ProcessRemotePathAsync(string remotePath)
+public async Task DeleteFileAsync(string remotePath)
 {
 RequireChannelType(3);
 await WaitForOperationAsync(DeleteFileOp, remotePath).ConfigureAwait(false);

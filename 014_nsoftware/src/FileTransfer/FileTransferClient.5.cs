@@ -59,15 +59,15 @@ namespace FileTransfer {
         throw new SshException(1106, "You must set RemotePath before attempting to list the directory.");
       await WaitForOperationAsync(ListDirectoryVoidOp, null).ConfigureAwait(false);
     }
-    internal async Task<string> SendStringAsync(string argument) {
+    internal async Task<string> MakeDirectoryTextAsync(string argument) {
       RequireChannelType(3);
       return await WaitForOperationAsync(MakeDirectoryQueryOp, argument).ConfigureAwait(false);
     }
-    internal async Task SendVoidAsync(string argument) {
+    internal async Task MakeDirectoryAsync(string argument) {
       RequireChannelType(3);
       await WaitForOperationAsync(MakeDirectoryOp, argument).ConfigureAwait(false);
     }
-    internal async Task RunVoidAsync() {
+    internal async Task QueryFileAttributesAsync() {
       RequireChannelType(3);
       await WaitForOperationAsync(GetAttributesOp, null).ConfigureAwait(false);
     }
@@ -77,19 +77,19 @@ namespace FileTransfer {
     internal async Task<string> ReadStringAsync() {
       return await ReadLineAsync().ConfigureAwait(false);
     }
-    internal async Task<string> SendStringWithNameAsync(string name) {
+    internal async Task<string> RenameFileTextAsync(string name) {
       RequireChannelType(3);
       return await WaitForOperationAsync(RenameFileQueryOp, name).ConfigureAwait(false);
     }
-    internal async Task SendVoidWithPathAsync(string path) {
+    internal async Task RemoveDirectoryAsync(string path) {
       RequireChannelType(3);
       await WaitForOperationAsync(RemoveDirectoryOp, path).ConfigureAwait(false);
     }
-    internal async Task<string> SendStringWithPathAsync(string path) {
+    internal async Task<string> RemoveDirectoryTextAsync(string path) {
       RequireChannelType(3);
       return await WaitForOperationAsync(RemoveDirectoryQueryOp, path).ConfigureAwait(false);
     }
-    internal async Task SendVoidWithNameAsync(string name) {
+    internal async Task RenameFileAsync(string name) {
       RequireChannelType(3);
       await WaitForOperationAsync(RenameFileOp, name).ConfigureAwait(false);
     }

@@ -491,11 +491,11 @@ namespace FileTransfer
 				return "";
 			}
 			if (context.Is("CreateFile") && !context.IsQuery()) {
-				await ProcessRemoteFileAsync(context.GetValue()).ConfigureAwait(false);
+				await CreateFileAsync(context.GetValue()).ConfigureAwait(false);
 				return "";
 			}
 			if (context.Is("DeleteFile") && !context.IsQuery()) {
-				await ProcessRemotePathAsync(context.GetValue()).ConfigureAwait(false);
+				await DeleteFileAsync(context.GetValue()).ConfigureAwait(false);
 				return "";
 			}
 			if (context.Is("Download") && context.IsQuery()) {
