@@ -142,26 +142,14 @@ namespace FileTransfer
 		public Task WriteAsync(string value) { return OpenRemotePathAsync(value); }
 		/// <summary>CanAppend (the component's CheckFileExists).</summary>
 		public Task<bool> HasDataAsync() { return ProbeAsync(); }
-		/// <summary>SetStatAsync (the component's CreateFile).</summary>
-		public Task<string> ExecuteAsync(string fileName) { return CreateFileTextAsync(fileName); }
-		/// <summary>ResolveFileName (the component's RemoveDirectoryAsync).</summary>
-		public Task<string> QueryAsync(string fileName) { return DeleteFileTextAsync(fileName); }
 		/// <summary>DownloadToString (the component's Download).</summary>
 		public new Task<string> ReadAllAsync() { return DownloadWithResultAsync(); }
 		/// <summary>ExecuteCommandText.</summary>
 		public Task<string> ListFilesAsync(string command) { return SendCommandAsync(command); }
 		/// <summary>ListDirectoryText.</summary>
 		public Task<string> ReadErrorAsync() { return ListDirectoryAsync(); }
-		/// <summary>MakeDirectoryText.</summary>
-		public Task<string> TransformAsync(string path) { return MakeDirectoryTextAsync(path); }
-		/// <summary>RequestAttributes (the component's QueryFileAttributes).</summary>
-		public Task CloseAsync3() { return QueryFileAttributesAsync(); }
 		/// <summary>GetCurrentDirectory (the component's QueryRemotePath).</summary>
 		public Task<string> ReadOutputAsync() { return GetRemotePathAsync(); }
-		/// <summary>RemoveDirectoryText.</summary>
-		public Task<string> GetValueAsync(string path) { return RemoveDirectoryTextAsync(path); }
-		/// <summary>RenameFileText.</summary>
-		public Task<string> DownloadAsync(string newName) { return RenameFileTextAsync(newName); }
 		/// <summary>SendCommand.</summary>
 		public Task RunAsync(string command) { return BeginUploadAsync(command); }
 		/// <summary>SendBytes (the component's SendStdinBytes).</summary>

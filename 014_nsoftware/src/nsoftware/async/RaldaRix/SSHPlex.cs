@@ -2409,7 +2409,7 @@ namespace nsoftware.@async.RaldaRix {
 				if (entered) {
 					localObj.setCurrentToken(cancellationToken);
 				}
-				return await localObj.ExecuteAsync(fileName);
+				return await localObj.CreateFileTextAsync(fileName);
 			}
 			catch (SshException e) {
 				CheckCancelException(e);
@@ -2457,7 +2457,7 @@ namespace nsoftware.@async.RaldaRix {
 				if (entered) {
 					localObj.setCurrentToken(cancellationToken);
 				}
-				return await localObj.QueryAsync(fileName);
+				return await localObj.DeleteFileTextAsync(fileName);
 			}
 			catch (SshException e) {
 				CheckCancelException(e);
@@ -2804,7 +2804,7 @@ namespace nsoftware.@async.RaldaRix {
 				if (entered) {
 					localObj.setCurrentToken(cancellationToken);
 				}
-				return await localObj.TransformAsync(newDir);
+				return await localObj.MakeDirectoryTextAsync(newDir);
 			}
 			catch (SshException e) {
 				CheckCancelException(e);
@@ -2858,7 +2858,7 @@ namespace nsoftware.@async.RaldaRix {
 				if (entered) {
 					localObj.setCurrentToken(cancellationToken);
 				}
-				await localObj.CloseAsync3();
+				await localObj.QueryFileAttributesAsync();
 				return;
 			}
 			catch (SshException e) {
@@ -2953,7 +2953,7 @@ namespace nsoftware.@async.RaldaRix {
 				if (entered) {
 					localObj.setCurrentToken(cancellationToken);
 				}
-				return await localObj.GetValueAsync(dirName);
+				return await localObj.RemoveDirectoryTextAsync(dirName);
 			}
 			catch (SshException e) {
 				CheckCancelException(e);
@@ -3001,7 +3001,7 @@ namespace nsoftware.@async.RaldaRix {
 				if (entered) {
 					localObj.setCurrentToken(cancellationToken);
 				}
-				return await localObj.DownloadAsync(newName);
+				return await localObj.RenameFileTextAsync(newName);
 			}
 			catch (SshException e) {
 				CheckCancelException(e);
