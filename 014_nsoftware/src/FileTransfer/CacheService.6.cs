@@ -45,7 +45,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
             .ConfigureAwait(false);
     }
 
-    public async System.Threading.Tasks.Task HandleOpenRequestAsync(Packet packet)
+    public async System.Threading.Tasks.Task HandleOpenDirectoryAsync(Packet packet)
     {
         int handle = packet.ReadInt32();
         string path = packet.ReadString("UTF-8");
@@ -114,7 +114,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
                 .ConfigureAwait(false);
     }
 
-    public async System.Threading.Tasks.Task HandleHandleRequestAsync(Packet packet)
+    public async System.Threading.Tasks.Task HandleCloseAsync(Packet packet)
     {
         int session = packet.ReadInt32();
         string handleText = packet.ReadString();

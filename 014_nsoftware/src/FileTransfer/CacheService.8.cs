@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace FileTransfer {
 	internal partial class CacheService : SshSession2, ISftpOperations {
-		private async System.Threading.Tasks.Task HandleRetrieveAsync(Packet packet) {
+		private async System.Threading.Tasks.Task HandleGetAttributesAsync(Packet packet) {
 			int requestId = packet.ReadInt32();
 			string path = packet.ReadString("UTF-8");
 			// Clients at version 3 or below send no flags word, so all 16 low bits are requested.
@@ -87,7 +87,7 @@ namespace FileTransfer {
 			}
 		}
 
-		private async System.Threading.Tasks.Task HandleMakeDirectoryAsync(Packet packet) {
+		private async System.Threading.Tasks.Task HandleRemoveDirectoryAsync(Packet packet) {
 			int requestId = packet.ReadInt32();
 			string path = packet.ReadString("UTF-8");
 			int[] result = new int[1];
@@ -95,7 +95,7 @@ namespace FileTransfer {
 			await this.ProcessRangeAsync(requestId, result[0]).ConfigureAwait(false);
 		}
 
-		private async System.Threading.Tasks.Task HandleSyncTreeAsync(Packet packet) {
+		private async System.Threading.Tasks.Task HandleRemoveAsync(Packet packet) {
 			int requestId = packet.ReadInt32();
 			string path = packet.ReadString("UTF-8");
 			int[] result = new int[1];
@@ -103,7 +103,7 @@ namespace FileTransfer {
 			await this.ProcessRangeAsync(requestId, result[0]).ConfigureAwait(false);
 		}
 
-		private async System.Threading.Tasks.Task HandleModifyTimeAsync(Packet packet) {
+		private async System.Threading.Tasks.Task HandleRenameAsync(Packet packet) {
 			int requestId = packet.ReadInt32();
 			string sourcePath = packet.ReadString("UTF-8");
 			string targetPath = packet.ReadString("UTF-8");
@@ -117,7 +117,7 @@ namespace FileTransfer {
 			await this.ProcessRangeAsync(requestId, result[0]).ConfigureAwait(false);
 		}
 
-		private async System.Threading.Tasks.Task HandleAppendAsync(Packet packet) {
+		private async System.Threading.Tasks.Task HandleSetAttributesAsync(Packet packet) {
 			int requestId = packet.ReadInt32();
 			string path = packet.ReadString("UTF-8");
 			int packetType = this.ReadByte(packet);

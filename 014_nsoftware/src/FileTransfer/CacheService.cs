@@ -475,12 +475,12 @@ namespace FileTransfer
 
 		protected internal System.Threading.Tasks.Task Q4dAsync(Packet p)
 		{
-			return this.HandleOpenRequestAsync(p);
+			return this.HandleOpenDirectoryAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task I2cAsync(Packet p)
 		{
-			return this.HandleHandleRequestAsync(p);
+			return this.HandleCloseAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task NvdTwoAsync(Packet p)
@@ -490,12 +490,12 @@ namespace FileTransfer
 
 		protected internal System.Threading.Tasks.Task DcfAsync(Packet p)
 		{
-			return this.HandleRetrieveAsync(p);
+			return this.HandleGetAttributesAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task NdAsync(Packet p)
 		{
-			return this.HandleAppendAsync(p);
+			return this.HandleSetAttributesAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task C3aAsync(Packet p)
@@ -505,17 +505,17 @@ namespace FileTransfer
 
 		protected internal System.Threading.Tasks.Task HncAsync(Packet p)
 		{
-			return this.HandleModifyTimeAsync(p);
+			return this.HandleRenameAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task UfAsync(Packet p)
 		{
-			return this.HandleSyncTreeAsync(p);
+			return this.HandleRemoveAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task QkdAsync(Packet p)
 		{
-			return this.HandleMakeDirectoryAsync(p);
+			return this.HandleRemoveDirectoryAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task TzbAsync(Packet p)
