@@ -27,7 +27,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
                 .ConfigureAwait(false);
     }
 
-    public async System.Threading.Tasks.Task HandleAttributesRequestAsync(Packet packet)
+    public async System.Threading.Tasks.Task HandleMakeDirectoryAsync(Packet packet)
     {
         int handle = packet.ReadInt32();
         string path = packet.ReadString("UTF-8");

@@ -500,7 +500,7 @@ namespace FileTransfer
 
 		protected internal System.Threading.Tasks.Task C3aAsync(Packet p)
 		{
-			return this.HandleAttributesRequestAsync(p);
+			return this.HandleMakeDirectoryAsync(p);
 		}
 
 		protected internal System.Threading.Tasks.Task HncAsync(Packet p)
