@@ -43,12 +43,12 @@ namespace FileTransfer
                 {
                     if (!new FilePath(ResolveStorePath(ce)).CreateDirectory())
                     {
-                        // The creation failure is recorded with code 4, but AppendAsync still runs
+                        // The creation failure is recorded with code 4, but SetStatAsync still runs
                         // for the path.
                         o[0] = 4;
                         SetTag("Cannot create directory \"" + ce + "\".");
                     }
-                    await AppendAsync(ce, false, @as, o, by).ConfigureAwait(false);
+                    await SetStatAsync(ce, false, @as, o, by).ConfigureAwait(false);
                 }
                 catch (Exception @if)
                 {
@@ -136,7 +136,7 @@ namespace FileTransfer
             else if (@do.NextEntry(@as, by, secure))
             {
                 string @if = FileHelpers.CombinePath(@do.GetPath(), @as[0], true);
-                await RetrieveAsync(@if, false, 0, by, o, ce).ConfigureAwait(false);
+                await GetAttributesAsync(@if, false, 0, by, o, ce).ConfigureAwait(false);
                 ApplyListingPermissions(by);
             }
             else

@@ -35,7 +35,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
         int[] results = new int[1];
         // The callee reports its result through results[0], which is read only after the await
         // finishes.
-        await RenameAsync(
+        await CreateDirectoryAsync(
             path,
             attributes,
             results,
@@ -52,7 +52,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
         string[] keys = new string[]
         { "" };
         int[] counts = new int[1];
-        await DeleteAsync(path, keys, counts, GetCancellationToken())
+        await OpenDirectoryAsync(path, keys, counts, GetCancellationToken())
             .ConfigureAwait(false);
         // A zero count means success, so the returned key goes back as the handle reply; any other
         // value is answered as a status.
@@ -119,7 +119,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
         int session = packet.ReadInt32();
         string handleText = packet.ReadString();
         int[] status = new int[1];
-        await SizeAsync(handleText, status, GetCancellationToken())
+        await CloseHandleAsync(handleText, status, GetCancellationToken())
             .ConfigureAwait(false);
         await ProcessRangeAsync(session, status[0])
             .ConfigureAwait(false);

@@ -19,7 +19,7 @@ namespace FileTransfer {
 			// parameters; 0 means success.
 			int[] result = new int[1];
 			FileInfoRecord attributes = new FileInfoRecord();
-			await this.RetrieveAsync(path, isHandleRequest, flags, attributes, result, this.GetCancellationToken()).ConfigureAwait(false);
+			await this.GetAttributesAsync(path, isHandleRequest, flags, attributes, result, this.GetCancellationToken()).ConfigureAwait(false);
 			if (result[0] == 0) {
 				Packet reply = this.CreateBuffer(105);
 				reply.WriteInt32(requestId);
@@ -69,7 +69,7 @@ namespace FileTransfer {
 			FileInfoRecord attributes = new FileInfoRecord();
 			await this.StoreAsync(path, control, composePaths, resolvedPath, result, this.GetCancellationToken()).ConfigureAwait(false);
 			if (result[0] == 0) {
-				await this.RetrieveAsync(resolvedPath[0], false, 0, attributes, result, this.GetCancellationToken()).ConfigureAwait(false);
+				await this.GetAttributesAsync(resolvedPath[0], false, 0, attributes, result, this.GetCancellationToken()).ConfigureAwait(false);
 				// With control 3 the resolved path must exist, so a failed lookup is answered with
 				// status 2 instead of a name reply.
 				if (control == 3 && result[0] != 0) {
@@ -91,7 +91,7 @@ namespace FileTransfer {
 			int requestId = packet.ReadInt32();
 			string path = packet.ReadString("UTF-8");
 			int[] result = new int[1];
-			await this.MakeDirectoryAsync(path, result, this.GetCancellationToken()).ConfigureAwait(false);
+			await this.RemoveDirectoryAsync(path, result, this.GetCancellationToken()).ConfigureAwait(false);
 			await this.ProcessRangeAsync(requestId, result[0]).ConfigureAwait(false);
 		}
 
@@ -99,7 +99,7 @@ namespace FileTransfer {
 			int requestId = packet.ReadInt32();
 			string path = packet.ReadString("UTF-8");
 			int[] result = new int[1];
-			await this.SyncTreeAsync(path, result, this.GetCancellationToken()).ConfigureAwait(false);
+			await this.RemoveFileAsync(path, result, this.GetCancellationToken()).ConfigureAwait(false);
 			await this.ProcessRangeAsync(requestId, result[0]).ConfigureAwait(false);
 		}
 
@@ -123,8 +123,8 @@ namespace FileTransfer {
 			int packetType = this.ReadByte(packet);
 			FileInfoRecord attributes = new FileInfoRecord(packet, this.listStyle);
 			int[] result = new int[1];
-			// A type byte of 10 is passed to AppendAsync as true, any other value as false.
-			await this.AppendAsync(path, packetType == 10, attributes, result, this.GetCancellationToken()).ConfigureAwait(false);
+			// A type byte of 10 is passed to SetStatAsync as true, any other value as false.
+			await this.SetStatAsync(path, packetType == 10, attributes, result, this.GetCancellationToken()).ConfigureAwait(false);
 			await this.ProcessRangeAsync(requestId, result[0]).ConfigureAwait(false);
 		}
 

@@ -723,12 +723,12 @@ namespace FileTransfer
 			return this.CopyFilesAsync(path, patterns, status, results, mode);
 		}
 
-		public virtual System.Threading.Tasks.Task RetrieveAsync(string name, bool isExisting, int timeout, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
+		public virtual System.Threading.Tasks.Task GetAttributesAsync(string name, bool isExisting, int timeout, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.ProcessFileAsync(isExisting, name, status, options, timeout);
 		}
 
-		public virtual System.Threading.Tasks.Task AppendAsync(string key, bool useEntry, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
+		public virtual System.Threading.Tasks.Task SetStatAsync(string key, bool useEntry, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.AppendAsync(useEntry, key, status, options);
 		}
@@ -746,17 +746,17 @@ namespace FileTransfer
 			return machine.Builder.Task;
 		}
 
-		public virtual System.Threading.Tasks.Task RenameAsync(string path, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
+		public virtual System.Threading.Tasks.Task CreateDirectoryAsync(string path, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.MakeDirectoryAsync(path, status, options, token);
 		}
 
-		public System.Threading.Tasks.Task MakeDirectoryAsync(string path, int[] status, System.Threading.CancellationToken token)
+		public System.Threading.Tasks.Task RemoveDirectoryAsync(string path, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.RemoveDirectoryAsync(path, status);
 		}
 
-		public virtual System.Threading.Tasks.Task DeleteAsync(string path, string[] names, int[] status, System.Threading.CancellationToken token)
+		public virtual System.Threading.Tasks.Task OpenDirectoryAsync(string path, string[] names, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.ListDirectoryAsync(path, status, names, token);
 		}
@@ -771,7 +771,7 @@ namespace FileTransfer
 			return this.OpenFileAsync(path, mode, flags, entry, names, status, token);
 		}
 
-		public virtual System.Threading.Tasks.Task SizeAsync(string fileName, int[] status, System.Threading.CancellationToken token)
+		public virtual System.Threading.Tasks.Task CloseHandleAsync(string fileName, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.CloseFileAsync(fileName, status);
 		}
@@ -807,7 +807,7 @@ namespace FileTransfer
 
 		System.Threading.Tasks.Task ISftpOperations.GetAttributesAsync(string name, bool isExisting, int timeout, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
 		{
-			return this.RetrieveAsync(name, isExisting, timeout, options, status, token);
+			return this.GetAttributesAsync(name, isExisting, timeout, options, status, token);
 		}
 
 		System.Threading.Tasks.Task ISftpOperations.OpenFileAsync(string path, int mode, int flags, FileInfoRecord entry, string[] names, int[] status, System.Threading.CancellationToken token)
@@ -822,7 +822,7 @@ namespace FileTransfer
 
 		System.Threading.Tasks.Task ISftpOperations.SetStatAsync(string key, bool useEntry, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
 		{
-			return this.AppendAsync(key, useEntry, options, status, token);
+			return this.SetStatAsync(key, useEntry, options, status, token);
 		}
 
 		System.Threading.Tasks.Task ISftpOperations.RenameAsync(string sourcePath, string targetPath, int overwrite, int[] status, System.Threading.CancellationToken token)
@@ -837,22 +837,22 @@ namespace FileTransfer
 
 		System.Threading.Tasks.Task ISftpOperations.OpenDirectoryAsync(string path, string[] names, int[] status, System.Threading.CancellationToken token)
 		{
-			return this.DeleteAsync(path, names, status, token);
+			return this.OpenDirectoryAsync(path, names, status, token);
 		}
 
 		System.Threading.Tasks.Task ISftpOperations.CloseHandleAsync(string fileName, int[] status, System.Threading.CancellationToken token)
 		{
-			return this.SizeAsync(fileName, status, token);
+			return this.CloseHandleAsync(fileName, status, token);
 		}
 
 		System.Threading.Tasks.Task ISftpOperations.RemoveDirectoryAsync(string path, int[] status, System.Threading.CancellationToken token)
 		{
-			return this.MakeDirectoryAsync(path, status, token);
+			return this.RemoveDirectoryAsync(path, status, token);
 		}
 
 		System.Threading.Tasks.Task ISftpOperations.CreateDirectoryAsync(string path, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
 		{
-			return this.RenameAsync(path, options, status, token);
+			return this.CreateDirectoryAsync(path, options, status, token);
 		}
 
 		System.Threading.Tasks.Task ISftpOperations.SendDirectoryListing(string path, int mode, string[] patterns, string[] results, int[] status, System.Threading.CancellationToken token)

@@ -11,16 +11,16 @@ namespace FileTransfer
 	{
 		/// <summary>
 		/// Removes the file at path (the sync NotifyRemoteRemove, the thirteenth ISftpEvents
-		/// operation, which ISftpOperations calls RemoveFileAsync; the REMOVE handler calls it SyncTreeAsync).
+		/// operation, which ISftpOperations calls RemoveFileAsync; the REMOVE handler calls it RemoveFileAsync).
 		/// </summary>
-		public virtual Task SyncTreeAsync(string path, int[] status, CancellationToken token)
+		public virtual Task RemoveFileAsync(string path, int[] status, CancellationToken token)
 		{
 			return this.DeleteFileAsync(path, status);
 		}
 
 		Task ISftpOperations.RemoveFileAsync(string path, int[] status, CancellationToken token)
 		{
-			return this.SyncTreeAsync(path, status, token);
+			return this.RemoveFileAsync(path, status, token);
 		}
 
 		#region the session's notifications under the names its operations use
