@@ -8,7 +8,7 @@ namespace FileTransfer
 		/// Looks up an open handle when useEntry is true, otherwise resolves key as a path.
 		/// status[0] carries the result code back to the caller; 0 means success.
 		/// </summary>
-		public virtual async Task AppendAsync(bool useEntry, string key, int[] status, FileInfoRecord options)
+		public virtual async Task SetStatAsync(bool useEntry, string key, int[] status, FileInfoRecord options)
 		{
 			string path = null;
 			if (useEntry)

@@ -113,7 +113,7 @@ namespace FileTransfer {
 				flags = packet.ReadInt32();
 			}
 			int[] result = new int[1];
-			await this.ModifyTimeAsync(sourcePath, targetPath, flags, result, this.GetCancellationToken()).ConfigureAwait(false);
+			await this.RenameAsync(sourcePath, targetPath, flags, result, this.GetCancellationToken()).ConfigureAwait(false);
 			await this.ProcessRangeAsync(requestId, result[0]).ConfigureAwait(false);
 		}
 

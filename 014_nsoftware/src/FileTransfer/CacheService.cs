@@ -730,7 +730,7 @@ namespace FileTransfer
 
 		public virtual System.Threading.Tasks.Task SetStatAsync(string key, bool useEntry, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
 		{
-			return this.AppendAsync(useEntry, key, status, options);
+			return this.SetStatAsync(useEntry, key, status, options);
 		}
 
 		private System.Threading.Tasks.Task SendListingAsync(FileInfoRecord options, int[] statusCodes, string path)
@@ -786,7 +786,7 @@ namespace FileTransfer
 			return this.WriteBytesAsync(data, path, status, offset, token);
 		}
 
-		public virtual System.Threading.Tasks.Task ModifyTimeAsync(string sourcePath, string targetPath, int overwrite, int[] status, System.Threading.CancellationToken token)
+		public virtual System.Threading.Tasks.Task RenameAsync(string sourcePath, string targetPath, int overwrite, int[] status, System.Threading.CancellationToken token)
 		{
 			return this.RenameEntryAsync(sourcePath, targetPath, status, overwrite);
 		}
@@ -827,7 +827,7 @@ namespace FileTransfer
 
 		System.Threading.Tasks.Task ISftpOperations.RenameAsync(string sourcePath, string targetPath, int overwrite, int[] status, System.Threading.CancellationToken token)
 		{
-			return this.ModifyTimeAsync(sourcePath, targetPath, overwrite, status, token);
+			return this.RenameAsync(sourcePath, targetPath, overwrite, status, token);
 		}
 
 		System.Threading.Tasks.Task ISftpOperations.MakeDirectory(string path, string[] names, FileInfoRecord options, int[] status, System.Threading.CancellationToken token)
