@@ -324,7 +324,7 @@ namespace AeadCiphers
         statusText[0] = ex.GetMessageText();
       }
       if ((flags[0] & 1) != 0) {
-        status = ChainStatus._Zvb;
+        status = ChainStatus.ChainNotTimeValid;
         statusText[0] = "A required certificate is not within its validity period.";
       } else if ((flags[0] & ExceptionErrorFlag) == 0) {
         if (flags[0] != 0) {

@@ -1395,7 +1395,7 @@ namespace AeadCiphers
 		/// <summary>The chain could not be built to a trusted root.</summary>
 		public const uint ChainNotTrusted = 0x800B010A;
 		/// <summary>A certificate of the chain is revoked.</summary>
-		public const uint _Zvb = 0x80092010;
+		public const uint ChainNotTimeValid = 0x80092010;
 	}
 
 	/// <summary>Named certificate lists loaded from the platform stores or files, kept per process.</summary>

@@ -556,7 +556,7 @@ namespace FileTransfer
       bool flag24 = (flags[0] & NotTimeValidFlag) != 0;
       if (flag24)
       {
-        result = TlsKeyConstants._Zvb;
+        result = TlsKeyConstants.ChainNotTimeValid;
         messages[0] = "A required certificate is not within its validity period.";
       }
       else
