@@ -66,7 +66,7 @@ namespace FileTransfer
 
 								FileEntry dip = new FileEntry(fileNameTemp, filePath, rd.IsDirectory, rd.IsSymlink, rd.FileSize, FormatTimestamp(rd.ChangeTime));
 
-								dip.SetModifiedTime(FormatTimestamp(rd.ModifiedTime));
+								dip.SetAccessTime(FormatTimestamp(rd.ModifiedTime));
 								dip.SetMode(rd.GetMode());
 								// Owner and group are kept only when they parse as integers; a
 								// non-numeric value leaves the id unset instead of failing the

@@ -38,7 +38,6 @@ namespace AeadCiphers
 		public long GetSize() { return GetFileSize(); }
 		public string GetTime() { return GetModifiedTime(); }
 		public void SetMode(int value) { SetPermissions(value); }
-		public void SetModifiedTime(string value) { SetAccessTime(value); }
 	}
 
 	partial class DnReader
