@@ -186,7 +186,7 @@ namespace FileTransfer {
 
       // The current certificate settings are put into one-element arrays so the callback can
       // replace them; each is compared afterwards to see whether it changed.
-      string storeEncoded = StringHelper.FromBytes(certificate.GetStore());
+      string storeEncoded = StringHelper.FromBytes(certificate.GetStoreData());
       int[] storeType = new int[] {certificate.GetStoreType()};
       string[] store = new string[] {storeEncoded};
       string[] storePassword = new string[] {certificate.GetStorePassword()};

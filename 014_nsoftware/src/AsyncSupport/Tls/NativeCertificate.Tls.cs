@@ -3,6 +3,5 @@ namespace AeadCiphers
 	/// <summary>The TLS handshake's names (ServerHandshake) for members of NativeCertificate.</summary>
 	partial class NativeCertificate
 	{
-		public byte[] GetStore() { return GetStoreData(); }
 	}
 }
