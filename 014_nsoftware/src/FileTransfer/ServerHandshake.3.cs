@@ -92,13 +92,13 @@ namespace FileTransfer {
       await LogAsync(DescribeClientHello()).ConfigureAwait(false);
 
       // Only create a new connection state if no hello retry was sent.
-      if (torrent == null || !torrent.helloRetrySent) {
+      if (handshakeState == null || !handshakeState.helloRetrySent) {
         ConnectionState state = await CreateConnectionStateAsync().ConfigureAwait(false);
-        torrent = state;
+        handshakeState = state;
       }
-      torrent.clientVersion = (short)clientHello.clientVersion;
-      torrent.negotiatedVersion = version;
-      torrent.clientRandom = clientHello.random;
+      handshakeState.clientVersion = (short)clientHello.clientVersion;
+      handshakeState.negotiatedVersion = version;
+      handshakeState.clientRandom = clientHello.random;
       var sessionId = clientHello.sessionId;
       var resumedSession = FindSession(sessionId);
       if (resumedSession != null) {
@@ -148,7 +148,7 @@ namespace FileTransfer {
       }
 
       if (clientHello.extensions.Contains(23/*Tls13_ExtensionType.ExtendedMasterSecret*/) && features.extendedMasterSecret) {
-        encryptionRequested = true;
+        extendedMasterSecretAgreed = true;
       }
 
       // Negotiate algorithms
@@ -157,8 +157,8 @@ namespace FileTransfer {
         // This value marks a renegotiation signal that the client put in its suite list rather
         // than a real cipher.
         if (clientHello.cipherSuites[i] == /*Tls13_CipherSuite.SignalRenegotiation*/0x00FF) {
-          usePriority = true;
-          serverVerifyData = priorityBlock = LicenseChecker.DefaultValue;
+          secureRenegotiation = true;
+          serverVerifyData = expectedRenegotiationInfo = LicenseChecker.DefaultValue;
         }
 
         string suiteName = TlsKeyDerivation.CipherSuiteName(clientHello.cipherSuites[i]);
@@ -204,7 +204,7 @@ namespace FileTransfer {
            !subject[0].Equals(certificate.GetSubject()))) {
         // the certificate is changed in the event SSLConnectionRequest.
         certificate = new CertificateHandle(storeType[0], store[0], storePassword[0], subject[0]);
-        torrent.certificate = certificate;
+        handshakeState.certificate = certificate;
         await LogAsync(
             "The certificate is changed in the event SSLConnectionRequest.")
           .ConfigureAwait(false);
@@ -221,21 +221,21 @@ namespace FileTransfer {
           int Tls13_SignatureScheme = (int)signatureSchemes[i];
           for (int j = 0; j < ourSchemes.Count; j++) {
             if (Tls13_SignatureScheme == (int)ourSchemes[j]) {
-              torrent.peerSignatureScheme = Tls13_SignatureScheme;
+              handshakeState.peerSignatureScheme = Tls13_SignatureScheme;
               selectedScheme = Tls13_SignatureScheme;
               break;
             }
           }
           if (selectedScheme != 0) {
-            torrent.ourSignatureScheme = selectedScheme;
+            handshakeState.ourSignatureScheme = selectedScheme;
             break;
           }
         }
         if (verboseLogging) {
           await DebugLogAsync("Selected Tls13_PeerSignatureScheme:" +
-                      TlsKeyConstants.SignatureSchemeName(torrent.peerSignatureScheme)).ConfigureAwait(false);
+                      TlsKeyConstants.SignatureSchemeName(handshakeState.peerSignatureScheme)).ConfigureAwait(false);
           await DebugLogAsync("Selected Tls13_OurSignatureScheme:" +
-                      TlsKeyConstants.SignatureSchemeName(torrent.ourSignatureScheme)).ConfigureAwait(false);
+                      TlsKeyConstants.SignatureSchemeName(handshakeState.ourSignatureScheme)).ConfigureAwait(false);
         }
       }
 
@@ -287,22 +287,22 @@ namespace FileTransfer {
       if (selectedKeyShare == null) {
         // Only one retry is allowed per connection; if a second hello still has no usable share,
         // it falls through to the failure below.
-        if (agreedGroups.Count > 0 && !torrent.helloRetrySent) {
-          torrent.sessionId = sessionId;
-          torrent.readState.SetCipherSuite(cipherSuite);
-          torrent.Prepare();
+        if (agreedGroups.Count > 0 && !handshakeState.helloRetrySent) {
+          handshakeState.sessionId = sessionId;
+          handshakeState.readState.SetCipherSuite(cipherSuite);
+          handshakeState.Prepare();
 
           // For a retry, the first ClientHello in the transcript is replaced by a synthetic
           // message_hash record: type 254, a 3-byte length whose top two bytes are 0, then the
           // hash itself.
-          byte[] helloHash = torrent.ComputeHash(packetBuffer.ToArray());
+          byte[] helloHash = handshakeState.ComputeHash(packetBuffer.ToArray());
           packetBuffer.Clear();
           packetBuffer.WriteByte(254); //message_hash
           packetBuffer.WriteBytes(new byte[] { 0, 0 });
           packetBuffer.WriteByte(helloHash.Length);
           packetBuffer.WriteBytes(helloHash);
           // The retry asks for the client's most preferred agreed group.
-          await SendHandshakeAsync(torrent,
+          await SendHandshakeAsync(handshakeState,
               cipherSuite.GetId(),
               (int)agreedGroups[0]).ConfigureAwait(false);
           return;
@@ -334,17 +334,17 @@ namespace FileTransfer {
         keyExchange = ExtensionSet.CreateFiniteField();
         keyExchange.Initialize(false, selectedGroup, true);
       }
-      torrent.keyShare = keyExchange;
+      handshakeState.keyShare = keyExchange;
 
       await DumpAsync("selectedKeyShare", selectedKeyShare).ConfigureAwait(false);
-      torrent.keyShare.SetPeerKey(selectedKeyShare);
+      handshakeState.keyShare.SetPeerKey(selectedKeyShare);
 
       // Both read and write states get the suite only at this point, after a key share is
       // accepted, while the retry path above sets only the read side.
-      torrent.sessionId = sessionId;
-      torrent.readState.SetCipherSuite(cipherSuite);
-      torrent.writeState.SetCipherSuite(cipherSuite);
-      torrent.Prepare();
+      handshakeState.sessionId = sessionId;
+      handshakeState.readState.SetCipherSuite(cipherSuite);
+      handshakeState.writeState.SetCipherSuite(cipherSuite);
+      handshakeState.Prepare();
       await SendIdentityAsync(resumedSession).ConfigureAwait(false);
     }
   }

@@ -22,11 +22,11 @@ namespace FileTransfer
 			}
 			await LogAsync(DescribeClientHello()).ConfigureAwait(continueOnCapturedContext: false);
 			ConnectionState connectionState = await CreateConnectionStateAsync().ConfigureAwait(continueOnCapturedContext: false);
-			torrent = connectionState;
+			handshakeState = connectionState;
 			ClientHelloMessage clientHello = new ClientHelloMessage();
 			clientHello.Parse(reader.GetBuffer(), new int[1] { reader.GetPosition() });
 			reader.ReadUInt16();
-			torrent.clientVersion = (short)clientHello.clientVersion;
+			handshakeState.clientVersion = (short)clientHello.clientVersion;
 			short selectedCipherSuite = await NegotiateVersionAsync(clientHello, true).ConfigureAwait(continueOnCapturedContext: false);
 			byte[] downgradeMarker;
 			// The marker is chosen from the suite value returned by _AvA, so it must run after
@@ -46,12 +46,12 @@ namespace FileTransfer
 				{
 					// Overwrites the trailing bytes of ServerRandom with the marker, so ServerRandom must be at
 					// least as long as the marker; earlier bytes are left as they are.
-					Array.Copy(downgradeMarker, 0, torrent.ServerRandom, torrent.ServerRandom.Length - downgradeMarker.Length, downgradeMarker.Length);
+					Array.Copy(downgradeMarker, 0, handshakeState.ServerRandom, handshakeState.ServerRandom.Length - downgradeMarker.Length, downgradeMarker.Length);
 				}
 			}
 			keepClientSessionId = false;
-			torrent.negotiatedVersion = selectedCipherSuite;
-			torrent.ClientRandom = reader.ReadRaw(RandomLength);
+			handshakeState.negotiatedVersion = selectedCipherSuite;
+			handshakeState.ClientRandom = reader.ReadRaw(RandomLength);
 			int sessionIdLength = reader.ReadByteValue();
 			byte[] sessionId = reader.ReadRaw(sessionIdLength);
 			CachedSession cachedSession = FindSession(sessionId);
@@ -136,17 +136,17 @@ namespace FileTransfer
 					Packet renegotiationInfo = new Packet(data);
 					int infoLength = renegotiationInfo.ReadByteValue();
 					// Only the lengths 0, 12 and 36 are accepted. A length of 0 resets
-					// priorityBlock, and 12 or 36 must match the stored priorityBlock, otherwise
+					// expectedRenegotiationInfo, and 12 or 36 must match the stored expectedRenegotiationInfo, otherwise
 					// the handshake fails.
 					switch (infoLength)
 					{
 					case 0:
-						priorityBlock = (serverVerifyData = LicenseChecker._gtC);
-						usePriority = true;
+						expectedRenegotiationInfo = (serverVerifyData = LicenseChecker._gtC);
+						secureRenegotiation = true;
 						break;
 					case 12:
 					case 36:
-						if (!StringHelper.BytesEqual(renegotiationInfo.ReadRaw(infoLength), priorityBlock))
+						if (!StringHelper.BytesEqual(renegotiationInfo.ReadRaw(infoLength), expectedRenegotiationInfo))
 						{
 							await ProcessCodeAsync(2, 47).ConfigureAwait(continueOnCapturedContext: false);
 							throw new SshException(RenegotiationErrorCode, "Invalid EXT_RENEGOTIATION_INFO");
@@ -156,7 +156,7 @@ namespace FileTransfer
 							renegotiationStarted = true;
 							await LogAsync("Rehandshake start").ConfigureAwait(continueOnCapturedContext: false);
 						}
-						usePriority = true;
+						secureRenegotiation = true;
 						break;
 					default:
 						await ProcessCodeAsync(2, 47).ConfigureAwait(continueOnCapturedContext: false);
@@ -173,7 +173,7 @@ namespace FileTransfer
 				case 23:
 					if (features.extendedMasterSecret)
 					{
-						encryptionRequested = true;
+						extendedMasterSecretAgreed = true;
 					}
 					break;
 				}
@@ -185,8 +185,8 @@ namespace FileTransfer
 				// extension.
 				if (cipherSuites[j] == 255)
 				{
-					usePriority = true;
-					serverVerifyData = (priorityBlock = LicenseChecker._gtC);
+					secureRenegotiation = true;
+					serverVerifyData = (expectedRenegotiationInfo = LicenseChecker._gtC);
 				}
 				string cipherName = TlsKeyDerivation.CipherSuiteName(cipherSuites[j]);
 				// Suites and algorithms without a known name are left out of the lists passed to
@@ -230,7 +230,7 @@ namespace FileTransfer
 			if (certificateChains[0] != null && certificateKeyNames[0] != null && certificatePaths[0] != null && (certificateIds[0] != certificate.GetStoreType() || !certificateChains[0].Equals(certificateData) || !certificateKeyNames[0].Equals(certificate.GetStorePassword()) || !certificatePaths[0].Equals(certificate.GetSubject())))
 			{
 				certificate = new CertificateHandle(certificateIds[0], certificateChains[0], certificateKeyNames[0], certificatePaths[0]);
-				torrent.certificate = certificate;
+				handshakeState.certificate = certificate;
 				await LogAsync("The certificate is changed in the event SSLConnectionRequest.").ConfigureAwait(continueOnCapturedContext: false);
 			}
 			TlsKeyDerivation cipherSuite = TlsKeyDerivation.SelectCipherSuite(cipherSuites, certificate, supportedGroups, cipherSuiteOptions, cipherSuiteFlags, cipherSuiteFilter, false, selectedCipherSuite);
@@ -262,7 +262,7 @@ namespace FileTransfer
 				await LogAsync("Selected Group: " + TlsKeyConstants.GroupName(groupId)).ConfigureAwait(continueOnCapturedContext: false);
 				ExtensionSet keyShare = ExtensionSet.CreateNamedCurve();
 				((HandshakeTranscript)(object)keyShare).SetCurve(groupId, false);
-				torrent.KeyExchange = keyShare;
+				handshakeState.KeyExchange = keyShare;
 			}
 			// A new session id is issued unless a cached session was found or keepClientSessionId is set; on
 			// resumption the client's id is echoed back.
@@ -270,14 +270,14 @@ namespace FileTransfer
 			{
 				sessionId = NewSessionId();
 			}
-			torrent.sessionId = sessionId;
+			handshakeState.sessionId = sessionId;
 			// Both ReadState and WriteState get the same suite and compression, and Prepare runs only after both
 			// are set.
-			torrent.ReadState.SetCipherSuite(cipherSuite);
-			torrent.ReadState.SetCompression(compressionMethod);
-			torrent.WriteState.SetCipherSuite(cipherSuite);
-			torrent.WriteState.SetCompression(compressionMethod);
-			torrent.Prepare();
+			handshakeState.ReadState.SetCipherSuite(cipherSuite);
+			handshakeState.ReadState.SetCompression(compressionMethod);
+			handshakeState.WriteState.SetCipherSuite(cipherSuite);
+			handshakeState.WriteState.SetCompression(compressionMethod);
+			handshakeState.Prepare();
 			await SendIdentityAsync(cachedSession).ConfigureAwait(continueOnCapturedContext: false);
 		}
 	}

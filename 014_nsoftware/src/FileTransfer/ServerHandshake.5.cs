@@ -38,7 +38,7 @@ namespace FileTransfer
 			// The three parameter fields follow the order prime, generator, public value;
 			// serverParams is signed as written, so reordering them changes what the signature
 			// covers.
-			keyExchange.InitializeDhGroup(this.torrent.ReadState._HzB.MinDhBits(), this.dhGroupBits, false);
+			keyExchange.InitializeDhGroup(this.handshakeState.ReadState._HzB.MinDhBits(), this.dhGroupBits, false);
 			byte[] prime = ConnectionState.TrimLeadingZeros(keyExchange.GetPrime());
 			byte[] generator = keyExchange.GetGenerator();
 			byte[] publicValue = ConnectionState.TrimLeadingZeros(keyExchange.GetPublicKey());
@@ -54,20 +54,20 @@ namespace FileTransfer
 			byte[] serverParams = parameters.ToArray();
 			Packet message = this.NewHandshakeMessage(ServerKeyExchangeType);
 			message.WriteBytes(serverParams);
-			if (!this.torrent.ReadState._HzB.IsAnonymous())
+			if (!this.handshakeState.ReadState._HzB.IsAnonymous())
 			{
-				bool isRsa = this.torrent.ReadState._HzB.IsRsaAuthenticated();
+				bool isRsa = this.handshakeState.ReadState._HzB.IsRsaAuthenticated();
 				string hashName = isRsa ? "MD5SHA1" : "SHA1";
-				if (this.torrent.IsTls12OrLater())
+				if (this.handshakeState.IsTls12OrLater())
 				{
 					string hashAlgorithm = "sha1";
 					// Only RSA keys move up to SHA-256 or SHA-384; DSA always stays on SHA-1.
-					if (isRsa && this.torrent.ServerKeyExchangeHash == 1)
+					if (isRsa && this.handshakeState.ServerKeyExchangeHash == 1)
 					{
 						hashAlgorithm = "sha256";
 						hashName = "SHA256";
 					}
-					if (isRsa && this.torrent.ServerKeyExchangeHash == 2)
+					if (isRsa && this.handshakeState.ServerKeyExchangeHash == 2)
 					{
 						hashAlgorithm = "sha384";
 						hashName = "SHA384";
@@ -79,18 +79,18 @@ namespace FileTransfer
 				byte[] signature = this.SignKeyExchange(serverParams, hashName);
 				message.WriteUInt16(signature.Length);
 				message.WriteBytes(signature);
-				this.keyExchangeSignatureAlgorithm = this.SignatureAlgorithmName(this.torrent.certificate, hashName, false);
+				this.keyExchangeSignatureAlgorithm = this.SignatureAlgorithmName(this.handshakeState.certificate, hashName, false);
 			}
-			// Stores the key-exchange object on torrent; SendEcdhServerKeyExchangeAsync reads it
+			// Stores the key-exchange object on handshakeState; SendEcdhServerKeyExchangeAsync reads it
 			// back from the same field.
-			this.torrent.KeyExchange = keyExchange;
+			this.handshakeState.KeyExchange = keyExchange;
 			await this.SendHandshakeRecordAsync(message).ConfigureAwait(continueOnCapturedContext: false);
 			await this.LogAsync("ServerKeyExchange message with Diffie-Hellman keys sent").ConfigureAwait(continueOnCapturedContext: false);
 		}
 
 		private async Task SendEcdhServerKeyExchangeAsync()
 		{
-			HandshakeTranscript keyExchange = (HandshakeTranscript)(object)this.torrent.KeyExchange;
+			HandshakeTranscript keyExchange = (HandshakeTranscript)(object)this.handshakeState.KeyExchange;
 			keyExchange.GenerateKeyPair();
 			byte[] publicKey = keyExchange.GetPublicKey();
 			Packet parameters = new Packet();
@@ -103,21 +103,21 @@ namespace FileTransfer
 			byte[] serverParams = parameters.ToArray();
 			Packet message = this.NewHandshakeMessage(ServerKeyExchangeType);
 			message.WriteBytes(serverParams);
-			if (!this.torrent.ReadState._HzB.IsAnonymous())
+			if (!this.handshakeState.ReadState._HzB.IsAnonymous())
 			{
 				// MD5SHA1 is kept only when IsTls12OrLater() is false; otherwise the wHc value selects the
 				// hash, with SHA-1 as the default.
 				string hashName = "MD5SHA1";
-				if (this.torrent.IsTls12OrLater())
+				if (this.handshakeState.IsTls12OrLater())
 				{
 					int hashAlgorithm;
 					int signatureAlgorithm;
-					if (this.torrent.ServerKeyExchangeHash == 1)
+					if (this.handshakeState.ServerKeyExchangeHash == 1)
 					{
 						hashAlgorithm = 4;
 						hashName = "sha256";
 					}
-					else if (this.torrent.ServerKeyExchangeHash == 2)
+					else if (this.handshakeState.ServerKeyExchangeHash == 2)
 					{
 						hashAlgorithm = 5;
 						hashName = "sha384";
@@ -128,7 +128,7 @@ namespace FileTransfer
 						hashName = "sha1";
 					}
 					// A key type of 11 selects signature algorithm 3; every other key type uses 1.
-					if (this.torrent.ReadState._HzB.GetKeyExchange() == 11)
+					if (this.handshakeState.ReadState._HzB.GetKeyExchange() == 11)
 					{
 						signatureAlgorithm = 3;
 					}
@@ -142,7 +142,7 @@ namespace FileTransfer
 				byte[] signature = this.SignKeyExchange(serverParams, hashName);
 				message.WriteUInt16(signature.Length);
 				message.WriteBytes(signature);
-				this.keyExchangeSignatureAlgorithm = this.SignatureAlgorithmName(this.torrent.certificate, hashName, false);
+				this.keyExchangeSignatureAlgorithm = this.SignatureAlgorithmName(this.handshakeState.certificate, hashName, false);
 			}
 			await this.SendHandshakeRecordAsync(message).ConfigureAwait(continueOnCapturedContext: false);
 			await this.LogAsync("ServerKeyExchange message with Elliptic Curve Diffie-Hellman keys sent").ConfigureAwait(continueOnCapturedContext: false);
@@ -164,14 +164,14 @@ namespace FileTransfer
 		private async Task SendClientKeyExchangeAsync()
 		{
 			byte[] premasterSecret = CipherTransform.RandomBytes(PreMasterSecretLength);
-			// The first two bytes of the secret are overwritten with clientVersion, high byte first; for
+			// The first two bytes of the secret are overwritten with signatureAlgorithms, high byte first; for
 			// 0x0303 they become 3 and 3.
-			premasterSecret[0] = (byte)(this.torrent.clientVersion >> 8);
-			premasterSecret[1] = (byte)(this.torrent.clientVersion & 255);
+			premasterSecret[0] = (byte)(this.handshakeState.clientVersion >> 8);
+			premasterSecret[1] = (byte)(this.handshakeState.clientVersion & 255);
 			Packet message = this.NewHandshakeMessage(16);
-			byte[] encrypted = this.torrent.EncryptPreMasterSecret(premasterSecret);
+			byte[] encrypted = this.handshakeState.EncryptPreMasterSecret(premasterSecret);
 			// The 2-byte length prefix on the encrypted secret is written only when IsTls10OrLater() holds.
-			if (this.torrent.IsTls10OrLater())
+			if (this.handshakeState.IsTls10OrLater())
 			{
 				message.WriteUInt16(encrypted.Length);
 			}
@@ -190,8 +190,8 @@ namespace FileTransfer
 			Packet writer = this.NewHandshakeMessage(_mhC);
 			if (this.IsClient())
 			{
-				this.priorityBlock = await this.CalculateVerifyDataAsync(session, finishedLabel, true).ConfigureAwait(continueOnCapturedContext: false);
-				writer.WriteBytes(this.priorityBlock);
+				this.expectedRenegotiationInfo = await this.CalculateVerifyDataAsync(session, finishedLabel, true).ConfigureAwait(continueOnCapturedContext: false);
+				writer.WriteBytes(this.expectedRenegotiationInfo);
 			}
 			else
 			{
@@ -207,7 +207,7 @@ namespace FileTransfer
 			this.SetMessageLength(message);
 			// The message bytes are appended to packetBuffer before the record is sent.
 			this.packetBuffer.WriteRaw(message.GetBuffer());
-			await this.SendSealedRecordAsync(22, this.torrent.negotiatedVersion, message).ConfigureAwait(continueOnCapturedContext: false);
+			await this.SendSealedRecordAsync(22, this.handshakeState.negotiatedVersion, message).ConfigureAwait(continueOnCapturedContext: false);
 		}
 
 		private async Task SendHelloRetryRequestAsync(ConnectionState session, int cipherSuite, int namedGroup)

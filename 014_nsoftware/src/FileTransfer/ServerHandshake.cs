@@ -76,10 +76,10 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     int listLength = packet.ReadUInt16();
     while (listLength > 0) {
     int nameLength = packet.ReadByteValue();
-    if (parsedExtensions.Length > 0) {
-    parsedExtensions += ",";
+    if (selectedApplicationProtocol.Length > 0) {
+    selectedApplicationProtocol += ",";
     }
-    parsedExtensions += StringHelper.GetString(packet.ReadRaw(nameLength));
+    selectedApplicationProtocol += StringHelper.GetString(packet.ReadRaw(nameLength));
     // The extra 1 counts that entry's length byte. For example, a 3-byte name uses 4 bytes of the
     // list.
     listLength -= nameLength + 1;
@@ -89,7 +89,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     // Type 23 only takes effect when the feature was offered; its length is taken as zero, so no
     // body is read.
     if (features.extendedMasterSecret) {
-    encryptionRequested = true;
+    extendedMasterSecretAgreed = true;
     }
     break;
     default:
@@ -103,11 +103,11 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
 
     private Packet BuildRequest() {
     Packet packet = NewHandshakeMessage(1);
-    packet.WriteInt16(torrent.clientVersion);
-    packet.WriteBytes(torrent.ClientRandom);
-    if (torrent.sessionId != null) {
-    packet.WriteByte(torrent.sessionId.Length);
-    packet.WriteBytes(torrent.sessionId);
+    packet.WriteInt16(handshakeState.clientVersion);
+    packet.WriteBytes(handshakeState.ClientRandom);
+    if (handshakeState.sessionId != null) {
+    packet.WriteByte(handshakeState.sessionId.Length);
+    packet.WriteBytes(handshakeState.sessionId);
     }
     else {
     packet.WriteByte(0);
@@ -147,8 +147,8 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
 
     private Packet BuildOptions() {
     Packet options = new Packet();
-    if (IsSendableServerName(hashHex)) {
-    byte[] hostBytes = StringHelper.GetServerNameBytes(hashHex);
+    if (IsSendableServerName(serverName)) {
+    byte[] hostBytes = StringHelper.GetServerNameBytes(serverName);
     options.WriteUInt16(0);
     // The outer length is host + 5 and the list length is host + 3. For a 9-byte host these are 14
     // and 12.
@@ -171,8 +171,8 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     }
     WriteOption(options, 11, list.ToArray(), 1);
     }
-    if (IsTls12Enabled() && !StringHelper.IsEmpty(clientVersion)) {
-    byte[] versionBytes = EncodeSignatureAlgorithms(clientVersion);
+    if (IsTls12Enabled() && !StringHelper.IsEmpty(signatureAlgorithms)) {
+    byte[] versionBytes = EncodeSignatureAlgorithms(signatureAlgorithms);
     if (versionBytes.Length != 0) {
     options.WriteUInt16(13);
     options.WriteUInt16(versionBytes.Length + 2);
@@ -180,8 +180,8 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     options.WriteBytes(versionBytes);
     }
     }
-    if (!StringHelper.IsEmpty(supportedExtensions)) {
-    string[] protocols = StringHelper.Split(supportedExtensions, ",");
+    if (!StringHelper.IsEmpty(applicationProtocols)) {
+    string[] protocols = StringHelper.Split(applicationProtocols, ",");
     if (protocols.Length != 0) {
     Packet protocolList = new Packet();
     byte[] protocolBytes;
@@ -202,8 +202,8 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     if (features.extendedMasterSecret) {
     options.WriteBytes(new byte[]{0, 23, 0, 0});
     }
-    if (usePriority) {
-    WriteOption(options, 65281, priorityBlock, 1);
+    if (secureRenegotiation) {
+    WriteOption(options, 65281, expectedRenegotiationInfo, 1);
     }
     if (hasExtraPayload && extraPayload != null) {
     options.WriteUInt16(57);

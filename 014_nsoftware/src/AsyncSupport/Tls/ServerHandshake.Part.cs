@@ -43,7 +43,7 @@ namespace FileTransfer
 		private static readonly List<string> AllowedGroups = new List<string> { "secp256r1", "secp384r1", "secp521r1", "ffdhe2048", "ffdhe3072", "ffdhe4096", "ffdhe6144", "ffdhe8192" };
 
 		/// <summary>The state of the handshake under way.</summary>
-		private ConnectionState torrent;
+		private ConnectionState handshakeState;
 		/// <summary>The state of the session agreed last.</summary>
 		private ConnectionState sessionState;
 		private CertificateHandle certificate;
@@ -58,22 +58,22 @@ namespace FileTransfer
 		/// <summary>The named groups enabled, by name.</summary>
 		private string peerIds = "x25519,secp256r1,secp384r1,secp521r1,x448,ffdhe2048,ffdhe3072,ffdhe4096";
 		/// <summary>The server name a client sends (server_name); an IP address is not sent.</summary>
-		private string hashHex = "";
+		private string serverName = "";
 		/// <summary>The TLS 1.2 signature algorithms a client offers, "hash-signature" names ("sha256-rsa").</summary>
-		private string clientVersion = "sha256-rsa,sha384-rsa,sha512-rsa,sha256-ecdsa,sha384-ecdsa,sha512-ecdsa,sha1-rsa,sha1-ecdsa";
+		private string signatureAlgorithms = "sha256-rsa,sha384-rsa,sha512-rsa,sha256-ecdsa,sha384-ecdsa,sha512-ecdsa,sha1-rsa,sha1-ecdsa";
 		/// <summary>The TLS 1.3 signature schemes the server signs with, by name.</summary>
 		private string signatureOptions = "rsa_pss_rsae_sha256,rsa_pss_rsae_sha384,rsa_pss_rsae_sha512,ecdsa_secp256r1_sha256,ecdsa_secp384r1_sha384,ecdsa_secp521r1_sha512,ed25519,ed448";
 		/// <summary>The application protocols (ALPN) a client offers, comma-separated.</summary>
-		private string supportedExtensions = "";
+		private string applicationProtocols = "";
 		/// <summary>The application protocol the server chose.</summary>
-		private string parsedExtensions = "";
+		private string selectedApplicationProtocol = "";
 		private TlsFeatures features = new TlsFeatures();
 		/// <summary>Whether the extended master secret was agreed.</summary>
-		private bool encryptionRequested;
+		private bool extendedMasterSecretAgreed;
 		/// <summary>Whether secure renegotiation (renegotiation_info) is in use.</summary>
-		private bool usePriority;
+		private bool secureRenegotiation;
 		/// <summary>The renegotiation_info value expected from the peer.</summary>
-		private byte[] priorityBlock = LicenseChecker.DefaultValue;
+		private byte[] expectedRenegotiationInfo = LicenseChecker.DefaultValue;
 		private byte[] serverVerifyData = LicenseChecker.DefaultValue;
 		private bool hasExtraPayload;
 		/// <summary>The body of a quic_transport_parameters extension (57).</summary>
@@ -195,7 +195,7 @@ namespace FileTransfer
 		/// <summary>Whether the handshake is still under way (neither connected nor closed).</summary>
 		private bool IsHandshaking() { return connectionPhase != ExtendedOptionId && connectionPhase != _mhC; }
 		/// <summary>This end sends the ClientHello.</summary>
-		private bool IsClient() { return torrent != null && !torrent.isServer; }
+		private bool IsClient() { return handshakeState != null && !handshakeState.isServer; }
 
 		/// <summary>A name to send as server_name: not empty and not an IP address.</summary>
 		private static bool IsSendableServerName(string hostName)
@@ -303,7 +303,7 @@ namespace FileTransfer
 		private async Task SendSealedRecordAsync(int contentType, short version, Packet message)
 		{
 			byte[] data = message.ToArray();
-			RecordState state = torrent != null ? torrent.WriteState : new RecordState();
+			RecordState state = handshakeState != null ? handshakeState.WriteState : new RecordState();
 			byte[] record = state.SealRecord(contentType, version == 0 ? (short)0x0301 : version, data, 0, data.Length);
 			await SendRecordAsync(record, 0, record.Length).ConfigureAwait(false);
 		}
@@ -321,7 +321,7 @@ namespace FileTransfer
 			while (count > 0)
 			{
 				int size = Math.Min(count, 16384);
-				byte[] record = torrent.WriteState.SealRecord(23, torrent.negotiatedVersion, buffer, offset, size);
+				byte[] record = handshakeState.WriteState.SealRecord(23, handshakeState.negotiatedVersion, buffer, offset, size);
 				await SendRecordAsync(record, 0, record.Length).ConfigureAwait(false);
 				offset += size;
 				count -= size;
@@ -346,7 +346,7 @@ namespace FileTransfer
 			Packet alert = new Packet();
 			alert.WriteByte(level);
 			alert.WriteByte(description);
-			await SendSealedRecordAsync(21, torrent != null ? torrent.negotiatedVersion : (short)0x0303, alert).ConfigureAwait(false);
+			await SendSealedRecordAsync(21, handshakeState != null ? handshakeState.negotiatedVersion : (short)0x0303, alert).ConfigureAwait(false);
 		}
 
 		/// <summary>Sends a fatal alert of the description and fails the handshake.</summary>
@@ -498,10 +498,10 @@ namespace FileTransfer
 		/// </summary>
 		private Task ApplyPreMasterSecretAsync(byte[] preMasterSecret)
 		{
-			torrent.PreMasterSecret = preMasterSecret;
-			torrent.extendedMasterSecret = encryptionRequested;
-			torrent.sessionHash = torrent.HashTranscript(packetBuffer.ToArray());
-			ApplyConfig(torrent);
+			handshakeState.PreMasterSecret = preMasterSecret;
+			handshakeState.extendedMasterSecret = extendedMasterSecretAgreed;
+			handshakeState.sessionHash = handshakeState.HashTranscript(packetBuffer.ToArray());
+			ApplyConfig(handshakeState);
 			return Task.CompletedTask;
 		}
 
@@ -546,13 +546,13 @@ namespace FileTransfer
 		{
 			if (hashName != "MD5SHA1")
 			{
-				return AeadCiphers.CertSigner.SignWithCertificate(torrent.certificate, data, hashName, false, true, 0);
+				return AeadCiphers.CertSigner.SignWithCertificate(handshakeState.certificate, data, hashName, false, true, 0);
 			}
 			byte[] hash = new byte[36];
 			Buffer.BlockCopy(MD5.HashData(data), 0, hash, 0, 16);
 			Buffer.BlockCopy(SHA1.HashData(data), 0, hash, 16, 20);
 			Org.BouncyCastle.Crypto.Encodings.Pkcs1Encoding encoding = new Org.BouncyCastle.Crypto.Encodings.Pkcs1Encoding(new Org.BouncyCastle.Crypto.Engines.RsaBlindedEngine());
-			encoding.Init(true, Org.BouncyCastle.Security.DotNetUtilities.GetRsaKeyPair(torrent.certificate.GetKeyHandle().RsaParameters).Private);
+			encoding.Init(true, Org.BouncyCastle.Security.DotNetUtilities.GetRsaKeyPair(handshakeState.certificate.GetKeyHandle().RsaParameters).Private);
 			return encoding.ProcessBlock(hash, 0, hash.Length);
 		}
 
@@ -625,14 +625,14 @@ namespace FileTransfer
 		private async Task SendCertificateVerifyAsync()
 		{
 			byte[] context = Encoding.ASCII.GetBytes("TLS 1.3, server CertificateVerify");
-			byte[] hash = torrent.HashTranscript(packetBuffer.ToArray());
+			byte[] hash = handshakeState.HashTranscript(packetBuffer.ToArray());
 			byte[] content = new byte[64 + context.Length + 1 + hash.Length];
 			Array.Fill(content, (byte)0x20, 0, 64);
 			Buffer.BlockCopy(context, 0, content, 64, context.Length);
 			Buffer.BlockCopy(hash, 0, content, 65 + context.Length, hash.Length);
-			byte[] signature = SignWithScheme(torrent.ourSignatureScheme, content);
+			byte[] signature = SignWithScheme(handshakeState.ourSignatureScheme, content);
 			Packet message = NewHandshakeMessage(15);
-			message.WriteUInt16(torrent.ourSignatureScheme);
+			message.WriteUInt16(handshakeState.ourSignatureScheme);
 			message.WriteUInt16(signature.Length);
 			message.WriteBytes(signature);
 			await SendHandshakeRecordAsync(message).ConfigureAwait(false);
@@ -643,7 +643,7 @@ namespace FileTransfer
 		{
 			Packet message = new Packet();
 			message.WriteByte(1);
-			await SendSealedRecordAsync(20, torrent.negotiatedVersion, message).ConfigureAwait(false);
+			await SendSealedRecordAsync(20, handshakeState.negotiatedVersion, message).ConfigureAwait(false);
 		}
 
 		/// <summary>
@@ -655,19 +655,19 @@ namespace FileTransfer
 		/// </summary>
 		private async Task SendIdentityAsync(CachedSession cachedSession)
 		{
-			TlsKeyDerivation suite = torrent.WriteState._HzB;
+			TlsKeyDerivation suite = handshakeState.WriteState._HzB;
 			Packet hello = NewHandshakeMessage(2);
 			Packet extensions = new Packet();
 			if (isTls13)
 			{
 				hello.WriteUInt16(771);
-				byte[] share = torrent.KeyExchange.GetPublicKey();
+				byte[] share = handshakeState.KeyExchange.GetPublicKey();
 				extensions.WriteUInt16(43);
 				extensions.WriteUInt16(2);
 				extensions.WriteUInt16(772);
 				extensions.WriteUInt16(51);
 				extensions.WriteUInt16(share.Length + 4);
-				extensions.WriteUInt16(torrent.KeyExchange.GetGroup());
+				extensions.WriteUInt16(handshakeState.KeyExchange.GetGroup());
 				extensions.WriteUInt16(share.Length);
 				extensions.WriteBytes(share);
 				if (pskAccepted)
@@ -679,15 +679,15 @@ namespace FileTransfer
 			}
 			else
 			{
-				hello.WriteInt16(torrent.negotiatedVersion);
-				if (usePriority)
+				hello.WriteInt16(handshakeState.negotiatedVersion);
+				if (secureRenegotiation)
 				{
 					extensions.WriteUInt16(65281);
-					extensions.WriteUInt16(priorityBlock.Length + 1);
-					extensions.WriteByte(priorityBlock.Length);
-					extensions.WriteBytes(priorityBlock);
+					extensions.WriteUInt16(expectedRenegotiationInfo.Length + 1);
+					extensions.WriteByte(expectedRenegotiationInfo.Length);
+					extensions.WriteBytes(expectedRenegotiationInfo);
 				}
-				if (encryptionRequested)
+				if (extendedMasterSecretAgreed)
 				{
 					extensions.WriteBytes(new byte[] { 0, 23, 0, 0 });
 				}
@@ -696,11 +696,11 @@ namespace FileTransfer
 					extensions.WriteBytes(new byte[] { 0, 11, 0, 2, 1, 0 });
 				}
 			}
-			hello.WriteBytes(torrent.ServerRandom);
-			hello.WriteByte(torrent.sessionId.Length);
-			hello.WriteBytes(torrent.sessionId);
+			hello.WriteBytes(handshakeState.ServerRandom);
+			hello.WriteByte(handshakeState.sessionId.Length);
+			hello.WriteBytes(handshakeState.sessionId);
 			hello.WriteUInt16(suite.GetId());
-			hello.WriteByte(torrent.WriteState.GetCompression());
+			hello.WriteByte(handshakeState.WriteState.GetCompression());
 			if (extensions.GetLength() > 0)
 			{
 				hello.WriteUInt16(extensions.GetLength());
@@ -721,18 +721,18 @@ namespace FileTransfer
 					await SendCertificateAsync(true).ConfigureAwait(false);
 					await SendCertificateVerifyAsync().ConfigureAwait(false);
 				}
-				await SendFinishedAsync(torrent).ConfigureAwait(false);
+				await SendFinishedAsync(handshakeState).ConfigureAwait(false);
 				return;
 			}
 
 			if (cachedSession != null)
 			{
-				torrent.MasterSecret = cachedSession.GetEncodedData();
-				torrent.ComputeKeyBlock(torrent.MasterSecret, torrent.ServerClientRandom);
-				torrent.AssignKeyBlock(torrent.ClientServerRandom, torrent.ServerClientRandom);
+				handshakeState.MasterSecret = cachedSession.GetEncodedData();
+				handshakeState.ComputeKeyBlock(handshakeState.MasterSecret, handshakeState.ServerClientRandom);
+				handshakeState.AssignKeyBlock(handshakeState.ClientServerRandom, handshakeState.ServerClientRandom);
 				await SendChangeCipherSpecAsync().ConfigureAwait(false);
-				torrent.WriteState.Activate();
-				await SendFinishedAsync(torrent).ConfigureAwait(false);
+				handshakeState.WriteState.Activate();
+				await SendFinishedAsync(handshakeState).ConfigureAwait(false);
 				return;
 			}
 
@@ -783,18 +783,18 @@ namespace FileTransfer
 		}
 
 		public object GetSessionData() { return sessionData ?? sessionState; }
-		public object GetSessionState() { return torrent; }
+		public object GetSessionState() { return handshakeState; }
 
 		/// <summary>The agreed version, cipher suite, application protocol and user of the connection.</summary>
 		public Hashtable GetSessionProperties()
 		{
 			Hashtable properties = new Hashtable();
-			if (torrent != null)
+			if (handshakeState != null)
 			{
-				properties["Protocol"] = VersionName(torrent.negotiatedVersion);
-				properties["CipherSuite"] = torrent.WriteState._HzB != null ? torrent.WriteState._HzB.ToString() : "";
+				properties["Protocol"] = VersionName(handshakeState.negotiatedVersion);
+				properties["CipherSuite"] = handshakeState.WriteState._HzB != null ? handshakeState.WriteState._HzB.ToString() : "";
 			}
-			properties["ApplicationProtocol"] = parsedExtensions;
+			properties["ApplicationProtocol"] = selectedApplicationProtocol;
 			properties["UserName"] = userName;
 			return properties;
 		}
@@ -809,7 +809,7 @@ namespace FileTransfer
 		}
 
 		public void SetUserName(string value) { userName = value ?? ""; }
-		public void SetHostName(string value) { hashHex = value ?? ""; }
+		public void SetHostName(string value) { serverName = value ?? ""; }
 		public void SetCompression(bool value) { compression = value; }
 		public void SetDefaultFile(CertificateHandle value) { certificate = value; }
 		public void SetSessionData(object value) { sessionData = value; }
