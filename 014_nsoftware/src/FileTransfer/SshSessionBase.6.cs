@@ -471,7 +471,7 @@ namespace FileTransfer
 							IncomingQueue.Append(buffer, offset, remaining);
 						}
 
-						await ProcessQueuedAsync(false).ConfigureAwait(false);
+						await SetReceivingAsync(false).ConfigureAwait(false);
 						return;
 					}
 

@@ -486,7 +486,6 @@ namespace FileTransfer
 
 		private Task StartKeyExchangeAsync(bool lineMode) { SetLineMode(lineMode); return Task.CompletedTask; }
 		private void ProcessInput(byte[] terminator) { SetLineTerminator(terminator); }
-		private Task ProcessQueuedAsync(bool receiving) { SetReceiving(receiving); return Task.CompletedTask; }
 		private Task ProcessNextAsync() { return WaitForDataAsync(); }
 		private Task ProcessDataAsync(byte[] data, int mode) { return WriteBytesAsync(data); }
 		private Task ReadPacketDataAsync(byte[] data, int length) { return WriteRawAsync(data, length); }
