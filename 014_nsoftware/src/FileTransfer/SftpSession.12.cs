@@ -42,7 +42,7 @@ namespace FileTransfer {
 					catch(IOException) {
 						await encodingSettings.ReportErrorAsync(305, "Failed to skip '" + transfer.StartByte.ToString() + "' bytes for upload stream.", GetContext()).ConfigureAwait(false);
 					}
-					transfer.CloseStreamWhenDone = encodingSettings.CloseStreamSetting();
+					transfer.CloseStreamWhenDone = encodingSettings.IsReady();
 					try {
 						// For a caller stream in mode 4 the total counts the skipped bytes too,
 						// since BytesTransferred starts at StartByte. If GetLength throws,

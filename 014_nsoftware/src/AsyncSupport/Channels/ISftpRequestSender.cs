@@ -14,7 +14,6 @@ namespace FileTransfer
 		Task OnErrorWithTokenAsync(int code, string message, CancellationToken cancellationToken);
 
 		Task ReportErrorAsync(int code, string message, CancellationToken cancellationToken) { return OnErrorWithTokenAsync(code, message, cancellationToken); }
-		bool CloseStreamSetting() { return IsReady(); }
 		Task ReportErrorAsync(string id, int code, string message, string localFile, string remoteFile, CancellationToken cancellationToken) { return FireErrorAsync(id, code, message, localFile, remoteFile, cancellationToken); }
 		Task FireResumeResultAsync(string id, int code, string message, string localFile, string remoteFile, string remotePath, CancellationToken cancellationToken) { return SendSymlinkRequest(id, code, message, localFile, remoteFile, remotePath, cancellationToken); }
 		Task ReportCompletedAsync(string id, int code, string message, string remoteFile, string remotePath, CancellationToken cancellationToken) { return FireDeleteFileCompleteAsync(id, code, message, remoteFile, remotePath, cancellationToken); }
