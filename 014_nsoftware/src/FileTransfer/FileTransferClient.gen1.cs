@@ -511,15 +511,15 @@ namespace FileTransfer
 				return "";
 			}
 			if (context.Is("MakeDirectory") && !context.IsQuery()) {
-				await WriteCommandAsync(context.GetValue()).ConfigureAwait(false);
+				await MakeDirectoryAsync(context.GetValue()).ConfigureAwait(false);
 				return "";
 			}
 			if (context.Is("RemoveDirectory") && !context.IsQuery()) {
-				await RunScriptAsync(context.GetValue()).ConfigureAwait(false);
+				await RemoveDirectoryAsync(context.GetValue()).ConfigureAwait(false);
 				return "";
 			}
 			if (context.Is("RenameFile") && !context.IsQuery()) {
-				await RemoveFileAsync(context.GetValue()).ConfigureAwait(false);
+				await RenameFileAsync(context.GetValue()).ConfigureAwait(false);
 				return "";
 			}
 			if (context.Is("UpdateFileAttributes") && context.IsQuery()) {

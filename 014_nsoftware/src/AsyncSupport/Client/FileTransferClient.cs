@@ -195,9 +195,6 @@ namespace FileTransfer
 		// The operations the settings of GetOrSetConfig start.
 		private Task DisposeChannelAsync() { return DownloadAsync(); }
 		private Task WaitForCloseAsync() { return ListDirectoryVoidAsync(); }
-		private Task WriteCommandAsync(string path) { return MakeDirectoryAsync(path); }
-		private Task RunScriptAsync(string path) { return RemoveDirectoryAsync(path); }
-		private Task RemoveFileAsync(string newName) { return RenameFileAsync(newName); }
 		private Task ReadToEndAsync() { return ValidateAttributesAsync(); }
 		private Task StopAsync() { return ValidateTransferVoidAsync(); }
 
