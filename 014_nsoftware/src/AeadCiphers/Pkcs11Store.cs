@@ -102,25 +102,25 @@ namespace AeadCiphers
 			string encodedValue = (string) ThreadWaiter.Get(Attributes, DllPathKey);
 
 			DerEncoder der = new DerEncoder();
-			der._Q7C();
+			der.BeginSequence();
 			// The unboxing casts throw if a key is missing or was stored with another type.
-			der._nMF((int) ThreadWaiter.Get(Attributes, SlotIdKey));
-			der._FPA((byte[]) ThreadWaiter.Get(Attributes, SlotDescriptionKey));
-			der._FPA((byte[]) ThreadWaiter.Get(Attributes, ManufacturerIdKey));
-			der._FPA((byte[]) ThreadWaiter.Get(Attributes, HardwareVersionKey));
-			der._FPA((byte[]) ThreadWaiter.Get(Attributes, FirmwareVersionKey));
-			der._FPA((byte[]) ThreadWaiter.Get(Attributes, TokenLabelKey));
-			der._FPA((byte[]) ThreadWaiter.Get(Attributes, TokenManufacturerIdKey));
-			der._FPA((byte[]) ThreadWaiter.Get(Attributes, TokenModelKey));
-			der._FPA((byte[]) ThreadWaiter.Get(Attributes, SerialNumberKey));
-			der._FPA(BufferHelper.GetBytes((string) ThreadWaiter.Get(Attributes, PublicKeyPemKey)));
-			der._FPA((byte[]) ThreadWaiter.Get(Attributes, KeyIdKey));
-			der._FPA(BufferHelper.GetBytes((string) ThreadWaiter.Get(Attributes, CertNameKey)));
-			der._FPA(BufferHelper.GetBytes(((ulong) ThreadWaiter.Get(Attributes, PrivateKeyHandleKey)).ToString()));
-			der._FPA(BufferHelper.GetBytes(((ulong) ThreadWaiter.Get(Attributes, PublicKeyHandleKey)).ToString()));
+			der.WriteInteger((int) ThreadWaiter.Get(Attributes, SlotIdKey));
+			der.WriteOctetString((byte[]) ThreadWaiter.Get(Attributes, SlotDescriptionKey));
+			der.WriteOctetString((byte[]) ThreadWaiter.Get(Attributes, ManufacturerIdKey));
+			der.WriteOctetString((byte[]) ThreadWaiter.Get(Attributes, HardwareVersionKey));
+			der.WriteOctetString((byte[]) ThreadWaiter.Get(Attributes, FirmwareVersionKey));
+			der.WriteOctetString((byte[]) ThreadWaiter.Get(Attributes, TokenLabelKey));
+			der.WriteOctetString((byte[]) ThreadWaiter.Get(Attributes, TokenManufacturerIdKey));
+			der.WriteOctetString((byte[]) ThreadWaiter.Get(Attributes, TokenModelKey));
+			der.WriteOctetString((byte[]) ThreadWaiter.Get(Attributes, SerialNumberKey));
+			der.WriteOctetString(BufferHelper.GetBytes((string) ThreadWaiter.Get(Attributes, PublicKeyPemKey)));
+			der.WriteOctetString((byte[]) ThreadWaiter.Get(Attributes, KeyIdKey));
+			der.WriteOctetString(BufferHelper.GetBytes((string) ThreadWaiter.Get(Attributes, CertNameKey)));
+			der.WriteOctetString(BufferHelper.GetBytes(((ulong) ThreadWaiter.Get(Attributes, PrivateKeyHandleKey)).ToString()));
+			der.WriteOctetString(BufferHelper.GetBytes(((ulong) ThreadWaiter.Get(Attributes, PublicKeyHandleKey)).ToString()));
 			// This field is always written, so a table without a subject fails the cast or writes
 			// null.
-			der._FPA((byte[]) ThreadWaiter.Get(Attributes, CertSubjectKey));
+			der.WriteOctetString((byte[]) ThreadWaiter.Get(Attributes, CertSubjectKey));
 			der.EndConstructed();
 
 			// The library path, a newline, then the PEM block, as Load expects.

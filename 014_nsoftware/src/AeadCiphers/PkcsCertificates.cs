@@ -864,7 +864,7 @@ namespace AeadCiphers {
       // present.
       if (key.IsEdwards() || key.IsX25519() || key.IsX448()) {
         DerEncoder encoder = new DerEncoder();
-        encoder._FPA(key.PrivateKey);
+        encoder.WriteOctetString(key.PrivateKey);
         keyInfo.PrivateKey.Value = encoder.ToArray();
 
         keyInfo.AlgorithmId.Algorithm.Oid = key.GetCurveOid();
@@ -882,13 +882,13 @@ namespace AeadCiphers {
         // padded to the curve's length as an OCTET STRING, and the uncompressed public point in
         // explicit tag [1] as a BIT STRING. The curve OID goes in the algorithm parameters.
         DerEncoder encoder = new DerEncoder();
-        encoder._Q7C();
-        encoder._nMF(LevelOne);
+        encoder.BeginSequence();
+        encoder.WriteInteger(LevelOne);
         byte[] privateValue = EcdsaKey.PadTo(key.PrivateKey, EcdsaKey.GetFieldSize(key.GetCurveId()));
         encoder.WritePrimitive(privateValue, LevelFour);
         byte[] publicValue = key.EncodePoint(false);
         encoder.BeginConstructed(161);
-        encoder._PNF(publicValue, 3);
+        encoder.WriteBits(publicValue, 3);
         encoder.EndConstructed();
         encoder.EndConstructed();
         keyInfo.PrivateKey.Value = encoder.ToArray();

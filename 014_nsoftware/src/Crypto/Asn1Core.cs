@@ -361,7 +361,7 @@ namespace AeadCiphers
 
 
 		public void WriteInteger(int value, int tagValue) { WritePrimitive(DerTlv.IntegerContent(value), tagValue); }
-		public void _nMF(int value) { WriteInteger(value, 2); }
+		public void WriteInteger(int value) { WriteInteger(value, 2); }
 
 		/// <summary>Content is an unsigned magnitude; a zero byte is put in front when the top bit is set.</summary>
 		public void WriteBigInteger(byte[] content, int tagValue)
@@ -378,10 +378,10 @@ namespace AeadCiphers
 		public void WriteNull(int tagValue) { WritePrimitive(new byte[0], tagValue); }
 		public void WriteObjectIdentifier(string oid, int tagValue) { WritePrimitive(DerTlv.EncodeOidContent(oid), tagValue); }
 		public void WriteTagged(byte[] content, int tagValue) { WritePrimitive(content, tagValue); }
-		public void _FPA(byte[] content) { WritePrimitive(content, 4); }
+		public void WriteOctetString(byte[] content) { WritePrimitive(content, 4); }
 
 		/// <summary>Bit string with no unused bits.</summary>
-		public void _PNF(byte[] bits, int tagValue)
+		public void WriteBits(byte[] bits, int tagValue)
 		{
 			byte[] content = new byte[(bits == null ? 0 : bits.Length) + 1];
 			if (bits != null) Buffer.BlockCopy(bits, 0, content, 1, bits.Length);
@@ -394,7 +394,7 @@ namespace AeadCiphers
 			output = new MemoryStream();
 		}
 
-		public void _Q7C() { BeginConstructed(0x30); }
+		public void BeginSequence() { BeginConstructed(0x30); }
 
 		public void EndConstructed()
 		{

@@ -26,10 +26,6 @@ namespace FileTransfer
 
 		// ---------- DER writer ----------
 
-		public static void WriteOctetString(this AsnWriter writer, byte[] content) { writer._FPA(content); }
-		public static void WriteInteger(this AsnWriter writer, int value) { writer._nMF(value); }
-		public static void WriteBits(this AsnWriter writer, byte[] bits, int tagValue) { writer._PNF(bits, tagValue); }
-		public static void BeginSequence(this AsnWriter writer) { writer._Q7C(); }
 		public static void EndSequence(this AsnWriter writer) { writer.EndConstructed(); }
 		public static void BeginTag(this AsnWriter writer, int tagValue) { writer.BeginConstructed(tagValue); }
 		public static void EndTag(this AsnWriter writer) { writer.EndConstructed(); }
