@@ -16,7 +16,7 @@ namespace FileTransfer
 
 	internal partial class SftpSession2
 	{
-		// SftpSession2.7 holds only the SetStateMachine of this machine: its fields and MoveNext
+		// SftpSession2.StateMachines holds only the SetStateMachine of this machine: its fields and MoveNext
 		// are completed as those of the empty methods' machines beside it (NoAwaitStateA-E).
 		private partial struct BuilderHolderState
 		{

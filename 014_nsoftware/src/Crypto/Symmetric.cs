@@ -221,7 +221,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>
-	/// Authenticated algorithm base used by the AES-GCM/CCM classes in bouncy.cs.
+	/// Authenticated algorithm base used by the AES-GCM/CCM classes in AesCcmGcm.cs.
 	/// </summary>
 	internal abstract class CipherAlgorithmBase : AeadAlgorithmBase
 	{

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace FileTransfer
 {
 	/// <summary>
-	/// The names the SFTP server channel (SftpSession.8-10) uses for the handler's operations.
+	/// The names the SFTP server channel (SftpSession.RequestHandlers, .VersionAndOpen and .ControlMessages) uses for the handler's operations.
 	/// The sync twin ISftpEvents lists the same operations in the same order with the same
 	/// parameters; each name forwards to the operation its sync handler calls.
 	/// </summary>

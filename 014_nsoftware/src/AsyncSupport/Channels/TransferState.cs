@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 namespace FileTransfer
 {
 	/// <summary>
-	/// The names the upload step (SftpSession.12) uses for the members of TransferState; each is
+	/// The names the upload step (SftpSession.Upload) uses for the members of TransferState; each is
 	/// the member of the same role in the sync twin SftpRequest.
 	/// </summary>
 	partial class TransferState

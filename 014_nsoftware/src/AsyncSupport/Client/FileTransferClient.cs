@@ -111,7 +111,7 @@ namespace FileTransfer
 
 		/// <summary>
 		/// StartOperation: runs the operation of the code on its channel (the MoveNext of the
-		/// machine is in FileTransferClient.2) and returns the id of an operation that goes on in
+		/// machine is in FileTransferClient.ForwardStringStateMachine) and returns the id of an operation that goes on in
 		/// the background, or "".
 		/// </summary>
 		private Task<string> WaitForOperationAsync(int operation, object argument)

@@ -10,7 +10,7 @@ namespace FileTransfer
 	/// <summary>
 	/// The part of the SFTP client (the sync half's SftpClient) that is not in the tree: the
 	/// notifications it takes from its channel and sessions (the sync IServerEvents members and
-	/// overrides), the starters of the event state machines of SftpSession2.7 (their MoveNext is
+	/// overrides), the starters of the event state machines of SftpSession2.StateMachines (their MoveNext is
 	/// in the tree), and the names the component and the .N parts call the client's own steps by.
 	/// </summary>
 	internal partial class SftpSession2

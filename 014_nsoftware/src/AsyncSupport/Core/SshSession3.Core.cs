@@ -12,7 +12,7 @@ namespace FileTransfer
 	/// its construction, the event sinks, and the twenty members SshSessionBase leaves abstract.
 	/// The abstract members come in the same order as the sync session's and each does what its
 	/// sync twin does; where SshSession3 already holds the body under another name (the event
-	/// helpers of SshSession3.3, the new-keys steps of SshSession3.4), the override runs it.
+	/// helpers of SshSession3.Events, the new-keys steps of SshSession3.KeyExchange), the override runs it.
 	/// </summary>
 	internal partial class SshSession3
 	{

@@ -65,7 +65,7 @@ namespace FileTransfer
 		private bool entriesChanged { get { return extensionsSet; } set { extensionsSet = value; } }
 		#endregion
 
-		#region state of the packet reader and the dispatcher (CacheService.9)
+		#region state of the packet reader and the dispatcher (CacheService.PacketIO)
 		private int _readState;
 		private int _headerBytesRead;
 		private readonly byte[] _headerBuffer = new byte[4];
