@@ -169,7 +169,7 @@ namespace AeadCiphers {
 	}
 
 	/// <summary>
-	/// A SEQUENCE whose children are AlgorithmIdentifier2 values, as required by both DecodeName and
+	/// A SEQUENCE whose children are AlgorithmIdentifier2 values, as required by both Encode and
 	/// CreateChild.
 	/// </summary>
 	internal class RdnSequenceCollection : Asn1Constructed {

@@ -12,7 +12,7 @@ namespace AeadCiphers {
 		private bool isEncrypted;
 
 		/// <summary>
-		/// The salt defaults to EmptyBytes._jxF until SetSalt is called.
+		/// The salt defaults to EmptyBytes.Empty until SetSalt is called.
 		/// </summary>
 		private byte[] salt = EmptyBytes.Empty;
 
@@ -58,7 +58,7 @@ namespace AeadCiphers {
 		}
 
 		public void SetSalt(byte[] value) {
-			// Stores whatever BufferHelper._uqc returns for the given array.
+			// Stores whatever BufferHelper.Copy returns for the given array.
 			this.salt = BufferHelper.Copy(value);
 		}
 

@@ -352,7 +352,7 @@ namespace AeadCiphers
 			else if (found != null)
 			{
                 Alias = GetSubjectName(found.Certificate);
-                // Selecting the alias in the bundle swaps PrivateKey and SignatureAlgorithm to the key
+                // Selecting the alias in the bundle swaps PrivateKey and Attributes to the key
                 // paired with the found certificate.
                 if (bundle != null)
 				{

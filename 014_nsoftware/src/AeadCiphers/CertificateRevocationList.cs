@@ -1,7 +1,7 @@
 namespace AeadCiphers
 {
 	/// <summary>
-	/// Parses a DER revocation list; field names do not match what they hold.
+	/// Parses a DER revocation list.
 	/// </summary>
 	internal partial class CertificateRevocationList
 	{
@@ -19,7 +19,7 @@ namespace AeadCiphers
 
 			DerEncoder body = root.GetChild(0);
 			body.ParseChildren();
-			// Holds the whole encoded body, not a key identifier.
+			// Holds the whole encoded body.
 			SignedBody = body.GetEncoded();
 
 			int position = 0;
@@ -32,7 +32,7 @@ namespace AeadCiphers
 
 			DistinguishedNameSequence issuer = new DistinguishedNameSequence();
 			issuer.DecodeExact(body.GetChild(position++).GetEncoded());
-			// Stores the normalized issuer name despite the field name.
+			// Stores the normalized issuer name.
 			IssuerName = PkcsCertificates.NormalizeDistinguishedName(PkcsCertificates.ToBase64Text(issuer));
 
 			ValidityPeriod thisUpdate = new ValidityPeriod();

@@ -20,7 +20,7 @@ namespace AeadCiphers
 
         /// <summary>
         /// TLS 1.0/1.1 PRF: XOR of P_MD5 and P_SHA1 over the two halves of the secret; refused when
-        /// the _1QA flag is set.
+        /// the FipsMode flag is set.
         /// </summary>
         public static byte[] ComputeMd5Sha1Prf(byte[] secret, byte[] seed, int length)
         {

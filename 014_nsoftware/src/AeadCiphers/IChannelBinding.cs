@@ -2,7 +2,7 @@ using CertificateModel;
 
 namespace AeadCiphers {
     /// <summary>
-    /// Channel binding with its own handle.
+    /// An RSA private key: the modulus and the private exponent.
     /// </summary>
     internal interface IChannelBinding : PrivateKeyInfo, IPayloadSource, IFingerprintSource {
         Asn1Integer GetPrivateExponent();

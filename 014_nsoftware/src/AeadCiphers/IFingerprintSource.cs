@@ -2,7 +2,7 @@ using CertificateModel;
 
 namespace AeadCiphers {
     /// <summary>
-    /// Exposes a fingerprint handle.
+    /// Exposes the RSA modulus.
     /// </summary>
     internal interface IFingerprintSource {
         Asn1Integer GetModulus();

@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 
 namespace AeadCiphers {
     /// <summary>
-    /// Provider of a host key with a fingerprint.
+    /// An RSA public key: the modulus and the public exponent.
     /// </summary>
     internal interface IHostKeyProvider : CertificateKeyInfo, IPayloadSource, IFingerprintSource {
         Asn1Integer GetPublicExponent();

@@ -2,7 +2,7 @@ using CertificateModel;
 
 namespace AeadCiphers {
     /// <summary>
-    /// Provider of key material with state.
+    /// A DSA public key: the domain parameters and the public value y.
     /// </summary>
     internal interface IKeyMaterialProvider : IStateProvider, CertificateKeyInfo, IPayloadSource {
         Asn1Integer GetY();

@@ -2,7 +2,7 @@ using CertificateModel;
 
 namespace AeadCiphers {
     /// <summary>
-    /// Key provider with a state and a transfer handle.
+    /// A DSA private key: the domain parameters and the private value x.
     /// </summary>
     internal interface IKeyProvider : IStateProvider, PrivateKeyInfo, IPayloadSource {
         Asn1Integer GetX();

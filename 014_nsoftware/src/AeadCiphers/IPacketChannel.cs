@@ -3,7 +3,8 @@ using System.Security.Cryptography;
 
 namespace AeadCiphers {
     /// <summary>
-    /// Channel that exposes reader, writer, closer, flusher, seeker and info handles.
+    /// An RSA private key in CRT form: the public exponent, the primes p and q, the prime exponents
+    /// dp and dq, and the CRT coefficient qinv.
     /// </summary>
     internal interface IPacketChannel : IChannelBinding, PrivateKeyInfo, IPayloadSource, IFingerprintSource {
         Asn1Integer GetPublicExponent();

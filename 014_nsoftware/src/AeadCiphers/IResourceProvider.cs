@@ -2,7 +2,7 @@ using CertificateModel;
 
 namespace AeadCiphers {
     /// <summary>
-    /// Factory for reader, writer and closer handles.
+    /// DSA domain parameters: p, q and g.
     /// </summary>
     internal interface IResourceProvider {
         Asn1Integer GetP();

@@ -1,6 +1,6 @@
 namespace AeadCiphers {
     /// <summary>
-    /// Exposes the resource provider.
+    /// Exposes the DSA domain parameters.
     /// </summary>
     internal interface IStateProvider {
         IResourceProvider GetParams();

@@ -78,7 +78,7 @@ namespace AeadCiphers {
 
 		/// <summary>
 		/// A match on the qualified name, the local name or the full URI counts. When matchCase is
-		/// false the same three tests go through BufferHelper._IuF.
+		/// false the same three tests go through BufferHelper.EqualsIgnoreCase.
 		/// </summary>
 		public bool Matches(String path, bool matchCase) {
 			if (matchCase) {

@@ -30,7 +30,7 @@ namespace AeadCiphers {
 			this.BagTypeId.Encode(list);
 			this.BagValue.Encode(list);
 			if (this.BagAttributes.IsEncoded()) {  // if we have optionals
-				// SignatureAlgorithm are written as a SET (49) whatever tag they had before.
+				// Attributes are written as a SET (49) whatever tag they had before.
 				this.BagAttributes.SetExpectedTag(49); // change type to SET
 				this.BagAttributes.Encode(list);
 			}
@@ -69,7 +69,7 @@ namespace AeadCiphers {
 					return pos;
 				}
 			}
-			// SignatureAlgorithm are looked for only when bytes remain after the value.
+			// Attributes are looked for only when bytes remain after the value.
 			if (pos < inputBuff.Length) {
 				if (!this.attributesChecked) {
 					this.CheckAttributes(inputBuff, pos);

@@ -678,7 +678,7 @@ namespace AeadCiphers
 
 							if (!receivingFile || LastError != null)
 							{
-								// ShutdownSend the operation.
+								// Finish the operation.
 								Send(okReply);
 
 								Session.NotifyAuthResult(RequestId, 1,

@@ -726,7 +726,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         }
       }
 
-      // SignatureAlgorithm are copied only on the fallback paths. The "copy-file" branch leaves them to
+      // Attributes are copied only on the fallback paths. The "copy-file" branch leaves them to
       // the server.
       if (copyAttributes) {
         ChangeDirectory(destDir);
@@ -1717,7 +1717,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         case 12: {
           TransferTask handleTask;
 
-          // Setting properties needs attributes supplied through CreateDirectoryAsync.
+          // Setting properties needs attributes supplied through SetFileAttributes.
           if (fileAttributes == null) {
             string message = "FileAttributes must be set to a valid value before " +
               "attempting to update remote file properties.";

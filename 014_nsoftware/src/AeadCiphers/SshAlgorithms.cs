@@ -228,7 +228,7 @@ namespace AeadCiphers
         public const String ZlibName = "zlib";
         public const String ZlibOpenSshName = "zlib@openssh.com";
 
-        // SignatureValue algorithm names
+        // Mac algorithm names
         public const String HmacSha1Name = "hmac-sha1";
         public const String HmacSha1_96Name = "hmac-sha1-96";
         public const String HmacMd5Name = "hmac-md5";

@@ -28,7 +28,7 @@ namespace AeadCiphers {
       macAlgorithms = SshAlgorithms.MacAlgorithmsAll;
       compressionAlgorithms = SshAlgorithms.CompressionAlgorithmsAll;
 
-      // The keyboardInteractiveMessage list is emptied rather than replaced, so callers holding the list from
+      // The identity list is emptied rather than replaced, so callers holding the list from
       // GetAltCertificates keep seeing the live collection.
       serverIdentities.Clear();
       serverSshVersion = "";
@@ -653,7 +653,7 @@ namespace AeadCiphers {
     }
 
     /// <summary>
-    /// Activation requires the primary keyboardInteractiveMessage, entry 0, to hold a private key; alternates alone
+    /// Activation requires the primary identity, entry 0, to hold a private key; alternates alone
     /// are not enough. Setting the current state again returns early without rechecking.
     /// </summary>
     public override void SetActive(bool newVal) {
@@ -751,7 +751,7 @@ namespace AeadCiphers {
 
     /// <summary>
     /// An id without a dot is treated as a connection id and the packet goes on the connection
-    /// itself. An id with a dot addresses a channel, and the channel's value from _Gsb is written
+    /// itself. An id with a dot addresses a channel, and the channel's value from GetRemoteChannelId is written
     /// first, ahead of the payload.
     /// </summary>
     public void SendChannelPacket(string strSSHChannelId, int messageId, byte[] baData) {

@@ -182,7 +182,7 @@ namespace AeadCiphers
     /// <summary>
     /// Derives the shared secret for the negotiated kex family. ECDH and GSS-curve results go into
     /// SessionId. For the hybrid ML-KEM case, the key is SHA-256 over the ML-KEM secret followed by
-    /// the X25519 secret, and it goes into _ak instead.
+    /// the X25519 secret, and it goes into KemSharedSecret instead.
     /// </summary>
     public override void ComputeKeyExchangeResult()
     {
@@ -423,7 +423,7 @@ namespace AeadCiphers
           byte[] publicKey = EmptyBytes.Empty;
 
           // Curve25519, which the hybrid ML-KEM kex also uses, sends the raw public value. The
-          // NIST curves use _K7D(false) instead.
+          // NIST curves use EncodePoint(false) instead.
           if (KexAlgorithmName.Equals("curve25519-sha256") || KexAlgorithmName.Equals("curve25519-sha256@libssh.org") || KexAlgorithmName.Equals(SshAlgorithms.GssCurve25519Sha256WithOid) || KexAlgorithmName.Equals("mlkem768x25519-sha256")) {
             publicKey = this.HostKeyAlgorithm.PublicKey;  // x25519 for "curve25519-sha256"
           }
@@ -560,7 +560,7 @@ namespace AeadCiphers
           byte[] cipher = pair[0];
           this.ServerMlKemSharedSecret = pair[1];
           // The hybrid reply is the ML-KEM ciphertext followed by the server's X25519 public key
-          // (_J0A), in the same layout the client sent.
+          // (ServerEcdhPublic), in the same layout the client sent.
           this.KemServerPublic = new byte[cipher.Length + this.ServerEcdhPublic.Length];
 
           ArrayHelper.Copy(cipher, 0, this.KemServerPublic, 0, cipher.Length);
@@ -1357,7 +1357,7 @@ namespace AeadCiphers
 
 
     /// <summary>
-    /// Sends in chunks while the peer window is open. When the window is 0, or _MAb is true, the
+    /// Sends in chunks while the peer window is open. When the window is 0, or HasQueuedData is true, the
     /// rest is queued on the channel. If the queued data reaches MaxWindowSize (128 MiB), the
     /// connection is closed.
     /// </summary>

@@ -102,7 +102,7 @@ private const int LengthFieldSize = 4;
 
 /// <summary>
 /// Receive state machine used by ReceiveBytes. Start resets the counters, Header reads the length,
-/// Body reads the rest, and SignatureValue collects the trailing tag. EtmHeader replaces Header when the MAC
+/// Body reads the rest, and Mac collects the trailing tag. EtmHeader replaces Header when the MAC
 /// is computed over ciphertext.
 /// </summary>
 private const int ReadStateStart = 0;
