@@ -8,8 +8,7 @@ namespace FileTransfer
 	/// The async half's authenticated-cipher base: the sync half's AeadAlgorithmBase, creating the
 	/// async IEncryptionTransform. The ciphers override either CreateEncryptor/CreateDecryptor with
 	/// associated data or CreateEncryptorWithAad/CreateDecryptorWithTag; each pair leads to the
-	/// other. _YCc, _n6D, _fpA, _DRd and _nYC are the names the ciphers use for the legal tag
-	/// sizes, SetTagSize, GetTagSize, SetKey and SetIV.
+	/// other.
 	/// </summary>
 	internal abstract partial class AeadCipherBase : AeadAlgorithmBase
 	{
@@ -26,7 +25,7 @@ namespace FileTransfer
 
 	/// <summary>
 	/// The async half's encrypting block-mode transform: the sync half's BlockModeTransform. The
-	/// block primitive, which works on _Z0f (the chain block) in place, goes by several names in
+	/// block primitive, which works on chainBlock (the chain block) in place, goes by several names in
 	/// the ciphers (EncryptBlock, DecryptBlock, ProcessEncryptBlock, ResetState, FinalizeBlock),
 	/// each leading to the next, so a cipher overrides any one of them; ProcessBlock is
 	/// the direct path and ProcessChunk the associated-data call.
@@ -109,8 +108,8 @@ namespace FileTransfer
 	}
 
 	/// <summary>
-	/// The async half's Keccak sponge: the sync half's SpongeAlgorithm. _nnd is the rate in bytes,
-	/// _WzE/_OSE the pending input and its length, _l9e the lane state, _NCc the absorb step, and
+	/// The async half's Keccak sponge: the sync half's SpongeAlgorithm. RateBytes is the rate in bytes,
+	/// PendingInput/PendingLength the pending input and its length, Lanes the lane state, AbsorbBlock the absorb step, and
 	/// SqueezeOutput the hash's final step.
 	/// </summary>
 	internal abstract class SpongeHashAlgorithm : SpongeAlgorithm

@@ -271,7 +271,7 @@ namespace FileTransfer
 		private Task ShutdownAsync() { return CheckPendingAsync(); }
 		/// <summary>OpenRemoteDirectory.</summary>
 		private Task CreateDirectoryAsync2(string path) { return OpenDirectoryAsync(path); }
-		/// <summary>RemoveFileAsync: the SFTP close of a handle (not a write to the connection).</summary>
+		/// <summary>CloseHandleAsync: the SFTP close of a handle (not a write to the connection).</summary>
 		private new Task WriteBytesAsync(byte[] handle) { return CloseHandleAsync(handle); }
 		/// <summary>CloseFileHandle.</summary>
 		private Task AppendAsync(byte[] handle) { return SendDataAsync(handle); }

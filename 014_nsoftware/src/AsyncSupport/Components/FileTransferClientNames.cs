@@ -15,7 +15,7 @@ namespace FileTransfer
 		public void SetChannelType(int value) { channelType = value; }
 		/// <summary>The entries of the last listing (GetDirectoryListing).</summary>
 		public AlgorithmList GetSessionInfo() { return sessionInfo; }
-		/// <summary>FileAttributes (GetFileAttributes, CreateDirectoryAsync).</summary>
+		/// <summary>FileAttributes (GetFileAttributes, SetFileAttributes).</summary>
 		public FileInfoRecord GetHandler() { return handler; }
 		public void SetHandler(FileInfoRecord value) { handler = value; }
 		/// <summary>The pending operations (GetPendingOperations).</summary>

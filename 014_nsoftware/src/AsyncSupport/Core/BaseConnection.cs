@@ -805,7 +805,7 @@ namespace FileTransfer
 		}
 
 		public Task SetReceivingAsync(bool receiving) { SetReceiving(receiving); return Task.CompletedTask; }
-		/// <summary>The sync twin's _0k (IsConnected), the name a forwarding channel uses.</summary>
+		/// <summary>The sync twin's IsConnected, the name a forwarding channel uses.</summary>
 		public bool IsClosed() { return IsConnected(); }
 		/// <summary>The state number of a forwarding channel (its twin's _MtF).</summary>
 		public void SetState(int value) { state = value; }

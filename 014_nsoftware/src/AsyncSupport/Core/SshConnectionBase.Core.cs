@@ -61,7 +61,7 @@ namespace FileTransfer
 		private object activeContext;
 		private object lastContext;
 		private bool traceEnabled;
-		/// <summary>SSLStatus text that reports a handshake result (no error of its own).</summary>
+		/// <summary>The SCP transfer's pending error (null when there is none).</summary>
 		protected internal SshException pendingError;
 
 		// Firewall negotiation.

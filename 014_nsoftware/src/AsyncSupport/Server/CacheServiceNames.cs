@@ -11,7 +11,7 @@ namespace FileTransfer
 	{
 		/// <summary>
 		/// Removes the file at path (the sync NotifyRemoteRemove, the thirteenth ISftpEvents
-		/// operation, which ISftpOperations calls RemoveFileAsync; the REMOVE handler calls it RemoveFileAsync).
+		/// operation; ISftpOperations and the REMOVE handler call it RemoveFileAsync).
 		/// </summary>
 		public virtual Task RemoveFileAsync(string path, int[] status, CancellationToken token)
 		{

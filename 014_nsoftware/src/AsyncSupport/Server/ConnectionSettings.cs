@@ -123,7 +123,7 @@ namespace FileTransfer
 		public Task ShutdownSendAsync() { ShutdownSend(); return Task.CompletedTask; }
 		/// <summary>Drops the connection without a graceful shutdown.</summary>
 		public Task AbortAsync() { return CloseAsync(false, true); }
-		/// <summary>Sets the timeout (the sync twin's _Z7c).</summary>
+		/// <summary>Sets the timeout (the sync twin's SetTimeout).</summary>
 		public Task ApplyTimeoutAsync(int seconds) { SetTimeout(seconds); return Task.CompletedTask; }
 		/// <summary>Restarts the idle timer (the sync twin's RestartIdleTimer).</summary>
 		public Task RestartIdleTimerAsync() { ResetIdleTimer(GetIdleTimeout()); return Task.CompletedTask; }

@@ -6,8 +6,7 @@ namespace FileTransfer
 	/// <summary>
 	/// The names the SSH tunnel server engine (SshSession, the sync twin's SshTunnelClient) calls
 	/// on its SSH client session (ServiceProxy), each the session call the sync twin makes in the
-	/// same place: the SSH host and port, the certificates, the algorithm lists, the channels it
-	/// opens for each local connection, and the packet helpers of its public methods.
+	/// same place: the channels it opens for each local connection.
 	/// </summary>
 	partial class SshSessionBase
 	{

@@ -168,7 +168,7 @@ namespace FileTransfer
 		public long IssuedAt = Clock.Now();
 		public long LifetimeSeconds;
 
-		/// <summary>The ticket keyboardInteractiveMessage, empty when there is none.</summary>
+		/// <summary>The ticket identity, empty when there is none.</summary>
 		public byte[] GetIdentity() { return Identity ?? LicenseChecker.DefaultValue; }
 
 		/// <summary>Whether the ticket's lifetime has run out.</summary>

@@ -16,8 +16,7 @@ namespace FileTransfer
 	/// <summary>
 	/// What ServerHandshake's parts call and do not declare: its settings and state, the handshake
 	/// message and record writers, logging, the server's reply to a ClientHello (SendIdentityAsync)
-	/// and the ISshSession side. The parts name several members twice (an obfuscated and a plain
-	/// name); the second name forwards to the first. Phases (connectionPhase): 2 waiting for a ClientHello,
+	/// and the ISshSession side. Phases (connectionPhase): 2 waiting for a ClientHello,
 	/// ExtendedOptionId (10) connected, _mhC (20) closed.
 	/// </summary>
 	internal partial class ServerHandshake
@@ -83,7 +82,7 @@ namespace FileTransfer
 		/// <summary>The ticket a client resumes with.</summary>
 		private SessionTicket peerIdentity = new SessionTicket();
 		private bool ticketsEnabled = true;
-		/// <summary>Tickets this server issued, by keyboardInteractiveMessage in hex.</summary>
+		/// <summary>Tickets this server issued, by identity in hex.</summary>
 		private readonly Dictionary<string, SessionTicket> tickets = new Dictionary<string, SessionTicket>();
 		private SecurityOptions sessionCache;
 		/// <summary>Enabled cipher suites by name, empty for all.</summary>
@@ -439,7 +438,7 @@ namespace FileTransfer
 
 
 		/// <summary>
-		/// The ticket of the first offered keyboardInteractiveMessage this server issued whose binder checks, its index
+		/// The ticket of the first offered identity this server issued whose binder checks, its index
 		/// in indexOut[0]; null (and -1) when none does. transcript is the ClientHello up to and
 		/// with its binders.
 		/// </summary>

@@ -328,7 +328,7 @@ namespace FileTransfer
 		}
 
 
-		/// <summary>Key types of CertificateHandle._FCc: 1 RSA, 2 DSA, 3 EC.</summary>
+		/// <summary>Key types of CertificateHandle.GetKeyType: 1 RSA, 2 DSA, 3 EC.</summary>
 		private bool SuitsKey(int keyType)
 		{
 			switch (keyExchange)
