@@ -4,8 +4,8 @@ using System.Collections;
 namespace AeadCiphers
 {
 	/// <summary>
-	/// Names the newer ASN.1 callers use on the DER value classes: Value/_vVc/RawValue for the
-	/// content, Present/_Xc for an optional part being there, SetTag and SetEncoded(bytes).
+	/// Names the newer ASN.1 callers use on the DER value classes: Value/RawValue for the
+	/// content, Present/IsPresent for an optional part being there, SetTag and SetEncoded(bytes).
 	/// </summary>
 	internal partial class DerValue
 	{

@@ -126,7 +126,7 @@ namespace AeadCiphers
 
 	/// <summary>
 	/// Signed arbitrary-precision integer (the engine's big integer type) on top of
-	/// System.Numerics.BigInteger. The obfuscated members keep the names their callers use.
+	/// System.Numerics.BigInteger.
 	/// </summary>
 	internal partial class Asn1Integer : IComparable
 	{

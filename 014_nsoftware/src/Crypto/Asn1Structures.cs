@@ -75,7 +75,7 @@ namespace AeadCiphers
 		}
 	}
 
-	/// <summary>X.509 AlgorithmIdentifier: Algorithm (_NaD) and optional Parameters (_3aF).</summary>
+	/// <summary>X.509 AlgorithmIdentifier: Algorithm and optional Parameters.</summary>
 	internal partial class AlgorithmIdentifier2 : Asn1Record
 	{
 		public Asn1ObjectIdentifier Algorithm = new Asn1ObjectIdentifier();
@@ -151,7 +151,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>
-	/// An explicitly tagged value ([0] by default): Inner (also _VlB and Value) holds the
+	/// An explicitly tagged value ([0] by default): Inner (also Value) holds the
 	/// decoded contents.
 	/// </summary>
 	internal partial class ContextSpecificContent : DerValue
@@ -344,7 +344,7 @@ namespace AeadCiphers
 		}
 	}
 
-	/// <summary>SignedData as read by the P7B store (_Hyf is the certificate set).</summary>
+	/// <summary>SignedData as read by the P7B store (Certificates is the certificate set).</summary>
 	internal class SignedDataStructure : SignedData
 	{
 	}
@@ -472,7 +472,7 @@ namespace AeadCiphers
 	{
 	}
 
-	/// <summary>Dss-Parms: P (_09A), Q (_wPF), G (_oqd).</summary>
+	/// <summary>Dss-Parms: P, Q, G.</summary>
 	internal class DsaParameterBuilder : Asn1Record
 	{
 		public IntegerValue P = new IntegerValue(), Q = new IntegerValue(), G = new IntegerValue();
@@ -662,7 +662,7 @@ namespace AeadCiphers
 		}
 	}
 
-	/// <summary>X.509 Certificate: TbsCertificate (_JxE), SignatureAlgorithm and SignatureValue (bit string content).</summary>
+	/// <summary>X.509 Certificate: TbsCertificate, SignatureAlgorithm and SignatureValue (bit string content).</summary>
 	internal partial class CertificateWrapper : Asn1Record
 	{
 		public TbsCertificateValue TbsCertificate = new TbsCertificateValue();
@@ -721,7 +721,7 @@ namespace AeadCiphers
 		public byte[] GetEncoded() { return Structure.GetEncoding(); }
 	}
 
-	/// <summary>SignatureAlgorithm of a certification request ([0] IMPLICIT SET OF Attribute).</summary>
+	/// <summary>Attributes of a certification request ([0] IMPLICIT SET OF Attribute).</summary>
 	internal class RequestAttributes : DerValue
 	{
 		public IList Items = new ScpIO.ObjectList();
@@ -873,7 +873,7 @@ namespace AeadCiphers
 		}
 	}
 
-	/// <summary>AlgorithmIdentifier read with DerReader: AlgorithmOid (_KNE), ParameterBytes (_XoA) and Parameters (_lDD) decoded by OID.</summary>
+	/// <summary>AlgorithmIdentifier read with DerReader: AlgorithmOid, ParameterBytes and Parameters decoded by OID.</summary>
 	internal partial class SignatureInfo
 	{
 		public string AlgorithmOid = "";
@@ -922,7 +922,7 @@ namespace AeadCiphers
 		}
 	}
 
-	/// <summary>PBKDF2-params: Salt (_Ccb), IterationCount (_yLB), KeyLength, Prf (_d9e).</summary>
+	/// <summary>PBKDF2-params: Salt, IterationCount, KeyLength, Prf.</summary>
 	internal class Pbes2Derivation
 	{
 		public byte[] Salt = new byte[0];
@@ -952,7 +952,7 @@ namespace AeadCiphers
 		}
 	}
 
-	/// <summary>PBES2-params: KeyDerivationFunc with KeyDerivationParams (_DWE), EncryptionScheme (_Q2b).</summary>
+	/// <summary>PBES2-params: KeyDerivationFunc with KeyDerivationParams, EncryptionScheme.</summary>
 	internal partial class Pbes2Parameters
 	{
 		public SignatureInfo KeyDerivationFunc = new SignatureInfo { AlgorithmOid = "1.2.840.113549.1.5.12" };
@@ -984,7 +984,7 @@ namespace AeadCiphers
 		}
 	}
 
-	/// <summary>PKCS#12 PBE parameters: Salt (_jG) and Iterations (_aOc).</summary>
+	/// <summary>PKCS#12 PBE parameters: Salt and Iterations.</summary>
 	internal class PbeParameters2
 	{
 		public byte[] Salt = new byte[0];
@@ -1040,7 +1040,7 @@ namespace AeadCiphers
 		}
 	}
 
-	/// <summary>EncryptedPrivateKeyInfo read with DerReader: Algorithm (_FwB) and EncryptedData (_aBB).</summary>
+	/// <summary>EncryptedPrivateKeyInfo read with DerReader: Algorithm and EncryptedData.</summary>
 	internal partial class EncryptedPrivateKeyInfo3
 	{
 		public SignatureInfo Algorithm = new SignatureInfo();
@@ -1057,7 +1057,7 @@ namespace AeadCiphers
 
 	}
 
-	/// <summary>EncryptedContentInfo read with DerReader: EncryptionAlgorithm (_dhD), EncryptedContent (_zdE).</summary>
+	/// <summary>EncryptedContentInfo read with DerReader: EncryptionAlgorithm, EncryptedContent.</summary>
 	internal partial class EncryptedContentInfo3
 	{
 		public string ContentType = "";
@@ -1066,7 +1066,7 @@ namespace AeadCiphers
 
 	}
 
-	/// <summary>PKCS#7 EncryptedData inside an authenticated safe (ContentInfo, also _F0B).</summary>
+	/// <summary>PKCS#7 EncryptedData inside an authenticated safe (ContentInfo).</summary>
 	internal partial class EncryptedBag2
 	{
 		public int Version;
@@ -1107,7 +1107,7 @@ namespace AeadCiphers
 		}
 	}
 
-	/// <summary>One ContentInfo of an authenticated safe: plain Data (_yxE) or EncryptedData (_e5C).</summary>
+	/// <summary>One ContentInfo of an authenticated safe: plain Data or EncryptedData.</summary>
 	internal partial class SafeBag2
 	{
 		public byte[] Data;
@@ -1115,7 +1115,7 @@ namespace AeadCiphers
 
 	}
 
-	/// <summary>AuthenticatedSafe: SEQUENCE OF ContentInfo (Bags, also _E8B).</summary>
+	/// <summary>AuthenticatedSafe: SEQUENCE OF ContentInfo (Bags).</summary>
 	internal partial class SafeBagCollection
 	{
 		public List<SafeBag2> Bags = new List<SafeBag2>();
@@ -1308,8 +1308,9 @@ namespace AeadCiphers
 	}
 
 	/// <summary>
-	/// An OCSP request for one certificate (SetIssuer issuer, SetCertificate certificate, SetProxy proxy) and its
-	/// response (ParseResponse parses, GetResponses returns the single responses).
+	/// An OCSP request for one certificate (SetIssuer, SetCertificate and SetProxy give the issuer,
+	/// the certificate and the proxy) and its response (ParseResponse parses it, GetResponses returns
+	/// the single responses).
 	/// </summary>
 	internal partial class OcspRequest
 	{
@@ -1394,7 +1395,7 @@ namespace AeadCiphers
 		public const uint ChainValid = 0;
 		/// <summary>The chain could not be built to a trusted root.</summary>
 		public const uint ChainNotTrusted = 0x800B010A;
-		/// <summary>A certificate of the chain is revoked.</summary>
+		/// <summary>A certificate of the chain is not within its validity period (the value is CRYPT_E_REVOKED).</summary>
 		public const uint ChainNotTimeValid = 0x80092010;
 	}
 

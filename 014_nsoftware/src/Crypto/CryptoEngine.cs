@@ -16,7 +16,6 @@ namespace AeadCiphers
 	/// Hashes, HMAC, AES, 3DES, DES, RSA, DH and NIST ECDH use System.Security.Cryptography; the
 	/// ciphers .NET lacks (Blowfish, CAST-128, Twofish, Serpent, RC4, RC2, raw ChaCha20 and
 	/// Poly1305 for chacha20-poly1305@openssh.com), X25519 and ML-KEM use BouncyCastle.
-	/// Obfuscated members are the names older callers use for the same operations.
 	/// </summary>
 	internal partial class CryptoEngine
 	{

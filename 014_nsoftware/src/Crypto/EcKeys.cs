@@ -75,7 +75,6 @@ namespace AeadCiphers
 	/// <summary>
 	/// An EC key on one of the engine's curves: the private value and the public point (X, Y) of
 	/// a Weierstrass curve, or the raw private and public bytes of an Edwards/Montgomery curve.
-	/// The obfuscated members are the names older callers use for the same fields.
 	/// </summary>
 	internal partial class EcdsaKey
 	{

@@ -249,7 +249,7 @@ namespace AeadCiphers
 		}
 	}
 
-	/// <summary>RSA private key in CRT form (reader e, writer p, closer q, flusher dp, seeker dq, info qinv).</summary>
+	/// <summary>RSA private key in CRT form (e, p, q, dp, dq, qinv).</summary>
 	internal class RsaPrivateCrtKeyImpl : RsaPrivateKeyImpl, IPacketChannel
 	{
 		private readonly RsaKeyParameters2 parameters;
@@ -411,8 +411,7 @@ namespace AeadCiphers
 
 	/// <summary>
 	/// A key of any type with its public and private parts: RSA (RsaParameters), DSA (DsaParameters), ECDSA
-	/// (EcParameters) or EdDSA (EdwardsParameters); KeyType is the type 1-4. The obfuscated getters
-	/// are the names CertificateBundle uses.
+	/// (EcParameters) or EdDSA (EdwardsParameters); KeyType is the type 1-4.
 	/// </summary>
 	internal partial class KeyHandle
 	{

@@ -20,8 +20,7 @@ namespace AeadCiphers
 	/// A certificate or a bare key, as the engine passes them around: an X.509 certificate
 	/// (X509Certificate2) with its key, or a key alone (for example an SSH host key blob). The
 	/// store settings (type, data, password, subject) say where it was loaded from. Key types
-	/// are 1 RSA, 2 DSA, 3 ECDSA and 4 EdDSA. The obfuscated members are the names older callers
-	/// use (for instance _3pc subject, _Bvb issuer, _ACf encoding).
+	/// are 1 RSA, 2 DSA, 3 ECDSA and 4 EdDSA.
 	/// </summary>
 	internal partial class NativeCertificate
 	{
@@ -381,7 +380,7 @@ namespace AeadCiphers
 		public ISshEngine GetCertificateStore() { return store; }
 		internal void SetStore(ISshEngine value) { store = value; }
 
-		// ---------- keyboardInteractiveMessage ----------
+		// ---------- identity ----------
 
 		public bool IsX509() { return x509 != null; }
 		public bool IsKeyOnly() { return x509 == null; }
