@@ -169,7 +169,7 @@ namespace FileTransfer
                 catch (SshException ex)
                     {
                     // Error code 135 is the one case that is absorbed: sending stops for good and
-                    // the trim count falls back to _Ec() instead of the batch length.
+                    // the trim count falls back to GetBytesWritten() instead of the batch length.
                     if (ex.GetCode() == 135)
                         {
                         active = false;

@@ -57,7 +57,7 @@ namespace FileTransfer
         }
 
         /// <summary>
-        /// Fills Certificates, Key, SignatureAlgorithm and PublicKey from the store bytes. Empty or null
+        /// Fills Certificates, Key, Attributes and PublicKey from the store bytes. Empty or null
         /// data returns quietly and leaves the store empty, so later lookups fail with "Cannot find
         /// specified certificate." instead of a load error.
         /// </summary>
@@ -329,7 +329,7 @@ namespace FileTransfer
             else if (found != null)
             {
                 // Choosing a certificate also switches the reader to that alias, so Key and
-                // SignatureAlgorithm then belong to the found certificate rather than to the key loaded
+                // Attributes then belong to the found certificate rather than to the key loaded
                 // first.
                 Alias = GetSubjectName(found.Certificate);
                 if (Reader != null)

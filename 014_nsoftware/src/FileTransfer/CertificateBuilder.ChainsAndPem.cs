@@ -137,7 +137,7 @@ namespace FileTransfer
 
 		/// <summary>
 		/// First tries to extend the chain. If that fails, it walks the chain from the end and cuts
-		/// it back to the last member that matches a candidate by issuer, subject and the _qiA
+		/// it back to the last member that matches a candidate by issuer, subject and the GetSerialNumber
 		/// value. It returns true only if the chain was extended or a match was found. Throws when
 		/// candidates is null, unlike TryExtendChain.
 		/// </summary>

@@ -177,7 +177,7 @@ namespace FileTransfer {
         public void SetCommand2(string value) {
             // The command always ends with the current line terminator, so a command set before
             // SetLineTerminator keeps the old ending. An empty or null value, as judged by
-            // StringHelper._7BE, is stored unchanged.
+            // StringHelper.IsEmpty, is stored unchanged.
             if (!StringHelper.IsEmpty(value) && !value.EndsWith(this.lineTerminator, StringComparison.Ordinal)) {
                 value = (value + this.lineTerminator);
             }
@@ -251,7 +251,7 @@ namespace FileTransfer {
             }
             else if (Uploader.GetOpenSshCompatible() 
                         && requestType.Equals("keepalive@openssh.com")) {
-                // The keepalive request is left unhandled only when Uploader._Gke() is true; in
+                // The keepalive request is left unhandled only when Uploader.GetOpenSshCompatible() is true; in
                 // every other case the request, known or not, is marked handled.
                 handled[0] = false;
                 return;

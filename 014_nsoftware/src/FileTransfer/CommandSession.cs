@@ -130,7 +130,7 @@ namespace FileTransfer {
         }
         if(Attempts == 3){
           await SendEofAsync().ConfigureAwait(false);
-          // The wait for exit happens only when the session reports a positive value from _9Kf.
+          // The wait for exit happens only when the session reports a positive value from GetTimeout.
           if(GetSession() != null && GetSession().GetTimeout() > 0){
             await WaitForExitAsync().ConfigureAwait(false);
           }

@@ -676,7 +676,7 @@ namespace FileTransfer
 		public static byte[] DeriveSharedSecret(byte[] privateKey, EcCurveKey publicKey, bool useCofactor)
 		{
 			// X25519 and X448 keys skip the Weierstrass path. They produce a fixed 32-byte or
-			// 56-byte secret from the raw _raB public bytes.
+			// 56-byte secret from the raw PublicKey bytes.
 			if (publicKey.IsX25519())
 			{
 				byte[] secret25519 = new byte[32];
@@ -1390,7 +1390,7 @@ namespace FileTransfer
 			if (_encryptionAlgorithm == EncryptionAesGcm)
 			{
 				// For GCM the second derived part is passed where the CBC path passes the IV, and
-				// it also goes to _phb along with the 16-byte tag length.
+				// it also goes to SetAeadParameters along with the 16-byte tag length.
 				_cipher.Initialize(_cipherName, encryptionKey, macKey, !encrypting, System.Security.Cryptography.CipherMode.CBC, System.Security.Cryptography.PaddingMode.None, "");
 				_cipher.SetAeadParameters(macKey, GcmTagLength, new byte[0], false);
 			}

@@ -785,7 +785,7 @@ namespace FileTransfer
         }
       }
 
-      // SignatureAlgorithm with no fields set are still written, because the request layout expects them
+      // Attributes with no fields set are still written, because the request layout expects them
       // after the flags.
       sc.WriteInt(si);
       var ctl = new FileInfoRecord();

@@ -444,7 +444,7 @@ namespace FileTransfer
 				if (context.IsQuery()) {
 					return sftpChannel.GetSymLinkAttrs().ToString();
 				}
-				// SignatureAlgorithm are reset only when the flag actually changes. Setting the same value
+				// Attributes are reset only when the flag actually changes. Setting the same value
 				// again keeps the attributes already held.
 				if (sftpChannel.GetSymLinkAttrs() != context.GetBool()) {
 					sftpChannel.SetSymLinkAttrs(context.GetBool());

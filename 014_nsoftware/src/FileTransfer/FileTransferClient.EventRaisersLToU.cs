@@ -35,7 +35,7 @@ namespace FileTransfer {
         /// </summary>
         public virtual async Task RaiseStartTransferAsync(string path, int chunkSize, string fileName, string destination, string checksum, string[] options, CancellationToken cancelToken) { if (errorReporter != null) await errorReporter.FireStartTransfer(path, chunkSize, fileName, destination, checksum, options, cancelToken).ConfigureAwait(false); }
         /// <summary>
-        /// Without a caller token, output events pass the token from _wkc().
+        /// Without a caller token, output events pass the token from GetCancellationToken().
         /// </summary>
         public virtual async Task RaiseStderrAsync(string text, byte[] data) { if (errorReporter != null) await errorReporter.FireStderr(text, data, GetCancellationToken()).ConfigureAwait(false); }
         public virtual async Task RaiseStdoutAsync(string text, byte[] data) { if (errorReporter != null) await errorReporter.FireStdout(text, data, GetCancellationToken()).ConfigureAwait(false); }

@@ -23,7 +23,7 @@ namespace FileTransfer
 						return;
 					}
 					// Only a kept reply sets channel, so an operation whose reply is discarded, or
-					// a kept reply that StringHelper._7BE rejects, records nothing in
+					// a kept reply whose request id StringHelper.IsEmpty finds empty, records nothing in
 					// owner.operations.
 					if (channel != null && !StringHelper.IsEmpty(requestId))
 					{

@@ -321,10 +321,10 @@ namespace FileTransfer
 		}
 		
 		/// <summary>
-		/// Pads the buffered input, then copies lanes from _l9e least significant byte first,
-		/// taking only lanes whose index column + 5 * row is below _nnd / 8. Example: with _nnd =
+		/// Pads the buffered input, then copies lanes from Lanes least significant byte first,
+		/// taking only lanes whose index column + 5 * row is below RateBytes / 8. Example: with RateBytes =
 		/// 136, that is 17 lanes, 136 bytes per pass, so a 64-byte output needs one pass. Later
-		/// passes give _NCc a fresh zeroed block.
+		/// passes give AbsorbBlock a fresh zeroed block.
 		/// </summary>
 		protected override byte[] SqueezeOutput()
 		{
@@ -353,12 +353,12 @@ namespace FileTransfer
 		
 		private byte[] PadMessage(byte[] data, int length)
 		{
-			// Always rounds up by at least one byte. With _nnd = 136, length 0 gives 136 and
+			// Always rounds up by at least one byte. With RateBytes = 136, length 0 gives 136 and
 			// length 136 gives 272.
 			byte[] padded = new byte[length + RateBytes - (length % RateBytes)];
 			Array.Copy(data, 0, padded, 0, length);
 			padded[length] = 0x1F;
-			// XOR rather than assignment, so when the marker sits at byte _nnd - 1 the two combine
+			// XOR rather than assignment, so when the marker sits at byte RateBytes - 1 the two combine
 			// into 0x9F.
 			padded[RateBytes-1] ^= 0x80;
 			return padded;

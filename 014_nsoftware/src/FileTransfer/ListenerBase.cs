@@ -256,7 +256,7 @@ namespace FileTransfer {
                         selectedPort = ResolvePort(portRange, selectedPort);
                     }
                     // Without a port range, a bind failure is final. With a range, the next
-                    // candidate is reported through _Hlb and tried.
+                    // candidate is reported through OnErrorWithTokenAsync and tried.
                     if (portRange == null || portRange.Length == 0 || selectedPort == -1) {
                         listenSocket = null;
                         throw new SshException(code, message);

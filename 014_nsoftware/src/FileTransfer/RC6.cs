@@ -75,7 +75,7 @@ namespace FileTransfer
 	{
 		private uint[] subkeys = new uint[40];
 		/// <summary>
-		/// Both arrays are sized here and filled in place by Block128Core._JEb from the key.
+		/// Both arrays are sized here and filled in place by Block128Core.ExpandKey from the key.
 		/// </summary>
 		private uint[] sboxes = new uint[1024];
 		

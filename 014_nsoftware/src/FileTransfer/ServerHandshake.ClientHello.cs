@@ -29,7 +29,7 @@ namespace FileTransfer
 			handshakeState.clientVersion = (short)clientHello.clientVersion;
 			short selectedCipherSuite = await NegotiateVersionAsync(clientHello, true).ConfigureAwait(continueOnCapturedContext: false);
 			byte[] downgradeMarker;
-			// The marker is chosen from the suite value returned by _AvA, so it must run after
+			// The marker is chosen from the suite value returned by NegotiateVersionAsync, so it must run after
 			// that call and before ServerRandom is used in the reply.
 			if (IsTls13Enabled())
 			{

@@ -207,7 +207,7 @@ namespace FileTransfer
             RemoveTask(state);
         }
 
-        // RemoveDirectoryAsync executes a SSH file transfer (SFTP) mkdir operation.
+        // MakeDirectoryAsync executes a SSH file transfer (SFTP) mkdir operation.
         private async Task MakeDirectoryAsync(TransferState state)
         {
             try

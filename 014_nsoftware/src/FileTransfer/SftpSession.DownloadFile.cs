@@ -219,7 +219,7 @@ namespace FileTransfer {
                             if (context.AckCount() != 0) {
                                 break;
                             }
-                            // ShutdownSend when end of transfer was flagged or every requested byte has
+                            // Finish when end of transfer was flagged or every requested byte has
                             // been asked for. Otherwise go back to phase 5 to queue another batch.
                             if (eofFlags[0] || (context.Offset == context.TotalBytes)) {
                                 context.Phase = 7;

@@ -212,7 +212,7 @@ namespace FileTransfer
 
             if (transfer.Phase == TypeEleven)
             {
-                // The completion report is raised only when FileName passes the _7BE check. It
+                // The completion report is raised only when FileName is not empty (StringHelper.IsEmpty). It
                 // sends code 0 and an empty description when no error is pending.
                 if (!StringHelper.IsEmpty(transfer.FileName))
                 {

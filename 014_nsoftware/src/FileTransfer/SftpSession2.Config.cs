@@ -241,7 +241,7 @@ namespace FileTransfer {
                 return "";
             }
             // Reading this name downloads using entry's current values and returns the bytes
-            // converted by ByteArrayUtil._teC.
+            // converted by ByteArrayUtil.ToHexString.
             if (option.Is("OpenFile") && option.IsQuery())
                 return ByteArrayUtil.ToHexString(await DownloadAsync(entry.GetBasePath(), entry.GetTargetName(), true).ConfigureAwait(false));
             if (option.Is("CloseFile") && !option.IsQuery()) {

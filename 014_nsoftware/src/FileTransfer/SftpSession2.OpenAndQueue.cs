@@ -39,7 +39,7 @@ namespace FileTransfer {
                 throw new SshException(1107,message);
             }
             FileInfoRecord attributes=null;
-            // SignatureAlgorithm are always fetched in state 3. In state 5 they are fetched only when the
+            // Attributes are always fetched in state 3. In state 5 they are fetched only when the
             // remote file exists.
             bool hasAttributes=connectionState==3;
             if ((!hasAttributes)) {

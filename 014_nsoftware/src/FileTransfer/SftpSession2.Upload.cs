@@ -499,7 +499,7 @@ namespace FileTransfer
 
 									if( SshSessionBase.ReadMessageType( reply ) == 101 && chunkBuffer.PendingParts.PendingCount() == 0)
 									{
-										// SignatureAlgorithm are set only when read-ahead is enabled and
+										// Attributes are set only when read-ahead is enabled and
 										// the transfer is not paused. Otherwise the file is
 										// finished right after close.
 										if (isReadingAhead && !isPaused)

@@ -48,7 +48,7 @@ namespace FileTransfer
                     if (pendingSize > 0)
                     {
                         data = sendBuffer.Slice(0, pendingSize);
-                        // The trimmed buffer is reassigned, so the result of _aAC is the remaining
+                        // The trimmed buffer is reassigned, so the result of Remove is the remaining
                         // data.
                         sendBuffer = sendBuffer.Remove(0, pendingSize);
                     }

@@ -347,7 +347,7 @@ namespace FileTransfer {
 		}
 
 		public virtual void HandleConnectionCompleted(SshException error) {
-			// When operationContext is set and differs from the value now returned by CollectionHelper._pcC(),
+			// When operationContext is set and differs from the value now returned by CollectionHelper.GetCurrentContext(),
 			// completion is not handled here. The error is recorded and alerts are sent instead,
 			// and the state is left unchanged.
 			if (operationContext != null && CollectionHelper.GetCurrentContext() != operationContext) {

@@ -72,7 +72,7 @@ namespace FileTransfer
         Task OpenDirectoryAsync(string path, string[] newPath, int[] status, CancellationToken cancellationToken);
         Task MakeDirectory(string path, string[] resultPath, FileInfoRecord fileInfo, int[] status, CancellationToken cancellationToken);
         /// <summary>
-        /// handle receives the file handle in element 0, and ReadBytes, WriteBytes and RemoveFileAsync
+        /// handle receives the file handle in element 0, and ReadBytes, WriteBytes and CloseHandleAsync
         /// later take that same handle.
         /// </summary>
         Task OpenFileAsync(string path, int mode, int flags, FileInfoRecord fileInfo, string[] handle, int[] status, CancellationToken cancellationToken);

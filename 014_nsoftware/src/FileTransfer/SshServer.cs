@@ -66,7 +66,7 @@ return true;
 return false;
         }
         /// <summary>
-        /// One round of the idle watch. It waits `seconds` (30 gives Task.Delay(30000)), runs _GFe
+        /// One round of the idle watch. It waits `seconds` (30 gives Task.Delay(30000)), runs WaitForDataAsync
         /// if keep-alive is still needed, and then schedules the next round with the same interval.
         /// </summary>
         private async System.Threading.Tasks.Task WatchIdleAsync(int seconds)
@@ -138,7 +138,7 @@ Reset();
         private int maxPacketSize = 32768;
         protected internal override async System.Threading.Tasks.Task<string> HandleRequestAsync(OptionReader request)
         {
-// Each setting name either returns the current value as text (when _Qdd is true) or stores the new
+// Each setting name either returns the current value as text (when IsQuery is true) or stores the new
 // value and returns "". Names joined by || are aliases for the same setting. Names not matched
 // here go to the base class.
 if (request.Is("ServerSSHVersion") || request.Is("ServerSSHVersionString"))
@@ -923,7 +923,7 @@ return channels;
         }
         /// <summary>
         /// Does nothing if the listening state already matches `active`. Starting needs slot 0 to
-        /// hold a certificate for which _DDD is true. The idle watch is restarted after every state
+        /// hold a certificate for which HasPrivateKey is true. The idle watch is restarted after every state
         /// change.
         /// </summary>
         public override async System.Threading.Tasks.Task StartAsync(bool active)
@@ -1194,7 +1194,7 @@ await ((SshSession2)connection).NegotiateAsync().ConfigureAwait(false);
         }
         /// <summary>
         /// Maps a certificate to the SSH key algorithm names it can serve, judged by the returned
-        /// names: code 1 for RSA, 2 for DSS, 3 for ECDSA and 4 for EdDSA. When _FF is true the
+        /// names: code 1 for RSA, 2 for DSS, 3 for ECDSA and 4 for EdDSA. When IsKeyOnly is true the
         /// x509v3 names are left out. An unknown type or curve gives null, which callers skip.
         /// </summary>
         private string[] GetKeyAlgorithmsForCertificate(CertificateHandle certificate)
@@ -1213,7 +1213,7 @@ return new string[]{ "rsa-sha2-256", "rsa-sha2-512", "ssh-rsa", "x509v3-sign-rsa
 }
 if (certificate.GetKeyType() == 3)
 {
-// The curve id _LCb picks the ECDSA name: 0 gives nistp256, 1 gives nistp384 and 2 gives nistp521.
+// The key's CurveId picks the ECDSA name: 0 gives nistp256, 1 gives nistp384 and 2 gives nistp521.
 EcCurveKey key = (EcCurveKey)SshSessionBase.ExportKey(certificate, true);
 if (key.CurveId == 0)
 {

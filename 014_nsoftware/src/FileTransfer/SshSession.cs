@@ -484,7 +484,7 @@ namespace FileTransfer
 				try
 				{
 					await _client.SendChannelDataAsync(label, data).ConfigureAwait(false);
-					// After the last chunk, a second write of _CGD() follows so the remote side
+					// After the last chunk, a second write of GetLineTerminator() follows so the remote side
 					// sees the end of the stream.
 					if (isLast)
 					{

@@ -58,7 +58,7 @@ namespace FileTransfer
 		private async Task<byte[]> ComputeMicAsync(byte[] input)
 		{
             // A realm is looked up only when the default-realm mode is on, no realm was given, and
-            // either no service principal is set or a password keyboardInteractiveMessage will be used.
+            // either no service principal is set or a password identity will be used.
             bool useDefaultRealm = ExchangeState.IsKerberos();
             string realm = pendingPassword;
             bool hasIdentity = GetPassword() != null && GetPassword().Length > 0;

@@ -61,7 +61,7 @@ internal abstract partial class SshSessionBase : SshConnectionBase {
     // Strict-kex handling applies only on the first exchange of a connection and only when a
     // protocol level is set; re-keys skip it.
     if (ConnectAttempts == 0 && ProtocolMajor != 0) {
-      // Looks for the marker matching the peer role: the server-side marker when _t0b() is true,
+      // Looks for the marker matching the peer role: the server-side marker when IsClient() is true,
       // otherwise the client-side one.
       IsX11Forwarded = StringHelper.ContainsItem(kexAlgorithms, (IsClient() ? "kex-strict-s-v00@openssh.com" : "kex-strict-c-v00@openssh.com"));
       if (IsX11Forwarded) {

@@ -33,7 +33,7 @@ namespace FileTransfer
 				}
 				catch (SshException error) {
 					// On a code-135 (would block) failure, every channel gets close-state bit 4
-					// and the bytes after the first _Ec() bytes are queued in OutgoingQueue for a
+					// and the bytes after the first GetBytesWritten() bytes are queued in OutgoingQueue for a
 					// later send. The error is still rethrown to the caller.
 					if (error.GetCode() == 135) {
 						IEnumerator channels = CollectionHelper.Keys(Properties);
@@ -399,7 +399,7 @@ namespace FileTransfer
 		{
 			LogIfEnabled(level, message, InfoCategory);
 			// Besides the local log, each message is also sent to the peer. The task is handed to
-			// TaskHelper._F2 and is not awaited here.
+			// TaskHelper.Forget and is not awaited here.
 			TaskHelper.Forget(SendBannerAsync(message, GetCancellationToken()));
 		}
 		public async Task ProcessInputAsync(string name)

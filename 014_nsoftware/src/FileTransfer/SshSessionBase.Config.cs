@@ -161,7 +161,7 @@ namespace FileTransfer
 
 		private protected async Task SendThenFlushAsync(int index, string name)
 		{
-			// The disconnect is awaited before _EKA runs, so it is sent before the flush.
+			// The disconnect is awaited before CloseAsync runs, so it is sent before the flush.
 			await DisconnectWithReasonAsync(index, name).ConfigureAwait(false);
 			await CloseAsync(false, false).ConfigureAwait(false);
 		}
@@ -192,8 +192,8 @@ namespace FileTransfer
 			// The remote window is charged only after the send returns, so a send that throws
 			// leaves the window untouched.
 			destination.ConsumeRemoteWindowBytes(length);
-			// A positive exit status pushes the channel's position to now plus status times _H6A;
-			// zero or negative leaves it unchanged. For example, status 30 with _H6A at 1000 gives
+			// A positive exit status pushes the channel's position to now plus status times TimeoutScale;
+			// zero or negative leaves it unchanged. For example, status 30 with TimeoutScale at 1000 gives
 			// now + 30000.
 			if (destination.GetExitStatus() > 0) {
 				destination.SetPosition(Clock.Now() + destination.GetExitStatus() * TimeoutScale);

@@ -126,7 +126,7 @@ namespace FileTransfer
 			{
 				try
 				{
-					// The control stream is handled by _4qb before it is closed; IO errors from
+					// The control stream is handled by FlushAsync before it is closed; IO errors from
 					// either call are ignored so cleanup still reaches the data stream.
 					await ControlChannel.FlushAsync().ConfigureAwait(false);
 				}
