@@ -8,9 +8,7 @@ namespace AeadCiphers
 {
 	/// <summary>
 	/// Byte, text and list helpers shared by the engine. Text without an explicit charset is
-	/// UTF-8. Codec numbers used by DecodeName/EncodeName and the codec-taking aliases: 1 is Base64 and 8
-	/// is hex. The obfuscated members are the names some callers use for the plain ones beside
-	/// them.
+	/// UTF-8. Codec numbers used by Encode/Decode: 1 is Base64 and 8 is hex.
 	/// </summary>
 	internal static partial class BufferHelper
 	{

@@ -65,7 +65,7 @@ namespace ScpIO
 	}
 
 	/// <summary>
-	/// A text builder whose Append/_ruc calls chain.
+	/// A text builder whose Append/AppendValue calls chain.
 	/// </summary>
 	internal partial class HexDumpBuilder
 	{
@@ -178,7 +178,7 @@ namespace AeadCiphers
 
 	/// <summary>
 	/// A growable byte buffer read from the front: append at the end, take and remove from the
-	/// start. The obfuscated members are the names some callers use for the plain ones.
+	/// start.
 	/// </summary>
 	internal partial class ByteQueue2
 	{

@@ -22,9 +22,8 @@ namespace AeadCiphers
 	/// remote host and SetMaxChannels/GetDefaultWindow the remote port (SshSession's
 	/// SetRemoteVersion2/SetMaxChannelCountInternal pass the host and port through them), and the
 	/// notifications are: OnCloseReceived = connected, OnDisconnectReceived = disconnected,
-	/// OnConnectionLost = ready to send. The obfuscated members (_0k, _Hc, _KVC, ...) are the names
-	/// some callers use for the named ones; the remaining ones are server settings copied onto an
-	/// accepted connection, which this class keeps in its settings table.
+	/// OnConnectionLost = ready to send. The server settings copied onto an accepted connection are
+	/// kept in this class's settings table.
 	/// </summary>
 	internal class ConnectionBase : IDisposable
 	{
@@ -122,7 +121,7 @@ namespace AeadCiphers
 		private readonly Dictionary<string, object> settings = new Dictionary<string, object>();
 		/// <summary>The preferred DH group size of an accepted connection.</summary>
 		public int PreferredDHGroupBits = 2048;
-		/// <summary>The TLS keyboardInteractiveMessage of an accepted connection.</summary>
+		/// <summary>The TLS identity of an accepted connection.</summary>
 		protected internal readonly TlsIdentity tlsIdentity = new TlsIdentity();
 		#endregion
 
@@ -969,7 +968,7 @@ namespace AeadCiphers
 	}
 
 	/// <summary>
-	/// The keyboardInteractiveMessage of a secure connection (the "tlsIdentity" of TlsConnection): its label, and whether
+	/// The identity of a secure connection (the "tlsIdentity" of TlsConnection): its label, and whether
 	/// client authentication is asked for.
 	/// </summary>
 	internal class TlsIdentity
@@ -982,7 +981,7 @@ namespace AeadCiphers
 		public bool RequestsClientCertificate() { return requestClientCertificate; }
 	}
 
-	/// <summary>The label (keyboardInteractiveMessage text) of a secure connection.</summary>
+	/// <summary>The label of a secure connection (it holds the SSLEnabledCipherSuites value).</summary>
 	internal interface IConnectionLabel
 	{
 		void SetIdentity(string identity);

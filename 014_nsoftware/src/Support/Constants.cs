@@ -6,7 +6,7 @@ namespace AeadCiphers
 	/// <summary>
 	/// Shared constant buffers, platform tests and process-wide switches. It is also the base
 	/// class of the certificate providers, which take their error codes and the dispose pattern
-	/// from here. The obfuscated members are the names some callers use for the plain ones.
+	/// from here.
 	/// </summary>
 	internal class EmptyBytes : IDisposable
 	{

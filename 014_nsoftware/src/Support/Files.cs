@@ -10,8 +10,8 @@ namespace ScpIO
 {
 	/// <summary>
 	/// A stream over an inner .NET stream, with the extra calls the transfer code uses
-	/// (Available, Seek to an offset, write-all, and the obfuscated aliases _Lcd read, WriteBytes
-	/// write-all, _Pub seek, GetPosition position, _ZwE close). Subclasses set InnerStream.
+	/// (Available, Seek to an offset, WriteBytes write-all, GetPosition position). Subclasses set
+	/// InnerStream.
 	/// </summary>
 	internal class StreamAdapter : Stream
 	{
@@ -290,7 +290,7 @@ namespace AeadCiphers
 
 	/// <summary>
 	/// A point in time (milliseconds since 1970-01-01 UTC, like java.util.Date) with .NET-style
-	/// formatting. Start and _nTE make deadlines; GetRemainingDelay and GetRemainingDelayAsInt tell how long is
+	/// formatting. Start makes deadlines; GetRemainingDelay and GetRemainingDelayAsInt tell how long is
 	/// left until one.
 	/// </summary>
 	internal partial class DateFormatter

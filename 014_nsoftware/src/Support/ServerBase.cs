@@ -62,7 +62,7 @@ namespace AeadCiphers
 		protected internal bool Listening { get { return listener != null; } }
 		/// <summary>The TLS negotiation mode of the server (1 = implicit).</summary>
 		protected internal int SslProvider;
-		/// <summary>The TLS keyboardInteractiveMessage of the server.</summary>
+		/// <summary>The TLS identity of the server.</summary>
 		protected internal readonly TlsIdentity tlsIdentity = new TlsIdentity();
 
 		public ServerBase(object owner, object syncRoot)

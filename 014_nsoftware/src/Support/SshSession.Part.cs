@@ -6,10 +6,7 @@ namespace AeadCiphers
 	/// Key-exchange values and settings of SshSession under the names the client and server
 	/// sessions use. The ephemeral and hybrid values are the ones the exchange hash reads
 	/// (ClientEcdhPublic/ServerEcdhPublic, KemClientPublic/KemServerPublic/KemSharedSecret), so
-	/// the names below are views of those fields, not copies. On the server connection the
-	/// obfuscated names stand for the same values seen from the other end (_HPf is the client's
-	/// ephemeral key, _J0A the server's, _iSe/_ixf the hybrid init and reply, _ak the hybrid
-	/// secret).
+	/// the names below are views of those fields, not copies.
 	/// </summary>
 	internal abstract partial class SshSession
 	{

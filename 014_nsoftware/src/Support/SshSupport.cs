@@ -11,8 +11,7 @@ namespace AeadCiphers
 {
 	/// <summary>
 	/// One Config() entry: "Name", "Name[index]" (a query) or "Name[index]=value" (a setting).
-	/// Names compare without regard to case. The obfuscated members are the names some callers
-	/// use for the plain ones.
+	/// Names compare without regard to case.
 	/// </summary>
 	internal partial class ConfigArgs
 	{
