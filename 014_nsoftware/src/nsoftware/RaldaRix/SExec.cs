@@ -1283,7 +1283,7 @@ namespace nsoftware.RaldaRix{
 		///   The username for Secure Shell (SSH) authentication.
 		/// </summary>
 		/// <remarks>
-		///   This constitutes the keyboardInteractiveMessage of the user requesting authentication. It must be set prior to authentication.
+		///   This constitutes the identity of the user requesting authentication. It must be set prior to authentication.
 		/// </remarks>
 		[DefaultValue("")]
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Visible)]

@@ -1370,7 +1370,7 @@ namespace nsoftware.RaldaRix {
       }
     }
     /// <summary>
-    ///   Fired when a RemoveDirectoryAsync operation completes (or fails).
+    ///   Fired when a DeleteFile operation completes (or fails).
     /// </summary>
     [Description("Fired when a DeleteFile operation completes (or fails).")]
     public event OnDeleteFileCompleteHandler OnDeleteFileComplete;
@@ -1646,7 +1646,7 @@ namespace nsoftware.RaldaRix {
       }
     }
     /// <summary>
-    ///   Fired when a CloseHandleAsync operation completes (or fails).
+    ///   Fired when a RemoveDirectory operation completes (or fails).
     /// </summary>
     [Description("Fired when a RemoveDirectory operation completes (or fails).")]
     public event OnRemoveDirectoryCompleteHandler OnRemoveDirectoryComplete;
@@ -1674,7 +1674,7 @@ namespace nsoftware.RaldaRix {
       }
     }
     /// <summary>
-    ///   Fired when a OpenDirectoryAsync operation completes (or fails).
+    ///   Fired when a RenameFile operation completes (or fails).
     /// </summary>
     [Description("Fired when a RenameFile operation completes (or fails).")]
     public event OnRenameFileCompleteHandler OnRenameFileComplete;

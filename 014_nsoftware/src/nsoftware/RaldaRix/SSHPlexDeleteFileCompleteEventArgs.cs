@@ -3,7 +3,7 @@ namespace nsoftware.RaldaRix{
 
 /// <summary>
 ///    <para>The event data class for the DeleteFileComplete event of SShell.</para>
-///    <para>Fired when a RemoveDirectoryAsync transfer is complete.</para>
+///    <para>Fired when a DeleteFile transfer is complete.</para>
 /// </summary>
 public class SSHPlexDeleteFileCompleteEventArgs : System.EventArgs
 {

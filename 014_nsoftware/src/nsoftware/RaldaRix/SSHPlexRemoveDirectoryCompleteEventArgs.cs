@@ -3,7 +3,7 @@ namespace nsoftware.RaldaRix{
 
 /// <summary>
 ///    <para>The event data class for the RemoveDirectoryComplete event of SShell.</para>
-///    <para>Fired when a CloseHandleAsync transfer is complete.</para>
+///    <para>Fired when a RemoveDirectory transfer is complete.</para>
 /// </summary>
 public class SSHPlexRemoveDirectoryCompleteEventArgs : System.EventArgs
 {

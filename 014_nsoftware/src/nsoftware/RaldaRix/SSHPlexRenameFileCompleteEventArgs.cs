@@ -3,7 +3,7 @@ namespace nsoftware.RaldaRix{
 
 /// <summary>
 ///    <para>The event data class for the RenameFileComplete event of SShell.</para>
-///    <para>Fired when a OpenDirectoryAsync transfer is complete.</para>
+///    <para>Fired when a RenameFile transfer is complete.</para>
 /// </summary>
 public class SSHPlexRenameFileCompleteEventArgs : System.EventArgs
 {

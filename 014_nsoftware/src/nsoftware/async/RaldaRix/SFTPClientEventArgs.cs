@@ -481,7 +481,7 @@ namespace nsoftware.@async.RaldaRix {
 	/// The SFTPClientSSHServerAuthentication event is fired when the server has provided information that requires validation.
 	/// </summary>
 	/// <remarks>
-	/// This event is fired when the server has provided information that requires validation. Validation mainly involves the keyboardInteractiveMessage, host key or certificate.
+	/// This event is fired when the server has provided information that requires validation. Validation mainly involves the identity, host key or certificate.
 	/// If the server's host key or public key is invalid, your application must modify the <strong>Accept</strong> parameter in order for a connection to occur (assuming the host is indeed who it claims to be).
 	/// </remarks>
 	public class SFTPClientSSHServerAuthenticationEventArgs : AsyncEventArgs {
@@ -542,7 +542,7 @@ namespace nsoftware.@async.RaldaRix {
 		
         /// <summary>The subject of the server certificate.</summary>
         /// <remarks>
-        /// The subject of the server certificate.  This can be used to validate the server's keyboardInteractiveMessage.
+        /// The subject of the server certificate.  This can be used to validate the server's identity.
         /// </remarks>
         public string CertSubject {
             get { return _CertSubject; }

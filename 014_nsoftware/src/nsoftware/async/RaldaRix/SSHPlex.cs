@@ -395,7 +395,7 @@ namespace nsoftware.@async.RaldaRix {
     #region DeleteFileComplete Event
 
 
-		/// <summary>Fired when a RemoveDirectoryAsync operation completes (or fails).</summary>
+		/// <summary>Fired when a DeleteFile operation completes (or fails).</summary>
 		[Description("Fired when a DeleteFile operation completes (or fails).")]
 		public event AsyncEventHandler<SSHPlexDeleteFileCompleteEventArgs> OnDeleteFileComplete;
 
@@ -782,7 +782,7 @@ namespace nsoftware.@async.RaldaRix {
     #region RemoveDirectoryComplete Event
 
 
-		/// <summary>Fired when a CloseHandleAsync operation completes (or fails).</summary>
+		/// <summary>Fired when a RemoveDirectory operation completes (or fails).</summary>
 		[Description("Fired when a RemoveDirectory operation completes (or fails).")]
 		public event AsyncEventHandler<SSHPlexRemoveDirectoryCompleteEventArgs> OnRemoveDirectoryComplete;
 
@@ -821,7 +821,7 @@ namespace nsoftware.@async.RaldaRix {
     #region RenameFileComplete Event
 
 
-		/// <summary>Fired when a OpenDirectoryAsync operation completes (or fails).</summary>
+		/// <summary>Fired when a RenameFile operation completes (or fails).</summary>
 		[Description("Fired when a RenameFile operation completes (or fails).")]
 		public event AsyncEventHandler<SSHPlexRenameFileCompleteEventArgs> OnRenameFileComplete;
 

@@ -4,7 +4,7 @@ using CertificateModel;
 
 namespace nsoftware.@async.RaldaRix {
   /// <summary>   
-  ///   Provides the remote host's public key (i.e.the keyboardInteractiveMessage), ensuring that the identified server is the proper remote host.
+  ///   Provides the remote host's public key (i.e.the identity), ensuring that the identified server is the proper remote host.
   /// </summary>
   public class SSHReverseTunnelSSHServerAuthenticationEventArgs : AsyncEventArgs {
     internal string Charset;
@@ -34,7 +34,7 @@ namespace nsoftware.@async.RaldaRix {
     /// The SSH server's public key.
     /// </summary>
     /// <remarks>   
-    ///   This parameter contains the remote host's public key, which is the keyboardInteractiveMessage that host uses to uniquely identify itself with all its outgoing connections.
+    ///   This parameter contains the remote host's public key, which is the identity that host uses to uniquely identify itself with all its outgoing connections.
     /// </remarks>
     public byte[] HostKeyB {
       get { return _HostKeyB; }
@@ -44,7 +44,7 @@ namespace nsoftware.@async.RaldaRix {
     /// The SSH server's public key.
     /// </summary>
     /// <remarks>   
-    ///   This parameter contains the remote host's public key, which is the keyboardInteractiveMessage that host uses to uniquely identify itself with all its outgoing connections.
+    ///   This parameter contains the remote host's public key, which is the identity that host uses to uniquely identify itself with all its outgoing connections.
     /// </remarks>
     public string HostKey {
       // Decodes the key bytes as text on each access; binary key bytes may not round-trip through
@@ -98,7 +98,7 @@ namespace nsoftware.@async.RaldaRix {
     /// </remarks>
     public bool Accept {
       get { return _Accept; }
-      // Setting this is the handler's only way to accept or reject the server keyboardInteractiveMessage.
+      // Setting this is the handler's only way to accept or reject the server identity.
       set { _Accept = value; }
     }
 

@@ -86,7 +86,7 @@ namespace nsoftware.async.RaldaRix{
 				// The idle timeout default is 0. The general timeout default is 60.
 				obj.SetDefaultIdleTimeout(0);
 				obj.SetIdleTimeout(60);
-				// KeyboardInteractiveMessage is stored through SetSslEnabledCipherSuites and starts empty.
+				// KeyboardInteractiveMessage is stored through SetKeyboardInteractiveMessage and starts empty.
 				obj.SetKeyboardInteractiveMessage("");
 				obj.SetLocalPort(22);
 				obj.SetCompressionAlgorithmsText("none,zlib");
@@ -484,7 +484,7 @@ lob = LicenseManager.Validate(typeof(SSHServer), this);
 		{
 			get {
 				try {
-					// A new RevokedSerialNumbers is created on every read. The second argument is
+					// A new CertificateList is created on every read. The second argument is
 					// false, as for KeyboardInteractivePrompts.
 					return new CertificateList(obj.GetAltCertificates(), false);
 				}
@@ -2171,7 +2171,7 @@ lob = LicenseManager.Validate(typeof(SSHServer), this);
 			
 			/// <summary>This method raises the OnSSHUserAuthRequest event.</summary>
 			/// <param name="connectionId">The unique numeric key of the connection.</param>
-			/// <param name="user">The user keyboardInteractiveMessage the client wishes to authenticate.</param>
+			/// <param name="user">The user identity the client wishes to authenticate.</param>
 			/// <param name="service">The service requested to be started after authentication is completed.</param>
 			/// <param name="authMethod">The method the client wishes to use to authenticate.</param>
 			/// <param name="authParam">Additional parameter(s) related to the authentication method.</param>

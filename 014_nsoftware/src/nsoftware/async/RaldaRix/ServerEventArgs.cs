@@ -1458,7 +1458,7 @@ namespace nsoftware.@async.RaldaRix {
         ///   <para> The resolved path that the component will send back to the client.</para>
         /// </summary>
         /// <remarks>
-        ///   <para>This parameter specifies if any specific resolution/handling is required by the client.  If the server needs a specific resolution handling, but it does not want to fail the request, it may modify the resolved path to give a hint to the client as to where to continue file/directory operations. One example can be implementing an autochroot jail using this functionality, so that all client file operations are limited to only the directory tree under the starting point.  Another example may be transparently redirecting clients to different servers based on their keyboardInteractiveMessage.   Since this hands back the responsibility to resolve the file path on the client, if any further commands are sent to the component with file paths that are still not explicitly resolved (since the client mounted jail may be different than the one that the server thinks is being mounted), the component also allows custom transformation of any file path in the subsequent event as well.</para>
+        ///   <para>This parameter specifies if any specific resolution/handling is required by the client.  If the server needs a specific resolution handling, but it does not want to fail the request, it may modify the resolved path to give a hint to the client as to where to continue file/directory operations. One example can be implementing an autochroot jail using this functionality, so that all client file operations are limited to only the directory tree under the starting point.  Another example may be transparently redirecting clients to different servers based on their identity.   Since this hands back the responsibility to resolve the file path on the client, if any further commands are sent to the component with file paths that are still not explicitly resolved (since the client mounted jail may be different than the one that the server thinks is being mounted), the component also allows custom transformation of any file path in the subsequent event as well.</para>
         /// </remarks>
         public string RealPath { 
         	// RealPath is the path output of this event; OriginalPath stays as the client sent it.
@@ -1643,7 +1643,7 @@ namespace nsoftware.@async.RaldaRix {
         internal string _OtherAttributes;
 		
         /// <summary>
-        ///   <para>Whether the Set SignatureAlgorithm event will happen before or after command execution.</para>
+        ///   <para>Whether the Set Attributes event will happen before or after command execution.</para>
         /// </summary>
         /// <remarks>
         ///   <para>If this parameter is set to False, the attributes from this command have been set before the event fired. If this parameter is set to True, the attributes are yet to be set. If the StatusCode parameter is explicitly set to be a non-zero number during the event, the custom user-defined code will be returned to the client by this error-code, and the custom Description will be returned to the client as the error description that is sent with the status code in the SSH SFTP protocol.</para>
