@@ -164,7 +164,7 @@ namespace FileTransfer
 		private async Task SendClientKeyExchangeAsync()
 		{
 			byte[] premasterSecret = CipherTransform.RandomBytes(PreMasterSecretLength);
-			// The first two bytes of the secret are overwritten with signatureAlgorithms, high byte first; for
+			// The first two bytes of the secret are overwritten with clientVersion, high byte first; for
 			// 0x0303 they become 3 and 3.
 			premasterSecret[0] = (byte)(this.handshakeState.clientVersion >> 8);
 			premasterSecret[1] = (byte)(this.handshakeState.clientVersion & 255);
