@@ -108,7 +108,7 @@ namespace AeadCiphers
 			Session = client;
 			// Handle is taken from the client at open time; Reset clears it, and OnClose in
 			// derived classes passes it on before that Reset.
-			Handle = Session._Hc;
+			Handle = Session.SyncRoot;
 			SetHost(client);
 			SetEofSent(false);
 			SetCloseSent(false);

@@ -55,7 +55,7 @@ namespace AeadCiphers {
 			return receiveEnabled;
 		}
 		public void SetReceiveEnabled(bool enabled) {
-			lock (_Hc) {
+			lock (SyncRoot) {
 				receiveEnabled = enabled;
 			}
 		}

@@ -365,7 +365,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       sftpSession.ChangeRemoteDirectory(e);
       return;
     }
-    lock (_Hc) {
+    lock (SyncRoot) {
       // A new path is canonicalised against the server when resolveRealPath is set. It is stored
       // as given otherwise.
       if (resolveRealPath) {
@@ -389,7 +389,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       return;
     }
 
-    lock (_Hc) {
+    lock (SyncRoot) {
       SetRequestTarget(e);
 
       RunAction(11);
@@ -409,7 +409,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       return sftpSession.GetRemoteWorkingDirectory();
     }
 
-    lock (_Hc) {
+    lock (SyncRoot) {
       return remotePath;
     }
   }
@@ -631,14 +631,14 @@ internal class SftpClient : SshClientSession, IServerEvents {
   /// remote name and index 1 as the local name.
   /// </summary>
   public void QueueTransfer(string e, string o) {
-    lock (_Hc) {
+    lock (SyncRoot) {
       transferQueue.Add( o);
       transferQueue.Add( e);
     }
   }
 
   public void ClearQueue() {
-    lock (_Hc) {
+    lock (SyncRoot) {
       transferQueue.Clear();
     }
   }
@@ -1273,19 +1273,19 @@ internal class SftpClient : SshClientSession, IServerEvents {
   }
 
   private bool IsBusyIo() {
-    lock (_Hc) {
+    lock (SyncRoot) {
       return (sending || receiving);
     }
   }
 
   private bool IsTransferring() {
-    lock (_Hc) {
+    lock (SyncRoot) {
       return (currentAction == 3 || currentAction == 4 || currentAction == 8);
     }
   }
 
   private bool IsIdleLocked() {
-    lock (_Hc) {
+    lock (SyncRoot) {
       return (currentAction == 0);
     }
   }
@@ -1301,14 +1301,14 @@ internal class SftpClient : SshClientSession, IServerEvents {
     }
     bool notTransferring = (! IsTransferring());
 
-    lock (_Hc) {
+    lock (SyncRoot) {
       // The second and later interrupt calls do nothing until RunAction clears the flag.
       if (interrupted) {
         return;
       }
 
       interrupted = true;
-      ThreadWaiter.PulseAll(_Hc);
+      ThreadWaiter.PulseAll(SyncRoot);
     }
 
     if (notTransferring) {
@@ -1331,7 +1331,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
   /// openingSession.
   /// </summary>
   private void EnsureSession() {
-    lock (_Hc) {
+    lock (SyncRoot) {
       while (openingSession) {
         DoEvents();
       }
@@ -1390,7 +1390,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     // running is rejected below, so the restored value is normally 0.
     int previousAction = GetActionState();
 
-    lock (_Hc) {
+    lock (SyncRoot) {
       // Cancel must not take the busy check below. Otherwise an interrupt could never reach a
       // running action.
       if (e == 0) {
@@ -1807,7 +1807,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       // before the caller sees the error.
       EndOperation();
 
-      lock (_Hc) {
+      lock (SyncRoot) {
         if (currentAction != 1) {
           requestTarget = "";
         }
@@ -2167,7 +2167,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     // Sets receiving before the send, so IsBusyIo reports the exchange as busy from the start.
     // lastStatusCode is cleared so a status from an earlier request cannot leak into this one's
     // checks.
-    lock (_Hc) {
+    lock (SyncRoot) {
       receiving = true;
       lastStatusCode = 0;
     }
@@ -2178,9 +2178,9 @@ internal class SftpClient : SshClientSession, IServerEvents {
       return ReceivePacket(expectedType, acceptedStatus, requestId, operation);
     }
     finally {
-      lock (_Hc) {
+      lock (SyncRoot) {
         receiving = false;
-        ThreadWaiter.PulseAll(_Hc);
+        ThreadWaiter.PulseAll(SyncRoot);
       }
     }
   }
@@ -2206,7 +2206,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
   /// waits are on _Hc, and the flag is cleared and waiters woken in the finally block.
   /// </summary>
   private void SendPacket( DataEventArgs e) {
-    lock (_Hc) {
+    lock (SyncRoot) {
       while (sending) {
         DoEvents();
       }
@@ -2237,9 +2237,9 @@ internal class SftpClient : SshClientSession, IServerEvents {
       // The packet is logged even if the write failed, so the log shows what was attempted.
       LogPacket( e, true);
 
-      lock (_Hc) {
+      lock (SyncRoot) {
         sending = false;
-        ThreadWaiter.PulseAll(_Hc);
+        ThreadWaiter.PulseAll(SyncRoot);
       }
     }
   }
@@ -2255,7 +2255,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     int type = 0;
 
     while (true) {
-      lock (_Hc) {
+      lock (SyncRoot) {
         receiving = true;
 
         try {
@@ -2271,7 +2271,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
         }
         finally {
           receiving = false;
-          ThreadWaiter.PulseAll(_Hc);
+          ThreadWaiter.PulseAll(SyncRoot);
         }
       }
 
@@ -2659,7 +2659,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
   // Starts queued transfers, up to the simultaneous transfer limit.
   private void StartQueuedTransfers(ScpIO.ObjectList e) {
-    lock (_Hc) {
+    lock (SyncRoot) {
       while (transferQueue.Count >= 2 && e.Count < simultaneousTransferLimit) {
         if (! IsConnected()) {
           string message = "Connection closed unexpectedly.";
@@ -2748,7 +2748,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     ScpIO.ObjectList tasks = new ScpIO.ObjectList();
     bool singleFile = false;
 
-    lock (_Hc) {
+    lock (SyncRoot) {
       if (transferQueue.Count <= 0) {
         singleFile = true;
 
@@ -2797,7 +2797,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
     }
 
-    lock (_Hc) {
+    lock (SyncRoot) {
       try {
         while (transferQueue.Count > 0 || tasks.Count > 0) {
           if (transferQueue.Count > 0) {
@@ -3211,7 +3211,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     bool throwErrors = false;
     bool primaryOnly = false;
 
-    lock (_Hc) {
+    lock (SyncRoot) {
       if(transferQueue.Count > 0) {
         StartQueuedTransfers(tasks);
       }
@@ -3250,7 +3250,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
     }
 
-    lock (_Hc) {
+    lock (SyncRoot) {
       try {
         while (true) {
           bool anyFinished = false;
@@ -3422,7 +3422,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     bool primaryOnly = false;
     byte[] buffer, lastChunk;
 
-    lock (_Hc) {
+    lock (SyncRoot) {
       BeginOperation();
 
       if (transferQueue.Count <= 0) {
@@ -3520,7 +3520,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     buffer = new byte[maxFileData];
     lastChunk = null;
 
-    lock (_Hc) {
+    lock (SyncRoot) {
       try {
         while (transferQueue.Count > 0 || tasks.Count > 0) {
           if (transferQueue.Count > 0) {
@@ -3977,7 +3977,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
     bool throwErrors = false;
     ScpIO.ObjectList pendingWrites = null;
 
-    lock (_Hc) {
+    lock (SyncRoot) {
       BeginOperation();
 
       if(transferQueue.Count > 0) {
@@ -4084,7 +4084,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
       throw new EngineException(ErrorConnectionClosed, "Connection closed unexpectedly.");
     }
 
-    lock (_Hc) {
+    lock (SyncRoot) {
       try {
         byte[] buffer = new byte[maxFileData];
 
@@ -4349,8 +4349,8 @@ internal class SftpClient : SshClientSession, IServerEvents {
   /// </summary>
   private void CheckInterrupted() {
     if (checkInterrupt) {
-      lock (_Hc) {
-        ThreadWaiter.Wait( _Hc, 0);
+      lock (SyncRoot) {
+        ThreadWaiter.Wait( SyncRoot, 0);
 
         if (interrupted) {
           throw new EngineException(ErrorInterrupted, "Interrupted.");
@@ -4589,7 +4589,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
           // Wakes any thread blocked in ReceivePacket waiting for incomingPackets to become
           // non-empty.
-          ThreadWaiter.PulseAll( _Hc);
+          ThreadWaiter.PulseAll( SyncRoot);
         }
       }
     }

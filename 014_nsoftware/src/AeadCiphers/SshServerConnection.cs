@@ -141,7 +141,7 @@ namespace AeadCiphers
       try {
         SetConnected(true);
         base.ResetKeyState();
-        var syncRoot = _Hc;
+        var syncRoot = SyncRoot;
         lock (syncRoot)
         {
           AuthenticateClient();
@@ -1385,7 +1385,7 @@ namespace AeadCiphers
         }
         else
         {
-          lock (_Hc)
+          lock (SyncRoot)
           {
             chunk = channel.GetSendSize(length - sent, this.GetMaxPacketSize());
             SendChannelDataChunk(channel, data, offset + sent, chunk);

@@ -341,7 +341,7 @@ namespace AeadCiphers {
 			if (!GetAuthenticationComplete() || !reestablishPending) {
 				return;
 			}
-			lock (_Hc) {
+			lock (SyncRoot) {
 				System.Collections.IEnumerator ports = ThreadWaiter.Keys(backupRemoteHostsByPort);
 				int handled = 0;
 				while (ports.MoveNext()) {
@@ -618,7 +618,7 @@ namespace AeadCiphers {
 		}
 		// Creates a new forwarding channel to the local service port.
 		private ForwardingChannel CreateForwardingChannel(SshChannel channel) {
-			ForwardingChannel forwardingChannel = new ForwardingChannel(component, _Hc, channel, this);
+			ForwardingChannel forwardingChannel = new ForwardingChannel(component, SyncRoot, channel, this);
 			forwardingChannel.SetTimeout(connectionTimeout);
 			forwardingChannel.SetPersistent(false);
 			// This value is set here and then overwritten by the session value at the end of the
@@ -632,7 +632,7 @@ namespace AeadCiphers {
 		}
 		/// Moves queued data through every forwarding channel and closes or removes the finished ones.
 		private void ProcessForwardingChannels() {
-			lock (_Hc) {
+			lock (SyncRoot) {
 				// The loop walks backwards so RemoveAt in the finally block does not shift entries
 				// that have not been visited yet.
 				for (int index = forwardingChannels.Count - 1; index >= 0; index--) {

@@ -144,7 +144,6 @@ namespace AeadCiphers
 
 		#region synchronization and ownership
 		public object SyncRoot { get { return syncRoot; } }
-		public object _Hc { get { return syncRoot; } }
 		public object GetSyncRoot() { return syncRoot; }
 		public void SetSyncRoot(object value) { if (value != null) syncRoot = value; }
 		public object GetSyncObject() { return syncRoot; }
