@@ -38,7 +38,7 @@ namespace FileTransfer
 			// The three parameter fields follow the order prime, generator, public value;
 			// serverParams is signed as written, so reordering them changes what the signature
 			// covers.
-			keyExchange.InitializeDhGroup(this.handshakeState.ReadState._HzB.MinDhBits(), this.dhGroupBits, false);
+			keyExchange.InitializeDhGroup(this.handshakeState.ReadState.CipherSuite.MinDhBits(), this.dhGroupBits, false);
 			byte[] prime = ConnectionState.TrimLeadingZeros(keyExchange.GetPrime());
 			byte[] generator = keyExchange.GetGenerator();
 			byte[] publicValue = ConnectionState.TrimLeadingZeros(keyExchange.GetPublicKey());
@@ -54,9 +54,9 @@ namespace FileTransfer
 			byte[] serverParams = parameters.ToArray();
 			Packet message = this.NewHandshakeMessage(ServerKeyExchangeType);
 			message.WriteBytes(serverParams);
-			if (!this.handshakeState.ReadState._HzB.IsAnonymous())
+			if (!this.handshakeState.ReadState.CipherSuite.IsAnonymous())
 			{
-				bool isRsa = this.handshakeState.ReadState._HzB.IsRsaAuthenticated();
+				bool isRsa = this.handshakeState.ReadState.CipherSuite.IsRsaAuthenticated();
 				string hashName = isRsa ? "MD5SHA1" : "SHA1";
 				if (this.handshakeState.IsTls12OrLater())
 				{
@@ -103,7 +103,7 @@ namespace FileTransfer
 			byte[] serverParams = parameters.ToArray();
 			Packet message = this.NewHandshakeMessage(ServerKeyExchangeType);
 			message.WriteBytes(serverParams);
-			if (!this.handshakeState.ReadState._HzB.IsAnonymous())
+			if (!this.handshakeState.ReadState.CipherSuite.IsAnonymous())
 			{
 				// MD5SHA1 is kept only when IsTls12OrLater() is false; otherwise the wHc value selects the
 				// hash, with SHA-1 as the default.
@@ -128,7 +128,7 @@ namespace FileTransfer
 						hashName = "sha1";
 					}
 					// A key type of 11 selects signature algorithm 3; every other key type uses 1.
-					if (this.handshakeState.ReadState._HzB.GetKeyExchange() == 11)
+					if (this.handshakeState.ReadState.CipherSuite.GetKeyExchange() == 11)
 					{
 						signatureAlgorithm = 3;
 					}

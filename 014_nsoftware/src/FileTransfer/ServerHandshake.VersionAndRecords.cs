@@ -61,12 +61,12 @@ namespace FileTransfer
             }
 
             byte[] hash = context.HashTranscript(handshakeData);
-            TlsKeyDerivation suite = context.WriteState._HzB;
+            TlsKeyDerivation suite = context.WriteState.CipherSuite;
             // When the first state holds no suite, the suite comes from the second state; one of
             // the two is expected to be set here.
             if (suite == null)
             {
-                suite = context.ReadState._HzB;
+                suite = context.ReadState.CipherSuite;
             }
             return prf.ComputeVerifyData(masterSecret, payload, hash, suite.GetPrfHashName());
         }

@@ -227,8 +227,8 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     }
 
     private void ApplyConfig(ConnectionState state) {
-    state.ReadState.SetCipherSuite(state.ReadState._HzB._Bgc());
-    state.WriteState.SetCipherSuite(state.WriteState._HzB._Bgc());
+    state.ReadState.SetCipherSuite(state.ReadState.CipherSuite._Bgc());
+    state.WriteState.SetCipherSuite(state.WriteState.CipherSuite._Bgc());
     state.ComputeMasterSecret(state.PreMasterSecret, state.ClientServerRandom);
     state.ComputeKeyBlock(state.MasterSecret, state.ServerClientRandom);
     state.AssignKeyBlock(state.ClientServerRandom, state.ServerClientRandom);

@@ -21,7 +21,6 @@ namespace FileTransfer
 		/// <summary>The version whose record format applies: 772 seals TLS 1.3 records, all of which carry 0x0303.</summary>
 		internal short version;
 
-		public TlsKeyDerivation _HzB { get { return suite; } }
 		public TlsKeyDerivation CipherSuite { get { return suite; } }
 		public void SetCipherSuite(TlsKeyDerivation value) { suite = value; }
 		public void SetCompression(int method) { compression = method; }
@@ -266,7 +265,7 @@ namespace FileTransfer
 		/// <summary>From TLS 1.0 the encrypted pre-master secret carries a 2-byte length.</summary>
 		public bool IsTls10OrLater() { return negotiatedVersion > 768; }
 
-		private TlsKeyDerivation Suite() { return WriteState._HzB ?? ReadState._HzB; }
+		private TlsKeyDerivation Suite() { return WriteState.CipherSuite ?? ReadState.CipherSuite; }
 
 		/// <summary>Hash of the handshake transcript: the suite's hash from TLS 1.2, MD5 and SHA-1 joined below it.</summary>
 		public byte[] HashTranscript(byte[] transcript)
@@ -302,9 +301,9 @@ namespace FileTransfer
 			foreach (RecordState state in new RecordState[] { ReadState, WriteState })
 			{
 				state.version = negotiatedVersion;
-				if (state._HzB != null && negotiatedVersion < 771)
+				if (state.CipherSuite != null && negotiatedVersion < 771)
 				{
-					state._HzB.prfHashName = "MD5SHA1";
+					state.CipherSuite.prfHashName = "MD5SHA1";
 				}
 			}
 		}

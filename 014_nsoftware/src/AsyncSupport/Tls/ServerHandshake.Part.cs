@@ -654,7 +654,7 @@ namespace FileTransfer
 		/// </summary>
 		private async Task SendIdentityAsync(CachedSession cachedSession)
 		{
-			TlsKeyDerivation suite = handshakeState.WriteState._HzB;
+			TlsKeyDerivation suite = handshakeState.WriteState.CipherSuite;
 			Packet hello = NewHandshakeMessage(2);
 			Packet extensions = new Packet();
 			if (isTls13)
@@ -791,7 +791,7 @@ namespace FileTransfer
 			if (handshakeState != null)
 			{
 				properties["Protocol"] = VersionName(handshakeState.negotiatedVersion);
-				properties["CipherSuite"] = handshakeState.WriteState._HzB != null ? handshakeState.WriteState._HzB.ToString() : "";
+				properties["CipherSuite"] = handshakeState.WriteState.CipherSuite != null ? handshakeState.WriteState.CipherSuite.ToString() : "";
 			}
 			properties["ApplicationProtocol"] = selectedApplicationProtocol;
 			properties["UserName"] = userName;
