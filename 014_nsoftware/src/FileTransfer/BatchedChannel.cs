@@ -138,7 +138,7 @@ namespace FileTransfer
                 return;
                 }
 
-            if (_7ee() && active)
+            if (IsConnected() && active)
                 {
                 sending = true;
                 byte[] data = null;
@@ -261,7 +261,7 @@ namespace FileTransfer
 
                 // Flow control: resume the peer once the incoming queue drops back below the
                 // limit. DeliverAsync uses the matching pause when the queue grows past it.
-                if (incoming.GetLength() < bufferLimit && _7ee() && !IsReceiving())
+                if (incoming.GetLength() < bufferLimit && IsConnected() && !IsReceiving())
                     {
                     await SetReceivingAsync(true).ConfigureAwait(false);
                     }
@@ -286,7 +286,7 @@ namespace FileTransfer
         public async Task SendAsync(byte[] data)
         {
             // Data offered when neither condition holds is dropped without error.
-            if ((_7ee() || IsConnecting()))
+            if ((IsConnected() || IsConnecting()))
                 {
                 EnqueueOutgoing(data);
 
@@ -310,7 +310,7 @@ namespace FileTransfer
 
             // Flow control: ask the peer to pause once the incoming queue grows past the limit.
             // ProcessIncomingAsync resumes it later.
-            if (incoming.GetLength() > bufferLimit && _7ee() && IsReceiving())
+            if (incoming.GetLength() > bufferLimit && IsConnected() && IsReceiving())
                 {
                 await SetReceivingAsync(false).ConfigureAwait(false);
                 }

@@ -152,7 +152,7 @@ namespace FileTransfer {
       while(IsOpen() == false){
         await Uploader.WaitForDataAsync().ConfigureAwait(false);
         if(IsOpen() == false){
-          if(!Uploader._7ee()){
+          if(!Uploader.IsConnected()){
             throw new SshException(1001,"Command execution failed: server disconnected before the process exited.");
           }
         }

@@ -43,7 +43,7 @@ namespace FileTransfer {
         public async override Task WriteTextAsync(string e) {
             // Blocking mode is switched back off afterwards only when this call had to turn it on
             // and Timeout is positive.
-            bool restoreState = !_7ee() && Timeout > 0;
+            bool restoreState = !IsConnected() && Timeout > 0;
             // A null or empty command does nothing: no channel is opened and no event is raised.
             if ((e != null) && (e.Length > 0)) {
                 try {
@@ -52,9 +52,9 @@ namespace FileTransfer {
                     // it is sent unchanged.
                     if (!e.EndsWith(GetCommandEol(), StringComparison.Ordinal)) { e += GetCommandEol(); }
                     Output = e;
-                    if (!(_7ee())) { await SetBlockingAsync(true).ConfigureAwait(false); }
+                    if (!(IsConnected())) { await SetBlockingAsync(true).ConfigureAwait(false); }
                     // Keeps pumping until _7ee() reports true before a channel is opened.
-                    while (!(_7ee())) { await WaitForDataAsync().ConfigureAwait(false); }
+                    while (!(IsConnected())) { await WaitForDataAsync().ConfigureAwait(false); }
                     if (Timeout == 0) { EndOperation(); }
                     Channel = await OpenChannelAsync("session").ConfigureAwait(false);
                     if (UseTerminal) { await OpenTerminalChannelAsync(Channel, TerminalType, TerminalWidth, TerminalHeight, TerminalUsePixel, StringHelper.GetString(EncodedTerminalModes)).ConfigureAwait(false); }
@@ -71,7 +71,7 @@ namespace FileTransfer {
                     // Error code 301 keeps its own message without the generic prefix; every
                     // failure is reported as code 1033.
                     if (ex is SshException && ((SshException)ex).GetCode() == 301) { message = SshException.GetMessage(ex); }
-                    _K6E(new SshException(ex, 1033, message));
+                    ReportException(new SshException(ex, 1033, message));
                 }
                 finally {
                     if (restoreState) { await SetBlockingAsync(false).ConfigureAwait(false); }
@@ -84,7 +84,7 @@ namespace FileTransfer {
         private async Task WaitForExitAsync() {
             // If the connection drops before end of input arrives, the channel is cleared and
             // error 1001 is thrown instead of waiting forever.
-            while (EofReceived == false) { await WaitForDataAsync().ConfigureAwait(false); if ((EofReceived == false) && (!(_7ee()))) { Channel = null; string message = ("Command execution failed: server disconnected before the process exited."); throw new SshException(1001, message); } }
+            while (EofReceived == false) { await WaitForDataAsync().ConfigureAwait(false); if ((EofReceived == false) && (!(IsConnected()))) { Channel = null; string message = ("Command execution failed: server disconnected before the process exited."); throw new SshException(1001, message); } }
             try {
                 try {
                     if (Channel != null) { await Channel.SendCloseAsync().ConfigureAwait(false); }

@@ -178,7 +178,7 @@ namespace FileTransfer
 				channel = null;
 				// Operation 9 and the state owner._7ee reports both skip the blocking switch;
 				// every other path waits for SetBlockingAsync(true) first.
-				if (resumePoint == 9 || owner._7ee())
+				if (resumePoint == 9 || owner.IsConnected())
 				{
 					return StartSftpIfNeeded();
 				}
@@ -195,7 +195,7 @@ namespace FileTransfer
 			{
 				// Only operations 9 to 31 use the file-protocol channel, and it is started once,
 				// when owner._7ee holds and the channel has not started yet.
-				if (resumePoint < 9 || resumePoint > 31 || owner.sftpChannel.IsStarted() || !owner._7ee())
+				if (resumePoint < 9 || resumePoint > 31 || owner.sftpChannel.IsStarted() || !owner.IsConnected())
 				{
 					return Dispatch();
 				}

@@ -413,7 +413,7 @@ namespace FileTransfer {
                         }
                         catch (System.Exception) { }
                         await OnErrorWithTokenAsync(0, "Listening error: " + SshException.GetMessage(ex), GetCancellationToken()).ConfigureAwait(false);
-                        _K6E(ex);
+                        ReportException(ex);
                     }
                 }
                 catch (System.Net.Sockets.SocketException) { }

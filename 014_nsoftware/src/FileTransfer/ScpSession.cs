@@ -357,7 +357,7 @@ namespace FileTransfer {
 				await WriteAllAsync(AckByte).ConfigureAwait(false);
 			}
 			do {
-				if (Uploader != null && !Uploader._7ee() || (IsDisposed() || Uploader.IsOpen())) {
+				if (Uploader != null && !Uploader.IsConnected() || (IsDisposed() || Uploader.IsOpen())) {
 					break;
 				}
 				// After an error, send EOF and drain packets until the channel closes so the final
@@ -619,7 +619,7 @@ namespace FileTransfer {
 			}
 			if (Attempts == 4) {		//read file, then acknowledge
 				await Uploader.WaitForDataAsync().ConfigureAwait(false);
-				if (!Uploader._7ee()) {
+				if (!Uploader.IsConnected()) {
 					throw new SshException(1001, "Encountered error while waiting for packet: server disconnected.");
 				}
 				// Returns while bytes are still owed; the final ack is sent only after the whole
@@ -808,7 +808,7 @@ namespace FileTransfer {
 				Attempts = 4;
 			}
 			if (Attempts == 4) {
-				if (!Uploader._7ee()) {
+				if (!Uploader.IsConnected()) {
 					string message = "Encountered error while waiting for packet: server disconnected.";
 					throw new SshException(1001, message);
 				}						//ran into server problem
@@ -1019,7 +1019,7 @@ namespace FileTransfer {
 				if (singleLine) {
 					return line;
 				}
-				if (Uploader != null && !Uploader._7ee()) {		//conn closed
+				if (Uploader != null && !Uploader.IsConnected()) {		//conn closed
 					throw new SshException(1001, "Encountered error while waiting for packet: server disconnected.");
 				}
 			}

@@ -374,7 +374,7 @@ namespace FileTransfer
       
       // Transfers on a disconnected session first run a close so the session state is reset before
       // the transfer starts.
-      if(!((action >= ActionClose) && (action <= ActionConnect)) && !_7ee())
+      if(!((action >= ActionClose) && (action <= ActionConnect)) && !IsConnected())
       {
         await RequestStateAsync(ActionClose).ConfigureAwait(false);
       }
@@ -401,7 +401,7 @@ namespace FileTransfer
       }
       catch(SshException ex)
       {
-        _K6E(ex);
+        ReportException(ex);
       }
       finally
       {
@@ -595,7 +595,7 @@ namespace FileTransfer
         ResetIdleTimer(0);
         while(sent < size)
         {
-          if(_7ee() == false)
+          if(IsConnected() == false)
           {
             string message = "Encountered error while waiting for packet: server disconnected.";
             throw new SshException(1001, message);
@@ -778,7 +778,7 @@ namespace FileTransfer
       try
       {
         AlgorithmList directories = new AlgorithmList();
-        while(_7ee() && sessionActive)
+        while(IsConnected() && sessionActive)
         {
           currentLocalPath = "";
           currentFileName = "";
@@ -982,7 +982,7 @@ namespace FileTransfer
               while(receivingData && (pendingError == null))
               {
                 await WaitForDataAsync().ConfigureAwait(false);
-                if(!_7ee())
+                if(!IsConnected())
                 {
                   string message = "Encountered error while waiting for packet: server disconnected.";
                   throw new SshException(1001, message);
@@ -1151,7 +1151,7 @@ namespace FileTransfer
           ;
         }
         
-        if(_7ee() == false)
+        if(IsConnected() == false)
         {
           string message = "Encountered error while waiting for packet: server disconnected.";
           throw new SshException(1001, message)

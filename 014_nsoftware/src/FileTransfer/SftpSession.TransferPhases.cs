@@ -205,7 +205,7 @@ namespace FileTransfer
 					// step so the loop cannot spin on a dead session.
 					if (GetSessionCancellationToken().IsCancellationRequested) throw new TaskCanceledException("Task canceled.");
 					if (this.IsDisposed()) throw new SshException("Channel is closed.");
-					if (!GetSession()._7ee()) throw new SshException("Connection disconnected.");
+					if (!GetSession().IsConnected()) throw new SshException("Connection disconnected.");
 					await this.FinalizeAsync().ConfigureAwait(false);
 				}
 			}

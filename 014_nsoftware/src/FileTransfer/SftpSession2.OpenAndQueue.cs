@@ -71,7 +71,7 @@ namespace FileTransfer {
             // The queue holds pairs, local path then remote path. The loop stops when fewer than
             // two entries remain or when results reaches retryLimit.
             while (scratchPacket.Count>=2 && results.Count<retryLimit) {
-                if (!_7ee()) throw new SshException(32000,"Connection closed unexpectedly.");
+                if (!IsConnected()) throw new SshException(32000,"Connection closed unexpectedly.");
                 string localPath=(string)scratchPacket[0];
                 string remotePath=(string)scratchPacket[1];
                 // Both entries of the pair are removed before the try, so a pair that fails is

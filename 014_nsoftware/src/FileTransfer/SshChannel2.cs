@@ -440,7 +440,7 @@ namespace FileTransfer
             disposed = true;
             Packet message = ChannelRequestCodec.CreateMessage(97);
             message._bpD(recipientChannel);
-            if (!owner._7ee())
+            if (!owner.IsConnected())
             {
                 return;
             }
@@ -464,7 +464,7 @@ namespace FileTransfer
             {
                 Packet message = ChannelRequestCodec.CreateMessage(96);
                 message._bpD(recipientChannel);
-                if (session._7ee())
+                if (session.IsConnected())
                 {
                     await session.SendPacketInternalAsync(message).ConfigureAwait(false);
                 }

@@ -251,7 +251,7 @@ namespace FileTransfer
 		{
 			// The SSH connection is made before listening starts, so accepted connections can open
 			// channels at once.
-			if (!_client._7ee())
+			if (!_client.IsConnected())
 			{
 				await _client.ConnectPortAsync(this.GetHostName(), this.GetPort()).ConfigureAwait(false);
 			}
@@ -277,7 +277,7 @@ namespace FileTransfer
 
 	protected internal override bool IsConnected()
 	{
-		return _client._7ee();
+		return _client.IsConnected();
 	}
 
 	public override async Task StartAsync()
@@ -377,7 +377,7 @@ namespace FileTransfer
 		SshConnectionBase connection = GetConnection(host);
 		try
 		{
-			if (!_client._7ee())
+			if (!_client.IsConnected())
 			{
 				await _client.SetBlockingAsync(true).ConfigureAwait(false);
 			}
@@ -394,7 +394,7 @@ namespace FileTransfer
 		try
 		{
 			// Checked again because the connection may have dropped between the two try blocks.
-			if (!_client._7ee())
+			if (!_client.IsConnected())
 			{
 				await _client.SetBlockingAsync(true).ConfigureAwait(false);
 			}

@@ -109,7 +109,7 @@ namespace FileTransfer
 				// Errors with code 135 or MsgDisconnect are ignored here; any other is passed to
 				// SetPendingEventError and closing continues.
 				if (ex.GetCode() != 135 && ex.GetCode() != MsgDisconnect) {
-					_K6E(ex);
+					ReportException(ex);
 				}
 			}
 			foreach (SshChannel2 channel in closing) {
@@ -143,7 +143,7 @@ namespace FileTransfer
 			await SendChannelMessageAsync(channel, new object[] { host, port, originHost, originPort }).ConfigureAwait(false);
 		}
 		protected internal async Task SendChannelMessageAsync(SshChannel2 channel, object[] args) {
-			if (!_7ee()) {
+			if (!IsConnected()) {
 				throw new SshException(ErrorKeyExchange, "Action impossible while not connected.");
 			}
 			string channelType = channel.GetChannelType();

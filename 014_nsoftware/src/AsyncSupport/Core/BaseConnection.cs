@@ -403,8 +403,6 @@ namespace FileTransfer
 		#region connection
 		protected internal virtual bool IsConnected() { return connected && socket != null; }
 		public bool IsConnecting() { return connecting; }
-		public bool _7ee() { return IsConnected(); }
-		public void _K6E(Exception e) { ReportException(e); }
 
 		/// <summary>
 		/// Opens the TCP connection to the remote host and port (or the default port), binding

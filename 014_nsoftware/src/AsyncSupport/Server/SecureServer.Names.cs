@@ -15,7 +15,7 @@ namespace FileTransfer
 			while (keys.MoveNext())
 			{
 				SshConnectionBase connection = CollectionHelper.Get<object, object>(connections, keys.Current) as SshConnectionBase;
-				if (connection != null && (closeAll || !connection._7ee())) await connection.CloseAsync(false, abort).ConfigureAwait(false);
+				if (connection != null && (closeAll || !connection.IsConnected())) await connection.CloseAsync(false, abort).ConfigureAwait(false);
 			}
 		}
 	}
