@@ -59,7 +59,7 @@ internal partial class CacheService : SshSession2, ISftpOperations
         if (counts[0] == 0)
         {
             Packet reply = CreateBuffer(102);
-            reply._bpD(handle);
+            reply.WriteInt(handle);
             reply.WriteString(keys[0]);
             await SendBufferAsync(reply)
                 .ConfigureAwait(false);
@@ -102,8 +102,8 @@ internal partial class CacheService : SshSession2, ISftpOperations
         if (count > 0)
         {
             Packet reply = CreateBuffer(104);
-            reply._bpD(session);
-            reply._bpD(count);
+            reply.WriteInt(session);
+            reply.WriteInt(count);
             for (int i = 0; i < count; i ++ )
                 WriteListingLine(reply, records[i], sources[i], labels[i]);
             await SendBufferAsync(reply)

@@ -316,8 +316,8 @@ namespace FileTransfer
 		private Packet CreateBuffer(byte p)
 		{
 			Packet pPacket = new Packet();
-			pPacket._bpD(0);
-			pPacket._5lC(p);
+			pPacket.WriteInt(0);
+			pPacket.WriteByte(p);
 			return pPacket;
 		}
         

@@ -188,7 +188,7 @@ internal partial class ServerHandshake : ICancellationProvider, ISshSession {
     for (int i = 0; i < protocols.Length; i++) {
     if (protocols[i].Length <= 255) {
     // Names longer than 255 are skipped because their length must fit in one byte.
-    protocolList._5lC((byte)(protocols[i].Length & 255));
+    protocolList.WriteByte((byte)(protocols[i].Length & 255));
     protocolList.WriteBytes(StringHelper.ToBytes(protocols[i]));
     }
     }

@@ -73,7 +73,7 @@ namespace FileTransfer {
                         // From protocol status 4 upward, the stat request also carries the
                         // attribute mask 65535.
                         if (this.status >= 4) {
-                            statRequest._bpD(65535);
+                            statRequest.WriteInt(65535);
                         }
                         int statId = await this.SendRequestIdAsync(statRequest).ConfigureAwait(false);
                         context.AddAck(statId);

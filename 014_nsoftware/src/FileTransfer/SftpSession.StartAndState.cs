@@ -120,7 +120,7 @@ namespace FileTransfer {
 			}
 
 			Packet request = FileHelpers.CreateRequest(1);
-			request._bpD(level);
+			request.WriteInt(level);
 			int requestId = await SendRequestIdAsync(request).ConfigureAwait(false);
 			// Blocks, pumping the session, until the server's version reply has been queued.
 			while (GetMessageCount() == 0)

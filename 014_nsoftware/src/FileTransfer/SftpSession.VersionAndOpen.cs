@@ -18,7 +18,7 @@ namespace FileTransfer {
 			this.headerVersion = Math.Min(clientVersion, this.level);
 			await this.GetSession().SendMessageAsync("Negotiated SFTP protocol draft version: " + this.headerVersion.ToString()).ConfigureAwait(false);
 			packet = FileHelpers.CreateRequest(2);
-			packet._bpD(this.headerVersion);
+			packet.WriteInt(this.headerVersion);
 			// The newline extension is only sent once the agreed version is above 3; older peers
 			// get the version number alone.
 			if (this.headerVersion > 3) {

@@ -439,7 +439,7 @@ namespace FileTransfer
             session = null;
             disposed = true;
             Packet message = ChannelRequestCodec.CreateMessage(97);
-            message._bpD(recipientChannel);
+            message.WriteInt(recipientChannel);
             if (!owner.IsConnected())
             {
                 return;
@@ -463,7 +463,7 @@ namespace FileTransfer
             if (!closeSent && session != null)
             {
                 Packet message = ChannelRequestCodec.CreateMessage(96);
-                message._bpD(recipientChannel);
+                message.WriteInt(recipientChannel);
                 if (session.IsConnected())
                 {
                     await session.SendPacketInternalAsync(message).ConfigureAwait(false);

@@ -1047,7 +1047,7 @@ await session.ProcessKeyExchangeAsync(packet, false, GetTimeout() == 0).Configur
 return;
 }
 SshChannel2 channel = GetChannel(id);
-packet._bpD(channel.GetRecipientChannel());
+packet.WriteInt(channel.GetRecipientChannel());
 packet.WriteBytes(payload);
 await channel.SendMessageWithFlagsAsync(packet, false, GetTimeout() == 0).ConfigureAwait(false);
         }

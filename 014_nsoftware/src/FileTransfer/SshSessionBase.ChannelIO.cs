@@ -63,8 +63,8 @@ namespace FileTransfer
 		{
 			int adjustAmount = MaxSendBuffer - channel.GetRemoteWindow();
 			Packet packet = ToPacket(93);
-			packet._bpD(channel.GetRecipientChannel());
-			packet._bpD(adjustAmount);
+			packet.WriteInt(channel.GetRecipientChannel());
+			packet.WriteInt(adjustAmount);
 			await SendPacketInternalAsync(packet).ConfigureAwait(false);
 			channel.RestoreRemoteWindow(adjustAmount);
 		}
@@ -345,7 +345,7 @@ namespace FileTransfer
 					}
 					int chunkSize = channel.CalculateSendSize(length - channel.GetWindowLimit(), MaxReceiveBuffer);
 					Packet packet = ToPacket(94);
-					packet._bpD(channel.GetRecipientChannel());
+					packet.WriteInt(channel.GetRecipientChannel());
 					packet.WriteBlobRange(buffer, offset + channel.GetWindowLimit(), chunkSize);
 					try {
 						await ProcessKeyExchangeAsync(packet, false, true).ConfigureAwait(false);

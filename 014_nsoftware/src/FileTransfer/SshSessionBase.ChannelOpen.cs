@@ -23,7 +23,7 @@ namespace FileTransfer
 					hashInput.WriteBinaryString(prefix);
 				}
 				else {
-					keyPacket._bpD(RetryDelay);
+					keyPacket.WriteInt(RetryDelay);
 					// Writes a zero after the value only when RetryDelay leaves remainder 1 modulo
 					// 8.
 					if (RetryDelay % 8 == 1) {
@@ -33,7 +33,7 @@ namespace FileTransfer
 				hashInput.WriteBytes(data);
 				// The kind character separates otherwise identical inputs, so each key kind comes
 				// out different.
-				hashInput._5lC((byte)kind);
+				hashInput.WriteByte((byte)kind);
 				hashInput.WriteBytes(ExchangeHash);
 				byte[] digest = null;
 				if (useEngine) {
@@ -149,22 +149,22 @@ namespace FileTransfer
 			string channelType = channel.GetChannelType();
 			Packet request = ToPacket(90);
 			request.WriteString(channelType);
-			request._bpD(channel.GetLocalWindow());
-			request._bpD(channel.GetRemoteWindow());
-			request._bpD(channel.GetLocalPacketSize());
+			request.WriteInt(channel.GetLocalWindow());
+			request.WriteInt(channel.GetRemoteWindow());
+			request.WriteInt(channel.GetLocalPacketSize());
 			// Both TCP channel types carry host, port, origin host, origin port; args must hold a
 			// string, int, string, int in that order.
 			if (StringHelper.EqualsIgnoreCase(channelType, "direct-tcpip") || StringHelper.EqualsIgnoreCase(channelType, "forwarded-tcpip")) {
 				request.WriteString((string)(args[0]));
-				request._bpD((int)(args[1]));
+				request.WriteInt((int)(args[1]));
 				request.WriteString((string)(args[2]));
-				request._bpD((int)(args[3]));
+				request.WriteInt((int)(args[3]));
 			}
 			// The local-socket type reads args as string, string, int.
 			if (StringHelper.EqualsIgnoreCase(channelType, "direct-streamlocal@openssh.com")) {
 				request.WriteString((string)(args[0]));
 				request.WriteString((string)(args[1]));
-				request._bpD((int)(args[2]));
+				request.WriteInt((int)(args[2]));
 			}
 			Packet reply = await ReadPayloadAsync(request, new byte[] { 91, 92 }).ConfigureAwait(false);
 			switch (ReadMessageType(reply)) {

@@ -186,7 +186,7 @@ namespace FileTransfer
 			// 94 is the SSH channel data message number; the recipient channel must be written
 			// before the payload to match that message layout.
 			Packet packet = ToPacket(94);
-			packet._bpD(destination.GetRecipientChannel());
+			packet.WriteInt(destination.GetRecipientChannel());
 			packet.WriteBlobRange(data, offset, length);
 			await SendPacketInternalAsync(packet).ConfigureAwait(false);
 			// The remote window is charged only after the send returns, so a send that throws

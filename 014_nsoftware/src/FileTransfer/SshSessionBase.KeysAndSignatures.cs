@@ -302,7 +302,7 @@ using System.Security.Cryptography;
 
       // The declared length counts the name and the signature plus two 4-byte length prefixes. For
       // example "ssh-rsa" (7) with a 256-byte signature gives 7 + 256 + 8 = 271.
-      packet._bpD(keyAlgorithm.Length + signature.Length + 8);
+      packet.WriteInt(keyAlgorithm.Length + signature.Length + 8);
       packet.WriteString(keyAlgorithm);
       packet.WriteBinaryString(signature);
     }

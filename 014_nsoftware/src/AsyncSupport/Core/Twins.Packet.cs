@@ -13,8 +13,6 @@ namespace FileTransfer
 		public void WriteEncodedString(string value, string charset) { WriteString(value, charset); }
 		public void WriteMpint(byte[] value) { WriteBlob(value); }
 		public void WriteRange(byte[] value, int offset, int count) { WriteBytesRange(value, offset, count); }
-		public void _5lC(int value) { WriteByte(value); }
-		public void _bpD(long value) { WriteInt(value); }
 			public long ReadNumber(int count) { return ReadUnsigned(count); }
 		public void SetOffset(int value) { SetPosition(value); }
 }
