@@ -13,7 +13,6 @@ namespace FileTransfer
 	internal abstract partial class AeadCipherBase : AeadAlgorithmBase
 	{
 
-
 		public new virtual IEncryptionTransform CreateEncryptor(byte[] key, byte[] iv, byte[] aad) { return CreateEncryptorWithAad(key, iv, aad); }
 		public new virtual IEncryptionTransform CreateDecryptor(byte[] key, byte[] iv, byte[] aad, byte[] tag) { return CreateDecryptorWithTag(key, iv, aad, tag); }
 		public virtual IEncryptionTransform CreateEncryptorWithAad(byte[] key, byte[] iv, byte[] aad) { return CreateEncryptor(key, iv, aad); }
@@ -36,7 +35,6 @@ namespace FileTransfer
 			: base(iv, inputSize, outputSize, cipherMode, paddingMode, feedback)
 		{
 		}
-
 
 		protected override void ComputeKeystream() { EncryptBlock(); }
 		protected virtual void EncryptBlock() { DecryptBlock(); }
@@ -71,7 +69,6 @@ namespace FileTransfer
 			: base(iv, inputSize, outputSize, cipherMode, paddingMode, feedback)
 		{
 		}
-
 
 		protected override void DecryptBlock() { EncryptBlock(); }
 		protected virtual void EncryptBlock() { ProcessDecryptBlock(); }

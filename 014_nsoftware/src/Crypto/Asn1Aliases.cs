@@ -43,7 +43,6 @@ namespace AeadCiphers
 
 		public static string GetOidName(string oid) { return LookupOidName(oid); }
 
-
 		public byte[] Encode() { return GetEncoding(); }
 		public byte[] GetBytes() { return content; }
 	}

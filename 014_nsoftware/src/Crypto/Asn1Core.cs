@@ -359,7 +359,6 @@ namespace AeadCiphers
 			if (raw != null) output.Write(raw, 0, raw.Length);
 		}
 
-
 		public void WriteInteger(int value, int tagValue) { WritePrimitive(DerTlv.IntegerContent(value), tagValue); }
 		public void WriteInteger(int value) { WriteInteger(value, 2); }
 
@@ -403,7 +402,6 @@ namespace AeadCiphers
 			output = top.Value;
 			WritePrimitive(inner, top.Key);
 		}
-
 
 		/// <summary>Wraps everything written so far in a SEQUENCE.</summary>
 		public void WrapInSequence() { WrapInElement(0x30); }
@@ -461,7 +459,6 @@ namespace AeadCiphers
 			if (Items == null) throw new EngineException(446, "Error decoding.");
 		}
 
-
 		public DerEncoder GetChild(int index)
 		{
 			if (index < 0 || index >= Items.Count) throw new EngineException(447, "No more data.");
@@ -507,7 +504,6 @@ namespace AeadCiphers
 			DerEncoder item = Next();
 			return DerTlv.DecodeOidContent(item.contentBytes, 0, item.contentBytes.Length);
 		}
-
 
 		public static bool IsValidDer(byte[] data)
 		{

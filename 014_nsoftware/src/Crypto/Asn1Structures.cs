@@ -56,7 +56,6 @@ namespace AeadCiphers
 
 		public new void Decode(byte[] data) { DecodeExact(data); }
 
-
 		internal static void WriteRaw(AsnWriter writer, DerValue value)
 		{
 			writer.WriteEncodedValue(value.GetEncoding());
@@ -82,7 +81,6 @@ namespace AeadCiphers
 		public DerValue Parameters = new Asn1Null();
 
 		public AlgorithmIdentifier2() : base(0x30) { }
-
 
 		protected override void Read(byte[] element)
 		{
@@ -212,7 +210,6 @@ namespace AeadCiphers
 
 		public ContentInfo() : base(0x30) { }
 
-
 		protected override void Read(byte[] element)
 		{
 			AsnReader seq = new AsnReader(element, AsnEncodingRules.BER).ReadSequence();
@@ -280,7 +277,6 @@ namespace AeadCiphers
 		public List<byte[]> SignerInfos = new List<byte[]>();
 
 		public SignedData() : base(0x30) { }
-
 
 		protected override void Read(byte[] element)
 		{
@@ -404,7 +400,6 @@ namespace AeadCiphers
 			Attributes.SetPresent(false);
 		}
 
-
 		protected override void Read(byte[] element)
 		{
 			AsnReader seq = new AsnReader(element, AsnEncodingRules.BER).ReadSequence();
@@ -448,7 +443,6 @@ namespace AeadCiphers
 
 		public PrivateKeyInfoBuilder() : base(0x30) { OtherPrimeInfos.SetPresent(false); }
 
-
 		private IntegerValue[] Values() { return new[] { Modulus, PublicExponent, PrivateExponent, Prime1, Prime2, Exponent1, Exponent2, Coefficient }; }
 
 		protected override void Read(byte[] element)
@@ -479,7 +473,6 @@ namespace AeadCiphers
 
 		public DsaParameterBuilder() : base(0x30) { }
 
-
 		protected override void Read(byte[] element)
 		{
 			AsnReader seq = new AsnReader(element, AsnEncodingRules.BER).ReadSequence();
@@ -505,7 +498,6 @@ namespace AeadCiphers
 		public Asn1OctetString EncryptedData = new Asn1OctetString();
 
 		public EncryptedPrivateKeyInfo2() : base(0x30) { }
-
 
 		protected override void Read(byte[] element)
 		{
@@ -880,7 +872,6 @@ namespace AeadCiphers
 		public byte[] ParameterBytes = new byte[0];
 		public object Parameters;
 
-
 		public void Decode(DerReader reader)
 		{
 			reader.EnterSequence();
@@ -911,7 +902,6 @@ namespace AeadCiphers
 			}
 		}
 
-
 		public void Encode(Asn1Writer writer)
 		{
 			writer.BeginSequence();
@@ -929,7 +919,6 @@ namespace AeadCiphers
 		public int IterationCount;
 		public int KeyLength;
 		public SignatureInfo Prf = new SignatureInfo { AlgorithmOid = "1.2.840.113549.2.7" };
-
 
 		public void Read(DerReader reader)
 		{
@@ -990,7 +979,6 @@ namespace AeadCiphers
 		public byte[] Salt = new byte[0];
 		public int Iterations;
 
-
 		public void Read(DerReader reader)
 		{
 			reader.EnterSequence();
@@ -1046,7 +1034,6 @@ namespace AeadCiphers
 		public SignatureInfo Algorithm = new SignatureInfo();
 		public byte[] EncryptedData = new byte[0];
 
-
 		public void Read(DerReader reader)
 		{
 			reader.EnterSequence();
@@ -1071,7 +1058,6 @@ namespace AeadCiphers
 	{
 		public int Version;
 		public EncryptedContentInfo3 ContentInfo = new EncryptedContentInfo3();
-
 
 		public void Read(DerReader reader)
 		{
@@ -1119,7 +1105,6 @@ namespace AeadCiphers
 	internal partial class SafeBagCollection
 	{
 		public List<SafeBag2> Bags = new List<SafeBag2>();
-
 
 		public void Read(DerReader reader)
 		{
@@ -1510,7 +1495,6 @@ namespace AeadCiphers
 			password = new byte[(text.Length + 1) * 2];
 			Encoding.BigEndianUnicode.GetBytes(text, 0, text.Length, password, 0);
 		}
-
 
 		public byte[] DeriveKey(int iterations, int length) { return Derive(1, iterations, length); }
 		public byte[] DeriveIv(int iterations, int length) { return Derive(2, iterations, length); }

@@ -114,14 +114,12 @@ namespace AeadCiphers
 			text.Length = end;
 		}
 
-
 		public void SkipWhitespace()
 		{
 			int start = 0;
 			while (start < text.Length && char.IsWhiteSpace(text[start])) start++;
 			if (start > 0) text.Remove(0, start);
 		}
-
 
 		// Reading.
 		public int Length() { return text.Length; }
@@ -142,12 +140,10 @@ namespace AeadCiphers
 			return string.Equals(text.ToString(), value, StringComparison.OrdinalIgnoreCase);
 		}
 
-
 		public bool EndsWith(string value)
 		{
 			return value != null && text.ToString().EndsWith(value, StringComparison.Ordinal);
 		}
-
 
 		public int ToInt()
 		{
@@ -236,7 +232,6 @@ namespace AeadCiphers
 			return value != null && (value.Equals(name.QualifiedName) || value.Equals(name.LocalName));
 		}
 
-
 		/// <summary>The first child element with the given name, or null.</summary>
 		public StoreNode FindChild(string value)
 		{
@@ -267,7 +262,6 @@ namespace AeadCiphers
 			this.owner = owner;
 			this.syncRoot = syncRoot ?? new object();
 		}
-
 
 		public void SetRoot(StoreNode root) { Root = root; }
 
@@ -309,7 +303,6 @@ namespace AeadCiphers
 			}
 			loaded = true;
 		}
-
 
 		private StoreNode Convert(XmlElement element, StoreNode parent, ObjectList namespaces)
 		{

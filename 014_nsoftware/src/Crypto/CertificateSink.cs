@@ -724,7 +724,6 @@ namespace AeadCiphers
 			owner.FireCertList(encoded, subject, issuer, serialNumber, hasPrivateKey);
 		}
 
-
 		private static readonly string[] StandardStores = { "MY", "Root", "CA", "Trust", "Disallowed", "AddressBook", "TrustedPeople", "TrustedPublisher", "AuthRoot" };
 
 		private string ListStores(StoreLocation location)

@@ -81,7 +81,6 @@ namespace AeadCiphers
 			algorithmId = HashId(hash.Name);
 		}
 
-
 		public void HashUpdateRange(byte[] data, int offset, int count, bool final)
 		{
 			hash.Update(data, offset, count);
@@ -108,7 +107,6 @@ namespace AeadCiphers
 			hash.Reset();
 			hashValue = null;
 		}
-
 
 		public byte[] ComputeHash(byte[] data)
 		{
@@ -446,7 +444,6 @@ namespace AeadCiphers
 			return h.Finish();
 		}
 
-
 		/// <summary>PBKDF2 (RFC 8018) with HMAC over the named hash ("hmacsha256", "HMACSHA3_512" ...).</summary>
 		public static byte[] DeriveKeyPbkdf2(string prfName, byte[] password, byte[] salt, int iterations, int length)
 		{
@@ -475,7 +472,6 @@ namespace AeadCiphers
 			}
 		}
 
-
 		/// <summary>Random private x (bits - 1 bits, at least 2) and public g^x mod p.</summary>
 		public static Asn1Integer[] GenerateDhKeyPair(Asn1Integer generator, Asn1Integer prime, int bits)
 		{
@@ -493,7 +489,6 @@ namespace AeadCiphers
 			return new Asn1Integer[] { privateValue, generator.ModPow(privateValue, prime) };
 		}
 
-
 		/// <summary>peerPublic^privateValue mod prime, after checking 1 &lt; peerPublic &lt; prime - 1.</summary>
 		public static Asn1Integer ComputeDhSecret(Asn1Integer peerPublic, Asn1Integer privateValue, Asn1Integer prime, Asn1Integer generator)
 		{
@@ -503,7 +498,6 @@ namespace AeadCiphers
 			}
 			return peerPublic.ModPow(privateValue, prime);
 		}
-
 
 		public static EcdsaKey CreateEcKey(int curveId) { return EcdsaKey.Generate(curveId); }
 

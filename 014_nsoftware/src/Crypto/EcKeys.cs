@@ -158,7 +158,6 @@ namespace AeadCiphers
 			CurveId = i.Id;
 		}
 
-
 		public bool IsValid(bool compressedPoints)
 		{
 			if (CurveNames.Get(CurveId) == null) return false;
@@ -260,7 +259,6 @@ namespace AeadCiphers
 			}
 		}
 
-
 		public static EcdsaKey Generate(int curveId)
 		{
 			EcdsaKey key = new EcdsaKey { CurveId = curveId };
@@ -344,7 +342,6 @@ namespace AeadCiphers
 			return result;
 		}
 
-
 		public static int GetFieldSize(int curveId)
 		{
 			CurveNames.Info i = CurveNames.Get(curveId);
@@ -356,7 +353,6 @@ namespace AeadCiphers
 			CurveNames.Info i = CurveNames.Find(nameOrOid);
 			return i == null ? -1 : i.Id;
 		}
-
 
 		public static string GetCurveOid(int curveId)
 		{
@@ -371,7 +367,6 @@ namespace AeadCiphers
 		}
 
 		public static string GetCurveName(int curveId) { return CurveNames.GetName(curveId); }
-
 
 		/// <summary>OtherInfo of the single-step KDF (NIST SP 800-56A): the fields concatenated.</summary>
 		public static byte[] BuildOtherInfo(byte[] algorithmId, byte[] partyUInfo, byte[] partyVInfo, byte[] suppPubInfo, byte[] suppPrivInfo)

@@ -112,7 +112,6 @@ namespace AeadCiphers
 			throw new CryptographicException("Unsupported key specification for " + algorithm + ".");
 		}
 
-
 		public PrivateKeyInfo CreatePrivateKey(EdDsaKeyBase spec)
 		{
 			RsaKeyParameters2 crt = spec as RsaKeyParameters2;
@@ -427,7 +426,6 @@ namespace AeadCiphers
 		/// <summary>Public key bytes that came with the key data (for example a PEM public key body), empty when none.</summary>
 		public byte[] PublicKeyBytes = new byte[0];
 
-
 		public bool IsCertificate() { return FromCertificate; }
 
 		public byte[] GetPublicKeyBytes() { return PublicKeyBytes ?? new byte[0]; }
@@ -457,7 +455,6 @@ namespace AeadCiphers
 			FromCertificate = other.FromCertificate;
 			if (other.PublicKeyBytes != null && other.PublicKeyBytes.Length > 0) PublicKeyBytes = other.PublicKeyBytes;
 		}
-
 
 		public bool IsRsa() { return KeyType == 1; }
 		public bool IsDsa() { return KeyType == 2; }

@@ -396,7 +396,6 @@ namespace AeadCiphers
 			return key == null ? new byte[0] : key.ToSshPublicKeyBlob();
 		}
 
-
 		/// <summary>PEM form of the certificate (or the SSH key blob in Base64) as bytes.</summary>
 		public byte[] ToPem()
 		{
@@ -652,7 +651,6 @@ namespace AeadCiphers
 			}
 		}
 
-
 		public PrivateKeyInfo GetPrivateKey() { return PrivateKeyOf(key); }
 
 		/// <summary>The private key object of a key handle (null when it has no private part).</summary>
@@ -684,7 +682,6 @@ namespace AeadCiphers
 					return null;
 			}
 		}
-
 
 		/// <summary>Hex fingerprint ("aa:bb:...") of the encoding (the SSH key blob for keys) with the named hash.</summary>
 		public string GetFingerprint(string hashName)

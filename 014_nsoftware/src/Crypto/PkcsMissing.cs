@@ -343,7 +343,6 @@ namespace AeadCiphers
 			return null;
 		}
 
-
 		private static bool LooksLikeText(byte[] data)
 		{
 			if (data == null || data.Length == 0) return false;
@@ -377,7 +376,6 @@ namespace AeadCiphers
 			return TryBase64(text) ?? data;
 		}
 
-
 		/// <summary>Data given as a file name, PEM text or base-64 text, as binary.</summary>
 		public static byte[] ReadBinaryData(string value)
 		{
@@ -410,7 +408,6 @@ namespace AeadCiphers
 			foreach (byte b in digest) sb.Append(b.ToString("x2", System.Globalization.CultureInfo.InvariantCulture));
 			return sb.ToString();
 		}
-
 
 		public static bool IsOid(string value)
 		{
@@ -492,7 +489,6 @@ namespace AeadCiphers
 				return name;
 			}
 		}
-
 
 		// ---------- algorithm names ----------
 
@@ -895,13 +891,11 @@ namespace AeadCiphers
 			foreach (object item in sorted) certificates.Add(item);
 		}
 
-
 		public static bool CompleteChain(List<NativeCertificate> chain, List<NativeCertificate> candidates)
 		{
 			if (candidates == null || chain.Count == 0) return false;
 			return TryCompleteChain(chain, candidates);
 		}
-
 
 		public static List<NativeCertificate> GetTrustedRootCaList(bool includeMachineStore)
 		{
@@ -917,8 +911,6 @@ namespace AeadCiphers
 			if (includeMachineStore) list.AddRange(LoadCertificatesFromStore(storeName, StoreLocation.LocalMachine));
 			return list;
 		}
-
-
 
 		/// <summary>
 		/// Platform chain check of a certificate (X509Chain): flags get the engine's chain error
@@ -963,7 +955,6 @@ namespace AeadCiphers
 			if (certificate == null || candidate == null) return false;
 			return ByteQueue2.BytesEqual(certificate.GetEncoded(), candidate.GetEncoded());
 		}
-
 
 		/// <summary>Validates the chain of a certificate; chainInfo gets the status text and errors the error text.</summary>
 		public static uint ValidateChain(NativeCertificate certificate, string rootFile, string intermediateFile, string excludedSubjects, int options, string[] chainInfo, string[] errors)
@@ -1251,7 +1242,6 @@ namespace AeadCiphers
 
 		public ScpIO.ObjectList GetEntries() { return GetAllCertificates(); }
 
-
 		public void SelectAlias(string alias) { SelectBySubject(alias); }
 
 		/// <summary>True when the selected entry is a key without a certificate (it is then offered as a certificate).</summary>
@@ -1265,10 +1255,6 @@ namespace AeadCiphers
 	internal partial class CertificateRevocationList
 	{
 		public void Load(byte[] data) { Parse(PkcsCertificates.ToDer(data)); }
-
-
-
-
 
 	}
 

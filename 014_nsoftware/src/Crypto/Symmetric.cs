@@ -19,7 +19,6 @@ namespace AeadCiphers
 			return result;
 		}
 
-
 		public static void FillRandom(byte[] buffer, int offset, int count)
 		{
 			if (count > 0) RandomNumberGenerator.Fill(new Span<byte>(buffer, offset, count));

@@ -136,7 +136,6 @@ namespace AeadCiphers
 			return false;
 		}
 
-
 		public static string ToHexString(byte[] data, int offset, int length, bool upper)
 		{
 			if (data == null) return "";
@@ -247,7 +246,6 @@ namespace AeadCiphers
 			if (a == null || b == null) return a == b;
 			return a.AsSpan().SequenceEqual(b);
 		}
-
 
 		public static int RoundUp(int value, int multiple)
 		{

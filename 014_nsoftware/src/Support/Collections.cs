@@ -40,7 +40,6 @@ namespace ScpIO
 			Array.Copy(source, sourceIndex, target, targetIndex, length);
 		}
 
-
 		/// <summary>Milliseconds since 1970-01-01 UTC.</summary>
 		public static long CurrentTimeMillis() { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); }
 		public static long NowMillis() { return CurrentTimeMillis(); }
@@ -100,7 +99,6 @@ namespace AeadCiphers
 				lock (syncRoot) Monitor.Wait(syncRoot, milliseconds);
 		}
 
-
 		public static void PulseAll(object syncRoot) { lock (syncRoot) Monitor.PulseAll(syncRoot); }
 		public static void NotifyAll(object syncRoot) { PulseAll(syncRoot); }
 		public static void Notify(object syncRoot) { PulseAll(syncRoot); }
@@ -138,7 +136,6 @@ namespace AeadCiphers
 		{
 			return Path.GetFullPath(Path.Combine(string.IsNullOrEmpty(basePath) ? "." : basePath, path));
 		}
-
 
 		/// <summary>The addresses a host name resolves to; nothing when it does not resolve.</summary>
 		public static string[] ResolveHostAddresses(string host)
@@ -251,7 +248,6 @@ namespace AeadCiphers
 			return this;
 		}
 
-
 		/// <summary>
 		/// Trims the buffer down to the given latest chunk, so a rolling window of output does
 		/// not grow without bound.
@@ -261,8 +257,6 @@ namespace AeadCiphers
 			count = 0;
 			Append(source);
 		}
-
-
 
 		public void SetBlocked(bool value) { blocked = value; }
 		public bool IsBlocked() { return blocked; }

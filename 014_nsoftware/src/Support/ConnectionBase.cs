@@ -162,12 +162,10 @@ namespace AeadCiphers
 			}
 		}
 
-
 		public void EndOperation()
 		{
 			lock (syncRoot) ownerThread = null;
 		}
-
 
 		/// <summary>Wakes every thread waiting on the sync root.</summary>
 		public void SignalStateChanged() { ThreadWaiter.PulseAll(syncRoot); }
@@ -691,7 +689,6 @@ namespace AeadCiphers
 			int read;
 			while ((read = stream.Read(buffer, 0, buffer.Length)) > 0) WriteData(buffer, 0, read, 0);
 		}
-
 
 		public void FlushWrites() { }
 

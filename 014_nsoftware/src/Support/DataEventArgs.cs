@@ -231,7 +231,6 @@ namespace AeadCiphers
 			position += count;
 		}
 
-
 		/// <summary>Reads a string: uint32 length, then that many bytes.</summary>
 		public byte[] ReadBlob()
 		{

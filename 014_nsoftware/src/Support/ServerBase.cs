@@ -281,7 +281,6 @@ namespace AeadCiphers
 			}
 		}
 
-
 		public virtual void ApplyActivation(bool activate) { }
 		public virtual void SetEnabled(bool value) { enabled = value; }
 		public virtual bool IsEnabled() { return enabled; }
@@ -328,7 +327,6 @@ namespace AeadCiphers
 		}
 
 		private static long ArrayHelperNow() { return ScpIO.ArrayHelper.NowMillis(); }
-
 
 		internal virtual void UpdateConnections(int interval) { }
 		internal virtual void SendKeepAliveToConnections(int seconds) { }

@@ -46,7 +46,6 @@ namespace AeadCiphers
 			localPacketLimit = maxPacket;
 		}
 
-
 		/// <summary>Takes the peer's channel number, window and maximum packet size (open confirmation).</summary>
 		public void SetRemoteInfo(int id, long window, int maxPacket)
 		{
@@ -55,7 +54,6 @@ namespace AeadCiphers
 			remotePacketLimit = maxPacket;
 			remoteConfirmed = true;
 		}
-
 
 		/// <summary>The channel is opened but not yet confirmed by the peer.</summary>
 		public bool IsPending() { return !remoteConfirmed && !IsClosed(); }
@@ -95,7 +93,6 @@ namespace AeadCiphers
 			int packet = remotePacketLimit > 0 ? remotePacketLimit : fallbackMaxPacket;
 			return Math.Max(0, Math.Min(requested, Math.Min(packet, remoteWindow)));
 		}
-
 
 		public int GetBlockFlags() { return blockFlags; }
 		public void SetBlockFlags(int value) { blockFlags = value; }
@@ -142,7 +139,6 @@ namespace AeadCiphers
 			acceptData = value;
 			SetWindowAdjustEnabled(value);
 		}
-
 
 		/// <summary>Fixed-size records (bytes per event); 0 delivers data as it comes.</summary>
 		public int GetRawMode() { return GetReadChunkSize(); }

@@ -23,7 +23,6 @@ namespace AeadCiphers
 		protected internal byte[] ServerHybridReply { get { return KemServerPublic; } set { KemServerPublic = value; } }
 		protected internal byte[] HybridSharedSecret { get { return KemSharedSecret; } set { KemSharedSecret = value; } }
 
-
 		/// <summary>The signature algorithms the server announced in its server-sig-algs extension.</summary>
 		protected internal string ServerSigAlgs { get { return ServerSignatureAlgorithms ?? ""; } }
 
@@ -49,7 +48,6 @@ namespace AeadCiphers
 		/// <summary>A name for the connection (server name and connection id).</summary>
 		public void SetConnectionName(string value) { connectionName = value ?? ""; }
 		public string GetConnectionName() { return connectionName; }
-
 
 		/// <summary>Handles events once (the engine's event pump).</summary>
 		public void Process() { DoEvents(); }

@@ -10,7 +10,6 @@ namespace AeadCiphers
 		/// <summary>The bytes in the given codec (1 Base64, 8 hex) as ASCII bytes.</summary>
 		public static byte[] EncodeFingerprint(int codec, byte[] data, int offset, int length) { return Encode(codec, data, offset, length); }
 
-
 		public static string ToHexString(byte[] data, int offset, int length) { return ToHexString(data, offset, length, false); }
 
 		/// <summary>Whether the first byte is zero.</summary>

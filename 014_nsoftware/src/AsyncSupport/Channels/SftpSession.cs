@@ -81,7 +81,6 @@ namespace FileTransfer
 		private Task RemoveFileAsync(TransferState task) { return CloseRemoteHandleAsync(task); }
 		private Task WriteBlockAsync(byte[] handle) { return SendBytesAsync(handle); }
 
-
 		/// <summary>One pass over the queued replies and requests (the sync twin's Process).</summary>
 		public override Task FinalizeAsync()
 		{

@@ -13,7 +13,6 @@ namespace FileTransfer
 			return session != null ? session.GetCancellationToken() : CancellationToken.None;
 		}
 
-
 		/// <summary>The window the peer still grants (the sync twin's _ZLe).</summary>
 		public long GetAvailable() { return GetRemoteWindow(); }
 

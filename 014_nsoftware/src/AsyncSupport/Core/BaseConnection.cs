@@ -532,7 +532,6 @@ namespace FileTransfer
 		/// <summary>True while the connection is being closed (errors of the closing are not reported).</summary>
 		public bool IsConnectionClosing() { return closing; }
 
-
 		/// <summary>Runs an accepted connection: announces it, then pumps events until it closes.</summary>
 		private async Task ServeAcceptedAsync()
 		{
@@ -808,7 +807,6 @@ namespace FileTransfer
 		/// <summary>The state number of a forwarding channel (its twin's _MtF).</summary>
 		public void SetState(int value) { state = value; }
 		public int GetState() { return state; }
-
 
 		/// <summary>The number of received bytes not yet read or delivered.</summary>
 		public int GetBufferedInputLength() { lock (input) return input.GetLength(); }

@@ -11,7 +11,6 @@ namespace FileTransfer
 		/// <summary>A session is disconnected (the server's Disconnected event).</summary>
 		internal Task OnErrorAsync(string connectionId, int code, string description) { return ExecuteCommandAsync(connectionId, code, description); }
 
-
 		/// <summary>The line ending an SFTP server starts with (the sync ServerBase's DefaultServerEol).</summary>
 		public const string DefaultEol = "\r\n";
 		/// <summary>The channel buffer size an SFTP server starts with (the sync ServerBase's DefaultWindowSize).</summary>
@@ -24,7 +23,6 @@ namespace FileTransfer
 		public int GetInBufferSize() { return inBufferSize; }
 		public void SetOutBufferSize(int value) { outBufferSize = value; }
 		public int GetOutBufferSize() { return outBufferSize; }
-
 
 		/// <summary>The token the server's events are raised with: the current call's.</summary>
 		protected internal System.Threading.CancellationToken GetEventOwner() { return GetCancellationToken(); }

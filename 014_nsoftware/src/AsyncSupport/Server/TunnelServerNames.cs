@@ -11,7 +11,6 @@ namespace FileTransfer
 	partial class SshSessionBase
 	{
 
-
 		// A local connection's channel: created, then opened to the forward target.
 		/// <summary>A direct-streamlocal channel (CreateDirectStreamChannel).</summary>
 		public Task<SshChannel2> _G7E() { return OpenStreamLocalAsync(); }

@@ -134,7 +134,6 @@ namespace FileTransfer
 			offset[0] = reader.GetPosition();
 		}
 
-
 		/// <summary>The versions of the supported_versions extension, or the legacy version alone without it.</summary>
 		public int[] GetSupportedVersions()
 		{

@@ -34,7 +34,6 @@ namespace FileTransfer
 			sequence = 0;
 		}
 
-
 		/// <summary>
 		/// A whole record (5-byte header and fragment) of the content. Sealed, a TLS 1.3 record hides
 		/// its type as application data (23); a TLS 1.2 AEAD record carries the explicit nonce or, for
@@ -307,7 +306,6 @@ namespace FileTransfer
 				}
 			}
 		}
-
 
 		/// <summary>TLS 1.3 record states use the agreed version's record format from here on.</summary>
 		public void InitializeCiphers() { Prepare(); }

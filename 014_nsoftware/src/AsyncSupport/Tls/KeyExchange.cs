@@ -155,8 +155,6 @@ namespace FileTransfer
 			this.group = group;
 		}
 
-
-
 		public void GenerateKeyPair()
 		{
 			if (group == 29 || group == 30)
@@ -173,7 +171,6 @@ namespace FileTransfer
 			Buffer.BlockCopy(parameters.Q.X, 0, publicKey, 1, parameters.Q.X.Length);
 			Buffer.BlockCopy(parameters.Q.Y, 0, publicKey, 1 + parameters.Q.X.Length, parameters.Q.Y.Length);
 		}
-
 
 		public override void Initialize(bool isClient, int group, bool generate)
 		{

@@ -237,7 +237,6 @@ namespace FileTransfer
 			}
 		}
 
-
 		private async Task DebugLogAsync(string message)
 		{
 			if (verboseLogging)
@@ -274,7 +273,6 @@ namespace FileTransfer
 			return text.ToString();
 		}
 
-
 		// ---- messages and records ----
 
 		/// <summary>A handshake message of the type with its 4-byte header; the length is filled in by SetMessageLength.</summary>
@@ -296,7 +294,6 @@ namespace FileTransfer
 			buffer[2] = (byte)(length >> 8);
 			buffer[3] = (byte)length;
 		}
-
 
 		/// <summary>Seals the message as one record of the content type through the write state and sends it.</summary>
 		private async Task SendSealedRecordAsync(int contentType, short version, Packet message)
@@ -354,7 +351,6 @@ namespace FileTransfer
 			await ProcessCodeAsync(2, description).ConfigureAwait(false);
 			throw new SshException(HandshakeErrorCode, message);
 		}
-
 
 		/// <summary>A message that this phase does not expect: unexpected_message, and failure.</summary>
 		private Task LookupAsync(string messageName)
@@ -421,7 +417,6 @@ namespace FileTransfer
 			return Task.FromResult(state);
 		}
 
-
 		/// <summary>A fresh 32-byte session id.</summary>
 		private static byte[] NewSessionId() { return RandomNumberGenerator.GetBytes(32); }
 
@@ -435,7 +430,6 @@ namespace FileTransfer
 			CachedSession session = sessionCache.Lookup(sessionId);
 			return session != null && session.CanResume() ? session : null;
 		}
-
 
 		/// <summary>
 		/// The ticket of the first offered identity this server issued whose binder checks, its index
@@ -487,7 +481,6 @@ namespace FileTransfer
 				await connectionRequestHandler(suites, schemes, storeType, store, storePassword, subject).ConfigureAwait(false);
 			}
 		}
-
 
 		// ---- keys and signatures ----
 

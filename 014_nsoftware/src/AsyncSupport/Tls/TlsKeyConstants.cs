@@ -56,7 +56,6 @@ namespace AeadCiphers
 			return name != null && groups.TryGetValue(name.Trim().ToLowerInvariant(), out id) ? id : 0;
 		}
 
-
 		/// <summary>A named group's name, or its number as text.</summary>
 		public static string GroupName(int id)
 		{
@@ -66,7 +65,6 @@ namespace AeadCiphers
 			}
 			return id.ToString();
 		}
-
 
 		/// <summary>A signature scheme's number by its name (any case), or 0.</summary>
 		public static int GetSignatureSchemeId(string name)

@@ -176,7 +176,6 @@ namespace FileTransfer
 			}
 		}
 
-
 		public static int HashLength(int hashId)
 		{
 			switch (hashId)
@@ -203,7 +202,6 @@ namespace FileTransfer
 			return HKDF.Extract(ToHashAlgorithm(hashId), inputKey, salt);
 		}
 
-
 		/// <summary>
 		/// HKDF-Expand-Label: expands secret to length bytes over the HkdfLabel structure (length,
 		/// label with the "tls13 " prefix in Tls13Mode, context).
@@ -221,13 +219,11 @@ namespace FileTransfer
 			return HKDF.Expand(ToHashAlgorithm(hashId), secret, length, info.ToArray());
 		}
 
-
 		/// <summary>Derive-Secret: ExpandLabel to the hash's length over a transcript hash.</summary>
 		public static byte[] DeriveSecret(int hashId, byte[] secret, byte[] label, byte[] transcriptHash, int mode)
 		{
 			return ExpandLabel(hashId, secret, label, transcriptHash, HashLength(hashId), mode);
 		}
-
 
 		/// <summary>The numbers of every suite this library offers, TLS 1.3 first.</summary>
 		public static int[] AllSuiteIds()
@@ -252,7 +248,6 @@ namespace FileTransfer
 			TlsKeyDerivation suite = Find(id);
 			return suite != null ? suite.name : "Unknown(0x" + id.ToString("X4") + ")";
 		}
-
 
 		/// <summary>Whether any of the suites agrees its key over a named group (ECDHE, ECDH or TLS 1.3).</summary>
 		public static bool AnyUsesNamedGroup(int[] ids)
@@ -326,7 +321,6 @@ namespace FileTransfer
 			}
 			return null;
 		}
-
 
 		/// <summary>Key types of CertificateHandle.GetKeyType: 1 RSA, 2 DSA, 3 EC.</summary>
 		private bool SuitsKey(int keyType)
