@@ -52,7 +52,7 @@ namespace AlveTro.Xaml.Behaviors
       Console.WriteLine($"Left click detected. Current state: {checkBox.IsChecked}");
       bool? isChecked = checkBox.IsChecked;
       // Only true turns into false; both false and null turn into true.
-      if (isChecked.GetValueOrDefault() == true & isChecked.HasValue)
+      if (isChecked == true)
         checkBox.IsChecked = new bool?(false);
       else
         checkBox.IsChecked = new bool?(true);
