@@ -136,6 +136,7 @@ public enum ApplicationSettingKey
     /// Keys of this group can hold secret values, passwords and licences included.
     /// </summary>
     AdminPassword,
+    LabelPrintFilePassword,
     BribeNexLicenseFTP,
     BribeNexLicenseSSH,
     BribeNexLicenseZip,

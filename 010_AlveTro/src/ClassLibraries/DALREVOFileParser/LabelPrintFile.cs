@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using AlveTro.Common.Enums;
+using AlveTro.Common.Services;
+using AlveTro.Extensions;
 
 namespace AlveTro.ClassLibraries.DALREVOFileParser
 {
@@ -70,8 +73,10 @@ namespace AlveTro.ClassLibraries.DALREVOFileParser
         public void Validate(string user, string pass)
         {
             // Validation sets the flag only on an exact, case-sensitive match, and nothing here
-            // clears it again.
-            if (user.Equals("labeluser") && pass.Equals("LABEL_FILE_PASSWORD"))
+            // clears it again. The password is the LabelPrintFilePassword setting, with the
+            // original value until one is stored.
+            string password = DI.Get<IApplicationSettingsService>()?.GetValue(ApplicationSettingKey.LabelPrintFilePassword, "LABEL_FILE_PASSWORD") ?? "LABEL_FILE_PASSWORD";
+            if (user.Equals("labeluser") && pass.Equals(password))
             {
                 validated = true;
             }
