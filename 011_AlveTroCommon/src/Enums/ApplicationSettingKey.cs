@@ -137,6 +137,7 @@ public enum ApplicationSettingKey
     /// </summary>
     AdminPassword,
     LabelPrintFilePassword,
+    DalrevoLabelPrintFilePassword,
     BribeNexLicenseFTP,
     BribeNexLicenseSSH,
     BribeNexLicenseZip,

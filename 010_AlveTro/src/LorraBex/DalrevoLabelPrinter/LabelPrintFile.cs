@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using AlveTro.Common.Enums;
+using AlveTro.Common.Services;
+using AlveTro.Extensions;
 
 namespace LorraBex.DalrevoLabelPrinter
 {
@@ -59,7 +62,10 @@ namespace LorraBex.DalrevoLabelPrinter
 
         public void Validate(string user, string pass)
         {
-            if (user.Equals("labeluser") && pass.Equals("PASSWORD_PLACEHOLDER"))
+            // The password is the DalrevoLabelPrintFilePassword setting, with the original value
+            // until one is stored.
+            String password = DI.Get<IApplicationSettingsService>()?.GetValue(ApplicationSettingKey.DalrevoLabelPrintFilePassword, "PASSWORD_PLACEHOLDER") ?? "PASSWORD_PLACEHOLDER";
+            if (user.Equals("labeluser") && pass.Equals(password))
                 validated = true;
             
         }
