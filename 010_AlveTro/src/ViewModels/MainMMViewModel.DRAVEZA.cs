@@ -65,8 +65,9 @@ namespace AlveTro.ViewModels
                     {
                         logger.LogInformation("Batch Already Submitted.  Override with Password requested.");
 
-                        // Password is "password"
-                        if (!GetAuthorization("password"))
+                        // The override password is the DRAVEZABatchSubmissionOverridePassword setting,
+                        // with the original value until one is stored.
+                        if (!GetAuthorization(await applicationSettingsService.GetValueAsync(ApplicationSettingKey.DRAVEZABatchSubmissionOverridePassword, "password")))
                         {
                             MessageBoxService.ShowMessage("Invalid Password", "Bad Password", MessageButton.OK, MessageIcon.Warning);
                             return;

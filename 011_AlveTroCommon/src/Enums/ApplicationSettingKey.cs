@@ -138,6 +138,7 @@ public enum ApplicationSettingKey
     AdminPassword,
     LabelPrintFilePassword,
     DalrevoLabelPrintFilePassword,
+    DRAVEZABatchSubmissionOverridePassword,
     BribeNexLicenseFTP,
     BribeNexLicenseSSH,
     BribeNexLicenseZip,
