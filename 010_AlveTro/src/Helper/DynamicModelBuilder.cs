@@ -8,6 +8,9 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.Emit;
 using Microsoft.Data.SqlClient;
 
 namespace AlveTro.Helper
@@ -71,23 +74,29 @@ namespace AlveTro.Helper
             // Create C# code
             CodeDomProvider codeProvider = CodeDomProvider.CreateProvider("CSharp");
 
-            // Create compiler parameters
-            var compilerParameters = new CompilerParameters
-            {
-                GenerateInMemory = true
-            };
+            // CodeDom cannot compile on .NET, so Roslyn compiles the generated source in memory
+            // against every loaded, file-backed assembly.
+            var compilation = CSharpCompilation.Create(
+                $"{nameSpace}.{typeName}_Compiled",
+                [CSharpSyntaxTree.ParseText(CompiledCode(codeProvider, codeCompileUnit))],
+                AppDomain.CurrentDomain.GetAssemblies()
+                    .Where(a => !a.IsDynamic && !string.IsNullOrWhiteSpace(a.Location))
+                    .Select(a => MetadataReference.CreateFromFile(a.Location)),
+                new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
 
             // Compile the code
-            CompilerResults compilerResult = codeProvider.CompileAssemblyFromDom(compilerParameters, codeCompileUnit);
+            using var stream = new MemoryStream();
+            EmitResult compilerResult = compilation.Emit(stream);
 
-            if (compilerResult.Errors.HasErrors)
+            if (!compilerResult.Success)
             {
                 string errorMessage = string.Empty;
-                foreach (CompilerError err in compilerResult.Errors) { errorMessage += $"{err.FileName}({err.Line},{err.Column}): {err.ErrorText}\n"; }
+                foreach (Diagnostic err in compilerResult.Diagnostics) { errorMessage += $"{err}\n"; }
+                throw new InvalidOperationException(errorMessage);
             }
 
             // Get the compiled type
-            var generated = compilerResult.CompiledAssembly.GetType($"{nameSpace}.{typeName}")
+            var generated = Assembly.Load(stream.ToArray()).GetType($"{nameSpace}.{typeName}")
                             ?? throw new InvalidOperationException($"Generated type '{nameSpace}.{typeName}' was not found in the compiled assembly.");
             GeneratedTypes.TryAdd(typeName, generated);
             return generated;
