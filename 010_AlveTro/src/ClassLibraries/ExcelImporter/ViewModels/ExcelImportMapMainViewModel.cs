@@ -461,9 +461,8 @@ namespace AlveTro.ClassLibraries.ExcelImporter.ViewModels
             catch (Exception ex)
             {
                 StatusMessage = "Unable to connect to Database\n\t" + ex.Message;
-                // The error is shown and then rethrown, so Loaded and its callers still see the
-                // exception.
-                throw;
+                // The error is shown and not rethrown, so Loaded completes with table creation
+                // left disabled.
             }
         }
 
