@@ -90,7 +90,7 @@ public static class SqlSelectFieldGenerator
         return
         @$"
 CASE
-    WHEN ISNULL(CONVERT(Decimal(18,4), {fromField}), 0) = 0 
+    WHEN ISNULL(CONVERT(Decimal(18,4), REPLACE({fromField}, '|', '')), 0) = 0 
       OR ISNULL(CONVERT(Decimal(18,4), {toField}), 0) = 0 THEN 0
     WHEN RIGHT(RTRIM(ISNULL({fromField}, '')), 1) = '|'
         THEN CONVERT(Decimal(18,4),
