@@ -17,8 +17,9 @@ namespace AlveTro.Helper
                             return "R"; // R = Round Up
                         }
                     case RoundingType.Increment_Offset:
+                    case RoundingType.RoundingLeft:
                         {
-                            return "L"; // L = Round Up Plus Offset
+                            return "L"; // L = Round Up Plus Offset, or Left Rounding
                         }
                     case RoundingType.Percent_Above:
                         {
