@@ -13,8 +13,9 @@ namespace AlveTro.Helper
             switch (roundingType)
             {
                     case RoundingType.Increment_ZeroOffset:
+                    case RoundingType.Normal:
                         {
-                            return "R"; // R = Round Up
+                            return "R"; // R = Round Up, or Right Rounding
                         }
                     case RoundingType.Increment_Offset:
                     case RoundingType.RoundingLeft:
@@ -22,8 +23,13 @@ namespace AlveTro.Helper
                             return "L"; // L = Round Up Plus Offset, or Left Rounding
                         }
                     case RoundingType.Percent_Above:
+                    case RoundingType.RollBackOneDigit:
                         {
-                            return "B"; // B = Percentage Between Prices
+                            return "B"; // B = Percentage Between Prices, or Roll Back
+                        }
+                    case RoundingType.Range:
+                        {
+                            return "D"; // D = Rounding Range
                         }
                     case RoundingType.Amount_Above:
                         {
