@@ -98,8 +98,8 @@ namespace AlveTro.ClassLibraries.ExcelImporter.ViewModels
             get
             {
                 StringBuilder stringBuilder = new StringBuilder();
-                stringBuilder.AppendLine($"IF EXISTS (SELECT * FROM sys.Tables WHERE name = '{SqlTableName}')");
-                stringBuilder.AppendLine($"DROP TABLE [{SqlTableName}]");
+                stringBuilder.AppendLine($"IF EXISTS (SELECT * FROM sys.Tables WHERE name = '{SqlTableName?.Replace("'", "''")}')");
+                stringBuilder.AppendLine($"DROP TABLE [{EscapeIdentifier(SqlTableName)}]");
                 return stringBuilder.ToString();
             }
         }
@@ -239,8 +239,8 @@ namespace AlveTro.ClassLibraries.ExcelImporter.ViewModels
         public void CopyCreateTableScript()
         {
             StringBuilder stringBuilder = new StringBuilder();
-            stringBuilder.AppendLine($"IF EXISTS (SELECT * FROM sys.Tables WHERE name = '{SqlTableName}')");
-            stringBuilder.AppendLine($"\tDROP TABLE [{SqlTableName}]\n");
+            stringBuilder.AppendLine($"IF EXISTS (SELECT * FROM sys.Tables WHERE name = '{SqlTableName?.Replace("'", "''")}')");
+            stringBuilder.AppendLine($"\tDROP TABLE [{EscapeIdentifier(SqlTableName)}]\n");
             stringBuilder.AppendLine(CreateTableSql);
             bool copied = AlveTro.Services.ClipboardHelper.TrySetText(stringBuilder.ToString(), null);
             MessageBoxService.ShowMessage(copied ? "Script Copied to Clipboard" : "Could not copy — the clipboard is in use by another application.");
