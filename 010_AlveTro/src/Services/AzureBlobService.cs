@@ -201,9 +201,7 @@ namespace AlveTro.Services
                         await DeleteSubFolderAsync(containerName, subFolder);
                     }
 
-                    // Every subdirectory is scanned, so the searchOption argument only reaches the
-                    // response model.
-                    var files = Directory.GetFiles(localPath, searchPattern, SearchOption.AllDirectories);
+                    var files = Directory.GetFiles(localPath, searchPattern, searchOption);
                     foreach (var file in files)
                     {
                         // This gives the path relative to localPath. For example, with localPath
