@@ -407,10 +407,10 @@ internal static class CompetitorPriceFileReader
     /// Gets the raw value of a spreadsheet cell as text, ignoring any number formatting.
     /// </summary>
     /// <remarks>
-    /// Reading the raw <see cref="CellValue"/> performs no culture dependent conversion, and a
-    /// number is written in a fixed invariant representation. That keeps SKUs typed or formatted
-    /// as text intact (including leading zeros), and keeps prices as plain numbers regardless of
-    /// the spreadsheet's own currency display.
+    /// Reading the raw <see cref="CellValue"/> ignores the cell's own number format, and a
+    /// number is written as a plain number in the current culture, which TryParsePrice tries
+    /// first. That keeps SKUs typed or formatted as text intact (including leading zeros), and
+    /// keeps prices as plain numbers regardless of the spreadsheet's own currency display.
     /// </remarks>
     private static string CellText(Cell cell)
     {
@@ -419,8 +419,9 @@ internal static class CompetitorPriceFileReader
         if (value.IsNumeric)
         {
             // The "#" places drop trailing zeros and never switch to exponent form, so 12.5
-            // becomes "12.5" and 100000 stays "100000", which TryParsePrice accepts.
-            return value.NumericValue.ToString("0.############", System.Globalization.CultureInfo.InvariantCulture);
+            // becomes "12.5" ("12,5" under a comma-decimal culture) and 100000 stays "100000",
+            // which TryParsePrice accepts.
+            return value.NumericValue.ToString("0.############", System.Globalization.CultureInfo.CurrentCulture);
         }
 
         // TextValue is null for non-text cells such as booleans or errors, and the fallback turns
