@@ -146,14 +146,14 @@ namespace AlveTro.ViewModels
                         finally
                         {
                             workbook.EndUpdate();
-                            await workbook.SaveDocumentAsync(exportFileName, DevExpress.Spreadsheet.DocumentFormat.OpenXml);
-                            File.AppendAllText(exportHistoryFileName, sbHistory.ToString());
-                            // Success is set only in this block. An exception thrown before the
-                            // save is reached leaves the method returning false.
-                            Success = true;
-                            this.HideSplashScreen();
-                            _ = this.MessageBoxService.Show($"Successfully exported {rows} records to BisTrack file:\n{exportFileName}");
                         }
+                        await workbook.SaveDocumentAsync(exportFileName, DevExpress.Spreadsheet.DocumentFormat.OpenXml);
+                        File.AppendAllText(exportHistoryFileName, sbHistory.ToString());
+                        // Success is set only once the rows are imported and saved. An exception
+                        // thrown before that leaves the method returning false.
+                        Success = true;
+                        this.HideSplashScreen();
+                        _ = this.MessageBoxService.Show($"Successfully exported {rows} records to BisTrack file:\n{exportFileName}");
                     }
                 }
                 catch (Exception ex)
