@@ -29,14 +29,15 @@ namespace AlveTro.ViewModels
         /// <summary>Adds the read-only "CPP Reason" column to the main grid once.</summary>
         private void AddCppReasonColumn()
         {
-            // Checked by field name, so calling this again never adds a second column.
-            if (MainTableColumns.Any(c => c.FieldName == "CompMemo"))
-                return;
-
             // Column collections belong to the UI thread, and this method can be called from
             // elsewhere.
             Application.Current.Dispatcher.Invoke(() =>
             {
+                // Checked by field name on the UI thread, so calling this again never adds a
+                // second column.
+                if (MainTableColumns.Any(c => c.FieldName == "CompMemo"))
+                    return;
+
                 MainTableColumns.Add(new GridColumn
                 {
                     Name = "CompMemo",
