@@ -190,8 +190,9 @@ namespace AlveTro.ViewModels
                 mainViewModel.MemberRetail = mainViewModel.FuturePrice.Value;
             }
 
-            // Initialize FuturePrice property
-            FuturePrice = mainViewModel.FuturePrice ?? 0;
+            // Initialize FuturePrice on the row itself; the property setter would save the row
+            // with the option index not yet read from UserM.
+            mainViewModel.FuturePrice ??= 0;
 
             // Parse UserM to set initial OptionSelectedIndex
             if (!string.IsNullOrWhiteSpace(mainViewModel.UserM)
