@@ -157,9 +157,9 @@ namespace AlveTro.Helper
 
             public override string FieldToString(object fieldValue)
             {
-                // Writes the value without its decimal point: 12.34 gives "1234" and 12.5 gives
-                // "125".
-                return ((decimal)fieldValue).ToString("#.##").Replace(".", string.Empty);
+                // Writes the value in the current culture with its decimal point, as StringToField
+                // reads it: 12.5 gives "12.5", 1.25 gives "1.25" and zero gives "0".
+                return ((decimal)fieldValue).ToString();
             }
         }
         /// <summary>
