@@ -223,11 +223,12 @@ namespace AlveTro.Helper
         public static bool CheckForDuplicates() { return true; }
 
         /// <summary>
-        /// The duplicate key is Store followed by Sku.
+        /// The duplicate key is Store's length, then Store followed by Sku, so store 1 with SKU 23
+        /// and store 12 with SKU 3 give different keys.
         /// </summary>
         public string DuplicateCheckValue()
         {
-            return this.Store + this.Sku;
+            return this.Store.Length + ":" + this.Store + this.Sku;
         }
         /// <summary>
         /// Maps import property names to database column names. Any field not listed comes back
