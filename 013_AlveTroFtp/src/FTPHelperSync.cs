@@ -140,6 +140,7 @@ namespace AlveTro.Ftp
 					{
 						Exception = ex;
 						logger.LogWarning($"DalrevoFTP : ERROR 310 : {ex}");
+						continue;
 					}
 
 					if (inUnzip)

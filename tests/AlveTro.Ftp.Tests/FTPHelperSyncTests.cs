@@ -75,6 +75,24 @@ public class FTPHelperSyncTests
     }
 
     [Fact]
+    public void FailedQueueDownloadLeavesAnOlderZipUnextracted()
+    {
+        var helper = CreateHelper();
+        var root = Path.Combine(Path.GetTempPath(), "AlveTro.Ftp.Tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(root, "SALES.ZIP"), System.IO.Compression.ZipArchiveMode.Create))
+        {
+            zip.CreateEntry("SALES.CSV"); // left by an earlier run
+        }
+        helper.processingQueue.Enqueue("SALES.ZIP");
+
+        helper.CheckDownloadQueueFTPSBrad(root, Path.Combine(root, "out"), "/in", true, false);
+
+        Assert.IsType<BribeNexException>(helper.Exception);
+        Assert.False(File.Exists(Path.Combine(root, "out", "SALES.CSV")));
+    }
+
+    [Fact]
     public async Task SftpDownloadEndsInTheLicenceRefusal()
     {
         var helper = CreateHelper();
