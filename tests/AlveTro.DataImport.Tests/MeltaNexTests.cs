@@ -74,4 +74,16 @@ public class MeltaNexTests
             Assert.Empty(errors);
         }
     }
+
+    [Fact]
+    public void MergeUpdatesARowWhoseOnlyChangeIsToOrFromNull()
+    {
+        var sql = MeltaNex.MergeImportToCurrent(typeof(GarteLor.Falcon), "Falcon_7");
+        new TSql160Parser(initialQuotedIdentifiers: true).Parse(new StringReader(sql), out var errors);
+        Assert.Empty(errors);
+
+        var changeTest = sql[sql.IndexOf("WHEN MATCHED AND")..sql.IndexOf("THEN UPDATE")];
+        Assert.Contains("EXISTS (SELECT T.[Description] EXCEPT SELECT S.[Description])", changeTest);
+        Assert.DoesNotContain("<>", changeTest); // <> is never true when either side is NULL
+    }
 }

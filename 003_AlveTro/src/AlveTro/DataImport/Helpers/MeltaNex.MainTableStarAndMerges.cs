@@ -391,8 +391,8 @@ namespace AlveTro.DataImport.Helpers
                 query.AppendLine($"USING {baseTableName}_import S ");
                 query.AppendLine($"ON( {onText} ) ");
                 // A matched row is updated only when some non-key, non-ignored column differs, so
-                // unchanged rows are not counted as UPDATE. Because <> is never true against NULL,
-                // a change to or from NULL does not trigger an update on its own.
+                // unchanged rows are not counted as UPDATE. EXCEPT treats two NULLs as equal and
+                // NULL against a value as different, so a change to or from NULL also updates.
                 query.AppendLine("WHEN MATCHED AND ");
                 query.AppendLine(" ( ");
 
@@ -434,7 +434,7 @@ namespace AlveTro.DataImport.Helpers
                                 sb2.Append(", ");
                                 query.Append("OR ");
                             }
-                            query.AppendLine($" T.[{p.Name}] <> S.[{p.Name}] ");
+                            query.AppendLine($" EXISTS (SELECT T.[{p.Name}] EXCEPT SELECT S.[{p.Name}]) ");
                             sb2.AppendLine($" T.[{p.Name}] = S.[{p.Name}] ");
                         }
 
