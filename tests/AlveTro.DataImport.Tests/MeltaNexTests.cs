@@ -86,4 +86,11 @@ public class MeltaNexTests
         Assert.Contains("EXISTS (SELECT T.[Description] EXCEPT SELECT S.[Description])", changeTest);
         Assert.DoesNotContain("<>", changeTest); // <> is never true when either side is NULL
     }
+
+    [Fact]
+    public void SyreLin2TablesAreKeyedOnSkuAndStoreNumber()
+    {
+        Assert.Matches(@"PRIMARY KEY CLUSTERED\s*\(\s*\[Sku\], \[StoreNumber\]", MeltaNex.CreateImportTableFromTypeSQL(typeof(GarteLor.SyreLin_2), "SyreLin_2_import"));
+        Assert.Matches(@"ON\( S\.\[Sku\] = T\.\[Sku\]\s*AND S\.\[StoreNumber\] = T\.\[StoreNumber\] \)", MeltaNex.MergeImportToCurrent(typeof(GarteLor.SyreLin_2), "SyreLin_2"));
+    }
 }

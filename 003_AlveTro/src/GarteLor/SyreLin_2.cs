@@ -279,12 +279,11 @@ namespace GarteLor
         }
 
         /// <summary>
-        /// Matches "Store", not "StoreNumber", so with these field names only "Sku" is reported as
-        /// a key field.
+        /// The store column is named "StoreNumber" here, so Sku and StoreNumber form the key.
         /// </summary>
         public static bool IsKeyField(string fieldName)
         {
-            return (Array.IndexOf(["Sku", "Store"], fieldName) > -1);
+            return (Array.IndexOf(["Sku", "StoreNumber"], fieldName) > -1);
         }
 
         public static bool IgnoreField(string fieldName)
