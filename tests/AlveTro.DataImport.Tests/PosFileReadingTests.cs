@@ -99,6 +99,23 @@ public class PosFileReadingTests
     }
 
     [Fact]
+    public void FractionalValuesReadBackFromAFileTheLayoutWrote()
+    {
+        Assert.Equal(12.5m, RoundTrip(new GarteLor.Paladinx { Sku = "100", Store = "12", H0 = 12.5m }).H0);
+        Assert.Equal(12.5m, RoundTrip(new GarteLor.Paladin { Sku = "100", Store = "12", H0 = 12.5m }).H0);
+        Assert.Equal(4.99m, RoundTrip(new GarteLor.Ecs { Sku = "100", Store = "12", CurrentPrice = 4.99m }).CurrentPrice);
+        Assert.Equal(4.99m, RoundTrip(new GarteLor.Syrelin { Sku = "100", Store = "12", CurrentPrice = 4.99m }).CurrentPrice);
+        Assert.Equal(4.99m, RoundTrip(new Prosperity { Sku = "100", Store = "12", Retail = 4.99m }).Retail);
+    }
+
+    private static T RoundTrip<T>(T record) where T : class
+    {
+        var engine = new FileHelpers.FileHelperEngine<T>();
+        engine.HeaderText = engine.GetFileHeader();
+        return Assert.Single(engine.ReadString(engine.WriteString([record])));
+    }
+
+    [Fact]
     public void StoreLimitLeavesOtherStoresRowsOut()
     {
         using var files = new TempFiles();

@@ -98,12 +98,12 @@ namespace GarteLor
                     return 0m;
             }
             /// <summary>
-            /// Formats with "#.##" and then drops the decimal point. For example, 12.5 gives "12.5"
-            /// and then "125", and 0 gives an empty string.
+            /// Formats with "#.##", keeping the decimal point that StringToField reads. For
+            /// example, 12.5 gives "12.5", and 0 gives an empty string.
             /// </summary>
             public override string FieldToString(object fieldValue)
             {
-                return ((decimal)fieldValue).ToString("#.##").Replace(".", "");
+                return ((decimal)fieldValue).ToString("#.##");
             }
         }
 

@@ -210,9 +210,9 @@ namespace GarteLor
 
             public override string FieldToString(object fieldValue)
             {
-                // Writing drops the decimal point, so 12.5 becomes "125" and 12.34 becomes "1234";
+                // Writing keeps the decimal point that StringToField reads, so 12.5 stays "12.5";
                 // a zero value gives an empty string under "#.##".
-                return ((decimal)fieldValue).ToString("#.##").Replace(".","");
+                return ((decimal)fieldValue).ToString("#.##");
             }
         }
 

@@ -297,9 +297,9 @@ namespace GarteLor
         {
             public override string FieldToString(object fieldValue)
             {
-                // Drops the decimal point on output, so 3.75 becomes "375"; zero becomes an empty
-                // string.
-                return ((decimal)fieldValue).ToString("#.##").Replace(".", string.Empty);
+                // Keeps the decimal point that StringToField reads, so 3.75 stays "3.75"; zero
+                // becomes an empty string.
+                return ((decimal)fieldValue).ToString("#.##");
             }
 
             public override object StringToField(string from)

@@ -352,9 +352,9 @@ namespace GarteLor
 
             public override string FieldToString(object fieldValue)
             {
-                // The output has no decimal point. For example, 3.5 becomes "35", 3.05 becomes
-                // "305", and 0 becomes an empty string.
-                return ((decimal)fieldValue).ToString("#.##").Replace(".", "");
+                // The output keeps the decimal point that StringToField reads. For example, 3.05
+                // stays "3.05", and 0 becomes an empty string.
+                return ((decimal)fieldValue).ToString("#.##");
             }
         }
     }

@@ -121,7 +121,7 @@ namespace GarteLor
 
         /// <summary>
         /// The Transact fields do not use this money converter. Syrelin declares its own converter
-        /// with the same body.
+        /// with the same parse.
         /// </summary>
         public class MoneyConverter : ConverterBase
         {

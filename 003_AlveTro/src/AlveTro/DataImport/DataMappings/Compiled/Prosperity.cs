@@ -108,10 +108,9 @@ namespace AlveTro.DataImport.DataMappings.Compiled
 
             public override string FieldToString(object fieldValue)
             {
-                // Writes the value with the dot removed: 12.5 becomes "125" and 12.34 becomes
-                // "1234", so the output is not a reversible round trip. A zero value gives an
-                // empty string.
-                return ((decimal)fieldValue).ToString("#.##").Replace(".", "");
+                // Writes the value with its decimal point, which StringToField reads back: 12.5
+                // stays "12.5". A zero value gives an empty string.
+                return ((decimal)fieldValue).ToString("#.##");
             }
         }
 
