@@ -116,6 +116,24 @@ public class PosFileReadingTests
     }
 
     [Fact]
+    public void StoreAndSkuPairsThatJoinToTheSameTextGetDifferentDuplicateKeys()
+    {
+        var layouts = typeof(GarteLor.Ecs).Assembly.GetTypes().Where(t => t.GetMethod("DuplicateCheckValue") != null && !t.IsInterface).ToList();
+        Assert.Contains(typeof(GarteLor.Ecs), layouts);
+        foreach (var layout in layouts)
+        {
+            string Key(string store, string sku)
+            {
+                var row = Activator.CreateInstance(layout)!;
+                foreach (var (name, value) in new[] { ("Store", store), ("StoreNumber", store), ("Sku", sku) })
+                    layout.GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.SetValue(row, value);
+                return (string)layout.GetMethod("DuplicateCheckValue")!.Invoke(row, null)!;
+            }
+            Assert.True(Key("1", "23") != Key("12", "3"), layout.Name);
+        }
+    }
+
+    [Fact]
     public void StoreLimitLeavesOtherStoresRowsOut()
     {
         using var files = new TempFiles();

@@ -202,11 +202,11 @@ namespace GarteLor
 
         /// <summary>
         /// Store keeps any leading zeros here, so "0012" and "12" give different keys. SKU "A1"
-        /// with store "12" gives "A112".
+        /// with store "12" gives "A1|12".
         /// </summary>
         public string DuplicateCheckValue()
         {
-            return SKU + STORE;
+            return SKU + "|" + STORE;
 
         }
 

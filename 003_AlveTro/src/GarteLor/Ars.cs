@@ -118,11 +118,11 @@ namespace GarteLor
 
         /// <summary>
         /// The key is the SKU followed by the already-trimmed store. For example, SKU "A1" at store
-        /// "0012" gives "A112".
+        /// "0012" gives "A1|12".
         /// </summary>
         public string DuplicateCheckValue()
         { 
-            return Sku + Store;
+            return Sku + "|" + Store;
 
         }
 

@@ -312,13 +312,13 @@ namespace GarteLor
         }
 
         /// <summary>
-        /// The two values are joined with no separator, so Sku "12" with Store "3" and Sku "1" with
-        /// Store "23" both give "123" and count as duplicates.
+        /// The two values are joined by "|", so Sku "12" with Store "3" gives "12|3" and Sku "1"
+        /// with Store "23" gives "1|23".
         /// </summary>
         public string DuplicateCheckValue()
         {
             // returns the value to be checked for duplicates
-            return (Sku + Store);
+            return (Sku + "|" + Store);
         }
 
         /// <summary>

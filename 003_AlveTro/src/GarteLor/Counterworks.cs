@@ -175,12 +175,12 @@ namespace GarteLor
         }
 
         /// <summary>
-        /// SKU and STORE are joined with no separator. For example, SKU "12" with store "3" and SKU
-        /// "1" with store "23" both give "123" and count as duplicates.
+        /// SKU and STORE are joined by "|". For example, SKU "12" with store "3" gives "12|3" and
+        /// SKU "1" with store "23" gives "1|23".
         /// </summary>
         public string DuplicateCheckValue()
         {
-            return SKU + STORE;
+            return SKU + "|" + STORE;
         }
 
         /// <summary>

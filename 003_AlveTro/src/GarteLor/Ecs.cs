@@ -215,12 +215,12 @@ namespace GarteLor
         }
 
         /// <summary>
-        /// Store comes first here, unlike Counterworks, and there is no separator. So store "1"
-        /// with SKU "23" matches store "12" with SKU "3".
+        /// Store comes first here, unlike Counterworks, joined to Sku by "|". So store "1" with SKU
+        /// "23" gives "1|23" and store "12" with SKU "3" gives "12|3".
         /// </summary>
         public string DuplicateCheckValue()
         {
-            return Store + Sku;
+            return Store + "|" + Sku;
         }
 
         /// <summary>

@@ -66,7 +66,7 @@ namespace GarteLor
         }
         public string DuplicateCheckValue()
         {
-            return Sku + Store;
+            return Sku + "|" + Store;
         }
         public static bool IgnoreField(string fieldName)
         {

@@ -80,7 +80,7 @@ namespace GarteLor
         }
         public string DuplicateCheckValue()
         {
-            return Store + Sku;
+            return Store + "|" + Sku;
         }
 
         public static string StoreFieldName(string fieldName)

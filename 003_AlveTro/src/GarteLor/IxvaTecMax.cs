@@ -163,7 +163,7 @@ namespace GarteLor
 
         public string DuplicateCheckValue()
         {
-            return STORE + SKU;
+            return STORE + "|" + SKU;
         }
 
         #endregion "Methods"

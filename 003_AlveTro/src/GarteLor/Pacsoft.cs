@@ -128,7 +128,7 @@ namespace GarteLor
         }
         public string DuplicateCheckValue()
         {
-            return Sku + Store;
+            return Sku + "|" + Store;
         }
 
         public static short FieldMaxLength(string fieldName)

@@ -146,9 +146,9 @@ namespace GarteLor
 
         public string DuplicateCheckValue()
         {
-            // Plain concatenation with no separator, so Store "1" with Sku "23" and Store "12"
-            // with Sku "3" both give "123".
-            return Store + Sku;
+            // Store and Sku joined by "|", so Store "1" with Sku "23" gives "1|23" and Store
+            // "12" with Sku "3" gives "12|3".
+            return Store + "|" + Sku;
         }
 
         public static string SearchPattern()

@@ -289,8 +289,8 @@ namespace GarteLor
 
         public string DuplicateCheckValue()
         {
-            // No separator between Store and Sku, so different pairs can produce the same value.
-            return Store + Sku;
+            // "|" separates Store and Sku, so different pairs give different values.
+            return Store + "|" + Sku;
         }
 
         public class HistoryConverter : ConverterBase

@@ -62,7 +62,7 @@ namespace GarteLor
 
         public string DuplicateCheckValue()
         {
-            return Store + Sku;
+            return Store + "|" + Sku;
         }
 
         //Allows Fields Be Changed From Origin Name

@@ -308,12 +308,12 @@ namespace GarteLor
 
 
         /// <summary>
-        /// Sku and store are joined with no separator, so Sku "12" at store "34" and Sku "1" at
-        /// store "234" both give "1234" and count as duplicates.
+        /// Sku and store are joined by "|", so Sku "12" at store "34" gives "12|34" and Sku "1"
+        /// at store "234" gives "1|234".
         /// </summary>
         public string DuplicateCheckValue()
         {
-            return Sku + StoreNumber;
+            return Sku + "|" + StoreNumber;
         }
 
         /// <summary>

@@ -243,7 +243,7 @@ namespace GarteLor
         {
             // Like Transact, this uses Store followed by Sku. Store is not stripped of zeros here,
             // so "042" and "42" give different values.
-            return Store + Sku;
+            return Store + "|" + Sku;
         }
 
         /// <summary>

@@ -97,7 +97,7 @@ namespace GarteLor
         }
         public string DuplicateCheckValue()
         {
-            return Store + Sku;
+            return Store + "|" + Sku;
         }
 
         public static string SearchPattern()

@@ -217,7 +217,7 @@ namespace GarteLor
         public string DuplicateCheckValue()
         {
             // The value is Sku concatenated with Store, in that order.
-            return Sku + Store;
+            return Sku + "|" + Store;
         }
     }
 }

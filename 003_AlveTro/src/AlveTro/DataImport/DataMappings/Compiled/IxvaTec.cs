@@ -246,11 +246,11 @@ namespace AlveTro.DataImport.DataMappings.Compiled
         }
 
         /// <summary>
-        /// Store comes after leading-zero trimming; there is no separator between the two values.
+        /// Store comes after leading-zero trimming; "|" separates the two values.
         /// </summary>
         public string DuplicateCheckValue()
         {
-            return this.Store + this.Sku;
+            return this.Store + "|" + this.Sku;
         }
         #endregion
     }

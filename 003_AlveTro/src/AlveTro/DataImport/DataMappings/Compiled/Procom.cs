@@ -317,12 +317,12 @@ namespace AlveTro.DataImport.DataMappings.Compiled
         }
 
         /// <summary>
-        /// Plain concatenation with no separator, so Sku "12" with Store "3" and Sku "1" with Store
-        /// "23" both produce "123".
+        /// Sku and Store joined by "|", so Sku "12" with Store "3" gives "12|3" and Sku "1" with
+        /// Store "23" gives "1|23".
         /// </summary>
         public string DuplicateCheckValue()
         {
-            return Sku + Store;
+            return Sku + "|" + Store;
         }
         #endregion
 
