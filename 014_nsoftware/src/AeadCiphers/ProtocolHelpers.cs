@@ -321,19 +321,20 @@ namespace AeadCiphers
 
 		/// <summary>
 		/// The first argument is the path being tested and the second is the root. The comparison
-		/// ignores case and runs after "." and ".." are collapsed. For example, "/a/bc" is outside
-		/// "/a/b" because the character after the shared prefix is 'c', not '/'. "/a/b/c" is
-		/// inside.
+		/// runs after "." and ".." are collapsed and ignores case only where the file system does
+		/// (Windows, macOS); elsewhere "/a/B" is a sibling of "/a/b". For example, "/a/bc" is
+		/// outside "/a/b" because the character after the shared prefix is 'c', not '/'. "/a/b/c"
+		/// is inside.
 		/// </summary>
 		public static bool IsOutsideRoot(string home, string @base)
 		{
-			@base = NormalizePath(@base.ToLower(System.Globalization.CultureInfo.InvariantCulture));
-			home = NormalizePath(home.ToLower(System.Globalization.CultureInfo.InvariantCulture));
+			@base = NormalizePath(@base);
+			home = NormalizePath(home);
 			if (home.Length < @base.Length)
 			{
 				return true;
 			}
-			if (!home.StartsWith(@base, StringComparison.Ordinal))
+			if (!home.StartsWith(@base, OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
 			{
 				return true;
 			}

@@ -203,16 +203,17 @@ namespace FileTransfer
     }
 
     /// <summary>
-    /// Returns true when path e is not inside root o. Both are lower-cased and normalized first, so
-    /// the test ignores case and any "." or ".." segments. A plain prefix test is not enough: for
-    /// root "/home/a", the path "/home/ab" shares the prefix, but the character after it is 'b',
-    /// not '/', so it counts as outside.
+    /// Returns true when path e is not inside root o. Both are normalized first, so the test ignores
+    /// any "." or ".." segments; case is ignored only where the file system ignores it (Windows,
+    /// macOS), since elsewhere "/home/A" is a sibling of "/home/a". A plain prefix test is not
+    /// enough: for root "/home/a", the path "/home/ab" shares the prefix, but the character after
+    /// it is 'b', not '/', so it counts as outside.
     /// </summary>
     public static bool IsPathOutside(string e, string o) {
-      e = NormalizePath(e.ToLower(System.Globalization.CultureInfo.InvariantCulture));
-      o = NormalizePath(o.ToLower(System.Globalization.CultureInfo.InvariantCulture));
+      e = NormalizePath(e);
+      o = NormalizePath(o);
       if (e.Length < o.Length) return true;
-      if (!e.StartsWith(o, StringComparison.Ordinal)) return true;
+      if (!e.StartsWith(o, OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)) return true;
       return e.Length > o.Length && !o.EndsWith("/", StringComparison.Ordinal) && e[o.Length] != '/';
     }
     public static bool StartsWithSeparator(string e) {
