@@ -72,6 +72,10 @@ namespace FileTransfer {
             string handle = packet.ReadRawString();
             long offset = packet.ReadInt64();
             int length = packet.ReadInt32();
+            int maxReadLength = 10485760 - 9;
+            if (length < 0 || length > maxReadLength) {
+                length = maxReadLength;
+            }
             int[] resultCodes = new int[1];
             byte[] payload = new byte[length];
             int count;
