@@ -223,8 +223,8 @@ namespace AeadCiphers {
                 macData.Mac.DigestAlgorithm.Parameters.SetPresent(false);
                 salt = CryptoEngine.RandomBytes(SaltLength);
                 macData.MacSalt.Value = salt;
-                macData.Mac.Digest.Value = ComputeMacDigest(authSafe.Encode(), salt, password);
-                macData.Iterations.SetPresent(false);
+                macData.Iterations.Number = 2000;
+                macData.Mac.Digest.Value = ComputeMacDigest(authSafe.Encode(), salt, macData.Iterations.Number, password);
             }
             return new Pkcs7Envelope(){Version={Number=3},AuthSafe={ContentType={Oid="1.2.840.113549.1.7.1"},Content={Inner=new Asn1OctetString(authSafe.Encode())}},MacData=macData}.Encode();
         }
@@ -676,14 +676,14 @@ namespace AeadCiphers {
             bags.Add(safeBag);
         }
 
-        private static byte[] ComputeMacDigest(byte[] data, byte[] salt, string password) {
+        private static byte[] ComputeMacDigest(byte[] data, byte[] salt, int iterations, string password) {
             Pkcs12KeyDerivation derivation = new Pkcs12KeyDerivation();
 
             derivation.SetSalt(salt);
             derivation.SetHash("SHA1");
             derivation.SetPassword(password);
             try {
-                byte[] macKey = derivation.DeriveMacKey(1, SaltLength);
+                byte[] macKey = derivation.DeriveMacKey(iterations, SaltLength);
                 return CryptoEngine.ComputeHmac("HMACSHA1", macKey, data);
             } catch (Exception) {
                 throw new EngineException(222, "The specified password is not correct.");
