@@ -2016,11 +2016,22 @@ namespace AeadCiphers
             {
               SetHostKey(new Asn1Integer(1, packet.ReadBlob()));
             }
-            packet.ReadString();
+            byte[] mic = packet.ReadBlob();
             // The server's completion message may carry a final token.
             if (packet.ReadBool())
               KerberosServerToken = packet.ReadBlob();
 
+            // The server's MIC over the exchange hash is what authenticates it in GSS exchange;
+            // keys are derived only once it verifies.
+            byte[] exchangeHash = GetExchangeHash();
+            try
+            {
+              KerberosState.VerifySignature(exchangeHash, mic);
+            }
+            catch (Exception)
+            {
+              throw new EngineException(ErrorHostKeyVerify, "Cannot verify the server's GSSAPI MIC.");
+            }
             KexState = AuthModeKeyboard;
             DeriveKeys();
             if (SendLocalKeysAfterRemote)

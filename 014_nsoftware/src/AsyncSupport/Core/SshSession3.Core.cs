@@ -471,9 +471,20 @@ namespace FileTransfer
 						{
 							SetReceiveCipher(new BigNumber(1, packet.ReadBytes()));
 						}
-						packet.ReadString();
+						byte[] mic = packet.ReadBytes();
 						if (packet.ReadBoolean())
 							ServerKexPayload = packet.ReadBytes();
+						// The server's MIC over the exchange hash is what authenticates it in GSS
+						// exchange; keys are derived only once it verifies.
+						byte[] exchangeHash = await ReadDataAsync().ConfigureAwait(false);
+						try
+						{
+							ExchangeState.VerifySignature(exchangeHash, mic);
+						}
+						catch (Exception)
+						{
+							throw new SshException(ErrorAlreadyConnected, "Cannot verify the server's GSSAPI MIC.");
+						}
 						State = 3;
 						await DeriveKeysAsync().ConfigureAwait(false);
 						if (IsRekeying)
