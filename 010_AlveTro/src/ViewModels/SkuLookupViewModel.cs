@@ -114,6 +114,7 @@ public class SkuLookupViewModel : ViewModelBase
     private readonly System.Timers.Timer searchTimer;
 
     private bool isWaitIndicatorVisible;
+    private int searchGeneration;
     private List<string> MainTableNamesToSearch = [];
     private SkuSearchResult? searchResultsSelectedItem;
     private string searchText = string.Empty;
@@ -233,6 +234,8 @@ public SkuLookupViewModel(ILogger<SkuLookupViewModel> logger, DatabaseService da
     {
         // Stopping first discards any pending search from the previous keystroke.
         searchTimer.Stop();
+        // Each change outdates any search already running, so its results and its end are ignored.
+        Interlocked.Increment(ref searchGeneration);
 
         var currentSearchText = SearchText;
         // Below three characters the list is cleared at once and no query runs.
@@ -241,6 +244,7 @@ public SkuLookupViewModel(ILogger<SkuLookupViewModel> logger, DatabaseService da
             SearchResults = null;
             ShowList = false;
             ResultCountText = null;
+            IsWaitIndicatorVisible = false;
             return;
         }
 
@@ -250,9 +254,10 @@ public SkuLookupViewModel(ILogger<SkuLookupViewModel> logger, DatabaseService da
 
     private async void SearchTimer_Elapsed(object sender, ElapsedEventArgs e)
     {
+        var generation = Volatile.Read(ref searchGeneration);
         try
         {
-            await ExecuteSearchAsync();
+            await ExecuteSearchAsync(generation);
         }
         catch (Exception ex)
         {
@@ -260,11 +265,13 @@ public SkuLookupViewModel(ILogger<SkuLookupViewModel> logger, DatabaseService da
         }
         finally
         {
-            IsWaitIndicatorVisible = false;
+            // A newer change has started its own search, which hides the indicator when it ends.
+            if (generation == Volatile.Read(ref searchGeneration))
+                IsWaitIndicatorVisible = false;
         }
     }
 
-    private async Task ExecuteSearchAsync()
+    private async Task ExecuteSearchAsync(int generation)
     {
         // Re-checked because the text may have changed during the delay.
         if (string.IsNullOrEmpty(searchText) || searchText.Length < 3)
@@ -335,6 +342,10 @@ public SkuLookupViewModel(ILogger<SkuLookupViewModel> logger, DatabaseService da
             // Removing the table here, even when it returned nothing, guarantees the loop ends.
             remainingTables.Remove(mainTableName);
         }
+
+        // The text or store changed while the queries ran; the newer search shows its own results.
+        if (generation != Volatile.Read(ref searchGeneration))
+            return;
 
         // The "10+" caption appears only when the limit was reached and some tables were never
         // queried. If the last table filled the list, no caption is shown.
