@@ -54,9 +54,8 @@ public class SortSequence
                 return false;
             }
 
-            // A single null slot passes the first check but fails here, since each FieldName is
-            // read without a null test.
-            if (this.SortField1.FieldName.Equals("<none>") && this.SortField2.FieldName.Equals("<none>") && this.SortField3.FieldName.Equals("<none>"))
+            // A single null slot passes the first check and counts here as "<none>".
+            if ((this.SortField1?.FieldName ?? "<none>").Equals("<none>") && (this.SortField2?.FieldName ?? "<none>").Equals("<none>") && (this.SortField3?.FieldName ?? "<none>").Equals("<none>"))
             {
                 return false;
             }
@@ -94,19 +93,19 @@ public class SortSequence
             empty.SortField3 = original.SortField3;
         }
 
-        if (string.IsNullOrEmpty(original.SortField1.FieldName))
+        if (string.IsNullOrEmpty(empty.SortField1.FieldName))
         {
-            original.SortField1.FieldName = "<none>";
+            empty.SortField1.FieldName = "<none>";
         }
 
-        if (string.IsNullOrEmpty(original.SortField2.FieldName))
+        if (string.IsNullOrEmpty(empty.SortField2.FieldName))
         {
-            original.SortField2.FieldName = "<none>";
+            empty.SortField2.FieldName = "<none>";
         }
 
-        if (string.IsNullOrEmpty(original.SortField3.FieldName))
+        if (string.IsNullOrEmpty(empty.SortField3.FieldName))
         {
-            original.SortField3.FieldName = "<none>";
+            empty.SortField3.FieldName = "<none>";
         }
 
         return empty;
