@@ -364,10 +364,12 @@ public class StrategyStepViewModel : ViewModelBase
             if (model != null)
             {
                 // Works on a new instruction set parsed from the current text, and each item is
-                // turned into a string with ToString. No equality check, so every set marks the
-                // step dirty.
+                // turned into a string with ToString. Its rule text is written back to the model,
+                // which MarkDirty rebuilds from. No equality check, so every set marks the step
+                // dirty.
                 var instructionSet = instructionSetFactory(model.Instructions);
                 instructionSet.SetSelectedStores(value?.Select(x => x.ToString() ?? string.Empty).ToList() ?? []);
+                model.Instructions = instructionSet.GetRuleText();
                 RaisePropertiesChanged(nameof(SelectedStores), nameof(IsDirty));
                 MarkDirty();
             }
