@@ -591,7 +591,7 @@ public class SubmitIssueViewModel : ViewModelBase, IDisposable
                     if (match is not null)
                     {
                         // A pre-selected contact ID overrides the default and clears the default's
-                        // IsSelected flag so it isn't sent as a CC.
+                        // IsSelected flag so only the match stays ticked.
                         if (SelectedContact is not null && SelectedContact != match)
                         {
                             SelectedContact.IsSelected = false;
@@ -1571,14 +1571,14 @@ public class SubmitIssueViewModel : ViewModelBase, IDisposable
 
     /// <summary>
     /// Builds the list of additional contacts to CC on the issue notification email:
-    /// every selected contact with an ID, excluding the primary recipient.
+    /// every CC contact with an ID, excluding the primary recipient.
     /// </summary>
     private List<AdditionalContactInfo>? BuildAdditionalContactsList()
     {
-        // Takes contacts whose IsSelected flag is set, excluding the primary one. CcContacts is
-        // never read here, so CC picks count only through each contact's IsSelected flag.
-        var list = StoreContacts.Concat(SupportContacts)
-            .Where(c => c.IsSelected && c.ContactId.HasValue && c != SelectedContact)
+        // Takes the CC list as the user left it, excluding the primary one, so a contact's
+        // IsSelected flag alone never makes it a CC.
+        var list = CcContacts
+            .Where(c => c.ContactId.HasValue && c != SelectedContact)
             .Select(c => new AdditionalContactInfo
             {
                 ContactId = c.ContactId,
