@@ -133,9 +133,8 @@ public class DRAVEZA_ORDCNFM_010
                         switch (recordType)
                         {
                             case "H02":
-                                // Once any order exists, later H02 lines are ignored, so every OC1
-                                // line goes into that first order.
-                                if (order != null) break; // Skip if we already have a header
+                                // Each H02 line starts a new order, and the OC1 lines after it go
+                                // into that order.
                                 order = new DRAVEZA_ORDCNFM_Order(line);
                                 doc.Orders.Add(order);
                               break;
