@@ -1,4 +1,7 @@
+using System.ComponentModel.DataAnnotations;
 using AlveTro.Common.Models.DRAVEZA.ORDCNFM;
+using AlveTro.Common.Models.EntitiesOld;
+using AlveTro.Common.Models.Propello;
 
 namespace AlveTro.Common.Tests;
 
@@ -23,5 +26,13 @@ public class ModelFindsTests
         {
             File.Delete(file);
         }
+    }
+
+    [Fact]
+    public void Price_change_row_from_the_constructor_passes_its_own_validation()
+    {
+        var row = new PriceChangeImport(new mainTable { SKU = "ABC123", StoreNumber = "12", FuturePrice = 9.99m });
+
+        Assert.True(Validator.TryValidateObject(row, new ValidationContext(row), new List<ValidationResult>(), true));
     }
 }

@@ -20,7 +20,7 @@ namespace AlveTro.Common.Models.Propello
             EffectiveDate = effectiveDate == null ? null: effectiveDate?.ToString("yyyy-MM-dd");
             Item = mainTable.SKU;
             StoreNumber = mainTable.StoreNumber;
-            SellPriceUpdateMethodRetail = SetPriceMethodText;
+            SellPriceUpdateMethodRetail = ((int)PriceUpdateMethodType.SetPrice).ToString();
             NewSellPriceUpdateValueRetail = mainTable.FuturePrice;
         }
         [ColumnName("Effective Date")]
@@ -35,7 +35,7 @@ namespace AlveTro.Common.Models.Propello
         public string StoreNumber { get; set; }
 
         /// <summary>
-        /// The constructor assigns "Set Price", which is not among the listed choices.
+        /// The constructor assigns "0", the code for Set Price.
         /// </summary>
         [ColumnName("Sell Price Update Method (Retail)")]
         [ValidChoices("0", "1", "2", "3", "4", "5")]
