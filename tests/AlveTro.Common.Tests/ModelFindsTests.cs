@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using AlveTro.Common.Models;
 using AlveTro.Common.Models.DRAVEZA.ORDCNFM;
 using AlveTro.Common.Models.EntitiesOld;
 using AlveTro.Common.Models.Propello;
@@ -34,5 +35,14 @@ public class ModelFindsTests
         var row = new PriceChangeImport(new mainTable { SKU = "ABC123", StoreNumber = "12", FuturePrice = 9.99m });
 
         Assert.True(Validator.TryValidateObject(row, new ValidationContext(row), new List<ValidationResult>(), true));
+    }
+
+    [Fact]
+    public void Enterprise_evaluation_edition_is_read_as_evaluation()
+    {
+        var server = new SqlServerInstance { Edition = "Enterprise Evaluation Edition (64-bit)" };
+
+        Assert.Equal(SqlServerEdition.Evaluation, server.SqlEdition);
+        Assert.True(server.IsSharedServerEdition);
     }
 }

@@ -163,10 +163,10 @@ namespace AlveTro.Common.Models
             var lower = raw.ToLowerInvariant();
 
             if (lower.Contains("express")) return SqlServerEdition.Express;
+            if (lower.Contains("evaluation")) return SqlServerEdition.Evaluation;
             if (lower.Contains("enterprise")) return SqlServerEdition.Enterprise;
             if (lower.Contains("standard")) return SqlServerEdition.Standard;
             if (lower.Contains("developer")) return SqlServerEdition.Developer;
-            if (lower.Contains("evaluation")) return SqlServerEdition.Evaluation;
             if (lower.Contains("web")) return SqlServerEdition.Web;
             if (lower.Contains("azure")) return SqlServerEdition.Azure;
 
