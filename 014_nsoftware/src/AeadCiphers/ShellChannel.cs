@@ -355,9 +355,9 @@ namespace AeadCiphers
 				{
 					SetClosed(MatchesPattern(matcher.ToArray(), failurePattern) || MatchesRegex(matcher.ToArray(), promptRegex));
 				}
-				// The data is handed to the buffer again after the check, so the next chunk is
+				// The buffer is trimmed to this chunk after the check, so the next chunk is
 				// matched together with it.
-				matcher.Append(data);
+				matcher.KeepTail(data);
 			}
 		}
 

@@ -221,7 +221,7 @@ namespace FileTransfer
                 // prompt clears readiness again.
                 SetOpen(MatchesPrompt(_inputBuffer.ToArray(), _fallbackMatch) || MatchesRegex(_inputBuffer.ToArray(), _fallbackRegex));
             }
-            _inputBuffer.Append(data);
+            _inputBuffer.Advance(data);
         }
 
         public override async Task ProcessRequestAsync(Packet e)
