@@ -457,7 +457,7 @@ namespace FileTransfer
 			if (context.Is("AttrAccessTime") && context.IsQuery()) {
 				// With no attributes held, time and id queries return "", while the numeric ones
 				// below return "-1".
-				return sftpChannel.GetAttributes() == null ? "" : FileHelpers.FormatLsDate(sftpChannel.GetAttributes().AccessTime, sftpChannel.GetFileTimeFormat(), "MM/dd/yyyy HH:mm:ss");
+				return sftpChannel.GetAttributes() == null ? "" : FileHelpers.FormatLsDate(sftpChannel.GetAttributes().ModifiedTime, sftpChannel.GetFileTimeFormat(), "MM/dd/yyyy HH:mm:ss");
 			}
 			if (context.Is("AttrCreationTime") && context.IsQuery()) {
 				return sftpChannel.GetAttributes() == null ? "" : FileHelpers.FormatLsDate(sftpChannel.GetAttributes().CreationTime, sftpChannel.GetFileTimeFormat(), "MM/dd/yyyy HH:mm:ss");

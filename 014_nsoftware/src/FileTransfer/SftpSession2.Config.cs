@@ -207,9 +207,9 @@ namespace FileTransfer {
             // give an empty string and numeric fields give "-1", so callers must treat both as "no
             // data".
             if (option.Is("AttrAccessTime") && option.IsQuery())
-                return defaultAttributes == null ? "" : FormatTimestamp(defaultAttributes.AccessTime);
+                return defaultAttributes == null ? "" : FormatTimestamp(defaultAttributes.ModifiedTime);
             if (option.Is("AttrCreationTime") && option.IsQuery())
-                return defaultAttributes == null ? "" : FormatTimestamp(defaultAttributes.ChangeTime);
+                return defaultAttributes == null ? "" : FormatTimestamp(defaultAttributes.AccessTime);
             if (option.Is("AttrFileType") && option.IsQuery())
                 return defaultAttributes != null ? defaultAttributes.Revision.ToString() : "-1";
             if (option.Is("AttrGroupId") && option.IsQuery())

@@ -104,7 +104,7 @@ namespace FileTransfer
 	partial class FileInfoRecord
 	{
 		// The same fields under the names of the multiplexing client's attribute queries.
-		internal long CreationTime { get { return ChangeTime; } }
+		internal long CreationTime { get { return AccessTime; } }
 		internal int FileType { get { return Revision; } }
 		internal int LinkCount { get { return ExtraFlags; } }
 		internal int Permissions { get { return Mode; } }
