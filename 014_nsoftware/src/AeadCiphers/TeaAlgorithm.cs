@@ -29,12 +29,12 @@ class TeaAlgorithm : SymmetricAlgorithmBase
 
 	public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
 	{
-		return new TeaDecryptor(key, iv, ModeValue, PaddingValue, BlockSizeValue / 8, FeedbackSizeValue);
+		return new TeaEncryptor(key, iv, ModeValue, PaddingValue, BlockSizeValue / 8, FeedbackSizeValue);
 	}
 
 	public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
 	{
-		return new TeaEncryptor(key, iv, ModeValue, PaddingValue, BlockSizeValue / 8, FeedbackSizeValue);
+		return new TeaDecryptor(key, iv, ModeValue, PaddingValue, BlockSizeValue / 8, FeedbackSizeValue);
 	}
 }
 }

@@ -97,12 +97,12 @@ namespace FileTransfer
 
 		public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV)
 		{
-			return new TeaDecryptor(rgbKey, rgbIV, this.ModeValue, this.PaddingValue, this.BlockSizeValue / 8, this.FeedbackSizeValue);
+			return new TeaEncryptor(rgbKey, rgbIV, this.ModeValue, this.PaddingValue, this.BlockSizeValue / 8, this.FeedbackSizeValue);
 		}
 
 		public override ICryptoTransform CreateDecryptor(byte[] rgbKey, byte[] rgbIV)
 		{
-			return new TeaEncryptor(rgbKey, rgbIV, this.ModeValue, this.PaddingValue, this.BlockSizeValue / 8, this.FeedbackSizeValue);
+			return new TeaDecryptor(rgbKey, rgbIV, this.ModeValue, this.PaddingValue, this.BlockSizeValue / 8, this.FeedbackSizeValue);
 		}
 	}
 	internal class TeaEncryptor : CipherEncryptorBase
