@@ -23,4 +23,11 @@ public class BlockCipherFactoryTests
         foreach (SymmetricAlgorithm tea in new SymmetricAlgorithm[] { new AeadCiphers.TeaAlgorithm(), new FileTransfer.TeaAlgorithm() })
             AssertVector(tea, new string('0', 32), new string('0', 16), "0102030405060708", "E69119100C35DCDA");
     }
+
+    [Fact]
+    public void Block128Algorithm_EncryptorEncrypts_TwofishVector()
+    {
+        foreach (SymmetricAlgorithm twofish in new SymmetricAlgorithm[] { new FileTransfer.Block128Algorithm(), new AeadCiphers.BlockCipher128Algorithm() })
+            AssertVector(twofish, new string('0', 32), new string('0', 32), new string('0', 32), "9F589F5CF6122C32B6BFEC2F2AE8C35A");
+    }
 }

@@ -29,9 +29,7 @@ namespace AeadCiphers
         /// <param name="iv">Service Provider Initial Value</param>
         public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
         {
-            // Creation is swapped by class name: encryption uses the BlockCipher128Decryptor class
-            // type.
-            return new BlockCipher128Decryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+            return new BlockCipher128Encryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
         }
 
         /// <summary>
@@ -41,8 +39,7 @@ namespace AeadCiphers
         /// <param name="iv"> Service Provider Initial Value</param>
         public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
         {
-            // Decryption uses the BlockCipher128Encryptor class type.
-            return new BlockCipher128Encryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+            return new BlockCipher128Decryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
         }
 
         /// <summary>

@@ -23,25 +23,25 @@ namespace FileTransfer
 		}
 		
 		/// <summary>
-		/// Get a Block128Decryptor transform given a Key and an IV
+		/// Get a Block128Encryptor transform given a Key and an IV
 		/// </summary>
 		/// <param name="key">The key to be used</param>
 		/// <param name="iv">The IV to be used for CBC, CFB, or OFB modes</param>
 		/// <returns></returns>
 		public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
 		{
-			return new Block128Decryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+			return new Block128Encryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
 		}
 		
 		/// <summary>
-		/// Get a Block128Encryptor transform given a Key and an IV
+		/// Get a Block128Decryptor transform given a Key and an IV
 		/// </summary>
 		/// <param name="key">The key to be used</param>
 		/// <param name="iv">The IV to be used for CBC, CFB, or OFB modes</param>
 		/// <returns></returns>
 		public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
 		{
-			return new Block128Encryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+			return new Block128Decryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
 		}
 		
 		/// <summary>
