@@ -1091,15 +1091,15 @@ namespace AeadCiphers
 			byte[] block = new byte[8];
 			for (int h = 0; h < 2; h++)
 			{
-				block[4 * h] = (byte)(halves[h] >> 24);
-				block[4 * h + 1] = (byte)(halves[h] >> 16);
-				block[4 * h + 2] = (byte)(halves[h] >> 8);
-				block[4 * h + 3] = (byte)halves[h];
+				block[4 * h] = (byte)halves[h];
+				block[4 * h + 1] = (byte)(halves[h] >> 8);
+				block[4 * h + 2] = (byte)(halves[h] >> 16);
+				block[4 * h + 3] = (byte)(halves[h] >> 24);
 			}
 			KeyedEngines.Process(schedule, encrypt, block, 0);
 			for (int h = 0; h < 2; h++)
 			{
-				halves[h] = (uint)(block[4 * h] << 24 | block[4 * h + 1] << 16 | block[4 * h + 2] << 8 | block[4 * h + 3]);
+				halves[h] = (uint)(block[4 * h] | block[4 * h + 1] << 8 | block[4 * h + 2] << 16 | block[4 * h + 3] << 24);
 			}
 		}
 
