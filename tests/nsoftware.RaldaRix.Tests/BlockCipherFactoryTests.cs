@@ -30,4 +30,17 @@ public class BlockCipherFactoryTests
         foreach (SymmetricAlgorithm twofish in new SymmetricAlgorithm[] { new FileTransfer.Block128Algorithm(), new AeadCiphers.BlockCipher128Algorithm() })
             AssertVector(twofish, new string('0', 32), new string('0', 32), new string('0', 32), "9F589F5CF6122C32B6BFEC2F2AE8C35A");
     }
+
+    [Fact]
+    public void Block64Algorithm_EncryptorEncrypts_TripleDesVector()
+    {
+        // NIST SP 800-67 example: "The qufck brown fox jump" under three keys, ECB.
+        foreach (SymmetricAlgorithm tripleDes in new SymmetricAlgorithm[] { new FileTransfer.Block64Algorithm(), new AeadCiphers.TripleDesAlgorithm2() })
+        {
+            tripleDes.Mode = CipherMode.ECB;
+            tripleDes.Padding = PaddingMode.None;
+            AssertVector(tripleDes, "0123456789ABCDEF23456789ABCDEF01456789ABCDEF0123", new string('0', 16),
+                Convert.ToHexString("The qufck brown fox jump"u8.ToArray()), "A826FD8CE53B855FCCE21C8112256FE668D5C05DD9B6B900");
+        }
+    }
 }

@@ -25,9 +25,7 @@ namespace AeadCiphers
         /// <param name="iv">Service Provider Initial Value</param>
         public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
         {
-            // Creation is swapped by class name as in the other algorithms: encryption uses the
-            // TripleDesDecryptor class type.
-            return new TripleDesDecryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+            return new TripleDesEncryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
         }
 
         /// <summary>
@@ -37,8 +35,7 @@ namespace AeadCiphers
         /// <param name="iv"> Service Provider Initial Value</param>
         public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
         {
-            // Decryption uses the TripleDesEncryptor class type.
-            return new TripleDesEncryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+            return new TripleDesDecryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
         }
 
         /// <summary>

@@ -19,25 +19,25 @@ namespace FileTransfer
 		}
 		
 		/// <summary>
-		/// Creates a Block64Decryptor transform for the symmetric encryption algorithm
+		/// Creates a Block64Encryptor transform for the symmetric encryption algorithm
 		/// </summary>
 		/// <param name="key">The key to be used</param>
 		/// <param name="iv">The IV to use</param>
 		/// <returns>A transform</returns>
 		public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
 		{
-			return new Block64Decryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+			return new Block64Encryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
 		}
 		
 		/// <summary>
-		/// Creates a Block64Encryptor transform for the symmetric encryption algorithm
+		/// Creates a Block64Decryptor transform for the symmetric encryption algorithm
 		/// </summary>
 		/// <param name="key">The key to be used</param>
 		/// <param name="iv">The IV to use</param>
 		/// <returns>A transform</returns>
 		public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
 		{
-			return new Block64Encryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+			return new Block64Decryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
 		}
 		
 		public override void SetKey(byte[] key)
