@@ -43,4 +43,16 @@ public class BlockCipherFactoryTests
                 Convert.ToHexString("The qufck brown fox jump"u8.ToArray()), "A826FD8CE53B855FCCE21C8112256FE668D5C05DD9B6B900");
         }
     }
+
+    [Fact]
+    public void TeaSymmetricAlgorithm_EncryptorEncrypts_TeaVector()
+    {
+        // The transforms run the TEA cycles; 32 cycles is standard TEA (zero key, zero block).
+        var xtea = new AeadCiphers.XteaAlgorithm();
+        xtea.SetRoundCount(32);
+        var tea = new FileTransfer.TeaSymmetricAlgorithm();
+        tea.SetRounds(32);
+        foreach (SymmetricAlgorithm algorithm in new SymmetricAlgorithm[] { xtea, tea })
+            AssertVector(algorithm, new string('0', 32), new string('0', 16), new string('0', 16), "41EA3A0A94BAA940");
+    }
 }

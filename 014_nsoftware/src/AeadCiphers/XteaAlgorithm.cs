@@ -58,9 +58,7 @@ namespace AeadCiphers
         /// <param name="iv">Service Provider Initial Value</param>
         public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
         {
-            // Encryptor and decryptor classes are swapped by name: this returns the XteaDecryptor
-            // class type for encryption.
-            return new XteaDecryptor(key, iv, ModeValue, PaddingValue, roundCount, FeedbackSizeValue); ;
+            return new XteaEncryptor(key, iv, ModeValue, PaddingValue, roundCount, FeedbackSizeValue); ;
         }
 
 
@@ -71,8 +69,7 @@ namespace AeadCiphers
         /// <param name="iv"> Service provider Initial vector</param>
         public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
         {
-            // Returns the XteaEncryptor class type for decryption, the mirror of CreateEncryptor.
-            return new XteaEncryptor(key, iv, ModeValue, PaddingValue, roundCount, FeedbackSizeValue);
+            return new XteaDecryptor(key, iv, ModeValue, PaddingValue, roundCount, FeedbackSizeValue);
         }
     }
 

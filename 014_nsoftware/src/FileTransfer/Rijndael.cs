@@ -62,25 +62,25 @@ namespace FileTransfer
 		}
 		
 		/// <summary>
-		/// Creates a TeaDecryptor2 transform for the given key and IV
+		/// Creates a TeaEncryptor2 transform for the given key and IV
 		/// </summary>
 		/// <param name="key"></param>
 		/// <param name="iv"></param>
 		/// <returns></returns>
 		public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
 		{
-			return new TeaDecryptor2(key, iv, ModeValue, PaddingValue, rounds, FeedbackSizeValue);
+			return new TeaEncryptor2(key, iv, ModeValue, PaddingValue, rounds, FeedbackSizeValue);
 		}
 		
 		/// <summary>
-		/// Creates a TeaEncryptor2 transform for the given key and IV
+		/// Creates a TeaDecryptor2 transform for the given key and IV
 		/// </summary>
 		/// <param name="key"></param>
 		/// <param name="iv"></param>
 		/// <returns></returns>
 		public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
 		{
-			return new TeaEncryptor2(key, iv, ModeValue, PaddingValue, rounds, FeedbackSizeValue);
+			return new TeaDecryptor2(key, iv, ModeValue, PaddingValue, rounds, FeedbackSizeValue);
 		}
 	}
 
