@@ -55,4 +55,12 @@ public class BlockCipherFactoryTests
         foreach (SymmetricAlgorithm algorithm in new SymmetricAlgorithm[] { xtea, tea })
             AssertVector(algorithm, new string('0', 32), new string('0', 16), new string('0', 16), "41EA3A0A94BAA940");
     }
+
+    [Fact]
+    public void BlockCipherAlgorithm_EncryptorEncrypts_Cast128Vector()
+    {
+        // RFC 2144 B.1, 128-bit key.
+        foreach (SymmetricAlgorithm cast in new SymmetricAlgorithm[] { new AeadCiphers.BlockCipherAlgorithm(), new FileTransfer.Rc2Provider() })
+            AssertVector(cast, "0123456712345678234567893456789A", new string('0', 16), "0123456789ABCDEF", "238B4FE5847E44B2");
+    }
 }

@@ -22,18 +22,14 @@ namespace AeadCiphers
 			PaddingValue = PaddingMode.None;
 		}
 		
-		/// <summary>
-		/// The two factory methods return each other's named types; the DecryptBlock switch and
-		/// ComputeKeystream below rely on this pairing, so swap both or neither.
-		/// </summary>
 		public override ICryptoTransform CreateEncryptor(byte[] e, byte[] o)
 		{
-			return new CipherDecryptor(e, o, ModeValue, PaddingValue, FeedbackSizeValue);
+			return new CipherEncryptor(e, o, ModeValue, PaddingValue, FeedbackSizeValue);
 		}
 		
 		public override ICryptoTransform CreateDecryptor(byte[] e, byte[] o)
 		{
-			return new CipherEncryptor(e, o, ModeValue, PaddingValue, FeedbackSizeValue);
+			return new CipherDecryptor(e, o, ModeValue, PaddingValue, FeedbackSizeValue);
 		}
 		public override void GenerateKey()
 		{

@@ -22,12 +22,13 @@ namespace FileTransfer
       // public methods
 
       public override ICryptoTransform CreateEncryptor(byte[] e, byte[] o) {
-        CipherDecryptorBase o3 = new Rc2Encryptor(e, o, ModeValue, PaddingValue, FeedbackSizeValue);
+        // Despite the names, Rc2Decryptor is the encrypting transform and Rc2Encryptor the decrypting one.
+        CipherEncryptorBase o3 = new Rc2Decryptor(e, o, ModeValue, PaddingValue, FeedbackSizeValue);
         return o3;
       }
 
       public override ICryptoTransform CreateDecryptor(byte[] e, byte[] o) {
-        CipherEncryptorBase o3 = new Rc2Decryptor(e, o, ModeValue, PaddingValue, FeedbackSizeValue);
+        CipherDecryptorBase o3 = new Rc2Encryptor(e, o, ModeValue, PaddingValue, FeedbackSizeValue);
         return o3;
       }
 
