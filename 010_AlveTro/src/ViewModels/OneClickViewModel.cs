@@ -478,10 +478,13 @@ public class OneClickViewModel : ViewModelBase, IDocumentContent
             string vend = applicationSettingsService.LorraBexVendor.VendorTypeName;
 
             // Remove the StoreNumber key from the filter to avoid duplicating the store filter
-            // that's already injected via CurrentStore below.
+            // that's injected via CurrentStore below. On "ALL" it is removed only when per-store
+            // tables already hold just the selected stores; a table holding every store keeps it.
             var nonStoreFilters =
                 new Dictionary<string, List<string>>(currentFilters, StringComparer.OrdinalIgnoreCase);
-            nonStoreFilters.Remove("StoreNumber");
+            if ((!string.IsNullOrWhiteSpace(CurrentStore) && CurrentStore != "ALL") ||
+                !AlveTro.Common.Constants.StoreRoutingFilterPolicy.AnyAllStoresTable(currentMainTableNames))
+                nonStoreFilters.Remove("StoreNumber");
 
             // Store, on-hand and sales filters are appended to the selection's WHERE text. Each
             // one adds " AND " only when text already exists, so the clause never starts with a
