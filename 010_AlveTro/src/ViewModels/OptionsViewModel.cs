@@ -102,8 +102,6 @@ public class OptionsViewModel : ViewModelBase, IDocumentContent
 		// when it is null.
 		await AddTabAsync<SpruceIxvatecTabViewModel>(posGroup, applicationSettingsService.PointOfSaleSystem?.DisplayName ?? "SpruceNet/IxvatecMax", isVisible: !demo && (posType == PointOfSaleSystemTypeEnum.SpruceRs || posType == PointOfSaleSystemTypeEnum.IxvaTecPassword));
 		await AddTabAsync<NCRCounterpointTabViewModel>(posGroup, "NCR Counterpoint", isVisible: !demo && posType == PointOfSaleSystemTypeEnum.NCRCounterpoint);
-		// The IxvaTec tab has no entry in the map in UpdatePosTabVisibilityAsync, so a POS
-		// change never shows or hides it.
 		await AddTabAsync<IxvaTecTabViewModel>(posGroup, "IxvaTec", isVisible: !demo && posType == PointOfSaleSystemTypeEnum.IxvaTec);
 		await AddTabAsync<BistrackTabViewModel>(posGroup, "Bistrack", isVisible: !demo && posType == PointOfSaleSystemTypeEnum.BistrackMySql);
 		await AddTabAsync<PropelloTabViewModel>(posGroup, "Propello", isVisible: !demo && posType == PointOfSaleSystemTypeEnum.ProPaks);
@@ -476,6 +474,7 @@ public class OptionsViewModel : ViewModelBase, IDocumentContent
 				[typeof(Mi9TabViewModel)]                 = !demo &&  newPosType == PointOfSaleSystemTypeEnum.Booth,
 				[typeof(SpruceIxvatecTabViewModel)]     = !demo &&  (newPosType == PointOfSaleSystemTypeEnum.SpruceRs || newPosType == PointOfSaleSystemTypeEnum.IxvaTecPassword),
 				[typeof(NCRCounterpointTabViewModel)]     = !demo &&  newPosType == PointOfSaleSystemTypeEnum.NCRCounterpoint,
+				[typeof(IxvaTecTabViewModel)]             = !demo &&  newPosType == PointOfSaleSystemTypeEnum.IxvaTec,
 				[typeof(BistrackTabViewModel)]            = !demo &&  newPosType == PointOfSaleSystemTypeEnum.BistrackMySql,
 				[typeof(PropelloTabViewModel)]            = !demo &&  newPosType == PointOfSaleSystemTypeEnum.ProPaks,
 			};
