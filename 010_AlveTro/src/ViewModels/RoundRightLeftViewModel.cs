@@ -21,7 +21,7 @@ namespace AlveTro.ViewModels
         {
             SideOfDecimal = roundingSideOfDecimal;
 
-            // Position 99 is above 1, so on the right side a zero range bound shows as empty.
+            // Position 99 is above 1, so on the left side a zero range bound shows as empty.
             FromValue = StringFromDecimal(roundingLevelC.FromValue, 99);
             ToValue = StringFromDecimal(roundingLevelC.ToValue, 99);
             // The incoming list is padded in place to ten entries, so the level's own list gets
@@ -203,11 +203,11 @@ namespace AlveTro.ViewModels
         }
 
         /// <summary>
-        /// Zero shows as empty, except for the first point on the right side, which shows "0".
+        /// Zero shows as empty, except for the first point on the left side, which shows "0".
         /// </summary>
         private string StringFromDecimal(decimal value, int position)
         {
-            if (SideOfDecimal == RoundingSideOfDecimal.Left)
+            if (SideOfDecimal == RoundingSideOfDecimal.Right)
             {
                 if (value == 0m)
                 {
