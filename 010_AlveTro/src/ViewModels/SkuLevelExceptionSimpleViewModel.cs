@@ -40,8 +40,9 @@ namespace AlveTro.ViewModels
                 parsedRuleText = parsedRuleText.Substring(4);
                 if (useStoreGrouping)
                 {
-                    // With grouping on, the entries come from GroupList and storeList is ignored.
-                    foreach (var group in GroupList)
+                    // With grouping on, storeList holds the groups; GroupList is still empty
+                    // while the constructor runs.
+                    foreach (var group in storeList)
                     {
                         // Adds a "|" separator only when one isn't already there, so entries never
                         // run together and no doubled "|" is added.
