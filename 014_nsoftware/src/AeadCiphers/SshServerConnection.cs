@@ -824,9 +824,9 @@ namespace AeadCiphers
 
           bool supported = BufferHelper.ContainsIgnoreCase((object[]) allowedMethods, method);
 
-          // Client was using an authentication method that isn't supported
+          // Client was using an authentication method that isn't supported; the one failure
+          // reply for it is sent below, with success still false.
           if (!supported) {
-            SendAuthFailure(methods, false);
           }
           else if (BufferHelper.EqualsIgnoreCase(method, "password")) {
             hasSignature = request.ReadBoolean();

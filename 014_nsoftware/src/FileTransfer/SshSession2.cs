@@ -673,9 +673,8 @@ namespace FileTransfer {
 					string[] allowed = StringHelper.Split(methods[0], ",");
 					bool hasSignature = false;
 					// Methods not in the advertised list get a failure reply without asking the
-					// host.
+					// host; that one reply is sent below, with accepted still false.
 					if (!StringHelper.Contains(allowed, method)) {
-						await this.SendAuthFailureAsync(methods, false).ConfigureAwait(false);
 					} else if (StringHelper.EqualsIgnoreCase(method, "password")) {
 						hasSignature = packet.ReadBoolean();
 						string password = null;
