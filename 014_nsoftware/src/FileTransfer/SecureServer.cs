@@ -191,8 +191,8 @@ internal partial class SecureServer : ListenerBase{
 		} catch (SshException ) {
 		}
         try {
-            // This waits until every open connection has queued a removal, that is, each one has
-            // reported a zero-code disconnect through RemoveClientAsync.
+            // This waits until every connection in the map has reported itself connected (code 0)
+            // through RemoveClientAsync; one whose connect failed has already left the map.
             while (pendingRemovals.Count < connections.Count) {
             	await WaitForDataAsync().ConfigureAwait(false);
             }
@@ -638,8 +638,8 @@ internal partial class SecureServer : ListenerBase{
 	}
 
 	/// <summary>
-	/// A code of 0 means a normal disconnect, so the id is queued for the shutdown count. Any other
-	/// code removes the entry straight away, after the callback has run.
+	/// The connection's connect report: a code of 0 means it is connected, so the id is counted for
+	/// the shutdown. Any other code removes the entry straight away, after the callback has run.
 	/// </summary>
 	public async Task RemoveClientAsync(object connectionId, int code, string description) {
 		if (!connections.ContainsKey(connectionId)) return;

@@ -5,11 +5,11 @@ namespace FileTransfer
 	/// <summary>The names the server's SSH sessions use for the server's connection notifications.</summary>
 	internal partial class SshServer
 	{
-		/// <summary>A session is connected (the server's Connected event).</summary>
-		internal Task OnWarningAsync(string connectionId, int code, string description) { return SendAsyncLine(connectionId, code, description); }
+		/// <summary>A session is connected: counted for the shutdown, then the server's Connected event.</summary>
+		internal Task OnWarningAsync(string connectionId, int code, string description) { return RemoveClientAsync(connectionId, code, description); }
 
-		/// <summary>A session is disconnected (the server's Disconnected event).</summary>
-		internal Task OnErrorAsync(string connectionId, int code, string description) { return ExecuteCommandAsync(connectionId, code, description); }
+		/// <summary>A session is disconnected: the server's Disconnected event, then the session leaves the table.</summary>
+		internal Task OnErrorAsync(string connectionId, int code, string description) { return RemoveSocketAsync(connectionId, code, description); }
 
 		/// <summary>The line ending an SFTP server starts with (the sync ServerBase's DefaultServerEol).</summary>
 		public const string DefaultEol = "\r\n";

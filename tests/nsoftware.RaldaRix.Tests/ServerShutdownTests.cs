@@ -1,0 +1,40 @@
+using System.Net;
+using System.Net.Sockets;
+
+namespace nsoftware.RaldaRix.Tests;
+
+/// <summary>
+/// A server's shutdown closes the connections still open and returns once they are gone: each
+/// connection that has reported itself connected is counted, and its disconnect takes it out of
+/// the table.
+/// </summary>
+public class ServerShutdownTests
+{
+    private static (Socket server, Socket client) ConnectedPair()
+    {
+        using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        listener.Listen(1);
+        var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        client.Connect(listener.LocalEndPoint!);
+        return (listener.Accept(), client);
+    }
+
+    [Fact]
+    public async Task AsyncSshServerShutdownClosesAConnectedSession()
+    {
+        var (accepted, client) = ConnectedPair();
+        using (client)
+        {
+            var server = new FileTransfer.SshServer(null, null);
+            var session = new FileTransfer.SshSession2(server, accepted, "1");
+            server.connections["1"] = session;
+            await server.OnWarningAsync("1", 0, "OK");
+
+            Task shutdown = server.ShutdownAsync();
+
+            Assert.Same(shutdown, await Task.WhenAny(shutdown, Task.Delay(5000)));
+            Assert.Empty(server.connections);
+        }
+    }
+}
