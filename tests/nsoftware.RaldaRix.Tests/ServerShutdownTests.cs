@@ -37,4 +37,17 @@ public class ServerShutdownTests
             Assert.Empty(server.connections);
         }
     }
+    [Fact]
+    public void SyncSshServerServesAnAcceptedSession()
+    {
+        var (accepted, client) = ConnectedPair();
+        client.Close();
+        var server = new AeadCiphers.SshServer(null, null);
+        var session = new AeadCiphers.SshServerConnection(server, accepted, "1");
+        server.Connections["1"] = session;
+
+        server.ApplyCulture(session);
+
+        Assert.Empty(server.Connections);
+    }
 }

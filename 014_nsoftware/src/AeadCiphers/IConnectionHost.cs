@@ -698,7 +698,7 @@ namespace AeadCiphers
 			}
 			catch (Exception) {
 			}
-			TlsConnection tlsConnection = (TlsConnection) connection;
+			ConnectionBase tlsConnection = (ConnectionBase) connection;
 			// The connection is started while holding its own lock, so other calls on that
 			// connection wait until startup finishes.
 			lock(tlsConnection.GetSyncRoot())
