@@ -38,6 +38,27 @@ public class ServerShutdownTests
         }
     }
     [Fact]
+    public async Task SyncSshServerKeepsAConnectedSessionUntilShutdownClosesIt()
+    {
+        var (accepted, client) = ConnectedPair();
+        using (client)
+        {
+            var server = new AeadCiphers.SshServer(null, null);
+            var session = new AeadCiphers.SshServerConnection(server, accepted, "1");
+            server.Connections["1"] = session;
+            // The connection thread's serve loop: reports the session connected, then pumps it.
+            Task serving = Task.Run(() => session.Close(true, false));
+            SpinWait.SpinUntil(() => serving.IsCompleted || server.PendingRemovals.Count == 1, 5000);
+
+            Assert.Same(session, server.Connections["1"]);
+            Task shutdown = Task.Run(server.CloseAllConnections);
+
+            Assert.Same(shutdown, await Task.WhenAny(shutdown, Task.Delay(5000)));
+            Assert.Empty(server.Connections);
+        }
+    }
+
+    [Fact]
     public void SyncSshServerServesAnAcceptedSession()
     {
         var (accepted, client) = ConnectedPair();

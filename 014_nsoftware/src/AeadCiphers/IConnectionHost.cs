@@ -215,8 +215,8 @@ namespace AeadCiphers
 			}
 			try
 			{
-				// This waits until every connection in the table has either reported a normal
-				// close or been removed.
+				// This waits until every connection in the table has either reported itself
+				// connected (code 0) or been removed.
 				while(PendingRemovals.Count < ThreadWaiter.Count(Connections))
 				{
 					DoEvents();
@@ -237,7 +237,7 @@ namespace AeadCiphers
 						((ConnectionBase) connection).Close(false, false);
 					}
 				}
-				// This blocks until error or close callbacks have emptied the table.
+				// This blocks until the disconnect reports have emptied the table.
 				while(ThreadWaiter.Count(Connections) > 0)
 				{
 					DoEvents();
@@ -850,8 +850,9 @@ namespace AeadCiphers
 			// A notice for an ID that is not in the table is ignored.
 			if(Connections.ContainsKey(connectionId))
 			{
-				// A normal close (code 0) only queues the ID; the entry stays in the table. Any
-				// other code removes the entry after listeners are told.
+				// A connect report with code 0 counts the ID for CloseAllConnections; the entry
+				// stays in the table. Any other code (the connect failed) removes the entry after
+				// listeners are told.
 				if(code == 0)
 				{
 					lock(syncRoot)
@@ -896,11 +897,11 @@ namespace AeadCiphers
 				NotifyError((string) connectionId, code, description);
 				lock(syncRoot)
 				{
-					// A connection that fails after a normal close is taken out of both lists, so
-					// the counts compared in CloseAllConnections stay consistent.
+					// A disconnected connection is taken out of both lists, so the counts compared
+					// in CloseAllConnections stay consistent.
 					if(PendingRemovals.Contains(connectionId))
 					{
-						PendingRemovals.AddItem(connectionId);
+						PendingRemovals.RemoveItem(connectionId);
 					}
 					Connections.Remove(connectionId);
 				}

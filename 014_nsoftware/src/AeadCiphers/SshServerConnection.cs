@@ -1376,7 +1376,7 @@ namespace AeadCiphers
             if (channel.GetPendingLength() >= MaxWindowSize)
             {
               string message = "Pending data has been reached the maximum window, disconnect the connection.";
-              this.server.RelayDisconnected(this.ConnectionId, 11, message);
+              this.server.RelayError(this.ConnectionId, 11, message);
               this.SendDisconnect (1, message, InfoCategory);
               this.Close(false, false);
             }
@@ -1399,14 +1399,14 @@ namespace AeadCiphers
 
     public override void OnCloseReceived (int code, string message)
     {
-      server.RelayError(ConnectionId, code, message);
+      server.RelayConnected(ConnectionId, code, message);
     }
 
     public override void OnDisconnectReceived (int code, string message)
     {
       AuthenticationComplete = false;
       if (this.server != null) {
-        server.RelayConnected(this.ConnectionId, code, message);
+        server.RelayDisconnected(this.ConnectionId, code, message);
       }
     }
 

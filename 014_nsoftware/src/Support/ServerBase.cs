@@ -371,27 +371,34 @@ namespace AeadCiphers
 		#region connection events (relayed to the host)
 		private IConnectionHost Host { get { return this as IConnectionHost; } }
 
-		/// <summary>A connection is established.</summary>
+		/// <summary>
+		/// A connection is established. The host counts it for its shutdown (OnConnectionClosed
+		/// is its connect report, as the async RemoveClientAsync is).
+		/// </summary>
 		public void RelayConnected(string connectionId, int code, string description)
 		{
 			OnConnectedSetupKeys(connectionId, code, description);
 			HandleConnected(connectionId, code, description);
+			if (Host != null) Host.OnConnectionClosed(connectionId, code, description);
 		}
 
-		/// <summary>A connection is closed with a code.</summary>
+		/// <summary>
+		/// A connection is closed with a code. The host then takes it out of its table
+		/// (OnConnectionError, as the async RemoveSocketAsync).
+		/// </summary>
 		public void RelayDisconnected(string connectionId, int code, string description)
 		{
 			OnDisconnected(connectionId, code, description);
 			HandleDisconnected(connectionId, code, description);
-			if (Host != null) Host.OnConnectionClosed(connectionId, code, description);
+			if (Host != null) Host.OnConnectionError(connectionId, code, description);
 		}
 
-		/// <summary>A connection reports an error.</summary>
+		/// <summary>A connection reports an error; the host gets it as a line for that connection.</summary>
 		public void RelayError(string connectionId, int code, string description)
 		{
 			OnError(connectionId, code, description);
 			HandleError(connectionId, code, description);
-			if (Host != null) Host.OnConnectionError(connectionId, code, description);
+			if (Host != null) Host.HandleLog(connectionId, code, description);
 		}
 
 		/// <summary>A connection is gone.</summary>
