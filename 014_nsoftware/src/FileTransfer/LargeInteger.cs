@@ -329,10 +329,11 @@ internal class LargeInteger {
 		for (i = 1; (i < number.DigitCount) && (number.Digits[i] == 0xffffffff); i++)
 		  result.Digits[i] = 0;
 
-		// The carry stopped inside the number; the remaining higher digits are not copied here.
+		// The carry stopped inside the number; the remaining higher digits are copied unchanged.
 		if (i < number.DigitCount) {
 		  result.Digits[i] = number.Digits[i] + 1;
-		  i++;
+		  for (i++; i < number.DigitCount; i++)
+			result.Digits[i] = number.Digits[i];
 		  return;
 		}
 
