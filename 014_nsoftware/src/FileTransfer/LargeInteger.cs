@@ -1072,7 +1072,7 @@ internal class LargeInteger {
 		  carryHigh = (uint)(sum >> 32);
 		}
 
-		sum = (result.Digits[digits] & 0xffffffff) + (carryLow & 0xffffffff);
+		sum = (ulong)(result.Digits[digits] & 0xffffffff) + (carryLow & 0xffffffff);
 		result.Digits[digits - 1] = (uint)sum;
 		sum = (sum >> 32) + (carryHigh & 0xffffffff);
 		result.Digits[digits] = (uint)sum;
