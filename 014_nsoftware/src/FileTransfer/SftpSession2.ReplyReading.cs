@@ -236,7 +236,7 @@ namespace FileTransfer {
 	        var namePortion = (await DecodeAsync(name).ConfigureAwait(false));
 	        var req = new Packet();
 	        req.WriteInt32(0);
-	        req.WriteBytes(namePortion);
+	        req.WriteRaw(namePortion);
 	
 	        // subType -1 turns off both the type and the status check, so the binary is read from
 	        // whatever reply arrives.
