@@ -38,4 +38,15 @@ public class SessionFindsTests
         Assert.Contains("Outgoing packet type (17)", session.Logged);
     }
 
+    [Fact]
+    public async Task ExchangeHashIsTheLatestExchangesAfterARekey()
+    {
+        // ExchangeHash keeps the first exchange's hash (the session id), SessionId the latest.
+        var session = new SftpSession2(null, null);
+        session.ExchangeHash = new byte[] { 1 };
+        session.SessionId = new byte[] { 2 };
+
+        Assert.Equal(new byte[] { 2 }, await session.ReadDataAsync());
+        Assert.Equal(new byte[] { 1 }, await session.ReadAllAsync());
+    }
 }

@@ -493,7 +493,8 @@ namespace FileTransfer
 
 		private Task RunKeyExchangeAsync() { return NegotiateVersionAsync(); }
 		private Task ExchangeVersionsAsync() { return ComputeExchangeHashFallbackAsync(); }
-		protected internal Task<byte[]> ReadDataAsync() { return GetExchangeHashAsync(); }
+		/// <summary>The exchange hash of the latest key exchange, which the host key signs and the keys derive from.</summary>
+		protected internal Task<byte[]> ReadDataAsync() { return GetHashAsync(); }
 		/// <summary>OpenChannel: a direct-tcpip channel to host:port for the given origin.</summary>
 		protected internal Task<SshChannel2> OpenChannelAsync(string host, int port, string originHost, int originPort) { return OpenDirectChannelAsync(host, port, originHost, originPort); }
 		private Task<byte[]> ReadLineAsync(char letter, int length) { return DeriveKeyAsync(letter, length); }
