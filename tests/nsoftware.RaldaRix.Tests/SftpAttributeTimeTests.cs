@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Reflection;
 using AeadCiphers;
 using FileTransfer;
+using ScpIO;
 
 namespace nsoftware.RaldaRix.Tests;
 
@@ -27,5 +28,26 @@ public class SftpAttributeTimeTests
 
         Assert.Equal(session.FormatTimestamp(1_000_000_000_000), await session.ConfigAsync(new ConfigArgs("AttrAccessTime")));
         Assert.Equal(session.FormatTimestamp(1_100_000_000_000), await session.ConfigAsync(new ConfigArgs("AttrCreationTime")));
+    }
+
+    [Fact]
+    public void ServerReportsAFilesLastWriteAsItsModifyTime()
+    {
+        // The sync server's attributes for a local file, written for a version 4 client and read
+        // back: the wire modify time (bit 32), which SFTPFileAttributes.ModifiedTime reads through
+        // GetCreateTime, is the file's last write.
+        string path = Path.GetTempFileName();
+        try
+        {
+            File.SetLastWriteTimeUtc(path, DateTime.UnixEpoch.AddSeconds(1_000_000_000));
+            var attrs = new SftpAttributes();
+            Assert.True(ProtocolHelpers.CheckAccess(new LocalFileInfo(path), attrs, 4, true));
+            var packet = new DataEventArgs();
+            attrs.WriteTo(packet, 4);
+            packet.Rewind();
+
+            Assert.Equal(1_000_000_000_000, new SftpAttributes(packet, 4).GetCreateTime());
+        }
+        finally { File.Delete(path); }
     }
 }

@@ -4330,9 +4330,9 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
       // 0x38 marks the three time fields as present in the attribute block.
       attributes.SetFlags( 0x38);
-      attributes.SetCreateTime( info.GetCreationTime());
+      attributes.SetCreateTime( info.GetLastWriteTime());
       attributes.SetAccessTime( info.GetLastAccessTime());
-      attributes.SetModifyTime( info.GetLastWriteTime());
+      attributes.SetModifyTime( info.GetCreationTime());
 
       attributes.WriteTo( request, NegotiatedProtocolVersion);
     }

@@ -3768,9 +3768,9 @@ namespace AeadCiphers
                 SftpAttributes attributes = new SftpAttributes();
                 LocalFileInfo info = new LocalFileInfo(request.LocalFile);
                 attributes.SetFlags(56);
-                attributes.SetCreateTime(info.GetCreationTime());
+                attributes.SetCreateTime(info.GetLastWriteTime());
                 attributes.SetAccessTime(info.GetLastAccessTime());
-                attributes.SetModifyTime(info.GetLastWriteTime());
+                attributes.SetModifyTime(info.GetCreationTime());
                 attributes.WriteTo(packet, _protocolVersion);
             }
             catch (Exception ex)

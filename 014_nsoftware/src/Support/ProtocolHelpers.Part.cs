@@ -40,11 +40,12 @@ namespace AeadCiphers
 			attrs.SetIsSymlink(isLink);
 			attrs.SetSize(info is FileInfo fi && fi.Exists ? fi.Length : 0L);
 			attrs.SetPermissions(mode);
-			attrs.SetModifyTime(new DateTimeOffset(info.LastWriteTimeUtc, TimeSpan.Zero).ToUnixTimeMilliseconds());
+			// CreateTime holds the wire modify time and ModifyTime the wire create time (the SftpAttributes packet constructor).
+			attrs.SetModifyTime(new DateTimeOffset(info.CreationTimeUtc, TimeSpan.Zero).ToUnixTimeMilliseconds());
 			attrs.SetAccessTime(new DateTimeOffset(info.LastAccessTimeUtc, TimeSpan.Zero).ToUnixTimeMilliseconds());
-			attrs.SetCreateTime(new DateTimeOffset(info.CreationTimeUtc, TimeSpan.Zero).ToUnixTimeMilliseconds());
+			attrs.SetCreateTime(new DateTimeOffset(info.LastWriteTimeUtc, TimeSpan.Zero).ToUnixTimeMilliseconds());
 			int flags = SftpAttributes.AttrSize | SftpAttributes.AttrPermissions | SftpAttributes.AttrAccessModifyTime;
-			if (version >= 4) flags |= SftpAttributes.AttrCreateTime;
+			if (version >= 4) flags |= SftpAttributes.AttrCreateTime | SftpAttributes.AttrExtended;
 			attrs.SetFlags(flags);
 			return true;
 		}
