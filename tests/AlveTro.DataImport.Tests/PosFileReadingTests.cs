@@ -130,6 +130,7 @@ public class PosFileReadingTests
                 return (string)layout.GetMethod("DuplicateCheckValue")!.Invoke(row, null)!;
             }
             Assert.True(Key("1", "23") != Key("12", "3"), layout.Name);
+            Assert.True(layout == typeof(GarteLor.Dimension) || Key("1", "23") != Key("2", "23"), layout.Name); // Dimension reads every row as store 1
         }
     }
 

@@ -128,13 +128,13 @@ namespace GarteLor
         }
 
         /// <summary>
-        /// Only SKU is checked, so the same SKU in two stores counts as a duplicate, even though
-        /// IsKeyField also names Store.
+        /// Store and SKU, the two key fields, are joined by "|", so the same SKU in two stores
+        /// gives two keys.
         /// </summary>
         public string DuplicateCheckValue()
         {
             // returns the value to be checked for duplicates
-            return (this.SKU);
+            return (this.Store + "|" + this.SKU);
         }
 
         /// <summary>
