@@ -1175,6 +1175,9 @@ namespace AlveTro.DataImport.Services
                         this.Exception = sqlService.Exception;
                         StatusUpdate(sqlService.Exception.Message);
                     }
+                    // A timeout, an empty load or a preloaded file without a map entry records no
+                    // SQL error, yet the import still failed.
+                    this.Exception ??= new Exception(aggregateBulkProcessingResult.ErrorMessage ?? $"Bulk Upload Failed to load to TABLE {type.Name}");
                 }
                 #endregion Update STORE and MAIN TABLES
             }
