@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 using Microsoft.Extensions.Logging;
@@ -73,6 +74,13 @@ namespace AlveTro.ViewModels
             if (applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.ROSS)
                 setFuturePriceEquals = $"CASE WHEN UserM = '2' THEN COALESCE(NullIF(MemberRetail,0), NULLIF(FuturePrice, 0), 0) ELSE {setFuturePriceEquals} END ";
 
+            // The join to SnapshotMargins exists so that the price expression can read that
+            // snapshot's margin columns. It must use the same request that was passed to
+            // GetFuturePriceEqualsSQL, and each statement below that runs the expression needs it.
+            var marginSnapshotJoin = marginSnapshotRequest is null ? string.Empty : $@"LEFT OUTER JOIN
+	(SELECT * FROM [SnapshotMargins] WHERE (StepName = '{marginSnapshotRequest.SavedSelectionName?.Replace("'", "''")}' AND StrategyName = '{marginSnapshotRequest.StrategyName?.Replace("'", "''")}')) marginSnapshot
+		on marginSnapshot.SKU = [{mainTableName}].SKU AND marginSnapshot.StoreNumber = [{mainTableName}].StoreNumber ";
+
             var recordsAffected = 0;
 
             // ── ROUNDING PATH (rounding scheme) ──
@@ -123,6 +131,11 @@ namespace AlveTro.ViewModels
                 // Level5, Lock and PSRule assignments are silently dropped.
                 if (!string.IsNullOrEmpty(roundingSql))
                 {
+                    // The snapshot is joined right where the rounding SQL names the main table, so
+                    // its SET, ON and WHERE clauses can all read the margin columns.
+                    if (marginSnapshotRequest is not null)
+                        roundingSql = Regex.Replace(roundingSql, $@"(FROM|JOIN)\s+\[{Regex.Escape(mainTableName)}\]", m => $"{m.Value} {marginSnapshotJoin}");
+
                     if (applicationSettingsService.PointOfSaleSystemType == PointOfSaleSystemTypeEnum.ROSS)
                     {
                         var level5Assignment = $"[Level5]={setFuturePriceEquals}";
@@ -205,13 +218,7 @@ namespace AlveTro.ViewModels
                 futurePriceAssignmentSql.Append($"{RoundingSql.SetFuturePriceVariancesSQL(setFuturePriceEquals, mainTableName)} ");
                 if (marginSnapshotRequest is not null)
                 {
-                    // The join to SnapshotMargins exists so that the price expression can read
-                    // that snapshot's margin columns. It must use the same request that was passed
-                    // to GetFuturePriceEqualsSQL.
-                    var sql = $@"FROM [{mainTableName}] LEFT OUTER JOIN
-	(SELECT * FROM [SnapshotMargins] WHERE (StepName = '{marginSnapshotRequest.SavedSelectionName?.Replace("'", "''")}' AND StrategyName = '{marginSnapshotRequest.StrategyName?.Replace("'", "''")}')) marginSnapshot
-		on marginSnapshot.SKU = [{mainTableName}].SKU AND marginSnapshot.StoreNumber = [{mainTableName}].StoreNumber ";
-                    futurePriceAssignmentSql.AppendLine(sql);
+                    futurePriceAssignmentSql.AppendLine($"FROM [{mainTableName}] {marginSnapshotJoin}");
                 }
                 if (additionalCriteria.Length > 0)
                 {
@@ -248,6 +255,8 @@ namespace AlveTro.ViewModels
                     ? string.Empty
                     : selectionService.WhereMainTableSQL(SingleMainTablePolicy.RoutingKeysOnly(filters), "");
                 var psRuleStampSql = RoundingSql.StampUnpricedPsRuleSql(mainTableName, stepName, setFuturePriceEquals, owningMainTableCriteria);
+                if (marginSnapshotRequest is not null)
+                    psRuleStampSql = psRuleStampSql.Replace("\nWHERE NOT (", $"\nFROM [{mainTableName}] {marginSnapshotJoin}\nWHERE NOT (");
                 logger.LogInformation("ApplyFuturePriceSqlAsync CATCH-ALL PSRULE STAMP SQL:\n{SQL}", psRuleStampSql);
                 var psRuleStampRecords = await databaseService.ExecuteAsync(psRuleStampSql, commandTimeout: PricingStepCommandTimeout);
                 logger.LogInformation("ApplyFuturePriceSqlAsync CATCH-ALL PSRULE STAMP: {Records} unpriced rows attributed to '{Step}'", psRuleStampRecords, stepName);
