@@ -76,7 +76,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 
         // Audit Step 1: Initial state before formula
         if (AuditFuturePriceSteps())
-            await ProcessAuditStepAsync(AuditStep.BeforeStep, mainTableName, futurePriceSQL, stepName);
+            await ProcessAuditStepAsync(AuditStep.BeforeStep, mainTableName, whereMainTableSQL, stepName);
 
         // The action list goes as a parameter so the generated query can use it without inlining.
         // The count returned is the value this method reports, not any later step's count.
@@ -86,7 +86,7 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
 
         // Audit: after formula
         if (AuditFuturePriceSteps())
-            await ProcessAuditStepAsync(AuditStep.AfterStep, mainTableName, futurePriceSQL, stepName, "AfterStep");
+            await ProcessAuditStepAsync(AuditStep.AfterStep, mainTableName, whereMainTableSQL, stepName, "AfterStep");
 
         // The result is captured before the min/max and no-decrease updates, so it reflects only
         // the main formula's row count.
@@ -103,13 +103,13 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
         // This call sends BeforeMinMax, which ProcessAuditStepAsync rejects with an
         // ArgumentException whenever auditing is on.
         if (AuditFuturePriceSteps())
-            await ProcessAuditStepAsync(AuditStep.BeforeMinMax, mainTableName, futurePriceMinMaxSQL, stepName);
+            await ProcessAuditStepAsync(AuditStep.BeforeMinMax, mainTableName, whereMainTableSQL, stepName);
 
         await databaseService.ExecuteAsync(futurePriceMinMaxSQL);
 
         // Audit: after min/max
         if (AuditFuturePriceSteps())
-            await ProcessAuditStepAsync(AuditStep.AfterMinMax, mainTableName, futurePriceMinMaxSQL, stepName, "AfterMinMax");
+            await ProcessAuditStepAsync(AuditStep.AfterMinMax, mainTableName, whereMainTableSQL, stepName, "AfterMinMax");
 
 
         // Apply No Decreases calculations to a dedicated NoDecreasesFuturePrice column
@@ -123,13 +123,13 @@ public partial class MainMMViewModel : ViewModelBase, IDisposable, IWhatsNewUi
             string futurePriceNoDecreasesSQL = PriceInfoQueryService.CalculateNoDecreasesSQL(mainTableName, whereMainTableSQL);
 
             if (AuditFuturePriceSteps())
-                await ProcessAuditStepAsync(AuditStep.BeforeNoDecreases, mainTableName, futurePriceNoDecreasesSQL, stepName);
+                await ProcessAuditStepAsync(AuditStep.BeforeNoDecreases, mainTableName, whereMainTableSQL, stepName);
 
             await databaseService.ExecuteAsync(futurePriceNoDecreasesSQL);
 
             // Audit: after no decreases
             if (AuditFuturePriceSteps())
-                await ProcessAuditStepAsync(AuditStep.AfterNoDecreases, mainTableName, futurePriceNoDecreasesSQL, stepName, "AfterNoDecreases");
+                await ProcessAuditStepAsync(AuditStep.AfterNoDecreases, mainTableName, whereMainTableSQL, stepName, "AfterNoDecreases");
 
         }
 
@@ -291,7 +291,7 @@ END");
             return;
         }
 
-        // whereSQL is the step's own generated SQL, not a filter. Any step whose SQL mentions
+        // whereSQL is the step's row filter, appended after AND. Any step whose filter mentions
         // Formula1..5, Impact, CPFPVar or CPFPDif is skipped entirely, with only a warning logged.
         if (ContainsComputedColumns(whereSQL))
         {
