@@ -976,6 +976,11 @@ ORDER BY cg.GroupName;";
             }
             #endregion Save Sku Detail
 
+            // What was saved is now the baseline, so the close that follows a save does not ask
+            // to save it again.
+            SkuViewModels.ForEach(x => x.UpdateOriginalValuesAfterSave());
+            IsDirty = false;
+
             IsBusy = false;
         }
 

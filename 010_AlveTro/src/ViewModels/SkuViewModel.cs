@@ -303,6 +303,12 @@ namespace AlveTro.ViewModels
             }
         }
 
+        public void UpdateOriginalValuesAfterSave()
+        {
+            originalFuturePrice = FuturePrice;
+            RaisePropertiesChanged(nameof(IsDirty));
+        }
+
         public virtual decimal Last12 { get; set; }
 
         public mainTable MainTableData { get; set; }
