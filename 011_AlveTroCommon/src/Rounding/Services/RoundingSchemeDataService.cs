@@ -706,8 +706,12 @@ public class RoundingSchemeDataService
 
             context.RoundingRollbackRules.Add(newRule);
             // This is set on the scheme tracked by the caller's context. It is persisted by the
-            // caller's save, not by this context.
-            scheme.RollbackDigitEnabled = true;
+            // caller's save, not by this context. A scheme with an E row keeps the rollback flag
+            // that row gave it, so the rules only turn rollback on for a scheme without one.
+            if (!allRecords.Any(x => x.SchemeName == scheme.SchemeName && x.RoundingType == RoundingType.EnabledType))
+            {
+                scheme.RollbackDigitEnabled = true;
+            }
             await context.SaveChangesAsync();
 
             logger.LogInformation("✅ Added new rollback rule for scheme {Scheme} with rollback digit {Digit}", scheme.SchemeName, rollbackDigit.Value);
