@@ -4330,6 +4330,7 @@ internal class SftpClient : SshClientSession, IServerEvents {
 
       // 0x38 marks the three time fields as present in the attribute block.
       attributes.SetFlags( 0x38);
+      // CreateTime carries the wire modify time and ModifyTime the wire create time.
       attributes.SetCreateTime( info.GetLastWriteTime());
       attributes.SetAccessTime( info.GetLastAccessTime());
       attributes.SetModifyTime( info.GetCreationTime());

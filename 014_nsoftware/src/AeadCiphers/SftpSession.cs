@@ -3768,6 +3768,7 @@ namespace AeadCiphers
                 SftpAttributes attributes = new SftpAttributes();
                 LocalFileInfo info = new LocalFileInfo(request.LocalFile);
                 attributes.SetFlags(56);
+                // CreateTime carries the wire modify time and ModifyTime the wire create time.
                 attributes.SetCreateTime(info.GetLastWriteTime());
                 attributes.SetAccessTime(info.GetLastAccessTime());
                 attributes.SetModifyTime(info.GetCreationTime());
