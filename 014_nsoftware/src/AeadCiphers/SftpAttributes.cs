@@ -192,9 +192,8 @@ namespace AeadCiphers
 				if ((Flags & AttrExtended) == AttrExtended)
 				{
 					CreateTime = packet.ReadInt64() * MillisecondsPerSecond;
-					// This subsecond value is read only to keep the read position in step; it is
-					// not stored.
-					if ((Flags & AttrSubsecond) == AttrSubsecond) { packet.ReadInt32(); }
+					// The modify time's subsecond part, which WriteTo sends from CreateTimeSubsecond.
+					if ((Flags & AttrSubsecond) == AttrSubsecond) { CreateTimeSubsecond = packet.ReadInt32(); }
 				}
 				if ((Flags & AttrExtendedData) == AttrExtendedData)
 				{

@@ -111,9 +111,8 @@ namespace FileTransfer
 					this.ChangeTime = packet.ReadInt64() * TimeScale;
 					if ((this.Fields & 256) == 256)
 					{
-						// These values are read only so the packet position stays aligned. They
-						// are not stored.
-						packet.ReadInt32();
+						// The modify time's subsecond part, which Write sends from DeviceId.
+						this.DeviceId = packet.ReadInt32();
 					}
 				}
 				if ((this.Fields & 32768) == 32768)
