@@ -211,8 +211,8 @@ public class SqlTimeoutManagementService : IDisposable
     /// <summary>
     /// Runs the query in a loop. Deadlocks and timeouts get up to three backoff retries on their
     /// own counter. After those, one MARS switch and up to three timeout doublings share
-    /// retryCount. Any failure that is not retried ends with an empty list, so callers cannot tell
-    /// it apart from a query that returned no rows.
+    /// retryCount. Any failure that is not retried is logged and rethrown, so callers never take
+    /// it for a query that returned no rows.
     /// </summary>
     public async Task<List<TEntity>> ExecuteQueryWithRetryAsync<TEntity>(string sql, object? param = null, SqlTimeouts? timeouts = null)
     {
@@ -299,13 +299,13 @@ public class SqlTimeoutManagementService : IDisposable
                         sqlEx,
                         "Max retries reached. Query failed after {RetryCount} attempts",
                         MaxRetryCount);
-                    return [];
+                    throw;
                 }
 
                 if (sqlEx.Number != -2)
                 {
                     logger.LogError(sqlEx, "Exception: {SqlQuery}, Params: {Parameters}", sql, param);
-                    return [];
+                    throw;
                 }
 
                 timeouts.TimeoutCount++;
@@ -320,7 +320,7 @@ public class SqlTimeoutManagementService : IDisposable
             catch (Exception ex)
             {
                 logger.LogError(ex, "Exception: {SqlQuery}, Params: {Parameters}", sql, param);
-                return [];
+                throw;
             }
         }
     }
@@ -392,13 +392,13 @@ public class SqlTimeoutManagementService : IDisposable
                 if (retryCount >= MaxRetryCount)
                 {
                     logger.LogError(sqlEx, "Max retries reached. Query failed after {RetryCount} attempts", MaxRetryCount);
-                    return [];
+                    throw;
                 }
 
                 if (sqlEx.Number != -2)
                 {
                     logger.LogError(sqlEx, "Exception: {SqlQuery}, Params: {Parameters}", sql, param);
-                    return [];
+                    throw;
                 }
 
                 timeouts.TimeoutCount++;
@@ -410,7 +410,7 @@ public class SqlTimeoutManagementService : IDisposable
             catch (Exception ex)
             {
                 logger.LogError(ex, "Exception: {SqlQuery}, Params: {Parameters}", sql, param);
-                return [];
+                throw;
             }
         }
     }
