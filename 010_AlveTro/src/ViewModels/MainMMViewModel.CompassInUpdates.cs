@@ -108,7 +108,7 @@ namespace AlveTro.ViewModels {
                         $"WHERE ORD(in_store) = @EpicorStoreCharOrdinal " +
                         $"AND in_db_update_datetime >= @LastSqlDbUpdateDateTime " +
                         $"{whereSql} " +      // delimited list of vendor codes
-                        $"ORDER BY in_db_update_datetime " +
+                        $"ORDER BY in_db_update_datetime, in_item_number " +
                         $"LIMIT {(block * blockSize)},{blockSize};";
 
                     var result = await compassConnection.QueryAsync<IN_Model_mySql>( skuSql, param: epicorStoreNumberParams, commandTimeout: timeout );
@@ -175,7 +175,7 @@ namespace AlveTro.ViewModels {
                                 $"WHERE ORD(in_store) = @EpicorStoreCharOrdinal " +
                                 $"AND in_db_update_datetime >= @LastSqlDbUpdateDateTime " +
                                 $"{whereSql} " +      // delimited list of vendor codes
-                                $"ORDER BY in_db_update_datetime " +
+                                $"ORDER BY in_db_update_datetime, in_item_number " +
                                 $"LIMIT {(block * blockSize)},{blockSize};";
                             logger.LogInformation( "Pull next block of Skus for " + storeNumber );
                             result = await compassConnection.QueryAsync<IN_Model_mySql>( skuSql, param: epicorStoreNumberParams, commandTimeout: timeout );

@@ -245,12 +245,12 @@ public partial class MainMMViewModel : DevExpress.Mvvm.ViewModelBase, IDisposabl
             if (updateCount > 0)
             {
                 logger.LogInformation($"Processing {updateCount} Sku Updates for Store {mySqlStoreManagerInfoViewModel.VendorStoreNumber} from MySql");
-                // The ORDER BY gives LIMIT paging a stable sequence. Rows that tie on
-                // in_db_update_datetime, or that change during the import, can shift between
-                // pages.
+                // The ORDER BY gives LIMIT paging a stable sequence, the item number breaking
+                // ties on in_db_update_datetime. Rows that change during the import can still
+                // shift between pages.
                 var sql = $"SELECT * FROM `IN` " +
                           $"WHERE ORD(in_store) = @EpicorStoreCharOrdinal AND {dateClause} {whereSql} " +
-                          $"ORDER BY in_db_update_datetime " +
+                          $"ORDER BY in_db_update_datetime, in_item_number " +
                           $"LIMIT {block * blockSize},{blockSize};";
 
                 logger.LogInformation(sql + $"\nEpicorStoreNumber = {mySqlStoreManagerInfoViewModel.EpicorStoreChar}");
@@ -303,7 +303,7 @@ public partial class MainMMViewModel : DevExpress.Mvvm.ViewModelBase, IDisposabl
                         }
                         sql = $"SELECT * FROM `IN` " +
                               $"WHERE ORD(in_store) = @EpicorStoreCharOrdinal AND {dateClause} {whereSql} " +
-                              $"ORDER BY in_db_update_datetime " +
+                              $"ORDER BY in_db_update_datetime, in_item_number " +
                               $"LIMIT {block * blockSize},{blockSize};";
 
                         logger.LogInformation("Pull next block of Skus for " + mySqlStoreManagerInfoViewModel.VendorStoreNumber);
@@ -479,7 +479,7 @@ public partial class MainMMViewModel : DevExpress.Mvvm.ViewModelBase, IDisposabl
 
         string sql = $"SELECT * FROM `IN` " +
             $"WHERE ORD(in_store) = @EpicorStoreCharOrdinal {whereSql} " +
-            $"ORDER BY in_db_update_datetime " +
+            $"ORDER BY in_db_update_datetime, in_item_number " +
             $"LIMIT {block * blockSize},{blockSize};";
 
         // The first fetch is outside the try, so an error here escapes to the caller's remediation
@@ -505,7 +505,7 @@ public partial class MainMMViewModel : DevExpress.Mvvm.ViewModelBase, IDisposabl
                 block++;
                 sql = $"SELECT * FROM `IN` " +
                     $"WHERE ORD(in_store) = @EpicorStoreCharOrdinal {whereSql} " +
-                    $"ORDER BY in_db_update_datetime " +
+                    $"ORDER BY in_db_update_datetime, in_item_number " +
                     $"LIMIT {block * blockSize},{blockSize};";
 
                 mysql_user = await compassConnection.QueryAsync<IN_Model_mySql>(
