@@ -511,24 +511,24 @@ public class OneClickViewModel : ViewModelBase, IDocumentContent
             // counted.
             string combined = string.Join("\nUNION ALL\n", perTableSelects);
 
-            // One aggregate pass over the union computes every bucket. Nulls in the price, Retail,
-            // Level1, Level2 or Last12 columns count as 0, so an item with no Retail and a price
-            // of 0 lands in L200. The L100..L700 buckets can overlap, and a row can also fall in
-            // none of them; for example, when Level1 is below Retail the > Retail and < Level1
-            // test matches nothing.
+            // One aggregate pass over the union computes every bucket. An item with no Retail is
+            // not in the price file and falls in none of them; nulls in the price, Level1, Level2
+            // or Last12 columns count as 0. Each bucket takes only prices above the ones before
+            // it, so a row lands in exactly one: a price equal to both Retail and Level1 counts
+            // in L200 only.
             string query = $@"
 SELECT
     COUNT(*) AS FilterTotal,
-    SUM(CASE WHEN ISNULL(P,0) < ISNULL(Retail,0) THEN 1 ELSE 0 END) AS L100,
-    SUM(CASE WHEN ISNULL(P,0) = ISNULL(Retail,0) THEN 1 ELSE 0 END) AS L200,
-    SUM(CASE WHEN ISNULL(P,0) > ISNULL(Retail,0) AND ISNULL(P,0) < ISNULL(Level1,0) THEN 1 ELSE 0 END) AS L300,
-    SUM(CASE WHEN ISNULL(P,0) = ISNULL(Level1,0) THEN 1 ELSE 0 END) AS L400,
-    SUM(CASE WHEN ISNULL(P,0) > ISNULL(Level1,0) AND ISNULL(P,0) < ISNULL(Level2,0) THEN 1 ELSE 0 END) AS L500,
-    SUM(CASE WHEN ISNULL(P,0) = ISNULL(Level2,0) THEN 1 ELSE 0 END) AS L600,
-    SUM(CASE WHEN ISNULL(P,0) > ISNULL(Level2,0) THEN 1 ELSE 0 END) AS L700,
-    SUM(CASE WHEN ISNULL(P,0) < ISNULL(Retail,0) THEN (ISNULL(Retail,0) - ISNULL(P,0)) * ISNULL(Last12,0) ELSE 0 END) AS Pot100,
-    SUM(CASE WHEN ISNULL(P,0) > ISNULL(Retail,0) AND ISNULL(P,0) < ISNULL(Level1,0) THEN (ISNULL(Level1,0) - ISNULL(P,0)) * ISNULL(Last12,0) ELSE 0 END) AS Pot300,
-    SUM(CASE WHEN ISNULL(P,0) > ISNULL(Level1,0) AND ISNULL(P,0) < ISNULL(Level2,0) THEN (ISNULL(Level2,0) - ISNULL(P,0)) * ISNULL(Last12,0) ELSE 0 END) AS Pot500,
+    SUM(CASE WHEN ISNULL(P,0) < Retail THEN 1 ELSE 0 END) AS L100,
+    SUM(CASE WHEN ISNULL(P,0) = Retail THEN 1 ELSE 0 END) AS L200,
+    SUM(CASE WHEN ISNULL(P,0) > Retail AND ISNULL(P,0) < ISNULL(Level1,0) THEN 1 ELSE 0 END) AS L300,
+    SUM(CASE WHEN ISNULL(P,0) > Retail AND ISNULL(P,0) = ISNULL(Level1,0) THEN 1 ELSE 0 END) AS L400,
+    SUM(CASE WHEN ISNULL(P,0) > Retail AND ISNULL(P,0) > ISNULL(Level1,0) AND ISNULL(P,0) < ISNULL(Level2,0) THEN 1 ELSE 0 END) AS L500,
+    SUM(CASE WHEN ISNULL(P,0) > Retail AND ISNULL(P,0) > ISNULL(Level1,0) AND ISNULL(P,0) = ISNULL(Level2,0) THEN 1 ELSE 0 END) AS L600,
+    SUM(CASE WHEN ISNULL(P,0) > Retail AND ISNULL(P,0) > ISNULL(Level1,0) AND ISNULL(P,0) > ISNULL(Level2,0) THEN 1 ELSE 0 END) AS L700,
+    SUM(CASE WHEN ISNULL(P,0) < Retail THEN (ISNULL(Retail,0) - ISNULL(P,0)) * ISNULL(Last12,0) ELSE 0 END) AS Pot100,
+    SUM(CASE WHEN ISNULL(P,0) > Retail AND ISNULL(P,0) < ISNULL(Level1,0) THEN (ISNULL(Level1,0) - ISNULL(P,0)) * ISNULL(Last12,0) ELSE 0 END) AS Pot300,
+    SUM(CASE WHEN ISNULL(P,0) > Retail AND ISNULL(P,0) > ISNULL(Level1,0) AND ISNULL(P,0) < ISNULL(Level2,0) THEN (ISNULL(Level2,0) - ISNULL(P,0)) * ISNULL(Last12,0) ELSE 0 END) AS Pot500,
     SUM(CASE WHEN PricingStrategy = 'S' THEN 1 ELSE 0 END) AS PS,
     SUM(CASE WHEN PricingStrategy = 'C' THEN 1 ELSE 0 END) AS PC,
     SUM(CASE WHEN PricingStrategy = 'N' THEN 1 ELSE 0 END) AS PN,
@@ -565,9 +565,8 @@ FROM ({combined}) AS combined";
             Level600Count = rs.L600;
             Level700Count = rs.L700;
 
-            // Items that land in no bucket make up the "Not In" count. With 100 rows and bucket
-            // counts summing to 92, LevelNotInCount is 8. If the buckets overlap this can come out
-            // negative.
+            // Items that land in no bucket, those with no Retail, make up the "Not In" count. With
+            // 100 rows and bucket counts summing to 92, LevelNotInCount is 8.
             LevelNotInCount = totalCount - (rs.L100 + rs.L200 + rs.L300 + rs.L400 + rs.L500 + rs.L600 + rs.L700);
             LevelTotalCount = totalCount;
 
