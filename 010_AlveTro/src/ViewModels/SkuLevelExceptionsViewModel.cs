@@ -1250,7 +1250,7 @@ namespace AlveTro.ViewModels
                         var instructions = sku.GetInstructions();
                         int rowsAffected;
                         // ID > 0 is an existing row to update; any other ID, including the -1 set
-                        // by CreateNew, inserts a new '~' row.
+                        // by CreateNew, inserts a new '~' row and takes that row's new ID.
                         if (sku.ID > 0)
                         {
                             string skuText = "UPDATE [SkuExceptions] SET RuleText = @RuleText, Active = @Active, StoreNumber='~' WHERE ID = @ID";
@@ -1258,8 +1258,13 @@ namespace AlveTro.ViewModels
                         }
                         else
                         {
-                            string newSkuText = "INSERT INTO [SkuExceptions] ([StrategyName], [SKU], [StoreNumber], [Active], [RuleText], [Description]) VALUES (@ActiveStrategy, @Sku, '~', @Active, @RuleText, @Description) ";
-                            rowsAffected = databaseService.Execute(newSkuText, new { ActiveStrategy = ActiveStrategyName, Sku = sku.Sku, Active = sku.Active, RuleText = instructions, Description = sku.Description });
+                            string newSkuText = "INSERT INTO [SkuExceptions] ([StrategyName], [SKU], [StoreNumber], [Active], [RuleText], [Description]) VALUES (@ActiveStrategy, @Sku, '~', @Active, @RuleText, @Description); SELECT CAST(SCOPE_IDENTITY() AS int);";
+                            int newId = databaseService.ExecuteScalar<int>(newSkuText, new { ActiveStrategy = ActiveStrategyName, Sku = sku.Sku, Active = sku.Active, RuleText = instructions, Description = sku.Description });
+                            if (newId > 0)
+                            {
+                                sku.ID = newId;
+                            }
+                            rowsAffected = newId > 0 ? 1 : -1;
                         }
 
                         // A row that was not saved stays dirty, so the next save tries it again.
