@@ -1207,9 +1207,11 @@ FROM (
             }
             catch (Exception exception)
             {
-                // A failure is only written to the console. Whatever was appended before it is
-                // still returned as the clause.
+                // A failure is written to the console and passed on, so a filter that cannot be
+                // built, such as an unreadable date or a range with one bound, never drops out of
+                // the clause.
                 Console.WriteLine(MethodHelper.FullMethodName(MethodBase.GetCurrentMethod()), exception.Message);
+                throw;
             }
             if (sb.Length == 0)
             {
