@@ -108,6 +108,13 @@ public class PosFileReadingTests
         Assert.Equal(4.99m, RoundTrip(new Prosperity { Sku = "100", Store = "12", Retail = 4.99m }).Retail);
     }
 
+    [Fact]
+    public void PaladinxMoneyWithOneDecimalDigitReadsBackTheSameAmount()
+    {
+        var converter = new GarteLor.Paladinx.MoneyConverter();
+        Assert.Equal(2.5m, (decimal)converter.StringToField(converter.FieldToString(2.5m)));
+    }
+
     private static T RoundTrip<T>(T record) where T : class
     {
         var engine = new FileHelpers.FileHelperEngine<T>();
