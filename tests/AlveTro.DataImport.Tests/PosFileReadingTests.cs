@@ -109,10 +109,12 @@ public class PosFileReadingTests
     }
 
     [Fact]
-    public void PaladinxMoneyWithOneDecimalDigitReadsBackTheSameAmount()
+    public void PaladinMoneyWithOneDecimalDigitReadsBackTheSameAmount()
     {
         var converter = new GarteLor.Paladinx.MoneyConverter();
         Assert.Equal(2.5m, (decimal)converter.StringToField(converter.FieldToString(2.5m)));
+        var paladin = new GarteLor.Paladin.MoneyConverter();
+        Assert.Equal(2.5m, (decimal)paladin.StringToField(paladin.FieldToString(2.5m)));
     }
 
     private static T RoundTrip<T>(T record) where T : class

@@ -231,7 +231,8 @@ namespace GarteLor
             }
             public override string FieldToString(object fieldValue)
             {
-                return ((decimal)fieldValue).ToString("#.##").Replace(".", "");
+                // Always two decimal places, so 2.5 is written "250" and reads back as 2.50.
+                return ((decimal)fieldValue).ToString("0.00").Replace(".", "");
             }
         }
 
