@@ -47,6 +47,14 @@ public class PricingHelperTests
     }
 
     [Fact]
+    public void RoundingSql_percent_option_keeps_no_decreases()
+    {
+        var sql = RoundingSql.GetPlusMinusOptionSQL("mainTable_1", "x~ADDPERC5", "FuturePrice", "Std", "", true);
+
+        Assert.Contains("THEN ISNULL([mainTable_1].CurrentPrice, 0)", sql);
+    }
+
+    [Fact]
     public void SchemeHasher_ignores_record_order_and_matches_levels_to_details()
     {
         var a = new GlobalFileConfig { Key = "A", Value = "1" };

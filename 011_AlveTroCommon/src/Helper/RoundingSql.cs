@@ -339,32 +339,32 @@ LEFT OUTER JOIN (
             case "ADDPERC":
                 if (units != null)
                     return Rounding_Basic(mainTableName, setFuturePriceEquals,
-                        roundingName, whereSQL, false);
+                        roundingName, whereSQL, noDecreases);
                 break;
             case "SUBPERC":
                 if (units != null)
                     return Rounding_Basic(mainTableName, setFuturePriceEquals,
-                        roundingName, whereSQL, false);
+                        roundingName, whereSQL, noDecreases);
                 break;
             case "ADDDOLL":
                 if (units != null)
                     return Rounding_Basic(mainTableName, setFuturePriceEquals,
-                        roundingName, whereSQL, false);
+                        roundingName, whereSQL, noDecreases);
                 break;
             case "SUBDOLL":
                 if (units != null)
                     return Rounding_Basic(mainTableName, setFuturePriceEquals,
-                        roundingName, whereSQL, false);
+                        roundingName, whereSQL, noDecreases);
                 break;
             case "ADDCENT":
                 if (units != null)
                     return Rounding_Basic(mainTableName, setFuturePriceEquals,
-                        roundingName, whereSQL, false);
+                        roundingName, whereSQL, noDecreases);
                 break;
             case "SUBCENT":
                 if (units != null)
                     return Rounding_Basic(mainTableName, setFuturePriceEquals,
-                        roundingName, whereSQL, false);
+                        roundingName, whereSQL, noDecreases);
                 break;
         }
         return string.Empty;
