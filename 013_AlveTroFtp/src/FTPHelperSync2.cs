@@ -291,8 +291,8 @@ public class FTPHelperSync2 : IFTPHelperSync2
     }
 
     /// <summary>
-    /// Listing results arrive through OnDirList into DIBFTPFiles. inRemotePath is used only in the
-    /// log message; the listing is of the current remote directory.
+    /// Listing results arrive through OnDirList into DIBFTPFiles. The remote directory is changed to
+    /// inRemotePath first, when one is given, so the listing is of that folder.
     /// </summary>
     public bool GetFileListSSL(string inRemotePath)
     {
@@ -303,6 +303,11 @@ public class FTPHelperSync2 : IFTPHelperSync2
 
         if (FTPConnecton != null && FTPConnecton.Connected == true)
         {
+            if (!string.IsNullOrEmpty(inRemotePath))
+            {
+                FTPConnecton.ChangeRemotePath(inRemotePath);
+            }
+
             FTPConnecton.ListDirectoryLong();
             return true;
         }
