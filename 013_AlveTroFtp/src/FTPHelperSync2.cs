@@ -246,7 +246,9 @@ public class FTPHelperSync2 : IFTPHelperSync2
                     }
 
                     // A trailing slash is needed because RemoteFile is built by plain
-                    // concatenation. For example, "/out" plus "a.csv" becomes "/out/a.csv".
+                    // concatenation. For example, "/out" plus "a.csv" becomes "/out/a.csv". A
+                    // relative folder is not put in front again, as the remote directory is
+                    // already that folder.
                     if (!remotePath.EndsWith('/'))
                     {
                         remotePath += "/";
@@ -255,7 +257,7 @@ public class FTPHelperSync2 : IFTPHelperSync2
                     st.Start();
 
                     FTPConnecton.LocalFile = fileName;
-                    FTPConnecton.RemoteFile = remotePath + Path.GetFileName(fileName);
+                    FTPConnecton.RemoteFile = (remotePath.StartsWith('/') ? remotePath : string.Empty) + Path.GetFileName(fileName);
                     FTPConnecton.Overwrite = true;
                     setSplashScreenProgress?.Invoke(new SetSplashScreenProgressEventArgs(25, 100));
                     setSplashScreenState?.Invoke("Uploading File...");
