@@ -321,15 +321,16 @@ public class FTPHelperSync2 : IFTPHelperSync2
     }
 
     /// <summary>
-    /// Parses listing times like "Mar 05 14:07". Without a year the current year is assumed.
-    /// Entries in other formats, such as a year instead of a time, fall back to DateTime.Now.
+    /// Parses listing times like "Mar 05 14:07", or "Mar  5  2023" for an entry listed with a year
+    /// instead of a time; the day may be padded with a space. Without a year the current year is
+    /// assumed. Entries in other formats fall back to DateTime.Now.
     /// </summary>
     private DateTime GetFileDateTime(string dateString)
     {
-        string dateFormat = "MMM dd HH:mm";
+        string[] dateFormats = { "MMM d H:mm", "MMM d yyyy" };
         CultureInfo invariantCulture = CultureInfo.InvariantCulture;
 
-        if (DateTime.TryParseExact(dateString, dateFormat, invariantCulture, DateTimeStyles.None, out DateTime dateTime))
+        if (DateTime.TryParseExact(dateString, dateFormats, invariantCulture, DateTimeStyles.AllowWhiteSpaces, out DateTime dateTime))
         {
             return dateTime;
         }

@@ -62,6 +62,19 @@ public class FTPHelperSyncTests
     }
 
     [Fact]
+    public void MailboxListingEntryShownWithAYearKeepsItsDate()
+    {
+        var helper = new FTPHelperSync2(Microsoft.Extensions.Logging.Abstractions.NullLogger<FTPHelperSync2>.Instance, null!, null!,
+            "ftp.invalid", "user", "secret", FTPDirectionType.Download, "NONE", null!, null!);
+        var entry = Activator.CreateInstance(typeof(FTPDirListEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null,
+            new object[] { "-rw-r--r-- 1 u g 10 Mar 05 2023 SALES.ZIP", "SALES.ZIP", 10L, "Mar 05 2023" }, null);
+
+        typeof(FTPHelperSync2).GetMethod("OnDirList", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(helper, new[] { null, entry });
+
+        Assert.Equal(new DateTime(2023, 3, 5), Assert.Single(helper.DIBFTPFiles).FileDate);
+    }
+
+    [Fact]
     public void FtpDownloadEndsInTheLicenceRefusal()
     {
         var helper = CreateHelper();
