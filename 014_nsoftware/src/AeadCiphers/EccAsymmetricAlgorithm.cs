@@ -1352,7 +1352,7 @@ internal class EccAsymmetricAlgorithm : AsymmetricAlgorithm {
 			digest.Update( sharedInfo, true );
 			byte[] block = digest.GetHash();
 			if (counter==last) {
-				System.Array.Copy( block, 0, output, position, length%hashLength );
+				System.Array.Copy( block, 0, output, position, length-position );
 			} else {
 				System.Array.Copy( block, 0, output, position, hashLength );
 			}

@@ -1702,9 +1702,9 @@ namespace FileTransfer
 				byte[] digest = hasher.GetHash();
 				if (counter == lastCounter)
 				{
-					// The last block's size comes from length % hashLength, not from the bytes
-					// still missing. With 48 and 32 it copies 16.
-					System.Array.Copy(digest, 0, output, position, length % hashLength);
+					// The last block copies only the bytes still needed. With 48 and 32 that
+					// is 16.
+					System.Array.Copy(digest, 0, output, position, length - position);
 				}
 				else
 				{
