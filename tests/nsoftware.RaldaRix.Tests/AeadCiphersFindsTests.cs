@@ -7,6 +7,23 @@ namespace nsoftware.RaldaRix.Tests;
 /// <summary>The sync half's ECIES key derivation and the SSH client session's key and Kerberos choices.</summary>
 public class AeadCiphersFindsTests
 {
+    private sealed class Stop : Exception { }
+
+    /// <summary>Keeps the status line that names the Kerberos service principal and ends the call there.</summary>
+    private sealed class KerberosStatusSession : SshClientSession
+    {
+        public string? Principal;
+
+        public KerberosStatusSession() : base(null, null) { }
+
+        protected internal override void NotifyServiceRequest(string message)
+        {
+            if (!message.StartsWith("Acquiring client Kerberos credentials")) return;
+            Principal = message;
+            throw new Stop();
+        }
+    }
+
     [Fact]
     public void AlternateKdfFillsTheLastBlockWhenTheLengthIsAMultipleOfTheHash()
     {
@@ -20,5 +37,16 @@ public class AeadCiphersFindsTests
 
         Assert.Equal(SHA256.HashData([.. secret, 0, 0, 0, 1]), material[..32]);
         Assert.Equal(SHA256.HashData([.. secret, 0, 0, 0, 2]), material[32..]);
+    }
+
+    [Fact]
+    public void ClientKerberosWithoutAPrincipalAsksForTheSshHostsService()
+    {
+        var session = new KerberosStatusSession();
+        session.SetRemoteVersion2("ssh.example.com");
+
+        Assert.Throws<Stop>(() => session.AuthenticateKerberos(false, false, "user", "", "EXAMPLE.COM", ""));
+
+        Assert.Equal("Acquiring client Kerberos credentials with service principal 'host/ssh.example.com@EXAMPLE.COM'.", session.Principal);
     }
 }

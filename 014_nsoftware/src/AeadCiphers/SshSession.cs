@@ -512,7 +512,7 @@ return KeepAliveCountMax;
 }
 
 public string GetLocalHostName() {
-return GetLocalHost();
+return GetRemoteHost();
 }
 
 public int GetChannelWindowDefault() {
