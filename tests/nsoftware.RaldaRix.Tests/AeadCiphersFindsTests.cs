@@ -49,4 +49,22 @@ public class AeadCiphersFindsTests
 
         Assert.Equal("Acquiring client Kerberos credentials with service principal 'host/ssh.example.com@EXAMPLE.COM'.", session.Principal);
     }
+
+    [Fact]
+    public void Ed448ClientKeyIsNotOfferedUnderTheEd25519SignatureName()
+    {
+        // The default signature list holds no ssh-ed448, so an Ed448 key has no signature name
+        // to use; ssh-ed25519, which its blob and signature do not carry, is not one.
+        var session = new SshClientSession(null, null);
+        session.SetHostKey(new NativeCertificate(
+            "-----BEGIN PRIVATE KEY-----\n" +
+            "MEcCAQAwBQYDK2VxBDsEOVfNnF080eCvTmf/52s1vNARPPkzuxU5DwMYRhpy+f0o\n" +
+            "/MoOIntH+kmHaFBmLRrbfjJHvjS+BBX8Wg==\n" +
+            "-----END PRIVATE KEY-----\n"));
+        var select = typeof(SshClientSession).GetMethod("SelectSignatureAlgorithm", BindingFlags.Instance | BindingFlags.NonPublic)!;
+
+        var error = Assert.Throws<TargetInvocationException>(() => select.Invoke(session, null));
+
+        Assert.IsType<EngineException>(error.InnerException);
+    }
 }

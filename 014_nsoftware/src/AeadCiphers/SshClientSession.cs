@@ -1634,12 +1634,12 @@ namespace AeadCiphers
           }
         }
 
-        if (GetHostKeyType() == 4)
+        if (GetHostKeyType() == 4 && ((EcdsaKey)PkcsCertificates.GetEdKey(GetHostKey())).CurveId == 4)
         {
           if (BufferHelper.IsNullOrEmpty(configured) || BufferHelper.EqualsIgnoreCase(algorithm, "ssh-ed448")) return "ssh-ed448";
         }
 
-        if (GetHostKeyType() == 4)
+        if (GetHostKeyType() == 4 && ((EcdsaKey)PkcsCertificates.GetEdKey(GetHostKey())).CurveId == 3)
         {
           if (BufferHelper.IsNullOrEmpty(configured) || BufferHelper.EqualsIgnoreCase(algorithm, "ssh-ed25519")) return "ssh-ed25519";
         }

@@ -777,7 +777,7 @@ namespace FileTransfer
 		/// <summary>
 		/// The signature algorithm of the client key: RSA signs with rsa-sha2-256 or -512 when the
 		/// server announced them (server-sig-algs), else ssh-rsa; DSA with ssh-dss; ECDSA with the
-		/// key's own type; EdDSA with ssh-ed25519.
+		/// key's own type; EdDSA with the key's own type too (ssh-ed25519 or ssh-ed448).
 		/// </summary>
 		private string SelectSignatureAlgorithm(CertificateHandle key)
 		{
@@ -796,7 +796,7 @@ namespace FileTransfer
 				case 3:
 					return new Packet(EncodeHostKey(key)).ReadString();
 				case 4:
-					return "ssh-ed25519";
+					return new Packet(EncodeHostKey(key)).ReadString();
 			}
 			throw new SshException(ErrorAuthentication, "Cannot find a valid client signing algorithm.");
 		}
