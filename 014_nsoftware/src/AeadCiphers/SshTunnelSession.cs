@@ -323,8 +323,8 @@ namespace AeadCiphers {
 		private void CloseZombieSessions(int port) {
 			LogInfo("Attempting to close remote zombie sessions.");
 			try {
-				// This opens a short-lived connection to the forwarded port on the local host
-				// name, with a small setting of 5, and closes it right away. Failures are ignored
+				// This opens a short-lived connection to the forwarded port on the SSH host,
+				// with a small setting of 5, and closes it right away. Failures are ignored
 				// because cleanup is best effort.
 				ConnectionBase connection = new ConnectionBase(null, new object());
 				connection._MtF(5);
